@@ -1,0 +1,7 @@
+public enum CONTOUR_TYPE
+{
+	CT_LINE,
+	CT_ELLIPSE,
+	CT_RECTANGLE,
+	CT_TOTAL
+}

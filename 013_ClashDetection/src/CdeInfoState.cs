@@ -1,0 +1,4 @@
+public enum CdeInfoState
+{
+	Hidden, FileExt, Texture, Loading, Folder
+}

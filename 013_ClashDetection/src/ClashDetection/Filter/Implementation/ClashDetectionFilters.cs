@@ -1,0 +1,15 @@
+using ClashDetection;
+using ClashDetection.ResultsPanel;
+using UnityEngine;
+using Utils;
+using Evvirel;
+using Evvirel.Clashes;
+using vib.Translations;
+using Date.Filter;
+
+namespace ClashDetection.Filter.Implementation
+{
+	#region Column Filters
+
+	#endregion
+}

@@ -1,0 +1,12 @@
+using ClashDetection.GroupingPopupComponents.SelectionAB;
+using UnityEngine;
+using vib.Project.Props5;
+
+namespace ClashDetection.GroupingPopupComponents
+{
+    public class PopupPropertyView : PopupBaseView
+    {
+        public CategoryAndPropertyPickers CategoryAndPropPicker;
+        public SelectionABRadioGroupController ABRadioGroup;
+    }
+}

@@ -1,0 +1,17 @@
+using UnityEngine;
+using Utils;
+using vib.Translations;
+
+namespace ClashDetection
+{
+	public interface IFilterCustomViewPresenter
+	{
+		/// <summary>
+		/// CreateView and ReleaseView are paired around one dropdown.
+		/// </summary>
+		void				CreateView					( CustomFilterDropdown dropdown );
+		void				ReleaseView					( );
+
+		void				RefreshLocale				( );
+	}
+}

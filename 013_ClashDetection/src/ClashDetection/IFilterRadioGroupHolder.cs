@@ -1,0 +1,14 @@
+using UnityEngine;
+using Utils;
+using vib.Translations;
+
+namespace ClashDetection
+{
+	public interface IFilterRadioGroupHolder
+	{
+		/// <summary>
+		/// Takes a prefab and returns a view of the same type for the caller to use.
+		/// </summary>
+		FilterRadioGroupView		SpawnRadioGroupView			( FilterRadioGroupView prefab );
+	}
+}

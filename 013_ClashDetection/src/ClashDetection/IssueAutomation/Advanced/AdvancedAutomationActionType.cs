@@ -1,0 +1,19 @@
+using ClashDetection.IssueAutomation.Simple;
+using ClashDetection.TestPanel;
+using Evvirel.Clashes.ClashesAPI;
+using SelInspector;
+using ui6;
+using UnityEngine;
+using vib.Translations;
+
+namespace ClashDetection.IssueAutomation.Advanced
+{
+	/// <summary>
+	/// Empty is member 0, so a default action is Empty.
+	/// </summary>
+	public enum AdvancedAutomationActionType
+	{
+		Empty,
+		CreateIssue
+	}
+}

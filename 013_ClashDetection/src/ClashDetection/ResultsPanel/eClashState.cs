@@ -1,0 +1,15 @@
+using System.Diagnostics.Contracts;
+using Utils;
+
+namespace ClashDetection.ResultsPanel
+{
+	/// <summary>
+	/// Clashing is member 0 and the default.
+	/// </summary>
+	public enum eClashState
+	{
+		Clashing,
+		Approved,
+		Resolved
+	}
+}

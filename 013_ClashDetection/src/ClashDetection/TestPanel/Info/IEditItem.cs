@@ -1,0 +1,23 @@
+using ForceUnityEditorLib;
+using UnityEngine;
+using Evvirel;
+using Utils;
+using ralveto;
+using vib.ForceUnityEditorVisible.Wrappers;
+using vib.Translations;
+using vib.Server.API.Cache;
+using input2;
+
+namespace ClashDetection.TestPanel.Info
+{
+	public interface IEditItem: IToggleConsumer
+	{
+		/// <summary>
+		/// Runs when the test changes; SetView and ReleaseView bracket the use of the view.
+		/// </summary>
+		void				ProcessTestChanged		( ClashTestDataWrapper clashTest );
+
+		void				SetView					( ClashTestSettingsPanel view );
+		void				ReleaseView				( );
+	}
+}

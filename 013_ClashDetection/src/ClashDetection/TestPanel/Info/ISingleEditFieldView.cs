@@ -1,0 +1,27 @@
+using System;
+using UnityEngine;
+using Utils;
+using ForceUnityEditorLib;
+using input2;
+using ralveto;
+using vib.Server.API.Cache;
+using Evvirel;
+using FTS;
+using vib.Translations;
+using uconsole;
+using info;
+
+namespace ClashDetection.TestPanel.Info
+{
+	public interface ISingleEditFieldView<DATA>: IRefreshableBy<DATA>
+	{
+		/// <summary>
+		/// User input leaves through these three events; data comes in through IRefreshableBy.
+		/// </summary>
+		event Action	OnExpandClick;
+		event Action	OnEditClick;
+		event Action	OnTick;
+
+		bool			Visible					{ get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+public enum ColorSchemeEnum
+{
+    None,
+    OnWhite,
+    OnGray,
+    OnBlack
+}

@@ -1,0 +1,8 @@
+using iGUI;
+using UnityEngine;
+
+[RequireComponent(typeof(iGUIElement))]
+public class ComplexToggleFilters : MonoBehaviour
+{
+
+}

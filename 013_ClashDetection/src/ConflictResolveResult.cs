@@ -1,0 +1,3 @@
+public enum ConflictResolveResult {
+  Canceled, Resolved, Skipped
+}

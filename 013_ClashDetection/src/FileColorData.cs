@@ -1,0 +1,9 @@
+using System;
+using UnityEngine;
+
+[Serializable]
+public struct FileColorData
+{
+    [SerializeField]
+    public Color color;
+}

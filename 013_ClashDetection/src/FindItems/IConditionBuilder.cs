@@ -1,0 +1,21 @@
+using vib.Project.Props5.Search;
+
+namespace FindItems
+{
+	public interface IConditionBuilder
+	{
+		void				AddCondition				( Condition condition );
+		void				AddLeftBracket				( );
+		void				AddRightBracket				( );
+		void				AddLogical					( (LogicalOP, bool) logical );
+		void				AddSearchIn					( );
+
+		/// <summary>
+		/// Every Try method assigns errorCaption before returning normally, as C# requires of an
+		/// out parameter.
+		/// </summary>
+		Set					TryBuildSearchSet			( IConditionBuildSource source, bool isPrune, Set.ResolutionEnum filter, out string errorCaption );
+		Condition			TryBuildCondition			( IConditionBuildSource source, out string errorCaption );
+		Condition			TryBuildCondition			( IConditionBuildSource source, bool isPrune, Set.ResolutionEnum filter, out string errorCaption );
+	}
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Closes the generic list builder over the general stamp presenter types.
+/// </summary>
+public class GeneralStampsListBuilder : StampsListBuilder<StampCategoryPresenterGeneral, IGeneralCategoryData,
+    StampTypePresenterGeneral, IStampDataForList>
+{
+}

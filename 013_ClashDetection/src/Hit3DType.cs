@@ -1,0 +1,8 @@
+public enum Hit3DType
+{
+	NONE,
+	SCENE_OBJ,
+	CLASH_OBJECT,
+	ISSUE,
+	SHEET_TILE
+}

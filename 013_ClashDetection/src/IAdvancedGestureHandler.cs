@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public interface IAdvancedGestureHandler : IGestureHandler
+{
+    void PressUp();
+    bool RightClick(Vector2 mouse);
+}

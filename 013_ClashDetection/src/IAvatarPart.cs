@@ -1,0 +1,4 @@
+public interface IAvatarPart
+{
+    void OnAssetsLoaded();
+}

@@ -1,0 +1,6 @@
+using System;
+
+public interface IChangeEventHolder
+{
+  event Action OnChanged;
+}

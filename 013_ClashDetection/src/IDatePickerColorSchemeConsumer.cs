@@ -1,0 +1,4 @@
+public interface IDatePickerColorSchemeConsumer
+{
+    void ApplyColorScheme(DatePickerColorScheme scheme);
+}

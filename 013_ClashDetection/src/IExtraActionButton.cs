@@ -1,0 +1,13 @@
+using cde.messageBox.MessageComponent;
+using UnityEngine;
+
+public interface IExtraActionButton
+{
+  void Refresh(ButtonConfig buttonConfig);
+
+  void SetVisible(bool visible);
+
+  void UpdateColorStyle(Color? newColor);
+
+  void SetPositionBellow(RectTransform msgRect);
+}

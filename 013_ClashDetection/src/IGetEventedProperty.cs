@@ -1,0 +1,6 @@
+using System;
+
+public interface IGetEventedProperty<T> : IHasValue<T>
+{
+    event Action<T> OnChanged;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface IGotBackground
+{
+    void SetBackground(Color color);
+}

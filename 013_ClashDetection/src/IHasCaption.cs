@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface IHasCaption
+{
+    string Caption { get; }
+}

@@ -1,0 +1,7 @@
+public interface IHasValue<T>
+{
+	/// <summary>
+	/// Read-only value access.
+	/// </summary>
+	T Value { get; }
+}

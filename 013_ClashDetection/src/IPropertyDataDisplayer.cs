@@ -1,0 +1,15 @@
+using paramData;
+using paramData.tools;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityUiPlus;
+
+public interface IPropertyDataDisplayer
+{
+	void Refresh(IParamData paramData);
+    /// <summary>
+    /// changeParent controls whether the object is detached when it is recycled.
+    /// </summary>
+    void Recycle(bool changeParent);
+    GameObject go {get;}
+}

@@ -1,0 +1,141 @@
+using UnityEngine;
+using aux;
+using input2;
+using TextLayout;
+using System;
+using DG.Tweening;
+using section;
+using TouchScript.Gestures;
+using ui.screens;
+using amazon;
+using cde;
+using RTL;
+using tools;
+using embedded_viewer;
+using uDesktopDuplication;
+using ui5;
+using login;
+using ClashDetection;
+using followers;
+using appearance;
+using V50;
+using log;
+
+/// <summary>
+/// Creates the screen controllers and input singletons at startup, drives per-frame ticks, and logs
+/// the renderer settings once.
+/// </summary>
+public class Initializer : MonoBehaviour {
+    [SerializeField]
+    private ZoomSheetsHandler _zoomGesture;
+    public ZoomSheetsHandler zoomGesture {
+        get { return this._zoomGesture; }
+    }
+    private Clicks3D clciker;
+    void Start()
+    {
+        if (this._zoomGesture == null) {
+            Debug.LogError("Exception _zoomGesture == null");
+        }
+        
+        // Cached so Update can tick it without a lookup each frame; Start must run before the
+        // first Update for this to be non-null.
+        this.clciker = Clicks3D.Instance;
+
+        // Input is created before the screens and controllers below, so any of them that read
+        // input during creation find it already present.
+        Input2.CreateInstance();
+        
+        section.Manager.CreateInstance();
+        SceneScreenLogic.CreateInstance();
+        SheetFullscreenLogic.CreateInstance();
+        ManageStampsLogic.CreateInstance();
+        SheetsTagsCollector.CreateInstance();
+        SheetSourceFileCollector.CreateInstance();
+        LastSheetRevisionUpdateDatesCollector.CreateInstance();
+        StampsMode3D.CreateInstance();
+        Stamps.CreateInstance();
+        cde.Gallery.CreateInstance();
+        embedded_viewer.Controller.CreateInstance();
+        SimpleWaitingWindowLogic.CreateInstance();
+        SelectLinksForReload3D.CreateInstance();
+        ShowSingleClashTestRevision.CreateInstance();
+        ShowMultiClashTestRevision.CreateInstance();
+        ShowArchivedClashTestsScreen.CreateInstance();
+        SceneAndSchedulerV5.CreateInstance();
+        PropertiesManager.CreateInstance();
+        AppearanceTemplatesController.CreateInstance();
+        // UndoRedo3D must exist here because Update and LateUpdate call UndoRedo3D.Instance every
+        // frame.
+        UndoRedo3D.CreateInstance();
+
+        ProjectRevisionsScreenLogic.CreateInstance();
+        TrackingViewRecorderScreenLogic.CreateInstance();
+        
+        integration.IntegrationListScreenLogic.CreateInstance();
+        integration.forge.ForgeIntegrationScreenLogic.CreateInstance();
+        integration.procore.ProcoreIntegrationScreenLogic.CreateInstance();
+        integration.box.ConnectBoxFolderScreen.CreateInstance();
+
+        settings.transfer.import.ImportSettingsScreenLogic.CreateInstance();
+        settings.transfer.export.ExportSettingsScreenLogic.CreateInstance();
+
+        IssueTagsEditScreenLogic.CreateInstance();
+        ui.screens.SelectNavigationModeScreen.ScreenController.CreateInstance();
+        tools.ConnectionContextWindow.DynamicResourcesController.CreateInstance();
+        SuggesionContextMenu.Controller.CreateInstance();
+        ui.screens.SettingsWindow.Controller.CreateInstance();
+        ui.screens.LoginScreen.Controller.CreateInstance();
+        ui.screens.ProfileScreen.Controller.CreateInstance();
+        ui5.ShareProjectScreen2.Controller.CreateInstance();
+        ui5.UserRightLevelScreen.Controller.CreateInstance();
+        ui5.ManageRightLevelScreen.Controller.CreateInstance();
+        ui5.VisualSettingsScreen.Controller.CreateInstance();
+        ui5.ProjectOptimizationScreen.Controller.CreateInstance();
+        ui5.ProjectPropertiesSettingsScreen.Controller.CreateInstance();
+        ui5.AboutScreen.Controller.CreateInstance();
+        ui5.NewProjectScreen.Controller.CreateInstance();
+        login.DeviceLimitScreen.Controller.CreateInstance();
+        IssueFadeDistanceController.CreateInstance();
+        RuntimeClashViewSettingsController.CreateInstance();
+        ClashDetectionWindowController.CreateInstance();
+    }
+    void Update() {
+        this.clciker.Tick();
+        UndoRedo3D.Instance.Tick();
+    }
+    /// <summary>
+    /// Kept out of serialization so the one-shot log is not carried over as already done.
+    /// </summary>
+    [NonSerialized]
+    private bool logged;
+    void LateUpdate()
+    {
+        // Deferred to the first LateUpdate rather than Start so the logged screen values reflect
+        // the first rendered frame.
+        if (!logged) {
+            logged = true;
+            Log();
+        }
+        UndoRedo3D.Instance.LateTick();
+    }
+
+    static void Log() {
+        // Skips the log when not playing, for example when called in the editor outside play mode.
+        if (Application.isPlaying) {
+            Debug.Log(string.Format(@"renderer paramerters:
+                    resolution: {0}
+                    screen: {1} x {2}
+                    fullscreen: {3}
+                    fullScreenMode: {4}
+                    aux.UnityHelpers.NativeScreen: {5} x {6}
+                    _____ graphics
+                    API: {7}
+                    Target frame rate: {8}
+                    ", Screen.currentResolution,
+            Screen.width, Screen.height, Screen.fullScreen, Screen.fullScreenMode,
+            aux.UnityHelpers.NativeScreenWidth, aux.UnityHelpers.NativeScreenHeight,
+            SystemInfo.graphicsDeviceVersion, Application.targetFrameRate));
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using UnityEngine;
+using UnityEngine.Assertions;
+using UnityEngine.UI;
+using System;
+using ui6;
+
+namespace PropsHelper
+{
+    public enum DrawPropertiesMode
+    {
+        None,
+        Single,
+        LastInteracted,
+        Common,
+        MultiSelection
+    }
+
+    /// <summary>
+    /// Tri-state summary for a group: nothing selected, everything selected, or only part.
+    /// </summary>
+    public enum SelectionState
+    {
+        NONE,
+        ALL,
+        PARTIALLY
+    }
+}

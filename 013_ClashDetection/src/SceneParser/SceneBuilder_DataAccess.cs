@@ -1,0 +1,8 @@
+using ralveto;
+using System.Collections.Generic;		//List
+using amazon.lib;
+using MidenexDebugger;
+
+namespace SceneParser
+{
+}

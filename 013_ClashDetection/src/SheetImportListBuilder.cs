@@ -1,0 +1,8 @@
+using Evvirel.Collections;
+
+/// <summary>
+/// Построитель списка. Важно, что тут только данные, отображаемые настоящим списком.
+/// </summary>
+public class SheetImportListBuilder: ReusableItemController5<SheetImportElementModel, SheetImportElementView>
+{
+}

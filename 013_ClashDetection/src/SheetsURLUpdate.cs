@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// A component with no behaviour.
+/// </summary>
+public class SheetsURLUpdate : MonoBehaviour
+{
+
+}

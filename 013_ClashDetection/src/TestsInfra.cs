@@ -1,0 +1,20 @@
+using BCHelpers;
+using DigitalRubyShared;
+using iGUI;
+using RESTBase_SDK;
+using UnityEngine;
+using UnityEngine.UI;
+
+public interface ITest
+{
+    bool IsRunning { get; }
+    /// <summary>
+    /// onFinish reports the result once the test ends.
+    /// </summary>
+    void Run(System.Action<TestResult> onFinish);
+}
+
+/// <summary>
+/// The trailing semicolon after the enum body is allowed in C# and does nothing.
+/// </summary>
+public enum TestResult { OK, FAIL };

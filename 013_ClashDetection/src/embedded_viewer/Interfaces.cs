@@ -1,0 +1,22 @@
+using amazon.lib;
+using UnityEngine;
+using vib.Project;
+using PXML;
+
+namespace embedded_viewer
+{
+    using RevisionsHolder = RevisionStory.IRevisionsHolder;
+    
+    public interface ICanSelectMyLastVersion
+    {
+        void SelectLastVersion();
+    }
+
+    public interface ICanSelectMyLastVersionSheet
+    {
+        /// <summary>
+        /// resultPagesCount and resultPageIndex are passed by ref and may be updated.
+        /// </summary>
+        void SelectLastVersion(ref int? resultPagesCount, ref int resultPageIndex);
+    }
+}

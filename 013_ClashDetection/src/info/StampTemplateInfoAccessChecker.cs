@@ -1,0 +1,16 @@
+using iw.ui.common.sublime.loading_state;
+using vim;
+
+namespace info
+{
+	/// <summary>
+	/// Editing needs change operations to be enabled globally and the MetasData operation allowed.
+	/// </summary>
+	public class StampTemplateInfoAccessChecker : IAccessChecker
+	{
+		bool IAccessChecker.HasAccess()
+		{
+			return GlobalObservers.isChangeOperationsEnabled.Value && Marker.api.IsEnable(null, Marker.OP.MetasData);
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace integration.forge
+{
+  /// <summary>
+  /// Dropdown of Forge projects.
+  /// </summary>
+  public class ProjectComboBox : ForgeIntegrationComboBox<ProjectWrapper> { }
+}

@@ -1,0 +1,14 @@
+namespace issue {
+	namespace sorting
+	{
+		/// <summary>
+		/// Gives the current sort key and direction.
+		/// </summary>
+		public interface ISortingOptionsProvider {
+			SortingType GetSortingType();
+
+			bool GetAscending();
+		}
+
+	}
+}

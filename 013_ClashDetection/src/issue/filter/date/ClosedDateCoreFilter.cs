@@ -1,0 +1,19 @@
+using System;
+using vim;
+
+namespace issue.filter.date
+{
+    public class ClosedDateCoreFilter : BaseDateCoreFilter
+    {
+        /// <summary>
+        /// Only resolved markers have a closing date; others, or a "none" date, yield null.
+        /// </summary>
+        protected override DateTime? GetDateTime(Marker marker)
+        {
+            if (marker.Status != Marker.StatusEnum.Resolved || MarkersHelper.IsDeadlineNone(marker.t_Status))
+                return null;
+
+            return marker.t_Status;
+        }
+    }
+}

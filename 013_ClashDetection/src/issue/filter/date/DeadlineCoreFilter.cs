@@ -1,0 +1,19 @@
+using System;
+using vim;
+
+namespace issue.filter.date
+{
+    public class DeadlineCoreFilter : BaseDateCoreFilter
+    {
+        /// <summary>
+        /// Markers without a deadline yield null.
+        /// </summary>
+        protected override DateTime? GetDateTime(Marker marker)
+        {
+            if (MarkersHelper.IsDeadlineNone(marker.Deadline))
+                return null;
+
+            return marker.Deadline;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace loader {
+	/// <summary>
+	/// Starts loading. Results are delivered elsewhere, through callbacks.
+	/// </summary>
+	public interface ILoaderProcess {
+		void Load();
+	}
+}

@@ -1,0 +1,15 @@
+using markup;
+using UnityEngine;
+using VectorDocumentProcessor;
+
+namespace markup
+{
+	/// <summary>
+	/// Texture target that markups draw into.
+	/// </summary>
+	public interface IMarkupTextureHolder
+	{
+		void SetTexture(Texture2D texture);
+		IVectorTexureView DrawWithVectorDocument { get; }
+	}
+}

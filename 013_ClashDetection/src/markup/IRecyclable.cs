@@ -1,0 +1,13 @@
+using UnityEngine;
+using VectorDocumentProcessor;
+
+namespace  markup
+{
+	/// <summary>
+	/// Pooled object. Recycle returns it to its pool.
+	/// </summary>
+	public interface IRecyclable
+	{
+		void Recycle();
+	}
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace markup
+{
+	/// <summary>
+	/// Pooled snap marker.
+	/// </summary>
+	public interface ISnap : IRecyclable {
+		void SetPosition(Vector2 p1);
+	}
+}

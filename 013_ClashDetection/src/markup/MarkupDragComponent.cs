@@ -1,0 +1,146 @@
+using UnityEngine;
+
+namespace markup
+{
+    public partial class MarkupDragComponent<PROVIDER, MP> //MP - markup
+        where PROVIDER : IMarkupMouseTransformer
+        where MP : class, IDraggableMarkup
+    {
+        /// <summary>
+        /// Supplies the conversion between screen mouse positions and the markup's local
+        /// coordinates.
+        /// </summary>
+        protected PROVIDER manager;
+
+        /// <summary>
+        /// Set when a drag starts and never cleared by FinishCurrentDrag, so DraggingHandleIndex
+        /// keeps reporting the last handle after a drag ends.
+        /// </summary>
+        private HandleData? currentHandle = null;
+        private MP currentDraggingMarkup = null;
+        private SelectedClickStrategy selectedClickStrategy;
+
+        /// <summary>
+        /// The dragged markup alone decides the drag state; the handle field does not.
+        /// </summary>
+        public bool isDragging { get { return currentDraggingMarkup != null; } }
+        public bool controlHandlesVisible = true;
+
+        public MarkupDragComponent(PROVIDER manager, SelectedClickStrategy selectedClickStrategy)
+        {
+            this.manager = manager;
+            this.selectedClickStrategy = selectedClickStrategy;
+        }
+
+        /// <summary>
+        /// Starts a drag only when the mouse hits a handle of the markup. A drag still in progress
+        /// is finished first so its end callbacks run before the new drag replaces it.
+        /// </summary>
+        public bool DragStart(MP markup, Vector2 fromMouse, Vector2 delta)
+        {
+            if (isDragging)
+            {
+                FinishCurrentDrag();
+                Debug.LogWarning("unexpected DragStart call");
+            }
+            if (markup != null)
+            {
+                // Handle hit-testing works in local coordinates, so the mouse point is converted
+                // before the test.
+                Vector2 localPos = manager.TransformPointToLocal(fromMouse);
+                Vector2 offset;
+                HandleData? handle = HasHandleUnderMouse(markup, localPos, out offset);
+                if (handle != null)
+                {
+                    // The handle's offset from the mouse is added to the delta, so the first Drag
+                    // call lands where the mouse grabbed the handle.
+                    StartDragInternal(markup, handle.Value, delta + offset);
+                }
+            }
+            return isDragging;
+        }
+
+        /// <summary>
+        /// Starts a drag on a known handle and skips the hit test. A null markup leaves isDragging
+        /// false.
+        /// </summary>
+        public bool InjectDragStarted(MP markup, HandleData handle, Vector2 delta)
+        {
+            if (isDragging)
+            {
+                FinishCurrentDrag();
+                Debug.LogWarning("unexpected DragStart call");
+            }
+            StartDragInternal(markup, handle, delta);
+            return isDragging;
+        }
+
+        public void Drag(MP markup, Vector2 mouse, Vector2 delta)
+        {
+            Drag(markup, mouse, delta, true);
+        }
+
+        /// <summary>
+        /// The fields are assigned before StartingDrag and the first Drag, so overrides and the
+        /// first Drag already see the drag as active.
+        /// </summary>
+        private void StartDragInternal(MP markup, HandleData handle, Vector2 delta)
+        {
+            currentHandle = handle;
+            currentDraggingMarkup = markup;
+            StartingDrag(markup);
+            // The first Drag receives the handle position in screen space, so it takes the same
+            // input as later mouse-driven calls.
+            Vector2 point = manager.TransformLocalPointToScreen(handle.pos);
+            Drag(markup, point, delta, false);
+            CursorManager.SetCursor(handle.cursor);
+            markup.ShowIfRotationHandler(handle.index.val, handle.pos);
+        }
+
+        protected virtual void StartingDrag(MP markup) { }
+
+        public HandleIndex? DraggingHandleIndex()
+        {
+            if (currentHandle != null)
+            {
+                return currentHandle.Value.index;
+            }
+            return null;
+        }
+
+        public void FinishDrag()
+        {
+            if (!isDragging)
+                return;
+            FinishCurrentDrag();
+        }
+
+        /// <summary>
+        /// Runs the end-of-drag steps only while a markup is held. The reference is cleared in
+        /// every case, so a second call does nothing.
+        /// </summary>
+        private void FinishCurrentDrag()
+        {
+            if (isDragging && currentDraggingMarkup != null)
+            {
+                // Set before OnMouseUp so the shape is rendered again with its final geometry.
+                currentDraggingMarkup.UpdateRenderShape = true;
+                currentDraggingMarkup.OnMouseUp();
+                ToggleHandlesVisible(currentDraggingMarkup, true);
+                MarkupFinishedDrag(currentDraggingMarkup);
+            }
+            currentDraggingMarkup = null;
+        }
+
+        protected virtual void MarkupFinishedDrag(MP markup) { }
+
+        /// <summary>
+        /// When controlHandlesVisible is false, handle visibility is left to other code.
+        /// </summary>
+        private void ToggleHandlesVisible(MP markup, bool visible)
+        {
+            if (controlHandlesVisible)
+                markup.ToggleHandlesVisible(visible);
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using markup.issue_mode;
+
+namespace markup.create
+{
+    /// <summary>
+    /// Holds no state and does nothing yet.
+    /// </summary>
+    public class Position3DIssueModeRegular
+    {
+
+        public Position3DIssueModeRegular()
+        {
+        }
+    }
+}

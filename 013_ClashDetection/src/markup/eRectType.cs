@@ -1,0 +1,12 @@
+namespace markup
+{
+	/// <summary>
+	/// Shape kinds that share a rect-based markup.
+	/// </summary>
+	public enum eRectType
+	{
+		RECT,
+		TEXT,
+		ELLIPSE
+	}
+}

@@ -1,0 +1,14 @@
+using aux;
+using Ticket.Common;
+using UnityEngine;
+using ui.procore;
+
+namespace messagesqueue
+{
+    /// <summary>
+    /// View for the Procore detach aggregate; all its behaviour comes from BaseMessageView.
+    /// </summary>
+    public class ProcoreDetachErrorAggregateView : BaseMessageView
+    {
+    }
+}

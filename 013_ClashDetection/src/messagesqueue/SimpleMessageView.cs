@@ -1,0 +1,10 @@
+using aux;
+using Ticket.Common;
+using UnityEngine;
+
+namespace messagesqueue
+{
+    public class SimpleMessageView : BaseMessageView
+    {
+    }
+}

@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using commandQueue2;
+using commands;
+using UnityEngine;
+using app;
+using ralveto;
+using DataModel = vib.SettingsTransferData;
+using @async;
+using partial_load;
+using settings.transfer;
+using IssueMeta = vim.IssueMetaData;
+using ViewPointMeta = vim.ViewPointMetaData;
+using package_upload;
+using unity_ws;
+using fts;
+using markup.nodes;
+using isometry;
+
+namespace settings.transfer
+{
+  using SettingsTransferOptions = List< OptionType >;
+  
+  /// <summary>
+  /// Values are stored, so append new options and never renumber existing ones.
+  /// </summary>
+  public enum OptionType { 
+    Tags                   = 0 , 
+    ClashSyncSettings      = 1 , 
+    SharedIssueFilters     = 2 , 
+    StampTemplates         = 3 , 
+    Reports                = 4 , 
+    Dashboards             = 5 , 
+    UsersAndPermissions    = 6 , 
+    CustomObjectProperties = 7 , 
+    SharedSearchSets       = 8 , 
+    SharedFavoriteProperties= 9 , 
+    Viewpoints             = 10       
+  }
+  
+  /// <summary>
+  /// Import and export are stored as 0 and 1.
+  /// </summary>
+  public enum TransferOperation    { Import = 0, Export = 1 };
+}

@@ -1,0 +1,29 @@
+using UI.Utilities;
+using UI.Controls;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using UnityEngine.Rendering;
+using TMPro;
+using ui;
+using ui.common;
+using ui5;
+using UnityEngine.Assertions;
+
+namespace uCP 
+{
+  /// <summary>
+  /// None, at position 0, means no axis is selected.
+  /// </summary>
+  public enum ColorAxis
+  {
+      None,
+      Red,
+      Green,
+      Blue,
+      Hue,
+      Saturation, 
+      Value,
+      Alpha
+  }
+}

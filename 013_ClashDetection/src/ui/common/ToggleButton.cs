@@ -1,0 +1,37 @@
+namespace ui.common
+{
+    /// <summary>
+    /// Two-state button on top of MultistateButton, where state 1 means on and every other state
+    /// counts as off.
+    /// </summary>
+    public class ToggleButton : MultistateButton
+    {
+        public void On()
+        {
+            CurrentState = 1;
+        }
+
+        public void Off()
+        {
+            CurrentState = 0;
+        }
+
+        public void Toggle()
+        {
+            if (IsOn)
+                Off();
+            else
+                On();
+        }
+
+        public bool IsOn
+        {
+            get { return this.CurrentState == 1; }
+        }
+
+        public bool IsOff
+        {
+            get { return !IsOn; }
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.EventSystems;
+
+#if VIM_CLIENT
+using color = common.color;
+using ui6.traders;
+#endif
+#if VIM_CLIENT
+namespace ui6.styles
+#else
+namespace ui6.styles
+#endif
+{
+    public class MultiStateButtonStyleController6 : BaseMultiStateStyleController6
+    {
+        [SerializeField]
+        private MultiStateButton6 thisToggle;
+
+        protected override void AdditionalInit()
+        {
+            base.AdditionalInit();
+            thisToggle.stateProp.OnChanged+=(state)=>Refresh();
+        }
+
+        protected override int State
+        {
+            get
+            {
+                return thisToggle.stateProp.Value;
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DorviLin
+{
+    /// <summary>
+    /// Asks a running operation to stop.
+    /// </summary>
+    public interface ICancellable
+    {
+        void Cancel();
+    }
+}

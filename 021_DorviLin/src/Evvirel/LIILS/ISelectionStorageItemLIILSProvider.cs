@@ -1,0 +1,10 @@
+using vim.SearchProto;
+
+namespace Evvirel.LIILS {
+    /// <summary>
+    /// Produces one selection storage item on demand.
+    /// </summary>
+    public interface ISelectionStorageItemLIILSProvider {
+        SelectionStorageItemLIILS Get();
+    }
+}

@@ -1,0 +1,15 @@
+using static Router;
+using static RouterServer;
+
+namespace DorviLin
+{
+    /// <summary>
+    /// Adds nothing to the base mirror; it keeps the editor as its own type.
+    /// </summary>
+    public class AppEditorMirrorServer : AppMirrorServer
+    {
+        public AppEditorMirrorServer(Peer peer, AppConfig config) : base(peer, config)
+        {
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+
+namespace DorviLin
+{
+    /// <summary>
+    /// Values are fixed explicitly, so a stored or transmitted number keeps its meaning. New
+    /// members need new values, and Unknown stays outside the range.
+    /// </summary>
+    public enum AppType
+    {
+        Unknown = -1,
+        Share = 0,
+        ShareGUI = 1,
+        Console = 2,
+        Editor = 3,
+        Viewer = 4,
+        Revit = 5,
+        Autocad = 6,
+        Navisworks = 7,
+        NavisworksClashes = 8,
+        Archicad = 9,
+        Sketchup = 10,
+        ImportFBX = 11,
+        ImportIFC = 12,
+        Rhino = 13,
+        WelraRio = 14,
+        Tekla = 15,
+        ExportIFC = 16,
+        ImportOBJ = 17,
+        Inventor = 18,
+        VectorWorks = 19,
+        Bentley = 20,
+        ImportRVM = 21,
+        Import12d = 22
+    }
+}

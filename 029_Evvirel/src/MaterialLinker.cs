@@ -1,0 +1,12 @@
+using vim.Vimexp2;
+
+namespace Evvirel
+{
+    public class MaterialLinker : vMaterialLinker
+    {
+        public MaterialLinker()
+        {
+        }
+
+    }
+}

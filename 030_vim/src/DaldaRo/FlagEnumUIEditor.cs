@@ -1,0 +1,9 @@
+namespace DaldaRo
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class FlagEnumUIEditor
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace ralveto {
+    public partial class Project {
+        public partial class Props5 {
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace ralveto {
+    public partial class Project : System.IDisposable {
+    }
+}

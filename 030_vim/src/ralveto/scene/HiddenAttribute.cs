@@ -1,0 +1,8 @@
+namespace ralveto.scene {
+  /// <summary>
+  /// Marks a member to be hidden.
+  /// </summary>
+  public class HiddenAttribute : JsonAttribute {
+    public HiddenAttribute() : base() {}
+  }
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using vib.props5;
+using vib.src;
+
+namespace vim {
+  /// <summary>
+  /// Holds the settings for one scheduled nightly model export. Every field is public and mutable,
+  /// with no validation.
+  /// </summary>
+  public class ExportNightEnv {
+
+    public string path;
+
+    public Dictionary<string, string> file_descrip;
+    public string view_uuid;
+    public List<string> worksetUUIDs;
+    public bool sync_with_central;
+    public bool sync_with_central_relinquish;
+    public bool suppress_popups;
+    /// <summary>
+    /// This is stored as a raw int rather than an enum.
+    /// </summary>
+    public int worksets_load_type;
+  }
+}

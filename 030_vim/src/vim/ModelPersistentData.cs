@@ -1,0 +1,4 @@
+namespace vim {
+  public partial class ModelPersistentData {
+  }
+}
