@@ -339,6 +339,12 @@ namespace LocResources
             }
         }
         
+        public static string CADAlreadyRunning {
+            get {
+                return ResourceManager.GetString("CADAlreadyRunning", resourceCulture);
+            }
+        }
+        
         public static string Cancel {
             get {
                 return ResourceManager.GetString("Cancel", resourceCulture);
@@ -750,6 +756,12 @@ namespace LocResources
         public static string Confirmation {
             get {
                 return ResourceManager.GetString("Confirmation", resourceCulture);
+            }
+        }
+        
+        public static string Confirmation_UnsavedChanges {
+            get {
+                return ResourceManager.GetString("Confirmation_UnsavedChanges", resourceCulture);
             }
         }
         
@@ -2880,6 +2892,12 @@ namespace LocResources
         public static string PathToTheCadNotFound {
             get {
                 return ResourceManager.GetString("PathToTheCadNotFound", resourceCulture);
+            }
+        }
+        
+        public static string PathToTheEditorNotFound {
+            get {
+                return ResourceManager.GetString("PathToTheEditorNotFound", resourceCulture);
             }
         }
         
