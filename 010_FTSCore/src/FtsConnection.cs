@@ -23,8 +23,8 @@ namespace FTS.Core
         private const string FtsDataViewName = "FtsData";
 
         private SQLiteConnection _sql;
-        private SQLiteConnection.SimpleTypeQueryProxy<string> _queryKeysByContentProxy;
-        private SQLiteConnection.CommandProxy _removeContentByKeyProxy;
+        private SimpleTypeQueryProxy<string> _queryKeysByContentProxy;
+        private CommandProxy _removeContentByKeyProxy;
         private bool _disposed;
         /// <summary>
         /// Every operation runs through this queue one at a time, because all of them share the
@@ -74,8 +74,8 @@ namespace FTS.Core
                     $"FROM {DocumentTableName} JOIN {DocumentContentTableName} ON {DocumentTableName}.Id = {DocumentContentTableName}.rowid " +
                     $"WHERE {DocumentContentTableName} MATCH ?";
 
-                _queryKeysByContentProxy = new SQLiteConnection.SimpleTypeQueryProxy<string>(_sql, qry);
-                _removeContentByKeyProxy = new SQLiteConnection.CommandProxy(_sql, $"DELETE FROM {DocumentTableName} WHERE {DocumentTableName}.Uuid = ?");
+                _queryKeysByContentProxy = new SimpleTypeQueryProxy<string>(_sql, qry);
+                _removeContentByKeyProxy = new CommandProxy(_sql, $"DELETE FROM {DocumentTableName} WHERE {DocumentTableName}.Uuid = ?");
             }
             catch (SQLiteException ex)
             {

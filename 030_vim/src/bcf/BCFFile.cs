@@ -236,7 +236,7 @@ namespace bcf
                     sw.Flush();
                 }
                 stream.Position = 0;
-                manager.ReplaceFileInZIP(this.Name + "/" + "markup.bcf", stream);
+                manager.ReplaceFileInZIP(this.Name + "/" + "markup.bcf", stream, null);
             }
 
             if (this.viewpoint != null)
@@ -249,14 +249,14 @@ namespace bcf
                     sw.Flush();
                 }
                 stream.Position = 0;
-                manager.ReplaceFileInZIP(this.Name + "/" + "viewpoint.bcfv", stream);
+                manager.ReplaceFileInZIP(this.Name + "/" + "viewpoint.bcfv", stream, null);
             }
 
             if (this.snapshot != null)
             {
                 // The same snapshot stream is handed over as it is, so its position must be at the
                 // start.
-                manager.ReplaceFileInZIP(this.Name + "/" + "snapshot.png", this.snapshot.stream);
+                manager.ReplaceFileInZIP(this.Name + "/" + "snapshot.png", this.snapshot.stream, null);
             }
 
             if (this.viewpoints != null)
@@ -274,7 +274,7 @@ namespace bcf
                         sw.Flush();
                     }
                     stream.Position = 0;
-                    manager.ReplaceFileInZIP(this.Name + "/" + name, stream);
+                    manager.ReplaceFileInZIP(this.Name + "/" + name, stream, null);
 
                 }
             }
@@ -285,7 +285,7 @@ namespace bcf
                 {
                     string name = snapshot.Key;
                     SnapShot shotShot = snapshot.Value;
-                    manager.ReplaceFileInZIP(this.Name + "/" + name, shotShot.stream);
+                    manager.ReplaceFileInZIP(this.Name + "/" + name, shotShot.stream, null);
                 }
             }
         }

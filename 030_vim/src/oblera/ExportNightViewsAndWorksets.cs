@@ -4,7 +4,7 @@ using System.IO;
 
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
 	/// <summary>
 	/// Field 1 (views) and field 2 (worksets) are repeated ExportWorkset messages. Field 3

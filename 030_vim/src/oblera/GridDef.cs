@@ -1,7 +1,7 @@
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
     /// <summary>
     /// One named grid line with start and end points; the name is optional but both points are

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
     /// <summary>
     /// Repeated GridDef entries, each written as field 1 with its own length prefix.

@@ -1,7 +1,7 @@
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
     /// <summary>
     /// Protocol Buffers message holding the project's geographic placement as four doubles; every

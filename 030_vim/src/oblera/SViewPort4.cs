@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-namespace oblera
+namespace vim
 {
 	/// <summary>
 	/// Metadata about a Revit Viewport for 2D scene setting

@@ -1,4 +1,4 @@
-namespace oblera
+namespace vim
 {
   /// <summary>
   /// Sixteen doubles of a 4×4 transform, named m&lt;row&gt;&lt;column&gt;, each stored as a

@@ -1,7 +1,7 @@
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
     /// <summary>
     /// Describes how a stored string list is laid out: a format code and a storage descriptor.

@@ -415,10 +415,10 @@ namespace ralveto
                 {
                     try
                     {
-                        sqliteConnection = new SQLiteConnection(dbfile, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, useUTF16Encoding: true, storeDateTimeAsTicks: true);
+                        sqliteConnection = new SQLiteConnection(dbfile, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks: true);
                         // The forge table's presence decides whether an existing file already has
                         // the forge schema. If it is missing, those tables are added in place.
-                        var responce = sqliteConnection.Query<Responce>("SELECT name AS author FROM sqlite_master WHERE type='table' AND name='forgeTopFolders'");
+                        var responce = sqliteConnection.Query<db.Responce>("SELECT name AS author FROM sqlite_master WHERE type='table' AND name='forgeTopFolders'");
                         var ok = responce != null && responce.Count > 0;
                         if (!ok)
                         {
@@ -445,7 +445,7 @@ namespace ralveto
                             Directory.Delete(folder, true);
                         }
                         Directory.CreateDirectory(folder);
-                        sqliteConnection = new SQLiteConnection(dbfile, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, useUTF16Encoding: true, storeDateTimeAsTicks: true);
+                        sqliteConnection = new SQLiteConnection(dbfile, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks: true);
                     }
                     catch (Exception ex)
                     {

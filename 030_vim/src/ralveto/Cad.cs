@@ -108,15 +108,15 @@ namespace ralveto
             /// </summary>
             private class VimedTreeNodeHierarchyBuilder
             {
-                private SQLiteConnection.QueryProxy<ValueBlob> _sceneNodeDataQueryProxy;
-                private SQLiteConnection.QueryProxy<EntityAttribValue> _evvirelIdQueryProxy;
-                private SQLiteConnection.QueryProxy<ValueString> _evvirelSceneUidQueryProxy;
+                private QueryProxy<ValueBlob> _sceneNodeDataQueryProxy;
+                private QueryProxy<EntityAttribValue> _evvirelIdQueryProxy;
+                private QueryProxy<ValueString> _evvirelSceneUidQueryProxy;
                 private vim.VimedTreeNode _rootNode;
 
                 protected Props5.DBConnection Dbc { get; }
-                private SQLiteConnection.QueryProxy<ValueBlob> SceneNodeDataQueryProxy => _sceneNodeDataQueryProxy ?? (_sceneNodeDataQueryProxy = Dbc.GetSceneNodeDataQueryProxy());
-                private SQLiteConnection.QueryProxy<EntityAttribValue> EvvirelIdQueryProxy => _evvirelIdQueryProxy ?? (_evvirelIdQueryProxy = Dbc.GetEvvirelIdQueryProxy());
-                private SQLiteConnection.QueryProxy<ValueString> EvvirelSceneUidQueryProxy => _evvirelSceneUidQueryProxy ?? (_evvirelSceneUidQueryProxy = Dbc.GetEvvirelSceneUidQueryProxy());
+                private QueryProxy<ValueBlob> SceneNodeDataQueryProxy => _sceneNodeDataQueryProxy ?? (_sceneNodeDataQueryProxy = Dbc.GetSceneNodeDataQueryProxy());
+                private QueryProxy<EntityAttribValue> EvvirelIdQueryProxy => _evvirelIdQueryProxy ?? (_evvirelIdQueryProxy = Dbc.GetEvvirelIdQueryProxy());
+                private QueryProxy<ValueString> EvvirelSceneUidQueryProxy => _evvirelSceneUidQueryProxy ?? (_evvirelSceneUidQueryProxy = Dbc.GetEvvirelSceneUidQueryProxy());
 
                 public VimedTreeNodeHierarchyBuilder(Props5.DBConnection dbc)
                 {

@@ -480,10 +480,10 @@ namespace ralveto
                 private int ifcEnumAttrib = -1;
                 private int ifcEnumFormat = -1;
                 public PoolArrayStates poolArrayStates;
-                private SQLiteConnection.QueryProxy<Hierarhy> proxyHierarhyRight;
-                private SQLiteConnection.QueryProxy<Hierarhy> proxyHierarhyParent;
-                private SQLiteConnection.QueryProxy<Hierarhy> proxyHierarhyPath;
-                public SQLiteConnection.QueryProxy<ValueBlob> GetSceneNodeDataQueryProxy()
+                private QueryProxy<Hierarhy> proxyHierarhyRight;
+                private QueryProxy<Hierarhy> proxyHierarhyParent;
+                private QueryProxy<Hierarhy> proxyHierarhyPath;
+                public QueryProxy<ValueBlob> GetSceneNodeDataQueryProxy()
                 {
                     // First throws when the attribute is missing from the database, so these
                     // proxies need a model that defines it.
@@ -493,14 +493,14 @@ namespace ralveto
                     // The prepared query takes the entity id as its single parameter.
                     return sqlc.QueryWith<ValueBlob>(sql, true);
                 }
-                public SQLiteConnection.QueryProxy<EntityAttribValue> GetEvvirelIdQueryProxy()
+                public QueryProxy<EntityAttribValue> GetEvvirelIdQueryProxy()
                 {
                     var att = sqlc.Table<Attrib>().First(row => (row.category_name == EntityAttributes.EvvirelIdAttrib.category_name &&
                         row.name == EntityAttributes.EvvirelIdAttrib.name));
                     string sql = makeRequestValueLong(att);
                     return sqlc.QueryWith<EntityAttribValue>(sql, true);
                 }
-                public SQLiteConnection.QueryProxy<ValueString> GetEvvirelSceneUidQueryProxy()
+                public QueryProxy<ValueString> GetEvvirelSceneUidQueryProxy()
                 {
                     var att = sqlc.Table<Attrib>().First(row => (row.category_name == EntityAttributes.EvvirelSceneIdAttrib.category_name &&
                         row.name == EntityAttributes.EvvirelSceneIdAttrib.name));
@@ -513,9 +513,9 @@ namespace ralveto
                 private QuickAttrib quickAttribItemEvvirelId;
                 private QuickAttrib quickAttribEvvirelATID;
                 private QuickAttrib quickAttribEvvirelIFC;
-                private SQLiteConnection.QueryProxy<EntityAttribValue> proxyIdByEvvirelId;
-                private SQLiteConnection.QueryProxy<EntityAttribValue> proxyIdByATID;
-                private SQLiteConnection.QueryProxy<EntityAttribValue> proxyIdByIFC;
+                private QueryProxy<EntityAttribValue> proxyIdByEvvirelId;
+                private QueryProxy<EntityAttribValue> proxyIdByATID;
+                private QueryProxy<EntityAttribValue> proxyIdByIFC;
 
                 public string evvirelIdTableName;
                 public bool IsAnyParentSelected;

@@ -10,15 +10,7 @@ using vim;
 
 namespace ralveto {
   public partial class Project : IDisposable {
-    protected class MoveImportToViewerLogic {
-      private readonly Project project;
-      private readonly ProjectRev fromRevision;
-      private readonly ProjectRev toRevision;
-      private readonly MoveImportToViewerArgs moveImportToViewerArgs;
-      private bool editorSettingsChanged = false;
-      private bool viewerSceneChanged = false;
-      private readonly Dictionary<string, IDocument> removes;
-      private readonly List<IContent> move_contents;
+    protected partial class MoveImportToViewerLogic {
 
       private void AddRemovedDocument(string uuid) {
         // The first recorded document for a uuid wins; a repeat is ignored so Add cannot throw.
@@ -36,15 +28,15 @@ namespace ralveto {
 
         // Without Edit3d, cad content for other documents is discarded; with Append3d it is kept
         // only for cad documents whose creating revision was authored by the current user.
-        if (!project.IsEnable(Marker.OP.Edit3d, checkDisableByBranch: true)) {
+        if (!project.IsEnable(vim.Marker.OP.Edit3d, checkReadOnly: true)) {
           var deleted_contents = dbc.Table<DocumentContent>().Where(row =>
             row.project_revision_id == fromRevision.id &&
             row.document_id != moveImportToViewerArgs.imported_cad_id);
           foreach (var deleted_content in deleted_contents) {
-            Document document = dbc.Find<Document>(deleted_content.document_id);
+            db.Document document = dbc.Find<db.Document>(deleted_content.document_id);
             if (document.type != DocumentType.cad) {
               continue;
-            } else if (!project.IsEnable(Marker.OP.Append3d, checkDisableByBranch: true)) {
+            } else if (!project.IsEnable(vim.Marker.OP.Append3d, checkReadOnly: true)) {
               Project.Delete(dbc, deleted_content);
             } else {
               ProjectRev project_revision = dbc.Find<ProjectRev>(document.created_project_revision_id);
@@ -66,10 +58,10 @@ namespace ralveto {
         // When the export left out the 3D model, the editor settings, scene description and newly
         // created cad parts of this import are all discarded.
         if (importLocalLocation != null && !importLocalLocation.export_params.model3d) {
-          var deleted_content = dbc.Table<Content>().FirstOrDefault(row => row.project_revision_id == fromRevision.id && row.content_type == ContentType.e_settings);
+          var deleted_content = dbc.Table<db.Content>().FirstOrDefault(row => row.project_revision_id == fromRevision.id && row.content_type == ContentType.e_settings);
           if (deleted_content != null) Project.Delete(dbc, deleted_content);
 
-          deleted_content = dbc.Table<Content>().Where(row => row.project_revision_id == fromRevision.id && row.content_type == ContentType.scene_desc).FirstOrDefault();
+          deleted_content = dbc.Table<db.Content>().Where(row => row.project_revision_id == fromRevision.id && row.content_type == ContentType.scene_desc).FirstOrDefault();
           if (deleted_content != null) Project.Delete(dbc, deleted_content);
 
           // CAD-PARTS for deleted revision parts
@@ -86,11 +78,11 @@ namespace ralveto {
             // delete created_project_revision_id part
             foreach (var part_id in parts_for_delete) {
               // with cascade: content is deleted automatically
-              dbc.Delete<DocumentPart>(part_id);
+              dbc.Delete<db.DocumentPart>(part_id);
             }
           }
 
-          Document cad = dbc.Find<Document>(moveImportToViewerArgs.imported_cad_id);
+          db.Document cad = dbc.Find<db.Document>(moveImportToViewerArgs.imported_cad_id);
           // Content of a cad document created before both revisions is dropped; a new document
           // keeps its content.
           if (cad.created_project_revision_id != fromRevision.id &&
@@ -103,7 +95,7 @@ namespace ralveto {
           }
         }
 
-        if (!project.IsEnable(Marker.OP.EditViewpoints, checkDisableByBranch: true)) {
+        if (!project.IsEnable(vim.Marker.OP.EditViewpoints, checkReadOnly: true)) {
           // VIEW-PARTS for deleted revision shots
           List<Responce> deleted_parts = project.queryDocumentPartsRevision(DocumentPartType.view, fromRevision);
           if (deleted_parts != null && deleted_parts.Count > 0) {
@@ -121,7 +113,7 @@ namespace ralveto {
             // delete created_project_revision_id part
             foreach (var part_id in parts_for_delete) {
               // with cascade: content is deleted automatically
-              dbc.Delete<DocumentPart>(part_id);
+              dbc.Delete<db.DocumentPart>(part_id);
             }
           }
         }
@@ -129,13 +121,13 @@ namespace ralveto {
 
       private void ProcessContent(SQLiteConnection dbc) {
         Responce existingThumbResponce = project.queryContent(ContentType.thumb, toRevision);
-        var contents = dbc.Table<Content>().Where(row => row.project_revision_id == fromRevision.id);
+        var contents = dbc.Table<db.Content>().Where(row => row.project_revision_id == fromRevision.id);
 
         foreach (var i in contents) {
           // A thumbnail is taken only when the target has none and metadata may be changed.
           if (i.content_type == ContentType.thumb) {
             if (existingThumbResponce != null ||
-              !project.IsEnable(Marker.OP.ChangeMetadata, checkDisableByBranch: true)) {
+              !project.IsEnable(vim.Marker.OP.ChangeMetadata, checkReadOnly: true)) {
               Project.Delete(dbc, i);
               continue;
             }
@@ -162,7 +154,7 @@ namespace ralveto {
 
             // Only target-owned content is replaced; inherited content keeps its owner revision.
             if (resp.project_revision_id == toRevision.id) {
-              Project.Delete(dbc, dbc.Find<Content>(resp.content_id));
+              Project.Delete(dbc, dbc.Find<db.Content>(resp.content_id));
             }
           }
 
@@ -185,7 +177,7 @@ namespace ralveto {
         // home viewpoint check can see the removal.
         foreach (DocumentPartContent deleted_doc_part_path_content in contents) {
 
-          DocumentPart doc_part = dbc.Find<DocumentPart>(deleted_doc_part_path_content.document_part_id);
+          db.DocumentPart doc_part = dbc.Find<db.DocumentPart>(deleted_doc_part_path_content.document_part_id);
           AddRemovedDocument(doc_part.external_uuid);
 
           // Delete other deleted content of same doc part
@@ -213,7 +205,7 @@ namespace ralveto {
             dbc.Update<DocumentPartContent>(deleted_doc_part_path_content);
           } else {
             // delete doc part and path content, don't move to working branch
-            dbc.Delete<DocumentPart>(deleted_doc_part_path_content.document_part_id);
+            dbc.Delete<db.DocumentPart>(deleted_doc_part_path_content.document_part_id);
             Project.Delete(dbc, deleted_doc_part_path_content);
           }
         }
@@ -251,7 +243,7 @@ namespace ralveto {
           } else {
             // A document with parts left is kept even when it has no other contents, so its parts
             // keep their parent.
-            var deleting_doc_parts = dbc.Table<DocumentPart>().Where(row => row.document_id == deleted_doc_path_content.document_id);
+            var deleting_doc_parts = dbc.Table<db.DocumentPart>().Where(row => row.document_id == deleted_doc_path_content.document_id);
             bool have_another_part = deleting_doc_parts.Any();
             if (have_another_part) {
               // move content from imported to working revision
@@ -259,7 +251,7 @@ namespace ralveto {
               dbc.Update<DocumentContent>(deleted_doc_path_content);
             } else {
               // delete document and path content, don't move to working branch
-              dbc.Delete<Document>(deleted_doc_path_content.document_id);
+              dbc.Delete<db.Document>(deleted_doc_path_content.document_id);
               Project.Delete(dbc, deleted_doc_path_content);
             }
           }
@@ -315,7 +307,7 @@ namespace ralveto {
               // Delete sheet document if it was created during this import
               if (responce_body.created_project_revision_id == fromRevision.id) {
                 // with cascade documentcontent when delete document
-                dbc.Delete<Document>(responce_body.id);
+                dbc.Delete<db.Document>(responce_body.id);
                 isDeleted = true;
               }
             }
@@ -329,7 +321,7 @@ namespace ralveto {
               // Delete sheet document if it was created working revision
               if (responce_body.created_project_revision_id == toRevision.id) {
                 // with cascade documentcontent when delete document
-                dbc.Delete<Document>(responce_body.id);
+                dbc.Delete<db.Document>(responce_body.id);
                 isDeleted = true;
               }
             }
@@ -344,7 +336,7 @@ namespace ralveto {
                 document_id = responce_body.id,
                 project_revision_id = toRevision.id,
               };
-              Project.Insert(dbc, document_content, Guid.NewGuid().ToString("N"));
+              Project.Insert(dbc, document_content, Guid.NewGuid().ToString("N"), null);
             }
           }
           Log.Write("{0} dublicated for '{1}'", repsonces.Count - 1, uuid.Key);
@@ -357,7 +349,7 @@ namespace ralveto {
         if (content_bodies == null) return;
 
         foreach (DocumentContent content_body in content_bodies) {
-          Document document = dbc.Find<Document>(content_body.document_id);
+          db.Document document = dbc.Find<db.Document>(content_body.document_id);
           if (document.type != DocumentType.sheet) continue;
 
           Responce cde_path = project.queryDocumentContent(content_body.document_id, DocumentContentType.path, toRevision);
@@ -411,7 +403,7 @@ namespace ralveto {
                   Project.Delete(dbc, i);
                   continue;
                 } else if (importBytes != null) {
-                  Document parentDoc = dbc.Find<Document>(i.document_id);
+                  db.Document parentDoc = dbc.Find<db.Document>(i.document_id);
                   IContent content = project.createDocumentContent(i, parentDoc.type, importBytes);
                   if (content != null) {
                     if (content.IsLocalEquals(resp.location)) {
@@ -433,7 +425,7 @@ namespace ralveto {
             i.project_revision_id = toRevision.id;
             dbc.Update(i);
 
-            Document doc = dbc.Find<Document>(i.document_id);
+            db.Document doc = dbc.Find<db.Document>(i.document_id);
             AddChangedDocument(doc.external_uuid);
 
             if (importBytes != null) {
@@ -475,9 +467,9 @@ namespace ralveto {
         // Documents created by the import are reassigned to the target revision only after all
         // their contents have moved, so the created_project_revision_id checks above still see the
         // import revision.
-        var docs = dbc.Table<Document>().Where(row => row.created_project_revision_id == fromRevision.id);
+        var docs = dbc.Table<db.Document>().Where(row => row.created_project_revision_id == fromRevision.id);
         if (docs != null) {
-          foreach (Document i in docs) {
+          foreach (db.Document i in docs) {
             i.created_project_revision_id = toRevision.id;
             dbc.Update(i);
           }
@@ -532,7 +524,7 @@ namespace ralveto {
                 // Delete CAD-document if it was created during this import
                 if (responce_body.created_project_revision_id == fromRevision.id) {
                   // with cascade documentcontent when delete document
-                  dbc.Delete<DocumentPart>(responce_body.part_id);
+                  dbc.Delete<db.DocumentPart>(responce_body.part_id);
                   isDeleted = true;
                 }
               }
@@ -546,7 +538,7 @@ namespace ralveto {
                 // Delete CAD-document if it was created working revision
                 if (responce_body.created_project_revision_id == toRevision.id) {
                   // with cascade documentcontent when delete document
-                  dbc.Delete<DocumentPart>(responce_body.part_id);
+                  dbc.Delete<db.DocumentPart>(responce_body.part_id);
                   isDeleted = true;
                 }
               }
@@ -602,7 +594,7 @@ namespace ralveto {
                 Project.Delete(dbc, i);
                 continue;
               } else if (importBytes != null) {
-                DocumentPart parentDoc = dbc.Find<DocumentPart>(i.document_part_id);
+                db.DocumentPart parentDoc = dbc.Find<db.DocumentPart>(i.document_part_id);
                 IContent content = project.createDocumentPartContent(i, parentDoc.type, importBytes);
                 if (content != null) {
                   if (content.IsLocalEquals(resp.location)) {
@@ -621,7 +613,7 @@ namespace ralveto {
           i.project_revision_id = toRevision.id;
           dbc.Update(i);
 
-          DocumentPart part = dbc.Find<DocumentPart>(i.document_part_id);
+          db.DocumentPart part = dbc.Find<db.DocumentPart>(i.document_part_id);
           AddChangedDocument(part.external_uuid);
 
           if (importBytes != null) {
@@ -634,15 +626,15 @@ namespace ralveto {
           if (part.type == ralveto.db.DocumentPartType.cad_part || part.type == ralveto.db.DocumentPartType.instance_cad_part) viewerSceneChanged = true;
         }
 
-        var parts = dbc.Table<DocumentPart>().Where(row => row.created_project_revision_id == fromRevision.id);
-        foreach (DocumentPart i in parts) {
+        var parts = dbc.Table<db.DocumentPart>().Where(row => row.created_project_revision_id == fromRevision.id);
+        foreach (db.DocumentPart i in parts) {
           i.created_project_revision_id = toRevision.id;
           dbc.Update(i);
         }
       }
 
       private void ProcessHomeViewpoint(SQLiteConnection dbc) {
-        if (project.IsEnable(Marker.OP.ChangeMetadata, checkDisableByBranch: true)) {
+        if (project.IsEnable(vim.Marker.OP.ChangeMetadata, checkReadOnly: true)) {
           // The target's home viewpoint counts as deleted only when its uuid was recorded as
           // removed during this move.
           bool is_home_viewpoint_deleted = !string.IsNullOrEmpty(toRevision.home_viewpoint_uuid) && removes.ContainsKey(toRevision.home_viewpoint_uuid);

@@ -520,7 +520,7 @@ namespace ralveto
                 {
                     try
                     {
-                        using (var dbc = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadOnly, true, true))
+                        using (var dbc = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadOnly, true))
                         {
                             var colInfo = dbc.GetTableInfo("Hierarhy");
                             // A missing Hierarhy table is still reported as success, with no tree
@@ -622,7 +622,7 @@ namespace ralveto
                         var attribs = ralveto.db.ModelPersistentAttribs.Attribs.ToList();
                         attribs.Add(ralveto.db.EntityAttributes.EvvirelSceneIdAttrib);
                         attribs.Add(ralveto.db.EntityAttributes.EvvirelIdAttrib);
-                        var identificationData = dbConn.GetQuickAttribValues(rows, attribs);
+                        var identificationData = dbConn.GetQuickAttribValues(rows, attribs, null, false, 0);
                         return identificationData.Values;
                     }
                 }

@@ -5,10 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
-using ICU = amazon.lib.ICU;
 
-using vim.Geo2;
-using vim.User;
+using static vim.User;
 
 using db = ralveto.db;
 
@@ -748,7 +746,7 @@ namespace ralveto {
 											string sqls = string.Format(
 												"SELECT COUNT(*) " +
 												"FROM {0} AS rv " +
-												"WHERE rv.evvirel_id IN carray($ptr,{1},'int64') " +
+												"WHERE rv.evvirel_id IN (SELECT value FROM json_each(?)) " +
 												"AND rv.value_id == {2}",
 												table_name, nentities, value_id);
 											//now do not check ALL entities, only entities in RvzIds
@@ -760,7 +758,7 @@ namespace ralveto {
 														// and stepping must both stay here. The 'int64' type
 														// in the carray call matches the long[] of evvirel
 														// ids.
-														int ret = SQLite3.BindPointer(statementHandle, 1, pRvzIds, SQLite3.CARRAY, IntPtr.Zero);
+														int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", RvzIds) + "]", -1, IntPtr.Zero);
 														if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
 															int n = SQLite3.ColumnInt(statementHandle, 0);
 															if(n != nentities) {
@@ -799,14 +797,14 @@ namespace ralveto {
 												sqls = string.Format(
 													"SELECT COUNT(*) " +
 													"FROM {0} AS eav INDEXED BY {1} " +
-													"WHERE eav.entity_id IN carray($ptr,{2}) " +
+													"WHERE eav.entity_id IN (SELECT value FROM json_each(?)) " +
 													"AND eav.value_id == {3}",
 													table_name, table_name1, nentities, value_id);
 											} else {
 												sqls = string.Format(
 													"SELECT COUNT(*) " +
 													"FROM {0} AS eav INDEXED BY {1} " +
-													"WHERE eav.entity_id IN carray($ptr,{2}) " +
+													"WHERE eav.entity_id IN (SELECT value FROM json_each(?)) " +
 													"AND eav.value_id == {3} " +
 													"AND eav.attrib_id == {4}",
 													table_name, table_name1, nentities, value_id, atrb.id);
@@ -818,7 +816,7 @@ namespace ralveto {
 														// the pointer as 32-bit integers, which matches the
 														// int[] of entity ids. Changing ientities to long[]
 														// would also need 'int64' in the SQL.
-														int ret = SQLite3.BindPointer(statementHandle, 1, pEntityIds, SQLite3.CARRAY, IntPtr.Zero);
+														int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", ientities) + "]", -1, IntPtr.Zero);
 														if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
 															int n = SQLite3.ColumnInt(statementHandle, 0);
 															// The count must equal the number of remaining

@@ -166,7 +166,7 @@ namespace ralveto
 
                                     int count0 = sqlc.ExecuteScalar<Int32>(query);
                                     if (count0 > 0)
-                                        return ralveto.amazon.lib.ResultInfo.Ok;
+                                        return amazon.lib.ResultInfo.Ok;
                                 }
                                 else
                                 {
@@ -180,7 +180,7 @@ namespace ralveto
 
                                     int count1 = sqlc.ExecuteScalar<Int32>(query);
                                     result = count_children == count1;
-                                    return ralveto.amazon.lib.ResultInfo.Ok;
+                                    return amazon.lib.ResultInfo.Ok;
                                 }
                             }
 
@@ -188,7 +188,7 @@ namespace ralveto
 
                             break;
                         }
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
 
                     name = out_name;
@@ -259,7 +259,7 @@ namespace ralveto
                             result = (count_children == count1);
                             break;
                         }
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
 
                     nodeType = finalNodeType;
@@ -504,7 +504,7 @@ namespace ralveto
                                     i = right + 1;
                                 }
                             }
-                            return ralveto.amazon.lib.ResultInfo.Ok;
+                            return amazon.lib.ResultInfo.Ok;
                         }, false);
 
                         MakeHiddenStatesInHierarchy();
@@ -656,7 +656,7 @@ namespace ralveto
                         }
 
 
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
 
                     _offset = offset;
@@ -721,7 +721,7 @@ namespace ralveto
 
                             count = count0;
                         }
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
                     return count;
                 }
@@ -741,7 +741,7 @@ namespace ralveto
 
                             count = count0;
                         }
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
                     return count;
                 }
@@ -773,7 +773,7 @@ namespace ralveto
                     try_transaction((_sqlc) =>
                     {
                         count = restoreIdsByAuthoringToolID(atid, result);
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
                     return count;
                 }
@@ -834,7 +834,7 @@ namespace ralveto
                                 }
                             }
                         }
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
 
                 }
@@ -902,7 +902,7 @@ namespace ralveto
                             if (null != component)
                                 componetsMap.TryAdd(key_hash, component);
                         }
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
                 }
 
@@ -1015,7 +1015,7 @@ namespace ralveto
                             }
                         }
 
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
 
                     return result;
@@ -1054,7 +1054,7 @@ namespace ralveto
                             to.Set(cur, right);
                             cur = right;
                         }
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     },false);
                 }
 
@@ -1071,7 +1071,7 @@ namespace ralveto
                             states.Set(cur + 1, right);
                             cur = right;
                         }
-                        return ralveto.amazon.lib.ResultInfo.Ok;
+                        return amazon.lib.ResultInfo.Ok;
                     }, false);
                 }
             }

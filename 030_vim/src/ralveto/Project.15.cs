@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using slib = vim.Utils;
+using slib = ralveto.Utils;
 using vim;
 using sfmt = System.String;
 using amazon.lib;
@@ -435,7 +435,7 @@ namespace ralveto
                     try
                     {
                         Log.Write("Open props DB: '" + files.PropsPathForLog + "'");
-                        sqlc = new SQLiteConnection(fullpath, SQLiteOpenFlags.ReadWrite|SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks:true, storePlatformIndependentNewlines:false);
+                        sqlc = new SQLiteConnection(fullpath, SQLiteOpenFlags.ReadWrite|SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks:true);
                         if(files.icu_init!=null)
                             files.icu_init(sqlc);
                         SetCacheDB(sqlc);
@@ -551,7 +551,7 @@ namespace ralveto
                     try
                     {
                         Log.Write("Open props DB: " + fullpath);
-                        sqlc = new SQLiteConnection(fullpath, SQLiteOpenFlags.ReadOnly | SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks: true, storePlatformIndependentNewlines: false);
+                        sqlc = new SQLiteConnection(fullpath, SQLiteOpenFlags.ReadOnly | SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks: true);
                         if (files.icu_init != null)
                             files.icu_init(sqlc);
                         SetCacheDB(sqlc);
@@ -693,15 +693,13 @@ namespace ralveto
                         {
                             Log.Write("Open edit props DB: '" + files.editLocalPath + "'");
                             sqlc = new SQLiteConnection(edit_fullpath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex,
-                                storeDateTimeAsTicks: true,
-                                storePlatformIndependentNewlines: false);
+                                storeDateTimeAsTicks: true);
                         }
                         else if (createEdit && !sfmt.IsNullOrEmpty(usr_fullpath))
                         {
                             Utils.EnsureDirectory(edit_fullpath);
                             sqlc = new SQLiteConnection(edit_fullpath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex,
-                                storeDateTimeAsTicks: true,
-                                storePlatformIndependentNewlines: false);
+                                storeDateTimeAsTicks: true);
 
                             UserProperties.InitDB(sqlc);
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Collections.Concurrent;
 using System.Collections;
 using ICSharpCode.SharpZipLib.Zip;
+using SQLite;
 
 namespace ralveto
 {

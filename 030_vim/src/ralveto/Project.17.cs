@@ -4,17 +4,12 @@ using System.Text;
 using SQLite;
 using System.IO.Compression;
 using amazon.lib;
-using connect;
 using vim;
-using amazon.lib.soft_render;
 using System.Net.Http;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
-using Mapbox.Utils;
 using System.Reflection;
-using Jhu.Graywulf.Units;
-using Jhu.Graywulf.Coordinates;
 
 namespace ralveto
 {
@@ -658,7 +653,7 @@ namespace ralveto
 
                         // Interruption is checked per row, so a long result stops early with the
                         // rows read so far already marked.
-                        dbc.sqlc.ExecuteCustom(null,delegate(object user_data,IntPtr statementHandle) {
+                        dbc.sqlc.ExecuteCustom(null,delegate(object user_data,SQLitePCL.sqlite3_stmt statementHandle) {
                             while (SQLite3.Step(statementHandle) == SQLite3.Result.Row)
                             {
                                 if (dbc.IsRequestInterrupt) return;
@@ -673,7 +668,7 @@ namespace ralveto
                 /// The same row loop as doAttrib, with the target array and connection passed
                 /// through user_data.
                 /// </summary>
-                private void actionCustomQuery(object user_data,IntPtr statementHandle)
+                private void actionCustomQuery(object user_data,SQLitePCL.sqlite3_stmt statementHandle)
                 {
                     var data = user_data as UserDataCustomQuery;
                     var dbc = data.dbc;

@@ -37,7 +37,7 @@ namespace ralveto
                             condition.Test == PropertyCondition.TestEnum.no_attrib)
                             flags |= PropertyCondition.FlagsEnum.IgnorePropertyUserName | PropertyCondition.FlagsEnum.IgnorePropertyInternalName;
 
-                        var attribs = getAttribs(dbc, condition.Category?.Value, condition.Category?.Internal, condition.Property?.Value, condition.Property?.Internal, (int)flags, ignoreTypes: true, type: type);
+                        var attribs = getAttribs(dbc, condition.Category?.Value, condition.Category?.Internal, condition.Property?.Value, condition.Property?.Internal, (int)flags, value_type: type);
 
                         // No model attribute matches. Only no_attrib with user attributes still
                         // changes the result here: the user-pass bits are inverted and trimmed to
@@ -78,7 +78,7 @@ namespace ralveto
                                 condition.userAttribs == null)
                             {
                                 var flags2 = condition.Flags | PropertyCondition.FlagsEnum.IgnorePropertyInternalName | PropertyCondition.FlagsEnum.IgnorePropertyUserName;
-                                var attribs2 = getAttribs(dbc, condition.Category?.Value, condition.Category?.Internal, condition.Property?.Value, condition.Property?.Internal, (int)flags2, ignoreTypes: true, type: type);
+                                var attribs2 = getAttribs(dbc, condition.Category?.Value, condition.Category?.Internal, condition.Property?.Value, condition.Property?.Internal, (int)flags2, value_type: type);
                                 // With no category attribute either, this returns before the
                                 // visibility filter and leaves states untouched.
                                 if (attribs2 == null) return ResultInfo.Ok;
@@ -128,7 +128,7 @@ namespace ralveto
                         if (dbc.IsVisibleStates != null)
                             states.AND(dbc.IsVisibleStates);
                         return ResultInfo.Ok;
-                    }, inTransaction: false);
+                    });
                 }                
 
                 /// <summary>
@@ -258,12 +258,12 @@ namespace ralveto
                         condition.Test == PropertyCondition.TestEnum.no_attrib)
                         flags |= PropertyCondition.FlagsEnum.IgnorePropertyUserName | PropertyCondition.FlagsEnum.IgnorePropertyInternalName;
                     var type = (int)(condition.Value?.Type ?? PropertyCondition.DataType.TypeEnum.None);
-                    condition.userAttribs = project.UserProps.getAttribs(condition.Category?.Value, condition.Category?.Internal, condition.Property?.Value, condition.Property?.Internal, (int)flags, ignoreTypes: true, type);
+                    condition.userAttribs = project.UserProps.getAttribs(condition.Category?.Value, condition.Category?.Internal, condition.Property?.Value, condition.Property?.Internal, (int)flags, isShort: true, type);
 
                     if (condition.Test == PropertyCondition.TestEnum.no_prop)
                     {
                         var flags2 = condition.Flags | PropertyCondition.FlagsEnum.IgnorePropertyInternalName | PropertyCondition.FlagsEnum.IgnorePropertyUserName;
-                        condition.userAttribsCategory = project.UserProps.getAttribs(condition.Category?.Value, condition.Category?.Internal, condition.Property?.Value, condition.Property?.Internal, (int)flags2, ignoreTypes: true, type);
+                        condition.userAttribsCategory = project.UserProps.getAttribs(condition.Category?.Value, condition.Category?.Internal, condition.Property?.Value, condition.Property?.Internal, (int)flags2, isShort: true, type);
                     }
                 }
             }

@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using System.Collections.Generic;
 using NwExchange;
-using vim = Vim;
-using v5i = vim.ItemsProtoV5;
 
 namespace ralveto
 {
@@ -227,6 +225,13 @@ namespace ralveto
                         IgnoreStringValueCase = 0x00000010,
                         IgnoreStringValueDiacritics = 0x00000020,
                         IgnoreStringValueCharacterWidths = 0x00000040,
+                        CaseSensitive = 0x00000080,
+                        Numeric = 0x00000100,
+                        SubtreesNbrAcross = 0x00000200,
+                        UseSubtreesNbr = 0x00000400,
+                        SubtreesNbr = 0x00000800,
+                        PropertyTvr = 0x00001000,
+                        SortableByRange = 0x00002000,
                     }
 
 

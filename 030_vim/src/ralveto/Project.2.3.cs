@@ -1,7 +1,5 @@
 using System;
 using NwExchange;
-using vim = Vim;
-using v5i = vim.ItemsProtoV5;
 
 namespace ralveto
 {

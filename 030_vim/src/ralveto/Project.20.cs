@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using vim;
 using ralveto.db;
-using vibsync;
 namespace ralveto
 {
 	public partial class Project : IDisposable
@@ -640,7 +639,7 @@ namespace ralveto
 					var tc = project.queryDocumentContent(this.id, DocumentContentType.path);
 					if (tc == null || tc.location == null)
 					{
-						project.documentsCacheRemove(external_uuid, this, recursively: true);
+						project.documentsCacheRemove(external_uuid, this);
 					}
 					return ResultInfo.Ok;
 				});
@@ -1040,6 +1039,12 @@ namespace ralveto
 			{
 				internal sealed partial class yh
 				{
+					internal int level;
+					internal Action<string> cxe;
+					internal bool asSmart;
+					internal bool exit;
+					internal HashSet<Guid> map = new HashSet<Guid>();
+
 					/// <summary>
 					/// Writes one indented trace line per condition and tracks the chain of
 					/// referenced set GUIDs. Returns the context that LeaveCondition gets back, or

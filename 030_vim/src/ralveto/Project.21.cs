@@ -6,7 +6,6 @@ using amazon.lib;
 
 namespace ralveto
 {
-	using deliv;
 	using db;
 
 	public partial class Project : IDisposable

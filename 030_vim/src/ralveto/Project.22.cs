@@ -110,9 +110,9 @@ namespace ralveto
             {
                 public ProjectRev projectRev;
             }
-            public static Document GetNewDefaultDocument(int currentProjectRevId)
+            public static db.Document GetNewDefaultDocument(int currentProjectRevId)
             {
-                return new Document
+                return new db.Document
                 {
                     uuid = Guid.NewGuid().ToString("N"),
                     external_uuid = Guid.NewGuid().ToString("N"),
@@ -130,7 +130,7 @@ namespace ralveto
                 };
             }
 
-            public static SSheet GetSSheet(List<string> path, Document doc, string revision)
+            public static SSheet GetSSheet(List<string> path, db.Document doc, string revision)
             {
                 // The sheet name is the last path segment, and its id is the document's external
                 // uuid.
@@ -171,14 +171,14 @@ namespace ralveto
                 return path != null && path.Count != 0 && !project.CurrentProjectRevIsMain() && (subType == DocumentContentSubType.sheet_pdf || subType == DocumentContentSubType.sheet_dwf);
             }
 
-            public static Sheet TryAddSheetToDataBase(Project project, Document doc, DocumentContent pathContent, byte[] pathContentLocation, DocumentContent bodyContent, byte[] bodyContentLocation)
+            public static Sheet TryAddSheetToDataBase(Project project, db.Document doc, DocumentContent pathContent, byte[] pathContentLocation, DocumentContent bodyContent, byte[] bodyContentLocation)
             {
                 Sheet sheet = null;
                 // The document and both content rows are inserted in one transaction, and the new
                 // ids are set in between so the contents point to the document.
                 project.try_transaction_commit(delegate (SQLiteConnection dbc)
                 {
-                    dbc.Insert(doc, null);
+                    dbc.Insert(doc, (string)null);
                     pathContent.document_id = doc.id;
                     Project.Insert(dbc, pathContent, Guid.NewGuid().ToString("N"), pathContentLocation);
                     bodyContent.document_id = doc.id;
@@ -238,7 +238,7 @@ namespace ralveto
                 return true;
             }
 
-            public static void GetDocumentPathContentAndSheetData(List<string> path, string revision, int pageNumber, int rotation, int currentProjectRevId, bool hasMeta, out Document doc, out DocumentContent pathContent, out byte[] pathContentLocation, out SheetLocation sheetLocation)
+            public static void GetDocumentPathContentAndSheetData(List<string> path, string revision, int pageNumber, int rotation, int currentProjectRevId, bool hasMeta, out db.Document doc, out DocumentContent pathContent, out byte[] pathContentLocation, out SheetLocation sheetLocation)
             {
                 doc = GetNewDefaultDocument(currentProjectRevId);
                 pathContent = GetNewDefaultDocumentContent(currentProjectRevId);
@@ -831,7 +831,7 @@ namespace ralveto
                             document_id = currentCadDocumentId,
                             created_project_revision_id = currentPrjRevisionId
                         };
-                        dbc.Insert(part, null);
+                        dbc.Insert(part, (string)null);
                         partId = part.id;
                     }
 

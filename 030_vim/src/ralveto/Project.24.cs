@@ -60,6 +60,10 @@ namespace ralveto
 
 		private sealed partial class aq
 		{
+			public Project ant;
+			public ralveto.db.ProjectRev cur;
+			public Action<IContent> clearCloudFlag;
+
 			internal ResultInfo DetachFromCloud(SQLiteConnection dbc)
 			{
 				// Records a revision slice for the current revision before the cleanup below runs.
@@ -687,7 +691,7 @@ namespace ralveto
 				string sourceName = sheet?.sheet?.GetSourceName();
 				if (sourceName != null)
 					newSheet.SetSourceName(sourceName);
-				newSheet.desc?.descriptions?.RemoveAll(aj.ame.anf);
+				newSheet.desc?.descriptions?.RemoveAll(d => d.key == Sheet.descKey);
 				Project.sourceNameWriter.UpdateOnImportFromCad(newSheet, sSheetImport.OwningFilename);
 
 				bodyContent = new ralveto.db.DocumentContent

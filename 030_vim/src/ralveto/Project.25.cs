@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using vim;
 using amazon.lib;
 using amazon;
-using cde.lib;
 using LitJson;
 using SQLite;
 using ralveto;
 using ralveto.db;
-using vim.compress;
 
 namespace ralveto
 {
@@ -139,6 +137,11 @@ namespace ralveto
         public bool IsCloudProject()
         {
             return !string.IsNullOrEmpty(BucketName);
+        }
+
+        public static bool IsLocalProject(ProjectReference reference)
+        {
+            return !reference.IsCloudProject();
         }
 
         public bool IsLocalStorage

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using NwExchange;
-using vim = Vim;
-using v5i = vim.ItemsProtoV5;
 
 namespace ralveto
 {

@@ -710,7 +710,7 @@ namespace ralveto
 				}
 				else
 				{
-					Content content = contentLoc as Content;
+					db.Content content = contentLoc as db.Content;
 					if (content != null)
 					{
 						dbc.Insert(content);
@@ -779,7 +779,7 @@ namespace ralveto
 					dbc.Update(documentContent);
 				else
 				{
-					Content contentContent = content as Content;
+					db.Content contentContent = content as db.Content;
 					if (contentContent != null)
 						dbc.Update(contentContent);
 				}
@@ -837,11 +837,11 @@ namespace ralveto
 				}
 				else
 				{
-					Content content = contentLoc as Content;
+					db.Content content = contentLoc as db.Content;
 					if (content != null)
 					{
 						int id = content.id;
-						dbc.Delete<Content>(id);
+						dbc.Delete<db.Content>(id);
 						dbc.Delete<ContentUUID>(id);
 					}
 				}

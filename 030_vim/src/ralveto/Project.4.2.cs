@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using NwExchange;
-using vim = Vim;
-using v5i = vim.ItemsProtoV5;
 
 namespace ralveto
 {

@@ -3,13 +3,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SQLite;
+using LitJson;
 using System.IO;
 using System.Runtime.InteropServices;
 using ralveto.db;
+using vim;
 
-using Utils = vim.Utils;
+using Utils = ralveto.Utils;
 using Log = amazon.lib.Log;
-using Log2 = amazon.lib.Log2;
 using IntQueryResultAction = System.Action<System.Collections.Generic.Dictionary<string, string>>;
 
 namespace ralveto
@@ -36,7 +37,7 @@ public partial class Project
 
                 // throw_if_exists is false, so a cad without a props database gives a null
                 // connection and is skipped instead of failing.
-                resInfo = Props5.DBConnection.OpenForCommit(c, throw_if_exists: false, resultDbc: out dbc);
+                resInfo = Props5.DBConnection.OpenForCommit(c, update: false, dbc: out dbc);
                 if (resInfo.IsOk && dbc != null)
                 {
                     resInfo = dbc.CommitEnd(ok);
@@ -49,7 +50,7 @@ public partial class Project
                 List<CadPart> parts = Prj5_GetCadParts(c.id);
                 foreach (var p in parts)
                 {
-                    resInfo = Props5.DBConnection.OpenForCommit(p, throw_if_exists: false, resultDbc: out dbc);
+                    resInfo = Props5.DBConnection.OpenForCommit(p, update: false, dbc: out dbc);
                     if (resInfo.IsOk && dbc != null)
                     {
                         resInfo = dbc.CommitEnd(ok);

@@ -19,7 +19,7 @@ namespace ralveto {
          if (CurrentProjectRevIsMain()) return null;
          // A folder's uuid and external_uuid start out equal. The cache is keyed by external_uuid.
          string uuid = Guid.NewGuid().ToString("N");
-         Document doc = new Document() {
+         db.Document doc = new db.Document() {
             uuid = uuid,
             external_uuid = uuid,
             type = DocumentType.folder,
@@ -37,7 +37,7 @@ namespace ralveto {
          byte[] path_content_location = PathLocation.SerializeToBytes(new PathLocation() { items = path });
          Folder folder = null;
          ResultInfo ri = try_transaction_commit(dbc => {
-            Document exist_uuid = dbc.Table<Document>().Where(row => row.uuid == doc.uuid).FirstOrDefault();
+            db.Document exist_uuid = dbc.Table<db.Document>().Where(row => row.uuid == doc.uuid).FirstOrDefault();
             if (exist_uuid != null) {
                string msg = string.Format("Folder NOT added - guid:{0} already exist", doc.uuid);
                Log.Write(msg);
@@ -122,7 +122,7 @@ namespace ralveto {
          try_transaction_rollback(dbc => {
             var sheetDocumentContent = dbc.Find<DocumentContent>(content.content_id);
             if (sheetDocumentContent != null) {
-               var sheetDocument = dbc.Find<Document>(sheetDocumentContent.document_id);
+               var sheetDocument = dbc.Find<db.Document>(sheetDocumentContent.document_id);
                if (sheetDocument != null) sheet = GetSheet(sheetDocument.external_uuid);
             }
             return new ResultInfo(Result.Ok);
@@ -238,7 +238,7 @@ namespace ralveto {
       public void AddSheet(Sheet sheet) {
          if (sheet == null) throw new ArgumentNullException("sheet");
          try_transaction_commit(dbc => {
-            Document doc = new Document() {
+            db.Document doc = new db.Document() {
                uuid = Guid.NewGuid().ToString("N"),
                external_uuid = sheet.UUID,
                type = DocumentType.sheet,

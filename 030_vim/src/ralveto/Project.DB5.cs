@@ -487,12 +487,12 @@ namespace ralveto
                             // An existing edit file is opened without the Create flag; a missing
                             // one is created and given the user props schema plus the Log and
                             // storage tables.
-                            sqlc = new SQLiteConnection(path, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex, true, false);
+                            sqlc = new SQLiteConnection(path, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex, true);
                         }
                         else
                         {
                             Utils.EnsureDirectory(path);
-                            sqlc = new SQLiteConnection(path, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, false);
+                            sqlc = new SQLiteConnection(path, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true);
                             Project.UserProperties.InitDB(sqlc);
                             sqlc.CreateTable<DbLog>();
                             sqlc.CreateTable<DbStorageProp>();
@@ -739,7 +739,7 @@ namespace ralveto
                 class QuickAttrib
                 {
                     public Attrib attrib;
-                    SQLiteConnection.QueryProxy proxy;
+                    QueryProxy proxy;
                     /// <summary>
                     /// For string, html, guid and blob types the query is made by
                     /// makeRequestValueBlob, and the entity id is bound as its parameter.

@@ -226,34 +226,11 @@ public partial class Project : IDisposable {
 		public bool IsChangedValues {
 			get {
 				if (!IsOpen) return false;
-				bool changed = false;
-				project.try_transaction_rollback((dbc) => {
-					foreach (var c in dbc.Query<Project.Cad>(
-						@"SELECT t2.id, t2.project_cad_id, t2.uuid, t2.revision_id FROM project_revisions AS t0  
-							INNER JOIN cad_files AS t1 ON t0.id=t1.revision_id 
-							INNER JOIN properties_updates AS t2 ON t1.project_cad_id=t2.project_cad_id 
-							WHERE t0.project_id=? AND t0.branch_id=?", project.id, project.branch.id)) {
-						if (c.IsUpdated(dbc)) {
-							changed = true;
-							// This break leaves only the outer loop, while the return below leaves
-							// the whole lambda. Either way the first update found ends the scan.
-							break;
-						}
-						foreach (var p in dbc.Query<Project.CadPart>(
-							@"SELECT t3.id, t3.cad_file_id, t3.cad_id, t3.uuid FROM project_revisions AS t0 
-								INNER JOIN cad_files AS t1 ON t0.id=t1.revision_id 
-								INNER JOIN part_files AS t2 ON t1.id=t2.cad_file_id 
-								INNER JOIN parts AS t3 ON t2.id=t3.part_file_id 
-								WHERE t0.project_id=? AND t0.branch_id=?", project.id, project.branch.id)) {
-							if (p.IsUpdated(dbc)) {
-								changed = true;
-								return ResultInfo.Ok;
-							}
-						}
-					}
-					return ResultInfo.Ok;
-				});
-				return changed;
+				// Any cad document or part whose props.db under .user/<uuid> has log rows counts as a
+				// change; the scan stops at the first one.
+				var data = new ChangedPropCheckData() { userProperties = this };
+				project.try_transaction_rollback(data.isProjectChanged_checkPropDeltaDependedDocs);
+				return data.changed;
 			}
 		}
 

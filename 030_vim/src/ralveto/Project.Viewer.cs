@@ -945,12 +945,12 @@ namespace ralveto
 			}
 
 			public static Sheet Upgrade(Sheet4 sheet4, Project project4, Project project) {
-				var po = new po { 
+				var po = new ConversionContext { 
 					 sheet4 = sheet4,
 					project4 = project4,  
 				};
-				var body = new SheetContent(project, BodyTypeEnumFromSubType(po.sheet4.body.BodyType));	
-				body.setLocation(location_sheet4_to_5(po.sheet4.body, ref po));
+				var body = new SheetContent(project, ToBodyType(po.sheet4.body.BodyType));	
+				body.setLocation(ToSheetLocation(po.sheet4.body, ref po));
 
 				// migrate files. 4 always gives local versions
 				for (var indx = 0; indx < po.sheet4.body.location.items.Count; indx++)

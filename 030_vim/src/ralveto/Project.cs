@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections;
 using System.IO;
-using Utils;
+using static ralveto.Utils;
 using ralveto.db;
 using System.Linq.Expressions;
 using amazon.lib;
@@ -76,7 +76,7 @@ namespace ralveto
 							var resCnt = queryContent(ct);
 							if (resCnt != null && resCnt.project_revision_id == cur.id)
 							{
-								Delete(dbc, dbc.Find<Content>(resCnt.content_id));
+								Delete(dbc, dbc.Find<db.Content>(resCnt.content_id));
 							}
 						}
 					else
@@ -91,11 +91,11 @@ namespace ralveto
 								// revision so the old-revision sweep does not remove it.
 								if (resCnt.location == null && resCnt.project_revision_id == cur.id)
 								{
-									Delete(dbc, dbc.Find<Content>(resCnt.content_id));
+									Delete(dbc, dbc.Find<db.Content>(resCnt.content_id));
 								}
 								else
 								{
-									var cnt = dbc.Find<Content>(resCnt.content_id);
+									var cnt = dbc.Find<db.Content>(resCnt.content_id);
 									cnt.project_revision_id = cur.id;
 									dbc.Update(cnt);
 									clearCloudFlag(createContent(cnt, ReadLocation(dbc, cnt)));
@@ -112,11 +112,11 @@ namespace ralveto
 						{
 							if (resCnt.location == null && resCnt.project_revision_id == cur.id)
 							{
-								Delete(dbc, dbc.Find<Content>(resCnt.content_id));
+								Delete(dbc, dbc.Find<db.Content>(resCnt.content_id));
 							}
 							else
 							{
-								var cnt = dbc.Find<Content>(resCnt.content_id);
+								var cnt = dbc.Find<db.Content>(resCnt.content_id);
 								cnt.project_revision_id = cur.id;
 								dbc.Update(cnt);
 								clearCloudFlag(createContent(cnt, ReadLocation(dbc, cnt)));
@@ -126,23 +126,23 @@ namespace ralveto
 
 
 					// delete content from old revision
-					var cnts = dbc.Table<Content>().Where(row => row.project_revision_id != cur.id);
+					var cnts = dbc.Table<db.Content>().Where(row => row.project_revision_id != cur.id);
 					if (cnts != null)
-						foreach (Content cnt in cnts)
+						foreach (db.Content cnt in cnts)
 						{
 							Delete(dbc, cnt);
 						}
 
 					// delete user_props content
-					var userPropCnts = dbc.Table<Content>().Where(row => row.content_type == ContentType.user_props);
+					var userPropCnts = dbc.Table<db.Content>().Where(row => row.content_type == ContentType.user_props);
 					if (userPropCnts != null)
-						foreach (Content cnt in userPropCnts)
+						foreach (db.Content cnt in userPropCnts)
 						{
 							Delete(dbc, cnt);
 						}
 
 					// delete document parts without path
-					foreach (DocumentPart db in dbc.Table<DocumentPart>())
+					foreach (ralveto.db.DocumentPart db in dbc.Table<ralveto.db.DocumentPart>())
 					{
 						var path = queryDocumentPartContent(db.id, DocumentContentType.path);
 						// A part without a path location is removed together with its
@@ -157,7 +157,7 @@ namespace ralveto
 									Delete(dbc, dbc.Find<DocumentPartContent>(resCnt.content_id));
 
 							}
-							dbc.Delete<DocumentPart>(db.id);
+							dbc.Delete<ralveto.db.DocumentPart>(db.id);
 						}
 						else
 						{
@@ -199,7 +199,7 @@ namespace ralveto
 						}
 
 					// delete document content without path
-					foreach (Document doc in dbc.Table<Document>())
+					foreach (db.Document doc in dbc.Table<db.Document>())
 					{
 						var path = queryDocumentContent(doc.id, DocumentContentType.path);
 						if (path == null || path.location == null)
@@ -208,7 +208,7 @@ namespace ralveto
 							bool deleteDocument = (doc.type != DocumentType.cad);
 							if (!deleteDocument)
 							{
-								var row1 = dbc.Table<DocumentPart>().Where(row => row.document_id != doc.id).FirstOrDefault();
+								var row1 = dbc.Table<db.DocumentPart>().Where(row => row.document_id != doc.id).FirstOrDefault();
 								deleteDocument = (row1 == null);
 
 								var rows2 = dbc.Table<ImportLocal>().Where(row => row.document_id == doc.id);
@@ -243,7 +243,7 @@ namespace ralveto
 							}
 
 							if (deleteDocument)
-								dbc.Delete<Document>(doc.id);
+								dbc.Delete<db.Document>(doc.id);
 							else
 							{
 								doc.created_project_revision_id = cur.id;
@@ -376,7 +376,7 @@ namespace ralveto
 				var resCnt = queryContent(ct);
 				if (resCnt != null)
 				{
-					var cnt = dbc.Find<Content>(resCnt.content_id);
+					var cnt = dbc.Find<db.Content>(resCnt.content_id);
 					// The row is written back unchanged. The flag changes go through
 					// UpdateLocation on the content object built from it.
 					dbc.Update(cnt);
@@ -384,7 +384,7 @@ namespace ralveto
 				}
 			}
 
-			foreach (DocumentPart db in dbc.Table<DocumentPart>())
+			foreach (ralveto.db.DocumentPart db in dbc.Table<ralveto.db.DocumentPart>())
 			{
 				foreach (DocumentContentType ct in Enum.GetValues(typeof(DocumentContentType)))
 				{
@@ -398,7 +398,7 @@ namespace ralveto
 				}
 			}
 
-			foreach (Document doc in dbc.Table<Document>())
+			foreach (db.Document doc in dbc.Table<db.Document>())
 			{
 				foreach (DocumentContentType ct in Enum.GetValues(typeof(DocumentContentType)))
 				{
@@ -416,6 +416,7 @@ namespace ralveto
 		});
 		}
 
+#if LEGACY_LAYOUT // TEMP: not yet ported to the current database layout
 		/// <summary>
 		/// Gives every located CDE, document and part content a new external uuid and location
 		/// through NewGuidItemLocation. Rows where that returns null are left unchanged.
@@ -437,7 +438,7 @@ namespace ralveto
 				{
 					if (resCnt.location != null)
 					{
-						var cnt = dbc.Find<Content>(resCnt.content_id);
+						var cnt = dbc.Find<db.Content>(resCnt.content_id);
 
 						// Only CDE content passes true as the last argument; document and part
 						// contents use the default.
@@ -451,7 +452,7 @@ namespace ralveto
 				}
 			}
 
-			foreach (DocumentPart db in dbc.Table<DocumentPart>())
+			foreach (ralveto.db.DocumentPart db in dbc.Table<ralveto.db.DocumentPart>())
 			{
 				foreach (DocumentContentType ct in Enum.GetValues(typeof(DocumentContentType)))
 				{
@@ -473,7 +474,7 @@ namespace ralveto
 				}
 			}
 
-			foreach (Document doc in dbc.Table<Document>())
+			foreach (db.Document doc in dbc.Table<db.Document>())
 			{
 				foreach (DocumentContentType ct in Enum.GetValues(typeof(DocumentContentType)))
 				{
@@ -517,6 +518,7 @@ namespace ralveto
 
 			return res;
 		}
+#endif
 
 		/// <summary>
 		/// True when at least one CAD document has a path location. Runs in a rollback transaction,
@@ -868,7 +870,7 @@ namespace ralveto
 
 			if (this.CurrentProjectRevIsMain()) return null;
 
-			Document doc = new Document()
+			db.Document doc = new db.Document()
 			{
 				uuid = Guid.NewGuid().ToString("N"),
 				external_uuid = Guid.NewGuid().ToString("N"),
@@ -899,7 +901,7 @@ namespace ralveto
 					// The document id is assigned by the insert, so the path content can be linked
 					// to it only after that.
 					path_content.document_id = doc.id;
-					this.Insert(dbc, path_content, Guid.NewGuid().ToString("N"), path_content_location);
+					Insert(dbc, path_content, Guid.NewGuid().ToString("N"), path_content_location);
 
 					Responce resp = this.queryDocumentContent(doc.id, DocumentContentType.path);
 
@@ -918,7 +920,7 @@ namespace ralveto
 		/// </summary>
 		public amazon.lib.ResultInfo Prj5_AddConverted425Cad(PathLocation pathLoc, ItemLocation scenePropsItemLocation)
 		{
-			Document doc = new Document()
+			db.Document doc = new db.Document()
 			{
 				uuid = Guid.NewGuid().ToString("N"),
 				external_uuid = Guid.NewGuid().ToString("N"),
@@ -942,7 +944,7 @@ namespace ralveto
 						project_revision_id = this.currentProjectRev.id,
 						type = DocumentContentType.path,
 					};
-					this.Insert(dbc, path_content, Guid.NewGuid().ToString("N"), PathLocation.SerializeToBytes(pathLoc));
+					Insert(dbc, path_content, Guid.NewGuid().ToString("N"), PathLocation.SerializeToBytes(pathLoc));
 
 					DocumentContent link_content = new DocumentContent()
 					{
@@ -950,7 +952,7 @@ namespace ralveto
 						project_revision_id = this.currentProjectRev.id,
 						type = DocumentContentType.link,
 					};
-					this.Insert(dbc, link_content, Guid.NewGuid().ToString("N"), linkProps.SerializeToBytes());
+					Insert(dbc, link_content, Guid.NewGuid().ToString("N"), VimedsLocation.SerializeToBytes(linkProps));
 
 					return ResultInfo.Ok;
 				});
@@ -1058,7 +1060,7 @@ namespace ralveto
 
 						foreach (var iml in dbc.Table<ImportLocal>())
 						{
-							var doc = dbc.Find<Document>(iml.document_id);
+							var doc = dbc.Find<db.Document>(iml.document_id);
 							if (doc != null)
 							{
 								var implSave = new ImportLocalSave() { document_uuid = doc.uuid, location = iml.location };
@@ -1111,7 +1113,7 @@ namespace ralveto
 			this.try_transaction_commit(
 				(dbc) =>
 				{
-					return (this.storage as FolderStorage).prj4_MergeImportLocalFromDbFile(dbc, this.folder_path);
+					return (this.storage as FolderStorage).prj4_MergeImportLocalFromDbFile(dbc, this.Prj4_FolderPath());
 				});
 
 			ParamSet(ProjectParamType.project_cleared, false);

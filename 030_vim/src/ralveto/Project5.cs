@@ -27,7 +27,7 @@ namespace ralveto
 			if (sViewPoint5 == null || String.IsNullOrEmpty(guid) || path is null || path.Count == 0 || CurrentProjectRevIsMain())
 				return new ResultInfo(Result.WrongParameters, null, null);
 
-			ralveto.db.Document doc = new Document
+			ralveto.db.Document doc = new db.Document
 			{
 				uuid = Guid.NewGuid().ToString("N"),
 				external_uuid = guid,
@@ -59,7 +59,7 @@ namespace ralveto
 			{
 				// The uuid was generated just above, so this only triggers on a collision with an
 				// existing document.
-				var res = dbc.Table<Document>().Where(row => row.uuid == doc.uuid).FirstOrDefault();
+				var res = dbc.Table<db.Document>().Where(row => row.uuid == doc.uuid).FirstOrDefault();
 				if (res != null)
 				{
 					string msg = string.Format("ViewPoint NOT added - guid:{0} already exist", doc.uuid);
@@ -115,7 +115,7 @@ namespace ralveto
 				}
 				else
 				{
-					var newDocPart = new DocumentPart
+					var newDocPart = new db.DocumentPart
 					{
 						uuid = Guid.NewGuid().ToString("N"),
 						external_uuid = externalUUID,
@@ -277,7 +277,7 @@ namespace ralveto
 			List<CadPart> lst = new List<CadPart>();
 			var res = try_transaction_rollback(delegate (SQLiteConnection dbc)
 			{
-				var list_path_responce = queryDocumentParts(doc_id, DocumentPartType.cad_part, path_responce_content_type: DocumentContentType.path, projectRev: projectRev);
+				var list_path_responce = queryDocumentParts(doc_id, DocumentPartType.cad_part, content_type: DocumentContentType.path, projectRev: projectRev);
 				if (list_path_responce != null)
 				{
 					foreach (Responce path_responce in list_path_responce)
@@ -312,7 +312,7 @@ namespace ralveto
 			List<Responce> responce = null;
 			var res = try_transaction_rollback(dbc =>
 			{
-				responce = queryDocumentParts(documentId, DocumentPartType.cad_part, path_responce_content_type: DocumentContentType.path, projectRev: projectRev);
+				responce = queryDocumentParts(documentId, DocumentPartType.cad_part, content_type: DocumentContentType.path, projectRev: projectRev);
 				return ResultInfo.Ok;
 			});
 
@@ -391,7 +391,7 @@ namespace ralveto
 			if (saved == null)
 			{
 				// Passing null clears the stored value.
-				ParamSet(ProjectParamType.saved_heads_loaded, null);
+				ParamSet(ProjectParamType.saved_heads_loaded, (byte[])null);
 			}
 			else
 			{

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Utils;
+using static ralveto.Utils;
 using ralveto;
 using vim;
 
@@ -630,6 +630,7 @@ namespace ralveto
 
         #region Restore Revision From Main Branch To Viewer Branch
 
+#if LEGACY_LAYOUT // TEMP: not yet ported to the current database layout
         public ResultInfo RestoreRevision(int rev_number)
         {
             ralveto.db.ProjectRev cur = _currentProjectRev;
@@ -762,6 +763,7 @@ namespace ralveto
             });
             return res;
         }
+#endif
 
         #endregion
     }

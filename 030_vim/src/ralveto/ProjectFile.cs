@@ -1,22 +1,12 @@
 using System;
 using amazon.lib;
-using cde.lib;
 using vim;
 using ralveto;
 using ralveto.db;
 using System.Numerics;
 using System.IO.Compression;
 using SQLite;
-using Docs = ralveto.db.Docs;
-using LocationItems = ralveto.db.LocationItems;
-using UUIDReferences = ralveto.db.UUIDReferences;
-using ContentItems = ralveto.db.ContentItems;
-using SWBLinks = ralveto.db.SWBLinks;
 using Content = ralveto.db.Content;
-using ViewerFormats = ralveto.db.Letters;
-using CloudContents = ralveto.db.CloudContents;
-using ImportLink = ralveto.db.ImportLink;
-using CDELink = ralveto.db.CDELink;
 
 namespace ralveto
 {

@@ -4,12 +4,6 @@ using amazon;
 using SQLite;
 using amazon.lib;
 using ralveto.db;
-using Docs = ralveto.db.Docs;
-using LocationItems = ralveto.db.LocationItems;
-using UUIDReferences = ralveto.db.UUIDReferences;
-using ContentItems = ralveto.db.ContentItems;
-using Documents = ralveto.db.Documents;
-using CloudContents = ralveto.db.CloudContents;
 using Document = ralveto.db.Document;
 
 namespace ralveto
@@ -70,7 +64,7 @@ namespace ralveto
                 // "Designers should keep in mind that the write operation can be started by a background csontent fetch thread.
                 // So the write operations could happen at the same time that the user is browsing offline content..." (long operations, approximatelly 0.1s)
 
-                f.dbc = new SQLiteConnection( fileName, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, true );
+                f.dbc = new SQLiteConnection( fileName, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true );
             }
             catch( Exception e )
             {
@@ -123,6 +117,31 @@ namespace ralveto
             dbc.DropTable<CloudContent>();
             dbc.DropTable<ImportLocal>();
             dbc.DropTable<SwitchbackLinkLocal>();
+        }
+
+        /// <summary>
+        /// Puts the import records that clearDB saved in ImportLocalSave back into ImportLocal,
+        /// finding each document by its uuid, then drops ImportLocalSave. Records whose document is
+        /// missing are skipped. folderPath is the project folder whose database dbc has open.
+        /// </summary>
+        public ResultInfo prj4_MergeImportLocalFromDbFile(SQLiteConnection dbc, string folderPath)
+        {
+            if (dbc.GetTableInfo("ImportLocalSave").Count == 0) return ResultInfo.Ok;
+            foreach (var save in dbc.Table<ImportLocalSave>())
+            {
+                var doc = dbc.Table<Document>().FirstOrDefault(row => row.uuid == save.document_uuid);
+                if (doc == null) continue;
+                var iml = dbc.Table<ImportLocal>().FirstOrDefault(row => row.document_id == doc.id);
+                if (iml == null)
+                    dbc.Insert(new ImportLocal() { document_id = doc.id, location = save.location });
+                else
+                {
+                    iml.location = save.location;
+                    dbc.Update(iml);
+                }
+            }
+            dbc.DropTable<ImportLocalSave>();
+            return ResultInfo.Ok;
         }
 
         /// <summary>

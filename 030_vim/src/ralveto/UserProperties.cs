@@ -6,7 +6,6 @@ using System.IO;
 
 namespace ralveto
 {
-	using deliv;
 	using db;
 	
 	public partial class Project : IDisposable
@@ -132,6 +131,9 @@ namespace ralveto
 			}
 			internal sealed partial class pc
 			{
+				public UserProperties bve;
+				public string contentUUID;
+
 				/// <summary>
 				/// Rebuilds UserAttrib from the attached content database. Returns NoChanges when
 				/// it was already built from the same content.

@@ -297,7 +297,7 @@ namespace ralveto
             if (CurrentProjectRevIsMain())
                 return new ResultInfo(Result.SQLError, null, null);
 
-            Content content = new Content()
+            db.Content content = new db.Content()
             {
                 project_revision_id = currentProjectRev.id,
                 content_type = ContentType.thumb
@@ -367,7 +367,7 @@ namespace ralveto
                 // modify content
                 if (r != null && r.location != null)
                 {
-                    Content c = dbc.Find<Content>(r.content_id);
+                    db.Content c = dbc.Find<db.Content>(r.content_id);
                     if (c.project_revision_id == currentProjectRev.id)
                     {
                         Update(dbc, c, content_location);
@@ -734,7 +734,7 @@ namespace ralveto
                         // that is not listed in the file; that aborts the import midway, so values
                         // already written stay written.
                         var attrib = attribsReadedFromFile[attribValue_dto.AttribId];
-                        List<UserAttrib> attribs_db = UserProps.getAttribs(attrib);
+                        List<UserAttrib> attribs_db = UserProps.getAttribs(attrib, 0);
                         // An attribute that matches one already in the database takes that row's
                         // id. Otherwise it is inserted.
                         if (attribs_db?.Count > 0)

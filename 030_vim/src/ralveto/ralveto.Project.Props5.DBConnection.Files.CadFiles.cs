@@ -1,3 +1,5 @@
+using SQLite;
+
 namespace ralveto {
     public partial class Project {
         public partial class Props5 {

@@ -1,5 +1,4 @@
-using SMarker;
-using amazon.platform;
+using static vim.SMarker;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

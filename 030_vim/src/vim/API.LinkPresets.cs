@@ -1,9 +1,7 @@
-using amazon.platform;
 using System;
 using System.Collections.Generic;
 using System.IO;
 
-using static amazon.lib.Utils;
 
 namespace vim
 {

@@ -1,5 +1,4 @@
 using amazon.lib;
-using i365;
 using ICSharpCode.SharpZipLib.Core;
 using MindTouch.IO;
 using SQLite;
@@ -7,29 +6,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace vim {
     public partial class MarkerAPI {
         public partial class Cache {
-            /// <summary>
-            /// Shared by every table and preset helper; null once the database is closed, which the
-            /// transaction helpers report rather than use.
-            /// </summary>
-            internal SQLiteConnection sqlc;
-            FolderStorage storage = null;
-            ProjectReference projectReference = null;
-
-            public FilterPresets filterPresets;
-            public Presets presets;
-            public SearchSets searchsets;
-            public FavoriteAttribs favoriteattribs;
-            public LinkPresets linkpresets;
-            public AppearSets appearsets;
-
-            public const string DB_NAME = "markers.db";
-
-            public bool IsReadOnly { get; }
 
             /// <summary>
             /// ParamAsInt, ParamAsBlob and ParamAsString all map the same Param table, so one row
@@ -112,7 +93,6 @@ namespace vim {
                 public byte[] operation { get; set; }
             }
 
-            private List<SMarker> markersList;
 
             /// <summary>
             /// Frees disk space for closed issues by deleting their marker folder, but only for
@@ -137,7 +117,7 @@ namespace vim {
             /*
              * try_transaction block
              */
-            internal ResultInfo try_transaction_rollback(Func<SQLiteConnection, ResultInfo> func, bool isThrow = false) {
+            internal ResultInfo try_transaction_rollback(Func<SQLiteConnection, ResultInfo> func, bool isThrow = false, bool bUseSavePoint = false) {
                 var db = sqlc;
                 if (db == null) {
                     Log.Write("MarkerAPI.Cache.try_transaction_rollback: closed");
@@ -188,7 +168,7 @@ namespace vim {
             /// Commits only when func returns Ok, otherwise rolls back; with checkOnlyMem set, an
             /// in-memory-only cache reports NoChanges without touching the database.
             /// </summary>
-            internal ResultInfo try_transaction_commit(Func<SQLiteConnection, ResultInfo> func, bool isThrow = false, bool checkOnlyMem = true) {
+            internal ResultInfo try_transaction_commit(Func<SQLiteConnection, ResultInfo> func, bool isThrow = false, bool checkOnlyMem = true, bool bUseSavePoint = false, bool idempotency_errors = false, bool exclusive = false, bool mixAccess = false) {
                 if (checkOnlyMem && OnlyMem) return new ResultInfo(Result.NoChanges, null, null);
 
                 var db = sqlc;
@@ -232,7 +212,7 @@ namespace vim {
                         if (ex.Result == SQLite3.Result.Interrupt)
                             return new ResultInfo(Result.UserCancel, ex.Result.ToString(), ex);
                         else if (ex.Result == SQLite3.Result.Full)
-                            return ResultInfo.FromException(ex);
+                            return ResultInfo.FromException(ex, null);
                         else
                             return new ResultInfo(Result.SQLError, ex.Result.ToString(), ex);
                     } catch (IOException ex) {

@@ -1,4 +1,3 @@
-using EvvirelAPI;
 using System;
 using System.Collections.Generic;
 using System.Linq;

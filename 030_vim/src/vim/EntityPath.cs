@@ -201,7 +201,7 @@ namespace vim
       {
         // Computed on first read and then cached. Changing path afterwards does not update the
         // cached value.
-        return (_hashCache ??= HashState.Get()).Value;
+        return _hashCache ??= HashState.Get();
       }
     }
     

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using vib.props5;
-using vib.src;
 
 namespace vim {
   /// <summary>

@@ -1,5 +1,6 @@
 #pragma warning disable CS1591, CS0612, NS1591, NS1570
 using SilentOrbit.ProtocolBuffers;
+using LitJson;
 
 namespace vim
 {

@@ -1,5 +1,4 @@
 using amazon.lib;
-using i365;
 using SQLite;
 using System;
 using System.Collections.Generic;

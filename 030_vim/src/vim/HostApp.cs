@@ -479,7 +479,9 @@ namespace vim
             Unknown, Viewer, Editor, Clouder, DorviLin, BribeRo, EvvirelMarkers,
 
             Revit, Autocad, Navisworks, NavisworksClashes, Archicad, Sketchup, ImportFBX, ImportIFC, Rhino, Console,
-            WelraRio, Tekla, ExportIFC, ImportOBJ, Inventor, VectorWorks, Bentley, ImportRVM, Import12d
+            WelraRio, Tekla, ExportIFC, ImportOBJ, Inventor, VectorWorks, Bentley, ImportRVM, Import12d,
+            evvirel_solibri,
+            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla
         }
 
         public static string AppName => "Daltalia";
@@ -498,7 +500,22 @@ namespace vim
             Mac = 4 | Unity,
             IPad = 8 | Unity,
             Android = 16 | Unity,
-            Linux = 32 | Unity
+            Linux = 32 | Unity,
+            Editor = 64 | Unity,
+            Uwp = 128 | Unity,
+            IOS = 256 | Unity,
+            WindowsARM = 512 | Unity,
+            Custom = 1024 | Unity,
+            VisionApp = 2048 | Unity,
+            // Hosts without Unity
+            Native = 4096,
+            Simple = 8192,
+            Maya = 16384,
+            Houdini = 32768,
+            ACAD = 65536,
+            Unknown = 131072,
+            Windows = PC,
+            WinUWP = Uwp
         }
 
         /// <summary>

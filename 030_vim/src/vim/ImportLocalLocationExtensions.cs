@@ -1,4 +1,3 @@
-using vib.src;
 using static ralveto.src.ConstGlobal;
 
 namespace vim {

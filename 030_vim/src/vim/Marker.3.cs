@@ -16,7 +16,7 @@ namespace vim
         {
             // A field whose bit is set in fromJsonFields is considered even when its stamp is
             // DateTime.MinValue, so an explicit reset to the minimum stamp still gets applied.
-            Func<Marker.Field, bool> isUpdated = delegate (Field fieldBit) { return (s.fromJsonFields & (long)fieldBit) != 0; };
+            Func<Marker.Field, bool> isUpdated = delegate (Field fieldBit) { return (s.fromJsonFields & fieldBit) != 0; };
 
             var changes = Field.None;
             if (!onlyPublic)

@@ -1,14 +1,10 @@
 using amazon.lib;
-using amazon.lib.vim;
 using ICSharpCode.SharpZipLib.BZip2;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using vim.Misc;
 using vim.Switchback;
-using vim.VimBindMarker;
-using vim.VimLiteHelper;
 
 namespace vim {
 public partial class Marker {

@@ -456,7 +456,7 @@ namespace vim {
 					var bimInstanceId = new ralveto.Project.PermanentInstanceCadPartId() { sceneBindUniqueId = (long)s.sceneBindUniqueIdA };
 					bool isFindRefBimInstance = project.bind3D.Find(bimInstanceId, out var bimInstanceEntityId);
 					if (isFindRefBimInstance) {
-						bool isFindTransform = project.bind3D.GetTransform(bimInstanceEntityId, out var bimInstanceTransform);
+						bool isFindTransform = project.bind3D.GetTransform(bimInstanceEntityId, out var bimInstanceTransform, false);
 						if (isFindTransform) {
 							center = bimInstanceTransform.TransformPoint(s.center.Bind);
 						}
@@ -481,7 +481,7 @@ namespace vim {
 						bool isFindRefBimInstance = project.bind3D.Find(bimInstanceId, out var bimInstanceEntityId);
 						foreach (var item in s.Contacts) {
 							var vector = item.Abs;
-							bool isFindTransform = project.bind3D.GetTransform(bimInstanceEntityId, out var bimInstanceTransform);
+							bool isFindTransform = project.bind3D.GetTransform(bimInstanceEntityId, out var bimInstanceTransform, false);
 							if (isFindTransform) {
 								vector = bimInstanceTransform.TransformPoint(item.Bind);
 							}

@@ -1037,6 +1037,50 @@ namespace vim
             // Returns null when no field was taken. Otherwise the partial record holds the
             // identifiers, the local Version, and only the accepted fields with their timestamps.
             return changed ? delta_smarker : null;
+
+            // checkTimestamp clamps the local time to t_cur, so a time ahead of the current time
+            // counts as the current time. Exactly one of gt, lt and eq ends up true.
+            void checkTimestamp(DateTime _new, DateTime _prev, out bool _gt, out bool _lt, out bool _eq)
+            {
+                if (_new > t_cur)
+                    _new = t_cur;
+                _eq = _new == _prev;
+                _gt = _new > _prev;
+                _lt = _new < _prev;
+            }
+
+            // Same as checkTimestamp, except that a clamped time equal to both _prev and t_cur
+            // also counts as newer.
+            void checkTimestampOnly(DateTime _new, DateTime _prev, out bool _gt, out bool _lt, out bool _eq)
+            {
+                if (_new > t_cur)
+                    _new = t_cur;
+                _eq = _new == _prev;
+                _gt = _new > _prev || _eq && _new == t_cur;
+                _lt = _new < _prev;
+            }
+
+            // On equal timestamps a changed value is taken. gt and lt are left as they are.
+            bool checkChange(bool equals, bool _eq)
+            {
+                return !equals && _eq;
+            }
+
+            // Records the rejected field as a save conflict in the cache: Behind when the local
+            // time was older than the stored one, BehindMe otherwise.
+            void showDebugInfo(Field field, bool _eq)
+            {
+                var info = new amazon.lib.ResultInfo(lt ? amazon.lib.Result.Save_LCV_Behind : amazon.lib.Result.Save_LCV_BehindMe, null, null);
+                cache.ErrorsAdd(new SMarkerOperation()
+                {
+                    projectReference = projectReference,
+                    code = SMarkerOperation.Code.Change,
+                    in_marker = create(),
+                    src = src,
+                    uploading_fields = (ulong)field,
+                    result = new SMarkerOperation.Result(info)
+                });
+            }
         }
     }
 }

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SQLite;
 using amazon;
-using amazon.lib.FileExtensions;
 using amazon.lib;
-using amazon.lib.AmazonCloudFront;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace vim {
@@ -266,72 +264,6 @@ namespace vim {
 				}
 
 				// **  Private Functions
-
-				internal ResultInfo Add(List<MarkerSearchSet> view_sets) {
-					if (!IsOpen) return new ResultInfo(Result.UnexpectedError, "CacheSearchSets is closed");
-					return THIS.try_transaction_commit(dbc => {
-						long request_id = 0;
-						int count = 0;
-						foreach (var view_set in view_sets) {
-							var row = new dbSearchSet();
-							view_set.CopyTo(row);
-
-							dbSearchSetBody body_row = null;
-							if (view_set.node_role == MarkerSearchSet.NodeRole.Folder) {
-								dbc.Insert(row);
-							} else if (view_set.node_role == MarkerSearchSet.NodeRole.Node) {
-								// Locally created data needs no download.
-								body_row = new dbSearchSetBody { storages_downloaded = true };
-								var storages = makeStorages(view_set);
-								var body = SearchProto.Set.SerializeToBytes(view_set.proto_set);
-								row.hash_body = (long)Hash.Long(body, 0);
-								body_row.body = body;
-								if (storages != null) {
-									var storages_bin = SearchProto.SelectionStorages.SerializeToBytes(storages);
-									var state = Hash.Reset(0);
-									state.Update(view_set.guid);
-									state.Update(storages_bin);
-									row.name_storages = CLOUD_STORAGE_PATH + state.Get().ToString();
-									body_row.storages = storages_bin;
-								}
-								dbc.Insert(row);
-								// The body row must carry the set row's id, which exists only
-								// after the insert.
-								body_row.id = row.id;
-								dbc.Insert(body_row);
-							} else continue;
-
-							if (THIS.UseLog) {
-								var log = new dbSearchSetLog();
-								log.Set(row);
-								log.op = (int)MarkerSearchSetOperation.Code.Add;
-								log.request_id = request_id;
-								dbc.Insert(log);
-								if (request_id == 0) {
-									request_id = log.id;
-									log.request_id = request_id;
-									dbc.Update(log);
-								}
-
-								++count;
-								if (count >= PAGE_SIZE) {
-									count = 0;
-									request_id = 0;
-								}
-								if(body_row != null) {
-									var log_body_row = new dbSearchSetBodyLog() {
-										id = log.id, body = body_row.body, storages = body_row.storages
-										, storages_uploaded = body_row.storages == null
-									};
-									dbc.Insert(log_body_row);
-								}
-
-							}
-							}
-
-						return ResultInfo.Ok;
-					});
-				}
 			}
 		}
 	}

@@ -48,7 +48,7 @@ namespace vim
                                         {
                                             guid = new_row.guid,
                                             favorite = new_row.favorite,
-                                            op = (int)FavoriteAttribOperation.Code.Share,
+                                            op = (int)FavoriteAttribOperation.Code.Visibility,
                                             request_id = 0
                                         };
                                         dbc.Insert(dbo);

@@ -1,6 +1,4 @@
 using amazon.lib;
-using amazon.lib.AmazonCloudFront;
-using amazon.lib.FileExtensions;
 using SQLite;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ralveto.Utils;
+using static ralveto.Utils;
 using System.Threading;
 
 namespace vim
@@ -309,7 +309,7 @@ namespace vim
                 {
                     foreach (var token in proto_set.expression)
                     {
-                        if (token.type == SearchProto.Set.Token.Type.Condition && token.condition?.set_cond?.set_ref != null)
+                        if (token.type == (int)SearchProto.Set.TokenEnum.Condition && token.condition?.set_cond?.set_ref != null)
                         {
                             var setRef = new ralveto.Project.Props5.Search.SetRef(token.condition.set_cond.set_ref);
                             // Only an exact GUID match is accepted here; no path or name fallback
@@ -814,8 +814,8 @@ namespace vim
                         var last_ss = map[currentPath.Last()];
                         SearchProto.Set.Token tok_bl;
                         var proto_set = THIS.cache.searchsets.GetProtoSet(last_ss, false);
-                        tok_bl = proto_set?.expression?.FirstOrDefault(c => c.condition?.type == SearchProto.Condition.Type.LinkedSet &&
-                                                                             ralveto.Project.Props5.Search.SetRef.GetGUID(c.condition.set_cond.set_ref) == link);
+                        tok_bl = proto_set?.expression?.FirstOrDefault(c => c.condition?.set_cond?.set_ref != null &&
+                                                                             new ralveto.Project.Props5.Search.SetRef(c.condition.set_cond.set_ref).GUID == link);
                         if (tok_bl != null) markerSearchSet.StatusBrokenLink = new ralveto.Project.Props5.Search.SetRef(tok_bl.condition.set_cond.set_ref);
                     }
 

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using amazon.lib;
-using vib = vc.Interop.Base;
+using vib = ralveto;
 
 namespace vim
 {
@@ -404,8 +404,8 @@ namespace vim
                                 if (m != null)
                                 {
                                     cache.fixUnread(m, b);
-                                    changeProps(m, b, trace_changes: true, notSetStatusIdle: true);
-                                    Marker.Field res = m.from(b, headers: true, snapshot: true, deep_from: false, set_downloaded: false, set_status_idle: true, is_copy_all_i: false);
+                                    changeProps(m, b, true, fire_events: true);
+                                    Marker.Field res = m.from(b, true, true, false, false, true, false);
                                     if (res != Marker.Field.None) postOnMarkerChanged(m, res);
                                 }
                                 else
@@ -419,7 +419,7 @@ namespace vim
                                     markersMap.Add(m.GUID, m);
                                     markersList.Add(m);
                                     markers_added.Add(m);
-                                    addProps(m, trace_changes: true);
+                                    addProps(m, fire_events: true);
                                 }
                                 if (addTags(m.Tags)) postOnTagsChanged();
                             }
@@ -437,7 +437,7 @@ namespace vim
                         markersMap.Remove(m.GUID);
                         markersList.Remove(m);
                         postOnMarkerDeleted(m);
-                        delProps(m, trace_changes: true);
+                        delProps(m, fire_events: true);
                     }
                     postOnMarkersAdded(markers_added);
                     // The sync point is saved only when the server says the change list is
@@ -927,7 +927,7 @@ namespace vim
             SMarkerOperation op = new SMarkerOperation() { projectReference = projectReference, code = SMarkerOperation.Code.Add, in_marker = sm, src = src };
             markersMap.Add(marker.GUID, marker);
             markersList.Add(marker);
-            addProps(marker, trace_changes: true);
+            addProps(marker, fire_events: true);
             marker.isPosted = false;
             beginOperation(op);
             // beginOperation assigns the database id on the snapshot copy; it is copied back so

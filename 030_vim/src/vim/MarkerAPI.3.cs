@@ -508,7 +508,7 @@ namespace vim
         /// batched between them. For example, [T1, T2, A, T3] is sent as [T1, T2], [A], [T3]. When
         /// there is no attachment, the original list is passed through without copying.
         /// </summary>
-        private void addCommentsSplit(Marker marker, List<Marker.Comment> comments, bool checkWatcher, SMarkerOperation.Src src, bool updateMarkups)
+        private void addCommentsSplit(Marker marker, List<Marker.Comment> comments, bool checkWatcher, SMarkerOperation.Src src, bool updateMarkups = false)
         {
             if (comments.Count > 0)
             {
@@ -551,7 +551,7 @@ namespace vim
         /// Comments that fail a permission or size check are dropped one by one, and size failures
         /// are logged as errors. If none are left, nothing is queued.
         /// </summary>
-        private void addComments(Marker marker, List<Marker.Comment> comments, bool checkWatcher, SMarkerOperation.Src src, bool updateMarkups)
+        private void addComments(Marker marker, List<Marker.Comment> comments, bool checkWatcher, SMarkerOperation.Src src, bool updateMarkups = false)
         {
 
             if (comments.Count == 0)

@@ -319,7 +319,7 @@ namespace vim
     /// server time. The operation is run in the cache first. Its snapshot and comment streams are
     /// then disposed, because the cache has already used them. Cloud projects then start an upload.
     /// </summary>
-    void beginOperation(SMarkerOperation op, SMarker cache_marker)
+    void beginOperation(SMarkerOperation op, SMarker cache_marker = null)
     {
       op.created = DateTime.UtcNow.AddSeconds(ralveto.Utils.LocalClockOffset);
       cache.OperationExec(op, cache_marker);
@@ -398,9 +398,9 @@ namespace vim
 
       switch (op.code)
       {
-        case SMarkerOperation.Code.AddTag:
-        case SMarkerOperation.Code.RenameTag:
-        case SMarkerOperation.Code.DeleteTag:
+        case SMarkerOperation.Code.AddTags:
+        case SMarkerOperation.Code.EditTags:
+        case SMarkerOperation.Code.DelTags:
           endOperationTags(op);
           return;
       }

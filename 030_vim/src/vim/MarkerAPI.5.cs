@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
+using ICSharpCode.SharpZipLib.Zip;
 using ralveto;
 
 namespace vim {
@@ -200,7 +201,7 @@ namespace vim {
         /// Adds the local user as a watcher when editing that field is allowed. Change is recorded
         /// only if the watcher list actually changed.
         /// </summary>
-        private void checkIAmWathcher(Marker marker, SMarkerOperation.Src src, bool isClashSync, bool isRClashSync) {
+        private void checkIAmWathcher(Marker marker, SMarkerOperation.Src src, bool isClashSync = false, bool isRClashSync = false) {
             if (cache.IsEnableMarker(marker, Marker.OP.EditIAmWathcher)) {
                 if (tryAddLocalUserAsWatcher(marker)) {
                     Change(marker, true, src, isClashSync, isRClashSync);
@@ -847,7 +848,7 @@ namespace vim {
                         return false;
                 }
 
-                return project.bind3D.GetTransform(en, out transform);
+                return project.bind3D.GetTransform(en, out transform, false);
             }
             return false;
         }
@@ -872,7 +873,7 @@ namespace vim {
                 return true;
 
             ralveto.Project.PermanentInstanceCadPartId id = new ralveto.Project.PermanentInstanceCadPartId();
-            id.sceneBindUniqueId = bind.SceneId;
+            id.sceneBindUniqueId = (long)bind.SceneId;
             id.cad_id = bind.cad_id;
             id.instance_cad_part_id = bind.instance_cad_part_id;
 
@@ -886,7 +887,7 @@ namespace vim {
                 return true;
 
             ralveto.Project.PermanentInstanceCadPartId id = new ralveto.Project.PermanentInstanceCadPartId();
-            id.sceneBindUniqueId = bind.scene_id;
+            id.sceneBindUniqueId = (long)bind.scene_id;
             id.cad_id = bind.cad_id;
             id.instance_cad_part_id = bind.instance_cad_part_id;
 

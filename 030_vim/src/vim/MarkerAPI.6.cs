@@ -9,8 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ralveto;
 using ralveto.db;
-using vib.Utils;
-using VectorGraphics.Utils;
+using static ralveto.Utils;
 using static vim.MarkerAPI;
 using static ralveto.Project;
 
@@ -569,7 +568,7 @@ namespace vim
 							// Reads the team list straight from the database in read-only mode,
 							// without opening the cache. Returns null when the database cannot be
 							// opened, holds no team blob, or fails to read.
-							byte[] bytes = dbc.Find<ParamAsBlob>((int)DBParamName.Team).value;
+							byte[] bytes = dbc.Find<ParamAsBlob>((int)ParamType.Team).value;
 							if (bytes != null)
 							{
 								var users = new List<Project.TeamUser>();
@@ -720,7 +719,7 @@ namespace vim
 			{
 				return try_transaction_rollback((dbc) =>
 				{
-					byte[] param_blob = dbc.Find<ParamAsBlob>((int)DBParamName.Project_tagList).value;
+					byte[] param_blob = dbc.Find<ParamAsBlob>((int)ParamType.Tags).value;
 					if (param_blob != null)
 					{
 						try
@@ -737,7 +736,7 @@ namespace vim
 						}
 					}
 
-					param_blob = dbc.Find<ParamAsBlob>((int)DBParamName.Project_permissions).value;
+					param_blob = dbc.Find<ParamAsBlob>((int)ParamType.Permissions).value;
 					if (param_blob != null)
 					{
 						try
@@ -745,7 +744,7 @@ namespace vim
 							SPermissions per = SPermissions.Deserialize(param_blob);
 							// Stored permissions are used only when they cover every operation and
 							// belong to the current user. Otherwise permissions stay null.
-							if (per.ops != null && per.ops.Count >= (int)Marker.OP.OP_COUNT && UserInfo.IsUserEmailSameAsCurrent(per.email))
+							if (per.ops != null && per.ops.Count >= (int)Marker.OP.SIZE && UserInfo.IsUserEmailSameAsCurrent(per.email))
 							{
 								permissions = per;
 							}
@@ -968,7 +967,7 @@ namespace vim
 				return get(GUID, db_id, true);
 			}
 
-			public SMarker GetBody(Guid GUID, long db_id)
+			public SMarker GetBody(Guid GUID, long db_id = 0)
 			{
 				return get(GUID, db_id, false);
 			}

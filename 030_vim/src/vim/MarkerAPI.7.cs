@@ -363,7 +363,7 @@ namespace vim
             {
                 try_transaction_rollback((dbc) =>
                 {
-                    var list = dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.UpdateFields);
+                    var list = dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.Change);
                     foreach (var row in list)
                     {
                         var guid = Guid.Parse(row.guid);
@@ -384,7 +384,7 @@ namespace vim
                 try_transaction_rollback((dbc) =>
                 {
                     var s_guid = GUID.ToString();
-                    var list = dbc.Table<dbMarkerLog>().Where(row => (row.guid == s_guid) && (row.code == (int)SMarkerOperation.Code.UpdateFields));
+                    var list = dbc.Table<dbMarkerLog>().Where(row => (row.guid == s_guid) && (row.code == (int)SMarkerOperation.Code.Change));
                     foreach (var row in list)
                     {
                         result |= (Marker.Field)row.uploading_fields;
@@ -426,7 +426,7 @@ namespace vim
                     }
                     // The last matching row wins, so if several ReadComments operations are
                     // logged, the count from the final one read is used.
-                    list = dbc.Table<dbMarkerLog>().Where(row => (row.guid == s.guid) && (row.code == (int)SMarkerOperation.Code.ReadComments));
+                    list = dbc.Table<dbMarkerLog>().Where(row => (row.guid == s.guid) && (row.code == (int)SMarkerOperation.Code.ReadedComments));
                     foreach (var row in list)
                     {
                         logged_comments_readed = row.comments_readed;
@@ -468,7 +468,7 @@ namespace vim
             {
                 try_transaction_rollback((dbc) =>
                 {
-                    var list = dbc.Table<dbMarkerLog>().Where(row => (row.code == (int) SMarkerOperation.Code.AddMarkers || row.code == (int) SMarkerOperation.Code.UpdateFields));
+                    var list = dbc.Table<dbMarkerLog>().Where(row => (row.code == (int) SMarkerOperation.Code.Add || row.code == (int) SMarkerOperation.Code.Change));
                     foreach (var row in list)
                     {
                         var guid = new Guid(row.guid);
@@ -600,7 +600,7 @@ namespace vim
                     string s_guid = GUID.ToString();
                     // True only when an AddMarkers, UpdateMarker or UpdateFields operation is
                     // logged for the GUID. Read, comment and delete operations are not counted.
-                    exist = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == '{0}' AND (code == {1} OR code == {2} OR code == {3}) LIMIT 1)", s_guid, (int)SMarkerOperation.Code.AddMarkers, (int)SMarkerOperation.Code.UpdateMarker, (int)SMarkerOperation.Code.UpdateFields)) == 1;
+                    exist = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == '{0}' AND (code == {1} OR code == {2} OR code == {3}) LIMIT 1)", s_guid, (int)SMarkerOperation.Code.Add, (int)SMarkerOperation.Code.Change, (int)SMarkerOperation.Code.Change)) == 1;
                     return ResultInfo.Ok;
                 });
                 return exist;
@@ -610,7 +610,7 @@ namespace vim
             private bool existLogDeleteMarker(SQLite.SQLiteConnection dbc, Guid GUID)
             {
                 string s_guid = GUID.ToString();
-                return dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == '{0}' AND code == {1} LIMIT 1)", s_guid, (int)SMarkerOperation.Code.DeleteMarker)) == 1;
+                return dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == '{0}' AND code == {1} LIMIT 1)", s_guid, (int)SMarkerOperation.Code.Delete)) == 1;
             }
 
             public bool existLogDeleteMarker(Guid GUID)
@@ -648,12 +648,12 @@ namespace vim
                 string s_guid = s.guid;
                 if (i > 0)
                 {
-                    exist_op_add = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {0} AND id NOT IN ({1}) LIMIT 1)", (int)SMarkerOperation.Code.AddMarkers, builder.ToString()), s_guid) == 1;
+                    exist_op_add = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {0} AND id NOT IN ({1}) LIMIT 1)", (int)SMarkerOperation.Code.Add, builder.ToString()), s_guid) == 1;
                     dbc.ExecuteScalar<long>("DELETE FROM MarkerLog WHERE guid == ? AND id NOT IN (" + builder.ToString() + ")", s_guid);
                 }
                 else
                 {
-                    exist_op_add = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {0} LIMIT 1)", (int)SMarkerOperation.Code.AddMarkers), s_guid) == 1;
+                    exist_op_add = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {0} LIMIT 1)", (int)SMarkerOperation.Code.Add), s_guid) == 1;
                     dbc.ExecuteScalar<long>("DELETE FROM MarkerLog WHERE guid == ?", s_guid);
                 }
                 return exist_op_add;
@@ -677,7 +677,7 @@ namespace vim
 
             public bool existLogReaded(SQLite.SQLiteConnection dbc, string guid)
             {
-                return dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {0} LIMIT 1)", (int)SMarkerOperation.Code.ReadMarker), guid) == 1;
+                return dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {0} LIMIT 1)", (int)SMarkerOperation.Code.Readed), guid) == 1;
             }
             /// <summary>
             /// Removes logged ReadComments operations for the marker, except those currently
@@ -702,11 +702,11 @@ namespace vim
                     string s_guid = s.guid;
                     if (excludes > 0)
                     {
-                        affect_rows = dbc.ExecuteScalar<long>(string.Format("DELETE FROM MarkerLog WHERE guid == ? AND code == {0} AND id NOT IN ({1})", (int)SMarkerOperation.Code.ReadComments, builder.ToString()), s_guid);
+                        affect_rows = dbc.ExecuteScalar<long>(string.Format("DELETE FROM MarkerLog WHERE guid == ? AND code == {0} AND id NOT IN ({1})", (int)SMarkerOperation.Code.ReadedComments, builder.ToString()), s_guid);
                     }
                     else
                     {
-                        affect_rows = dbc.ExecuteScalar<long>(string.Format("DELETE FROM MarkerLog WHERE guid == ? AND code == {0}", (int)SMarkerOperation.Code.ReadComments), s_guid);
+                        affect_rows = dbc.ExecuteScalar<long>(string.Format("DELETE FROM MarkerLog WHERE guid == ? AND code == {0}", (int)SMarkerOperation.Code.ReadedComments), s_guid);
                     }
                     if (affect_rows > 0) return ResultInfo.Ok;
                     else return new ResultInfo(Result.NoChanges);

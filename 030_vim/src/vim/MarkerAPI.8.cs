@@ -384,7 +384,7 @@ namespace vim
 				permissions = p;
 				return try_transaction_commit((dbc) =>
 				{
-					var pblob = new ParamAsBlob { id = (int)dbParam.Permissions, value = SPermissions.SerializeToBytes(permissions) };
+					var pblob = new ParamAsBlob { id = (int)ParamType.Permissions, value = SPermissions.SerializeToBytes(permissions) };
 					dbc.Update(pblob);
 					return ResultInfo.Ok;
 				}).IsOk;
@@ -408,16 +408,16 @@ namespace vim
 
 				var df = op.uploading_fields;
 				
-				df &= (ulong)Marker.Field.Snapshot | (ulong)Marker.Field.Line | (ulong)Marker.Field.InternalProperties;
+				df &= (ulong)Marker.Field.Snapshot | (ulong)Marker.Field.Lines | (ulong)Marker.Field.InternalProperties;
 				if ((df & ((ulong)Marker.Field.Snapshot)) != 0)
 				{
 					if (Marker.Snapshot.IsEquals(op.in_marker.snapshot, op.out_marker.snapshot, true))
 						df &= ~((ulong)Marker.Field.Snapshot);
 				}
-				if ((df & ((ulong)Marker.Field.Line)) != 0)
+				if ((df & ((ulong)Marker.Field.Lines)) != 0)
 				{
 					if (Marker.Line.IsEquals(op.in_marker.lines, op.out_marker.lines))
-						df &= ~((ulong)Marker.Field.Line);
+						df &= ~((ulong)Marker.Field.Lines);
 				}
 				if ((df & ((ulong)Marker.Field.InternalProperties)) != 0)
 				{
@@ -514,7 +514,7 @@ namespace vim
 			{
 				var prev_filename = op.out_marker.snapshot.filename;
 				var target_marker_guid = op.in_marker.guid;
-				var logs = dbc.Table<dbMarkerLog>().Where(rec => ((rec.guid == target_marker_guid) && ((MarkerAPI.SMarkerOperation.Code)rec.code == MarkerAPI.SMarkerOperation.Code.AddComments))).ToList();
+				var logs = dbc.Table<dbMarkerLog>().Where(rec => ((rec.guid == target_marker_guid) && ((SMarkerOperation.Code)rec.code == SMarkerOperation.Code.AddComments))).ToList();
 				for(int i = 0; i < logs.Count; i++)
 				{
 					var log = logs[i];
@@ -538,7 +538,7 @@ namespace vim
 						}
 					}
 				}
-				var type = (int)MarkerAPI.SMarker.Comment.CommentType.Differences;
+				var type = (int)SMarker.Comment.CommentType.Differences;
 				var LinkComments = dbc.Table<dbMarkerComment>().Where(rec => ((rec.marker_guid == marker.guid) && (rec.type == type) && (rec.prev_file_name == prev_filename))).ToArray();
 				// Only the first matching stored comment is rewritten.
 				foreach (var ldbc in LinkComments)
@@ -573,7 +573,7 @@ namespace vim
 						s = new SMarker();
 						// The snapshot is left out of the copy and added through addSnapshot.
 						// Import and Convert sources are passed as the import flag.
-						s.from(op.in_marker, withsGUID: false, withGUID: true, withSnapshot: false);
+						s.from(op.in_marker, false, false, false);
 						if (s.snapshot != null)
 							addSnapshot(s, ((op.src == SMarkerOperation.Src.Import)||(op.src == SMarkerOperation.Src.Convert))||(op.src == SMarkerOperation.Src.Convert425));
 						if (logMemAdd(op))

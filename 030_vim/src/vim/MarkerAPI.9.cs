@@ -408,9 +408,9 @@ namespace vim
             {
               foreach (var dbs in dbc.Table<dbSearchSet>().Deferred())
               {
-                if (dbs.node_role == (int)MarkerSearchSet.NodeRole.Folder && dbs.share != (int)MarkerSearchSetShareType.Personal )
+                if (dbs.node_role == (int)MarkerSearchSet.NodeRole.Folder && dbs.share != (int)MarkerSearchSet.ShareEnum.Personal )
                 {
-                  dbs.share = (int)MarkerSearchSetShareType.Personal;
+                  dbs.share = (int)MarkerSearchSet.ShareEnum.Personal;
                   dbc.Update( dbs );
                 }
               }
@@ -436,9 +436,9 @@ namespace vim
             }
             processed.Add( dbSet.id );
 
-            if (dbSet.node_role == (int)MarkerSearchSet.NodeRole.Folder && dbSet.share != (int)MarkerSearchSetShareType.Personal )
+            if (dbSet.node_role == (int)MarkerSearchSet.NodeRole.Folder && dbSet.share != (int)MarkerSearchSet.ShareEnum.Personal )
             {
-              dbSet.share = (int)MarkerSearchSetShareType.Personal;
+              dbSet.share = (int)MarkerSearchSet.ShareEnum.Personal;
               dbc.Update( dbSet );
             }
 

@@ -1462,7 +1462,7 @@ namespace vim
 								// date, even when there are no newer comments.
 								if( m_modified_last<modified_utc)
 									m_modified_last=modified_utc;
-								Change( mark, true, src: SMarkerOperation.Src.Import, datetime:m_modified_last, edited_by:m_modified_last_user);
+								Change( mark, true, src: SMarkerOperation.Src.Import, date_changes:m_modified_last, user:m_modified_last_user);
 								
 								found=true;
 								break;

@@ -2,7 +2,7 @@ using System;
 using SQLite;
 using System.Linq;
 using amazon.lib;
-using SMarker;
+using static vim.SMarker;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -378,7 +378,7 @@ namespace vim
 							// запись в лог об изменении нового элемента
 							dbAppearSetLog log = new dbAppearSetLog();
 							log.Set(row);
-							log.op = (int)AppearSetOperation.Code.Update;
+							log.op = (int)AppearSetOperation.Code.Edit;
 							dbc.Insert(log);
 							// Each set gets its own request, so every Update is a separate
 							// operation.
@@ -408,7 +408,7 @@ namespace vim
 								// пометить как общий
 								dbAppearSetLog logUpdDummy = new dbAppearSetLog();
 								logUpdDummy.Set(homeDbSet);
-								logUpdDummy.op = (int)AppearSetOperation.Code.Share;
+								logUpdDummy.op = (int)AppearSetOperation.Code.Visibility;
 								logUpdDummy.request_id = 0;
 								dbc.Insert(logUpdDummy);
 								logUpdDummy.request_id = logUpdDummy.id;
@@ -569,7 +569,7 @@ namespace vim
 				{
 					bool updated = false;
 					foreach(dbAppearSetLog record in dbc.Table<dbAppearSetLog>().Where( row => (row.guid == set.guid && row.request_id != this.execute_request_id))) {
-						if(record.op == (int)AppearSetOperation.Code.Update)
+						if(record.op == (int)AppearSetOperation.Code.Edit)
 							updated = true;
 
 						dbc.Delete<dbAppearSetLog>(record.id);
@@ -691,7 +691,7 @@ namespace vim
 								db_log.Set(db_set);
 							
 								// логгирование команд обновления, создания
-								db_log.op = (int)AppearSetOperation.Code.Update;
+								db_log.op = (int)AppearSetOperation.Code.Edit;
 								// The first row of each page inserts with 0 and is then updated to
 								// its own id. The following rows reuse that id.
 								db_log.request_id = request_id;

@@ -2,7 +2,7 @@ using System;
 using SQLite;
 using System.Linq;
 using amazon.lib;
-using SMarker;
+using static vim.SMarker;
 using System.Collections.Generic;
 
 namespace vim

@@ -4,7 +4,6 @@ using SQLite;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vimc = amazon.cs.VimClient;
 
 namespace vim {
 	public partial class MarkerAPI {
@@ -33,7 +32,7 @@ namespace vim {
 							bool storage_changed = false;
 
 							if( view_set.visual_operations != null ) {
-								if( view_set.visual_operations.storage_hash != dbBody.storage_hash ) {
+								if( (long)view_set.visual_operations.storage_hash != dbBody.storage_hash ) {
 									storage_changed = true;
 									if( view_set.visual_operations.storage?.Length > MAX_LENGHT_LOCAL_STORAGE ) {
 										bool move_in_cloud = true;
@@ -71,7 +70,7 @@ namespace vim {
 									clearLogChanged( dbc, view_set, AppearSetOperation.Code.Edit );
 									dbAppearSetLog setLog = new dbAppearSetLog();
 									setLog.Set( dbSet );
-									setLog.op = AppearSetOperation.Code.Edit;
+									setLog.op = (int)AppearSetOperation.Code.Edit;
 									setLog.request_id = 0;
 									// The insert assigns the autoincrement id first. request_id is
 									// then set to that id, so this edit forms a request of its own
@@ -177,7 +176,7 @@ namespace vim {
 								if( !clearLogDeleted( dbc, view_set ) ) {
 									dbAppearSetLog log = new dbAppearSetLog();
 									log.Set( dbSet );
-									log.op = AppearSetOperation.Code.Delete; ;
+									log.op = (int)AppearSetOperation.Code.Delete; ;
 									log.request_id = request_id;
 									dbc.Insert( log );
 
@@ -241,7 +240,7 @@ namespace vim {
 								var order = dbc.Find<dbAppearSetOrder>( 1 );
 								var log = new dbAppearSetLog() {
 									order = order.order,
-									op = AppearSetOperation.Code.Reorder,
+									op = (int)AppearSetOperation.Code.Reorder,
 									request_id = 0
 								};
 								dbc.Insert( log );
@@ -325,14 +324,14 @@ namespace vim {
 							param = null;
 
 						dbc.Update( new ParamAsString() {
-							id = (int)ParamsAPI.ParamName.home,
+							id = (int)ParamType.GuidHomeAppearSet,
 							value = param
 						} );
 
 						if( THIS.UseLog ) {
 							clearLogHome( dbc );
 							var log = new dbAppearSetLog() {
-								op = AppearSetOperation.Code.Home,
+								op = (int)AppearSetOperation.Code.Home,
 								home = param,
 								request_id = 0
 							};
@@ -353,7 +352,7 @@ namespace vim {
 					if( !IsOpen ) return;
 					THIS.try_transaction_commit( dbc => {
 						dbc.Update( new ParamAsString() {
-							id = (int)ParamsAPI.ParamName.home,
+							id = (int)ParamType.GuidHomeAppearSet,
 							value = home_guid
 						} );
 						return ResultInfo.Ok;

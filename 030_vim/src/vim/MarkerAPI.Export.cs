@@ -164,9 +164,9 @@ namespace vim {
 								}
 							}
 						}
-						if (loadFullCacheSettings!=null && loadFullCacheSettings.cde.IssueFilter!=LoadFullCahceAndGCSettings.CDE.IssueFilterVariant.DontLoadContent) {
+						if (loadFullCacheSettings!=null && loadFullCacheSettings.cde.IssueFilter!=(int)LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.None) {
 							bool download_cde = true;
-							if (loadFullCacheSettings.cde.IssueFilter == LoadFullCahceAndGCSettings.CDE.IssueFilterVariant.OnlyOpen) download_cde = m.Status != Marker.StatusEnum.Closed;
+							if (loadFullCacheSettings.cde.IssueFilter == (int)LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.CurrentIssues) download_cde = m.Status != Marker.StatusEnum.Closed;
 							if (download_cde) {
 								if (m.cde_links != null && m.cde_links.items != null && m.cde_links.items.Count>0) {
 									// The loop walks a copy, so later changes to m.cde_links.items

@@ -10,7 +10,6 @@ using SQLite;
 using ICSharpCode.SharpZipLib.Zip;
 using amazon;
 using amazon.lib;
-using amazon.IO;
 using ralveto;
 
 namespace vim {

@@ -116,7 +116,7 @@ namespace vim
                         THIS.try_transaction_rollback((dbc) =>
                         {
                             dbPreset dbSet = dbc.Table<dbPreset>().
-                                                Where(row => row.role == (int)MarkerPreset.Role.Set && row.abbr == abbr).
+                                                Where(row => row.role == (int)MarkerPreset.NodeRole.Node && row.abbr == abbr).
                                                 FirstOrDefault();
                             if (dbSet != null)
                                 set = MarkerPreset.Deserialize(dbSet.preset);
@@ -178,7 +178,7 @@ namespace vim
                     dbLog.request_id = dbLog.id;
                     dbc.Update(dbLog);
 
-                    if (dbSet.role == (int)MarkerPreset.Role.Group)
+                    if (dbSet.role == (int)MarkerPreset.NodeRole.Folder)
                     {
                         foreach (dbPreset child in dbc.Table<dbPreset>().Where(row => row.parent_guid == dbSet.guid))
                             addToLog(dbc, child, processed);

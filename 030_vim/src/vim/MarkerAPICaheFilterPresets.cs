@@ -27,7 +27,7 @@ namespace vim
                 /// </summary>
                 private void clearLogReorder(SQLiteConnection dbc)
                 {
-                    dbc.ExecuteScalar<long>(string.Format("DELETE FROM FilterPresetLog WHERE request_id != {0} AND op == {1}", execute_request_id, (int)MarkerFilterPresetOperation.Code.Order));
+                    dbc.ExecuteScalar<long>(string.Format("DELETE FROM FilterPresetLog WHERE request_id != {0} AND op == {1}", execute_request_id, (int)MarkerFilterPresetOperation.Code.Reorder));
                 }
                 /// <summary>
                 /// With exlude_execute true, rows of the executing request are ignored, so only
@@ -56,7 +56,7 @@ namespace vim
                     bool exist = false;
                     THIS.try_transaction_rollback((dbc) =>
                     {
-                        exist = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM FilterPresetLog WHERE request_id != {0} AND op == {1} LIMIT 1)", execute_request_id, (int)MarkerFilterPresetOperation.Code.Order)) == 1;
+                        exist = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM FilterPresetLog WHERE request_id != {0} AND op == {1} LIMIT 1)", execute_request_id, (int)MarkerFilterPresetOperation.Code.Reorder)) == 1;
                         return ResultInfo.Ok;
                     }, false);
                     return exist;
@@ -84,7 +84,7 @@ namespace vim
                                 Cache.dbFilterPresetLog dbLog = new Cache.dbFilterPresetLog();
                                 dbLog.Set(dbSet);
 
-                                dbLog.op = (int)MarkerFilterPresetOperation.Code.Create;
+                                dbLog.op = (int)MarkerFilterPresetOperation.Code.Add;
                                 // For the first row of a page request_id is still 0. It is
                                 // replaced below by that row's own id.
                                 dbLog.request_id = request_id;
@@ -177,7 +177,7 @@ namespace vim
                                     Cache.dbFilterPresetLog dbLog = new Cache.dbFilterPresetLog();
                                     dbLog.Set(it.Preset);
 
-                                    dbLog.op = (int)MarkerFilterPresetOperation.Code.Update;
+                                    dbLog.op = (int)MarkerFilterPresetOperation.Code.Edit;
                                     dbLog.request_id = 0;
                                     dbc.Insert(dbLog);
                                     dbLog.request_id = dbLog.id;
@@ -366,7 +366,7 @@ namespace vim
                                 Cache.dbFilterPresetLog dbLog = new Cache.dbFilterPresetLog
                                 {
                                     order = dbOrder.order,
-                                    op = (int)MarkerFilterPresetOperation.Code.Order,
+                                    op = (int)MarkerFilterPresetOperation.Code.Reorder,
                                     request_id = 0
                                 };
                                 dbc.Insert(dbLog);

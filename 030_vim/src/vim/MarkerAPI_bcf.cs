@@ -314,7 +314,6 @@ namespace vim
                                 // so repeated exports of the same marker give the same viewpoint
                                 // Guid.
                                 string guid = bcf_nextGuid(new Guid(folder.Name)).ToString();
-                                Guid _bcfGuid;
                                 if(viewpointState.InternalPropertyTryGet("BcfViewGuid", out _bcfGuid))
                                 {
                                     guid = _bcfGuid.ToString();
@@ -384,7 +383,6 @@ namespace vim
                                         Viewpoint = new bcf.CommentViewpoint(){ Guid = (viewpoints.Count-1).ToString() }
                                     };
                                     {
-                                        Guid _bcfGuid;
                                         if(sc.InternalPropertyTryGet("BcfGuid", out _bcfGuid))
                                         {
                                             comment.Guid = _bcfGuid.ToString();
@@ -412,7 +410,6 @@ namespace vim
                                             if(viewpointState.camera!=null)
                                             {
                                                 string guid = sc.guid;
-                                                Guid _bcfGuid;
                                                 if(viewpointState.InternalPropertyTryGet("BcfViewGuid", out _bcfGuid))
                                                 {
                                                     guid = _bcfGuid.ToString();

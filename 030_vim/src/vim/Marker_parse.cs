@@ -3,7 +3,6 @@ using ICSharpCode.SharpZipLib.Tar;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;
-using cloudapp;
 using ralveto;
 using amazon.lib;
 using System.Security.Cryptography;
@@ -63,12 +62,6 @@ namespace vim
         private List<Marker.Comment> cachedComments;
         private List<Marker.Comment> cachedOrderComments;
 
-		/// <summary>
-		/// IsExistProp and getPropsAcum read this property only after clash and rclash are both
-		/// null.
-		/// </summary>
-		public Prop prop { get; set; }
-
         public object data;
         protected internal SMarker.InternalProperties internal_properties;
         protected internal DateTime t_internal_properties;
@@ -81,7 +74,5 @@ namespace vim
         private CDELinks _cde_links;
         private Marker.Prop _prop;
         private static MarkerAPI markerAPI;
-        private StatusEnum status;
-		private PriorityEnum priority;
 	}
 }

@@ -4,7 +4,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using cloudapp;
 using ralveto;
 using amazon.lib;
 using System.Security.Cryptography;

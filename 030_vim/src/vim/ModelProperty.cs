@@ -1,7 +1,6 @@
 using System;
 using ralveto.db;
-using vib.src;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace vim {
   public partial class ModelProperty {

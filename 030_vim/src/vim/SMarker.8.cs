@@ -627,7 +627,5 @@ namespace vim
                 sectioncuts = planes;
             }
         }
-
-        private static object[] empty_array = new object[0];
     }
 }

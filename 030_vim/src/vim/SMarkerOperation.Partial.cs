@@ -73,7 +73,16 @@ namespace vim
             AddTags = 9,
             EditTags = 10,
             DelTags = 11,
-            FileUpload = 12
+            FileUpload = 12,
+            UpdateFields = 13,
+            AddMarkers = Add,
+            UpdateMarker = Change,
+            DeleteMarker = Delete,
+            ReadMarker = Readed,
+            ReadComments = ReadedComments,
+            AddTag = AddTags,
+            RenameTag = EditTags,
+            DeleteTag = DelTags
         }
 
         public enum Src
@@ -85,7 +94,8 @@ namespace vim
             ClashImport = 4,
             Convert = 5,
             Convert425 = 6,
-            RClashImport = 7
+            RClashImport = 7,
+            ConvertLocal = 8
         }
 
         public bool clash_sync

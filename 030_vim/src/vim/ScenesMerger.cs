@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace vim
 {

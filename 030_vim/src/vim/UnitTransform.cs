@@ -309,14 +309,14 @@ namespace vim
         /// the point (0,0,5). If that point maps to (0,0,8) with the normal unchanged, the new dist
         /// is -8.
         /// </summary>
-        public ralveto.SPlane5 PlaneConvert(ralveto.SPlane5 p, bool fromWorld)
+        public vim.SPlane5 PlaneConvert(vim.SPlane5 p, bool fromWorld)
         {
             var n = p.normal.Normalise();
-            var point_on_plane = -n * p.dist;
+            var point_on_plane = -n * (float)p.dist;
             n = NormalConvert(n, fromWorld);
             point_on_plane = PointConvert(point_on_plane, fromWorld);
             var d = -n.Dot(point_on_plane);
-            return new ralveto.SPlane5(n, d);
+            return new vim.SPlane5(n, d);
         }
         public vim.Plane3d PlaneConvert(vim.Plane3d p, bool fromWorld)
         {

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ralveto;
-using vib.Utils;
 using vim;
+using LitJson;
 
 namespace vim
 {

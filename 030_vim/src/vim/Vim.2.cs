@@ -6,7 +6,6 @@ using System.IO;
 using amazon;
 using ralveto.scene;
 using ralveto;
-using static amazon.amazon_utils;
 using vim;
 using SilentOrbit.ProtocolBuffers;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using ralveto;
-using vim.db;
-using vim.format;
 
 namespace vim {
 

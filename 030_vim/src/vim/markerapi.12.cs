@@ -2,15 +2,12 @@ using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using SQLite;
 using amazon.lib;
-using lib3dv;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using ralveto;
 using System.Linq;
-using tools.lib;
-using Renci.SshNet;
 
 #if SERVER
 using System.Net.Sockets;
@@ -27,6 +24,8 @@ namespace vim
     public partial class Cache
     {
       internal sealed partial class rx {
+        internal SMarkerOperation op;
+        internal Cache ccc;
         internal ResultInfo ccd(SQLiteConnection dbc) {
           // Подтвержденноая операция, надо внести изменения в КЭШ
           if (op.ResInfo.IsOk)

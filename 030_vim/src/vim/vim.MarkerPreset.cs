@@ -1,3 +1,5 @@
+using LitJson;
+
 namespace vim {
     ///
     /// Template settings for creating markers

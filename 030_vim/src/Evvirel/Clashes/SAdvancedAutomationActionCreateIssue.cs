@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using vim;
 namespace Evvirel.Clashes
 {
 	/// <summary>

@@ -1,3 +1,5 @@
+using Runtime = vim.HostApp.Runtime;
+
 namespace Amazon.Util
 {
     public static class UnityHelper

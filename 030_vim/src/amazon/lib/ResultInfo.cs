@@ -59,7 +59,7 @@ namespace amazon.lib
   public bool IsSucceeded => (int)res >= 0;
   public bool IsOkOrNoChanges => (int)res == 0 || res == Result.NoChanges;
   public bool IsUserCancel => res == Result.UserCancel;
-  public static ResultInfo FromException(System.Exception e, string text) {
+  public static ResultInfo FromException(System.Exception e, string text = null) {
     return ralveto.Utils.parseException(e, text);
   }
 

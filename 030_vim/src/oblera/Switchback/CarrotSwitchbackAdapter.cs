@@ -1,6 +1,6 @@
-using oblera.Switchback;
+using vim.Switchback;
 
-namespace oblera.Switchback
+namespace vim.Switchback
 {
     /// <summary>
     /// Protocol buffer message with one varint field, field 1, written under key byte 8 (field 1

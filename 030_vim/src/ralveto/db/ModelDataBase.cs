@@ -43,6 +43,18 @@ namespace ralveto.db {
             /// </summary>
             SceneNode = 14,   // only for entities
             Binary = 15,
+            // Kinds of the older attribute layout, read by the v4 value tables.
+            Boolean = 16,
+            Int = 17,
+            Long = 18,
+            Id = 19,
+            DX_ID = 20,
+            IFC_ID = 21,
+            ABSTRACT_ID = 22,
+            String = 23,
+            StringUTF8 = 24,
+            Bytes = 25,
+            Image = 26,
         };
 
         public string category_name { get; set; }          // internal attrib group id
@@ -514,6 +526,35 @@ namespace ralveto.db {
 
         CreationTime,
         ModificationTime,
+
+        uuid,
+        title,
+        title_changed,
+        abbreviate,
+        thumb_url,
+        prefs,
+        permissions,
+        ownerFullName,
+        license_id,
+        project_created,
+        project_cleared,
+        last_revision_id,
+        last_update_revision_number,
+        saved_heads_loaded,
+        home_viewpoint_changed,
+        external_links,
+        clashAutomation,
+        allowClashBCFExport,
+        regularIssuesCreationDisabled,
+        bucket_name,
+        region,
+        cloud_storage_api,
+        cloud_storage_local_dir,
+        bucketNameBeforeDetaching,
+        revisionBeforeDetaching,
+        lastDateUpdateDB,
+        lastDateLoadFullCache,
+        cache_format,
     };
 
     /// <summary>

@@ -1,0 +1,25 @@
+// New in the build: written from its callers (Evvirel.Clashes clash-test messages in 030; members used by 013 ClashesAPI).
+namespace Evvirel.Clashes
+{
+	/// <summary>
+	/// Status of one clash. Clashing is the value a clash without a stored status gets.
+	/// </summary>
+	public enum ClashStatus
+	{
+		Clashing = 0,
+		New,
+		Resolved,
+		Approved,
+	}
+
+	/// <summary>
+	/// State of a clash export exchange.
+	/// </summary>
+	public enum ExportProtocolStatus
+	{
+		Initialized = 0,
+		Ok,
+		AppendedData,
+		Error,
+	}
+}

@@ -1,0 +1,748 @@
+// New in the build: written from its callers (the ralveto.Utils / Utils calls of 030 and the other parts).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using amazon.lib;
+using ICSharpCode.SharpZipLib.GZip;
+using ICSharpCode.SharpZipLib.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
+using SQLite;
+using vim;
+
+namespace ralveto
+{
+    /// <summary>
+    /// Shared helpers of the core (also named vib.Utils in older code).
+    /// </summary>
+    public static partial class Utils
+    {
+        /// <summary>
+        /// Seconds to add to the local clock to get the server clock; stamps are made as
+        /// DateTime.UtcNow.AddSeconds(LocalClockOffset).
+        /// </summary>
+        public static double LocalClockOffset { get; set; }
+
+        /// <summary>
+        /// Turns a raw snapshot into PNG; the host that can decode images sets it.
+        /// </summary>
+        public static Action<Stream, Stream> ConvertToPngWorker;
+
+        public static void ConvertToPng(Stream src, Stream dst) => ConvertToPngWorker(src, dst);
+
+        /// <summary>
+        /// Separates the group from the name in "group" + GROUP_DELIMETER + "name" property keys.
+        /// </summary>
+        public const string GROUP_DELIMETER = "::";
+
+        public static readonly Encoding EncodingUTF8 = new UTF8Encoding(false);
+
+        public static string ProductVer => typeof(Utils).Assembly.GetName().Version.ToString();
+
+        /// <summary>
+        /// Major.minor.build of ProductVer.
+        /// </summary>
+        public static string ProductVerWeb => typeof(Utils).Assembly.GetName().Version.ToString(3);
+
+        public static string UserAgent => "Evvirel/" + ProductVerWeb + " (" + Environment.OSVersion + ")";
+
+        public static string TryGetDate(string format)
+        {
+            try
+            {
+                return DateTime.Now.ToString(format);
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Maps an exception to its result code; info is "text: message".
+        /// </summary>
+        public static ResultInfo parseException(Exception e, string text)
+        {
+            string info = string.IsNullOrEmpty(text) ? e.Message : text + ": " + e.Message;
+            Result res;
+            if (e is OperationCanceledException)
+                res = Result.UserCancel;
+            else if (e is UnauthorizedAccessException)
+                res = Result.AccessDenied;
+            else if (e is IOException)
+                res = Result.IOError;
+            else if (e is OutOfMemoryException)
+                res = Result.OutOfMemory;
+            else if (e is SQLiteException)
+                res = Result.SQLError;
+            else if (e is ArgumentException)
+                res = Result.WrongParameters;
+            else
+                res = Result.UnexpectedError;
+            return new ResultInfo(res, info, e);
+        }
+
+        /// <summary>
+        /// Two nulls are equal, one null is not; otherwise byte by byte.
+        /// </summary>
+        public static bool IsEquals(byte[] a, byte[] b)
+        {
+            if (a == null || b == null)
+                return a == null && b == null;
+            if (a.Length != b.Length)
+                return false;
+            for (int i = 0; i < a.Length; i++)
+                if (a[i] != b[i])
+                    return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Guid.Empty is stored as null rather than 16 zero bytes.
+        /// </summary>
+        public static byte[] toBytes(Guid guid)
+        {
+            return guid != Guid.Empty ? guid.ToByteArray() : null;
+        }
+
+        /// <summary>
+        /// Null or anything but 16 bytes reads back as Guid.Empty.
+        /// </summary>
+        public static Guid fromBytes(byte[] guid)
+        {
+            return guid == null || guid.Length != 16 ? Guid.Empty : new Guid(guid);
+        }
+
+        #region Files
+
+        /// <summary>
+        /// Creates the folder that will hold the file at filePath.
+        /// </summary>
+        public static void EnsureDirectory(this string filePath)
+        {
+            string dir = Path.GetDirectoryName(filePath);
+            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                Directory.CreateDirectory(dir);
+        }
+
+        /// <summary>
+        /// Forward slashes, no "./" segments, ".." resolved: ".thumb\\a/./b.png" gives ".thumb/a/b.png".
+        /// </summary>
+        public static string PathNormalise(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+                return path;
+            var parts = path.Replace('\\', '/').Split('/');
+            var res = new List<string>();
+            for (int i = 0; i < parts.Length; i++)
+            {
+                var p = parts[i];
+                if (p == "." || (p.Length == 0 && i > 0 && i < parts.Length - 1))
+                    continue;
+                if (p == ".." && res.Count > 0 && res[res.Count - 1] != "..")
+                    res.RemoveAt(res.Count - 1);
+                else
+                    res.Add(p);
+            }
+            return string.Join("/", res.ToArray());
+        }
+
+        /// <summary>
+        /// fullPath relative to basePath (which may end with a separator); when fullPath is not under
+        /// basePath, or either path is bad, fullPath comes back as it is.
+        /// </summary>
+        public static string SafeMakeRelativePath(string basePath, string fullPath)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(basePath) || string.IsNullOrEmpty(fullPath))
+                    return fullPath;
+                string b = Path.GetFullPath(basePath).Replace('\\', '/').TrimEnd('/') + "/";
+                string f = Path.GetFullPath(fullPath).Replace('\\', '/');
+                if (f.StartsWith(b, StringComparison.OrdinalIgnoreCase))
+                    return f.Substring(b.Length);
+                return fullPath;
+            }
+            catch (Exception)
+            {
+                return fullPath;
+            }
+        }
+
+        /// <summary>
+        /// Runs an IO action; IO errors become IOError (with retry, up to 5 tries 200 ms apart), others
+        /// UnexpectedError. name goes to the log.
+        /// </summary>
+        public static ResultInfo TryIO(Action action, string name, bool retry = false)
+        {
+            int attempts = retry ? 5 : 1;
+            for (int i = 1; ; i++)
+            {
+                try
+                {
+                    action();
+                    return ResultInfo.Ok;
+                }
+                catch (IOException e)
+                {
+                    if (i >= attempts)
+                    {
+                        Log.Write("{0}: IO error: {1}", name, e.Message);
+                        return new ResultInfo(Result.IOError, name, e);
+                    }
+                    Thread.Sleep(200);
+                }
+                catch (UnauthorizedAccessException e)
+                {
+                    Log.Write("{0}: access denied: {1}", name, e.Message);
+                    return new ResultInfo(Result.AccessDenied, name, e);
+                }
+                catch (Exception e)
+                {
+                    Log.Write("{0}: {1}", name, e.ToString());
+                    return new ResultInfo(Result.UnexpectedError, name, e);
+                }
+            }
+        }
+
+        public static string ChangeExtension(this string path, string extension) => Path.ChangeExtension(path, extension);
+
+        /// <summary>
+        /// Deletes the file if it is there; false (and a log line) when it can't be deleted.
+        /// </summary>
+        public static bool TryDeleteFile(string path)
+        {
+            try
+            {
+                if (File.Exists(path))
+                    File.Delete(path);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Write("TryDeleteFile '{0}': {1}", path, e.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A sheet or view name made usable as a file name: invalid path characters and / \ : . become '-'.
+        /// </summary>
+        public static string GetValidFileName(this string name)
+        {
+            var invalid = new List<char>(Path.GetInvalidPathChars());
+            invalid.AddRange("/\\:.");
+            int idx = 0;
+            while ((idx = name.IndexOfAny(invalid.ToArray(), idx)) >= 0)
+                name = name.Replace(name[idx], '-');
+            return name;
+        }
+
+        /// <summary>
+        /// Moves a file, making the target folder; basePath only shortens the paths in the log.
+        /// Returns false (and logs) when the move fails.
+        /// </summary>
+        public static bool TryMove(string from, string to, string basePath)
+        {
+            return TryMove(from, to, false, basePath);
+        }
+
+        public static bool TryMove(this string from, string to, bool overwrite, string basePath)
+        {
+            try
+            {
+                EnsureDirectory(to);
+                if (overwrite && File.Exists(to))
+                    File.Delete(to);
+                File.Move(from, to);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Write("TryMove '{0}' -> '{1}': {2}", SafeMakeRelativePath(basePath, from), SafeMakeRelativePath(basePath, to), e.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Copies the files of sourceDirName into destDirName (sub folders when recursive), overwriting.
+        /// Files in referenceFilesPathSkipMid are left out; files in referenceFilesPathSkipLast are copied
+        /// after all the others. progress gets the share of files copied and may cancel.
+        /// </summary>
+        public static ResultInfo DirectoryCopy(string sourceDirName, string destDirName, bool recursive,
+            ProgressAsyncInterface progress, ICollection<string> referenceFilesPathSkipLast, ICollection<string> referenceFilesPathSkipMid)
+        {
+            try
+            {
+                if (!Directory.Exists(sourceDirName))
+                    return new ResultInfo(Result.NotExists, sourceDirName);
+                var files = new List<string>(Directory.GetFiles(sourceDirName, "*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly));
+                var last = new List<string>();
+                var order = new List<string>();
+                foreach (var f in files)
+                {
+                    if (referenceFilesPathSkipMid != null && referenceFilesPathSkipMid.Contains(f))
+                        continue;
+                    if (referenceFilesPathSkipLast != null && referenceFilesPathSkipLast.Contains(f))
+                        last.Add(f);
+                    else
+                        order.Add(f);
+                }
+                order.AddRange(last);
+                string srcRoot = Path.GetFullPath(sourceDirName).TrimEnd('\\', '/');
+                Directory.CreateDirectory(destDirName);
+                for (int i = 0; i < order.Count; i++)
+                {
+                    if (progress != null && progress.isCancelRequest())
+                        return new ResultInfo(Result.UserCancel);
+                    string rel = Path.GetFullPath(order[i]).Substring(srcRoot.Length).TrimStart('\\', '/');
+                    string dst = Path.Combine(destDirName, rel);
+                    EnsureDirectory(dst);
+                    File.Copy(order[i], dst, true);
+                    progress?.set((float)(i + 1) / order.Count);
+                }
+                return ResultInfo.Ok;
+            }
+            catch (Exception e)
+            {
+                return parseException(e, "DirectoryCopy");
+            }
+        }
+
+        /// <summary>
+        /// The location of a file of the project: file_name is fileName (relative to folder), hash and
+        /// size are those of the local file (folder/fileName, or prefix when given: the full path of the
+        /// file when it is elsewhere). use_cloud sets the DEFLATE flag (packed for the cloud).
+        /// </summary>
+        public static ItemLocation LocalItemLocation(this string fileName, string folder, string prefix = null, bool use_cloud = true)
+        {
+            var item = new ItemLocation();
+            UpdateItemLocation(item, fileName, folder, use_cloud, true, prefix);
+            return item;
+        }
+
+        public static void UpdateItemLocation(ItemLocation item, string fileName, string folder, bool use_cloud, bool calc_hash, string prefix = null)
+        {
+            item.file_name = fileName == null ? null : fileName.Replace('\\', '/');
+            item.cloud_flags = use_cloud ? (int)ItemLocation.Flags.DEFLATE : 0;
+            string full = prefix ?? (folder == null ? fileName : Path.Combine(folder, fileName ?? ""));
+            if (!string.IsNullOrEmpty(full) && File.Exists(full))
+            {
+                item.size = new FileInfo(full).Length;
+                if (calc_hash)
+                    item.hash = Hash.file(full);
+            }
+        }
+
+        #endregion
+
+        #region Compression (zlib)
+
+        /// <summary>
+        /// zlib stream of data at level (-1: default level), positioned at 0.
+        /// </summary>
+        public static MemoryStream Compress(byte[] data, int level = -1)
+        {
+            var ms = new MemoryStream();
+            using (var ds = new DeflaterOutputStream(ms, new Deflater(level)) { IsStreamOwner = false })
+                ds.Write(data, 0, data.Length);
+            ms.Position = 0;
+            return ms;
+        }
+
+        public static byte[] Decompress(Stream input, byte[] buffer = null, ProgressAsyncInterface progress = null)
+        {
+            using (var ms = new MemoryStream())
+            {
+                Decompress2Stream(input, buffer, ms, progress);
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Unpacks a zlib (or, by its 1f 8b header, gzip) stream into output.
+        /// </summary>
+        public static void Decompress2Stream(Stream input, byte[] buffer, Stream output, ProgressAsyncInterface progress = null)
+        {
+            bool gzip = false;
+            if (input.CanSeek)
+            {
+                long pos = input.Position;
+                gzip = input.ReadByte() == 0x1f && input.ReadByte() == 0x8b;
+                input.Position = pos;
+            }
+            if (buffer == null || buffer.Length == 0)
+                buffer = new byte[1 << 16];
+            using (Stream zs = gzip ? (Stream)new GZipInputStream(input) { IsStreamOwner = false } : new InflaterInputStream(input) { IsStreamOwner = false })
+            {
+                int n;
+                while ((n = zs.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    output.Write(buffer, 0, n);
+                    if (progress != null && input.CanSeek && input.Length > 0)
+                        progress.set((float)input.Position / input.Length);
+                }
+            }
+        }
+
+        #endregion
+
+        #region Units and project location
+
+        /// <summary>
+        /// Feet in one unit: METERS gives 3.28084, FEET 1.
+        /// </summary>
+        public static double GetToFeetUnitsScale(Units units)
+        {
+            const double ftPerM = 1 / 0.3048;
+            switch (units)
+            {
+                case Units.METERS: return ftPerM;
+                case Units.CENTIMETERS: return ftPerM / 100;
+                case Units.MILLIMETERS: return ftPerM / 1000;
+                case Units.FEET: return 1;
+                case Units.INCHES: return 1.0 / 12;
+                case Units.YARDS: return 3;
+                case Units.KILOMETERS: return ftPerM * 1000;
+                case Units.MILES: return 5280;
+                case Units.MICROMETERS: return ftPerM / 1e6;
+                case Units.MILS: return 1.0 / 12000;
+                case Units.MICROINCHES: return 1.0 / 12e6;
+                default: return 1;
+            }
+        }
+
+        /// <summary>
+        /// Project coordinates to world (shared) ones as Revit places them: turn by Angle (radians) about
+        /// Z, then move by (EastWest, NorthSouth, Elevation). A null location changes nothing.
+        /// </summary>
+        public static void ConvertLocationToWorld(SProjectLocation location, ref Vector3d pos)
+        {
+            if (location == null) return;
+            pos = ConvertDirectionToWorld(location, pos, false);
+            pos = new Vector3d(pos.x + location.EastWest, pos.y + location.NorthSouth, pos.z + location.Elevation);
+        }
+
+        public static void ConvertLocationFromWorld(SProjectLocation location, ref Vector3d pos)
+        {
+            if (location == null) return;
+            pos = new Vector3d(pos.x - location.EastWest, pos.y - location.NorthSouth, pos.z - location.Elevation);
+            pos = ConvertDirectionToWorld(location, pos, true);
+        }
+
+        /// <summary>
+        /// Turns a direction by the location angle (by minus the angle when fromWorld); no move.
+        /// </summary>
+        public static Vector3d ConvertDirectionToWorld(SProjectLocation location, Vector3d dir, bool fromWorld)
+        {
+            if (location == null) return dir;
+            double a = fromWorld ? -location.Angle : location.Angle;
+            double c = Math.Cos(a), s = Math.Sin(a);
+            return new Vector3d(dir.x * c - dir.y * s, dir.x * s + dir.y * c, dir.z);
+        }
+
+        /// <summary>
+        /// Beyond this distance from the origin (feet, 100000 as the viewer's far-scene check) a scene or
+        /// mesh counts as far.
+        /// </summary>
+        public const double maxFarSceneDist = 100000;
+        public const double maxFarSceneDistSq = maxFarSceneDist * maxFarSceneDist;
+
+        /// <summary>
+        /// maxFarSceneDist squared in the scene units set by SetUnitScale (feet until then).
+        /// </summary>
+        public static double maxFarSceneDistScaledSquared { get; private set; } = maxFarSceneDistSq;
+
+        /// <summary>
+        /// scale: scene units per foot (SceneDescriptor.GetUnitScale), e.g. 0.3048 for metres.
+        /// </summary>
+        public static void SetUnitScale(double scale)
+        {
+            maxFarSceneDistScaledSquared = maxFarSceneDistSq * scale * scale;
+        }
+
+        /// <summary>
+        /// Maps model (internal) coordinates, in CAD axes, to those of the positioning: Origin leaves them,
+        /// ProjectBase puts the project base point at 0, SharedCoordinates and SurveyPoint place the model
+        /// by the survey point as ConvertLocationToWorld does (or by origin_transform when
+        /// apply_origin_transform is set). Other types give the identity.
+        /// </summary>
+        public static Transform_d GetModelAbsoluteLocation(ModelBasePoints basePoints, PositioningType type)
+        {
+            var t = Transform_d.CreateIdentity();
+            switch (type)
+            {
+                case PositioningType.SharedCoordinates:
+                case PositioningType.BySharedCoordinates:
+                case PositioningType.SurveyPoint:
+                    if (basePoints.apply_origin_transform && basePoints.origin_transform != null)
+                        return new Transform_d(basePoints.origin_transform);
+                    var orig = t.Orig;
+                    ConvertLocationToWorld(basePoints.survey_point, ref orig);
+                    t.Orig = orig;
+                    t.BasisX = ConvertDirectionToWorld(basePoints.survey_point, t.BasisX, false);
+                    t.BasisY = ConvertDirectionToWorld(basePoints.survey_point, t.BasisY, false);
+                    break;
+                case PositioningType.ProjectBase:
+                case PositioningType.Project_basePoint:
+                    t.Orig = -basePoints.project_base_point;
+                    break;
+            }
+            return t;
+        }
+
+        /// <summary>
+        /// The positionings of a model with base points (as Revit offers them): SharedCoordinates, Origin
+        /// and ProjectBase, each named after its type.
+        /// </summary>
+        public static IEnumerable<Positioning> GetAvailablePositionings(this ModelBasePoints basePoints)
+        {
+            var res = new List<Positioning>();
+            foreach (var type in new[] { PositioningType.SharedCoordinates, PositioningType.Origin, PositioningType.ProjectBase })
+                res.Add(new Positioning { Name = type.ToString(), Transform = GetModelAbsoluteLocation(basePoints, type) });
+            return res;
+        }
+
+        #endregion
+
+        public static class PointCloud
+        {
+            static readonly string[] recap = { ".rcp", ".rcs" };
+            static readonly string[] las = { ".las", ".laz" };
+
+            /// <summary>
+            /// 0: not a point cloud, 1: ReCap (.rcp, .rcs), 2: LAS (.las, .laz). Takes an extension or a path.
+            /// </summary>
+            public static int GetType(string pathOrExt)
+            {
+                if (string.IsNullOrEmpty(pathOrExt)) return 0;
+                string ext = Path.GetExtension(pathOrExt);
+                if (string.IsNullOrEmpty(ext)) ext = "." + pathOrExt.TrimStart('.');
+                ext = ext.ToLowerInvariant();
+                if (Array.IndexOf(recap, ext) >= 0) return 1;
+                if (Array.IndexOf(las, ext) >= 0) return 2;
+                return 0;
+            }
+
+            public static bool IsPointCloudExt(string pathOrExt)
+            {
+                return GetType(pathOrExt) != 0;
+            }
+
+            /// <summary>
+            /// The supported extensions, "*.rcp;*.rcs;*.las;*.laz".
+            /// </summary>
+            public static string GetTypes()
+            {
+                var all = new List<string>();
+                foreach (var e in recap) all.Add("*" + e);
+                foreach (var e in las) all.Add("*" + e);
+                return string.Join(";", all.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Logs how long a block took: "name: N ms" on Dispose (with startingLog also "name {" at the start
+        /// and the end line as "} name: N ms"). Lines are logged only when the time reaches the threshold (ms);
+        /// debugLog ones only with LogFlag.Debug. timedOut runs on Dispose, before the end line (it may set
+        /// ExtInfo, which is appended).
+        /// </summary>
+        public class LogStopwatch : IDisposable
+        {
+            readonly Stopwatch sw = Stopwatch.StartNew();
+            readonly string name;
+            readonly Action timedOut;
+            readonly bool startingLog;
+            readonly bool debugLog;
+            readonly int threshold_mS;
+            bool disposed;
+
+            public string ExtInfo { get; set; }
+
+            /// <summary>
+            /// Set by a catch in the timed block: the end line is then logged whatever the time, marked.
+            /// </summary>
+            public bool ExceptionWasThrown { get; set; }
+
+            public long ElapsedMilliseconds => sw.ElapsedMilliseconds;
+
+            public LogStopwatch(string name, Action timedOut = null, bool startingLog = false, bool debugLog = false, int time_measurement_threshold = 0)
+            {
+                this.name = name;
+                this.timedOut = timedOut;
+                this.startingLog = startingLog;
+                this.debugLog = debugLog;
+                this.threshold_mS = time_measurement_threshold;
+                if (startingLog && Enabled)
+                {
+                    Log.Write(name + " {");
+                    Log.PushIndent();
+                }
+            }
+
+            bool Enabled => !debugLog || GlobalConfig.HasLogFlags(GlobalConfig.LogFlag.Debug);
+
+            /// <summary>
+            /// Null while the log is off (using accepts null). subdivisionMs, when above 0, is the threshold;
+            /// returnIfMainThread is kept for the callers and changes nothing here.
+            /// </summary>
+            public static LogStopwatch New(string name, Action timedOut = null, bool startingLog = false, bool debugLog = false, int threshold_mS = 0, bool returnIfMainThread = true, int subdivisionMs = 0)
+            {
+                if (!Log.Enabled)
+                    return null;
+                return new LogStopwatch(name, timedOut, startingLog, debugLog, subdivisionMs > 0 ? subdivisionMs : threshold_mS);
+            }
+
+            public void Dispose()
+            {
+                if (disposed) return;
+                disposed = true;
+                sw.Stop();
+                timedOut?.Invoke();
+                if (!Enabled) return;
+                if (startingLog)
+                    Log.PopIndent();
+                if (sw.ElapsedMilliseconds < threshold_mS && !ExceptionWasThrown)
+                    return;
+                string text = (startingLog ? "} " : "") + name + ": " + sw.ElapsedMilliseconds + " ms";
+                if (!string.IsNullOrEmpty(ExtInfo))
+                    text += " " + ExtInfo;
+                if (ExceptionWasThrown)
+                    text += " (exception)";
+                Log.Write(text);
+            }
+        }
+
+        public static class GlobalConfig
+        {
+            [Flags]
+            public enum LogFlag : long
+            {
+                None = 0,
+                Content = 1L << 0,
+                PROGRESS = 1L << 1,
+                NodeSearch = 1L << 2,
+                Debug = 1L << 3,
+                Fbx = 1L << 4,
+                DisablePropExport = 1L << 5,
+                f_SINGLE_FILE = 1L << 6,
+                f_NO_PROPS = 1L << 7,
+                disable_NavisProperties = 1L << 8,
+                disable_NavisFragmentation = 1L << 9,
+                Skip_RVT_RPC = 1L << 10,
+                SketchupNoProps = 1L << 11,
+                SingleNWD = 1L << 12,
+                Scene = 1L << 13,
+                No_Props = 1L << 14,
+                NoProps = 1L << 15,
+                NWD_SaveAsOneScene = 1L << 16,
+                NVZ_SkipJson = 1L << 17,
+                NO_SPLIT_NWD_TO_SCENES = 1L << 18,
+                NO_PROPERTIES = 1L << 19,
+                MinorTrace = 1L << 20,
+                MORE_LOGS = 1L << 21,
+                Export_NWD_Scenes_Disable = 1L << 22,
+                DisableSplitToScenes = 1L << 23,
+                ClashIndex = 1L << 24,
+                ClashDetectLib = 1L << 25,
+                Blender = 1L << 26,
+            }
+
+            public static LogFlag LogFlags { get; set; }
+
+            public static bool HasLogFlags(LogFlag flags)
+            {
+                return (LogFlags & flags) != 0;
+            }
+
+            public static void ResetLogFlags()
+            {
+                LogFlags = LogFlag.None;
+            }
+
+            public static bool IsDoNotDisturbMode { get; set; }
+
+            public static bool ShowWarningInBrowser { get; set; }
+
+            /// <summary>
+            /// Tunable settings of the exporters.
+            /// </summary>
+            public class Settings
+            {
+                /// <summary>
+                /// Meshes with more faces are split (MeshData.SplitMesh).
+                /// </summary>
+                public int MaxMeshFaces { get; set; } = 1000000;
+
+                /// <summary>
+                /// Debug check: log an Evvirel id stored twice in a scene.
+                /// </summary>
+                public bool CheckUniqueEvvirelId { get; set; }
+            }
+
+            public static Settings SettingsInstance { get; } = new Settings();
+
+            static string workingFolder;
+
+            /// <summary>
+            /// Where projects, caches and logs live; by default LocalApplicationData/Evvirel.
+            /// </summary>
+            public static string WorkingFolder
+            {
+                get
+                {
+                    if (string.IsNullOrEmpty(workingFolder))
+                        workingFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evvirel");
+                    return workingFolder;
+                }
+                set { workingFolder = value; }
+            }
+
+            public static string GetWorkingFolder()
+            {
+                return WorkingFolder;
+            }
+
+            public static string WorkingFolderDBPath => Path.Combine(WorkingFolder, "working_folder.db");
+
+            static string deviceId;
+
+            /// <summary>
+            /// Id of this machine: made once and kept in WorkingFolder/.device_id.
+            /// </summary>
+            public static string DeviceId
+            {
+                get
+                {
+                    if (deviceId != null)
+                        return deviceId;
+                    string path = Path.Combine(WorkingFolder, ".device_id");
+                    if (File.Exists(path))
+                        deviceId = File.ReadAllText(path).Trim();
+                    if (string.IsNullOrEmpty(deviceId))
+                    {
+                        deviceId = Guid.NewGuid().ToString("N");
+                        EnsureDirectory(path);
+                        File.WriteAllText(path, deviceId);
+                    }
+                    return deviceId;
+                }
+            }
+
+            public static string GetDeviceId()
+            {
+                return DeviceId;
+            }
+
+            /// <summary>
+            /// WAL journal, so readers on other threads don't wait for the writer.
+            /// </summary>
+            public static void SQLite3SetJournalMode(SQLiteConnection dbc)
+            {
+                dbc.ExecuteScalar<string>("PRAGMA journal_mode=WAL");
+            }
+        }
+    }
+}

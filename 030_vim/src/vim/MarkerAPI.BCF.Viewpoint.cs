@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+using amazon.lib;
+using ICSharpCode.SharpZipLib.Core;
+
+namespace vim
+{
+	public partial class MarkerAPI
+	{
+		private static double bcf_M2Foot(double m)
+		{
+			return m / 0.3048;
+		}
+
+		/// <summary>
+		/// Reads one BCF viewpoint into m, the reverse of bcf_exportViewpointAsync: the camera, lines
+		/// and clipping planes go from metres and the exchange file's axes (X = -x, Y = -z, Z = y) back
+		/// to feet and world coordinates; the components go through the host (env) to visual
+		/// operations and a camera target; the snapshot is copied. Each field gets the time given.
+		/// </summary>
+		private ResultInfo bcf_importViewpoint(IEnvBCF env, SMarker m, DateTime time, Dictionary<string, bcf.VisualizationInfo> viewpoints, Dictionary<string, bcf.SnapShot> snapshots, bcf.ViewPoint view, bool first)
+		{
+			bcf.VisualizationInfo info = null;
+			bcf.SnapShot snap = null;
+			if (viewpoints != null && !string.IsNullOrEmpty(view.Viewpoint))
+				viewpoints.TryGetValue(view.Viewpoint, out info);
+			if (snapshots != null && !string.IsNullOrEmpty(view.Snapshot))
+				snapshots.TryGetValue(view.Snapshot, out snap);
+			if (info == null && snap == null)
+				return new ResultInfo(Result.NoChanges);
+
+			if (info != null)
+			{
+				SMarker.CameraTransform ct = null;
+				if (info.PerspectiveCamera != null)
+				{
+					var c = info.PerspectiveCamera;
+					ct = bcf_importCamera(SMarker.CameraTransform.CameraType.Perspective, c.CameraViewPoint, c.CameraDirection, c.CameraUpVector);
+					ct.fov = (float)c.FieldOfView;
+				}
+				else if (info.OrthogonalCamera != null)
+				{
+					var c = info.OrthogonalCamera;
+					ct = bcf_importCamera(SMarker.CameraTransform.CameraType.Orthogonal, c.CameraViewPoint, c.CameraDirection, c.CameraUpVector);
+					ct.viewToWorldScale = (float)bcf_M2Foot(c.ViewToWorldScale);
+				}
+
+				List<SMarker.Plane> sectioncuts = null;
+				if (info.ClippingPlanes != null && info.ClippingPlanes.Length > 0)
+				{
+					sectioncuts = new List<SMarker.Plane>(info.ClippingPlanes.Length);
+					foreach (var cp in info.ClippingPlanes)
+					{
+						if (cp.Location == null || cp.Direction == null)
+							continue;
+						// The exchange file's direction is the reverse of the plane normal (see the export).
+						var d = new bcf.Direction { X = cp.Direction.X, Y = cp.Direction.Y, Z = cp.Direction.Z }.Normalise();
+						var n = new Vector3 { x = (float)d.X, y = (float)-d.Z, z = (float)d.Y };
+						double px = -bcf_M2Foot(cp.Location.X), py = bcf_M2Foot(cp.Location.Z), pz = -bcf_M2Foot(cp.Location.Y);
+						double dist = -(n.x * px + n.y * py + n.z * pz);
+						sectioncuts.Add(new SMarker.Plane { normal = n, dist = (float)dist, exist_bind = true, normal_bind = n, dist_bind = dist });
+					}
+				}
+
+				List<SMarker.Line> lines = null;
+				if (info.Lines != null && info.Lines.Length > 0)
+				{
+					lines = new List<SMarker.Line>(info.Lines.Length);
+					foreach (var l in info.Lines)
+					{
+						if (l.StartPoint == null || l.EndPoint == null)
+							continue;
+						lines.Add(new SMarker.Line {
+							start = new Vector3 { x = (float)-bcf_M2Foot(l.StartPoint.X), y = (float)bcf_M2Foot(l.StartPoint.Z), z = (float)-bcf_M2Foot(l.StartPoint.Y) },
+							end = new Vector3 { x = (float)-bcf_M2Foot(l.EndPoint.X), y = (float)bcf_M2Foot(l.EndPoint.Z), z = (float)-bcf_M2Foot(l.EndPoint.Y) }
+						});
+					}
+				}
+
+				if (env != null)
+				{
+					if (info.Components != null)
+					{
+						var res = env.ImportVisual(info.Components);
+						if (!res.Result.IsOk)
+							return res.Result;
+						m.visual_operations = res.VisualOperations;
+						m.t_visual_operations = time;
+					}
+					if (ct != null)
+					{
+						// The host looks for the target in its scene with the camera and the cuts as
+						// the viewer shows them.
+						var bind = new BindTransform(project);
+						var marker_sectioncuts = new List<Marker.Plane>();
+						if (sectioncuts != null)
+							foreach (var p in sectioncuts)
+								marker_sectioncuts.Add(new Marker.Plane(true, bind, p));
+						var target = env.FindTarget(new Marker.CameraTransform(true, bind, ct), marker_sectioncuts);
+						if (target.Result.res == Result.UserCancel)
+							return target.Result;
+						if (target.Result.IsOk && target.Finded)
+						{
+							ct.target = target.target_world_coords;
+							ct.target_bind = target.target_world_coords.ToVector3d();
+							ct.exist_target = true;
+						}
+					}
+				}
+
+				if (ct != null)
+				{
+					m.camera = ct;
+					m._t_camera = time;
+				}
+				if (sectioncuts != null)
+				{
+					m.sectioncuts = sectioncuts;
+					m._t_sectioncuts = time;
+				}
+				if (lines != null)
+				{
+					m.lines = lines;
+					m.t_lines = time;
+				}
+			}
+
+			if (snap != null && snap.stream != null)
+			{
+				// Each viewpoint gets its own copy, as one snapshot file may be named by several.
+				var stream = new MindTouch.IO.ChunkedMemoryStream();
+				StreamUtils.Copy(snap.stream, stream, new byte[64 * 1024]);
+				snap.stream.Position = 0;
+				stream.Position = 0;
+				string ext = Path.GetExtension(view.Snapshot);
+				if (string.IsNullOrEmpty(ext)) ext = ".png";
+				m.snapshot = new SMarker.Snapshot { filename = Guid.NewGuid().ToString() + ext, data_original = stream };
+				m._t_snapshot = time;
+			}
+			return ResultInfo.Ok;
+		}
+
+		private static SMarker.CameraTransform bcf_importCamera(SMarker.CameraTransform.CameraType type, bcf.Point position, bcf.Direction direction, bcf.Direction up)
+		{
+			var d = new bcf.Direction { X = direction.X, Y = direction.Y, Z = direction.Z }.Normalise();
+			var u = new bcf.Direction { X = up.X, Y = up.Y, Z = up.Z }.Normalise();
+			var ct = new SMarker.CameraTransform { type = type, exist_bind = true };
+			ct.position_bind = new Vector3d { x = -bcf_M2Foot(position.X), y = bcf_M2Foot(position.Z), z = -bcf_M2Foot(position.Y) };
+			ct.forward_bind = new Vector3 { x = (float)-d.X, y = (float)d.Z, z = (float)-d.Y };
+			ct.up_bind = new Vector3 { x = (float)-u.X, y = (float)u.Z, z = (float)-u.Y };
+			// Without a 3D bind the stored world pose is the bind pose.
+			ct.position = ct.position_bind.ToVector3();
+			ct.forward = ct.forward_bind;
+			ct.up = ct.up_bind;
+			return ct;
+		}
+
+		/// <summary>
+		/// Copies the view of from (bind, camera, lines, visual operations, section cuts) and its
+		/// snapshot into to, with their times.
+		/// </summary>
+		private static void bcf_copyViewAndSnapshot(SMarker from, SMarker to)
+		{
+			to.bind3d = from.bind3d;
+			to._t_bind3d = from._t_bind3d;
+			to.camera = from.camera;
+			to._t_camera = from._t_camera;
+			to.lines = from.lines;
+			to.t_lines = from.t_lines;
+			to.visual_operations = from.visual_operations;
+			to.t_visual_operations = from.t_visual_operations;
+			to.sectioncuts = from.sectioncuts;
+			to._t_sectioncuts = from._t_sectioncuts;
+			to.snapshot = from.snapshot;
+			to._t_snapshot = from._t_snapshot;
+		}
+	}
+}

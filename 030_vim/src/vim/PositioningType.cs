@@ -1,0 +1,22 @@
+// New in the build: written from its callers (ExportParams, UnitTransform, SceneDescContent, HostApp).
+namespace vim
+{
+    /// <summary>
+    /// Where a model is placed from (stored as an int in ExportParams, UnitTransform and SceneDescContent;
+    /// SharedCoordinates, the default, is 0). Custom takes its name from positioning_name.
+    /// </summary>
+    public enum PositioningType
+    {
+        SharedCoordinates,
+        Origin,
+        ProjectBase,
+        SurveyPoint,
+        BasePoint,
+        SiteLocation,
+        UserOrigin,
+        Custom,
+        BySharedCoordinates,
+        Project_basePoint,
+        Project_origin,
+    }
+}

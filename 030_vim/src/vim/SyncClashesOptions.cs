@@ -1,0 +1,161 @@
+// New in the build: written from its callers (vim.SceneDescContent; 009 ClashesWindow).
+using System;
+using System.Collections.Generic;
+
+namespace vim
+{
+	/// <summary>
+	/// Options of syncing clash tests with issues, stored with the scene description.
+	/// </summary>
+	public class SyncClashesOptions
+	{
+		public bool MatchTestsByGUIDorName { get; set; }
+		public bool ClashBoxHeightAsLevel { get; set; }
+
+		public static SyncClashesOptions Deserialize(System.IO.Stream stream){ SyncClashesOptions instance = new SyncClashesOptions(); Deserialize(stream, instance); return instance; }
+		public static SyncClashesOptions DeserializeLengthDelimited(System.IO.Stream stream){ SyncClashesOptions instance = new SyncClashesOptions(); DeserializeLengthDelimited(stream, instance); return instance; }
+		public static SyncClashesOptions Deserialize(byte[] buffer){ SyncClashesOptions instance = new SyncClashesOptions(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
+		public static SyncClashesOptions Deserialize(System.IO.Stream stream, SyncClashesOptions instance)
+		{
+			while (true)
+			{
+				int keyByte = stream.ReadByte();
+				if (keyByte == -1)
+					break;
+				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
+				switch (key.Field)
+				{
+					case 1:
+						instance.MatchTestsByGUIDorName = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
+						continue;
+					case 2:
+						instance.ClashBoxHeightAsLevel = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
+						continue;
+					default:
+						if (key.Field == 0)
+							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
+						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
+						break;
+				}
+			}
+			return instance;
+		}
+		public static SyncClashesOptions DeserializeLengthDelimited(System.IO.Stream stream, SyncClashesOptions instance)
+		{
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			limit += stream.Position;
+			while (stream.Position < limit)
+			{
+				int keyByte = stream.ReadByte();
+				if (keyByte == -1)
+					throw new System.IO.EndOfStreamException();
+				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
+				switch (key.Field)
+				{
+					case 1:
+						instance.MatchTestsByGUIDorName = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
+						continue;
+					case 2:
+						instance.ClashBoxHeightAsLevel = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
+						continue;
+					default:
+						if (key.Field == 0)
+							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
+						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
+						break;
+				}
+			}
+			if (stream.Position != limit)
+				throw new System.InvalidOperationException("Read past max limit");
+			return instance;
+		}
+		public static void Serialize(System.IO.Stream stream, SyncClashesOptions instance)
+		{
+			stream.WriteByte(8);
+			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.MatchTestsByGUIDorName);
+			stream.WriteByte(16);
+			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.ClashBoxHeightAsLevel);
+		}
+		public static byte[] SerializeToBytes(SyncClashesOptions instance)
+		{
+			using (var ms = new System.IO.MemoryStream())
+			{
+				Serialize(ms, instance);
+				return ms.ToArray();
+			}
+		}
+	}
+
+	/// <summary>
+	/// Presets of syncing clash tests with issues, stored with the scene description.
+	/// </summary>
+	public class SyncClashesPresets
+	{
+		public bool KeyAsGuid { get; set; }
+
+		public static SyncClashesPresets Deserialize(System.IO.Stream stream){ SyncClashesPresets instance = new SyncClashesPresets(); Deserialize(stream, instance); return instance; }
+		public static SyncClashesPresets DeserializeLengthDelimited(System.IO.Stream stream){ SyncClashesPresets instance = new SyncClashesPresets(); DeserializeLengthDelimited(stream, instance); return instance; }
+		public static SyncClashesPresets Deserialize(byte[] buffer){ SyncClashesPresets instance = new SyncClashesPresets(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
+		public static SyncClashesPresets Deserialize(System.IO.Stream stream, SyncClashesPresets instance)
+		{
+			while (true)
+			{
+				int keyByte = stream.ReadByte();
+				if (keyByte == -1)
+					break;
+				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
+				switch (key.Field)
+				{
+					case 1:
+						instance.KeyAsGuid = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
+						continue;
+					default:
+						if (key.Field == 0)
+							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
+						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
+						break;
+				}
+			}
+			return instance;
+		}
+		public static SyncClashesPresets DeserializeLengthDelimited(System.IO.Stream stream, SyncClashesPresets instance)
+		{
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			limit += stream.Position;
+			while (stream.Position < limit)
+			{
+				int keyByte = stream.ReadByte();
+				if (keyByte == -1)
+					throw new System.IO.EndOfStreamException();
+				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
+				switch (key.Field)
+				{
+					case 1:
+						instance.KeyAsGuid = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
+						continue;
+					default:
+						if (key.Field == 0)
+							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
+						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
+						break;
+				}
+			}
+			if (stream.Position != limit)
+				throw new System.InvalidOperationException("Read past max limit");
+			return instance;
+		}
+		public static void Serialize(System.IO.Stream stream, SyncClashesPresets instance)
+		{
+			stream.WriteByte(8);
+			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.KeyAsGuid);
+		}
+		public static byte[] SerializeToBytes(SyncClashesPresets instance)
+		{
+			using (var ms = new System.IO.MemoryStream())
+			{
+				Serialize(ms, instance);
+				return ms.ToArray();
+			}
+		}
+	}
+}

@@ -1,0 +1,527 @@
+// Stand-in for the Unity engine (UnityEngine): Debug, Time, Application, Screen, PlayerPrefs, Resources,
+// SystemInfo, Cursor, QualitySettings, RenderSettings, JsonUtility, LayerMask and related enums.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Text;
+
+namespace UnityEngine
+{
+	public enum LogType
+	{
+		Error = 0,
+		Assert = 1,
+		Warning = 2,
+		Log = 3,
+		Exception = 4,
+	}
+
+	public enum StackTraceLogType
+	{
+		None = 0,
+		ScriptOnly = 1,
+		Full = 2,
+	}
+
+	public static class Debug
+	{
+		public static bool isDebugBuild => true;
+
+		public static void Log(object message) => Write(LogType.Log, message, null);
+		public static void Log(object message, Object context) => Write(LogType.Log, message, context);
+		public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
+		public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), context);
+		public static void LogWarning(object message) => Write(LogType.Warning, message, null);
+		public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
+		public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
+		public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), context);
+		public static void LogError(object message) => Write(LogType.Error, message, null);
+		public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
+		public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
+		public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args), context);
+		public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
+		public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
+		public static void Assert(bool condition)
+		{
+			if (!condition) Write(LogType.Assert, "Assertion failed", null);
+		}
+		public static void Assert(bool condition, object message)
+		{
+			if (!condition) Write(LogType.Assert, message, null);
+		}
+		public static void Break() { }
+		public static void DrawLine(Vector3 start, Vector3 end) { }
+		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
+		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
+		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
+		public static void DrawRay(Vector3 start, Vector3 dir) { }
+		public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
+		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
+
+		static readonly object writeLock = new object();
+
+		static void Write(LogType type, object message, Object context)
+		{
+			string text = message is Exception ex ? ex.GetType().FullName + ": " + ex.Message : message?.ToString() ?? "Null";
+			string stack = message is Exception ex2 ? ex2.StackTrace ?? "" : Application.GetStackTraceLogType(type) == StackTraceLogType.None ? "" : new StackTrace(2, true).ToString();
+			lock (writeLock)
+			{
+				var writer = type == LogType.Log ? Console.Out : Console.Error;
+				writer.WriteLine(type == LogType.Log ? text : type + ": " + text);
+				if (type == LogType.Exception && stack.Length > 0) writer.WriteLine(stack);
+			}
+			Application.RaiseLog(text, stack, type);
+		}
+	}
+
+	public static class Time
+	{
+		static readonly Stopwatch clock = new Stopwatch();
+		static float m_Time, m_DeltaTime, m_SmoothDeltaTime, m_UnscaledTime, m_UnscaledDeltaTime;
+		static int m_FrameCount;
+		internal static float m_FrameStartRealtime;
+
+		static Time() { clock.Start(); }
+
+		public static float time => m_Time;
+		public static float deltaTime => m_DeltaTime;
+		public static float smoothDeltaTime => m_SmoothDeltaTime;
+		public static float unscaledTime => m_UnscaledTime;
+		public static float unscaledDeltaTime => m_UnscaledDeltaTime;
+		public static float timeSinceLevelLoad => m_Time;
+		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+		public static int frameCount => m_FrameCount;
+		public static int renderedFrameCount => m_FrameCount;
+		public static float timeScale { get; set; } = 1f;
+		public static float fixedDeltaTime { get; set; } = 0.02f;
+		public static float maximumDeltaTime { get; set; } = 0.33333334f;
+
+		internal static void Begin() { m_FrameStartRealtime = realtimeSinceStartup; }
+
+		internal static void BeginFrame()
+		{
+			float now = realtimeSinceStartup;
+			float dt = m_FrameCount == 0 ? 0.02f : Math.Min(now - m_FrameStartRealtime, maximumDeltaTime);
+			m_FrameStartRealtime = now;
+			m_UnscaledDeltaTime = dt;
+			m_UnscaledTime += dt;
+			m_DeltaTime = dt * timeScale;
+			m_Time += m_DeltaTime;
+			m_SmoothDeltaTime = m_FrameCount == 0 ? m_DeltaTime : m_SmoothDeltaTime + (m_DeltaTime - m_SmoothDeltaTime) * 0.2f;
+			m_FrameCount++;
+		}
+
+	}
+
+	public enum RuntimePlatform
+	{
+		OSXEditor = 0,
+		OSXPlayer = 1,
+		WindowsPlayer = 2,
+		WindowsEditor = 7,
+		IPhonePlayer = 8,
+		Android = 11,
+		LinuxPlayer = 13,
+		LinuxEditor = 16,
+		WebGLPlayer = 17,
+	}
+
+	public enum SystemLanguage
+	{
+		Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese,
+		Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian,
+		Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish,
+		Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown, Hungarian = Hugarian,
+	}
+
+	public static class Application
+	{
+		public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+		static readonly Dictionary<LogType, StackTraceLogType> stackTraceTypes = new Dictionary<LogType, StackTraceLogType>();
+		static string m_DataPath;
+
+		public static event LogCallback logMessageReceived;
+		public static event LogCallback logMessageReceivedThreaded;
+		public static event Func<bool> wantsToQuit;
+		public static event Action quitting;
+		public static event Action<bool> focusChanged;
+
+		public static RuntimePlatform platform
+		{
+			get
+			{
+				switch (Environment.OSVersion.Platform)
+				{
+					case PlatformID.Unix: return Directory.Exists("/System/Library") ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+					case PlatformID.MacOSX: return RuntimePlatform.OSXPlayer;
+					default: return RuntimePlatform.WindowsPlayer;
+				}
+			}
+		}
+		public static bool isEditor => false;
+		public static bool isPlaying => true;
+		public static bool isFocused => true;
+		public static bool isMobilePlatform => false;
+		public static bool runInBackground { get; set; }
+		public static int targetFrameRate { get; set; } = -1;
+		public static string productName => "Viewer";
+		public static string companyName => "DefaultCompany";
+		public static string version => "1.0";
+		public static string unityVersion => "2019.4.0f1";
+		public static string identifier => "com." + companyName + "." + productName;
+		public static SystemLanguage systemLanguage
+		{
+			get
+			{
+				var name = CultureInfo.CurrentUICulture.EnglishName.Split(' ')[0];
+				return Enum.TryParse(name, out SystemLanguage l) ? l : SystemLanguage.English;
+			}
+		}
+
+		// <folder of the program>/Viewer_Data, as the player lays out its data folder beside the executable.
+		public static string dataPath
+		{
+			get
+			{
+				if (m_DataPath == null)
+					m_DataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, productName + "_Data").Replace('\\', '/');
+				return m_DataPath;
+			}
+		}
+		public static string streamingAssetsPath => dataPath + "/StreamingAssets";
+		public static string persistentDataPath
+		{
+			get
+			{
+				var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", companyName, productName).Replace('\\', '/');
+				Directory.CreateDirectory(path);
+				return path;
+			}
+		}
+		public static string temporaryCachePath
+		{
+			get
+			{
+				var path = Path.Combine(Path.GetTempPath(), companyName, productName).Replace('\\', '/');
+				Directory.CreateDirectory(path);
+				return path;
+			}
+		}
+
+		public static void Quit() => Quit(0);
+		public static void Quit(int exitCode) { StandIn.Player.RequestQuit(); }
+		public static void OpenURL(string url) { Debug.Log("Application.OpenURL: " + url); }
+
+		public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { stackTraceTypes[logType] = stackTraceType; }
+		public static StackTraceLogType GetStackTraceLogType(LogType logType) => stackTraceTypes.TryGetValue(logType, out var t) ? t : StackTraceLogType.ScriptOnly;
+
+		internal static void RaiseLog(string condition, string stackTrace, LogType type)
+		{
+			logMessageReceived?.Invoke(condition, stackTrace, type);
+			logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+		}
+		internal static bool CallWantsToQuit()
+		{
+			if (wantsToQuit == null) return true;
+			foreach (Func<bool> f in wantsToQuit.GetInvocationList())
+				if (!f()) return false;
+			return true;
+		}
+		internal static void CallQuitting() => quitting?.Invoke();
+		internal static void CallFocusChanged(bool focus) => focusChanged?.Invoke(focus);
+	}
+
+	public enum FullScreenMode
+	{
+		ExclusiveFullScreen = 0,
+		FullScreenWindow = 1,
+		MaximizedWindow = 2,
+		Windowed = 3,
+	}
+
+	public struct Resolution
+	{
+		public int width { get; set; }
+		public int height { get; set; }
+		public int refreshRate { get; set; }
+		public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
+	}
+
+	public static class Screen
+	{
+		static int m_Width = 1024, m_Height = 768;
+
+		public static int width => m_Width;
+		public static int height => m_Height;
+		public static float dpi => 96f;
+		public static bool fullScreen { get; set; }
+		public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+		public static Resolution currentResolution => new Resolution { width = m_Width, height = m_Height, refreshRate = 60 };
+		public static Resolution[] resolutions => new[] { currentResolution };
+		public static Rect safeArea => new Rect(0f, 0f, m_Width, m_Height);
+		public static int sleepTimeout { get; set; }
+
+		public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
+		public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
+		{
+			m_Width = width;
+			m_Height = height;
+			fullScreenMode = fullscreenMode;
+			fullScreen = fullscreenMode != FullScreenMode.Windowed;
+		}
+	}
+
+	// Keeps values in <persistentDataPath>/PlayerPrefs.txt, one "type key value" line each (escaped).
+	public static class PlayerPrefs
+	{
+		static Dictionary<string, object> values;
+
+		static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt");
+
+		static Dictionary<string, object> Values
+		{
+			get
+			{
+				if (values != null) return values;
+				values = new Dictionary<string, object>();
+				if (!File.Exists(FilePath)) return values;
+				foreach (var line in File.ReadAllLines(FilePath, Encoding.UTF8))
+				{
+					var parts = line.Split('\t');
+					if (parts.Length != 3) continue;
+					var key = Unescape(parts[1]);
+					switch (parts[0])
+					{
+						case "i": values[key] = int.Parse(parts[2], CultureInfo.InvariantCulture); break;
+						case "f": values[key] = float.Parse(parts[2], CultureInfo.InvariantCulture); break;
+						case "s": values[key] = Unescape(parts[2]); break;
+					}
+				}
+				return values;
+			}
+		}
+
+		static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r");
+		static string Unescape(string s)
+		{
+			var sb = new StringBuilder(s.Length);
+			for (int i = 0; i < s.Length; i++)
+			{
+				if (s[i] == '\\' && i + 1 < s.Length)
+				{
+					char c = s[++i];
+					sb.Append(c == 't' ? '\t' : c == 'n' ? '\n' : c == 'r' ? '\r' : c);
+				}
+				else sb.Append(s[i]);
+			}
+			return sb.ToString();
+		}
+
+		public static void SetInt(string key, int value) => Values[key] = value;
+		public static void SetFloat(string key, float value) => Values[key] = value;
+		public static void SetString(string key, string value) => Values[key] = value ?? "";
+		public static int GetInt(string key) => GetInt(key, 0);
+		public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
+		public static float GetFloat(string key) => GetFloat(key, 0f);
+		public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
+		public static string GetString(string key) => GetString(key, "");
+		public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
+		public static bool HasKey(string key) => Values.ContainsKey(key);
+		public static void DeleteKey(string key) => Values.Remove(key);
+		public static void DeleteAll() => Values.Clear();
+
+		public static void Save()
+		{
+			var sb = new StringBuilder();
+			foreach (var pair in Values)
+			{
+				string type = pair.Value is int ? "i" : pair.Value is float ? "f" : "s";
+				string value = pair.Value is float f ? f.ToString("R", CultureInfo.InvariantCulture)
+					: pair.Value is int i ? i.ToString(CultureInfo.InvariantCulture) : Escape((string)pair.Value);
+				sb.Append(type).Append('\t').Append(Escape(pair.Key)).Append('\t').Append(value).Append('\n');
+			}
+			File.WriteAllText(FilePath, sb.ToString(), new UTF8Encoding(false));
+		}
+
+		static PlayerPrefs()
+		{
+			Application.quitting += Save;
+		}
+	}
+
+	// No asset database exists here: a load finds nothing, as the engine does for a path that is not in Resources.
+	public static class Resources
+	{
+		public static Object Load(string path) => Load(path, typeof(Object));
+		public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+		public static Object Load(string path, Type systemTypeInstance)
+		{
+			Debug.LogWarning("Resources.Load: no asset at '" + path + "' (" + systemTypeInstance.Name + ")");
+			return null;
+		}
+		public static T[] LoadAll<T>(string path) where T : Object => new T[0];
+		public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { asset = Load(path, typeof(T)) };
+		public static void UnloadAsset(Object assetToUnload) { }
+		public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
+	}
+
+	public class ResourceRequest : AsyncOperation
+	{
+		public Object asset { get; internal set; }
+	}
+
+	public static class SystemInfo
+	{
+		public static int maxTextureSize => 16384;
+		public static int graphicsMemorySize => 1024;
+		public static string graphicsDeviceName => "Null Device";
+		public static string graphicsDeviceVersion => "NULL 1.0 [1.0]";
+		public static int graphicsShaderLevel => 50;
+		public static int systemMemorySize
+		{
+			get
+			{
+				// MB of physical memory, from /proc/meminfo where the system has it
+				if (File.Exists("/proc/meminfo"))
+					foreach (var line in File.ReadAllLines("/proc/meminfo"))
+						if (line.StartsWith("MemTotal:"))
+							return (int)(long.Parse(line.Substring(9).Trim().Split(' ')[0], CultureInfo.InvariantCulture) / 1024);
+				return 0;
+			}
+		}
+		public static bool supportsGyroscope => false;
+		public static string processorType => Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? (Environment.Is64BitProcess ? "x86_64" : "x86");
+		public static int processorCount => Environment.ProcessorCount;
+		public static string operatingSystem => Environment.OSVersion.ToString();
+		public static string deviceModel => Environment.MachineName;
+		public static string deviceName => Environment.MachineName;
+		public static string deviceUniqueIdentifier
+		{
+			get
+			{
+				using (var sha = System.Security.Cryptography.SHA1.Create())
+				{
+					var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName + Environment.UserName));
+					return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+				}
+			}
+		}
+	}
+
+	public enum CursorMode
+	{
+		Auto = 0,
+		ForceSoftware = 1,
+	}
+
+	public enum CursorLockMode
+	{
+		None = 0,
+		Locked = 1,
+		Confined = 2,
+	}
+
+	public static class Cursor
+	{
+		public static bool visible { get; set; } = true;
+		public static CursorLockMode lockState { get; set; }
+		public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
+	}
+
+	public static class QualitySettings
+	{
+		static int level = 3;
+		public static int antiAliasing { get; set; }
+		public static float shadowDistance { get; set; } = 150f;
+		public static int vSyncCount { get; set; } = 1;
+		public static string[] names => new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
+		public static int GetQualityLevel() => level;
+		public static void SetQualityLevel(int index) { level = index; }
+		public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = index; }
+	}
+
+	public static class RenderSettings
+	{
+		public static Material skybox { get; set; }
+		public static Color fogColor { get; set; }
+		public static bool fog { get; set; }
+		public static float ambientIntensity { get; set; } = 1f;
+		public static Color ambientLight { get; set; }
+		public static Rendering.AmbientMode ambientMode { get; set; }
+	}
+
+	// Writes the fields the engine serialises: public fields and [SerializeField] ones, no properties.
+	public static class JsonUtility
+	{
+		sealed class FieldsOnly : Newtonsoft.Json.Serialization.DefaultContractResolver
+		{
+			protected override List<System.Reflection.MemberInfo> GetSerializableMembers(Type objectType)
+			{
+				var list = new List<System.Reflection.MemberInfo>();
+				for (var t = objectType; t != null && t != typeof(object); t = t.BaseType)
+					foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+						if ((f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && !f.IsDefined(typeof(NonSerializedAttribute), true) && !f.IsInitOnly)
+							list.Add(f);
+				return list;
+			}
+			protected override Newtonsoft.Json.Serialization.JsonProperty CreateProperty(System.Reflection.MemberInfo member, Newtonsoft.Json.MemberSerialization memberSerialization)
+			{
+				var p = base.CreateProperty(member, memberSerialization);
+				p.Readable = true;
+				p.Writable = true;
+				return p;
+			}
+		}
+
+		static readonly Newtonsoft.Json.JsonSerializerSettings settings = new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new FieldsOnly() };
+
+		public static string ToJson(object obj) => ToJson(obj, false);
+		public static string ToJson(object obj, bool prettyPrint) =>
+			obj == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(obj, prettyPrint ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None, settings);
+		public static T FromJson<T>(string json) => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json, settings);
+		public static object FromJson(string json, Type type) => Newtonsoft.Json.JsonConvert.DeserializeObject(json, type, settings);
+		public static void FromJsonOverwrite(string json, object objectToOverwrite) => Newtonsoft.Json.JsonConvert.PopulateObject(json, objectToOverwrite, settings);
+	}
+
+	public struct LayerMask
+	{
+		int m_Mask;
+		static readonly string[] layerNames = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+
+		public int value { get => m_Mask; set => m_Mask = value; }
+
+		public static implicit operator int(LayerMask mask) => mask.m_Mask;
+		public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+
+		public static string LayerToName(int layer) => layer >= 0 && layer < layerNames.Length ? layerNames[layer] : "";
+		public static int NameToLayer(string layerName)
+		{
+			for (int i = 0; i < layerNames.Length; i++)
+				if (layerNames[i].Length > 0 && layerNames[i] == layerName) return i;
+			return -1;
+		}
+		public static int GetMask(params string[] layerNames)
+		{
+			int mask = 0;
+			foreach (var n in layerNames)
+			{
+				int l = NameToLayer(n);
+				if (l >= 0) mask |= 1 << l;
+			}
+			return mask;
+		}
+	}
+
+	public class Display
+	{
+		public static Display[] displays => new[] { main };
+		public static Display main { get; } = new Display();
+		public int renderingWidth => Screen.width;
+		public int renderingHeight => Screen.height;
+		public int systemWidth => Screen.width;
+		public int systemHeight => Screen.height;
+	}
+}
