@@ -5,7 +5,7 @@ using System.IO;
 using vim;
 using SilentOrbit.ProtocolBuffers;
 
-namespace vimexp
+namespace vim
 {
     /// <summary>
     /// Protobuf message of nine floats; the key bytes 13 through 77 are fields 1 to 9 with wire

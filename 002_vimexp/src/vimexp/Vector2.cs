@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 
-namespace vimexp
+namespace vim
 {
     /// <summary>
     /// 2D float vector that shares the Vector3 tags for x and y (13, 21); a serialized Vector3 read

@@ -2,13 +2,13 @@ using System;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 
-namespace vimexp
+namespace vim
 {
     /// <summary>
     /// Single-precision vector; the tags are field number times 8 plus wire type 5 (32-bit): 13, 21
     /// and 29 are fields 1 to 3.
     /// </summary>
-    public struct Vector3
+    public partial struct Vector3
     {
         /// <summary>
         /// Mutable static fields; changing them changes the value for everyone.

@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using SilentOrbit.ProtocolBuffers;
+using sPermanentLinkIdNamed = Evvirel.Clashes.SPermanentLinkIdNamed;
 namespace vim
 {
 	public struct SGridModels
