@@ -95,7 +95,7 @@ namespace vim {
       var reader = new BinaryReader(stream);
       instance.format = Format.UNCOMPRESSED;
       instance.hash = 0UL;
-      long limit = stream.Position + (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+      long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
       while(true)
       {
         if (stream.Position >= limit)
