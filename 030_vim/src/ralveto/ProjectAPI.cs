@@ -630,7 +630,6 @@ namespace ralveto
 
         #region Restore Revision From Main Branch To Viewer Branch
 
-#if LEGACY_LAYOUT // TEMP: not yet ported to the current database layout
         public ResultInfo RestoreRevision(int rev_number)
         {
             ralveto.db.ProjectRev cur = _currentProjectRev;
@@ -655,86 +654,41 @@ namespace ralveto
                 {
                     string sql = String.Format("SELECT t.* FROM main.{0} as t " +
                         "WHERE t.project_revision_id IN " +   // last_revision_id in the right revision
-                            "(SELECT id FROM main.{1} WHERE number = {2} AND branch_type = main) " +   //last_revision_id in the right revision
+                            "(SELECT id FROM main.{1} WHERE number = {2} AND branch_type = ?) " +   //last_revision_id in the right revision
 
                         "AND id NOT IN (" +                     // prev original row should not exist now,
                             "SELECT id FROM main.{0} as t WHERE " +     // TABLE
                             "t.project_revision_id IN " +   // creation revision in right one projrect_viewer
-                            "(SELECT id FROM main.{1} WHERE number = {2} AND branch_type = viewer) " +(t == "unit_properties" ? "AND t.type = 222" : "") +  // REV_TABLE, rev_number
+                            "(SELECT id FROM main.{1} WHERE number = {2} AND branch_type = ?) " +(t == "unit_properties" ? "AND t.type = 222" : "") +  // REV_TABLE, rev_number
 
                         ") AND t.project_revision_id IN " +   //last_revision_id in the right revision
-                             "(SELECT id FROM main.{1} WHERE number <= {2} AND branch_type = main) " +   //last_revision_id less then rev
+                             "(SELECT id FROM main.{1} WHERE number <= {2} AND branch_type = ?) " +   //last_revision_id less then rev
 
                             "AND t.project_revision_id IN (SELECT MAX(project_revision_id) FROM main.{0} as s WHERE " +
                                 "t.id == s.id AND " +
                                 "project_revision_id IN " +   //last_revision_id in the right revision
-                            "(SELECT id FROM main.{1} WHERE number <= {2} AND branch_type = main))" +   //last_revision_id less then rev
-
-                        "AND t.type NOT IN (variables_delete) ", // keep variable prototypes
+                            "(SELECT id FROM main.{1} WHERE number <= {2} AND branch_type = ?))",   //last_revision_id less then rev
                t, Schema.RevisionTable, rev_number);
 
                     // REPLACE overwrites any current row with the same key. GROUP BY t.id keeps
                     // one row per id.
                     string sql_insert = "REPLACE INTO main." + t + " " + sql + " GROUP BY t.id";
-                    dbc.Execute(sql_insert);
+                    dbc.Execute(sql_insert, db.ProjectBranchType.main, db.ProjectBranchType.viewer, db.ProjectBranchType.main, db.ProjectBranchType.main);
                 }
                 #endregion
 
                 // remove tables, setting react to either current_revision_id or last_revision_id
                 // the update function is OnDataCurrentRevChanged
-                SetParam(db.ProjectParamType.last_revision_id, rev.id);
+                ParamSet(db.ProjectParamType.last_revision_id, rev.id);
                 db.ProjectRev viewer_revision = dbc.Table<db.ProjectRev>().FirstOrDefault(row => row.branch_type == db.ProjectBranchType.viewer);
                 if (viewer_revision != null)
                     dbc.Delete(viewer_revision);
-                clearCachedHashValues();
-
-                // viewpoint resources that are modified in these tables are claimed from the last_revision_id table
-                docUpdateSqlResources();
-
-                string sqlDocList = String.Format("SELECT " + db.Document.DefaultColumns + " FROM main.{0} as t " +
-                   "WHERE t.created_project_revision_id IN " +   // last_revision_id in the right revision
-                       "(SELECT id FROM main.{1} WHERE number <= {2} AND branch_type = viewer) " +   //last_revision_id in the right revision
-
-                       "AND id NOT IN (" +                     // prev original row should not exist now,
-                           "SELECT id FROM main.{0} as t WHERE " +     // TABLE
-                           "t.created_project_revision_id IN " +   // creation revision in right one projrect_viewer
-                           "(SELECT id FROM main.{1} WHERE number <= {2} " +  // REVTABLE, rev_number
-                               "AND branch_type = main " +
-                               "AND id !=  " +    //last_revision_id in the right revision
-                                   "(SELECT last_revision_id FROM main.project_params))) " +
-
-                       "AND t.created_project_revision_id IN " +   //last_revision_id in the right revision
-                            "(SELECT id FROM main.{1} WHERE number <= {2} AND branch_type = viewer) " +   //last_revision_id less then rev
-
-                       "AND t.created_project_revision_id IN (SELECT MAX(created_project_revision_id) FROM main.{0} as s WHERE " +
-                           "t.id == s.id AND " +
-                           "created_project_revision_id IN " +   //last_revision_id in the right revision
-                           "(SELECT id FROM main.{1} WHERE number <= {2} AND branch_type = viewer)) " +   //last_revision_id less then rev
-                        " ORDER BY t.parent_id",
-
-                    db.DocumentTable.Table<db.Document>(), Schema.RevisionTable, rev_number);
-
-                // add viewpoints, claiming from the last_revision_id again use the deepest resources from the last accessable revision
-                var currentDocList = ralveto.db.Document.Query(dbc, sqlDocList);
-                for (int i = 0; i < currentDocList.Count; i++)
-                {
-                    ralveto.db.Document cur_node = currentDocList[i];
-                    // The row is written once before its deepest_id is computed, then written
-                    // again with the result.
-                    dbc.Update(cur_node);
-
-                    // get the deepest id following parent pointers, must be enough integrity...
-                    var sqldeep = $"SELECT max(deepest_id) FROM main.{db.DocumentTable.Table<db.Document>()} WHERE parent_id == " + cur_node.id.ToString();
-
-                    // The child query returns 0 when no child has a deepest_id. That 0 is stored
-                    // as null.
-                    int n = dbc.ExecuteScalar<int>(sqldeep);
-                    cur_node.deepest_id = n == 0 ? (int?)null : n;
-                    dbc.Update(cur_node);
-                }
+                // The deleted viewer is dropped from memory too, so the new viewer below is based on
+                // the revision read from last_revision_id.
+                _currentProjectRev = null;
 
                 // Documents created by main revisions beyond the restored number are removed.
-                dbc.Execute($"DELETE FROM main.{db.DocumentTable.Table<db.Document>()} WHERE created_project_revision_id > (SELECT id FROM main.{Schema.RevisionTable} WHERE number <= {rev_number}) AND created_project_revision_id IN (SELECT id FROM main.{Schema.RevisionTable} WHERE branch_type = main)");
+                dbc.Execute($"DELETE FROM main.{dbc.GetMapping<db.Document>().TableName} WHERE created_project_revision_id > (SELECT max(id) FROM main.{Schema.RevisionTable} WHERE number <= {rev_number} AND branch_type = ?) AND created_project_revision_id IN (SELECT id FROM main.{Schema.RevisionTable} WHERE branch_type = ?)", db.ProjectBranchType.main, db.ProjectBranchType.main);
 
                 // create viewer revision
                 CreateRevisionBranch(db.ProjectBranchType.viewer);
@@ -757,13 +711,12 @@ namespace ralveto
                 });
 
                 // create revision slice
-                revisionSliceRestore(dbc);
+                revisionSliceCreate(dbc, _currentProjectRev);
 
                 return ResultInfo.Ok;
             });
             return res;
         }
-#endif
 
         #endregion
     }
