@@ -2,8 +2,9 @@ using S=SilentOrbit.ProtocolBuffers;
 using System;
 using System.IO;
 using System.Text;
+using vim;
 /// Each material descriptor will have its own unique identifier, name and author.
-namespace cytatec
+namespace vimexp
 {
 	/// <summary>
 	/// A material description with an id, a name, an author, colours, scalar surface parameters,
@@ -676,7 +677,7 @@ namespace cytatec
 			// can be written before it.
 			using (var ms = new MemoryStream())
 			{
-				cytatec.Guid.Serialize(ms, instance.id);
+				vimexp.Guid.Serialize(ms, instance.id);
 				uint len = (uint)ms.Length;
 				S.ProtocolParser.WriteUInt32(stream, len);
 				// GetBuffer may return more bytes than were written, so the copy is limited to
@@ -726,7 +727,7 @@ namespace cytatec
 			stream.WriteByte(98);
 			using (var ms = new MemoryStream())
 			{
-				cytatec.Guid.Serialize(ms, instance.diffuse_map_id);
+				vimexp.Guid.Serialize(ms, instance.diffuse_map_id);
 				uint len = (uint)ms.Length;
 				S.ProtocolParser.WriteUInt32(stream, len);
 				stream.Write(ms.GetBuffer(), 0, (int)len);
@@ -734,7 +735,7 @@ namespace cytatec
 			stream.WriteByte(106);
 			using (var ms = new MemoryStream())
 			{
-				cytatec.Guid.Serialize(ms, instance.bump_map_id);
+				vimexp.Guid.Serialize(ms, instance.bump_map_id);
 				uint len = (uint)ms.Length;
 				S.ProtocolParser.WriteUInt32(stream, len);
 				stream.Write(ms.GetBuffer(), 0, (int)len);
@@ -742,7 +743,7 @@ namespace cytatec
 			stream.WriteByte(114);
 			using (var ms = new MemoryStream())
 			{
-				cytatec.Guid.Serialize(ms, instance.specular_map_id);
+				vimexp.Guid.Serialize(ms, instance.specular_map_id);
 				uint len = (uint)ms.Length;
 				S.ProtocolParser.WriteUInt32(stream, len);
 				stream.Write(ms.GetBuffer(), 0, (int)len);

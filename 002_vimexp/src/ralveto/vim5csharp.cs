@@ -14,7 +14,7 @@ namespace ralveto {
 		string imageOptionsFilePath;
 		public PlansExporter(vimexp.Project prj)
 		{
-			project = prj; imageOptionsFilePath=Path.Combine(prj.CurrentBranchFolderPath(), Project.MakePath(Project.FileType.ImageOptions));
+			project = prj; imageOptionsFilePath=Path.Combine(prj.CurrentBranchFolderPath(), Project.MakePath(Project.FileType.Sheets, ""));
 		}
 		public abstract string SheetCategoryName{get;}
 		public abstract string SheetExt{get;protected set;}
@@ -106,7 +106,7 @@ namespace ralveto {
 		/// </summary>
 		static bool rowMajor;
 
-		public static Matrix4 Create(this Matrix4 m, vimexp.Matrix3x3 m3, vimexp.Vector3d position, float scale = 1f)
+		public static Matrix4 Create(this Matrix4 m, vim.Matrix3x3 m3, vimexp.Vector3d position, float scale = 1f)
 		{
 			if(rowMajor)
 			{
@@ -160,9 +160,9 @@ namespace ralveto {
 			return m;
 		}
 
-		public static void @get(this Matrix4 m, out vimexp.Matrix3x3 m3, out vimexp.Vector3d position)
+		public static void @get(this Matrix4 m, out vim.Matrix3x3 m3, out vimexp.Vector3d position)
 		{
-			m3 = default(vimexp.Matrix3x3);
+			m3 = default(vim.Matrix3x3);
 			if(rowMajor)
 			{
 				// Values are narrowed from double to float, so precision can be lost on a round

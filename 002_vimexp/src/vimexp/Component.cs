@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
+using vim;
 namespace vimexp
 {
 	/// <summary>

@@ -6,7 +6,6 @@ using System.Linq;
 using ralveto;
 using ralveto.db;
 using vim;
-using vim.lib;
 
 namespace vimexp
 {
@@ -41,7 +40,7 @@ namespace vimexp
 			storage.AddAttribute(itemId, EntityAttributes.EvvirelSceneIdAttrib, evvirelSceneId);
 			storage.AddAttribute(itemId, EntityAttributes.EvvirelIdAttrib, evvirelId);
 			storage.AddAttribute(itemId, EntityAttributes.EvvirelSceneNodeDataAttrib, node);
-			storage.AddAttribute(itemId, EntityAttributes.EvvirelNodeTypeAttrib, (long)EntityAttributes.EvvirelNodeType.Model);
+			storage.AddAttribute(itemId, EntityAttributes.EvvirelNodeTypeAttrib, (long)HierarchyNodeType.Model);
 
 			storage.AddAttribute(itemId, EntityAttributes.EvvirelExportTimeStampAttrib, exportTimeTicks);
 			storage.AddAttribute(itemId, EntityAttributes.EvvirelExportAuthorAttrib, exportAuthor);
@@ -99,15 +98,15 @@ namespace vimexp
 			storage.AddAttribute(entityId, EntityAttributes.EvvirelExportTimeStampAttrib, exportTime.Ticks);
 			storage.AddAttribute(entityId, EntityAttributes.EvvirelExportAuthorAttrib, exportAuthor);
 			storage.AddAttribute(entityId, EntityAttributes.EvvirelSceneNodeDataAttrib, new VimedTreeNode());
-			storage.AddAttribute(entityId, EntityAttributes.EvvirelNodeTypeAttrib, (long)EntityAttributes.EvvirelNodeType.Model);
+			storage.AddAttribute(entityId, EntityAttributes.EvvirelNodeTypeAttrib, (long)HierarchyNodeType.Model);
 			storage.AddAttribute(entityId, EntityAttributes.EvvirelIdAttrib, evvirelId);
-			storage.AddAttribute(entityId, EntityAttributes.EvvirelExportVersionAttrib, Utils.ProductVerWeb);
+			storage.AddAttribute(entityId, EntityAttributes.EvvirelExportVersionAttrib, ralveto.Utils.ProductVerWeb);
 		}
 
 		protected void AddNativeProperty(int item_id,
 			string category_name, string category_display_name,
 			string key, string keyDisplayName,
-			string s_value, AttribBase.ValueType valueType = AttribBase.ValueType.STRING)
+			string s_value, AttribBase.ValueType valueType = AttribBase.ValueType.DisplayString)
 		{
 			// TempAttrib is a shared object from storage; every field is overwritten before each
 			// use so no value carries over from the last property.
@@ -143,7 +142,7 @@ namespace vimexp
 
 			p.name = null;
 			p.display_name = propertyName;
-			p.value_type = (int)AttribBase.ValueType.STRING;
+			p.value_type = (int)AttribBase.ValueType.DisplayString;
 
 			storage.AddAttribute(item_id, p, propertyValue);
 		}

@@ -12,10 +12,9 @@ using LocResources;
 using SQLite;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using vimexp;
-using vimexp.EntityStorageHelpers;
 
 namespace vimexp
 {
@@ -322,7 +321,7 @@ namespace vimexp
         public static EntityStorage CreateInDirectory(string directory)
         {
             // A random name, so several stores can sit in one directory without clashing.
-            string filename = Path.ChangeExtension(Guid.NewGuid().ToString("N"), FileExtension); //<- Generate PropertyDbFileName (random GUID)!!!
+            string filename = Path.ChangeExtension(System.Guid.NewGuid().ToString("N"), FileExtension); //<- Generate PropertyDbFileName (random GUID)!!!
             return EntityStorage.Create(Path.Combine(directory, filename));
         }
 
@@ -1795,7 +1794,7 @@ namespace vimexp
             private readonly EntityStorage _storage;
             private readonly EavDescCache _eavDescCache = new EavDescCache();
 
-            private SQLiteConnection.CommandProxy _copyCommand;
+            private CommandProxy _copyCommand;
 
             public readonly CacheDropAction CacheDropActionInstance;
 
@@ -1857,12 +1856,12 @@ namespace vimexp
             /// <summary>
             /// Built once, when first used, since the path and id attributes have to exist by then.
             /// </summary>
-            private static SQLiteConnection.CommandProxy CreateCommand(EntityStorage storage)
+            private static CommandProxy CreateCommand(EntityStorage storage)
             {
                 int pathAttribId = storage.FindAttribByInternalValues(EntityAttributes.EntityPathAttrib).id;
                 int evvirelIdAttribId = storage.FindAttribByInternalValues(EntityAttributes.EvvirelIdAttrib).id;
 
-                return new SQLiteConnection.CommandProxy(storage.dbc
+                return new CommandProxy(storage.dbc
                     , "INSERT INTO EntityAttribValue "
                         + "SELECT NULL id, ? entity_id, attrib_id, value_id FROM EntityAttribValue "
                         + $"WHERE id >= ? AND attrib_id NOT IN ({pathAttribId}, {evvirelIdAttribId})"
@@ -1910,7 +1909,7 @@ namespace vimexp
             if (guidText.Length == 45)
             {
                 // Only checks the prefix. A malformed prefix throws FormatException.
-                new Guid(guidText.Substring(0, 36));
+                new System.Guid(guidText.Substring(0, 36));
                 int elementId = int.Parse(guidText.Substring(37), NumberStyles.AllowHexSpecifier);
                 int lastPart = int.Parse(guidText.Substring(28, 8), NumberStyles.AllowHexSpecifier) ^ elementId;
                 guidText = guidText.Substring(0, 28) + lastPart.ToString("x8");
@@ -1921,7 +1920,7 @@ namespace vimexp
             {
                 ifcGuid = guidText;
             }
-            else if (Guid.TryParse(guidText, out Guid parsedGuid))
+            else if (System.Guid.TryParse(guidText, out System.Guid parsedGuid))
             {
                 ifcGuid = IfcGuid.ToIfcGuid(parsedGuid);
             }
@@ -1965,23 +1964,23 @@ namespace vimexp
         {
             var disc = (SViewPoint.ViewDiscipline)discipline;
 
-            if(disc.HasFlag(SViewPoint.ViewDiscipline.Arch))
+            if(disc.HasFlag(SViewPoint.ViewDiscipline.Architectural))
             {
                 yield return EntityAttributes.EvvirelDisciplineArchAttrib;
             }
-            if (disc.HasFlag(SViewPoint.ViewDiscipline.Struct) )
+            if (disc.HasFlag(SViewPoint.ViewDiscipline.Structural) )
             {
                 yield return EntityAttributes.EvvirelDisciplineStructAttrib;
             }
-            if (disc.HasFlag(SViewPoint.ViewDiscipline.Mech))
+            if (disc.HasFlag(SViewPoint.ViewDiscipline.Mechanical))
             {
                 yield return EntityAttributes.EvvirelDisciplineMechAttrib;
             }
-            if (disc.HasFlag(SViewPoint.ViewDiscipline.Elec))
+            if (disc.HasFlag(SViewPoint.ViewDiscipline.Electrical))
             {
                 yield return EntityAttributes.EvvirelDisciplineElecAttrib;
             }
-            if (disc.HasFlag(SViewPoint.ViewDiscipline.Pipes))
+            if (disc.HasFlag(SViewPoint.ViewDiscipline.Plumbing))
             {
                 yield return EntityAttributes.EvvirelDisciplinePipesAttrib;
             }

@@ -2,6 +2,7 @@ using SilentOrbit.ProtocolBuffers;
 using System.IO;
 using System.Text;
 using global::System;
+using vim;
 namespace vimexp
 {
     /// <summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using SilentOrbit.ProtocolBuffers;
+using vim;
 
 namespace vimexp
 {

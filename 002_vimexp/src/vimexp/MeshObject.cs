@@ -15,7 +15,7 @@ namespace vimexp
 
         public vimexp.Vector3d position;
 
-        public vimexp.Vector3 scale;
+        public vim.Vector3 scale;
 
         public System.Collections.Generic.List<vimexp.Guid> components;
 
@@ -110,7 +110,7 @@ namespace vimexp
                         vimexp.Vector3d.DeserializeLengthDelimited(stream, ref instance.position);
                         continue;
                     case 42:
-                        vimexp.Vector3.DeserializeLengthDelimited(stream, ref instance.scale);
+                        vim.Vector3.DeserializeLengthDelimited(stream, ref instance.scale);
                         continue;
                         case 50:
                         // Each field 6 record adds one Guid, so duplicates stay as separate
@@ -174,7 +174,7 @@ namespace vimexp
                         vimexp.Vector3d.DeserializeLengthDelimited(stream, ref instance.position);
                         continue;
                                         case 42:
-                        vimexp.Vector3.DeserializeLengthDelimited(stream, ref instance.scale);
+                        vim.Vector3.DeserializeLengthDelimited(stream, ref instance.scale);
                         continue;
                         case 50:
                         instance.components.Add(vimexp.Guid.DeserializeLengthDelimited(stream));
@@ -232,7 +232,7 @@ namespace vimexp
                         vimexp.Vector3d.DeserializeLengthDelimited(stream, ref instance.position);
                         continue;
                                         case 42:
-                        vimexp.Vector3.DeserializeLengthDelimited(stream, ref instance.scale);
+                        vim.Vector3.DeserializeLengthDelimited(stream, ref instance.scale);
                         continue;
                         case 50:
                         instance.components.Add(vimexp.Guid.DeserializeLengthDelimited(stream));
@@ -274,7 +274,7 @@ namespace vimexp
             
             stream.WriteByte(34); using (var ms = new global::System.IO.MemoryStream()){ vimexp.Vector3d.Serialize(ms, instance.position); uint _size_position = (uint)ms.Length; global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, _size_position); stream.Write(ms.GetBuffer(), 0, (int)_size_position);  }
             
-            stream.WriteByte(42); using (var ms = new global::System.IO.MemoryStream()){ vimexp.Vector3.Serialize(ms, instance.scale); uint _size_scale = (uint)ms.Length; global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, _size_scale); stream.Write(ms.GetBuffer(), 0, (int)_size_scale);  }
+            stream.WriteByte(42); using (var ms = new global::System.IO.MemoryStream()){ vim.Vector3.Serialize(ms, instance.scale); uint _size_scale = (uint)ms.Length; global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, _size_scale); stream.Write(ms.GetBuffer(), 0, (int)_size_scale);  }
             
             if (instance.components != null)
             {

@@ -6,7 +6,6 @@ using amazon.lib;
 using ralveto.db;
 using static ralveto.Utils;
 using vim;
-using vlod;
 
 namespace vimexp
 {
@@ -20,7 +19,7 @@ namespace vimexp
 		{
 			// A GUID in "N" format gives a 32-hex-digit name with no dashes, so files created in
 			// the same directory never collide.
-			var storage_file_name = Guid.NewGuid().ToString("N");
+			var storage_file_name = System.Guid.NewGuid().ToString("N");
 			var filename = Path.ChangeExtension(storage_file_name, FileExtension);
 			return Create(Path.Combine(directory, filename));
 		}

@@ -57,9 +57,9 @@ namespace vimexp
         private readonly Dictionary<Guid, int> m_textures = new Dictionary<Guid, int>();
         private readonly Dictionary<Guid, int> m_meshes = new Dictionary<Guid, int>();
 
-        public BoundingBoxXYZ bbox;
+        public vim.BoundingBoxXYZ bbox;
         public List<Vector3d> boxPoints = new List<Vector3d>();
-        BoundingBoxXYZ tmp = new BoundingBoxXYZ();
+        vim.BoundingBoxXYZ tmp = new vim.BoundingBoxXYZ();
 
         public virtual string SceneName => "unnamed scene";
         ResultInfo? closedRes;
@@ -70,7 +70,7 @@ namespace vimexp
         protected Scene(Project.SceneStorageDesc sc, bool usePosList = false)
         {
             Node = sc.node;
-            bbox = new BoundingBoxXYZ();
+            bbox = new vim.BoundingBoxXYZ();
             m_saver = sc.MeshStorage;
             EntityStorage = sc.EntityStorage;
             NodeDataStorage = sc.NodeDataStorage;
@@ -131,11 +131,11 @@ namespace vimexp
         /// boxPoints, trimming points far from their running centroid until the scene is small
         /// enough or too many points would be lost.
         /// </summary>
-        private BoundingBoxXYZ checkFarBox(BoundingBoxXYZ bbox)
+        private vim.BoundingBoxXYZ checkFarBox(vim.BoundingBoxXYZ bbox)
         {
             if (Utils.CheckBBox(bbox))
                 return bbox;
-            var res = new BoundingBoxXYZ();
+            var res = new vim.BoundingBoxXYZ();
             using (var stopwatch = new ralveto.Utils.LogStopwatch($"removing far box points", null, false, false, 10))
             {
                 double lastSceneSize = 0;
@@ -151,7 +151,7 @@ namespace vimexp
                 do
                 {
                     var newcenter = default(Vector3d);
-                    res = new BoundingBoxXYZ();
+                    res = new vim.BoundingBoxXYZ();
                     // The limit is 0.7 of the previous squared extent and is compared against
                     // squared distances from the centroid, so both sides stay squared.
                     double dist = lastSceneSize * 0.7;
@@ -261,9 +261,9 @@ namespace vimexp
         /// mirrored or rotated transform still gives min below max. An invalid box yields an empty
         /// one.
         /// </summary>
-        BoundingBoxXYZ transformBox(BoundingBoxXYZ box, Transform_d transform)
+        vim.BoundingBoxXYZ transformBox(vim.BoundingBoxXYZ box, Transform_d transform)
         {
-            var newbox = new BoundingBoxXYZ();
+            var newbox = new vim.BoundingBoxXYZ();
             if (box.IsValid)
             {
                 var newCenter = transform.TransformPoint(box.GetCenter());
@@ -464,6 +464,12 @@ namespace vimexp
             int nodeDataId = NodeDataStorage.AddNodeDataAndInstance(entityIdx, nodeData, nodeId);
             if (instanceHashCode != 0)
                 _nodeDataIdByInstanceHash[instanceHashCode] = nodeDataId;
+        }
+
+        // A hierarchy node without geometry (ElementInfo's level, category, family and type nodes).
+        public void AddNodeData(int instanceHashCode, int entityIdx)
+        {
+            AddNodeData(instanceHashCode, entityIdx, new NodeData());
         }
 
         public bool StartCategory(string categoryName, int categoryId, EntityPath path, out int entityId)

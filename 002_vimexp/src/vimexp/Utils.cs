@@ -192,10 +192,10 @@ namespace vimexp
         /// Returns false only when both the center and the extent lie beyond the far scene
         /// distance; the isBig flag makes the warning log once per box.
         /// </summary>
-        public static bool CheckBBox(BoundingBoxXYZ bbox) {
-            Vector3d vc = bbox.GetCenter();
+        public static bool CheckBBox(vim.BoundingBoxXYZ bbox) {
+            vim.Vector3d vc = bbox.GetCenter();
             if (vc.LenghtSq() > ralveto.Utils.maxFarSceneDistScaledSquared) {
-                Vector3d vr = bbox.GetExtent();
+                vim.Vector3d vr = bbox.GetExtent();
                 if (vr.LenghtSq() > ralveto.Utils.maxFarSceneDistScaledSquared) {
                     if (!bbox.isBig) {
                         bbox.isBig = true;
@@ -212,15 +212,15 @@ namespace vimexp
         /// Without a box the camera sits at the origin looking along +z; the position is divided by
         /// unitScale after framing.
         /// </summary>
-        public static CameraTransform5 CameraTransformFromSceneBox(BoundingBoxXYZ scene_bbox, double unitScale) {
-	        Vector3d position = new Vector3d();  //!< Camera position in world units
+        public static CameraTransform5 CameraTransformFromSceneBox(vim.BoundingBoxXYZ scene_bbox, double unitScale) {
+	        vim.Vector3d position = new vim.Vector3d();  //!< Camera position in world units
 	        Vector3 forward = new Vector3() { x = 0, y = 0, z = 1 };   //!< The direction the camera is facing
 
             if (scene_bbox != null) {
                 var extent = scene_bbox.GetExtent();
                 // A near-zero extent would normalise to NaN, so a unit x direction is used
                 // instead.
-                if (extent.LenghtSq() < 1e-8) extent = new Vector3d() { x = 1, y = 0, z = 0 };
+                if (extent.LenghtSq() < 1e-8) extent = new vim.Vector3d() { x = 1, y = 0, z = 0 };
                 else extent = extent.Normalise();
 
                 // The view direction is the normalised extent with z flipped.
@@ -229,7 +229,7 @@ namespace vimexp
                 forward = Vector3.FromNative(extent);
                 position = scene_bbox.GetCenter();
                 if (!checkCameraPos(ref position, extent, scene_bbox)) position = scene_bbox.maxPt;
-                position = Vector3d.FromNative(position) / unitScale;
+                position = vim.Vector3d.FromNative(position) / unitScale;
             }
 
 	        return new CameraTransform5() {
@@ -238,7 +238,7 @@ namespace vimexp
 		        up = new Vector3() { x = 0, y = 1, z = 0 },
 		        viewToWorldScale = 1,
 		        fov = 60,
-                type = CameraTransform5.CameraType.Orthographic
+                type = CameraTransform5.CameraType.Orthogonal
 	        };
         }
         /// <summary>
@@ -246,7 +246,7 @@ namespace vimexp
         /// view; for an extent of length 10 the distance is 10 / tan(30°) ≈ 17.32. Returns false
         /// for an empty box.
         /// </summary>
-        static bool checkCameraPos(ref Vector3d v, Vector3d dir, BoundingBoxXYZ box) {
+        static bool checkCameraPos(ref vim.Vector3d v, vim.Vector3d dir, vim.BoundingBoxXYZ box) {
             double bl = box.GetExtent().Lengh();
             if (bl == 0) return false;
             double angl = Math.PI * 2 / 360;

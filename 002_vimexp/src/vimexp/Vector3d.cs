@@ -71,6 +71,40 @@ namespace vimexp
             return result;
         }
 
+        public static Vector3d operator +(Vector3d left, Vector3d right)
+        {
+            return new Vector3d(left.x + right.x, left.y + right.y, left.z + right.z);
+        }
+
+        public static Vector3d operator *(Vector3d v, double s)
+        {
+            return new Vector3d(v.x * s, v.y * s, v.z * s);
+        }
+
+        public void Set(double _x, double _y, double _z)
+        {
+            set(_x, _y, _z);
+        }
+
+        public double LenghtSq()
+        {
+            return LenghtSquared;
+        }
+
+        public double Lengh()
+        {
+            return Math.Sqrt(LenghtSquared);
+        }
+
+        /// <summary>
+        /// Unit vector in the same direction; a zero vector gives NaN components.
+        /// </summary>
+        public Vector3d Normalise()
+        {
+            double l = Lengh();
+            return new Vector3d(x / l, y / l, z / l);
+        }
+
         public double Dot(Vector3d v)
         {
             return v.x * x + v.y * y + v.z * z;

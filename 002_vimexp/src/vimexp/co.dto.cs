@@ -1,4 +1,3 @@
-using vim5;
 using System;
 using System.Collections.Generic;
 using System.Linq;

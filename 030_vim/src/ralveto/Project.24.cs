@@ -605,6 +605,15 @@ namespace ralveto
 			}
 		}
 
+		/// <summary>
+		/// Stores a sheet an exporter collected (vimexp.Project.SaveViewpointsAndSheets): the path, the
+		/// sheet body with its source file (sheetPath), thumbnail and, when present, meta file.
+		/// </summary>
+		public ResultInfo AddSheet(vim.SSheetImport sSheetImport, List<string> path, string sheetPath, string thumbPath, string metaPath)
+		{
+			return try_transaction_commit(dbc => new SheetImporter { project = this, sSheetImport = sSheetImport, path = path, sourceFilePath = sheetPath, thumbPath = thumbPath, metaPath = metaPath }.Import(dbc));
+		}
+
 		private sealed class SheetImporter
 		{
 			public Project project;

@@ -61,6 +61,15 @@ namespace ralveto
         }
 
         /// <summary>
+        /// A duration for the log, as hours:minutes:seconds.milliseconds.
+        /// </summary>
+        public static string MillisecToString(long ms)
+        {
+            var ts = TimeSpan.FromMilliseconds(ms);
+            return string.Format("{0}:{1:00}:{2:00}.{3:000}", (long)ts.TotalHours, ts.Minutes, ts.Seconds, ts.Milliseconds);
+        }
+
+        /// <summary>
         /// Maps an exception to its result code; info is "text: message".
         /// </summary>
         public static ResultInfo parseException(Exception e, string text)
@@ -680,9 +689,75 @@ namespace ralveto
                 /// Debug check: log an Evvirel id stored twice in a scene.
                 /// </summary>
                 public bool CheckUniqueEvvirelId { get; set; }
+
+                /// <summary>
+                /// Path of the Procore REST API; empty means "rest/v1.0".
+                /// </summary>
+                public string ProcoreApiVer { get; set; }
+
+                /// <summary>
+                /// Tries of one storage request; 0 keeps the caller's own number.
+                /// </summary>
+                public int NumAttemps { get; set; }
+
+                public int NumUploadAttemps { get; set; } = 3;
+
+                /// <summary>
+                /// Most files uploaded at once by one commit.
+                /// </summary>
+                public int MaxUploadTasks { get; set; } = 4;
+
+                /// <summary>
+                /// HTTP connections to the storage; the S3 client takes half of them.
+                /// </summary>
+                public int ConnectionLimit { get; set; } = 8;
             }
 
             public static Settings SettingsInstance { get; } = new Settings();
+
+            public static int GetNumAttemps(int defaultValue)
+            {
+                return SettingsInstance.NumAttemps > 0 ? SettingsInstance.NumAttemps : defaultValue;
+            }
+
+            public static int GetNumUploadAttemps()
+            {
+                return SettingsInstance.NumUploadAttemps;
+            }
+
+            public static int GetMaxUploadTasks()
+            {
+                return SettingsInstance.MaxUploadTasks;
+            }
+
+            public static int GetConnectionLimit()
+            {
+                return SettingsInstance.ConnectionLimit;
+            }
+
+            /// <summary>
+            /// Which servers the programs use: the release ones (Default), the stage ones (Devel,
+            /// Stage: bucket vimprojects_stage) or the Procore sandbox (STAGIN_PROCORE).
+            /// </summary>
+            public enum Mode
+            {
+                Default,
+                Devel,
+                Stage,
+                STAGIN_PROCORE,
+            }
+
+            static Mode settingsMode;
+
+            public static Mode GetSettingsMode()
+            {
+                return settingsMode;
+            }
+
+            public static void SetSettingsMode(Mode mode)
+            {
+                settingsMode = mode;
+            }
 
             static string workingFolder;
 

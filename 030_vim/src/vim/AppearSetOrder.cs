@@ -69,6 +69,11 @@ namespace vim
 			}
 		}
 
+		public string ToBase64String()
+		{
+			return Convert.ToBase64String(SerializeToBytes(this));
+		}
+
 		/// <summary>
 		/// Returns null for null or empty input and for any decode or parse error, after logging it.
 		/// </summary>

@@ -7,5 +7,13 @@ namespace vim
 	public partial class SSheetImport : SSheet
 	{
 		public string OwningFilename { get; set; }
+
+		/// <summary>
+		/// The folder the sheet is filed under: the owning file's name without extension, else defaultName.
+		/// </summary>
+		public string GetFolderName(string defaultName)
+		{
+			return !string.IsNullOrEmpty(OwningFilename) ? System.IO.Path.GetFileNameWithoutExtension(OwningFilename) : defaultName;
+		}
 	}
 }

@@ -11,5 +11,9 @@ namespace vim
 		public string name { get; set; }
 		public string owningSourceId { get; set; }
 		public int itemPosition { get; set; }
+		/// <summary>
+		/// Folder levels under the source folder (vimexp.Project puts the name after them).
+		/// </summary>
+		public System.Collections.Generic.List<string> path { get; set; }
 	}
 }

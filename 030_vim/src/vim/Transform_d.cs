@@ -242,10 +242,13 @@ namespace vim
         }
 
         /// <summary>
-        /// Applies rel first, then parent: parent.TransformPoint(rel.TransformPoint(p)).
+        /// Applies rel first, then parent: parent.TransformPoint(rel.TransformPoint(p)). A null parent
+        /// (no parent, or no positioning in vimexp.Project) counts as the identity.
         /// </summary>
         public static Transform_d RelToAbs(Transform_d parent, Transform_d rel)
         {
+            if (parent == null)
+                return new Transform_d(rel);
             return new Transform_d
             {
                 BasisX = parent.TransformVector(rel.BasisX),

@@ -11,6 +11,10 @@ using Guid = vimexp.Guid;
 
 namespace vim.Vimexp2
 {
+	using SceneDef = vimexp.SceneDef;
+	using SurfaceDef = vimexp.SurfaceDef;
+	using Vector3d = vimexp.Vector3d;
+	using BoundingBoxXYZ = vimexp.BoundingBoxXYZ;
 	public partial class vMesh: IVIMEXP_Object
 	{
 		public VIMEXP_TYPE VIMEXP_object_type => VIMEXP_TYPE.MESH;
@@ -121,7 +125,7 @@ namespace vim.Vimexp2
 
 			foreach (var s in data.surfaces)
 			{
-				if (s.type != SurfaceDef.SurfaceType.Triangles)
+				if (s.type != SurfaceDef.SurfaceType.ST_Regular)
 					continue;
 				// Face numbering restarts from the faces already emitted by earlier surfaces, so
 				// surfaces end up packed back to back.
@@ -408,6 +412,8 @@ namespace vim.Vimexp2
 
 		public virtual bool Close(bool createTinned) { return true; }
 		public virtual bool Close() { return Close(false); }
+		// Fills this part of a split mesh from the exporter's source; a host mesh class overrides it. The base has no source, so it fills nothing.
+		protected virtual bool FillSplittedMesh(object meshSource, MeshSplitInfo msi, bool render_appearance, bool async) { return false; }
 		public bool IsClosed => numPointsAfterClose != 0;
 
 		private int numPointsAfterClose = 0;
@@ -578,7 +584,7 @@ namespace vim.Vimexp2
 					var message = String.Format("Mesh.Save: Indexes.Count * 3({0}) > face_count({1})", Indexes.Count * 3, fCount);
 					if (Log.WarningOnce(5, message))
 					{
-						Log.WriteError(message);
+						Log.WriteError(message, null);
 					}
 
 					Indexes.RemoveRange(fCount * 3, Indexes.Count - fCount * 3);
@@ -586,19 +592,19 @@ namespace vim.Vimexp2
 
 				byte[] pad = null;
 
-				ralveto.Utils.WriteListUint(Indexes, writer, pad);
+				Utils.WriteListUint(Indexes, writer, pad);
 
-				ralveto.Utils.WriteListDoubleToFloat(Positions, writer, pad);
-				ralveto.Utils.WriteListDoubleToFloat(Colors, writer);
+				Utils.WriteListDoubleToFloat(Positions, writer, pad);
+				Utils.WriteListDoubleToFloat(Colors, writer);
 
 				if (uvStorage != null)
 					uvStorage.WriteData(writer);
 				else
-					ralveto.Utils.WriteListDoubleToFloat(UV0, writer);
-				ralveto.Utils.WriteListDoubleToFloat(UV1, writer);
+					Utils.WriteListDoubleToFloat(UV0, writer);
+				Utils.WriteListDoubleToFloat(UV1, writer);
 
-				ralveto.Utils.WriteListDoubleToFloat(Normals, writer);
-				ralveto.Utils.WriteListDoubleToFloat(Tangents, writer);
+				Utils.WriteListDoubleToFloat(Normals, writer);
+				Utils.WriteListDoubleToFloat(Tangents, writer);
 
 				// The bbox is computed before positions are released, because ensureBBox cannot
 				// rebuild it once they are gone.

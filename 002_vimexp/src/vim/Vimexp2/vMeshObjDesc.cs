@@ -8,6 +8,7 @@ using ralveto;
 using Guid = vimexp.Guid;
 namespace vim.Vimexp2
 {
+	using SceneDef = vimexp.SceneDef;
 	/// <summary>
 	/// Holds the object descriptor. It writes no binary data, it only registers itself in the
 	/// scene.

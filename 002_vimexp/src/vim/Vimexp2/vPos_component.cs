@@ -8,6 +8,7 @@ namespace vim.Vimexp2
     using ralveto;
     using vimexp;
     using Guid = vimexp.Guid;
+    using Matrix3x3d = vimexp.Matrix3x3d;
 
     /// <summary>
     /// Position component: holds a rotation, position and scale plus a parent link, and adds its

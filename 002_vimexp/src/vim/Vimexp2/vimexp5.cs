@@ -9,6 +9,8 @@ using Guid = System.Guid;
 
 namespace vim.Vimexp2
 {
+    using SceneDef = vimexp.SceneDef;
+    using GridDef = vimexp.GridDef;
     /// <summary>
     /// Point light component; on save its Component record joins the scene description's component
     /// list and no bytes are written to the stream here.

@@ -6,6 +6,7 @@ using vimexp;
 
 namespace vim.Vimexp2
 {
+    using Vector3d = vimexp.Vector3d;
     internal static class Utils
     {
         public static void WriteGuide(System.Guid guid, BinaryWriter writer)

@@ -15,6 +15,9 @@ namespace ralveto.db
         import,
         unstable,
         cloud,
+        // 031: incoming revisions of an update until every step is done; a branch while its final commit runs
+        COMMITED_AS_OLD,
+        CURRENT_ARCHIVED,
         Main = main,
         VIEWER = viewer,
     }
@@ -54,6 +57,7 @@ namespace ralveto.db
         cad_part_scene_texs_pvrtc,
         cad_part_scene_texs_hires,
         cad_part_scene_texs_dxt_hires,
+        COMPUTABLE_DATA,
         SIZE
     }
 

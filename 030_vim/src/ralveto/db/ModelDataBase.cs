@@ -289,10 +289,20 @@ namespace ralveto.db {
         public string grid_system_name { get; set; }
 
         [SerializedToBytes(typeof(LevelGridData), "SerializeGridsProperty", "DeserializeGridsProperty")]
+        [Ignore]
         public vim.GridDefCollection grids { get; set; }        
 
         [SerializedToBytes(typeof(LevelGridData), "SerializeLevelsProperty", "DeserializeLevelProperty")]
+        [Ignore]
         public vim.LevelDefCollection levels { get; set; }
+
+        // The sqlite-net package knows no SerializedToBytes: these byte columns, named as the two
+        // properties, go through the methods the attributes name.
+        [Column("grids")]
+        public byte[] grids_bytes { get => SerializeGridsProperty(this); set => DeserializeGridsProperty(this, value); }
+
+        [Column("levels")]
+        public byte[] levels_bytes { get => SerializeLevelsProperty(this); set => DeserializeLevelProperty(this, value); }
 
         static byte[] SerializeGridsProperty(LevelGridData data) {
             if (data.grids != null) {

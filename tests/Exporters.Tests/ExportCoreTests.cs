@@ -1,0 +1,306 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SQLite;
+using Xunit;
+
+namespace Exporters.Tests
+{
+    // The job every exporter and importer runs through vimexp: OpenProject -> CreateScenePart -> fill a
+    // vimexp.Scene -> Scene.Close -> Project.Close, then the written scene part is read back.
+    public class ExportCoreTests : IDisposable
+    {
+        readonly string workingFolder;
+        readonly string oldWorkingFolder;
+
+        public ExportCoreTests()
+        {
+            oldWorkingFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
+            workingFolder = Path.Combine(Path.GetTempPath(), "vimexp_tests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(workingFolder);
+            ralveto.Utils.GlobalConfig.WorkingFolder = workingFolder;
+        }
+
+        public void Dispose()
+        {
+            ralveto.Utils.GlobalConfig.WorkingFolder = oldWorkingFolder;
+            try { Directory.Delete(workingFolder, true); } catch (IOException) { }
+        }
+
+        // An exporter's entity export: the group properties are how exporters write element properties.
+        class TestEntityExport : vimexp.EntityExport
+        {
+            public TestEntityExport(vimexp.EntityStorage storage) : base(storage) { }
+
+            public void AddProperty(int entityId, string category, string name, string value)
+            {
+                AddGroupProperty(name, value, category, entityId);
+            }
+        }
+
+        // An exporter's scene: one material, one triangle, a category with one element under it.
+        class TestScene : vimexp.Scene
+        {
+            readonly TestEntityExport props;
+
+            public TestScene(vimexp.Project.SceneStorageDesc sc, TestEntityExport props) : base(sc)
+            {
+                this.props = props;
+                SetEntityExport(props);
+                SceneDesc = new vim.Vimexp2.SceneDescriptor();
+                SceneDesc.data.units = vimexp.Units.METERS;
+            }
+
+            public override string SceneName => "test scene";
+
+            public int CategoryEntity, ElementEntity, MeshId, SkinId;
+            public vimexp.Guid MaterialId;
+
+            public void Fill()
+            {
+                var mat = CreateMaterial(() =>
+                {
+                    var m = new vim.Vimexp2.SceneMaterial();
+                    m.data.name = "Red";
+                    m.data.diffuse_color = new vim.Vector3 { x = 1, y = 0, z = 0 };
+                    return m;
+                }, true);
+                MaterialId = mat.Id;
+
+                var mesh = new vim.Vimexp2.vMesh();
+                mesh.AddPoint(0, 0, 0);
+                mesh.AddPoint(1, 0, 0);
+                mesh.AddPoint(0, 1, 0);
+                mesh.Indexes.AddRange(new uint[] { 0, 1, 2 });
+                mesh.data.surfaces.Add(new vimexp.SurfaceDef { first_face = 0, face_count = 1, type = vimexp.SurfaceDef.SurfaceType.ST_Regular });
+                mesh.CalculateGuid();
+
+                StartCategory("Walls", 1, out CategoryEntity);
+                props.AddProperty(CategoryEntity, "Identity", "Kind", "Category");
+
+                StartNode("Wall 1", "Element", null, out ElementEntity);
+                props.AddProperty(ElementEntity, "Dimensions", "Height", "3000");
+
+                Add(mesh);
+                StoreMeshData(mesh, new List<vimexp.Guid> { MaterialId }, out MeshId, out SkinId);
+                AddNodeData(0, ElementEntity, new vimexp.NodeData
+                {
+                    transform = vim.Transform_d.CreateIdentity(),
+                    meshId = MeshId,
+                    meshCount = 1,
+                    skinId = SkinId
+                });
+                AddBBoxPoint(mesh, vim.Transform_d.CreateIdentity());
+
+                DoneEntity();
+                DoneEntity();
+            }
+        }
+
+        // A host's sheet and viewpoint collector.
+        class TestPlansExporter : ralveto.PlansExporter
+        {
+            public TestPlansExporter(vimexp.Project prj) : base(prj) { SheetExt = ".png"; }
+            public override string SheetCategoryName => "Sheets";
+            public override string SheetExt { get; protected set; }
+        }
+
+        static void CreateProject(string folderName, out int revisionId, out int documentId)
+        {
+            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folderName)))
+            {
+                Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import)); // the share app exports into an import revision
+                var cad = prj.Prj4_AddCad(new List<string> { "model.rvt" }, "Model");
+                Assert.NotNull(cad);
+                revisionId = prj.currentProjectRev.id;
+                documentId = cad.id;
+            }
+        }
+
+        static vimexp.Project.ExportContext MakeContext(string folderName, int revisionId, int documentId)
+        {
+            return new vimexp.Project.ExportContext
+            {
+                CadModelName = "Model",
+                CadModelFilePath = "model.rvt",
+                AuthoringToolName = "Tests",
+                ExportArgs = new vim.ExportArgs
+                {
+                    project_folder_name = folderName,
+                    project_revision_id = revisionId,
+                    document_cad_id = documentId,
+                    export_params = new vim.ExportParams { model3d = true }
+                },
+                SceneDesc = new vimexp.SceneDesc { units = vimexp.Units.METERS }
+            };
+        }
+
+        // Reads a .vimexp file the way its layout is written (VIMEXP_File_DESCRIPTOR.Write): blobs, header
+        // "VXP2" + version, the versions table, the length-prefixed SceneDef, and the header offset last.
+        static vimexp.SceneDef ReadScene(string path, out List<vimexp.MeshDesc> meshes)
+        {
+            using (var reader = new BinaryReader(File.OpenRead(path)))
+            {
+                reader.BaseStream.Seek(-8, SeekOrigin.End);
+                long sceneOffset = reader.ReadInt64();
+                reader.BaseStream.Seek(sceneOffset, SeekOrigin.Begin);
+                Assert.Equal("VXP2", new string(reader.ReadChars(4)));
+                Assert.Equal(2, reader.ReadInt32());
+                int versions = reader.ReadInt32();
+                reader.ReadBytes(versions * 4);
+                var scene = vimexp.SceneDef.Deserialize(reader.ReadBytes(reader.ReadInt32()));
+
+                meshes = new List<vimexp.MeshDesc>();
+                reader.BaseStream.Seek(scene.mesh_blobs.offset, SeekOrigin.Begin);
+                for (int i = 0; i < scene.mesh_blobs.count; i++)
+                    meshes.Add(vimexp.MeshDesc.Deserialize(reader.ReadBytes(reader.ReadInt32())));
+                return scene;
+            }
+        }
+
+        [Fact]
+        public void ScenePartIsWrittenAndReadBack()
+        {
+            CreateProject("export_test", out int revisionId, out int documentId);
+
+            var project = vimexp.Project.OpenProject(MakeContext("export_test", revisionId, documentId), storage => new TestEntityExport(storage));
+            Assert.NotNull(project);
+
+            var part = project.CreateScenePart("scene1", "model.rvt", null, vim.Transform_d.CreateIdentity(), "Model", null,
+                entityId => project.nodesEntities.ExportCategoryAttributes(entityId, "Model", "Model"));
+            project.nodesEntities.DoneEntity(); // the exporters close the CAD root entity once the scene part exists
+            Assert.False(part.Empty);
+
+            var scene = new TestScene(part, new TestEntityExport(part.EntityStorage));
+            scene.Fill();
+            Assert.True(scene.Close(false).IsOk);
+            Assert.True(project.Close().IsOk);
+
+            // Open the project again and find the committed scene part in its branch folder.
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("export_test")))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                branchFolder = prj.CurrentBranchFolderPath();
+                Assert.Single(prj.Prj5_GetCadParts(documentId)); // the scene part is stored as a CAD part of the document
+            }
+
+            var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
+            var sceneDef = ReadScene(sceneFile, out var meshes);
+            Assert.Equal(vimexp.Units.METERS, sceneDef.scene_desc.units);
+            var material = Assert.Single(sceneDef.materials);
+            Assert.Equal("Red", material.name);
+            Assert.Equal(1f, material.diffuse_color.x);
+            var mesh = Assert.Single(meshes);
+            Assert.Equal(1, mesh.surfaces.Sum(s => s.face_count));
+
+            // Nodes: the element's node data points at the mesh instance and the material linker.
+            var nodeFile = Directory.GetFiles(branchFolder, "*.db_vimexp", SearchOption.AllDirectories).Single();
+            using (var dbc = new SQLiteConnection(nodeFile))
+            {
+                var node = dbc.Table<ralveto.db.NodeData>().ToList().Single(n => n.mesh_id == scene.MeshId);
+                Assert.Equal(1, node.mesh_count);
+                Assert.Equal(scene.SkinId, node.skin_id);
+                Assert.Contains(dbc.Table<ralveto.db.NodeInstance>().ToList(), i => i.id == node.id);
+                Assert.Single(dbc.Table<ralveto.db.NodeMeshInstance>().ToList());
+            }
+
+            // Property database of the scene part: the two-level hierarchy and the properties.
+            var propsFile = Directory.GetFiles(Path.Combine(branchFolder, part.LocalFolder), "*." + vimexp.EntityStorage.FileExtension).Single();
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var hierarchy = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy");
+                Assert.True(hierarchy.Count >= 2);
+                var attribs = dbc.Query<ralveto.db.Attrib>("SELECT * FROM Attrib");
+                Assert.Contains(attribs, a => a.display_name == "Height" && a.category_display_name == "Dimensions");
+                Assert.Contains(attribs, a => a.display_name == "Kind" && a.category_display_name == "Identity");
+            }
+        }
+
+        [Fact]
+        public void SceneMessagesRoundTrip()
+        {
+            var scene = new vimexp.SceneDef
+            {
+                scene_desc = new vimexp.SceneDesc { id = new vimexp.Guid(7, 9), units = vimexp.Units.FEET, year = 2024, hour = 12, fixFarScene = true,
+                    location = new vimexp.ProjectLocation { Angle = 0.5, Elevation = 10 } },
+                textures = new List<vimexp.TextureDesc> { new vimexp.TextureDesc { id = new vimexp.Guid(3), file_name = "brick.jpg", storage = new vim.StorageDef { offset = 42 } } },
+                string_dict = new vimexp.StringDict { storage = new vim.StorageDef { offset = 99 } },
+            };
+            var back = vimexp.SceneDef.Deserialize(vimexp.SceneDef.SerializeToBytes(scene));
+
+            Assert.Equal(new vimexp.Guid(7, 9), back.scene_desc.id);
+            Assert.Equal(vimexp.Units.FEET, back.scene_desc.units);
+            Assert.Equal(2024, back.scene_desc.year);
+            Assert.Equal(12, back.scene_desc.hour);
+            Assert.True(back.scene_desc.fixFarScene);
+            Assert.Equal(0.5, back.scene_desc.location.Angle);
+            Assert.Equal("brick.jpg", back.textures.Single().file_name);
+            Assert.Equal(42, back.textures.Single().storage.offset);
+            Assert.Equal(99, back.string_dict.storage.offset);
+        }
+
+        [Fact]
+        public void ExportArgsRoundTrip()
+        {
+            var args = new vim.ExportArgs
+            {
+                res = vim.ExportArgs.ERRORS.BUSY,
+                error_message = "Busy",
+                project_folder_name = "p",
+                project_revision_id = 3,
+                document_cad_id = 5,
+                is_night = true,
+                export_params = new vim.ExportParams { model3d = true },
+                sceneReferenceLocation = new vim.SceneReferenceLocation { m30 = 1.5 }
+            };
+            var back = vim.ExportArgs.Deserialize(vim.ExportArgs.SerializeToBytes(args));
+
+            Assert.Equal((int)amazon.lib.Result.Busy, back.res);
+            Assert.Equal("Busy", back.error_message);
+            Assert.Equal(3, back.project_revision_id);
+            Assert.Equal(5, back.document_cad_id);
+            Assert.True(back.is_night);
+            Assert.True(back.export_params.model3d);
+            Assert.Equal(1.5, back.sceneReferenceLocation.m30);
+        }
+
+        [Fact]
+        public void PlansExporterCollectsViewsAndSheets()
+        {
+            CreateProject("plans_test", out int revisionId, out int documentId);
+            var project = vimexp.Project.OpenProject(MakeContext("plans_test", revisionId, documentId), null);
+            Assert.NotNull(project);
+
+            var plans = new TestPlansExporter(project);
+            plans.PrepareSheetsFolders();
+            Assert.True(Directory.Exists(Path.Combine(plans.ImageOptionsFilePath, ".thumbnails")));
+            Assert.Equal(Path.Combine(plans.ImageOptionsFilePath, ".thumbnails", "A101.png"), plans.GetThumbPath("/x/A101.pdf"));
+
+            var sheet = new vim.SSheetImport { guid = "sheet-1", number = "A101", name = "Plan" };
+            var sheetPath = plans.MakeSheetFilePath(sheet);
+            Assert.Equal(sheetPath, sheet.TempFilePath);
+            Assert.Equal(".png", Path.GetExtension(sheetPath));
+            File.WriteAllBytes(sheetPath, new byte[] { 1, 2, 3 });
+            File.WriteAllBytes(plans.GetThumbPath(sheetPath), new byte[] { 4 });
+
+            plans.Add(new vim.SViewPoint5Import { guid = "view-1", name = "Level 1" });
+            plans.Add(sheet);
+            Assert.Equal(1, plans.ViewpointsCount);
+            Assert.True(plans.HasViewpointWithSameName("Level 1"));
+            Assert.False(plans.HasViewpointWithSameName("Level 2"));
+            Assert.Single(plans.Sheets.Items);
+
+            // As the exporters do: the project saves the collected views and sheets when it closes.
+            project.planesExp = plans;
+            Assert.True(project.Close().IsOk);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("plans_test")))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                Assert.NotNull(prj.GetViewPoint("view-1"));
+                Assert.NotNull(prj.GetSheet("sheet-1"));
+            }
+        }
+    }
+}
