@@ -3,6 +3,7 @@ using WebStorage;
 
 public static class Win {
 	public static void Configure() {
+		S3Sharp.AWSSDKUtils.Register();
 		// A non-empty local storage path selects the local-folder client and the credentials
 		// provider is ignored; otherwise the provider is passed to the cloud client.
 		ClientFactory.External = (config, credentialsProvider, localStoragePath) =>

@@ -48,6 +48,22 @@ namespace SQLite
 			return connection.Query<T>("select * from " + tableName + " where \"" + map.PK.Name + "\" = ?", pk).FirstOrDefault();
 		}
 
+		/// <summary>
+		/// Insert obj into tableName, setting its autoincrement key. The package's own Insert(obj, extra)
+		/// takes the place of this name at an instance call, so callers name this one statically.
+		/// </summary>
+		public static int Insert(this SQLiteConnection connection, object obj, string tableName)
+		{
+			TableMapping map = connection.GetMapping(obj.GetType());
+			TableMapping.Column[] cols = map.InsertColumns;
+			string sql = "insert into " + tableName + "(" + string.Join(",", cols.Select(c => "\"" + c.Name + "\""))
+				+ ") values (" + string.Join(",", cols.Select(c => "?")) + ")";
+			int count = connection.Execute(sql, cols.Select(c => c.GetValue(obj)).ToArray());
+			if (map.HasAutoIncPK)
+				map.SetAutoIncPK(obj, SQLite3.LastInsertRowid(connection.Handle));
+			return count;
+		}
+
 		/// <summary>Insert or replace obj into tableName, or into its own table when tableName is null.</summary>
 		public static int InsertOrReplace(this SQLiteConnection connection, object obj, string tableName)
 		{

@@ -9,7 +9,7 @@ namespace DorviLin
     /// Network user that remembers the last sent value of each field so it can build a delta of
     /// changed fields.
     /// </summary>
-    internal class NetworkUserExt : NetworkUser
+    public class NetworkUserExt : NetworkUser
     {
         public const string userId = "userId";
         const string isLocal = "isLocal";
@@ -132,7 +132,7 @@ namespace DorviLin
     /// <summary>
     /// Network client used in the command prompt session, which joins as a non-user writer.
     /// </summary>
-    internal class NetworkClient : NetworkBaseClient
+    public class NetworkClient : NetworkBaseClient
     {
         /// <summary>
         /// Null when the shared instance is another NetworkBaseClient type.
@@ -208,7 +208,7 @@ namespace DorviLin
         /// Only refreshes the user's cached state; the delta produced is discarded. The cast
         /// assumes users come from CreateUser.
         /// </summary>
-        protected override void OnNetworkUser_Joined(NetworkUser user)
+        protected internal override void OnNetworkUser_Joined(NetworkUser user)
         {
             NetworkUserExt userExtend = user as NetworkUserExt;
             if (!string.IsNullOrEmpty(userExtend.UserId))
@@ -218,7 +218,7 @@ namespace DorviLin
             }
         }
 
-        protected override void OnNetworkUser_Leaved(NetworkUser user)
+        protected internal override void OnNetworkUser_Leaved(NetworkUser user)
         {
             NetworkUserExt userExtend = user as NetworkUserExt;
             if (!string.IsNullOrEmpty(userExtend.UserId))
@@ -231,7 +231,7 @@ namespace DorviLin
         /// <summary>
         /// Resyncs cached state for every user in the current room; does nothing without a room.
         /// </summary>
-        protected override void OnNetworkUser_SyncStates()
+        protected internal override void OnNetworkUser_SyncStates()
         {
             if (CurrentEvvirelRoom != null)
             {

@@ -54,10 +54,10 @@ namespace DorviLin
                 var sm = vim.SMarkerApi.Deserialize(msg.buf);
                 switch (sm.code)
                 {
-                    case vim.SMarkerApi.Code.markNewDocument:
+                    case vim.SMarkerApi.Code.OnDocumentOpened:
                         onDocumentActive(sm.file_name, sm.model_name, false);
                         break;
-                    case vim.SMarkerApi.Code.markRenameDocument:
+                    case vim.SMarkerApi.Code.OnDocumentRenamed:
                         // A rename applies only when it names the current document as the previous
                         // file; otherwise it is ignored.
                         if (string.Equals(documentActive, sm.file_name_prev))
@@ -65,7 +65,7 @@ namespace DorviLin
                             onDocumentActive(sm.file_name, sm.model_name, true);
                         }
                         break;
-                    case vim.SMarkerApi.Code.markCloseDocument:
+                    case vim.SMarkerApi.Code.OnDocumentClosed:
                         if (string.Equals(documentActive, sm.file_name))
                         {
                             onDocumentActive(null, null, false);

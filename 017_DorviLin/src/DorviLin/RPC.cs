@@ -204,6 +204,10 @@ namespace DorviLin
         public enum Result
         {
             Ok = 0,
+            OK = Ok,
+            ok = Ok,
+            ResultOk = Ok,
+            SUCCESS = Ok,
             Disconnected = -1,
             NotFound = -2,
             Dublicate = -3,
@@ -570,7 +574,7 @@ namespace DorviLin
                         var msgProgress = new MsgProgress
                         {
                             progress = progress, info = text,
-                            operation = pr.GetOperation(ref complete, ref total),
+                            operation = pr.GetOperation(out complete, out total),
                             complete = complete, total = total
                         };
                         _msgRPC.data = MsgProgress.SerializeToBytes(msgProgress);

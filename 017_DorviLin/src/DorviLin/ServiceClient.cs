@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 
 namespace DorviLin

@@ -8,13 +8,12 @@ using vim.Switchback;
 using ralveto;
 using System.Collections.Generic;
 using System.Windows.Threading;
-using Revit.Positioning;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using Evvirel;
-using vib.Project;
+using static ralveto.Project;
 using System.Linq;
-using EvvirelCadExtensions;
+using Utils = ralveto.Utils;
 #pragma warning disable CS0618
 
 namespace DorviLin
@@ -24,9 +23,9 @@ namespace DorviLin
     {
 
         /// <summary>
-        /// The injected exporter takes priority; otherwise the shared MarkersApp instance is used.
+        /// The plug-in hands itself in: the exporter given to the constructor, or this master when it is the exporter.
         /// </summary>
-        private ICadExporter AppInstance => CadExporter ?? MarkersApp.Instance;
+        private ICadExporter AppInstance => CadExporter ?? this as ICadExporter;
 
         public void rpcExport(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
         {

@@ -7,11 +7,11 @@ using amazon.lib;
 using Microsoft.Win32;
 using vim;
 using vim.Switchback;
-using EvvirelCadExtensions;
+using Utils = ralveto.Utils;
 using Application = System.Windows.Forms.Application;
 using Evvirel;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 
 namespace DorviLin
 {
@@ -681,7 +681,7 @@ namespace DorviLin
                 if (!string.IsNullOrEmpty(documentActive))
                     PostAsBroadcast(new vim.SMarkerApi
                     {
-                        code = vim.SMarkerApi.Code.evDocumentActive,
+                        code = vim.SMarkerApi.Code.OnDocumentOpened,
                         file_name = documentActive,
                         model_name = modelActive,
                         result = 0
@@ -695,16 +695,16 @@ namespace DorviLin
             // it renames the active document.
             switch (In.code)
             {
-                case vim.SMarkerApi.Code.evDocumentActive:
+                case vim.SMarkerApi.Code.OnDocumentOpened:
                     onDocumentActive(In.file_name, In.model_name, false);
                     break;
-                case vim.SMarkerApi.Code.evNewIssue:
+                case vim.SMarkerApi.Code.OnNewMarker:
                     break;
-                case vim.SMarkerApi.Code.evDocumentRenamed:
+                case vim.SMarkerApi.Code.OnDocumentRenamed:
                     if (string.Equals(documentActive, In.file_name_prev))
                         onDocumentActive(In.file_name, In.model_name, true);
                     break;
-                case vim.SMarkerApi.Code.evDocumentRelease:
+                case vim.SMarkerApi.Code.OnDocumentClosed:
                     if (string.Equals(documentActive, In.file_name))
                         onDocumentActive(null, null, false);
                     break;

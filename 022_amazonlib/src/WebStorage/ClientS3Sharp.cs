@@ -90,6 +90,7 @@ namespace amazon.lib.WebStorage {
 
 		private class JalrinexTransferUtilityUploadRequest : TransferUtilityUploadRequest, IClouderProgress {
 			public ClouderProgressArgs progress;
+			public TimeSpan Timeout { get; set; }
 
 			public ClouderProgressArgs Progress {
 				get {
@@ -203,7 +204,7 @@ namespace amazon.lib.WebStorage {
 			AWSConfigsS3.UseSignatureVersion4 = true;
 
 			if (config.ClockOffset != TimeSpan.Zero) {
-				AWSConfigs.ClockOffset = config.ClockOffset;
+				AWSConfigs.ManualClockCorrection = config.ClockOffset;
 				AWSConfigs.CorrectForClockSkew = true;
 			}
 
@@ -223,7 +224,7 @@ namespace amazon.lib.WebStorage {
 		private Exception translateException(Exception e) {
 			if (e is AmazonServiceException) {
 				return new WebStorageException(e.Message, e.ToString());
-			} else if (e is AWSSDKUtils.IUserCancelException) {
+			} else if (e is S3Sharp.AWSSDKUtils.IUserCancelException) {
 				return new amazon.lib.RevisionControl.UserCancelException();
 			}
 			// Null means "not translated"; callers then rethrow the original exception with its
@@ -253,7 +254,7 @@ namespace amazon.lib.WebStorage {
 					FinishAsyncWriteTasks();
 				} catch { }
 
-				AWSSDKUtils.ResetDispatcher();
+				S3Sharp.AWSSDKUtils.ResetDispatcher();
 				client.Dispose();
 			}
 			base.Dispose(disposing);
@@ -421,7 +422,7 @@ namespace amazon.lib.WebStorage {
 			int attempt = 0;
 			const int maxAttempts = 10;
 
-			FileInfo fi = new FileInfo(ui.filePath);
+			System.IO.FileInfo fi = new System.IO.FileInfo(ui.filePath);
 
 			var fileName = Path.GetFileName(ui.filePath);
 			JalrinexTransferUtilityUploadRequest request = null;
@@ -491,7 +492,7 @@ namespace amazon.lib.WebStorage {
 
 					// Other exceptions are not retried; the result is recorded before the rethrow.
 					// Note that "throw ex" resets the stack trace.
-					ui.res = ex is AWSSDKUtils.IUserCancelException ? Result.CANCELLED : Result.FAILED;
+					ui.res = ex is S3Sharp.AWSSDKUtils.IUserCancelException ? Result.CANCELLED : Result.FAILED;
 
 					if (ui.uploadFileProgressCallback != null) {
 						ui.uploadFileProgressCallback(request, new UploadProgressArgs(0, 0, fi.Length));

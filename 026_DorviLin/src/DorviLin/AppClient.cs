@@ -2,7 +2,7 @@ using System.Net.NetworkInformation;
 
 using amazon.lib;
 using vim;
-using RPC;
+using static DorviLin.RPC;
 using ralveto;
 
 namespace DorviLin

@@ -216,7 +216,7 @@ namespace ralveto
 								else
 								{
 									vs = new db.ValueString() { value = value.String };
-									sqlc.Insert(vs, edit_value_table);
+									SQLiteConnectionExtensions.Insert(sqlc, vs, edit_value_table);
 									// After Insert, the id holds the autoincrement key assigned by
 									// SQLite.
 									value_id = vs.id;
@@ -234,7 +234,7 @@ namespace ralveto
 								else
 								{
 									vs = new db.ValueBlob() { value = value.Blob };
-									sqlc.Insert(vs, edit_value_table);
+									SQLiteConnectionExtensions.Insert(sqlc, vs, edit_value_table);
 									value_id = vs.id;
 								}
 								break;

@@ -50,7 +50,9 @@ namespace ralveto
 			Sound = 3,
 			Sheet = 4,
 			Meta = 5,
-			NumElems = 6
+			NumElems = 6,
+			// 031: every content of an item at once (a request, never stored)
+			AllContent = 7
 		}
 
         public interface ICad425Converter

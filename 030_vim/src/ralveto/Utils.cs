@@ -812,6 +812,25 @@ namespace ralveto
             }
 
             /// <summary>
+            /// The stored device id, with the hardware of this machine (Utils.GetHardwareInfo).
+            /// </summary>
+            public static string GetDeviceId(out SystemInfo si)
+            {
+                si = Utils.GetHardwareInfo();
+                return DeviceId;
+            }
+
+            /// <summary>
+            /// Seconds to wait for the local service to come up; the caller's default unless set.
+            /// </summary>
+            public static int TimeoutLoadingService { get; set; }
+
+            public static int GetTimeoutLoadingService(int defaultValue)
+            {
+                return TimeoutLoadingService > 0 ? TimeoutLoadingService : defaultValue;
+            }
+
+            /// <summary>
             /// WAL journal, so readers on other threads don't wait for the writer.
             /// </summary>
             public static void SQLite3SetJournalMode(SQLiteConnection dbc)
@@ -819,5 +838,187 @@ namespace ralveto
                 dbc.ExecuteScalar<string>("PRAGMA journal_mode=WAL");
             }
         }
+
+        #region Host system (registry, pipes, windows, hardware)
+
+        // Under Mono on Linux there is no Windows registry, no named pipe and no window to post to:
+        // these report "not there" (null, an invalid handle, false).
+        public static readonly UIntPtr HKEY_CURRENT_USER = new UIntPtr(0x80000001u);
+        public static readonly UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
+
+        public static string RegGetString(UIntPtr hKey, string subKey, string name)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Where the IFC exporter is installed (registry Software\Daltalia LLC\Beldelin\ExportToIFC, Location).
+        /// </summary>
+        public static string RegGetExportToIfcLocation()
+        {
+            var location = RegGetString(HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\ExportToIFC", "Location");
+            if (string.IsNullOrEmpty(location))
+                location = RegGetString(HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\ExportToIFC", "Location");
+            return location;
+        }
+
+        public static IntPtr CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes, uint creationDisposition, uint flagsAndAttributes, IntPtr templateFile)
+        {
+            return new IntPtr(-1);
+        }
+
+        public static bool WriteFile(IntPtr file, byte[] buffer, uint numberOfBytesToWrite, ref uint numberOfBytesWritten, IntPtr overlapped)
+        {
+            return false;
+        }
+
+        public static bool ReadFile(IntPtr file, byte[] buffer, uint numberOfBytesToRead, ref uint numberOfBytesRead, IntPtr overlapped)
+        {
+            return false;
+        }
+
+        public static bool CloseHandle(IntPtr handle)
+        {
+            return false;
+        }
+
+        public static bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// What the telemetry reports about the machine; the host fills it (GetHardwareInfo).
+        /// </summary>
+        public class SystemInfo
+        {
+            public string device_model;
+            public string os;
+            public string system_language;
+            public string system_memory;
+            public string word_length;
+            public string uniqId;
+            public string processor;
+            public string video_memory;
+            public string video_name;
+            public string video_resolution;
+            public string video_opengl;
+        }
+
+        /// <summary>
+        /// Set by the host that can read the hardware (amazonlib.Win); by default only the OS and language.
+        /// </summary>
+        public static Func<SystemInfo> GetHardwareInfo = () => new SystemInfo
+        {
+            os = Environment.OSVersion.ToString(),
+            system_language = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName,
+        };
+
+        /// <summary>
+        /// A new device id, with the hardware it was made on.
+        /// </summary>
+        public static string CreateDeviceId(out SystemInfo si)
+        {
+            si = GetHardwareInfo();
+            return Guid.NewGuid().ToString("N");
+        }
+
+        /// <summary>
+        /// Stores the user's capabilities where the host keeps them; set by the host.
+        /// </summary>
+        public static Action<vim.UserInfo.Capabilities> WriteUserCapsFunc = caps => { };
+
+        public class ProxySetting
+        {
+            public bool IsOn { get; set; }
+            public string host { get; set; }
+            public int port { get; set; }
+            public string UserName { get; set; }
+            public string Password { get; set; }
+        }
+
+        public static class LogHelper
+        {
+            static StreamWriter logWriter;
+            static Log.WriteLogEventHandler logHandler;
+
+            public static string LogFilePath { get; private set; }
+
+            /// <summary>
+            /// Starts writing the process log to (logsFolderPath or WorkingFolder/logs)/(logFileName or name).log,
+            /// and to listener when one is given. strFatalPath is the program that crash reports name.
+            /// </summary>
+            public static void InitializeLog(string name, string logFileName = null, TraceListener listener = null, string strFatalPath = null, string logsFolderPath = null)
+            {
+                CloseLog();
+                string folder = logsFolderPath ?? Path.Combine(GlobalConfig.WorkingFolder, "logs");
+                Directory.CreateDirectory(folder);
+                LogFilePath = Path.Combine(folder, (logFileName ?? name) + ".log");
+                var writer = new StreamWriter(LogFilePath, false, EncodingUTF8) { AutoFlush = true };
+                logWriter = writer;
+                logHandler = text =>
+                {
+                    lock (writer)
+                        writer.WriteLine(text);
+                    listener?.WriteLine(text);
+                };
+                Log.writeLogEvent += logHandler;
+            }
+
+            public static void CloseLog()
+            {
+                if (logWriter == null)
+                    return;
+                Log.writeLogEvent -= logHandler;
+                lock (logWriter)
+                    logWriter.Dispose();
+                logWriter = null;
+                logHandler = null;
+            }
+
+            /// <summary>
+            /// The log files to send: this process keeps its log in memory, so it is written to a
+            /// temporary file first.
+            /// </summary>
+            public static void RequestLogFiles(Action<List<string>> answer)
+            {
+                var path = Path.Combine(Path.GetTempPath(), "log_" + Process.GetCurrentProcess().Id + ".txt");
+                File.WriteAllText(path, Log.FullLog());
+                answer(new List<string> { path });
+            }
+        }
+
+        #endregion
+
+        #region Content
+
+        /// <summary>
+        /// Branch folder of contents fetched by their own URL instead of the project's bucket.
+        /// </summary>
+        public static string GetCloudUrlBin()
+        {
+            return ".urlbin";
+        }
+
+        static readonly Dictionary<string, string> mimeTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { ".png", "image/png" }, { ".jpg", "image/jpeg" }, { ".jpeg", "image/jpeg" }, { ".gif", "image/gif" },
+            { ".bmp", "image/bmp" }, { ".pdf", "application/pdf" }, { ".txt", "text/plain" }, { ".json", "application/json" },
+            { ".xml", "application/xml" }, { ".zip", "application/zip" }, { ".html", "text/html" }, { ".mp3", "audio/mpeg" },
+            { ".wav", "audio/wav" }, { ".mp4", "video/mp4" },
+        };
+
+        /// <summary>
+        /// Content type for an extension (".png" or "png"); application/octet-stream when unknown.
+        /// </summary>
+        public static string MimeTypeFromExtension(string ext)
+        {
+            string type;
+            if (!string.IsNullOrEmpty(ext) && mimeTypes.TryGetValue(ext.StartsWith(".") ? ext : "." + ext, out type))
+                return type;
+            return "application/octet-stream";
+        }
+
+        #endregion
     }
 }

@@ -16,6 +16,12 @@ namespace vim
 			Visibility = 3,
 			Delete = 4,
 			Reorder = 5,
+			// Remote codes the notifier (031) forwards
+			REQUEST = 10,
+			REPLACE_DATA = 11,
+			MERGE_DATA = 12,
+			ACCEPTED = 13,
+			ERROR = 14,
 		}
 
 		public ralveto.ProjectReference projectReference; //Not serialized

@@ -481,6 +481,8 @@ namespace vim
             Revit, Autocad, Navisworks, NavisworksClashes, Archicad, Sketchup, ImportFBX, ImportIFC, Rhino, Console,
             WelraRio, Tekla, ExportIFC, ImportOBJ, Inventor, VectorWorks, Bentley, ImportRVM, Import12d,
             evvirel_solibri,
+            // 031 telemetry: the standalone programs and the issue tracker in each host
+            Standalone, IssueTrackerStandalone, IssueTrackerAutocad, IssueTrackerNavisworks, IssueTrackerRevit,
             None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla
         }
 
@@ -514,6 +516,12 @@ namespace vim
             Houdini = 32768,
             ACAD = 65536,
             Unknown = 131072,
+            // Desktop programs without Unity (031)
+            WPF = 262144,
+            Revit = 524288,
+            WIN_STD = 1048576,
+            WIN_MATE = 2097152,
+            Standalone = 4194304,
             Windows = PC,
             WinUWP = Uwp
         }

@@ -21,6 +21,10 @@ namespace vim
 			add = Add,
 			edit = Edit,
 			delete = Delete,
+			// Remote codes the notifier (031) forwards
+			REQUEST = 10,
+			DATA = 11,
+			ERROR = 12,
 		}
 
 		public ralveto.ProjectReference projectReference;
@@ -49,6 +53,10 @@ namespace vim
 			add = Add,
 			edit = Edit,
 			delete = Delete,
+			// Remote codes the notifier (031) forwards
+			REQUEST = 10,
+			DATA = 11,
+			ERROR = 12,
 		}
 
 		public ralveto.ProjectReference projectReference;

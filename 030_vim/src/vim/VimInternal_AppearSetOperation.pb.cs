@@ -377,6 +377,13 @@ namespace vim
 			Delete = 4,
 			Reorder = 5,
 			Home = 6,
+			// Remote codes the notifier (031) forwards
+			REQUEST = 10,
+			REPLACE_DATA = 11,
+			MERGE_DATA = 12,
+			ACCEPTED = 13,
+			REMOVE_HOME = 14,
+			ERROR = 15,
 		}
 		
 		/// <summary>

@@ -326,7 +326,12 @@ namespace vim
 			Add = 1,
 			Edit = 2,
 			Delete = 3,
-            Reorder = 4
+            Reorder = 4,
+			// Remote codes the notifier (031) forwards
+			REQUEST = 10,
+			REPLACE_DATA = 11,
+			ACCEPTED = 12,
+			ERROR = 13,
 		}
 	}
 }

@@ -7,7 +7,7 @@ using System;
 using System.Net.Sockets;
 using ralveto;
 using vim;
-using Web;
+using static amazon.lib.Web;
 
 namespace DorviLin
 {

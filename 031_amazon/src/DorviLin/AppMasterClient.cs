@@ -5,6 +5,7 @@ using vim;
 using amazon.lib;
 using DorviLin;
 using LitJson;
+using Web = amazon.lib.Web;
 
 
 namespace DorviLin

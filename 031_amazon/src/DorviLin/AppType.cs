@@ -29,5 +29,11 @@ namespace DorviLin
         Bentley = 20,
         ImportRVM = 21,
         Import12d = 22,
+        CadPlugin = 23,
+        TeklaPlugin = 24,
+        ArchicadPlugin = 25,
+        ProEngineer = 26,
+        Twinmotion = 27,
+        Unreal = 28,
     }
 }

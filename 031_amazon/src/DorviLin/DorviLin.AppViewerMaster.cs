@@ -313,7 +313,7 @@ namespace DorviLin
                     {
                         // переоткрытие проекта т.к. после успешной загрузки, файл проекта перезаписан и живые таблицы обновлены неактуальны
 
-                        ralveto.ProjectReference projectReference = new ralveto.ProjectReference(project.ParamAsString(ralveto.db.ProjectParamType.MAIN_BUCKET), project.GetProjectReference().FilePath);
+                        ralveto.ProjectReference projectReference = new ralveto.ProjectReference(project.ParamAsString(ralveto.db.ProjectParamType.bucket_name), project.GetProjectReference().FilePath);
 
                         project.Dispose();
                         project = null;
@@ -447,10 +447,10 @@ namespace DorviLin
                                             if (!project.IsCleared)
                                             {
                                                 project.Prj4_selectViewerRevision();
-                                                project.Params.RegularIssuesCreationDisabled = project.ParamAsBool(ralveto.db.ProjectParamType.REGULAR_ISSUES_CREATION_DISABLED);
-                                                project.Params.ownerFullName = project.ParamAsString(ralveto.db.ProjectParamType.OWNER_FULL_NAME);
-                                                project.Params.clashAutomation = project.ParamAsBool(ralveto.db.ProjectParamType.CLASH_AUTOMATION);
-                                                project.Params.allowClashBCFExport = project.ParamAsBool(ralveto.db.ProjectParamType.ALLOW_CLASH_BCF_EXPORT);
+                                                project.Params.RegularIssuesCreationDisabled = project.ParamAsBool(ralveto.db.ProjectParamType.regularIssuesCreationDisabled);
+                                                project.Params.ownerFullName = project.ParamAsString(ralveto.db.ProjectParamType.ownerFullName);
+                                                project.Params.clashAutomation = project.ParamAsBool(ralveto.db.ProjectParamType.clashAutomation);
+                                                project.Params.allowClashBCFExport = project.ParamAsBool(ralveto.db.ProjectParamType.allowClashBCFExport);
                                             }
 
                                             project.Params.license_id = args_result.license_id;
@@ -654,7 +654,7 @@ namespace DorviLin
                         if (resultInfo.IsOk)
                         {
                             // переоткрытие проекта т.к. после успешной загрузки, файл проекта перезаписан и живые таблицы обновлены неактуальны
-                            ralveto.ProjectReference projectReference2 = new ralveto.ProjectReference(prj5.ParamAsString(ralveto.db.ProjectParamType.MAIN_BUCKET), prj5.GetProjectReference().FilePath);
+                            ralveto.ProjectReference projectReference2 = new ralveto.ProjectReference(prj5.ParamAsString(ralveto.db.ProjectParamType.bucket_name), prj5.GetProjectReference().FilePath);
 
                             try
                             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using vim;
 using ralveto;
 using amazon.lib;
-using amazon.lib.Ex;
 using SilentOrbit.ProtocolBuffers;
 using System.IO.Compression;
 
@@ -76,6 +75,25 @@ namespace DorviLin {
 		public bool IsLockHost(string lockHostId, string folder)
 		{
 			return (GetLockHost(lockHostId, folder) >= 0);
+		}
+
+		/// <summary>
+		/// Asks the share host to run the IFC exporter at exporterPath with args (MsgArgs: the path,
+		/// then the serialized ArgsExportIFC); done gets true when the host reports the export done.
+		/// A request the host does not take is sent again, up to attempts times, delayMs apart.
+		/// </summary>
+		public void ScheduleExportIFC(string exporterPath, ArgsExportIFC args, int attempts, int delayMs, Action<bool> done)
+		{
+			var msg = new MsgArgs { arg = new List<MsgArg> { new MsgArg { asString = exporterPath }, new MsgArg { asBinary = ArgsExportIFC.SerializeToBytes(args) } } };
+			rpc.request(this, "rpcRequestExportToIFC", MsgArgs.SerializeToBytes(msg), (res, data) =>
+			{
+				if (res == RPC.Result.Ok)
+					done(data != null && MsgArg.Deserialize(data).asBool?.val == true);
+				else if (attempts > 1)
+					System.Threading.Tasks.Task.Delay(delayMs).ContinueWith(t => ScheduleExportIFC(exporterPath, args, attempts - 1, delayMs, done));
+				else
+					done(false);
+			});
 		}
 
 		/// <summary>

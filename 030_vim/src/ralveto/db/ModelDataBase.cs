@@ -565,6 +565,8 @@ namespace ralveto.db {
         lastDateUpdateDB,
         lastDateLoadFullCache,
         cache_format,
+        // 031: non-zero when the local copy must not be committed back to the cloud
+        Deprecated,
     };
 
     /// <summary>

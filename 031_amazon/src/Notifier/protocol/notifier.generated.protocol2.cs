@@ -11,7 +11,10 @@ namespace Notifier.protocol
         Join = 2,
         Leave = 3,
         CameraShare = 4,
-        Unique = 5
+        Unique = 5,
+        Logout = 6,
+        JoinRoom = Join,
+        LeaveRoom = Leave
     }
 
 
@@ -70,7 +73,11 @@ namespace Notifier.protocol
         LinkPresets_Operation = 21,
         AppearSets_Operation = 22,
         ClashTests_Operation = 23,
-        MasterProps = 24
+        MasterProps = 24,
+        Join_Operation = Join,
+        Leave_Operation = Leave,
+        Prop_Operation = Props,
+        MasterProp_Operation = MasterProps
     }
 
     //
@@ -86,7 +93,9 @@ namespace Notifier.protocol
         Ignore = 4,
         Master = 8,
         DisableCameraShare = 16,
-        DisableIssues = 32
+        DisableIssues = 32,
+        JOIN_AS_NONUSER = 64,
+        CameraShare_BreakRequestLocal = 128
     }
 
     //

@@ -101,17 +101,17 @@ namespace amazon.lib
                                     {
                                         // A status other than ok still counts as reported, so the
                                         // reset below does not touch this service.
-                                        Procore.setLogged(status == (int)Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, name, login);
+                                        Procore.setLogged(status == (int)global::Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, name, login);
                                         isProcoreLogged = true;
                                     }
                                     else if (service == "box")
                                     {
-                                        Box.setLogged(status == (int)Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, name, login);
+                                        Box.setLogged(status == (int)global::Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, name, login);
                                         isBoxLogged = true;
                                     }
                                     else if (service == "forge")
                                     {
-                                        Forge.setLogged(status == (int)Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, name, login);
+                                        Forge.setLogged(status == (int)global::Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, name, login);
                                         isForgeLogged = true;
                                     }
                                 }
@@ -159,7 +159,7 @@ namespace amazon.lib
         internal static void OnConnectionEstablished()
         {
             // Refresh only for a logged-in user whose state is Active.
-            if (vim.UserInfo.IsLogin && vim.UserInfo.CurrentUser.State == vim.UserInfo.UserState.Active)
+            if (vim.UserInfo.IsLogin && vim.UserInfo.CurrentUser.State == vim.UserInfo.UserState.Created)
                 RequestExternalServiceConnections(null);
         }
 
@@ -169,22 +169,22 @@ namespace amazon.lib
             Box.setLogged(false, null, null);
         }
 
-        internal static void OnExternalService_Operation(Notifier.protocol.ExternalServiceOperation op)
+        internal static void OnExternalService_Operation(global::Notifier.protocol.ExternalServiceOperation op)
         {
             // Operation codes other than these three are ignored.
             switch (op.code)
             {
-                case (int)Notifier.protocol.ExternalServiceOperation_Code.init:
-                case (int)Notifier.protocol.ExternalServiceOperation_Code.reconnection:
-                case (int)Notifier.protocol.ExternalServiceOperation_Code.status_update:
+                case (int)global::Notifier.protocol.ExternalServiceOperation_Code.init:
+                case (int)global::Notifier.protocol.ExternalServiceOperation_Code.reconnection:
+                case (int)global::Notifier.protocol.ExternalServiceOperation_Code.status_update:
                     // A status other than ok marks the service logged out, and an unknown service
                     // name changes nothing.
                     if (op.service == "procore")
-                        Procore.setLogged(op.status == (int)Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, op.name, op.login);
+                        Procore.setLogged(op.status == (int)global::Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, op.name, op.login);
                     else if (op.service == "box")
-                        Box.setLogged(op.status == (int)Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, op.name, op.login);
+                        Box.setLogged(op.status == (int)global::Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, op.name, op.login);
                     else if (op.service == "forge")
-                        Forge.setLogged(op.status == (int)Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, op.name, op.login);
+                        Forge.setLogged(op.status == (int)global::Notifier.protocol.ExternalServiceOperation_ExternalServiceOperationStatus.ok, op.name, op.login);
 
                     break;
             }

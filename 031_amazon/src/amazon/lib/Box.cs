@@ -209,7 +209,7 @@ namespace amazon.lib
         Project prj = UserInfo.Project;
         // The checks cover a missing project, a local-only project and a missing permission. The
         // permission markers carry DROPBOX names but act as the gate for this provider too.
-        if (prj == null || prj.IsLocal || prj.IsEnable(Marker.OP.DROPBOX_ATTACH, true) == false)
+        if (prj == null || prj.IsLocal || prj.IsEnable(Marker.OP.AttachProjectToBox, true) == false)
         {
           doAnswer(new ResultInfo(Result.AccessDenied, null));
           return;
@@ -252,7 +252,7 @@ namespace amazon.lib
       MainThreadActions.Add(() =>
       {
         Project prj = UserInfo.Project;
-        if (prj == null || prj.IsLocal || prj.IsEnable(Marker.OP.DROPBOX_DETACH, true) == false)
+        if (prj == null || prj.IsLocal || prj.IsEnable(Marker.OP.DetachProjectFromBox, true) == false)
         {
           doAnswer(new ResultInfo(Result.AccessDenied, null));
           return;
@@ -289,7 +289,7 @@ namespace amazon.lib
       MainThreadActions.Add(() =>
       {
         Project prj = UserInfo.Project;
-        if (prj == null || prj.IsLocal || prj.IsEnable(Marker.OP.DROPBOX_CHANGE_SHORTCUTS, true) == false)
+        if (prj == null || prj.IsLocal || prj.IsEnable(Marker.OP.ChangeConnectedShortcutsToExternalService, true) == false)
         {
           doAnswer(new ResultInfo(Result.AccessDenied, null));
           return;
@@ -1259,7 +1259,7 @@ namespace amazon.lib
     /// timestamps. That happens only when the cached metadata's current version equals the
     /// requested one; otherwise fileExt is null.
     /// </summary>
-    public static void RequestFileDownloadInt(Project project, string file_short_id, Box.FileVersionShort version_short, System.Action<Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.SrcInc, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
+    public static void RequestFileDownloadInt(Project project, string file_short_id, Box.FileVersionShort version_short, System.Action<Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.Regular, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
     {
       System.Action<ResultInfo, string, bool> doAnswer = (_resInfo, _path, fromCache) =>
       {
@@ -1282,13 +1282,13 @@ namespace amazon.lib
               {
                 switch (src)
                 {
-                  case Project.CDELink.FileDownloadSrc.SrcInc:
-                  case Project.CDELink.FileDownloadSrc.SrcLinkIter:
+                  case Project.CDELink.FileDownloadSrc.Regular:
+                  case Project.CDELink.FileDownloadSrc.Link:
                   {
                     file_item.opened_at = DateTime.UtcNow;
                     break;
                   }
-                  case Project.CDELink.FileDownloadSrc.SrcSyncMao:
+                  case Project.CDELink.FileDownloadSrc.Sync:
                   {
                     file_item.synced_at = DateTime.UtcNow;
                     break;
@@ -1446,7 +1446,7 @@ namespace amazon.lib
     /// is retried up to 3 times, waiting 3, 6 and then 9 seconds, before the empty result is
     /// accepted.
     /// </summary>
-    public static void RequestThumbnailDownload(Project project, ItemShort file_short, System.Action<Project, ResultInfo, string> answer, bool pngTrue_jpgFalse, int min_width = 0, int max_width = 0, int min_height = 0, int max_height = 0, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.SrcInc, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
+    public static void RequestThumbnailDownload(Project project, ItemShort file_short, System.Action<Project, ResultInfo, string> answer, bool pngTrue_jpgFalse, int min_width = 0, int max_width = 0, int min_height = 0, int max_height = 0, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.Regular, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
     {
       System.Action<ResultInfo, string> doAnswer = (_resInfo, _path) =>
       {
@@ -1648,7 +1648,7 @@ namespace amazon.lib
     /// version. If max_size is set and the file is larger, the method answers Ok with a null path,
     /// meaning "skipped", not an error.
     /// </summary>
-    public static void RequestFileDownload(Project project, string file_id, string version_id, System.Action<Project, ResultInfo, string, string, Box.FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.SrcInc, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
+    public static void RequestFileDownload(Project project, string file_id, string version_id, System.Action<Project, ResultInfo, string, string, Box.FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.Regular, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
     {
       System.Action<ResultInfo, string, string, Box.FileVersionShort, ralveto.Project.CDEsCache.FileExt> doAnswer = (resInfo, path, file, file_version, fileExt) =>
       {
@@ -1784,7 +1784,7 @@ namespace amazon.lib
     /// version stored in the link. answer is moved to the main thread here, not inside
     /// RequestFileDownload.
     /// </summary>
-    public static void RequestLinkDownload(Project project, Marker.CDELink link, System.Action<Project, ResultInfo, string, string, Box.FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.SrcInc, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
+    public static void RequestLinkDownload(Project project, Marker.CDELink link, System.Action<Project, ResultInfo, string, string, Box.FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.Regular, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
     {
       System.Action<ralveto.Project, ResultInfo, string, string, Box.FileVersionShort, ralveto.Project.CDEsCache.FileExt> doAnswer = (prj, resInfo, path, file, file_version, fileExt) =>
       {
@@ -2127,7 +2127,7 @@ namespace amazon.lib
         public ralveto.Project.CDEsCache.FileExt fileExt;
       }
 
-      public SystemTasks.Task<Res> DoAsync(Project project, ItemShort file_short, Box.FileVersionShort version_short, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.SrcInc, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
+      public SystemTasks.Task<Res> DoAsync(Project project, ItemShort file_short, Box.FileVersionShort version_short, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.Regular, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
       {
         TaskCompletionSource<Res> tcs = new TaskCompletionSource<Res>();
           Box.RequestFileDownloadInt(project, file_short.id, version_short, (Project prj, ResultInfo resInfo, string path, ralveto.Project.CDEsCache.FileExt fileExt) =>
@@ -2774,7 +2774,7 @@ namespace amazon.lib
               Box.RequestFileDownloadInt(project, item.file.id, item.file.file_version, (prj, _resInfo, path, fileExt) =>
               {
                 queue.Add(new QueueItem() { op = QueueItem.Op.End, indx = indx, resInfo = _resInfo });
-              }, Project.CDELink.FileDownloadSrc.SrcSyncMao, false, 0, item.progress);
+              }, Project.CDELink.FileDownloadSrc.Sync, false, 0, item.progress);
             }
 
             bool met_end = true;
@@ -2799,7 +2799,7 @@ namespace amazon.lib
                     {
                       size += pr.progress.Get();
                       // operation keeps the value from the last item in the list.
-                      operation = pr.progress.GetOperation(ref item_all_size, ref item_ch_size);
+                      operation = pr.progress.GetOperation(out item_all_size, out item_ch_size);
                       all_size += item_all_size;
                       ch_size += item_ch_size;
                     }
@@ -2844,7 +2844,7 @@ namespace amazon.lib
                         Box.RequestFileDownloadInt(project, item.file.id, item.file.file_version, (prj, _resInfo, path, fileExt) =>
                         {
                           queue.Add(new QueueItem() { op = QueueItem.Op.End, indx = indx, resInfo = _resInfo });
-                        }, Project.CDELink.FileDownloadSrc.SrcSyncMao, false, 0, item.progress);
+                        }, Project.CDELink.FileDownloadSrc.Sync, false, 0, item.progress);
                       }
                     }
                   }

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using ralveto;
 using ralveto.db;
 using vim;
-using amazon.lib.db;
 
 namespace amazon.lib {
     // ClouderProject
@@ -217,22 +216,22 @@ namespace amazon.lib {
 
             // Each check below applies only when the right is missing; any edit it guards rejects
             // the whole change set.
-            if(!IsEnable(Marker.OP.SCENE_CHANGE, true)) {
+            if(!IsEnable(Marker.OP.ChangeMetadata, true)) {
 
-                if(ParamAsBool(ProjectParamType.PROJECT_NAME_CHANGED)) {
-                    Log.Write(String.Format("No Right '{0}', title", Marker.OP.SCENE_CHANGE));
+                if(ParamAsBool(ProjectParamType.title_changed)) {
+                    Log.Write(String.Format("No Right '{0}', title", Marker.OP.ChangeMetadata));
                     return false;
                 }
 
-                if(ParamAsBool(ProjectParamType.HOME_VIEWPOINT_UPDATED)) {
-                    Log.Write(String.Format("No Right '{0}', Home Viewpoint", Marker.OP.SCENE_CHANGE));
+                if(ParamAsBool(ProjectParamType.home_viewpoint_changed)) {
+                    Log.Write(String.Format("No Right '{0}', Home Viewpoint", Marker.OP.ChangeMetadata));
                     return false;
                 }
 
                 bool right = true;
                 var res_try = try_transaction_rollback(dbc => {
-                    var list = dbc.Table<Content>()
-                    .Where(row => row.project_revision_id == cur.id && row.content_type == ContentType.PROJECT_THUMB);
+                    var list = dbc.Table<ralveto.db.Content>()
+                    .Where(row => row.project_revision_id == cur.id && row.content_type == ContentType.thumb);
                     if(list != null && list.Count() > 0) {
                         right = false;
                         return ResultInfo.Ok;
@@ -240,12 +239,12 @@ namespace amazon.lib {
                     return ResultInfo.Ok;
                 });
                 if(!right) {
-                    Log.Write(String.Format("No Right '{0}', Project Thumb", Marker.OP.SCENE_CHANGE));
+                    Log.Write(String.Format("No Right '{0}', Project Thumb", Marker.OP.ChangeMetadata));
                     return false;
                 }
             }
 
-            if(!IsEnable(Marker.OP.TRACK_CHANGE, true)) {
+            if(!IsEnable(Marker.OP.EditVideotracks, true)) {
 
                 var tracks = this.GetTracks();
                 if(tracks != null) {
@@ -257,67 +256,67 @@ namespace amazon.lib {
                     }
                 }
 
-                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.VIEWER);
+                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.track);
                 if(docsRemoved.Count > 0) {
-                    Log.Write(String.Format("No Right '{0}'", Marker.OP.TRACK_CHANGE));
+                    Log.Write(String.Format("No Right '{0}'", Marker.OP.EditVideotracks));
                     return false;
                 }
             }
 
-            if(!IsEnable(Marker.OP.VIEWPOINT_CHANGE, true)) {
+            if(!IsEnable(Marker.OP.EditViewpoints, true)) {
                 var viewpoints = this.GetViewPoints();
                 if(viewpoints != null) {
                     foreach(var viewpoint in viewpoints) {
                         var revsIds = viewpoint.GetContentRevisionIds();
                         if(revsIds.Contains(cur.id)) {
-                            Log.Write(String.Format("No Right '{0}'", Marker.OP.VIEWPOINT_CHANGE));
+                            Log.Write(String.Format("No Right '{0}'", Marker.OP.EditViewpoints));
                             return false;
                         }
                     }
                 }
 
-                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.VIEWPOINT);
+                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.view);
                 if(docsRemoved.Count > 0) {
-                    Log.Write(String.Format("No Right '{0}', removed", Marker.OP.VIEWPOINT_CHANGE));
+                    Log.Write(String.Format("No Right '{0}', removed", Marker.OP.EditViewpoints));
                     return false;
                 }
 
-                List<DocumentPart> docPartsRemoved = getDocumentPartsRemoved(DocumentPartType.VIEWPOINT);
+                List<DocumentPart> docPartsRemoved = getDocumentPartsRemoved(DocumentPartType.view);
                 if(docPartsRemoved.Count > 0) {
-                    Log.Write(String.Format("No Right '{0}', removed", Marker.OP.VIEWPOINT_CHANGE));
+                    Log.Write(String.Format("No Right '{0}', removed", Marker.OP.EditViewpoints));
                     return false;
                 }
             }
 
-            if(!IsEnable(Marker.OP.SHEET_ADD, true)) {
+            if(!IsEnable(Marker.OP.Append2d, true)) {
                 var sheets = this.GetListSheets();
                 if(sheets != null) {
                     foreach(var sheet in sheets) {
                         var revsIds = sheet.GetContentRevisionIds();
                         if(revsIds.Contains(cur.id) && !IsEnableEdit(sheet)) {
-                            Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.SHEET_ADD, Marker.OP.SHEET_REMOVE));
+                            Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.Append2d, Marker.OP.Edit2d));
                             return false;
                         }
                     }
                 }
 
-                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.SHEET);
+                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.sheet);
                 foreach(var sheet in docsRemoved) {
                     if(!IsEnableEdit(sheet as Sheet)) {
-                        Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.SHEET_ADD, Marker.OP.SHEET_REMOVE));
+                        Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.Append2d, Marker.OP.Edit2d));
                         return false;
                     }
                 }
-                var partsRem = getDocumentPartsRemoved(DocumentPartType.SHEET);
+                var partsRem = getDocumentPartsRemoved(DocumentPartType.sheet);
                 foreach(var dp in partsRem) {
                     if(!IsEnableEdit(dp as Sheet)) {
-                        Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.SHEET_ADD, Marker.OP.SHEET_REMOVE));
+                        Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.Append2d, Marker.OP.Edit2d));
                         return false;
                     }
                 }
             }
 
-            if(!IsEnable(Marker.OP.CAD_ADD, true)) {
+            if(!IsEnable(Marker.OP.Append3d, true)) {
                 var cads = this.Prj4_GetCads();
                 if(cads != null) {
                     foreach(var cad in cads) {
@@ -339,32 +338,32 @@ namespace amazon.lib {
                                 return ResultInfo.Ok;
                             });
                             if(!enable) {
-                                Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.CAD_ADD, Marker.OP.CAD_REMOVE));
+                                Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.Append3d, Marker.OP.Edit3d));
                                 return false;
                             }
                         }
                     }
                 }
-                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.DWG);
+                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.cad);
                 foreach(var cad in docsRemoved) {
                     if(!IsEnableEdit(cad as Cad)) {
-                        Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.CAD_ADD, Marker.OP.CAD_REMOVE));
+                        Log.Write(String.Format("No Right '{0}' || '{1}'", Marker.OP.Append3d, Marker.OP.Edit3d));
                         return false;
                     }
                 }
 
             }
 
-            if(!IsEnable(Marker.OP.USER_ATTRIB_CHANGE, true)) {
+            if(!IsEnable(Marker.OP.ManageObjectProperties, true)) {
                 if(this.UserProps.IsChangedAttribs) {
-                    Log.Write(String.Format("No Right '{0}'", Marker.OP.USER_ATTRIB_CHANGE));
+                    Log.Write(String.Format("No Right '{0}'", Marker.OP.ManageObjectProperties));
                     return false;
                 }
             }
 
-            if(!IsEnable(Marker.OP.USER_ATTRIB_CHANGE, true) && !IsEnable(Marker.OP.USER_ATTRIB_CHANGE_VALUE, true)) {
+            if(!IsEnable(Marker.OP.ManageObjectProperties, true) && !IsEnable(Marker.OP.AssignObjectProperties, true)) {
                 if(this.UserProps.IsChangedValues) {
-                    Log.Write(String.Format("No Right '{0}'", Marker.OP.USER_ATTRIB_CHANGE_VALUE));
+                    Log.Write(String.Format("No Right '{0}'", Marker.OP.AssignObjectProperties));
                     return false;
                 }
             }
@@ -381,15 +380,15 @@ namespace amazon.lib {
 
             var cur = this.currentProjectRev;
 
-            if(!IsEnable(Marker.OP.SCENE_CHANGE, true)) {
-                if(ParamAsBool(ProjectParamType.PROJECT_NAME_CHANGED)) {
-                    ParamSet(ProjectParamType.PROJECT_NAME, header.Name);
-                    ParamSet(ProjectParamType.PROJECT_NAME_CHANGED, false);
+            if(!IsEnable(Marker.OP.ChangeMetadata, true)) {
+                if(ParamAsBool(ProjectParamType.title_changed)) {
+                    ParamSet(ProjectParamType.title, header.Name);
+                    ParamSet(ProjectParamType.title_changed, false);
                 }
 
-                if(ParamAsBool(ProjectParamType.HOME_VIEWPOINT_UPDATED)) {
+                if(ParamAsBool(ProjectParamType.home_viewpoint_changed)) {
                     res = try_transaction_commit(dbc => {
-                        var like_main = dbc.Table<ProjectRev>().Where(row => row.number == cur.number && row.branch_type == ProjectBranchType.DEVELOP)
+                        var like_main = dbc.Table<ProjectRev>().Where(row => row.number == cur.number && row.branch_type == ProjectBranchType.main)
                         .FirstOrDefault();
                         if(like_main != null && !String.Equals(cur.home_viewpoint_uuid, like_main.home_viewpoint_uuid, StringComparison.InvariantCultureIgnoreCase)) {
                             HomeViewPointSet(like_main.home_viewpoint_uuid);
@@ -399,14 +398,14 @@ namespace amazon.lib {
                     });
                     if(!res.IsOk)
                         return res;
-                    ParamSet(ProjectParamType.HOME_VIEWPOINT_UPDATED, false);
+                    ParamSet(ProjectParamType.home_viewpoint_changed, false);
                 }
 
                 res = try_transaction_commit(dbc => {
                     bool _changed = false;
 
-                    var list = dbc.Table<Content>()
-                    .Where(row => row.project_revision_id == cur.id && row.content_type == ContentType.PROJECT_THUMB);
+                    var list = dbc.Table<ralveto.db.Content>()
+                    .Where(row => row.project_revision_id == cur.id && row.content_type == ContentType.thumb);
                     if(list != null && list.Count() > 0) {
                         foreach(var row in list) {
                             // restoring
@@ -425,7 +424,7 @@ namespace amazon.lib {
 
             }
 
-            if(!IsEnable(Marker.OP.TRACK_CHANGE, true)) {
+            if(!IsEnable(Marker.OP.EditVideotracks, true)) {
 
                 var tracks = this.GetTracks();
                 if(tracks != null) {
@@ -438,7 +437,7 @@ namespace amazon.lib {
                     }
                 }
 
-                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.VIEWER);
+                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.track);
                 foreach(var doc in docsRemoved) {
                     if(!doc.RemoveViewerRevision())
                         return new ResultInfo(Result.DATABASE_ERROR);
@@ -446,7 +445,7 @@ namespace amazon.lib {
 
             }
 
-            if(!IsEnable(Marker.OP.VIEWPOINT_CHANGE, true)) {
+            if(!IsEnable(Marker.OP.EditViewpoints, true)) {
                 var viewpoints = this.GetViewPoints();
                 if(viewpoints != null) {
                     foreach(var viewpoint in viewpoints) {
@@ -466,20 +465,20 @@ namespace amazon.lib {
                     }
                 }
 
-                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.VIEWPOINT);
+                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.view);
                 foreach(var doc in docsRemoved) {
                     if(!doc.RemoveViewerRevision())
                         return new ResultInfo(Result.DATABASE_ERROR);
                 }
 
-                List<DocumentPart> docPartsRemoved = getDocumentPartsRemoved(DocumentPartType.VIEWPOINT);
+                List<DocumentPart> docPartsRemoved = getDocumentPartsRemoved(DocumentPartType.view);
                 foreach(var dp in docPartsRemoved) {
                     if(!dp.RemoveViewerRevision())
                         return new ResultInfo(Result.DATABASE_ERROR);
                 }
             }
 
-            if(!IsEnable(Marker.OP.SHEET_ADD, true)) {
+            if(!IsEnable(Marker.OP.Append2d, true)) {
                 var sheets = this.GetListSheets();
                 if(sheets != null) {
                     foreach(var sheet in sheets) {
@@ -499,13 +498,13 @@ namespace amazon.lib {
                     }
                 }
 
-                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.SHEET);
+                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.sheet);
                 foreach(var doc in docsRemoved) {
                     if(!IsEnableEdit(doc as Sheet))
                         if(!doc.RemoveViewerRevision())
                             return new ResultInfo(Result.DATABASE_ERROR);
                 }
-                var partsRemoved = getDocumentPartsRemoved(DocumentPartType.SHEET);
+                var partsRemoved = getDocumentPartsRemoved(DocumentPartType.sheet);
                 foreach(var dp in partsRemoved) {
                     if(!IsEnableEdit(dp as Sheet))
                         if(!dp.RemoveViewerRevision())
@@ -517,7 +516,7 @@ namespace amazon.lib {
             // could be edited.
             bool changesRollbacked = true;
 
-            if(!IsEnable(Marker.OP.CAD_ADD, true)) {
+            if(!IsEnable(Marker.OP.Append3d, true)) {
                 changesRollbacked = false;
                 var cads = this.Prj4_GetCads();
                 if(cads != null) {
@@ -531,7 +530,7 @@ namespace amazon.lib {
                                     if(doc.created_project_revision_id == cur.id)
                                         clean = false;
                                     // restore layers
-                                    var responses = queryDocumentPartsRevision(DocumentPartType.DWG, currentProjectRev);
+                                    var responses = queryDocumentPartsRevision(DocumentPartType.cad_part, currentProjectRev);
                                     if(responses != null && responses.Count > 0) {
                                         var delDocPartRevs = new HashSet<int>();
                                         foreach(var layer in responses) {
@@ -572,7 +571,7 @@ namespace amazon.lib {
                         }
                     }
                 }
-                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.DWG);
+                List<Document> docsRemoved = getDocumentsRemoved(DocumentType.cad);
                 foreach(var doc in docsRemoved) {
                     if(!IsEnableEdit(doc as Cad)) {
                         if(!doc.RemoveViewerRevision()) // restore content
@@ -586,11 +585,11 @@ namespace amazon.lib {
             if(!changesRollbacked) {
                 bool removed = false;
                 res = try_transaction_commit(dbc => {
-                    var list = dbc.Table<Content>()
+                    var list = dbc.Table<ralveto.db.Content>()
                     .Where(row => row.project_revision_id == cur.id);
                     if(list != null && list.Count() > 0) {
                         foreach(var row in list) {
-                            if(row.content_type != ContentType.PROJECT_THUMB) {
+                            if(row.content_type != ContentType.thumb) {
                                 // restoring
                                 Project.Delete(dbc, row);
                                 removed = true;
@@ -605,12 +604,12 @@ namespace amazon.lib {
                     opViewerSceneChanged(false, true); // restored scene with content
             }
 
-            if(!IsEnable(Marker.OP.USER_ATTRIB_CHANGE, true)) {
+            if(!IsEnable(Marker.OP.ManageObjectProperties, true)) {
                 if(UserProps.IsChangedAttribs)
                     UserProps.ResetAttribs();
             }
 
-            if(!IsEnable(Marker.OP.USER_ATTRIB_CHANGE, true) && !IsEnable(Marker.OP.USER_ATTRIB_CHANGE_VALUE, true)) {
+            if(!IsEnable(Marker.OP.ManageObjectProperties, true) && !IsEnable(Marker.OP.AssignObjectProperties, true)) {
                 if(UserProps.IsChangedValues)
                     UserProps.ResetValues();
             }
@@ -698,7 +697,7 @@ namespace amazon.lib {
                         LocalPath = content.FullLocalPathByIndex(index, branch.branch_folder);
                         // Compressed items upload from a "_tmp_" copy next to the local file;
                         // uncompressed items upload the local file itself.
-                        UploadPath = (this.loc.cloud_flags & ItemLocation.CLOUD_COMPRESSED_MASK) != 0 ? LocalPath + "_tmp_" : LocalPath;
+                        UploadPath = (this.loc.cloud_flags & (int)ItemLocation.Flags.COMPRESS_MASK) != 0 ? LocalPath + "_tmp_" : LocalPath;
                         CloudPath = content.CloudPathByIndex(index);
                     }
                 }
@@ -725,7 +724,7 @@ namespace amazon.lib {
                             var cloud_loc = new ItemLocation()
                             {
                                 file_name = cloud_path,
-                                cloud_flags = contentPath.loc.cloud_flags |= ItemLocation.CLOUD_EXIST,
+                                cloud_flags = contentPath.loc.cloud_flags |= (int)ItemLocation.Flags.CLOUD_EXIST,
                                 cloud_hash = contentPath.loc.cloud_hash,
                                 cloud_size = contentPath.loc.cloud_size,
                                 hash = contentPath.loc.hash,
@@ -739,7 +738,7 @@ namespace amazon.lib {
                         }
                     }
 
-                    contentPath.loc.cloud_flags |= ItemLocation.CLOUD_EXIST;
+                    contentPath.loc.cloud_flags |= (int)ItemLocation.Flags.CLOUD_EXIST;
                     if(!contentPath.content.UpdateLocation(contentPath.index, contentPath.loc))
                         return new ResultInfo(Result.DATABASE_ERROR);
 
@@ -767,7 +766,7 @@ namespace amazon.lib {
                         new AsyncCallback((IAsyncResult ar) => {
                         try {
                             var res = context.project.client.EndUploadFile(ar);
-                            Log.Write("EndUploadItem [{3}] : '{0}', {2}, time={1}", context.project.toRelPath(contentPath.LocalPath), Utils.MillisecToString(sw.ElapsedMilliseconds), Log.appendSizeString(null, contentPath.loc.cloud_size), res);
+                            Log.Write("EndUploadItem [{3}] : '{0}', {2}, time={1}", context.project.toRelPath(contentPath.LocalPath), ralveto.Utils.MillisecToString(sw.ElapsedMilliseconds), Log.appendSizeString(null, contentPath.loc.cloud_size), res);
                             lock(context) {
                                 if(res == Result.OK) {
                                     state = State.Uploaded;
@@ -847,14 +846,14 @@ namespace amazon.lib {
 
                 public ResultInfo Compress(int counter, byte[] buff)
                 {
-                    using(new Utils.LogStopwatch(String.Format("doCompess: {1} '{0}'", context.project.toRelPath(contentPath.LocalPath), Log.appendSizeString(null, contentPath.loc.size)), () => {
-                        Log.Write("{0} -> {1} [{2}], numCompressTasks {3}", Log.appendSizeString(null, contentPath.loc.size), Log.appendSizeString(null, contentPath.loc.cloud_size), (ItemLocation.Flags)(contentPath.loc.cloud_flags & ItemLocation.CLOUD_COMPRESSED_MASK), counter);
+                    using(new ralveto.Utils.LogStopwatch(String.Format("doCompess: {1} '{0}'", context.project.toRelPath(contentPath.LocalPath), Log.appendSizeString(null, contentPath.loc.size)), () => {
+                        Log.Write("{0} -> {1} [{2}], numCompressTasks {3}", Log.appendSizeString(null, contentPath.loc.size), Log.appendSizeString(null, contentPath.loc.cloud_size), (ItemLocation.Flags)(contentPath.loc.cloud_flags & (int)ItemLocation.Flags.COMPRESS_MASK), counter);
                     })) {
                         // compress to temp upload file, calculate uploadFileHash
-                        var comp_flag = (ItemLocation.Flags)(contentPath.loc.cloud_flags & ItemLocation.CLOUD_COMPRESSED_MASK);
+                        var comp_flag = (ItemLocation.Flags)(contentPath.loc.cloud_flags & (int)ItemLocation.Flags.COMPRESS_MASK);
                         try {
-                            if(comp_flag == ItemLocation.Flags.CLOUD_COMPRESSED_NONE) {
-                                Utils.TryIO(() => {
+                            if(comp_flag == ItemLocation.Flags.NONE) {
+                                ralveto.Utils.TryIO(() => {
                                     using (FileStream uploadStream = new FileStream(contentPath.UploadPath, FileMode.Create, FileAccess.Write)) {
                                         using (FileStream sourceStream = new FileStream(contentPath.LocalPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                                             bool readed = true;
@@ -868,8 +867,8 @@ namespace amazon.lib {
                                         }
                                     }
                                 }, "FileStream()");
-                            } else if(comp_flag == ItemLocation.Flags.CLOUD_COMPRESSED_DEFLATE) {
-                                Utils.TryIO(() => {
+                            } else if(comp_flag == ItemLocation.Flags.DEFLATE) {
+                                ralveto.Utils.TryIO(() => {
                                     using (ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream uploadStream = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream(new FileStream(contentPath.UploadPath, FileMode.Create, FileAccess.Write))) {
                                         using (FileStream sourceStream = new FileStream(contentPath.LocalPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                                             bool readed = true;
@@ -883,7 +882,7 @@ namespace amazon.lib {
                                         }
                                     }
                                 }, "FileStream().DEFLATE");
-                            } else if(comp_flag == ItemLocation.Flags.CLOUD_COMPRESSED_LZMA) {
+                            } else if(comp_flag == ItemLocation.Flags.LZMA2) {
                                 ResultInfo lzma_res = ralveto.LZMA.Lzma2Compress(contentPath.LocalPath, contentPath.UploadPath);
                                 if(!lzma_res.IsOk)
                                     return lzma_res;
@@ -946,7 +945,7 @@ namespace amazon.lib {
                             return new ResultInfo(Result.IO_ERROR, ex.Message, ex);
                         }
 
-                        if((componentLoc.cloud_flags & ItemLocation.CLOUD_COMPRESSED_MASK) != 0) {
+                        if((componentLoc.cloud_flags & (int)ItemLocation.Flags.COMPRESS_MASK) != 0) {
                             state = State.ReadyForCompress;
                         } else {
                             componentLoc.cloud_size = componentLoc.size;
@@ -994,7 +993,7 @@ namespace amazon.lib {
                         // for upload; items still in ReadyForCompress never made one.
                         if(i.state == Item.State.Uploaded || i.state == Item.State.ErrorUploaded || i.state == Item.State.ReadyForUpload) {
                             // delete temp file
-                            if((i.contentPath.loc.cloud_flags & ItemLocation.CLOUD_COMPRESSED_MASK) != 0) {
+                            if((i.contentPath.loc.cloud_flags & (int)ItemLocation.Flags.COMPRESS_MASK) != 0) {
                                 try {
                                     File.Delete(i.contentPath.UploadPath);
                                 } catch { }
@@ -1010,7 +1009,7 @@ namespace amazon.lib {
 
             void WaitAllUpload()
             {
-                using(new Utils.LogStopwatch("Wait for uploads finished", null, false, false)) {
+                using(new ralveto.Utils.LogStopwatch("Wait for uploads finished", null, false, false)) {
                     int i = 0;
                     foreach(var item in items) {
                         // wait
@@ -1130,7 +1129,7 @@ namespace amazon.lib {
                             if(!content.IsLocalExistByIndex(i, this.branch.branch_folder))
                                 continue;
 
-                            if((loc.cloud_flags & ItemLocation.CLOUD_EXIST) == 0) {
+                            if((loc.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) == 0) {
 
                                 var up = new Item.ContentPath(content, i, this.branch);
                                 var key = up.CloudPath;
@@ -1215,7 +1214,7 @@ namespace amazon.lib {
             }
             public ResultInfo Do()
             {
-                using(new Utils.LogStopwatch(string.Format("uploadContents to '{0}': {1} items (MaxUploadTasks={2}, NumUploadAttemps={3})"
+                using(new ralveto.Utils.LogStopwatch(string.Format("uploadContents to '{0}': {1} items (MaxUploadTasks={2}, NumUploadAttemps={3})"
                     , project.Params.bucketName, this.all_content.Count, maxUploadTasks, maxUploadAttemps), () => {
                         // The cancel handler is removed when the stopwatch scope ends, pairing the
                         // subscription made below.
@@ -1245,20 +1244,20 @@ namespace amazon.lib {
         {
             bool userPropsOpen = UserProps.IsOpen;
             if(!userPropsOpen) {
-                ResultInfo ru = UserProps.Open(this);
+                ResultInfo ru = UserProps.Open(this, null);
                 if(!ru.IsOk)
                     return ru;
 
                 if(checkPermissions) {
-                    if(!IsEnable(Marker.OP.USER_ATTRIB_CHANGE, true) && UserProps.IsChangedAttribs) {
+                    if(!IsEnable(Marker.OP.ManageObjectProperties, true) && UserProps.IsChangedAttribs) {
                         UserProps.Close();
-                        Log.Write(String.Format("No Right '{0}'", Marker.OP.USER_ATTRIB_CHANGE));
+                        Log.Write(String.Format("No Right '{0}'", Marker.OP.ManageObjectProperties));
                         return new ResultInfo(Result.USER_RIGHTS);
                     }
 
-                    if(!IsEnable(Marker.OP.USER_ATTRIB_CHANGE, true) && !IsEnable(Marker.OP.USER_ATTRIB_CHANGE_VALUE, true) && UserProps.IsChangedValues) {
+                    if(!IsEnable(Marker.OP.ManageObjectProperties, true) && !IsEnable(Marker.OP.AssignObjectProperties, true) && UserProps.IsChangedValues) {
                         UserProps.Close();
-                        Log.Write(String.Format("No Right '{0}'", Marker.OP.USER_ATTRIB_CHANGE_VALUE));
+                        Log.Write(String.Format("No Right '{0}'", Marker.OP.AssignObjectProperties));
                         return new ResultInfo(Result.USER_RIGHTS);
                     }
                 }
@@ -1304,7 +1303,7 @@ namespace amazon.lib {
 
             try {
                 if(!userPropsOpen) {
-                    if(!UserProps.Open(this).IsOk)
+                    if(!UserProps.Open(this, null).IsOk)
                         return;
                 }
 
@@ -1354,7 +1353,7 @@ namespace amazon.lib {
             // commit all content to prj
             res = try_transaction_commit(dbc => {
                 ProjectRev last_prj_rev = null;
-                int last_rev_id = Prj4_QueryLastRevision(ProjectBranchType.DEVELOP);
+                int last_rev_id = Prj4_QueryLastRevision(ProjectBranchType.main);
                 // A slice of the last main revision is built only for comparing contents and is
                 // dropped before the transaction ends.
                 if(last_rev_id != 0 && last_rev_id != branch.id)
@@ -1363,7 +1362,7 @@ namespace amazon.lib {
                     revisionSliceCreate(dbc, last_prj_rev);
                 }
 
-                var list = dbc.Table<Content>()
+                var list = dbc.Table<ralveto.db.Content>()
                     .Where(row => row.project_revision_id == branch.id);
                 if(list != null) {
                     foreach(var content in list) {
@@ -1374,7 +1373,7 @@ namespace amazon.lib {
                         if(last_prj_rev != null) {
                             var lastContent = queryContent(content.content_type, last_prj_rev);
                             if(lastContent != null) {
-                                if(Utils.IsEquals(blob, lastContent.location)) {
+                                if(ralveto.Utils.IsEquals(blob, lastContent.location)) {
                                     equal = true;
                                 } else if(blob != null) {
                                     var _content = createContent(content, blob);
@@ -1394,7 +1393,7 @@ namespace amazon.lib {
                                 var _content = createContent(content, blob);
                                 if(_content != null) {
                                     all_content.Add(_content);
-                                    if(content.content_type == ContentType.PROJECT_THUMB)
+                                    if(content.content_type == ContentType.thumb)
                                         trumbContent = _content;
                                 }
                             }
@@ -1411,7 +1410,7 @@ namespace amazon.lib {
                         if(content.type == DocumentContentType.COMPUTABLE_DATA) {
                             // Computable data of DWG documents is skipped here.
                             var resp = queryDocumentContent(content.document_id, content.type, null);
-                            if(resp.document_type == DocumentType.DWG)
+                            if(resp.document_type == DocumentType.cad)
                                 continue;
                         }
 
@@ -1422,7 +1421,7 @@ namespace amazon.lib {
                             var lastDocContent = queryDocumentContent(content.document_id, content.type, last_prj_rev);
                             if(lastDocContent != null) {
                                 if(content.sub_type == lastDocContent.sub_type) {
-                                    if(Utils.IsEquals(blob, lastDocContent.location)) {
+                                    if(ralveto.Utils.IsEquals(blob, lastDocContent.location)) {
                                         equal = true;
                                     } else if(blob != null) {
                                         var doc = dbc.Find<ralveto.db.Document>(content.document_id);
@@ -1460,7 +1459,7 @@ namespace amazon.lib {
                             var lastDocContentPart = queryDocumentPartContent(content.document_part_id, content.type, last_prj_rev);
                             if(lastDocContentPart != null) {
                                 if(content.sub_type == lastDocContentPart.sub_type
-                                && Utils.IsEquals(blob, lastDocContentPart.location)) {
+                                && ralveto.Utils.IsEquals(blob, lastDocContentPart.location)) {
                                     equal = true;
                                 } else if(blob != null) {
                                     var part = dbc.Find<ralveto.db.DocumentPart>(content.document_part_id);
@@ -1496,14 +1495,14 @@ namespace amazon.lib {
                 return endCommit(res);
 
             // choose compress method for new content
-            var compressFlag = ItemLocation.Flags.CLOUD_COMPRESSED_DEFLATE;
+            var compressFlag = ItemLocation.Flags.DEFLATE;
             // Desktop and Editor choose the compression from the scene settings, downloaded first
             // if needed; other runtimes keep DEFLATE.
-            if(HostApp.runtime == HostApp.Runtime.Desktop || HostApp.runtime == HostApp.Runtime.Editor) {
+            if(HostApp.runtime == HostApp.Runtime.PC || HostApp.runtime == HostApp.Runtime.Editor) {
                 using(var settingsDownloadedEvent = new ManualResetEvent(false)) {
                     ResultInfo settingsDownloadedResult = ResultInfo.Ok;
                     string settingsPath = null;
-                    var settingsContent = GetContent(ContentType.EDITOR_SCENE_SETTINGS, null);
+                    var settingsContent = GetContent(ContentType.e_settings, null);
                     if(settingsContent == null) {
                         settingsDownloadedEvent.Set();
                     } else {
@@ -1520,13 +1519,13 @@ namespace amazon.lib {
 
                 JsonData sceneSettings = Prj4_EditorSceneSettingsJson();
                 if(sceneSettings == null) {
-                    compressFlag = ItemLocation.Flags.CLOUD_COMPRESSED_LZMA;
+                    compressFlag = ItemLocation.Flags.LZMA2;
                 } else {
                     bool lhOpt = false;
                     if(sceneSettings.TryGetValue("lm_settings", out JsonData lmSettings))
                         lmSettings.TryGetValue("lhOpt", out lhOpt);
                     if(lhOpt) {
-                        compressFlag = ItemLocation.Flags.CLOUD_COMPRESSED_LZMA;
+                        compressFlag = ItemLocation.Flags.LZMA2;
                     } else {
                         // compMethod defaults to 1, which selects LZMA; any other value keeps
                         // DEFLATE.
@@ -1534,7 +1533,7 @@ namespace amazon.lib {
                         if(sceneSettings.TryGetValue("settings", out JsonData settings) && !settings.TryGetValue("compMethod", out compMethod))
                             compMethod = 1;
                         if(compMethod == 1)
-                            compressFlag = ItemLocation.Flags.CLOUD_COMPRESSED_LZMA;
+                            compressFlag = ItemLocation.Flags.LZMA2;
                     }
                 }
             }
@@ -1544,14 +1543,14 @@ namespace amazon.lib {
                     var loc = content.GetLocation(i);
                     if(loc != null && !content.IsEmpty(i) && !content.IsCDELinkByIndex(i)) {
                         if(content.IsLocalExistByIndex(i, branch.branch_folder)) {
-                            if((loc.cloud_flags & ItemLocation.CLOUD_EXIST) == 0) {
+                            if((loc.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) == 0) {
                                 loc.size = new FileInfo(content.FullLocalPathByIndex(i, branch.branch_folder)).Length;
                                 // Only items already marked compressed have their method swapped
                                 // to the chosen one; uncompressed items stay uncompressed.
-                                if((loc.cloud_flags & ItemLocation.CLOUD_COMPRESSED_MASK) != 0)
-                                    loc.cloud_flags = loc.cloud_flags & ~ItemLocation.CLOUD_COMPRESSED_MASK | (int)compressFlag;
+                                if((loc.cloud_flags & (int)ItemLocation.Flags.COMPRESS_MASK) != 0)
+                                    loc.cloud_flags = loc.cloud_flags & ~(int)ItemLocation.Flags.COMPRESS_MASK | (int)compressFlag;
                             }
-                        } else if((loc.cloud_flags & ItemLocation.CLOUD_EXIST) == 0) {
+                        } else if((loc.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) == 0) {
                             // A content that is neither on disk nor already in the cloud cannot be
                             // committed, so the whole commit stops.
                             string msg = String.Format("Commit: content not found: {0}", content.FullLocalPathByIndex(i, branch.branch_folder));
@@ -1574,14 +1573,14 @@ namespace amazon.lib {
             if(trumbContent != null) {
                 var thumbProgress = progress.Child(0.01f, "uploadThumb");
                 try {
-                    Result thumbRes = RevisionControl.EditThumbnail(trumbContent.FullLocalPath(ralveto.Project.ContentSubtype.MAIN, null), Params);
+                    Result thumbRes = RevisionControl.EditThumbnail(trumbContent.FullLocalPath(ralveto.Project.ContentSubtype.Preview, null), Params);
                     if(thumbRes != Result.OK) {
                         Log.Write("Commit Thumbnail error: {0}, ignore", thumbRes.ToString());
                     } else {
                         ClearProjectInfoCache();
                         var headerRes = GetHeader(GetProjectReference(), out ClouderProjectInfo thumbHeader);
                         if(headerRes.IsOk)
-                            ParamSet(ProjectParamType.HOME_VIEWPOINT_PREVIEW, thumbHeader.PreviewLink);
+                            ParamSet(ProjectParamType.thumb_url, thumbHeader.PreviewLink);
                     }
                 } catch(Exception ex) {
                     Log.Write(ex.ToString());
@@ -1592,13 +1591,13 @@ namespace amazon.lib {
             if(ClouderProgressArgs.Canceled)
                 return endCommit(new ResultInfo(Result.CANCEL));
 
-            if(ParamAsBool(ProjectParamType.PROJECT_NAME_CHANGED)) {
-                string title = ParamAsString(ProjectParamType.PROJECT_NAME);
+            if(ParamAsBool(ProjectParamType.title_changed)) {
+                string title = ParamAsString(ProjectParamType.title);
                 Result titleRes = RevisionControl.doProjectEditField(GetProjectReference(), "title", title);
                 if(titleRes != Result.OK) {
                     Log.Write("Commit Title error: {0}, ignore", titleRes.ToString());
                 } else {
-                    ParamSet(ProjectParamType.PROJECT_NAME_CHANGED, false);
+                    ParamSet(ProjectParamType.title_changed, false);
                     ClearProjectInfoCache();
                 }
             }
@@ -1611,7 +1610,7 @@ namespace amazon.lib {
             // scene statistics into revision description
             RevisionDesc4 revDesc;
             readParamsFromDesc(branch.description, out revDesc);
-            revDesc.productVersion = Utils.ProductVer;
+            revDesc.productVersion = ralveto.Utils.ProductVer;
             try {
                 var cads = Prj4_GetCads();
                 foreach(var cad in cads) {
@@ -1679,7 +1678,7 @@ namespace amazon.lib {
             // составка json контента
             var contentsJson = new List<ContentJsonTo>();
             res = try_transaction_rollback(dbc => {
-                var list = dbc.Table<Content>()
+                var list = dbc.Table<ralveto.db.Content>()
                     .Where(row => row.project_revision_id == branch.id);
                 if(list != null) {
                     foreach(var row in list) {
@@ -1903,7 +1902,7 @@ namespace amazon.lib {
                             try {
                                 if(!File.Exists(newFilename)) {
                                     try {
-                                        Utils.EnsureDirectory(newFilename);
+                                        ralveto.Utils.EnsureDirectory(newFilename);
                                         File.Move(uploadFilenam, newFilename);
                                     } catch(Exception ex) {
                                         Log.Write(ex.ToString());
@@ -1930,30 +1929,30 @@ namespace amazon.lib {
                 branch.branch_folder = null;
                 int cur_branch_number = branch.number;
                 branch.number = commit_branch_number;
-                branch.branch_type = ProjectBranchType.DEVELOP;
-                ProjectRev ex_current = dbc.Table<ProjectRev>().Where(row => row.number == cur_branch_number && row.branch_type == ProjectBranchType.DEVELOP)
+                branch.branch_type = ProjectBranchType.main;
+                ProjectRev ex_current = dbc.Table<ProjectRev>().Where(row => row.number == cur_branch_number && row.branch_type == ProjectBranchType.main)
                     .FirstOrDefault();
                 // LAST_REVISION_NUMBER advances only when the new number directly follows a known
                 // main revision; otherwise -1 marks it unknown.
                 if(ex_current == null) {
                     if(branch.number != 0) {
-                        var res0 = ParamSet(ProjectParamType.LAST_REVISION_NUMBER, -1);
+                        var res0 = ParamSet(ProjectParamType.last_update_revision_number, -1);
                         if(!res0.IsOk)
                             return res0;
                     } else {
-                        var res0 = ParamSet(ProjectParamType.LAST_REVISION_NUMBER, branch.number);
+                        var res0 = ParamSet(ProjectParamType.last_update_revision_number, branch.number);
                         if(!res0.IsOk)
                             return res0;
                     }
                 } else {
                     if(ex_current.number + 1 == branch.number) {
-                        var res0 = ParamSet(ProjectParamType.LAST_REVISION_NUMBER, branch.number);
+                        var res0 = ParamSet(ProjectParamType.last_update_revision_number, branch.number);
                         if(!res0.IsOk)
                             return res0;
                     }
                 }
                 dbc.Update(branch);
-                var res1 = ParamSet(ProjectParamType.CURRENT_REVISION_ID, branch.id);
+                var res1 = ParamSet(ProjectParamType.last_revision_id, branch.id);
                 if(!res1.IsOk)
                     return res1;
                 // A new viewer branch is created so the user keeps editing on top of the
@@ -1961,7 +1960,7 @@ namespace amazon.lib {
                 if(!CreateRevisionBranch(ProjectBranchType.VIEWER, true, true))
                     return new ResultInfo(Result.DATABASE_ERROR, "Can't create viewer branch");
 
-                ParamSet(ProjectParamType.HOME_VIEWPOINT_UPDATED, false);
+                ParamSet(ProjectParamType.home_viewpoint_changed, false);
                 return ResultInfo.Ok;
             });
             if(res.res != Result.OK) // rollback
@@ -2166,7 +2165,7 @@ namespace amazon.lib {
                     } else {
                         item.cloudPath = content.CloudPathByIndex(i);
                         item.localPath = content.FullLocalPathByIndex(i, null);
-                        if((item.location.cloud_flags & ItemLocation.CLOUD_EXIST) != 0 && !string.IsNullOrEmpty(item.localPath))
+                        if((item.location.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) != 0 && !string.IsNullOrEmpty(item.localPath))
                             items.Add(item);
                     }
                 }
@@ -2299,7 +2298,7 @@ namespace amazon.lib {
 
             if(isCDELink) {
                 var link = new CDELink(this, item.location);
-                RequestContent(link, CDELink.FileDownloadSrc.Any, timeout, (resInfo, path, fileExt) => {
+                RequestContent(link, CDELink.FileDownloadSrc.Regular, timeout, (resInfo, path, fileExt) => {
                     if(!string.IsNullOrEmpty(path) & convertCDELinkResult)
                         resInfo.res = Result.OK;
                     doAnswer(resInfo, path);
@@ -2307,14 +2306,14 @@ namespace amazon.lib {
                 return;
             }
 
-            if((item.location.cloud_flags & ItemLocation.CLOUD_EXIST) == 0) {
+            if((item.location.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) == 0) {
                 Log.Write("RequestContentItem {0}, no CLOUD_EXIST flag, Cancel", item.localPath);
                 doAnswer(new ResultInfo(Result.UNSUCCESSFUL, "RequestContent : no CLOUD_EXIST flag"), null);
                 return;
             }
 
-            int compress = item.location.cloud_flags & ItemLocation.CLOUD_COMPRESSED_MASK;
-            if(compress != 0 && compress != (int)ItemLocation.Flags.CLOUD_COMPRESSED_DEFLATE && compress != (int)ItemLocation.Flags.CLOUD_COMPRESSED_LZMA) {
+            int compress = item.location.cloud_flags & (int)ItemLocation.Flags.COMPRESS_MASK;
+            if(compress != 0 && compress != (int)ItemLocation.Flags.DEFLATE && compress != (int)ItemLocation.Flags.LZMA2) {
                 Log.Write("RequestContentItem {0}, unknown compress method {1}, Cancel", item.localPath, compress);
                 doAnswer(new ResultInfo(Result.NOT_SUPPORTED, "unknown compress method"), null);
                 return;
@@ -2359,7 +2358,7 @@ namespace amazon.lib {
                 if(item.location.cloud_hash != 0) {
                     ulong hash = item.content.project.IsV4 ? HashV4.file(0, downloadPath, -1, null) : Hash.file(downloadPath, -1, null, false, 0);
                     if(hash == item.location.hash) {
-                        item.location.cloud_flags &= ~ItemLocation.CLOUD_COMPRESSED_MASK;
+                        item.location.cloud_flags &= ~(int)ItemLocation.Flags.COMPRESS_MASK;
                     } else if(hash != item.location.cloud_hash) {
                         try {
                             File.Delete(downloadPath);
@@ -2387,16 +2386,16 @@ namespace amazon.lib {
                     doAnswer(ResultInfo.Ok, item.localPath);
                 };
 
-                int downloadedCompress = item.location.cloud_flags & ItemLocation.CLOUD_COMPRESSED_MASK;
+                int downloadedCompress = item.location.cloud_flags & (int)ItemLocation.Flags.COMPRESS_MASK;
                 if(downloadedCompress != 0) {
                     // Decompressed output goes to a separate "_tm2_" file so the compressed
                     // download is not overwritten while it is read.
                     string downloadPath2 = item.localPath + "_tm2_";
-                    if(downloadedCompress == (int)ItemLocation.Flags.CLOUD_COMPRESSED_DEFLATE) {
+                    if(downloadedCompress == (int)ItemLocation.Flags.DEFLATE) {
                         try {
                             using(FileStream src = File.OpenRead(downloadPath)) {
                                 using(FileStream dst = File.Create(downloadPath2)) {
-                                    Utils.Decompress2Stream(src, null, dst);
+                                    ralveto.Utils.Decompress2Stream(src, null, dst);
                                 }
                             }
                             File.Delete(downloadPath);
@@ -2415,7 +2414,7 @@ namespace amazon.lib {
                         end(downloadPath2);
                         return;
                     }
-                    if(downloadedCompress == (int)ItemLocation.Flags.CLOUD_COMPRESSED_LZMA) {
+                    if(downloadedCompress == (int)ItemLocation.Flags.LZMA2) {
                         ralveto.LZMA.RequestLzma2Uncompress(downloadPath, downloadPath2, res => {
                             if(res.IsOk) {
                                 try {
@@ -2547,7 +2546,7 @@ namespace amazon.lib {
                         return new ResultInfo(Result.OK);
                     }
                 }
-                using(var stopwatch = new Utils.LogStopwatch("GetHeader", null, true, false, 10)) {
+                using(var stopwatch = new ralveto.Utils.LogStopwatch("GetHeader", null, true, false, 10)) {
                     _currentHeader = null;
                     _data = null;
                     header = null;
@@ -3185,7 +3184,7 @@ namespace amazon.lib {
                                 Where(row => row.branch_type == ProjectBranchType.COMMITED_AS_OLD && row.number == num)
                                 .FirstOrDefault();
                             if(ologRev != null) {
-                                var contents = dbc.Table<Content>()
+                                var contents = dbc.Table<ralveto.db.Content>()
                                 .Where(row => row.project_revision_id == ologRev.id);
                                 if(contents != null) {
                                     foreach(var content in contents) {
@@ -3373,13 +3372,13 @@ namespace amazon.lib {
                 return res;
 
             res = try_transaction_commit(dbc => {
-                int lastRevNum = this.ParamAsInt(ProjectParamType.LAST_REVISION_NUMBER);
+                int lastRevNum = this.ParamAsInt(ProjectParamType.last_update_revision_number);
                 var revs = dbc.Table<ProjectRev>().Where(row => row.branch_type == ProjectBranchType.COMMITED_AS_OLD);
                 ProjectRev updatedRev = null;
                 foreach(var rev in revs) {
                     // Only after all steps succeed are received revisions turned into DEVELOP, and
                     // the highest number becomes the last revision.
-                    rev.branch_type = ProjectBranchType.DEVELOP;
+                    rev.branch_type = ProjectBranchType.main;
                     dbc.Update(rev);
                     if(lastRevNum < rev.number) {
                         lastRevNum = rev.number;
@@ -3388,7 +3387,7 @@ namespace amazon.lib {
                 }
 
                 // ограничение выбранной ревизии при update проекта
-                if(updatedRev != null && !this.ParamAsBool(ProjectParamType.HOME_VIEWPOINT_UPDATED)) {
+                if(updatedRev != null && !this.ParamAsBool(ProjectParamType.home_viewpoint_changed)) {
 
                     // The home viewpoint follows the newest received revision unless the user
                     // changed it locally.
@@ -3408,7 +3407,7 @@ namespace amazon.lib {
                     }
                 }
 
-                return ParamSet(ProjectParamType.LAST_REVISION_NUMBER, lastRevNum);
+                return ParamSet(ProjectParamType.last_update_revision_number, lastRevNum);
             });
             if(res.res != Result.OK) {
                 update_rollback();
@@ -3428,77 +3427,77 @@ namespace amazon.lib {
                 if(last_rev_resp == null)
                     return new ResultInfo(Result.DATABASE_ERROR);
 
-                ResultInfo res = ParamSet(ProjectParamType.TYPE_PROJECT, true);
+                ResultInfo res = ParamSet(ProjectParamType.project_created, true);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.BUCKET_NAME, clouderProjectInfo.bucketName);
+                res = ParamSet(ProjectParamType.bucket_name, clouderProjectInfo.bucketName);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.UUID, clouderProjectInfo.uuid);
+                res = ParamSet(ProjectParamType.uuid, clouderProjectInfo.uuid);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.LICENSE_ID, clouderProjectInfo.license_id);
+                res = ParamSet(ProjectParamType.license_id, clouderProjectInfo.license_id);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.LICENSE_REGULAR_ISSUES_DISABLED, clouderProjectInfo.RegularIssuesCreationDisabled);
+                res = ParamSet(ProjectParamType.regularIssuesCreationDisabled, clouderProjectInfo.RegularIssuesCreationDisabled);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.LICENSE_OWNER_FULLNAME, clouderProjectInfo.ownerFullName);
+                res = ParamSet(ProjectParamType.ownerFullName, clouderProjectInfo.ownerFullName);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.LICENSE_CLASH_AUTOMATION, lic.clashAutomation);
+                res = ParamSet(ProjectParamType.clashAutomation, lic.clashAutomation);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.LICENSE_ALLOW_CLASH_BCF_EXPORT, lic.allowClashBCFExport);
+                res = ParamSet(ProjectParamType.allowClashBCFExport, lic.allowClashBCFExport);
                 if(!res.IsOk)
                     return res;
 
 
                 if(UserInfo.CurrentUser.ServerRegion != null) {
-                    res = ParamSet(ProjectParamType.CLOUD_STORAGE_SERVER_REGION, UserInfo.CurrentUser.ServerRegion.id);
+                    res = ParamSet(ProjectParamType.region, UserInfo.CurrentUser.ServerRegion.id);
                     if(!res.IsOk)
                         return res;
                 }
 
-                res = ParamSet(ProjectParamType.PROJECT_NAME, clouderProjectInfo.Name);
+                res = ParamSet(ProjectParamType.title, clouderProjectInfo.Name);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.PROJECT_ABBREVIATE, clouderProjectInfo.abbreviate);
+                res = ParamSet(ProjectParamType.abbreviate, clouderProjectInfo.abbreviate);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.CLOUD_STORAGE_API, this.Params.cloudStorage == null ? null : this.Params.cloudStorage.api);
+                res = ParamSet(ProjectParamType.cloud_storage_api, this.Params.cloudStorage == null ? null : this.Params.cloudStorage.api);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.LOCAL_PATH, this.Params.GetLocalStoragePath());
+                res = ParamSet(ProjectParamType.cloud_storage_local_dir, this.Params.GetLocalStoragePath());
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.CURRENT_REVISION_ID, last_rev_resp.id);
+                res = ParamSet(ProjectParamType.last_revision_id, last_rev_resp.id);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.LAST_REVISION_NUMBER, last_rev_resp.number);
+                res = ParamSet(ProjectParamType.last_update_revision_number, last_rev_resp.number);
                 if(!res.IsOk)
                     return res;
 
                 if(clouderProjectInfo.Permisions != null) {
-                    res = ParamSet(ProjectParamType.LAST_PERMISSIONS, SPermissions.SerializeToBytes(clouderProjectInfo.Permisions));
+                    res = ParamSet(ProjectParamType.permissions, SPermissions.SerializeToBytes(clouderProjectInfo.Permisions));
                     if(!res.IsOk)
                         return res;
                 }
 
                 if(clouderProjectInfo.ExternalLinks != null) {
-                    res = ParamSet(ProjectParamType.EXTERNAL_LINKS, ProjectExternalLinks.SerializeToBytes(clouderProjectInfo.ExternalLinks));
+                    res = ParamSet(ProjectParamType.external_links, ProjectExternalLinks.SerializeToBytes(clouderProjectInfo.ExternalLinks));
                     if(!res.IsOk)
                         return res;
                 }
@@ -3533,7 +3532,7 @@ namespace amazon.lib {
                 Responce last_rev_resp = queryLastRevision();
                 if(last_rev_resp == null)
                     return new ResultInfo(Result.DATABASE_ERROR);
-                return ParamSet(ProjectParamType.CURRENT_REVISION_ID, last_rev_resp.id);
+                return ParamSet(ProjectParamType.last_revision_id, last_rev_resp.id);
             });
             return result;
         }
@@ -3545,30 +3544,30 @@ namespace amazon.lib {
             projectReference = null;
             var result = try_transaction_commit(dbc => {
 
-                ResultInfo res = ParamSet(ProjectParamType.BUCKET_NAME, this.Params.bucketName);
+                ResultInfo res = ParamSet(ProjectParamType.bucket_name, this.Params.bucketName);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.UUID, this.Params.uuid);
+                res = ParamSet(ProjectParamType.uuid, this.Params.uuid);
                 if(!res.IsOk)
                     return res;
 
-                res = ParamSet(ProjectParamType.LICENSE_ID, this.Params.license_id);
+                res = ParamSet(ProjectParamType.license_id, this.Params.license_id);
                 if(!res.IsOk)
                     return res;
 
                 if(UserInfo.CurrentUser.ServerRegion != null) {
-                    res = ParamSet(ProjectParamType.CLOUD_STORAGE_SERVER_REGION, UserInfo.CurrentUser.ServerRegion.id);
+                    res = ParamSet(ProjectParamType.region, UserInfo.CurrentUser.ServerRegion.id);
                     if(!res.IsOk)
                         return res;
                 }
 
                 if(this.Params.cloudStorage != null) {
-                    res = ParamSet(ProjectParamType.CLOUD_STORAGE_API, this.Params.cloudStorage.api);
+                    res = ParamSet(ProjectParamType.cloud_storage_api, this.Params.cloudStorage.api);
                     if(!res.IsOk)
                         return res;
 
-                    res = ParamSet(ProjectParamType.LOCAL_PATH, this.Params.cloudStorage.localDir);
+                    res = ParamSet(ProjectParamType.cloud_storage_local_dir, this.Params.cloudStorage.localDir);
                     if(!res.IsOk)
                         return res;
                 }
@@ -3599,9 +3598,9 @@ namespace amazon.lib {
             if(string.IsNullOrEmpty(path))
                 return;
 
-            string localPath = ParamAsString(ProjectParamType.LOCAL_PATH);
+            string localPath = ParamAsString(ProjectParamType.cloud_storage_local_dir);
             if(!string.Equals(localPath, path))
-                ParamSet(ProjectParamType.LOCAL_PATH, path);
+                ParamSet(ProjectParamType.cloud_storage_local_dir, path);
         }
 
         internal bool update_rollback()
@@ -3621,11 +3620,11 @@ namespace amazon.lib {
         internal ResultInfo updateV4(int fromRevisionNum, int toRevisionNum, ProgressAsyncInterface progress)
         {
             // update title, if project name changed at cloud
-            if(!Prj4_IsEmpty() && !this.ParamAsBool(ProjectParamType.PROJECT_NAME_CHANGED)) {
+            if(!Prj4_IsEmpty() && !this.ParamAsBool(ProjectParamType.title_changed)) {
                 var cres = GetHeader(this.GetProjectReference(), out var header);
                 if(cres.IsOk) {
                     var title = header.Name;
-                    var title0 = ParamAsString(ProjectParamType.PROJECT_NAME);
+                    var title0 = ParamAsString(ProjectParamType.title);
                     if(!String.Equals(title0, title))
                         Prj4_UpdateTitle(title, false); // commit title immediatelly
                 }
@@ -3635,16 +3634,16 @@ namespace amazon.lib {
             var curHeader = GetHeader(this.GetProjectReference(), out var curClouderHeader);
             if(curHeader.IsOk) {
                 var bigsrc = curClouderHeader.SmallPreviewLink;
-                var preview0 = ParamAsString(ProjectParamType.HOME_VIEWPOINT_PREVIEW);
+                var preview0 = ParamAsString(ProjectParamType.thumb_url);
                 if(!String.Equals(preview0, bigsrc)) {
-                    ParamSet(ProjectParamType.HOME_VIEWPOINT_PREVIEW, bigsrc);
+                    ParamSet(ProjectParamType.thumb_url, bigsrc);
                 }
             }
 
             while(true) {
                 ProjectRev last_main_rev = null;
                 this.try_transaction_rollback(dbc => {
-                    int last_main_id = this.Prj4_QueryLastRevision(ProjectBranchType.DEVELOP);
+                    int last_main_id = this.Prj4_QueryLastRevision(ProjectBranchType.main);
                     if(last_main_id != 0)
                         last_main_rev = dbc.Find<ProjectRev>(last_main_id);
                     return ResultInfo.Ok;
@@ -3655,7 +3654,7 @@ namespace amazon.lib {
                     break;
                 if(fromRevisionNum == last_main_rev.number) {
                     var res = try_transaction_commit(dbc => {
-                        var res0 = ParamSet(ProjectParamType.LAST_REVISION_NUMBER, last_main_rev.number);
+                        var res0 = ParamSet(ProjectParamType.last_update_revision_number, last_main_rev.number);
                         if(!res0.IsOk)
                             return res0;
                         return updateProjectParamLastRevision();

@@ -7,7 +7,7 @@ namespace amazon.lib {
 	using System.Text.RegularExpressions;
 	using System.Globalization;
 
-	using vib.Utils;
+	using static ralveto.Utils;
 	using vim;
 	using LitJson;
 
@@ -40,8 +40,8 @@ namespace amazon.lib {
 			var retVal = new Vector2();
 			// Any other token count leaves a zero vector; single tokens that fail to parse stay 0.
 			if( arr.Length == 2 ) {
-				float.TryParse(arr[0], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out retVal.x);
-				float.TryParse(arr[1], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out retVal.y);
+				float.TryParse(arr[0], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out float x); retVal.x = x;
+				float.TryParse(arr[1], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out float y); retVal.y = y;
 			}
 			return retVal;
 		}
@@ -50,15 +50,15 @@ namespace amazon.lib {
 			var arr = value.Split(new [] { ' '}, StringSplitOptions.RemoveEmptyEntries);
 			var retVal = new Vector3();
 			if( arr.Length == 3 ) {
-				float.TryParse(arr[0], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out retVal.x);
-				float.TryParse(arr[1], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out retVal.y);
-				float.TryParse(arr[2], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out retVal.z);
+				float.TryParse(arr[0], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out float x); retVal.x = x;
+				float.TryParse(arr[1], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out float y); retVal.y = y;
+				float.TryParse(arr[2], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out float z); retVal.z = z;
 			}
 			return retVal;
 		}
-		public static Matrix3x3 toMatrix3x3(this string value) {
+		public static ralveto.Matrix3x3 toMatrix3x3(this string value) {
 			var arr = value.Split(new [] { ' '}, StringSplitOptions.RemoveEmptyEntries);
-			var retVal = new Matrix3x3();
+			var retVal = new ralveto.Matrix3x3();
 			if( arr.Length == 9 ) {
 				float.TryParse(arr[0], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out retVal._11);
 				float.TryParse(arr[1], NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out retVal._12);
@@ -105,6 +105,15 @@ namespace amazon.lib {
 			str.Append(v.z.toString());
 			return str.ToString();
 		}
+		// New in the build: the four floats toString(this Vector4) writes; nested here so that it
+		// does not clash with UnityEngine.Vector4 where the viewer imports these namespaces.
+		public struct Vector4 {
+			public float x;
+			public float y;
+			public float z;
+			public float w;
+		}
+
 		/// <summary>
 		/// When a builder is passed in, the result holds its earlier contents too.
 		/// </summary>
@@ -180,7 +189,7 @@ namespace amazon.lib {
 			return str.ToString();
 		}
 
-		public static string toString(this Matrix3x3 v) {
+		public static string toString(this ralveto.Matrix3x3 v) {
 			var str = new StringBuilder(128);
 			str.Append(v._11.toString());
 			str.Append(" ");

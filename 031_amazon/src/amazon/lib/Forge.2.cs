@@ -12,7 +12,7 @@ namespace amazon.lib
 	{
 		///////////////////////////////////////////////////////////////////////
 		public static void RequestFileDownload(ralveto.Project project, string project_id, string file_id, string version_id, Action<ralveto.Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> answer,
-			ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.local_force, bool answerToMainThread = true,
+			ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Regular, bool answerToMainThread = true,
 			int timeout = 0, ralveto.ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1L)
 		{
 			Action<ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> doAnswer = (resInfo_, path_, file_, file_version_, fileExt_) => {
@@ -106,7 +106,7 @@ namespace amazon.lib
         }
         public static void RequestLinkDownload(ralveto.Project project, vim.Marker.CDELink link, Action<ralveto.Project,
             ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src =
-            ralveto.Project.CDELink.FileDownloadSrc.local_force, bool answerToMainThread = true,
+            ralveto.Project.CDELink.FileDownloadSrc.Regular, bool answerToMainThread = true,
             int timeout = 0, ralveto.ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1L)
 		{
 			Action<ralveto.Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> doAnswer = (_project, resInfo_, path_, file_, file_version_, fileExt_) => {
@@ -381,7 +381,7 @@ namespace amazon.lib
 					string file_id = null;
 					string version_id = null;
 					bool thumbnail = false;
-					if (!cache.ForgeFileNameInfo(file, ref project_id, ref file_id, ref version_id, ref thumbnail)) {
+					if (!cache.ForgeFileNameInfo(file, out project_id, out file_id, out version_id, out thumbnail)) {
 						try {
 							f.Delete();
 						} catch (Exception e) {
@@ -450,7 +450,7 @@ namespace amazon.lib
 								string file = cache.ForgeFileName(link.ProjectId, link.FileId, itemInfo.item.version.id, false);
 								if (fileMap.ContainsKey(file)) {
 									if (settings.UnloadClosedIssuesContent &&
-										marker.Status == vim.Marker.StatusEnum.CLOSE) {
+										marker.Status == vim.Marker.StatusEnum.Closed) {
 										GCItem gcItem = fileMap[file];
 										try {
 											gcItem.file.Delete();

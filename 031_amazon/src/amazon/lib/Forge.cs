@@ -325,7 +325,7 @@ public partial class Forge
 				}
 
 				ralveto.Project prj = vim.UserInfo.Project;
-				if (prj==null || prj.IsLocal || !prj.IsEnable(vim.Marker.OP.conferencing_forge, true)) {
+				if (prj==null || prj.IsLocal || !prj.IsEnable(vim.Marker.OP.AttachProjectToForge, true)) {
 					doAnswer(new ResultInfo(Result.BadUserRights_Forge));
 					return;
 				}
@@ -380,7 +380,7 @@ public partial class Forge
 				}
 
 				ralveto.Project prj = vim.UserInfo.Project;
-				if (prj==null || prj.IsLocal || !prj.IsEnable(vim.Marker.OP.conferencing_forge_detach, true)) {
+				if (prj==null || prj.IsLocal || !prj.IsEnable(vim.Marker.OP.DetachProjectFromForge, true)) {
 					doAnswer(new ResultInfo(Result.BadUserRights_Forge));
 					return;
 				}

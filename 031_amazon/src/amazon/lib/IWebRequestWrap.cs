@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Net;
 using System.Threading;
-using Web;
+using static amazon.lib.Web;
 using ralveto;
 
 namespace amazon.lib

@@ -385,7 +385,7 @@ namespace amazon.lib {
         /// </summary>
         public override void MarkerOperationExec(CancellationToken cancellationToken, vim.SMarkerOperation op, bool force, Action<vim.SMarkerOperation> answer)
         {
-            if ((force || op.code == vim.SMarkerOperation.Code.getComments || op.code == vim.SMarkerOperation.Code.getList || op.code == vim.SMarkerOperation.Code.getMarker) 
+            if ((force || op.code == vim.SMarkerOperation.Code.GetComments || op.code == vim.SMarkerOperation.Code.GetChanges || op.code == vim.SMarkerOperation.Code.Get) 
                 ? !MarkerWebOperationEnabled() : !MarkerOperationEnabled()) {
 
                 if (answer != null) {
@@ -402,17 +402,17 @@ namespace amazon.lib {
                     try {
                         switch(op.code)
                         {
-                            case vim.SMarkerOperation.Code.add:
+                            case vim.SMarkerOperation.Code.Add:
                                 op.out_marker = SMarker.FromJson(data);
                             break;
                             
-                            case vim.SMarkerOperation.Code.edit:
+                            case vim.SMarkerOperation.Code.Change:
                                 op.out_marker = SMarker.FromJson(data);
                                 if (op.in_marker != null)
                                     op.out_marker.version = op.in_marker.version;
                             break;
 
-                            case vim.SMarkerOperation.Code.addComments:
+                            case vim.SMarkerOperation.Code.AddComments:
                                 //now server answered array of result objects
                                 //[{"result":…, "message":…, "data":{ <marker object> }}, … ]
                                 if (data.IsArray && op.in_comments != null)
@@ -467,39 +467,39 @@ namespace amazon.lib {
                                 }
                             break;
 
-                            case vim.SMarkerOperation.Code.delete:
+                            case vim.SMarkerOperation.Code.Delete:
                                 //пока без анализа ответа, просто смотрим Result
                             break;
 
-                            case vim.SMarkerOperation.Code.getMarker:
+                            case vim.SMarkerOperation.Code.Get:
                                 //пока без анализа ответа, просто смотрим Result
                                 break;
 
-                            case vim.SMarkerOperation.Code.read:
+                            case vim.SMarkerOperation.Code.Readed:
                                 //пока без анализа ответа, просто смотрим Result
                             break;
 
-                            case vim.SMarkerOperation.Code.readComments:
+                            case vim.SMarkerOperation.Code.ReadedComments:
                                 //пока без анализа ответа, просто смотрим Result
                                 break;
 
-                            case vim.SMarkerOperation.Code.getList:
+                            case vim.SMarkerOperation.Code.GetChanges:
                                 //out_markers обрабатывается в doGetChanges
                                 break;
 
-                            case vim.SMarkerOperation.Code.getComments:
+                            case vim.SMarkerOperation.Code.GetComments:
                                 //out_comments обрабатывается в doGetComments
                                 break;
 
-                            case vim.SMarkerOperation.Code.addMarkersTags:
+                            case vim.SMarkerOperation.Code.AddTags:
                                 //пока без анализа ответа, просто смотрим Result
                                 break;
 
-                            case vim.SMarkerOperation.Code.editMarkerTags:
+                            case vim.SMarkerOperation.Code.EditTags:
                                 //пока без анализа ответа, просто смотрим Result
                                 break;
 
-                            case vim.SMarkerOperation.Code.delMarkersTags:
+                            case vim.SMarkerOperation.Code.DelTags:
                                 //пока без анализа ответа, просто смотрим Result
                                 break;
                         }
@@ -521,7 +521,7 @@ namespace amazon.lib {
             try {
                 List<Web.MultipartFormDataItem> mpfds = null;
                 switch(op.code) {
-                    case vim.SMarkerOperation.Code.add: //.Add issue
+                    case vim.SMarkerOperation.Code.Add: //.Add issue
                         if (op.in_marker.snapshot != null && !String.IsNullOrEmpty(op.in_marker.snapshot.data_path_original))
                         {
                             mpfds = new List<Web.MultipartFormDataItem>();
@@ -562,11 +562,11 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.SMarkerOperation.Code.edit: //.Edit
+                    case vim.SMarkerOperation.Code.Change: //.Edit
                         
                         // Edits that touch the RFI-service field go through the serial queue and
                         // not through markerSync, so they never overlap on the server.
-                        if ((op.uploading_fields & vim.SMarker.Field.ProcoreJson) != 0) {
+                        if ((op.uploading_fields & (ulong)vim.Marker.Field.Procore) != 0) {
                             procoreOpExec(op, answer);
                             break;
                         }
@@ -594,7 +594,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.SMarkerOperation.Code.getMarker:
+                    case vim.SMarkerOperation.Code.Get:
                         Web.RequestTry(
                                 Web.Methods.markerGet,
                                 doAnswer,
@@ -603,7 +603,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.SMarkerOperation.Code.delete:
+                    case vim.SMarkerOperation.Code.Delete:
                         Web.RequestTry(
                                 Web.Methods.markerDelete,
                                 doAnswer,
@@ -612,15 +612,15 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.SMarkerOperation.Code.addComments:
+                    case vim.SMarkerOperation.Code.AddComments:
                         {
                             // The form is multipart only when at least one comment is a picture or
                             // a file. Each file part is named "file_"+guid so the server can pair
                             // it with its comment.
                             bool hasfile = false;
                             foreach (var c in op.in_comments)
-                                if (c.type == vim.SMarker.Comment.CommentType.picture ||
-                                    c.type == vim.SMarker.Comment.CommentType.file)
+                                if (c.type == vim.SMarker.Comment.CommentType.Markups ||
+                                    c.type == vim.SMarker.Comment.CommentType.Attachment)
                                 {
                                     hasfile = true;
                                     break;
@@ -629,8 +629,8 @@ namespace amazon.lib {
                             {
                                 mpfds = new List<Web.MultipartFormDataItem>();
                                 foreach (var c in op.in_comments)
-                                    if (c.type == vim.SMarker.Comment.CommentType.picture ||
-                                        c.type == vim.SMarker.Comment.CommentType.file) {
+                                    if (c.type == vim.SMarker.Comment.CommentType.Markups ||
+                                        c.type == vim.SMarker.Comment.CommentType.Attachment) {
                                         var mfd = new Web.MultipartFormDataItem {
                                             name = "file_" + c.guid,
                                             filename = c.filename,
@@ -651,7 +651,7 @@ namespace amazon.lib {
                         }
                     break;
 
-                    case vim.SMarkerOperation.Code.read:
+                    case vim.SMarkerOperation.Code.Readed:
                         Web.RequestTry(
                                 Web.Methods.markerRead,
                                 doAnswer,
@@ -660,7 +660,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.SMarkerOperation.Code.readComments:
+                    case vim.SMarkerOperation.Code.ReadedComments:
                         Web.RequestTry(
                                 Web.Methods.markerReadComments,
                                 doAnswer,
@@ -670,15 +670,15 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.SMarkerOperation.Code.getList:
+                    case vim.SMarkerOperation.Code.GetChanges:
                         doGetChanges(cancellationToken, op, answer);
                         break;
 
-                    case vim.SMarkerOperation.Code.getComments:
+                    case vim.SMarkerOperation.Code.GetComments:
                         doGetComments(cancellationToken, op, answer);
                         break;
 
-                    case vim.SMarkerOperation.Code.addMarkersTags:
+                    case vim.SMarkerOperation.Code.AddTags:
                         Web.RequestTry(
                                 Web.Methods.projectAddMarkerTags,
                                 doAnswer,
@@ -687,7 +687,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.SMarkerOperation.Code.editMarkerTags:
+                    case vim.SMarkerOperation.Code.EditTags:
                         // Only the first entry of op.tags is renamed, so tags must hold at least
                         // one item for this code.
                         Web.RequestTry(
@@ -699,7 +699,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.SMarkerOperation.Code.delMarkersTags:
+                    case vim.SMarkerOperation.Code.DelTags:
                         {
                             List<String> req_params = new List<String>();
                             req_params.Add(Web.PROJECT_ID_TAG);
@@ -725,7 +725,7 @@ namespace amazon.lib {
 
                     // Uploads a local marker file under "markers/" in the project's cloud storage
                     // through a presigned URL. This works only for cloud projects.
-                    case vim.SMarkerOperation.Code.uploadFileToCloud: {
+                    case vim.SMarkerOperation.Code.FileUpload: {
                         var project = op.project as ClouderProject;
                         if (project == null) {
                             op.result = new SMarkerOperation.Result(new ResultInfo(Result.ParseError, "Project is local"));
@@ -740,7 +740,7 @@ namespace amazon.lib {
                         }
                         var file_path = op.full_file_path;
                         var cloud_path = "markers/" + op.local_file_path;
-                        var url = project.getS3PresignedUploadUrl(cloud_path, contentToken: true);
+                        var url = project.getS3PresignedUploadUrl(cloud_path, ClouderProjectInfo.lifeTimeMinutes);
                         if (String.IsNullOrEmpty(url)) {
                             op.result = new SMarkerOperation.Result(new ResultInfo(Result.ParseError, "Error get presigned url"));
                             if (answer != null) {
@@ -784,7 +784,7 @@ namespace amazon.lib {
         /// the answers come on the main thread except for the offline early return.
         /// </summary>
         public override void FilterPresetsOperationExec(vim.MarkerFilterPresetOperation op, Action<ResultInfo, vim.MarkerFilterPresetOperation> answer) {
-            if (op.code == vim.MarkerFilterPresetOperation.Code.getAll
+            if (op.code == vim.MarkerFilterPresetOperation.Code.GetAll
                 ? !MarkerWebOperationEnabled() : !MarkerOperationEnabled()) {
                 if (answer != null)
                     answer(new ResultInfo(Result.BadNetwork), op);
@@ -796,7 +796,7 @@ namespace amazon.lib {
                     try {
                         switch(op.code)
                         {
-                            case MarkerFilterPresetOperation.Code.getAll:
+                            case MarkerFilterPresetOperation.Code.GetAll:
                                 JsonData je;
                                 if (data.TryGetValue("entities", out je))
                                     op.out_presets = MarkerFilterPreset.ListFromJson(je);
@@ -810,16 +810,16 @@ namespace amazon.lib {
                                 }
                                 break;
                             
-                            case MarkerFilterPresetOperation.Code.add:
-                            case MarkerFilterPresetOperation.Code.edit:
-                            case MarkerFilterPresetOperation.Code.visibility:
-                            case MarkerFilterPresetOperation.Code.delete:
+                            case MarkerFilterPresetOperation.Code.Add:
+                            case MarkerFilterPresetOperation.Code.Edit:
+                            case MarkerFilterPresetOperation.Code.Visibility:
+                            case MarkerFilterPresetOperation.Code.Delete:
                                 JsonData jel;
                                 if (data.TryGetValue("entities", out jel))
                                     op.out_presets = MarkerFilterPreset.ListFromJson(jel);
                                 break;
 
-                            case MarkerFilterPresetOperation.Code.reorder:
+                            case MarkerFilterPresetOperation.Code.Reorder:
                                 String out_orders;
                                 if (data.TryGetValue("order", out out_orders)) {
                                     var presetsOrder = MarkerFilterPresetsOrder.FromBase64String(out_orders);
@@ -841,7 +841,7 @@ namespace amazon.lib {
 
             try {
                 switch(op.code) {
-                    case vim.MarkerFilterPresetOperation.Code.getAll:
+                    case vim.MarkerFilterPresetOperation.Code.GetAll:
                         Web.RequestTry(
                                 Web.Methods.markerFilterPresetGetAll,
                                 doAnswer,
@@ -849,7 +849,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.MarkerFilterPresetOperation.Code.add:
+                    case vim.MarkerFilterPresetOperation.Code.Add:
                         Web.RequestTry(
                                 Web.Methods.markerFilterPresetAdd,
                                 doAnswer,
@@ -858,7 +858,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.MarkerFilterPresetOperation.Code.edit:
+                    case vim.MarkerFilterPresetOperation.Code.Edit:
                         Web.RequestTry(
                                 Web.Methods.markerFilterPresetEdit,
                                 doAnswer,
@@ -867,7 +867,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.MarkerFilterPresetOperation.Code.visibility:
+                    case vim.MarkerFilterPresetOperation.Code.Visibility:
                         Web.RequestTry(
                                 Web.Methods.markerFilterPresetVisibility,
                                 doAnswer,
@@ -876,7 +876,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.MarkerFilterPresetOperation.Code.delete:
+                    case vim.MarkerFilterPresetOperation.Code.Delete:
                         Web.RequestTry(
                                 Web.Methods.markerFilterPresetDelete,
                                 doAnswer,
@@ -885,7 +885,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.MarkerFilterPresetOperation.Code.reorder: {
+                    case vim.MarkerFilterPresetOperation.Code.Reorder: {
                         var presetsOrder = new MarkerFilterPresetsOrder();
                         presetsOrder.Items = op.in_orders;
                         Web.RequestTry(
@@ -1391,7 +1391,7 @@ namespace amazon.lib {
         }
 
         public override void FavoriteAttribsOperationExec(vim.FavoriteAttribOperation op, Action<ResultInfo, vim.FavoriteAttribOperation> answer) {
-            if (op.code == vim.FavoriteAttribOperation.Code.getAll
+            if (op.code == vim.FavoriteAttribOperation.Code.GetAll
                 ? !MarkerWebOperationEnabled() : !MarkerOperationEnabled()) {
                 if (answer != null)
                     answer(new ResultInfo(Result.BadNetwork), op);
@@ -1403,7 +1403,7 @@ namespace amazon.lib {
                     try {
                         switch(op.code)
                         {
-                            case FavoriteAttribOperation.Code.getAll:
+                            case FavoriteAttribOperation.Code.GetAll:
                                 JsonData je;
                                 if (data.TryGetValue("entities", out je))
                                     op.out_favorites = FavoriteAttrib.ListFromJson(je);
@@ -1415,16 +1415,16 @@ namespace amazon.lib {
                                 }
                                 break;
                             
-                            case FavoriteAttribOperation.Code.add:
-                            case FavoriteAttribOperation.Code.edit:
-                            case FavoriteAttribOperation.Code.visibility:
-                            case FavoriteAttribOperation.Code.delete:
+                            case FavoriteAttribOperation.Code.Add:
+                            case FavoriteAttribOperation.Code.Edit:
+                            case FavoriteAttribOperation.Code.Visibility:
+                            case FavoriteAttribOperation.Code.Delete:
                                 JsonData jel;
                                 if (data.TryGetValue("entities", out jel))
                                     op.out_favorites = FavoriteAttrib.ListFromJson(jel);
                                 break;
 
-                            case FavoriteAttribOperation.Code.reorder:
+                            case FavoriteAttribOperation.Code.Reorder:
                                 String out_orders;
                                 if (data.TryGetValue("order", out out_orders)) {
                                     var favoritesOrder = FavoriteAttribOrder.FromBase64String(out_orders);
@@ -1446,7 +1446,7 @@ namespace amazon.lib {
 
             try {
                 switch(op.code) {
-                    case vim.FavoriteAttribOperation.Code.getAll:
+                    case vim.FavoriteAttribOperation.Code.GetAll:
                         Web.RequestTry(
                                 Web.Methods.favoriteAttribsGetAll,
                                 doAnswer,
@@ -1454,7 +1454,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.FavoriteAttribOperation.Code.add:
+                    case vim.FavoriteAttribOperation.Code.Add:
                         Web.RequestTry(
                                 Web.Methods.favoriteAttribsAdd,
                                 doAnswer,
@@ -1463,7 +1463,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.FavoriteAttribOperation.Code.edit:
+                    case vim.FavoriteAttribOperation.Code.Edit:
                         Web.RequestTry(
                                 Web.Methods.favoriteAttribsEdit,
                                 doAnswer,
@@ -1472,7 +1472,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.FavoriteAttribOperation.Code.visibility:
+                    case vim.FavoriteAttribOperation.Code.Visibility:
                         Web.RequestTry(
                                 Web.Methods.favoriteAttribsVisibility,
                                 doAnswer,
@@ -1481,7 +1481,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.FavoriteAttribOperation.Code.delete:
+                    case vim.FavoriteAttribOperation.Code.Delete:
                         {
                         List<string> guids = new List<string>();
                         foreach(var s in op.in_favorites)
@@ -1495,7 +1495,7 @@ namespace amazon.lib {
                         }
                     break;
 
-                    case vim.FavoriteAttribOperation.Code.reorder: {
+                    case vim.FavoriteAttribOperation.Code.Reorder: {
                         var favoritesOrder = new FavoriteAttribOrder();
                         favoritesOrder.Items = op.in_orders;
                         Web.RequestTry(
@@ -1518,7 +1518,7 @@ namespace amazon.lib {
         }
 
         public override void LinkPresetsOperationExec(vim.LinkPresetOperation op, Action<ResultInfo, vim.LinkPresetOperation> answer) {
-            if (op.code == vim.LinkPresetOperation.Code.getAll
+            if (op.code == vim.LinkPresetOperation.Code.GetAll
                 ? !MarkerWebOperationEnabled() : !MarkerOperationEnabled()) {
                 if (answer != null)
                     answer(new ResultInfo(Result.BadNetwork), op);
@@ -1530,7 +1530,7 @@ namespace amazon.lib {
                     try {
                         switch(op.code)
                         {
-                            case LinkPresetOperation.Code.getAll:
+                            case LinkPresetOperation.Code.GetAll:
                                 JsonData je;
                                 if (data.TryGetValue("entities", out je))
                                     op.out_presets = LinkPreset.ListFromJson(je);
@@ -1542,15 +1542,15 @@ namespace amazon.lib {
                                 }
                                 break;
                             
-                            case LinkPresetOperation.Code.add:
-                            case LinkPresetOperation.Code.edit:
-                            case LinkPresetOperation.Code.delete:
+                            case LinkPresetOperation.Code.Add:
+                            case LinkPresetOperation.Code.Edit:
+                            case LinkPresetOperation.Code.Delete:
                                 JsonData jel;
                                 if (data.TryGetValue("entities", out jel))
                                     op.out_presets = LinkPreset.ListFromJson(jel);
                                 break;
 
-                            case LinkPresetOperation.Code.reorder:
+                            case LinkPresetOperation.Code.Reorder:
                                 String out_orders;
                                 if (data.TryGetValue("order", out out_orders)) {
                                     var presetsOrder = LinkPresetOrder.FromBase64String(out_orders);
@@ -1572,7 +1572,7 @@ namespace amazon.lib {
 
             try {
                 switch(op.code) {
-                    case vim.LinkPresetOperation.Code.getAll:
+                    case vim.LinkPresetOperation.Code.GetAll:
                         Web.RequestTry(
                                 Web.Methods.linkPresetsGetAll,
                                 doAnswer,
@@ -1580,7 +1580,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.LinkPresetOperation.Code.add:
+                    case vim.LinkPresetOperation.Code.Add:
                         Web.RequestTry(
                                 Web.Methods.linkPresetsAdd,
                                 doAnswer,
@@ -1589,7 +1589,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.LinkPresetOperation.Code.edit:
+                    case vim.LinkPresetOperation.Code.Edit:
                         Web.RequestTry(
                                 Web.Methods.linkPresetsEdit,
                                 doAnswer,
@@ -1598,7 +1598,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.LinkPresetOperation.Code.delete:
+                    case vim.LinkPresetOperation.Code.Delete:
                         {
                         var guids = new List<string>();
                         foreach(var s in op.in_presets)
@@ -1612,7 +1612,7 @@ namespace amazon.lib {
                         }
                     break;
 
-                    case vim.LinkPresetOperation.Code.reorder: {
+                    case vim.LinkPresetOperation.Code.Reorder: {
                         var presetsOrder = new LinkPresetOrder();
                         presetsOrder.Items = op.in_orders;
                         Web.RequestTry(
@@ -1757,7 +1757,7 @@ namespace amazon.lib {
         }
 
         public override void AppearSetsOperationExec(vim.AppearSetOperation op, Action<ResultInfo, vim.AppearSetOperation> answer) {
-            if (op.code == vim.AppearSetOperation.Code.getAll
+            if (op.code == vim.AppearSetOperation.Code.GetAll
                 ? !MarkerWebOperationEnabled() : !MarkerOperationEnabled()) {
                 if (answer != null)
                     answer(new ResultInfo(Result.BadNetwork), op);
@@ -1769,10 +1769,10 @@ namespace amazon.lib {
                     try {
                         switch(op.code)
                         {
-                            case AppearSetOperation.Code.add:
-                            case AppearSetOperation.Code.edit:
-                            case AppearSetOperation.Code.visibility:
-                            case AppearSetOperation.Code.delete:
+                            case AppearSetOperation.Code.Add:
+                            case AppearSetOperation.Code.Edit:
+                            case AppearSetOperation.Code.Visibility:
+                            case AppearSetOperation.Code.Delete:
                                 bool exist_errors;
                                 op.out_sets = AppearSet.ListFromJson(data, out exist_errors);
                                 op.exist_errors = exist_errors;
@@ -1780,7 +1780,7 @@ namespace amazon.lib {
                                 // logged, to help trace which entities the server rejected.
                                 if (exist_errors) {
                                     Log.Write(String.Format("AppearSetsOperationExec {0} exist errors", op.code));
-                                    if (op.code == AppearSetOperation.Code.delete) {
+                                    if (op.code == AppearSetOperation.Code.Delete) {
                                         List<string> guids = new List<string>();
                                         foreach(var s in op.in_sets)
                                             guids.Add(s.guid);
@@ -1791,7 +1791,7 @@ namespace amazon.lib {
                                 }
                                 break;
 
-                            case AppearSetOperation.Code.reorder:
+                            case AppearSetOperation.Code.Reorder:
                                 String out_orders;
                                 if (data.TryGetValue("order", out out_orders)) {
                                     var appearSetsOrder = AppearSetOrder.FromBase64String(out_orders);
@@ -1800,7 +1800,7 @@ namespace amazon.lib {
                                 }
                                 break;
                             
-                            case AppearSetOperation.Code.home:
+                            case AppearSetOperation.Code.Home:
                                 String out_home_guid;
                                 if (data.TryGetValue("homeUuid", out out_home_guid)) {
                                     op.out_home_guid = out_home_guid;
@@ -1823,11 +1823,11 @@ namespace amazon.lib {
 
             try {
                 switch(op.code) {
-                    case vim.AppearSetOperation.Code.getAll:
+                    case vim.AppearSetOperation.Code.GetAll:
                         doAppearSetsGetAll(op, answer);
                     break;
 
-                    case vim.AppearSetOperation.Code.add:
+                    case vim.AppearSetOperation.Code.Add:
                         Web.RequestTry(
                                 Web.Methods.appearSetAdd,
                                 doAnswer,
@@ -1836,7 +1836,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.AppearSetOperation.Code.edit:
+                    case vim.AppearSetOperation.Code.Edit:
                         Web.RequestTry(
                                 Web.Methods.appearSetEdit,
                                 doAnswer,
@@ -1846,7 +1846,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.AppearSetOperation.Code.visibility:
+                    case vim.AppearSetOperation.Code.Visibility:
                         Web.RequestTry(
                                 Web.Methods.appearSetVisibility,
                                 doAnswer,
@@ -1856,7 +1856,7 @@ namespace amazon.lib {
                             );
                     break;
 
-                    case vim.AppearSetOperation.Code.delete:
+                    case vim.AppearSetOperation.Code.Delete:
                         {
                         List<string> guids = new List<string>();
                         foreach(var s in op.in_sets)
@@ -1870,7 +1870,7 @@ namespace amazon.lib {
                         }
                     break;
 
-                    case vim.AppearSetOperation.Code.reorder: {
+                    case vim.AppearSetOperation.Code.Reorder: {
                         var appearSetsOrder = new AppearSetOrder();
                         appearSetsOrder.Items = op.in_orders;
                         Web.RequestTry(
@@ -1881,7 +1881,7 @@ namespace amazon.lib {
                             );
                     break; }
 
-                    case vim.AppearSetOperation.Code.home:{
+                    case vim.AppearSetOperation.Code.Home:{
                         Web.RequestTry(
                                 Web.Methods.appearSetHome,
                                 doAnswer,
@@ -2063,7 +2063,7 @@ namespace amazon.lib {
             }
             // Project files are read through a presigned URL. A local project or an empty URL is
             // answered with ParseError on the main thread.
-            string url = project.getS3PresignedUrl(cloudFilePath, contentToken: true);
+            string url = project.getS3PresignedUrl(cloudFilePath, ClouderProjectInfo.lifeTimeMinutes);
             if (String.IsNullOrEmpty(url)) {
                 if (answer != null)
                     vim.MainThreadActions.Add(

@@ -280,7 +280,7 @@ namespace amazon.lib
                 ralveto.Project prj = vim.UserInfo.Project;
                 if (null == prj ||
                     prj.IsLocal ||
-                    !prj.IsEnable(vim.Marker.OP.ExtCompany, true))
+                    !prj.IsEnable(vim.Marker.OP.AttachProjectToProcore, true))
                 {
                     doAnswer(new ResultInfo(Result.AccessDenied));
                     return;
@@ -345,7 +345,7 @@ namespace amazon.lib
                 ralveto.Project prj = vim.UserInfo.Project;
                 if (null == prj ||
                     prj.IsLocal ||
-                    !prj.IsEnable(vim.Marker.OP.ExtCompanyChange, true))
+                    !prj.IsEnable(vim.Marker.OP.ChangeProjectConnectionToProcore, true))
                 {
                     doAnswer(new ResultInfo(Result.AccessDenied));
                     return;
@@ -394,7 +394,7 @@ namespace amazon.lib
                 ralveto.Project prj = vim.UserInfo.Project;
                 if (null == prj ||
                     prj.IsLocal ||
-                    !prj.IsEnable(vim.Marker.OP.ExtCompanyRemove, true))
+                    !prj.IsEnable(vim.Marker.OP.DetachProjectFromProcore, true))
                 {
                     doAnswer(new ResultInfo(Result.AccessDenied));
                     return;
@@ -969,7 +969,7 @@ namespace amazon.lib
 
         public static void RequestFileDownload( ralveto.Project project, 
                                                 FileVersion version, System.Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, 
-                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.OpenDocument,
+                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Regular,
                                                 bool answerToMainThread = true,
                                                 int timeout = 0,
                                                 ralveto.ProgressAsyncInterface progress = null,
@@ -988,7 +988,7 @@ namespace amazon.lib
         public static void RequestFileDownload( ralveto.Project project, 
                                                 long? company_id, long? project_id, 
                                                 FileVersion version, System.Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, 
-                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.OpenDocument,
+                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Regular,
                                                 bool answerToMainThread = true,
                                                 int timeout = 0,
                                                 ralveto.ProgressAsyncInterface progress = null,
@@ -1030,11 +1030,10 @@ namespace amazon.lib
                                     // counts as a sync. GC ages files by these two dates.
                                     switch (src)
                                     {
-                                        case ralveto.Project.CDELink.FileDownloadSrc.OpenDocument :
-                                        case ralveto.Project.CDELink.FileDownloadSrc.SetMAO :
+                                        case ralveto.Project.CDELink.FileDownloadSrc.Regular :
                                             row.opened_at = DateTime.UtcNow;
                                             break;
-                                        case ralveto.Project.CDELink.FileDownloadSrc.SyncProperty :
+                                        case ralveto.Project.CDELink.FileDownloadSrc.Sync :
                                             row.synced_at = DateTime.UtcNow;
                                             break;
                                     }
@@ -1136,7 +1135,7 @@ namespace amazon.lib
         public static void RequestFileDownload( ralveto.Project project, 
                                                 long? company_id, long? project_id,
                                                 long? file_id, long? version_id, System.Action<ralveto.Project, ResultInfo, string, File, FileVersion, ralveto.Project.CDEsCache.FileExt> answer, 
-                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.OpenDocument,
+                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Regular,
                                                 bool answerToMainThread = true,
                                                 int timeout = 0,
                                                 ralveto.ProgressAsyncInterface progress = null,
@@ -1215,7 +1214,7 @@ namespace amazon.lib
 
         public static void RequestFileDownload( ralveto.Project project, 
                                                 long? file_id, long? version_id, System.Action<ralveto.Project, ResultInfo, string, File, FileVersion, ralveto.Project.CDEsCache.FileExt> answer, 
-                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.OpenDocument,
+                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Regular,
                                                 bool answerToMainThread = true,
                                                 int timeout = 0,
                                                 ralveto.ProgressAsyncInterface progress = null,
@@ -1227,7 +1226,7 @@ namespace amazon.lib
 
         public static void RequestLinkDownload( ralveto.Project project,
                                                 vim.Marker.CDELink link, System.Action<ralveto.Project, ResultInfo, string, File, FileVersion, ralveto.Project.CDEsCache.FileExt> answer, 
-                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.OpenDocument,
+                                                ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Regular,
                                                 bool answerToMainThread = true,
                                                 int timeout = 0,
                                                 ralveto.ProgressAsyncInterface progress = null,
@@ -1644,7 +1643,7 @@ namespace amazon.lib
 
             public Task<Res> DoAsync(ralveto.Project project, long? company_id, long? project_id, 
                                      FileVersion version, 
-                                     ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.OpenDocument,
+                                     ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Regular,
                                      int timeout = 0, ralveto.ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
             {
                 TaskCompletionSource<Res> tcs = new TaskCompletionSource<Res>();
@@ -2285,7 +2284,7 @@ namespace amazon.lib
                                 Procore.RequestFileDownload(project, item.file.LastVersion, (_project, _resInfo, path, fileExt) =>
                                 {
                                     queue.Add(new QueueItem() { op = QueueItem.Op.End, indx = indx_0, resInfo = _resInfo });
-                                }, src:ralveto.Project.CDELink.FileDownloadSrc.SyncProperty, answerToMainThread:false, progress:item.progress);
+                                }, src:ralveto.Project.CDELink.FileDownloadSrc.Sync, answerToMainThread:false, progress:item.progress);
                             else
                             {
                                 queue.Add(new QueueItem() { op = QueueItem.Op.End, indx = indx_0, resInfo = ResultInfo.Ok });
@@ -2315,7 +2314,7 @@ namespace amazon.lib
                                             sum_progress += i.progress.Get();
                                             // op keeps the operation of the last item in the list
                                             // only. Counters are summed across all items.
-                                            op = i.progress.GetOperation(ref buf_counter, ref buf_total);
+                                            op = i.progress.GetOperation(out buf_counter, out buf_total);
 
                                             counter += buf_counter;
                                             total += buf_total;
@@ -2381,7 +2380,7 @@ namespace amazon.lib
                                                     Procore.RequestFileDownload(project, list[indx_1].file.LastVersion, (_project, _resInfo, path, fileExt) =>
                                                     {
                                                         queue.Add(new QueueItem() { op = QueueItem.Op.End, indx = indx_1, resInfo = _resInfo });
-                                                    }, src:ralveto.Project.CDELink.FileDownloadSrc.SyncProperty, answerToMainThread:false, progress:progress);
+                                                    }, src:ralveto.Project.CDELink.FileDownloadSrc.Sync, answerToMainThread:false, progress:progress);
                                                 }
                                             }
 
@@ -2670,7 +2669,7 @@ namespace amazon.lib
                                             // With UnloadClosedIssuesContent, files linked only
                                             // from closed markers are deleted right away and
                                             // dropped from further checks.
-                                            if (settings.UnloadClosedIssuesContent && marker.Status == vim.Marker.StatusEnum.CLOSED)
+                                            if (settings.UnloadClosedIssuesContent && marker.Status == vim.Marker.StatusEnum.Closed)
                                             {
                                                 // remove content for closed markers
                                                 var gcItem = fileMap[fileMapId];

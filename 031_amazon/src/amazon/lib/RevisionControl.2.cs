@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ralveto;
 using ralveto.db;
-using vib.FileSystem;
 using vim;
 
 namespace amazon.lib
@@ -364,7 +363,7 @@ namespace amazon.lib
                     }, false);
 
                     progressAsync.AddCancelRequestListener(progressAsync_CancelCallback);
-                    ProjectUpdateResult presNew = UpdateProject4(clouderProject.GetProjectReference(), out var res_update2, clouderProject, false, progressUpdate, false);
+                    ClouderProject presNew = UpdateProject4(clouderProject.GetProjectReference(), out var res_update2, clouderProject, false, progressUpdate, false);
                     if (ClouderProgressArgs.Canceled) {
                         res_update2 = new ResultInfo(Result.ProjectCommitSyncCancel);
                     }
@@ -384,7 +383,7 @@ namespace amazon.lib
         /// revision exists and that its version is supported. On any failure after the open, the
         /// project is disposed and null is returned.
         /// </summary>
-        public static ralveto.Project Update(ralveto.ProjectReference reference, out ResultInfo res, out bool projectUpdated, bool sendStats, int revision, ralveto.ProgressAsyncInterface progress = null, bool onlyOpen = false) {
+        public static ralveto.Project Update(ralveto.ProjectReference reference, out ResultInfo res, out bool projectUpdated, bool sendStats = false, int revision = -1, ralveto.ProgressAsyncInterface progress = null, bool onlyOpen = false) {
             projectUpdated = false;
             ClouderProjectInfo info;
             try {
@@ -686,7 +685,7 @@ namespace amazon.lib
             if(!UserInfo.IsLogin)
                 return;
 
-            if(UserInfo.CurrentUser.State == UserInfo.UserState.Temporary)
+            if(UserInfo.IsLoginTemporaty)
                 return;
 
             lock(requestUpdateUserCapsInfoLock) {
@@ -706,7 +705,7 @@ namespace amazon.lib
                     }, "RequestUpdateUserCaps");
 
                     MainThreadActions.Add(() => {
-                        if(UserInfo.CurrentUser.State == UserInfo.UserState.Temporary)
+                        if(UserInfo.IsLoginTemporaty)
                             return;
 
                         var state = _state as RequestCheckState;

@@ -64,7 +64,7 @@ namespace amazon.lib
                 }
                 // This runs even when the folder did not exist or failed to delete, so marker data
                 // is always cleared when Delete is set.
-                vim.MarkerAPI.ClearCache(projectReference, true, true, ref results.ClearMarkerssDB, ref results.ClearMarkesContent);
+                vim.MarkerAPI.ClearCache(projectReference, true, true, out results.ClearMarkerssDB, out results.ClearMarkesContent);
             }
             else
             {
@@ -179,8 +179,8 @@ namespace amazon.lib
                     }
                 }
 
-                ralveto.Project.CDEsCache.Clear(projectReference, options.ClearCDEsDB, options.ClearCDEsContent, ref results.ClearCDEsDB, ref results.ClearCDEsContent);
-                vim.MarkerAPI.ClearCache(projectReference, options.ClearMarkerssDB, options.ClearMarkesContent, ref results.ClearMarkerssDB, ref results.ClearMarkesContent);
+                ralveto.Project.CDEsCache.Clear(projectReference, options.ClearCDEsDB, options.ClearCDEsContent, out results.ClearCDEsDB, out results.ClearCDEsContent);
+                vim.MarkerAPI.ClearCache(projectReference, options.ClearMarkerssDB, options.ClearMarkesContent, out results.ClearMarkerssDB, out results.ClearMarkesContent);
 
                 // The database is cleared after the content and cache steps, each on its own raw
                 // storage opened and disposed in turn.
@@ -375,7 +375,7 @@ namespace amazon.lib
         private static bool IsProjectsListLoading()
         {
             return projectsList_worker != null
-                && (projectsList_worker.state == vim.WorkersQueue.Worker.State.Queued || projectsList_worker.state == vim.WorkersQueue.Worker.State.Running);
+                && (projectsList_worker.state == vim.WorkersQueue.Worker.State.Queue || projectsList_worker.state == vim.WorkersQueue.Worker.State.Busy);
         }
 
         /// <summary>
@@ -695,8 +695,8 @@ namespace amazon.lib
                 return;
             ProjectItem item = projectsList[index];
             ralveto.Project.Trumb thumb = project.Prj4_GetTrumb();
-            if (thumb != null && thumb.IsLocalExist(ralveto.Project.ContentSubtype.Main, null))
-                item.SmallPreviewLink = thumb.FullLocalPath(ralveto.Project.ContentSubtype.Main, null);
+            if (thumb != null && thumb.IsLocalExist(ralveto.Project.ContentSubtype.Preview, null))
+                item.SmallPreviewLink = thumb.FullLocalPath(ralveto.Project.ContentSubtype.Preview, null);
             else
                 item.SmallPreviewLink = null;
             if (OnProjectsListChanged != null)
@@ -713,7 +713,7 @@ namespace amazon.lib
             if (index < 0)
                 return;
             ProjectItem item = projectsList[index];
-            item.Title = project.ParamAsString(ralveto.db.ProjectParamType.Title);
+            item.Title = project.ParamAsString(ralveto.db.ProjectParamType.title);
             if (OnProjectsListChanged != null)
             {
                 List<ProjectItem> changed = new List<ProjectItem>(1);
@@ -728,7 +728,7 @@ namespace amazon.lib
             if (index < 0)
                 return;
             ProjectItem item = projectsList[index];
-            item.SmallPreviewLink = project.ParamAsString(ralveto.db.ProjectParamType.ThumbUrl);
+            item.SmallPreviewLink = project.ParamAsString(ralveto.db.ProjectParamType.thumb_url);
             if (OnProjectsListChanged != null)
             {
                 List<ProjectItem> changed = new List<ProjectItem>(1);
@@ -791,14 +791,14 @@ namespace amazon.lib
                 changed = true;
             }
             // A title set locally, flagged by LocalTitle, is not overwritten by the cloud name.
-            if (project.Params.title != info.Name && !project.ParamAsBool(ralveto.db.ProjectParamType.LocalTitle))
+            if (project.Params.title != info.Name && !project.ParamAsBool(ralveto.db.ProjectParamType.title_changed))
             {
                 project.Prj4_UpdateTitle(info.Name, false);
                 projectsListDoProjectTitleChanged(project);
                 changed = true;
             }
             string cloudThumbUrl = info.SmallPreviewLink;
-            string localThumbUrl = project.ParamAsString(ralveto.db.ProjectParamType.ThumbUrl);
+            string localThumbUrl = project.ParamAsString(ralveto.db.ProjectParamType.thumb_url);
             if (localThumbUrl != cloudThumbUrl)
             {
                 project.updateProjectThumbUrl(cloudThumbUrl);
@@ -806,7 +806,7 @@ namespace amazon.lib
                 bool thumbIsCurrent = false;
                 // The list picture is switched to the new link only when no local thumbnail exists
                 // for the current revision. A current local thumbnail is kept in place.
-                if (thumb != null && thumb.IsLocalExist(ralveto.Project.ContentSubtype.Main, null))
+                if (thumb != null && thumb.IsLocalExist(ralveto.Project.ContentSubtype.Preview, null))
                     thumbIsCurrent = thumb.revision_id == project.currentProjectRev.id;
                 if (!thumbIsCurrent)
                     projectsListDoProjectTrumbUrlChanged(project);
@@ -881,7 +881,7 @@ namespace amazon.lib
                 onProjectPropsChanged(project);
                 return;
             }
-            if (!project.IsEnable(vim.Marker.OP.EditProject, true))
+            if (!project.IsEnable(vim.Marker.OP.ChangeMetadata, true))
             {
                 answer?.Invoke(new ResultInfo(Result.AccessDenied, null, null));
                 return;

@@ -279,8 +279,8 @@ namespace amazon.lib
                                 // and the highest revision actually stored. For example, with
                                 // params at 12 and stored data at 10, the download restarts at 11
                                 // and no gap is left.
-                                int last_rev_num_db = project.ParamAsInt(ProjectParamType.LastRevision);
-                                var last_rev_num_sv = project.Prj4_QueryLastRevisionNumber();
+                                int last_rev_num_db = project.ParamAsInt(ProjectParamType.last_update_revision_number);
+                                var last_rev_num_sv = project.Prj4_QueryLastRevisionNumber(ProjectBranchType.main);
                                 var last_sync_rev_num = last_rev_num_db < last_rev_num_sv ? last_rev_num_db : last_rev_num_sv;
                                 // A revizion of -1 means the latest revision from the header. Any
                                 // other value limits the update to that revision. If the target is
@@ -408,8 +408,8 @@ namespace amazon.lib
                     return res;
                 }
 
-                int last_rev_num_db = project.ParamAsInt(ProjectParamType.LastRevision);
-                var last_rev_num_sv = project.Prj4_QueryLastRevisionNumber();
+                int last_rev_num_db = project.ParamAsInt(ProjectParamType.last_update_revision_number);
+                var last_rev_num_sv = project.Prj4_QueryLastRevisionNumber(ProjectBranchType.main);
                 // The lower of the recorded revision and the stored revision is used, so an
                 // interrupted earlier update is resumed and not skipped.
                 var last_sync_rev_num = last_rev_num_db < last_rev_num_sv ? last_rev_num_db : last_rev_num_sv;
@@ -714,7 +714,7 @@ namespace amazon.lib
         public static ResultInfo WaitUpdateUserCapsInfo(ProgressAsyncInterface progress)
         {
             var until = DateTime.Now + new TimeSpan(0, 2, 0);
-            while (Web.LastConnected && vim.UserInfo.CurrentUser.State != vim.UserInfo.UserState.GetOptionsInfo)
+            while (Web.LastConnected && vim.UserInfo.CurrentUser.State != vim.UserInfo.UserState.Created)
             {
                 if (progress != null && progress.isCancelRequest())
                 {
@@ -805,7 +805,7 @@ namespace amazon.lib
                                     updatedProject != null
                                 )
                             {
-                                ClouderProject temp_project = ClouderProject.TryOpen(projectReference.FilePath, isV4: false);
+                                ClouderProject temp_project = ClouderProject.TryOpen(projectReference.FilePath);
                                 if (temp_project != null)
                                 {
                                     using (temp_project)
@@ -813,7 +813,7 @@ namespace amazon.lib
                                         {
                                             if (!temp_project.Prj4_IsEmpty())
                                             {
-                                                if (temp_project.currentProjectRev.branch_type == ProjectBranchType.Working)
+                                                if (temp_project.currentProjectRev.branch_type == ProjectBranchType.viewer)
                                                 {
                                                     if (temp_project.ParamAsInt(ProjectParamType.Deprecated) == 0)
                                                     {
@@ -1214,7 +1214,7 @@ namespace amazon.lib
                 // server after upload.
                 if (clouderProject.Params?.RegularIssuesCreationDisabled ?? false)
                 {
-                    requestSetRegularIssuesCreationDisabled(clouderProject, true);
+                    requestSetRegularIssuesCreationDisabled(clouderProject, true, null);
                 }
                 project.Dispose();
                 project = clouderProject;

@@ -2,12 +2,7 @@
 #define USE_REVISION_CONTROL /// only for mono
 #endif// not VS_FORMAT
 
-using amazon.lib.db;
-using DorviLin.RPC;
-using DorviLin.Service;
-using DorviLin.Service.Attributes;
-using DorviLin.Setup;
-using Rest;
+using static DorviLin.RPC;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,7 +15,7 @@ using ralveto;
 using Newtonsoft.Json;
 using vim;
 using ralveto.db;
-using Web;
+using static amazon.lib.Web;
 
 namespace amazon.lib
 {
@@ -61,7 +56,7 @@ namespace amazon.lib
         {
             Task.Run(() =>
             {
-                var task = new TaskDublicate().DoAsync(srcRef, revision, exportIssues, progressAsync, taskSheetsUnlinkFromCDE);
+                var task = new TaskDublicate().DoAsync(progressAsync, srcRef, exportIssues, taskSheetsUnlinkFromCDE, revision);
                 task.ContinueWith((t) =>
                 {
                     try
@@ -134,9 +129,9 @@ namespace amazon.lib
                 if (progressAsync != null) progressAsync.set(0);
 
                 Log.Write("ExportToEXE: " + zipPath);
-                var installLocation = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\Editor", "Location");
+                var installLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\Editor", "Location");
                 if (string.IsNullOrEmpty(installLocation))
-                    installLocation = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\Editor", "Location");
+                    installLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\Editor", "Location");
 
                 // EDITOR
                 if (string.IsNullOrEmpty(installLocation))
@@ -164,9 +159,9 @@ namespace amazon.lib
                 else
                 {
                     var installWindowsToPath = pathTmp;
-                    var viewerLocation = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\Viewer", "Location");
+                    var viewerLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\Viewer", "Location");
                     if (string.IsNullOrEmpty(viewerLocation))
-                        viewerLocation = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\Viewer", "Location");
+                        viewerLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\Viewer", "Location");
 
                     if (string.IsNullOrEmpty(viewerLocation))
                         return new ResultInfo(Result.Error, "Viewer not found");
@@ -179,7 +174,7 @@ namespace amazon.lib
 
                 Log.Write("ExportToEXE: copy runtime");
                 var copyPath = forOSX ? runtimeToPath : pathTmp;
-                var res = Utils.DirectoryCopy(runTimeFromPath, copyPath, true, null);
+                var res = ralveto.Utils.DirectoryCopy(runTimeFromPath, copyPath, true, null, null, null);
                 res = checkResult(res);
                 if (!res.IsOk)
                 {
@@ -213,7 +208,7 @@ namespace amazon.lib
 
                 //  ********  PROJECT **********
 
-                tmpProjectFromPath = Path.Combine(Utils.GlobalConfig.WorkingFolder, projectReference.FolderName);
+                tmpProjectFromPath = Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, projectReference.FolderName);
                 tmpProjectToPath = Path.Combine(streamingAssetToPath, "Project");
 
                 if (progressAsync != null) progressAsync.set(0.1f);
@@ -225,7 +220,7 @@ namespace amazon.lib
                 exclude_files.Add("clashes.db");
 
                 Log.Write("ExportToEXE: copy project");
-                res = Utils.DirectoryCopy(tmpProjectFromPath, tmpProjectToPath, true, null, exclude_folders, exclude_files);
+                res = ralveto.Utils.DirectoryCopy(tmpProjectFromPath, tmpProjectToPath, true, null, exclude_folders, exclude_files);
                 res = checkResult(res);
                 if (!res.IsOk)
                 {
@@ -379,9 +374,9 @@ namespace amazon.lib
                 var path = content.FullLocalPathByIndex(indx);
                 answer(new ResultInfo(Result.Ok), path);
             }
-            else if (content.IsLocalExistByIndex(indx, Utils.GetCloudUrlBin()))
+            else if (content.IsLocalExistByIndex(indx, ralveto.Utils.GetCloudUrlBin()))
             {
-                var path = content.FullLocalPathByIndex(indx, Utils.GetCloudUrlBin());
+                var path = content.FullLocalPathByIndex(indx, ralveto.Utils.GetCloudUrlBin());
                 answer(new ResultInfo(Result.Ok), path);
             }
             else if (content.project is ClouderProject)
@@ -516,89 +511,20 @@ namespace amazon.lib
 
                 void addcor(int i, Project.IContent c)
                 {
-                    // без sendMode - синхронизация контента может сработать когда не надо. и затереть новые данные в бакете старыми
-                    if (includeCDELinks && prj.BucketName != prj.Params.bucketName && Project.ContentSubtypeForCDE(subtype) == subtype)
-                    {
-                        var indx = c.GetIndexBySubtype(subtype);
-                        if (c.HasExtender(i, ItemClass.CDE, indx, Extenders.SendMode.All))
-                        {
-                            string url = c.GetCDELink(i, ItemClass.CDE, indx, Extenders.SendMode.All);
-
-                            if (c.IsLinkExist(indx))   // задача: обновить кэш, но у которой урл не задан
-                                url = c.GetLink(indx); // то она ссылается на ранее загруженный контент
-
-                            prj.LoadCDEContent(url, (parseRes) =>
-                            {
-                                if (parseRes.IsOk)
-                                {
-                                    c.SetCDELink(url); // подменяем ссылку, чтобы файл качался по этой ссылке
-                                }
-                            }, TimeSpan.FromSeconds(24), progress, numAttemps, priority);
-                        }
-                    }
-
-                    if (progress != null && progress.isCancelRequest())
+                    // A CDE link has no cloud path: the download task fetches it from its provider.
+                    if (i < 0 || c.IsEmpty(i) || (!includeCDELinks && c.IsCDELinkByIndex(i)))
                         return;
 
-                    if (subtype == Project.ContentSubtype.AllContent)
+                    var item = new Project.RequestContentItem { location = c.GetLocation(i), content = c };
+                    if (item.location == null)
+                        return;
+                    if (!c.IsCDELinkByIndex(i))
                     {
-
-                        var count = c.Pathes();
-                        for (int j = 0; j < count; j++)
-                        {
-                            var bin_url = c.GetUrlBin(j);
-
-                            if (string.IsNullOrEmpty(bin_url))  // нет ссылки. (если тупо в ServerUrl выдать. получим и запросим целый каталог, что нам не надо)    
-                                continue;
-
-                            // алгоритм определения sendMode
-                            // если файла нет, но он имеет exInfo, то запрашиваем по exInfo
-                            // в противном случае запрашиваем по bin_url
-
-                            Extenders.SendMode sendMode;
-                            if (c.HasExtender(i, ItemClass.File, j, Extenders.SendMode.Any))
-                                sendMode = Extenders.SendMode.Any;
-                            else
-                            {
-                                sendMode = Extenders.SendMode.Bin;
-                            }
-                            items.Add(new Project.RequestContentItem { content = c, indx = i, destIndex = j, sendMode = sendMode });
-
-                            if (j == 0)
-                                total_size += c.FileSize(i);
-                        }
+                        item.cloudPath = c.CloudPathByIndex(i);
+                        item.localPath = c.FullLocalPathByIndex(i, null);
                     }
-                    else
-                    {
-
-                        var idx = c.GetIndexBySubtype(subtype);
-                        if (idx < 0)
-                            return;
-
-                        {
-                            var bin_url = (c.GetListUrls().Count > idx) ? c.GetUrlBin(idx) : Utils.UrlReject;
-
-                            if (string.IsNullOrEmpty(bin_url))
-                            {
-                                string msg = string.Format("Error request {0} {1} {2}", c.GetId(idx), c.GetIdBin(idx), c.GetIdShort(idx));
-                                Log.Write(msg);
-                            }
-                            else
-                            {
-                                Extenders.SendMode sendMode;
-                                if (c.HasExtender(i, ItemClass.File, 0, Extenders.SendMode.Any))
-                                    sendMode = Extenders.SendMode.Any;
-                                else
-                                {
-                                    sendMode = Extenders.SendMode.Bin;
-                                }
-
-                                items.Add(new Project.RequestContentItem { content = c, indx = idx, destIndex = 0, sendMode = sendMode });
-
-                                total_size += c.FileSize(idx);
-                            }
-                        }
-                    }
+                    items.Add(item);
+                    total_size += item.location.size;
                 }
 
                 foreach (var cor_ in content)
@@ -623,16 +549,19 @@ namespace amazon.lib
 
                 ScoreCounter.Init(total_size, SyncOperation.Update);
 
-                var progressUpdate = new ProgressAsync(prg =>
+                var progressUpdate = new ralveto.ProgressAsync(prg =>
                 {
-                    ScoreCounter.Add(prg.get());
-                    ScoreCounter.Report(progress);
-                }, autoRemove: false);
+                    // The download tasks count the bytes in ScoreCounter; the caller sees its totals.
+                    var info = ScoreCounter.GetScoreInfo();
+                    if (progress != null && info != null)
+                        progress.setOperation((int)info.operation, info.transferredBytes, info.totalBytes);
+                    progress?.set(prg.Get());
+                }, false);
 
                 if (bos.progress != null)
-                    bos.progress.AddCancelRequestListener(() => progressUpdate.End());  // остановить синхронизацию секвенцией действий
+                    bos.progress.AddCancelRequestListener(() => progressUpdate.CancelRequest());  // остановить синхронизацию секвенцией действий
 
-                progressUpdate.setOperation(ProgressOperationType.LocalActionStart, 0, total_size);
+                progressUpdate.setOperation((int)Amazon.OperationEnum.LocalActionStart, 0, total_size);
 
                 (prj as ClouderProject).RequestContent(items, bitmask => bos.answer(bitmask), progressUpdate, numAttemps, priority, skipRequest);
             }
@@ -670,14 +599,14 @@ namespace amazon.lib
             res = Try(() =>
             {
                 return new ClouderProject.UpdateV5Step<ProjectRevJson>(
-                projectId: bucketName,
+                bucketName: bucketName,
                 method: Methods.projectGetRevisions,
-                total_count: 0,
-                limit_count: 1000000,
-                repairFunc: null,   // repear function
-                delay_ms: -1,
+                from: 0,
+                to: 1000000,
+                progress: null,
+                progress_end: -1,
 
-                resultCallback: lst =>
+                insert: lst =>
                 {
                     var result = ResultInfo.Ok;
                     if (lst != null)
@@ -694,7 +623,7 @@ namespace amazon.lib
                                 list.Add(new Prj4_Revision
                                 {
                                     number = jrevision.number,
-                                    author = jrevision.author.fullname,
+                                    author = jrevision.author,
                                     created = date,
                                     notes = jrevision.notes,
                                     project_version = jrevision.project_version
@@ -704,7 +633,7 @@ namespace amazon.lib
                     }
                     return result;
                 },
-                fileNotFoundCallback: () =>
+                rollback: () =>
                 {
                     return ResultInfo.Ok;
                 }).Do();
@@ -808,12 +737,12 @@ namespace amazon.lib
                     const int WaitCallbackAttempts = 30;
                     const int WaitCallbackDelay = 2000;
 
-                    if (res.lockGranted())
+                    if (res == DorviLin.RPC.Result.Ok)
                     {
                         DorviLin.ServiceClient.Singleton.appMaster.appShare.ScheduleExportIFC(exporterPath, exportArgs, WaitCallbackAttempts, WaitCallbackDelay, (success) =>
                         {
-                            DorviLin.ServiceClient.Singleton.appMaster.appShare.rpc.requestUnlock(
-                                "rpcLockHostDB", DorviLin.MsgArg.SerializeToBytes(new DorviLin.MsgArg { asString = workingFolder }), delegate { });
+                            // Ending the lock task releases the lock.
+                            (lockProgress as ProgressAsyncInterface)?.CancelRequest();
 
                             if (success)
                                 onExportEnd(ResultInfo.Ok);
@@ -822,13 +751,9 @@ namespace amazon.lib
                         });
 
                     }
-                    else if (res.requestFailed())
+                    else
                     {
-                        onExportEnd(new ResultInfo(Result.InternalError, res.error, res.exception));
-                    }
-                    else if (res.requestCancel())
-                    {
-                        onExportEnd(new ResultInfo(Result.Error, null, res.exception));
+                        onExportEnd(new ResultInfo(Result.InternalError, res.ToString()));
                     }
                 });
         }
@@ -846,7 +771,7 @@ namespace amazon.lib
             var correctors = sheets.Select(item => item.Body);
 
             Prj4_requestContent(prj,
-                correctors, Project.ContentSubtype.SheetMeta,
+                correctors, Project.ContentSubtype.Meta,
                 answer, progress, numAttemps, priority);
         }
 
@@ -856,7 +781,7 @@ namespace amazon.lib
         {
             ProjectRev projRev = null;
             if (revision >= 0)
-                projRev = prj.GetRevision(ProjectBranchType.History, revision);
+                projRev = prj.GetRevision(ProjectBranchType.main, revision);
 
             requestUserProps(prj, projRev, answer, progress, numAttemps, priority);
         }

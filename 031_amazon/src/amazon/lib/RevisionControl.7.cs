@@ -311,9 +311,9 @@ namespace amazon.lib
             }
             // On WIN_STD both the DXT and the PVRTC texture sets are requested. Other runtimes get
             // only the set matching their native format.
-            bool bDTX = UnityHelper.Runtime == Runtime.WIN_STD
+            bool bDTX = UnityHelper.Runtime == vim.HostApp.Runtime.WIN_STD
                         || UnityHelper.nativeTextureFormat == NativeTextureFormat.DXT;
-            bool bPVRTC = UnityHelper.Runtime == Runtime.WIN_STD
+            bool bPVRTC = UnityHelper.Runtime == vim.HostApp.Runtime.WIN_STD
                           || UnityHelper.nativeTextureFormat == NativeTextureFormat.PVRTC;
 
             List<ralveto.Project.IContent> content = new List<ralveto.Project.IContent>();
@@ -493,13 +493,13 @@ namespace amazon.lib
                 isSPCoreAvalableChecked = true;
                 try
                 {
-                    string SPLocation = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\Editor", "Location");
+                    string SPLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\Editor", "Location");
                     // The per-user key is checked first and the machine-wide key is used only when
                     // the first is empty. A registry error counts as "not installed".
                     if (string.IsNullOrEmpty(SPLocation))
                     {
                         // второй шанс - проверка в HKEY_LOCAL_MACHINE
-                        SPLocation = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\Editor", "Location");
+                        SPLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\Editor", "Location");
                     }
                     isSPCoreAvalable = !string.IsNullOrEmpty(SPLocation);
                 }
@@ -687,7 +687,7 @@ namespace amazon.lib
             public DateTime CacheModified { get; protected internal set; }
             public DateTime CacheLastLoadFull { get; protected internal set; }
             public DateTime CacheLastUpdateDB { get; protected internal set; }
-            public ProjectParams Parameters { get; private set; }
+            public ralveto.ProjectParams Parameters { get; private set; }
             public bool HadBeenDetached { get { return !IsCloud && Parameters != null && !string.IsNullOrEmpty(Parameters.bucketNameBeforeDetaching); } }
             public string IdBeforeDetaching { get { return IsCloud || Parameters == null ? string.Empty : Parameters.bucketNameBeforeDetaching; } }
             public string RevisionBeforeDetaching { get { return IsCloud || Parameters == null ? string.Empty : Parameters.revisionBeforeDetaching; } }

@@ -7,9 +7,9 @@ using LitJson;
 using System.Runtime.InteropServices;
 
 using Guid = System.Guid;
-using Project = vib.Project;
-using ProjectReference = vib.ProjectReference;
-using ProgressAsyncInterface = vib.ProgressAsyncInterface;
+using Project = ralveto.Project;
+using ProjectReference = ralveto.ProjectReference;
+using ProgressAsyncInterface = ralveto.ProgressAsyncInterface;
 using Marker = vim.Marker;
 
 namespace amazon.lib {
@@ -212,7 +212,7 @@ namespace amazon.lib {
                     var sheets = prjAutocad.GetListSheets();
                     List<Project.Sheet> linkedSheets = new List<Project.Sheet>();
                     foreach (Project.Sheet sheet in sheets) {
-                        if (sheet.Body.IsCDELink()) {
+                        if (sheet.Body.IsCDELinkByIndex(1)) {
                             linkedSheets.Add(sheet);
                         }
                     }
@@ -239,7 +239,7 @@ namespace amazon.lib {
                             foreach(var sheet in linkedSheets) {
                                 res.resInfo = sheet.UpdateRegular(
                                    null, null, null,
-                                    sheet.BodyType,
+                                    Project.Sheet.SubType(sheet.Body.FullLocalPathByIndex(1)),
                                     sheet.PageNumber, sheet.Rotation,
                                     sheet.sheet, sheet.sheet == null ? string.Empty : sheet.sheet.GetRevision(),
                                    false);
@@ -267,7 +267,7 @@ namespace amazon.lib {
                     }
 
                     if(res.resInfo.IsOk) {
-                        res.resInfo = prjAutocad.UserProps.Open(prjAutocad);
+                        res.resInfo = prjAutocad.UserProps.Open(prjAutocad, null);
                         if(res.resInfo.IsOk) {
                             res.resInfo = prjAutocad.UserProps.CloudToLocal();
                         }

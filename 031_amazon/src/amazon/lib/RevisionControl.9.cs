@@ -41,18 +41,6 @@ namespace amazon.lib
         /// </summary>
         public delegate Result UserDataFunc(out JsonData data);
 
-        /// <summary>
-        /// One revision as listed to the client; number is the revision index and created its
-        /// timestamp.
-        /// </summary>
-        public struct Prj4_Revision
-        {
-            public int number;
-            public string author;
-            public DateTime created;
-            public string notes;
-            public string project_version;
-        }
 
         private delegate System.Collections.Generic.ICollection<amazon.lib.WebStorage.ProjectInfo> Delegate_ListProjects(ITicket ticket, int page, int commentsAtPage, out Result res, out int total, bool hideBadProjects);
 

@@ -1,8 +1,5 @@
 using Amazon.Util;
 using amazon.lib.WebStorage;
-using amazon.lib.WebStorage.Base;
-using amazon.lib.WebStorage.Exceptions;
-using amazon.lib.WebStorage.Data;
 using LitJson;
 using System;
 using System.Collections.Generic;
@@ -13,26 +10,19 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using vi;
 using ralveto;
 using vim;
 using Newtonsoft.Json;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Security.Cryptography;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Runtime.CompilerServices;
 using amazon.lib.v2;
 using System.Linq;
-using static vim.UserInfo.LicenseType;
-using vi.Aux;
 using static ralveto.Project;
 using static amazon.lib.RevisionControl;
-using static ralveto.Project.MasterLink;
 using System.Threading.Tasks;
-using static ralveto.Project.VPrj;
-using amazon.lib.marker;
 using static amazon.lib.Web;
-using static amazon.lib.RevisionControl.CheckReleaseVersion;
 
 namespace amazon.lib
 {
@@ -78,41 +68,28 @@ namespace amazon.lib
                 try
                 {
                     Log.Write("Convert425.BeginProject4");
-                    var currentGroup = await vi.Aux.EmAPI.GetCurrentGroupAsync();
-                    CreateProject4Info res4info = null;
-                    // CreateProject4 builds the converted project; its info carries the Params
-                    // that the marker conversion below writes into.
-                    var res4 = CreateProject4(
+                    // Prj4_CreateProject builds the converted project; its main version is the
+                    // project the markers are converted into.
+                    var res4 = Prj4_CreateProject(
                         new CreateProjectParams()
                         {
                             name = projectItem.Title,
                             is_cloud = true,
-                            shared_location_path = projectItem.Params.GetLocalStoragePath(),
-                            license = projectItem.Params.license,
+                            shared_location_path = projectItem.Parameters.GetLocalStoragePath(),
+                            license = new UserInfo.License() { id = projectItem.Parameters.license_id },
                             Thumbnail_contentType = trumb_contentType,
                             Thumbnail_stream = trumb_stream,
-                            cloudStorage = projectItem.Params.cloudStorage,
-                            convert425 = projectItem.Params.type == VPrjType.Convert425 && projectItem.Params.convert425Status == Convert425Status.Choosed,
-                            external_links = projectItem.Params.ExternalLinks,
-                            groupId = currentGroup.IsSucceeded?currentGroup.groupId:null,
+                            cloudStorage = projectItem.Parameters.cloudStorage,
+                            convert425 = true,
+                            external_links = projectItem.Parameters.ExternalLinks,
                         },
-                        out res4info,
-                        null,null);
-                    if (res4.IsSucceeded)
+                        out prj5);
+                    if (res4.IsOk)
                     {
-                        prj5 = Project.Open(projectItem.Params.mainVersion, true);
-
-                        // The content skip callback is attached only when a marker skip callback
-                        // is supplied.
-                        if (skipMarkerRequest != null)
-                        {
-                            prj5.skipMarkerRequest = skipMarkerRequest;
-                            prj5.skipContentRequest = skipContentRequest;
-                        }
                         Log.Write("Convert425.ConvertMarker");
-                        await marker_2_Aml.convert425(res4info.Params, prj5, false);
+                        vim.Marker.api.ConvertLocalToCloud(prj5, true);
 
-                        progress.SetProgressValue(0.5f);
+                        progress.set(0.5f);
                     }
                     else
                     {
@@ -235,7 +212,7 @@ namespace amazon.lib
             });
         }
 
-        public static void RequestConvert425InvokeAnswer(ResultInfo res, Project prj4, Project prj5, Action<ResultInfo> answer, ProgressAsyncInterface progress, bool DisposeProjects = false)
+        public static void RequestConvert425InvokeAnswer(ResultInfo res, Project prj4, Project prj5, Action<ResultInfo> answer, ProgressAsyncInterface progress, bool DisposeProjects = false, bool answerInWinThread = true)
         {
             if (res.IsOk)
             {
@@ -291,6 +268,11 @@ namespace amazon.lib
                 {
                     Log.Write(e1.ToString());
                 }
+            }
+            if (!answerInWinThread)
+            {
+                answer(res);
+                return;
             }
             // answer is queued to the main thread, so callers must not expect it to run before
             // this method returns.
@@ -875,7 +857,7 @@ namespace amazon.lib
                             {
                                 if (!Web.CheckSameCloudStorage(project.Params.cloudStorage))
                                 {
-                                    return new ResultInfo(Result.СloudStorageNotMatch);
+                                    return new ResultInfo(Result.ErrorWrongCloud);
                                 }
                                 ClouderProjectInfo cpi;
                                 resInfo = ClouderProject.GetHeader(project.GetProjectReference(), out cpi);
@@ -883,12 +865,12 @@ namespace amazon.lib
                                 {
                                     // NotExist is not an error here: the project is then uploaded
                                     // as new instead of updated.
-                                    if (resInfo.res != RevisionControl.Result.NotExist)
+                                    if (resInfo.res != Result.NotExist)
                                         return resInfo;
                                 }
                                 // A project shown as read-only stops with NoWriteAccess, which is
                                 // turned into Ok at the end of this method.
-                                if (resInfo.IsOk && cpi.accessLevel < PermissionNumbers.writeOnly)
+                                if (resInfo.IsOk && cpi.accessLevel < ProjectAccess.EDIT)
                                 {
                                     Log.Write("Commit : You have no rigth to commit changes");
                                     return new ResultInfo(Result.NoWriteAccess, "You have no rigth to commit changes");

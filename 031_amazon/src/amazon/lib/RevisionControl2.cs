@@ -67,7 +67,7 @@ namespace amazon.lib
         if (project.IsCleared)
           return;
 
-        cache_title_changed = project.ParamAsBool(ProjectParamType.TITLE_CHANGED);
+        cache_title_changed = project.ParamAsBool(ProjectParamType.title_changed);
 
         CacheVersion = project.Params.version;
         CacheRevizion = project.Params.revision;
@@ -79,7 +79,7 @@ namespace amazon.lib
           // The last write time of the ".db5" folder inside the project folder replaces the
           // directory's own time when it can be read. Any failure keeps dir.LastWriteTime.
           var dir_db_path = Path.Combine(Path.Combine(Path.GetDirectoryName(project.ProjectPath), Path.GetFileNameWithoutExtension(project.ProjectPath)), ".db5");
-          FileInfo dir_db = new FileInfo(dir_db_path);
+          System.IO.FileInfo dir_db = new System.IO.FileInfo(dir_db_path);
           CacheModified = dir_db.LastWriteTime;
         }
         catch
@@ -95,14 +95,14 @@ namespace amazon.lib
         Parameters = project.Params;
 
         Project.Trumb trumb = project.Prj4_GetTrumb(); 
-        if (trumb != null && trumb.IsLocalExist(Project.ContentSubtype.DEFAULT, null))
+        if (trumb != null && trumb.IsLocalExist(Project.ContentSubtype.Preview, null))
         {
-          cache_trumb = trumb.FullLocalPath(Project.ContentSubtype.DEFAULT, null);
+          cache_trumb = trumb.FullLocalPath(Project.ContentSubtype.Preview, null);
           // The cached thumbnail counts as changed only when it belongs to the current project
           // revision. Otherwise a saved small-preview reference takes its place.
           cache_trumb_changed = trumb.revision_id == project.currentProjectRev.id;
         }
-        var small_url = project.ParamAsString(ProjectParamType.SMALL_PREVIEW_SAVED_REF);
+        var small_url = project.ParamAsString(ProjectParamType.thumb_url);
         if (!string.IsNullOrEmpty(small_url) && !cache_trumb_changed)
           cache_trumb = small_url;
 
@@ -356,9 +356,9 @@ namespace amazon.lib
                 // Params, not the open project.
                 using (project)
                 {
-                  var active = project.ParamAsBool(ProjectParamType.DELETED);
-                  // The value read from the DELETED parameter is used as the condition for keeping
-                  // the project, and the code follows that as written.
+                  var active = project.ParamAsBool(ProjectParamType.project_created);
+                  // Only a project whose creation completed (project_created) is kept; nothing in
+                  // the code ever sets a DELETED parameter, so reading one would hide every project.
                   if (active)
                   {
                     var serverRegionDontMatch = false;
@@ -370,7 +370,7 @@ namespace amazon.lib
                         serverRegionDontMatch = true;
                       else
                       {
-                        var ref_sregion_id = project.ParamAsString(ProjectParamType.SERVER_REGION_ID);
+                        var ref_sregion_id = project.ParamAsString(ProjectParamType.region);
                         serverRegionDontMatch = !string.Equals(UserInfo.CurrentUser.ServerRegion.id, ref_sregion_id);
                       }
                       // A project bound to a bucket on another server region, or when no region is
@@ -380,7 +380,7 @@ namespace amazon.lib
                         licenseInvalid = true;
                       else
                       {
-                        var licenseId = project.ParamAsInt(ProjectParamType.LICENSE_ID);
+                        var licenseId = project.ParamAsInt(ProjectParamType.license_id);
                         UserInfo.License license;
                         // A license counts as invalid only when it is found in the loaded map and
                         // is not authorized. A license id of 0, an empty map or an unknown id
@@ -989,6 +989,12 @@ namespace amazon.lib
       public UserInfo.License license;
       public bool is_cloud;
       public string shared_location_path;
+      // Set by the v4 to v5 conversion (RequestConvert425Step1)
+      public string Thumbnail_contentType;
+      public Stream Thumbnail_stream;
+      public ralveto.ProjectParams.CloudStorage cloudStorage;
+      public bool convert425;
+      public ProjectExternalLinks external_links;
     }
 
     private partial class TaskDublicate

@@ -195,7 +195,8 @@ namespace amazon.lib
         {
             unknown,
             tex, lm, mtrl, light, mesh, obj, 
-            downloadFile, uploadFile
+            downloadFile, uploadFile,
+            Upload, Download
         };
 
 
@@ -381,6 +382,11 @@ namespace amazon.lib
             sb.Append("/s");
 
             return sb.ToString();
+        }
+
+        public static void SetScoreInfo(int operation, long transferredBytes, long totalBytes)
+        {
+            SetScoreInfo((SyncOperation)operation, transferredBytes, totalBytes);
         }
 
         public static void SetScoreInfo(SyncOperation operation, long transferredBytes, long totalBytes)

@@ -78,7 +78,7 @@ namespace amazon.lib
             }
             catch (Exception exception)
             {
-                ralveto.Log.Write("{0}", exception.ToString());
+                Log.Write("{0}", exception.ToString());
             }
         }
 
@@ -184,7 +184,7 @@ namespace amazon.lib
             {
                 if (this.IsStatisticEmpty)
                 {
-                    ralveto.Log.Write("Stats: no events");
+                    Log.Write("Stats: no events");
                     return;
                 }
 

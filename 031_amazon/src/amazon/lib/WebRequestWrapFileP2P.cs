@@ -4,7 +4,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Threading;
-using QuavoBex;
+using DorviLin;
 using ralveto;
 using vim;
 
@@ -149,7 +149,7 @@ namespace amazon.lib
                     // is created until data arrives.
                     if(fileStream == null)
                     {
-                        Utils.EnsureDirectory(ResponseFilePath);
+                        ralveto.Utils.EnsureDirectory(ResponseFilePath);
                         fileStream = File.Create(ResponseFilePath);
                     }
                     fileStream.Write(msg, 0, msg.Length);

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Text;
 using ICSharpCode.SharpZipLib.Core;
 using ralveto;
-using RevisionControl;
+using static amazon.lib.RevisionControl;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 
@@ -535,7 +535,7 @@ namespace amazon.lib
                 req = WebRequest.Create(Url) as HttpWebRequest;
                  Progress?.AddCancelRequestListener(progressCancelListener);
 
-                req.UserAgent           = Utils.UserAgent;
+                req.UserAgent           = ralveto.Utils.UserAgent;
                 if(Metadata != null && Metadata.HasKeys())
                 {
                     for (int i = 0, size = Metadata.Count; i < size; i++)

@@ -1153,7 +1153,7 @@ namespace amazon.lib.Notifier
             // Each value is stored both on the player and in its CustomProperties, which is the
             // dictionary sent with opProps after authentication.
             LocalEvvirelPlayer.NickName     = userId;    LocalEvvirelPlayer.CustomProperties[(int)protocol.PropID.NickName].asString = userId;
-            LocalEvvirelPlayer.CustomProperties[(int)protocol.PropID.AppVersion].asString = Utils.ProductVer;
+            LocalEvvirelPlayer.CustomProperties[(int)protocol.PropID.AppVersion].asString = ralveto.Utils.ProductVer;
             LocalEvvirelPlayer.FirstName    = firstName; LocalEvvirelPlayer.CustomProperties[(int)protocol.PropID.FirstName].asString = firstName;
             LocalEvvirelPlayer.LastName     = lastName;  LocalEvvirelPlayer.CustomProperties[(int)protocol.PropID.LastName].asString  = lastName;
             LocalEvvirelPlayer.AvatarUrl    = avatarUrl; LocalEvvirelPlayer.CustomProperties[(int)protocol.PropID.AvatarUrl].asString = avatarUrl;
@@ -1299,7 +1299,7 @@ namespace amazon.lib.Notifier
         /// </summary>
         private bool fix_exist_proto3(VisGroup group)
         {
-            if (group.childs != null) foreach (var child in group.childs) if (child.proto3_type != VisGroup.GroupType.NONE) return true;
+            if (group.childs != null) foreach (var child in group.childs) if (child.proto3_type != VisGroup.GroupType.None) return true;
             return false;
         }
 
@@ -1311,7 +1311,7 @@ namespace amazon.lib.Notifier
         }
         private bool fix_exist_proto3(ColorGroup group)
         {
-            if (group.childs != null) foreach (var child in group.childs) if (child.proto3_type != ColorGroup.GroupType.NONE) return true;
+            if (group.childs != null) foreach (var child in group.childs) if (child.proto3_type != ColorGroup.GroupType.None) return true;
             return false;
         }
 

@@ -75,7 +75,7 @@ namespace amazon.lib.v2
 
             try
             {
-                if (Amazon.Util.UnityHelper.Runtime == Amazon.Util.Runtime.Wpf || Amazon.Util.UnityHelper.Runtime == Amazon.Util.Runtime.Linux)
+                if (Amazon.Util.UnityHelper.Runtime == vim.HostApp.Runtime.WPF || Amazon.Util.UnityHelper.Runtime == vim.HostApp.Runtime.Linux)
                 {
                     deviceId = ralveto.Utils.GlobalConfig.GetDeviceId(out si);
                 }
@@ -190,12 +190,12 @@ namespace amazon.lib.v2
         }
 
         /// <summary>
-        /// Update and Invalid count as downloads, and every other operation as an upload. Average
+        /// Update counts as a download, and every other operation as an upload. Average
         /// speed is truncated to an int, and all errors are swallowed.
         /// </summary>
         internal static void StatsSyncProject(amazon.lib.SyncOperation op, string projectId, string startTimeStamp)
         {
-            string type = (op == SyncOperation.Update || op == SyncOperation.Invalid) ? "download" : "upload";
+            string type = (op == SyncOperation.Update) ? "download" : "upload";
 
             try
             {

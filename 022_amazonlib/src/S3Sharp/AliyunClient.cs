@@ -1,0 +1,36 @@
+using Amazon.Runtime;
+using Amazon.S3;
+using amazon.lib.WebStorage;
+
+namespace S3Sharp {
+	/// <summary>
+	/// Alibaba Cloud OSS through its S3-compatible API: virtual-hosted bucket names and SigV4,
+	/// with the temporary credentials the product's server hands out.
+	/// </summary>
+	public class AliyunClient : AmazonS3Client {
+		class ProviderCredentials : AWSCredentials {
+			readonly CredentialsProvider provider;
+
+			public ProviderCredentials(CredentialsProvider provider) {
+				this.provider = provider;
+			}
+
+			public override ImmutableCredentials GetCredentials() {
+				Credentials c = provider.GetCredentials();
+				return new ImmutableCredentials(c.AccessKeyId, c.SecretAccessKey, c.SessionToken);
+			}
+		}
+
+		public AliyunClient(CredentialsProvider credentialsProvider, amazon.lib.WebStorage.ClientConfig config)
+			: base(new ProviderCredentials(credentialsProvider), new AmazonS3Config {
+				ServiceURL = config.ServiceURL,
+				ForcePathStyle = false,
+				SignatureVersion = "4",
+				Timeout = config.Timeout,
+				ReadWriteTimeout = config.ReadWriteTimeout,
+				MaxErrorRetry = config.MaxErrorRetry,
+				ConnectionLimit = config.ConnectionLimit,
+			}) {
+		}
+	}
+}

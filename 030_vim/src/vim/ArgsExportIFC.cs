@@ -1,0 +1,85 @@
+// New in the build: written from its callers (031 RevisionControl.ExportToIFC, the 013 viewer, the 011 IFC exporter).
+using System.Collections.Generic;
+using System.IO;
+using SilentOrbit.ProtocolBuffers;
+
+namespace vim
+{
+    /// <summary>
+    /// What the IFC exporter is asked to write: the output file (1), the IFC schema (2, an IFCType)
+    /// and the objects left out, per cad (3, repeated ArrayStates).
+    /// </summary>
+    public class ArgsExportIFC
+    {
+        public enum IFCType
+        {
+            IFC_2X3,
+            IFC_2X3_XML,
+            IFC_4,
+            IFC_4_XML,
+            IFC_2x3_COBIE,
+            IFC4x1,
+            IFC4x2,
+            IFC4X3,
+            IFC2x3 = IFC_2X3,
+            IFC4 = IFC_4,
+        }
+
+        public string ifc_path { get; set; }
+        public int ifc_type { get; set; }
+        public List<ArrayStates> hiddenObjects { get; set; }
+
+        public static byte[] SerializeToBytes(ArgsExportIFC instance)
+        {
+            using (var ms = new MemoryStream())
+            {
+                if (instance.ifc_path != null)
+                {
+                    ms.WriteByte(10);
+                    ProtocolParser.WriteString(ms, instance.ifc_path);
+                }
+                ms.WriteByte(16);
+                ProtocolParser.WriteUInt64(ms, (ulong)instance.ifc_type);
+                if (instance.hiddenObjects != null)
+                    foreach (var item in instance.hiddenObjects)
+                    {
+                        ms.WriteByte(26);
+                        ProtocolParser.WriteBytes(ms, ArrayStates.SerializeToBytes(item));
+                    }
+                return ms.ToArray();
+            }
+        }
+
+        public static ArgsExportIFC Deserialize(byte[] buffer)
+        {
+            var instance = new ArgsExportIFC();
+            using (var ms = new MemoryStream(buffer))
+            {
+                while (true)
+                {
+                    int keyByte = ms.ReadByte();
+                    if (keyByte == -1)
+                        break;
+                    switch (keyByte)
+                    {
+                        case 10:
+                            instance.ifc_path = ProtocolParser.ReadString(ms);
+                            break;
+                        case 16:
+                            instance.ifc_type = (int)ProtocolParser.ReadUInt64(ms);
+                            break;
+                        case 26:
+                            if (instance.hiddenObjects == null)
+                                instance.hiddenObjects = new List<ArrayStates>();
+                            instance.hiddenObjects.Add(ArrayStates.Deserialize(ProtocolParser.ReadBytes(ms)));
+                            break;
+                        default:
+                            ProtocolParser.SkipKey(ms, ProtocolParser.ReadKey((byte)keyByte, ms));
+                            break;
+                    }
+                }
+            }
+            return instance;
+        }
+    }
+}

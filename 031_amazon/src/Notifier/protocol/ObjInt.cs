@@ -1,0 +1,104 @@
+#pragma warning disable CS1591
+
+namespace Notifier.protocol
+{
+	/// <summary>
+	/// An int wrapped as a message, so that an absent value (null) differs from 0.
+	/// </summary>
+	public partial class ObjInt
+	{
+		public int val { get; set; }
+
+		public ObjInt()
+		{
+		}
+
+		public ObjInt(int val)
+		{
+			this.val = val;
+		}
+	}
+}
+
+// Serializer
+namespace Notifier.protocol
+{
+	public partial class ObjInt
+	{
+		public static ObjInt Deserialize(global::System.IO.Stream stream)
+		{
+			return Deserialize(stream, new ObjInt());
+		}
+
+		public static ObjInt DeserializeLengthDelimited(global::System.IO.Stream stream)
+		{
+			return DeserializeLengthDelimited(stream, new ObjInt());
+		}
+
+		public static ObjInt Deserialize(byte[] buffer)
+		{
+			using (var ms = new global::System.IO.MemoryStream(buffer))
+				return Deserialize(ms, new ObjInt());
+		}
+
+		public static ObjInt Deserialize(global::System.IO.Stream stream, ObjInt instance)
+		{
+			return read(stream, instance, long.MaxValue);
+		}
+
+		public static ObjInt DeserializeLengthDelimited(global::System.IO.Stream stream, ObjInt instance)
+		{
+			long limit = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			limit += stream.Position;
+			read(stream, instance, limit);
+			if (stream.Position != limit)
+				throw new global::System.InvalidOperationException("Read past max limit");
+			return instance;
+		}
+
+		/// <summary>
+		/// Reads fields until the limit, or the end of the stream when the limit is long.MaxValue.
+		/// </summary>
+		static ObjInt read(global::System.IO.Stream stream, ObjInt instance, long limit)
+		{
+			while (limit == long.MaxValue || stream.Position < limit)
+			{
+				int keyByte = stream.ReadByte();
+				if (keyByte == -1)
+				{
+					if (limit == long.MaxValue)
+						break;
+					throw new global::System.IO.EndOfStreamException();
+				}
+				switch (keyByte)
+				{
+					case 8:
+						instance.val = (int)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+						continue;
+					default:
+						global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
+						if (key.Field == 0)
+							throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
+						global::SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
+						continue;
+				}
+			}
+			return instance;
+		}
+
+		public static void Serialize(global::System.IO.Stream stream, ObjInt instance)
+		{
+			stream.WriteByte(8);
+			global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.val);
+		}
+
+		public static byte[] SerializeToBytes(ObjInt instance)
+		{
+			using (var ms = new global::System.IO.MemoryStream())
+			{
+				Serialize(ms, instance);
+				return ms.ToArray();
+			}
+		}
+	}
+}
