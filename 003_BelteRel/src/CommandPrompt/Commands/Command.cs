@@ -182,7 +182,7 @@ namespace BelteRel.CommandPrompt.Commands
                     _projectLockDbProgress = null;
                 }
 
-                var openResult = vim.Marker.api.OpenProject(Project);
+                var openResult = vim.Marker.api.OpenProject(Project.GetProjectReference(), Project);
                 if (!openResult.IsOk)
                 {
                     openError($"OpenProject: vim.Marker.api.OpenProject error: {openResult.ToString()}");
@@ -228,7 +228,7 @@ namespace BelteRel.CommandPrompt.Commands
                         }
                         else
                         {
-                            if (!(Web.IsConnected ?? false))
+                            if (!(amazon.lib.Web.IsConnected ?? false))
                             {
                                 openError("OpenProject: Offline");
                                 return;
@@ -244,7 +244,7 @@ namespace BelteRel.CommandPrompt.Commands
                             }
 
                             // update user caps info
-                            var rUcaps = RevisionControl.WaitUpdateUserCapsInfo();
+                            var rUcaps = RevisionControl.WaitUpdateUserCapsInfo(null);
                             if (!rUcaps.IsOk)
                             {
                                 openError($"OpenProject: WaitUpdateUserCapsInfo error {rUcaps.ToString()}");
@@ -255,7 +255,7 @@ namespace BelteRel.CommandPrompt.Commands
                             ProjectAccess access = (ProjectAccess)(-1);
                             rUcaps = RevisionControl.Try(() =>
                             {
-                                access = ClouderProjectInfo.GetAccessLevel(prjRef, ref suspended, ref archived);
+                                access = ClouderProjectInfo.GetAccessLevel(prjRef, out suspended, out archived);
                                 return ResultInfo.Ok;
                             }, nameof(ClouderProjectInfo.GetAccessLevel), -1);
                             if (!rUcaps.IsOk)
@@ -276,7 +276,7 @@ namespace BelteRel.CommandPrompt.Commands
 
                             var ok = rUcaps;
                             var updated = false;
-                            Project = RevisionControl.Update(prjRef, ref ok, ref updated, false);
+                            Project = RevisionControl.Update(prjRef, out ok, out updated, false);
                             projectItem.Reference.LocalStoragePath = prjRef.LocalStoragePath;
                             // A negative code always fails; any non-Success code fails too unless
                             // the result reports IsOk.
@@ -296,7 +296,7 @@ namespace BelteRel.CommandPrompt.Commands
                             Project.UpdateViewerRevizionBranch(false);
                             // Zero means the viewer branch has no revision yet, so one is created
                             // instead of selected.
-                            var lastRevId = Project.Prj4_QueryLastRevision(ProjectBranchType.Viewer);
+                            var lastRevId = Project.Prj4_QueryLastRevision(ProjectBranchType.viewer);
                             if (lastRevId != 0)
                             {
                                 Project.Prj4_SelectRevisonById(lastRevId, true);

@@ -144,7 +144,7 @@ namespace BelteRel.CommandPrompt.Commands
                 }
                 var cadPart = Project.Prj5_GetCadPart(documentId);
                 var open =
-                    ralveto.Project.Props5.DBConnection.Open(cadPart, null, false, ref connection);
+                    ralveto.Project.Props5.DBConnection.Open(cadPart, null, false, out connection);
                 if (!open.IsOk)
                 {
                     Console.Error.WriteLine("Unable to open database connection: \n" + open.info);

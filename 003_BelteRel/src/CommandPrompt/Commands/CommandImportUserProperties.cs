@@ -146,7 +146,7 @@ namespace BelteRel.CommandPrompt.Commands
                     }
                 }
                 var open =
-                    ralveto.Project.Props5.DBConnection.Open(Project.Prj5_GetCadPart(documentId), null, false, ref connection);
+                    ralveto.Project.Props5.DBConnection.Open(Project.Prj5_GetCadPart(documentId), null, false, out connection);
                 if (!open.IsOk)
                 {
                     Console.Error.WriteLine("Unable to open database connection: \n" + open.info);
@@ -160,7 +160,7 @@ namespace BelteRel.CommandPrompt.Commands
                 {
                     // _replaceWithImported decides whether existing values are overwritten with
                     // the imported ones.
-                    var importResult = Project.ImportUserPropertiesFromLocalFiles(filePath, connection, _replaceWithImported, ref missedModelsInProject, ref notImportedPropsNumber, ref importedPropsNumber);
+                    var importResult = Project.ImportUserPropertiesFromLocalFiles(filePath, connection, _replaceWithImported, out missedModelsInProject, out notImportedPropsNumber, out importedPropsNumber);
                     Console.WriteLine(importResult.IsOk
                         ? $"File {filePath} were successfully imported."
                         : $"Problems occurs on data import from file {filePath}: {importResult.info}");

@@ -1,6 +1,6 @@
 using System;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using BelteRel.CommandPrompt.Arguments;
 using DorviLin;
 using vim;
@@ -137,7 +137,7 @@ namespace BelteRel.CommandPrompt.Commands
                     if (syncRes.IsOk)
                         ExecExport();
                     else OnExportFinish(syncRes);
-                }, infoOnly: true);
+                });
             }
             else
                 ExecExport();

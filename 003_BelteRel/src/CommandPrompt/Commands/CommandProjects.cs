@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using BelteRel.CommandPrompt.Arguments;
 
 namespace BelteRel.CommandPrompt.Commands

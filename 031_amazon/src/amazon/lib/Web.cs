@@ -265,9 +265,25 @@ namespace amazon.lib
             ThreadPool.QueueUserWorkItem(_ => CheckConnectSync());
         }
 
-        public static void CheckConnectStart()
+        /// <summary>
+        /// shareOnlineMirror true: the program takes its connection state from the share app
+        /// instead of asking the server itself.
+        /// </summary>
+        public static void CheckConnectStart(bool? shareOnlineMirror = null)
         {
+            if (shareOnlineMirror.HasValue)
+                ShareOnlineMirror = shareOnlineMirror;
             CheckConnectForceUpdate();
+        }
+
+        /// <summary>
+        /// Folder where files downloaded by URL are cached.
+        /// </summary>
+        public static string CachedDownloadFolder { get; private set; }
+
+        public static void SetCachedDownloadFolder(string folder)
+        {
+            CachedDownloadFolder = folder;
         }
 
         public static bool CheckConnectSync()

@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BelteRel.CommandPrompt.Arguments;
+using BelteRel.CommandPrompt.Commands;
+using DorviLin;
+using ralveto;
+using Xunit;
+
+namespace BelteRel.Tests
+{
+    // exportuserproperties / importuserproperties behind the service wait: the command classes run on a
+    // local project with one exported model, and the share app's project and database locks answer
+    // from this process.
+    public class UserPropertiesCommandTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "belterel_" + Guid.NewGuid().ToString("N"));
+
+        public UserPropertiesCommandTests()
+        {
+            Directory.CreateDirectory(dir);
+            Utils.GlobalConfig.WorkingFolder = dir;
+            amazon.lib.RevisionControl.cloudProjectsPath = dir;
+            vim.MarkerAPI.Cache.FolderStorage.SetWorkingFolder(dir);
+            var service = new LockService();
+            ServiceClient.Singleton.appMaster = new Master { appShare = service.share };
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        // The lock part of the local service (024 AppShareMasterServer), reached through the share mirror;
+        // frames go to it in order on another thread, as they do through the router.
+        class LockService : AppCommon
+        {
+            readonly RPC.LockHost projectLock = new RPC.LockHost(), dbLock = new RPC.LockHost();
+            public readonly Share share;
+            public LockService() : base(new AppConfig { type = AppType.Share }) { share = new Share(this); }
+            public override int PeerID => 1;
+            public override bool IsConnected => true;
+            public override AppCommon AppMaster => this;
+            public override void Post(Router.Msg msg) { msg.src_peer_id = 1; share.OnInputMsg(share, msg); }
+            public void rpcLockHostProject(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress) => projectLock.requestLock(from, () => answer(null), progress);
+            public void rpcLockHostDB(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress) => dbLock.requestLock(from, () => answer(null), progress);
+        }
+
+        class Share : AppShareMirrorClient
+        {
+            readonly LockService service;
+            Task last = Task.FromResult(0);
+            public Share(LockService service) : base(1, new AppConfig { type = AppType.Share }) { this.service = service; }
+            public override void Post(Router.Msg msg)
+            {
+                msg.src_peer_id = 2;
+                lock (this) last = last.ContinueWith(_ => service.OnInputMsg(this, msg));
+            }
+        }
+
+        class Master : AppViewerMaster
+        {
+            public Master() : base("console", 0) { peer_id = 2; }
+            public override bool IsConnected => true;
+        }
+
+        // An exporter's scene with one element, written by vimexp into a new local project.
+        class OneElementScene : vimexp.Scene
+        {
+            public OneElementScene(vimexp.Project.SceneStorageDesc sc) : base(sc)
+            {
+                SetEntityExport(new vimexp.EntityExport(sc.EntityStorage));
+                SceneDesc = new vim.Vimexp2.SceneDescriptor();
+                SceneDesc.data.units = vimexp.Units.METERS;
+            }
+            public override string SceneName => "scene";
+            public int Element;
+
+            public void Fill()
+            {
+                var material = CreateMaterial(() => new vim.Vimexp2.SceneMaterial(), true);
+                var mesh = new vim.Vimexp2.vMesh();
+                mesh.AddPoint(0, 0, 0);
+                mesh.AddPoint(1, 0, 0);
+                mesh.AddPoint(0, 1, 0);
+                mesh.Indexes.AddRange(new uint[] { 0, 1, 2 });
+                mesh.data.surfaces.Add(new vimexp.SurfaceDef { first_face = 0, face_count = 1, type = vimexp.SurfaceDef.SurfaceType.ST_Regular });
+                mesh.CalculateGuid();
+                StartCategory("Walls", 1, out int category);
+                StartNode("Wall 1", "Element", null, out Element);
+                Add(mesh);
+                StoreMeshData(mesh, new List<vimexp.Guid> { material.Id }, out int meshId, out int skinId);
+                AddNodeData(0, Element, new vimexp.NodeData { transform = vim.Transform_d.CreateIdentity(), meshId = meshId, meshCount = 1, skinId = skinId });
+                AddBBoxPoint(mesh, vim.Transform_d.CreateIdentity());
+                DoneEntity();
+                DoneEntity();
+            }
+        }
+
+        // Makes project "site" with one model whose element carries the user property Cost/Material,
+        // and returns the model's link id.
+        string projectFolder;
+
+        string MakeProject()
+        {
+            int revisionId, documentId;
+            // Created the way the share app creates a local project, so that the project list holds it.
+            Project created = null;
+            amazon.lib.ResultInfo? res = null;
+            amazon.lib.RevisionControl.Prj4_RequestCreateProject(new amazon.lib.RevisionControl.CreateProjectParams { name = "site" }, (r, p) => { created = p; res = r; }, false);
+            SpinWait.SpinUntil(() => res != null, 20000);
+            Assert.True(res.Value.IsOk && created != null, res.ToString());
+            string path = created.ProjectPath;
+            projectFolder = Path.GetFileNameWithoutExtension(path);
+            using (var prj = created)
+            {
+                Assert.True(prj.Prj4_CreateViewerRevision());
+                // Exporters write into an import branch (Prj5_AddCadPart refuses any other).
+                Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import, true, true));
+                revisionId = prj.currentProjectRev.id;
+                documentId = prj.Prj4_AddCad(new List<string> { "model.rvt" }, "Model").id;
+            }
+            var export = vimexp.Project.OpenProject(new vimexp.Project.ExportContext
+            {
+                CadModelName = "Model", CadModelFilePath = "model.rvt", AuthoringToolName = "Tests",
+                ExportArgs = new vim.ExportArgs { project_folder_name = projectFolder, project_revision_id = revisionId, document_cad_id = documentId, export_params = new vim.ExportParams { model3d = true } },
+                SceneDesc = new vimexp.SceneDesc { units = vimexp.Units.METERS }
+            }, storage => new vimexp.EntityExport(storage));
+            var part = export.CreateScenePart("scene1", "model.rvt", null, vim.Transform_d.CreateIdentity(), "Model", null,
+                id => export.nodesEntities.ExportCategoryAttributes(id, "Model", "Model"));
+            export.nodesEntities.DoneEntity();
+            var scene = new OneElementScene(part);
+            scene.Fill();
+            Assert.True(scene.Close(false).IsOk);
+            Assert.True(export.Close().IsOk);
+
+            using (var prj = Project.Open(path))
+            {
+                string linkId = part.ExternalUuid;
+                // The share app then moves the import into the viewer branch that the commands open.
+                Assert.True(prj.MoveImportToViewer(new vim.MoveImportToViewerArgs { import_revision_id = revisionId }).IsOk);
+                Assert.True(prj.UserProps.Open(prj, null).IsOk);
+                var attrib = new ralveto.db.UserAttrib { category_name = "Cost", category_display_name = "Cost", name = "Material", display_name = "Material", value_type_enum = ralveto.db.AttribBase.ValueType.DisplayString };
+                Assert.True(prj.UserProps.Insert(attrib).IsOk);
+                Assert.True(Project.Props5.DBConnection.Open(prj.Prj5_GetCadPart(linkId), null, false, out var dbc).IsOk);
+                using (dbc)
+                    Assert.True(dbc.InsertOrReplace(dbc.GetEvvirelId(scene.Element), attrib, new Project.Props5.Value(ralveto.db.AttribBase.ValueType.DisplayString, "Concrete")).IsOk);
+                return linkId;
+            }
+        }
+
+        // Runs a command the way Program.Main runs it once the service and the log-in are there.
+        static int Run(Command command, out string output, params string[] args)
+        {
+            var arguments = new CommandArguments { CommandName = "command" };
+            foreach (var arg in args)
+                if (arg.StartsWith("--")) arguments.Options.Add(new Option { Name = arg });
+                else arguments.Options.Last().Values.Add(arg);
+            var oldOut = Console.Out;
+            var oldError = Console.Error;
+            var writer = new StringWriter();
+            Console.SetOut(writer);
+            Console.SetError(writer);
+            try
+            {
+                Environment.ExitCode = 0;
+                Assert.True(command.SetArguments(arguments));
+                command.Execute();
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (command.Update() && DateTime.UtcNow < until)
+                {
+                    vim.WorkersQueue.update();
+                    Thread.Sleep(5);
+                }
+                Assert.False(command.Update());
+                return Environment.ExitCode;
+            }
+            finally
+            {
+                Console.SetOut(oldOut);
+                Console.SetError(oldError);
+                output = writer.ToString();
+            }
+        }
+
+        [Fact]
+        public void UserPropertiesAreExportedToAFileAndImportedBack()
+        {
+            string linkId = MakeProject();
+            string outDir = Path.Combine(dir, "out");
+
+            Assert.Equal(0, Run(new CommandExportUserProperties("exportuserproperties"), out var output,
+                "--project", projectFolder, "--export", linkId, "site.props", "--rootdirectory", outDir));
+            Assert.Contains($"Document with UUID {linkId} is successfully exported", output);
+            Assert.True(File.Exists(Path.Combine(outDir, "site.props")));
+
+            // The project is free again (its locks were released), and the file reads back into it.
+            Assert.Equal(0, Run(new CommandImportUserProperties("importuserproperties"), out output,
+                "--project", projectFolder, "--import", linkId, Path.Combine(outDir, "site.props"), "--replacewithimported"));
+            Assert.Contains("were successfully imported", output);
+            Assert.Contains("Imported properties number: 1", output);
+
+            // A model id the project lacks stops the command (10); an unknown project gives 7.
+            Assert.Equal(10, Run(new CommandExportUserProperties("exportuserproperties"), out _, "--project", projectFolder, "--export", "no-model", "x.props"));
+            Assert.Equal(7, Run(new CommandImportUserProperties("importuserproperties"), out output, "--project", "nowhere", "--import", linkId, "x.props"));
+            Assert.Contains("Project 'nowhere' not found", output);
+        }
+    }
+}
