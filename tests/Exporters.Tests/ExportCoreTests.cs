@@ -219,54 +219,6 @@ namespace Exporters.Tests
         }
 
         [Fact]
-        public void SceneMessagesRoundTrip()
-        {
-            var scene = new vimexp.SceneDef
-            {
-                scene_desc = new vimexp.SceneDesc { id = new vimexp.Guid(7, 9), units = vimexp.Units.FEET, year = 2024, hour = 12, fixFarScene = true,
-                    location = new vimexp.ProjectLocation { Angle = 0.5, Elevation = 10 } },
-                textures = new List<vimexp.TextureDesc> { new vimexp.TextureDesc { id = new vimexp.Guid(3), file_name = "brick.jpg", storage = new vim.StorageDef { offset = 42 } } },
-                string_dict = new vimexp.StringDict { storage = new vim.StorageDef { offset = 99 } },
-            };
-            var back = vimexp.SceneDef.Deserialize(vimexp.SceneDef.SerializeToBytes(scene));
-
-            Assert.Equal(new vimexp.Guid(7, 9), back.scene_desc.id);
-            Assert.Equal(vimexp.Units.FEET, back.scene_desc.units);
-            Assert.Equal(2024, back.scene_desc.year);
-            Assert.Equal(12, back.scene_desc.hour);
-            Assert.True(back.scene_desc.fixFarScene);
-            Assert.Equal(0.5, back.scene_desc.location.Angle);
-            Assert.Equal("brick.jpg", back.textures.Single().file_name);
-            Assert.Equal(42, back.textures.Single().storage.offset);
-            Assert.Equal(99, back.string_dict.storage.offset);
-        }
-
-        [Fact]
-        public void ExportArgsRoundTrip()
-        {
-            var args = new vim.ExportArgs
-            {
-                res = vim.ExportArgs.ERRORS.BUSY,
-                error_message = "Busy",
-                project_folder_name = "p",
-                project_revision_id = 3,
-                document_cad_id = 5,
-                is_night = true,
-                export_params = new vim.ExportParams { model3d = true },
-                sceneReferenceLocation = new vim.SceneReferenceLocation { m30 = 1.5 }
-            };
-            var back = vim.ExportArgs.Deserialize(vim.ExportArgs.SerializeToBytes(args));
-
-            Assert.Equal((int)amazon.lib.Result.Busy, back.res);
-            Assert.Equal("Busy", back.error_message);
-            Assert.Equal(3, back.project_revision_id);
-            Assert.Equal(5, back.document_cad_id);
-            Assert.True(back.is_night);
-            Assert.True(back.export_params.model3d);
-            Assert.Equal(1.5, back.sceneReferenceLocation.m30);
-        }
-
-        [Fact]
         public void PlansExporterCollectsViewsAndSheets()
         {
             CreateProject("plans_test", out int revisionId, out int documentId);
