@@ -753,11 +753,8 @@ namespace ralveto {
 											sqlc.ExecuteCustom(null, (user_data, statementHandle) => {
 												unsafe {
 													fixed(long* pRvzIds = RvzIds) {
-														// The id array is pinned only inside this fixed
-														// block, and SQLite reads it during Step, so binding
-														// and stepping must both stay here. The 'int64' type
-														// in the carray call matches the long[] of evvirel
-														// ids.
+														// The ids go to json_each as one JSON array text:
+														// the package's SQLite has no carray.
 														int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", RvzIds) + "]", -1, IntPtr.Zero);
 														if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
 															int n = SQLite3.ColumnInt(statementHandle, 0);
@@ -812,10 +809,8 @@ namespace ralveto {
 											sqlc.ExecuteCustom(null, (user_data, statementHandle) => {
 												unsafe {
 													fixed(int* pEntityIds = ientities) {
-														// This carray call names no type, so carray reads
-														// the pointer as 32-bit integers, which matches the
-														// int[] of entity ids. Changing ientities to long[]
-														// would also need 'int64' in the SQL.
+														// The ids go to json_each as one JSON array text:
+														// the package's SQLite has no carray.
 														int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", ientities) + "]", -1, IntPtr.Zero);
 														if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
 															int n = SQLite3.ColumnInt(statementHandle, 0);
