@@ -8,7 +8,7 @@ using SQLitePCL;
 
 namespace SQLite
 {
-	public abstract class QueryProxy : IDisposable
+	public abstract class QueryProxy
 	{
 		protected readonly SQLiteConnection connection;
 		protected readonly string query;
@@ -29,15 +29,6 @@ namespace SQLite
 		public PreparedStatement StatementMapping
 		{
 			get { return statement ?? (statement = new PreparedStatement(SQLite3.Prepare2(connection.Handle, query))); }
-		}
-
-		public void Dispose()
-		{
-			if (statement != null)
-			{
-				SQLite3.Finalize(statement.StatementHandle);
-				statement = null;
-			}
 		}
 
 		public class PreparedStatement

@@ -1,6 +1,6 @@
 // Members of the product's private sqlite-net fork that the sqlite-net-pcl 1.11.285 package lacks, added
 // as extension members over the package's SQLiteConnection, SQLite3 and SQLiteException: generic
-// Insert/Update/InsertOrReplace/Execute/GetTableInfo, Find/Update/InsertOrReplace/Delete on a named table
+// Insert/Update/InsertOrReplace/Execute/GetTableInfo, Find/Insert/Update/InsertOrReplace/Delete on a named table
 // (such as "to_content.UserAttrib" of an attached database), QueryWith, ExecuteCustom, SQLite3.Interrupt
 // and a three-argument SQLiteException.New.
 using System;

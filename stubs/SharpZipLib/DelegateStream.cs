@@ -14,7 +14,7 @@ namespace ICSharpCode.SharpZipLib.Core
 
 		public DelegateStream(Action<Stream> writeFunc, Func<long> getLength)
 		{
-			this.writeFunc = writeFunc ?? throw new ArgumentNullException(nameof(writeFunc));
+			this.writeFunc = writeFunc;
 			this.getLength = getLength;
 		}
 

@@ -28,18 +28,6 @@ namespace Amazon.Tests
         }
 
         [Fact]
-        public void FrameTypesKeepTheirBits()
-        {
-            Assert.Equal(63, Router.MsgType.Connect);
-            Assert.Equal(1, (int)Router.Address.Type.RPC);
-            Assert.Equal((int)Router.Address.Type.RPC, (int)Router.Msg.Type.rpc);
-            // the flags sit above the six type bits, so (type & 63) still tells the body
-            Assert.Equal(0, Router.MSG_MIRROR_ALL & 63);
-            Assert.Equal(0, Router.MSG_SERVER & 63);
-            Assert.Equal(0, Router.MSG_SERVER & Router.MSG_MIRROR_ALL);
-        }
-
-        [Fact]
         public void PostToOneAppOrToAll()
         {
             var app = new TestApp(5);

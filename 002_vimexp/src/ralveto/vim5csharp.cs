@@ -14,7 +14,7 @@ namespace ralveto {
 		string imageOptionsFilePath;
 		public PlansExporter(vimexp.Project prj)
 		{
-			project = prj; imageOptionsFilePath=Path.Combine(prj.CurrentBranchFolderPath(), Project.MakePath(Project.FileType.Sheets, ""));
+			project = prj; imageOptionsFilePath=prj.GetSheetFolderPath();
 		}
 		public abstract string SheetCategoryName{get;}
 		public abstract string SheetExt{get;protected set;}

@@ -86,11 +86,6 @@ namespace vimexp
             set(_x, _y, _z);
         }
 
-        public double LenghtSq()
-        {
-            return LenghtSquared;
-        }
-
         public double Lengh()
         {
             return Math.Sqrt(LenghtSquared);

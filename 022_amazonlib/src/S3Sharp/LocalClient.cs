@@ -53,35 +53,5 @@ namespace S3Sharp {
 		public override Task<PutObjectResponse> PutObjectAsync(PutObjectRequest request, CancellationToken cancellationToken = default(CancellationToken)) {
 			return Task.Run(() => PutObject(request), cancellationToken);
 		}
-
-		public override GetObjectResponse GetObject(GetObjectRequest request) {
-			string path = PathOf(request.Key);
-			if (!File.Exists(path))
-				throw new AmazonS3Exception("The specified key does not exist: " + request.Key, ErrorType.Sender, "NoSuchKey", null, HttpStatusCode.NotFound);
-			var info = new FileInfo(path);
-			return new GetObjectResponse {
-				BucketName = request.BucketName,
-				Key = request.Key,
-				ContentLength = info.Length,
-				LastModified = info.LastWriteTimeUtc,
-				ResponseStream = File.OpenRead(path),
-				HttpStatusCode = HttpStatusCode.OK,
-			};
-		}
-
-		public override Task<GetObjectResponse> GetObjectAsync(GetObjectRequest request, CancellationToken cancellationToken = default(CancellationToken)) {
-			return Task.Run(() => GetObject(request), cancellationToken);
-		}
-
-		public override DeleteObjectResponse DeleteObject(DeleteObjectRequest request) {
-			string path = PathOf(request.Key);
-			if (File.Exists(path))
-				File.Delete(path);
-			return new DeleteObjectResponse { HttpStatusCode = HttpStatusCode.NoContent };
-		}
-
-		public override Task<DeleteObjectResponse> DeleteObjectAsync(DeleteObjectRequest request, CancellationToken cancellationToken = default(CancellationToken)) {
-			return Task.Run(() => DeleteObject(request), cancellationToken);
-		}
 	}
 }

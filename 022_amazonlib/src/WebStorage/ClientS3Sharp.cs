@@ -236,8 +236,8 @@ namespace amazon.lib.WebStorage {
 		protected override void DoCancel() {
 			AmazonS3Client s3client = client as AmazonS3Client;
 			if (s3client != null) {
-				// Cancellation only applies to the AWS client; the Aliyun and local clients ignore
-				// DoCancel.
+				// Cancellation applies to the AWS and Aliyun clients; the local client's file copies
+				// ignore it.
 				s3client.Config.Canceled = true;
 				Log.Write("cancelling S3Client...");
 			}

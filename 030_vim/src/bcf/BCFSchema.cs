@@ -47,9 +47,6 @@ namespace bcf
 	[Serializable]
 	public class Topic
 	{
-		[XmlElement("ReferenceLink")]
-		public string[] ReferenceLink { get; set; }
-
 		public string Title { get; set; }
 
 		public string Priority { get; set; }
@@ -80,8 +77,6 @@ namespace bcf
 
 		public string AssignedTo { get; set; }
 
-		public string Stage { get; set; }
-
 		public string Description { get; set; }
 
 		[XmlAttribute]
@@ -105,13 +100,6 @@ namespace bcf
 		public string Comment1 { get; set; }
 
 		public CommentViewpoint Viewpoint { get; set; }
-
-		public DateTime ModifiedDate { get; set; }
-
-		[XmlIgnore]
-		public bool ModifiedDateSpecified { get; set; }
-
-		public string ModifiedAuthor { get; set; }
 
 		[XmlAttribute]
 		public string Guid { get; set; }
@@ -199,8 +187,6 @@ namespace bcf
 	[Serializable]
 	public class Component
 	{
-		public string OriginatingSystem { get; set; }
-
 		public string AuthoringToolId { get; set; }
 
 		[XmlAttribute]

@@ -753,8 +753,7 @@ namespace ralveto {
 											sqlc.ExecuteCustom(null, (user_data, statementHandle) => {
 												unsafe {
 													fixed(long* pRvzIds = RvzIds) {
-														// The ids go to json_each as one JSON array text:
-														// the package's SQLite has no carray.
+														// The ids go to json_each as one JSON array text.
 														int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", RvzIds) + "]", -1, IntPtr.Zero);
 														if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
 															int n = SQLite3.ColumnInt(statementHandle, 0);
@@ -809,8 +808,7 @@ namespace ralveto {
 											sqlc.ExecuteCustom(null, (user_data, statementHandle) => {
 												unsafe {
 													fixed(int* pEntityIds = ientities) {
-														// The ids go to json_each as one JSON array text:
-														// the package's SQLite has no carray.
+														// The ids go to json_each as one JSON array text.
 														int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", ientities) + "]", -1, IntPtr.Zero);
 														if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
 															int n = SQLite3.ColumnInt(statementHandle, 0);

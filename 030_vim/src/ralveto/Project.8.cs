@@ -35,7 +35,7 @@ public partial class Project
                 ResultInfo resInfo;
                 Props5.DBConnection dbc;
 
-                // throw_if_exists is false, so a cad without a props database gives a null
+                // OpenForCommit creates no edit database, so a cad without a props database gives a null
                 // connection and is skipped instead of failing.
                 resInfo = Props5.DBConnection.OpenForCommit(c, update: false, dbc: out dbc);
                 if (resInfo.IsOk && dbc != null)

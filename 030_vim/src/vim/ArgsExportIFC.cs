@@ -50,36 +50,5 @@ namespace vim
             }
         }
 
-        public static ArgsExportIFC Deserialize(byte[] buffer)
-        {
-            var instance = new ArgsExportIFC();
-            using (var ms = new MemoryStream(buffer))
-            {
-                while (true)
-                {
-                    int keyByte = ms.ReadByte();
-                    if (keyByte == -1)
-                        break;
-                    switch (keyByte)
-                    {
-                        case 10:
-                            instance.ifc_path = ProtocolParser.ReadString(ms);
-                            break;
-                        case 16:
-                            instance.ifc_type = (int)ProtocolParser.ReadUInt64(ms);
-                            break;
-                        case 26:
-                            if (instance.hiddenObjects == null)
-                                instance.hiddenObjects = new List<ArrayStates>();
-                            instance.hiddenObjects.Add(ArrayStates.Deserialize(ProtocolParser.ReadBytes(ms)));
-                            break;
-                        default:
-                            ProtocolParser.SkipKey(ms, ProtocolParser.ReadKey((byte)keyByte, ms));
-                            break;
-                    }
-                }
-            }
-            return instance;
-        }
     }
 }

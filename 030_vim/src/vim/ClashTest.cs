@@ -12,34 +12,7 @@ namespace vim
 		public string guid { get; set; }
 		public string name { get; set; }
 
-		public static ClashTest Deserialize(System.IO.Stream stream){ ClashTest instance = new ClashTest(); Deserialize(stream, instance); return instance; }
 		public static ClashTest DeserializeLengthDelimited(System.IO.Stream stream){ ClashTest instance = new ClashTest(); DeserializeLengthDelimited(stream, instance); return instance; }
-		public static ClashTest Deserialize(byte[] buffer){ ClashTest instance = new ClashTest(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
-		public static ClashTest Deserialize(System.IO.Stream stream, ClashTest instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.guid = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 2:
-						instance.name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static ClashTest DeserializeLengthDelimited(System.IO.Stream stream, ClashTest instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -80,14 +53,6 @@ namespace vim
 			{
 				stream.WriteByte(18);
 				SilentOrbit.ProtocolBuffers.ProtocolParser.WriteString(stream, instance.name);
-			}
-		}
-		public static byte[] SerializeToBytes(ClashTest instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
 			}
 		}
 	}

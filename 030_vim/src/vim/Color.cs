@@ -20,13 +20,6 @@ namespace vim
             return string.Format("(r={0}; g={1}; b={2}; a={3})", r.ToString("f2"), g.ToString("f2"), b.ToString("f2"), a.ToString("f2"));
         }
 
-        public static Color Deserialize(Stream stream)
-        {
-            Color result = new Color();
-            Deserialize(stream, ref result);
-            return result;
-        }
-
         public static Color DeserializeLengthDelimited(Stream stream)
         {
             Color result = new Color();
@@ -34,49 +27,11 @@ namespace vim
             return result;
         }
 
-        public static Color DeserializeLength(Stream stream, int length)
-        {
-            Color result = new Color();
-            DeserializeLength(stream, length, ref result);
-            return result;
-        }
-
-        public static Color Deserialize(byte[] buffer)
-        {
-            Color result = new Color();
-            using (MemoryStream ms = new MemoryStream(buffer))
-            {
-                Deserialize(ms, ref result);
-            }
-            return result;
-        }
-
-        public static Color Deserialize(Stream stream, ref Color instance)
-        {
-            BinaryReader reader = new BinaryReader(stream);
-            while (true)
-            {
-                int keyByte = stream.ReadByte();
-                if (keyByte == -1)
-                    break;
-                if (!ReadField(keyByte, reader, ref instance))
-                    SkipField(keyByte, stream);
-            }
-            return instance;
-        }
-
         public static Color DeserializeLengthDelimited(Stream stream, ref Color instance)
         {
             BinaryReader reader = new BinaryReader(stream);
             long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
-            return ReadUntil(stream, reader, limit, ref instance);
-        }
-
-        public static Color DeserializeLength(Stream stream, int length, ref Color instance)
-        {
-            BinaryReader reader = new BinaryReader(stream);
-            long limit = stream.Position + length;
             return ReadUntil(stream, reader, limit, ref instance);
         }
 
@@ -91,15 +46,6 @@ namespace vim
             writer.Write(instance.b);
             stream.WriteByte(37);
             writer.Write(instance.a);
-        }
-
-        public static byte[] SerializeToBytes(Color instance)
-        {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                Serialize(ms, instance);
-                return ms.ToArray();
-            }
         }
 
         private static Color ReadUntil(Stream stream, BinaryReader reader, long limit, ref Color instance)

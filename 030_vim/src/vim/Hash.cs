@@ -256,14 +256,6 @@ namespace vim
                 return Update(Encoding.UTF8.GetBytes(s));
             }
 
-            public State32 Update<T>(T[] data, int count = -1) where T : unmanaged
-            {
-                if (data == null) return this;
-                if (count < 0 || count > data.Length) count = data.Length;
-                fixed (T* p = data)
-                    return Update((byte*)p, count * sizeof(T));
-            }
-
             public State32 Update<T>(T value) where T : unmanaged
             {
                 return Update((byte*)&value, sizeof(T));
@@ -311,7 +303,6 @@ namespace vim
         public static ulong Long(string s, ulong seed = 0) { return Reset(seed).Update(s).Get(); }
         public static ulong Long<T>(T[] data, ulong seed = 0) where T : unmanaged { return Reset(seed).Update(data).Get(); }
         public static ulong Long<T>(T value, ulong seed = 0) where T : unmanaged { return Reset(seed).Update(value).Get(); }
-        public static ulong Long(State64 state) { return state.Get(); }
 
         public static uint Int(byte[] data, uint seed = 0) { return Reset32(seed).Update(data).Get(); }
         public static uint Int(string s, uint seed = 0) { return Reset32(seed).Update(s).Get(); }

@@ -489,7 +489,7 @@ namespace vim
         public static string AppName => "Daltalia";
 
         /// <summary>
-        /// Every platform value includes the Unity bit: Web 3, Mac 5, IPad 9, Android 17, Linux 33.
+        /// Every Unity platform value includes the Unity bit: Web 3, Mac 5, IPad 9, Android 17, Linux 33.
         /// Testing the Unity bit therefore matches any Unity build, while PC is 0 and has no bits.
         /// </summary>
         [System.Flags]

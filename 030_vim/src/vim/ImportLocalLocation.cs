@@ -24,8 +24,6 @@ namespace vim
 		public string cad_file_name { get; set; }
 		public string cad_version { get; set; }
 
-		public static ImportLocalLocation Deserialize(System.IO.Stream stream){ ImportLocalLocation instance = new ImportLocalLocation(); Deserialize(stream, instance); return instance; }
-		public static ImportLocalLocation DeserializeLengthDelimited(System.IO.Stream stream){ ImportLocalLocation instance = new ImportLocalLocation(); DeserializeLengthDelimited(stream, instance); return instance; }
 		public static ImportLocalLocation Deserialize(byte[] buffer){ ImportLocalLocation instance = new ImportLocalLocation(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
 		public static ImportLocalLocation Deserialize(System.IO.Stream stream, ImportLocalLocation instance)
 		{
@@ -91,76 +89,6 @@ namespace vim
 						break;
 				}
 			}
-			return instance;
-		}
-		public static ImportLocalLocation DeserializeLengthDelimited(System.IO.Stream stream, ImportLocalLocation instance)
-		{
-			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
-			limit += stream.Position;
-			while (stream.Position < limit)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					throw new System.IO.EndOfStreamException();
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.cad_host_app_id = (int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
-						continue;
-					case 2:
-						instance.cad_id = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 3:
-						instance.cad_file_path = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 4:
-						instance.model_name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 5:
-						instance.commit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 6:
-						if (instance.export_params == null)
-							instance.export_params = ExportParams.DeserializeLengthDelimited(stream);
-						else
-							ExportParams.DeserializeLengthDelimited(stream, instance.export_params);
-						continue;
-					case 7:
-						if (instance.scene_merge_params == null)
-							instance.scene_merge_params = CadMergeData.DeserializeLengthDelimited(stream);
-						else
-							CadMergeData.DeserializeLengthDelimited(stream, instance.scene_merge_params);
-						continue;
-					case 8:
-						instance.days_of_week = (int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
-						continue;
-					case 9:
-						if (instance.days_exclude == null)
-							instance.days_exclude = new List<long>();
-						instance.days_exclude.Add((long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream));
-						continue;
-					case 10:
-						instance.time_of_day = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
-						continue;
-					case 11:
-						instance.product_ver = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 12:
-						instance.cad_file_name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 13:
-						instance.cad_version = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			if (stream.Position != limit)
-				throw new System.InvalidOperationException("Read past max limit");
 			return instance;
 		}
 		public static void Serialize(System.IO.Stream stream, ImportLocalLocation instance)

@@ -16,43 +16,7 @@ namespace vim
 		public float offsetToBase { get; set; }
 		public float offsetToSurvey { get; set; }
 
-		public static LevelDef Deserialize(System.IO.Stream stream){ LevelDef instance = new LevelDef(); Deserialize(stream, instance); return instance; }
 		public static LevelDef DeserializeLengthDelimited(System.IO.Stream stream){ LevelDef instance = new LevelDef(); DeserializeLengthDelimited(stream, instance); return instance; }
-		public static LevelDef Deserialize(byte[] buffer){ LevelDef instance = new LevelDef(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
-		public static LevelDef Deserialize(System.IO.Stream stream, LevelDef instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.id = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 2:
-						instance.name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 3:
-						instance.elevation = new System.IO.BinaryReader(stream).ReadSingle();
-						continue;
-					case 4:
-						instance.offsetToBase = new System.IO.BinaryReader(stream).ReadSingle();
-						continue;
-					case 5:
-						instance.offsetToSurvey = new System.IO.BinaryReader(stream).ReadSingle();
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static LevelDef DeserializeLengthDelimited(System.IO.Stream stream, LevelDef instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -110,14 +74,6 @@ namespace vim
 			stream.WriteByte(45);
 			new System.IO.BinaryWriter(stream).Write(instance.offsetToSurvey);
 		}
-		public static byte[] SerializeToBytes(LevelDef instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
-			}
-		}
 	}
 
 	/// <summary>
@@ -127,8 +83,6 @@ namespace vim
 	{
 		public List<LevelDef> levels { get; set; }
 
-		public static LevelDefCollection Deserialize(System.IO.Stream stream){ LevelDefCollection instance = new LevelDefCollection(); Deserialize(stream, instance); return instance; }
-		public static LevelDefCollection DeserializeLengthDelimited(System.IO.Stream stream){ LevelDefCollection instance = new LevelDefCollection(); DeserializeLengthDelimited(stream, instance); return instance; }
 		public static LevelDefCollection Deserialize(byte[] buffer){ LevelDefCollection instance = new LevelDefCollection(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
 		public static LevelDefCollection Deserialize(System.IO.Stream stream, LevelDefCollection instance)
 		{
@@ -152,34 +106,6 @@ namespace vim
 						break;
 				}
 			}
-			return instance;
-		}
-		public static LevelDefCollection DeserializeLengthDelimited(System.IO.Stream stream, LevelDefCollection instance)
-		{
-			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
-			limit += stream.Position;
-			while (stream.Position < limit)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					throw new System.IO.EndOfStreamException();
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						if (instance.levels == null)
-							instance.levels = new List<LevelDef>();
-						instance.levels.Add(LevelDef.DeserializeLengthDelimited(stream));
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			if (stream.Position != limit)
-				throw new System.InvalidOperationException("Read past max limit");
 			return instance;
 		}
 		public static void Serialize(System.IO.Stream stream, LevelDefCollection instance)

@@ -31,9 +31,9 @@ namespace vim
             checkTimestamp(t_Reporter, s.t_reporter, out gt, out lt, out eq);
             // Every field follows the same rule. The local value is taken when its timestamp is
             // newer (or checkChange accepts it) and the user holds the permission. Otherwise, when
-            // the timestamps differ, the stored value and timestamp overwrite the local ones and
-            // the field's bit is added to disableChanges. When the timestamps are equal and the
-            // edit is not taken, neither side is touched.
+            // the values and the timestamps differ, the stored value and timestamp overwrite the
+            // local ones and the field's bit is added to disableChanges. When the timestamps are
+            // equal and the edit is not taken, neither side is touched.
             if ((gt || checkChange(string.Equals(reporter, s.reporter), eq)) && cache.IsEnable(s, OP.EditReporter, isClashSync, isRClashSync))
             {
                 // The previous value is logged before s is overwritten below. Reversing these
@@ -264,9 +264,8 @@ namespace vim
                     }
                 }
             }
-            // Applying needs both a strictly newer local timestamp and watchersEnable. On equal
-            // timestamps watchersEnable can become true through checkChange, yet nothing is
-            // written. Because neither lt nor gt holds, the local list is not reset either.
+            // Applying needs both gt and watchersEnable. On equal timestamps with a changed list
+            // checkChange sets gt, and with equal lists it clears gt and lt, so nothing is reset.
             if (gt && watchersEnable)
             {
                 diff.prev_marker.watchers = s.watchers;
@@ -1038,48 +1037,34 @@ namespace vim
             // identifiers, the local Version, and only the accepted fields with their timestamps.
             return changed ? delta_smarker : null;
 
-            // checkTimestamp clamps the local time to t_cur, so a time ahead of the current time
-            // counts as the current time. Exactly one of gt, lt and eq ends up true.
+            // The comparisons and the conflict record are aie, aif, aig and aih (Marker.4.cs); je
+            // carries gt, lt and eq between them and these locals.
             void checkTimestamp(DateTime _new, DateTime _prev, out bool _gt, out bool _lt, out bool _eq)
             {
-                if (_new > t_cur)
-                    _new = t_cur;
-                _eq = _new == _prev;
-                _gt = _new > _prev;
-                _lt = _new < _prev;
+                var a = new je { t_cur = t_cur };
+                aie(_new, _prev, ref a);
+                _gt = a.gt; _lt = a.lt; _eq = a.eq;
             }
 
-            // Same as checkTimestamp, except that a clamped time equal to both _prev and t_cur
-            // also counts as newer.
             void checkTimestampOnly(DateTime _new, DateTime _prev, out bool _gt, out bool _lt, out bool _eq)
             {
-                if (_new > t_cur)
-                    _new = t_cur;
-                _eq = _new == _prev;
-                _gt = _new > _prev || _eq && _new == t_cur;
-                _lt = _new < _prev;
+                var a = new je { t_cur = t_cur };
+                aif(_new, _prev, ref a);
+                _gt = a.gt; _lt = a.lt; _eq = a.eq;
             }
 
-            // On equal timestamps a changed value is taken. gt and lt are left as they are.
             bool checkChange(bool equals, bool _eq)
             {
-                return !equals && _eq;
+                var a = new je { gt = gt, lt = lt, eq = _eq };
+                bool res = aig(equals, ref a);
+                gt = a.gt; lt = a.lt;
+                return res;
             }
 
-            // Records the rejected field as a save conflict in the cache: Behind when the local
-            // time was older than the stored one, BehindMe otherwise.
             void showDebugInfo(Field field, bool _eq)
             {
-                var info = new amazon.lib.ResultInfo(lt ? amazon.lib.Result.Save_LCV_Behind : amazon.lib.Result.Save_LCV_BehindMe, null, null);
-                cache.ErrorsAdd(new SMarkerOperation()
-                {
-                    projectReference = projectReference,
-                    code = SMarkerOperation.Code.Change,
-                    in_marker = create(),
-                    src = src,
-                    uploading_fields = (ulong)field,
-                    result = new SMarkerOperation.Result(info)
-                });
+                var a = new je { lt = lt, eq = _eq, cache = cache, projectReference = projectReference, src = src };
+                aih(field, ref a);
             }
         }
     }

@@ -38,10 +38,10 @@ namespace vim
                                 if (THIS.UseLog)
                                 {
                                     FavoriteAttrib old_fa = FavoriteAttrib.Deserialize(old_favorite);
-                                    // A share change gets its own Share entry. old_favorite is
+                                    // A share change gets its own Visibility entry. old_favorite is
                                     // then re-serialized with the new share value, so the check
                                     // below sees only the other differences. A share-only change
-                                    // therefore logs Share and no Edit.
+                                    // therefore logs Visibility and no Edit.
                                     if (old_fa.share != view_fa.share)
                                     {
                                         dbFavoriteAttribLog dbo = new dbFavoriteAttribLog

@@ -355,7 +355,7 @@ namespace vim
                 }, exclusive: false, mixAccess: true);
             }
             /// <summary>
-            /// ORs together the field masks of every pending UpdateFields operation onto the
+            /// ORs together the field masks of every pending Change operation onto the
             /// matching in-memory markers. Markers not in the map are skipped. Existing
             /// UploadingFields bits are never cleared here.
             /// </summary>
@@ -375,7 +375,7 @@ namespace vim
                 });
             }
             /// <summary>
-            /// Returns the union of field masks from every pending UpdateFields operation for one
+            /// Returns the union of field masks from every pending Change operation for one
             /// marker. Returns None when there are none.
             /// </summary>
             public Marker.Field uploadingFieldsSearch(Guid GUID)
@@ -411,11 +411,11 @@ namespace vim
                     if (!m.Unread && s.unread)
                     {
                         // Only the stored flag is cleared, and only when the in-memory marker is
-                        // already read and a ReadMarker operation is still logged.
+                        // already read and a Readed operation is still logged.
                         if (existLogReaded(dbc, s.guid)) s.unread = false;
                     }
 
-                    //logged ReadComments
+                    //logged ReadedComments
                     int logged_comments_count = 0;
                     int logged_comments_readed = 0;
 
@@ -424,7 +424,7 @@ namespace vim
                     {
                         logged_comments_count += row.comments_count;
                     }
-                    // The last matching row wins, so if several ReadComments operations are
+                    // The last matching row wins, so if several ReadedComments operations are
                     // logged, the count from the final one read is used.
                     list = dbc.Table<dbMarkerLog>().Where(row => (row.guid == s.guid) && (row.code == (int)SMarkerOperation.Code.ReadedComments));
                     foreach (var row in list)
@@ -598,7 +598,7 @@ namespace vim
                 try_transaction_rollback((dbc) =>
                 {
                     string s_guid = GUID.ToString();
-                    // True only when an AddMarkers, UpdateMarker or UpdateFields operation is
+                    // True only when an Add or Change operation is
                     // logged for the GUID. Read, comment and delete operations are not counted.
                     exist = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == '{0}' AND (code == {1} OR code == {2} OR code == {3}) LIMIT 1)", s_guid, (int)SMarkerOperation.Code.Add, (int)SMarkerOperation.Code.Change, (int)SMarkerOperation.Code.Change)) == 1;
                     return ResultInfo.Ok;
@@ -626,7 +626,7 @@ namespace vim
 
             /// <summary>
             /// Deletes every log row for the marker except the ones currently uploading. Returns
-            /// whether an AddMarkers row was among those that were removable. The check runs before
+            /// whether an Add row was among those that were removable. The check runs before
             /// the delete because the rows are gone afterwards.
             /// </summary>
             private bool clearLogDeletedMarkerAndCheckAdded(SQLite.SQLiteConnection dbc, SMarker s)
@@ -680,7 +680,7 @@ namespace vim
                 return dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {0} LIMIT 1)", (int)SMarkerOperation.Code.Readed), guid) == 1;
             }
             /// <summary>
-            /// Removes logged ReadComments operations for the marker, except those currently
+            /// Removes logged ReadedComments operations for the marker, except those currently
             /// uploading. Returns NoChanges when no row was deleted, which the commit helper
             /// receives as its result.
             /// </summary>

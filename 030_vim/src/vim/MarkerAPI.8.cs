@@ -571,7 +571,7 @@ namespace vim
 						);
 					case SMarkerOperation.Code.Add:
 						s = new SMarker();
-						// The snapshot is left out of the copy and added through addSnapshot.
+						// The snapshot data is moved into the storage through addSnapshot.
 						// Import and Convert sources are passed as the import flag.
 						s.from(op.in_marker, false, false, false);
 						if (s.snapshot != null)

@@ -9,11 +9,6 @@ namespace vim
 {
 	public partial class MarkerAPI
 	{
-		private static double bcf_M2Foot(double m)
-		{
-			return m / 0.3048;
-		}
-
 		/// <summary>
 		/// Reads one BCF viewpoint into m, the reverse of bcf_exportViewpointAsync: the camera, lines
 		/// and clipping planes go from metres and the exchange file's axes (X = -x, Y = -z, Z = y) back
@@ -44,7 +39,7 @@ namespace vim
 				{
 					var c = info.OrthogonalCamera;
 					ct = bcf_importCamera(SMarker.CameraTransform.CameraType.Orthogonal, c.CameraViewPoint, c.CameraDirection, c.CameraUpVector);
-					ct.viewToWorldScale = (float)bcf_M2Foot(c.ViewToWorldScale);
+					ct.viewToWorldScale = (float)M2Foot(c.ViewToWorldScale);
 				}
 
 				List<SMarker.Plane> sectioncuts = null;
@@ -58,7 +53,7 @@ namespace vim
 						// The exchange file's direction is the reverse of the plane normal (see the export).
 						var d = new bcf.Direction { X = cp.Direction.X, Y = cp.Direction.Y, Z = cp.Direction.Z }.Normalise();
 						var n = new Vector3 { x = (float)d.X, y = (float)-d.Z, z = (float)d.Y };
-						double px = -bcf_M2Foot(cp.Location.X), py = bcf_M2Foot(cp.Location.Z), pz = -bcf_M2Foot(cp.Location.Y);
+						double px = -M2Foot(cp.Location.X), py = M2Foot(cp.Location.Z), pz = -M2Foot(cp.Location.Y);
 						double dist = -(n.x * px + n.y * py + n.z * pz);
 						sectioncuts.Add(new SMarker.Plane { normal = n, dist = (float)dist, exist_bind = true, normal_bind = n, dist_bind = dist });
 					}
@@ -73,8 +68,8 @@ namespace vim
 						if (l.StartPoint == null || l.EndPoint == null)
 							continue;
 						lines.Add(new SMarker.Line {
-							start = new Vector3 { x = (float)-bcf_M2Foot(l.StartPoint.X), y = (float)bcf_M2Foot(l.StartPoint.Z), z = (float)-bcf_M2Foot(l.StartPoint.Y) },
-							end = new Vector3 { x = (float)-bcf_M2Foot(l.EndPoint.X), y = (float)bcf_M2Foot(l.EndPoint.Z), z = (float)-bcf_M2Foot(l.EndPoint.Y) }
+							start = new Vector3 { x = (float)-M2Foot(l.StartPoint.X), y = (float)M2Foot(l.StartPoint.Z), z = (float)-M2Foot(l.StartPoint.Y) },
+							end = new Vector3 { x = (float)-M2Foot(l.EndPoint.X), y = (float)M2Foot(l.EndPoint.Z), z = (float)-M2Foot(l.EndPoint.Y) }
 						});
 					}
 				}
@@ -142,12 +137,12 @@ namespace vim
 			return ResultInfo.Ok;
 		}
 
-		private static SMarker.CameraTransform bcf_importCamera(SMarker.CameraTransform.CameraType type, bcf.Point position, bcf.Direction direction, bcf.Direction up)
+		private SMarker.CameraTransform bcf_importCamera(SMarker.CameraTransform.CameraType type, bcf.Point position, bcf.Direction direction, bcf.Direction up)
 		{
 			var d = new bcf.Direction { X = direction.X, Y = direction.Y, Z = direction.Z }.Normalise();
 			var u = new bcf.Direction { X = up.X, Y = up.Y, Z = up.Z }.Normalise();
 			var ct = new SMarker.CameraTransform { type = type, exist_bind = true };
-			ct.position_bind = new Vector3d { x = -bcf_M2Foot(position.X), y = bcf_M2Foot(position.Z), z = -bcf_M2Foot(position.Y) };
+			ct.position_bind = new Vector3d { x = -M2Foot(position.X), y = M2Foot(position.Z), z = -M2Foot(position.Y) };
 			ct.forward_bind = new Vector3 { x = (float)-d.X, y = (float)d.Z, z = (float)-d.Y };
 			ct.up_bind = new Vector3 { x = (float)-u.X, y = (float)u.Z, z = (float)-u.Y };
 			// Without a 3D bind the stored world pose is the bind pose.

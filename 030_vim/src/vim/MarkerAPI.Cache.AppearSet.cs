@@ -360,7 +360,7 @@ namespace vim
 				public ResultInfo ConvertLocalToCloud()
 				{
 					// The log is cleared first so the replay holds only the rows written here.
-					// They are replayed in id order: one Update per set, then Share, then Home for
+					// They are replayed in id order: one Edit per set, then Visibility, then Home for
 					// the home set, then Reorder.
 					return THIS.try_transaction_commit((dbc) => 
 					{
@@ -380,7 +380,7 @@ namespace vim
 							log.Set(row);
 							log.op = (int)AppearSetOperation.Code.Edit;
 							dbc.Insert(log);
-							// Each set gets its own request, so every Update is a separate
+							// Each set gets its own request, so every Edit is a separate
 							// operation.
 							log.request_id = log.id;
 							dbc.Update(log);
@@ -563,7 +563,7 @@ namespace vim
 
 				/// <summary>
 				/// Removes every pending log row and body row for the set, except the request being
-				/// executed. Returns true if any removed row was an Update.
+				/// executed. Returns true if any removed row was an Edit.
 				/// </summary>
 				private bool clearLogDeleted(SQLiteConnection dbc, AppearSet set)
 				{

@@ -96,12 +96,12 @@ namespace vim {
         }
 
         static List<string>[] newPropsLists() {
-            var res = new List<string>[11];
+            var res = new List<string>[(int)Marker.PropEnum.SIZE];
             for (int i = 0; i < res.Length; i++) res[i] = new List<string>();
             return res;
         }
         static Dictionary<string, int>[] newPropsCounts() {
-            var res = new Dictionary<string, int>[11];
+            var res = new Dictionary<string, int>[(int)Marker.PropEnum.SIZE];
             for (int i = 0; i < res.Length; i++) res[i] = new Dictionary<string, int>();
             return res;
         }
@@ -196,7 +196,7 @@ namespace vim {
         void postOnTeamChanged() { post(() => OnTeamChanged?.Invoke()); }
         void postOnPermissionsChanged() { post(() => OnPermissionsChanged?.Invoke()); }
         void postOnPropChanged(Marker.PropEnum prop) { post(() => OnPropChanged?.Invoke(prop)); }
-        void postAllOnPropChanged() { for (int i = 0; i < 11; i++) postOnPropChanged((Marker.PropEnum)i); }
+        void postAllOnPropChanged() { for (int i = 0; i < (int)Marker.PropEnum.SIZE; i++) postOnPropChanged((Marker.PropEnum)i); }
         void postOnClashesExistChanged() { post(() => OnClashesExistChanged?.Invoke()); }
         void postOnUploading() { post(() => OnUploading?.Invoke()); }
     }

@@ -157,7 +157,7 @@ namespace vim
                     }, false, true);
                 }
                 /// <summary>
-                /// Logs a Create for a preset, then for each child when it is a Group, so parents
+                /// Logs a Create for a preset, then for each child when it is a Folder, so parents
                 /// come before children. processed holds row ids already logged and stops a cycle
                 /// in parent_guid links.
                 /// </summary>
@@ -185,7 +185,7 @@ namespace vim
                     }
                 }
                 /// <summary>
-                /// Rebuilds the log as one Create per preset reachable from a root through Group
+                /// Rebuilds the log as one Create per preset reachable from a root through Folder
                 /// parents. A root is a preset with null or empty parent_guid. Presets not
                 /// reachable this way are not logged.
                 /// </summary>

@@ -22,7 +22,7 @@ namespace vim
                     dbc.ExecuteScalar<long>("DELETE FROM FilterPresetLog WHERE guid == ? AND request_id != ? AND op == ?", set.guid, execute_request_id, (int)code);
                 }
                 /// <summary>
-                /// Same rule for Order entries, so only one pending reorder remains and it holds
+                /// Same rule for Reorder entries, so only one pending reorder remains and it holds
                 /// the latest full order.
                 /// </summary>
                 private void clearLogReorder(SQLiteConnection dbc)
@@ -48,7 +48,7 @@ namespace vim
                     return exist;
                 }
                 /// <summary>
-                /// Reports whether an Order entry is waiting to be sent, not counting the executing
+                /// Reports whether a Reorder entry is waiting to be sent, not counting the executing
                 /// request.
                 /// </summary>
                 public bool existLogReorder()
@@ -62,7 +62,7 @@ namespace vim
                     return exist;
                 }
                 /// <summary>
-                /// Stores new presets. With logging on, it queues Create entries in pages of at
+                /// Stores new presets. With logging on, it queues Add entries in pages of at
                 /// most PAGE_SIZE rows sharing one request_id. With PAGE_SIZE 50, 120 presets give
                 /// requests of 50, 50 and 20 rows.
                 /// </summary>

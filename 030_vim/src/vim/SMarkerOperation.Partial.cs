@@ -73,16 +73,7 @@ namespace vim
             AddTags = 9,
             EditTags = 10,
             DelTags = 11,
-            FileUpload = 12,
-            UpdateFields = 13,
-            AddMarkers = Add,
-            UpdateMarker = Change,
-            DeleteMarker = Delete,
-            ReadMarker = Readed,
-            ReadComments = ReadedComments,
-            AddTag = AddTags,
-            RenameTag = EditTags,
-            DeleteTag = DelTags
+            FileUpload = 12
         }
 
         public enum Src

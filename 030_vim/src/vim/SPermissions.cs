@@ -47,13 +47,6 @@ namespace vim
 			return role;
 		}
 
-		public static SPermissions Deserialize(Stream stream)
-		{
-			SPermissions instance = new SPermissions();
-			Deserialize(stream, instance);
-			return instance;
-		}
-
 		public static SPermissions Deserialize(byte[] buffer)
 		{
 			SPermissions instance = new SPermissions();

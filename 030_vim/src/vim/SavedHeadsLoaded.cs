@@ -15,7 +15,6 @@ namespace vim
 		public byte[] storage { get; set; }
 
 		public static SavedHeadsLoaded Deserialize(System.IO.Stream stream){ SavedHeadsLoaded instance = new SavedHeadsLoaded(); Deserialize(stream, instance); return instance; }
-		public static SavedHeadsLoaded DeserializeLengthDelimited(System.IO.Stream stream){ SavedHeadsLoaded instance = new SavedHeadsLoaded(); DeserializeLengthDelimited(stream, instance); return instance; }
 		public static SavedHeadsLoaded Deserialize(byte[] buffer){ SavedHeadsLoaded instance = new SavedHeadsLoaded(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
 		public static SavedHeadsLoaded Deserialize(System.IO.Stream stream, SavedHeadsLoaded instance)
 		{
@@ -43,38 +42,6 @@ namespace vim
 						break;
 				}
 			}
-			return instance;
-		}
-		public static SavedHeadsLoaded DeserializeLengthDelimited(System.IO.Stream stream, SavedHeadsLoaded instance)
-		{
-			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
-			limit += stream.Position;
-			while (stream.Position < limit)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					throw new System.IO.EndOfStreamException();
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.format = (int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
-						continue;
-					case 2:
-						instance.all = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 3:
-						instance.storage = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			if (stream.Position != limit)
-				throw new System.InvalidOperationException("Read past max limit");
 			return instance;
 		}
 		public static void Serialize(System.IO.Stream stream, SavedHeadsLoaded instance)

@@ -12,34 +12,7 @@ namespace vim
 		public bool MatchTestsByGUIDorName { get; set; }
 		public bool ClashBoxHeightAsLevel { get; set; }
 
-		public static SyncClashesOptions Deserialize(System.IO.Stream stream){ SyncClashesOptions instance = new SyncClashesOptions(); Deserialize(stream, instance); return instance; }
 		public static SyncClashesOptions DeserializeLengthDelimited(System.IO.Stream stream){ SyncClashesOptions instance = new SyncClashesOptions(); DeserializeLengthDelimited(stream, instance); return instance; }
-		public static SyncClashesOptions Deserialize(byte[] buffer){ SyncClashesOptions instance = new SyncClashesOptions(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
-		public static SyncClashesOptions Deserialize(System.IO.Stream stream, SyncClashesOptions instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.MatchTestsByGUIDorName = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 2:
-						instance.ClashBoxHeightAsLevel = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static SyncClashesOptions DeserializeLengthDelimited(System.IO.Stream stream, SyncClashesOptions instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -76,14 +49,6 @@ namespace vim
 			stream.WriteByte(16);
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.ClashBoxHeightAsLevel);
 		}
-		public static byte[] SerializeToBytes(SyncClashesOptions instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
-			}
-		}
 	}
 
 	/// <summary>
@@ -93,31 +58,7 @@ namespace vim
 	{
 		public bool KeyAsGuid { get; set; }
 
-		public static SyncClashesPresets Deserialize(System.IO.Stream stream){ SyncClashesPresets instance = new SyncClashesPresets(); Deserialize(stream, instance); return instance; }
 		public static SyncClashesPresets DeserializeLengthDelimited(System.IO.Stream stream){ SyncClashesPresets instance = new SyncClashesPresets(); DeserializeLengthDelimited(stream, instance); return instance; }
-		public static SyncClashesPresets Deserialize(byte[] buffer){ SyncClashesPresets instance = new SyncClashesPresets(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
-		public static SyncClashesPresets Deserialize(System.IO.Stream stream, SyncClashesPresets instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.KeyAsGuid = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static SyncClashesPresets DeserializeLengthDelimited(System.IO.Stream stream, SyncClashesPresets instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -148,14 +89,6 @@ namespace vim
 		{
 			stream.WriteByte(8);
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.KeyAsGuid);
-		}
-		public static byte[] SerializeToBytes(SyncClashesPresets instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
-			}
 		}
 	}
 }

@@ -314,13 +314,6 @@ namespace vim
 
         #region Protocol Buffers
 
-        public static Transform_d Deserialize(Stream stream)
-        {
-            var instance = new Transform_d();
-            Deserialize(stream, instance);
-            return instance;
-        }
-
         public static Transform_d DeserializeLengthDelimited(Stream stream)
         {
             var instance = new Transform_d();
@@ -328,43 +321,10 @@ namespace vim
             return instance;
         }
 
-        public static Transform_d DeserializeLength(Stream stream, int length)
-        {
-            var instance = new Transform_d();
-            DeserializeLength(stream, length, instance);
-            return instance;
-        }
-
-        public static Transform_d Deserialize(byte[] buffer)
-        {
-            var instance = new Transform_d();
-            using (var ms = new MemoryStream(buffer))
-                Deserialize(ms, instance);
-            return instance;
-        }
-
-        public static Transform_d Deserialize(Stream stream, Transform_d instance)
-        {
-            while (true)
-            {
-                int keyByte = stream.ReadByte();
-                if (keyByte == -1)
-                    break;
-                ReadField(stream, keyByte, instance);
-            }
-            return instance;
-        }
-
         public static Transform_d DeserializeLengthDelimited(Stream stream, Transform_d instance)
         {
             long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
-            return ReadUntil(stream, limit, instance);
-        }
-
-        public static Transform_d DeserializeLength(Stream stream, int length, Transform_d instance)
-        {
-            long limit = stream.Position + length;
             return ReadUntil(stream, limit, instance);
         }
 

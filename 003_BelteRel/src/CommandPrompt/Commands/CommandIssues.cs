@@ -120,7 +120,7 @@ namespace BelteRel.CommandPrompt.Commands
         }
 
         /// <summary>
-        /// Cloud projects sync the issue list (info only) before export; local projects export
+        /// Cloud projects sync the issue list before export; local projects export
         /// straight away.
         /// </summary>
         private void ExecSync()

@@ -11,33 +11,6 @@ namespace Evvirel.Clashes
 	{
 		public List<SClashesNameFormatItem> NameFormat;
 
-		public static SClashesTestGrouping Deserialize(System.IO.Stream stream){ SClashesTestGrouping instance = new SClashesTestGrouping(); Deserialize(stream, ref instance); return instance; }
-		public static SClashesTestGrouping DeserializeLengthDelimited(System.IO.Stream stream){ SClashesTestGrouping instance = new SClashesTestGrouping(); DeserializeLengthDelimited(stream, ref instance); return instance; }
-		public static SClashesTestGrouping Deserialize(byte[] buffer){ SClashesTestGrouping instance = new SClashesTestGrouping(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, ref instance); return instance; }
-		public static SClashesTestGrouping Deserialize(System.IO.Stream stream, ref SClashesTestGrouping instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 2:
-						if (instance.NameFormat == null)
-							instance.NameFormat = new List<SClashesNameFormatItem>();
-						instance.NameFormat.Add(SClashesNameFormatItem.DeserializeLengthDelimited(stream));
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static SClashesTestGrouping DeserializeLengthDelimited(System.IO.Stream stream, ref SClashesTestGrouping instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -79,14 +52,6 @@ namespace Evvirel.Clashes
 						stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
 					}
 				}
-		}
-		public static byte[] SerializeToBytes(SClashesTestGrouping instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
-			}
 		}
 	}
 }

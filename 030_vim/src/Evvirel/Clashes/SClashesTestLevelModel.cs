@@ -13,40 +13,6 @@ namespace Evvirel.Clashes
 		public bool IsUseThisSettings { get; set; }
 		public bool IsUseLevelAboveClash { get; set; }
 
-		public static SClashesTestLevelModel Deserialize(System.IO.Stream stream){ SClashesTestLevelModel instance = new SClashesTestLevelModel(); Deserialize(stream, ref instance); return instance; }
-		public static SClashesTestLevelModel DeserializeLengthDelimited(System.IO.Stream stream){ SClashesTestLevelModel instance = new SClashesTestLevelModel(); DeserializeLengthDelimited(stream, ref instance); return instance; }
-		public static SClashesTestLevelModel Deserialize(byte[] buffer){ SClashesTestLevelModel instance = new SClashesTestLevelModel(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, ref instance); return instance; }
-		public static SClashesTestLevelModel Deserialize(System.IO.Stream stream, ref SClashesTestLevelModel instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						if (instance.linkIdNamed == null)
-							instance.linkIdNamed = SPermanentLinkIdNamed.DeserializeLengthDelimited(stream);
-						else
-							SPermanentLinkIdNamed.DeserializeLengthDelimited(stream, instance.linkIdNamed);
-						continue;
-					case 2:
-						instance.IsUseThisSettings = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 3:
-						instance.IsUseLevelAboveClash = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static SClashesTestLevelModel DeserializeLengthDelimited(System.IO.Stream stream, ref SClashesTestLevelModel instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -98,14 +64,6 @@ namespace Evvirel.Clashes
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.IsUseThisSettings);
 			stream.WriteByte(24);
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.IsUseLevelAboveClash);
-		}
-		public static byte[] SerializeToBytes(SClashesTestLevelModel instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
-			}
 		}
 	}
 }

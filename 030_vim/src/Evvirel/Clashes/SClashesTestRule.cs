@@ -19,55 +19,6 @@ namespace Evvirel.Clashes
 		public bool NotCollideZones { get; set; }
 		public bool IgnoreDublicates { get; set; }
 
-		public static SClashesTestRule Deserialize(System.IO.Stream stream){ SClashesTestRule instance = new SClashesTestRule(); Deserialize(stream, ref instance); return instance; }
-		public static SClashesTestRule DeserializeLengthDelimited(System.IO.Stream stream){ SClashesTestRule instance = new SClashesTestRule(); DeserializeLengthDelimited(stream, ref instance); return instance; }
-		public static SClashesTestRule Deserialize(byte[] buffer){ SClashesTestRule instance = new SClashesTestRule(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, ref instance); return instance; }
-		public static SClashesTestRule Deserialize(System.IO.Stream stream, ref SClashesTestRule instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.TestType = (int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
-						continue;
-					case 2:
-						instance.IsCollideInFirstObject = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 3:
-						instance.IsCollideAsFirstObject = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 4:
-						instance.NotCollideInSameModel = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 5:
-						instance.NotCollideRooms = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 6:
-						instance.NotCollideAreas = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 7:
-						instance.NotCollideSpaces = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 8:
-						instance.NotCollideZones = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					case 9:
-						instance.IgnoreDublicates = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static SClashesTestRule DeserializeLengthDelimited(System.IO.Stream stream, ref SClashesTestRule instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -138,14 +89,6 @@ namespace Evvirel.Clashes
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.NotCollideZones);
 			stream.WriteByte(72);
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.IgnoreDublicates);
-		}
-		public static byte[] SerializeToBytes(SClashesTestRule instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
-			}
 		}
 	}
 }

@@ -14,8 +14,6 @@ namespace Evvirel.Clashes
 		public long Number { get; set; }
 		public Guid IssueGUID { get; set; }
 
-		public static SGroup Deserialize(System.IO.Stream stream){ SGroup instance = new SGroup(); Deserialize(stream, ref instance); return instance; }
-		public static SGroup DeserializeLengthDelimited(System.IO.Stream stream){ SGroup instance = new SGroup(); DeserializeLengthDelimited(stream, ref instance); return instance; }
 		public static SGroup Deserialize(byte[] buffer){ SGroup instance = new SGroup(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, ref instance); return instance; }
 		public static SGroup Deserialize(System.IO.Stream stream, ref SGroup instance)
 		{
@@ -46,41 +44,6 @@ namespace Evvirel.Clashes
 						break;
 				}
 			}
-			return instance;
-		}
-		public static SGroup DeserializeLengthDelimited(System.IO.Stream stream, ref SGroup instance)
-		{
-			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
-			limit += stream.Position;
-			while (stream.Position < limit)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					throw new System.IO.EndOfStreamException();
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.GUID = new Guid(SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream));
-						continue;
-					case 2:
-						instance.Name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 3:
-						instance.Number = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
-						continue;
-					case 4:
-						instance.IssueGUID = new Guid(SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream));
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			if (stream.Position != limit)
-				throw new System.InvalidOperationException("Read past max limit");
 			return instance;
 		}
 		public static void Serialize(System.IO.Stream stream, SGroup instance)

@@ -12,34 +12,7 @@ namespace Evvirel.Clashes
 		public long sceneBindUniqueId { get; set; }
 		public string Name { get; set; }
 
-		public static SPermanentLinkIdNamed Deserialize(System.IO.Stream stream){ SPermanentLinkIdNamed instance = new SPermanentLinkIdNamed(); Deserialize(stream, instance); return instance; }
 		public static SPermanentLinkIdNamed DeserializeLengthDelimited(System.IO.Stream stream){ SPermanentLinkIdNamed instance = new SPermanentLinkIdNamed(); DeserializeLengthDelimited(stream, instance); return instance; }
-		public static SPermanentLinkIdNamed Deserialize(byte[] buffer){ SPermanentLinkIdNamed instance = new SPermanentLinkIdNamed(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
-		public static SPermanentLinkIdNamed Deserialize(System.IO.Stream stream, SPermanentLinkIdNamed instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.sceneBindUniqueId = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
-						continue;
-					case 2:
-						instance.Name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static SPermanentLinkIdNamed DeserializeLengthDelimited(System.IO.Stream stream, SPermanentLinkIdNamed instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -77,14 +50,6 @@ namespace Evvirel.Clashes
 			{
 				stream.WriteByte(18);
 				SilentOrbit.ProtocolBuffers.ProtocolParser.WriteString(stream, instance.Name);
-			}
-		}
-		public static byte[] SerializeToBytes(SPermanentLinkIdNamed instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
 			}
 		}
 	}

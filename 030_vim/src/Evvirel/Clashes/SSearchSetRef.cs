@@ -12,36 +12,7 @@ namespace Evvirel.Clashes
 		public Guid GUID { get; set; }
 		public List<string> path { get; set; }
 
-		public static SSearchSetRef Deserialize(System.IO.Stream stream){ SSearchSetRef instance = new SSearchSetRef(); Deserialize(stream, instance); return instance; }
 		public static SSearchSetRef DeserializeLengthDelimited(System.IO.Stream stream){ SSearchSetRef instance = new SSearchSetRef(); DeserializeLengthDelimited(stream, instance); return instance; }
-		public static SSearchSetRef Deserialize(byte[] buffer){ SSearchSetRef instance = new SSearchSetRef(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
-		public static SSearchSetRef Deserialize(System.IO.Stream stream, SSearchSetRef instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.GUID = new Guid(SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream));
-						continue;
-					case 2:
-						if (instance.path == null)
-							instance.path = new List<string>();
-						instance.path.Add(SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream));
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static SSearchSetRef DeserializeLengthDelimited(System.IO.Stream stream, SSearchSetRef instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -83,14 +54,6 @@ namespace Evvirel.Clashes
 					stream.WriteByte(18);
 					SilentOrbit.ProtocolBuffers.ProtocolParser.WriteString(stream, i);
 				}
-		}
-		public static byte[] SerializeToBytes(SSearchSetRef instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
-			}
 		}
 	}
 }

@@ -12,37 +12,7 @@ namespace vim.Switchback
 		public string AuthoringToolId { get; set; }
 		public vim.EntityPath EntityPath { get; set; }
 
-		public static Entity Deserialize(System.IO.Stream stream){ Entity instance = new Entity(); Deserialize(stream, instance); return instance; }
 		public static Entity DeserializeLengthDelimited(System.IO.Stream stream){ Entity instance = new Entity(); DeserializeLengthDelimited(stream, instance); return instance; }
-		public static Entity Deserialize(byte[] buffer){ Entity instance = new Entity(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
-		public static Entity Deserialize(System.IO.Stream stream, Entity instance)
-		{
-			while (true)
-			{
-				int keyByte = stream.ReadByte();
-				if (keyByte == -1)
-					break;
-				var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
-				switch (key.Field)
-				{
-					case 1:
-						instance.AuthoringToolId = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
-						continue;
-					case 2:
-						if (instance.EntityPath == null)
-							instance.EntityPath = vim.EntityPath.DeserializeLengthDelimited(stream);
-						else
-							vim.EntityPath.DeserializeLengthDelimited(stream, instance.EntityPath);
-						continue;
-					default:
-						if (key.Field == 0)
-							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
-						break;
-				}
-			}
-			return instance;
-		}
 		public static Entity DeserializeLengthDelimited(System.IO.Stream stream, Entity instance)
 		{
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -91,14 +61,6 @@ namespace vim.Switchback
 					SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, (uint)ms.Length);
 					stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
 				}
-			}
-		}
-		public static byte[] SerializeToBytes(Entity instance)
-		{
-			using (var ms = new System.IO.MemoryStream())
-			{
-				Serialize(ms, instance);
-				return ms.ToArray();
 			}
 		}
 	}

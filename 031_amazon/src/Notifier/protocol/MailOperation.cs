@@ -6,8 +6,6 @@ namespace Notifier.protocol
 	{
 		public int code { get; set; }
 		public string data { get; set; }
-
-		public const int CODE_PROJECTS_CHANGED = 1;
 	}
 }
 

@@ -12,8 +12,6 @@ namespace Notifier.protocol
 
 		public const int CODE_UPDATED = 1;
 		public const int CODE_ACCESS_RIGHTS_UPDATED = 2;
-		public const int CODE_TEAM_UPDATED = 3;
-		public const int CODE_LICENSE_CHANGED = 4;
 		public const int CODE_EXTERNAL_LINKS_CHANGED = 5;
 	}
 }

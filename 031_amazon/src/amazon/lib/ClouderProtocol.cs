@@ -7,14 +7,10 @@ namespace amazon.lib
     {
         public static class Role
         {
-            public const ProjectAccess viewer = ProjectAccess.VIEW_ONLY;
-            public const ProjectAccess collaborator = ProjectAccess.COLLABORATE;
             /// <summary>
             /// May commit: the level between collaborate (issues only) and edit.
             /// </summary>
             public const ProjectAccess developer = (ProjectAccess)2;
-            public const ProjectAccess admin = ProjectAccess.ADMIN;
-            public const ProjectAccess owner = ProjectAccess.OWNER;
         }
     }
 }

@@ -105,7 +105,7 @@ namespace amazon.lib {
 			str.Append(v.z.toString());
 			return str.ToString();
 		}
-		// New in the build: the four floats toString(this Vector4) writes; nested here so that it
+		// The four floats toString(this Vector4) writes; nested here so that it
 		// does not clash with UnityEngine.Vector4 where the viewer imports these namespaces.
 		public struct Vector4 {
 			public float x;

@@ -59,8 +59,8 @@ namespace amazon.lib
             Action<Project, Project.IContent, ItemLocation, ResultInfo, Action<bool?>> skipContentRequest = null)
         {
             // Runs in the background and always reports through answer from the finally block, on
-            // the worker thread. On success answer receives the project produced by CreateProject4
-            // and the opened main version; on failure both are null.
+            // the worker thread. On success answer receives a null prj4 and the project made by
+            // Prj4_CreateProject; on failure both are null.
             Task.Run(async () =>
             {
                 ResultInfo res = ResultInfo.Ok;

@@ -357,8 +357,7 @@ namespace amazon.lib
                 using (project)
                 {
                   var active = project.ParamAsBool(ProjectParamType.project_created);
-                  // Only a project whose creation completed (project_created) is kept; nothing in
-                  // the code ever sets a DELETED parameter, so reading one would hide every project.
+                  // Only a project whose creation completed (project_created) is kept.
                   if (active)
                   {
                     var serverRegionDontMatch = false;

@@ -196,7 +196,7 @@ namespace amazon.lib
             unknown,
             tex, lm, mtrl, light, mesh, obj, 
             downloadFile, uploadFile,
-            Upload, Download
+            Upload = uploadFile, Download = downloadFile
         };
 
 

@@ -32,7 +32,7 @@ namespace amazon.lib
         public enum Methods
         {
             userAuthCheck, userLogin, userLogin2fa, userLogin2faOneTime, userLogin2faResend, userLogout, userGet, userEdit, userLicenses, userSessions, userSessionDelete,
-            userSsoInit, userSsoCheck, userSsoLicenseInit, userSsoLicenseCheck, userRegionSetDefault, userCreateTemporary, regionServices,
+            userSsoInit, userSsoCheck, userSsoLicenseInit, userSsoLicenseCheck, userRegionSetDefault, regionServices,
             projectGetList, projectGet, projectGetAccess, projectPermissions, projectCreate, projectEdit, projectRemove, projectArchive,
             projectGetDocuments, projectGetDocumentParts, projectGetDocumentContents, projectGetDocumentPartContents, projectGetContents,
             projectGetRevisions, projectAddDocuments, projectAddDocumentParts, projectAddDocumentContents, projectAddDocumentPartContents,
@@ -55,7 +55,7 @@ namespace amazon.lib
             boxLoggedIn, boxTokenInformation, forgeLoggedIn, forgeTokenInformation, procoreLoggedIn, procoreTokenInformation,
             procoreCompanies, procoreProjects, rfiListProcore, rfiManagersProcore, getRfiPrmissionsProcore,
             externalServiceConnections, externalServiceConnectionDelete,
-            screenShotUploadPreview, errorReport, statisticsCrashFeedbackBatch, statisticsSyncProject, statisticsSession, statisticsSend,
+            screenShotUploadPreview, errorReport, statisticsCrashFeedbackBatch, statisticsSyncProject, statisticsSend,
         }
 
         public const string PROJECT_ID_TAG = "project_id";
@@ -422,7 +422,7 @@ namespace amazon.lib
         }
 
         /// <summary>
-        /// Marks a request in flight; listeners are told when the first starts (true) and the last ends (false).
+        /// Marks a request in flight; listeners are called when the first starts and when the last ends.
         /// </summary>
         public class BackgoundGuard : IDisposable
         {
@@ -453,8 +453,6 @@ namespace amazon.lib
                 }
             }
         }
-
-        public static bool InBackground => backgroundCount > 0;
         #endregion
 
         #region multipart
@@ -654,13 +652,6 @@ namespace amazon.lib
             var data = Request(method, timeout, out resInfo, kv);
             res = resInfo.res;
             return data;
-        }
-
-        public static JsonData Request(Methods method, out ResultInfo resInfo, IList<string> kv)
-        {
-            var a = new string[kv.Count];
-            kv.CopyTo(a, 0);
-            return Request(method, out resInfo, a);
         }
 
         public static JsonData Upload(Methods method, List<MultipartFormDataItem> contentData, out Result res, params string[] kv)

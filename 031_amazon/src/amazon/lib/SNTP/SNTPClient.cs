@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using System.Threading;
 
 namespace amazon.lib.SNTP
 {
@@ -35,13 +34,7 @@ namespace amazon.lib.SNTP
 
         public byte[] ToArray() { return (byte[])data.Clone(); }
 
-        public LeapIndicator LeapIndicator { get { return (LeapIndicator)(data[0] >> 6); } }
-        public VersionNumber VersionNumber { get { return (VersionNumber)((data[0] >> 3) & 7); } }
         public Mode Mode { get { return (Mode)(data[0] & 7); } }
-        public Stratum Stratum { get { return (Stratum)Math.Min((int)data[1], 15); } }
-        public ReferenceIdentifier ReferenceIdentifier { get { return (ReferenceIdentifier)readUInt32(12); } }
-
-        public DateTime ReferenceDateTime { get { return readTime(16); } }
         public DateTime OriginateDateTime { get { return readTime(24); } }
         public DateTime ReceiveDateTime { get { return readTime(32); } }
         public DateTime TransmitDateTime { get { return readTime(40); } set { writeTime(40, value); } }
@@ -53,14 +46,6 @@ namespace amazon.lib.SNTP
         public TimeSpan LocalClockOffset
         {
             get { return TimeSpan.FromTicks(((ReceiveDateTime - OriginateDateTime) + (TransmitDateTime - DestinationDateTime)).Ticks / 2); }
-        }
-
-        /// <summary>
-        /// (T4 - T1) - (T3 - T2).
-        /// </summary>
-        public TimeSpan RoundTripDelay
-        {
-            get { return (DestinationDateTime - OriginateDateTime) - (TransmitDateTime - ReceiveDateTime); }
         }
 
         uint readUInt32(int offset)
@@ -95,7 +80,7 @@ namespace amazon.lib.SNTP
     }
 
     /// <summary>
-    /// Asks an SNTP server for the time over UDP, on a worker thread.
+    /// Asks an SNTP server for the time over UDP.
     /// </summary>
     public class SNTPClient
     {
@@ -104,8 +89,6 @@ namespace amazon.lib.SNTP
         public string Host { get; set; }
         public int Port { get; set; } = DefaultPort;
         public int Timeout { get; set; } = 5000;
-
-        public event EventHandler<QueryServerCompletedEventArgs> QueryServerCompleted;
 
         public SNTPClient(string host, int port = DefaultPort)
         {
@@ -141,14 +124,6 @@ namespace amazon.lib.SNTP
                 args.ErrorData = new ErrorData(e);
             }
             return args;
-        }
-
-        public void QueryServerAsync()
-        {
-            ThreadPool.QueueUserWorkItem(_ => {
-                var args = QueryServer();
-                QueryServerCompleted?.Invoke(this, args);
-            });
         }
     }
 }
