@@ -439,7 +439,9 @@ namespace BelteRel.CommandPrompt.Commands
         private static void LockProjectDb(string folder, Action<RPC.Result, ProgressAsyncInterface> answer)
         {
             ProgressAsyncInterface lockProgress = null;
-            lockProgress = ServiceClient.Singleton.appMaster.appShare.rpc.requestLock("rpcLockHostDB",
+            // The answer can come before requestLock returns; it waits here until lockProgress is set.
+            lock (answer)
+                lockProgress = ServiceClient.Singleton.appMaster.appShare.rpc.requestLock("rpcLockHostDB",
                     MsgArg.SerializeToBytes(new MsgArg() { asString = folder })
                     , res =>
                     {
@@ -449,7 +451,8 @@ namespace BelteRel.CommandPrompt.Commands
                             answer(res, null);
                             return;
                         }
-                        answer(res, lockProgress);
+                        lock (answer)
+                            answer(res, lockProgress);
                     });
         }
     }
