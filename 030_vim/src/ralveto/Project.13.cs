@@ -751,16 +751,12 @@ namespace ralveto {
 												table_name, nentities, value_id);
 											//now do not check ALL entities, only entities in RvzIds
 											sqlc.ExecuteCustom(null, (user_data, statementHandle) => {
-												unsafe {
-													fixed(long* pRvzIds = RvzIds) {
-														// The ids go to json_each as one JSON array text.
-														int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", RvzIds) + "]", -1, IntPtr.Zero);
-														if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
-															int n = SQLite3.ColumnInt(statementHandle, 0);
-															if(n != nentities) {
-																attribValue.Value = null;
-															}
-														}
+												// The ids go to json_each as one JSON array text.
+												int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", RvzIds) + "]", -1, IntPtr.Zero);
+												if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
+													int n = SQLite3.ColumnInt(statementHandle, 0);
+													if(n != nentities) {
+														attribValue.Value = null;
 													}
 												}
 											}, sqls);
@@ -806,20 +802,16 @@ namespace ralveto {
 													table_name, table_name1, nentities, value_id, atrb.id);
 											}
 											sqlc.ExecuteCustom(null, (user_data, statementHandle) => {
-												unsafe {
-													fixed(int* pEntityIds = ientities) {
-														// The ids go to json_each as one JSON array text.
-														int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", ientities) + "]", -1, IntPtr.Zero);
-														if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
-															int n = SQLite3.ColumnInt(statementHandle, 0);
-															// The count must equal the number of remaining
-															// entities. For example, with 4 ids but only 3 rows
-															// holding value_id, the value is not common and is
-															// cleared.
-															if(n != nentities) {
-																attribValue.Value = null;
-															}
-														}
+												// The ids go to json_each as one JSON array text.
+												int ret = SQLite3.BindText(statementHandle, 1, "[" + string.Join(",", ientities) + "]", -1, IntPtr.Zero);
+												if(SQLite3.Step(statementHandle) == SQLite3.Result.Row) {
+													int n = SQLite3.ColumnInt(statementHandle, 0);
+													// The count must equal the number of remaining
+													// entities. For example, with 4 ids but only 3 rows
+													// holding value_id, the value is not common and is
+													// cleared.
+													if(n != nentities) {
+														attribValue.Value = null;
 													}
 												}
 											}, sqls);

@@ -710,9 +710,6 @@ namespace ralveto
                     return ResultInfo.Ok;
                 });
 
-                // create revision slice
-                revisionSliceCreate(dbc, _currentProjectRev);
-
                 return ResultInfo.Ok;
             });
             return res;

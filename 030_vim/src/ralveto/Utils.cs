@@ -109,19 +109,11 @@ namespace ralveto
         }
 
         /// <summary>
-        /// Guid.Empty is stored as null rather than 16 zero bytes.
-        /// </summary>
-        public static byte[] toBytes(Guid guid)
-        {
-            return guid != Guid.Empty ? guid.ToByteArray() : null;
-        }
-
-        /// <summary>
         /// Null or anything but 16 bytes reads back as Guid.Empty.
         /// </summary>
         public static Guid fromBytes(byte[] guid)
         {
-            return guid == null || guid.Length != 16 ? Guid.Empty : new Guid(guid);
+            return Evvirel.Clashes.Utils.fromBytes(guid);
         }
 
         #region Files
