@@ -45,7 +45,7 @@ namespace Amazon.Tests
             try { Directory.Delete(dir, true); } catch { }
         }
 
-        static void pump(Func<bool> done)
+        internal static void pump(Func<bool> done)
         {
             var until = DateTime.UtcNow.AddSeconds(60);
             while (!done() && DateTime.UtcNow < until)
@@ -54,6 +54,26 @@ namespace Amazon.Tests
                 Thread.Sleep(5);
             }
             Assert.True(done(), "no answer in time");
+        }
+
+        /// <summary>
+        /// The items that the project list adds, once done holds for them.
+        /// </summary>
+        internal static List<RevisionControl.ProjectItem> listProjects(Func<List<RevisionControl.ProjectItem>, bool> done)
+        {
+            var added = new List<RevisionControl.ProjectItem>();
+            Action<List<RevisionControl.ProjectItem>> onAdded = list => added.AddRange(list);
+            RevisionControl.OnProjectsListAdded += onAdded;
+            try
+            {
+                RevisionControl.Request_GetProjectsList();
+                pump(() => done(added));
+            }
+            finally
+            {
+                RevisionControl.OnProjectsListAdded -= onAdded;
+            }
+            return added;
         }
 
         void login()
@@ -87,18 +107,7 @@ namespace Amazon.Tests
             RevisionControl.cloudProjectsPath = Path.Combine(dir, "projects");
             Directory.CreateDirectory(RevisionControl.cloudProjectsPath);
 
-            var added = new List<RevisionControl.ProjectItem>();
-            Action<List<RevisionControl.ProjectItem>> onAdded = list => added.AddRange(list);
-            RevisionControl.OnProjectsListAdded += onAdded;
-            try
-            {
-                RevisionControl.Request_GetProjectsList();
-                pump(() => added.Exists(p => p.IsCloud));
-            }
-            finally
-            {
-                RevisionControl.OnProjectsListAdded -= onAdded;
-            }
+            var added = listProjects(list => list.Exists(p => p.IsCloud));
             var item = added.Find(p => p.IsCloud);
             Assert.Equal(bucket, item.BucketName);
             Assert.Equal("Tower", item.Title);

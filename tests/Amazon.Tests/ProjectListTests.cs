@@ -41,17 +41,7 @@ namespace Amazon.Tests
             Directory.CreateDirectory(Path.Combine(dir, ".hidden"));
             RevisionControl.cloudProjectsPath = dir;
 
-            var added = new List<RevisionControl.ProjectItem>();
-            RevisionControl.OnProjectsListAdded += list => added.AddRange(list);
-            var worker = RevisionControl.Request_GetProjectsList();
-
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (added.Count < 2 && DateTime.UtcNow < until)
-            {
-                vim.WorkersQueue.update();
-                Thread.Sleep(5);
-            }
-
+            var added = CloudTests.listProjects(list => list.Count >= 2);
             var titles = added.ConvertAll(p => p.Title);
             titles.Sort();
             Assert.Equal(new[] { "Bridge", "Tower" }, titles);

@@ -12,7 +12,7 @@ using Xunit;
 namespace Core.Tests
 {
     [Collection("MarkerAPI")]
-    public class BcfTests : IDisposable
+    public class BcfTests : MarkerApiTests
     {
         // The host's part: the viewer turns its selection into BCF components and back.
         class HostEnv : MarkerAPI.IEnvBCF
@@ -36,25 +36,9 @@ namespace Core.Tests
             }
         }
 
-        readonly string workingFolder = Path.Combine(Path.GetTempPath(), "bcf_" + Guid.NewGuid().ToString("N"));
-        readonly List<Project> projects = new List<Project>();
-
-        public BcfTests()
-        {
-            Directory.CreateDirectory(workingFolder);
-            Utils.GlobalConfig.WorkingFolder = workingFolder;
-        }
-
-        public void Dispose()
-        {
-            Marker.api.CloseProject();
-            foreach (var p in projects) p.Dispose();
-        }
-
         void OpenNewProject(string name)
         {
-            var project = Project.OpenOrCreate(ProjectReference.MakeFilePath(name));
-            projects.Add(project);
+            var project = NewProject(name);
             Assert.True(Marker.api.OpenProject(project.GetProjectReference(), project).IsOk);
         }
 

@@ -13,13 +13,13 @@ namespace Core.Tests
     [CollectionDefinition("MarkerAPI", DisableParallelization = true)]
     public class MarkerApiCollection { }
 
-    [Collection("MarkerAPI")]
-    public class IssueCacheTests : IDisposable
+    // A fresh working folder per test; the projects made in it and Marker.api's open project are closed after it.
+    public abstract class MarkerApiTests : IDisposable
     {
-        readonly string workingFolder = Path.Combine(Path.GetTempPath(), "issues_" + Guid.NewGuid().ToString("N"));
+        protected readonly string workingFolder = Path.Combine(Path.GetTempPath(), "issues_" + Guid.NewGuid().ToString("N"));
         readonly List<Project> projects = new List<Project>();
 
-        public IssueCacheTests()
+        protected MarkerApiTests()
         {
             Directory.CreateDirectory(workingFolder);
             Utils.GlobalConfig.WorkingFolder = workingFolder;
@@ -31,12 +31,17 @@ namespace Core.Tests
             foreach (var p in projects) p.Dispose();
         }
 
-        Project NewProject(string name)
+        protected Project NewProject(string name)
         {
             var project = Project.OpenOrCreate(ProjectReference.MakeFilePath(name));
             projects.Add(project);
             return project;
         }
+    }
+
+    [Collection("MarkerAPI")]
+    public class IssueCacheTests : MarkerApiTests
+    {
 
         [Fact]
         public void AddChangeAndCommentIssueOfflineThenReadBackAfterReopen()

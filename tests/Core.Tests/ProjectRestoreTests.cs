@@ -28,7 +28,7 @@ namespace Core.Tests
                 Assert.True(prj.Prj4_CreateViewerRevision());
                 Assert.NotNull(prj.Prj4_AddCad(new List<string> { name }));
             }
-            using (var dbc = new SQLiteConnection(Path.Combine(dir, "restore", ".db5")))
+            using (var dbc = new SQLiteConnection(Path.Combine(Path.ChangeExtension(path, null), FolderStorage.GetDbFileName(false))))
             {
                 dbc.Execute("UPDATE ProjectRev SET branch_type = ?, number = ? WHERE branch_type = ?", ProjectBranchType.main, number, ProjectBranchType.viewer);
                 dbc.Update(new ProjectParamAsInt { id = ProjectParamType.last_revision_id, value = dbc.Table<ProjectRev>().First(r => r.number == number).id });

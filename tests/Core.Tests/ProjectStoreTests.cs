@@ -74,7 +74,7 @@ namespace Core.Tests
             }
 
             // The folder was written with another cache format than this product's.
-            using (var dbc = new SQLiteConnection(Path.Combine(dir, "old", ".db5")))
+            using (var dbc = new SQLiteConnection(Path.Combine(dir, "old", FolderStorage.GetDbFileName(false))))
                 dbc.Update(new ProjectParamAsInt { id = ProjectParamType.cache_format, value = 4 });
 
             Assert.Null(Project.TryOpen(path, null, false, true));

@@ -600,7 +600,7 @@ namespace vim
                     string s_guid = GUID.ToString();
                     // True only when an Add or Change operation is
                     // logged for the GUID. Read, comment and delete operations are not counted.
-                    exist = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == '{0}' AND (code == {1} OR code == {2} OR code == {3}) LIMIT 1)", s_guid, (int)SMarkerOperation.Code.Add, (int)SMarkerOperation.Code.Change, (int)SMarkerOperation.Code.Change)) == 1;
+                    exist = dbc.ExecuteScalar<long>(string.Format("SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == '{0}' AND (code == {1} OR code == {2}) LIMIT 1)", s_guid, (int)SMarkerOperation.Code.Add, (int)SMarkerOperation.Code.Change)) == 1;
                     return ResultInfo.Ok;
                 });
                 return exist;

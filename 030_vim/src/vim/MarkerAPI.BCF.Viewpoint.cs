@@ -53,8 +53,8 @@ namespace vim
 						// The exchange file's direction is the reverse of the plane normal (see the export).
 						var d = new bcf.Direction { X = cp.Direction.X, Y = cp.Direction.Y, Z = cp.Direction.Z }.Normalise();
 						var n = new Vector3 { x = (float)d.X, y = (float)-d.Z, z = (float)d.Y };
-						double px = -M2Foot(cp.Location.X), py = M2Foot(cp.Location.Z), pz = -M2Foot(cp.Location.Y);
-						double dist = -(n.x * px + n.y * py + n.z * pz);
+						var p = bcf_toViewer(cp.Location);
+						double dist = -(n.x * p.x + n.y * p.y + n.z * p.z);
 						sectioncuts.Add(new SMarker.Plane { normal = n, dist = (float)dist, exist_bind = true, normal_bind = n, dist_bind = dist });
 					}
 				}
@@ -68,8 +68,8 @@ namespace vim
 						if (l.StartPoint == null || l.EndPoint == null)
 							continue;
 						lines.Add(new SMarker.Line {
-							start = new Vector3 { x = (float)-M2Foot(l.StartPoint.X), y = (float)M2Foot(l.StartPoint.Z), z = (float)-M2Foot(l.StartPoint.Y) },
-							end = new Vector3 { x = (float)-M2Foot(l.EndPoint.X), y = (float)M2Foot(l.EndPoint.Z), z = (float)-M2Foot(l.EndPoint.Y) }
+							start = bcf_toViewer(l.StartPoint).ToVector3(),
+							end = bcf_toViewer(l.EndPoint).ToVector3()
 						});
 					}
 				}
@@ -137,14 +137,20 @@ namespace vim
 			return ResultInfo.Ok;
 		}
 
+		// A point of the exchange file, in metres and its axes, in feet and world axes.
+		private Vector3d bcf_toViewer(bcf.Point p)
+		{
+			return new Vector3d(M2Foot(p.X), M2Foot(p.Y), M2Foot(p.Z)).FromBCF();
+		}
+
 		private SMarker.CameraTransform bcf_importCamera(SMarker.CameraTransform.CameraType type, bcf.Point position, bcf.Direction direction, bcf.Direction up)
 		{
 			var d = new bcf.Direction { X = direction.X, Y = direction.Y, Z = direction.Z }.Normalise();
 			var u = new bcf.Direction { X = up.X, Y = up.Y, Z = up.Z }.Normalise();
 			var ct = new SMarker.CameraTransform { type = type, exist_bind = true };
-			ct.position_bind = new Vector3d { x = -M2Foot(position.X), y = M2Foot(position.Z), z = -M2Foot(position.Y) };
-			ct.forward_bind = new Vector3 { x = (float)-d.X, y = (float)d.Z, z = (float)-d.Y };
-			ct.up_bind = new Vector3 { x = (float)-u.X, y = (float)u.Z, z = (float)-u.Y };
+			ct.position_bind = bcf_toViewer(position);
+			ct.forward_bind = new Vector3d(d.X, d.Y, d.Z).FromBCF().ToVector3();
+			ct.up_bind = new Vector3d(u.X, u.Y, u.Z).FromBCF().ToVector3();
 			// Without a 3D bind the stored world pose is the bind pose.
 			ct.position = ct.position_bind.ToVector3();
 			ct.forward = ct.forward_bind;

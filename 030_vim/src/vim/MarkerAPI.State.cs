@@ -149,8 +149,6 @@ namespace vim {
             var list = new List<Marker.Comment>();
             if (projectReference != null)
                 foreach (var c in cache.GetComments(marker.GUID)) list.Add(Marker.Comment.create(c));
-            lastOrderCommentsMarker = marker;
-            lastOrderComments = list;
             return list;
         }
 
