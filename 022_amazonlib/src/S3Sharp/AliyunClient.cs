@@ -8,21 +8,8 @@ namespace S3Sharp {
 	/// with the temporary credentials the product's server hands out.
 	/// </summary>
 	public class AliyunClient : AmazonS3Client {
-		class ProviderCredentials : AWSCredentials {
-			readonly CredentialsProvider provider;
-
-			public ProviderCredentials(CredentialsProvider provider) {
-				this.provider = provider;
-			}
-
-			public override ImmutableCredentials GetCredentials() {
-				Credentials c = provider.GetCredentials();
-				return new ImmutableCredentials(c.AccessKeyId, c.SecretAccessKey, c.SessionToken);
-			}
-		}
-
 		public AliyunClient(CredentialsProvider credentialsProvider, amazon.lib.WebStorage.ClientConfig config)
-			: base(new ProviderCredentials(credentialsProvider), new AmazonS3Config {
+			: base(new ClientS3Sharp.AWSCredentialsWrap(credentialsProvider), new AmazonS3Config {
 				ServiceURL = config.ServiceURL,
 				ForcePathStyle = false,
 				SignatureVersion = "4",

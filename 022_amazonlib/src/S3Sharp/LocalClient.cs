@@ -39,9 +39,6 @@ namespace S3Sharp {
 				} else if (!string.IsNullOrEmpty(request.FilePath)) {
 					using (var input = File.OpenRead(request.FilePath))
 						input.CopyTo(output);
-				} else if (request.ContentBody != null) {
-					var bytes = System.Text.Encoding.UTF8.GetBytes(request.ContentBody);
-					output.Write(bytes, 0, bytes.Length);
 				}
 			}
 			if (File.Exists(path))

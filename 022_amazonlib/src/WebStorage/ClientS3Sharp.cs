@@ -24,7 +24,7 @@ namespace amazon.lib.WebStorage {
 		/// Adapts the library's credentials provider to the AWS SDK and asks the provider again on
 		/// each call, so refreshed tokens are picked up.
 		/// </summary>
-		private class AWSCredentialsWrap : AWSCredentials {
+		internal class AWSCredentialsWrap : AWSCredentials {
 			private CredentialsProvider provider;
 
 			public override ImmutableCredentials GetCredentials() {
