@@ -5,23 +5,15 @@ namespace Amazon.S3.Model
 {
     public static class ProgressArgsExtensions
     {
+        static readonly PropertyInfo incrementTransferred = typeof(TransferProgressArgs).GetProperty("IncrementTransferred", BindingFlags.Instance | BindingFlags.NonPublic);
+
         extension(TransferProgressArgs e)
         {
             /// <summary>
-            /// The SDK keeps this value (UploadProgressArgs, WriteObjectProgressArgs) but does not
-            /// publish it on the base class.
+            /// The SDK keeps this value on the base class (UploadProgressArgs, WriteObjectProgressArgs)
+            /// but as an internal property.
             /// </summary>
-            public long IncrementTransferred
-            {
-                get
-                {
-                    var p = e.GetType().GetProperty("IncrementTransferred", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (p != null)
-                        return (long)p.GetValue(e, null);
-                    var f = e.GetType().GetField("_incrementTransferred", BindingFlags.Instance | BindingFlags.NonPublic);
-                    return f != null ? (long)f.GetValue(e) : 0L;
-                }
-            }
+            public long IncrementTransferred => (long)incrementTransferred.GetValue(e, null);
         }
     }
 }

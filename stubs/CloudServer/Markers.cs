@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace CloudServer
@@ -44,8 +45,8 @@ namespace CloudServer
                 changed(project, marker);
                 return new JObject();
             });
-            server.On("markerRead", r => { markerOf(store.ProjectOf(r), r); return new JObject(); });
-            server.On("markerReadComments", r => { markerOf(store.ProjectOf(r), r); return new JObject(); });
+            foreach (var method in new[] { "markerRead", "markerReadComments" })
+                server.On(method, r => { markerOf(store.ProjectOf(r), r); return new JObject(); });
             server.On("markerList", r =>
             {
                 var project = store.ProjectOf(r);
@@ -108,10 +109,10 @@ namespace CloudServer
             });
 
             // Issue presets: lists are answered bare; getAll pages with "count".
-            server.On("markerPresetGetAll", r => Store.Page(store.EntitiesOf("markerPreset", store.ProjectOf(r).Id), r, e => e, "entities"));
-            server.On("markerPresetAdd", r => put(store.EntitiesOf("markerPreset", store.ProjectOf(r).Id), r["entities"]));
-            server.On("markerPresetEdit", r => put(store.EntitiesOf("markerPreset", store.ProjectOf(r).Id), r["entities"]));
-            server.On("markerPresetDelete", r => remove(store.EntitiesOf("markerPreset", store.ProjectOf(r).Id), uuidsOf(JArray.Parse(r.Need("entities")))));
+            server.On("markerPresetGetAll", r => Store.Page(entities(r, "markerPreset"), r, e => e, "entities"));
+            foreach (var method in new[] { "markerPresetAdd", "markerPresetEdit" })
+                server.On(method, r => put(entities(r, "markerPreset"), r.Need("entities")));
+            server.On("markerPresetDelete", r => remove(entities(r, "markerPreset"), uuidsOf(JArray.Parse(r.Need("entities")))));
 
             // Filter presets: answered as {entities}, with the order (base64) kept as sent.
             server.On("markerFilterPresetGetAll", r =>
@@ -124,10 +125,10 @@ namespace CloudServer
                 return data;
             });
             foreach (var method in new[] { "markerFilterPresetAdd", "markerFilterPresetEdit", "markerFilterPresetVisibility" })
-                server.On(method, r => new JObject { ["entities"] = put(store.EntitiesOf("markerFilterPreset", store.ProjectOf(r).Id), r["entities"]) });
+                server.On(method, r => new JObject { ["entities"] = put(entities(r, "markerFilterPreset"), r.Need("entities")) });
             server.On("markerFilterPresetDelete", r => new JObject
             {
-                ["entities"] = remove(store.EntitiesOf("markerFilterPreset", store.ProjectOf(r).Id), uuidsOf(JArray.Parse(r.Need("entities")))),
+                ["entities"] = remove(entities(r, "markerFilterPreset"), uuidsOf(JArray.Parse(r.Need("entities")))),
             });
             server.On("markerFilterPresetReorder", r =>
             {
@@ -136,16 +137,13 @@ namespace CloudServer
             });
 
             // Search sets belong to the project's uuid; getAll pages with "limit" and "total".
-            server.On("markerSearchSetGetAll", r => Store.Page(store.EntitiesOf("markerSearchSet", store.ProjectOf(r, "project_uuid").Id), r, e => e, "entities"));
-            server.On("markerSearchSetAdd", r => put(store.EntitiesOf("markerSearchSet", store.ProjectOf(r, "project_uuid").Id), r["entities"]));
-            server.On("markerSearchSetEdit", r => put(store.EntitiesOf("markerSearchSet", store.ProjectOf(r, "project_uuid").Id), r["entities"]));
-            server.On("markerSearchSetDelete", r =>
-            {
-                var uuids = new List<string>();
-                foreach (var uuid in JArray.Parse(r.Need("uuids")))
-                    uuids.Add((string)uuid);
-                return remove(store.EntitiesOf("markerSearchSet", store.ProjectOf(r, "project_uuid").Id), uuids);
-            });
+            server.On("markerSearchSetGetAll", r => Store.Page(entities(r, "markerSearchSet", "project_uuid"), r, e => e, "entities"));
+            foreach (var method in new[] { "markerSearchSetAdd", "markerSearchSetEdit" })
+                server.On(method, r => put(entities(r, "markerSearchSet", "project_uuid"), r.Need("entities")));
+            server.On("markerSearchSetDelete", r => remove(entities(r, "markerSearchSet", "project_uuid"), JArray.Parse(r.Need("uuids")).Values<string>().ToList()));
+
+            // The presets or search sets of the project that the request names.
+            List<JObject> entities(Request r, string family, string key = "project_id") => store.EntitiesOf(family, store.ProjectOf(r, key).Id);
         }
 
         static Marker markerOf(Project project, Request r, string key = "id")
@@ -182,8 +180,6 @@ namespace CloudServer
         /// </summary>
         static JArray put(List<JObject> list, string entities)
         {
-            if (string.IsNullOrEmpty(entities))
-                throw new ApiException(400, "entities is missing");
             var answer = new JArray();
             foreach (JObject entity in JArray.Parse(entities))
             {

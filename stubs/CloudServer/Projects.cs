@@ -82,14 +82,14 @@ namespace CloudServer
                     List<JObject> rows;
                     if (!project.Rows.TryGetValue(rowKind, out rows))
                         rows = new List<JObject>();
-                    return Store.Page(rows.FindAll(row => uuids.ContainsKey((string)row["revision_uuid"])), r, row => row);
+                    return Store.Page(rows.FindAll(row => uuids.Contains((string)row["revision_uuid"])), r, row => row);
                 });
             }
             server.On("projectGetRevisions", r =>
             {
                 var project = store.ProjectOf(r);
                 var uuids = committed(project, r);
-                var list = project.Revisions.FindAll(x => uuids.ContainsKey(x.Uuid));
+                var list = project.Revisions.FindAll(x => uuids.Contains(x.Uuid));
                 list.Sort((a, b) => a.Number - b.Number);
                 return Store.Page(list, r, x => new JObject
                 {
@@ -137,13 +137,13 @@ namespace CloudServer
         /// <summary>
         /// Uuids of the committed revisions numbered from..to (both included).
         /// </summary>
-        static Dictionary<string, int> committed(Project project, Request r)
+        static HashSet<string> committed(Project project, Request r)
         {
             int from = r.Int("from", 0), to = r.Int("to", int.MaxValue);
-            var uuids = new Dictionary<string, int>();
+            var uuids = new HashSet<string>();
             foreach (var x in project.Revisions)
                 if (x.Number > 0 && x.Number >= from && x.Number <= to)
-                    uuids[x.Uuid] = x.Number;
+                    uuids.Add(x.Uuid);
             return uuids;
         }
 

@@ -28,7 +28,6 @@ namespace CloudServer
     {
         public string Method;
         public readonly Dictionary<string, List<string>> Form = new Dictionary<string, List<string>>();
-        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public User User;
 
         public string this[string key] => Form.TryGetValue(key, out var values) ? values[0] : null;
@@ -204,12 +203,6 @@ namespace CloudServer
                 string name = headerValue(headers, "name"), filename = headerValue(headers, "filename");
                 if (filename == null)
                     request.Add(name, Encoding.UTF8.GetString(body, contentStart, contentLength));
-                else
-                {
-                    var content = new byte[contentLength];
-                    Array.Copy(body, contentStart, content, 0, contentLength);
-                    request.Files[name] = content;
-                }
                 pos = next;
             }
         }

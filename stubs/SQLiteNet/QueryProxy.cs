@@ -61,22 +61,17 @@ namespace SQLite
 		}
 	}
 
-	public class SimpleTypeQueryProxy<T> : IDisposable
+	/// <summary>A query prepared at once, as a prepared-statement proxy is: a broken database or query fails here.</summary>
+	public abstract class PreparedQueryProxy : IDisposable
 	{
-		readonly SQLiteConnection connection;
-		readonly string query;
+		protected readonly SQLiteConnection connection;
+		protected readonly string query;
 
-		public SimpleTypeQueryProxy(SQLiteConnection connection, string query)
+		protected PreparedQueryProxy(SQLiteConnection connection, string query)
 		{
 			this.connection = connection;
 			this.query = query;
-			// Prepared at once, as a prepared-statement proxy is: a broken database or query fails here.
 			SQLite3.Finalize(SQLite3.Prepare2(connection.Handle, query));
-		}
-
-		public List<T> With(params object[] args)
-		{
-			return connection.QueryScalars<T>(query, args);
 		}
 
 		public void Dispose()
@@ -84,26 +79,27 @@ namespace SQLite
 		}
 	}
 
-	public class CommandProxy : IDisposable
+	public class SimpleTypeQueryProxy<T> : PreparedQueryProxy
 	{
-		readonly SQLiteConnection connection;
-		readonly string query;
-
-		public CommandProxy(SQLiteConnection connection, string query)
+		public SimpleTypeQueryProxy(SQLiteConnection connection, string query) : base(connection, query)
 		{
-			this.connection = connection;
-			this.query = query;
-			// Prepared at once, as a prepared-statement proxy is: a broken database or query fails here.
-			SQLite3.Finalize(SQLite3.Prepare2(connection.Handle, query));
+		}
+
+		public List<T> With(params object[] args)
+		{
+			return connection.QueryScalars<T>(query, args);
+		}
+	}
+
+	public class CommandProxy : PreparedQueryProxy
+	{
+		public CommandProxy(SQLiteConnection connection, string query) : base(connection, query)
+		{
 		}
 
 		public int With(params object[] args)
 		{
 			return connection.Execute(query, args);
-		}
-
-		public void Dispose()
-		{
 		}
 	}
 }

@@ -45,7 +45,7 @@ namespace SQLite
 			if (tableName == null)
 				return connection.Find<T>(pk);
 			TableMapping map = connection.GetMapping<T>();
-			return connection.Query<T>("select * from " + tableName + " where \"" + map.PK.Name + "\" = ?", pk).FirstOrDefault();
+			return connection.FindWithQuery<T>("select * from " + tableName + " where \"" + map.PK.Name + "\" = ?", pk);
 		}
 
 		/// <summary>
@@ -55,10 +55,7 @@ namespace SQLite
 		public static int Insert(this SQLiteConnection connection, object obj, string tableName)
 		{
 			TableMapping map = connection.GetMapping(obj.GetType());
-			TableMapping.Column[] cols = map.InsertColumns;
-			string sql = "insert into " + tableName + "(" + string.Join(",", cols.Select(c => "\"" + c.Name + "\""))
-				+ ") values (" + string.Join(",", cols.Select(c => "?")) + ")";
-			int count = connection.Execute(sql, cols.Select(c => c.GetValue(obj)).ToArray());
+			int count = insert(connection, obj, "insert into " + tableName, map.InsertColumns);
 			if (map.HasAutoIncPK)
 				map.SetAutoIncPK(obj, SQLite3.LastInsertRowid(connection.Handle));
 			return count;
@@ -69,9 +66,12 @@ namespace SQLite
 		{
 			if (tableName == null)
 				return connection.InsertOrReplace(obj);
-			TableMapping map = connection.GetMapping(obj.GetType());
-			TableMapping.Column[] cols = map.InsertOrReplaceColumns;
-			string sql = "insert or replace into " + tableName + "(" + string.Join(",", cols.Select(c => "\"" + c.Name + "\""))
+			return insert(connection, obj, "insert or replace into " + tableName, connection.GetMapping(obj.GetType()).InsertOrReplaceColumns);
+		}
+
+		static int insert(SQLiteConnection connection, object obj, string insertInto, TableMapping.Column[] cols)
+		{
+			string sql = insertInto + "(" + string.Join(",", cols.Select(c => "\"" + c.Name + "\""))
 				+ ") values (" + string.Join(",", cols.Select(c => "?")) + ")";
 			return connection.Execute(sql, cols.Select(c => c.GetValue(obj)).ToArray());
 		}

@@ -1,5 +1,4 @@
 // Stand-in for the Oculus OVR plug-in (Oculus Integration for Unity): the manager, the display and the UI input module.
-using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -10,14 +9,9 @@ public class OVRManager : MonoBehaviour
 
 public class OVRDisplay
 {
-	/// <summary>Raised when the pose is recentred.</summary>
-	public event Action RecenteredPose;
-
 	public void RecenterPose()
 	{
 		UnityEngine.XR.InputTracking.Recenter();
-		if (RecenteredPose != null)
-			RecenteredPose();
 	}
 }
 

@@ -1,5 +1,4 @@
 // Stand-in for the Oculus Avatar SDK for Unity: the avatar component, its touch controllers and avatar assets.
-using System;
 using UnityEngine;
 
 public class OvrAvatar : MonoBehaviour
@@ -15,7 +14,6 @@ public class OvrAvatarTouchController : MonoBehaviour
 /// <summary>An avatar asset loaded by id.</summary>
 public class OvrAvatarAsset
 {
-	public UInt64 assetID;
 }
 
 /// <summary>Material state of a native render part. The code reads none of its fields, so the native layout is not reproduced.</summary>

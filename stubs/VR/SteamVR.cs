@@ -1,5 +1,5 @@
 // Stand-in for the SteamVR Unity plug-in: runtime switch, renderer, controllers, tracked objects and matrix helpers.
-// Controller state is kept per device index; with no OpenVR runtime nothing presses, so reads stay at rest.
+// With no OpenVR runtime nothing presses, so every read is at rest.
 using System;
 using UnityEngine;
 using Valve.VR;
@@ -37,15 +37,6 @@ public class SteamVR_TrackedObject : MonoBehaviour
 
 	/// <summary>Raised when the tracked device index changes.</summary>
 	public event Action OnIndexChange;
-
-	public void SetDeviceIndex(int value)
-	{
-		if ((int)index == value)
-			return;
-		index = (EIndex)value;
-		if (OnIndexChange != null)
-			OnIndexChange();
-	}
 }
 
 public static class SteamVR_Controller
@@ -54,49 +45,24 @@ public static class SteamVR_Controller
 
 	public class Device
 	{
-		public uint index { get; private set; }
-		ulong pressed;
-		ulong previousPressed;
-		readonly Vector2[] axes = new Vector2[5];
-
-		public Device(uint i)
-		{
-			index = i;
-		}
-
-		/// <summary>Takes a new button mask and axis values for this frame.</summary>
-		public void Update(ulong buttonPressed, Vector2[] axisValues)
-		{
-			previousPressed = pressed;
-			pressed = buttonPressed;
-			if (axisValues != null)
-				Array.Copy(axisValues, axes, Math.Min(axisValues.Length, axes.Length));
-		}
-
-		static ulong mask(EVRButtonId id)
-		{
-			return 1ul << (int)id;
-		}
-
 		public bool GetPress(EVRButtonId id)
 		{
-			return (pressed & mask(id)) != 0;
+			return false;
 		}
 
 		public bool GetPressDown(EVRButtonId id)
 		{
-			return (pressed & mask(id)) != 0 && (previousPressed & mask(id)) == 0;
+			return false;
 		}
 
 		public bool GetPressUp(EVRButtonId id)
 		{
-			return (pressed & mask(id)) == 0 && (previousPressed & mask(id)) != 0;
+			return false;
 		}
 
 		public Vector2 GetAxis(EVRButtonId id = EVRButtonId.k_EButton_Axis0)
 		{
-			int axis = (int)id - (int)EVRButtonId.k_EButton_Axis0;
-			return axis >= 0 && axis < axes.Length ? axes[axis] : Vector2.zero;
+			return Vector2.zero;
 		}
 	}
 
@@ -105,7 +71,7 @@ public static class SteamVR_Controller
 	public static Device Input(int deviceIndex)
 	{
 		if (devices[deviceIndex] == null)
-			devices[deviceIndex] = new Device((uint)deviceIndex);
+			devices[deviceIndex] = new Device();
 		return devices[deviceIndex];
 	}
 }

@@ -5,7 +5,55 @@ using UnityEngine;
 
 namespace iGUI
 {
-	public abstract class iGUIFloatSlider : iGUIElement
+	public abstract class iGUISlider : iGUIElement
+	{
+		[System.NonSerialized] public iGUIEventCallback valueChangeCallback;
+		[System.NonSerialized] public iGUIEventCallback dragEndCallback;
+
+		bool dragging;
+
+		/// <summary>Where the mouse lies along the slider, from 0 at min to 1 at max.</summary>
+		protected abstract float fraction(Vector2 mouse);
+
+		protected float horizontalFraction(Vector2 mouse)
+		{
+			return Mathf.Clamp01((mouse.x - rect.x) / rect.width);
+		}
+
+		protected float verticalFraction(Vector2 mouse)
+		{
+			return Mathf.Clamp01((rect.yMax - mouse.y) / rect.height);
+		}
+
+		/// <summary>Sets newValue for the dragged fraction; true when it changed.</summary>
+		protected abstract bool drag(float fraction);
+
+		/// <summary>value takes newValue.</summary>
+		protected abstract void commit();
+
+		protected override void customDraw()
+		{
+			if (passive || e == null)
+				return;
+			if (e.type == EventType.MouseDown && rect.Contains(e.mousePosition))
+				dragging = true;
+			if (!dragging)
+				return;
+			if (e.type == EventType.MouseDown || e.type == EventType.MouseDrag)
+			{
+				if (drag(fraction(e.mousePosition)))
+					if (valueChangeCallback != null) valueChangeCallback(this);
+			}
+			else if (e.type == EventType.MouseUp)
+			{
+				dragging = false;
+				commit();
+				if (dragEndCallback != null) dragEndCallback(this);
+			}
+		}
+	}
+
+	public abstract class iGUIFloatSlider : iGUISlider
 	{
 		public float value;
 		public float newValue;
@@ -14,9 +62,6 @@ namespace iGUI
 		public float allowedMin;
 		public float allowedMax = 1f;
 		public bool restrictValue;
-
-		[System.NonSerialized] public iGUIEventCallback valueChangeCallback;
-		[System.NonSerialized] public iGUIEventCallback dragEndCallback;
 
 		float clamp(float v)
 		{
@@ -29,112 +74,65 @@ namespace iGUI
 			value = newValue = clamp(v);
 		}
 
-		bool dragging;
-
-		/// <summary>Where the mouse lies along the slider, from 0 at min to 1 at max.</summary>
-		protected abstract float fraction(Vector2 mouse);
-
-		protected override void customDraw()
+		protected override bool drag(float fraction)
 		{
-			if (passive || e == null)
-				return;
-			if (e.type == EventType.MouseDown && rect.Contains(e.mousePosition))
-				dragging = true;
-			if (!dragging)
-				return;
-			if (e.type == EventType.MouseDown || e.type == EventType.MouseDrag)
-			{
-				float dragged = clamp(min + fraction(e.mousePosition) * (max - min));
-				if (dragged != newValue)
-				{
-					newValue = dragged;
-					if (valueChangeCallback != null) valueChangeCallback(this);
-				}
-			}
-			else if (e.type == EventType.MouseUp)
-			{
-				dragging = false;
-				value = newValue;
-				if (dragEndCallback != null) dragEndCallback(this);
-			}
+			float dragged = clamp(min + fraction * (max - min));
+			if (dragged == newValue)
+				return false;
+			newValue = dragged;
+			return true;
+		}
+
+		protected override void commit()
+		{
+			value = newValue;
 		}
 	}
 
-	public abstract class iGUIIntSlider : iGUIElement
+	public abstract class iGUIIntSlider : iGUISlider
 	{
 		public int value;
 		public int newValue;
 		public int min;
 		public int max = 10;
 
-		[System.NonSerialized] public iGUIEventCallback valueChangeCallback;
-		[System.NonSerialized] public iGUIEventCallback dragEndCallback;
-
 		public void setValue(int v)
 		{
 			value = newValue = Mathf.Clamp(v, min, max);
 		}
 
-		bool dragging;
-
-		/// <summary>Where the mouse lies along the slider, from 0 at min to 1 at max.</summary>
-		protected abstract float fraction(Vector2 mouse);
-
-		protected override void customDraw()
+		protected override bool drag(float fraction)
 		{
-			if (passive || e == null)
-				return;
-			if (e.type == EventType.MouseDown && rect.Contains(e.mousePosition))
-				dragging = true;
-			if (!dragging)
-				return;
-			if (e.type == EventType.MouseDown || e.type == EventType.MouseDrag)
-			{
-				int dragged = Mathf.Clamp(Mathf.RoundToInt(min + fraction(e.mousePosition) * (max - min)), min, max);
-				if (dragged != newValue)
-				{
-					newValue = dragged;
-					if (valueChangeCallback != null) valueChangeCallback(this);
-				}
-			}
-			else if (e.type == EventType.MouseUp)
-			{
-				dragging = false;
-				value = newValue;
-				if (dragEndCallback != null) dragEndCallback(this);
-			}
+			int dragged = Mathf.Clamp(Mathf.RoundToInt(min + fraction * (max - min)), min, max);
+			if (dragged == newValue)
+				return false;
+			newValue = dragged;
+			return true;
+		}
+
+		protected override void commit()
+		{
+			value = newValue;
 		}
 	}
 
 	public class iGUIFloatHorizontalSlider : iGUIFloatSlider
 	{
-		protected override float fraction(Vector2 mouse)
-		{
-			return Mathf.Clamp01((mouse.x - rect.x) / rect.width);
-		}
+		protected override float fraction(Vector2 mouse) => horizontalFraction(mouse);
 	}
 
 	public class iGUIFloatVerticalSlider : iGUIFloatSlider
 	{
-		protected override float fraction(Vector2 mouse)
-		{
-			return Mathf.Clamp01((rect.yMax - mouse.y) / rect.height);
-		}
+		protected override float fraction(Vector2 mouse) => verticalFraction(mouse);
 	}
 
 	public class iGUIIntHorizontalSlider : iGUIIntSlider
 	{
-		protected override float fraction(Vector2 mouse)
-		{
-			return Mathf.Clamp01((mouse.x - rect.x) / rect.width);
-		}
+		protected override float fraction(Vector2 mouse) => horizontalFraction(mouse);
 	}
 
 	public class iGUIIntVerticalSlider : iGUIIntSlider
 	{
-		protected override float fraction(Vector2 mouse)
-		{
-			return Mathf.Clamp01((rect.yMax - mouse.y) / rect.height);
-		}
+		protected override float fraction(Vector2 mouse) => verticalFraction(mouse);
 	}
 }

@@ -1,19 +1,7 @@
-// Stand-in for the JsonFx JSON library (JsonFx.Json): static JsonReader/JsonWriter, handing on to Newtonsoft.Json.
+// Stand-in for the JsonFx JSON library (JsonFx.Json): the code names only its namespace, in using lines.
 namespace JsonFx.Json
 {
 	public static class JsonReader
 	{
-		public static T Deserialize<T>(string value)
-		{
-			return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(value);
-		}
-	}
-
-	public static class JsonWriter
-	{
-		public static string Serialize(object value)
-		{
-			return Newtonsoft.Json.JsonConvert.SerializeObject(value);
-		}
 	}
 }

@@ -30,6 +30,7 @@ namespace RTL
 		public static string ConvertWordWrap(string text, float width, UnityFontInfo fontInfo)
 		{
 			var sb = new StringBuilder(text.Length + 16);
+			float spaceWidth = measure(" ", fontInfo);
 			foreach (var paragraph in text.Split('\n'))
 			{
 				if (sb.Length > 0)
@@ -39,7 +40,6 @@ namespace RTL
 				foreach (var word in paragraph.Split(' '))
 				{
 					float wordWidth = measure(word, fontInfo);
-					float spaceWidth = measure(" ", fontInfo);
 					if (sb.Length > lineStart && lineWidth + spaceWidth + wordWidth > width)
 					{
 						sb.Append('\n');

@@ -139,18 +139,22 @@ namespace RTLTMPro
 		/// <summary>Shapes the text and puts every line that holds right-to-left letters into visual order.</summary>
 		public static string FixRTL(string input, out bool isRTL)
 		{
-			isRTL = false;
-			foreach (char c in input)
-				if (IsRTLCharacter(c)) { isRTL = true; break; }
+			isRTL = hasRTL(input);
 			if (!isRTL)
 				return input;
 			var lines = Shape(input).Split('\n');
 			for (int i = 0; i < lines.Length; i++)
-			{
-				foreach (char c in lines[i])
-					if (IsRTLCharacter(c)) { lines[i] = FixLine(lines[i]); break; }
-			}
+				if (hasRTL(lines[i]))
+					lines[i] = FixLine(lines[i]);
 			return string.Join("\n", lines);
+		}
+
+		static bool hasRTL(string text)
+		{
+			foreach (char c in text)
+				if (IsRTLCharacter(c))
+					return true;
+			return false;
 		}
 	}
 }

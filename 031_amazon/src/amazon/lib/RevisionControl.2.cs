@@ -974,19 +974,7 @@ namespace amazon.lib
 
                 region = region_;
 
-                MainThreadActions.Add(() => {
-                    // A temporary login only raises the temporary event. A normal login also
-                    // starts the caps request.
-                    if(resInfo.res == Result.LoginTemporary) {
-                        InvokeOnCurrentUserLoginTemporary();
-                    } else {
-                        if(resInfo.IsOk) {
-                            InvokeOnCurrentUserLogin();
-                            RequestUpdateUserCapsInfo();
-                        }
-                    }
-                    answer(region, key2fa, method2fa, resInfo);
-                });
+                answerLogin(resInfo, r => answer(region, key2fa, method2fa, r));
             }));
         }
     }

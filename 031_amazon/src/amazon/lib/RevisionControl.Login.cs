@@ -45,6 +45,10 @@ namespace amazon.lib
             return temporary ? new ResultInfo(Result.LoginTemporary) : ResultInfo.Ok;
         }
 
+        /// <summary>
+        /// On the main thread: a temporary login only raises the temporary event; a normal login
+        /// also starts the caps request. Then answer gets the result.
+        /// </summary>
         static void answerLogin(ResultInfo resInfo, Action<ResultInfo> answer)
         {
             MainThreadActions.Add(() => {

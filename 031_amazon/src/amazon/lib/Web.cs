@@ -381,7 +381,10 @@ namespace amazon.lib
         public static Action<Action<Result>> sharedOnlineProxyDelegate;
         public static Action sharedOnlineForceUpdateDelegate;
         public static Action sharedOnlineForceCheckTicketDelegate;
-        public static event Action SharedOnlineStateUpdated;
+        /// <summary>
+        /// Set once the Share app has reported its connection state.
+        /// </summary>
+        public static bool SharedOnlineStateUpdated { get; private set; }
 
         public static MsgOnline ShareOnlineGetMsg(bool withTicket)
         {
@@ -407,7 +410,7 @@ namespace amazon.lib
             ShareOnlineMirror = true;
             if (msg.connected >= 0)
                 setConnected(msg.connected != 0);
-            SharedOnlineStateUpdated?.Invoke();
+            SharedOnlineStateUpdated = true;
         }
         #endregion
 
