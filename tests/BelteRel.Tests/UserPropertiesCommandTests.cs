@@ -8,6 +8,7 @@ using BelteRel.CommandPrompt.Arguments;
 using BelteRel.CommandPrompt.Commands;
 using DorviLin;
 using ralveto;
+using Tests.Shared;
 using Xunit;
 
 namespace BelteRel.Tests
@@ -67,39 +68,6 @@ namespace BelteRel.Tests
             public override bool IsConnected => true;
         }
 
-        // An exporter's scene with one element, written by vimexp into a new local project.
-        class OneElementScene : vimexp.Scene
-        {
-            public OneElementScene(vimexp.Project.SceneStorageDesc sc) : base(sc)
-            {
-                SetEntityExport(new vimexp.EntityExport(sc.EntityStorage));
-                SceneDesc = new vim.Vimexp2.SceneDescriptor();
-                SceneDesc.data.units = vimexp.Units.METERS;
-            }
-            public override string SceneName => "scene";
-            public int Element;
-
-            public void Fill()
-            {
-                var material = CreateMaterial(() => new vim.Vimexp2.SceneMaterial(), true);
-                var mesh = new vim.Vimexp2.vMesh();
-                mesh.AddPoint(0, 0, 0);
-                mesh.AddPoint(1, 0, 0);
-                mesh.AddPoint(0, 1, 0);
-                mesh.Indexes.AddRange(new uint[] { 0, 1, 2 });
-                mesh.data.surfaces.Add(new vimexp.SurfaceDef { first_face = 0, face_count = 1, type = vimexp.SurfaceDef.SurfaceType.ST_Regular });
-                mesh.CalculateGuid();
-                StartCategory("Walls", 1, out int category);
-                StartNode("Wall 1", "Element", null, out Element);
-                Add(mesh);
-                StoreMeshData(mesh, new List<vimexp.Guid> { material.Id }, out int meshId, out int skinId);
-                AddNodeData(0, Element, new vimexp.NodeData { transform = vim.Transform_d.CreateIdentity(), meshId = meshId, meshCount = 1, skinId = skinId });
-                AddBBoxPoint(mesh, vim.Transform_d.CreateIdentity());
-                DoneEntity();
-                DoneEntity();
-            }
-        }
-
         // Makes project "site" with one model whose element carries the user property Cost/Material,
         // and returns the model's link id.
         string projectFolder;
@@ -123,16 +91,11 @@ namespace BelteRel.Tests
                 revisionId = prj.currentProjectRev.id;
                 documentId = prj.Prj4_AddCad(new List<string> { "model.rvt" }, "Model").id;
             }
-            var export = vimexp.Project.OpenProject(new vimexp.Project.ExportContext
-            {
-                CadModelName = "Model", CadModelFilePath = "model.rvt", AuthoringToolName = "Tests",
-                ExportArgs = new vim.ExportArgs { project_folder_name = projectFolder, project_revision_id = revisionId, document_cad_id = documentId, export_params = new vim.ExportParams { model3d = true } },
-                SceneDesc = new vimexp.SceneDesc { units = vimexp.Units.METERS }
-            }, storage => new vimexp.EntityExport(storage));
+            var export = vimexp.Project.OpenProject(TestScene.Context(projectFolder, revisionId, documentId), storage => new TestEntityExport(storage));
             var part = export.CreateScenePart("scene1", "model.rvt", null, vim.Transform_d.CreateIdentity(), "Model", null,
                 id => export.nodesEntities.ExportCategoryAttributes(id, "Model", "Model"));
             export.nodesEntities.DoneEntity();
-            var scene = new OneElementScene(part);
+            var scene = new TestScene(part, new TestEntityExport(part.EntityStorage));
             scene.Fill();
             Assert.True(scene.Close(false).IsOk);
             Assert.True(export.Close().IsOk);
@@ -147,7 +110,7 @@ namespace BelteRel.Tests
                 Assert.True(prj.UserProps.Insert(attrib).IsOk);
                 Assert.True(Project.Props5.DBConnection.Open(prj.Prj5_GetCadPart(linkId), null, false, out var dbc).IsOk);
                 using (dbc)
-                    Assert.True(dbc.InsertOrReplace(dbc.GetEvvirelId(scene.Element), attrib, new Project.Props5.Value(ralveto.db.AttribBase.ValueType.DisplayString, "Concrete")).IsOk);
+                    Assert.True(dbc.InsertOrReplace(dbc.GetEvvirelId(scene.ElementEntity), attrib, new Project.Props5.Value(ralveto.db.AttribBase.ValueType.DisplayString, "Concrete")).IsOk);
                 return linkId;
             }
         }
