@@ -11,17 +11,13 @@ namespace amazon.lib {
 	public partial class Forge
 	{
 		static string str(JsonData j, string key) {
-			if (j == null || !j.IsObject || !j.ContainsKey(key) || j[key] == null)
-				return null;
-			return j[key].ToString();
+			return j.TryGetValue(key, out JsonData value) && value != null ? value.ToString() : null;
 		}
 
 		static JsonData node(JsonData j, params string[] path) {
-			foreach (var key in path) {
-				if (j == null || !j.IsObject || !j.ContainsKey(key))
+			foreach (var key in path)
+				if (!j.TryGetValue(key, out j))
 					return null;
-				j = j[key];
-			}
 			return j;
 		}
 
