@@ -70,7 +70,6 @@ namespace Unity.Mathematics
 		public static float abs(float x) => Math.Abs(x);
 		public static float3 abs(float3 x) => new float3(Math.Abs(x.x), Math.Abs(x.y), Math.Abs(x.z));
 		public static float max(float x, float y) => x > y ? x : y;
-		public static float min(float x, float y) => x < y ? x : y;
 		public static float sqrt(float x) => (float)Math.Sqrt(x);
 		public static float tan(float x) => (float)Math.Tan(x);
 		public static float atan2(float y, float x) => (float)Math.Atan2(y, x);
@@ -79,7 +78,5 @@ namespace Unity.Mathematics
 		public static float rsqrt(float x) => 1f / (float)Math.Sqrt(x);
 		public static float3 normalize(float3 x) => rsqrt(dot(x, x)) * x;
 		public static float4 normalize(float4 x) => rsqrt(dot(x, x)) * x;
-		public static float length(float3 x) => (float)Math.Sqrt(dot(x, x));
-		public static float3 cross(float3 x, float3 y) => new float3(x.y * y.z - x.z * y.y, x.z * y.x - x.x * y.z, x.x * y.y - x.y * y.x);
 	}
 }

@@ -21,8 +21,6 @@ namespace UnityEngine.EventSystems
 		protected virtual void OnBeforeTransformParentChanged() { }
 		protected virtual void OnTransformParentChanged() { }
 		protected virtual void OnDidApplyAnimationProperties() { }
-		protected virtual void OnCanvasGroupChanged() { }
-		protected virtual void OnCanvasHierarchyChanged() { }
 		public bool IsDestroyed() => this == null;
 	}
 
@@ -77,41 +75,25 @@ namespace UnityEngine.EventSystems
 	public class PointerEventData : BaseEventData
 	{
 		public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-		public enum FramePressState { Pressed = 0, Released = 1, PressedAndReleased = 2, NotChanged = 3 }
 
 		public List<GameObject> hovered = new List<GameObject>();
 
 		public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-		public GameObject pointerEnter { get; set; }
 		public GameObject lastPress { get; private set; }
-		public GameObject rawPointerPress { get; set; }
 		public GameObject pointerDrag { get; set; }
-		public GameObject pointerClick { get; set; }
 		public RaycastResult pointerCurrentRaycast { get; set; }
 		public RaycastResult pointerPressRaycast { get; set; }
-		public bool eligibleForClick { get; set; }
 		public int pointerId { get; set; } = -1;
 		public Vector2 position { get; set; }
 		public Vector2 delta { get; set; }
 		public Vector2 pressPosition { get; set; }
-		public float clickTime { get; set; }
 		public int clickCount { get; set; }
 		public Vector2 scrollDelta { get; set; }
 		public bool useDragThreshold { get; set; } = true;
 		public bool dragging { get; set; }
 		public InputButton button { get; set; }
-		public Camera enterEventCamera => pointerCurrentRaycast.module == null ? null : pointerCurrentRaycast.module.eventCamera;
 		public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
-		public GameObject pointerPress
-		{
-			get => m_PointerPress;
-			set { if (m_PointerPress == value) return; lastPress = m_PointerPress; m_PointerPress = value; }
-		}
-		GameObject m_PointerPress;
-
-		public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-		public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
 	}
 
 	public struct RaycastResult
@@ -128,7 +110,6 @@ namespace UnityEngine.EventSystems
 		public Vector3 worldPosition;
 		public Vector3 worldNormal;
 		public Vector2 screenPosition;
-		public int displayIndex;
 		public bool isValid => module != null && gameObject != null;
 		public void Clear() { this = default(RaycastResult); }
 		public override string ToString() => isValid ? "Name: " + gameObject + "\nmodule: " + module + "\ndistance: " + distance + "\ndepth: " + depth : "";
@@ -166,11 +147,7 @@ namespace UnityEngine.EventSystems
 		protected EventSystem eventSystem => EventSystem.current;
 		public abstract void Process();
 		public virtual bool IsPointerOverGameObject(int pointerId) => false;
-		public virtual void UpdateModule() { }
-		public virtual bool IsModuleSupported() => true;
 		public virtual bool ShouldActivateModule() => enabled && gameObject.activeInHierarchy;
-		public virtual void ActivateModule() { }
-		public virtual void DeactivateModule() { }
 	}
 
 	public class EventSystem : UIBehaviour
@@ -192,9 +169,7 @@ namespace UnityEngine.EventSystems
 			}
 		}
 
-		public bool sendNavigationEvents { get; set; } = true;
 		public int pixelDragThreshold { get; set; } = 10;
-		public GameObject firstSelectedGameObject { get; set; }
 		public GameObject currentSelectedGameObject => m_CurrentSelected;
 		public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
 		public bool alreadySelecting => m_SelectionGuard;
@@ -281,21 +256,7 @@ namespace UnityEngine.EventSystems
 	{
 		public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-		public static EventFunction<IPointerEnterHandler> pointerEnterHandler => (h, d) => h.OnPointerEnter((PointerEventData)d);
-		public static EventFunction<IPointerExitHandler> pointerExitHandler => (h, d) => h.OnPointerExit((PointerEventData)d);
-		public static EventFunction<IPointerDownHandler> pointerDownHandler => (h, d) => h.OnPointerDown((PointerEventData)d);
-		public static EventFunction<IPointerUpHandler> pointerUpHandler => (h, d) => h.OnPointerUp((PointerEventData)d);
-		public static EventFunction<IPointerClickHandler> pointerClickHandler => (h, d) => h.OnPointerClick((PointerEventData)d);
-		public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag => (h, d) => h.OnInitializePotentialDrag((PointerEventData)d);
-		public static EventFunction<IBeginDragHandler> beginDragHandler => (h, d) => h.OnBeginDrag((PointerEventData)d);
-		public static EventFunction<IDragHandler> dragHandler => (h, d) => h.OnDrag((PointerEventData)d);
-		public static EventFunction<IEndDragHandler> endDragHandler => (h, d) => h.OnEndDrag((PointerEventData)d);
 		public static EventFunction<IDropHandler> dropHandler => (h, d) => h.OnDrop((PointerEventData)d);
-		public static EventFunction<IScrollHandler> scrollHandler => (h, d) => h.OnScroll((PointerEventData)d);
-		public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler => (h, d) => h.OnUpdateSelected(d);
-		public static EventFunction<ISelectHandler> selectHandler => (h, d) => h.OnSelect(d);
-		public static EventFunction<IDeselectHandler> deselectHandler => (h, d) => h.OnDeselect(d);
-		public static EventFunction<ISubmitHandler> submitHandler => (h, d) => h.OnSubmit(d);
 		public static EventFunction<ICancelHandler> cancelHandler => (h, d) => h.OnCancel(d);
 
 		public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -303,7 +264,7 @@ namespace UnityEngine.EventSystems
 			if (target == null) return false;
 			var handlers = new List<T>();
 			foreach (var c in target.GetComponents<Component>())
-				if (c is T h && (!(c is Behaviour b) || b.isActiveAndEnabled)) handlers.Add(h);
+				if (c is T h && LayoutRebuilder.IsEnabled(c)) handlers.Add(h);
 			foreach (var h in handlers)
 			{
 				try { functor(h, eventData); }
@@ -312,18 +273,11 @@ namespace UnityEngine.EventSystems
 			return handlers.Count > 0;
 		}
 
-		public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-		{
-			for (var t = root != null ? root.transform : null; t != null; t = t.parent)
-				if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
-			return null;
-		}
-
 		public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler
 		{
 			if (go == null) return false;
 			foreach (var c in go.GetComponents<Component>())
-				if (c is T && (!(c is Behaviour b) || b.isActiveAndEnabled)) return true;
+				if (c is T && LayoutRebuilder.IsEnabled(c)) return true;
 			return false;
 		}
 

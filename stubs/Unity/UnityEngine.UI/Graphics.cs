@@ -30,7 +30,6 @@ namespace UnityEngine.UI
 
 		public VertexHelper() { }
 		public int currentVertCount => m_Verts.Count;
-		public int currentIndexCount => m_Indices.Count;
 
 		public void Clear() { m_Verts.Clear(); m_Indices.Clear(); }
 		public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = m_Verts[i];
@@ -38,24 +37,6 @@ namespace UnityEngine.UI
 		public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(new UIVertex { position = position, color = color, uv0 = uv0, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f) });
 		public void AddVert(UIVertex v) => m_Verts.Add(v);
 		public void AddTriangle(int idx0, int idx1, int idx2) { m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2); }
-		public void AddUIVertexQuad(UIVertex[] verts)
-		{
-			int start = m_Verts.Count;
-			for (int i = 0; i < 4; i++) AddVert(verts[i]);
-			AddTriangle(start, start + 1, start + 2);
-			AddTriangle(start + 2, start + 3, start);
-		}
-		public void GetUIVertexStream(List<UIVertex> stream)
-		{
-			stream.Clear();
-			foreach (var i in m_Indices) stream.Add(m_Verts[i]);
-		}
-		public void AddUIVertexTriangleStream(List<UIVertex> verts)
-		{
-			int start = m_Verts.Count;
-			m_Verts.AddRange(verts);
-			for (int i = 0; i < verts.Count; i++) m_Indices.Add(start + i);
-		}
 		public void FillMesh(Mesh mesh)
 		{
 			var pos = new Vector3[m_Verts.Count];
@@ -170,7 +151,7 @@ namespace UnityEngine.UI
 			s_VertexHelper.Clear();
 			if (rectTransform != null && rectTransform.rect.width >= 0f && rectTransform.rect.height >= 0f) OnPopulateMesh(s_VertexHelper);
 			foreach (var m in GetComponents<IMeshModifier>())
-				if (!(m is Behaviour b) || b.isActiveAndEnabled) m.ModifyMesh(s_VertexHelper);
+				if (LayoutRebuilder.IsEnabled(m)) m.ModifyMesh(s_VertexHelper);
 			if (s_Mesh == null) s_Mesh = new Mesh();
 			s_VertexHelper.FillMesh(s_Mesh);
 			canvasRenderer.SetMesh(s_Mesh);
@@ -190,8 +171,6 @@ namespace UnityEngine.UI
 		}
 
 		public Rect GetPixelAdjustedRect() => rectTransform.rect;
-		public Vector2 PixelAdjustPoint(Vector2 point) => point;
-		public virtual void SetNativeSize() { }
 
 		// inside the rect and not filtered by an ICanvasRaycastFilter (CanvasGroup etc.) up the hierarchy
 		public virtual bool Raycast(Vector2 sp, Camera eventCamera)
@@ -201,7 +180,7 @@ namespace UnityEngine.UI
 			{
 				foreach (var c in t.GetComponents<Component>())
 				{
-					if (c is ICanvasRaycastFilter filter && (!(c is Behaviour b) || b.isActiveAndEnabled))
+					if (c is ICanvasRaycastFilter filter && LayoutRebuilder.IsEnabled(c))
 						if (!filter.IsRaycastLocationValid(sp, eventCamera)) return false;
 					if (c is CanvasGroup g && g.ignoreParentGroups) return true;
 				}
@@ -210,15 +189,10 @@ namespace UnityEngine.UI
 		}
 
 		public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => canvasRenderer.SetColor(targetColor);
-		public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 	}
 
 	public abstract class MaskableGraphic : Graphic
 	{
-		public bool maskable { get; set; } = true;
-		public bool isMaskingGraphic { get; set; }
-		public virtual void RecalculateClipping() { }
-		public virtual void RecalculateMasking() { }
 	}
 
 	[Serializable]
@@ -347,14 +321,11 @@ namespace UnityEngine.UI
 		public virtual float preferredHeight => cachedTextGeneratorForLayout.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(GetPixelAdjustedRect().size.x, 0f))) / pixelsPerUnit;
 		public virtual float flexibleHeight => -1f;
 		public virtual int layoutPriority => 0;
-
-		public void FontTextureChanged() => SetAllDirty();
 	}
 
 	public class Image : MaskableGraphic, ILayoutElement
 	{
 		public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-		public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
 
 		[SerializeField] Sprite m_Sprite;
 		Sprite m_OverrideSprite;
@@ -362,25 +333,7 @@ namespace UnityEngine.UI
 		public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
 		public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : sprite; set { m_OverrideSprite = value; SetAllDirty(); } }
 		public Type type { get; set; }
-		public bool preserveAspect { get; set; }
-		public bool fillCenter { get; set; } = true;
-		public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-		public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-		float m_FillAmount = 1f;
-		public bool fillClockwise { get; set; } = true;
-		public int fillOrigin { get; set; }
-		public float alphaHitTestMinimumThreshold { get; set; }
-		public float pixelsPerUnitMultiplier { get; set; } = 1f;
 		public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
-		public bool hasBorder => overrideSprite != null && overrideSprite.border.sqrMagnitude > 0f;
-
-		public override void SetNativeSize()
-		{
-			if (overrideSprite == null) return;
-			rectTransform.anchorMax = rectTransform.anchorMin;
-			rectTransform.sizeDelta = overrideSprite.rect.size;
-			SetAllDirty();
-		}
 
 		public virtual void CalculateLayoutInputHorizontal() { }
 		public virtual void CalculateLayoutInputVertical() { }
@@ -401,13 +354,6 @@ namespace UnityEngine.UI
 		public Texture texture { get => m_Texture; set { if (m_Texture == value) return; m_Texture = value; SetVerticesDirty(); SetMaterialDirty(); } }
 		public Rect uvRect { get => m_UVRect; set { m_UVRect = value; SetVerticesDirty(); } }
 		public override Texture mainTexture => m_Texture;
-
-		public override void SetNativeSize()
-		{
-			if (m_Texture == null) return;
-			rectTransform.anchorMax = rectTransform.anchorMin;
-			rectTransform.sizeDelta = new Vector2(m_Texture.width * uvRect.width, m_Texture.height * uvRect.height);
-		}
 	}
 
 	public static class GraphicRegistry
@@ -485,14 +431,11 @@ namespace UnityEngine.UI
 	public class CanvasScaler : UIBehaviour
 	{
 		public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
-		public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
 
 		float m_ScaleFactor = 1f;
 		public ScaleMode uiScaleMode { get; set; }
 		public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.01f, value); Apply(); } }
-		public float referencePixelsPerUnit { get; set; } = 100f;
 		public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-		public ScreenMatchMode screenMatchMode { get; set; }
 		public float matchWidthOrHeight { get; set; }
 
 		protected override void OnEnable() { base.OnEnable(); Apply(); }

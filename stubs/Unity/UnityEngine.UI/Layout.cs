@@ -79,7 +79,7 @@ namespace UnityEngine.UI
 				if (rect == null || !rect.gameObject.activeInHierarchy) continue;
 				bool ignore = false;
 				foreach (var ig in rect.GetComponents<ILayoutIgnorer>())
-					if (!(ig is Behaviour b) || b.isActiveAndEnabled) ignore |= ig.ignoreLayout;
+					if (LayoutRebuilder.IsEnabled(ig)) ignore |= ig.ignoreLayout;
 				if (!ignore) m_RectChildren.Add(rect);
 			}
 		}
@@ -162,9 +162,6 @@ namespace UnityEngine.UI
 		public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set => SetProperty(ref m_ChildForceExpandHeight, value); }
 		public bool childControlWidth { get => m_ChildControlWidth; set => SetProperty(ref m_ChildControlWidth, value); }
 		public bool childControlHeight { get => m_ChildControlHeight; set => SetProperty(ref m_ChildControlHeight, value); }
-		public bool childScaleWidth { get => m_ChildScaleWidth; set => SetProperty(ref m_ChildScaleWidth, value); }
-		public bool childScaleHeight { get => m_ChildScaleHeight; set => SetProperty(ref m_ChildScaleHeight, value); }
-		public bool reverseArrangement { get => m_ReverseArrangement; set => SetProperty(ref m_ReverseArrangement, value); }
 
 		protected void CalcAlongAxis(int axis, bool isVertical)
 		{
@@ -304,30 +301,28 @@ namespace UnityEngine.UI
 		public static float GetPreferredSize(RectTransform rect, int axis) => axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect);
 		public static float GetFlexibleSize(RectTransform rect, int axis) => axis == 0 ? GetFlexibleWidth(rect) : GetFlexibleHeight(rect);
 		public static float GetMinWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.minWidth, 0f);
-		public static float GetPreferredWidth(RectTransform rect) => Mathf.Max(GetLayoutProperty(rect, e => e.minWidth, 0f), GetLayoutProperty(rect, e => e.preferredWidth, 0f));
+		public static float GetPreferredWidth(RectTransform rect) => Mathf.Max(GetMinWidth(rect), GetLayoutProperty(rect, e => e.preferredWidth, 0f));
 		public static float GetFlexibleWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleWidth, 0f);
 		public static float GetMinHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.minHeight, 0f);
-		public static float GetPreferredHeight(RectTransform rect) => Mathf.Max(GetLayoutProperty(rect, e => e.minHeight, 0f), GetLayoutProperty(rect, e => e.preferredHeight, 0f));
+		public static float GetPreferredHeight(RectTransform rect) => Mathf.Max(GetMinHeight(rect), GetLayoutProperty(rect, e => e.preferredHeight, 0f));
 		public static float GetFlexibleHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleHeight, 0f);
 
-		public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue) => GetLayoutProperty(rect, property, defaultValue, out _);
 		// the value of the highest-priority enabled ILayoutElement that sets it (>= 0); the largest wins on a tie
-		public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue, out ILayoutElement source)
+		public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue)
 		{
-			source = null;
 			if (rect == null) return 0f;
 			float min = defaultValue;
 			int maxPriority = int.MinValue;
 			foreach (var c in rect.GetComponents<Component>())
 			{
 				if (!(c is ILayoutElement layoutComp)) continue;
-				if (c is Behaviour b && !b.isActiveAndEnabled) continue;
+				if (!LayoutRebuilder.IsEnabled(c)) continue;
 				int priority = layoutComp.layoutPriority;
 				if (priority < maxPriority) continue;
 				float prop = property(layoutComp);
 				if (prop < 0f) continue;
-				if (priority > maxPriority) { min = prop; maxPriority = priority; source = layoutComp; }
-				else if (prop > min) { min = prop; source = layoutComp; }
+				if (priority > maxPriority) { min = prop; maxPriority = priority; }
+				else if (prop > min) min = prop;
 			}
 			return min;
 		}
@@ -372,10 +367,12 @@ namespace UnityEngine.UI
 			PerformLayoutControl(layoutRoot, c => c.SetLayoutVertical());
 		}
 
+		// a component counts unless it is a Behaviour that is not active and enabled
+		internal static bool IsEnabled(object c) => !(c is Behaviour b) || b.isActiveAndEnabled;
 		static IEnumerable<T> Enabled<T>(RectTransform rect)
 		{
 			foreach (var c in rect.GetComponents<Component>())
-				if (c is T t && (!(c is Behaviour b) || b.isActiveAndEnabled)) yield return t;
+				if (c is T t && IsEnabled(c)) yield return t;
 		}
 
 		static void PerformLayoutControl(RectTransform rect, Action<ILayoutController> action)
@@ -415,7 +412,6 @@ namespace UnityEngine.UI
 			Canvas.willRenderCanvases += PerformUpdate;
 		}
 
-		public static void RegisterCanvasElementForLayoutRebuild(ICanvasElement element) => TryRegisterCanvasElementForLayoutRebuild(element);
 		public static bool TryRegisterCanvasElementForLayoutRebuild(ICanvasElement element)
 		{
 			Subscribe();
@@ -436,8 +432,6 @@ namespace UnityEngine.UI
 			s_Layout.Remove(element);
 			s_Graphic.Remove(element);
 		}
-		public static bool IsRebuildingLayout() => s_Running;
-		public static bool IsRebuildingGraphics() => s_Running;
 
 		static void PerformUpdate()
 		{

@@ -44,15 +44,6 @@ namespace UnityEngine.UI
 		public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
 	}
 
-	[Serializable]
-	public struct SpriteState
-	{
-		public Sprite highlightedSprite { get; set; }
-		public Sprite pressedSprite { get; set; }
-		public Sprite selectedSprite { get; set; }
-		public Sprite disabledSprite { get; set; }
-	}
-
 	[DisallowMultipleComponent]
 	public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
 	{
@@ -60,19 +51,15 @@ namespace UnityEngine.UI
 		protected enum SelectionState { Normal = 0, Highlighted = 1, Pressed = 2, Selected = 3, Disabled = 4 }
 
 		protected static readonly List<Selectable> s_Selectables = new List<Selectable>();
-		public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-		public static int allSelectableCount => s_Selectables.Count;
 
 		[SerializeField] bool m_Interactable = true;
 		[SerializeField] Graphic m_TargetGraphic;
 		[SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-		bool m_GroupsAllowInteraction = true;
 		bool isPointerInside, isPointerDown, hasSelection;
 
 		public Navigation navigation { get; set; } = Navigation.defaultNavigation;
 		public Transition transition { get; set; } = Transition.ColorTint;
 		public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
-		public SpriteState spriteState { get; set; }
 		public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
 		public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
 		public Animator animator => GetComponent<Animator>();
@@ -118,20 +105,6 @@ namespace UnityEngine.UI
 			s_Selectables.Remove(this);
 			InstantClearState();
 			base.OnDisable();
-		}
-		protected override void OnCanvasGroupChanged()
-		{
-			bool allow = true;
-			for (var t = transform; t != null; t = t.parent)
-			{
-				var g = t.GetComponent<CanvasGroup>();
-				if (g != null && g.enabled)
-				{
-					if (!g.interactable) { allow = false; break; }
-					if (g.ignoreParentGroups) break;
-				}
-			}
-			if (allow != m_GroupsAllowInteraction) { m_GroupsAllowInteraction = allow; OnSetProperty(); }
 		}
 
 		// interactable, and no CanvasGroup above forbids interaction
@@ -257,7 +230,6 @@ namespace UnityEngine.UI
 		public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 		public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); } }
 		public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); } }
-		public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value); } }
 		public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value); }
 		public float normalizedValue
 		{
@@ -349,7 +321,6 @@ namespace UnityEngine.UI
 	public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler, ICanvasElement, ILayoutElement, ILayoutGroup
 	{
 		public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-		public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
 		[Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
 		[SerializeField] RectTransform m_Content, m_Viewport;
@@ -363,9 +334,7 @@ namespace UnityEngine.UI
 		public bool horizontal { get; set; } = true;
 		public bool vertical { get; set; } = true;
 		public MovementType movementType { get; set; } = MovementType.Elastic;
-		public float elasticity { get; set; } = 0.1f;
 		public bool inertia { get; set; } = true;
-		public float decelerationRate { get; set; } = 0.135f;
 		public float scrollSensitivity { get; set; } = 1f;
 		public Vector2 velocity { get; set; }
 		public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
@@ -379,8 +348,6 @@ namespace UnityEngine.UI
 			get => m_VerticalScrollbar;
 			set { m_VerticalScrollbar?.onValueChanged.RemoveListener(SetVerticalNormalizedPosition); m_VerticalScrollbar = value; m_VerticalScrollbar?.onValueChanged.AddListener(SetVerticalNormalizedPosition); }
 		}
-		public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-		public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
 		protected RectTransform viewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
 
 		// content bounds in the view's space
@@ -430,8 +397,6 @@ namespace UnityEngine.UI
 				m_OnValueChanged.Invoke(normalizedPosition);
 			}
 		}
-
-		public virtual void StopMovement() => velocity = Vector2.zero;
 
 		public virtual void OnScroll(PointerEventData data)
 		{
@@ -520,15 +485,12 @@ namespace UnityEngine.UI
 	public class InputField : Selectable, IUpdateSelectedHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, ISubmitHandler, ICanvasElement, ILayoutElement
 	{
 		public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
-		public enum InputType { Standard = 0, AutoCorrect = 1, Password = 2 }
-		public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2, Alphanumeric = 3, Name = 4, EmailAddress = 5 }
 		public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
 		protected enum EditState { Continue = 0, Finish = 1 }
 
 		public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 		[Serializable] public class SubmitEvent : UnityEvent<string> { }
 		[Serializable] public class OnChangeEvent : UnityEvent<string> { }
-		[Serializable] public class EndEditEvent : UnityEvent<string> { }
 
 		// State of the edited text handed to the spell-checker hooks (modified uGUI).
 		public struct ParamsOfEditedText
@@ -553,7 +515,6 @@ namespace UnityEngine.UI
 		[SerializeField] protected Graphic m_Placeholder;
 		[SerializeField] protected string m_Text = string.Empty;
 		[SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
-		[SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
 		[SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 		bool m_HasFocus, m_WasCanceled;
 		string m_OriginalText = "";
@@ -564,29 +525,18 @@ namespace UnityEngine.UI
 		public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
 		public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
 		public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-		public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
 		public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 		public OnValidateInput onValidateInput { get; set; }
 		public ContentType contentType { get; set; }
 		public LineType lineType { get; set; }
-		public InputType inputType { get; set; }
-		public CharacterValidation characterValidation { get; set; }
-		public TouchScreenKeyboardType keyboardType { get; set; }
 		public int characterLimit { get; set; }
 		public bool readOnly { get; set; }
 		public bool multiLine => lineType != LineType.SingleLine;
 		public bool isFocused => m_HasFocus;
 		public bool wasCanceled => m_WasCanceled;
 		public char asteriskChar { get; set; } = '*';
-		public float caretBlinkRate { get; set; } = 0.85f;
-		public int caretWidth { get; set; } = 1;
-		public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-		public bool customCaretColor { get; set; }
 		public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 255f / 255f, 192f / 255f);
-		public bool shouldHideMobileInput { get; set; }
 		public int caretPosition { get => m_CaretPosition; set { m_CaretPosition = m_SelectPosition = ClampPos(value); } }
-		public int selectionAnchorPosition { get => m_CaretPosition; set => m_CaretPosition = ClampPos(value); }
-		public int selectionFocusPosition { get => m_SelectPosition; set => m_SelectPosition = ClampPos(value); }
 		int ClampPos(int pos) => Mathf.Clamp(pos, 0, m_Text.Length);
 
 		public string text { get => m_Text; set => SetText(value, true); }
@@ -761,8 +711,6 @@ namespace UnityEngine.UI
 			m_CaretPosition = m_Text.Length;
 			m_SelectPosition = 0;
 		}
-		public void MoveTextStart(bool shift) { m_CaretPosition = 0; if (!shift) m_SelectPosition = 0; }
-		public void MoveTextEnd(bool shift) { m_CaretPosition = m_Text.Length; if (!shift) m_SelectPosition = m_CaretPosition; }
 
 		// Shows the text (masked for passwords, with spell-check highlighting when the hooks are set) in the label.
 		protected void UpdateLabel()
@@ -793,6 +741,4 @@ namespace UnityEngine.UI
 		public virtual float flexibleHeight => -1f;
 		public virtual int layoutPriority => 1;
 	}
-
-	public enum TouchScreenKeyboardType { Default = 0, ASCIICapable = 1, NumbersAndPunctuation = 2, URL = 3, NumberPad = 4, PhonePad = 5, NamePhonePad = 6, EmailAddress = 7 }
 }

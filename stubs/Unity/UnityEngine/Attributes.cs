@@ -42,18 +42,10 @@ namespace UnityEngine
 	}
 
 	[AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-	public class TooltipAttribute : PropertyAttribute
-	{
-		public readonly string tooltip;
-		public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
-	}
-
-	[AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
 	public sealed class TextAreaAttribute : PropertyAttribute
 	{
 		public readonly int minLines;
 		public readonly int maxLines;
-		public TextAreaAttribute() { minLines = 3; maxLines = 3; }
 		public TextAreaAttribute(int minLines, int maxLines) { this.minLines = minLines; this.maxLines = maxLines; }
 	}
 
@@ -109,13 +101,6 @@ namespace UnityEngine
 		public ContextMenu(string itemName) : this(itemName, false) { }
 		public ContextMenu(string itemName, bool isValidateFunction) : this(itemName, isValidateFunction, 1000000) { }
 		public ContextMenu(string itemName, bool isValidateFunction, int priority) { menuItem = itemName; validate = isValidateFunction; this.priority = priority; }
-	}
-
-	[AttributeUsage(AttributeTargets.Class)]
-	public class DefaultExecutionOrder : Attribute
-	{
-		public int order { get; }
-		public DefaultExecutionOrder(int order) { this.order = order; }
 	}
 }
 

@@ -21,7 +21,6 @@ namespace UnityEngine.Events
 		protected Delegate[] Calls => m_Calls.ToArray();
 
 		public void RemoveAllListeners() => m_Calls.Clear();
-		public int GetPersistentEventCount() => 0;
 		public override string ToString() => base.ToString() + " " + GetType().FullName;
 	}
 

@@ -45,8 +45,6 @@ namespace UnityEngine
 
 		public static Vector2 PointToNormalized(Rect rectangle, Vector2 point) => new Vector2(
 			Mathf.InverseLerp(rectangle.x, rectangle.xMax, point.x), Mathf.InverseLerp(rectangle.y, rectangle.yMax, point.y));
-		public static Vector2 NormalizedToPoint(Rect rectangle, Vector2 normalizedRectCoordinates) => new Vector2(
-			Mathf.Lerp(rectangle.x, rectangle.xMax, normalizedRectCoordinates.x), Mathf.Lerp(rectangle.y, rectangle.yMax, normalizedRectCoordinates.y));
 
 		public static bool operator ==(Rect a, Rect b) => a.m_XMin == b.m_XMin && a.m_YMin == b.m_YMin && a.m_Width == b.m_Width && a.m_Height == b.m_Height;
 		public static bool operator !=(Rect a, Rect b) => !(a == b);
@@ -192,19 +190,11 @@ namespace UnityEngine
 		public float distance { get => m_Distance; set => m_Distance = value; }
 		public Plane flipped => new Plane(-m_Normal, -m_Distance);
 
-		public void SetNormalAndPosition(Vector3 inNormal, Vector3 inPoint) { this = new Plane(inNormal, inPoint); }
-		public void Set3Points(Vector3 a, Vector3 b, Vector3 c) { this = new Plane(a, b, c); }
 		public void Flip() { m_Normal = -m_Normal; m_Distance = -m_Distance; }
 		public void Translate(Vector3 translation) { m_Distance += Vector3.Dot(m_Normal, translation); }
 		public static Plane Translate(Plane plane, Vector3 translation) => new Plane(plane.m_Normal, plane.m_Distance + Vector3.Dot(plane.m_Normal, translation));
-		public Vector3 ClosestPointOnPlane(Vector3 point) => point - m_Normal * GetDistanceToPoint(point);
 		public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
 		public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-		public bool SameSide(Vector3 inPt0, Vector3 inPt1)
-		{
-			float d0 = GetDistanceToPoint(inPt0), d1 = GetDistanceToPoint(inPt1);
-			return (d0 > 0f && d1 > 0f) || (d0 <= 0f && d1 <= 0f);
-		}
 		public bool Raycast(Ray ray, out float enter)
 		{
 			float vdot = Vector3.Dot(ray.direction, m_Normal);
@@ -237,16 +227,6 @@ namespace UnityEngine
 				planes[i] = new Plane(n / len, eq[i].w / len);
 			}
 		}
-		public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
-		{
-			foreach (var p in planes)
-			{
-				var n = p.normal;
-				var positive = new Vector3(n.x >= 0 ? bounds.max.x : bounds.min.x, n.y >= 0 ? bounds.max.y : bounds.min.y, n.z >= 0 ? bounds.max.z : bounds.min.z);
-				if (p.GetDistanceToPoint(positive) < 0f) return false;
-			}
-			return true;
-		}
 	}
 
 	public struct RaycastHit
@@ -256,7 +236,6 @@ namespace UnityEngine
 		public float distance { get; set; }
 		public Collider collider { get; internal set; }
 		public Transform transform => collider != null ? collider.transform : null;
-		public Rigidbody rigidbody => collider != null ? collider.GetComponent<Rigidbody>() : null;
 	}
 
 	public class Collider : Component
@@ -380,8 +359,6 @@ namespace UnityEngine
 
 	public class Rigidbody : Component
 	{
-		public bool isKinematic { get; set; }
-		public bool useGravity { get; set; } = true;
 		public bool freezeRotation { get; set; }
 		public Vector3 velocity { get; set; }
 	}
@@ -389,8 +366,6 @@ namespace UnityEngine
 	public static class Physics
 	{
 		public const int DefaultRaycastLayers = -5;
-		public const int AllLayers = -1;
-		public const int IgnoreRaycastLayer = 4;
 
 		static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask)
 		{

@@ -33,8 +33,6 @@ namespace UnityEngine
 		public virtual int height { get => m_Height; set => m_Height = value; }
 		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 		public TextureWrapMode wrapMode { get; set; }
-		public int anisoLevel { get; set; } = 1;
-		public float mipMapBias { get; set; }
 		public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
 	}
 
@@ -43,8 +41,6 @@ namespace UnityEngine
 		internal Color32[] m_Pixels;
 
 		public TextureFormat format { get; private set; }
-		public int mipmapCount => 1;
-		public bool isReadable => true;
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
 		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -60,12 +56,6 @@ namespace UnityEngine
 
 		public static Texture2D CreateExternalTexture(int width, int height, TextureFormat format, bool mipChain, bool linear, IntPtr nativeTex) =>
 			new Texture2D(width, height, format, mipChain, linear);
-		public void UpdateExternalTexture(IntPtr nativeTex) { }
-
-		public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.Fill(Color.white); return t; } }
-		public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.Fill(Color.black); return t; } }
-
-		void Fill(Color32 c) { for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = c; }
 
 		public Color GetPixel(int x, int y)
 		{
@@ -73,7 +63,6 @@ namespace UnityEngine
 			y = wrapMode == TextureWrapMode.Repeat ? ((y % m_Height) + m_Height) % m_Height : Mathf.Clamp(y, 0, m_Height - 1);
 			return m_Pixels[y * m_Width + x];
 		}
-		public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_Width), (int)(v * m_Height));
 		public void SetPixel(int x, int y, Color color)
 		{
 			if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
@@ -264,8 +253,6 @@ namespace UnityEngine
 		public int antiAliasing { get; set; } = 1;
 		public VRTextureUsage vrUsage { get; set; }
 		public RenderTextureMemoryless memorylessMode { get; set; }
-		public bool useMipMap { get; set; }
-		public bool autoGenerateMips { get; set; } = true;
 		public override int width { get => m_Width; set { m_Width = value; m_Pixels = new Color32[m_Width * m_Height]; } }
 		public override int height { get => m_Height; set { m_Height = value; m_Pixels = new Color32[m_Width * m_Height]; } }
 
@@ -317,15 +304,9 @@ namespace UnityEngine
 		public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
 		public static void SetGlobalInt(string name, int value) => globals[PropertyToID(name)] = (float)value;
 		public static void SetGlobalInt(int nameID, int value) => globals[nameID] = (float)value;
-		public static void SetGlobalColor(string name, Color value) => globals[PropertyToID(name)] = value;
-		public static void SetGlobalVector(string name, Vector4 value) => globals[PropertyToID(name)] = value;
-		public static void SetGlobalMatrix(string name, Matrix4x4 value) => globals[PropertyToID(name)] = value;
 		public static void SetGlobalTexture(string name, Texture value) => globals[PropertyToID(name)] = value;
-		public static float GetGlobalFloat(string name) => globals.TryGetValue(PropertyToID(name), out var v) && v is float f ? f : 0f;
-		public static int GetGlobalInt(string name) => (int)GetGlobalFloat(name);
 		public static void EnableKeyword(string keyword) => globalKeywords.Add(keyword);
 		public static void DisableKeyword(string keyword) => globalKeywords.Remove(keyword);
-		public static bool IsKeywordEnabled(string keyword) => globalKeywords.Contains(keyword);
 	}
 
 	public class Material : Object
@@ -348,10 +329,6 @@ namespace UnityEngine
 		public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : shader != null ? shader.renderQueue : 2000; set => m_RenderQueue = value; }
 		public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 		public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-		public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-		public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-		public string[] shaderKeywords { get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; } set => keywords = new HashSet<string>(value); }
-		public bool enableInstancing { get; set; }
 
 		T Get<T>(int id, T fallback) => props.TryGetValue(id, out var v) && v is T t ? t : fallback;
 
@@ -371,7 +348,6 @@ namespace UnityEngine
 		public void SetVector(string name, Vector4 value) => props[Shader.PropertyToID(name)] = value;
 		public void SetVector(int nameID, Vector4 value) => props[nameID] = value;
 		public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), Vector4.zero);
-		public void SetMatrix(string name, Matrix4x4 value) => props[Shader.PropertyToID(name)] = value;
 		public Matrix4x4 GetMatrix(string name) => Get(Shader.PropertyToID(name), Matrix4x4.identity);
 		public void SetTexture(string name, Texture value) => props[Shader.PropertyToID(name)] = value;
 		public void SetTexture(int nameID, Texture value) => props[nameID] = value;
@@ -383,12 +359,7 @@ namespace UnityEngine
 		public Vector2 GetTextureScale(string name) => Get(Shader.PropertyToID(name + "_ST.scale"), Vector2.one);
 		public void EnableKeyword(string keyword) => keywords.Add(keyword);
 		public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-		public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 		public bool SetPass(int pass) => true;
-		public void CopyPropertiesFromMaterial(Material mat)
-		{
-			foreach (var p in mat.props) props[p.Key] = p.Value;
-		}
 	}
 
 	public sealed class MaterialPropertyBlock
@@ -400,9 +371,6 @@ namespace UnityEngine
 		public void SetColor(int nameID, Color value) => props[nameID] = value;
 		public void SetVector(string name, Vector4 value) => props[Shader.PropertyToID(name)] = value;
 		public void SetTexture(string name, Texture value) => props[Shader.PropertyToID(name)] = value;
-		public void SetMatrix(string name, Matrix4x4 value) => props[Shader.PropertyToID(name)] = value;
-		public void SetVectorArray(string name, Vector4[] values) => props[Shader.PropertyToID(name)] = values;
-		public void SetFloatArray(string name, float[] values) => props[Shader.PropertyToID(name)] = values;
 		public void Clear() => props.Clear();
 		public bool isEmpty => props.Count == 0;
 	}
@@ -413,25 +381,11 @@ namespace UnityEngine
 
 		public Texture2D texture { get; private set; }
 		public Rect rect { get; private set; }
-		public Rect textureRect => rect;
 		public Vector2 pivot { get; private set; }
 		public float pixelsPerUnit { get; private set; }
 		public Vector4 border { get; private set; }
 		public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
-
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-		{
-			if (texture == null) return null;
-			// pivot is given normalised, stored in pixels as the engine reports it
-			return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
-		}
 	}
-
-	public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
 	public sealed class Mesh : Object
 	{
@@ -475,8 +429,6 @@ namespace UnityEngine
 			}
 		}
 
-		public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-		public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh);
 		public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
 		public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
 		{
@@ -510,7 +462,6 @@ namespace UnityEngine
 			normals = n;
 		}
 		public void UploadMeshData(bool markNoLongerReadable) { }
-		public void MarkDynamic() { }
 		public void Clear() => Clear(true);
 		public void Clear(bool keepVertexLayout)
 		{
@@ -580,8 +531,6 @@ namespace UnityEngine
 		}
 		public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 		readonly HashSet<Material> instanced = new HashSet<Material>();
-		public void SetPropertyBlock(MaterialPropertyBlock properties) { }
-		public void GetPropertyBlock(MaterialPropertyBlock dest) { }
 	}
 
 	public class MeshRenderer : Renderer
@@ -591,12 +540,7 @@ namespace UnityEngine
 	public class LineRenderer : Renderer
 	{
 		Vector3[] m_Positions = new Vector3[2];
-		public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, value); }
 		public float startWidth { get; set; } = 1f;
-		public float endWidth { get; set; } = 1f;
-		public Color startColor { get; set; } = Color.white;
-		public Color endColor { get; set; } = Color.white;
-		public bool useWorldSpace { get; set; } = true;
 		public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
 		public Vector3 GetPosition(int index) => m_Positions[index];
 		public void SetPositions(Vector3[] positions) => m_Positions = (Vector3[])positions.Clone();
@@ -608,7 +552,6 @@ namespace UnityEngine
 		public Color color { get; set; } = Color.white;
 		public float intensity { get; set; } = 1f;
 		public LightShadows shadows { get; set; }
-		public float shadowStrength { get; set; } = 1f;
 		public float range { get; set; } = 10f;
 	}
 
@@ -629,10 +572,6 @@ namespace UnityEngine
 		public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
 		public DepthTextureMode depthTextureMode { get; set; }
 		public RenderTexture targetTexture { get; set; }
-		public bool allowHDR { get; set; }
-		public bool allowMSAA { get; set; } = true;
-		public bool useOcclusionCulling { get; set; } = true;
-		public bool stereoEnabled => false;
 
 		public static Camera main
 		{
@@ -643,9 +582,7 @@ namespace UnityEngine
 				return null;
 			}
 		}
-		public static Camera current => null;
 		public static Camera[] allCameras => Array.FindAll(Object.FindObjectsOfType<Camera>(), c => c.enabled);
-		public static int allCamerasCount => allCameras.Length;
 
 		public Rect rect { get => m_Rect; set => m_Rect = value; }
 		public Rect pixelRect
@@ -683,7 +620,6 @@ namespace UnityEngine
 			}
 			set => m_Projection = value;
 		}
-		public void ResetProjectionMatrix() => m_Projection = null;
 
 		// camera space looks down -Z (OpenGL convention), as the engine's matrix does
 		public Matrix4x4 worldToCameraMatrix
@@ -698,7 +634,6 @@ namespace UnityEngine
 			set => m_WorldToCamera = value;
 		}
 		public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-		public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
 
 		public Vector3 WorldToViewportPoint(Vector3 position)
 		{
@@ -730,11 +665,6 @@ namespace UnityEngine
 			var pr = pixelRect;
 			return new Vector3((position.x - pr.x) / pr.width, (position.y - pr.y) / pr.height, position.z);
 		}
-		public Vector3 ViewportToScreenPoint(Vector3 position)
-		{
-			var pr = pixelRect;
-			return new Vector3(pr.x + position.x * pr.width, pr.y + position.y * pr.height, position.z);
-		}
 		public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 		public Ray ViewportPointToRay(Vector3 position)
 		{
@@ -746,20 +676,13 @@ namespace UnityEngine
 
 		public void Render() { }
 		public void SetReplacementShader(Shader shader, string replacementTag) { }
-		public void ResetReplacementShader() { }
 	}
 
 	public static class GL
 	{
-		public const int TRIANGLES = 4;
-		public const int TRIANGLE_STRIP = 5;
 		public const int QUADS = 7;
-		public const int LINES = 1;
-		public const int LINE_STRIP = 2;
 
 		public static bool invertCulling { get; set; }
-		public static bool wireframe { get; set; }
-		public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
 
 		public static void PushMatrix() { }
 		public static void PopMatrix() { }
@@ -768,18 +691,12 @@ namespace UnityEngine
 		public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
 		public static void LoadIdentity() { }
 		public static void LoadProjectionMatrix(Matrix4x4 mat) { }
-		public static void MultMatrix(Matrix4x4 m) { }
 		public static void Begin(int mode) { }
 		public static void End() { }
 		public static void Vertex3(float x, float y, float z) { }
-		public static void Vertex(Vector3 v) { }
 		public static void TexCoord2(float x, float y) { }
-		public static void TexCoord(Vector3 v) { }
 		public static void MultiTexCoord2(int unit, float x, float y) { }
-		public static void Color(Color c) { }
 		public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
-		public static void Viewport(Rect pixelRect) { }
-		public static void Flush() { }
 		public static void IssuePluginEvent(IntPtr callback, int eventID) { }
 		public static void IssuePluginEvent(int eventID) { }
 	}

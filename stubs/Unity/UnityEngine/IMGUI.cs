@@ -46,25 +46,12 @@ namespace UnityEngine
 		public bool control { get => (modifiers & EventModifiers.Control) != 0; set => Flag(EventModifiers.Control, value); }
 		public bool alt { get => (modifiers & EventModifiers.Alt) != 0; set => Flag(EventModifiers.Alt, value); }
 		public bool command { get => (modifiers & EventModifiers.Command) != 0; set => Flag(EventModifiers.Command, value); }
-		public bool functionKey => (modifiers & EventModifiers.FunctionKey) != 0;
-		public bool capsLock => (modifiers & EventModifiers.CapsLock) != 0;
 		public bool numeric => (modifiers & EventModifiers.Numeric) != 0;
-		public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-		public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag || type == EventType.ContextClick;
-		public bool isScrollWheel => type == EventType.ScrollWheel;
 
 		void Flag(EventModifiers m, bool on) { modifiers = on ? modifiers | m : modifiers & ~m; }
 
 		public void Use() { type = EventType.Used; }
 		public EventType GetTypeForControl(int controlID) => type;
-
-		public static Event KeyboardEvent(string key)
-		{
-			var e = new Event { type = EventType.KeyDown };
-			if (Enum.TryParse(key, true, out KeyCode k)) e.keyCode = k;
-			else if (key.Length == 1) e.character = key[0];
-			return e;
-		}
 
 		// queued events, as the engine hands them out in OnGUI / PopEvent
 		public static int GetEventCount() => s_Queue.Count;
@@ -147,9 +134,6 @@ namespace UnityEngine
 		public GUIStyleState active { get; set; } = new GUIStyleState();
 		public GUIStyleState focused { get; set; } = new GUIStyleState();
 		public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-		public GUIStyleState onHover { get; set; } = new GUIStyleState();
-		public GUIStyleState onActive { get; set; } = new GUIStyleState();
-		public GUIStyleState onFocused { get; set; } = new GUIStyleState();
 		public float lineHeight => Metrics.LineHeight(EffectiveSize);
 
 		int EffectiveSize => fontSize > 0 ? fontSize : font != null ? font.fontSize : 13;
@@ -218,7 +202,6 @@ namespace UnityEngine
 		public void Draw(Rect position, GUIContent content, int controlID) { }
 		public void Draw(Rect position, GUIContent content, int controlID, bool on) { }
 		public void DrawCursor(Rect position, GUIContent content, int controlID, int character) { }
-		public void DrawWithTextSelection(Rect position, GUIContent content, int controlID, int firstSelectedCharacter, int lastSelectedCharacter) { }
 
 		public static implicit operator GUIStyle(string str) => GUI.skin.GetStyle(str);
 	}
@@ -228,8 +211,6 @@ namespace UnityEngine
 	{
 		public bool doubleClickSelectsWord { get; set; } = true;
 		public bool tripleClickSelectsLine { get; set; } = true;
-		public Color cursorColor { get; set; } = Color.white;
-		public float cursorFlashSpeed { get; set; } = -1f;
 		public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f);
 	}
 
@@ -270,13 +251,8 @@ namespace UnityEngine
 			set => s_Skin = value;
 		}
 		public static Color color { get; set; } = Color.white;
-		public static Color backgroundColor { get; set; } = Color.white;
-		public static Color contentColor { get; set; } = Color.white;
 		public static bool changed { get; set; }
-		public static bool enabled { get; set; } = true;
-		public static int depth { get; set; }
 		public static string tooltip { get; set; } = "";
-		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
 		public static void Label(Rect position, string text) { }
 		public static void Label(Rect position, GUIContent content) { }
@@ -306,15 +282,11 @@ namespace UnityEngine
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
-		public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
 
 		public static void BeginGroup(Rect position) { }
 		public static void BeginGroup(Rect position, GUIStyle style) { }
 		public static void EndGroup() { }
 		public static void FocusWindow(int windowID) { }
-		public static void FocusControl(string name) { }
-		public static void SetNextControlName(string name) { }
-		public static string GetNameOfFocusedControl() => "";
 	}
 
 	public sealed class GUILayoutOption
@@ -328,15 +300,10 @@ namespace UnityEngine
 		public static void Label(GUIContent content, params GUILayoutOption[] options) { }
 		public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
 		public static void FlexibleSpace() { }
-		public static void Space(float pixels) { }
 		public static void BeginArea(Rect screenRect) { }
 		public static void EndArea() { }
 		public static void BeginVertical(params GUILayoutOption[] options) { }
 		public static void EndVertical() { }
-		public static void BeginHorizontal(params GUILayoutOption[] options) { }
-		public static void EndHorizontal() { }
-		public static GUILayoutOption Width(float width) => new GUILayoutOption();
-		public static GUILayoutOption Height(float height) => new GUILayoutOption();
 	}
 
 	public class GUIUtility
@@ -345,8 +312,6 @@ namespace UnityEngine
 		static readonly Dictionary<KeyValuePair<Type, int>, object> s_States = new Dictionary<KeyValuePair<Type, int>, object>();
 		static string s_CopyBuffer = "";
 
-		public static int hotControl { get; set; }
-		public static int keyboardControl { get; set; }
 
 		public static string systemCopyBuffer
 		{
@@ -366,11 +331,7 @@ namespace UnityEngine
 			if (!s_States.TryGetValue(key, out var o)) s_States[key] = o = Activator.CreateInstance(t);
 			return o;
 		}
-		public static object QueryStateObject(Type t, int controlID) => s_States.TryGetValue(new KeyValuePair<Type, int>(t, controlID), out var o) ? o : null;
 
-		public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
-		public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
-		public static void ExitGUI() { }
 	}
 
 	// The engine's single-field text editor: text with a caret (cursorIndex) and a selection anchor (selectIndex).
@@ -378,15 +339,11 @@ namespace UnityEngine
 	{
 		public enum DblClickSnapping : byte { WORDS = 0, PARAGRAPHS = 1 }
 
-		public TouchScreenKeyboard keyboardOnScreen;
 		public int controlID;
 		public GUIStyle style = GUIStyle.none;
 		public bool multiline;
-		public bool hasHorizontalCursorPos;
-		public bool isPasswordField;
 		public Vector2 scrollOffset = Vector2.zero;
 		public Vector2 graphicalCursorPos;
-		public Vector2 graphicalSelectCursorPos;
 
 		string m_Text = "";
 		Rect m_Position;
@@ -410,10 +367,7 @@ namespace UnityEngine
 
 		void ClampTextIndex(ref int index) => index = Mathf.Clamp(index, 0, m_Text.Length);
 
-		public void OnFocus() { SelectAll(); }
-		public void OnLostFocus() { scrollOffset = Vector2.zero; }
 		public void SelectAll() { m_SelectIndex = 0; m_CursorIndex = m_Text.Length; }
-		public void SelectNone() { m_SelectIndex = m_CursorIndex; }
 
 		public bool DeleteSelection()
 		{
@@ -460,8 +414,6 @@ namespace UnityEngine
 		public void MoveRight() { if (hasSelection) m_CursorIndex = m_SelectIndex = Math.Max(m_CursorIndex, m_SelectIndex); else if (m_CursorIndex < m_Text.Length) m_SelectIndex = ++m_CursorIndex; }
 		public void SelectLeft() { if (m_CursorIndex > 0) m_CursorIndex--; }
 		public void SelectRight() { if (m_CursorIndex < m_Text.Length) m_CursorIndex++; }
-		public void MoveTextStart() { m_CursorIndex = m_SelectIndex = 0; }
-		public void MoveTextEnd() { m_CursorIndex = m_SelectIndex = m_Text.Length; }
 		public void MoveLineStart() { m_CursorIndex = m_SelectIndex = LineStart(m_CursorIndex); }
 		public void MoveLineEnd() { m_CursorIndex = m_SelectIndex = LineEnd(m_CursorIndex); }
 		public void MoveWordLeft() { m_CursorIndex = m_SelectIndex = WordStart(Math.Max(0, m_CursorIndex - 1)); }
@@ -506,7 +458,6 @@ namespace UnityEngine
 			m_CursorIndex = i;
 		}
 
-		public void UpdateScrollOffsetIfNeeded(Event evt) { }
 		public void DrawCursor(string newText) { }
 
 		// Caret movement, deletion and clipboard keys, as in the engine's key map; returns whether the key was handled.
@@ -529,12 +480,5 @@ namespace UnityEngine
 			}
 			return false;
 		}
-	}
-
-	public class TouchScreenKeyboard
-	{
-		public string text { get; set; } = "";
-		public bool active { get; set; }
-		public static bool isSupported => false;
 	}
 }

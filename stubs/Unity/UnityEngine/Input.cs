@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): the legacy Input class, KeyCode, Touch and related enums.
-// Input reads a state that a host may feed through StandIn.InputFeed; with no feed nothing is pressed.
+// Input answers at rest: nothing is pressed, the pointer stays at the origin, there are no touches.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -68,7 +67,6 @@ namespace UnityEngine
 	{
 		public int fingerId { get; set; }
 		public Vector2 position { get; set; }
-		public Vector2 rawPosition { get; set; }
 		public Vector2 deltaPosition { get; set; }
 		public float deltaTime { get; set; }
 		public int tapCount { get; set; }
@@ -80,7 +78,6 @@ namespace UnityEngine
 	public class Gyroscope
 	{
 		public bool enabled { get; set; }
-		public Vector3 rotationRate => Vector3.zero;
 		public Vector3 rotationRateUnbiased => Vector3.zero;
 		public Vector3 gravity => new Vector3(0f, -1f, 0f);
 		public Quaternion attitude => Quaternion.identity;
@@ -88,32 +85,11 @@ namespace UnityEngine
 
 	public static class Input
 	{
-		internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-		internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-		internal static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
-		internal static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>();
-		internal static readonly HashSet<KeyCode> pendingUp = new HashSet<KeyCode>();
-		internal static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
-		internal static Vector3 m_MousePosition;
-		internal static Vector2 m_ScrollDelta, m_PendingScroll;
-		internal static readonly List<Touch> m_Touches = new List<Touch>();
 		static readonly Gyroscope m_Gyro = new Gyroscope();
 
-		internal static void BeginFrame()
-		{
-			down.Clear();
-			up.Clear();
-			foreach (var k in pendingDown) { down.Add(k); held.Add(k); }
-			foreach (var k in pendingUp) { up.Add(k); held.Remove(k); }
-			pendingDown.Clear();
-			pendingUp.Clear();
-			m_ScrollDelta = m_PendingScroll;
-			m_PendingScroll = Vector2.zero;
-		}
-
-		public static bool GetKey(KeyCode key) => held.Contains(key);
-		public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-		public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+		public static bool GetKey(KeyCode key) => false;
+		public static bool GetKeyDown(KeyCode key) => false;
+		public static bool GetKeyUp(KeyCode key) => false;
 		public static bool GetKey(string name) => TryKey(name, out var k) && GetKey(k);
 		public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
 		public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
@@ -123,46 +99,21 @@ namespace UnityEngine
 		public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 		public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-		public static float GetAxis(string axisName)
-		{
-			switch (axisName)
-			{
-				case "Mouse ScrollWheel": return m_ScrollDelta.y;
-			}
-			return axes.TryGetValue(axisName, out var v) ? v : 0f;
-		}
+		public static float GetAxis(string axisName) => 0f;
 		public static float GetAxisRaw(string axisName) => Math.Sign(GetAxis(axisName));
-		public static bool GetButton(string buttonName) => axes.TryGetValue(buttonName, out var v) && v != 0f;
+		public static bool GetButton(string buttonName) => false;
 		public static bool GetButtonDown(string buttonName) => false;
 		public static bool GetButtonUp(string buttonName) => false;
 
-		public static bool anyKey => held.Count > 0;
-		public static bool anyKeyDown => down.Count > 0;
-		public static Vector3 mousePosition => m_MousePosition;
-		public static Vector2 mouseScrollDelta => m_ScrollDelta;
+		public static bool anyKey => false;
+		public static bool anyKeyDown => false;
+		public static Vector3 mousePosition => Vector3.zero;
+		public static Vector2 mouseScrollDelta => Vector2.zero;
 		public static bool mousePresent => true;
-		public static bool touchSupported => false;
-		public static bool multiTouchEnabled { get; set; } = true;
-		public static int touchCount => m_Touches.Count;
-		public static Touch[] touches => m_Touches.ToArray();
-		public static Touch GetTouch(int index) => m_Touches[index];
+		public static int touchCount => 0;
+		public static Touch[] touches => new Touch[0];
 		public static Gyroscope gyro => m_Gyro;
 		public static IMECompositionMode imeCompositionMode { get; set; }
 		public static string compositionString => "";
-		public static Vector2 compositionCursorPos { get; set; }
-		public static string inputString => "";
-	}
-
-	namespace StandIn
-	{
-		/// <summary>Feeds the legacy Input state for the next frame (keys and mouse buttons, pointer, scroll, axes).</summary>
-		public static class InputFeed
-		{
-			public static void Press(KeyCode key) => Input.pendingDown.Add(key);
-			public static void Release(KeyCode key) => Input.pendingUp.Add(key);
-			public static Vector3 MousePosition { get => Input.m_MousePosition; set => Input.m_MousePosition = value; }
-			public static void Scroll(Vector2 delta) => Input.m_PendingScroll += delta;
-			public static void SetAxis(string axisName, float value) => Input.axes[axisName] = value;
-		}
 	}
 }

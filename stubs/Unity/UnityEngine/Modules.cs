@@ -21,13 +21,8 @@ namespace UnityEngine
 		public float speed { get; set; } = 1f;
 
 		public void SetBool(string name, bool value) => m_Parameters[name] = value;
-		public bool GetBool(string name) => m_Parameters.TryGetValue(name, out var v) && v is bool b && b;
 		public void SetFloat(string name, float value) => m_Parameters[name] = value;
 		public float GetFloat(string name) => m_Parameters.TryGetValue(name, out var v) && v is float f ? f : 0f;
-		public void SetInteger(string name, int value) => m_Parameters[name] = value;
-		public int GetInteger(string name) => m_Parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
-		public void SetTrigger(string name) => m_Parameters[name] = true;
-		public void ResetTrigger(string name) => m_Parameters.Remove(name);
 		// no state machine runs here, so there is never a transition in progress
 		public bool IsInTransition(int layerIndex) => false;
 	}
@@ -47,7 +42,6 @@ namespace UnityEngine
 		public void Play() => isPlaying = clip != null;
 		public void Pause() => isPlaying = false;
 		public void Stop() { isPlaying = false; time = 0f; }
-		public void PlayOneShot(AudioClip clip) { }
 	}
 
 	[Serializable]
@@ -65,9 +59,6 @@ namespace UnityEngine
 
 		public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
 		public AnimationCurve() : this(new Keyframe[0]) { }
-
-		public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-		public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
 
 		// piecewise-linear between keys, clamped at the ends
 		public float Evaluate(float time)
@@ -91,7 +82,6 @@ namespace UnityEngine
 		public void Call(string methodName, params object[] args) => throw new UnityException("AndroidJavaObject: Java is only available on Android");
 		public T Call<T>(string methodName, params object[] args) => throw new UnityException("AndroidJavaObject: Java is only available on Android");
 		public T GetStatic<T>(string fieldName) => throw new UnityException("AndroidJavaObject: Java is only available on Android");
-		public T CallStatic<T>(string methodName, params object[] args) => throw new UnityException("AndroidJavaObject: Java is only available on Android");
 		public void Dispose() { }
 	}
 
@@ -138,7 +128,6 @@ namespace UnityEngine
 	public struct WebCamDevice
 	{
 		public string name { get; set; }
-		public bool isFrontFacing { get; set; }
 	}
 
 	public sealed class WebCamTexture : Texture
@@ -168,22 +157,16 @@ namespace UnityEngine.SceneManagement
 
 		public string name => "Main";
 		public string path => "Assets/Main.unity";
-		public int buildIndex => 0;
 		public bool isLoaded => true;
 		public bool IsValid() => m_Handle != 0;
-		public int rootCount => GetRootGameObjects().Length;
 		public GameObject[] GetRootGameObjects() => GameObject.s_All.FindAll(g => g.transform.parent == null).ToArray();
 		public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
 	}
 
-	public enum LoadSceneMode { Single = 0, Additive = 1 }
-
 	// One scene: everything the host builds lives in it.
 	public static class SceneManager
 	{
-		public static int sceneCount => 1;
 		public static Scene GetActiveScene() => new Scene { m_Handle = 1 };
-		public static Scene GetSceneAt(int index) => GetActiveScene();
 	}
 }
 
@@ -195,7 +178,6 @@ namespace UnityEngine.Video
 		public uint height { get; internal set; }
 		public double length { get; internal set; }
 		public ulong frameCount { get; internal set; }
-		public string originalPath { get; internal set; }
 	}
 
 	public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
@@ -208,19 +190,14 @@ namespace UnityEngine.Video
 		public delegate void ErrorEventHandler(VideoPlayer source, string message);
 
 		public event ErrorEventHandler errorReceived;
-		public event EventHandler prepareCompleted;
 		public event EventHandler started;
-		public event EventHandler loopPointReached;
 
 		public VideoClip clip { get; set; }
 		public string url { get; set; }
 		public VideoSource source { get; set; }
 		public RenderTexture targetTexture { get; set; }
 		public VideoRenderMode renderMode { get; set; }
-		public bool isLooping { get; set; }
-		public bool playOnAwake { get; set; } = true;
 		public bool isPlaying { get; private set; }
-		public bool isPrepared { get; private set; }
 		public double time { get; set; }
 		public long frame { get; set; }
 
@@ -246,8 +223,6 @@ namespace UnityEngine.XR
 		public static bool enabled { get; set; }
 		public static string loadedDeviceName { get; private set; } = "";
 		public static float eyeTextureResolutionScale { get; set; } = 1f;
-		public static string[] supportedDevices => new string[0];
-		public static bool isDeviceActive => false;
 		// no XR runtime: the requested device is not loaded, loadedDeviceName stays empty
 		public static void LoadDeviceByName(string deviceName) { }
 		public static void LoadDeviceByName(string[] prioritizedDeviceNameList) { }

@@ -90,7 +90,6 @@ namespace UnityEngine
 			if (!IsAlive(obj)) return;
 			obj.DestroyNow();
 		}
-		public static void DontDestroyOnLoad(Object target) { }
 
 		internal virtual void DestroyNow() { m_Destroyed = true; }
 
@@ -261,7 +260,6 @@ namespace UnityEngine
 		public GameObject gameObject => this;
 		public int layer { get; set; }
 		public string tag { get; set; } = "Untagged";
-		public bool isStatic { get; set; }
 		public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
 		public bool CompareTag(string tag) => this.tag == tag;
@@ -490,14 +488,12 @@ namespace UnityEngine
 				if (go.activeInHierarchy && go.name == name) return go;
 			return null;
 		}
-		public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
 		public static GameObject FindGameObjectWithTag(string tag)
 		{
 			foreach (var go in s_All)
 				if (go.activeInHierarchy && go.tag == tag) return go;
 			return null;
 		}
-		public static GameObject[] FindGameObjectsWithTag(string tag) => s_All.FindAll(go => go.activeInHierarchy && go.tag == tag).ToArray();
 
 		public static GameObject CreatePrimitive(PrimitiveType type)
 		{
@@ -655,8 +651,6 @@ namespace UnityEngine
 	{
 		internal List<Coroutine> m_Coroutines = new List<Coroutine>();
 		internal bool m_Started;
-
-		public bool useGUILayout { get; set; } = true;
 
 		public static void print(object message) => Debug.Log(message);
 

@@ -84,19 +84,11 @@ namespace UnityEngine
 		public override bool keepWaiting => !m_Predicate();
 	}
 
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> m_Predicate;
-		public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-		public override bool keepWaiting => m_Predicate();
-	}
-
 	public class AsyncOperation : YieldInstruction
 	{
 		public bool isDone { get; internal set; } = true;
 		public float progress => isDone ? 1f : 0f;
 		public int priority { get; set; }
-		public bool allowSceneActivation { get; set; } = true;
 		public event Action<AsyncOperation> completed
 		{
 			add { value?.Invoke(this); }
@@ -120,7 +112,7 @@ namespace UnityEngine
 			static readonly List<Coroutine> coroutines = new List<Coroutine>();
 			static readonly List<KeyValuePair<Object, float>> pendingDestroy = new List<KeyValuePair<Object, float>>();
 			static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
-			static readonly Dictionary<string, MethodInfo> methodCache = new Dictionary<string, MethodInfo>();
+			static readonly Dictionary<(Type, string, int), MethodInfo> methodCache = new Dictionary<(Type, string, int), MethodInfo>();
 			static readonly MainThreadContext context = new MainThreadContext();
 			static bool quitting;
 
@@ -184,7 +176,6 @@ namespace UnityEngine
 			{
 				if (SynchronizationContext.Current != context) Initialize();
 				Time.BeginFrame();
-				Input.BeginFrame();
 				foreach (var canvas in Object.FindObjectsOfType<Canvas>()) canvas.DriveRootRect();
 
 				foreach (var mb in pendingStart.ToArray())
@@ -410,7 +401,7 @@ namespace UnityEngine
 
 			internal static MethodInfo FindMethod(Type type, string name, int parameterCount)
 			{
-				var key = type.AssemblyQualifiedName + ":" + name + ":" + parameterCount;
+				var key = (type, name, parameterCount);
 				lock (methodCache)
 				{
 					if (methodCache.TryGetValue(key, out var cached)) return cached;

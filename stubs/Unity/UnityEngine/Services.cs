@@ -90,12 +90,10 @@ namespace UnityEngine
 		public static float smoothDeltaTime => m_SmoothDeltaTime;
 		public static float unscaledTime => m_UnscaledTime;
 		public static float unscaledDeltaTime => m_UnscaledDeltaTime;
-		public static float timeSinceLevelLoad => m_Time;
 		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 		public static int frameCount => m_FrameCount;
 		public static int renderedFrameCount => m_FrameCount;
 		public static float timeScale { get; set; } = 1f;
-		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float maximumDeltaTime { get; set; } = 0.33333334f;
 
 		internal static void Begin() { m_FrameStartRealtime = realtimeSinceStartup; }
@@ -165,13 +163,9 @@ namespace UnityEngine
 		public static bool isPlaying => true;
 		public static bool isFocused => true;
 		public static bool isMobilePlatform => false;
-		public static bool runInBackground { get; set; }
 		public static int targetFrameRate { get; set; } = -1;
 		public static string productName => "Viewer";
 		public static string companyName => "DefaultCompany";
-		public static string version => "1.0";
-		public static string unityVersion => "2019.4.0f1";
-		public static string identifier => "com." + companyName + "." + productName;
 		public static SystemLanguage systemLanguage
 		{
 			get
@@ -231,7 +225,6 @@ namespace UnityEngine
 			return true;
 		}
 		internal static void CallQuitting() => quitting?.Invoke();
-		internal static void CallFocusChanged(bool focus) => focusChanged?.Invoke(focus);
 	}
 
 	public enum FullScreenMode
@@ -261,8 +254,6 @@ namespace UnityEngine
 		public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
 		public static Resolution currentResolution => new Resolution { width = m_Width, height = m_Height, refreshRate = 60 };
 		public static Resolution[] resolutions => new[] { currentResolution };
-		public static Rect safeArea => new Rect(0f, 0f, m_Width, m_Height);
-		public static int sleepTimeout { get; set; }
 
 		public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
 		public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
@@ -331,7 +322,6 @@ namespace UnityEngine
 		public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
 		public static bool HasKey(string key) => Values.ContainsKey(key);
 		public static void DeleteKey(string key) => Values.Remove(key);
-		public static void DeleteAll() => Values.Clear();
 
 		public static void Save()
 		{
@@ -364,7 +354,6 @@ namespace UnityEngine
 		}
 		public static T[] LoadAll<T>(string path) where T : Object => new T[0];
 		public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { asset = Load(path, typeof(T)) };
-		public static void UnloadAsset(Object assetToUnload) { }
 		public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
 	}
 
@@ -397,7 +386,6 @@ namespace UnityEngine
 		public static int processorCount => Environment.ProcessorCount;
 		public static string operatingSystem => Environment.OSVersion.ToString();
 		public static string deviceModel => Environment.MachineName;
-		public static string deviceName => Environment.MachineName;
 		public static string deviceUniqueIdentifier
 		{
 			get
@@ -436,8 +424,6 @@ namespace UnityEngine
 		static int level = 3;
 		public static int antiAliasing { get; set; }
 		public static float shadowDistance { get; set; } = 150f;
-		public static int vSyncCount { get; set; } = 1;
-		public static string[] names => new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
 		public static int GetQualityLevel() => level;
 		public static void SetQualityLevel(int index) { level = index; }
 		public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = index; }
@@ -483,7 +469,6 @@ namespace UnityEngine
 			obj == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(obj, prettyPrint ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None, settings);
 		public static T FromJson<T>(string json) => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json, settings);
 		public static object FromJson(string json, Type type) => Newtonsoft.Json.JsonConvert.DeserializeObject(json, type, settings);
-		public static void FromJsonOverwrite(string json, object objectToOverwrite) => Newtonsoft.Json.JsonConvert.PopulateObject(json, objectToOverwrite, settings);
 	}
 
 	public struct LayerMask
@@ -503,25 +488,11 @@ namespace UnityEngine
 				if (layerNames[i].Length > 0 && layerNames[i] == layerName) return i;
 			return -1;
 		}
-		public static int GetMask(params string[] layerNames)
-		{
-			int mask = 0;
-			foreach (var n in layerNames)
-			{
-				int l = NameToLayer(n);
-				if (l >= 0) mask |= 1 << l;
-			}
-			return mask;
-		}
 	}
 
 	public class Display
 	{
 		public static Display[] displays => new[] { main };
 		public static Display main { get; } = new Display();
-		public int renderingWidth => Screen.width;
-		public int renderingHeight => Screen.height;
-		public int systemWidth => Screen.width;
-		public int systemHeight => Screen.height;
 	}
 }

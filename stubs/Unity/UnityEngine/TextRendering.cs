@@ -36,14 +36,7 @@ namespace UnityEngine
 		public Material material { get; set; }
 		public string[] fontNames { get; set; } = new string[0];
 
-		public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-		public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size, fontNames = fontnames };
-		public static string[] GetOSInstalledFontNames() => new string[0];
-
 		public bool HasCharacter(char c) => true;
-		public void RequestCharactersInTexture(string characters) { }
-		public void RequestCharactersInTexture(string characters, int size) { }
-		public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
 		public bool GetCharacterInfo(char ch, out CharacterInfo info) => GetCharacterInfo(ch, out info, 0, FontStyle.Normal);
 		public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) => GetCharacterInfo(ch, out info, size, FontStyle.Normal);
 		public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style)
@@ -110,9 +103,7 @@ namespace UnityEngine
 		public Vector4 tangent;
 		public Color32 color;
 		public Vector2 uv0;
-		public Vector2 uv1;
 		public Vector2 uv2;
-		public Vector2 uv3;
 
 		public static UIVertex simpleVert = new UIVertex { position = Vector3.zero, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f), color = new Color32(255, 255, 255, 255) };
 	}

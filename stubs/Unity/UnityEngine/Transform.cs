@@ -75,9 +75,6 @@ namespace UnityEngine
 		public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 		public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
-		public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-		public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-
 		public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
 		public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 		public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
@@ -86,7 +83,6 @@ namespace UnityEngine
 		public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
 		public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 		public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-		public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
 		public void Translate(Vector3 translation) => Translate(translation, Space.Self);
 		public void Translate(Vector3 translation, Space relativeTo)
@@ -110,12 +106,6 @@ namespace UnityEngine
 		{
 			if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
 			else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-		}
-		public void RotateAround(Vector3 point, Vector3 axis, float angle)
-		{
-			var q = Quaternion.AngleAxis(angle, axis);
-			position = point + q * (position - point);
-			rotation = q * rotation;
 		}
 
 		public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
@@ -179,7 +169,7 @@ namespace UnityEngine
 			}
 		}
 
-		static void SendTo(Transform t, string message)
+		internal static void SendTo(Transform t, string message)
 		{
 			foreach (var c in t.m_GameObject.m_Components.ToArray())
 				if (c is MonoBehaviour mb && mb.isActiveAndEnabled) StandIn.Player.InvokeMessage(mb, message, null);
@@ -219,17 +209,6 @@ namespace UnityEngine
 			return t;
 		}
 		public Transform FindChild(string n) => Find(n);
-
-		public bool IsChildOf(Transform parent)
-		{
-			for (var t = this; t != null; t = t.m_Parent)
-				if (ReferenceEquals(t, parent)) return true;
-			return false;
-		}
-		public void DetachChildren()
-		{
-			foreach (var c in m_Children.ToArray()) c.SetParent(null, true);
-		}
 
 		public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
@@ -394,14 +373,11 @@ namespace UnityEngine
 			for (int i = 0; i < 4; i++) fourCornersArray[i] = m.MultiplyPoint3x4(fourCornersArray[i]);
 		}
 
-		public void ForceUpdateRectTransforms() { }
-
 		void Changed()
 		{
 			hasChanged = true;
 			if (m_GameObject == null) return;
-			foreach (var c in m_GameObject.m_Components.ToArray())
-				if (c is MonoBehaviour mb && mb.isActiveAndEnabled) StandIn.Player.InvokeMessage(mb, "OnRectTransformDimensionsChange", null);
+			SendTo(this, "OnRectTransformDimensionsChange");
 		}
 
 		internal void CopyRectTo(RectTransform dst)

@@ -26,13 +26,9 @@ namespace UnityEngine
 		public Camera worldCamera { get; set; }
 		public bool pixelPerfect { get; set; }
 		public bool overridePixelPerfect { get; set; }
-		public bool overrideSorting { get; set; }
 		public int sortingOrder { get; set; }
 		public int sortingLayerID { get; set; }
-		public string sortingLayerName { get; set; } = "Default";
-		public float planeDistance { get; set; } = 100f;
 		public float scaleFactor { get; set; } = 1f;
-		public float referencePixelsPerUnit { get; set; } = 100f;
 		public int renderOrder
 		{
 			get
@@ -105,10 +101,6 @@ namespace UnityEngine
 		Texture m_Texture;
 
 		public bool cull { get; set; }
-		public bool hasMoved => false;
-		public int absoluteDepth => -1;
-		public int materialCount { get; set; }
-		public bool cullTransparentMesh { get; set; }
 
 		public void SetColor(Color color) => m_Color = color;
 		public Color GetColor() => m_Color;
@@ -120,8 +112,6 @@ namespace UnityEngine
 		public void SetTexture(Texture texture) => m_Texture = texture;
 		public void SetMesh(Mesh mesh) { }
 		public void Clear() { }
-		public void EnableRectClipping(Rect rect) { }
-		public void DisableRectClipping() { }
 	}
 
 	public sealed class RectTransformUtility
@@ -187,8 +177,5 @@ namespace UnityEngine
 			b.Encapsulate(vMax);
 			return b;
 		}
-
-		public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
-		public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform.rect;
 	}
 }
