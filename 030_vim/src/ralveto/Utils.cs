@@ -703,6 +703,12 @@ namespace ralveto
                 /// HTTP connections to the storage; the S3 client takes half of them.
                 /// </summary>
                 public int ConnectionLimit { get; set; } = 8;
+
+                /// <summary>
+                /// ReCap import (ImportOBJ): 0 stores one placeholder chunk of a point cloud, any
+                /// other value one per 64,000 points.
+                /// </summary>
+                public int loadRecapToVimexp { get; set; }
             }
 
             public static Settings SettingsInstance { get; } = new Settings();
