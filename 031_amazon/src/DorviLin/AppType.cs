@@ -35,5 +35,7 @@ namespace DorviLin
         ProEngineer = 26,
         Twinmotion = 27,
         Unreal = 28,
+        SP = 29,
+        NavisworksCompat = 30,
     }
 }
