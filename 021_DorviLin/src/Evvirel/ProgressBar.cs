@@ -134,8 +134,8 @@ namespace Evvirel
                     {
                         var fullLog = Log.FullLog();
                         var deviceId = ralveto.Utils.GlobalConfig.DeviceId;
-                        ExceptionSubmit.Send($"{cadNameForBugReport}: Export failed", fullLog, addInfo: "",
-                            productId: "", deviceId, false);
+                        ExceptionSubmit.Send($"{cadNameForBugReport}: Export failed", fullLog, "",
+                            "", deviceId, false);
                     }
                     catch { }
                 });
@@ -157,6 +157,28 @@ namespace Evvirel
             this.progressOwner.ExitApp(res.IsOk);
         }
 
+
+        /// <summary>
+        /// The host's current progress in percent, 0 to 100.
+        /// </summary>
+        public double Percentage()
+        {
+            return Current * 100.0;
+        }
+
+        /// <summary>
+        /// Stops after a cancel without answering: the bar counts as cancelled and the cancel
+        /// listener is detached, as End does.
+        /// </summary>
+        public void Stop()
+        {
+            isCanceled = true;
+            if (listener != null)
+            {
+                progressa.RemCancelRequestListener(listener);
+                listener = null;
+            }
+        }
 
         public virtual string GetInfo()
         {
