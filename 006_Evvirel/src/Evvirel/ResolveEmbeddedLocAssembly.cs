@@ -9,13 +9,16 @@ using System.Linq;
 namespace Evvirel
 {
     /// <summary>
-    /// Loads Loc5Resources satellite assemblies from resources embedded in this assembly, under the
-    /// namespace prefix given at registration.
+    /// Loads Loc5Resources satellite assemblies from resources embedded in the assembly that
+    /// registers the handler, under the namespace prefix given at registration.
     /// </summary>
     public static class ResolveEmbeddedLocAssembly
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static ResolveEventHandler GetEventHandler(string namespaceName)
         {
+            // The resources are embedded in the plug-in that registers the handler.
+            Assembly executingAssembly = Assembly.GetCallingAssembly();
             ResolveEventHandler handler = (sender, args) =>
             {
                 string locResourcesName = new AssemblyName(args.Name).Name;
@@ -25,7 +28,6 @@ namespace Evvirel
                 if (!locResourcesName.StartsWith("Loc5Resources"))
                     return null;
 
-                Assembly executingAssembly = Assembly.GetExecutingAssembly();
                 CultureInfo culture = new AssemblyName(args.Name).CultureInfo;
                 string[] manifestResourceNames = executingAssembly.GetManifestResourceNames();
                 string cultureName = culture.Name;

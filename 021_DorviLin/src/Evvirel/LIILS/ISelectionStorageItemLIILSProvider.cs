@@ -1,4 +1,4 @@
-using vim.SearchProto;
+using static vim.SearchProto;
 
 namespace Evvirel.LIILS {
     /// <summary>
