@@ -31,7 +31,7 @@ namespace MellaLor
             System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 
-            HostApp.set(HostApp.Runtime.Native, HostApp.Id.ObjImporter);
+            HostApp.set(HostApp.Runtime.Native, HostApp.Id.ImportOBJ);
             ralveto.Utils.LogHelper.InitializeLog("obj", null, null, System.Windows.Forms.Application.ExecutablePath, null);
             SLog.Write("OBJ plugin revizion: {0}", typeof(ralveto.Utils).Assembly.GetName().Version);
 

@@ -41,14 +41,14 @@ namespace MellaLor
                 vimexp.Vector3d vCenter = new vimexp.Vector3d(vmin[0], vmin[1], vmin[2]);
 
                 string category = LocResources.Resources.PointCloudCategory;
-                ElementInfo ei = new ElementInfo(ElementInfo.Flags.IsSlice);
-                scene.StartPointCloud("Scan", ref ei.entityId);
+                ElementInfo ei = new ElementInfo(ElementInfo.Flags.Elems);
+                scene.StartPointCloud("Scan", out ei.entityId);
 
                 NodeData shapenode = new NodeData();
                 shapenode.transform = Transform_d.CreateTranslation(vCenter.x, vCenter.y, vCenter.z);
                 int index = 0;
 
-                Mesh packagemesh = ImportRCP.createPointMesh(path, index, MeshDesc.PointCloudSource.LAS);
+                Mesh packagemesh = ImportRCP.createPointMesh(path, index, MeshDesc.PointCloudSource.Las);
                 scene.StoreMesh(packagemesh, matLinker, ref shapenode);
                 index++;
                 

@@ -7,6 +7,7 @@ using vimexp;
 using System.Linq;
 using ralveto;
 using Poly2Tri;
+using Matrix3x3d = ralveto.Matrix3x3d;
 
 namespace MellaLor
 {
@@ -36,7 +37,7 @@ namespace MellaLor
 
         public Materilal() 
         {
-            data.diffuse_color = new vimexp.Vector3() { x = 1f, y = 1f, z = 1f };
+            data.diffuse_color = new vim.Vector3() { x = 1f, y = 1f, z = 1f };
             data.name = "default";
         }
 
@@ -64,9 +65,9 @@ namespace MellaLor
                 float.TryParse(words[3], System.Globalization.NumberStyles.Currency, System.Globalization.CultureInfo.InvariantCulture, out _z);
 
                 if (isDiffuse)
-                    this.data.diffuse_color = new vimexp.Vector3() { x = _x, y = _y, z = _z };
+                    this.data.diffuse_color = new vim.Vector3() { x = _x, y = _y, z = _z };
                 else
-                    this.data.specular_color = new vimexp.Vector3() { x = _x, y = _y, z = _z };
+                    this.data.specular_color = new vim.Vector3() { x = _x, y = _y, z = _z };
             }
             catch (Exception e)
             {
@@ -89,14 +90,14 @@ namespace MellaLor
                 {
                     if (isDiffuseMap)
                     {
-                        data.diffuse_color = new vimexp.Vector3() { x = 1f, y = 1f, z = 1f };
+                        data.diffuse_color = new vim.Vector3() { x = 1f, y = 1f, z = 1f };
                         data.diffuse_map_id = texture.Id;
                     }
                     else
                     {
                         data.bump_map_id = texture.Id;
                     }
-                    data.scale = new vimexp.Vector2() { x = 1f, y = 1f };
+                    data.scale = new vim.Vector2() { x = 1f, y = 1f };
                     scene.Add(texture);
                 }
                 if (isAlpha)
@@ -117,7 +118,7 @@ namespace MellaLor
 
         static List<vimexp.Vector3d> cache_Positions = new List<vimexp.Vector3d>();
         static List<vimexp.Vector3d> cache_Normals   = new List<vimexp.Vector3d>();
-        static List<vimexp.Vector2>  cache_UVS       = new List<vimexp.Vector2>();
+        static List<vim.Vector2>  cache_UVS       = new List<vim.Vector2>();
         double _x;
         double _y;
         double _z;
@@ -130,7 +131,7 @@ namespace MellaLor
             {
                 cache_Positions = new List<vimexp.Vector3d>();
                 cache_Normals = new List<vimexp.Vector3d>();
-                cache_UVS = new List<vimexp.Vector2>();
+                cache_UVS = new List<vim.Vector2>();
             }
         }
 
@@ -168,7 +169,7 @@ namespace MellaLor
             {
                 double.TryParse(words[1], System.Globalization.NumberStyles.Currency, System.Globalization.CultureInfo.InvariantCulture, out _x);
                 double.TryParse(words[2], System.Globalization.NumberStyles.Currency, System.Globalization.CultureInfo.InvariantCulture, out _y);
-                cache_UVS.Add(new vimexp.Vector2() { x =(float) _x, y = (float)_y });                
+                cache_UVS.Add(new vim.Vector2() { x =(float) _x, y = (float)_y });                
             }
             catch (Exception e)
             {
@@ -481,7 +482,7 @@ namespace MellaLor
             {
                 isCorrect = true;
 
-                if (data.topology != MeshDesc.TopologyType.TriangleList)
+                if (data.topology != MeshDesc.TopologyType.Triangles)
                 {
                     if (current_surface != null)
                     {

@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using vim;
 using vimexp;
+using SurfaceDef = vimexp.SurfaceDef;
 
 namespace MellaLor
 {
@@ -27,7 +28,7 @@ namespace MellaLor
         internal static Mesh createPointMesh(string file_path, int part_index, MeshDesc.PointCloudSource src)
         {
             Mesh packagemesh = new Mesh(true);
-            packagemesh.data.topology = MeshDesc.TopologyType.TriangleList;
+            packagemesh.data.topology = MeshDesc.TopologyType.Triangles;
             SurfaceDef surfacedef = new SurfaceDef();
             surfacedef.first_face = packagemesh.Indexes.Count / 3;
             packagemesh.Indexes.Add(0);
@@ -64,8 +65,8 @@ namespace MellaLor
                 vimexp.Vector3d vCenter = new vimexp.Vector3d(vmin[0], vmin[1], vmin[2]);
 
                 string category = LocResources.Resources.PointCloudCategory;
-                ElementInfo ei = new ElementInfo(ElementInfo.Flags.IsSlice);
-                scene.StartPointCloud("Scan", ref ei.entityId);
+                ElementInfo ei = new ElementInfo(ElementInfo.Flags.Elems);
+                scene.StartPointCloud("Scan", out ei.entityId);
 
                 NodeData shapenode = new NodeData();
                 shapenode.transform = Transform_d.CreateTranslation(vCenter.x, vCenter.y, vCenter.z);
@@ -73,7 +74,7 @@ namespace MellaLor
                 
                 while (chunk < points_count[0])
                 {
-                    Mesh packagemesh = createPointMesh(path, index, MeshDesc.PointCloudSource.RCP);
+                    Mesh packagemesh = createPointMesh(path, index, MeshDesc.PointCloudSource.Recap);
                     scene.StoreMesh(packagemesh, matLinker, ref shapenode);
                     if (ralveto.Utils.GlobalConfig.SettingsInstance.loadRecapToVimexp == 0)
                         break;

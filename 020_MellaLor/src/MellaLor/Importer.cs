@@ -202,11 +202,11 @@ namespace MellaLor
 
             (ServiceClient.Singleton.appMaster as AppMaster).PostAsBroadcast(new SMarkerApi()
             {
-                code = SMarkerApi.Code.SCENE_OPEN,
+                code = SMarkerApi.Code.OnDocumentOpened,
 
                 file_name = f,
 
-                result = (int)DialogResult.none,
+                result = (int)System.Windows.Forms.DialogResult.None,
             });
         }
     }

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vimexp;
 
@@ -109,8 +109,8 @@ namespace MellaLor
                                     {
                                         objName = words[1];
                                     }
-                                    curElemInfo = new ElementInfo(ElementInfo.Flags.Geometry);
-                                    base.StartNode(objName, "ObjExport", new int?(0), ref curElemInfo.entityId);
+                                    curElemInfo = new ElementInfo(ElementInfo.Flags.Elems);
+                                    base.StartNode(objName, "ObjExport", new int?(0), out curElemInfo.entityId);
                                 }
                                 else if (a == "v")
                                 {
@@ -180,8 +180,8 @@ namespace MellaLor
                                     // after objName. The name then resets to "Object".
                                     if (curElemInfo == null)
                                     {
-                                        curElemInfo = new ElementInfo(ElementInfo.Flags.Geometry);
-                                        base.StartNode(objName, "ObjExport", new int?(0), ref curElemInfo.entityId);
+                                        curElemInfo = new ElementInfo(ElementInfo.Flags.Elems);
+                                        base.StartNode(objName, "ObjExport", new int?(0), out curElemInfo.entityId);
                                         objName = "Object";
                                     }
 
@@ -211,9 +211,9 @@ namespace MellaLor
                         {
                             if (curElemInfo == null)
                             {
-                                curElemInfo = new ElementInfo(ElementInfo.Flags.Geometry);
+                                curElemInfo = new ElementInfo(ElementInfo.Flags.Elems);
 
-                                StartNode(objName, "ObjExport", 0, ref curElemInfo.entityId);
+                                StartNode(objName, "ObjExport", 0, out curElemInfo.entityId);
                             }
 
                             DoneNode(curElemInfo, objNodeData);

@@ -5,14 +5,8 @@ using MellaLor;
 using System.Windows;
 using MellaLor.Properties;
 using ralveto;
-using vi.Proto;
-using vimexp.importer;
 using DorviLin;
-using vim.Search;
-using vim.SearchProto;
-using vimexp.Search;
-using vimexp.ABEntityC2;
-using vib.Utils;
+using static vim.SearchProto;
 
 namespace MellaLor
 {
@@ -24,9 +18,9 @@ namespace MellaLor
     {
         public SceneDesc(int _units)
         {
-            data.cam_pos = new vimexp.Vector3() { x = 0, y = 0, z = 0 };
-            data.cam_up = new vimexp.Vector3() { x = 0, y = 1, z = 0 };
-            data.cam_dir = new vimexp.Vector3() { x = 0, y = 0, z = 1 };
+            data.cam_pos = new vim.Vector3() { x = 0, y = 0, z = 0 };
+            data.cam_up = new vim.Vector3() { x = 0, y = 1, z = 0 };
+            data.cam_dir = new vim.Vector3() { x = 0, y = 0, z = 1 };
             data.units = (vimexp.Units)_units;
         }
     }
