@@ -45,7 +45,7 @@ namespace Import12d
             Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 
-            vim.HostApp.set(vim.HostApp.Runtime.PRMan, vim.HostApp.Id.Import12d);
+            vim.HostApp.set(vim.HostApp.Runtime.Native, vim.HostApp.Id.Import12d);
 
             LogHelper.InitializeLog("Import 12d", null, null, System.Windows.Forms.Application.ExecutablePath);
 
@@ -53,7 +53,7 @@ namespace Import12d
 
             ServiceClient.Singleton.Init(new AppMaster());
 
-            ServiceClient.Singleton.Begin();
+            ServiceClient.Singleton.Begin(30);
             // Waiting for the host connection is queued on the dispatcher so OnStartup returns
             // first. With no connection the helper exits with -1.
             Dispatcher.BeginInvoke(DispatcherPriority.Normal, new System.Action(() =>

@@ -48,7 +48,7 @@ namespace Import12d
                     node_type = HierarchyNodeType.Object;
                     break;
                 case XML12d_ElementType.Geometry:
-                    node_type = HierarchyNodeType.ModelPart;
+                    node_type = HierarchyNodeType.Geometry;
                     break;
             }
 

@@ -101,9 +101,9 @@ namespace Import12d
 					   exportContext.CadModelName,
 					   CurrentScenePart?.Node,
 					   Transform_d.CreateIdentity(),
-					   localName: exportContext.CadModelName,
-					   mergeData: null,
-					   nodeExported: (nodeId) =>
+					   displayName: exportContext.CadModelName,
+					   modelTag: null,
+					   fillProps: (nodeId) =>
 					   {
 						   nodesEntities.ExportProjectAttributes(nodeId, m_xDoc, file_path);
 					   }),
@@ -135,7 +135,7 @@ namespace Import12d
 		public ResultInfo Close()
 		{
 			bool cancel = exportProgress.isCanceled;
-			using (new ralveto.Utils.LogStopwatch(cancel ? "Project.Cleanup" : "Project.Close", send: true))
+			using (new ralveto.Utils.LogStopwatch(cancel ? "Project.Cleanup" : "Project.Close"))
 			{
 				var result = new ResultInfo(Result.NullObject, null);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using vb.vim;
 using System.Xml;
 using System.Linq;
 using ralveto.db;
@@ -179,7 +178,7 @@ namespace Import12d
                     // attribute. Only display names are given.
                     AttribBase attrib_base = storage.TempAttrib;
                     attrib_base.category_display_name = groups.PathGenerate();
-                    attrib_base.value_type = (int)ValueType.Double;
+                    attrib_base.value_type = (int)AttribBase.ValueType.Double;
                     attrib_base.category_name = null;
                     attrib_base.name = null;
                     attrib_base.display_name = attrib.FirstChild.InnerText;

@@ -5,9 +5,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Threading;
 using vim;
-using vim.core;
 using vimexp;
-using vimexp.Ifc2x3;
 
 namespace Import12d
 {
@@ -148,7 +146,7 @@ namespace Import12d
 
             ((DorviLin.AppMaster)DorviLin.ServiceClient.Singleton.appMaster).PostAsBroadcast(new SMarkerApi
             {
-                code = SMarkerApi.Code.ImporterProgress,
+                code = SMarkerApi.Code.OnDocumentOpened,
                 file_name = imported_file_path,
                 result = 0
             });

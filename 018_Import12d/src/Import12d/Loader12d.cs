@@ -2,7 +2,6 @@ using amazon.lib;
 using System;
 using ralveto;
 using vim;
-using vim.core;
 using System.IO;
 using static ralveto.Utils;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Xml;
-using static vim.Vimexp2;
+using vim.Vimexp2;
 
 namespace Import12d
 {
@@ -14,7 +14,7 @@ namespace Import12d
 		/// </summary>
 		public Material()
 		{
-			data.diffuse_color = new vimexp.Vector3() { x = 0.9f, y = 0.9f, z = 0.9f };
+			data.diffuse_color = new vim.Vector3() { x = 0.9f, y = 0.9f, z = 0.9f };
 			CalculateId();
 		}
 
@@ -26,7 +26,7 @@ namespace Import12d
 		public Material(XmlNode node)
         {
             //It is a reasonable white
-            data.diffuse_color = new vimexp.Vector3() { x = 0.8f, y = 0.8f, z = 0.8f };
+            data.diffuse_color = new vim.Vector3() { x = 0.8f, y = 0.8f, z = 0.8f };
             foreach (XmlNode sub in node)
             {
                 int color_id = 0;
@@ -38,7 +38,7 @@ namespace Import12d
                     // Each entry is three bytes (red, green, blue) starting at number * 3, so
                     // acad10 reads bytes 30, 31 and 32. Bytes scale to 0..1: 255 gives 1.0 and 128
                     // gives about 0.502.
-                    data.diffuse_color = new vimexp.Vector3() { x = m_colors[color_id * 3] / 255.0f, y = m_colors[color_id * 3 + 1] / 255.0f, z = m_colors[color_id * 3 + 2] / 255.0f };
+                    data.diffuse_color = new vim.Vector3() { x = m_colors[color_id * 3] / 255.0f, y = m_colors[color_id * 3 + 1] / 255.0f, z = m_colors[color_id * 3 + 2] / 255.0f };
                     // Only the first matching colour is used.
                     break;
                 }

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Xml;
 using vim;
 using vimexp;
+using SurfaceDef = vimexp.SurfaceDef;
 
 namespace Import12d
 {
@@ -167,8 +168,8 @@ namespace Import12d
                 // Each pair of neighbouring points is one segment, so n points give n-1 segments.
                 for (int i = 1; i < data2d_node.ChildNodes.Count; ++i)
                 {
-                    vim.Vector3d start = ParesePoint2d(data2d_node.ChildNodes[i - 1],z);
-                    vim.Vector3d end = ParesePoint2d(data2d_node.ChildNodes[i],z);
+                    vimexp.Vector3d start = ParesePoint2d(data2d_node.ChildNodes[i - 1],z);
+                    vimexp.Vector3d end = ParesePoint2d(data2d_node.ChildNodes[i],z);
 
                     if (AddLine(start, end, weight))
                     {
@@ -183,8 +184,8 @@ namespace Import12d
                 // points gives n segments.
                 if (isClosed)
                 {
-                    vim.Vector3d start = ParesePoint2d(data2d_node.FirstChild,z);
-                    vim.Vector3d end = ParesePoint2d(data2d_node.LastChild,z);
+                    vimexp.Vector3d start = ParesePoint2d(data2d_node.FirstChild,z);
+                    vimexp.Vector3d end = ParesePoint2d(data2d_node.LastChild,z);
                     if (AddLine(start, end, weight))
                     {
                         for (int j = 0; j < 18; ++j)
@@ -195,7 +196,7 @@ namespace Import12d
             {
                 // A lone point is drawn as a marker four times the line weight; the default weight
                 // 0.1 gives 0.4.
-                vim.Vector3d p = ParesePoint2d(data2d_node.FirstChild,z);
+                vimexp.Vector3d p = ParesePoint2d(data2d_node.FirstChild,z);
                 AddBigPoint(p, weight * 4);
             }
             CloseSurface(surface, mat);
@@ -213,8 +214,8 @@ namespace Import12d
             {
                 for (int i = 1; i < data3d_node.ChildNodes.Count; ++i)
                 {
-                    vim.Vector3d start = ParesePoint(data3d_node.ChildNodes[i - 1]);
-                    vim.Vector3d end = ParesePoint(data3d_node.ChildNodes[i]);
+                    vimexp.Vector3d start = ParesePoint(data3d_node.ChildNodes[i - 1]);
+                    vimexp.Vector3d end = ParesePoint(data3d_node.ChildNodes[i]);
 
                     if (AddLine(start, end, weight))
                     {
@@ -225,8 +226,8 @@ namespace Import12d
 
                 if (isClosed)
                 {
-                    vim.Vector3d start = ParesePoint(data3d_node.FirstChild);
-                    vim.Vector3d end = ParesePoint(data3d_node.LastChild);
+                    vimexp.Vector3d start = ParesePoint(data3d_node.FirstChild);
+                    vimexp.Vector3d end = ParesePoint(data3d_node.LastChild);
                     if (AddLine(start, end, weight))
                     {
                         for (int j = 0; j < 18; ++j)
@@ -235,7 +236,7 @@ namespace Import12d
                 }
             } else
             {
-                vim.Vector3d p = ParesePoint(data3d_node.FirstChild);
+                vimexp.Vector3d p = ParesePoint(data3d_node.FirstChild);
                 AddBigPoint(p, weight * 4);
             }
             CloseSurface(surface, mat);
@@ -283,7 +284,7 @@ namespace Import12d
         /// else gives the default vector. The first field alone decides hex or decimal for all
         /// three, and a "null" field becomes 0.
         /// </summary>
-        vim.Vector3d ParesePoint(System.Xml.XmlNode point_node)
+        vimexp.Vector3d ParesePoint(System.Xml.XmlNode point_node)
         {
             string[] coord = point_node.InnerText.Split(' ');  
             if (point_node.Name == "v" || point_node.Name == "p")
@@ -292,21 +293,21 @@ namespace Import12d
                 {
                     if (coord[0].ToLower().Contains('x'))
                     {
-                        return new vim.Vector3d() { x = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[0])), y = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[1])), z = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[2])) };
+                        return new vimexp.Vector3d() { x = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[0])), y = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[1])), z = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[2])) };
                     }
                     else
                     {
-                        return new vim.Vector3d() { x = coord[0] == "null" ? 0 : Convert.ToDouble(coord[0]), y = coord[1] == "null" ? 0 : Convert.ToDouble(coord[1]), z = coord[2] == "null" ? 0 : Convert.ToDouble(coord[2]) };
+                        return new vimexp.Vector3d() { x = coord[0] == "null" ? 0 : Convert.ToDouble(coord[0]), y = coord[1] == "null" ? 0 : Convert.ToDouble(coord[1]), z = coord[2] == "null" ? 0 : Convert.ToDouble(coord[2]) };
                     }
                 }
             }
-            return new vim.Vector3d();
+            return new vimexp.Vector3d();
         }
 
         /// <summary>
         /// Same rules as ParesePoint but with exactly two fields; z comes from the caller.
         /// </summary>
-        vim.Vector3d ParesePoint2d(System.Xml.XmlNode point_node, double z)
+        vimexp.Vector3d ParesePoint2d(System.Xml.XmlNode point_node, double z)
         {
             string[] coord = point_node.InnerText.Split(' ');  
             if (point_node.Name == "v" || point_node.Name == "p")
@@ -315,22 +316,22 @@ namespace Import12d
                 {
                     if (coord[0].ToLower().Contains('x'))
                     {
-                        return new vim.Vector3d() { x = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[0])), y = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[1])), z = z };
+                        return new vimexp.Vector3d() { x = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[0])), y = HexStringtoDouble(Marshal.StringToHGlobalAnsi(coord[1])), z = z };
                     }
                     else
                     {
-                        return new vim.Vector3d() { x = coord[0] == "null" ? 0 : Convert.ToDouble(coord[0]), y = coord[1] == "null" ? 0 : Convert.ToDouble(coord[1]), z = z };
+                        return new vimexp.Vector3d() { x = coord[0] == "null" ? 0 : Convert.ToDouble(coord[0]), y = coord[1] == "null" ? 0 : Convert.ToDouble(coord[1]), z = z };
                     }
                 }
             }
-            return new vim.Vector3d();
+            return new vimexp.Vector3d();
         }
 
         void ParseVertices(System.Xml.XmlNode vertNode)
         {
             foreach (XmlNode child_node in vertNode)
             {
-                vim.Vector3d point = ParesePoint(child_node);
+                vimexp.Vector3d point = ParesePoint(child_node);
                 AddPoint(point.x, point.y, point.z, true);    
             }
         }
@@ -380,7 +381,7 @@ namespace Import12d
         /// </summary>
         public Int32 StoreMaterials()
         {
-            Vimexp2.vMaterialLinker links = new Vimexp2.vMaterialLinker();
+            vim.Vimexp2.vMaterialLinker links = new vim.Vimexp2.vMaterialLinker();
             foreach (Material m in _skinMaterials)
             {
                 Export.GetScene().Add(m);

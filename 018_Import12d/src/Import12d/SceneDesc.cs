@@ -7,7 +7,7 @@ namespace Import12d
 	/// <summary>
 	/// Camera defaults: at the origin, looking along +z with +y up.
 	/// </summary>
-	class SceneDesc : Vimexp2.SceneDescriptor
+	class SceneDesc : vim.Vimexp2.SceneDescriptor
 	{
 		private double toMeters = 3.280839895013123 ;
 		public static double scale = 1.0;
@@ -28,7 +28,7 @@ namespace Import12d
                 {
                     if (child_node.Name == "metric" )
                     {
-                        data.units = Units.Metres;
+                        data.units = vimexp.Units.METERS;
                         scale = 1.0 /this.toMeters;
                         break;
                     }
