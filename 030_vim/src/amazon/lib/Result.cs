@@ -19,7 +19,7 @@ namespace amazon.lib
         NotModified = 9,
         Success = 10,
         success = 11,
-        Succeeded = 12,
+        Succeeded = Ok,
         SUCCESS = 13,
         SUCCEEDED = 14,
         Status_Ok = 15,
