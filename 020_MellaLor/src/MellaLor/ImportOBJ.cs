@@ -482,7 +482,7 @@ namespace MellaLor
             {
                 isCorrect = true;
 
-                if (data.topology != MeshDesc.TopologyType.Triangles)
+                if (data.topology != MeshDesc.TopologyType.Points)
                 {
                     if (current_surface != null)
                     {

@@ -28,7 +28,7 @@ namespace MellaLor
         internal static Mesh createPointMesh(string file_path, int part_index, MeshDesc.PointCloudSource src)
         {
             Mesh packagemesh = new Mesh(true);
-            packagemesh.data.topology = MeshDesc.TopologyType.Triangles;
+            packagemesh.data.topology = MeshDesc.TopologyType.Points;
             SurfaceDef surfacedef = new SurfaceDef();
             surfacedef.first_face = packagemesh.Indexes.Count / 3;
             packagemesh.Indexes.Add(0);

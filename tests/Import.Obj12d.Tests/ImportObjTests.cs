@@ -1,0 +1,53 @@
+using System.Linq;
+using amazon.lib;
+using MellaLor;
+using Xunit;
+
+namespace Import.Obj12d.Tests
+{
+    // ImportOBJ.LoadOBJ, the loader that the OBJ importer's OnExport runs.
+    public class ImportObjTests : ImportJob
+    {
+        [Fact]
+        public void ObjectsFacesAndMaterialsAreImported()
+        {
+            File("model.mtl", "newmtl Red\nKd 1 0 0\nnewmtl Wood\nKd 0.5 0.5 0.5\nmap_Kd wood.png\n");
+            File("wood.png", "png bytes");
+            var obj = File("model.obj",
+                "mtllib model.mtl\n" +
+                "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\n" +
+                "v 2 0 0\nv 3 0 0\nv 3.5 1 0\nv 2.5 2 0\nv 1.5 1 0\n" +
+                "o Box\nusemtl Red\nf 1 2 3 4\n" +
+                "g Roof\nusemtl Wood\nf 5 6 7 8 9\n");
+
+            var result = ImportOBJ.LoadOBJ(Args("obj_test"), obj, Progress());
+
+            Assert.True(result.IsOk, result.ToString());
+            // The quad gives two triangles and the pentagon three, one mesh per object.
+            var scene = Scene("obj_test", out var meshes);
+            Assert.Equal(new[] { 2, 3 }, meshes.Select(m => m.surfaces.Sum(s => s.face_count)));
+            var red = scene.materials.Single(m => m.name == "Red");
+            Assert.Equal(new[] { 1f, 0f, 0f }, new[] { red.diffuse_color.x, red.diffuse_color.y, red.diffuse_color.z });
+            var wood = scene.materials.Single(m => m.name == "Wood");
+            var texture = Assert.Single(scene.textures);
+            Assert.Equal(texture.id, wood.diffuse_map_id);
+            Assert.EndsWith("wood.png", texture.file_name);
+
+            // Two nodes, named after the objects, each with its mesh and its own material linker.
+            var props = Properties("obj_test", ".scene");
+            Assert.Equal(new[] { "Box", "Roof" }, props.Values.Select(p => p["Item/Name"]));
+            var nodes = Nodes("obj_test");
+            Assert.Equal(2, nodes.Count);
+            Assert.All(nodes, n => Assert.Equal(1, n.mesh_count));
+            Assert.NotEqual(nodes[0].skin_id, nodes[1].skin_id);
+        }
+
+        [Fact]
+        public void MissingFileIsReported()
+        {
+            var result = ImportOBJ.LoadOBJ(Args("obj_missing"), System.IO.Path.Combine(workingFolder, "none.obj"), Progress());
+
+            Assert.Equal(Result.ScenefileNotFound, result.res);
+        }
+    }
+}
