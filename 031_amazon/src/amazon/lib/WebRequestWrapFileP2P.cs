@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using DorviLin;
+using RPC = QuavoBex.RPC;
 using ralveto;
 using vim;
 
