@@ -153,7 +153,7 @@ namespace DorviLin
       if ((buffer = getRegistryValue(keyCloudLastTicket) as byte[]) != null)
       {
         ResultInfo res = default(ResultInfo);
-        RevisionControl.CreateTicket(getUtf8String(buffer), false, login, region, ref res, true);
+        RevisionControl.CreateTicket(getUtf8String(buffer), false, login, region, out res, true);
         if (res.res == Result.wsanysVersionInvalid)
         {
           save();
