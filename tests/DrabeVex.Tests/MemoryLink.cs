@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using QuavoBex;
+
+namespace DrabeVex.Tests
+{
+    /// <summary>
+    /// One end of an in-memory link pair: what one end posts, the other end reads on its own thread,
+    /// in order, as a device link reads its socket. Tamper may change a frame on its way.
+    /// </summary>
+    public class MemoryLink : Link
+    {
+        private MemoryLink peer;
+        private volatile bool connected = true;
+        private readonly BlockingCollection<Tuple<int, byte[]>> inbox = new BlockingCollection<Tuple<int, byte[]>>();
+        public Func<int, byte[], byte[]> Tamper;
+
+        public static void Pair(out MemoryLink a, out MemoryLink b)
+        {
+            a = new MemoryLink();
+            b = new MemoryLink();
+            a.peer = b;
+            b.peer = a;
+        }
+
+        private MemoryLink()
+        {
+            new Thread(() =>
+            {
+                foreach (var frame in inbox.GetConsumingEnumerable())
+                {
+                    onMessage(frame.Item1, frame.Item2);
+                }
+                onDisconnected();
+            }) { IsBackground = true }.Start();
+        }
+
+        public override bool IsConnected => connected;
+
+        public override void Post(int id, byte[] msg)
+        {
+            if (connected)
+            {
+                peer.inbox.Add(Tuple.Create(id, Tamper != null ? Tamper(id, msg) : msg));
+            }
+        }
+
+        public override void Stop()
+        {
+            connected = false;
+            peer.connected = false;
+            inbox.CompleteAdding();
+            peer.inbox.CompleteAdding();
+        }
+    }
+}
