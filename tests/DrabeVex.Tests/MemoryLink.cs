@@ -12,7 +12,8 @@ namespace DrabeVex.Tests
     public class MemoryLink : Link
     {
         private MemoryLink peer;
-        private volatile bool connected = true;
+        private object pairLock;
+        private bool connected = true;
         private readonly BlockingCollection<Tuple<int, byte[]>> inbox = new BlockingCollection<Tuple<int, byte[]>>();
         public Func<int, byte[], byte[]> Tamper;
 
@@ -22,6 +23,7 @@ namespace DrabeVex.Tests
             b = new MemoryLink();
             a.peer = b;
             b.peer = a;
+            a.pairLock = b.pairLock = new object();
         }
 
         private MemoryLink()
@@ -40,18 +42,22 @@ namespace DrabeVex.Tests
 
         public override void Post(int id, byte[] msg)
         {
-            if (connected)
+            var frame = Tamper != null ? Tamper(id, msg) : msg;
+            lock (pairLock)
             {
-                peer.inbox.Add(Tuple.Create(id, Tamper != null ? Tamper(id, msg) : msg));
+                if (connected)
+                    peer.inbox.Add(Tuple.Create(id, frame));
             }
         }
 
         public override void Stop()
         {
-            connected = false;
-            peer.connected = false;
-            inbox.CompleteAdding();
-            peer.inbox.CompleteAdding();
+            lock (pairLock)
+            {
+                connected = peer.connected = false;
+                inbox.CompleteAdding();
+                peer.inbox.CompleteAdding();
+            }
         }
     }
 }

@@ -297,7 +297,7 @@ namespace QuavoBex
         }
 
         /// <summary>
-        /// Calls waiting on the other end end as Disconnected; tasks run for it are cancelled.
+        /// Calls still waiting for the other end are answered Disconnected; tasks run for it are cancelled.
         /// </summary>
         public void OnLinkDisconnected()
         {
