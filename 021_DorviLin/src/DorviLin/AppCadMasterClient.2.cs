@@ -221,6 +221,20 @@ namespace DorviLin
             }
         }
 
+        public void rpcRequestIsSelected(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            if (!setRpcActive()) answer(null);
+            else
+            {
+                Action<byte[]> doAnswer = b => { clearRpcActive(); answer(b); };
+                AppInstance.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
+                {
+                    if (AppInstance == null) return;
+                    AppInstance.OnIsSelected(from, data, doAnswer);
+                }));
+            }
+        }
+
         public void rpcRequestMarker(AppCommon from, byte[] data, Action<byte[]> answer)
         {
             if (!setRpcActive()) answer(null);

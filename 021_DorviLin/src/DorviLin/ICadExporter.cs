@@ -18,6 +18,7 @@ namespace DorviLin
 		/// Progress is reported through the supplied interface while the export runs.
 		/// </summary>
 		void OnExport(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress);
+        void OnIsSelected(AppCommon from, byte[] data, Action<byte[]> answer);
         void OnSheets(AppCommon from, byte[] data, Action<byte[]> answer);
         void OnGetViews(AppCommon from, byte[] data, Action<byte[]> answer);
         void OnGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer);
