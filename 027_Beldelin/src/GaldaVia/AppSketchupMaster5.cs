@@ -15,7 +15,7 @@ namespace GaldaVia
                     major_version = 5,
                     minor_version = 0
                 },
-                null
+                Evvirel.MarkersApp.Instance
             )
         {
         }
