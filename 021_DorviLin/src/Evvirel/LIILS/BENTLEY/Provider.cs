@@ -1,4 +1,4 @@
-using vim.SearchProto;
+using static vim.SearchProto;
 
 using vimexp;
 
@@ -21,7 +21,7 @@ namespace Evvirel.LIILS.BENTLEY
 
             //Switchback IDs needed for LIILS links.
             //We assume there is one scene per scene id...
-            if (SceneData.Link.Type == vim.SwitchbackLink.LinkType.Single)
+            if (SceneData.Link.Type == vim.SwitchbackLink.LinkType.Model)
             {
                 destination.sceneBindUniqueId = SceneData.Link.LIIL.sceneBindUniqueId;
                 destination.cad_id = SceneData.Link.LIIL.cad_id;
