@@ -91,6 +91,7 @@ namespace DorviLin
                 case AppType.Revit:
                 case AppType.Autocad:
                 case AppType.Navisworks:
+                case AppType.NavisworksCompat:
                 case AppType.NavisworksClashes:
                 case AppType.Archicad:
                 case AppType.Sketchup:
