@@ -58,7 +58,7 @@ namespace ImportFBX
             System.Threading.Thread.CurrentThread.CurrentUICulture = customCulture;
             System.Threading.Thread.CurrentThread.CurrentCulture = customCulture;
 
-            HostApp.set(HostApp.Runtime.Rt64, HostApp.Id.Fbx);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.ImportFBX);
             ralveto.Utils.LogHelper.InitializeLog("fbx", null, null, System.Windows.Forms.Application.ExecutablePath);
 
             SLog.Write("FBX plugin revizion: {0}", typeof(ralveto.Utils).Assembly.GetName().Version);
@@ -181,7 +181,7 @@ namespace ImportFBX
             imported_file_path = args[0];
             (ServiceClient.Singleton.appMaster as AppMaster).PostAsBroadcast(new SMarkerApi()
             {
-                code = SMarkerApi.Code.Startup,
+                code = SMarkerApi.Code.OnDocumentOpened,
                 file_name = imported_file_path,
                 result = 0
             });

@@ -2,6 +2,7 @@ using FbxWrapper;
 using System;
 using vim;
 using vimexp;
+using amazon.lib;
 
 namespace ImportFBX
 {
@@ -14,7 +15,7 @@ namespace ImportFBX
         public FBX_Material(MaterialWrap fmat, FBX_Scene scene)
         {
             data.name = fmat.Name;
-            data.diffuse_color = new vimexp.Vector3
+            data.diffuse_color = new vim.Vector3
             {
                 x = 0.8f,
                 y = 0.8f,
@@ -32,12 +33,12 @@ namespace ImportFBX
                     Log.Write("Diffuse texture material real path is: '{0}'", texDesc.path);
 
                     data.diffuse_map_id = texDesc.Id;
-                    data.scale = new vimexp.Vector2() { x = (float)fmat.Scale.X, y = (float)fmat.Scale.Y };
+                    data.scale = new vim.Vector2() { x = (float)fmat.Scale.X, y = (float)fmat.Scale.Y };
 
                     scene.Add(texDesc);
 
                     // White, so that the texture shows without being tinted.
-                    data.diffuse_color = new vimexp.Vector3
+                    data.diffuse_color = new vim.Vector3
                     {
                         x = 1.0f,
                         y = 1.0f,
@@ -49,9 +50,9 @@ namespace ImportFBX
             {
                 // The path is always empty on this branch, so this message is never written.
                 if (!string.IsNullOrEmpty(fmat.DiffuseTexture))
-                    Log.WriteOnce(ralveto.Utils.GlobalConfig.LogFlag.Fbx, "Can't find diffuse texture file: '{0}'", fmat.DiffuseTexture);
+                    Log.Write(ralveto.Utils.GlobalConfig.LogFlag.Fbx, "Can't find diffuse texture file: '{0}'", fmat.DiffuseTexture);
 
-                data.diffuse_color = new vimexp.Vector3
+                data.diffuse_color = new vim.Vector3
                 {
                     x = (float)fmat.Diffuse.X,
                     y = (float)fmat.Diffuse.Y,
@@ -70,11 +71,11 @@ namespace ImportFBX
                     data.bumpamount = (float)fmat.BumpAmount;
                     // The bump scale overwrites the diffuse texture scale when both textures
                     // exist.
-                    data.scale = new vimexp.Vector2() { x = (float)fmat.Scale.X, y = (float)fmat.Scale.Y };
+                    data.scale = new vim.Vector2() { x = (float)fmat.Scale.X, y = (float)fmat.Scale.Y };
                     scene.Add(texDesc);
 
                     data.normalmap_type = fmat.isNormalMap ?
-                        MaterialDesc.NormalMapType.NormalmapXYZ : MaterialDesc.NormalMapType.BumpmapY;
+                        MaterialDesc.NormalMapType.NMT_NORMALMAP : MaterialDesc.NormalMapType.NMT_HEIGHTMAP;
                 }
             }
 
@@ -90,7 +91,7 @@ namespace ImportFBX
         public FBX_Material()
         {
             data.name = "Default material";
-            data.diffuse_color = new vimexp.Vector3
+            data.diffuse_color = new vim.Vector3
             {
                 x = 0.7f,
                 y = 0.7f,

@@ -10,8 +10,8 @@ using amazon.lib;
 using vim;
 using vim.Vimexp2;
 using vimexp;
-using Utils = vim.Vimexp2.Utils;
 using Guid = vimexp.Guid;
+using SurfaceDef = vimexp.SurfaceDef;
 
 namespace ImportFBX
 {

@@ -9,10 +9,8 @@ using ralveto.db;
 using vim;
 using vim.Vimexp2;
 using vimexp;
-using viz.sdk;
-using daltalia.sdk;
-using VolumeType = viz.sdk.VolumeType;
-using Matrix4 = vib.Matrix4;
+using Matrix4 = ralveto.Matrix4;
+using NodeData = vimexp.NodeData;
 
 
 namespace ImportFBX
@@ -138,7 +136,7 @@ namespace ImportFBX
                 {
                     Add(meshq);
                     meshq.CloseMesh();
-                    data.AddMesh(meshq);
+                    data.AddMesh(meshq, true);
                 }
             });
 
@@ -168,7 +166,7 @@ namespace ImportFBX
         /// </summary>
         internal bool ExportNode(FbxWrapper.SceneNode node)
         {
-            var nodeelem = new ElementInfo(ElementInfo.Flags.ExportEntity);
+            var nodeelem = new ElementInfo(ElementInfo.Flags.Elems);
             
             nodeelem.entityId = _entityExport.StartEntity(node);
             PushEntity();

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using FbxWrapper;
 using vimexp;
-using daltalia.sdk;
 
 namespace ImportFBX
 {
@@ -16,8 +15,8 @@ namespace ImportFBX
     {
         public FBX_SceneDesc(FbxWrapper.Scene model)
         {
-            this.data.cam_pos = new vimexp.Vector3();
-            this.data.cam_up = new vimexp.Vector3();
+            this.data.cam_pos = new vim.Vector3();
+            this.data.cam_up = new vim.Vector3();
             this.data.cam_pos.x = 0;
             this.data.cam_pos.y = 0;
             this.data.cam_pos.z = 0;
@@ -26,7 +25,7 @@ namespace ImportFBX
             this.data.cam_up.y = 1.0f;
             this.data.cam_up.z = 0;
 
-            this.data.cam_dir = new vimexp.Vector3();
+            this.data.cam_dir = new vim.Vector3();
             this.data.cam_dir.x = 0;
             this.data.cam_dir.y = 0;
             this.data.cam_dir.z = 1.0f;
@@ -38,27 +37,27 @@ namespace ImportFBX
 
             if (unit_type_string == "feet")
             {
-                this.data.units = vimexp.Units.UNITS_FEET;
+                this.data.units = vimexp.Units.FEET;
             }
             else if (unit_type_string == "meters")
             {
-                this.data.units = vimexp.Units.UNITS_METERS;
+                this.data.units = vimexp.Units.METERS;
             }
             else if (unit_type_string == "millimeters")
             {
-                this.data.units = vimexp.Units.UNITS_MILLIMETRES;
+                this.data.units = vimexp.Units.MILLIMETERS;
             }
             else if (unit_type_string == "inches")
             {
-                this.data.units = vimexp.Units.UNITS_INCHES;
+                this.data.units = vimexp.Units.INCHES;
             }
             else if (unit_type_string == "centimeters")
             {
-                this.data.units = vimexp.Units.UNITS_CENTIMETRES;
+                this.data.units = vimexp.Units.CENTIMETERS;
             }
             else if (unit_type_string == "miles")
             {
-                this.data.units = vimexp.Units.UNITS_MILES;
+                this.data.units = vimexp.Units.MILES;
             }
             else
             {
@@ -134,7 +133,7 @@ namespace ImportFBX
         {
             vim.Transform_d vTranslate = vim.Transform_d.CreateTranslation(offset.x, offset.y, offset.z);
             vim.Transform_d trmGeom = GetTransform(node, isGeometryTransform);
-            if (trmGeom == null || trmGeom.IsIdentity)
+            if (trmGeom == null || trmGeom == vim.Transform_d.CreateIdentity())
                 return vTranslate;
             else
             {
@@ -165,7 +164,7 @@ namespace ImportFBX
                 forward = new vim.Vector3() { x = -(float)m.m00, y = (float)m.m02, z = -(float)m.m01 },
                 up = new vim.Vector3() { x = -(float)m.m10, y = (float)m.m12, z = -(float)m.m11 },
                 fov = 45.0f,
-                type = vim.CameraTransform5.CameraType.CT_PERSPECTIVE,
+                type = vim.CameraTransform5.CameraType.Perspective,
                 viewToWorldScale = 1.0f
             };
 

@@ -5,8 +5,6 @@ using System.Linq;
 using ralveto.db;
 using vim;
 using vim.Vimexp2;
-using daltalia.sdk;
-using viz.sdk;
 using ralveto;
 using amazon.lib;
 using FbxWrapper;
@@ -14,6 +12,7 @@ using Evvirel;
 using System.Windows.Media.Media3D;
 using vimexp;
 using Matrix4 = FbxWrapper.Matrix4;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 using Vector3d = vim.Vector3d;
 
 namespace ImportFBX
@@ -118,7 +117,7 @@ namespace ImportFBX
                                     up = new vim.Vector3() { x = 0, y = 0, z = 1 },
                                     viewToWorldScale = 1.0f,
                                     fov = 45.0f,
-                                    type = vim.CameraTransform5.CameraType.CT_ORTHO,
+                                    type = vim.CameraTransform5.CameraType.Orthogonal,
                                 },
                                 owningSourceId = m_scene.SceneName
 
@@ -229,7 +228,7 @@ namespace ImportFBX
                         }
                         if (m_vib_project != null)
                         {
-                            subr = m_vib_project.Close(!result.IsOk);
+                            subr = m_vib_project.Close(!result.IsOk, exportArgs.export_params.model3d);
                             if (result.IsOk && !subr.IsOk)
                                 result = subr;
                         }

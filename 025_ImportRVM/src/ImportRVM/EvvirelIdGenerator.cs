@@ -47,13 +47,13 @@ namespace ImportRVM
             switch (actionType)
             {
                 case ActionType.beginModel:
-                    return HierarchyNodeType.GROUP_LAYER;
+                    return HierarchyNodeType.Group;
                 case ActionType.biginGroup:
-                    return HierarchyNodeType.GROUP_LAYER;
+                    return HierarchyNodeType.Group;
                 case ActionType.CObject:
-                    return HierarchyNodeType.GEOMETRY;
+                    return HierarchyNodeType.Geometry;
                 default:
-                    return HierarchyNodeType.GEOMETRY;
+                    return HierarchyNodeType.Geometry;
             }
         }
 

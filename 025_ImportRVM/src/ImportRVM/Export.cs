@@ -8,6 +8,7 @@ using LitJson;
 using Evvirel;
 using vimexp;
 using Path = System.IO.Path;
+using Vector3 = vim.Vector3;
 
 namespace ImportRVM
 {
@@ -61,17 +62,17 @@ namespace ImportRVM
         public void CreateViewPoint()
         {
             double 
-              x = CurrentScenePart.data.AABB.maxPt.x - CurrentScenePart.data.AABB.minPt.x,
-              y = CurrentScenePart.data.AABB.maxPt.y - CurrentScenePart.data.AABB.minPt.y,
-              z = CurrentScenePart.data.AABB.maxPt.z - CurrentScenePart.data.AABB.minPt.z;
+              x = CurrentScenePart.bbox.maxPt.x - CurrentScenePart.bbox.minPt.x,
+              y = CurrentScenePart.bbox.maxPt.y - CurrentScenePart.bbox.minPt.y,
+              z = CurrentScenePart.bbox.maxPt.z - CurrentScenePart.bbox.minPt.z;
 
             // The up vector is not normalised: its length equals the box height.
-            vimexp.Vector3 up_vec = new vimexp.Vector3();
+            vim.Vector3 up_vec = new vim.Vector3();
             up_vec.x = 0;
-            up_vec.y = y;
+            up_vec.y = (float)y;
             up_vec.z = 0;
 
-            vimexp.Vector3 side_vec = new vimexp.Vector3();
+            vim.Vector3 side_vec = new vim.Vector3();
             double sx = -y * z,
               sy = -x * z,
               sz = x * y;
@@ -79,21 +80,24 @@ namespace ImportRVM
             side_vec.y = (float)(sy / Math.Sqrt(sx * sx + sy * sy + sz * sz));
             side_vec.z = (float)(sz / Math.Sqrt(sx * sx + sy * sy + sz * sz));
 
-            vimexp.Vector3 camPos = new vimexp.Vector3();
-            camPos.x = (float)(CurrentScenePart.data.AABB.maxPt.x + side_vec.x * x);
+            vim.Vector3 camPos = new vim.Vector3();
+            camPos.x = (float)(CurrentScenePart.bbox.maxPt.x + side_vec.x * x);
             // Works out to max.y - min.y/2. For example, min.y 0 and max.y 3 gives 3.
-            camPos.y = (float)((CurrentScenePart.data.AABB.maxPt.y + CurrentScenePart.data.AABB.maxPt.y -
-              CurrentScenePart.data.AABB.minPt.y) / 2);
-            camPos.z = (float)(CurrentScenePart.data.AABB.maxPt.z + side_vec.z * z);
+            camPos.y = (float)((CurrentScenePart.bbox.maxPt.y + CurrentScenePart.bbox.maxPt.y -
+              CurrentScenePart.bbox.minPt.y) / 2);
+            camPos.z = (float)(CurrentScenePart.bbox.maxPt.z + side_vec.z * z);
 
-            vimexp.Vector3 camDir = new vimexp.Vector3
+            vim.Vector3 camDir = new vim.Vector3
             {
                 x = -side_vec.x,
                 y = -side_vec.y,
                 z = -side_vec.z
             };
 
-            CurrentScenePart.SetViewData(camPos, up_vec, camDir);
+            var view = CurrentScenePart.SceneDesc.data;
+            view.cam_pos = camPos;
+            view.cam_up = up_vec;
+            view.cam_dir = camDir;
             _is_view_set = true;
         }
 
@@ -129,6 +133,7 @@ namespace ImportRVM
         }
 
         private string outpath;
+        private vimexp.Project project;
         private string outPath;
         private vim.ExportArgs m_exportArgs;
         private List<string> m_files;
@@ -137,26 +142,24 @@ namespace ImportRVM
 
         private void InitVimExportData(vim.ExportArgs exportArgs, string file, JsonData file_info, JsonData model_info)
         {
-            var outPath = exportArgs.EvvirelOutputPath;
-            var root = Path.GetDirectoryName(file);
             var splitedName = Path.GetFileName(file).Split('.')[0].Split('_');
             var scene_name = splitedName[splitedName.Length - 1];
-            outpath = Path.Combine(outPath, scene_name);
-            Directory.CreateDirectory(outpath);
-            logging.SetFiles(new List<string> { outpath });
+            outpath = file;
 
-            var scene_desc =
-                CreateSceneDescriptor(RVMEntityExport.Create,
-                    MeshStorage.FileStorageProvider(outpath 
-                                                    + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(file) 
-                                                    + Path.DirectorySeparatorChar + "meshes.vim"),
-                    exportArgs, scene_name);
-
-            scene_desc.bom.Add("metric_unit", "m");
-            scene_desc.bom.Add("metric_length", "1.0");
-            // Rebuilt from the directory and the scene name. With the example above this is
-            // ".../B12.rvm".
-            scene_desc.bom.Add("source_file", root + Path.DirectorySeparatorChar + scene_name + ".rvm");
+            RVMEntityExport nodesEntities = null;
+            project = vimexp.Project.OpenProject(new vimexp.Project.ExportContext
+                {
+                    AuthoringToolName = "RVM Import",
+                    CadModelFilePath = file,
+                    CadModelName = Path.GetFileName(file),
+                    ExportArgs = exportArgs,
+                    SceneDesc = new SceneDesc().data,
+                },
+                storage => nodesEntities = RVMEntityExport.Create(storage));
+            var scene_desc = project.CreateScenePart(vim.Hash.Long(file).ToString(), file, null, null, scene_name, null,
+                node_id => nodesEntities.ExportEntityAttributes(node_id, file_info, model_info, file));
+            // Closes the document entity opened by CreateScenePart before the groups are pushed.
+            project.nodesEntities.DoneEntity();
             vimexpScene = new Scene(scene_desc, exportProgress);
             CurrentScenePart = vimexpScene;
         }
@@ -172,10 +175,11 @@ namespace ImportRVM
                 CreateViewPoint();
             CurrentScenePart.Close();
             CurrentScenePart.Done();
-            vimexp.SceneSaver.SaveScene(CurrentScenePart);
+            CurrentScenePart.Close(false);
+            var result = project.Close();
             amazon.lib.Log.Write(outpath + ": Total time: " + m_stopwatch.Elapsed.ToString());
             logging.Info(outpath, "The file is successfully exported", (float)exportProgress.Percentage());
-            return ResultInfo.CreateSucceeded();
+            return result;
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace ImportRVM
         public Material()
         {
             data.name = "default";
-            data.diffuse_color = new vimexp.Vector3 { x = 0.9f, y = 0.9f, z = 0.9f };
+            data.diffuse_color = new vim.Vector3 { x = 0.9f, y = 0.9f, z = 0.9f };
             CalculateId();
         }
 
@@ -20,7 +20,7 @@ namespace ImportRVM
         /// </summary>
         public Material(double[] colors)
         {
-            data.diffuse_color = new vimexp.Vector3
+            data.diffuse_color = new vim.Vector3
                 { x = (float)(colors[0]), y = (float)(colors[1]), z = (float)(colors[2]) };
             CalculateId();
         }

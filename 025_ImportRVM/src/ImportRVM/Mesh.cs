@@ -67,7 +67,7 @@ namespace ImportRVM
 			if (_skinMaterials.Count == data.surfaces.Count && data.surfaces.Count != 0)
 			{
 				_surface = data.surfaces.Last();
-				_surface.topology = vimexp.MeshDesc.TopologyType.TRIANGLES;
+				_surface.topology = vimexp.MeshDesc.TopologyType.Triangles;
 			}
 			else
 			{
@@ -102,8 +102,8 @@ namespace ImportRVM
 				// segments add no indexes.
 				for (int i = 0; i < lines.Count() / 6; i++)
 				{
-					var pt1 = new vim.Vector3d(lines[i * 6], lines[i * 6 + 1], lines[i * 6 + 2]);
-					var pt2 = new vim.Vector3d(lines[i * 6 + 3], lines[i * 6 + 4], lines[i * 6 + 5]);
+					var pt1 = new vimexp.Vector3d(lines[i * 6], lines[i * 6 + 1], lines[i * 6 + 2]);
+					var pt2 = new vimexp.Vector3d(lines[i * 6 + 3], lines[i * 6 + 4], lines[i * 6 + 5]);
 					var added = AddLine(pt1, pt2, width);
 					if (added)
 					{

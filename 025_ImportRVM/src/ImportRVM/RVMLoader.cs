@@ -115,7 +115,7 @@ namespace ImportRVM
                     var isGeometry = false;
                     // The flag arrives as the string "true". Any other value, or no value, makes a
                     // plain group.
-                    if (jElement.TryGetValue("Geometry", ref hasGeometry))
+                    if (jElement.TryGetValue("Geometry", out hasGeometry))
                     {
                         if (hasGeometry == "true") isGeometry = true;
                     }

@@ -23,10 +23,10 @@ namespace ImportRVM
 
         public SceneDesc()
         {
-            data.cam_pos = new vimexp.Vector3();
-            data.cam_up = (new vimexp.Vector3 { x = 0, y = 1, z = 0 });
-            data.cam_dir = (new vimexp.Vector3 { x = 0, y = 0, z = 1 });
-            data.units = vimexp.Units.METER;
+            data.cam_pos = new vim.Vector3();
+            data.cam_up = (new vim.Vector3 { x = 0, y = 1, z = 0 });
+            data.cam_dir = (new vim.Vector3 { x = 0, y = 0, z = 1 });
+            data.units = vimexp.Units.METERS;
             scale = 1.0d / toMeters;
         }
     }
