@@ -37,45 +37,10 @@ namespace Exporters.Tests
             public override string SheetExt { get; protected set; }
         }
 
-        static void CreateProject(string folderName, out int revisionId, out int documentId)
-        {
-            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folderName)))
-            {
-                Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import)); // the share app exports into an import revision
-                var cad = prj.Prj4_AddCad(new List<string> { "model.rvt" }, "Model");
-                Assert.NotNull(cad);
-                revisionId = prj.currentProjectRev.id;
-                documentId = cad.id;
-            }
-        }
-
-        // Reads a .vimexp file the way its layout is written (VIMEXP_File_DESCRIPTOR.Write): blobs, header
-        // "VXP2" + version, the versions table, the length-prefixed SceneDef, and the header offset last.
-        static vimexp.SceneDef ReadScene(string path, out List<vimexp.MeshDesc> meshes)
-        {
-            using (var reader = new BinaryReader(File.OpenRead(path)))
-            {
-                reader.BaseStream.Seek(-8, SeekOrigin.End);
-                long sceneOffset = reader.ReadInt64();
-                reader.BaseStream.Seek(sceneOffset, SeekOrigin.Begin);
-                Assert.Equal("VXP2", new string(reader.ReadChars(4)));
-                Assert.Equal(2, reader.ReadInt32());
-                int versions = reader.ReadInt32();
-                reader.ReadBytes(versions * 4);
-                var scene = vimexp.SceneDef.Deserialize(reader.ReadBytes(reader.ReadInt32()));
-
-                meshes = new List<vimexp.MeshDesc>();
-                reader.BaseStream.Seek(scene.mesh_blobs.offset, SeekOrigin.Begin);
-                for (int i = 0; i < scene.mesh_blobs.count; i++)
-                    meshes.Add(vimexp.MeshDesc.Deserialize(reader.ReadBytes(reader.ReadInt32())));
-                return scene;
-            }
-        }
-
         [Fact]
         public void ScenePartIsWrittenAndReadBack()
         {
-            CreateProject("export_test", out int revisionId, out int documentId);
+            ExportedProject.Create("export_test", out int revisionId, out int documentId);
 
             var project = vimexp.Project.OpenProject(TestScene.Context("export_test", revisionId, documentId), storage => new TestEntityExport(storage));
             Assert.NotNull(project);
@@ -100,7 +65,7 @@ namespace Exporters.Tests
             }
 
             var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
-            var sceneDef = ReadScene(sceneFile, out var meshes);
+            var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
             Assert.Equal(vimexp.Units.METERS, sceneDef.scene_desc.units);
             var material = Assert.Single(sceneDef.materials);
             Assert.Equal("Red", material.name);
@@ -134,7 +99,7 @@ namespace Exporters.Tests
         [Fact]
         public void PlansExporterCollectsViewsAndSheets()
         {
-            CreateProject("plans_test", out int revisionId, out int documentId);
+            ExportedProject.Create("plans_test", out int revisionId, out int documentId);
             var project = vimexp.Project.OpenProject(TestScene.Context("plans_test", revisionId, documentId), null);
             Assert.NotNull(project);
 

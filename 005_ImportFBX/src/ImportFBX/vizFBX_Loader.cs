@@ -85,7 +85,7 @@ namespace ImportFBX
                             return r;
                         }
 
-                        Transform_d m_cadModelTransform = null;
+                        Transform_d m_cadModelTransform = Transform_d.CreateIdentity();
                         var scene_hash = Hash.Long(cur_model_name).ToString();
 
                         var m_sceneStorage = m_vib_project.CreateScenePart(scene_hash, fbx_file_path, null,

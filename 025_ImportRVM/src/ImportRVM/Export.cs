@@ -156,7 +156,7 @@ namespace ImportRVM
                     SceneDesc = new SceneDesc().data,
                 },
                 storage => nodesEntities = RVMEntityExport.Create(storage));
-            var scene_desc = project.CreateScenePart(vim.Hash.Long(file).ToString(), file, null, null, scene_name, null,
+            var scene_desc = project.CreateScenePart(vim.Hash.Long(file).ToString(), file, null, vim.Transform_d.CreateIdentity(), scene_name, null,
                 node_id => nodesEntities.ExportEntityAttributes(node_id, file_info, model_info, file));
             // Closes the document entity opened by CreateScenePart before the groups are pushed.
             project.nodesEntities.DoneEntity();

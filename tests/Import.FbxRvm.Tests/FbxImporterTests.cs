@@ -1,0 +1,77 @@
+using System.IO;
+using System.Linq;
+using SQLite;
+using Xunit;
+
+namespace Import.FbxRvm.Tests
+{
+    // ImportFBX: the loader that Importer.OnExport runs on the program's dispatcher (OnExport and ExitApp
+    // name WPF's Application, which Mono lacks, so the test enters at the loader with the progress bar
+    // OnExport makes). The FBX scene is read by the FbxWrapper stand-in.
+    public class FbxImporterTests : ImporterTestBase
+    {
+        static amazon.lib.ResultInfo Load(vim.ExportArgs args, string file)
+        {
+            var loader = typeof(ImportFBX.Importer).Assembly.GetType("ImportFBX.vizFBX_Loader");
+            var pb = new Evvirel.ProgressBar(null, null, new ralveto.ProgressAsyncBase());
+            return (amazon.lib.ResultInfo)loader.GetMethod("Load_FBX").Invoke(null, new object[] { args, file, pb });
+        }
+
+        [Fact]
+        public void SceneIsImported()
+        {
+            var args = Args("fbx_test");
+            File.WriteAllBytes(Path.Combine(workingFolder, "wood.png"), new byte[] { 137, 80, 78, 71 });
+            var file = WriteModel("box.fbx",
+                "units meters",
+                "node Box",
+                "  transform 1 0 0  0 1 0  0 0 1  10 0 0",
+                "  material Wood 0.5 0.4 0.3 wood.png",
+                "  v 0 0 0 0 0", "  v 1 0 0 1 0", "  v 1 1 0 1 1", "  v 0 1 0 0 1",
+                "  f 0 1 2 3",
+                "end",
+                "node Camera1",
+                "  transform 1 0 0  0 1 0  0 0 1  0 -5 2",
+                "  camera",
+                "end");
+
+            var result = Load(args, file);
+            Assert.True(result.IsOk, result.ToString());
+
+            ScenePart(args, out var scene, out var meshes, out var nodeFile, out _);
+            Assert.Equal(vimexp.Units.METERS, scene.scene_desc.units);
+            var mesh = Assert.Single(meshes);
+            Assert.Equal(2, mesh.surfaces.Sum(s => s.face_count)); // the quad as a fan of two triangles
+            var wood = Assert.Single(scene.materials, m => m.name == "Wood");
+            Assert.Equal(1f, wood.diffuse_color.x); // white under its texture
+            var texture = Assert.Single(scene.textures);
+            Assert.Equal(wood.diffuse_map_id, texture.id);
+
+            using (var dbc = new SQLiteConnection(nodeFile))
+            {
+                var node = dbc.Table<ralveto.db.NodeData>().ToList().Single(n => n.mesh_id != null);
+                Assert.Equal(1, node.mesh_count);
+                var transform = new MemoryStream();
+                SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(transform, node.transform); // the length-delimited form
+                transform.Position = 0;
+                Assert.Equal(10, vim.Transform_d.DeserializeLengthDelimited(transform).Orig.x);
+            }
+
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                Assert.NotNull(prj.GetViewPoint("Camera1"));
+                Assert.Equal("home view point", prj.HomeViewPointUUID);
+                Assert.NotNull(prj.GetViewPoint("home view point"));
+            }
+        }
+
+        [Fact]
+        public void MissingFileFails()
+        {
+            var result = Load(Args("fbx_missing"), Path.Combine(workingFolder, "none.fbx"));
+            Assert.Equal(amazon.lib.Result.E_FAIL, result.res);
+            Assert.Contains("doesn't exist", result.info);
+        }
+    }
+}
