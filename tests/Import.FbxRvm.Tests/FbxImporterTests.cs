@@ -67,6 +67,37 @@ namespace Import.FbxRvm.Tests
         }
 
         [Fact]
+        public void LargeMeshIsSplit()
+        {
+            var args = Args("fbx_split");
+            var file = WriteModel("strip.fbx",
+                "units meters",
+                "node Strip",
+                "  material Red 1 0 0",
+                "  v 0 0 0 0 0", "  v 1 0 0 1 0", "  v 0 1 0 0 1", "  v 1 1 0 1 1", "  v 0 2 0 0 0", "  v 1 2 0 1 0",
+                "  f 0 1 2", "  f 2 1 3", "  f 2 3 4", "  f 4 3 5",
+                "end");
+            var settings = ralveto.Utils.GlobalConfig.SettingsInstance;
+            var maxFaces = settings.MaxMeshFaces;
+            settings.MaxMeshFaces = 2; // pieces of at most two triangles
+            try
+            {
+                var result = Load(args, file);
+                Assert.True(result.IsOk, result.ToString());
+            }
+            finally
+            {
+                settings.MaxMeshFaces = maxFaces;
+            }
+
+            ScenePart(args, out _, out var meshes, out var nodeFile, out _);
+            Assert.Equal(2, meshes.Count);
+            Assert.All(meshes, m => Assert.Equal(2, m.surfaces.Sum(s => s.face_count)));
+            using (var dbc = new SQLiteConnection(nodeFile))
+                Assert.Equal(2, dbc.Table<ralveto.db.NodeData>().ToList().Single(n => n.mesh_id != null).mesh_count);
+        }
+
+        [Fact]
         public void MissingFileFails()
         {
             var result = Load(Args("fbx_missing"), Path.Combine(workingFolder, "none.fbx"));
