@@ -43,6 +43,33 @@ namespace Import.Obj12d.Tests
         }
 
         [Fact]
+        public void LasPointCloudBecomesAScanNode()
+        {
+            // A LAS 1.2 header: 1,000 points from (10, 20, 0) to (30, 60, 4).
+            var header = new byte[227];
+            System.Text.Encoding.ASCII.GetBytes("LASF").CopyTo(header, 0);
+            header[24] = 1;
+            header[25] = 2;
+            System.BitConverter.GetBytes(1000u).CopyTo(header, 107);
+            double[] maxMin = { 30, 10, 60, 20, 4, 0 };
+            for (int i = 0; i < 6; i++)
+                System.BitConverter.GetBytes(maxMin[i]).CopyTo(header, 179 + 8 * i);
+            var las = System.IO.Path.Combine(workingFolder, "cloud.las");
+            System.IO.File.WriteAllBytes(las, header);
+
+            var result = ImportOBJ.LoadOBJ(Args("las_test"), las, Progress());
+
+            Assert.True(result.IsOk, result.ToString());
+            // One placeholder mesh that names the file the viewer streams the points from.
+            Scene("las_test", out var meshes);
+            var mesh = Assert.Single(meshes);
+            Assert.Equal(vimexp.MeshDesc.PointCloudSource.Las, mesh.pointCloudSource);
+            Assert.Equal(vimexp.MeshDesc.TopologyType.Points, mesh.topology);
+            Assert.Equal(las, mesh.sourceFile);
+            Assert.Equal("Scan", Assert.Single(Properties("las_test", ".scene").Values)["Item/Name"]);
+        }
+
+        [Fact]
         public void MissingFileIsReported()
         {
             var result = ImportOBJ.LoadOBJ(Args("obj_missing"), System.IO.Path.Combine(workingFolder, "none.obj"), Progress());
