@@ -12,12 +12,9 @@ namespace Poly2Tri
     {
         public readonly List<IList<TriangulationPoint>> Contours = new List<IList<TriangulationPoint>>();
 
-        public TriangulationMode TriangulationMode { get; private set; }
-
         public void PrepareTriangulation(Triangulatable t)
         {
             Contours.Clear();
-            TriangulationMode = t.TriangulationMode;
             t.Prepare(this);
         }
     }

@@ -14,11 +14,6 @@ namespace Poly2Tri
             X = x;
             Y = y;
         }
-
-        public override string ToString()
-        {
-            return "[" + X + "," + Y + "]";
-        }
     }
 
     public class PolygonPoint : TriangulationPoint
@@ -54,8 +49,6 @@ namespace Poly2Tri
         {
             _points.AddRange(points);
         }
-
-        public IList<Polygon> Holes { get { return _holes; } }
 
         public IList<TriangulationPoint> Points { get { return _points; } }
 
