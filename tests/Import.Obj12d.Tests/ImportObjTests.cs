@@ -43,6 +43,21 @@ namespace Import.Obj12d.Tests
         }
 
         [Fact]
+        public void FaceContinuedOverLinesWithoutObjectGetsTheDefaultNodeAndMaterial()
+        {
+            // No "o"/"g" line, no material library, a face continued with "\\", an unknown material.
+            var obj = File("plain.obj", "v 0 0 0\nv 2 0 0\nv 2 2 0\nv 1 3 0\nv 0 2 0\nusemtl Missing\nf 1 2 3 \\\n4 5\n");
+
+            var result = ImportOBJ.LoadOBJ(Args("obj_plain"), obj, Progress());
+
+            Assert.True(result.IsOk, result.ToString());
+            var scene = Scene("obj_plain", out var meshes);
+            Assert.Equal(3, Assert.Single(meshes).surfaces.Sum(s => s.face_count));
+            Assert.Equal("default", Assert.Single(scene.materials).name);
+            Assert.Equal("Object", Assert.Single(Properties("obj_plain", ".scene").Values)["Item/Name"]);
+        }
+
+        [Fact]
         public void LasPointCloudBecomesAScanNode()
         {
             // A LAS 1.2 header: 1,000 points from (10, 20, 0) to (30, 60, 4).
