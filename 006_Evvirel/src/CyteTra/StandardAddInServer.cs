@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Inventor;
 using amazon.lib;
+using Evvirel;
 
 namespace CyteTra
 {
@@ -36,6 +37,33 @@ namespace CyteTra
         }
 
         #region ApplicationAddInServer Members
+
+        /// <summary>
+        /// Called by Inventor when it loads the add-in. Starts the exporter (logging, the master client
+        /// and the service connection), follows document close and activation, creates the export
+        /// button and puts it on the ribbons; on later ribbon resets the panel is added again. The
+        /// button's icons (Properties.Resources) are not in the repository, so it has none.
+        /// </summary>
+        public void Activate(ApplicationAddInSite addInSiteObject, bool firstTime)
+        {
+            m_inventorApplication = addInSiteObject.Application;
+            Button.InventorApplication = m_inventorApplication;
+
+            InventorPlugin plugin = new InventorPlugin(addInSiteObject);
+            m_inventorApplication.ApplicationEvents.OnCloseDocument += plugin.OnDocumentClose;
+            m_inventorApplication.ApplicationEvents.OnActivateDocument += plugin.OnDocumentActivate;
+
+            m_exportButton = new ExportButton("Export", "Autodesk:CyteTra:ExportButton", CommandTypesEnum.kNonShapeEditCmdType,
+                addInCLSIDString, "Export the model to Beldelin", "Export to Beldelin", null, null,
+                ButtonDisplayEnum.kAlwaysDisplayText);
+
+            m_userInterfaceEvents = m_inventorApplication.UserInterfaceManager.UserInterfaceEvents;
+            UserInterfaceEventsSink_OnResetRibbonInterfaceEventDelegate = new UserInterfaceEventsSink_OnResetRibbonInterfaceEventHandler(UserInterfaceEvents_OnResetRibbonInterface);
+            m_userInterfaceEvents.OnResetRibbonInterface += UserInterfaceEventsSink_OnResetRibbonInterfaceEventDelegate;
+
+            if (firstTime)
+                UserInterfaceEvents_OnResetRibbonInterface(null);
+        }
 
         /// <summary>
         /// Forcing a collection and waiting for finalizers releases the COM wrappers held for the

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Inventor;
+using amazon.lib;
 using ralveto.db;
 using vim;
 using vimexp;
@@ -40,7 +41,7 @@ namespace Evvirel
 
                 // A path starts fresh when there is no parent or when this node or its parent is
                 // an instance. Otherwise it is appended to the parent path.
-                return (parentPath == null || nodeType == HierarchyNodeType.HierarchyNodeTypeInstance || parentNodeType == HierarchyNodeType.HierarchyNodeTypeInstance)
+                return (parentPath == null || nodeType == HierarchyNodeType.Instance || parentNodeType == HierarchyNodeType.Instance)
                     ? (null != authoringToolId
                         ? EntityPath.CreateFromAuthoringToolId(authoringToolId)
                         : EntityPath.CreateFromName(component.Name))
@@ -54,7 +55,7 @@ namespace Evvirel
                 var parentPath = ParentPath;
                 var parentNodeType = ParentNodeType;
 
-                return (parentPath == null || nodeType == HierarchyNodeType.HierarchyNodeTypeInstance || parentNodeType == HierarchyNodeType.HierarchyNodeTypeInstance)
+                return (parentPath == null || nodeType == HierarchyNodeType.Instance || parentNodeType == HierarchyNodeType.Instance)
                     ? (null != authoringToolId
                         ? EntityPath.CreateFromAuthoringToolId(authoringToolId)
                         : EntityPath.CreateFromName(sbody.Type.ToString()))
@@ -98,7 +99,7 @@ namespace Evvirel
         protected HierarchyNodeType GetNavisworksNodeType(ComponentOccurrence entity)
         {
             // Every component occurrence is treated as a group node.
-            return HierarchyNodeType.HierarchyNodeTypeGroup;
+            return HierarchyNodeType.Group;
         }
 
         protected EntityPath GetDefaultPath(ComponentOccurrence component, ENodeType nodeType, string authoringToolId)
@@ -116,7 +117,7 @@ namespace Evvirel
         }
 
         protected EntityPath ParentPath => _evvirelIdPath.Count > 0 ? _evvirelIdPath.Peek() : null;
-        protected HierarchyNodeType ParentNodeType => _nodeTypePath.Count > 0 ? _nodeTypePath.Peek() : HierarchyNodeType.HierarchyNodeTypeUnknown;
+        protected HierarchyNodeType ParentNodeType => _nodeTypePath.Count > 0 ? _nodeTypePath.Peek() : HierarchyNodeType.Unknown;
 
 
         public void PushPathItemFor(int itemId, ComponentOccurrence co)
@@ -132,7 +133,7 @@ namespace Evvirel
 
         public void PushPathItemFor(int itemId, Inventor.SurfaceBody sbody)
         {
-            var type = HierarchyNodeType.HierarchyNodeTypeGeometry;
+            var type = HierarchyNodeType.Geometry;
             // Bodies pass a null id, so their path segment is the body type name.
             var path = GetPath(sbody, type, null);
 

@@ -10,7 +10,7 @@ using DorviLin;
 using ralveto.db;
 using vim;
 using vimexp;
-using vib.Utils;
+using static ralveto.Utils;
 using _Inventor = Inventor;
 
 namespace Evvirel
@@ -305,7 +305,7 @@ namespace Evvirel
             storage.AddAttribute(item_id, EntityAttributes.NwTypeAttrib, co.Type.ToString());
             try
             {
-                Document doc = co.Definition.Document;
+                _Inventor.Document doc = co.Definition.Document;
                 if (doc != null)
                 {
                     AddProperySets(doc.PropertySets, item_id);

@@ -184,7 +184,7 @@ namespace Evvirel
             if (beforeOrAfter == EventTimingEnum.kAfter)
             {
                 SLog.Write("OnDocumentClosed: {0}", fullDocName);
-                appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.DocumentClose, file_name = fullDocName, model_name = fullDocName, result = 0});
+                appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.OnDocumentClosed, file_name = fullDocName, model_name = fullDocName, result = 0});
             }
         }
 
@@ -201,10 +201,18 @@ namespace Evvirel
                 if (doc.DisplayName != null)
                 {
                     SLog.Write("OnDocumentActivated: {0}", doc.FullDocumentName);
-                    appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.DocumentActivate, file_name = doc.DisplayName, result = 0 });
+                    appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.OnDocumentOpened, file_name = doc.DisplayName, result = 0 });
                 }
             }
         }
+
+        /// <summary>
+        /// Inventor keeps no selection, merge data or markers for the service: these requests are
+        /// answered empty.
+        /// </summary>
+        public void OnIsSelected(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
+        public void OnGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
+        public void disassemble(SMarkerApi In, Action<SMarkerApi> answer) { answer(null); }
 
         public void OnSheets(AppCommon from, byte[] data, Action<byte[]> answer)
         {

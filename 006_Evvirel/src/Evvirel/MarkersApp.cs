@@ -4,7 +4,6 @@ using amazon.lib;
 using DorviLin;
 using ralveto.db;
 using Inventor;
-using ILogic = RevAddInCommon.ILogic;
 
 namespace Evvirel
 {

@@ -14,7 +14,7 @@ namespace Evvirel
 
     internal class MaterialDesc : vim.Vimexp2.SceneMaterial
     {
-        private vimexp.Vector3 m_tint;
+        private vim.Vector3 m_tint;
         private bool m_useTint;
 
         public enum MaterialType
@@ -44,20 +44,20 @@ namespace Evvirel
         public MaterialDesc()
         {
             data.name = "grey";
-            data.diffuse_color = new vimexp.Vector3() { x = 0.5f, y = 0.5f, z = 0.5f };
+            data.diffuse_color = new vim.Vector3() { x = 0.5f, y = 0.5f, z = 0.5f };
             CalculateId();
         }
 
         public MaterialDesc(Asset asset)
         {
             // Starts from white, so values not present in the asset keep a neutral diffuse colour.
-            data.diffuse_color = new vimexp.Vector3() { x = 1.0f, y = 1.0f, z = 1.0f };
+            data.diffuse_color = new vim.Vector3() { x = 1.0f, y = 1.0f, z = 1.0f };
             var assetHash = GetAssetHash(asset);
             // A zero hash gets the grey fallback and is not entered in the scene's material cache.
             if (assetHash == 0)
             {
                 data.name = "grey";
-                data.diffuse_color = new vimexp.Vector3() { x = 0.5f, y = 0.5f, z = 0.5f };
+                data.diffuse_color = new vim.Vector3() { x = 0.5f, y = 0.5f, z = 0.5f };
                 CalculateId();
                 return;
             }
@@ -100,7 +100,7 @@ namespace Evvirel
                             {
                                 // Channels are scaled from 0-255 to 0-1, for example 128 → 0.502.
                                 // Opacity 0.25 gives transparency 0.75.
-                                data.diffuse_color = new vimexp.Vector3() { x = color.Red / 255f, y = color.Green / 255f, z = color.Blue / 255f };
+                                data.diffuse_color = new vim.Vector3() { x = color.Red / 255f, y = color.Green / 255f, z = color.Blue / 255f };
                                 data.transparency = 1.0f - (float)color.Opacity;
 
                                 if (tex != null)
@@ -121,11 +121,11 @@ namespace Evvirel
                             }
                             else if (assetValue.Name.ToLower().Contains("tint"))
                             {
-                                m_tint = new vimexp.Vector3() { x = color.Red / 255f, y = color.Green / 255f, z = color.Blue / 255f };
+                                m_tint = new vim.Vector3() { x = color.Red / 255f, y = color.Green / 255f, z = color.Blue / 255f };
                             }
                             else if (!assetValue.Name.ToLower().Contains("filter_map") && !assetValue.Name.ToLower().Contains("metallicpaint_flecks_color") && !assetValue.Name.ToLower().Contains("metallicpaint_pearl_color"))
                             {
-                                data.diffuse_color = new vimexp.Vector3() { x = color.Red / 255f, y = color.Green / 255f, z = color.Blue / 255f };
+                                data.diffuse_color = new vim.Vector3() { x = color.Red / 255f, y = color.Green / 255f, z = color.Blue / 255f };
                                 data.transparency = 1.0f - (float)color.Opacity;
 
                                 // A glass-category colour with no transparency is forced to 0.7 so

@@ -4,14 +4,30 @@ using amazon.lib;
 using System.Windows.Forms;
 using vim;
 using vimexp;
-using vimexp2;
-using Evvirel.Properties;
 using static Evvirel.Export;
 
 namespace Evvirel
 {
+    /// <summary>
+    /// Which model axis points up on screen. SceneDesc.SetCoordinateSystem decides between Z and Y.
+    /// </summary>
+    public enum INV_CoordSystem
+    {
+        X_UP,
+        Y_UP,
+        Z_UP
+    }
+
     public class SceneDesc : vim.Vimexp2.SceneDescriptor
     {
+        /// <summary>
+        /// The coordinate system for which the exported geometry is turned from Z-up to Y-up.
+        /// </summary>
+        public static class InventorZ_up
+        {
+            public const INV_CoordSystem Enabled = INV_CoordSystem.Z_UP;
+        }
+
         public static INV_CoordSystem m_inv_coordinate_System;
         public static double m_scale { get; set;  }
         /// <summary>
@@ -26,9 +42,9 @@ namespace Evvirel
             m_scale = 1.0 / inches_to_feet;
             if (addInSiteObject.Application.ActiveDocument != null)
             {
-                data.units = vimexp.Units.FT;
-                // With an active document the units are feet and the scale is 100 / 3.280839895 ≈
-                // 30.48.
+                data.units = vimexp.Units.CENTIMETERS;
+                // With an active document the units are Inventor's centimetres and the scale
+                // (centimetres a foot) is 100 / 3.280839895 ≈ 30.48.
                 m_scale = 100 / inches_to_feet;
             }
             SetCoordinateSystem(addInSiteObject);

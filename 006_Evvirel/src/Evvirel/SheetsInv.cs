@@ -13,6 +13,8 @@ using ralveto;
 using SceneInfo = vimexp.Project.SceneStorageDesc;
 using vimexp;
 using System.Linq;
+using Vector3d = vim.Vector3d;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 namespace Evvirel
 {
@@ -23,7 +25,7 @@ namespace Evvirel
         private VSHEETS m_vsheets;
         private ProgressBar m_pb;
 
-        public SheetsInv(Inventor.ApplicationAddInSite appSite, ProgressBar progressBar)
+        public SheetsInv(Inventor.ApplicationAddInSite appSite, ProgressBar progressBar = null)
         {
             m_appSite = appSite;
             m_pb = progressBar;

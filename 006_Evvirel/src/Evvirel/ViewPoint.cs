@@ -41,7 +41,7 @@ namespace Evvirel
                     // The direction is normalized before the axes are remapped, so only the eye
                     // position is divided by the scale.
                     forw.Normalize();
-                    if (SceneDesc.m_inv_coordinate_System == CoordinateSystemEnum.kXAxisUpCoordinateSystem)
+                    if (SceneDesc.m_inv_coordinate_System == INV_CoordSystem.X_UP)
                     {
                         camera_transform.position = new vim.Vector3d() { x = -camera.Eye.X / scale, y = camera.Eye.Y / scale, z = camera.Eye.Z / scale};
                         camera_transform.forward = new vim.Vector3() { x = -(float)forw.X, y = (float)forw.Y, z = (float)forw.Z };
