@@ -266,7 +266,12 @@ namespace Inventor
         public string _DisplayName => Name;
         public bool Visible { get => native?.Visible ?? visible; set => visible = value; }
         bool visible = true;
-        public Asset Appearance { get => native != null ? native.Appearance : appearance; set => appearance = value; }
+        /// <summary>The occurrence's own appearance, else its first body's (Inventor always answers one).</summary>
+        public Asset Appearance
+        {
+            get => native != null ? native.Appearance : appearance ?? Definition.SurfaceBodies.Select(b => b.Appearance).FirstOrDefault() ?? Asset.Default;
+            set => appearance = value;
+        }
         Asset appearance;
         public ObjectTypeEnum Type => parent == null ? ObjectTypeEnum.kComponentOccurrenceObject : ObjectTypeEnum.kComponentOccurrenceProxyObject;
         public DocumentDescriptor ReferencedDocumentDescriptor => new DocumentDescriptor { FullDocumentName = Definition.Document.FullDocumentName };
@@ -318,7 +323,7 @@ namespace Inventor
         string name;
         public bool Visible { get => native?.Visible ?? visible; set => visible = value; }
         bool visible = true;
-        public Asset Appearance { get => native != null ? native.Appearance : appearance; set => appearance = value; }
+        public Asset Appearance { get => native != null ? native.Appearance : appearance ?? Asset.Default; set => appearance = value; }
         Asset appearance;
         public PartFeature CreatedByFeature { get => native != null ? native.CreatedByFeature : feature; set => feature = value; }
         PartFeature feature;
@@ -392,6 +397,10 @@ namespace Inventor
     // ---- appearances (assets) ----
     public class Asset : IEnumerable<AssetValue>
     {
+        /// <summary>The appearance of what has none assigned: Inventor's grey "Default".</summary>
+        public static readonly Asset Default = new Asset { Name = "Default", DisplayName = "Default", CategoryName = "Default" };
+        static Asset() { Default.Add(new ColorAssetValue { Name = "generic_diffuse", Value = new Color(128, 128, 128) }); }
+
         readonly List<AssetValue> values = new List<AssetValue>();
         public string Name { get; set; }
         public string DisplayName { get; set; }
