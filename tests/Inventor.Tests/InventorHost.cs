@@ -43,7 +43,8 @@ namespace Inventor.Tests
             block.ComponentDefinition.SurfaceBodies[0].Appearance = red;
 
             Assembly = App.Documents.Add(new AssemblyDocument { FullFileName = Path.Combine(workingFolder, "Station.iam"), DisplayName = "Station.iam" });
-            Assembly.Views.Add(new View());
+            // a Z-up view: the export turns the model to the viewer's Y-up
+            Assembly.Views.Add(new View { Camera = new Camera { Eye = new Point(0, -100, 50), Target = new Point(0, 0, 0), UpVector = new Vector(0, 0, 1) } });
             Assembly.ComponentDefinition.Occurrences.AddByComponentDefinition(plate.ComponentDefinition, App.TransientGeometry.CreateMatrix());
             var onTop = App.TransientGeometry.CreateMatrix();
             onTop.SetTranslation(App.TransientGeometry.CreateVector(40, 15, 2));
@@ -113,7 +114,7 @@ namespace Inventor.Tests
         {
             dispatcher?.InvokeShutdown();
             ralveto.Utils.GlobalConfig.WorkingFolder = oldWorkingFolder;
-            //try { Directory.Delete(workingFolder, true); } catch (IOException) { }
+            try { Directory.Delete(workingFolder, true); } catch (IOException) { }
         }
     }
 }

@@ -414,6 +414,14 @@ namespace Evvirel
             return item_id;
         }
 
+        public new void DoneEntity()
+        {
+            base.DoneEntity();
+            // Pops the path item pushed by StartEntity, so the next entity's path is built on its
+            // real parent.
+            _evvirelIdGenerator?.PopPathItem();
+        }
+
         private readonly EvvirelIdGenerator _evvirelIdGenerator;
         bool isFabricationApp = false;
     }

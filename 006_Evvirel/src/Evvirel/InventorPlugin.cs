@@ -196,12 +196,12 @@ namespace Evvirel
             hendlingCode = HandlingCodeEnum.kEventHandled;
             if (beforeOrAfter == EventTimingEnum.kAfter)
             {
-                // The broadcast carries the display name, while the log records the full document
-                // name.
+                // The broadcast carries the full document name, as the close broadcast does, so that
+                // closing the active document clears it.
                 if (doc.DisplayName != null)
                 {
                     SLog.Write("OnDocumentActivated: {0}", doc.FullDocumentName);
-                    appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.OnDocumentOpened, file_name = doc.DisplayName, result = 0 });
+                    appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.OnDocumentOpened, file_name = doc.FullDocumentName, result = 0 });
                 }
             }
         }
