@@ -122,6 +122,16 @@ namespace Inventor.Tests
         }
 
         [Fact]
+        public void RequestsInventorDoesNotServeAreAnsweredEmpty()
+        {
+            // each must answer, or the master stays busy and refuses every later request
+            Assert.Null(host.Request("rpcRequestIsSelected", null));
+            Assert.Null(host.Request("rpcRequestGetMergeData", null));
+            Assert.Null(host.Request("rpcRequestMarker", vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.OpNewMarker })));
+            Assert.NotNull(host.Request("rpcRequestGetViews", null));
+        }
+
+        [Fact]
         public void ActivatingAndClosingADocumentTellsTheService()
         {
             var drawing = (DrawingDocument)host.App.Documents.Open(host.Drawing.FullDocumentName, false);
