@@ -524,8 +524,6 @@ namespace Inventor
     {
         readonly double[] c = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 
-        public double get_Cell(int row, int column) => c[(row - 1) * 4 + column - 1];
-
         /// <summary>The 16 cells row by row.</summary>
         public void GetMatrixData(ref double[] MatrixData)
         {
@@ -593,7 +591,6 @@ namespace Inventor
     {
         public Matrix CreateMatrix() => new Matrix();
         public Point CreatePoint(double XCoord = 0, double YCoord = 0, double ZCoord = 0) => new Point(XCoord, YCoord, ZCoord);
-        public Point2d CreatePoint2d(double XCoord = 0, double YCoord = 0) => new Point2d(XCoord, YCoord);
         public Vector CreateVector(double XCoord = 0, double YCoord = 0, double ZCoord = 0) => new Vector(XCoord, YCoord, ZCoord);
     }
 
