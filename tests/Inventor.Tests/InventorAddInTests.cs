@@ -98,6 +98,38 @@ namespace Inventor.Tests
         }
 
         [Fact]
+        public void ExportOfAPartWritesItsBodiesAndWorkSurfaces()
+        {
+            var part = (PartDocument)host.App.Documents.Open(host.Plate.FullDocumentName, false);
+            var surface = new WorkSurface();
+            surface.SurfaceBodies.Add(new SurfaceBody { Name = "Srf1" });
+            surface.SurfaceBodies[0].AddFace(new double[] { 0, 0, 0, 10, 0, 0, 10, 10, 0 }, new[] { 1, 2, 3 }, new double[] { 0, 0, 1, 0, 1, 1 });
+            part.ComponentDefinition.WorkSurfaces.Add(surface);
+            host.App.ActiveDocument = part;
+            try
+            {
+                ExportedProject.Create("plate", out int revisionId, out int documentId);
+                var args = new vim.ExportArgs { project_folder_name = "plate", project_revision_id = revisionId, document_cad_id = documentId,
+                    export_params = new vim.ExportParams { model3d = true } };
+                Assert.Equal(0, vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args))).res);
+
+                string branchFolder;
+                using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("plate")))
+                {
+                    prj.Prj4_SelectRevisonById(revisionId);
+                    branchFolder = prj.CurrentBranchFolderPath();
+                }
+                ExportedProject.ReadScene(Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single(), out var meshes);
+                Assert.Equal(new[] { 1, 12 }, meshes.Select(m => m.surfaces.Sum(s => s.face_count)).OrderBy(n => n));
+            }
+            finally
+            {
+                part.ComponentDefinition.WorkSurfaces.Clear();
+                host.App.ActiveDocument = host.Assembly;
+            }
+        }
+
+        [Fact]
         public void MalformedExportRequestIsAnsweredWithTheError()
         {
             // a project name that claims 100 bytes and carries one

@@ -20,6 +20,7 @@ namespace Inventor.Tests
     public sealed class InventorHost : IDisposable
     {
         public readonly Application App = new Application();
+        public readonly PartDocument Plate;
         public readonly AssemblyDocument Assembly;
         public readonly DrawingDocument Drawing;
         public readonly vim.ExportArgs Args;
@@ -35,7 +36,7 @@ namespace Inventor.Tests
             Directory.CreateDirectory(workingFolder);
             ralveto.Utils.GlobalConfig.WorkingFolder = workingFolder;
 
-            var plate = Part("Plate.ipt", 100, 50, 2);
+            var plate = Plate = Part("Plate.ipt", 100, 50, 2);
             plate.PropertySets.Add("Design Tracking Properties").Add("Steel S235", "Material");
             var block = Part("Block.ipt", 20, 20, 20);
             var red = new Asset { Name = "Red", DisplayName = "Red Paint", CategoryName = "Paint" };
