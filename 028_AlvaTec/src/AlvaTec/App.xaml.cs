@@ -3,11 +3,11 @@ using System.Windows;
 using System.Windows.Threading;
 using amazon.lib;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Threading;
 using System.Globalization;
 using vim;
-using vim.MarkerAPI.Cache;
+using static vim.MarkerAPI.Cache;
 using DorviLin;
 
 namespace AlvaTec
