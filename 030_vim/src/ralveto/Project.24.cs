@@ -52,7 +52,9 @@ namespace ralveto
 			Meta = 5,
 			NumElems = 6,
 			// 031: every content of an item at once (a request, never stored)
-			AllContent = 7
+			AllContent = 7,
+			// 028: the layout of a tiled sheet's tiles, kept in the sheet slot (.sheets/.tiles)
+			TilesLayout = Sheet
 		}
 
         public interface ICad425Converter

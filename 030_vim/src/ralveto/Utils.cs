@@ -337,6 +337,18 @@ namespace ralveto
             }
         }
 
+        /// <summary>
+        /// Points each location at one file of the project (folder/fileName): its name, size and hash.
+        /// </summary>
+        public static void UpdateItemLocations(List<ItemLocation> items, string fileName, string folder, bool use_cloud)
+        {
+            foreach (var item in items)
+            {
+                UpdateItemLocation(item, fileName, folder, use_cloud, true);
+                item.file_name = Path.GetFileName(fileName);
+            }
+        }
+
         #endregion
 
         #region Compression (zlib)
@@ -703,6 +715,45 @@ namespace ralveto
                 /// HTTP connections to the storage; the S3 client takes half of them.
                 /// </summary>
                 public int ConnectionLimit { get; set; } = 8;
+
+                /// <summary>
+                /// Point size per unit of point spacing that the scene processor writes for a new
+                /// spacing: 5 gives the default size 0.1 for the default spacing 0.02.
+                /// </summary>
+                public float PointCloudSizeMultiplier { get; set; } = 5f;
+
+                /// <summary>
+                /// The scene processor converts a document's parts in parallel.
+                /// </summary>
+                public bool MultithreadSP { get; set; } = true;
+
+                public ConfigFile.IgnoreErrors IgnoreErrors { get; set; }
+            }
+
+            /// <summary>
+            /// Names of the settings kept in the config file.
+            /// </summary>
+            public class ConfigFile
+            {
+                /// <summary>
+                /// Errors that are logged as warnings instead of failing the job.
+                /// </summary>
+                [Flags]
+                public enum IgnoreErrors
+                {
+                    None = 0,
+                    SpCoreFail = 1,
+                }
+            }
+
+            public static bool IsMultithreadSP()
+            {
+                return SettingsInstance.MultithreadSP;
+            }
+
+            public static bool IgnoreSceneError(ConfigFile.IgnoreErrors error)
+            {
+                return (SettingsInstance.IgnoreErrors & error) != 0;
             }
 
             public static Settings SettingsInstance { get; } = new Settings();
@@ -919,6 +970,13 @@ namespace ralveto
         /// Stores the user's capabilities where the host keeps them; set by the host.
         /// </summary>
         public static Action<vim.UserInfo.Capabilities> WriteUserCapsFunc = caps => { };
+
+        public delegate bool ReadUserCapsDelegate(ref vim.UserInfo.Capabilities caps);
+
+        /// <summary>
+        /// Reads the user's capabilities where the host keeps them; set by the host.
+        /// </summary>
+        public static ReadUserCapsDelegate ReadUserCapsFunc = (ref vim.UserInfo.Capabilities caps) => false;
 
         public class ProxySetting
         {

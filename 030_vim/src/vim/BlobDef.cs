@@ -17,6 +17,12 @@ namespace vim {
     public ulong hash { get; set; }
 
     /// <summary>
+    /// What the blob holds, as bits (field 4; 028 groups a scene's blobs by them: 4 geometry, 8 wire
+    /// geometry, 16 external objects, 2048 3D solids, 4096 bitmaps, others materials).
+    /// </summary>
+    public int content_type { get; set; }
+
+    /// <summary>
     /// CompressedRatio is neither written nor read, so it is lost on a round trip.
     /// </summary>
     public float CompressedRatio { get; set; }
@@ -56,6 +62,7 @@ namespace vim {
       var reader = new BinaryReader(stream);
       instance.format = Format.UNCOMPRESSED;
       instance.hash = 0UL;
+      instance.content_type = 0;
       while(true)
       {
         int keyByte = stream.ReadByte();
@@ -85,6 +92,9 @@ namespace vim {
             // same space.
             instance.hash = reader.ReadUInt64();
             continue;
+          case (32):
+            instance.content_type = (int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+            continue;
         }
       }
       
@@ -95,6 +105,7 @@ namespace vim {
       var reader = new BinaryReader(stream);
       instance.format = Format.UNCOMPRESSED;
       instance.hash = 0UL;
+      instance.content_type = 0;
       long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
       while(true)
       {
@@ -130,6 +141,9 @@ namespace vim {
           case (25):
             instance.hash = reader.ReadUInt64();
             continue;
+          case (32):
+            instance.content_type = (int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+            continue;
         }
       }
       
@@ -140,6 +154,7 @@ namespace vim {
       var reader = new BinaryReader(stream);
       instance.format = Format.UNCOMPRESSED;
       instance.hash = 0UL;
+      instance.content_type = 0;
       long limit = stream.Position + length;
       while(true)
       {
@@ -175,6 +190,9 @@ namespace vim {
           case (25):
             instance.hash = reader.ReadUInt64();
             continue;
+          case (32):
+            instance.content_type = (int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+            continue;
         }
       }
       
@@ -197,6 +215,10 @@ namespace vim {
       // The hash is always written, even when zero, so every encoding holds at least its 9 bytes.
       stream.WriteByte(25);
       writer.Write(instance.hash);
+      if(instance.content_type != 0) {
+        stream.WriteByte(32);
+        SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.content_type);
+      }
     }
     
     public static byte[] SerializeToBytes(BlobDef instance) {

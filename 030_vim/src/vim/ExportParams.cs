@@ -74,6 +74,7 @@ namespace vim
             DF_DEFAULT = 0,
             SHOW_DO_IMPORT_MSG = 1,
             SHOW_EDITOR = 2,
+            msgbox_demo = SHOW_DO_IMPORT_MSG,
         }
 
         public DevelFlags develFlags { get; set; }
@@ -113,6 +114,8 @@ namespace vim
             EF_EXPORT_SHEET_TYPE_MASK = EF_EXPORT_DWF_TO_PDF | EF_EXPORT_DWFX | EF_EXPORT_PDF_ADOBE | EF_EXPORT_PDF_MS | EF_EXPORT_PDF_CUTE | EF_EXPORT_PDF_BULLZIP | EF_EXPORT_PDF_REVIT,
             EF_USE_DEFAULT_MODEL_MATRIX = 1 << 2,
             EF_HI_RES_TEXTURES = 1 << 3,
+            // the scene processor writes the scene in its second format
+            uses3dSceneV2 = 1 << 10,
         }
         public ExportFlags exportFlags { get; set; }
 

@@ -18,8 +18,12 @@ namespace ralveto.db
         // 031: incoming revisions of an update until every step is done; a branch while its final commit runs
         COMMITED_AS_OLD,
         CURRENT_ARCHIVED,
+        // 028: a revision kept to recover from; the scene processor falls back to it when no main revision holds the document
+        Recovery,
         Main = main,
         VIEWER = viewer,
+        // 028: the revision an import writes into
+        Draft = import,
     }
 
     public enum DocumentType
@@ -105,6 +109,7 @@ namespace ralveto.db
         images,
         glb_model,
         mws,
+        EditorSettings = e_settings,
     }
 
     /// <summary>
