@@ -9,6 +9,10 @@ using System.Globalization;
 using vim;
 using static vim.MarkerAPI.Cache;
 using DorviLin;
+using Utils = ralveto.Utils;
+using FolderStorage = vim.MarkerAPI.Cache.FolderStorage;
+using Web = amazon.lib.Web;
+using ProjectParams = ralveto.ProjectParams;
 
 namespace AlvaTec
 {

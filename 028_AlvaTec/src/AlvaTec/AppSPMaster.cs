@@ -17,6 +17,7 @@ using static ralveto.Utils;
 using static DorviLin.AppClient;
 using ILog = amazon.lib.Log;
 using SLog = DorviLin.SLog;
+using Utils = ralveto.Utils;
 
 
 namespace AlvaTec
@@ -35,7 +36,7 @@ namespace AlvaTec
         class NodeInfo
         {
             internal vim.VimedTreeNode node = null;
-            internal ResultInfo res = null;
+            internal ResultInfo res = default;
             internal float progress_value = 0.0f;
             internal Transform_d abs_transform = null;
             /// <summary>
@@ -497,7 +498,7 @@ namespace AlvaTec
             }
             // Only the presence of low_mem is checked; its value is ignored.
             string low_mem_str;
-            if (ralveto.Utils.GetCmdLineParam(args, "low_mem", out low_mem_str))
+            if (App.getCmdLineParam(args, "low_mem", out low_mem_str))
             {
                 low_mem = true;
             }
@@ -1091,11 +1092,11 @@ namespace AlvaTec
             JsonData lmSettings;
             if (sceneSettings.TryGetValue("lm_settings", out lmSettings))
             {
-                if (!lmSettings.TryGetValue(CloudPointSizeTag, ref cloudPointSize))
+                if (!lmSettings.TryGetValue(CloudPointSizeTag, out cloudPointSize))
                 {
                     cloudPointSize = 0.1f;
                 }
-                if (!lmSettings.TryGetValue(PointCloudDistanceTag, ref distance))
+                if (!lmSettings.TryGetValue(PointCloudDistanceTag, out distance))
                 {
                     distance = export_params_pointCloudDistance;
                     isNewLmSettings = true;
@@ -1302,7 +1303,7 @@ namespace AlvaTec
                         }
 
                         bool is_right_handled = false;
-                        var cs_tr = CoordinateSystem.BuildTransform(doc.link.coordinate_system, ref is_right_handled);
+                        var cs_tr = CoordinateSystem.BuildTransform(doc.link.coordinate_system, out is_right_handled);
 
                         var prevCadRevision = findPrevCadRevizion(project, doc);
 
