@@ -323,47 +323,5 @@ namespace AlvaTec
                 (Application.Current as App).Shutdown(exitCode);
             }
         }
-
-        public static bool getCmdLineParam(string[] args, string key, out string res)
-        {
-            res = "";
-            if (args == null || args.Length == 0)
-                return false;
-            var index = Array.IndexOf(args, key);
-            // The key must have at least one token after it; a key that is the last argument still
-            // returns true but leaves res empty.
-            if (index >= 0 && index < args.Length - 1)
-            {
-                res = "";
-                string arg = args[index + 1];
-                // The opening quote is checked only on the first value token; later tokens can
-                // only clear the flag, and a dash-led token inside an open quote is kept as part
-                // of the value.
-                bool quoted = arg.Length > 0 && args[index + 1][0] == '"';
-                for (; index < args.Length - 1; ++index)
-                {
-                    arg = args[index + 1];
-                    if (arg.Length > 0)
-                    {
-                        if (arg[arg.Length - 1] == '"')
-                            quoted = false;
-                        // A token starting with '-' ends the value unless it falls inside a quote
-                        // that the token itself has not closed.
-                        if (!quoted && arg[0] == '-')
-                            break;
-                    }
-                    if (res.Length != 0)
-                        res += " ";
-                    res += arg;
-                }
-                // Trim strips quote characters from both ends of the joined string only, so quotes
-                // inside the value are kept.
-                res = res.Trim(new char[] { '"' });
-                return true;
-            }
-            else if (index == args.Length - 1)
-                return true;
-            return false;
-        }
     }
 }

@@ -498,7 +498,7 @@ namespace AlvaTec
             }
             // Only the presence of low_mem is checked; its value is ignored.
             string low_mem_str;
-            if (App.getCmdLineParam(args, "low_mem", out low_mem_str))
+            if (ralveto.Utils.GetCmdLineParam(args, "low_mem", out low_mem_str))
             {
                 low_mem = true;
             }
