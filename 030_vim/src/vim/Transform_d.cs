@@ -243,10 +243,13 @@ namespace vim
 
         /// <summary>
         /// Applies rel first, then parent: parent.TransformPoint(rel.TransformPoint(p)). A null parent
-        /// (no parent, or no positioning in vimexp.Project) counts as the identity.
+        /// (no parent, or no positioning in vimexp.Project) counts as the identity, and so does a null rel
+        /// (a tree node without a transform); both null give null.
         /// </summary>
         public static Transform_d RelToAbs(Transform_d parent, Transform_d rel)
         {
+            if (rel == null)
+                return parent == null ? null : new Transform_d(parent);
             if (parent == null)
                 return new Transform_d(rel);
             return new Transform_d
