@@ -471,9 +471,9 @@ namespace vimexp //-V3064
             protected HostApp.Id CurrentDocHostAppId => data.CurrentDocHostAppId;
 
             /// <summary>
-            /// Builds the location record for one scene part and renames its node data and mesh
-            /// files after the hash of the entity storage item, so all three files share one base
-            /// name in the parent folder.
+            /// Builds the location record for one scene part and renames its entity storage, node
+            /// data and mesh files after the hash of the entity storage item, so all three files
+            /// share one base name in the part's folder.
             /// </summary>
             CadPartLocation CreateCadPartPropertiesLocation(SceneStorageDesc sceneStorageDesc)
             {
@@ -491,6 +491,11 @@ namespace vimexp //-V3064
                 // sibling files with the extensions db_vimexp and vimexp.
                 var cloudFileHash = cadPartLocation.items[0].hash.ToString();
                 var vimexpDbFolder = Path.GetDirectoryName(Path.Combine(branchFolderPath, cadPartStorageSubFolder));
+                // The entity storage file takes the hash as its name too, so the scene processor (028)
+                // finds the vimexp beside it under the same base name.
+                var propsName = cloudFileHash.ChangeExtension(EntityStorage.FileExtension);
+                Path.Combine(branchFolderPath, cadPartStorageSubFolder, temp).TryMove(Path.Combine(vimexpDbFolder, propsName), true, branchFolderPath);
+                file_item_location.file_name = propsName;
 
                 var scenePropertiesDbStorageName = sceneStorageDesc.NodeDataStorage.FilePath;
                 if (File.Exists(scenePropertiesDbStorageName))
