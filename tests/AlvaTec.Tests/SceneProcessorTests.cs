@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Tests.Shared;
+using Xunit;
+
+namespace AlvaTec.Tests
+{
+    // AppSPMaster's jobs, run through its own methods on projects and databases the tests make.
+    // App (a WPF Application) can't start under Mono: doEnd ends the process through App.OpAppExit,
+    // so an import runs up to doEnd, whose call fails to load PresentationFramework.
+    public class SceneProcessorTests : IDisposable
+    {
+        readonly string workingFolder;
+        readonly string oldWorkingFolder;
+        readonly List<string> log = new List<string>();
+
+        public SceneProcessorTests()
+        {
+            oldWorkingFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
+            workingFolder = Path.Combine(Path.GetTempPath(), "alvatec_tests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(workingFolder);
+            ralveto.Utils.GlobalConfig.WorkingFolder = workingFolder;
+            amazon.lib.Log.writeLogEvent += OnLog;
+        }
+
+        public void Dispose()
+        {
+            amazon.lib.Log.writeLogEvent -= OnLog;
+            ralveto.Utils.GlobalConfig.WorkingFolder = oldWorkingFolder;
+            try { Directory.Delete(workingFolder, true); } catch (IOException) { }
+        }
+
+        void OnLog(string text)
+        {
+            lock (log) log.Add(text);
+        }
+
+        static object Call(AppSPMaster master, string method, params object[] args)
+        {
+            try
+            {
+                return typeof(AppSPMaster).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(master, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        // Posts of an async void method: where its exception goes once it leaves the method.
+        class RecordingContext : SynchronizationContext
+        {
+            public readonly List<Exception> Errors = new List<Exception>();
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); } catch (Exception e) { Errors.Add(e); }
+            }
+        }
+
+        // A project exported by vimexp: an import revision with one CAD document and one scene part.
+        static void ExportProject(string folderName, out int documentId, out string partFolder)
+        {
+            int revisionId;
+            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folderName)))
+            {
+                Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+                var cad = prj.Prj4_AddCad(new List<string> { "model.rvt" }, "Model");
+                revisionId = prj.currentProjectRev.id;
+                documentId = cad.id;
+            }
+            var project = vimexp.Project.OpenProject(TestScene.Context(folderName, revisionId, documentId), storage => new TestEntityExport(storage));
+            var part = project.CreateScenePart("scene1", "model.rvt", null, vim.Transform_d.CreateIdentity(), "Model", null,
+                entityId => project.nodesEntities.ExportCategoryAttributes(entityId, "Model", "Model"));
+            project.nodesEntities.DoneEntity();
+            var scene = new TestScene(part, new TestEntityExport(part.EntityStorage));
+            scene.Fill();
+            Assert.True(scene.Close(false).IsOk);
+            Assert.True(project.Close().IsOk);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(folderName)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                partFolder = Path.Combine(prj.CurrentBranchFolderPath(), part.LocalFolder);
+            }
+        }
+
+        [Fact]
+        public void ImportRegistersTheConvertedPartAndItsPointCloud()
+        {
+            ExportProject("import_test", out int documentId, out string partFolder);
+
+            // What the core leaves beside the part's props: the scene definition, its blobs and a point cloud.
+            File.WriteAllBytes(Path.Combine(partFolder, "geom.bin"), new byte[] { 1, 2, 3 });
+            File.WriteAllBytes(Path.Combine(partFolder, "mat.bin"), new byte[] { 4, 5 });
+            var sceneDef = new vim.Scene3Def();
+            sceneDef.blobs.Add(new vim.BlobDef { path = "geom.bin", content_type = 4 });
+            sceneDef.blobs.Add(new vim.BlobDef { path = "mat.bin", content_type = 1 });
+            using (var fs = File.Create(Path.Combine(partFolder, "scene")))
+                vim.Scene3Def.Serialize(fs, sceneDef);
+            Directory.CreateDirectory(Path.Combine(partFolder, "pointcloud"));
+            ulong geomHash = vim.Hash.file(Path.Combine(partFolder, "geom.bin"));
+            ulong matHash = vim.Hash.file(Path.Combine(partFolder, "mat.bin"));
+
+            var args = vim.ExportArgs.Deserialize(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs
+            {
+                project_folder_name = "import_test",
+                project_revision_id = -1,
+                document_cad_id = documentId,
+                export_params = new vim.ExportParams()
+            }));
+            var master = new AppSPMaster(new string[0]);
+            var context = new RecordingContext();
+            var old = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                Call(master, "doImport", null, args, (Action<byte[]>)(a => { }), new ralveto.ProgressAsync(null, true));
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(old);
+            }
+            var project = (ralveto.Project)typeof(AppSPMaster).GetField("project", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(master);
+            project?.Dispose();
+            // The import ran to its end: doEnd, which answers and exits through App, can't load WPF here.
+            var error = Assert.Single(context.Errors);
+            Assert.Contains("PresentationFramework", error.Message);
+
+            // The blobs are renamed to their content hashes and the scene definition names them so.
+            Assert.False(File.Exists(Path.Combine(partFolder, "geom.bin")));
+            Assert.True(File.Exists(Path.Combine(partFolder, geomHash.ToString())));
+            Assert.True(File.Exists(Path.Combine(partFolder, matHash.ToString())));
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("import_test")))
+            {
+                prj.Prj4_SelectRevisonById(prj.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.Draft));
+                var parts = prj.Prj5_GetCadParts(documentId);
+                var part = parts.Single(p => p.scene_definition != null);
+                var sceneItem = Assert.Single(part.scene_definition.Location.items);
+                Assert.Equal(sceneItem.hash.ToString(), sceneItem.file_name);
+                using (var fs = File.OpenRead(Path.Combine(partFolder, sceneItem.file_name)))
+                    Assert.Equal(new[] { geomHash.ToString(), matHash.ToString() }, vim.Scene3Def.Deserialize(fs).blobs.Select(b => b.path));
+                Assert.Equal(geomHash, Assert.Single(part.scene_texs.Location.items).hash);      // content type 4: geometry
+                var mat = Assert.Single(part.scene_items.Location.items);                         // others: materials
+                Assert.Equal(matHash, mat.hash);
+                Assert.Equal(1, mat.cloud_flags);
+                // The point cloud the core left is registered as its own part, with the props of the scene.
+                var pc = prj.Prj5_GetCadPart(part.part_external_uuid + "_pc");
+                Assert.NotNull(pc);
+                Assert.Equal(part.scene_props.Location.items[0].file_name, pc.scene_props.Location.items[0].file_name);
+            }
+        }
+    }
+}
