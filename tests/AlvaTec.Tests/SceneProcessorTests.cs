@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using SQLite;
 using Tests.Shared;
 using Xunit;
 
@@ -16,7 +17,6 @@ namespace AlvaTec.Tests
     {
         readonly string workingFolder;
         readonly string oldWorkingFolder;
-        readonly List<string> log = new List<string>();
 
         public SceneProcessorTests()
         {
@@ -24,19 +24,12 @@ namespace AlvaTec.Tests
             workingFolder = Path.Combine(Path.GetTempPath(), "alvatec_tests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(workingFolder);
             ralveto.Utils.GlobalConfig.WorkingFolder = workingFolder;
-            amazon.lib.Log.writeLogEvent += OnLog;
         }
 
         public void Dispose()
         {
-            amazon.lib.Log.writeLogEvent -= OnLog;
             ralveto.Utils.GlobalConfig.WorkingFolder = oldWorkingFolder;
             try { Directory.Delete(workingFolder, true); } catch (IOException) { }
-        }
-
-        void OnLog(string text)
-        {
-            lock (log) log.Add(text);
         }
 
         static object Call(AppSPMaster master, string method, params object[] args)
@@ -150,6 +143,47 @@ namespace AlvaTec.Tests
                 var pc = prj.Prj5_GetCadPart(part.part_external_uuid + "_pc");
                 Assert.NotNull(pc);
                 Assert.Equal(part.scene_props.Location.items[0].file_name, pc.scene_props.Location.items[0].file_name);
+            }
+        }
+
+        [Fact]
+        public void PropsAreSplitIntoTablesPerAttributeGroup()
+        {
+            // Attribute 1 alone passes the 10000-row limit of a table; attributes 2 and 3 share the next one.
+            string dbPath = Path.Combine(workingFolder, "props.db");
+            using (var dbc = new SQLiteConnection(dbPath))
+            {
+                dbc.CreateTable<ralveto.db.Attrib>();
+                dbc.CreateTable<ralveto.db.EntityAttribValue>();
+                dbc.CreateTable<ralveto.db.ValueBlob>();
+                dbc.Execute("CREATE TABLE Hierarhy ('id' integer primary key, 'parent' integer)");
+                dbc.RunInTransaction(() =>
+                {
+                    for (int i = 1; i <= 3; i++)
+                        dbc.Insert(new ralveto.db.Attrib());
+                    for (int i = 1; i <= 4; i++)
+                        dbc.Insert(new ralveto.db.ValueBlob { value = new byte[] { (byte)i } });
+                    for (int e = 1; e <= 10001; e++)
+                        dbc.Execute("INSERT INTO EntityAttribValue (entity_id, attrib_id, value_id) VALUES (?, 1, ?)", e, 1 + e % 2);
+                    dbc.Execute("INSERT INTO EntityAttribValue (entity_id, attrib_id, value_id) VALUES (1, 2, 3), (2, 2, 3), (1, 3, 4)");
+                    dbc.Execute("INSERT INTO Hierarhy (id, parent) VALUES (1, 0), (2, 1)");
+                });
+            }
+
+            Call(new AppSPMaster(new string[0]), "makePropsSeparate", dbPath);
+
+            using (var dbc = new SQLiteConnection(dbPath))
+            {
+                var attribs = dbc.Query<ralveto.db.Attrib>("SELECT * FROM Attrib ORDER BY id");
+                Assert.Equal(new[] { 1, 2, 2 }, attribs.Select(a => a.table_num));
+                Assert.Equal(new[] { 1, 0, 0 }, attribs.Select(a => a.one_attrib_in_table));
+                Assert.Equal(10001, dbc.ExecuteScalar<int>("SELECT COUNT(*) FROM EntityAttribValue1 WHERE attrib_id = 1"));
+                Assert.Equal(new long[] { 1, 2 }, dbc.QueryScalars<long>("SELECT id FROM Value1 ORDER BY id"));
+                Assert.Equal(new[] { "1 2 3", "1 3 4", "2 2 3" },
+                    dbc.QueryScalars<string>("SELECT entity_id || ' ' || attrib_id || ' ' || value_id FROM EntityAttribValue2 ORDER BY 1"));
+                Assert.Equal(new long[] { 3, 4 }, dbc.QueryScalars<long>("SELECT id FROM Value2 ORDER BY id"));
+                Assert.Equal(new byte[] { 4 }, dbc.ExecuteScalar<byte[]>("SELECT value FROM Value2 WHERE id = 4"));
+                Assert.Equal(0, dbc.ExecuteScalar<int>("SELECT COUNT(*) FROM sqlite_master WHERE name IN ('EntityAttribValue', 'Value')"));
             }
         }
     }
