@@ -186,5 +186,38 @@ namespace AlvaTec.Tests
                 Assert.Equal(0, dbc.ExecuteScalar<int>("SELECT COUNT(*) FROM sqlite_master WHERE name IN ('EntityAttribValue', 'Value')"));
             }
         }
+
+        static double LmSetting(ralveto.Project prj, string key)
+        {
+            return (double)prj.Prj4_EditorSceneSettingsJson()["lm_settings"][key];
+        }
+
+        [Fact]
+        public void PointCloudSettingsFollowTheImportedSpacing()
+        {
+            var master = new AppSPMaster(new string[0]);
+            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("settings_test")))
+            {
+                Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+
+                // No settings yet: the spacing and a point size for it are written.
+                Call(master, "TryUpdatePointCloudDistanceAndSize", prj, 0.04f);
+                Assert.Equal(0.04, LmSetting(prj, "PointCloudDistance"), 5);
+                Assert.Equal(0.2, LmSetting(prj, "СloudPointSize"), 5);
+
+                // Another spacing: both follow it.
+                Call(master, "TryUpdatePointCloudDistanceAndSize", prj, 0.1f);
+                Assert.Equal(0.1, LmSetting(prj, "PointCloudDistance"), 5);
+                Assert.Equal(0.5, LmSetting(prj, "СloudPointSize"), 5);
+
+                // A point size chosen without a spacing is kept; other settings stay.
+                var json = LitJson.JsonMapper.ToObject("{\"lm_settings\":{\"СloudPointSize\":0.3},\"settings\":{\"grid\":true}}");
+                Assert.True(prj.Prj4_UpdateEditorSceneSettingsJson(json));
+                Call(master, "TryUpdatePointCloudDistanceAndSize", prj, 0.02f);
+                Assert.Equal(0.02, LmSetting(prj, "PointCloudDistance"), 5);
+                Assert.Equal(0.3, LmSetting(prj, "СloudPointSize"), 5);
+                Assert.True((bool)prj.Prj4_EditorSceneSettingsJson()["settings"]["grid"]);
+            }
+        }
     }
 }
