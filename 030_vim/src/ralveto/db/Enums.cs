@@ -66,14 +66,14 @@ namespace ralveto.db
     }
 
     /// <summary>
-    /// Format of a sheet body (DocumentContent.sub_type).
+    /// Format of a sheet body (DocumentContent.sub_type); the sheet values are those of Sheet.BodyTypeEnum (Tiles 1, PDF 2, DWF 3), which the code casts to and from.
     /// </summary>
     public enum DocumentContentSubType
     {
         _default,
+        sheet_tiles,
         sheet_pdf,
         sheet_dwf,
-        sheet_tiles,
         svg,
     }
 
