@@ -219,5 +219,57 @@ namespace AlvaTec.Tests
                 Assert.True((bool)prj.Prj4_EditorSceneSettingsJson()["settings"]["grid"]);
             }
         }
+
+        // A host's sheet collector: sheets are exported as images, which the scene processor tiles.
+        class TestPlansExporter : ralveto.PlansExporter
+        {
+            public TestPlansExporter(vimexp.Project prj) : base(prj) { SheetExt = ".png"; }
+            public override string SheetCategoryName => "Sheets";
+            public override string SheetExt { get; protected set; }
+        }
+
+        [Fact]
+        public void SheetTilesLayoutIsRecordedForTheSheet()
+        {
+            int revisionId;
+            string imageName;
+            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("sheets_test")))
+            {
+                Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+                revisionId = prj.currentProjectRev.id;
+                var cad = prj.Prj4_AddCad(new List<string> { "model.rvt" }, "Model");
+                var project = vimexp.Project.OpenProject(TestScene.Context("sheets_test", revisionId, cad.id), null);
+                var plans = new TestPlansExporter(project);
+                plans.PrepareSheetsFolders();
+                var sheet = new vim.SSheetImport { guid = "sheet-1", number = "A101", name = "Plan" };
+                var sheetPath = plans.MakeSheetFilePath(sheet);
+                File.WriteAllBytes(sheetPath, new byte[] { 1, 2, 3 });
+                File.WriteAllBytes(plans.GetThumbPath(sheetPath), new byte[] { 4 });
+                imageName = Path.GetFileNameWithoutExtension(sheetPath);
+                plans.Add(sheet);
+                project.planesExp = plans;
+                Assert.True(project.Close().IsOk);
+            }
+
+            var master = new AppSPMaster(new string[0]);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("sheets_test")))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                // The layout the tiler writes for the sheet image.
+                string layout = Path.Combine(prj.CurrentBranchFolderPath(), ".sheets", ".tiles", imageName);
+                Directory.CreateDirectory(Path.GetDirectoryName(layout));
+                File.WriteAllBytes(layout, new byte[] { 5, 6, 7, 8 });
+
+                typeof(AppSPMaster).GetField("project", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(master, prj);
+                Call(master, "MakeSheetTiles");
+
+                var body = (ralveto.Project.SheetContent)prj.GetSheet("sheet-1").body;
+                var item = body.GetLocation(body.GetIndexBySubtype(ralveto.Project.ContentSubtype.TilesLayout));
+                Assert.Equal(imageName, item.file_name);
+                Assert.Equal(vim.Hash.file(layout), item.hash);
+                Assert.Equal(4, item.size);
+                Assert.Equal(layout, body.FullLocalPath(ralveto.Project.ContentSubtype.TilesLayout, null).Replace('\\', '/'));
+            }
+        }
     }
 }
