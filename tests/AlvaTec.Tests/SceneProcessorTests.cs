@@ -80,26 +80,14 @@ namespace AlvaTec.Tests
             }
         }
 
-        [Fact]
-        public void ImportRegistersTheConvertedPartAndItsPointCloud()
+        // An import request as rpcImport hands it on (the arguments read from their bytes), into the
+        // latest draft revision. It runs to its end: doEnd, which answers and exits through App, can't
+        // load WPF here.
+        static void Import(string folderName, int documentId)
         {
-            ExportProject("import_test", out int documentId, out string partFolder);
-
-            // What the core leaves beside the part's props: the scene definition, its blobs and a point cloud.
-            File.WriteAllBytes(Path.Combine(partFolder, "geom.bin"), new byte[] { 1, 2, 3 });
-            File.WriteAllBytes(Path.Combine(partFolder, "mat.bin"), new byte[] { 4, 5 });
-            var sceneDef = new vim.Scene3Def();
-            sceneDef.blobs.Add(new vim.BlobDef { path = "geom.bin", content_type = 4 });
-            sceneDef.blobs.Add(new vim.BlobDef { path = "mat.bin", content_type = 1 });
-            using (var fs = File.Create(Path.Combine(partFolder, "scene")))
-                vim.Scene3Def.Serialize(fs, sceneDef);
-            Directory.CreateDirectory(Path.Combine(partFolder, "pointcloud"));
-            ulong geomHash = vim.Hash.file(Path.Combine(partFolder, "geom.bin"));
-            ulong matHash = vim.Hash.file(Path.Combine(partFolder, "mat.bin"));
-
             var args = vim.ExportArgs.Deserialize(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs
             {
-                project_folder_name = "import_test",
+                project_folder_name = folderName,
                 project_revision_id = -1,
                 document_cad_id = documentId,
                 export_params = new vim.ExportParams()
@@ -118,9 +106,28 @@ namespace AlvaTec.Tests
             }
             var project = (ralveto.Project)typeof(AppSPMaster).GetField("project", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(master);
             project?.Dispose();
-            // The import ran to its end: doEnd, which answers and exits through App, can't load WPF here.
             var error = Assert.Single(context.Errors);
             Assert.Contains("PresentationFramework", error.Message);
+        }
+
+        [Fact]
+        public void ImportRegistersTheConvertedPartAndItsPointCloud()
+        {
+            ExportProject("import_test", out int documentId, out string partFolder);
+
+            // What the core leaves beside the part's props: the scene definition, its blobs and a point cloud.
+            File.WriteAllBytes(Path.Combine(partFolder, "geom.bin"), new byte[] { 1, 2, 3 });
+            File.WriteAllBytes(Path.Combine(partFolder, "mat.bin"), new byte[] { 4, 5 });
+            var sceneDef = new vim.Scene3Def();
+            sceneDef.blobs.Add(new vim.BlobDef { path = "geom.bin", content_type = 4 });
+            sceneDef.blobs.Add(new vim.BlobDef { path = "mat.bin", content_type = 1 });
+            using (var fs = File.Create(Path.Combine(partFolder, "scene")))
+                vim.Scene3Def.Serialize(fs, sceneDef);
+            Directory.CreateDirectory(Path.Combine(partFolder, "pointcloud"));
+            ulong geomHash = vim.Hash.file(Path.Combine(partFolder, "geom.bin"));
+            ulong matHash = vim.Hash.file(Path.Combine(partFolder, "mat.bin"));
+
+            Import("import_test", documentId);
 
             // The blobs are renamed to their content hashes and the scene definition names them so.
             Assert.False(File.Exists(Path.Combine(partFolder, "geom.bin")));
@@ -144,6 +151,11 @@ namespace AlvaTec.Tests
                 Assert.NotNull(pc);
                 Assert.Equal(part.scene_props.Location.items[0].file_name, pc.scene_props.Location.items[0].file_name);
             }
+
+            // A part already converted in this revision is skipped: what the core left is not taken again.
+            File.WriteAllBytes(Path.Combine(partFolder, "scene"), new byte[0]);
+            Import("import_test", documentId);
+            Assert.True(File.Exists(Path.Combine(partFolder, "scene")));
         }
 
         [Fact]
