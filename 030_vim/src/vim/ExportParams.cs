@@ -107,6 +107,8 @@ namespace vim
             EF_EXPORT_PDF_CUTE = 1 << 7,
             EF_EXPORT_PDF_BULLZIP = 1 << 8,
             EF_EXPORT_PDF_REVIT = 1 << 9,
+            // the scene processor writes the scene in its second format (1 << 10 is the vectorworks branch's ExportSheetCoordinatesOnly)
+            uses3dSceneV2 = 1 << 11,
             /// <summary>
             /// Combines EF_EXPORT_DWF_TO_PDF with bits 4 to 9. Bits 2 and 3 are other options and
             /// sit outside the mask.
@@ -114,10 +116,6 @@ namespace vim
             EF_EXPORT_SHEET_TYPE_MASK = EF_EXPORT_DWF_TO_PDF | EF_EXPORT_DWFX | EF_EXPORT_PDF_ADOBE | EF_EXPORT_PDF_MS | EF_EXPORT_PDF_CUTE | EF_EXPORT_PDF_BULLZIP | EF_EXPORT_PDF_REVIT,
             EF_USE_DEFAULT_MODEL_MATRIX = 1 << 2,
             EF_HI_RES_TEXTURES = 1 << 3,
-            // sheets are exported as their coordinates only (the sheet pickers' check box)
-            ExportSheetCoordinatesOnly = 1 << 10,
-            // the scene processor writes the scene in its second format
-            uses3dSceneV2 = 1 << 11,
         }
         public ExportFlags exportFlags { get; set; }
 
