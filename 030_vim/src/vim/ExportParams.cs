@@ -107,7 +107,7 @@ namespace vim
             EF_EXPORT_PDF_CUTE = 1 << 7,
             EF_EXPORT_PDF_BULLZIP = 1 << 8,
             EF_EXPORT_PDF_REVIT = 1 << 9,
-            // the scene processor writes the scene in its second format (1 << 10 is the vectorworks branch's ExportSheetCoordinatesOnly)
+            // the scene processor writes the scene in its second format
             uses3dSceneV2 = 1 << 11,
             /// <summary>
             /// Combines EF_EXPORT_DWF_TO_PDF with bits 4 to 9. Bits 2 and 3 are other options and
