@@ -18,8 +18,12 @@ namespace ralveto.db
         // 031: incoming revisions of an update until every step is done; a branch while its final commit runs
         COMMITED_AS_OLD,
         CURRENT_ARCHIVED,
+        // 028: a revision kept to recover from; the scene processor falls back to it when no main revision holds the document
+        Recovery,
         Main = main,
         VIEWER = viewer,
+        // 028: the revision an import writes into
+        Draft = import,
     }
 
     public enum DocumentType
@@ -62,14 +66,14 @@ namespace ralveto.db
     }
 
     /// <summary>
-    /// Format of a sheet body (DocumentContent.sub_type).
+    /// Format of a sheet body (DocumentContent.sub_type); the sheet values are those of Sheet.BodyTypeEnum (Tiles 1, PDF 2, DWF 3), which the code casts to and from.
     /// </summary>
     public enum DocumentContentSubType
     {
         _default,
+        sheet_tiles,
         sheet_pdf,
         sheet_dwf,
-        sheet_tiles,
         svg,
     }
 
@@ -105,6 +109,7 @@ namespace ralveto.db
         images,
         glb_model,
         mws,
+        EditorSettings = e_settings,
     }
 
     /// <summary>
