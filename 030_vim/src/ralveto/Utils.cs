@@ -128,6 +128,49 @@ namespace ralveto
                 Directory.CreateDirectory(dir);
         }
 
+        [System.Runtime.InteropServices.DllImport("mpr.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        static extern int WNetGetUniversalName(string lpLocalPath, int dwInfoLevel, IntPtr lpBuffer, ref int lpBufferSize);
+
+        /// <summary>
+        /// Answers the UNC form (\\server\share\...) of a path on a mapped network drive, or the full
+        /// path itself when it is on no network drive. The lookup may wait on the network, so it runs
+        /// off the caller's thread; mainThread answers through MainThreadActions.
+        /// </summary>
+        public static void RequestGetUNCPath(string path, Action<string> answer, bool mainThread)
+        {
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                string res = path;
+                try
+                {
+                    res = Path.GetFullPath(path);
+                    if (!res.StartsWith(@"\\") && Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    {
+                        int size = 2048;
+                        IntPtr buf = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
+                        try
+                        {
+                            // UNIVERSAL_NAME_INFO_LEVEL: the buffer starts with a pointer to the UNC name
+                            if (WNetGetUniversalName(res, 1, buf, ref size) == 0)
+                                res = System.Runtime.InteropServices.Marshal.PtrToStringUni(System.Runtime.InteropServices.Marshal.ReadIntPtr(buf));
+                        }
+                        finally
+                        {
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(buf);
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Write("RequestGetUNCPath {0}: {1}", path, e.Message);
+                }
+                if (mainThread)
+                    MainThreadActions.Add(() => answer(res));
+                else
+                    answer(res);
+            });
+        }
+
         /// <summary>
         /// Forward slashes, no "./" segments, ".." resolved: ".thumb\\a/./b.png" gives ".thumb/a/b.png".
         /// </summary>
