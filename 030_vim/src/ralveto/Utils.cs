@@ -876,14 +876,24 @@ namespace ralveto
 
         #region Host system (registry, pipes, windows, hardware)
 
-        // Under Mono on Linux there is no Windows registry, no named pipe and no window to post to:
-        // these report "not there" (null, an invalid handle, false).
+        // The registry is Microsoft.Win32.Registry (under Mono a per-user file store). Named pipes
+        // ("\\.\pipe\name") are served by the .NET pipe streams (Unix sockets under Mono) behind the
+        // Win32 handle calls that the pipe clients make; other files and windows report "not there".
         public static readonly UIntPtr HKEY_CURRENT_USER = new UIntPtr(0x80000001u);
         public static readonly UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
 
         public static string RegGetString(UIntPtr hKey, string subKey, string name)
         {
-            return null;
+            try
+            {
+                var root = hKey == HKEY_LOCAL_MACHINE ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+                using (var key = root.OpenSubKey(subKey))
+                    return key?.GetValue(name) as string;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         /// <summary>
@@ -897,24 +907,94 @@ namespace ralveto
             return location;
         }
 
+        static readonly Dictionary<long, System.IO.Pipes.PipeStream> pipeHandles = new Dictionary<long, System.IO.Pipes.PipeStream>();
+        static long lastPipeHandle;
+
+        static System.IO.Pipes.PipeStream pipeOf(IntPtr handle)
+        {
+            lock (pipeHandles)
+            {
+                pipeHandles.TryGetValue(handle.ToInt64(), out var pipe);
+                return pipe;
+            }
+        }
+
+        /// <summary>
+        /// Opens an existing named pipe for GENERIC_READ (0x80000000) and/or GENERIC_WRITE
+        /// (0x40000000); INVALID_HANDLE_VALUE (-1) when no instance of it is there.
+        /// </summary>
         public static IntPtr CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes, uint creationDisposition, uint flagsAndAttributes, IntPtr templateFile)
         {
-            return new IntPtr(-1);
+            const string pipePrefix = @"\\.\pipe\";
+            if (fileName == null || !fileName.StartsWith(pipePrefix))
+                return new IntPtr(-1);
+            bool read = (desiredAccess & 0x80000000u) != 0, write = (desiredAccess & 0x40000000u) != 0;
+            var pipe = new System.IO.Pipes.NamedPipeClientStream(".", fileName.Substring(pipePrefix.Length),
+                read && write ? System.IO.Pipes.PipeDirection.InOut : read ? System.IO.Pipes.PipeDirection.In : System.IO.Pipes.PipeDirection.Out);
+            try
+            {
+                pipe.Connect(50);
+            }
+            catch (Exception)
+            {
+                pipe.Dispose();
+                return new IntPtr(-1);
+            }
+            lock (pipeHandles)
+            {
+                pipeHandles.Add(++lastPipeHandle, pipe);
+                return new IntPtr(lastPipeHandle);
+            }
         }
 
         public static bool WriteFile(IntPtr file, byte[] buffer, uint numberOfBytesToWrite, ref uint numberOfBytesWritten, IntPtr overlapped)
         {
-            return false;
+            var pipe = pipeOf(file);
+            if (pipe == null)
+                return false;
+            try
+            {
+                pipe.Write(buffer, 0, (int)numberOfBytesToWrite);
+                pipe.Flush();
+                numberOfBytesWritten = numberOfBytesToWrite;
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
+        /// <summary>
+        /// Reads what is there, up to numberOfBytesToRead; 0 bytes read means the other end closed.
+        /// </summary>
         public static bool ReadFile(IntPtr file, byte[] buffer, uint numberOfBytesToRead, ref uint numberOfBytesRead, IntPtr overlapped)
         {
-            return false;
+            var pipe = pipeOf(file);
+            if (pipe == null)
+                return false;
+            try
+            {
+                numberOfBytesRead = (uint)pipe.Read(buffer, 0, (int)numberOfBytesToRead);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public static bool CloseHandle(IntPtr handle)
         {
-            return false;
+            System.IO.Pipes.PipeStream pipe;
+            lock (pipeHandles)
+            {
+                if (!pipeHandles.TryGetValue(handle.ToInt64(), out pipe))
+                    return false;
+                pipeHandles.Remove(handle.ToInt64());
+            }
+            pipe.Dispose();
+            return true;
         }
 
         public static bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
@@ -963,6 +1043,21 @@ namespace ralveto
         /// </summary>
         public static Action<vim.UserInfo.Capabilities> WriteUserCapsFunc = caps => { };
 
+        /// <summary>
+        /// The desktop programs' working folder (GlobalConfig.WorkingFolder) and its setter.
+        /// </summary>
+        public static string WindowsWorkingFolder() => GlobalConfig.WorkingFolder;
+
+        public static void SetWindowsWorkingFolder(string path) => GlobalConfig.WorkingFolder = path;
+
+        public delegate bool ReadUserCapsDelegate(ref vim.UserInfo.Capabilities caps);
+
+        /// <summary>
+        /// Reads the user's capabilities from where the host keeps them (the counterpart of
+        /// WriteUserCapsFunc); set by the host.
+        /// </summary>
+        public static ReadUserCapsDelegate ReadUserCapsFunc = (ref vim.UserInfo.Capabilities caps) => false;
+
         public class ProxySetting
         {
             public bool IsOn { get; set; }
@@ -970,6 +1065,7 @@ namespace ralveto
             public int port { get; set; }
             public string UserName { get; set; }
             public string Password { get; set; }
+            public bool BypassOnLocal { get; set; }
         }
 
         public static class LogHelper
