@@ -6,6 +6,32 @@ namespace DorviLin
         /// Unknown is -1, so it sits outside the 0-based range of real application types.
         /// </summary>
         Unknown = -1,
+        // The service's (024) names for the same values on the wire. Its CAD list names eight
+        // hosts that have no value of their own here (Zw ... 3ds); they stand on the eight other
+        // apps that the client library counts as CADs, so both sides treat the same apps as CADs.
+        None = Unknown,
+        Master = Share,
+        ShareGUIClient = ShareGUI,
+        ShareConsoleClient = Console,
+        AppEditor = Editor,
+        AppBackground = Viewer,
+        AppCadRevit = Revit,
+        AppCadAutoCad = Autocad,
+        AppCadNavisworks = Navisworks,
+        AppCadArchicad = Archicad,
+        AppCadSketchUp = Sketchup,
+        AppCadFbx = ImportFBX,
+        AppCadRhino = Rhino,
+        AppCadTekla = Tekla,
+        AppCadDgn = Bentley,
+        AppCadZw = NavisworksClashes,
+        AppCadPlaner5d = ImportIFC,
+        AppCadBim360 = WelraRio,
+        AppCadBimx = ImportOBJ,
+        AppCadEde = Inventor,
+        AppCadGsa = VectorWorks,
+        AppCadSpeckle = ImportRVM,
+        AppCad3ds = Import12d,
         Share = 0,
         ShareGUI = 1,
         Console = 2,

@@ -226,6 +226,16 @@ namespace amazon.lib
         public static event Action OnConnectionEstablished;
         public static event Action OnConnectionLost;
         public static event Action<bool> OnConnectionChanged;
+        public static event Action<bool?, bool?> OnIsConnectedChanged;
+        public static event Action OnClockOffsetChanged;
+
+        public delegate bool CheckConnectUpdateDelegate();
+        /// <summary>
+        /// Asked before each periodic connection check; the check is skipped while it answers false.
+        /// </summary>
+        public static CheckConnectUpdateDelegate checkConnectUpdateDelegate;
+        public const double CheckConnectPeriodSec = 30;
+        static bool checkConnectUpdating, checkConnectUpdateStopped;
         public static event Action OnNotifierRoomEstablished;
         public static event Action OnNotifierRoomLost;
 
@@ -235,6 +245,7 @@ namespace amazon.lib
             isConnected = connected;
             if (prev == connected)
                 return;
+            OnIsConnectedChanged?.Invoke(prev, connected);
             OnConnectionChanged?.Invoke(connected);
             if (connected)
                 OnConnectionEstablished?.Invoke();
@@ -274,6 +285,60 @@ namespace amazon.lib
             if (shareOnlineMirror.HasValue)
                 ShareOnlineMirror = shareOnlineMirror;
             CheckConnectForceUpdate();
+            if (!checkConnectUpdating)
+            {
+                checkConnectUpdating = true;
+                MainThreadActions.Add(CheckConnectPeriodSec, checkConnectUpdate);
+            }
+        }
+
+        /// <summary>
+        /// The periodic check that CheckConnectStart begins, on the main thread queue.
+        /// </summary>
+        static void checkConnectUpdate()
+        {
+            if (!checkConnectUpdateStopped && ShareOnlineMirror != true && (checkConnectUpdateDelegate == null || checkConnectUpdateDelegate()))
+                ThreadPool.QueueUserWorkItem(_ => CheckConnectSync());
+            MainThreadActions.Add(CheckConnectPeriodSec, checkConnectUpdate);
+        }
+
+        /// <summary>
+        /// Pauses the periodic check until the proxy is applied (ApplyChangesAndCheck, TurnProxyOff).
+        /// </summary>
+        public static void CheckConnectUpdateStop()
+        {
+            checkConnectUpdateStopped = true;
+        }
+
+        /// <summary>
+        /// Sends the requests through ProxySettings from now on, checks the connection through it
+        /// and answers Ok when the server is reached; the periodic check goes on.
+        /// </summary>
+        public static void ApplyChangesAndCheck(Action<Result> answer)
+        {
+            var p = ProxySettings;
+            if (p != null && p.IsOn)
+            {
+                var proxy = new WebProxy(p.host, p.port) { BypassProxyOnLocal = p.BypassOnLocal };
+                if (!string.IsNullOrEmpty(p.UserName))
+                    proxy.Credentials = new NetworkCredential(p.UserName, p.Password);
+                WebRequest.DefaultWebProxy = proxy;
+            }
+            else
+                WebRequest.DefaultWebProxy = null;
+            bool connected = CheckConnectSync();
+            checkConnectUpdateStopped = false;
+            answer(connected ? Result.Ok : Result.NoConnections);
+        }
+
+        /// <summary>
+        /// Direct connection: the proxy is switched off and the connection checked (ApplyChangesAndCheck).
+        /// </summary>
+        public static void TurnProxyOff(Action<Result> answer)
+        {
+            if (ProxySettings != null)
+                ProxySettings.IsOn = false;
+            ApplyChangesAndCheck(answer);
         }
 
         /// <summary>
@@ -351,6 +416,7 @@ namespace amazon.lib
                         if (answer.Succeeded)
                         {
                             ralveto.Utils.LocalClockOffset = answer.Data.LocalClockOffset.TotalSeconds;
+                            OnClockOffsetChanged?.Invoke();
                             return;
                         }
                         Log.Write("TryUpdateClockOffset: sntp {0}", answer.ErrorData.ErrorText);
@@ -361,7 +427,10 @@ namespace amazon.lib
                     DateTime server;
                     var date = meta["Date"];
                     if (date != null && DateTime.TryParse(date, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out server))
+                    {
                         ralveto.Utils.LocalClockOffset = (server - t0).TotalSeconds;
+                        OnClockOffsetChanged?.Invoke();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -392,7 +461,7 @@ namespace amazon.lib
             msg.connected = isConnected.HasValue ? (isConnected.Value ? 1 : 0) : -1;
             var p = ProxySettings;
             if (p != null)
-                msg.proxy_setting = new MsgProxySetting { IsOn = p.IsOn, host = p.host, port = p.port, UserName = p.UserName, Password = p.Password };
+                msg.proxy_setting = new MsgProxySetting { IsOn = p.IsOn, host = p.host, port = p.port, UserName = p.UserName, Password = p.Password, BypassOnLocal = p.BypassOnLocal };
             if (withTicket && UserInfo.CurrentTicket != null)
             {
                 msg.ticket = UserInfo.CurrentTicket.Value;
