@@ -14,6 +14,8 @@ using ShutdownMode = System.Windows.ShutdownMode;
 using MessageBox = System.Windows.MessageBox;
 using threadingDispatcher = System.Windows.Threading.Dispatcher;
 using Path = System.IO.Path;
+using Utils = ralveto.Utils;
+using ProjectParams = ralveto.ProjectParams;
 
 namespace DorviLin
 {
@@ -237,7 +239,7 @@ namespace DorviLin
 
          MainThreadActions.Add(() => 
          {
-            ServiceServer.Singleton.appShare.launchImportSheduler();
+            ServiceServer.Singleton.appShare.launchImportSheduler(false);
          });
 
          //memory and disk space control

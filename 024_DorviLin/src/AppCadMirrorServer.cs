@@ -1,7 +1,7 @@
 using System;
 using vim;
-using static Router;
-using static RouterServer;
+using static DorviLin.Router;
+using static DorviLin.RouterServer;
 
 namespace DorviLin
 {

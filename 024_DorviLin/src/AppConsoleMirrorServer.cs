@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using static Router;
-using static RouterServer;
+using static DorviLin.Router;
+using static DorviLin.RouterServer;
 
 namespace DorviLin
 {

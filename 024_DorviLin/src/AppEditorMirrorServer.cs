@@ -1,5 +1,5 @@
-using static Router;
-using static RouterServer;
+using static DorviLin.Router;
+using static DorviLin.RouterServer;
 
 namespace DorviLin
 {

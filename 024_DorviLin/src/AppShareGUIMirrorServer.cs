@@ -1,7 +1,7 @@
 using System;
 using ralveto;
-using static Router;
-using static RouterServer;
+using static DorviLin.Router;
+using static DorviLin.RouterServer;
 
 namespace DorviLin
 {
@@ -20,7 +20,7 @@ namespace DorviLin
         }
 
 		/// <summary>
-		/// The message holds owner id, project id and an optional view uuid, in that order.
+		/// The message holds the bucket name, the file path and an optional viewer argument, in that order.
 		/// </summary>
 		public void rpcRequestLaunchViewer(AppCommon from, byte[] data, Action<byte[]> answer)
 		{
@@ -29,7 +29,7 @@ namespace DorviLin
 			try
 			{
 				var msg = MsgStrings.Deserialize(data);
-				projectRef = new ProjectReference(ownerId: msg.list[0], projectId: msg.list[1]);
+				projectRef = new ProjectReference(bucket_name: msg.list[0], file_path: msg.list[1]);
 				if(msg.list.Count > 2)
 				{
 					viewUuid = msg.list[2];

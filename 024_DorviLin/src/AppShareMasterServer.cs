@@ -1,4 +1,3 @@
-using RESTHelpers;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,6 +10,8 @@ using System.Windows;
 using amazon.lib;
 using ralveto;
 using vim;
+using Web = amazon.lib.Web;
+using Utils = ralveto.Utils;
 namespace DorviLin
 {
     public class AppShareMasterServer : AppServer
