@@ -21,6 +21,26 @@ namespace DorviLin {
 		public bool enable_connect = true;
 		int next_peer_id = 1;
 
+		// Under Mono (Linux) the pipes are Unix sockets: they take no access rules, there is no
+		// SID and no pipe drain. There the user check compares user names, and RunAsClient runs
+		// as the service's own user, so it always passes; the socket's file permissions guard it.
+		static readonly bool isWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
+		/// <summary>
+		/// Pipes that only this Windows user may open (null under Mono).
+		/// </summary>
+		static PipeSecurity userPipeSecurity() {
+			if (!isWindows)
+				return null;
+			var ps = new PipeSecurity();
+			ps.SetAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+			return ps;
+		}
+
+		static String currentUser() {
+			return isWindows ? WindowsIdentity.GetCurrent().User.Value : WindowsIdentity.GetCurrent().Name;
+		}
+
 		static bool read(PipeStream pipe, ref Msg msg)
         {
             try
@@ -219,11 +239,10 @@ namespace DorviLin {
 		/// </summary>
 		void waitClient() {
 
-			String host_user = WindowsIdentity.GetCurrent().User.Value;
+			String host_user = currentUser();
 			thread = new Thread(() => {
 				try {
-					var pc = new PipeSecurity();
-					pc.SetAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+					var pc = userPipeSecurity();
 					pipe_next_client = new NamedPipeServerStream(Router.PIPE_NAME, PipeDirection.InOut, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0x00019000, 0x00019000, pc);
 					while(true) {
 						pipe_next_client.WaitForConnection();
@@ -232,7 +251,7 @@ namespace DorviLin {
 						String user = null;
 
 						pipe_next_client.RunAsClient(new PipeStreamImpersonationWorker(() => {
-							user = WindowsIdentity.GetCurrent().User.Value;
+							user = currentUser();
 						}));
 						
 
@@ -249,7 +268,8 @@ namespace DorviLin {
 							}
 							// Waits for the client to read the index before dropping the
 							// connection, otherwise the reply could be lost.
-							pipe_next_client.WaitForPipeDrain();
+							if (isWindows)
+								pipe_next_client.WaitForPipeDrain();
 							pipe_next_client.Disconnect();
 							counter++;
 						} else {
@@ -394,8 +414,7 @@ namespace DorviLin {
 			}
 
 			public virtual void start() {
-				var ps = new PipeSecurity();
-				ps.SetAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+				var ps = userPipeSecurity();
 
 				pipe_in = new NamedPipeServerStream(String.Format("{0}in{1}", PIPE_NAME, pipe_id), PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0x00019000, 0x00019000, ps);
 				pipe_out = new NamedPipeServerStream(String.Format("{0}out{1}", PIPE_NAME, pipe_id), PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0x00019000, 0x00019000, ps);
