@@ -98,7 +98,8 @@ namespace DorviLin
       }
       
       FileStream lockStream;
-      internal static string errorMessage;
+      // Kept by the router, which names no WPF type, so that it runs where WPF does not.
+      internal static string errorMessage { get => RouterServer.errorMessage; set => RouterServer.errorMessage = value; }
 
       bool lockWorkingFolder()
       {

@@ -20,6 +20,7 @@ namespace DorviLin {
 		bool run = false;
 		public bool enable_connect = true;
 		int next_peer_id = 1;
+		internal static string errorMessage;
 
 		// Under Mono (Linux) the pipes are Unix sockets: they take no access rules, there is no
 		// SID and no pipe drain. There the user check compares user names, and RunAsClient runs
@@ -307,7 +308,7 @@ namespace DorviLin {
 					pipe_singleton = new NamedPipeServerStream(IPC_PIPE_WATCHDOG, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.None, 102400, 102400);
 				}
 				catch(Exception e) {
-					App.errorMessage = e.Message;
+					errorMessage = e.Message;
 					SLog.Error("{0}", e.ToString());
 					return false;
 				}
