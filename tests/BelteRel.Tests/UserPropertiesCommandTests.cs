@@ -13,10 +13,31 @@ using Xunit;
 
 namespace BelteRel.Tests
 {
+    // The local service (024), started in this process, with the console's own client joined to it
+    // over its pipes as Program.StartRuntime joins it; the commands' project and database locks go
+    // to the service's share app.
+    public class LocalService : IDisposable
+    {
+        public LocalService()
+        {
+            Assert.True(ServiceServer.Singleton.Begin());
+            if (ServiceClient.Singleton.appMaster == null)
+                ServiceClient.Singleton.Init(new AppViewerMaster("console", 0), AppViewerMaster.newAppMirror);
+            ServiceClient.Singleton.Begin(10, false);
+            SpinWait.SpinUntil(() => ServiceClient.Singleton.IsConnected, 20000);
+            Assert.True(ServiceClient.Singleton.IsConnected);
+        }
+
+        public void Dispose()
+        {
+            ServiceClient.Singleton.End();
+            ServiceServer.Singleton.End();
+        }
+    }
+
     // exportuserproperties / importuserproperties behind the service wait: the command classes run on a
-    // local project with one exported model, and the share app's project and database locks answer
-    // from this process.
-    public class UserPropertiesCommandTests : IDisposable
+    // local project with one exported model.
+    public class UserPropertiesCommandTests : IDisposable, IClassFixture<LocalService>
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "belterel_" + Guid.NewGuid().ToString("N"));
 
@@ -26,46 +47,11 @@ namespace BelteRel.Tests
             Utils.GlobalConfig.WorkingFolder = dir;
             amazon.lib.RevisionControl.cloudProjectsPath = dir;
             vim.MarkerAPI.Cache.FolderStorage.SetWorkingFolder(dir);
-            var service = new LockService();
-            ServiceClient.Singleton.appMaster = new Master { appShare = service.share };
         }
 
         public void Dispose()
         {
             try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        // The lock part of the local service (024 AppShareMasterServer), reached through the share mirror;
-        // frames go to it in order on another thread, as they do through the router.
-        class LockService : AppCommon
-        {
-            readonly RPC.LockHost projectLock = new RPC.LockHost(), dbLock = new RPC.LockHost();
-            public readonly Share share;
-            public LockService() : base(new AppConfig { type = AppType.Share }) { share = new Share(this); }
-            public override int PeerID => 1;
-            public override bool IsConnected => true;
-            public override AppCommon AppMaster => this;
-            public override void Post(Router.Msg msg) { msg.src_peer_id = 1; share.OnInputMsg(share, msg); }
-            public void rpcLockHostProject(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress) => projectLock.requestLock(from, () => answer(null), progress);
-            public void rpcLockHostDB(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress) => dbLock.requestLock(from, () => answer(null), progress);
-        }
-
-        class Share : AppShareMirrorClient
-        {
-            readonly LockService service;
-            Task last = Task.FromResult(0);
-            public Share(LockService service) : base(1, new AppConfig { type = AppType.Share }) { this.service = service; }
-            public override void Post(Router.Msg msg)
-            {
-                msg.src_peer_id = 2;
-                lock (this) last = last.ContinueWith(_ => service.OnInputMsg(this, msg));
-            }
-        }
-
-        class Master : AppViewerMaster
-        {
-            public Master() : base("console", 0) { peer_id = 2; }
-            public override bool IsConnected => true;
         }
 
         // Makes project "site" with one model whose element carries the user property Cost/Material,
