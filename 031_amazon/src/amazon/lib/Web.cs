@@ -455,30 +455,45 @@ namespace amazon.lib
         /// </summary>
         public static bool SharedOnlineStateUpdated { get; private set; }
 
-        public static MsgOnline ShareOnlineGetMsg(bool withTicket)
+        /// <summary>
+        /// The online state that the Share app sends to the apps that mirror it, with its session
+        /// (ticket, e-mail, region), so that they follow its log-in.
+        /// </summary>
+        public static MsgOnline ShareOnlineGetMsg(bool doesErrorHappenLogout)
         {
             var msg = new MsgOnline();
+            msg.doesErrorHappenLogout = doesErrorHappenLogout;
             msg.connected = isConnected.HasValue ? (isConnected.Value ? 1 : 0) : -1;
             var p = ProxySettings;
             if (p != null)
                 msg.proxy_setting = new MsgProxySetting { IsOn = p.IsOn, host = p.host, port = p.port, UserName = p.UserName, Password = p.Password, BypassOnLocal = p.BypassOnLocal };
-            if (withTicket && UserInfo.CurrentTicket != null)
+            if (UserInfo.CurrentTicket != null)
             {
                 msg.ticket = UserInfo.CurrentTicket.Value;
                 msg.ticket_temporary = UserInfo.CurrentTicket.Temporary;
                 msg.email = UserInfo.CurrentUser?.EMail;
+                if (UserInfo.CurrentUser?.ServerRegion != null)
+                    msg.region = JsonMapper.ToJson(UserInfo.CurrentUser.ServerRegion);
             }
             return msg;
         }
 
         /// <summary>
-        /// The Share app reports its connection; this process follows it.
+        /// The Share app reports its connection and session; this process follows it: the Share
+        /// app's ticket logs it in, none logs it out.
         /// </summary>
         public static void OnSharedOnlineState(MsgOnline msg)
         {
             ShareOnlineMirror = true;
             if (msg.connected >= 0)
                 setConnected(msg.connected != 0);
+            if (!string.IsNullOrEmpty(msg.ticket))
+                RevisionControl.CreateTicket(msg.ticket, msg.ticket_temporary, msg.email, msg.region != null ? JsonMapper.ToObject<ServerNode>(msg.region) : null, out _, false);
+            else if (UserInfo.CurrentUser != null)
+            {
+                UserInfo.CurrentUser = null;
+                RevisionControl.InvokeOnCurrentUserLogout(msg.doesErrorHappenLogout);
+            }
             SharedOnlineStateUpdated = true;
         }
         #endregion
