@@ -74,11 +74,11 @@ namespace DorviLin
                        + (String.IsNullOrEmpty(user_message)?"":$" ({user_message})" ) } 
 
                        ));
-      Application.Current.Shutdown();
+      AppWelraRioMaster.Instance.Shutdown();
     }
   }
 
-  public class AppWelraRioMaster : AppCadMasterClient, ICadExporter, IDirectImportReceiver
+  public partial class AppWelraRioMaster : AppCadMasterClient, ICadExporter, IDirectImportReceiver
   {
     public static AppWelraRioMaster Instance = null;
 
