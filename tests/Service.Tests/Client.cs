@@ -159,6 +159,23 @@ namespace Service.Tests
         }
 
         /// <summary>
+        /// Sends an app the GUI's export task (rpcExport); the answer's ExportArgs as res, error
+        /// and user message.
+        /// </summary>
+        public string[] Export(int peer, byte[] args, int seconds)
+        {
+            byte[] res = null;
+            ServiceClient.Singleton.GetApp(peer).rpc.task("rpcExport", args, (r, d) => res = d ?? new byte[0], new RPC.ProgressAsync());
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (res == null && DateTime.UtcNow < until)
+                Thread.Sleep(10);
+            if (res == null || res.Length == 0)
+                return null;
+            var answer = ExportArgs.Deserialize(res);
+            return new[] { answer.res.ToString(), answer.error_message, answer.user_message };
+        }
+
+        /// <summary>
         /// Asks the service to start a program (rpcRequestLaunchCad, through this client's mirror
         /// there); the answer is the peer id of the app that the program connects as, or -1.
         /// </summary>

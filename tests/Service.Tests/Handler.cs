@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Threading;
+using DorviLin;
+using Microsoft.Win32;
+using vim;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
+
+namespace Service.Tests
+{
+    /// <summary>
+    /// The scheduled export handler (026 WelraRio) in its own application domain, started as its
+    /// App starts it, less WPF's Application: AppWelraRioMaster on a dispatcher thread of its
+    /// own, joined to the service. Shutdown records that the export's end asked the App to quit.
+    /// </summary>
+    public class Handler : MarshalByRefObject
+    {
+        public static Handler Start(string dir, string cadId = null, string cadLocation = null)
+        {
+            var domain = AppDomain.CreateDomain("welrario-" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            var handler = (Handler)domain.CreateInstanceAndUnwrap(typeof(Handler).Assembly.FullName, typeof(Handler).FullName);
+            handler.Connect(dir, cadId, cadLocation);
+            return handler;
+        }
+
+        public override object InitializeLifetimeService() => null;
+
+        public bool ShutDown;
+
+        public int PeerID => AppWelraRioMaster.Instance.PeerID;
+
+        const string cadsKey = @"Software\Daltalia LLC\Beldelin\CADs\";
+
+        void Connect(string dir, string cadId, string cadLocation)
+        {
+            GlobalConfig.WorkingFolder = Path.Combine(dir, "welrario");
+            Directory.CreateDirectory(GlobalConfig.WorkingFolder);
+            // Where a CAD plug-in registers its program.
+            if (cadId != null)
+                using (var key = Registry.CurrentUser.CreateSubKey(cadsKey + cadId))
+                    key.SetValue("Location", cadLocation);
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    WorkersQueue.update();
+                    Thread.Sleep(5);
+                }
+            }) { IsBackground = true }.Start();
+            Dispatcher dispatcher = null;
+            var ready = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                dispatcher = Dispatcher.CurrentDispatcher;
+                ready.Set();
+                Dispatcher.Run();
+            }) { IsBackground = true }.Start();
+            ready.Wait();
+            var master = new AppWelraRioMaster(dispatcher) { Shutdown = () => ShutDown = true };
+            ServiceClient.Singleton.Init(master);
+            ServiceClient.Singleton.Begin(10, false);
+            var until = DateTime.UtcNow.AddSeconds(20);
+            while (!ServiceClient.Singleton.IsConnected && DateTime.UtcNow < until)
+                Thread.Sleep(5);
+        }
+
+        public void Disconnect(string cadId)
+        {
+            ServiceClient.Singleton.End();
+            if (cadId != null)
+                Registry.CurrentUser.DeleteSubKeyTree(cadsKey + cadId, false);
+        }
+    }
+}
