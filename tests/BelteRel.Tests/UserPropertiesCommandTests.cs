@@ -13,14 +13,25 @@ using Xunit;
 
 namespace BelteRel.Tests
 {
-    // The local service (024), started in this process, with the console's own client joined to it
-    // over its pipes as Program.StartRuntime joins it; the commands' project and database locks go
-    // to the service's share app.
+    // The local service (024) in an application domain of its own, as in a process of its own (the
+    // help command lists the types of every loaded assembly, and the service's WPF App has none
+    // here), with the console's own client joined to it over its pipes as Program.StartRuntime
+    // joins it; the commands' project and database locks go to the service's share app.
     public class LocalService : IDisposable
     {
+        public class Host : MarshalByRefObject
+        {
+            public bool Begin() => ServiceServer.Singleton.Begin();
+            public void End() => ServiceServer.Singleton.End();
+        }
+
+        readonly Host host;
+
         public LocalService()
         {
-            Assert.True(ServiceServer.Singleton.Begin());
+            var domain = AppDomain.CreateDomain("service", null, AppDomain.CurrentDomain.SetupInformation);
+            host = (Host)domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);
+            Assert.True(host.Begin());
             if (ServiceClient.Singleton.appMaster == null)
                 ServiceClient.Singleton.Init(new AppViewerMaster("console", 0), AppViewerMaster.newAppMirror);
             ServiceClient.Singleton.Begin(10, false);
@@ -31,7 +42,7 @@ namespace BelteRel.Tests
         public void Dispose()
         {
             ServiceClient.Singleton.End();
-            ServiceServer.Singleton.End();
+            host.End();
         }
     }
 
