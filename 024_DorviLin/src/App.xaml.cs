@@ -14,6 +14,8 @@ using ShutdownMode = System.Windows.ShutdownMode;
 using MessageBox = System.Windows.MessageBox;
 using threadingDispatcher = System.Windows.Threading.Dispatcher;
 using Path = System.IO.Path;
+using Utils = ralveto.Utils;
+using ProjectParams = ralveto.ProjectParams;
 
 namespace DorviLin
 {
@@ -96,7 +98,8 @@ namespace DorviLin
       }
       
       FileStream lockStream;
-      internal static string errorMessage;
+      // Kept by the router, which names no WPF type, so that it runs where WPF does not.
+      internal static string errorMessage { get => RouterServer.errorMessage; set => RouterServer.errorMessage = value; }
 
       bool lockWorkingFolder()
       {
@@ -237,7 +240,7 @@ namespace DorviLin
 
          MainThreadActions.Add(() => 
          {
-            ServiceServer.Singleton.appShare.launchImportSheduler();
+            ServiceServer.Singleton.appShare.launchImportSheduler(false);
          });
 
          //memory and disk space control
