@@ -22,8 +22,9 @@ namespace DorviLin
     /// </summary>
     public Action Shutdown;
 
-    // The export handler opens no document of its own: it has no sheets, views, merge data or
+    // The export handler opens no document of its own: it has no selection, sheets, views, merge data or
     // markers to give.
+    public void OnIsSelected(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
     public void OnSheets(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
     public void OnGetViews(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
     public void OnGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
