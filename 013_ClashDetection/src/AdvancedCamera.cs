@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using Evvirel.Login;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using UnityEngine.XR;

@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;
-using SceneBuilder;
+using static SceneBuilder;
 using ralveto;
 using ralveto.db;
 using vib.Project.Props5.Search;

@@ -1,6 +1,6 @@
 using aux;
 using input2;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using ui6;

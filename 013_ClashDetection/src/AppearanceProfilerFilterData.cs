@@ -1,5 +1,5 @@
 using AppProfiler;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,6 +1,6 @@
 using application.logic;
 using iGUI;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using ui.common;

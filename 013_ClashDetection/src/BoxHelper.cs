@@ -11,8 +11,8 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ralveto;
 using vim;
-using vim.Marker;
-using vim.ProjectExternalLinks;
+using static vim.Marker;
+using static vim.ProjectExternalLinks;
 
 public static class BoxHelper
 {

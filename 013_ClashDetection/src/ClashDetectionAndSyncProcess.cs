@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Text;
 using System.Threading.Tasks;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using amazon.lib;
 
 public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using amazon.lib;
 using ClashDetection.ResultsPanel;
-using Evvirel.Clashes.ClashesAPI;
-using SceneBuilder;
+using static Evvirel.Clashes.ClashesAPI;
+using static SceneBuilder;
 using V50;
 
 /// <summary>

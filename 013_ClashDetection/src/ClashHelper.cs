@@ -5,7 +5,7 @@ using ClashDetection;
 using ClashDetection.ResultsPanel;
 using project.settings;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using amazon.lib;
 using vim;
-using SceneBuilder;
+using static SceneBuilder;
 using aux;
 using G = GlobalObservers;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Daltalia.Localization;
 using vib.Project.Props5;
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using V50;
-using ralveto.Project.Props5;
+using static ralveto.Project.Props5;
 using application.platformSpecific;
 using settings;
 using UnityGameObjects;

@@ -4,7 +4,7 @@ using SharpFlux;
 using V50;
 using application.platformSpecific;
 using settings;
-using ralveto.Project.Props5;
+using static ralveto.Project.Props5;
 
 //  Описываем действия, которые следует выполнить при возникновении событий в 3D сцене
 

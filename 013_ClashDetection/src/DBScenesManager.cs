@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using application.logic;
 using project.settings;
 using project2d;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using LANVELOR.Desktop.WPF.wpfController.translation;
 using vib.Project.Props5;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using ralveto.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using ralveto.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Radio group of linked models whose drop-down width can follow its widest item.

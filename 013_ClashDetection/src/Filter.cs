@@ -2,7 +2,7 @@ using collaboration;
 using System;
 using System.Text.RegularExpressions;
 using aux;
-using SceneBuilder;
+using static SceneBuilder;
 using ui.layout.TopPanel.RightPanel.TreePanel;
 
 public abstract class SearchRequest<T> : FilterRequest<T>

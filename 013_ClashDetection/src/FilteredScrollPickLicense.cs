@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using vim.UserInfo;
+using static vim.UserInfo;
 using UnityEngine.UI;
 
 /// <summary>

@@ -4,7 +4,7 @@ using cde_integration_shared;
 using embedded_viewer;
 using aux;
 using loader;
-using Markers2;
+using static Markers2;
 using RevisionStory;
 using SaveUtilDefinitions;
 using services;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using ralveto.Project.Props5;
+using static ralveto.Project.Props5;
 using input2;
 using clashes;
 using ui5;

@@ -13,7 +13,7 @@ using vib.Common;
 using vib.Utils;
 using aux;
 using amazon.lib;
-using SceneBuilder;
+using static SceneBuilder;
 using PropsHelper;
 using UnityEngine;
 using NN = SceneBuilder.NullableNonNullable;

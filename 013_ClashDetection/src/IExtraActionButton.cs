@@ -1,4 +1,4 @@
-using cde.messageBox.MessageComponent;
+using static cde.messageBox.MessageComponent;
 using UnityEngine;
 
 public interface IExtraActionButton

@@ -17,7 +17,7 @@ using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using BCFapi.V2;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using BCFapi.V2_Extended;
 using iGUI.iGUIconfigurationControls;
 using vam.FileSelector;

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using iGUI;
-using vim.Marker;
+using static vim.Marker;
 using input2;
 using vim;
 using GameObject = UnityEngine.GameObject;

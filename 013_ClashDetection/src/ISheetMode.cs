@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using markup;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using TimerAction = global::events.TimerAction;
 
 /// <summary>

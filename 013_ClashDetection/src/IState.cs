@@ -1,5 +1,5 @@
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using BCFapi.V2;
 using vim;
 using default_ns;

@@ -1,6 +1,6 @@
 using RTLTMPro;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using input2;
 using iGUI;
 

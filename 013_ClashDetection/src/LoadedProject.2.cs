@@ -4,7 +4,7 @@ using config;
 using ralveto;
 using ralveto.db;
 using amazon.lib;
-using vim.Marker;
+using static vim.Marker;
 using vim;
 using aux;
 using System.Collections;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Binds the generic list view builder to marker elements and their views.

@@ -1,7 +1,7 @@
 using System;
 using iGUI;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 public class MarkerMessageAttach : MonoBehaviour
 {

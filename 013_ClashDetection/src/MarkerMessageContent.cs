@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ui.text;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Comment editor: attachment rows stacked at the top of a scroll area, with the multiline text

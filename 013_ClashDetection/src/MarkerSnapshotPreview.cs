@@ -6,7 +6,7 @@ using iGUI;
 using markup;
 using ui.common;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Shows an issue or comment snapshot: downloads the image, fits it and overlays markups. Gestures

@@ -10,7 +10,7 @@ using ui.common;
 using UnityEngine;
 using vim;
 using vim5;
-using SceneBuilder;
+using static SceneBuilder;
 
 /// <summary>
 /// Drives the markup editor: owns the current mode, wires toolbar buttons, hotkeys and gestures to

@@ -6,7 +6,7 @@ using AOT;
 using aux;
 using Mobge.Dependacy;
 using settings;
-using settings.Paramerters;
+using static settings.Paramerters;
 using ui.screens;
 using ui.screens.AboutScreen;
 using ui5;

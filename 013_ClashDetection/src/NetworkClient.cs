@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using ralveto;
 using vim;
 using amazon.lib; 
-using vim.SearchProto;
+using static vim.SearchProto;
 using UnityEngine;
 using Notifier.protocol;
 using Notifier;

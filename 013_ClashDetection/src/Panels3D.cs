@@ -6,7 +6,7 @@ using aux;
 using aux.Collections;
 using ClashDetection;
 using collaboration;
-using HelperV5;
+using static HelperV5;
 using input2;
 using input2.tools;
 using JetBrains.Annotations;
@@ -24,7 +24,7 @@ using vib.Project.Props5;
 using vib.Project.Props5.Attribs;
 using vib.Project.Props5.Search;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Object = UnityEngine.Object;
 using Project = vib.Project;
 

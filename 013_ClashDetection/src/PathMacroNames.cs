@@ -8,7 +8,7 @@ using NVorbis.OggVorbisEncoder.Setup;
 using RESTBase_SDK;
 using System;
 using paramDataFiles;
-using vim.Marker;
+using static vim.Marker;
 using UnityEngine;
 using UnityEngine.Assertions;
 

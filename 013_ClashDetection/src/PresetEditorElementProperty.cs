@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ui6;
 using aux;
-using ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Row view for one property of a preset, with category and property pickers, a remove button, and

@@ -11,7 +11,7 @@ using PropsHelper;
 using ralveto;
 using ui5;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using project.settings;
 using vib.Project.Props5;
 using UnityEngine.Events;

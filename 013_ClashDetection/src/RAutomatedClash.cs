@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using vib.Project.Props5;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Adapts an RClash for AdvancedClashAutomator. Each item is routed to FirstObject or Geometry

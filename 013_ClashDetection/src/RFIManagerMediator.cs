@@ -1,5 +1,5 @@
 using amazon.lib;
-using amazon.lib.MarkerWebAPI;
+using static amazon.lib.MarkerWebAPI;
 using System;
 using ui.common;
 using ui5;

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using ui.common;
-using SceneBuilder;
+using static SceneBuilder;
 
 public sealed class RoomNodeView : ListNodeView
 {

@@ -6,7 +6,7 @@ using UnityEngine;
 using ralveto;
 using vib.Project;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using PropsProjectEntityID = vib.Project.Props5.EntityID;
 using Plane = vim.Marker.Plane;
 

@@ -9,7 +9,7 @@ using ralveto.db;
 using vib.Project.Props5;
 using vib.Utils;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using unvim = vim;
 using static SceneBuilder;
 using Debug = UnityEngine.Debug;

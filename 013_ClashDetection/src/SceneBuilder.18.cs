@@ -10,7 +10,7 @@ using Unity.Burst;
 using UnityEngine;
 using amazon.lib;
 using vim;
-using vim.PointCloudJS;
+using static vim.PointCloudJS;
 
 using static VimSharp.SerializeJII;
 

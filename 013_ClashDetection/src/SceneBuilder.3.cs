@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using amazon.lib;
 using aux;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes.GeometryHelper;
 using UnityEngine;
 using ralveto;

@@ -6,7 +6,7 @@ using amazon.lib;
 using vim;
 using UnityEngine;
 using Revit.Asc.ServerSideAPI;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes.ClashesAPI.ClashTest;
 using vib.Application;
 using vib.Core;

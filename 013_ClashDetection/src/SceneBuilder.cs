@@ -16,7 +16,7 @@ using vib.Project.Props5.Search;
 using vib.Project.Props5.Group;
 using vib.Project.Text;
 using vib.Utils;
-using vim.Marker;
+using static vim.Marker;
 using vim;
 using amazon.lib;
 using System.Diagnostics.CodeAnalysis;

@@ -4,7 +4,7 @@ using fts;
 using System.Linq;
 using System.Diagnostics;
 using ClashDetection.ResultsPanel;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 /// <summary>
 /// Builds axis-aligned section boxes around clashes. Empty or degenerate input gives null rather

@@ -1,7 +1,7 @@
 using aux;
 using metautil;
 using Evvirel.Clashes;
-using section.Manager;
+using static section.Manager;
 using System;
 using System.Collections;
 using System.Collections.Generic;

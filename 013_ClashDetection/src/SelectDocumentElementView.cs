@@ -3,7 +3,7 @@ using ui6;
 using UnityEngine;
 using ui;
 using ui.common;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// One list row. A click or double-click on the container is reported through OnClick or

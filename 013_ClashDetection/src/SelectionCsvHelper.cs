@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.Scripting;
 using ralveto;

@@ -1,7 +1,7 @@
 using System;
 using aux;
 using System.Collections.Generic;
-using ralveto.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,4 @@
-using ralveto.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 
 /// <summary>

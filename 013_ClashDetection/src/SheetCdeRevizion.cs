@@ -1,5 +1,5 @@
 using aux;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Adapts an ICdeFile to ISheetCdeRevision. Its export connection is built once, in the

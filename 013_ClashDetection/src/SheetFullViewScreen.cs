@@ -5,7 +5,7 @@ using System.Linq;
 using aux;
 using controllers;
 using embedded_viewer;
-using embedded_viewer.DependentUI;
+using static embedded_viewer.DependentUI;
 using GestureManager;
 using GLib;
 using iGUI;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vib.Project;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Common mode sheet screen.

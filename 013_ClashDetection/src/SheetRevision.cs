@@ -2,7 +2,7 @@ using System;
 using aux;
 using ralveto;
 using ralveto.db;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// A sheet revision that is kept in sync with an optional CDE revision through linked properties,

@@ -1,5 +1,5 @@
 using aux;
-using DocumentsGallery;
+using static DocumentsGallery;
 using input2;
 using SelInspector;
 using System;

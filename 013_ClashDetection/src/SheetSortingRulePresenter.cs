@@ -1,5 +1,5 @@
 using System;
-using DocumentsGallery;
+using static DocumentsGallery;
 using ui6;
 using UnityEngine;
 

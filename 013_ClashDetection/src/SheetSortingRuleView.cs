@@ -1,5 +1,5 @@
 using System;
-using DocumentsGallery;
+using static DocumentsGallery;
 using UnityEngine;
 using UnityEngine.UI;
 using aux;

@@ -5,7 +5,7 @@ using aux;
 using ralveto;
 using ralveto.db;
 using vim;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using amazon.lib;
 using System.IO;
 using System;

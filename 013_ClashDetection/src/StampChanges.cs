@@ -1,4 +1,4 @@
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// positionChanged and sizeChanged say which of the values are to be applied; position can be null.

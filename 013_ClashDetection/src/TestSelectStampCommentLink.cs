@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Checks that changing the markups of an issue updates the visible markup count by exactly the

@@ -2,7 +2,7 @@ using aux;
 using iGUI;
 using System;
 using System.Collections;
-using settings.Paramerters;
+using static settings.Paramerters;
 using UnityEngine;
 using vib.Project;
 using ui.common;

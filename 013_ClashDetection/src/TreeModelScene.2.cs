@@ -53,7 +53,7 @@ using vim_application.ui;
 using vim_application.vim.photowall;
 using static UnityEngine.Object;
 using NativeShare;
-using bcf.Topic;
+using static bcf.Topic;
 using vim.uploads;
 using static Tess.ToDo;
 using vim.user;

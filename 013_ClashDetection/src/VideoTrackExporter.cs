@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using aux;
-using settings.Paramerters;
+using static settings.Paramerters;
 using UnityEngine;
 
 /// <summary>

@@ -7,7 +7,7 @@ using aux;
 using documents;
 using input2;
 using project.settings;
-using SceneBuilder;
+using static SceneBuilder;
 using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -11,7 +11,7 @@ using ClashDetection;
 using Threading = System.Threading;
 using settings;
 using System.Threading.Tasks;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// viewpoints tree controller

@@ -1,4 +1,4 @@
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using ui6;

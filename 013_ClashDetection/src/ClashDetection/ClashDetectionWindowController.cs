@@ -1,7 +1,7 @@
 using ClashDetection.ResultsPanel;
 using ClashDetection.ResultsPanel.Core;
 using ClashDetection.TestPanel;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes;
 using System;
 using System.Linq;

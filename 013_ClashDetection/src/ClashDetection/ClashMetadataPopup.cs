@@ -1,6 +1,6 @@
 using ClashDetection.GroupingPopupComponents;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

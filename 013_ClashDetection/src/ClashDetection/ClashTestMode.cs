@@ -1,4 +1,4 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.TestPanel;
 using System;
 using System.Collections.Generic;

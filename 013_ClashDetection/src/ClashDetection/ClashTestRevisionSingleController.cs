@@ -9,11 +9,11 @@ using aux;
 using ClashDetection.ClashTestRevision;
 using ClashDetection.TestPanel;
 using input2;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ui6;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using vim.StatAPI;
 using HeaderPresenter = ClashDetection.ClashTestRevision.HeaderPresenter;
 

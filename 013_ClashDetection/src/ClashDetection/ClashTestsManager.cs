@@ -1,5 +1,5 @@
 using aux;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections;
 using System.Collections.Generic;

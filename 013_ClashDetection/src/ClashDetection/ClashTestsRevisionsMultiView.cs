@@ -5,7 +5,7 @@ using ClashDetection.TestPanel.BindingPropertiesCaptions;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection
 {

@@ -5,7 +5,7 @@ using input2;
 using UnityEngine;
 using UnityEngine.UI;
 using ClashDetection.TestPanel;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.GroupingPopupComponents;
 using SearchSetPickerComponent;
 using vib.Project.Props5.Search;

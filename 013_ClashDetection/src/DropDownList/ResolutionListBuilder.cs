@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using application.logic;
 
 using settings;
-using settings.Paramerters;
+using static settings.Paramerters;
 
 using UnityEngine;
 

@@ -4,7 +4,7 @@ using aux;
 using input2;
 using UnityEngine;
 using vib.Project.Props5.Search;
-using vim.Marker;
+using static vim.Marker;
 
 namespace FindItems
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using vib.Project.Props5.Search;
-using vim.Marker;
+using static vim.Marker;
 
 namespace FindItems
 {

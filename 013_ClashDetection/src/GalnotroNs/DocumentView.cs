@@ -2,7 +2,7 @@ using System;
 using JetBrains.Annotations;
 using UnityEngine;
 using System.Collections.Generic;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 namespace GalnotroNs
 {
     using aux;

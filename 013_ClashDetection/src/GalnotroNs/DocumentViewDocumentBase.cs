@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Annotations;
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 
 namespace GalnotroNs
 {

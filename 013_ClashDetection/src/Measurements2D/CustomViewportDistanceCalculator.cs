@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 
 
 namespace Measurements2D

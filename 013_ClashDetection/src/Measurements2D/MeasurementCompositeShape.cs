@@ -1,7 +1,7 @@
 using aux;
 using System.Collections.Generic;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D

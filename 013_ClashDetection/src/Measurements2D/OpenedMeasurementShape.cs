@@ -1,6 +1,6 @@
 using aux;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D

@@ -4,7 +4,7 @@ using amazon.lib;
 using AppProfiler;
 using aux;
 using GraphStuff;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using ralveto;
 using ralveto.db;

@@ -5,7 +5,7 @@ using BrandSharing;
 using AppProfiler;
 using UnityEngine;
 using UnityEngine.UI;
-using SceneBuilder;
+using static SceneBuilder;
 using vim;
 
 namespace PropsHelper

@@ -2,7 +2,7 @@ using Marker.Logic;
 using UnityEngine;
 using ralveto;
 using vib.markers;
-using vim.Marker;
+using static vim.Marker;
 using eAddToFavorite = PropertiesFacade.eAddToFavorite;
 
 namespace PropsHelper

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SceneBuilder;
+using static SceneBuilder;
 using ralveto;
 using ralveto.db;
 using vib.Project.Props5;

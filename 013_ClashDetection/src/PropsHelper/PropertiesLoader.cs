@@ -1,4 +1,4 @@
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using vib.Project.Props5;
 using UnityEngine;

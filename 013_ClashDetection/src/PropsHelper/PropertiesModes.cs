@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using vib.Project.Props5;
 

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using vib.Project.Props5.Search;
 using vim;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 using static SceneBuilder;
 
 namespace SSet

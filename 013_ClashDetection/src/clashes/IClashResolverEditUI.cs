@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using SceneBuilder;
+using static SceneBuilder;
 using vib.Project;
 using vib.Project.Props5;
 

@@ -2,7 +2,7 @@ using amazon.lib.Notifier;
 using application.logic;
 using aux;
 using notifications;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using System.Threading;

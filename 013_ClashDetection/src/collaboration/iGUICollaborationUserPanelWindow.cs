@@ -7,7 +7,7 @@ namespace collaboration
     using iGUI;
     using JetBrains.Annotations;
     using PropsHelper;
-    using PropertiesViewer;
+    using static PropertiesViewer;
     using services;
     using System;
     using UnityEngine;

@@ -1,8 +1,8 @@
 using ApplicationWrapper;
 using aux;
 using Extension;
-using RevisionControl;
-using SceneBuilder;
+using static RevisionControl;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -12,7 +12,7 @@ using ralveto;
 using static ralveto.Project;
 using vim;
 using static SceneBuilder.SceneOfViewPoint;
-using vim.SearchProto;
+using static vim.SearchProto;
 
 namespace documents
 {

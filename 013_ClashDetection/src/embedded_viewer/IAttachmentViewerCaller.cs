@@ -1,5 +1,5 @@
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace embedded_viewer
 {

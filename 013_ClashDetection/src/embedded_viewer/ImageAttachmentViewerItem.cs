@@ -1,6 +1,6 @@
 using aux;
 using System;
-using vim.Marker;
+using static vim.Marker;
 
 namespace embedded_viewer
 {

@@ -7,7 +7,7 @@ using SheetViewer;
 using application.logic;
 using UnityEngine.UI;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using RevisionStory;
 using ImageViewer;
 using ImageDownloader;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using iGUI;
-using ObjectPoolExtensions;
+using static ObjectPoolExtensions;
 using UnityEngine;
 using Daltalia.Localization;
 using aux;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using iGUI;
-using ObjectPoolExtensions;
+using static ObjectPoolExtensions;
 using UnityEngine;
 using aux;
 using input2;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using ClashGenerator2;
 using ClashGenerator2.Analyzer;
-using Markers2;
+using static Markers2;
 using struct2.change;
 using UnityEngine;
 

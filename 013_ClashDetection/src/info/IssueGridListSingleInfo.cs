@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using Markers2;
+using static Markers2;
 using vim;
 
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Markers2;
+using static Markers2;
 using struct2.change;
 
 

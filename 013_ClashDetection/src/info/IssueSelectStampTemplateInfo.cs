@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using tabletMarkup;
-using vim.Marker;
+using static vim.Marker;
 using aux;
 using vim;
 using io.vim.sessionWrappers;

@@ -1,7 +1,7 @@
 using io.vim.sessionWrappers;
 using System;
 using System.Collections.Generic;
-using vim.Marker;
+using static vim.Marker;
 
 namespace info
 {

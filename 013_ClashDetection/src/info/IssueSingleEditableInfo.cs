@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using vim.Marker;
+using static vim.Marker;
 
 namespace info
 {

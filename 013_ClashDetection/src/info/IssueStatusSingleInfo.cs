@@ -1,4 +1,4 @@
-using vim.Marker;
+using static vim.Marker;
 using vim;
 using exceptions;
 using io.vim.sessionWrappers;

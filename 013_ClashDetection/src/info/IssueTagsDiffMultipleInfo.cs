@@ -3,7 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using LSingleton = aux.Singleton<Markers2>;
 using aux;
-using vim.Marker;
+using static vim.Marker;
 
 namespace info
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using vim.Marker;
+using static vim.Marker;
 using LSingleton = aux.Singleton<Markers2>;
 
 namespace info

@@ -1,5 +1,5 @@
 using aux;
-using Markers2;
+using static Markers2;
 using System;
 using System.Collections.Generic;
 using System.Linq;

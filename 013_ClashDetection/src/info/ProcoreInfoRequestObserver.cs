@@ -1,4 +1,4 @@
-using ProcoreHelper;
+using static ProcoreHelper;
 
 namespace info
 {

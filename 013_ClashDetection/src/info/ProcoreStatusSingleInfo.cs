@@ -1,6 +1,6 @@
 using info;
-using info.MarkerInfoGuiElements;
-using Markers2;
+using static info.MarkerInfoGuiElements;
+using static Markers2;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;

@@ -1,6 +1,6 @@
 using aux;
 using iGUI;
-using info.MarkerInfoGuiElements;
+using static info.MarkerInfoGuiElements;
 using UnityEngine;
 using ui.common;
 

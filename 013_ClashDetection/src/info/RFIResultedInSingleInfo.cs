@@ -1,5 +1,5 @@
-using info.MarkerInfoGuiElements;
-using Markers2;
+using static info.MarkerInfoGuiElements;
+using static Markers2;
 using System.Collections.Generic;
 
 namespace info

@@ -1,5 +1,5 @@
 using aux;
-using info.MarkerInfoGuiElements;
+using static info.MarkerInfoGuiElements;
 using System.Collections.Generic;
 using vim;
 

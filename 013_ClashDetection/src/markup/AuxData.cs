@@ -1,5 +1,5 @@
 using iGUI;
-using ObjectPool;
+using static ObjectPool;
 using UnityEngine;
 using vim;
 

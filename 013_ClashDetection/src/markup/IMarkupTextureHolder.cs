@@ -1,6 +1,6 @@
 using markup;
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 
 namespace markup
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 
 namespace markup
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using markup;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 
 namespace markup
 {

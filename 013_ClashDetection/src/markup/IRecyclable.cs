@@ -1,5 +1,5 @@
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 
 namespace  markup
 {

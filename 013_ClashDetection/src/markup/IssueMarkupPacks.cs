@@ -1,7 +1,7 @@
 using vim;
 using vim.Comments;
 using vim.Comments.Markup;
-using vim.Marker;
+using static vim.Marker;
 
 namespace markup
 {

@@ -1,6 +1,6 @@
 using cofh.lib.json;
 using vim;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using UnityEngine;
 
 namespace markup

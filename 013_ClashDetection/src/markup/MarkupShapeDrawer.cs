@@ -1,6 +1,6 @@
 using System;
 using iGUI;
-using ObjectPool;
+using static ObjectPool;
 using system.data;
 using UnityEngine;
 using iGUI.Coords;

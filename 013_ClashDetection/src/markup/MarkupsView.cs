@@ -1,8 +1,8 @@
 using iGUI;
-using ObjectPool;
+using static ObjectPool;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Rect = UnityEngine.Rect;
 using iGUI.Coords;
 using aux;

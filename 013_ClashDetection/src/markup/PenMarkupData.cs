@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using ObjectPool;
+using static ObjectPool;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using aux;
 using Vector2 = UnityEngine.Vector2;
 

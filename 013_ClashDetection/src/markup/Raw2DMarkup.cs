@@ -5,9 +5,9 @@ using System.Linq;
 using UnityEngine;
 using aux;
 using markup.create;
-using vim.Marker;
+using static vim.Marker;
 using VectorDocument.Plugin;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using Vector2 = UnityEngine.Vector2;
 
 namespace markup

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using UnityEngine;
 
 namespace markup

@@ -6,7 +6,7 @@ using vib.Utils;
 using Daltalia.Localization;
 using iGUI;
 using ui.screens;
-using ProjectOpener;
+using static ProjectOpener;
 using UnityEngine.Events;
 using settings;
 using aux;

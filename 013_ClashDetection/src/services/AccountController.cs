@@ -12,7 +12,7 @@ namespace services
 	using ui.common;
 	using ralveto;
 	using vim;
-	using vim.Marker;
+	using static vim.Marker;
 	using system.commands;
 	using RTLTMPro;
 

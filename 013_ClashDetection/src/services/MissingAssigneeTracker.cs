@@ -10,7 +10,7 @@ namespace services
 	using ui.tooltips2;
 	using ralveto;
 	using vim;
-	using vim.Marker;
+	using static vim.Marker;
 
 	/*
 	 * Keep missing assignees for the ProBar

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using aux;
-using SceneBuilder;
+using static SceneBuilder;
 using ui.Text.String;
 using UnityEngine;
 using UnityEngine.UI;

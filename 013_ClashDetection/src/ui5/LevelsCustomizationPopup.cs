@@ -7,7 +7,7 @@ using input2;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ralveto.Project.Props5;
+using static ralveto.Project.Props5;
 using static aux.ProjectHelper;
 using static input2.Input2;
 

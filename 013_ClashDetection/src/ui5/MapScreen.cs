@@ -4,7 +4,7 @@ using application.logic;
 using aux;
 using project;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using Input = UnityEngine.Input;
 
 namespace ui5

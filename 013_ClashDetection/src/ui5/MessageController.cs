@@ -2,7 +2,7 @@ using @async;
 using aux;
 using System;
 using System.Collections.Generic;
-using UIHelper;
+using static UIHelper;
 using UnityEngine;
 
 namespace ui5

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using UIHelper;
+using static UIHelper;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -1,6 +1,6 @@
 using System;
 
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 namespace ClashDetection.ArchivedTestsScreen
 {

@@ -12,7 +12,7 @@ using ClashDetection.ClashTestRevision;
 
 namespace ClashDetection.ArchivedTestsScreen
 {
-	using Evvirel.Clashes.ClashesAPI;
+	using static Evvirel.Clashes.ClashesAPI;
 
 	/// <summary>
 	/// Presenter for one archived-test row. It follows the same Create and Release lifecycle as the

@@ -1,6 +1,6 @@
 using aux;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 namespace ClashDetection.GroupingPopupComponents
 {

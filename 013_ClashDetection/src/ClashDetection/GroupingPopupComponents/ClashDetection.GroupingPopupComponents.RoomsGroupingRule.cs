@@ -1,4 +1,4 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 namespace ClashDetection.GroupingPopupComponents {
   /// <summary>

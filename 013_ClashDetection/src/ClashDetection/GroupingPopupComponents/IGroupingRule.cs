@@ -1,6 +1,6 @@
 using Evvirel;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 
 namespace ClashDetection.GroupingPopupComponents

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ralveto.db;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ui6;
 
 

@@ -7,7 +7,7 @@ using info;
 using ralveto;
 using ralveto.db;
 using vib.Project.Props5.Search;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection.IgnoreClashes
 {

@@ -4,7 +4,7 @@ using vib.Project.Props5.Search;
 using aux;
 using vim;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection.IgnoreClashes
 {

@@ -11,7 +11,7 @@ using aux;
 using aux.Analytics;
 using services;
 using unity.Extensions;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Daltalia.Localization;
 using vim;
 using info;

@@ -8,7 +8,7 @@ using ui6;
 
 using SelInspector;
 
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.ClashTestRevision;
 
 namespace ClashDetection.MultiClashTestRevision

@@ -4,7 +4,7 @@ using System.Linq;
 using aux;
 using input2;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

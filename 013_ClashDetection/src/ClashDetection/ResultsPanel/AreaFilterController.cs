@@ -1,4 +1,4 @@
-using SceneBuilder;
+using static SceneBuilder;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -1,11 +1,11 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using vim;
 using aux;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ClashDetection.ResultsPanel;
-using SceneBuilder;
+using static SceneBuilder;
 
 namespace ClashDetection.ResultsPanel
 {

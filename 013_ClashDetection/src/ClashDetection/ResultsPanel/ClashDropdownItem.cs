@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using aux;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -10,11 +10,11 @@ using Date;
 using input2;
 using aux;
 using input2.tools;
-using SceneBuilder;
+using static SceneBuilder;
 using services;
 using Date.Filter;
 using ClashDetection.Popups.Tags;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Zone.NanoC.BL;
 using ClashDetection.TestPanel;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using ClashDetection.TestPanel;
 using ClashResultsCoreAPI;
-using SceneBuilder;
+using static SceneBuilder;
 
 namespace ClashDetection.ResultsPanel
 {

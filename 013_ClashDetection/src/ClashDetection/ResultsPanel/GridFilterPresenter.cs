@@ -1,7 +1,7 @@
 using aux;
 using ClashDetect.VirtualList.Operations;
 using input2;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,7 @@
 using ClashDetection.TestPanel;
 using ClashResultsCoreAPI;
 using project.settings;
-using SceneBuilder;
+using static SceneBuilder;
 
 namespace ClashDetection.ResultsPanel
 {

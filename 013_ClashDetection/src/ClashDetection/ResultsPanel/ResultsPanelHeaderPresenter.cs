@@ -1,6 +1,6 @@
 using System;
 using aux;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

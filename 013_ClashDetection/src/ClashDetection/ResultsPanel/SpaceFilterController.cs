@@ -1,5 +1,5 @@
 using ClashResultsCoreAPI;
-using SceneBuilder;
+using static SceneBuilder;
 
 namespace ClashDetection.ResultsPanel
 {

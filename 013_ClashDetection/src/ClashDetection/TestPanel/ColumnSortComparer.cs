@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using vim.Marker.api;
 using vim.Markers;
 using ralveto;

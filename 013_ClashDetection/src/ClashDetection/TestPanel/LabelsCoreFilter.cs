@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vim.Marker;
+using static vim.Marker;
 using vim.Marker.api;
 
 namespace ClashDetection.TestPanel

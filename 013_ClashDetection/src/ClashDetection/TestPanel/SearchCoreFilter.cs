@@ -1,4 +1,4 @@
-using vim.Marker;
+using static vim.Marker;
 using vim.Marker.api;
 using ralveto;
 using vib.Project.Props5;

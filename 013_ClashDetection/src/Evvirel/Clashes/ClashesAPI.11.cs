@@ -6,7 +6,7 @@ using Evvirel.Clashes.ClashDetection;
 using vib.Project.Props5;
 using aux;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes

@@ -3,10 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
-using vim.SearchProto;
+using static vim.SearchProto;
 using ralveto.db;
 using vib.Project.Props5;
-using SceneBuilder;
+using static SceneBuilder;
 using Newtonsoft.Json;
 
 

@@ -1,6 +1,6 @@
 namespace cde.maingallery
 {
-    using amazon.lib.Box;
+    using static amazon.lib.Box;
     using aux;
     using cde.multioperations;
     using cde.paramData;

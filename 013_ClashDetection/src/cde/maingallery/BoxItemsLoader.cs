@@ -1,5 +1,5 @@
 using System;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 using ralveto;
 using cde.util;
 

@@ -1,5 +1,5 @@
-using amazon.lib.Box;
-using vim.ProjectExternalLinks;
+using static amazon.lib.Box;
+using static vim.ProjectExternalLinks;
 
 namespace cde.maingallery
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 using cde.multioperations;
 using cde.util;
 

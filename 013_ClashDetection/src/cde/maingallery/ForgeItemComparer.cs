@@ -1,6 +1,6 @@
 namespace cde.maingallery
 {
-    using amazon.lib.Forge;
+    using static amazon.lib.Forge;
     using aux;
     using System;
     using UU;

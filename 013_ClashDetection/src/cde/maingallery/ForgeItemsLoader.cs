@@ -1,5 +1,5 @@
 using System;
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using embedded_viewer;
 using cde.util;
 

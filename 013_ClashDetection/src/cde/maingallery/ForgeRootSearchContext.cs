@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using cde.multioperations;
 using cde.util;
 

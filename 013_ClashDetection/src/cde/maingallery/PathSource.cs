@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using amazon.lib;
-using amazon.lib.Box;
-using amazon.lib.Forge;
-using amazon.lib.Procore;
+using static amazon.lib.Box;
+using static amazon.lib.Forge;
+using static amazon.lib.Procore;
 using cde.homefolder;
 using cde.treetrace;
 using cde.util;

@@ -1,5 +1,5 @@
 using System;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using ralveto;
 using cde.util;
 

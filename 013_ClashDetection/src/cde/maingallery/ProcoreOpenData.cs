@@ -1,6 +1,6 @@
 namespace cde.maingallery
 {
-    using amazon.lib.Procore;
+    using static amazon.lib.Procore;
 
     /// <summary>
     /// The class which implementation defines the behaviour of <see cref="MainGalleryWindowController"/>

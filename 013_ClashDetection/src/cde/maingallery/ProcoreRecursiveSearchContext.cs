@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using cde.multioperations;
 using cde.util;
 

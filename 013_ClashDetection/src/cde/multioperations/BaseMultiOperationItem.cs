@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using cde.util;
-using Markers2;
+using static Markers2;
 
 namespace cde.multioperations
 {

@@ -1,7 +1,7 @@
 using amazon.lib;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 using cde.util;
-using Markers2;
+using static Markers2;
 
 namespace cde.multioperations
 {

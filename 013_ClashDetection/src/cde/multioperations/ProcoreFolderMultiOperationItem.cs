@@ -1,7 +1,7 @@
 using amazon.lib;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using cde.util;
-using Markers2;
+using static Markers2;
 using System;
 
 namespace cde.multioperations

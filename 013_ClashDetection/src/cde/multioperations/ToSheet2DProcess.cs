@@ -1,7 +1,7 @@
 using amazon.lib;
-using amazon.lib.Box;
-using amazon.lib.Forge;
-using amazon.lib.Procore;
+using static amazon.lib.Box;
+using static amazon.lib.Forge;
+using static amazon.lib.Procore;
 using async;
 using aux;
 using cde.util;

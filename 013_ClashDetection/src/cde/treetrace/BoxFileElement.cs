@@ -1,4 +1,4 @@
-using amazon.lib.Box;
+using static amazon.lib.Box;
 
 namespace cde.treetrace
 {

@@ -1,4 +1,4 @@
-using amazon.lib.Box;
+using static amazon.lib.Box;
 using System;
 using System.Collections.Generic;
 using cde.homefolder;

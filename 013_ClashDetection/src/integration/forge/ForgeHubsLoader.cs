@@ -1,5 +1,5 @@
 using amazon.lib;
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using loader;
 using System;
 using System.Collections.Generic;

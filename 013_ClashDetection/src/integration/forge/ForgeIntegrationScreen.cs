@@ -1,4 +1,4 @@
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using application.logic;
 using aux;
 using input2;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using amazon.lib;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using ralveto;
 using aux;
 using loader;

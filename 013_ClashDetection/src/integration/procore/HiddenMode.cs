@@ -1,6 +1,6 @@
 using UnityEngine;
 using amazon.lib;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using ralveto;
 using aux;
 using loader;

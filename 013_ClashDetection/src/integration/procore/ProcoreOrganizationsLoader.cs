@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using loader;
 
 namespace integration.procore

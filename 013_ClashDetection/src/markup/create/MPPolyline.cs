@@ -1,5 +1,5 @@
 using aux;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using vim;
 using System.Collections.Generic;
 using UnityEngine;

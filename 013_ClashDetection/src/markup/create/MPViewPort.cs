@@ -1,5 +1,5 @@
 using UnityEngine;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,7 @@ using aux;
 using async;
 using UnityEngine;
 using vib.markers;
-using vim.Marker;
+using static vim.Marker;
 using DorviLin;
 
 namespace project.settings

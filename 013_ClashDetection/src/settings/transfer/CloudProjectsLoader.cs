@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static amazon.lib.RevisionControl;
 using loader;
-using vim.WorkersQueue;
+using static vim.WorkersQueue;
 
 namespace settings.transfer {
 	/// <summary>

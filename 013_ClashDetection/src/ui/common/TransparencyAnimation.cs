@@ -1,5 +1,5 @@
 using application.logic;
-using iTweeniGUI;
+using static iTweeniGUI;
 using ui.screens;
 using UnityEngine;
 

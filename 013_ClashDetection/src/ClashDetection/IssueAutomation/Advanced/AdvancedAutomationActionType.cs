@@ -1,6 +1,6 @@
 using ClashDetection.IssueAutomation.Simple;
 using ClashDetection.TestPanel;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using SelInspector;
 using ui6;
 using UnityEngine;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using clashes;
 using info;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 namespace ClashDetection.TestPanel.Info
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 using System.Linq;
 

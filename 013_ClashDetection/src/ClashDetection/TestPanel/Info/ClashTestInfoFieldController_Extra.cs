@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
 

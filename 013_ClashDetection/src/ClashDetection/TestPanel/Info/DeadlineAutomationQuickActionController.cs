@@ -3,7 +3,7 @@ using ClashDetection.IssueAutomation;
 using Date;
 using info;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System.Collections.Generic;
 using UnityEngine;
 using vib.Project.Props5;

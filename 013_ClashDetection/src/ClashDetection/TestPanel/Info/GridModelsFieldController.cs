@@ -1,5 +1,5 @@
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using System.Text;

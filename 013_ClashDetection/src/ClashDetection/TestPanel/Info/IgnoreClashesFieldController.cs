@@ -1,5 +1,5 @@
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Linq;
 using vib.Project.Props5.Search;

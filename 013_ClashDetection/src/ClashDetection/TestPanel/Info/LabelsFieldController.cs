@@ -1,4 +1,4 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes.ClashesTests;
 using System.Collections.Generic;
 using static TestPanelLayout.TestPanelDropdowns;

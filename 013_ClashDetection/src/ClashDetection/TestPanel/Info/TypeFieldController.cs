@@ -1,7 +1,7 @@
 using System;
 using Evvirel.Clashes;
 using aux;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using vim;
 
 namespace ClashDetection.TestPanel.Info

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using aux;
 using services;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 namespace ClashDetection.TestPanel.Info
 {

@@ -7,8 +7,8 @@ using ralveto.FreeGL.Business;
 using amazon.lib;
 
 using Newtonsoft.Json;
-using ralveto.Project;
-using ralveto.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vim;
 using static ralveto.FreeGL.Business.Scene;
 using System.Linq;

@@ -9,7 +9,7 @@ using ui.screens.SceneAndScheduler;
 using UnityEngine;
 using UnityEngine.Pool;
 using vim;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 using vib.Project.Props5;
 
 namespace ui.screens.SceneAndScheduler

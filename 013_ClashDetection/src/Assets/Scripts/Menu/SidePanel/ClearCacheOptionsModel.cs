@@ -1,6 +1,6 @@
 using System;
 
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 namespace Assets.Scripts.Menu.SidePanel
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 using application.Experimental.Async;
 using application.logic;

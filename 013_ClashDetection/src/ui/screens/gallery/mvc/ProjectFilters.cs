@@ -1,5 +1,5 @@
 using System;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using UnityEngine;
 using aux;
 using ui.common;

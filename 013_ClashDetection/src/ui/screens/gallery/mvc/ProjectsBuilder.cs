@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using UnityEngine;
 

@@ -23,7 +23,7 @@ using vib.Project;
 using vib.Project.Properties;
 using vib.Project.Props5;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 
 namespace ui.screens.modes.SelectedByIssue

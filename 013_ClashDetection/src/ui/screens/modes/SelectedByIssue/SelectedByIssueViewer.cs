@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vib.Project;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ui.screens.modes.SelectedByIssue
 {
