@@ -1,7 +1,7 @@
 using Evvirel.Clashes;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Gives each clash the first rule, in list order, whose conditions it meets. Clashes that meet

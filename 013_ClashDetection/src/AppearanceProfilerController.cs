@@ -8,7 +8,7 @@ using vim;
 using static SceneBuilder;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using settings;
 using ui6;
 using AppProfiler;

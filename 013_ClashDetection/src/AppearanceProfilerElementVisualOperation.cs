@@ -6,8 +6,8 @@ using System.Collections.Generic;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.BaseEntities;
-using vib.Project.Props5.Search;
+using ralveto.BaseEntities;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using aux;
 using input2;
 using System;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 /// <summary>

@@ -3,7 +3,7 @@ using ui6.windows;
 using ui6.windows.tree;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// The profiler window's root view. It exposes prefab references for the controller and adapts the

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
-using vib.Utils;
+using static ralveto.Utils;
 
 public static class CameraHelper
 {

@@ -6,7 +6,7 @@ using System.Threading;
 using V50;
 using application.logic;
 using ICancellationTokenSource = System.Threading.CancellationTokenSource;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto;
 using amazon.lib;
 using aux;

@@ -7,7 +7,7 @@ using ClashDetection.ResultsPanel;
 using static Evvirel.Clashes.ClashesAPI;
 using static SelectionResolver;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using API = Evvirel.Clashes.ClashesAPI;
 using Camera = UnityEngine.Camera;
 using static ClashHelper;

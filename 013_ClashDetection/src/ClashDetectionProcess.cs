@@ -8,7 +8,7 @@ using UnityEngine;
 using amazon.lib;
 using System.Text;
 using ClashDetection;
-using vib.Utils;
+using static ralveto.Utils;
 
 /// <summary>
 /// Handles all steps of Clash Detection operation

@@ -14,8 +14,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using UserAppearanceTemplates;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 public static class ClashHelper

@@ -8,7 +8,7 @@ using aux;
 using G = GlobalObservers;
 using static Evvirel.Clashes.ClashesAPI;
 using Daltalia.Localization;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Holds two mutually exclusive highlight sources: issue-tracker clashes and clash-detection

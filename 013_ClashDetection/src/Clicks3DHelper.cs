@@ -4,7 +4,7 @@ using static SceneBuilder;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using V50;
 using static SceneBuilder.Operations3D;
 using static ui5.ColorPickerScreen;

@@ -4,7 +4,7 @@ using amazon;
 using aux;
 using amazon.lib;
 using @async;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public class CreateStampsProcess<T> : EnumerableProcess where T : IStampDataForCreation
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// This class used for DB scenes grids and levels model synchronization for 2D and 3D modes 

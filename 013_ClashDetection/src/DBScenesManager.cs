@@ -7,7 +7,7 @@ using project2d;
 using static SceneBuilder;
 using UnityEngine;
 using LANVELOR.Desktop.WPF.wpfController.translation;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public sealed class DBScenesManager {
 

@@ -4,7 +4,7 @@ using aux;
 using ui6;
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using input2;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using amazon.lib;
 using loader;
 using aux;

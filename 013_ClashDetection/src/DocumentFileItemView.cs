@@ -3,7 +3,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 using ui5;
-using vib.Project;
+using static ralveto.Project;
 using aux;
 
 public class DocumentFileItemView : DocumentItemView

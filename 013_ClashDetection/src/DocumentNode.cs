@@ -4,7 +4,7 @@ using aux;
 using UnityEngine;
 using UnityEngine.UI;
 using ui5;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Tree node for a folder or file that owns up to three pooled row views, spawned lazily on first

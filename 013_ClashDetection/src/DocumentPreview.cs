@@ -1,7 +1,7 @@
 using UnityEngine;
 using aux;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 
 public class DocumentPreview : MonoBehaviour
 {

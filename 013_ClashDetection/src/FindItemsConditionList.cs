@@ -6,8 +6,8 @@ using input2;
 using vim;
 using FindItems;
 using AppProfiler;
-using vib.Project.Props5.Search;
-using vib.Project.Props5.Search.Set;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5.Search.Set;
 
 /// <summary>
 /// Root condition list of the search panel: owns the top-level BaseConditionList, drag and drop

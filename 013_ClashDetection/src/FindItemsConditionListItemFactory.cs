@@ -1,8 +1,8 @@
 using System;
 using UnityEngine;
 using FindItems;
-using vib.Project.Props5.Search;
-using vib.Project.Props5.Search.Set;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5.Search.Set;
 
 /// <summary>
 /// Creates presenters for every list item type from pooled view prefabs.

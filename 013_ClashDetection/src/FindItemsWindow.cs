@@ -1,5 +1,5 @@
 using System;
-using vib.Gui;
+using ralveto.Gui;
 using ui6;
 using ui6.windows;
 using ui6.windows.tree;

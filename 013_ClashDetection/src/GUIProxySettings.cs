@@ -8,7 +8,7 @@ using ui.common.interfaces;
 using UI = ui.Internationalization.UI;
 
 using UnityEngine;
-using vib.Utils;
+using static ralveto.Utils;
 
 /// <summary>
 /// Dialog for the proxy switch, host, port and credentials. OK applies the settings and waits for a

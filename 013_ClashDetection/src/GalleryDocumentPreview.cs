@@ -11,7 +11,7 @@ using SheetCDEDate;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 
 public class GalleryDocumentPreview : MonoBehaviour
 {

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 /// <summary>

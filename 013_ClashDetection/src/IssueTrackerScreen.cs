@@ -36,7 +36,7 @@ using vimapi;
 using VIV_;
 using VIV_.ui;
 using VIV_.ui.userinfo;
-using vib.Wake;
+using ralveto.Wake;
 
 
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer

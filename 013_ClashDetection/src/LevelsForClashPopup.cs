@@ -8,7 +8,7 @@ using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Popup that lets the user pick project-wide or custom levels for one clash; the choice is only

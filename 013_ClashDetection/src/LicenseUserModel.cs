@@ -1,5 +1,5 @@
 using System;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Row model for one licensed user; the view can be swapped, so every state change goes through

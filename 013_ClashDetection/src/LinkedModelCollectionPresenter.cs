@@ -6,7 +6,7 @@ using input2;
 using ui.groups_list;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Keeps ToggledItemsCounter equal to the number of toggled presenters; select-all state and the

@@ -9,8 +9,8 @@ using ui6;
 using ralveto.db;
 using vim;
 using application.logic;
-using vib.Project;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Controller for the custom-properties screen. It subscribes to project change events and the

@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using ui6;
 using ui;
 using ui.common;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using AppProfiler;
 using aux;
 

@@ -3,7 +3,7 @@ using System.Linq;
 using aux;
 using JetBrains.Annotations;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Draws the 2D grid as two SceneGrid layers, a green one below and a red one above. Only the lower

@@ -6,7 +6,7 @@ using vim;
 using iGUI;
 using UnityEngine.UI;
 using aux;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Thumbnail of one attached image in a chat row; it fetches the attachment path, then downloads

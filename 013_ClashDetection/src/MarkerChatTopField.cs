@@ -4,7 +4,7 @@ using aux;
 using services;
 using iGUI;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Comment header showing the author avatar, name and time.

@@ -3,7 +3,7 @@ using aux;
 using helpers;
 using ui.screens;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 
 /// <summary>

@@ -1,6 +1,6 @@
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public class ObjectsTree_SerializedDataHolder : MonoBehaviour
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// A search comparison operator: its caption, the condition test it maps to, and whether it takes a

@@ -6,9 +6,9 @@ using issue;
 using markup;
 using UnityEngine;
 using ui.common;
-using vib.Project;
+using static ralveto.Project;
 using HalftonesHelper = SublimePlugin.edit.Markups.HalftonesHelper;
-using vib.Base;
+using ralveto.Base;
 using settings;
 
 /// <summary>

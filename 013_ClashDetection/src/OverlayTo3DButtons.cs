@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using aux;
 using SimpleJSON;
-using vib.Project;
+using static ralveto.Project;
 using Converter;
 
 /// <summary>

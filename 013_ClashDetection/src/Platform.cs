@@ -20,7 +20,7 @@ using vim;
 using settings;
 using ui.common;
 using ui.screens;
-using vib.Events;
+using ralveto.Events;
 
 public sealed class Platform : MonoBehaviour
 {

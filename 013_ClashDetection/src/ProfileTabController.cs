@@ -7,7 +7,7 @@ using aux;
 using iGUI;
 using ui.common;
 using UnityEngine;
-using vib.Utils;
+using static ralveto.Utils;
 
 /// <summary>
 /// Profile tab: loads and saves name, e-mail, avatar and newsletter choice, and in debug builds

@@ -9,7 +9,7 @@ using project.settings;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Platfrom;
+using ralveto.Platfrom;
 using vim;
 using static UnityEngine.Event;
 using Platform = vib.Platfrom.Platform;

@@ -19,7 +19,7 @@ using ui5;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using @async;
 

@@ -13,7 +13,7 @@ using ui5;
 using amazon.lib;
 using static amazon.lib.RevisionControl;
 using project.settings;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine.Events;
 using Daltalia.Localization;
 using @async;

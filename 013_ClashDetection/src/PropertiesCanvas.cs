@@ -4,7 +4,7 @@ using PropsHelper;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Forwards viewer and properties-facade events outward; the viewer itself is taken from the

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using PropsHelper;
 using UnityEngine.Events;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public class PropertiesCanvasViewer : MonoBehaviour, input2.IConsumer
 {

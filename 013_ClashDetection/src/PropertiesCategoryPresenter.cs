@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Holds the state of one category independently of its view, so the view can be released and

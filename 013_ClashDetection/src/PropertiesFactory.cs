@@ -1,6 +1,6 @@
 using PropsHelper;
 using System;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using aux;
 using AppProfiler;
 using ObjectPool = PropsHelper.ObjectPool;

@@ -2,7 +2,7 @@ using PropsHelper;
 
 
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Listens to scene, selection and user-property events and refreshes the properties controller.

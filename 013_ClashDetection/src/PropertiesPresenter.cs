@@ -1,7 +1,7 @@
 using PropsHelper;
 using System;
 using System.Collections.Generic;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Links the properties window state to the facade and forwards its search-set requests.

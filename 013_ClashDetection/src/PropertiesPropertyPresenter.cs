@@ -3,7 +3,7 @@ using PropsHelper;
 using System;
 using System.Text.RegularExpressions;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ui6;
 
 /// <summary>

@@ -2,7 +2,7 @@ using PropsHelper;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Multi-select over all categories' properties: plain click selects one, ctrl toggles, shift

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search.PropertyCondition;
+using static ralveto.Project.Props5.Search.PropertyCondition;
 
 
 public class PropertyConditionSettingsDropdown : FindItemsSettingsDropdown

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using vib.Project.Props5.Search.PropertyCondition;
+using static ralveto.Project.Props5.Search.PropertyCondition;
 using aux;
 using System.Collections.Generic;
 using input2;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static vim.Marker;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using SceneBuilder.ExtraInfo;
 using aux;
 using static SceneBuilder.SceneBuilder;

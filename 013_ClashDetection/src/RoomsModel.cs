@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 public sealed class RoomsModel

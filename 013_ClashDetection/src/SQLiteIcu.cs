@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using SQLite;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public static class SQLiteIcu
 {

@@ -6,7 +6,7 @@ using uht;
 using ui;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using AnimationState = uht.AnimationControllerHandler.State;
 
 /// <summary>

@@ -4,7 +4,7 @@ using System.Linq;
 using aux;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using static vim.Marker;
 using PropsProjectEntityID = vib.Project.Props5.EntityID;

@@ -5,9 +5,9 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using ralveto;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
 using static ralveto.Utils.GlobalConfig;
 

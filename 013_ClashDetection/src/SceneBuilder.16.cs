@@ -18,7 +18,7 @@ using myWeb;
 using common;
 using vim;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using rvz_units;
 
 using AABox = vim.AABoxd;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using UnityEngine;
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using Tran = vim.Tran;
 using static ralveto.FormatsIO.MutliLineParcer;

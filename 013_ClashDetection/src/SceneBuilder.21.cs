@@ -6,8 +6,8 @@ using System.Text;
 using amazon.lib;
 using aux;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using UnityEngine;
 using Vector3 = UnityEngine.Vector3;
 

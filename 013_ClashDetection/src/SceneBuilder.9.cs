@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ralveto.db;
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using System.Threading.Tasks;
 using System.Linq;

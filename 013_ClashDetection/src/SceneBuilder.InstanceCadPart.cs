@@ -8,11 +8,11 @@ using UnityEngine;
 using Revit.Asc.ServerSideAPI;
 using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes.ClashesAPI.ClashTest;
-using vib.Application;
-using vib.Core;
-using vib.Project.Props5;
-using vib.Utils;
-using vib.View;
+using ralveto.Application;
+using ralveto.Core;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
+using ralveto.View;
 using vim.unity;
 using Debug = UnityEngine.Debug;
 

@@ -1,5 +1,5 @@
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using FTS;
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using System.Threading;
 using privivio;
 using project;
 using project.settings;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using System.Linq;
 using Unity.Mathematics;

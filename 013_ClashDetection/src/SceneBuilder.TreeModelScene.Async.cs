@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using amazon.lib;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Collections.Concurrent;		//	ConcurrentDictionary
 
 #pragma warning disable 219	//	variable assigned but never used

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 #pragma warning disable 219	//	variable assigned but never used
 #pragma warning disable 162	//	Unreachable code detected

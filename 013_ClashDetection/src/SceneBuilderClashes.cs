@@ -4,9 +4,9 @@ using System.Diagnostics;
 using amazon.lib;
 using Evvirel.Clashes;
 using UnityEngine;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
 
 public partial class SceneBuilder

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using vim;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public sealed partial class SceneBuilder
 {

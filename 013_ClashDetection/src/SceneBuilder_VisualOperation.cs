@@ -11,7 +11,7 @@ using vim;
 using System.Web;
 using Assets.Scripts.Common.Log;
 using UnityEngine.Networking;
-using vib.Project;
+using static ralveto.Project;
 using Newtonsoft.Json.Linq;
 
 using ShopVim = vim.common.Material.Shopping.ShoppingVimJson;

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using Daltalia.Localization;
 using V50;

@@ -6,7 +6,7 @@ using ui;
 using ui.common;
 using ui6;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using Texture = UnityEngine.Texture;
 using Element = ui.common.Element;
 

@@ -4,7 +4,7 @@ using aux;
 using input2;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 public class SelectionConditionModeDropdown : DropdownWithCanvas, IInteractableConsumer
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using input2;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 public class SelectionConditionView : BaseConditionView<FindItemsSettingsDropdown>
 {

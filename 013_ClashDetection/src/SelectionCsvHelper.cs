@@ -15,7 +15,7 @@ using UnityEngine.Scripting;
 using ralveto;
 using ralveto.db;
 using ralveto.db.system;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Each entry point catches and logs every exception, so awaiting callers never see a failure.

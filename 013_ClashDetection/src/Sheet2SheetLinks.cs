@@ -5,7 +5,7 @@ using aux;
 using link;
 using markup;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using Debug = UnityEngine.Debug;
 

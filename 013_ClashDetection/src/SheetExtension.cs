@@ -1,5 +1,5 @@
 using Converter;
-using vib.Project;
+using static ralveto.Project;
 
 public static class SheetExtension
 {

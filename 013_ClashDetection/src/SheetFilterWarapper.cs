@@ -1,6 +1,6 @@
 using aux;
-using vib.BaseTransaction;
-using vib.Project;
+using ralveto.BaseTransaction;
+using static ralveto.Project;
 
 /// <summary>
 /// Wraps a sheet for filter lists. The full name is computed once in the constructor and serves as

@@ -5,7 +5,7 @@ using aux;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// ViewModel для элемента на странице импорта листов

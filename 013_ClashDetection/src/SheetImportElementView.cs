@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using Evvirel.Collections;
 using Evvirel.UI;
 using ui5;
-using vib.Project;
+using static ralveto.Project;
 using Image = UnityEngine.UI.Image;
 using Text = UnityEngine.UI.Text;
 

@@ -6,7 +6,7 @@ using aux;
 using markup;
 using ui.clashgroup;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using Object = UnityEngine.Object;
 
 public struct SheetAndRev

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using markup;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Visualise portals to Scene Design AKA 3d model.

@@ -8,7 +8,7 @@ using vim;
 using zalvovel_extensions;
 using zalvovel_extensions.DelayedCall;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using PropsHelper;
 using Measurements2D;
 using Version6.Editors;

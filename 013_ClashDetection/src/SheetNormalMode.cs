@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using static vim.Marker;
 
 /// <summary>

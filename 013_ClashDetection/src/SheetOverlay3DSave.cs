@@ -1,5 +1,5 @@
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 /// <summary>

@@ -6,7 +6,7 @@ using ui6.bottomToolbar;
 using ui6.markup;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using static SheetModeBase;
 

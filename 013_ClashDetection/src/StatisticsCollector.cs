@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
-using vib.branding;
+using ralveto.branding;
 using vim;
 using vi.Physics;
 

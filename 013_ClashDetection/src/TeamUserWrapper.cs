@@ -1,7 +1,7 @@
 using aux;
 using ClashDetection;
 using project.settings;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Adds colour and status text to a TeamUser for display; user must be non-null before any derived

@@ -4,7 +4,7 @@ using System.Linq;
 using aux;
 using UnityEngine;
 using ui5;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Opens every sheet in the project in turn and passes only if at least one sheet fails to load and

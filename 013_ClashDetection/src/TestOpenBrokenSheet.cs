@@ -4,7 +4,7 @@ using application.logic;
 using aux;
 using ui5;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Passes only if opening the given sheet leaves the documents gallery visible with a message box

@@ -1,7 +1,7 @@
 using aux;
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 public class TestSheetViews_Container : TestMonoContainer
 {

@@ -4,7 +4,7 @@ using System;
 using System.Collections;
 using static settings.Paramerters;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using ui.common;
 using ui.screens.gallery.mvc;
 using application.logic;

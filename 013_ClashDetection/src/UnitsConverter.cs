@@ -5,8 +5,8 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using settings;
 
 /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using ui5;
 
 /// <summary>

@@ -18,7 +18,7 @@ using markup;
 using DorviLin;
 using RTL_2;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;

@@ -12,7 +12,7 @@ using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.db;
 using VISILIB;
 using ClashDetection;

@@ -2,7 +2,7 @@ using System;
 using iGUI;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ui.common;
 using AppProfiler;
 using aux;

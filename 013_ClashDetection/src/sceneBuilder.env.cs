@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using amazon.lib;
 using UnityEngine;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 /// <summary>

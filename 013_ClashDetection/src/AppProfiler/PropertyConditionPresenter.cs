@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using ui6;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using aux;
 using vim;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using ClashDetection.ResultsPanel;
 using ClashDetection.TestPanel;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection
 {

@@ -13,7 +13,7 @@ using ralveto;
 using clashes;
 using RTLTMPro;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection
 {

@@ -17,9 +17,9 @@ using UnityEngine;
 using SceneBuilder.Views.Filters;
 using vim;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Utils;
 
 namespace ClashDetection
 {

@@ -8,7 +8,7 @@ using ClashDetection.TestPanel;
 using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.GroupingPopupComponents;
 using SearchSetPickerComponent;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using System.Text;
 using System.Linq;

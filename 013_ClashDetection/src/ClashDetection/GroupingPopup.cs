@@ -11,7 +11,7 @@ using SimpleJSON;
 using UnityEngine;
 using UnityEngine.Events;
 using static vim.Marker;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using input2;
 using Evvirel.Cache;
 using project.settings;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using Utils;
-using vib.Translations;
+using ralveto.Translations;
 using ClashDetection.ResultsPanel;
 
 namespace ClashDetection

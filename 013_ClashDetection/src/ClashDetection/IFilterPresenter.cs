@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Utils;
-using vib.Translations;
-using vib.Translations.Test;
+using ralveto.Translations;
+using ralveto.Translations.Test;
 using input2;
 
 namespace ClashDetection

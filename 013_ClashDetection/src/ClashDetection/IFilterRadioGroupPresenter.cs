@@ -1,7 +1,7 @@
 using ui6;
 using UnityEngine;
 using Utils;
-using vib.Translations;
+using ralveto.Translations;
 
 namespace ClashDetection
 {

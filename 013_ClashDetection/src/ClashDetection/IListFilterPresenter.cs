@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Utils;
-using vib.Translations;
+using ralveto.Translations;
 using input2;
 
 namespace ClashDetection

@@ -5,7 +5,7 @@ using input2;
 using ui6;
 using UnityEngine;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using vim.cpApp.slideShow.ui;
 using vim.Modes;

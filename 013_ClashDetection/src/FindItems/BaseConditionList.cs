@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using vim.Tools.Themes;
 using input2;
 using input2.tools;
 using UnityEngine.UI;
 using aux;
-using vib.Project.Props5.Search.Set;
+using static ralveto.Project.Props5.Search.Set;
 
 namespace FindItems
 {

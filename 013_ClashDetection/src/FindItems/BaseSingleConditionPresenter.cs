@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using input2;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

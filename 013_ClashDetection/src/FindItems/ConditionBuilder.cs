@@ -4,7 +4,7 @@ using aux;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Props5.Search.Set;
 using SearchSet = vib.Project.Props5.Search.Set;
 

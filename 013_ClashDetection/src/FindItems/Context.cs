@@ -1,9 +1,9 @@
 using System;
 using input2;
 using System.Collections.Generic;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
-using vib.Project.Props5.Search.Set;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5.Search.Set;
 using System.Linq;
 
 namespace FindItems

@@ -3,7 +3,7 @@ using input2;
 using System;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using static FindItems.FindItemsGlobalFlagsDropdown;
 using PropertyCondition = vib.Project.Props5.Search.PropertyCondition;
 

@@ -1,4 +1,4 @@
-using vib.Project.Props5.QNodes;
+using ralveto.Project.Props5.QNodes;
 using ralveto.db;
 
 namespace FindItems

@@ -5,7 +5,7 @@ using input2;
 using UnityEngine;
 using ui6;
 using vim;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

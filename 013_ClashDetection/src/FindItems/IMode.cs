@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using input2;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using amazon.lib;
 using aux;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using FindItems.Generated.Helpers;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 namespace FindItems

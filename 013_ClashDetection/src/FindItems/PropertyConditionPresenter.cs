@@ -3,7 +3,7 @@ using vim;
 
 namespace FindItems
 {
-    using vib.Project.Props5.Search;
+    using static ralveto.Project.Props5.Search;
     using UnityEngine;
 
     /// <summary>

@@ -4,7 +4,7 @@ using aux;
 using UnityEngine;
 using UnityEngine.Events;
 using vim;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using input2;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 namespace Measurements2D
 {

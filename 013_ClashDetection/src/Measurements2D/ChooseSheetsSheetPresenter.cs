@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ui6;
-using vib.Project;
+using static ralveto.Project;
 
 namespace Measurements2D
 {

@@ -8,7 +8,7 @@ using static SceneBuilder;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace PropsHelper
 {

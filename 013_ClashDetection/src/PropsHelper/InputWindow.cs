@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using aux;
 using input2;
 
-using vib.markers;
+using ralveto.markers;
 
 namespace PropsHelper
 {

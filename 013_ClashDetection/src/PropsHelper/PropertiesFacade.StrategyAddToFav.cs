@@ -1,7 +1,7 @@
 using Marker.Logic;
 using UnityEngine;
 using ralveto;
-using vib.markers;
+using ralveto.markers;
 using static vim.Marker;
 using eAddToFavorite = PropertiesFacade.eAddToFavorite;
 

@@ -1,4 +1,4 @@
-using vib.markers;
+using ralveto.markers;
 
 namespace PropsHelper
 {

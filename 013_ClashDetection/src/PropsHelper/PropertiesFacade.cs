@@ -8,11 +8,11 @@ using paroxe.Scripts.Runtime.PresetsEditor;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using Object = UnityEngine.Object;
 using URL.Document.Components;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace PropsHelper
 {

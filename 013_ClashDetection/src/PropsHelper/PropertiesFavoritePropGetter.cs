@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using static SceneBuilder;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace PropsHelper
 {

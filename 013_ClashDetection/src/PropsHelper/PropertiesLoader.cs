@@ -1,6 +1,6 @@
 using static SceneBuilder;
 using System;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 
 namespace PropsHelper

@@ -1,7 +1,7 @@
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Utils;
+using static ralveto.Project.Props5;
+using ralveto.Project.Utils;
 
 namespace PropsHelper
 {

@@ -2,7 +2,7 @@ using System;
 using ui6;
 using UnityEngine;
 using ralveto;
-using vib.ui;
+using ralveto.ui;
 using Object = UnityEngine.Object;
 
 namespace RevisionStory

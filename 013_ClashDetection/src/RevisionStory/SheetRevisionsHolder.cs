@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using vim.aux;
 using Debug = UnityEngine.Debug;

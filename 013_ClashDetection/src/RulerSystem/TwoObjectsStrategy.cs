@@ -2,10 +2,10 @@ using aux;
 using System;
 using System.Collections;
 using UnityEngine;
-using vib.History;
-using vib.Project;
-using vib.Project.Engine3D;
-using vib.Project.Props5;
+using ralveto.History;
+using static ralveto.Project;
+using ralveto.Project.Engine3D;
+using static ralveto.Project.Props5;
 
 namespace RulerSystem
 {

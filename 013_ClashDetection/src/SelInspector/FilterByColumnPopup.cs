@@ -3,8 +3,8 @@ using UnityEngine;
 using ui6;
 using aux;
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
-using vib.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5;
 using ralveto.db;
 using vim;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using ui6;
 using UnityEngine;
 using UnityEngine.Events;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace SelInspector
 {

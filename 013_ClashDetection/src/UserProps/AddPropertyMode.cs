@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using ralveto;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
-using vib.ui;
-using vib.ui6;
-using vib.ZipSupport;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using ralveto.ui;
+using ralveto.ui6;
+using ralveto.ZipSupport;
 using vim;
 using vim.Modes;
 using Random = UnityEngine.Random;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ralveto;
-using vib.Project.Props5;
-using vib.ZipSupport;
+using static ralveto.Project.Props5;
+using ralveto.ZipSupport;
 using vim;
 using vim.Modes;
 using vim2;

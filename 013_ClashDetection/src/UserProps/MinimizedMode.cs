@@ -1,7 +1,7 @@
 using System;
 using ralveto;
-using vib.ui;
-using vib.ui6;
+using ralveto.ui;
+using ralveto.ui6;
 using vim;
 using vim.Modes;
 using static aux.UserText; 

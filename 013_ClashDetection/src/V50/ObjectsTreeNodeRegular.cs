@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static V50.ObjectsTreeNodeRegular;
 
 namespace V50

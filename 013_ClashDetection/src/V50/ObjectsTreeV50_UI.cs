@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ui6.windows;
 using ui6.windows.tree;
 using Object = UnityEngine.Object;

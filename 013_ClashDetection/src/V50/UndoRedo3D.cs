@@ -5,8 +5,8 @@ using System.Threading.Tasks;
 using FTS.Scripts.v5.TreeStructure;
 using SublimePlugin;
 using UnityEngine;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
 using aux;
 

@@ -8,7 +8,7 @@ using System.IO;
 using amazon.lib;
 using DorviLin;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using AUXILIARY;
 using vim;
 using project;

@@ -11,7 +11,7 @@ using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using Task = System.Threading.Tasks.Task;
 
 namespace clashes

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using static SceneBuilder;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 
 namespace clashes
 {

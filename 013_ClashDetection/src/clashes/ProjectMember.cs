@@ -4,7 +4,7 @@ using JetBrains.Annotations;
 using project.settings;
 using Evvirel.Clashes;
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 using TypeHelper = aux.TypeHelper;
 
 namespace clashes

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 namespace documents
 {
     /// <summary>

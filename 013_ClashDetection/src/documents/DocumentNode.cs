@@ -1,5 +1,5 @@
 using System.Text;
-using vib.Project;
+using static ralveto.Project;
 using UnityEngine;
 using aux;
 namespace documents

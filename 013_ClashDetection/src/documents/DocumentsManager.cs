@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using vib.Project;
+using static ralveto.Project;
 
 
 namespace documents

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 namespace documents
 {

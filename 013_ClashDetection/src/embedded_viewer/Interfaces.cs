@@ -1,6 +1,6 @@
 using amazon.lib;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using PXML;
 
 namespace embedded_viewer

@@ -3,7 +3,7 @@ using Evvirel.Bcf;
 using System;
 using System.Collections.Generic;
 using Evvirel.REncode;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using Evvirel.Crawler;
 using Evvirel.BCFBCF;
 using Evvirel.Vdds;

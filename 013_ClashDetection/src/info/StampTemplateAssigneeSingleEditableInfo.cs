@@ -3,7 +3,7 @@ using vim;
 using RTLTMPro;
 using markup;
 using API_C_Sharp;
-using vib.Project;
+using static ralveto.Project;
 using aux;
 
 namespace info 

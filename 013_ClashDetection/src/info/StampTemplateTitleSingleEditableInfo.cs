@@ -3,7 +3,7 @@ using vim;
 using RTLTMPro;
 using API_C_Sharp;
 using API_C_Sharp.Data;
-using vib.Project;
+using static ralveto.Project;
 using iw.ui.common.sublime.loading_state;
 
 namespace info

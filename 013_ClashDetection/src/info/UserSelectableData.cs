@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 using aux;
 using iw.ui.common.sublime.loading_state;
 using services;

@@ -1,4 +1,4 @@
-using vib.Project;
+using static ralveto.Project;
 using aux;
 using UnityEngine;
 using ui6;

@@ -1,5 +1,5 @@
 using amazon.lib;
-using vib.Project;
+using static ralveto.Project;
 
 namespace loader
 {

@@ -1,6 +1,6 @@
 using System;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 
 namespace loader
 {

@@ -1,7 +1,7 @@
 using amazon.lib;
 using UnityEngine;
 using System;
-using vib.Project;
+using static ralveto.Project;
 
 namespace loader
 {

@@ -2,7 +2,7 @@ using Manager;
 using System;
 using UnityEngine;
 using ui.common;
-using vib.Utils;
+using static ralveto.Utils;
 using Daltalia.Localization;
 using iGUI;
 using ui.screens;

@@ -6,7 +6,7 @@ using project.settings;
 using System;
 using ui.auth;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 namespace ui5
 {

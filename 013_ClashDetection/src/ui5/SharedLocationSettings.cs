@@ -7,8 +7,8 @@ using System;
 using System.Collections;
 using ui.common;
 using UnityEngine;
-using vib.Project;
-using vib.query;
+using static ralveto.Project;
+using ralveto.query;
 
 namespace ui5
 {

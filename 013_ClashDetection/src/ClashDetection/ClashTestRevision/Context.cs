@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using input2;
 using ui6;
 using UnityEngine;
-using vib.Translations;
+using ralveto.Translations;
 
 namespace ClashDetection.ClashTestRevision
 {

@@ -1,6 +1,6 @@
 using ClashDetection.GroupingPopupComponents.SelectionAB;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.GroupingPopupComponents
 {

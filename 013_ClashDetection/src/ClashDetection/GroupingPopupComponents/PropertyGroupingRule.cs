@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Props5.Search.PropertyCondition;
 
 namespace ClashDetection.GroupingPopupComponents

@@ -8,7 +8,7 @@ using AppProfiler;
 using EmbparserSerializer;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 
 namespace ClashDetection.IgnoreClashes

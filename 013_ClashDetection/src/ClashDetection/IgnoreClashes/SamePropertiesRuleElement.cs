@@ -3,7 +3,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using aux;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.IgnoreClashes
 {

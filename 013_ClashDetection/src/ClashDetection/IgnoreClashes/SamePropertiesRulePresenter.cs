@@ -6,7 +6,7 @@ using EmbparserSerializer;
 using info;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using static vim.Marker;
 
 namespace ClashDetection.IgnoreClashes

@@ -1,7 +1,7 @@
 using aux;
 using System;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.IgnoreClashes
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using services;
 using aux;
-using vib.Project;
+using static ralveto.Project;
 
 
 namespace ClashDetection.ResultsPanel

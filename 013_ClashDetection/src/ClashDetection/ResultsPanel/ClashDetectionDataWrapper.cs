@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using ClashDetection.ResultsPanel;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 namespace ClashDetection.ResultsPanel

@@ -5,7 +5,7 @@ using System.Linq;
 using aux;
 using ClashDetection.ResultsPanel;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 namespace ClashDetection.ResultsPanel

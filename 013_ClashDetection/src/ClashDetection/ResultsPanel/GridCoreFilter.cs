@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ClashDetection.ResultsPanel;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 
 

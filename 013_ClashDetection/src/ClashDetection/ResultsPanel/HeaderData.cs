@@ -1,5 +1,5 @@
 using System;
-using vib.Translations;
+using ralveto.Translations;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -1,7 +1,7 @@
 using Evvirel;
 using UnityEngine;
 using ralveto;
-using vib.Translations;
+using ralveto.Translations;
 
 namespace ClashDetection.ResultsPanel
 {

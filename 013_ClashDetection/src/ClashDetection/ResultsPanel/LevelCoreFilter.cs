@@ -3,7 +3,7 @@ using System.Linq;
 using ClashDetection.ResultsPanel;
 using static SceneBuilder;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

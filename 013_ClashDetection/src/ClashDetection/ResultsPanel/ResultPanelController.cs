@@ -10,7 +10,7 @@ using input2;
 using project.settings;
 using Evvirel.Clashes;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using ClashResultsCoreAPI;
 using UnityEngine;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 namespace ClashDetection.ResultsPanel

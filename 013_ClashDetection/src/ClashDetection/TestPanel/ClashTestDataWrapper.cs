@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using aux;
 using jsnSerz;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using ui6;
 using services;

@@ -10,8 +10,8 @@ using static vim.Marker;
 using vim.Marker.api;
 using vim.Markers;
 using ralveto;
-using vib.Project;
-using vib.Projects;
+using static ralveto.Project;
+using ralveto.Projects;
 using static ClashDetection.TestPanel.ColumnSortComparer;
 
 namespace ClashDetection.TestPanel

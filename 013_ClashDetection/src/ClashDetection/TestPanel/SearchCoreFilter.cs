@@ -1,7 +1,7 @@
 using static vim.Marker;
 using vim.Marker.api;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Linq;
 
 namespace ClashDetection.TestPanel

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 using System.Linq;
 using Evvirel.Clashes.ClashDetection;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 using vim;
 using static vim.Marker;

@@ -11,9 +11,9 @@ namespace Evvirel.Clashes
 	using System.Runtime.CompilerServices;
 	using System.Threading;
 	using System.Threading.Tasks;
-	using vib.Project;
-	using vib.Project.Props5;
-	using vib.Utils;
+	using static ralveto.Project;
+	using static ralveto.Project.Props5;
+	using static ralveto.Utils;
 	using vim;
 
 	/// <summary>Collision tests API.</summary>

@@ -13,7 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Evvirel.Clashes
 {

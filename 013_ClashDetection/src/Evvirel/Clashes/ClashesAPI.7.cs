@@ -7,7 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using SQLite;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using project.settings;
 using static SQLite.SQLiteOpenFlags;
 

@@ -8,7 +8,7 @@ using System.IO;
 using System.Diagnostics;
 using UnityEngine;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 using @async;
 using static ClashHelper;

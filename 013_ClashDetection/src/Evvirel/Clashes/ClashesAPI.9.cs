@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using SQLite;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using amazon.lib;
 using vim;
 

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 namespace Evvirel.Clashes

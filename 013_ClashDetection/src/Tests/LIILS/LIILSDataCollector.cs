@@ -5,7 +5,7 @@ using System.Text;
 using UnityEngine;
 using static vim.SearchProto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static SceneBuilder;
 using Newtonsoft.Json;
 

@@ -10,7 +10,7 @@ namespace cde.maingallery
     using loader;
     using RevisionStory;
     using UU;
-    using vib.Project;
+    using static ralveto.Project;
 
     /// <summary>
     /// Model representing information for a single one item inside Box gallery (List of items / Revisions).

@@ -6,7 +6,7 @@ using paramData;
 using RevisionStory;
 using ui6;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using documents;
 
 namespace cde.maingallery

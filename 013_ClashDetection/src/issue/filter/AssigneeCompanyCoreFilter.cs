@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using aux;
 using services;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.filter {
 public class AssigneeCompanyCoreFilter : AssigneePropertyCoreFilter {

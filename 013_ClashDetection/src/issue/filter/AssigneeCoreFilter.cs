@@ -2,7 +2,7 @@ using System.Linq;
 using vim;
 using aux;
 using services;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.filter
 {

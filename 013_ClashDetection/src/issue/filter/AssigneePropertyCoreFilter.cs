@@ -2,7 +2,7 @@ using System.Linq;
 using System.Collections.Generic;
 using aux;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using services;
 
 namespace issue.filter

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using aux;
 using issue.filter;
 using services;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.filter;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using ui6;
 using UnityEngine;
 using Daltalia.Localization;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.filter
 {

@@ -1,5 +1,5 @@
 using markup;
-using vib.markup.layouter;
+using ralveto.markup.layouter;
 
 namespace issue.filter
 {

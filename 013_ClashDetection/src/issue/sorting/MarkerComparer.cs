@@ -4,7 +4,7 @@ using services;
 using aux;
 using issue.sorting;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.sorting {
 	/// <summary>

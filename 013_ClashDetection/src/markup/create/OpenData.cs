@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using aux;
 using UnityEngine;
 using fts;

@@ -2,7 +2,7 @@ using amazon.lib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace project.settings
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using commandQueue2;
 using @async;
 using System.Collections;

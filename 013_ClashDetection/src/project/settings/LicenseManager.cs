@@ -2,7 +2,7 @@ using amazon.lib;
 using static amazon.lib.RevisionControl;
 using System.Collections.Generic;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using @async;
 using System;

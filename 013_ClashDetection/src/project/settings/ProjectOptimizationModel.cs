@@ -5,7 +5,7 @@ using amazon.lib;
 using aux;
 using async;
 using UnityEngine;
-using vib.markers;
+using ralveto.markers;
 using static vim.Marker;
 using DorviLin;
 

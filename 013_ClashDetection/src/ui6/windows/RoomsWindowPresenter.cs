@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using input2;
 using ui6.windows;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ui6.windows {
 	public sealed class RoomsWindowPresenter : BaseWindowPresenter<RoomsWindowView> {

@@ -3,7 +3,7 @@ using System;
 using UnityEngine;
 using ui6.windows;
 using ui6.windows.tree;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ui6.windows {
 	public sealed class RoomsWindowView : MonoBehaviour, IPanel3D_UI {

@@ -4,7 +4,7 @@ using UnityEngine;
 using Utils;
 using Evvirel;
 using Evvirel.Clashes;
-using vib.Translations;
+using ralveto.Translations;
 using Date.Filter;
 
 namespace ClashDetection.Filter.Implementation

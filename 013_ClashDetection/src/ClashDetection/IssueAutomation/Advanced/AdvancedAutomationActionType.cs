@@ -4,7 +4,7 @@ using static Evvirel.Clashes.ClashesAPI;
 using SelInspector;
 using ui6;
 using UnityEngine;
-using vib.Translations;
+using ralveto.Translations;
 
 namespace ClashDetection.IssueAutomation.Advanced
 {

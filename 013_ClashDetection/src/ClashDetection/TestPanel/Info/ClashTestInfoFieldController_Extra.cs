@@ -10,8 +10,8 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using static vim.Marker;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.TestPanel.Info
 {

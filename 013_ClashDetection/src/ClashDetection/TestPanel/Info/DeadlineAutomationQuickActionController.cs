@@ -6,7 +6,7 @@ using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.TestPanel.Info
 {

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.TestPanel.Info
 {

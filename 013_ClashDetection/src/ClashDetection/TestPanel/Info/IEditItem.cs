@@ -3,9 +3,9 @@ using UnityEngine;
 using Evvirel;
 using Utils;
 using ralveto;
-using vib.ForceUnityEditorVisible.Wrappers;
-using vib.Translations;
-using vib.Server.API.Cache;
+using ralveto.ForceUnityEditorVisible.Wrappers;
+using ralveto.Translations;
+using ralveto.Server.API.Cache;
 using input2;
 
 namespace ClashDetection.TestPanel.Info

@@ -4,10 +4,10 @@ using Utils;
 using ForceUnityEditorLib;
 using input2;
 using ralveto;
-using vib.Server.API.Cache;
+using ralveto.Server.API.Cache;
 using Evvirel;
 using FTS;
-using vib.Translations;
+using ralveto.Translations;
 using uconsole;
 using info;
 

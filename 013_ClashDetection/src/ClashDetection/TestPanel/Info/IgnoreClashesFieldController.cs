@@ -2,7 +2,7 @@ using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Linq;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.TestPanel.Info
 {

@@ -1,7 +1,7 @@
 using markup;
 using System;
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.filter.sheet
 {

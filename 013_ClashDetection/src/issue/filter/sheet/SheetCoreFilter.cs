@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.filter.sheet
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace issue.filter.sheet

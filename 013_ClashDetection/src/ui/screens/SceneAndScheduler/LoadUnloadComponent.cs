@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.Pool;
 using vim;
 using static vim.MarkerAPI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ui.screens.SceneAndScheduler
 {

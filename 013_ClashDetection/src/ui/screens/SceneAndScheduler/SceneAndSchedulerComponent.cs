@@ -9,11 +9,11 @@ using UnityEngine;
 using UnityEngine.Events;
 using vim;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 using static SceneBuilder.Evvirel;
 using static SelInspector.ButtonStateController;
 using static ui6.MessageBoxPopup;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using PropsHelper;
 
 namespace ui.screens.SceneAndScheduler

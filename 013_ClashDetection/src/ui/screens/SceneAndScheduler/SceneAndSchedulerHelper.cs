@@ -3,8 +3,8 @@ using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vim;
 
 namespace ui.screens.SceneAndScheduler

@@ -19,9 +19,9 @@ using ui6;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using vib.Project;
-using vib.Project.Properties;
-using vib.Project.Props5;
+using static ralveto.Project;
+using ralveto.Project.Properties;
+using static ralveto.Project.Props5;
 using vim;
 using static vim.Marker;
 

@@ -3,7 +3,7 @@ using aux;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using static vim.Marker;
 

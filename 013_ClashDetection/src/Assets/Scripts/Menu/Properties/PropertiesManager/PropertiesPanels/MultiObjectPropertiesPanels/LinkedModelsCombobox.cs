@@ -12,7 +12,7 @@ namespace Assets.Scripts.Menu.Properties.PropertiesManager.PropertiesPanels.Mult
 
     using UnityEngine;
 
-    using vib.Project.Props5;
+    using static ralveto.Project.Props5;
 
     /// <summary>
     /// Combobox of linked models with a text search box that hides items whose names don't match.
