@@ -22,7 +22,6 @@ using Color = UnityEngine.Color;
 using Debug = UnityEngine.Debug;
 using @async;
 using input2;
-using VIMService;
 
 public class AppearanceProfilerController : MonoBehaviour
 {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using ralveto.BaseEntities;
 using static ralveto.Project.Props5.Search;
 using vim;
 

@@ -1,4 +1,3 @@
-using Main.GestureEnums;
 using UnityEngine;
 using System.Collections.Generic;
 using amazon.lib;

@@ -1,5 +1,4 @@
 using aux;
-using aux.PropVal;
 using ui6;
 using input2;
 using System;

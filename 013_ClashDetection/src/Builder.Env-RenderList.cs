@@ -1,6 +1,4 @@
 using aux;
-using gfx;
-using jb;
 using System.Collections.Generic;
 using UnityEngine;
 using static aux.UnityHelpers;

@@ -1,6 +1,4 @@
 using aux;
-using gfx;
-using jb;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -4,7 +4,6 @@ using System.Linq;
 using amazon.lib;
 using amazon.lib.Notifier;
 using aux;
-using cloud;
 using collaboration;
 using UnityEngine;
 using ui6;

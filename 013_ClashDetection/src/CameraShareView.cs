@@ -1,5 +1,4 @@
 using System;
-using cloud.networking;
 using ui6;
 using ui6.windows;
 using ui6.windows.tree;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using loader;
 using aux;
 
-using logic.props;
 
 /// <summary>
 /// Drives CategoryPicker from a PropertyConditionDataSource. At most one pending call or load is

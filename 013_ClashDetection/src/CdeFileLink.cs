@@ -1,6 +1,5 @@
 using iGUI;
 using RTL;
-using ui.filetree;
 using UnityEngine;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using cde;
-using cde.ui;
 using System;
 using System.IO;
 using System.Linq;

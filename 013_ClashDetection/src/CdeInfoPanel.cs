@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using paramData;
-using ttt;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

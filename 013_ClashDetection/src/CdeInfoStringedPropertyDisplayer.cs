@@ -2,8 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using paramData;
 using aux;
-using ut.SpeechBubble;
-using ut;
 
 /// <summary>
 /// one line presentation like "GROSSAREA: 1222 m2"

@@ -10,7 +10,6 @@ using static ralveto.Project.Props5;
 using ralveto;
 using amazon.lib;
 using aux;
-using UndoRedo;
 using UnityEngine;
 using static HelperV5;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using VIZCore;
 
 public class ClashGameObject : SceneIssueGO
 {

@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.attrib.v3._1.feature;
 using aux;
 using ClashDetection;
 using ClashDetection.ResultsPanel;
@@ -12,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using UserAppearanceTemplates;
 using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;

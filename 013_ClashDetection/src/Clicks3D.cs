@@ -3,9 +3,7 @@ using System.Linq;
 using UnityEngine;
 using V50;
 using static ralveto.Project.Props5;
-using application.platformSpecific;
 using settings;
-using UnityGameObjects;
 using application.logic;
 using aux;
 

@@ -1,8 +1,5 @@
 using UnityEngine;
-using GameObjects;
-using SharpFlux;
 using V50;
-using application.platformSpecific;
 using settings;
 using static ralveto.Project.Props5;
 

@@ -8,7 +8,6 @@ using static ralveto.Project.Props5;
 using V50;
 using static SceneBuilder.Operations3D;
 using static ui5.ColorPickerScreen;
-using BSL.Utils;
 using TransparencyV5 = SceneBuilder.Operations3D.TransparencyV5;
 
 public static class Clicks3DHelper

@@ -8,7 +8,6 @@ using input2;
 using vim;
 using Daltalia.Localization;
 using settings;
-using vibExceptions;
 
 
 /// <summary>

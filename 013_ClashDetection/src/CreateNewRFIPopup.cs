@@ -1,6 +1,5 @@
 using input2;
 using iGUI;
-using solvers.eventBus;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using aux;
-using hit;
 using input;
 using input2;
 using UnityEngine;

@@ -1,7 +1,5 @@
 using System;
-using MarkersDb;
 using UnityEngine;
-using vibCommon;
 using vim;
 using vim5;
 using vim5.java;

@@ -3,10 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using application.logic;
 using project.settings;
-using project2d;
 using static SceneBuilder;
 using UnityEngine;
-using LANVELOR.Desktop.WPF.wpfController.translation;
 using static ralveto.Project.Props5;
 
 public sealed class DBScenesManager {

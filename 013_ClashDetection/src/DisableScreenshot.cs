@@ -1,7 +1,6 @@
 using System;
 using aux;
 using amazon.lib;
-using vibCommon;
 
 /// <summary>
 /// Throttles render refreshes requested via Call. At most one refresh runs per accumulateMs window.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using UI.Project.Gallery.Elements;
 using UnityEngine;
 using UnityEngine.UI;
 

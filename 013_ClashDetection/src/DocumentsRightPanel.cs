@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ui5;
-using UI.Project.Gallery.Elements;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;

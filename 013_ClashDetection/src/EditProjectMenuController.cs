@@ -4,7 +4,6 @@ using application.logic;
 using aux;
 using iGUI;
 using ui.common;
-using ui.screens.menu;
 using UnityEngine;
 using ralveto;
 

@@ -8,8 +8,6 @@ using vim;
 using application.logic;
 using aux;
 using rfi.elevating;
-using rfi.extraction;
-using ui.keys;
 using ui.text;
 using input2;
 

@@ -3,7 +3,6 @@ using System;
 using System.Text.RegularExpressions;
 using aux;
 using static SceneBuilder;
-using ui.layout.TopPanel.RightPanel.TreePanel;
 
 public abstract class SearchRequest<T> : FilterRequest<T>
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ui6;
-using AutoPos;
 using input2;
 using input;
 using aux;

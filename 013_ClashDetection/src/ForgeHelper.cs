@@ -1,12 +1,10 @@
 using amazon.lib;
 using cde.homefolder;
-using cde_integration_shared;
 using embedded_viewer;
 using aux;
 using loader;
 using static Markers2;
 using RevisionStory;
-using SaveUtilDefinitions;
 using services;
 using System;
 using System.Collections.Generic;

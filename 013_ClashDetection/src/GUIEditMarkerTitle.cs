@@ -4,12 +4,9 @@ using aux;
 using iGUI;
 using input2;
 using Newtonsoft.Json.Utilities;
-using system;
 using ui.common;
 using UnityEngine;
 using ui.text;
-using views.project2.maintentspaces.MarkerMarkerTitleEditView;
-using vtu;
 
 /// <summary>
 /// Title editor for a marker with two panes, title entry and delete confirmation. Only one pane

@@ -1,9 +1,7 @@
 using System;
 using aux;
-using ui.markers;
 using UnityEngine;
 using iGUI;
-using data;
 using ui.common;
 
 /// <summary>

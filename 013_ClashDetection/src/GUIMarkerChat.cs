@@ -8,10 +8,7 @@ using cde;
 using embedded_viewer;
 using input2;
 using UnityEngine;
-using v_cde;
 using vim;
-using vimnet;
-using vis;
 using iGUI;
 using ralveto;
 

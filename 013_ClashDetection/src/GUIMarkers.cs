@@ -14,15 +14,11 @@ using aux;
 using ui.common;
 using services;
 
-using EvviRel.Trackers;
 
 using info;
 using ClashDetection;
-using alg.units;
 using static IssueTrackerHTMLReport;
 using static PermissionRight;
-using services.rights;
-using services.integrations.processo;
 
 
 //! GUI for marker issues

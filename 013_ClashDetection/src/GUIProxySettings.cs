@@ -4,7 +4,6 @@ using amazon.lib;
 using iGUI;
 using ui.common;
 using ui.text;
-using ui.common.interfaces;
 using UI = ui.Internationalization.UI;
 
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using cde.main_gallery;
 using cde.maingallery;
 using embedded_viewer;
 using info;

@@ -5,11 +5,9 @@ using System.Threading;
 using System.Linq;
 using System.Text;
 using ralveto;
-using ralveto.MasterAssets;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using ralveto.db;
-using ralveto.Common;
 using static ralveto.Utils;
 using aux;
 using amazon.lib;
@@ -23,7 +21,6 @@ using Evvirel.Clashes;
 using vim;
 using documents;
 using UnityEngine.UI;
-using Evvirel.Forms.Labeling;
 using ThreadPriority = System.Threading.ThreadPriority;
 
 public static class HelperV5

@@ -1,14 +1,7 @@
 using Amazon.Runtime;
 using BCFapi;
-using ClusterEngine;
-using ClusterEngineModel;
-using ClusterSaaS.Training;
 using iGUI;
 using ICSharpCode.SharpZipLib.Zip;
-using ObjectExtend;
-using RESTBase_SDK;
-using JsonDotNET;
-using Jwtokens;
 using System;
 using System.IO;
 using RTLTMPro;
@@ -20,26 +13,19 @@ using vim;
 using static vim.Marker;
 using BCFapi.V2_Extended;
 using iGUI.iGUIconfigurationControls;
-using vam.FileSelector;
 using JsonFx2.Json;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;
-using RestTestV2Simple;
 using JsonFx.Json;
 using Newtonsoft.Json;
 using Rect = UnityEngine.Rect;
 using ResponseJson = ISSUE_1.ResponseJson;
 using UnityEngine.UI;
-using VisualElements;
 
 using File = System.IO.File;
-using SQL_related;
 using DB.Bridge;
 using BCFapi.V2_Extended.DataModel;
-using Ashkatchap.Shared;
-using Ashkatchap.Shared.Forge;
 using markup;
-using UI;
 using static iGUIViewHelpers;
 
 #pragma warning disable 0219

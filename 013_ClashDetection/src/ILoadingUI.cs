@@ -1,9 +1,7 @@
 using System;
-using ClusterEngineModel;
 using RTLTMPro;
 using iGUI;
 using loader;
-using RESTBase_SDK;
 
 public interface ILoadingUI
 {

@@ -6,7 +6,6 @@ using input2;
 using vim;
 using GameObject = UnityEngine.GameObject;
 using ScrollRect = UnityEngine.UI.ScrollRect;
-using ForgeLibrary;
 
 
 #pragma warning disable 0168

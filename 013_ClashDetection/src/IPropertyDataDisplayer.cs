@@ -1,8 +1,6 @@
 using paramData;
-using paramData.tools;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityUiPlus;
 
 public interface IPropertyDataDisplayer
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using VAM.RecorderUI;
 
 /// <summary>
 /// Recorder view; RecordTime is the elapsed time in seconds.

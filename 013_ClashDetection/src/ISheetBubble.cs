@@ -1,7 +1,6 @@
 using UnityEngine;
 using SimpleJSON;
 using DigitalRubyShared;
-using default_ns;
 public interface ISheetBubble 
 {
     void SetPosition2D(Vector2 pos);

@@ -2,14 +2,10 @@ using markup;
 using BCFapi.V2;
 using System;
 using UnityEngine;
-using BCHelpers;
 
 using CdeRevision = BCFapi.V2_Extended.DataModel.CdeRevision;
-using ClusterEngineModel;
-using RESTBase_SDK;
 using loader;
 using iGUI.iGUIconfigurationControls;
-using UI;
 using RTLTMPro;
 
 public interface ISheetCdeRevision

@@ -1,6 +1,4 @@
-using default_ns;
 using UnityEngine;
-using Vim.Util;
 
 using CallbackType = System.Action;
 

@@ -2,7 +2,6 @@ using UnityEngine;
 using static vim.Marker;
 using BCFapi.V2;
 using vim;
-using default_ns;
 
 public interface IState
 {

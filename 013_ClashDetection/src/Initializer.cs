@@ -1,7 +1,6 @@
 using UnityEngine;
 using aux;
 using input2;
-using TextLayout;
 using System;
 using DG.Tweening;
 using section;
@@ -16,10 +15,7 @@ using uDesktopDuplication;
 using ui5;
 using login;
 using ClashDetection;
-using followers;
-using appearance;
 using V50;
-using log;
 
 /// <summary>
 /// Creates the screen controllers and input singletons at startup, drives per-frame ticks, and logs

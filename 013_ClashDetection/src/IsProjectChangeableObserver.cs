@@ -1,6 +1,5 @@
 using application.logic;
 using aux;
-using json.post;
 
 /// <summary>
 /// True unless every change operation on the loaded project is disabled.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using vim.unity;
 
 /// <summary>
 /// One marker on a sheet: one bubble per cluster, picked from the issue count and type and drawn

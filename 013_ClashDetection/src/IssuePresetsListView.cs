@@ -1,4 +1,3 @@
-using amazon.lib.text;
 using aux;
 using iGUI;
 using issue;

@@ -1,42 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using amazon.util;
 using aux;
 using iGUI;
 using input2;
 using input2.tools;
 using JetBrains.Annotations;
-using rt.helper;
 using RTL;
-using rtl;
 using ui;
-using ui.cam;
 using ui.screens;
-using ui.state;
-using ui.tools;
 using UnityEngine;
 using UnityEngine.UI;
-using aux.draw;
-using aux.div;
-using aux.guicontrollers;
-using bootstrapper;
-using clipboard;
-using mixpanel;
-using resource;
-using trackeditor;
-using ui.input;
-using ui.prompt;
 using vim;
-using vim.ControlLogic;
 using vim5;
-using Vim.CommentsTasks;
-using Vim.Marker;
-using vimapi;
-using VIV_;
-using VIV_.ui;
-using VIV_.ui.userinfo;
-using ralveto.Wake;
 
 
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer

@@ -4,7 +4,6 @@ using aux;
 using vim;
 using System;
 using amazon.lib;
-using SchemaEvvirelV2_7;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;

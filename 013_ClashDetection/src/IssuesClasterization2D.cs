@@ -3,7 +3,6 @@ using System.Threading;
 using UnityEngine;
 using System;
 using vim;
-using aux.fts;
 using System.Diagnostics;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using aux;
-using aux.SublimePlugin;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;

@@ -9,8 +9,6 @@ using System.Linq;
 using @async;
 using vim;
 using amazon.lib;
-using pdfViewer;
-using ui5.clips;
 
 [RequireComponent(typeof(Area))]
 public sealed class LoadingPopupController : MonoBehaviour, IToggleConsumer

@@ -1,8 +1,6 @@
 using aux;
 using loader;
-using pdfViewer;
 using System;
-using ui5.clips;
 using vim;
 using @async;
 

@@ -2,7 +2,6 @@ using amazon.lib;
 using aux;
 using markup.create;
 using services;
-using ObjectModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +12,6 @@ using ralveto;
 using vim;
 using VisualOperation = SceneBuilder.VisualOperation;
 using ui.screens;
-using ui.multistamp;
 using application.logic;
 using Daltalia.Localization;
 using static vim.Marker;
@@ -23,8 +21,6 @@ using static ralveto.Project.Props5;
 using amazon;
 using CancelToken = SceneBuilder.TreeModelCancelToken;
 using ClashDetection;
-using HierarchyConversion;
-using Main;
 using RTLTMPro;
 
 public class Markers2 : MonoBehaviour

@@ -4,11 +4,9 @@ using System.Threading.Tasks;
 using amazon.lib;
 using application.logic;
 using aux;
-using susi.utils;
 using UnityEngine;
 using ralveto;
 using vim;
-using vim.objects;
 
 /// <summary>
 /// Loads any unloaded models first, then asks for a location tag for each issue in order, reporting

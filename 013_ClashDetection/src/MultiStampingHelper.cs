@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using aux;
-using helpers;
 using ui.screens;
 using UnityEngine;
 using static ralveto.Project.Props5;

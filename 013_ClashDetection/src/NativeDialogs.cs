@@ -4,14 +4,12 @@ using System.IO;
 using System.Runtime.InteropServices;
 using AOT;
 using aux;
-using Mobge.Dependacy;
 using settings;
 using static settings.Paramerters;
 using ui.screens;
 using ui.screens.AboutScreen;
 using ui5;
 using UnityEngine;
-using VARP;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 

@@ -8,7 +8,6 @@ using UnityEngine;
 using ui.common;
 using static ralveto.Project;
 using HalftonesHelper = SublimePlugin.edit.Markups.HalftonesHelper;
-using ralveto.Base;
 using settings;
 
 /// <summary>

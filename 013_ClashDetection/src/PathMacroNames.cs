@@ -1,13 +1,9 @@
-using build;
 using Crosstales.FB;
-using ClusterEngine;
 using iGUI;
 using iGUI.iGUIconfigurationControls;
 using NVorbis.OggVorbisEncoder.Cbooks;
 using NVorbis.OggVorbisEncoder.Setup;
-using RESTBase_SDK;
 using System;
-using paramDataFiles;
 using static vim.Marker;
 using UnityEngine;
 using UnityEngine.Assertions;
@@ -15,7 +11,6 @@ using UnityEngine.Assertions;
 using BCFV3 = BCFapi.V3;
 using BCFV2 = BCFapi.V2;
 using RTLTMPro;
-using UI;
 using BCFapi.V2_Extended.DataModel;
 
 

@@ -20,7 +20,6 @@ using vim;
 using settings;
 using ui.common;
 using ui.screens;
-using ralveto.Events;
 
 public sealed class Platform : MonoBehaviour
 {

@@ -5,7 +5,6 @@ using ui.common;
 using ui.screens;
 using aux;
 using System;
-using ui.issues.bcf;
 using preferences;
 
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using aux;
 using issue;
-using VectorUnity;
 
 /// <summary>
 /// Drop-down of saved filter presets bound to the issue filters panel; picking an entry applies

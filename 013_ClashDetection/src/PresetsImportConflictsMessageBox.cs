@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using aux;
 using iGUI;
 using input2;
-using system;
 using ui.common;
 using UnityEngine;
 

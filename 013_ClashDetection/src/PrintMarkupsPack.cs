@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using markup;
 using UnityEngine;
-using Vectrosity;
 using vim;
 
 /// <summary>

@@ -15,7 +15,6 @@ using application.logic;
 using iGUI;
 using application;
 using static amazon.lib.RevisionControl;
-using i2;
 using ui.screens.gallery.mvc;
 
 public sealed class ProjectInfoPopup : Screen, IToggleConsumer

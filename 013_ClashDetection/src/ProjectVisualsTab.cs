@@ -11,7 +11,6 @@ using DorviLin;
 using @async;
 using ralveto;
 using vim;
-using vim.settings;
 
 /// <summary>
 /// Settings tab for a project's visual options: shadows, double-sided materials, watermark and

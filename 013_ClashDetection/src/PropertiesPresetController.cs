@@ -1,6 +1,5 @@
 using amazon.lib;
 using aux;
-using ihelp;
 using iGUI;
 using Newtonsoft.Json;
 using settings;

@@ -1,31 +1,15 @@
 using UnityEngine;
 using System;
 using UnityEngine.UI;
-using StateMachine5;
 using ui6;
 using aux;
 using input2;
-using selection;
-using ExportAssets.SettingsManagers;
 using amazon;
-using FBPUiCore;
-using debug;
-using ApplicationFeatures;
-using object_level;
-using promotion;
-using localization;
 using LeanCloud;
-using analytics2;
-using FBPFinding;
 using AppProfiler;
 
-using wraptor;
-using aux.HelpTooltip;
 using ui6.windows.tree;
 using ui6.windows;
-using challenges;
-using TrackerTask;
-using issue.Services;
 
 /// <summary>
 /// Окно для работы с характеристиками объектов.

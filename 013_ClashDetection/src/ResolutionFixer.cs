@@ -5,10 +5,7 @@ using System;
 using input2;
 using ui.screens;
 using UnityEngine.Events;
-using can_show_alert;
-using log;
 using cde;
-using tests;
 
 /// <summary>
 /// Keeps the main window at or above a minimum size scaled by UI scale, follows mode and monitor

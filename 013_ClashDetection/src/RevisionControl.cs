@@ -2,8 +2,6 @@ using amazon.lib;
 using aux;
 using messagesqueue;
 using DorviLin;
-using evvirel;
-using sl;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using aux;
 using input2;
-using texture;
 using ui.common;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,7 +1,6 @@
 using System.Collections;
 using aux;
 using documents;
-using helpers;
 using uht;
 using ui;
 using UnityEngine;

@@ -4,30 +4,20 @@ using settings;
 using System;
 using System.Collections.Generic;
 using ralveto;
-using vibBCF;
-using VimInfo;
-using vimGenerationUtils;
 using ui.screens;
 using ui.screens.SceneAndScheduler;
-using vibProject;
 using aux;
 using vim;
 using vim5;
-using navigator.scene;
 using static ralveto.Project.Props5;
 using search;
 using V50;
-using ui.common.page.childpage;
-using application.database;
-using Vuplex.WebView;
-using vim.Markers;
 using vim.Model.Enums;
 using ralveto.Project.Props5.Scene;
 using Scene = SceneBuilder;
 using Q = System.Action;
 using UserText = aux.UserText;
 using scene;
-using ContextMenuUIElements.Elements;
 
 /// <summary>
 /// Entry points for loading or reloading the 3D scene, each followed by the screen the caller

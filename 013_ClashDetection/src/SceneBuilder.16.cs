@@ -10,16 +10,12 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 using amazon;
-using amazon.tools;
-using amazon.tools.FileStorage;
 
 using aux;
-using myWeb;
 using common;
 using vim;
 using ralveto;
 using static ralveto.Utils;
-using rvz_units;
 
 using AABox = vim.AABoxd;
 using RangeDouble = vim.RangeDoubled;

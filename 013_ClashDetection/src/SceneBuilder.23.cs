@@ -1,7 +1,6 @@
 using amazon;
 using amazon.lib;
 using aux;
-using cs;
 using FTS;
 using iGUILayout;
 using System;
@@ -16,8 +15,6 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
-using vim5tools.SimpleProcessing;
-using vimLib;
 using static amazon.CWD.JSmsgs;
 using static AmazonDownloader;
 using static aux.UnityHelpers;

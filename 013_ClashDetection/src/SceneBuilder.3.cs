@@ -9,7 +9,6 @@ using System.Windows;
 using amazon.lib;
 using aux;
 using static Evvirel.Clashes.ClashesAPI;
-using Evvirel.Clashes.GeometryHelper;
 using UnityEngine;
 using ralveto;
 using static ralveto.Project;

@@ -1,5 +1,4 @@
 using amazon.lib;
-using OPS.AttributeExchange.Types;
 using RTL;
 using settings;
 using System;

@@ -4,9 +4,6 @@ using System.Threading;
 using amazon.lib;
 using UnityEngine;
 using ralveto;
-using WPML;
-using WPML.Base;
-using WPML.Points.VIB;
 
 public unsafe sealed partial class SceneBuilder
 {

@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using ralveto;
 using vim;
-using vim.search;
 using Object = UnityEngine.Object;
 
 public sealed partial class SceneBuilder

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ExportTests.Comparer;
 using UnityEngine;
 
 using m = project.settings.VisualTabModelImpl;

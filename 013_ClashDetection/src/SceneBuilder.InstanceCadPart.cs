@@ -5,15 +5,10 @@ using System.Runtime.CompilerServices;
 using amazon.lib;
 using vim;
 using UnityEngine;
-using Revit.Asc.ServerSideAPI;
 using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes.ClashesAPI.ClashTest;
-using ralveto.Application;
-using ralveto.Core;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
-using ralveto.View;
-using vim.unity;
 using Debug = UnityEngine.Debug;
 
 #nullable enable

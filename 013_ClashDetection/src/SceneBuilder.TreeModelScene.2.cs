@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using System.Threading;
-using privivio;
 using project;
 using project.settings;
 using static ralveto.Project.Props5.Search;
@@ -17,9 +16,6 @@ using Unity.Mathematics;
 using ralveto;
 using FTS.obj_sources;
 using ralveto.db;
-using vim.compute3d;
-using vim.json;
-using vim.math3d;
 
 public sealed partial class SceneBuilder
 {

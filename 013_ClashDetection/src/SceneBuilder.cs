@@ -1,7 +1,6 @@
 using api;
 using Model;
 using Evvirel.Clashes;
-using stream_vim5;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

@@ -6,7 +6,6 @@ using issue;
 using markup;
 using markup.create;
 using SublimePlugin.edit.Markups;
-using ralveto.Base;
 
 /// <summary>
 /// A mode that waits for the 3D scene to load. It takes every mode-button click and gesture and

@@ -1,17 +1,13 @@
 using amazon.lib;
-using amazon.lib.events;
 using AppProfiler;
 using aux;
 using input2;
-using m4k.indigo;
-using SliceEngine;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using ui5.good;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

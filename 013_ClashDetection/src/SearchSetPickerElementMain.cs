@@ -3,7 +3,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using ui6;
-using ui3;
 using ui5;
 
 public class SearchSetPickerElementMain : BaseView5 {

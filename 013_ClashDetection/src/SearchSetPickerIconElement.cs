@@ -1,7 +1,6 @@
 using UnityEngine;
 using v5 = ui5;
 using ui6;
-using ui3;
 
 public class SearchSetPickerIconElement : MonoBehaviour {
 

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using aux;
 using ui6;
-using ui3;
 using ui5;
 
 public class SearchSetPickerView : MonoBehaviour {

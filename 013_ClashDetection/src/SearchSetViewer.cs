@@ -1,9 +1,7 @@
 using aux;
-using rv.layouts;
 using System;
 using AppProfiler;
 using Dropdown = AppProfiler.Dropdown;
-using rv70;
 using SSet;
 using SSet.Settings;
 using ui6;
@@ -12,7 +10,6 @@ using ui6.windows.tree;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using v50.logic;
 using vim;
 
 using IScrollHandler = UnityEngine.EventSystems.IScrollHandler;

@@ -1,5 +1,4 @@
 using aux;
-using metautil;
 using Evvirel.Clashes;
 using static section.Manager;
 using System;

@@ -4,7 +4,6 @@ using UnityEngine.EventSystems;
 using UI = UnityEngine.UI;
 using ui5;
 using aux;
-using daltalia;
 using vim;
 
 /// <summary>

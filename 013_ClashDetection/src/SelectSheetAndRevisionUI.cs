@@ -11,8 +11,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Evvirel.Clashes;
 using RevisionStory;
-using utils;
-using app.markup;
 
 /// <summary>
 ///     Sheet selector and revisions for view on sideBySideCompare

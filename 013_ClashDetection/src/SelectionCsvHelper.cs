@@ -1,6 +1,4 @@
-using AssetSystem.ECSharp;
 using aux;
-using aux.EC2.Presentation.Color.Strategies;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +12,6 @@ using UnityEngine;
 using UnityEngine.Scripting;
 using ralveto;
 using ralveto.db;
-using ralveto.db.system;
 using static ralveto.Project.Props5;
 
 /// <summary>

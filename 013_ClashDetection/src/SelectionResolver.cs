@@ -3,8 +3,6 @@ using VIM = vim;
 using PROJ = vib.Project.Props5;
 using DB = ralveto.db;
 using UnityEngine;
-using EvvirelCommon.Events;
-using EvvirelCommon.Events.Arguments;
 using aux;
 
 /// <summary>

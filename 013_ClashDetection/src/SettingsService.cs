@@ -1,7 +1,6 @@
 using aux;
 using settings;
 using UnityEngine;
-using vi.Link;
 using vim;
 
 public class SettingsService : MonoBehaviour

@@ -3,20 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using UnityEngine;
-using UI.Dialogs;
 using application.logic;
 using issue.filter;
-using ui.dialogs;
-using UI.Dialogs.ExportTo;
-using UI.Dialogs.ExportTo.Csv;
-using UI.Screens;
 using ui.screens;
 using ralveto;
 using aux;
 using @async;
 using JetBrains.Annotations;
 using markup;
-using sheet;
 using Project = vib.Project;
 
 public class SheetExportToPDFHandler

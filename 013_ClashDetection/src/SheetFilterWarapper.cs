@@ -1,5 +1,4 @@
 using aux;
-using ralveto.BaseTransaction;
 using static ralveto.Project;
 
 /// <summary>

@@ -3,21 +3,14 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using controllers;
 using embedded_viewer;
 using static embedded_viewer.DependentUI;
-using GestureManager;
-using GLib;
 using iGUI;
-using mappers;
 using markup;
-using Old;
 using Sheets;
 using ui.common;
 using UnityEngine;
 using ralveto;
-using VIM;
-using VIMGui;
 #pragma warning disable
 
 public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
-using Evvirel.Collections;
-using Evvirel.UI;
 using ui5;
 using static ralveto.Project;
 using Image = UnityEngine.UI.Image;

@@ -2,17 +2,12 @@ using System;
 using System.Collections.Generic;
 using markup;
 using markup.create;
-using crc;
 using UnityEngine;
 using vim;
-using zalvovel_extensions;
-using zalvovel_extensions.DelayedCall;
 using ralveto;
 using static ralveto.Project;
 using PropsHelper;
 using Measurements2D;
-using Version6.Editors;
-using Version6.Input2;
 using aux;
 
 public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.IToggleConsumer

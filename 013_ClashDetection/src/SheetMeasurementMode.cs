@@ -1,6 +1,5 @@
 using aux;
 using SheetCompare;
-using SheetMeasurement5;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using aux;
 using ui6;
-using ui6.bottomToolbar;
-using ui6.markup;
 using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project;

@@ -9,7 +9,6 @@ using vim;
 using ralveto;
 using application.logic;
 using aux;
-using C2D;
 using ProcessStatus = async.ExecutionStateEnum;
 using UserDecision = async.UserDecisionEnum;
 using ui;

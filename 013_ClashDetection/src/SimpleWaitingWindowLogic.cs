@@ -5,7 +5,6 @@ using SI = input2.Strategy;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using ui.input2;
 
 /// <summary>
 /// Waiting overlay for a loader. While visible it takes all input; Escape or the cancel element

@@ -1,4 +1,3 @@
-using hit;
 using input2;
 using UnityEngine;
 using UnityEngine.Events;

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using aux;
 using input2;
 using input2.tools;
-using iso;
 using ui;
 using ui.common;
 using UnityEngine;
 using vim;
-using vwf.runtime;
 
 /// <summary>
 /// Right-side panel for one selected marker that switches between an info view and a chat view and

@@ -7,7 +7,6 @@ using ui;
 using System.Linq;
 using vim;
 using UnityEngine.Events;
-using pb;
 using UnityEngine.UI;
 using aux;
 

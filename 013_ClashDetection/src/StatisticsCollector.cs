@@ -3,9 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
-using ralveto.branding;
 using vim;
-using vi.Physics;
 
 public class StatisticsCollector : MonoBehaviour
 {

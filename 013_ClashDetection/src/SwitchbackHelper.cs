@@ -1,6 +1,4 @@
 using aux;
-using EvvirelCommon.Events;
-using EvvirelCommon.Events.Arguments;
 using DorviLin;
 using settings;
 using System.Collections.Generic;

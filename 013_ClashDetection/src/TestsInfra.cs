@@ -1,7 +1,5 @@
-using BCHelpers;
 using DigitalRubyShared;
 using iGUI;
-using RESTBase_SDK;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,5 +1,4 @@
 using System;
-using aux.ui2.fwk;
 using ui6;
 using UnityEngine;
 using UnityEngine.Events;

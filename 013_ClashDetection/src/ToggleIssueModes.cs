@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using manager;
 using ui;
 using ui.common;
 using UnityEngine;

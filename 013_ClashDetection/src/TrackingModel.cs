@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
 using UnityEngine;
-using Vim.Util;
 using vim;
 using ralveto;
 using FTS.Core;

@@ -1,10 +1,8 @@
 using System;
 using aux;
 using UnityEngine;
-using aux.MonoIterators;
 using UnityEngine.Rendering;
 using V50;
-using Vectrosity;
 using Debug = UnityEngine.Debug;
 using TransformWindow;
 using UnityEngine.UI;

@@ -4,7 +4,6 @@ using aux;
 using ui.common;
 using System;
 using input2;
-using vim.Plumbing;
 
 /// <summary>
 /// Fixed four-item transparency menu. The handler passed to Show is used for one pick only.

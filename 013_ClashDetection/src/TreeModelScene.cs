@@ -11,8 +11,6 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
-using vim.jpg;
-using vim.render;
 using Attrib = ralveto.db.Attrib;
 
 

@@ -1,5 +1,4 @@
 using SQLite;
-using ralveto.db.props;
 using vim;
 using ralveto;
 using FTS;
@@ -10,10 +9,8 @@ using static ralveto.Project.Props5;
 using static ralveto.Project;
 using FTS.res_sources;
 using amazon.lib;
-using privivio;
 using ralveto.db;
 using System.Linq;
-using vim.json;
 
 partial class SceneBuilder
 {

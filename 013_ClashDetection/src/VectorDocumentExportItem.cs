@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using markup;
-using sheetConfig;
 using ralveto;
 
 public sealed class VectorDocumentExportItem

@@ -14,7 +14,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using static ralveto.Project.Props5;
 using ralveto.db;
-using VISILIB;
 using ClashDetection;
 
 [RequireComponent(typeof(Canvas))]

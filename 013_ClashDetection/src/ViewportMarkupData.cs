@@ -1,6 +1,5 @@
 using aux;
 using markup;
-using sheet;
 using UnityEngine;
 using vim5;
 

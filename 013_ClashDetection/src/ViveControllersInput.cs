@@ -2,11 +2,8 @@ using System;
 using UnityEngine;
 using aux;
 using Valve.VR;
-using I3D;
 using CnControls;
-using pointCloudEditor;
 using MotionInput.RayCast;
-using ui.main;
 
 /// <summary>
 /// Reads the SteamVR controllers by device index. The left one moves and flies. The right one

@@ -1,4 +1,3 @@
-using ClusterEngine;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

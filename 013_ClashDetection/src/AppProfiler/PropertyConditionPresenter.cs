@@ -1,4 +1,3 @@
-using EntryPoint;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,12 +1,9 @@
 using aux;
-using EntryPoint;
 using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using ui6;
 using vim;
-using vim.unity4;
-using vim.scene5;
 
 namespace AppProfiler
 {

@@ -2,7 +2,6 @@ using iGUI;
 using ui.common;
 using aux;
 using UnityEngine;
-using V60.Classes;
 
 namespace BottomToolbar
 {

@@ -1,5 +1,4 @@
 using ClashDetection.ResultsPanel;
-using ClashDetection.ResultsPanel.Core;
 using ClashDetection.TestPanel;
 using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
-using application.lib.stat;
 using application.logic;
 using @async;
 using aux;
@@ -14,7 +13,6 @@ using ui6;
 using UnityEngine;
 using vim;
 using static vim.Marker;
-using vim.StatAPI;
 using HeaderPresenter = ClashDetection.ClashTestRevision.HeaderPresenter;
 
 namespace ClashDetection

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using ClashDetection.ClashTestRevision;
-using ClashDetection.ExportClashes;
 using fts;
 using ui.screens;
 using UnityEngine;

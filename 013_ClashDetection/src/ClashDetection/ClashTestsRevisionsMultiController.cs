@@ -10,7 +10,6 @@ using input2;
 using aux;
 using vim;
 using @async;
-using ejpi;
 using ClashDetection.TestPanel;
 using ClashDetection.ClashTestRevision;
 using ClashDetection.MultiClashTestRevision;

@@ -1,7 +1,6 @@
 using ClashDetection.ClashTestRevision;
 using ClashDetection.MultiClashTestRevision;
 using ClashDetection.TestPanel;
-using ClashDetection.TestPanel.BindingPropertiesCaptions;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -1,11 +1,7 @@
 using System.IO;
 using BCFapi;
-using ClusterEngine;
-using ClusterEngineModel;
 using RTLTMPro;
-using Euclid;
 using iGUI;
-using RESTBase_SDK;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;

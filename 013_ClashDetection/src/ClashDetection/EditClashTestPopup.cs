@@ -12,7 +12,6 @@ using static ralveto.Project.Props5.Search;
 using vim;
 using System.Text;
 using System.Linq;
-using ClashDetection.ClashTestDataStorages;
 
 namespace ClashDetection
 {

@@ -4,7 +4,6 @@ using aux;
 using clashes;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
-using SmartScrollViewComponents;
 using System.Text;
 using ClashDetection.GroupingPopupComponents;
 using SimpleJSON;

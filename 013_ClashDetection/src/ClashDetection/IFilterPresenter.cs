@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Utils;
-using ralveto.Translations;
-using ralveto.Translations.Test;
 using input2;
 
 namespace ClashDetection

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Utils;
-using ralveto.Translations;
 
 namespace ClashDetection
 {

@@ -1,7 +1,6 @@
 using ui6;
 using UnityEngine;
 using Utils;
-using ralveto.Translations;
 
 namespace ClashDetection
 {

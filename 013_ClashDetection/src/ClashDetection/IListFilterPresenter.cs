@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Utils;
-using ralveto.Translations;
 using input2;
 
 namespace ClashDetection

@@ -2,7 +2,6 @@ namespace ClashDetection
 {
     using System;
     using System.Text.RegularExpressions;
-    using Objects;
     using UnityEngine;
     
     /// <summary>

@@ -5,7 +5,6 @@ namespace ClashDetection
   using System;
   using System.Collections.Generic;
   using UnityEngine.UI;
-  using ui6.presenters;
   using ClashingInternalProperties = ClashDetection.FamilyClashSpanPresenter.ClashingInternalProperties;
 
   /// <summary>

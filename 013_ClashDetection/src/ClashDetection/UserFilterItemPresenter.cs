@@ -3,7 +3,6 @@ namespace ClashDetection
   using ui6;
   using aux;
   using UnityEngine.UI;
-  using ui6.presenters;
   using ClashingInternalProperties = ClashDetection.FamilyClashSpanPresenter.ClashingInternalProperties;
 
   /// <summary>

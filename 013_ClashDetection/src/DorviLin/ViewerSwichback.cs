@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Client.Model;
-using db.Domain;
 
 namespace DorviLin
 {

@@ -7,9 +7,6 @@ using UnityEngine;
 using ralveto;
 using static ralveto.Project.Props5;
 using vim;
-using vim.cpApp.slideShow.ui;
-using vim.Modes;
-using vim.modes.AddPropModeOptionsDII;
 using button = vib.input.dii.general.buttons.Button;
 using dragButton = vib.input.dii.general.buttons.DragButton;
 

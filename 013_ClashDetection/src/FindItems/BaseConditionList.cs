@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using static ralveto.Project.Props5.Search;
 using vim;
-using vim.Tools.Themes;
 using input2;
 using input2.tools;
 using UnityEngine.UI;

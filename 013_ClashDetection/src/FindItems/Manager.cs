@@ -5,8 +5,6 @@ using aux;
 using static ralveto.Project;
 using static ralveto.Project.Props5.Search;
 using vim;
-using FindItems.Generated.Helpers;
-using FindItems.Generated.Observer;
 
 namespace FindItems
 {

@@ -4,7 +4,6 @@ using amazon.lib;
 using aux;
 using static ralveto.Project.Props5.Search;
 using vim;
-using FindItems.Generated.Helpers;
 
 namespace FindItems
 {

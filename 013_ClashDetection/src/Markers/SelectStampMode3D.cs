@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Markers;
-using Teleports;
 using UnityEngine;
 using UnityEngine.UI;
 using input2;

@@ -1,5 +1,4 @@
 using System;
-using app.models.utils;
 using aux;
 using markup.create;
 using UnityEngine;

@@ -1,9 +1,7 @@
 using System;
 using async;
 using aux;
-using messagebox;
 using SSet;
-using ui3;
 
 namespace PresetEditor
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using amazon.lib;
 using AppProfiler;
 using aux;
-using GraphStuff;
 using static SceneBuilder;
 using UnityEngine;
 using ralveto;

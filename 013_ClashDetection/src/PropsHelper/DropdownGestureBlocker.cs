@@ -1,6 +1,5 @@
 using AppProfiler;
 using aux;
-using geometry;
 using UnityEngine;
 
 namespace PropsHelper

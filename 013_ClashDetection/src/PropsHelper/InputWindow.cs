@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using aux;
 using input2;
 
-using ralveto.markers;
 
 namespace PropsHelper
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using BrandSharing;
 using AppProfiler;
 using UnityEngine;
 using UnityEngine.UI;

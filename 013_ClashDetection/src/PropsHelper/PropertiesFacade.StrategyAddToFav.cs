@@ -1,7 +1,6 @@
 using Marker.Logic;
 using UnityEngine;
 using ralveto;
-using ralveto.markers;
 using static vim.Marker;
 using eAddToFavorite = PropertiesFacade.eAddToFavorite;
 

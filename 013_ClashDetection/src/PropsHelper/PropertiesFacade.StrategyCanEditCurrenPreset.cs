@@ -1,4 +1,3 @@
-using ralveto.markers;
 
 namespace PropsHelper
 {

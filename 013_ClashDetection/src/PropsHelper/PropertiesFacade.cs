@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using input2;
-using paroxe.Scripts.Runtime.PresetsEditor;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;

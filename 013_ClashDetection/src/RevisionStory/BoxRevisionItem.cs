@@ -1,4 +1,3 @@
-using AmazonHelper;
 using vim;
 
 namespace RevisionStory

@@ -2,7 +2,6 @@ using System;
 using ui6;
 using UnityEngine;
 using ralveto;
-using ralveto.ui;
 using Object = UnityEngine.Object;
 
 namespace RevisionStory

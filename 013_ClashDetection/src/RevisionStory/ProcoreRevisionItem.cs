@@ -1,7 +1,6 @@
 using static amazon.lib.Procore;
 using UnityEngine;
 using vim;
-using vim.aux;
 
 namespace RevisionStory
 {

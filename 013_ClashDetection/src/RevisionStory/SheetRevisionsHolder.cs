@@ -8,7 +8,6 @@ using UnityEngine;
 using ralveto.db;
 using static ralveto.Project;
 using vim;
-using vim.aux;
 using Debug = UnityEngine.Debug;
 
 namespace RevisionStory

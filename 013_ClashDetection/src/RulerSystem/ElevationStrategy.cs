@@ -1,7 +1,6 @@
 using System;
 using MotionInput;
 using MotionInput.RayCast;
-using SceneHandler;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;

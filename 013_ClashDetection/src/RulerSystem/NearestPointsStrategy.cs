@@ -3,7 +3,6 @@ using MotionInput.RayCast;
 using System;
 using UnityEngine;
 using UnityEngine.Events;
-using VIM.Math3d;
 
 namespace RulerSystem
 {

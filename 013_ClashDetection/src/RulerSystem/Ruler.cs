@@ -1,11 +1,8 @@
-using ImageProcess;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using Vim.Math3d;
-using Daltalia3D;
 using static SceneBuilder;
 using static SettingsService;
 

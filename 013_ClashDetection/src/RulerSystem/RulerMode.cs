@@ -1,6 +1,5 @@
 using RulerSystem;
 using UnityEngine;
-using sm;
 
 namespace RulerSystem
 {

@@ -2,7 +2,6 @@ using aux;
 using System;
 using System.Collections;
 using UnityEngine;
-using ralveto.History;
 using static ralveto.Project;
 using ralveto.Project.Engine3D;
 using static ralveto.Project.Props5;

@@ -1,7 +1,6 @@
 using ralveto;
 using System.Collections.Generic;		//List
 using amazon.lib;
-using MidenexDebugger;
 
 namespace SceneParser
 {

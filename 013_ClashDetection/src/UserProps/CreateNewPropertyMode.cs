@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ralveto;
 using vim;
-using vim.Modes;
 using static aux.UserText;
 using static vim.StatActionType;
 using static ralveto.db.AttribBase;

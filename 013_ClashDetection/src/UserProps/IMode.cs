@@ -1,6 +1,4 @@
 using System;
-using db.Domain;
-using GraphQlClientWrapper;
 using UnityEngine;
 
 namespace UserProps

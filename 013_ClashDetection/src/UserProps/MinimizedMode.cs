@@ -1,9 +1,6 @@
 using System;
 using ralveto;
-using ralveto.ui;
-using ralveto.ui6;
 using vim;
-using vim.Modes;
 using static aux.UserText; 
 
 namespace UserProps

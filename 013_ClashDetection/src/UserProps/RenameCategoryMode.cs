@@ -4,7 +4,6 @@ using System.Linq;
 using ralveto;
 using static ralveto.Project.Props5.Search;
 using vim;
-using vim.Modes;
 using static aux.UserText; 
 using static vim.StatActionType;
 

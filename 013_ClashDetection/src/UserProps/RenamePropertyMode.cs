@@ -4,7 +4,6 @@ using System.Linq;
 using ralveto;
 using ralveto.db;
 using vim;
-using vim.Modes;
 using static aux.UserText; 
 using static vim.StatActionType;
 

@@ -16,7 +16,6 @@ using project.settings;
 using clashes;
 using ClashDetection;
 using Image = vib.Project.Image;
-using use;
 using static AUXILIARY.NativeDialogs;
 
 namespace aux

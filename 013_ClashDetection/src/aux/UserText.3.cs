@@ -1,13 +1,8 @@
 using System;
-using ICSharpCode.SharpZipLib.Sublime;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Assertions;
 using ICSharpCode.SharpZipLib.GZip;
-using FT.STD;
-using FT.CL;
-using FT.Linq;
-using LinqStub;
 using UnityEngine.Scripting;
 using System.Runtime.CompilerServices;
 

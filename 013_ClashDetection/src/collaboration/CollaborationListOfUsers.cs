@@ -8,10 +8,8 @@ using aux;
 using ralveto;
 using application.logic;
 using bc;
-using fillmycity.ui;
 using ui.screens;
 using ui.common;
-using ui.items;
 using input2;
 using Daltalia.Localization;
 

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using vim;
-using vim.toolbox;
 using static amazon.lib.Notifier.NetworkUser;
 using Object = UnityEngine.Object;
 

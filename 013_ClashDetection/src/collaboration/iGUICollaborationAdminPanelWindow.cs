@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using app;
 using application.logic;
 using UnityEngine;
 using System;
@@ -8,7 +7,6 @@ using aux;
 using bc;
 using ui.screens;
 using ui.common;
-using ui.items;
 using vim;
 
 namespace collaboration

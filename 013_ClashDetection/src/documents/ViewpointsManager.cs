@@ -1,4 +1,3 @@
-using ApplicationWrapper;
 using aux;
 using Extension;
 using static RevisionControl;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using aux;
-using ui.types;
 using UnityEngine;
 
 namespace embedded_viewer

@@ -1,5 +1,4 @@
 using static ralveto.Project;
-using PXML;
 
 namespace embedded_viewer
 {

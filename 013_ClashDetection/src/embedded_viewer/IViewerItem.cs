@@ -1,5 +1,4 @@
 using System;
-using ui.list;
 using UnityEngine;
 
 namespace embedded_viewer

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using vim;
 using ui5;
 using aux;
-using frame;
 using UnityEngine.SceneManagement;
 using SimpleJSON;
 

@@ -1,7 +1,6 @@
 using amazon.lib;
 using UnityEngine;
 using static ralveto.Project;
-using PXML;
 
 namespace embedded_viewer
 {

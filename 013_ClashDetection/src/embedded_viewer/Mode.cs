@@ -1,5 +1,4 @@
 using ui6;
-using ui6.layout;
 
 namespace embedded_viewer
 {

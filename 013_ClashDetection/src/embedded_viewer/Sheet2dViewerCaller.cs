@@ -1,4 +1,3 @@
-using ViewerData.Markup;
 
 namespace embedded_viewer
 {

@@ -10,11 +10,6 @@ using vim;
 using static vim.Marker;
 using RevisionStory;
 using ImageViewer;
-using ImageDownloader;
-using vim.ImageCde;
-using vim.SheetCde;
-using vim.Ui.SheetClientStubs;
-using Ae.Tab;
 using UnityEngine.Video;
 
 namespace embedded_viewer {

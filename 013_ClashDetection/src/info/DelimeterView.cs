@@ -1,4 +1,3 @@
-using computer;
 using iGUI;
 using UnityEngine;
 using ui.common;

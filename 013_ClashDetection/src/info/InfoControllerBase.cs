@@ -1,6 +1,5 @@
 using aux;
 using input2;
-using struct2.change;
 using UnityEngine;
 
 

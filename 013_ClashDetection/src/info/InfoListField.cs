@@ -1,7 +1,6 @@
 using System;
 using aux;
 using iGUI;
-using struct2.change;
 using ui.common;
 using UnityEngine;
 

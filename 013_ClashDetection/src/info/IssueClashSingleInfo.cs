@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using ClashGenerator2;
-using ClashGenerator2.Analyzer;
 using static Markers2;
-using struct2.change;
 using UnityEngine;
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using static Markers2;
-using struct2.change;
 
 
 namespace info

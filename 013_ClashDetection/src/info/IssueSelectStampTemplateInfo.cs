@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using tabletMarkup;
 using static vim.Marker;
 using aux;
 using vim;

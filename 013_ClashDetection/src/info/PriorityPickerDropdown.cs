@@ -1,43 +1,24 @@
 using Evvirel.Command;
-using Evvirel.Bcf;
 using System;
 using System.Collections.Generic;
-using Evvirel.REncode;
 using static ralveto.Project.Props5.Search;
-using Evvirel.Crawler;
-using Evvirel.BCFBCF;
-using Evvirel.Vdds;
-using Evvirel.NUnbundle;
 using PropsID = vib.Project.PropsID;
-using evvirel_project;
-using Evvirel.TransientStorage;
 using aux;
 using ui.groups_list;
 using ui;
-using Evvirel.REvents;
 using vim;
 using ui6;
 using Daltalia.Localization;
-using daltalia;
 using ralveto;
-using vjson;
-using vjson.Framework;
 using input2;
 using UnityEngine;
 using UnityEngine.UI;
-using Evvirel.Secondary;
 using static vimap.Pallette;
 using static ralveto.Project.Props5.Perspectives.DescribedData4;
 using Hjson;
 using Evvirel.App;
-using vz5;
-using vz4;
-using Evvirel.REncode2;
-using Evvirel.Vdds.CommandVDD;
 using print;
-using z;
 using SketchupData = vib.Project.Props5.Reviz.SketchupData;
-using Evvirel.JsonRequirements.PrefabUsages;
 
 namespace info
 {

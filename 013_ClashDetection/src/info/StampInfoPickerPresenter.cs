@@ -1,6 +1,5 @@
 using ui.groups_list;
 using ui6;
-using vz4;
 
 namespace info
 {

@@ -3,7 +3,6 @@ using UnityEngine;
 using aux;
 using ui6;
 using ui.groups_list;
-using iw.ui.common.sublime.loading_state;
 
 namespace info
 {

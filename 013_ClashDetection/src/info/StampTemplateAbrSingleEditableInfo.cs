@@ -2,7 +2,6 @@ using System;
 using vim;
 using RTLTMPro;
 using markup;
-using API_C_Sharp;
 using aux;
 
 namespace info 

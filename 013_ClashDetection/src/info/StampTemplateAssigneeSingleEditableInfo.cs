@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using vim;
 using RTLTMPro;
 using markup;
-using API_C_Sharp;
 using static ralveto.Project;
 using aux;
 

@@ -1,9 +1,6 @@
-using LifecycleInject;
 using aux;
-using API_C_Sharp;
 using vim;
 using markup;
-using iw.ui.common.sublime.loading_state;
 
 namespace info
 {

@@ -1,4 +1,3 @@
-using iw.ui.common.sublime.loading_state;
 using vim;
 
 namespace info

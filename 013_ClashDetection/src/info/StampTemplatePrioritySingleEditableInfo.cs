@@ -1,8 +1,5 @@
-using LifecycleInject;
 using aux;
-using API_C_Sharp;
 using vim;
-using iw.ui.common.sublime.loading_state;
 
 namespace info
 {

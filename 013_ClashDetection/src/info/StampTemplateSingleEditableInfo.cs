@@ -1,5 +1,4 @@
 using aux;
-using iw.ui.common.sublime.loading_state;
 
 namespace info
 {

@@ -1,11 +1,9 @@
-using LifecycleInject;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using vim;
 using RTLTMPro;
 using aux;
-using iw.ui.common.sublime.loading_state;
 
 namespace info
 {

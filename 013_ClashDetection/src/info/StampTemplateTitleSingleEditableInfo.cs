@@ -1,10 +1,7 @@
 using System;
 using vim;
 using RTLTMPro;
-using API_C_Sharp;
-using API_C_Sharp.Data;
 using static ralveto.Project;
-using iw.ui.common.sublime.loading_state;
 
 namespace info
 {

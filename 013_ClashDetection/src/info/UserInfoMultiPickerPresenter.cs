@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ui.groups_list;
 using ui6;
-using vz4;
 
 namespace info
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using static ralveto.Project;
 using aux;
-using iw.ui.common.sublime.loading_state;
 using services;
 
 namespace info

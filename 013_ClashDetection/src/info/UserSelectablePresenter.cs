@@ -1,7 +1,6 @@
 using UnityEngine;
 using aux;
 using ui6;
-using iw.ui.common.sublime.loading_state;
 
 namespace info
 {

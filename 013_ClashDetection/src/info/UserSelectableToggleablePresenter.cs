@@ -3,7 +3,6 @@ using aux;
 using UnityEngine;
 using ui6;
 using ui.groups_list;
-using iw.ui.common.sublime.loading_state;
 using services;
 
 namespace info

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using UnityEngine;
-using vrcore;
 
 namespace input2 {
     /// <summary>

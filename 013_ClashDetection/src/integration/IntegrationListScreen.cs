@@ -5,7 +5,6 @@ using ui5;
 using vim;
 using input2;
 using application.logic;
-using ui.popups;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using aux;
 using UnityEngine;
-using ColorShape;
 
 namespace markup
 {

@@ -1,6 +1,4 @@
 using vim;
-using vim.Comments;
-using vim.Comments.Markup;
 using static vim.Marker;
 
 namespace markup

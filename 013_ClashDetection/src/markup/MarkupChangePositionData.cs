@@ -1,4 +1,3 @@
-using cofh.lib.json;
 using vim;
 using static VectorDocumentProcessor;
 using UnityEngine;

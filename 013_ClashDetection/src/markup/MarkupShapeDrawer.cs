@@ -1,7 +1,6 @@
 using System;
 using iGUI;
 using static ObjectPool;
-using system.data;
 using UnityEngine;
 using iGUI.Coords;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using UnityEngine;
 using aux;
 using markup.create;
 using static vim.Marker;
-using VectorDocument.Plugin;
 using static VectorDocumentProcessor;
 using Vector2 = UnityEngine.Vector2;
 

@@ -1,7 +1,6 @@
 using aux;
 using Ticket.Common;
 using UnityEngine;
-using ui.procore;
 
 namespace messagesqueue
 {

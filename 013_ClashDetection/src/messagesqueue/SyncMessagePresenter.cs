@@ -2,7 +2,6 @@ using aux;
 using ui.common;
 using UnityEngine;
 using Daltalia;
-using Daltalia.event_bus;
 
 namespace messagesqueue
 {

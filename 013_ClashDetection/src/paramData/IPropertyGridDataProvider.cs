@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using shared.UI.Syncfusion;
 
 namespace paramData
 {

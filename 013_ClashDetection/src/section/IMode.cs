@@ -1,4 +1,3 @@
-using ui.issues;
 using ui5;
 
 namespace section

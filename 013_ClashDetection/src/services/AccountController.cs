@@ -1,6 +1,5 @@
 namespace services
 {
-	using amazon.constants;
 	using amazon.lib;
 	using amazon.lib.Notifier;
 	using aux;
@@ -13,7 +12,6 @@ namespace services
 	using ralveto;
 	using vim;
 	using static vim.Marker;
-	using system.commands;
 	using RTLTMPro;
 
 	public sealed class AccountController : MonoBehaviour

@@ -1,13 +1,8 @@
 namespace services
 {
 	using aux;
-	using system.commands;
 	using System;
 	using System.Collections.Generic;
-	using tooltips2;
-	using ui.graphs;
-	using ui.hovers;
-	using ui.tooltips2;
 	using ralveto;
 	using vim;
 	using static vim.Marker;

@@ -1,10 +1,8 @@
 namespace services
 {
 	using aux;
-	using system.commands;
 	using System;
 	using System.Collections.Generic;
-	using ui.hovers;
 	using ralveto;
 	using vim;
 

@@ -1,4 +1,3 @@
-using vim.evvirel.project_settings;
 
 namespace settings
 {

@@ -1,18 +1,9 @@
 using commandQueue2;
 using ui;
-using ui.row_list;
-using app;
 using vim;
-using shared.UI;
-using commands.engine;
-using TooltipHandle;
-using uLocalization;
 using System;
 using markup;
-using markup.nodes;
 using ralveto;
-using project.settings.licensing;
-using ui.Toast;
 using ui6;
 using RightLevel = project.settings.RightLevel;
 using @async;

@@ -3,11 +3,9 @@ using System.Linq;
 using System.Reflection;
 
 using UnityEngine;
-using UnityStandardAssets.ImageEffects;
 using UnityEngine.SceneManagement;
 
 using iGUI;
-using xc;
 using PairPropsDictionary = aux.PairSerializationHelper.PairPropsDictionary;
 using PairPropsDictionaryData = aux.PairSerializationHelper.PairPropsDictionaryData;
 using DataType = aux.PairSerializationHelper.DataType;

@@ -5,10 +5,8 @@ namespace tfa
 	using @async;
 	using aux;
 	using amazon.lib;
-	using system.commands;
 	using vim;
 	using ui.common;
-	using EventedProperties;
 	using ui.text;
 	using RTLTMPro;
 

@@ -1,5 +1,3 @@
-using UI.Utilities;
-using UI.Controls;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

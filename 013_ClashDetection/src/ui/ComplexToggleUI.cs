@@ -1,6 +1,5 @@
 using aux;
 using iGUI;
-using system;
 using ui.common;
 using UnityEngine;
 using UnityEngine.UI;

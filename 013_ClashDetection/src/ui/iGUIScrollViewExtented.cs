@@ -4,7 +4,6 @@ using iGUI;
 using ui.common;
 using system = aux.system;
 using aux;
-using system;
 using System;
 
 namespace ui

@@ -1,7 +1,6 @@
 using System;
 using aux;
 using application.logic;
-using ui5.settings;
 using UnityEngine;
 using FeaturesController = application.logic.FeaturesController;
 

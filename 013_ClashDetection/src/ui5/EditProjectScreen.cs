@@ -5,12 +5,10 @@ using application.logic;
 using aux;
 using input2;
 using ui.screens;
-using UI.Events;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using ralveto;
-using jallevan.ui;
 
 namespace ui5
 {

@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using aux;
 using static SceneBuilder;
-using ui.Text.String;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.DataStructures;
 using Text = UnityEngine.UI.Text;
 
 namespace ui5

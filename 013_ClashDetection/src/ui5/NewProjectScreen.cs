@@ -8,7 +8,6 @@ using DorviLin;
 using settings.transfer;
 using UnityEngine;
 using UnityEngine.UI;
-using utils;
 using ralveto;
 using aux;
 using fts;

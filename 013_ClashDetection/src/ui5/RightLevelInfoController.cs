@@ -1,10 +1,8 @@
 using application.logic;
-using application.models;
 using async;
 using aux;
 using project.settings;
 using System;
-using ui.auth;
 using UnityEngine;
 using static ralveto.Project;
 

@@ -1,14 +1,11 @@
 using application.logic;
-using application.models;
 using async;
 using aux;
-using query;
 using System;
 using System.Collections;
 using ui.common;
 using UnityEngine;
 using static ralveto.Project;
-using ralveto.query;
 
 namespace ui5
 {

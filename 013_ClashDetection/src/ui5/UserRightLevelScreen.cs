@@ -1,7 +1,5 @@
 using application.logic;
-using application.models;
 using aux;
-using query;
 using ui;
 using ui.common;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using application;
 using application.logic;
-using application.models;
 using aux;
 using ui5;
 using UnityEngine;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using ui6.styles;
 using UnityEngine;
 using Daltalia.Localization;
-using Daltalia.Pooling;
 using Debug = UnityEngine.Debug;
 
 namespace ui6

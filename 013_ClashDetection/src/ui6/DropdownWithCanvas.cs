@@ -1,4 +1,3 @@
-using _15KTools_CORE;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,21 +1,15 @@
 using System;
 using System.Collections.Generic;
 using ClashDetection.GroupingPopupComponents;
-using dataIO;
-using panels;
 using settings;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using vietcair;
 using vim;
-using vim.project;
-using vim.shot;
 using Evvirel.Clashes;
 using aux;
 using AppProfiler;
 using async;
-using messagebox;
 
 namespace ClashDetection.ClashIssueViewSettings
 {

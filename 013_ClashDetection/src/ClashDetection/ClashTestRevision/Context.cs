@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using input2;
 using ui6;
 using UnityEngine;
-using ralveto.Translations;
 
 namespace ClashDetection.ClashTestRevision
 {

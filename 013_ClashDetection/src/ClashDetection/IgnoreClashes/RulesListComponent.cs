@@ -5,7 +5,6 @@ using static Evvirel.Clashes.ClashesAPI;
 using aux;
 using vim;
 using AppProfiler;
-using EmbparserSerializer;
 using ralveto;
 using ralveto.db;
 using static ralveto.Project.Props5.Search;

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using aux;
 using AppProfiler;
-using EmbparserSerializer;
 using info;
 using ralveto;
 using ralveto.db;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Evvirel;
-using Evvirel.Picker;
 using ui6;
 
 namespace ClashDetection.IgnoreClashes

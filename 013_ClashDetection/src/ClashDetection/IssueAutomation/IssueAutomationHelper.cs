@@ -1,4 +1,3 @@
-using Evvirel.REack;
 using Evvirel.Clashes;
 using System.Collections.Generic;
 using ClashDetection.TestPanel;

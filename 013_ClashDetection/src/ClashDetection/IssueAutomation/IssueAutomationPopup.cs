@@ -8,7 +8,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using amazon.lib;
 using aux;
-using aux.Analytics;
 using services;
 using unity.Extensions;
 using static Evvirel.Clashes.ClashesAPI;

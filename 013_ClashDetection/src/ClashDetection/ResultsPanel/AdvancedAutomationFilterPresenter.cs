@@ -1,5 +1,4 @@
 using aux;
-using ClashDetect.Input;
 using input2;
 using System;
 using System.Collections.Generic;

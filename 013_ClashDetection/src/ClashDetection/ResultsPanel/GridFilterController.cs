@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ClashDetection.TestPanel;
-using ClashResultsCoreAPI;
 using static SceneBuilder;
 
 namespace ClashDetection.ResultsPanel

@@ -1,5 +1,4 @@
 using aux;
-using ClashDetect.VirtualList.Operations;
 using input2;
 using static SceneBuilder;
 using System;

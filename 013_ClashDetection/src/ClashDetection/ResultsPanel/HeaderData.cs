@@ -1,5 +1,4 @@
 using System;
-using ralveto.Translations;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -1,7 +1,6 @@
 using Evvirel;
 using UnityEngine;
 using ralveto;
-using ralveto.Translations;
 
 namespace ClashDetection.ResultsPanel
 {

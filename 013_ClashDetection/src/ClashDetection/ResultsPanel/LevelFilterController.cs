@@ -1,5 +1,4 @@
 using ClashDetection.TestPanel;
-using ClashResultsCoreAPI;
 using project.settings;
 using static SceneBuilder;
 

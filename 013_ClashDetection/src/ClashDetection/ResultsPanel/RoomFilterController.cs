@@ -1,4 +1,3 @@
-using ClashResultsCoreAPI;
 using static SceneBuilder;
 
 namespace ClashDetection.ResultsPanel

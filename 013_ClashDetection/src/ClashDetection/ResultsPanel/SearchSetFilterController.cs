@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ClashResultsCoreAPI;
 using UnityEngine;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ClashResultsCoreAPI;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

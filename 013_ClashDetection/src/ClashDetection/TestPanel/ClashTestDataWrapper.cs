@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using aux;
-using jsnSerz;
 using static ralveto.Project.Props5.Search;
 using vim;
 using ui6;

@@ -3,7 +3,6 @@ using ClashDetection.ResultsPanel;
 using ClashDetection.TestPanel;
 using UnityEngine;
 using vim;
-using vim.Markers;
 
 namespace ClashDetection.TestPanel
 {

@@ -8,7 +8,6 @@ using aux;
 using ClashDetection.ResultsPanel;
 using input2;
 using ui6;
-using vi;
 using ralveto;
 using vim;
 using Application = UnityEngine.Device.Application;

@@ -1,5 +1,4 @@
 using aux;
-using aux.UserPreferences;
 using ClashDetection.ResultsPanel;
 using ClashDetection.TestPanel;
 using ui6;

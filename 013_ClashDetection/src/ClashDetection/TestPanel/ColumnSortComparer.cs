@@ -8,10 +8,8 @@ using UnityEngine;
 using vim;
 using static vim.Marker;
 using vim.Marker.api;
-using vim.Markers;
 using ralveto;
 using static ralveto.Project;
-using ralveto.Projects;
 using static ClashDetection.TestPanel.ColumnSortComparer;
 
 namespace ClashDetection.TestPanel

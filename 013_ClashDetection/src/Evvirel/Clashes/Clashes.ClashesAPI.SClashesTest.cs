@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using LitJson;
 
-using utils;
 using vim;
 using static Evvirel.Clashes.ClashesAPI;
 

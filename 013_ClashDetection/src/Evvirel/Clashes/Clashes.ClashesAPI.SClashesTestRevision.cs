@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using LitJson;
 
-using utils;
 using vim;
 using static Evvirel.Clashes.ClashesAPI;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using static ralveto.Project;
 using System.Linq;
-using Evvirel.Clashes.ClashDetection;
 using static ralveto.Project.Props5;
 using aux;
 using vim;

@@ -1,6 +1,4 @@
-using amazon.couch;
 using amazon.lib;
-using long_job;
 using Newtonsoft.Json;
 using SQLite;
 using System;

@@ -12,7 +12,6 @@ using System.Text;
 using System.Linq;
 using SQLite;
 using System.Security.Authentication;
-using Evvirel.CustomizableTables.Author;
 
 namespace Evvirel.Clashes {
     public partial class ClashesAPI {

@@ -2,8 +2,6 @@ using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.lib;
-using vim.lib.m2;
 using static SceneBuilder;
 
 namespace Evvirel.Clashes {

@@ -2,7 +2,6 @@ namespace cde.maingallery
 {
     using aux;
     using System;
-    using UU;
 
     public class BoxItemComparer : MainGalleryItemComparer<BoxItemModel>
     {

@@ -3,13 +3,11 @@ namespace cde.maingallery
     using static amazon.lib.Box;
     using aux;
     using cde.multioperations;
-    using cde.paramData;
     using cde.treetrace;
     using cde.util;
     using embedded_viewer;
     using loader;
     using RevisionStory;
-    using UU;
     using static ralveto.Project;
 
     /// <summary>

@@ -3,7 +3,6 @@ namespace cde.maingallery
     using static amazon.lib.Forge;
     using aux;
     using System;
-    using UU;
 
     public class ForgeItemComparer : MainGalleryItemComparer<IForgeItemModel>
     {

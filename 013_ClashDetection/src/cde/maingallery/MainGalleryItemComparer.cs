@@ -3,7 +3,6 @@ namespace cde.maingallery
     using cde.util;
     using System;
     using System.Collections.Generic;
-    using UU;
 
     /// <summary>
     /// Sorts folders before files whatever the direction, then compares by the chosen property. One

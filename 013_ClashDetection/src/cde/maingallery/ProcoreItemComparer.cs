@@ -2,7 +2,6 @@ namespace cde.maingallery
 {
     using aux;
     using System;
-    using UU;
 
     /// <summary>
     /// Class which goal is to sort items in Table View (columns) like Name or Date.

@@ -5,7 +5,6 @@ namespace cde.maingallery
     using loader;
     using System;
     using System.Collections.Generic;
-    using UU;
 
     /// <summary>
     /// A simple class allowing us to log all errors during Search

@@ -1,4 +1,3 @@
-using PBElementClasses;
 
 namespace cde.treetrace
 {

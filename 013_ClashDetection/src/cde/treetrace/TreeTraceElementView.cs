@@ -5,7 +5,6 @@ using cde.homefolder;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UI;
 using ui5;
 using ui6;
 using ui6.styles;

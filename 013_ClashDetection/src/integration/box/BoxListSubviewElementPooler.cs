@@ -1,5 +1,4 @@
 using UnityEngine;
-using arr_tools;
 
 namespace integration.box {
 	[System.Serializable]

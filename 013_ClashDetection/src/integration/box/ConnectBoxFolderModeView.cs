@@ -1,4 +1,3 @@
-using dev_tools.ui.list;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

@@ -9,7 +9,6 @@ using loader;
 using services;
 using integration.procore.subviews;
 using application.logic;
-using models;
 using Daltalia.Localization;
 
 namespace integration.procore

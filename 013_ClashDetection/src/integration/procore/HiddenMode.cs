@@ -7,7 +7,6 @@ using loader;
 using services;
 using integration.procore.subviews;
 using application.logic;
-using models;
 
 namespace integration.procore
 {

@@ -10,7 +10,6 @@ using services;
 using loader;
 using integration.procore.subviews;
 using application.logic;
-using models;
 using iGUI;
 using Daltalia.Localization;
 

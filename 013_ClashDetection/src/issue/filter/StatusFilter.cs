@@ -1,5 +1,4 @@
 using markup;
-using ralveto.markup.layouter;
 
 namespace issue.filter
 {

@@ -1,7 +1,6 @@
 using aux;
 using System;
 using UnityEngine;
-using ui.nextgen;
 
 namespace markup.create
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using iGUI;
-using Rtl;
 using markup.create;
 
 namespace markup.create

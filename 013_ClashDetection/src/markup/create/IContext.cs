@@ -1,5 +1,3 @@
-using interfaces47;
-using markup.create.create_modes.arrow;
 using UnityEngine;
 
 namespace markup.create

@@ -1,7 +1,6 @@
 using UnityEngine;
 using iGUI;
 using aux;
-using Rtl;
 using markup.create;
 using vim;
 

@@ -1,4 +1,3 @@
-using markup.shared;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

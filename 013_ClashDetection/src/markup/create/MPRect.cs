@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using ui.markup;
 
 namespace markup.create {
 /// <summary>

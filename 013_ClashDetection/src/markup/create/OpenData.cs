@@ -5,7 +5,6 @@ using static ralveto.Project;
 using aux;
 using UnityEngine;
 using fts;
-using vim.Api;
 using issue;
 
 namespace markup.create

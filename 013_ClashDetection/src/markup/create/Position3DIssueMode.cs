@@ -1,7 +1,5 @@
 using aux;
-using DDD;
 using iGUI;
-using markup.issue_mode;
 using System;
 using System.Linq;
 using UnityEngine;

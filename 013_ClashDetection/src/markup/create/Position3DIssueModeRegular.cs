@@ -1,4 +1,3 @@
-using markup.issue_mode;
 
 namespace markup.create
 {

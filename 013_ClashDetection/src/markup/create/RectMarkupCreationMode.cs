@@ -1,6 +1,5 @@
 using aux;
 using markup.create;
-using markup.draw;
 
 namespace markup.create
 {

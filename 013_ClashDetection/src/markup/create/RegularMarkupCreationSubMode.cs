@@ -1,7 +1,5 @@
 using System;
 using aux;
-using vis;
-using vis2;
 
 namespace markup.create
 {

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using aux;
-using aux.vector;
-using ddd.aux;
 
 namespace markup.create
 {

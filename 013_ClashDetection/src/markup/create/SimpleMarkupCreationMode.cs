@@ -1,4 +1,3 @@
-using ddd;
 
 namespace markup.create
 {

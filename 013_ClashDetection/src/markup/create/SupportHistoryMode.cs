@@ -1,8 +1,5 @@
 using UnityEngine;
 using commandQueue2;
-using markup.create.create_modes.arrow;
-using markup.nodes;
-using mud;
 using UnityEngine.EventSystems;
 using MarkupsHistory;
 

@@ -5,7 +5,6 @@ using static ralveto.Project;
 using commandQueue2;
 using @async;
 using System.Collections;
-using projr;
 using ui;
 
 namespace project.settings

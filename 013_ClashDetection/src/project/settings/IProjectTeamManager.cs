@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
 using static ralveto.Project;
-using project.settings.licensing;
 using @async;
 using commandQueue2;
 

@@ -5,7 +5,6 @@ using amazon.lib;
 using aux;
 using async;
 using UnityEngine;
-using ralveto.markers;
 using static vim.Marker;
 using DorviLin;
 

@@ -12,7 +12,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using ralveto;
 using input2;
-using input2.ui;
 using input2.tools;
 
 namespace settings.transfer

@@ -1,6 +1,5 @@
 using aux;
 using ralveto;
-using vim4;
 
 namespace settings.transfer
 {

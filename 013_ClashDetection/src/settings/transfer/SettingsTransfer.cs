@@ -1,20 +1,13 @@
 using System.Collections.Generic;
 using commandQueue2;
-using commands;
 using UnityEngine;
-using app;
 using ralveto;
 using DataModel = vib.SettingsTransferData;
 using @async;
-using partial_load;
 using settings.transfer;
 using IssueMeta = vim.IssueMetaData;
 using ViewPointMeta = vim.ViewPointMetaData;
-using package_upload;
-using unity_ws;
 using fts;
-using markup.nodes;
-using isometry;
 
 namespace settings.transfer
 {

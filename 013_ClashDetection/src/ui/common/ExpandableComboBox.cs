@@ -1,7 +1,6 @@
 using UnityEngine;
 using vim;
 using System;
-using gui.ui;
 
 namespace ui.common {
     public class ExpandableComboBox : ComboBox {

@@ -1,7 +1,5 @@
 using commandQueue2;
 using UnityEngine;
-using ui.input_action;
-using app.input2;
 using ui6;
 
 namespace ui.common

@@ -5,7 +5,6 @@ using UnityEngine;
 using iGUI;
 using application.logic;
 using aux;
-using aux.unity;
 
 namespace ui.common
 {

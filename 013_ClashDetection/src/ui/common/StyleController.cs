@@ -1,4 +1,3 @@
-using application.tooltips;
 using iGUI;
 using System;
 using UnityEngine;

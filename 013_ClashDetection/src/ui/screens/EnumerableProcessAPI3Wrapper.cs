@@ -3,7 +3,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using aux;
 using System.Collections;
-using log;
 using async;
 
 namespace ui.screens

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using aux;
 using iGUI;
-using log;
 using ui.common;
 using UnityEngine;
 using async;

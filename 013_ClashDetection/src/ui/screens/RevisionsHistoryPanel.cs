@@ -10,7 +10,6 @@ using ralveto;
 using vim;
 using application.logic;
 using ui.common;
-using log;
 using DorviLin;
 using ui.screens.revisions;
 

@@ -6,7 +6,6 @@ using aux;
 using markup;
 using application.logic;
 using ui.common;
-using ui.uiElements;
 using input2;
 using input2.tools;
 

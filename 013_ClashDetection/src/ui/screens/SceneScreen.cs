@@ -1,5 +1,4 @@
 using System;
-using application.ui.uiElements;
 using iGUI;
 using UnityEngine;
 using ui.common;

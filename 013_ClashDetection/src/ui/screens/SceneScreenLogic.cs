@@ -6,7 +6,6 @@ using input2.tools;
 using issue;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
-using pb.dci;
 using section;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using application.logic;
 using settings;
 using aux;
 using amazon.lib;
-using amazon.lib.Progressive;
 
 namespace ui.screens
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 #if VIM_CLIENT
 using color = common.color;
-using ui6.traders;
 #endif
 #if VIM_CLIENT
 namespace ui6.styles

@@ -4,7 +4,6 @@ using UnityEngine.EventSystems;
 
 #if VIM_CLIENT
 using color = common.color;
-using ui6.traders;
 #endif
 #if VIM_CLIENT
 namespace ui6.styles

@@ -4,7 +4,6 @@ using UnityEngine.EventSystems;
 
 #if VIM_CLIENT
 using color = common.color;
-using ui6.traders;
 #endif
 using ui5;
 #if VIM_CLIENT

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 #if VIM_CLIENT
 using color = common.color;
-using ui6.traders;
 #endif
 
 #if VIM_CLIENT

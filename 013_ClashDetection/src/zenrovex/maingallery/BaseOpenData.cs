@@ -1,5 +1,4 @@
 #nullable enable
-using lib;
 
 namespace zenrovex.maingallery {
     /// <summary>

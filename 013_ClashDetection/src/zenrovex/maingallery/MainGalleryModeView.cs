@@ -3,19 +3,13 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using zenrovex.CVR;
-using zenrovex.messageBox;
-using zenrovex.treetrace;
 using input2;
 using input2.tools;
 using JetBrains.Annotations;
-using optimal_ui;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using lib;
 using UnityEngine.Assertions;
-using zenrovex.multioperations;
 using ui6;
 
 namespace zenrovex.maingallery {

@@ -4,7 +4,6 @@ using UnityEngine;
 using Utils;
 using Evvirel;
 using Evvirel.Clashes;
-using ralveto.Translations;
 using Date.Filter;
 
 namespace ClashDetection.Filter.Implementation

@@ -4,7 +4,6 @@ using static Evvirel.Clashes.ClashesAPI;
 using SelInspector;
 using ui6;
 using UnityEngine;
-using ralveto.Translations;
 
 namespace ClashDetection.IssueAutomation.Advanced
 {

@@ -1,7 +1,6 @@
 using aux;
 using Evvirel.Clashes;
 using ClashDetection.IssueAutomation;
-using ClashDetection.TestPanel.Companion;
 using info;
 using input2;
 using project.settings;

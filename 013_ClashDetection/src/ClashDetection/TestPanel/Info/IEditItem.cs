@@ -1,11 +1,7 @@
-using ForceUnityEditorLib;
 using UnityEngine;
 using Evvirel;
 using Utils;
 using ralveto;
-using ralveto.ForceUnityEditorVisible.Wrappers;
-using ralveto.Translations;
-using ralveto.Server.API.Cache;
 using input2;
 
 namespace ClashDetection.TestPanel.Info

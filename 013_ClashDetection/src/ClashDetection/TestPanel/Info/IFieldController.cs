@@ -1,4 +1,3 @@
-using ForceUnityEditorLib;
 
 namespace ClashDetection.TestPanel.Info
 {

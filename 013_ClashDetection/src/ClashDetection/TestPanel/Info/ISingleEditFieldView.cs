@@ -1,14 +1,10 @@
 using System;
 using UnityEngine;
 using Utils;
-using ForceUnityEditorLib;
 using input2;
 using ralveto;
-using ralveto.Server.API.Cache;
 using Evvirel;
 using FTS;
-using ralveto.Translations;
-using uconsole;
 using info;
 
 namespace ClashDetection.TestPanel.Info

@@ -1,5 +1,4 @@
 using static Evvirel.Clashes.ClashesAPI;
-using Evvirel.Clashes.ClashesTests;
 using System.Collections.Generic;
 
 namespace ClashDetection.TestPanel.Info

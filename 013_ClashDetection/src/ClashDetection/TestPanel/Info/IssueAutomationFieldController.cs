@@ -1,5 +1,4 @@
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesTests;
 using System.Collections.Generic;
 using vim;
 using static Date.DateDataHelper;

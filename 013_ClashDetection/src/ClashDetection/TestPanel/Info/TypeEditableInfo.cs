@@ -1,4 +1,3 @@
-using ClashDetection.UI.Common;
 using info;
 using UnityEngine;
 using UnityEngine.UI;

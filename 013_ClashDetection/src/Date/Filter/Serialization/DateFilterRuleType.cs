@@ -1,4 +1,3 @@
-using MappingLib;
 
 namespace Date.Filter.Serialization
 {

@@ -1,4 +1,3 @@
-using MappingLib;
 using Evvirel;
 
 namespace Date.Filter.Serialization

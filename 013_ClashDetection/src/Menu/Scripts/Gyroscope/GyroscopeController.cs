@@ -1,8 +1,6 @@
 using System;
 using aux;
-using Top_Menu;
 using UnityEngine;
-using VIZ.App;
 
 namespace Menu.Scripts.Gyroscope
 {

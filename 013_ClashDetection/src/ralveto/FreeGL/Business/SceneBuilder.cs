@@ -13,7 +13,6 @@ using vim;
 using static ralveto.FreeGL.Business.Scene;
 using System.Linq;
 using UnityEngine.EventSystems;
-using vim.Properties5;
 
 namespace ralveto.FreeGL.Business
 {

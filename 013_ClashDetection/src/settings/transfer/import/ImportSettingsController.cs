@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using application.view;
 using aux;
 using input2;
 using licenses;

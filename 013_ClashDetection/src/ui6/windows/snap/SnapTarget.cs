@@ -1,5 +1,4 @@
 using UnityEngine;
-using ui6.utils;
 
 namespace ui6.windows.snap {
 	public class SnapTarget : MonoBehaviour {

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 
 using static amazon.lib.RevisionControl;
 
-using application.Experimental.Async;
 using application.logic;
 using aux;
 using input2;

@@ -8,7 +8,6 @@ using aux;
 using iGUI;
 using ui.common;
 using UnityEngine;
-using aux.async;
 using async;
 
 namespace ui.screens.gallery.mvc

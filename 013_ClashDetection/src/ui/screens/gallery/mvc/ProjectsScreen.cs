@@ -4,8 +4,6 @@ using UnityEngine;
 using aux;
 using licenses;
 using ui;
-using ui.commands;
-using ui.screens.messageBox;
 using application.logic;
 using amazon.lib;
 using ui.common;

@@ -1,4 +1,3 @@
-using ui.errors;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 using System;
-using ui3;
 using ui5;
 using ui6;
 using UnityEngine;

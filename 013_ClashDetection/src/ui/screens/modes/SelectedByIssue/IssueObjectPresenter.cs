@@ -1,11 +1,7 @@
 using System;
-using AnyTagsSystem;
-using ui.windows.PropertyView;
-using ui3;
 using ui6;
 using UnityEngine;
 using vim;
-using vim.logic;
 using vim.Project;
 using vim.Project.Props5;
 using vim.Project.SceneAndScheduler;
@@ -13,8 +9,6 @@ using vim.Project.SceneAndScheduler.ColumnRootLogic;
 using vim.Project.TagsLogic;
 using vim.Project.TimeLogic;
 using vim.Project.TimeLogic.NodeSourceLogic;
-using vim.StructureLogic;
-using vim.Tools;
 
 namespace ui.screens.modes.SelectedByIssue
 {

@@ -6,7 +6,6 @@ namespace Assets.Scripts.Menu.Properties.PropertiesManager.PropertiesPanels.Mult
     using amazon.lib;
 
     using aux;
-    using aux.ScheduleView;
 
     using ui5;
 
