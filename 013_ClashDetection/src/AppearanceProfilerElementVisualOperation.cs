@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project.Props5.Search;
 using vim;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// One row of the rule list: shows the rule's condition (property condition, search set or manual

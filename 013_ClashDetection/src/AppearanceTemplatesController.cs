@@ -13,6 +13,7 @@ using input2;
 using System.Threading.Tasks;
 using static UnityEngine.EventSystems.EventSystem;
 using UnityEngine.EventSystems;
+using Vector2 = UnityEngine.Vector2;
 
 public class AppearanceTemplatesController : IAdvancedGestureHandler
 {

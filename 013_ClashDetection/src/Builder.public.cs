@@ -11,6 +11,7 @@ using AEnv = aux.LSingleton<aux.Env>;
 using ResultInfo = amazon.lib.ResultInfo;
 using Result = amazon.lib.Result;
 using Severity = messagesqueue.Severity;
+using Vector3 = UnityEngine.Vector3;
 
 sealed public partial class SceneBuilder
 {

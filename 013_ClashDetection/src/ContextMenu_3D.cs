@@ -8,6 +8,7 @@ using input2;
 using vim;
 using Daltalia.Localization;
 using settings;
+using Vector2 = UnityEngine.Vector2;
 
 
 /// <summary>

@@ -9,6 +9,7 @@ using ui.text;
 using aux;
 using static amazon.lib.MarkerWebAPI;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Popup over CreateNewRFIModel: a new model per Show, discarded on hide; state changes only mark a

@@ -4,6 +4,7 @@ using vim;
 using vim5;
 using vim5.java;
 using input2;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Stamp placement mode on a sheet. It shows existing stamp markups, forwards clicks through

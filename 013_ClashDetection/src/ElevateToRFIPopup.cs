@@ -10,6 +10,7 @@ using aux;
 using rfi.elevating;
 using ui.text;
 using input2;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Popup that links one or more issue markers to an existing RFI. It is visible only while a model

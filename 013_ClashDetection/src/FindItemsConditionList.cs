@@ -8,6 +8,7 @@ using FindItems;
 using AppProfiler;
 using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Props5.Search.Set;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Root condition list of the search panel: owns the top-level BaseConditionList, drag and drop

@@ -11,6 +11,7 @@ using UnityEngine;
 using vim;
 using iGUI;
 using ralveto;
+using Color = UnityEngine.Color;
 
 public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler, IToggleConsumer, IConsumer
 {

@@ -22,6 +22,7 @@ using vim;
 using documents;
 using UnityEngine.UI;
 using ThreadPriority = System.Threading.ThreadPriority;
+using Vector3 = UnityEngine.Vector3;
 
 public static class HelperV5
 {

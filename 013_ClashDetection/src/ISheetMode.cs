@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using markup;
 using vim;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 using TimerAction = global::events.TimerAction;
 
 /// <summary>

@@ -7,6 +7,7 @@ using System.Linq;
 using ui;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Keeps every visible issue or clash pin in exactly one IssueCluster, looked up by id; several ids

@@ -11,6 +11,8 @@ using ralveto.Project.View.Markup;
 using System.Diagnostics;
 using static SheetMarkerPosHelper;
 using static IssueHelper;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class IssueSheetCache
 {

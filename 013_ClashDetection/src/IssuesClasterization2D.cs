@@ -4,6 +4,7 @@ using UnityEngine;
 using System;
 using vim;
 using System.Diagnostics;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Greedy pin grouping on a thread-pool thread; results go back to the main thread through

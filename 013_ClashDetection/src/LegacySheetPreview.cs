@@ -6,6 +6,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class LegacySheetPreview5 : MonoBehaviour, IBasicSheetView, IGestureHandler, IZoomButtonsHandler
 {

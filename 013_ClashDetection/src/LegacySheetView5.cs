@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using aux;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class LegacySheetView5 : LegacySheetPreview5, ISheetView
 {

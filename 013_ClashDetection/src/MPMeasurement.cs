@@ -4,6 +4,8 @@ using Measurements2D;
 using vim;
 using UnityEngine;
 using markup.create;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Editable measurement markup built from a vertex list, with snap helpers and a line per edge

@@ -19,6 +19,7 @@ using Daltalia.Localization;
 using UnityEngine.Assertions;
 using ui;
 using input2;
+using Vector3 = UnityEngine.Vector3;
 
 public class MainBottomToolbar : MonoBehaviour
     , IToggleConsumer, IConsumer

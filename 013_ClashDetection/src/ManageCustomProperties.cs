@@ -11,6 +11,7 @@ using vim;
 using application.logic;
 using static ralveto.Project;
 using static ralveto.Project.Props5.Search;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Controller for the custom-properties screen. It subscribes to project change events and the

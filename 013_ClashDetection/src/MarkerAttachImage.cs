@@ -7,6 +7,7 @@ using iGUI;
 using UnityEngine.UI;
 using aux;
 using static ralveto.Project;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Thumbnail of one attached image in a chat row; it fetches the attachment path, then downloads

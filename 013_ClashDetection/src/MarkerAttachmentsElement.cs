@@ -4,6 +4,7 @@ using UnityEngine;
 using iGUI;
 using ui.common;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Chat row grouping several image and file attachments under one header, sized to the sum of its

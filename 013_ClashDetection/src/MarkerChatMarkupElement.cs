@@ -5,6 +5,7 @@ using iGUI;
 using ui.common;
 using ui.text;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Chat row announcing a markup creation or change, with a snapshot image below the note.

@@ -5,6 +5,7 @@ using iGUI;
 using ui.common;
 using ui.text;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Chat row for a plain text comment or a grey italic diff note, sized to fit its wrapped text.

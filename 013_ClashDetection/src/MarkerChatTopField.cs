@@ -5,6 +5,7 @@ using services;
 using iGUI;
 using vim;
 using static ralveto.Project;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Comment header showing the author avatar, name and time.

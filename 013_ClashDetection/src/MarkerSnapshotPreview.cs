@@ -7,6 +7,7 @@ using markup;
 using ui.common;
 using UnityEngine;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Shows an issue or comment snapshot: downloads the image, fits it and overlays markups. Gestures

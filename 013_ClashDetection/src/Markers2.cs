@@ -22,6 +22,8 @@ using amazon;
 using CancelToken = SceneBuilder.TreeModelCancelToken;
 using ClashDetection;
 using RTLTMPro;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class Markers2 : MonoBehaviour
 {

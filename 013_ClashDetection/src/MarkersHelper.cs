@@ -10,6 +10,8 @@ using vim;
 using Daltalia.Localization;
 using Ray = UnityEngine.Ray;
 using Debug = UnityEngine.Debug;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 public static class MarkersHelper
 {

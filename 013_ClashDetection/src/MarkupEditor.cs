@@ -11,6 +11,8 @@ using UnityEngine;
 using vim;
 using vim5;
 using static SceneBuilder;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Drives the markup editor: owns the current mode, wires toolbar buttons, hotkeys and gestures to

@@ -15,6 +15,7 @@ using Evvirel.Clashes;
 using System.Threading.Tasks;
 using System.Threading;
 using @async;
+using Vector3 = UnityEngine.Vector3;
 
 
 public partial class NetworkClient : NetworkBaseClient

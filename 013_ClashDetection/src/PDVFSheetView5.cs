@@ -7,6 +7,7 @@ using UnityEngine;
 using ui5;
 using UnityEngine.UI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Page index, page count and rotation as read from the document view at the time of the call.

@@ -8,6 +8,7 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using input2;
 using PropsHelper;
+using Vector2 = UnityEngine.Vector2;
 
 public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteractableConsumer, IToggleConsumer, IConsumer
 {

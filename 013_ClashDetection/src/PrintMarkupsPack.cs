@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using markup;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Print markups for one issue or stamp marker on a sheet, built on first unpack and reused

@@ -16,6 +16,7 @@ using iGUI;
 using application;
 using static amazon.lib.RevisionControl;
 using ui.screens.gallery.mvc;
+using Color = UnityEngine.Color;
 
 public sealed class ProjectInfoPopup : Screen, IToggleConsumer
 {

@@ -13,6 +13,7 @@ using UnityEngine.UI;
 using ralveto;
 using vim;
 using Debug = UnityEngine.Debug;
+using Vector2 = UnityEngine.Vector2;
 
 public partial class WindowWaitingForOperationsEnd : MonoBehaviour, IGestureHandler, IToggleConsumer, IConsumer {
     [SerializeField] ui.common.Area holder;

@@ -6,6 +6,7 @@ using ui6;
 using UnityEngine.UI;
 
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Keeps up to MaxRecentColorsCount unique colours, keyed by 8-bit colour, in insertion order, and

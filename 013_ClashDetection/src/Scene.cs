@@ -7,6 +7,7 @@ using UnityEngine;
 using vim;
 using static ralveto.Project.Props5;
 using AnimationState = uht.AnimationControllerHandler.State;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Owns the viewpoint and DB-scene managers and ties them to the scene loader's load and close

@@ -9,6 +9,7 @@ using vim;
 using static vim.Marker;
 using PropsProjectEntityID = vib.Project.Props5.EntityID;
 using Plane = vim.Marker.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Binds a marker, sheet viewport, viewpoint or section box to one scene entity by casting rays and

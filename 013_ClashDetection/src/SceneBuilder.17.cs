@@ -6,6 +6,8 @@ using amazon.lib;
 using static ralveto.Project.Props5;
 using vim;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

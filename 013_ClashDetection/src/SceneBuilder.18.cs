@@ -18,6 +18,8 @@ using static ralveto.Utils;
 using RTL;
 
 using static dbg;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder {
   #region file map

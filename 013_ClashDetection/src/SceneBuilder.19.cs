@@ -7,6 +7,7 @@ using UnityEngine.Profiling;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

@@ -8,6 +8,7 @@ using Tran = vim.Tran;
 using static ralveto.FormatsIO.MutliLineParcer;
 using UnityEngine;
 using UnityEngine.UI;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

@@ -23,6 +23,8 @@ using Vector4 = UnityEngine.Vector4;
 using RT = System.Runtime.CompilerServices.RuntimeHelpers;
 using U = UnityEngine;
 using X = Unity.Mathematics;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

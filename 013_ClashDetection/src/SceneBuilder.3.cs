@@ -19,6 +19,8 @@ using Log = amazon.lib.Log;
 using Network = vib.Network;
 using Object = UnityEngine.Object;
 using Task = System.Threading.Tasks.Task;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

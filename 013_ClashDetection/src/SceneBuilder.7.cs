@@ -11,6 +11,7 @@ using UnityEngine.Rendering;
 using ralveto;
 using vim;
 using Object = UnityEngine.Object;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

@@ -10,6 +10,7 @@ using Evvirel.Clashes.ClashesAPI.ClashTest;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
+using Vector3 = UnityEngine.Vector3;
 
 #nullable enable
 public sealed partial class SceneBuilder

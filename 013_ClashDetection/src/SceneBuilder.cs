@@ -20,6 +20,8 @@ using vim;
 using amazon.lib;
 using System.Diagnostics.CodeAnalysis;
 using static SceneBuilder;
+using Plane = UnityEngine.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder {
 

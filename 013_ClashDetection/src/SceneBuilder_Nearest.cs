@@ -5,6 +5,7 @@ using iGUI;
 using UnityEngine;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 public sealed partial class SceneBuilder
 {

@@ -9,6 +9,8 @@ using UnityEngine.UI;
 using vim;
 using Object = UnityEngine.Object;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Draws each grid as a flat two-point line under a container whose height sets the grid elevation,

@@ -16,6 +16,7 @@ using static ralveto.Project.Props5.Search;
 using vim;
 using Component = UnityEngine.Component;
 using HelperV5 = ui5.HelperV5;
+using Vector2 = UnityEngine.Vector2;
 
 #pragma warning disable 649
 

@@ -13,6 +13,7 @@ using UnityEngine.UI;
 using vim;
 
 using IScrollHandler = UnityEngine.EventSystems.IScrollHandler;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Panel that hosts the search-set tree. Three columns (checkbox, main, activate) each scroll their

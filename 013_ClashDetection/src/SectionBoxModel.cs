@@ -11,6 +11,8 @@ using static ralveto.Project;
 using vim;
 using Daltalia.Localization;
 using V50;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 public class SectionBoxModel : MonoBehaviour
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static ralveto.Project;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Snapshot of the current section cut: one plane for a plane cut (plus optional sheet overlay), or

@@ -7,6 +7,9 @@ using ui5;
 using v5 = V50.UndoRedo3D;
 using vim;
 using DocSheet = vib.Project.Sheet;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Drives the cross-section gizmos: a parent transform whose forward is the plane normal and whose

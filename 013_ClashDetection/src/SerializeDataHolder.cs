@@ -8,6 +8,9 @@ using RevisionStory;
 using Evvirel.Clashes;
 using vim;
 using ralveto;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary> 
 /// Developer data that will be serealized (stored) in the scene.

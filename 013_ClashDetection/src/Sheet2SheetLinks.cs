@@ -8,6 +8,7 @@ using UnityEngine;
 using static ralveto.Project;
 using vim;
 using Debug = UnityEngine.Debug;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Manages markup links between sheets, setting an own markup type 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Align sub-mode: arrow buttons and hotkeys nudge the linked document, zoom buttons act on the

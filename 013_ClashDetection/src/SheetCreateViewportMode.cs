@@ -5,6 +5,7 @@ using section;
 using UnityEngine;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Lets the user pick sheet viewport areas and then places the sheet into the 3D scene.

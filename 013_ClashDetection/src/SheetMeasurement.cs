@@ -9,6 +9,7 @@ using static ralveto.Project;
 using PropsHelper;
 using Measurements2D;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.IToggleConsumer
 {

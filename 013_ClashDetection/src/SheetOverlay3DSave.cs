@@ -1,6 +1,7 @@
 using UnityEngine;
 using static ralveto.Project;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Snapshot of a sheet overlay shown in 3D, stored by sheet id and viewport id rather than by

@@ -7,6 +7,7 @@ using UnityEngine.UI;
 using static ralveto.Project;
 using vim;
 using static SheetModeBase;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Sheet mode for placing and selecting 2D stamps. It forwards gestures, input and image rect to

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
+using Color = UnityEngine.Color;
 
 public class Stamp2D : Issue2DBase, ISheetBubble
 {

@@ -2,6 +2,7 @@ using UnityEngine;
 using ui;
 using ui.groups_list;
 using vim;
+using Color = UnityEngine.Color;
 
 public class StampDropdownItem : DropdownItemBase
 {

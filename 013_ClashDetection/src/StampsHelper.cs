@@ -10,6 +10,8 @@ using markup;
 using UnityEngine;
 using vim;
 using Debug = UnityEngine.Debug;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 public static class StampsHelper
 {

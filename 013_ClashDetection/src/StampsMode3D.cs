@@ -10,6 +10,8 @@ using vim;
 using UnityEngine;
 using UnityEngine.UI;
 using UIEvents = application.logic.FeaturesController.UIEvents;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class StampsMode3D : IGestureHandler, IToggleConsumer
 {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Describes one attachment file extension: its MIME type, small and large icons, and tint.

@@ -6,6 +6,8 @@ using markup;
 using markup.create;
 using vim5;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Markup mode that only captures the current screen as an issue picture; all drawing tools and

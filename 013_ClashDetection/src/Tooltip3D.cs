@@ -6,6 +6,7 @@ using UnityEngine;
 using ralveto.db;
 using vim;
 using PROJ = vib.Project.Props5;
+using Vector2 = UnityEngine.Vector2;
 
 public class Tooltip3D
 {

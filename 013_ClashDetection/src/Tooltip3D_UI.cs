@@ -5,6 +5,7 @@ using iGUI;
 using services;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>Tooltip for issue marker</summary>
 [RequireComponent(typeof (Area))]

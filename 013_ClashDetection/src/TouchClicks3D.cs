@@ -2,6 +2,7 @@ using System;
 using aux;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// State machine that turns per-frame touch samples into click, second click, long press and Alt

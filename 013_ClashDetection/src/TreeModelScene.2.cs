@@ -36,6 +36,7 @@ using static Tess.ToDo;
 using static Tess.ExportToCDE;
 using Notifier.protocol;
 using Notifier.protocol.ShareClashes;
+using Vector3 = UnityEngine.Vector3;
 
 
 

@@ -12,6 +12,7 @@ using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
 using Attrib = ralveto.db.Attrib;
+using Vector3 = UnityEngine.Vector3;
 
 
 public sealed partial class SceneBuilder {

@@ -23,6 +23,7 @@ using vim;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;
 using Rect = UnityEngine.Rect;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Owns one background thread that makes all queued native library calls in order. Public Async

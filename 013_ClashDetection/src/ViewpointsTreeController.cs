@@ -12,6 +12,7 @@ using Threading = System.Threading;
 using settings;
 using System.Threading.Tasks;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// viewpoints tree controller

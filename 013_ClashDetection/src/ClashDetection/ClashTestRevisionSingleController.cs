@@ -14,6 +14,7 @@ using UnityEngine;
 using vim;
 using static vim.Marker;
 using HeaderPresenter = ClashDetection.ClashTestRevision.HeaderPresenter;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection
 {

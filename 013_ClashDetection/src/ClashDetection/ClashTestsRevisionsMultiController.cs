@@ -14,6 +14,7 @@ using ClashDetection.TestPanel;
 using ClashDetection.ClashTestRevision;
 using ClashDetection.MultiClashTestRevision;
 using amazon.lib;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection
 {

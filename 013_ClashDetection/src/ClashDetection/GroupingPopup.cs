@@ -14,6 +14,7 @@ using static ralveto.Project.Props5;
 using input2;
 using Evvirel.Cache;
 using project.settings;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection
 {

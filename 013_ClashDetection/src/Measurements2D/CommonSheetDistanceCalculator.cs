@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using ralveto;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

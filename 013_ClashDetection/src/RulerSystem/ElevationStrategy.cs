@@ -4,6 +4,7 @@ using MotionInput.RayCast;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace RulerSystem
 {

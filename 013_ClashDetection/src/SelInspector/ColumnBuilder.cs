@@ -8,6 +8,7 @@ using ralveto.db;
 using UnityEngine.UI;
 using input2;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace SelInspector
 {

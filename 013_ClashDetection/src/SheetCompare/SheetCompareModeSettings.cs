@@ -1,6 +1,7 @@
 using UnityEngine;
 using vim;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 namespace SheetCompare
 {

@@ -8,6 +8,7 @@ using input2;
 using UnityEngine;
 using System.IO;
 using System.Collections.Generic;
+using Vector3 = UnityEngine.Vector3;
 
 namespace TransformWindow
 {

@@ -9,6 +9,7 @@ using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
 using aux;
+using Vector3 = UnityEngine.Vector3;
 
 namespace V50
 {

@@ -9,6 +9,9 @@ using markup;
 using markup.create;
 using static vim.Marker;
 using Random = UnityEngine.Random;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace aux
 {

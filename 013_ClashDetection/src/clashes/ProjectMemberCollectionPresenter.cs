@@ -16,6 +16,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;
 using EnumUtil = aux.EnumUtil;
+using Vector2 = UnityEngine.Vector2;
 
 namespace clashes
 {

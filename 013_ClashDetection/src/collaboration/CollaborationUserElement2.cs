@@ -9,6 +9,7 @@ using UnityEngine.Rendering;
 using vim;
 using static amazon.lib.Notifier.NetworkUser;
 using Object = UnityEngine.Object;
+using Color = UnityEngine.Color;
 
 namespace collaboration
 {

@@ -6,6 +6,7 @@ using ui6;
 using UnityEngine;
 using vim;
 using State = collaboration.CollaborationUserElement5Presenter.StateEnum;
+using Color = UnityEngine.Color;
 
 namespace collaboration
 {

@@ -12,6 +12,7 @@ using static ralveto.Project;
 using vim;
 using static SceneBuilder.SceneOfViewPoint;
 using static vim.SearchProto;
+using Vector3 = UnityEngine.Vector3;
 
 namespace documents
 {

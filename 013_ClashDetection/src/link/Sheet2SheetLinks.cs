@@ -5,6 +5,7 @@ using markup;
 using aux;
 using vim;
 using ui6;
+using Vector2 = UnityEngine.Vector2;
 
 namespace link
 {

@@ -2,6 +2,7 @@ using iGUI;
 using static ObjectPool;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup
 {

@@ -1,6 +1,8 @@
 using UnityEngine;
 using static VectorDocumentProcessor;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup
 {

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using ralveto;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace section
 {

@@ -10,6 +10,8 @@ using aux;
 using scene.markers;
 using input2;
 using input2.tools;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace section
 {

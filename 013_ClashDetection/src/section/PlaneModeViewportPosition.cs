@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace section
 {

@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using ClashDetection.ResultsPanel;
 using static SceneBuilder;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -14,6 +14,7 @@ using static ralveto.Project.Props5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection.ResultsPanel
 {

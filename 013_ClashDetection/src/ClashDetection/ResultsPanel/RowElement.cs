@@ -7,6 +7,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection.ResultsPanel
 {

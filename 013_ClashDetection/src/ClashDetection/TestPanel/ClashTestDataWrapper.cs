@@ -13,6 +13,7 @@ using ClashDetection.ResultsPanel;
 using ClashDetection.TestPanel;
 using Date;
 using SelInspector;
+using Color = UnityEngine.Color;
 
 namespace ClashDetection.TestPanel
 {

@@ -11,6 +11,7 @@ using ui6;
 using ralveto;
 using vim;
 using Application = UnityEngine.Device.Application;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection.TestPanel {
 

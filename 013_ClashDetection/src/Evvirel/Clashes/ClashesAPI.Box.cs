@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using static SceneBuilder;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes {
     public partial class ClashesAPI {

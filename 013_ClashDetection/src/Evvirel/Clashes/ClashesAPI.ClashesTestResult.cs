@@ -11,6 +11,7 @@ using ralveto;
 using ralveto.db;
 using static ralveto.Project.Props5;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes
 {

@@ -9,6 +9,7 @@ using ui5;
 using ui6;
 using ui6.styles;
 using vim;
+using Color = UnityEngine.Color;
 
 namespace cde.treetrace
 {

@@ -3,6 +3,7 @@ using iGUI;
 using aux;
 using markup.create;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

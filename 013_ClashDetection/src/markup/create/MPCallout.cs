@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Profiling;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

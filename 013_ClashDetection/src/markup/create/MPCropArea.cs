@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using iGUI;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

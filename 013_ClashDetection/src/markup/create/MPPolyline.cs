@@ -3,6 +3,7 @@ using static aux.MarkupHelper;
 using vim;
 using System.Collections.Generic;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create {
 /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using issue;
+using Vector3 = UnityEngine.Vector3;
 
 namespace markup.create
 {

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

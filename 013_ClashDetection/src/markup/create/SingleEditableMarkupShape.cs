@@ -4,6 +4,7 @@ using issue;
 using UnityEngine;
 using vim;
 using static aux.MarkupHelper;
+using Color = UnityEngine.Color;
 
 namespace markup.create
 {

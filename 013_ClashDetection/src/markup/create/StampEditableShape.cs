@@ -3,6 +3,8 @@ using UnityEngine;
 using vim;
 using static markup.MarkupPublicHelper;
 using System.Linq;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

@@ -6,6 +6,7 @@ using markup;
 using markup.create;
 using UnityEngine;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ui.screens {
 

@@ -7,6 +7,7 @@ using loader;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace settings.transfer.export
 {

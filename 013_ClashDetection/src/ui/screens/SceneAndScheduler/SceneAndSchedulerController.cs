@@ -9,6 +9,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens.SceneAndScheduler
 {

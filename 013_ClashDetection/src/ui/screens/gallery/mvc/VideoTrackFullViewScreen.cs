@@ -6,6 +6,7 @@ using UnityEngine;
 using vim;
 using ralveto;
 using ui.common;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ui.screens.gallery.mvc
 {

@@ -6,6 +6,7 @@ using UnityEngine.UI;
 using static ralveto.Project;
 using vim;
 using static vim.Marker;
+using Color = UnityEngine.Color;
 
 namespace ui.screens.modes.SelectedByIssue
 {
