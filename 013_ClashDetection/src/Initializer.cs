@@ -40,61 +40,61 @@ public class Initializer : MonoBehaviour {
 
         // Input is created before the screens and controllers below, so any of them that read
         // input during creation find it already present.
-        Input2.CreateInstance();
+        LSingleton<Input2>.CreateInstance();
         
-        section.Manager.CreateInstance();
-        SceneScreenLogic.CreateInstance();
-        SheetFullscreenLogic.CreateInstance();
-        ManageStampsLogic.CreateInstance();
-        SheetsTagsCollector.CreateInstance();
-        SheetSourceFileCollector.CreateInstance();
-        LastSheetRevisionUpdateDatesCollector.CreateInstance();
-        StampsMode3D.CreateInstance();
-        Stamps.CreateInstance();
-        cde.Gallery.CreateInstance();
-        embedded_viewer.Controller.CreateInstance();
-        SimpleWaitingWindowLogic.CreateInstance();
-        SelectLinksForReload3D.CreateInstance();
-        ShowSingleClashTestRevision.CreateInstance();
-        ShowMultiClashTestRevision.CreateInstance();
-        ShowArchivedClashTestsScreen.CreateInstance();
-        SceneAndSchedulerV5.CreateInstance();
-        PropertiesManager.CreateInstance();
-        AppearanceTemplatesController.CreateInstance();
+        LSingleton<section.Manager>.CreateInstance();
+        LSingleton<SceneScreenLogic>.CreateInstance();
+        LSingleton<SheetFullscreenLogic>.CreateInstance();
+        LSingleton<ManageStampsLogic>.CreateInstance();
+        LSingleton<SheetsTagsCollector>.CreateInstance();
+        LSingleton<SheetSourceFileCollector>.CreateInstance();
+        LSingleton<LastSheetRevisionUpdateDatesCollector>.CreateInstance();
+        LSingleton<StampsMode3D>.CreateInstance();
+        LSingleton<Stamps>.CreateInstance();
+        LSingleton<cde.Gallery>.CreateInstance();
+        LSingleton<embedded_viewer.Controller>.CreateInstance();
+        LSingleton<SimpleWaitingWindowLogic>.CreateInstance();
+        LSingleton<SelectLinksForReload3D>.CreateInstance();
+        LSingleton<ShowSingleClashTestRevision>.CreateInstance();
+        LSingleton<ShowMultiClashTestRevision>.CreateInstance();
+        LSingleton<ShowArchivedClashTestsScreen>.CreateInstance();
+        LSingleton<SceneAndSchedulerV5>.CreateInstance();
+        LSingleton<PropertiesManager>.CreateInstance();
+        LSingleton<AppearanceTemplatesController>.CreateInstance();
         // UndoRedo3D must exist here because Update and LateUpdate call UndoRedo3D.Instance every
         // frame.
-        UndoRedo3D.CreateInstance();
+        LSingleton<UndoRedo3D>.CreateInstance();
 
-        ProjectRevisionsScreenLogic.CreateInstance();
-        TrackingViewRecorderScreenLogic.CreateInstance();
+        LSingleton<ProjectRevisionsScreenLogic>.CreateInstance();
+        LSingleton<TrackingViewRecorderScreenLogic>.CreateInstance();
         
-        integration.IntegrationListScreenLogic.CreateInstance();
-        integration.forge.ForgeIntegrationScreenLogic.CreateInstance();
-        integration.procore.ProcoreIntegrationScreenLogic.CreateInstance();
-        integration.box.ConnectBoxFolderScreen.CreateInstance();
+        LSingleton<integration.IntegrationListScreenLogic>.CreateInstance();
+        LSingleton<integration.forge.ForgeIntegrationScreenLogic>.CreateInstance();
+        LSingleton<integration.procore.ProcoreIntegrationScreenLogic>.CreateInstance();
+        LSingleton<integration.box.ConnectBoxFolderScreen>.CreateInstance();
 
-        settings.transfer.import.ImportSettingsScreenLogic.CreateInstance();
-        settings.transfer.export.ExportSettingsScreenLogic.CreateInstance();
+        LSingleton<settings.transfer.import.ImportSettingsScreenLogic>.CreateInstance();
+        LSingleton<settings.transfer.export.ExportSettingsScreenLogic>.CreateInstance();
 
-        IssueTagsEditScreenLogic.CreateInstance();
-        ui.screens.SelectNavigationModeScreen.ScreenController.CreateInstance();
-        tools.ConnectionContextWindow.DynamicResourcesController.CreateInstance();
-        SuggesionContextMenu.Controller.CreateInstance();
-        ui.screens.SettingsWindow.Controller.CreateInstance();
-        ui.screens.LoginScreen.Controller.CreateInstance();
-        ui.screens.ProfileScreen.Controller.CreateInstance();
-        ui5.ShareProjectScreen2.Controller.CreateInstance();
-        ui5.UserRightLevelScreen.Controller.CreateInstance();
-        ui5.ManageRightLevelScreen.Controller.CreateInstance();
-        ui5.VisualSettingsScreen.Controller.CreateInstance();
-        ui5.ProjectOptimizationScreen.Controller.CreateInstance();
-        ui5.ProjectPropertiesSettingsScreen.Controller.CreateInstance();
-        ui5.AboutScreen.Controller.CreateInstance();
-        ui5.NewProjectScreen.Controller.CreateInstance();
-        login.DeviceLimitScreen.Controller.CreateInstance();
-        IssueFadeDistanceController.CreateInstance();
-        RuntimeClashViewSettingsController.CreateInstance();
-        ClashDetectionWindowController.CreateInstance();
+        LSingleton<IssueTagsEditScreenLogic>.CreateInstance();
+        LSingleton<ui.screens.SelectNavigationModeScreen.ScreenController>.CreateInstance();
+        LSingleton<tools.ConnectionContextWindow.DynamicResourcesController>.CreateInstance();
+        LSingleton<SuggesionContextMenu.Controller>.CreateInstance();
+        LSingleton<ui.screens.SettingsWindow.Controller>.CreateInstance();
+        LSingleton<ui.screens.LoginScreen.Controller>.CreateInstance();
+        LSingleton<ui.screens.ProfileScreen.Controller>.CreateInstance();
+        LSingleton<ui5.ShareProjectScreen2.Controller>.CreateInstance();
+        LSingleton<ui5.UserRightLevelScreen.Controller>.CreateInstance();
+        LSingleton<ui5.ManageRightLevelScreen.Controller>.CreateInstance();
+        LSingleton<ui5.VisualSettingsScreen.Controller>.CreateInstance();
+        LSingleton<ui5.ProjectOptimizationScreen.Controller>.CreateInstance();
+        LSingleton<ui5.ProjectPropertiesSettingsScreen.Controller>.CreateInstance();
+        LSingleton<ui5.AboutScreen.Controller>.CreateInstance();
+        LSingleton<ui5.NewProjectScreen.Controller>.CreateInstance();
+        LSingleton<login.DeviceLimitScreen.Controller>.CreateInstance();
+        LSingleton<IssueFadeDistanceController>.CreateInstance();
+        LSingleton<RuntimeClashViewSettingsController>.CreateInstance();
+        LSingleton<ClashDetectionWindowController>.CreateInstance();
     }
     void Update() {
         this.clciker.Tick();
