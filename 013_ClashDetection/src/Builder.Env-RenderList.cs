@@ -31,13 +31,6 @@ sealed public partial class SceneBuilder
     /// </summary>
     Dictionary<ralveto.Project.Props5.EntityID, IReadOnlyList<GridMem>> linkToGridsMap = new Dictionary<ralveto.Project.Props5.EntityID, IReadOnlyList<GridMem>>();
 
-    struct GridIntersection
-    {
-        public GridMem grid;
-        public vim.Vector3 intersection;
-        public float altitude;
-        public double distanceSq;
-    }
     /// <summary>
     /// Reused buffer of grid hits with their squared distances, used for ordering grids by distance
     /// without allocating.

@@ -168,69 +168,12 @@ sealed public partial class SceneBuilder
     /// </summary>
     public long strategy_max_camera_mem;
 
-    /// <summary>
-    /// Holds a lock object for guarding memory-strategy state between threads.
-    /// </summary>
-    public class Strategy
-    {
-        public object lock_mem = new object();
-
-        public Strategy()
-        {
-        }
-    }
-    Strategy strategy = new Strategy();
+    Strategy strategy = new Strategy { lock_mem = new object() };
 
     public string lightingType = string.Empty;
 
     #region Thread
 
-    /// <summary>
-    /// Структура, инкапсулирующая переменные для потока
-    /// </summary>
-    struct ThreadData
-    {
-        /// <summary>
-        /// Событие для рабочей функции, сигнал для остановки потока
-        /// </summary>
-        public AutoResetEvent threadEvent;
-
-        /// <summary>
-        /// cameraPos в системе под камеру
-        /// </summary>
-        public Vector3 CameraPos;
-
-        public Plane[] FrustumPlanesClip1;
-        public Plane[] FrustumPlanesClip6;
-
-        public Vector3 FromSun;
-        public Vector3 gravity;
-        public float shadowClipPlane;
-
-        public PriorityQueueFB priorityStackFB;
-        public WalkerRoot walkerRoot;
-
-        /// <summary>
-        /// Управляемое дерево видимости
-        /// </summary>
-        public PriorityQueueGC priorityStackGC;
-
-        public AutoResetEvent LoadListEvent;
-        public CycleListStruct<FragmentLoad> LoadList;
-
-        public CycleListStruct<FragmentLoad> LoadingList;
-        public CycleListStruct<FragmentLoad> PreLoadingList;
-
-        public CycleList<FragmentLoad> NativeTexturesWorkList;
-
-        /// <summary>
-        /// Job соединения кусков
-        /// </summary>
-        public Dictionary<long, ThreadCombineSlot> combineMap;
-
-        public QuantizedBvh.NodeOverlapContextFunc BvhFProcessObject;
-        public PointCloudTree.NodeOverlapContextFunc PointCloudTreeFProcessObject;
-    }
     /// <summary>
     /// FrustumPlanesClip1 holds 6 frustum planes plus 1 clip plane. FrustumPlanesClip6 holds 6
     /// frustum planes plus 6 box planes.

@@ -808,18 +808,6 @@ public sealed partial class SceneBuilder
 		return vo_storage;
 	}
 
-	public struct GetVisualOpsResult
-	{
-		public readonly ResultInfo resInfo;
-		public readonly List<VisualOperation> list;
-
-		public GetVisualOpsResult(ResultInfo resInfo, List<VisualOperation> list)
-		{
-			this.resInfo = resInfo;
-			this.list = list;
-		}
-	}
-
 	public static vim.SMarker.VisualOperations makeVisualOperationsStorage(List<SearchProto.VisualOperation> visualOperations)
 	{
 		vim.SMarker.VisualOperationsStorage st = new vim.SMarker.VisualOperationsStorage { items = new List<vim.SearchProto.VisualOperation>() };

@@ -238,8 +238,6 @@ public sealed partial class SceneBuilder
 
         private int batchModeCounter;
 
-        public List<EntitiesFactoryCad> items;
-
         #endregion
 
         #region ITreeModelSwitchback
@@ -348,12 +346,6 @@ public sealed partial class SceneBuilder
 
         #endregion
 
-        /// <summary>
-        /// Keyed by sceneBindUniqueId, and consulted first by Find.
-        /// </summary>
-        public Dictionary<long, ralveto.Project.Props5.EntityID> mapSceneBindUniqueId2Head;
-
-        public ralveto.Project.Props5.Search Search;
 
         /// <summary>
         /// A null or empty list logs an error and leaves condition null. One set becomes a direct

@@ -421,18 +421,6 @@ public sealed partial class SceneBuilder
 		// ITreeModel	============
 		#region ITreeModel
 		#region GetChildren
-		IEnumerable<EntityID> Children 
-		{
-			get {
-				foreach (var item in items)
-				{
-					var entity = new EntityID(item.FactoryId);
-					if (entity.IsValid)
-						yield return entity;
-				}
-			}
-		}
-
 		public IEnumerable<EntityID> GetChildren(EntityID entityID)
 		{
 			if (entityID.IsEmpty)

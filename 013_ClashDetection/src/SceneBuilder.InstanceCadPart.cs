@@ -15,9 +15,9 @@ using Vector3 = UnityEngine.Vector3;
 #nullable enable
 public sealed partial class SceneBuilder
 {
-    private class InstanceCadPartRegular : InstanceCadPart
+    private partial class InstanceCadPartRegular : InstanceCadPart
     {
-        public sealed class ClashesDataReg : ClashesData
+        public sealed partial class ClashesDataReg : ClashesData
         {
             private class FindPairsProcessReg : FindPairsProcess
             {

@@ -141,12 +141,5 @@ public sealed partial class SceneBuilder
             LevelNotFound,
             RoomNumberError,
         }
-
-        enum SpatialType
-        {
-            Rooms,
-            Areas,
-            Spaces,
-        }
     }
 }

@@ -656,70 +656,27 @@ public sealed partial class SceneBuilder {
 
   private const float ZERO_TOLERANCE = 0.000001f; /* Distance threshold for intersection*/
 
-  private Plane[] makePlanes_frustum;
-  private bool[] makePlanes_change;
-  private List<Plane> makePlanes_res;
 
   // Levels.cs
 
-  private readonly List<LevelMem> levels = new List<LevelMem>();
-  private readonly List<GridMem> grids = new List<GridMem>();
 
-  private readonly Dictionary<EntityID, IReadOnlyList<LevelMem>> linkToLevelsMap =
-                                  new Dictionary<EntityID, IReadOnlyList<LevelMem>>();
-  private readonly Dictionary<EntityID, IReadOnlyList<GridMem>> linkToGridsMap =
-                                  new Dictionary<EntityID, IReadOnlyList<GridMem>>();
-  private List<GridIntersection> projectGridsIntersectionCache;
   private project.settings.GridModels projectGridModelsCache;
 
-  private Dictionary<ulong, MaterialMem> materialsMerged;
 
 
   //RayCast.cs
 
-  private RayCast rayCast;
 
   //Rooms.cs
 
-  private readonly List<RoomData> rooms = new List<RoomData>();
 
-  private readonly Dictionary<EntityID, IReadOnlyList<RoomData>> linkToRoomsMap =
-                                  new Dictionary<EntityID, IReadOnlyList<RoomData>>();
-  private readonly Dictionary<LevelMem, IReadOnlyList<RoomData>> levelToRoomsMap =
-                                  new Dictionary<LevelMem, IReadOnlyList<RoomData>>();
-  private readonly Dictionary<EntityID, RoomData> entityToRoomMap =
-                                  new Dictionary<EntityID, RoomData>();
-  private readonly Dictionary<ObjID, EntityID> objToEntityRoomMap =
-                                  new Dictionary<ObjID, EntityID>();
 
-  private readonly List<RoomData> areas = new List<RoomData>();
 
-  private readonly Dictionary<EntityID, IReadOnlyList<RoomData>> linkToAreasMap =
-                                  new Dictionary<EntityID, IReadOnlyList<RoomData>>();
-  private readonly Dictionary<LevelMem, IReadOnlyList<RoomData>> levelToAreasMap =
-                                  new Dictionary<LevelMem, IReadOnlyList<RoomData>>();
-  private readonly Dictionary<EntityID, RoomData> entityToAreaMap =
-                                  new Dictionary<EntityID, RoomData>();
-  private readonly Dictionary<ObjID, EntityID> objToEntityAreaMap =
-                                  new Dictionary<ObjID, EntityID>();
 
-  private readonly List<RoomData> spaces = new List<RoomData>();
 
-  private readonly Dictionary<EntityID, IReadOnlyList<RoomData>> linkToSpacesMap =
-                                  new Dictionary<EntityID, IReadOnlyList<RoomData>>();
-  private readonly Dictionary<LevelMem, IReadOnlyList<RoomData>> levelToSpacesMap =
-                                  new Dictionary<LevelMem, IReadOnlyList<RoomData>>();
-  private readonly Dictionary<EntityID, RoomData> entityToSpaceMap =
-                                  new Dictionary<EntityID, RoomData>();
-  private readonly Dictionary<ObjID, EntityID> objToEntitySpaceMap =
-                                  new Dictionary<ObjID, EntityID>();
 
   //SceneBuilder.Strategy.cs
-  private long _strategy_max_frustum_mem = 0, _strategy_min_frustum_mem = 0;
-  private long _strategy_max_mem = 0, _strategy_min_mem = 0;
-  private int strategy_red_zone_mem, strategy_yellow_zone_mem;
   private bool strategy_inited = false;
-  private Strategy strategy;
   public const int MEMORY_FOR_NEW_ISSUE_MB = 50;
   public const int MEMORY_FOR_PHOTO_MB = 4096;
 
@@ -731,7 +688,6 @@ public sealed partial class SceneBuilder {
   //TreeModelScene.Sun.cs
 
   private const string sunName = "Sun";
-  private string lightingType;
 
 
   /// <summary>
@@ -750,7 +706,6 @@ public sealed partial class SceneBuilder {
   private const int MaxCombineVertixesCount = 20000; // Max>=65536/3
   private const int MaxCombineIndexesCount = 60000;
 
-  private ThreadData thread;
 
   //Zones.cs
 
@@ -810,7 +765,6 @@ public sealed partial class SceneBuilder {
   private bool _aviMode = false;
   private int isRenderAll = 0;
   private RenderList renderList;
-  private MaterialPropertyBlock tmpPropertyBlock;
 
   private ScreenShot screenShot;
   private UpdateData update;

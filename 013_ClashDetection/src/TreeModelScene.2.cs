@@ -49,20 +49,6 @@ public sealed partial class SceneBuilder
     {
         #region ClashShare
 
-        long cur_markerSearchSetStateRevision;
-        int cur_revision_combined;
-        int cur_UserPropsModifyCounter;
-        int cur_UserPropValuesModifyCounter;
-
-        public List<EntitiesFactoryCad> items;
-        public Search Search;
-
-        public ralveto.Project.Props5.DBConnection.UserCancelState userCancelState;
-
-        int clashesRevision;
-
-        MergeVO mergeVO;
-
         /// <summary>
         /// Highlights one clash of the marker's group. Returns UnexpectedError before any state
         /// changes when the group is null or has no items; otherwise the previous highlight is

@@ -5,12 +5,6 @@ using UnityEngine;
 
 namespace ClashDetection
 {
-	public interface IFilterRadioGroupPresenter
-	{
-		void CreateView(IFilterRadioGroupHolder dropdown);
-		void ReleaseView();
-	}
-
 	/// <summary>
 	/// Builds a titled radio group of options of type T. The option data outlives spawned views, so
 	/// the views can be released and created again.

@@ -3,19 +3,15 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using amazon;
-using ralveto.FreeGL.Business;
 using amazon.lib;
 
 using Newtonsoft.Json;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using vim;
-using static ralveto.FreeGL.Business.Scene;
 using System.Linq;
 using UnityEngine.EventSystems;
 
-namespace ralveto.FreeGL.Business
-{
     public sealed partial class SceneBuilder
     {
         private partial class TreeModelScene : ITreeModel, ISceneProps, IHeads, ITreeModelSwitchback
@@ -996,4 +992,3 @@ namespace ralveto.FreeGL.Business
             }
         }
     }
-}
