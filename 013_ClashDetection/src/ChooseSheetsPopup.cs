@@ -8,7 +8,7 @@ using ralveto;
 using BaseConsumer = input2.BaseConsumer;
 using DocumentHelper = aux.DocumentHelper;
 using Input2Hotkeys = input2.HotKeys;
-using Sheet = vib.Project.Sheet;
+using Sheet = ralveto.Project.Sheet;
 
 /// <summary>
 /// ChooseSheetsListBuilder: need for building list from hierarchy

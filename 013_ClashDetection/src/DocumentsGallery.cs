@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ralveto;
-using Project = vib.Project;
+using Project = ralveto.Project;
 using Debug = UnityEngine.Debug;
 using issue;
 using vim;

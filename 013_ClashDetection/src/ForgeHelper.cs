@@ -17,7 +17,7 @@ using static amazon.lib.Forge;
 using static ralveto.Project.CDEsCache;
 using static ralveto.Project.Function;
 using Object = UnityEngine.Object;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 public static class ForgeHelper
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using UserAttrib = ralveto.db.UserAttrib;
-using EntityID = vib.Project.Props5.EntityID;
-using AttribValue = vib.Project.Props5.AttribValue;
-using PropertyCondition = vib.Project.Props5.Search.PropertyCondition;
+using EntityID = ralveto.Project.Props5.EntityID;
+using AttribValue = ralveto.Project.Props5.AttribValue;
+using PropertyCondition = ralveto.Project.Props5.Search.PropertyCondition;
 
 public interface IEditPropertyWindow
 {

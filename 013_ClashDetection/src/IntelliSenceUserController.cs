@@ -5,7 +5,7 @@ using project.settings;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using LoadedProject = Project.LoadedProject;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 
 [RequireComponent(typeof(Canvas))]
 public sealed class IntelliSenceUserController : ReusableItemController5<LicenseUserModel, LicenseUserView>

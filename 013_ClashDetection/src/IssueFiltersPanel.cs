@@ -8,7 +8,7 @@ using aux;
 using amazon.lib;
 using ui.common;
 using Daltalia.Localization;
-using Sheet = vib.Project.Sheet;
+using Sheet = ralveto.Project.Sheet;
 
 [RequireComponent( typeof( iGUI.iGUIElement ) )]
 public class IssueFiltersPanel : MonoBehaviour, FilterRequest<MarkerElement2>

@@ -23,7 +23,7 @@ using static ralveto.Project.Props5.Search;
 using vim;
 using static vim.Marker;
 using Object = UnityEngine.Object;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 
 public class Panels3D : IConsumer, RoomsInScene5.IConnection

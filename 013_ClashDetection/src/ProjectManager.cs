@@ -10,8 +10,7 @@ using ralveto;
 using ralveto.db;
 using vim;
 using static UnityEngine.Event;
-using Platform = vib.Platfrom.Platform;
-using Project = vib.Project;
+using Project = ralveto.Project;
 using Random = UnityEngine.Random;
 
 public sealed class ProjectManager : MonoBehaviour

@@ -7,7 +7,7 @@ using ralveto;
 using static ralveto.Project;
 using vim;
 using static vim.Marker;
-using PropsProjectEntityID = vib.Project.Props5.EntityID;
+using PropsProjectEntityID = ralveto.Project.Props5.EntityID;
 using Plane = vim.Marker.Plane;
 using Vector3 = UnityEngine.Vector3;
 

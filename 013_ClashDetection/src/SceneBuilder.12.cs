@@ -16,7 +16,6 @@ using FTS;
 using static RTL.RTL;
 using aux = amazon.lib.aux;
 using db = ralveto.db;
-using pr = vib.pr;
 using Evvirel.Clashes;
 using bcf;
 

@@ -19,7 +19,7 @@ using static ralveto.Utils;
 
 using AABox = vim.AABoxd;
 using RangeDouble = vim.RangeDoubled;
-using Props5 = vib.Project.Props5;
+using Props5 = ralveto.Project.Props5;
 
 
 public sealed partial class SceneBuilder {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text;
 
 using VIM = vim;
-using PROJ = vib.Project.Props5;
+using PROJ = ralveto.Project.Props5;
 using SDK = vim.MarkerSearchSet;
 using DB = ralveto.db;
 

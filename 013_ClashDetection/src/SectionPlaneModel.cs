@@ -6,7 +6,7 @@ using aux;
 using ui5;
 using v5 = V50.UndoRedo3D;
 using vim;
-using DocSheet = vib.Project.Sheet;
+using DocSheet = ralveto.Project.Sheet;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;

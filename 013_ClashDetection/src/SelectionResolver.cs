@@ -1,6 +1,6 @@
 using System.Linq;
 using VIM = vim;
-using PROJ = vib.Project.Props5;
+using PROJ = ralveto.Project.Props5;
 using DB = ralveto.db;
 using UnityEngine;
 using aux;

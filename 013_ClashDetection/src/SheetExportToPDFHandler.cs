@@ -11,7 +11,7 @@ using aux;
 using @async;
 using JetBrains.Annotations;
 using markup;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 public class SheetExportToPDFHandler
 {

@@ -11,7 +11,7 @@ using markup;
 using project;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 /// <summary>
 /// Holds the scene references the full sheet view uses, set in the Unity inspector.

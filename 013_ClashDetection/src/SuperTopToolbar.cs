@@ -17,7 +17,7 @@ using ui.screens;
 using ui5;
 using ralveto;
 using vim;
-using Project = vib.Project;
+using Project = ralveto.Project;
 using Marker = vim.Marker;
 
     /// <summary>

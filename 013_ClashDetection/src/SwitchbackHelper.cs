@@ -6,7 +6,7 @@ using UnityEngine;
 using ralveto.db;
 using vim;
 using VIM = vim;
-using PROJ = vib.Project.Props5;
+using PROJ = ralveto.Project.Props5;
 
 public static class SwitchbackHelper
 {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ralveto.db;
 using vim;
-using PROJ = vib.Project.Props5;
+using PROJ = ralveto.Project.Props5;
 using Vector2 = UnityEngine.Vector2;
 
 public class Tooltip3D

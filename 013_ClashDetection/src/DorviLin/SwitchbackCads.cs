@@ -12,7 +12,7 @@ using Log = amazon.lib.Log;
 using Marker = vim.Marker;
 using Plane = vim.Marker.Plane;
 using UnitTransform = vim.UnitTransform;
-using EntityID = vib.Project.Props5.EntityID;
+using EntityID = ralveto.Project.Props5.EntityID;
 using VisualOperation = SceneBuilder.VisualOperation;
 using VisualOperationEnum = SceneBuilder.VisualOperationEnum;
 

@@ -7,8 +7,6 @@ using UnityEngine;
 using ralveto;
 using static ralveto.Project.Props5;
 using vim;
-using button = vib.input.dii.general.buttons.Button;
-using dragButton = vib.input.dii.general.buttons.DragButton;
 
 namespace FindItems
 {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Props5.Search.Set;
-using SearchSet = vib.Project.Props5.Search.Set;
+using SearchSet = ralveto.Project.Props5.Search.Set;
 
 namespace FindItems
 {

@@ -5,7 +5,7 @@ using ui6;
 using UnityEngine;
 using static ralveto.Project.Props5.Search;
 using static FindItems.FindItemsGlobalFlagsDropdown;
-using PropertyCondition = vib.Project.Props5.Search.PropertyCondition;
+using PropertyCondition = ralveto.Project.Props5.Search.PropertyCondition;
 
 namespace FindItems
 {

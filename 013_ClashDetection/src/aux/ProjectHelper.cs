@@ -15,7 +15,7 @@ using project;
 using project.settings;
 using clashes;
 using ClashDetection;
-using Image = vib.Project.Image;
+using Image = ralveto.Project.Image;
 using static AUXILIARY.NativeDialogs;
 
 namespace aux

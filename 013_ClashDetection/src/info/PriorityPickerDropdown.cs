@@ -2,7 +2,7 @@ using Evvirel.Command;
 using System;
 using System.Collections.Generic;
 using static ralveto.Project.Props5.Search;
-using PropsID = vib.Project.PropsID;
+using PropsID = ralveto.Project.PropsID;
 using aux;
 using ui.groups_list;
 using ui;
@@ -18,7 +18,7 @@ using static ralveto.Project.Props5.Perspectives.DescribedData4;
 using Hjson;
 using Evvirel.App;
 using print;
-using SketchupData = vib.Project.Props5.Reviz.SketchupData;
+using SketchupData = ralveto.Project.Props5.Reviz.SketchupData;
 
 namespace info
 {

@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using vim;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 using ProjectTeamRoleInviteResult = amazon.lib.RevisionControl.ProjectTeamRoleInviteResult;
 
 namespace ui5

@@ -3,7 +3,6 @@ using commandQueue2;
 using ralveto;
 using @async;
 
-using DataModel = vib.VisualProxyOptimizationData;
 
 namespace project.settings
 {

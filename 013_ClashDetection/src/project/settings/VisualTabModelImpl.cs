@@ -11,13 +11,13 @@ using @async;
 
 namespace project.settings
 {
-	using Project = vib.Project;
+	using Project = ralveto.Project;
 	using PermanentInstanceCadPartId = Project.PermanentInstanceCadPartId;
 	using EntityIdNamed = Project.Props5.EntityIdNamed;
 	using EntityID = Project.Props5.EntityID;
 	using SZonesModel = vim.SZonesModel;
 	using JsonData = LitJson.JsonData;
-	using SearchSetRef = vib.Project.Props5.Search.SetRef;
+	using SearchSetRef = ralveto.Project.Props5.Search.SetRef;
 	using OP = vim.Marker.OP;
 
 	using _GridModels = vim.SGridModels;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using commandQueue2;
 using UnityEngine;
 using ralveto;
-using DataModel = vib.SettingsTransferData;
 using @async;
 using settings.transfer;
 using IssueMeta = vim.IssueMetaData;
