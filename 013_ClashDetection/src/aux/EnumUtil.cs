@@ -1,0 +1,47 @@
+// New in the build: written from its callers (FromInt on stored ints and radio ids, GetValues, IndexOf, NoValue).
+using System;
+
+namespace aux
+{
+    public static class EnumUtil
+    {
+        /// <summary>
+        /// The enum value of a stored number, or fallback when no member has that number.
+        /// </summary>
+        public static T FromInt<T>(long value, T fallback) where T : struct, Enum
+        {
+            object boxed = Enum.ToObject(typeof(T), value);
+            return Enum.IsDefined(typeof(T), boxed) ? (T)boxed : fallback;
+        }
+
+        public static T FromInt<T>(ulong value, T fallback) where T : struct, Enum
+        {
+            object boxed = Enum.ToObject(typeof(T), value);
+            return Enum.IsDefined(typeof(T), boxed) ? (T)boxed : fallback;
+        }
+
+        /// <summary>
+        /// All members in the order of their values.
+        /// </summary>
+        public static T[] GetValues<T>() where T : struct, Enum
+        {
+            return (T[])Enum.GetValues(typeof(T));
+        }
+
+        /// <summary>
+        /// Position of value among GetValues, or -1 when it is no member.
+        /// </summary>
+        public static int IndexOf<T>(T value) where T : struct, Enum
+        {
+            return Array.IndexOf(GetValues<T>(), value);
+        }
+
+        /// <summary>
+        /// A value that is no member of T (-1), for "nothing selected".
+        /// </summary>
+        public static T NoValue<T>() where T : struct, Enum
+        {
+            return (T)Enum.ToObject(typeof(T), -1L);
+        }
+    }
+}
