@@ -2,7 +2,6 @@ using UnityEngine;
 using iGUI;
 using System.Collections.Generic;
 using Daltalia.Localization;
-using UnityEngine.PlayerLoop;
 
 /// <summary>
 /// Translates every non-empty child label once at start and again on each language change, using

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Profiling;
 using vim;
 using Object = UnityEngine.Object;
 using static aux.UnityHelpers;

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using iGUI;
 using UnityEngine;
-using UnityEngine.Assertions;
 using System.Linq;
 using System;
 

@@ -6,7 +6,6 @@ using System;
 using System.IO;
 using RTLTMPro;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using BCFapi.V2;
 using vim;

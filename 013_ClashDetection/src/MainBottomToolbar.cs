@@ -16,7 +16,6 @@ using aux;
 using documents;
 using application;
 using Daltalia.Localization;
-using UnityEngine.Assertions;
 using ui;
 using input2;
 using Vector3 = UnityEngine.Vector3;

@@ -11,7 +11,6 @@ using ui.groups_list;
 
 using ui6;
 
-using UnityEngine.Assertions;
 
 /// <summary>
 /// Dropdown listing the operations that fit the chosen property's value type, with one toggled

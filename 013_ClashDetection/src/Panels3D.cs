@@ -12,7 +12,6 @@ using JetBrains.Annotations;
 using section;
 using settings;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ralveto;

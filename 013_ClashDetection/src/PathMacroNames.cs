@@ -6,7 +6,6 @@ using NVorbis.OggVorbisEncoder.Setup;
 using System;
 using static vim.Marker;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 using BCFV3 = BCFapi.V3;
 using BCFV2 = BCFapi.V2;

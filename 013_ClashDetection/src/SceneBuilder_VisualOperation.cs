@@ -9,7 +9,6 @@ using Json = JsonFx.Json;
 using iGUI;
 using vim;
 using System.Web;
-using UnityEngine.Networking;
 using static ralveto.Project;
 using Newtonsoft.Json.Linq;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using aux;
 using settings;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 using vim;
 using Object = UnityEngine.Object;

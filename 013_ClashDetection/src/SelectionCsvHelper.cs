@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading.Tasks;
 using static SceneBuilder;
 using UnityEngine;
-using UnityEngine.Scripting;
 using ralveto;
 using ralveto.db;
 using static ralveto.Project.Props5;

@@ -2,7 +2,6 @@ using System;
 using aux;
 using input2;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 using vim;
 using iGUI;

@@ -3,7 +3,6 @@ using iGUI;
 using ui.common;
 using UnityEngine;
 using ui.text;
-using UnityEngine.Assertions;
 using ui6;
 
 /// <summary>

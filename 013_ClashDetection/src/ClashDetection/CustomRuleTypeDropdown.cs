@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using input2;
 using ui6;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 
 namespace ClashDetection

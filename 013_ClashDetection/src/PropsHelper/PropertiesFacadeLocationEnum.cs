@@ -1,6 +1,5 @@
 using PropsHelper;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 using ui6;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Assertions;
 using ICSharpCode.SharpZipLib.GZip;
-using UnityEngine.Scripting;
 using System.Runtime.CompilerServices;
 
 namespace aux

@@ -6,7 +6,6 @@ using TMPro;
 using ui;
 using ui.common;
 using ui5;
-using UnityEngine.Assertions;
 
 namespace uCP 
 {

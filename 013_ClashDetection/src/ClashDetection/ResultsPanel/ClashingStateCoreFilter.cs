@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using ClashDetection.ResultsPanel;
-using UnityEngine.Assertions;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -9,7 +9,6 @@ using JetBrains.Annotations;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Assertions;
 using ui6;
 
 namespace zenrovex.maingallery {

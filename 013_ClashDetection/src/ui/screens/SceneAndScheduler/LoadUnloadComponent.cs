@@ -7,7 +7,6 @@ using SelInspector;
 using ui;
 using ui.screens.SceneAndScheduler;
 using UnityEngine;
-using UnityEngine.Pool;
 using vim;
 using static vim.MarkerAPI;
 using static ralveto.Project.Props5;

@@ -2,7 +2,6 @@ using System;
 using ui;
 using ui6;
 using UnityEngine;
-using UnityEngine.Pool;
 using SelInspector;
 
 namespace ui.screens.SceneAndScheduler
