@@ -494,5 +494,9 @@ namespace UnityEngine
 	{
 		public static Display[] displays => new[] { main };
 		public static Display main { get; } = new Display();
+		public int systemWidth => Screen.currentResolution.width;
+		public int systemHeight => Screen.currentResolution.height;
+		public int renderingWidth => Screen.width;
+		public int renderingHeight => Screen.height;
 	}
 }
