@@ -10,9 +10,9 @@ public struct CdeAttachmentId : IAttachId
 {
     private Guid issueGuid;
     private Guid diffGuid;
-    private Marker.CDELink cdeLink;
+    private vim.Marker.CDELink cdeLink;
 
-    public CdeAttachmentId(Guid issueGuid, Guid diffGuid, Marker.CDELink cdeLink)
+    public CdeAttachmentId(Guid issueGuid, Guid diffGuid, vim.Marker.CDELink cdeLink)
     {
         this.issueGuid = issueGuid;
         this.diffGuid = diffGuid;

@@ -834,7 +834,7 @@ public static class ClashHelper
         }
     }
 
-    public static void ApplyClashSectionSettings(Marker marker)
+    public static void ApplyClashSectionSettings(vim.Marker marker)
     {
         if (marker == null)
         {
@@ -1709,7 +1709,7 @@ public static class ClashHelper
         return HelperV5.TreeModelResult2amazonLibResult(await clashesOperation.ApplyClashesAndSaveBox(clashcount, clashColors, sectionBox, an));
     }
 
-    private static async Task<Result> ApplyNewClashes_IssueTracker(Marker marker, int? clashIndex, List<SceneBuilder.ClashV70> clashColors, CancellationToken cancelTokenParam)
+    private static async Task<Result> ApplyNewClashes_IssueTracker(vim.Marker marker, int? clashIndex, List<SceneBuilder.ClashV70> clashColors, CancellationToken cancelTokenParam)
     {
         var clashesOperation = LSingleton<ClashOperation>.Instance;
         var an = HelperV5.CreateAndLinkTreeModelCancelToken(cancelTokenParam);
@@ -1727,7 +1727,7 @@ public static class ClashHelper
     /// The newer rclash data is checked first, so a marker that carries both formats is applied
     /// through the new path. A marker with neither clears the clash display.
     /// </summary>
-    public static async Task<Result> ApplyClashes(CancellationToken cancelTokenParam, Marker marker, ClashPair? clashIdP)
+    public static async Task<Result> ApplyClashes(CancellationToken cancelTokenParam, vim.Marker marker, ClashPair? clashIdP)
     {
         if (marker.rclash != null)
         {
@@ -1748,7 +1748,7 @@ public static class ClashHelper
     /// Colours a marker's clashes using the colours stored on the marker itself, with solved
     /// clashes coloured separately. A non-null clash pair restricts it to that one item index.
     /// </summary>
-    private static async Task<Result> ApplyClashesNew(CancellationToken cancelTokenParam, Marker marker, ClashPair? clashIdP)
+    private static async Task<Result> ApplyClashesNew(CancellationToken cancelTokenParam, vim.Marker marker, ClashPair? clashIdP)
     {
         int? clashIndex = null;
         if (clashIdP != null)
@@ -1769,7 +1769,7 @@ public static class ClashHelper
         return res;
     }
 
-    private static async Task<Result> ApplyClashesOld(CancellationToken cancelTokenParam, Marker marker, ClashPair? clashId)
+    private static async Task<Result> ApplyClashesOld(CancellationToken cancelTokenParam, vim.Marker marker, ClashPair? clashId)
     {
         if (SceneBuilder.Instance?.TreeModel == null)
         {

@@ -40,7 +40,7 @@ public class ClashOperation
 	/// <summary>
 	/// Returns (null, null) unless only the issue source is active.
 	/// </summary>
-	public (Marker sectionBox, ClashPair? currentClashPair) GetIssueOperation()
+	public (vim.Marker sectionBox, ClashPair? currentClashPair) GetIssueOperation()
 	{
 		if (issueClashOperation.Exists && !clashAutomationOperation.Exists)
 			return issueClashOperation.GetParams();
@@ -62,7 +62,7 @@ public class ClashOperation
 	/// <summary>
 	/// The issue source takes priority; null when neither is active.
 	/// </summary>
-	public List<Marker.Plane> GetSectionBox()
+	public List<vim.Marker.Plane> GetSectionBox()
 	{
 		if (issueClashOperation.Exists)
 			return issueClashOperation.GetSectionBox();
@@ -79,7 +79,7 @@ public class ClashOperation
 		clashAutomationOperation = new ClashDetectionClashOperation();
 	}
 	
-	public async Task<TreeModelResult> ApplyClashAllAsync(Marker marker, List<ClashV50> clashes, bool redClashOpaque,
+	public async Task<TreeModelResult> ApplyClashAllAsync(vim.Marker marker, List<ClashV50> clashes, bool redClashOpaque,
 		TreeModelCancelToken cancelToken)
 	{
 		// Clearing the other source first keeps Exists from reporting both sources at once.
@@ -93,7 +93,7 @@ public class ClashOperation
 		return result;
 	}
 	
-	public async Task<TreeModelResult> ApplyClashOneAsync(Marker marker, ClashSingleV50 clashData, bool redClashOpaque,
+	public async Task<TreeModelResult> ApplyClashOneAsync(vim.Marker marker, ClashSingleV50 clashData, bool redClashOpaque,
 		TreeModelCancelToken cancelToken)
 	{
 		clashAutomationOperation.Clear();
@@ -106,7 +106,7 @@ public class ClashOperation
 		return result;
 	}
 
-	public async Task<TreeModelResult> ApplyNewClashes_IssueTracker(Marker marker, int? clashIndex, List<ClashV70> clashColors,
+	public async Task<TreeModelResult> ApplyNewClashes_IssueTracker(vim.Marker marker, int? clashIndex, List<ClashV70> clashColors,
 		TreeModelCancelToken cancelToken)
 	{
 		clashAutomationOperation.Clear();

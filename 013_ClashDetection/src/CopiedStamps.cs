@@ -23,7 +23,7 @@ public class CopiedStamps:IGeneralCategoryData,ICategoryDataForList<IStampDataFo
 
     public event Action OnChanged = () => { };
 
-    public void AddStamp(Marker stampMarker)
+    public void AddStamp(vim.Marker stampMarker)
     {
         if (stampMarker==null||!StampsHelper.IsStamp(stampMarker))
         {

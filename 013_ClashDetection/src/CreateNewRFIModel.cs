@@ -11,7 +11,7 @@ public class CreateNewRFIModel
 {
     public event Action OnChanged;
 
-    private List<Marker> issues;
+    private List<vim.Marker> issues;
     public readonly EventedProperty<IList<RfiManager>> Managers = new EventedProperty<IList<RfiManager>>(null);
     public EventedProperty<long?> SelectedManager = new EventedProperty<long?>(null);
     public readonly EventedProperty<string> Message = new EventedProperty<string>(string.Empty);
@@ -41,7 +41,7 @@ public class CreateNewRFIModel
         }
     }
 
-    public CreateNewRFIModel(List<Marker> issues)
+    public CreateNewRFIModel(List<vim.Marker> issues)
     {
         this.issues = issues;
 
@@ -266,6 +266,6 @@ public class CreateNewRFIModel
         // manager or reports that none exists.
         var managerId = SelectedManager.Value?.ToString();
 
-        Marker.api.RequestProcoreCreate(subject, question, managerId, issues, CreationRequest, finishing);
+        vim.Marker.api.RequestProcoreCreate(subject, question, managerId, issues, CreationRequest, finishing);
     }
 }

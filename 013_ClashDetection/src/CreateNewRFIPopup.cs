@@ -185,15 +185,15 @@ public sealed class CreateNewRFIPopup : MonoBehaviour, IToggleConsumer, IConsume
 
     public static CreateNewRFIPopup Instance { get { return Singleton<CreateNewRFIPopup>.Instance; } }
 
-    public void Show(Marker issue, Action<bool> finilizer)
+    public void Show(vim.Marker issue, Action<bool> finilizer)
     {
         if (issue == null) { return; }
 
-        List<Marker> issues = new List<Marker>() { issue };
+        List<vim.Marker> issues = new List<vim.Marker>() { issue };
         Show(issues, finilizer);
     }
 
-    public void Show(List<Marker> issues, Action<bool> finalizer)
+    public void Show(List<vim.Marker> issues, Action<bool> finalizer)
     {
         // A second Show while visible is ignored, so the current model and finalizer are kept.
         if (issues == null || IsVisible) { return; }
@@ -211,7 +211,7 @@ public sealed class CreateNewRFIPopup : MonoBehaviour, IToggleConsumer, IConsume
     /// Prefills the subject only when every issue has the same non-empty title; for titles "A","A"
     /// it gives "A", for "A","B" or any empty title it gives an empty string.
     /// </summary>
-    private string FindSubject(IList<Marker> issues)
+    private string FindSubject(IList<vim.Marker> issues)
     {
         if (issues == null || issues.Count == 0) { return String.Empty; }
 

@@ -18,7 +18,7 @@ public class ElevateToRFIModel
 
     public readonly List<RFIPresenter> RFIs = new List<RFIPresenter>();
 
-    private List<Marker> issues;
+    private List<vim.Marker> issues;
     private RFIView prefab;
     public readonly EventedProperty<string> Message = new EventedProperty<string>(string.Empty);
     public readonly EventedProperty<bool> IsAccessAllowed = new EventedProperty<bool>(false);
@@ -63,7 +63,7 @@ public class ElevateToRFIModel
         }
     }
 
-    public ElevateToRFIModel(List<Marker> issues, RFIView prefab)
+    public ElevateToRFIModel(List<vim.Marker> issues, RFIView prefab)
     {
         this.issues = issues;
         this.prefab = prefab;
@@ -152,7 +152,7 @@ public class ElevateToRFIModel
 
         ElevatingRequest = new ProgressAsync(null, true);
 
-        Marker.api.RequestProcoreAttach(rfiId, issues, ElevatingRequest, finishing);
+        vim.Marker.api.RequestProcoreAttach(rfiId, issues, ElevatingRequest, finishing);
     }
 
     public void Release()

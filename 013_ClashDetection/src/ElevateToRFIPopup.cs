@@ -175,15 +175,15 @@ public sealed class ElevateToRFIPopup : MonoBehaviour
 
     public static ElevateToRFIPopup Instance => Singleton<ElevateToRFIPopup>.Instance;
 
-    public void Show(Marker issue, Action<bool> finilizer)
+    public void Show(vim.Marker issue, Action<bool> finilizer)
     {
         if (issue == null)
             return;
-        var issues = new List<Marker> {issue};
+        var issues = new List<vim.Marker> {issue};
         Show(issues, finilizer);
     }
 
-    public void Show(List<Marker> issues, Action<bool> finalizer)
+    public void Show(List<vim.Marker> issues, Action<bool> finalizer)
     {
         // A second Show while open is ignored; the first caller's finalizer is kept.
         if (issues == null || IsVisible)

@@ -517,14 +517,14 @@ public static class ForgeHelper
             return true;
         }
 
-        void ICde.RequestLinkDownload(Project proj, Marker.CDELink vimCdeLink,
+        void ICde.RequestLinkDownload(Project proj, vim.Marker.CDELink vimCdeLink,
             Action<ResultInfo, string, string, long?, FileExt> callback)
         {
             amazon.lib.Forge.RequestLinkDownload(proj, vimCdeLink, (resProj, resInfo, resPath, file, version, fileExt) =>
                 callback?.Invoke(resInfo, resPath, GetVersionID(version), version?.versionNumber, fileExt));
         }
 
-        ICdeFile ICde.TryCreateFile(Marker.CDELink vimCdeLink)
+        ICdeFile ICde.TryCreateFile(vim.Marker.CDELink vimCdeLink)
         {
             return CdeFile.TryCreate(vimCdeLink.Name, vimCdeLink);
         }
@@ -825,7 +825,7 @@ public static class ForgeHelper
             return null;
         }
 
-        public static ICdeFile TryCreate(string name, Marker.CDELink vimCdeLink)
+        public static ICdeFile TryCreate(string name, vim.Marker.CDELink vimCdeLink)
         {
             if (name != null && vimCdeLink != null)
             {

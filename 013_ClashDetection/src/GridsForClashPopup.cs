@@ -134,7 +134,7 @@ public sealed class GridsForClashPopup : UIBehaviour, ClashDetection.IPopupVisib
       // The configure button shows for Custom mode or when the project allows the custom grids
       // dialog. The warning shows exactly when the button is hidden.
       bool isVisibleConfig = Model?.WayOfSpesialization.Value == PopupModel.WayOfSpesializationEnum.Custom
-                             || LoadedProject.Instance?.IsEnable(Marker.OP.OpenCustomGridsDialog) is true;
+                             || LoadedProject.Instance?.IsEnable(vim.Marker.OP.OpenCustomGridsDialog) is true;
       configureElement.gameObject.SetActive(isVisibleConfig);
       warningElement.gameObject.SetActive(!isVisibleConfig);
       

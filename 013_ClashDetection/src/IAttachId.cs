@@ -2,9 +2,9 @@ using vim;
 
 public interface IAttachId
 {
-    bool isThisIssue(Marker data);
+    bool isThisIssue(vim.Marker data);
 
-    bool isThisMsg(Marker.BaseAttachmentComment vimAttachmentFile);
+    bool isThisMsg(vim.Marker.BaseAttachmentComment vimAttachmentFile);
 
-    bool isThisMsg(Marker.DiffComment diffCmnt, Marker.CDELink cdeLink);
+    bool isThisMsg(vim.Marker.DiffComment diffCmnt, vim.Marker.CDELink cdeLink);
 }

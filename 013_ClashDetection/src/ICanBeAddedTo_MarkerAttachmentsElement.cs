@@ -2,7 +2,7 @@ using vim;
 
 public interface ICanBeAddedTo_MarkerAttachmentsElement
 {
-    Marker.Comment Comment { get; }
+    vim.Marker.Comment Comment { get; }
 
     void CreateIn(IMarkerAttachmentsElement attaches);
 }

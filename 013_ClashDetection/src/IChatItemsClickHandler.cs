@@ -2,9 +2,9 @@ using vim;
 
 internal interface IChatItemsClickHandler
 {
-    void HandleClick(Marker.MarkupsComment markupCmnt);
+    void HandleClick(vim.Marker.MarkupsComment markupCmnt);
 
-    void HandleClick(Marker.AttachmentComment data);
+    void HandleClick(vim.Marker.AttachmentComment data);
 
-    void HandleClick(Marker.DiffComment diff, Marker.CDELink link);
+    void HandleClick(vim.Marker.DiffComment diff, vim.Marker.CDELink link);
 }

@@ -102,10 +102,10 @@ public class IssueClustersView2D : MonoBehaviour
             // Only single-pin clusters show an id number, so merged clusters are skipped.
             if (cluster.issueClusterInfo.issuesInfo.Count == 1)
             {
-                Marker markerData = cluster.issueClusterInfo.issuesInfo[0].marker.data;
+                vim.Marker markerData = cluster.issueClusterInfo.issuesInfo[0].marker.data;
                 Markers2.IssueChange markerChangeList = changes.Find(ch => ch.issue.data.GUID == markerData.GUID);
 
-                if (markerChangeList != null && markerChangeList.fields == Marker.Field.IdNumbering)
+                if (markerChangeList != null && markerChangeList.fields == vim.Marker.Field.IdNumbering)
                 {
                     cluster.FullRefreshIdOnCurrentBubble();
                 }

@@ -13,7 +13,7 @@ public class IssueInHistory {
         SelectComment(issue);
     }
 
-    public void SelectComment(MarkerComponent issue, Marker.Comment comment = null) {
+    public void SelectComment(MarkerComponent issue, vim.Marker.Comment comment = null) {
         // A null issue leaves the selection unchanged, which also makes the null check below
         // always false.
         if (issue == null) { return; }
@@ -46,13 +46,13 @@ public class IssueInHistory {
             }
     }
 
-    private void SetIssueReplacementView(MarkerComponent issue, Marker.Comment toCmnt = null, bool changeMarkupOnNewCommnets = true) {
+    private void SetIssueReplacementView(MarkerComponent issue, vim.Marker.Comment toCmnt = null, bool changeMarkupOnNewCommnets = true) {
         IsChangeMarkupOnNewCommnets = changeMarkupOnNewCommnets;
-        Marker.Comment cmnt = null;
-        Marker state = null;
+        vim.Marker.Comment cmnt = null;
+        vim.Marker state = null;
         if (toCmnt != null) {
-            Marker.Comment realCmnt;
-            Marker issueState = GetDataByComment(issue, out realCmnt, toCmnt);
+            vim.Marker.Comment realCmnt;
+            vim.Marker issueState = GetDataByComment(issue, out realCmnt, toCmnt);
             // A state equal to the live data is treated as the current view, with no replaced
             // state.
             if (realCmnt != null && issueState != null && issueState != issue.data) {
@@ -62,17 +62,17 @@ public class IssueInHistory {
         }
 
         if (!IsSameComments(issue.selectedComment, cmnt)) {
-            Marker.Field changes = GetViewChanges(issue, issue.selectedComment, cmnt);
+            vim.Marker.Field changes = GetViewChanges(issue, issue.selectedComment, cmnt);
             // The statistic is recorded only for a real move to a historical state with visible
             // field differences.
-            if (changes != (Marker.Field)0 && state != null && issue.data != state) {
+            if (changes != (vim.Marker.Field)0 && state != null && issue.data != state) {
                 Statistics.AddStat(StatActionType.UPV_ISSUE_TRACKER_SELECTED_COMMENT_IN_HISTORY);
             }
             Singleton<Markers2>.Instance.SetIssueReplacementView(issue, state, cmnt, changes);
         }
     }
 
-    private bool IsSameComments(Marker.Comment currentComment, Marker.Comment toCmnt = null) {
+    private bool IsSameComments(vim.Marker.Comment currentComment, vim.Marker.Comment toCmnt = null) {
         if (currentComment != null && toCmnt != null) {
             return currentComment.GUID == toCmnt.GUID;
         } else if (currentComment == null && toCmnt == null) {
@@ -82,15 +82,15 @@ public class IssueInHistory {
         }
     }
 
-    private Marker.Field GetViewChanges(MarkerComponent issue, Marker.Comment cmnt1 = null, Marker.Comment cmnt2 = null) {
-        Marker.Comment realCmnt1;
-        Marker.Comment realCmnt2;
+    private vim.Marker.Field GetViewChanges(MarkerComponent issue, vim.Marker.Comment cmnt1 = null, vim.Marker.Comment cmnt2 = null) {
+        vim.Marker.Comment realCmnt1;
+        vim.Marker.Comment realCmnt2;
 
         GetDataByComment(issue, out realCmnt1, cmnt1);
         GetDataByComment(issue, out realCmnt2, cmnt2);
 
         if (realCmnt1 != null && realCmnt2 != null) {
-            return Marker.api.GetChanges(issue.data, realCmnt1, realCmnt2);
+            return vim.Marker.api.GetChanges(issue.data, realCmnt1, realCmnt2);
         } else {
             return 0;
         }
@@ -100,7 +100,7 @@ public class IssueInHistory {
     /// With no comment, the result is the live data and the last comment, or null if there are no
     /// comments.
     /// </summary>
-    private Marker GetDataByComment(MarkerComponent issue, out Marker.Comment realComment, Marker.Comment comment = null) {
+    private vim.Marker GetDataByComment(MarkerComponent issue, out vim.Marker.Comment realComment, vim.Marker.Comment comment = null) {
         if (comment == null) {
             realComment = null;
             if (issue.data.Comments != null && issue.data.Comments.Count > 0) {
@@ -110,7 +110,7 @@ public class IssueInHistory {
         }
 
         // Reads history from selectedIssue, not issue; callers pass the issue that is selected.
-        return Marker.api.GetState(this.selectedIssue.data, comment, out realComment);
+        return vim.Marker.api.GetState(this.selectedIssue.data, comment, out realComment);
     }
 
     public void PrepareForNewMarkup(MarkerComponent issue) {

@@ -15,7 +15,7 @@ public class IssueObjectElementStatus : MonoBehaviour
   [SerializeField] private Image statusBackground;
 
   
-  public void SetStatus(Marker.StatusEnum status)
+  public void SetStatus(vim.Marker.StatusEnum status)
   {
     var st = MarkersHelper.statuses[status];
     statusBackground.color = st.color;

@@ -11,7 +11,7 @@ public class IssuePriorityView : MonoBehaviour
     [SerializeField]
     private RawImage Icon;
 
-    public void Refresh(Marker.PriorityEnum priority)
+    public void Refresh(vim.Marker.PriorityEnum priority)
     {
         // Indexing the dictionary throws if a priority has no entry in MarkersHelper.priorities.
         var data = MarkersHelper.priorities[priority];

@@ -230,7 +230,7 @@ public class IssueSheetCache
         return clashMarkers;
     }
 
-    bool HasPortId(Marker.Sheet sheetData)
+    bool HasPortId(vim.Marker.Sheet sheetData)
     {
         if (sheetData == null)
             return false;
@@ -341,7 +341,7 @@ public class IssueSheetCache
 
         SSheet sheet = sheetDoc.sheet;
         vim.Marker marker = markerComp.selectedData;
-        Marker.Sheet vimMarkerSheet = marker.sheet;
+        vim.Marker.Sheet vimMarkerSheet = marker.sheet;
         // only non clashes markers and only on the same sheet
         if (marker.HasClashes() == false && vimMarkerSheet != null && vimMarkerSheet.Is3d && vimMarkerSheet.UUID == sheetDoc.UUID)
         {
@@ -618,7 +618,7 @@ public class IssueTrackerClashOperation {
     }
     
     // Returns null if can't get section box
-    public List<Marker.Plane> GetSectionBox() {
+    public List<vim.Marker.Plane> GetSectionBox() {
         if(Exists)
             if (currentClash?.Sectioncuts?.Count == 6) 
                 return currentClash.Sectioncuts;
@@ -634,7 +634,7 @@ public class IssueTrackerClashOperation {
         }
     }
 
-    public (Marker, ClashPair?) GetParams() {
+    public (vim.Marker, ClashPair?) GetParams() {
         return (currentClash, GetClashID());
     }
 

@@ -32,7 +32,7 @@ public class IssueStatusView : MonoBehaviour
     [SerializeField]
     private int noAutomationLeftOffset = 8;
 
-    public void Refresh(Marker.StatusEnum status, bool isAutoClosed)
+    public void Refresh(vim.Marker.StatusEnum status, bool isAutoClosed)
     {
 
         // Indexing the dictionary throws if a status has no entry in MarkersHelper.statuses.

@@ -16,7 +16,7 @@ public class IssueTemplateData
 
     public string Assignee { get; private set; }
     public string Reporter { get; private set; }
-    public RefNullable<Marker.PriorityEnum> Priority { get; private set; }
+    public RefNullable<vim.Marker.PriorityEnum> Priority { get; private set; }
     public List<string> Watchers { get; private set; }
     public List<string> Tags { get; private set; }
     public IDateData Deadline { get; private set; }
@@ -91,25 +91,25 @@ public class IssueTemplateData
 
 
 
-        Assignee = StampsHelper.GetTotalClassSingleValue(Marker.Field.Assigned, p => p.Assigned, mainData, parentData);
-        Priority = StampsHelper.GetTotalStructSingleValue(Marker.Field.Priority, p => p.Priority, mainData, parentData);
+        Assignee = StampsHelper.GetTotalClassSingleValue(vim.Marker.Field.Assigned, p => p.Assigned, mainData, parentData);
+        Priority = StampsHelper.GetTotalStructSingleValue(vim.Marker.Field.Priority, p => p.Priority, mainData, parentData);
         // A stamp with no deadline offset gives no deadline instead of a date.
-        Deadline = StampsHelper.GetTotalClassSingleValue(Marker.Field.Deadline, p => p.DeadlineOffset == null ? null : DateDataHelper.GetDateData(p.DeadlineOffset), mainData, parentData);
-        IsPublic = StampsHelper.GetTotalStructSingleValue(Marker.Field.Visibility, p => p.Visibility == Marker.VisibilityEnum.Public, mainData, parentData);
-        Watchers = StampsHelper.GetTotalListMergeValue(Marker.Field.Watchers, p => p.Watchers, mainData, parentData);
-        Tags = StampsHelper.GetTotalListMergeValue(Marker.Field.Tags, p => p.Tags, mainData, parentData);
+        Deadline = StampsHelper.GetTotalClassSingleValue(vim.Marker.Field.Deadline, p => p.DeadlineOffset == null ? null : DateDataHelper.GetDateData(p.DeadlineOffset), mainData, parentData);
+        IsPublic = StampsHelper.GetTotalStructSingleValue(vim.Marker.Field.Visibility, p => p.Visibility == vim.Marker.VisibilityEnum.Public, mainData, parentData);
+        Watchers = StampsHelper.GetTotalListMergeValue(vim.Marker.Field.Watchers, p => p.Watchers, mainData, parentData);
+        Tags = StampsHelper.GetTotalListMergeValue(vim.Marker.Field.Tags, p => p.Tags, mainData, parentData);
     }
 
-    public void FillFromStampIssue(Marker stampMarker)
+    public void FillFromStampIssue(vim.Marker stampMarker)
     {
         Assignee = stampMarker.Assigned;
         Reporter = stampMarker.Reporter;
-        Priority = new RefNullable<Marker.PriorityEnum>(stampMarker.Priority);
+        Priority = new RefNullable<vim.Marker.PriorityEnum>(stampMarker.Priority);
         Tags = new List<string>(MarkersHelper.notNullTags(stampMarker));
         Watchers = new List<string>(MarkersHelper.notNullWatchers(stampMarker));
         // A deadline marked as none becomes null, the same as having no deadline.
         Deadline = MarkersHelper.IsDeadlineNone(stampMarker.Deadline) ? null : new AbsoluteDateData(stampMarker.Deadline);
-        IsPublic = new RefNullable<bool>(stampMarker.Visibility == Marker.VisibilityEnum.Public);
+        IsPublic = new RefNullable<bool>(stampMarker.Visibility == vim.Marker.VisibilityEnum.Public);
     }
 
     void SetStampPinDataFromSimpleClashAutomation(SClashesTestIssueAutomation automation)

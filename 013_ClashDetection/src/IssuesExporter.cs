@@ -21,7 +21,7 @@ public class IssuesExporter
 {
     private bool used = false;
 
-    public void Export(string path, List<Marker> selectedMarkers, bool IsUpdateBCF)
+    public void Export(string path, List<vim.Marker> selectedMarkers, bool IsUpdateBCF)
     {
         if (used)
         {
@@ -85,7 +85,7 @@ public class IssuesExporter
     /// load 3D while the loader is still in its default state, and it exports only after the load
     /// succeeds.
     /// </summary>
-    private void LoadProjectInfoAndStartExport(string path, List<Marker> selectedMarkers, bool IsUpdateBCF)
+    private void LoadProjectInfoAndStartExport(string path, List<vim.Marker> selectedMarkers, bool IsUpdateBCF)
     {
         if (!string.IsNullOrEmpty(path))
         {
@@ -123,7 +123,7 @@ public class IssuesExporter
     /// Cancel and Completed both request cancellation of the async work if it is still running.
     /// Completed also restores the previous screen and opens the path only on success.
     /// </summary>
-    private void StartProcessInProgressScreen(string path, List<Marker> selectedMarkers, bool IsUpdateBCF)
+    private void StartProcessInProgressScreen(string path, List<vim.Marker> selectedMarkers, bool IsUpdateBCF)
     {
         progressAsync = new ProgressAsync(progress => this.progress = progress.Get(), true);
         var method = ActionWithProgress(selectedMarkers, path, IsUpdateBCF);
@@ -156,7 +156,7 @@ public class IssuesExporter
     /// Yields progress values for the progress screen until both the task-ended flag and the finish
     /// callback have been set, then yields 1.
     /// </summary>
-    IEnumerable<float> ActionWithProgress(List<Marker> markers, string path, bool IsUpdateBCF)
+    IEnumerable<float> ActionWithProgress(List<vim.Marker> markers, string path, bool IsUpdateBCF)
     {
         Action<MarkerAPI, MarkerAPI.TaskExportFile.Operation, ResultInfo,
           Action<bool?>> skipRequest = null;
@@ -164,7 +164,7 @@ public class IssuesExporter
         bool isBCF = IsUpdateBCF || aux.TypeHelper.GetFileExtensionNoDot(path).ToLower() == "bcf";
         // finish may run from API callbacks or be queued to the main thread. It sets finished,
         // which ends the wait loop. OperationFail results are not traced as errors.
-        Action<MarkerAPI, ResultInfo, List<Marker>> finish =
+        Action<MarkerAPI, ResultInfo, List<vim.Marker>> finish =
            (api, result, markers_err) =>
            {
                finished = true;
@@ -194,7 +194,7 @@ public class IssuesExporter
         if ((ServiceClient.Singleton != null && ServiceClient.Singleton.IsConnected) && isExcel)
         {
             Statistics.AddStat(StatActionType.Export, "type", "Excel");
-            Marker.api.RequestExportFile((api, res, markers_err) =>
+            vim.Marker.api.RequestExportFile((api, res, markers_err) =>
             {
                 if (res.IsOk)
                 {
@@ -202,14 +202,14 @@ public class IssuesExporter
                     // list stays unchanged before the Excel export.
                     if (markers_err?.Count > 0)
                     {
-                        var cleanMarkers = new List<Marker>(markers);
+                        var cleanMarkers = new List<vim.Marker>(markers);
                         foreach (var err_marker in markers_err)
                         {
                             cleanMarkers.Remove(err_marker);
                         }
                         markers = cleanMarkers;
                     }
-                    ViewerMaster.Instance.RequestExportToExcel(Marker.api.CurrentProjectReference(),
+                    ViewerMaster.Instance.RequestExportToExcel(vim.Marker.api.CurrentProjectReference(),
                     LoadedProject.Instance.Title, markers, path, resInfo =>
                     {
                         finish(api, resInfo, markers_err);
@@ -235,7 +235,7 @@ public class IssuesExporter
                     MarkerAPI.TaskExportFile.Res res = new MarkerAPI.TaskExportFile.Res();
                     try
                     {
-                        res = await Marker.api.NewTaskExportFile().DoAsync(markers,
+                        res = await vim.Marker.api.NewTaskExportFile().DoAsync(markers,
                                          envBCF ?? new MarkerAPI.EnvBCFEmpty(), IsUpdateBCF, false, path, skipRequest, progressAsync);
                     }
                     finally
@@ -252,7 +252,7 @@ public class IssuesExporter
             }
             else
             {
-                Marker.api.RequestExportFile(finish, markers, null, IsUpdateBCF, false, path, skipRequest, progressAsync);
+                vim.Marker.api.RequestExportFile(finish, markers, null, IsUpdateBCF, false, path, skipRequest, progressAsync);
             }
         }
         ProgressScreen.OperationName = string.Format(UserText.Exporting, string.Empty);
@@ -269,13 +269,13 @@ public class IssuesExporter
     /// warning also lists the failed ids as comma-separated values; otherwise it gives only the
     /// count.
     /// </summary>
-    public static string ExportWarning(List<Marker> markers_err)
+    public static string ExportWarning(List<vim.Marker> markers_err)
     {
-        if (markers_err == null || markers_err.Count == 0 || !Marker.api.IsOpen())
+        if (markers_err == null || markers_err.Count == 0 || !vim.Marker.api.IsOpen())
         {
             return null;
         }
-        if (Marker.api.CurrentProjectReference().IsCloudProject())
+        if (vim.Marker.api.CurrentProjectReference().IsCloudProject())
         {
             StringBuilder strBuilder = new StringBuilder();
             var firstMarker = true;

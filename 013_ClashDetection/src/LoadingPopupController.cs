@@ -154,7 +154,7 @@ public sealed class LoadingPopupController : MonoBehaviour, IToggleConsumer
 		CurrentProcess = new LoadingProcess(attach);
 	}
 
-	public void Load(Marker.CDELink rawData)
+	public void Load(vim.Marker.CDELink rawData)
 	{
 		if (CurrentProcess != null)
 		{

@@ -48,7 +48,7 @@ public sealed class LoadingProcess : ILoaderProcess, ILoadingUI
         fileLoader = CdeHelper.GetFileLoader(markerLoaderHandler, loader, null, this, () => fileLoader);
     }
 
-    public LoadingProcess(Marker.CDELink rawData)
+    public LoadingProcess(vim.Marker.CDELink rawData)
     {
         // A null link leaves fileLoader unset, and Load then terminates the process at once.
         var link = CdeHelper.CreateCdeLink(rawData);

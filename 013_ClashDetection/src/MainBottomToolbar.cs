@@ -829,7 +829,7 @@ public class MainBottomToolbar : MonoBehaviour
 
     void RefreshViewpointInteractable()
     {
-        newViewpoint.Interactable = LoadedProject.IsProjectOperationEnabled(Marker.OP.CreateViewpoint);
+        newViewpoint.Interactable = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.CreateViewpoint);
     }
 
     void CreateNewViewpoint()

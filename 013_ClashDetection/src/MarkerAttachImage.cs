@@ -33,7 +33,7 @@ public class MarkerAttachImage : MonoBehaviour, IMarkerAttachmentElement, IGotBa
 	[SerializeField]
 	private Area clickArea;
 
-	private Marker.BaseAttachmentComment _comment;
+	private vim.Marker.BaseAttachmentComment _comment;
 
 	public iGUIElement mContainer {
 		get {
@@ -41,7 +41,7 @@ public class MarkerAttachImage : MonoBehaviour, IMarkerAttachmentElement, IGotBa
 		}
 	}
 
-	public Marker.Comment commentData {
+	public vim.Marker.Comment commentData {
 		get {
 			return _comment;
 		}
@@ -55,7 +55,7 @@ public class MarkerAttachImage : MonoBehaviour, IMarkerAttachmentElement, IGotBa
 
 	public event Action OnClick;
 
-	public void Init(Marker marker, Marker.BaseAttachmentComment attach)
+	public void Init(vim.Marker marker, vim.Marker.BaseAttachmentComment attach)
 	{
 		_comment = attach;
 		// GotTexture runs when the request completes; until then the image keeps whatever texture

@@ -74,9 +74,9 @@ public class MarkerAttachmentsElement : MonoBehaviour, iChatElement, IGotBackgro
 
 	public event Action heightChanged;
 
-	public event Action<Marker.AttachmentComment> OnAttachClicked;
+	public event Action<vim.Marker.AttachmentComment> OnAttachClicked;
 
-	public event Action<Marker.DiffComment, Marker.CDELink> OnCdeAttachClicked;
+	public event Action<vim.Marker.DiffComment, vim.Marker.CDELink> OnCdeAttachClicked;
 
 	private void Awake()
 	{
@@ -90,7 +90,7 @@ public class MarkerAttachmentsElement : MonoBehaviour, iChatElement, IGotBackgro
 		};
 	}
 
-	public void RefreshCommonData(Marker.Comment comment)
+	public void RefreshCommonData(vim.Marker.Comment comment)
 	{
 		top.Refresh(comment);
 		RefreshStatus();
@@ -148,12 +148,12 @@ public class MarkerAttachmentsElement : MonoBehaviour, iChatElement, IGotBackgro
 		return result;
 	}
 
-	public List<Marker.Comment> GetComments()
+	public List<vim.Marker.Comment> GetComments()
 	{
 		return guiAttaches.ConvertAll((IMarkerAttachmentElement a) => a.commentData);
 	}
 
-	public void AddCdeFileElement(Marker.DiffComment diffCmnt, Marker.CDELink cdeLink)
+	public void AddCdeFileElement(vim.Marker.DiffComment diffCmnt, vim.Marker.CDELink cdeLink)
 	{
 		MarkerAttachFile markerAttachFile = UnityEngine.Object.Instantiate(filePrefab);
 		markerAttachFile.OnClick += delegate
@@ -167,7 +167,7 @@ public class MarkerAttachmentsElement : MonoBehaviour, iChatElement, IGotBackgro
 		AddElement(markerAttachFile);
 	}
 
-	public void AddFileElement(Marker.AttachmentComment attach)
+	public void AddFileElement(vim.Marker.AttachmentComment attach)
 	{
 		MarkerAttachFile markerAttachFile = UnityEngine.Object.Instantiate(filePrefab);
 		markerAttachFile.OnClick += delegate
@@ -181,7 +181,7 @@ public class MarkerAttachmentsElement : MonoBehaviour, iChatElement, IGotBackgro
 		AddElement(markerAttachFile);
 	}
 
-	public void AddImageElement(Marker marker, Marker.AttachmentComment attach)
+	public void AddImageElement(vim.Marker marker, vim.Marker.AttachmentComment attach)
 	{
 		// Init is called before the click handler is attached, unlike the file variants; either
 		// order works because clicks arrive later.

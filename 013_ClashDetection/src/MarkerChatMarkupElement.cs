@@ -52,7 +52,7 @@ public class MarkerChatMarkupElement : MonoBehaviour, iChatElement, IGotBackgrou
 
 	private const float padding = 9f;
 
-	public Marker.Comment comment
+	public vim.Marker.Comment comment
 	{
 		get;
 		private set;
@@ -80,7 +80,7 @@ public class MarkerChatMarkupElement : MonoBehaviour, iChatElement, IGotBackgrou
 		};
 	}
 
-	public void Refresh(Marker marker, Marker.MarkupsComment comment, bool isFirst, Action onMarkupImageClick)
+	public void Refresh(vim.Marker marker, vim.Marker.MarkupsComment comment, bool isFirst, Action onMarkupImageClick)
 	{
 		this.comment = comment;
 		// The first markup comment reads as created; later ones read as changed.
@@ -107,7 +107,7 @@ public class MarkerChatMarkupElement : MonoBehaviour, iChatElement, IGotBackgrou
 		RefreshCommonData(comment);
 	}
 
-	public void RefreshCommonData(Marker.Comment comment)
+	public void RefreshCommonData(vim.Marker.Comment comment)
 	{
 		top.Refresh(comment);
 		RefreshStatus();
@@ -150,9 +150,9 @@ public class MarkerChatMarkupElement : MonoBehaviour, iChatElement, IGotBackgrou
 		RefreshHeight();
 	}
 
-	public List<Marker.Comment> GetComments()
+	public List<vim.Marker.Comment> GetComments()
 	{
-		return new List<Marker.Comment>
+		return new List<vim.Marker.Comment>
 		{
 			comment
 		};

@@ -49,7 +49,7 @@ public class MarkerChatTextElement : MonoBehaviour, iChatElement, IGotBackground
 
 	private const float padding = 9f;
 
-	public Marker.Comment comment
+	public vim.Marker.Comment comment
 	{
 		get;
 		private set;
@@ -77,7 +77,7 @@ public class MarkerChatTextElement : MonoBehaviour, iChatElement, IGotBackground
 		};
 	}
 
-	public void Refresh(Marker.TextComment comment)
+	public void Refresh(vim.Marker.TextComment comment)
 	{
 		this.comment = comment;
 		// Plain text is black, 13 pt, indented 12, whereas diff notes use grey italic 12 pt
@@ -90,7 +90,7 @@ public class MarkerChatTextElement : MonoBehaviour, iChatElement, IGotBackground
 		RefreshCommonData(comment);
 	}
 
-	public void Refresh(Marker.DiffComment comment)
+	public void Refresh(vim.Marker.DiffComment comment)
 	{
 		this.comment = comment;
 		multilineText.Value = comment.GetText();
@@ -101,7 +101,7 @@ public class MarkerChatTextElement : MonoBehaviour, iChatElement, IGotBackground
 		RefreshCommonData(comment);
 	}
 
-	public void RefreshCommonData(Marker.Comment comment)
+	public void RefreshCommonData(vim.Marker.Comment comment)
 	{
 		top.Refresh(comment);
 		RefreshStatus();
@@ -144,9 +144,9 @@ public class MarkerChatTextElement : MonoBehaviour, iChatElement, IGotBackground
 		RefreshHeight();
 	}
 
-	public List<Marker.Comment> GetComments()
+	public List<vim.Marker.Comment> GetComments()
 	{
-		return new List<Marker.Comment>
+		return new List<vim.Marker.Comment>
 		{
 			comment
 		};

@@ -27,7 +27,7 @@ public class MarkerChatTopField : MonoBehaviour, IGotBackground
 	[SerializeField]
 	private Texture defaultTexture;
 
-	public void Refresh(Marker.Comment comment)
+	public void Refresh(vim.Marker.Comment comment)
 	{
 		// A null comment leaves the header unchanged.
 		if (comment == null)

@@ -36,13 +36,13 @@ public class Markers2 : MonoBehaviour
     [SerializeField]
     private ClashGameObject clashNewPrefab;
     [SerializeField]
-    private Marker markerPrefab;
+    private vim.Marker markerPrefab;
     [SerializeField]
     private stamps_optimization_3d.SceneStamps stampsContainer;
 
     private static Transform issuesContainerStatic;
     private static stamps_optimization_3d.SceneStamps stampsContainerStatic;
-    private static Marker markerPrefabStatic = null;
+    private static vim.Marker markerPrefabStatic = null;
     private static ClashGameObject clashPrefabStatic = null;
     private static ClashGameObject clashNewPrefabStatic = null;
     public static int _layerMarkers = 0;
@@ -646,7 +646,7 @@ public class Markers2 : MonoBehaviour
     public static ClashGameObject CreateOldClashGO() {
         return CreateIssue(clashPrefabStatic, issuesContainerStatic);
     }
-    public static Marker CreateMarkerGO() {
+    public static vim.Marker CreateMarkerGO() {
         return CreateIssue(markerPrefabStatic, issuesContainerStatic);
     }
     public static SceneIssueBase CreateNewClashGO() {

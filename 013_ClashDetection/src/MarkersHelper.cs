@@ -17,9 +17,9 @@ public static class MarkersHelper
 {
     public static readonly DateTime NONE_DEADLINE = DateTime.MinValue;
 
-    private static Dictionary<Marker.StatusEnum, Status> _statuses;
+    private static Dictionary<vim.Marker.StatusEnum, Status> _statuses;
     
-    private static Dictionary<Marker.PriorityEnum, IssuePriorityData> _priorities;
+    private static Dictionary<vim.Marker.PriorityEnum, IssuePriorityData> _priorities;
 
     private static Dictionary<ColorTypeEnum, string> _markupColorsLocalization;
     
@@ -32,7 +32,7 @@ public static class MarkersHelper
         return (fontSize, font);
     }
 
-    public static Vector3? GetCubeCenter(List<Marker.Plane> sectioncut)
+    public static Vector3? GetCubeCenter(List<vim.Marker.Plane> sectioncut)
     {
         // Only a six-plane box cut has a centre. A single plane cut or any other count gives null.
         if (sectioncut != null && sectioncut.Count == 6)
@@ -64,15 +64,15 @@ public static class MarkersHelper
         return null;
     }
 
-    public static bool CanChangeLocationTagOnIssue(Marker data)
+    public static bool CanChangeLocationTagOnIssue(vim.Marker data)
     {
         return !HasClashes(data);
     }
 
-    public static Vector3? TryGetIssue3dPos(Marker data)
+    public static Vector3? TryGetIssue3dPos(vim.Marker data)
     {
         Vector3? pos = null;
-        Marker marker = data;
+        vim.Marker marker = data;
 
         // The order sets the priority: an explicit camera target first, then the centre of the
         // newer rclash, then the older clash, and finally the camera position.
@@ -109,14 +109,14 @@ public static class MarkersHelper
         }
     }
 
-    public static void SetPinData(this Marker data,  bool visibility,float scale, int index)
+    public static void SetPinData(this vim.Marker data,  bool visibility,float scale, int index)
     {
         // The scale is written both to the pin and to StampScale, so the two stay in sync.
-        data.pin = new Marker.Pin(visibility, scale, index);
+        data.pin = new vim.Marker.Pin(visibility, scale, index);
         data.StampScale = scale;
     }
 
-    public static bool GetSheetPinVisibility(this Marker data)
+    public static bool GetSheetPinVisibility(this vim.Marker data)
     {
         // Without stored pin data, only 2D stamps show a pin by default.
         if (data.pin != null)
@@ -126,7 +126,7 @@ public static class MarkersHelper
         else return data.IsStamp2D();
     }
     
-    public static float GetSheetPinScale(this Marker data)
+    public static float GetSheetPinScale(this vim.Marker data)
     {
         if (data.pin != null)
         {
@@ -141,7 +141,7 @@ public static class MarkersHelper
         return Singleton<SettingsService>.Instance.CurrentSettings.RegularIssuePinSize;
     }
 
-    public static int GetSheetPinIndex(this Marker data)
+    public static int GetSheetPinIndex(this vim.Marker data)
     {
         if (data.pin != null)
         {
@@ -150,7 +150,7 @@ public static class MarkersHelper
         return 0;
     }
 
-    public static IssueMarkupPacks GetMarkupsPack(this Marker marker)
+    public static IssueMarkupPacks GetMarkupsPack(this vim.Marker marker)
     {
         var sheetPack = default(IMarkupsPack);
         var rasterPack = default(IMarkupsPack);
@@ -196,17 +196,17 @@ public static class MarkersHelper
         return new IssueMarkupPacks(rasterPack, sheetPack);
     }
 
-    public static MarkupHelper.StampPinData GetStampPinData(this Marker data)
+    public static MarkupHelper.StampPinData GetStampPinData(this vim.Marker data)
     {
         return new MarkupHelper.StampPinData(data.sheet.ViewMarker.ToV2(), data.GetSheetPinScale(), data.GetStampEnumColor(), data.GetABR(), data.GetSheetPinVisibility());
     }
 
-    public static MarkupHelper.RegularIssuePinData GetRegularPinData(this Marker data)
+    public static MarkupHelper.RegularIssuePinData GetRegularPinData(this vim.Marker data)
     {
         return new MarkupHelper.RegularIssuePinData(data.sheet.ViewMarker.ToV2(), data.GetSheetPinScale(), data.GetSheetPinVisibility());
     }
 
-    public static void GetIssueIdAndNumber(Marker data, out string idText, out string idNumText)
+    public static void GetIssueIdAndNumber(vim.Marker data, out string idText, out string idNumText)
     {
         // Id 0 marks an issue that has not been saved to the server yet. It is shown as local with
         // no number.
@@ -228,11 +228,11 @@ public static class MarkersHelper
     #region statuses
     public class Status
     {
-        public Marker.StatusEnum status;
+        public vim.Marker.StatusEnum status;
         public string text;
         public Color color;
 
-        public Status(Marker.StatusEnum status, string text, Color color)
+        public Status(vim.Marker.StatusEnum status, string text, Color color)
         {
             this.status = status;
             this.text = text;
@@ -240,7 +240,7 @@ public static class MarkersHelper
         }
     }
 
-    public static Dictionary<Marker.StatusEnum, Status> statuses
+    public static Dictionary<vim.Marker.StatusEnum, Status> statuses
     {
         get
         {
@@ -255,12 +255,12 @@ public static class MarkersHelper
 
     private static void InitStatuses()
     {
-        statuses = new Dictionary<Marker.StatusEnum, Status>();
+        statuses = new Dictionary<vim.Marker.StatusEnum, Status>();
         
-        var statusOpen = new Status(Marker.StatusEnum.Open, "StatusOpen", ColorsDef.statusColorOpen);
-        var statusInProgress = new Status(Marker.StatusEnum.InProcess, "In Progress", ColorsDef.statusColorInProgress);
-        var statusClosed = new Status(Marker.StatusEnum.Closed, "Closed", ColorsDef.statusColorClosed);
-        var statusSolved = new Status(Marker.StatusEnum.Solved, "Solved", ColorsDef.statusColorSolved);
+        var statusOpen = new Status(vim.Marker.StatusEnum.Open, "StatusOpen", ColorsDef.statusColorOpen);
+        var statusInProgress = new Status(vim.Marker.StatusEnum.InProcess, "In Progress", ColorsDef.statusColorInProgress);
+        var statusClosed = new Status(vim.Marker.StatusEnum.Closed, "Closed", ColorsDef.statusColorClosed);
+        var statusSolved = new Status(vim.Marker.StatusEnum.Solved, "Solved", ColorsDef.statusColorSolved);
         AddStatus(statusOpen);
         AddStatus(statusInProgress);
         AddStatus(statusClosed);
@@ -272,7 +272,7 @@ public static class MarkersHelper
         statuses[s.status] = s;
     }
 
-    public static Dictionary<Marker.PriorityEnum, IssuePriorityData> priorities
+    public static Dictionary<vim.Marker.PriorityEnum, IssuePriorityData> priorities
     {
         get
         {
@@ -284,7 +284,7 @@ public static class MarkersHelper
                     it => it.priority, 
                     it => it);
 
-                foreach (Marker.PriorityEnum myStatus in Enum.GetValues(typeof(Marker.PriorityEnum)))
+                foreach (vim.Marker.PriorityEnum myStatus in Enum.GetValues(typeof(vim.Marker.PriorityEnum)))
                 {
                     if (!_priorities.ContainsKey(myStatus)) 
                         Debug.LogError("Priority data not defined: " + myStatus);
@@ -320,10 +320,10 @@ public static class MarkersHelper
     #endregion
 
     #region comments
-    public static List<Marker.Comment> GetComments(ChatMessageController.Data data, out int images,
+    public static List<vim.Marker.Comment> GetComments(ChatMessageController.Data data, out int images,
         out int documents, out int photos)
     {
-        var comments = new List<Marker.Comment>();
+        var comments = new List<vim.Marker.Comment>();
         images = 0;
         documents = 0;
         photos = 0;
@@ -344,7 +344,7 @@ public static class MarkersHelper
         // current user's email.
         if (!string.IsNullOrEmpty(data.text))
         {
-            var txt = new Marker.TextComment(Singleton<AccountController>.Instance.UserEmail, data.text);
+            var txt = new vim.Marker.TextComment(Singleton<AccountController>.Instance.UserEmail, data.text);
             comments.Add(txt);
         }
 
@@ -361,12 +361,12 @@ public static class MarkersHelper
         return BackgroundType.UNKNOWN;
     }
 
-    public static bool IsMarkerCreatedOn3d(Marker data)
+    public static bool IsMarkerCreatedOn3d(vim.Marker data)
     {
         return !IsMarkerCreatedOnSheet(data) && data.Camera != null;
     }
 
-    public static IssueTypeIdentification GetIdentificationType(Marker data)
+    public static IssueTypeIdentification GetIdentificationType(vim.Marker data)
     {
         var type = IssueTypeIdentification.NONE;
 
@@ -385,13 +385,13 @@ public static class MarkersHelper
     }
 
 
-    public static bool IsMarkerCreatedOnSheet(Marker data)
+    public static bool IsMarkerCreatedOnSheet(vim.Marker data)
     {
         // A sheet flagged Is3d does not count as a sheet issue.
         return data.sheet != null && !data.sheet.Is3d;
     }
     
-    public static bool IsMarkerCreatedOnSheet(Marker data, string sheetUUID)
+    public static bool IsMarkerCreatedOnSheet(vim.Marker data, string sheetUUID)
     {
         return IsMarkerCreatedOnSheet(data) && data.sheet.UUID == sheetUUID;
     }
@@ -401,12 +401,12 @@ public static class MarkersHelper
         return IsOverTexture(issue.data);
     }
     
-    public static bool IsOverTexture(this Marker mrk)
+    public static bool IsOverTexture(this vim.Marker mrk)
     {
         return GetSnapshot(mrk) != null;
     }
 
-    public static Marker.Snapshot GetSnapshot(this Marker mrk)
+    public static vim.Marker.Snapshot GetSnapshot(this vim.Marker mrk)
     {
         if (!string.IsNullOrEmpty(mrk?.snapshot?.Filename))
             return mrk.snapshot;
@@ -414,16 +414,16 @@ public static class MarkersHelper
             return null;
     }
 
-    public static bool IsDeadline(Marker data)
+    public static bool IsDeadline(vim.Marker data)
     {
         return IsDeadline(data.Status, data.Deadline);
     }
 
-    public static bool IsDeadline(Marker.StatusEnum status, DateTime Deadline)
+    public static bool IsDeadline(vim.Marker.StatusEnum status, DateTime Deadline)
     {
         // The deadline counts as reached from the start of its local calendar day. Closed issues
         // and issues with no deadline never count.
-        return status != Marker.StatusEnum.Closed && !IsDeadlineNone(Deadline) && DateTime.Today >= Deadline.ToLocalTime().Date;
+        return status != vim.Marker.StatusEnum.Closed && !IsDeadlineNone(Deadline) && DateTime.Today >= Deadline.ToLocalTime().Date;
     }
 
     public static string GetDeadlineString(DateTime deadline)
@@ -465,13 +465,13 @@ public static class MarkersHelper
         return list;
     }
     
-    public static bool UserIsAssignee(Marker marker)
+    public static bool UserIsAssignee(vim.Marker marker)
     {
         return marker.Assigned == Singleton<AccountController>.Instance.UserEmail;
     }
     
 
-    public static bool UserIsWatcher(Marker marker)
+    public static bool UserIsWatcher(vim.Marker marker)
     {
         return UserIsWatcher(marker.Watchers);
     }
@@ -484,18 +484,18 @@ public static class MarkersHelper
         return watchersList.Exists(w => w == userMail);
     }
     
-    public static void AddUserToTheWatchers(Marker marker, bool applyImmediately = true)
+    public static void AddUserToTheWatchers(vim.Marker marker, bool applyImmediately = true)
     {
         SetIAmWatcher(marker, true, applyImmediately);
     }
     
-    public static void ToggleIAmWatcher(Marker marker, bool applyImmediately = true)
+    public static void ToggleIAmWatcher(vim.Marker marker, bool applyImmediately = true)
     {
         var isWatcher = UserIsWatcher(marker);
         SetIAmWatcher(marker, !isWatcher, applyImmediately);
     }
     
-    public static void SetIAmWatcher(Marker marker, bool shouldBeWatcher, bool applyImmediately = true)
+    public static void SetIAmWatcher(vim.Marker marker, bool shouldBeWatcher, bool applyImmediately = true)
     {
         var isWatcher = UserIsWatcher(marker);
         if (shouldBeWatcher != isWatcher)
@@ -532,29 +532,29 @@ public static class MarkersHelper
     
     #region ENABLED_CHECK
 
-    public static bool IsEnabled(Marker.OP op, Marker marker = null)
+    public static bool IsEnabled(vim.Marker.OP op, vim.Marker marker = null)
     {
-        return Marker.api.IsEnable(marker, op);
+        return vim.Marker.api.IsEnable(marker, op);
     }
 
-    public static bool CanChangeSomePriority(Marker marker)
+    public static bool CanChangeSomePriority(vim.Marker marker)
     {
         // The flags are OR-ed together. How several flags are judged is up to Marker.api.IsEnable.
-        return Marker.api.IsEnable(marker, Marker.OP.ChangeOwner | Marker.OP.ChangePriority);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangePriority);
     }
     
-    public static bool CanChangeSomeStatus(Marker marker)
+    public static bool CanChangeSomeStatus(vim.Marker marker)
     {
-        return Marker.api.IsEnable(marker, Marker.OP.ChangeOwner | Marker.OP.ChangeStatus);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangeStatus);
     }
 
-    public static bool CanCloseIssue(Marker marker)
+    public static bool CanCloseIssue(vim.Marker marker)
     {
-        return Marker.api.IsEnable(marker, Marker.OP.ChangeOwner | Marker.OP.ChangeClose);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangeClose);
     }
     #endregion
     
-    public static void ChangeStatus(Marker marker, Marker.StatusEnum status, bool applyImmediately = true)
+    public static void ChangeStatus(vim.Marker marker, vim.Marker.StatusEnum status, bool applyImmediately = true)
     {
         if (marker.Status == status)
             return;
@@ -565,17 +565,17 @@ public static class MarkersHelper
 
         marker.Status = status;
         if (applyImmediately)
-            Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
         // DisableScreenshot.Call runs even when applyImmediately is false.
         DisableScreenshot.Call();
     }
 
-    private static void SendStatusStatistic(Marker.StatusEnum eStatus)
+    private static void SendStatusStatistic(vim.Marker.StatusEnum eStatus)
     {
         Statistics.AddStat(StatActionType.ISSUE_STATUS);
     }
     
-    public static void ChangePriority(Marker marker, Marker.PriorityEnum priority, bool applyImmediately = true)
+    public static void ChangePriority(vim.Marker marker, vim.Marker.PriorityEnum priority, bool applyImmediately = true)
     {
         if (marker.Priority == priority)
             return;
@@ -584,60 +584,60 @@ public static class MarkersHelper
 
         marker.Priority = priority;
         if (applyImmediately)
-            Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
     }
 
-    private static void SendPriorityStatistic(Marker.PriorityEnum ePriority)
+    private static void SendPriorityStatistic(vim.Marker.PriorityEnum ePriority)
     {
         Statistics.AddStat(StatActionType.ISSUE_PRIORITY);
     }
 
-    public static bool HasChange(List<Markers2.IssueChange> changes, MarkerComponent issue, Marker.Field field)
+    public static bool HasChange(List<Markers2.IssueChange> changes, MarkerComponent issue, vim.Marker.Field field)
     {
         return changes.Exists(change => (change.fields & field) != 0 && change.issue.GuidString == issue.GuidString);
     }
 
-    public static bool HasChange(List<Markers2.IssueChange> changes, List<MarkerComponent> issues, Marker.Field field)
+    public static bool HasChange(List<Markers2.IssueChange> changes, List<MarkerComponent> issues, vim.Marker.Field field)
     {
         return changes.Exists(change => (change.fields & field) != 0 && 
             issues.Exists(issue => change.issue.GuidString == issue.GuidString));
     }
 
-    public static void ChangeTitle(Marker marker, string title, bool applyImmediately = true)
+    public static void ChangeTitle(vim.Marker marker, string title, bool applyImmediately = true)
     {
         // Null is stored as an empty string. The title is sent and counted even when it is
         // unchanged.
         if(title==null)title = string.Empty;
         marker.Title = title;
         if (applyImmediately)
-            Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
         Statistics.AddStat(StatActionType.ISSUE_TITLE);
         
     }
 
-    public static void ChangeAssignee(Marker marker, string email, bool applyImmediately = true)
+    public static void ChangeAssignee(vim.Marker marker, string email, bool applyImmediately = true)
     {
         if (marker.Assigned != email)
         {
             marker.Assigned = email;
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
             Statistics.AddStat(StatActionType.ISSUE_ASSIGNEE);
         }
     }
 
-    public static void ChangeReporter(Marker marker, string email, bool applyImmediately = true)
+    public static void ChangeReporter(vim.Marker marker, string email, bool applyImmediately = true)
     {
         if (marker.Reporter != email)
         {
             marker.Reporter = email;
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
             Statistics.AddStat(StatActionType.ISSUE_REPORTER);
         }
     }
 
-    public static void ChangeStampColor(Marker marker, ColorTypeEnum ecolor, bool applyImmediately = true)
+    public static void ChangeStampColor(vim.Marker marker, ColorTypeEnum ecolor, bool applyImmediately = true)
     {
         var color = (int)ecolor;
         
@@ -645,12 +645,12 @@ public static class MarkersHelper
         {
             marker.StampColor = color;
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
             Statistics.AddStat(StatActionType.STAMP_COLOR);
         }
     }
 
-    public static void ChangeStampABR(Marker marker, string abr, bool applyImmediately = true)
+    public static void ChangeStampABR(vim.Marker marker, string abr, bool applyImmediately = true)
     {
         // Empty or null abbreviations are ignored, so a stamp abbreviation can never be cleared
         // through this method.
@@ -658,12 +658,12 @@ public static class MarkersHelper
         {
             marker.StampAbbr = abr;
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
             Statistics.AddStat(StatActionType.STAMP_ABRV);
         }
     }
 
-    public static void ChangeDeadline(Marker marker, DateTime date, bool applyImmediately = true)
+    public static void ChangeDeadline(vim.Marker marker, DateTime date, bool applyImmediately = true)
     {
         var mdate = date;
         // Local times are turned into UTC before they are compared and stored. Utc and Unspecified
@@ -676,12 +676,12 @@ public static class MarkersHelper
         {
             marker.Deadline = mdate;
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
             Statistics.AddStat(StatActionType.ISSUE_DEADLINE);
         }
     }
 
-    public static void ChangeWatchers(Marker marker, List<string> addList, List<string> removeList,
+    public static void ChangeWatchers(vim.Marker marker, List<string> addList, List<string> removeList,
         bool applyImmediately = true)
     {
         if (DiffWithList(marker.notNullWatchers(), out var newWatchers, addList, removeList))
@@ -690,11 +690,11 @@ public static class MarkersHelper
             Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
 
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
         }
     }
     
-    public static void ChangeWatchers(Marker marker, List<string> emails, bool applyImmediately = true)
+    public static void ChangeWatchers(vim.Marker marker, List<string> emails, bool applyImmediately = true)
     {
         var oldWatchers = new List<string>(marker.notNullWatchers());
         var newWatchers = new List<string>(emails);
@@ -704,21 +704,21 @@ public static class MarkersHelper
         marker.Watchers = newWatchers;
         Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
         if (applyImmediately)
-            Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
     }
     
-    public static void AddWatchers(Marker marker, List<string> emails, bool applyImmediately = true)
+    public static void AddWatchers(vim.Marker marker, List<string> emails, bool applyImmediately = true)
     {
         if (DiffWithList(marker.notNullWatchers(), out var newWatchers, emails))
         {
             marker.Watchers = newWatchers;
             Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
         }
     }
 
-    public static void ChangeTags(Marker marker, List<string> list, bool applyImmediately = true)
+    public static void ChangeTags(vim.Marker marker, List<string> list, bool applyImmediately = true)
     {
         var oldTags = new List<string>(marker.notNullTags());
         var newTags = new List<string>(list);
@@ -727,22 +727,22 @@ public static class MarkersHelper
 
         marker.Tags = new List<string>(list);
         if (applyImmediately)
-            Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
         Statistics.AddStat(StatActionType.ISSUE_TAGS);
     }
 
-    public static void AddTags(Marker marker, List<string> list, bool applyImmediately = true)
+    public static void AddTags(vim.Marker marker, List<string> list, bool applyImmediately = true)
     {
         if (DiffWithList(marker.notNullTags(), out var newTags, list))
         {
             marker.Tags = newTags;
             Statistics.AddStat(StatActionType.ISSUE_TAGS);
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
         }
     }
 
-    public static void ChangeTags(Marker marker, List<string> addList, List<string> removeList,
+    public static void ChangeTags(vim.Marker marker, List<string> addList, List<string> removeList,
         bool applyImmediately = true)
     {
         if (DiffWithList(marker.notNullTags(), out var newTags, addList, removeList))
@@ -750,7 +750,7 @@ public static class MarkersHelper
             marker.Tags = newTags;
             Statistics.AddStat(StatActionType.ISSUE_TAGS);
             if (applyImmediately)
-                Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
         }
     }
 
@@ -790,22 +790,22 @@ public static class MarkersHelper
     }
 
 
-    public static void SetAccess(Marker marker, bool isPublic, bool applyImmediately = true)
+    public static void SetAccess(vim.Marker marker, bool isPublic, bool applyImmediately = true)
     {
         // Making an issue private first adds the current user as a watcher, so the user still has
         // the issue after the change. With applyImmediately this can send two updates.
         if (isPublic == false)
             AddUserToTheWatchers(marker, applyImmediately);
         // The visibility is sent and counted even when it did not change.
-        marker.Visibility = isPublic ? Marker.VisibilityEnum.Public : Marker.VisibilityEnum.Private;
+        marker.Visibility = isPublic ? vim.Marker.VisibilityEnum.Public : vim.Marker.VisibilityEnum.Private;
         if (applyImmediately)
-            Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
         Statistics.AddStat(StatActionType.ISSUE_ACCESS);
     }
 
-    public static List<Marker.Plane> GetCurrentCut_VimPlanes()
+    public static List<vim.Marker.Plane> GetCurrentCut_VimPlanes()
     {
-        var planes = new List<Marker.Plane>();
+        var planes = new List<vim.Marker.Plane>();
         if (SceneBuilder.IsBoxCutPresentProp.Value)
         {
             // The planes are stored negated, and GetCubeCenter negates them again when it reads a
@@ -820,17 +820,17 @@ public static class MarkersHelper
         return planes;
     }
     
-    public static Marker.Plane toMarkerPlane(this UnityEngine.Plane plane)
+    public static vim.Marker.Plane toMarkerPlane(this UnityEngine.Plane plane)
     {
-        return new Marker.Plane(plane.normal.toMrkrV3(), plane.distance);
+        return new vim.Marker.Plane(plane.normal.toMrkrV3(), plane.distance);
     }
     
-    public static Marker.Plane toMinusMarkerPlane(this UnityEngine.Plane plane)
+    public static vim.Marker.Plane toMinusMarkerPlane(this UnityEngine.Plane plane)
     {
-        return new Marker.Plane((-plane.normal).toMrkrV3(), -plane.distance);
+        return new vim.Marker.Plane((-plane.normal).toMrkrV3(), -plane.distance);
     }
     
-    public static UnityEngine.Plane toUnityPlane(this Marker.Plane plane)
+    public static UnityEngine.Plane toUnityPlane(this vim.Marker.Plane plane)
     {
         return new UnityEngine.Plane() { normal = plane.normal.ToV3(), distance = plane.dist};
     }
@@ -840,56 +840,56 @@ public static class MarkersHelper
         return new UnityEngine.Plane() { normal = plane.normal.ToV3(), distance = (float)plane.dist};
     }
     
-    public static UnityEngine.Plane toMinusUnityPlane(this Marker.Plane plane)
+    public static UnityEngine.Plane toMinusUnityPlane(this vim.Marker.Plane plane)
     {
         return new UnityEngine.Plane() { normal = -plane.normal.ToV3(), distance = -plane.dist};
     }
     
     #region notNullSetters
 
-    public static bool IsLastMarkupBackground(this Marker marker, string backgroundName)
+    public static bool IsLastMarkupBackground(this vim.Marker marker, string backgroundName)
     {
         var lastSnapshot = marker.GetSnapshot();
         return lastSnapshot != null && backgroundName == lastSnapshot.Filename;
     }
 
-    public static bool IsPublic(this Marker m)
+    public static bool IsPublic(this vim.Marker m)
     {
-        return m.Visibility == Marker.VisibilityEnum.Public;
+        return m.Visibility == vim.Marker.VisibilityEnum.Public;
     }
 
-    public static string notNullTitle(this Marker m)
+    public static string notNullTitle(this vim.Marker m)
     {
         return m.Title ?? string.Empty;
     }
 
-    public static List<string> notNullTags(this Marker m)
+    public static List<string> notNullTags(this vim.Marker m)
     {
         return m.Tags ?? new List<string>();
     }
 
-    public static List<string> notNullWatchers(this Marker m)
+    public static List<string> notNullWatchers(this vim.Marker m)
     {
         return m.Watchers ?? new List<string>();
     }
 
-    public static List<Marker.Comment> notNullComments(this Marker m)
+    public static List<vim.Marker.Comment> notNullComments(this vim.Marker m)
     {
-        return m.Comments ?? new List<Marker.Comment>();
+        return m.Comments ?? new List<vim.Marker.Comment>();
     }
 
-    public static List<Marker.Selection> notNullSelections(this Marker m)
+    public static List<vim.Marker.Selection> notNullSelections(this vim.Marker m)
     {
-        return m.Selections ?? new List<Marker.Selection>();
+        return m.Selections ?? new List<vim.Marker.Selection>();
     }
 
     #endregion notNullSetters
 
     #region comments
 
-    public static List<Marker.AttachmentComment> GetAttachments(List<Marker.Comment> comments)
+    public static List<vim.Marker.AttachmentComment> GetAttachments(List<vim.Marker.Comment> comments)
     {
-        return comments.FindAll(cmt => cmt is Marker.AttachmentComment).ConvertAll(cmt2 => cmt2 as Marker.AttachmentComment);
+        return comments.FindAll(cmt => cmt is vim.Marker.AttachmentComment).ConvertAll(cmt2 => cmt2 as vim.Marker.AttachmentComment);
     }
 
     #endregion comments
@@ -897,7 +897,7 @@ public static class MarkersHelper
 
     #region notifications
 
-    public static int NotificationsWeight(this Marker m)
+    public static int NotificationsWeight(this vim.Marker m)
     {
         var result = 0;
         // Each of "unread" and "unread comments" adds 1, for a total from 0 to 2. It is only
@@ -914,22 +914,22 @@ public static class MarkersHelper
     }
 
 
-    public static bool ShowNotification(this Marker m)
+    public static bool ShowNotification(this vim.Marker m)
     {
-        return m.Status != Marker.StatusEnum.Closed && (UserIsWatcher(m) || UserIsAssignee(m));
+        return m.Status != vim.Marker.StatusEnum.Closed && (UserIsWatcher(m) || UserIsAssignee(m));
     }
 
-    public static bool HasAnyNotification(this Marker m)
+    public static bool HasAnyNotification(this vim.Marker m)
     {
         return (m.Unread || m.UnreadComments > 0) && m.ShowNotification();
     }
 
-    public static bool HasCommentNotifications(this Marker m)
+    public static bool HasCommentNotifications(this vim.Marker m)
     {
         return m.UnreadComments > 0 && m.ShowNotification();
     }
 
-    public static bool IsNew(this Marker m)
+    public static bool IsNew(this vim.Marker m)
     {
         return m.Unread && m.ShowNotification();
     }
@@ -939,7 +939,7 @@ public static class MarkersHelper
 
     #region comment online_offline
 
-    public static bool IsDelivering(this Marker.Comment m)
+    public static bool IsDelivering(this vim.Marker.Comment m)
     {
         // Local (non-cloud) projects never report a pending or offline state.
         if(IsOpenedLocalProject())
@@ -950,14 +950,14 @@ public static class MarkersHelper
         return d;
     }
 
-    public static bool IsOffline(this Marker.Comment m)
+    public static bool IsOffline(this vim.Marker.Comment m)
     {
         if(IsOpenedLocalProject())
             return false;
         return !amazon.lib.Web.LastConnected && !m.isPosted;
     }
 
-    public static bool IsOffline(this Marker m)
+    public static bool IsOffline(this vim.Marker m)
     {
         if(IsOpenedLocalProject())
             return false;
@@ -987,26 +987,26 @@ public static class MarkersHelper
     
     #region Attachment type checkers
 
-    public static bool IsTypeOf(this Marker.AttachmentComment attach, Marker.BaseAttachmentComment.MimeEnum type)
+    public static bool IsTypeOf(this vim.Marker.AttachmentComment attach, vim.Marker.BaseAttachmentComment.MimeEnum type)
     {
         if (attach.MimeType == null)
             return false;
 
         // The mime type is compared without case, against the Mime table entry at the enum's
         // integer value.
-        return attach.MimeType.Equals(Marker.BaseAttachmentComment.Mime[(int)type],
+        return attach.MimeType.Equals(vim.Marker.BaseAttachmentComment.Mime[(int)type],
             StringComparison.InvariantCultureIgnoreCase);
     }
 
     #endregion
     #region clashes
     
-    public static ClashPair CreateClashIDs(this Marker data, int indx)
+    public static ClashPair CreateClashIDs(this vim.Marker data, int indx)
     {
         return new ClashPair(indx, new ClashId5(data, indx, true), new ClashId5(data, indx, false));
     }
 
-    public static ClashPair? CreateClashIDsWithCheck(this Marker data, int indx)
+    public static ClashPair? CreateClashIDsWithCheck(this vim.Marker data, int indx)
     {
         // Only an upper bound is checked, so a negative index passes this test.
         if (indx < data.GetClashesCount())
@@ -1016,14 +1016,14 @@ public static class MarkersHelper
         return null;
     }
 
-    public static string GetClashCaption(Marker.ClashItem item, ClashPair id)
+    public static string GetClashCaption(vim.Marker.ClashItem item, ClashPair id)
     {
         if (string.IsNullOrEmpty(item.Name))
             return "clash " + (id.index + 1);
         return item.Name;
     }
 
-    public static string GetClashCaption(Marker.RClashItem item, ClashPair id)
+    public static string GetClashCaption(vim.Marker.RClashItem item, ClashPair id)
     {
         if (string.IsNullOrEmpty(item.Name))
             return "clash " + (id.index + 1);
@@ -1032,12 +1032,12 @@ public static class MarkersHelper
     
     
     
-    public static bool IsClashGroup(this Marker marker)
+    public static bool IsClashGroup(this vim.Marker marker)
     {
         return GetClashesCount(marker) > 1;
     }
 
-    public static bool HasClashesList(this Marker marker)
+    public static bool HasClashesList(this vim.Marker marker)
     {
         if((marker.clash!=null && marker.clash.Items!=null && marker.clash.Items.Count>0)
            ||(marker.rclash!=null && marker.rclash.Items!=null && marker.rclash.Items.Count>0))
@@ -1045,14 +1045,14 @@ public static class MarkersHelper
         return false;
     }
    
-    public static bool HasClashes(this Marker marker)
+    public static bool HasClashes(this vim.Marker marker)
     {
         // True when either clash object exists, even if it has no items. HasClashesList needs at
         // least one item.
         return (marker.clash != null) || (marker.rclash != null);
     }
 
-    public static int GetClashesCount(this Marker marker)
+    public static int GetClashesCount(this vim.Marker marker)
     {
         if (HasClashesList(marker))
         {
@@ -1065,7 +1065,7 @@ public static class MarkersHelper
         return 0;
     }
 
-    public static int GetSelectionsCount(this Marker data)
+    public static int GetSelectionsCount(this vim.Marker data)
     {
         // Clash issues report no selections, even if Selections holds entries.
         if (GetClashesCount(data) != 0)
@@ -1079,7 +1079,7 @@ public static class MarkersHelper
         return 0;
     }
     
-    public static Vector3? GetClashItemCenter(this Marker marker, ClashPair clashId)
+    public static Vector3? GetClashItemCenter(this vim.Marker marker, ClashPair clashId)
     {
         // The rclash is tried before the older clash, the same order used by GetClashesCount.
         if (marker.rclash != null && marker.rclash.Items != null &&
@@ -1097,7 +1097,7 @@ public static class MarkersHelper
             return null;
     }
 
-    public static Marker.ClashItem GetOldClashItem(this Marker marker, ClashPair clashId)
+    public static vim.Marker.ClashItem GetOldClashItem(this vim.Marker marker, ClashPair clashId)
     {
         if (marker.clash != null && marker.clash.Items != null &&
             marker.clash.Items.Count > 0 && clashId.index < marker.clash.Items.Count)
@@ -1108,7 +1108,7 @@ public static class MarkersHelper
         return null;
     }
     
-    public static Marker.RClashItem GetNewClashItem(this Marker marker, ClashPair clashId)
+    public static vim.Marker.RClashItem GetNewClashItem(this vim.Marker marker, ClashPair clashId)
     {
         if (marker.rclash != null && marker.rclash.Items != null &&
             marker.rclash.Items.Count > 0 && clashId.index < marker.rclash.Items.Count)
@@ -1121,7 +1121,7 @@ public static class MarkersHelper
 
     #endregion clashes
    
-    public static Vector3? RayCastColliders(Marker.CameraTransform camera, List<SceneBuilder.Obj> colliders)
+    public static Vector3? RayCastColliders(vim.Marker.CameraTransform camera, List<SceneBuilder.Obj> colliders)
     {
         if (camera != null && colliders != null)
         {
@@ -1189,7 +1189,7 @@ public static class MarkersHelper
     
     
     
-    public static DateTime DeadlineLocal(this Marker marker)
+    public static DateTime DeadlineLocal(this vim.Marker marker)
     {
         return DeadlineLocal(marker.Deadline);
     }
@@ -1206,18 +1206,18 @@ public static class MarkersHelper
         return deadline == NONE_DEADLINE || deadline.ToUniversalTime() == NONE_DEADLINE;
     }
 
-    public static string GetURLString(this Marker marker)
+    public static string GetURLString(this vim.Marker marker)
     {
         // Unsaved issues (Id 0) have no link.
         if (marker.Id == 0)
             return null;
         
         var apiVer = amazon.lib.Web.API_Ver.ToString();
-        var bucketName = Marker.api.CurrentProjectReference().BucketName;
+        var bucketName = vim.Marker.api.CurrentProjectReference().BucketName;
         return $"https://api.evvirel.com/{apiVer}/region/redirect?url=beldelin://viewer/{bucketName}/issue_tracker/{marker.Id}";
     }
 
-    public static string GetIdString(this Marker marker)
+    public static string GetIdString(this vim.Marker marker)
     {
         if (marker.Id == 0)
             return null;

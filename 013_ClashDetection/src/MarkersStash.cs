@@ -8,7 +8,7 @@ using vim;
 /// </summary>
 public class MarkersStash : MonoBehaviour
 {
-    public void Save(Marker m, string text)
+    public void Save(vim.Marker m, string text)
     {
         Data d = new Data(text);
 
@@ -17,7 +17,7 @@ public class MarkersStash : MonoBehaviour
         markerId2Data[m.GUID.ToString()] = d;
     }
 
-    public Data Load(Marker m)
+    public Data Load(vim.Marker m)
     {
         Data result = null;
 
@@ -29,7 +29,7 @@ public class MarkersStash : MonoBehaviour
         return result;
     }
 
-    public void ClearSavedData(Marker m)
+    public void ClearSavedData(vim.Marker m)
     {
         Data d;
         if (markerId2Data.TryGetValue(m.GUID.ToString(), out d))

@@ -374,7 +374,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUnd
 		context.SetTemplate(null);
 		IsCreationProp.Value = IsCreation;
 		DataWithChange<Vector3>? issuePos = null;
-		Marker markerData = null;
+		vim.Marker markerData = null;
 		if (openData.issueWrapper != null)
 		{
 			markerData = openData.issueWrapper.GetData();

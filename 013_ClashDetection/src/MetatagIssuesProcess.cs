@@ -68,13 +68,13 @@ public class MetatagIssuesProcess : @async.EnumerableProcess
 			{
 				Details = string.Format(UserText.CalculatingXofY, j + 1, issues.Count);
 				MarkerComponent marker = issues[j];
-				Marker markerData = marker.data;
+				vim.Marker markerData = marker.data;
 				if (MarkersHelper.CanChangeLocationTagOnIssue(marker.data))
 				{
 					Vector3? issue3dPos = MarkersHelper.TryGetIssue3dPos(markerData);
 					if (SceneBuilder.Instance != null && issue3dPos.HasValue)
 					{
-						Task<(ResultInfo, Marker.Prop)> issueLocationTask = Markers2.GetIssueLocationIfEnabled(cancelTokenSrc.Token, issue3dPos.Value);
+						Task<(ResultInfo, vim.Marker.Prop)> issueLocationTask = Markers2.GetIssueLocationIfEnabled(cancelTokenSrc.Token, issue3dPos.Value);
 						// Yields each frame without blocking until the task finishes, so the
 						// caller keeps getting progress updates.
 						while (!issueLocationTask.IsCompleted)
@@ -89,7 +89,7 @@ public class MetatagIssuesProcess : @async.EnumerableProcess
 							break;
 						}
 						markerData.Set(markerData.bind3d, markerData.Camera, markerData.Sectioncuts, markerData.sheet, forceCreate: true, propData);
-						Marker.api.Change(markerData, SMarkerOperation.Src.MANUAL);
+						vim.Marker.api.Change(markerData, SMarkerOperation.Src.MANUAL);
 					}
 				}
 				// With 4 issues, progress after the second issue is 2/4 = 0.5.

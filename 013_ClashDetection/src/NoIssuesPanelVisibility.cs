@@ -28,7 +28,7 @@ public class NoIssuesPanelVisibility : MonoBehaviour
 
         SceneLoader.Instance.SceneLoaded += Refresh;
 
-        Marker.api.OnSyncList += (_, __) => Refresh();
+        vim.Marker.api.OnSyncList += (_, __) => Refresh();
 
         Localize();
         // Rebuilds the caption text whenever the language changes.
@@ -50,7 +50,7 @@ public class NoIssuesPanelVisibility : MonoBehaviour
         {
             // While the marker list is syncing, the progress indicator replaces the caption so "no
             // issues" is not shown too early.
-            bool isSyncingList = Marker.api.IsSyncingList();
+            bool isSyncingList = vim.Marker.api.IsSyncingList();
             this.caption.setEnabled(!isSyncingList);
             this.indicator.setEnabled(isSyncingList);
         }

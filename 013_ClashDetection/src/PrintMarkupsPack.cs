@@ -10,12 +10,12 @@ using Vector2 = UnityEngine.Vector2;
 /// </summary>
 public class PrintMarkupsPack : IVectorPack
 {
-	private readonly Marker data;
+	private readonly vim.Marker data;
 	private readonly Vector2 pos;
 	private readonly int pinSizeInPts;
 	private List<VectorDocumentProcessor.MarkupData> validatedMarkups;
 
-	public PrintMarkupsPack(Marker data, Vector2 pos, int pinSizeInPts)
+	public PrintMarkupsPack(vim.Marker data, Vector2 pos, int pinSizeInPts)
 	{
 		this.data = data;
 		this.pos = pos;

@@ -12,7 +12,7 @@ public class PriorityDropdownItem : DropdownItemBase
     /// <summary>
     /// The priority badge is refreshed before the shared row state.
     /// </summary>
-    public void Refresh(Marker.PriorityEnum priority, string caption, bool isSelected, bool isToggled, bool isPassive = false)
+    public void Refresh(vim.Marker.PriorityEnum priority, string caption, bool isSelected, bool isToggled, bool isPassive = false)
     {
         priorityView.Refresh(priority);
         Refresh(caption, isSelected, isToggled, isPassive);

@@ -784,11 +784,11 @@ public static class ProcoreHelper
     }
     public static bool HasRightsToAttachIssueToProcore(this vim.Marker marker)
     {
-        return MarkersHelper.IsEnabled(Marker.OP.PROCORE_ATTACH, marker);
+        return MarkersHelper.IsEnabled(vim.Marker.OP.PROCORE_ATTACH, marker);
     }
     public static bool HasRightsToDetachIssueFromProcore(this vim.Marker marker)
     {
-        return MarkersHelper.IsEnabled(Marker.OP.PROCORE_DETACH, marker);
+        return MarkersHelper.IsEnabled(vim.Marker.OP.PROCORE_DETACH, marker);
     }
     public static string ProcoreOrganizationTitle
     {
@@ -813,10 +813,10 @@ public static class ProcoreHelper
             return LoadedProject.Instance.Params.ExternalLinks.procore.externalProjectName;
         }
     }
-    public static bool IsMarkerEditOperationAllowedForProcore(this Marker.OP operation)
+    public static bool IsMarkerEditOperationAllowedForProcore(this vim.Marker.OP operation)
     {
         // Status edits are the only operation refused for these markers.
-        if (operation == Marker.OP.EDIT_STATUS)
+        if (operation == vim.Marker.OP.EDIT_STATUS)
         {
             return false;
         }

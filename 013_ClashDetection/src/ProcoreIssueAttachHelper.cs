@@ -27,7 +27,7 @@ public class ProcoreIssueAttachHelper {
         // Dictionary.Add throws if the same issue is detached again before its first request
         // resolves.
         markersWaitingForChanges.Add(issue.data.GUID, issue);
-        Marker.api.ProcoreDetach(issue.data);
+        vim.Marker.api.ProcoreDetach(issue.data);
 
         OnIssueAttachStateRequestedToChange?.Invoke(issue);
     }
@@ -35,7 +35,7 @@ public class ProcoreIssueAttachHelper {
     public bool IsWaitingForAttachStateChange(MarkerComponent issue) {
         // An upload that still carries the PROCORE field counts as pending even when no detach was
         // requested here.
-        return markersWaitingForChanges.ContainsKey(issue.data.GUID) || (issue.data.UploadingFields & Marker.Field.PROCORE) != 0;
+        return markersWaitingForChanges.ContainsKey(issue.data.GUID) || (issue.data.UploadingFields & vim.Marker.Field.PROCORE) != 0;
     }
 
     void HandleProcoreError(MarkerError error) {

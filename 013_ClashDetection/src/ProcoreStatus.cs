@@ -46,7 +46,7 @@ public class ProcoreStatus
     /// Returns null for a null marker or a status neither table recognises. "open" and "closed"
     /// match both tables, and the RFI reading then wins in GetCaption.
     /// </summary>
-    public static ProcoreStatus TryCreate(Marker.Procore markerProcore)
+    public static ProcoreStatus TryCreate(vim.Marker.Procore markerProcore)
     {
         if (markerProcore == null)
             return null;

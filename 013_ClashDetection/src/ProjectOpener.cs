@@ -504,7 +504,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
 	public ResultInfo OperationResult { get; set; }
 
-	public List<Marker> OperationMarkersErr { get; private set; }
+	public List<vim.Marker> OperationMarkersErr { get; private set; }
 
 	/// <summary>
 	/// Invokes whichever cancel hook the running step has installed. Between steps the hook is null
@@ -1534,7 +1534,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			skipRequest = skipContext.SkipRequest;
 		}
 		ProjectReference projectReference = project.GetProjectReference();
-		OperationMarkersErr = new List<Marker>();
+		OperationMarkersErr = new List<vim.Marker>();
 		amazon.lib.ResultInfo resultInfo = amazon.lib.ResultInfo.Ok;
 		// When openAndClose is false, the caller must already have the markers project open. The
 		// project is then also left open at the end.
@@ -1542,7 +1542,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		{
 			resultInfo = Singleton<RevisionControl>.Instance.MarkesrApi_OpenProject(projectReference, project);
 		}
-		System.Action<MarkerAPI, ResultInfo, List<Marker>> finish;
+		System.Action<MarkerAPI, ResultInfo, List<vim.Marker>> finish;
 		if (resultInfo.res != Result.OK)
 		{
 			Debug.LogWarning($"Can't open markers for: {projectReference}, result: {resultInfo}");
@@ -1626,7 +1626,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			}, true);
 			// Closing the markers project here keeps open and close paired with the
 			// MarkesrApi_OpenProject call above.
-			finish = delegate(MarkerAPI api, ResultInfo info, List<Marker> markers_err)
+			finish = delegate(MarkerAPI api, ResultInfo info, List<vim.Marker> markers_err)
 			{
 				Debug.Log($"SyncMarkers. finish result: {info}");
 				if (openAndClose)

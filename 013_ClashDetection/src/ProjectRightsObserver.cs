@@ -7,8 +7,8 @@ using vim;
 /// </summary>
 public class ProjectRightsObserver : EventedPropertyGet<bool>
 {
-    Marker.OP operation;
-    public ProjectRightsObserver(Marker.OP operation) : base(false, null)
+    vim.Marker.OP operation;
+    public ProjectRightsObserver(vim.Marker.OP operation) : base(false, null)
     {
         this.operation = operation;
     }

@@ -65,7 +65,7 @@ public class PropertiesPresetController
         {
             // Shared sets need the project feature and a project that is not local. Anything that
             // lacks either is treated as having no rights.
-            return LoadedProject.Instance != null && LoadedProject.Instance.IsEnable(Marker.OP.SharedFavAttr) && !LoadedProject.Instance.IsLocal;
+            return LoadedProject.Instance != null && LoadedProject.Instance.IsEnable(vim.Marker.OP.SharedFavAttr) && !LoadedProject.Instance.IsLocal;
         }
     }
 

@@ -174,7 +174,7 @@ public sealed partial class SceneBuilder
         public Task<TreeModelResult> SetIsSelectedAsync(Condition condition, TreeModelCancelToken token = null, double timeout_sec = 0);
         public void RequestSetIsSelected(Condition condition, Action<TreeModelResult> answer);
 
-        public Task<TreeModelResult> SetIsSelectedClashAsync(Marker marker, int? clashIndex);
+        public Task<TreeModelResult> SetIsSelectedClashAsync(vim.Marker marker, int? clashIndex);
 
         #region Properties
         /// <param name="timeout_sec">0 - без таймаута</param>
@@ -237,8 +237,8 @@ public sealed partial class SceneBuilder
         public void RequestPrepareForSave(MarkerSearchSet mss, ralveto.Project.Props5.Search.Set set,Action<TreeModelResult> answer, TreeModelCancelToken token = null, double timeout_sec = 0);
 
         public Task<TreeModelResult> PrepareForSaveAsync(List<VisualOperation> vops, bool asAppearSet = false, TreeModelCancelToken token = null, double timeout_sec = 0);
-        public Task<TreeModelResult> PrepareForSaveAsync(Marker.SelectionNames selectionNames, TreeModelCancelToken token = null, double timeout_sec = 0);
-        public Task<TreeModelResult> RestoreEntitiesAsync(Marker.SelectionNames selectionNames, TreeModelCancelToken token = null, double timeout_sec = 0);
+        public Task<TreeModelResult> PrepareForSaveAsync(vim.Marker.SelectionNames selectionNames, TreeModelCancelToken token = null, double timeout_sec = 0);
+        public Task<TreeModelResult> RestoreEntitiesAsync(vim.Marker.SelectionNames selectionNames, TreeModelCancelToken token = null, double timeout_sec = 0);
 
         public EntityID? LastInteracted { get; }
         public void SetLastInteracted(EntityID? entity);

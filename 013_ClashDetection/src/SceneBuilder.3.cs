@@ -817,7 +817,7 @@ public sealed partial class SceneBuilder
 		return makeVisualOperationsStorage(st);
 	}
 
-	public async Task<GetVisualOpsResult> GetVisualOpsFromMarker(CancellationToken cancelToken, Marker marker)
+	public async Task<GetVisualOpsResult> GetVisualOpsFromMarker(CancellationToken cancelToken, vim.Marker marker)
 	{
 		if ( marker == null )
 		{
@@ -891,7 +891,7 @@ public sealed partial class SceneBuilder
 				vim.SearchProto.SelectionStorageItemsLIILS LIILS_ls =
 					new vim.SearchProto.SelectionStorageItemsLIILS { items = new List<vim.SearchProto.SelectionStorageItemLIILS>() };
 
-				foreach ( Marker.Selection s in marker.Selections )
+				foreach ( vim.Marker.Selection s in marker.Selections )
 				{
 					if ( !string.IsNullOrEmpty(s.AuthoringToolId) )
 					{

@@ -189,13 +189,13 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         canShareSearchSet = new CanShareSearchSet();
         canShareSearchSet.SetHandlerAndRefresh(CanShareSearchSetsValueChangedHandler);
 
-        Marker.api.SearchSets.OnAdded += list =>
+        vim.Marker.api.SearchSets.OnAdded += list =>
         {
             OnAddSearchSetHandler(list);
             isShareModeAndHasFolders.OnAddOrRemovedSets();
         };
-        Marker.api.SearchSets.OnChanged += OnChangeSearchSetHandler;
-        Marker.api.SearchSets.OnDeleted += list =>
+        vim.Marker.api.SearchSets.OnChanged += OnChangeSearchSetHandler;
+        vim.Marker.api.SearchSets.OnDeleted += list =>
         {
             OnDeleteSearchSetHandler(list);
             isShareModeAndHasFolders.OnAddOrRemovedSets();
@@ -1406,13 +1406,13 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         {
             // NW exchange .xml files are imported by the API under the parent. Only .vimsst sets
             // go through the local renaming path below.
-            await Marker.api.SearchSets.ImportNwExchange(navisProjs, parent);
+            await vim.Marker.api.SearchSets.ImportNwExchange(navisProjs, parent);
         }
 
         foreach (var daltaliaProj in daltaliaProjs)
         {
             importedSetsBuffer.Clear();
-            Marker.api.SearchSets.Import(daltaliaProj, ref importedSetsBuffer);
+            vim.Marker.api.SearchSets.Import(daltaliaProj, ref importedSetsBuffer);
             // Each file's sets are re-parented and ordered relative to parentGUID before they are
             // merged.
             daltaliaSetSorter.RefreshAndSort(importedSetsBuffer, parentGUID);
@@ -1448,7 +1448,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
     {
         foreach (var set in sets)
         {
-            Marker.api.SearchSets.AssignNewGuid(set);
+            vim.Marker.api.SearchSets.AssignNewGuid(set);
         }
     }
 
@@ -1519,7 +1519,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
             {
                 ResultInfo resultInfo =
                 await WindowWaitingForOperationsEnd.EnqueueThreadingOperation<ResultInfo>(
-                    "Export search set", (cancel) => Marker.api.SearchSets.ExportAsync(path, setsBuffer, CancellationToken.None));
+                    "Export search set", (cancel) => vim.Marker.api.SearchSets.ExportAsync(path, setsBuffer, CancellationToken.None));
 
                 if (resultInfo.IsOk)
                 {
@@ -2409,7 +2409,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
         public CanShareSearchSet()
         {
-            var manageSetsRightsObserver = new ProjectRightsObserver(Marker.OP.ManageSet);
+            var manageSetsRightsObserver = new ProjectRightsObserver(vim.Marker.OP.ManageSet);
             // The rights observer is created here and kept alive only by its handler subscription.
             // Awake is called by hand because it is not a component.
             manageSetsRightsObserver.Awake();

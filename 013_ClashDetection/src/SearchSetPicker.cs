@@ -66,7 +66,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
     private EventedProperty<bool> VisibleProp = new EventedProperty<bool>();
     private bool canSelectSharedWithouRight;
 
-    private bool hasRightsToEditSharedSearchSet => LoadedProject.IsProjectOperationEnabled(Marker.OP.SaveSharedMarkerSet);
+    private bool hasRightsToEditSharedSearchSet => LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.SaveSharedMarkerSet);
 
     Action<PickerResult> OnSuccess;
     Action OnCancel;
@@ -91,9 +91,9 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
         view.btnSelect.onClick.AddListener(BtnSelect_ClickHandler);
         view.btnCancel.onClick.AddListener(BtnCancel_ClickHandler);
         view.noWhereClickArea.onClick.AddListener(OnClickNoWhere);
-        Marker.api.SearchSets.OnAdded += SearchSets_OnAddSets;
-        Marker.api.SearchSets.OnDeleted += SearchSets_OnRemoveSets;
-        Marker.api.SearchSets.OnChanged += SearchSets_OnChangeSets;
+        vim.Marker.api.SearchSets.OnAdded += SearchSets_OnAddSets;
+        vim.Marker.api.SearchSets.OnDeleted += SearchSets_OnRemoveSets;
+        vim.Marker.api.SearchSets.OnChanged += SearchSets_OnChangeSets;
         VisibleProp.RegisterUI5Msg();
         LoadedProject.OnProjectWasChanged += (was, now) => OnLoadedProjectChange_Handler();
 

@@ -212,17 +212,17 @@ public class SectionBoxModel : MonoBehaviour
 		}
 	}
 
-	public void SetSectionBox(Marker marker)
+	public void SetSectionBox(vim.Marker marker)
 	{
 		if (marker == null)
 		{
 			return;
 		}
-		List<Marker.Plane> sectionPlanes = marker.Sectioncuts;
+		List<vim.Marker.Plane> sectionPlanes = marker.Sectioncuts;
 		SetSectionBox(sectionPlanes);
 	}
 
-	public void SetSectionBox(List<Marker.Plane> sectionPlanes)
+	public void SetSectionBox(List<vim.Marker.Plane> sectionPlanes)
 	{
 		if (sectionPlanes != null && sectionPlanes.Count == 6)
 		{

@@ -43,7 +43,7 @@ public class SectionBoxSettingsDropdown : FindItemsSettingsDropdown
             {
                 // "Use current" is offered only when the current cut has exactly six planes, that
                 // is, a full box. Visibility is set before opening so the layout sees it.
-                List<Marker.Plane> currentSectionBox = MarkersHelper.GetCurrentCut_VimPlanes();
+                List<vim.Marker.Plane> currentSectionBox = MarkersHelper.GetCurrentCut_VimPlanes();
                 UseCurrent3DSectionBoxBtn.SetActive((currentSectionBox != null) && (currentSectionBox.Count == 6));
             }
             base.Expanded = value;

@@ -390,7 +390,7 @@ public struct SheetMarkerData
     public Project.Sheet sheetDoc { get; private set; }
 
     /// <summary> Sheet revision data </summary>
-    public Marker.SheetRevision sheetRevision { get; private set; }
+    public vim.Marker.SheetRevision sheetRevision { get; private set; }
 
     /// <summary> Position of marker in sheet picture </summary>
     public Vector2 markerPosSheet { get; private set; }
@@ -405,7 +405,7 @@ public struct SheetMarkerData
 
     /// <param name="markerPosSheet"> position of marker in sheet </param>
     /// <param name="viewZoom"> zoom </param>
-    public SheetMarkerData(Project.Sheet sheetDoc, Marker.SheetRevision sheetRevision, Vector2 markerPosSheet, float viewZoom)
+    public SheetMarkerData(Project.Sheet sheetDoc, vim.Marker.SheetRevision sheetRevision, Vector2 markerPosSheet, float viewZoom)
     {
         this.sheetDoc = sheetDoc;
         this.sheetRevision = sheetRevision;

@@ -16,7 +16,7 @@ public class SheetEditIssueMode : SheetModeBase
     public struct Input
     {
         public MarkerComponent issue;
-        public Marker issueData;
+        public vim.Marker issueData;
         public IssueMarkupPacks selectedMarkups;
 
         public TextureInfo? texInfo;
@@ -25,7 +25,7 @@ public class SheetEditIssueMode : SheetModeBase
 
         public Input(
             MarkerComponent issue,
-            Marker issueData,
+            vim.Marker issueData,
             IssueMarkupPacks selectedMarkups,
 
             TextureInfo? texInfo,

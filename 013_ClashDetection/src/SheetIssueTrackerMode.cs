@@ -404,11 +404,11 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
         OnTextureEdit?.Invoke(data, inputData);
     }
 
-    private void OnSelectedMarkerPropsChanged(MarkerComponent arg1, Marker.Field arg2)
+    private void OnSelectedMarkerPropsChanged(MarkerComponent arg1, vim.Marker.Field arg2)
     {
         // Title is a flag in a bit mask, so the header refreshes only when the title bit is among
         // the changed fields.
-        if ((arg2 & Marker.Field.Title) > 0)
+        if ((arg2 & vim.Marker.Field.Title) > 0)
             view.fullscreenToolbar.RefreshIssueTitle(markersList.selectedIssue);
         RefreshEditMarkupAccessability();
     }
@@ -584,7 +584,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
                 showMarkupScreenshot = ShowMarkupScreenshot;
 
                 IssueMarkupPacks markups = issue.selectedMarkups;
-                Marker.Comment comment = issue.selectedComment;
+                vim.Marker.Comment comment = issue.selectedComment;
 
                 bool openedMarkerIsOnSheet = issue != null && MarkersHelper.IsMarkerCreatedOnSheet(issue.data, sheetDocument.UUID); ;
 

@@ -116,7 +116,7 @@ public static class SheetsHelper
 
     #endregion sheetOffset
 
-    public static Project.Sheet GetSheetDoc(Marker.Sheet sheetStruct)
+    public static Project.Sheet GetSheetDoc(vim.Marker.Sheet sheetStruct)
     {
         return GetSheetDoc(sheetStruct.UUID, sheetStruct.Guid);
     }
@@ -1111,7 +1111,7 @@ public static class SheetsHelper
     }
 
     public static List<IssueAndMarkupsPack> GetMarkupsOnCurrentSheet(
-        Project.Sheet sheetDocument, Marker exception = null,
+        Project.Sheet sheetDocument, vim.Marker exception = null,
         Predicate<MarkerComponent> predicate = null,
         Predicate<MarkerComponent> predicateForceInclude = null)
     {
@@ -1143,7 +1143,7 @@ public static class SheetsHelper
         return list;
     }
 
-    static public bool IsIssueMarkupVisibleOnSheet(MarkerComponent issue, Project.Sheet sheetDocument, Marker exception, Predicate<MarkerComponent> predicate, Predicate<MarkerComponent> predicateForceInclude)
+    static public bool IsIssueMarkupVisibleOnSheet(MarkerComponent issue, Project.Sheet sheetDocument, vim.Marker exception, Predicate<MarkerComponent> predicate, Predicate<MarkerComponent> predicateForceInclude)
     {
         // Force-include bypasses only the filter. The excluded marker, the sheet match and
         // predicate still apply.
@@ -1164,7 +1164,7 @@ public static class SheetsHelper
         return false;
     }
 
-    public static SheetMarkerData GetSheetData(Project.Sheet sheet, Marker.SheetRevision sheetRevision, Vector2 pos)
+    public static SheetMarkerData GetSheetData(Project.Sheet sheet, vim.Marker.SheetRevision sheetRevision, Vector2 pos)
     {
         // prepare data
         var sheetMarkerData = new SheetMarkerData(sheet, sheetRevision, pos, 1f);
@@ -1194,13 +1194,13 @@ public static class SheetsHelper
         return allData;
     }
 
-    public static Marker.SheetRevision GetReivisionVimData(SheetRevision sheetData)
+    public static vim.Marker.SheetRevision GetReivisionVimData(SheetRevision sheetData)
     {
-        Marker.SheetRevision sheetRevision = null;
+        vim.Marker.SheetRevision sheetRevision = null;
 
         if (sheetData != null)
         {
-            Marker.CDELink cdeRevData = null;
+            vim.Marker.CDELink cdeRevData = null;
 
             bool success = true;
 
@@ -1216,7 +1216,7 @@ public static class SheetsHelper
 
             if (success)
             {
-                sheetRevision = new Marker.SheetRevision(sheetData.sheetDoc.nn.UUID, sheetData.dbRevision.nn.uuid, cdeRevData);
+                sheetRevision = new vim.Marker.SheetRevision(sheetData.sheetDoc.nn.UUID, sheetData.dbRevision.nn.uuid, cdeRevData);
             }
             else
                 Debug.LogError("Exception: HandleIssueCreated unexpected state: compare data invalid");

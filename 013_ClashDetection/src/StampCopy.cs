@@ -39,7 +39,7 @@ public class StampCopy : IStampDataForList, IStampDataForCreation, IHasIssueTemp
         }
     }
 
-    public StampCopy(Marker stampMarker)
+    public StampCopy(vim.Marker stampMarker)
     {
         this.id = StampCopy.lastID.ToString();
         ++StampCopy.lastID;

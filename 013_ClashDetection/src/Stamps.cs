@@ -32,9 +32,9 @@ public class Stamps : IStampExistsChecker
 		// fall back to this category.
 		CreateNoCategory();
 
-		Marker.api.Presets.OnAdded += Presets_OnAdded; 
-		Marker.api.Presets.OnChanged += Presets_OnChanged; 
-		Marker.api.Presets.OnDeleted += Presets_OnDeleted; 
+		vim.Marker.api.Presets.OnAdded += Presets_OnAdded; 
+		vim.Marker.api.Presets.OnChanged += Presets_OnChanged; 
+		vim.Marker.api.Presets.OnDeleted += Presets_OnDeleted; 
 
 		Singleton<AccountController>.Instance.TeamChanged += Accounts_OnTeamChanged;
 		Singleton<Markers2>.Instance.OnTagsChanged += Markers_OnTagsChanged;

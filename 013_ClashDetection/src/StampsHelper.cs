@@ -37,17 +37,17 @@ public static class StampsHelper
 
     public static readonly Vector2Int SnapshotSize = new Vector2Int(600, 400);
 
-    public static bool IsStamp(this Marker data)
+    public static bool IsStamp(this vim.Marker data)
     {
         return !string.IsNullOrEmpty(data.StampAbbr);
     }
 
-    public static bool IsStamp2D(this Marker data)
+    public static bool IsStamp2D(this vim.Marker data)
     {
         return data.IsStamp() && data.IsMarkerCreatedOnSheet();
     }
 
-    public static bool IsStamp3D(this Marker data)
+    public static bool IsStamp3D(this vim.Marker data)
     {
         return data.IsStamp() && !data.IsMarkerCreatedOnSheet();
     }
@@ -87,7 +87,7 @@ public static class StampsHelper
     /// Cuts longer stored abbreviations to 3 characters for display. Returns an empty string for
     /// non-stamp markers.
     /// </summary>
-    public static string GetABR(this Marker data)
+    public static string GetABR(this vim.Marker data)
     {
         if (string.IsNullOrEmpty(data.StampAbbr))
             return string.Empty;
@@ -96,12 +96,12 @@ public static class StampsHelper
         return data.StampAbbr;
     }
 
-    public static ColorTypeEnum GetStampEnumColor(this Marker data)
+    public static ColorTypeEnum GetStampEnumColor(this vim.Marker data)
     {
         return data.StampColor.Convert2ColorEnum();
     }
 
-    public static Color GetStampColor(this Marker data)
+    public static Color GetStampColor(this vim.Marker data)
     {
         return ColorsDef.ConvertToColor(data.GetStampEnumColor());
     }
@@ -186,7 +186,7 @@ public static class StampsHelper
         return ret;
     }
 
-    public static void CreateMarkups(Marker data,
+    public static void CreateMarkups(vim.Marker data,
         float widthPoints, Vector2 posInMrkpCoord, float stampSize, bool visible,
         out RectMarkupData rawStroke, out RectMarkupData rawText)
     {
@@ -477,17 +477,17 @@ public static class StampsHelper
         return ret;
     }
 
-    private static ColorTypeEnum GetStatusEnumColor(Marker.StatusEnum status)
+    private static ColorTypeEnum GetStatusEnumColor(vim.Marker.StatusEnum status)
     {
         switch (status)
         {
-            case Marker.StatusEnum.OPEN:
+            case vim.Marker.StatusEnum.OPEN:
                 return ColorTypeEnum.Red;
-            case Marker.StatusEnum.PENDING:
+            case vim.Marker.StatusEnum.PENDING:
                 return ColorTypeEnum.Orange;
-            case Marker.StatusEnum.CLOSED:
+            case vim.Marker.StatusEnum.CLOSED:
                 return ColorTypeEnum.Green;
-            case Marker.StatusEnum.VOID:
+            case vim.Marker.StatusEnum.VOID:
                 return ColorTypeEnum.Black;
             default:
                 return ColorTypeEnum.Red;
@@ -581,12 +581,12 @@ public static class StampsHelper
 
     public static void ApplyPresetChages(MarkerPreset preset)
     {
-        Marker.api.Presets.Change(new List<MarkerPreset> {preset});
+        vim.Marker.api.Presets.Change(new List<MarkerPreset> {preset});
     }
 
     public static List<string> TagsOrNull(MarkerPreset preset)
     {
-        if (preset != null && (preset.IsExist(Marker.Field.Tags)))
+        if (preset != null && (preset.IsExist(vim.Marker.Field.Tags)))
             return preset.Tags;
         return null;
     }
@@ -601,7 +601,7 @@ public static class StampsHelper
 
     public static List<string> WatchersOrNull(MarkerPreset preset)
     {
-        if (preset != null && (preset.IsExist(Marker.Field.Watchers)))
+        if (preset != null && (preset.IsExist(vim.Marker.Field.Watchers)))
             return preset.Watchers;
         return null;
     }
@@ -623,7 +623,7 @@ public static class StampsHelper
     /// </summary>
     public static void ChangeStampColor(MarkerPreset preset, RefNullable<ColorTypeEnum> colref)
     {
-        var bit = Marker.Field.StampColor;
+        var bit = vim.Marker.Field.StampColor;
         bool isexist = preset.IsExist(bit);
         bool isnull = (colref == null);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && colref.Value == preset.StampColor.Convert2ColorEnum());
@@ -645,7 +645,7 @@ public static class StampsHelper
 
     public static void ChangeStampDeadline(MarkerPreset preset, DerivativeDateData dateData)
     {
-        var bit = Marker.Field.DeadlineOffset;
+        var bit = vim.Marker.Field.DeadlineOffset;
         bool isexist = preset.IsExist(bit);
         bool isnull = (dateData == null);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && dateData.IsSame(preset.DeadlineOffset.GetDateData()));
@@ -660,9 +660,9 @@ public static class StampsHelper
         }
     }
 
-    public static void ChangeNullableStatus(MarkerPreset preset, RefNullable<Marker.StatusEnum> status)
+    public static void ChangeNullableStatus(MarkerPreset preset, RefNullable<vim.Marker.StatusEnum> status)
     {
-        var bit = Marker.Field.Status;
+        var bit = vim.Marker.Field.Status;
         bool isexist = preset.IsExist(bit);
         bool isnull = (status == null);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && status.Value == preset.Status);
@@ -677,9 +677,9 @@ public static class StampsHelper
         }
     }
 
-    public static void ChangeNullablePriority(MarkerPreset preset, RefNullable<Marker.PriorityEnum> priority)
+    public static void ChangeNullablePriority(MarkerPreset preset, RefNullable<vim.Marker.PriorityEnum> priority)
     {
-        var bit = Marker.Field.Priority;
+        var bit = vim.Marker.Field.Priority;
         bool isexist = preset.IsExist(bit);
         bool isnull = (priority == null);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && priority.Value == preset.Priority);
@@ -700,7 +700,7 @@ public static class StampsHelper
     /// </summary>
     public static void ChangeNullableAssignee(MarkerPreset preset, string email, bool applyImmediately = true)
     {
-        var bit = Marker.Field.Assigned;
+        var bit = vim.Marker.Field.Assigned;
         bool isexist = preset.IsExist(bit);
         bool isnull = string.IsNullOrEmpty(email);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && email == preset.Assigned);
@@ -715,9 +715,9 @@ public static class StampsHelper
         }
     }
 
-    internal static void ChangeNullableVisibility(MarkerPreset preset, RefNullable<Marker.VisibilityEnum> isVisible)
+    internal static void ChangeNullableVisibility(MarkerPreset preset, RefNullable<vim.Marker.VisibilityEnum> isVisible)
     {
-        var bit = Marker.Field.Visibility;
+        var bit = vim.Marker.Field.Visibility;
         bool isexist = preset.IsExist(bit);
         bool isnull = (isVisible == null);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && isVisible.Value == preset.Visibility);
@@ -744,7 +744,7 @@ public static class StampsHelper
         {
             if (stampExistsChecker == null || !stampExistsChecker.IsExistsAbreviation(abr))
             {
-                var bit = Marker.Field.StampAbbr;
+                var bit = vim.Marker.Field.StampAbbr;
                 bool isexist = preset.IsExist(bit);
                 bool isnull = string.IsNullOrEmpty(abr);
                 bool equal = !(isexist == false && isnull == true || isexist && !isnull && abr == preset.StampAbbr);
@@ -764,7 +764,7 @@ public static class StampsHelper
 
     public static void ChangeTitle(MarkerPreset preset, string title)
     {
-        var bit = Marker.Field.Title;
+        var bit = vim.Marker.Field.Title;
         bool isexist = preset.IsExist(bit);
         bool isnull = string.IsNullOrEmpty(title);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && title == preset.Title);
@@ -786,7 +786,7 @@ public static class StampsHelper
     /// </summary>
     public static void ChangeWatchers(MarkerPreset preset, List<string> list, bool applyImmediately = true)
     {
-        var bit = Marker.Field.Watchers;
+        var bit = vim.Marker.Field.Watchers;
         if (NotNullWatchers(preset).IsSameList(list) == false)
         {
                 if (list.Any())
@@ -805,7 +805,7 @@ public static class StampsHelper
     /// </summary>
     public static void ChangeTags(MarkerPreset preset, List<string> list, bool applyImmediately = true)
     {
-        var bit = Marker.Field.Tags;
+        var bit = vim.Marker.Field.Tags;
         if (NotNullTags(preset).IsSameList(list) == false)
         {
                if (list.Any())
@@ -838,14 +838,14 @@ public static class StampsHelper
         MarkerPreset mainPreset, MarkerPreset parentPreset, out bool isInherited)
     {
         RefNullable<int> stampColval;
-        GetTotalStructSingleValue(Marker.Field.StampColor, (MarkerPreset p) => p.StampColor,
+        GetTotalStructSingleValue(vim.Marker.Field.StampColor, (MarkerPreset p) => p.StampColor,
             mainPreset, parentPreset, out stampColval, out isInherited);
         if (stampColval != null)
             return new RefNullable<ColorTypeEnum>(stampColval.Value.Convert2ColorEnum());
         return null;
     }
 
-    public static RefNullable<T> GetTotalStructSingleValue<T>(Marker.Field bit, Func<MarkerPreset, T> getter,
+    public static RefNullable<T> GetTotalStructSingleValue<T>(vim.Marker.Field bit, Func<MarkerPreset, T> getter,
         MarkerPreset mainPreset, MarkerPreset parentPreset) where T : struct
     {
         RefNullable<T> totalValue;
@@ -854,7 +854,7 @@ public static class StampsHelper
         return totalValue;
     }
 
-    public static T GetTotalClassSingleValue<T>(Marker.Field bit, Func<MarkerPreset, T> getter,
+    public static T GetTotalClassSingleValue<T>(vim.Marker.Field bit, Func<MarkerPreset, T> getter,
         MarkerPreset mainPreset, MarkerPreset parentPreset) where T : class
     {
         T totalValue;
@@ -868,7 +868,7 @@ public static class StampsHelper
     /// (null) apart from a real value such as 0.
     /// </summary>
     public static void GetTotalStructSingleValue<T>
-        (Marker.Field bit, Func<MarkerPreset, T> getter,
+        (vim.Marker.Field bit, Func<MarkerPreset, T> getter,
             MarkerPreset mainPreset, MarkerPreset parentPreset, out RefNullable<T> totalValue, out bool IsInherited) where T : struct
     {
         GetTotalClassSingleValue(bit, (MarkerPreset p) => new RefNullable<T>(getter(p)), mainPreset, parentPreset, out totalValue, out IsInherited);
@@ -880,7 +880,7 @@ public static class StampsHelper
     /// that second case. A preset that is null or lacks the field counts as having no value.
     /// </summary>
     public static void GetTotalClassSingleValue<T>
-        (Marker.Field bit, Func<MarkerPreset, T> getter,
+        (vim.Marker.Field bit, Func<MarkerPreset, T> getter,
             MarkerPreset mainPreset, MarkerPreset parentPreset, out T totalValue, out bool IsInherited) where T : class
     {
         T mainValue = null;
@@ -933,7 +933,7 @@ public static class StampsHelper
     /// result follows the HashSet and is not guaranteed. An empty list is returned when neither
     /// preset has the field.
     /// </summary>
-    public static List<string> GetTotalListMergeValue(Marker.Field bit, Func<MarkerPreset, List<string>> getter,
+    public static List<string> GetTotalListMergeValue(vim.Marker.Field bit, Func<MarkerPreset, List<string>> getter,
         MarkerPreset mainPreset, MarkerPreset parentPreset)
     {
         HashSet<string> result = new HashSet<string>();
@@ -1029,7 +1029,7 @@ public static class StampsHelper
                     {
                         using (Stream istream = bundle.GetInputStream(ze)) //get file
                         {
-                            presetsInfo = Marker.api.Presets.Import(istream, ref importedPresets);
+                            presetsInfo = vim.Marker.api.Presets.Import(istream, ref importedPresets);
                         }
                     }
                     else
@@ -1055,7 +1055,7 @@ public static class StampsHelper
             {
                 presetsPath = Path.Combine(presetsPath, presetsJsonFile);
                 Debug.LogWarning("add default stamp templates: " + presetsPath);
-                presetsInfo = Marker.api.Presets.Import(presetsPath, out importedPresets);
+                presetsInfo = vim.Marker.api.Presets.Import(presetsPath, out importedPresets);
             }
             else
             {
@@ -1068,7 +1068,7 @@ public static class StampsHelper
             // Fresh GUIDs let the same default set be imported into any project without clashing
             // IDs. Categories come first in the list that is added.
             AssignNewGuids(importedPresets, out var newPresets);
-            Marker.api.Presets.Add(newPresets);
+            vim.Marker.api.Presets.Add(newPresets);
             Statistics.AddStat(StatActionType.StampsDefaultImported);
         }
         else
@@ -1169,7 +1169,7 @@ public static class StampsHelper
 
     public struct PrintIssueToPdfParams
     {
-        public Marker.StatusEnum status;
+        public vim.Marker.StatusEnum status;
         public string idText;
         public Vector2 sheetSize;
         /// <summary>

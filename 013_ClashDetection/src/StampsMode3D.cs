@@ -518,7 +518,7 @@ public class StampsMode3D : IGestureHandler, IToggleConsumer
         Singleton<ScreenBaker>.Instance.CreateScreenOfCurrentCameraArea(OnScreenshotReady);
     }
 
-    private static async Task<MarkerComponent> CreateStamp(CancellationToken cancelToken, Vector3 pos, NN<IssueTemplateData> templateData, Marker.CameraTransform camPos, Markers2.CreatedByHelper createdByHelper, LocalTexture textureObj, MarkerComponent stampIssue)
+    private static async Task<MarkerComponent> CreateStamp(CancellationToken cancelToken, Vector3 pos, NN<IssueTemplateData> templateData, vim.Marker.CameraTransform camPos, Markers2.CreatedByHelper createdByHelper, LocalTexture textureObj, MarkerComponent stampIssue)
     {
         var visOpThreadingData = await Markers2.GetCurrentVisualOpsAndSelectionData(cancelToken);
         // When no visual-operations data is available, nothing is created and the incoming

@@ -534,7 +534,7 @@ using Marker = vim.Marker;
             // on markers.
             shareProjectElement.Interactable = active
                                                && (loadedProjectWrite
-                                                   && (loadedProject.IsLocal || loadedProject.IsEnable(Marker.OP.modify, true)));
+                                                   && (loadedProject.IsLocal || loadedProject.IsEnable(vim.Marker.OP.modify, true)));
 
             var ISSUE_TRACK_VISIBLE = Singleton<IssueTrackerScreen>.Instance.Visible;
 

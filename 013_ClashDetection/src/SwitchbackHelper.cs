@@ -131,7 +131,7 @@ public static class SwitchbackHelper
     /// <summary>
     /// async void: the result is not observed, and an exception here does not reach the caller.
     /// </summary>
-    static async void SwitchbackCurrent3D(List<PROJ::EntityID> entitiesToSelect, List<VIM::Marker.Plane> cutPlanes)
+    static async void SwitchbackCurrent3D(List<PROJ::EntityID> entitiesToSelect, List<VIM::vim.Marker.Plane> cutPlanes)
     {
         var switchbackRes = await WindowWaitingForOperationsEnd.EnqueueThreadingOperation("SwitchbackCurrentView",
                                             cancel => SwitchbackCads.From3dRaw(entitiesToSelect, SceneBuilder.Instance?.TreeModel?.GetVisualOperations(), Markers2.RaycastAndGetVimCameraTransform(), cutPlanes, Settings, HandleSwitchbackFinish, cancel));
@@ -140,7 +140,7 @@ public static class SwitchbackHelper
     /// <summary>
     /// if focus and clashId variables are present it restore isolate states for clashtest
     /// </summary>
-    public static async void SwitchbackIssue(VIM::Marker marker, ClashPair? clashId, bool moveCamera, VIM::Marker.CameraTransform camera = null)
+    public static async void SwitchbackIssue(VIM::vim.Marker marker, ClashPair? clashId, bool moveCamera, VIM::vim.Marker.CameraTransform camera = null)
     {
         if (marker == null)
             return;
@@ -158,7 +158,7 @@ public static class SwitchbackHelper
                 return SwitchbackCads.From2d(marker, null, HandleSwitchbackFinish, cancel);
             else if (MarkersHelper.HasClashes(marker))//this is clashtest issue!!!
             {
-                List<Marker.Plane> cuts; 
+                List<vim.Marker.Plane> cuts; 
                 // For applications that do not want automatic sections, clash cuts are dropped
                 // unless a box cut is active.
                 if (SceneBuilder.Instance != null && SwitchbackCads.DoNotCreateAutoSections(ViewerMaster.Instance.LinkedCadType) && !SceneBuilder.IsBoxCutPresentProp.Value)

@@ -368,7 +368,7 @@ public sealed class Tooltip3D_UI : MonoBehaviour
 
     #endregion
 
-    private string Get_2D_3D_Type(Marker marker){
+    private string Get_2D_3D_Type(vim.Marker marker){
         var idType = MarkersHelper.GetIdentificationType( marker);
         switch( idType ){
             case IssueTypeIdentification.BCF: return "BCF";
@@ -382,7 +382,7 @@ public sealed class Tooltip3D_UI : MonoBehaviour
     private void ActualizeData(MarkerComponent issue)
     {
         properties.Clear();
-        Marker markerData = issue.data;
+        vim.Marker markerData = issue.data;
 
         string _2D_3D = Get_2D_3D_Type( markerData);
 

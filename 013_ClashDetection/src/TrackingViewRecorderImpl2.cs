@@ -215,7 +215,7 @@ public class TrackingViewRecorderImpl2 : MonoBehaviour, ITrackingViewRecorder
         stopRecordHotkey.Blocked = !isRecording;
         // Recording permission blocks both the record and microphone buttons, whatever the
         // recording state.
-        bool newState = LoadedProject.IsProjectOperationEnabled(Marker.OP.RECORD_VIDEO_TRACK);
+        bool newState = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.RECORD_VIDEO_TRACK);
         recordElement.Blocked = !newState;
         microphoneButton.Blocked = !newState;
 

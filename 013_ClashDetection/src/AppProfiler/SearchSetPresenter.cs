@@ -12,6 +12,7 @@ using vim;
 
 namespace AppProfiler
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Presents a rule whose selection is a saved search set referenced by setRef; its height is
     /// fixed at 72 px.

@@ -4,6 +4,7 @@ using vim;
 
 namespace ClashDetection
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Holds the two groups of set references a clash test compares against each other.
     /// </summary>

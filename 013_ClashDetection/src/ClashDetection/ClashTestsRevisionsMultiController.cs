@@ -18,6 +18,7 @@ using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection
 {
+	using Marker = vim.Marker;
 	public class ClashTestsRevisionsMultiController : MonoBehaviour, IAdvancedGestureHandler, IToggleConsumer
 	{
 

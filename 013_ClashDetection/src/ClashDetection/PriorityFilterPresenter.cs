@@ -1,5 +1,6 @@
 namespace ClashDetection
 {
+    using Marker = vim.Marker;
     using System;
     using System.Collections.Generic;
     using vim;

@@ -8,6 +8,7 @@ using ClashDetection;
 using ClashDetection.TestPanel;
 
 namespace ClashDetection {
+    using Marker = vim.Marker;
     /// <summary>
     /// Keeps the clash display settings, mirrors them into the settings panel and raises one event
     /// for each setting that really changes.

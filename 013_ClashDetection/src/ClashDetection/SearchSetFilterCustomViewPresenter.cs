@@ -4,6 +4,7 @@ using vim;
 
 namespace ClashDetection
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Keeps the available sets and the selected references separately from the view, so they
     /// survive view release and are reapplied in CreateView.

@@ -16,6 +16,7 @@ using System.Collections;
 
 namespace ClashDetection
 {
+	using Marker = vim.Marker;
 	// Popup for sharing set
 	public class ShareSearchSetsPopup : GroupingPopupComponents.PopupBase
 	{

@@ -9,7 +9,6 @@ using UnityEngine;
 using vim.Switchback;
 using static vim.Marker;
 using Log = amazon.lib.Log;
-using Marker = vim.Marker;
 using Plane = vim.Marker.Plane;
 using UnitTransform = vim.UnitTransform;
 using EntityID = ralveto.Project.Props5.EntityID;
@@ -18,6 +17,7 @@ using VisualOperationEnum = SceneBuilder.VisualOperationEnum;
 
 namespace DorviLin
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// CAD commands for Switchback
     /// </summary>

@@ -12,6 +12,7 @@ using static ralveto.Project.Props5.Search.Set;
 
 namespace FindItems
 {
+    using Marker = vim.Marker;
 
     public class BaseConditionList : IInteractableConsumer, IToggleConsumer, IConditionLikeItemCloner, IBaseListDragNDropAPI
     {

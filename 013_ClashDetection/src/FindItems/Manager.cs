@@ -8,6 +8,7 @@ using vim;
 
 namespace FindItems
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Presenter for the search panel. Exactly one IMode is current at a time; every mode switch
     /// goes through ChangeCurrentMode so the old mode is closed before the new one is created.

@@ -7,6 +7,7 @@ using vim;
 
 namespace FindItems
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Shows the loading view while one search set is fetched, and disables the panel buttons.
     /// </summary>

@@ -8,6 +8,7 @@ using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Presenter for a condition that points to a saved search set; it shows the set's name and
     /// load status.

@@ -6,6 +6,7 @@ using eAddToFavorite = PropertiesFacade.eAddToFavorite;
 
 namespace PropsHelper
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Derives the add-to-favourite state from the selection, the current preset and the
 	/// manage-favourites operation flag, recomputed whenever any of them changes.

@@ -4,6 +4,7 @@ using vim;
 
 namespace SSet
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Need for reBuild structure and refresh guids
     /// </summary>

@@ -11,6 +11,7 @@ using static SceneBuilder;
 
 namespace SSet
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Thin static layer between the search-set UI and Marker.api.SearchSets; failures of add,
     /// change and delete are logged rather than thrown.

@@ -5,6 +5,7 @@ using vim;
 
 namespace SSet
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Holds the drag state of search-set rows, the ghost that follows the cursor, and the
     /// hover-to-open timer for folders.

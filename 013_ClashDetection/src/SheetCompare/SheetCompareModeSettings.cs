@@ -5,6 +5,7 @@ using Vector2 = UnityEngine.Vector2;
 
 namespace SheetCompare
 {
+    using Marker = vim.Marker;
     public struct AllData
     {
         public AllData(NN<Marker.SheetRevision> sheet, Settings viewProps)

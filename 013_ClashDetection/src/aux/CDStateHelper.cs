@@ -11,6 +11,7 @@ using vim;
 
 namespace aux
 {
+    using Marker = vim.Marker;
     public static class CDStateHelper
 	{
 		#region Enums

@@ -15,6 +15,7 @@ using Vector3 = UnityEngine.Vector3;
 
 namespace aux
 {
+    using Marker = vim.Marker;
     public static class MarkupHelper
     {
         public const float MAX_ARROW_SIZE = 5f;

@@ -3,6 +3,7 @@ using vim;
 
 namespace cde
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Groups the issues and their marker data for one file, deduplicated by the given comparers.
 	/// </summary>

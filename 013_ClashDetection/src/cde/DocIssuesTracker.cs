@@ -4,6 +4,7 @@ using ralveto;
 using vim;
 
 namespace cde {
+    using Marker = vim.Marker;
 
     /// <summary>
     /// Compares document keys by provider and file id, so two separately built CDEId values for the

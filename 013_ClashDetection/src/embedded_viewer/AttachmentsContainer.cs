@@ -1,5 +1,6 @@
 namespace embedded_viewer
 {
+    using Marker = vim.Marker;
     using System.Collections.Generic;
     using System;
     using System.Linq;

@@ -13,6 +13,7 @@ using ImageViewer;
 using UnityEngine.Video;
 
 namespace embedded_viewer {
+    using Marker = vim.Marker;
     internal class ImageLoader: ILoader<Texture2D> {
         string path;
         public ImageLoader(string path) {

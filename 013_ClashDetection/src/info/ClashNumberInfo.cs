@@ -3,6 +3,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     public class ClashNumberInfo : GenericBaseInfo<ClashNumberField.RefreshData, MarkerInfoGuiElements.ClashNumberController>, ISingleInfoField, IRespondToIssueFieldChange
     {
         readonly MarkerComponent issue;

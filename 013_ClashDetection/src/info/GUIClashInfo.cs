@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Shows one clash: its caption, both items, the distance and the status, and reports height
     /// changes to the parent.

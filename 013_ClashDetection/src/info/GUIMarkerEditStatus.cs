@@ -10,6 +10,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     [RequireComponent(typeof(iGUIElement))]
     public class GUIMarkerEditStatus : MonoBehaviour, iEditInfo, IToggleVisibilty, input2.IToggleConsumer, input2.IConsumer, IRefreshableBy<GUIMarkerEditStatus.RefreshData>, IClearable
     {

@@ -5,6 +5,7 @@ using vim;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Clash details for an issue, in both the new and old clash representations.
 	/// </summary>

@@ -3,6 +3,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     public class IssueAreaListSingleInfo : IssueLocationListSingleInfo
     {
         public IssueAreaListSingleInfo(MarkerComponent issue, ClashPair? clashId) : base(issue, clashId)

@@ -5,6 +5,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     public class IssueAssigneMultipleInfo : IssueMultipleEditableInfoNullable<MarkerInfoCommonField.RefreshData, GUIMarkerSelectUser.RefreshData, UserSelectableData>
     {
         public IssueAssigneMultipleInfo(IssuesHolder issues) : base(issues, Marker.Field.Assigned, Marker.OP.ChangeAssignee)

@@ -4,6 +4,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     public class IssueDeadlineMultipleInfo : IssueMultipleEditableInfoNullable<MarkerInfoCommonField.RefreshData, GUIMarkerEditDate.RefreshData, RefNullable<DateTime>>
     {
         public IssueDeadlineMultipleInfo(IssuesHolder issues) : base(issues, Marker.Field.Deadline, Marker.OP.ChangeDeadline)

@@ -8,6 +8,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     public class IssueGridListSingleInfo : GenericBaseInfo<InfoListField.RefreshData, MarkerInfoGuiElements.ListFieldController>, IRespondToIssueFieldChange, ISingleInfoField, ICommonInfoField
     {
         MarkerComponent issue;

@@ -4,6 +4,7 @@ using vim;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Public flag for a selection of issues; the change is stored, then applied per issue in the
 	/// VISIBILITY order.

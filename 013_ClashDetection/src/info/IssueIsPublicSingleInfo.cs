@@ -4,6 +4,7 @@ using vim;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Public toggle for one issue, applied at once rather than staged.
 	/// </summary>

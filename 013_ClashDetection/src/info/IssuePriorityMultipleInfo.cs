@@ -4,6 +4,7 @@ using vim;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Priority for a selection of issues, applied in the PRIORITY order.
 	/// </summary>

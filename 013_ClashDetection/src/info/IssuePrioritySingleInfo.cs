@@ -4,6 +4,7 @@ using aux;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Priority for one issue; edits are applied immediately.
 	/// </summary>

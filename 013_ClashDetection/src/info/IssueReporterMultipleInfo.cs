@@ -4,6 +4,7 @@ using RTL;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Reporter for a selection of issues, applied in the REPORTER order.
 	/// </summary>

@@ -3,6 +3,7 @@ using aux;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Reporter for one issue; edits are applied immediately.
 	/// </summary>

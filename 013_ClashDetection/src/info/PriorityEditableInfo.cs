@@ -5,6 +5,7 @@ using aux;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Priority field that keeps the last shown priority so a language change can relabel it.
 	/// </summary>

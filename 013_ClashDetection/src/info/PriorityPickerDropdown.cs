@@ -22,6 +22,7 @@ using SketchupData = ralveto.Project.Props5.Reviz.SketchupData;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Fixed priority list set up in the inspector; a click raises OnUserSelectedPriority with that
     /// item's value.

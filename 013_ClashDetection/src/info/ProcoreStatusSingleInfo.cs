@@ -8,6 +8,7 @@ using Daltalia.Localization;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Status field for a single issue; it refreshes only when that issue's Procore status field
     /// changes.

@@ -5,6 +5,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Abbreviation field for editing several issues at once; a null value means the issues
     /// disagree or have no abbreviation.

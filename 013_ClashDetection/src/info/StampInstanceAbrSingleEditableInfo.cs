@@ -5,6 +5,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Abbreviation field for a single issue; a missing abbreviation shows as empty text.
     /// </summary>

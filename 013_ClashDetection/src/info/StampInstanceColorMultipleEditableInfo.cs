@@ -5,6 +5,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Stamp colour field for several issues; a null value means the colours differ.
     /// </summary>

@@ -5,6 +5,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Stamp colour field for a single issue; the picker opens on the issue's current colour.
     /// </summary>

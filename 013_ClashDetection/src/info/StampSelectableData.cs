@@ -4,6 +4,7 @@ using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Selectable stamp item; Color is null for abbreviations that have no template in the stamp
     /// service.

@@ -7,6 +7,7 @@ using aux;
 
 namespace info 
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Assignee field; shows the own value or the one inherited from the parent template.
 	/// </summary>

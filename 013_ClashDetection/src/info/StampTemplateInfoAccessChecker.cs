@@ -2,6 +2,7 @@ using vim;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Editing needs change operations to be enabled globally and the MetasData operation allowed.
 	/// </summary>

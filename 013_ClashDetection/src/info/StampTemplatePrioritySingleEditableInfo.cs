@@ -3,6 +3,7 @@ using vim;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Priority field; the view shows the resolved priority and its inheritance.
 	/// </summary>

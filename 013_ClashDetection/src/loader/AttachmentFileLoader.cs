@@ -5,6 +5,7 @@ using System;
 
 namespace loader
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Raw cloud download outcome. The path can be set even on failure, for example when a cached
     /// copy exists.

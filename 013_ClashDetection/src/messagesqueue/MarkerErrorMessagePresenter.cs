@@ -4,6 +4,7 @@ using vim;
 
 namespace messagesqueue
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Presenter for a failed issue operation: builds a one-line label naming the failed actions,
     /// the issue id, a truncated title and the failure reason.

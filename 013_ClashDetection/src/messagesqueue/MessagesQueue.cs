@@ -4,6 +4,7 @@ using vim;
 
 namespace messagesqueue
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Holds every message for the loaded project and tracks the highest unread severity shown by
     /// the notifier.

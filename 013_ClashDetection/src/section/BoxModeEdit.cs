@@ -3,6 +3,7 @@ using vim;
 
 namespace section
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Box mode for editing saved cut planes; reports the resulting six planes or null through
     /// OnDone.

@@ -8,6 +8,7 @@ using Text = UnityEngine.UI.Text;
 
 namespace ui5
 {
+	using Marker = vim.Marker;
 	public sealed class	LevelsController : ListController
 	{
 		private sealed class	LevelSearchRequest : SearchRequest5<LevelDef>

@@ -15,6 +15,7 @@ using ProjectTeamRoleInviteResult = amazon.lib.RevisionControl.ProjectTeamRoleIn
 
 namespace ui5
 {
+    using Marker = vim.Marker;
     public sealed class ShareProjectScreen2 : EditProjectScreen
     {
         [Header("specific")]

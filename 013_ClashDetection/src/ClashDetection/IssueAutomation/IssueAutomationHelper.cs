@@ -9,6 +9,7 @@ using aux;
 
 namespace ClashDetection.IssueAutomation
 {
+	using Marker = vim.Marker;
 	public static class IssueAutomationHelper
 	{
 		public static bool IsSimpleAutomation(this ClashTestDataWrapper clashTest)

@@ -7,6 +7,7 @@ using IToggleConsumer = input2.IToggleConsumer;
 
 namespace ClashDetection.IssueAutomation
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Priority picker; a null result together with apply=true means the priority was reset.
     /// </summary>

@@ -8,6 +8,7 @@ using IToggleConsumer = input2.IToggleConsumer;
 
 namespace ClashDetection.IssueAutomation
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Tag editor that shows or hides the view and reports through the return and cancel delegates
     /// instead of a collapse event.

@@ -3,6 +3,7 @@ using vim;
 
 namespace ClashDetection.ResultsPanel
 {
+    using Marker = vim.Marker;
     public class DeadlineCoreFilter : BaseDateCoreFilter
     {
         /// <summary>

@@ -7,6 +7,7 @@ using vim;
 
 namespace ClashDetection.ResultsPanel
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Shows an issue id next to its status icon and shrinks the id caption when the column is too
 	/// narrow.

@@ -8,6 +8,7 @@ using vim;
 
 namespace ClashDetection.ResultsPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Filters clashes by the priority of their target marker; the selection holds priority values
     /// directly, so duplicates collapse in the set.

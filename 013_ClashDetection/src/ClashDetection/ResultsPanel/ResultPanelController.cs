@@ -18,6 +18,7 @@ using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection.ResultsPanel
 {
+  using Marker = vim.Marker;
   public class ResultPanelController : IAdvancedGestureHandler, IGestureHandler, IToggleConsumer, IConsumer
   {
     private static ResultPanelController.ClashContext context;

@@ -5,6 +5,7 @@ using ClashDetection;
 
 namespace ClashDetection.ResultsPanel
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Status cell with three exclusive modes: issue status, loading or dropdown. Each Enable
 	/// method hides the others first, so only one is ever shown.

@@ -6,6 +6,7 @@ using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.ResultsPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Describes a clash result filter, filtering by one (or many) saved Search Sets
     /// </summary>

@@ -7,6 +7,7 @@ using vim;
 
 namespace ClashDetection.ResultsPanel
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Filters clashes by saved search sets. It listens to project changes and to search-set sync,
 	/// add, change and delete events. The presenter's list is refreshed on each of these whether or

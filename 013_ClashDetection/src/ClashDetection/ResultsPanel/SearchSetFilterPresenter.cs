@@ -9,6 +9,7 @@ using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.ResultsPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Search set filter with scope and match radio groups; it keeps the last applied selection to
     /// build captions and missing-set warnings.

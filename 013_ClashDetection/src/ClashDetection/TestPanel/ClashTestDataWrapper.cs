@@ -17,6 +17,7 @@ using Color = UnityEngine.Color;
 
 namespace ClashDetection.TestPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// One clash test's row: cached display values plus three pooled views (main row, extra
     /// columns, open button) that exist only between Create and Release. Cached fields go stale

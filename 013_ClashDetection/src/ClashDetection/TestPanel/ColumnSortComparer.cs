@@ -7,13 +7,13 @@ using System.Linq;
 using UnityEngine;
 using vim;
 using static vim.Marker;
-using vim.Marker.api;
 using ralveto;
 using static ralveto.Project;
 using static ClashDetection.TestPanel.ColumnSortComparer;
 
 namespace ClashDetection.TestPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Orders clash tests for the current column and remembers the chosen column, direction and
     /// name-sort flag in PlayerPrefs.

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static vim.Marker;
-using vim.Marker.api;
 
 namespace ClashDetection.TestPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Hides tests by their labels; an empty selection means the filter is inactive.
     /// </summary>

@@ -1,11 +1,11 @@
 using static vim.Marker;
-using vim.Marker.api;
 using ralveto;
 using static ralveto.Project.Props5;
 using System.Linq;
 
 namespace ClashDetection.TestPanel
 {
+    using Marker = vim.Marker;
     public class SearchCoreFilter : BaseSearchCoreFilter
     {
         public void ProcessFilter(ClashTestDataWrapper clashTest)

@@ -15,6 +15,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace Evvirel.Clashes
 {
+    using Marker = vim.Marker;
     public partial class ClashesAPI
     {
         public sealed partial class ClashesTestResult

@@ -6,6 +6,7 @@ using static ralveto.Project;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     public class AssigneeCoreFilter : BaseUsersCoreFilter
     {
         public AssigneeCoreFilter() : base(true)

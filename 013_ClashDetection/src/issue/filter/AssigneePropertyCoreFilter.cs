@@ -7,6 +7,7 @@ using services;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Base filter that matches issues by one property of the assigned user, with a "Not Set" entry
     /// for issues that have no value.

@@ -8,6 +8,7 @@ using vim;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Ids are the colour enum's integer value as text; GetIdFromMarker must produce the same form.
     /// </summary>

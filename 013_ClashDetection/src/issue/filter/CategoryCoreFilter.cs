@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using vim;
 
 namespace issue.filter;
+    using Marker = vim.Marker;
 
 /// <summary>
 /// Ids are category names, so two categories with the same name can't be told apart.

@@ -3,6 +3,7 @@ using System.Linq;
 using vim;
 
 namespace issue.filter;
+    using Marker = vim.Marker;
 
 /// <summary>
 /// Matches by where a marker was made: on a sheet (2D), with a camera (3D), or neither.

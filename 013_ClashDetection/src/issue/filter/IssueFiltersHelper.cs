@@ -7,6 +7,7 @@ using UnityEngine;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     public static class IssueFiltersHelper
     {
         /// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using vim;
 
 namespace issue.filter;
+    using Marker = vim.Marker;
 
 /// <summary>
 /// Priority ids are the enum's integer value as text, so saved rules depend on the enum numbering

@@ -4,6 +4,7 @@ using System.Linq;
 using vim;
 
 namespace issue.filter;
+    using Marker = vim.Marker;
 
 /// <summary>
 /// Ids are the visibility enum's integer value as text; only Everyone and MyEyesOnly are offered.

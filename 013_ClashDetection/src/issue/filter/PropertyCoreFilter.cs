@@ -4,6 +4,7 @@ using issue.filter;
 using System.Linq;
 
 namespace issue.filter;
+    using Marker = vim.Marker;
 
 /// <summary>
 /// One instance per property kind; ids are the property values that markers currently use.

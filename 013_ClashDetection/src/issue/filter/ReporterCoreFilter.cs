@@ -2,6 +2,7 @@ using System.Linq;
 using vim;
 
 namespace issue.filter;
+    using Marker = vim.Marker;
 
 /// <summary>
 /// Passes true so a "Not Set" option is offered and empty reporters can be matched.

@@ -6,6 +6,7 @@ using System.Linq;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Filters issues by tag; the "_No_Tag_Key_" pseudo-tag lets a user select issues that have no
     /// tags at all.

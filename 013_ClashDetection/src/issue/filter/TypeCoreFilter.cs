@@ -6,6 +6,7 @@ using System.Linq;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Splits issues into regular and clash kinds; only OR matching is supported.
     /// </summary>

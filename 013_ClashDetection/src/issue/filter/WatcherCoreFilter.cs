@@ -4,6 +4,7 @@ using System.Linq;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Matches issues by their watchers' mails; the flag passed to the base constructor is kept as
     /// is.

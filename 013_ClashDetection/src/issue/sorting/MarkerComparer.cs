@@ -7,6 +7,7 @@ using vim;
 using static ralveto.Project;
 
 namespace issue.sorting {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Orders issue elements by an optional unread-first key, then the primary and secondary
 	/// sub-comparers, and finally by creation date descending so that ties still get a stable

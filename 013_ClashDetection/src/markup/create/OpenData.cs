@@ -9,6 +9,7 @@ using issue;
 
 namespace markup.create
 {
+    using Marker = vim.Marker;
     public class OpenData
     {
         public enum Mode

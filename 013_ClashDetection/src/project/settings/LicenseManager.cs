@@ -9,6 +9,7 @@ using System;
 
 namespace project.settings
 {
+    using Marker = vim.Marker;
 
     /// <summary>
     /// Mirrors the license's role descriptors and a flat user list for one ProjectTeamManager;

@@ -9,6 +9,7 @@ using vim;
 
 
 namespace ui.screens {
+    using Marker = vim.Marker;
 
 /// <summary>
 /// Screen mode that opens the markup editor to edit an existing issue's 3D position and the markups

@@ -9,6 +9,7 @@ using vim;
 using Vector3 = UnityEngine.Vector3;
 
 namespace ui.screens {
+    using Marker = vim.Marker;
 
 /// <summary>
 /// Screen mode that edits markups drawn over an issue's stored snapshot and saves the position,

@@ -15,6 +15,7 @@ using ui.screens.revisions;
 
 namespace ui.screens
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Panel for the saved revisions of one project; rows are pooled views that are painted only
 	/// while they fall within the scrolled viewport.

@@ -15,6 +15,7 @@ using UnityEngine;
 using vim;
 
 namespace ui.screens {
+    using Marker = vim.Marker;
     public class SceneScreenLogic : IToggleConsumer, IConsumer {
         public bool IsVisible { get { return currentMode != null && currentMode.IsVisible; } }
 

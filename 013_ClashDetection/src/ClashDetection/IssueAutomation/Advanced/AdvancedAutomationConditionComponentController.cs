@@ -6,6 +6,7 @@ using vim;
 
 namespace ClashDetection.IssueAutomation.Advanced
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Controller for one condition row of a rule: holds its value, drives an optional view and
     /// forwards hotkeys to the condition type picker.

@@ -6,6 +6,7 @@ using ClashDetection.TestPanel;
 
 namespace ClashDetection.IssueAutomation.Simple
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Shows and edits the priority that automatically created issues get.
     /// </summary>

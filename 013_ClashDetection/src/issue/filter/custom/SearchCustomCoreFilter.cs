@@ -6,6 +6,7 @@ using aux;
 
 namespace issue.filter.custom
 {
+	using Marker = vim.Marker;
 	public class SearchCustomCoreFilter : ICoreFilter
 	{
 		#region GETTERS AND SETTERS

@@ -6,6 +6,7 @@ using System.Linq;
 
 namespace issue.filter.custom
 {
+	using Marker = vim.Marker;
 	public class SpecificIssuesCustomCoreFilter : ICoreFilter
 	{
 		public HashSet<Guid> Guids { get; private set; }

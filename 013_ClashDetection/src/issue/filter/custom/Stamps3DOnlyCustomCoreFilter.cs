@@ -4,6 +4,7 @@ using services;
 
 namespace issue.filter.custom
 {
+	using Marker = vim.Marker;
 	public class Stamps3DOnlyCustomCoreFilter : ICoreFilter
 	{
 		/// <summary>

@@ -8,6 +8,7 @@ using vim;
 
 namespace issue.filter.date
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Date filter holding at most one rule, stored as a single JSON string in the rule's id set.
     /// </summary>

@@ -3,6 +3,7 @@ using vim;
 
 namespace issue.filter.date
 {
+    using Marker = vim.Marker;
     public class ClosedDateCoreFilter : BaseDateCoreFilter
     {
         /// <summary>

@@ -5,6 +5,7 @@ using vim;
 
 namespace issue.filter.procore
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Filters markers by the status of their linked RFI; ids are the enum's integer values as
     /// strings, so stored rules stay stable across caption changes.

@@ -2,6 +2,7 @@ using vim;
 
 namespace issue.filter.property
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Property category list. It is offered only when clashes exist, and is rebuilt whenever
 	/// properties change.

@@ -7,6 +7,7 @@ using vim;
 
 namespace issue.filter.sheet
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Filters markers by the tags of the sheets they belong to. The selected tags are first
 	/// resolved into sets of matching sheets.

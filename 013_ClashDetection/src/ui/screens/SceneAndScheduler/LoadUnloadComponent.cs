@@ -13,6 +13,7 @@ using static ralveto.Project.Props5;
 
 namespace ui.screens.SceneAndScheduler
 {
+    using Marker = vim.Marker;
     public class LoadUnloadComponent
     {
         private SceneAndSchedulerController controller => LSingleton<SceneAndSchedulerController>.Instance;

@@ -6,6 +6,7 @@ using SClashesTestIssueAutomation = Evvirel.Clashes.SClashesTestIssueAutomation;
 
 namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Priority field; a null RefNullable means no priority.
 	/// </summary>

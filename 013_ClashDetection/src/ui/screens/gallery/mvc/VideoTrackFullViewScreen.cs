@@ -10,6 +10,7 @@ using Vector3 = UnityEngine.Vector3;
 
 namespace ui.screens.gallery.mvc
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Full-view player for one recorded track; it is both the screen and the player that
     /// TrackingPresenter drives through the OnPlay, OnPause, OnRewind and OnClose events.

@@ -2,6 +2,7 @@ using vim;
 
 namespace ui.screens.gallery.mvc
 {
+    using Marker = vim.Marker;
     public sealed class VideoTracksScreen : ImageGalleryScreen
     {
         protected override void Awake()
