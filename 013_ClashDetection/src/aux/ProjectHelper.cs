@@ -452,7 +452,7 @@ namespace aux
             return project.Params.bucketName;
         }
 
-        public static bool IsV5Project(this RevisionControl.ProjectItem projectItem)
+        public static bool IsV5Project(this amazon.lib.RevisionControl.ProjectItem projectItem)
         {
             if (projectItem == null)
                 return false;
@@ -681,7 +681,7 @@ namespace aux
             return Regex.Replace(uri, @"file://", string.Empty);
         }
 
-        public static string ToString2(this RevisionControl.ProjectItem project)
+        public static string ToString2(this amazon.lib.RevisionControl.ProjectItem project)
         {
             if (project == null)
                 return "null";

@@ -915,7 +915,7 @@ namespace ui5
             }
         }
 
-        private IEnumerable<float> UploadProjectImpl(RevisionControl.CreateProjectParams projectParams, ProgressAsync progressAsync, Action<ResultInfo, Project> answer)
+        private IEnumerable<float> UploadProjectImpl(amazon.lib.RevisionControl.CreateProjectParams projectParams, ProgressAsync progressAsync, Action<ResultInfo, Project> answer)
         {
             float progress = 0.0f;
             // Progress is copied from the async reporter, and the routine yields it to the

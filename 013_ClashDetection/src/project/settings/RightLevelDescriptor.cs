@@ -11,7 +11,7 @@ namespace project.settings
 	{
 		private string name;
 
-		public RevisionControl.EdAccessRoleHeader ed
+		public amazon.lib.RevisionControl.EdAccessRoleHeader ed
 		{
 			get; private set;
 		}
@@ -75,7 +75,7 @@ namespace project.settings
 			}
 		}
 
-		public void set(RevisionControl.EdAccessRoleHeader ed)
+		public void set(amazon.lib.RevisionControl.EdAccessRoleHeader ed)
 		{
 			this.ed = ed;
 		}
@@ -119,7 +119,7 @@ namespace project.settings
 			this.name = Name;
 		}
 
-		public RightLevelDescriptor(RevisionControl.EdAccessRoleHeader ed)
+		public RightLevelDescriptor(amazon.lib.RevisionControl.EdAccessRoleHeader ed)
 		{
 			this.ed = ed;
 			this.name = ed.Name;

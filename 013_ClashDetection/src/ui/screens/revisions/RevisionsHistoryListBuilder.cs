@@ -101,7 +101,7 @@ namespace ui.screens.revisions
 		{
         }
 
-		private IList<RevisionModel.RawData> ParseRevisionList(List<RevisionControl.Prj4_Revision> revisions_list)
+		private IList<RevisionModel.RawData> ParseRevisionList(List<amazon.lib.RevisionControl.Prj4_Revision> revisions_list)
 		{
 			rawData.Clear();
 
