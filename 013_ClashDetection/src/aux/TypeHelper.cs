@@ -125,10 +125,20 @@ namespace aux
         }
 
         /// <summary>
+        /// The colour as an int with red in the top byte, then green, blue and alpha; RGBAToColor
+        /// reads it back.
+        /// </summary>
+        public static int ToIntRGBA(this Color c)
+        {
+            Color32 c32 = c;
+            return (c32.r << 24) | (c32.g << 16) | (c32.b << 8) | c32.a;
+        }
+
+        /// <summary>
         /// An int with red in the top byte, then green, blue and alpha (0xE5E5E5FF is opaque light
         /// grey).
         /// </summary>
-        public static Color RGBAToColor(int rgba)
+        public static Color RGBAToColor(this int rgba)
         {
             return new Color32((byte)(rgba >> 24), (byte)(rgba >> 16), (byte)(rgba >> 8), (byte)rgba);
         }
