@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using static UnityEngine.EventSystems.EventSystem;
 using UnityEngine.EventSystems;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class AppearanceTemplatesController : IAdvancedGestureHandler
 {

@@ -7,6 +7,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Panel view for a selected document or folder. Every visibility rule is in DisplayAll, so any

@@ -11,6 +11,7 @@ using static ui5.ColorPickerScreen;
 using TransparencyV5 = SceneBuilder.Operations3D.TransparencyV5;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 public static class Clicks3DHelper
 {

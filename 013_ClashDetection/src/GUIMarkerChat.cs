@@ -12,6 +12,7 @@ using vim;
 using iGUI;
 using ralveto;
 using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler, IToggleConsumer, IConsumer
 {

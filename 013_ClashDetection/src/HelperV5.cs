@@ -23,6 +23,7 @@ using documents;
 using UnityEngine.UI;
 using ThreadPriority = System.Threading.ThreadPriority;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 public static class HelperV5
 {

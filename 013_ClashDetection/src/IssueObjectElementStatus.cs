@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Daltalia.Localization;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Status badge whose width follows the localized status text.

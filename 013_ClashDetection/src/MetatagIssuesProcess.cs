@@ -7,6 +7,7 @@ using aux;
 using UnityEngine;
 using ralveto;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Loads any unloaded models first, then asks for a location tag for each issue in order, reporting

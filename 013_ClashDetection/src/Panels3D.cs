@@ -23,6 +23,7 @@ using vim;
 using static vim.Marker;
 using Object = UnityEngine.Object;
 using Project = ralveto.Project;
+using Vector2 = UnityEngine.Vector2;
 
 
 public class Panels3D : IConsumer, RoomsInScene5.IConnection

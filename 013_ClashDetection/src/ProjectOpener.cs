@@ -22,6 +22,7 @@ using ralveto.db;
 using static ralveto.Utils;
 using vim;
 using @async;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

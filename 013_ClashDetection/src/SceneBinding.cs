@@ -10,6 +10,7 @@ using static vim.Marker;
 using PropsProjectEntityID = ralveto.Project.Props5.EntityID;
 using Plane = vim.Marker.Plane;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Binds a marker, sheet viewport, viewpoint or section box to one scene entity by casting rays and

@@ -16,6 +16,7 @@ using static amazon.lib.Range;
 using System.Runtime.InteropServices;
 using vim.Utils;
 using static vim.VimDefines;
+using Vector3 = UnityEngine.Vector3;
 
 
 //  Построитель сцены

@@ -8,6 +8,7 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 public partial class SceneBuilder
 {

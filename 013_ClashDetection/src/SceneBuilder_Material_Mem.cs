@@ -6,6 +6,7 @@ using iGUI;
 using vim;
 using System.Security.Cryptography;
 using amazon.lib;
+using Color = UnityEngine.Color;
 
 public sealed partial class SceneBuilder
 {

@@ -9,6 +9,7 @@ using UnityEngine;
 using vim;
 using ralveto;
 using static ralveto.Project.Props5;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

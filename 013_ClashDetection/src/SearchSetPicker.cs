@@ -8,6 +8,7 @@ using SSet;
 using UnityEngine;
 using vim;
 using UnityEngine.UI;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Allows you to select search sets (presenters for them); the selection is passed to the success callback

@@ -13,6 +13,7 @@ using Daltalia.Localization;
 using V50;
 using Color = UnityEngine.Color;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 public class SectionBoxModel : MonoBehaviour
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using aux;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>mode "jump 3d"</summary>
 public class SheetJump3DMode : SheetModeBase

@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Measurements2D
 {

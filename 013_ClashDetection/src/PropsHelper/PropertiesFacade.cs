@@ -12,6 +12,7 @@ using vim;
 using Object = UnityEngine.Object;
 using URL.Document.Components;
 using static ralveto.Project.Props5.Search;
+using Vector2 = UnityEngine.Vector2;
 
 namespace PropsHelper
 {

@@ -6,6 +6,7 @@ using vim;
 namespace SSet
 {
     using Marker = vim.Marker;
+    using Vector2 = UnityEngine.Vector2;
     /// <summary>
     /// Holds the drag state of search-set rows, the ghost that follows the cursor, and the
     /// hover-to-open timer for folders.

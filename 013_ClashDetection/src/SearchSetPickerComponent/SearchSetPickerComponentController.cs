@@ -5,6 +5,7 @@ using Evvirel.Clashes;
 using SSet;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace SearchSetPickerComponent
 {

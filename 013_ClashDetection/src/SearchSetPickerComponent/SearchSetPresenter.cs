@@ -6,6 +6,7 @@ using System.Text;
 using SearchSetPickerComponent;
 using vim;
 using Object = UnityEngine.Object;
+using Vector2 = UnityEngine.Vector2;
 
 namespace SearchSetPickerComponent
 {

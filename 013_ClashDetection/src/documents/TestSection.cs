@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace documents
 {

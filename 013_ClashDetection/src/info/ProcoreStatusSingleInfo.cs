@@ -9,6 +9,7 @@ using Daltalia.Localization;
 namespace info
 {
     using Marker = vim.Marker;
+    using Color = UnityEngine.Color;
     /// <summary>
     /// Status field for a single issue; it refreshes only when that issue's Procore status field
     /// changes.

@@ -10,6 +10,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using iGUI;
 using Daltalia.Localization;
+using Vector2 = UnityEngine.Vector2;
 
 namespace integration {
     public sealed class IntegrationListScreen : Screen5, IToggleConsumer {

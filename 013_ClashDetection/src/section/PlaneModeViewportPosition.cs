@@ -3,6 +3,7 @@ using UnityEngine;
 using ralveto;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace section
 {

@@ -12,6 +12,7 @@ using Vector3 = UnityEngine.Vector3;
 namespace ClashDetection.ResultsPanel
 {
     using Marker = vim.Marker;
+    using Color = UnityEngine.Color;
     /// <summary>
     /// Base of one results-panel row, either a single clash or a clash group. It holds the data
     /// shown in the columns and drives two pooled views: mainView (name, expand and toggle) and

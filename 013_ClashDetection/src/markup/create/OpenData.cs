@@ -10,6 +10,7 @@ using issue;
 namespace markup.create
 {
     using Marker = vim.Marker;
+    using Vector2 = UnityEngine.Vector2;
     public class OpenData
     {
         public enum Mode

@@ -1,6 +1,7 @@
 using vim;
 using iGUI;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 namespace ui.common {
     public class ColorComboBox : CompactComboBox {

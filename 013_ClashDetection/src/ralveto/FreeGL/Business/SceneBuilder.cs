@@ -11,6 +11,7 @@ using static ralveto.Project.Props5;
 using vim;
 using System.Linq;
 using UnityEngine.EventSystems;
+using Vector3 = UnityEngine.Vector3;
 
     public sealed partial class SceneBuilder
     {

@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using vim;
 using System;
 using ui6;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens.modes.SelectedByIssue
 {

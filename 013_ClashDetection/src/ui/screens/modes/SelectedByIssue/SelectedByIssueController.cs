@@ -17,6 +17,7 @@ using ralveto.Project.Properties;
 using static ralveto.Project.Props5;
 using vim;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 
 namespace ui.screens.modes.SelectedByIssue

@@ -7,6 +7,7 @@ using static ralveto.Project;
 using vim;
 using static vim.Marker;
 using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens.modes.SelectedByIssue
 {
