@@ -4,7 +4,7 @@ public static class GeneralHelper
     /// <summary>
     /// Null for a null reference, else the reference wrapped as not null.
     /// </summary>
-    public static NN<T>? CreateNN<T>(this T value) where T : class
+    public static NN<T>? CreateNN<T>(this T value)
     {
         return NN<T>.TryCreate(value);
     }

@@ -532,7 +532,7 @@ public class Markers2 : MonoBehaviour
     }
 
     public static void OpenMarkerSheet(MarkerComponent markerComp, ClashPair? clashId, bool forceOpenFirst) {
-        var sheetFullViewScreen = Singleton<SheetFullscreenLogic>.Instance;
+        var sheetFullViewScreen = LSingleton<SheetFullscreenLogic>.Instance;
 
         var data = markerComp.selectedData;
         var sheets = Singleton<Markers2>.Instance.GetPossibleMarkerSheets(markerComp, clashId);

@@ -3,7 +3,7 @@
 /// A reference that is known not to be null. It is only made through TryCreate (or
 /// GeneralHelper.CreateNN), which gives null for a null reference, so holding an NN means nn is set.
 /// </summary>
-public readonly struct NN<T> where T : class
+public readonly struct NN<T>
 {
     public readonly T nn;
 

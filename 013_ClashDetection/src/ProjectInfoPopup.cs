@@ -18,7 +18,7 @@ using static amazon.lib.RevisionControl;
 using ui.screens.gallery.mvc;
 using Color = UnityEngine.Color;
 
-public sealed class ProjectInfoPopup : Screen, IToggleConsumer
+public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 {
 	[SerializeField] Area blockerElement;
 	[SerializeField] Area panelElement;

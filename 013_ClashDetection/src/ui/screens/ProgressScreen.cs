@@ -63,7 +63,7 @@ namespace ui.screens
 		}
 	}
 
-	public sealed class ProgressScreenController : Screen, input2.IToggleConsumer
+	public sealed class ProgressScreenController : ui.common.Screen, input2.IToggleConsumer
 	{
 		private EventedProperty<bool> VisibleProp = new EventedProperty<bool>(false);
 		Queue<IEnumerableProcess> processes = new Queue<IEnumerableProcess>();
