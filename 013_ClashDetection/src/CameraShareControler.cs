@@ -9,6 +9,7 @@ using UnityEngine;
 using ui6;
 using ui6.windows;
 using ralveto;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Keeps the visible user list for the panel. Rows are built from the current room and are rebuilt

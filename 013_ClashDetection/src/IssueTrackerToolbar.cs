@@ -13,6 +13,7 @@ using ui.common;
 using ui6;
 using ui;
 using input2;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Issue tracker toolbar: binds each button's interactable state to an AND of observable flags,

@@ -10,6 +10,7 @@ using aux;
 using System.Collections;
 using DorviLin;
 using Evvirel.Clashes;
+using Web = amazon.lib.Web;
 
 public static class LoadedProject
 {

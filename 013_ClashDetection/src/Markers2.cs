@@ -24,6 +24,7 @@ using ClashDetection;
 using RTLTMPro;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Web = amazon.lib.Web;
 
 public class Markers2 : MonoBehaviour
 {

@@ -6,6 +6,7 @@ using UnityEngine;
 using ralveto;
 using ui.screens.gallery.mvc;
 using Evvirel.Clashes;
+using Web = amazon.lib.Web;
 
 public partial class NetworkClient
 {

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using @async;
 using Vector3 = UnityEngine.Vector3;
+using Web = amazon.lib.Web;
 
 
 public partial class NetworkClient : NetworkBaseClient

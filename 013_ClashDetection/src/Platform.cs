@@ -20,6 +20,7 @@ using vim;
 using settings;
 using ui.common;
 using ui.screens;
+using Web = amazon.lib.Web;
 
 public sealed class Platform : MonoBehaviour
 {

@@ -17,6 +17,7 @@ using application;
 using static amazon.lib.RevisionControl;
 using ui.screens.gallery.mvc;
 using Color = UnityEngine.Color;
+using Web = amazon.lib.Web;
 
 public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 {

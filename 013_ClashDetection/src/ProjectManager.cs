@@ -12,6 +12,7 @@ using vim;
 using static UnityEngine.Event;
 using Project = ralveto.Project;
 using Random = UnityEngine.Random;
+using Web = amazon.lib.Web;
 
 public sealed class ProjectManager : MonoBehaviour
 {

@@ -19,6 +19,7 @@ using Daltalia.Localization;
 using @async;
 
 using VisualTabModelImpl = project.settings.VisualTabModelImpl;
+using Web = amazon.lib.Web;
 
 public sealed class ProjectPropertiesTab : global::ui5.TabScreen
 {

@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading;
 using IO=System.IO;
 using ralveto;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Request wrapper that mirrors its fields into a MsgWebRequest, runs it as an RPC task on the

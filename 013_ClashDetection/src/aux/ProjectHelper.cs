@@ -17,6 +17,7 @@ using clashes;
 using ClashDetection;
 using Image = ralveto.Project.Image;
 using static AUXILIARY.NativeDialogs;
+using Web = amazon.lib.Web;
 
 namespace aux
 {

@@ -13,6 +13,7 @@ using aux;
 using fts;
 using ui.screens;
 using UserInfo = vim.UserInfo;
+using Web = amazon.lib.Web;
 
 namespace ui5
 {

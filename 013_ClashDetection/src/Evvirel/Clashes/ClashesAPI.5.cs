@@ -12,6 +12,7 @@ using System.Text;
 using System.Linq;
 using SQLite;
 using System.Security.Authentication;
+using Web = amazon.lib.Web;
 
 namespace Evvirel.Clashes {
     public partial class ClashesAPI {

@@ -11,6 +11,7 @@ using ICSharpCode.SharpZipLib.Zip.Compression;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using ralveto;
 using vim;
+using Web = amazon.lib.Web;
 
 namespace Evvirel.Clashes
 {

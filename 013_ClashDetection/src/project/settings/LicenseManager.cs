@@ -6,6 +6,7 @@ using static ralveto.Project;
 using vim;
 using @async;
 using System;
+using Web = amazon.lib.Web;
 
 namespace project.settings
 {

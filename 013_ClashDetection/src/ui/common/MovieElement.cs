@@ -4,6 +4,7 @@ using amazon.lib;
 using aux;
 using UnityEngine;
 using ralveto;
+using Web = amazon.lib.Web;
 
 namespace ui.common
 {

@@ -15,6 +15,7 @@ using vim5;
 using ProjectItem = amazon.lib.RevisionControl.ProjectItem;
 using ClearCacheResults = amazon.lib.RevisionControl.ClearCacheResults;
 using ClearCacheOptions = amazon.lib.RevisionControl.ClearCacheOptions;
+using Web = amazon.lib.Web;
 
 namespace ui.screens.gallery.mvc
 {
