@@ -10,6 +10,7 @@ using Object = UnityEngine.Object;
 using UnityEngine.XR;
 using settings;
 using iGUIColor = iGUI.iGUIColor;
+using Camera = UnityEngine.Camera;
 
 [RequireComponent(typeof(CharacterMotorAdvanced))]
 public class AdvancedCamera : MonoBehaviour

@@ -5,6 +5,7 @@ using ClashDetection.ResultsPanel;
 using static Evvirel.Clashes.ClashesAPI;
 using static SceneBuilder;
 using V50;
+using Box = Evvirel.Clashes.ClashesAPI.Box;
 
 /// <summary>
 /// Holds the result of the last clash run; every query below returns null, default or OK while

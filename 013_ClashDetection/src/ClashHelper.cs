@@ -15,6 +15,7 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using vim;
+using Box = Evvirel.Clashes.ClashesAPI.Box;
 
 public static class ClashHelper
 {

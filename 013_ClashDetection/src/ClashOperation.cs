@@ -9,6 +9,7 @@ using G = GlobalObservers;
 using static Evvirel.Clashes.ClashesAPI;
 using Daltalia.Localization;
 using static ralveto.Project.Props5;
+using Box = Evvirel.Clashes.ClashesAPI.Box;
 
 /// <summary>
 /// Holds two mutually exclusive highlight sources: issue-tracker clashes and clash-detection

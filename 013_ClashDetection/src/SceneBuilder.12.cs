@@ -18,6 +18,7 @@ using aux = amazon.lib.aux;
 using db = ralveto.db;
 using Evvirel.Clashes;
 using bcf;
+using Component = bcf.Component;
 
 public sealed partial class SceneBuilder
 {

@@ -8,6 +8,7 @@ using static ralveto.Project.Props5;
 using vim;
 using vim5;
 using Object = System.Object;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public sealed partial class SceneBuilder
 {

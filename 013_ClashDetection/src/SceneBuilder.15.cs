@@ -10,6 +10,7 @@ using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
 using static ralveto.Utils.GlobalConfig;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 /// <summary>
 /// Класс для создания, обновления и разрушения геометрии сцены.

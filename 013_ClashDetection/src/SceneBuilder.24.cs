@@ -23,6 +23,7 @@ using U = UnityEngine;
 using X = Unity.Mathematics;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public sealed partial class SceneBuilder
 {

@@ -11,6 +11,7 @@ using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
 using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 #nullable enable
 public sealed partial class SceneBuilder

@@ -9,6 +9,7 @@ using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public partial class SceneBuilder
 {

@@ -10,6 +10,7 @@ using vim;
 using ralveto;
 using static ralveto.Project.Props5;
 using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public sealed partial class SceneBuilder
 {

@@ -8,6 +8,7 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using settings;
+using UnitsEnum = settings.UnitsEnum;
 
 /// <summary>
 /// Formats values for display or input in the user's current units; stored lengths are in feet,

@@ -6,6 +6,7 @@ using UnityEngine;
 using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
+using UnitsEnum = settings.UnitsEnum;
 
 namespace PropsHelper
 {

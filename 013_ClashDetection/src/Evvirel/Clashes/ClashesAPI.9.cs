@@ -10,6 +10,7 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using amazon.lib;
 using vim;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 namespace Evvirel.Clashes
 {

@@ -12,6 +12,7 @@ using vim;
 using System.Linq;
 using UnityEngine.EventSystems;
 using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
     public sealed partial class SceneBuilder
     {
