@@ -13,6 +13,7 @@ using ralveto;
 using vim;
 using static vim.Marker;
 using static vim.ProjectExternalLinks;
+using Helper = loader.Helper;
 
 public static class BoxHelper
 {

@@ -18,6 +18,7 @@ using static ralveto.Project.CDEsCache;
 using static ralveto.Project.Function;
 using Object = UnityEngine.Object;
 using Project = ralveto.Project;
+using Helper = loader.Helper;
 
 public static class ForgeHelper
 {

@@ -8,6 +8,7 @@ using ui;
 using ui.groups_list;
 using ui6;
 using UnityEngine;
+using Group = ui.groups_list.Group;
 
 /// <summary>
 /// Dropdown for choosing one property. Items fall into three groups: recent, item pairs (shown only

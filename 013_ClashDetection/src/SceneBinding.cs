@@ -11,6 +11,7 @@ using PropsProjectEntityID = ralveto.Project.Props5.EntityID;
 using Plane = vim.Marker.Plane;
 using Vector3 = UnityEngine.Vector3;
 using Vector2 = UnityEngine.Vector2;
+using Sheet = ralveto.Project.Sheet;
 
 /// <summary>
 /// Binds a marker, sheet viewport, viewpoint or section box to one scene entity by casting rays and

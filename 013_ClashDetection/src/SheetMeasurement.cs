@@ -10,6 +10,7 @@ using PropsHelper;
 using Measurements2D;
 using aux;
 using Vector2 = UnityEngine.Vector2;
+using DefaultMode = Measurements2D.DefaultMode;
 
 public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.IToggleConsumer
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static ralveto.Project;
 using static vim.Marker;
+using Sheet = ralveto.Project.Sheet;
 
 /// <summary>
 /// Common mode sheet screen.

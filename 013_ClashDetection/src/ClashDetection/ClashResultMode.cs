@@ -8,6 +8,8 @@ using aux;
 using Evvirel.Clashes;
 using ralveto;
 using vim;
+using eHeaderType = ClashDetection.ResultsPanel.eHeaderType;
+using FiltersController = ClashDetection.ResultsPanel.FiltersController;
 
 namespace ClashDetection
 {

@@ -15,6 +15,8 @@ using ClashDetection.ClashTestRevision;
 using ClashDetection.MultiClashTestRevision;
 using amazon.lib;
 using Vector2 = UnityEngine.Vector2;
+using HeaderPresenter = ClashDetection.MultiClashTestRevision.HeaderPresenter;
+using SearchComponent = ClashDetection.MultiClashTestRevision.SearchComponent;
 
 namespace ClashDetection
 {

@@ -9,6 +9,7 @@ using ralveto.db;
 using static ralveto.Project;
 using vim;
 using Debug = UnityEngine.Debug;
+using Document = ralveto.Project.Document;
 
 namespace RevisionStory
 {

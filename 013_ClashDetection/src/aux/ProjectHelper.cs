@@ -18,6 +18,7 @@ using ClashDetection;
 using Image = ralveto.Project.Image;
 using static AUXILIARY.NativeDialogs;
 using Web = amazon.lib.Web;
+using ProjectParams = ralveto.ProjectParams;
 
 namespace aux
 {

@@ -13,6 +13,7 @@ using ui;
 using ui.common;
 using ui.groups_list;
 using ui.text;
+using Group = ui.groups_list.Group;
 
 namespace info
 {

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using ui.groups_list;
 using ui6;
 using UnityEngine;
+using Group = ui.groups_list.Group;
 
 namespace info
 {
