@@ -92,8 +92,8 @@ public sealed class ConvertionDisclimerPopup : ui.common.Screen, IToggleConsumer
             {
                 // The cache is cleared first so the rights check reads current project info rather
                 // than a stale copy.
-                RevisionControl.ClearProjectInfoCache();
-                var result = RevisionControl.GetProjectInfo(Adapter.item.Reference, out var projectInfo);
+                amazon.lib.RevisionControl.ClearProjectInfoCache();
+                var result = amazon.lib.RevisionControl.GetProjectInfo(Adapter.item.Reference, out var projectInfo);
                 if (result.IsOk && projectInfo != null)
                 {
                     // A null Permisions object yields null, which is not true, so it disables

@@ -15,7 +15,7 @@ public sealed partial class SceneBuilder
         {
             this.path = path;
 
-            var project = RevisionControl.OpenProject( new ProjectReference( null, path, null ), true, false );
+            var project = amazon.lib.RevisionControl.OpenProject( new ProjectReference( null, path, null ), true, false );
             builder = new SceneBuilder();
             builder.Open( project );
 

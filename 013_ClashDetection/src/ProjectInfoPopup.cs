@@ -325,7 +325,7 @@ public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 			if (_adapter.item.IsCloud)
 			{
 				IsGettingPresetsProcessActive = true;
-				RevisionControl.RequestLinkPresets(uuid, linkPresetsCallback);
+				amazon.lib.RevisionControl.RequestLinkPresets(uuid, linkPresetsCallback);
 			}
 		}
 		// An offline cloud project with no clearable cache has nothing to show, so the popup

@@ -313,7 +313,7 @@ public sealed class ProjectPropertiesModel : IDisposable
                                 : ProcessStateEnum.Completed;
           };
           
-          RevisionControl.Request_ProjectEditTitle(model.Project, model.ProjectTitle, callback);
+          amazon.lib.RevisionControl.Request_ProjectEditTitle(model.Project, model.ProjectTitle, callback);
       }
 
       void RequestToChangeThumbnail()

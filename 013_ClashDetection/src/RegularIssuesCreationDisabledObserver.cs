@@ -13,7 +13,7 @@ public class RegularIssuesCreationDisabledObserver : EventedProperty<bool>
     public RegularIssuesCreationDisabledObserver()
     {
         LoadedProject.OnProjectWasChanged += OnProjectWasChangedHandler;
-        RevisionControl.OnProjectPropsChanged += OnProjectPropsChangedHandler;
+        amazon.lib.RevisionControl.OnProjectPropsChanged += OnProjectPropsChangedHandler;
     }
 
     void OnProjectWasChangedHandler(Project from, Project to)

@@ -42,7 +42,7 @@ public class Updater : MonoBehaviour
     /// <summary>
     /// Checked on every access, not stored, so the choice of URL follows the current result.
     /// </summary>
-    static bool HasEditor { get { return RevisionControl.IsSPCoreAvalable(); } }
+    static bool HasEditor { get { return amazon.lib.RevisionControl.IsSPCoreAvalable(); } }
 
     const string keyDontCheckForUpdates = "keyDontCheckForUpdates";
     const string keyLastSkipRevision = "keyLastSkipVersionV5";

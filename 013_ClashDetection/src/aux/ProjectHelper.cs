@@ -343,7 +343,7 @@ namespace aux
                         setPreview(null);
                     }
                 };
-                RevisionControl.Prj4_RequestContent(content, 
+                amazon.lib.RevisionControl.Prj4_RequestContent(content, 
                     small ? Project.ContentSubtype.Preview : Project.ContentSubtype.Image,
                     isAvailable);
             }
@@ -737,7 +737,7 @@ namespace aux
                 return;
             }
 
-            RevisionControl.RequestLinkPresets(projectUUID, (resInfo, listPresets) => {
+            amazon.lib.RevisionControl.RequestLinkPresets(projectUUID, (resInfo, listPresets) => {
                 if (!resInfo.IsOk || listPresets == null)
                 {
                     answer(resInfo, null);

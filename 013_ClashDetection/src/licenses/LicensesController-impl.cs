@@ -148,7 +148,7 @@ namespace licenses {
             // The flag is set when the using block ends, after the request call returns. If the
             // callback runs synchronously, the flag is set to true after the callback cleared it.
             using (new ActionDisposer(() => WasRequestSent = true)) {
-                RevisionControl.RequestUpdateUserLicenses(onComplete);
+                amazon.lib.RevisionControl.RequestUpdateUserLicenses(onComplete);
             }
         }
 
@@ -393,7 +393,7 @@ namespace licenses {
             // Adds the verifying bit and keeps the current status, so DoesUserHaveAValidLicense
             // holds during a re-check.
             LicenseState |= LicenseStateEnum.IsVerifying;
-            RevisionControl.RequestUpdateUserLicenses(onRequestFinished);
+            amazon.lib.RevisionControl.RequestUpdateUserLicenses(onRequestFinished);
         }
 
         private Coroutine requestRoutine;

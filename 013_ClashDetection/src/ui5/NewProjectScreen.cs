@@ -856,7 +856,7 @@ namespace ui5
             // Cloud here means any non-local target, including a shared folder, which is told
             // apart by its path.
             bool isCloud = !this.IsCloudSettingsBlocked;
-            RevisionControl.CreateProjectParams projectParams = new RevisionControl.CreateProjectParams
+            amazon.lib.RevisionControl.CreateProjectParams projectParams = new amazon.lib.RevisionControl.CreateProjectParams
             {
                 name = this.ProjectName,
                 is_cloud = isCloud,
@@ -872,7 +872,7 @@ namespace ui5
                 };
                 
                 Statistics.AddStat(vim.StatActionType.CREATE_PROJECT_MENU, param);
-                RevisionControl.Prj4_RequestCreateProject(projectParams, (info2, project2) =>
+                amazon.lib.RevisionControl.Prj4_RequestCreateProject(projectParams, (info2, project2) =>
                 {
                     answer(info2, project2, true);
                 }, true);

@@ -154,7 +154,7 @@ namespace project.settings
 				return;
 			}
 
-			RevisionControl.Prj4_RequestContentByIndex(settings, 0, (resinfo, path) =>
+			amazon.lib.RevisionControl.Prj4_RequestContentByIndex(settings, 0, (resinfo, path) =>
 			{
 				// Drops the reply if another project was loaded while the request was pending.
 				if (last_project != LoadedProject.Instance) return;

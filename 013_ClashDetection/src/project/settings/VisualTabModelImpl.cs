@@ -123,7 +123,7 @@ namespace project.settings
 			}
 			else
 			{
-				RevisionControl.Prj4_RequestContentByIndex(content, 0, (resinfo, path) =>
+				amazon.lib.RevisionControl.Prj4_RequestContentByIndex(content, 0, (resinfo, path) =>
 				{
 					if (!string.IsNullOrEmpty(path) && last_project == LoadedProject.Instance)
 					{
@@ -294,7 +294,7 @@ namespace project.settings
 			});
 			// Set before the request so a callback that completes synchronously still clears it.
 			requestWatermark = true;
-			RevisionControl.Prj4_RequestContentByIndex(content, 0, complete);
+			amazon.lib.RevisionControl.Prj4_RequestContentByIndex(content, 0, complete);
 		}
 
 		public bool AreShadowsForciblyDisabled {

@@ -212,14 +212,14 @@ namespace ui.screens
 		}
 		private void UpdateUserInfo()
 		{
-			System.Action<Result, RevisionControl.UserDataInfo> completion = delegate(Result result, RevisionControl.UserDataInfo userInfo)
+			System.Action<Result, amazon.lib.RevisionControl.UserDataInfo> completion = delegate(Result result, amazon.lib.RevisionControl.UserDataInfo userInfo)
 			{
 				this.passwordTabController.UserInfo = ((result == Result.OK) ? userInfo : null);
 			};
 			// Cleared first so that stale user data is not shown while the request is pending; a
 			// failed request leaves it null.
 			this.passwordTabController.UserInfo = null;
-			RevisionControl.RequestUserData(completion);
+			amazon.lib.RevisionControl.RequestUserData(completion);
 		}
 	}
 }

@@ -102,7 +102,7 @@ namespace settings.transfer.import
 
 			// The current project is looked up by cloud UUID; if it is not in the list, the target
 			// becomes a list holding null.
-			var currentProject = datas.Find(x => x.Uuid == RevisionControl.GetProjectsListItem(LoadedProject.Instance.GetProjectReference()).CloudUUID);
+			var currentProject = datas.Find(x => x.Uuid == amazon.lib.RevisionControl.GetProjectsListItem(LoadedProject.Instance.GetProjectReference()).CloudUUID);
 			CurrentOptions.SetTargetProjects(new List<ProjectWrapper> { currentProject });
 
 			// The current project cannot be its own source, so one project in total leaves nothing

@@ -58,7 +58,7 @@ namespace ui.screens.revisions
 
             var result = new ResultInfo();
 
-            List<RevisionControl.Prj4_Revision> revisionsList = RevisionControl.Prj4_GetListRevisions(Context.Id, ref result);
+            List<amazon.lib.RevisionControl.Prj4_Revision> revisionsList = amazon.lib.RevisionControl.Prj4_GetListRevisions(Context.Id, ref result);
             // On failure the build is still closed with BuildStoped, so the progress indicator is
             // turned off.
             if (result.res != Result.OK)
@@ -111,7 +111,7 @@ namespace ui.screens.revisions
 
 			string debugData = String.Format("---- revisions raw data:");
 
-            foreach (RevisionControl.Prj4_Revision revision in revisions_list)
+            foreach (amazon.lib.RevisionControl.Prj4_Revision revision in revisions_list)
             {
                 debugData += "\n #" + revision.number + ", author: " + revision.author + ", date: " + revision.created + ", version: " + revision.project_version;
 

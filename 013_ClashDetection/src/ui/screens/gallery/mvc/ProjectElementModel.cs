@@ -230,8 +230,8 @@ namespace ui.screens.gallery.mvc
 			// Cloud projects are removed from revision control; local ones only have their caches
 			// deleted.
 			if (Project.IsCloud)
-				return RevisionControl.RemoveProject(Project.Reference).IsOk;
-			return RevisionControl.DeleteCaches(Project.Reference);
+				return amazon.lib.RevisionControl.RemoveProject(Project.Reference).IsOk;
+			return amazon.lib.RevisionControl.DeleteCaches(Project.Reference);
 		}
 
 		private string results2string(ClearCacheResults results)
@@ -366,7 +366,7 @@ namespace ui.screens.gallery.mvc
 			{
 				if (LoadedProject.Instance?.Id() == Project?.Id)
 					LoadedProject.Instance = null;
-				var results = RevisionControl.ClearCaches(Project?.Reference, options);
+				var results = amazon.lib.RevisionControl.ClearCaches(Project?.Reference, options);
 				var message = results2string(results);
 				if (!string.IsNullOrEmpty(message))
 					Trace.Error(message);

@@ -99,7 +99,7 @@ namespace ui.screens.gallery.mvc
 
             // Repaint is asked for right away and again when the license request answers, whether
             // it succeeded or failed.
-            RevisionControl.RequestUpdateUserLicenses((ResultInfo info) => {
+            amazon.lib.RevisionControl.RequestUpdateUserLicenses((ResultInfo info) => {
                 if (info.IsOk)
                     Debug.Log("RequestUpdateUserLicenses SUCCESSFULLY ended");
                 else
