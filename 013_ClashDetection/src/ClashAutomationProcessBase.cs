@@ -6,11 +6,10 @@ using System.Threading;
 using V50;
 using application.logic;
 using ICancellationTokenSource = System.Threading.CancellationTokenSource;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto;
 using amazon.lib;
 using aux;
-using UndoRedo;
 using UnityEngine;
 using static HelperV5;
 

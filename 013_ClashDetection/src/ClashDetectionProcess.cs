@@ -1,4 +1,4 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +8,7 @@ using UnityEngine;
 using amazon.lib;
 using System.Text;
 using ClashDetection;
-using vib.Utils;
+using static ralveto.Utils;
 
 /// <summary>
 /// Handles all steps of Clash Detection operation

@@ -2,8 +2,7 @@ using collaboration;
 using System;
 using System.Text.RegularExpressions;
 using aux;
-using SceneBuilder;
-using ui.layout.TopPanel.RightPanel.TreePanel;
+using static SceneBuilder;
 
 public abstract class SearchRequest<T> : FilterRequest<T>
 {

@@ -6,8 +6,9 @@ using input2;
 using vim;
 using FindItems;
 using AppProfiler;
-using vib.Project.Props5.Search;
-using vib.Project.Props5.Search.Set;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5.Search.Set;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Root condition list of the search panel: owns the top-level BaseConditionList, drag and drop

@@ -1,12 +1,10 @@
 using amazon.lib;
 using cde.homefolder;
-using cde_integration_shared;
 using embedded_viewer;
 using aux;
 using loader;
-using Markers2;
+using static Markers2;
 using RevisionStory;
-using SaveUtilDefinitions;
 using services;
 using System;
 using System.Collections.Generic;
@@ -19,7 +17,8 @@ using static amazon.lib.Forge;
 using static ralveto.Project.CDEsCache;
 using static ralveto.Project.Function;
 using Object = UnityEngine.Object;
-using Project = vib.Project;
+using Project = ralveto.Project;
+using Helper = loader.Helper;
 
 public static class ForgeHelper
 {
@@ -519,14 +518,14 @@ public static class ForgeHelper
             return true;
         }
 
-        void ICde.RequestLinkDownload(Project proj, Marker.CDELink vimCdeLink,
+        void ICde.RequestLinkDownload(Project proj, vim.Marker.CDELink vimCdeLink,
             Action<ResultInfo, string, string, long?, FileExt> callback)
         {
             amazon.lib.Forge.RequestLinkDownload(proj, vimCdeLink, (resProj, resInfo, resPath, file, version, fileExt) =>
                 callback?.Invoke(resInfo, resPath, GetVersionID(version), version?.versionNumber, fileExt));
         }
 
-        ICdeFile ICde.TryCreateFile(Marker.CDELink vimCdeLink)
+        ICdeFile ICde.TryCreateFile(vim.Marker.CDELink vimCdeLink)
         {
             return CdeFile.TryCreate(vimCdeLink.Name, vimCdeLink);
         }
@@ -827,7 +826,7 @@ public static class ForgeHelper
             return null;
         }
 
-        public static ICdeFile TryCreate(string name, Marker.CDELink vimCdeLink)
+        public static ICdeFile TryCreate(string name, vim.Marker.CDELink vimCdeLink)
         {
             if (name != null && vimCdeLink != null)
             {

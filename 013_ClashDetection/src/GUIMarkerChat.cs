@@ -8,12 +8,11 @@ using cde;
 using embedded_viewer;
 using input2;
 using UnityEngine;
-using v_cde;
 using vim;
-using vimnet;
-using vis;
 using iGUI;
 using ralveto;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler, IToggleConsumer, IConsumer
 {
@@ -1516,7 +1515,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 		var diffCmnt = cmnt as vim.Marker.DiffComment;
 		if (diffCmnt != null)
 		{
-			const vim.Marker.Field Attach_CdeFlag = Marker.Field.ATTACH_CDE;
+			const vim.Marker.Field Attach_CdeFlag = vim.Marker.Field.ATTACH_CDE;
 			// Only links added in this diff become attachment messages; removed links are diffed
 			// out but produce no entry.
 			if ((diffCmnt.Fields & Attach_CdeFlag) != 0)

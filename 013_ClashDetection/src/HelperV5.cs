@@ -5,15 +5,13 @@ using System.Threading;
 using System.Linq;
 using System.Text;
 using ralveto;
-using vib.MasterAssets;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using ralveto.db;
-using vib.Common;
-using vib.Utils;
+using static ralveto.Utils;
 using aux;
 using amazon.lib;
-using SceneBuilder;
+using static SceneBuilder;
 using PropsHelper;
 using UnityEngine;
 using NN = SceneBuilder.NullableNonNullable;
@@ -23,8 +21,9 @@ using Evvirel.Clashes;
 using vim;
 using documents;
 using UnityEngine.UI;
-using Evvirel.Forms.Labeling;
 using ThreadPriority = System.Threading.ThreadPriority;
+using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 public static class HelperV5
 {

@@ -1,8 +1,7 @@
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using BCFapi.V2;
 using vim;
-using default_ns;
 
 public interface IState
 {

@@ -3,8 +3,8 @@ using System.Threading;
 using UnityEngine;
 using System;
 using vim;
-using aux.fts;
 using System.Diagnostics;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Greedy pin grouping on a thread-pool thread; results go back to the main thread through

@@ -2,11 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using aux;
-using aux.SublimePlugin;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class LegacySheetPreview5 : MonoBehaviour, IBasicSheetView, IGestureHandler, IZoomButtonsHandler
 {

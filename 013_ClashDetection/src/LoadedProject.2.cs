@@ -4,12 +4,13 @@ using config;
 using ralveto;
 using ralveto.db;
 using amazon.lib;
-using vim.Marker;
+using static vim.Marker;
 using vim;
 using aux;
 using System.Collections;
 using DorviLin;
 using Evvirel.Clashes;
+using Web = amazon.lib.Web;
 
 public static class LoadedProject
 {

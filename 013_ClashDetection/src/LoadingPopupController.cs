@@ -9,8 +9,6 @@ using System.Linq;
 using @async;
 using vim;
 using amazon.lib;
-using pdfViewer;
-using ui5.clips;
 
 [RequireComponent(typeof(Area))]
 public sealed class LoadingPopupController : MonoBehaviour, IToggleConsumer
@@ -156,7 +154,7 @@ public sealed class LoadingPopupController : MonoBehaviour, IToggleConsumer
 		CurrentProcess = new LoadingProcess(attach);
 	}
 
-	public void Load(Marker.CDELink rawData)
+	public void Load(vim.Marker.CDELink rawData)
 	{
 		if (CurrentProcess != null)
 		{

@@ -9,8 +9,9 @@ using ui6;
 using ralveto.db;
 using vim;
 using application.logic;
-using vib.Project;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5.Search;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Controller for the custom-properties screen. It subscribes to project change events and the

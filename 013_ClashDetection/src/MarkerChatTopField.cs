@@ -4,7 +4,8 @@ using aux;
 using services;
 using iGUI;
 using vim;
-using vib.Project;
+using static ralveto.Project;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Comment header showing the author avatar, name and time.
@@ -26,7 +27,7 @@ public class MarkerChatTopField : MonoBehaviour, IGotBackground
 	[SerializeField]
 	private Texture defaultTexture;
 
-	public void Refresh(Marker.Comment comment)
+	public void Refresh(vim.Marker.Comment comment)
 	{
 		// A null comment leaves the header unchanged.
 		if (comment == null)

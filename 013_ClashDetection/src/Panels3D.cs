@@ -3,30 +3,27 @@ using System.Collections.Generic;
 using System.Linq;
 using application.logic;
 using aux;
-using aux.Collections;
 using ClashDetection;
 using collaboration;
-using HelperV5;
+using static HelperV5;
 using input2;
 using input2.tools;
 using JetBrains.Annotations;
-using PropertyFilters.Set;
 using section;
 using settings;
-using SV;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Attribs;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using ralveto.Project.Props5.Attribs;
+using static ralveto.Project.Props5.Search;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Object = UnityEngine.Object;
-using Project = vib.Project;
+using Project = ralveto.Project;
+using Vector2 = UnityEngine.Vector2;
 
 
 public class Panels3D : IConsumer, RoomsInScene5.IConnection

@@ -15,10 +15,11 @@ using application.logic;
 using iGUI;
 using application;
 using static amazon.lib.RevisionControl;
-using i2;
 using ui.screens.gallery.mvc;
+using Color = UnityEngine.Color;
+using Web = amazon.lib.Web;
 
-public sealed class ProjectInfoPopup : Screen, IToggleConsumer
+public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 {
 	[SerializeField] Area blockerElement;
 	[SerializeField] Area panelElement;
@@ -324,7 +325,7 @@ public sealed class ProjectInfoPopup : Screen, IToggleConsumer
 			if (_adapter.item.IsCloud)
 			{
 				IsGettingPresetsProcessActive = true;
-				RevisionControl.RequestLinkPresets(uuid, linkPresetsCallback);
+				amazon.lib.RevisionControl.RequestLinkPresets(uuid, linkPresetsCallback);
 			}
 		}
 		// An offline cloud project with no clearable cache has nothing to show, so the popup

@@ -3,18 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
 using aux;
-using aux.vault;
 using ClashDetection;
 using project.settings;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Platfrom;
 using vim;
 using static UnityEngine.Event;
-using Platform = vib.Platfrom.Platform;
-using Project = vib.Project;
+using Project = ralveto.Project;
 using Random = UnityEngine.Random;
+using Web = amazon.lib.Web;
 
 public sealed class ProjectManager : MonoBehaviour
 {

@@ -2,8 +2,6 @@ using amazon.lib;
 using aux;
 using messagesqueue;
 using DorviLin;
-using evvirel;
-using sl;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +9,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using UnityEngine.Networking;
 using ralveto;
 using vim;
 

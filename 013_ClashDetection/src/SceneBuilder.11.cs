@@ -6,15 +6,15 @@ using System.Linq;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using unvim = vim;
 using static SceneBuilder;
 using Debug = UnityEngine.Debug;
 using Vector3 = UnityEngine.Vector3;
-using BLOB = vib.Project.BLOB;
+using BLOB = ralveto.Project.BLOB;
 
 
 public sealed partial class SceneBuilder {

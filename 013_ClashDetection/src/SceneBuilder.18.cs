@@ -10,7 +10,7 @@ using Unity.Burst;
 using UnityEngine;
 using amazon.lib;
 using vim;
-using vim.PointCloudJS;
+using static vim.PointCloudJS;
 
 using static VimSharp.SerializeJII;
 
@@ -18,6 +18,8 @@ using static ralveto.Utils;
 using RTL;
 
 using static dbg;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder {
   #region file map

@@ -2,12 +2,13 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using Tran = vim.Tran;
 using static ralveto.FormatsIO.MutliLineParcer;
 using UnityEngine;
 using UnityEngine.UI;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

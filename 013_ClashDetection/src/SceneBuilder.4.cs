@@ -1,5 +1,4 @@
 using amazon.lib;
-using OPS.AttributeExchange.Types;
 using RTL;
 using settings;
 using System;
@@ -10,8 +9,8 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vibro.Materials;
 using static SceneBuilder;
 using static SceneBuilder.EntitiesFactoryCad;

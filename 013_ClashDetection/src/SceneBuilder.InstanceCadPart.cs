@@ -5,23 +5,20 @@ using System.Runtime.CompilerServices;
 using amazon.lib;
 using vim;
 using UnityEngine;
-using Revit.Asc.ServerSideAPI;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes.ClashesAPI.ClashTest;
-using vib.Application;
-using vib.Core;
-using vib.Project.Props5;
-using vib.Utils;
-using vib.View;
-using vim.unity;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
+using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 #nullable enable
 public sealed partial class SceneBuilder
 {
-    private class InstanceCadPartRegular : InstanceCadPart
+    private partial class InstanceCadPartRegular : InstanceCadPart
     {
-        public sealed class ClashesDataReg : ClashesData
+        public sealed partial class ClashesDataReg : ClashesData
         {
             private class FindPairsProcessReg : FindPairsProcess
             {

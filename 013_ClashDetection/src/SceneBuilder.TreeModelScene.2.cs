@@ -1,5 +1,5 @@
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using FTS;
 using System;
 using System.Collections.Generic;
@@ -7,19 +7,15 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using System.Threading;
-using privivio;
 using project;
 using project.settings;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using System.Linq;
 using Unity.Mathematics;
 using ralveto;
 using FTS.obj_sources;
 using ralveto.db;
-using vim.compute3d;
-using vim.json;
-using vim.math3d;
 
 public sealed partial class SceneBuilder
 {
@@ -144,13 +140,6 @@ public sealed partial class SceneBuilder
             ObjectRegularIsNull,
             LevelNotFound,
             RoomNumberError,
-        }
-
-        enum SpatialType
-        {
-            Rooms,
-            Areas,
-            Spaces,
         }
     }
 }

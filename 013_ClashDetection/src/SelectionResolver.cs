@@ -1,10 +1,8 @@
 using System.Linq;
 using VIM = vim;
-using PROJ = vib.Project.Props5;
+using PROJ = ralveto.Project.Props5;
 using DB = ralveto.db;
 using UnityEngine;
-using EvvirelCommon.Events;
-using EvvirelCommon.Events.Arguments;
 using aux;
 
 /// <summary>

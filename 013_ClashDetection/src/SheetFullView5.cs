@@ -1,38 +1,17 @@
 using System;
-using UI;
-using UI.Screens;
-using UI.Widgets.MagicArea.PVE;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using application.logic;
-using application.serialization;
 using async;
-using checkup;
-using checkup.document;
 using ralveto;
 using aux;
-using comparison;
-using configuration;
 using issue.filter;
-using js;
-using jumpto3d;
-using managers;
 using markup;
-using nuts.input;
-using placeholders;
-using problem;
 using project;
-using proto;
-using pushtopullapp;
-using pushtopullapp.pp;
-using UI.Dialogs;
-using ui.screens.island;
-using ui3dedit;
-using vaccess.guid;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 /// <summary>
 /// Holds the scene references the full sheet view uses, set in the Unity inspector.

@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
-using Evvirel.Collections;
-using Evvirel.UI;
 using ui5;
-using vib.Project;
+using static ralveto.Project;
 using Image = UnityEngine.UI.Image;
 using Text = UnityEngine.UI.Text;
 

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using aux;
 using ui6;
-using ui6.bottomToolbar;
-using ui6.markup;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using static SheetModeBase;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Sheet mode for placing and selecting 2D stamps. It forwards gestures, input and image rect to

@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
-using Assimps.Unity;
 using bcf;
 using Cysharp.Text;
 using fts;
@@ -20,50 +19,23 @@ using UnityEngine;
 using aux;
 
 using ralveto;
-using kern;
-using vib.Auth;
-using vib.ClientConnector;
-using vib.Commands;
-using vib.Commands_MarkerSearchSet;
-using vib.Commands_PropSearchSet;
-using vib.CustomCommands.GenerateAny;
 using ralveto.db;
-using vib.frp;
-using vib.Hush;
-using vib.Logging;
-using vib.Managers;
-using vib.Plate;
-using vib.Project;
-using vib.Project.Props5;
-using vib.SQLite;
-using vib.SQLite.Migrations;
-using vib.Sync;
-using vib.SyncModel;
-using vib.Text;
-using vib.Ticket;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vim;
 using PatchKit.Network;
 using project.settings;
-using user = vib.Managers.UserManager;
 using Debug = UnityEngine.Debug;
-using Environment = vib.Project.Environment;
+using Environment = ralveto.Project.Environment;
 using static vim.Scene;
-using vim_application.Attribute;
-using vim_application.ui;
-using vim_application.vim.photowall;
 using static UnityEngine.Object;
 using NativeShare;
-using bcf.Topic;
-using vim.uploads;
+using static bcf.Topic;
 using static Tess.ToDo;
-using vim.user;
-using vim.support;
-using vim.__export;
-using vib.Plays;
-using vim.uploads.console;
 using static Tess.ExportToCDE;
 using Notifier.protocol;
 using Notifier.protocol.ShareClashes;
+using Vector3 = UnityEngine.Vector3;
 
 
 
@@ -75,20 +47,6 @@ public sealed partial class SceneBuilder
     private partial class TreeModelScene : ITreeModel, ISceneProps, IHeads, ITreeModelSwitchback
     {
         #region ClashShare
-
-        long cur_markerSearchSetStateRevision;
-        int cur_revision_combined;
-        int cur_UserPropsModifyCounter;
-        int cur_UserPropValuesModifyCounter;
-
-        public List<EntitiesFactoryCad> items;
-        public Search Search;
-
-        public ralveto.Project.Props5.DBConnection.UserCancelState userCancelState;
-
-        int clashesRevision;
-
-        MergeVO mergeVO;
 
         /// <summary>
         /// Highlights one clash of the marker's group. Returns UnexpectedError before any state

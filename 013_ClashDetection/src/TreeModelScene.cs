@@ -8,12 +8,11 @@ using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
-using vim.jpg;
-using vim.render;
 using Attrib = ralveto.db.Attrib;
+using Vector3 = UnityEngine.Vector3;
 
 
 public sealed partial class SceneBuilder {

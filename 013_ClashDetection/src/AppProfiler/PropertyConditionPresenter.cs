@@ -1,10 +1,9 @@
-using EntryPoint;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using ui6;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using aux;
 using vim;
 

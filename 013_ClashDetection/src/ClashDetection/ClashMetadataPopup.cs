@@ -1,6 +1,6 @@
 using ClashDetection.GroupingPopupComponents;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -13,7 +13,7 @@ using ralveto;
 using clashes;
 using RTLTMPro;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection
 {

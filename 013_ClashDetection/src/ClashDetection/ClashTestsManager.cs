@@ -1,5 +1,5 @@
 using aux;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,16 +10,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using ClashDetection.ClashTestRevision;
-using ClashDetection.ExportClashes;
 using fts;
 using ui.screens;
 using UnityEngine;
 using SceneBuilder.Views.Filters;
 using vim;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Utils;
 
 namespace ClashDetection
 {

@@ -1,11 +1,10 @@
 using ClashDetection.ClashTestRevision;
 using ClashDetection.MultiClashTestRevision;
 using ClashDetection.TestPanel;
-using ClashDetection.TestPanel.BindingPropertiesCaptions;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection
 {

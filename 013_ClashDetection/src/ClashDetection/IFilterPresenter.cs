@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Utils;
-using vib.Translations;
-using vib.Translations.Test;
 using input2;
 
 namespace ClashDetection

@@ -1,12 +1,12 @@
 using Marker.Logic;
 using UnityEngine;
 using ralveto;
-using vib.markers;
-using vim.Marker;
+using static vim.Marker;
 using eAddToFavorite = PropertiesFacade.eAddToFavorite;
 
 namespace PropsHelper
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Derives the add-to-favourite state from the selection, the current preset and the
 	/// manage-favourites operation flag, recomputed whenever any of them changes.

@@ -1,10 +1,10 @@
 using System;
 using MotionInput;
 using MotionInput.RayCast;
-using SceneHandler;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace RulerSystem
 {

@@ -1,9 +1,11 @@
 using UnityEngine;
 using vim;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 namespace SheetCompare
 {
+    using Marker = vim.Marker;
     public struct AllData
     {
         public AllData(NN<Marker.SheetRevision> sheet, Settings viewProps)

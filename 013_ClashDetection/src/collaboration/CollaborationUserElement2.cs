@@ -7,9 +7,9 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using vim;
-using vim.toolbox;
 using static amazon.lib.Notifier.NetworkUser;
 using Object = UnityEngine.Object;
+using Color = UnityEngine.Color;
 
 namespace collaboration
 {

@@ -1,6 +1,6 @@
 using info;
-using info.MarkerInfoGuiElements;
-using Markers2;
+using static info.MarkerInfoGuiElements;
+using static Markers2;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
@@ -8,6 +8,8 @@ using Daltalia.Localization;
 
 namespace info
 {
+    using Marker = vim.Marker;
+    using Color = UnityEngine.Color;
     /// <summary>
     /// Status field for a single issue; it refreshes only when that issue's Procore status field
     /// changes.

@@ -1,8 +1,8 @@
-using iw.ui.common.sublime.loading_state;
 using vim;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Editing needs change operations to be enabled globally and the MetasData operation allowed.
 	/// </summary>

@@ -2,6 +2,8 @@ using System;
 using UnityEngine;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace section
 {

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Props5.Search.PropertyCondition;
 
 namespace ClashDetection.GroupingPopupComponents

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using aux;
 using vim;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection.IgnoreClashes
 {

@@ -1,4 +1,3 @@
-using Evvirel.REack;
 using Evvirel.Clashes;
 using System.Collections.Generic;
 using ClashDetection.TestPanel;
@@ -10,6 +9,7 @@ using aux;
 
 namespace ClashDetection.IssueAutomation
 {
+	using Marker = vim.Marker;
 	public static class IssueAutomationHelper
 	{
 		public static bool IsSimpleAutomation(this ClashTestDataWrapper clashTest)

@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using vim;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.ResultsPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Describes a clash result filter, filtering by one (or many) saved Search Sets
     /// </summary>

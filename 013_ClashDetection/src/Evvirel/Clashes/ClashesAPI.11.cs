@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 using System.Linq;
-using Evvirel.Clashes.ClashDetection;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes

@@ -12,7 +12,7 @@ using System.Text;
 using System.Linq;
 using SQLite;
 using System.Security.Authentication;
-using Evvirel.CustomizableTables.Author;
+using Web = amazon.lib.Web;
 
 namespace Evvirel.Clashes {
     public partial class ClashesAPI {

@@ -2,9 +2,8 @@ using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.lib;
-using vim.lib.m2;
 using static SceneBuilder;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes {
     public partial class ClashesAPI {

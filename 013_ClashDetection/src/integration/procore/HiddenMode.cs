@@ -1,13 +1,12 @@
 using UnityEngine;
 using amazon.lib;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using ralveto;
 using aux;
 using loader;
 using services;
 using integration.procore.subviews;
 using application.logic;
-using models;
 
 namespace integration.procore
 {

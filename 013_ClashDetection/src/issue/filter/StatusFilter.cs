@@ -1,5 +1,4 @@
 using markup;
-using vib.markup.layouter;
 
 namespace issue.filter
 {

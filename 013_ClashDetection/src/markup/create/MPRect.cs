@@ -1,11 +1,11 @@
 using aux;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using vim;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using ui.markup;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create {
 /// <summary>

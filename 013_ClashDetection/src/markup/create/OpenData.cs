@@ -1,15 +1,16 @@
 using System;
 using System.Collections.Generic;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using aux;
 using UnityEngine;
 using fts;
-using vim.Api;
 using issue;
 
 namespace markup.create
 {
+    using Marker = vim.Marker;
+    using Vector2 = UnityEngine.Vector2;
     public class OpenData
     {
         public enum Mode

@@ -10,12 +10,12 @@ using ralveto;
 using vim;
 using application.logic;
 using ui.common;
-using log;
 using DorviLin;
 using ui.screens.revisions;
 
 namespace ui.screens
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Panel for the saved revisions of one project; rows are pooled views that are painted only
 	/// while they fall within the scrolled viewport.

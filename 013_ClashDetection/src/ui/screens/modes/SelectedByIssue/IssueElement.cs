@@ -1,10 +1,10 @@
-using ui.errors;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using System;
 using ui6;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens.modes.SelectedByIssue
 {

@@ -3,9 +3,11 @@ using aux;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using vim;
-using vim.Marker;
+using static vim.Marker;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens.modes.SelectedByIssue
 {
