@@ -61,6 +61,9 @@ namespace vim
 			// switchback from an issue or a clash, which the plug-ins serve through their switchback RPCs
 			SwitchbackToolFromIssue = 48,
 			SwitchbackToolFromClash = 49,
+			// the service asks a CAD plug-in (014) to export its model or a part of it
+			do_export = 50,
+			do_export_part = 51,
 		}
 
 		public enum ResultStatus {
