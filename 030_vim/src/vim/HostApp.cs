@@ -483,7 +483,7 @@ namespace vim
             evvirel_solibri,
             // 031 telemetry: the standalone programs and the issue tracker in each host
             Standalone, IssueTrackerStandalone, IssueTrackerAutocad, IssueTrackerNavisworks, IssueTrackerRevit,
-            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla
+            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla, REVIT = Revit
         }
 
         public static string AppName => "Daltalia";
