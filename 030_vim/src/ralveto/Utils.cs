@@ -813,6 +813,14 @@ namespace ralveto
                 return settings;
             }
 
+            /// <summary>
+            /// As LoadSettings above (the Tekla plug-in's form; the hosts and log it passes are null).
+            /// </summary>
+            public static T LoadSettings<T>(string fileName, T settings, T defaults, Action<T> validate, IEnumerable<vim.HostApp.Id> hosts, StringBuilder log)
+            {
+                return LoadSettings(fileName, settings, defaults, validate);
+            }
+
             public static int GetNumUploadAttemps()
             {
                 return SettingsInstance.NumUploadAttemps;

@@ -191,6 +191,7 @@ namespace amazon.lib
         ExportFailed = -148,
         ExportLinkedProjectNotFound = -149,
         ExportProjectInactive = -150,
+        ExportException = -375,
         ExtRequestCancel = -151,
         ExtServiceLoggedOut = -152,
         ExtServiceTokenFail = -153,
