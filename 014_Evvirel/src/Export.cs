@@ -6,12 +6,10 @@ using vimexp;
 using Tekla.Structures;
 using Tekla.Structures.Model;
 using amazon.lib;
-using envvis_defs;
 using Type = System.Type;
 using System.Collections.Concurrent;
 using System.Threading;
 
-using Tekla.Structures.Model.Fabrication;
 using System.Drawing;
 using System.Drawing.Imaging;
 using ralveto;
@@ -19,6 +17,7 @@ using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model.UI;
 using LocResources;
 using DorviLin;
+using Project = vimexp.Project;
 
 namespace Evvirel
 {

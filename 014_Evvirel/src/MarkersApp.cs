@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using amazon;
-using quaternion = vim.Vimexp2.Quaternion;
-using vector = vim.Vimexp2.Vector;
 using vimexp;
 using Tekla.Structures.Model;
 namespace Evvirel

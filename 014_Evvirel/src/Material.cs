@@ -22,7 +22,7 @@ namespace Evvirel
 		{
 			// Default white material, given a fixed name so it hashes to a stable id.
 			data.name = String.Format("test material");
-			data.diffuse_color = new vimexp.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
+			data.diffuse_color = new vim.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
 			data.glossness = 0.9f;
 			GuidCalculate();
 		}
@@ -41,7 +41,7 @@ namespace Evvirel
 				data.name = part.Material.MaterialString;
 			}
 
-			data.diffuse_color = new vimexp.Vector3 { x = (float)color.Red, y = (float)color.Green, z = (float)color.Blue };
+			data.diffuse_color = new vim.Vector3 { x = (float)color.Red, y = (float)color.Green, z = (float)color.Blue };
 			// Tekla transparency is inverted here, so 0 in the model becomes 1 in the scene.
 			data.transparency = 1.0f - (float)color.Transparency;
 			GuidCalculate();

@@ -5,8 +5,6 @@ using Tekla.Structures.Catalogs;
 using Tekla.Structures.Datatype;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
-using Tekla.Structures.Solid;
-using Tekla.Structures.Solid.LinearAlgebra;
 using vim;
 
 using amazon.lib;

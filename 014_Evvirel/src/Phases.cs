@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using vim;
 using vimexp;
-using vim.core;
 using Tekla.Structures.Model;
 
 namespace Evvirel

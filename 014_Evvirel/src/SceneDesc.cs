@@ -1,4 +1,5 @@
 using vimexp;
+using Vector3 = vim.Vector3;
 
 namespace Evvirel
 {
@@ -10,7 +11,7 @@ namespace Evvirel
             this.data.cam_pos = new Vector3() { x = 0, y = 0, z = 0 };
             this.data.cam_up = new Vector3() { x = 0, y = 1, z = 0 };
             this.data.cam_dir = new Vector3() { x = 1, y = 0, z = 0 };
-            this.data.units = Units.Millimeters;
+            this.data.units = Units.MILLIMETERS;
             // 304.8 is millimetres per foot, so one foot maps to 304.8 scene units.
             this.m_scale = 304.8;
         }

@@ -11,6 +11,7 @@ using ralveto;
 using System.IO;
 using vim;
 using System.Runtime.InteropServices;
+using CoordinateSystem = Tekla.Structures.Geometry3d.CoordinateSystem;
 
 namespace Evvirel
 {

@@ -9,11 +9,7 @@ using Tekla.Structures.Model.UI;
 using Tekla.Structures.Datatype;
 using MI=Tekla.Structures.Model;
 
-using drawing = vim.Vimexp2.Drawing;
-using quaternion = vim.Vimexp2.Quaternion;
-using vector = vim.Vimexp2.Vector;
 using vMesh = vim.Vimexp2.vMesh;
-using BBox = vim.Vimexp2.BBox;
 using vimexp;
 
 namespace Evvirel

@@ -49,7 +49,7 @@ namespace Evvirel
             m_EvvirelPlugin = EvvirelPlugin;
             dispatcher = Dispatcher.CurrentDispatcher;
         
-            DorviLin.Logging.InitializeTraceListener();
+            Logging.InitializeTraceListener();
             DorviLin.SLog.Write("Tekla plugin revizion: {0}", Tekla.Structures.TeklaStructuresInfo.GetCurrentProgramVersion());
 
      
@@ -403,6 +403,14 @@ namespace Evvirel
             }
               answer(ExportNightViewsAndWorksets.SerializeToBytes(nightViewsAndWorksets));
        }
+
+        /// <summary>
+        /// Tekla has no merge data to give: the answer is empty.
+        /// </summary>
+        public void OnGetMergeData(DorviLin.AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            answer(null);
+        }
     
         public void Unloading()
         {
@@ -419,7 +427,7 @@ namespace Evvirel
             {
                 appMaster.PostAsBroadcast(new SMarkerApi()
                 {
-                    code = SMarkerApi.Code.tekla_doc_opened,
+                    code = SMarkerApi.Code.OnDocumentOpened,
                     file_name = fileName,
                     result = 0
                 });
@@ -534,7 +542,7 @@ namespace Evvirel
                     DorviLin.SLog.Write("On SwitchbackSupporter, From3d exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse FromIssue(From3d_Request request)
@@ -550,7 +558,7 @@ namespace Evvirel
                     DorviLin.SLog.Write("On SwitchbackSupporter, FromIssue exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse FromClash(FromClash_Request request)
@@ -574,7 +582,7 @@ namespace Evvirel
                     DorviLin.SLog.Write("On SwitchbackSupporter, FromClash exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse From2d(From2d_Request request)
@@ -590,7 +598,7 @@ namespace Evvirel
                     DorviLin.SLog.Write("On SwitchbackSupporter, From2d exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public Positionings RpcGetCustomPositionings(CustomPositioningsRequest request)

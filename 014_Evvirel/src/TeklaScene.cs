@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using Tekla.Structures.Model;
-using BBox = vim.Vimexp2.BBox;
-using quaternion = vim.Vimexp2.Quaternion;
-using vector = vim.Vimexp2.Vector;
 using vMesh = vim.Vimexp2.vMesh;
 using vimexp;
 using MI=Tekla.Structures.Model;
