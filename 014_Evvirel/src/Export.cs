@@ -107,6 +107,7 @@ namespace Evvirel
             };
 
             ExportSettings = Utils.ExportSettings.Create();
+            TeklaEntityExport.InitUserPropsArray();
 
             // The callback assigns _nodesEntities, which the scene part's attribute callback below
             // uses. OpenProject must therefore run before CreateScenePart.

@@ -30,11 +30,12 @@ namespace Tekla.Structures.Model
 
         public bool CommitChanges() => true;
 
-        // Closes the model: its objects and selection are gone.
+        // Closes the model: its objects, selection and views are gone.
         public static void Clear()
         {
             Objects.Clear();
             UI.ModelObjectSelector.Selected.Clear();
+            UI.ViewHandler.Views.Clear();
             ProjectInfo.BasePoints.Clear();
         }
 
@@ -174,8 +175,6 @@ namespace Tekla.Structures.Model
 
     public class ModelObjectSelector
     {
-        static readonly Dictionary<ModelObject.ModelObjectEnum, Type> kinds = new Dictionary<ModelObject.ModelObjectEnum, Type>();
-
         public ModelObjectEnumerator GetAllObjectsWithType(ModelObject.ModelObjectEnum type) =>
             new ModelObjectEnumerator(Model.Objects.Where(o => o.Kind == type));
 

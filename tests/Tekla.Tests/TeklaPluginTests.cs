@@ -1,0 +1,221 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
+using SQLite;
+using Tekla.Structures.Catalogs;
+using Tekla.Structures.Geometry3d;
+using Tekla.Structures.Model;
+using Tests.Shared;
+using Xunit;
+
+namespace Tekla.Tests
+{
+    // Tekla's part: the plug-in is created once (as Tekla creates it when the user first runs it), on a
+    // thread whose dispatcher then runs, as Tekla's UI thread does; the service's requests reach it
+    // through its own master client (AppTeklaMaster), which hands them to that dispatcher.
+    public sealed class TeklaHost : IDisposable
+    {
+        public readonly string WorkingFolder = Path.Combine(Path.GetTempPath(), "tekla_tests_" + Guid.NewGuid().ToString("N"));
+        readonly string oldWorkingFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
+        readonly Dispatcher dispatcher;
+
+        public TeklaHost()
+        {
+            Directory.CreateDirectory(WorkingFolder);
+            ralveto.Utils.GlobalConfig.WorkingFolder = WorkingFolder;
+            Dispatcher d = null;
+            var ready = new ManualResetEvent(false);
+            var thread = new Thread(() =>
+            {
+                new ObneRen.EvvirelPluginExport();
+                d = Dispatcher.CurrentDispatcher;
+                ready.Set();
+                Dispatcher.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.WaitOne();
+            dispatcher = d;
+        }
+
+        public DorviLin.AppTeklaMaster Master => Evvirel.TeklaPlugin.appMaster;
+
+        public void Dispose()
+        {
+            Evvirel.TeklaPlugin.Instance.doShutdown();
+            dispatcher.InvokeShutdown();
+            ralveto.Utils.GlobalConfig.WorkingFolder = oldWorkingFolder;
+            try { Directory.Delete(WorkingFolder, true); } catch (IOException) { }
+        }
+    }
+
+    public class TeklaPluginTests : IClassFixture<TeklaHost>
+    {
+        readonly TeklaHost host;
+        Beam column, beam;
+
+        public TeklaPluginTests(TeklaHost host)
+        {
+            this.host = host;
+            Model.Clear();
+            CatalogHandler.UserProperties.Clear();
+            CatalogHandler.Materials.Clear();
+
+            // the model: a concrete column with a user-defined attribute, a steel beam of a catalog material
+            var model = new Model();
+            model.GetInfo().ModelPath = Path.Combine(host.WorkingFolder, "model");
+            model.GetInfo().ModelName = "Hall.db1";
+            CatalogHandler.UserProperties.Add(new UserPropertyItem { Name = "FIRE_RATING", Type = PropertyTypeEnum.TYPE_STRING });
+            CatalogHandler.Materials.Add(new MaterialItem { MaterialName = "S235JR" });
+
+            column = new Beam(new Point(0, 0, 0), new Point(0, 0, 3000)) { Name = "COLUMN", Class = "3", AssemblyNumber = new NumberingSeries("C", 1) };
+            column.Profile.ProfileString = "400*400";
+            column.Material.MaterialString = "C30/37";
+            column.Insert();
+            column.SetUserProperty("FIRE_RATING", "R60");
+
+            beam = new Beam(new Point(0, 0, 3000), new Point(6000, 0, 3000)) { Name = "BEAM", Class = "4", AssemblyNumber = new NumberingSeries("B", 1) };
+            beam.Profile.ProfileString = "PL20*200";
+            beam.Material.MaterialString = "S235JR";
+            beam.Insert();
+
+            new Tekla.Structures.Model.UI.View { Name = "3d" }.Insert();
+            new Tekla.Structures.Model.UI.View { Name = "Plan" }.Insert();
+            new Tekla.Structures.Model.UI.View { Name = "Closed", IsVisible = false }.Insert();
+        }
+
+        // the service GUI's export request, answered when the export has ended
+        vim.ExportArgs Export(vim.ExportArgs args)
+        {
+            byte[] answer = null;
+            var done = new ManualResetEvent(false);
+            host.Master.rpcExport(null, vim.ExportArgs.SerializeToBytes(args), a => { answer = a; done.Set(); }, new ralveto.ProgressAsyncBase());
+            Assert.True(done.WaitOne(TimeSpan.FromMinutes(2)), "no answer");
+            return vim.ExportArgs.Deserialize(answer);
+        }
+
+        static vim.ExportArgs Args(string folderName, bool create = true)
+        {
+            int revisionId = 1, documentId = 1;
+            if (create)
+                ExportedProject.Create(folderName, out revisionId, out documentId);
+            return new vim.ExportArgs
+            {
+                project_folder_name = folderName,
+                project_revision_id = revisionId,
+                document_cad_id = documentId,
+                export_params = new vim.ExportParams { model3d = true, view = "3d" }
+            };
+        }
+
+        byte[] Request(Action<DorviLin.AppCommon, byte[], Action<byte[]>> rpc)
+        {
+            byte[] answer = null;
+            var done = new ManualResetEvent(false);
+            rpc(null, null, a => { answer = a; done.Set(); });
+            Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)), "no answer");
+            return answer;
+        }
+
+        [Fact]
+        public void ExportWritesThePartsWithTheirHierarchyPropertiesAndMaterials()
+        {
+            var args = Args("tekla_export");
+            var answer = Export(args);
+            Assert.True(answer.res == 0, answer.error_message);
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                branchFolder = prj.CurrentBranchFolderPath();
+            }
+            var scene = ExportedProject.ReadScene(Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single(), out var meshes);
+            var propsFile = Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories)
+                .Single(f => Path.GetFileName(Path.GetDirectoryName(f)) != ".cad");
+
+            // each part's box: 6 faces of 2 triangles; its corners where the part is (millimetres)
+            Assert.Equal(2, meshes.Count);
+            Assert.All(meshes, m => Assert.Equal(12, m.surfaces.Sum(s => s.face_count)));
+            // the materials are named after the parts' materials, coloured by their class (3 green, 4 blue)
+            Assert.Contains(scene.materials, m => m.name == "S235JR" && m.diffuse_color.z == 1 && m.diffuse_color.x == 0);
+            Assert.Contains(scene.materials, m => m.name == "C30/37" && m.diffuse_color.y == 1 && m.diffuse_color.x == 0);
+
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var names = Values(dbc, "LcOaSceneBaseUserName").ToLookup(v => v.Value, v => v.Key);
+                var parents = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy").ToDictionary(h => h.id, h => h.parent);
+                int columnId = Values(dbc, "Material").Single(v => v.Value == "C30/37").Key;
+                int beamId = Values(dbc, "Material").Single(v => v.Value == "S235JR").Key;
+
+                // assembly number group > assembly > part
+                int columnAssembly = parents[columnId];
+                Assert.Contains(Values(dbc, "Id"), v => v.Key == columnAssembly && v.Value == column.GetAssembly().Identifier.GUID.ToString());
+                Assert.Contains(Values(dbc, "Assembly Number"), v => v.Key == columnAssembly && v.Value == "C1");
+                Assert.Contains(names["C1- COLUMN"], id => id == parents[columnAssembly]);
+                Assert.NotEqual(columnAssembly, parents[beamId]);
+
+                // the part's properties, its user-defined attribute (read through the catalog's definition) and catalog material
+                var attribs = dbc.Query<ralveto.db.Attrib>("SELECT * FROM Attrib");
+                Assert.Contains(attribs, a => a.display_name == "FIRE_RATING" && a.category_display_name == "User Properties");
+                Assert.Contains(attribs, a => a.display_name == "FIRE_RATING" && a.category_display_name == "User-defined attributes");
+                Assert.Equal(new[] { "R60", "R60" }, Values(dbc, "FIRE_RATING").Where(v => v.Key == columnId).Select(v => v.Value));
+                Assert.Contains(Values(dbc, "Profile"), v => v.Key == beamId && v.Value == "PL20*200");
+                Assert.Contains(Values(dbc, "Phase Name"), v => v.Key == columnAssembly && v.Value == "Phase 1");
+
+                // a part's id is the IFC form of its GUID (22 characters), under its assembly's path
+                var ids = dbc.Query<EntityValue>("SELECT e.entity_id AS Key, e.value_id AS Value FROM EntityAttribValue2 e JOIN Attrib a ON a.id = e.attrib_id WHERE a.name = 'evvirel_id'")
+                    .ToDictionary(v => v.Key, v => (ulong)long.Parse(v.Value));
+                var columnIfcId = Evvirel.IfcGuidConversion.ConvertToIfcGuid(column.Identifier.GUID).value;
+                Assert.Equal(22, columnIfcId.Length);
+                var assemblyIfcId = Evvirel.IfcGuidConversion.ConvertToIfcGuid(column.GetAssembly().Identifier.GUID).value;
+                Assert.Equal(vim.EntityPath.CreateFromName("C1- COLUMN").AppendAuthoringToolId(assemblyIfcId).AppendAuthoringToolId(columnIfcId).Hash, ids[columnId]);
+            }
+        }
+
+        [Fact]
+        public void ExportIntoAProjectThatIsNotThereAnswersTheFailure()
+        {
+            var answer = Export(Args("tekla_missing_project", create: false));
+            Assert.NotEqual(0, answer.res);
+            Assert.False(string.IsNullOrEmpty(answer.error_message));
+
+            // the plug-in is free again: the next export runs
+            Assert.Equal(0, Export(Args("tekla_after_failure")).res);
+        }
+
+        [Fact]
+        public void GetViewsAnswersTheOpenModelViews()
+        {
+            var answer = vim.ExportNightViewsAndWorksets.Deserialize(Request(host.Master.rpcRequestGetViews));
+            Assert.Equal(new[] { "3d", "Plan" }, answer.views.Select(v => v.name));
+        }
+
+        [Fact]
+        public void IsSelectedAnswersWhetherTheUserPickedAnything()
+        {
+            Assert.False(DorviLin.MsgArg.Deserialize(Request(host.Master.rpcRequestIsSelected)).asBool.val);
+            new Tekla.Structures.Model.UI.ModelObjectSelector().Select(new ArrayList { beam });
+            Assert.True(DorviLin.MsgArg.Deserialize(Request(host.Master.rpcRequestIsSelected)).asBool.val);
+        }
+
+        class EntityValue
+        {
+            public int Key { get; set; }
+            public string Value { get; set; }
+        }
+
+        // entity id and text value of an attribute, from the value tables its rows are in
+        static List<EntityValue> Values(SQLiteConnection dbc, string attribName)
+        {
+            var values = new List<EntityValue>();
+            foreach (var table in dbc.Query<EntityValue>("SELECT DISTINCT table_num AS Key FROM Attrib WHERE ? IN (name, display_name)", attribName))
+                values.AddRange(dbc.Query<EntityValue>(string.Format("SELECT e.entity_id AS Key, CAST(v.value AS TEXT) AS Value FROM EntityAttribValue{0} e JOIN Attrib a ON a.id = e.attrib_id JOIN Value{0} v ON v.id = e.value_id WHERE ? IN (a.name, a.display_name)", table.Key), attribName));
+            return values;
+        }
+    }
+}
