@@ -83,6 +83,8 @@ namespace Tekla.Tests
             beam.Material.MaterialString = "S235JR";
             beam.Insert();
 
+            new Grid { CoordinateX = "0 6000", LabelX = "A B", CoordinateY = "0 4000", LabelY = "1 2", CoordinateZ = "0 3000", LabelZ = "+0 +3000" }.Insert();
+
             new Tekla.Structures.Model.UI.View { Name = "3d" }.Insert();
             new Tekla.Structures.Model.UI.View { Name = "Plan" }.Insert();
             new Tekla.Structures.Model.UI.View { Name = "Closed", IsVisible = false }.Insert();
@@ -108,15 +110,15 @@ namespace Tekla.Tests
                 project_folder_name = folderName,
                 project_revision_id = revisionId,
                 document_cad_id = documentId,
-                export_params = new vim.ExportParams { model3d = true, view = "3d" }
+                export_params = new vim.ExportParams { model3d = true, grids = true, view = "3d" }
             };
         }
 
-        byte[] Request(Action<DorviLin.AppCommon, byte[], Action<byte[]>> rpc)
+        byte[] Request(Action<DorviLin.AppCommon, byte[], Action<byte[]>> rpc, byte[] data = null)
         {
             byte[] answer = null;
             var done = new ManualResetEvent(false);
-            rpc(null, null, a => { answer = a; done.Set(); });
+            rpc(null, data, a => { answer = a; done.Set(); });
             Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)), "no answer");
             return answer;
         }
@@ -147,6 +149,15 @@ namespace Tekla.Tests
 
             using (var dbc = new SQLiteConnection(propsFile))
             {
+                // the grid's levels (elevations in feet) and its lines, in the scene's plan (x = -X, z = -Y, feet)
+                var levelsGrids = dbc.Table<ralveto.db.LevelGridData>().Single();
+                Assert.Equal(new[] { "+0", "+3000" }, levelsGrids.levels.levels.Select(l => l.name));
+                Assert.Equal(3000 / 304.8, levelsGrids.levels.levels[1].elevation, 3);
+                Assert.Equal(new[] { "A", "B", "1", "2" }, levelsGrids.grids.grids.Select(g => g.name));
+                var lineB = levelsGrids.grids.grids[1];
+                Assert.Equal(-6000 / 304.8, lineB.start.x, 3);
+                Assert.Equal(-4000 / 304.8, lineB.end.z, 3);
+
                 var names = Values(dbc, "LcOaSceneBaseUserName").ToLookup(v => v.Value, v => v.Key);
                 var parents = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy").ToDictionary(h => h.id, h => h.parent);
                 int columnId = Values(dbc, "Material").Single(v => v.Value == "C30/37").Key;
@@ -201,6 +212,37 @@ namespace Tekla.Tests
             Assert.False(DorviLin.MsgArg.Deserialize(Request(host.Master.rpcRequestIsSelected)).asBool.val);
             new Tekla.Structures.Model.UI.ModelObjectSelector().Select(new ArrayList { beam });
             Assert.True(DorviLin.MsgArg.Deserialize(Request(host.Master.rpcRequestIsSelected)).asBool.val);
+        }
+
+        [Fact]
+        public void SwitchbackFromAnIssueSelectsItsObjects()
+        {
+            var request = new vim.Switchback.From3d_Request
+            {
+                Selected = new List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = Evvirel.IfcGuidConversion.ConvertToIfcGuid(beam.Identifier.GUID).value } }
+            };
+            var answer = vim.Switchback.PlainResponse.Deserialize(Request(host.Master.RpcRequest_Switchback_FromIssue, vim.Switchback.From3d_Request.SerializeToBytes(request)));
+            Assert.Equal(vim.Switchback.Result.Success, answer.Result);
+
+            var selected = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
+            Assert.Equal(1, selected.GetSize());
+            Assert.True(selected.MoveNext());
+            Assert.Same(beam, selected.Current);
+        }
+
+        [Fact]
+        public void SwitchbackFromASheetOpensItsDrawing()
+        {
+            var handler = new Tekla.Structures.Drawing.DrawingHandler();
+            Tekla.Structures.Drawing.DrawingHandler.Drawings.Clear();
+            Tekla.Structures.Drawing.DrawingHandler.Drawings.Add(new Tekla.Structures.Drawing.Drawing { Mark = "[A.1]", Name = "Plan" });
+            Tekla.Structures.Drawing.DrawingHandler.Drawings.Add(new Tekla.Structures.Drawing.Drawing { Mark = "[A.2]", Name = "Section" });
+            handler.CloseActiveDrawing();
+
+            var request = new vim.Switchback.From2d_Request { Sheet = new vim.SMarker.Sheet { guid = "[A.2]" } };
+            var answer = vim.Switchback.PlainResponse.Deserialize(Request(host.Master.RpcRequest_Switchback_From2d, vim.Switchback.From2d_Request.SerializeToBytes(request)));
+            Assert.Equal(vim.Switchback.Result.Success, answer.Result);
+            Assert.Equal("Section", handler.GetActiveDrawing()?.Name);
         }
 
         class EntityValue
