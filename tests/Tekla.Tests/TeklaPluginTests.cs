@@ -91,11 +91,13 @@ namespace Tekla.Tests
         }
 
         // the service GUI's export request, answered when the export has ended
-        vim.ExportArgs Export(vim.ExportArgs args)
+        vim.ExportArgs Export(vim.ExportArgs args) => Export(vim.ExportArgs.SerializeToBytes(args));
+
+        vim.ExportArgs Export(byte[] request)
         {
             byte[] answer = null;
             var done = new ManualResetEvent(false);
-            host.Master.rpcExport(null, vim.ExportArgs.SerializeToBytes(args), a => { answer = a; done.Set(); }, new ralveto.ProgressAsyncBase());
+            host.Master.rpcExport(null, request, a => { answer = a; done.Set(); }, new ralveto.ProgressAsyncBase());
             Assert.True(done.WaitOne(TimeSpan.FromMinutes(2)), "no answer");
             return vim.ExportArgs.Deserialize(answer);
         }
@@ -189,11 +191,17 @@ namespace Tekla.Tests
         }
 
         [Fact]
-        public void ExportIntoAProjectThatIsNotThereAnswersTheFailure()
+        public void ExportMistakesAreAnsweredAsFailures()
         {
-            var answer = Export(Args("tekla_missing_project", create: false));
-            Assert.NotEqual(0, answer.res);
+            // a request that is not export arguments
+            var answer = Export(new byte[] { 0xFF, 0xFF, 0xFF });
+            Assert.Equal(-3, answer.res);
             Assert.False(string.IsNullOrEmpty(answer.error_message));
+
+            // a project that is not there: the export stops, and says why
+            answer = Export(Args("tekla_missing_project", create: false));
+            Assert.Equal((int)amazon.lib.Result.RequestCancelled, answer.res);
+            Assert.StartsWith("Export 3D: exception", answer.error_message);
 
             // the plug-in is free again: the next export runs
             Assert.Equal(0, Export(Args("tekla_after_failure")).res);
