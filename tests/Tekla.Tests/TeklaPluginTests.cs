@@ -67,7 +67,7 @@ namespace Tekla.Tests
 
             // the model: a concrete column with a user-defined attribute, a steel beam of a catalog material
             var model = new Model();
-            model.GetInfo().ModelPath = Path.Combine(host.WorkingFolder, "model");
+            model.GetInfo().ModelPath = Directory.CreateDirectory(Path.Combine(host.WorkingFolder, "model")).FullName;
             model.GetInfo().ModelName = "Hall.db1";
             CatalogHandler.UserProperties.Add(new UserPropertyItem { Name = "FIRE_RATING", Type = PropertyTypeEnum.TYPE_STRING });
             CatalogHandler.Materials.Add(new MaterialItem { MaterialName = "S235JR" });
@@ -91,13 +91,13 @@ namespace Tekla.Tests
         }
 
         // the service GUI's export request, answered when the export has ended
-        vim.ExportArgs Export(vim.ExportArgs args) => Export(vim.ExportArgs.SerializeToBytes(args));
+        vim.ExportArgs Export(vim.ExportArgs args, DorviLin.AppCommon from = null) => Export(vim.ExportArgs.SerializeToBytes(args), from);
 
-        vim.ExportArgs Export(byte[] request)
+        vim.ExportArgs Export(byte[] request, DorviLin.AppCommon from = null)
         {
             byte[] answer = null;
             var done = new ManualResetEvent(false);
-            host.Master.rpcExport(null, request, a => { answer = a; done.Set(); }, new ralveto.ProgressAsyncBase());
+            host.Master.rpcExport(from, request, a => { answer = a; done.Set(); }, new ralveto.ProgressAsyncBase());
             Assert.True(done.WaitOne(TimeSpan.FromMinutes(2)), "no answer");
             return vim.ExportArgs.Deserialize(answer);
         }
@@ -205,6 +205,42 @@ namespace Tekla.Tests
 
             // the plug-in is free again: the next export runs
             Assert.Equal(0, Export(Args("tekla_after_failure")).res);
+        }
+
+        // The service GUI, which asked for the export: the requests the plug-in sends it are kept.
+        class Gui : DorviLin.AppCommon
+        {
+            public readonly List<DorviLin.Router.Msg> posted = new List<DorviLin.Router.Msg>();
+            public Gui() : base(new DorviLin.AppConfig { type = DorviLin.AppType.ShareGUI }) { }
+            public override int PeerID => 2;
+            public override bool IsConnected => true;
+            public override DorviLin.AppCommon AppMaster => this;
+            public override void Post(DorviLin.Router.Msg msg) { lock (posted) posted.Add(msg); }
+        }
+
+        [Fact]
+        public void VisibleIfcReferenceModelsAreSentToTheGuiForImport()
+        {
+            var modelPath = new Model().GetInfo().ModelPath;
+            foreach (var file in new[] { "site.ifc", "hidden.ifc", "notes.dwg" })
+                File.WriteAllText(Path.Combine(modelPath, file), "");
+            new ReferenceModel { Filename = "site.ifc", Position = new Point(3048, 0, 0), Rotation = 90 }.Insert();
+            new ReferenceModel { Filename = "hidden.ifc", Visibility = ReferenceModel.VisibilityEnum.HIDDEN }.Insert();
+            new ReferenceModel { Filename = "notes.dwg" }.Insert();
+            new ReferenceModel { Filename = "missing.ifc" }.Insert();
+
+            var gui = new Gui();
+            Assert.Equal(0, Export(Args("tekla_references"), gui).res);
+
+            DorviLin.MsgRPC request;
+            lock (gui.posted)
+                request = gui.posted.Select(m => DorviLin.MsgRPC.Deserialize(m.buf)).Single(r => r.method == "RpcRequest_DirectImport_ImportModels");
+            var model = vim.Rpc.ImportModelsRequest.Deserialize(request.data).Models.Single();
+            Assert.Equal(Path.Combine(modelPath, "site.ifc"), model.Path);
+            // placed at its position in feet, turned 90 degrees (about the scene's Y)
+            Assert.Equal(10, model.ParentTransform.Orig.x, 6);
+            Assert.Equal(-1, model.ParentTransform.BasisX.z, 6);
+            Assert.Equal(1, model.ParentTransform.BasisZ.x, 6);
         }
 
         [Fact]
