@@ -16,7 +16,6 @@ namespace Tekla.Structures.Dialog
         public void SetAttributeName(object control, string name) => Of(control)[0] = name;
         public void SetAttributeTypeName(object control, string name) => Of(control)[1] = name;
         public void SetBindPropertyName(object control, string name) => Of(control)[2] = name;
-        public string GetAttributeName(object control) => Of(control)[0];
     }
 
     // Where Tekla is installed: here, the folder of the running program.

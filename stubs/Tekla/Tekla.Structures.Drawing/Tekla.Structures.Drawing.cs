@@ -99,7 +99,6 @@ namespace Tekla.Structures.Drawing
         public DrawingEnumerator GetDrawings() => new DrawingEnumerator(Drawings);
         public Drawing GetActiveDrawing() => active;
         public bool SetActiveDrawing(Drawing drawing, bool visible) { active = drawing; return true; }
-        public bool SetActiveDrawing(Drawing drawing) => SetActiveDrawing(drawing, true);
         public bool CloseActiveDrawing() { bool was = active != null; active = null; return was; }
         public bool UpdateDrawing(Drawing drawing) { drawing.UpToDateStatus = DrawingUpToDateStatus.DrawingIsUpToDate; return true; }
     }

@@ -20,15 +20,12 @@ namespace Tekla.Structures.Model
         static readonly ProjectInfo projectInfo = new ProjectInfo();
         static int nextId = 1;
 
-        public bool GetConnectionStatus() => true;
         public ModelInfo GetInfo() => info;
         public ProjectInfo GetProjectInfo() => projectInfo;
         public ModelObjectSelector GetModelObjectSelector() => new ModelObjectSelector();
 
         public ModelObject SelectModelObject(Identifier id) =>
             Objects.FirstOrDefault(o => o.Identifier.ID == id.ID || (id.ID == 0 && o.Identifier.GUID == id.GUID));
-
-        public bool CommitChanges() => true;
 
         // Closes the model: its objects, selection and views are gone.
         public static void Clear()
@@ -58,7 +55,6 @@ namespace Tekla.Structures.Model
     {
         internal static readonly List<BasePoint> BasePoints = new List<BasePoint>();
         public string GUID { get; set; } = Guid.NewGuid().ToString();
-        public string Name { get; set; } = "";
 
         public static BasePoint GetProjectBasePoint() => BasePoints.FirstOrDefault(b => b.IsProjectBasePoint);
         public static List<BasePoint> GetBasePoints() => BasePoints.ToList();
@@ -120,7 +116,6 @@ namespace Tekla.Structures.Model
         public virtual bool Insert() { Model.Add(this); return true; }
 
         public bool GetPhase(out Phase phase) { phase = this.phase; return phase != null; }
-        public bool SetPhase(Phase phase) { this.phase = phase; return true; }
 
         public bool SetUserProperty(string name, string value) { userProperties[name] = value; return true; }
         public bool SetUserProperty(string name, int value) { userProperties[name] = value; return true; }
@@ -180,8 +175,6 @@ namespace Tekla.Structures.Model
 
         public ModelObjectEnumerator GetAllObjectsWithType(Type[] types) =>
             new ModelObjectEnumerator(Model.Objects.Where(o => types.Any(t => t.IsInstanceOfType(o))));
-
-        public ModelObjectEnumerator GetAllObjects() => new ModelObjectEnumerator(Model.Objects);
     }
 
     public class Material
@@ -507,9 +500,6 @@ namespace Tekla.Structures.Model
 
         public FaceEnumerator GetFaceEnumerator() => new FaceEnumerator(faces.Select(f => new Face(f)));
 
-        public Point MinimumPoint => GetBox()?.MinPoint;
-        public Point MaximumPoint => GetBox()?.MaxPoint;
-
         internal AABB GetBox()
         {
             var pts = faces.SelectMany(f => f).SelectMany(l => l).ToList();
@@ -565,8 +555,6 @@ namespace Tekla.Structures.Model.UI
 
     public static class ModelObjectVisualization
     {
-        static readonly Dictionary<int, Color> temporary = new Dictionary<int, Color>();
-
         // Tekla's colours of the part classes 0..14 (class numbers above repeat them).
         static readonly double[][] classColors =
         {
@@ -576,12 +564,9 @@ namespace Tekla.Structures.Model.UI
             new[] { 1.0, 0.6, 0.6 }, new[] { 1.0, 0.5, 0.0 }, new[] { 0.6, 0.6, 1.0 },
         };
 
-        public static bool SetTemporaryState(ModelObject mo, Color color) { temporary[mo.Identifier.ID] = color; return true; }
-
-        // The colour the object is drawn with: its temporary colour, else a part's class colour.
+        // The colour a part is drawn with: its class colour.
         public static bool GetRepresentation(ModelObject mo, ref Color color)
         {
-            if (temporary.TryGetValue(mo.Identifier.ID, out var t)) { color = new Color(t.Red, t.Green, t.Blue, t.Transparency); return true; }
             if (!(mo is Part part) || !int.TryParse(part.Class, out int cls)) return false;
             var c = classColors[Math.Abs(cls) % classColors.Length];
             color = new Color(c[0], c[1], c[2], 0);
@@ -646,7 +631,6 @@ namespace Tekla.Structures.Model.UI
         object IEnumerator.Current => Current;
         public bool MoveNext() => ++index < views.Count;
         public void Reset() { index = -1; }
-        public int Count => views.Count;
     }
 
     public static class ViewHandler

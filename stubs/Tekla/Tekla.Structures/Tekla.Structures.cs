@@ -31,7 +31,6 @@ namespace Tekla.Structures
 
         public Identifier() { }
         public Identifier(int id) { ID = id; }
-        public Identifier(Guid guid) { GUID = guid; }
 
         public override string ToString() => ID.ToString();
     }
@@ -46,7 +45,6 @@ namespace Tekla.Structures.Geometry3d
 
         public Point() { }
         public Point(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point(double x, double y) : this(x, y, 0) { }
         public Point(Point p) : this(p.X, p.Y, p.Z) { }
 
         public static Point operator +(Point a, Point b) => new Point(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
