@@ -793,6 +793,11 @@ namespace ralveto
                 /// </summary>
                 public int NumAttemps { get; set; }
 
+                /// <summary>
+                /// Deepest hierarchy the exporters write; 0 keeps each exporter's own.
+                /// </summary>
+                public int MaxHierarchyDepth { get; set; }
+
                 public int NumUploadAttemps { get; set; } = 3;
 
                 /// <summary>
@@ -856,6 +861,61 @@ namespace ralveto
             public static int GetNumAttemps(int defaultValue)
             {
                 return SettingsInstance.NumAttemps > 0 ? SettingsInstance.NumAttemps : defaultValue;
+            }
+
+            /// <summary>
+            /// The exporters' hierarchy depth: Settings.MaxHierarchyDepth when set, else the caller's.
+            /// </summary>
+            public static int GetNavisMaxHierarchyDepth(int defaultValue)
+            {
+                return SettingsInstance.MaxHierarchyDepth > 0 ? SettingsInstance.MaxHierarchyDepth : defaultValue;
+            }
+
+            /// <summary>
+            /// An exporter's settings file in the working folder: lines "Name = value" set the
+            /// same-named properties of settings (each change from defaults is logged); then validate
+            /// runs. Without the file, settings stay as they are.
+            /// </summary>
+            public static T LoadSettings<T>(string fileName, T settings, T defaults, Action<T> validate)
+            {
+                var path = Path.Combine(WorkingFolder, fileName);
+                if (File.Exists(path))
+                {
+                    foreach (var line in File.ReadAllLines(path))
+                    {
+                        var pos = line.IndexOf('=');
+                        if (pos <= 0 || line.TrimStart().StartsWith("#"))
+                            continue;
+                        var prop = typeof(T).GetProperty(line.Substring(0, pos).Trim(),
+                            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                        if (prop == null)
+                        {
+                            Log.Write("{0}: unknown setting '{1}'", fileName, line);
+                            continue;
+                        }
+                        try
+                        {
+                            prop.SetValue(settings, Convert.ChangeType(line.Substring(pos + 1).Trim(), prop.PropertyType, System.Globalization.CultureInfo.InvariantCulture), null);
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Write("{0}: bad value '{1}': {2}", fileName, line, e.Message);
+                            continue;
+                        }
+                        if (!Equals(prop.GetValue(settings, null), prop.GetValue(defaults, null)))
+                            Log.Write("{0}: {1} = {2}", fileName, prop.Name, prop.GetValue(settings, null));
+                    }
+                }
+                validate?.Invoke(settings);
+                return settings;
+            }
+
+            /// <summary>
+            /// As LoadSettings above (the Tekla plug-in's form; the hosts and log it passes are null).
+            /// </summary>
+            public static T LoadSettings<T>(string fileName, T settings, T defaults, Action<T> validate, IEnumerable<vim.HostApp.Id> hosts, StringBuilder log)
+            {
+                return LoadSettings(fileName, settings, defaults, validate);
             }
 
             public static int GetNumUploadAttemps()
@@ -1007,6 +1067,37 @@ namespace ralveto
             {
                 return null;
             }
+        }
+
+        public static string RegGetString(UIntPtr hKey, string subKey, string name, bool silent)
+        {
+            return RegGetString(hKey, subKey, name);
+        }
+
+        /// <summary>
+        /// Where the CAD plug-ins register (CADs\&lt;id&gt;, value Location): the current user before
+        /// the local machine, each under both vendor folder names.
+        /// </summary>
+        public static IEnumerable<(UIntPtr, string)> GetCadPathSearchSequence()
+        {
+            yield return (HKEY_CURRENT_USER, @"Software\Daltalia\Beldelin\CADs\");
+            yield return (HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\CADs");
+            yield return (HKEY_LOCAL_MACHINE, @"Software\Daltalia\Beldelin\CADs\");
+            yield return (HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\CADs");
+        }
+
+        /// <summary>
+        /// The program of a CAD registered under cadId, first found in GetCadPathSearchSequence.
+        /// </summary>
+        public static string RegGetCadLocation(string cadId)
+        {
+            foreach (var (hKey, subKey) in GetCadPathSearchSequence())
+            {
+                var location = RegGetString(hKey, subKey.TrimEnd('\\') + "\\" + cadId, "Location");
+                if (!string.IsNullOrEmpty(location))
+                    return location;
+            }
+            return null;
         }
 
         public static string RegGetString(UIntPtr hKey, string subKey, string name, bool silent)
@@ -1231,6 +1322,25 @@ namespace ralveto
             return Path.Combine(folder ?? MakeLogDirPath(), string.Format(fileNameFormat, name, DateTime.Now.ToString("yyyyMMdd_HHmmss")));
         }
 
+        /// <summary>
+        /// The folder of the program's logs (LogHelper's default), made if missing.
+        /// </summary>
+        public static string MakeLogDirPath()
+        {
+            string folder = Path.Combine(GlobalConfig.WorkingFolder, "logs");
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// A file in folder (the log folder when null) named fileNameFormat with {0} the name and
+        /// {1} the time, e.g. ("screenshot", "{1}_{0}.png") gives 20261213_134500_screenshot.png.
+        /// </summary>
+        public static string MakeLogPath(string name, string fileNameFormat, string folder)
+        {
+            return Path.Combine(folder ?? MakeLogDirPath(), string.Format(fileNameFormat, name, DateTime.Now.ToString("yyyyMMdd_HHmmss")));
+        }
+
         public static class LogHelper
         {
             static StreamWriter logWriter;
@@ -1239,8 +1349,9 @@ namespace ralveto
             public static string LogFilePath { get; private set; }
 
             /// <summary>
-            /// Starts writing the process log to (logsFolderPath or WorkingFolder/logs)/(logFileName or name).log,
-            /// and to listener when one is given. strFatalPath is the program that crash reports name.
+            /// Starts writing the process log to (logsFolderPath or WorkingFolder/logs)/(logFileName or name).log.
+            /// A listener given is added to the Trace listeners (the plug-ins' SLogTraceListener sends
+            /// Trace output into this log). strFatalPath is the program that crash reports name.
             /// </summary>
             public static void InitializeLog(string name, string logFileName = null, TraceListener listener = null, string strFatalPath = null, string logsFolderPath = null)
             {
@@ -1254,9 +1365,10 @@ namespace ralveto
                 {
                     lock (writer)
                         writer.WriteLine(text);
-                    listener?.WriteLine(text);
                 };
                 Log.writeLogEvent += logHandler;
+                if (listener != null && !Trace.Listeners.Contains(listener))
+                    Trace.Listeners.Add(listener);
             }
 
             public static void CloseLog()
