@@ -1100,37 +1100,6 @@ namespace ralveto
             return null;
         }
 
-        public static string RegGetString(UIntPtr hKey, string subKey, string name, bool silent)
-        {
-            return RegGetString(hKey, subKey, name);
-        }
-
-        /// <summary>
-        /// Where the CAD plug-ins register (CADs\&lt;id&gt;, value Location): the current user before
-        /// the local machine, each under both vendor folder names.
-        /// </summary>
-        public static IEnumerable<(UIntPtr, string)> GetCadPathSearchSequence()
-        {
-            yield return (HKEY_CURRENT_USER, @"Software\Daltalia\Beldelin\CADs\");
-            yield return (HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\CADs");
-            yield return (HKEY_LOCAL_MACHINE, @"Software\Daltalia\Beldelin\CADs\");
-            yield return (HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\CADs");
-        }
-
-        /// <summary>
-        /// The program of a CAD registered under cadId, first found in GetCadPathSearchSequence.
-        /// </summary>
-        public static string RegGetCadLocation(string cadId)
-        {
-            foreach (var (hKey, subKey) in GetCadPathSearchSequence())
-            {
-                var location = RegGetString(hKey, subKey.TrimEnd('\\') + "\\" + cadId, "Location");
-                if (!string.IsNullOrEmpty(location))
-                    return location;
-            }
-            return null;
-        }
-
         /// <summary>
         /// Where the IFC exporter is installed (registry Software\Daltalia LLC\Beldelin\ExportToIFC, Location).
         /// </summary>
@@ -1301,25 +1270,6 @@ namespace ralveto
             public string UserName { get; set; }
             public string Password { get; set; }
             public bool BypassOnLocal { get; set; }
-        }
-
-        /// <summary>
-        /// The folder of the program's logs (LogHelper's default), made if missing.
-        /// </summary>
-        public static string MakeLogDirPath()
-        {
-            string folder = Path.Combine(GlobalConfig.WorkingFolder, "logs");
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
-        /// <summary>
-        /// A file in folder (the log folder when null) named fileNameFormat with {0} the name and
-        /// {1} the time, e.g. ("screenshot", "{1}_{0}.png") gives 20261213_134500_screenshot.png.
-        /// </summary>
-        public static string MakeLogPath(string name, string fileNameFormat, string folder)
-        {
-            return Path.Combine(folder ?? MakeLogDirPath(), string.Format(fileNameFormat, name, DateTime.Now.ToString("yyyyMMdd_HHmmss")));
         }
 
         /// <summary>
