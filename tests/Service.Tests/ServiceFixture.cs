@@ -27,6 +27,11 @@ namespace Service.Tests
 
         public ServiceFixture()
         {
+            // The runsettings give the run its own HOME, whose Mono registry holds the log-in that
+            // "remember me" keeps: cleared, so that no earlier run's log-in signs the service in.
+            string registry = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", ".mono", "registry");
+            if (registry.StartsWith("/tmp/beldelin-service-tests/") && Directory.Exists(registry))
+                Directory.Delete(registry, true);
             GlobalConfig.WorkingFolder = Path.Combine(Dir, "service");
             Directory.CreateDirectory(GlobalConfig.WorkingFolder);
             var probe = new TcpListener(IPAddress.Loopback, 0);
