@@ -514,6 +514,8 @@ namespace vim
             Simple = 8192,
             Maya = 16384,
             Houdini = 32768,
+            // the Rhino plug-in (Rhino 6+, RhinoCommon)
+            Rhino_V41 = 16777216,
             ACAD = 65536,
             Unknown = 131072,
             // Desktop programs without Unity (031)
