@@ -4,6 +4,7 @@ using System;
 using Loc = LocResources.Resources;
 using Rhino.Geometry;
 using Rhino.Display;
+using Rhino.DocObjects;
 using System.Collections.Generic;
 using System.IO;
 using ralveto;
@@ -12,7 +13,7 @@ using amazon.lib;
 namespace Evvirel
 {
 	using vim;
-	using vib.Utils;
+	using static ralveto.Utils;
 	using vimexp;
 	using HierarchyNodeType = ralveto.db.HierarchyNodeType;
 

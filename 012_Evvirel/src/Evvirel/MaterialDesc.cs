@@ -22,11 +22,11 @@ namespace Evvirel
             if(layer.RenderMaterialIndex == -1)
             {
                 var mat = new Rhino.DocObjects.Material();
-                data.diffuse_color = new vimexp.Vector3 { x = mat.DiffuseColor.R / 255f, y = mat.DiffuseColor.G / 255f, z = mat.DiffuseColor.B / 255f };
+                data.diffuse_color = new vim.Vector3 { x = mat.DiffuseColor.R / 255f, y = mat.DiffuseColor.G / 255f, z = mat.DiffuseColor.B / 255f };
             }
             else
             {
-                data.diffuse_color = new vimexp.Vector3 { x = layer.Color.R / 255f, y = layer.Color.G / 255f, z = layer.Color.B / 255f };
+                data.diffuse_color = new vim.Vector3 { x = layer.Color.R / 255f, y = layer.Color.G / 255f, z = layer.Color.B / 255f };
             }
             data.glossness = 0.9f;
             GuidCalculate();
@@ -39,7 +39,23 @@ namespace Evvirel
         public MaterialDesc(Rhino.DocObjects.RhinoObject robj)
         {
             data.name = string.Format("Color of object {0}", robj.Attributes.Name);
-            data.diffuse_color = new vimexp.Vector3 { x = robj.Attributes.ObjectColor.R / 255f, y = robj.Attributes.ObjectColor.G / 255f, z = robj.Attributes.ObjectColor.B / 255f };
+            data.diffuse_color = new vim.Vector3 { x = robj.Attributes.ObjectColor.R / 255f, y = robj.Attributes.ObjectColor.G / 255f, z = robj.Attributes.ObjectColor.B / 255f };
+            data.glossness = 0.9f;
+            GuidCalculate();
+        }
+
+        /// <summary>
+        /// Builds a material from a render material's diffuse colour; b_diffuse_found tells whether it
+        /// has one, and without it the caller falls back to the plain material.
+        /// </summary>
+        public MaterialDesc(Rhino.Render.RenderMaterial rmat)
+        {
+            data.name = rmat.Name;
+            if (rmat.Fields.TryGetValue("diffuse", out System.Drawing.Color diffuse))
+            {
+                data.diffuse_color = new vim.Vector3 { x = diffuse.R / 255f, y = diffuse.G / 255f, z = diffuse.B / 255f };
+                b_diffuse_found = true;
+            }
             data.glossness = 0.9f;
             GuidCalculate();
         }
@@ -54,8 +70,8 @@ namespace Evvirel
             {
                 data.name = rmat.Name;
 
-                data.diffuse_color = new vimexp.Vector3 { x = rmat.DiffuseColor.R / 255f, y = rmat.DiffuseColor.G / 255f, z = rmat.DiffuseColor.B / 255f };
-                data.specular_color = new vimexp.Vector3 { x = rmat.SpecularColor.R / 255f, y = rmat.SpecularColor.G / 255f, z = rmat.SpecularColor.B / 255f };
+                data.diffuse_color = new vim.Vector3 { x = rmat.DiffuseColor.R / 255f, y = rmat.DiffuseColor.G / 255f, z = rmat.DiffuseColor.B / 255f };
+                data.specular_color = new vim.Vector3 { x = rmat.SpecularColor.R / 255f, y = rmat.SpecularColor.G / 255f, z = rmat.SpecularColor.B / 255f };
                 data.transparency = (float)rmat.Transparency;
                 // Shine in 0..255 is mapped to 0..1; for example 127.5 gives 0.5.
                 data.glossness = (float)(rmat.Shine / 255.0);
@@ -77,12 +93,12 @@ namespace Evvirel
                         var textDesc = new TextureDesc(txtr_path);
                         data.diffuse_map_id = textDesc.Id;
                         // Default tiling of 2 is used when the object has no texture channels.
-                        data.scale = new vimexp.Vector2 { x = 2, y = 2 };
+                        data.scale = new vim.Vector2 { x = 2, y = 2 };
                         int[] channels = robj.GetTextureChannels();
 
                         // The diffuse colour is set to white so the texture is shown without a
                         // tint.
-                        data.diffuse_color = new vimexp.Vector3 { x = 1, y = 1, z = 1 };
+                        data.diffuse_color = new vim.Vector3 { x = 1, y = 1, z = 1 };
 
                         if (channels != null && channels.Length > 0)
                         {
@@ -97,13 +113,13 @@ namespace Evvirel
                             double uscale = sXV.Length;
                             double vscale = sYV.Length;
 
-                            data.scale = new vimexp.Vector2 { x = (float)uscale, y = (float)vscale };
+                            data.scale = new vim.Vector2 { x = (float)uscale, y = (float)vscale };
 
                             // The offset is taken from the translation column of the UVW
                             // transform.
                             double ux = tmaping.UvwTransform.M03;
                             double vx = tmaping.UvwTransform.M13;
-                            data.offset = new vimexp.Vector2 { x = (float)ux, y = (float)vx };
+                            data.offset = new vim.Vector2 { x = (float)ux, y = (float)vx };
                         }
                         Export.GetScene().Add(textDesc);
                     }
@@ -137,12 +153,12 @@ namespace Evvirel
                                 double uscale = sXV.Length;
                                 double vscale = sYV.Length;
 
-                                data.scale = new vimexp.Vector2 { x = (float)-uscale, y = (float)vscale };
+                                data.scale = new vim.Vector2 { x = (float)-uscale, y = (float)vscale };
 
                                 double ux = tmaping.UvwTransform.M03;
                                 double vx = tmaping.UvwTransform.M13;
 
-                                data.offset = new vimexp.Vector2 { x = (float)ux, y = (float)vx };
+                                data.offset = new vim.Vector2 { x = (float)ux, y = (float)vx };
                             }
                         }
 

@@ -4,6 +4,7 @@ using Rhino.Geometry;
 using vim;
 using vimexp;
 using vim.Vimexp2;
+using SurfaceDef = vimexp.SurfaceDef;
 
 using amazon.lib;
 using DorviLin;

@@ -7,7 +7,6 @@ using System.Windows.Shapes;
 
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.UI.Controls;
 
 using DorviLin;
 

@@ -75,7 +75,7 @@ namespace Evvirel
             // Blank file names are never broadcast to the service.
             if (!string.IsNullOrWhiteSpace(fileName))
             {
-                appMaster.PostAsBroadcast(new SMarkerApi { code = SMarkerApi.Code.SetCurrentDocPath, file_name = fileName });
+                appMaster.PostAsBroadcast(new SMarkerApi { code = SMarkerApi.Code.OnDocumentOpened, file_name = fileName });
             }
         }
         public void OnGetViews(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -174,6 +174,25 @@ namespace Evvirel
             }
 
             answer(MsgArg.SerializeToBytes(new MsgArg() { asBool = new MsgArgBool() { val = selected } }));
+        }
+
+        /// <summary>
+        /// Rhino has no sheets, no linked models to merge and no marker operations: these requests are
+        /// answered empty, which the service GUI takes as "none".
+        /// </summary>
+        public void OnSheets(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            answer(null);
+        }
+
+        public void OnGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            answer(null);
+        }
+
+        public void disassemble(SMarkerApi In, Action<SMarkerApi> answer)
+        {
+            answer(null);
         }
 
         private void doSendReport(StringBuilder error_sb, bool isInfo)

@@ -103,7 +103,7 @@ namespace Evvirel
 
             return new CameraTransform5()
             {
-                type = (vport.IsPerspectiveProjection) ? CameraTransform5.CameraType.perspective : CameraTransform5.CameraType.orthographic,
+                type = (vport.IsPerspectiveProjection) ? CameraTransform5.CameraType.Perspective : CameraTransform5.CameraType.Orthogonal,
                 position = pos,
                 forward = forward,
                 up = up,
