@@ -156,7 +156,17 @@ namespace Rhino.PlugIns
         public static bool LoadPlugIn(string path, out Guid plugInId, out string errorMessage)
         {
             var assembly = System.Reflection.Assembly.LoadFrom(path);
-            var types = assembly.GetTypes().Where(t => !t.IsAbstract).ToList();
+            Type[] all;
+            try
+            {
+                all = assembly.GetTypes();
+            }
+            catch (System.Reflection.ReflectionTypeLoadException e)
+            {
+                // types that can't load here (WPF ones, under Mono) are left aside
+                all = e.Types.Where(t => t != null).ToArray();
+            }
+            var types = all.Where(t => !t.IsAbstract).ToList();
             var plugInType = types.FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t));
             plugInId = Guid.Empty;
             errorMessage = null;
@@ -215,5 +225,6 @@ namespace Rhino.UI
         }
 
         public static bool IsPanelVisible(Guid panelId) => open.Contains(panelId);
+        public static Guid[] GetOpenPanelIds() => open.ToArray();
     }
 }

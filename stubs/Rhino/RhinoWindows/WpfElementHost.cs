@@ -4,7 +4,10 @@ namespace RhinoWindows.Controls
 {
     public class WpfElementHost : System.Windows.Forms.UserControl
     {
-        public System.Windows.FrameworkElement Content { get; }
+        /// <summary>
+        /// The WPF control shown in the panel (held as object: the host type loads where WPF does not).
+        /// </summary>
+        public object Content { get; }
 
         public WpfElementHost(System.Windows.FrameworkElement content, object helpCommand)
         {
