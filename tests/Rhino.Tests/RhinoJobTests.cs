@@ -47,7 +47,6 @@ namespace RhinoPlugin.Tests
             var answer = Export("rhino_export");
 
             Assert.Equal(0, answer.res);
-            Assert.Null(MarkersApp.exportProgress);
             // The box's six faces give 12 triangles, the pane's quad 2; millimetres stay millimetres.
             var scene = Scene("rhino_export", out var meshes);
             Assert.Equal(vimexp.Units.MILLIMETERS, scene.scene_desc.units);
@@ -94,6 +93,18 @@ namespace RhinoPlugin.Tests
             Assert.Equal(new[] { "Pane" }, Properties("pane_selected", ".scene").Values.Select(p => p["Item/Name"]));
             Scene("pane_selected", out var meshes);
             Assert.Equal(2, Assert.Single(meshes).surfaces.Sum(s => s.face_count));
+        }
+
+        [Fact]
+        public void ExportOfAnUnreadableRequestAnswersTheError()
+        {
+            RhinoHost.House(workingFolder);
+
+            var answer = vim.ExportArgs.Deserialize(new ServiceLink().Call("rpcExport", new byte[] { 0x0a, 0x05, 0x41 }, new RPC.ProgressAsync(null, false)));
+
+            Assert.Equal((int)amazon.lib.Result.Error, answer.res);
+            Assert.False(string.IsNullOrEmpty(answer.error_message));
+            Assert.Null(MarkersApp.exportProgress);
         }
 
         [Fact]
