@@ -79,6 +79,36 @@ namespace RhinoPlugin.Tests
         }
 
         [Fact]
+        public void RenderedHomeViewTakesRenderMaterialsAndTextureMappings()
+        {
+            var doc = RhinoHost.House(workingFolder);
+            doc.Views.First().ActiveViewport.DisplayMode = new Rhino.Display.DisplayModeDescription("Rendered");
+            var pane = doc.Objects.Single(o => o.Name == "Pane");
+            pane.Attributes.MaterialIndex = -1;
+            pane.RenderMaterial = new Rhino.Render.RenderMaterial { Name = "Red glass" };
+            pane.RenderMaterial.Fields.Set("diffuse", System.Drawing.Color.Red);
+            // The wall's own material has a brick texture, mapped turned a quarter, 3 times as large, shifted.
+            var wall = doc.Objects.Single(o => o.Name == "Wall");
+            var brick = new Material { Name = "Brick" };
+            brick.SetBitmapTexture(File("brick.jpg", "jpeg bytes"));
+            wall.Attributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
+            wall.Attributes.MaterialIndex = doc.Materials.Add(brick);
+            wall.SetTextureMapping(1, new Rhino.Render.TextureMapping
+            {
+                UvwTransform = Transform.Translation(new Vector3d(0.5, 0.25, 0)) * Transform.Rotation(Math.PI / 2, new Vector3d(0, 0, 1), new Point3d(0, 0, 0)) * Transform.Scale(new Point3d(0, 0, 0), 3)
+            });
+
+            Assert.Equal(0, Export("rendered").res);
+
+            var scene = Scene("rendered", out _);
+            var red = scene.materials.Single(m => m.name == "Red glass");
+            Assert.Equal(new[] { 1f, 0f, 0f }, new[] { red.diffuse_color.x, red.diffuse_color.y, red.diffuse_color.z });
+            var textured = scene.materials.Single(m => m.name == "Brick");
+            Assert.Equal(Assert.Single(scene.textures).id, textured.diffuse_map_id);
+            Assert.Equal(new[] { 3f, 3f, 0.5f, 0.25f }, new[] { textured.scale.x, textured.scale.y, textured.offset.x, textured.offset.y }.Select(v => (float)Math.Round(v, 5)));
+        }
+
+        [Fact]
         public void OnlySelectedExportsTheSelectionAndEverythingWhenNothingIsSelected()
         {
             var doc = RhinoHost.House(workingFolder);

@@ -61,15 +61,15 @@ namespace Rhino.DocObjects
             Geometry is Brep ? ObjectType.Brep : Geometry is Mesh ? ObjectType.Mesh : Geometry is Extrusion ? ObjectType.Extrusion : ObjectType.None;
 
         /// <summary>
-        /// The material the object is drawn with: its layer's or its own, by its material source; the
-        /// default material when that one is not set.
+        /// The material the object is drawn with: its layer's or its own, by its material source; null
+        /// when that one is not set.
         /// </summary>
         public Material GetMaterial(bool frontMaterial)
         {
             int index = Attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject
                 ? Attributes.MaterialIndex
                 : Document.Layers[Attributes.LayerIndex].RenderMaterialIndex;
-            return index >= 0 && index < Document.Materials.Count ? Document.Materials[index] : new Material();
+            return index >= 0 && index < Document.Materials.Count ? Document.Materials[index] : null;
         }
 
         public void SetTextureMapping(int channel, TextureMapping mapping) { mappings[channel] = mapping; }
