@@ -28,9 +28,8 @@ namespace Rhino.Display
         public DisplayModeDescription DisplayMode { get; set; }
         public Point3d CameraLocation { get; private set; }
         /// <summary>
-        /// The camera frame: X to the right, Y up on the screen, Z from the target back to the camera.
+        /// The camera frame: Y up on the screen, Z from the target back to the camera (X, to the right, is Y x Z).
         /// </summary>
-        public Vector3d CameraX { get; private set; }
         public Vector3d CameraY { get; private set; }
         public Vector3d CameraZ { get; private set; }
 
@@ -49,7 +48,6 @@ namespace Rhino.Display
                 x.Unitize();
             }
             CameraLocation = cameraLocation;
-            CameraX = x;
             CameraY = Vector3d.CrossProduct(z, x);
             CameraZ = z;
         }

@@ -116,7 +116,10 @@ namespace Rhino.DocObjects
         public Guid ParentLayerId { get; set; }
         public Color Color { get; set; } = Color.Black;
         public bool IsVisible { get; set; } = true;
-        public bool IsDeleted { get; internal set; }
+        /// <summary>
+        /// No layer is deleted here: the stand-in's layer table only grows.
+        /// </summary>
+        public bool IsDeleted => false;
         public int LayerIndex { get; internal set; } = -1;
         public int RenderMaterialIndex { get; set; } = -1;
         public RenderMaterial RenderMaterial { get; set; }
@@ -194,10 +197,11 @@ namespace Rhino.DocObjects
         public RhinoObject[] RhinoObjects { get; }
     }
 
+    /// <summary>
+    /// Nothing here deselects all objects at once, so this is never raised.
+    /// </summary>
     public class RhinoDeselectAllObjectsEventArgs : EventArgs
     {
-        internal RhinoDeselectAllObjectsEventArgs(RhinoDoc document) { Document = document; }
-        public RhinoDoc Document { get; }
     }
 }
 
@@ -237,14 +241,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public int UnselectAll()
-        {
-            int count = objects.Count(o => o.IsSelected);
-            objects.ForEach(o => o.IsSelected = false);
-            doc.OnDeselectAll();
-            return count;
-        }
-
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => objects.Where(o => o.IsSelected).ToList();
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) => objects.Where(o => settings.Accepts(o, doc)).ToList();
@@ -255,10 +251,7 @@ namespace Rhino.DocObjects.Tables
 
     public class LayerTable : IEnumerable<Layer>
     {
-        readonly RhinoDoc doc;
         readonly List<Layer> layers = new List<Layer>();
-
-        internal LayerTable(RhinoDoc doc) { this.doc = doc; }
 
         public int Count => layers.Count;
         public Layer this[int index] => index >= 0 && index < layers.Count ? layers[index] : null;
@@ -269,14 +262,6 @@ namespace Rhino.DocObjects.Tables
             layer.LayerIndex = layers.Count;
             layers.Add(layer);
             return layer.LayerIndex;
-        }
-
-        public bool Delete(int layerIndex, bool quiet)
-        {
-            var layer = this[layerIndex];
-            if (layer == null || doc.Objects.Any(o => o.Attributes.LayerIndex == layerIndex)) return false;
-            layer.IsDeleted = true;
-            return true;
         }
 
         public IEnumerator<Layer> GetEnumerator() => layers.GetEnumerator();

@@ -131,15 +131,6 @@ namespace Rhino.Geometry
                 M20 = m[8], M21 = m[9], M22 = m[10], M23 = m[11], M30 = m[12], M31 = m[13], M32 = m[14], M33 = m[15]
             };
         }
-
-        public static Point3d operator *(Transform t, Point3d p)
-        {
-            double w = t.M30 * p.X + t.M31 * p.Y + t.M32 * p.Z + t.M33;
-            return new Point3d(
-                (t.M00 * p.X + t.M01 * p.Y + t.M02 * p.Z + t.M03) / w,
-                (t.M10 * p.X + t.M11 * p.Y + t.M12 * p.Z + t.M13) / w,
-                (t.M20 * p.X + t.M21 * p.Y + t.M22 * p.Z + t.M23) / w);
-        }
     }
 
     public enum MeshType { Default, Render, Analysis, Preview, Any }
@@ -169,7 +160,6 @@ namespace Rhino.Geometry
         /// A triangle repeats its third corner as the fourth.
         /// </summary>
         public bool IsTriangle => C == D;
-        public bool IsQuad => C != D;
     }
 
     public class Mesh : GeometryBase
@@ -203,7 +193,6 @@ namespace Rhino.Geometry
     public class MeshVertexList
     {
         readonly List<Point3f> points = new List<Point3f>();
-        public int Count => points.Count;
         public int Add(double x, double y, double z) { points.Add(new Point3f((float)x, (float)y, (float)z)); return points.Count - 1; }
         public Point3f[] ToPoint3fArray() => points.ToArray();
     }
@@ -211,7 +200,6 @@ namespace Rhino.Geometry
     public class MeshFaceList : IEnumerable<MeshFace>
     {
         readonly List<MeshFace> faces = new List<MeshFace>();
-        public int Count => faces.Count;
         public int AddFace(int a, int b, int c) { faces.Add(new MeshFace(a, b, c)); return faces.Count - 1; }
         public int AddFace(int a, int b, int c, int d) { faces.Add(new MeshFace(a, b, c, d)); return faces.Count - 1; }
         public IEnumerator<MeshFace> GetEnumerator() => faces.GetEnumerator();

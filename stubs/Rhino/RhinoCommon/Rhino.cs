@@ -44,7 +44,7 @@ namespace Rhino
             Name = path == null ? null : System.IO.Path.GetFileName(path);
             RuntimeSerialNumber = ++lastSerialNumber;
             Objects = new ObjectTable(this);
-            Layers = new LayerTable(this);
+            Layers = new LayerTable();
             Materials = new MaterialTable();
             InstanceDefinitions = new InstanceDefinitionTable(this);
             Views = new ViewTable();
@@ -87,11 +87,6 @@ namespace Rhino
             var args = new RhinoObjectSelectionEventArgs(this, selected, new[] { obj });
             (selected ? SelectObjects : DeselectObjects)?.Invoke(this, args);
         }
-
-        internal void OnDeselectAll()
-        {
-            DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this));
-        }
     }
 
     public static class RhinoApp
@@ -130,7 +125,6 @@ namespace Rhino.Commands
     public abstract class Command
     {
         public abstract string EnglishName { get; }
-        public PlugIn PlugIn { get; internal set; }
         protected internal abstract Result RunCommand(RhinoDoc doc, RunMode mode);
     }
 }
@@ -179,9 +173,7 @@ namespace Rhino.PlugIns
             plugInId = plugIn.Id;
             foreach (var commandType in types.Where(t => typeof(Command).IsAssignableFrom(t)))
             {
-                var command = (Command)Activator.CreateInstance(commandType);
-                command.PlugIn = plugIn;
-                Commands.Add(command);
+                Commands.Add((Command)Activator.CreateInstance(commandType));
             }
             if (plugIn.OnLoad(ref errorMessage) != LoadReturnCode.Success)
                 return false;
