@@ -165,6 +165,18 @@ namespace RhinoPlugin.Tests
         }
 
         [Fact]
+        public void PanelExportBroadcastsTheDocumentPathButNoBlankName()
+        {
+            var doc = RhinoHost.House(workingFolder);
+            var master = RhinoToBeldelin.Instance.appMaster;
+
+            RhinoToBeldelin.Instance.DocumentOpened(" ");
+            Assert.Null(master.documentActive);
+            RhinoToBeldelin.Instance.DocumentOpened(doc.Path);
+            Assert.Equal(doc.Path, master.documentActive);
+        }
+
+        [Fact]
         public void GetViewsAnswersTheViewNames()
         {
             RhinoHost.House(workingFolder);
