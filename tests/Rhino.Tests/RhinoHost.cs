@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Threading;
@@ -10,17 +9,31 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.PlugIns;
 using Xunit;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 namespace RhinoPlugin.Tests
 {
     /// <summary>
-    /// Rhino's part: the plug-in is loaded once, as Rhino loads it, on a UI thread whose dispatcher
-    /// runs what the plug-in queues there (its exports).
+    /// Rhino's part, with the local service (024) running: the plug-in is loaded once, as Rhino loads
+    /// it, on a UI thread whose dispatcher runs what the plug-in queues there (its exports); its own
+    /// service client joins the service over the service's pipes.
     /// </summary>
     public static class RhinoHost
     {
+        /// <summary>
+        /// The service in an application domain of its own, as in a process of its own.
+        /// </summary>
+        public class Service : MarshalByRefObject
+        {
+            public bool Begin() => ServiceServer.Singleton.Begin();
+        }
+
         static readonly Lazy<bool> loaded = new Lazy<bool>(() =>
         {
+            var service = (Service)AppDomain.CreateDomain("service", null, AppDomain.CurrentDomain.SetupInformation)
+                .CreateInstanceAndUnwrap(typeof(Service).Assembly.FullName, typeof(Service).FullName);
+            Assert.True(service.Begin());
+
             var done = new ManualResetEventSlim();
             string error = null;
             bool ok = false;
@@ -33,6 +46,7 @@ namespace RhinoPlugin.Tests
             ui.Start();
             done.Wait();
             Assert.True(ok, error);
+            Assert.True(SpinWait.SpinUntil(() => ServiceClient.Singleton.IsConnected, 20000), "the plug-in did not join the service");
             return true;
         });
 
@@ -67,68 +81,64 @@ namespace RhinoPlugin.Tests
             doc.Views.Add("Top", false).ActiveViewport.SetCameraLocations(new Point3d(2000, 100, 0), new Point3d(2000, 100, 10000));
             return doc;
         }
+
+        /// <summary>
+        /// The plug-in's peer on the service.
+        /// </summary>
+        public static int PeerID => Evvirel.RhinoToBeldelin.Instance.appMaster.PeerID;
     }
 
     /// <summary>
-    /// The service GUI and the plug-in's master client joined as the local service joins them: the
-    /// frames each posts are handed to the other. The service's pipes can't open here, so the
-    /// plug-in's AppRhinoMaster is one whose Post hands its frames to the GUI.
+    /// The service GUI (009) in an application domain of its own, as a program of its own: a
+    /// ShareGUI master client joined to the service, asking the plug-in through its mirror there.
     /// </summary>
-    public class ServiceLink
+    public class Gui : MarshalByRefObject
     {
-        class Gui : AppCommon
+        static Gui instance;
+
+        public static Gui Instance
         {
-            public readonly List<Router.Msg> posted = new List<Router.Msg>();
-            public Gui() : base(new AppConfig { type = AppType.ShareGUI }) { }
-            public override int PeerID => 2;
-            public override bool IsConnected => true;
-            public override AppCommon AppMaster => this;
-            public override void Post(Router.Msg msg) { msg.peer_id = (byte)PeerID; posted.Add(msg); }
+            get
+            {
+                RhinoHost.Load();
+                if (instance == null)
+                {
+                    instance = (Gui)AppDomain.CreateDomain("gui", null, AppDomain.CurrentDomain.SetupInformation)
+                        .CreateInstanceAndUnwrap(typeof(Gui).Assembly.FullName, typeof(Gui).FullName);
+                    instance.Connect(GlobalConfig.WorkingFolder);
+                }
+                return instance;
+            }
         }
 
-        class PipedMaster : AppRhinoMaster
-        {
-            readonly Gui gui;
-            public PipedMaster(Gui gui) : base(AppType.Rhino, "Rhino tests") { this.gui = gui; peer_id = 4; }
-            public override void Post(Router.Msg msg) { msg.src_peer_id = (byte)PeerID; gui.OnInputMsg(this, msg); }
-        }
+        public override object InitializeLifetimeService() => null;
 
-        readonly Gui gui = new Gui();
-        readonly PipedMaster master;
-
-        public ServiceLink()
+        void Connect(string dir)
         {
-            RhinoHost.Load();
-            master = new PipedMaster(gui);
-            ServiceClient.Singleton.appMaster = master;
+            GlobalConfig.WorkingFolder = Path.Combine(dir, "gui");
+            Directory.CreateDirectory(GlobalConfig.WorkingFolder);
+            ServiceClient.Singleton.Init(new AppMasterClient(new AppConfig { type = AppType.ShareGUI, custom_id = "gui" }));
+            ServiceClient.Singleton.Begin(10, false);
+            SpinWait.SpinUntil(() => ServiceClient.Singleton.IsConnected, 20000);
         }
 
         /// <summary>
-        /// The GUI's request (or, with progress, task) to the plug-in, and the plug-in's answer.
+        /// The GUI's request to the plug-in's peer (a task, with progress, for an export) and the
+        /// plug-in's answer; null when it did not answer Ok in a minute.
         /// </summary>
-        public byte[] Call(string method, byte[] data, RPC.ProgressAsync progress = null)
+        public byte[] Call(int peer, string method, byte[] data, bool task = false)
         {
+            SpinWait.SpinUntil(() => ServiceClient.Singleton.GetApp(peer) != null, 20000);
+            var plugin = ServiceClient.Singleton.GetApp(peer);
             var answered = new ManualResetEventSlim();
             RPC.Result result = RPC.Result.NotFound;
             byte[] answer = null;
-            var plugin = new AppCadMirrorClient(master.PeerID, new AppConfig { type = AppType.Rhino });
             Action<RPC.Result, byte[]> done = (res, bytes) => { result = res; answer = bytes; answered.Set(); };
-            if (progress != null)
-                gui.rpc.task(plugin, method, data, done, progress);
+            if (task)
+                plugin.rpc.task(method, data, done, new RPC.ProgressAsync());
             else
-                gui.rpc.request(plugin, method, data, done);
-
-            var frames = gui.posted.ToArray();
-            gui.posted.Clear();
-            foreach (var frame in frames)
-            {
-                var f = frame;
-                f.src_peer_id = (byte)gui.PeerID;
-                master.OnInputMsg(gui, f);
-            }
-            Assert.True(answered.Wait(10000), method + " was not answered");
-            Assert.Equal(RPC.Result.Ok, result);
-            return answer;
+                plugin.rpc.request(method, data, done);
+            return answered.Wait(60000) && result == RPC.Result.Ok ? answer : null;
         }
     }
 }

@@ -13,8 +13,8 @@ using Xunit;
 namespace RhinoPlugin.Tests
 {
     /// <summary>
-    /// The Rhino plug-in's jobs: its start as Rhino loads it, and the service GUI's requests through
-    /// its master client, on a document the test fills.
+    /// The Rhino plug-in's jobs: its start as Rhino loads it, and the service GUI's requests handed on by
+    /// the local service to its master client, on a document the test fills.
     /// </summary>
     public class RhinoJobTests : ImportJob
     {
@@ -23,8 +23,7 @@ namespace RhinoPlugin.Tests
             var args = Args(projectFolder);
             args.export_params.view = "Perspective";
             change?.Invoke(args);
-            var answer = new ServiceLink().Call("rpcExport", vim.ExportArgs.SerializeToBytes(args), new RPC.ProgressAsync(null, false));
-            return vim.ExportArgs.Deserialize(answer);
+            return vim.ExportArgs.Deserialize(Gui.Instance.Call(RhinoHost.PeerID, "rpcExport", vim.ExportArgs.SerializeToBytes(args), true));
         }
 
         [Fact]
@@ -37,6 +36,8 @@ namespace RhinoPlugin.Tests
             var master = Assert.IsType<AppRhinoMaster>(RhinoToBeldelin.Instance.appMaster);
             Assert.Equal(AppType.Rhino, master.config.type);
             Assert.Same(RhinoToBeldelin.Instance, master.CadExporter);
+            Assert.Same(master, ServiceClient.Singleton.appMaster);
+            Assert.True(ServiceClient.Singleton.IsConnected);
         }
 
         [Fact]
@@ -130,7 +131,7 @@ namespace RhinoPlugin.Tests
         {
             RhinoHost.House(workingFolder);
 
-            var answer = vim.ExportArgs.Deserialize(new ServiceLink().Call("rpcExport", new byte[] { 0x0a, 0x05, 0x41 }, new RPC.ProgressAsync(null, false)));
+            var answer = vim.ExportArgs.Deserialize(Gui.Instance.Call(RhinoHost.PeerID, "rpcExport", new byte[] { 0x0a, 0x05, 0x41 }, true));
 
             Assert.Equal((int)amazon.lib.Result.Error, answer.res);
             Assert.False(string.IsNullOrEmpty(answer.error_message));
@@ -181,7 +182,7 @@ namespace RhinoPlugin.Tests
         {
             RhinoHost.House(workingFolder);
 
-            var views = vim.ExportNightViewsAndWorksets.Deserialize(new ServiceLink().Call("rpcRequestGetViews", null));
+            var views = vim.ExportNightViewsAndWorksets.Deserialize(Gui.Instance.Call(RhinoHost.PeerID, "rpcRequestGetViews", null));
 
             Assert.Equal(new[] { "Perspective", "Top" }, views.views.Select(v => v.name));
         }
@@ -190,11 +191,10 @@ namespace RhinoPlugin.Tests
         public void IsSelectedAnswersWhetherAnObjectIsSelected()
         {
             var doc = RhinoHost.House(workingFolder);
-            var link = new ServiceLink();
 
-            Assert.False(MsgArg.Deserialize(link.Call("rpcRequestIsSelected", null)).asBool.val);
+            Assert.False(MsgArg.Deserialize(Gui.Instance.Call(RhinoHost.PeerID, "rpcRequestIsSelected", null)).asBool.val);
             doc.Objects.Select(doc.Objects.First().Id, true);
-            Assert.True(MsgArg.Deserialize(link.Call("rpcRequestIsSelected", null)).asBool.val);
+            Assert.True(MsgArg.Deserialize(Gui.Instance.Call(RhinoHost.PeerID, "rpcRequestIsSelected", null)).asBool.val);
         }
 
         [Theory]
