@@ -123,6 +123,16 @@ namespace RhinoPlugin.Tests
         }
 
         /// <summary>
+        /// The document the plug-in's peer told the others it has open, as this GUI's mirror of it keeps it.
+        /// </summary>
+        public string DocumentOf(int peer, string expected)
+        {
+            Func<string> active = () => (ServiceClient.Singleton.GetApp(peer) as AppCadMirrorClient)?.documentActive;
+            SpinWait.SpinUntil(() => active() == expected, 10000);
+            return active();
+        }
+
+        /// <summary>
         /// The GUI's request to the plug-in's peer (a task, with progress, for an export) and the
         /// plug-in's answer; null when it did not answer Ok in a minute.
         /// </summary>

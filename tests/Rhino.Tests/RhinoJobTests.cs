@@ -166,7 +166,7 @@ namespace RhinoPlugin.Tests
         }
 
         [Fact]
-        public void PanelExportBroadcastsTheDocumentPathButNoBlankName()
+        public void PanelExportBroadcastsTheDocumentPathToTheServiceButNoBlankName()
         {
             var doc = RhinoHost.House(workingFolder);
             var master = RhinoToBeldelin.Instance.appMaster;
@@ -175,6 +175,7 @@ namespace RhinoPlugin.Tests
             Assert.Null(master.documentActive);
             RhinoToBeldelin.Instance.DocumentOpened(doc.Path);
             Assert.Equal(doc.Path, master.documentActive);
+            Assert.Equal(doc.Path, Gui.Instance.DocumentOf(RhinoHost.PeerID, doc.Path));
         }
 
         [Fact]
