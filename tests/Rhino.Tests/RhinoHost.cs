@@ -25,14 +25,20 @@ namespace RhinoPlugin.Tests
         /// </summary>
         public class Service : MarshalByRefObject
         {
-            public bool Begin() => ServiceServer.Singleton.Begin();
+            public bool Begin(string dir)
+            {
+                GlobalConfig.WorkingFolder = dir;
+                Directory.CreateDirectory(dir);
+                return ServiceServer.Singleton.Begin();
+            }
         }
 
         static readonly Lazy<bool> loaded = new Lazy<bool>(() =>
         {
             var service = (Service)AppDomain.CreateDomain("service", null, AppDomain.CurrentDomain.SetupInformation)
                 .CreateInstanceAndUnwrap(typeof(Service).Assembly.FullName, typeof(Service).FullName);
-            Assert.True(service.Begin());
+            var serviceDir = Path.Combine(Path.GetTempPath(), "rhino-service-" + Guid.NewGuid().ToString("N"));
+            Assert.True(service.Begin(serviceDir));
 
             var done = new ManualResetEventSlim();
             string error = null;
