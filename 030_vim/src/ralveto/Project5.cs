@@ -14,6 +14,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using vim.Switchback;
+using Result = amazon.lib.Result;
 
 namespace ralveto
 {

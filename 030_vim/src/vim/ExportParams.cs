@@ -113,6 +113,8 @@ namespace vim
             EF_EXPORT_SHEET_TYPE_MASK = EF_EXPORT_DWF_TO_PDF | EF_EXPORT_DWFX | EF_EXPORT_PDF_ADOBE | EF_EXPORT_PDF_MS | EF_EXPORT_PDF_CUTE | EF_EXPORT_PDF_BULLZIP | EF_EXPORT_PDF_REVIT,
             EF_USE_DEFAULT_MODEL_MATRIX = 1 << 2,
             EF_HI_RES_TEXTURES = 1 << 3,
+            // sheets are exported as their coordinates only (the sheet pickers' check box)
+            ExportSheetCoordinatesOnly = 1 << 10,
         }
         public ExportFlags exportFlags { get; set; }
 

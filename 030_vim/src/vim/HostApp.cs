@@ -522,6 +522,8 @@ namespace vim
             WIN_STD = 1048576,
             WIN_MATE = 2097152,
             Standalone = 4194304,
+            // a plug-in loaded by a native CAD binary (Vectorworks)
+            Binary = 8388608,
             Windows = PC,
             WinUWP = Uwp
         }

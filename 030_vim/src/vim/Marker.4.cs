@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using vim.Switchback;
+using Result = amazon.lib.Result;
 
 namespace vim {
 public partial class Marker {

@@ -56,6 +56,11 @@ namespace vim
 			ClashesGet = 44,
 			HostExtensions = 45,
 			ClashesUpdate = 46,
+			// a CAD plug-in's document changed; file_name holds its path
+			OnNewModelPathCallback = 47,
+			// switchback from an issue or a clash, which the plug-ins serve through their switchback RPCs
+			SwitchbackToolFromIssue = 48,
+			SwitchbackToolFromClash = 49,
 		}
 
 		public enum ResultStatus {

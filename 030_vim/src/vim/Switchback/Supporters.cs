@@ -9,7 +9,7 @@ namespace vim.Switchback
     /// </summary>
     public class PlainResponse
     {
-        public int Result { get; set; }
+        public Result Result { get; set; }
 
         public static PlainResponse Deserialize(byte[] buffer)
         {
@@ -25,7 +25,7 @@ namespace vim.Switchback
                         break;
                     var key = ProtocolParser.ReadKey((byte)keyByte, ms);
                     if (key.Field == 1 && key.WireType == Wire.Varint)
-                        instance.Result = (int)ProtocolParser.ReadUInt64(ms);
+                        instance.Result = (Result)ProtocolParser.ReadUInt64(ms);
                     else
                         ProtocolParser.SkipKey(ms, key);
                 }

@@ -1,0 +1,14 @@
+// New in the build: written from its callers (PlainResponse answers of the CAD plug-ins' switchback handlers; 013).
+namespace vim.Switchback
+{
+    /// <summary>
+    /// How a CAD host carried out a switchback request; 0 is success.
+    /// </summary>
+    public enum Result
+    {
+        Success = 0,
+        Fail = 1,
+        NotAllowedPerspectiveView = 2,
+        NotFullyCompleted = 3,
+    }
+}
