@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using LitJson09;
+using LitJson;
 
 namespace Evvirel
 {

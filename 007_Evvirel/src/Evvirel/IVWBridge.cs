@@ -9,16 +9,6 @@ namespace Evvirel
     public delegate void ExportCallback([MarshalAs(UnmanagedType.BStr)]string value);
 
     /// <summary>
-    /// Implemented by the window that shows export progress; ExitApp reports whether the export
-    /// ended successfully.
-    /// </summary>
-    public interface IProgressBarHolder
-    {
-        System.Windows.Controls.ProgressBar exportProgress { get; set; }
-        void ExitApp(bool isOk);
-    }
-
-    /// <summary>
     /// For marker view to WPF
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -59,12 +49,5 @@ namespace Evvirel
         void OnNewIssue([MarshalAs(UnmanagedType.FunctionPtr)] ITOnMarkerViewCallback issueCallback, string json_source);
         void OnFinish(bool isCancel);
         void OnShutdown();
-    }
-    public struct CheckBoxId
-    {
-        /// <summary>
-        /// Static field on a struct: one value shared process-wide, not per instance.
-        /// </summary>
-        public static string checkBoxId;
     }
 }

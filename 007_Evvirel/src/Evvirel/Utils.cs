@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using vim;
 using vimexp;
+using Vector3d = vim.Vector3d;
 
 namespace Evvirel
 {
@@ -148,7 +149,7 @@ namespace Evvirel
         {
             public override void SetUnits()
             {
-                units = vimexp.Units.Feets;
+                units = vimexp.Units.FEET;
             }
         }
     }

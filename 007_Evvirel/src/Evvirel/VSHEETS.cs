@@ -4,18 +4,17 @@ using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
 
-using vib=visualizationlib;
+using vib=ralveto;
 using vim;
 using vimexp;
 using System.IO;
-using vimgeo;
-using LitJson09;
-using Loc5Resources;
+using LitJson;
 using amazon.lib;
 
 using DorviLin;
 
 using Vector3d = vim.Vector3d;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 namespace Evvirel
 {

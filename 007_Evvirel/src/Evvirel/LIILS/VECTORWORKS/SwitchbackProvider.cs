@@ -1,6 +1,6 @@
 using System;
 using ralveto.db;
-using vim.SearchProto;
+using static vim.SearchProto;
 
 
 namespace Evvirel.LIILS.VECTORWORKS
@@ -29,7 +29,7 @@ namespace Evvirel.LIILS.VECTORWORKS
 
       // The link's ids are copied only for 3D scene links; other link types carry the authoring id
       // alone.
-      if(SceneData.Link.Type == vim.SwitchbackLink.LinkType.Scene3d)
+      if(SceneData.Link.Type == vim.SwitchbackLink.LinkType.Model)
       {
         res1.sceneBindUniqueId = SceneData.Link.LIIL.sceneBindUniqueId;
         res1.cad_id = SceneData.Link.LIIL.cad_id;
