@@ -976,6 +976,7 @@ namespace ralveto
         {
             static StreamWriter logWriter;
             static Log.WriteLogEventHandler logHandler;
+            static TraceListener traceListener;
 
             public static string LogFilePath { get; private set; }
 
@@ -995,9 +996,12 @@ namespace ralveto
                 {
                     lock (writer)
                         writer.WriteLine(text);
-                    listener?.WriteLine(text);
                 };
                 Log.writeLogEvent += logHandler;
+                // The listener (a plug-in's SLogTraceListener) brings Trace output into this log.
+                traceListener = listener;
+                if (listener != null)
+                    Trace.Listeners.Add(listener);
             }
 
             public static void CloseLog()
@@ -1005,6 +1009,8 @@ namespace ralveto
                 if (logWriter == null)
                     return;
                 Log.writeLogEvent -= logHandler;
+                if (traceListener != null)
+                    Trace.Listeners.Remove(traceListener);
                 lock (logWriter)
                     logWriter.Dispose();
                 logWriter = null;
