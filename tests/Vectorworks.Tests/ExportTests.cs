@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using SQLite;
+using Tests.Shared;
+using Xunit;
+
+namespace Vectorworks.Tests
+{
+    [Collection("bridge")]
+    public class ExportTests
+    {
+        readonly BridgeFixture bridge;
+        public ExportTests(BridgeFixture bridge) { this.bridge = bridge; }
+
+        vim.ExportArgs Export(vim.ExportArgs args)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            bridge.Master.rpcExport(new Gui(), vim.ExportArgs.SerializeToBytes(args),
+                data => { answer = data; answered.Set(); }, new DorviLin.RPC.ProgressAsync(null, false));
+            Assert.True(answered.Wait(60000));
+            return vim.ExportArgs.Deserialize(answer);
+        }
+
+        [Fact]
+        public void StreamedDocumentLandsInTheProject()
+        {
+            ExportedProject.Create("vw_export", out int revisionId, out int documentId);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("vw_export")))
+            {
+                // The service's preview generator makes the sheet's thumbnail; it isn't running here.
+                prj.Prj4_SelectRevisonById(revisionId);
+                var thumbs = Path.Combine(prj.GetSheetFolderPath(), ".thumbnails");
+                Directory.CreateDirectory(thumbs);
+                File.WriteAllBytes(Path.Combine(thumbs, "A-101.png"), new byte[] { 137, 80, 78, 71 });
+            }
+            bridge.OnHost(() => bridge.Plugin.Export());   // the Export button: the service would now call rpcExport
+
+            var res = Export(new vim.ExportArgs
+            {
+                project_folder_name = "vw_export",
+                project_revision_id = revisionId,
+                document_cad_id = documentId,
+                export_params = new vim.ExportParams { model3d = true, sheets = true, all_sheets = true }
+            });
+            Assert.Equal(0, res.res);
+
+            var job = LitJson.JsonMapper.ToObject(bridge.Plugin.ExportJobs.Last());
+            Assert.True((bool)job["IS3DEXPORT"]);
+            Assert.Equal("A-101", (string)job["SHEETS"][0]);
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("vw_export")))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                branchFolder = prj.CurrentBranchFolderPath();
+                Assert.NotNull(prj.GetViewPoint("Entrance"));
+                // sized from the PDF that the host wrote, through PDFRenderPlugin: A3 landscape in mm
+                var sheet = prj.GetSheet("A-101").body.sheet;
+                Assert.Equal(420, sheet.outline.maxPt.x, 1);
+                Assert.Equal(297, sheet.outline.maxPt.y, 1);
+                Assert.Equal("Ground plan", Assert.Single(sheet.viewPorts).Id);
+            }
+
+            var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
+            var scene = ExportedProject.ReadScene(sceneFile, out var meshes);
+            Assert.Equal(vimexp.Units.MILLIMETERS, scene.scene_desc.units);
+            Assert.Equal(2, meshes.Count);
+            Assert.All(meshes, m => Assert.Equal(2, m.surfaces.Sum(s => s.face_count)));
+            var oak = Assert.Single(scene.materials, m => m.name == "Oak");
+            Assert.Equal(150 / 255f, oak.diffuse_color.x, 3);
+            Assert.Equal(0.25f, oak.transparency);
+            Assert.Contains(scene.materials, m => m.name == "Concrete");
+
+            var propsFile = Directory.GetFiles(Path.GetDirectoryName(sceneFile), "*." + vimexp.EntityStorage.FileExtension).Single();
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var attribs = dbc.Query<ralveto.db.Attrib>("SELECT * FROM Attrib");
+                Assert.Contains(attribs, a => a.display_name == "Height" && a.category_display_name == "Wall");
+                Assert.Contains(attribs, a => a.display_name == "Thickness" && a.category_display_name == "Slab");
+            }
+        }
+    }
+}
