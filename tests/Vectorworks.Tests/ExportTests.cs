@@ -82,5 +82,26 @@ namespace Vectorworks.Tests
                 Assert.Contains(attribs, a => a.display_name == "Thickness" && a.category_display_name == "Slab");
             }
         }
+
+        [Fact]
+        public void ExportIntoAProjectThatCantBeOpenedAnswersTheErrorAndFreesTheNextExport()
+        {
+            bridge.OnHost(() => bridge.Plugin.Export());
+            int jobs = bridge.Plugin.ExportJobs.Count;
+            var args = new vim.ExportArgs
+            {
+                project_folder_name = "vw_no_such_project",
+                project_revision_id = 7,
+                document_cad_id = 1,
+                export_params = new vim.ExportParams { model3d = true }
+            };
+
+            var res = Export(args);
+            Assert.NotEqual(0, res.res);
+            Assert.Equal(jobs, bridge.Plugin.ExportJobs.Count);   // the host was not asked to stream
+
+            // The next request is served again, not refused as a conflict with an unfinished export.
+            Assert.NotEqual("Protocol conflict", Export(args).error_message);
+        }
     }
 }

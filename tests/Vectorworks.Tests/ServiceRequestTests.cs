@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using LitJson;
+using Xunit;
+
+namespace Vectorworks.Tests
+{
+    /// <summary>
+    /// The requests that the service sends the bridge, through its master client's RPC handlers,
+    /// with the example's native plug-in as the host.
+    /// </summary>
+    [Collection("bridge")]
+    public class ServiceRequestTests
+    {
+        readonly BridgeFixture bridge;
+        public ServiceRequestTests(BridgeFixture bridge) { this.bridge = bridge; }
+
+        static byte[] Wait(Action<Action<byte[]>> request)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            request(data => { answer = data; answered.Set(); });
+            Assert.True(answered.Wait(30000));
+            return answer;
+        }
+
+        [Fact]
+        public void ViewsAreTheHostsViews()
+        {
+            var answer = Wait(a => bridge.Master.rpcRequestGetViews(new Gui(), null, a));
+            var views = vim.ExportNightViewsAndWorksets.Deserialize(answer).views.Select(v => v.name);
+            Assert.Equal(new[] { "Top", "Front" }, views);
+        }
+
+        [Fact]
+        public void IsSelectedIsWhatTheExportButtonWasPressedWith()
+        {
+            bridge.OnHost(() => bridge.Plugin.Bridge.ShowExportDialog5(bridge.Plugin.Stream, (j, s) => { }, null, true));
+            var answer = Wait(a => bridge.Master.rpcRequestIsSelected(new Gui(), null, a));
+            Assert.True(DorviLin.MsgArg.Deserialize(answer).asBool.val);
+            bridge.OnHost(() => bridge.Plugin.Export());   // the example's callbacks again, not selected
+            answer = Wait(a => bridge.Master.rpcRequestIsSelected(new Gui(), null, a));
+            Assert.False(DorviLin.MsgArg.Deserialize(answer).asBool.val);
+        }
+
+        [Fact]
+        public void MarkerRequestsTheBridgeDoesNotServeAreAnsweredEmpty()
+        {
+            var request = vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.GetLoaded });
+            Assert.Null(Wait(a => bridge.Master.rpcRequestMarker(new Gui(), request, a)));
+            Assert.Null(Wait(a => bridge.Master.rpcRequestGetMergeData(new Gui(), null, a)));
+        }
+
+        [Fact]
+        public void SwitchbackShowsTheIssueInVectorworks()
+        {
+            bridge.OnHost(() => bridge.Plugin.Export());   // registers the host's marker-view callback
+            var request = new vim.Switchback.From3d_Request
+            {
+                CommonArgs = new vim.Switchback.CommonArgs
+                {
+                    Camera = new vim.Switchback.CameraSwitchback
+                    {
+                        Position = new vim.Vector3d(-10, 5, 20),          // viewer: feet, Y up
+                        Forward = new vim.Vector3 { x = 0, y = 0, z = -1 },
+                        Up = new vim.Vector3 { x = 0, y = 1, z = 0 }
+                    },
+                    SectionCuts = new List<vim.SPlane5> { new vim.SPlane5 { normal = new vim.Vector3 { x = 0, y = 1, z = 0 }, dist = -2 } }
+                },
+                Selected = new List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = "6F1A2B3C-0001" } },
+                VisualOperation = vim.Switchback.VisualOperation.Isolate
+            };
+            int seen = bridge.Plugin.MarkerViews.Count;
+
+            var answer = Wait(a => bridge.Master.RpcRequest_Switchback_From3d(new Gui(),
+                vim.Switchback.From3d_Request.SerializeToBytes(request), a));
+
+            Assert.Equal(vim.Switchback.Result.Success, vim.Switchback.PlainResponse.Deserialize(answer).Result);
+            var view = JsonMapper.ToObject(bridge.Plugin.MarkerViews.Skip(seen).Single());
+            // Vectorworks: millimetres, Z up; (x, y, z) -> (-x, -z, y) * 304.8
+            Assert.Equal(3048.0, (double)view["FROM_PT"]["X"], 6);
+            Assert.Equal(-6096.0, (double)view["FROM_PT"]["Y"], 6);
+            Assert.Equal(1524.0, (double)view["FROM_PT"]["Z"], 6);
+            Assert.Equal(1.0, (double)view["DIR"]["Y"], 6);
+            Assert.Equal(1.0, (double)view["UP"]["Z"], 6);
+            Assert.Equal("6F1A2B3C-0001", (string)view["SELECTED"][0]);
+            Assert.True((bool)view["ISOLATE"]);
+            var section = view["SECTIONS"][0];
+            Assert.Equal(1.0, (double)section[2], 6);
+            Assert.Equal(-609.6, (double)section[3], 6);
+        }
+
+        [Fact]
+        public void NewIssueCarriesTheViewAndTheSelectedObjects()
+        {
+            var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, LIIL = new vim.SearchProto.SelectionStorageItemLIIL { cad_id = 4, sceneBindUniqueId = 99 } };
+            Assert.True(Evvirel.IssueTracker.TryCreateNewIssueRequest(link, bridge.Plugin.Model["NEW_ISSUE"].ToJson(), out var request));
+
+            Assert.Same(link, request.SwitchbackLink);
+            // the model's view from (3048, -6096, 1524) mm, the inverse of what switchback sends
+            Assert.Equal(-10, request.Camera.Position.x, 6);
+            Assert.Equal(5, request.Camera.Position.y, 6);
+            Assert.Equal(20, request.Camera.Position.z, 6);
+            var slot = request.VisualOperations.Single().selection.items.Single().selection_cond.storage_slot;
+            var item = vim.SearchProto.SelectionStorageItemsLIILS.Deserialize(slot.storage).items.Single();
+            Assert.Equal("6F1A2B3C-0001", item.authoring_tool_id);
+            Assert.Equal(99L, (long)item.sceneBindUniqueId);
+        }
+    }
+}
