@@ -80,6 +80,17 @@ namespace Vectorworks.Tests
                 var attribs = dbc.Query<ralveto.db.Attrib>("SELECT * FROM Attrib");
                 Assert.Contains(attribs, a => a.display_name == "Height" && a.category_display_name == "Wall");
                 Assert.Contains(attribs, a => a.display_name == "Thickness" && a.category_display_name == "Slab");
+
+                // storey > object > mesh; the group begun around the slab holds it
+                string Text(int entity, string attrib, int table = 1) => dbc.ExecuteScalar<string>(
+                    $"SELECT v.value FROM EntityAttribValue{table} e JOIN Value{table} v ON v.id = e.value_id " +
+                    "WHERE e.entity_id = ? AND e.attrib_id = (SELECT id FROM Attrib WHERE name = ?)", entity, attrib);
+                var parent = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy").ToDictionary(h => h.id, h => h.parent);
+                int Named(string name) => parent.Keys.Single(id => Text(id, "LcOaSceneBaseUserName") == name);
+                Assert.Equal(Named("Ground"), parent[Named("Wall-1")]);
+                Assert.Equal(Named("Group object"), parent[Named("Slab-1")]);
+                Assert.Equal(Named("First"), parent[Named("Group object")]);
+                Assert.Equal("6F1A2B3C-0001", Text(Named("Wall-1"), "evvirel_authoring_tool_id", 3));
             }
         }
 
