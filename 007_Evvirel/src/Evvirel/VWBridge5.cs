@@ -89,7 +89,7 @@ namespace Evvirel
         Logging.InitializeTraceListener();
         vim.HostApp.set(vim.HostApp.Runtime.Binary, vim.HostApp.Id.VectorWorks);
 
-        var el = LitJson.JsonMapper.ToObject(jstr);
+        var el = LitJson09.JsonMapper.ToObject(jstr);
 
         string prod_name = (string)el["PROD_NAME"];
         string prod_ver = (string)el["PROD_VER"];
@@ -181,7 +181,7 @@ namespace Evvirel
         m_sheets_list = new List<string>();
         m_plans_list = new List<string>();
 
-        var el = LitJson.JsonMapper.ToObject(json_source);
+        var el = LitJson09.JsonMapper.ToObject(json_source);
 
         for(int i = 0; i < el["VIEW"].Count; ++i)
           m_view_list.Add((string)el["VIEW"][i]);
@@ -206,13 +206,13 @@ namespace Evvirel
         // Elevations arrive in millimetres and are divided by this value, so 3048 mm gives 10.0.
         const double MM_IN_FOOT = 304.8;
 
-        var el = LitJson.JsonMapper.ToObject(json_source);
+        var el = LitJson09.JsonMapper.ToObject(json_source);
 
         var levels = new List<vim.LevelDef>();
         var set_story = new HashSet<string>();
         var set_design = new HashSet<string>();
 
-        foreach(LitJson.JsonData story_el in el["STORIES"])
+        foreach(LitJson09.JsonData story_el in el["STORIES"])
         {
           string name = (string)story_el["NAME"];
           // Storeys with a repeated name are skipped, keeping only the first elevation, because
@@ -233,7 +233,7 @@ namespace Evvirel
 
         foreach(var design_el in el["DESIGNS"]) // not used
         {
-          string name = (string)(design_el as LitJson.JsonData)["NAME"];
+          string name = (string)(design_el as LitJson09.JsonData)["NAME"];
           set_design.Add(name);
         }
 
@@ -255,12 +255,12 @@ namespace Evvirel
     {
       // A malformed payload throws straight to the host here, unlike the other callbacks, which
       // catch and log.
-      var el = LitJson.JsonMapper.ToObject(json_source);
+      var el = LitJson09.JsonMapper.ToObject(json_source);
       vim.Transform_d tm = Mesh.GetMatrix(el["MATRIX"]);
       var hyr = new HYR(el["HYR"]);
 
       string level = "";
-      foreach(LitJson.JsonData mesh_el in el["MESHES"])
+      foreach(LitJson09.JsonData mesh_el in el["MESHES"])
       {
         Mesh mesh = new Mesh(mesh_el, tm);
         // Every mesh overwrites this, so the whole group is filed under the level of the last
@@ -469,7 +469,7 @@ namespace Evvirel
     {
       DorviLin.SLog.Write("OnExport");
 
-      LitJson.JsonData jo = new LitJson.JsonData();
+      LitJson09.JsonData jo = new LitJson09.JsonData();
       DorviLin.SLog.Flush();
       // A bar that is still alive means an earlier export has not ended, so the new request is
       // refused with code -3.
@@ -530,7 +530,7 @@ namespace Evvirel
       jo["PDF_PATH"] = pdf_path;
       jo["THUMB_PATH"] = tmp_thumb_path;
 
-      jo["SHEETS"] = new LitJson.JsonData();
+      jo["SHEETS"] = new LitJson09.JsonData();
 
       jo["IS_ALL_SHEETS_EXPORT"] = export_args.export_params.all_sheets;
       jo["IS_SHEETS_EXPORT"] = export_args.export_params.sheets;

@@ -13,8 +13,8 @@ namespace Evvirel
         /// </summary>
         public static void AddViewPoints(string jstr, VSHEETS vsheets, ulong sceneId)
         {
-            var jd = LitJson.JsonMapper.ToObject(jstr);
-            foreach (LitJson.JsonData vp in jd["VIEWPOINTS"])
+            var jd = LitJson09.JsonMapper.ToObject(jstr);
+            foreach (LitJson09.JsonData vp in jd["VIEWPOINTS"])
             {
                 AddViewpoints(vp, vsheets, sceneId);
             }
@@ -25,7 +25,7 @@ namespace Evvirel
         /// -y), and positions are divided by 304.8. For example, FROM_PT (3048, 0, 6096) becomes
         /// (-10, 20, 0).
         /// </summary>
-        public static void AddViewpoints(LitJson.JsonData jd, VSHEETS vsheets, ulong sceneId)
+        public static void AddViewpoints(LitJson09.JsonData jd, VSHEETS vsheets, ulong sceneId)
         {
             double uR = 304.8;
 
