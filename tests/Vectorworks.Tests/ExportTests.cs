@@ -91,6 +91,11 @@ namespace Vectorworks.Tests
                 Assert.Equal(Named("Group object"), parent[Named("Slab-1")]);
                 Assert.Equal(Named("First"), parent[Named("Group object")]);
                 Assert.Equal("6F1A2B3C-0001", Text(Named("Wall-1"), "evvirel_authoring_tool_id", 3));
+
+                // storeys in feet (sent in mm); a repeated storey name keeps its first elevation
+                var levels = dbc.Table<ralveto.db.LevelGridData>().Single().levels.levels;
+                Assert.Equal(new[] { "Ground", "First" }, levels.Select(l => l.name));
+                Assert.Equal(10f, levels[1].elevation, 4);
             }
         }
 
