@@ -48,6 +48,52 @@ namespace ralveto
 
         public static string UserAgent => "Evvirel/" + ProductVerWeb + " (" + Environment.OSVersion + ")";
 
+        /// <summary>
+        /// The value after key on a command line (tokens up to the next one starting with "-", quotes
+        /// kept together); true when key is there. Moved here from 028 App.getCmdLineParam, its one caller's name.
+        /// </summary>
+        public static bool GetCmdLineParam(string[] args, string key, out string res)
+        {
+            res = "";
+            if (args == null || args.Length == 0)
+                return false;
+            var index = Array.IndexOf(args, key);
+            // The key must have at least one token after it; a key that is the last argument still
+            // returns true but leaves res empty.
+            if (index >= 0 && index < args.Length - 1)
+            {
+                res = "";
+                string arg = args[index + 1];
+                // The opening quote is checked only on the first value token; later tokens can
+                // only clear the flag, and a dash-led token inside an open quote is kept as part
+                // of the value.
+                bool quoted = arg.Length > 0 && args[index + 1][0] == '"';
+                for (; index < args.Length - 1; ++index)
+                {
+                    arg = args[index + 1];
+                    if (arg.Length > 0)
+                    {
+                        if (arg[arg.Length - 1] == '"')
+                            quoted = false;
+                        // A token starting with '-' ends the value unless it falls inside a quote
+                        // that the token itself has not closed.
+                        if (!quoted && arg[0] == '-')
+                            break;
+                    }
+                    if (res.Length != 0)
+                        res += " ";
+                    res += arg;
+                }
+                // Trim strips quote characters from both ends of the joined string only, so quotes
+                // inside the value are kept.
+                res = res.Trim(new char[] { '"' });
+                return true;
+            }
+            else if (index == args.Length - 1)
+                return true;
+            return false;
+        }
+
         public static string TryGetDate(string format)
         {
             try
@@ -377,6 +423,18 @@ namespace ralveto
                 item.size = new FileInfo(full).Length;
                 if (calc_hash)
                     item.hash = Hash.file(full);
+            }
+        }
+
+        /// <summary>
+        /// Points each location at one file of the project (folder/fileName): its name, size and hash.
+        /// </summary>
+        public static void UpdateItemLocations(List<ItemLocation> items, string fileName, string folder, bool use_cloud)
+        {
+            foreach (var item in items)
+            {
+                UpdateItemLocation(item, fileName, folder, use_cloud, true);
+                item.file_name = Path.GetFileName(fileName);
             }
         }
 
@@ -746,6 +804,51 @@ namespace ralveto
                 /// HTTP connections to the storage; the S3 client takes half of them.
                 /// </summary>
                 public int ConnectionLimit { get; set; } = 8;
+
+                /// <summary>
+                /// ReCap import (ImportOBJ): 0 stores one placeholder chunk of a point cloud, any
+                /// other value one per 64,000 points.
+                /// </summary>
+                public int loadRecapToVimexp { get; set; }
+
+                /// <summary>
+                /// Point size per unit of point spacing that the scene processor writes for a new
+                /// spacing: 5 gives the default size 0.1 for the default spacing 0.02.
+                /// </summary>
+                public float PointCloudSizeMultiplier { get; set; } = 5f;
+
+                /// <summary>
+                /// The scene processor converts a document's parts in parallel.
+                /// </summary>
+                public bool MultithreadSP { get; set; } = true;
+
+                public ConfigFile.IgnoreErrors IgnoreErrors { get; set; }
+            }
+
+            /// <summary>
+            /// Names of the settings kept in the config file.
+            /// </summary>
+            public class ConfigFile
+            {
+                /// <summary>
+                /// Errors that are logged as warnings instead of failing the job.
+                /// </summary>
+                [Flags]
+                public enum IgnoreErrors
+                {
+                    None = 0,
+                    SpCoreFail = 1,
+                }
+            }
+
+            public static bool IsMultithreadSP()
+            {
+                return SettingsInstance.MultithreadSP;
+            }
+
+            public static bool IgnoreSceneError(ConfigFile.IgnoreErrors error)
+            {
+                return (SettingsInstance.IgnoreErrors & error) != 0;
             }
 
             public static Settings SettingsInstance { get; } = new Settings();
@@ -860,6 +963,16 @@ namespace ralveto
             /// </summary>
             public static int TimeoutLoadingService { get; set; }
 
+            /// <summary>
+            /// Sheets that the scheduled export asks a CAD to export in one batch.
+            /// </summary>
+            public static int NumSheetsPerExport { get; set; } = 10;
+
+            public static int GetNumSheetsPerExport()
+            {
+                return NumSheetsPerExport;
+            }
+
             public static int GetTimeoutLoadingService(int defaultValue)
             {
                 return TimeoutLoadingService > 0 ? TimeoutLoadingService : defaultValue;
@@ -876,13 +989,54 @@ namespace ralveto
 
         #region Host system (registry, pipes, windows, hardware)
 
-        // Under Mono on Linux there is no Windows registry, no named pipe and no window to post to:
-        // these report "not there" (null, an invalid handle, false).
+        // The registry is Microsoft.Win32.Registry (under Mono a per-user file store). Named pipes
+        // ("\\.\pipe\name") are served by the .NET pipe streams (Unix sockets under Mono) behind the
+        // Win32 handle calls that the pipe clients make; other files and windows report "not there".
         public static readonly UIntPtr HKEY_CURRENT_USER = new UIntPtr(0x80000001u);
         public static readonly UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
 
         public static string RegGetString(UIntPtr hKey, string subKey, string name)
         {
+            try
+            {
+                var root = hKey == HKEY_LOCAL_MACHINE ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+                using (var key = root.OpenSubKey(subKey))
+                    return key?.GetValue(name) as string;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public static string RegGetString(UIntPtr hKey, string subKey, string name, bool silent)
+        {
+            return RegGetString(hKey, subKey, name);
+        }
+
+        /// <summary>
+        /// Where the CAD plug-ins register (CADs\&lt;id&gt;, value Location): the current user before
+        /// the local machine, each under both vendor folder names.
+        /// </summary>
+        public static IEnumerable<(UIntPtr, string)> GetCadPathSearchSequence()
+        {
+            yield return (HKEY_CURRENT_USER, @"Software\Daltalia\Beldelin\CADs\");
+            yield return (HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\CADs");
+            yield return (HKEY_LOCAL_MACHINE, @"Software\Daltalia\Beldelin\CADs\");
+            yield return (HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Beldelin\CADs");
+        }
+
+        /// <summary>
+        /// The program of a CAD registered under cadId, first found in GetCadPathSearchSequence.
+        /// </summary>
+        public static string RegGetCadLocation(string cadId)
+        {
+            foreach (var (hKey, subKey) in GetCadPathSearchSequence())
+            {
+                var location = RegGetString(hKey, subKey.TrimEnd('\\') + "\\" + cadId, "Location");
+                if (!string.IsNullOrEmpty(location))
+                    return location;
+            }
             return null;
         }
 
@@ -897,24 +1051,94 @@ namespace ralveto
             return location;
         }
 
+        static readonly Dictionary<long, System.IO.Pipes.PipeStream> pipeHandles = new Dictionary<long, System.IO.Pipes.PipeStream>();
+        static long lastPipeHandle;
+
+        static System.IO.Pipes.PipeStream pipeOf(IntPtr handle)
+        {
+            lock (pipeHandles)
+            {
+                pipeHandles.TryGetValue(handle.ToInt64(), out var pipe);
+                return pipe;
+            }
+        }
+
+        /// <summary>
+        /// Opens an existing named pipe for GENERIC_READ (0x80000000) and/or GENERIC_WRITE
+        /// (0x40000000); INVALID_HANDLE_VALUE (-1) when no instance of it is there.
+        /// </summary>
         public static IntPtr CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes, uint creationDisposition, uint flagsAndAttributes, IntPtr templateFile)
         {
-            return new IntPtr(-1);
+            const string pipePrefix = @"\\.\pipe\";
+            if (fileName == null || !fileName.StartsWith(pipePrefix))
+                return new IntPtr(-1);
+            bool read = (desiredAccess & 0x80000000u) != 0, write = (desiredAccess & 0x40000000u) != 0;
+            var pipe = new System.IO.Pipes.NamedPipeClientStream(".", fileName.Substring(pipePrefix.Length),
+                read && write ? System.IO.Pipes.PipeDirection.InOut : read ? System.IO.Pipes.PipeDirection.In : System.IO.Pipes.PipeDirection.Out);
+            try
+            {
+                pipe.Connect(50);
+            }
+            catch (Exception)
+            {
+                pipe.Dispose();
+                return new IntPtr(-1);
+            }
+            lock (pipeHandles)
+            {
+                pipeHandles.Add(++lastPipeHandle, pipe);
+                return new IntPtr(lastPipeHandle);
+            }
         }
 
         public static bool WriteFile(IntPtr file, byte[] buffer, uint numberOfBytesToWrite, ref uint numberOfBytesWritten, IntPtr overlapped)
         {
-            return false;
+            var pipe = pipeOf(file);
+            if (pipe == null)
+                return false;
+            try
+            {
+                pipe.Write(buffer, 0, (int)numberOfBytesToWrite);
+                pipe.Flush();
+                numberOfBytesWritten = numberOfBytesToWrite;
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
+        /// <summary>
+        /// Reads what is there, up to numberOfBytesToRead; 0 bytes read means the other end closed.
+        /// </summary>
         public static bool ReadFile(IntPtr file, byte[] buffer, uint numberOfBytesToRead, ref uint numberOfBytesRead, IntPtr overlapped)
         {
-            return false;
+            var pipe = pipeOf(file);
+            if (pipe == null)
+                return false;
+            try
+            {
+                numberOfBytesRead = (uint)pipe.Read(buffer, 0, (int)numberOfBytesToRead);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public static bool CloseHandle(IntPtr handle)
         {
-            return false;
+            System.IO.Pipes.PipeStream pipe;
+            lock (pipeHandles)
+            {
+                if (!pipeHandles.TryGetValue(handle.ToInt64(), out pipe))
+                    return false;
+                pipeHandles.Remove(handle.ToInt64());
+            }
+            pipe.Dispose();
+            return true;
         }
 
         public static bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
@@ -963,6 +1187,21 @@ namespace ralveto
         /// </summary>
         public static Action<vim.UserInfo.Capabilities> WriteUserCapsFunc = caps => { };
 
+        /// <summary>
+        /// The desktop programs' working folder (GlobalConfig.WorkingFolder) and its setter.
+        /// </summary>
+        public static string WindowsWorkingFolder() => GlobalConfig.WorkingFolder;
+
+        public static void SetWindowsWorkingFolder(string path) => GlobalConfig.WorkingFolder = path;
+
+        public delegate bool ReadUserCapsDelegate(ref vim.UserInfo.Capabilities caps);
+
+        /// <summary>
+        /// Reads the user's capabilities from where the host keeps them (the counterpart of
+        /// WriteUserCapsFunc); set by the host.
+        /// </summary>
+        public static ReadUserCapsDelegate ReadUserCapsFunc = (ref vim.UserInfo.Capabilities caps) => false;
+
         public class ProxySetting
         {
             public bool IsOn { get; set; }
@@ -970,6 +1209,26 @@ namespace ralveto
             public int port { get; set; }
             public string UserName { get; set; }
             public string Password { get; set; }
+            public bool BypassOnLocal { get; set; }
+        }
+
+        /// <summary>
+        /// The folder of the program's logs (LogHelper's default), made if missing.
+        /// </summary>
+        public static string MakeLogDirPath()
+        {
+            string folder = Path.Combine(GlobalConfig.WorkingFolder, "logs");
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// A file in folder (the log folder when null) named fileNameFormat with {0} the name and
+        /// {1} the time, e.g. ("screenshot", "{1}_{0}.png") gives 20261213_134500_screenshot.png.
+        /// </summary>
+        public static string MakeLogPath(string name, string fileNameFormat, string folder)
+        {
+            return Path.Combine(folder ?? MakeLogDirPath(), string.Format(fileNameFormat, name, DateTime.Now.ToString("yyyyMMdd_HHmmss")));
         }
 
         public static class LogHelper

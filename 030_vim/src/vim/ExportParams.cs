@@ -74,6 +74,7 @@ namespace vim
             DF_DEFAULT = 0,
             SHOW_DO_IMPORT_MSG = 1,
             SHOW_EDITOR = 2,
+            msgbox_demo = SHOW_DO_IMPORT_MSG,
         }
 
         public DevelFlags develFlags { get; set; }
@@ -106,6 +107,8 @@ namespace vim
             EF_EXPORT_PDF_CUTE = 1 << 7,
             EF_EXPORT_PDF_BULLZIP = 1 << 8,
             EF_EXPORT_PDF_REVIT = 1 << 9,
+            // the scene processor writes the scene in its second format
+            uses3dSceneV2 = 1 << 11,
             /// <summary>
             /// Combines EF_EXPORT_DWF_TO_PDF with bits 4 to 9. Bits 2 and 3 are other options and
             /// sit outside the mask.
