@@ -1,75 +1,40 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using DorviLin;
+using Service.Tests;
 using VectorworksExample;
 using Xunit;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 namespace Vectorworks.Tests
 {
     /// <summary>
-    /// One bridge per process (its start-up runs once): the example's native plug-in starts it on a
-    /// host thread that then runs the bridge's dispatcher, as Vectorworks' main thread does. The
-    /// service's side is played by calling the bridge's own master client, whose RPC handlers the
-    /// service's requests reach.
+    /// The desktop chain in one process: the local service (024, as Service.Tests starts it), the
+    /// service GUI's client and Vectorworks with the bridge, each of the two in an application domain
+    /// of its own as in its own process, joined over the service's pipes.
     /// </summary>
     public class BridgeFixture : IDisposable
     {
-        public readonly NativePlugin Plugin;
-        public readonly Dispatcher HostThread;
-        public readonly string WorkingFolder;
-        readonly string oldWorkingFolder;
+        public readonly ServiceFixture Service = new ServiceFixture();
+        public readonly VectorworksHost Vectorworks;
+        public readonly GuiClient Gui;
 
         public BridgeFixture()
         {
-            oldWorkingFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
-            WorkingFolder = Path.Combine(Path.GetTempPath(), "vw_tests_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(WorkingFolder);
-            ralveto.Utils.GlobalConfig.WorkingFolder = WorkingFolder;
-
-            Plugin = new NativePlugin(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.json"));
-            var started = new ManualResetEventSlim();
-            Dispatcher dispatcher = null;
-            var thread = new Thread(() =>
-            {
-                Plugin.Start();
-                dispatcher = Dispatcher.CurrentDispatcher;
-                started.Set();
-                Dispatcher.Run();
-            });
-            thread.IsBackground = true;
-            thread.Start();
-            Assert.True(started.Wait(30000));
-            HostThread = dispatcher;
-        }
-
-        public AppCadMasterClient Master => (AppCadMasterClient)ServiceClient.Singleton.appMaster;
-
-        /// <summary>
-        /// Runs a host call (a button of the native plug-in) on the host thread.
-        /// </summary>
-        public void OnHost(Action action)
-        {
-            // Mono's Dispatcher.Invoke doesn't come back from another thread: BeginInvoke and wait.
-            var done = new ManualResetEventSlim();
-            Exception error = null;
-            HostThread.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
-            {
-                try { action(); }
-                catch (Exception ex) { error = ex; }
-                finally { done.Set(); }
-            }));
-            Assert.True(done.Wait(30000));
-            if (error != null)
-                throw new Exception("on the host thread", error);
+            Vectorworks = VectorworksHost.Start(Service.Dir);
+            Gui = GuiClient.Start(Service.Dir);
+            ServiceFixture.WaitFor(() => Gui.Sees(Vectorworks.PeerID));
         }
 
         public void Dispose()
         {
-            HostThread.InvokeShutdown();
-            ralveto.Utils.GlobalConfig.WorkingFolder = oldWorkingFolder;
-            try { Directory.Delete(WorkingFolder, true); } catch (IOException) { }
+            Gui.Disconnect();
+            Vectorworks.Shutdown();
+            Service.Dispose();
         }
     }
 
@@ -77,14 +42,155 @@ namespace Vectorworks.Tests
     public class BridgeCollection : ICollectionFixture<BridgeFixture> { }
 
     /// <summary>
-    /// The service GUI as the sender of requests.
+    /// Vectorworks with no service running (the collections run one after the other): the service's
+    /// requests reach the bridge's own master client directly. A sheet export needs this, because
+    /// through the service it waits for the preview generator, which is the service GUI's program.
     /// </summary>
-    public class Gui : AppCommon
+    public class StandaloneFixture : IDisposable
     {
-        public Gui() : base(new AppConfig { type = AppType.ShareGUI }) { }
-        public override int PeerID => 2;
-        public override bool IsConnected => true;
-        public override AppCommon AppMaster => this;
-        public override void Post(Router.Msg msg) { }
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "vw-" + Guid.NewGuid().ToString("N"));
+        public readonly VectorworksHost Vectorworks;
+
+        public StandaloneFixture()
+        {
+            Vectorworks = VectorworksHost.Start(Dir, false);
+        }
+
+        public void Dispose()
+        {
+            Vectorworks.Shutdown();
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("standalone")]
+    public class StandaloneCollection : ICollectionFixture<StandaloneFixture> { }
+
+    /// <summary>
+    /// Vectorworks: the example's native plug-in starts the bridge on the host's main thread, which
+    /// then runs the bridge's dispatcher; the bridge joins the service by itself (OnStartUp5).
+    /// </summary>
+    public class VectorworksHost : MarshalByRefObject
+    {
+        NativePlugin plugin;
+        Dispatcher host;
+
+        public static VectorworksHost Start(string dir, bool joinService = true)
+        {
+            var domain = AppDomain.CreateDomain("vectorworks", null, AppDomain.CurrentDomain.SetupInformation);
+            var vw = (VectorworksHost)domain.CreateInstanceAndUnwrap(typeof(VectorworksHost).Assembly.FullName, typeof(VectorworksHost).FullName);
+            vw.Run(dir, joinService);
+            return vw;
+        }
+
+        public override object InitializeLifetimeService() => null;
+
+        void Run(string dir, bool joinService)
+        {
+            GlobalConfig.WorkingFolder = Path.Combine(dir, "vectorworks");
+            Directory.CreateDirectory(GlobalConfig.WorkingFolder);
+            plugin = new NativePlugin(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.json"));
+            var started = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                plugin.Start();
+                host = Dispatcher.CurrentDispatcher;
+                started.Set();
+                Dispatcher.Run();
+            }) { IsBackground = true }.Start();
+            started.Wait(30000);
+            if (joinService)
+                ServiceFixture.WaitFor(() => ServiceClient.Singleton.IsConnected);
+        }
+
+        public int PeerID => ServiceClient.Singleton.appMaster.PeerID;
+        public string[] MarkerViews => plugin.MarkerViews.ToArray();
+        public string[] ExportJobs => plugin.ExportJobs.ToArray();
+
+        /// <summary>
+        /// The Export button (ShowExportDialog5 with the example's callbacks); isSelected as Vectorworks
+        /// reports its selection.
+        /// </summary>
+        public void PressExport(bool isSelected = false) => OnHost(() =>
+            plugin.Bridge.ShowExportDialog5(plugin.Stream, (json, useSections) => plugin.MarkerViews.Add(json), null, isSelected));
+
+        void OnHost(Action action)
+        {
+            // Mono's Dispatcher.Invoke doesn't come back from another thread: BeginInvoke and wait.
+            var done = new ManualResetEventSlim();
+            host.BeginInvoke(DispatcherPriority.Normal, (Action)(() => { try { action(); } finally { done.Set(); } }));
+            done.Wait(30000);
+        }
+
+        /// <summary>
+        /// The export task handed to the bridge's master client as its RPC layer does (no service).
+        /// </summary>
+        public byte[] Export(byte[] args)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, args, a => { answer = a; answered.Set(); }, new RPC.ProgressAsync());
+            answered.Wait(60000);
+            return answer;
+        }
+
+        public void Shutdown()
+        {
+            OnHost(() => plugin.Bridge.OnShutdown());
+            host.InvokeShutdown();
+        }
+    }
+
+    /// <summary>
+    /// The service GUI (009)'s part: a ShareGUI client that sends the CAD apps its requests.
+    /// </summary>
+    public class GuiClient : MarshalByRefObject
+    {
+        public static GuiClient Start(string dir)
+        {
+            var domain = AppDomain.CreateDomain("gui", null, AppDomain.CurrentDomain.SetupInformation);
+            var gui = (GuiClient)domain.CreateInstanceAndUnwrap(typeof(GuiClient).Assembly.FullName, typeof(GuiClient).FullName);
+            gui.Connect(dir);
+            return gui;
+        }
+
+        public override object InitializeLifetimeService() => null;
+
+        void Connect(string dir)
+        {
+            GlobalConfig.WorkingFolder = Path.Combine(dir, "gui");
+            Directory.CreateDirectory(GlobalConfig.WorkingFolder);
+            ServiceClient.Singleton.Init(new AppMasterClient(new AppConfig { type = AppType.ShareGUI, custom_id = "gui" }));
+            ServiceClient.Singleton.Begin(10, false);
+            ServiceFixture.WaitFor(() => ServiceClient.Singleton.IsConnected);
+        }
+
+        public bool Sees(int peer) => ServiceClient.Singleton.GetApp(peer) is AppCadMirrorClient;
+
+        /// <summary>
+        /// An RPC request to the app; its answer (null when it answers none).
+        /// </summary>
+        public byte[] Request(int peer, string method, byte[] data)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            ServiceClient.Singleton.GetApp(peer).rpc.request(method, data, (res, d) => { answer = d; answered.Set(); });
+            Assert.True(answered.Wait(60000), method + " not answered");
+            return answer;
+        }
+
+        /// <summary>
+        /// The export task (rpcExport) with its progress, as the GUI's wizard sends it.
+        /// </summary>
+        public byte[] Export(int peer, byte[] args)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            ServiceClient.Singleton.GetApp(peer).rpc.task("rpcExport", args, (res, d) => { answer = d; answered.Set(); }, new RPC.ProgressAsync());
+            Assert.True(answered.Wait(60000), "rpcExport not answered");
+            return answer;
+        }
+
+        public void Disconnect() => ServiceClient.Singleton.End();
     }
 }

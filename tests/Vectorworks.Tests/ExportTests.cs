@@ -14,54 +14,44 @@ namespace Vectorworks.Tests
         readonly BridgeFixture bridge;
         public ExportTests(BridgeFixture bridge) { this.bridge = bridge; }
 
-        vim.ExportArgs Export(vim.ExportArgs args)
+        // The GUI's export task for Vectorworks, through the service.
+        vim.ExportArgs Export(vim.ExportArgs args) =>
+            vim.ExportArgs.Deserialize(bridge.Gui.Export(bridge.Vectorworks.PeerID, vim.ExportArgs.SerializeToBytes(args)));
+
+        // A project as the share app prepares it, at an absolute path that every app of the chain reaches.
+        string Project(string name, out int revisionId, out int documentId)
         {
-            var answered = new ManualResetEventSlim();
-            byte[] answer = null;
-            bridge.Master.rpcExport(new Gui(), vim.ExportArgs.SerializeToBytes(args),
-                data => { answer = data; answered.Set(); }, new DorviLin.RPC.ProgressAsync(null, false));
-            Assert.True(answered.Wait(60000));
-            return vim.ExportArgs.Deserialize(answer);
+            string folder = Path.Combine(bridge.Service.Dir, "projects", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(folder));
+            ExportedProject.Create(folder, out revisionId, out documentId);
+            return folder;
         }
 
         [Fact]
         public void StreamedDocumentLandsInTheProject()
         {
-            ExportedProject.Create("vw_export", out int revisionId, out int documentId);
-            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("vw_export")))
-            {
-                // The service's preview generator makes the sheet's thumbnail; it isn't running here.
-                prj.Prj4_SelectRevisonById(revisionId);
-                var thumbs = Path.Combine(prj.GetSheetFolderPath(), ".thumbnails");
-                Directory.CreateDirectory(thumbs);
-                File.WriteAllBytes(Path.Combine(thumbs, "A-101.png"), new byte[] { 137, 80, 78, 71 });
-            }
-            bridge.OnHost(() => bridge.Plugin.Export());   // the Export button: the service would now call rpcExport
+            string folder = Project("vw_export", out int revisionId, out int documentId);
+            bridge.Vectorworks.PressExport();   // the Export button: the GUI's wizard then sends rpcExport
 
             var res = Export(new vim.ExportArgs
             {
-                project_folder_name = "vw_export",
+                project_folder_name = folder,
                 project_revision_id = revisionId,
                 document_cad_id = documentId,
-                export_params = new vim.ExportParams { model3d = true, sheets = true, all_sheets = true }
+                export_params = new vim.ExportParams { model3d = true }
             });
             Assert.Equal(0, res.res);
 
-            var job = LitJson.JsonMapper.ToObject(bridge.Plugin.ExportJobs.Last());
+            var job = LitJson.JsonMapper.ToObject(bridge.Vectorworks.ExportJobs.Last());
             Assert.True((bool)job["IS3DEXPORT"]);
-            Assert.Equal("A-101", (string)job["SHEETS"][0]);
+            Assert.False((bool)job["IS_SHEETS_EXPORT"]);
 
             string branchFolder;
-            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("vw_export")))
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(folder)))
             {
                 prj.Prj4_SelectRevisonById(revisionId);
                 branchFolder = prj.CurrentBranchFolderPath();
                 Assert.NotNull(prj.GetViewPoint("Entrance"));
-                // sized from the PDF that the host wrote, through PDFRenderPlugin: A3 landscape in mm
-                var sheet = prj.GetSheet("A-101").body.sheet;
-                Assert.Equal(420, sheet.outline.maxPt.x, 1);
-                Assert.Equal(297, sheet.outline.maxPt.y, 1);
-                Assert.Equal("Ground plan", Assert.Single(sheet.viewPorts).Id);
             }
 
             var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
@@ -102,11 +92,11 @@ namespace Vectorworks.Tests
         [Fact]
         public void ExportIntoAProjectThatCantBeOpenedAnswersTheErrorAndFreesTheNextExport()
         {
-            bridge.OnHost(() => bridge.Plugin.Export());
-            int jobs = bridge.Plugin.ExportJobs.Count;
+            bridge.Vectorworks.PressExport();
+            int jobs = bridge.Vectorworks.ExportJobs.Length;
             var args = new vim.ExportArgs
             {
-                project_folder_name = "vw_no_such_project",
+                project_folder_name = Path.Combine(bridge.Service.Dir, "projects", "vw_no_such_project"),
                 project_revision_id = 7,
                 document_cad_id = 1,
                 export_params = new vim.ExportParams { model3d = true }
@@ -114,10 +104,59 @@ namespace Vectorworks.Tests
 
             var res = Export(args);
             Assert.NotEqual(0, res.res);
-            Assert.Equal(jobs, bridge.Plugin.ExportJobs.Count);   // the host was not asked to stream
+            Assert.Equal(jobs, bridge.Vectorworks.ExportJobs.Length);   // the host was not asked to stream
 
             // The next request is served again, not refused as a conflict with an unfinished export.
             Assert.NotEqual("Protocol conflict", Export(args).error_message);
+        }
+    }
+}
+
+namespace Vectorworks.Tests
+{
+    [Collection("standalone")]
+    public class SheetExportTests
+    {
+        readonly StandaloneFixture vw;
+        public SheetExportTests(StandaloneFixture vw) { this.vw = vw; }
+
+        [Fact]
+        public void SheetIsSizedFromThePdfThatTheHostWrote()
+        {
+            string folder = Path.Combine(vw.Dir, "projects", "vw_sheets");
+            Directory.CreateDirectory(Path.GetDirectoryName(folder));
+            ExportedProject.Create(folder, out int revisionId, out int documentId);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(folder)))
+            {
+                // The service's preview generator makes the sheet's thumbnail; it isn't running here.
+                prj.Prj4_SelectRevisonById(revisionId);
+                var thumbs = Path.Combine(prj.GetSheetFolderPath(), ".thumbnails");
+                Directory.CreateDirectory(thumbs);
+                File.WriteAllBytes(Path.Combine(thumbs, "A-101.png"), new byte[] { 137, 80, 78, 71 });
+            }
+            vw.Vectorworks.PressExport();
+
+            var res = vim.ExportArgs.Deserialize(vw.Vectorworks.Export(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs
+            {
+                project_folder_name = folder,
+                project_revision_id = revisionId,
+                document_cad_id = documentId,
+                export_params = new vim.ExportParams { sheets = true, all_sheets = true }
+            })));
+            Assert.Equal(0, res.res);
+            var job = LitJson.JsonMapper.ToObject(vw.Vectorworks.ExportJobs.Last());
+            Assert.False((bool)job["IS3DEXPORT"]);
+            Assert.Equal("A-101", (string)job["SHEETS"][0]);
+
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(folder)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                // through PDFRenderPlugin: A3 landscape, in mm
+                var sheet = prj.GetSheet("A-101").body.sheet;
+                Assert.Equal(420, sheet.outline.maxPt.x, 1);
+                Assert.Equal(297, sheet.outline.maxPt.y, 1);
+                Assert.Equal("Ground plan", Assert.Single(sheet.viewPorts).Id);
+            }
         }
     }
 }

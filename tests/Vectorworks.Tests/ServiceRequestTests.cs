@@ -8,8 +8,8 @@ using Xunit;
 namespace Vectorworks.Tests
 {
     /// <summary>
-    /// The requests that the service sends the bridge, through its master client's RPC handlers,
-    /// with the example's native plug-in as the host.
+    /// The service GUI's requests to Vectorworks, through the service, with the example's native
+    /// plug-in as the host.
     /// </summary>
     [Collection("bridge")]
     public class ServiceRequestTests
@@ -17,19 +17,12 @@ namespace Vectorworks.Tests
         readonly BridgeFixture bridge;
         public ServiceRequestTests(BridgeFixture bridge) { this.bridge = bridge; }
 
-        static byte[] Wait(Action<Action<byte[]>> request)
-        {
-            var answered = new ManualResetEventSlim();
-            byte[] answer = null;
-            request(data => { answer = data; answered.Set(); });
-            Assert.True(answered.Wait(30000));
-            return answer;
-        }
+        byte[] Request(string method, byte[] data = null) => bridge.Gui.Request(bridge.Vectorworks.PeerID, method, data);
 
         [Fact]
         public void ViewsAreTheHostsViews()
         {
-            var answer = Wait(a => bridge.Master.rpcRequestGetViews(new Gui(), null, a));
+            var answer = Request("rpcRequestGetViews");
             var views = vim.ExportNightViewsAndWorksets.Deserialize(answer).views.Select(v => v.name);
             Assert.Equal(new[] { "Top", "Front" }, views);
         }
@@ -37,26 +30,24 @@ namespace Vectorworks.Tests
         [Fact]
         public void IsSelectedIsWhatTheExportButtonWasPressedWith()
         {
-            bridge.OnHost(() => bridge.Plugin.Bridge.ShowExportDialog5(bridge.Plugin.Stream, (j, s) => { }, null, true));
-            var answer = Wait(a => bridge.Master.rpcRequestIsSelected(new Gui(), null, a));
-            Assert.True(DorviLin.MsgArg.Deserialize(answer).asBool.val);
-            bridge.OnHost(() => bridge.Plugin.Export());   // the example's callbacks again, not selected
-            answer = Wait(a => bridge.Master.rpcRequestIsSelected(new Gui(), null, a));
-            Assert.False(DorviLin.MsgArg.Deserialize(answer).asBool.val);
+            bridge.Vectorworks.PressExport(isSelected: true);
+            Assert.True(DorviLin.MsgArg.Deserialize(Request("rpcRequestIsSelected")).asBool.val);
+            bridge.Vectorworks.PressExport(isSelected: false);
+            Assert.False(DorviLin.MsgArg.Deserialize(Request("rpcRequestIsSelected")).asBool.val);
         }
 
         [Fact]
         public void MarkerRequestsTheBridgeDoesNotServeAreAnsweredEmpty()
         {
             var request = vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.GetLoaded });
-            Assert.Null(Wait(a => bridge.Master.rpcRequestMarker(new Gui(), request, a)));
-            Assert.Null(Wait(a => bridge.Master.rpcRequestGetMergeData(new Gui(), null, a)));
+            Assert.Empty(Request("rpcRequestMarker", request) ?? new byte[0]);
+            Assert.Empty(Request("rpcRequestGetMergeData") ?? new byte[0]);
         }
 
         [Fact]
         public void SwitchbackShowsTheIssueInVectorworks()
         {
-            bridge.OnHost(() => bridge.Plugin.Export());   // registers the host's marker-view callback
+            bridge.Vectorworks.PressExport();   // registers the host's marker-view callback
             var request = new vim.Switchback.From3d_Request
             {
                 CommonArgs = new vim.Switchback.CommonArgs
@@ -72,13 +63,12 @@ namespace Vectorworks.Tests
                 Selected = new List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = "6F1A2B3C-0001" } },
                 VisualOperation = vim.Switchback.VisualOperation.Isolate
             };
-            int seen = bridge.Plugin.MarkerViews.Count;
+            int seen = bridge.Vectorworks.MarkerViews.Length;
 
-            var answer = Wait(a => bridge.Master.RpcRequest_Switchback_From3d(new Gui(),
-                vim.Switchback.From3d_Request.SerializeToBytes(request), a));
+            var answer = Request("RpcRequest_Switchback_From3d", vim.Switchback.From3d_Request.SerializeToBytes(request));
 
             Assert.Equal(vim.Switchback.Result.Success, vim.Switchback.PlainResponse.Deserialize(answer).Result);
-            var view = JsonMapper.ToObject(bridge.Plugin.MarkerViews.Skip(seen).Single());
+            var view = JsonMapper.ToObject(bridge.Vectorworks.MarkerViews.Skip(seen).Single());
             // Vectorworks: millimetres, Z up; (x, y, z) -> (-x, -z, y) * 304.8
             Assert.Equal(3048.0, (double)view["FROM_PT"]["X"], 6);
             Assert.Equal(-6096.0, (double)view["FROM_PT"]["Y"], 6);
@@ -96,7 +86,8 @@ namespace Vectorworks.Tests
         public void NewIssueCarriesTheViewAndTheSelectedObjects()
         {
             var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, LIIL = new vim.SearchProto.SelectionStorageItemLIIL { cad_id = 4, sceneBindUniqueId = 99 } };
-            Assert.True(Evvirel.IssueTracker.TryCreateNewIssueRequest(link, bridge.Plugin.Model["NEW_ISSUE"].ToJson(), out var request));
+            var model = JsonMapper.ToObject(System.IO.File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.json")));
+            Assert.True(Evvirel.IssueTracker.TryCreateNewIssueRequest(link, model["NEW_ISSUE"].ToJson(), out var request));
 
             Assert.Same(link, request.SwitchbackLink);
             // the model's view from (3048, -6096, 1524) mm, the inverse of what switchback sends
