@@ -114,6 +114,8 @@ namespace Vectorworks.Tests
         public void PressExport(bool isSelected = false) => OnHost(() =>
             plugin.Bridge.ShowExportDialog5(plugin.Stream, (json, useSections) => plugin.MarkerViews.Add(json), null, isSelected));
 
+        public void ChangeDocument(string path) => OnHost(() => plugin.Bridge.OnDocumentChanged(path));
+
         void OnHost(Action action)
         {
             // Mono's Dispatcher.Invoke doesn't come back from another thread: BeginInvoke and wait.
@@ -160,12 +162,25 @@ namespace Vectorworks.Tests
         {
             GlobalConfig.WorkingFolder = Path.Combine(dir, "gui");
             Directory.CreateDirectory(GlobalConfig.WorkingFolder);
-            ServiceClient.Singleton.Init(new AppMasterClient(new AppConfig { type = AppType.ShareGUI, custom_id = "gui" }));
+            ServiceClient.Singleton.Init(new AppMasterClient(new AppConfig { type = AppType.ShareGUI, custom_id = "gui" }),
+                msg => msg.config?.type == AppType.VectorWorks ? new CadMirror(msg.router_id, msg.config) : ServiceClient.NewAppMirror(msg));
             ServiceClient.Singleton.Begin(10, false);
             ServiceFixture.WaitFor(() => ServiceClient.Singleton.IsConnected);
         }
 
         public bool Sees(int peer) => ServiceClient.Singleton.GetApp(peer) is AppCadMirrorClient;
+
+        /// <summary>
+        /// The CAD app's broadcasts as the GUI's mirror of it gets them ("code file").
+        /// </summary>
+        class CadMirror : AppCadMirrorClient
+        {
+            public static readonly List<string> Seen = new List<string>();
+            public CadMirror(int peer, AppConfig config) : base(peer, config) { }
+            protected override void onInputMsg(vim.SMarkerApi sm) { lock (Seen) Seen.Add(sm.code + " " + sm.file_name); }
+        }
+
+        public string[] Broadcasts { get { lock (CadMirror.Seen) return CadMirror.Seen.ToArray(); } }
 
         /// <summary>
         /// An RPC request to the app; its answer (null when it answers none).

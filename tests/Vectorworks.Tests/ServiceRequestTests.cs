@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using LitJson;
+using Service.Tests;
 using Xunit;
 
 namespace Vectorworks.Tests
@@ -34,6 +35,13 @@ namespace Vectorworks.Tests
             Assert.True(DorviLin.MsgArg.Deserialize(Request("rpcRequestIsSelected")).asBool.val);
             bridge.Vectorworks.PressExport(isSelected: false);
             Assert.False(DorviLin.MsgArg.Deserialize(Request("rpcRequestIsSelected")).asBool.val);
+        }
+
+        [Fact]
+        public void DocumentChangeIsBroadcast()
+        {
+            bridge.Vectorworks.ChangeDocument("/projects/Barn.vwx");
+            ServiceFixture.WaitFor(() => bridge.Gui.Broadcasts.Contains("OnNewModelPathCallback /projects/Barn.vwx"));
         }
 
         [Fact]
