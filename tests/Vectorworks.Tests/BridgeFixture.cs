@@ -111,8 +111,7 @@ namespace Vectorworks.Tests
         /// The Export button (ShowExportDialog5 with the example's callbacks); isSelected as Vectorworks
         /// reports its selection.
         /// </summary>
-        public void PressExport(bool isSelected = false) => OnHost(() =>
-            plugin.Bridge.ShowExportDialog5(plugin.Stream, (json, useSections) => plugin.MarkerViews.Add(json), null, isSelected));
+        public void PressExport(bool isSelected = false) => OnHost(() => plugin.Export(isSelected));
 
         public void ChangeDocument(string path) => OnHost(() => plugin.Bridge.OnDocumentChanged(path));
 

@@ -45,6 +45,18 @@ namespace Vectorworks.Tests
         }
 
         [Fact]
+        public void PositioningsAreTheDocumentsUserOriginAndTheOrigin()
+        {
+            bridge.Vectorworks.PressExport();   // registers the host's project-origin callback
+            var list = vim.Positionings.Deserialize(Request("RpcRequest_Positionings_RpcGetCustomPositionings")).list;
+            Assert.Equal(new[] { "UserOrigin", "Origin" }, list.Select(p => p.Name));
+            // the user origin (3048, 6096) mm moves the model back by it, in feet, in plan only
+            Assert.Equal(-10, list[0].Transform.Orig.x, 6);
+            Assert.Equal(-20, list[0].Transform.Orig.y, 6);
+            Assert.Equal(0, list[1].Transform.Orig.x, 6);
+        }
+
+        [Fact]
         public void MarkerRequestsTheBridgeDoesNotServeAreAnsweredEmpty()
         {
             var request = vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.GetLoaded });

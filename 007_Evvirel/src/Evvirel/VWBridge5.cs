@@ -19,7 +19,7 @@ namespace Evvirel
   [System.Runtime.InteropServices.Guid("7790E147-F3D2-4909-A4B5-3535D2F26505")]
 
   public class VWBridge5 : IVWBridge5, IProgressBarHolder,
-      DorviLin.ICadExporter, vim.Switchback.ISwitchbackSupporter
+      DorviLin.ICadExporter, vim.Switchback.ISwitchbackSupporter, vim.IPositioningsSupporter
   {
     /// <summary>
     /// Captured in OnStartUp5 from the host thread, so it is null until that call has run.
@@ -458,6 +458,14 @@ namespace Evvirel
       {
       }
       return new vim.Switchback.PlainResponse { Result = vim.Switchback.Result.Success };
+    }
+    /// <summary>
+    /// The positionings the service GUI offers for this model: the host's user origin, read through
+    /// the project-origin callback, and the origin.
+    /// </summary>
+    public vim.Positionings RpcGetCustomPositionings(vim.CustomPositioningsRequest request)
+    {
+      return new vim.Positionings { list = Utils.GetAvailablePositionings().ToList() };
     }
     #endregion // VST functions
 

@@ -35,7 +35,8 @@ namespace VectorworksExample
             DocumentPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(modelPath)), (string)Model["FILE"]);
             exportCallback = Stream;
             markerViewCallback = (json, useSections) => { MarkerViews.Add(json); Console.WriteLine("marker view ({0}): {1}", useSections ? "sections" : "no sections", json); };
-            originCallback = (ref double x, ref double y, ref double z, ref double angle) => { x = 1000; y = 2000; z = 0; angle = 0; };
+            // the document's user origin, in mm
+            originCallback = (ref double x, ref double y, ref double z, ref double angle) => { x = (double)Model["USER_ORIGIN"][0]; y = (double)Model["USER_ORIGIN"][1]; z = 0; angle = 0; };
         }
 
         /// <summary>
@@ -54,7 +55,7 @@ namespace VectorworksExample
             Bridge.OnGetListOfViews(Model["VIEWS"].ToJson());
         }
 
-        public void Export() => Bridge.ShowExportDialog5(exportCallback, markerViewCallback, originCallback, false);
+        public void Export(bool isSelected = false) => Bridge.ShowExportDialog5(exportCallback, markerViewCallback, originCallback, isSelected);
         public void IssueTracker() => Bridge.OnIssueTracker(markerViewCallback);
         public void NewIssue() => Bridge.OnNewIssue(markerViewCallback, Model["NEW_ISSUE"].ToJson());
 
