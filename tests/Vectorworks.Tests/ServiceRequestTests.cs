@@ -107,7 +107,12 @@ namespace Vectorworks.Tests
         {
             var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, LIIL = new vim.SearchProto.SelectionStorageItemLIIL { cad_id = 4, sceneBindUniqueId = 99 } };
             var model = JsonMapper.ToObject(System.IO.File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.json")));
-            Assert.True(Evvirel.IssueTracker.TryCreateNewIssueRequest(link, model["NEW_ISSUE"].ToJson(), out var request));
+            var view = model["NEW_ISSUE"];
+            string screen = System.IO.Path.Combine(bridge.Service.Dir, "screen.png");
+            using (var image = new System.Drawing.Bitmap(640, 480))
+                image.Save(screen, System.Drawing.Imaging.ImageFormat.Png);
+            view["SCREEN"] = screen;
+            Assert.True(Evvirel.IssueTracker.TryCreateNewIssueRequest(link, view.ToJson(), out var request));
 
             Assert.Same(link, request.SwitchbackLink);
             // the model's view from (3048, -6096, 1524) mm, the inverse of what switchback sends
@@ -118,6 +123,9 @@ namespace Vectorworks.Tests
             var item = vim.SearchProto.SelectionStorageItemsLIILS.Deserialize(slot.storage).items.Single();
             Assert.Equal("6F1A2B3C-0001", item.authoring_tool_id);
             Assert.Equal(99L, (long)item.sceneBindUniqueId);
+            Assert.Equal(System.IO.File.ReadAllBytes(screen), request.Snapshot.buffer_original);
+            using (var small = new System.Drawing.Bitmap(new System.IO.MemoryStream(request.Snapshot.buffer_small)))
+                Assert.Equal(new System.Drawing.Size(300, 224), small.Size);
         }
     }
 }

@@ -55,7 +55,7 @@ namespace Evvirel
 
         /// <summary>
         /// A new issue from the view that Vectorworks sends: { "FROM_PT", "DIR", "UP", "SELECTED": [uuid],
-        /// "SCREEN", "THUMB" (snapshot images) }. The service is asked for the document's switchback
+        /// "SCREEN" (the view's image; its thumbnail is made here) }. The service is asked for the document's switchback
         /// link first, and the issue request carries it.
         /// </summary>
         public static void OnNewIssueFromCAD(string json_source)
@@ -92,12 +92,12 @@ namespace Evvirel
                         ViewToWorldScale = 1
                     }
                 };
-                if (jd.ContainsKey("SCREEN") && jd.ContainsKey("THUMB"))
+                if (jd.ContainsKey("SCREEN"))
                     result.Snapshot = new SMarker.Snapshot
                     {
                         filename = "snapshot.png",
                         buffer_original = File.ReadAllBytes((string)jd["SCREEN"]),
-                        buffer_small = File.ReadAllBytes((string)jd["THUMB"]),
+                        buffer_small = Utils.ResizeImage((string)jd["SCREEN"]),
                     };
                 if (jd.ContainsKey("SELECTED") && jd["SELECTED"].Count > 0)
                     result.VisualOperations = CreateVisualOperations(link, jd["SELECTED"]);
