@@ -5,10 +5,10 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;
-using SceneBuilder;
+using static SceneBuilder;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using settings;
 using ui6;
 using AppProfiler;
@@ -22,7 +22,6 @@ using Color = UnityEngine.Color;
 using Debug = UnityEngine.Debug;
 using @async;
 using input2;
-using VIMService;
 
 public class AppearanceProfilerController : MonoBehaviour
 {

@@ -1,5 +1,4 @@
 using aux;
-using aux.PropVal;
 using ui6;
 using input2;
 using System;
@@ -9,7 +8,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using ListUtil = aux.ListUtil;
 
 /// <summary>

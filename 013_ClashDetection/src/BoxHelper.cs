@@ -11,8 +11,9 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ralveto;
 using vim;
-using vim.Marker;
-using vim.ProjectExternalLinks;
+using static vim.Marker;
+using static vim.ProjectExternalLinks;
+using Helper = loader.Helper;
 
 public static class BoxHelper
 {

@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using amazon.lib;
 using vim;
-using SceneBuilder;
+using static SceneBuilder;
 using aux;
 using G = GlobalObservers;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Daltalia.Localization;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
+using Box = Evvirel.Clashes.ClashesAPI.Box;
 
 /// <summary>
 /// Holds two mutually exclusive highlight sources: issue-tracker clashes and clash-detection
@@ -40,7 +41,7 @@ public class ClashOperation
 	/// <summary>
 	/// Returns (null, null) unless only the issue source is active.
 	/// </summary>
-	public (Marker sectionBox, ClashPair? currentClashPair) GetIssueOperation()
+	public (vim.Marker sectionBox, ClashPair? currentClashPair) GetIssueOperation()
 	{
 		if (issueClashOperation.Exists && !clashAutomationOperation.Exists)
 			return issueClashOperation.GetParams();
@@ -62,7 +63,7 @@ public class ClashOperation
 	/// <summary>
 	/// The issue source takes priority; null when neither is active.
 	/// </summary>
-	public List<Marker.Plane> GetSectionBox()
+	public List<vim.Marker.Plane> GetSectionBox()
 	{
 		if (issueClashOperation.Exists)
 			return issueClashOperation.GetSectionBox();
@@ -79,7 +80,7 @@ public class ClashOperation
 		clashAutomationOperation = new ClashDetectionClashOperation();
 	}
 	
-	public async Task<TreeModelResult> ApplyClashAllAsync(Marker marker, List<ClashV50> clashes, bool redClashOpaque,
+	public async Task<TreeModelResult> ApplyClashAllAsync(vim.Marker marker, List<ClashV50> clashes, bool redClashOpaque,
 		TreeModelCancelToken cancelToken)
 	{
 		// Clearing the other source first keeps Exists from reporting both sources at once.
@@ -93,7 +94,7 @@ public class ClashOperation
 		return result;
 	}
 	
-	public async Task<TreeModelResult> ApplyClashOneAsync(Marker marker, ClashSingleV50 clashData, bool redClashOpaque,
+	public async Task<TreeModelResult> ApplyClashOneAsync(vim.Marker marker, ClashSingleV50 clashData, bool redClashOpaque,
 		TreeModelCancelToken cancelToken)
 	{
 		clashAutomationOperation.Clear();
@@ -106,7 +107,7 @@ public class ClashOperation
 		return result;
 	}
 
-	public async Task<TreeModelResult> ApplyNewClashes_IssueTracker(Marker marker, int? clashIndex, List<ClashV70> clashColors,
+	public async Task<TreeModelResult> ApplyNewClashes_IssueTracker(vim.Marker marker, int? clashIndex, List<ClashV70> clashColors,
 		TreeModelCancelToken cancelToken)
 	{
 		clashAutomationOperation.Clear();

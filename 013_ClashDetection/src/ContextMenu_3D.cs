@@ -8,7 +8,7 @@ using input2;
 using vim;
 using Daltalia.Localization;
 using settings;
-using vibExceptions;
+using Vector2 = UnityEngine.Vector2;
 
 
 /// <summary>

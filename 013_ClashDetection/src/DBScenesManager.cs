@@ -3,11 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using application.logic;
 using project.settings;
-using project2d;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
-using LANVELOR.Desktop.WPF.wpfController.translation;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public sealed class DBScenesManager {
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using cde.main_gallery;
 using cde.maingallery;
 using embedded_viewer;
 using info;
@@ -11,7 +10,7 @@ using SheetCDEDate;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 
 public class GalleryDocumentPreview : MonoBehaviour
 {

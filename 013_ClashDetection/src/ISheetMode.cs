@@ -3,7 +3,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using markup;
 using vim;
-using vim.Marker;
+using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 using TimerAction = global::events.TimerAction;
 
 /// <summary>

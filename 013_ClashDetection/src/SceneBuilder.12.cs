@@ -8,21 +8,17 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using vi;
 using ralveto;
-using vib.Project;
-using vib.Project.Props5;
-using vi.ukais;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using System.Runtime.CompilerServices;
-using vi.ukais.Sydetor3DSceneOptimization;
-using Sydetor.ObrorexIntegration;
 using FTS;
 using static RTL.RTL;
 using aux = amazon.lib.aux;
 using db = ralveto.db;
-using pr = vib.pr;
 using Evvirel.Clashes;
 using bcf;
+using Component = bcf.Component;
 
 public sealed partial class SceneBuilder
 {

@@ -4,10 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using vim5;
 using Object = System.Object;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public sealed partial class SceneBuilder
 {

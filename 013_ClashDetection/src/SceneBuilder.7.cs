@@ -10,8 +10,8 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using ralveto;
 using vim;
-using vim.search;
 using Object = UnityEngine.Object;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

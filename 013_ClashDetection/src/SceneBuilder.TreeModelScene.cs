@@ -6,18 +6,17 @@ using System.Threading.Tasks;
 using System.Security.Cryptography;
 using UnityEngine;
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using amazon.lib;
 using vim;
 using static ralveto.Project.Props5.DBConnection;
-using vim.Database;
-using vib.Utils;
+using static ralveto.Utils;
 using static amazon.lib.Range;
-using vib.StructProperties;
 using System.Runtime.InteropServices;
 using vim.Utils;
 using static vim.VimDefines;
+using Vector3 = UnityEngine.Vector3;
 
 
 //  Построитель сцены

@@ -4,10 +4,12 @@ using System.Diagnostics;
 using amazon.lib;
 using Evvirel.Clashes;
 using UnityEngine;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
+using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public partial class SceneBuilder
 {

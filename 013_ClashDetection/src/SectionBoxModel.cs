@@ -1,17 +1,19 @@
 using aux;
-using metautil;
 using Evvirel.Clashes;
-using section.Manager;
+using static section.Manager;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using Daltalia.Localization;
 using V50;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 public class SectionBoxModel : MonoBehaviour
 {
@@ -211,17 +213,17 @@ public class SectionBoxModel : MonoBehaviour
 		}
 	}
 
-	public void SetSectionBox(Marker marker)
+	public void SetSectionBox(vim.Marker marker)
 	{
 		if (marker == null)
 		{
 			return;
 		}
-		List<Marker.Plane> sectionPlanes = marker.Sectioncuts;
+		List<vim.Marker.Plane> sectionPlanes = marker.Sectioncuts;
 		SetSectionBox(sectionPlanes);
 	}
 
-	public void SetSectionBox(List<Marker.Plane> sectionPlanes)
+	public void SetSectionBox(List<vim.Marker.Plane> sectionPlanes)
 	{
 		if (sectionPlanes != null && sectionPlanes.Count == 6)
 		{

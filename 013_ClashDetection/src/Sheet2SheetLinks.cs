@@ -5,9 +5,10 @@ using aux;
 using link;
 using markup;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using Debug = UnityEngine.Debug;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Manages markup links between sheets, setting an own markup type 

@@ -8,22 +8,16 @@ using embedded_viewer;
 using FTS.Managers;
 using iGUI;
 using input2;
-using ProductRestriction;
 using DorviLin;
 using ui;
 using ui.common;
-using ui.main;
 using UnityEngine;
 using config;
 using ui.screens;
 using ui5;
-using ui5.sheets2d;
 using ralveto;
 using vim;
-using vr;
-using WithSharing.User_Interactions.Runtime.Config;
-using WithSharing.User_Interactions.Runtime.Platform;
-using Project = vib.Project;
+using Project = ralveto.Project;
 using Marker = vim.Marker;
 
     /// <summary>
@@ -540,7 +534,7 @@ using Marker = vim.Marker;
             // on markers.
             shareProjectElement.Interactable = active
                                                && (loadedProjectWrite
-                                                   && (loadedProject.IsLocal || loadedProject.IsEnable(Marker.OP.modify, true)));
+                                                   && (loadedProject.IsLocal || loadedProject.IsEnable(vim.Marker.OP.modify, true)));
 
             var ISSUE_TRACK_VISIBLE = Singleton<IssueTrackerScreen>.Instance.Visible;
 

@@ -1,9 +1,9 @@
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace AppProfiler
 {

@@ -2,20 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
-using application.lib.stat;
 using application.logic;
 using @async;
 using aux;
 using ClashDetection.ClashTestRevision;
 using ClashDetection.TestPanel;
 using input2;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ui6;
 using UnityEngine;
 using vim;
-using vim.Marker;
-using vim.StatAPI;
+using static vim.Marker;
 using HeaderPresenter = ClashDetection.ClashTestRevision.HeaderPresenter;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection
 {

@@ -10,14 +10,17 @@ using input2;
 using aux;
 using vim;
 using @async;
-using ejpi;
 using ClashDetection.TestPanel;
 using ClashDetection.ClashTestRevision;
 using ClashDetection.MultiClashTestRevision;
 using amazon.lib;
+using Vector2 = UnityEngine.Vector2;
+using HeaderPresenter = ClashDetection.MultiClashTestRevision.HeaderPresenter;
+using SearchComponent = ClashDetection.MultiClashTestRevision.SearchComponent;
 
 namespace ClashDetection
 {
+	using Marker = vim.Marker;
 	public class ClashTestsRevisionsMultiController : MonoBehaviour, IAdvancedGestureHandler, IToggleConsumer
 	{
 

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using amazon.lib;
 using aux;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
-using FindItems.Generated.Helpers;
 
 namespace FindItems
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Shows the loading view while one search set is fetched, and disables the panel buttons.
     /// </summary>

@@ -1,4 +1,3 @@
-using vib.markers;
 
 namespace PropsHelper
 {

@@ -1,7 +1,6 @@
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using UnityEngine;
 using vim;
-using vim.aux;
 
 namespace RevisionStory
 {

@@ -2,12 +2,13 @@ using aux;
 using System;
 using vim;
 using ralveto.db;
-using vib.Utils;
-using vib.Project.Props5;
+using static ralveto.Utils;
+using static ralveto.Project.Props5;
 using input2;
 using UnityEngine;
 using System.IO;
 using System.Collections.Generic;
+using Vector3 = UnityEngine.Vector3;
 
 namespace TransformWindow
 {

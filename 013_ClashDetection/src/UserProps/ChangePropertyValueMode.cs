@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ralveto;
-using vib.Project.Props5;
-using vib.ZipSupport;
+using static ralveto.Project.Props5;
 using vim;
-using vim.Modes;
-using vim2;
 using static aux.UserText; 
 using static vim.StatActionType;
 using static ralveto.db.AttribBase;

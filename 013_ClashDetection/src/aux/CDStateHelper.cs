@@ -1,16 +1,17 @@
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using project.settings;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 namespace aux
 {
+    using Marker = vim.Marker;
     public static class CDStateHelper
 	{
 		#region Enums

@@ -1,7 +1,6 @@
 using amazon.lib;
 using UnityEngine;
-using vib.Project;
-using PXML;
+using static ralveto.Project;
 
 namespace embedded_viewer
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Markers2;
-using struct2.change;
+using static Markers2;
 
 
 namespace info

@@ -2,12 +2,12 @@ using System.Collections.Generic;
 using vim;
 using RTLTMPro;
 using markup;
-using API_C_Sharp;
-using vib.Project;
+using static ralveto.Project;
 using aux;
 
 namespace info 
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Assignee field; shows the own value or the one inherited from the parent template.
 	/// </summary>

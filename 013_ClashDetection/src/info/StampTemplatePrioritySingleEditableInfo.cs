@@ -1,11 +1,9 @@
-using LifecycleInject;
 using aux;
-using API_C_Sharp;
 using vim;
-using iw.ui.common.sublime.loading_state;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Priority field; the view shows the resolved priority and its inheritance.
 	/// </summary>

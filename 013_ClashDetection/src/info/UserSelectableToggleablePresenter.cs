@@ -1,9 +1,8 @@
-using vib.Project;
+using static ralveto.Project;
 using aux;
 using UnityEngine;
 using ui6;
 using ui.groups_list;
-using iw.ui.common.sublime.loading_state;
 using services;
 
 namespace info

@@ -1,6 +1,5 @@
-using cofh.lib.json;
 using vim;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using UnityEngine;
 
 namespace markup

@@ -1,7 +1,6 @@
 using System;
 using iGUI;
-using ObjectPool;
-using system.data;
+using static ObjectPool;
 using UnityEngine;
 using iGUI.Coords;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 namespace services
 {
-	using amazon.constants;
 	using amazon.lib;
 	using amazon.lib.Notifier;
 	using aux;
@@ -12,8 +11,7 @@ namespace services
 	using ui.common;
 	using ralveto;
 	using vim;
-	using vim.Marker;
-	using system.commands;
+	using static vim.Marker;
 	using RTLTMPro;
 
 	public sealed class AccountController : MonoBehaviour

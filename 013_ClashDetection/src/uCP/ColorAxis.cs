@@ -1,5 +1,3 @@
-using UI.Utilities;
-using UI.Controls;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -8,7 +6,6 @@ using TMPro;
 using ui;
 using ui.common;
 using ui5;
-using UnityEngine.Assertions;
 
 namespace uCP 
 {

@@ -1,15 +1,14 @@
 using System.Collections.Generic;
 using aux;
-using SceneBuilder;
-using ui.Text.String;
+using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.DataStructures;
 using Text = UnityEngine.UI.Text;
 
 namespace ui5
 {
+	using Marker = vim.Marker;
 	public sealed class	LevelsController : ListController
 	{
 		private sealed class	LevelSearchRequest : SearchRequest5<LevelDef>

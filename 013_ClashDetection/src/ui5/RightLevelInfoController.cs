@@ -1,12 +1,10 @@
 using application.logic;
-using application.models;
 using async;
 using aux;
 using project.settings;
 using System;
-using ui.auth;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 namespace ui5
 {

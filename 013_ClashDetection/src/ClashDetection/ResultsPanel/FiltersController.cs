@@ -5,16 +5,14 @@ using System.Threading.Tasks;
 using UnityEngine;
 using Daltalia.Localization;
 using ralveto;
-using atlas;
 using Date;
 using input2;
 using aux;
 using input2.tools;
-using SceneBuilder;
+using static SceneBuilder;
 using services;
 using Date.Filter;
-using ClashDetection.Popups.Tags;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Zone.NanoC.BL;
 using ClashDetection.TestPanel;
 

@@ -5,10 +5,11 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using vim;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.ResultsPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Search set filter with scope and match radio groups; it keeps the last applied selection to
     /// build captions and missing-set warnings.

@@ -1,5 +1,4 @@
-using ClashResultsCoreAPI;
-using SceneBuilder;
+using static SceneBuilder;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vim.Marker;
-using vim.Marker.api;
+using static vim.Marker;
 
 namespace ClashDetection.TestPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Hides tests by their labels; an empty selection means the filter is inactive.
     /// </summary>

@@ -5,11 +5,11 @@ using cde.homefolder;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UI;
 using ui5;
 using ui6;
 using ui6.styles;
 using vim;
+using Color = UnityEngine.Color;
 
 namespace cde.treetrace
 {

@@ -4,9 +4,10 @@ using services;
 using aux;
 using issue.sorting;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.sorting {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Orders issue elements by an optional unread-first key, then the primary and secondary
 	/// sub-comparers, and finally by creation date descending so that ties still get a stable

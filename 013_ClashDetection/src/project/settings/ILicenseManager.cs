@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using commandQueue2;
 using @async;
 using System.Collections;
-using projr;
 using ui;
 
 namespace project.settings

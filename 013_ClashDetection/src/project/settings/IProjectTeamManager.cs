@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
-using vib.Project;
-using project.settings.licensing;
+using static ralveto.Project;
 using @async;
 using commandQueue2;
 

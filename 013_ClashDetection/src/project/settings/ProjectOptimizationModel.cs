@@ -5,8 +5,7 @@ using amazon.lib;
 using aux;
 using async;
 using UnityEngine;
-using vib.markers;
-using vim.Marker;
+using static vim.Marker;
 using DorviLin;
 
 namespace project.settings
@@ -155,7 +154,7 @@ namespace project.settings
 				return;
 			}
 
-			RevisionControl.Prj4_RequestContentByIndex(settings, 0, (resinfo, path) =>
+			amazon.lib.RevisionControl.Prj4_RequestContentByIndex(settings, 0, (resinfo, path) =>
 			{
 				// Drops the reply if another project was loaded while the request was pending.
 				if (last_project != LoadedProject.Instance) return;

@@ -6,8 +6,10 @@ using markup;
 using markup.create;
 using UnityEngine;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ui.screens {
+    using Marker = vim.Marker;
 
 /// <summary>
 /// Screen mode that edits markups drawn over an issue's stored snapshot and saves the position,

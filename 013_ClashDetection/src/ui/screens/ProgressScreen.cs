@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using aux;
 using iGUI;
-using log;
 using ui.common;
 using UnityEngine;
 using async;
@@ -64,7 +63,7 @@ namespace ui.screens
 		}
 	}
 
-	public sealed class ProgressScreenController : Screen, input2.IToggleConsumer
+	public sealed class ProgressScreenController : ui.common.Screen, input2.IToggleConsumer
 	{
 		private EventedProperty<bool> VisibleProp = new EventedProperty<bool>(false);
 		Queue<IEnumerableProcess> processes = new Queue<IEnumerableProcess>();

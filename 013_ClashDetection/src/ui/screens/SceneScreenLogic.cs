@@ -6,7 +6,6 @@ using input2.tools;
 using issue;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
-using pb.dci;
 using section;
 using System;
 using System.Collections.Generic;
@@ -16,6 +15,7 @@ using UnityEngine;
 using vim;
 
 namespace ui.screens {
+    using Marker = vim.Marker;
     public class SceneScreenLogic : IToggleConsumer, IConsumer {
         public bool IsVisible { get { return currentMode != null && currentMode.IsVisible; } }
 

@@ -1,10 +1,9 @@
 using ClashDetection.IssueAutomation.Simple;
 using ClashDetection.TestPanel;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using SelInspector;
 using ui6;
 using UnityEngine;
-using vib.Translations;
 
 namespace ClashDetection.IssueAutomation.Advanced
 {

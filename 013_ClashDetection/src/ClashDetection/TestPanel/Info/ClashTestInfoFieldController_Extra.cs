@@ -1,7 +1,6 @@
 using aux;
 using Evvirel.Clashes;
 using ClashDetection.IssueAutomation;
-using ClashDetection.TestPanel.Companion;
 using info;
 using input2;
 using project.settings;
@@ -9,9 +8,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using vim.Marker;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static vim.Marker;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.TestPanel.Info
 {

@@ -1,10 +1,10 @@
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using System.Text;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.TestPanel.Info
 {

@@ -7,13 +7,13 @@ using SelInspector;
 using ui;
 using ui.screens.SceneAndScheduler;
 using UnityEngine;
-using UnityEngine.Pool;
 using vim;
-using vim.MarkerAPI;
-using vib.Project.Props5;
+using static vim.MarkerAPI;
+using static ralveto.Project.Props5;
 
 namespace ui.screens.SceneAndScheduler
 {
+    using Marker = vim.Marker;
     public class LoadUnloadComponent
     {
         private SceneAndSchedulerController controller => LSingleton<SceneAndSchedulerController>.Instance;

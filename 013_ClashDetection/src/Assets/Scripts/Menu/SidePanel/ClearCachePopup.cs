@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
-using application.Experimental.Async;
 using application.logic;
 using aux;
 using input2;
