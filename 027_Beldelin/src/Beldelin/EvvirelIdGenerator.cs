@@ -38,8 +38,8 @@ namespace Beldelin
                 // root, so an instance gets the same path wherever it is placed. All other items
                 // extend the parent's path.
                 if (skpParentPath == null ||
-                    nodeType == HierarchyNodeType.instance ||
-                    skpParentNodeType == HierarchyNodeType.instance)
+                    nodeType == HierarchyNodeType.Instance ||
+                    skpParentNodeType == HierarchyNodeType.Instance)
                 {
                     // Only the "Entity" name fallback is reached when no id is given.
                     // PushPathItemFor always passes one.
@@ -98,7 +98,7 @@ namespace Beldelin
         /// </summary>
         protected EntityPath ParentPath => _evvirelIdPath.Count > 0 ? _evvirelIdPath.Peek() : null;
 
-        protected HierarchyNodeType ParentNodeType => _nodeTypePath.Count > 0 ? _nodeTypePath.Peek() : HierarchyNodeType.type_project;
+        protected HierarchyNodeType ParentNodeType => _nodeTypePath.Count > 0 ? _nodeTypePath.Peek() : HierarchyNodeType.Project;
 
         /// <summary>
         /// Every push has to be matched by one PopPathItem, or later items get the wrong parent

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using vim;
 using vimexp;
 using System.Security.Cryptography;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Drawing.Imaging;
 using DorviLin;
 using vim.Vimexp2;

@@ -2,6 +2,7 @@ using System;
 using System.Xml.Serialization;
 using vimexp;
 using vim;
+using Vector3d = vimexp.Vector3d;
 
 namespace Beldelin
 {
@@ -24,7 +25,7 @@ namespace Beldelin
                 y = 0.8f,
                 z = 0.8f
             };
-            data.light_type = Component.LightType.Direc;
+            data.light_type = Component.LightType.DIRECTIONAL;
             data.light_source_pos = l_pos;
         }
     }

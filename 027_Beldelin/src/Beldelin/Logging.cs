@@ -1,5 +1,5 @@
 using DorviLin;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Beldelin
 {

@@ -11,14 +11,14 @@ namespace Beldelin
 		public MaterialDesc()
 		{
 			data.name = "Daltalia_Default";
-			data.diffuse_color = new vimexp.Vector3 { x = 0.7f, y = 0.7f, z = 0.7f };
+			data.diffuse_color = new vim.Vector3 { x = 0.7f, y = 0.7f, z = 0.7f };
 			SetId();
 		}
 
 		public MaterialDesc(string image_name)
 		{
 			data.name = "image_" + image_name;
-			data.diffuse_color = new vimexp.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
+			data.diffuse_color = new vim.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
 			TextureDesc texture = new TextureDesc(image_name);
 			// An empty id means no file by that name was in the temp folder, and the material then
 			// keeps its plain diffuse colour with no map.
@@ -31,7 +31,7 @@ namespace Beldelin
 			// ".PNG" does not turn on alpha testing.
 			if(image_name.Contains(".png"))
 				data.alpha_test = true;
-			data.scale = new vimexp.Vector2 { x = 1.0f, y = 1.0f };
+			data.scale = new vim.Vector2 { x = 1.0f, y = 1.0f };
 			SetId();
 		}
 
@@ -46,7 +46,7 @@ namespace Beldelin
 			data.name = arr_material.GetValue(0) as string;
 
 			string image_name = arr_material.GetValue(1) as string;
-			data.diffuse_color = new vimexp.Vector3();
+			data.diffuse_color = new vim.Vector3();
 			// Colour channels arrive as 0-255 integers, so 128 becomes about 0.502.
 			data.diffuse_color.x = (int) arr_material.GetValue(2) / 255.0f;
 			data.diffuse_color.y = (int) arr_material.GetValue(3) / 255.0f;
@@ -61,7 +61,7 @@ namespace Beldelin
 					Export.CurrentScenePart.Add(texture);
 					// With a texture present the colour is reset to white so the map shows
 					// unmodified.
-					data.diffuse_color = new vimexp.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
+					data.diffuse_color = new vim.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
 				}
 			}
 
@@ -74,7 +74,7 @@ namespace Beldelin
 			if(data.transparency > 0.01f && data.transparency < 0.99f)
 			{
 				data.material_type = Export.Material_Type.Material_type_glass0;
-				data.specular_color = new vimexp.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
+				data.specular_color = new vim.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
 				data.roughness = 0.0f;
 				data.glossness = 1.0f;
 			}
@@ -93,7 +93,7 @@ namespace Beldelin
 				data.alpha_test = true;
 			}
 
-			data.scale = new vimexp.Vector2 { x = 1.0f, y = 1.0f };
+			data.scale = new vim.Vector2 { x = 1.0f, y = 1.0f };
 			SetId();
 		}
 

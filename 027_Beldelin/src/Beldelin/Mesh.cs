@@ -4,6 +4,7 @@ using System.Linq;
 using vim;
 using vim.Vimexp2;
 using vimexp;
+using SurfaceDef = vimexp.SurfaceDef;
 
 namespace Beldelin
 {
@@ -47,7 +48,7 @@ namespace Beldelin
 			var green = (double) img_arr.GetValue(3);
 			var blue = (double) img_arr.GetValue(4);
 
-			vim.Vector3 vColor;
+			vim.Vector3 vColor = default;
 			vColor.x = (float) red;
 			vColor.y = (float) green;
 			vColor.z = (float) blue;
@@ -161,7 +162,7 @@ namespace Beldelin
 			double z = bbox.maxPt.z - bbox.minPt.z;
 			// A bounding box volume above 40 cubic units is classed as a reference wall, for
 			// example 5 x 4 x 3 = 60.
-			return x * y * z > 40 ? ObjectDesc.ObjectType.object_type_refwall : ObjectDesc.ObjectType.object_type_mesh;
+			return x * y * z > 40 ? ObjectDesc.ObjectType.WALLS : ObjectDesc.ObjectType.ANOTHER;
 		}
 
 		public override bool Close()

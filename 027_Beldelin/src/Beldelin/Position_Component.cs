@@ -31,7 +31,7 @@ namespace Beldelin
 			Id = vimexp.Guid.NewGuid();
 			SetParent(parent);
 			data.prop_id = propId;
-			data.rotation = Matrix3x3.CreateIdentity();
+			data.rotation = vim.Matrix3x3.CreateIdentity();
 			data.position = light_pos;
 		}
 

@@ -7,6 +7,7 @@ using vim;
 using DorviLin;
 using ralveto.db;
 using vim.Vimexp2;
+using NodeData = vimexp.NodeData;
 
 namespace Beldelin
 {
@@ -39,7 +40,7 @@ namespace Beldelin
 			_entityExport = new SketchUpEntityExport(sc.EntityStorage);
 
 			m_scene_name = sc.node.DisplayName;
-			m_sceneDesc = SceneDesc.NewSceneDesc();
+			m_sceneDesc = Beldelin.SceneDesc.NewSceneDesc();
 
 			amazon.lib.Log.Write("mesh storage path = '" + sc.MeshStorage.FilePath + "'");
 		}
@@ -52,7 +53,7 @@ namespace Beldelin
 		{
 			m_curpos = TransformStack.PushTransform(obj_transform);
 
-			SKP_H skp = new SKP_H { name = obj_name as String, type = HierarchyNodeType.homogeneous_scene_node, entityID = entityID };
+			SKP_H skp = new SKP_H { name = obj_name as String, type = HierarchyNodeType.Group, entityID = entityID };
             int entity_id = _entityExport.StartEntity(skp);
 			NodeData sceneNode = new NodeData
 			{
@@ -108,7 +109,7 @@ namespace Beldelin
 
 					NodeData _DefNode = m_localmeshes[m_guid];
 					
-					SKP_H skp = new SKP_H { name = "mesh", type = HierarchyNodeType.node };
+					SKP_H skp = new SKP_H { name = "mesh", type = HierarchyNodeType.Geometry };
     	            int entity_id = _entityExport.StartEntity(skp);
 					PushEntity();
 					
@@ -155,7 +156,7 @@ namespace Beldelin
 			if(!m_localmeshes.ContainsKey(m_current_mesh.Id))
 			{
 				var mesh_id = Add(m_current_mesh);
-				SKP_H skp = new SKP_H { name = "mesh", type = HierarchyNodeType.node };
+				SKP_H skp = new SKP_H { name = "mesh", type = HierarchyNodeType.Geometry };
     	        int entity_id = _entityExport.StartEntity(skp);
 				PushEntity();
 				NodeData FirstNode = new NodeData
@@ -176,7 +177,7 @@ namespace Beldelin
             }
 			else
 			{
-				SKP_H skp = new SKP_H { name = "mesh", type = HierarchyNodeType.node };
+				SKP_H skp = new SKP_H { name = "mesh", type = HierarchyNodeType.Geometry };
     	        int entity_id = _entityExport.StartEntity(skp);
 				PushEntity();
 
@@ -201,7 +202,7 @@ namespace Beldelin
 			vMesh._skinMaterials.Add(mat);
 
 			var mesh_id = Add(vMesh);
-			SKP_H skp = new SKP_H { name = "image " + Path.GetFileName(filename), type = HierarchyNodeType.node };
+			SKP_H skp = new SKP_H { name = "image " + Path.GetFileName(filename), type = HierarchyNodeType.Geometry };
 			int entity_id = _entityExport.StartEntity(skp);
 			PushEntity();
 			NodeData FirstNode = new NodeData

@@ -41,7 +41,7 @@ namespace Beldelin
 			m_scene_name = path;
 			appMaster.PostAsBroadcast(new vim.SMarkerApi
 			{
-				code = vim.SMarkerApi.Code.CMD_SET_SKETCHUP_INFO,
+				code = vim.SMarkerApi.Code.OnDocumentOpened,
 				file_name = path,
 				result = 0
 			});
@@ -93,6 +93,14 @@ namespace Beldelin
 			m_export.Init();
 			m_addin.RunEvent();
 		}
+
+		// SketchUp exports the whole model and has no selection, sheets, views, linked models or
+		// markers to give: the service gets an empty answer, which it takes as "none".
+		public void OnIsSelected(AppCommon from, byte[] data, Action<byte[]> answer) => answer(null);
+		public void OnSheets(AppCommon from, byte[] data, Action<byte[]> answer) => answer(null);
+		public void OnGetViews(AppCommon from, byte[] data, Action<byte[]> answer) => answer(null);
+		public void OnGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer) => answer(null);
+		public void disassemble(SMarkerApi In, Action<SMarkerApi> answer) => answer(null);
 
 		public void OnButtonProjectLink()
 		{

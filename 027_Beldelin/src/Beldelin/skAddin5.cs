@@ -4,17 +4,12 @@ using System.Runtime.InteropServices;
 using System.IO;
 using vimexp;
 using vim;
-using vim.Attribute;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 using DorviLin;
 using Evvirel;
-using vim.Vimexp2.ExportTo;
-using vim.Exp;
-using vimexp.LIILS;
 using vim.Vimexp2;
-using vim.Exp.Vimexp2;
 
 namespace Beldelin
 {
@@ -49,7 +44,7 @@ namespace Beldelin
         [ComVisible(true)]
         public void OnStartUp5(string version_number)
         {
-            vim.HostApp.set(vim.HostApp.Runtime.API, vim.HostApp.Id.SU);
+            vim.HostApp.set(vim.HostApp.Runtime.PC, vim.HostApp.Id.Sketchup);
             // Must be registered before any localized resource is touched, so the embedded
             // satellites can be found.
             AppDomain.CurrentDomain.AssemblyResolve += Evvirel.ResolveEmbeddedLocAssembly.GetEventHandler("SketchUpAddin5");
@@ -332,6 +327,15 @@ public class SKP_Project	/* hierarchy node */
 		public static VSHEETS vsheets = null; 
         internal static ExportSettings exportSettings;
 
+        /// <summary>
+        /// The material types this exporter writes (vimexp.MaterialDesc.material_type).
+        /// </summary>
+        public static class Material_Type
+        {
+            public const int Material_type_general = (int)vim.Vimexp2.MaterialType.GENERIC;
+            public const int Material_type_glass0 = (int)vim.Vimexp2.MaterialType.GLAZING;
+        }
+
         //Construtors
         public Export(vim.ExportArgs axport_args, Evvirel.ProgressBar _exportProgress)
         {
@@ -395,7 +399,7 @@ public class SKP_Project	/* hierarchy node */
                         nodesEntities.ExportEntityAttributes(nodeId, skp);
                     },
                     false, null, null,
-                    VimedTreeNode.IfcGuidAttribs.Off, VimedTreeNode.IfcGuidFormat.HyphenSeparated));
+                    VimedTreeNode.IfcGuidAttribs.Default, VimedTreeNode.IfcGuidFormat.Guid));
                 project.nodesEntities.DoneEntity();
 
                 vsheets = new VSHEETS(project);
