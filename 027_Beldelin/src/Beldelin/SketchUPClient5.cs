@@ -75,19 +75,18 @@ namespace Beldelin
 				return;
 			}
 
-			// From here on exportProgress is not null, so the "Nothing selected" return below
-			// leaves it set and blocks later exports.
-			exportProgress = new Evvirel.ProgressBar(this, answer, progress);
-			m_addin.ProgressBar("Export started", m_max_progress, 0);
-			// Transforms left over from an earlier export would shift all geometry in this one, so
-			// the stack is emptied first.
-			TransformStack.Clear();
-
 			if(!in_args.export_params.model3d)
 			{
 				answer(ExportArgs.SerializeToBytes(new ExportArgs {res = 4, error_message = "Nothing selected"}));
 				return;
 			}
+
+			// From here on exportProgress is not null until the export ends.
+			exportProgress = new Evvirel.ProgressBar(this, answer, progress);
+			m_addin.ProgressBar("Export started", m_max_progress, 0);
+			// Transforms left over from an earlier export would shift all geometry in this one, so
+			// the stack is emptied first.
+			TransformStack.Clear();
 
 			m_export = new Export(in_args, exportProgress);
 			m_export.Init();
