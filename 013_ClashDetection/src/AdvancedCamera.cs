@@ -4,12 +4,13 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using Evvirel.Login;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using UnityEngine.XR;
 using settings;
 using iGUIColor = iGUI.iGUIColor;
+using Camera = UnityEngine.Camera;
 
 [RequireComponent(typeof(CharacterMotorAdvanced))]
 public class AdvancedCamera : MonoBehaviour

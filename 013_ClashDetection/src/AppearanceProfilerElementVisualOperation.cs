@@ -1,14 +1,15 @@
 using aux;
 using input2;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.BaseEntities;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// One row of the rule list: shows the rule's condition (property condition, search set or manual

@@ -1,16 +1,14 @@
 using aux;
-using gfx;
-using jb;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Profiling;
 using vim;
 using Object = UnityEngine.Object;
 using static aux.UnityHelpers;
 using NFile = System.IO.File;
 using AEnv = aux.LSingleton<aux.Env>;
+using Vector3 = UnityEngine.Vector3;
 
 sealed public partial class SceneBuilder
 {

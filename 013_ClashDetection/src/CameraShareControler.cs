@@ -4,12 +4,12 @@ using System.Linq;
 using amazon.lib;
 using amazon.lib.Notifier;
 using aux;
-using cloud;
 using collaboration;
 using UnityEngine;
 using ui6;
 using ui6.windows;
 using ralveto;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Keeps the visible user list for the panel. Rows are built from the current room and are rebuilt

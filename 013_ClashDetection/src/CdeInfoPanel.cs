@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using paramData;
-using ttt;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Panel view for a selected document or folder. Every visibility rule is in DisplayAll, so any

@@ -2,9 +2,10 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using amazon.lib;
 using ClashDetection.ResultsPanel;
-using Evvirel.Clashes.ClashesAPI;
-using SceneBuilder;
+using static Evvirel.Clashes.ClashesAPI;
+using static SceneBuilder;
 using V50;
+using Box = Evvirel.Clashes.ClashesAPI.Box;
 
 /// <summary>
 /// Holds the result of the last clash run; every query below returns null, default or OK while

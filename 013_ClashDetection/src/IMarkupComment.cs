@@ -1,12 +1,11 @@
 using UnityEngine;
 using UnityEngine.UI;
 using iGUI;
-using vim.Marker;
+using static vim.Marker;
 using input2;
 using vim;
 using GameObject = UnityEngine.GameObject;
 using ScrollRect = UnityEngine.UI.ScrollRect;
-using ForgeLibrary;
 
 
 #pragma warning disable 0168

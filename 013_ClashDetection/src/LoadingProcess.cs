@@ -1,8 +1,6 @@
 using aux;
 using loader;
-using pdfViewer;
 using System;
-using ui5.clips;
 using vim;
 using @async;
 
@@ -50,7 +48,7 @@ public sealed class LoadingProcess : ILoaderProcess, ILoadingUI
         fileLoader = CdeHelper.GetFileLoader(markerLoaderHandler, loader, null, this, () => fileLoader);
     }
 
-    public LoadingProcess(Marker.CDELink rawData)
+    public LoadingProcess(vim.Marker.CDELink rawData)
     {
         // A null link leaves fileLoader unset, and Load then terminates the process at once.
         var link = CdeHelper.CreateCdeLink(rawData);

@@ -6,7 +6,8 @@ using vim;
 using iGUI;
 using UnityEngine.UI;
 using aux;
-using vib.Project;
+using static ralveto.Project;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Thumbnail of one attached image in a chat row; it fetches the attachment path, then downloads
@@ -32,7 +33,7 @@ public class MarkerAttachImage : MonoBehaviour, IMarkerAttachmentElement, IGotBa
 	[SerializeField]
 	private Area clickArea;
 
-	private Marker.BaseAttachmentComment _comment;
+	private vim.Marker.BaseAttachmentComment _comment;
 
 	public iGUIElement mContainer {
 		get {
@@ -40,7 +41,7 @@ public class MarkerAttachImage : MonoBehaviour, IMarkerAttachmentElement, IGotBa
 		}
 	}
 
-	public Marker.Comment commentData {
+	public vim.Marker.Comment commentData {
 		get {
 			return _comment;
 		}
@@ -54,7 +55,7 @@ public class MarkerAttachImage : MonoBehaviour, IMarkerAttachmentElement, IGotBa
 
 	public event Action OnClick;
 
-	public void Init(Marker marker, Marker.BaseAttachmentComment attach)
+	public void Init(vim.Marker marker, vim.Marker.BaseAttachmentComment attach)
 	{
 		_comment = attach;
 		// GotTexture runs when the request completes; until then the image keeps whatever texture

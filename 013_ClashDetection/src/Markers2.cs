@@ -2,7 +2,6 @@ using amazon.lib;
 using aux;
 using markup.create;
 using services;
-using ObjectModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +12,6 @@ using ralveto;
 using vim;
 using VisualOperation = SceneBuilder.VisualOperation;
 using ui.screens;
-using ui.multistamp;
 using application.logic;
 using Daltalia.Localization;
 using static vim.Marker;
@@ -23,9 +21,10 @@ using static ralveto.Project.Props5;
 using amazon;
 using CancelToken = SceneBuilder.TreeModelCancelToken;
 using ClashDetection;
-using HierarchyConversion;
-using Main;
 using RTLTMPro;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
+using Web = amazon.lib.Web;
 
 public class Markers2 : MonoBehaviour
 {
@@ -38,13 +37,13 @@ public class Markers2 : MonoBehaviour
     [SerializeField]
     private ClashGameObject clashNewPrefab;
     [SerializeField]
-    private Marker markerPrefab;
+    private vim.Marker markerPrefab;
     [SerializeField]
     private stamps_optimization_3d.SceneStamps stampsContainer;
 
     private static Transform issuesContainerStatic;
     private static stamps_optimization_3d.SceneStamps stampsContainerStatic;
-    private static Marker markerPrefabStatic = null;
+    private static vim.Marker markerPrefabStatic = null;
     private static ClashGameObject clashPrefabStatic = null;
     private static ClashGameObject clashNewPrefabStatic = null;
     public static int _layerMarkers = 0;
@@ -534,7 +533,7 @@ public class Markers2 : MonoBehaviour
     }
 
     public static void OpenMarkerSheet(MarkerComponent markerComp, ClashPair? clashId, bool forceOpenFirst) {
-        var sheetFullViewScreen = Singleton<SheetFullscreenLogic>.Instance;
+        var sheetFullViewScreen = LSingleton<SheetFullscreenLogic>.Instance;
 
         var data = markerComp.selectedData;
         var sheets = Singleton<Markers2>.Instance.GetPossibleMarkerSheets(markerComp, clashId);
@@ -648,7 +647,7 @@ public class Markers2 : MonoBehaviour
     public static ClashGameObject CreateOldClashGO() {
         return CreateIssue(clashPrefabStatic, issuesContainerStatic);
     }
-    public static Marker CreateMarkerGO() {
+    public static vim.Marker CreateMarkerGO() {
         return CreateIssue(markerPrefabStatic, issuesContainerStatic);
     }
     public static SceneIssueBase CreateNewClashGO() {

@@ -11,14 +11,15 @@ using PropsHelper;
 using ralveto;
 using ui5;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using project.settings;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine.Events;
 using Daltalia.Localization;
 using @async;
 
 using VisualTabModelImpl = project.settings.VisualTabModelImpl;
+using Web = amazon.lib.Web;
 
 public sealed class ProjectPropertiesTab : global::ui5.TabScreen
 {

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

@@ -8,7 +8,9 @@ using System.Threading.Tasks;
 using UnityEngine;
 using vim;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
+using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public sealed partial class SceneBuilder
 {

@@ -8,6 +8,9 @@ using RevisionStory;
 using Evvirel.Clashes;
 using vim;
 using ralveto;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary> 
 /// Developer data that will be serealized (stored) in the scene.
@@ -387,7 +390,7 @@ public struct SheetMarkerData
     public Project.Sheet sheetDoc { get; private set; }
 
     /// <summary> Sheet revision data </summary>
-    public Marker.SheetRevision sheetRevision { get; private set; }
+    public vim.Marker.SheetRevision sheetRevision { get; private set; }
 
     /// <summary> Position of marker in sheet picture </summary>
     public Vector2 markerPosSheet { get; private set; }
@@ -402,7 +405,7 @@ public struct SheetMarkerData
 
     /// <param name="markerPosSheet"> position of marker in sheet </param>
     /// <param name="viewZoom"> zoom </param>
-    public SheetMarkerData(Project.Sheet sheetDoc, Marker.SheetRevision sheetRevision, Vector2 markerPosSheet, float viewZoom)
+    public SheetMarkerData(Project.Sheet sheetDoc, vim.Marker.SheetRevision sheetRevision, Vector2 markerPosSheet, float viewZoom)
     {
         this.sheetDoc = sheetDoc;
         this.sheetRevision = sheetRevision;

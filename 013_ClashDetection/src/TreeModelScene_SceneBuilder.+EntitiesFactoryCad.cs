@@ -1,19 +1,16 @@
 using SQLite;
-using ralveto.db.props;
 using vim;
 using ralveto;
 using FTS;
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using vib.Project.Props5;
-using vib.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project;
 using FTS.res_sources;
 using amazon.lib;
-using privivio;
 using ralveto.db;
 using System.Linq;
-using vim.json;
 
 partial class SceneBuilder
 {

@@ -5,9 +5,10 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using settings;
+using UnitsEnum = settings.UnitsEnum;
 
 /// <summary>
 /// Formats values for display or input in the user's current units; stored lengths are in feet,

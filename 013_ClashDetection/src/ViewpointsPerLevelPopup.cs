@@ -7,14 +7,13 @@ using aux;
 using documents;
 using input2;
 using project.settings;
-using SceneBuilder;
+using static SceneBuilder;
 using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.db;
-using VISILIB;
 using ClashDetection;
 
 [RequireComponent(typeof(Canvas))]

@@ -11,7 +11,8 @@ using ClashDetection;
 using Threading = System.Threading;
 using settings;
 using System.Threading.Tasks;
-using vim.Marker;
+using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// viewpoints tree controller

@@ -10,7 +10,7 @@ using DorviLin;
 using ralveto.db;
 using vim;
 using vimexp;
-using vib.Utils;
+using static ralveto.Utils;
 using _Inventor = Inventor;
 
 namespace Evvirel
@@ -305,7 +305,7 @@ namespace Evvirel
             storage.AddAttribute(item_id, EntityAttributes.NwTypeAttrib, co.Type.ToString());
             try
             {
-                Document doc = co.Definition.Document;
+                _Inventor.Document doc = co.Definition.Document;
                 if (doc != null)
                 {
                     AddProperySets(doc.PropertySets, item_id);
@@ -412,6 +412,14 @@ namespace Evvirel
             ExportEntityAttributes(item_id, sbody);
             _evvirelIdGenerator?.PushPathItemFor(item_id, sbody);
             return item_id;
+        }
+
+        public new void DoneEntity()
+        {
+            base.DoneEntity();
+            // Pops the path item pushed by StartEntity, so the next entity's path is built on its
+            // real parent.
+            _evvirelIdGenerator?.PopPathItem();
         }
 
         private readonly EvvirelIdGenerator _evvirelIdGenerator;

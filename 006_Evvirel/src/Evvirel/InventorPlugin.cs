@@ -184,7 +184,7 @@ namespace Evvirel
             if (beforeOrAfter == EventTimingEnum.kAfter)
             {
                 SLog.Write("OnDocumentClosed: {0}", fullDocName);
-                appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.DocumentClose, file_name = fullDocName, model_name = fullDocName, result = 0});
+                appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.OnDocumentClosed, file_name = fullDocName, model_name = fullDocName, result = 0});
             }
         }
 
@@ -196,15 +196,23 @@ namespace Evvirel
             hendlingCode = HandlingCodeEnum.kEventHandled;
             if (beforeOrAfter == EventTimingEnum.kAfter)
             {
-                // The broadcast carries the display name, while the log records the full document
-                // name.
+                // The broadcast carries the full document name, as the close broadcast does, so that
+                // closing the active document clears it.
                 if (doc.DisplayName != null)
                 {
                     SLog.Write("OnDocumentActivated: {0}", doc.FullDocumentName);
-                    appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.DocumentActivate, file_name = doc.DisplayName, result = 0 });
+                    appMaster.PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.OnDocumentOpened, file_name = doc.FullDocumentName, result = 0 });
                 }
             }
         }
+
+        /// <summary>
+        /// Inventor keeps no selection, merge data or markers for the service: these requests are
+        /// answered empty.
+        /// </summary>
+        public void OnIsSelected(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
+        public void OnGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
+        public void disassemble(SMarkerApi In, Action<SMarkerApi> answer) { answer(null); }
 
         public void OnSheets(AppCommon from, byte[] data, Action<byte[]> answer)
         {

@@ -5,14 +5,13 @@ using input2;
 using UnityEngine;
 using UnityEngine.UI;
 using ClashDetection.TestPanel;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.GroupingPopupComponents;
 using SearchSetPickerComponent;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using System.Text;
 using System.Linq;
-using ClashDetection.ClashTestDataStorages;
 
 namespace ClashDetection
 {

@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using amazon.lib;
 using aux;
-using vib.Project;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5.Search;
 using vim;
-using FindItems.Generated.Helpers;
-using FindItems.Generated.Observer;
 
 namespace FindItems
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Presenter for the search panel. Exactly one IMode is current at a time; every mode switch
     /// goes through ChangeCurrentMode so the old mode is closed before the new one is created.

@@ -4,10 +4,11 @@ using aux;
 using UnityEngine;
 using UnityEngine.Events;
 using vim;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Presenter for a condition that points to a saved search set; it shows the set's name and
     /// load status.

@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using amazon.lib;
 using AppProfiler;
 using aux;
-using GraphStuff;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace PropsHelper
 {

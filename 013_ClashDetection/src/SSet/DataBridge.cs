@@ -4,13 +4,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 using static SceneBuilder;
 
 namespace SSet
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Thin static layer between the search-set UI and Marker.api.SearchSets; failures of add,
     /// change and delete are logged rather than thrown.

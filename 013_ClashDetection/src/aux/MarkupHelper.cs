@@ -9,9 +9,13 @@ using markup;
 using markup.create;
 using static vim.Marker;
 using Random = UnityEngine.Random;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace aux
 {
+    using Marker = vim.Marker;
     public static class MarkupHelper
     {
         public const float MAX_ARROW_SIZE = 5f;

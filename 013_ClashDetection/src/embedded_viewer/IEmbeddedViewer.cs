@@ -1,5 +1,4 @@
-using vib.Project;
-using PXML;
+using static ralveto.Project;
 
 namespace embedded_viewer
 {

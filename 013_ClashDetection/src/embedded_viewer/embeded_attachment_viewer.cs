@@ -7,17 +7,13 @@ using SheetViewer;
 using application.logic;
 using UnityEngine.UI;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using RevisionStory;
 using ImageViewer;
-using ImageDownloader;
-using vim.ImageCde;
-using vim.SheetCde;
-using vim.Ui.SheetClientStubs;
-using Ae.Tab;
 using UnityEngine.Video;
 
 namespace embedded_viewer {
+    using Marker = vim.Marker;
     internal class ImageLoader: ILoader<Texture2D> {
         string path;
         public ImageLoader(string path) {

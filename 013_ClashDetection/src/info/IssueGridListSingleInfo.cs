@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using Markers2;
+using static Markers2;
 using vim;
 
 
 namespace info
 {
+    using Marker = vim.Marker;
     public class IssueGridListSingleInfo : GenericBaseInfo<InfoListField.RefreshData, MarkerInfoGuiElements.ListFieldController>, IRespondToIssueFieldChange, ISingleInfoField, ICommonInfoField
     {
         MarkerComponent issue;

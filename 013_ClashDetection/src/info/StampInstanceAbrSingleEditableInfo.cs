@@ -1,10 +1,11 @@
 using aux;
-using info.MarkerInfoGuiElements;
+using static info.MarkerInfoGuiElements;
 using System.Collections.Generic;
 using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Abbreviation field for a single issue; a missing abbreviation shows as empty text.
     /// </summary>

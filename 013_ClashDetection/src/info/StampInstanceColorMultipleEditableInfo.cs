@@ -1,10 +1,11 @@
 using aux;
-using info.MarkerInfoGuiElements;
+using static info.MarkerInfoGuiElements;
 using markup;
 using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Stamp colour field for several issues; a null value means the colours differ.
     /// </summary>

@@ -1,10 +1,11 @@
 using aux;
-using info.MarkerInfoGuiElements;
+using static info.MarkerInfoGuiElements;
 using markup;
 using vim;
 
 namespace info
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Stamp colour field for a single issue; the picker opens on the issue's current colour.
     /// </summary>

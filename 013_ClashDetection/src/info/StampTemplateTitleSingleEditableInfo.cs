@@ -1,10 +1,7 @@
 using System;
 using vim;
 using RTLTMPro;
-using API_C_Sharp;
-using API_C_Sharp.Data;
-using vib.Project;
-using iw.ui.common.sublime.loading_state;
+using static ralveto.Project;
 
 namespace info
 {

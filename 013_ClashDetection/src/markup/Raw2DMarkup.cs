@@ -5,9 +5,8 @@ using System.Linq;
 using UnityEngine;
 using aux;
 using markup.create;
-using vim.Marker;
-using VectorDocument.Plugin;
-using VectorDocumentProcessor;
+using static vim.Marker;
+using static VectorDocumentProcessor;
 using Vector2 = UnityEngine.Vector2;
 
 namespace markup

@@ -483,7 +483,7 @@ namespace vim
             evvirel_solibri,
             // 031 telemetry: the standalone programs and the issue tracker in each host
             Standalone, IssueTrackerStandalone, IssueTrackerAutocad, IssueTrackerNavisworks, IssueTrackerRevit,
-            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla
+            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla, REVIT = Revit
         }
 
         public static string AppName => "Daltalia";
@@ -522,6 +522,8 @@ namespace vim
             WIN_STD = 1048576,
             WIN_MATE = 2097152,
             Standalone = 4194304,
+            // a plug-in loaded by a native CAD binary (Vectorworks)
+            Binary = 8388608,
             Windows = PC,
             WinUWP = Uwp
         }

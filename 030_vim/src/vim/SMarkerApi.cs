@@ -47,6 +47,9 @@ namespace vim
 			OnDocumentOpened = 35,
 			OnDocumentClosed = 36,
 			OnDocumentRenamed = 37,
+			NCODE_DOCUMENT_ACTIVE = OnDocumentOpened,
+			NCODE_DOCUMENT_RENAME = OnDocumentRenamed,
+			NCODE_DOCUMENT_CLOSE = OnDocumentClosed,
 			ShowAccountDialog = 38,
 			ShowSharingDialog = 39,
 			HideSharingDialog = 40,
@@ -56,6 +59,14 @@ namespace vim
 			ClashesGet = 44,
 			HostExtensions = 45,
 			ClashesUpdate = 46,
+			// a CAD plug-in's document changed; file_name holds its path
+			OnNewModelPathCallback = 47,
+			// switchback from an issue or a clash, which the plug-ins serve through their switchback RPCs
+			SwitchbackToolFromIssue = 48,
+			SwitchbackToolFromClash = 49,
+			// the service asks a CAD plug-in (014) to export its model or a part of it
+			do_export = 50,
+			do_export_part = 51,
 		}
 
 		public enum ResultStatus {

@@ -1,5 +1,4 @@
 using System;
-using vib.Translations;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -10,13 +10,15 @@ using input2;
 using project.settings;
 using Evvirel.Clashes;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection.ResultsPanel
 {
+  using Marker = vim.Marker;
   public class ResultPanelController : IAdvancedGestureHandler, IGestureHandler, IToggleConsumer, IConsumer
   {
     private static ResultPanelController.ClashContext context;

@@ -8,10 +8,10 @@ using aux;
 using ClashDetection.ResultsPanel;
 using input2;
 using ui6;
-using vi;
 using ralveto;
 using vim;
 using Application = UnityEngine.Device.Application;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection.TestPanel {
 

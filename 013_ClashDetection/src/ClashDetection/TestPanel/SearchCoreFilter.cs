@@ -1,11 +1,11 @@
-using vim.Marker;
-using vim.Marker.api;
+using static vim.Marker;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Linq;
 
 namespace ClashDetection.TestPanel
 {
+    using Marker = vim.Marker;
     public class SearchCoreFilter : BaseSearchCoreFilter
     {
         public void ProcessFilter(ClashTestDataWrapper clashTest)

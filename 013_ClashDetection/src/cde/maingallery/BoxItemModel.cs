@@ -1,16 +1,14 @@
 namespace cde.maingallery
 {
-    using amazon.lib.Box;
+    using static amazon.lib.Box;
     using aux;
     using cde.multioperations;
-    using cde.paramData;
     using cde.treetrace;
     using cde.util;
     using embedded_viewer;
     using loader;
     using RevisionStory;
-    using UU;
-    using vib.Project;
+    using static ralveto.Project;
 
     /// <summary>
     /// Model representing information for a single one item inside Box gallery (List of items / Revisions).

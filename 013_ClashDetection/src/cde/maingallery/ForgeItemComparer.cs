@@ -1,9 +1,8 @@
 namespace cde.maingallery
 {
-    using amazon.lib.Forge;
+    using static amazon.lib.Forge;
     using aux;
     using System;
-    using UU;
 
     public class ForgeItemComparer : MainGalleryItemComparer<IForgeItemModel>
     {

@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using amazon.lib;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using ralveto;
 using aux;
 using loader;
 using services;
 using integration.procore.subviews;
 using application.logic;
-using models;
 using Daltalia.Localization;
 using Project = amazon.lib.Procore.Project;
 

@@ -2,10 +2,11 @@ using System.Linq;
 using vim;
 using aux;
 using services;
-using vib.Project;
+using static ralveto.Project;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     public class AssigneeCoreFilter : BaseUsersCoreFilter
     {
         public AssigneeCoreFilter() : base(true)

@@ -2,11 +2,12 @@ using System.Linq;
 using System.Collections.Generic;
 using aux;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using services;
 
 namespace issue.filter
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Base filter that matches issues by one property of the assigned user, with a "Not Set" entry
     /// for issues that have no value.

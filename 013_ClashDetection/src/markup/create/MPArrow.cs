@@ -1,9 +1,9 @@
 using UnityEngine;
 using iGUI;
 using aux;
-using Rtl;
 using markup.create;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

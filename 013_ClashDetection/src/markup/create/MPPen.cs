@@ -1,9 +1,8 @@
-using markup.shared;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Profiling;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

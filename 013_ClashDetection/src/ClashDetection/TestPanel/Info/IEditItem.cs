@@ -1,11 +1,7 @@
-using ForceUnityEditorLib;
 using UnityEngine;
 using Evvirel;
 using Utils;
 using ralveto;
-using vib.ForceUnityEditorVisible.Wrappers;
-using vib.Translations;
-using vib.Server.API.Cache;
 using input2;
 
 namespace ClashDetection.TestPanel.Info

@@ -1,5 +1,4 @@
-using Evvirel.Clashes.ClashesAPI;
-using Evvirel.Clashes.ClashesTests;
+using static Evvirel.Clashes.ClashesAPI;
 using System.Collections.Generic;
 using System.Linq;
 using TestPanelLayout;

@@ -2,11 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace issue.filter.sheet
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Filters markers by the tags of the sheets they belong to. The selected tags are first
 	/// resolved into sets of matching sheets.

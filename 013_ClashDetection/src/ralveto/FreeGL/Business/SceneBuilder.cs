@@ -3,20 +3,17 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using amazon;
-using ralveto.FreeGL.Business;
 using amazon.lib;
 
 using Newtonsoft.Json;
-using ralveto.Project;
-using ralveto.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vim;
-using static ralveto.FreeGL.Business.Scene;
 using System.Linq;
 using UnityEngine.EventSystems;
-using vim.Properties5;
+using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
-namespace ralveto.FreeGL.Business
-{
     public sealed partial class SceneBuilder
     {
         private partial class TreeModelScene : ITreeModel, ISceneProps, IHeads, ITreeModelSwitchback
@@ -997,4 +994,3 @@ namespace ralveto.FreeGL.Business
             }
         }
     }
-}

@@ -2,28 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
-using amazon.lib.ut;
 using aux;
 using iGUI;
 using input2;
 using JetBrains.Annotations;
 using PropsHelper;
-using SimpleNotificationManager;
-using SurfaceProperty;
 using ui;
-using ui.screens.hi;
-using ui.screens.mode;
-using ui.screens.modes.VideoMode;
-using ui.screens.modes.WalkingMode;
 using ui6;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using vib.Project;
-using vib.Project.Properties;
-using vib.Project.Props5;
+using static ralveto.Project;
+using ralveto.Project.Properties;
+using static ralveto.Project.Props5;
 using vim;
-using vim.Marker;
+using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 
 namespace ui.screens.modes.SelectedByIssue
