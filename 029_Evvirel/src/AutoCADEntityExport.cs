@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Civil.DatabaseServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using CyteTra4.src;
 using ralveto.db;
 using vimexp;
 
@@ -31,7 +29,7 @@ namespace Evvirel
             storage.AddAttribute(item_id, EntityAttributes.NwNameAttrib, layer.Name);
         }
 
-        public void ExportEntityAttributes(int item_id, Document doc)
+        public void ExportEntityAttributes(int item_id, Autodesk.AutoCAD.ApplicationServices.Document doc)
         {
             // The name shows only the file name, while the source attribute keeps the full path
             // from doc.Name.

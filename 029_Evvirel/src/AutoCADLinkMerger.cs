@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using PointCloud = vib.Utils.PointCloud;
+using PointCloud = ralveto.Utils.PointCloud;
 
 namespace Evvirel
 {

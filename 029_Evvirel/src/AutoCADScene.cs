@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using vimexp;
-using vimexp.Project;
+using static vimexp.Project;
 using amazon.lib;
 using vim.Vimexp2;
 using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;

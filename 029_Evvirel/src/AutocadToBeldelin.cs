@@ -18,14 +18,10 @@ using System.Windows.Interop;
 using System.Linq.Expressions;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.ProcessPower.ProjectManager;
-using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.DataLinks;
-using Autodesk.ProcessPower.Structure;
-using Autodesk.ProcessPower.P3dProjectParts;
 using Autodesk.ProcessPower.PlantInstance;
 using System.Reflection;
 using vim.Switchback;
-using vim.SearchProto;
+using static vim.SearchProto;
 using Evvirel.LIILS;
 using Evvirel.LIILS.AUTOCAD;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -39,16 +35,11 @@ using CWindow = Autodesk.AutoCAD.Windows.Palette;
 using System.Windows.Forms;
 #endif
 using System.Runtime.InteropServices;
-using Autodesk.AutoCAD.Windows.Data;
 using Autodesk.AutoCAD.Runtime;
 using RgbColor = System.Drawing.Color;
 using Exception = System.Exception;
-using Autodesk.AutoCAD.ApplicationServices.PreferencesFiles;
 using static Evvirel.AutoCADLinkMerger;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Interop;
-using PnP3dObjectsMgd;
-using vib.Switchback;
 
 namespace Evvirel
 {

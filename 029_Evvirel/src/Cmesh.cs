@@ -6,14 +6,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using vimexp = vim.Vimexp2;
 using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 using Face = Autodesk.Aec.Modeler.Face;
 using Body = Autodesk.Aec.Modeler.Body;
 
 namespace Evvirel
 {
-    public class Cmesh : vimexp.vMesh
+    public class Cmesh : vim.Vimexp2.vMesh
     {
         readonly List<MaterialDesc> _skinMaterials = new List<MaterialDesc>();
         Stack<Matrix3d> m_surfase_transform = new Stack<Matrix3d>();

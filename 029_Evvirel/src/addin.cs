@@ -10,8 +10,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using System.Windows;
 using Autodesk.AutoCAD.GraphicsInterface;
-using DorviLin.Properties;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Evvirel
 {
