@@ -735,6 +735,11 @@ namespace ralveto
                 /// </summary>
                 public int NumAttemps { get; set; }
 
+                /// <summary>
+                /// Deepest hierarchy the exporters write; 0 keeps each exporter's own.
+                /// </summary>
+                public int MaxHierarchyDepth { get; set; }
+
                 public int NumUploadAttemps { get; set; } = 3;
 
                 /// <summary>
@@ -759,6 +764,53 @@ namespace ralveto
             public static int GetNumAttemps(int defaultValue)
             {
                 return SettingsInstance.NumAttemps > 0 ? SettingsInstance.NumAttemps : defaultValue;
+            }
+
+            /// <summary>
+            /// The exporters' hierarchy depth: Settings.MaxHierarchyDepth when set, else the caller's.
+            /// </summary>
+            public static int GetNavisMaxHierarchyDepth(int defaultValue)
+            {
+                return SettingsInstance.MaxHierarchyDepth > 0 ? SettingsInstance.MaxHierarchyDepth : defaultValue;
+            }
+
+            /// <summary>
+            /// An exporter's settings file in the working folder: lines "Name = value" set the
+            /// same-named properties of settings (each change from defaults is logged); then validate
+            /// runs. Without the file, settings stay as they are.
+            /// </summary>
+            public static T LoadSettings<T>(string fileName, T settings, T defaults, Action<T> validate)
+            {
+                var path = Path.Combine(WorkingFolder, fileName);
+                if (File.Exists(path))
+                {
+                    foreach (var line in File.ReadAllLines(path))
+                    {
+                        var pos = line.IndexOf('=');
+                        if (pos <= 0 || line.TrimStart().StartsWith("#"))
+                            continue;
+                        var prop = typeof(T).GetProperty(line.Substring(0, pos).Trim(),
+                            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                        if (prop == null)
+                        {
+                            Log.Write("{0}: unknown setting '{1}'", fileName, line);
+                            continue;
+                        }
+                        try
+                        {
+                            prop.SetValue(settings, Convert.ChangeType(line.Substring(pos + 1).Trim(), prop.PropertyType, System.Globalization.CultureInfo.InvariantCulture), null);
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Write("{0}: bad value '{1}': {2}", fileName, line, e.Message);
+                            continue;
+                        }
+                        if (!Equals(prop.GetValue(settings, null), prop.GetValue(defaults, null)))
+                            Log.Write("{0}: {1} = {2}", fileName, prop.Name, prop.GetValue(settings, null));
+                    }
+                }
+                validate?.Invoke(settings);
+                return settings;
             }
 
             public static int GetNumUploadAttemps()
@@ -986,8 +1038,9 @@ namespace ralveto
             public static string LogFilePath { get; private set; }
 
             /// <summary>
-            /// Starts writing the process log to (logsFolderPath or WorkingFolder/logs)/(logFileName or name).log,
-            /// and to listener when one is given. strFatalPath is the program that crash reports name.
+            /// Starts writing the process log to (logsFolderPath or WorkingFolder/logs)/(logFileName or name).log.
+            /// A listener given is added to the Trace listeners (the plug-ins' SLogTraceListener sends
+            /// Trace output into this log). strFatalPath is the program that crash reports name.
             /// </summary>
             public static void InitializeLog(string name, string logFileName = null, TraceListener listener = null, string strFatalPath = null, string logsFolderPath = null)
             {
@@ -1001,9 +1054,10 @@ namespace ralveto
                 {
                     lock (writer)
                         writer.WriteLine(text);
-                    listener?.WriteLine(text);
                 };
                 Log.writeLogEvent += logHandler;
+                if (listener != null && !Trace.Listeners.Contains(listener))
+                    Trace.Listeners.Add(listener);
             }
 
             public static void CloseLog()
