@@ -6,7 +6,7 @@ namespace DorviLin
     /// Routes Trace output into SLog, so Write and WriteLine both go out as plain messages without
     /// a line break.
     /// </summary>
-    class SLogTraceListener : TraceListener
+    public class SLogTraceListener : TraceListener
     {
         public override string Name => "SLogTraceListener";
 
