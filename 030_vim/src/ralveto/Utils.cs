@@ -70,6 +70,16 @@ namespace ralveto
         }
 
         /// <summary>
+        /// A count for the log in at most four characters: 950, 12.5K, 3.4M.
+        /// </summary>
+        public static string ShortNum(long n)
+        {
+            if (Math.Abs(n) < 1000) return n.ToString();
+            if (Math.Abs(n) < 1000000) return (n / 1000.0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "K";
+            return (n / 1000000.0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "M";
+        }
+
+        /// <summary>
         /// Maps an exception to its result code; info is "text: message".
         /// </summary>
         public static ResultInfo parseException(Exception e, string text)
