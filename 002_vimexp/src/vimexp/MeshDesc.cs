@@ -29,7 +29,9 @@ namespace vimexp
         {
             Recap,
             Faro,
-            Las
+            Las,
+            UseSourceAndVoxels,
+            Ext
         }
 
         /// <summary>
