@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.Civil.DatabaseServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using ralveto.db;
@@ -126,7 +127,7 @@ namespace Evvirel
                                 pv.category_name = null;
                                 pv.display_name = propName;
                                 pv.name = null;
-                                pv.value_type = (int)AttribBase.ValueType.VT_DOUBLE;
+                                pv.value_type = (int)AttribBase.ValueType.Double;
 
                                 storage.AddAttribute(item_id, pv, (double)propVal);
                             }
@@ -145,7 +146,7 @@ namespace Evvirel
                                 pv.category_name = null;
                                 pv.display_name = propName;
                                 pv.name = null;
-                                pv.value_type = (int)AttribBase.ValueType.VT_LONG;
+                                pv.value_type = (int)AttribBase.ValueType.Int64;
 
                                 storage.AddAttribute(item_id, pv, (long)((int)propVal));
                             }
@@ -230,7 +231,7 @@ namespace Evvirel
             pv.category_name = null;
             pv.display_name = sname;
             pv.name = null;
-            pv.value_type = (int)AttribBase.ValueType.VT_LENGHT;
+            pv.value_type = (int)AttribBase.ValueType.DoubleLength;
             // With a scale of 1000, a stored 2500 is exported as 2.5.
             dval = dval / scale;
             storage.AddAttribute(item_id, pv, dval);
@@ -245,7 +246,7 @@ namespace Evvirel
             pv.category_name = null;
             pv.display_name = sname;
             pv.name = null;
-            pv.value_type = (int)AttribBase.ValueType.VT_AREA;
+            pv.value_type = (int)AttribBase.ValueType.DoubleArea;
             // Area scales with the square of the length factor, e.g. with scale 1000 a stored
             // 2,000,000 is exported as 2.0.
             dval = dval / (scale * scale);
@@ -259,7 +260,7 @@ namespace Evvirel
             pv.category_name = null;
             pv.display_name = sname;
             pv.name = null;
-            pv.value_type = (int)AttribBase.ValueType.VT_LONG;
+            pv.value_type = (int)AttribBase.ValueType.Int64;
             storage.AddAttribute(item_id, pv, (long)ival);
         }
 
@@ -270,7 +271,7 @@ namespace Evvirel
             pv.category_name = null;
             pv.display_name = sname;
             pv.name = null;
-            pv.value_type = (int)AttribBase.ValueType.VT_DOUBLE;
+            pv.value_type = (int)AttribBase.ValueType.Double;
             storage.AddAttribute(item_id, pv, dval);
         }
         private void ExportPropertyAttributes(int item_id, Attrib att, string pValue)

@@ -34,7 +34,7 @@ namespace Evvirel
             bbox = sc.node.aabb;
             _entityExport = new AutoCADEntityExport(sc.EntityStorage);
             sceneName = sc.node.DisplayName;
-            m_sceneDesc = SceneDesc.NewSceneDesc();
+            m_sceneDesc = Evvirel.SceneDesc.NewSceneDesc();
         }
 
         public AutoCADEntityExport GetSceneEntity()
@@ -242,10 +242,10 @@ namespace Evvirel
         public SceneDesc()
         {
             //AutoCAD uses Y-up
-            data.cam_pos = new Vector3 { x=0.0f, y=0.0f, z=0.0f };
+            data.cam_pos = new vim.Vector3 { x=0.0f, y=0.0f, z=0.0f };
             // The camera starts at the origin looking along +X, with +Y as up.
-            data.cam_up = new Vector3 { x=0.0f, y=1.0f, z=0.0f }; ;
-            data.cam_dir = new Vector3 { x=1.0f, y=0.0f, z=0.0f }; ;
+            data.cam_up = new vim.Vector3 { x=0.0f, y=1.0f, z=0.0f }; ;
+            data.cam_dir = new vim.Vector3 { x=1.0f, y=0.0f, z=0.0f }; ;
             data.location = new ProjectLocation { Angle = 0.0 };
 
             // Units are created first so that Get returns the instance whose units are copied into

@@ -96,15 +96,15 @@ namespace Evvirel
                             SLog.Write("EvvirelMarkersApp.OnConnected DocumentActivated: '{0}'", Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.CurrentDocument.Name);
                             appMaster.PostAsBroadcast(new SMarkerApi()
                             {
-                                code = SMarkerApi.Code.Notify_DocumentActivated,
+                                code = SMarkerApi.Code.OnDocumentOpened,
                                 file_name = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.CurrentDocument.Name,
-                                result = SMarkerApi.Result.Ok,
+                                result = (int)SMarkerApi.ResultStatus.Success,
                             });
                         }
                     }));
                 }
             };
-            ServiceClient.Singleton.Begin();
+            ServiceClient.Singleton.Begin(30, false, null);
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.DocumentActivated += DocumentManager_DocumentActivated;
 
             LocaleUtils.InitLocale();
@@ -122,9 +122,9 @@ namespace Evvirel
                 SLog.Write("EvvirelMarkersApp.DocumentActivated: '{0}'", doc.Name);
                 appMaster.PostAsBroadcast(new SMarkerApi()
                 {
-                    code = SMarkerApi.Code.Notify_DocumentActivated,
+                    code = SMarkerApi.Code.OnDocumentOpened,
                     file_name = doc.Name,
-                    result = SMarkerApi.Result.Ok,
+                    result = (int)SMarkerApi.ResultStatus.Success,
                 });
             }
         }
@@ -230,9 +230,9 @@ namespace Evvirel
 
             answer(new SMarkerApi()
             {
-                code = SMarkerApi.Code.OpMarkerNew_i,
+                code = SMarkerApi.Code.OpNewMarker,
                 marker = marker,
-                result = SMarkerApi.Result.Ok,
+                result = (int)SMarkerApi.ResultStatus.Success,
             });
         }
 		#endregion
@@ -325,7 +325,7 @@ namespace Evvirel
                 // User still can press ESC to cancel the operation, but no crash anymore.
                 using (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.LockDocument())
                 {
-                    m_sheetComponents = SheetsExport.GetSheetsLit(null);
+                    m_sheetComponents = SheetsExport.GetSheetsLit(null, true, null, null);
                     if (m_sheetComponents != null)
                     {//sheets found
 
@@ -373,9 +373,9 @@ namespace Evvirel
         {
             switch (In.code)
             {
-                case SMarkerApi.Code.OpMarkerSynch_i: break;
-                case SMarkerApi.Code.OpMarkerNew_i: break;
-                case SMarkerApi.Code.OpMarkerDelete_i: answer(null); break;
+                case SMarkerApi.Code.SyncList: break;
+                case SMarkerApi.Code.OpNewMarker: break;
+                case SMarkerApi.Code.Delete: answer(null); break;
                 default: answer(null); break;
             }
         }
@@ -411,7 +411,7 @@ namespace Evvirel
             {
                 result = new ToIssue_Request
                 {
-                    CadHostAppId = vim.HostApp.Id.Autocad,
+                    CadHostAppId = (int)vim.HostApp.Id.Autocad,
                     Guid = Guid.NewGuid().ToString(),
                     Version = 1,
                     Snapshot = snapshot,
@@ -452,7 +452,7 @@ namespace Evvirel
 
                                         if (im_1024 != null)
                                         {
-                                            snapshot = new SMarker.Snapshot() { filename = "snapshot.png", sub_markups_type = SMarker.SubMarkupsType.Image };
+                                            snapshot = new SMarker.Snapshot() { filename = "snapshot.png", sub_markups_type = (int)SMarker.SubMarkupsType.Image };
 
                                             snapshot.buffer_original = im_1024.ToArray();
                                             if (im_small != null)//just in case returns null
@@ -512,10 +512,10 @@ namespace Evvirel
                                         result.Camera = new CameraSwitchback()
                                         {
                                             Type = (current_view.PerspectiveEnabled ? CameraTransform5.CameraType.Perspective :
-                                                    CameraTransform5.CameraType.Orthographic),
+                                                    CameraTransform5.CameraType.Orthogonal),
                                             Position = vim.Vector3d.FromNative(eye),
-                                            Forward = Vector3.FromNative(dir),
-                                            Up = Vector3.FromNative(dir_up),
+                                            Forward = vim.Vector3d.FromNative(dir).ToVector3(),
+                                            Up = vim.Vector3d.FromNative(dir_up).ToVector3(),
                                             FieldOfView = (float)(Math.Atan2(current_view.Height, dir_view.Length) * 180.0 / Math.PI) * 2.0F,
                                             ViewToWorldScale = (float)(current_view.Height * innerFactor)
                                         };
@@ -585,10 +585,10 @@ namespace Evvirel
                             {
                                 selection_cond = new SelectionCondition
                                 {
-                                    operaion = SelectionCondition.Operation.LIIL_ID,
+                                    operaion = (int)SelectionCondition.OperationEnum.Add,
                                     storage_slot = new SelectionStorageSlot
                                     {
-                                        storage_format = SelectionStorageSlot.SelectionStorageFormat.LIIL_VIM5,
+                                        storage_format = (int)SelectionStorageSlot.FormatEnum.LIILS,
                                         count = items.Count,
                                         storage = serialized,
                                         storage_hash = (long)vim.Hash.Long(serialized)
@@ -627,7 +627,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, From3d exception: {0}", ex.ToString());
                 }
             }
-            return new vim.Switchback.PlainResponse() { Result = vim.Switchback.Result.Ok };
+            return new vim.Switchback.PlainResponse() { Result = vim.Switchback.Result.Success };
         }
 
         public vim.Switchback.PlainResponse FromIssue(From3d_Request request)
@@ -643,7 +643,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, FromIssue exception: {0}", ex.ToString());
                 }
             }
-            return new vim.Switchback.PlainResponse() { Result = vim.Switchback.Result.Ok };
+            return new vim.Switchback.PlainResponse() { Result = vim.Switchback.Result.Success };
         }
 
         public vim.Switchback.PlainResponse FromClash(FromClash_Request request)
@@ -659,7 +659,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, FromClash exception: {0}", ex.ToString());
                 }
             }
-            return new vim.Switchback.PlainResponse() { Result = vim.Switchback.Result.Ok };
+            return new vim.Switchback.PlainResponse() { Result = vim.Switchback.Result.Success };
         }
 
         public vim.Switchback.PlainResponse From2d(From2d_Request request)
@@ -675,7 +675,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, From2d exception: {0}", ex.ToString());
                 }
             }
-            return new vim.Switchback.PlainResponse() { Result = vim.Switchback.Result.Ok };
+            return new vim.Switchback.PlainResponse() { Result = vim.Switchback.Result.Success };
         }
 
         public void OnShowClashes(FromClash_Request request)
@@ -699,7 +699,7 @@ namespace Evvirel
                         {
                             var camera = request.CommonArgs.Camera;
                             var eye = camera.Position.ToNative<Autodesk.AutoCAD.Geometry.Point3d>() * INSUNITS_TO_METERS;
-                            var dir = camera.Forward.ToNative<Autodesk.AutoCAD.Geometry.Vector3d>();
+                            var dir = camera.Forward.ToVector3d().ToNative<Autodesk.AutoCAD.Geometry.Vector3d>();
                             double distance = camera.ViewToWorldScale > 0.0f ? camera.ViewToWorldScale : DefaultViewDistance;
 
                             distance *= INSUNITS_TO_METERS;
@@ -717,7 +717,7 @@ namespace Evvirel
                             dir *= distance;
 
                             double height;
-                            if (camera.Type == CameraTransform5.CameraType.Orthographic)
+                            if (camera.Type == CameraTransform5.CameraType.Orthogonal)
                             {
                                 view.PerspectiveEnabled = false;
                                 height = camera.ViewToWorldScale * INSUNITS_TO_METERS;
@@ -811,7 +811,7 @@ namespace Evvirel
                             var camera = request.CommonArgs.Camera;
                             var eye = camera.Position.ToNative<Autodesk.AutoCAD.Geometry.Point3d>() * INSUNITS_TO_METERS;
                             amazon.lib.Log.Write("Issue traker get camera position for request : {0}", eye.ToString());
-                            var dir = camera.Forward.ToNative<Autodesk.AutoCAD.Geometry.Vector3d>();
+                            var dir = camera.Forward.ToVector3d().ToNative<Autodesk.AutoCAD.Geometry.Vector3d>();
                             double distance = camera.ViewToWorldScale > 0.0f ? camera.ViewToWorldScale : DefaultViewDistance;
 
                             distance *= INSUNITS_TO_METERS;
@@ -829,7 +829,7 @@ namespace Evvirel
                             dir *= distance;
 
                             double height;
-                            if (camera.Type == CameraTransform5.CameraType.Orthographic)
+                            if (camera.Type == CameraTransform5.CameraType.Orthogonal)
                             {
                                 view.PerspectiveEnabled = false;
                                 height = camera.ViewToWorldScale * INSUNITS_TO_METERS;

@@ -101,7 +101,7 @@ namespace Evvirel
         public Cmesh(string file_path, vimexp.MeshDesc.PointCloudSource src)
             : base()
         {
-            data.topology = vimexp.MeshDesc.TopologyType.TriangleList;
+            data.topology = vimexp.MeshDesc.TopologyType.Triangles;
             MaterialDesc mat = new MaterialDesc();
             _skinMaterials.Add(mat);
             var surface_def = new vimexp.SurfaceDef();
@@ -124,8 +124,8 @@ namespace Evvirel
         public void AddPolylineAsSurface(Point3dCollection points)
         {
             var sf = InitSurface();
-            List<vim.Vector3d> fromList = new List<vim.Vector3d>();
-            List<vim.Vector3d> toList = new List<vim.Vector3d>();
+            List<vimexp.Vector3d> fromList = new List<vimexp.Vector3d>();
+            List<vimexp.Vector3d> toList = new List<vimexp.Vector3d>();
             var transform = GetTransform();
 
             if (points.Count > 1)
@@ -134,8 +134,8 @@ namespace Evvirel
                 {
                     var p3d1 = transform * points[i];
                     var p3d2 = transform * points[i + 1];
-                    fromList.Add(new vim.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
-                    toList.Add(new vim.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
+                    fromList.Add(new vimexp.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
+                    toList.Add(new vimexp.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
                 }
 
                 this.AddPlolyline(fromList, toList, 0.1);
@@ -156,8 +156,8 @@ namespace Evvirel
 
             var surface = InitSurface();
 
-            List<vim.Vector3d> fromList = new List<vim.Vector3d>();
-            List<vim.Vector3d> toList = new List<vim.Vector3d>();
+            List<vimexp.Vector3d> fromList = new List<vimexp.Vector3d>();
+            List<vimexp.Vector3d> toList = new List<vimexp.Vector3d>();
 
             // The arc is split into 8 equal chords. For example, a start angle of 0 and an end
             // angle of PI/2 give a delta of PI/16 per chord.
@@ -183,8 +183,8 @@ namespace Evvirel
                 var v = arc.Center.Add(p1);
                 var normal = arc.Center.Add(p2);
 
-                fromList.Add(new vim.Vector3d(v.X, v.Y, v.Z));
-                toList.Add(new vim.Vector3d(normal.X, normal.Y, normal.Z));
+                fromList.Add(new vimexp.Vector3d(v.X, v.Y, v.Z));
+                toList.Add(new vimexp.Vector3d(normal.X, normal.Y, normal.Z));
             }
             this.AddPlolyline(fromList, toList, thickness);
             CloseSurface(surface);
@@ -206,8 +206,8 @@ namespace Evvirel
             var startPoint = mtx * line.StartPoint;
             var endPoint = mtx * line.EndPoint;
 
-            var fromPt = new vim.Vector3d(startPoint.X, startPoint.Y, startPoint.Z);
-            var toPt = new vim.Vector3d(endPoint.X, endPoint.Y, endPoint.Z);
+            var fromPt = new vimexp.Vector3d(startPoint.X, startPoint.Y, startPoint.Z);
+            var toPt = new vimexp.Vector3d(endPoint.X, endPoint.Y, endPoint.Z);
 
             this.AddLine(fromPt, toPt, thickness);
 
@@ -230,16 +230,16 @@ namespace Evvirel
             foreach (Matrix3d item in this.m_surfase_transform.Reverse())
                 mtx *= item;
 
-            List<vim.Vector3d> fromList = new List<vim.Vector3d>();
-            List<vim.Vector3d> toList = new List<vim.Vector3d>();
+            List<vimexp.Vector3d> fromList = new List<vimexp.Vector3d>();
+            List<vimexp.Vector3d> toList = new List<vimexp.Vector3d>();
 
 
             for (int i = 0; i < polyline.NumberOfVertices - 1; i++)
             {
                 var p3d1 = mtx * polyline.GetPoint3dAt(i);
                 var p3d2 = mtx * polyline.GetPoint3dAt(i + 1);
-                fromList.Add(new vim.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
-                toList.Add(new vim.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
+                fromList.Add(new vimexp.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
+                toList.Add(new vimexp.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
             }
 
             // A closed polyline needs the extra segment from the last vertex back to the first.
@@ -247,8 +247,8 @@ namespace Evvirel
             {
                 var p3d1 = mtx * polyline.GetPoint3dAt(polyline.NumberOfVertices - 1);
                 var p3d2 = mtx * polyline.GetPoint3dAt(0);
-                fromList.Add(new vim.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
-                toList.Add(new vim.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
+                fromList.Add(new vimexp.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
+                toList.Add(new vimexp.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
             }
 
             this.AddPlolyline(fromList, toList, thickness);
@@ -272,24 +272,24 @@ namespace Evvirel
             foreach (Matrix3d item in this.m_surfase_transform.Reverse())
                 mtx *= item;
 
-            List<vim.Vector3d> fromList = new List<vim.Vector3d>();
-            List<vim.Vector3d> toList = new List<vim.Vector3d>();
+            List<vimexp.Vector3d> fromList = new List<vimexp.Vector3d>();
+            List<vimexp.Vector3d> toList = new List<vimexp.Vector3d>();
 
 
             for (int i = 0; i < polyline.NumberOfVertices - 1; i++)
             {
                 var p3d1 = mtx * polyline.GetPoint3dAt(i);
-                fromList.Add(new vim.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
+                fromList.Add(new vimexp.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
                 var p3d2 = mtx * polyline.GetPoint3dAt(i + 1);
-                toList.Add(new vim.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
+                toList.Add(new vimexp.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
             }
 
             if (polyline.Closed)
             {
                 var p3d1 = mtx * polyline.GetPoint3dAt(polyline.NumberOfVertices - 1);
-                fromList.Add(new vim.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
+                fromList.Add(new vimexp.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
                 var p3d2 = mtx * polyline.GetPoint3dAt(0);
-                toList.Add(new vim.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
+                toList.Add(new vimexp.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
             }
 
             this.AddPlolyline(fromList, toList, thickness);
@@ -312,8 +312,8 @@ namespace Evvirel
                 // A 3D polyline's vertices are separate objects and have to be opened through the
                 // export transaction.
                 var arrayOfVertex = line3d.Cast<ObjectId>().ToArray();
-                var lineFrom = new List<vim.Vector3d>();
-                var lineTo = new List<vim.Vector3d>();
+                var lineFrom = new List<vimexp.Vector3d>();
+                var lineTo = new List<vimexp.Vector3d>();
                 if (arrayOfVertex.Length > 1)
                 {
                     for (int i = 0; i < arrayOfVertex.Length - 1; i++)
@@ -327,8 +327,8 @@ namespace Evvirel
 
                         var p3d1 = transform * from.Position;
                         var p3d2 = transform * to.Position;
-                        lineFrom.Add(new vim.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
-                        lineTo.Add(new vim.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
+                        lineFrom.Add(new vimexp.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
+                        lineTo.Add(new vimexp.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
                     }
                     this.AddPlolyline(lineFrom, lineTo, linethickness);
                 }
@@ -468,7 +468,7 @@ namespace Evvirel
             if (_skinMaterials.Count == data.surfaces.Count && data.surfaces.Count != 0)
             {
                 surface = data.surfaces.Last();
-                surface.topology = vimexp.MeshDesc.TopologyType.TriangleList;
+                surface.topology = vimexp.MeshDesc.TopologyType.Triangles;
             }
             else
             {
@@ -852,7 +852,7 @@ namespace Evvirel
 
                 while (minIndex < totalCount)
                 {
-                    data.topology = vimexp.MeshDesc.TopologyType.TriangleList;
+                    data.topology = vimexp.MeshDesc.TopologyType.Triangles;
 
                     vimexp.SurfaceDef surface_def = new vimexp.SurfaceDef();
                     surface_def.first_face = Indexes.Count / 3;

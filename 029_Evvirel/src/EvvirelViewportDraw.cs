@@ -23,6 +23,20 @@ namespace Evvirel
     private ObjectId viewportId;
     private ViewTableRecord acView;
 
+    /// <summary>A viewport draw of one entity into the mesh, seen through the active drawing's current view.</summary>
+    public EvvirelViewportDraw(Color br_color, int entityId, Entity ent, Cmesh mesh = null)
+    {
+      doc = Application.DocumentManager.MdiActiveDocument;
+      db = doc.Database;
+      ed = doc.Editor;
+      acView = ed.GetCurrentView();
+      geometry = new EvvirelViewGeometry(br_color, entityId, ent, mesh);
+      context = new EvvirelContextV();
+      subEntityTraits = new EvvirelSubVEntityTraits(geometry, br_color, ObjectId.Null);
+      viewport = new EvvirelViewPort();
+      viewportId = db.CurrentViewportTableRecordId;
+    }
+
     public override ViewportGeometry Geometry { get { return geometry; } }
 
     public override Viewport Viewport

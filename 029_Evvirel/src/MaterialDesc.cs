@@ -246,7 +246,7 @@ namespace Evvirel
             data.transparency = 1f - (float)material.Opacity.Percentage;
             if (data.transparency > 0f)
             {
-                data.material_type = MaterialType.MaterialTypeGlowy;
+                data.material_type = (int)MaterialType.GLASS;
             }
 
             data.glossness = (float)material.Reflectivity;

@@ -11,44 +11,6 @@ using vimexp;
 
 namespace Evvirel
 {
-  /// <summary>
-  /// Named folder of sheets; its child folders and its sheets are listed separately, and both lists
-  /// are created in the constructor, so they are never null for instances built here.
-  /// </summary>
-  public class SheetContainer
-  {
-    public List<SSheet> m_sheets { get; private set; } = null;
-    public List<SheetContainer> m_childs { get; private set; } = null;
-    public string m_name = "";
-    public SheetContainer(string name)
-    {
-      m_name = name;
-      m_sheets = new List<SSheet>();
-      m_childs = new List<SheetContainer>();
-    }
-
-    public void Add(SheetContainer child) { m_childs.Add(child); }
-    public void Add(SSheet sheet) { m_sheets.Add(sheet); }
-
-    public bool hasChild { get { return (m_childs.Count == 0 ? false : true); } }
-
-    /// <summary>
-    /// A container counts as empty only if neither it nor any descendant holds a sheet, so a chain
-    /// of empty folders is still empty.
-    /// </summary>
-    public bool isEmpty()
-    {
-      if (m_sheets.Count > 0)
-        return false;
-      if (m_childs == null || m_childs.Count == 0)
-        return true;
-      foreach (SheetContainer child in m_childs)
-        if (!child.isEmpty())
-          return false;
-      return true;
-    }
-  }
-
   public partial class SheetsWindow : System.Windows.Window
   {
     private Boolean _makeResult;

@@ -50,7 +50,7 @@ namespace Evvirel
 
             try
             {
-                Type type = Type.GetTypeFromCLSID(new Guid(CLSID_AcSmSheetSetMgr));
+                Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
                 ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr =
                     (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);
 
@@ -99,7 +99,7 @@ namespace Evvirel
                             {
                                 if( !Utils.IsSheetSetLoaded( item.value ) )
                                 {
-                                    Type type = Type.GetTypeFromCLSID(new Guid(CLSID_AcSmSheetSetMgr));
+                                    Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
                                     ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);;
                                     sheetSetMgr.OpenDatabase(item.value, true);
                                     // This path is remembered so that GetSheetsLit can reopen the
@@ -157,7 +157,7 @@ namespace Evvirel
 					}
                 }
 
-				Type type = Type.GetTypeFromCLSID(new Guid(CLSID_AcSmSheetSetMgr));
+				Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
 				ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);
 
 				ACSMCOMPONENTS23Lib.IAcSmEnumDatabase iter = sheetSetMgr.GetDatabaseEnumerator();
@@ -307,7 +307,7 @@ namespace Evvirel
 							id = (int)vim.Hash.Int(asheetGuid, 0),
 							guid = asheetGuid,
 							desc = new vim.ObjectDescripData { descriptions = new List<vim.EntryStringString>(0) },
-							cad_creator = (int)vim.CadCreators.Autodesk,
+							cad_creator = (int)vim.HostApp.Id.Autocad,
 							viewPorts = new List<vim.SViewPort>(1),
 							OwningFilename = (string.IsNullOrEmpty(folder_name))?
 								System.IO.Path.GetFileName(Export.m_active_project_name) : folder_name,
@@ -845,7 +845,7 @@ namespace Evvirel
             try
             {
                 int count = 0;
-                sheet.cad_creator = (int)vim.CadCreators.Autodesk;
+                sheet.cad_creator = (int)vim.HostApp.Id.Autocad;
 
                 Autodesk.AutoCAD.ApplicationServices.Document acDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
@@ -981,7 +981,7 @@ namespace Evvirel
 			// A sheet is identified by drawing file name without extension plus the current layout
 			// name. Drawings with the same name in different folders cannot be told apart.
 			string layout_name = Autodesk.AutoCAD.DatabaseServices.LayoutManager.Current.CurrentLayout;
-			Type type = Type.GetTypeFromCLSID(new Guid(CLSID_AcSmSheetSetMgr));
+			Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
 			ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);
 
 			ACSMCOMPONENTS23Lib.IAcSmEnumDatabase iter = sheetSetMgr.GetDatabaseEnumerator();
@@ -1142,7 +1142,7 @@ namespace Evvirel
 
 		public static bool OpenSheet_AcSmSheet(vim.SMarker.Sheet mar)
 		{
-			Type type = Type.GetTypeFromCLSID(new Guid(CLSID_AcSmSheetSetMgr));
+			Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
 			ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);
 			string my_acLayoutMgr = Autodesk.AutoCAD.DatabaseServices.LayoutManager.Current.CurrentLayout;
 			ACSMCOMPONENTS23Lib.IAcSmEnumDatabase iter = sheetSetMgr.GetDatabaseEnumerator();

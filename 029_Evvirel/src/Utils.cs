@@ -523,43 +523,43 @@ namespace Evvirel
                     // the default case.
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Undefined:
                         Log.Write("UnitsValue is Undefined. Using FEET as default value");
-                        units = vimexp.Units.Feet;
+                        units = vimexp.Units.FEET;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Meters:
-                        units = vimexp.Units.Meters;
+                        units = vimexp.Units.METERS;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Centimeters:
-                        units = vimexp.Units.Centimetres;
+                        units = vimexp.Units.CENTIMETERS;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Millimeters:
-                        units = vimexp.Units.Millimetres;
+                        units = vimexp.Units.MILLIMETERS;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Feet:
-                        units = vimexp.Units.Feet;
+                        units = vimexp.Units.FEET;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Inches:
-                        units = vimexp.Units.Inches;
+                        units = vimexp.Units.INCHES;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Yards:
-                        units = vimexp.Units.Yards;
+                        units = vimexp.Units.YARDS;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Kilometers:
-                        units = vimexp.Units.Kilometers;
+                        units = vimexp.Units.KILOMETERS;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Miles:
-                        units = vimexp.Units.Miles;
+                        units = vimexp.Units.MILES;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Microns:
-                        units = vimexp.Units.Micrometers;
+                        units = vimexp.Units.MICROMETERS;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Mils:
-                        units = vimexp.Units.Mils;
+                        units = vimexp.Units.MILS;
                         break;
                     case Autodesk.AutoCAD.DatabaseServices.UnitsValue.MicroInches:
-                        units = vimexp.Units.Microinches;
+                        units = vimexp.Units.MICROINCHES;
                         break;
                     default:
-                        units = vimexp.Units.Inches;
+                        units = vimexp.Units.INCHES;
                         break;
                 }
             }

@@ -78,9 +78,17 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
 
 namespace Autodesk.Aec.Project
 {
+    public class ProjectFileKey
+    {
+        public string Name { get; set; }
+        public int Id { get; set; }
+    }
+
     public class ProjectFile
     {
-        public string Key { get; set; }
+        public ProjectFileKey Key { get; set; } = new ProjectFileKey();
+        public string FileFullPath { get; set; }
+        public string DrawingFullPath { get; set; }
         public string FileLogicalPath { get; set; }
         public bool IsCategory { get; set; }
         public bool DwgExists { get; set; }

@@ -161,6 +161,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public const string PaperSpace = "*Paper_Space";
         readonly List<Entity> entities = new List<Entity>();
         public BlockTableRecord() { }
+        /// <summary>The layout of a model or paper space block (null for other blocks).</summary>
+        public ObjectId LayoutId { get; internal set; }
+        public bool IsLayout => !LayoutId.IsNull;
         public ObjectId AppendEntity(Entity entity)
         {
             if (Database == null) throw new InvalidOperationException("the block is not in a database");
@@ -235,14 +238,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TransactionManager = new TransactionManager(this);
             var blocks = new BlockTable();
             BlockTableId = AddObject(blocks);
-            blocks.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
-            blocks.Add(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
+            AddLayout(blocks, BlockTableRecord.ModelSpace, "Model", 0);
+            AddLayout(blocks, BlockTableRecord.PaperSpace, "Layout1", 1);
             var layers = new LayerTable();
             LayerTableId = AddObject(layers);
             LayerZero = layers.Add(new LayerTableRecord { Name = "0" });
             var vports = new ViewportTable();
             ViewportTableId = AddObject(vports);
             CurrentViewportTableRecordId = vports.Add(new ViewportTableRecord { Name = "*Active" });
+        }
+
+        void AddLayout(BlockTable blocks, string blockName, string layoutName, int tab)
+        {
+            var block = new BlockTableRecord { Name = blockName };
+            blocks.Add(block);
+            var layout = new Layout(tab == 0) { LayoutName = layoutName, TabOrder = tab, BlockTableRecordId = block.Id };
+            block.LayoutId = AddObject(layout);
         }
 
         /// <summary>Adds an object that is in no table (a material, a dictionary entry) and returns its id.</summary>
@@ -636,7 +647,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Layout : PlotSettings
     {
         public Layout() : base(false) { }
+        public Layout(bool modelType) : base(modelType) { }
         public string LayoutName { get; set; }
+        public string CanonicalMediaName { get; set; } = "ISO_A3_(420.00_x_297.00_MM)";
+        public PlotRotation PlotRotation { get; set; }
+        public Point2d PlotPaperSize { get; set; } = new Point2d(420, 297);
+        public Extents2d Limits { get; set; } = new Extents2d(new Point2d(0, 0), new Point2d(420, 297));
         public int TabOrder { get; set; }
         public ObjectId BlockTableRecordId { get; set; }
         public ObjectIdCollection GetViewports() => new ObjectIdCollection();

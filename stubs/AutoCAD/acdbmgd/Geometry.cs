@@ -88,6 +88,10 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d operator *(double s, Vector3d a) => a.MultiplyBy(s);
         public static Vector3d operator /(Vector3d a, double s) => a.DivideBy(s);
         public static Vector3d operator *(Matrix3d m, Vector3d v) => v.TransformBy(m);
+        public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+        public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Vector3d v && v == this;
+        public override int GetHashCode() => X.GetHashCode() ^ Y.GetHashCode() * 7 ^ Z.GetHashCode() * 13;
         public override string ToString() => $"({X},{Y},{Z})";
     }
 

@@ -31,7 +31,11 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public class ClipBoundary { }
     public class TextStyle { }
     public class Polyline { }
-    public class FrontAndBackClipping { }
+    public class FrontAndBackClipping
+    {
+        public bool ClipFront { get; } public bool ClipBack { get; } public double Front { get; } public double Back { get; }
+        public FrontAndBackClipping(bool clipFront, bool clipBack, double front, double back) { ClipFront = clipFront; ClipBack = clipBack; Front = front; Back = back; }
+    }
     public struct PlotStyleDescriptor { }
     public class UInt32Collection : List<uint> { }
     public class EntityColorCollection : List<EntityColor> { }
@@ -202,6 +206,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public abstract Extents2d DeviceContextViewportCorners { get; }
         public abstract Point3d DoPerspective(Point3d value);
         public abstract Point3d DoInversePerspective(Point3d value);
-        public abstract Vector3d ViewDirection { get; }
+        public virtual Vector3d ViewDirection => CameraTarget - CameraLocation;
     }
 }
