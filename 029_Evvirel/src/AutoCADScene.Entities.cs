@@ -16,7 +16,7 @@ namespace Evvirel
         /// <summary>
         /// One entity of the drawing: a point cloud keeps its source file; every other entity draws itself
         /// (curves and regions through their exporters, the rest through WorldDraw, or ViewportDraw when the
-        /// world draw gave nothing) into one mesh, which becomes the entity's node.
+        /// world draw gave nothing) into one mesh, which becomes the entity's node once closed.
         /// </summary>
         public void ExportAutoCADEntity(Entity entity)
         {
@@ -45,7 +45,8 @@ namespace Evvirel
                 if (mesh.Positions.Count == 0)
                     entity.ViewportDraw(new EvvirelViewportDraw(color, entityId, entity, mesh));
             }
-            if (mesh.Positions.Count > 0)
+            // Close numbers the points and gives the mesh its id; it answers false for a mesh without points.
+            if (mesh.Close())
             {
                 ExportRutine(mesh, entityId, entity);
                 ExportStats.num_modelitems_withmesh++;

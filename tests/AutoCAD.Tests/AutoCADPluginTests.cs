@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SQLite;
+using Tests.Shared;
+using Xunit;
+
+namespace AutoCAD.Tests
+{
+    /// <summary>The service's requests to the AutoCAD plug-in, handed to its master client (AppAutocadMaster).</summary>
+    public class AutoCADPluginTests : IClassFixture<AutoCADHost>
+    {
+        readonly AutoCADHost host;
+        public AutoCADPluginTests(AutoCADHost host) { this.host = host; }
+
+        class Prop { public int entity { get; set; } public string category { get; set; } public string name { get; set; } public string value { get; set; } }
+
+        /// <summary>The text properties of the scene part's entities (each text attribute's values are in the tables of its table_num; table 2 holds numbers).</summary>
+        static List<Prop> Props(SQLiteConnection dbc) => new[] { 1, 3, 4, 5 }.SelectMany(n => dbc.Query<Prop>(
+            "SELECT e.entity_id AS entity, a.category_display_name AS category, a.display_name AS name, v.value AS value " +
+            $"FROM Attrib a JOIN EntityAttribValue{n} e ON e.attrib_id = a.id JOIN Value{n} v ON v.id = e.value_id WHERE a.table_num = {n} AND a.value_type = 5")).ToList();
+
+        [Fact]
+        public void ExportWritesTheDrawingIntoTheProject()
+        {
+            var args = host.Args;
+            args.export_params = new vim.ExportParams { model3d = true };
+            var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+            Assert.Equal(0, answer.res);
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                branchFolder = prj.CurrentBranchFolderPath();
+                Assert.Single(prj.Prj5_GetCadParts(args.document_cad_id));
+            }
+
+            var sceneDef = ExportedProject.ReadScene(Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single(), out var meshes);
+            Assert.Equal(vimexp.Units.MILLIMETERS, sceneDef.scene_desc.units);
+            Assert.Equal(2, meshes.Count);
+            Assert.All(meshes, m => Assert.Equal(12, m.surfaces.Sum(s => s.face_count)));
+            var brick = Assert.Single(sceneDef.materials, m => m.name == "Brick Red");
+            Assert.Equal(0.8f, brick.diffuse_color.x, 3);
+            Assert.Equal(0.2f, brick.diffuse_color.y, 3);
+
+            var propsFile = Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories)
+                .Single(f => f.Contains(Path.DirectorySeparatorChar + ".scene" + Path.DirectorySeparatorChar));
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var props = Props(dbc);
+                int wallsLayer = props.Single(p => p.name == "Name" && p.value == "Walls").entity;
+                int zeroLayer = props.Single(p => p.name == "Name" && p.value == "0").entity;
+                var solids = props.Where(p => p.name == "Type" && p.value == "Solid3d").Select(p => p.entity).ToList();
+                Assert.Equal(2, solids.Count);
+                Assert.Contains(props, p => solids.Contains(p.entity) && p.category == "3D Visualization" && p.name == "Material" && p.value == "Brick Red");
+
+                var hierarchy = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy");
+                Assert.Equal(new[] { zeroLayer, wallsLayer }.OrderBy(x => x), solids.Select(s => hierarchy.Single(h => h.id == s).parent).OrderBy(x => x));
+            }
+        }
+    }
+}
