@@ -374,7 +374,7 @@ namespace Evvirel
             switch (In.code)
             {
                 case SMarkerApi.Code.SyncList: break;
-                case SMarkerApi.Code.OpNewMarker: break;
+                case SMarkerApi.Code.OpNewMarker: OpMarkerNew(answer); break;
                 case SMarkerApi.Code.Delete: answer(null); break;
                 default: answer(null); break;
             }

@@ -17,7 +17,7 @@ namespace AutoCAD.Tests
 {
     /// <summary>
     /// AutoCAD's part, once for the test run: a drawing in millimetres with two solids (a wall box on the layer
-    /// "Walls", a brick box with the material "Brick Red"), the plug-in loaded as AutoCAD loads it (its
+    /// "Walls", a brick box with the material "Brick Red") and a point cloud, the plug-in loaded as AutoCAD loads it (its
     /// IExtensionApplication created and initialized on AutoCAD's UI thread, whose dispatcher then runs the
     /// plug-in's work), and a project that the service GUI prepared for the export.
     /// </summary>
@@ -60,6 +60,9 @@ namespace AutoCAD.Tests
                 box.CreateBox(500, 500, 500);
                 box.TransformBy(Matrix3d.Displacement(new Vector3d(1000, 1000, 250)));
                 Brick = modelSpace.AppendEntity(box);
+                var scan = new PointCloudDefEx { ActiveFileName = Path.Combine(workingFolder, "scan.rcs"), totalPointsCount = 5000 };
+                db.AddDBObject(scan);
+                modelSpace.AppendEntity(new PointCloudEx { ActiveFileName = scan.ActiveFileName, PointCloudDefExId = scan.Id });
                 t.Commit();
             }
             Doc = Application.DocumentManager.Add(new Document(Path.Combine(workingFolder, "Plan.dwg"), db));
@@ -101,9 +104,6 @@ namespace AutoCAD.Tests
             return answer;
         }
 
-        /// <summary>Runs an action on AutoCAD's UI thread.</summary>
-        public void OnUiThread(Action action) => dispatcher.Invoke(action);
-
         public void Dispose()
         {
             dispatcher?.InvokeShutdown();
@@ -111,4 +111,8 @@ namespace AutoCAD.Tests
             try { Directory.Delete(workingFolder, true); } catch (IOException) { }
         }
     }
+
+    /// <summary>One AutoCAD (and one plug-in) for every test class.</summary>
+    [CollectionDefinition("AutoCAD")]
+    public class AutoCADCollection : ICollectionFixture<AutoCADHost> { }
 }

@@ -8,7 +8,8 @@ using Xunit;
 namespace AutoCAD.Tests
 {
     /// <summary>The service's requests to the AutoCAD plug-in, handed to its master client (AppAutocadMaster).</summary>
-    public class AutoCADPluginTests : IClassFixture<AutoCADHost>
+    [Collection("AutoCAD")]
+    public class AutoCADPluginTests
     {
         readonly AutoCADHost host;
         public AutoCADPluginTests(AutoCADHost host) { this.host = host; }
@@ -54,6 +55,9 @@ namespace AutoCAD.Tests
                 var solids = props.Where(p => p.name == "Type" && p.value == "Solid3d").Select(p => p.entity).ToList();
                 Assert.Equal(2, solids.Count);
                 Assert.Contains(props, p => solids.Contains(p.entity) && p.category == "3D Visualization" && p.name == "Material" && p.value == "Brick Red");
+                // each solid's authoring tool id is its handle, as switchback looks entities up
+                var toolIds = props.Where(p => p.name == "Authoring Tool Id").ToDictionary(p => p.entity, p => p.value);
+                Assert.Equal(new[] { host.Wall.Handle.ToString(), host.Brick.Handle.ToString() }.OrderBy(x => x), solids.Select(e => toolIds[e]).OrderBy(x => x));
 
                 var hierarchy = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy");
                 Assert.Equal(new[] { zeroLayer, wallsLayer }.OrderBy(x => x), solids.Select(s => hierarchy.Single(h => h.id == s).parent).OrderBy(x => x));

@@ -1,0 +1,70 @@
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using DorviLin;
+using vim.Switchback;
+using Xunit;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace AutoCAD.Tests
+{
+    /// <summary>The service's other requests to the AutoCAD plug-in, through its master client.</summary>
+    [Collection("AutoCAD")]
+    public class AutoCADServiceRequestTests
+    {
+        readonly AutoCADHost host;
+        public AutoCADServiceRequestTests(AutoCADHost host) { this.host = host; }
+
+        [Fact]
+        public void MalformedExportRequestIsAnsweredWithTheError()
+        {
+            // a project name that claims 100 bytes and carries one
+            var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", new byte[] { 0x0A, 0x64, 0x41 }));
+            Assert.Equal(vim.ExportArgs.ResCode.ERR_UNKNOWN, answer.res);
+            Assert.False(string.IsNullOrEmpty(answer.error_message));
+        }
+
+        [Fact]
+        public void ViewsSelectionAndMergeDataDescribeTheActiveDrawing()
+        {
+            var views = vim.ExportNightViewsAndWorksets.Deserialize(host.Request("rpcRequestGetViews", null)).views;
+            Assert.Equal(new[] { "Current View" }, views.Select(v => v.name));
+
+            bool Selected() => MsgArg.Deserialize(host.Request("rpcRequestIsSelected", null)).asBool.val;
+            Assert.False(Selected());
+            host.Doc.Editor.PickFirst = new[] { host.Wall };
+            try { Assert.True(Selected()); }
+            finally { host.Doc.Editor.PickFirst = null; }
+
+            // the drawing and its point cloud are the models a later export merges with
+            var merge = vim.CadMergeData.Deserialize(host.Request("rpcRequestGetMergeData", null));
+            Assert.Equal(new[] { "Plan.dwg", "scan.rcs" }, merge.models.Select(m => m.name).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void NewMarkerRequestIsAnsweredWithANewMarker()
+        {
+            var answer = vim.SMarkerApi.Deserialize(host.Request("rpcRequestMarker", vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.OpNewMarker })));
+            Assert.Equal(vim.SMarkerApi.Code.OpNewMarker, answer.code);
+            Assert.NotEqual(System.Guid.Empty, answer.marker.GUID);
+            Assert.NotNull(host.Request("rpcRequestGetViews", null)); // the master is free for the next request
+        }
+
+        [Fact]
+        public void SwitchbackFrom2dActivatesTheSheetsDrawing()
+        {
+            var other = Application.DocumentManager.Add(new Autodesk.AutoCAD.ApplicationServices.Document("Detail.dwg", new Database(true, false)));
+            try
+            {
+                var request = new From2d_Request { Sheet = new vim.SMarker.Sheet { guid = "Plan", name = "Plan" } };
+                var response = PlainResponse.Deserialize(host.Request("RpcRequest_Switchback_From2d", From2d_Request.SerializeToBytes(request)));
+                Assert.Equal(Result.Success, response.Result);
+                Assert.Same(host.Doc, Application.DocumentManager.MdiActiveDocument);
+            }
+            finally
+            {
+                other.CloseAndDiscard();
+                Application.DocumentManager.MdiActiveDocument = host.Doc;
+            }
+        }
+    }
+}
