@@ -49,6 +49,7 @@ namespace Evvirel
             if (mesh.Close())
             {
                 ExportRutine(mesh, entityId, entity);
+                AddBBoxPoint(mesh, null);
                 ExportStats.num_modelitems_withmesh++;
             }
             _entityExport.DoneEntity();

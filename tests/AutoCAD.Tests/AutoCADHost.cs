@@ -17,14 +17,14 @@ namespace AutoCAD.Tests
 {
     /// <summary>
     /// AutoCAD's part, once for the test run: a drawing in millimetres with two solids (a wall box on the layer
-    /// "Walls", a brick box with the material "Brick Red") and a point cloud, the plug-in loaded as AutoCAD loads it (its
+    /// "Walls", a brick box with the material "Brick Red", an insert of a block) and a point cloud, the plug-in loaded as AutoCAD loads it (its
     /// IExtensionApplication created and initialized on AutoCAD's UI thread, whose dispatcher then runs the
     /// plug-in's work), and a project that the service GUI prepared for the export.
     /// </summary>
     public sealed class AutoCADHost : IDisposable
     {
         public readonly Document Doc;
-        public readonly ObjectId Wall, Brick;
+        public readonly ObjectId Wall, Brick, Column;
         public readonly vim.ExportArgs Args;
         public readonly AppCadMasterClient Master;
         Dispatcher dispatcher;
@@ -60,6 +60,15 @@ namespace AutoCAD.Tests
                 box.CreateBox(500, 500, 500);
                 box.TransformBy(Matrix3d.Displacement(new Vector3d(1000, 1000, 250)));
                 Brick = modelSpace.AppendEntity(box);
+                // a block "Column" (a 600 x 200 x 3000 box about its origin) inserted turned a quarter round Z at (5000, 0, 1500)
+                var column = new BlockTableRecord { Name = "Column" };
+                blocks.Add(column);
+                var columnBox = new Solid3d();
+                columnBox.CreateBox(600, 200, 3000);
+                column.AppendEntity(columnBox);
+                var insert = new BlockReference(new Point3d(5000, 0, 1500), column.Id);
+                insert.TransformBy(Matrix3d.Rotation(System.Math.PI / 2, Vector3d.ZAxis, new Point3d(5000, 0, 1500)));
+                Column = modelSpace.AppendEntity(insert);
                 var scan = new PointCloudDefEx { ActiveFileName = Path.Combine(workingFolder, "scan.rcs"), totalPointsCount = 5000 };
                 db.AddDBObject(scan);
                 modelSpace.AppendEntity(new PointCloudEx { ActiveFileName = scan.ActiveFileName, PointCloudDefExId = scan.Id });

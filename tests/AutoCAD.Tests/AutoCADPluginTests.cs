@@ -21,6 +21,19 @@ namespace AutoCAD.Tests
             "SELECT e.entity_id AS entity, a.category_display_name AS category, a.display_name AS name, v.value AS value " +
             $"FROM Attrib a JOIN EntityAttribValue{n} e ON e.attrib_id = a.id JOIN Value{n} v ON v.id = e.value_id WHERE a.table_num = {n} AND a.value_type = 5")).ToList();
 
+        /// <summary>A mesh's extents (min x, y, z, max x, y, z) from its positions, stored after its indexes at its storage offset.</summary>
+        static float[] Bounds(string sceneFile, vimexp.MeshDesc mesh)
+        {
+            using (var reader = new BinaryReader(File.OpenRead(sceneFile)))
+            {
+                reader.BaseStream.Seek(mesh.storage.offset, SeekOrigin.Begin);
+                reader.ReadBytes(reader.ReadInt32() * 4);
+                var p = Enumerable.Range(0, reader.ReadInt32()).Select(i => reader.ReadSingle()).ToArray();
+                var axes = Enumerable.Range(0, 3).Select(a => p.Where((v, i) => i % 3 == a).ToArray()).ToArray();
+                return axes.Select(a => a.Min()).Concat(axes.Select(a => a.Max())).ToArray();
+            }
+        }
+
         [Fact]
         public void ExportWritesTheDrawingIntoTheProject()
         {
@@ -37,10 +50,16 @@ namespace AutoCAD.Tests
                 Assert.Single(prj.Prj5_GetCadParts(args.document_cad_id));
             }
 
-            var sceneDef = ExportedProject.ReadScene(Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single(), out var meshes);
+            var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
+            var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
             Assert.Equal(vimexp.Units.MILLIMETERS, sceneDef.scene_desc.units);
-            Assert.Equal(2, meshes.Count);
+            Assert.Equal(3, meshes.Count);
             Assert.All(meshes, m => Assert.Equal(12, m.surfaces.Sum(s => s.face_count)));
+            // the drawing's coordinates: the wall and brick where they were moved, the column under its insert's transform
+            var bounds = meshes.Select(m => Bounds(sceneFile, m)).ToList();
+            Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 0, 0, 0, 4000, 200, 3000 }));
+            Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 750, 750, 0, 1250, 1250, 500 }));
+            Assert.Contains(bounds, b => b.Zip(new float[] { 4900, -300, 0, 5100, 300, 3000 }, (x, y) => System.Math.Abs(x - y) < 1e-3).All(ok => ok));
             var brick = Assert.Single(sceneDef.materials, m => m.name == "Brick Red");
             Assert.Equal(0.8f, brick.diffuse_color.x, 3);
             Assert.Equal(0.2f, brick.diffuse_color.y, 3);
