@@ -17,7 +17,7 @@ namespace AutoCAD.Tests
 {
     /// <summary>
     /// AutoCAD's part, once for the test run: a drawing in millimetres with two solids (a wall box on the layer
-    /// "Walls", a brick box with the material "Brick Red", an insert of a block) and a point cloud, the plug-in loaded as AutoCAD loads it (its
+    /// "Walls", a brick box with the material "Brick Red", an insert of a block, a line) and a point cloud, the plug-in loaded as AutoCAD loads it (its
     /// IExtensionApplication created and initialized on AutoCAD's UI thread, whose dispatcher then runs the
     /// plug-in's work), and a project that the service GUI prepared for the export.
     /// </summary>
@@ -60,6 +60,7 @@ namespace AutoCAD.Tests
                 box.CreateBox(500, 500, 500);
                 box.TransformBy(Matrix3d.Displacement(new Vector3d(1000, 1000, 250)));
                 Brick = modelSpace.AppendEntity(box);
+                modelSpace.AppendEntity(new Line(new Point3d(0, 2000, 0), new Point3d(4000, 2000, 0)) { LayerId = walls });
                 // a block "Column" (a 600 x 200 x 3000 box about its origin) inserted turned a quarter round Z at (5000, 0, 1500)
                 var column = new BlockTableRecord { Name = "Column" };
                 blocks.Add(column);

@@ -38,7 +38,7 @@ namespace AutoCAD.Tests
         public void ExportWritesTheDrawingIntoTheProject()
         {
             var args = host.Args;
-            args.export_params = new vim.ExportParams { model3d = true };
+            args.export_params = new vim.ExportParams { model3d = true, lines = true };
             var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
             Assert.Equal(0, answer.res);
 
@@ -53,12 +53,13 @@ namespace AutoCAD.Tests
             var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
             var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
             Assert.Equal(vimexp.Units.MILLIMETERS, sceneDef.scene_desc.units);
-            Assert.Equal(3, meshes.Count);
-            Assert.All(meshes, m => Assert.Equal(12, m.surfaces.Sum(s => s.face_count)));
+            Assert.Equal(4, meshes.Count);
+            Assert.Equal(3, meshes.Count(m => m.surfaces.Sum(s => s.face_count) == 12));
             // the drawing's coordinates: the wall and brick where they were moved, the column under its insert's transform
             var bounds = meshes.Select(m => Bounds(sceneFile, m)).ToList();
             Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 0, 0, 0, 4000, 200, 3000 }));
             Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 750, 750, 0, 1250, 1250, 500 }));
+            Assert.Contains(bounds, b => b[0] == 0 && b[3] == 4000 && System.Math.Abs(b[1] - 2000) < 1 && System.Math.Abs(b[4] - 2000) < 1); // the line, as a thin tube
             Assert.Contains(bounds, b => b.Zip(new float[] { 4900, -300, 0, 5100, 300, 3000 }, (x, y) => System.Math.Abs(x - y) < 1e-3).All(ok => ok));
             var brick = Assert.Single(sceneDef.materials, m => m.name == "Brick Red");
             Assert.Equal(0.8f, brick.diffuse_color.x, 3);
