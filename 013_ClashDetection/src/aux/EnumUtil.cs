@@ -8,13 +8,18 @@ namespace aux
         /// <summary>
         /// The enum value of a stored number, or fallback when no member has that number.
         /// </summary>
+        public static T FromInt<T>(this int value, T fallback) where T : struct, Enum
+        {
+            return FromInt((long)value, fallback);
+        }
+
         public static T FromInt<T>(long value, T fallback) where T : struct, Enum
         {
             object boxed = Enum.ToObject(typeof(T), value);
             return Enum.IsDefined(typeof(T), boxed) ? (T)boxed : fallback;
         }
 
-        public static T FromInt<T>(ulong value, T fallback) where T : struct, Enum
+        public static T FromInt<T>(this ulong value, T fallback) where T : struct, Enum
         {
             object boxed = Enum.ToObject(typeof(T), value);
             return Enum.IsDefined(typeof(T), boxed) ? (T)boxed : fallback;

@@ -14,7 +14,7 @@ namespace aux
         /// <summary>
         /// The items joined with ", "; an empty or null list gives an empty string.
         /// </summary>
-        public static string FormString<T>(IEnumerable<T> list)
+        public static string FormString<T>(this IEnumerable<T> list)
         {
             return FormStringGeneric(list);
         }
@@ -23,7 +23,7 @@ namespace aux
         /// The items joined with delimiter (", " when null), each turned to text by toString (ToString
         /// when null).
         /// </summary>
-        public static string FormStringGeneric<T>(IEnumerable<T> list, string delimiter = null, Func<T, string> toString = null)
+        public static string FormStringGeneric<T>(this IEnumerable<T> list, string delimiter = null, Func<T, string> toString = null)
         {
             if (list == null)
                 return string.Empty;
@@ -67,7 +67,7 @@ namespace aux
         /// <summary>
         /// A dictionary of the items by key; a repeated key keeps the last item's value.
         /// </summary>
-        public static Dictionary<K, V> ConvertToDict<K, V, T>(IEnumerable<T> items, Func<T, K> getKey, Func<T, V> getValue)
+        public static Dictionary<K, V> ConvertToDict<K, V, T>(this IEnumerable<T> items, Func<T, K> getKey, Func<T, V> getValue)
         {
             var result = new Dictionary<K, V>();
             foreach (var item in items)
@@ -75,7 +75,7 @@ namespace aux
             return result;
         }
 
-        public static List<TTo> Convert<TFrom, TTo>(IEnumerable<TFrom> items) where TFrom : TTo
+        public static List<TTo> Convert<TFrom, TTo>(this IEnumerable<TFrom> items) where TFrom : TTo
         {
             var result = new List<TTo>();
             if (items != null)
@@ -97,7 +97,7 @@ namespace aux
             return count;
         }
 
-        public static bool IsIndexInRange<T>(IList<T> list, int index)
+        public static bool IsIndexInRange<T>(this IList<T> list, int index)
         {
             return list != null && index >= 0 && index < list.Count;
         }

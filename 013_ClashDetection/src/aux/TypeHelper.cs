@@ -36,7 +36,7 @@ namespace aux
         /// Subscribes handler to the property's changes and calls it once with the current value,
         /// so the handler's state matches the property from the start.
         /// </summary>
-        public static void SetHandlerAndRefresh<T>(IGetEventedProperty<T> prop, Action<T> handler)
+        public static void SetHandlerAndRefresh<T>(this IGetEventedProperty<T> prop, Action<T> handler)
         {
             prop.OnChanged += handler;
             handler(prop.Value);
@@ -52,14 +52,19 @@ namespace aux
         #region Vectors and colours
 
         // vim's Vector2/Vector3/Vector3d are in viewer axes, the same as Unity's.
-        public static UnityEngine.Vector2 ToV2(vim.Marker.Vector2 v)
+        public static UnityEngine.Vector2 ToV2(this vim.Marker.Vector2 v)
         {
             return new UnityEngine.Vector2(v.x, v.y);
         }
 
-        public static UnityEngine.Vector3 ToV3(vim.Vector3 v)
+        public static UnityEngine.Vector3 ToV3(this vim.Vector3 v)
         {
             return new UnityEngine.Vector3(v.x, v.y, v.z);
+        }
+
+        public static UnityEngine.Vector3 ToV3(this vim.Vector3d v)
+        {
+            return new UnityEngine.Vector3((float)v.x, (float)v.y, (float)v.z);
         }
 
         public static vim.Marker.Vector2 ToMrkrV2(this UnityEngine.Vector2 v)
@@ -147,17 +152,17 @@ namespace aux
 
         #region Text
 
-        public static bool ContainsCaseInsensitive(string text, string part)
+        public static bool ContainsCaseInsensitive(this string text, string part)
         {
             return text != null && part != null && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        public static bool EqualsCaseInsensitive(string a, string b)
+        public static bool EqualsCaseInsensitive(this string a, string b)
         {
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
-        public static bool EndsWithCaseInsensitive(string text, string end)
+        public static bool EndsWithCaseInsensitive(this string text, string end)
         {
             return text != null && end != null && text.EndsWith(end, StringComparison.OrdinalIgnoreCase);
         }
@@ -166,7 +171,7 @@ namespace aux
         /// A regex for a search with * (any text) and ? (any character); it matches anywhere in the
         /// text, and an empty pattern matches everything.
         /// </summary>
-        public static Regex WildcardToRegex(string pattern, RegexOptions options = RegexOptions.None)
+        public static Regex WildcardToRegex(this string pattern, RegexOptions options = RegexOptions.None)
         {
             string expr = Regex.Escape(pattern ?? string.Empty).Replace("\\*", ".*").Replace("\\?", ".");
             return new Regex(expr, options);
@@ -209,7 +214,7 @@ namespace aux
             return ValidatePartialPasswordInput(input).Trim();
         }
 
-        public static string GetFileExtensionNoDot(string fileName)
+        public static string GetFileExtensionNoDot(this string fileName)
         {
             if (string.IsNullOrEmpty(fileName))
                 return string.Empty;
@@ -258,12 +263,12 @@ namespace aux
             return changed == vim.Marker.Field.None ? string.Empty : changed.ToString();
         }
 
-        public static string FullNameOrEmail(ralveto.Project.TeamUser user)
+        public static string FullNameOrEmail(this ralveto.Project.TeamUser user)
         {
             return IsFullNameEmpty(user) ? user.EMail : user.FullName;
         }
 
-        public static bool IsFullNameEmpty(ralveto.Project.TeamUser user)
+        public static bool IsFullNameEmpty(this ralveto.Project.TeamUser user)
         {
             return string.IsNullOrWhiteSpace(user.FullName);
         }
