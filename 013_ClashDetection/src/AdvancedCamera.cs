@@ -15,6 +15,7 @@ using Camera = UnityEngine.Camera;
 [RequireComponent(typeof(CharacterMotorAdvanced))]
 public class AdvancedCamera : MonoBehaviour
 {
+    public static AdvancedCamera Instance => Singleton<AdvancedCamera>.Instance;
     public Action<Vector3> OnPositionChanged = (a) => { };
 
     SceneNavigationSubModeEnum _navigateSubMode;

@@ -6,6 +6,7 @@ using UnityEngine;
 /// </summary>
 public class ArrowsSlaveVRCanves : MonoBehaviour
 {
+    public static ArrowsSlaveVRCanves Instance => aux.Singleton<ArrowsSlaveVRCanves>.Instance;
     [SerializeField] CanvasGroup canvasGroup;
     [SerializeField] Canvas canvas;
     [SerializeField] RectTransform arrowRect;

@@ -8,6 +8,7 @@ using application.logic;
 /// </summary>
 public sealed class CameraCursorController : MonoBehaviour
 {
+	public static CameraCursorController Instance => aux.Singleton<CameraCursorController>.Instance;
 	public enum CursorStateEnum
 	{
 		None,

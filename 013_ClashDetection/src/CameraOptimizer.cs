@@ -8,6 +8,7 @@ using ui.screens;
 [RequireComponent(typeof(Camera))]
 public class CameraOptimizer : MonoBehaviour
 {
+    public static CameraOptimizer Instance => Singleton<CameraOptimizer>.Instance;
     /// <summary>
     /// Count of live KeepCameraOnProgressScreen scopes; while above zero the progress screen keeps
     /// the camera running.
@@ -52,7 +53,7 @@ public class CameraOptimizer : MonoBehaviour
         Controller.Instance.OnCameraDisablingNeedWasChanged += OnCameraDisablingNeedWasChangedHandler;
         // The handler is attached only once the visual settings screen exists, since its tab
         // instance comes from that screen.
-        VisualSettingsScreen.OnInstantiated += () =>
+        Singleton<VisualSettingsScreen>.OnInstantiated += () =>
         {
             ProjectVisualsTab.Instance.OnVisualStateWasChanged += () =>
             {

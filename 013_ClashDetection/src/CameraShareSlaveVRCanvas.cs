@@ -4,6 +4,7 @@ using UnityEngine;
 
 public class CameraShareSlaveVRCanvas : MonoBehaviour
 {
+    public static CameraShareSlaveVRCanvas Instance => Singleton<CameraShareSlaveVRCanvas>.Instance;
     [SerializeField]
     Canvas canvas;
     float reticleDist = 10;

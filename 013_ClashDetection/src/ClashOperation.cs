@@ -17,6 +17,7 @@ using Box = Evvirel.Clashes.ClashesAPI.Box;
 /// </summary>
 public class ClashOperation
 {
+	public static ClashOperation Instance => LSingleton<ClashOperation>.Instance;
 	private IssueTrackerClashOperation issueClashOperation;
 	private ClashDetectionClashOperation clashAutomationOperation;
 	

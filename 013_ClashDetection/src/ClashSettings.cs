@@ -1,5 +1,6 @@
 public class ClashSettings
 {
+	public static ClashSettings Instance => aux.LSingleton<ClashSettings>.Instance;
 	/// <summary>
 	/// The order matters: ToggleNextOptionOutOf4 cycles by integer value modulo 4.
 	/// </summary>

@@ -4,6 +4,7 @@ using UnityEngine;
 
 public class FeaturesHlp : MonoBehaviour
 {
+	public static FeaturesHlp Instance => aux.Singleton<FeaturesHlp>.Instance;
 	private bool _areCollisionsPresent;
 
 	public bool FlyMode

@@ -28,6 +28,7 @@ using static PermissionRight;
 [RequireComponent(typeof(iGUIElement))]
 [RequireComponent(typeof(GUIMarkersAnimation))]
 public class GUIMarkers : MonoBehaviour, input2.IToggleConsumer, input2.IConsumer {
+	public static GUIMarkers Instance => Singleton<GUIMarkers>.Instance;
 	public event Action<vim.Marker.Comment> OnCommentClicked = a => {};
 	public event Action<vim.Marker.MarkupsComment> OnMarkupsImageCommentClicked = a => { };
 

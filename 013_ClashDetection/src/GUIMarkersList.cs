@@ -22,6 +22,7 @@ public class GUIMarkersList : MonoBehaviour
         , input2.IToggleConsumer
         , input2.IConsumer
 {
+    public static GUIMarkersList Instance => Singleton<GUIMarkersList>.Instance;
     [SerializeField] iGUIElement container;
 
     [SerializeField] iGUIElement searchBar;

@@ -2,6 +2,7 @@ using System;
 
 public class IssueAppearanceLockedState : IGetEventedProperty<bool>
 {
+   public static IssueAppearanceLockedState Instance => aux.LSingleton<IssueAppearanceLockedState>.Instance;
    public bool Value
    {
       get;

@@ -13,6 +13,7 @@ using Sheet = ralveto.Project.Sheet;
 [RequireComponent( typeof( iGUI.iGUIElement ) )]
 public class IssueFiltersPanel : MonoBehaviour, FilterRequest<MarkerElement2>
 {
+    public static IssueFiltersPanel Instance => Singleton<IssueFiltersPanel>.Instance;
     public event Action OnSecondPanelNeedChanged; 
     [System.NonSerialized]
     public iGUI.iGUIElement container;

@@ -6,6 +6,7 @@ using System.Linq;
 /// Switches the selected issue between its current state and a past state taken from a comment.
 /// </summary>
 public class IssueInHistory {
+    public static IssueInHistory Instance => LSingleton<IssueInHistory>.Instance;
     private MarkerComponent selectedIssue;
     private bool IsChangeMarkupOnNewCommnets = true;
 

@@ -17,6 +17,7 @@ using vim5;
 
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
 {
+    public static IssueTrackerScreen Instance => Singleton<IssueTrackerScreen>.Instance;
     private const int FLAG_IS_VISIBLE = 0;
     private const int FLAG_IS_FULLSCREEN = 1;
     private const int FLAGS_COUNT = 2;

@@ -426,13 +426,13 @@ public class MainBottomToolbar : MonoBehaviour
 
         // The markup editor may be created after this toolbar, so registration is deferred until
         // it is instantiated.
-        if(MarkupEditor.IsInstantiated())
+        if(LSingleton<MarkupEditor>.IsInstantiated())
         {
             RegisterMarkupEditor();
         }
         else
         {
-            MarkupEditor.OnInstantiated += RegisterMarkupEditor;
+            LSingleton<MarkupEditor>.OnInstantiated += RegisterMarkupEditor;
         }
 
 
@@ -1047,7 +1047,7 @@ public class MainBottomToolbar : MonoBehaviour
         Visible = connection != null &&
             connection.visible &&
             !forceHideFlags.Value &&
-            (!MarkupEditor.IsInstantiated() || !MarkupEditor.Instance.Visible);
+            (!LSingleton<MarkupEditor>.IsInstantiated() || !MarkupEditor.Instance.Visible);
 
         if (Visible)
         {

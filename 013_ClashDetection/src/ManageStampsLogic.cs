@@ -4,6 +4,7 @@
 /// as the drag controller and an input consumer for hotkeys.
 /// </summary>
 public class ManageStampsLogic : IDragableController, input2.IToggleConsumer, input2.IConsumer {
+    public static ManageStampsLogic Instance => aux.LSingleton<ManageStampsLogic>.Instance;
     private ManageStampsUI ui;
     private ManageStampsSharedData shared;
     private ManageStampsUI.ReturnMode returnMode;

@@ -11,6 +11,7 @@ using static ralveto.Project.Props5;
 /// </summary>
 public class MapGrid : MonoBehaviour
 {
+    public static MapGrid Instance => Singleton<MapGrid>.Instance;
     private Transform gridContainerDown;
     private Transform gridContainerUp;
     [SerializeField] private Canvas canvas;

@@ -11,6 +11,7 @@ using UI = UnityEngine.UI;
 /// </summary>
 public class MapGrid3d : MonoBehaviour
 {
+    public static MapGrid3d Instance => Singleton<MapGrid3d>.Instance;
     private const int defaultPoolSize = 10;
     
     private Transform gridContainerBelow;

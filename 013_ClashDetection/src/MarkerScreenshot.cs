@@ -7,6 +7,7 @@ using static SceneBuilder.SceneBuilder;
 using static SceneBuilder.ExtraInfo.ImmersiveMarker;
 
 public class MarkerScreenshot : MonoBehaviour {
+    public static MarkerScreenshot Instance => Singleton<MarkerScreenshot>.Instance;
 
     /// <summary>
     /// guiRect is in GUI coordinates, with the origin at top left.

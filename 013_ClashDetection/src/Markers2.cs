@@ -28,6 +28,7 @@ using Web = amazon.lib.Web;
 
 public class Markers2 : MonoBehaviour
 {
+    public static Markers2 Instance => Singleton<Markers2>.Instance;
     private IssueSheetCache issueSheetCache = new IssueSheetCache();
 
     [SerializeField]

@@ -21,6 +21,7 @@ using Vector3 = UnityEngine.Vector3;
 /// </summary>
 public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUndoRedoHandler, IToggleConsumer
 {
+	public static MarkupEditor Instance => LSingleton<MarkupEditor>.Instance;
 	private IMarkupMode currentMode;
 
 	private GUICreateIssueMarkup context;

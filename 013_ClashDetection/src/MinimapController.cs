@@ -190,7 +190,7 @@ public class MinimapController : MonoBehaviour, IToggleConsumer
         }
         else
         {
-            MapScreen.OnInstantiated += SubscribeToMapView;
+            Singleton<MapScreen>.OnInstantiated += SubscribeToMapView;
         }
 
         FeaturesController.Instance.ChangeValidators += IsLogicStateChangeValid;

@@ -14,7 +14,7 @@ public sealed class NavigationManager : MonoBehaviour
     get
     {
       bool allows = true;
-      if (MarkupEditor.IsInstantiated() && MarkupEditor.Instance.Visible)
+      if (LSingleton<MarkupEditor>.IsInstantiated() && MarkupEditor.Instance.Visible)
         return false;
 
       var featuresController = FeaturesController.Instance;

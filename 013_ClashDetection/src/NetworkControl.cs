@@ -4,6 +4,7 @@ using UnityEngine;
 
 public sealed class NetworkControl:MonoBehaviour
 {
+	public static NetworkControl Instance => aux.Singleton<NetworkControl>.Instance;
 	public NetworkClient Client
 	{
 		// Returns null when no instance exists or it is not a NetworkClient, so callers must

@@ -28,6 +28,7 @@ using Vector2 = UnityEngine.Vector2;
 
 public class Panels3D : IConsumer, RoomsInScene5.IConnection
 {
+	public static Panels3D Instance => LSingleton<Panels3D>.Instance;
 	private Panels3D_UI view;
 
     #region fields

@@ -18,6 +18,7 @@ using vim;
 /// </summary>
 public class ProjectVisualsTab : TabScreen
 {
+	public static ProjectVisualsTab Instance => Singleton<ProjectVisualsTab>.Instance;
 	#region -------------  Inspector  --------------------------
 	[Header("Common")]
 	[SerializeField] private RectTransform messageGroup;

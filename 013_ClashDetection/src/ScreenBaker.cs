@@ -9,6 +9,7 @@ using iGUI;
 /// </summary>
 public class ScreenBaker : MonoBehaviour
 {
+	public static ScreenBaker Instance => Singleton<ScreenBaker>.Instance;
 	/// <summary>
 	/// Creates the GUI screen shot.
 	/// </summary>

@@ -8,6 +8,7 @@ using UnityEngine;
 [RequireComponent(typeof(Camera))]
 public class ScreenshotMaker : MonoBehaviour
 {
+    public static ScreenshotMaker Instance => Singleton<ScreenshotMaker>.Instance;
     [SerializeField] public float quality = 75f;
     [SerializeField] public float previewQuality = 90f;
 

@@ -17,6 +17,7 @@ using Vector2 = UnityEngine.Vector2;
 
 public class SectionBoxModel : MonoBehaviour
 {
+	public static SectionBoxModel Instance => Singleton<SectionBoxModel>.Instance;
 	[SerializeField]
 	private MultistateArea5 ctrlToDragBackface;
 

@@ -18,6 +18,7 @@ using Vector3 = UnityEngine.Vector3;
 /// </summary>
 public class SectionPlaneModel : MonoBehaviour
 {
+  public static SectionPlaneModel Instance => Singleton<SectionPlaneModel>.Instance;
   public Color gizmoColor = Color.green;
   public Color gizmoColorSelected = Color.blue;
 

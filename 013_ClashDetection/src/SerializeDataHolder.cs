@@ -19,6 +19,7 @@ using Vector3 = UnityEngine.Vector3;
 [ExecuteInEditMode]
 public class SerializedDataHolder : MonoBehaviour
 {
+    public static SerializedDataHolder Instance => Singleton<SerializedDataHolder>.Instance;
     #region onDefaultLocalization
     [SerializeField] List<MarkupColorLocalizationKeyData> markupColorLocalization;
     #endregion

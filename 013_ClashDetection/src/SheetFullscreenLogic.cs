@@ -6,6 +6,7 @@ using loader;
 
 public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever, ISheetLogicTest, input2.IToggleConsumer, input2.IConsumer
 {
+    public static SheetFullscreenLogic Instance => aux.LSingleton<SheetFullscreenLogic>.Instance;
     public const bool OVERLAY_MODE = false;
 
     public const bool SINGLE_MODE = true;

@@ -18,6 +18,7 @@ using ui6;
 
 public class SheetsImport : MonoBehaviour
 {
+    public static SheetsImport Instance => Singleton<SheetsImport>.Instance;
     /// <summary>
     /// Separator chars that GetIndexIgnoringSpecialSymbols treats as interchangeable with each
     /// other.

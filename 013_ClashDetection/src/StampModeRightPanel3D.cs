@@ -6,4 +6,5 @@ using ui;
 /// </summary>
 public class StampModeRightPanel3D : StampModeRightPanel
 {
+public static StampModeRightPanel3D Instance => Singleton<StampModeRightPanel3D>.Instance;
 }

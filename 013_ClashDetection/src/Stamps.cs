@@ -15,6 +15,7 @@ using services;
 /// </summary>
 public class Stamps : IStampExistsChecker
 {
+	public static Stamps Instance => LSingleton<Stamps>.Instance;
 	public event Action OnChanged, OnRecentChanged;
 	private const string recentStampTemplatesSaveKey = "RecentStampTemplatesSaveKey";
 

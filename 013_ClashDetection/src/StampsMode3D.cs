@@ -15,6 +15,7 @@ using Vector3 = UnityEngine.Vector3;
 
 public class StampsMode3D : IGestureHandler, IToggleConsumer
 {
+    public static StampsMode3D Instance => LSingleton<StampsMode3D>.Instance;
     //it is easier to debug this way, than just have multiple static properties
     private const ManageStampsUI.ReturnMode mode = ManageStampsUI.ReturnMode.STAMPS_3D;
     private const Markers2.eGoBackToChatModes chatMode = Markers2.eGoBackToChatModes.Stamps3D;

@@ -34,7 +34,7 @@ public class StampsMode3DUI : MonoBehaviour, IStamp3DCreateUI, IStamp3DSelectUI
     #region standard select mode
 
     public StampModeRightPanel rightPanel => StampModeRightPanel3D.Instance;
-    bool isRightPanelExist => StampModeRightPanel3D.IsInstantiated();
+    bool isRightPanelExist => Singleton<StampModeRightPanel3D>.IsInstantiated();
 
     [Header("standard select mode")]
     [SerializeField]
@@ -165,7 +165,7 @@ public class StampsMode3DUI : MonoBehaviour, IStamp3DCreateUI, IStamp3DSelectUI
         }
         else
         {
-            StampModeRightPanel3D.OnInstantiated += InitRightPanel;
+            Singleton<StampModeRightPanel3D>.OnInstantiated += InitRightPanel;
         }
 
     }

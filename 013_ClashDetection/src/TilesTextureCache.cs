@@ -13,6 +13,7 @@ using Object = UnityEngine.Object;
 /// </summary>
 public class TilesTextureCache : ITilesTextureCache
 {
+    public static TilesTextureCache Instance => LSingleton<TilesTextureCache>.Instance;
     private bool debug;
 
     private readonly Dictionary<TileTextureKey, TextureRequest> requestsById = new Dictionary<TileTextureKey, TextureRequest>();

@@ -9,6 +9,7 @@ using UnityEngine;
 /// </summary>
 public class ToggleIssueModes : MonoBehaviour
 {
+    public static ToggleIssueModes Instance => aux.Singleton<ToggleIssueModes>.Instance;
     public enum Mode
     {
         Mode2D,

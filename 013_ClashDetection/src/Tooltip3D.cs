@@ -10,6 +10,7 @@ using Vector2 = UnityEngine.Vector2;
 
 public class Tooltip3D
 {
+    public static Tooltip3D Instance => LSingleton<Tooltip3D>.Instance;
     /// <summary>
     /// it is used to avoid race condition requests.
     /// if this value isn't null when request is done then cancel this request and hide
@@ -50,7 +51,7 @@ public class Tooltip3D
     public void Hide()
     {
         requestToken = null;
-        if (Tooltip3D_UI.IsInstantiated())
+        if (Singleton<Tooltip3D_UI>.IsInstantiated())
             Tooltip3D_UI.Instance.IsVisible = false;
     }
 

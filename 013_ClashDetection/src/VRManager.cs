@@ -14,6 +14,7 @@ using aux;
 /// </summary>
 public class VRManager : MonoBehaviour
 {
+    public static VRManager Instance => Singleton<VRManager>.Instance;
 
     public static string oculusFlag = "-force-oculus";
     public static string viveFlag = "-force-htcvive";

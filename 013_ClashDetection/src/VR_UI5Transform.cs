@@ -11,6 +11,7 @@ using System.Linq;
 [RequireComponent(typeof(Canvas))]
 public class VR_UI5Transform : MonoBehaviour
 {
+    public static VR_UI5Transform Instance => aux.Singleton<VR_UI5Transform>.Instance;
     [System.NonSerialized]
     CanvasGroup canvasgroup;
     Canvas canvas;

@@ -10,6 +10,7 @@ using UnityEngine;
 /// </summary>
 public class VideoTrackExporter : MonoBehaviour
 {
+    public static VideoTrackExporter Instance => Singleton<VideoTrackExporter>.Instance;
     #region Parameters
 
     public State state;

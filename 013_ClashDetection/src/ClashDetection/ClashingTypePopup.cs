@@ -22,6 +22,7 @@ namespace ClashDetection {
     /// once per opening.
     /// </summary>
     public class ClashingTypePopup : PopupBase {
+        public static ClashingTypePopup Instance => Singleton<ClashingTypePopup>.Instance;
         public enum eResultType {
             Done, Canceled, Back, Next, SkipAll
         }

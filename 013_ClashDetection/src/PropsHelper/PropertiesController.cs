@@ -12,6 +12,7 @@ namespace PropsHelper
 {
     public class PropertiesController
     {
+        public static PropertiesController Instance => LSingleton<PropertiesController>.Instance;
         private List<PropertyData> properties = new List<PropertyData>();
         private List<PropertiesFacade> facades = new List<PropertiesFacade>();
         private int selectedCount = 0;

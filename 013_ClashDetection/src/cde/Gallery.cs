@@ -16,6 +16,7 @@ namespace cde {
     /// the app-wide screen state.
     /// </summary>
     public class Gallery : IMultiOperationsAPI, IToggleConsumer {
+        public static Gallery Instance => aux.LSingleton<Gallery>.Instance;
         [NonSerialized] ScreensEnum thisScreenEnum = ScreensEnum.CDE_GALLERY;
         public IEventedProperty<bool> isVisibleProp {
             get => isVisible;

@@ -535,6 +535,7 @@ namespace embedded_viewer {
 
     public class Controller
     {
+        public static Controller Instance => LSingleton<Controller>.Instance;
         public IEventedProperty<bool> IsViewingDocsProp => IsViewingDocs;
         public IEventedProperty<bool> IsViewingIssueAttachesProp => IsViewingIssueAttaches;
         ScreensEnum thisState = ScreensEnum.EMBEDDED_VIEWER;

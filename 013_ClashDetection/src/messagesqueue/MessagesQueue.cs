@@ -11,6 +11,7 @@ namespace messagesqueue
     /// </summary>
     public class MessagesQueue
     {
+        public static MessagesQueue Instance => aux.LSingleton<MessagesQueue>.Instance;
         /// <summary>
         /// Bit in a marker operation's uploading fields that marks the upload as touching the
         /// issue-tracker id.

@@ -13,6 +13,7 @@ namespace services
 	 */
 	public class MissingAssigneeTracker
 	{
+		public static MissingAssigneeTracker Instance => LSingleton<MissingAssigneeTracker>.Instance;
 		private HashSet<string> teamEmails;
 
 		public event Action OnEmailsChanged;

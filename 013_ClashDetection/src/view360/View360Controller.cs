@@ -8,6 +8,7 @@ namespace view360
 	/// </summary>
 	public class View360Controller : MonoBehaviour
 	{
+		public static View360Controller Instance => aux.Singleton<View360Controller>.Instance;
 		[SerializeField]
 		private CameraController cameraController;
 

@@ -9,6 +9,7 @@ namespace view360
 	/// </summary>
 	public class View360TextureProcessor : MonoBehaviour
 	{
+		public static View360TextureProcessor Instance => Singleton<View360TextureProcessor>.Instance;
 		[SerializeField]
 		private Material renderMat;
 

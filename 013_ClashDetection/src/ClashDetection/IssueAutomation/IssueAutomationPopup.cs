@@ -24,6 +24,7 @@ namespace ClashDetection.IssueAutomation
     /// </summary>
     public class IssueAutomationPopup : PopupBase
     {
+        public static IssueAutomationPopup Instance => Singleton<IssueAutomationPopup>.Instance;
 
         [Serializable]
         public class EditorViews

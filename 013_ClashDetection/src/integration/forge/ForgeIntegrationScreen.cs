@@ -19,6 +19,7 @@ namespace integration.forge
   /// </summary>
   public class ForgeIntegrationScreen : ui5.Screen5, IToggleConsumer, IConsumer
   {
+    public static ForgeIntegrationScreen Instance => Singleton<ForgeIntegrationScreen>.Instance;
     // events
     public event Action OnClosedByInternalUserActions;
 

@@ -53,7 +53,7 @@ namespace integration.forge
     {
       get
       {
-        return ForgeIntegrationScreen.IsInstantiated();
+        return Singleton<ForgeIntegrationScreen>.IsInstantiated();
       }
     }
   }

@@ -21,6 +21,7 @@ namespace integration.procore
     /// </summary>
     public class ProcoreIntegrationScreen : Screen5, IToggleConsumer
     {
+        public static ProcoreIntegrationScreen Instance => Singleton<ProcoreIntegrationScreen>.Instance;
         [Header("Core")]
         [SerializeField] private Canvas canvas;
 

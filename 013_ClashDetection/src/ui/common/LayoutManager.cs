@@ -7,6 +7,7 @@ namespace ui.common
     [RequireComponent(typeof(iGUIRoot))]
     public sealed class LayoutManager : MonoBehaviour
     {
+        public static LayoutManager Instance => aux.Singleton<LayoutManager>.Instance;
         /// <summary>
         /// Sorted highest layer first, then highest order, then by FullName descending, so index 0
         /// is the topmost clicked area.

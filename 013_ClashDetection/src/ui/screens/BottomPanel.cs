@@ -5,6 +5,7 @@ namespace ui.screens
 {
 	public sealed class BottomPanel : ChildHolderPanel
 	{
+		public static BottomPanel Instance => aux.Singleton<BottomPanel>.Instance;
 		[SerializeField] iGUIElement ui3LayoutRoot;
 		[SerializeField] RectTransform ui5LayoutRoot;
 

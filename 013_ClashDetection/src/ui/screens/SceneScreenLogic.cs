@@ -17,6 +17,7 @@ using vim;
 namespace ui.screens {
     using Marker = vim.Marker;
     public class SceneScreenLogic : IToggleConsumer, IConsumer {
+        public static SceneScreenLogic Instance => LSingleton<SceneScreenLogic>.Instance;
         public bool IsVisible { get { return currentMode != null && currentMode.IsVisible; } }
 
         const ScreensEnum THIS_STATE = ScreensEnum.SCENE_SCREEN;

@@ -17,6 +17,7 @@ namespace ui.screens
     /// </summary>
     public sealed class SettingsWindow : common.Screen
     {
+        public static SettingsWindow Instance => Singleton<SettingsWindow>.Instance;
         #region Calsses and structures
 
         /// <summary>

@@ -15,6 +15,7 @@ namespace ui.screens.gallery.mvc
     /// </summary>
     public sealed class ProjectsScreen : GalleryScreen
     {
+public static ProjectsScreen Instance => Singleton<ProjectsScreen>.Instance;
 #pragma warning disable 0612
 
         [Header("Project gallery")]
