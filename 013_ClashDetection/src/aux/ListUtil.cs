@@ -142,15 +142,17 @@ namespace aux
         /// <summary>
         /// The item after current (before it when next is false) that satisfies predicate, or
         /// default when there is none; without current the search starts at the list's end in that
-        /// direction.
+        /// direction. With isCycled the search goes on from the other end of the list.
         /// </summary>
-        public static T FindConsecutiveElem<T>(IList<T> list, T current, bool next, Func<T, bool> predicate = null)
+        public static T FindConsecutiveElem<T>(IList<T> list, T current, bool next, Func<T, bool> predicate = null, bool isCycled = false)
         {
             if (list == null || list.Count == 0)
                 return default(T);
             int index = list.IndexOf(current);
             int start = index >= 0 ? index + (next ? 1 : -1) : (next ? 0 : list.Count - 1);
             int found = FindConsecutiveItemIndex(list, start, next, predicate);
+            if (found < 0 && isCycled)
+                found = FindConsecutiveItemIndex(list, next ? 0 : list.Count - 1, next, predicate);
             return found >= 0 ? list[found] : default(T);
         }
     }
