@@ -32,7 +32,7 @@ public class AppearanceProfilerController : MonoBehaviour
     private bool isActive => viewer.IsVisible;
     private AppearanceProfilerViewer viewer => AppearanceProfilerViewer.Instance;
     private AppearanceProfilerFilterData filterData => LSingleton<AppearanceProfilerFilterData>.Instance;
-    private static SceneBuilder.ITreeModel treeModel => SceneBuilder.SceneBuilder.Instance?.TreeModel;
+    private static SceneBuilder.ITreeModel treeModel => SceneBuilder.Instance?.TreeModel;
 
     private List<IVisualOperation> visualOperationsPresenters = new List<IVisualOperation>();
 
@@ -77,7 +77,7 @@ public class AppearanceProfilerController : MonoBehaviour
         this.dropdownBlocker = new MultiGestureHandler(dropdownBlocker, dynamicGesturesHandler);
 
 
-        SceneBuilder.SceneBuilder.OnChangedVisualState += TreeModel_ChangeVisualStateHandler;
+        SceneBuilder.OnChangedVisualState += TreeModel_ChangeVisualStateHandler;
         SceneLoader.Instance.SceneClosed += SceneLoader_CloseSceneHandler;
 
         viewer.PhasesDropdownBtn.onClick.AddListener(PhaseDropdown_ClickHandler);
@@ -447,7 +447,7 @@ public class AppearanceProfilerController : MonoBehaviour
         }
 
         var cancelTokenSource = new CancellationTokenSource();
-        var result = await SceneBuilder.SceneBuilder.Instance.VisualOperationsPrepareForSaveToAppearSet(operations, cancelTokenSource.Token);
+        var result = await SceneBuilder.Instance.VisualOperationsPrepareForSaveToAppearSet(operations, cancelTokenSource.Token);
 
         if (result.resInfo.IsOk)
         {
@@ -697,7 +697,7 @@ public class AppearanceProfilerController : MonoBehaviour
     /// </summary>
     private async Task LoadAppearSetsVopsAndAddIt(CancellationToken token, List<vim.AppearSet> sets)
     {
-        if (SceneBuilder.SceneBuilder.Instance == null)
+        if (SceneBuilder.Instance == null)
         {
             Debug.LogError("Can't get instance of scene builder");
             return;
@@ -707,7 +707,7 @@ public class AppearanceProfilerController : MonoBehaviour
 
         foreach (var set in sets)
         {
-            var result = await SceneBuilder.SceneBuilder.Instance.GetVisualOpsFromAppearSet(token, set);
+            var result = await SceneBuilder.Instance.GetVisualOpsFromAppearSet(token, set);
             if (result.resInfo.IsOk)
             {
                 vops.AddRange(result.visual_operations);
@@ -1675,7 +1675,7 @@ public class AppearanceProfilerController : MonoBehaviour
             }
             else
             {
-                if (!SceneBuilder.SceneBuilder.globalVisualOpertaions.Contains(op.op))
+                if (!SceneBuilder.globalVisualOpertaions.Contains(op.op))
                 {
                     var currentSelection = treeModel.GetCurrentSelection();
                     var vop = VisualOperation.SafeCreate(currentSelection, op);

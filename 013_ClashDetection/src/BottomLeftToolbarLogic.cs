@@ -98,7 +98,7 @@ public class ShowAllUnisolateLogic
     {
         visibleRegularToolbar.OnChanged += VisibleRegularToolbar_OnChanged;
 
-        SceneBuilder.SceneBuilder.OnChangedVisualState += SceneBuilder_OnChangedVisualState;
+        SceneBuilder.OnChangedVisualState += SceneBuilder_OnChangedVisualState;
         SceneLoader.Instance.SceneLoaded += RefreshState;
         SceneLoader.Instance.SceneClosed += RefreshState;
         RefreshState();
@@ -137,7 +137,7 @@ public class ShowAllUnisolateLogic
         if (!unisolateState.HasValue)
         {
             bool hasAnyChange = false;
-            var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+            var model = SceneBuilder.Instance?.TreeModel;
             if (model != null)
             {
                 List<VisualOperation> list = model.GetVisualOperations();
@@ -175,7 +175,7 @@ public class ShowAllUnisolateLogic
 
     BtnState? TryGetUnisolateState()
     {
-        List<VisualOperation> list = SceneBuilder.SceneBuilder.Instance?.TreeModel.GetVisualOperations();
+        List<VisualOperation> list = SceneBuilder.Instance?.TreeModel.GetVisualOperations();
         if (list != null)
         {
             // Only the first isolate operation is considered; later ones stay in place.
@@ -218,7 +218,7 @@ public class ShowAllUnisolateLogic
 
     private async void Unisolate()
     {
-        List<VisualOperation> list = SceneBuilder.SceneBuilder.Instance?.TreeModel.GetVisualOperations();
+        List<VisualOperation> list = SceneBuilder.Instance?.TreeModel.GetVisualOperations();
         if (list != null)
         {
             int idx = list.FindIndex(op => op.Op == VisualOperationEnum.Isolate || op.Op == VisualOperationEnum.IsolateInTransparency);

@@ -119,7 +119,7 @@ public sealed class DBScenesManager {
     #region ------------------------------- MAIN LOGIC -----------------------------
 
     public void Subscribe() {
-        SceneBuilder.SceneBuilder.OnChangedAliasEvvirelName += ReloadProjectData;
+        SceneBuilder.OnChangedAliasEvvirelName += ReloadProjectData;
         Scene3DHelper.OnLoadedLinksChanged += ReloadProjectData;
         project.settings.VisualTabModelImpl.Instance.OnModelWasChanged += ReloadLinkedModels;
     }
@@ -127,7 +127,7 @@ public sealed class DBScenesManager {
     public void Unsubscribe() {
         project.settings.VisualTabModelImpl.Instance.OnModelWasChanged -= ReloadLinkedModels;
         Scene3DHelper.OnLoadedLinksChanged -= ReloadProjectData;
-        SceneBuilder.SceneBuilder.OnChangedAliasEvvirelName -= ReloadProjectData;
+        SceneBuilder.OnChangedAliasEvvirelName -= ReloadProjectData;
     }
 
     public void Reset() {
@@ -149,7 +149,7 @@ public sealed class DBScenesManager {
         // data after the final event.
         Reset();
 
-        if(SceneProps.Instance != null && SceneBuilder.SceneBuilder.Instance != null) {
+        if(SceneProps.Instance != null && SceneBuilder.Instance != null) {
             UpdateLayersAndGrids();
             UpdateRooms();
         }
@@ -173,7 +173,7 @@ public sealed class DBScenesManager {
 
     void UpdateRooms() {
         // Copying gives a new reference every time, so the Rooms setter always fires.
-        Rooms = new List<RoomData>(SceneBuilder.SceneBuilder.Instance.Rooms);
+        Rooms = new List<RoomData>(SceneBuilder.Instance.Rooms);
     }
 
     #endregion
@@ -188,7 +188,7 @@ public sealed class DBScenesManager {
         EntityID linkId = descriptor.EntityId;
         // An empty link id gives null levels without a map lookup.
         if(!linkId.IsEmpty) {
-            SceneBuilder.SceneBuilder.Instance.LinkToLevelsMap.TryGetValue(linkId, out applideLevels);
+            SceneBuilder.Instance.LinkToLevelsMap.TryGetValue(linkId, out applideLevels);
         }
 
         return applideLevels;
@@ -204,7 +204,7 @@ public sealed class DBScenesManager {
             IReadOnlyList<GridMem> grids = null;
 
             foreach(var descriptor in descriptors) {
-                if(SceneBuilder.SceneBuilder.Instance.LinkToGridsMap.TryGetValue(descriptor.EntityId, out grids)) {
+                if(SceneBuilder.Instance.LinkToGridsMap.TryGetValue(descriptor.EntityId, out grids)) {
                     if(gridList == null) {
                         gridList = new List<GridMem>(grids.Count);
                     }

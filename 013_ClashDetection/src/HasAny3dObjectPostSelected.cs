@@ -19,11 +19,11 @@ public class HasAny3dObjectPostSelected
     {
         SceneLoader.Instance.SceneLoaded += Refresh;
         SceneLoader.Instance.SceneClosed += Refresh;
-        SceneBuilder.SceneBuilder.OnChangedVisualState += SceneBuilder3_OnChangedVisualState;
+        SceneBuilder.OnChangedVisualState += SceneBuilder3_OnChangedVisualState;
         Refresh();
     }
 
-    private void SceneBuilder3_OnChangedVisualState(SceneBuilder.SceneBuilder.ChangedVisualState obj)
+    private void SceneBuilder3_OnChangedVisualState(SceneBuilder.ChangedVisualState obj)
     {
         Refresh();
     }
@@ -33,5 +33,5 @@ public class HasAny3dObjectPostSelected
         Value = (model?.CountPostSelected ?? 0) > 0;
     }
 
-    private SceneBuilder.SceneBuilder.ITreeModel model => SceneBuilder.SceneBuilder.Instance?.TreeModel;
+    private SceneBuilder.ITreeModel model => SceneBuilder.Instance?.TreeModel;
 }

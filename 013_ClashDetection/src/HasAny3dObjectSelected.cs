@@ -21,11 +21,11 @@ public class HasAny3dObjectSelected
     {
         SceneLoader.Instance.SceneLoaded += Refresh;
         SceneLoader.Instance.SceneClosed += Refresh;
-        SceneBuilder.SceneBuilder.OnChangedVisualState += SceneBuilder3_OnChangedVisualState;
+        SceneBuilder.OnChangedVisualState += SceneBuilder3_OnChangedVisualState;
         Refresh();
     }
 
-    private void SceneBuilder3_OnChangedVisualState(SceneBuilder.SceneBuilder.ChangedVisualState obj)
+    private void SceneBuilder3_OnChangedVisualState(SceneBuilder.ChangedVisualState obj)
     {
         Refresh();
     }
@@ -35,5 +35,5 @@ public class HasAny3dObjectSelected
         Value = (model?.CountSelected ?? 0) > 0;
     }
 
-    private SceneBuilder.SceneBuilder.ITreeModel model => SceneBuilder.SceneBuilder.Instance?.TreeModel;
+    private SceneBuilder.ITreeModel model => SceneBuilder.Instance?.TreeModel;
 }

@@ -21,11 +21,11 @@ public class HasHideOrTransparencyOrIsolateOpeation
     {
         SceneLoader.Instance.SceneLoaded += Refresh;
         SceneLoader.Instance.SceneClosed += Refresh;
-        SceneBuilder.SceneBuilder.OnChangedVisualState += SceneBuilder3_OnChangedVisualState;
+        SceneBuilder.OnChangedVisualState += SceneBuilder3_OnChangedVisualState;
         Refresh();
     }
 
-    private void SceneBuilder3_OnChangedVisualState(SceneBuilder.SceneBuilder.ChangedVisualState obj)
+    private void SceneBuilder3_OnChangedVisualState(SceneBuilder.ChangedVisualState obj)
     {
         Refresh();
     }
@@ -38,13 +38,13 @@ public class HasHideOrTransparencyOrIsolateOpeation
         {
             var ops = model.GetVisualOperations();
             value = ops?.Exists(vop =>
-            vop.Op == SceneBuilder.SceneBuilder.VisualOperationEnum.Hide ||
-            vop.Op == SceneBuilder.SceneBuilder.VisualOperationEnum.Isolate ||
-            vop.Op == SceneBuilder.SceneBuilder.VisualOperationEnum.IsolateInTransparency ||
-            vop.Op == SceneBuilder.SceneBuilder.VisualOperationEnum.Transparent) ?? false;
+            vop.Op == SceneBuilder.VisualOperationEnum.Hide ||
+            vop.Op == SceneBuilder.VisualOperationEnum.Isolate ||
+            vop.Op == SceneBuilder.VisualOperationEnum.IsolateInTransparency ||
+            vop.Op == SceneBuilder.VisualOperationEnum.Transparent) ?? false;
         }
         Value = value;
     }
 
-    private SceneBuilder.SceneBuilder.ITreeModel model => SceneBuilder.SceneBuilder.Instance?.TreeModel;
+    private SceneBuilder.ITreeModel model => SceneBuilder.Instance?.TreeModel;
 }

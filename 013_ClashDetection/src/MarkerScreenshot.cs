@@ -3,7 +3,7 @@ using iGUI;
 using System.Collections;
 using UnityEngine;
 using static iGUI.iGUIScreenshot;
-using static SceneBuilder.SceneBuilder;
+using static SceneBuilder;
 using static SceneBuilder.ExtraInfo.ImmersiveMarker;
 
 public class MarkerScreenshot : MonoBehaviour {

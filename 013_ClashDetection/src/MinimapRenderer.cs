@@ -1,7 +1,7 @@
 using application.logic;
 using aux;
 using UnityEngine;
-using static SceneBuilder.SceneBuilder;
+using static SceneBuilder;
 using static aux.UnityHelpers;
 
 public sealed class MinimapRenderer : MonoBehaviour {

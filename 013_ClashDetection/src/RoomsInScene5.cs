@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using static ralveto.Project.Props5;
 using SceneBuilder.ExtraInfo;
 using aux;
-using static SceneBuilder.SceneBuilder;
+using static SceneBuilder;
 using static aux.UnityHelpers;
 using System;
 
@@ -242,7 +242,7 @@ public sealed class RoomsInScene5 : MonoBehaviour {
             SceneBuilder.RoomData room = rooms[i];
             Vector3 roomPos;
             float roomRadius;
-            SceneBuilder.SceneBuilder.Instance.Obj_ComputeFootprintPosAndRadius(room.ObjectsLink, out roomPos, out roomRadius);
+            SceneBuilder.Instance.Obj_ComputeFootprintPosAndRadius(room.ObjectsLink, out roomPos, out roomRadius);
 
             bool roomMatchHeight = SceneHelper.IsObjectMatchHeight(roomPos.y, camPos.y);
 

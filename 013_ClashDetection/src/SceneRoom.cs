@@ -1,6 +1,6 @@
 using iGUI;
 using UnityEngine;
-using static SceneBuilder.SceneBuilder;
+using static SceneBuilder;
 
 /// <summary>
 /// Holds the iGUI parts of a room label.

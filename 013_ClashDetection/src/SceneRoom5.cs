@@ -1,7 +1,7 @@
 using iGUI;
 using UnityEngine;
 using UnityEngine.UI;
-using static SceneBuilder.SceneBuilder;
+using static SceneBuilder;
 
 public class SceneRoom5 : MonoBehaviour {
     public RectTransform container;

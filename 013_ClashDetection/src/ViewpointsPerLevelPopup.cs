@@ -135,7 +135,7 @@ public sealed class ViewpointsPerLevelPopup : UIBehaviour, IToggleConsumer, Clas
     private static (string, string) FormMessages(EntityIdNamed toUseFromDescriptor, int levelsCount)
     {
         // Without a 3D scene no level preview can be built, so only the warning is returned.
-        if (SceneBuilder.SceneBuilder.Instance == null)
+        if (SceneBuilder.Instance == null)
             return (UserText.LevelsPreviewUnabaliableNo3D, string.Empty);
         // A warning about the model state takes priority over the "no levels" warning.
         string warningMsg = CDStateHelper.GetLevelsModelState(toUseFromDescriptor) != CDStateHelper.LevelsState.EXISTS_LOADED
@@ -333,7 +333,7 @@ public sealed class ViewpointsPerLevelPopup : UIBehaviour, IToggleConsumer, Clas
             return;
 
         // If no bounding box is found for the extents model, no viewpoints are created.
-        if (!SceneBuilder.SceneBuilder.Instance.TreeModel.GetAABB(extendsModel, out Vector3 min, out Vector3 max))
+        if (!SceneBuilder.Instance.TreeModel.GetAABB(extendsModel, out Vector3 min, out Vector3 max))
             return;
 
         // min and max are captured and mutated here. The local FormSectionCutPlanes reads their
@@ -513,7 +513,7 @@ public sealed class ViewpointsPerLevelPopup : UIBehaviour, IToggleConsumer, Clas
                     return null;
                 
                 IReadOnlyList<LevelMem> levels = null;
-                SceneBuilder.SceneBuilder.Instance?.LinkToLevelsMap.TryGetValue(descriptor.EntityId, out levels);
+                SceneBuilder.Instance?.LinkToLevelsMap.TryGetValue(descriptor.EntityId, out levels);
                 return DBScenesManager.FormOrderedLevelsList(levels);
             }
         }

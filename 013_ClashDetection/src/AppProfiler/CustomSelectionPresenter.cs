@@ -69,9 +69,9 @@ namespace AppProfiler
 				if (condition.Count == 1)
 				{
 					var id = condition.Items[0];
-					if (SceneBuilder.SceneBuilder.Instance != null)
+					if (SceneBuilder.Instance != null)
 					{
-						btnTxt = SceneBuilder.SceneBuilder.Instance.TreeModel.GetEvvirelName(id);
+						btnTxt = SceneBuilder.Instance.TreeModel.GetEvvirelName(id);
 					}
 				}
 			}

@@ -58,7 +58,7 @@ namespace PropsHelper
 
 		private void CreateCategory(PropertiesCategoryPresenter category)
 		{
-			var treeModel = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+			var treeModel = SceneBuilder.Instance?.TreeModel;
 			if (treeModel != null)
 			{
 				Action<bool> callback = delegate(bool value)
@@ -85,16 +85,16 @@ namespace PropsHelper
 			{
 				if (value)
 				{
-					if (SceneBuilder.SceneBuilder.Instance?.TreeModel != null)
+					if (SceneBuilder.Instance?.TreeModel != null)
 					{
 						List<EntityID> list = new List<EntityID>();
-						SceneBuilder.SceneBuilder.Instance.TreeModel.GetAllSelected(list);
+						SceneBuilder.Instance.TreeModel.GetAllSelected(list);
 						foreach (PropertiesPropertyPresenter prop in category.props)
 						{
 							UserAttrib attrib = prop.attribValue.Attrib as UserAttrib;
 							if (attrib != null)
 							{
-								ResultInfo resultInfo = SceneBuilder.SceneBuilder.Instance.TreeModel.Delete(list, attrib);
+								ResultInfo resultInfo = SceneBuilder.Instance.TreeModel.Delete(list, attrib);
 								// A failed delete is logged and the loop continues, so one failure
 								// does not stop the remaining properties from being removed.
 								if (!resultInfo.IsOk)
@@ -111,7 +111,7 @@ namespace PropsHelper
 			};
 			// The statistic is recorded when the dialog is shown, before the user confirms or
 			// cancels.
-			vim.Statistics.AddStat(vim.StatActionType.CustomCategoryRemoved, "objectCount", SceneBuilder.SceneBuilder.Instance?.TreeModel?.CountSelected.ToString() ?? "0");
+			vim.Statistics.AddStat(vim.StatActionType.CustomCategoryRemoved, "objectCount", SceneBuilder.Instance?.TreeModel?.CountSelected.ToString() ?? "0");
 			MessageBoxPopup.Instance.ShowConfirmation(message, UserText.OK, UserText.Cancel, callback);
 		}
 

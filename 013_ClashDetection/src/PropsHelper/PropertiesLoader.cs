@@ -35,7 +35,7 @@ namespace PropsHelper
 				// The token is stored from inside the queued call, so it exists only once the
 				// operation has actually been dequeued.
 				this.cancelToken = cancelToken;
-				return SceneBuilder.SceneBuilder.Instance.TreeModel.GetCommonAttribValuesForSelectedAsync(cancelToken);
+				return SceneBuilder.Instance.TreeModel.GetCommonAttribValuesForSelectedAsync(cancelToken);
 			});
 			HandleEndRequest(res);
 		}
@@ -45,7 +45,7 @@ namespace PropsHelper
 			if (!inProgress)
 				return;
 			inProgress = false;
-			SceneBuilder.SceneBuilder.Instance.TreeModel.Cancel(cancelToken);
+			SceneBuilder.Instance.TreeModel.Cancel(cancelToken);
 			// Dropping the callback makes a result that arrives after cancellation be ignored.
 			OnEndLoading = null;
 		}
@@ -92,7 +92,7 @@ namespace PropsHelper
 			inProgress = true;
 			// With no tree model an empty OK result is reported so the view still updates;
 			// inProgress then stays true.
-			if (SceneBuilder.SceneBuilder.Instance?.TreeModel == null)
+			if (SceneBuilder.Instance?.TreeModel == null)
             {
 				var dummy = new TreeModelResultAllProps();
 				dummy.Result = TreeModelResult.OK;
@@ -103,7 +103,7 @@ namespace PropsHelper
 			var res = await WindowWaitingForOperationsEnd.EnqueueTreeModelOperation($"Load properties of {entity}", (cancelToken) =>
 			{
 				this.cancelToken = cancelToken;
-				return SceneBuilder.SceneBuilder.Instance.TreeModel.GetAllPropsAsync(entity, cancelToken);
+				return SceneBuilder.Instance.TreeModel.GetAllPropsAsync(entity, cancelToken);
 			});
 			HandleEndRequest(res);
 		}
@@ -113,7 +113,7 @@ namespace PropsHelper
 			if (!inProgress)
 				return;
 			inProgress = false;
-			SceneBuilder.SceneBuilder.Instance.TreeModel.Cancel(cancelToken);
+			SceneBuilder.Instance.TreeModel.Cancel(cancelToken);
 			OnEndLoading = null;
 		}
 

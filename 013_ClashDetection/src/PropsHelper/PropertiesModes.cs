@@ -27,7 +27,7 @@ namespace PropsHelper
 
         public void ReloadProps()
         {
-            var treeModel = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+            var treeModel = SceneBuilder.Instance?.TreeModel;
             if (treeModel == null)
                 return;
             // Returns before stopping the loader, so a load already queued can still finish and
@@ -108,7 +108,7 @@ namespace PropsHelper
 
         public void ReloadProps()
         {
-            var treeModel = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+            var treeModel = SceneBuilder.Instance?.TreeModel;
             if (treeModel == null)
                 return;
 

@@ -251,7 +251,7 @@ namespace documents
 
         static bool CheckSectionCut(ViewpointNode node)
         {
-            if (SceneBuilder.SceneBuilder.Instance == null)
+            if (SceneBuilder.Instance == null)
                 return false;
 
             var res = TestSection.Test(node.RawData5.sections);
@@ -563,7 +563,7 @@ namespace documents
             try
             {
                 var project = LoadedProject.Instance;
-                if (project == null || SceneBuilder.SceneBuilder.Instance == null)
+                if (project == null || SceneBuilder.Instance == null)
                 {
                     res.resInfo = new ResultInfo(Result.nullArg);
                     return res;
@@ -658,7 +658,7 @@ namespace documents
             try
             {
                 var project = LoadedProject.Instance;
-                if (project == null || SceneBuilder.SceneBuilder.Instance == null)
+                if (project == null || SceneBuilder.Instance == null)
                 {
                     res.resInfo = new ResultInfo(Result.nullArg);
                     return res;
@@ -768,11 +768,11 @@ namespace documents
         /// </summary>
         internal static IReadOnlyList<Plane> GetSectionCutPlanes()
         {
-            var sceneBuilder = SceneBuilder.SceneBuilder.Instance;
+            var sceneBuilder = SceneBuilder.Instance;
             if (!sceneBuilder.Clipping || !sceneBuilder.IsSectionClipping)
                 return null;
 
-            if (!SceneBuilder.SceneBuilder.Instance.IsClippingCube)
+            if (!SceneBuilder.Instance.IsClippingCube)
             {
                 var tmp = new List<Plane>();
                 var plane = sceneBuilder.ClippingPlane;
@@ -867,17 +867,17 @@ namespace documents
 
                 var result = new FillSViewpointResult() { resInfo = ResultInfo.Ok };
 
-                if (SceneBuilder.SceneBuilder.Instance != null) 
+                if (SceneBuilder.Instance != null) 
                 {
-                    List<SceneBuilder.VisualOperation> operations = SceneBuilder.SceneBuilder.Instance.TreeModel.GetVisualOperations();
+                    List<SceneBuilder.VisualOperation> operations = SceneBuilder.Instance.TreeModel.GetVisualOperations();
 
                     var prepareCancelToken = new TreeModelCancelToken();
                     
                     // Cancelling the caller's token cancels the tree model preparation through its
                     // own token.
-                    cancelToken.Register(() => { SceneBuilder.SceneBuilder.Instance?.TreeModel?.Cancel(prepareCancelToken); });
+                    cancelToken.Register(() => { SceneBuilder.Instance?.TreeModel?.Cancel(prepareCancelToken); });
 
-                    operations = SceneBuilder.SceneBuilder.Instance.TreeModel.RemoveIgnoredVisualOperations(operations, false);
+                    operations = SceneBuilder.Instance.TreeModel.RemoveIgnoredVisualOperations(operations, false);
 
                     // Remove AR/VR mark from Viewpoint document (Viewpoint is settings independent document).
                     // Like all other documents, it should have no AR/VR. However, old incorrect Viewpoints can contain this VOP.
@@ -890,7 +890,7 @@ namespace documents
                         }
                     }
 
-                    var res = await SceneBuilder.SceneBuilder.Instance.TreeModel.PrepareForSaveAsync(operations, false, prepareCancelToken);
+                    var res = await SceneBuilder.Instance.TreeModel.PrepareForSaveAsync(operations, false, prepareCancelToken);
                     if (res != SceneBuilder.TreeModelResult.Ok)
                     {
                         result.resInfo = res == SceneBuilder.TreeModelResult.UserCancel ? new ResultInfo(Result.userCancel) : new ResultInfo(Result.unknownError);
@@ -915,8 +915,8 @@ namespace documents
                 var transformedBySceneBinding = false;
                 if (cadPartEntityId.IsEmpty == false)
                 {
-                    if (SceneBuilder.SceneBuilder.Instance.TreeModel.GetInstanceCadPartTransform(cadPartEntityId, out Transform_d part_transform, false) &&
-                        SceneBuilder.SceneBuilder.Instance.project.bind3D.Find(cadPartEntityId, out PermanentInstanceCadPartId permanent))
+                    if (SceneBuilder.Instance.TreeModel.GetInstanceCadPartTransform(cadPartEntityId, out Transform_d part_transform, false) &&
+                        SceneBuilder.Instance.project.bind3D.Find(cadPartEntityId, out PermanentInstanceCadPartId permanent))
                     {
                         // The clone shares the visualOperations list with data (see customClone).
                         // Only the camera and sections are copied deeply.
@@ -929,7 +929,7 @@ namespace documents
                         matrix.inverse();
                         var transform = Transform_d.RelToAbs(
                             new Transform_d(matrix),
-                            SceneBuilder.SceneBuilder.Instance.project.bind3D.projectOffset);
+                            SceneBuilder.Instance.project.bind3D.projectOffset);
                         result.saveSViewPoint5.ApplyTransform(transform);
 
                         // Debug dump
@@ -950,7 +950,7 @@ namespace documents
                 if (!transformedBySceneBinding)
                 {
                     result.saveSViewPoint5 = customClone(data);
-                    result.saveSViewPoint5.ApplyTransform(SceneBuilder.SceneBuilder.Instance.project.bind3D.projectOffset);
+                    result.saveSViewPoint5.ApplyTransform(SceneBuilder.Instance.project.bind3D.projectOffset);
                 }
 
                 return result;
@@ -1382,16 +1382,16 @@ namespace documents
                         instance_cad_part_id = rawData.instance_cad_part_id
                     };
 
-                    if (SceneBuilder.SceneBuilder.Instance.project.bind3D.Find(permanent, out var cadPartEntityId))
+                    if (SceneBuilder.Instance.project.bind3D.Find(permanent, out var cadPartEntityId))
                     {
-                        if (SceneBuilder.SceneBuilder.Instance.TreeModel.GetInstanceCadPartTransform(cadPartEntityId, out Transform_d part_transform, false))
-                            transform = SceneBuilder.SceneBuilder.Instance.project.bind3D.ConvertWorldToViewer(part_transform);
+                        if (SceneBuilder.Instance.TreeModel.GetInstanceCadPartTransform(cadPartEntityId, out Transform_d part_transform, false))
+                            transform = SceneBuilder.Instance.project.bind3D.ConvertWorldToViewer(part_transform);
                     }
                     else
                         Debug.Log("can't find binding");
 
                     if (transform == null)
-                        transform = SceneBuilder.SceneBuilder.Instance.project.bind3D.ConvertWorldToViewer(rawData.rel_to_abs);
+                        transform = SceneBuilder.Instance.project.bind3D.ConvertWorldToViewer(rawData.rel_to_abs);
 
                     // The position is copied before ApplyTransform so the log can show the value
                     // before and after conversion.
@@ -1403,7 +1403,7 @@ namespace documents
                 {
                     // Unbound viewpoints were saved with the project offset applied. The inverse
                     // offset takes them back to viewer coordinates.
-                    var matrix = SceneBuilder.SceneBuilder.Instance.project.bind3D.projectOffset.ToMatrix4();
+                    var matrix = SceneBuilder.Instance.project.bind3D.projectOffset.ToMatrix4();
                     matrix.inverse();
                     rawData.ApplyTransform(new Transform_d(matrix));
                 }
@@ -1424,7 +1424,7 @@ namespace documents
                 var resInfo = ResultInfo.Ok;
                 // With applyVOPs false, or with no SceneBuilder, the visual operations are left as
                 // they are. The home appearance path relies on this so it can apply its own.
-                if (applyVOPs && SceneBuilder.SceneBuilder.Instance != null)
+                if (applyVOPs && SceneBuilder.Instance != null)
                 {
                     var operations = new List<SceneBuilder.VisualOperation>();
                     if (node.RawData5.visualOperations != null)
@@ -1434,11 +1434,11 @@ namespace documents
                     }
 
                     var setVisualCancelToken = new TreeModelCancelToken();
-                    cancelToken.Register(() => { SceneBuilder.SceneBuilder.Instance?.TreeModel?.Cancel(setVisualCancelToken); });
+                    cancelToken.Register(() => { SceneBuilder.Instance?.TreeModel?.Cancel(setVisualCancelToken); });
 
                     // The result of SetVisualOperationsAsync is not checked, so this method still
                     // reports Ok if that step fails or is cancelled.
-                    await SceneBuilder.SceneBuilder.Instance.TreeModel.SetVisualOperationsAsync(operations, setVisualCancelToken);
+                    await SceneBuilder.Instance.TreeModel.SetVisualOperationsAsync(operations, setVisualCancelToken);
                 }
                 return resInfo;
             }
@@ -1464,7 +1464,7 @@ namespace documents
             var sections = rawData5.sections;
             if (sections == null)
             {
-                SceneBuilder.SceneBuilder.Instance?.DisableClipping(false);
+                SceneBuilder.Instance?.DisableClipping(false);
                 Singleton<SectionPlaneModel>.Instance.ClearSheet();
                 return;
             }
@@ -1562,7 +1562,7 @@ namespace documents
             }
             else
             {
-                SceneBuilder.SceneBuilder.Instance?.DisableClipping(false);
+                SceneBuilder.Instance?.DisableClipping(false);
                 Singleton<SectionPlaneModel>.Instance.ClearSheet();
             }
         }

@@ -38,7 +38,7 @@ namespace ClashDetection.ResultsPanel
 		/// <summary>
 		/// Reads 0 when there is no scene builder or tree model.
 		/// </summary>
-		private int SelectionCountInModel => SceneBuilder.SceneBuilder.Instance?.TreeModel?.CountSelected ?? 0;
+		private int SelectionCountInModel => SceneBuilder.Instance?.TreeModel?.CountSelected ?? 0;
 
 
 		public SelectionFilterController(SelectionCoreFilter coreFilter, SelectionFilterPresenter presenter, IGetEventedProperty<bool> autoUpdateBlockerProp)
