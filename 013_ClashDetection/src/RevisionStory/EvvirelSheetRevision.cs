@@ -1,6 +1,5 @@
 using aux;
 using ralveto.db;
-using RowView;
 using services;
 using UnityEngine;
 

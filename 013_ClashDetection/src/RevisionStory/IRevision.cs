@@ -1,4 +1,3 @@
-using RowView;
 
 #nullable enable
 

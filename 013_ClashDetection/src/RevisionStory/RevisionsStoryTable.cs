@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using iGUI;
-using RowView;
 using services;
 using UnityEngine;
 using UnityEngine.UI;
@@ -25,7 +24,7 @@ namespace RevisionStory
         public CustomHeightListBuilder5 listBuilder;
 
         [SerializeField]
-        private RowView.RowView itemPrefab;
+        private RowView itemPrefab;
 
         [SerializeField]
         private Button makeCurrentButton;

@@ -44,7 +44,7 @@ namespace info
         /// <summary>
         /// The clash view is redrawn only when the issue status changes.
         /// </summary>
-        public void HandleFieldChanged(List<Markers2.Markers2.IssueChange> changes)
+        public void HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
             if (MarkersHelper.HasChange(changes, issue, vim.Marker.Field.Status))
             {

@@ -145,7 +145,7 @@ namespace info
             return grid.ItemA + "-" + grid.ItemB;
         }
 
-        void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.Markers2.IssueChange> changes)
+        void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
             // Also refreshes on a status change, besides the two grid fields.
             if (MarkersHelper.HasChange(changes, issue, Marker.Field.Status | Marker.Field.GridIntersectionsInProximity | Marker.Field.ClosestGrid))

@@ -28,7 +28,7 @@ namespace info
         /// <summary>
         /// The toggle is redrawn only when the watcher list changes.
         /// </summary>
-        void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.Markers2.IssueChange> changes)
+        void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
             if (MarkersHelper.HasChange(changes, this.issue, vim.Marker.Field.Watchees))
             {
