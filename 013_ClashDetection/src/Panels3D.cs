@@ -715,7 +715,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     private void AppearanceProfiler_OnTestSelection(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     AppearanceTemplatesPresenter appearanceSets => LSingleton<AppearanceTemplatesPresenter>.Instance;
@@ -935,7 +935,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     void FindItems_OnTestSelectionRequested(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     void FindItems_OnFindAllRequested(Condition condition, bool isElementsOnly)
@@ -949,7 +949,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
             soolInfo = "\r\n\r\n" + UserText.NoItemsFoundInFindItemsWithElementOnlyEnabled;
         }
 
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true, text: soolInfo);
+        HelperV5.ApplySearchToScene(condition, true, true, text: soolInfo);
     }
 
     SearchSetPresenter searchSetPresenter => LSingleton<SearchSetPresenter>.Instance;
@@ -965,7 +965,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     private void SearchSet_OnApplyClicked(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     void SearchSet_AddSetsToFindItemsAndOpenRequested(List<MarkerSearchSet> list)

@@ -124,7 +124,7 @@ namespace GalnotroNs
                     if (wellBlit)
                     {
                         var blitTask = CreateBlitTask(linkedDocument.RenderBufferHandle);
-                        frame = VectorDocumentProcessor.VectorDocumentProcessor.Instance.AsyncRender(blitTask, Texture);
+                        frame = VectorDocumentProcessor.Instance.AsyncRender(blitTask, Texture);
                     }
                     else if (forceRedrawFullView && changed)
                     {
@@ -143,7 +143,7 @@ namespace GalnotroNs
             // The dependent view of a linked pair renders at its own priority, separate from
             // ordinary views.
             var flags = IsDependentLink ? Task.Priority.RenderLinkedDoc : Task.Priority.Normal;
-            return VectorDocumentProcessor.VectorDocumentProcessor.Instance.AsyncRenderWithContinuation(renderTask, Texture, flags);
+            return VectorDocumentProcessor.Instance.AsyncRenderWithContinuation(renderTask, Texture, flags);
         }
 
 
@@ -151,7 +151,7 @@ namespace GalnotroNs
         {
             // The callback runs when the processor delivers the page; the descriptor is applied
             // only if OnPageOpened accepts it, otherwise the current page stays.
-            VectorDocumentProcessor.VectorDocumentProcessor.Instance.AsyncGetPage(DocumentPath, pageIdx, (VectorDocumentPageDesc pd) =>
+            VectorDocumentProcessor.Instance.AsyncGetPage(DocumentPath, pageIdx, (VectorDocumentPageDesc pd) =>
             {
                 var result = OnPageOpened(pd);
                 if (result == OpenResultCode.Success)
@@ -185,7 +185,7 @@ namespace GalnotroNs
         {
             var sheetRenderArea = GetCurrentSheetRect(Viewport.size);
             var renderTask = CreateRenderClearTask(sheetRenderArea);
-            VectorDocumentProcessor.VectorDocumentProcessor.Instance.AsyncRender(renderTask, Texture);
+            VectorDocumentProcessor.Instance.AsyncRender(renderTask, Texture);
         }
 
         /// <summary>
@@ -317,8 +317,8 @@ namespace GalnotroNs
             {
                 renderFlags |= ERenderFlags.ForceRedraw;
             }
-            sheetRenderArea.min *= VectorDocumentProcessor.VectorDocumentProcessor.Instance.UiViewportScale;
-            sheetRenderArea.max *= VectorDocumentProcessor.VectorDocumentProcessor.Instance.UiViewportScale;
+            sheetRenderArea.min *= VectorDocumentProcessor.Instance.UiViewportScale;
+            sheetRenderArea.max *= VectorDocumentProcessor.Instance.UiViewportScale;
             var renderParams = new ImageBufferParams
             {
                 pageHandle = _pageDesc.Handle,
@@ -344,7 +344,7 @@ namespace GalnotroNs
             var renderParams = GetRenderParams(sheetRenderArea);
             return delegate (RenderToken rt)
             {
-                VectorDocumentProcessor.VectorDocumentProcessor.DoClearBuffer(RenderBufferHandle, renderParams);
+                VectorDocumentProcessor.DoClearBuffer(RenderBufferHandle, renderParams);
                 rt.Done = true;
             };
         }
@@ -355,10 +355,10 @@ namespace GalnotroNs
         /// </summary>
         Action<RenderToken> CreateBlitTask([NotNull] IntPtr otherRenderBufferHandle)
         {
-            var blitOffset = _delta * VectorDocumentProcessor.VectorDocumentProcessor.Instance.UiViewportScale;
+            var blitOffset = _delta * VectorDocumentProcessor.Instance.UiViewportScale;
             return delegate (RenderToken rt)
             {
-                VectorDocumentProcessor.VectorDocumentProcessor.DoBlitTwoImageBuffers(RenderBufferHandle, otherRenderBufferHandle, blitOffset);
+                VectorDocumentProcessor.DoBlitTwoImageBuffers(RenderBufferHandle, otherRenderBufferHandle, blitOffset);
                 rt.Done = true;
             };
         }
@@ -385,13 +385,13 @@ namespace GalnotroNs
                     bool sheetCompleted = false;
                     if (firstRun)
                     {
-                        VectorDocumentProcessor.VectorDocumentProcessor.Instance.DoRender(RenderBufferHandle, renderParams, ref sheetCompleted);
+                        VectorDocumentProcessor.Instance.DoRender(RenderBufferHandle, renderParams, ref sheetCompleted);
                         renderDocFrameFinished = rt.ThisFrame;
                         firstRun = false;
                     }
                     else
                     {
-                        VectorDocumentProcessor.VectorDocumentProcessor.Instance.DoContinueRender(RenderBufferHandle, ref sheetCompleted);
+                        VectorDocumentProcessor.Instance.DoContinueRender(RenderBufferHandle, ref sheetCompleted);
                     }
                     rt.Done = sheetCompleted;
                 }

@@ -46,7 +46,7 @@ namespace GalnotroNs
         private MarkupsViewDecorator(TextureType textureType)
         {
             MarkupsView = new VectorDocumentMarkupsView(textureType);
-            VectorDocumentProcessor.VectorDocumentProcessor.Instance.OnViewportResized += ViewportChanged;
+            VectorDocumentProcessor.Instance.OnViewportResized += ViewportChanged;
         }
 
         public void Link(markup.IMarkupTextureHolder holder)
@@ -193,7 +193,7 @@ namespace GalnotroNs
                 }
                 callbackDV(result, documentView);
             };
-            VectorDocumentProcessor.VectorDocumentProcessor.Instance.AsyncGetDocument(path, pageIdx, openingComplete0); //should be done out of main thread strictly
+            VectorDocumentProcessor.Instance.AsyncGetDocument(path, pageIdx, openingComplete0); //should be done out of main thread strictly
         }
 
         /// <summary>
@@ -220,13 +220,13 @@ namespace GalnotroNs
 
             if (!renderBufferHandles.TryGetValue(textureType, out var rbh))
             {
-                rbh = VectorDocumentProcessor.VectorDocumentProcessor.Instance.AcquireDocRenderBuffer();
+                rbh = VectorDocumentProcessor.Instance.AcquireDocRenderBuffer();
                 renderBufferHandles[textureType] = rbh;
             }
             RenderBufferHandle = rbh;
             // The constructor calls OnViewportChanged immediately, so Viewport and Texture are set
             // before any render.
-            VectorDocumentProcessor.VectorDocumentProcessor.Instance.OnViewportResized += OnViewportChanged;
+            VectorDocumentProcessor.Instance.OnViewportResized += OnViewportChanged;
             OnViewportChanged();
         }
 
@@ -253,7 +253,7 @@ namespace GalnotroNs
             if (DocumentDesc == null) return;
             DocumentDesc.Release(false);
             DocumentDesc = null;
-            VectorDocumentProcessor.VectorDocumentProcessor.Instance.OnViewportResized -= OnViewportChanged;
+            VectorDocumentProcessor.Instance.OnViewportResized -= OnViewportChanged;
         }
 
         /// <summary>
@@ -643,7 +643,7 @@ namespace GalnotroNs
         public Texture2D AcquireTexture(Vector2 uiViewportSize)
         {
             //ask for new resized texture from processor, it will invoke callback about resize too if needed
-            Texture = VectorDocumentProcessor.VectorDocumentProcessor.Instance.AcquireDocumentTexture(textureType, uiViewportSize);
+            Texture = VectorDocumentProcessor.Instance.AcquireDocumentTexture(textureType, uiViewportSize);
             return Texture;
         }
 
