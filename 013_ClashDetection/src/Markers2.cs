@@ -38,13 +38,13 @@ public class Markers2 : MonoBehaviour
     [SerializeField]
     private ClashGameObject clashNewPrefab;
     [SerializeField]
-    private vim.Marker markerPrefab;
+    private Marker markerPrefab;
     [SerializeField]
     private stamps_optimization_3d.SceneStamps stampsContainer;
 
     private static Transform issuesContainerStatic;
     private static stamps_optimization_3d.SceneStamps stampsContainerStatic;
-    private static vim.Marker markerPrefabStatic = null;
+    private static Marker markerPrefabStatic = null;
     private static ClashGameObject clashPrefabStatic = null;
     private static ClashGameObject clashNewPrefabStatic = null;
     public static int _layerMarkers = 0;
@@ -648,7 +648,7 @@ public class Markers2 : MonoBehaviour
     public static ClashGameObject CreateOldClashGO() {
         return CreateIssue(clashPrefabStatic, issuesContainerStatic);
     }
-    public static vim.Marker CreateMarkerGO() {
+    public static Marker CreateMarkerGO() {
         return CreateIssue(markerPrefabStatic, issuesContainerStatic);
     }
     public static SceneIssueBase CreateNewClashGO() {

@@ -3,6 +3,7 @@ using aux;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	public class IssueInfoAccessChecker : IAccessChecker
 	{
 		private OP operation;

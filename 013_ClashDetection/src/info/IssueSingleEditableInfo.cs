@@ -3,6 +3,7 @@ using static vim.Marker;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Base for editable single-issue fields. Access is checked per operation against the issue's
 	/// marker, and the view refreshes only when a change touches this field.
