@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using Utils;
 using ralveto;
 using static ralveto.Project;
 using static ralveto.Project.Props5;

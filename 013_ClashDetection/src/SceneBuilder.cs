@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.XR;
-using Utils;
 using Valve.VR;
 using ralveto.Project.IntersectionChecker;
 using static ralveto.Project.Props5;

@@ -1,4 +1,3 @@
-using Utils;
 
 namespace ClashDetection
 {

@@ -1,5 +1,4 @@
 using System.Diagnostics.Contracts;
-using Utils;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -1,7 +1,6 @@
 using ClashDetection;
 using ClashDetection.ResultsPanel;
 using UnityEngine;
-using Utils;
 using Evvirel;
 using Evvirel.Clashes;
 using Date.Filter;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Evvirel;
-using Utils;
 using ralveto;
 using input2;
 

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Utils;
 using input2;
 using ralveto;
 using Evvirel;
