@@ -28,6 +28,7 @@ using Vector2 = UnityEngine.Vector2;
 
 public class Panels3D : IConsumer, RoomsInScene5.IConnection
 {
+	public static Panels3D Instance => LSingleton<Panels3D>.Instance;
 	private Panels3D_UI view;
 
     #region fields
@@ -714,7 +715,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     private void AppearanceProfiler_OnTestSelection(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     AppearanceTemplatesPresenter appearanceSets => LSingleton<AppearanceTemplatesPresenter>.Instance;
@@ -934,7 +935,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     void FindItems_OnTestSelectionRequested(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     void FindItems_OnFindAllRequested(Condition condition, bool isElementsOnly)
@@ -948,7 +949,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
             soolInfo = "\r\n\r\n" + UserText.NoItemsFoundInFindItemsWithElementOnlyEnabled;
         }
 
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true, text: soolInfo);
+        HelperV5.ApplySearchToScene(condition, true, true, text: soolInfo);
     }
 
     SearchSetPresenter searchSetPresenter => LSingleton<SearchSetPresenter>.Instance;
@@ -964,7 +965,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     private void SearchSet_OnApplyClicked(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     void SearchSet_AddSetsToFindItemsAndOpenRequested(List<MarkerSearchSet> list)
