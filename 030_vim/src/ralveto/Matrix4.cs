@@ -36,6 +36,13 @@ namespace ralveto
             _41 = b._41; _42 = b._42; _43 = b._43; _44 = b._44;
         }
 
+        /// <summary>
+        /// The bases are rows 1-3.
+        /// </summary>
+        public void SetBasisX(double x, double y, double z) { _11 = x; _12 = y; _13 = z; }
+        public void SetBasisY(double x, double y, double z) { _21 = x; _22 = y; _23 = z; }
+        public void SetBasisZ(double x, double y, double z) { _31 = x; _32 = y; _33 = z; }
+
         public vim.Vector3d GetPosition()
         {
             return new vim.Vector3d(_41, _42, _43);

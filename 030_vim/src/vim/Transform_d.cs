@@ -14,7 +14,10 @@ namespace vim
         public Vector3d BasisX { get; set; }
         public Vector3d BasisY { get; set; }
         public Vector3d BasisZ { get; set; }
-        public Vector3d Orig { get; set; }
+        /// <summary>
+        /// A field, so that callers can set one coordinate (t.Orig.y = ...).
+        /// </summary>
+        public Vector3d Orig;
 
         public Transform_d()
         {
@@ -37,6 +40,25 @@ namespace vim
             BasisY = new Vector3d(m._21, m._22, m._23);
             BasisZ = new Vector3d(m._31, m._32, m._33);
             Orig = new Vector3d(m._41, m._42, m._43);
+        }
+
+        /// <summary>
+        /// As Transform_d(m) for a whole (absolute) transform; orthoNormalized makes the bases unit length.
+        /// </summary>
+        public Transform_d(ralveto.Matrix4 m, bool absolute, bool orthoNormalized) : this(m)
+        {
+            if (orthoNormalized)
+            {
+                BasisX = Unit(BasisX);
+                BasisY = Unit(BasisY);
+                BasisZ = Unit(BasisZ);
+            }
+        }
+
+        static Vector3d Unit(Vector3d v)
+        {
+            double l = System.Math.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
+            return l == 0 ? v : new Vector3d(v.x / l, v.y / l, v.z / l);
         }
 
         public static Transform_d CreateIdentity()
