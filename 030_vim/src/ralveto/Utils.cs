@@ -560,6 +560,14 @@ namespace ralveto
         /// <summary>
         /// scale: scene units per foot (SceneDescriptor.GetUnitScale), e.g. 0.3048 for metres.
         /// </summary>
+        /// <summary>
+        /// Logs the categories that an exporter tags for collision detection.
+        /// </summary>
+        public static void PrintCollisionCats(string source, IEnumerable<string> categories, int level = 0)
+        {
+            Log.Write("{0} collision categories: {1}", source, string.Join(", ", categories));
+        }
+
         public static void SetUnitScale(double scale)
         {
             maxFarSceneDistScaledSquared = maxFarSceneDistSq * scale * scale;
@@ -816,6 +824,11 @@ namespace ralveto
                 /// spacing: 5 gives the default size 0.1 for the default spacing 0.02.
                 /// </summary>
                 public float PointCloudSizeMultiplier { get; set; } = 5f;
+
+                /// <summary>
+                /// Transparency of rooms (IFC spaces, Revit rooms), 0 opaque to 1 clear.
+                /// </summary>
+                public float RevitRoomTransparency { get; set; } = 0.8f;
 
                 /// <summary>
                 /// The scene processor converts a document's parts in parallel.
