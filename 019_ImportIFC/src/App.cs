@@ -42,7 +42,7 @@ namespace ImportIFC
             MainThreadActions.Add(() =>
             {
                 msg += Log.FullLog(0);
-                string sDevId = Utils.GlobalConfig.DeviceId;
+                string sDevId = ralveto.Utils.GlobalConfig.DeviceId;
                 ExceptionSubmit.Send("ImportIFC UnhandledException", msg, "editor", "1.0", sDevId, false);
             });
 
@@ -56,8 +56,8 @@ namespace ImportIFC
             // is.
             System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
-            HostApp.set(HostApp.Runtime.Default, HostApp.Id.Ifc);
-            Utils.LogHelper.InitializeLog("ifc", strFatalPath: System.Windows.Forms.Application.ExecutablePath);
+            HostApp.set(HostApp.Runtime.Native, HostApp.Id.ImportIFC);
+            ralveto.Utils.LogHelper.InitializeLog("ifc", strFatalPath: System.Windows.Forms.Application.ExecutablePath);
             DorviLin.SLog.Write("IFC plugin revizion: {0}", typeof(ralveto.Utils).Assembly.GetName().Version);
 
             ServiceClient.Singleton.Init(new AppMaster());

@@ -1,12 +1,13 @@
 using System;
 using amazon.lib;
 using System.IO;
-using static Resources.ExportCommon;
 using Evvirel;
 using vim;
 using vimexp;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
+using Project = vimexp.Project;
+using Vector3d = vim.Vector3d;
 
 namespace ImportIFC
 {

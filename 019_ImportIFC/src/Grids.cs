@@ -102,7 +102,7 @@ namespace ImportIFC
                 }
                 // Coordinates are narrowed to float, placed with the grid's transform, and then
                 // divided by the unit scale before conversion.
-                Vector3 point = e.placement.TransformPoint(new Vector3((float)x, (float)y, (float)z)) / e.scale;
+                Vector3 point = e.placement.TransformPoint(new Vector3((float)x, (float)y, (float)z)) / (float)e.scale;
                 return point.FromBCF();
             }
             return new Vector3();

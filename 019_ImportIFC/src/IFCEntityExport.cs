@@ -526,27 +526,27 @@ namespace ImportIFC
                     // log entry.
                     if (IsInstanceOf(iHp, "IFCQUANTITYLENGTH"))
                     {
-                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYLENGTH", storage, group_qset, item_id);
+                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYLENGTH", storage, group_qset, item_id, null);
                     }
                     else if (IsInstanceOf(iHp, "IFCQUANTITYAREA"))
                     {
-                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYAREA", storage, group_qset, item_id);
+                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYAREA", storage, group_qset, item_id, null);
                     }
                     else if (IsInstanceOf(iHp, "IFCQUANTITYVOLUME"))
                     {
-                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYVOLUME", storage, group_qset, item_id);
+                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYVOLUME", storage, group_qset, item_id, null);
                     }
                     else if (IsInstanceOf(iHp, "IFCQUANTITYCOUNT"))
                     {
-                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYCOUNT", storage, group_qset, item_id);
+                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYCOUNT", storage, group_qset, item_id, null);
                     }
                     else if (IsInstanceOf(iHp, "IFCQUANTITYWEIGHT"))
                     {
-                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYWEIGHT", storage, group_qset, item_id);
+                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYWEIGHT", storage, group_qset, item_id, null);
                     }
                     else if (IsInstanceOf(iHp, "IFCQUANTITYTIME"))
                     {
-                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYTIME", storage, group_qset, item_id);
+                        Utils.BuildPropertyAtt(iHp, "IFCQUANTITYTIME", storage, group_qset, item_id, null);
                     }
                 }
 
@@ -692,7 +692,7 @@ namespace ImportIFC
         /// <param name="iChildInstance">the entity represented by the ifc instance</param>
         /// <param name="model">the ifc model reference</param>
         /// <returns>the entity id</returns>
-        public int StartEntity(long iChildInstance, IFCModel model, bool isForceGeometry)
+        public int StartEntity(long iChildInstance, IFCModel model, bool isForceGeometry = false)
         {
             bool hasGeom = false;
             // Geometry is fetched only for leaf instances that are present in model.Items.

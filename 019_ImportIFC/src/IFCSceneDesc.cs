@@ -1,18 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using vector3 = vimexp.Vector3;
+using vector3 = vim.Vector3;
 
 using vim;
-using vali = amazon.lib.Validate;
 using ralveto;
-using vimfmt = vim.Vimfmt.Vimfmt;
-using vimd64 = vim.vimdouble64;
 using System.Runtime.InteropServices;
 
 namespace ImportIFC
 {
-    public class IFCSceneDesc : Vimexp2.SceneDescriptor
+    public class IFCSceneDesc : vim.Vimexp2.SceneDescriptor
     {
         /// <summary>
         /// 1 / 0.3048 ≈ 3.2808.
@@ -69,12 +66,12 @@ namespace ImportIFC
                 // factor.
                 switch (unitType)
                 {
-                    case "MILLIMETRE": data.units = vimexp.Units.Millimetres; scale = 1000 * factor / toMeters; break;
-                    case "METRE": data.units = vimexp.Units.Metres; scale = 1 / toMeters; break;
-                    case "CENTIMETRE": data.units = vimexp.Units.Centimetres; scale = 100 / toMeters; break;
-                    case "KILOMETRE": data.units = vimexp.Units.Kilometres; scale = 0.001 / toMeters; break;
-                    case "INCH": data.units = vimexp.Units.InchesDecimal; scale = 12; break;
-                    default: data.units = vimexp.Units.MillimetresDecimal; scale = 1; break;
+                    case "MILLIMETRE": data.units = vimexp.Units.MILLIMETERS; scale = 1000 * factor / toMeters; break;
+                    case "METRE": data.units = vimexp.Units.METERS; scale = 1 / toMeters; break;
+                    case "CENTIMETRE": data.units = vimexp.Units.CENTIMETERS; scale = 100 / toMeters; break;
+                    case "KILOMETRE": data.units = vimexp.Units.KILOMETERS; scale = 0.001 / toMeters; break;
+                    case "INCH": data.units = vimexp.Units.INCHES; scale = 12; break;
+                    default: data.units = vimexp.Units.MILLIMETERS; scale = 1; break;
                 }
             }
         }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using amazon.lib;
 using vim;
-using vali = amazon.lib.Validate;
 using ralveto;
 using Evvirel;
 using DorviLin;
@@ -41,7 +40,7 @@ namespace ImportIFC
             var ri = vizIFC_Loader.LoadIfc(exportArgs, ifc_file_path, pb);
             if (ri.IsOk)
             {
-                Utils.PrintCollisionCats("IFC", new string[] { "IfcWall", "IfcRoof", "IfcWallStandardCase", "IfcSlab", "IfcStair" });
+                ralveto.Utils.PrintCollisionCats("IFC", new string[] { "IfcWall", "IfcRoof", "IfcWallStandardCase", "IfcSlab", "IfcStair" });
             }
 
             StringBuilder buf = new StringBuilder();
@@ -155,7 +154,7 @@ namespace ImportIFC
 
             (ServiceClient.Singleton.appMaster as AppMaster).PostAsBroadcast(new SMarkerApi
             {
-                code = SMarkerApi.Code.ImportInfo,
+                code = SMarkerApi.Code.OnDocumentOpened,
                 file_name = imported_file_path,
                 result = 0
             });

@@ -3,7 +3,7 @@ using amazon.lib;
 using vim;
 using vim.Vimexp2;
 using vimexp;
-using Vector3 = vimexp.Vector3;
+using Vector3 = vim.Vector3;
 using Vector3d = vimexp.Vector3d;
 
 namespace ImportIFC {

@@ -4,8 +4,9 @@ using amazon.lib;
 using vim;
 using vim.Vimexp2;
 using vimexp;
-using Vector3 = vim.Vector3;
-using Vector3d = vim.Vector3d;
+using Vector3 = vimexp.Vector3d;
+using Vector3d = vimexp.Vector3d;
+using SurfaceDef = vimexp.SurfaceDef;
 
 namespace ImportIFC {
   /// <summary>
@@ -13,6 +14,7 @@ namespace ImportIFC {
   /// </summary>
   internal class Mesh : vMesh {
     private readonly List<Material> _skinMaterials;
+    private int chunkIndex;
 
     /// <summary>
     /// STore mesh based on ifc item
@@ -34,7 +36,7 @@ namespace ImportIFC {
         SurfaceDef sDef = new SurfaceDef();
         // Counts triangles already in Indexes, including any index entries added for earlier
         // lines.
-        sDef.first_face = (UInt32)Indexes.Count / 3;
+        sDef.first_face = Indexes.Count / 3;
         for (long i = 0; i < ifcMaterial.__noPrimitivesForFaces; ++i) {
           // Vertices are stored 6 doubles apart, with position in the first three, hence index *
           // 6. Corners are taken in the order 0, 2, 1, which reverses the winding.
@@ -84,7 +86,7 @@ namespace ImportIFC {
           }
         }
 
-        sDef.face_count = (UInt32)(Indexes.Count / 3) - sDef.first_face;
+        sDef.face_count = Indexes.Count / 3 - sDef.first_face;
         data.surfaces.Add(sDef);
       }
 

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using vim;
-using vali = amazon.lib.Validate;
 using ralveto;
-using vector3 = vimexp.Vector3;
+using vector3 = vim.Vector3;
 using Evvirel;
 
 namespace ImportIFC

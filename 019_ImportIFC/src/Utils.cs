@@ -7,6 +7,7 @@ using amazon.lib;
 using ralveto.db;
 using vimexp;
 using vim;
+using Vector3d = vim.Vector3d;
 
 namespace ImportIFC
 {
@@ -82,7 +83,7 @@ namespace ImportIFC
                     
                     // The type is set before parsing. An unparseable LengthValue stores nothing
                     // and still returns, so it never reaches the text path.
-                    attr.value_type_enum = AttribBase.ValueType.inttypeindouble;
+                    attr.value_type_enum = AttribBase.ValueType.DoubleLength;
                     if (double.TryParse(strValueDouble, out intResult))
                     {
                         // Converts to scene units with one factor. For example, with a unit scale
@@ -100,7 +101,7 @@ namespace ImportIFC
                         strValue = Export.GetScene()._dicUnits["AREAUNIT"].Name;
                     }
                     
-                    attr.value_type_enum = AttribBase.ValueType.areadouble;
+                    attr.value_type_enum = AttribBase.ValueType.DoubleArea;
                     if (double.TryParse(strValueDouble, out intResult))
                     {
                         // Area scales by the square of the factor. For example, with a scale of
@@ -118,7 +119,7 @@ namespace ImportIFC
                         strValue = Export.GetScene()._dicUnits["VOLUMEUNIT"].Name;
                     }
                     
-                    attr.value_type_enum = AttribBase.ValueType.volumedouble;
+                    attr.value_type_enum = AttribBase.ValueType.DoubleVolume;
                     if (double.TryParse(strValueDouble, out intResult))
                     {
                         // Volume scales by the cube. For example, with a scale of 10, 2000 becomes
@@ -134,7 +135,7 @@ namespace ImportIFC
                     IfcEngine.x86_64.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("CountValue"), 11, out ptrStr);
                     strValueDouble = Marshal.PtrToStringUni(ptrStr);
                     
-                    attr.value_type_enum = AttribBase.ValueType.doubletype;
+                    attr.value_type_enum = AttribBase.ValueType.Double;
                     if (double.TryParse(strValueDouble, out intResult))
                     {
                         storage.AddAttribute(item_id, attr, intResult);
@@ -184,33 +185,33 @@ namespace ImportIFC
                                 case "IFCLABEL":
                                 case "IFCIDENTIFIER":
                                 case "IFCTEXT":
-                                    attr.value_type_enum = AttribBase.ValueType.string_type;
+                                    attr.value_type_enum = AttribBase.ValueType.DisplayString;
                                     break;
                                 case "IFCPLANEANGLEMEASURE":
-                                    attr.value_type_enum = AttribBase.ValueType.angledouble;
+                                    attr.value_type_enum = AttribBase.ValueType.DoubleAngle;
                                     break;
                                 case "IFCLENGTHMEASURE":
-                                    attr.value_type_enum = AttribBase.ValueType.inttypeindouble;
+                                    attr.value_type_enum = AttribBase.ValueType.DoubleLength;
                                     break;
                                 case "IFCAREAMEASURE":
-                                    attr.value_type_enum = AttribBase.ValueType.areadouble;
+                                    attr.value_type_enum = AttribBase.ValueType.DoubleArea;
                                     break;
                                 case "IFCVOLUMEMEASURE":
-                                    attr.value_type_enum = AttribBase.ValueType.volumedouble;
+                                    attr.value_type_enum = AttribBase.ValueType.DoubleVolume;
                                     break;
                                 case "IFCMASSMEASURE":
                                 case "IFCREAL":    
-                                    attr.value_type_enum = AttribBase.ValueType.doubletype;
+                                    attr.value_type_enum = AttribBase.ValueType.Double;
                                     break;
                                 case "IFCINTEGER":    
-                                    attr.value_type_enum = AttribBase.ValueType.inttype;
+                                    attr.value_type_enum = AttribBase.ValueType.Int64;
                                     break;
                                 case "IFCLOGICAL":
                                 case "IFCBOOLEAN":    
-                                    attr.value_type_enum = AttribBase.ValueType.booltype;
+                                    attr.value_type_enum = AttribBase.ValueType.Bool;
                                     break;
                                 default:
-                                    attr.value_type_enum = AttribBase.ValueType.string_type;
+                                    attr.value_type_enum = AttribBase.ValueType.DisplayString;
                                     break;
                             
                             }
@@ -232,25 +233,25 @@ namespace ImportIFC
                                         double doubleResult;
                                         IfcEngine.x86_64.sdaiGetADBValue(propAttrType.ToInt64(), valueTypeNum, out doubleResult);
                                         switch (attr.value_type_enum){
-                                            case AttribBase.ValueType.inttypeindouble:
+                                            case AttribBase.ValueType.DoubleLength:
                                                 doubleResult /= Export.GetScene().SceneDesc.GetUnitScale();
                                                 break;
-                                            case AttribBase.ValueType.areadouble:
+                                            case AttribBase.ValueType.DoubleArea:
                                                 doubleResult /= IFCSceneDesc.scale * IFCSceneDesc.scale;
                                                 break;
-                                            case AttribBase.ValueType.volumedouble:
+                                            case AttribBase.ValueType.DoubleVolume:
                                                 doubleResult /= IFCSceneDesc.scale * IFCSceneDesc.scale * IFCSceneDesc.scale;
                                                 break;
                                         }
                                         storage.AddAttribute(item_id, attr, doubleResult);
                                         return;
-                                    } else if(attr.value_type_enum == AttribBase.ValueType.inttype 
+                                    } else if(attr.value_type_enum == AttribBase.ValueType.Int64 
                                     && valueTypeNum == sdaiINTEGER){    
                                         Int64 longResult;
                                         IfcEngine.x86_64.sdaiGetADBValue(propAttrType.ToInt64(), valueTypeNum, out longResult);
                                         storage.AddAttribute(item_id, attr, longResult);
                                         return;
-                                    } else if((attr.value_type_enum == AttribBase.ValueType.booltype) 
+                                    } else if((attr.value_type_enum == AttribBase.ValueType.Bool) 
                                     && (valueTypeNum == sdaiENUM || valueTypeNum == sdaiBOOLEAN)){
                                         // The flag is read back as text. Only the literal ".F."
                                         // stores 0; any other text stores 1.
@@ -282,7 +283,7 @@ namespace ImportIFC
             if (checkerForSameValues?.Add(str + strValueDouble + sGroup) ?? true) {
                 // The text path always stores a string, replacing whatever type an earlier case
                 // chose.
-                attr.value_type_enum = AttribBase.ValueType.string_type;
+                attr.value_type_enum = AttribBase.ValueType.DisplayString;
 
                 strResult = strValueDouble;
                 // The unit is appended after a space, so "12.5" with "kg" becomes "12.5 kg". With
@@ -315,7 +316,7 @@ namespace ImportIFC
                     return false;
                 }
 
-                attr.value_type_enum = AttribBase.ValueType.inttypeindouble;
+                attr.value_type_enum = AttribBase.ValueType.DoubleLength;
                 if (double.TryParse(str, out value))
                 {
                     value /= Export.GetScene().SceneDesc.GetUnitScale();

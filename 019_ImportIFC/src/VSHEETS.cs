@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using ralveto;
 using vim;
 using vimexp;
+using Project = vimexp.Project;
+using SViewPoints = vim.SViewPoints;
 
 namespace ImportIFC
 {

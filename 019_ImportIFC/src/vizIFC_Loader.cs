@@ -3,6 +3,7 @@ using System.IO;
 using amazon.lib;
 using vim;
 using vimexp;
+using Vector3d = vim.Vector3d;
 namespace ImportIFC
 {
     /// <summary>
