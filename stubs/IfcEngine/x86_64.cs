@@ -1,6 +1,7 @@
 // Stand-in binding of the RDF IfcEngine (ifcengine.dll) for the IFC importer (019) and exporter (011):
 // the P/Invoke declarations that their code calls, over the native stand-in stubs/Native/ifcengine.c.
-// Attribute and entity names that the callers pass as UTF-16 bytes are handed on as text.
+// Names and texts that the callers pass as UTF-16 bytes are handed on as text; handles go by value,
+// numbers through a pointer.
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -62,5 +63,40 @@ namespace IfcEngine
 
         [DllImport(DLL)] public static extern long GetSPFFHeaderItem(long model, long itemIndex, long itemSubIndex, long valueType, out IntPtr value);
         [DllImport(DLL)] public static extern double getUnitConversionFactor(long model, string unitType, out IntPtr unitPrefix, out IntPtr unitName, out IntPtr SIUnitName);
+    
+
+        // writing
+        [DllImport(DLL)] public static extern long sdaiCreateModelBN(long repository, string fileName, string schemaName);
+        [DllImport(DLL)] public static extern long sdaiCreateInstanceBN(long model, string entityName);
+        [DllImport(DLL)] public static extern long sdaiCreateAggrBN(long instance, string attributeName);
+
+        [DllImport(DLL, EntryPoint = "sdaiPutAttrBN")] static extern long PutAttr(long instance, string attributeName, long valueType, IntPtr value);
+        [DllImport(DLL, EntryPoint = "sdaiPutAttrBN")] static extern long PutAttr(long instance, string attributeName, long valueType, ref long value);
+        [DllImport(DLL, EntryPoint = "sdaiPutAttrBN")] static extern long PutAttr(long instance, string attributeName, long valueType, ref double value);
+        [DllImport(DLL, EntryPoint = "sdaiPutAttrBN")] static extern long PutAttr(long instance, string attributeName, long valueType, string value);
+        /// <summary>A handle (instance, aggregate, ADB), or an integer when the type says so.</summary>
+        public static long sdaiPutAttrBN(long instance, string attributeName, long valueType, long value) =>
+            valueType == sdaiINTEGER ? PutAttr(instance, attributeName, valueType, ref value) : PutAttr(instance, attributeName, valueType, new IntPtr(value));
+        public static long sdaiPutAttrBN(long instance, string attributeName, long valueType, in long value) { long v = value; return PutAttr(instance, attributeName, valueType, ref v); }
+        public static long sdaiPutAttrBN(long instance, string attributeName, long valueType, ref double value) => PutAttr(instance, attributeName, valueType, ref value);
+        public static long sdaiPutAttrBN(long instance, string attributeName, long valueType, string value) => PutAttr(instance, attributeName, valueType, value);
+        public static long sdaiPutAttrBN(long instance, string attributeName, long valueType, byte[] unicodeValue) => PutAttr(instance, attributeName, valueType, Name(unicodeValue));
+
+        [DllImport(DLL, EntryPoint = "sdaiAppend")] static extern void Append(long aggregate, long valueType, IntPtr value);
+        public static void sdaiAppend(long aggregate, long valueType, long value) => Append(aggregate, valueType, new IntPtr(value));
+
+        [DllImport(DLL)] public static extern long sdaiCreateADB(long valueType, ref long value);
+        [DllImport(DLL)] public static extern long sdaiCreateADB(long valueType, ref double value);
+        [DllImport(DLL)] public static extern long sdaiCreateADB(long valueType, string value);
+        public static long sdaiCreateADB(long valueType, byte[] unicodeValue) => sdaiCreateADB(valueType, Name(unicodeValue));
+        [DllImport(DLL)] public static extern void sdaiPutADBTypePath(long adb, long pathCount, string typeName);
+
+        [DllImport(DLL, EntryPoint = "sdaiSaveModelBN")] static extern long SaveModel(long model, string fileName);
+        /// <summary>Writes the model as an IFC STEP file; an IOException when the file can't be written.</summary>
+        public static void sdaiSaveModelBNUnicode(long model, byte[] fileName)
+        {
+            if (SaveModel(model, Name(fileName)) == 0)
+                throw new System.IO.IOException("Can't write " + Name(fileName));
+        }
     }
 }

@@ -1,6 +1,8 @@
-/* Stand-in for the RDF IfcEngine (ifcengine.dll) that the IFC importer (019) P/Invokes through
- * stubs/IfcEngine (class IfcEngine.x86_64). Not the engine: it reads an IFC STEP file (ISO 10303-21)
- * into instances and attribute values and answers the SDAI read calls that the importer makes.
+/* Stand-in for the RDF IfcEngine (ifcengine.dll) that the IFC importer (019) and exporter (011)
+ * P/Invoke through stubs/IfcEngine (class IfcEngine.x86_64). Not the engine: it reads an IFC STEP file
+ * (ISO 10303-21) into instances and attribute values and answers the SDAI read calls that the
+ * importer makes; for the exporter it keeps the instances, attributes and aggregates put into a new
+ * model and writes them as a STEP file. An attribute name starting with '*' is derived (written '*').
  * Attribute names are known for the entity types listed in SCHEMA below (IFC2X3 / IFC4 share these
  * positions); inverse attributes are found by scanning the relations that point at an instance.
  * It tessellates nothing: geometry is only what the file states as triangles, read by IFCModel.
@@ -23,7 +25,7 @@ typedef struct Model Model;
 typedef struct V { char k; char *s; double r; I64 i; int n; struct V **l; Model *m; } V;
 typedef struct Ent { char *up, *camel; const char *attrs; char flag; Model *m; } Ent;
 typedef struct Inst { I64 id; Ent *e; V *args; Model *m; } Inst;
-struct Model { Inst **inst; int ninst; Ent **ents; int nents; V *header[10]; void **mem; int nmem, cmem; };
+struct Model { Inst **inst; int ninst, cinst; Ent **ents; int nents; V *header[10]; void **mem; int nmem, cmem; char schema[32]; };
 
 #define ROOT "GlobalId,OwnerHistory,Name,Description"
 #define PRODUCT ROOT ",ObjectType,ObjectPlacement,Representation"
@@ -62,7 +64,16 @@ static const char *SCHEMA[] = {
   "IfcMaterial|-|Name", "IfcMaterialLayer|-|Material,LayerThickness,IsVentilated",
   "IfcMaterialLayerSet|-|MaterialLayers,LayerSetName",
   "IfcMaterialLayerSetUsage|-|ForLayerSet,LayerSetDirection,DirectionSense,OffsetFromReferenceLine",
-  "IfcUnitAssignment|-|Units", "IfcSIUnit|-|Dimensions,UnitType,Prefix,Name",
+  "IfcUnitAssignment|-|Units", "IfcSIUnit|-|*Dimensions,UnitType,Prefix,Name",
+  "IfcDimensionalExponents|-|LengthExponent,MassExponent,TimeExponent,ElectricCurrentExponent,ThermodynamicTemperatureExponent,AmountOfSubstanceExponent,LuminousIntensityExponent",
+  "IfcPerson|-|Id,FamilyName,GivenName,MiddleNames,PrefixTitles,SuffixTitles,Roles,Addresses",
+  "IfcOrganization|-|Id,Name,Description,Roles,Addresses", "IfcPersonAndOrganization|-|ThePerson,TheOrganization,Roles",
+  "IfcApplication|-|ApplicationDeveloper,Version,ApplicationFullName,ApplicationIdentifier",
+  "IfcOwnerHistory|-|OwningUser,OwningApplication,State,ChangeAction,LastModifiedDate,LastModifyingUser,LastModifyingApplication,CreationDate",
+  "IfcGeometricRepresentationContext|-|ContextIdentifier,ContextType,CoordinateSpaceDimension,Precision,WorldCoordinateSystem,TrueNorth",
+  "IfcGeometricRepresentationSubContext|-|ContextIdentifier,ContextType,*CoordinateSpaceDimension,*Precision,*WorldCoordinateSystem,*TrueNorth,ParentContext,TargetScale,TargetView,UserDefinedTargetView",
+  "IfcRepresentationMap|-|MappingOrigin,MappedRepresentation", "IfcMappedItem|-|MappingSource,MappingTarget",
+  "IfcCartesianTransformationOperator3DnonUniform|-|Axis1,Axis2,LocalOrigin,Scale,Axis3,Scale2,Scale3",
   "IfcConversionBasedUnit|-|Dimensions,UnitType,Name,ConversionFactor",
   "IfcMeasureWithUnit|-|ValueComponent,UnitComponent",
   "IfcProductDefinitionShape|-|Name,Description,Representations",
@@ -72,7 +83,8 @@ static const char *SCHEMA[] = {
   "IfcFace|-|Bounds", "IfcFaceOuterBound|-|Bound,Orientation", "IfcFaceBound|-|Bound,Orientation",
   "IfcPolyLoop|-|Polygon", "IfcStyledItem|-|Item,Styles,Name",
   "IfcPresentationStyleAssignment|-|Styles", "IfcSurfaceStyle|-|Name,Side,Styles",
-  "IfcSurfaceStyleRendering|-|SurfaceColour,Transparency", "IfcSurfaceStyleShading|-|SurfaceColour,Transparency",
+  "IfcSurfaceStyleRendering|-|SurfaceColour,Transparency,DiffuseColour,TransmissionColour,DiffuseTransmissionColour,ReflectionColour,SpecularColour,SpecularHighlight,ReflectanceMethod",
+  "IfcSurfaceStyleShading|-|SurfaceColour",
   "IfcColourRgb|-|Name,Red,Green,Blue",
   "IfcWallType|-|" ROOT ",ApplicableOccurrence,HasPropertySets", "IfcSlabType|-|" ROOT ",ApplicableOccurrence,HasPropertySets",
   "IfcDoorType|-|" ROOT ",ApplicableOccurrence,HasPropertySets", "IfcColumnType|-|" ROOT ",ApplicableOccurrence,HasPropertySets",
@@ -149,6 +161,10 @@ static Ent *entity(Model *m, const char *up) {
     const char *bar = strchr(*s, '|');
     if ((size_t)(bar - *s) == n && !strncasecmp(*s, up, n)) { e->camel = sdup(m, *s, n); e->flag = bar[1]; e->attrs = bar + 3; }
   }
+  /* IFC4 adds PredefinedType to the building elements and the grid */
+  if (!strncmp(m->schema, "IFC4", 4) && (e->attrs == (const char *)ELEMENT || !strcmp(e->attrs, ELEMENT) || !strcasecmp(up, "IfcGrid"))) {
+    char b[512]; snprintf(b, sizeof b, "%s,PredefinedType", e->attrs); e->attrs = sdup(m, b, strlen(b));
+  }
   if (!e->camel) { /* a type the table does not know: "Ifc" and the rest in lower case */
     e->camel = sdup(m, up, n); for (size_t i = 0; i < n; i++) e->camel[i] = i < 3 ? "Ifc"[i] : tolower((unsigned char)up[i]);
   }
@@ -175,10 +191,12 @@ I64 sdaiOpenModelBN(I64 repository, const char *fileName, const char *schemaName
     V *a = list(m, &p);
     if (n == 16 && !strncmp(b, "FILE_DESCRIPTION", n)) for (int i = 0; i < 2 && i < a->n; i++) m->header[i] = a->l[i];
     if (n == 9 && !strncmp(b, "FILE_NAME", n)) for (int i = 0; i < 7 && i < a->n; i++) m->header[2 + i] = a->l[i];
-    if (n == 11 && !strncmp(b, "FILE_SCHEMA", n) && a->n) m->header[9] = a->l[0];
+    if (n == 11 && !strncmp(b, "FILE_SCHEMA", n) && a->n) {
+      m->header[9] = a->l[0];
+      if (a->l[0]->k == 'l' && a->l[0]->n && a->l[0]->l[0]->k == 's') snprintf(m->schema, sizeof m->schema, "%s", a->l[0]->l[0]->s);
+    }
     p = ws(p); if (*p == ';') p++;
   }
-  int cap = 0;
   for (p = data ? data + 5 : text + len; *(p = ws(p)) == '#';) {
     Inst *in = zalloc(m, sizeof(Inst)); in->m = m; in->id = strtoll(p + 1, (char **)&p, 10);
     p = ws(p); if (*p == '=') p = ws(p + 1);
@@ -187,7 +205,7 @@ I64 sdaiOpenModelBN(I64 repository, const char *fileName, const char *schemaName
     in->e = entity(m, name); p = ws(p);
     if (*p != '(') break;
     in->args = list(m, &p); p = ws(p); if (*p == ';') p++;
-    if (m->ninst == cap) { cap = cap ? 2 * cap : 64; m->inst = realloc(m->inst, cap * sizeof(Inst *)); }
+    if (m->ninst == m->cinst) { m->cinst = m->cinst ? 2 * m->cinst : 64; m->inst = realloc(m->inst, m->cinst * sizeof(Inst *)); }
     m->inst[m->ninst++] = in;
   }
   if (m->ninst) qsort(m->inst, m->ninst, sizeof(Inst *), byid);
@@ -249,6 +267,7 @@ static int attrpos(const char *attrs, const char *name) {
   size_t n = strlen(name); int pos = 0;
   for (const char *a = attrs; *a; pos++) {
     const char *e = strchr(a, ','); size_t k = e ? (size_t)(e - a) : strlen(a);
+    if (*a == '*') { a++; k--; }
     if (k == n && !strncasecmp(a, name, n)) return pos;
     if (!e) break;
     a = e + 1;
@@ -369,4 +388,122 @@ double getUnitConversionFactor(I64 model, const char *unitType, char **unitPrefi
     }
   }
   return 1;
+}
+
+/* ---- writing (the exporter) ---- */
+static int attrcount(const char *attrs) { int n = 1; for (; *attrs; attrs++) n += *attrs == ','; return n; }
+static int derived(const char *attrs, int pos) {
+  for (const char *a = attrs; *a; pos--) { if (!pos) return *a == '*'; a = strchr(a, ','); if (!a) break; a++; }
+  return 0;
+}
+
+/* a new empty model; the schema is named by its file (IFC2X3_TC1.exp, IFC4_ADD2.exp) */
+I64 sdaiCreateModelBN(I64 repository, const char *fileName, const char *schemaName) {
+  Model *m = calloc(1, sizeof(Model)); const char *base = schemaName ? strrchr(schemaName, '/') : 0;
+  if (schemaName && !base) base = strrchr(schemaName, '\\');
+  base = base ? base + 1 : schemaName ? schemaName : "IFC2X3";
+  size_t n = strcspn(base, "_."); if (n >= sizeof m->schema) n = sizeof m->schema - 1;
+  memcpy(m->schema, base, n);
+  return (I64)(intptr_t)m;
+}
+I64 sdaiCreateInstanceBN(I64 model, const char *entityName) {
+  Model *m = (Model *)(intptr_t)model; if (!m) return 0;
+  Inst *in = zalloc(m, sizeof(Inst)); in->m = m; in->e = entity(m, entityName);
+  in->id = m->ninst ? m->inst[m->ninst - 1]->id + 1 : 1;
+  in->args = newv(m, 'l'); in->args->n = attrcount(in->e->attrs);
+  in->args->l = keep(m, calloc(in->args->n, sizeof(V *)));
+  for (int i = 0; i < in->args->n; i++) in->args->l[i] = newv(m, derived(in->e->attrs, i) ? '*' : '$');
+  if (m->ninst == m->cinst) { m->cinst = m->cinst ? 2 * m->cinst : 64; m->inst = realloc(m->inst, m->cinst * sizeof(Inst *)); }
+  m->inst[m->ninst++] = in;
+  return (I64)(intptr_t)in;
+}
+/* the value as the callers hand it: a handle (instance, aggregate, ADB) by value, a number through
+ * a pointer, text (string, enumeration, logical, unicode) as UTF-8 */
+static V *put(Model *m, I64 type, const void *value) {
+  V *v;
+  switch (type) {
+  case sdaiINSTANCE: { Inst *in = (Inst *)value; if (!in) return newv(m, '$'); v = newv(m, '#'); v->i = in->id; return v; }
+  case sdaiAGGR: case sdaiADB: return value ? (V *)value : newv(m, '$');
+  case sdaiINTEGER: v = newv(m, 'i'); v->i = *(const I64 *)value; return v;
+  case sdaiREAL: v = newv(m, 'r'); v->r = *(const double *)value; return v;
+  case sdaiENUM: case sdaiBOOLEAN: case sdaiLOGICAL: v = newv(m, 'e'); v->s = sdup(m, value, strlen(value)); return v;
+  default: v = newv(m, 's'); v->s = sdup(m, value ? value : "", value ? strlen(value) : 0); return v;
+  }
+}
+I64 sdaiPutAttrBN(I64 instance, const char *attributeName, I64 valueType, const void *value) {
+  Inst *in = (Inst *)(intptr_t)instance; if (!in) return 0;
+  int pos = attrpos(in->e->attrs, attributeName);
+  if (pos < 0 || pos >= in->args->n || in->args->l[pos]->k == '*') return 0;
+  in->args->l[pos] = put(in->m, valueType, value); return 1;
+}
+I64 sdaiCreateAggrBN(I64 instance, const char *attributeName) {
+  Inst *in = (Inst *)(intptr_t)instance; if (!in) return 0;
+  V *v = newv(in->m, 'l');
+  return sdaiPutAttrBN(instance, attributeName, sdaiAGGR, v) ? (I64)(intptr_t)v : 0;
+}
+void sdaiAppend(I64 aggregate, I64 valueType, const void *value) {
+  V *v = (V *)(intptr_t)aggregate; if (!v || v->k != 'l') return;
+  V **l = keep(v->m, malloc((v->n + 1) * sizeof(V *)));
+  if (v->n) memcpy(l, v->l, v->n * sizeof(V *));
+  l[v->n++] = put(v->m, valueType, value); v->l = l;
+}
+/* an ADB made before it has a model: it takes the model it is put into; until then it keeps its own
+ * memory (a stand-in leak of a few bytes per typed value) */
+static Model adbs;
+I64 sdaiCreateADB(I64 valueType, const void *value) {
+  V *t = newv(&adbs, 't'); t->l = keep(&adbs, calloc(1, sizeof(V *))); t->n = 1; t->l[0] = put(&adbs, valueType, value);
+  return (I64)(intptr_t)t;
+}
+void sdaiPutADBTypePath(I64 adb, I64 pathCount, const char *typeName) {
+  V *t = (V *)(intptr_t)adb; if (t && t->k == 't') t->s = sdup(&adbs, typeName, strlen(typeName));
+}
+
+static void real(FILE *f, double r) {
+  char b[64]; snprintf(b, sizeof b, "%.15G", r);
+  char *e = strchr(b, 'E');
+  if (strchr(b, '.')) fputs(b, f);
+  else if (e) { fwrite(b, 1, e - b, f); fprintf(f, ".%s", e); }
+  else fprintf(f, "%s.", b);
+}
+static void text_out(FILE *f, const char *s) {
+  fputc('\'', f);
+  for (const unsigned char *c = (const unsigned char *)s; *c; c++) {
+    if (*c == '\'') fputs("''", f);
+    else if (*c == '\\') fputs("\\\\", f);
+    else if (*c < 0x80) fputc(*c, f);
+    else { /* non-ASCII as \X2\ UTF-16 hex \X0\ */
+      Model tmp = { 0 }; const unsigned char *e = c; while (*e >= 0x80) e++;
+      char *part = sdup(&tmp, (const char *)c, e - c); uint16_t *w = unicode(&tmp, part);
+      fputs("\\X2\\", f); for (; *w; w++) fprintf(f, "%04X", *w); fputs("\\X0\\", f);
+      for (int i = 0; i < tmp.nmem; i++) free(tmp.mem[i]);
+      free(tmp.mem); c = e - 1;
+    }
+  }
+  fputc('\'', f);
+}
+static void write_value(FILE *f, V *v) {
+  switch (v->k) {
+  case '$': case '*': fputc(v->k, f); break;
+  case 'i': fprintf(f, "%lld", (long long)v->i); break;
+  case 'r': real(f, v->r); break;
+  case 's': text_out(f, v->s); break;
+  case 'e': fprintf(f, ".%s.", v->s); break;
+  case '#': fprintf(f, "#%lld", (long long)v->i); break;
+  case 't': fprintf(f, "%s(", v->s ? v->s : ""); if (v->n) write_value(f, v->l[0]); fputc(')', f); break;
+  case 'l': fputc('(', f); for (int i = 0; i < v->n; i++) { if (i) fputc(',', f); write_value(f, v->l[i]); } fputc(')', f); break;
+  }
+}
+/* writes the model as a STEP file; 0 when the file can't be written */
+I64 sdaiSaveModelBN(I64 model, const char *fileName) {
+  Model *m = (Model *)(intptr_t)model; FILE *f; const char *name = strrchr(fileName, '/');
+  if (!m || !(f = fopen(fileName, "wb"))) return 0;
+  fputs("ISO-10303-21;\nHEADER;\nFILE_DESCRIPTION(('ViewDefinition [CoordinationView]'),'2;1');\nFILE_NAME(", f);
+  text_out(f, name ? name + 1 : fileName);
+  fprintf(f, ",'',(''),(''),'','','');\nFILE_SCHEMA(('%s'));\nENDSEC;\nDATA;\n", m->schema);
+  for (int i = 0; i < m->ninst; i++) {
+    Inst *in = m->inst[i];
+    fprintf(f, "#%lld=%s", (long long)in->id, in->e->up); write_value(f, in->args); fputs(";\n", f);
+  }
+  fputs("ENDSEC;\nEND-ISO-10303-21;\n", f);
+  return fclose(f) == 0;
 }
