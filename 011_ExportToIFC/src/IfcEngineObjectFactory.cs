@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Text;
 using IfcEngine;
 using vim;
-using vim.ArgsExportIFC;
+using static vim.ArgsExportIFC;
 using vimed;
 using ralveto;
 using ralveto.db;
-using vib.Project;
-using Value = vib.Project.Props5.Value;
+using static ralveto.Project;
+using Value = ralveto.Project.Props5.Value;
 
 namespace ExportToIFC
 {

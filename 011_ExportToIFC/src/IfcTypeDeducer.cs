@@ -5,9 +5,9 @@ using amazon.lib;
 using Newtonsoft.Json;
 using ralveto;
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
 using vimed;
 

@@ -13,7 +13,8 @@ namespace Import.Ifc.Tests
     public class ImportIfcTests : ImportJob
     {
         // Millimetres; a storey at 3000 with a wall (red, two triangles), a slab (one triangle of a
-        // faceted brep) and a grid of two axes, the wall and the slab with property sets.
+        // faceted brep) and a grid of two axes, the wall and the slab with property sets (the slab's
+        // a length measure) and the slab with a quantity set.
         const string Model =
 @"ISO-10303-21;
 HEADER;
@@ -77,6 +78,9 @@ DATA;
 #94=IFCELEMENTQUANTITY('0Qt',$,'Qto_SlabBaseQuantities',$,$,(#95));
 #95=IFCQUANTITYLENGTH('Width',$,$,3048.,$);
 #96=IFCRELDEFINESBYPROPERTIES('0Rf',$,$,$,(#50),#94);
+#97=IFCPROPERTYSET('0Ps2',$,'Pset_SlabCommon',$,(#98));
+#98=IFCPROPERTYSINGLEVALUE('Thickness',$,IFCLENGTHMEASURE(152.4),$);
+#99=IFCRELDEFINESBYPROPERTIES('0Rg',$,$,$,(#50),#97);
 ENDSEC;
 END-ISO-10303-21;
 ";
@@ -117,6 +121,7 @@ END-ISO-10303-21;
             Assert.Equal("Level 1", wall["Location/Building storey"]);
             var slab = props.Values.Single(p => (string)p["Item/Name"] == "Slab B");
             Assert.Equal(10, BitConverter.Int64BitsToDouble((long)slab["Qto_SlabBaseQuantities/Width"]), 3);
+            Assert.Equal(0.5, BitConverter.Int64BitsToDouble((long)slab["Pset_SlabCommon/Thickness"]), 3);
 
             // The document: the file's header.
             var doc = Properties("ifc_test", ".cad").Values.Single(p => p.ContainsKey("File Header/Author"));

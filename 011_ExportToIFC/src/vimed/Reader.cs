@@ -6,10 +6,10 @@ using amazon.lib;
 using vim;
 using ralveto.db;
 using ralveto;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Utils;
-using ArrayStates = vib.Project.Props5.ArrayStates;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 namespace vimed
 {
