@@ -113,6 +113,11 @@ static const char *ws(const char *p) {
     else return p;
   }
 }
+static size_t utf8(char *d, unsigned u) {
+  if (u < 0x80) { d[0] = (char)u; return 1; }
+  if (u < 0x800) { d[0] = (char)(0xC0 | u >> 6); d[1] = (char)(0x80 | (u & 63)); return 2; }
+  d[0] = (char)(0xE0 | u >> 12); d[1] = (char)(0x80 | ((u >> 6) & 63)); d[2] = (char)(0x80 | (u & 63)); return 3;
+}
 static V *value(Model *m, const char **pp);
 static V *list(Model *m, const char **pp) { /* at '(' */
   const char *p = ws(*pp + 1); V *v = newv(m, 'l'); int cap = 0;
@@ -130,8 +135,19 @@ static V *value(Model *m, const char **pp) {
   else if (*p == '(') { v = list(m, &p); }
   else if (*p == '#') { v->k = '#'; v->i = strtoll(p + 1, (char **)&p, 10); }
   else if (*p == '\'') {
-    size_t n = 0; char *s = zalloc(m, strlen(p)); p++;
-    while (*p && !(p[0] == '\'' && p[1] != '\'')) { if (p[0] == '\'') p++; s[n++] = *p++; }
+    const char *b = ++p; size_t n = 0; unsigned u;
+    while (*p && !(p[0] == '\'' && p[1] != '\'')) p += p[0] == '\'' ? 2 : 1;
+    char *s = zalloc(m, 3 * (p - b) + 1);
+    for (const char *c = b; c < p;) { /* '' and the \\, \X\hh and \X2\hhhh...\X0\ escapes */
+      if (c[0] == '\'') { s[n++] = '\''; c += 2; }
+      else if (!strncmp(c, "\\X2\\", 4)) {
+        for (c += 4; c + 4 <= p && isxdigit((unsigned char)*c) && sscanf(c, "%4x", &u) == 1; c += 4) n += utf8(s + n, u);
+        if (!strncmp(c, "\\X0\\", 4)) c += 4;
+      }
+      else if (!strncmp(c, "\\X\\", 3) && c + 5 <= p && sscanf(c + 3, "%2x", &u) == 1) { n += utf8(s + n, u); c += 5; }
+      else if (c[0] == '\\' && c[1] == '\\') { s[n++] = '\\'; c += 2; }
+      else s[n++] = *c++;
+    }
     if (*p) p++;
     v->k = 's'; v->s = s;
   }
