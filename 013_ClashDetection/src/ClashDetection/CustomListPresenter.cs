@@ -9,6 +9,7 @@ using ui;
 using ui6;
 using UnityEngine;
 using ui.groups_list;
+using Group = ui.groups_list.Group;
 
 namespace ClashDetection
 {
