@@ -17,6 +17,7 @@ using System.Threading;
 using @async;
 using Vector3 = UnityEngine.Vector3;
 using Web = amazon.lib.Web;
+using Utils = ralveto.Utils;
 
 
 public partial class NetworkClient : NetworkBaseClient

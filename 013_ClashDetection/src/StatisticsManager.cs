@@ -6,6 +6,7 @@ using aux;
 using ralveto;
 using DorviLin;
 using UnityEngine;
+using Utils = ralveto.Utils;
 
 /// <summary>
 /// Sends collected usage statistics on a timer, when the app pauses and when it quits. Only one
