@@ -979,7 +979,7 @@ public static class HelperV5
 	 /// <summary>
 	 /// Toggling the object inactive and then active forces the canvas to rebuild.
 	 /// </summary>
-	 public static void HackRefreshCanvasPixelPerfect(GameObject gameObject)
+	 public static void HackRefreshCanvasPixelPerfect(this GameObject gameObject)
 	 {
 		 gameObject.SetActive(false);
 		 gameObject.SetActive(true);

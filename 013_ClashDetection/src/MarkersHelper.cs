@@ -69,7 +69,7 @@ public static class MarkersHelper
         return !HasClashes(data);
     }
 
-    public static Vector3? TryGetIssue3dPos(vim.Marker data)
+    public static Vector3? TryGetIssue3dPos(this vim.Marker data)
     {
         Vector3? pos = null;
         vim.Marker marker = data;
@@ -755,7 +755,7 @@ public static class MarkersHelper
     }
 
 
-    public static bool IsSameList(List<string> listA, List<string> ListB)
+    public static bool IsSameList(this List<string> listA, List<string> ListB)
     {
         // Compares by count and membership, ignoring order. Duplicates can make lists with
         // different contents look equal, for example [a,a,b] and [a,b,b].

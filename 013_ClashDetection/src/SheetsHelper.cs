@@ -116,7 +116,7 @@ public static class SheetsHelper
 
     #endregion sheetOffset
 
-    public static Project.Sheet GetSheetDoc(vim.Marker.Sheet sheetStruct)
+    public static Project.Sheet GetSheetDoc(this vim.Marker.Sheet sheetStruct)
     {
         return GetSheetDoc(sheetStruct.UUID, sheetStruct.Guid);
     }
@@ -635,13 +635,13 @@ public static class SheetsHelper
         return M.MultiplyPoint(new Vector3((float)x, 0, (float)y));
     }
 
-    public static Vector3 GetPortViewDir(Project.Sheet sheetDoc, SViewPort port)
+    public static Vector3 GetPortViewDir(this Project.Sheet sheetDoc, SViewPort port)
     {
         var m = GetViewportMatrix(sheetDoc, port);
         return -(Vector3)m.GetColumn(1);
     }
 
-    public static Vector3 GetPortUp(Project.Sheet sheetDoc, SViewPort port)
+    public static Vector3 GetPortUp(this Project.Sheet sheetDoc, SViewPort port)
     {
         var m = GetViewportMatrix(sheetDoc, port);
         return -(Vector3)m.GetColumn(2);
@@ -838,7 +838,7 @@ public static class SheetsHelper
         UpdateViewport(sheetDoc, port, -right, -forward, -up, origin);
     }
 
-    public static bool TransformScenePosition2Sheet(Project.Sheet sheetDoc, Vector3 scenePos, out Vector2 pos, SViewPort desiredPort = null, bool IgnoreDistanceToSheet = false)
+    public static bool TransformScenePosition2Sheet(this Project.Sheet sheetDoc, Vector3 scenePos, out Vector2 pos, SViewPort desiredPort = null, bool IgnoreDistanceToSheet = false)
     {
         pos = default;
 
@@ -1238,7 +1238,7 @@ public static class SheetsHelper
         EDIT_VIEWPORTS,
     }
 
-    public static bool HasActionRights(Project.Sheet doc, eSheetActions action)
+    public static bool HasActionRights(this Project.Sheet doc, eSheetActions action)
     {
         if (doc == null)
             return false;
@@ -1285,7 +1285,7 @@ public static class SheetsHelper
         return content.IsEmpty(index) == false || content.IsCDELinkByIndex(index);
     }
 
-    public static NN<ProjectRev> GetRevisionNN(NN<Project.Sheet> doc)
+    public static NN<ProjectRev> GetRevisionNN(this NN<Project.Sheet> doc)
     {
         return GeneralHelper.CreateNN(doc.nn.Revision()).Value;
     }

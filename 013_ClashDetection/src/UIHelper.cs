@@ -536,7 +536,7 @@ public static class UIHelper
     /// double quotes can also match fileRegex, so the same text may appear twice with different
     /// ranges. Indexes are into input, and endIndex is exclusive.
     /// </summary>
-    public static IList<Link> GetHyperlinks(string input)
+    public static IList<Link> GetHyperlinks(this string input)
     {
         if (string.IsNullOrEmpty(input))
         {
@@ -620,7 +620,7 @@ public static class UIHelper
         return string.Format("<color=blue>{0}</color>", m.Value);
     }
     
-    public static int GetCharacterIndexFromPosition(Text m_TextComponent, Vector2 screenPos)
+    public static int GetCharacterIndexFromPosition(this Text m_TextComponent, Vector2 screenPos)
     {
         Vector2 localPos;
         RectTransformUtility.ScreenPointToLocalPointInRectangle(m_TextComponent.rectTransform, screenPos, null, out localPos);

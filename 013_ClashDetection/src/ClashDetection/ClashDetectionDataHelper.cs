@@ -591,7 +591,7 @@ namespace ClashDetection
         /// culture separator and retries; e.g. in a culture using ',' the input "1.5" becomes
         /// "1,5". If both tries fail, the result is 0.
         /// </summary>
-        public static float ParseFloat(string strValue)
+        public static float ParseFloat(this string strValue)
         {
             var culture = System.Globalization.CultureInfo.CurrentCulture;
             var numStyle = System.Globalization.NumberStyles.Float;

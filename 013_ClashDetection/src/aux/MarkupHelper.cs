@@ -116,7 +116,7 @@ namespace aux
         /// Enum.IsDefined guards against stored ints that match no member, which falls back to the
         /// default instead of casting to an unnamed value.
         /// </summary>
-        public static ColorTypeEnum Convert2ColorEnum(int color, ColorTypeEnum defaulValue = ColorTypeEnum.Red)
+        public static ColorTypeEnum Convert2ColorEnum(this int color, ColorTypeEnum defaulValue = ColorTypeEnum.Red)
         {
             if (Enum.IsDefined(typeof(ColorTypeEnum), color))
             {
@@ -419,7 +419,7 @@ namespace aux
         /// An unknown layer is logged and falls back to the image view so history still records
         /// something. The pin check only applies on the sheet layer.
         /// </summary>
-        public static HistoryOverView GetViewType(IEditableMarkup markup, MarkupLayerType layerType)
+        public static HistoryOverView GetViewType(this IEditableMarkup markup, MarkupLayerType layerType)
         {
             HistoryOverView historyView;
             if (layerType == MarkupLayerType.IMAGE)
@@ -489,57 +489,57 @@ namespace aux
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.TextPropChanged(historyView, index, changeData, textOld, textNew));
         }
 
-        public static void SaveMarkupTextSizeHistoryChanged(IHistorySaver saver, IEditableMarkup markup, MarkupChangePositionData changeData, float textOld, float textNew)
+        public static void SaveMarkupTextSizeHistoryChanged(this IHistorySaver saver, IEditableMarkup markup, MarkupChangePositionData changeData, float textOld, float textNew)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.TextSizePropChanged(historyView, index, changeData, textOld, textNew));
         }
         
-        public static void SaveMarkupStrokeSizeHistoryChanged(IHistorySaver saver, IEditableMarkup markup, MarkupChangePositionData changeData, float strokeOld, float strokeNew)
+        public static void SaveMarkupStrokeSizeHistoryChanged(this IHistorySaver saver, IEditableMarkup markup, MarkupChangePositionData changeData, float strokeOld, float strokeNew)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.StrokeThicknessPropChanged(historyView, index, changeData, strokeOld, strokeNew));
         }
 
-        public static void SaveMarkupArrowSizePropChanged(IHistorySaver saver, IEditableMarkup markup, float oldValue, float newValue)
+        public static void SaveMarkupArrowSizePropChanged(this IHistorySaver saver, IEditableMarkup markup, float oldValue, float newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.ArrowSizePropChanged(historyView, index, oldValue, newValue));
         }
 
-        public static void SaveMarkupStrokeTypePropChanged(IHistorySaver saver, IEditableMarkup markup, LineTypeEnum oldValue, LineTypeEnum newValue)
+        public static void SaveMarkupStrokeTypePropChanged(this IHistorySaver saver, IEditableMarkup markup, LineTypeEnum oldValue, LineTypeEnum newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.StrokeTypePropChanged(historyView, index, oldValue, newValue));
         }
 
-        public static void SaveMarkupTextColorPropChanged(IHistorySaver saver, IEditableMarkup markup, ColorTypeEnum oldValue, ColorTypeEnum newValue)
+        public static void SaveMarkupTextColorPropChanged(this IHistorySaver saver, IEditableMarkup markup, ColorTypeEnum oldValue, ColorTypeEnum newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.TextColorPropChanged(historyView, index, oldValue, newValue));
         }
 
-        public static void SaveMarkupStrokeColorPropChanged(IHistorySaver saver, IEditableMarkup markup, ColorTypeEnum oldValue, ColorTypeEnum newValue)
+        public static void SaveMarkupStrokeColorPropChanged(this IHistorySaver saver, IEditableMarkup markup, ColorTypeEnum oldValue, ColorTypeEnum newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.StrokeColorPropChanged(historyView, index, oldValue, newValue));
         }
 
-        public static void SaveMarkupFillColorPropChanged(IHistorySaver saver, IEditableMarkup markup, ColorTypeEnum oldValue, ColorTypeEnum newValue)
+        public static void SaveMarkupFillColorPropChanged(this IHistorySaver saver, IEditableMarkup markup, ColorTypeEnum oldValue, ColorTypeEnum newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.FillColorPropChanged(historyView, index, oldValue, newValue));
         }
 
-        public static void SaveMarkupTextAlignmentPropChanged(IHistorySaver saver, IEditableMarkup markup, TextAlignmentEnum oldValue, TextAlignmentEnum newValue)
+        public static void SaveMarkupTextAlignmentPropChanged(this IHistorySaver saver, IEditableMarkup markup, TextAlignmentEnum oldValue, TextAlignmentEnum newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.TextAlignmentPropChanged(historyView, index, oldValue, newValue));
         }
 
-        public static void SaveMarkupOpacityPropChanged(IHistorySaver saver, IEditableMarkup markup, OpacityTypeEnum oldValue, OpacityTypeEnum newValue)
+        public static void SaveMarkupOpacityPropChanged(this IHistorySaver saver, IEditableMarkup markup, OpacityTypeEnum oldValue, OpacityTypeEnum newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.OpacityPropChanged(historyView, index, oldValue, newValue));
         }
 
-        public static void SaveMarkupArrowStartPropChanged(IHistorySaver saver, IEditableMarkup markup, ArrowheadTypeEnum oldValue, ArrowheadTypeEnum newValue)
+        public static void SaveMarkupArrowStartPropChanged(this IHistorySaver saver, IEditableMarkup markup, ArrowheadTypeEnum oldValue, ArrowheadTypeEnum newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.ArrowStartPropChanged(historyView, index, oldValue, newValue));
         }
 
-        public static void SaveMarkupArrowEndPropChanged(IHistorySaver saver, IEditableMarkup markup, ArrowheadTypeEnum oldValue, ArrowheadTypeEnum newValue)
+        public static void SaveMarkupArrowEndPropChanged(this IHistorySaver saver, IEditableMarkup markup, ArrowheadTypeEnum oldValue, ArrowheadTypeEnum newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.ArrowEndPropChanged(historyView, index, oldValue, newValue));
         }
@@ -575,7 +575,7 @@ namespace aux
         }
 
 
-        public static void SaveCalloutBorderVisibilityPropChanged(IHistorySaver saver, IEditableMarkup markup, bool oldValue, bool newValue)
+        public static void SaveCalloutBorderVisibilityPropChanged(this IHistorySaver saver, IEditableMarkup markup, bool oldValue, bool newValue)
         {
             saver.SaveMarkupHistoryElem(markup, (historyView, index) => new MarkupsHistory.CalloutBorderVisibilityPropChanged(historyView, index, oldValue, newValue));
         }

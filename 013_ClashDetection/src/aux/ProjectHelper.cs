@@ -666,12 +666,12 @@ namespace aux
             return !Regex.Match(uri, @"(http|https):(\\|/)*", RegexOptions.None).Success;
         }
 
-        public static bool IsUri(string path)
+        public static bool IsUri(this string path)
         {
             return Regex.Match(path, @"(http|https|file):(\\|/)*", RegexOptions.None).Success;
         }
 
-        public static string ToUri(string path)
+        public static string ToUri(this string path)
         {
             if (IsUri(path))
                 return path;

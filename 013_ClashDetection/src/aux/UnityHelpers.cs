@@ -359,7 +359,7 @@ namespace aux
             return (Vector2)mousePos;
         }
         
-        public static Vector2 screen2ui3(Vector2 mousePos)
+        public static Vector2 screen2ui3(this Vector2 mousePos)
         {
             mousePos.y = ui3ScreenHeight - mousePos.y;
             return (Vector2)mousePos;
@@ -439,7 +439,7 @@ namespace aux
 
         public static float ui3Scale => RetinaSupport.uiDPIScale; 
 
-        public static Vector2 AdoptScreenToUI(Vector2 point)
+        public static Vector2 AdoptScreenToUI(this Vector2 point)
         {
             var scale = ui3Scale;
             if (Mathf.Approximately(scale, 1))
@@ -468,19 +468,19 @@ namespace aux
             return cameraPoint;
         }
         
-        public static Vector2 AdoptCameraToUI(Vector2 cameraPoint)
+        public static Vector2 AdoptCameraToUI(this Vector2 cameraPoint)
         {
             cameraPoint = UnityHelpers.AdoptCameraToScreen(cameraPoint);
             return UnityHelpers.AdoptScreenToUI(cameraPoint);
         }
 
-        public static Vector2 AdoptUIToCamera(Vector2 point)
+        public static Vector2 AdoptUIToCamera(this Vector2 point)
         {
             point = UnityHelpers.AdoptUIToScreen(point);
             return UnityHelpers.AdoptScreenToCamera(point);
         }
 
-        public static Vector2 AdoptUIToScreen(Vector2 point)
+        public static Vector2 AdoptUIToScreen(this Vector2 point)
         {
             var scale = ui3Scale;
             if (Mathf.Approximately(scale, 1))

@@ -10,7 +10,7 @@ namespace aux
 		/// <summary>
 		/// Looks up a phrase in the current language, using the English text itself as the key.
 		/// </summary>
-		public static string GetLocalizedString(string key)
+		public static string GetLocalizedString(this string key)
 		{
 			var localization = LocalizationImpl.Instance;
 			// Before the localization singleton exists, the key comes back unchanged, so early

@@ -10,7 +10,7 @@ namespace loader
         /// The status requires both Success and a non-empty path. A path that comes with a
         /// non-success result is marked offline, a cached copy, with its sync date.
         /// </summary>
-        public static CdePathResult Convert2CdeResult(AmazonFileResult resultInfo)
+        public static CdePathResult Convert2CdeResult(this AmazonFileResult resultInfo)
         {
             amazon.lib.Result amaRes = resultInfo.amazonResult.res;
             string path = resultInfo.path;
