@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
 using static ralveto.Project.Props5;
+using LitJson;
 
 public sealed partial class SceneBuilder
 {

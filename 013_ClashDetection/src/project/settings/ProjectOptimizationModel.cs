@@ -7,6 +7,7 @@ using async;
 using UnityEngine;
 using static vim.Marker;
 using DorviLin;
+using LitJson;
 
 namespace project.settings
 {

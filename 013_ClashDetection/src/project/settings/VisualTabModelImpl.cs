@@ -8,6 +8,7 @@ using vim;
 using aux;
 using DorviLin;
 using @async;
+using LitJson;
 
 namespace project.settings
 {
