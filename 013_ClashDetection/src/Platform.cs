@@ -21,6 +21,7 @@ using settings;
 using ui.common;
 using ui.screens;
 using Web = amazon.lib.Web;
+using ICSharpCode.SharpZipLib.Zip;
 
 public sealed class Platform : MonoBehaviour
 {

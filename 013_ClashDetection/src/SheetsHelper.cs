@@ -13,6 +13,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using ICSharpCode.SharpZipLib.Zip;
 
 public static class SheetsHelper
 {
