@@ -11,6 +11,7 @@ using static ralveto.Utils;
 using vim;
 using static ralveto.Utils.GlobalConfig;
 using ArrayStates = ralveto.Project.Props5.ArrayStates;
+using SQLite;
 
 /// <summary>
 /// Класс для создания, обновления и разрушения геометрии сцены.
