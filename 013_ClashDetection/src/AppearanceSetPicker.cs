@@ -5,6 +5,7 @@ using UnityEngine.UI;
 using ui6;
 using input2;
 using JetBrains.Annotations;
+using aux;
 
 /// <summary>
 /// Picker that lists appearance sets for single or multiple selection; the active mode object

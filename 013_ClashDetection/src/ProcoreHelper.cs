@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ralveto;
 using vim;
+using aux;
 
 public static class ProcoreHelper
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using aux;
 
 namespace input2 {
     /// <summary>

@@ -4,6 +4,7 @@ using ralveto;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using aux;
 
 namespace section
 {
