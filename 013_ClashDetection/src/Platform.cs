@@ -14,7 +14,6 @@ using Debug = UnityEngine.Debug;
 using System.Diagnostics;
 using amazon.lib;
 using Amazon.Util;
-using RevisionControl = amazon.lib.RevisionControl;
 using ralveto;
 using vim;
 using settings;
@@ -290,7 +289,7 @@ public sealed class Platform : MonoBehaviour
         InitializeCache();
 
         ralveto.Utils.GlobalConfig.WorkingFolder = CachePath;
-        RevisionControl.cloudProjectsPath = CachePath;
+        amazon.lib.RevisionControl.cloudProjectsPath = CachePath;
 
         Web.SetCachedDownloadFolder(CachePath);
 
@@ -563,7 +562,7 @@ public sealed class Platform : MonoBehaviour
             }
         }catch{}
         try {
-            RevisionControl.Terminate();
+            amazon.lib.RevisionControl.Terminate();
         } catch {}
         try {
             WebWrap.Terminate();

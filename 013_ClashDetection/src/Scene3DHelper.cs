@@ -14,7 +14,6 @@ using search;
 using V50;
 using vim.Model.Enums;
 using ralveto.Project.Props5.Scene;
-using Scene = SceneBuilder;
 using Q = System.Action;
 using UserText = aux.UserText;
 using scene;

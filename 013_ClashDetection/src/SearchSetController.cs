@@ -15,7 +15,6 @@ using ralveto;
 using static ralveto.Project.Props5.Search;
 using vim;
 using Component = UnityEngine.Component;
-using HelperV5 = ui5.HelperV5;
 using Vector2 = UnityEngine.Vector2;
 
 #pragma warning disable 649
