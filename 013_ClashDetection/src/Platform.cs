@@ -14,13 +14,13 @@ using Debug = UnityEngine.Debug;
 using System.Diagnostics;
 using amazon.lib;
 using Amazon.Util;
-using RevisionControl = amazon.lib.RevisionControl;
 using ralveto;
 using vim;
 using settings;
 using ui.common;
 using ui.screens;
 using Web = amazon.lib.Web;
+using ICSharpCode.SharpZipLib.Zip;
 
 public sealed class Platform : MonoBehaviour
 {
@@ -289,7 +289,7 @@ public sealed class Platform : MonoBehaviour
         InitializeCache();
 
         ralveto.Utils.GlobalConfig.WorkingFolder = CachePath;
-        RevisionControl.cloudProjectsPath = CachePath;
+        amazon.lib.RevisionControl.cloudProjectsPath = CachePath;
 
         Web.SetCachedDownloadFolder(CachePath);
 
@@ -562,7 +562,7 @@ public sealed class Platform : MonoBehaviour
             }
         }catch{}
         try {
-            RevisionControl.Terminate();
+            amazon.lib.RevisionControl.Terminate();
         } catch {}
         try {
             WebWrap.Terminate();
