@@ -1270,6 +1270,37 @@ namespace ralveto
                 logHandler = null;
             }
 
+            /// <summary>A second log file that receives the process log until it is disposed.</summary>
+            public class LogStreamInfo : IDisposable
+            {
+                readonly StreamWriter writer;
+                readonly Log.WriteLogEventHandler handler;
+                public string Path { get; }
+
+                internal LogStreamInfo(string path)
+                {
+                    Path = path;
+                    writer = new StreamWriter(path, true, EncodingUTF8) { AutoFlush = true };
+                    handler = text => { lock (writer) writer.WriteLine(text); };
+                    Log.writeLogEvent += handler;
+                }
+
+                public void Dispose()
+                {
+                    Log.writeLogEvent -= handler;
+                    lock (writer)
+                        writer.Dispose();
+                }
+            }
+
+            /// <summary>Writes the process log also to (WorkingFolder/logs)/name.log from now on.</summary>
+            public static LogStreamInfo AttachLog(string name)
+            {
+                string folder = System.IO.Path.Combine(GlobalConfig.WorkingFolder, "logs");
+                Directory.CreateDirectory(folder);
+                return new LogStreamInfo(System.IO.Path.Combine(folder, name + ".log"));
+            }
+
             /// <summary>
             /// The log files to send: this process keeps its log in memory, so it is written to a
             /// temporary file first.

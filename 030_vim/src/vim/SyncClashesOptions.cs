@@ -9,6 +9,11 @@ namespace vim
 	/// </summary>
 	public class SyncClashesOptions
 	{
+		/// <summary>Navisworks clash status, in NavisworksClashStatus order; None (no mapping) after the last.</summary>
+		public enum StatusNEnum { New, Active, Approved, Resolved, Reviewed, NUM, None = NUM }
+		/// <summary>Issue status (High/VeryHigh: the older names of Solved/InProgress); None ignores.</summary>
+		public enum StatusREnum { Open, InProgress, Solved, Closed, None, Num, Ignore = None, VeryHigh = InProgress, High = Solved }
+
 		public bool MatchTestsByGUIDorName { get; set; }
 		public bool ClashBoxHeightAsLevel { get; set; }
 
