@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using vim;
-using vim.Data;
 
 namespace BribeRo
 {

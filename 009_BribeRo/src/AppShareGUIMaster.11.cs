@@ -3,13 +3,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Runtime.InteropServices;
 using amazon.lib;
-using amazon.lib.RevisionControl;
-using vimexp5;
+using static amazon.lib.RevisionControl;
+using vimexp;
 using ralveto;
-using vib.ShareLib;
 using vim.Rpc;
 using vim.ViewerRpc;
-using vim.RevisionControl.ViewModifiers;
+using Project = ralveto.Project;
 
 namespace BribeRo
 {

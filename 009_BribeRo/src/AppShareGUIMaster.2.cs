@@ -2,9 +2,8 @@ using amazon.lib;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using ralveto.db;
-using vib.save;
 using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
@@ -394,12 +393,6 @@ namespace BribeRo
         #region RPC Handlers LinkImport
 
         // ---------------------------
-        struct ResultTryUpdate
-        {
-            public App.ResultExt resExt;
-            public ralveto.ProgressAsyncInterface progress;
-            public ralveto.Project project;
-        }
 
         Task<ResultTryUpdate> tryUpdateAsync(System.Threading.CancellationToken cancellationToken, ProjectReference projectReference, bool isClashesOrMarkers)
         {

@@ -20,6 +20,7 @@ using vim;
 using vimexp;
 using vim.Rpc;
 using vim.ViewerRpc;
+using Project = ralveto.Project;
 namespace BribeRo
 {
     public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter, IAsyncImportSupporter
@@ -190,111 +191,6 @@ namespace BribeRo
                     answer.Invoke(t.Result.Serialize());
                 });
             });
-        }
-        public async Task<Response> MultiImport(MultiImportRequest request)
-        {
-            Importer importer;
-            Response respons = new Response();
-
-            importer = CreateImporter(request);
-
-            // DirectImportState exposes the running importer while the import runs. It is cleared
-            // only on the normal return path below.
-            DirectImportState = importer;
-
-            var result = await (importer as Importer).StartImport();
-            respons.result_info = result.info;
-
-            if (request.IsV4)
-            {
-                // additional settings info
-                if (importer.firstUploadReportV4.HasE_Settings())
-                {
-                    // The settings report is added to any existing result text, with a separator
-                    // line between them.
-                    if (string.IsNullOrEmpty(respons.result_info))
-                        respons.result_info = importer.firstUploadReportV4.Info();
-                    else
-                        respons.result_info += "\n------------------------------------\n\n" + importer.firstUploadReportV4.Info();
-                }
-            }
-
-            respons.result = (int)result.res;
-
-            if (request.IsV4)
-            {
-                respons.folder = importer.projectV4.GetProjectReference().FolderName;
-                respons.shared_location_path = importer.projectV4.GetProjectReference().LocalStoragePath;
-                respons.cr_bucketId = importer.project_cr_report.cr_archive_bucket_id;
-                respons.cr_projectId = importer.project_cr_report.cr_archive_project_id;
-                respons.update_stamps = importer.projectV4.Params.IsUpdateStamps;
-                
-                try
-                {
-                    // A thumbnail failure is only logged, and the response goes out without a
-                    // thumbnail.
-                    respons.thumb = importer.projectV4.LoadThumb().ToByteArray();
-                }
-                catch (Exception ex)
-                {
-                    SLog.Error(ex.ToString());
-                }
-            }
-
-            DirectImportState = null;
-            return respons;
-        }
-        public async Task<Response> MultiScheduling(MultiImportRequest request)
-        {
-            Importer importer;
-            Response respons = new Response();
-
-            importer = CreateImporter(request);
-            respons.result = 0;
-            respons.result_info = string.Empty;
-
-            var args = new MultiImportArgs();
-            args.List.Add(importer);
-            // When scheduling succeeds, the result text is the direct import info. Otherwise the
-            // result is -6.
-            if (await SheduleOrActivate(args)) //if shedule true and returned
-            {
-                respons.result_info = importer.projectV4.Params.webshareDirectImport.Info();
-            }
-            else
-            {
-                respons.result = -6;
-            }
-
-            // The process parameters are read after scheduling, so they reflect what
-            // SheduleOrActivate decided.
-            var pp = Importer.GetProcessParams(args);
-
-            respons.folder = importer.projectV4.GetProjectReference().FolderName;
-            respons.shared_location_path = importer.projectV4.GetProjectReference().LocalStoragePath;
-            respons.cr_bucketId = importer.project_cr_report.cr_archive_bucket_id;
-            respons.cr_projectId = importer.project_cr_report.cr_archive_project_id;
-            respons.update_stamps = importer.projectV4.Params.IsUpdateStamps;
-
-            try
-            {
-                respons.thumb = importer.projectV4.LoadThumb().ToByteArray();
-            }
-            catch (Exception ex)
-            {
-                SLog.Error(ex.ToString());
-            }
-
-            //restart
-            if (pp.NeedRestart)
-            {
-                respons.needRestart = true;
-                respons.constantCadId = pp.constantCadId;
-                // If switching to the viewer immediately, the restart block text is left empty.
-                respons.restartBlockResultInfo = pp.immediatelySwitchToVim ? string.Empty : pp.restartBlockResultInfo;
-            }
-
-            return respons;
         }
         public void RpcRequest_Import_MultiScheduling(AppCommon from, byte[] data, Action<byte[]> answer)
         {

@@ -1,8 +1,8 @@
 using amazon.lib;
-using amazon.lib.Utils;
+using static amazon.lib.Utils;
 using amazon.lib.WebSocketWrap;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -1,11 +1,5 @@
 using amazon.lib;
-using amazon.lib.win;
-using Microsoft.Win32.TaskScheduler;
-using DorviLin.Content;
-using DorviLin.Hosting;
-using BribeRo.Model;
 using BribeRo.Positioning;
-using BribeRo.Styles;
 using BribeRo.Tabs;
 using SQLite;
 using System;
@@ -25,15 +19,11 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ralveto;
 using ralveto.db;
-using vib.Utils;
-using vim.Host;
-using vim.ImageMatching;
+using static ralveto.Utils;
 using vim.Rpc;
-using vim.SearchUtils;
 using vim.ViewerRpc;
-using vimblaze.Tasks;
 using Result = DorviLin.RPC.Result;
-using Rpc = vim.Rpc.Rpc;
+using Rpc = vim.Rpc;
 
 namespace BribeRo
 {
@@ -127,19 +117,11 @@ namespace BribeRo
 
 
 			/// <summary>
-			/// Hand-built async entry; stateIndex -1 marks the machine as not yet started.
+			/// The link wizard (ExecLink).
 			/// </summary>
-			[AsyncStateMachine(typeof(ExecStateMachine))]
 			internal Task<ResultExport> Exec(bool collectSwitchbackLink)
 			{
-				ExecStateMachine stateMachine = default(ExecStateMachine);
-				stateMachine.owner = this;
-				stateMachine.collectSwitchbackLink = collectSwitchbackLink;
-				stateMachine.builder = AsyncTaskMethodBuilder<ResultExport>.Create();
-				stateMachine.stateIndex = -1;
-				AsyncTaskMethodBuilder<ResultExport> builder = stateMachine.builder;
-				builder.Start(ref stateMachine);
-				return stateMachine.builder.Task;
+				return ExecLink(collectSwitchbackLink);
 			}
 
 			private static void GetModelPositioningFromSwitchbackLink(IEnumerable<ralveto.Project.Cad> cads, vim.SwitchbackLinkLocalRecord switchbackLinkLocalRecord, ref Tabs.LinkTab.Mode mode, ref string sceneFileName, ref vim.PositioningType positioningType)
@@ -393,7 +375,7 @@ namespace BribeRo
 			}
 
 			[StructLayout(LayoutKind.Auto)]
-			internal partial struct ExecStateMachine : IAsyncStateMachine
+			internal partial struct ExecStateMachine
 			{
 
 				public int stateIndex;

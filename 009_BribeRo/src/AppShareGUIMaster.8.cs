@@ -1,10 +1,7 @@
-using Loc5Resources;
-using OPS8L_2Lib;
+using LocResources;
 using DorviLin;
 using BribeRo.Tabs;
-using Rpc;
 using amazon.lib;
-using amazon.lib.win;
 using OkLib = amazon.lib.Result;
 using System;
 using System.Collections.Generic;
@@ -19,18 +16,8 @@ using ralveto.db;
 using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
-using static amazon.lib.WindowsApi;
-using static DorviLin.ServiceBase;
 using BribeRo;
 using System.Runtime.InteropServices.ComTypes;
-using ViewerHWND_t = amazon.lib.WindowsApi.CRef<amazon.lib.WindowsApi.HWND__>;
-using RhinoGrasshopperIds = vim.RhinoGrasshopperIds;
-using Package = vim.Package;
-using BribeRo.Dialogs.Export;
-using static DorviLin.AppPluginHost;
-using DorviLin.DirectImport;
-using vim.Log;
-using vim.sdk.ugimport;
 
 #nullable enable
 namespace BribeRo {

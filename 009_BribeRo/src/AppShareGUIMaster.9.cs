@@ -10,6 +10,7 @@ using ralveto;
 using ralveto.db;
 using vim;
 using Path = System.IO.Path;
+using Rpc = vim.Rpc;
 
 
 namespace BribeRo

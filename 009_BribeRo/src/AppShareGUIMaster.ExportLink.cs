@@ -2,8 +2,7 @@ using vim;
 using amazon.lib;
 using ralveto.db;
 using DorviLin;
-using amazon.lib.win;
-using _st = vim.Loc5Resources.Localize;
+using _st = LocResources.Localize;
 using ralveto;
 using System.Collections.Generic;
 using BribeRo.Tabs;
@@ -12,8 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
-using vim.vimapi;
-using vim.vimapi.proto;
 using System;
 
 namespace BribeRo

@@ -1,7 +1,7 @@
 using amazon.lib;
 using LocResources;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +14,7 @@ using ralveto;
 using vim;
 using vim.Rpc;
 using Result = amazon.lib.Result;
+using Utils = ralveto.Utils;
 
 namespace BribeRo
 {

@@ -4,15 +4,11 @@ using vim.ViewerRpc;
 using static DorviLin.AppViewerMirrorClient;
 using amazon.lib;
 using vim.Rpc;
-using Amazon.Runtime.Internal.Util;
-using EntityFramework.Core;
-using EntityFramework.MessageBases;
 using ralveto.db;
 using Point = System.Windows.Point;
 using static DorviLin.RPC.ProgressAsync;
-using vib.Utils;
+using static ralveto.Utils;
 using ralveto;
-using IWshRuntimeLibrary;
 using System.Drawing;
 using System.Windows.Controls;
 using System.Windows;
@@ -20,15 +16,9 @@ using DorviLin;
 using System.Linq.Expressions;
 using System.Web;
 using System.Windows.Documents;
-using Microsoft.Win32.TaskScheduler;
 using BribeRo.Positioning;
 using static DorviLin.AppType;
-using vib.Models;
 using Newtonsoft.Json;
-using vib.Markers;
-using BribeRo.CadMirroring.Ids;
-using vib.Markers.PolyLines;
-using BribeRo.Components;
 
 namespace BribeRo {
     public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter, IAsyncImportSupporter {

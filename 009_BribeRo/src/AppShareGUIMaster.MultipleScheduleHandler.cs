@@ -8,16 +8,12 @@ using System.Linq;
 using static DorviLin.AppViewerMirrorClient;
 using amazon.lib;
 using vim.Rpc;
-using Amazon.Runtime.Internal.Util;
-using EntityFramework.Core;
-using EntityFramework.MessageBases;
 using ralveto.db;
 using Point = System.Windows.Point;
 using static DorviLin.RPC.ProgressAsync;
-using vib.Utils;
+using static ralveto.Utils;
 using ralveto;
 using System.IO;
-using IWshRuntimeLibrary;
 using System.Drawing;
 using System.Windows.Controls;
 using System.Windows;
@@ -26,15 +22,9 @@ using System.Data;
 using System.Linq.Expressions;
 using System.Web;
 using System.Windows.Documents;
-using Microsoft.Win32.TaskScheduler;
 using BribeRo.Positioning;
 using static DorviLin.AppType;
-using vib.Models;
 using Newtonsoft.Json;
-using vib.Markers;
-using BribeRo.CadMirroring.Ids;
-using vib.Markers.PolyLines;
-using BribeRo.Components;
 
 namespace BribeRo {
     public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter, IAsyncImportSupporter {

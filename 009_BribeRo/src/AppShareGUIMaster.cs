@@ -18,12 +18,7 @@ using static amazon.lib.RevisionControl;
 using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
-using vim.VimWebClient;
-using vim.XML;
-using vim.Diff;
-using vib.Logic;
-using vib.Utils;
-using amazon.lib.win;
+using static ralveto.Utils;
 
 namespace BribeRo
     {

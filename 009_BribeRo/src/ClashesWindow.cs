@@ -1,6 +1,6 @@
 using vim;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using vim;
+using Void = amazon.lib.Void;
 
 namespace BribeRo
 {

@@ -1,7 +1,7 @@
 using amazon.lib;
 using LocResources;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using SQLite;
 using ssg = BribeRo;
 using System;

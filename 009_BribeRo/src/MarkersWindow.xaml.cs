@@ -2,7 +2,6 @@ using amazon.lib;
 using static amazon.lib.RevisionControl;
 using DorviLin;
 using RPC = DorviLin.RPC;
-using BribeRo.Languages;
 using BribeRo.Tabs;
 using System;
 using System.Collections.Generic;
@@ -21,8 +20,8 @@ using System.Windows.Threading;
 using static amazon.lib.Web;
 using ralveto;
 using vim;
-using vimp = vib.Project;
-using WindowSnap;
+using vimp = ralveto.Project;
+using Utils = ralveto.Utils;
 
 namespace BribeRo
 {

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows;
 using System.Windows.Controls.Primitives;
-using Microsoft.Win32.TaskScheduler;
 
 namespace BribeRo
 {

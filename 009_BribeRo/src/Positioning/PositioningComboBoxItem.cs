@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LocResources;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using vim;
 
 namespace BribeRo.Positioning

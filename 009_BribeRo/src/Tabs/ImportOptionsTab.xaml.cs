@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using amazon.lib;
-using BribeRo.OptionsTabs;
+using static BribeRo.Tabs.OptionsTabs;
 using vim;
 
 namespace BribeRo.Tabs

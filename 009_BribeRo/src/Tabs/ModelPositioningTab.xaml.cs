@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using BribeRo.Positioning;
 using BribeRo.Tabs.Overrides;
-using vib.Evvirel;
 using vim;
 
 namespace BribeRo.Tabs

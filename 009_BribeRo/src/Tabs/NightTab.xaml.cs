@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 using BribeRo.Tabs.Overrides;
 using DorviLin;
 

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using DorviLin;
 using vim;
-using EvvirelServicGUI;
+using BribeRo;
 using ralveto;
 
 namespace BribeRo.Tabs

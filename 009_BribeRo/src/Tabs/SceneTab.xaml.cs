@@ -6,7 +6,7 @@ using ralveto;
 using vim;
 using BribeRo.Tabs.Overrides;
 using System.Collections.ObjectModel;
-using static EvvirelServicGUI.AppShareGUIMaster;
+using static BribeRo.AppShareGUIMaster;
 
 namespace BribeRo.Tabs
 {

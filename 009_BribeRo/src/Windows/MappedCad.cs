@@ -1,5 +1,5 @@
 using System.Text;
-using vib.Project;
+using static ralveto.Project;
 
 namespace BribeRo.Windows
 {

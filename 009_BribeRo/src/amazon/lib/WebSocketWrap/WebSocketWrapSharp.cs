@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Threading;
 using WebSocketSharp;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace amazon.lib.WebSocketWrap
 {
