@@ -208,6 +208,7 @@ namespace DorviLin
             ok = Ok,
             ResultOk = Ok,
             SUCCESS = Ok,
+            Success = Ok,
             Disconnected = -1,
             NotFound = -2,
             Dublicate = -3,

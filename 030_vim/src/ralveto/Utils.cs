@@ -1210,6 +1210,28 @@ namespace ralveto
             public string UserName { get; set; }
             public string Password { get; set; }
             public bool BypassOnLocal { get; set; }
+            /// <summary>A proxy is named: a host and a port.</summary>
+            public bool IsValid => !string.IsNullOrEmpty(host) && port > 0;
+        }
+
+        /// <summary>
+        /// The importer that takes a file, by its extension (FBX, IFC, OBJ and point clouds, RVM,
+        /// 12d); Unknown for any other file.
+        /// </summary>
+        public static vim.HostApp.Id GetImporterAppIdByFileName(string fileName)
+        {
+            switch (Path.GetExtension(fileName ?? "").ToLowerInvariant())
+            {
+                case ".fbx": return vim.HostApp.Id.ImportFBX;
+                case ".ifc": return vim.HostApp.Id.ImportIFC;
+                case ".obj":
+                case ".las":
+                case ".laz": return vim.HostApp.Id.ImportOBJ;
+                case ".rvm": return vim.HostApp.Id.ImportRVM;
+                case ".12da":
+                case ".12d": return vim.HostApp.Id.Import12d;
+            }
+            return vim.HostApp.Id.Unknown;
         }
 
         /// <summary>

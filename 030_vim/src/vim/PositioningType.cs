@@ -18,5 +18,8 @@ namespace vim
         BySharedCoordinates,
         Project_basePoint,
         Project_origin,
+        // the service GUI's (009) names
+        ProjectOrigin = Origin,
+        Shared = SharedCoordinates,
     }
 }

@@ -159,7 +159,10 @@ namespace vim {
 	    Open = 0,
 	    InProgress,
 	    Solved,
-	    Closed
+	    Closed,
+	    // the service GUI's (009) names of the same values
+	    Backlog = Open,
+	    Ready = Solved
 	}
 
 	public enum PriorityEnum {

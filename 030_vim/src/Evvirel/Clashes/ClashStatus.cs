@@ -10,6 +10,20 @@ namespace Evvirel.Clashes
 		New,
 		Resolved,
 		Approved,
+		// the service GUI's (009) names: a clash seen for the first time, one still there, one approved
+		Clash_New = New,
+		Clash_Active = Clashing,
+		Clash_Approved = Approved,
+	}
+
+	/// <summary>
+	/// Review state of a clash group (ClashGroup.Status; 009 ExcelExporter).
+	/// </summary>
+	public enum ClashReviewStatus
+	{
+		NOT_REVIEWED = 0,
+		REVIEWED,
+		APPROVED,
 	}
 
 	/// <summary>

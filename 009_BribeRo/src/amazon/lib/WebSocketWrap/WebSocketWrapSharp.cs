@@ -13,7 +13,7 @@ namespace amazon.lib.WebSocketWrap
 		{
 			get
 			{
-				return socket.ReadyState;
+				return (WebSocketWrapState)socket.ReadyState;
 			}
 		}
 
@@ -21,11 +21,11 @@ namespace amazon.lib.WebSocketWrap
 		{
 			get
 			{
-				return socket.Log.Level;
+				return (WebSocketWrapLogLevel)socket.Log.Level;
 			}
 			set
 			{
-				socket.Log.Level = value;
+				socket.Log.Level = (WebSocketSharp.LogLevel)value;
 			}
 		}
 
@@ -85,7 +85,7 @@ namespace amazon.lib.WebSocketWrap
             {
                 // Only binary frames reach OnMessage; text frames are dropped here, and so is any
                 // message that arrives while nothing is subscribed.
-                if (OnMessage != null && e.Type == Opcode.Binary) OnMessage(e.RawData);
+                if (OnMessage != null && e.IsBinary) OnMessage(e.RawData);
             };
 
             socket.OnClose += (sender, e) =>

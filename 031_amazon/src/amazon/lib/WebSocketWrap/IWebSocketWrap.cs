@@ -11,7 +11,10 @@ namespace amazon.lib.WebSocketWrap
         Info,
         Warn,
         Error,
-        Fatal
+        Fatal,
+        // the service GUI's (009) names
+        Verbose = Trace,
+        Warning = Warn
     }
 
     public enum WebSocketWrapState
