@@ -7,6 +7,7 @@ using ralveto;
 using ralveto.db;
 using Result = amazon.lib.Result;
 using RpcResult = DorviLin.RPC.Result;
+using Web = amazon.lib.Web;
 
 namespace BribeRo
 {

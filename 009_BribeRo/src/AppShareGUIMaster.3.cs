@@ -21,6 +21,7 @@ using vimexp;
 using vim.Rpc;
 using vim.ViewerRpc;
 using Project = ralveto.Project;
+using Guid = System.Guid;
 namespace BribeRo
 {
     public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter, IAsyncImportSupporter

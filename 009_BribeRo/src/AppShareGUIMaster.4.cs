@@ -9,6 +9,7 @@ using vim;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 using OfficeOpenXml.Style.XmlAccess;
+using Color = System.Drawing.Color;
 
 
 namespace BribeRo

@@ -13,6 +13,7 @@ using ralveto;
 using db = ralveto.db;
 using Log = amazon.lib.Log;
 using ResultExt = BribeRo.App.ResultExt;
+using ProjectParams = ralveto.ProjectParams;
 
 namespace BribeRo
 {

@@ -18,6 +18,8 @@ using vim.Rpc;
 using vim.ViewerRpc;
 using BribeRo;
 using System.Runtime.InteropServices.ComTypes;
+using ProjectParams = ralveto.ProjectParams;
+using Utils = ralveto.Utils;
 
 #nullable enable
 namespace BribeRo {

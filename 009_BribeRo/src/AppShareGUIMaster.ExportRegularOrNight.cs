@@ -13,6 +13,7 @@ using ralveto;
 using ralveto.db;
 using vim;
 using static BribeRo.MarkersWindow;
+using Utils = ralveto.Utils;
 
 namespace BribeRo
 {

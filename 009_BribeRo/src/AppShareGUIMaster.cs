@@ -19,6 +19,7 @@ using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
 using static ralveto.Utils;
+using Web = amazon.lib.Web;
 
 namespace BribeRo
     {

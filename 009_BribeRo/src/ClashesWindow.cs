@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.ComponentModel;
 using Log = amazon.lib.Log;
+using Statistic = amazon.lib.Statistic;
 
 namespace BribeRo
 {

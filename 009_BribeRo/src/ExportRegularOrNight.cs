@@ -12,6 +12,7 @@ using ralveto;
 using ralveto.db;
 using vim;
 using vim.Rpc;
+using ProgressAsync = ralveto.ProgressAsync;
 
 namespace BribeRo
 {

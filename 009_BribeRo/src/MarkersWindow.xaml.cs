@@ -229,17 +229,17 @@ namespace BribeRo
 
         Dictionary<WaitMessageId, string> waitMessages = new Dictionary<WaitMessageId, string>
         {
-            { WaitMessageId.RestoreLogin, Languages.LocResources.Resources.Status_LoggingIn },
-            { WaitMessageId.CheckVersion, Languages.LocResources.Resources.Status_CheckingVersion },
-            { WaitMessageId.LockProject, Languages.LocResources.Resources.Status_ProjectLocked },
-            { WaitMessageId.UpdateProject, Languages.LocResources.Resources.Status_GettingChanges },
-            { WaitMessageId.ConvertProject, Languages.LocResources.Resources.Status_ConvertingProject},
-            { WaitMessageId.UpdateViewer, Languages.LocResources.Resources.Status_PushingViewer },
-            { WaitMessageId.LoadMarkers, Languages.LocResources.Resources.Status_GettingIssues },
-            { WaitMessageId.SaveMarkers, Languages.LocResources.Resources.Status_SavingClashes },
-            { WaitMessageId.GetViewes, Languages.LocResources.Resources.Status_GetViewes},
-            { WaitMessageId.LockingProject, Languages.LocResources.Resources.Status_ProjectLocking},
-            { WaitMessageId.GetLinks, Languages.LocResources.Resources.Status_GetLinks},
+            { WaitMessageId.RestoreLogin, LocResources.Resources.Status_LoggingIn },
+            { WaitMessageId.CheckVersion, LocResources.Resources.Status_CheckingVersion },
+            { WaitMessageId.LockProject, LocResources.Resources.Status_ProjectLocked },
+            { WaitMessageId.UpdateProject, LocResources.Resources.Status_GettingChanges },
+            { WaitMessageId.ConvertProject, LocResources.Resources.Status_ConvertingProject},
+            { WaitMessageId.UpdateViewer, LocResources.Resources.Status_PushingViewer },
+            { WaitMessageId.LoadMarkers, LocResources.Resources.Status_GettingIssues },
+            { WaitMessageId.SaveMarkers, LocResources.Resources.Status_SavingClashes },
+            { WaitMessageId.GetViewes, LocResources.Resources.Status_GetViewes},
+            { WaitMessageId.LockingProject, LocResources.Resources.Status_ProjectLocking},
+            { WaitMessageId.GetLinks, LocResources.Resources.Status_GetLinks},
         };
 
         public void show_wait(Action cancel_answer, WaitMessageId msgId, bool cancel_enable = true)
@@ -486,25 +486,25 @@ namespace BribeRo
 
                 if (resErr == Result.ResultConnectionAborted || resErr == Result.ResultUnableConnect)
                 {
-                    err_str = Languages.LocResources.Resources.Warning_ServerUnreachable;
+                    err_str = LocResources.Resources.Warning_ServerUnreachable;
                     if (amazon.lib.Web.ProxySettings.IsOn)
                     {
-                        err_str += " " + Languages.LocResources.Resources.PleaseCheckProxy;
+                        err_str += " " + LocResources.Resources.PleaseCheckProxy;
                     }
 
                 }
                 else if (resErr == Result.ResultAuth || resErr == Result.ResultAuth2)
-                    err_str = Languages.LocResources.Resources.Error_IncorrectLogin;
+                    err_str = LocResources.Resources.Error_IncorrectLogin;
                 else if (resErr == Result.ResultClientUpdate)
-                    err_str = Languages.LocResources.Resources.InstallNewVersion;
+                    err_str = LocResources.Resources.InstallNewVersion;
                 else if (resErr == Result.ResultInternalError)
-                    err_str = Languages.LocResources.Resources.Error_Internal;
+                    err_str = LocResources.Resources.Error_Internal;
                 else if (resErr == Result.ResultEmailNotValidated)
-                    err_str = Languages.LocResources.Resources.Error_RegistrationNotConfirmed;
+                    err_str = LocResources.Resources.Error_RegistrationNotConfirmed;
                 else if (resErr == Result.ResultA1)
                     err_str = "You don't have a valid Evvirel license";
                 else
-                    err_str = Languages.LocResources.Resources.Error_Internal;
+                    err_str = LocResources.Resources.Error_Internal;
                 login_error.Text = err_str;
             }
         }
@@ -886,7 +886,7 @@ namespace BribeRo
                     }
                 }
                 else
-                    System.Windows.MessageBox.Show(Languages.LocResources.Resources.Warning_ServerUnreachable, Languages.LocResources.Resources.Warning);
+                    System.Windows.MessageBox.Show(LocResources.Resources.Warning_ServerUnreachable, LocResources.Resources.Warning);
             });
         }
 
@@ -910,7 +910,7 @@ namespace BribeRo
                     }
                 }
                 else
-                    System.Windows.MessageBox.Show(Languages.LocResources.Resources.Warning_FailedToConnectToCloud, Languages.LocResources.Resources.Warning);
+                    System.Windows.MessageBox.Show(LocResources.Resources.Warning_FailedToConnectToCloud, LocResources.Resources.Warning);
             });
         }
 
@@ -951,7 +951,7 @@ namespace BribeRo
                     }
                     catch (Exception e)
                     {
-                        System.Windows.MessageBox.Show(e.Message, Languages.LocResources.Resources.Error);
+                        System.Windows.MessageBox.Show(e.Message, LocResources.Resources.Error);
                     }
                 }
                 else
@@ -1475,7 +1475,7 @@ namespace BribeRo
                         progress_info.Text = prog_msg;
                         // The cast truncates, so 0.699 is shown as 69 percent.
                         int r00 = (int)(prog * 100);
-                        progress_percent.Text = string.Format(Languages.LocResources.Resources.Export_Progress, r00);
+                        progress_percent.Text = string.Format(LocResources.Resources.Export_Progress, r00);
                     }
                 }
 
@@ -1502,8 +1502,8 @@ namespace BribeRo
                 progressa = progressAsync;
             }
 
-            progress_title.Content = isImport ? Languages.LocResources.Resources.ImportInProgress : LocResources.Resources.ExportInProgress;
-            progress_canceled.Text = isImport ? Languages.LocResources.Resources.CancellingImport : Languages.LocResources.Resources.CancellingExport;
+            progress_title.Content = isImport ? LocResources.Resources.ImportInProgress : LocResources.Resources.ExportInProgress;
+            progress_canceled.Text = isImport ? LocResources.Resources.CancellingImport : LocResources.Resources.CancellingExport;
 
             // The update handler is added on every call. Cancelling removes it only from the
             // instance that is current at that time.
@@ -2000,7 +2000,7 @@ namespace BribeRo
         /// </summary>
         private static string regionI18N(string regionKey)
         {
-            string result = Languages.LocResources.Resources.ResourceManager.GetString(regionKey);
+            string result = LocResources.Resources.ResourceManager.GetString(regionKey);
 
             if (!string.IsNullOrEmpty(result))
                 return result;
@@ -2018,7 +2018,7 @@ namespace BribeRo
         private static string regionI18N_old(string regionKey)
         { 
             string keyUp = regionKey.Replace('-', '_');
-            string result = Languages.LocResources.Resources.ResourceManager.GetString(keyUp);
+            string result = LocResources.Resources.ResourceManager.GetString(keyUp);
 
             return result;
         }

@@ -19,6 +19,7 @@ namespace BribeRo {
 	using LocResources;
 
 	using LibResources = LocResources.Resources;
+using ProjectParams = ralveto.ProjectParams;
 
 	public partial class NightWindow : Window {
 

@@ -50,6 +50,7 @@ namespace BribeRo
                 _context.Post(_postCallback, continuation);
             }
             public void GetResult() { }
+            public SynchronizationContextAwaiter GetAwaiter() { return this; }
 
             /// <summary>Cache callback delegate</summary>
             private static readonly System.Threading.SendOrPostCallback _postCallback = state => ((Action)state)();

@@ -179,6 +179,8 @@ namespace DorviLin
       Connect = 0,
       Close = 1,
       Log = 2,
+      // 009
+      open = Connect, close = Close,
     }
   }
 }

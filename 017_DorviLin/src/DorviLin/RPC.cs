@@ -213,6 +213,10 @@ namespace DorviLin
             NotFound = -2,
             Dublicate = -3,
             Exception = -4,
+            // 009
+            Error = Exception,
+            ERROR = Exception,
+            RequestFailed = Exception,
         }
         private interface IRequest
         {

@@ -1214,6 +1214,12 @@ namespace ralveto
             public bool IsValid => !string.IsNullOrEmpty(host) && port > 0;
         }
 
+        /// <summary>Debugging switches (the GUI's windows stay on top unless Topmost is cleared).</summary>
+        public static class Debug
+        {
+            public static bool Topmost { get; set; } = true;
+        }
+
         /// <summary>
         /// The importer that takes a file, by its extension (FBX, IFC, OBJ and point clouds, RVM,
         /// 12d); Unknown for any other file.

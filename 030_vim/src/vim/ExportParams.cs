@@ -126,7 +126,9 @@ namespace vim
         public enum LicenseType
         {
             AdLM,
-            BIM360
+            BIM360,
+            // 009 (night export licence: bim360|any)
+            bim360 = BIM360, any = AdLM,
         }
         public LicenseType night_license { get; set; }
 

@@ -86,7 +86,9 @@ namespace vim
             Convert = 5,
             Convert425 = 6,
             RClashImport = 7,
-            ConvertLocal = 8
+            ConvertLocal = 8,
+            // 009: a change made by the clash sync
+            synch = ClashImport
         }
 
         public bool clash_sync

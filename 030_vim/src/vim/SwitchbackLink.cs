@@ -21,6 +21,8 @@ namespace vim
 		{
 			Model = 0,
 			Positioning = 1,
+			// 009
+			SwitchbackCadLink = Model,
 		}
 	}
 }

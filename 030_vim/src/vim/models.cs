@@ -557,7 +557,9 @@ namespace vim
 		{
 			Days = 0,
 			Weeks = 1,
-			Months = 2
+			Months = 2,
+			// 009
+			Week = Weeks, Month = Months,
 		}
 
 		/// <summary>

@@ -24,6 +24,8 @@ namespace ralveto.db
         VIEWER = viewer,
         // 028: the revision an import writes into
         Draft = import,
+        // 009
+        Viewer = viewer, BT_IMPORT = import,
     }
 
     public enum DocumentType
@@ -110,6 +112,8 @@ namespace ralveto.db
         glb_model,
         mws,
         EditorSettings = e_settings,
+        // 009
+        E_Settings = e_settings, Screenshot = images,
     }
 
     /// <summary>

@@ -351,6 +351,41 @@ namespace amazon.lib
             CachedDownloadFolder = folder;
         }
 
+        /// <summary>
+        /// Downloads url once into CachedDownloadFolder/cache (the file is named after the url's
+        /// hash) and answers the local path on the main thread; a file already there is answered
+        /// at once unless reload.
+        /// </summary>
+        public static void RequestCachedDowloadUrl(string url, Action<Result, string> answer, bool reload, object downloader)
+        {
+            string folder = Path.Combine(CachedDownloadFolder ?? Path.GetTempPath(), "cache");
+            string path = Path.Combine(folder, Hash.Long(url).ToString("x16") + Path.GetExtension(new Uri(url).AbsolutePath));
+            if (!reload && File.Exists(path))
+            {
+                answer(Result.Ok, path);
+                return;
+            }
+            Task.Run(() =>
+            {
+                Result res = Result.Ok;
+                try
+                {
+                    Directory.CreateDirectory(folder);
+                    using (var client = new WebClient())
+                        client.DownloadFile(url, path + ".part");
+                    if (File.Exists(path))
+                        File.Delete(path);
+                    File.Move(path + ".part", path);
+                }
+                catch (Exception e)
+                {
+                    Log.Write("RequestCachedDowloadUrl {0}: {1}", url, e.Message);
+                    res = Result.ConnectionError;
+                }
+                MainThreadActions.Add(() => answer(res, res == Result.Ok ? path : null));
+            });
+        }
+
         public static bool CheckConnectSync()
         {
             try

@@ -22,7 +22,9 @@ namespace amazon.lib.WebSocketWrap
         Connecting,
         Open,
         Closing,
-        Closed
+        Closed,
+        // 009
+        connecting = Connecting, open = Open,
     }
 
     public interface IWebSocketWrap
