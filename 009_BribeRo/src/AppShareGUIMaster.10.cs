@@ -347,7 +347,7 @@ namespace BribeRo
                                 // The cancel listener is parented to the lock progress only while
                                 // Update runs, so cancelling the lock also cancels the download.
                                 cancelListener.SetParent(lockProgress);
-                                project = RevisionControl.Update(prjRef, out resInfoSync, out bool _, false, cancelInterface: cancelListener);
+                                project = RevisionControl.Update(prjRef, out resInfoSync, out bool _, false, progress: cancelListener);
                                 cancelListener.SetParent(null);
                                 vim.MainThreadActions.Add(() =>
                                 {
@@ -389,7 +389,7 @@ namespace BribeRo
                                                 SLog.Write($"BribeRo: RequestHeadScene error {resInfoDownload}");
                                                 answer(RpcResult.OK, resInfoDownload, lockProgress, null);
                                             }
-                                        }, cancelInterface: cancelListener);
+                                        }, progress: cancelListener);
                                     }
                                     else
                                     {

@@ -122,7 +122,7 @@ namespace BribeRo
           }
         };
         socket.LogLevel = (WebSocketWrapLogLevel)msgWebSocket.log_level;
-        socket.WaitTime = new TimeSpan(msgWebSocket.wait_time);
+        socket.WaitTime = new TimeSpan((long)msgWebSocket.wait_time);
 
         // Outgoing data is sent on the main thread through MainThreadActions, so Send may run
         // after the socket has already closed. The null check inside the queued action covers that
@@ -275,8 +275,7 @@ namespace BribeRo
           {
             // The buffer is wrapped read-only and rewound so the multipart writer reads it from
             // the start.
-            contentItem.content = new MemoryStream(item.content, 0, item.content.Length, false);
-            contentItem.content.Position = 0;
+            contentItem.content = item.content;
           }
           webrequest.ContentData.Add(contentItem);
         }
@@ -733,7 +732,7 @@ namespace BribeRo
             {
               if (string.IsNullOrEmpty(pl.bucketName))
               {
-                var project = Project.TryOpen(ProjectReference.MakeFilePath(pl.folderName), null, ignorePWD: true, ignoreBucketName: false);
+                var project = Project.TryOpen(ProjectReference.MakeFilePath(pl.folderName), null);
                 if (project != null)
                 {
                   if (!string.IsNullOrEmpty(project.Params.bucketName))

@@ -198,7 +198,7 @@ namespace BribeRo
         /// cache is reloaded before retrying. The int in answer is the result code passed on by
         /// analyzeResultSaveMarkers, or 0 on early exits.
         /// </summary>
-        void saveMarkers(AppCadMirrorClient appCad, Project project, LinkedList<SMarkerOperation> saved_log, SyncClashesOptions syncClashesOptions, SyncClashesPresets syncClashesPresets, Action<RPC.Result, ResultInfo, int> answer)
+        void saveMarkers(AppCadMirrorClient appCad, Project project, LinkedList<SMarkerOperation> saved_log, vim.SyncClashesOptions syncClashesOptions, SyncClashesPresets syncClashesPresets, Action<RPC.Result, ResultInfo, int> answer)
         {
             ProgressAsyncAcceptor lockProgress = null;
             ProgressAsyncAcceptor lockTrancferProgress = null;
@@ -398,7 +398,7 @@ namespace BribeRo
         /// Hides the markers window while the clashes dialog is open. The dialog closes itself
         /// before passing its result on.
         /// </summary>
-        void dialogClashes(AppCadMirrorClient appCad, Project project, SyncClashesOptions syncClashesOptions, SyncClashesOptions prevSyncClashesOptions, SyncClashesPresets syncClashesPresets, Action<bool> answer)
+        void dialogClashes(AppCadMirrorClient appCad, Project project, vim.SyncClashesOptions syncClashesOptions, vim.SyncClashesOptions prevSyncClashesOptions, SyncClashesPresets syncClashesPresets, Action<bool> answer)
         {
             ClashesWindow dlg = new ClashesWindow();
             dlg.Init(appCad, project, syncClashesOptions, prevSyncClashesOptions, syncClashesPresets, res =>

@@ -349,13 +349,13 @@ namespace BribeRo
       void saveSyncClashesOptions() {
         ralveto.Project.SceneDesc sceneDesc = project.Prj4_GetSceneDesc(null);
         if(sceneDesc != null) {
-          var defaultOptions = new SyncClashesOptions();
+          var defaultOptions = new vim.SyncClashesOptions();
           defaultOptions.SetDefault(true);
-          if(SyncClashesOptions.IsEquals(syncClashesOptions, defaultOptions, true)) {
+          if(vim.SyncClashesOptions.IsEquals(syncClashesOptions, defaultOptions, true)) {
             syncClashesOptions = null;
           }
-          if(!SyncClashesOptions.IsEquals(sceneDesc.Data.prev_sync_clashes_options, syncClashesOptions, true)
-            || !SyncClashesOptions.IsEquals(sceneDesc.Data.sync_clashes_options, syncClashesOptions, true)
+          if(!vim.SyncClashesOptions.IsEquals(sceneDesc.Data.prev_sync_clashes_options, syncClashesOptions, true)
+            || !vim.SyncClashesOptions.IsEquals(sceneDesc.Data.sync_clashes_options, syncClashesOptions, true)
             || syncClashesPresets.Changed) {
             sceneDesc.Data.sync_clashes_options = syncClashesOptions;
             sceneDesc.Data.prev_sync_clashes_options = syncClashesOptions;
@@ -363,9 +363,9 @@ namespace BribeRo
             project.Prj4_UpdateSceneDesc(sceneDesc.Data, null);
           }
         } else {
-          var defaultOptions = new SyncClashesOptions();
+          var defaultOptions = new vim.SyncClashesOptions();
           defaultOptions.SetDefault(true);
-          if(!SyncClashesOptions.IsEquals(syncClashesOptions, defaultOptions, true) || syncClashesPresets.Changed) {
+          if(!vim.SyncClashesOptions.IsEquals(syncClashesOptions, defaultOptions, true) || syncClashesPresets.Changed) {
             var content = new SceneDescContent() {
               apply_project_location = true,
               sync_clashes_options = syncClashesOptions,

@@ -196,7 +196,7 @@ namespace BribeRo
         private void OnTeamChanged()
         {
             markersTeam.Clear();
-            vim.Marker.api.GetTeam(ref markersTeam);
+            vim.Marker.api.GetTeam(out markersTeam);
         }
 
         /// <summary>
@@ -2051,8 +2051,8 @@ namespace BribeRo
                         clash = _C,
                     });
                     m.Title = marker.title;
-                    m.StatusExtend = new Marker.StatusExt(marker.status, true);
-                    m.Priority = marker.priority;
+                    m.StatusExtend = new Marker.StatusExt((Marker.StatusEnum)marker.status, true);
+                    m.Priority = (Marker.PriorityEnum)marker.priority;
                     if (marker.tags != null && marker.tags.Count > 0)
                     {
                         m.Tags = marker.tags;

@@ -178,7 +178,7 @@ namespace BribeRo.Tabs
                 ImportTexturesCheckBox.IsChecked = _importParams.render_appearance;
             }
 
-            UnitsBlock.Visibility = HostApp.IsPluginSupportUnitsSettings(appShareId) && args.PointCloudType != PointCloudType.None
+            UnitsBlock.Visibility = HostApp.IsPluginSupportUnitsSettings(appShareId) && args.IsPointCloudImport
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             // Units and point cloud quality are set even when their blocks are hidden, so

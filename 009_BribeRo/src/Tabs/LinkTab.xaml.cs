@@ -80,7 +80,7 @@ namespace BribeRo.Tabs
 
             // Blocks the UI thread on .Result until the items are loaded, and the index below
             // depends on them.
-            var items = PositioningHelper.GetPositioningComboBoxItemsAsync(appId).Result;
+            var items = PositioningHelper.GetPositioningComboBoxItemsAsync(appId, args.appCad).Result;
             PositioningComboBox.ItemsSource = items;
             PositioningComboBox.SelectedIndex = PositioningHelper.GetPositioningComboBoxItemIndex(items, args.positioningType);
 

@@ -240,7 +240,7 @@ namespace BribeRo.Tabs
             {
                 ExportParams.night_worksets = null;
             }
-            else if (ExportParams.night_worksets == null || ExportParams.night_worksets.Count == 0 || ExportParams.worksets_load_type == ExportParams.WorksetsLoadType.All)
+            else if (ExportParams.night_worksets == null || ExportParams.night_worksets.Count == 0 || ExportParams.worksets_load_type == (int)ExportParams.WorksetsLoadType.All)
             {
                 List<ExportWorkset> tmp = new List<ExportWorkset>();
                 foreach (var workset in ExportViewsAndWorksets.worksets)

@@ -1206,7 +1206,7 @@ namespace ralveto
         {
             public bool IsOn { get; set; }
             public string host { get; set; }
-            public int port { get; set; }
+            public int port;
             public string UserName { get; set; }
             public string Password { get; set; }
             public bool BypassOnLocal { get; set; }

@@ -118,6 +118,9 @@ namespace vim
             EF_HI_RES_TEXTURES = 1 << 3,
             // sheets are exported as their coordinates only (the sheet pickers' check box)
             ExportSheetCoordinatesOnly = 1 << 10,
+            // the service GUI's (009) names: high resolution textures; textures from the definition asset (its own bit)
+            TextureMask_HighResolutionTextures = EF_HI_RES_TEXTURES,
+            TextureDefinitionAsset = 1 << 12,
         }
         public ExportFlags exportFlags { get; set; }
 
@@ -145,6 +148,12 @@ namespace vim
         public bool areas { get; set; }
 
         public int worksets_load_type { get; set; }
+
+        /// <summary>worksets_load_type values (009 NightTab): 0 loads all worksets.</summary>
+        public enum WorksetsLoadType
+        {
+            All = 0,
+        }
 
         public string positioning_name { get; set; }
 

@@ -108,7 +108,7 @@ namespace vim {
 
         public void SetWebAPI(Web web) { this.web = web ?? new Web(); }
         public Web GetWebAPI() { return web; }
-        internal Cache getCache() { return cache; }
+        public Cache getCache() { return cache; }
 
         public bool IsEnable() { return true; }
         public bool IsOpen() { return projectReference != null; }

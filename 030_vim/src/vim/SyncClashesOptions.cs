@@ -81,11 +81,16 @@ namespace vim
 					r2n[r, n] = toN[r];
 				}
 			advanced = false;
-			if (!full)
-				return;
 			option_enable = true;
 			test_repeat = false;
 			not_close_missing = false;
+			if (full)
+				SetDefaultAdvanced();
+		}
+
+		/// <summary>The clash window's own settings (matching, preview, clash box) as they come.</summary>
+		public void SetDefaultAdvanced()
+		{
 			MatchTestsByGUIDorName = false;
 			ClashBoxHeightAsLevel = false;
 			AndvacedSearchClashGroups = true;
@@ -93,7 +98,7 @@ namespace vim
 			ClashBoxScale = 100;
 		}
 
-		/// <summary>Copies the mapping from o; full: also the other settings.</summary>
+		/// <summary>Copies the sync settings (mapping, repeat, missing) from o; full: also the clash window's.</summary>
 		public void Set(SyncClashesOptions o, bool full)
 		{
 			if (o == null)
@@ -101,12 +106,17 @@ namespace vim
 			Array.Copy(o.n2r, n2r, n2r.Length);
 			Array.Copy(o.r2n, r2n, r2n.Length);
 			advanced = o.advanced;
-			if (!full)
-				return;
 			option_enable = o.option_enable;
 			first_time_use = o.first_time_use;
 			test_repeat = o.test_repeat;
 			not_close_missing = o.not_close_missing;
+			if (full)
+				SetAndvaced(o);
+		}
+
+		/// <summary>Copies the clash window's own settings from o.</summary>
+		public void SetAndvaced(SyncClashesOptions o)
+		{
 			MatchTestsByGUIDorName = o.MatchTestsByGUIDorName;
 			ClashBoxHeightAsLevel = o.ClashBoxHeightAsLevel;
 			AndvacedSearchClashGroups = o.AndvacedSearchClashGroups;
@@ -114,17 +124,18 @@ namespace vim
 			ClashBoxScale = o.ClashBoxScale;
 		}
 
-		/// <summary>The same mapping (full: and the same settings); two nulls are equal.</summary>
+		/// <summary>The same sync settings (full: and the same clash window settings); two nulls are equal.</summary>
 		public static bool IsEquals(SyncClashesOptions a, SyncClashesOptions b, bool full)
 		{
 			if (a == null || b == null)
 				return a == b;
 			if (!a.n2r.Cast<StatusREnum>().SequenceEqual(b.n2r.Cast<StatusREnum>()) || !a.r2n.Cast<StatusNEnum>().SequenceEqual(b.r2n.Cast<StatusNEnum>()))
 				return false;
+			if (a.advanced != b.advanced || a.option_enable != b.option_enable || a.test_repeat != b.test_repeat || a.not_close_missing != b.not_close_missing)
+				return false;
 			if (!full)
 				return true;
-			return a.advanced == b.advanced && a.option_enable == b.option_enable && a.test_repeat == b.test_repeat
-				&& a.not_close_missing == b.not_close_missing && a.MatchTestsByGUIDorName == b.MatchTestsByGUIDorName
+			return a.MatchTestsByGUIDorName == b.MatchTestsByGUIDorName
 				&& a.ClashBoxHeightAsLevel == b.ClashBoxHeightAsLevel && a.AndvacedSearchClashGroups == b.AndvacedSearchClashGroups
 				&& a.UpdateClashPreview == b.UpdateClashPreview && a.ClashBoxScale == b.ClashBoxScale;
 		}

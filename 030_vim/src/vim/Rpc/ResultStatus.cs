@@ -13,5 +13,7 @@ namespace vim.Rpc
         Success = Ok,
         Fail = Failed,
         UserCancel = Cancel,
+        // 009
+        UserRequestCancel = Cancel,
     }
 }

@@ -224,6 +224,18 @@ namespace amazon.lib
                 Instance.add(type, duration, props);
         }
 
+        /// <summary>The service GUI's (009) names of the clash actions it counts.</summary>
+        public enum ActionType
+        {
+            clash_sync = StatActionType.CDT_SyncWithIT,
+            clash_import = StatActionType.ClashTestImported,
+        }
+
+        public static void AddStat(ActionType type)
+        {
+            Add((StatActionType)type);
+        }
+
         public static void Send()
         {
             if (Instance != null)
