@@ -268,7 +268,7 @@ namespace BribeRo
 
                         case State.UpdateProject:
                             {
-                                ResultTryUpdate resCreate = await THIS.tryUpdateAsync(cancelSource.Token, projectReference);
+                                ResultTryUpdate resCreate = await THIS.tryUpdateAsync(cancelSource.Token, projectReference, false);
                                 // The progress is kept even when no project comes back, so the
                                 // reauth path can cancel it before the retry.
                                 lockDBProgress = resCreate.progress;
@@ -286,7 +286,7 @@ namespace BribeRo
 
                                     // User properties are opened only after a revision has been
                                     // selected.
-                                    project.UserProps.Open(project);
+                                    project.UserProps.Open(project, null);
 
                                     // The returned record replaces the earlier one. Its
                                     // cad_file_path is used when SelectModelPositioning has to
@@ -409,7 +409,7 @@ namespace BribeRo
                                 if (positioningComboBoxItems.Count == 1 && (Cads == null || Cads.Count == 0)) {
                                     resModelPositioning = new MarkersWindow.ResultShowModelPositioning(
                                         ModelPositioningTab.Mode.UseThisModelsCoordinates,
-                                        positioningComboBoxItems[0].PositioningType);
+                                        positioningComboBoxItems[0].PositioningType, new vim.SearchProto.SelectionStorageItemLIIL());
                                 }
                                 else {
                                     ModelPositioningTab.ShowArgs showArgs = new ModelPositioningTab.ShowArgs(

@@ -12,7 +12,7 @@ using ralveto;
 using ralveto.db;
 using vim;
 using vim.Rpc;
-using ProgressAsync = ralveto.ProgressAsync;
+using ProgressAsync = DorviLin.RPC.ProgressAsync;
 
 namespace BribeRo
 {
@@ -71,7 +71,7 @@ namespace BribeRo
 							{
 								// A temporary login does not export. It opens the viewer with an
 								// empty project reference and ends the wizard as a cancel.
-								await THIS.launchViewerAsync(cancelSource.Token, new ProjectReference(string.Empty));
+								await THIS.launchViewerAsync(cancelSource.Token, new ProjectReference(string.Empty), null);
 								return new ResultExport(App.ResultExt.UserCancel);
 							}
 							else
@@ -93,7 +93,7 @@ namespace BribeRo
 								// failure is returned to the caller unchanged.
 								if(res.resExt.resInfo.res == amazon.lib.Result.Cancel)
 								{
-									await THIS.launchViewerAsync(cancelSource.Token, new ProjectReference(string.Empty));
+									await THIS.launchViewerAsync(cancelSource.Token, new ProjectReference(string.Empty), null);
 									return new ResultExport(App.ResultExt.UserCancel);
 								}
 								else
@@ -116,7 +116,7 @@ namespace BribeRo
 							}
 							else
 							{
-								db.ProjectLink link = getProjectLink();
+								ralveto.db.ProjectLink link = getProjectLink();
 								if(link == null)
 								{
 									state = State.SelectProjectNewOrExist;
@@ -358,7 +358,7 @@ namespace BribeRo
 									project.CreateRevisionBranch(ProjectBranchType.Main, true, true);
 								}
 
-								project.UserProps.Open(project);
+								project.UserProps.Open(project, null);
 
 								dbProjectLinkRec = THIS.updateCadLink(projectReference.BucketName, projectReference.FolderName, appCad, out bool? changed);
 

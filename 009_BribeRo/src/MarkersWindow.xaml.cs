@@ -21,6 +21,7 @@ using static amazon.lib.Web;
 using ralveto;
 using vim;
 using vimp = ralveto.Project;
+using WindowSnap;
 using Utils = ralveto.Utils;
 
 namespace BribeRo

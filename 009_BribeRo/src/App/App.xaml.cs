@@ -34,6 +34,13 @@ namespace BribeRo
         public ClashesWindow clashesWindow;
         public ProjectsWindow projectsWindow;
         public AppShareMirrorClient appShare => ShareGUI?.appShare;
+        /// <summary>The GUI's own settings: the clash presets used when only issues are saved.</summary>
+        public readonly Config config = new Config();
+
+        public class Config
+        {
+            public vim.SyncClashesPresets SyncClashesPresets { get; set; } = new vim.SyncClashesPresets();
+        }
         public AppShareGUIMaster appShareGUI => ShareGUI;
 
         /// <summary>

@@ -823,6 +823,8 @@ namespace ralveto
                 public bool MultithreadSP { get; set; } = true;
 
                 public ConfigFile.IgnoreErrors IgnoreErrors { get; set; }
+                /// <summary>A failed conversion keeps its branch folders and log (009).</summary>
+                public bool KeepBranchOnFail { get; set; }
             }
 
             /// <summary>
@@ -839,6 +841,41 @@ namespace ralveto
                     None = 0,
                     SpCoreFail = 1,
                 }
+
+                /// <summary>
+                /// The settings that differ from their defaults, one "Name = value" a line (a
+                /// tooltip of the export options; 009); null when none differs.
+                /// </summary>
+                public static string GetDifference(vim.HostApp.Id cadHostId)
+                {
+                    var defaults = new Settings();
+                    var lines = new List<string>();
+                    foreach (var p in typeof(Settings).GetProperties())
+                    {
+                        object v = p.GetValue(SettingsInstance), d = p.GetValue(defaults);
+                        if (!Equals(v, d))
+                            lines.Add(p.Name + " = " + v);
+                    }
+                    return lines.Count == 0 ? null : string.Join(Environment.NewLine, lines);
+                }
+            }
+
+            public static bool IsKeepBranchOnFail()
+            {
+                return SettingsInstance.KeepBranchOnFail;
+            }
+
+            static ProxySetting proxySettings = new ProxySetting();
+
+            /// <summary>The proxy the requests go through (the log-in window's settings).</summary>
+            public static ProxySetting GetProxySettings()
+            {
+                return proxySettings;
+            }
+
+            public static void SetProxySettings(ProxySetting settings)
+            {
+                proxySettings = settings;
             }
 
             public static bool IsMultithreadSP()

@@ -13,6 +13,8 @@ namespace vim
         {
             DEFAULT,
             DWF,
+            // 009
+            Dwf = DWF, dwf = DWF, shf_dwf = DWF,
         }
 
         public bool model3d { get; set; }

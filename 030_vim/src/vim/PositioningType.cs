@@ -24,5 +24,8 @@ namespace vim
         // 009: a model aligned to another model, with or without its own position
         ModelToModelWithPosition = 100,
         ModelToModelWithoutPosition,
+        // 009: an import's positioning, stored as its name
+        Default = 102,
+        External,
     }
 }

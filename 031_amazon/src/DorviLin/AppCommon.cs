@@ -10,6 +10,12 @@ namespace DorviLin
     /// </summary>
     public abstract class AppCommon
     {
+		/// <summary>Writes a line to the service log about this app (009's viewer.log).</summary>
+		public void log(string format, params object[] args)
+		{
+			SLog.Write(string.Format("[{0}] ", GetType().Name) + string.Format(format, args));
+		}
+
         public const string regValueLocation = "Location";
 
         public AppConfig config;

@@ -104,5 +104,7 @@ namespace DorviLin
         MaxonPlugin = 123,
         PointCloudPlugin = 124,
         RhinoPlugin = 125,
+        SolidWorks = SOLIDWORKS_MANAGED,
+        FreeCAD = 126,
     }
 }

@@ -26,6 +26,8 @@ namespace ralveto.db
         Draft = import,
         // 009
         Viewer = viewer, BT_IMPORT = import,
+        // 009: the main branch's revisions
+        ServerMaster1 = main, revision = main,
     }
 
     public enum DocumentType

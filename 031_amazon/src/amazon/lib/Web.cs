@@ -352,11 +352,29 @@ namespace amazon.lib
         }
 
         /// <summary>
+        /// The cloud's regions (entry 0 auto-detect); set from the server's region list, null
+        /// while it is not known.
+        /// </summary>
+        public static ServerNodes ServersList { get; set; }
+
+        public static void GetServersList(ref ServerNodes nodes)
+        {
+            nodes = ServersList;
+        }
+
+        /// <summary>The region to use when the user picks none: the auto-detect entry's.</summary>
+        public static void RequestNearestRegionId(Action<ResultInfo, string> answer)
+        {
+            var auto = ServersList?.auto;
+            answer(auto != null ? ResultInfo.Ok : new ResultInfo(Result.NotExists, "no regions"), auto?.id);
+        }
+
+        /// <summary>
         /// Downloads url once into CachedDownloadFolder/cache (the file is named after the url's
         /// hash) and answers the local path on the main thread; a file already there is answered
         /// at once unless reload.
         /// </summary>
-        public static void RequestCachedDowloadUrl(string url, Action<Result, string> answer, bool reload, object downloader)
+        public static void RequestCachedDowloadUrl(string url, Action<Result, string> answer, bool reload = false, object downloader = null)
         {
             string folder = Path.Combine(CachedDownloadFolder ?? Path.GetTempPath(), "cache");
             string path = Path.Combine(folder, Hash.Long(url).ToString("x16") + Path.GetExtension(new Uri(url).AbsolutePath));
@@ -474,7 +492,7 @@ namespace amazon.lib
             });
         }
 
-        public static ralveto.Utils.ProxySetting ProxySettings { get; set; } = new ralveto.Utils.ProxySetting();
+        public static ralveto.Utils.ProxySetting ProxySettings { get => ralveto.Utils.GlobalConfig.GetProxySettings(); set => ralveto.Utils.GlobalConfig.SetProxySettings(value); }
         #endregion
 
         #region shared online (the Share app holds the session)
