@@ -1,4 +1,3 @@
-using Main.GestureEnums;
 using UnityEngine;
 using System.Collections.Generic;
 using amazon.lib;
@@ -14,6 +13,8 @@ using input2;
 using System.Threading.Tasks;
 using static UnityEngine.EventSystems.EventSystem;
 using UnityEngine.EventSystems;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class AppearanceTemplatesController : IAdvancedGestureHandler
 {

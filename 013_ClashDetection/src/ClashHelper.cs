@@ -1,22 +1,21 @@
 using amazon.lib;
-using amazon.lib.attrib.v3._1.feature;
 using aux;
 using ClashDetection;
 using ClashDetection.ResultsPanel;
 using project.settings;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using UserAppearanceTemplates;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using vim;
+using Box = Evvirel.Clashes.ClashesAPI.Box;
 
 public static class ClashHelper
 {
@@ -836,7 +835,7 @@ public static class ClashHelper
         }
     }
 
-    public static void ApplyClashSectionSettings(Marker marker)
+    public static void ApplyClashSectionSettings(vim.Marker marker)
     {
         if (marker == null)
         {
@@ -1711,7 +1710,7 @@ public static class ClashHelper
         return HelperV5.TreeModelResult2amazonLibResult(await clashesOperation.ApplyClashesAndSaveBox(clashcount, clashColors, sectionBox, an));
     }
 
-    private static async Task<Result> ApplyNewClashes_IssueTracker(Marker marker, int? clashIndex, List<SceneBuilder.ClashV70> clashColors, CancellationToken cancelTokenParam)
+    private static async Task<Result> ApplyNewClashes_IssueTracker(vim.Marker marker, int? clashIndex, List<SceneBuilder.ClashV70> clashColors, CancellationToken cancelTokenParam)
     {
         var clashesOperation = LSingleton<ClashOperation>.Instance;
         var an = HelperV5.CreateAndLinkTreeModelCancelToken(cancelTokenParam);
@@ -1729,7 +1728,7 @@ public static class ClashHelper
     /// The newer rclash data is checked first, so a marker that carries both formats is applied
     /// through the new path. A marker with neither clears the clash display.
     /// </summary>
-    public static async Task<Result> ApplyClashes(CancellationToken cancelTokenParam, Marker marker, ClashPair? clashIdP)
+    public static async Task<Result> ApplyClashes(CancellationToken cancelTokenParam, vim.Marker marker, ClashPair? clashIdP)
     {
         if (marker.rclash != null)
         {
@@ -1750,7 +1749,7 @@ public static class ClashHelper
     /// Colours a marker's clashes using the colours stored on the marker itself, with solved
     /// clashes coloured separately. A non-null clash pair restricts it to that one item index.
     /// </summary>
-    private static async Task<Result> ApplyClashesNew(CancellationToken cancelTokenParam, Marker marker, ClashPair? clashIdP)
+    private static async Task<Result> ApplyClashesNew(CancellationToken cancelTokenParam, vim.Marker marker, ClashPair? clashIdP)
     {
         int? clashIndex = null;
         if (clashIdP != null)
@@ -1771,7 +1770,7 @@ public static class ClashHelper
         return res;
     }
 
-    private static async Task<Result> ApplyClashesOld(CancellationToken cancelTokenParam, Marker marker, ClashPair? clashId)
+    private static async Task<Result> ApplyClashesOld(CancellationToken cancelTokenParam, vim.Marker marker, ClashPair? clashId)
     {
         if (SceneBuilder.Instance?.TreeModel == null)
         {

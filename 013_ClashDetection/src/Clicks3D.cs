@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using UnityEngine;
 using V50;
-using ralveto.Project.Props5;
-using application.platformSpecific;
+using static ralveto.Project.Props5;
 using settings;
-using UnityGameObjects;
 using application.logic;
 using aux;
 

@@ -1,15 +1,17 @@
 using aux;
 using input2;
-using SceneBuilder;
+using static SceneBuilder;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using V50;
 using static SceneBuilder.Operations3D;
 using static ui5.ColorPickerScreen;
-using BSL.Utils;
 using TransparencyV5 = SceneBuilder.Operations3D.TransparencyV5;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 public static class Clicks3DHelper
 {

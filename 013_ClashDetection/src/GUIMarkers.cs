@@ -14,15 +14,11 @@ using aux;
 using ui.common;
 using services;
 
-using EvviRel.Trackers;
 
 using info;
 using ClashDetection;
-using alg.units;
 using static IssueTrackerHTMLReport;
 using static PermissionRight;
-using services.rights;
-using services.integrations.processo;
 
 
 //! GUI for marker issues
@@ -32,6 +28,7 @@ using services.integrations.processo;
 [RequireComponent(typeof(iGUIElement))]
 [RequireComponent(typeof(GUIMarkersAnimation))]
 public class GUIMarkers : MonoBehaviour, input2.IToggleConsumer, input2.IConsumer {
+	public static GUIMarkers Instance => Singleton<GUIMarkers>.Instance;
 	public event Action<vim.Marker.Comment> OnCommentClicked = a => {};
 	public event Action<vim.Marker.MarkupsComment> OnMarkupsImageCommentClicked = a => { };
 

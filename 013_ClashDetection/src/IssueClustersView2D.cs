@@ -7,6 +7,7 @@ using System.Linq;
 using ui;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Keeps every visible issue or clash pin in exactly one IssueCluster, looked up by id; several ids
@@ -101,10 +102,10 @@ public class IssueClustersView2D : MonoBehaviour
             // Only single-pin clusters show an id number, so merged clusters are skipped.
             if (cluster.issueClusterInfo.issuesInfo.Count == 1)
             {
-                Marker markerData = cluster.issueClusterInfo.issuesInfo[0].marker.data;
+                vim.Marker markerData = cluster.issueClusterInfo.issuesInfo[0].marker.data;
                 Markers2.IssueChange markerChangeList = changes.Find(ch => ch.issue.data.GUID == markerData.GUID);
 
-                if (markerChangeList != null && markerChangeList.fields == Marker.Field.IdNumbering)
+                if (markerChangeList != null && markerChangeList.fields == vim.Marker.Field.IdNumbering)
                 {
                     cluster.FullRefreshIdOnCurrentBubble();
                 }

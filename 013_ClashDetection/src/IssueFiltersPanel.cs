@@ -8,11 +8,12 @@ using aux;
 using amazon.lib;
 using ui.common;
 using Daltalia.Localization;
-using Sheet = vib.Project.Sheet;
+using Sheet = ralveto.Project.Sheet;
 
 [RequireComponent( typeof( iGUI.iGUIElement ) )]
 public class IssueFiltersPanel : MonoBehaviour, FilterRequest<MarkerElement2>
 {
+    public static IssueFiltersPanel Instance => Singleton<IssueFiltersPanel>.Instance;
     public event Action OnSecondPanelNeedChanged; 
     [System.NonSerialized]
     public iGUI.iGUIElement container;

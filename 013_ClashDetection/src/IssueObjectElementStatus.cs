@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Daltalia.Localization;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Status badge whose width follows the localized status text.
@@ -15,7 +16,7 @@ public class IssueObjectElementStatus : MonoBehaviour
   [SerializeField] private Image statusBackground;
 
   
-  public void SetStatus(Marker.StatusEnum status)
+  public void SetStatus(vim.Marker.StatusEnum status)
   {
     var st = MarkersHelper.statuses[status];
     statusBackground.color = st.color;

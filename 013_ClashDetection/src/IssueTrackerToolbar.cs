@@ -4,7 +4,6 @@ using aux;
 using vim;
 using System;
 using amazon.lib;
-using SchemaEvvirelV2_7;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
@@ -14,6 +13,7 @@ using ui.common;
 using ui6;
 using ui;
 using input2;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Issue tracker toolbar: binds each button's interactable state to an AND of observable flags,

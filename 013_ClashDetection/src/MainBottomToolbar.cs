@@ -7,31 +7,18 @@ using UnityEngine;
 using vim;
 using application.logic;
 using ralveto;
-using vib.map.vim;
-using vib.round;
-using vib.round.v5;
 using ui.common;
 using UnityEngine.UI;
 using embedded_viewer;
 using amazon.lib;
 using System.Collections;
-using vib.back_mng;
-using vim.format.core;
-using vim.format;
-using Daltalia.UIElements.BottomToolbar;
-using aux.hlp.Statistic;
 using aux;
 using documents;
-using system.data;
-using aux.ext;
 using application;
 using Daltalia.Localization;
-using observer;
-using UnityEngine.Assertions;
-using embedded_viewer.round5;
 using ui;
-using system.markup;
 using input2;
+using Vector3 = UnityEngine.Vector3;
 
 public class MainBottomToolbar : MonoBehaviour
     , IToggleConsumer, IConsumer
@@ -439,13 +426,13 @@ public class MainBottomToolbar : MonoBehaviour
 
         // The markup editor may be created after this toolbar, so registration is deferred until
         // it is instantiated.
-        if(MarkupEditor.IsInstantiated())
+        if(LSingleton<MarkupEditor>.IsInstantiated())
         {
             RegisterMarkupEditor();
         }
         else
         {
-            MarkupEditor.OnInstantiated += RegisterMarkupEditor;
+            LSingleton<MarkupEditor>.OnInstantiated += RegisterMarkupEditor;
         }
 
 
@@ -842,7 +829,7 @@ public class MainBottomToolbar : MonoBehaviour
 
     void RefreshViewpointInteractable()
     {
-        newViewpoint.Interactable = LoadedProject.IsProjectOperationEnabled(Marker.OP.CreateViewpoint);
+        newViewpoint.Interactable = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.CreateViewpoint);
     }
 
     void CreateNewViewpoint()
@@ -1060,7 +1047,7 @@ public class MainBottomToolbar : MonoBehaviour
         Visible = connection != null &&
             connection.visible &&
             !forceHideFlags.Value &&
-            (!MarkupEditor.IsInstantiated() || !MarkupEditor.Instance.Visible);
+            (!LSingleton<MarkupEditor>.IsInstantiated() || !MarkupEditor.Instance.Visible);
 
         if (Visible)
         {

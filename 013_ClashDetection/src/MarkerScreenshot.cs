@@ -3,10 +3,11 @@ using iGUI;
 using System.Collections;
 using UnityEngine;
 using static iGUI.iGUIScreenshot;
-using static SceneBuilder.SceneBuilder;
+using static SceneBuilder;
 using static SceneBuilder.ExtraInfo.ImmersiveMarker;
 
 public class MarkerScreenshot : MonoBehaviour {
+    public static MarkerScreenshot Instance => Singleton<MarkerScreenshot>.Instance;
 
     /// <summary>
     /// guiRect is in GUI coordinates, with the origin at top left.

@@ -2,7 +2,6 @@ using amazon.lib;
 using aux;
 using markup.create;
 using services;
-using ObjectModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +12,6 @@ using ralveto;
 using vim;
 using VisualOperation = SceneBuilder.VisualOperation;
 using ui.screens;
-using ui.multistamp;
 using application.logic;
 using Daltalia.Localization;
 using static vim.Marker;
@@ -23,12 +21,14 @@ using static ralveto.Project.Props5;
 using amazon;
 using CancelToken = SceneBuilder.TreeModelCancelToken;
 using ClashDetection;
-using HierarchyConversion;
-using Main;
 using RTLTMPro;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
+using Web = amazon.lib.Web;
 
 public class Markers2 : MonoBehaviour
 {
+    public static Markers2 Instance => Singleton<Markers2>.Instance;
     private IssueSheetCache issueSheetCache = new IssueSheetCache();
 
     [SerializeField]
@@ -534,7 +534,7 @@ public class Markers2 : MonoBehaviour
     }
 
     public static void OpenMarkerSheet(MarkerComponent markerComp, ClashPair? clashId, bool forceOpenFirst) {
-        var sheetFullViewScreen = Singleton<SheetFullscreenLogic>.Instance;
+        var sheetFullViewScreen = LSingleton<SheetFullscreenLogic>.Instance;
 
         var data = markerComp.selectedData;
         var sheets = Singleton<Markers2>.Instance.GetPossibleMarkerSheets(markerComp, clashId);

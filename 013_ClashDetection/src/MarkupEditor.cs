@@ -10,7 +10,9 @@ using ui.common;
 using UnityEngine;
 using vim;
 using vim5;
-using SceneBuilder;
+using static SceneBuilder;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Drives the markup editor: owns the current mode, wires toolbar buttons, hotkeys and gestures to
@@ -19,6 +21,7 @@ using SceneBuilder;
 /// </summary>
 public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUndoRedoHandler, IToggleConsumer
 {
+	public static MarkupEditor Instance => LSingleton<MarkupEditor>.Instance;
 	private IMarkupMode currentMode;
 
 	private GUICreateIssueMarkup context;
@@ -372,7 +375,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUnd
 		context.SetTemplate(null);
 		IsCreationProp.Value = IsCreation;
 		DataWithChange<Vector3>? issuePos = null;
-		Marker markerData = null;
+		vim.Marker markerData = null;
 		if (openData.issueWrapper != null)
 		{
 			markerData = openData.issueWrapper.GetData();

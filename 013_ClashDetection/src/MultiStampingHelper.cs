@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using aux;
-using helpers;
 using ui.screens;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 
 /// <summary>

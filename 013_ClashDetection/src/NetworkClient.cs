@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using ralveto;
 using vim;
 using amazon.lib; 
-using vim.SearchProto;
+using static vim.SearchProto;
 using UnityEngine;
 using Notifier.protocol;
 using Notifier;
@@ -15,6 +15,8 @@ using Evvirel.Clashes;
 using System.Threading.Tasks;
 using System.Threading;
 using @async;
+using Vector3 = UnityEngine.Vector3;
+using Web = amazon.lib.Web;
 
 
 public partial class NetworkClient : NetworkBaseClient

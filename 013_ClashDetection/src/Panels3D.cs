@@ -3,34 +3,32 @@ using System.Collections.Generic;
 using System.Linq;
 using application.logic;
 using aux;
-using aux.Collections;
 using ClashDetection;
 using collaboration;
-using HelperV5;
+using static HelperV5;
 using input2;
 using input2.tools;
 using JetBrains.Annotations;
-using PropertyFilters.Set;
 using section;
 using settings;
-using SV;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Attribs;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using ralveto.Project.Props5.Attribs;
+using static ralveto.Project.Props5.Search;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Object = UnityEngine.Object;
-using Project = vib.Project;
+using Project = ralveto.Project;
+using Vector2 = UnityEngine.Vector2;
 
 
 public class Panels3D : IConsumer, RoomsInScene5.IConnection
 {
+	public static Panels3D Instance => LSingleton<Panels3D>.Instance;
 	private Panels3D_UI view;
 
     #region fields
@@ -717,7 +715,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     private void AppearanceProfiler_OnTestSelection(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     AppearanceTemplatesPresenter appearanceSets => LSingleton<AppearanceTemplatesPresenter>.Instance;
@@ -937,7 +935,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     void FindItems_OnTestSelectionRequested(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     void FindItems_OnFindAllRequested(Condition condition, bool isElementsOnly)
@@ -951,7 +949,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
             soolInfo = "\r\n\r\n" + UserText.NoItemsFoundInFindItemsWithElementOnlyEnabled;
         }
 
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true, text: soolInfo);
+        HelperV5.ApplySearchToScene(condition, true, true, text: soolInfo);
     }
 
     SearchSetPresenter searchSetPresenter => LSingleton<SearchSetPresenter>.Instance;
@@ -967,7 +965,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     private void SearchSet_OnApplyClicked(Condition condition)
     {
-        HelperV5.HelperV5.ApplySearchToScene(condition, true, true);
+        HelperV5.ApplySearchToScene(condition, true, true);
     }
 
     void SearchSet_AddSetsToFindItemsAndOpenRequested(List<MarkerSearchSet> list)

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using markup;
 using UnityEngine;
-using Vectrosity;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Print markups for one issue or stamp marker on a sheet, built on first unpack and reused
@@ -10,12 +10,12 @@ using vim;
 /// </summary>
 public class PrintMarkupsPack : IVectorPack
 {
-	private readonly Marker data;
+	private readonly vim.Marker data;
 	private readonly Vector2 pos;
 	private readonly int pinSizeInPts;
 	private List<VectorDocumentProcessor.MarkupData> validatedMarkups;
 
-	public PrintMarkupsPack(Marker data, Vector2 pos, int pinSizeInPts)
+	public PrintMarkupsPack(vim.Marker data, Vector2 pos, int pinSizeInPts)
 	{
 		this.data = data;
 		this.pos = pos;

@@ -11,7 +11,6 @@ using DorviLin;
 using @async;
 using ralveto;
 using vim;
-using vim.settings;
 
 /// <summary>
 /// Settings tab for a project's visual options: shadows, double-sided materials, watermark and
@@ -19,6 +18,7 @@ using vim.settings;
 /// </summary>
 public class ProjectVisualsTab : TabScreen
 {
+	public static ProjectVisualsTab Instance => Singleton<ProjectVisualsTab>.Instance;
 	#region -------------  Inspector  --------------------------
 	[Header("Common")]
 	[SerializeField] private RectTransform messageGroup;

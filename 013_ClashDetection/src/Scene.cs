@@ -1,13 +1,13 @@
 using System.Collections;
 using aux;
 using documents;
-using helpers;
 using uht;
 using ui;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using AnimationState = uht.AnimationControllerHandler.State;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Owns the viewpoint and DB-scene managers and ties them to the scene loader's load and close

@@ -4,11 +4,14 @@ using System.Linq;
 using aux;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
-using vim.Marker;
-using PropsProjectEntityID = vib.Project.Props5.EntityID;
+using static vim.Marker;
+using PropsProjectEntityID = ralveto.Project.Props5.EntityID;
 using Plane = vim.Marker.Plane;
+using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
+using Sheet = ralveto.Project.Sheet;
 
 /// <summary>
 /// Binds a marker, sheet viewport, viewpoint or section box to one scene entity by casting rays and

@@ -10,20 +10,16 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 using amazon;
-using amazon.tools;
-using amazon.tools.FileStorage;
 
 using aux;
-using myWeb;
 using common;
 using vim;
 using ralveto;
-using vib.Utils;
-using rvz_units;
+using static ralveto.Utils;
 
 using AABox = vim.AABoxd;
 using RangeDouble = vim.RangeDoubled;
-using Props5 = vib.Project.Props5;
+using Props5 = ralveto.Project.Props5;
 
 
 public sealed partial class SceneBuilder {

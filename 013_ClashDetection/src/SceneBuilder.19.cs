@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using UnityEngine;
-using UnityEngine.Profiling;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

@@ -8,21 +8,22 @@ using System.Threading.Tasks;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using Object = System.Object;
 using vim;
 using project.settings;
 using amazon.lib;
-using UnityEngine.Assertions;
 using ralveto.db;
 using Debug = UnityEngine.Debug;
-using UnityEngine.Profiling;
 using Vector4 = UnityEngine.Vector4;
 using RT = System.Runtime.CompilerServices.RuntimeHelpers;
 using U = UnityEngine;
 using X = Unity.Mathematics;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public sealed partial class SceneBuilder
 {
@@ -174,7 +175,7 @@ public sealed partial class SceneBuilder
         public Task<TreeModelResult> SetIsSelectedAsync(Condition condition, TreeModelCancelToken token = null, double timeout_sec = 0);
         public void RequestSetIsSelected(Condition condition, Action<TreeModelResult> answer);
 
-        public Task<TreeModelResult> SetIsSelectedClashAsync(Marker marker, int? clashIndex);
+        public Task<TreeModelResult> SetIsSelectedClashAsync(vim.Marker marker, int? clashIndex);
 
         #region Properties
         /// <param name="timeout_sec">0 - без таймаута</param>
@@ -237,8 +238,8 @@ public sealed partial class SceneBuilder
         public void RequestPrepareForSave(MarkerSearchSet mss, ralveto.Project.Props5.Search.Set set,Action<TreeModelResult> answer, TreeModelCancelToken token = null, double timeout_sec = 0);
 
         public Task<TreeModelResult> PrepareForSaveAsync(List<VisualOperation> vops, bool asAppearSet = false, TreeModelCancelToken token = null, double timeout_sec = 0);
-        public Task<TreeModelResult> PrepareForSaveAsync(Marker.SelectionNames selectionNames, TreeModelCancelToken token = null, double timeout_sec = 0);
-        public Task<TreeModelResult> RestoreEntitiesAsync(Marker.SelectionNames selectionNames, TreeModelCancelToken token = null, double timeout_sec = 0);
+        public Task<TreeModelResult> PrepareForSaveAsync(vim.Marker.SelectionNames selectionNames, TreeModelCancelToken token = null, double timeout_sec = 0);
+        public Task<TreeModelResult> RestoreEntitiesAsync(vim.Marker.SelectionNames selectionNames, TreeModelCancelToken token = null, double timeout_sec = 0);
 
         public EntityID? LastInteracted { get; }
         public void SetLastInteracted(EntityID? entity);

@@ -8,18 +8,17 @@ using System.Threading.Tasks;
 using System.Windows;
 using amazon.lib;
 using aux;
-using Evvirel.Clashes.ClashesAPI;
-using Evvirel.Clashes.GeometryHelper;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using ralveto;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vim;
-using Debug = vib.Debug;
 using Log = amazon.lib.Log;
-using Network = vib.Network;
 using Object = UnityEngine.Object;
 using Task = System.Threading.Tasks.Task;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {
@@ -807,18 +806,6 @@ public sealed partial class SceneBuilder
 		return vo_storage;
 	}
 
-	public struct GetVisualOpsResult
-	{
-		public readonly ResultInfo resInfo;
-		public readonly List<VisualOperation> list;
-
-		public GetVisualOpsResult(ResultInfo resInfo, List<VisualOperation> list)
-		{
-			this.resInfo = resInfo;
-			this.list = list;
-		}
-	}
-
 	public static vim.SMarker.VisualOperations makeVisualOperationsStorage(List<SearchProto.VisualOperation> visualOperations)
 	{
 		vim.SMarker.VisualOperationsStorage st = new vim.SMarker.VisualOperationsStorage { items = new List<vim.SearchProto.VisualOperation>() };
@@ -830,7 +817,7 @@ public sealed partial class SceneBuilder
 		return makeVisualOperationsStorage(st);
 	}
 
-	public async Task<GetVisualOpsResult> GetVisualOpsFromMarker(CancellationToken cancelToken, Marker marker)
+	public async Task<GetVisualOpsResult> GetVisualOpsFromMarker(CancellationToken cancelToken, vim.Marker marker)
 	{
 		if ( marker == null )
 		{
@@ -904,7 +891,7 @@ public sealed partial class SceneBuilder
 				vim.SearchProto.SelectionStorageItemsLIILS LIILS_ls =
 					new vim.SearchProto.SelectionStorageItemsLIILS { items = new List<vim.SearchProto.SelectionStorageItemLIILS>() };
 
-				foreach ( Marker.Selection s in marker.Selections )
+				foreach ( vim.Marker.Selection s in marker.Selections )
 				{
 					if ( !string.IsNullOrEmpty(s.AuthoringToolId) )
 					{

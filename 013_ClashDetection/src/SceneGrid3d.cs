@@ -4,11 +4,12 @@ using System.Linq;
 using aux;
 using settings;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 using vim;
 using Object = UnityEngine.Object;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Draws each grid as a flat two-point line under a container whose height sets the grid elevation,

@@ -1,9 +1,7 @@
 using aux;
-using rv.layouts;
 using System;
 using AppProfiler;
 using Dropdown = AppProfiler.Dropdown;
-using rv70;
 using SSet;
 using SSet.Settings;
 using ui6;
@@ -12,10 +10,10 @@ using ui6.windows.tree;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using v50.logic;
 using vim;
 
 using IScrollHandler = UnityEngine.EventSystems.IScrollHandler;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Panel that hosts the search-set tree. Three columns (checkbox, main, activate) each scroll their

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Snapshot of the current section cut: one plane for a plane cut (plus optional sheet overlay), or

@@ -1,6 +1,4 @@
-using AssetSystem.ECSharp;
 using aux;
-using aux.EC2.Presentation.Color.Strategies;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,13 +7,11 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
-using UnityEngine.Scripting;
 using ralveto;
 using ralveto.db;
-using ralveto.db.system;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Each entry point catches and logs every exception, so awaiting callers never see a failure.

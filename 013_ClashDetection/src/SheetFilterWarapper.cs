@@ -1,6 +1,5 @@
 using aux;
-using vib.BaseTransaction;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Wraps a sheet for filter lists. The full name is computed once in the constructor and serves as

@@ -2,18 +2,15 @@ using System;
 using System.Collections.Generic;
 using markup;
 using markup.create;
-using crc;
 using UnityEngine;
 using vim;
-using zalvovel_extensions;
-using zalvovel_extensions.DelayedCall;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using PropsHelper;
 using Measurements2D;
-using Version6.Editors;
-using Version6.Input2;
 using aux;
+using Vector2 = UnityEngine.Vector2;
+using DefaultMode = Measurements2D.DefaultMode;
 
 public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.IToggleConsumer
 {

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project;
-using vim.Marker;
+using static ralveto.Project;
+using static vim.Marker;
+using Sheet = ralveto.Project.Sheet;
 
 /// <summary>
 /// Common mode sheet screen.

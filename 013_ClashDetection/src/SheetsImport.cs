@@ -9,7 +9,6 @@ using vim;
 using ralveto;
 using application.logic;
 using aux;
-using C2D;
 using ProcessStatus = async.ExecutionStateEnum;
 using UserDecision = async.UserDecisionEnum;
 using ui;
@@ -19,6 +18,7 @@ using ui6;
 
 public class SheetsImport : MonoBehaviour
 {
+    public static SheetsImport Instance => Singleton<SheetsImport>.Instance;
     /// <summary>
     /// Separator chars that GetIndexIgnoringSpecialSymbols treats as interchangeable with each
     /// other.

@@ -10,9 +10,12 @@ using vim;
 using UnityEngine;
 using UnityEngine.UI;
 using UIEvents = application.logic.FeaturesController.UIEvents;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class StampsMode3D : IGestureHandler, IToggleConsumer
 {
+    public static StampsMode3D Instance => LSingleton<StampsMode3D>.Instance;
     //it is easier to debug this way, than just have multiple static properties
     private const ManageStampsUI.ReturnMode mode = ManageStampsUI.ReturnMode.STAMPS_3D;
     private const Markers2.eGoBackToChatModes chatMode = Markers2.eGoBackToChatModes.Stamps3D;
@@ -516,7 +519,7 @@ public class StampsMode3D : IGestureHandler, IToggleConsumer
         Singleton<ScreenBaker>.Instance.CreateScreenOfCurrentCameraArea(OnScreenshotReady);
     }
 
-    private static async Task<MarkerComponent> CreateStamp(CancellationToken cancelToken, Vector3 pos, NN<IssueTemplateData> templateData, Marker.CameraTransform camPos, Markers2.CreatedByHelper createdByHelper, LocalTexture textureObj, MarkerComponent stampIssue)
+    private static async Task<MarkerComponent> CreateStamp(CancellationToken cancelToken, Vector3 pos, NN<IssueTemplateData> templateData, vim.Marker.CameraTransform camPos, Markers2.CreatedByHelper createdByHelper, LocalTexture textureObj, MarkerComponent stampIssue)
     {
         var visOpThreadingData = await Markers2.GetCurrentVisualOpsAndSelectionData(cancelToken);
         // When no visual-operations data is available, nothing is created and the incoming

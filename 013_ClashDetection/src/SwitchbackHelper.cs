@@ -1,6 +1,4 @@
 using aux;
-using EvvirelCommon.Events;
-using EvvirelCommon.Events.Arguments;
 using DorviLin;
 using settings;
 using System.Collections.Generic;
@@ -8,7 +6,7 @@ using UnityEngine;
 using ralveto.db;
 using vim;
 using VIM = vim;
-using PROJ = vib.Project.Props5;
+using PROJ = ralveto.Project.Props5;
 
 public static class SwitchbackHelper
 {
@@ -160,7 +158,7 @@ public static class SwitchbackHelper
                 return SwitchbackCads.From2d(marker, null, HandleSwitchbackFinish, cancel);
             else if (MarkersHelper.HasClashes(marker))//this is clashtest issue!!!
             {
-                List<Marker.Plane> cuts; 
+                List<vim.Marker.Plane> cuts; 
                 // For applications that do not want automatic sections, clash cuts are dropped
                 // unless a box cut is active.
                 if (SceneBuilder.Instance != null && SwitchbackCads.DoNotCreateAutoSections(ViewerMaster.Instance.LinkedCadType) && !SceneBuilder.IsBoxCutPresentProp.Value)

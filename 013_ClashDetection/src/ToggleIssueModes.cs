@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using manager;
 using ui;
 using ui.common;
 using UnityEngine;
@@ -10,6 +9,7 @@ using UnityEngine;
 /// </summary>
 public class ToggleIssueModes : MonoBehaviour
 {
+    public static ToggleIssueModes Instance => aux.Singleton<ToggleIssueModes>.Instance;
     public enum Mode
     {
         Mode2D,

@@ -18,11 +18,12 @@ using markup;
 using DorviLin;
 using RTL_2;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;
 using Rect = UnityEngine.Rect;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Owns one background thread that makes all queued native library calls in order. Public Async

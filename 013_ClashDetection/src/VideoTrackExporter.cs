@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using aux;
-using settings.Paramerters;
+using static settings.Paramerters;
 using UnityEngine;
 
 /// <summary>
@@ -10,6 +10,7 @@ using UnityEngine;
 /// </summary>
 public class VideoTrackExporter : MonoBehaviour
 {
+    public static VideoTrackExporter Instance => Singleton<VideoTrackExporter>.Instance;
     #region Parameters
 
     public State state;

@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using PointCloud = vib.Utils.PointCloud;
+using PointCloud = ralveto.Utils.PointCloud;
 
 namespace Evvirel
 {
@@ -41,7 +41,7 @@ namespace Evvirel
         {
             if (modelTag == null)
             {
-                evvirelId = Project.GetEvvirelIdFromSceneId(link.source_id);
+                evvirelId = vimexp.Project.GetEvvirelIdFromSceneId(link.source_id);
                 return;
             }
             base.UpdateLink(modelTag, link, out evvirelId);

@@ -19,7 +19,7 @@ namespace Evvirel
   [System.Runtime.InteropServices.Guid("7790E147-F3D2-4909-A4B5-3535D2F26505")]
 
   public class VWBridge5 : IVWBridge5, IProgressBarHolder,
-      DorviLin.ICadExporter, vim.Switchback.ISwitchbackSupporter
+      DorviLin.ICadExporter, vim.Switchback.ISwitchbackSupporter, vim.IPositioningsSupporter
   {
     /// <summary>
     /// Captured in OnStartUp5 from the host thread, so it is null until that call has run.
@@ -459,6 +459,14 @@ namespace Evvirel
       }
       return new vim.Switchback.PlainResponse { Result = vim.Switchback.Result.Success };
     }
+    /// <summary>
+    /// The positionings the service GUI offers for this model: the host's user origin, read through
+    /// the project-origin callback, and the origin.
+    /// </summary>
+    public vim.Positionings RpcGetCustomPositionings(vim.CustomPositioningsRequest request)
+    {
+      return new vim.Positionings { list = Utils.GetAvailablePositionings().ToList() };
+    }
     #endregion // VST functions
 
     private static ulong m_sceneId;
@@ -534,7 +542,7 @@ namespace Evvirel
 
       jo["IS_ALL_SHEETS_EXPORT"] = export_args.export_params.all_sheets;
       jo["IS_SHEETS_EXPORT"] = export_args.export_params.sheets;
-      jo["IsSheetBindingOnly"] = export_args.export_params.exportFlags.HasFlag(vim.ExportParams.ExportFlags.SheetBindingOnly);
+      jo["IsSheetBindingOnly"] = export_args.export_params.exportFlags.HasFlag(vim.ExportParams.ExportFlags.EF_SHEET_BINDING_ONLY);
 
       if(export_args.export_params.all_sheets && export_args.export_params.sheets)
       {
@@ -601,6 +609,15 @@ namespace Evvirel
       }
 
       answer(vim.ExportNightViewsAndWorksets.SerializeToBytes(ev));
+    }
+
+    /// <summary>
+    /// Vectorworks has no linked models to merge: the service gets an empty answer.
+    /// </summary>
+    public void OnGetMergeData(
+        DorviLin.AppCommon from, byte[] data, System.Action<byte[]> answer)
+    {
+      answer(null);
     }
 
     public void disassemble(

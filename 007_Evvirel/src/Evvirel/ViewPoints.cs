@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using vim;
 using vimexp;
+using Vector3d = vim.Vector3d;
 
 namespace Evvirel
 {

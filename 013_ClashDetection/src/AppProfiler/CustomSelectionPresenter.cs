@@ -1,9 +1,9 @@
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace AppProfiler
 {
@@ -69,9 +69,9 @@ namespace AppProfiler
 				if (condition.Count == 1)
 				{
 					var id = condition.Items[0];
-					if (SceneBuilder.SceneBuilder.Instance != null)
+					if (SceneBuilder.Instance != null)
 					{
-						btnTxt = SceneBuilder.SceneBuilder.Instance.TreeModel.GetEvvirelName(id);
+						btnTxt = SceneBuilder.Instance.TreeModel.GetEvvirelName(id);
 					}
 				}
 			}

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using ui6;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using aux;
 using System.Linq;
 using vim;
@@ -12,6 +12,7 @@ using vim;
 
 namespace AppProfiler
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Presents a rule whose selection is a saved search set referenced by setRef; its height is
     /// fixed at 72 px.

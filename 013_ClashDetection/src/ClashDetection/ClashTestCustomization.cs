@@ -1,9 +1,10 @@
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 namespace ClashDetection
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Holds the two groups of set references a clash test compares against each other.
     /// </summary>

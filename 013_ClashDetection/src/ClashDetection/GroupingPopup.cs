@@ -3,18 +3,18 @@ using System.Collections.Generic;
 using aux;
 using clashes;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
-using SmartScrollViewComponents;
+using static Evvirel.Clashes.ClashesAPI;
 using System.Text;
 using ClashDetection.GroupingPopupComponents;
 using SimpleJSON;
 using UnityEngine;
 using UnityEngine.Events;
-using vim.Marker;
-using vib.Project.Props5;
+using static vim.Marker;
+using static ralveto.Project.Props5;
 using input2;
 using Evvirel.Cache;
 using project.settings;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection
 {

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Utils;
-using vib.Translations;
 using ClashDetection.ResultsPanel;
 
 namespace ClashDetection

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Utils;
-using vib.Translations;
 
 namespace ClashDetection
 {

@@ -1,7 +1,5 @@
 using ui6;
 using UnityEngine;
-using Utils;
-using vib.Translations;
 
 namespace ClashDetection
 {

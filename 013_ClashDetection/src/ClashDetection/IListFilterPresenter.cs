@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Utils;
-using vib.Translations;
 using input2;
 
 namespace ClashDetection

@@ -1,9 +1,10 @@
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 namespace ClashDetection
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Keeps the available sets and the selected references separately from the view, so they
     /// survive view release and are reapplied in CreateView.

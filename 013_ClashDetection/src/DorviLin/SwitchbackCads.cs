@@ -9,15 +9,15 @@ using UnityEngine;
 using vim.Switchback;
 using static vim.Marker;
 using Log = amazon.lib.Log;
-using Marker = vim.Marker;
 using Plane = vim.Marker.Plane;
 using UnitTransform = vim.UnitTransform;
-using EntityID = vib.Project.Props5.EntityID;
+using EntityID = ralveto.Project.Props5.EntityID;
 using VisualOperation = SceneBuilder.VisualOperation;
 using VisualOperationEnum = SceneBuilder.VisualOperationEnum;
 
 namespace DorviLin
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// CAD commands for Switchback
     /// </summary>

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using BrandSharing;
 using AppProfiler;
 using UnityEngine;
 using UnityEngine.UI;
-using SceneBuilder;
+using static SceneBuilder;
 using vim;
 
 namespace PropsHelper

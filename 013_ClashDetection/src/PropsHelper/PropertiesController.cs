@@ -4,13 +4,15 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using UnitsEnum = settings.UnitsEnum;
 
 namespace PropsHelper
 {
     public class PropertiesController
     {
+        public static PropertiesController Instance => LSingleton<PropertiesController>.Instance;
         private List<PropertyData> properties = new List<PropertyData>();
         private List<PropertiesFacade> facades = new List<PropertiesFacade>();
         private int selectedCount = 0;

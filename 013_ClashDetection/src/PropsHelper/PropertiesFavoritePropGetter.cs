@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using SceneBuilder;
+using static SceneBuilder;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace PropsHelper
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace PropsHelper
 {
@@ -27,7 +27,7 @@ namespace PropsHelper
 
         public void ReloadProps()
         {
-            var treeModel = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+            var treeModel = SceneBuilder.Instance?.TreeModel;
             if (treeModel == null)
                 return;
             // Returns before stopping the loader, so a load already queued can still finish and
@@ -108,7 +108,7 @@ namespace PropsHelper
 
         public void ReloadProps()
         {
-            var treeModel = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+            var treeModel = SceneBuilder.Instance?.TreeModel;
             if (treeModel == null)
                 return;
 

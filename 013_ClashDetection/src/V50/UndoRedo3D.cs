@@ -5,10 +5,11 @@ using System.Threading.Tasks;
 using FTS.Scripts.v5.TreeStructure;
 using SublimePlugin;
 using UnityEngine;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
 using aux;
+using Vector3 = UnityEngine.Vector3;
 
 namespace V50
 {

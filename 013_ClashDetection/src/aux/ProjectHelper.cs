@@ -8,16 +8,17 @@ using System.IO;
 using amazon.lib;
 using DorviLin;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using AUXILIARY;
 using vim;
 using project;
 using project.settings;
 using clashes;
 using ClashDetection;
-using Image = vib.Project.Image;
-using use;
+using Image = ralveto.Project.Image;
 using static AUXILIARY.NativeDialogs;
+using Web = amazon.lib.Web;
+using ProjectParams = ralveto.ProjectParams;
 
 namespace aux
 {
@@ -342,7 +343,7 @@ namespace aux
                         setPreview(null);
                     }
                 };
-                RevisionControl.Prj4_RequestContent(content, 
+                amazon.lib.RevisionControl.Prj4_RequestContent(content, 
                     small ? Project.ContentSubtype.Preview : Project.ContentSubtype.Image,
                     isAvailable);
             }
@@ -453,7 +454,7 @@ namespace aux
             return project.Params.bucketName;
         }
 
-        public static bool IsV5Project(this RevisionControl.ProjectItem projectItem)
+        public static bool IsV5Project(this amazon.lib.RevisionControl.ProjectItem projectItem)
         {
             if (projectItem == null)
                 return false;
@@ -682,7 +683,7 @@ namespace aux
             return Regex.Replace(uri, @"file://", string.Empty);
         }
 
-        public static string ToString2(this RevisionControl.ProjectItem project)
+        public static string ToString2(this amazon.lib.RevisionControl.ProjectItem project)
         {
             if (project == null)
                 return "null";
@@ -736,7 +737,7 @@ namespace aux
                 return;
             }
 
-            RevisionControl.RequestLinkPresets(projectUUID, (resInfo, listPresets) => {
+            amazon.lib.RevisionControl.RequestLinkPresets(projectUUID, (resInfo, listPresets) => {
                 if (!resInfo.IsOk || listPresets == null)
                 {
                     answer(resInfo, null);

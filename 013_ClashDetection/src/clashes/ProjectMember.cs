@@ -1,10 +1,10 @@
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using JetBrains.Annotations;
 using project.settings;
 using Evvirel.Clashes;
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 using TypeHelper = aux.TypeHelper;
 
 namespace clashes

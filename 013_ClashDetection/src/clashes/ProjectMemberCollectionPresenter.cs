@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using input2;
 using JetBrains.Annotations;
 using project.settings;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ui;
 using ui.groups_list;
 using ui6;
@@ -16,6 +16,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;
 using EnumUtil = aux.EnumUtil;
+using Vector2 = UnityEngine.Vector2;
 
 namespace clashes
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using iGUI;
-using ObjectPoolExtensions;
+using static ObjectPoolExtensions;
 using UnityEngine;
 using Daltalia.Localization;
 using aux;
@@ -13,6 +13,7 @@ using ui;
 using ui.common;
 using ui.groups_list;
 using ui.text;
+using Group = ui.groups_list.Group;
 
 namespace info
 {

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using ClashGenerator2;
-using ClashGenerator2.Analyzer;
-using Markers2;
-using struct2.change;
+using static Markers2;
 using UnityEngine;
 
 
@@ -47,7 +44,7 @@ namespace info
         /// <summary>
         /// The clash view is redrawn only when the issue status changes.
         /// </summary>
-        public void HandleFieldChanged(List<Markers2.Markers2.IssueChange> changes)
+        public void HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
             if (MarkersHelper.HasChange(changes, issue, vim.Marker.Field.Status))
             {

@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using Markers2;
+using static Markers2;
 using vim;
 
 
 namespace info
 {
+    using Marker = vim.Marker;
     public class IssueGridListSingleInfo : GenericBaseInfo<InfoListField.RefreshData, MarkerInfoGuiElements.ListFieldController>, IRespondToIssueFieldChange, ISingleInfoField, ICommonInfoField
     {
         MarkerComponent issue;
@@ -144,7 +145,7 @@ namespace info
             return grid.ItemA + "-" + grid.ItemB;
         }
 
-        void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.Markers2.IssueChange> changes)
+        void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
             // Also refreshes on a status change, besides the two grid fields.
             if (MarkersHelper.HasChange(changes, issue, Marker.Field.Status | Marker.Field.GridIntersectionsInProximity | Marker.Field.ClosestGrid))

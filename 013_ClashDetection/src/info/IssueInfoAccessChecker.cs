@@ -1,8 +1,9 @@
-using vim.Marker;
+using static vim.Marker;
 using aux;
 
 namespace info
 {
+	using Marker = vim.Marker;
 	public class IssueInfoAccessChecker : IAccessChecker
 	{
 		private OP operation;

@@ -5,12 +5,12 @@ using ui5;
 using vim;
 using input2;
 using application.logic;
-using ui.popups;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using iGUI;
 using Daltalia.Localization;
+using Vector2 = UnityEngine.Vector2;
 
 namespace integration {
     public sealed class IntegrationListScreen : Screen5, IToggleConsumer {

@@ -1,7 +1,8 @@
 using iGUI;
-using ObjectPool;
+using static ObjectPool;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup
 {

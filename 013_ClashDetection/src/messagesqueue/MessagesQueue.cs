@@ -4,12 +4,14 @@ using vim;
 
 namespace messagesqueue
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Holds every message for the loaded project and tracks the highest unread severity shown by
     /// the notifier.
     /// </summary>
     public class MessagesQueue
     {
+        public static MessagesQueue Instance => aux.LSingleton<MessagesQueue>.Instance;
         /// <summary>
         /// Bit in a marker operation's uploading fields that marks the upload as touching the
         /// issue-tracker id.

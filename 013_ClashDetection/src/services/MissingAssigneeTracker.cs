@@ -1,16 +1,11 @@
 namespace services
 {
 	using aux;
-	using system.commands;
 	using System;
 	using System.Collections.Generic;
-	using tooltips2;
-	using ui.graphs;
-	using ui.hovers;
-	using ui.tooltips2;
 	using ralveto;
 	using vim;
-	using vim.Marker;
+	using static vim.Marker;
 
 	/*
 	 * Keep missing assignees for the ProBar
@@ -18,6 +13,7 @@ namespace services
 	 */
 	public class MissingAssigneeTracker
 	{
+		public static MissingAssigneeTracker Instance => LSingleton<MissingAssigneeTracker>.Instance;
 		private HashSet<string> teamEmails;
 
 		public event Action OnEmailsChanged;

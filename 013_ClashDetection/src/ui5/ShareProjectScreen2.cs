@@ -4,20 +4,18 @@ using application.logic;
 using aux;
 using project.settings;
 using services;
-using system.cs;
 using System;
 using System.Collections.Generic;
-using UI;
-using UI.Info;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using vim;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 using ProjectTeamRoleInviteResult = amazon.lib.RevisionControl.ProjectTeamRoleInviteResult;
 
 namespace ui5
 {
+    using Marker = vim.Marker;
     public sealed class ShareProjectScreen2 : EditProjectScreen
     {
         [Header("specific")]

@@ -41,7 +41,7 @@ namespace Beldelin
 			m_scene_name = path;
 			appMaster.PostAsBroadcast(new vim.SMarkerApi
 			{
-				code = vim.SMarkerApi.Code.CMD_SET_SKETCHUP_INFO,
+				code = vim.SMarkerApi.Code.OnDocumentOpened,
 				file_name = path,
 				result = 0
 			});
@@ -75,24 +75,31 @@ namespace Beldelin
 				return;
 			}
 
-			// From here on exportProgress is not null, so the "Nothing selected" return below
-			// leaves it set and blocks later exports.
-			exportProgress = new Evvirel.ProgressBar(this, answer, progress);
-			m_addin.ProgressBar("Export started", m_max_progress, 0);
-			// Transforms left over from an earlier export would shift all geometry in this one, so
-			// the stack is emptied first.
-			TransformStack.Clear();
-
 			if(!in_args.export_params.model3d)
 			{
 				answer(ExportArgs.SerializeToBytes(new ExportArgs {res = 4, error_message = "Nothing selected"}));
 				return;
 			}
 
+			// From here on exportProgress is not null until the export ends.
+			exportProgress = new Evvirel.ProgressBar(this, answer, progress);
+			m_addin.ProgressBar("Export started", m_max_progress, 0);
+			// Transforms left over from an earlier export would shift all geometry in this one, so
+			// the stack is emptied first.
+			TransformStack.Clear();
+
 			m_export = new Export(in_args, exportProgress);
 			m_export.Init();
 			m_addin.RunEvent();
 		}
+
+		// SketchUp exports the whole model and has no selection, sheets, views, linked models or
+		// markers to give: the service gets an empty answer, which it takes as "none".
+		public void OnIsSelected(AppCommon from, byte[] data, Action<byte[]> answer) => answer(null);
+		public void OnSheets(AppCommon from, byte[] data, Action<byte[]> answer) => answer(null);
+		public void OnGetViews(AppCommon from, byte[] data, Action<byte[]> answer) => answer(null);
+		public void OnGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer) => answer(null);
+		public void disassemble(SMarkerApi In, Action<SMarkerApi> answer) => answer(null);
 
 		public void OnButtonProjectLink()
 		{

@@ -116,6 +116,16 @@ namespace ralveto
         }
 
         /// <summary>
+        /// A count for the log in at most four characters: 950, 12.5K, 3.4M.
+        /// </summary>
+        public static string ShortNum(long n)
+        {
+            if (Math.Abs(n) < 1000) return n.ToString();
+            if (Math.Abs(n) < 1000000) return (n / 1000.0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "K";
+            return (n / 1000000.0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "M";
+        }
+
+        /// <summary>
         /// Maps an exception to its result code; info is "text: message".
         /// </summary>
         public static ResultInfo parseException(Exception e, string text)
@@ -560,6 +570,14 @@ namespace ralveto
         /// <summary>
         /// scale: scene units per foot (SceneDescriptor.GetUnitScale), e.g. 0.3048 for metres.
         /// </summary>
+        /// <summary>
+        /// Logs the categories that an exporter tags for collision detection.
+        /// </summary>
+        public static void PrintCollisionCats(string source, IEnumerable<string> categories, int level = 0)
+        {
+            Log.Write("{0} collision categories: {1}", source, string.Join(", ", categories));
+        }
+
         public static void SetUnitScale(double scale)
         {
             maxFarSceneDistScaledSquared = maxFarSceneDistSq * scale * scale;
@@ -793,6 +811,11 @@ namespace ralveto
                 /// </summary>
                 public int NumAttemps { get; set; }
 
+                /// <summary>
+                /// Deepest hierarchy the exporters write; 0 keeps each exporter's own.
+                /// </summary>
+                public int MaxHierarchyDepth { get; set; }
+
                 public int NumUploadAttemps { get; set; } = 3;
 
                 /// <summary>
@@ -816,6 +839,11 @@ namespace ralveto
                 /// spacing: 5 gives the default size 0.1 for the default spacing 0.02.
                 /// </summary>
                 public float PointCloudSizeMultiplier { get; set; } = 5f;
+
+                /// <summary>
+                /// Transparency of rooms (IFC spaces, Revit rooms), 0 opaque to 1 clear.
+                /// </summary>
+                public float RevitRoomTransparency { get; set; } = 0.8f;
 
                 /// <summary>
                 /// The scene processor converts a document's parts in parallel.
@@ -893,6 +921,61 @@ namespace ralveto
             public static int GetNumAttemps(int defaultValue)
             {
                 return SettingsInstance.NumAttemps > 0 ? SettingsInstance.NumAttemps : defaultValue;
+            }
+
+            /// <summary>
+            /// The exporters' hierarchy depth: Settings.MaxHierarchyDepth when set, else the caller's.
+            /// </summary>
+            public static int GetNavisMaxHierarchyDepth(int defaultValue)
+            {
+                return SettingsInstance.MaxHierarchyDepth > 0 ? SettingsInstance.MaxHierarchyDepth : defaultValue;
+            }
+
+            /// <summary>
+            /// An exporter's settings file in the working folder: lines "Name = value" set the
+            /// same-named properties of settings (each change from defaults is logged); then validate
+            /// runs. Without the file, settings stay as they are.
+            /// </summary>
+            public static T LoadSettings<T>(string fileName, T settings, T defaults, Action<T> validate)
+            {
+                var path = Path.Combine(WorkingFolder, fileName);
+                if (File.Exists(path))
+                {
+                    foreach (var line in File.ReadAllLines(path))
+                    {
+                        var pos = line.IndexOf('=');
+                        if (pos <= 0 || line.TrimStart().StartsWith("#"))
+                            continue;
+                        var prop = typeof(T).GetProperty(line.Substring(0, pos).Trim(),
+                            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                        if (prop == null)
+                        {
+                            Log.Write("{0}: unknown setting '{1}'", fileName, line);
+                            continue;
+                        }
+                        try
+                        {
+                            prop.SetValue(settings, Convert.ChangeType(line.Substring(pos + 1).Trim(), prop.PropertyType, System.Globalization.CultureInfo.InvariantCulture), null);
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Write("{0}: bad value '{1}': {2}", fileName, line, e.Message);
+                            continue;
+                        }
+                        if (!Equals(prop.GetValue(settings, null), prop.GetValue(defaults, null)))
+                            Log.Write("{0}: {1} = {2}", fileName, prop.Name, prop.GetValue(settings, null));
+                    }
+                }
+                validate?.Invoke(settings);
+                return settings;
+            }
+
+            /// <summary>
+            /// As LoadSettings above (the Tekla plug-in's form; the hosts and log it passes are null).
+            /// </summary>
+            public static T LoadSettings<T>(string fileName, T settings, T defaults, Action<T> validate, IEnumerable<vim.HostApp.Id> hosts, StringBuilder log)
+            {
+                return LoadSettings(fileName, settings, defaults, validate);
             }
 
             public static int GetNumUploadAttemps()
@@ -1304,8 +1387,9 @@ namespace ralveto
             public static string LogFilePath { get; private set; }
 
             /// <summary>
-            /// Starts writing the process log to (logsFolderPath or WorkingFolder/logs)/(logFileName or name).log,
-            /// and to listener when one is given. strFatalPath is the program that crash reports name.
+            /// Starts writing the process log to (logsFolderPath or WorkingFolder/logs)/(logFileName or name).log.
+            /// A listener given is added to the Trace listeners (the plug-ins' SLogTraceListener sends
+            /// Trace output into this log). strFatalPath is the program that crash reports name.
             /// </summary>
             public static void InitializeLog(string name, string logFileName = null, TraceListener listener = null, string strFatalPath = null, string logsFolderPath = null)
             {
@@ -1319,9 +1403,10 @@ namespace ralveto
                 {
                     lock (writer)
                         writer.WriteLine(text);
-                    listener?.WriteLine(text);
                 };
                 Log.writeLogEvent += logHandler;
+                if (listener != null && !Trace.Listeners.Contains(listener))
+                    Trace.Listeners.Add(listener);
             }
 
             public static void CloseLog()

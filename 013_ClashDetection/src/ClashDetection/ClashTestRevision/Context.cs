@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using input2;
 using ui6;
 using UnityEngine;
-using vib.Translations;
 
 namespace ClashDetection.ClashTestRevision
 {

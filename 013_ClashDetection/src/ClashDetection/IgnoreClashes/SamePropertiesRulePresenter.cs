@@ -2,12 +2,11 @@ using System;
 using UnityEngine;
 using aux;
 using AppProfiler;
-using EmbparserSerializer;
 using info;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5.Search;
-using vim.Marker;
+using static ralveto.Project.Props5.Search;
+using static vim.Marker;
 
 namespace ClashDetection.IgnoreClashes
 {

@@ -8,10 +8,9 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using amazon.lib;
 using aux;
-using aux.Analytics;
 using services;
 using unity.Extensions;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Daltalia.Localization;
 using vim;
 using info;
@@ -25,6 +24,7 @@ namespace ClashDetection.IssueAutomation
     /// </summary>
     public class IssueAutomationPopup : PopupBase
     {
+        public static IssueAutomationPopup Instance => Singleton<IssueAutomationPopup>.Instance;
 
         [Serializable]
         public class EditorViews

@@ -1,14 +1,18 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using vim;
 using aux;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ClashDetection.ResultsPanel;
-using SceneBuilder;
+using static SceneBuilder;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ClashDetection.ResultsPanel
 {
+    using Marker = vim.Marker;
+    using Color = UnityEngine.Color;
     /// <summary>
     /// Base of one results-panel row, either a single clash or a clash group. It holds the data
     /// shown in the columns and drives two pooled views: mainView (name, expand and toggle) and

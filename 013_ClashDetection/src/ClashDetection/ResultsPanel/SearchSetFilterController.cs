@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
-using ClashResultsCoreAPI;
 using UnityEngine;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 namespace ClashDetection.ResultsPanel
 {
+	using Marker = vim.Marker;
 	/// <summary>
 	/// Filters clashes by saved search sets. It listens to project changes and to search-set sync,
 	/// add, change and delete events. The presenter's list is refreshed on each of these whether or

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using aux;
-using jsnSerz;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using ui6;
 using services;
@@ -14,9 +13,11 @@ using ClashDetection.ResultsPanel;
 using ClashDetection.TestPanel;
 using Date;
 using SelInspector;
+using Color = UnityEngine.Color;
 
 namespace ClashDetection.TestPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// One clash test's row: cached display values plus three pooled views (main row, extra
     /// columns, open button) that exist only between Create and Release. Cached fields go stale

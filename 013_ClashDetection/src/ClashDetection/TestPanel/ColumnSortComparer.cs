@@ -6,16 +6,14 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using vim;
-using vim.Marker;
-using vim.Marker.api;
-using vim.Markers;
+using static vim.Marker;
 using ralveto;
-using vib.Project;
-using vib.Projects;
+using static ralveto.Project;
 using static ClashDetection.TestPanel.ColumnSortComparer;
 
 namespace ClashDetection.TestPanel
 {
+    using Marker = vim.Marker;
     /// <summary>
     /// Orders clash tests for the current column and remembers the chosen column, direction and
     /// name-sort flag in PlayerPrefs.

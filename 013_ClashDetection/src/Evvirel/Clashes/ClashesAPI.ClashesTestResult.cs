@@ -9,8 +9,9 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes
 {

@@ -15,6 +15,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace Evvirel.Clashes
 {
+    using Marker = vim.Marker;
     public partial class ClashesAPI
     {
         public sealed partial class ClashesTestResult
@@ -326,82 +327,6 @@ namespace Evvirel.Clashes
                     result = clashTextName + " " + name;
                 }
                 return result;
-            }
-
-            private async Task<(ResultInfo, Params3d)> GetClash3DParams(CancellationToken cancellationToken, Marker.RClash rclash, SClashesTestIssueViewSettings viewSettings, bool fillSnapshotAndMarkup, ralveto.Project.Props5.EntityID? useLevels, ProgressData progress, IClashBase clashBase = null)
-            {
-                var screenshotSettings = viewSettings.IssueScreenshotSettings;
-
-                // do not switch, isolation & appearence is independent
-                var clashRect = screenshotSettings.Isolation switch
-                {
-                    0 => HRectsXYwDelta.fromRectIntWithPad(rclash.billboard_rect_in_screens),
-                    1 => HRectsXYwDelta.fromRectIntWithPad(rclash.rect_2d_in_screens),
-                    _ => default
-                };
-
-                var location = new Params3d
-                {
-                    clashRect = clashRect,
-                };
-
-                // Without a snapshot only the clash rect is returned, so scene state is left
-                // untouched.
-                if (fillSnapshotAndMarkup == false)
-                {
-                    return (ResultInfo.Ok, location);
-                }
-
-                // The markup size gets 64 pixels added on each axis, so 300x200 becomes 364x264
-                // when the helper returns the area unchanged.
-                var textureSize = aux.UnityHelpers.GetSizeForMarkupSnapshot(rclash.area_in_screen.width, rclash.area_in_screen.height) + Vector2Int.one * 64; //padding
-                var CMgeo = Marker.RClash.ToCommentMarkupGeometry(rclash.billboard_stack_rect, rclash.area_in_screen, textureSize.x, textureSize.y);
-                location.CMgeo = CMgeo;
-                var paths = this.pathsListFromRClash(rclash);
-                // The anchor lock spans camera, selection, section box, appearance and capture; an
-                // early failure returns inside the using, so the lock is still released.
-                using (var anchors = MarkupManager<Marker>.LockShowAnchors())
-                {
-                    viewSettings.Camera.ApplyJson(screenshotSettings.Camera);
-
-                    var resApplySelection = await ApplySelectionProps(cancellationToken, paths, screenshotSettings.Isolation == 2);
-                    if (!resApplySelection.IsOk) return (resApplySelection.resInfo, null);
-
-                    var resApplyVW = ApplyViewpoint(screenshotSettings);
-                    if (!resApplyVW.IsOk) return (resApplyVW.resInfo, null);
-
-                    ApplyBox(clashRect.box, screenshotSettings.CutByClashBounds);
-
-                    var resApplyClashVisual = await ApplyClashAppearance(cancellationToken, wrapper, viewSettings);
-                    if (!resApplyClashVisual.IsOk) return (resApplyClashVisual.resInfo, null);
-
-                    var resShot = await ApplyScreenshot(cancellationToken, location.clashRect, textureSize);
-
-                    if (!resShot.resInfo.IsOk)
-                        return (resShot.resInfo, null);
-
-                    location.Snapshot = resShot.tex;
-                }
-                Task waitDestroy = Task.CompletedTask;
-
-                // In only-changed mode, when the stored view already matches the camera, the old
-                // marker's destruction is awaited after the markup is kept. CMgeo is then cleared
-                // so the geometry is not held in the result.
-                if (viewSettings.SyncUpdateView == 0/*only-changed*/)
-                {
-                    var vw = viewSettings.Camera;
-                    if ((clashBase is IClashGroup group && group.CheckEqual(false, vw.Pos, vw.Rot, vw.FOV)) ||
-                        (clashBase is IClash clash && clash.CheckEqual(false, vw.Pos, vw.Rot, vw.FOV)))
-                    {
-                        waitDestroy = Marker.WaitDestory(rclash.GUID);
-                    }
-                }
-
-                Marker.TryKeepWithMarkup(rclash.GUID, location.CMgeo);
-                await waitDestroy;
-                location.CMgeo = null;
-
-                return (ResultInfo.Ok, location);
             }
 
             private void ApplyBox(Box box, bool cutByBox)

@@ -1,4 +1,4 @@
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using application.logic;
 using aux;
 using input2;
@@ -19,6 +19,7 @@ namespace integration.forge
   /// </summary>
   public class ForgeIntegrationScreen : ui5.Screen5, IToggleConsumer, IConsumer
   {
+    public static ForgeIntegrationScreen Instance => Singleton<ForgeIntegrationScreen>.Instance;
     // events
     public event Action OnClosedByInternalUserActions;
 

@@ -10,7 +10,6 @@ using services;
 using loader;
 using integration.procore.subviews;
 using application.logic;
-using models;
 using iGUI;
 using Daltalia.Localization;
 
@@ -22,6 +21,7 @@ namespace integration.procore
     /// </summary>
     public class ProcoreIntegrationScreen : Screen5, IToggleConsumer
     {
+        public static ProcoreIntegrationScreen Instance => Singleton<ProcoreIntegrationScreen>.Instance;
         [Header("Core")]
         [SerializeField] private Canvas canvas;
 

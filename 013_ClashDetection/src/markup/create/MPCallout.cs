@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Profiling;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

@@ -1,8 +1,9 @@
 using aux;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using vim;
 using System.Collections.Generic;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create {
 /// <summary>

@@ -1,9 +1,11 @@
 using UnityEngine;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create {
 /// <summary>

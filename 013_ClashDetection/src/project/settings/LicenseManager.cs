@@ -2,13 +2,15 @@ using amazon.lib;
 using static amazon.lib.RevisionControl;
 using System.Collections.Generic;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using @async;
 using System;
+using Web = amazon.lib.Web;
 
 namespace project.settings
 {
+    using Marker = vim.Marker;
 
     /// <summary>
     /// Mirrors the license's role descriptors and a flat user list for one ProjectTeamManager;

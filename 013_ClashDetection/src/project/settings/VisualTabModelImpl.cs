@@ -11,13 +11,13 @@ using @async;
 
 namespace project.settings
 {
-	using Project = vib.Project;
+	using Project = ralveto.Project;
 	using PermanentInstanceCadPartId = Project.PermanentInstanceCadPartId;
 	using EntityIdNamed = Project.Props5.EntityIdNamed;
 	using EntityID = Project.Props5.EntityID;
 	using SZonesModel = vim.SZonesModel;
 	using JsonData = LitJson.JsonData;
-	using SearchSetRef = vib.Project.Props5.Search.SetRef;
+	using SearchSetRef = ralveto.Project.Props5.Search.SetRef;
 	using OP = vim.Marker.OP;
 
 	using _GridModels = vim.SGridModels;
@@ -123,7 +123,7 @@ namespace project.settings
 			}
 			else
 			{
-				RevisionControl.Prj4_RequestContentByIndex(content, 0, (resinfo, path) =>
+				amazon.lib.RevisionControl.Prj4_RequestContentByIndex(content, 0, (resinfo, path) =>
 				{
 					if (!string.IsNullOrEmpty(path) && last_project == LoadedProject.Instance)
 					{
@@ -294,7 +294,7 @@ namespace project.settings
 			});
 			// Set before the request so a callback that completes synchronously still clears it.
 			requestWatermark = true;
-			RevisionControl.Prj4_RequestContentByIndex(content, 0, complete);
+			amazon.lib.RevisionControl.Prj4_RequestContentByIndex(content, 0, complete);
 		}
 
 		public bool AreShadowsForciblyDisabled {

@@ -4,12 +4,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using UI.Layout.Strategies;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
-using vim.Marker;
+using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens.SceneAndScheduler
 {

@@ -15,6 +15,7 @@ using vim5;
 using ProjectItem = amazon.lib.RevisionControl.ProjectItem;
 using ClearCacheResults = amazon.lib.RevisionControl.ClearCacheResults;
 using ClearCacheOptions = amazon.lib.RevisionControl.ClearCacheOptions;
+using Web = amazon.lib.Web;
 
 namespace ui.screens.gallery.mvc
 {
@@ -229,8 +230,8 @@ namespace ui.screens.gallery.mvc
 			// Cloud projects are removed from revision control; local ones only have their caches
 			// deleted.
 			if (Project.IsCloud)
-				return RevisionControl.RemoveProject(Project.Reference).IsOk;
-			return RevisionControl.DeleteCaches(Project.Reference);
+				return amazon.lib.RevisionControl.RemoveProject(Project.Reference).IsOk;
+			return amazon.lib.RevisionControl.DeleteCaches(Project.Reference);
 		}
 
 		private string results2string(ClearCacheResults results)
@@ -365,7 +366,7 @@ namespace ui.screens.gallery.mvc
 			{
 				if (LoadedProject.Instance?.Id() == Project?.Id)
 					LoadedProject.Instance = null;
-				var results = RevisionControl.ClearCaches(Project?.Reference, options);
+				var results = amazon.lib.RevisionControl.ClearCaches(Project?.Reference, options);
 				var message = results2string(results);
 				if (!string.IsNullOrEmpty(message))
 					Trace.Error(message);

@@ -4,8 +4,6 @@ using UnityEngine;
 using aux;
 using licenses;
 using ui;
-using ui.commands;
-using ui.screens.messageBox;
 using application.logic;
 using amazon.lib;
 using ui.common;
@@ -17,6 +15,7 @@ namespace ui.screens.gallery.mvc
     /// </summary>
     public sealed class ProjectsScreen : GalleryScreen
     {
+public static ProjectsScreen Instance => Singleton<ProjectsScreen>.Instance;
 #pragma warning disable 0612
 
         [Header("Project gallery")]
@@ -101,7 +100,7 @@ namespace ui.screens.gallery.mvc
 
             // Repaint is asked for right away and again when the license request answers, whether
             // it succeeded or failed.
-            RevisionControl.RequestUpdateUserLicenses((ResultInfo info) => {
+            amazon.lib.RevisionControl.RequestUpdateUserLicenses((ResultInfo info) => {
                 if (info.IsOk)
                     Debug.Log("RequestUpdateUserLicenses SUCCESSFULLY ended");
                 else

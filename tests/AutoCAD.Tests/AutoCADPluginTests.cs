@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SQLite;
+using Tests.Shared;
+using Xunit;
+
+namespace AutoCAD.Tests
+{
+    /// <summary>The service's requests to the AutoCAD plug-in, handed to its master client (AppAutocadMaster).</summary>
+    [Collection("AutoCAD")]
+    public class AutoCADPluginTests
+    {
+        readonly AutoCADHost host;
+        public AutoCADPluginTests(AutoCADHost host) { this.host = host; }
+
+        class Prop { public int entity { get; set; } public string category { get; set; } public string name { get; set; } public string value { get; set; } }
+
+        /// <summary>The text properties of the scene part's entities (each text attribute's values are in the tables of its table_num; table 2 holds numbers).</summary>
+        static List<Prop> Props(SQLiteConnection dbc) => new[] { 1, 3, 4, 5 }.SelectMany(n => dbc.Query<Prop>(
+            "SELECT e.entity_id AS entity, a.category_display_name AS category, a.display_name AS name, v.value AS value " +
+            $"FROM Attrib a JOIN EntityAttribValue{n} e ON e.attrib_id = a.id JOIN Value{n} v ON v.id = e.value_id WHERE a.table_num = {n} AND a.value_type = 5")).ToList();
+
+        /// <summary>A mesh's extents (min x, y, z, max x, y, z) from its positions, stored after its indexes at its storage offset.</summary>
+        static float[] Bounds(string sceneFile, vimexp.MeshDesc mesh)
+        {
+            using (var reader = new BinaryReader(File.OpenRead(sceneFile)))
+            {
+                reader.BaseStream.Seek(mesh.storage.offset, SeekOrigin.Begin);
+                reader.ReadBytes(reader.ReadInt32() * 4);
+                var p = Enumerable.Range(0, reader.ReadInt32()).Select(i => reader.ReadSingle()).ToArray();
+                var axes = Enumerable.Range(0, 3).Select(a => p.Where((v, i) => i % 3 == a).ToArray()).ToArray();
+                return axes.Select(a => a.Min()).Concat(axes.Select(a => a.Max())).ToArray();
+            }
+        }
+
+        [Fact]
+        public void ExportWritesTheDrawingIntoTheProject()
+        {
+            var args = host.Args;
+            args.export_params = new vim.ExportParams { model3d = true, lines = true };
+            var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+            Assert.Equal(0, answer.res);
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                branchFolder = prj.CurrentBranchFolderPath();
+                Assert.Single(prj.Prj5_GetCadParts(args.document_cad_id));
+            }
+
+            var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
+            var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
+            Assert.Equal(vimexp.Units.MILLIMETERS, sceneDef.scene_desc.units);
+            Assert.Equal(4, meshes.Count);
+            Assert.Equal(3, meshes.Count(m => m.surfaces.Sum(s => s.face_count) == 12));
+            // the drawing's coordinates: the wall and brick where they were moved, the column under its insert's transform
+            var bounds = meshes.Select(m => Bounds(sceneFile, m)).ToList();
+            Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 0, 0, 0, 4000, 200, 3000 }));
+            Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 750, 750, 0, 1250, 1250, 500 }));
+            Assert.Contains(bounds, b => b[0] == 0 && b[3] == 4000 && System.Math.Abs(b[1] - 2000) < 1 && System.Math.Abs(b[4] - 2000) < 1); // the line, as a thin tube
+            Assert.Contains(bounds, b => b.Zip(new float[] { 4900, -300, 0, 5100, 300, 3000 }, (x, y) => System.Math.Abs(x - y) < 1e-3).All(ok => ok));
+            var brick = Assert.Single(sceneDef.materials, m => m.name == "Brick Red");
+            Assert.Equal(0.8f, brick.diffuse_color.x, 3);
+            Assert.Equal(0.2f, brick.diffuse_color.y, 3);
+
+            var propsFile = Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories)
+                .Single(f => f.Contains(Path.DirectorySeparatorChar + ".scene" + Path.DirectorySeparatorChar));
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var props = Props(dbc);
+                int wallsLayer = props.Single(p => p.name == "Name" && p.value == "Walls").entity;
+                int zeroLayer = props.Single(p => p.name == "Name" && p.value == "0").entity;
+                var solids = props.Where(p => p.name == "Type" && p.value == "Solid3d").Select(p => p.entity).ToList();
+                Assert.Equal(2, solids.Count);
+                Assert.Contains(props, p => solids.Contains(p.entity) && p.category == "3D Visualization" && p.name == "Material" && p.value == "Brick Red");
+                // each solid's authoring tool id is its handle, as switchback looks entities up
+                var toolIds = props.Where(p => p.name == "Authoring Tool Id").ToDictionary(p => p.entity, p => p.value);
+                Assert.Equal(new[] { host.Wall.Handle.ToString(), host.Brick.Handle.ToString() }.OrderBy(x => x), solids.Select(e => toolIds[e]).OrderBy(x => x));
+
+                var hierarchy = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy");
+                Assert.Equal(new[] { zeroLayer, wallsLayer }.OrderBy(x => x), solids.Select(s => hierarchy.Single(h => h.id == s).parent).OrderBy(x => x));
+            }
+        }
+    }
+}

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
+using DorviLin;
+using Service.Tests;
+using VectorworksExample;
+using Xunit;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
+
+namespace Vectorworks.Tests
+{
+    /// <summary>
+    /// The desktop chain in one process: the local service (024, as Service.Tests starts it), the
+    /// service GUI's client and Vectorworks with the bridge, each of the two in an application domain
+    /// of its own as in its own process, joined over the service's pipes.
+    /// </summary>
+    public class BridgeFixture : IDisposable
+    {
+        public readonly ServiceFixture Service = new ServiceFixture();
+        public readonly VectorworksHost Vectorworks;
+        public readonly GuiClient Gui;
+
+        public BridgeFixture()
+        {
+            Vectorworks = VectorworksHost.Start(Service.Dir);
+            Gui = GuiClient.Start(Service.Dir);
+            ServiceFixture.WaitFor(() => Gui.Sees(Vectorworks.PeerID));
+        }
+
+        public void Dispose()
+        {
+            Gui.Disconnect();
+            Vectorworks.Shutdown();
+            Service.Dispose();
+        }
+    }
+
+    [CollectionDefinition("bridge")]
+    public class BridgeCollection : ICollectionFixture<BridgeFixture> { }
+
+    /// <summary>
+    /// Vectorworks with no service running (the collections run one after the other): the service's
+    /// requests reach the bridge's own master client directly. A sheet export needs this, because
+    /// through the service it waits for the preview generator, which is the service GUI's program.
+    /// </summary>
+    public class StandaloneFixture : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "vw-" + Guid.NewGuid().ToString("N"));
+        public readonly VectorworksHost Vectorworks;
+
+        public StandaloneFixture()
+        {
+            Vectorworks = VectorworksHost.Start(Dir, false);
+        }
+
+        public void Dispose()
+        {
+            Vectorworks.Shutdown();
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("standalone")]
+    public class StandaloneCollection : ICollectionFixture<StandaloneFixture> { }
+
+    /// <summary>
+    /// Vectorworks: the example's native plug-in starts the bridge on the host's main thread, which
+    /// then runs the bridge's dispatcher; the bridge joins the service by itself (OnStartUp5).
+    /// </summary>
+    public class VectorworksHost : MarshalByRefObject
+    {
+        NativePlugin plugin;
+        Dispatcher host;
+
+        public static VectorworksHost Start(string dir, bool joinService = true)
+        {
+            var domain = AppDomain.CreateDomain("vectorworks", null, AppDomain.CurrentDomain.SetupInformation);
+            var vw = (VectorworksHost)domain.CreateInstanceAndUnwrap(typeof(VectorworksHost).Assembly.FullName, typeof(VectorworksHost).FullName);
+            vw.Run(dir, joinService);
+            return vw;
+        }
+
+        public override object InitializeLifetimeService() => null;
+
+        void Run(string dir, bool joinService)
+        {
+            GlobalConfig.WorkingFolder = Path.Combine(dir, "vectorworks");
+            Directory.CreateDirectory(GlobalConfig.WorkingFolder);
+            plugin = new NativePlugin(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.json"));
+            var started = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                plugin.Start();
+                host = Dispatcher.CurrentDispatcher;
+                started.Set();
+                Dispatcher.Run();
+            }) { IsBackground = true }.Start();
+            started.Wait(30000);
+            if (joinService)
+                ServiceFixture.WaitFor(() => ServiceClient.Singleton.IsConnected);
+        }
+
+        public int PeerID => ServiceClient.Singleton.appMaster.PeerID;
+        public string[] MarkerViews => plugin.MarkerViews.ToArray();
+        public string[] ExportJobs => plugin.ExportJobs.ToArray();
+
+        /// <summary>
+        /// The Export button (ShowExportDialog5 with the example's callbacks); isSelected as Vectorworks
+        /// reports its selection.
+        /// </summary>
+        public void PressExport(bool isSelected = false) => OnHost(() => plugin.Export(isSelected));
+
+        public void ChangeDocument(string path) => OnHost(() => plugin.Bridge.OnDocumentChanged(path));
+
+        void OnHost(Action action)
+        {
+            // Mono's Dispatcher.Invoke doesn't come back from another thread: BeginInvoke and wait.
+            var done = new ManualResetEventSlim();
+            host.BeginInvoke(DispatcherPriority.Normal, (Action)(() => { try { action(); } finally { done.Set(); } }));
+            done.Wait(30000);
+        }
+
+        /// <summary>
+        /// The export task handed to the bridge's master client as its RPC layer does (no service).
+        /// </summary>
+        public byte[] Export(byte[] args)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, args, a => { answer = a; answered.Set(); }, new RPC.ProgressAsync());
+            answered.Wait(60000);
+            return answer;
+        }
+
+        public void Shutdown()
+        {
+            OnHost(() => plugin.Bridge.OnShutdown());
+            host.InvokeShutdown();
+        }
+    }
+
+    /// <summary>
+    /// The service GUI (009)'s part: a ShareGUI client that sends the CAD apps its requests.
+    /// </summary>
+    public class GuiClient : MarshalByRefObject
+    {
+        public static GuiClient Start(string dir)
+        {
+            var domain = AppDomain.CreateDomain("gui", null, AppDomain.CurrentDomain.SetupInformation);
+            var gui = (GuiClient)domain.CreateInstanceAndUnwrap(typeof(GuiClient).Assembly.FullName, typeof(GuiClient).FullName);
+            gui.Connect(dir);
+            return gui;
+        }
+
+        public override object InitializeLifetimeService() => null;
+
+        void Connect(string dir)
+        {
+            GlobalConfig.WorkingFolder = Path.Combine(dir, "gui");
+            Directory.CreateDirectory(GlobalConfig.WorkingFolder);
+            ServiceClient.Singleton.Init(new AppMasterClient(new AppConfig { type = AppType.ShareGUI, custom_id = "gui" }),
+                msg => msg.config?.type == AppType.VectorWorks ? new CadMirror(msg.router_id, msg.config) : ServiceClient.NewAppMirror(msg));
+            ServiceClient.Singleton.Begin(10, false);
+            ServiceFixture.WaitFor(() => ServiceClient.Singleton.IsConnected);
+        }
+
+        public bool Sees(int peer) => ServiceClient.Singleton.GetApp(peer) is AppCadMirrorClient;
+
+        /// <summary>
+        /// The CAD app's broadcasts as the GUI's mirror of it gets them ("code file").
+        /// </summary>
+        class CadMirror : AppCadMirrorClient
+        {
+            public static readonly List<string> Seen = new List<string>();
+            public CadMirror(int peer, AppConfig config) : base(peer, config) { }
+            protected override void onInputMsg(vim.SMarkerApi sm) { lock (Seen) Seen.Add(sm.code + " " + sm.file_name); }
+        }
+
+        public string[] Broadcasts { get { lock (CadMirror.Seen) return CadMirror.Seen.ToArray(); } }
+
+        /// <summary>
+        /// An RPC request to the app; its answer (null when it answers none).
+        /// </summary>
+        public byte[] Request(int peer, string method, byte[] data)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            ServiceClient.Singleton.GetApp(peer).rpc.request(method, data, (res, d) => { answer = d; answered.Set(); });
+            Assert.True(answered.Wait(60000), method + " not answered");
+            return answer;
+        }
+
+        /// <summary>
+        /// The export task (rpcExport) with its progress, as the GUI's wizard sends it.
+        /// </summary>
+        public byte[] Export(int peer, byte[] args)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            ServiceClient.Singleton.GetApp(peer).rpc.task("rpcExport", args, (res, d) => { answer = d; answered.Set(); }, new RPC.ProgressAsync());
+            Assert.True(answered.Wait(60000), "rpcExport not answered");
+            return answer;
+        }
+
+        public void Disconnect() => ServiceClient.Singleton.End();
+    }
+}
