@@ -8,6 +8,7 @@ using ralveto.db;
 using Result = amazon.lib.Result;
 using RpcResult = DorviLin.RPC.Result;
 using Web = amazon.lib.Web;
+using Opt = vim.Opt;
 
 namespace BribeRo
 {

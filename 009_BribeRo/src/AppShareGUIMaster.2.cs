@@ -438,7 +438,7 @@ namespace BribeRo
 
             // The returned revision id is the current revision right after the branch is created,
             // which is taken to be the new import branch.
-            return new MoveImportToViewerArgs { import_revision_id = (long)project.currentProjectRev.id };
+            return new MoveImportToViewerArgs { import_revision_id = project.currentProjectRev.id };
         }
 
         static amazon.lib.ResultInfo TryCreateNewImportBranch(Project project, out MoveImportToViewerArgs mivArgs)
@@ -603,7 +603,7 @@ namespace BribeRo
             {
                 using (WorkingFolderDB db = new WorkingFolderDB())
                 {
-                    db.UpdateCadLink(import, ref updated, ref inserted);
+                    db.UpdateCadLink(import, out updated, out inserted);
                 }
             }
             catch (Exception e)

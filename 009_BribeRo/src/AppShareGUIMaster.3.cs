@@ -22,6 +22,7 @@ using vim.Rpc;
 using vim.ViewerRpc;
 using Project = ralveto.Project;
 using Guid = System.Guid;
+using LitJson;
 namespace BribeRo
 {
     public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter, IAsyncImportSupporter
@@ -259,7 +260,7 @@ namespace BribeRo
                 try
                 {
                     var arg = MsgArg.Deserialize(data);
-                    string[] values = arg.asStrings.list;
+                    string[] values = arg.asStrings.list.ToArray();
                     // The arguments are project, sheet and output directory, in that order. A
                     // shorter list throws and is only logged.
                     string projectName = values[0];
@@ -281,7 +282,7 @@ namespace BribeRo
                 try
                 {
                     var arg = MsgArg.Deserialize(data);
-                    string[] values = arg.asStrings.list;
+                    string[] values = arg.asStrings.list.ToArray();
                     string projectName = values[0];
                     string sheetName = values[1];
                     string outputDir = values[2];
@@ -581,7 +582,7 @@ namespace BribeRo
                         if (prj != null && !prj.IsCleared)
                         {
                             prj.Prj4_selectViewerRevision();
-                            prj.UserProps.Open(prj);
+                            prj.UserProps.Open(prj, null);
                         }
                     }
 
@@ -654,7 +655,7 @@ namespace BribeRo
                     // The same folder is opened a second time without a bucket to act as the local
                     // CAD source of the 4-to-5 conversion.
                     var cad_project = RevisionControl.OpenProject(new ProjectReference(null, cad_folder), false);
-                    cad_project.UserProps.Open(cad_project);
+                    cad_project.UserProps.Open(cad_project, null);
                     cad_project.Prj4_selectViewerRevision();
 
 

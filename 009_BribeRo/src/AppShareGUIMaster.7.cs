@@ -692,7 +692,7 @@ namespace BribeRo
                 Project.Cad.TransformData positioning = default;
                 // Values saved on the scene replace the defaults field by field; a field is left
                 // as it is when the saved value is missing or the name is empty.
-                if (cadScene.TryGetTransformData(ref positioning))
+                if (cadScene.TryGetTransformData(out positioning))
                 {
                     
                     if (positioning.PositioningType.HasValue)

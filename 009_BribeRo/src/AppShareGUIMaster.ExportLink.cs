@@ -472,7 +472,7 @@ namespace BribeRo
                         case State.Linked:
                             {
                                 string? sceneFileName = null;
-                                string cadHostId = HostAppId(appCad.config.type);
+                                HostApp.Id cadHostId = HostAppId(appCad.config.type);
 
                                 // Runs only when collecting a switchback link. It sets either a
                                 // next state or a result, never both. Modes not listed set neither

@@ -13,6 +13,7 @@ using System.Windows.Media;
 using System.ComponentModel;
 using Log = amazon.lib.Log;
 using Statistic = amazon.lib.Statistic;
+using NaturalOrderComparer = aux.NaturalOrderComparer;
 
 namespace BribeRo
 {

@@ -23,7 +23,10 @@ namespace BribeRo.Tabs
             None,
             UseThisModelsCoordinates,
             AlignWithExistingModel,
-            LinkedScene
+            LinkedScene,
+            // the link wizard's (ExportLink) modes: a new scene, a scene already connected to the model
+            NewScene,
+            ConnectedScene
         }
 
         public struct ShowArgs

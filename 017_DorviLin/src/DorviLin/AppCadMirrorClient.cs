@@ -13,6 +13,8 @@ namespace DorviLin
 
         public string documentActive { get; private set; }
         public string modelActive { get; private set; }
+        /// <summary>The GUI's (009) name of the active document.</summary>
+        public string application => documentActive;
         /// <summary>
         /// Falls back to the document path when no model name is set; with both null this returns
         /// null.

@@ -1334,6 +1334,17 @@ namespace ralveto
             public bool IsValid => !string.IsNullOrEmpty(host) && port > 0;
         }
 
+        /// <summary>The bytes of the files in a folder and its subfolders; 0 when it does not exist.</summary>
+        public static long DirectorySize(string path)
+        {
+            if (!Directory.Exists(path))
+                return 0;
+            long size = 0;
+            foreach (var f in new DirectoryInfo(path).GetFiles("*", SearchOption.AllDirectories))
+                size += f.Length;
+            return size;
+        }
+
         /// <summary>Debugging switches (the GUI's windows stay on top unless Topmost is cleared).</summary>
         public static class Debug
         {

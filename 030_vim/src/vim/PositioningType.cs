@@ -27,5 +27,8 @@ namespace vim
         // 009: an import's positioning, stored as its name
         Default = 102,
         External,
+        // 009: a point cloud placed by satellite data; models kept apart
+        Satellite = 104,
+        IndividualModels,
     }
 }
