@@ -788,7 +788,7 @@ namespace BribeRo
 
                 // A registry value overrides the CAD loading timeout in minutes; a missing or
                 // non-numeric value keeps the current timeoutLoaingCad.
-                var time = ralveto.Utils.RegGetString("Software\\Daltalia LLC\\Beldelin\\CADs", "timeoutLoadingCad", true);
+                var time = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Beldelin\\CADs", "timeoutLoadingCad", true);
                 if (!string.IsNullOrEmpty(time) && int.TryParse(time, out int res))
                     timeoutLoaingCad = res;
                 SLog.Write($"LaunchCad: {DateTime.Now}, timeout = {timeoutLoaingCad}min");

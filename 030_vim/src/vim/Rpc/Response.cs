@@ -187,6 +187,12 @@ namespace vim.Rpc
             }
         }
 
+        /// <summary>This response as bytes (the GUI's answer to the viewer).</summary>
+        public byte[] Serialize()
+        {
+            return SerializeToBytes(this);
+        }
+
         public static byte[] SerializeToBytes(Response instance)
         {
             using (var ms = new System.IO.MemoryStream())
