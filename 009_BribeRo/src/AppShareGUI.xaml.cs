@@ -118,7 +118,7 @@ namespace BribeRo
                 {
                     amazon.lib.Log.WriteError("ExportRegularOrNight", ex);
                     result = new ExportRegularOrNight.ResultExport(new  App.ResultExt
-                        (DorviLin.RPC.Result.Error, 
+                        (DorviLin.RPC.Result.Exception, 
                         new amazon.lib.ResultInfo(amazon.lib.Result.ErrorBadArgument, ex.Message, null), ex.Message));
                 }
                 

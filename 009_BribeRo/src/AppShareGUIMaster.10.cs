@@ -312,7 +312,7 @@ namespace BribeRo
 
                                 bool suspended = false;
                                 bool archived = false;
-                                ProjectAccess access = ProjectAccess.notFound;
+                                ProjectAccess access = ProjectAccess.NONE;
                                 resInfoSync = RevisionControl.Try(() =>
                                 {
                                     access = ClouderProjectInfo.GetAccessLevel(prjRef, out suspended, out archived);
@@ -328,7 +328,7 @@ namespace BribeRo
                                 // A project that is not found may be stale in the cached project
                                 // list, so the cache is cleared for the next lookup; the update
                                 // itself still goes ahead.
-                                if (access == ProjectAccess.notFound)
+                                if (access == ProjectAccess.NONE)
                                 {
                                     RevisionControl.ClearProjectInfoCache();
                                 }

@@ -93,10 +93,10 @@ namespace BribeRo
         {
             // Positioning requires both operations. When it is refused, the log records each flag
             // separately.
-            var result = project.IsEnable(vim.Marker.OP.OP_SET_3D_EDIT, true) && project.IsEnable(vim.Marker.OP.OP_ASSIGN_OBJECT_PROPERTIES, true);
+            var result = project.IsEnable(vim.Marker.OP.Edit3d, true) && project.IsEnable(vim.Marker.OP.AssignObjectProperties, true);
 
             if (!result)
-                Log.Write(String.Format("{0} == false: Edit3d == {1}; AssignObjectProperties == {2}", "canSetPositioning", project.IsEnable(vim.Marker.OP.OP_SET_3D_EDIT, true), project.IsEnable(vim.Marker.OP.OP_ASSIGN_OBJECT_PROPERTIES, true)));
+                Log.Write(String.Format("{0} == false: Edit3d == {1}; AssignObjectProperties == {2}", "canSetPositioning", project.IsEnable(vim.Marker.OP.Edit3d, true), project.IsEnable(vim.Marker.OP.AssignObjectProperties, true)));
 
             return result;
         }
@@ -111,59 +111,59 @@ namespace BribeRo
         {
             switch (appType)
             {
-                case DorviLin.AppType.REVIT_CS: return HostApp.Id.REVIT;
-                case DorviLin.AppType.SKETCHUP_CS: return HostApp.Id.SKETCHUP;
+                case DorviLin.AppType.Revit: return HostApp.Id.REVIT;
+                case DorviLin.AppType.Sketchup: return HostApp.Id.Sketchup;
                 case DorviLin.AppType.SOLIDWORKS_MANAGED: return HostApp.Id.SOLIDWORKS;
                 case DorviLin.AppType.BIMPLUS_MANAGED: return HostApp.Id.BIMPLUS;
-                case DorviLin.AppType.AUTOCAD_CS: return HostApp.Id.AUTOCAD;
+                case DorviLin.AppType.Autocad: return HostApp.Id.Autocad;
                 case DorviLin.AppType.POINT_CLOUD_SERVICE: return HostApp.Id.POINTCLOUD;
                 case DorviLin.AppType.CUBICO_SERVICE: return HostApp.Id.CUBICO;
-                case DorviLin.AppType.ADSKNAVISWORKS: return HostApp.Id.ADSKNAVISWORKS;
+                case DorviLin.AppType.Navisworks: return HostApp.Id.Navisworks;
                 case DorviLin.AppType.CIVIL3D_CS: return HostApp.Id.CIVIL3D;
                 case DorviLin.AppType.REVITLT_CS: return HostApp.Id.REVITLT;
                 case DorviLin.AppType.ARCHICAD64_CS: return HostApp.Id.ARCHICAD64;
-                case DorviLin.AppType.ARCHICAD_CS: return HostApp.Id.ARCHICAD;
-                case DorviLin.AppType.MICROSTATION_CS: return HostApp.Id.MICROSTATION;
-                case DorviLin.AppType.VECTORWORKS_CS: return HostApp.Id.VECTORWORKS;
+                case DorviLin.AppType.Archicad: return HostApp.Id.Archicad;
+                case DorviLin.AppType.Bentley: return HostApp.Id.Bentley;
+                case DorviLin.AppType.VectorWorks: return HostApp.Id.VectorWorks;
                 case DorviLin.AppType.ARCHICAD_C_CS: return HostApp.Id.ARCHICAD_C;
-                case DorviLin.AppType.TEKLA_CS: return HostApp.Id.TEKLA;
+                case DorviLin.AppType.Tekla: return HostApp.Id.Tekla;
                 case DorviLin.AppType.GLDFT_CS: return HostApp.Id.GLDFT;
-                case DorviLin.AppType.RHINO_CS: return HostApp.Id.RHINO;
+                case DorviLin.AppType.Rhino: return HostApp.Id.Rhino;
                 case DorviLin.AppType.NWCADSIMPORT: return HostApp.Id.NWCADSIMPORT;
                 case DorviLin.AppType.OPENROOMS_MANAGED: return HostApp.Id.OPENROOMS;
                 case DorviLin.AppType.OPENSPACES_MANAGED: return HostApp.Id.OPENSPACES;
                 case DorviLin.AppType.NCM_S3_CS: return HostApp.Id.NCM_S3;
             }
 
-            return HostApp.Id.UNDEFINED;
+            return HostApp.Id.Unknown;
         }
 
         public static DorviLin.AppType ConvertToAppType(vim.HostApp.Id appId)
         {
             switch (appId)
             {
-                case HostApp.Id.REVIT: return DorviLin.AppType.REVIT_CS;
-                case HostApp.Id.SKETCHUP: return DorviLin.AppType.SKETCHUP_CS;
+                case HostApp.Id.REVIT: return DorviLin.AppType.Revit;
+                case HostApp.Id.Sketchup: return DorviLin.AppType.Sketchup;
                 case HostApp.Id.SOLIDWORKS: return DorviLin.AppType.SOLIDWORKS_MANAGED;
                 case HostApp.Id.BIMPLUS: return DorviLin.AppType.BIMPLUS_MANAGED;
-                case HostApp.Id.AUTOCAD: return DorviLin.AppType.AUTOCAD_CS;
+                case HostApp.Id.Autocad: return DorviLin.AppType.Autocad;
                 case HostApp.Id.POINTCLOUD: return DorviLin.AppType.POINT_CLOUD_SERVICE;
                 case HostApp.Id.CUBICO: return DorviLin.AppType.CUBICO_SERVICE;
-                case HostApp.Id.ADSKNAVISWORKS: return DorviLin.AppType.ADSKNAVISWORKS;
+                case HostApp.Id.Navisworks: return DorviLin.AppType.Navisworks;
                 case HostApp.Id.CIVIL3D: return DorviLin.AppType.CIVIL3D_CS;
                 case HostApp.Id.REVITLT: return DorviLin.AppType.REVITLT_CS;
                 case HostApp.Id.ARCHICAD64: return DorviLin.AppType.ARCHICAD64_CS;
-                case HostApp.Id.ARCHICAD: return DorviLin.AppType.ARCHICAD_CS;
-                case HostApp.Id.MICROSTATION: return DorviLin.AppType.MICROSTATION_CS;
-                case HostApp.Id.VECTORWORKS: return DorviLin.AppType.VECTORWORKS_CS;
+                case HostApp.Id.Archicad: return DorviLin.AppType.Archicad;
+                case HostApp.Id.Bentley: return DorviLin.AppType.Bentley;
+                case HostApp.Id.VectorWorks: return DorviLin.AppType.VectorWorks;
                 case HostApp.Id.ARCHICAD_C: return DorviLin.AppType.ARCHICAD_C_CS;
-                case HostApp.Id.TEKLA: return DorviLin.AppType.TEKLA_CS;
+                case HostApp.Id.Tekla: return DorviLin.AppType.Tekla;
                 case HostApp.Id.GLDFT: return DorviLin.AppType.GLDFT_CS;
-                case HostApp.Id.RHINO: return DorviLin.AppType.RHINO_CS;
+                case HostApp.Id.Rhino: return DorviLin.AppType.Rhino;
                 case HostApp.Id.NWCADSIMPORT: return DorviLin.AppType.NWCADSIMPORT;
                 case HostApp.Id.OPENROOMS: return DorviLin.AppType.OPENROOMS_MANAGED;
                 case HostApp.Id.OPENSPACES: return DorviLin.AppType.OPENSPACES_MANAGED;
-                case HostApp.Id.IFC: return DorviLin.AppType.IFC_MANAGED;
+                case HostApp.Id.ExportIFC: return DorviLin.AppType.ExportIFC;
                 case HostApp.Id.NCM_S3: return DorviLin.AppType.NCM_S3_CS;
             }
                
@@ -184,10 +184,10 @@ namespace BribeRo
         {
             switch (appCad.config.type)
             {
-                case DorviLin.AppType.AUTOCAD_CS:
+                case DorviLin.AppType.Autocad:
                     return exportParams.int_sheets == null || exportParams.int_sheets.Count == 0;
                 case DorviLin.AppType.CUBICO_SERVICE:
-                case DorviLin.AppType.ADSKNAVISWORKS:
+                case DorviLin.AppType.Navisworks:
                 case DorviLin.AppType.CIVIL3D_CS:
                 case DorviLin.AppType.GLDFT_CS:
                 case DorviLin.AppType.NWCADSIMPORT:
@@ -432,8 +432,8 @@ namespace BribeRo
         {
             // Any earlier import branches are deleted first, so at most one import branch exists
             // after this call.
-            project.DeleteBranches(ProjectBranchType.BT_IMPORT);
-            if (project.CreateRevisionBranch(ProjectBranchType.BT_IMPORT, true, true) == false)
+            project.DeleteBranches(ProjectBranchType.import);
+            if (project.CreateRevisionBranch(ProjectBranchType.import, true, true) == false)
                 return null;
 
             // The returned revision id is the current revision right after the branch is created,
@@ -454,7 +454,7 @@ namespace BribeRo
             ProjectRev rev = project.currentProjectRev;
             // Only an import branch is deleted. If the current revision is null or belongs to
             // another branch type, nothing happens.
-            if (rev != null && rev.branch_type == ProjectBranchType.BT_IMPORT)
+            if (rev != null && rev.branch_type == ProjectBranchType.import)
             {
                 project.DeleteBranch(rev, true);
             }
@@ -492,9 +492,9 @@ namespace BribeRo
             {
                 switch (cad.config.type)
                 {
-                    case DorviLin.AppType.REVIT_CS:// local path
+                    case DorviLin.AppType.Revit:// local path
                         break;
-                    case DorviLin.AppType.SKETCHUP_CS:
+                    case DorviLin.AppType.Sketchup:
                         cad_file_path = cad.application;
                         break;
                     case DorviLin.AppType.SOLIDWORKS_MANAGED:
@@ -503,7 +503,7 @@ namespace BribeRo
                     case DorviLin.AppType.BIMPLUS_MANAGED:
                         cad_file_path = cad.application;
                         break;
-                    case DorviLin.AppType.AUTOCAD_CS:
+                    case DorviLin.AppType.Autocad:
                         cad_file_path = "";
                         break;
                     case DorviLin.AppType.POINT_CLOUD_SERVICE:
@@ -512,7 +512,7 @@ namespace BribeRo
                     case DorviLin.AppType.CUBICO_SERVICE:
                         cad_file_path = "";
                         break;
-                    case DorviLin.AppType.ADSKNAVISWORKS:
+                    case DorviLin.AppType.Navisworks:
                         cad_file_path = "";
 
                         // If the history cannot be read, the error is logged and cad_file_path
@@ -548,18 +548,18 @@ namespace BribeRo
                         // appended to form the file path.
                         cad_file_path = cad.application + ".pln";
                         break;
-                    case DorviLin.AppType.ARCHICAD_CS:
+                    case DorviLin.AppType.Archicad:
                         cad_file_path = cad.application + ".pln";
                         break;
                     case DorviLin.AppType.ARCHICAD_C_CS:
                         cad_file_path = cad.application + ".pln";
                         break;
-                    case DorviLin.AppType.TEKLA_CS:
+                    case DorviLin.AppType.Tekla:
                         cad_file_path = cad.application;
                         break;
                     case DorviLin.AppType.GLDFT_CS:
                         break;
-                    case DorviLin.AppType.RHINO_CS:
+                    case DorviLin.AppType.Rhino:
                         cad_file_path = cad.application;
                         break;
                     case DorviLin.AppType.NWCADSIMPORT:
@@ -745,7 +745,7 @@ namespace BribeRo
             answerClashesParts = null;
             appCad.rpc.request("rpcRequestClashes", vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi()
             {
-                code = vim.SMarkerApi.Code.I2_BUILD_CLASH_TEST_PREVIEW
+                code = vim.SMarkerApi.Code.ClashesGetPreview
             }), (rpcRes, data) =>
             {
                 vim.MainThreadActions.Add(() =>
@@ -784,7 +784,7 @@ namespace BribeRo
             answerClashesParts = null;
             appCad.rpc.request("rpcRequestClashes", vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi()
             {
-                code = vim.SMarkerApi.Code.I2_BUILD_CLASH_TEST,
+                code = vim.SMarkerApi.Code.ClashesGet,
                 markers = clashes,
                 clash_import_xml = import_xml,
                 clash_box_height_as_level = box_height_as_level,
@@ -822,7 +822,7 @@ namespace BribeRo
             answerClashesParts = null;
             appCad.rpc.request("rpcRequestClashes", vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi()
             {
-                code = vim.SMarkerApi.Code.UPDATE_CLASH_MARKER,
+                code = vim.SMarkerApi.Code.ClashesUpdate,
                 markers = clashes,
                 clash_tests = tests
             }), (rpcRes, data) =>
@@ -872,7 +872,7 @@ namespace BribeRo
 
             // If no cad matches the hashed UUID, a message is logged, but the link is still
             // returned unchanged.
-            if (ret.Type == vim.SwitchbackLink.LinkType.SwitchbackCadLink && cads.FirstOrDefault(cad => (int)vim.Hash.Int(cad.UUID) == ret.LIIL.cad_id) == null)
+            if (ret.Type == vim.SwitchbackLink.LinkType.Model && cads.FirstOrDefault(cad => (int)vim.Hash.Int(cad.UUID) == ret.LIIL.cad_id) == null)
             {
                 amazon.lib.Log.Write($"Not found cad with uuid {ret.LIIL.cad_id}");
                 return ret;

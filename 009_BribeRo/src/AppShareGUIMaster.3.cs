@@ -161,7 +161,7 @@ namespace BribeRo
         /// </summary>
         private static async Task<bool> TryDownloadESettingsV4(Project project, ProgressAsyncBase progress)
         {
-            var content = project.GetContent(ralveto.db.ContentType.E_Settings, null);
+            var content = project.GetContent(ralveto.db.ContentType.e_settings, null);
             if (content != null)
             {
                 var progressUpdate = new ProgressAsync((ProgressAsyncInterface prs) => { }, false);

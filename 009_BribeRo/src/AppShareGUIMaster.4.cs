@@ -264,7 +264,7 @@ namespace BribeRo
                                 SMarker.Comment snapshotComment = null;
                                 foreach (var c in m.comments)
                                 {
-                                    if (c.type == SMarker.Comment.CommentType.SNAPSHOT)
+                                    if (c.type == SMarker.Comment.CommentType.Markups)
                                     {
                                         snapshotComment = c;
                                     }
@@ -336,7 +336,7 @@ namespace BribeRo
                                 DateTime closedDate = DateTime.MinValue;
                                 // A closed date is shown only while the status is CLOSED, taken
                                 // from the time of the last status change.
-                                if (m.status == SMarker.StatusEnum.CLOSED)
+                                if (m.status == SMarker.StatusEnum.Closed)
                                 {
                                     closedDate = m.t_status;
                                 }
@@ -463,9 +463,9 @@ namespace BribeRo
                                     bool skip = false;
                                     switch (c.type)
                                     {
-                                        case SMarker.Comment.CommentType.FILE:
-                                        case SMarker.Comment.CommentType.SNAPSHOT:
-                                            if (c.type == SMarker.Comment.CommentType.SNAPSHOT)
+                                        case SMarker.Comment.CommentType.Attachment:
+                                        case SMarker.Comment.CommentType.Markups:
+                                            if (c.type == SMarker.Comment.CommentType.Markups)
                                             {
                                                 rd.Cells[row, 8].Value = isMainText ? "Original Markup" : "Markup changed";
                                             }
@@ -487,12 +487,12 @@ namespace BribeRo
                                                 }
                                             }
                                             break;
-                                        case SMarker.Comment.CommentType.CHANGE:
+                                        case SMarker.Comment.CommentType.Differences:
                                             // Change-log entries get no row. The Raw Data sheet
                                             // uses them for status history instead.
                                             skip = true;
                                             break;
-                                        case SMarker.Comment.CommentType.TEXT:
+                                        case SMarker.Comment.CommentType.Text:
                                             rd.Cells[row, 8].Value = c.text; 
                                             break;
                                         default:
@@ -609,7 +609,7 @@ namespace BribeRo
 
                                 foreach (var c in m.comments)
                                 {
-                                    if (c.type == SMarker.Comment.CommentType.SNAPSHOT)
+                                    if (c.type == SMarker.Comment.CommentType.Markups)
                                     {
                                         snapshotComment = c;
                                     }
@@ -672,7 +672,7 @@ namespace BribeRo
                                     rd.Cells[row, 13].Value = m.stamp_abbr;
                                     rd.Cells[row, 14].Value = findStampCategoryByAbbr(code_cache, m.stamp_abbr);
                                 }
-                                rd.Cells[row, 15].Value = m.visibility == SMarker.VisibilityEnum.PUBLIC ? "true" : "false";
+                                rd.Cells[row, 15].Value = m.visibility == SMarker.VisibilityEnum.All ? "true" : "false";
                                 // Last comment - updated
                                 {
                                     // "Last Updated" is the creation time of the last comment of
@@ -695,25 +695,25 @@ namespace BribeRo
                                 // FILE comments are counted; snapshots and changes are not.
                                 foreach(var c in m.comments)
                                 {
-                                    if (c.type == SMarker.Comment.CommentType.CHANGE
+                                    if (c.type == SMarker.Comment.CommentType.Differences
                                         && c.new_marker != null 
                                         && (0 != (c.differences & SMarker.Comment.CommentDifferences.STATUS)))
                                     {
                                         switch(c.new_marker.status)
                                         {
-                                            case SMarker.StatusEnum.IN_PROGRESS:
+                                            case SMarker.StatusEnum.InProgress:
                                                 last_in_progress = c.created;
                                                 break;
-                                            case SMarker.StatusEnum.SOLVED:
+                                            case SMarker.StatusEnum.Solved:
                                                 last_solved = c.created;
                                                 break;
-                                            case SMarker.StatusEnum.CLOSED:
+                                            case SMarker.StatusEnum.Closed:
                                                 last_closed = c.created;
                                                 break;
                                         }
                                     }
-                                    if (c.type == SMarker.Comment.CommentType.TEXT
-                                        || c.type == SMarker.Comment.CommentType.FILE)
+                                    if (c.type == SMarker.Comment.CommentType.Text
+                                        || c.type == SMarker.Comment.CommentType.Attachment)
                                     {
                                         ++num_comments;
                                     }
@@ -725,7 +725,7 @@ namespace BribeRo
                                 SMarker.Comment last_comment = null;
                                 foreach(var c in m.comments)
                                 {
-                                    if (c.type == SMarker.Comment.CommentType.TEXT) 
+                                    if (c.type == SMarker.Comment.CommentType.Text) 
                                     {
                                         last_comment = c;
                                     }
@@ -974,7 +974,7 @@ namespace BribeRo
                                     }
                                 }
                                 DateTime closedDate = DateTime.MinValue;
-                                if (m.status == SMarker.StatusEnum.CLOSED)
+                                if (m.status == SMarker.StatusEnum.Closed)
                                 {
                                     closedDate = m.t_status;
                                 }

@@ -151,7 +151,7 @@ namespace BribeRo
         socket.OnOpen += () => {
           if (socket != null)
           {
-            MsgWebSocket state = new MsgWebSocket { code = MsgWebSocket.Code.open };
+            MsgWebSocket state = new MsgWebSocket { code = MsgWebSocket.Code.Connect };
             taskPipeHost.PutControl(MsgWebSocket.SerializeToBytes(state));
           }
         };
@@ -163,9 +163,9 @@ namespace BribeRo
             new Action(
               delegate ()
               {
-                if (socket != null && MsgWebSocket.Deserialize(data).code == MsgWebSocket.Code.close)
+                if (socket != null && MsgWebSocket.Deserialize(data).code == MsgWebSocket.Code.Close)
                 {
-                  if (socket.ReadyState == WebSocketWrapState.open || socket.ReadyState == WebSocketWrapState.connecting)
+                  if (socket.ReadyState == WebSocketWrapState.Open || socket.ReadyState == WebSocketWrapState.Connecting)
                   {
                     socket.Close();
                   }
@@ -181,7 +181,7 @@ namespace BribeRo
         socket.OnClose += () => {
           if (socket != null)
           {
-            MsgWebSocket state = new MsgWebSocket { code = MsgWebSocket.Code.close };
+            MsgWebSocket state = new MsgWebSocket { code = MsgWebSocket.Code.Close };
             taskPipeHost.PutControl(MsgWebSocket.SerializeToBytes(state));
             // Clearing the reference must come before answer so that the guarded handlers stop
             // forwarding traffic for a finished task.

@@ -448,7 +448,7 @@ namespace BribeRo
                                 case ExportType.Clashes:
                                     // Syncing clashes needs write rights on markers; without them
                                     // the user can only pick another project or cancel.
-                                    if (!project.IsEnable(Marker.OP.write))
+                                    if (!project.IsEnable(Marker.OP.Edit3d))
                                     {
                                         string msg = string.Format(Resources.Info_NotEnoughRightsSyncClashes, project.Title);
                                         MarkersWindow.ResultShowRenew resRenew = await App.THIS.markersWindow.show_renewAsync(cancelSource.Token, msg);
@@ -655,7 +655,7 @@ namespace BribeRo
                         moveImportToViewerArgs.import_local.export_params = createDefaultParams();
 
                         if (vim.HostApp.IsPluginSupportSheetsDwf(_hostAppId))
-                            moveImportToViewerArgs.import_local.export_params.sheet_format = ExportParams.SheetFormat.Dwf;
+                            moveImportToViewerArgs.import_local.export_params.sheet_format = ExportParams.SheetFormat.DWF;
                     }
                     // The user's positioning choice is applied only when the defaults are built
                     // here, never over parameters that were passed in.
@@ -671,7 +671,7 @@ namespace BribeRo
 
                 access.enable3d = project.IsEnableEdit(cadScene);
                 access.enable2d = project.IsEnableCreate2d(cadScene);
-                access.enableView = project.IsEnable(Marker.OP.create_view);
+                access.enableView = project.IsEnable(Marker.OP.EditViewpoints);
 
                 // Import plugins never export 2D or views, whatever the project rights allow.
                 if (vim.HostApp.IsImportPlugin(_hostAppId))

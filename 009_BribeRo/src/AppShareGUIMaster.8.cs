@@ -370,7 +370,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             {
                 switch (ImportApp.config.type)
                 {
-                    case AppType.ArchiCAD:
+                    case AppType.Archicad:
                     case AppType.ArchiCAD_NL:
                     case AppType.RhinoPlugin:
                     case AppType.AutocadWithInternalTransport:
@@ -379,7 +379,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                         MoveImportToViewerArgs.import_local.export_params = new ExportParams
                         {
                             model3d = true,
-                            render_appearance = ImportApp.config.type == AppType.ArchiCAD,
+                            render_appearance = ImportApp.config.type == AppType.Archicad,
                             rotationVector = new Vector3d(0, 0, 1),
                             positioning_type = defPos,
                             positioning_name = defPos.ToString()
@@ -388,14 +388,14 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                     default:
                         MoveImportToViewerArgs.import_local.export_params = createDefaultParams();
                         if (HostApp.IsPluginSupportSheetsDwf(HostAppId(ImportApp.config.type)))
-                            MoveImportToViewerArgs.import_local.export_params.sheet_format = ExportParams.SheetFormat.dwf;
+                            MoveImportToViewerArgs.import_local.export_params.sheet_format = ExportParams.SheetFormat.DWF;
                         break;
                 }
             }
 
             access.enable3d = Project.IsEnableEdit(CadScene);
             access.enable2d = Project.IsEnableCreate2d(CadScene);
-            access.enableView = Project.IsEnable(Marker.OP.EDIT_VIEW, true);
+            access.enableView = Project.IsEnable(Marker.OP.EditViewpoints, true);
 
             if (HostApp.IsImportPlugin(HostAppId(ImportApp.config.type)))
             {
@@ -528,7 +528,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
 
                 SLog.Write($"current scene center: {exportedCenter} (viewer CS)");
 
-                var currentViewerBranchRev = Project.GetRevision(ProjectBranchType.Viewer, Project.currentProjectRev.number);
+                var currentViewerBranchRev = Project.GetRevision(ProjectBranchType.viewer, Project.currentProjectRev.number);
                 int numScenes = 0;
                 bool farFromAll = true;
                 double minFarDist = double.MaxValue;

@@ -46,7 +46,7 @@ namespace BribeRo
                 var linkingWindow = new MultiImportSceneLinkingWindow();
                 var newCad = new MappedCad(null);
                 var project = Project;
-                var projectRev = project.GetRevision(ProjectBranchType.ServerMaster1, project.currentProjectRev.number);
+                var projectRev = project.GetRevision(ProjectBranchType.main, project.currentProjectRev.number);
                 // Only scenes the user may edit or create 2D views for are offered as targets.
                 var cadList = project.Prj5_GetCadsImportOnly(projectRev)
                     .Where(c => project.IsEnableEdit(c) || project.IsEnableCreate2d(c))
@@ -94,7 +94,7 @@ namespace BribeRo
                 // recorded only when the user confirms.
                 if (results == null)
                 {
-                    return new ResultSelectScene{Status = vim.Rpc.ResultStatus.UserRequestCancel};
+                    return new ResultSelectScene{Status = vim.Rpc.ResultStatus.Cancel};
                 }
                 amazon.lib.Statistic.Add(vim.StatActionType.scene_in_file_count, 0f, null);
 

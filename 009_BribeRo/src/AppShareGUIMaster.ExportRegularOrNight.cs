@@ -405,7 +405,7 @@ namespace BribeRo
                     SLog.Write($"current scene center: {exportedCenterViewerCS} (viewer CS)");
                     // Only CADs in the viewer branch revision matching the current project
                     // revision number are compared.
-                    var currentViewerBranchRev = project.GetRevision(ProjectBranchType.Viewer, project.currentProjectRev.number);
+                    var currentViewerBranchRev = project.GetRevision(ProjectBranchType.viewer, project.currentProjectRev.number);
 
                     var numScenes = 0;
                     // The threshold is in feet, as in the viewer coordinate system: 100000 ft. A
@@ -815,7 +815,7 @@ namespace BribeRo
             /// </summary>
             private void requestSelectScene(AppType cad_app_type, string cad_id, string cad_file_path, string cad_model_name, SelectCadCallback answer)
             {
-                var rev = project.GetRevision(ProjectBranchType.Viewer, project.currentProjectRev.number);
+                var rev = project.GetRevision(ProjectBranchType.viewer, project.currentProjectRev.number);
                 var cads = project.Prj5_GetCadsImportOnly(rev);
                 // Only CADs the user may edit or create 2D in are considered. The first one
                 // already imported from the same file path and model name is reused without a

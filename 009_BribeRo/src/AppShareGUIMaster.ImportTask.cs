@@ -313,7 +313,7 @@ namespace BribeRo
                             else
                             {
                                 SLog.Write("RequestExport.Stage: doImport error {0} {1} {2}", (Result)res.res, res.error_message, res.user_message);
-                                if (res.res == (int)Result.ImportLowMemory && !low_mem)
+                                if (res.res == (int)Result.OutOfMemory && !low_mem)
                                 {
                                     if (App.THIS.nightWindow != null)
                                         App.THIS.nightWindow.set_progress(0, 0.5f);
@@ -440,7 +440,7 @@ namespace BribeRo
                 ralveto.Project.Cad.logImportLocalUpdate(project, cadScene.id, false, cadScene.import_local);
                 stat_export_params = cadScene.import_local.export_params;
 
-                AppType appType = IsRevitExport() ? AppType.Export_revit : appCad.config.type;
+                AppType appType = IsRevitExport() ? AppType.WelraRio : appCad.config.type;
                 int ptyp = -1;
                 // A point cloud type is only computed for DWG-type exports. ptyp stays -1
                 // otherwise.
@@ -536,7 +536,7 @@ namespace BribeRo
                     }
                     moveImportToViewerArgs.imported_cad_id = cadScene.id;
 
-                    var content = project.GetContent(ralveto.db.ContentType.Screenshot);
+                    var content = project.GetContent(ralveto.db.ContentType.images);
                     if (content == null)
                     {
                         doMergeScenesAndExport();

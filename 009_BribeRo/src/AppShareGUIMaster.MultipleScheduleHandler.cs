@@ -109,12 +109,12 @@ namespace BribeRo {
                                 // A result of zero means no revision branch exists yet. In that
                                 // case one is created instead of selected, so the later steps
                                 // always have a current revision.
-                                var branchId = Project.Prj4_QueryLastRevision(ProjectBranchType.revision);
+                                var branchId = Project.Prj4_QueryLastRevision(ProjectBranchType.main);
                                 if (branchId != 0) {
                                     Project.Prj4_SelectRevisonById(branchId, true);
                                 }
                                 else {
-                                    Project.CreateRevisionBranch(ProjectBranchType.revision, true, true);
+                                    Project.CreateRevisionBranch(ProjectBranchType.main, true, true);
                                 }
 
                                 // User properties are opened after the revision is chosen, so they
@@ -125,7 +125,7 @@ namespace BribeRo {
                                 break;
                             }
                         case State.RetrieveImportLocalRecords: {
-                                var rev = Project.GetRevision(ProjectBranchType.revision, Project.currentProjectRev.number);
+                                var rev = Project.GetRevision(ProjectBranchType.main, Project.currentProjectRev.number);
                                 // Only cads the user may edit in 3D or create 2D for can be
                                 // matched. A file imported into a cad without these rights ends up
                                 // unmatched.
@@ -297,9 +297,9 @@ namespace BribeRo {
             private Task<SchedulerSettingsResult> ShowSchedulerSettingsAsync(ImportLocalLocation settings, ExportRegularOrNight.exportAccessRights access) {
                 var tcs = new TaskCompletionSource<SchedulerSettingsResult>();
 
-                // Point clouds are flagged only for SketchUp. A single point-cloud extension among
+                // Point clouds are flagged only for Sketchup. A single point-cloud extension among
                 // the paths is enough to set the flag.
-                bool isPointCloud = AppType == AppType.SketchUp && FilePaths.Any(path => ralveto.Utils.PointCloud.IsPointCloudExt(Path.GetExtension(path)));
+                bool isPointCloud = AppType == AppType.Sketchup && FilePaths.Any(path => ralveto.Utils.PointCloud.IsPointCloudExt(Path.GetExtension(path)));
 
                 App.THIS.markersWindow.show_night(new Tabs.NightTab.ShowNightArgs {
                     AppType = AppType,
@@ -329,12 +329,12 @@ namespace BribeRo {
                     switch (AppType) {
                         case Archicad:
                         case Tekla:
-                        case SolidWorks or FreeCAD:
+                        case SOLIDWORKS_MANAGED or FreeCAD:
                         case Sketchup: {
-                                // SolidWorks uses external positioning. The other apps in this
+                                // SOLIDWORKS_MANAGED uses external positioning. The other apps in this
                                 // group use the default, and the positioning name is stored as the
                                 // enum text.
-                                var type = AppType == SolidWorks ? PositioningType.External : PositioningType.Default;
+                                var type = AppType == SOLIDWORKS_MANAGED ? PositioningType.External : PositioningType.Default;
                                 exportParams = new vim.ExportParams {
                                     model3d = true,
                                     render_appearance = AppType == Sketchup,
@@ -348,7 +348,7 @@ namespace BribeRo {
                         default: {
                                 exportParams = ExportRegularOrNight.createDefaultParams();
                                 if (HostApp.IsPluginSupportSheetsDwf(AppShareGUIMaster.HostAppId(AppType))) {
-                                    exportParams.sheet_format = ExportParams.SheetFormat.shf_dwf;
+                                    exportParams.sheet_format = ExportParams.SheetFormat.DWF;
                                 }
                                 break;
                             }
@@ -359,7 +359,7 @@ namespace BribeRo {
                 // it off for the whole schedule.
                 access.enable3d = Mapping.All(mapped => Project.IsEnableEdit(mapped.Value));
                 access.enable2d = Mapping.All(mapped => Project.IsEnableCreate2d(mapped.Value));
-                access.enableView = Project.IsEnable(Marker.OP.CREATE_NODE, true);
+                access.enableView = Project.IsEnable(Marker.OP.EditViewpoints, true);
 
                 // Import plugins get neither sheets nor views, whatever the project rights allow.
                 if (HostApp.IsImportPlugin(AppShareGUIMaster.HostAppId(AppType))) {

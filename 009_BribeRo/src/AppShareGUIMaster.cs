@@ -270,7 +270,7 @@ namespace BribeRo
                 byte[] requestData = project.Prj4_DoSaveMarkersOperation(json_rpc);
                 if (requestData == null)
                 {
-                    answer(RPC.Result.ERROR, new ResultInfo(Result.Error), 0);
+                    answer(RPC.Result.Exception, new ResultInfo(Result.Error), 0);
                     return;
                 }
 
@@ -454,7 +454,7 @@ namespace BribeRo
                 {
                     MainThreadActions.Add(() =>
                     {
-                        showError(RPC.Result.RequestFailed, new ResultInfo(amazon.lib.Result.PendingToUploadMarkers, "PendingToUploadMarkers"), null);
+                        showError(RPC.Result.Exception, new ResultInfo(amazon.lib.Result.PendingToUploadMarkers, "PendingToUploadMarkers"), null);
                         doAnswer(0, 0);
                     });
                     return;

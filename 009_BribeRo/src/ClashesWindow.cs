@@ -771,11 +771,11 @@ namespace BribeRo
             }
 
             UIClash uicAll = uiclashes[0];
-            vim.Marker.Clash.NavisworksClashStatus all_status = vim.Marker.Clash.NavisworksClashStatus._NUM;
+            vim.Marker.Clash.NavisworksClashStatus all_status = vim.Marker.Clash.NavisworksClashStatus.NUM;
             bool all_inited = false;
 
             UIClash uicCur_Test = null;
-            vim.Marker.Clash.NavisworksClashStatus test_status = vim.Marker.Clash.NavisworksClashStatus._NUM;
+            vim.Marker.Clash.NavisworksClashStatus test_status = vim.Marker.Clash.NavisworksClashStatus.NUM;
             bool test_inited = false;
 
             Action<UIClash> clash_status = (UIClash cur) =>
@@ -786,7 +786,7 @@ namespace BribeRo
                     {
                         if (test_status != cur.Status)
                         {
-                            test_status = vim.Marker.Clash.NavisworksClashStatus._NUM;
+                            test_status = vim.Marker.Clash.NavisworksClashStatus.NUM;
                         }
                     }
                     else
@@ -806,7 +806,7 @@ namespace BribeRo
                     {
                         if (all_status != test_status)
                         {
-                            all_status = vim.Marker.Clash.NavisworksClashStatus._NUM;
+                            all_status = vim.Marker.Clash.NavisworksClashStatus.NUM;
                         }
                     }
                     else
@@ -824,7 +824,7 @@ namespace BribeRo
                     test_status_set(uic);
                     uicCur_Test = uic;
                     test_inited = false;
-                    test_status = vim.Marker.Clash.NavisworksClashStatus._NUM;
+                    test_status = vim.Marker.Clash.NavisworksClashStatus.NUM;
                 }
                 else
                 {
@@ -871,31 +871,31 @@ namespace BribeRo
             Visibility vis = tclashes_GetClashProps(prop).Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             switch (prop)
             {
-                case Marker.ClashProp.discipline:
+                case Marker.ClashProp.Discipline:
                     tclashes_filter_border_clashes_discipline.Visibility = vis;
                     tclashes_filter_clashes_discipline_count.Text = listCounts2String(lst);
                     break;
-                case Marker.ClashProp.category:
+                case Marker.ClashProp.Category:
                     tclashes_filter_border_clashes_category.Visibility = vis;
                     tclashes_filter_clashes_category_count.Text = listCounts2String(lst);
                     break;
-                case Marker.ClashProp.level:
+                case Marker.ClashProp.Level:
                     tclashes_filter_border_clashes_level.Visibility = vis;
                     tclashes_filter_clashes_level_count.Text = listCounts2String(lst);
                     break;
-                case Marker.ClashProp.src:
+                case Marker.ClashProp.SourceFile:
                     tclashes_filter_border_clashes_src.Visibility = vis;
                     tclashes_filter_clashes_src_count.Text = listCounts2String(lst);
                     break;
-                case Marker.ClashProp.test:
+                case Marker.ClashProp.Test:
                     tclashes_filter_border_clashes_test.Visibility = vis;
                     tclashes_filter_clashes_test_count.Text = listCounts2String(lst);
                     break;
-                case Marker.ClashProp.gridx:
+                case Marker.ClashProp.GridLine1:
                     tclashes_filter_border_clashes_gridx.Visibility = vis;
                     tclashes_filter_clashes_gridx_count.Text = listCounts2String(lst);
                     break;
-                case Marker.ClashProp.gridy:
+                case Marker.ClashProp.GridLine2:
                     tclashes_filter_border_clashes_gridy.Visibility = vis;
                     tclashes_filter_clashes_gridy_count.Text = listCounts2String(lst);
                     break;
@@ -987,11 +987,11 @@ namespace BribeRo
 
             tclashes_status_filter.statuses.Clear();
 
-            tclashes_filter.clash_or[(int)Marker.ClashProp.test] = true;
-            tclashes_filter.clash_or[(int)Marker.ClashProp.src] = true;
-            tclashes_filter.clash_or[(int)Marker.ClashProp.level] = true;
-            tclashes_filter.clash_or[(int)Marker.ClashProp.gridx] = true;
-            tclashes_filter.clash_or[(int)Marker.ClashProp.gridy] = true;
+            tclashes_filter.clash_or[(int)Marker.ClashProp.Test] = true;
+            tclashes_filter.clash_or[(int)Marker.ClashProp.SourceFile] = true;
+            tclashes_filter.clash_or[(int)Marker.ClashProp.Level] = true;
+            tclashes_filter.clash_or[(int)Marker.ClashProp.GridLine1] = true;
+            tclashes_filter.clash_or[(int)Marker.ClashProp.GridLine2] = true;
             tclashes_filter_clashes_status_count.Text = "";
             tclashes_filter_clashes_discipline_count.Text = "";
             tclashes_filter_clashes_category_count.Text = "";
@@ -1058,25 +1058,25 @@ namespace BribeRo
                 {
                     switch (prop)
                     {
-                        case Marker.ClashProp.discipline:
+                        case Marker.ClashProp.Discipline:
                             tclashes_filter_clashes_discipline_count.Text = listCounts2String(lst);
                             break;
-                        case Marker.ClashProp.category:
+                        case Marker.ClashProp.Category:
                             tclashes_filter_clashes_category_count.Text = listCounts2String(lst);
                             break;
-                        case Marker.ClashProp.level:
+                        case Marker.ClashProp.Level:
                             tclashes_filter_clashes_level_count.Text = listCounts2String(lst);
                             break;
-                        case Marker.ClashProp.src:
+                        case Marker.ClashProp.SourceFile:
                             tclashes_filter_clashes_src_count.Text = listCounts2String(lst);
                             break;
-                        case Marker.ClashProp.test:
+                        case Marker.ClashProp.Test:
                             tclashes_filter_clashes_test_count.Text = listCounts2String(lst);
                             break;
-                        case Marker.ClashProp.gridx:
+                        case Marker.ClashProp.GridLine1:
                             tclashes_filter_clashes_gridx_count.Text = listCounts2String(lst);
                             break;
-                        case Marker.ClashProp.gridy:
+                        case Marker.ClashProp.GridLine2:
                             tclashes_filter_clashes_gridy_count.Text = listCounts2String(lst);
                             break;
                         default:
@@ -1092,11 +1092,11 @@ namespace BribeRo
         private void tclashes_filter_clashes_status_Click(object sender, RoutedEventArgs e)
         {
             List<string> source = new List<string>(5);
-            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.New));
-            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.Active));
-            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.Reviewed));
-            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.Approved));
-            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.Resolved));
+            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.NEW));
+            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.ACTIVE));
+            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.REVIEWED));
+            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.APPROVED));
+            source.Add(UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.RESOLVED));
 
             List<string> lst = new List<string>();
             foreach (int st in tclashes_status_filter.statuses)
@@ -1136,31 +1136,31 @@ namespace BribeRo
 
         private void tclashes_filter_clashes_discipline_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.discipline);
+            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.Discipline);
         }
         private void tclashes_filter_clashes_category_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.category);
+            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.Category);
         }
         private void tclashes_filter_clashes_level_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.level);
+            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.Level);
         }
         private void tclashes_filter_clashes_src_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.src);
+            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.SourceFile);
         }
         private void tclashes_filter_clashes_test_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.test);
+            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.Test);
         }
         private void tclashes_filter_clashes_gridx_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.gridx);
+            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.GridLine1);
         }
         private void tclashes_filter_clashes_gridy_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.gridy);
+            tclashes_filter_clashes_prop_OnClick(Marker.ClashProp.GridLine2);
         }
         private void tclashes_filter_clashes_clear_all_Click(object sender, RoutedEventArgs e)
         {
@@ -1516,7 +1516,7 @@ namespace BribeRo
             vim.Marker.api.Presets.GetAllLoaded(out presets);
             foreach (var preset in presets)
             {
-                if (preset.Role == MarkerPreset.NodeRole.Category && !foldersMap.ContainsKey(preset.GUID))
+                if (preset.Role == MarkerPreset.NodeRole.Folder && !foldersMap.ContainsKey(preset.GUID))
                 {
                     var f = new UIStampFolder()
                     {
@@ -1534,7 +1534,7 @@ namespace BribeRo
             };
             foreach (var preset in presets)
             {
-                if (preset.Role == MarkerPreset.NodeRole.Stamp)
+                if (preset.Role == MarkerPreset.NodeRole.Node)
                 {
                     UIStamp s = new UIStamp()
                     {
@@ -2290,7 +2290,7 @@ namespace BribeRo
                     if (nStat != vim.SyncClashesOptions.StatusNEnum.NUM)
                     {
                         bool isNChanged = pair.clash.navisworks_status != clash.navisworks_status;
-                        bool isRChanged = pair.IsFieldChangedAfterSyncClashes(Marker.Field.status);
+                        bool isRChanged = pair.IsFieldChangedAfterSyncClashes(Marker.Field.Status);
                         var rStatus = statusR2REnum(pair.Status);
 
                         // If neither side changed since the last sync, a difference between the
@@ -3237,19 +3237,19 @@ namespace BribeRo
             vim.SyncClashesOptions.StatusNEnum nstatus = vim.SyncClashesOptions.StatusNEnum.NUM;
             switch (navis)
             {
-                case Marker.Clash.NavisworksClashStatus.New:
+                case Marker.Clash.NavisworksClashStatus.NEW:
                     nstatus = vim.SyncClashesOptions.StatusNEnum.New;
                     break;
-                case Marker.Clash.NavisworksClashStatus.Active:
+                case Marker.Clash.NavisworksClashStatus.ACTIVE:
                     nstatus = vim.SyncClashesOptions.StatusNEnum.Active;
                     break;
-                case Marker.Clash.NavisworksClashStatus.Reviewed:
+                case Marker.Clash.NavisworksClashStatus.REVIEWED:
                     nstatus = vim.SyncClashesOptions.StatusNEnum.Reviewed;
                     break;
-                case Marker.Clash.NavisworksClashStatus.Approved:
+                case Marker.Clash.NavisworksClashStatus.APPROVED:
                     nstatus = vim.SyncClashesOptions.StatusNEnum.Approved;
                     break;
-                case Marker.Clash.NavisworksClashStatus.Resolved:
+                case Marker.Clash.NavisworksClashStatus.RESOLVED:
                     nstatus = vim.SyncClashesOptions.StatusNEnum.Resolved;
                     break;
             }
@@ -3260,23 +3260,23 @@ namespace BribeRo
         /// </summary>
         private Marker.Clash.NavisworksClashStatus statusNEnum2N(vim.SyncClashesOptions.StatusNEnum nenum)
         {
-            Marker.Clash.NavisworksClashStatus nstatus = Marker.Clash.NavisworksClashStatus.New;
+            Marker.Clash.NavisworksClashStatus nstatus = Marker.Clash.NavisworksClashStatus.NEW;
             switch (nenum)
             {
                 case vim.SyncClashesOptions.StatusNEnum.New:
-                    nstatus = Marker.Clash.NavisworksClashStatus.New;
+                    nstatus = Marker.Clash.NavisworksClashStatus.NEW;
                     break;
                 case vim.SyncClashesOptions.StatusNEnum.Active:
-                    nstatus = Marker.Clash.NavisworksClashStatus.Active;
+                    nstatus = Marker.Clash.NavisworksClashStatus.ACTIVE;
                     break;
                 case vim.SyncClashesOptions.StatusNEnum.Approved:
-                    nstatus = Marker.Clash.NavisworksClashStatus.Approved;
+                    nstatus = Marker.Clash.NavisworksClashStatus.APPROVED;
                     break;
                 case vim.SyncClashesOptions.StatusNEnum.Resolved:
-                    nstatus = Marker.Clash.NavisworksClashStatus.Resolved;
+                    nstatus = Marker.Clash.NavisworksClashStatus.RESOLVED;
                     break;
                 case vim.SyncClashesOptions.StatusNEnum.Reviewed:
-                    nstatus = Marker.Clash.NavisworksClashStatus.Reviewed;
+                    nstatus = Marker.Clash.NavisworksClashStatus.REVIEWED;
                     break;
             }
             return nstatus;
@@ -3294,10 +3294,10 @@ namespace BribeRo
                 case Marker.StatusEnum.Open:
                     rstatus = vim.SyncClashesOptions.StatusREnum.Open;
                     break;
-                case Marker.StatusEnum.VeryHigh:
+                case Marker.StatusEnum.InProgress:
                     rstatus = vim.SyncClashesOptions.StatusREnum.VeryHigh;
                     break;
-                case Marker.StatusEnum.High:
+                case Marker.StatusEnum.Solved:
                     rstatus = vim.SyncClashesOptions.StatusREnum.High;
                     break;
                 case Marker.StatusEnum.Closed:
@@ -3316,10 +3316,10 @@ namespace BribeRo
                     rstatus = Marker.StatusEnum.Open;
                     break;
                 case vim.SyncClashesOptions.StatusREnum.VeryHigh:
-                    rstatus = Marker.StatusEnum.VeryHigh;
+                    rstatus = Marker.StatusEnum.InProgress;
                     break;
                 case vim.SyncClashesOptions.StatusREnum.High:
-                    rstatus = Marker.StatusEnum.High;
+                    rstatus = Marker.StatusEnum.Solved;
                     break;
                 case vim.SyncClashesOptions.StatusREnum.Closed:
                     rstatus = Marker.StatusEnum.Closed;
@@ -3441,12 +3441,12 @@ namespace BribeRo
             int t_seconds = 0;
             switch (doffset.units)
             {
-                case (int)SDateOffset.Units.Month:
+                case (int)SDateOffset.Units.Months:
                     int t_day = 1;
                     DateTime dt_month = new DateTime(dt.Year, dt.Month, t_day, t_hours, t_minutes, t_seconds, DateTimeKind.Local);
                     dt = dt_month.AddMonths((int)doffset.value).ToUniversalTime();
                     break;
-                case (int)SDateOffset.Units.Week:
+                case (int)SDateOffset.Units.Weeks:
                     // DayOfWeek is 0 on Sunday, so this gives Monday except on Sunday, where it
                     // moves forward a day.
                     DateTime dt_start = dt.AddDays(1 - (int)dt.DayOfWeek);
@@ -3502,14 +3502,14 @@ namespace BribeRo
 
                             if (isEmptyAssigned)
                             {
-                                if(mpreset.IsExist(Marker.Field.reporter_set))
+                                if(mpreset.IsExist(Marker.Field.Reporter))
                                 {
                                     if (markersTeamUser(mpreset.Assigned) != null)
                                     {
                                         m.Assigned = mpreset.Assigned;
                                     }
                                 }
-                                else if (mcategory?.IsExist(Marker.Field.reporter_set) == true)
+                                else if (mcategory?.IsExist(Marker.Field.Reporter) == true)
                                 {
                                     if (markersTeamUser(mcategory.Assigned) != null)
                                     {
@@ -3517,36 +3517,36 @@ namespace BribeRo
                                     }
                                 }
                             }
-                            if (mpreset.IsExist(Marker.Field.priority))
+                            if (mpreset.IsExist(Marker.Field.Priority))
                             {
                                 m.Priority = mpreset.Priority;
                             }
-                            else if(mcategory?.IsExist(Marker.Field.priority) == true)
+                            else if(mcategory?.IsExist(Marker.Field.Priority) == true)
                             {
                                 m.Priority = mcategory.Priority;
                             }
-                            if (mpreset.IsExist(Marker.Field.deadline) && mpreset.DeadlineOffset != null)
+                            if (mpreset.IsExist(Marker.Field.Deadline) && mpreset.DeadlineOffset != null)
                             {
                                 m.Deadline = getPresetDeadline(mpreset);
                             }
-                            else if(mcategory?.IsExist(Marker.Field.deadline) == true)
+                            else if(mcategory?.IsExist(Marker.Field.Deadline) == true)
                             {
                                 if (mcategory?.DeadlineOffset != null)
                                 {
                                     m.Deadline = getPresetDeadline(mcategory);
                                 }
                             }
-                            if (mpreset.IsExist(Marker.Field.visibility))
+                            if (mpreset.IsExist(Marker.Field.Visibility))
                             {
                                 m.Visibility = mpreset.Visibility;
                             }
-                            else if(mcategory?.IsExist(Marker.Field.visibility) == true)
+                            else if(mcategory?.IsExist(Marker.Field.Visibility) == true)
                             {
                                 m.Visibility = mcategory.Visibility;
                             }
                             List<string> watchers = new List<string>();
                             HashSet<string> emails = new HashSet<string>();
-                            if (mpreset.IsExist(Marker.Field.watchers))
+                            if (mpreset.IsExist(Marker.Field.Watchers))
                             {
                                 if (mpreset.Watchers != null)
                                 {
@@ -3563,7 +3563,7 @@ namespace BribeRo
                                     }
                                 }
                             }
-                            if (mcategory?.IsExist(Marker.Field.watchers) == true)
+                            if (mcategory?.IsExist(Marker.Field.Watchers) == true)
                             {
                                 if (mcategory?.Watchers != null)
                                 {
@@ -3589,7 +3589,7 @@ namespace BribeRo
                             // removed the same way.
                             watchers.Clear();
                             emails.Clear();
-                            if (mpreset.IsExist(Marker.Field.tags) && mpreset.Tags != null)
+                            if (mpreset.IsExist(Marker.Field.Tags) && mpreset.Tags != null)
                             {
                                 foreach (string tag in mpreset.Tags)
                                 {
@@ -3600,7 +3600,7 @@ namespace BribeRo
                                     }
                                 }
                             }
-                            if (mcategory?.IsExist(Marker.Field.tags) == true)
+                            if (mcategory?.IsExist(Marker.Field.Tags) == true)
                             {
                                 if (mcategory?.Tags != null)
                                 {
@@ -3734,7 +3734,7 @@ namespace BribeRo
                                     if (!isRChanged)
                                     {
                                         bool isNChanged = loaded.clash.navisworks_status != uic.m.clash.navisworks_status;
-                                        bool isRStatusChanged = loaded.IsFieldChangedAfterSyncClashes(Marker.Field.status);
+                                        bool isRStatusChanged = loaded.IsFieldChangedAfterSyncClashes(Marker.Field.Status);
                                         var rStatus = statusR2REnum(loaded.Status);
                                         if (prevSyncClashesOptions != null && !isNChanged && !isRStatusChanged)
                                         {
@@ -3927,7 +3927,7 @@ namespace BribeRo
                                             }
                                             else
                                             {
-                                                vim.Marker.api.Add(uicn.m, SMarkerOperation.Src.synch);
+                                                vim.Marker.api.Add(uicn.m, SMarkerOperation.Src.ClashImport);
                                             }
 
                                             SMarker amarker = uicn.m.data as SMarker;
@@ -3944,14 +3944,14 @@ namespace BribeRo
                                                     tc.SetIsClashSync();
                                                     lstc.Add(tc);
                                                 }
-                                                vim.Marker.api.AddComments(uicn.m, lstc, SMarkerOperation.Src.synch, true);
+                                                vim.Marker.api.AddComments(uicn.m, lstc, SMarkerOperation.Src.ClashImport, true);
                                             }
 
                                             Marker.StatusEnum rNStat = statusREnum2R(rStat);
                                             if (uicn.m.Status != rNStat)
                                             {
                                                 uicn.m.StatusExtend = new Marker.StatusExt(rNStat, true);
-                                                vim.Marker.api.Change(uicn.m, SMarkerOperation.Src.synch, true, false);
+                                                vim.Marker.api.Change(uicn.m, SMarkerOperation.Src.ClashImport, true, false);
                                             }
                                             lss.nStatusPrev = lss.nStatusNew = nStat;
                                             lss.rStatusPrev = lss.rStatusNew = rStat;
@@ -3991,7 +3991,7 @@ namespace BribeRo
                                                 {
                                                     isNAssChanged = !string.Equals(uicn.m.clash.assigned, loaded.clash.assigned);
                                                 }
-                                                bool isRAssChanged = loaded.IsFieldChangedAfterSyncClashes(Marker.Field.reporter_set);
+                                                bool isRAssChanged = loaded.IsFieldChangedAfterSyncClashes(Marker.Field.Reporter);
                                                 ls.rAssChanged = isRAssChanged;
                                                 ls.rAssNew = loaded.Assigned;
 
@@ -4003,7 +4003,7 @@ namespace BribeRo
                                                 {
                                                     isRChanged = true;
                                                 }
-                                                bool isRChanged_Status = loaded.IsFieldChangedAfterSyncClashes(Marker.Field.status);
+                                                bool isRChanged_Status = loaded.IsFieldChangedAfterSyncClashes(Marker.Field.Status);
                                                 var rStatus = statusR2REnum(loaded.Status);
                                                 if (prevSyncClashesOptions != null && !isNChanged && !isRChanged_Status)
                                                 {
@@ -4055,7 +4055,7 @@ namespace BribeRo
                                                         }
                                                         if (lstc.Count > 0)
                                                         {
-                                                            vim.Marker.api.AddComments(loaded, lstc, SMarkerOperation.Src.synch, true);
+                                                            vim.Marker.api.AddComments(loaded, lstc, SMarkerOperation.Src.ClashImport, true);
                                                         }
                                                     }
                                                     SMarker toUpdateSMarker = null;
@@ -4111,18 +4111,18 @@ namespace BribeRo
                                                             ls.updateScreenshot = true;
                                                             vim.Marker.api.ChangeSnapshot(loaded,
                                                                 uicn.m.snapshot.Data_original, uicn.m.snapshot.Data_small,
-                                                                uicn.m.snapshot.sub_markups_type, SMarkerOperation.Src.synch, true, false);
+                                                                uicn.m.snapshot.sub_markups_type, SMarkerOperation.Src.ClashImport, true, false);
                                                             addMarkup(loaded, data_small, data_original);
                                                         }
                                                         else
                                                         {
-                                                            vim.Marker.api.Change(loaded, SMarkerOperation.Src.synch, true, false);
+                                                            vim.Marker.api.Change(loaded, SMarkerOperation.Src.ClashImport, true, false);
                                                         }
                                                     }
                                                     else if (isRChanged)
                                                     {
                                                         loaded.clash = uicn.m.clash;
-                                                        vim.Marker.api.Change(loaded, SMarkerOperation.Src.synch, true, false);
+                                                        vim.Marker.api.Change(loaded, SMarkerOperation.Src.ClashImport, true, false);
                                                         tclashes_deleteSnapshotFiles(uicn.m);
                                                     }
                                                     else
@@ -4177,7 +4177,7 @@ namespace BribeRo
                                                     ls.nStatusPrev = ls.nStatusNew = vim.SyncClashesOptions.StatusNEnum.NUM;
                                                     ls.updateScreenshot = false;
                                                     ls.oldName = ls.newName = null;
-                                                    vim.Marker.api.Change(mk, SMarkerOperation.Src.synch, true, false);
+                                                    vim.Marker.api.Change(mk, SMarkerOperation.Src.ClashImport, true, false);
                                                     ls.LogCloseWrite("SyncClose", mk);
                                                 }
                                             }
@@ -4253,7 +4253,7 @@ namespace BribeRo
                                                                     aMarker.StatusExtend = new Marker.StatusExt(statusREnum2R(rstatp), true);
                                                                 }
                                                                 aMarker.clash = new Marker.Clash(um.clash);
-                                                                vim.Marker.api.Change(aMarker, SMarkerOperation.Src.synch, true, false);
+                                                                vim.Marker.api.Change(aMarker, SMarkerOperation.Src.ClashImport, true, false);
                                                                 ls.nStatusChanged = true;
                                                                 ls.nStatusPrev = statusN2NEnum(aMarker.clash.navisworks_status);
                                                                 ls.nStatusNew = nstatp;
@@ -4283,7 +4283,7 @@ namespace BribeRo
                                                         if (!vim.Marker.Clash.IsEquals(aMarker.clash, nc, true))
                                                         {
                                                             aMarker.clash = nc;
-                                                            vim.Marker.api.Change(aMarker, SMarkerOperation.Src.synch, true, false);
+                                                            vim.Marker.api.Change(aMarker, SMarkerOperation.Src.ClashImport, true, false);
                                                         }
                                                         LogSync ls = new LogSync();
                                                         ls.nAssPrev = nc.assigned;
@@ -4390,7 +4390,7 @@ namespace BribeRo
         private void addMarker(Marker m, byte[] data_small, byte[] data_original)
         {
             var markup = newMarkup(m, data_small, data_original);
-            vim.Marker.api.Add(m, markup, SMarkerOperation.Src.synch);
+            vim.Marker.api.Add(m, markup, SMarkerOperation.Src.ClashImport);
         }
         private void addMarkup(Marker m, byte[] data_small, byte[] data_original)
         {
@@ -4399,7 +4399,7 @@ namespace BribeRo
                 var markup = newMarkup(m, data_small, data_original);
                 lst_c.Add(markup);
             }
-            vim.Marker.api.AddComments(m, lst_c, SMarkerOperation.Src.synch, true);
+            vim.Marker.api.AddComments(m, lst_c, SMarkerOperation.Src.ClashImport, true);
         }
 
         private void tclashes_AutoAssign_Click(object sender, RoutedEventArgs e)
@@ -4561,7 +4561,7 @@ namespace BribeRo
             private bool? isExpanded;
             private bool isVisible;
             private bool? isStampAssigneeChecked;
-            private vim.Marker.Clash.NavisworksClashStatus status = vim.Marker.Clash.NavisworksClashStatus._NUM;
+            private vim.Marker.Clash.NavisworksClashStatus status = vim.Marker.Clash.NavisworksClashStatus.NUM;
 
             public ClashesWindow wnd
             {
@@ -4782,15 +4782,15 @@ namespace BribeRo
             {
                 switch (st)
                 {
-                    case vim.Marker.Clash.NavisworksClashStatus.New:
+                    case vim.Marker.Clash.NavisworksClashStatus.NEW:
                         return LocResources.Resources.New;
-                    case vim.Marker.Clash.NavisworksClashStatus.Active:
+                    case vim.Marker.Clash.NavisworksClashStatus.ACTIVE:
                         return LocResources.Resources.Active;
-                    case vim.Marker.Clash.NavisworksClashStatus.Approved:
+                    case vim.Marker.Clash.NavisworksClashStatus.APPROVED:
                         return LocResources.Resources.Approved;
-                    case vim.Marker.Clash.NavisworksClashStatus.Resolved:
+                    case vim.Marker.Clash.NavisworksClashStatus.RESOLVED:
                         return LocResources.Resources.Resolved;
-                    case vim.Marker.Clash.NavisworksClashStatus.Reviewed:
+                    case vim.Marker.Clash.NavisworksClashStatus.REVIEWED:
                         return LocResources.Resources.Reviewed;
                     default:
                         return LocResources.Resources.Multiple;

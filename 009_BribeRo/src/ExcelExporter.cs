@@ -306,9 +306,9 @@ namespace BribeRo
                 {
                     // FromArgb(int) gets a value with a zero alpha byte. The colour is passed as
                     // given, and only its red, green and blue parts define the fill shown.
-                    case Marker.StatusEnum.Backlog: return ($"{LocResources.Resources.ClashGroup_IssueOpen} (ID {group.IssueId})", System.Drawing.Color.FromArgb(0xFFCCCC));
+                    case Marker.StatusEnum.Open: return ($"{LocResources.Resources.ClashGroup_IssueOpen} (ID {group.IssueId})", System.Drawing.Color.FromArgb(0xFFCCCC));
                     case Marker.StatusEnum.InProgress: return ($"{LocResources.Resources.ClashGroup_IssueInProgress} (ID {group.IssueId})", System.Drawing.Color.FromArgb(0xFFF2CC));
-                    case Marker.StatusEnum.Ready: return ($"{LocResources.Resources.ClashGroup_IssueSolved} (ID {group.IssueId})", System.Drawing.Color.FromArgb(0xE2EFDA));
+                    case Marker.StatusEnum.Solved: return ($"{LocResources.Resources.ClashGroup_IssueSolved} (ID {group.IssueId})", System.Drawing.Color.FromArgb(0xE2EFDA));
                     case Marker.StatusEnum.Closed: return ($"{LocResources.Resources.ClashGroup_IssueClosed} (ID {group.IssueId})", System.Drawing.Color.FromArgb(0xD0CECE));
                     default: return (String.Empty, null);
                 }
@@ -370,7 +370,7 @@ namespace BribeRo
                     PrintStatus(ws.Cells[row, 4], gs.Group);
 
                     gs.ClashCount += 1;
-                    if (clash.ClashingStatus == ClashStatus.Clash_New)
+                    if (clash.ClashingStatus == ClashStatus.New)
                     {
                         gs.ClashingCount += 1;
                     }
@@ -387,7 +387,7 @@ namespace BribeRo
                     // AllApproved starts true and stays true only while every clash seen so far is
                     // Clash_Approved. A group with no clashes therefore keeps it true, and its
                     // approval columns show an empty name and an empty date.
-                    gs.AllApproved &= clash.ClashingStatus == ClashStatus.Clash_Approved;
+                    gs.AllApproved &= clash.ClashingStatus == ClashStatus.Approved;
                     // Among the group's clashes, the latest ApprovedAt wins while all are
                     // approved. For example, approvals at 10:00 and then 09:00 leave 10:00 and its
                     // approver. Once one unapproved clash appears, later clashes no longer update
@@ -401,8 +401,8 @@ namespace BribeRo
                     // The group status can move from Clash_Active to Clash_Approved, and any
                     // Clash_New clash forces Clash_New regardless of order. Other statuses leave
                     // the value unchanged.
-                    if (gs.Status == ClashStatus.Clash_Active && clash.ClashingStatus == ClashStatus.Clash_Approved) gs.Status = ClashStatus.Clash_Approved;
-                    else if (clash.ClashingStatus == ClashStatus.Clash_New) gs.Status = ClashStatus.Clash_New;
+                    if (gs.Status == ClashStatus.Clashing && clash.ClashingStatus == ClashStatus.Approved) gs.Status = ClashStatus.Approved;
+                    else if (clash.ClashingStatus == ClashStatus.New) gs.Status = ClashStatus.New;
                     // Only the first clash with a non-default FoundAt sets the group's date,
                     // because a default date is treated as unset. Later clashes do not replace it,
                     // so the value depends on clash order, not on the earliest date.

@@ -485,7 +485,7 @@ namespace BribeRo
                 string err_str = string.Empty;
                 SLog.Write("Login error: {0}", resInfo.ToString());
 
-                if (resErr == Result.ResultConnectionAborted || resErr == Result.ResultUnableConnect)
+                if (resErr == Result.ResultConnectionAborted || resErr == Result.ConnectionError)
                 {
                     err_str = LocResources.Resources.Warning_ServerUnreachable;
                     if (amazon.lib.Web.ProxySettings.IsOn)
@@ -494,11 +494,11 @@ namespace BribeRo
                     }
 
                 }
-                else if (resErr == Result.ResultAuth || resErr == Result.ResultAuth2)
+                else if (resErr == Result.AuthentificationFailure || resErr == Result.ResultAuth2)
                     err_str = LocResources.Resources.Error_IncorrectLogin;
                 else if (resErr == Result.ResultClientUpdate)
                     err_str = LocResources.Resources.InstallNewVersion;
-                else if (resErr == Result.ResultInternalError)
+                else if (resErr == Result.InternalError)
                     err_str = LocResources.Resources.Error_Internal;
                 else if (resErr == Result.ResultEmailNotValidated)
                     err_str = LocResources.Resources.Error_RegistrationNotConfirmed;

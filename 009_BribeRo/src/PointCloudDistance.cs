@@ -39,7 +39,7 @@ namespace BribeRo
             int i = 0;
             foreach (var (source, ft, mm) in pcDistances)
             {
-                var dist = (units == Units.feet) ? $"{ft} ft" : $"{mm} mm";
+                var dist = (units == Units.FEET) ? $"{ft} ft" : $"{mm} mm";
                 names[i++] = Resources.ResourceManager.GetString(source, Resources.Culture) + " (" + dist + ")";
             }
             return names;
@@ -61,12 +61,12 @@ namespace BribeRo
             {
                 case (int)Unit.LinearUnitValue.Millimeter:
                 case (int)Unit.LinearUnitValue.Centimeter:
-                    CurrentPointCloudNames = MakePointCloudNames(Units.millimeter);
+                    CurrentPointCloudNames = MakePointCloudNames(Units.MILLIMETERS);
                     break;
                 case (int)Unit.LinearUnitValue.Inch:
                 case (int)Unit.LinearUnitValue.FractionalInch:
                 default:
-                    CurrentPointCloudNames = MakePointCloudNames(Units.feet);
+                    CurrentPointCloudNames = MakePointCloudNames(Units.FEET);
                     break;
             }
         }

@@ -82,13 +82,13 @@ namespace BribeRo
         /// </summary>
         private void tryClose()
         {
-            log(WebSocketWrapLogLevel.Verbose, "tryClose");
+            log(WebSocketWrapLogLevel.Trace, "tryClose");
 
             lock (this)
             {
                 if (!closed)
                 {
-                    log(WebSocketWrapLogLevel.Verbose, "Close");
+                    log(WebSocketWrapLogLevel.Trace, "Close");
                     closed = true;
                     socket.Dispose();
                     if (OnClose != null)
@@ -105,7 +105,7 @@ namespace BribeRo
         /// </summary>
         private async void listen()
         {
-            log(WebSocketWrapLogLevel.Verbose, $"listen");
+            log(WebSocketWrapLogLevel.Trace, $"listen");
 
             try
             {
@@ -119,11 +119,11 @@ namespace BribeRo
                     do
                     {
                         result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                        log(WebSocketWrapLogLevel.Verbose, $"listen Receive {result.Count}");
+                        log(WebSocketWrapLogLevel.Trace, $"listen Receive {result.Count}");
 
                         if (result.MessageType == WebSocketMessageType.Close)
                         {
-                            log(WebSocketWrapLogLevel.Verbose, $"listen -> close");
+                            log(WebSocketWrapLogLevel.Trace, $"listen -> close");
 
                             // A remote close is answered with our own close frame before the
                             // wrapper is marked closed.
@@ -156,7 +156,7 @@ namespace BribeRo
                             buf_ = new byte[0];
                         }
 
-                        log(WebSocketWrapLogLevel.Verbose, $"listen OnMessage {buf_.Length}");
+                        log(WebSocketWrapLogLevel.Trace, $"listen OnMessage {buf_.Length}");
 
                         OnMessage(buf_);
                     }
@@ -175,21 +175,21 @@ namespace BribeRo
         /// </summary>
         public void ConnectAsync()
         {
-            log(WebSocketWrapLogLevel.Verbose, "ConnectAsync");
+            log(WebSocketWrapLogLevel.Trace, "ConnectAsync");
 
             Task.Factory.StartNew(() =>
             {
                 try
                 {
                     socket.ConnectAsync(uri, CancellationToken.None).Wait();
-                    log(WebSocketWrapLogLevel.Verbose, "ConnectAsync 1");
+                    log(WebSocketWrapLogLevel.Trace, "ConnectAsync 1");
 
                     // Close may have been called while the connect was in progress.
                     if (!closed)
                     {
                         if (socket.State == WebSocketState.Open)
                         {
-                            log(WebSocketWrapLogLevel.Verbose, "Connected");
+                            log(WebSocketWrapLogLevel.Trace, "Connected");
                             if (OnOpen != null) OnOpen();
 
                             // Receiving starts only after OnOpen returns, so OnOpen handlers run
@@ -198,7 +198,7 @@ namespace BribeRo
                         }
                         else
                         {
-                            log(WebSocketWrapLogLevel.Warning, $"Connection error: {socket.CloseStatusDescription}");
+                            log(WebSocketWrapLogLevel.Warn, $"Connection error: {socket.CloseStatusDescription}");
                             tryClose();
                         }
                     }
@@ -220,7 +220,7 @@ namespace BribeRo
                         ex = ex.InnerException;
                     }
 
-                    log(WebSocketWrapLogLevel.Warning, $"Connection to {uri.ToString()}, error: {sb.ToString()}");
+                    log(WebSocketWrapLogLevel.Warn, $"Connection to {uri.ToString()}, error: {sb.ToString()}");
 
                     tryClose();
                 }
@@ -233,7 +233,7 @@ namespace BribeRo
         /// </summary>
         public void Send(byte[] data)
         {
-            log(WebSocketWrapLogLevel.Verbose, $"Send {(data == null ? 0 : data.Length)}");
+            log(WebSocketWrapLogLevel.Trace, $"Send {(data == null ? 0 : data.Length)}");
 
             lock (this)
             {
@@ -262,14 +262,14 @@ namespace BribeRo
                         if (socket.State != WebSocketState.Open)
                             break;
 
-                        log(WebSocketWrapLogLevel.Verbose, $"Send Chunk {len} {last}");
+                        log(WebSocketWrapLogLevel.Trace, $"Send Chunk {len} {last}");
 
                         socket.SendAsync(new ArraySegment<byte>(data, offset, len), WebSocketMessageType.Binary, last, CancellationToken.None).Wait();
                     }
                 }
                 catch (Exception e)
                 {
-                    log(WebSocketWrapLogLevel.Warning, $"Send error: {e.ToString()}");
+                    log(WebSocketWrapLogLevel.Warn, $"Send error: {e.ToString()}");
                     Close();
                 }
             }
@@ -281,7 +281,7 @@ namespace BribeRo
         /// </summary>
         public void Close()
         {
-            log(WebSocketWrapLogLevel.Verbose, "Do Close");
+            log(WebSocketWrapLogLevel.Trace, "Do Close");
 
             if (!closed)
             {
@@ -289,7 +289,7 @@ namespace BribeRo
                 {
                     if (!closed)
                     {
-                        log(WebSocketWrapLogLevel.Verbose, "Do Closing");
+                        log(WebSocketWrapLogLevel.Trace, "Do Closing");
 
                         try
                         {
@@ -297,7 +297,7 @@ namespace BribeRo
                         }
                         catch (Exception e)
                         {
-                            log(WebSocketWrapLogLevel.Warning, $"Close error: {e.ToString()}");
+                            log(WebSocketWrapLogLevel.Warn, $"Close error: {e.ToString()}");
                         }
 
                         tryClose();

@@ -48,9 +48,9 @@ namespace BribeRo.Positioning
 		{
 			switch (pos)
 			{
-				case PositioningType.ProjectOrigin: return Resources.Positioning_Origin;
+				case PositioningType.Origin: return Resources.Positioning_Origin;
 				case PositioningType.ProjectBase: return Resources.Positioning_ProjectBase;
-				case PositioningType.Shared: return Resources.Positioning_Shared;
+				case PositioningType.SharedCoordinates: return Resources.Positioning_Shared;
 				case PositioningType.SurveyPoint: return Resources.Positioning_SurveyPoint;
 				case PositioningType.SiteLocation: return Resources.Positioning_SiteLocation;
 				case PositioningType.BasePoint: return Resources.Positioning_BasePoint;
@@ -80,7 +80,7 @@ namespace BribeRo.Positioning
 			const string request = "RpcRequest_Positionings_RpcGetCustomPositionings";
 
 			var response = await appCad.rpc.requestAsync(request, null);
-			if (response.status != Result.Success || response.data == null)
+			if (response.status != Result.Ok || response.data == null)
 				return baseItems.ToList();
 
 			var positionings = Positionings.Deserialize(response.data).list;

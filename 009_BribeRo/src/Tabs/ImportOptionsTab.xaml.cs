@@ -42,13 +42,13 @@ namespace BribeRo.Tabs
             switch (decimalDisplayKeyValue)
             {
                 case 0:
-                case 3: return Units.Feet;
-                case 1: return Units.Meters;
-                case 2: return Units.Millimeters;
+                case 3: return Units.FEET;
+                case 1: return Units.METERS;
+                case 2: return Units.MILLIMETERS;
 
                 default:
                     DorviLin.SLog.Write(string.Format("Unknown value from LinearUnitsKey : {0}", decimalDisplayKeyValue));
-                    return Units.Feet;
+                    return Units.FEET;
             }
         }
 

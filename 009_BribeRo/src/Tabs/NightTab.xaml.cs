@@ -150,11 +150,11 @@ namespace BribeRo.Tabs
                 ExportParams.render_appearance = Textures.TextureNames.NoTextures.CompareTo(TexturesComboBox.SelectedItem) != 0;
                 if (Textures.TextureNames.HighResolutionTextures.CompareTo(TexturesComboBox.SelectedItem) == 0)
                 {
-                    ExportParams.exportFlags |= ExportParams.ExportFlags.TextureMask_HighResolutionTextures;
+                    ExportParams.exportFlags |= ExportParams.ExportFlags.EF_HI_RES_TEXTURES;
                 }
                 else
                 {
-                    ExportParams.exportFlags &= ~ExportParams.ExportFlags.TextureMask_HighResolutionTextures;
+                    ExportParams.exportFlags &= ~ExportParams.ExportFlags.EF_HI_RES_TEXTURES;
                 }
             }
             else
@@ -251,7 +251,7 @@ namespace BribeRo.Tabs
                 ExportParams.night_worksets = tmp;
             }
 
-            ExportParams.night_license = night_license_bim360.IsChecked == true ? ExportParams.LicenseType.bim360 : ExportParams.LicenseType.any;
+            ExportParams.night_license = night_license_bim360.IsChecked == true ? ExportParams.LicenseType.BIM360 : ExportParams.LicenseType.AdLM;
 
             // Units are written only for the host that shows the combo, so a hidden default index
             // never overwrites a stored value.
@@ -285,8 +285,8 @@ namespace BribeRo.Tabs
             HostApp.Id hostAppId = AppShareGUIMaster.HostAppId(args.AppType);
             Answer = answer;
             night_params = args.night_params;
-            bool hasViews = hostAppId != HostApp.Id.SKETCHUP && hostAppId != HostApp.Id.RHINO && hostAppId != HostApp.Id.AUTOCAD && hostAppId != HostApp.Id.CIVIL3D
-                && hostAppId != HostApp.Id.INVENTOR && hostAppId != HostApp.Id.ARCHICAD && hostAppId != HostApp.Id.DYNAMO_SAP && hostAppId != HostApp.Id.DYNAMO_SANDBOX;
+            bool hasViews = hostAppId != HostApp.Id.Sketchup && hostAppId != HostApp.Id.Rhino && hostAppId != HostApp.Id.Autocad && hostAppId != HostApp.Id.CIVIL3D
+                && hostAppId != HostApp.Id.Inventor && hostAppId != HostApp.Id.Archicad && hostAppId != HostApp.Id.DYNAMO_SAP && hostAppId != HostApp.Id.DYNAMO_SANDBOX;
             if (!hasViews)
             {
                 night_page_view.Visibility = Visibility.Collapsed;
@@ -386,9 +386,9 @@ namespace BribeRo.Tabs
             }
 
             //visualAndBuildLogic
-            if (hostAppId == HostApp.Id.CIVIL3D || hostAppId == HostApp.Id.INVENTOR ||
+            if (hostAppId == HostApp.Id.CIVIL3D || hostAppId == HostApp.Id.Inventor ||
                     hostAppId == HostApp.Id.DYNAMO_SANDBOX ||
-                    hostAppId == HostApp.Id.ARCHICAD || hostAppId == HostApp.Id.DYNAMO_SAP)
+                    hostAppId == HostApp.Id.Archicad || hostAppId == HostApp.Id.DYNAMO_SAP)
             {
                 FileAndUnitsGrid.Visibility = Visibility.Visible;
                 // Several source files are stored joined by Path.PathSeparator. The label shows
@@ -415,7 +415,7 @@ namespace BribeRo.Tabs
                     // flag. It must match the decoding in ActualizeNightParams.
                     if (ExportParams.render_appearance)
                     {
-                        if (ExportParams.exportFlags.HasFlag(ExportParams.ExportFlags.TextureMask_HighResolutionTextures))
+                        if (ExportParams.exportFlags.HasFlag(ExportParams.ExportFlags.EF_HI_RES_TEXTURES))
                         {
                             TexturesComboBox.SelectedItem = Textures.TextureNames.HighResolutionTextures;
                         }
@@ -434,7 +434,7 @@ namespace BribeRo.Tabs
                     TexturesBlock.Visibility = Visibility.Collapsed;
                     ExportTexturesCheckBox.Visibility = HostApp.IsPluginSupportRenderAppearence(hostAppId) && !args.isPointCloudImport ? Visibility.Visible : Visibility.Collapsed;
                     ExportTexturesCheckBox.IsChecked = ExportParams.render_appearance;
-                    ImportTextures.Visibility = hostAppId != HostApp.Id.INVENTOR && !args.isPointCloudImport ? Visibility.Visible : Visibility.Collapsed;
+                    ImportTextures.Visibility = hostAppId != HostApp.Id.Inventor && !args.isPointCloudImport ? Visibility.Visible : Visibility.Collapsed;
                 }
                 OptionExportModel3d.Visibility = Visibility.Collapsed;
                 ExportOptionsCheckBoxBlock.Visibility = Visibility.Collapsed;
@@ -479,8 +479,8 @@ namespace BribeRo.Tabs
             }
 
             night_license.Visibility = hostAppId == HostApp.Id.DYNAMO_BIM_DEVELOPMENT || hostAppId == HostApp.Id.DYNAMO_BIM_PRODUCTION ? Visibility.Visible : Visibility.Collapsed;
-            night_license_adlm.IsChecked = ExportParams.night_license == ExportParams.LicenseType.any;
-            night_license_bim360.IsChecked = ExportParams.night_license == ExportParams.LicenseType.bim360;
+            night_license_adlm.IsChecked = ExportParams.night_license == ExportParams.LicenseType.AdLM;
+            night_license_bim360.IsChecked = ExportParams.night_license == ExportParams.LicenseType.BIM360;
 
             // Runs after all host branches so it overrides any earlier 3D checkbox state and hides
             // the choice.

@@ -140,7 +140,7 @@ namespace BribeRo.Tabs
 		/// </summary>
 		private static bool UserHasRightsToMergeCad(Project project, Project.Cad candidateCad)
 		{
-			return project.IsEnableEdit(candidateCad) || project.IsEnable(Marker.OP.moderationExportScene, true) && UserInfo.IsUserEmailSameAsCurrent(candidateCad.author);
+			return project.IsEnableEdit(candidateCad) || project.IsEnable(Marker.OP.ManageProjectRights, true) && UserInfo.IsUserEmailSameAsCurrent(candidateCad.author);
 		}
 
 		/// <summary> Find index of the most relevant cad scenes.

@@ -179,8 +179,6 @@ namespace DorviLin
       Connect = 0,
       Close = 1,
       Log = 2,
-      // 009
-      open = Connect, close = Close,
     }
   }
 }

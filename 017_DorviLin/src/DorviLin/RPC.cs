@@ -208,15 +208,10 @@ namespace DorviLin
             ok = Ok,
             ResultOk = Ok,
             SUCCESS = Ok,
-            Success = Ok,
             Disconnected = -1,
             NotFound = -2,
             Dublicate = -3,
             Exception = -4,
-            // 009
-            Error = Exception,
-            ERROR = Exception,
-            RequestFailed = Exception,
         }
         private interface IRequest
         {

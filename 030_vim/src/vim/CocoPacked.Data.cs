@@ -16,7 +16,7 @@ namespace vim
             /// Values are written and read as their integer positions, so inserting or reordering
             /// members changes how stored comments are interpreted; append new members at the end.
             /// </summary>
-            public enum CommentType { Text, Attachment, Differences, Markups, /* 009 */ TEXT = Text, FILE = Attachment, CHANGE = Differences, SNAPSHOT = Markups }
+            public enum CommentType { Text, Attachment, Differences, Markups }
 
             /// <summary>
             /// Reads one length-prefixed Comment into an existing instance. Fields absent from the

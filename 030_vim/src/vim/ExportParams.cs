@@ -13,8 +13,6 @@ namespace vim
         {
             DEFAULT,
             DWF,
-            // 009
-            Dwf = DWF, dwf = DWF, shf_dwf = DWF,
         }
 
         public bool model3d { get; set; }
@@ -120,8 +118,7 @@ namespace vim
             EF_HI_RES_TEXTURES = 1 << 3,
             // sheets are exported as their coordinates only (the sheet pickers' check box)
             ExportSheetCoordinatesOnly = 1 << 10,
-            // the service GUI's (009) names: high resolution textures; textures from the definition asset (its own bit)
-            TextureMask_HighResolutionTextures = EF_HI_RES_TEXTURES,
+            // 009: textures from the definition asset
             TextureDefinitionAsset = 1 << 12,
         }
         public ExportFlags exportFlags { get; set; }
@@ -131,9 +128,7 @@ namespace vim
         public enum LicenseType
         {
             AdLM,
-            BIM360,
-            // 009 (night export licence: bim360|any)
-            bim360 = BIM360, any = AdLM,
+            BIM360
         }
         public LicenseType night_license { get; set; }
 

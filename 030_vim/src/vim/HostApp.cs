@@ -484,9 +484,7 @@ namespace vim
             // 031 telemetry: the standalone programs and the issue tracker in each host
             Standalone, IssueTrackerStandalone, IssueTrackerAutocad, IssueTrackerNavisworks, IssueTrackerRevit,
             None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla, REVIT = Revit,
-            // the service GUI's (009) names: the same hosts, and hosts of the wider product that have none here
-            UNDEFINED = Unknown, AUTOCAD = Autocad, ADSKNAVISWORKS = Navisworks, ARCHICAD = Archicad, SKETCHUP = Sketchup,
-            RHINO = Rhino, TEKLA = Tekla, VECTORWORKS = VectorWorks, MICROSTATION = Bentley, INVENTOR = Inventor, IFC = ExportIFC,
+            // hosts of the wider product that the service GUI (009) names and that have none here
             ARCHICAD64 = 100, ARCHICAD_C, REVITLT, CIVIL3D, SOLIDWORKS, BIMPLUS, POINTCLOUD, CUBICO, GLDFT, NWCADSIMPORT,
             OPENROOMS, OPENSPACES, NCM_S3, BIM360, Worksharing, Rhino4, Rhino5, PUBLISHER, EXTERNAL_IMPORT,
             DYNAMO_BIM_PRODUCTION, DYNAMO_BIM_DEVELOPMENT, DYNAMO_SANDBOX, DYNAMO_SAP

@@ -275,9 +275,7 @@ namespace vim {
 			/// <summary>
 			/// The ordinary statuses run 0 to 4 and NUM is 5. UNMERGED is 256, outside that range.
 			/// </summary>
-			public enum NavisworksClashStatus { NEW, ACTIVE, APPROVED, RESOLVED, REVIEWED, NUM, UNMERGED = 1 << 8,
-				// the service GUI's (009) names
-				New = NEW, Active = ACTIVE, Approved = APPROVED, Resolved = RESOLVED, Reviewed = REVIEWED, _NUM = NUM };
+			public enum NavisworksClashStatus { NEW, ACTIVE, APPROVED, RESOLVED, REVIEWED, NUM, UNMERGED = 1 << 8 };
 			public enum Version { Init, Ver45, Ver48, /* 009: clashes synced from BIM Track */ BimTrack };
 
 

@@ -18,9 +18,6 @@ namespace vim
         BySharedCoordinates,
         Project_basePoint,
         Project_origin,
-        // the service GUI's (009) names
-        ProjectOrigin = Origin,
-        Shared = SharedCoordinates,
         // 009: a model aligned to another model, with or without its own position
         ModelToModelWithPosition = 100,
         ModelToModelWithoutPosition,

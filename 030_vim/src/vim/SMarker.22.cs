@@ -43,16 +43,12 @@ namespace vim
 			Solved = 2 ,
 			Closed = 3 ,
 			Deleted = 4 ,
-			// the service GUI's (009) names
-			OPEN = Open, IN_PROGRESS = InProgress, SOLVED = Solved, CLOSED = Closed,
 		}
 		
 		public enum VisibilityEnum
 		{
 			All = 0 ,
 			Watchers = 1 ,
-			// 009
-			PUBLIC = All,
 		}
 		
 		

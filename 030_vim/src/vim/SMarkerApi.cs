@@ -67,8 +67,6 @@ namespace vim
 			// the service asks a CAD plug-in (014) to export its model or a part of it
 			do_export = 50,
 			do_export_part = 51,
-			// the service GUI's (009) names of the clash requests to the Navisworks plug-in
-			I2_BUILD_CLASH_TEST_PREVIEW = ClashesGetPreview, I2_BUILD_CLASH_TEST = ClashesGet, UPDATE_CLASH_MARKER = ClashesUpdate,
 		}
 
 		public enum ResultStatus {

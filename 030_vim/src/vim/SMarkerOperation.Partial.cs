@@ -86,9 +86,7 @@ namespace vim
             Convert = 5,
             Convert425 = 6,
             RClashImport = 7,
-            ConvertLocal = 8,
-            // 009: a change made by the clash sync
-            synch = ClashImport
+            ConvertLocal = 8
         }
 
         public bool clash_sync

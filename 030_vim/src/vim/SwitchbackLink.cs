@@ -21,8 +21,6 @@ namespace vim
 		{
 			Model = 0,
 			Positioning = 1,
-			// 009
-			SwitchbackCadLink = Model,
 		}
 	}
 }

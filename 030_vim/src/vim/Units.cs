@@ -16,12 +16,6 @@ namespace vim
         MILES       = 7,
         MICROMETERS = 8,
         MILS        = 9,
-        MICROINCHES = 10,
-        // the service GUI's (009) names
-        Meters = METERS,
-        Millimeters = MILLIMETERS,
-        Feet = FEET,
-        millimeter = MILLIMETERS,
-        feet = FEET
+        MICROINCHES = 10
     }
 }

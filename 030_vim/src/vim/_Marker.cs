@@ -98,9 +98,6 @@ namespace vim {
 
 	    EditIssuePositionProperties,
 	    SIZE,
-	    // the service GUI's (009) names of the rights it checks
-	    OP_SET_3D_EDIT = Edit3d, OP_ASSIGN_OBJECT_PROPERTIES = AssignObjectProperties, write = Edit3d, EDIT_VIEW = EditViewpoints,
-	    create_view = EditViewpoints, CREATE_NODE = EditViewpoints, moderationExportScene = ManageProjectRights,
 	}
 
 	/// <summary>
@@ -147,8 +144,6 @@ namespace vim {
 	    SelectionNames = 4294967296,
 	    RClash = 8589934592,
 	    Prop = 17179869184,
-	    // the service GUI's (009) names
-	    status = Status, priority = Priority, deadline = Deadline, tags = Tags, visibility = Visibility, watchers = Watchers, reporter_set = Reporter,
 	}
 
 	public enum VisibilityEnum {
@@ -164,12 +159,7 @@ namespace vim {
 	    Open = 0,
 	    InProgress,
 	    Solved,
-	    Closed,
-	    // the service GUI's (009) names of the same values
-	    Backlog = Open,
-	    Ready = Solved,
-	    VeryHigh = InProgress,
-	    High = Solved
+	    Closed
 	}
 
 	public enum PriorityEnum {
@@ -201,9 +191,7 @@ namespace vim {
 	    Level,
 	    GridLine1,
 	    GridLine2,
-	    SIZE,
-	    // the service GUI's (009) names
-	    test = Test, src = SourceFile, category = Category, discipline = Discipline, level = Level, gridx = GridLine1, gridy = GridLine2,
+	    SIZE
 	}
 
 	public enum PropEnum {

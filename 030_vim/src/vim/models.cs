@@ -557,9 +557,7 @@ namespace vim
 		{
 			Days = 0,
 			Weeks = 1,
-			Months = 2,
-			// 009
-			Week = Weeks, Month = Months,
+			Months = 2
 		}
 
 		/// <summary>

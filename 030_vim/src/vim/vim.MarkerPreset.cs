@@ -535,8 +535,6 @@ namespace vim {
             Unknown = 0,
             Node = 1,
             Folder = 2,
-            // 009: a preset category is a folder of stamps
-            Category = Folder, Stamp = Node,
         }
 
         /// <summary>Net addressable globally unique ID for this marker</summary>

@@ -63,21 +63,8 @@ namespace DorviLin
         Unreal = 28,
         SP = 29,
         NavisworksCompat = 30,
-        // The service GUI's (009) names: the hosts here under its names, and from 100 the apps of
-        // the wider product that have no host here (distinct, as the GUI's switches need).
-        REVIT_CS = Revit,
-        AUTOCAD_CS = Autocad,
-        ADSKNAVISWORKS = Navisworks,
-        ARCHICAD_CS = Archicad,
-        ArchiCAD = Archicad,
-        SKETCHUP_CS = Sketchup,
-        SketchUp = Sketchup,
-        RHINO_CS = Rhino,
-        TEKLA_CS = Tekla,
-        MICROSTATION_CS = Bentley,
-        VECTORWORKS_CS = VectorWorks,
-        IFC_MANAGED = ExportIFC,
-        Export_revit = WelraRio,
+        // From 100: the apps of the wider product that the service GUI (009) names and that have
+        // no host here (distinct, as the GUI's switches need).
         ARCHICAD64_CS = 100,
         ARCHICAD_C_CS = 101,
         ArchiCAD_NL = 102,
@@ -104,7 +91,6 @@ namespace DorviLin
         MaxonPlugin = 123,
         PointCloudPlugin = 124,
         RhinoPlugin = 125,
-        SolidWorks = SOLIDWORKS_MANAGED,
         FreeCAD = 126,
     }
 }

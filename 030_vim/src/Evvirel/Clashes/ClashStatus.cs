@@ -10,10 +10,6 @@ namespace Evvirel.Clashes
 		New,
 		Resolved,
 		Approved,
-		// the service GUI's (009) names: a clash seen for the first time, one still there, one approved
-		Clash_New = New,
-		Clash_Active = Clashing,
-		Clash_Approved = Approved,
 	}
 
 	/// <summary>

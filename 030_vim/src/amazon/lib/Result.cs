@@ -13,10 +13,6 @@ namespace amazon.lib
         ResultA3Notice = 3,
         Result2faNotice = 4,
         // the service GUI's (009) names
-        ResultInternalError = InternalError,
-        ResultAuth = AuthentificationFailure,
-        ResultUnableConnect = ConnectionError,
-        ImportLowMemory = OutOfMemory,
         ResultA1 = -901,
         ResultAuth2 = -902,
         ResultClientUpdate = -903,

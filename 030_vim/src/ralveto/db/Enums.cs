@@ -24,10 +24,6 @@ namespace ralveto.db
         VIEWER = viewer,
         // 028: the revision an import writes into
         Draft = import,
-        // 009
-        Viewer = viewer, BT_IMPORT = import,
-        // 009: the main branch's revisions
-        ServerMaster1 = main, revision = main,
     }
 
     public enum DocumentType
@@ -114,8 +110,6 @@ namespace ralveto.db
         glb_model,
         mws,
         EditorSettings = e_settings,
-        // 009
-        E_Settings = e_settings, Screenshot = images,
     }
 
     /// <summary>

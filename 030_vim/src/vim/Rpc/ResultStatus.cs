@@ -13,7 +13,5 @@ namespace vim.Rpc
         Success = Ok,
         Fail = Failed,
         UserCancel = Cancel,
-        // 009
-        UserRequestCancel = Cancel,
     }
 }

@@ -15,8 +15,6 @@ namespace amazon.lib
         EDIT = 3,
         ADMIN = 3,
         OWNER = 4,
-        // 009: no project found
-        notFound = NONE,
     }
 
     public struct RevisionDesc4

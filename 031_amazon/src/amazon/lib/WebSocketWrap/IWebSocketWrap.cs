@@ -11,10 +11,7 @@ namespace amazon.lib.WebSocketWrap
         Info,
         Warn,
         Error,
-        Fatal,
-        // the service GUI's (009) names
-        Verbose = Trace,
-        Warning = Warn
+        Fatal
     }
 
     public enum WebSocketWrapState
@@ -22,9 +19,7 @@ namespace amazon.lib.WebSocketWrap
         Connecting,
         Open,
         Closing,
-        Closed,
-        // 009
-        connecting = Connecting, open = Open,
+        Closed
     }
 
     public interface IWebSocketWrap
