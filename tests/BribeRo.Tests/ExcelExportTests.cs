@@ -71,10 +71,10 @@ namespace BribeRo.Tests
             g2.Status = (int)ClashReviewStatus.APPROVED;
             Call("AppendData", Wire(new AppendDataToExportArgs { Groups = new List<SGroupWrapper> { g1, g2 } }));
             var appended = (ExportProtocolResponse)Call("AppendData", Wire(new AppendDataToExportArgs { Clashes = new List<SClashWrapper> {
-                Clash("g1", "Clash1", ClashStatus.Clash_New, true, "L1"),
-                Clash("g1", "Clash2", ClashStatus.Clash_Active, false, "L2"),
-                Clash("g2", "Clash3", ClashStatus.Clash_Approved, false, "Roof", new DateTime(2026, 3, 2)),
-                Clash("none", "Orphan", ClashStatus.Clash_Active, false, null) } }));
+                Clash("g1", "Clash1", ClashStatus.New, true, "L1"),
+                Clash("g1", "Clash2", ClashStatus.Clashing, false, "L2"),
+                Clash("g2", "Clash3", ClashStatus.Approved, false, "Roof", new DateTime(2026, 3, 2)),
+                Clash("none", "Orphan", ClashStatus.Clashing, false, null) } }));
             Assert.Equal(ExportProtocolStatus.AppendedData, appended.Status);
 
             var end = (amazon.lib.SimpleResponse)Call("FinalizeExport", new amazon.lib.Void());
