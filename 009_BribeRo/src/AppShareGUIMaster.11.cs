@@ -58,7 +58,10 @@ namespace BribeRo
             {
                 Cancel,
                 Ok,
-                Back
+                Back,
+                // the project picker's other ways out (AppShareGUIMaster.selectProjectAsync)
+                OpenProject,
+                Logout
             }
         }
         #endregion

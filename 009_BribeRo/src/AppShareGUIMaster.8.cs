@@ -375,7 +375,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                     case AppType.RhinoPlugin:
                     case AppType.AutocadWithInternalTransport:
                     case AppType.RevitWithInternalTransport:
-                        PositioningType defPos = ImportApp.config.type == AppType.RevitWithInternalTransport ? PositioningType.InternalOrigin : PositioningType.latlong;
+                        PositioningType defPos = ImportApp.config.type == AppType.RevitWithInternalTransport ? PositioningType.Origin : PositioningType.latlong;
                         MoveImportToViewerArgs.import_local.export_params = new ExportParams
                         {
                             model3d = true,

@@ -261,7 +261,7 @@ namespace BribeRo
                 json_rpc.operation.client_revision = project.Prj4_MarkersVersion;
                 if (syncClashesOptions != null)
                 {
-                    json_rpc.operation.approval_settings = SyncClashesOptions.ToJson(syncClashesOptions);
+                    json_rpc.operation.approval_settings = vim.SyncClashesOptions.ToJson(syncClashesOptions);
                     json_rpc.operation.use_common_presets = SyncClashesPresets.ToJson(syncClashesPresets);
                 }
 

@@ -27,5 +27,7 @@ namespace vim
         // 009: a point cloud placed by satellite data; models kept apart
         Satellite = 104,
         IndividualModels,
+        // 009: placed by latitude and longitude
+        latlong = 106,
     }
 }

@@ -22,6 +22,8 @@ namespace DorviLin
         public readonly RPC rpc;
 
         public abstract int PeerID { get; }
+        /// <summary>The GUI's (009) name of PeerID.</summary>
+        public int peerId => PeerID;
         public abstract bool IsConnected { get; }
         public abstract AppCommon AppMaster { get; }
 

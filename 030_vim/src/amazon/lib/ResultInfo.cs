@@ -52,6 +52,10 @@ namespace amazon.lib
   }
 
   public bool IsOk => res == Result.Ok;
+  /// <summary>A failure (a negative code; 009).</summary>
+  public bool IsError => (int)res < 0;
+  /// <summary>The result of a request that found no internet connection (009 compares its res).</summary>
+  public static readonly ResultInfo Error_NoInternet = new ResultInfo(Result.Offline);
   /// <summary>
   /// Treats non-negative codes as success, so NoChanges and other positive codes count as
   /// succeeded.
