@@ -425,7 +425,7 @@ using ProjectParams = ralveto.ProjectParams;
 			using (var wdb = new WorkingFolderDB()) {
 				DateTime from_date = DateTime.Now - TimeSpan.FromDays(7);
 				wdb.try_transaction_rollback((dbc) => {
-					var imports = dbc.Table<Import>().Where(row => row.type == Import.Type.ExportPublish);
+					var imports = dbc.Table<Import>().Where(row => row.type == ImportRecordType.ExportPublish);
 					if (imports == null) {
 						return ResultInfo.Ok;
 					}
