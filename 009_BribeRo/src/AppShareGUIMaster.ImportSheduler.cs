@@ -50,7 +50,8 @@ namespace BribeRo
                 DateTime now = DateTime.Now;
                 DateTime next_wakeup = DateTime.MaxValue;
                 ImportTaskDefine due = null;
-                foreach (var cad in scheduledCads())
+                var cads = scheduledCads().ToList();
+                foreach (var cad in cads)
                 {
                     bool isExcluded;
                     DateTime dt = NextImportDateTime(cad.import_local, ImportMarkerDate(cad), isSkipInPeriod(cad), ImportEnd(), false, out isExcluded);
@@ -63,8 +64,9 @@ namespace BribeRo
                     }
                     else if (dt > now && dt < next_wakeup)
                         next_wakeup = dt;
-                    cad.project.Dispose();
                 }
+                foreach (var pr in cads.Select(cad => cad.project).Distinct())
+                    pr.Dispose();
                 checkLongMarker = false;
                 if (due != null)
                 {
