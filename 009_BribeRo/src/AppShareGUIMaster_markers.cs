@@ -223,7 +223,7 @@ namespace BribeRo
           openAndAnswer();
           return;
         }
-        var res = Marker.api.OpenProject(project, false);
+        var res = Marker.api.OpenProject(project.GetProjectReference(), project, false);
         if(!res.IsOk) {
           lockProgress.CancelRequest();
           res = new ResultInfo(res.res, "Can't open markers project");
@@ -338,7 +338,7 @@ namespace BribeRo
 
 
     void saveMarkers(ralveto.Project project, System.Collections.Generic.LinkedList<SMarkerOperation> saved_log, Action<RPC.Result, amazon.lib.ResultInfo, int> answer) {
-      AppCadMirrorClient appCad = appShare as AppCadMirrorClient;
+      AppCadMirrorClient appCad = (AppCommon)appShare as AppCadMirrorClient;
       AppViewerMirrorClient viewer = null;
       ralveto.ProgressAsyncInterface lockProgress = null;
       ralveto.ProgressAsyncInterface lockTrancferProgress = null;
@@ -383,7 +383,7 @@ namespace BribeRo
           var options = new Dictionary<string, string>();
           options.Add("count", saved_log.Count.ToString());
           Statistic.Add(vim.StatActionType.STAT_SYNC_MARKERS_HOST, 0, options);
-          var res = Marker.api.OpenProject(project, false);
+          var res = Marker.api.OpenProject(project.GetProjectReference(), project, false);
           if(!res.IsOk) {
             ResultInfo addResInfo = new ResultInfo(res.res, "Can't open markers project");
             DorviLin.SLog.Write(addResInfo.ToString());
