@@ -697,7 +697,7 @@ namespace BribeRo
                                 {
                                     if (c.type == SMarker.Comment.CommentType.Differences
                                         && c.new_marker != null 
-                                        && (0 != (c.differences & SMarker.Comment.CommentDifferences.STATUS)))
+                                        && (0 != (c.differences0 & SMarker.Field0.Status)))
                                     {
                                         switch(c.new_marker.status)
                                         {
