@@ -7,6 +7,8 @@ using ralveto;
 using ralveto.db;
 using Result = amazon.lib.Result;
 using RpcResult = DorviLin.RPC.Result;
+using Web = amazon.lib.Web;
+using Opt = vim.Opt;
 
 namespace BribeRo
 {
@@ -310,7 +312,7 @@ namespace BribeRo
 
                                 bool suspended = false;
                                 bool archived = false;
-                                ProjectAccess access = ProjectAccess.notFound;
+                                ProjectAccess access = ProjectAccess.NONE;
                                 resInfoSync = RevisionControl.Try(() =>
                                 {
                                     access = ClouderProjectInfo.GetAccessLevel(prjRef, out suspended, out archived);
@@ -326,7 +328,7 @@ namespace BribeRo
                                 // A project that is not found may be stale in the cached project
                                 // list, so the cache is cleared for the next lookup; the update
                                 // itself still goes ahead.
-                                if (access == ProjectAccess.notFound)
+                                if (access == ProjectAccess.NONE)
                                 {
                                     RevisionControl.ClearProjectInfoCache();
                                 }
@@ -346,7 +348,7 @@ namespace BribeRo
                                 // The cancel listener is parented to the lock progress only while
                                 // Update runs, so cancelling the lock also cancels the download.
                                 cancelListener.SetParent(lockProgress);
-                                project = RevisionControl.Update(prjRef, out resInfoSync, out bool _, false, cancelInterface: cancelListener);
+                                project = RevisionControl.Update(prjRef, out resInfoSync, out bool _, false, progress: cancelListener);
                                 cancelListener.SetParent(null);
                                 vim.MainThreadActions.Add(() =>
                                 {
@@ -388,7 +390,7 @@ namespace BribeRo
                                                 SLog.Write($"BribeRo: RequestHeadScene error {resInfoDownload}");
                                                 answer(RpcResult.OK, resInfoDownload, lockProgress, null);
                                             }
-                                        }, cancelInterface: cancelListener);
+                                        }, progress: cancelListener);
                                     }
                                     else
                                     {

@@ -1,8 +1,8 @@
 using amazon.lib;
-using amazon.lib.Utils;
+using static amazon.lib.Utils;
 using amazon.lib.WebSocketWrap;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -122,7 +122,7 @@ namespace BribeRo
           }
         };
         socket.LogLevel = (WebSocketWrapLogLevel)msgWebSocket.log_level;
-        socket.WaitTime = new TimeSpan(msgWebSocket.wait_time);
+        socket.WaitTime = new TimeSpan((long)msgWebSocket.wait_time);
 
         // Outgoing data is sent on the main thread through MainThreadActions, so Send may run
         // after the socket has already closed. The null check inside the queued action covers that
@@ -151,7 +151,7 @@ namespace BribeRo
         socket.OnOpen += () => {
           if (socket != null)
           {
-            MsgWebSocket state = new MsgWebSocket { code = MsgWebSocket.Code.open };
+            MsgWebSocket state = new MsgWebSocket { code = MsgWebSocket.Code.Connect };
             taskPipeHost.PutControl(MsgWebSocket.SerializeToBytes(state));
           }
         };
@@ -163,9 +163,9 @@ namespace BribeRo
             new Action(
               delegate ()
               {
-                if (socket != null && MsgWebSocket.Deserialize(data).code == MsgWebSocket.Code.close)
+                if (socket != null && MsgWebSocket.Deserialize(data).code == MsgWebSocket.Code.Close)
                 {
-                  if (socket.ReadyState == WebSocketWrapState.open || socket.ReadyState == WebSocketWrapState.connecting)
+                  if (socket.ReadyState == WebSocketWrapState.Open || socket.ReadyState == WebSocketWrapState.Connecting)
                   {
                     socket.Close();
                   }
@@ -181,7 +181,7 @@ namespace BribeRo
         socket.OnClose += () => {
           if (socket != null)
           {
-            MsgWebSocket state = new MsgWebSocket { code = MsgWebSocket.Code.close };
+            MsgWebSocket state = new MsgWebSocket { code = MsgWebSocket.Code.Close };
             taskPipeHost.PutControl(MsgWebSocket.SerializeToBytes(state));
             // Clearing the reference must come before answer so that the guarded handlers stop
             // forwarding traffic for a finished task.
@@ -275,8 +275,7 @@ namespace BribeRo
           {
             // The buffer is wrapped read-only and rewound so the multipart writer reads it from
             // the start.
-            contentItem.content = new MemoryStream(item.content, 0, item.content.Length, false);
-            contentItem.content.Position = 0;
+            contentItem.content = item.content;
           }
           webrequest.ContentData.Add(contentItem);
         }
@@ -733,7 +732,7 @@ namespace BribeRo
             {
               if (string.IsNullOrEmpty(pl.bucketName))
               {
-                var project = Project.TryOpen(ProjectReference.MakeFilePath(pl.folderName), null, ignorePWD: true, ignoreBucketName: false);
+                var project = Project.TryOpen(ProjectReference.MakeFilePath(pl.folderName), null);
                 if (project != null)
                 {
                   if (!string.IsNullOrEmpty(project.Params.bucketName))

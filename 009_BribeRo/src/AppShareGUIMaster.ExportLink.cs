@@ -2,8 +2,7 @@ using vim;
 using amazon.lib;
 using ralveto.db;
 using DorviLin;
-using amazon.lib.win;
-using _st = vim.Loc5Resources.Localize;
+using _st = LocResources.Localize;
 using ralveto;
 using System.Collections.Generic;
 using BribeRo.Tabs;
@@ -12,8 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
-using vim.vimapi;
-using vim.vimapi.proto;
 using System;
 
 namespace BribeRo
@@ -271,7 +268,7 @@ namespace BribeRo
 
                         case State.UpdateProject:
                             {
-                                ResultTryUpdate resCreate = await THIS.tryUpdateAsync(cancelSource.Token, projectReference);
+                                ResultTryUpdate resCreate = await THIS.tryUpdateAsync(cancelSource.Token, projectReference, false);
                                 // The progress is kept even when no project comes back, so the
                                 // reauth path can cancel it before the retry.
                                 lockDBProgress = resCreate.progress;
@@ -289,7 +286,7 @@ namespace BribeRo
 
                                     // User properties are opened only after a revision has been
                                     // selected.
-                                    project.UserProps.Open(project);
+                                    project.UserProps.Open(project, null);
 
                                     // The returned record replaces the earlier one. Its
                                     // cad_file_path is used when SelectModelPositioning has to
@@ -412,7 +409,7 @@ namespace BribeRo
                                 if (positioningComboBoxItems.Count == 1 && (Cads == null || Cads.Count == 0)) {
                                     resModelPositioning = new MarkersWindow.ResultShowModelPositioning(
                                         ModelPositioningTab.Mode.UseThisModelsCoordinates,
-                                        positioningComboBoxItems[0].PositioningType);
+                                        positioningComboBoxItems[0].PositioningType, new vim.SearchProto.SelectionStorageItemLIIL());
                                 }
                                 else {
                                     ModelPositioningTab.ShowArgs showArgs = new ModelPositioningTab.ShowArgs(
@@ -475,7 +472,7 @@ namespace BribeRo
                         case State.Linked:
                             {
                                 string? sceneFileName = null;
-                                string cadHostId = HostAppId(appCad.config.type);
+                                HostApp.Id cadHostId = HostAppId(appCad.config.type);
 
                                 // Runs only when collecting a switchback link. It sets either a
                                 // next state or a result, never both. Modes not listed set neither

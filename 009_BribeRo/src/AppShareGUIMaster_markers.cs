@@ -223,7 +223,7 @@ namespace BribeRo
           openAndAnswer();
           return;
         }
-        var res = Marker.api.OpenProject(project, false);
+        var res = Marker.api.OpenProject(project.GetProjectReference(), project, false);
         if(!res.IsOk) {
           lockProgress.CancelRequest();
           res = new ResultInfo(res.res, "Can't open markers project");
@@ -338,7 +338,7 @@ namespace BribeRo
 
 
     void saveMarkers(ralveto.Project project, System.Collections.Generic.LinkedList<SMarkerOperation> saved_log, Action<RPC.Result, amazon.lib.ResultInfo, int> answer) {
-      AppCadMirrorClient appCad = appShare as AppCadMirrorClient;
+      AppCadMirrorClient appCad = (AppCommon)appShare as AppCadMirrorClient;
       AppViewerMirrorClient viewer = null;
       ralveto.ProgressAsyncInterface lockProgress = null;
       ralveto.ProgressAsyncInterface lockTrancferProgress = null;
@@ -349,13 +349,13 @@ namespace BribeRo
       void saveSyncClashesOptions() {
         ralveto.Project.SceneDesc sceneDesc = project.Prj4_GetSceneDesc(null);
         if(sceneDesc != null) {
-          var defaultOptions = new SyncClashesOptions();
+          var defaultOptions = new vim.SyncClashesOptions();
           defaultOptions.SetDefault(true);
-          if(SyncClashesOptions.IsEquals(syncClashesOptions, defaultOptions, true)) {
+          if(vim.SyncClashesOptions.IsEquals(syncClashesOptions, defaultOptions, true)) {
             syncClashesOptions = null;
           }
-          if(!SyncClashesOptions.IsEquals(sceneDesc.Data.prev_sync_clashes_options, syncClashesOptions, true)
-            || !SyncClashesOptions.IsEquals(sceneDesc.Data.sync_clashes_options, syncClashesOptions, true)
+          if(!vim.SyncClashesOptions.IsEquals(sceneDesc.Data.prev_sync_clashes_options, syncClashesOptions, true)
+            || !vim.SyncClashesOptions.IsEquals(sceneDesc.Data.sync_clashes_options, syncClashesOptions, true)
             || syncClashesPresets.Changed) {
             sceneDesc.Data.sync_clashes_options = syncClashesOptions;
             sceneDesc.Data.prev_sync_clashes_options = syncClashesOptions;
@@ -363,9 +363,9 @@ namespace BribeRo
             project.Prj4_UpdateSceneDesc(sceneDesc.Data, null);
           }
         } else {
-          var defaultOptions = new SyncClashesOptions();
+          var defaultOptions = new vim.SyncClashesOptions();
           defaultOptions.SetDefault(true);
-          if(!SyncClashesOptions.IsEquals(syncClashesOptions, defaultOptions, true) || syncClashesPresets.Changed) {
+          if(!vim.SyncClashesOptions.IsEquals(syncClashesOptions, defaultOptions, true) || syncClashesPresets.Changed) {
             var content = new SceneDescContent() {
               apply_project_location = true,
               sync_clashes_options = syncClashesOptions,
@@ -383,7 +383,7 @@ namespace BribeRo
           var options = new Dictionary<string, string>();
           options.Add("count", saved_log.Count.ToString());
           Statistic.Add(vim.StatActionType.STAT_SYNC_MARKERS_HOST, 0, options);
-          var res = Marker.api.OpenProject(project, false);
+          var res = Marker.api.OpenProject(project.GetProjectReference(), project, false);
           if(!res.IsOk) {
             ResultInfo addResInfo = new ResultInfo(res.res, "Can't open markers project");
             DorviLin.SLog.Write(addResInfo.ToString());

@@ -19,6 +19,7 @@ namespace BribeRo {
 	using LocResources;
 
 	using LibResources = LocResources.Resources;
+using ProjectParams = ralveto.ProjectParams;
 
 	public partial class NightWindow : Window {
 
@@ -424,7 +425,7 @@ namespace BribeRo {
 			using (var wdb = new WorkingFolderDB()) {
 				DateTime from_date = DateTime.Now - TimeSpan.FromDays(7);
 				wdb.try_transaction_rollback((dbc) => {
-					var imports = dbc.Table<Import>().Where(row => row.type == Import.Type.ExportPublish);
+					var imports = dbc.Table<Import>().Where(row => row.type == ImportRecordType.ExportPublish);
 					if (imports == null) {
 						return ResultInfo.Ok;
 					}

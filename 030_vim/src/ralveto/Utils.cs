@@ -851,6 +851,8 @@ namespace ralveto
                 public bool MultithreadSP { get; set; } = true;
 
                 public ConfigFile.IgnoreErrors IgnoreErrors { get; set; }
+                /// <summary>A failed conversion keeps its branch folders and log (009).</summary>
+                public bool KeepBranchOnFail { get; set; }
             }
 
             /// <summary>
@@ -867,6 +869,41 @@ namespace ralveto
                     None = 0,
                     SpCoreFail = 1,
                 }
+
+                /// <summary>
+                /// The settings that differ from their defaults, one "Name = value" a line (a
+                /// tooltip of the export options; 009); null when none differs.
+                /// </summary>
+                public static string GetDifference(vim.HostApp.Id cadHostId)
+                {
+                    var defaults = new Settings();
+                    var lines = new List<string>();
+                    foreach (var p in typeof(Settings).GetProperties())
+                    {
+                        object v = p.GetValue(SettingsInstance), d = p.GetValue(defaults);
+                        if (!Equals(v, d))
+                            lines.Add(p.Name + " = " + v);
+                    }
+                    return lines.Count == 0 ? null : string.Join(Environment.NewLine, lines);
+                }
+            }
+
+            public static bool IsKeepBranchOnFail()
+            {
+                return SettingsInstance.KeepBranchOnFail;
+            }
+
+            static ProxySetting proxySettings = new ProxySetting();
+
+            /// <summary>The proxy the requests go through (the log-in window's settings).</summary>
+            public static ProxySetting GetProxySettings()
+            {
+                return proxySettings;
+            }
+
+            public static void SetProxySettings(ProxySetting settings)
+            {
+                proxySettings = settings;
             }
 
             public static bool IsMultithreadSP()
@@ -1289,10 +1326,49 @@ namespace ralveto
         {
             public bool IsOn { get; set; }
             public string host { get; set; }
-            public int port { get; set; }
+            public int port;
             public string UserName { get; set; }
             public string Password { get; set; }
             public bool BypassOnLocal { get; set; }
+            /// <summary>A proxy is named: a host and a port.</summary>
+            public bool IsValid => !string.IsNullOrEmpty(host) && port > 0;
+        }
+
+        /// <summary>The bytes of the files in a folder and its subfolders; 0 when it does not exist.</summary>
+        public static long DirectorySize(string path)
+        {
+            if (!Directory.Exists(path))
+                return 0;
+            long size = 0;
+            foreach (var f in new DirectoryInfo(path).GetFiles("*", SearchOption.AllDirectories))
+                size += f.Length;
+            return size;
+        }
+
+        /// <summary>Debugging switches (the GUI's windows stay on top unless Topmost is cleared).</summary>
+        public static class Debug
+        {
+            public static bool Topmost { get; set; } = true;
+        }
+
+        /// <summary>
+        /// The importer that takes a file, by its extension (FBX, IFC, OBJ and point clouds, RVM,
+        /// 12d); Unknown for any other file.
+        /// </summary>
+        public static vim.HostApp.Id GetImporterAppIdByFileName(string fileName)
+        {
+            switch (Path.GetExtension(fileName ?? "").ToLowerInvariant())
+            {
+                case ".fbx": return vim.HostApp.Id.ImportFBX;
+                case ".ifc": return vim.HostApp.Id.ImportIFC;
+                case ".obj":
+                case ".las":
+                case ".laz": return vim.HostApp.Id.ImportOBJ;
+                case ".rvm": return vim.HostApp.Id.ImportRVM;
+                case ".12da":
+                case ".12d": return vim.HostApp.Id.Import12d;
+            }
+            return vim.HostApp.Id.Unknown;
         }
 
         /// <summary>
@@ -1353,6 +1429,37 @@ namespace ralveto
                     logWriter.Dispose();
                 logWriter = null;
                 logHandler = null;
+            }
+
+            /// <summary>A second log file that receives the process log until it is disposed.</summary>
+            public class LogStreamInfo : IDisposable
+            {
+                readonly StreamWriter writer;
+                readonly Log.WriteLogEventHandler handler;
+                public string Path { get; }
+
+                internal LogStreamInfo(string path)
+                {
+                    Path = path;
+                    writer = new StreamWriter(path, true, EncodingUTF8) { AutoFlush = true };
+                    handler = text => { lock (writer) writer.WriteLine(text); };
+                    Log.writeLogEvent += handler;
+                }
+
+                public void Dispose()
+                {
+                    Log.writeLogEvent -= handler;
+                    lock (writer)
+                        writer.Dispose();
+                }
+            }
+
+            /// <summary>Writes the process log also to (WorkingFolder/logs)/name.log from now on.</summary>
+            public static LogStreamInfo AttachLog(string name)
+            {
+                string folder = System.IO.Path.Combine(GlobalConfig.WorkingFolder, "logs");
+                Directory.CreateDirectory(folder);
+                return new LogStreamInfo(System.IO.Path.Combine(folder, name + ".log"));
             }
 
             /// <summary>

@@ -13,6 +13,16 @@ namespace Evvirel.Clashes
 	}
 
 	/// <summary>
+	/// Review state of a clash group (ClashGroup.Status; 009 ExcelExporter).
+	/// </summary>
+	public enum ClashReviewStatus
+	{
+		NOT_REVIEWED = 0,
+		REVIEWED,
+		APPROVED,
+	}
+
+	/// <summary>
 	/// State of a clash export exchange.
 	/// </summary>
 	public enum ExportProtocolStatus
