@@ -188,6 +188,18 @@ namespace ralveto
             return 0;
         }
 
+        /// <summary>
+        /// This matrix with its rotation and scale part (the upper 3x3) multiplied by factor; the translation stays.
+        /// </summary>
+        public Matrix4 ScaleAll(double factor)
+        {
+            var m = new Matrix4(this);
+            m._11 *= factor; m._12 *= factor; m._13 *= factor;
+            m._21 *= factor; m._22 *= factor; m._23 *= factor;
+            m._31 *= factor; m._32 *= factor; m._33 *= factor;
+            return m;
+        }
+
         public static Matrix4 CreateIdentity()
         {
             return new Matrix4();

@@ -1134,6 +1134,22 @@ namespace ralveto
             return location;
         }
 
+        /// <summary>
+        /// A flag under Software\Daltalia LLC\Beldelin\<subKey> (HKCU): "1"/"true" set, "0"/"false" clear, anything
+        /// else (absent) the default.
+        /// </summary>
+        public static bool GetRegistryFlag(string subKey, string name, bool defaultValue)
+        {
+            var value = RegGetString(HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\" + subKey, name, true);
+            if (value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase))
+                return true;
+            if (value == "0" || string.Equals(value, "false", StringComparison.OrdinalIgnoreCase))
+                return false;
+            return defaultValue;
+        }
+
+        public static void WriteToLog(string message) => Log.Write(message);
+
         static readonly Dictionary<long, System.IO.Pipes.PipeStream> pipeHandles = new Dictionary<long, System.IO.Pipes.PipeStream>();
         static long lastPipeHandle;
 

@@ -23,6 +23,9 @@ namespace vim
             IFC4X3,
             IFC2x3 = IFC_2X3,
             IFC4 = IFC_4,
+            // ExportToIFC writes swept-solid representations for these two
+            IFCSharedBuildingElement,
+            IFCBuildingElementProxy,
         }
 
         public string ifc_path { get; set; }

@@ -1,6 +1,8 @@
 // New in the build: the scene definition that the scene processor's core writes beside a converted
-// part (the file "scene"), as a protocol-buffers message. This class reads its blob list (field 1)
-// and keeps every other field as it was read, so a definition rewritten by 028 loses nothing.
+// part (the file "scene"), as a protocol-buffers message. This class reads its blob list (field 1), the runs of
+// objects, fragments and materials (fields 2 to 4, see Storage3Def), the scene box (field 5: centre x, y, z, then
+// size) and the point cloud (field 6), and keeps every other field as it was read, so a definition rewritten by 028
+// loses nothing.
 using System.Collections.Generic;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
@@ -10,6 +12,20 @@ namespace vim
     public class Scene3Def
     {
         public List<BlobDef> blobs { get; set; } = new List<BlobDef>();
+        public List<Storage3Def> objs { get; set; } = new List<Storage3Def>();
+        public List<Storage3Def> fragments { get; set; } = new List<Storage3Def>();
+        public List<Storage3Def> materials { get; set; } = new List<Storage3Def>();
+        public List<double> scene_box { get; set; } = new List<double>();
+        public PointCloud3Def point_cloud_js { get; set; }
+
+        /// <summary>
+        /// A point cloud part: its content hash (field 1); the other fields are kept as read.
+        /// </summary>
+        public class PointCloud3Def
+        {
+            public ulong content_hash { get; set; }
+            internal byte[] raw;
+        }
 
         byte[] otherFields;
 
@@ -26,6 +42,31 @@ namespace vim
                 if (keyByte == 10)
                 {
                     instance.blobs.Add(BlobDef.Deserialize(ProtocolParser.ReadBytes(stream)));
+                    continue;
+                }
+                if (keyByte == 18 || keyByte == 26 || keyByte == 34)
+                {
+                    var list = keyByte == 18 ? instance.objs : keyByte == 26 ? instance.fragments : instance.materials;
+                    list.Add(Storage3Def.Deserialize(ProtocolParser.ReadBytes(stream)));
+                    continue;
+                }
+                if (keyByte == 41)
+                {
+                    instance.scene_box.Add(new BinaryReader(stream).ReadDouble());
+                    continue;
+                }
+                if (keyByte == 50)
+                {
+                    var raw = ProtocolParser.ReadBytes(stream);
+                    var pc = new PointCloud3Def { raw = raw };
+                    using (var ms = new MemoryStream(raw))
+                        while (ms.Position < ms.Length)
+                        {
+                            var k = ProtocolParser.ReadKey((byte)ms.ReadByte(), ms);
+                            if (k.Field == 1) pc.content_hash = ProtocolParser.ReadUInt64(ms);
+                            else ProtocolParser.SkipKey(ms, k);
+                        }
+                    instance.point_cloud_js = pc;
                     continue;
                 }
                 var key = ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -48,6 +89,30 @@ namespace vim
             {
                 stream.WriteByte(10);
                 ProtocolParser.WriteBytes(stream, BlobDef.SerializeToBytes(blob));
+            }
+            foreach (var (key, list) in new[] { (18, instance.objs), (26, instance.fragments), (34, instance.materials) })
+                foreach (var st in list)
+                {
+                    stream.WriteByte((byte)key);
+                    ProtocolParser.WriteBytes(stream, Storage3Def.SerializeToBytes(st));
+                }
+            foreach (var d in instance.scene_box)
+            {
+                stream.WriteByte(41);
+                stream.Write(System.BitConverter.GetBytes(d), 0, 8);
+            }
+            if (instance.point_cloud_js != null)
+            {
+                var raw = instance.point_cloud_js.raw;
+                if (raw == null)
+                {
+                    var ms = new MemoryStream();
+                    ms.WriteByte(8);
+                    ProtocolParser.WriteUInt64(ms, instance.point_cloud_js.content_hash);
+                    raw = ms.ToArray();
+                }
+                stream.WriteByte(50);
+                ProtocolParser.WriteBytes(stream, raw);
             }
             if (instance.otherFields != null)
                 stream.Write(instance.otherFields, 0, instance.otherFields.Length);
