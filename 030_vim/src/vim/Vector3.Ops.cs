@@ -89,6 +89,14 @@ namespace vim
             return new Vector3 { x = v.x * k, y = v.y * k, z = v.z * k };
         }
 
+        /// <summary>
+        /// Each coordinate within eps of the other's.
+        /// </summary>
+        public bool AlmostEqual(Vector3 other, float eps)
+        {
+            return System.Math.Abs(x - other.x) <= eps && System.Math.Abs(y - other.y) <= eps && System.Math.Abs(z - other.z) <= eps;
+        }
+
         public static Vector3 operator /(Vector3 v, float k)
         {
             return new Vector3 { x = v.x / k, y = v.y / k, z = v.z / k };
