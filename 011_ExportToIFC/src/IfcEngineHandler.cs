@@ -1,4 +1,6 @@
 using System;
+using ExportToIFC.Builders;
+using ExportToIFC.Models;
 using vim;
 using vimed;
 using System.Collections.Generic;
@@ -8,6 +10,7 @@ using System.Threading;
 using ralveto;
 using amazon.lib;
 
+using Utils = ralveto.Utils;
 
 namespace ExportToIFC
 {

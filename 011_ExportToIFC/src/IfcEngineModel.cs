@@ -8,13 +8,9 @@ using System.Text;
 using ralveto.db;
 using vim;
 using vimed;
-using vimed.Infos;
-using vimed.Sp;
-using vimed.Sp.Processors;
 using vimed.v5;
-using vimed.v5.db.entitys;
-using WPlatformBase;
 using static IfcEngine.x86_64;
+using Utils = ralveto.Utils;
 
 namespace ExportToIFC {
     /// <summary>
@@ -544,7 +540,7 @@ namespace ExportToIFC {
                 var newLoc = Scene.CS.TransformPoint(point);
                 // For example, a point at 10 becomes 3.048. Scale is not applied here, unlike the
                 // building location.
-                newLoc *= 0.3048;
+                newLoc *= 0.3048f;
 
                 var pointInstance = ModelFactory.CreateCartesianPointInstance(newLoc.x, newLoc.y, newLoc.z);
                 sdaiAppend(points, 6L, pointInstance);

@@ -1,4 +1,6 @@
 using System;
+using ExportToIFC.Builders;
+using ExportToIFC.Models;
 using System.Collections.Generic;
 using System.Text;
 using IfcEngine;
@@ -9,6 +11,7 @@ using ralveto;
 using ralveto.db;
 using static ralveto.Project;
 using Value = ralveto.Project.Props5.Value;
+using Utils = ralveto.Utils;
 
 namespace ExportToIFC
 {
@@ -247,6 +250,7 @@ namespace ExportToIFC
                 switch (property.Value.Type)
                 {
                     case AttribBase.ValueType.Long:
+                    case AttribBase.ValueType.Int64:
                         long longValue = property.Value.Long;
                         long longObject = x86_64.sdaiCreateADB(x86_64.sdaiINTEGER, ref longValue);
                         x86_64.sdaiPutADBTypePath(longObject, 1, "IFCINTEGER");
@@ -265,7 +269,7 @@ namespace ExportToIFC
                         x86_64.sdaiPutADBTypePath(boolObject, 1, "IFCLOGICAL");
                         x86_64.sdaiPutAttrBN(valueInstance, "NominalValue", x86_64.sdaiADB, boolObject);
                         break;
-                    case AttribBase.ValueType.Length:
+                    case AttribBase.ValueType.DoubleLength:
                         double valueLength = property.Value.Double;
                         // Example: 10 ft becomes 3.048 m.
                         valueLength = valueLength * 0.3048; // ft to m
@@ -273,7 +277,7 @@ namespace ExportToIFC
                         x86_64.sdaiPutADBTypePath(lengthObject, 1, "IFCLENGTHMEASURE");
                         x86_64.sdaiPutAttrBN(valueInstance, "NominalValue", x86_64.sdaiADB, lengthObject);
                         break;
-                    case AttribBase.ValueType.Angle:
+                    case AttribBase.ValueType.DoubleAngle:
                         double valueAngle = property.Value.Double;
                         long angleObject = x86_64.sdaiCreateADB(x86_64.sdaiREAL, ref valueAngle);
                         x86_64.sdaiPutADBTypePath(angleObject, 1, "IFCPLANEANGLEMEASURE");
@@ -282,7 +286,7 @@ namespace ExportToIFC
                         // DegreesUnit has to be set before parsing.
                         x86_64.sdaiPutAttrBN(valueInstance, "Unit", x86_64.sdaiINSTANCE, DegreesUnit);
                         break;
-                    case AttribBase.ValueType.Area:
+                    case AttribBase.ValueType.DoubleArea:
                         double valueArea = property.Value.Double;
                         // 0.09290304 = 0.3048². Example: 100 sq ft becomes 9.290304 m².
                         valueArea = valueArea * 0.09290304; // sq ft to sq m
@@ -290,7 +294,7 @@ namespace ExportToIFC
                         x86_64.sdaiPutADBTypePath(areaObject, 1, "IFCAREAMEASURE");
                         x86_64.sdaiPutAttrBN(valueInstance, "NominalValue", x86_64.sdaiADB, areaObject);
                         break;
-                    case AttribBase.ValueType.Volume:
+                    case AttribBase.ValueType.DoubleVolume:
                         double valueVolume = property.Value.Double;
                         // 0.3048³ converts cubic feet to cubic metres. Example: 10 becomes
                         // 0.28316846592.
@@ -300,13 +304,7 @@ namespace ExportToIFC
                         x86_64.sdaiPutAttrBN(valueInstance, "NominalValue", x86_64.sdaiADB, volumeObject);
                         break;
                     case AttribBase.ValueType.String:
-                    case AttribBase.ValueType.Time:
-                    case AttribBase.ValueType.Enum:
-                    case AttribBase.ValueType.Mass:
-                    case AttribBase.ValueType.FlowRate:
-                    case AttribBase.ValueType.Force:
-                    case AttribBase.ValueType.Density:
-                    case AttribBase.ValueType.Power:
+                    case AttribBase.ValueType.DateTime:
                     default:
                         // Every other type is exported as text without unit conversion. A null
                         // value becomes the empty string.

@@ -84,6 +84,9 @@ namespace IfcEngine
 
         [DllImport(DLL, EntryPoint = "sdaiAppend")] static extern void Append(long aggregate, long valueType, IntPtr value);
         public static void sdaiAppend(long aggregate, long valueType, long value) => Append(aggregate, valueType, new IntPtr(value));
+        [DllImport(DLL, EntryPoint = "sdaiAppend")] static extern void Append(long aggregate, long valueType, ref double value);
+        /// <summary>A real, such as a point's coordinate.</summary>
+        public static void sdaiAppend(long aggregate, long valueType, ref double value) => Append(aggregate, valueType, ref value);
 
         [DllImport(DLL)] public static extern long sdaiCreateADB(long valueType, ref long value);
         [DllImport(DLL)] public static extern long sdaiCreateADB(long valueType, ref double value);

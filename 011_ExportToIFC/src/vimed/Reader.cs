@@ -187,13 +187,13 @@ namespace vimed
                                     var cadPartDef = proj.Prj5_GetCadPart(node.ExternalUuid, proj.currentProjectRev);
                                     sceneInst.CadPartDef = cadPartDef;
                                     var resDbcCadPartOpen = DBConnection.Open(cadPartDef, null, false, out DBConnection cadPartDbc);
-                                    if (resDbcCadPartOpen != ResultInfo.Ok)
+                                    if (!resDbcCadPartOpen.IsOk)
                                     {
                                         Log.Warning("Could not create new DBConnection for cadPart");
                                         return false;
                                     }
                                     var resDbcCadOpen = DBConnection.Open(cad, null, false, out DBConnection cadDbc);
-                                    if (resDbcCadOpen != ResultInfo.Ok)
+                                    if (!resDbcCadOpen.IsOk)
                                     {
                                         Log.Warning("Could not create new DBConnection for cad");
                                         return false;
@@ -312,7 +312,7 @@ namespace vimed
             var propsPath = cadPart?.ProjectCadPart.scene_props?.FullLocalPathByIndex(0);
             if (!File.Exists(propsPath))
             {
-                Log.WriteError("Could not find path to cadPart scene props " + propsPath + ", probably scene is not loaded");
+                Log.WriteError("Could not find path to cadPart scene props " + propsPath + ", probably scene is not loaded", null);
                 return;
             }
             Log.Write($"propsPath: {propsPath} of node.index: {scene.Node.index}");
@@ -401,15 +401,15 @@ namespace vimed
 
         static UnitTransform GetSceneTransformForCad(DBConnection dbc)
         {
-            var projectRootId = EntityID.New(0, 1, 0);
+            var projectRootId = new EntityID(0, 1, 0);
             Value transformValue = dbc.GetValue(projectRootId, EntityAttributes.EvvirelUnitsAndTrasformAttrib);
 
-            UnitTransform res = (transformValue != null && transformValue.Type == AttribBase.ValueType.user5)
+            UnitTransform res = (transformValue != null && transformValue.Type == AttribBase.ValueType.Binary)
                                 ? UnitTransform.Deserialize(transformValue.Blob)
                                 : UnitTransform.DefaultValue;
 
 			var posValue = dbc.GetValue(projectRootId, EntityAttributes.EvvirelPositioningAttrib);
-            if (posValue != null && posValue.Type == AttribBase.ValueType.user5)
+            if (posValue != null && posValue.Type == AttribBase.ValueType.Binary)
                 res.positionings = Positionings.Deserialize(posValue.Blob).list;
 
             return res;
@@ -468,7 +468,7 @@ namespace vimed
 
             var hiddenArrayStates = scene.HiddenStates;
 
-            var isIfcSource = cadPart.ProjectCad.IsSameCadType(vim.HostApp.Id.kHostAppId_IFC2X3, ".ifc");
+            var isIfcSource = cadPart.ProjectCad.IsSameCadType(vim.HostApp.Id.ImportIFC, ".ifc");
             Log.Write($"Source file HostAppId: {cadPart.ProjectCad.GetHostAppId()}");
             var hierarchyItems = cadPartDbc.sqlc.Table<Hierarhy>().ToArray();
 
