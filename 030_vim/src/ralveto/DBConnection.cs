@@ -880,6 +880,9 @@ namespace ralveto
 
                         switch (attrib.value_type)
                         {
+                            case (int)AttribBase.ValueType.Int64:
+                            case (int)AttribBase.ValueType.Bool:
+                            case (int)AttribBase.ValueType.DateTime:
                             case (int)AttribBase.ValueType.Boolean:
                             case (int)AttribBase.ValueType.Int:
                             case (int)AttribBase.ValueType.Long:
@@ -888,6 +891,10 @@ namespace ralveto
                                     yield return new AttribValue(attrib, new Value((AttribBase.ValueType)attrib.value_type, eav.value_id));
                                 }
                                 break;
+                            case (int)AttribBase.ValueType.DoubleLength:
+                            case (int)AttribBase.ValueType.DoubleAngle:
+                            case (int)AttribBase.ValueType.DoubleArea:
+                            case (int)AttribBase.ValueType.DoubleVolume:
                             case (int)AttribBase.ValueType.Double:
                             case (int)AttribBase.ValueType.Id:
                             case (int)AttribBase.ValueType.DX_ID:
@@ -903,6 +910,8 @@ namespace ralveto
                                     yield return new AttribValue(attrib, new Value((AttribBase.ValueType)attrib.value_type, value.Double));
                                 }
                                 break;
+                            case (int)AttribBase.ValueType.IdentifierString:
+                            case (int)AttribBase.ValueType.DisplayString:
                             case (int)AttribBase.ValueType.String:
                             case (int)AttribBase.ValueType.StringUTF8:
                                 string req_v = string.Format(sqlRequestValue, tableNumStr);
@@ -912,6 +921,7 @@ namespace ralveto
                                 if (v_s != null)
                                     yield return new AttribValue(attrib, new Value((AttribBase.ValueType)attrib.value_type, v_s.value));
                                 break;
+                            case (int)AttribBase.ValueType.Binary:
                             case (int)AttribBase.ValueType.Bytes:
                                 string req_b = string.Format(sqlRequestValue, tableNumStr);
                                 var v_b = sqlc.Query<ValueBlob>(req_b, eav.value_id).FirstOrDefault();
