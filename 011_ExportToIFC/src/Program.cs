@@ -8,8 +8,9 @@ namespace ExportToIFC
 {
     /// <summary>
     /// The exporter program: ExportToIFC.exe &lt;project folder&gt; &lt;output folder&gt; [IFC type, an
-    /// ArgsExportIFC.IFCType name or number; IFC_2X3 by default]. Writes one .ifc file a scene of the project's current
-    /// revision; exits with 0, or -1 when the project can't be opened or no scene was found.
+    /// ArgsExportIFC.IFCType name or number; IFC_2X3 by default] [revision id; the project's current one by default].
+    /// Writes one .ifc file a scene of the revision; exits with 0, or -1 when the project can't be opened or no scene
+    /// was found.
     /// </summary>
     public static class Program
     {
@@ -17,7 +18,7 @@ namespace ExportToIFC
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: ExportToIFC <project folder> <output folder> [IFC type]");
+                Console.Error.WriteLine("usage: ExportToIFC <project folder> <output folder> [IFC type] [revision id]");
                 return -1;
             }
             var exportArgs = new ArgsExportIFC { ifc_path = args[1], ifc_type = (int)ArgsExportIFC.IFCType.IFC_2X3 };
@@ -26,7 +27,11 @@ namespace ExportToIFC
             try
             {
                 using (var project = Project.Open(args[0], readOnly: true))
+                {
+                    if (args.Length > 3)
+                        project.Prj4_SelectRevisonById(int.Parse(args[3]));
                     return Export(project, exportArgs, null) > 0 ? 0 : -1;
+                }
             }
             catch (Exception e)
             {
