@@ -55,6 +55,18 @@ namespace ralveto
             _43 = p.z;
         }
 
+        /// <summary>
+        /// This matrix with its rotation and scale part (the upper 3x3) multiplied by factor; the translation stays.
+        /// </summary>
+        public Matrix4 ScaleAll(double factor)
+        {
+            var m = new Matrix4(this);
+            m._11 *= factor; m._12 *= factor; m._13 *= factor;
+            m._21 *= factor; m._22 *= factor; m._23 *= factor;
+            m._31 *= factor; m._32 *= factor; m._33 *= factor;
+            return m;
+        }
+
         public Matrix4 transpose()
         {
             return new Matrix4
@@ -186,18 +198,6 @@ namespace ralveto
         public override int GetHashCode()
         {
             return 0;
-        }
-
-        /// <summary>
-        /// This matrix with its rotation and scale part (the upper 3x3) multiplied by factor; the translation stays.
-        /// </summary>
-        public Matrix4 ScaleAll(double factor)
-        {
-            var m = new Matrix4(this);
-            m._11 *= factor; m._12 *= factor; m._13 *= factor;
-            m._21 *= factor; m._22 *= factor; m._23 *= factor;
-            m._31 *= factor; m._32 *= factor; m._33 *= factor;
-            return m;
         }
 
         public static Matrix4 CreateIdentity()
