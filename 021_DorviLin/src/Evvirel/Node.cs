@@ -27,6 +27,7 @@ namespace Evvirel
         public string Id { get; private set; }
         public string Text { get; set; }
         public vim.SSheet Sheet { get; set; }
+        public int Hash { get; set; }
         public ObservableCollection<Node> Children { get; private set; }
         public List<Node> Parent { get; private set; }
 
