@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System;
 using vimexp;
 using vim.Vimexp2;
+using Guid = System.Guid;
 
 namespace Evvirel
 {
@@ -38,7 +39,7 @@ namespace Evvirel
             this.bbox = sc.node.aabb;
             pb = _pb;
             this._entityExport = new BentleyEntityExport(sc.EntityStorage);
-            this.m_sceneDesc = SceneDesc.NewSceneDesc(model);
+            this.m_sceneDesc = Evvirel.SceneDesc.NewSceneDesc(model);
         }
 
         public bool ExportElementsCollection(

@@ -21,6 +21,8 @@ using Cell = Bentley.Interop.MicroStationDGN.Cell;
 using Element = Bentley.DgnPlatformNET.Elements.Element;
 using Image = System.Drawing.Image;
 using System.Security.Cryptography;
+using SurfaceDef = vimexp.SurfaceDef;
+using Project = vimexp.Project;
 
 namespace Evvirel
 {
@@ -266,7 +268,7 @@ namespace Evvirel
             // byte becomes transparency.
             var bytes = displayParams.IsLineColorTBGR ? BitConverter.GetBytes(displayParams.LineColorTBGR) :
                 BitConverter.GetBytes(displayParams.LineColor);
-            data.diffuse_color = new vimexp.Vector3 { x = bytes[3] / 255f, y = bytes[2] / 255f, z = bytes[1] / 255f }; //r g b
+            data.diffuse_color = new vim.Vector3 { x = bytes[3] / 255f, y = bytes[2] / 255f, z = bytes[1] / 255f }; //r g b
             data.transparency = bytes[0] / 255f;
             // Zero transparency from the element color falls back to the level's transparency when
             // the level is found.

@@ -17,6 +17,7 @@ using System.Threading;
 using System.Windows;
 using vim;
 using vimexp;
+using Vector3d = vim.Vector3d;
 
 namespace Evvirel
 {
@@ -479,7 +480,7 @@ namespace Evvirel
 					_currentItemPath.Push(MicroStationLinkMerger.GetNameForPath(dgn_pair));
 					merge_data = MicroStationLinkMerger.GetLeafModelMergeData(dgn_pair, _currentItemPath, false);
                     _currentItemPath.Pop();
-					var sceneDesc = project.CreateScenePart(doc_id, attach_name, CurrentScenePart?.Node, att_tr, attach_name, merge_data, (nodeId) => nodesEntities.ExportEntityAttributes(nodeId, att_model, attach), sceneId);
+					var sceneDesc = project.CreateScenePart(doc_id, attach_name, CurrentScenePart?.Node, att_tr, attach_name, merge_data, (nodeId) => nodesEntities.ExportEntityAttributes(nodeId, att_model, attach), evvirelSceneId: sceneId);
                     project.nodesEntities.DoneEntity();
                     return false;
                 }

@@ -9,7 +9,7 @@ using Bentley.GeometryNET;
 using Bentley.Interop.MicroStationDGN;
 using Bentley.MstnPlatformNET;
 using Bentley.MstnPlatformNET.InteropServices;
-using EvvirelPlugin;
+using Switchback = vim.Switchback;
 using DorviLin;
 using vim;
 using static Bentley.MstnPlatformNET.Session;
@@ -18,6 +18,7 @@ using System.Linq;
 using Bentley.DgnDisplayNET;
 using vimexp;
 using Element = Bentley.DgnPlatformNET.Elements.Element;
+using Level = Bentley.Interop.MicroStationDGN.Level;
 
 namespace Evvirel
 {
@@ -328,7 +329,7 @@ namespace Evvirel
                     }
                     // Isolation, highlight or the explicit flag all isolate the selection; any
                     // other operation, or an empty list, turns isolation off.
-                    if (request.IsolateSelected || request.VisualOperation == Switchback.VisualOperation.Isolation || request.VisualOperation == Switchback.VisualOperation.Highlight)
+                    if (request.IsolateSelected || request.VisualOperation == Switchback.VisualOperation.Isolate || request.VisualOperation == Switchback.VisualOperation.SelectAndHighlightUnrelated)
                         IsolateSelectElements(true);
                     else
                         IsolateSelectElements(false);

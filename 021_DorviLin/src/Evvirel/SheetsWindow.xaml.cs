@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Documents;
 using System.Windows.Input;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 
 

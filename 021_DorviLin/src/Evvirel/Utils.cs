@@ -7,7 +7,7 @@ using DorviLin;
 using System;
 using System.IO;
 using System.Linq;
-using GlobalConfig = vib.Utils.GlobalConfig;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 #endregion
 
@@ -19,7 +19,7 @@ namespace Evvirel
         {
             try
             {
-                EvvirelPlugin.ScreenCapture sc = new EvvirelPlugin.ScreenCapture();
+                ScreenCapture sc = new ScreenCapture();
                 string capture_file = sc.NativeBentleyCaptureWindow();
                 if (File.Exists(capture_file))
                 {

@@ -1,11 +1,9 @@
 using amazon.lib;
-using amazon.lib.tm;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;
 using Bentley.GeometryNET;
 using Bentley.MstnPlatformNET;
 using Bentley.MstnPlatformNET.InteropServices;
-using hatch_exporter.vim;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,10 +11,9 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using vim;
 using DorviLin;
-using DorviLin.miscRes;
-using Evvirel.Model_Data;
 using System.Linq;
 using vimexp;
+using Vector3d = vim.Vector3d;
 
 namespace Evvirel
 {
@@ -114,7 +111,7 @@ namespace Evvirel
         /// Returns the view that becomes the home viewpoint, or null when none matched in all-views
         /// mode. exp_params.view is expected as "group : n" with n 1-based.
         /// </summary>
-        public static ViewInformation ExportViewPoints(vim.ExportParams exp_params, VSHEETS vsheets, UInt64 sceneId)
+        public static ViewInformation ExportViewPoints(vim.ExportParams exp_params, VSHEETS vsheets, UInt64 sceneId = 0)
         {
             // AddViewpoint and CreateClipBox read these fields, so they must be set before any
             // viewpoint is added.
