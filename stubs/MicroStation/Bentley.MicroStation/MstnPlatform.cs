@@ -48,6 +48,14 @@ namespace Bentley.MstnPlatformNET
         public IEnumerable<string> Keyins => keyins.Keys;
     }
 
+    /// <summary>Marks the add-in class: its MDL task id and the embedded resource holding its key-in table.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class AddInAttribute : Attribute
+    {
+        public string MdlTaskID { get; set; }
+        public string KeyinTree { get; set; }
+    }
+
     /// <summary>The base of an add-in: the host creates it with its module handle and calls Run.</summary>
     public abstract class AddIn
     {
@@ -57,15 +65,16 @@ namespace Bentley.MstnPlatformNET
         protected abstract int Run(string[] commandLine);
         public static IEnumerable<AddIn> Loaded => loaded;
 
-        /// <summary>MDL LOAD: creates the assembly's AddIn class, registers the key-ins of its
-        /// command table (embedded CommandTable.xml: keyword path → static method of the add-in
+        /// <summary>MDL LOAD: creates the assembly's AddIn class, registers the key-ins of the
+        /// command table its AddInAttribute names (keyword path → static method of the add-in
         /// assembly taking the unparsed rest) and calls Run.</summary>
         public static AddIn Load(Assembly assembly, string[] commandLine)
         {
             var type = assembly.GetTypes().First(t => typeof(AddIn).IsAssignableFrom(t) && !t.IsAbstract);
             var addin = (AddIn)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { IntPtr.Zero }, null);
-            foreach (var name in assembly.GetManifestResourceNames().Where(n => n.EndsWith("CommandTable.xml")))
-                using (var s = assembly.GetManifestResourceStream(name))
+            var attribute = type.GetCustomAttribute<AddInAttribute>();
+            if (attribute?.KeyinTree != null)
+                using (var s = assembly.GetManifestResourceStream(attribute.KeyinTree))
                     RegisterCommandTable(assembly, System.Xml.Linq.XDocument.Load(s));
             loaded.Add(addin);
             addin.Run(commandLine);
