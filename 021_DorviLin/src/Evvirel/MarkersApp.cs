@@ -104,6 +104,7 @@ namespace Evvirel
             ShowSheetsWindow(sheets, args, answer);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void ShowSheetsWindow(SheetContainer sheets, ExportSheetsDialog args, Action<byte[]> answer)
         {
             ExportParams export_params = args.export_params;

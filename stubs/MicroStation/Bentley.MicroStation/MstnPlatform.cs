@@ -70,7 +70,10 @@ namespace Bentley.MstnPlatformNET
         /// assembly taking the unparsed rest) and calls Run.</summary>
         public static AddIn Load(Assembly assembly, string[] commandLine)
         {
-            var type = assembly.GetTypes().First(t => typeof(AddIn).IsAssignableFrom(t) && !t.IsAbstract);
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            var type = types.First(t => typeof(AddIn).IsAssignableFrom(t) && !t.IsAbstract);
             var addin = (AddIn)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { IntPtr.Zero }, null);
             var attribute = type.GetCustomAttribute<AddInAttribute>();
             if (attribute?.KeyinTree != null)
