@@ -157,7 +157,7 @@ namespace Bentley.DgnPlatformNET
 
         internal StatusInt Add(Element e)
         {
-            if (e.Model == this) return StatusInt.Error;
+            if (elements.Contains(e)) return StatusInt.Error;
             long id = nextId++;
             e.Model = this;
             e.ElementId = new ElementId(ref id);
@@ -237,6 +237,7 @@ namespace Bentley.DgnPlatformNET
     public class DgnFile
     {
         readonly string fileName;
+        public IReadOnlyList<DgnModel> Models => models;
         internal readonly List<DgnModel> models = new List<DgnModel>();
         public LevelCache LevelCache { get; } = new LevelCache();
         public ViewGroupCollection ViewGroups { get; } = new ViewGroupCollection();

@@ -21,6 +21,8 @@ namespace Bentley.MstnPlatformNET
         public Dictionary<string, DgnFile> Files { get; } = new Dictionary<string, DgnFile>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Key-ins typed or sent so far, and the handlers registered by add-ins.</summary>
         public List<string> KeyinLog { get; } = new List<string>();
+        /// <summary>The elements the user has selected.</summary>
+        public List<Bentley.DgnPlatformNET.Elements.Element> Selection { get; } = new List<Bentley.DgnPlatformNET.Elements.Element>();
         readonly Dictionary<string, Action<string>> keyins = new Dictionary<string, Action<string>>(StringComparer.OrdinalIgnoreCase);
 
         public DgnFile GetActiveDgnFile() => ActiveFile;
@@ -112,18 +114,160 @@ namespace Bentley.MstnPlatformNET
 
 namespace Bentley.MstnPlatformNET.InteropServices
 {
+    using System.Collections;
+    using System.Dynamic;
+    using System.Runtime.Remoting;
+    using System.Runtime.Remoting.Messaging;
+    using System.Runtime.Remoting.Proxies;
+    using Bentley.DgnPlatformNET.Elements;
+
     public static class Utilities
     {
-        /// <summary>The host's COM Application object. The plug-in sees it through its own embedded
-        /// interop interfaces; the stand-in answers by member name (Version, ActiveDesignFile, ...).</summary>
+        /// <summary>The host's COM Application object, late bound as COM objects are: members are
+        /// found by name, and each object converts to any COM interface the plug-in declares.</summary>
         public static dynamic ComApp { get; set; } = new ComApplication();
     }
 
-    /// <summary>The part of the COM Application object that the stand-in answers.</summary>
-    public class ComApplication
+    /// <summary>A COM object of the stand-in: converts to any interface (through ComProxy).</summary>
+    public abstract class ComObject : DynamicObject
+    {
+        public override bool TryConvert(ConvertBinder binder, out object result)
+        {
+            result = binder.Type.IsInterface ? ComProxy.For(this) : null;
+            return result != null;
+        }
+    }
+
+    /// <summary>Calls through an interface reach the COM object's member of the same name; the
+    /// objects it returns come back the same way (collections enumerate them so).</summary>
+    sealed class ComProxy : RealProxy, IRemotingTypeInfo
+    {
+        readonly object target;
+        ComProxy(object target) : base(typeof(MarshalByRefObject)) { this.target = target; }
+        public string TypeName { get; set; }
+        public bool CanCastTo(System.Type fromType, object o) => true;
+
+        public static object For(object o)
+        {
+            if (o is ComObject) return new ComProxy(o).GetTransparentProxy();
+            if (o is IEnumerable e && !(o is string)) return new ComProxy(new ComCollection(e)).GetTransparentProxy();
+            return o;
+        }
+
+        static object Unwrap(object o) =>
+            o != null && RemotingServices.IsTransparentProxy(o) && RemotingServices.GetRealProxy(o) is ComProxy p ? p.target : o;
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            var call = (IMethodCallMessage)msg;
+            var args = call.Args.Select(Unwrap).ToArray();
+            var method = target.GetType().GetMethods().FirstOrDefault(m => m.Name == call.MethodName && m.GetParameters().Length == args.Length);
+            if (method == null)
+                return new ReturnMessage(new MissingMemberException(target.GetType().Name, call.MethodName), call);
+            try { return new ReturnMessage(For(method.Invoke(target, args)), null, 0, call.LogicalCallContext, call); }
+            catch (TargetInvocationException e) { return new ReturnMessage(e.InnerException, call); }
+        }
+    }
+
+    public class ComCollection : ComObject, IEnumerable
+    {
+        readonly IEnumerable items;
+        public ComCollection(IEnumerable items) { this.items = items; }
+        public IEnumerator GetEnumerator() => items.Cast<object>().Select(ComProxy.For).GetEnumerator();
+    }
+
+    /// <summary>The Application object: the session's active design file and model.</summary>
+    public class ComApplication : ComObject
     {
         public string Version => "Version 10.17.00.00 (stand-in)";
-        public int MainWindowHandle => 0;
+        public ComDesignFile ActiveDesignFile => new ComDesignFile(Session.Instance.ActiveFile);
+        public ComModelReference ActiveModelReference => new ComModelReference(Session.Instance.ActiveModel);
+        /// <summary>Opens a design file the host knows; it becomes the active one.</summary>
+        public ComDesignFile OpenDesignFile(string designFileName, bool readOnly, object v7Action)
+        {
+            if (Session.Instance.NewDesignFile(designFileName) != StatusInt.Success)
+                throw new FileNotFoundException(designFileName);
+            return ActiveDesignFile;
+        }
+    }
+
+    public class ComDesignFile : ComObject
+    {
+        readonly DgnFile file;
+        public ComDesignFile(DgnFile file) { this.file = file; }
+        public IEnumerable<ComLevel> Levels => new ComLevels(file);
+        public ComLevel AddNewLevel(string levelName) => new ComLevel(file.LevelCache.CreateLevel(levelName));
+        public void Close() { }
+        public ComModelReference DefaultModelReference =>
+            new ComModelReference(Session.Instance.ActiveModel?.File == file ? Session.Instance.ActiveModel : file.LoadRootModelById(out _, file.LastActiveModelId));
+        public ComModels Models => new ComModels(file);
+    }
+
+    public class ComLevels : ComCollection, IEnumerable<ComLevel>
+    {
+        readonly DgnFile file;
+        public ComLevels(DgnFile file) : base(file.LevelCache.GetHandles().Select(h => new ComLevel(h)).ToList()) { this.file = file; }
+        public ComLevel Find(string namePattern, object previouslyFoundLevel)
+        {
+            var h = file.LevelCache.GetLevelByName(namePattern);
+            return h == null ? null : new ComLevel(h);
+        }
+        public void Rewrite() { }
+        IEnumerator<ComLevel> IEnumerable<ComLevel>.GetEnumerator() => file.LevelCache.GetHandles().Select(h => new ComLevel(h)).GetEnumerator();
+    }
+
+    public class ComLevel : ComObject
+    {
+        readonly LevelHandle level;
+        public ComLevel(LevelHandle level) { this.level = level; }
+        public int ID => (int)level.LevelId;
+        public string Name => level.Name;
+    }
+
+    public class ComModels : ComCollection
+    {
+        readonly DgnFile file;
+        public ComModels(DgnFile file) : base(file.Models.Select(m => new ComModelReference(m)).ToList()) { this.file = file; }
+        /// <summary>A model by name, or by its index.</summary>
+        public ComModelReference this[object indexOrName] =>
+            new ComModelReference(indexOrName is string name ? file.Models.First(m => m.ModelName == name) : file.Models[Convert.ToInt32(indexOrName)]);
+    }
+
+    /// <summary>A model or an attachment.</summary>
+    public class ComModelReference : ComObject
+    {
+        readonly DgnModelRef modelRef;
+        public ComModelReference(DgnModelRef modelRef) { this.modelRef = modelRef; }
+        public IEnumerable<ComModelReference> Attachments => modelRef.GetDgnAttachments().Select(a => new ComModelReference(a)).ToList();
+        public bool ElementsLocatable { get; set; }
+        public string AttachName => (modelRef as DgnAttachment)?.AttachName;
+        public void SelectElement(object element, bool displayAsSelected) => Session.Instance.Selection.Add(((ComElement)element).Element);
+        public ComElementEnumerator GetSelectedElements() => new ComElementEnumerator(Session.Instance.Selection.ToList());
+        public void Activate() => Session.Instance.SetActive(modelRef.GetDgnFile(), modelRef.GetDgnModel());
+        public ComElement GetElementByID64(long elementID64)
+        {
+            long id = elementID64;
+            var e = modelRef.GetDgnModel()?.FindElementById(new ElementId(ref id));
+            return e == null ? null : new ComElement(e);
+        }
+    }
+
+    public class ComElement : ComObject
+    {
+        public Element Element { get; }
+        public ComElement(Element element) { Element = element; }
+        public long ID => (long)Element.ElementId;
+        public bool IsGraphical => Element.IsGraphics;
+        public bool IsLocked { get; set; }
+    }
+
+    public class ComElementEnumerator : ComObject
+    {
+        readonly List<Element> elements;
+        int index = -1;
+        public ComElementEnumerator(List<Element> elements) { this.elements = elements; }
+        public bool MoveNext() => ++index < elements.Count;
+        public ComElement Current => new ComElement(elements[index]);
     }
 }
 
