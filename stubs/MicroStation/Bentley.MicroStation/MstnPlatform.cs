@@ -46,6 +46,8 @@ namespace Bentley.MstnPlatformNET
             var cmd = keyins.Keys.Where(k => keyin.StartsWith(k, StringComparison.OrdinalIgnoreCase)).OrderByDescending(k => k.Length).FirstOrDefault();
             if (cmd != null) keyins[cmd](keyin.Substring(cmd.Length).Trim());
         }
+        /// <summary>Whether an add-in registered the key-in.</summary>
+        public bool IsKeyin(string keyin) => keyins.Keys.Any(k => keyin.StartsWith(k, StringComparison.OrdinalIgnoreCase));
         internal void RegisterKeyin(string command, Action<string> handler) { keyins[command] = handler; }
         public IEnumerable<string> Keyins => keyins.Keys;
     }

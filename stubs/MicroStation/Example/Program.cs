@@ -34,6 +34,11 @@ namespace MicroStationExample
 
             if (args.Length > 1)
             {
+                if (!Session.Instance.IsKeyin(args[1]))
+                {
+                    Console.WriteLine("Unknown key-in: {0}", args[1]);
+                    return 1;
+                }
                 Console.WriteLine("Key-in: {0}", args[1]);
                 Session.Instance.Keyin(args[1]);
                 // the plug-in asks the local service; without the service it ends there (see its log)
