@@ -1,24 +1,43 @@
 /* Stand-in for EvvirelTools5.dll, the MicroStation plug-in's (021) native helper library that works on
-   MicroStation's element and view handles. No MicroStation here: element and view handles are opaque,
-   so element queries answer "nothing" (no level of its own, no point-cloud file, no clip element), the
-   facet setup succeeds, the view camera is kept here (Set stores it, Get returns it), and the corners
-   of a box given by six planes are computed. */
+   MicroStation's element and view handles. An element ref is the MicroStation stand-in's native element
+   record (Element record below): its level, and for a point cloud its points, colours and file. The
+   level and the point cloud are read from it (the cloud handed to the callback in chunks of 1000
+   points); views have no clip element here; the facet setup succeeds; the view camera is kept here (Set
+   stores it, Get returns it); the corners of a box given by six planes are computed. */
 #include <stdint.h>
 #include <string.h>
 #include <math.h>
+#include <unistd.h>
+
+typedef struct { int32_t level; int32_t unused; int64_t count; double *xyz; uint8_t *rgb; const char *file; } Element;
+typedef int (*AddChunk)(double *xyz, uint8_t *rgb, int size);
 
 static double camera[10] = { 0, 0, 1000,  0, 0, 0,  0, 1, 0,  0.7853981633974483 };
 
 int ElementToApproximateFacets(void *elementH) { return 1; }
 
-int GetPointCloudBuffer(void *elementRef, void *callback) { return 0; }
+int GetPointCloudBuffer(void *elementRef, void *callback)
+{
+    const Element *e = elementRef;
+    for (int64_t first = 0; first < e->count; first += 1000)
+    {
+        int size = e->count - first < 1000 ? (int)(e->count - first) : 1000;
+        if (((AddChunk)callback)(e->xyz + first * 3, e->rgb + first * 3, size) != 0)
+            break;
+    }
+    return 0;
+}
 
 unsigned int CheckMaterial(void *matSymb) { return 0; }
 
-/* 0 would mean the point cloud's file exists */
-int iSPointCloudFileExist(void *elementRef) { return 1; }
+/* 0 when the point cloud's file exists */
+int iSPointCloudFileExist(void *elementRef)
+{
+    const Element *e = elementRef;
+    return e->file != NULL && access(e->file, F_OK) == 0 ? 0 : 1;
+}
 
-int GetLevelId(void *elementRef) { return 0; }
+int GetLevelId(void *elementRef) { return ((const Element *)elementRef)->level; }
 
 void CreateScreenShot(int view_num) { }
 

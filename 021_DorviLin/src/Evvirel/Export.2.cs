@@ -190,6 +190,8 @@ namespace Evvirel
                 {
                     bool processChildren = true;
                     if (OnGetModelChildren != null) processChildren = OnGetModelChildren(dgn_pair);
+                    // A point cloud's pair carries its parent model, whose attachments are the parent's children.
+                    if (dgn_pair.pq != null) yield break;
 
                     dgn_pair.model.ReadAndLoadDgnAttachments(new DgnAttachmentLoadOptions(true, true, true));
 

@@ -140,7 +140,7 @@ namespace Bentley.DgnPlatformNET
         public DgnModel(string name, DgnModelType type = DgnModelType.Normal, bool is3d = true) { ModelName = name; ModelType = type; Is3d = is3d; }
         public override DgnModel GetDgnModel() => this;
         public ModelId GetModelId() => ModelId;
-        public LevelCache GetLevelCache() => LevelCache;
+        public LevelCache GetLevelCache() => GetFileLevelCache();
         /// <summary>Levels are kept per file; a model outside a file keeps its own.</summary>
         public LevelCache GetFileLevelCache() => File?.LevelCache ?? LevelCache;
         public IEnumerable<Element> GetGraphicElements() => elements.Where(e => e.IsGraphics).ToList();

@@ -20,8 +20,9 @@ namespace Bentley.DgnPlatformNET.Elements
     public class Element
     {
         static readonly Dictionary<IntPtr, Element> byRef = new Dictionary<IntPtr, Element>();
-        static int nextRef = 1;
-        readonly IntPtr nativeRef;
+        /// <summary>The element's native record, as the host's native libraries read it (LP64):
+        /// int32 level id, int32 0, int64 point count, double* XYZ, byte* RGB, char* file name.</summary>
+        readonly IntPtr nativeRef = Marshal.AllocHGlobal(40);
         internal readonly List<Element> children = new List<Element>();
 
         public MSElementType ElementType { get; }
@@ -48,11 +49,29 @@ namespace Bentley.DgnPlatformNET.Elements
         public Element(MSElementType type)
         {
             ElementType = type;
-            lock (byRef) { nativeRef = new IntPtr(nextRef++); byRef[nativeRef] = this; }
+            for (int i = 0; i < 40; i += 8) Marshal.WriteInt64(nativeRef, i, 0);
+            lock (byRef) byRef[nativeRef] = this;
         }
         /// <summary>The element a native element ref stands for (the host's own lookup).</summary>
         public static Element FromNativeElementRef(IntPtr r) { lock (byRef) return byRef.TryGetValue(r, out var e) ? e : null; }
-        public IntPtr GetNativeElementRef() => nativeRef;
+        /// <summary>The native record, written from the element as it is now.</summary>
+        public virtual IntPtr GetNativeElementRef()
+        {
+            Marshal.WriteInt32(nativeRef, 0, (int)LevelId);
+            if (this is PointCloudElement cloud)
+            {
+                for (int i = 16; i < 40; i += 8) Marshal.FreeHGlobal(Marshal.ReadIntPtr(nativeRef, i));
+                var xyz = Points.SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray();
+                IntPtr pXyz = Marshal.AllocHGlobal(Math.Max(1, xyz.Length * 8)), pRgb = Marshal.AllocHGlobal(Math.Max(1, cloud.Colors.Count));
+                Marshal.Copy(xyz, 0, pXyz, xyz.Length);
+                Marshal.Copy(cloud.Colors.ToArray(), 0, pRgb, cloud.Colors.Count);
+                Marshal.WriteInt64(nativeRef, 8, Points.Count);
+                Marshal.WriteIntPtr(nativeRef, 16, pXyz);
+                Marshal.WriteIntPtr(nativeRef, 24, pRgb);
+                Marshal.WriteIntPtr(nativeRef, 32, cloud.FileName == null ? IntPtr.Zero : Marshal.StringToHGlobalAnsi(cloud.FileName));
+            }
+            return nativeRef;
+        }
         public IEnumerable<Element> GetChildren() => children;
         public void AddChild(Element e) { e.Model = Model; children.Add(e); }
         public StatusInt AddToModel() => Model == null ? StatusInt.Error : Model.Add(this);
@@ -130,7 +149,7 @@ namespace Bentley.DgnPlatformNET
         public static PointCloudQuery GetAsPointCloudQuery(Element e) => e is PointCloudElement pc ? new PointCloudQuery(pc) : null;
         public new DgnModel DgnModel => Cloud.DgnModel;
         public new string Description => Cloud.FileName;
-        public new IntPtr GetNativeElementRef() => Cloud.GetNativeElementRef();
+        public override IntPtr GetNativeElementRef() => Cloud.GetNativeElementRef();
     }
 
     public class ElementDisplayParameters
