@@ -1,6 +1,6 @@
 // Members of the product's private LitJson fork that the LitJson 0.19.0 package lacks, added as extension
 // members over the package's JsonData and JsonMapper: TryGetValue (read a key of an object, converting the
-// value to the wanted type), GetString, GetInt, TryToObject (ToObject that gives default instead of throwing) and
+// value to the wanted type), GetString, GetInt, GetDouble, GetBoolean, TryToObject (ToObject that gives default instead of throwing) and
 // the IsMemberSkiped rule. The package's mapper has no hook for IsMemberSkiped, so the rule is kept for
 // callers to read but the package's ToJson/ToObject do not consult it.
 using System;
@@ -80,6 +80,18 @@ namespace LitJson
 		public static int GetInt(this JsonData json)
 		{
 			return ((IJsonWrapper)json).GetInt();
+		}
+
+		/// <summary>The double held by a double JsonData.</summary>
+		public static double GetDouble(this JsonData json)
+		{
+			return ((IJsonWrapper)json).GetDouble();
+		}
+
+		/// <summary>The bool held by a boolean JsonData.</summary>
+		public static bool GetBoolean(this JsonData json)
+		{
+			return ((IJsonWrapper)json).GetBoolean();
 		}
 
 		extension(JsonMapper)
