@@ -67,6 +67,11 @@ namespace vim
 			// the service asks a CAD plug-in (014) to export its model or a part of it
 			do_export = 50,
 			do_export_part = 51,
+			// markup, annotation and switchback-link messages that the ArchiCAD bridge (017) is handed
+			MARKUP_TO_EVVIREL = 52,
+			ANNOTATION_TO_EVVIREL = 53,
+			MARKUP_RESPONSE_LINK = 54,
+			VIEW_SWITCHBACK_LINK_HOLDER = 55,
 		}
 
 		public enum ResultStatus {
