@@ -11,37 +11,18 @@ namespace Evvirel
     using System.Runtime.InteropServices;
     using vim;
     using vim.Switchback;
-    using vib = vim.Browser;
+    using vib = ralveto;
     using LitJson;
-    using Evvirel.LocResources;
+    using LocResources;
     using Evvirel.LIILS;
     using Evvirel.LIILS.ARCHICAD;
     using DorviLin;
     using amazon.lib;
 
-    [ComVisible(false)]
-    public delegate void ExportCallback(string method);
-
-    [ComVisible(false)]
-    public delegate void GetSheetCallback(string sheet_name);
-
-    [ComVisible(false)]
-    public delegate void OpenSheetCallback(string sheet_name);
-
-    [ComVisible(false)]
-    public delegate int IsSheetOpenCallback(string sheet_name);
-
     #region IApiEvvirel
 
-    [ComVisible(false)]
     public partial interface IBridgeVIM5
     {
-        void OnStartUp(string jstring);
-
-        void OnShutdown();
-
-        void OnDocumentOpen(string fileName);
-
         void SetViewFromRequest(From3d_Request request);        //Switchback view 
         void SetViewFromClashRequest(FromClash_Request request);        //Switchback view 
         void OnIssue2DShow(From2d_Request request);        //Switchback view 
@@ -195,7 +176,7 @@ namespace Evvirel
             // Broadcast
             appMaster.PostAsBroadcast(new SMarkerApi
             {
-                code = SMarkerApi.Code.DOCUMENT_ACTIVATED,
+                code = SMarkerApi.Code.NCODE_DOCUMENT_ACTIVE,
                 file_name = fileName,
                 result = 0
             });
@@ -306,7 +287,7 @@ namespace Evvirel
             jArgsExport["is3dExport"] = export_args.export_params.model3d;
             jArgsExport["isViewpoints"] = export_args.export_params.views;
             jArgsExport["isRoomExport"] = export_args.export_params.rooms;
-            IsSheetBindingOnly = export_args.export_params.exportFlags.HasFlag(ExportParams.ExportFlags.CloudDataTransfer);
+            IsSheetBindingOnly = export_args.export_params.exportFlags.HasFlag(ExportParams.ExportFlags.EF_SHEET_BINDING_ONLY);
             jArgsExport["IsSheetBindingOnly"] = IsSheetBindingOnly;
 
             MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
@@ -639,7 +620,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, From3d exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse FromIssue(From3d_Request request)
@@ -655,7 +636,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, FromIssue exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse FromClash(FromClash_Request request)
@@ -671,7 +652,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, FromClash exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse From2d(From2d_Request request)
@@ -687,7 +668,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, From2d exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         private void markerConvertToWorld(SMarker marker, int iProjectPositioning)

@@ -12,11 +12,11 @@ namespace Evvirel
     using amazon.lib;
     using LocResources;
     using vim;
-    using vib = vim.Browser;
+    using vib = ralveto;
     using vim.Switchback;
-    using vim.SearchProto;
+    using static vim.SearchProto;
+    using VisualOperation = vim.SearchProto.VisualOperation;
     using amazon;
-    using vil = vim.Layout;
     using System.Linq;
 
     [ComVisible(true),
@@ -50,6 +50,31 @@ namespace Evvirel
                     break;
             }
 
+        }
+
+        /// <summary>
+        /// The host hands the bridge no list of views: the export takes the current 3D view.
+        /// </summary>
+        public void OnGetViews(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var ev = new ExportNightViewsAndWorksets { views = new List<ExportWorkset> { new ExportWorkset { name = "Current View" } } };
+            answer(ExportNightViewsAndWorksets.SerializeToBytes(ev));
+        }
+
+        /// <summary>
+        /// The host tells the bridge nothing of its selection, so nothing counts as selected.
+        /// </summary>
+        public void OnIsSelected(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            answer(MsgArg.SerializeToBytes(new MsgArg { asBool = new MsgArgBool { val = false } }));
+        }
+
+        /// <summary>
+        /// An ArchiCAD export links no other models: there is no merge data.
+        /// </summary>
+        public void OnGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            answer(null);
         }
 
         /// <summary>
@@ -200,7 +225,7 @@ namespace Evvirel
 
                     result.Camera = new CameraSwitchback
                     {
-                        Type = CameraTransform5.CameraType.CAMERA_PERSPECTIVE,
+                        Type = CameraTransform5.CameraType.Perspective,
                         Position = new Vector3d
                         {
                             x = m_arch_marker.CamPos.x,

@@ -52,8 +52,8 @@ namespace Evvirel
         protected HierarchyNodeType GetNavisworksNodeType(object entity)
         {
             if (entity is String)
-                return HierarchyNodeType.metObject;
-            else return HierarchyNodeType.metModel;
+                return HierarchyNodeType.Object;
+            else return HierarchyNodeType.Model;
         }
 
         protected string GetRevitElementId(object entity)
@@ -84,7 +84,7 @@ namespace Evvirel
             get
             {
                 // A root entity reports a partition as its parent type.
-                return _nodeTypePath.Count > 0 ? _nodeTypePath.Peek() : HierarchyNodeType.metPartition;
+                return _nodeTypePath.Count > 0 ? _nodeTypePath.Peek() : HierarchyNodeType.Partition;
             }
         }
 
@@ -152,8 +152,8 @@ namespace Evvirel
                 // A new root path starts for top-level entities, for objects, and for children of
                 // objects. Only model-under-model nesting extends the parent path.
                 if (ParentPath == null ||
-                    nodeType == HierarchyNodeType.metObject ||
-                    pathType == HierarchyNodeType.metObject)
+                    nodeType == HierarchyNodeType.Object ||
+                    pathType == HierarchyNodeType.Object)
                 {
                     path = authoringToolId != null ?
                         EntityPath.CreateFromAuthoringToolId(authoringToolId) :

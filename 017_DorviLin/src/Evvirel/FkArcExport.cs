@@ -8,7 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using amazon.lib;
 using static ralveto.Utils.GlobalConfig;
-using GlobalConfig = vib.Utils.GlobalConfig;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
+using Vector3d = vim.Vector3d;
 
 namespace Evvirel
 {
@@ -77,9 +78,9 @@ namespace Evvirel
                 m_docId = docId;
                 // On a repeated Init the new scene part is parented to the previous part's node;
                 // on the first call that parent is null.
-                CurrentScenePart = new Scene(project.CreateScenePart(docId, xPrj.CadModelFilePath, CurrentScenePart?.Node, vim.Transform_d.CreateIdentity(), System.IO.Path.GetFileName(BridgeVIM5.m_scene_name), nodeChanged: (nodeId) =>
+                CurrentScenePart = new Scene(project.CreateScenePart(docId, xPrj.CadModelFilePath, CurrentScenePart?.Node, vim.Transform_d.CreateIdentity(), System.IO.Path.GetFileName(BridgeVIM5.m_scene_name), null, fillProps: (nodeId) =>
                 {
-                    nodesEntities.ExportEntityAttributes(nodeId, ap);
+                    nodesEntities.ExportEntityAttributes(nodeId, ap, null);
                 }));
 
                 project.nodesEntities.SavePositioningsToDb(Utilites.GetAvailablePositionings());

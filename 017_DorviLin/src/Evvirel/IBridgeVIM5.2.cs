@@ -11,7 +11,7 @@ namespace Evvirel
         /// </summary>
         [Guid("0000E147-F2D2-4909-A4B8-3533D2F26425")]
         [ComVisible(true)]
-        public interface IBridgeVIM5
+        public partial interface IBridgeVIM5
         {
             void OnStartUp(string info);
 
@@ -56,23 +56,6 @@ namespace Evvirel
 
             int ProgressBar(String message, int progress, int command);
         }
-
-    /// <summary>
-    /// Implemented by the object that owns the current export progress. ProgressBar.End clears
-    /// exportProgress and calls ExitApp.
-    /// </summary>
-    public interface IProgressBarHolder
-    {
-        ProgressBar exportProgress { get; set; }
-
-        void ExitApp(bool isOk);
-    }
-
-    public struct CheckBoxId
-    {
-        public static string checkBoxId;
-    }
-
 
     /// <summary>
     /// Each callback uses stdcall and passes strings as BSTR to match the native host.

@@ -14,11 +14,6 @@ namespace Evvirel
     // Sheets
     // *******************************************************
 
-    public partial interface IBridgeVIM5
-    {
-        void CreateSheetsArray(string jstring);
-    }
-
     public partial class BridgeVIM5
     {
 

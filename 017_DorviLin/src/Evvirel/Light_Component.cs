@@ -20,13 +20,13 @@ namespace Evvirel {
 
             if ((double)array.GetValue(6) == 0)
             {
-                data.light_type = Component.LightType.Point;
+                data.light_type = Component.LightType.POINT;
                 data.intensity = (float)(double)array.GetValue(7);
                 data.spot_angle = 0;
             }
             else
             {
-                data.light_type = Component.LightType.Spot;
+                data.light_type = Component.LightType.SPOT;
                 data.spot_angle = (float)(double)array.GetValue(7);
                 data.rotation = new Matrix3x3();
                 data.rotation.m00 = (float)(double)array.GetValue(8);

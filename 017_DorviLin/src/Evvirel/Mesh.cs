@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using vim;
 using vimexp;
 using Guid = vimexp.Guid;
+using SurfaceDef = vimexp.SurfaceDef;
 
 namespace Evvirel {
     public class Mesh : vim.Vimexp2.vMesh {

@@ -35,7 +35,7 @@ namespace Evvirel
                     y = (double)trn_arr.GetValue(10),
                     z = (double)trn_arr.GetValue(11)
                 };
-                data.scale = vimexp.Vector3.ONE;
+                data.scale = vim.Vector3.ONE;
             }
         }
 
@@ -64,7 +64,7 @@ namespace Evvirel
                 z = z
             };
             data.prop_id = propId;
-            data.scale = vimexp.Vector3.ONE;
+            data.scale = vim.Vector3.ONE;
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Evvirel
                 _entityExport = new ArchiCADEntityExport(sc.EntityStorage);
             }
             sceneName = sc.node.DisplayName;
-            this.m_sceneDesc = SceneDesc.NewSceneDesc();
+            this.m_sceneDesc = Evvirel.SceneDesc.NewSceneDesc();
         }
 
         public void Done()
@@ -201,25 +201,25 @@ namespace Evvirel
 
         public SceneDesc()
         {
-            this.data.cam_pos = new vimexp.Vector3()
+            this.data.cam_pos = new vim.Vector3()
             {
                 x = 0.0f,
                 y = 0.0f,
                 z = 0.0f
             };
-            this.data.cam_dir = new vimexp.Vector3()
+            this.data.cam_dir = new vim.Vector3()
             {
                 x = 1.0f,
                 y = 0.0f,
                 z = 0.0f
             };
-            this.data.cam_up = new vimexp.Vector3()
+            this.data.cam_up = new vim.Vector3()
             {
                 x = 0.0f,
                 y = 1.0f,
                 z = 0.0f
             };
-            this.data.units = vimexp.Units.millimeters;
+            this.data.units = vimexp.Units.MILLIMETERS;
         }
     }
 }

@@ -6,6 +6,7 @@ using amazon.lib;
 using DorviLin;
 using vim;
 using ralveto;
+using static vimexp.SSheetExtensions;
 
 namespace Evvirel
 {
@@ -37,7 +38,7 @@ namespace Evvirel
         /// anything is added. Revision, outline and viewports are each guarded separately, so a bad
         /// section is logged and the sheet is still kept.
         /// </summary>
-        public void AddSheet(String jstring, UInt64 docId, string scene_name, ralveto.Export export, bool isLinkOnly)
+        public void AddSheet(String jstring, UInt64 docId, string scene_name, Export export, bool isLinkOnly)
         {
             IsSheetBindingOnly = isLinkOnly;
             var sheet_json = JsonMapper.ToObject(jstring);
@@ -55,7 +56,7 @@ namespace Evvirel
                 OwningFilename = Path.GetFileNameWithoutExtension(scene_name),
                 TempFilePath = Path.Combine(((ralveto.Project)export.project).GetSheetFolderPath(), Path.GetFileName(sheet_json["pfd_path"].GetString())),
                 cad_creator = 11,
-                dir = BridgeVIM5.Instance.GetSheetDIR(sheet_json["guid"].GetString())
+                dir = BridgeVIM5.Instance.GetSheetDIR(sheet_json["guid"].GetString(), null)
 
             };
 

@@ -1,5 +1,5 @@
 using vim;
-using vim.SearchProto;
+using static vim.SearchProto;
 
 namespace Evvirel.LIILS.ARCHICAD
 {
@@ -16,7 +16,7 @@ namespace Evvirel.LIILS.ARCHICAD
                 authoring_tool_id = id
             };
 
-            if (SceneData.Link.Type == SwitchbackLink.LinkType.LIIL)
+            if (SceneData.Link.Type == SwitchbackLink.LinkType.Model)
             {
                 result.sceneBindUniqueId = SceneData.Link.LIIL.sceneBindUniqueId;
                 result.cad_id = SceneData.Link.LIIL.cad_id;
