@@ -290,7 +290,7 @@ namespace Evvirel
             IsSheetBindingOnly = export_args.export_params.exportFlags.HasFlag(ExportParams.ExportFlags.EF_SHEET_BINDING_ONLY);
             jArgsExport["IsSheetBindingOnly"] = IsSheetBindingOnly;
 
-            MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            MarkersApp.Instance.dispatcher.InvokeOnHost(DispatcherPriority.Normal, new Action(() =>
             {
                 // The host export callback runs only for a 3D export or a binding-only transfer. A
                 // sheets-only export skips it and prints below.
@@ -329,7 +329,7 @@ namespace Evvirel
                             break;
                         }
 
-                        MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                        MarkersApp.Instance.dispatcher.InvokeOnHost(DispatcherPriority.Normal, new Action(() =>
                         {
                             res = VSHEETS.OpenSheetInCAD(sheet_for_open);
                         }));
@@ -342,7 +342,7 @@ namespace Evvirel
                             {
                                 Thread.Sleep(10000);
                                 jArgsExport2["force_export"] = timeout == i;
-                                MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                                MarkersApp.Instance.dispatcher.InvokeOnHost(DispatcherPriority.Normal, new Action(() =>
                                 {
                                         res = isSheetOpenCallback(jArgsExport2.ToJson());
                                     }));

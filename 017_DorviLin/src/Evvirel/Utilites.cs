@@ -320,7 +320,7 @@ namespace Evvirel
                 BridgeVIM5.Instance.exportProgress.SetInfo("Looking for Survey Point...");
                 // GetProjectLocation is run on the markers app dispatcher thread. If it throws,
                 // res stays empty and the JSON parse below fails.
-                MarkersApp.Instance.dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
+                MarkersApp.Instance.dispatcher.InvokeOnHost(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
                 {
                     res = BridgeVIM5.GetProjectLocation();
                 }));

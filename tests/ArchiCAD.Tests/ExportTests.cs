@@ -1,0 +1,87 @@
+using System.IO;
+using System.Linq;
+using SQLite;
+using Tests.Shared;
+using Xunit;
+
+namespace ArchiCAD.Tests
+{
+    [Collection("bridge")]
+    public class ExportTests
+    {
+        readonly BridgeFixture bridge;
+        public ExportTests(BridgeFixture bridge) { this.bridge = bridge; }
+
+        // The GUI's export task for ArchiCAD, through the service.
+        vim.ExportArgs Export(vim.ExportArgs args) =>
+            vim.ExportArgs.Deserialize(bridge.Gui.Export(bridge.ArchiCAD.PeerID, vim.ExportArgs.SerializeToBytes(args)));
+
+        // A project as the share app prepares it, at an absolute path that every app of the chain reaches.
+        string Project(string name, out int revisionId, out int documentId)
+        {
+            string folder = Path.Combine(bridge.Service.Dir, "projects", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(folder));
+            ExportedProject.Create(folder, out revisionId, out documentId);
+            return folder;
+        }
+
+        [Fact]
+        public void PushedDocumentLandsInTheProject()
+        {
+            string folder = Project("ac_export", out int revisionId, out int documentId);
+            bridge.ArchiCAD.PressExport();   // the Export button: the GUI's wizard then sends rpcExport
+
+            var res = Export(new vim.ExportArgs
+            {
+                project_folder_name = folder,
+                project_revision_id = revisionId,
+                document_cad_id = documentId,
+                export_params = new vim.ExportParams { model3d = true, views = true, rooms = true }
+            });
+            Assert.Equal(0, res.res);
+
+            var job = LitJson.JsonMapper.ToObject(bridge.ArchiCAD.ExportJobs.Last());
+            Assert.True((bool)job["is3dExport"]);
+            Assert.False((bool)job["isSheetExport"]);
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(folder)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                branchFolder = prj.CurrentBranchFolderPath();
+                Assert.NotNull(prj.GetViewPoint("7A1B2C3D-0001"));   // "Entrance", by its guid
+            }
+
+            var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
+            var scene = ExportedProject.ReadScene(sceneFile, out var meshes);
+            Assert.Equal(vimexp.Units.MILLIMETERS, scene.scene_desc.units);
+            Assert.Equal(3, meshes.Count);   // the wall, the window and the room
+            var glass = Assert.Single(scene.materials, m => m.name == "Glass");
+            Assert.Equal(0.6f, glass.transparency, 3);
+            Assert.Equal(4, glass.material_type);   // transparent
+            var brick = Assert.Single(scene.materials, m => m.name == "Brick");
+            Assert.Equal(1f, brick.diffuse_color.x);   // textured: white under the texture
+
+            var propsFile = Directory.GetFiles(Path.GetDirectoryName(sceneFile), "*." + vimexp.EntityStorage.FileExtension).Single();
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var attribs = dbc.Query<ralveto.db.Attrib>("SELECT * FROM Attrib");
+                Assert.Contains(attribs, a => a.display_name == "Height" && a.category_display_name == "Dimensions");
+                Assert.Contains(attribs, a => a.display_name == "Panes" && a.category_display_name == "Glazing");
+
+                string Text(int entity, string attrib, int table = 1) => dbc.ExecuteScalar<string>(
+                    $"SELECT v.value FROM EntityAttribValue{table} e JOIN Value{table} v ON v.id = e.value_id " +
+                    "WHERE e.entity_id = ? AND e.attrib_id = (SELECT id FROM Attrib WHERE name = ?)", entity, attrib);
+                var parent = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy").ToDictionary(h => h.id, h => h.parent);
+                int Named(string name) => parent.Keys.Single(id => Text(id, "LcOaSceneBaseUserName") == name);
+                // level > element
+                Assert.Equal(Named("Ground Floor"), parent[Named("Wall-001")]);
+                Assert.Equal(Named("1st Floor"), parent[Named("Window-001")]);
+                Assert.Equal(Named("Rooms"), parent[Named("Living")]);
+
+                var levels = dbc.Table<ralveto.db.LevelGridData>().Single().levels.levels;
+                Assert.Equal(new[] { "Ground Floor", "1st Floor" }, levels.Select(l => l.name));
+            }
+        }
+    }
+}
