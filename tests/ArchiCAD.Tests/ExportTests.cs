@@ -83,5 +83,46 @@ namespace ArchiCAD.Tests
                 Assert.Equal(new[] { "Ground Floor", "1st Floor" }, levels.Select(l => l.name));
             }
         }
+
+        [Fact]
+        public void ExportIntoAProjectThatCantBeOpenedAnswersTheErrorAndFreesTheNextExport()
+        {
+            bridge.ArchiCAD.PressExport();
+            var args = new vim.ExportArgs
+            {
+                project_folder_name = Path.Combine(bridge.Service.Dir, "projects", "ac_no_such_project"),
+                project_revision_id = 7,
+                document_cad_id = 1,
+                export_params = new vim.ExportParams { model3d = true }
+            };
+
+            var res = Export(args);
+            Assert.NotEqual(0, res.res);
+            // The next request is served again, not refused as a conflict with an unfinished export.
+            Assert.NotEqual("Protocol conflict", Export(args).error_message);
+        }
+
+        [Fact]
+        public void DocumentWithNothingToExportAnswersNothingToExport()
+        {
+            string folder = Project("ac_empty", out int revisionId, out int documentId);
+            bridge.ArchiCAD.SetElements("[]");
+            try
+            {
+                bridge.ArchiCAD.PressExport();
+                var res = Export(new vim.ExportArgs
+                {
+                    project_folder_name = folder,
+                    project_revision_id = revisionId,
+                    document_cad_id = documentId,
+                    export_params = new vim.ExportParams { model3d = true }
+                });
+                Assert.Equal((int)amazon.lib.Result.NothingToExport, res.res);
+            }
+            finally
+            {
+                bridge.ArchiCAD.SetElements(null);
+            }
+        }
     }
 }

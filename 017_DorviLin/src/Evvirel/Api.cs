@@ -266,6 +266,12 @@ namespace Evvirel
 
             m_export = new Export(export_args, exportProgress);
             m_export.Init();
+            // A project that can't be opened ends the export with the error (Init has logged it).
+            if (m_export.project == null)
+            {
+                exportProgress.End(new ResultInfo(amazon.lib.Result.ERROR, "The project can't be opened: " + export_args.project_folder_name));
+                return;
+            }
 
             m_export.vsheets = new VSHEETS(m_export.project);
 
