@@ -64,6 +64,7 @@ namespace ArchiCAD.Tests
             GlobalConfig.WorkingFolder = Path.Combine(dir, "archicad");
             Directory.CreateDirectory(GlobalConfig.WorkingFolder);
             addOn = new NativeAddOn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.json"));
+            elements = addOn.Model["ELEMENTS"];
             var started = new ManualResetEventSlim();
             new Thread(() =>
             {
@@ -89,7 +90,8 @@ namespace ArchiCAD.Tests
         /// <summary>
         /// The document's elements, as the host will push them (none: the host reports NOMESHES).
         /// </summary>
-        public void SetElements(string json) => OnHost(() => addOn.Model["ELEMENTS"] = LitJson.JsonMapper.ToObject(json));
+        public void SetElements(string json) => OnHost(() => addOn.Model["ELEMENTS"] = json == null ? elements : LitJson.JsonMapper.ToObject(json));
+        LitJson.JsonData elements;
 
         public void OpenDocument(string path) => OnHost(() => addOn.Bridge.OnDocumentOpen(path));
 
