@@ -41,6 +41,31 @@ namespace ArchiCAD.Tests
     public class BridgeCollection : ICollectionFixture<BridgeFixture> { }
 
     /// <summary>
+    /// ArchiCAD with no service running (the collections run one after the other): the service's
+    /// requests reach the bridge's own master client directly. A sheet export needs this, because
+    /// through the service it waits for the preview generator, which is the service GUI's program.
+    /// </summary>
+    public class StandaloneFixture : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "ac-" + Guid.NewGuid().ToString("N"));
+        public readonly ArchiCADHost ArchiCAD;
+
+        public StandaloneFixture()
+        {
+            ArchiCAD = ArchiCADHost.Start(Dir, false);
+        }
+
+        public void Dispose()
+        {
+            ArchiCAD.Shutdown();
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("standalone")]
+    public class StandaloneCollection : ICollectionFixture<StandaloneFixture> { }
+
+    /// <summary>
     /// ArchiCAD: the example's native add-on starts the bridge on the host's main thread, which then
     /// runs the bridge's dispatcher; the bridge joins the service by itself (OnStartUp).
     /// </summary>
@@ -49,17 +74,17 @@ namespace ArchiCAD.Tests
         NativeAddOn addOn;
         Dispatcher host;
 
-        public static ArchiCADHost Start(string dir)
+        public static ArchiCADHost Start(string dir, bool joinService = true)
         {
             var domain = AppDomain.CreateDomain("archicad", null, AppDomain.CurrentDomain.SetupInformation);
             var ac = (ArchiCADHost)domain.CreateInstanceAndUnwrap(typeof(ArchiCADHost).Assembly.FullName, typeof(ArchiCADHost).FullName);
-            ac.Run(dir);
+            ac.Run(dir, joinService);
             return ac;
         }
 
         public override object InitializeLifetimeService() => null;
 
-        void Run(string dir)
+        void Run(string dir, bool joinService)
         {
             GlobalConfig.WorkingFolder = Path.Combine(dir, "archicad");
             Directory.CreateDirectory(GlobalConfig.WorkingFolder);
@@ -74,13 +99,27 @@ namespace ArchiCAD.Tests
                 Dispatcher.Run();
             }) { IsBackground = true }.Start();
             started.Wait(30000);
-            ServiceFixture.WaitFor(() => ServiceClient.Singleton.IsConnected);
+            if (joinService)
+                ServiceFixture.WaitFor(() => ServiceClient.Singleton.IsConnected);
         }
 
         public int PeerID => ServiceClient.Singleton.appMaster.PeerID;
         public string[] MarkerViews => addOn.MarkerViews.ToArray();
         public string[] ExportJobs => addOn.ExportJobs.ToArray();
         public string DocumentPath => addOn.DocumentPath;
+        public string[] OpenedSheets => addOn.OpenedSheets.ToArray();
+
+        /// <summary>
+        /// The export task handed to the bridge's master client as its RPC layer does (no service).
+        /// </summary>
+        public byte[] Export(byte[] args)
+        {
+            var answered = new ManualResetEventSlim();
+            byte[] answer = null;
+            ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, args, a => { answer = a; answered.Set(); }, new RPC.ProgressAsync());
+            answered.Wait(90000);
+            return answer;
+        }
 
         /// <summary>
         /// The Export button (ShowExportDialog with the example's callbacks).

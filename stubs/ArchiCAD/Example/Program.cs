@@ -43,9 +43,8 @@ namespace ArchiCADExample
             exportCallback = Push;
             markerViewCallback = (json, useSections) => { MarkerViews.Add(json); Console.WriteLine("marker view: {0}", json); };
             locationCallback = () => Model["LOCATION"].ToJson();
-            openSheetCallback = guid => { OpenedSheets.Add(guid); return 0; };
-            // the sheet is printed (1) into the folder the bridge named
-            isSheetOpenCallback = json => 1;
+            openSheetCallback = guid => { OpenedSheets.Add(guid); return Model["PRINTS"].ContainsKey(guid) ? 0 : -2; };
+            isSheetOpenCallback = Print;
         }
 
         /// <summary>
@@ -103,6 +102,20 @@ namespace ArchiCADExample
                     Bridge.CreateRoom(Numbers(r["transform"]), Texts(r["props"]));
             if ((bool)JsonMapper.ToObject(jobJson)["isViewpoints"])
                 Bridge.CreateViewPoints(Numbers(Model["VIEWPOINTS"]["values"]), Texts(Model["VIEWPOINTS"]["names"]));
+        }
+
+        /// <summary>
+        /// The sheet last opened is printed as a PDF into the folder the bridge names, and handed to
+        /// the bridge (CreateSheet); 1: printed.
+        /// </summary>
+        public int Print(string json)
+        {
+            var sheet = Model["PRINTS"][OpenedSheets.Last()];
+            string pdf = Path.Combine((string)JsonMapper.ToObject(json)["sheets_location"], (string)sheet["number"] + ".pdf");
+            File.WriteAllText(pdf, "%PDF-1.4\n%%EOF\n");
+            sheet["pfd_path"] = pdf;
+            Bridge.CreateSheet(sheet.ToJson());
+            return 1;
         }
     }
 
