@@ -132,6 +132,18 @@ namespace ArchiCAD.Tests
         public void SetElements(string json) => OnHost(() => addOn.Model["ELEMENTS"] = json == null ? elements : LitJson.JsonMapper.ToObject(json));
         LitJson.JsonData elements;
 
+        /// <summary>
+        /// The new-issue button's request (OnButtonNewIssue) as the bridge builds it from the host's
+        /// marker JSON once the service has answered the switchback link; serialized.
+        /// </summary>
+        public byte[] NewIssueRequest(byte[] link)
+        {
+            var args = new object[] { vim.SwitchbackLink.Deserialize(link), addOn.Model["NEW_ISSUE"].ToJson(), null };
+            addOn.Bridge.GetType().GetMethod("OpMarkerNew", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance,
+                null, new[] { typeof(vim.SwitchbackLink), typeof(string), typeof(vim.Switchback.ToIssue_Request).MakeByRefType() }, null).Invoke(addOn.Bridge, args);
+            return vim.Switchback.ToIssue_Request.SerializeToBytes((vim.Switchback.ToIssue_Request)args[2]);
+        }
+
         public void OpenDocument(string path) => OnHost(() => addOn.Bridge.OnDocumentOpen(path));
 
         void OnHost(Action action)

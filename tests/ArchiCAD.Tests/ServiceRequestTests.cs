@@ -92,5 +92,26 @@ namespace ArchiCAD.Tests
             Assert.Equal("5C6D7E8F-0001", (string)sheetView["Sheet"]["guid"]);
             Assert.Equal(0.25, (double)sheetView["Position"]["x"], 6);
         }
+
+        [Fact]
+        public void NewIssueCarriesTheViewAndTheSelectedElements()
+        {
+            var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, LIIL = new vim.SearchProto.SelectionStorageItemLIIL { cad_id = 4, sceneBindUniqueId = 99 } };
+            var request = vim.Switchback.ToIssue_Request.Deserialize(bridge.ArchiCAD.NewIssueRequest(vim.SwitchbackLink.SerializeToBytes(link)));
+
+            Assert.Equal(99L, (long)request.SwitchbackLink.LIIL.sceneBindUniqueId);
+            Assert.Equal(5, request.Camera.Position.x, 6);
+            Assert.Equal(8, request.Camera.Position.z, 6);
+            // looking along -Z (the viewer's axes, Y up): up is rebuilt as +Y
+            Assert.Equal(-1f, request.Camera.Forward.z, 5);
+            Assert.Equal(1f, request.Camera.Up.y, 5);
+            // the selected element through the ARCHICAD LIILS provider, with the link's ids
+            var slot = request.VisualOperations.Single().selection.items.Single().selection_cond.storage_slot;
+            var item = vim.SearchProto.SelectionStorageItemsLIILS.Deserialize(slot.storage).items.Single();
+            Assert.Equal("2F0C3A10-0001", item.authoring_tool_id);
+            Assert.Equal(99L, (long)item.sceneBindUniqueId);
+            Assert.Equal(4, item.cad_id);
+            Assert.Equal(1, slot.count);
+        }
     }
 }
