@@ -78,6 +78,8 @@ namespace ArchiCAD.Tests
                 Assert.Equal(Named("Ground Floor"), parent[Named("Wall-001")]);
                 Assert.Equal(Named("1st Floor"), parent[Named("Window-001")]);
                 Assert.Equal(Named("Rooms"), parent[Named("Living")]);
+                // the host's "Id" is the element's authoring tool id
+                Assert.Equal("2F0C3A10-0001", Text(Named("Wall-001"), "evvirel_authoring_tool_id", 4));
 
                 var levels = dbc.Table<ralveto.db.LevelGridData>().Single().levels.levels;
                 Assert.Equal(new[] { "Ground Floor", "1st Floor" }, levels.Select(l => l.name));
