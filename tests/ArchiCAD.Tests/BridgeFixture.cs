@@ -108,15 +108,19 @@ namespace ArchiCAD.Tests
         public string[] ExportJobs => addOn.ExportJobs.ToArray();
         public string DocumentPath => addOn.DocumentPath;
         public string[] OpenedSheets => addOn.OpenedSheets.ToArray();
+        public string[] Pushed => addOn.Pushed.ToArray();
 
         /// <summary>
         /// The export task handed to the bridge's master client as its RPC layer does (no service).
         /// </summary>
-        public byte[] Export(byte[] args)
+        public byte[] Export(byte[] args, bool cancelled = false)
         {
             var answered = new ManualResetEventSlim();
             byte[] answer = null;
-            ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, args, a => { answer = a; answered.Set(); }, new RPC.ProgressAsync());
+            var progress = new RPC.ProgressAsync();
+            if (cancelled)
+                progress.CancelRequest();   // the user cancelled in the GUI
+            ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, args, a => { answer = a; answered.Set(); }, progress);
             answered.Wait(90000);
             return answer;
         }

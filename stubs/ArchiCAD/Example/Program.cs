@@ -27,6 +27,7 @@ namespace ArchiCADExample
         public readonly List<string> MarkerViews = new List<string>();
         public readonly List<string> ExportJobs = new List<string>();
         public readonly List<string> OpenedSheets = new List<string>();
+        public readonly List<string> Pushed = new List<string>();
 
         // Kept alive while the bridge holds them, as the native side keeps its function pointers.
         readonly ExportCallback exportCallback;
@@ -96,6 +97,7 @@ namespace ArchiCADExample
                 Bridge.CreateMeshPos(Numbers(e["transform"]));
                 var surfaces = e["surfaces"].Cast<JsonData>().Select(v => (int)v).ToArray();
                 Bridge.CreateMesh(Numbers(e["points"]), Numbers(e["uv"]), surfaces, Texts(e["props"]), 0, (int)e["hash"], (string)e["level"]);
+                Pushed.Add((string)e["props"][1]);
             }
             if ((bool)JsonMapper.ToObject(jobJson)["isRoomExport"])
                 foreach (JsonData r in Model["ROOMS"])
