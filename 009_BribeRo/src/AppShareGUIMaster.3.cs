@@ -20,6 +20,9 @@ using vim;
 using vimexp;
 using vim.Rpc;
 using vim.ViewerRpc;
+using Project = ralveto.Project;
+using Guid = System.Guid;
+using LitJson;
 namespace BribeRo
 {
     public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter, IAsyncImportSupporter
@@ -158,7 +161,7 @@ namespace BribeRo
         /// </summary>
         private static async Task<bool> TryDownloadESettingsV4(Project project, ProgressAsyncBase progress)
         {
-            var content = project.GetContent(ralveto.db.ContentType.E_Settings, null);
+            var content = project.GetContent(ralveto.db.ContentType.e_settings, null);
             if (content != null)
             {
                 var progressUpdate = new ProgressAsync((ProgressAsyncInterface prs) => { }, false);
@@ -190,111 +193,6 @@ namespace BribeRo
                     answer.Invoke(t.Result.Serialize());
                 });
             });
-        }
-        public async Task<Response> MultiImport(MultiImportRequest request)
-        {
-            Importer importer;
-            Response respons = new Response();
-
-            importer = CreateImporter(request);
-
-            // DirectImportState exposes the running importer while the import runs. It is cleared
-            // only on the normal return path below.
-            DirectImportState = importer;
-
-            var result = await (importer as Importer).StartImport();
-            respons.result_info = result.info;
-
-            if (request.IsV4)
-            {
-                // additional settings info
-                if (importer.firstUploadReportV4.HasE_Settings())
-                {
-                    // The settings report is added to any existing result text, with a separator
-                    // line between them.
-                    if (string.IsNullOrEmpty(respons.result_info))
-                        respons.result_info = importer.firstUploadReportV4.Info();
-                    else
-                        respons.result_info += "\n------------------------------------\n\n" + importer.firstUploadReportV4.Info();
-                }
-            }
-
-            respons.result = (int)result.res;
-
-            if (request.IsV4)
-            {
-                respons.folder = importer.projectV4.GetProjectReference().FolderName;
-                respons.shared_location_path = importer.projectV4.GetProjectReference().LocalStoragePath;
-                respons.cr_bucketId = importer.project_cr_report.cr_archive_bucket_id;
-                respons.cr_projectId = importer.project_cr_report.cr_archive_project_id;
-                respons.update_stamps = importer.projectV4.Params.IsUpdateStamps;
-                
-                try
-                {
-                    // A thumbnail failure is only logged, and the response goes out without a
-                    // thumbnail.
-                    respons.thumb = importer.projectV4.LoadThumb().ToByteArray();
-                }
-                catch (Exception ex)
-                {
-                    SLog.Error(ex.ToString());
-                }
-            }
-
-            DirectImportState = null;
-            return respons;
-        }
-        public async Task<Response> MultiScheduling(MultiImportRequest request)
-        {
-            Importer importer;
-            Response respons = new Response();
-
-            importer = CreateImporter(request);
-            respons.result = 0;
-            respons.result_info = string.Empty;
-
-            var args = new MultiImportArgs();
-            args.List.Add(importer);
-            // When scheduling succeeds, the result text is the direct import info. Otherwise the
-            // result is -6.
-            if (await SheduleOrActivate(args)) //if shedule true and returned
-            {
-                respons.result_info = importer.projectV4.Params.webshareDirectImport.Info();
-            }
-            else
-            {
-                respons.result = -6;
-            }
-
-            // The process parameters are read after scheduling, so they reflect what
-            // SheduleOrActivate decided.
-            var pp = Importer.GetProcessParams(args);
-
-            respons.folder = importer.projectV4.GetProjectReference().FolderName;
-            respons.shared_location_path = importer.projectV4.GetProjectReference().LocalStoragePath;
-            respons.cr_bucketId = importer.project_cr_report.cr_archive_bucket_id;
-            respons.cr_projectId = importer.project_cr_report.cr_archive_project_id;
-            respons.update_stamps = importer.projectV4.Params.IsUpdateStamps;
-
-            try
-            {
-                respons.thumb = importer.projectV4.LoadThumb().ToByteArray();
-            }
-            catch (Exception ex)
-            {
-                SLog.Error(ex.ToString());
-            }
-
-            //restart
-            if (pp.NeedRestart)
-            {
-                respons.needRestart = true;
-                respons.constantCadId = pp.constantCadId;
-                // If switching to the viewer immediately, the restart block text is left empty.
-                respons.restartBlockResultInfo = pp.immediatelySwitchToVim ? string.Empty : pp.restartBlockResultInfo;
-            }
-
-            return respons;
         }
         public void RpcRequest_Import_MultiScheduling(AppCommon from, byte[] data, Action<byte[]> answer)
         {
@@ -362,7 +260,7 @@ namespace BribeRo
                 try
                 {
                     var arg = MsgArg.Deserialize(data);
-                    string[] values = arg.asStrings.list;
+                    string[] values = arg.asStrings.list.ToArray();
                     // The arguments are project, sheet and output directory, in that order. A
                     // shorter list throws and is only logged.
                     string projectName = values[0];
@@ -384,7 +282,7 @@ namespace BribeRo
                 try
                 {
                     var arg = MsgArg.Deserialize(data);
-                    string[] values = arg.asStrings.list;
+                    string[] values = arg.asStrings.list.ToArray();
                     string projectName = values[0];
                     string sheetName = values[1];
                     string outputDir = values[2];
@@ -684,7 +582,7 @@ namespace BribeRo
                         if (prj != null && !prj.IsCleared)
                         {
                             prj.Prj4_selectViewerRevision();
-                            prj.UserProps.Open(prj);
+                            prj.UserProps.Open(prj, null);
                         }
                     }
 
@@ -757,7 +655,7 @@ namespace BribeRo
                     // The same folder is opened a second time without a bucket to act as the local
                     // CAD source of the 4-to-5 conversion.
                     var cad_project = RevisionControl.OpenProject(new ProjectReference(null, cad_folder), false);
-                    cad_project.UserProps.Open(cad_project);
+                    cad_project.UserProps.Open(cad_project, null);
                     cad_project.Prj4_selectViewerRevision();
 
 

@@ -1,7 +1,7 @@
 using amazon.lib;
 using LocResources;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +14,7 @@ using ralveto;
 using vim;
 using vim.Rpc;
 using Result = amazon.lib.Result;
+using Utils = ralveto.Utils;
 
 namespace BribeRo
 {
@@ -312,7 +313,7 @@ namespace BribeRo
                             else
                             {
                                 SLog.Write("RequestExport.Stage: doImport error {0} {1} {2}", (Result)res.res, res.error_message, res.user_message);
-                                if (res.res == (int)Result.ImportLowMemory && !low_mem)
+                                if (res.res == (int)Result.OutOfMemory && !low_mem)
                                 {
                                     if (App.THIS.nightWindow != null)
                                         App.THIS.nightWindow.set_progress(0, 0.5f);
@@ -439,7 +440,7 @@ namespace BribeRo
                 ralveto.Project.Cad.logImportLocalUpdate(project, cadScene.id, false, cadScene.import_local);
                 stat_export_params = cadScene.import_local.export_params;
 
-                AppType appType = IsRevitExport() ? AppType.Export_revit : appCad.config.type;
+                AppType appType = IsRevitExport() ? AppType.WelraRio : appCad.config.type;
                 int ptyp = -1;
                 // A point cloud type is only computed for DWG-type exports. ptyp stays -1
                 // otherwise.
@@ -535,7 +536,7 @@ namespace BribeRo
                     }
                     moveImportToViewerArgs.imported_cad_id = cadScene.id;
 
-                    var content = project.GetContent(ralveto.db.ContentType.Screenshot);
+                    var content = project.GetContent(ralveto.db.ContentType.images);
                     if (content == null)
                     {
                         doMergeScenesAndExport();
@@ -787,7 +788,7 @@ namespace BribeRo
 
                 // A registry value overrides the CAD loading timeout in minutes; a missing or
                 // non-numeric value keeps the current timeoutLoaingCad.
-                var time = ralveto.Utils.RegGetString("Software\\Daltalia LLC\\Beldelin\\CADs", "timeoutLoadingCad", true);
+                var time = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Beldelin\\CADs", "timeoutLoadingCad", true);
                 if (!string.IsNullOrEmpty(time) && int.TryParse(time, out int res))
                     timeoutLoaingCad = res;
                 SLog.Write($"LaunchCad: {DateTime.Now}, timeout = {timeoutLoaingCad}min");

@@ -2,7 +2,6 @@ using amazon.lib;
 using static amazon.lib.RevisionControl;
 using DorviLin;
 using RPC = DorviLin.RPC;
-using BribeRo.Languages;
 using BribeRo.Tabs;
 using System;
 using System.Collections.Generic;
@@ -21,8 +20,9 @@ using System.Windows.Threading;
 using static amazon.lib.Web;
 using ralveto;
 using vim;
-using vimp = vib.Project;
+using vimp = ralveto.Project;
 using WindowSnap;
+using Utils = ralveto.Utils;
 
 namespace BribeRo
 {
@@ -230,17 +230,17 @@ namespace BribeRo
 
         Dictionary<WaitMessageId, string> waitMessages = new Dictionary<WaitMessageId, string>
         {
-            { WaitMessageId.RestoreLogin, Languages.LocResources.Resources.Status_LoggingIn },
-            { WaitMessageId.CheckVersion, Languages.LocResources.Resources.Status_CheckingVersion },
-            { WaitMessageId.LockProject, Languages.LocResources.Resources.Status_ProjectLocked },
-            { WaitMessageId.UpdateProject, Languages.LocResources.Resources.Status_GettingChanges },
-            { WaitMessageId.ConvertProject, Languages.LocResources.Resources.Status_ConvertingProject},
-            { WaitMessageId.UpdateViewer, Languages.LocResources.Resources.Status_PushingViewer },
-            { WaitMessageId.LoadMarkers, Languages.LocResources.Resources.Status_GettingIssues },
-            { WaitMessageId.SaveMarkers, Languages.LocResources.Resources.Status_SavingClashes },
-            { WaitMessageId.GetViewes, Languages.LocResources.Resources.Status_GetViewes},
-            { WaitMessageId.LockingProject, Languages.LocResources.Resources.Status_ProjectLocking},
-            { WaitMessageId.GetLinks, Languages.LocResources.Resources.Status_GetLinks},
+            { WaitMessageId.RestoreLogin, LocResources.Resources.Status_LoggingIn },
+            { WaitMessageId.CheckVersion, LocResources.Resources.Status_CheckingVersion },
+            { WaitMessageId.LockProject, LocResources.Resources.Status_ProjectLocked },
+            { WaitMessageId.UpdateProject, LocResources.Resources.Status_GettingChanges },
+            { WaitMessageId.ConvertProject, LocResources.Resources.Status_ConvertingProject},
+            { WaitMessageId.UpdateViewer, LocResources.Resources.Status_PushingViewer },
+            { WaitMessageId.LoadMarkers, LocResources.Resources.Status_GettingIssues },
+            { WaitMessageId.SaveMarkers, LocResources.Resources.Status_SavingClashes },
+            { WaitMessageId.GetViewes, LocResources.Resources.Status_GetViewes},
+            { WaitMessageId.LockingProject, LocResources.Resources.Status_ProjectLocking},
+            { WaitMessageId.GetLinks, LocResources.Resources.Status_GetLinks},
         };
 
         public void show_wait(Action cancel_answer, WaitMessageId msgId, bool cancel_enable = true)
@@ -485,27 +485,27 @@ namespace BribeRo
                 string err_str = string.Empty;
                 SLog.Write("Login error: {0}", resInfo.ToString());
 
-                if (resErr == Result.ResultConnectionAborted || resErr == Result.ResultUnableConnect)
+                if (resErr == Result.ResultConnectionAborted || resErr == Result.ConnectionError)
                 {
-                    err_str = Languages.LocResources.Resources.Warning_ServerUnreachable;
+                    err_str = LocResources.Resources.Warning_ServerUnreachable;
                     if (amazon.lib.Web.ProxySettings.IsOn)
                     {
-                        err_str += " " + Languages.LocResources.Resources.PleaseCheckProxy;
+                        err_str += " " + LocResources.Resources.PleaseCheckProxy;
                     }
 
                 }
-                else if (resErr == Result.ResultAuth || resErr == Result.ResultAuth2)
-                    err_str = Languages.LocResources.Resources.Error_IncorrectLogin;
+                else if (resErr == Result.AuthentificationFailure || resErr == Result.ResultAuth2)
+                    err_str = LocResources.Resources.Error_IncorrectLogin;
                 else if (resErr == Result.ResultClientUpdate)
-                    err_str = Languages.LocResources.Resources.InstallNewVersion;
-                else if (resErr == Result.ResultInternalError)
-                    err_str = Languages.LocResources.Resources.Error_Internal;
+                    err_str = LocResources.Resources.InstallNewVersion;
+                else if (resErr == Result.InternalError)
+                    err_str = LocResources.Resources.Error_Internal;
                 else if (resErr == Result.ResultEmailNotValidated)
-                    err_str = Languages.LocResources.Resources.Error_RegistrationNotConfirmed;
+                    err_str = LocResources.Resources.Error_RegistrationNotConfirmed;
                 else if (resErr == Result.ResultA1)
                     err_str = "You don't have a valid Evvirel license";
                 else
-                    err_str = Languages.LocResources.Resources.Error_Internal;
+                    err_str = LocResources.Resources.Error_Internal;
                 login_error.Text = err_str;
             }
         }
@@ -887,7 +887,7 @@ namespace BribeRo
                     }
                 }
                 else
-                    System.Windows.MessageBox.Show(Languages.LocResources.Resources.Warning_ServerUnreachable, Languages.LocResources.Resources.Warning);
+                    System.Windows.MessageBox.Show(LocResources.Resources.Warning_ServerUnreachable, LocResources.Resources.Warning);
             });
         }
 
@@ -911,7 +911,7 @@ namespace BribeRo
                     }
                 }
                 else
-                    System.Windows.MessageBox.Show(Languages.LocResources.Resources.Warning_FailedToConnectToCloud, Languages.LocResources.Resources.Warning);
+                    System.Windows.MessageBox.Show(LocResources.Resources.Warning_FailedToConnectToCloud, LocResources.Resources.Warning);
             });
         }
 
@@ -952,7 +952,7 @@ namespace BribeRo
                     }
                     catch (Exception e)
                     {
-                        System.Windows.MessageBox.Show(e.Message, Languages.LocResources.Resources.Error);
+                        System.Windows.MessageBox.Show(e.Message, LocResources.Resources.Error);
                     }
                 }
                 else
@@ -1476,7 +1476,7 @@ namespace BribeRo
                         progress_info.Text = prog_msg;
                         // The cast truncates, so 0.699 is shown as 69 percent.
                         int r00 = (int)(prog * 100);
-                        progress_percent.Text = string.Format(Languages.LocResources.Resources.Export_Progress, r00);
+                        progress_percent.Text = string.Format(LocResources.Resources.Export_Progress, r00);
                     }
                 }
 
@@ -1503,8 +1503,8 @@ namespace BribeRo
                 progressa = progressAsync;
             }
 
-            progress_title.Content = isImport ? Languages.LocResources.Resources.ImportInProgress : LocResources.Resources.ExportInProgress;
-            progress_canceled.Text = isImport ? Languages.LocResources.Resources.CancellingImport : Languages.LocResources.Resources.CancellingExport;
+            progress_title.Content = isImport ? LocResources.Resources.ImportInProgress : LocResources.Resources.ExportInProgress;
+            progress_canceled.Text = isImport ? LocResources.Resources.CancellingImport : LocResources.Resources.CancellingExport;
 
             // The update handler is added on every call. Cancelling removes it only from the
             // instance that is current at that time.
@@ -2001,7 +2001,7 @@ namespace BribeRo
         /// </summary>
         private static string regionI18N(string regionKey)
         {
-            string result = Languages.LocResources.Resources.ResourceManager.GetString(regionKey);
+            string result = LocResources.Resources.ResourceManager.GetString(regionKey);
 
             if (!string.IsNullOrEmpty(result))
                 return result;
@@ -2019,7 +2019,7 @@ namespace BribeRo
         private static string regionI18N_old(string regionKey)
         { 
             string keyUp = regionKey.Replace('-', '_');
-            string result = Languages.LocResources.Resources.ResourceManager.GetString(keyUp);
+            string result = LocResources.Resources.ResourceManager.GetString(keyUp);
 
             return result;
         }

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using amazon.lib;
-using BribeRo.OptionsTabs;
+using static BribeRo.Tabs.OptionsTabs;
 using vim;
 
 namespace BribeRo.Tabs
@@ -42,13 +42,13 @@ namespace BribeRo.Tabs
             switch (decimalDisplayKeyValue)
             {
                 case 0:
-                case 3: return Units.Feet;
-                case 1: return Units.Meters;
-                case 2: return Units.Millimeters;
+                case 3: return Units.FEET;
+                case 1: return Units.METERS;
+                case 2: return Units.MILLIMETERS;
 
                 default:
                     DorviLin.SLog.Write(string.Format("Unknown value from LinearUnitsKey : {0}", decimalDisplayKeyValue));
-                    return Units.Feet;
+                    return Units.FEET;
             }
         }
 
@@ -178,7 +178,7 @@ namespace BribeRo.Tabs
                 ImportTexturesCheckBox.IsChecked = _importParams.render_appearance;
             }
 
-            UnitsBlock.Visibility = HostApp.IsPluginSupportUnitsSettings(appShareId) && args.PointCloudType != PointCloudType.None
+            UnitsBlock.Visibility = HostApp.IsPluginSupportUnitsSettings(appShareId) && args.IsPointCloudImport
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             // Units and point cloud quality are set even when their blocks are hidden, so

@@ -23,7 +23,10 @@ namespace BribeRo.Tabs
             None,
             UseThisModelsCoordinates,
             AlignWithExistingModel,
-            LinkedScene
+            LinkedScene,
+            // the link wizard's (ExportLink) modes: a new scene, a scene already connected to the model
+            NewScene,
+            ConnectedScene
         }
 
         public struct ShowArgs
@@ -80,7 +83,7 @@ namespace BribeRo.Tabs
 
             // Blocks the UI thread on .Result until the items are loaded, and the index below
             // depends on them.
-            var items = PositioningHelper.GetPositioningComboBoxItemsAsync(appId).Result;
+            var items = PositioningHelper.GetPositioningComboBoxItemsAsync(appId, args.appCad).Result;
             PositioningComboBox.ItemsSource = items;
             PositioningComboBox.SelectedIndex = PositioningHelper.GetPositioningComboBoxItemIndex(items, args.positioningType);
 

@@ -6,7 +6,7 @@ using ralveto;
 using vim;
 using BribeRo.Tabs.Overrides;
 using System.Collections.ObjectModel;
-using static EvvirelServicGUI.AppShareGUIMaster;
+using static BribeRo.AppShareGUIMaster;
 
 namespace BribeRo.Tabs
 {
@@ -140,7 +140,7 @@ namespace BribeRo.Tabs
 		/// </summary>
 		private static bool UserHasRightsToMergeCad(Project project, Project.Cad candidateCad)
 		{
-			return project.IsEnableEdit(candidateCad) || project.IsEnable(Marker.OP.moderationExportScene, true) && UserInfo.IsUserEmailSameAsCurrent(candidateCad.author);
+			return project.IsEnableEdit(candidateCad) || project.IsEnable(Marker.OP.ManageProjectRights, true) && UserInfo.IsUserEmailSameAsCurrent(candidateCad.author);
 		}
 
 		/// <summary> Find index of the most relevant cad scenes.

@@ -276,7 +276,7 @@ namespace vim {
 			/// The ordinary statuses run 0 to 4 and NUM is 5. UNMERGED is 256, outside that range.
 			/// </summary>
 			public enum NavisworksClashStatus { NEW, ACTIVE, APPROVED, RESOLVED, REVIEWED, NUM, UNMERGED = 1 << 8 };
-			public enum Version { Init, Ver45, Ver48 };
+			public enum Version { Init, Ver45, Ver48, /* 009: clashes synced from BIM Track */ BimTrack };
 
 
 			public Clash(SMarker.Clash s) {
