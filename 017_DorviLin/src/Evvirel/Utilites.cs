@@ -5,7 +5,9 @@ using System.Collections.Generic;
 using System.Threading;
 
 using vim;
+using LitJson;
 using ralveto;
+using static vimexp.SViewpointExtensions;
 
 namespace Evvirel
 {
@@ -318,7 +320,7 @@ namespace Evvirel
                 BridgeVIM5.Instance.exportProgress.SetInfo("Looking for Survey Point...");
                 // GetProjectLocation is run on the markers app dispatcher thread. If it throws,
                 // res stays empty and the JSON parse below fails.
-                MarkersApp.Instance.dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
+                MarkersApp.Instance.dispatcher.InvokeOnHost(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
                 {
                     res = BridgeVIM5.GetProjectLocation();
                 }));
@@ -505,208 +507,4 @@ namespace Evvirel
 
 
 
-    /// <summary>
-    /// Relays export progress to the host and tracks cancellation. isCanceled is refreshed both by
-    /// the cancel listener and on every Step.
-    /// </summary>
-    public class ProgressBar
-    {
-        public int m_elements_count;
-        public int m_current_element;
-
-        protected Action<byte[]> answer;
-
-        protected ralveto.ProgressAsyncInterface progressa;
-        protected Action listener;
-        public bool isCanceled { get; set; }
-        IProgressBarHolder progressOwner;
-
-
-        public ralveto.ProgressAsyncInterface ProgressAsync
-        {
-            get
-            {
-                return progressa;
-            }
-        }
-
-        private void cancelListener()
-        {
-            isCanceled = progressa.isCancelRequest();
-            if (isCanceled)
-            {
-                DorviLin.SLog.Write("Cancelling...");
-            }
-        }
-
-        public int Value
-        {
-            get
-            {
-                return m_current_element;
-            }
-            set
-            {
-                m_current_element = value;
-            }
-        }
-        public int Maximum
-        {
-            get
-            {
-                return m_elements_count;
-            }
-            set
-            {
-                m_elements_count = value;
-            }
-        }
-
-        /// <summary>
-        /// Advances one element. With Maximum at 0 or below, it reports 0 rather than dividing by
-        /// zero.
-        /// </summary>
-        public virtual bool PerformStep(string info)
-        {
-            m_current_element++;
-            if (m_elements_count > 0)
-                return Step((float)m_current_element / (float)m_elements_count, info);
-            else
-                return Step(0, info);
-        }
-
-        readonly System.Diagnostics.Stopwatch textSW = new System.Diagnostics.Stopwatch();
-        readonly long intervalMs = 200;
-        float prev_progress = -1;
-        public ProgressBar(IProgressBarHolder owner, Action<byte[]> answer, ralveto.ProgressAsyncInterface progressa)
-        {
-            this.progressOwner = owner;
-            this.answer = answer;
-            this.progressa = progressa;
-            listener = new Action(this.cancelListener);
-            progressa.AddCancelRequestListener(listener);
-
-            textSW.Restart();
-        }
-
-
-        public virtual float Current
-        {
-            get { return progressa.Get(); }
-        }
-
-        public virtual void Begin(string initInfo)
-        {
-            progressa.set(0, initInfo);
-        }
-
-        /// <summary>
-        /// A negative progress keeps the current value and forces an update, which is how SetInfo
-        /// changes the text only. Otherwise the UI is updated when progress moves by 0.01 or more,
-        /// or 200 ms have passed. Returns true when cancel has been requested.
-        /// </summary>
-        public virtual bool Step(float progress, string progressInfo)
-        {
-            bool needLog = false;
-            if (progress < 0)
-            {
-                progress = Current;
-                needLog = true;
-            }
-
-            bool needUpdateUI = Math.Abs(prev_progress - progress) >= 0.01;
-            if (needLog || textSW.ElapsedMilliseconds >= intervalMs)
-            {
-                textSW.Restart();
-                needUpdateUI = true;
-            }
-            if (needUpdateUI)
-            {
-                prev_progress = progress;
-                progressa.set(progress, progressInfo);
-            }
-
-            isCanceled = progressa.isCancelRequest();
-            return isCanceled;
-        }
-
-        /// <summary>
-        /// Must run once at the end. It sends the result, detaches from the owner and the cancel
-        /// listener, and exits the app. A failed export that was not cancelled also sends the log
-        /// in the background when a CAD name is given; failures there are ignored.
-        /// </summary>
-        public virtual void End(amazon.lib.ResultInfo res, string cadNameForBugReport = null)
-        {
-            amazon.lib.Log.Write("OnExportEnd res:[{0}] canceled:[{1}]", res.ToString(), progressa.isCancelRequest());
-            if (cadNameForBugReport != null && !res.IsSucceeded && !progressa.isCancelRequest())
-            {
-                ThreadPool.QueueUserWorkItem((_state) =>
-                {
-                    try
-                    {
-                        string m_log = amazon.lib.Log.FullLog(0);
-                        string deviceId = ralveto.Utils.GlobalConfig.DeviceId;
-                        ralveto.ExceptionSubmit.Send($"{cadNameForBugReport}: Export failed", m_log, "", "", deviceId, false);
-                    }
-                    catch
-                    {
-                    }
-                });
-            }
-
-            answer(ExportArgs.SerializeToBytes(new ExportArgs
-            {
-                res = res.IsOk ? (int)ERESULT.OK : (progressa.isCancelRequest() ? (int)ERESULT.CANCEL : (int)res.res),
-                error_message = res.info,
-                user_message = res.user_info
-            }));
-
-            progressOwner.exportProgress = null;
-            if (listener != null)
-            {
-                progressa.RemCancelRequestListener(listener);
-                listener = null;
-            }
-            progressOwner.ExitApp(res.IsOk);
-        }
-
-        public virtual string GetInfo()
-        {
-            progressa.Get(out var info);
-            return info;
-        }
-
-        public void SetInfo(string info)
-        {
-            Step(-1, info);
-        }
-
-        string commitScenesMsg;
-        string CommitScenesMsg
-        {
-            get
-            {
-                if (commitScenesMsg == null) commitScenesMsg = LocResources.Resources.CommittingScenes;
-                return commitScenesMsg;
-            }
-        }
-        string prevMsg;
-        /// <summary>
-        /// A null str repeats the last detail text. inc is added to the host's current value, not
-        /// to prev_progress.
-        /// </summary>
-        public void updateCommitSceneMsg(float inc, string str)
-        {
-            string msg = CommitScenesMsg;
-            Step(Current + inc, str == null ? $"{msg} {prevMsg}" : $"{msg} {str}");
-            if (str != null)
-                prevMsg = str;
-        }
-
-
-        
-
-
-
-    }
 }
