@@ -1,4 +1,5 @@
-// New in the build: written from its callers (031 RevisionControl.ExportToIFC, the 013 viewer, the 011 IFC exporter).
+// New in the build: written from its callers (031 RevisionControl.ExportToIFC, the 013 viewer, the 011 IFC exporter,
+// which reads what the share app sends).
 using System.Collections.Generic;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
@@ -53,5 +54,22 @@ namespace vim
             }
         }
 
+        public static ArgsExportIFC Deserialize(byte[] buffer)
+        {
+            var res = new ArgsExportIFC();
+            using (var stream = new MemoryStream(buffer))
+                while (stream.Position < stream.Length)
+                {
+                    var key = ProtocolParser.ReadKey((byte)stream.ReadByte(), stream);
+                    switch (key.Field)
+                    {
+                        case 1: res.ifc_path = ProtocolParser.ReadString(stream); break;
+                        case 2: res.ifc_type = (int)ProtocolParser.ReadUInt64(stream); break;
+                        case 3: (res.hiddenObjects = res.hiddenObjects ?? new List<ArrayStates>()).Add(ArrayStates.Deserialize(ProtocolParser.ReadBytes(stream))); break;
+                        default: ProtocolParser.SkipKey(stream, key); break;
+                    }
+                }
+            return res;
+        }
     }
 }

@@ -33,6 +33,24 @@ namespace vim
             ProtocolParser.WriteUInt64(stream, (ulong)instance.IdInFactory);
         }
 
+        public static ArrayStates Deserialize(byte[] buffer)
+        {
+            var res = new ArrayStates();
+            using (var stream = new MemoryStream(buffer))
+                while (stream.Position < stream.Length)
+                {
+                    var key = ProtocolParser.ReadKey((byte)stream.ReadByte(), stream);
+                    switch (key.Field)
+                    {
+                        case 1: res.Count = (int)ProtocolParser.ReadUInt64(stream); break;
+                        case 2: res.Bits.Add((long)ProtocolParser.ReadUInt64(stream)); break;
+                        case 3: res.IdInFactory = (int)ProtocolParser.ReadUInt64(stream); break;
+                        default: ProtocolParser.SkipKey(stream, key); break;
+                    }
+                }
+            return res;
+        }
+
         public static byte[] SerializeToBytes(ArrayStates instance)
         {
             using (var ms = new MemoryStream())
