@@ -7,37 +7,66 @@ using vimed;
 namespace ExportToIFC
 {
     /// <summary>
-    /// The exporter program: ExportToIFC.exe &lt;project folder&gt; &lt;output folder&gt; [IFC type, an
-    /// ArgsExportIFC.IFCType name or number; IFC_2X3 by default] [revision id; the project's current one by default].
-    /// Writes one .ifc file a scene of the revision; exits with 0, or -1 when the project can't be opened or no scene
-    /// was found.
+    /// The exporter program, ExportToIFC.exe &lt;project folder&gt;: the local service starts it for the share app's
+    /// ScheduleExportIFC, and it joins the service as AppType.ExportIFC, takes the ArgsExportIFC of the request
+    /// (rpcRequestExportToIFC), exports the project's current revision, answers whether it wrote any scene and ends.
+    /// Exits with 0 once answered, 4 when the service is not there, -1 without a project folder.
     /// </summary>
     public static class Program
     {
+        class ExportMaster : DorviLin.AppMasterClient
+        {
+            readonly string projectFolder;
+            public int? exitCode;
+
+            public ExportMaster(string projectFolder) : base(new DorviLin.AppConfig { type = DorviLin.AppType.ExportIFC, major_version = 5 })
+            {
+                this.projectFolder = projectFolder;
+            }
+
+            public void rpcRequestExportToIFC(DorviLin.AppCommon from, byte[] data, Action<byte[]> answer)
+            {
+                bool done = false;
+                try
+                {
+                    using (var project = Project.Open(projectFolder, readOnly: true))
+                        done = Export(project, ArgsExportIFC.Deserialize(data), null) > 0;
+                }
+                catch (Exception e)
+                {
+                    Log.Write($"ExportToIFC failed: {e}");
+                }
+                answer(DorviLin.MsgArg.SerializeToBytes(new DorviLin.MsgArg { asBool = new DorviLin.MsgArgBool { val = done } }));
+                exitCode = 0;
+            }
+        }
+
         public static int Main(string[] args)
         {
-            if (args.Length < 2)
+            if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: ExportToIFC <project folder> <output folder> [IFC type] [revision id]");
+                Console.Error.WriteLine("usage: ExportToIFC <project folder> (started by the local service)");
                 return -1;
             }
-            var exportArgs = new ArgsExportIFC { ifc_path = args[1], ifc_type = (int)ArgsExportIFC.IFCType.IFC_2X3 };
-            if (args.Length > 2)
-                exportArgs.ifc_type = (int)(ArgsExportIFC.IFCType)Enum.Parse(typeof(ArgsExportIFC.IFCType), args[2], true);
-            try
+            HostApp.set(HostApp.Runtime.Standalone, HostApp.Id.ExportIFC);
+            ralveto.Utils.LogHelper.InitializeLog("exporttoifc");
+            new DorviLin.NetworkClient();
+            var master = new ExportMaster(args[0]);
+            DorviLin.ServiceClient.Singleton.Init(master);
+            DorviLin.ServiceClient.Singleton.Begin(30, false, connected =>
             {
-                using (var project = Project.Open(args[0], readOnly: true))
-                {
-                    if (args.Length > 3)
-                        project.Prj4_SelectRevisonById(int.Parse(args[3]));
-                    return Export(project, exportArgs, null) > 0 ? 0 : -1;
-                }
-            }
-            catch (Exception e)
+                if (!connected)
+                    master.exitCode = 4;
+            });
+            while (master.exitCode == null)
             {
-                Log.Write($"ExportToIFC failed: {e}");
-                return -1;
+                DorviLin.NetworkClient.Client.Update();
+                System.Threading.Thread.Sleep(10);
             }
+            DorviLin.ServiceClient.Singleton.End();
+            DorviLin.NetworkClient.Client.OnApplicationQuit();
+            ralveto.Utils.LogHelper.CloseLog();
+            return master.exitCode.Value;
         }
 
         /// <summary>

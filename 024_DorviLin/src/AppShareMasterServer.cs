@@ -76,6 +76,7 @@ namespace DorviLin
             { replicate(null);
                 SLog.Write("{0} unlocked by {1}:{2}", id, app.PeerID, app.config.type);
             }
+            public AppCommon Holder { get { lock (this) { return queue.Count > 0 ? queue.First.Value.app : null; } } }
             public LockHostServer(string id, string projectFolder)
             {
                 ID = id;
@@ -825,6 +826,33 @@ namespace DorviLin
                     }
                 });
             }
+        }
+        /// <summary>
+        /// The share app's ScheduleExportIFC (MsgArgs: the exporter's path, the serialized ArgsExportIFC): the
+        /// project is the one whose DB the requester holds (RevisionControl.ExportToIFC locks it first). Starts
+        /// the exporter with that project folder, hands it the arguments (rpcRequestExportToIFC) and answers
+        /// with its answer, or false when it did not start.
+        /// </summary>
+        public void rpcRequestExportToIFC(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var msg = MsgArgs.Deserialize(data);
+            string folder;
+            lock (mapLockHostDB)
+                folder = mapLockHostDB.Values.FirstOrDefault(l => l.Holder == from)?.ProjectFolder;
+            var failed = new MsgArg { asBool = new MsgArgBool { val = false } }.SerializeToBytes();
+            if (folder == null)
+            {
+                answer(failed);
+                return;
+            }
+            launch(msg.arg[0].asString, "\"" + folder + "\"", null, false, (AppServer app) =>
+            {
+                if (app == null)
+                    answer(failed);
+                else
+                    app.rpc.request("rpcRequestExportToIFC", msg.arg[1].asBinary, (RPC.Result res, byte[] _data) =>
+                        answer(res == RPC.Result.SUCCESS ? _data : failed));
+            });
         }
         public void rpcRequestValidateUNC(AppCommon from, byte[] data, Action<byte[]> answer)
         {
