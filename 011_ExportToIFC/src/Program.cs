@@ -7,7 +7,7 @@ using vimed;
 namespace ExportToIFC
 {
     /// <summary>
-    /// The exporter program, ExportToIFC.exe &lt;project folder&gt;: the local service starts it for the share app's
+    /// The exporter program, ExportToIFC.exe &lt;project folder name, in the working folder&gt;: the local service starts it for the share app's
     /// ScheduleExportIFC, and it joins the service as AppType.ExportIFC, takes the ArgsExportIFC of the request
     /// (rpcRequestExportToIFC), exports the project's current revision, answers whether it wrote any scene and ends.
     /// Exits with 0 once answered, 4 when the service is not there, -1 without a project folder.
@@ -29,7 +29,7 @@ namespace ExportToIFC
                 bool done = false;
                 try
                 {
-                    using (var project = Project.Open(projectFolder, readOnly: true))
+                    using (var project = Project.Open(ProjectReference.MakeFilePath(projectFolder), readOnly: true))
                         done = Export(project, ArgsExportIFC.Deserialize(data), null) > 0;
                 }
                 catch (Exception e)

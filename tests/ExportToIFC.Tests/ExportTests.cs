@@ -18,7 +18,8 @@ namespace ExportToIFC.Tests
         public ExportTests()
         {
             oldWorkingFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
-            workingFolder = Path.Combine(Path.GetTempPath(), "exportifc_tests_" + Guid.NewGuid().ToString("N"));
+            // the default working folder of a program whose XDG_DATA_HOME is its parent (the exporter's, started by the service)
+            workingFolder = Path.Combine(Path.GetTempPath(), "exportifc_tests_" + Guid.NewGuid().ToString("N"), "Evvirel");
             Directory.CreateDirectory(workingFolder);
             ralveto.Utils.GlobalConfig.WorkingFolder = workingFolder;
         }
@@ -26,7 +27,7 @@ namespace ExportToIFC.Tests
         public void Dispose()
         {
             ralveto.Utils.GlobalConfig.WorkingFolder = oldWorkingFolder;
-            try { Directory.Delete(workingFolder, true); } catch (IOException) { }
+            try { Directory.Delete(Path.GetDirectoryName(workingFolder), true); } catch (IOException) { }
         }
 
         // Two walls on two levels, each its own node with a mesh; a third node on level 1 (hidden in one export).
@@ -228,8 +229,38 @@ namespace ExportToIFC.Tests
                 };
                 Assert.Equal(1, Program.Export(prj, new vim.ArgsExportIFC { ifc_path = out2x3, ifc_type = (int)vim.ArgsExportIFC.IFCType.IFC_2X3, hiddenObjects = hidden }, null));
             }
-            // IFC4 through the program, nothing hidden.
-            Assert.Equal(0, Program.Main(new[] { ralveto.ProjectReference.MakeFilePath("ifc"), out4, "IFC_4", draft.ToString() }));
+            // IFC4 as the viewer asks for it, nothing hidden: the share app's ScheduleExportIFC, the local service (run
+            // here) starting ExportToIFC.exe from its registered location, the exporter answering done.
+            // The exporter opens the project at its stored current revision (the request names none): the draft here.
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("ifc")))
+                typeof(ralveto.Project).GetMethod("ParamSet", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(ralveto.db.ProjectParamType), typeof(int) }, null)
+                    .Invoke(prj, new object[] { ralveto.db.ProjectParamType.last_revision_id, draft });
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.GetDirectoryName(workingFolder));
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Daltalia LLC\Beldelin\ExportToIFC"))
+                key.SetValue("Location", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportToIFC.exe"));
+            Assert.True(DorviLin.ServiceServer.Singleton.Begin());
+            new DorviLin.NetworkClient();
+            bool running = true;
+            var tick = new Thread(() =>
+            {
+                while (running)
+                {
+                    lock (DorviLin.ServiceServer.Singleton)
+                        amazon.lib.Notifier.NetworkBaseClient.Instance.Update();
+                    Thread.Sleep(10);
+                }
+            });
+            tick.Start();
+            try
+            {
+                Assert.Equal(amazon.lib.Result.Ok.ToString(), Viewer.Start(workingFolder).ExportToIFC("ifc", draft, out4, (int)vim.ArgsExportIFC.IFCType.IFC_4, 120));
+            }
+            finally
+            {
+                running = false;
+                tick.Join();
+                DorviLin.ServiceServer.Singleton.End();
+            }
 
             foreach (var (folder, schema, walls) in new[] { (out2x3, "IFC2X3", new[] { "Wall A", "Wall B" }), (out4, "IFC4", new[] { "Wall A", "Wall B", "Wall C" }) })
             {
