@@ -20,12 +20,14 @@ namespace ralveto
         }
 
         /// <summary>
-        /// identity false gives the zero matrix.
+        /// identity false leaves the basis and position zero for the caller to set (SetBasisX/Y/Z,
+        /// SetPosition); the homogeneous corner _44 is 1 either way, as those callers need.
         /// </summary>
         public Matrix4(bool identity)
         {
+            _44 = 1;
             if (identity)
-                _11 = _22 = _33 = _44 = 1;
+                _11 = _22 = _33 = 1;
         }
 
         public Matrix4(Matrix4 b)
