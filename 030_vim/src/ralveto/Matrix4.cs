@@ -20,14 +20,12 @@ namespace ralveto
         }
 
         /// <summary>
-        /// identity false leaves the basis and position zero for the caller to set (SetBasisX/Y/Z,
-        /// SetPosition); the homogeneous corner _44 is 1 either way, as those callers need.
+        /// The identity, whatever the flag: the callers set a translation in _14/_24/_34 or a rotation
+        /// through SetBasisX/Y/Z on it and need the rest of the identity around it.
         /// </summary>
         public Matrix4(bool identity)
         {
-            _44 = 1;
-            if (identity)
-                _11 = _22 = _33 = 1;
+            _11 = _22 = _33 = _44 = 1;
         }
 
         public Matrix4(Matrix4 b)
