@@ -28,6 +28,7 @@ namespace Service.Tests
             Assert.IsType<AppViewerMirrorServer>(ServiceServer.Singleton.router.peers[b.PeerID].app);
             Assert.Equal(AppType.Share, a.Peers()[0]);
             // The connect notices went both ways.
+            ServiceFixture.WaitFor(() => a.Peers().ContainsKey(b.PeerID) && b.Peers().ContainsKey(a.PeerID));
             Assert.Equal(AppType.Viewer, a.Peers()[b.PeerID]);
             Assert.Equal(AppType.Viewer, b.Peers()[a.PeerID]);
             // b's broadcast of its window on joining reached a.
