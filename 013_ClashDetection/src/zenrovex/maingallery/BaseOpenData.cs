@@ -1,6 +1,6 @@
 #nullable enable
 
-namespace zenrovex.maingallery {
+namespace cde.maingallery {
     /// <summary>
     /// Describes what to open in the gallery: what to select, where, and with which search;
     /// subclasses define how it loads.

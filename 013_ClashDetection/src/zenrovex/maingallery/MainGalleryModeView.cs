@@ -11,7 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ui6;
 
-namespace zenrovex.maingallery {
+namespace cde.maingallery {
     using SearchResultsV1 = List<IMainGalleryItemModel>;
 
     /// <summary>
