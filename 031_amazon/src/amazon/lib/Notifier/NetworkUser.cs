@@ -24,6 +24,11 @@ namespace amazon.lib.Notifier
             Observed,
             WatchAndCreate,
             active,
+            RequestToMaster,
+            CameraShare_Free = Free,
+            CameraShare_Master = Master,
+            CameraShare_Slave = Slave,
+            CameraShare_RequestToMaster = RequestToMaster,
         }
 
         public NetworkUser(string userId, string firstName, string lastName, string avatarUrl, string eMail)
