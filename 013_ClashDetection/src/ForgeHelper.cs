@@ -1,4 +1,5 @@
 using amazon.lib;
+using ui.profile;
 using cde.homefolder;
 using embedded_viewer;
 using aux;

@@ -1,4 +1,5 @@
 using amazon.lib;
+using ui.profile;
 using static amazon.lib.Procore;
 using cde;
 using cde.homefolder;

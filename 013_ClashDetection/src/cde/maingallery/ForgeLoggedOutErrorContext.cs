@@ -1,4 +1,5 @@
 using amazon.lib;
+using ui.profile;
 using aux;
 using System;
 

@@ -1,4 +1,5 @@
 using vim;
+using ui.profile;
 using amazon.lib;
 using cde;
 using cde.util;

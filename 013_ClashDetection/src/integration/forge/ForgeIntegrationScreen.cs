@@ -1,4 +1,5 @@
 using static amazon.lib.Forge;
+using ui.profile;
 using application.logic;
 using aux;
 using input2;

@@ -1,4 +1,5 @@
 using System;
+using ui.profile;
 using System.Collections.Generic;
 using UnityEngine;
 using amazon.lib;
