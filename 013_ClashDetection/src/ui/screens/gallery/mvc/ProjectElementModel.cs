@@ -164,7 +164,7 @@ namespace ui.screens.gallery.mvc
 			// A change to the archived or suspended state is reported as a change of kind, so
 			// gallery filters can sort the element again.
 			if (from.CloudArchived != to.CloudArchived || from.CloudSuspended != to.CloudSuspended)
-				FierOnDataChanged(ChangesEnum.Kind);
+				FierOnDataChanged(ChangesEnum5.Kind);
 		}
 		
 		/// <summary>
@@ -305,7 +305,7 @@ namespace ui.screens.gallery.mvc
 				if (_projectAdapter.Equals(value))
 					return;
 				_projectAdapter = value;
-				FierOnDataChanged(ChangesEnum.VisualState);
+				FierOnDataChanged(ChangesEnum5.VisualState);
 			}
 		}
 
@@ -426,21 +426,21 @@ namespace ui.screens.gallery.mvc
 			itemView.RefreshStatus(DetailInformation);
 		}
 
-		public override void OnDataWasChangedHandler(ChangesEnum changes)
+		public override void OnDataWasChangedHandler(ChangesEnum5 changes)
 		{
 			base.OnDataWasChangedHandler(changes);
 			var itemView = View as ProjectElementView;
 			// Nothing is refreshed while no view is spawned.
 			if (itemView == null)
 				return;
-			if (changes.Has(ChangesEnum.VisualState))
+			if (changes.Has(ChangesEnum5.VisualState))
 			{
 				itemView.Refresh(VisualState, ProjectAdapter);
 				itemView.RefreshStatus(DetailInformation);
 			}
-			if (changes.Has(ChangesEnum.Id))
+			if (changes.Has(ChangesEnum5.Id))
 				itemView.RefreshTooltip(Tooltip);
-			if (changes.Has(ChangesEnum.Title))
+			if (changes.Has(ChangesEnum5.Title))
 				itemView.Refresh(Title);
 		}
 	}

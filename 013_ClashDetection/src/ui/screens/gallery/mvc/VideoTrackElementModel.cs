@@ -48,7 +48,7 @@ namespace ui.screens.gallery.mvc
 
 								_duration = value;
 								// A new duration refreshes the duration label on the view.
-								FierOnDataChanged(ChangesEnum.VisualState);
+								FierOnDataChanged(ChangesEnum5.VisualState);
 						}
 				}
 
@@ -222,7 +222,7 @@ namespace ui.screens.gallery.mvc
             view.Refresh(Duration);
         }
 
-        public override void OnDataWasChangedHandler(ChangesEnum changes)
+        public override void OnDataWasChangedHandler(ChangesEnum5 changes)
         {
             base.OnDataWasChangedHandler(changes);
 			
@@ -230,7 +230,7 @@ namespace ui.screens.gallery.mvc
             if (view == null)
                 return;
 			
-            if (changes.Has(ChangesEnum.VisualState))
+            if (changes.Has(ChangesEnum5.VisualState))
                 view.Refresh(Duration);
         }
 	}
