@@ -73,7 +73,7 @@ public void RequestAsync(System.Action<IWebRequestWrap> answer)
 		{
 			if (uploader==null)
 			{
-				Error=WebRequestWrapErrorEnum.ServiceUnavailable;
+				Error=WebRequestWrapErrorEnum.ServerDown;
 				ErrorInfo=ErrorMessage="Service Down";
 				doAsyncAnswer();
 				return;
@@ -82,7 +82,7 @@ public void RequestAsync(System.Action<IWebRequestWrap> answer)
 			if (Progress!=null &&
 				Progress.isCancelRequest())
 			{
-				Error=WebRequestWrapErrorEnum.Cancelled;
+				Error=WebRequestWrapErrorEnum.UserCancel;
 				ErrorMessage="User Cancel";
 				doAsyncAnswer();
 				return;
@@ -163,7 +163,7 @@ public void RequestAsync(System.Action<IWebRequestWrap> answer)
 					catch (System.Exception ex)
 					{
 						Log.Write(ex.ToString());
-						Error=WebRequestWrapErrorEnum.RequestFailed;
+						Error=WebRequestWrapErrorEnum.Unexpected;
 						ErrorMessage=ex.Message;
 						ErrorInfo=ex.ToString();
 					}
@@ -171,7 +171,7 @@ public void RequestAsync(System.Action<IWebRequestWrap> answer)
 				}
 				else
 				{
-					Error=WebRequestWrapErrorEnum.ServiceUnavailable;
+					Error=WebRequestWrapErrorEnum.ServerDown;
 					ErrorMessage="Service Down";
 					ErrorInfo=string.Format("Service Down: {0}",rpcRes.ToString());
 					doAnswer();
@@ -181,7 +181,7 @@ public void RequestAsync(System.Action<IWebRequestWrap> answer)
 		catch (System.Exception ex)
 		{
 			Log.Write(ex.ToString());
-			Error=WebRequestWrapErrorEnum.RequestFailed;
+			Error=WebRequestWrapErrorEnum.Unexpected;
 			ErrorMessage=ex.Message;
 			ErrorInfo=ex.ToString();
 			doAsyncAnswer();

@@ -72,7 +72,7 @@ public WebSocketWrapUploader(DorviLin.AppViewerMaster master, string url)
         taskPipeClient=task;
         // The progress object starts with no cancel request.
         progress=new ProgressAsyncBase(null,false);
-        msgConnect.code=DorviLin.MsgWebSocket.Code.open;
+        msgConnect.code=DorviLin.MsgWebSocket.Code.Connect;
         log(WebSocketWrap.WebSocketWrapLogLevel.Trace, "ConnectAsync 0");
         master.RequestUploaderStart((DorviLin.AppCommon uploader)=>{
             if (uploader==null)
@@ -123,21 +123,21 @@ public WebSocketWrapUploader(DorviLin.AppViewerMaster master, string url)
         DorviLin.MsgWebSocket msg=DorviLin.MsgWebSocket.Deserialize(data);
         switch (msg.code)
         {
-            case DorviLin.MsgWebSocket.Code.open: ReadyState=WebSocketWrap.WebSocketWrapState.Opened;
+            case DorviLin.MsgWebSocket.Code.Connect: ReadyState=WebSocketWrap.WebSocketWrapState.Open;
                                           if (OnOpen!=null)
                                           {
                                               log(WebSocketWrap.WebSocketWrapLogLevel.Trace, "OnGetControl OnOpen");
                                               OnOpen();
                                           }
                                          break;
-            case DorviLin.MsgWebSocket.Code.close: ReadyState=WebSocketWrap.WebSocketWrapState.Closed;
+            case DorviLin.MsgWebSocket.Code.Close: ReadyState=WebSocketWrap.WebSocketWrapState.Closed;
                                           if (OnClose!=null)
                                           {
                                               log(WebSocketWrap.WebSocketWrapLogLevel.Trace, "OnGetControl OnClose");
                                               OnClose();
                                           }
                                          break;
-            case DorviLin.MsgWebSocket.Code.log: if ( LogOutput != null ) LogOutput( msg.log_msg ) ; break;
+            case DorviLin.MsgWebSocket.Code.Log: if ( LogOutput != null ) LogOutput( msg.log_msg ) ; break;
             default: return;
         }
     }
@@ -157,7 +157,7 @@ public WebSocketWrapUploader(DorviLin.AppViewerMaster master, string url)
     public void Send(byte[] data)
     {
         if (taskPipeClient==null) return;
-        if (ReadyState!=WebSocketWrap.WebSocketWrapState.Opened) return;
+        if (ReadyState!=WebSocketWrap.WebSocketWrapState.Open) return;
         log(WebSocketWrap.WebSocketWrapLogLevel.Trace, string.Format("Send {0}", data==null ? 0:data.Length));
         taskPipeClient.Put(data);
     }
@@ -169,10 +169,10 @@ public WebSocketWrapUploader(DorviLin.AppViewerMaster master, string url)
     public void Close()
     {
         if (taskPipeClient==null) return;
-        if (ReadyState!=WebSocketWrap.WebSocketWrapState.Opened) return;
+        if (ReadyState!=WebSocketWrap.WebSocketWrapState.Open) return;
         log(WebSocketWrap.WebSocketWrapLogLevel.Trace, "Close");
         DorviLin.MsgWebSocket msg=new DorviLin.MsgWebSocket();
-        msg.code=DorviLin.MsgWebSocket.Code.close;
+        msg.code=DorviLin.MsgWebSocket.Code.Close;
         ReadyState=WebSocketWrap.WebSocketWrapState.Closing;
         taskPipeClient.PutControl(DorviLin.MsgWebSocket.SerializeToBytes(msg));
     }
