@@ -240,7 +240,7 @@ namespace cde.homefolder
 			var compareIntegrationNames = x.data.IntegrationTitle.CompareTo(y.data.IntegrationTitle);
 			if (compareIntegrationNames == 0)
 			{
-				return cde.util.NameComparer.Instance.Compare(x.data.Title, y.data.Title);
+				return aux.NaturalOrderComparer.Instance.Compare(x.data.Title, y.data.Title);
 			}
 			return compareIntegrationNames;
 		}

@@ -61,7 +61,7 @@ namespace cde.maingallery
 
         protected int CompareByName(T a, T b)
         {
-            return NameComparer.Instance.Compare(a.Name, b.Name);
+            return aux.NaturalOrderComparer.Instance.Compare(a.Name, b.Name);
         }
 
         /// <summary>

@@ -168,7 +168,7 @@ namespace integration.box {
 			}
 
 			// Folders are listed in name order using the same comparer as the browser.
-			list.Sort((x, y) => cde.util.NameComparer.Instance.Compare(x.Title, y.Title));
+			list.Sort((x, y) => aux.NaturalOrderComparer.Instance.Compare(x.Title, y.Title));
 
 			return list;
 		}

@@ -104,7 +104,7 @@ namespace integration.box {
 				listBuilder,
 				CreateDelimiter,
 				null,
-				cde.util.NameComparer.Instance);
+				aux.NaturalOrderComparer.Instance);
 			// Only one folder can be connected at a time, so multi-selection is turned off.
 			itemsList.ToggleMultiOpertaions(false);
 			itemsList.OnItemsSelectedByEnter += HandleItemsSelectedByEnter;
@@ -209,7 +209,7 @@ namespace integration.box {
 		}
 
 		private int ComparePresenters(ConnectBoxFolderItemPresenter x, ConnectBoxFolderItemPresenter y) {
-			return cde.util.NameComparer.Instance.Compare(y.data.Title, x.data.Title);
+			return aux.NaturalOrderComparer.Instance.Compare(y.data.Title, x.data.Title);
 		}
 
 		protected override void ProcessStateChanging(application.logic.ScreensEnum from, application.logic.ScreensEnum to) {
