@@ -58,7 +58,7 @@ namespace ui.screens.revisions
 
             var result = new ResultInfo();
 
-            List<amazon.lib.RevisionControl.Prj4_Revision> revisionsList = amazon.lib.RevisionControl.Prj4_GetListRevisions(Context.Id, ref result);
+            List<amazon.lib.RevisionControl.Prj4_Revision> revisionsList = amazon.lib.RevisionControl.Prj4_GetListRevisions(Context.Id, out result);
             // On failure the build is still closed with BuildStoped, so the progress indicator is
             // turned off.
             if (result.res != Result.OK)
