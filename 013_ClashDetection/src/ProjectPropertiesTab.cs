@@ -20,6 +20,7 @@ using @async;
 
 using VisualTabModelImpl = project.settings.VisualTabModelImpl;
 using Web = amazon.lib.Web;
+using TeamUser = ralveto.Project.TeamUser;
 
 public sealed class ProjectPropertiesTab : global::ui5.TabScreen
 {

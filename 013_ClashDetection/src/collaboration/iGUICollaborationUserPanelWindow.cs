@@ -233,9 +233,9 @@ namespace collaboration
         /// Any local camera-share state other than WatchAndCreate while shown means this viewer has
         /// left the session.
         /// </summary>
-        void LocalUserStateChanged(Notifier.NetworkUser.CameraShareState state)
+        void LocalUserStateChanged(amazon.lib.Notifier.NetworkUser.CameraShareState state)
         {
-            if (Visible && state != Notifier.NetworkUser.CameraShareState.WatchAndCreate)
+            if (Visible && state != amazon.lib.Notifier.NetworkUser.CameraShareState.WatchAndCreate)
             {
                 EndSession();
             }
