@@ -1,5 +1,6 @@
 using aux;
 using ralveto.db;
+using static RevisionStory.RowView;
 using services;
 using UnityEngine;
 

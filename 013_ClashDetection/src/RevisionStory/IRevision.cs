@@ -1,4 +1,4 @@
-
+using static RevisionStory.RowView;
 #nullable enable
 
 namespace RevisionStory
