@@ -843,7 +843,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
     void HandleSetUpdatePrepared(SceneBuilder.TreeModelResult res, MarkerSearchSet selected)
     {
-        if (res == SceneBuilder.TreeModelResult.ok)
+        if (res == SceneBuilder.TreeModelResult.OK)
         {
             var changeres = vim.Marker.api.SearchSets.Change(new List<MarkerSearchSet> { selected });
             if (changeres.res != amazon.lib.Result.ok)

@@ -750,7 +750,7 @@ public sealed partial class SceneBuilder
 			TreeModelResult tmPrepare = await TreeModel.PrepareForSaveAsync(
 				visualOperations, asAppearSet, prepareCancelToken);
 
-			if ( tmPrepare != TreeModelResult.Ok )
+			if ( tmPrepare != TreeModelResult.OK )
 			{
 				result.resInfo = tmPrepare == TreeModelResult.UserCancel
 					? new ResultInfo(Result.Cancel)

@@ -239,7 +239,7 @@ public sealed partial class SceneBuilder
 		{
 			var condition = GetRoomOrAreaSearchCondition(type);	
 			var (res, entityIds) = await SafeSearchAsync(condition);
-			if (res != TreeModelResult.Ok)
+			if (res != TreeModelResult.OK)
 				return TreeModelResult2ResultInfo(res);
 			return await FillRoomOrAreaDataWith(type, entityIds);
 		}

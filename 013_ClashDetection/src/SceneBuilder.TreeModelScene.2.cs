@@ -68,7 +68,7 @@ public sealed partial class SceneBuilder
                         item.getColors(chl, cashes_rev);
                     }
                     // A cancelled run still returns the colours gathered so far.
-                    return (THIS.userCancelState.request ? TreeModelResult.Cancel : TreeModelResult.Ok, chl);
+                    return (THIS.userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.OK, chl);
                 }
                 catch (Exception ex)
                 {

@@ -20,7 +20,7 @@ partial class SceneBuilder {
 			// Cancel is requested at once and Ok is returned. The progress and completion
 			// callbacks are never called.
 			RequestCancel(null);
-			return Task.FromResult(TreeModelResult.Ok);
+			return Task.FromResult(TreeModelResult.OK);
 		}
 		//
 		public async
@@ -97,7 +97,7 @@ partial class SceneBuilder {
 
 
 			// On failure the dictionary is returned as null, together with the mapped error.
-			if (result.Result != TreeModelResult.Ok) {
+			if (result.Result != TreeModelResult.OK) {
 				Log.Write($"{component}: error '{result.Result}' on getting {attrib.name} stage");
 				return (TreeModelResult2ResultInfo(result.Result), default);
 			}

@@ -39,34 +39,34 @@ public sealed partial class SceneBuilder {
 				// Any preparation result other than Ok or UnexpectedError, including cancel, ends
 				// the run as Cancel before any rule is set.
 				switch(await prepareSelection4ClashesTest(sCustom)) {
-					case TreeModelResult.Ok:
+					case TreeModelResult.OK:
 					break;
 					case TreeModelResult.UnexpectedError:
 						return TreeModelResult.UnexpectedError;
 					default:
-						return TreeModelResult.Cancel;
+						return TreeModelResult.UserCancel;
 				}
 
 				// The rule sets from the preparation steps are stored on the shared rule only on
 				// Ok, so a failed step leaves the earlier value in place.
 				switch(await prepareBothSearchSetIgnoreRules4ClashesTest(sCustom)) {
-					case (TreeModelResult.Ok, var rules):
+					case (TreeModelResult.OK, var rules):
 						rule.BothSearchSetIgnoreRules = rules;
 					break;
 					case (TreeModelResult.UnexpectedError, _):
 						return TreeModelResult.UnexpectedError;
 					default:
-						return TreeModelResult.Cancel;
+						return TreeModelResult.UserCancel;
 				}
 
 				switch(prepareBothPropertyIgnoreRules4ClashesTest(sCustom)) {
-					case (TreeModelResult.Ok, var rules):
+					case (TreeModelResult.OK, var rules):
 						rule.BothPropertyIgnoreRules = rules;
 					break;
 					case (TreeModelResult.UnexpectedError, _):
 						return TreeModelResult.UnexpectedError;
 					default:
-						return TreeModelResult.Cancel;
+						return TreeModelResult.UserCancel;
 				}
 			
 				var numSelectedA = vf.countSelected4ClashesTest(0);
@@ -241,14 +241,14 @@ public sealed partial class SceneBuilder {
 				}
 
 				// A cancel requested during the jobs turns an otherwise finished run into Cancel.
-				return vf.userCancelState.request ? TreeModelResult.Cancel : TreeModelResult.Ok;
+				return vf.userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.OK;
 			}
 			catch(Exception e) {
 				// On failure the selection is cleared, and the result is still Cancel if a cancel
 				// was requested.
 				vf.unSelectedAll();
 				Log.Write(e.ToString());
-				return vf.userCancelState.request ? TreeModelResult.Cancel : TreeModelResult.UnexpectedError;
+				return vf.userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.UnexpectedError;
 			}
 			finally {
 				// The request is always closed, whether the run succeeds, is cancelled or fails.

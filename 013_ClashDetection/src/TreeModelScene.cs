@@ -61,7 +61,7 @@ public sealed partial class SceneBuilder {
                         res.Props    = dbc.GetAttribValues(entityID.IdInFactory);
                         // Cancellation is checked only after the read, so a cancelled request may
                         // still carry the props it fetched, marked Canceled.
-                        res.Result   = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                        res.Result   = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                     }
                 }
                 catch(Exception e){
@@ -151,7 +151,7 @@ public sealed partial class SceneBuilder {
                     // logs it, and Categories stays empty even if some sources finished.
                     Task.WaitAll(tasks.ToArray());
 
-                    res.Result     = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                    res.Result     = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                     // Values of a ConcurrentDictionary come back in no fixed order.
                     res.Categories  = res_map.Values;
                  }
@@ -233,7 +233,7 @@ public sealed partial class SceneBuilder {
 
                     // Canceled is reported after all tasks have finished; the workers themselves
                     // receive no token here.
-                    res.Result     = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                    res.Result     = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                     res.Attribs    = res_map.Values;
                 }
                 catch(Exception e){
@@ -315,7 +315,7 @@ public sealed partial class SceneBuilder {
                     Task.WaitAll(tasks.ToArray());
 
 
-                    res.Result     = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                    res.Result     = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                     res.Attribs    = res_map.Values;
 
 
@@ -400,7 +400,7 @@ public sealed partial class SceneBuilder {
 
                     Task.WaitAll(tasks.ToArray());
 
-                    res.Result  = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                    res.Result  = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                     // The keys of the sorted list give the distinct values in sort order; the long
                     // beside each key is not used in the result.
                     res.Set(res_map.Keys);
@@ -479,7 +479,7 @@ public sealed partial class SceneBuilder {
                     Task.WaitAll(tasks.ToArray());
 
 
-                    res.Result     = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                    res.Result     = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                     // Values that did not contain the substring, as rendered by format, were never
                     // added, so the result holds only the filtered distinct values.
                     res.Set(res_map.Keys);
@@ -601,7 +601,7 @@ public sealed partial class SceneBuilder {
 
                     Task.WaitAll(tasks.ToArray());
 
-                    res.Result  = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                    res.Result  = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                 }
                 catch(Exception e){
                     Log.Write(e.ToString());
@@ -720,7 +720,7 @@ public sealed partial class SceneBuilder {
                         }
 
                     }
-                    res.Result     = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                    res.Result     = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                 }
                 catch(Exception e){
                     Log.Write(e.ToString());
@@ -768,7 +768,7 @@ public sealed partial class SceneBuilder {
 
 
                     // Props is never set here, so this path returns only a status.
-                    res.Result     = userCancelState.request? TreeModelResult.Canceled : TreeModelResult.OK;
+                    res.Result     = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
                 }
                 catch(Exception e){
                     Log.Write(e.ToString());

@@ -103,7 +103,7 @@ namespace SelInspector
 
             Action<SceneBuilder.TreeModelResult> onCompleted = (result) =>
             {
-                if (result != SceneBuilder.TreeModelResult.Ok)
+                if (result != SceneBuilder.TreeModelResult.OK)
                 {
                     // Failures are only logged. The popup has already been closed by then.
                     Debug.LogError("Can't apply selection");
