@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Text;
-using TouchInput;
+using static TouchInput;
 using System.Collections.Generic;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using TouchInput;
+using static TouchInput;
 
 /// <summary>
 /// Implements pinch gesture with center.

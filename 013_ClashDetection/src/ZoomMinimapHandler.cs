@@ -1,5 +1,5 @@
 using UnityEngine;
-using TouchInput;
+using static TouchInput;
 
 [RequireComponent(typeof(ZoomGesture))]
 public class ZoomMinimapHandler : MonoBehaviour {
