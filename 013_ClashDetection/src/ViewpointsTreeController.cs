@@ -58,9 +58,9 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     [SerializeField]
     private RectTransform dragablesHolder;
 
-    private readonly HashSet<DocumentNode> openedCatalogsCache = new HashSet<DocumentNode>();
+    private readonly HashSet<documents.DocumentNode> openedCatalogsCache = new HashSet<documents.DocumentNode>();
 
-    private readonly IList<DocumentNode> _selectedNodes = new List<DocumentNode>();
+    private readonly IList<documents.DocumentNode> _selectedNodes = new List<documents.DocumentNode>();
 
     private float heightCache;
 
@@ -68,11 +68,11 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     private const int layoutGrid = 12;
 #pragma warning restore 414
 
-    private DocumentNode _invisibleExpandedNode;
+    private documents.DocumentNode _invisibleExpandedNode;
 
-    private DocumentNode lastRepaintedNode;
+    private documents.DocumentNode lastRepaintedNode;
 
-    private DocumentNode _root;
+    private documents.DocumentNode _root;
 
     [ContextMenu("Refresh")]
     protected override void Refresh()
@@ -155,7 +155,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     /// Returns the y just below this node and every open descendant. Filtered and null nodes take
     /// no height. The root takes no row, and its direct children get no indent.
     /// </summary>
-    private float RefreshNode(DocumentNode node, int contentOffsetX, float y, float minY, float maxY, ref int siblingIndex)
+    private float RefreshNode(documents.DocumentNode node, int contentOffsetX, float y, float minY, float maxY, ref int siblingIndex)
     {
         if (node == null)
             return y;
@@ -168,7 +168,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         // find out next node top offset
         y = nodeType != DocumentNodeTypeEnum.Root ? y + elemHeight : y;
         // check if we are inside scroll area
-        var parent = node.Parent as DocumentNode;
+        var parent = node.Parent as documents.DocumentNode;
         // Indentation is one layoutGrid step (12) per level below the root's children. A node
         // three levels deep is at 24.
         contentOffsetX += parent != null && parent.NodeType != DocumentNodeTypeEnum.Root
@@ -194,7 +194,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             var i = 0;
             for (; i < childrenCount && y < maxY; i++)
             {
-                var child = node.GetChild(i) as DocumentNode;
+                var child = node.GetChild(i) as documents.DocumentNode;
 				y = RefreshNode(child, contentOffsetX, y, minY, maxY, ref siblingIndex);
             }
             // Children left unvisited after reaching maxY are counted at one row each. Their own
@@ -210,7 +210,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     /// <summary>
     /// Search-mode variant: a flat row with no indent and no children.
     /// </summary>
-    private float Refresh(DocumentNode node, float y, float minY, float maxY, ref int siblingIndex)
+    private float Refresh(documents.DocumentNode node, float y, float minY, float maxY, ref int siblingIndex)
     {
         if (node == null)
         {
@@ -235,7 +235,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     }
 
     /// position indicator, that appears when expanded node is from the top and scrolled like lack of elements
-    private void RepaintInvisibleExpandedNode(DocumentNode node)
+    private void RepaintInvisibleExpandedNode(documents.DocumentNode node)
     {
         RefreshInvisibleExpandedNodePlaceholder();
         if (node == null)
@@ -262,7 +262,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         expandedNodeHolder.gameObject.SetActive(InvisibleExpandedNode != null);
     }
 
-    public DocumentNode InvisibleExpandedNode
+    public documents.DocumentNode InvisibleExpandedNode
     {
         get { return _invisibleExpandedNode; }
         private set
@@ -285,7 +285,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     /// and above the viewport bottom. It returns that child's parent, but only if the parent's own
     /// row is scrolled out of view. Returns null in search mode and for top-level items.
     /// </summary>
-    private DocumentNode GetInvisibleExpandedNode()
+    private documents.DocumentNode GetInvisibleExpandedNode()
     {
         if (IsSearchActive)
         {
@@ -297,19 +297,19 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
         var stackedOffsetY = TopOffset;
 
-        DocumentNode maxNodeCached = null;
+        documents.DocumentNode maxNodeCached = null;
         var maxOffsetYCached = float.MaxValue;
 
         foreach (var pair in model2viewCache)
         {
-            var lumpNode = pair.Key as DocumentNode;
+            var lumpNode = pair.Key as documents.DocumentNode;
             // skip already found node
             if (maxNodeCached == lumpNode)
             {
                 continue;
             }
 
-            var parent = lumpNode.Parent as DocumentNode;
+            var parent = lumpNode.Parent as documents.DocumentNode;
             // skip root node
             if (parent == null || parent.NodeType == DocumentNodeTypeEnum.Root)
             {
@@ -353,7 +353,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         return maxNodeCached;
     }
 
-    private void RepaintNode(DocumentNode node, int contentOffsetX, float y, int siblingIndex)
+    private void RepaintNode(documents.DocumentNode node, int contentOffsetX, float y, int siblingIndex)
     {
         var view = Spawn(node, (int)node.NodeType) as DocumentNodeView;
         if (view == null)
@@ -474,7 +474,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     /// </summary>
     protected override int GetNodeIndexInUnfoldedTree(INode node)
     {
-        var documentNode = node as DocumentNode;
+        var documentNode = node as documents.DocumentNode;
         if (documentNode == null)
         {
             return -1;
@@ -488,7 +488,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         int index = 1;
         // Climbs one level per iteration. The update reads node.Parent because node is reassigned
         // to parent at the end of the body.
-        for (var parent = node.Parent as DocumentNode; parent != null; parent = node.Parent as DocumentNode)
+        for (var parent = node.Parent as documents.DocumentNode; parent != null; parent = node.Parent as documents.DocumentNode)
         {
             // don't care about filtered items 
             if (IsNodeFiltered(parent))
@@ -503,7 +503,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             for (var elementIndex = 0; elementIndex < childIndex; elementIndex++)
 
             {
-                var child = parent.GetChild(elementIndex) as DocumentNode;
+                var child = parent.GetChild(elementIndex) as documents.DocumentNode;
                 if (IsNodeFiltered(child))
                 {
                     continue;
@@ -524,7 +524,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     /// </summary>
     protected override int GetNodeIndexInTree(INode node)
     {
-        var documentNode = node as DocumentNode;
+        var documentNode = node as documents.DocumentNode;
         if (documentNode == null)
         {
             return -1;
@@ -548,7 +548,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     /// comparison, so it ends on the reference's position. Skipping a closed catalog's children
     /// keeps the count aligned with what is on screen.
     /// </summary>
-    private bool GetNodeIndex(DocumentNode reference, DocumentNode root, ref int index)
+    private bool GetNodeIndex(documents.DocumentNode reference, documents.DocumentNode root, ref int index)
     {
         // don't care about filtered items (including all the subsequent elements)
         if (IsNodeFiltered(root))
@@ -571,7 +571,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         }
         for (int i = 0; i < root.ChildrenCount; i++)
         {
-            var child = root.GetChild(i) as DocumentNode;
+            var child = root.GetChild(i) as documents.DocumentNode;
             if (GetNodeIndex(reference, child, ref index))
             {
                 return true;
@@ -608,7 +608,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
     #endregion
 
-    public bool IsNodeOpened(DocumentNode node)
+    public bool IsNodeOpened(documents.DocumentNode node)
     {
         return openedCatalogsCache.Contains(node);
     }
@@ -617,7 +617,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     /// Null and fake catalogs always count as filtered, so they never take a row, a search hit or a
     /// selection step. Catalogs are never filtered by scene-change type.
     /// </summary>
-    public bool IsNodeFiltered(DocumentNode node)
+    public bool IsNodeFiltered(documents.DocumentNode node)
     {
         if (node == null)
         {
@@ -687,7 +687,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
                     RootModel = Scene.vimRoot?.ViewpointsManager?.Root;
 
                     // remove all nodes which were removed from the tree
-                    var toRemove = new HashSet<DocumentNode>();
+                    var toRemove = new HashSet<documents.DocumentNode>();
                     foreach (var selectedNode in SelectedNodes)
                     {
                         // Nodes with no parent, other than the root, are detached from the tree
@@ -722,7 +722,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
                     FireRefreshRequest();
                 };
 
-                Scene.vimRoot.ViewpointsManager.OnNodesWereDeleted += delegate (ICollection<DocumentNode> deletedNodes)
+                Scene.vimRoot.ViewpointsManager.OnNodesWereDeleted += delegate (ICollection<documents.DocumentNode> deletedNodes)
                 {
                     foreach (var node in deletedNodes)
                     {
@@ -894,7 +894,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         var toIndex = GetNodeIndexInTree(to);
         var movingForward = fromIndex <= toIndex;
 
-        var node = from as DocumentNode;
+        var node = from as documents.DocumentNode;
         if (node == null)
         {
             return null;
@@ -902,7 +902,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
         var result = new List<INode>();
 
-        var parent = node.Parent as DocumentNode;
+        var parent = node.Parent as documents.DocumentNode;
         var index = parent.IndexOf(node);
 
         while (node != to && node != null)
@@ -917,7 +917,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             {
                 parent = node;
                 index = 0;
-                node = parent.GetChild(index) as DocumentNode;
+                node = parent.GetChild(index) as documents.DocumentNode;
                 continue;
             }
 
@@ -925,19 +925,19 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
             if (0 <= index && index < parent.ChildrenCount)
             {
-                node = parent.GetChild(index) as DocumentNode;
+                node = parent.GetChild(index) as documents.DocumentNode;
                 // Moving backward into an open catalog lands on its last child, because that child
                 // is the row directly above the next sibling. Only one level is descended here.
                 if (!movingForward && IsNodeOpened(node) && node.ChildrenCount > 0)
                 {
                     parent = node;
                     index = parent.ChildrenCount - 1;
-                    node = parent.GetChild(index) as DocumentNode;
+                    node = parent.GetChild(index) as documents.DocumentNode;
                 }
                 continue;
             }
 
-            node = node.Parent as DocumentNode;
+            node = node.Parent as documents.DocumentNode;
             if (node == null)
             {
                 continue;
@@ -952,11 +952,11 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
             if (movingForward)
             {
-                parent = node.Parent as DocumentNode;
+                parent = node.Parent as documents.DocumentNode;
                 index = parent.IndexOf(node) + 1;
                 if (index < parent.ChildrenCount)
                 {
-                    node = parent.GetChild(index) as DocumentNode;
+                    node = parent.GetChild(index) as documents.DocumentNode;
                 }
                 else
                 {
@@ -964,7 +964,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
                 }
                 continue;
             }
-            parent = node.Parent as DocumentNode;
+            parent = node.Parent as documents.DocumentNode;
             // Moving backward, the parent catalog row itself is visited next, since it comes
             // before its children.
             index = parent.IndexOf(node);
@@ -1052,7 +1052,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         NodeWasClickedHandler(FirstSelectedNode, PointerEventData.InputButton.Left);
     }
 
-    private DocumentNode GetSiblingInSearch(DocumentNode node, bool isFoward)
+    private documents.DocumentNode GetSiblingInSearch(documents.DocumentNode node, bool isFoward)
     {
         if (node == null)
         {
@@ -1089,7 +1089,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         return null;
     }
 
-    private DocumentNode GetSiblingInTree(DocumentNode node, bool isFoward)
+    private documents.DocumentNode GetSiblingInTree(documents.DocumentNode node, bool isFoward)
     {
         if (node == null)
         {
@@ -1100,17 +1100,17 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             // Moving down from an open catalog goes to its first unfiltered child.
             if (IsNodeOpened(node) && node.ChildrenCount > 0)
             {
-                DocumentNode firstChild;
+                documents.DocumentNode firstChild;
                 for (var i = 0; i < node.ChildrenCount; i++)
                 {
-                    firstChild = node.GetChild(i) as DocumentNode;
+                    firstChild = node.GetChild(i) as documents.DocumentNode;
                     if (IsNodeFiltered(firstChild))
                         continue;
 
                     return firstChild;
                 }
             }
-            var parent = node.Parent as DocumentNode;
+            var parent = node.Parent as documents.DocumentNode;
             while (true)
             {
                 if (parent == null)
@@ -1126,13 +1126,13 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
                 if (nodeIndex == parent.ChildrenCount - 1) // last element in catalog
                 {
                     node = parent;
-                    parent = node.Parent as DocumentNode;
+                    parent = node.Parent as documents.DocumentNode;
                     continue;
                 }
                 do
                 {
                     nodeIndex++;
-                    node = parent.GetChild(nodeIndex) as DocumentNode;
+                    node = parent.GetChild(nodeIndex) as documents.DocumentNode;
                     if (!IsNodeFiltered(node))
                     {
                         return node;
@@ -1141,10 +1141,10 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
                 while (nodeIndex != parent.ChildrenCount - 1);
 
                 node = parent;
-                parent = node.Parent as DocumentNode;
+                parent = node.Parent as documents.DocumentNode;
             }
         }
-        var upParent = node.Parent as DocumentNode;
+        var upParent = node.Parent as documents.DocumentNode;
         if (upParent == null)
             return null;
         var nIndex = upParent.IndexOf(node);
@@ -1161,7 +1161,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         while (true)
         {
             nIndex--;
-            node = upParent.GetChild(nIndex) as DocumentNode;
+            node = upParent.GetChild(nIndex) as documents.DocumentNode;
             // skip filtered elements
             if (IsNodeFiltered(node))
             {
@@ -1351,7 +1351,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     /// Clears the search and opens every ancestor, so the node's unfolded index matches the rows it
     /// will occupy.
     /// </summary>
-    public void ExpandTreeToNode(DocumentNode node)
+    public void ExpandTreeToNode(documents.DocumentNode node)
     {
         ResetCaches();
         searchInputElement.Clear();
@@ -1360,7 +1360,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             return;
 
         // expand all parent catalogs, who were not expanded before
-        for (var parent = node.Parent as DocumentNode; parent != null; parent = parent.Parent as DocumentNode)
+        for (var parent = node.Parent as documents.DocumentNode; parent != null; parent = parent.Parent as documents.DocumentNode)
         {
             openedCatalogsCache.Add(parent);
         }
@@ -1369,7 +1369,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         FirstSelectedNode = node;
     }
 
-    private void OpenCatalog(DocumentNode node, bool needToOpen)
+    private void OpenCatalog(documents.DocumentNode node, bool needToOpen)
     {
         if (needToOpen)
         {
@@ -1395,14 +1395,14 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         FireRefreshRequest();
     }
 
-    private void ToggleCatalog(DocumentNode node)
+    private void ToggleCatalog(documents.DocumentNode node)
     {
         OpenCatalog(node, !IsNodeOpened(node));
     }
 
     private void TitleWasChangedHandler(INode node, string newTitle)
     {
-        var documentNode = node as DocumentNode;
+        var documentNode = node as documents.DocumentNode;
         if (documentNode == null)
         {
             return;
@@ -1424,7 +1424,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             return;
         }
 
-        var documentNode = node as DocumentNode;
+        var documentNode = node as documents.DocumentNode;
         if (documentNode == null)
         {
             return;
@@ -1458,7 +1458,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         }
     }
 
-    private async void ApplyActionForNode(DocumentNode documentNode)
+    private async void ApplyActionForNode(documents.DocumentNode documentNode)
     {
         // Clicking the pinned header scrolls its real row back into view instead of applying it.
         if (InvisibleExpandedNode == documentNode)
@@ -1500,7 +1500,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
     private void NodeWillBeExpandedHandler(INode node)
     {
-        var documentNode = node as DocumentNode;
+        var documentNode = node as documents.DocumentNode;
         if (documentNode == null)
         {
             return;
@@ -1627,9 +1627,9 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
     private bool IsSearchInProgress { get; set; }
 
-    private List<DocumentNode> searchResult = new List<DocumentNode>();
+    private List<documents.DocumentNode> searchResult = new List<documents.DocumentNode>();
 
-    private IList<DocumentNode> SearchResult
+    private IList<documents.DocumentNode> SearchResult
     {
         get { return searchResult; }
     }
@@ -1644,7 +1644,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         searchInputElement.Clear();
     }
 
-    public bool DoesNodePresentInSearchResult(DocumentNode node)
+    public bool DoesNodePresentInSearchResult(documents.DocumentNode node)
     {
         return searchResult.Exists(a => a == node);
     }
@@ -1681,7 +1681,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         IsSearchInProgress = false;
     }
 
-    private void CheckNode(DocumentNode root, string request)
+    private void CheckNode(documents.DocumentNode root, string request)
     {
         // don't care about filtered items (including all the subsequent elements)
         if (IsNodeFiltered(root))
@@ -1703,7 +1703,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
         for (var i = 0; i < root.ChildrenCount; i++)
         {
-            var child = root.GetChild(i) as DocumentNode;
+            var child = root.GetChild(i) as documents.DocumentNode;
             if (child == null)
             {
                 continue;
@@ -1736,11 +1736,11 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     }
 
     /// addresses to the nearest nod e in the chain of nodes for direct parent assingment
-    private DocumentNode aboveDroppedOnNode;
+    private documents.DocumentNode aboveDroppedOnNode;
 
     /// contol is small, acts almost like a cursor at the bottom end of the visible catalog, don't aware of it childeren
     /// whatch 'insert empty line' in the tree view
-    private DocumentNode belowDroppedOnNode;
+    private documents.DocumentNode belowDroppedOnNode;
 
     /// for the beginning, only for selected items, no error holding, cancel on error?
     private void HighlightDropPosition(PointerEventData eventData)
@@ -1751,7 +1751,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         if (view == null)
             return;
 
-        var node = view.Node as DocumentNode;
+        var node = view.Node as documents.DocumentNode;
         if (node == null)
         {
             return;
@@ -1779,17 +1779,17 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             else
             {
                 var id = node.Parent.IndexOf(node) - 1;
-                DocumentNode potentialParent = null;
+                documents.DocumentNode potentialParent = null;
                 do
                 {
-                    potentialParent = id < 0 ? null : node.Parent.GetChild(id) as DocumentNode;
+                    potentialParent = id < 0 ? null : node.Parent.GetChild(id) as documents.DocumentNode;
                     id--;
                 }
                 while (potentialParent != null && IsNodeFiltered(potentialParent));
 
                 // "Above" is drawn as "below the previous unfiltered sibling". If there is none,
                 // it is drawn as "below the parent".
-                belowDroppedOnNode = potentialParent ?? node.Parent as DocumentNode;
+                belowDroppedOnNode = potentialParent ?? node.Parent as documents.DocumentNode;
                 // An open previous sibling has children between it and this row, so the marker
                 // goes on this row's top instead.
                 if (IsNodeOpened(belowDroppedOnNode))
@@ -1804,12 +1804,12 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             if (IsNodeOpened(node))
             {
                 var id = 0; //skip fake catalog
-                var child = node.GetChild(id) as DocumentNode;
+                var child = node.GetChild(id) as documents.DocumentNode;
                 // Only one leading child is skipped. If the next child is also filtered, it is
                 // still used.
                 if (child is FakeCatalogNode || IsNodeFiltered(child))
                 {
-                    child = node.GetChild(++id) as DocumentNode;
+                    child = node.GetChild(++id) as documents.DocumentNode;
                 }
                 if (child != null)
                 {
@@ -1826,10 +1826,10 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             // Dropping into the centre of an open catalog marks its first child. A closed catalog
             // or an item is marked on both edges.
             var id = 0; //skip fake catalog
-            var child = node.GetChild(id) as DocumentNode;
+            var child = node.GetChild(id) as documents.DocumentNode;
             if (child is FakeCatalogNode || IsNodeFiltered(child))
             {
-                child = node.GetChild(++id) as DocumentNode;
+                child = node.GetChild(++id) as documents.DocumentNode;
             }
 
             if (IsNodeOpened(node) && child != null)
@@ -1907,7 +1907,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
         var view = GetHoveredNodeView(eventData);
         // moving elements out of the topmost one should put it to the correct position
-        var node = view != null ? view.Node as DocumentNode : RootModel;
+        var node = view != null ? view.Node as documents.DocumentNode : RootModel;
         if (node == null)
         {
             return;
@@ -1944,10 +1944,10 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             {
                 // insert item at the topmost position after the fake catalog
                 var id = 0; //skip fake catalog
-                var child = node.GetChild(id) as DocumentNode;
+                var child = node.GetChild(id) as documents.DocumentNode;
                 if (child is FakeCatalogNode)
                 {
-                    child = node.GetChild(++id) as DocumentNode;
+                    child = node.GetChild(++id) as documents.DocumentNode;
                 }
                 if (child != null)
                 {
@@ -1978,10 +1978,10 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             {
                 // insert item at the topmost position after the fake catalog
                 var id = 0; //skip fake catalog
-                var child = node.GetChild(id) as DocumentNode;
+                var child = node.GetChild(id) as documents.DocumentNode;
                 if (child is FakeCatalogNode)
                 {
-                    child = node.GetChild(++id) as DocumentNode;
+                    child = node.GetChild(++id) as documents.DocumentNode;
                 }
                 // insert inside of extended catalog
                 if (child != null)
@@ -2019,7 +2019,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
                     // once, through the manager so the change is stored.
                     for (int i = 0; i < newParent.ChildrenCount; i++)
                     {
-                        DocumentNode ccc = newParent.GetChild(i) as DocumentNode;
+                        documents.DocumentNode ccc = newParent.GetChild(i) as documents.DocumentNode;
                         if (ccc != null && string.Equals(ccc.Title, child.Title, StringComparison.InvariantCulture))
                         {
                             string newTitle = string.Format("{0}.copy", child.Title);
@@ -2061,7 +2061,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         FireRefreshRequest();
     }
 
-    private DocumentNode FakeCatalogBuilder(CatalogNode parent)
+    private documents.DocumentNode FakeCatalogBuilder(CatalogNode parent)
     {
         if (Scene.vimRoot == null)
         {
@@ -2126,7 +2126,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         dragDemultiplexer.OnPointerDown(eventData);
         if (eventData.button == PointerEventData.InputButton.Left)
         {
-            this.lastPointedNode = node as DocumentNode;
+            this.lastPointedNode = node as documents.DocumentNode;
         }
     }
 
@@ -2141,7 +2141,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         }
     }
 
-    private void AddNodeToSeleceted(DocumentNode node)
+    private void AddNodeToSeleceted(documents.DocumentNode node)
     {
         var keyboardModifiers = InputHelper.Instance.KeyboardModifiers;
         if (keyboardModifiers.Has(EventModifiers.Control) || keyboardModifiers.Has(EventModifiers.Command))
@@ -2195,10 +2195,10 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     DragableView dragableViewPrefab;
 
     // position of dragables in buffer rectangle determined in controller's viewport, so there is no need to sync vertical scrolling etc.
-    private Dictionary<DocumentNode, DragableView> node2dragableViewCache = new Dictionary<DocumentNode, DragableView>();
-    private Dictionary<DocumentNode, Vector2> node2InitialViewPositionCache = new Dictionary<DocumentNode, Vector2>();
+    private Dictionary<documents.DocumentNode, DragableView> node2dragableViewCache = new Dictionary<documents.DocumentNode, DragableView>();
+    private Dictionary<documents.DocumentNode, Vector2> node2InitialViewPositionCache = new Dictionary<documents.DocumentNode, Vector2>();
 
-    private void AddOrRemoveNodeFromSelected(DocumentNode value)
+    private void AddOrRemoveNodeFromSelected(documents.DocumentNode value)
     {
         if (value == null)
         {
@@ -2222,7 +2222,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         SelectedNodes.Clear();
         foreach (var node in range)
         {
-            SelectedNodes.Add(node as DocumentNode);
+            SelectedNodes.Add(node as documents.DocumentNode);
         }
         FireRefreshRequest();
     }
@@ -2255,7 +2255,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
     private void RepaintDragables(PointerEventData eventData)
     {
-        foreach (KeyValuePair<DocumentNode, DragableView> node2DargableView in node2dragableViewCache)
+        foreach (KeyValuePair<documents.DocumentNode, DragableView> node2DargableView in node2dragableViewCache)
         {
             var node = node2DargableView.Key;
             var dragableView = node2DargableView.Value;
@@ -2274,7 +2274,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         }
     }
 
-    private DragableView GetDraggableView(DocumentNode node)
+    private DragableView GetDraggableView(documents.DocumentNode node)
     {
         if (node == null)
         {
@@ -2291,7 +2291,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         return result;
     }
 
-    private DragableView SpawnDragable(DocumentNode node)
+    private DragableView SpawnDragable(documents.DocumentNode node)
     {
         var result = GetDraggableView(node);
         // Whether the view is reused or spawned, the disposer reparents it under dragablesHolder
@@ -2318,7 +2318,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         }
     }
 
-    private void ReleaseDragable(DocumentNode node)
+    private void ReleaseDragable(documents.DocumentNode node)
     {
         var result = GetDraggableView(node);
         if (result == null)
@@ -2348,12 +2348,12 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
     #region selectable
 
-    public IList<DocumentNode> SelectedNodes
+    public IList<documents.DocumentNode> SelectedNodes
     {
         get { return _selectedNodes; }
     }
 
-    public DocumentNode FirstSelectedNode
+    public documents.DocumentNode FirstSelectedNode
     {
         get
         {
@@ -2386,7 +2386,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
     public override bool IsNodeSelected(INode node)
     {
-        var documentNode = node as DocumentNode;
+        var documentNode = node as documents.DocumentNode;
         if (documentNode == null)
         {
             return false;
@@ -2395,14 +2395,14 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         return SelectedNodes.Contains(documentNode);
     }
 
-    private DocumentNode lastPointedNode;
+    private documents.DocumentNode lastPointedNode;
 
     #endregion
 
     #endregion
 
     /// model of root item, due to it don't have a view, we could use its children and its model as well
-    public DocumentNode RootModel
+    public documents.DocumentNode RootModel
     {
         get { return _root; }
         // Changing the root resets the open set to only the root, scrolls to the top and rebuilds
