@@ -179,9 +179,9 @@ public sealed partial class SceneBuilder
         for (var i = 0; i < count; i++)
         {
             if (states.IsSet(instanceCadPart.dbc.objectToEntityMap[i]))
-                instanceRegularCadPart.visible_colors[i] |= VisibleColor.Marked;
+                instanceRegularCadPart.visible_colors[i] |= VisibleFlagBits.Marked;
             else
-                instanceRegularCadPart.visible_colors[i] &= ~VisibleColor.Marked;
+                instanceRegularCadPart.visible_colors[i] &= ~VisibleFlagBits.Marked;
         }
         RefreshRender(false); // WE SEE RESULT IMMEDIATELY!!!
     }
@@ -205,7 +205,7 @@ public sealed partial class SceneBuilder
         var count = instanceRegularCadPart.visible_colors.Length;
         for (var i = 0; i < count; i++)
         { 
-            instanceRegularCadPart.visible_colors[i] |= VisibleColor.Marked;
+            instanceRegularCadPart.visible_colors[i] |= VisibleFlagBits.Marked;
         }
         RefreshRender(false); // WE SEE RESULT IMMEDIATELY!!!
     }
@@ -241,12 +241,12 @@ public sealed partial class SceneBuilder
         {
             if (states.IsSet(instanceCadPart.dbc.objectToEntityMap[i]))
             {
-                instanceRegularCadPart.visible_colors[i] |= VisibleColor.Hidden;
+                instanceRegularCadPart.visible_colors[i] |= VisibleFlagBits.Hidden;
             }
             else
             {
                 all = false;
-                instanceRegularCadPart.visible_colors[i] &= ~VisibleColor.Hidden;
+                instanceRegularCadPart.visible_colors[i] &= ~VisibleFlagBits.Hidden;
             }
         }
         // With zero objects, all stays true and the part is flagged hidden.
@@ -296,15 +296,15 @@ public sealed partial class SceneBuilder
         {
             if (states.IsSet(instanceCadPart.dbc.objectToEntityMap[i]))
             {
-                var t = instanceRegularCadPart.visible_colors[i] | VisibleColor.Hidden;
+                var t = instanceRegularCadPart.visible_colors[i] | VisibleFlagBits.Hidden;
                 // Hiding also clears the transparency bits, so an unhidden object comes back
                 // opaque.
-                instanceRegularCadPart.visible_colors[i] = t & ~VisibleColor.Transparency;
+                instanceRegularCadPart.visible_colors[i] = t & ~VisibleFlagBits.Transparency;
             }
             else
             {
                 all = false;
-                instanceRegularCadPart.visible_colors[i] &= ~(VisibleColor.Transparency | VisibleColor.Hidden);
+                instanceRegularCadPart.visible_colors[i] &= ~(VisibleFlagBits.Transparency | VisibleFlagBits.Hidden);
             }
         }
         if (all)
@@ -427,7 +427,7 @@ public sealed partial class SceneBuilder
         var count = instanceRegularCadPart.visible_colors.Length;
         for (var i = 0; i < count; i++)
         {
-            instanceRegularCadPart.visible_colors[i] &= ~VisibleColor.Transparency;
+            instanceRegularCadPart.visible_colors[i] &= ~VisibleFlagBits.Transparency;
         }
     }
 
@@ -464,12 +464,12 @@ public sealed partial class SceneBuilder
             if (states.IsSet(instanceCadPart.dbc.objectToEntityMap[i]))
             {
                 // was selected 
-                instanceRegularCadPart.visible_colors[i] &= ~VisibleColor.Transparency;
+                instanceRegularCadPart.visible_colors[i] &= ~VisibleFlagBits.Transparency;
             }
             else
             {
                 // was unselected
-                instanceRegularCadPart.visible_colors[i] = (instanceRegularCadPart.visible_colors[i] & ~VisibleColor.Transparency) | t;
+                instanceRegularCadPart.visible_colors[i] = (instanceRegularCadPart.visible_colors[i] & ~VisibleFlagBits.Transparency) | t;
             }
         }
     }
@@ -500,7 +500,7 @@ public sealed partial class SceneBuilder
         {
             if (states.IsSet(instanceCadPart.dbc.objectToEntityMap[i]))
             {
-                instanceRegularCadPart.visible_colors[i] = (instanceRegularCadPart.visible_colors[i] & ~VisibleColor.Transparency) | t;
+                instanceRegularCadPart.visible_colors[i] = (instanceRegularCadPart.visible_colors[i] & ~VisibleFlagBits.Transparency) | t;
             }
         }
     }
@@ -572,7 +572,7 @@ public sealed partial class SceneBuilder
         }
         var states = instanceCadPart.dbc.IsSelectedStatesInHierarchy;
         var count = instanceRegularCadPart.visible_colors.Length;
-        const int notranspbits = ~VisibleColor.Transparency;
+        const int notranspbits = ~VisibleFlagBits.Transparency;
         for (var i = 0; i < count; i++)
         {
             if (states.IsSet(instanceCadPart.dbc.objectToEntityMap[i]))
@@ -634,7 +634,7 @@ public sealed partial class SceneBuilder
         {
             return;
         }
-        const int notranspbits = ~VisibleColor.Transparency;
+        const int notranspbits = ~VisibleFlagBits.Transparency;
         var count = instanceRegularCadPart.visible_colors.Length;
         for (var i = 0; i < count; i++)
         {
@@ -656,7 +656,7 @@ public sealed partial class SceneBuilder
                 instancePointCloud.visible_color &= ~VisibleFlagBits.Marked;
             }
             // add hidden bit to visible_color field if needed
-            var h = (instancePointCloud.visible_color & VisibleColor.Hidden) != 0;
+            var h = (instancePointCloud.visible_color & VisibleFlagBits.Hidden) != 0;
             // visibleChanged is raised only when the hidden state differs from the current bit.
             if (partIsHidden != (h))
             {
@@ -698,17 +698,17 @@ public sealed partial class SceneBuilder
             // select bit
             if (issetselectBuffer.IsSet(id))
             {
-                visible_color |= VisibleColor.Marked;
+                visible_color |= VisibleFlagBits.Marked;
             }
             else
             {
-                visible_color &= ~VisibleColor.Marked;
+                visible_color &= ~VisibleFlagBits.Marked;
             }
 
             // hidden bit
 
             var new_is_hidden = issetselectBuffer.IsSet(states_hidden);
-            var was_hidden = (visible_color & VisibleColor.Hidden) != 0;
+            var was_hidden = (visible_color & VisibleFlagBits.Hidden) != 0;
             // visibleChanged is raised only when the Hidden bit actually flips, so unchanged
             // objects cause no rebuild.
             if (new_is_hidden != was_hidden)
@@ -718,18 +718,18 @@ public sealed partial class SceneBuilder
 
             if (new_is_hidden)
             {
-                visible_color |= VisibleColor.Hidden;
+                visible_color |= VisibleFlagBits.Hidden;
             }
             else
             {
                 hideall = false; // we have at least one visible item
-                visible_color &= ~VisibleColor.Hidden;
+                visible_color &= ~VisibleFlagBits.Hidden;
             }
 
             // required bit
 
             var is_required = issetselectBuffer.IsSet(states_require);
-            var was_required = (visible_color & VisibleColor.Required) != 0;
+            var was_required = (visible_color & VisibleFlagBits.Required) != 0;
             if (is_required != was_required)
             {
                 env.visibleChanged = true;
@@ -738,11 +738,11 @@ public sealed partial class SceneBuilder
             if (is_required)
             {
                 requireall = true; // we have at least one required
-                visible_color |= VisibleColor.Required;
+                visible_color |= VisibleFlagBits.Required;
             }
             else
             {
-                visible_color &= ~VisibleColor.Required;
+                visible_color &= ~VisibleFlagBits.Required;
             }
 
             // The bits are accumulated in a local and written back once per object.

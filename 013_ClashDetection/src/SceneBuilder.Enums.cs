@@ -1,4 +1,4 @@
-// New in the build: written from its callers (the tree model's async operations, visual operations of selections, appearance sets, the context menus).
+// New in the build: written from its callers (the tree model's async operations, visual operations of selections, appearance sets, the context menus, the visible-colour state updates).
 
 public sealed partial class SceneBuilder
 {
@@ -35,5 +35,18 @@ public sealed partial class SceneBuilder
         ShowAll,
         UnhideAll,
         UnrequireAll,
+    }
+
+    /// <summary>
+    /// The flag bits of a visible_color(s) int as constants, named as the scene's state updates
+    /// use them; the values are those of VisibleColor.Bit (Marked is the selected bit).
+    /// </summary>
+    public static class VisibleFlagBits
+    {
+        public const int Transparency = (int)VisibleColor.Bit.Transparent;
+        public const int Hidden = (int)VisibleColor.Bit.Hide;
+        public const int Colored = (int)VisibleColor.Bit.Colored;
+        public const int Marked = (int)VisibleColor.Bit.Selected;
+        public const int Required = (int)VisibleColor.Bit.Required;
     }
 }
