@@ -145,6 +145,12 @@ public sealed partial class SceneBuilder
 			Mask = 0xFF
 		}
 
+		/// <summary>
+		/// The solid flag of a clash colour: the low bit of the red byte (bit 24 of visible_colors),
+		/// which Color32 drops and ClashOpaque tests.
+		/// </summary>
+		public const byte C8_SolidFlagBit = 1;
+
 		public static Color32 Color32(int visible_colors)
 		{
 			// The top three bytes hold red, green and blue, and the low byte holds the flags. Bit

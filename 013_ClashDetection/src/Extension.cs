@@ -1,0 +1,40 @@
+// New in the build: written from its callers (the scene's grids, clashes, cad-part transforms, materials, camera helpers).
+using UnityEngine;
+
+/// <summary>
+/// Conversions of vim's types to Unity's. vim's vectors are in viewer axes, the same as Unity's,
+/// so components are copied as they are. A ralveto.Matrix4 holds row vectors (rows 1-3 the bases,
+/// row 4 the origin); a Unity matrix holds them as columns, so the conversion transposes.
+/// </summary>
+public static class Extension
+{
+	public static Vector3 toUnity2(this vim.Vector3 v)
+	{
+		return new Vector3(v.x, v.y, v.z);
+	}
+
+	public static Vector3 toUnity2(this vim.Vector3d v)
+	{
+		return new Vector3((float)v.x, (float)v.y, (float)v.z);
+	}
+
+	public static Color toUnity2(this vim.Color c)
+	{
+		return new Color(c.r, c.g, c.b, c.a);
+	}
+
+	public static Matrix4x4 toUnity2(this ralveto.Matrix4 m)
+	{
+		var u = new Matrix4x4();
+		u.m00 = (float)m._11; u.m01 = (float)m._21; u.m02 = (float)m._31; u.m03 = (float)m._41;
+		u.m10 = (float)m._12; u.m11 = (float)m._22; u.m12 = (float)m._32; u.m13 = (float)m._42;
+		u.m20 = (float)m._13; u.m21 = (float)m._23; u.m22 = (float)m._33; u.m23 = (float)m._43;
+		u.m30 = (float)m._14; u.m31 = (float)m._24; u.m32 = (float)m._34; u.m33 = (float)m._44;
+		return u;
+	}
+
+	public static Matrix4x4 toUnity2(this vim.Transform_d t)
+	{
+		return t.ToMatrix4().toUnity2();
+	}
+}
