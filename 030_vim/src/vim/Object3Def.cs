@@ -20,6 +20,21 @@ namespace vim
         public long lenght;
         public int items_count;
 
+        /// <summary>
+        /// How a texture's data is stored (the viewer reads format as one of these).
+        /// </summary>
+        public enum Format
+        {
+            Jpeg,
+            Png,
+            ETC2_RGBA8,
+            DXT5_RGBA,
+            PVRTC4_RGBA,
+            PVRTC2_RGBA,
+            PVRTC4_RGB,
+            PVRTC2_RGB,
+        }
+
         public static Storage3Def Deserialize(byte[] buffer)
         {
             var res = new Storage3Def();
