@@ -4,6 +4,7 @@ using aux;
 using JetBrains.Annotations;
 using UnityEngine;
 using static ralveto.Project.Props5;
+using Mathd = System.Math;
 
 /// <summary>
 /// Draws the 2D grid as two SceneGrid layers, a green one below and a red one above. Only the lower
