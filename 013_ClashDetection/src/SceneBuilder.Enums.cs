@@ -49,4 +49,18 @@ public sealed partial class SceneBuilder
         public const int Marked = (int)VisibleColor.Bit.Selected;
         public const int Required = (int)VisibleColor.Bit.Required;
     }
+
+    /// <summary>
+    /// Outcome of preparing visual operations to be stored in a marker or an appearance set: the
+    /// result, and on success the stored operations.
+    /// </summary>
+    public class VisualOperationsPrepareForSaveResult
+    {
+        public amazon.lib.ResultInfo resInfo;
+        public vim.SMarker.VisualOperations visual_operations;
+        /// <summary>
+        /// For an appearance set, the linked search sets its operations use; null when none.
+        /// </summary>
+        public vim.AppearSet.Refs refs;
+    }
 }
