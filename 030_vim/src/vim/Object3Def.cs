@@ -116,6 +116,18 @@ namespace vim
     }
 
     /// <summary>
+    /// One texture: where its data is (storage, whose format is a Storage3Def.Format) and its size
+    /// in pixels. Read as raw records by the viewer.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Texture3Def
+    {
+        public Storage3Def storage;
+        public int width;
+        public int height;
+    }
+
+    /// <summary>
     /// One mesh: where its data is (storage, after tree_len bytes of tree header), its counts and material. Data in
     /// the IndexedVertices format: verticesCount times three floats, then indicesCount 16-bit indices.
     /// </summary>
