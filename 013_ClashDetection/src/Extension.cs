@@ -1,4 +1,4 @@
-// New in the build: written from its callers (the scene's grids, clashes, cad-part transforms, materials, camera helpers).
+// New in the build: written from its callers (the scene's grids, clashes, cad-part transforms, materials, camera helpers, the bounding-volume trees).
 using UnityEngine;
 
 /// <summary>
@@ -36,5 +36,19 @@ public static class Extension
 	public static Matrix4x4 toUnity2(this vim.Transform_d t)
 	{
 		return t.ToMatrix4().toUnity2();
+	}
+
+	/// <summary>
+	/// Component-wise minimum and maximum with another vector (the bounding-volume trees clip
+	/// boxes with them).
+	/// </summary>
+	public static Vector3 min(this Vector3 a, ref Vector3 b)
+	{
+		return Vector3.Min(a, b);
+	}
+
+	public static Vector3 max(this Vector3 a, ref Vector3 b)
+	{
+		return Vector3.Max(a, b);
 	}
 }
