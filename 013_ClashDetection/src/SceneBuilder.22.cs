@@ -714,10 +714,10 @@ public sealed unsafe partial class SceneBuilder
       SmartSelectionRW copy = new SmartSelectionRW();
       copy.internalSet(this, false);
       if (addSelected != null && addSelected.Count > 0) {
-        copy.Items.Add(new SelectionCondition(SelectionCondition.OperationEnum.Select, new List<EntityID>(addSelected)));
+        copy.Items.Add(new SelectionCondition(SelectionCondition.OperationEnum.Add, new List<EntityID>(addSelected)));
       }
       if (addUnSelected != null && addUnSelected.Count > 0) {
-        copy.Items.Add(new SelectionCondition(SelectionCondition.OperationEnum.Unselect, new List<EntityID>(addUnSelected)));
+        copy.Items.Add(new SelectionCondition(SelectionCondition.OperationEnum.Remove, new List<EntityID>(addUnSelected)));
       }
       return copy.Clone();
     }
@@ -744,12 +744,12 @@ public sealed unsafe partial class SceneBuilder
       SelectionCondition last = null;
       if (Items.Count > 0)
         last = Items[Items.Count - 1] as SelectionCondition;
-      if (last != null && last.Operation == SelectionCondition.OperationEnum.Select) {
+      if (last != null && last.Operation == SelectionCondition.OperationEnum.Add) {
         if (last.Contains(entityId))
           return;
         else if (Items.Count > 1) {
           var c = Items[Items.Count - 2] as SelectionCondition;
-          if (c != null && c.Operation == SelectionCondition.OperationEnum.Unselect && c.Remove(entityId)) {
+          if (c != null && c.Operation == SelectionCondition.OperationEnum.Remove && c.Remove(entityId)) {
             if (c.Count == 0)
               Items.RemoveAt(Items.Count - 2);
             return;
@@ -757,7 +757,7 @@ public sealed unsafe partial class SceneBuilder
         }
       } else if (Items.Count > 0) {
         var c = Items[Items.Count - 1] as SelectionCondition;
-        if (c != null && c.Operation == SelectionCondition.OperationEnum.Unselect && c.Remove(entityId)) {
+        if (c != null && c.Operation == SelectionCondition.OperationEnum.Remove && c.Remove(entityId)) {
           if (c.Count == 0)
             Items.RemoveAt(Items.Count - 1);
           return;
@@ -767,7 +767,7 @@ public sealed unsafe partial class SceneBuilder
       // Reached when the last item is not a Select condition; a new Select condition is then
       // appended. If the last item is already a Select, the entity is added to it.
       if (last == null) {
-        last = new SelectionCondition(SelectionCondition.OperationEnum.Select, new List<EntityID>());
+        last = new SelectionCondition(SelectionCondition.OperationEnum.Add, new List<EntityID>());
         Items.Add(last);
       }
       last.Add(entityId);
@@ -782,12 +782,12 @@ public sealed unsafe partial class SceneBuilder
       SelectionCondition last = null;
       if (Items.Count > 0)
         last = Items[Items.Count - 1] as SelectionCondition;
-      if (last != null && last.Operation == SelectionCondition.OperationEnum.Unselect) {
+      if (last != null && last.Operation == SelectionCondition.OperationEnum.Remove) {
         if (last.Contains(entityId))
           return;
         else if (Items.Count > 1) {
           var c = Items[Items.Count - 2] as SelectionCondition;
-          if (c != null && c.Operation == SelectionCondition.OperationEnum.Select && c.Remove(entityId)) {
+          if (c != null && c.Operation == SelectionCondition.OperationEnum.Add && c.Remove(entityId)) {
             if (c.Count == 0)
               Items.RemoveAt(Items.Count - 2);
             return;
@@ -795,7 +795,7 @@ public sealed unsafe partial class SceneBuilder
         }
       } else if (Items.Count > 0) {
         var c = Items[Items.Count - 1] as SelectionCondition;
-        if (c != null && c.Operation == SelectionCondition.OperationEnum.Select && c.Remove(entityId)) {
+        if (c != null && c.Operation == SelectionCondition.OperationEnum.Add && c.Remove(entityId)) {
           if (c.Count == 0)
             Items.RemoveAt(Items.Count - 1);
           return;
@@ -803,7 +803,7 @@ public sealed unsafe partial class SceneBuilder
       }
 
       if (last == null) {
-        last = new SelectionCondition(SelectionCondition.OperationEnum.Unselect, new List<EntityID>());
+        last = new SelectionCondition(SelectionCondition.OperationEnum.Remove, new List<EntityID>());
         Items.Add(last);
       }
       last.Add(entityId);
