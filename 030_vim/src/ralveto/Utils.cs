@@ -770,6 +770,11 @@ namespace ralveto
                 Blender = 1L << 26,
             }
 
+            /// <summary>
+            /// The flag of debug-only log lines (the viewer's scene factory writes them).
+            /// </summary>
+            public const LogFlag FLAG_DEBUG = LogFlag.Debug;
+
             public static LogFlag LogFlags { get; set; }
 
             public static bool HasLogFlags(LogFlag flags)
