@@ -51,4 +51,17 @@ public static class Extension
 	{
 		return Vector3.Max(a, b);
 	}
+
+	/// <summary>
+	/// The largest absolute component (the largest scale of a possibly mirrored matrix).
+	/// </summary>
+	public static float MaxAbs(this Vector3 v)
+	{
+		return Mathf.Max(Mathf.Abs(v.x), Mathf.Max(Mathf.Abs(v.y), Mathf.Abs(v.z)));
+	}
+
+	public static void MakeAbs(ref Vector3 v)
+	{
+		v = new Vector3(Mathf.Abs(v.x), Mathf.Abs(v.y), Mathf.Abs(v.z));
+	}
 }
