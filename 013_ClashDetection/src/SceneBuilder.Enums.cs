@@ -1,4 +1,4 @@
-// New in the build: written from its callers (the tree model's async operations, visual operations of selections, appearance sets, the context menus, the visible-colour state updates).
+// New in the build: written from its callers (the tree model's async operations, visual operations of selections, appearance sets, the context menus, the visible-colour state updates, the texture loader).
 
 public sealed partial class SceneBuilder
 {
@@ -62,5 +62,16 @@ public sealed partial class SceneBuilder
         /// For an appearance set, the linked search sets its operations use; null when none.
         /// </summary>
         public vim.AppearSet.Refs refs;
+    }
+
+    /// <summary>
+    /// The compressed texture family the device supports, as the engine reports it
+    /// (SceneBuilder_GetSupportedTextureFormat); UNKNOWN means not yet asked.
+    /// </summary>
+    private enum SupportedTextureFormat
+    {
+        UNKNOWN,
+        PVRTC,
+        DXT,
     }
 }
