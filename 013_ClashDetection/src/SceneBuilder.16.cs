@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 using amazon;
+using amazon.lib;
 
 using aux;
 using common;
@@ -484,7 +485,7 @@ public sealed partial class SceneBuilder {
 			int method = 0;
 			switch ( method ) {
 				case 0:
-					this.matrix = unity.Extension.toUnity2(m);
+					this.matrix = Extension.toUnity2(m);
 					break;
 				case 1:
 					this.matrix = unity.Extension.toUnity2Tr(m);
