@@ -20,6 +20,21 @@ namespace vim
         public long lenght;
         public int items_count;
 
+        /// <summary>
+        /// How a texture's data is stored (the viewer reads format as one of these).
+        /// </summary>
+        public enum Format
+        {
+            Jpeg,
+            Png,
+            ETC2_RGBA8,
+            DXT5_RGBA,
+            PVRTC4_RGBA,
+            PVRTC2_RGBA,
+            PVRTC4_RGB,
+            PVRTC2_RGB,
+        }
+
         public static Storage3Def Deserialize(byte[] buffer)
         {
             var res = new Storage3Def();
@@ -98,6 +113,18 @@ namespace vim
         public float bumpAmount;
         public int diffuseMap_index;
         public int normalMap_index;
+    }
+
+    /// <summary>
+    /// One texture: where its data is (storage, whose format is a Storage3Def.Format) and its size
+    /// in pixels. Read as raw records by the viewer.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Texture3Def
+    {
+        public Storage3Def storage;
+        public int width;
+        public int height;
     }
 
     /// <summary>
