@@ -50,6 +50,11 @@ namespace ui6
 
 		public bool IsViewExist => View != null;
 
+		/// <summary>
+		/// Set by the list's filter (IFilterable); a filtered item is left out of the layout.
+		/// </summary>
+		public bool isFiltered { get; set; }
+
 		protected Presenter(V prefab)
 		{
 			this.prefab = prefab;
