@@ -1,0 +1,130 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using iGUI;
+
+/// <summary>
+/// The project's helpers over iGUI elements: visibility through the container chain, the
+/// registry of visible popups, draw order by name, layers, and positions that iGUI would read as
+/// fractions.
+/// </summary>
+public static class iGUIHelper
+{
+    static readonly List<IGetEventedProperty<bool>> popups = new List<IGetEventedProperty<bool>>();
+    static readonly EventedProperty<bool> _hasVisiblePopup = new EventedProperty<bool>(false);
+    static readonly Regex orderPrefix = new Regex("^[0-9]+_");
+
+    /// <summary>
+    /// True while any registered popup (iGUI or UI5) is visible.
+    /// </summary>
+    public static IGetEventedProperty<bool> hasVisiblePopup => _hasVisiblePopup;
+
+    /// <summary>
+    /// Registers an iGUI popup by its visibility; msg marks a message popup, client names its
+    /// owner (kept for the log).
+    /// </summary>
+    public static void RegisterIGUIMsg(IGetEventedProperty<bool> visibleProp, bool msg = false, object client = null)
+    {
+        Register(visibleProp);
+    }
+
+    public static void RegisterUI5Msg(IGetEventedProperty<bool> visibleProp)
+    {
+        Register(visibleProp);
+    }
+
+    static void Register(IGetEventedProperty<bool> visibleProp)
+    {
+        if (visibleProp == null || popups.Contains(visibleProp))
+        {
+            return;
+        }
+        popups.Add(visibleProp);
+        visibleProp.OnChanged += value => RefreshHasVisiblePopup();
+        RefreshHasVisiblePopup();
+    }
+
+    static void RefreshHasVisiblePopup()
+    {
+        _hasVisiblePopup.Value = popups.Any(p => p.Value);
+    }
+
+    /// <summary>
+    /// The element and every container above it are enabled and active.
+    /// </summary>
+    public static bool IsVisible(iGUIElement element)
+    {
+        for (var current = element; current != null; current = current.container)
+        {
+            if (!current.enabled || !current.gameObject.activeInHierarchy)
+            {
+                return false;
+            }
+        }
+        return element != null;
+    }
+
+    public static bool IsNullOrWhiteSpace(string value)
+    {
+        return string.IsNullOrEmpty(value) || value.Trim().Length == 0;
+    }
+
+    /// <summary>
+    /// Siblings are drawn in the order of their names: the object's name gets the order as its
+    /// prefix ("1_Panel"), replacing an earlier one.
+    /// </summary>
+    public static void RenameByOrder(GameObject go, int order)
+    {
+        go.name = order + "_" + orderPrefix.Replace(go.name, string.Empty);
+    }
+
+    /// <summary>
+    /// The layer the element is drawn on: its own, or that of the nearest container that sets one.
+    /// </summary>
+    public static int Layer(iGUIElement element)
+    {
+        for (var current = element; current != null; current = current.container)
+        {
+            if (current.layer != 0)
+            {
+                return current.layer;
+            }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// iGUI reads a coordinate from 0 to 1 as a fraction of the container: a pixel position in
+    /// that range is set to 0.
+    /// </summary>
+    public static void CheckPositionForSmallVaules(ref Vector2 position)
+    {
+        position.x = SnapSmall(position.x, 0f);
+        position.y = SnapSmall(position.y, 0f);
+    }
+
+    /// <summary>
+    /// As CheckPositionForSmallVaules, but a position moved away from 0 by the delta steps over
+    /// the fraction range instead of going back to 0.
+    /// </summary>
+    public static void CheckDeltaPositionForSmallVaules(ref Vector2 position, Vector2 delta)
+    {
+        position.x = SnapSmall(position.x, delta.x);
+        position.y = SnapSmall(position.y, delta.y);
+    }
+
+    static float SnapSmall(float value, float delta)
+    {
+        if (value == 0f || Mathf.Abs(value) > 1f)
+        {
+            return value;
+        }
+        return Mathf.Sign(delta) == Mathf.Sign(value) && delta != 0f ? Mathf.Sign(value) * 1.01f : 0f;
+    }
+
+    public static void SetScrollsContainerPassive(iGUIScrollView scrollView, bool passive)
+    {
+        scrollView.passive = passive;
+    }
+}
