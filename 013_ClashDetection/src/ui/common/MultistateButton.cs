@@ -10,6 +10,22 @@ namespace ui.common
     [ExecuteInEditMode]
     public class MultistateButton : Element
     {
+        /// <summary>
+        /// The state numbers under their callers' names: 0 is normal (off), 1 is on (toggled,
+        /// pressed, selected), 2 is the secondary highlight.
+        /// </summary>
+        public static class State
+        {
+            public const int Normal = 0;
+            public const int notToggled = 0;
+            public const int Toggled = 1;
+            public const int toggled = 1;
+            public const int Pressed = 1;
+            public const int helpPressed = 1;
+            public const int Selected = 1;
+            public const int SecondSelected = 2;
+        }
+
         [SerializeField]
         private int _currentState;
         public int CurrentState
