@@ -123,7 +123,7 @@ public static class iGUIHelper
         return Mathf.Sign(delta) == Mathf.Sign(value) && delta != 0f ? Mathf.Sign(value) * 1.01f : 0f;
     }
 
-    public static void SetScrollsContainerPassive(iGUIScrollView scrollView, bool passive)
+    public static void SetScrollsContainerPassive(this iGUIScrollView scrollView, bool passive)
     {
         scrollView.passive = passive;
     }

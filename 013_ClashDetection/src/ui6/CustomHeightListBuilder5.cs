@@ -10,6 +10,8 @@ namespace ui6
 	public class CustomHeightListBuilder5 : CustomHeightListBuilder {
 		[SerializeField] public ScrollRect scrollView;
 
+		protected override Transform Content => scrollView.content;
+
 
 		//-------------------------------------------
 		//

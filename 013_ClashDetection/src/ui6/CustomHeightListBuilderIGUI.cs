@@ -10,6 +10,8 @@ namespace ui6
 	public class CustomHeightListBuilderIGUI : CustomHeightListBuilder {
 		[SerializeField] iGUIScrollView scrollView;
 
+		protected override Transform Content => scrollView.transform;
+
 
 		//-------------------------------------------
 		//
