@@ -2,6 +2,17 @@ using UnityEngine;
 
 namespace ui6
 {
+	public interface IListBuilder
+	{
+		bool IsActive { get; set; }
+		void SetDirty();
+		void LinkList(IElementsHolderCustom holder);
+		void FocusOnElem(IDrawableCustomHeight elem, float time = 0f, bool forceFocusOnTop = false, bool tryExecuteThisFrame = false, bool centerOnElement = false);
+		void ScrollToTop();
+		void ScrollToBottom();
+		void SwitchPage(bool down);
+	}
+
 	/// <summary>
 	/// A virtual list of items of their own heights, one under another in a scroll view: only the
 	/// items in the visible window have views (created from the items' prefabs and released when
@@ -9,8 +20,15 @@ namespace ui6
 	/// list was marked dirty or the scroll position moved. The scroll view itself is the backend's
 	/// (Unity UI or iGUI).
 	/// </summary>
-	public abstract class CustomHeightListBuilder : MonoBehaviour
+	public abstract class CustomHeightListBuilder : MonoBehaviour, IListBuilder
 	{
+		/// <summary>
+		/// Room above the first item, below the last one, and between items, in pixels.
+		/// </summary>
+		[SerializeField] protected int top;
+		[SerializeField] protected int bottom;
+		[SerializeField] protected int spacing;
+
 		private IElementsHolderCustom holder;
 		private bool isDirty;
 		private bool isActive = true;
@@ -41,6 +59,24 @@ namespace ui6
 			}
 		}
 
+		public int Top
+		{
+			get { return top; }
+			set { top = value; SetDirty(); }
+		}
+
+		public int Bottom
+		{
+			get { return bottom; }
+			set { bottom = value; SetDirty(); }
+		}
+
+		public int Spacing
+		{
+			get { return spacing; }
+			set { spacing = value; SetDirty(); }
+		}
+
 		/// <summary>
 		/// The parent of the items' views.
 		/// </summary>
@@ -66,9 +102,25 @@ namespace ui6
 			isDirty = true;
 		}
 
+		public void SetIsDirty()
+		{
+			SetDirty();
+		}
+
+		/// <summary>
+		/// Lays the list out now instead of in the next Update.
+		/// </summary>
+		public void ForceRefresh()
+		{
+			Refresh();
+		}
+
+		/// <summary>
+		/// The height of a list of count items of one height, room and spacing included.
+		/// </summary>
 		public float GetHeightForXElementsSameHeight(int count, float height)
 		{
-			return count * height;
+			return top + count * height + Mathf.Max(0, count - 1) * spacing + bottom;
 		}
 
 		public void ScrollToTop()
@@ -77,18 +129,35 @@ namespace ui6
 			SetDirty();
 		}
 
+		public void ScrollToBottom()
+		{
+			SetScrollPosition(Mathf.Max(0f, TotalHeight() - GetContentHeight()));
+			SetDirty();
+		}
+
 		/// <summary>
-		/// Scrolls so that the item is in view, margin pixels from the edge: to its top when
-		/// alignTop is set or it lies above, else just enough to show its bottom. immediately
-		/// refreshes the views now instead of in the next Update.
+		/// Page Down / Page Up: scrolls by the visible height.
 		/// </summary>
-		public void FocusOnElem(IDrawableCustomHeight elem, float margin = 0f, bool alignTop = false, bool immediately = false)
+		public void SwitchPage(bool down)
+		{
+			float page = GetContentHeight();
+			float pos = GetScrollPosition() + (down ? page : -page);
+			SetScrollPosition(Mathf.Clamp(pos, 0f, Mathf.Max(0f, TotalHeight() - page)));
+			SetDirty();
+		}
+
+		/// <summary>
+		/// Scrolls at once so that the item is in view: to its top when forceFocusOnTop is set or
+		/// it lies above, centred when centerOnElement is set, else just enough to show its
+		/// bottom. tryExecuteThisFrame refreshes the views now instead of in the next Update.
+		/// </summary>
+		public void FocusOnElem(IDrawableCustomHeight elem, float time = 0f, bool forceFocusOnTop = false, bool tryExecuteThisFrame = false, bool centerOnElement = false)
 		{
 			if (holder == null)
 			{
 				return;
 			}
-			float y = 0f;
+			float y = top;
 			for (int i = 0; i < holder.Count; i++)
 			{
 				var item = holder.Get(i);
@@ -100,23 +169,46 @@ namespace ui6
 				{
 					float scroll = GetScrollPosition();
 					float visible = GetContentHeight();
-					if (alignTop || y - margin < scroll)
+					if (centerOnElement)
 					{
-						SetScrollPosition(Mathf.Max(0f, y - margin));
+						SetScrollPosition(Mathf.Max(0f, y + item.height / 2f - visible / 2f));
 					}
-					else if (y + item.height + margin > scroll + visible)
+					else if (forceFocusOnTop || y < scroll)
 					{
-						SetScrollPosition(y + item.height + margin - visible);
+						SetScrollPosition(y);
+					}
+					else if (y + item.height > scroll + visible)
+					{
+						SetScrollPosition(y + item.height - visible);
 					}
 					SetDirty();
-					if (immediately)
+					if (tryExecuteThisFrame)
 					{
 						Refresh();
 					}
 					return;
 				}
-				y += item.height;
+				y += item.height + spacing;
 			}
+		}
+
+		private float TotalHeight()
+		{
+			float total = 0f;
+			int count = 0;
+			if (holder != null)
+			{
+				for (int i = 0; i < holder.Count; i++)
+				{
+					var item = holder.Get(i);
+					if (!IsFiltered(item))
+					{
+						total += item.height;
+						count++;
+					}
+				}
+			}
+			return top + total + Mathf.Max(0, count - 1) * spacing + bottom;
 		}
 
 		/// <summary>
@@ -158,16 +250,7 @@ namespace ui6
 			{
 				return;
 			}
-			float total = 0f;
-			for (int i = 0; i < holder.Count; i++)
-			{
-				var item = holder.Get(i);
-				if (!IsFiltered(item))
-				{
-					total += item.height;
-				}
-			}
-			if (SetAreaHeight(total))
+			if (SetAreaHeight(TotalHeight()))
 			{
 				isDirty = true;
 			}
@@ -177,7 +260,7 @@ namespace ui6
 			lastScroll = top;
 			lastContentHeight = bottom - top;
 
-			float y = 0f;
+			float y = top;
 			for (int i = 0; i < holder.Count; i++)
 			{
 				var item = holder.Get(i);
@@ -199,7 +282,7 @@ namespace ui6
 				{
 					item.Release();
 				}
-				y += height;
+				y += height + spacing;
 			}
 		}
 
