@@ -53,7 +53,7 @@ public static class iGUIHelper
     /// <summary>
     /// The element and every container above it are enabled and active.
     /// </summary>
-    public static bool IsVisible(iGUIElement element)
+    public static bool IsVisible(this iGUIElement element)
     {
         for (var current = element; current != null; current = current.container)
         {
