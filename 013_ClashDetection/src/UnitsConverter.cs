@@ -88,22 +88,22 @@ public static class UnitsConverter
             case AttribBase.ValueType.Bool:
                 valueString = FormatBoolToString(valueLong > 0);
                 break;
-            case AttribBase.ValueType.Date:
+            case AttribBase.ValueType.DateTime:
                 valueString = FormatDateToString(valueLong);
                 break;
             case AttribBase.ValueType.Double:
                 valueString = FormatDoubleToString(valueDouble);
                 break;
-            case AttribBase.ValueType.Length:
+            case AttribBase.ValueType.DoubleLength:
                 valueString = FormatLengthToString(valueDouble);
                 break;
-            case AttribBase.ValueType.Angle:
+            case AttribBase.ValueType.DoubleAngle:
                 valueString = FormatAngleToString(valueDouble);
                 break;
-            case AttribBase.ValueType.Area:
+            case AttribBase.ValueType.DoubleArea:
                 valueString = FormatAreaFeetToString(valueDouble);
                 break;
-            case AttribBase.ValueType.Volume:
+            case AttribBase.ValueType.DoubleVolume:
                 valueString = FormatVolumeToString(valueDouble);
                 break;
             default:
@@ -131,22 +131,22 @@ public static class UnitsConverter
             case AttribBase.ValueType.Bool:
                 valueString = FormatBoolToString(valueLong > 0);
                 break;
-            case AttribBase.ValueType.Date:
+            case AttribBase.ValueType.DateTime:
                 valueString = FormatDateToString(valueLong);
                 break;
             case AttribBase.ValueType.Double:
                 valueString = FormatDoubleToString(valueDouble);
                 break;
-            case AttribBase.ValueType.Length:
+            case AttribBase.ValueType.DoubleLength:
                 valueString = FormatLengthToString(valueDouble, false);
                 break;
-            case AttribBase.ValueType.Angle:
+            case AttribBase.ValueType.DoubleAngle:
                 valueString = FormatAngleToString(valueDouble, false);
                 break;
-            case AttribBase.ValueType.Area:
+            case AttribBase.ValueType.DoubleArea:
                 valueString = FormatAreaFeetToString(valueDouble, false);
                 break;
-            case AttribBase.ValueType.Volume:
+            case AttribBase.ValueType.DoubleVolume:
                 valueString = FormatVolumeToString(valueDouble, false);
                 break;
             default:
@@ -167,17 +167,17 @@ public static class UnitsConverter
         {
             case AttribBase.ValueType.Bool:
                 return FormatBoolToString(doubleLong.Long > 0);
-            case AttribBase.ValueType.Date:
+            case AttribBase.ValueType.DateTime:
                 return FormatDateToString(doubleLong.Long);
             case AttribBase.ValueType.Double:
                 return FormatDoubleToString(doubleLong.Double);
-            case AttribBase.ValueType.Length:
+            case AttribBase.ValueType.DoubleLength:
                 return FormatLengthToString(doubleLong.Double, false);
-            case AttribBase.ValueType.Angle:
+            case AttribBase.ValueType.DoubleAngle:
                 return FormatAngleToString(doubleLong.Double, false);
-            case AttribBase.ValueType.Area:
+            case AttribBase.ValueType.DoubleArea:
                 return FormatAreaFeetToString(doubleLong.Double, false);
-            case AttribBase.ValueType.Volume:
+            case AttribBase.ValueType.DoubleVolume:
                 return FormatVolumeToString(doubleLong.Double, false);
             default:
                 return string.Empty;
@@ -200,18 +200,18 @@ public static class UnitsConverter
         {
             case AttribBase.ValueType.Bool:
                 return FormatBoolToString(doubleLong.Long > 0);
-            case AttribBase.ValueType.Date:
+            case AttribBase.ValueType.DateTime:
                 return FormatDateToString(doubleLong.Long);
             case AttribBase.ValueType.Double:
                 // The decimal precision setting is also used for plain doubles and for angles.
                 return FormatDoubleToString(doubleLong.Double, metersPrecision);
-            case AttribBase.ValueType.Length:
+            case AttribBase.ValueType.DoubleLength:
                 return FormatLengthToString(doubleLong.Double, units, metersPrecision, feetPrecision, false);
-            case AttribBase.ValueType.Angle:
+            case AttribBase.ValueType.DoubleAngle:
                 return FormatAngleToString(doubleLong.Double, anglePrecision, metersPrecision, false);
-            case AttribBase.ValueType.Area:
+            case AttribBase.ValueType.DoubleArea:
                 return FormatAreaFeetToString(doubleLong.Double, units, metersPrecision, false);
-            case AttribBase.ValueType.Volume:
+            case AttribBase.ValueType.DoubleVolume:
                 return FormatVolumeToString(doubleLong.Double, units, metersPrecision, false);
             default:
                 return string.Empty;
@@ -318,7 +318,7 @@ public static class UnitsConverter
     public static (string, string) FormatLengthForInputField(double feet)
     {
         UnitsEnum units = (UnitsEnum)
-            (CurrentLinearUnits == UnitsEnum.Feet_Inch_Standart ? UnitsEnum.Decimal_Feet
+            (CurrentLinearUnits == UnitsEnum.Feet_And_Inches ? UnitsEnum.Decimal_Feet
                         : CurrentLinearUnits == UnitsEnum.Millimeters ? UnitsEnum.Meters
                         : CurrentLinearUnits);
 
@@ -344,7 +344,7 @@ public static class UnitsConverter
         MeterAccuracyEnum decimalPrecision,
         FeetAccuracyEnum fractionPrecision)
     {
-        if (units == UnitsEnum.Feet_Inch_Standart)
+        if (units == UnitsEnum.Feet_And_Inches)
             return (FormatFeetToFeetInchesString(feet, fractionPrecision), string.Empty);
         if (units == UnitsEnum.Decimal_Feet)
             return (FormatDoubleToString(feet, decimalPrecision), FeetCaption);
@@ -382,7 +382,7 @@ public static class UnitsConverter
     public static string FormatAreaFeetToString(double squareFeet, UnitsEnum units, MeterAccuracyEnum precision, bool useUnitsSuffix = true)
     {
         // Both feet modes show square feet; the feet-inch form covers lengths only.
-        if (units == UnitsEnum.Feet_Inch_Standart || units == UnitsEnum.Decimal_Feet)
+        if (units == UnitsEnum.Feet_And_Inches || units == UnitsEnum.Decimal_Feet)
             return FormatDoubleToString(squareFeet, precision, useUnitsSuffix ? SqrFeetCaption : null);
         // Millimeter mode shows areas in square meters.
         if (units == UnitsEnum.Meters || units == UnitsEnum.Millimeters)
@@ -398,7 +398,7 @@ public static class UnitsConverter
 
     public static string FormatVolumeToString(double cubicFeet, UnitsEnum units, MeterAccuracyEnum precision, bool useUnitsSuffix = true)
     {
-        if (units == UnitsEnum.Feet_Inch_Standart || units == UnitsEnum.Decimal_Feet)
+        if (units == UnitsEnum.Feet_And_Inches || units == UnitsEnum.Decimal_Feet)
             return FormatDoubleToString(cubicFeet, precision, useUnitsSuffix ? CubFeetCaption : null);
         // Millimeter mode shows volumes in cubic meters.
         if (units == UnitsEnum.Meters || units == UnitsEnum.Millimeters)
@@ -606,10 +606,10 @@ public static class UnitsConverter
         switch (valueType)
         {
             case AttribBase.ValueType.Double:
-            case AttribBase.ValueType.Angle:
-            case AttribBase.ValueType.Length:
-            case AttribBase.ValueType.Area:
-            case AttribBase.ValueType.Volume:
+            case AttribBase.ValueType.DoubleAngle:
+            case AttribBase.ValueType.DoubleLength:
+            case AttribBase.ValueType.DoubleArea:
+            case AttribBase.ValueType.DoubleVolume:
                 return true;
         }
 
@@ -620,7 +620,7 @@ public static class UnitsConverter
         switch (type)
         {
             case PropertyCondition.DataType.TypeEnum.Double:
-            case PropertyCondition.DataType.TypeEnum.Length:
+            case PropertyCondition.DataType.TypeEnum.Linear:
             case PropertyCondition.DataType.TypeEnum.Area:
             case PropertyCondition.DataType.TypeEnum.Volume:
             case PropertyCondition.DataType.TypeEnum.Angle:
@@ -636,11 +636,11 @@ public static class UnitsConverter
     public static string GetCurrentUnitsSuffix(AttribBase.ValueType valueType,UnitsEnum CurrentLinearUnits)
     {
         string unitsSuffix = string.Empty;
-        if (valueType == AttribBase.ValueType.Length)
+        if (valueType == AttribBase.ValueType.DoubleLength)
         {
             // Both feet modes show the "ft" caption, but the feet-inch formatter itself writes no
             // suffix.
-            if (CurrentLinearUnits == UnitsEnum.Feet_Inch_Standart || CurrentLinearUnits == UnitsEnum.Decimal_Feet)
+            if (CurrentLinearUnits == UnitsEnum.Feet_And_Inches || CurrentLinearUnits == UnitsEnum.Decimal_Feet)
             {
                 unitsSuffix = UnitsConverter.FeetCaption;
             }
@@ -653,7 +653,7 @@ public static class UnitsConverter
                 unitsSuffix = UnitsConverter.MillimetersCaption;
             }
         }
-        else if (valueType == AttribBase.ValueType.Angle)
+        else if (valueType == AttribBase.ValueType.DoubleAngle)
         {
             if (UnitsConverter.CurrentAngularUnits == AngularUnitsEnum.Degrees)
             {
@@ -664,9 +664,9 @@ public static class UnitsConverter
                 unitsSuffix = UnitsConverter.RadiansCaption;
             }
         }
-        else if (valueType == AttribBase.ValueType.Area)
+        else if (valueType == AttribBase.ValueType.DoubleArea)
         {
-            if (CurrentLinearUnits == UnitsEnum.Feet_Inch_Standart || CurrentLinearUnits == UnitsEnum.Decimal_Feet)
+            if (CurrentLinearUnits == UnitsEnum.Feet_And_Inches || CurrentLinearUnits == UnitsEnum.Decimal_Feet)
             {
                 unitsSuffix = UnitsConverter.SqrFeetCaption;
             }
@@ -675,9 +675,9 @@ public static class UnitsConverter
                 unitsSuffix = UnitsConverter.SqrMetersCaption;
             }
         }
-        else if (valueType == AttribBase.ValueType.Volume)
+        else if (valueType == AttribBase.ValueType.DoubleVolume)
         {
-            if (CurrentLinearUnits == UnitsEnum.Feet_Inch_Standart || CurrentLinearUnits == UnitsEnum.Decimal_Feet)
+            if (CurrentLinearUnits == UnitsEnum.Feet_And_Inches || CurrentLinearUnits == UnitsEnum.Decimal_Feet)
             {
                 unitsSuffix = UnitsConverter.CubFeetCaption;
             }
