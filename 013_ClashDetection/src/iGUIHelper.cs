@@ -123,6 +123,20 @@ public static class iGUIHelper
         return Mathf.Sign(delta) == Mathf.Sign(value) && delta != 0f ? Mathf.Sign(value) * 1.01f : 0f;
     }
 
+    /// <summary>
+    /// The first touch of the frame, when there is one.
+    /// </summary>
+    public static bool Touch(out TouchInput.Touch touch)
+    {
+        if (TouchInput.touchCount > 0)
+        {
+            touch = TouchInput.GetTouch(0);
+            return true;
+        }
+        touch = default(TouchInput.Touch);
+        return false;
+    }
+
     public static void SetScrollsContainerPassive(this iGUIScrollView scrollView, bool passive)
     {
         scrollView.passive = passive;
