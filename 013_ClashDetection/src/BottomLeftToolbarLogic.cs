@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using ui.common;
 using UnityEngine;
 using vim;
+using Menu.Scripts.Gyroscope;
 
 /// <summary>
 /// Use one instance per specific button

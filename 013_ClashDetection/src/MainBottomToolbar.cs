@@ -19,6 +19,7 @@ using Daltalia.Localization;
 using ui;
 using input2;
 using Vector3 = UnityEngine.Vector3;
+using Menu.Scripts.Gyroscope;
 
 public class MainBottomToolbar : MonoBehaviour
     , IToggleConsumer, IConsumer

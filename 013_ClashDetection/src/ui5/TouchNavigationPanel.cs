@@ -2,6 +2,7 @@ using aux;
 using application.logic;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Menu.Scripts.Gyroscope;
 
 namespace ui5 {
   sealed public class TouchNavigationPanel : MonoBehaviour {
