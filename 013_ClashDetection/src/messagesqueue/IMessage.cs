@@ -1,6 +1,5 @@
 using ui6;
 using UnityEngine;
-using commandQueue2;
 
 namespace messagesqueue
 {

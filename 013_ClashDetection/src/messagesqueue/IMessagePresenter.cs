@@ -1,7 +1,6 @@
 using ui6;
 using System;
 using UnityEngine;
-using commandQueue2;
 using System.Text.RegularExpressions;
 
 namespace messagesqueue

@@ -1,4 +1,3 @@
-using commandQueue2;
 using ui;
 using vim;
 using System;

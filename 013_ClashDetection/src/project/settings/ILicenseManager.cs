@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
 using static ralveto.Project;
-using commandQueue2;
 using @async;
 using System.Collections;
 using ui;

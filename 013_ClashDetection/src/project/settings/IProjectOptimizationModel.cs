@@ -1,5 +1,4 @@
 using System;
-using commandQueue2;
 using ralveto;
 using @async;
 

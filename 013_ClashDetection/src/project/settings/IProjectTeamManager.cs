@@ -4,7 +4,6 @@ using UnityEngine;
 using ralveto;
 using static ralveto.Project;
 using @async;
-using commandQueue2;
 
 namespace project.settings
 {

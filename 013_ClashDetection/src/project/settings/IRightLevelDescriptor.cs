@@ -1,5 +1,4 @@
 using System;
-using commandQueue2;
 
 namespace project.settings
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using commandQueue2;
 using UnityEngine;
 using ralveto;
 using @async;

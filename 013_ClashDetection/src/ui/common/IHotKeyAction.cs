@@ -1,4 +1,3 @@
-using commandQueue2;
 using UnityEngine;
 using ui6;
 
