@@ -64,6 +64,17 @@ namespace ui6.windows
 	}
 
 	/// <summary>
+	/// A window presenter's state: closed, docked, or shown and active or not.
+	/// </summary>
+	public enum WindowState
+	{
+		CLOSED,
+		DOCKED,
+		VISIBLE_ACTIVE,
+		VISIBLE_DEACTIVATED,
+	}
+
+	/// <summary>
 	/// Sizes along and across a layout.
 	/// </summary>
 	public static class NodeExtensions
