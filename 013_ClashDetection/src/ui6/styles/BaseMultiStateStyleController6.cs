@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 #if VIM_CLIENT
-using color = common.color;
 #endif
 #if VIM_CLIENT
 namespace ui6.styles

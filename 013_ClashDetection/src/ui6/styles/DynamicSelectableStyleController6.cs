@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine.UI;
 
 #if VIM_CLIENT
-using color = common.color;
 using ui6.styles;
 #endif
 #if VIM_CLIENT

@@ -4,7 +4,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 #if VIM_CLIENT
-using color = common.color;
 using ui6.styles;
 #endif
 #if VIM_CLIENT

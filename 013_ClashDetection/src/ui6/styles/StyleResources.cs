@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 #if VIM_CLIENT
-using color = common.color;
 #endif
 
 #if VIM_CLIENT

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 
 #if VIM_CLIENT
-using color = common.color;
 #endif
 #if VIM_CLIENT
 namespace ui6.styles
