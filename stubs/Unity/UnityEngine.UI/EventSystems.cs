@@ -7,6 +7,28 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
+	// The modified uGUI's visibility test: the object is active and no canvas above it is switched
+	// off or no canvas group above it is fully transparent.
+	public static class UIHelper
+	{
+		public static bool IsVisible(Transform transform)
+		{
+			if (transform == null || !transform.gameObject.activeInHierarchy) return false;
+			for (var t = transform; t != null; t = t.parent)
+			{
+				var canvas = t.GetComponent<Canvas>();
+				if (canvas != null && !canvas.enabled) return false;
+				var group = t.GetComponent<CanvasGroup>();
+				if (group != null && group.alpha <= 0f) return false;
+			}
+			return true;
+		}
+
+		public static bool IsVisible(UIBehaviour element) => element != null && element.isActiveAndEnabled && IsVisible(element.transform);
+
+		public static bool IsVisible(Canvas canvas) => canvas != null && canvas.enabled && IsVisible(canvas.transform);
+	}
+
 	public abstract class UIBehaviour : MonoBehaviour
 	{
 		protected virtual void Awake() { }
