@@ -6,10 +6,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 using iGUI;
-using PairPropsDictionary = aux.PairSerializationHelper.PairPropsDictionary;
-using PairPropsDictionaryData = aux.PairSerializationHelper.PairPropsDictionaryData;
-using DataType = aux.PairSerializationHelper.DataType;
-using DataPlainValue = aux.PairSerializationHelper.DataPlainValue;
 
 namespace settings
 {
