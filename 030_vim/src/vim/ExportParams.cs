@@ -118,6 +118,18 @@ namespace vim
             EF_HI_RES_TEXTURES = 1 << 3,
             // sheets are exported as their coordinates only (the sheet pickers' check box)
             ExportSheetCoordinatesOnly = 1 << 10,
+            // the Revit plug-in's names of the same bits (its sheet window, printer manager and sheet
+            // exporter each name them their own way; the order of the sheet formats is that of bits 2, 4-9)
+            None = EF_NONE, export_empty = EF_NONE,
+            skipVectorSheets = EF_SHEET_BINDING_ONLY,
+            export_dwf_to_pdf = EF_EXPORT_DWF_TO_PDF, UseDwfConverter = EF_EXPORT_DWF_TO_PDF, ExportAsDwf = EF_EXPORT_DWF_TO_PDF,
+            export_dwfx = EF_EXPORT_DWFX, Dwfx = EF_EXPORT_DWFX, ExportAsDwfx = EF_EXPORT_DWFX,
+            export_pdf_adobe = EF_EXPORT_PDF_ADOBE, AdobePdfPrinter = EF_EXPORT_PDF_ADOBE, ExportAsAdobePdf = EF_EXPORT_PDF_ADOBE,
+            export_pdf_bluebeam = EF_EXPORT_PDF_MS, BluebeamPdf = EF_EXPORT_PDF_MS, ExportAsBluebeamPdf = EF_EXPORT_PDF_MS,
+            export_pdf_cute = EF_EXPORT_PDF_CUTE, CutePdf = EF_EXPORT_PDF_CUTE, ExportAsCutepdfWriter = EF_EXPORT_PDF_CUTE,
+            export_pdf_bullzip = EF_EXPORT_PDF_BULLZIP, BullZipPdf = EF_EXPORT_PDF_BULLZIP, ExportAsBullzipPdfPrinter = EF_EXPORT_PDF_BULLZIP,
+            export_pdf_revit = EF_EXPORT_PDF_REVIT, PdfMultiCad = EF_EXPORT_PDF_REVIT, ExportAsRevitPdf = EF_EXPORT_PDF_REVIT,
+            ExportSheetsCoordinatesOnly = ExportSheetCoordinatesOnly,
         }
         public ExportFlags exportFlags { get; set; }
 
