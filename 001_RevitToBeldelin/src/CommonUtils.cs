@@ -12,11 +12,10 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 using Microsoft.Win32;
-using Evvirel.RevitToEvvirel;
-using vib.Utils;
+using static Evvirel.RevitToEvvirel;
+using static ralveto.Utils;
 using ralveto;
 using vimexp;
-using vimexp2;
 using System.Text;
 
 namespace RevitToBeldelin
@@ -26,15 +25,12 @@ namespace RevitToBeldelin
     using Autodesk.Revit.DB.Mechanical;
     using Autodesk.Revit.DB.Visual;
     using Autodesk.Revit.UI;
-    using Evvirel.RevitExportHelpers;
-    using Evvirel.Slogging;
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.Drawing.Drawing2D;
     using Ifc;
     using WindowInterceptor;
     using DorviLin = DorviLin.SLog;
-    using vib.RevitPlugin;
 
     public static class CommonUtils
     {

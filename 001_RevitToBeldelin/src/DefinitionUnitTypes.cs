@@ -2,7 +2,7 @@ using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace RevitToBeldelin
 {

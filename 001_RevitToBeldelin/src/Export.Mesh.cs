@@ -3,9 +3,7 @@ using Autodesk.Revit.DB;
 using amazon.lib;
 using vimexp;
 using vim;
-using vimexp.Tool;
 using ralveto.db;
-using vim.Utils;
 
 namespace RevitToBeldelin
 {

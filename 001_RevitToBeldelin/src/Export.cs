@@ -9,13 +9,13 @@ using amazon.lib;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ralveto.db;
-using vib.Utils.MathUtils;
 using vim.Vimexp2;
 using vimexp;
-using Color = vim.Vimexp2.Color;
+using Color = vim.Color;
 using ElementId = Autodesk.Revit.DB.ElementId;
 using Guid = vimexp.Guid;
 using ViewDetailLevel = Autodesk.Revit.DB.ViewDetailLevel;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace RevitToBeldelin
 {

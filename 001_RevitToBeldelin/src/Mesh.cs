@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using amazon.lib;
 using vimexp;
 using vim;
-using vimexp.Tool;
 
 namespace RevitToBeldelin
 {

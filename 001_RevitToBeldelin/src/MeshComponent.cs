@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim.Vimexp2;
 using vimexp;
 

@@ -5,9 +5,10 @@ using System.Drawing;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.PointClouds;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 using vim.Vimexp2;
 using vimexp;
+using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
 
 namespace RevitToBeldelin
 {

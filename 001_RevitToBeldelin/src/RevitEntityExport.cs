@@ -6,7 +6,8 @@ using System.Text;
 using System.Diagnostics;
 using Autodesk.Revit.DB;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace RevitToBeldelin
 {

@@ -1,7 +1,7 @@
 using System;
 using Autodesk.Revit.UI;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace RevitToBeldelin
 {

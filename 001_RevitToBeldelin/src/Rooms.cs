@@ -9,7 +9,7 @@ using Document = Autodesk.Revit.DB.Document;
 using View = Autodesk.Revit.DB.View;
 using View3D = Autodesk.Revit.DB.View3D;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace RevitToBeldelin
 {

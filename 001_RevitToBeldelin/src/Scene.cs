@@ -2,16 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using vim;
-using vim.At;
 using vim.Vimexp2;
 using vimexp;
-using vimexp.At;
 using Autodesk.Revit.DB;
 using ralveto.db;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Architecture;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace RevitToBeldelin
 {

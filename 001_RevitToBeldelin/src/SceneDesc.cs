@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using System;
 using vim.Vimexp2;
 using vimexp;
-using vimexp.At;
 
 namespace RevitToBeldelin
 {

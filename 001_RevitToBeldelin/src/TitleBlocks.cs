@@ -2,12 +2,10 @@ using System.Collections.Generic;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Architecture;
 using amazon.lib;
-using vimexp5;
 using Autodesk.Revit.DB;
 using v = vim;
 using System.IO;
 using w = System.Windows;
-using Loc5Resources;
 
 namespace RevitToBeldelin
 {

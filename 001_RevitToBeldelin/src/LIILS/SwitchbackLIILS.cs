@@ -1,6 +1,5 @@
 using System;
 using Autodesk.Revit.DB;
-using RevVisSwitchback.NM;
 
 namespace RevitToBeldelin.LIILS
 {

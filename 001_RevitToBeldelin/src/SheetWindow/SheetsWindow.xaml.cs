@@ -18,8 +18,9 @@ using Autodesk.Revit.UI;
 using LocResources;
 using RevitToBeldelin.SheetWindow.Components;
 using RevitToBeldelin.SheetWindow.Info;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
+using SheetInfo = RevitToBeldelin.SheetWindow.Info.SheetInfo;
 
 namespace RevitToBeldelin.SheetWindow
 {

@@ -1,6 +1,6 @@
 using System.IO;
 using Evvirel;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace RevitToBeldelin.Sheets
 {

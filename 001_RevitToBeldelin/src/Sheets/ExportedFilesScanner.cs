@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using amazon.lib;
 using vim;
 using vimexp;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace RevitToBeldelin.Sheets
 {

@@ -1,5 +1,5 @@
 using Evvirel;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 
 namespace RevitToBeldelin.Sheets

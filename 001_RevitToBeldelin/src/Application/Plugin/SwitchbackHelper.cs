@@ -4,9 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
-using RevVisSwitchback;
-using RevVisSwitchback.NM;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace RevitToBeldelin.Application.Plugin
 {
