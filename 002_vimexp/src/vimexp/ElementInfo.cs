@@ -24,6 +24,14 @@ namespace vimexp
 
 			AddMirroredProps = 1 << 6,
 
+			// the Revit plug-in's names and its kinds of element
+			Element = Elems,
+			Instance = Inst,
+			Polygon = Polymesh,
+			MirroredProp = AddMirroredProps,
+			Linked = 1 << 7,
+			Category = 1 << 8,
+
 			All = -1
 		}
 

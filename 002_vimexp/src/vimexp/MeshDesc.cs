@@ -22,7 +22,11 @@ namespace vimexp
             Quads,
             Lines,
             LineStrip,
-            NumTopos
+            NumTopos,
+            // the Revit plug-in's names
+            Trilist = Triangles,
+            PointCloud = Points,
+            OpenSpace = Lines,
         }
 
         public enum PointCloudSource

@@ -536,7 +536,8 @@ namespace vimexp
         public enum SurfaceType
         {
             ST_Regular = 0,
-            ST_Cylindic = 1
+            ST_Cylindic = 1,
+            Cylindric = ST_Cylindic
         }
 
         public static SurfaceDef Deserialize(Stream stream)

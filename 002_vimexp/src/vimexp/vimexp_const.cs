@@ -36,7 +36,8 @@ namespace vimexp
         MILES       = 7,
         MICROMETERS = 8,
         MILS        = 9,
-        MICROINCHES = 10
+        MICROINCHES = 10,
+        meter = METERS
     }
 
     public struct BindingData
