@@ -55,6 +55,15 @@ namespace ralveto.db {
             StringUTF8 = 24,
             Bytes = 25,
             Image = 26,
+            // the Revit plug-in's names
+            VT_STRING = DisplayString,
+            VT_INTEGER = Int64,
+            VT_BOOL = Bool,
+            VT_FLOAT = Double,
+            VT_FLOAT_DISTANCE = DoubleLength,
+            VT_FLOAT_ANGLE = DoubleAngle,
+            VT_FLOAT_AREA = DoubleArea,
+            VT_FLOAT_VOLUME = DoubleVolume,
         };
 
         public string category_name { get; set; }          // internal attrib group id

@@ -10,5 +10,9 @@ namespace vim.Switchback
         Fail = 1,
         NotAllowedPerspectiveView = 2,
         NotFullyCompleted = 3,
+        // the Revit plug-in's names
+        Ok = Success,
+        Error = Fail,
+        PerspectiveViewNotSupported = NotAllowedPerspectiveView,
     }
 }
