@@ -9,6 +9,8 @@ using System.IO;
 using System.Linq;
 using vim;
 using vimexp;
+using SurfaceDef = vimexp.SurfaceDef;
+using Color = System.Drawing.Color;
 
 namespace RevitToBeldelin
 {

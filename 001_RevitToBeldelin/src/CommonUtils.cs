@@ -803,7 +803,7 @@ namespace RevitToBeldelin
                     var gId = projPath.GetProjectGUID();
                     // A server path without a project GUID cannot be matched in the cache, so
                     // nothing is updated.
-                    if (gId == Guid.Empty)
+                    if (gId == System.Guid.Empty)
                         return;
 
                     var projLocation = HierarchicalSearchProjectDir(gId.ToString(), cacheRootFolder);

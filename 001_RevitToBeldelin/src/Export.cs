@@ -16,6 +16,7 @@ using ElementId = Autodesk.Revit.DB.ElementId;
 using Guid = vimexp.Guid;
 using ViewDetailLevel = Autodesk.Revit.DB.ViewDetailLevel;
 using Document = Autodesk.Revit.DB.Document;
+using NodeData = vimexp.NodeData;
 
 namespace RevitToBeldelin
 {

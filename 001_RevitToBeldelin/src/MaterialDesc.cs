@@ -11,6 +11,8 @@ using Color = Autodesk.Revit.DB.Color;
 using Element = Autodesk.Revit.DB.Element;
 using Guid = vimexp.Guid;
 using RevitToBeldelin;
+using Vector3 = vim.Vector3;
+using Vector2 = vim.Vector2;
 
 namespace RevitToBeldelin
 {

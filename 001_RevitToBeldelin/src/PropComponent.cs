@@ -6,6 +6,7 @@ using Autodesk.Revit.DB;
 using amazon.lib;
 using vimexp;
 using vim.Vimexp2;
+using Utils = vimexp.Utils;
 
 namespace RevitToBeldelin
 {

@@ -10,6 +10,10 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Architecture;
 using amazon.lib;
 using static ralveto.Utils;
+using Utils = vimexp.Utils;
+using Vector3d = vimexp.Vector3d;
+using NodeData = vimexp.NodeData;
+using SurfaceDef = vimexp.SurfaceDef;
 
 namespace RevitToBeldelin
 {
@@ -48,7 +52,7 @@ namespace RevitToBeldelin
 			EntityStorage = sc.EntityStorage;
 			SetEntityExport(_revitEntityExport = new RevitEntityExport(EntityStorage));
 			CreatedPropComponents.Clear();
-			m_sceneDesc = SceneDesc.NewSceneDesc();
+			m_sceneDesc = RevitToBeldelin.SceneDesc.NewSceneDesc();
 			// Seed for MakeGuid, so the same id string gives different guids in different scenes.
 			_sceneIdHash = Hash.Long(SceneId, 0);
 			stats.cad = RevitStats = new RevitStats();

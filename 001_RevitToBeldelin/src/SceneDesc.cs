@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using System;
 using vim.Vimexp2;
 using vimexp;
+using Vector3 = vim.Vector3;
 
 namespace RevitToBeldelin
 {

@@ -174,7 +174,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<string, Parameter> _map = new Dictionary<string, Parameter>();
         public ParameterMap(IEnumerable<Parameter> ps) { foreach (var p in ps) _map[p.Definition.Name] = p; }
         public bool Contains(string name) => _map.ContainsKey(name);
-        public Parameter get_Item(string name) => _map[name];
+        public Parameter this[string name] => _map[name];
         public int Size => _map.Count;
         public IEnumerator<Parameter> GetEnumerator() => _map.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -202,12 +202,16 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Categories : List<Category>
+    public class Categories : IEnumerable<Category>
     {
-        public int Size => Count;
-        public bool IsEmpty => Count == 0;
-        public Category get_Item(BuiltInCategory bic) => this.FirstOrDefault(c => c.Id.IntegerValue == (int)bic);
-        public Category get_Item(string name) => this.FirstOrDefault(c => c.Name == name);
+        private readonly List<Category> _l = new List<Category>();
+        public void Add(Category c) => _l.Add(c);
+        public int Size => _l.Count;
+        public bool IsEmpty => _l.Count == 0;
+        public IEnumerator<Category> GetEnumerator() => _l.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public Category this[BuiltInCategory bic] => _l.FirstOrDefault(c => c.Id.IntegerValue == (int)bic);
+        public Category this[string name] => _l.FirstOrDefault(c => c.Name == name);
     }
 
     public class Reference : APIObject

@@ -7,8 +7,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class FilteredElementCollector : IEnumerable<Element>
+    public class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
+        public void Dispose() { }
         private IEnumerable<Element> _items;
         private readonly Document _doc;
         public FilteredElementCollector(Document doc) { _doc = doc; _items = doc.Elements.ToList(); }

@@ -63,6 +63,7 @@ namespace Autodesk.Revit.DB
         public static UV operator +(UV a, UV b) => a.Add(b);
         public static UV operator -(UV a, UV b) => a.Subtract(b);
         public static UV operator *(UV a, double k) => a.Multiply(k);
+        public static UV operator /(UV a, double k) => new UV(a.U / k, a.V / k);
     }
 
     /// <summary>An affine transform: p' = Origin + x BasisX + y BasisY + z BasisZ.</summary>

@@ -421,7 +421,7 @@ namespace Autodesk.Revit.DB.Visual
         public double Value { get; set; } public DisplayUnitType DisplayUnitType { get; set; } = DisplayUnitType.DUT_DECIMAL_INCHES;
         public AssetPropertyDistance() { Type = AssetPropertyType.APT_Distance; }
     }
-    public class AssetPropertyDoubleArray2d : AssetProperty { public UV Value { get; set; } = UV.Zero; public AssetPropertyDoubleArray2d() { Type = AssetPropertyType.APT_DoubleArray2d; } }
+    public class AssetPropertyDoubleArray2d : AssetProperty { public double[] Value { get; set; } = new double[2]; public AssetPropertyDoubleArray2d() { Type = AssetPropertyType.APT_DoubleArray2d; } }
     public class AssetPropertyDoubleArray4d : AssetProperty
     {
         public double[] Values { get; set; } = new double[4];

@@ -44,7 +44,10 @@ namespace Autodesk.Revit.DB
         public void UnhideElements(ICollection<ElementId> ids) { foreach (var i in ids) Hidden.Remove(i); }
         public bool IsTemporaryHideIsolateActive() => TemporaryHidden.Count > 0;
         public void DisableTemporaryViewMode(TemporaryViewMode mode) => TemporaryHidden.Clear();
-        public ViewCropRegionShapeManager GetCropRegionShapeManagerForReferenceCallout(Document doc, ElementId id) => new ViewCropRegionShapeManager(this);
+        public static ViewCropRegionShapeManager GetCropRegionShapeManagerForReferenceCallout(Document doc, ElementId id) => new ViewCropRegionShapeManager((View)doc.GetElement(id));
+        private readonly Dictionary<int, OverrideGraphicSettings> _categoryOverrides = new Dictionary<int, OverrideGraphicSettings>();
+        public OverrideGraphicSettings GetCategoryOverrides(ElementId id) => _categoryOverrides.TryGetValue(id.IntegerValue, out var s) ? s : new OverrideGraphicSettings();
+        public void SetCategoryOverrides(ElementId id, OverrideGraphicSettings s) => _categoryOverrides[id.IntegerValue] = s;
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
         public SunAndShadowSettings SunAndShadowSettings { get; set; } = new SunAndShadowSettings();
     }
