@@ -54,7 +54,9 @@ namespace ralveto
 			// 031: every content of an item at once (a request, never stored)
 			AllContent = 7,
 			// 028: the layout of a tiled sheet's tiles, kept in the sheet slot (.sheets/.tiles)
-			TilesLayout = Sheet
+			TilesLayout = Sheet,
+			// the Revit plug-in's name of a sheet's CDE link slot
+			CDE = Sheet
 		}
 
         public interface ICad425Converter

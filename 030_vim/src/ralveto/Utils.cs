@@ -789,7 +789,7 @@ namespace ralveto
             /// <summary>
             /// Tunable settings of the exporters.
             /// </summary>
-            public class Settings
+            public class Settings : ConfigFile
             {
                 /// <summary>
                 /// Meshes with more faces are split (MeshData.SplitMesh).
@@ -851,6 +851,28 @@ namespace ralveto
                 public bool MultithreadSP { get; set; } = true;
 
                 public ConfigFile.IgnoreErrors IgnoreErrors { get; set; }
+
+                // The Revit plug-in's settings.
+                /// <summary>Levels of the exported hierarchy (RevitToBeldelin.TreeFlags); null: the plug-in's default.</summary>
+                public int? RevitTreeFlags { get; set; }
+                /// <summary>Elements logged while exporting (ElementInfo.Flags).</summary>
+                public int RevitLogFlags { get; set; }
+                /// <summary>Debug: export only the elements whose name matches.</summary>
+                public string RevitObjectsFilter { get; set; }
+                /// <summary>Geometry instances of family symbols are exported as shared meshes.</summary>
+                public bool ProcessGeomInst { get; set; }
+                /// <summary>Larger cylindrical faces (feet) are exported as plain meshes.</summary>
+                public double RevitMaxCylinderRadius { get; set; } = 1000;
+                /// <summary>Property groups are stored under their localized names too.</summary>
+                public bool RevitStoreLocalizedPropGroups { get; set; }
+                /// <summary>Transparency of areas, 0 opaque to 1 clear.</summary>
+                public float RevitAreaTransparency { get; set; } = 0.8f;
+                /// <summary>The first sheet step exports a custom batch of sheets.</summary>
+                public bool RevitCustomSheetBatch { get; set; }
+                /// <summary>Instances are checked against the meshes already written (shared meshes).</summary>
+                public bool RevitCheckInstances { get; set; } = true;
+                /// <summary>Elements without geometry are not written.</summary>
+                public bool SkipEmptyObjects { get; set; } = true;
             }
 
             /// <summary>
@@ -867,6 +889,26 @@ namespace ralveto
                     None = 0,
                     SpCoreFail = 1,
                 }
+
+                /// <summary>Revit unit types of parameters (names as "UT_PipeSize") stored as lengths, areas, volumes.</summary>
+                public class DefinitionUnitTypes
+                {
+                    public string[] DoubleLength { get; set; }
+                    public string[] DoubleArea { get; set; }
+                    public string[] DoubleVolume { get; set; }
+                }
+
+                public DefinitionUnitTypes RevitDefinitionUnitTypes { get; set; }
+            }
+
+            public static bool IsRevitCheckInstances()
+            {
+                return SettingsInstance.RevitCheckInstances;
+            }
+
+            public static bool SkipEmptyObjects()
+            {
+                return SettingsInstance.SkipEmptyObjects;
             }
 
             public static bool IsMultithreadSP()

@@ -14,7 +14,12 @@ namespace vim
 		{
 			{"LcOaNode", "Item"},
 			{"LcOaSceneBaseUserName", "Name"},
-			{"LcRevitData_Type", "Type"}
+			{"LcRevitData_Type", "Type"},
+			{"LcRevitData_Level", "Level"},
+			{"LcRevitData_NoLevel", "No level"},
+			{"LcRevitData_Family", "Family"},
+			{"LcRevitData_ElementId", "Element ID"},
+			{"LcRevitData_Value", "Value"}
 		};
 
 		public static string CategoryDisplayName => "Category";
@@ -22,6 +27,17 @@ namespace vim
 		public static string TypeDisplayName => DisplayName("LcRevitData_Type");
 
 		public static string ItemNameDisplayName => DisplayName("LcOaSceneBaseUserName");
+
+		// the Revit plug-in's hierarchy and property names
+		public static string LevelDisplayName => DisplayName("LcRevitData_Level");
+
+		public static string NoLevelDisplayName => DisplayName("LcRevitData_NoLevel");
+
+		public static string FamilyDisplayName => DisplayName("LcRevitData_Family");
+
+		public static string ElementIdDisplayName => DisplayName("LcRevitData_ElementId");
+
+		public static string ValueDisplayName => DisplayName("LcRevitData_Value");
 
 		public static void InitLocalized(Dictionary<string, string> localized)
 		{

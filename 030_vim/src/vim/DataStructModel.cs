@@ -39,7 +39,11 @@ using System.Text;
 			Mechanical = 0x0004,
 			Electrical = 0x0008,
 			Plumbing = 0x0010,
-			Coordination = 0x0FFF
+			Coordination = 0x0FFF,
+			// the Revit plug-in's names
+			Architecture = Architectural,
+			Unknown = None,
+			Invalid = None,
 		}
 
 		public enum SheetType

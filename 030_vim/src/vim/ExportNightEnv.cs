@@ -19,5 +19,11 @@ namespace vim {
     /// This is stored as a raw int rather than an enum.
     /// </summary>
     public int worksets_load_type;
+
+    // values of worksets_load_type, as the service GUI's workset window sets them
+    public const int LOAD_PREVIOUSLY = 0;
+    public const int LOAD_ALL = 1;
+    public const int LOAD_SPECIFIED = 2;
+    public const int LOAD_CLOSE = 3;
   }
 }

@@ -6,6 +6,13 @@ namespace vim
 {
     public partial class SMarker 
     {
+		/// <summary>Kind of a snapshot's sub-markups (sub_markups_type).</summary>
+		public enum PinMarkupType
+		{
+			None = 0,
+			Snapshot = 1,
+		}
+
 		public enum MarkupType
 		{
 			None = 0 ,

@@ -67,6 +67,12 @@ namespace vim
 			// the service asks a CAD plug-in (014) to export its model or a part of it
 			do_export = 50,
 			do_export_part = 51,
+			// the Revit plug-in's document broadcasts and its project-location answer
+			OnOpenDoc = OnDocumentOpened,
+			OnCloseDoc = OnDocumentClosed,
+			OnDocumentSavedAs = OnDocumentRenamed,
+			OnCreateDoc = 52,
+			OnGetProjectLocation = 53,
 		}
 
 		public enum ResultStatus {

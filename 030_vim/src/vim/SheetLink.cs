@@ -15,6 +15,11 @@ namespace vim {
       ElevationMarker = 1,
       RectangleArea = 2,
       Level = 3,
+      // the Revit plug-in's names, and a section's head
+      Elevation = ElevationMarker,
+      Rectangle = RectangleArea,
+      LevelHead = Level,
+      SectionElevation = 4,
     }
 
     public string sheetNumber { get; set; }

@@ -21,6 +21,8 @@ namespace vim
 		{
 			Model = 0,
 			Positioning = 1,
+			// a link to a LIILS selection (the Revit plug-in's switchback)
+			Lil = 2,
 		}
 	}
 }

@@ -17,6 +17,11 @@ namespace vim
 		{
 			Perspective = 0,
 			Orthogonal = 1,
+			// the Revit plug-in's names
+			Projective = Perspective,
+			perspective = Perspective,
+			Orthographic = Orthogonal,
+			orthographic = Orthogonal,
 		}
 		
 		public static CameraTransform5 Deserialize(Stream stream)

@@ -15,11 +15,15 @@ namespace vim
             /// Invisible is 0 and sets no bit.
             /// </summary>
             Invisible = 0,Visible = 1,Transparent = 2,Mixed = 3,Opaque = 4,ImageSheet = 8,SheetSet = 16,Undefined = -1,
+            // the Revit sheet picker's names: a ticked sheet (Checked) as an image, or with its vector file too
+            Checked = Visible,RASTER_SHEET = Visible | ImageSheet,VECTOR_SHEET = 32,SHEET_SET = SheetSet,
         }
 
         public enum GroupType
         {
             None = 0,Root = 1,Scene = 2,Category = 3,Family = 4,Object = 5,Level = 6,
+            // the Revit sheet picker's groups: a sheet, and the group that takes every sheet
+            Sheet = 7,All = 8,VIS_GROUP_ROOT = Root,VIS_GROUP_SHEET = Sheet,
         }
 
         [ralveto.scene.Hidden]
