@@ -61,7 +61,13 @@ namespace vimexp
             /// Generic object that is undefined
             ANOTHER,
 
-            LIGHTS
+            LIGHTS,
+
+            // the Revit plug-in's names (a site is a pad, an unknown object ANOTHER) and its room facets
+            Terrain = TOPOGRAPHY, Wall = WALLS, Floor = FLOORS, Ceiling = CEILINGS, Roof = ROOFS, Site = PADS,
+            Stairs = STAIRS, Column = COLUMNS, Railing = RAILINGS, Door = DOORS, Window = eWINDOWS,
+            Furniture = FURNITURE, Planting = PLANTING, Entourage = ENTOURAGE, Accessory = ACCESSORIES,
+            Unknown = ANOTHER, UnknownRvtObject = ANOTHER, RoomFacet = LIGHTS + 1
         };
 
         /// <summary>
