@@ -61,6 +61,15 @@ namespace vim
             return l == 0 ? v : new Vector3d(v.x / l, v.y / l, v.z / l);
         }
 
+        /// <summary>
+        /// The bases are the unit axes and the origin is zero (exactly, as CreateIdentity makes them).
+        /// </summary>
+        public bool IsIdentity =>
+            BasisX.x == 1 && BasisX.y == 0 && BasisX.z == 0 &&
+            BasisY.x == 0 && BasisY.y == 1 && BasisY.z == 0 &&
+            BasisZ.x == 0 && BasisZ.y == 0 && BasisZ.z == 1 &&
+            Orig.x == 0 && Orig.y == 0 && Orig.z == 0;
+
         public static Transform_d CreateIdentity()
         {
             return new Transform_d
