@@ -42,7 +42,7 @@ namespace RevitToBeldelin
                     Transform trf = new Autodesk.Revit.DB.Transform(((ContentNode)node).GetTransform())
                         .ScaleBasis(cur_rpc.Scale);
 
-                    scene.StartNode(node.NodeName, elemInfo.MeshData.CategoriesName, null, null, ref elemInfo.entityId);
+                    scene.StartNode(node.NodeName, elemInfo.MeshData.CategoriesName, null, null, out elemInfo.entityId);
                     Export.FinishElement(new ElementId(0), null, elemInfo, trf, cur_rpc);
 
                     return true;
@@ -58,18 +58,18 @@ namespace RevitToBeldelin
                 {
                     MeshComponent mesh = new MeshComponent();
 
-                    vimexp.MaterialDesc rpcMaterial = null;
+                    MaterialDesc rpcMaterial = null;
                     // Material id 5 takes precedence. Every texture then becomes a transparent,
                     // two-sided material. Otherwise 0, 1 or 16 textures are handled, and any other
                     // count adds no material.
                     if (textures.Count == 0)
                     {
-                        rpcMaterial = new vimexp.MaterialDesc(0);
+                        rpcMaterial = new MaterialDesc(0);
                         elemInfo.MeshData.AddMaterial(rpcMaterial.Id);
                     }
                     else if (textures.Count == 1 && rpcMaterialId != 5)
                     {
-                        rpcMaterial = new vimexp.MaterialDesc(textures[0], vimexp.MaterialDesc.Flags.isCulled, vimexp.MaterialDesc.CullMode.North);
+                        rpcMaterial = new MaterialDesc(textures[0], (int)MaterialType.Diffuse, vimexp.MaterialDesc.CullMode.MD_CM_BACK);
                         elemInfo.MeshData.AddMaterial(rpcMaterial.Id);
                     }
                     else if (textures.Count == 16 && rpcMaterialId != 5)
@@ -80,14 +80,14 @@ namespace RevitToBeldelin
                         if (final == null)
                             return false;
 
-                        rpcMaterial = new vimexp.MaterialDesc(final, vimexp.MaterialDesc.Flags.isCulled, vimexp.MaterialDesc.CullMode.North);
+                        rpcMaterial = new MaterialDesc(final, (int)MaterialType.Diffuse, vimexp.MaterialDesc.CullMode.MD_CM_BACK);
                         elemInfo.MeshData.AddMaterial(rpcMaterial.Id);
                     }
                     else if (rpcMaterialId == 5)
                     {
                         foreach (string texture in textures)
                         {
-                            rpcMaterial = new vimexp.MaterialDesc(texture, vimexp.MaterialDesc.Flags.isTransparent, vimexp.MaterialDesc.CullMode.Both);
+                            rpcMaterial = new MaterialDesc(texture, (int)MaterialType.DECAL, vimexp.MaterialDesc.CullMode.MD_CM_NONE);
                             elemInfo.MeshData.AddMaterial(rpcMaterial.Id);
                         }
                     }
@@ -137,7 +137,7 @@ namespace RevitToBeldelin
                         .ScaleBasis(scale);
 
                         elemInfo.MeshData.mesh = mesh;
-                        scene.StartNode(node.NodeName, elemInfo.MeshData.CategoriesName, null, null, ref elemInfo.entityId);
+                        scene.StartNode(node.NodeName, elemInfo.MeshData.CategoriesName, null, null, out elemInfo.entityId);
                         MeshInfo rpc_info = Export.FinishElement(new ElementId(0), null, elemInfo, trf, null);
 
                         scene.RpcInfos.Add(_fileName,

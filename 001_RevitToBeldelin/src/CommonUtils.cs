@@ -190,7 +190,7 @@ namespace RevitToBeldelin
         /// <summary>
         /// These helpers need at least one point. An empty list throws.
         /// </summary>
-        public static double GetMinX(IList<XYZ> points)
+        public static double GetMinX(this IList<XYZ> points)
         {
             var minX = points[0].X;
             foreach (var point in points)
@@ -200,7 +200,7 @@ namespace RevitToBeldelin
             return minX;
         }
 
-        public static double GetMaxX(IList<XYZ> points)
+        public static double GetMaxX(this IList<XYZ> points)
         {
             var maxX = points[0].X;
             foreach (var point in points)
@@ -210,7 +210,7 @@ namespace RevitToBeldelin
             return maxX;
         }
 
-        public static double GetMinZ(IList<XYZ> points)
+        public static double GetMinZ(this IList<XYZ> points)
         {
             var minZ = points[0].Z;
             foreach (var point in points)
@@ -220,7 +220,7 @@ namespace RevitToBeldelin
             return minZ;
         }
 
-        public static double GetMaxZ(IList<XYZ> points)
+        public static double GetMaxZ(this IList<XYZ> points)
         {
             var maxZ = points[0].Z;
             foreach (var point in points)
@@ -230,7 +230,7 @@ namespace RevitToBeldelin
             return maxZ;
         }
 
-        public static double GetMaxY(IList<XYZ> points)
+        public static double GetMaxY(this IList<XYZ> points)
         {
             var max = points[0].Y;
             foreach (var point in points)
@@ -240,7 +240,7 @@ namespace RevitToBeldelin
             return max;
         }
 
-        public static double GetMinY(IList<XYZ> points)
+        public static double GetMinY(this IList<XYZ> points)
         {
             var min = points[0].Y;
             foreach (var point in points)

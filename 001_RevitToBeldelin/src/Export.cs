@@ -175,7 +175,7 @@ namespace RevitToBeldelin
             }
 
             ResultInfo = DocumentStack.Close(ProgressBar.isCanceled);
-            if (!ResultInfo.IsSucceeded) Log.WriteError($"DocumentStack.Close {ResultInfo}");
+            if (!ResultInfo.IsSucceeded) Log.WriteError($"DocumentStack.Close {ResultInfo}", null);
 
             Log.Write($"\nScene export finished: {DateTime.Now.ToString("F", CultureInfo)}");
         }
@@ -837,7 +837,7 @@ namespace RevitToBeldelin
                 if ((_logFlags & ElementInfo.Flags.Polygon) != 0)
                 {
                     var mat = 0;
-                    DocumentStack.GetCurrentScene().GetMaterialId(ref meshData.CurrentMaterialId, ref mat);
+                    DocumentStack.GetCurrentScene().GetMaterialId(meshData.CurrentMaterialId, out mat);
                     Log.Write($"OnPolymesh : {_faceType?.Name} mat:{mat}");
                 }
 
@@ -1037,7 +1037,7 @@ namespace RevitToBeldelin
                     var currentElemInfo = new ElementInfo(ElementInfo.Flags.Element, null, 
                         elemInfo, currentMeshData.CurrentMaterialName);
                     scene.StartNode(currentMeshData.CurrentMaterialName, "Solid", null
-                        , currentElemInfo.Path, ref currentElemInfo.entityId, 0
+                        , currentElemInfo.Path, out currentElemInfo.entityId, 0
                         , HierarchyNodeType.Element);
                     FinishElement2(new ElementId(0), currentMeshData, currentElemInfo);
                 }

@@ -343,11 +343,11 @@ namespace RevitToBeldelin
 				};
 				data.surfaces.Add(surf);
 				i = NumPoints;
-				Vector3d v = new Vector3d();
+				Vector3d sv = new Vector3d();
 				foreach (var p in points)
 				{
-					CommonUtils.ToSVector3d(p, ref v, false, false);
-					AddPoint(v, true);
+					CommonUtils.ToSVector3d(p, ref sv, false, false);
+					AddPoint(sv, true);
 				}
 
 				// Each of the two triangles is written in both windings so the decal shows from

@@ -139,7 +139,7 @@ namespace RevitToBeldelin
 			scene.TryAddCategory(levelInfo, pointCloudType.Category, CurrentElemInfo);
 			// entityId is filled in by the scene and later used in DonePointCloudObject to attach
 			// the node data.
-			CurrentElemInfo.InstanceExists = scene.StartPointCloud(pointCloudType.Name, ref CurrentElemInfo.entityId);
+			CurrentElemInfo.InstanceExists = scene.StartPointCloud(pointCloudType.Name, out CurrentElemInfo.entityId);
 			CurrentNodeData = new NodeData();
 
 			var materialLinker = new vMaterialLinker();

@@ -23,6 +23,9 @@ namespace RevitToBeldelin
 
         public RevitMeshData() { }
 
+        /// <summary>Type name of the node of an RPC element's mesh (Archvision).</summary>
+        public string CategoriesName { get; set; }
+
         public override vMesh mesh
         {
             get => base.mesh;

@@ -19,7 +19,7 @@ namespace RevitToBeldelin
     /// element. Unparsable ids are skipped; on any exception the elements found so far are
     /// returned.
     /// </summary>
-    public static List<Element> SelectedToElements(ICollection<string> atids, Document doc)
+    public static List<Element> SelectedToElements(this ICollection<string> atids, Document doc)
     {
       List<Element> elements = new List<Element>();
       try

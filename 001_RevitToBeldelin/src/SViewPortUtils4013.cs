@@ -456,8 +456,8 @@ namespace RevitToBeldelin
     public static void AddCropBoxData(this vim.SViewPort sViewPort, View view, Viewport viewport)
     {
       sViewPort.cropBoxScale = GetScale(view);
-      sViewPort.boxMin = CommonUtils.ToSVector3(viewport.GetBoxOutline().MinimumPoint, convertToNavis: false);
-      sViewPort.boxMax = CommonUtils.ToSVector3(viewport.GetBoxOutline().MaximumPoint, convertToNavis: false);
+      sViewPort.boxMin = CommonUtils.ToSVector3(viewport.GetBoxOutline().MinimumPoint, convert: false);
+      sViewPort.boxMax = CommonUtils.ToSVector3(viewport.GetBoxOutline().MaximumPoint, convert: false);
     }
 
     public static vim.Vector3d ToVector3d(this UV uv)

@@ -88,7 +88,7 @@ namespace RevitToBeldelin
 		/// use 0. Each call pushes an entity, so it must be matched by closing that node.
 		/// </summary>
 		public bool StartElement(Element element, bool isInstance, string itemName, string typeName,
-			HierarchyNodeType? nodeType, EntityPath path, Element typeElem, out int entityId, int discipline)
+			HierarchyNodeType? nodeType, EntityPath path, Element typeElem, out int entityId, int discipline = 0)
 		{
 			entityId = EntityStorage.StartEntity();
 			_revitEntityExport.ExportEntityAttributes(entityId, element, itemName, typeName, "n/a");
@@ -200,7 +200,7 @@ namespace RevitToBeldelin
 			if (Export.TreeFlags.HasFlag(TreeFlags.Category) && !levelInfo.Categories.TryGetValue(elemInfo.nodes_category.elementId, out catInfo))
 			{
 				var catPath = levelInfo.Path.AppendName(_currentCategoryName);
-				StartCategory(elementCategory.Name, elementCategory.Id.IntegerValue, catPath, ref elemInfo.nodes_category.id);
+				StartCategory(elementCategory.Name, elementCategory.Id.IntegerValue, catPath, out elemInfo.nodes_category.id);
 				levelInfo.Categories.Add(elemInfo.nodes_category.elementId, catInfo = new CategoryInfo { NodeId = elemInfo.nodes_category.id, Path = catPath });
 				elemInfo.nodes_category.needSave = true;
 			}

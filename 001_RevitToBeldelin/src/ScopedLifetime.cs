@@ -11,6 +11,10 @@ namespace RevitToBeldelin
         private readonly T _disposingVal;
         private readonly Action<T> _action;
 
+        public ScopedLifetime(Action<T> action, T initVal) : this(action, initVal, default(T))
+        {
+        }
+
         public ScopedLifetime(Action<T> action, T initVal, T disposingVal)
         {
             _disposingVal = disposingVal;

@@ -836,10 +836,10 @@ namespace Evvirel
                                 {
                                     selection_cond = new vim.SearchProto.SelectionCondition
                                     {
-                                        operaion = vim.SearchProto.SelectionOperation.Replace,
+                                        operaion = (int)vim.SearchProto.SelectionCondition.OperationEnum.Add,
                                         storage_slot = new vim.SearchProto.SelectionStorageSlot
                                         {
-                                            storage_format = vim.SearchProto.SelectionStorageFormat.LIILS,
+                                            storage_format = (int)vim.SearchProto.SelectionStorageSlot.FormatEnum.LIILS,
                                             count = selectedIds.Count,
                                             storage = bytes,
                                             storage_hash = (long)vim.Hash.Long(bytes)
@@ -2564,7 +2564,7 @@ namespace Evvirel
                         if (tableWorkset.IsOpen)
                             exportWorkset.open = true;
                         exportWorkset.owner = tableWorkset.Owner;
-                        exportWorkset.kind = tableWorkset.Kind;
+                        exportWorkset.kind = (vim.ExportWorkset.Kind)tableWorkset.Kind;
                         viewsAndWorksets.worksets.Add(exportWorkset);
                     }
                 }

@@ -154,7 +154,7 @@ namespace RevitToBeldelin.Sheets
 
     private static void UpdateGui()
     {
-      Application.DoEvents();
+      System.Windows.Forms.Application.DoEvents();
     }
 
     /// <summary>
@@ -279,7 +279,7 @@ namespace RevitToBeldelin.Sheets
               minPt = new Vector2d {x = extents.Min.U, y = extents.Min.V},
               maxPt = new Vector2d {x = extents.Max.U, y = extents.Max.V}
             },
-            cad_creator = (vim.SSheet.CadCreator) 7,
+            cad_creator = 7,
             discipline = GetSheetDiscipinesFromViewports(vSheet)
           };
 
@@ -1670,14 +1670,14 @@ namespace RevitToBeldelin.Sheets
           expr.Add(
             new vim.SearchProto.Set.Token
             {
-              type = vim.SearchProto.Set.Token.Type.or
+              type = (int)vim.SearchProto.Set.TokenEnum.OR
             });
         }
 
         ++cnt;
         expr.Add(new vim.SearchProto.Set.Token
         {
-          type = vim.SearchProto.Set.Token.Type.condition,
+          type = (int)vim.SearchProto.Set.TokenEnum.Condition,
           condition = new vim.SearchProto.Condition
           {
             prop_cond = new vim.SearchProto.PropertyCondition
@@ -1694,9 +1694,9 @@ namespace RevitToBeldelin.Sheets
               },
               value = new vim.SearchProto.PropertyCondition.DataType
               {
-                type = vim.SearchProto.PropertyCondition.DataType.Type.boolean_type
+                type = (int)vim.SearchProto.PropertyCondition.DataType.TypeEnum.Bool
               },
-              test = vim.SearchProto.PropertyCondition.Evaluator.matches
+              test = (int)vim.SearchProto.PropertyCondition.TestEnum.attrib
             }
           }
         });
@@ -1708,7 +1708,7 @@ namespace RevitToBeldelin.Sheets
         {
           expression = expr,
           prune_below = false,
-          resolution = vim.SearchProto.Set.PruneResolution.not_pruned
+          resolution = 0
         }
       };
 

@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB
     public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
     public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
     public enum WorksetConfigurationOption { CloseAllWorksets, OpenAllWorksets }
-    public enum WorksetKind { UserWorkset }
+    public enum WorksetKind { OtherWorkset, FamilyWorkset, ViewWorkset, StandardWorkset, UserWorkset }
     public enum BuiltInParameterGroup { INVALID }
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
     public enum DatumEnds { End0, End1 }
