@@ -111,8 +111,12 @@ namespace Autodesk.Revit.UI
     public class PushButtonData
     {
         public string Name { get; } public string Text { get; } public string AssemblyName { get; } public string ClassName { get; }
-        public System.Windows.Media.ImageSource Image { get; set; }
-        public System.Windows.Media.ImageSource LargeImage { get; set; }
+        // kept as objects, so that a button without images names no WPF type (Mono has no PresentationCore)
+        private object _image, _largeImage;
+        public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)_image; set => _image = value; }
+        public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)_largeImage; set => _largeImage = value; }
+        internal object ImageObject => _image;
+        internal object LargeImageObject => _largeImage;
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
         public PushButtonData(string name, string text, string assemblyName, string className) { Name = name; Text = text; AssemblyName = assemblyName; ClassName = className; }
@@ -122,8 +126,9 @@ namespace Autodesk.Revit.UI
     public class PushButton : RibbonItem
     {
         public string AssemblyName { get; set; } public string ClassName { get; set; }
-        public System.Windows.Media.ImageSource Image { get; set; }
-        public System.Windows.Media.ImageSource LargeImage { get; set; }
+        internal object ImageObject, LargeImageObject;
+        public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)ImageObject; set => ImageObject = value; }
+        public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)LargeImageObject; set => LargeImageObject = value; }
     }
 
     public class RibbonPanel
@@ -133,7 +138,7 @@ namespace Autodesk.Revit.UI
         public RibbonPanel(string tab, string name) { Tab = tab; Name = name; }
         public RibbonItem AddItem(PushButtonData d)
         {
-            var b = new PushButton { Name = d.Name, ItemText = d.Text, AssemblyName = d.AssemblyName, ClassName = d.ClassName, Image = d.Image, LargeImage = d.LargeImage, ToolTip = d.ToolTip };
+            var b = new PushButton { Name = d.Name, ItemText = d.Text, AssemblyName = d.AssemblyName, ClassName = d.ClassName, ImageObject = d.ImageObject, LargeImageObject = d.LargeImageObject, ToolTip = d.ToolTip };
             Items.Add(b);
             return b;
         }

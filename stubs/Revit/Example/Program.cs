@@ -1,0 +1,78 @@
+// Host example for the Revit plug-in (001), standing in for Revit's part and no more: it reads the add-in manifest,
+// loads the assembly it names and creates its IExternalApplication (FullClassName), opens a model in the Revit
+// stand-in (ExampleModel), calls OnStartup, lists the ribbon it built, raises Revit's idle (which runs the plug-in's
+// pending external events) and presses the ribbon button named on the command line.
+//   RevitExample <path of Evvirel5.addin> [EvvirelExport|EvvirelNightExport|EvvirelProjectLink|EvvirelNewIssue|EvvirelIssueTracker]
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Threading;
+using System.Xml.Linq;
+using Autodesk.Revit.UI;
+
+namespace RevitExample
+{
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.WriteLine("usage: RevitExample <Evvirel5.addin> [button]");
+                return 2;
+            }
+            // Revit's session, with the model open and its 3D view active
+            var app = new Autodesk.Revit.ApplicationServices.Application();
+            var uiApp = new UIApplication(app);
+            var doc = ExampleModel.Open(app, Path.Combine(Path.GetTempPath(), "Example.rvt"));
+            uiApp.ActiveUIDocument = new UIDocument(doc);
+            var uiControlled = new UIControlledApplication(uiApp);
+
+            // the manifest names the assembly (beside the manifest) and the application class
+            var manifest = Path.GetFullPath(args[0]);
+            var addIn = XDocument.Load(manifest).Root.Elements("AddIn").Single(a => (string)a.Attribute("Type") == "Application");
+            var assembly = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(manifest), (string)addIn.Element("Assembly")));
+            var application = (IExternalApplication)Activator.CreateInstance(assembly.GetType((string)addIn.Element("FullClassName"), true));
+            uiApp.LoadedApplications.Add(application);
+            var started = application.OnStartup(uiControlled);
+            Console.WriteLine("Loaded {0} ({1}) from {2}: OnStartup {3}", addIn.Element("Name")?.Value, application.GetType().FullName,
+                Path.GetFileName(assembly.Location), started);
+            foreach (var panel in uiControlled.Panels)
+                foreach (var item in panel.Items.OfType<PushButton>())
+                    Console.WriteLine("Ribbon {0} / {1}: {2} '{3}' -> {4}", panel.Tab, panel.Name, item.Name, item.ItemText, item.ClassName);
+
+            // Revit opens the model's view and idles
+            uiControlled.ControlledApplication.RaiseDocumentOpened(doc);
+            uiControlled.RaiseViewActivated(null, doc.ActiveView);
+            uiControlled.RaiseIdling();
+
+            int rc = 0;
+            if (args.Length > 1)
+            {
+                var button = uiControlled.Panels.SelectMany(p => p.Items).OfType<PushButton>().FirstOrDefault(b => b.Name == args[1]);
+                if (button == null)
+                {
+                    Console.WriteLine("Unknown button: {0}", args[1]);
+                    rc = 1;
+                }
+                else
+                {
+                    // Revit creates the button's command class from its assembly and runs it
+                    var command = (IExternalCommand)Activator.CreateInstance(Assembly.LoadFrom(button.AssemblyName).GetType(button.ClassName, true));
+                    string message = null;
+                    var result = command.Execute(new ExternalCommandData { Application = uiApp, View = doc.ActiveView }, ref message, new ElementSet());
+                    Console.WriteLine("Button {0}: {1} {2}", button.Name, result, message);
+                }
+            }
+            // Revit idles a while; the plug-in's request goes to the local service (without it, see the plug-in's log)
+            var frame = new DispatcherFrame();
+            var idle = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Normal, (s, e) => uiControlled.RaiseIdling(), Dispatcher.CurrentDispatcher);
+            new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Normal, (s, e) => frame.Continue = false, Dispatcher.CurrentDispatcher).Start();
+            Dispatcher.PushFrame(frame);
+            idle.Stop();
+            application.OnShutdown(uiControlled);
+            return rc;
+        }
+    }
+}
