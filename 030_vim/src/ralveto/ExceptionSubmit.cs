@@ -209,6 +209,10 @@ namespace ralveto
             };
 
             var url = string.Format("https://api.{0}crashreports.example/{1}/stats/session/crash", dbg_suffix, "v5");
+            // The setting BELDELIN_CRASH_URL (environment), when set, is the crash server's address instead.
+            var crashServer = Environment.GetEnvironmentVariable("BELDELIN_CRASH_URL");
+            if (!string.IsNullOrEmpty(crashServer))
+                url = crashServer.TrimEnd('/') + "/v5/stats/session/crash";
             // The subject and deviceId are not escaped, so a '&' in the user name would split the
             // form fields.
             var postData = string.Format("subject={0}&dump={1}&device_id={2}", subject, GetMaskedString(body), deviceId);
