@@ -104,8 +104,10 @@ namespace Autodesk.Revit.DB
             var views = options.ExportRange == ExportRange.SetOfViews ? options.Views : new List<ElementId> { ActiveView?.Id };
             foreach (var vid in views)
             {
-                var v = GetElement(vid) as View;
-                var file = options.GetFileName(this, vid);
+                // the current view goes to FilePath itself (with the type's extension when it has none)
+                var file = options.ExportRange == ExportRange.SetOfViews ? options.GetFileName(this, vid)
+                    : System.IO.Path.HasExtension(options.FilePath) ? options.FilePath
+                    : options.FilePath + (options.HLRandWFViewsFileType == ImageFileType.PNG ? ".png" : ".jpg");
                 if (string.IsNullOrEmpty(file)) continue;
                 int w = Math.Max(1, options.PixelSize), h = Math.Max(1, options.PixelSize * 3 / 4);
                 using (var bmp = new System.Drawing.Bitmap(w, h))

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
     public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
     public enum ViewportRotation { None, Clockwise }
     public enum DisplayUnitType { DUT_UNDEFINED, DUT_METERS, DUT_CENTIMETERS, DUT_MILLIMETERS, DUT_DECIMAL_FEET, DUT_DECIMAL_INCHES }
-    public enum ExportRange { SetOfViews }
+    public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
     public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
     public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
     public enum WorksetConfigurationOption { CloseAllWorksets, OpenAllWorksets }

@@ -70,8 +70,10 @@ namespace Autodesk.Revit.DB
         public int Smoothness => _material?.Smoothness ?? 0;
         public bool IsValidObject => true;
         public bool HasOverriddenAppearance => false;
+        /// <summary>The material's appearance asset; a material without one shows the generic appearance (an asset with no properties).</summary>
         public Autodesk.Revit.DB.Visual.Asset GetAppearance() =>
-            (_material?.Document?.GetElement(_material.AppearanceAssetId) as AppearanceAssetElement)?.GetRenderingAsset();
+            (_material?.Document?.GetElement(_material.AppearanceAssetId) as AppearanceAssetElement)?.GetRenderingAsset()
+            ?? new Autodesk.Revit.DB.Visual.Asset { Name = "Generic", LibraryName = "" };
         public Autodesk.Revit.DB.Visual.Asset GetAppearanceOverride() => null;
     }
 

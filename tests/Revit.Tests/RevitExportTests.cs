@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SQLite;
+using Tests.Shared;
+using Xunit;
+
+namespace Revit.Tests
+{
+    /// <summary>The service's export request to the Revit plug-in, handed to its master client (AppRevitMaster).</summary>
+    [Collection("Revit")]
+    public class RevitExportTests
+    {
+        readonly RevitHost host;
+        public RevitExportTests(RevitHost host) { this.host = host; }
+
+        class Prop { public int entity { get; set; } public string category { get; set; } public string name { get; set; } public string value { get; set; } }
+
+        /// <summary>The text properties of the scene part's entities (each text attribute's values are in the tables of its table_num).</summary>
+        static List<Prop> Props(SQLiteConnection dbc) => new[] { 1, 3, 4, 5 }.Where(n => dbc.ExecuteScalar<int>(
+            "SELECT count(*) FROM sqlite_master WHERE name = ?", "Value" + n) > 0).SelectMany(n => dbc.Query<Prop>(
+            "SELECT e.entity_id AS entity, a.category_display_name AS category, a.display_name AS name, v.value AS value " +
+            $"FROM Attrib a JOIN EntityAttribValue{n} e ON e.attrib_id = a.id JOIN Value{n} v ON v.id = e.value_id WHERE a.table_num = {n} AND a.value_type = 5")).ToList();
+
+        /// <summary>A mesh's extents (min x, y, z, max x, y, z) from its positions, stored after its indexes at its storage offset.</summary>
+        static float[] Bounds(string sceneFile, vimexp.MeshDesc mesh)
+        {
+            using (var reader = new BinaryReader(File.OpenRead(sceneFile)))
+            {
+                reader.BaseStream.Seek(mesh.storage.offset, SeekOrigin.Begin);
+                reader.ReadBytes(reader.ReadInt32() * 4);
+                var p = Enumerable.Range(0, reader.ReadInt32()).Select(i => reader.ReadSingle()).ToArray();
+                var axes = Enumerable.Range(0, 3).Select(a => p.Where((v, i) => i % 3 == a).ToArray()).ToArray();
+                return axes.Select(a => a.Min()).Concat(axes.Select(a => a.Max())).ToArray();
+            }
+        }
+
+        [Fact]
+        public void ExportWritesTheModelIntoTheProject()
+        {
+            var args = host.Args;
+            args.export_params = new vim.ExportParams { model3d = true };
+            var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+            Assert.Equal(0, answer.res);
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                branchFolder = prj.CurrentBranchFolderPath();
+                Assert.NotEmpty(prj.Prj5_GetCadParts(args.document_cad_id));
+            }
+            var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).First();
+            var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
+            Assert.Equal(2, meshes.Count);
+            // the elements' geometry where it stands in the model (Revit's feet, Z up)
+            var bounds = meshes.Select(m => Bounds(sceneFile, m)).ToList();
+            Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 0, 0, 0, 10, 0.5f, 10 }));
+            Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 0, 0, -1, 10, 10, 0 }));
+            var brick = Assert.Single(sceneDef.materials, m => m.name == "Brick");
+            Assert.Equal(0.8f, brick.diffuse_color.x, 2);
+            Assert.Equal(0.2f, brick.diffuse_color.y, 2);
+
+            var propsFile = Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories)
+                .Single(f => f.Contains(Path.DirectorySeparatorChar + ".scene" + Path.DirectorySeparatorChar));
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var props = Props(dbc);
+                var fire = Assert.Single(props, p => p.name == "Fire Rating");
+                Assert.Equal("2h", fire.value);
+                // the hierarchy: level, category, element
+                int Entity(string name) => props.Single(p => p.category == "Item" && p.name == "Name" && p.value == name).entity;
+                var hierarchy = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy");
+                int Parent(int id) => hierarchy.Single(h => h.id == id).parent;
+                Assert.Equal(fire.entity, Entity("Wall A"));
+                Assert.Equal(Entity("Walls"), Parent(Entity("Wall A")));
+                Assert.Equal(Entity("Level 1"), Parent(Entity("Walls")));
+                Assert.Equal(Entity("Floors"), Parent(Entity("Floor B")));
+                Assert.Equal("1003", props.Single(p => p.entity == fire.entity && p.category == "Element ID").value);
+            }
+        }
+    }
+}
