@@ -87,6 +87,14 @@ namespace Revit.Tests
             return answer;
         }
 
+        /// <summary>Runs an action on Revit's UI thread (as the user's changes in Revit happen).</summary>
+        public void OnRevitThread(Action action)
+        {
+            var done = new ManualResetEventSlim();
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { try { action(); } finally { done.Set(); } }));
+            Assert.True(done.Wait(10000));
+        }
+
         public void Dispose()
         {
             dispatcher?.InvokeShutdown();

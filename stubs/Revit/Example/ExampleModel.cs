@@ -1,5 +1,6 @@
 // The model the Revit host example (and tests/Revit.Tests) opens in the Revit stand-in: a project in feet with a level,
-// the material "Brick", a wall with the parameter "Fire Rating", a floor of brick, and a 3D view "{3D}" (the active one).
+// the material "Brick", a wall with the parameter "Fire Rating", a floor of brick, the 3D view type and a 3D view "{3D}" (the
+// active one).
 using Autodesk.Revit.DB;
 
 namespace RevitExample
@@ -21,6 +22,7 @@ namespace RevitExample
             var floor = doc.AddElement(new Element { Name = "Floor B", Category = new Category(BuiltInCategory.OST_Floors, "Floors"), LevelId = level.Id });
             floor.Geometry.Add(Box(new XYZ(0, 0, -1), new XYZ(10, 10, 0), brick.Id));
 
+            doc.AddElement(new ViewFamilyType { Name = "3D View", ViewFamily = ViewFamily.ThreeDimensional });
             var view = doc.AddElement(new View3D { Name = "{3D}" });
             view.AddParameter(new Parameter("Phase Filter", ElementId.InvalidElementId, BuiltInParameter.VIEW_PHASE_FILTER));
             doc.ActiveView = view;

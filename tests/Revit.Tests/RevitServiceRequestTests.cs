@@ -1,0 +1,106 @@
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using DorviLin;
+using vim.Switchback;
+using Xunit;
+
+namespace Revit.Tests
+{
+    /// <summary>The service's other requests to the Revit plug-in, through its master client.</summary>
+    [Collection("Revit")]
+    public class RevitServiceRequestTests
+    {
+        readonly RevitHost host;
+        public RevitServiceRequestTests(RevitHost host) { this.host = host; }
+
+        [Fact]
+        public void MalformedExportRequestIsAnsweredWithTheError()
+        {
+            // a project name that claims 100 bytes and carries one
+            var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", new byte[] { 0x0A, 0x64, 0x41 }));
+            Assert.Equal(-3, answer.res);
+            Assert.False(string.IsNullOrEmpty(answer.error_message));
+        }
+
+        [Fact]
+        public void ExportFromAViewThatIsNot3dIsRefused()
+        {
+            View3D view3d = null;
+            host.OnRevitThread(() =>
+            {
+                view3d = (View3D)host.Doc.ActiveView;
+                host.Doc.ActiveView = host.Doc.AddElement(new ViewPlan { Name = "Level 1" });
+            });
+            try
+            {
+                var args = host.Args;
+                args.export_params = new vim.ExportParams { model3d = true };
+                var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+                Assert.NotEqual(0, answer.res);
+                Assert.Equal("Please select the 3D View first.", answer.user_message);
+            }
+            finally
+            {
+                host.OnRevitThread(() => host.Doc.ActiveView = view3d);
+            }
+        }
+
+        [Fact]
+        public void ViewsSelectionAndMergeDataDescribeTheActiveModel()
+        {
+            var views = vim.ExportNightViewsAndWorksets.Deserialize(host.Request("rpcRequestGetViews", null));
+            var view3d = host.Doc.Elements.OfType<View3D>().Single();
+            Assert.Equal(new[] { "{3D}:" + view3d.UniqueId }, views.views.Select(v => v.name + ":" + v.uuid));
+
+            bool Selected() => MsgArg.Deserialize(host.Request("rpcRequestIsSelected", null)).asBool.val;
+            Assert.False(Selected());
+            var wall = host.Doc.Elements.Single(e => e.Name == "Wall A");
+            host.OnRevitThread(() => host.UiApp.ActiveUIDocument.Selection.SetElementIds(new List<ElementId> { wall.Id }));
+            try { Assert.True(Selected()); }
+            finally { host.OnRevitThread(() => host.UiApp.ActiveUIDocument.Selection.SetElementIds(new List<ElementId>())); }
+
+            var merge = vim.CadMergeData.Deserialize(host.Request("rpcRequestGetMergeData", null));
+            Assert.Equal(new[] { "Model.rvt" }, merge.models.Select(m => m.name));
+        }
+
+        [Fact]
+        public void SwitchbackFrom3dShowsTheCameraInTheIsometricView()
+        {
+            View3D view3d = null;
+            host.OnRevitThread(() => view3d = (View3D)host.Doc.ActiveView);
+            try
+            {
+                var request = new From3d_Request
+                {
+                    CommonArgs = new CommonArgs
+                    {
+                        Camera = new CameraSwitchback
+                        {
+                            Type = vim.CameraTransform5.CameraType.Orthogonal,
+                            Position = new vim.Vector3d(20, 10, 5),
+                            Forward = new vim.Vector3 { x = -1, y = 0, z = 0 },
+                            Up = new vim.Vector3 { x = 0, y = 1, z = 0 },
+                            ViewToWorldScale = 1,
+                        }
+                    }
+                };
+                var response = PlainResponse.Deserialize(host.Request("RpcRequest_Switchback_From3d", From3d_Request.SerializeToBytes(request)));
+                Assert.Equal(Result.Success, response.Result);
+                View active = null;
+                for (int i = 0; i < 100 && (active = host.Doc.ActiveView) == view3d; i++) System.Threading.Thread.Sleep(20);
+                var iso = Assert.IsType<View3D>(active);
+                var o = iso.GetOrientation();
+                Assert.Equal("Evvirel isometric", iso.Name);
+                // the viewer's (x, y, z) is Revit's (-X, Z, -Y)
+                Assert.True(o.EyePosition.IsAlmostEqualTo(new XYZ(-20, -5, 10)), o.EyePosition.ToString());
+                Assert.True(o.ForwardDirection.IsAlmostEqualTo(new XYZ(1, 0, 0)));
+                Assert.True(o.UpDirection.IsAlmostEqualTo(new XYZ(0, 0, 1)));
+            }
+            finally
+            {
+                host.OnRevitThread(() => host.Doc.ActiveView = view3d);
+            }
+        }
+    }
+}
