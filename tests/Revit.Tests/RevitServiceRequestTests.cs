@@ -102,5 +102,38 @@ namespace Revit.Tests
                 host.OnRevitThread(() => host.Doc.ActiveView = view3d);
             }
         }
+    
+        [Fact]
+        public void SwitchbackFrom2dOpensTheSheetZoomedOnTheMarker()
+        {
+            View previous = null;
+            ViewSheet sheet = null;
+            host.OnRevitThread(() =>
+            {
+                previous = host.Doc.ActiveView;
+                sheet = host.Doc.AddElement(new ViewSheet { Name = "Plan", SheetNumber = "A101", Outline = new BoundingBoxUV(0, 0, 2, 1) });
+            });
+            try
+            {
+                // the marker at a quarter of the sheet's width, half its height, shown at twice the sheet's size
+                var request = new From2d_Request { Sheet = new vim.SMarker.Sheet { guid = sheet.UniqueId, name = "Plan", viewScale = 2, viewCenter = new vim.SMarker.Vector2 { x = 0.25f, y = 0.5f } } };
+                var response = PlainResponse.Deserialize(host.Request("RpcRequest_Switchback_From2d", From2d_Request.SerializeToBytes(request)));
+                Assert.Equal(Result.Success, response.Result);
+                IList<XYZ> corners = null;
+                for (int i = 0; i < 100; i++)
+                {
+                    host.OnRevitThread(() => corners = host.Doc.ActiveView == sheet ? host.UiApp.ActiveUIDocument.GetOpenUIViews().Single(v => v.ViewId == sheet.Id).GetZoomCorners() : null);
+                    if (corners != null && corners[0].IsAlmostEqualTo(new XYZ(0, 0.359375, 0))) break;
+                    System.Threading.Thread.Sleep(20);
+                }
+                // centred on the marker (0.5, 0.5), half the sheet's width across, in the window's proportions (1280 x 720)
+                Assert.True(corners[0].IsAlmostEqualTo(new XYZ(0, 0.359375, 0)), corners[0].ToString());
+                Assert.True(corners[1].IsAlmostEqualTo(new XYZ(1, 0.640625, 0)), corners[1].ToString());
+            }
+            finally
+            {
+                host.OnRevitThread(() => { host.Doc.ActiveView = previous; host.Doc.Delete(sheet.Id); });
+            }
+        }
     }
 }
