@@ -18,7 +18,7 @@ namespace amazon.lib
         Partial = 8,
         NotModified = 9,
         Success = 10,
-        success = 11,
+        success = Ok, // the Revit sheet exporter's success (read as IsOk)
         Succeeded = Ok,
         SUCCESS = 13,
         SUCCEEDED = 14,
