@@ -38,7 +38,7 @@ namespace Revit.Tests
         [Fact]
         public void ExportWritesTheModelIntoTheProject()
         {
-            var args = host.Args;
+            var args = host.NewExportArgs("revit_export");
             args.export_params = new vim.ExportParams { model3d = true };
             var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
             Assert.Equal(0, answer.res);
@@ -49,6 +49,8 @@ namespace Revit.Tests
                 prj.Prj4_SelectRevisonById(args.project_revision_id);
                 branchFolder = prj.CurrentBranchFolderPath();
                 Assert.NotEmpty(prj.Prj5_GetCadParts(args.document_cad_id));
+                // the active 3D view became the project's home viewpoint
+                Assert.True(prj.HasHomeViewpoint);
             }
             var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).First();
             var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
@@ -77,6 +79,38 @@ namespace Revit.Tests
                 Assert.Equal(Entity("Level 1"), Parent(Entity("Walls")));
                 Assert.Equal(Entity("Floors"), Parent(Entity("Floor B")));
                 Assert.Equal("1003", props.Single(p => p.entity == fire.entity && p.category == "Element ID").value);
+            }
+        }
+    
+        [Fact]
+        public void ViewsExportAddsTheModels3dViewsAsViewpoints()
+        {
+            // a second 3D view, cut by a section box 10 ft across round the origin
+            Autodesk.Revit.DB.View3D section = null;
+            host.OnRevitThread(() =>
+            {
+                section = host.Doc.AddElement(new Autodesk.Revit.DB.View3D { Name = "Section A" });
+                section.SetSectionBox(new Autodesk.Revit.DB.BoundingBoxXYZ { Min = new Autodesk.Revit.DB.XYZ(-5, -5, -5), Max = new Autodesk.Revit.DB.XYZ(5, 5, 5) });
+            });
+            try
+            {
+                var args = host.NewExportArgs("revit_views");
+                args.export_params = new vim.ExportParams { model3d = true, views = true };
+                var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+                Assert.Equal(0, answer.res);
+                using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+                {
+                    prj.Prj4_SelectRevisonById(args.project_revision_id);
+                    var views = prj.GetViewPoints().ToDictionary(v => v.path.Last(), v => vim.SViewPoint5.Deserialize(v.body.Location.storage));
+                    Assert.Equal(new[] { "Section A", "{3D}" }, views.Keys.OrderBy(k => k, System.StringComparer.Ordinal));
+                    Assert.Equal("{3D}", prj.HomeViewPoint.path.Last());
+                    Assert.Equal(6, views["Section A"].sections.Count);
+                    Assert.Empty(views["{3D}"].sections ?? new System.Collections.Generic.List<vim.SPlane5>());
+                }
+            }
+            finally
+            {
+                host.OnRevitThread(() => host.Doc.Delete(section.Id));
             }
         }
     }

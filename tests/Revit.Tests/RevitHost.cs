@@ -16,15 +16,13 @@ namespace Revit.Tests
     /// <summary>
     /// Revit's part, once for the test run: the example model open (a wall with the parameter "Fire Rating", a
     /// floor of the material "Brick", the 3D view active), the plug-in loaded from its add-in manifest and started
-    /// on Revit's UI thread, which idles (running the plug-in's pending external events), and a project that the
-    /// service GUI prepared for the export.
+    /// on Revit's UI thread, which idles (running the plug-in's pending external events).
     /// </summary>
     public sealed class RevitHost : IDisposable
     {
         public Document Doc;
         public UIApplication UiApp;
         public UIControlledApplication UiControlled;
-        public readonly vim.ExportArgs Args;
         public readonly AppCadMasterClient Master;
         Dispatcher dispatcher;
         readonly string workingFolder;
@@ -38,9 +36,6 @@ namespace Revit.Tests
             workingFolder = Path.Combine(Path.GetTempPath(), "revit_tests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(workingFolder);
             ralveto.Utils.GlobalConfig.WorkingFolder = workingFolder;
-
-            ExportedProject.Create("revitmodel", out int revisionId, out int documentId);
-            Args = new vim.ExportArgs { project_folder_name = "revitmodel", project_revision_id = revisionId, document_cad_id = documentId };
 
             var started = new ManualResetEventSlim();
             var thread = new Thread(() =>
@@ -85,6 +80,13 @@ namespace Revit.Tests
                 : new object[] { gui, data, onAnswer });
             Assert.True(answered.Wait(60000), method + " was not answered");
             return answer;
+        }
+
+        /// <summary>The export request for a new project (an import revision with one CAD document), as the service GUI prepares it.</summary>
+        public vim.ExportArgs NewExportArgs(string projectFolder)
+        {
+            ExportedProject.Create(projectFolder, out int revisionId, out int documentId);
+            return new vim.ExportArgs { project_folder_name = projectFolder, project_revision_id = revisionId, document_cad_id = documentId };
         }
 
         /// <summary>Runs an action on Revit's UI thread (as the user's changes in Revit happen).</summary>

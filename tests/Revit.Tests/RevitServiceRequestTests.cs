@@ -34,7 +34,7 @@ namespace Revit.Tests
             });
             try
             {
-                var args = host.Args;
+                var args = host.NewExportArgs("revit_no3d");
                 args.export_params = new vim.ExportParams { model3d = true };
                 var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
                 Assert.NotEqual(0, answer.res);

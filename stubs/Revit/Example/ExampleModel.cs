@@ -1,5 +1,5 @@
 // The model the Revit host example (and tests/Revit.Tests) opens in the Revit stand-in: a project in feet with a level,
-// the material "Brick", a wall with the parameter "Fire Rating", a floor of brick, the 3D view type and a 3D view "{3D}" (the
+// the material "Brick", a wall with the parameter "Fire Rating", a floor of brick, the 3D view and sheet types and a 3D view "{3D}" (the
 // active one).
 using Autodesk.Revit.DB;
 
@@ -23,6 +23,7 @@ namespace RevitExample
             floor.Geometry.Add(Box(new XYZ(0, 0, -1), new XYZ(10, 10, 0), brick.Id));
 
             doc.AddElement(new ViewFamilyType { Name = "3D View", ViewFamily = ViewFamily.ThreeDimensional });
+            doc.AddElement(new ViewFamilyType { Name = "Sheet", ViewFamily = ViewFamily.Sheet });
             var view = doc.AddElement(new View3D { Name = "{3D}" });
             view.AddParameter(new Parameter("Phase Filter", ElementId.InvalidElementId, BuiltInParameter.VIEW_PHASE_FILTER));
             doc.ActiveView = view;
