@@ -13,6 +13,7 @@ using ralveto;
 using db = ralveto.db;
 using Log = amazon.lib.Log;
 using ResultExt = BribeRo.App.ResultExt;
+using ProjectParams = ralveto.ProjectParams;
 
 namespace BribeRo
 {
@@ -447,7 +448,7 @@ namespace BribeRo
                                 case ExportType.Clashes:
                                     // Syncing clashes needs write rights on markers; without them
                                     // the user can only pick another project or cancel.
-                                    if (!project.IsEnable(Marker.OP.write))
+                                    if (!project.IsEnable(Marker.OP.Edit3d))
                                     {
                                         string msg = string.Format(Resources.Info_NotEnoughRightsSyncClashes, project.Title);
                                         MarkersWindow.ResultShowRenew resRenew = await App.THIS.markersWindow.show_renewAsync(cancelSource.Token, msg);
@@ -654,7 +655,7 @@ namespace BribeRo
                         moveImportToViewerArgs.import_local.export_params = createDefaultParams();
 
                         if (vim.HostApp.IsPluginSupportSheetsDwf(_hostAppId))
-                            moveImportToViewerArgs.import_local.export_params.sheet_format = ExportParams.SheetFormat.Dwf;
+                            moveImportToViewerArgs.import_local.export_params.sheet_format = ExportParams.SheetFormat.DWF;
                     }
                     // The user's positioning choice is applied only when the defaults are built
                     // here, never over parameters that were passed in.
@@ -670,7 +671,7 @@ namespace BribeRo
 
                 access.enable3d = project.IsEnableEdit(cadScene);
                 access.enable2d = project.IsEnableCreate2d(cadScene);
-                access.enableView = project.IsEnable(Marker.OP.create_view);
+                access.enableView = project.IsEnable(Marker.OP.EditViewpoints);
 
                 // Import plugins never export 2D or views, whatever the project rights allow.
                 if (vim.HostApp.IsImportPlugin(_hostAppId))
@@ -691,7 +692,7 @@ namespace BribeRo
                 Project.Cad.TransformData positioning = default;
                 // Values saved on the scene replace the defaults field by field; a field is left
                 // as it is when the saved value is missing or the name is empty.
-                if (cadScene.TryGetTransformData(ref positioning))
+                if (cadScene.TryGetTransformData(out positioning))
                 {
                     
                     if (positioning.PositioningType.HasValue)

@@ -1,10 +1,7 @@
-using Loc5Resources;
-using OPS8L_2Lib;
+using LocResources;
 using DorviLin;
 using BribeRo.Tabs;
-using Rpc;
 using amazon.lib;
-using amazon.lib.win;
 using OkLib = amazon.lib.Result;
 using System;
 using System.Collections.Generic;
@@ -19,18 +16,10 @@ using ralveto.db;
 using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
-using static amazon.lib.WindowsApi;
-using static DorviLin.ServiceBase;
 using BribeRo;
 using System.Runtime.InteropServices.ComTypes;
-using ViewerHWND_t = amazon.lib.WindowsApi.CRef<amazon.lib.WindowsApi.HWND__>;
-using RhinoGrasshopperIds = vim.RhinoGrasshopperIds;
-using Package = vim.Package;
-using BribeRo.Dialogs.Export;
-using static DorviLin.AppPluginHost;
-using DorviLin.DirectImport;
-using vim.Log;
-using vim.sdk.ugimport;
+using ProjectParams = ralveto.ProjectParams;
+using Utils = ralveto.Utils;
 
 #nullable enable
 namespace BribeRo {
@@ -381,16 +370,16 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             {
                 switch (ImportApp.config.type)
                 {
-                    case AppType.ArchiCAD:
+                    case AppType.Archicad:
                     case AppType.ArchiCAD_NL:
                     case AppType.RhinoPlugin:
                     case AppType.AutocadWithInternalTransport:
                     case AppType.RevitWithInternalTransport:
-                        PositioningType defPos = ImportApp.config.type == AppType.RevitWithInternalTransport ? PositioningType.InternalOrigin : PositioningType.latlong;
+                        PositioningType defPos = ImportApp.config.type == AppType.RevitWithInternalTransport ? PositioningType.Origin : PositioningType.latlong;
                         MoveImportToViewerArgs.import_local.export_params = new ExportParams
                         {
                             model3d = true,
-                            render_appearance = ImportApp.config.type == AppType.ArchiCAD,
+                            render_appearance = ImportApp.config.type == AppType.Archicad,
                             rotationVector = new Vector3d(0, 0, 1),
                             positioning_type = defPos,
                             positioning_name = defPos.ToString()
@@ -399,14 +388,14 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                     default:
                         MoveImportToViewerArgs.import_local.export_params = createDefaultParams();
                         if (HostApp.IsPluginSupportSheetsDwf(HostAppId(ImportApp.config.type)))
-                            MoveImportToViewerArgs.import_local.export_params.sheet_format = ExportParams.SheetFormat.dwf;
+                            MoveImportToViewerArgs.import_local.export_params.sheet_format = ExportParams.SheetFormat.DWF;
                         break;
                 }
             }
 
             access.enable3d = Project.IsEnableEdit(CadScene);
             access.enable2d = Project.IsEnableCreate2d(CadScene);
-            access.enableView = Project.IsEnable(Marker.OP.EDIT_VIEW, true);
+            access.enableView = Project.IsEnable(Marker.OP.EditViewpoints, true);
 
             if (HostApp.IsImportPlugin(HostAppId(ImportApp.config.type)))
             {
@@ -539,7 +528,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
 
                 SLog.Write($"current scene center: {exportedCenter} (viewer CS)");
 
-                var currentViewerBranchRev = Project.GetRevision(ProjectBranchType.Viewer, Project.currentProjectRev.number);
+                var currentViewerBranchRev = Project.GetRevision(ProjectBranchType.viewer, Project.currentProjectRev.number);
                 int numScenes = 0;
                 bool farFromAll = true;
                 double minFarDist = double.MaxValue;

@@ -18,12 +18,8 @@ using static amazon.lib.RevisionControl;
 using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
-using vim.VimWebClient;
-using vim.XML;
-using vim.Diff;
-using vib.Logic;
-using vib.Utils;
-using amazon.lib.win;
+using static ralveto.Utils;
+using Web = amazon.lib.Web;
 
 namespace BribeRo
     {
@@ -202,7 +198,7 @@ namespace BribeRo
         /// cache is reloaded before retrying. The int in answer is the result code passed on by
         /// analyzeResultSaveMarkers, or 0 on early exits.
         /// </summary>
-        void saveMarkers(AppCadMirrorClient appCad, Project project, LinkedList<SMarkerOperation> saved_log, SyncClashesOptions syncClashesOptions, SyncClashesPresets syncClashesPresets, Action<RPC.Result, ResultInfo, int> answer)
+        void saveMarkers(AppCadMirrorClient appCad, Project project, LinkedList<SMarkerOperation> saved_log, vim.SyncClashesOptions syncClashesOptions, SyncClashesPresets syncClashesPresets, Action<RPC.Result, ResultInfo, int> answer)
         {
             ProgressAsyncAcceptor lockProgress = null;
             ProgressAsyncAcceptor lockTrancferProgress = null;
@@ -265,7 +261,7 @@ namespace BribeRo
                 json_rpc.operation.client_revision = project.Prj4_MarkersVersion;
                 if (syncClashesOptions != null)
                 {
-                    json_rpc.operation.approval_settings = SyncClashesOptions.ToJson(syncClashesOptions);
+                    json_rpc.operation.approval_settings = vim.SyncClashesOptions.ToJson(syncClashesOptions);
                     json_rpc.operation.use_common_presets = SyncClashesPresets.ToJson(syncClashesPresets);
                 }
 
@@ -274,7 +270,7 @@ namespace BribeRo
                 byte[] requestData = project.Prj4_DoSaveMarkersOperation(json_rpc);
                 if (requestData == null)
                 {
-                    answer(RPC.Result.ERROR, new ResultInfo(Result.Error), 0);
+                    answer(RPC.Result.Exception, new ResultInfo(Result.Error), 0);
                     return;
                 }
 
@@ -402,7 +398,7 @@ namespace BribeRo
         /// Hides the markers window while the clashes dialog is open. The dialog closes itself
         /// before passing its result on.
         /// </summary>
-        void dialogClashes(AppCadMirrorClient appCad, Project project, SyncClashesOptions syncClashesOptions, SyncClashesOptions prevSyncClashesOptions, SyncClashesPresets syncClashesPresets, Action<bool> answer)
+        void dialogClashes(AppCadMirrorClient appCad, Project project, vim.SyncClashesOptions syncClashesOptions, vim.SyncClashesOptions prevSyncClashesOptions, SyncClashesPresets syncClashesPresets, Action<bool> answer)
         {
             ClashesWindow dlg = new ClashesWindow();
             dlg.Init(appCad, project, syncClashesOptions, prevSyncClashesOptions, syncClashesPresets, res =>
@@ -458,7 +454,7 @@ namespace BribeRo
                 {
                     MainThreadActions.Add(() =>
                     {
-                        showError(RPC.Result.RequestFailed, new ResultInfo(amazon.lib.Result.PendingToUploadMarkers, "PendingToUploadMarkers"), null);
+                        showError(RPC.Result.Exception, new ResultInfo(amazon.lib.Result.PendingToUploadMarkers, "PendingToUploadMarkers"), null);
                         doAnswer(0, 0);
                     });
                     return;

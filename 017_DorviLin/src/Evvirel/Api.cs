@@ -11,37 +11,18 @@ namespace Evvirel
     using System.Runtime.InteropServices;
     using vim;
     using vim.Switchback;
-    using vib = vim.Browser;
+    using vib = ralveto;
     using LitJson;
-    using Evvirel.LocResources;
+    using LocResources;
     using Evvirel.LIILS;
     using Evvirel.LIILS.ARCHICAD;
     using DorviLin;
     using amazon.lib;
 
-    [ComVisible(false)]
-    public delegate void ExportCallback(string method);
-
-    [ComVisible(false)]
-    public delegate void GetSheetCallback(string sheet_name);
-
-    [ComVisible(false)]
-    public delegate void OpenSheetCallback(string sheet_name);
-
-    [ComVisible(false)]
-    public delegate int IsSheetOpenCallback(string sheet_name);
-
     #region IApiEvvirel
 
-    [ComVisible(false)]
     public partial interface IBridgeVIM5
     {
-        void OnStartUp(string jstring);
-
-        void OnShutdown();
-
-        void OnDocumentOpen(string fileName);
-
         void SetViewFromRequest(From3d_Request request);        //Switchback view 
         void SetViewFromClashRequest(FromClash_Request request);        //Switchback view 
         void OnIssue2DShow(From2d_Request request);        //Switchback view 
@@ -195,7 +176,7 @@ namespace Evvirel
             // Broadcast
             appMaster.PostAsBroadcast(new SMarkerApi
             {
-                code = SMarkerApi.Code.DOCUMENT_ACTIVATED,
+                code = SMarkerApi.Code.NCODE_DOCUMENT_ACTIVE,
                 file_name = fileName,
                 result = 0
             });
@@ -285,6 +266,12 @@ namespace Evvirel
 
             m_export = new Export(export_args, exportProgress);
             m_export.Init();
+            // A project that can't be opened ends the export with the error (Init has logged it).
+            if (m_export.project == null)
+            {
+                exportProgress.End(new ResultInfo(amazon.lib.Result.ERROR, "The project can't be opened: " + export_args.project_folder_name));
+                return;
+            }
 
             m_export.vsheets = new VSHEETS(m_export.project);
 
@@ -306,10 +293,10 @@ namespace Evvirel
             jArgsExport["is3dExport"] = export_args.export_params.model3d;
             jArgsExport["isViewpoints"] = export_args.export_params.views;
             jArgsExport["isRoomExport"] = export_args.export_params.rooms;
-            IsSheetBindingOnly = export_args.export_params.exportFlags.HasFlag(ExportParams.ExportFlags.CloudDataTransfer);
+            IsSheetBindingOnly = export_args.export_params.exportFlags.HasFlag(ExportParams.ExportFlags.EF_SHEET_BINDING_ONLY);
             jArgsExport["IsSheetBindingOnly"] = IsSheetBindingOnly;
 
-            MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            MarkersApp.Instance.dispatcher.InvokeOnHost(DispatcherPriority.Normal, new Action(() =>
             {
                 // The host export callback runs only for a 3D export or a binding-only transfer. A
                 // sheets-only export skips it and prints below.
@@ -348,7 +335,7 @@ namespace Evvirel
                             break;
                         }
 
-                        MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                        MarkersApp.Instance.dispatcher.InvokeOnHost(DispatcherPriority.Normal, new Action(() =>
                         {
                             res = VSHEETS.OpenSheetInCAD(sheet_for_open);
                         }));
@@ -361,7 +348,7 @@ namespace Evvirel
                             {
                                 Thread.Sleep(10000);
                                 jArgsExport2["force_export"] = timeout == i;
-                                MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                                MarkersApp.Instance.dispatcher.InvokeOnHost(DispatcherPriority.Normal, new Action(() =>
                                 {
                                         res = isSheetOpenCallback(jArgsExport2.ToJson());
                                     }));
@@ -639,7 +626,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, From3d exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse FromIssue(From3d_Request request)
@@ -655,7 +642,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, FromIssue exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse FromClash(FromClash_Request request)
@@ -671,7 +658,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, FromClash exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         public PlainResponse From2d(From2d_Request request)
@@ -687,7 +674,7 @@ namespace Evvirel
                     SLog.Write("On SwitchbackSupporter, From2d exception: {0}", e.ToString());
                 }
             }
-            return new PlainResponse { Result = vim.Switchback.Result.OK };
+            return new PlainResponse { Result = vim.Switchback.Result.Success };
         }
 
         private void markerConvertToWorld(SMarker marker, int iProjectPositioning)

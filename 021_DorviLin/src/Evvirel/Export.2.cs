@@ -21,6 +21,8 @@ using Cell = Bentley.Interop.MicroStationDGN.Cell;
 using Element = Bentley.DgnPlatformNET.Elements.Element;
 using Image = System.Drawing.Image;
 using System.Security.Cryptography;
+using SurfaceDef = vimexp.SurfaceDef;
+using Project = vimexp.Project;
 
 namespace Evvirel
 {
@@ -188,6 +190,8 @@ namespace Evvirel
                 {
                     bool processChildren = true;
                     if (OnGetModelChildren != null) processChildren = OnGetModelChildren(dgn_pair);
+                    // A point cloud's pair carries its parent model, whose attachments are the parent's children.
+                    if (dgn_pair.pq != null) yield break;
 
                     dgn_pair.model.ReadAndLoadDgnAttachments(new DgnAttachmentLoadOptions(true, true, true));
 
@@ -266,7 +270,7 @@ namespace Evvirel
             // byte becomes transparency.
             var bytes = displayParams.IsLineColorTBGR ? BitConverter.GetBytes(displayParams.LineColorTBGR) :
                 BitConverter.GetBytes(displayParams.LineColor);
-            data.diffuse_color = new vimexp.Vector3 { x = bytes[3] / 255f, y = bytes[2] / 255f, z = bytes[1] / 255f }; //r g b
+            data.diffuse_color = new vim.Vector3 { x = bytes[3] / 255f, y = bytes[2] / 255f, z = bytes[1] / 255f }; //r g b
             data.transparency = bytes[0] / 255f;
             // Zero transparency from the element color falls back to the level's transparency when
             // the level is found.

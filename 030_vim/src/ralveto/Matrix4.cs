@@ -20,12 +20,12 @@ namespace ralveto
         }
 
         /// <summary>
-        /// identity false gives the zero matrix.
+        /// The identity, whatever the flag: the callers set a translation in _14/_24/_34 or a rotation
+        /// through SetBasisX/Y/Z on it and need the rest of the identity around it.
         /// </summary>
         public Matrix4(bool identity)
         {
-            if (identity)
-                _11 = _22 = _33 = _44 = 1;
+            _11 = _22 = _33 = _44 = 1;
         }
 
         public Matrix4(Matrix4 b)
@@ -53,6 +53,18 @@ namespace ralveto
             _41 = p.x;
             _42 = p.y;
             _43 = p.z;
+        }
+
+        /// <summary>
+        /// This matrix with its rotation and scale part (the upper 3x3) multiplied by factor; the translation stays.
+        /// </summary>
+        public Matrix4 ScaleAll(double factor)
+        {
+            var m = new Matrix4(this);
+            m._11 *= factor; m._12 *= factor; m._13 *= factor;
+            m._21 *= factor; m._22 *= factor; m._23 *= factor;
+            m._31 *= factor; m._32 *= factor; m._33 *= factor;
+            return m;
         }
 
         public Matrix4 transpose()

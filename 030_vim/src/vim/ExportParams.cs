@@ -118,6 +118,8 @@ namespace vim
             EF_HI_RES_TEXTURES = 1 << 3,
             // sheets are exported as their coordinates only (the sheet pickers' check box)
             ExportSheetCoordinatesOnly = 1 << 10,
+            // 009: textures from the definition asset
+            TextureDefinitionAsset = 1 << 12,
             // the Revit plug-in's names of the same bits (its sheet window, printer manager and sheet
             // exporter each name them their own way; the order of the sheet formats is that of bits 2, 4-9)
             None = EF_NONE, export_empty = EF_NONE,
@@ -155,6 +157,12 @@ namespace vim
         public bool areas { get; set; }
 
         public int worksets_load_type { get; set; }
+
+        /// <summary>worksets_load_type values (009 NightTab): 0 loads all worksets.</summary>
+        public enum WorksetsLoadType
+        {
+            All = 0,
+        }
 
         public string positioning_name { get; set; }
 

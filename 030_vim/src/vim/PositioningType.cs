@@ -18,5 +18,16 @@ namespace vim
         BySharedCoordinates,
         Project_basePoint,
         Project_origin,
+        // 009: a model aligned to another model, with or without its own position
+        ModelToModelWithPosition = 100,
+        ModelToModelWithoutPosition,
+        // 009: an import's positioning, stored as its name
+        Default = 102,
+        External,
+        // 009: a point cloud placed by satellite data; models kept apart
+        Satellite = 104,
+        IndividualModels,
+        // 009: placed by latitude and longitude
+        latlong = 106,
     }
 }

@@ -67,12 +67,17 @@ namespace vim
 			// the service asks a CAD plug-in (014) to export its model or a part of it
 			do_export = 50,
 			do_export_part = 51,
+			// markup, annotation and switchback-link messages that the ArchiCAD bridge (017) is handed
+			MARKUP_TO_EVVIREL = 52,
+			ANNOTATION_TO_EVVIREL = 53,
+			MARKUP_RESPONSE_LINK = 54,
+			VIEW_SWITCHBACK_LINK_HOLDER = 55,
 			// the Revit plug-in's document broadcasts and its project-location answer
 			OnOpenDoc = OnDocumentOpened,
 			OnCloseDoc = OnDocumentClosed,
 			OnDocumentSavedAs = OnDocumentRenamed,
-			OnCreateDoc = 52,
-			OnGetProjectLocation = 53,
+			OnCreateDoc = 56,
+			OnGetProjectLocation = 57,
 		}
 
 		public enum ResultStatus {

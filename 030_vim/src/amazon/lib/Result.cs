@@ -12,6 +12,12 @@ namespace amazon.lib
         PartialPackages = 2,
         ResultA3Notice = 3,
         Result2faNotice = 4,
+        // the service GUI's (009) names
+        ResultA1 = -901,
+        ResultAuth2 = -902,
+        ResultClientUpdate = -903,
+        ResultConnectionAborted = -904,
+        ResultEmailNotValidated = -905,
         UpdatedOnly = 5,
         Started = 6,
         Pass = 7,
