@@ -35,6 +35,14 @@ namespace Revit.Tests
             }
         }
 
+        static vim.Transform_d ReadTransform(byte[] bytes)
+        {
+            var stream = new MemoryStream();
+            SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, bytes);
+            stream.Position = 0;
+            return vim.Transform_d.DeserializeLengthDelimited(stream);
+        }
+
         [Fact]
         public void ExportWritesTheModelIntoTheProject()
         {
@@ -111,6 +119,57 @@ namespace Revit.Tests
             finally
             {
                 host.OnRevitThread(() => host.Doc.Delete(section.Id));
+            }
+        }
+    
+        [Fact]
+        public void FamilyInstancesAreExportedUnderTheirTransforms()
+        {
+            // two chairs of one family type, placed at (20, 0, 0) and turned a quarter round Z at (30, 0, 0)
+            var chairs = new List<Autodesk.Revit.DB.FamilyInstance>();
+            host.OnRevitThread(() =>
+            {
+                var symbol = host.Doc.AddElement(new Autodesk.Revit.DB.FamilySymbol { Name = "Chair", FamilyName = "Chairs" });
+                foreach (var t in new[] { Autodesk.Revit.DB.Transform.CreateTranslation(new Autodesk.Revit.DB.XYZ(20, 0, 0)),
+                    Autodesk.Revit.DB.Transform.CreateRotation(Autodesk.Revit.DB.XYZ.BasisZ, System.Math.PI / 2) })
+                {
+                    var chair = host.Doc.AddElement(new Autodesk.Revit.DB.FamilyInstance { Name = "Chair", Symbol = symbol, TypeId = symbol.Id, Transform = t,
+                        Category = new Autodesk.Revit.DB.Category(Autodesk.Revit.DB.BuiltInCategory.OST_Furniture, "Furniture") });
+                    chair.Geometry.Add(RevitExample.ExampleModel.Box(new Autodesk.Revit.DB.XYZ(0, 0, 0), new Autodesk.Revit.DB.XYZ(2, 1, 3), Autodesk.Revit.DB.ElementId.InvalidElementId));
+                    chairs.Add(chair);
+                }
+                chairs[1].Transform.Origin = new Autodesk.Revit.DB.XYZ(30, 0, 0);
+            });
+            try
+            {
+                var args = host.NewExportArgs("revit_instances");
+                args.export_params = new vim.ExportParams { model3d = true };
+                var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+                Assert.Equal(0, answer.res);
+                string branchFolder;
+                using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+                {
+                    prj.Prj4_SelectRevisonById(args.project_revision_id);
+                    branchFolder = prj.CurrentBranchFolderPath();
+                }
+                var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).First();
+                var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
+                // the chair's geometry is written once, in its family's space
+                Assert.Equal(3, meshes.Count);
+                Assert.Contains(meshes, m => Bounds(sceneFile, m).SequenceEqual(new float[] { 0, 0, 0, 2, 1, 3 }));
+                // each chair's node places it with its instance's transform
+                var nodes = Directory.GetFiles(branchFolder, "*.db_vimexp", SearchOption.AllDirectories).Single();
+                using (var ndb = new SQLiteConnection(nodes))
+                {
+                    var placed = ndb.Table<ralveto.db.NodeData>().ToList().Where(n => n.transform != null).Select(n => ReadTransform(n.transform)).ToList();
+                    Assert.Equal(2, placed.Count);
+                    Assert.Contains(placed, t => t.Orig.x == 20 && t.Orig.y == 0 && t.BasisX.x == 1 && t.BasisX.y == 0);
+                    Assert.Contains(placed, t => t.Orig.x == 30 && t.Orig.y == 0 && System.Math.Abs(t.BasisX.x) < 1e-9 && t.BasisX.y == 1);
+                }
+            }
+            finally
+            {
+                host.OnRevitThread(() => { foreach (var c in chairs) host.Doc.Delete(c.Id); });
             }
         }
     }
