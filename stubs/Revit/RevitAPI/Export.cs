@@ -154,7 +154,7 @@ namespace Autodesk.Revit.DB
             {
                 if (o is GeometryInstance gi)
                 {
-                    var node = new InstanceNode(ElementId.InvalidElementId, gi.Transform);
+                    var node = new InstanceNode(gi.SymbolId, gi.Transform);
                     if (_ctx.OnInstanceBegin(node) == RenderNodeAction.Proceed) WalkGeometry(doc, gi.SymbolGeometry);
                     _ctx.OnInstanceEnd(node);
                 }

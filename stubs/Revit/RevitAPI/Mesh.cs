@@ -102,6 +102,7 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         public Transform Transform { get; set; } = Transform.Identity;
+        public ElementId SymbolId { get; set; } = ElementId.InvalidElementId;
         public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
         public GeometryElement GetInstanceGeometry() => SymbolGeometry.GetTransformed(Transform);
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
