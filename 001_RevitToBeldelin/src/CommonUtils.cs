@@ -12,11 +12,10 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 using Microsoft.Win32;
-using Evvirel.RevitToEvvirel;
-using vib.Utils;
+using static Evvirel.RevitToEvvirel;
+using static ralveto.Utils;
 using ralveto;
 using vimexp;
-using vimexp2;
 using System.Text;
 
 namespace RevitToBeldelin
@@ -26,15 +25,12 @@ namespace RevitToBeldelin
     using Autodesk.Revit.DB.Mechanical;
     using Autodesk.Revit.DB.Visual;
     using Autodesk.Revit.UI;
-    using Evvirel.RevitExportHelpers;
-    using Evvirel.Slogging;
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.Drawing.Drawing2D;
     using Ifc;
     using WindowInterceptor;
     using DorviLin = DorviLin.SLog;
-    using vib.RevitPlugin;
 
     public static class CommonUtils
     {
@@ -194,7 +190,7 @@ namespace RevitToBeldelin
         /// <summary>
         /// These helpers need at least one point. An empty list throws.
         /// </summary>
-        public static double GetMinX(IList<XYZ> points)
+        public static double GetMinX(this IList<XYZ> points)
         {
             var minX = points[0].X;
             foreach (var point in points)
@@ -204,7 +200,7 @@ namespace RevitToBeldelin
             return minX;
         }
 
-        public static double GetMaxX(IList<XYZ> points)
+        public static double GetMaxX(this IList<XYZ> points)
         {
             var maxX = points[0].X;
             foreach (var point in points)
@@ -214,7 +210,7 @@ namespace RevitToBeldelin
             return maxX;
         }
 
-        public static double GetMinZ(IList<XYZ> points)
+        public static double GetMinZ(this IList<XYZ> points)
         {
             var minZ = points[0].Z;
             foreach (var point in points)
@@ -224,7 +220,7 @@ namespace RevitToBeldelin
             return minZ;
         }
 
-        public static double GetMaxZ(IList<XYZ> points)
+        public static double GetMaxZ(this IList<XYZ> points)
         {
             var maxZ = points[0].Z;
             foreach (var point in points)
@@ -234,7 +230,7 @@ namespace RevitToBeldelin
             return maxZ;
         }
 
-        public static double GetMaxY(IList<XYZ> points)
+        public static double GetMaxY(this IList<XYZ> points)
         {
             var max = points[0].Y;
             foreach (var point in points)
@@ -244,7 +240,7 @@ namespace RevitToBeldelin
             return max;
         }
 
-        public static double GetMinY(IList<XYZ> points)
+        public static double GetMinY(this IList<XYZ> points)
         {
             var min = points[0].Y;
             foreach (var point in points)
@@ -807,7 +803,7 @@ namespace RevitToBeldelin
                     var gId = projPath.GetProjectGUID();
                     // A server path without a project GUID cannot be matched in the cache, so
                     // nothing is updated.
-                    if (gId == Guid.Empty)
+                    if (gId == System.Guid.Empty)
                         return;
 
                     var projLocation = HierarchicalSearchProjectDir(gId.ToString(), cacheRootFolder);

@@ -5,9 +5,10 @@ using System.Drawing;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.PointClouds;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 using vim.Vimexp2;
 using vimexp;
+using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
 
 namespace RevitToBeldelin
 {
@@ -138,7 +139,7 @@ namespace RevitToBeldelin
 			scene.TryAddCategory(levelInfo, pointCloudType.Category, CurrentElemInfo);
 			// entityId is filled in by the scene and later used in DonePointCloudObject to attach
 			// the node data.
-			CurrentElemInfo.InstanceExists = scene.StartPointCloud(pointCloudType.Name, ref CurrentElemInfo.entityId);
+			CurrentElemInfo.InstanceExists = scene.StartPointCloud(pointCloudType.Name, out CurrentElemInfo.entityId);
 			CurrentNodeData = new NodeData();
 
 			var materialLinker = new vMaterialLinker();

@@ -2,16 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using vim;
-using vim.At;
 using vim.Vimexp2;
 using vimexp;
-using vimexp.At;
 using Autodesk.Revit.DB;
 using ralveto.db;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Architecture;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
+using Utils = vimexp.Utils;
+using Vector3d = vimexp.Vector3d;
+using NodeData = vimexp.NodeData;
+using SurfaceDef = vimexp.SurfaceDef;
 
 namespace RevitToBeldelin
 {
@@ -50,7 +52,7 @@ namespace RevitToBeldelin
 			EntityStorage = sc.EntityStorage;
 			SetEntityExport(_revitEntityExport = new RevitEntityExport(EntityStorage));
 			CreatedPropComponents.Clear();
-			m_sceneDesc = SceneDesc.NewSceneDesc();
+			m_sceneDesc = RevitToBeldelin.SceneDesc.NewSceneDesc();
 			// Seed for MakeGuid, so the same id string gives different guids in different scenes.
 			_sceneIdHash = Hash.Long(SceneId, 0);
 			stats.cad = RevitStats = new RevitStats();
@@ -86,7 +88,7 @@ namespace RevitToBeldelin
 		/// use 0. Each call pushes an entity, so it must be matched by closing that node.
 		/// </summary>
 		public bool StartElement(Element element, bool isInstance, string itemName, string typeName,
-			HierarchyNodeType? nodeType, EntityPath path, Element typeElem, out int entityId, int discipline)
+			HierarchyNodeType? nodeType, EntityPath path, Element typeElem, out int entityId, int discipline = 0)
 		{
 			entityId = EntityStorage.StartEntity();
 			_revitEntityExport.ExportEntityAttributes(entityId, element, itemName, typeName, "n/a");
@@ -198,7 +200,7 @@ namespace RevitToBeldelin
 			if (Export.TreeFlags.HasFlag(TreeFlags.Category) && !levelInfo.Categories.TryGetValue(elemInfo.nodes_category.elementId, out catInfo))
 			{
 				var catPath = levelInfo.Path.AppendName(_currentCategoryName);
-				StartCategory(elementCategory.Name, elementCategory.Id.IntegerValue, catPath, ref elemInfo.nodes_category.id);
+				StartCategory(elementCategory.Name, elementCategory.Id.IntegerValue, catPath, out elemInfo.nodes_category.id);
 				levelInfo.Categories.Add(elemInfo.nodes_category.elementId, catInfo = new CategoryInfo { NodeId = elemInfo.nodes_category.id, Path = catPath });
 				elemInfo.nodes_category.needSave = true;
 			}

@@ -72,6 +72,12 @@ namespace vim
 			ANNOTATION_TO_EVVIREL = 53,
 			MARKUP_RESPONSE_LINK = 54,
 			VIEW_SWITCHBACK_LINK_HOLDER = 55,
+			// the Revit plug-in's document broadcasts and its project-location answer
+			OnOpenDoc = OnDocumentOpened,
+			OnCloseDoc = OnDocumentClosed,
+			OnDocumentSavedAs = OnDocumentRenamed,
+			OnCreateDoc = 56,
+			OnGetProjectLocation = 57,
 		}
 
 		public enum ResultStatus {
