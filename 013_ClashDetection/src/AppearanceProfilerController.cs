@@ -328,7 +328,7 @@ public class AppearanceProfilerController : MonoBehaviour
         Action<string, bool> onEnterName = (string name, bool shared) =>
         {
             var appearSet = new vim.AppearSet(name);
-            appearSet.share = shared ? vim.AppearSet.ShareEnum.Shared : vim.AppearSet.ShareEnum.NotShared;
+            appearSet.share = shared ? vim.AppearSet.ShareEnum.Everyone : vim.AppearSet.ShareEnum.Personal;
             AddCurrentOperationsToAppSet(appearSet, (set) => {
                 AddAppeanceSetAndRefreshOrderMap(new List<vim.AppearSet>() { set });
                 });
@@ -783,7 +783,7 @@ public class AppearanceProfilerController : MonoBehaviour
             null,
             null,
             null,
-            PropertyCondition.TestEnum.NotEquals);
+            PropertyCondition.TestEnum.not_equals);
         var items = new List<Condition>() { propCondition };
         var mode = SmartSelectionCondition.ModeEnum.Intersect;
         var selection = new SmartSelection(mode, items);

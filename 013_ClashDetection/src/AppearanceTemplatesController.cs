@@ -611,7 +611,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
         {
             if (p.IsShared != value)
             {
-                p.Data.share = value ? vim.AppearSet.ShareEnum.Project : vim.AppearSet.ShareEnum.Local;
+                p.Data.share = value ? vim.AppearSet.ShareEnum.Everyone : vim.AppearSet.ShareEnum.Personal;
                 creatingSets.Add(p.Data);
             }
         });
@@ -925,7 +925,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
     private void MakeNotSharedAndAssignNewGUID(vim.AppearSet set)
     {
         api.AssignNewGuid(set);
-        set.share = vim.AppearSet.ShareEnum.Local;
+        set.share = vim.AppearSet.ShareEnum.Personal;
     }
 
     private void ExportAppearanceSets()

@@ -100,7 +100,7 @@ public static class HelperV5
 			var dataType	= new PropertyCondition.DataType(
 				attribv.Attrib.ValueTypeAsDataTypeEnum,
 				new List<Value>() { attribv.Value });
-			var test		= PropertyCondition.TestEnum.equal;
+			var test		= PropertyCondition.TestEnum.equals;
 			return new PropertyCondition(flags, category, property, dataType, test);
 		}
 		return null;
@@ -169,9 +169,9 @@ public static class HelperV5
 		{   s.Append(' ');
 			switch (t.Type)
 			{				
-				case Set.TokenEnum.delimStart:		s.Append('{');				break;
-				case Set.TokenEnum.delimEnd:		s.Append('}');				break;
-				case Set.TokenEnum.condition:       s.Append("COND:"); s.Append(t.condition.ConditionType.ToString());     break;				
+				case Set.TokenEnum.LeftBracket:		s.Append('{');				break;
+				case Set.TokenEnum.RightBracket:		s.Append('}');				break;
+				case Set.TokenEnum.Condition:       s.Append("COND:"); s.Append(t.condition.ConditionType.ToString());     break;				
     			default:							s.Append(t.Type.ToString());	break; 
 			}
 		}
@@ -225,16 +225,16 @@ public static class HelperV5
 	public static string GetCaption(this PropertyCondition.DataType.TypeEnum dataType)
 	{
 		switch (dataType)    
-		{   case PropertyCondition.DataType.TypeEnum.@double:	return UserText.PropertyDataTypeDouble;
-			case PropertyCondition.DataType.TypeEnum.boolean:	return UserText.PropertyDataTypeBool;
-			case PropertyCondition.DataType.TypeEnum.displaystring:	return UserText.PropertyDataTypeDisplayString;
-			case PropertyCondition.DataType.TypeEnum.time:	return UserText.PropertyDataTypeTime;
-			case PropertyCondition.DataType.TypeEnum.linear:	return UserText.PropertyDataTypeLinear;
-			case PropertyCondition.DataType.TypeEnum.angle:	return UserText.PropertyDataTypeAngle;
-			case PropertyCondition.DataType.TypeEnum.area:	return UserText.PropertyDataTypeArea;
-			case PropertyCondition.DataType.TypeEnum.volume:	return UserText.PropertyDataTypeVolume;
-			case PropertyCondition.DataType.TypeEnum.@long:	return UserText.PropertyDataTypeLong;			
-			case PropertyCondition.DataType.TypeEnum.none:	return UserText.None;
+		{   case PropertyCondition.DataType.TypeEnum.Double:	return UserText.PropertyDataTypeDouble;
+			case PropertyCondition.DataType.TypeEnum.Bool:	return UserText.PropertyDataTypeBool;
+			case PropertyCondition.DataType.TypeEnum.DisplayString:	return UserText.PropertyDataTypeDisplayString;
+			case PropertyCondition.DataType.TypeEnum.Time:	return UserText.PropertyDataTypeTime;
+			case PropertyCondition.DataType.TypeEnum.Linear:	return UserText.PropertyDataTypeLinear;
+			case PropertyCondition.DataType.TypeEnum.Angle:	return UserText.PropertyDataTypeAngle;
+			case PropertyCondition.DataType.TypeEnum.Area:	return UserText.PropertyDataTypeArea;
+			case PropertyCondition.DataType.TypeEnum.Volume:	return UserText.PropertyDataTypeVolume;
+			case PropertyCondition.DataType.TypeEnum.Long:	return UserText.PropertyDataTypeLong;			
+			case PropertyCondition.DataType.TypeEnum.None:	return UserText.None;
 			default:														return string.Empty;
 		}
 	}
@@ -245,19 +245,19 @@ public static class HelperV5
 	private static PropertyCondition.DataType.TypeEnum GetDataType(AttribBase.ValueType valueType)
 	{
 		switch (valueType)
-		{   case AttribBase.ValueType.boolean:	        return PropertyCondition.DataType.TypeEnum.boolean;
-			case AttribBase.ValueType.@double:	        return PropertyCondition.DataType.TypeEnum.@double;
-			case AttribBase.ValueType.linear:	        return PropertyCondition.DataType.TypeEnum.linear;
-			case AttribBase.ValueType.angle:	        return PropertyCondition.DataType.TypeEnum.angle;
-			case AttribBase.ValueType.area:	            return PropertyCondition.DataType.TypeEnum.area;
-			case AttribBase.ValueType.volume:	        return PropertyCondition.DataType.TypeEnum.volume;
-			case AttribBase.ValueType.time:	            return PropertyCondition.DataType.TypeEnum.time;
-			case AttribBase.ValueType.@long:	        return PropertyCondition.DataType.TypeEnum.@long;
-			case AttribBase.ValueType.displaystring:	return PropertyCondition.DataType.TypeEnum.displaystring;
-			case AttribBase.ValueType.@string:	        return PropertyCondition.DataType.TypeEnum.@string;
-			case AttribBase.ValueType.none:
-			case AttribBase.ValueType.binary:
-			default:					                return PropertyCondition.DataType.TypeEnum.none;
+		{   case AttribBase.ValueType.Bool:	        return PropertyCondition.DataType.TypeEnum.Bool;
+			case AttribBase.ValueType.Double:	        return PropertyCondition.DataType.TypeEnum.Double;
+			case AttribBase.ValueType.DoubleLength:	        return PropertyCondition.DataType.TypeEnum.Linear;
+			case AttribBase.ValueType.DoubleAngle:	        return PropertyCondition.DataType.TypeEnum.Angle;
+			case AttribBase.ValueType.DoubleArea:	            return PropertyCondition.DataType.TypeEnum.Area;
+			case AttribBase.ValueType.DoubleVolume:	        return PropertyCondition.DataType.TypeEnum.Volume;
+			case AttribBase.ValueType.DateTime:	            return PropertyCondition.DataType.TypeEnum.Time;
+			case AttribBase.ValueType.Int64:	        return PropertyCondition.DataType.TypeEnum.Long;
+			case AttribBase.ValueType.DisplayString:	return PropertyCondition.DataType.TypeEnum.DisplayString;
+			case AttribBase.ValueType.IdentifierString:	        return PropertyCondition.DataType.TypeEnum.IdentifierString;
+			case AttribBase.ValueType.None:
+			case AttribBase.ValueType.Binary:
+			default:					                return PropertyCondition.DataType.TypeEnum.None;
 		}
 	}
 
@@ -590,7 +590,7 @@ public static class HelperV5
 	    if (treeModel != null) 
 		{   var mode						= SmartSelectionCondition.ModeEnum.cTree;
 			treeModel.GetAllPostSelected(entitiesBuffer);						
-			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.union, entitiesBuffer);		
+			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.Add, entitiesBuffer);		
 			return new SmartSelection(mode, new List<Condition>() { selectionCondition }); 	}
 	    return null;
     }
@@ -599,17 +599,17 @@ public static class HelperV5
 	{
 	    if (treeModel != null) 
 		{   var mode						= SmartSelectionCondition.ModeEnum.cTree;
-			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.union, new List<EntityID>() { entity });		
+			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.Add, new List<EntityID>() { entity });		
 			return new SmartSelection(mode, new List<Condition>() { selectionCondition }); 	}
 	    return null;
     }
 	public static Set.Token CreateConditionToken(Condition condition)
 	{
-		return new Set.Token(Set.TokenEnum.condition, condition);
+		return new Set.Token(Set.TokenEnum.Condition, condition);
 	}
 	public static List<Set.Token> CreateSearchSetsTokensViaOr(List<vim.MarkerSearchSet> list)
 	{
-		return JoinConditionsByOperation(list.Select(searhSet => Convert(searhSet)), Set.TokenEnum.logical_or);
+		return JoinConditionsByOperation(list.Select(searhSet => Convert(searhSet)), Set.TokenEnum.OR);
 	}
 
 	/// <summary>
@@ -628,7 +628,7 @@ public static class HelperV5
 				{
 					tokens.Add(new Set.Token(op, null));				
 				}
-				tokens.Add(new Set.Token(Set.TokenEnum.condition, condition));
+				tokens.Add(new Set.Token(Set.TokenEnum.Condition, condition));
 				isFirstElement = false;
 			}
 		}
@@ -640,7 +640,7 @@ public static class HelperV5
 	{
 		bool prune = false;
 		var filter                                   = Set.ResolutionEnum.Complete;
-		var condition                                = GetSetConditionFromTokens(JoinConditionsByOperation(Convert(list, PropertyCondition.FlagsEnum.none), Set.TokenEnum.logical_and), prune, filter);
+		var condition                                = GetSetConditionFromTokens(JoinConditionsByOperation(Convert(list, PropertyCondition.FlagsEnum.none), Set.TokenEnum.AND), prune, filter);
 		ApplySearchToScene(condition, expandTreeToSelection, showWarningIfNothingFound);
 	}
 
@@ -654,7 +654,7 @@ public static class HelperV5
 		PropertyCondition.NameType category		= EntityAttributes.EvvirelNodeTypeAttrib.CategoryAsNameType;
 		PropertyCondition.TestEnum test			= PropertyCondition.TestEnum.matchCaseInsensitively;
 		var propertyCondition					= new PropertyCondition(flags, category, null, null, test);
-		var tokens	                     		= new List<Set.Token>() { new (Set.TokenEnum.condition, propertyCondition) };
+		var tokens	                     		= new List<Set.Token>() { new (Set.TokenEnum.Condition, propertyCondition) };
 		var ress						        = Set.ResolutionEnum.Complete;
 		var selection                           = new SmartSelection(SmartSelectionCondition.ModeEnum.cTree,  			
 										          new List<Condition>() 		{ GetSetConditionFromTokens(tokens, prune: false, filter: ress)});    				
@@ -902,7 +902,7 @@ public static class HelperV5
 		if(toBeHiden.Count > 0)
 		{
 			var mode 					= SmartSelectionCondition.ModeEnum.cTree;
-			var selectionCondition		= new SelectionCondition(SelectionCondition.OperationEnum.union, toBeHiden);		
+			var selectionCondition		= new SelectionCondition(SelectionCondition.OperationEnum.Add, toBeHiden);		
 			var selection				= new SmartSelection(mode, new List<Condition>() { selectionCondition });				
 			var data					= VisualOpData.CreateParametless(VisualOperationEnum.Hide);			
 			return VisualOperation.SafeCreate(selection, data);

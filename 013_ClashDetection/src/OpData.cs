@@ -49,24 +49,24 @@ public class OpData
 
     private static Dictionary<OpSet, List<OpData>> DefineOperationSets()
     {
-        OpData Defined = new OpData("defined", PropertyCondition.TestEnum.Defined, false);
-        OpData Undefined = new OpData("undefined", PropertyCondition.TestEnum.Undefined, false);
+        OpData Defined = new OpData("defined", PropertyCondition.TestEnum.attrib, false);
+        OpData Undefined = new OpData("undefined", PropertyCondition.TestEnum.no_attrib, false);
 
         // The PO tests test a property's presence; the other pair is used only for category-only
         // sets.
-        OpData DefinedPO = new OpData("defined", PropertyCondition.TestEnum.DefinedPO, false);
-        OpData UndefinedPO = new OpData("undefined", PropertyCondition.TestEnum.UndefinedPO, false);
+        OpData DefinedPO = new OpData("defined", PropertyCondition.TestEnum.prop, false);
+        OpData UndefinedPO = new OpData("undefined", PropertyCondition.TestEnum.no_prop, false);
 
-        OpData EQ = new OpData("=", PropertyCondition.TestEnum.EQ);
-        var NE = new OpData("≠", PropertyCondition.TestEnum.NE);
+        OpData EQ = new OpData("=", PropertyCondition.TestEnum.equals);
+        var NE = new OpData("≠", PropertyCondition.TestEnum.not_equals);
 
-        var GT = new OpData(">", PropertyCondition.TestEnum.GT);
-        var GE = new OpData("≥", PropertyCondition.TestEnum.GE);
-        var LT = new OpData("<", PropertyCondition.TestEnum.LT);
-        var LE = new OpData("≤", PropertyCondition.TestEnum.LE);
+        var GT = new OpData(">", PropertyCondition.TestEnum.greater_than);
+        var GE = new OpData("≥", PropertyCondition.TestEnum.greater_equal);
+        var LT = new OpData("<", PropertyCondition.TestEnum.less_than);
+        var LE = new OpData("≤", PropertyCondition.TestEnum.less_equal);
 
-        var Contains = new OpData("contains", PropertyCondition.TestEnum.Contains);
-        var WildCard = new OpData("wildcard", PropertyCondition.TestEnum.WildCard);
+        var Contains = new OpData("contains", PropertyCondition.TestEnum.contains);
+        var WildCard = new OpData("wildcard", PropertyCondition.TestEnum.wildcard);
 
         EqualOp = EQ;
 

@@ -604,7 +604,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
     private void MakeAllPresetsAsUnshare(List<FavoriteAttrib> presets)
     {
         foreach (var v in presets)
-            v.share = FavoriteAttrib.ShareEnum.no;
+            v.share = FavoriteAttrib.ShareEnum.Personal;
     }
 
     private void AddImportedPresetsAsNew(List<FavoriteAttrib> attribs)

@@ -697,7 +697,7 @@ public class PropertiesPresetData
         attribs.Clear();
         if (att.Attribs != null)
             attribs.AddRange(att.Attribs);
-        IsShared = (att.share == FavoriteAttrib.ShareEnum.Shared);
+        IsShared = (att.share == FavoriteAttrib.ShareEnum.Everyone);
     }
 
     /// <summary>
@@ -722,7 +722,7 @@ public class PropertiesPresetData
         // Copies the list so later edits to this preset's attribs don't change the API object
         // directly.
         favAtt.Attribs = new List<FavoriteAttrib.Attrib>(attribs);
-        favAtt.share = (IsShared ? FavoriteAttrib.ShareEnum.Shared : FavoriteAttrib.ShareEnum.Private);
+        favAtt.share = (IsShared ? FavoriteAttrib.ShareEnum.Everyone : FavoriteAttrib.ShareEnum.Personal);
         return favAtt;
     }
 

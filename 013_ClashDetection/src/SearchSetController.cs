@@ -362,12 +362,12 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                 // value.
                 if (set.isShared != set.WasShared)
                 {
-                    set.markerSearchSet.share = set.isShared ? MarkerSearchSet.ShareEnum.Share : MarkerSearchSet.ShareEnum.Private;
+                    set.markerSearchSet.share = set.isShared ? MarkerSearchSet.ShareEnum.Everyone : MarkerSearchSet.ShareEnum.Personal;
                     // changedSets gets only the children collected by RunActionRecursive. The
                     // top-level set is included only if that helper also visits the root.
                     set.RunActionRecursive(child =>
                     {
-                        child.markerSearchSet.share = set.isShared ? MarkerSearchSet.ShareEnum.Share : MarkerSearchSet.ShareEnum.Private;
+                        child.markerSearchSet.share = set.isShared ? MarkerSearchSet.ShareEnum.Everyone : MarkerSearchSet.ShareEnum.Personal;
                         child.SetIsShared(set.isShared);
                         changedSets.Add(child.markerSearchSet);
                     });
@@ -475,7 +475,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                 {
                     if (p.isShared != setShare)
                     {
-                        p.markerSearchSet.share = setShare ? MarkerSearchSet.ShareEnum.Share : MarkerSearchSet.ShareEnum.Private;
+                        p.markerSearchSet.share = setShare ? MarkerSearchSet.ShareEnum.Everyone : MarkerSearchSet.ShareEnum.Personal;
                         setsToUpdate.Add(p.markerSearchSet);
                     }
                 });
@@ -1078,7 +1078,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         {
             // The share flag comes from each top-level row and is applied to its whole subtree, so
             // descendants always show their root's state.
-            var isShared = item.markerSearchSet.share == MarkerSearchSet.ShareEnum.Share;
+            var isShared = item.markerSearchSet.share == MarkerSearchSet.ShareEnum.Everyone;
             item.RunActionRecursive(r => r.SetIsShared(isShared));
         }
     }
@@ -1106,9 +1106,9 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                     SetIsShareToSetAndChildren(item, item.Parent.markerSearchSet.share, setsForUpdate);
                 }
             }
-            else if (!item.IsFolder && item.markerSearchSet.share == MarkerSearchSet.ShareEnum.Share)
+            else if (!item.IsFolder && item.markerSearchSet.share == MarkerSearchSet.ShareEnum.Everyone)
             {
-                item.markerSearchSet.share = MarkerSearchSet.ShareEnum.Private;
+                item.markerSearchSet.share = MarkerSearchSet.ShareEnum.Personal;
                 setsForUpdate.Add(item.markerSearchSet);
             }
         }
@@ -1195,7 +1195,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
             var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, name);
 
             folder.ParentGUID = parentGUID;
-            folder.share = shareNewFolder ? MarkerSearchSet.ShareEnum.Share : MarkerSearchSet.ShareEnum.Private;
+            folder.share = shareNewFolder ? MarkerSearchSet.ShareEnum.Everyone : MarkerSearchSet.ShareEnum.Personal;
 
             // The parent branch is opened before adding, so the new row is visible when it is
             // scrolled to.
@@ -1428,7 +1428,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                 item.Name = GetUniqName(item.Name, parentRow);
             }
             // Imported sets always arrive private, whatever share value the file held.
-            item.share = MarkerSearchSet.ShareEnum.Private;
+            item.share = MarkerSearchSet.ShareEnum.Personal;
         }
 
         SSet.DataBridge.AddSearchSets(setsBuffer);

@@ -375,7 +375,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
 
     private bool CanSelect(MarkerSearchSet mss)
     {
-        if (mss.share == MarkerSearchSet.ShareEnum.Shared && !hasRightsToEditSharedSearchSet)
+        if (mss.share == MarkerSearchSet.ShareEnum.Everyone && !hasRightsToEditSharedSearchSet)
         {
             return false;
         }
@@ -633,7 +633,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
             {
                 data.SetName(mss.Name);
                 data.SetIsBroken(mss.Status != MarkerSearchSet.BrokenStatus.Valid);
-                data.SetIsShared(mss.share == MarkerSearchSet.ShareEnum.Shared);
+                data.SetIsShared(mss.share == MarkerSearchSet.ShareEnum.Everyone);
 
                 // A set is unselectable only when it is shared and neither the user's rights nor
                 // the open-time flag allow shared sets.

@@ -112,8 +112,8 @@ public class SearchSetPickerData : ISearchSetSortingData {
     public SearchSetPickerData(MarkerSearchSet data, TextGenerationSettings txtGenSettings, Context context, bool isSelectable, bool enabledToggle) {
         this.context = context;
         enableToggle = enabledToggle;
-        IsShared = data.share == MarkerSearchSet.ShareEnum.Public;
-        IsBroken = data.Status != MarkerSearchSet.SearchSetStatus.None;
+        IsShared = data.share == MarkerSearchSet.ShareEnum.Everyone;
+        IsBroken = data.Status != MarkerSearchSet.SearchSetStatus.Ok;
         MarkerSearchSet = data;
         name = data.Name;
         this.isSelectable = isSelectable;
@@ -221,7 +221,7 @@ public class SearchSetPickerData : ISearchSetSortingData {
                 }
             }
         } else if (MarkerSearchSet != null &&
-            MarkerSearchSet.Status != MarkerSearchSet.SearchSetStatus.None) {
+            MarkerSearchSet.Status != MarkerSearchSet.SearchSetStatus.Ok) {
             yield return this;
         }
     }

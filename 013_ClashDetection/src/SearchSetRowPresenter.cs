@@ -112,7 +112,7 @@ public class SearchSetRowPresenter : IDrawableCustomHeight, IFilterable, ISearch
         this.markerSearchSet = sset;
         IsFolder = sset.Role == MarkerSearchSet.NodeRole.Folder;
         // Only a folder with ModelShare counts as shared here. UpdateSet does not check IsFolder.
-        isShared = IsFolder && sset.share == MarkerSearchSet.ShareEnum.ModelShare;
+        isShared = IsFolder && sset.share == MarkerSearchSet.ShareEnum.Everyone;
         Name = sset.Name;
         this.factory = factory;
         this.width = width;
@@ -133,7 +133,7 @@ public class SearchSetRowPresenter : IDrawableCustomHeight, IFilterable, ISearch
     public void UpdateSet(MarkerSearchSet set)
     {
         this.markerSearchSet = set;
-        isShared = set.share == MarkerSearchSet.ShareEnum.ModelShare;
+        isShared = set.share == MarkerSearchSet.ShareEnum.Everyone;
         Name = set.Name;
     }
 

@@ -41,20 +41,20 @@ public class SelectionConditionModeDropdown : DropdownWithCanvas, IInteractableC
 
     private void BelowSelectedToggle_OnClick()
     {
-        OnModeClicked?.Invoke(SmartSelectionCondition.ModeEnum.BelowSelected);
+        OnModeClicked?.Invoke(SmartSelectionCondition.ModeEnum.Below);
     }
 
     private void SelectedOnlyToggle_OnClick()
     {
-        OnModeClicked?.Invoke(SmartSelectionCondition.ModeEnum.SelectedOnly);
+        OnModeClicked?.Invoke(SmartSelectionCondition.ModeEnum.Selected);
     }
 
     private string GetCaption(SmartSelectionCondition.ModeEnum mode)
     {
         return mode switch
         {
-            SmartSelectionCondition.ModeEnum.SelectedOnly => UserText.SelectedPathsOnly,
-            SmartSelectionCondition.ModeEnum.BelowSelected => UserText.BelowSelectedPaths,
+            SmartSelectionCondition.ModeEnum.Selected => UserText.SelectedPathsOnly,
+            SmartSelectionCondition.ModeEnum.Below => UserText.BelowSelectedPaths,
             _ => UserText.GetLocalizedString("Unsupported mode"),
         };
     }

@@ -616,7 +616,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         ralveto.Project.Props5.Search.PropertyCondition.NameType category = column.attrib.CategoryAsNameType;
         ralveto.Project.Props5.Search.PropertyCondition.NameType property = column.attrib.PropertyAsNameType;
         ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum data = column.attrib.ValueTypeAsDataTypeEnum;
-        ralveto.Project.Props5.Search.PropertyCondition.TestEnum operation = ralveto.Project.Props5.Search.PropertyCondition.TestEnum.Equal;
+        ralveto.Project.Props5.Search.PropertyCondition.TestEnum operation = ralveto.Project.Props5.Search.PropertyCondition.TestEnum.equals;
         List<ralveto.Project.Props5.Value> values = new List<ralveto.Project.Props5.Value>();
         bool flag2 = treeModel.CountPostSelected > 0;
         if (flag2) {

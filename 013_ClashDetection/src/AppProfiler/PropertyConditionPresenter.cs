@@ -96,7 +96,7 @@ namespace AppProfiler
             // The condition is wrapped as a single And token so it can be resolved like a saved
             // search set.
             return HelperV5.GetSetConditionFromTokens(
-                new List<Set.Token>() {new Set.Token(Set.TokenEnum.And, GetPropCondition())},
+                new List<Set.Token>() {new Set.Token(Set.TokenEnum.AND, GetPropCondition())},
                 IsPrune, GetElementsOnlyAsResolution());
         }
 

@@ -105,7 +105,7 @@ namespace AppProfiler
         {
             // Any status other than Found marks the set as broken, including statuses that are not
             // "not found".
-            SetIsBroken(linkFoundStatus != LinkFoundStatusEnum.Found);
+            SetIsBroken(linkFoundStatus != LinkFoundStatusEnum.Ok);
         }
 
         public SceneBuilder.VisualOperation GetOperation()

@@ -309,7 +309,7 @@ namespace FindItems
             }
             foreach (var token in expression)
             {
-                if (token.Type == TokenEnum.group_left_br)
+                if (token.Type == TokenEnum.LeftBracket)
                 {
                     if (groupDepth > 0)
                     {
@@ -325,7 +325,7 @@ namespace FindItems
                         logicalTokens.Add(token);
                     }
                     else
-                    if (token.Type == TokenEnum.condition)
+                    if (token.Type == TokenEnum.Condition)
                     {
                         var data = GetLogicalTokensAndClear(logicalTokens);
                         var op = data.Item1;
@@ -340,7 +340,7 @@ namespace FindItems
                 }
                 else
                 {
-                    if (token.Type == TokenEnum.group_right_br)
+                    if (token.Type == TokenEnum.RightBracket)
                     {
                         groupDepth--;
                         if (groupDepth == 0)
@@ -368,7 +368,7 @@ namespace FindItems
         /// </summary>
         private void ProcessSubGroupTokens(List<Token> logicalTokens, List<Token> subGroupTokens)
         {
-            if (subGroupTokens.FirstOrDefault()?.Type == TokenEnum.search_in)
+            if (subGroupTokens.FirstOrDefault()?.Type == TokenEnum.SEARCH_IN)
             {
                 ProcessSearchInBlock(subGroupTokens);
             }
@@ -412,7 +412,7 @@ namespace FindItems
 
             foreach (var token in subGroupTokens)
             {
-                if (token.Type == TokenEnum.group_left_br)
+                if (token.Type == TokenEnum.LeftBracket)
                 {
                     depth++;
                     if (depth == 1)
@@ -420,7 +420,7 @@ namespace FindItems
                         continue;
                     }
                 }
-                else if (token.Type == TokenEnum.group_right_br)
+                else if (token.Type == TokenEnum.RightBracket)
                 {
                     depth--;
                 }
@@ -449,11 +449,11 @@ namespace FindItems
                 }
                 else
                 {
-                    if (token.Type == TokenEnum.search_in)
+                    if (token.Type == TokenEnum.SEARCH_IN)
                     {
                         isProcessingHeader = true;
                     }
-                    else if (token.Type == TokenEnum.logical_op_and)
+                    else if (token.Type == TokenEnum.AND)
                     {
                         isProcessingBody = true;
                     }
@@ -469,9 +469,9 @@ namespace FindItems
 
         bool AddLogicalToken(Token token, List<Token> logicalTokens)
         {
-            if (token.Type == TokenEnum.logical_not ||
-                token.Type == TokenEnum.logical_op_or ||
-                token.Type == TokenEnum.logical_op_and)
+            if (token.Type == TokenEnum.NOT ||
+                token.Type == TokenEnum.OR ||
+                token.Type == TokenEnum.AND)
             {
                 logicalTokens.Add(token);
                 return true;
@@ -489,9 +489,9 @@ namespace FindItems
             LogicalOP op;
             bool isNot;
 
-            var hasOr = logicalTokens.Exists((x) => { return x.Type == TokenEnum.logical_op_or; });
+            var hasOr = logicalTokens.Exists((x) => { return x.Type == TokenEnum.OR; });
             op = hasOr ? LogicalOP.OR : LogicalOP.AND;
-            isNot = logicalTokens.Exists((x) => { return x.Type == TokenEnum.logical_not; });
+            isNot = logicalTokens.Exists((x) => { return x.Type == TokenEnum.NOT; });
 
             logicalTokens.Clear();
 
@@ -974,11 +974,11 @@ namespace FindItems
 
         private void ReplaceWithCurrentSelection(ISingleConditionPresenter presenter)
         {
-            ReplacePresenterWithOther(presenter, () => CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.SELECTED));
+            ReplacePresenterWithOther(presenter, () => CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.Selected));
         }
         private void ReplaceWithBelowCurrentSelection(ISingleConditionPresenter presenter)
         {
-            ReplacePresenterWithOther(presenter, () => CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.SEARCH_BELOW));
+            ReplacePresenterWithOther(presenter, () => CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.Below));
         }
 
         private void ReplaceWithSearchset(ISingleConditionPresenter presenter)
@@ -1225,7 +1225,7 @@ namespace FindItems
         }
         void TryAddCurrentSelectionCondition()
         {
-            var smartSelectionPresenter = CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.SELECTED);
+            var smartSelectionPresenter = CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.Selected);
             if (smartSelectionPresenter != null)
             {
                 AddPresenter(smartSelectionPresenter, instantRefresh: true);
@@ -1233,7 +1233,7 @@ namespace FindItems
         }
         void TryAddBelowCurrentSelectionCondition()
         {
-            var smartSelectionPresenter = CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.SEARCH_BELOW);
+            var smartSelectionPresenter = CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.Below);
             if (smartSelectionPresenter != null)
             {
                 AddPresenter(smartSelectionPresenter, instantRefresh: true);

@@ -77,7 +77,7 @@ namespace FindItems
 		public void AddLeftBracket()
 		{
 			TryAddCurrentLogical();
-			expression.Add(new Token(SearchSet.TokenEnum.TERM_BRACKET_LEFT));
+			expression.Add(new Token(SearchSet.TokenEnum.LeftBracket));
 		}
 
 		/// <summary>
@@ -86,12 +86,12 @@ namespace FindItems
 		/// </summary>
 		public void AddRightBracket()
 		{
-			expression.Add(new Token(SearchSet.TokenEnum.TERM_BRACKET_RIGHT));
+			expression.Add(new Token(SearchSet.TokenEnum.RightBracket));
 		}
 
 		public void AddSearchIn()
 		{
-			expression.Add(new Token(SearchSet.TokenEnum.TERM_SEARCH_IN));
+			expression.Add(new Token(SearchSet.TokenEnum.SEARCH_IN));
 		}
 
 		private void TryAddCurrentLogical()
@@ -105,20 +105,20 @@ namespace FindItems
 
 				// AND or OR is written only after a condition or a closing bracket, so a group's
 				// first item gets no leading operator; NOT is still written.
-				if (hasBefore && (prevToken.Type == SearchSet.TokenEnum.TERM_BRACKET_RIGHT || prevToken.Type == SearchSet.TokenEnum.CONDITION))
+				if (hasBefore && (prevToken.Type == SearchSet.TokenEnum.RightBracket || prevToken.Type == SearchSet.TokenEnum.Condition))
 				{
 					if (logicalOP == LogicalOP.AND)
 					{
-						expression.Add(new Token(SearchSet.TokenEnum.TERM_AND));
+						expression.Add(new Token(SearchSet.TokenEnum.AND));
 					}
 					else if (logicalOP == LogicalOP.OR)
 					{
-						expression.Add(new Token(SearchSet.TokenEnum.TERM_OR));
+						expression.Add(new Token(SearchSet.TokenEnum.OR));
 					}
 				}
 				if (isInverted)
 				{
-					expression.Add(new Token(SearchSet.TokenEnum.TERM_NOT));
+					expression.Add(new Token(SearchSet.TokenEnum.NOT));
 				}
 
 				currentLogical = null;

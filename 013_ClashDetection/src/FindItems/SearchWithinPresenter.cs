@@ -47,7 +47,7 @@ namespace FindItems
 			{
 				foreach (var token in expression)
 				{
-					if (token.Type == ralveto.Project.Props5.Search.Set.TokenEnum.CONDITION)
+					if (token.Type == ralveto.Project.Props5.Search.Set.TokenEnum.Condition)
 					{
 						conditions.Add(token.condition);
 					}

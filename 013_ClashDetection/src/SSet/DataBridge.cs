@@ -234,9 +234,9 @@ namespace SSet
                  {
                      // An operator goes only between conditions, so none comes first.
                      if (tokens.Count > 0)
-                         tokens.Add(new Set.Token(Set.TokenEnum.OPERATOR_OR));
+                         tokens.Add(new Set.Token(Set.TokenEnum.OR));
 
-                     tokens.Add(new Set.Token(Set.TokenEnum.CONDITION, c));
+                     tokens.Add(new Set.Token(Set.TokenEnum.Condition, c));
                  });
                 return HelperV5.GetSetConditionFromTokens(tokens, false, filter);
             }

@@ -78,7 +78,7 @@ namespace SearchSetPickerComponent
         public SearchSetPresenter(MarkerSearchSet data, TextGenerationSettings txtGenSettings, bool isSelectable, bool enabledToggle)
         {
             enableToggle = enabledToggle;
-            IsShared = data.share == vim.MarkerSearchSet.ShareEnum.Shared;
+            IsShared = data.share == vim.MarkerSearchSet.ShareEnum.Everyone;
             MarkerSearchSet = data;
             name = data.Name;
             this.isSelectable = isSelectable;
