@@ -63,7 +63,7 @@ public class DataTypePicker : DropdownWithCanvas, IInteractableConsumer, IToggle
             if (type2Button.TryGetValue(valueType, out SmartHoverTextButton button)) {
                 expandBtnLabel.text = button.Caption;
             } else { // expected only for type NONE. so static none caption will be shown
-                valueType = AttribBase.ValueType.NONE;
+                valueType = AttribBase.ValueType.None;
                 isModified = Value != valueType;
                 expandBtnLabel.text = UserText.GetLocalizedString("Select");
             }
@@ -73,7 +73,7 @@ public class DataTypePicker : DropdownWithCanvas, IInteractableConsumer, IToggle
     }
 
     public void Clear() {
-        SetValue(AttribBase.ValueType.NONE);
+        SetValue(AttribBase.ValueType.None);
     }
 
     private void SetToggledItemByUserAction(AttribBase.ValueType valueType) {

@@ -88,17 +88,17 @@ public class OpData
                 return OpSet.Boolean;
 
             case ralveto.db.AttribBase.ValueType.String:
-            case ralveto.db.AttribBase.ValueType.Expression:
+            case ralveto.db.AttribBase.ValueType.IdentifierString:
                 return OpSet.String;
 
             case ralveto.db.AttribBase.ValueType.Int64:
             case ralveto.db.AttribBase.ValueType.Double:
             // Dates are stored as ticks, so they take the numeric comparisons.
-            case ralveto.db.AttribBase.ValueType.Date:
-            case ralveto.db.AttribBase.ValueType.Length:
-            case ralveto.db.AttribBase.ValueType.Angle:
-            case ralveto.db.AttribBase.ValueType.Area:
-            case ralveto.db.AttribBase.ValueType.Volume:
+            case ralveto.db.AttribBase.ValueType.DateTime:
+            case ralveto.db.AttribBase.ValueType.DoubleLength:
+            case ralveto.db.AttribBase.ValueType.DoubleAngle:
+            case ralveto.db.AttribBase.ValueType.DoubleArea:
+            case ralveto.db.AttribBase.ValueType.DoubleVolume:
                 return OpSet.Numeric;
 
             case ralveto.db.AttribBase.ValueType.Null:

@@ -295,7 +295,7 @@ public class PropertyConditionDataSource
   {
     // Boolean properties have a fixed pair of values, so the callback runs at once without asking
     // the tree model and ignores the timeout.
-    if (property.ValueType == ralveto.db.AttribBase.ValueType.BOOLEAN)
+    if (property.ValueType == ralveto.db.AttribBase.ValueType.Bool)
     {
       var boolAccessor = new ValuesBoolAccessor();
       if (callback != null)

@@ -13,7 +13,7 @@ public class PropertyData : BasePropertyData
         Attribute = attribute;
         Hash = attribute.Hash;
         // Value types that do not map fall back to Undefined.
-        ValueType = aux.EnumUtil.FromInt(attribute.value_type, ralveto.db.AttribBase.ValueType.Undefined);
+        ValueType = aux.EnumUtil.FromInt(attribute.value_type, ralveto.db.AttribBase.ValueType.None);
     }
 
     public bool IsSame(PropertyData other)

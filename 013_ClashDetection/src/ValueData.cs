@@ -31,7 +31,7 @@ public class ValueData
     }
 
     public ValueData(long value)
-        : this(new ralveto.Project.Props5.Value(ralveto.db.AttribBase.ValueType.Integer, value))
+        : this(new ralveto.Project.Props5.Value(ralveto.db.AttribBase.ValueType.Int64, value))
     {
     }
 
@@ -69,7 +69,7 @@ public class ValueData
         if (lhs == null || rhs == null || lhs.Value == null || rhs.Value == null)
             return 0;
 
-        bool isStringType = lhs.Value.Type == ralveto.db.AttribBase.ValueType.Text
+        bool isStringType = lhs.Value.Type == ralveto.db.AttribBase.ValueType.DisplayString
                             || lhs.Value.Type == ralveto.db.AttribBase.ValueType.String;
         // String values use natural order, so "item2" comes before "item10".
         if (isStringType && lhs.Value.Type == rhs.Value.Type)

@@ -65,17 +65,17 @@ public class ValueDataParser
             case ralveto.db.AttribBase.ValueType.Boolean:
                 return TryParseBool(strValue, out resultValue);
             case ralveto.db.AttribBase.ValueType.Double:
-            case ralveto.db.AttribBase.ValueType.Length:
-            case ralveto.db.AttribBase.ValueType.Angle:
-            case ralveto.db.AttribBase.ValueType.Area:
-            case ralveto.db.AttribBase.ValueType.Volume:
+            case ralveto.db.AttribBase.ValueType.DoubleLength:
+            case ralveto.db.AttribBase.ValueType.DoubleAngle:
+            case ralveto.db.AttribBase.ValueType.DoubleArea:
+            case ralveto.db.AttribBase.ValueType.DoubleVolume:
                 return TryParseDouble(strValue, valueType, out resultValue, linearUnits);
             case ralveto.db.AttribBase.ValueType.DateTime:
                 return TryParseDateTime(strValue, out resultValue);
-            case ralveto.db.AttribBase.ValueType.Integer:
+            case ralveto.db.AttribBase.ValueType.Int64:
                 return TryParseLong(strValue, out resultValue);
             case ralveto.db.AttribBase.ValueType.String:
-            case ralveto.db.AttribBase.ValueType.Text:
+            case ralveto.db.AttribBase.ValueType.DisplayString:
                 // String and Text values are kept as typed, with no check.
                 resultValue = new ValueData(strValue, valueType);
                 return true;
@@ -171,16 +171,16 @@ public class ValueDataParser
                 case ralveto.db.AttribBase.ValueType.Double:
                     resultValue = value;
                     return true;
-                case ralveto.db.AttribBase.ValueType.Length:
+                case ralveto.db.AttribBase.ValueType.DoubleLength:
                     resultValue = ConvertDoubleToFeet(value, linearUnits);
                     return true;
-                case ralveto.db.AttribBase.ValueType.Angle:
+                case ralveto.db.AttribBase.ValueType.DoubleAngle:
                     resultValue = ConvertDoubleToDegrees(value);
                     return true;
-                case ralveto.db.AttribBase.ValueType.Area:
+                case ralveto.db.AttribBase.ValueType.DoubleArea:
                     resultValue = ConvertDoubleToSquareFeet(value);
                     return true;
-                case ralveto.db.AttribBase.ValueType.Volume:
+                case ralveto.db.AttribBase.ValueType.DoubleVolume:
                     resultValue = ConvertDoubleToCubicFeet(value);
                     return true;
                 default:
@@ -191,7 +191,7 @@ public class ValueDataParser
 
         // Text with unit marks fails as a plain number, so lengths fall back to the feet-inch
         // parser.
-        if (valueType == ralveto.db.AttribBase.ValueType.Length)
+        if (valueType == ralveto.db.AttribBase.ValueType.DoubleLength)
             return FeetInchPartsToDoubleParser.TryParse(strValue, out resultValue);
 
         resultValue = 0d;

@@ -38,13 +38,13 @@ public class ValuePicker : MonoBehaviour
 		radioHolder.gameObject.SetActive(false);
 
 		// Starts undefined, so both controls are non-interactable until a caller sets a real type.
-		SetDataType (AttribBase.ValueType.UNDEF);
+		SetDataType (AttribBase.ValueType.None);
 	}
 
 
 	public void Clear ()
 	{
-		SetDataType (AttribBase.ValueType.UNDEF);
+		SetDataType (AttribBase.ValueType.None);
 	}
 
 
@@ -56,13 +56,13 @@ public class ValuePicker : MonoBehaviour
 	{
 		currentValueType = valueType;
 
-		var isRadioForBool = valueType == AttribBase.ValueType.BOOL;
+		var isRadioForBool = valueType == AttribBase.ValueType.Bool;
 		radioHolder.gameObject.SetActive (isRadioForBool);
 		inputHolder.gameObject.SetActive (!isRadioForBool);
 
 		RefreshTitleCaption();
 
-		var isValueTypeDefined = (currentValueType != AttribBase.ValueType.UNDEF);
+		var isValueTypeDefined = (currentValueType != AttribBase.ValueType.None);
 		SetInteractable (isValueTypeDefined);
 
 		// The reset goes through SetValue, so it refreshes the controls but never raises
@@ -97,7 +97,7 @@ public class ValuePicker : MonoBehaviour
 		var valueWasChagned = TrySetValueInternal(newValue);
 		if (valueWasChagned)
 		{
-			if (currentValueType == AttribBase.ValueType.BOOL)
+			if (currentValueType == AttribBase.ValueType.Bool)
 			{
 				// Radio item 0 means true and item 1 means false. A Long of 0 selects item 1.
 				radioGroup.SelectedItem = Value.Value.Long == 0 ? 1ul : 0ul;
@@ -165,7 +165,7 @@ public class ValuePicker : MonoBehaviour
 
 	private void HandleRadioItemClicked (ulong clickedItemId)
 	{
-		if (currentValueType == AttribBase.ValueType.BOOL)
+		if (currentValueType == AttribBase.ValueType.Bool)
 		{
 			radioGroup.SelectedItem = clickedItemId;
 

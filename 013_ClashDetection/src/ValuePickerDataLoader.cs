@@ -119,16 +119,16 @@ public class ValuePickerDataLoader {
     }
 
     private void Settings_FindItemsAngularUnitsChanged(settings.AngularUnitsEnum units) {
-        if (selectedProperty != null && selectedProperty.ValueType == AttribBase.ValueType.Angle) {
+        if (selectedProperty != null && selectedProperty.ValueType == AttribBase.ValueType.DoubleAngle) {
             picker.RefreshItemsCaptions();
         }
     }
 
     private void Settings_FindItemsLinearUnitsChanged(settings.UnitsEnum units) {
         if (selectedProperty != null) {
-            if (selectedProperty.ValueType == AttribBase.ValueType.Length || 
-                    selectedProperty.ValueType == AttribBase.ValueType.Area ||
-                    selectedProperty.ValueType == AttribBase.ValueType.Volume) {
+            if (selectedProperty.ValueType == AttribBase.ValueType.DoubleLength || 
+                    selectedProperty.ValueType == AttribBase.ValueType.DoubleArea ||
+                    selectedProperty.ValueType == AttribBase.ValueType.DoubleVolume) {
                 picker.RefreshItemsCaptions();
             }
         }
@@ -140,7 +140,7 @@ public class ValuePickerDataLoader {
     /// </summary>
     private void Settings_FindItemsDecimalPrecisionChanged(settings.MeterAccuracyEnum meterAccuracy) {
         if (selectedProperty != null) {
-            var itUsesLengthInFeetAndInches = selectedProperty.ValueType == AttribBase.ValueType.Length &&
+            var itUsesLengthInFeetAndInches = selectedProperty.ValueType == AttribBase.ValueType.DoubleLength &&
                     Settings.LinearUnits == settings.UnitsEnum.Feet_And_Inches;
             if (!itUsesLengthInFeetAndInches && UnitsConverter.IsDouble(selectedProperty.ValueType)) {
                 picker.RefreshItemsCaptions();
@@ -150,7 +150,7 @@ public class ValuePickerDataLoader {
 
     private void Settings_FindItemsFractionPrecisionChanged(settings.FeetAccuracyEnum accuracy) {
         if (selectedProperty != null) {
-            if (selectedProperty.ValueType == AttribBase.ValueType.Length && Settings.LinearUnits == settings.UnitsEnum.Feet_And_Inches) {
+            if (selectedProperty.ValueType == AttribBase.ValueType.DoubleLength && Settings.LinearUnits == settings.UnitsEnum.Feet_And_Inches) {
                 picker.RefreshItemsCaptions();
             }
         }
@@ -418,25 +418,25 @@ public class ValuePickerDataLoader {
                 case AttribBase.ValueType.Bool:
                     caption = UnitsConverter.FormatBoolToString(valueLong > 0);
                     break;
-                case AttribBase.ValueType.Date:
+                case AttribBase.ValueType.DateTime:
                     caption = UnitsConverter.FormatDateToString(valueLong);
                     break;
                 case AttribBase.ValueType.Double:
                     caption = UnitsConverter.FormatDoubleToString(valueDouble, meterAccuraccy);
                     break;
-                case AttribBase.ValueType.Length:
+                case AttribBase.ValueType.DoubleLength:
                     caption = UnitsConverter.FormatLengthToString(valueDouble, UnitsConverter.CurrentLinearUnits,
                             meterAccuraccy, UnitsConverter.CurrentFractionPrecision, true);
                     break;
-                case AttribBase.ValueType.Angle:
+                case AttribBase.ValueType.DoubleAngle:
                     caption = UnitsConverter.FormatAngleToString(valueDouble, UnitsConverter.CurrentAngularUnits,
                             meterAccuraccy, true);
                     break;
-                case AttribBase.ValueType.Area:
+                case AttribBase.ValueType.DoubleArea:
                     caption = UnitsConverter.FormatAreaFeetToString(valueDouble, UnitsConverter.CurrentLinearUnits,
                             meterAccuraccy, true);
                     break;
-                case AttribBase.ValueType.Volume:
+                case AttribBase.ValueType.DoubleVolume:
                     caption = UnitsConverter.FormatVolumeToString(valueDouble, UnitsConverter.CurrentLinearUnits,
                             meterAccuraccy, true);
                     break;
