@@ -860,7 +860,7 @@ public class AppearanceProfilerController : MonoBehaviour
     {
         SmartSelection selection = presenter.GetOperation().Selection;
 
-        if (presenter is SearchSetPresenter searchSetPresenter)
+        if (presenter is AppProfiler.SearchSetPresenter searchSetPresenter)
         {
             SearchSetTestSelection(searchSetPresenter);
         }
@@ -913,7 +913,7 @@ public class AppearanceProfilerController : MonoBehaviour
                 break;
 
             case ConditionType.SearchSet:
-                SearchSetPresenter searcSetPresenter = presenter as SearchSetPresenter;
+                AppProfiler.SearchSetPresenter searcSetPresenter = presenter as AppProfiler.SearchSetPresenter;
                 TrySpawnSearchSetPresenter(operation, searcSetPresenter.setRef, searcSetPresenter.LinkFoundStatus, index + 1);
                 break;
         }
@@ -1145,9 +1145,9 @@ public class AppearanceProfilerController : MonoBehaviour
         return presenter;
     }
 
-    private SearchSetPresenter SpawnSearchSetPresenter(VisualOperation data, ralveto.Project.Props5.Search.SetRef setRef, LinkFoundStatusEnum linkFoundStatus, int insertIn = -1)
+    private AppProfiler.SearchSetPresenter SpawnSearchSetPresenter(VisualOperation data, ralveto.Project.Props5.Search.SetRef setRef, LinkFoundStatusEnum linkFoundStatus, int insertIn = -1)
     {
-        var operation = new SearchSetPresenter
+        var operation = new AppProfiler.SearchSetPresenter
             (data, setRef, viewer.OperationBodyPrefab, viewer.DropdownOptions, viewer.DropdownActionType, linkFoundStatus);
         operation.OnClickRemove += () => OperationPresenter_OnClickRemove(operation);
         operation.OnClickSettings += () => OperationPresenter_OnClickSettings(operation);
@@ -1174,7 +1174,7 @@ public class AppearanceProfilerController : MonoBehaviour
     /// The Open-in-find-objects choice is offered only when the set was found and loaded. Otherwise
     /// the text names the missing set and its folder path.
     /// </summary>
-    private void SearchSetPresenter_WarningButton_ClickHandler(SearchSetPresenter presenter)
+    private void SearchSetPresenter_WarningButton_ClickHandler(AppProfiler.SearchSetPresenter presenter)
     {
         var setRef = presenter.setRef;
         vim.MarkerSearchSet mss = setRef == null ? null : vim.Marker.api.SearchSets.GetLoaded(setRef, true);
@@ -1291,12 +1291,12 @@ public class AppearanceProfilerController : MonoBehaviour
         return pathSB.ToString();
     }
 
-    private void SearchSetPresenter_ClickOnTitleArea(SearchSetPresenter presenter)
+    private void SearchSetPresenter_ClickOnTitleArea(AppProfiler.SearchSetPresenter presenter)
     {
         SearchSetTestSelection(presenter);
     }
 
-    void SearchSetTestSelection(SearchSetPresenter presenter)
+    void SearchSetTestSelection(AppProfiler.SearchSetPresenter presenter)
     {
         if (presenter.IsBroken)
         {

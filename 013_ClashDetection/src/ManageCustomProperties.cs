@@ -10,6 +10,7 @@ using ralveto.db;
 using vim;
 using application.logic;
 using static ralveto.Project;
+using Project = ralveto.Project;
 using static ralveto.Project.Props5.Search;
 using Vector2 = UnityEngine.Vector2;
 

@@ -23,7 +23,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 {
     public const int MaxWarningsInCaption = 10;
     public const float LEVEL_WIDTH = 8f;
-    public static float ROW_HEIGHT { get { return ui5.HelperV5.UIElementHeight; } }
+    public static float ROW_HEIGHT { get { return HelperV5.UIElementHeight; } }
 
     public event Action OnInteracted;
 
@@ -1963,9 +1963,9 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         {
             viewer.linkedScrolls.SetContentTopOffset(position);
         }
-        else if (position + ui5.HelperV5.UIElementHeight >= currentBottom)
+        else if (position + HelperV5.UIElementHeight >= currentBottom)
         {
-            position = (position + ui5.HelperV5.UIElementHeight) - viewer.mainScroll.viewport.rect.height;
+            position = (position + HelperV5.UIElementHeight) - viewer.mainScroll.viewport.rect.height;
             viewer.linkedScrolls.SetContentTopOffset(position);
         }
 

@@ -9,6 +9,7 @@ using input2.tools;
 using UnityEngine.UI;
 using aux;
 using static ralveto.Project.Props5.Search.Set;
+using Search = ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

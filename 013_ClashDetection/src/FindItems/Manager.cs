@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using amazon.lib;
 using aux;
 using static ralveto.Project;
+using Project = ralveto.Project;
 using static ralveto.Project.Props5.Search;
 using vim;
 
