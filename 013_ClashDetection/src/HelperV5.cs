@@ -14,7 +14,6 @@ using amazon.lib;
 using static SceneBuilder;
 using PropsHelper;
 using UnityEngine;
-using NN = SceneBuilder.NullableNonNullable;
 using UnityEngine.Serialization;
 using System.Threading.Tasks;
 using Evvirel.Clashes;
@@ -24,6 +23,7 @@ using UnityEngine.UI;
 using ThreadPriority = System.Threading.ThreadPriority;
 using Vector3 = UnityEngine.Vector3;
 using Vector2 = UnityEngine.Vector2;
+using Debug = UnityEngine.Debug;
 
 public static class HelperV5
 {

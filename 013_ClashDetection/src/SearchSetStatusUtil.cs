@@ -125,7 +125,7 @@ public class SearchSetStatusUtil
         return statusPathStr.ToString();
     }
 
-    public string GetSetRefPathAsString(PROJ::Search.SetRef setRef)
+    public string GetSetRefPathAsString(PROJ.Search.SetRef setRef)
     {        
         // Empty or null paths yield an empty string; otherwise entries are joined with "/", such
         // as a/b/c.

@@ -17,7 +17,7 @@ public static class SelectionResolver
     /// LastObject and HighestParent resolve the same way; an unknown type returns the entity
     /// unchanged.
     /// </summary>
-    public static PROJ::EntityID ResolveParentOfSelectedEntity(SelectionResolutionType type, PROJ::EntityID entity, PROJ::DBConnection dbc)
+    public static PROJ.EntityID ResolveParentOfSelectedEntity(SelectionResolutionType type, PROJ.EntityID entity, PROJ.DBConnection dbc)
     {
         switch (type)
         {
@@ -36,7 +36,7 @@ public static class SelectionResolver
     }
 
     // when we need higheset parent element
-    static PROJ::EntityID resolveLastObjectSelection(PROJ::EntityID entity, PROJ::DBConnection dbc)
+    static PROJ.EntityID resolveLastObjectSelection(PROJ.EntityID entity, PROJ.DBConnection dbc)
     {
         var nodes = dbc.EntityPath(entity);
 
@@ -44,12 +44,12 @@ public static class SelectionResolver
         {
             var _entity = nodes[i];
             var nodeType = dbc.EntityNodeType(_entity);
-            if (nodeType == DB::HierarchyNodeType.evvirel_object)
+            if (nodeType == DB::HierarchyNodeType.Object)
             {
                 return _entity;
             }
             else if (nodeType == DB::HierarchyNodeType.IFC_site ||
-                     nodeType == DB::HierarchyNodeType.layer ||
+                     nodeType == DB::HierarchyNodeType.Layer ||
                      nodeType == DB::HierarchyNodeType.file)
             {
                 break;
@@ -60,7 +60,7 @@ public static class SelectionResolver
     }
 
     // element right below the site, layer or file
-    static PROJ::EntityID resolveFirstObjectSelection(PROJ::EntityID entity, PROJ::DBConnection dbc)
+    static PROJ.EntityID resolveFirstObjectSelection(PROJ.EntityID entity, PROJ.DBConnection dbc)
     {
         var nodes = dbc.EntityPath(entity);
         var lastRevOb = nodes.Last();
@@ -68,7 +68,7 @@ public static class SelectionResolver
         {
             var _entity = nodes[i];
             var nodeType = SceneProps.Instance.GetNodeType(_entity);
-            if (nodeType == DB::HierarchyNodeType.IFC_site || nodeType == DB::HierarchyNodeType.layer || nodeType == DB::HierarchyNodeType.file)
+            if (nodeType == DB::HierarchyNodeType.IFC_site || nodeType == DB::HierarchyNodeType.Layer || nodeType == DB::HierarchyNodeType.file)
             {
                 return lastRevOb;
             }
@@ -81,7 +81,7 @@ public static class SelectionResolver
     }
 
     // when we need the layer, or the element right below the file
-    static PROJ::EntityID resolveLayerSelection(PROJ::EntityID entity, PROJ::DBConnection dbc)
+    static PROJ.EntityID resolveLayerSelection(PROJ.EntityID entity, PROJ.DBConnection dbc)
     {
         var nodes = dbc.EntityPath(entity);
         var lastRevOb = nodes.Last();
@@ -89,7 +89,7 @@ public static class SelectionResolver
         {
             var _entity = nodes[i];
             var nodeType = SceneProps.Instance.GetNodeType(_entity);
-            if (nodeType == DB::HierarchyNodeType.layer)
+            if (nodeType == DB::HierarchyNodeType.Layer)
             {
                 return _entity;
             }
@@ -106,7 +106,7 @@ public static class SelectionResolver
     }
 
     // when we need the file element
-    static PROJ::EntityID resolveFileSelection(PROJ::EntityID entity, PROJ::DBConnection dbc)
+    static PROJ.EntityID resolveFileSelection(PROJ.EntityID entity, PROJ.DBConnection dbc)
     {
         var nodes = dbc.EntityPath(entity);
 
@@ -127,7 +127,7 @@ public static class SelectionResolver
     /// Takes the given entity states set and picks ancestors instead of descendants. No matter how deep descendants are in the lineage, ancestors will be selected.
     /// </summary>
     /// <param name="states">Entities to re-order</param>
-    public static void GroupResolveSelection(PROJ::ArrayStates states,PROJ::DBConnection dbc) {
+    public static void GroupResolveSelection(PROJ.ArrayStates states,PROJ.DBConnection dbc) {
         dbc.MakeRaiseFirstObject( states);
     }
 

@@ -143,13 +143,13 @@ namespace SearchSetPickerComponent
 		/// </summary>
 		public void SelectSearchSets(List<MarkerSearchSet> sets)
 		{
-			selectionData.ClearSelection(forceUpdate: false);
+			selectionData.ClearSelection(false);
 			IEnumerable<SearchSetPresenter> enumerationOfAll = selectionData.GetEnumerationOfAll();
 			foreach (SearchSetPresenter item in enumerationOfAll)
 			{
 				if (sets.Contains(item.MarkerSearchSet))
 				{
-					selectionData.ToggleIsPresenterSelected(item, fireSelectionChangedEvent: false, forceToSelect: true);
+					selectionData.ToggleIsPresenterSelected(item, false, true);
 					// Expands every ancestor so a selected set nested in closed folders becomes
 					// visible.
 					OpenPath(item);
@@ -200,7 +200,7 @@ namespace SearchSetPickerComponent
 			SearchSetPresenter searchSetPresenter = presenter.Parent;
 			while (searchSetPresenter != null)
 			{
-				searchSetPresenter.SetIsExpanded(value: true);
+				searchSetPresenter.SetIsExpanded(true, false);
 				searchSetPresenter = searchSetPresenter.Parent;
 			}
 		}
@@ -357,7 +357,7 @@ namespace SearchSetPickerComponent
 					// A broken set marks every ancestor folder broken, up to the root.
 					for (; searchSetPresenter2 != null; searchSetPresenter2 = searchSetPresenter2.Parent)
 					{
-						searchSetPresenter2.SetIsBroken(isBroken: true);
+						searchSetPresenter2.SetIsBroken(true);
 					}
 				}
 			}
@@ -411,7 +411,7 @@ namespace SearchSetPickerComponent
 			// Sets remembered as opened start expanded.
 			if (openedSearchSets.Contains(set.guid))
 			{
-				presenter.SetIsExpanded(value: true, fireExpandedChangedEvent: true);
+				presenter.SetIsExpanded(true, true);
 			}
 			presenters.Add(presenter);
 			// Context is null before Awake; Awake assigns it to presenters spawned earlier.
@@ -425,7 +425,7 @@ namespace SearchSetPickerComponent
 
 		private void Presenter_OnExpandClickHandler(SearchSetPresenter presenter)
 		{
-			presenter.SetIsExpanded(!presenter.IsExpanded, fireExpandedChangedEvent: true);
+			presenter.SetIsExpanded(!presenter.IsExpanded, true);
 			listBuilder.SetDirty();
 		}
 
@@ -436,7 +436,7 @@ namespace SearchSetPickerComponent
 
 		private void Presenter_OnToggleClickHandler(SearchSetPresenter presenter)
 		{
-			selectionData.ToggleIsPresenterSelected(presenter);
+			selectionData.ToggleIsPresenterSelected(presenter, true);
 		}
 
 		private void OnSelectionChangedHandler(MultistateCheckbox.eCheckboxState state)
@@ -463,7 +463,7 @@ namespace SearchSetPickerComponent
 			bool forceToSelect = mainCheckboxState != MultistateCheckbox.eCheckboxState.All;
 			for (int i = 0; i < presenters.Count; i++)
 			{
-				selectionData.ToggleIsPresenterSelected(presenters[i], fireSelectionChangedEvent: false, forceToSelect);
+				selectionData.ToggleIsPresenterSelected(presenters[i], false, forceToSelect);
 			}
 			selectionData.RefreshSelection();
 		}
