@@ -6,7 +6,6 @@ using ralveto;
 using vim;
 using System;
 using ui6;
-using Utilities;
 using PropsHelper;
 using SelInspector;
 using input2;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using ui6;
 using input2;
-using input;
 
 
 /// <summary>

@@ -3,8 +3,6 @@ using System;
 using static ralveto.Project.Props5.Search;
 using aux;
 using AppProfiler;
-using ObjectPool = PropsHelper.ObjectPool;
-using ObjectPoolExtensions = AppProfiler.ObjectPoolExtensions;
 using UnityEngine;
 
 /// <summary>

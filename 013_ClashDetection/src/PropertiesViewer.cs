@@ -5,7 +5,6 @@ using ui6;
 using aux;
 using input2;
 using amazon;
-using LeanCloud;
 using AppProfiler;
 
 using ui6.windows.tree;

@@ -3,7 +3,6 @@ using System;
 using AppProfiler;
 using Dropdown = AppProfiler.Dropdown;
 using SSet;
-using SSet.Settings;
 using ui6;
 using ui6.windows;
 using ui6.windows.tree;

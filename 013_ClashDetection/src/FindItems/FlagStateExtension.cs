@@ -1,4 +1,3 @@
-using ralveto.Project.Props5.QNodes;
 using ralveto.db;
 
 namespace FindItems

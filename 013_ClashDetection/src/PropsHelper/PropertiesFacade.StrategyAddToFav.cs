@@ -1,8 +1,7 @@
-using Marker.Logic;
 using UnityEngine;
 using ralveto;
 using static vim.Marker;
-using eAddToFavorite = PropertiesFacade.eAddToFavorite;
+using eAddToFavorite = PropsHelper.PropertiesFacade.eAddToFavorite;
 
 namespace PropsHelper
 {

@@ -10,7 +10,6 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using vim;
 using Object = UnityEngine.Object;
-using URL.Document.Components;
 using static ralveto.Project.Props5.Search;
 using Vector2 = UnityEngine.Vector2;
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using ralveto.db;
 using static ralveto.Project.Props5;
-using ralveto.Project.Utils;
 
 namespace PropsHelper
 {
