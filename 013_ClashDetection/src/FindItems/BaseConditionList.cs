@@ -220,7 +220,7 @@ namespace FindItems
                 FlagState presenterState;
                 if (presenter is PropertyConditionPresenter propertyPresenter)
                 {
-                    presenterState = (propertyPresenter.SelectedFlags & singleFlag) == 0 ? FlagState.False : FlagState.True;
+                    presenterState = (propertyPresenter.SelectedFlags & singleFlag) == 0 ? FlagState.NONE : FlagState.ALL;
                 }
                 else if (presenter is GroupPresenter group)
                 {
@@ -248,7 +248,7 @@ namespace FindItems
 
             if (matchState == null)
             {
-                matchState = (flagsForManuallyAddedConditionProvider() & singleFlag) == 0 ? FlagState.False : FlagState.True;
+                matchState = (flagsForManuallyAddedConditionProvider() & singleFlag) == 0 ? FlagState.NONE : FlagState.ALL;
             }
 
             return matchState.Value;

@@ -7,7 +7,7 @@ namespace FindItems
 		void				AddCondition				( Condition condition );
 		void				AddLeftBracket				( );
 		void				AddRightBracket				( );
-		void				AddLogical					( (LogicalOP, bool) logical );
+		void				AddLogical					( (LogicalOP logicalOP, bool isInverted) logical );
 		void				AddSearchIn					( );
 
 		/// <summary>
