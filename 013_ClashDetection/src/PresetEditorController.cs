@@ -491,7 +491,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
 		if (!preset.CanBeEdited)
 			return false;
 
-		bool isUserAdmin = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.AdminOnSharedPreset) && !LoadedProject.Instance.IsLocal;
+		bool isUserAdmin = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.ManageFavoriteAttribs) && !LoadedProject.Instance.IsLocal;
 		if (preset.IsShared && !isUserAdmin)
 			return false;
 
@@ -591,7 +591,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
                 return;
             List<FavoriteAttrib> attribs = new List<FavoriteAttrib>();
             Dictionary<Guid, int> type = new Dictionary<Guid, int>();
-            vim.Marker.api.FavoriteAttribs.Import(path[0], ref attribs, ref type);
+            vim.Marker.api.FavoriteAttribs.Import(path[0], out attribs, out type);
 
             // Imported presets always arrive unshared, whatever the file says.
             MakeAllPresetsAsUnshare(attribs);
@@ -693,7 +693,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
         options.Clear();
 
         bool canEdit = !LoadedProject.AllChangeOperationsDisabled();
-        bool hasAdminProjectPermission = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.AdminOnSharedPreset);
+        bool hasAdminProjectPermission = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.ManageFavoriteAttribs);
 
         eShareCommand shareCommand = eShareCommand.NONE;
         // Share and unshare are offered only to shared-preset admins in a non-local project.

@@ -84,7 +84,7 @@ public class PresetEditorSelection
     /// A true ctrl argument forces additive mode, for example from the tablet toggle; otherwise the
     /// keyboard state decides.
     /// </summary>
-    public void Select(PresetEditorPresetPresenter element, bool ctrl)
+    public void Select(PresetEditorPresetPresenter element, bool ctrl = false)
     {
         bool shift = InputHelper.IsAnyShiftPressed;
 

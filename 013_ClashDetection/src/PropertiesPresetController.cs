@@ -65,7 +65,7 @@ public class PropertiesPresetController
         {
             // Shared sets need the project feature and a project that is not local. Anything that
             // lacks either is treated as having no rights.
-            return LoadedProject.Instance != null && LoadedProject.Instance.IsEnable(vim.Marker.OP.SharedFavAttr) && !LoadedProject.Instance.IsLocal;
+            return LoadedProject.Instance != null && LoadedProject.Instance.IsEnable(vim.Marker.OP.ManageFavoriteAttribs) && !LoadedProject.Instance.IsLocal;
         }
     }
 
@@ -271,7 +271,7 @@ public class PropertiesPresetController
     private void ReloadPresetsList()
     {
         List<FavoriteAttrib> presets = new List<FavoriteAttrib>();
-        api.GetAllLoaded(ref presets);
+        api.GetAllLoaded(out presets);
         PresetList.Clear();
         // The default set is local and never comes from the API, so it is added by hand on every
         // reload.

@@ -2408,7 +2408,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
         public CanShareSearchSet()
         {
-            var manageSetsRightsObserver = new ProjectRightsObserver(vim.Marker.OP.ManageSet);
+            var manageSetsRightsObserver = new ProjectRightsObserver(vim.Marker.OP.ManageSearchSets);
             // The rights observer is created here and kept alive only by its handler subscription.
             // Awake is called by hand because it is not a component.
             manageSetsRightsObserver.Awake();

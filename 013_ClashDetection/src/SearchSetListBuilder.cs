@@ -24,7 +24,7 @@ public class SearchSetListBuilder
     
     public event Action RefreshVisual;
 
-    private bool hasRightsToEditSharedSearchSet => LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.UPDATE_SHARED_FIND_GROUP);
+    private bool hasRightsToEditSharedSearchSet => LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.ManageSearchSets);
   
     public SearchSetListBuilder(List<SearchSetRowPresenter> list, SearchSetController controller, SSet.LinkedScrolls linkedScrolls)
     {
@@ -99,7 +99,7 @@ public class SearchSetListBuilder
         if (isVisible)
         {
             if (!row.IsViewExist)
-                row.Create();
+                row.Create(linkedScrolls.mainScroll.content);
             
             row.SetPosition(0, localY);
         }

@@ -67,7 +67,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
     private EventedProperty<bool> VisibleProp = new EventedProperty<bool>();
     private bool canSelectSharedWithouRight;
 
-    private bool hasRightsToEditSharedSearchSet => LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.SaveSharedMarkerSet);
+    private bool hasRightsToEditSharedSearchSet => LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.ManageSearchSets);
 
     Action<PickerResult> OnSuccess;
     Action OnCancel;
@@ -233,7 +233,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
     {
         if (data.Parent != null)
         {
-            data.Parent.SetIsExpanded(true);
+            data.Parent.SetIsExpanded(true, false);
             OpenPath(data.Parent);
             listBuilder.SetDirty();
         }
@@ -365,7 +365,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
         // whenever the loaded project changes.
         if (openedSearchSets.Contains(data.guid))
         {
-            instance.SetIsExpanded(true);
+            instance.SetIsExpanded(true, true);
         }
 
         presenters.Add(instance);
@@ -398,7 +398,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
         }
         else
         {
-            selectionData.ToggleIsPresenterSelected(presenter);
+            selectionData.ToggleIsPresenterSelected(presenter, true);
             selectionData.SetPivot(presenter);
         }
     }
@@ -439,7 +439,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
 
     private void Data_OnExpandClicked(SearchSetPickerData data)
     {
-        data.SetIsExpanded(!data.IsExpanded);
+        data.SetIsExpanded(!data.IsExpanded, true);
         if (data.IsExpanded)
         {
             openedSearchSets.Add(data.MarkerSearchSet.guid);

@@ -36,7 +36,7 @@ namespace PropsHelper
 		{
 			get
 			{
-				return (LoadedProject.Instance?.IsEnable(OP.manageFavoriteAttribSet) ?? false) == true;
+				return (LoadedProject.Instance?.IsEnable(OP.ManageFavoriteAttribs) ?? false) == true;
 			}
 		}
 

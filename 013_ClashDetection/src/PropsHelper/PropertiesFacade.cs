@@ -88,7 +88,7 @@ namespace PropsHelper
         List<TriggerData> triggers;
         WidthChangeObserver windowWidthChangeObserver;
         bool isManageCustomPropsDisabled = false;
-        bool HasRightsToChangeSharedPreset => LoadedProject.Instance != null && LoadedProject.Instance.IsEnable(OP.FAV_ATTRIB_SET);
+        bool HasRightsToChangeSharedPreset => LoadedProject.Instance != null && LoadedProject.Instance.IsEnable(vim.Marker.OP.ManageFavoriteAttribs);
         int selectedCount;
         //Vive Controllers keyboard scrollbar stuff
         BaseVRControllersInput vrInput;

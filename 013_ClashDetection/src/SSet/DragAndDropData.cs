@@ -35,7 +35,7 @@ namespace SSet
         {
             get
             {
-                return LoadedProject.IsProjectOperationEnabled(Marker.OP.EDIT_SHARED_SEARCH_SET);
+                return LoadedProject.IsProjectOperationEnabled(Marker.OP.ManageSearchSets);
             }
         }
 
