@@ -578,7 +578,7 @@ public class AppearanceProfilerController : MonoBehaviour
     void PhaseDropdown_ClickHandler()
     {
         var options = new List<DropdownOptions>();
-        PhaseData[] phases = PhaseLoader.LoadPhases();
+        List<PhaseData> phases = PhaseLoader.LoadPhases();
 
         foreach (var phase in phases)
         {

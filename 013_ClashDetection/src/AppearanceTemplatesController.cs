@@ -918,7 +918,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
                 }
                 api.Reorder();
             }
-        }, importFilter);
+        }, importFilter, false);
     }
 
     private void MakeNotSharedAndAssignNewGUID(vim.AppearSet set)

@@ -80,7 +80,7 @@ public class PropertiesFactory
         cat.CallRecycle();
     }
 
-    public PropertiesPropertyPresenter CreateProperty(PropertyData propData, bool IsEditable)
+    public PropertiesPropertyPresenter CreateProperty(PropsHelper.PropertyData propData, bool IsEditable)
     {
         var p = new PropertiesPropertyPresenter(propData, propertyPrefab, this, propertiesParentRectTransform, IsEditable);
         OnCreateNewProperty?.Invoke(p);
@@ -91,7 +91,7 @@ public class PropertiesFactory
     /// <summary>
     /// The favourites row shows its name as the category and property names joined by an arrow.
     /// </summary>
-    public PropertiesPropertyPresenter CreateFavoriteProperty(PropertyData propData, string categoryName, string propName, bool IsEditable)
+    public PropertiesPropertyPresenter CreateFavoriteProperty(PropsHelper.PropertyData propData, string categoryName, string propName, bool IsEditable)
     {
         var p = new PropertiesPropertyPresenter(propData, propertyPrefab, this, propertiesParentRectTransform, IsEditable);
         p.SetName(categoryName + "→" + propName);

@@ -78,7 +78,7 @@ public static class SelectionExportExtensions
             // The default name uses hyphens because colons are not allowed in Windows file names,
             // e.g. "exported_14-05-09".
             NativeDialogs.ShowSaveFileDialog(
-                isSuccess: (success, filepath) =>
+                callback: (success, filepath) =>
                 {
                     if (!success) {
                         Debug.Log("Export was canceled");
@@ -96,8 +96,8 @@ public static class SelectionExportExtensions
                     }
 
                 },
-                defaultName: $"exported_{DateTime.Now:HH-mm-ss}",
-                filter: extensionString, title: null);
+                defaultFileName: $"exported_{DateTime.Now:HH-mm-ss}",
+                filter: extensionString);
 
             Debug.Log($"Finish {methodName} at {DateTime.Now}");
         }

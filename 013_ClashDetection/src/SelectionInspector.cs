@@ -523,7 +523,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     private void UpdateUncheckAllBtn(int selected, int postSelected) {
         SelInspector.EUnselectAllState state = SelInspector.EUnselectAllState.None;
         if (postSelected > 0) {
-            state = (postSelected == selected) ? SelInspector.EUnselectAllState.All : SelInspector.EUnselectAllState.SeveralPostSelected;
+            state = (postSelected == selected) ? SelInspector.EUnselectAllState.All : SelInspector.EUnselectAllState.Partial;
         }
         this.viewer.UnselectAllBtn.SetState((int)state);
         this.selectionComponent.SetUnselectAllState(state);

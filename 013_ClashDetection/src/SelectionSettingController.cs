@@ -38,10 +38,10 @@ public sealed class SelectionSettingController : MonoBehaviour, PreferencePanelC
         selectionComboBox.Items.SelectedItem = (long)SettingsService.Instance.CurrentSettings.SelectionResolution.Value;
         clickableTransparentObjectsElement.CurrentState =
                     SettingsService.Instance.CurrentSettings.clickTransparent.Value ?
-                    ToggleButton.CheckedState.Checked : ToggleButton.CheckedState.Unchecked;
+                    1 : 0;
         clickableWidget3DXYZ.CurrentState =
             SettingsService.Instance.CurrentSettings.widget3dXYZ.Value ?
-                ToggleButton.CheckedState.Checked : ToggleButton.CheckedState.Unchecked;
+                1 : 0;
     }
 
     void Awake()

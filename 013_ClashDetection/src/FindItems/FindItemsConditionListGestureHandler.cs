@@ -47,7 +47,7 @@ namespace FindItems
 			this.dropPhantom = dropPhantom;
 			this.scroll = scroll;
 
-			scrollOnBorder = new ScrollOnBorder(scroll, scroll.viewport);
+			scrollOnBorder = new ScrollOnBorder(scroll, scroll.viewport, 0.1f, false, true);
 		}
 
 		public bool DragStart(Vector2 mouseFrom, Vector2 delta)

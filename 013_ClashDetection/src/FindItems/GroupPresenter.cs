@@ -81,7 +81,7 @@ namespace FindItems
             this.searchWithinPresenter = new SearchWithinPresenter();
             // The search-within presenter has to exist before the list, since the list is given it
             // here.
-            this.baseList = new BaseConditionList(itemFactory, flagsForNewConditionProvider, replaceWithAnotherConditionDropdown, canHaveSearchWithin: true, searchWithinPresenter);
+            this.baseList = new BaseConditionList(itemFactory, flagsForNewConditionProvider, replaceWithAnotherConditionDropdown, isInGroup: true, searchWithinPresenter);
             // The same horizontal content offset is passed for both sides of the available width.
             this.baseList.SetAvailableWidth(availableWidth, this.contentOffset.horizontal, this.contentOffset.horizontal);
             this.baseList.IsActive = true;

@@ -360,7 +360,7 @@ namespace PropsHelper
             foreach (var property in properties)
             {
                 var category = GetCategory(property.attribValue.Attrib.CategoryAsNameType);
-                var prop = factory.CreateProperty(property);
+                var prop = factory.CreateProperty(property, false);
                 prop.IsCustomProperty = category.CreatedByUser;
                 category.AddProp(prop);
 
@@ -379,9 +379,9 @@ namespace PropsHelper
                 if (propData == null)
                 {
                     //create fake prop on order to show property, even if preset/scene doesn't has it
-                    propData = new PropertyData(new AttribValue(att.Get(), new Value(AttribBase.ValueType.Enum, "")));
+                    propData = new PropertyData(new AttribValue(att.Get(), new Value(AttribBase.ValueType.DisplayString, "")));
                 }
-                var prop = factory.CreateFavoriteProperty(propData, att.category_display_name, att.display_name);
+                var prop = factory.CreateFavoriteProperty(propData, att.category_display_name, att.display_name, true);
                 prop.SetIsFavorite(true);
                 FavoriteCategory.AddProp(prop);
             }

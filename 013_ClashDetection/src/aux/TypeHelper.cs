@@ -477,7 +477,7 @@ namespace aux
         /// <summary>
         /// Opens the folder holding path (Windows selects the file); false when it can't.
         /// </summary>
-        public static bool TryShowPathInExplorer(string path)
+        public static bool TryShowPathInExplorer(this string path)
         {
             try
             {

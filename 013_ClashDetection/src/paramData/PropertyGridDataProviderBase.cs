@@ -14,7 +14,7 @@ namespace paramData
 
 		protected List<IParamData> paramDatas = new List<IParamData>();
 
-		protected PropertyGridDataProviderBase(string sourceObjectId)
+		protected PropertyGridDataProviderBase(string sourceObjectId = null)
 		{
 			this.sourceObjectId = sourceObjectId;
 		}
