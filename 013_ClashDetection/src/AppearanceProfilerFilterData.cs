@@ -127,7 +127,7 @@ public class AppearanceProfilerFilterData
 	{
 		// None on either side means no filtering, so everything is shown under the All tab and
 		// rules with no operation always appear.
-		if (operation == VisualOperationEnum.None || filter == FilterEnum.None)
+		if (operation == VisualOperationEnum.None || filter == FilterEnum.All)
 		{
 			return false;
 		}

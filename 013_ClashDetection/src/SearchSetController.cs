@@ -1411,7 +1411,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         foreach (var daltaliaProj in daltaliaProjs)
         {
             importedSetsBuffer.Clear();
-            vim.Marker.api.SearchSets.Import(daltaliaProj, ref importedSetsBuffer);
+            vim.Marker.api.SearchSets.Import(daltaliaProj, out importedSetsBuffer);
             // Each file's sets are re-parented and ordered relative to parentGUID before they are
             // merged.
             daltaliaSetSorter.RefreshAndSort(importedSetsBuffer, parentGUID);
@@ -1708,7 +1708,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
                 viewer.SimpliFilterView.Clear();
 
-                var mss = new MarkerSearchSet(MarkerSearchSet.NodeRole.SearchSet, name);
+                var mss = new MarkerSearchSet(MarkerSearchSet.NodeRole.Node, name);
                 mss.ParentGUID = parentGuid;
 
                 TryToSaveSearchSet(mss, set);
@@ -1781,7 +1781,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                         // The name is made unique among the siblings in the target folder. The
                         // copy is saved through the same prepare path as a new set, using the
                         // freshly loaded data.
-                        var mss = new MarkerSearchSet(MarkerSearchSet.NodeRole.SearchSet, GetUniqName(set.Name, parentRow));
+                        var mss = new MarkerSearchSet(MarkerSearchSet.NodeRole.Node, GetUniqName(set.Name, parentRow));
 
                         if (parent != null)
                         {

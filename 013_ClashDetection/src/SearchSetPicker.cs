@@ -632,7 +632,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
             if (data != null)
             {
                 data.SetName(mss.Name);
-                data.SetIsBroken(mss.Status != MarkerSearchSet.BrokenStatus.Valid);
+                data.SetIsBroken(mss.Status != MarkerSearchSet.SearchSetStatus.Ok);
                 data.SetIsShared(mss.share == MarkerSearchSet.ShareEnum.Everyone);
 
                 // A set is unselectable only when it is shared and neither the user's rights nor

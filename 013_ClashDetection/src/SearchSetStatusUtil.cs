@@ -30,7 +30,7 @@ public class SearchSetStatusUtil
     /// </summary>
     public string GetNodeStatusString(VIM::MarkerSearchSet mss)
     {
-        if (mss == null || mss.Role != SDK.NodeRole.Issue || mss.Status == SDK.SearchSetStatus.Ok)
+        if (mss == null || mss.Role != SDK.NodeRole.Node || mss.Status == SDK.SearchSetStatus.Ok)
             return string.Empty;
 
         var status = string.Empty;

@@ -45,7 +45,7 @@ public class ValueDataParser
                 linearUnits = settings.UnitsEnum.Meters;
                 break;
             case settings.UnitsEnum.Feet_And_Inches:
-                linearUnits = settings.UnitsEnum.Feet;
+                linearUnits = settings.UnitsEnum.Decimal_Feet;
                 break;
         }
 

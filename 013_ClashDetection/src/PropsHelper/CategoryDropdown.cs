@@ -111,7 +111,7 @@ namespace PropsHelper
 			};
 			// The statistic is recorded when the dialog is shown, before the user confirms or
 			// cancels.
-			vim.Statistics.AddStat(vim.StatActionType.CustomCategoryRemoved, "objectCount", SceneBuilder.Instance?.TreeModel?.CountSelected.ToString() ?? "0");
+			Statistics.AddStat(vim.StatActionType.CustomCategoryRemoved, "objectCount", SceneBuilder.Instance?.TreeModel?.CountSelected.ToString() ?? "0");
 			MessageBoxPopup.Instance.ShowConfirmation(message, UserText.OK, UserText.Cancel, callback);
 		}
 

@@ -154,7 +154,7 @@ namespace PropsHelper
         private static PropertiesFacade TrySpawnFacade(PropertiesFacadeLocationEnum loc)
         {
             PropertiesFacade result = null;
-            if (loc == PropertiesFacadeLocationEnum.SceneScreen)
+            if (loc == PropertiesFacadeLocationEnum.SceneScreenMode)
             {
                 result = Singleton<PropertiesFacadeSceneScreen>.Instance;
             }

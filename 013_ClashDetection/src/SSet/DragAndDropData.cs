@@ -88,7 +88,7 @@ namespace SSet
             if (draggedItems.Count != 0 && CanDropInFolder(row))
             {
                 SetParentOfDraggedRows(row);
-                row?.SetIsOpen(true);
+                row?.SetIsOpen(true, false);
                 draggedItems.Clear();
             }
         }
@@ -186,7 +186,7 @@ namespace SSet
                 && Time.time >= dropTargetOpenAfter
                 && !dropTarget.IsOpen)
             {
-                dropTarget.SetIsOpen(true);
+                dropTarget.SetIsOpen(true, false);
                 RequestListBuilderSetDirty?.Invoke();
             }
         }

@@ -93,7 +93,7 @@ namespace SearchSetPickerComponent
 			}
 			bool flag2 = flag || filter.PassFilter(row.Name);
 			row.isFiltered = !flag2;
-			row.SetIsExpanded(flag, fireExpandedChangedEvent: false);
+			row.SetIsExpanded(flag, false);
 			return flag2;
 		}
 	}
