@@ -40,7 +40,7 @@ public static class HelperV5
 	/*
 	 *	Condition\Flags
 	 */
-	public	static	PropertyCondition.FlagsEnum		GetDefaultPropertyConditionFlags()	{ return PropertyCondition.FlagsEnum.none; }
+	public	static	PropertyCondition.FlagsEnum		GetDefaultPropertyConditionFlags()	{ return default(PropertyCondition.FlagsEnum); }
 	public	static	PropertyCondition.FlagsEnum		ChangePropertyConditionFlagsState(PropertyCondition.FlagsEnum originalFlags, PropertyCondition.FlagsEnum changedFlags, bool changedFlagsState)
 	{
 		// Clears changedFlags when the state is false and sets them when it is true. Other bits
@@ -71,7 +71,7 @@ public static class HelperV5
 	/// </summary>
 	public	static	void	FocusOnBox(Vector3 min, Vector3 max) 
 	{ var cameraDir = UnityHelpers.CameraTransform.forward;
-	  Singleton<AdvancedCamera>.Instance.FitCameraByAABB(cameraDir, min, max); }			
+	  Singleton<AdvancedCamera>.Instance.FitCameraByAABB(cameraDir, min, max, false); }			
 
 
 	/*
@@ -186,7 +186,7 @@ public static class HelperV5
 	public static SetCondition	GetSetConditionFromTokens(List<Set.Token> expression, bool prune, Set.ResolutionEnum filter)
 	{
 		var set = GetSearchSetFromTokens(expression, prune, filter);
-		return new SetCondition(setRef: null, set);
+		return new SetCondition(Ref: null, set);
 	}
 
 	/// <summary>
@@ -200,7 +200,7 @@ public static class HelperV5
 		var           category	= data.Category?.NameType;
 		var           property	= data.Property?.ToNameType();
 		// A missing operation gives TestEnum.none.
-		var           test		= data.Operation?.Test ?? PropertyCondition.TestEnum.none;
+		var           test		= data.Operation?.Test ?? PropertyCondition.TestEnum.never;
 		if(data.Property != null)
 		{ if(data.Operation.SupportsValue == false  ||
 			 (data.Values != null  &&  data.Values.Count > 0))
@@ -639,8 +639,8 @@ public static class HelperV5
 	public static void FindSameProps(List<AttribValue> list, bool expandTreeToSelection, bool showWarningIfNothingFound)
 	{
 		bool prune = false;
-		var filter                                   = Set.ResolutionEnum.Complete;
-		var condition                                = GetSetConditionFromTokens(JoinConditionsByOperation(Convert(list, PropertyCondition.FlagsEnum.none), Set.TokenEnum.AND), prune, filter);
+		var filter                                   = Set.ResolutionEnum.Any;
+		var condition                                = GetSetConditionFromTokens(JoinConditionsByOperation(Convert(list, default(PropertyCondition.FlagsEnum)), Set.TokenEnum.AND), prune, filter);
 		ApplySearchToScene(condition, expandTreeToSelection, showWarningIfNothingFound);
 	}
 
@@ -650,12 +650,12 @@ public static class HelperV5
 	/// </summary>
 	public static VisualOperation GetColorAllWhiteVOP()
 	{
-		PropertyCondition.FlagsEnum flags		= PropertyCondition.FlagsEnum.none;
+		PropertyCondition.FlagsEnum flags		= default(PropertyCondition.FlagsEnum);
 		PropertyCondition.NameType category		= EntityAttributes.EvvirelNodeTypeAttrib.CategoryAsNameType;
 		PropertyCondition.TestEnum test			= PropertyCondition.TestEnum.matchCaseInsensitively;
 		var propertyCondition					= new PropertyCondition(flags, category, null, null, test);
 		var tokens	                     		= new List<Set.Token>() { new (Set.TokenEnum.Condition, propertyCondition) };
-		var ress						        = Set.ResolutionEnum.Complete;
+		var ress						        = Set.ResolutionEnum.Any;
 		var selection                           = new SmartSelection(SmartSelectionCondition.ModeEnum.cTree,  			
 										          new List<Condition>() 		{ GetSetConditionFromTokens(tokens, prune: false, filter: ress)});    				
 		var data                                = VisualOpData.CreateColor(new UnityEngine.Color32(255,255,255,255));			                                         

@@ -154,7 +154,7 @@ namespace FindItems
 		{
 			FlagState caption = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.CAPTION);
 			FlagState comment = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.COMMENT);
-			FlagState caseSensitive = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.MatchCase);
+			FlagState caseSensitive = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueCase);
 
 			view.flagsDropdown.SetState(caption.GetOppositeOrSome(), comment.GetOppositeOrSome(), caseSensitive.GetOppositeOrSome());
 		}

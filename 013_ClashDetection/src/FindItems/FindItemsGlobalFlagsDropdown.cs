@@ -64,13 +64,13 @@ namespace FindItems
 
 			switch (singleFlag)
 			{
-				case PropertyCondition.FlagsEnum.MATCH_CASE:
+				case PropertyCondition.FlagsEnum.IgnoreStringValueCase:
 					state = matchCaseBtn.State.GetOpposite();
 					break;
-				case PropertyCondition.FlagsEnum.MATCH_WIDTH:
+				case PropertyCondition.FlagsEnum.IgnoreStringValueCharacterWidths:
 					state = matchCharacterWidthsBtn.State.GetOpposite();
 					break;
-				case PropertyCondition.FlagsEnum.MATCH_DIACRITICS:
+				case PropertyCondition.FlagsEnum.IgnoreStringValueDiacritics:
 					state = matchDiacriticsBtn.State.GetOpposite();
 					break;
 			}
@@ -80,17 +80,17 @@ namespace FindItems
 
 		private void MatchCaseBtn_OnClick()
 		{
-			ToggleFlagStateByClick(PropertyCondition.FlagsEnum.MATCH_CASE, matchCaseBtn);
+			ToggleFlagStateByClick(PropertyCondition.FlagsEnum.IgnoreStringValueCase, matchCaseBtn);
 		}
 
 		private void MatchCharWidthsBtn_OnClick()
 		{
-			ToggleFlagStateByClick(PropertyCondition.FlagsEnum.MATCH_WIDTH, matchCharacterWidthsBtn);
+			ToggleFlagStateByClick(PropertyCondition.FlagsEnum.IgnoreStringValueCharacterWidths, matchCharacterWidthsBtn);
 		}
 
 		private void MatchDiacritics_OnClick()
 		{
-			ToggleFlagStateByClick(PropertyCondition.FlagsEnum.MATCH_DIACRITICS, matchDiacriticsBtn);
+			ToggleFlagStateByClick(PropertyCondition.FlagsEnum.IgnoreStringValueDiacritics, matchDiacriticsBtn);
 		}
 
 		private void ToggleFlagStateByClick(PropertyCondition.FlagsEnum singleFlag, MultiStateBtn button)
