@@ -14,7 +14,7 @@ public class PresetsImportConflictsMessageBox : MonoBehaviour, IToggleConsumer
 {
     public enum State { UPDATE, KEEP_BOTH, SKIP }
 
-    public interface IConflict : aux.IGotName
+    public interface IConflict : IGotName
     {
         void Resolve(State state);
     }
