@@ -1094,7 +1094,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
         }
 
         if(consume)
-		    CursorManager.SetCursor(consumeByPropert ? CursorManager.CURSOR.CLICKING : CursorManager.CURSOR.BASIC);
+		    CursorManager.SetCursor(consumeByPropert ? CursorManager.CURSOR.eHAND : CursorManager.CURSOR.eNONE);
 
 		return true;
 	}

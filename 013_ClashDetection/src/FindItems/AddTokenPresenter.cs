@@ -14,7 +14,7 @@ namespace FindItems
     /// Row of buttons that turn view clicks into requests to add conditions, groups and sets to a
     /// search query; it builds no condition of its own.
     /// </summary>
-    public class AddTokenPresenter: Presenter<AddTokenView>, IItemPresenter, IConditionBuildBaseSource
+    public class AddTokenPresenter: Presenter<AddTokenView>, IItemPresenter, IConditionBuildBaseSource, IInteractableConsumer
     {
         #region events
         public event Action OnAddPropertyConditionRequested;

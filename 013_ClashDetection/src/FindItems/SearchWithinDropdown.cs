@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ui6;
 using input2;
+using aux;
 
 namespace FindItems
 {
