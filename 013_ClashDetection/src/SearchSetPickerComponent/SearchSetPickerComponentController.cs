@@ -384,7 +384,7 @@ namespace SearchSetPickerComponent
 
 		private SearchSetPresenter SpawnPresenter(MarkerSearchSet set)
 		{
-			SearchSetPresenter presenter = new SearchSetPresenter(set, presenterNameSettings);
+			SearchSetPresenter presenter = new SearchSetPresenter(set, presenterNameSettings, true, true);
 			// A custom checker replaces the default rule that any non-default Status counts as
 			// broken.
 			if (IsBrokenSetChecker != null)
