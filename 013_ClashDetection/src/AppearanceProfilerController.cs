@@ -1549,7 +1549,7 @@ public class AppearanceProfilerController : MonoBehaviour
         else if (condition.set != null && condition.set.Expression != null && condition.set.Expression.Count == 1)
         {
             bool prune = condition.set.IsPruneBelow;
-            bool expelem = condition.set.Resolution == ralveto.Project.Props5.Search.Set.ResolutionEnum.Elements;
+            bool expelem = condition.set.Resolution == ralveto.Project.Props5.Search.Set.ResolutionEnum.FirstObject;
             SpawnExpressions(vop, condition.set.Expression[0], prune, expelem, insertIndex);
             return;
         }

@@ -169,9 +169,9 @@ namespace AppProfiler
         private Set.ResolutionEnum GetElementsOnlyAsResolution()
         {
             if (!ElementsOnly)
-                return Set.ResolutionEnum.Nodes;
+                return Set.ResolutionEnum.Any;
             else
-                return Set.ResolutionEnum.Leaves;
+                return Set.ResolutionEnum.FirstObject;
         }
 
 

@@ -49,7 +49,7 @@ namespace FindItems
 		public void Refresh(Set searchSet)
 		{
 			view.pruneBelowResultTgl.SetState(searchSet?.IsPruneBelow ?? false);
-			view.elementsOnlyTgl.SetState(searchSet?.Resolution == Set.ResolutionEnum.ELEMENTS_ONLY);
+			view.elementsOnlyTgl.SetState(searchSet?.Resolution == Set.ResolutionEnum.FirstObject);
 			// A null set gives a null expression, and the prune and elements-only toggles both
 			// turn off.
 			conditionList.Refresh(searchSet?.Expression);

@@ -364,9 +364,9 @@ namespace FindItems
         }
 
         /// <summary>
-        /// Unchecked maps to IgnoreElementsOnly, not to a neutral value.
+        /// Unchecked maps to Any; checked keeps only first objects (elements).
         /// </summary>
-        private Set.ResolutionEnum CurrentFilter => view.IsElementsOnly ? Set.ResolutionEnum.ElementsOnly : Set.ResolutionEnum.IgnoreElementsOnly;
+        private Set.ResolutionEnum CurrentFilter => view.IsElementsOnly ? Set.ResolutionEnum.FirstObject : Set.ResolutionEnum.Any;
 
         private void FindAllButton_OnClick()
         {
