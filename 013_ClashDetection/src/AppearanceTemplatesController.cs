@@ -6,7 +6,6 @@ using ralveto;
 using vim;
 using System;
 using ui6;
-using Utilities;
 using PropsHelper;
 using SelInspector;
 using input2;
@@ -611,7 +610,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
         {
             if (p.IsShared != value)
             {
-                p.Data.share = value ? vim.AppearSet.ShareEnum.Project : vim.AppearSet.ShareEnum.Local;
+                p.Data.share = value ? vim.AppearSet.ShareEnum.Everyone : vim.AppearSet.ShareEnum.Personal;
                 creatingSets.Add(p.Data);
             }
         });
@@ -919,13 +918,13 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
                 }
                 api.Reorder();
             }
-        }, importFilter);
+        }, importFilter, false);
     }
 
     private void MakeNotSharedAndAssignNewGUID(vim.AppearSet set)
     {
         api.AssignNewGuid(set);
-        set.share = vim.AppearSet.ShareEnum.Local;
+        set.share = vim.AppearSet.ShareEnum.Personal;
     }
 
     private void ExportAppearanceSets()

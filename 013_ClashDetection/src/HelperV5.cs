@@ -14,7 +14,6 @@ using amazon.lib;
 using static SceneBuilder;
 using PropsHelper;
 using UnityEngine;
-using NN = SceneBuilder.NullableNonNullable;
 using UnityEngine.Serialization;
 using System.Threading.Tasks;
 using Evvirel.Clashes;
@@ -24,6 +23,7 @@ using UnityEngine.UI;
 using ThreadPriority = System.Threading.ThreadPriority;
 using Vector3 = UnityEngine.Vector3;
 using Vector2 = UnityEngine.Vector2;
+using Debug = UnityEngine.Debug;
 
 public static class HelperV5
 {
@@ -40,7 +40,7 @@ public static class HelperV5
 	/*
 	 *	Condition\Flags
 	 */
-	public	static	PropertyCondition.FlagsEnum		GetDefaultPropertyConditionFlags()	{ return PropertyCondition.FlagsEnum.none; }
+	public	static	PropertyCondition.FlagsEnum		GetDefaultPropertyConditionFlags()	{ return default(PropertyCondition.FlagsEnum); }
 	public	static	PropertyCondition.FlagsEnum		ChangePropertyConditionFlagsState(PropertyCondition.FlagsEnum originalFlags, PropertyCondition.FlagsEnum changedFlags, bool changedFlagsState)
 	{
 		// Clears changedFlags when the state is false and sets them when it is true. Other bits
@@ -71,7 +71,7 @@ public static class HelperV5
 	/// </summary>
 	public	static	void	FocusOnBox(Vector3 min, Vector3 max) 
 	{ var cameraDir = UnityHelpers.CameraTransform.forward;
-	  Singleton<AdvancedCamera>.Instance.FitCameraByAABB(cameraDir, min, max); }			
+	  Singleton<AdvancedCamera>.Instance.FitCameraByAABB(cameraDir, min, max, false); }			
 
 
 	/*
@@ -100,7 +100,7 @@ public static class HelperV5
 			var dataType	= new PropertyCondition.DataType(
 				attribv.Attrib.ValueTypeAsDataTypeEnum,
 				new List<Value>() { attribv.Value });
-			var test		= PropertyCondition.TestEnum.equal;
+			var test		= PropertyCondition.TestEnum.equals;
 			return new PropertyCondition(flags, category, property, dataType, test);
 		}
 		return null;
@@ -169,9 +169,9 @@ public static class HelperV5
 		{   s.Append(' ');
 			switch (t.Type)
 			{				
-				case Set.TokenEnum.delimStart:		s.Append('{');				break;
-				case Set.TokenEnum.delimEnd:		s.Append('}');				break;
-				case Set.TokenEnum.condition:       s.Append("COND:"); s.Append(t.condition.ConditionType.ToString());     break;				
+				case Set.TokenEnum.LeftBracket:		s.Append('{');				break;
+				case Set.TokenEnum.RightBracket:		s.Append('}');				break;
+				case Set.TokenEnum.Condition:       s.Append("COND:"); s.Append(t.condition.ConditionType.ToString());     break;				
     			default:							s.Append(t.Type.ToString());	break; 
 			}
 		}
@@ -186,7 +186,7 @@ public static class HelperV5
 	public static SetCondition	GetSetConditionFromTokens(List<Set.Token> expression, bool prune, Set.ResolutionEnum filter)
 	{
 		var set = GetSearchSetFromTokens(expression, prune, filter);
-		return new SetCondition(setRef: null, set);
+		return new SetCondition(Ref: null, set);
 	}
 
 	/// <summary>
@@ -200,7 +200,7 @@ public static class HelperV5
 		var           category	= data.Category?.NameType;
 		var           property	= data.Property?.ToNameType();
 		// A missing operation gives TestEnum.none.
-		var           test		= data.Operation?.Test ?? PropertyCondition.TestEnum.none;
+		var           test		= data.Operation?.Test ?? PropertyCondition.TestEnum.never;
 		if(data.Property != null)
 		{ if(data.Operation.SupportsValue == false  ||
 			 (data.Values != null  &&  data.Values.Count > 0))
@@ -225,16 +225,16 @@ public static class HelperV5
 	public static string GetCaption(this PropertyCondition.DataType.TypeEnum dataType)
 	{
 		switch (dataType)    
-		{   case PropertyCondition.DataType.TypeEnum.@double:	return UserText.PropertyDataTypeDouble;
-			case PropertyCondition.DataType.TypeEnum.boolean:	return UserText.PropertyDataTypeBool;
-			case PropertyCondition.DataType.TypeEnum.displaystring:	return UserText.PropertyDataTypeDisplayString;
-			case PropertyCondition.DataType.TypeEnum.time:	return UserText.PropertyDataTypeTime;
-			case PropertyCondition.DataType.TypeEnum.linear:	return UserText.PropertyDataTypeLinear;
-			case PropertyCondition.DataType.TypeEnum.angle:	return UserText.PropertyDataTypeAngle;
-			case PropertyCondition.DataType.TypeEnum.area:	return UserText.PropertyDataTypeArea;
-			case PropertyCondition.DataType.TypeEnum.volume:	return UserText.PropertyDataTypeVolume;
-			case PropertyCondition.DataType.TypeEnum.@long:	return UserText.PropertyDataTypeLong;			
-			case PropertyCondition.DataType.TypeEnum.none:	return UserText.None;
+		{   case PropertyCondition.DataType.TypeEnum.Double:	return UserText.PropertyDataTypeDouble;
+			case PropertyCondition.DataType.TypeEnum.Bool:	return UserText.PropertyDataTypeBool;
+			case PropertyCondition.DataType.TypeEnum.DisplayString:	return UserText.PropertyDataTypeDisplayString;
+			case PropertyCondition.DataType.TypeEnum.Time:	return UserText.PropertyDataTypeTime;
+			case PropertyCondition.DataType.TypeEnum.Linear:	return UserText.PropertyDataTypeLinear;
+			case PropertyCondition.DataType.TypeEnum.Angle:	return UserText.PropertyDataTypeAngle;
+			case PropertyCondition.DataType.TypeEnum.Area:	return UserText.PropertyDataTypeArea;
+			case PropertyCondition.DataType.TypeEnum.Volume:	return UserText.PropertyDataTypeVolume;
+			case PropertyCondition.DataType.TypeEnum.Long:	return UserText.PropertyDataTypeLong;			
+			case PropertyCondition.DataType.TypeEnum.None:	return UserText.None;
 			default:														return string.Empty;
 		}
 	}
@@ -245,19 +245,19 @@ public static class HelperV5
 	private static PropertyCondition.DataType.TypeEnum GetDataType(AttribBase.ValueType valueType)
 	{
 		switch (valueType)
-		{   case AttribBase.ValueType.boolean:	        return PropertyCondition.DataType.TypeEnum.boolean;
-			case AttribBase.ValueType.@double:	        return PropertyCondition.DataType.TypeEnum.@double;
-			case AttribBase.ValueType.linear:	        return PropertyCondition.DataType.TypeEnum.linear;
-			case AttribBase.ValueType.angle:	        return PropertyCondition.DataType.TypeEnum.angle;
-			case AttribBase.ValueType.area:	            return PropertyCondition.DataType.TypeEnum.area;
-			case AttribBase.ValueType.volume:	        return PropertyCondition.DataType.TypeEnum.volume;
-			case AttribBase.ValueType.time:	            return PropertyCondition.DataType.TypeEnum.time;
-			case AttribBase.ValueType.@long:	        return PropertyCondition.DataType.TypeEnum.@long;
-			case AttribBase.ValueType.displaystring:	return PropertyCondition.DataType.TypeEnum.displaystring;
-			case AttribBase.ValueType.@string:	        return PropertyCondition.DataType.TypeEnum.@string;
-			case AttribBase.ValueType.none:
-			case AttribBase.ValueType.binary:
-			default:					                return PropertyCondition.DataType.TypeEnum.none;
+		{   case AttribBase.ValueType.Bool:	        return PropertyCondition.DataType.TypeEnum.Bool;
+			case AttribBase.ValueType.Double:	        return PropertyCondition.DataType.TypeEnum.Double;
+			case AttribBase.ValueType.DoubleLength:	        return PropertyCondition.DataType.TypeEnum.Linear;
+			case AttribBase.ValueType.DoubleAngle:	        return PropertyCondition.DataType.TypeEnum.Angle;
+			case AttribBase.ValueType.DoubleArea:	            return PropertyCondition.DataType.TypeEnum.Area;
+			case AttribBase.ValueType.DoubleVolume:	        return PropertyCondition.DataType.TypeEnum.Volume;
+			case AttribBase.ValueType.DateTime:	            return PropertyCondition.DataType.TypeEnum.Time;
+			case AttribBase.ValueType.Int64:	        return PropertyCondition.DataType.TypeEnum.Long;
+			case AttribBase.ValueType.DisplayString:	return PropertyCondition.DataType.TypeEnum.DisplayString;
+			case AttribBase.ValueType.IdentifierString:	        return PropertyCondition.DataType.TypeEnum.IdentifierString;
+			case AttribBase.ValueType.None:
+			case AttribBase.ValueType.Binary:
+			default:					                return PropertyCondition.DataType.TypeEnum.None;
 		}
 	}
 
@@ -590,7 +590,7 @@ public static class HelperV5
 	    if (treeModel != null) 
 		{   var mode						= SmartSelectionCondition.ModeEnum.cTree;
 			treeModel.GetAllPostSelected(entitiesBuffer);						
-			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.union, entitiesBuffer);		
+			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.Add, entitiesBuffer);		
 			return new SmartSelection(mode, new List<Condition>() { selectionCondition }); 	}
 	    return null;
     }
@@ -599,17 +599,17 @@ public static class HelperV5
 	{
 	    if (treeModel != null) 
 		{   var mode						= SmartSelectionCondition.ModeEnum.cTree;
-			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.union, new List<EntityID>() { entity });		
+			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.Add, new List<EntityID>() { entity });		
 			return new SmartSelection(mode, new List<Condition>() { selectionCondition }); 	}
 	    return null;
     }
 	public static Set.Token CreateConditionToken(Condition condition)
 	{
-		return new Set.Token(Set.TokenEnum.condition, condition);
+		return new Set.Token(Set.TokenEnum.Condition, condition);
 	}
 	public static List<Set.Token> CreateSearchSetsTokensViaOr(List<vim.MarkerSearchSet> list)
 	{
-		return JoinConditionsByOperation(list.Select(searhSet => Convert(searhSet)), Set.TokenEnum.logical_or);
+		return JoinConditionsByOperation(list.Select(searhSet => Convert(searhSet)), Set.TokenEnum.OR);
 	}
 
 	/// <summary>
@@ -628,7 +628,7 @@ public static class HelperV5
 				{
 					tokens.Add(new Set.Token(op, null));				
 				}
-				tokens.Add(new Set.Token(Set.TokenEnum.condition, condition));
+				tokens.Add(new Set.Token(Set.TokenEnum.Condition, condition));
 				isFirstElement = false;
 			}
 		}
@@ -639,8 +639,8 @@ public static class HelperV5
 	public static void FindSameProps(List<AttribValue> list, bool expandTreeToSelection, bool showWarningIfNothingFound)
 	{
 		bool prune = false;
-		var filter                                   = Set.ResolutionEnum.Complete;
-		var condition                                = GetSetConditionFromTokens(JoinConditionsByOperation(Convert(list, PropertyCondition.FlagsEnum.none), Set.TokenEnum.logical_and), prune, filter);
+		var filter                                   = Set.ResolutionEnum.Any;
+		var condition                                = GetSetConditionFromTokens(JoinConditionsByOperation(Convert(list, default(PropertyCondition.FlagsEnum)), Set.TokenEnum.AND), prune, filter);
 		ApplySearchToScene(condition, expandTreeToSelection, showWarningIfNothingFound);
 	}
 
@@ -650,12 +650,12 @@ public static class HelperV5
 	/// </summary>
 	public static VisualOperation GetColorAllWhiteVOP()
 	{
-		PropertyCondition.FlagsEnum flags		= PropertyCondition.FlagsEnum.none;
+		PropertyCondition.FlagsEnum flags		= default(PropertyCondition.FlagsEnum);
 		PropertyCondition.NameType category		= EntityAttributes.EvvirelNodeTypeAttrib.CategoryAsNameType;
 		PropertyCondition.TestEnum test			= PropertyCondition.TestEnum.matchCaseInsensitively;
 		var propertyCondition					= new PropertyCondition(flags, category, null, null, test);
-		var tokens	                     		= new List<Set.Token>() { new (Set.TokenEnum.condition, propertyCondition) };
-		var ress						        = Set.ResolutionEnum.Complete;
+		var tokens	                     		= new List<Set.Token>() { new (Set.TokenEnum.Condition, propertyCondition) };
+		var ress						        = Set.ResolutionEnum.Any;
 		var selection                           = new SmartSelection(SmartSelectionCondition.ModeEnum.cTree,  			
 										          new List<Condition>() 		{ GetSetConditionFromTokens(tokens, prune: false, filter: ress)});    				
 		var data                                = VisualOpData.CreateColor(new UnityEngine.Color32(255,255,255,255));			                                         
@@ -902,7 +902,7 @@ public static class HelperV5
 		if(toBeHiden.Count > 0)
 		{
 			var mode 					= SmartSelectionCondition.ModeEnum.cTree;
-			var selectionCondition		= new SelectionCondition(SelectionCondition.OperationEnum.union, toBeHiden);		
+			var selectionCondition		= new SelectionCondition(SelectionCondition.OperationEnum.Add, toBeHiden);		
 			var selection				= new SmartSelection(mode, new List<Condition>() { selectionCondition });				
 			var data					= VisualOpData.CreateParametless(VisualOperationEnum.Hide);			
 			return VisualOperation.SafeCreate(selection, data);

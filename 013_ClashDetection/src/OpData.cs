@@ -49,24 +49,24 @@ public class OpData
 
     private static Dictionary<OpSet, List<OpData>> DefineOperationSets()
     {
-        OpData Defined = new OpData("defined", PropertyCondition.TestEnum.Defined, false);
-        OpData Undefined = new OpData("undefined", PropertyCondition.TestEnum.Undefined, false);
+        OpData Defined = new OpData("defined", PropertyCondition.TestEnum.attrib, false);
+        OpData Undefined = new OpData("undefined", PropertyCondition.TestEnum.no_attrib, false);
 
         // The PO tests test a property's presence; the other pair is used only for category-only
         // sets.
-        OpData DefinedPO = new OpData("defined", PropertyCondition.TestEnum.DefinedPO, false);
-        OpData UndefinedPO = new OpData("undefined", PropertyCondition.TestEnum.UndefinedPO, false);
+        OpData DefinedPO = new OpData("defined", PropertyCondition.TestEnum.prop, false);
+        OpData UndefinedPO = new OpData("undefined", PropertyCondition.TestEnum.no_prop, false);
 
-        OpData EQ = new OpData("=", PropertyCondition.TestEnum.EQ);
-        var NE = new OpData("≠", PropertyCondition.TestEnum.NE);
+        OpData EQ = new OpData("=", PropertyCondition.TestEnum.equals);
+        var NE = new OpData("≠", PropertyCondition.TestEnum.not_equals);
 
-        var GT = new OpData(">", PropertyCondition.TestEnum.GT);
-        var GE = new OpData("≥", PropertyCondition.TestEnum.GE);
-        var LT = new OpData("<", PropertyCondition.TestEnum.LT);
-        var LE = new OpData("≤", PropertyCondition.TestEnum.LE);
+        var GT = new OpData(">", PropertyCondition.TestEnum.greater_than);
+        var GE = new OpData("≥", PropertyCondition.TestEnum.greater_equal);
+        var LT = new OpData("<", PropertyCondition.TestEnum.less_than);
+        var LE = new OpData("≤", PropertyCondition.TestEnum.less_equal);
 
-        var Contains = new OpData("contains", PropertyCondition.TestEnum.Contains);
-        var WildCard = new OpData("wildcard", PropertyCondition.TestEnum.WildCard);
+        var Contains = new OpData("contains", PropertyCondition.TestEnum.contains);
+        var WildCard = new OpData("wildcard", PropertyCondition.TestEnum.wildcard);
 
         EqualOp = EQ;
 
@@ -88,17 +88,17 @@ public class OpData
                 return OpSet.Boolean;
 
             case ralveto.db.AttribBase.ValueType.String:
-            case ralveto.db.AttribBase.ValueType.Expression:
+            case ralveto.db.AttribBase.ValueType.IdentifierString:
                 return OpSet.String;
 
             case ralveto.db.AttribBase.ValueType.Int64:
             case ralveto.db.AttribBase.ValueType.Double:
             // Dates are stored as ticks, so they take the numeric comparisons.
-            case ralveto.db.AttribBase.ValueType.Date:
-            case ralveto.db.AttribBase.ValueType.Length:
-            case ralveto.db.AttribBase.ValueType.Angle:
-            case ralveto.db.AttribBase.ValueType.Area:
-            case ralveto.db.AttribBase.ValueType.Volume:
+            case ralveto.db.AttribBase.ValueType.DateTime:
+            case ralveto.db.AttribBase.ValueType.DoubleLength:
+            case ralveto.db.AttribBase.ValueType.DoubleAngle:
+            case ralveto.db.AttribBase.ValueType.DoubleArea:
+            case ralveto.db.AttribBase.ValueType.DoubleVolume:
                 return OpSet.Numeric;
 
             case ralveto.db.AttribBase.ValueType.Null:

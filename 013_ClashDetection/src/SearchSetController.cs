@@ -23,7 +23,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 {
     public const int MaxWarningsInCaption = 10;
     public const float LEVEL_WIDTH = 8f;
-    public static float ROW_HEIGHT { get { return ui5.HelperV5.UIElementHeight; } }
+    public static float ROW_HEIGHT { get { return HelperV5.UIElementHeight; } }
 
     public event Action OnInteracted;
 
@@ -362,12 +362,12 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                 // value.
                 if (set.isShared != set.WasShared)
                 {
-                    set.markerSearchSet.share = set.isShared ? MarkerSearchSet.ShareEnum.Share : MarkerSearchSet.ShareEnum.Private;
+                    set.markerSearchSet.share = set.isShared ? MarkerSearchSet.ShareEnum.Everyone : MarkerSearchSet.ShareEnum.Personal;
                     // changedSets gets only the children collected by RunActionRecursive. The
                     // top-level set is included only if that helper also visits the root.
                     set.RunActionRecursive(child =>
                     {
-                        child.markerSearchSet.share = set.isShared ? MarkerSearchSet.ShareEnum.Share : MarkerSearchSet.ShareEnum.Private;
+                        child.markerSearchSet.share = set.isShared ? MarkerSearchSet.ShareEnum.Everyone : MarkerSearchSet.ShareEnum.Personal;
                         child.SetIsShared(set.isShared);
                         changedSets.Add(child.markerSearchSet);
                     });
@@ -475,7 +475,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                 {
                     if (p.isShared != setShare)
                     {
-                        p.markerSearchSet.share = setShare ? MarkerSearchSet.ShareEnum.Share : MarkerSearchSet.ShareEnum.Private;
+                        p.markerSearchSet.share = setShare ? MarkerSearchSet.ShareEnum.Everyone : MarkerSearchSet.ShareEnum.Personal;
                         setsToUpdate.Add(p.markerSearchSet);
                     }
                 });
@@ -1078,7 +1078,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         {
             // The share flag comes from each top-level row and is applied to its whole subtree, so
             // descendants always show their root's state.
-            var isShared = item.markerSearchSet.share == MarkerSearchSet.ShareEnum.Share;
+            var isShared = item.markerSearchSet.share == MarkerSearchSet.ShareEnum.Everyone;
             item.RunActionRecursive(r => r.SetIsShared(isShared));
         }
     }
@@ -1106,9 +1106,9 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                     SetIsShareToSetAndChildren(item, item.Parent.markerSearchSet.share, setsForUpdate);
                 }
             }
-            else if (!item.IsFolder && item.markerSearchSet.share == MarkerSearchSet.ShareEnum.Share)
+            else if (!item.IsFolder && item.markerSearchSet.share == MarkerSearchSet.ShareEnum.Everyone)
             {
-                item.markerSearchSet.share = MarkerSearchSet.ShareEnum.Private;
+                item.markerSearchSet.share = MarkerSearchSet.ShareEnum.Personal;
                 setsForUpdate.Add(item.markerSearchSet);
             }
         }
@@ -1195,7 +1195,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
             var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, name);
 
             folder.ParentGUID = parentGUID;
-            folder.share = shareNewFolder ? MarkerSearchSet.ShareEnum.Share : MarkerSearchSet.ShareEnum.Private;
+            folder.share = shareNewFolder ? MarkerSearchSet.ShareEnum.Everyone : MarkerSearchSet.ShareEnum.Personal;
 
             // The parent branch is opened before adding, so the new row is visible when it is
             // scrolled to.
@@ -1411,7 +1411,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         foreach (var daltaliaProj in daltaliaProjs)
         {
             importedSetsBuffer.Clear();
-            vim.Marker.api.SearchSets.Import(daltaliaProj, ref importedSetsBuffer);
+            vim.Marker.api.SearchSets.Import(daltaliaProj, out importedSetsBuffer);
             // Each file's sets are re-parented and ordered relative to parentGUID before they are
             // merged.
             daltaliaSetSorter.RefreshAndSort(importedSetsBuffer, parentGUID);
@@ -1428,7 +1428,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                 item.Name = GetUniqName(item.Name, parentRow);
             }
             // Imported sets always arrive private, whatever share value the file held.
-            item.share = MarkerSearchSet.ShareEnum.Private;
+            item.share = MarkerSearchSet.ShareEnum.Personal;
         }
 
         SSet.DataBridge.AddSearchSets(setsBuffer);
@@ -1708,7 +1708,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
                 viewer.SimpliFilterView.Clear();
 
-                var mss = new MarkerSearchSet(MarkerSearchSet.NodeRole.SearchSet, name);
+                var mss = new MarkerSearchSet(MarkerSearchSet.NodeRole.Node, name);
                 mss.ParentGUID = parentGuid;
 
                 TryToSaveSearchSet(mss, set);
@@ -1781,7 +1781,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                         // The name is made unique among the siblings in the target folder. The
                         // copy is saved through the same prepare path as a new set, using the
                         // freshly loaded data.
-                        var mss = new MarkerSearchSet(MarkerSearchSet.NodeRole.SearchSet, GetUniqName(set.Name, parentRow));
+                        var mss = new MarkerSearchSet(MarkerSearchSet.NodeRole.Node, GetUniqName(set.Name, parentRow));
 
                         if (parent != null)
                         {
@@ -1963,9 +1963,9 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         {
             viewer.linkedScrolls.SetContentTopOffset(position);
         }
-        else if (position + ui5.HelperV5.UIElementHeight >= currentBottom)
+        else if (position + HelperV5.UIElementHeight >= currentBottom)
         {
-            position = (position + ui5.HelperV5.UIElementHeight) - viewer.mainScroll.viewport.rect.height;
+            position = (position + HelperV5.UIElementHeight) - viewer.mainScroll.viewport.rect.height;
             viewer.linkedScrolls.SetContentTopOffset(position);
         }
 
@@ -2408,7 +2408,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
         public CanShareSearchSet()
         {
-            var manageSetsRightsObserver = new ProjectRightsObserver(vim.Marker.OP.ManageSet);
+            var manageSetsRightsObserver = new ProjectRightsObserver(vim.Marker.OP.ManageSearchSets);
             // The rights observer is created here and kept alive only by its handler subscription.
             // Awake is called by hand because it is not a component.
             manageSetsRightsObserver.Awake();

@@ -67,7 +67,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
     private EventedProperty<bool> VisibleProp = new EventedProperty<bool>();
     private bool canSelectSharedWithouRight;
 
-    private bool hasRightsToEditSharedSearchSet => LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.SaveSharedMarkerSet);
+    private bool hasRightsToEditSharedSearchSet => LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.ManageSearchSets);
 
     Action<PickerResult> OnSuccess;
     Action OnCancel;
@@ -233,7 +233,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
     {
         if (data.Parent != null)
         {
-            data.Parent.SetIsExpanded(true);
+            data.Parent.SetIsExpanded(true, false);
             OpenPath(data.Parent);
             listBuilder.SetDirty();
         }
@@ -365,7 +365,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
         // whenever the loaded project changes.
         if (openedSearchSets.Contains(data.guid))
         {
-            instance.SetIsExpanded(true);
+            instance.SetIsExpanded(true, true);
         }
 
         presenters.Add(instance);
@@ -375,7 +375,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
 
     private bool CanSelect(MarkerSearchSet mss)
     {
-        if (mss.share == MarkerSearchSet.ShareEnum.Shared && !hasRightsToEditSharedSearchSet)
+        if (mss.share == MarkerSearchSet.ShareEnum.Everyone && !hasRightsToEditSharedSearchSet)
         {
             return false;
         }
@@ -398,7 +398,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
         }
         else
         {
-            selectionData.ToggleIsPresenterSelected(presenter);
+            selectionData.ToggleIsPresenterSelected(presenter, true);
             selectionData.SetPivot(presenter);
         }
     }
@@ -439,7 +439,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
 
     private void Data_OnExpandClicked(SearchSetPickerData data)
     {
-        data.SetIsExpanded(!data.IsExpanded);
+        data.SetIsExpanded(!data.IsExpanded, true);
         if (data.IsExpanded)
         {
             openedSearchSets.Add(data.MarkerSearchSet.guid);
@@ -632,8 +632,8 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
             if (data != null)
             {
                 data.SetName(mss.Name);
-                data.SetIsBroken(mss.Status != MarkerSearchSet.BrokenStatus.Valid);
-                data.SetIsShared(mss.share == MarkerSearchSet.ShareEnum.Shared);
+                data.SetIsBroken(mss.Status != MarkerSearchSet.SearchSetStatus.Ok);
+                data.SetIsShared(mss.share == MarkerSearchSet.ShareEnum.Everyone);
 
                 // A set is unselectable only when it is shared and neither the user's rights nor
                 // the open-time flag allow shared sets.

@@ -30,7 +30,7 @@ public class SearchSetStatusUtil
     /// </summary>
     public string GetNodeStatusString(VIM::MarkerSearchSet mss)
     {
-        if (mss == null || mss.Role != SDK.NodeRole.Issue || mss.Status == SDK.SearchSetStatus.Valid)
+        if (mss == null || mss.Role != SDK.NodeRole.Node || mss.Status == SDK.SearchSetStatus.Ok)
             return string.Empty;
 
         var status = string.Empty;
@@ -125,7 +125,7 @@ public class SearchSetStatusUtil
         return statusPathStr.ToString();
     }
 
-    public string GetSetRefPathAsString(PROJ::Search.SetRef setRef)
+    public string GetSetRefPathAsString(PROJ.Search.SetRef setRef)
     {        
         // Empty or null paths yield an empty string; otherwise entries are joined with "/", such
         // as a/b/c.

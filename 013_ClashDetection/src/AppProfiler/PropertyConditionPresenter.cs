@@ -96,7 +96,7 @@ namespace AppProfiler
             // The condition is wrapped as a single And token so it can be resolved like a saved
             // search set.
             return HelperV5.GetSetConditionFromTokens(
-                new List<Set.Token>() {new Set.Token(Set.TokenEnum.And, GetPropCondition())},
+                new List<Set.Token>() {new Set.Token(Set.TokenEnum.AND, GetPropCondition())},
                 IsPrune, GetElementsOnlyAsResolution());
         }
 
@@ -169,9 +169,9 @@ namespace AppProfiler
         private Set.ResolutionEnum GetElementsOnlyAsResolution()
         {
             if (!ElementsOnly)
-                return Set.ResolutionEnum.Nodes;
+                return Set.ResolutionEnum.Any;
             else
-                return Set.ResolutionEnum.Leaves;
+                return Set.ResolutionEnum.FirstObject;
         }
 
 

@@ -49,7 +49,7 @@ namespace FindItems
 		public void Refresh(Set searchSet)
 		{
 			view.pruneBelowResultTgl.SetState(searchSet?.IsPruneBelow ?? false);
-			view.elementsOnlyTgl.SetState(searchSet?.Resolution == Set.ResolutionEnum.ELEMENTS_ONLY);
+			view.elementsOnlyTgl.SetState(searchSet?.Resolution == Set.ResolutionEnum.FirstObject);
 			// A null set gives a null expression, and the prune and elements-only toggles both
 			// turn off.
 			conditionList.Refresh(searchSet?.Expression);
@@ -154,7 +154,7 @@ namespace FindItems
 		{
 			FlagState caption = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.CAPTION);
 			FlagState comment = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.COMMENT);
-			FlagState caseSensitive = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.MatchCase);
+			FlagState caseSensitive = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueCase);
 
 			view.flagsDropdown.SetState(caption.GetOppositeOrSome(), comment.GetOppositeOrSome(), caseSensitive.GetOppositeOrSome());
 		}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using amazon.lib;
 using aux;
 using static ralveto.Project;
+using Project = ralveto.Project;
 using static ralveto.Project.Props5.Search;
 using vim;
 
@@ -363,9 +364,9 @@ namespace FindItems
         }
 
         /// <summary>
-        /// Unchecked maps to IgnoreElementsOnly, not to a neutral value.
+        /// Unchecked maps to Any; checked keeps only first objects (elements).
         /// </summary>
-        private Set.ResolutionEnum CurrentFilter => view.IsElementsOnly ? Set.ResolutionEnum.ElementsOnly : Set.ResolutionEnum.IgnoreElementsOnly;
+        private Set.ResolutionEnum CurrentFilter => view.IsElementsOnly ? Set.ResolutionEnum.FirstObject : Set.ResolutionEnum.Any;
 
         private void FindAllButton_OnClick()
         {

@@ -1,8 +1,7 @@
-using Marker.Logic;
 using UnityEngine;
 using ralveto;
 using static vim.Marker;
-using eAddToFavorite = PropertiesFacade.eAddToFavorite;
+using eAddToFavorite = PropsHelper.PropertiesFacade.eAddToFavorite;
 
 namespace PropsHelper
 {
@@ -37,7 +36,7 @@ namespace PropsHelper
 		{
 			get
 			{
-				return (LoadedProject.Instance?.IsEnable(OP.manageFavoriteAttribSet) ?? false) == true;
+				return (LoadedProject.Instance?.IsEnable(OP.ManageFavoriteAttribs) ?? false) == true;
 			}
 		}
 
