@@ -18,6 +18,9 @@ namespace Evvirel.Clashes
 		public bool NotCollideSpaces { get; set; }
 		public bool NotCollideZones { get; set; }
 		public bool IgnoreDublicates { get; set; }
+		/// <summary>Tolerance of the test type in feet: x (and z) horizontal, y vertical.</summary>
+		public vim.Vector3 Tolerance;
+		public SurfaceType SurfaceType { get; set; }
 
 		public static SClashesTestRule DeserializeLengthDelimited(System.IO.Stream stream, ref SClashesTestRule instance)
 		{
@@ -58,6 +61,12 @@ namespace Evvirel.Clashes
 					case 9:
 						instance.IgnoreDublicates = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
 						continue;
+					case 10:
+						vim.Vector3.DeserializeLengthDelimited(stream, ref instance.Tolerance);
+						continue;
+					case 11:
+						instance.SurfaceType = (SurfaceType)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+						continue;
 					default:
 						if (key.Field == 0)
 							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -89,6 +98,15 @@ namespace Evvirel.Clashes
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.NotCollideZones);
 			stream.WriteByte(72);
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.IgnoreDublicates);
+			stream.WriteByte(82);
+			using (var ms = new System.IO.MemoryStream())
+			{
+				vim.Vector3.Serialize(ms, instance.Tolerance);
+				SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, (uint)ms.Length);
+				stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
+			}
+			stream.WriteByte(88);
+			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.SurfaceType);
 		}
 	}
 }
