@@ -25,6 +25,10 @@ namespace Evvirel.Clashes
 			Deadline = 8,
 			Wathers = 16,
 			WathersTags = 32,
+			// The names the viewer's other generations of code use for the same bits.
+			ISSUE_STAMP = Stamp, ISSUE_ASSIGNEE = Assignee, AssigneeUserEmail = Assignee,
+			ISSUE_PRIORITY = Prority, Priority = Prority, ISSUE_DEADLINE = Deadline, DEADLINE = Deadline,
+			ISSUE_WATHERS = Wathers, ISSUE_TAGS = WathersTags,
 		}
         /// <summary>
         /// Holds a combination of Field bits. The individual properties are read and written
