@@ -13,6 +13,15 @@ namespace Evvirel.Clashes
 		public string Name { get; set; }
 		public long Number { get; set; }
 		public Guid IssueGUID { get; set; }
+		/// <summary>Bits 0-1 review status, bit 2 new, bit 3 clashing (as SClash.state).</summary>
+		public long state { get; set; }
+		/// <summary>The linked model most of the group's clashes lie in; Box and Camera are relative to it.</summary>
+		public long sceneBindUniqueId { get; set; }
+		public SBox Box { get; set; }
+		public SCamera Camera { get; set; }
+		/// <summary>Local cache row id and unsaved-change mark; not serialized.</summary>
+		public long db_id;
+		public bool changed;
 
 		public static SGroup Deserialize(byte[] buffer){ SGroup instance = new SGroup(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, ref instance); return instance; }
 		public static SGroup Deserialize(System.IO.Stream stream, ref SGroup instance)
@@ -37,6 +46,18 @@ namespace Evvirel.Clashes
 					case 4:
 						instance.IssueGUID = new Guid(SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream));
 						continue;
+					case 5:
+						instance.state = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+						continue;
+					case 6:
+						instance.sceneBindUniqueId = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+						continue;
+					case 7:
+						instance.Box = SBox.DeserializeLengthDelimited(stream);
+						continue;
+					case 8:
+						instance.Camera = SCamera.DeserializeLengthDelimited(stream);
+						continue;
 					default:
 						if (key.Field == 0)
 							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -59,6 +80,30 @@ namespace Evvirel.Clashes
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.Number);
 			stream.WriteByte(34);
 			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, instance.IssueGUID.ToByteArray());
+			stream.WriteByte(40);
+			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.state);
+			stream.WriteByte(48);
+			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.sceneBindUniqueId);
+			if (instance.Box != null)
+			{
+				stream.WriteByte(58);
+				using (var ms = new System.IO.MemoryStream())
+				{
+					SBox.Serialize(ms, instance.Box);
+					SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, (uint)ms.Length);
+					stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
+				}
+			}
+			if (instance.Camera != null)
+			{
+				stream.WriteByte(66);
+				using (var ms = new System.IO.MemoryStream())
+				{
+					SCamera.Serialize(ms, instance.Camera);
+					SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, (uint)ms.Length);
+					stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
+				}
+			}
 		}
 		public static byte[] SerializeToBytes(SGroup instance)
 		{
