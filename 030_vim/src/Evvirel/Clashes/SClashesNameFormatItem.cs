@@ -16,6 +16,15 @@ namespace Evvirel.Clashes
         /// bits and takes ten bytes; it returns to the same int on read.
         /// </summary>
         public int Key { get; set; }
+        /// <summary>
+        /// Values of Key the name format editor writes (SClashesTestGrouping.NameFormatKeys holds all of them).
+        /// </summary>
+        public static class TypeEnum
+        {
+            public const int Caption = (int)SClashesTestGrouping.NameFormatKeys.Unknown;
+            public const int ElementA = (int)SClashesTestGrouping.NameFormatKeys.ElementA;
+            public const int ElementB = (int)SClashesTestGrouping.NameFormatKeys.ElementB;
+        }
         public string Text { get; set; }
 
         private ralveto.Project.Props5.Search.PropertyCondition _Condition;

@@ -36,13 +36,16 @@ namespace Evvirel.Clashes
 		}
 
 		/// <summary>
-		/// Keys of SClashesNameFormatItem.Key: the parts a group or clash name is made of.
+		/// Keys of SClashesNameFormatItem.Key: the parts a group or clash name is made of, as ClashesAPI's
+		/// makeGroupName reads them (0 the item's text, 1-4 the name of an object of the clash, 5-10 where the
+		/// clash lies, 11-14 a property of an object).
 		/// </summary>
 		public enum NameFormatKeys
 		{
 			Unknown = 0,
-			ElementA, ElementB, GeometryA, GeometryB, ElementsA, ElementsB,
-			Level, GridIntersection, Zone, Room, Area, Space,
+			ElementA = 1, ElementB = 2, GeometryA = 3, GeometryB = 4,
+			Level = 5, GridIntersection = 6, Room = 7, Zone = 8, Area = 9, Space = 10,
+			ElementsA = 11, ElementsB = 12,
 		}
 
 		/// <summary>
