@@ -640,6 +640,13 @@ namespace Evvirel.Clashes
 
 		public struct ClashTestIgnoreRule
 		{
+			/// <summary>RuleType values of the rules that are not search sets ignored as a whole (SceneBuilder: 3 same property, 4 same set, 5 set pair).</summary>
+			public static class eType
+			{
+				public const int SameProperties = 3;
+				public const int SameSet = 4;
+				public const int SpecifiedSets = 5;
+			}
 			public int RuleType { get; set; }
 			public List<ralveto.Project.Props5.Search.SetRef> SearchSets { get; set; }
 			public List<ralveto.Project.Props5.Search.SetRef> SearchSetsB { get; set; }
