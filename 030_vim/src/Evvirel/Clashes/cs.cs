@@ -66,6 +66,20 @@ namespace Evvirel.Clashes {
             COMPRESS_MASK = 6
         }
 
+        /// <summary>cloud_flags values of the stored copy's compression (the Flags bits, as the viewer's upload reads them).</summary>
+        public static class CloudCompress
+        {
+            public const int None = (int)Flags.NONE;
+            public const int Gzip = (int)Flags.DEFLATE;
+            public const int LzmaPack = (int)Flags.LZMA2;
+        }
+
+        /// <summary>cloud_flags bit set once the file is in the cloud.</summary>
+        public static class CloudFlags
+        {
+            public const int Uploaded = (int)Flags.CLOUD_EXIST;
+        }
+
         /// <summary>
         /// Parses the bytes according to the clashes protocol format
         /// </summary>
