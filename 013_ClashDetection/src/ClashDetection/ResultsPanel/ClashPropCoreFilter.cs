@@ -78,7 +78,7 @@ namespace ClashDetection.ResultsPanel
                 var singleClasses = clashData.Children.ConvertAll(x => x as ClashDetectionDataWrapper);
 
                 //filter sub clashes first
-                if (Scope == ClashResultFilterScope.Flat)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     // In Flat scope a group matches when any sub-clash matches, and the
                     // sub-clashes themselves are left unflagged.

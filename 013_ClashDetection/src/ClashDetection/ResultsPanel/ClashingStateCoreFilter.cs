@@ -57,7 +57,7 @@ namespace ClashDetection.ResultsPanel
         {
             if (clashData is IClashGroupData clashGroupData)
             {
-                if (Scope == ClashResultFilterScope.Flat)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     // Flat scope tests the group's own ClashingState instead of its children's.
                     var isNeedFilterOut = CheckIsNeedFilterOut(clashGroupData);

@@ -109,7 +109,7 @@ namespace ClashDetection.ResultsPanel
                 //filter sub clashes first
                 var singleClasses = clashData.Children.ConvertAll(x => x as ClashDetectionDataWrapper);
 
-                if (Scope == ClashResultFilterScope.Flat)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     // Flat scope hides the group only when no child passes, and leaves the
                     // children unflagged.

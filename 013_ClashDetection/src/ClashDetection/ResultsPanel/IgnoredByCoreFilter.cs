@@ -86,7 +86,7 @@ namespace ClashDetection.ResultsPanel
             {
                 // Flat scope tests the group as a whole, and an unapproved group is always hidden
                 // there.
-                if (Scope == ClashResultFilterScope.Flat)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     var isNeedFilterOut = CheckIsNeedFilterOut(clashGroupData);
 

@@ -59,7 +59,7 @@ namespace ClashDetection.ResultsPanel
                 //filter sub clashes first
                 var singleClasses = clashData.Children.ConvertAll(x => x as ClashDetectionDataWrapper);
 
-                if (Scope == ClashResultFilterScope.Flat)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     // Flat scope hides the group only when no child passes, without flagging the
                     // children.
