@@ -38,6 +38,27 @@ namespace Evvirel.Clashes
 		}
 
 		/// <summary>
+		/// Reads a length prefix, then the message (as one element of a repeated field).
+		/// </summary>
+		public static SClashesTest DeserializeLengthDelimited(Stream stream)
+		{
+			var instance = new SClashesTest();
+			long length = ProtocolParser.ReadUInt32(stream);
+			var buffer = new byte[length];
+			int read = 0;
+			while (read < length)
+			{
+				int n = stream.Read(buffer, read, (int)length - read);
+				if (n <= 0)
+					throw new System.IO.EndOfStreamException();
+				read += n;
+			}
+			using (var ms = new MemoryStream(buffer))
+				Deserialize(ms, ref instance);
+			return instance;
+		}
+
+		/// <summary>
 		/// Reads until the stream ends, so the whole remaining stream must be this one message.
 		/// </summary>
 		public static SClashesTest Deserialize(Stream stream, ref SClashesTest instance)
