@@ -75,6 +75,36 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void ExportedTestsFile_KeepsEachTestWithItsRevisionAndCustomization()
+        {
+            var file = new SClashesTestsFile { Ident = "RClashTests", VersionMajor = 1 };
+            for (int i = 0; i < 2; i++)
+            {
+                var test = new SClashesTest { GUID = Guid.NewGuid(), Name = "test " + i, Tags = new List<string> { "t" + i } };
+                var custom = new SClashesTestCustomization { GUID = Guid.NewGuid(), Rule = new SClashesTestRule { TestType = i } };
+                file.Tests.Add(test);
+                file.Revisions.Add(new SClashesTestRevision { Test_GUID = test.GUID, GUID = Guid.NewGuid(), Customization_GUID = custom.GUID });
+                file.Customizations.Add(custom);
+            }
+
+            var ms = new System.IO.MemoryStream();
+            SClashesTestsFile.Serialize(ms, file);
+            ms.Position = 0;
+            var r = SClashesTestsFile.Deserialize(ms);
+
+            Assert.Equal("RClashTests", r.Ident);
+            Assert.Equal(1, r.VersionMajor);
+            Assert.Equal(0, r.VersionMinor);
+            Assert.Equal(2, r.Tests.Count);
+            var second = r.Tests[1];
+            var rev = r.Revisions.Find(x => x.Test_GUID == second.GUID);
+            var custom2 = r.Customizations.Find(x => x.GUID == rev.Customization_GUID);
+            Assert.Equal("test 1", second.Name);
+            Assert.Equal(new List<string> { "t1" }, second.Tags);
+            Assert.Equal(1, custom2.Rule.TestType);
+        }
+
+        [Fact]
         public void EditorLists_CompareByMemberAndPermission()
         {
             var a = new List<SClashesTestEditor> { new SClashesTestEditor { Email = "A@x.com", Permission = 0 }, new SClashesTestEditor { Email = "b@x.com", Permission = 1 } };
