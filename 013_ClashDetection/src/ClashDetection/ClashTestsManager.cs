@@ -2078,7 +2078,7 @@ namespace ClashDetection
 
 									if (res == Result.OK)
 									{							
-										List<SyncPreviewData> stats = new List<SyncPreviewData>();
+										List<ClashesAPI.SyncPreviewData> stats = new List<ClashesAPI.SyncPreviewData>();
 										// The preview is gathered inside a second queued
 										// operation. stats is filled by the per-test action and
 										// read once DoActionWithClashTestsThatNeedToBeOpened calls
