@@ -96,7 +96,7 @@ namespace ClashDetection.TestPanel.Info
         protected override IGetEventedProperty<bool> IsEditViewVisibleProp => isAnyEditorVisibleProp;
 
         private PopupVisibilityObserver<LevelsForClashPopup> isMainEditorVisibleProp = new PopupVisibilityObserver<LevelsForClashPopup>();
-        private PopupVisibilityObserver<LevelsCustomizationPopup> isSecondaryEditorVisibleProp = new PopupVisibilityObserver<LevelsCustomizationPopup>();
+        private PopupVisibilityObserver<ui5.LevelsCustomizationPopup> isSecondaryEditorVisibleProp = new PopupVisibilityObserver<ui5.LevelsCustomizationPopup>();
 
         private AnyTrueProps isAnyEditorVisibleProp;
 
