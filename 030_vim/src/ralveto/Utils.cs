@@ -838,6 +838,11 @@ namespace ralveto
                 public bool MultithreadSP { get; set; } = true;
 
                 public ConfigFile.IgnoreErrors IgnoreErrors { get; set; }
+
+                /// <summary>
+                /// How the Navisworks exporter takes the coordinate system from the models.
+                /// </summary>
+                public ConfigFile.NavisCSModeFlags NavisCSMode { get; set; }
             }
 
             /// <summary>
@@ -853,6 +858,18 @@ namespace ralveto
                 {
                     None = 0,
                     SpCoreFail = 1,
+                }
+
+                /// <summary>
+                /// Navisworks coordinate system modes: none takes the first model's vectors as they are.
+                /// </summary>
+                [Flags]
+                public enum NavisCSModeFlags
+                {
+                    None = 0,
+                    ZeroTransform = 1,
+                    UseFrontAsNorth = 2,
+                    ExtractTransformFromFront = 4,
                 }
             }
 
