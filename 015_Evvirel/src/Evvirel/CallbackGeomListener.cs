@@ -1,3 +1,5 @@
+using Vector3 = vim.Vector3;
+using Matrix4 = ralveto.Matrix4;
 using System;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using vimexp;

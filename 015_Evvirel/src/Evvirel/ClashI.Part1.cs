@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 
-using Evvirel.NWS.Controls;
 using Evvirel;
 using FormsTreeNode = System.Windows.Forms.TreeNode;
 using xml_dt = System.Xml.XmlDocument;

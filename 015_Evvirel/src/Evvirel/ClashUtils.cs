@@ -7,7 +7,6 @@ namespace Evvirel
     using System.Diagnostics;
     using System.Windows.Forms;
     using vim;
-    using static Evvirel.DorviLin;
 
     class ClashUtils
     {

@@ -13,7 +13,6 @@ using Title = Autodesk.Navisworks.Api.Title;
 using Application = Autodesk.Navisworks.Api.Application;
 using static Autodesk.Navisworks.Api.Clash.DocumentExtensions;
 using Evvirel.Navisworks;
-using Evvirel.Navisworks.Resources.Localization;
 
 namespace Evvirel
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Threading;
-using ctl = Autodesk.Navisworks.Api.Controls;
-using mas = Autodesk.Navisworks.Api.Automation;
 using vviz = Autodesk.Navisworks.Api.VisualProperty;
 using vim;
 using Autodesk.Navisworks.Api;
@@ -18,7 +16,6 @@ using Application = Autodesk.Navisworks.Api.Application;
 using static Autodesk.Navisworks.Api.Clash.DocumentExtensions;
 using Evvirel;
 using Evvirel.Navisworks;
-using Evvirel.Translations;
 using Clipboard = System.Windows.Forms.Clipboard;
 using DialogResult = System.Windows.Forms.DialogResult;
 using DataFormats = System.Windows.DataFormats;

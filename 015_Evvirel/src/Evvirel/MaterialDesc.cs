@@ -1,3 +1,4 @@
+using Vector3 = vim.Vector3;
 using System;
 using System.Globalization;
 using System.Collections.Generic;

@@ -5,9 +5,9 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Interop.ComApi;
-using Autodesk.Navisworks.Api.Interop.ComApi.ComApiBridge;
+using static Autodesk.Navisworks.Api.ComApi.ComApiBridge;
 using ModelItem = Autodesk.Navisworks.Api.ModelItem;
-using VimUtils = vib.Utils;
+using VimUtils = ralveto.Utils;
 
 namespace Evvirel
 {

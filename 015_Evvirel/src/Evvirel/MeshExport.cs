@@ -1,10 +1,11 @@
+using Matrix4 = ralveto.Matrix4;
 using System;
 using System.Diagnostics;
 using System.Collections.Generic;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using amazon.lib;
 using vim.Vimexp2;
-using vimexp.Utils;
+using static vimexp.Utils;
 using System.Collections.ObjectModel;
 using vim;
 using vimexp;

@@ -1,3 +1,4 @@
+using Matrix4 = ralveto.Matrix4;
 using System;
 using System.Collections.Generic;
 using Autodesk.Navisworks.Api.Interop.ComApi;
@@ -8,7 +9,8 @@ namespace Evvirel
     using Autodesk.Navisworks.Api.ComApi;
     using vim;
     using vimexp;
-    using vimexp.Utils;
+    using static vimexp.Utils;
+    using SceneStorageDesc = vimexp.Project.SceneStorageDesc;
 
     using ModelItem = Autodesk.Navisworks.Api.ModelItem;
     using Transform3D = Autodesk.Navisworks.Api.Transform3D;

@@ -1,3 +1,4 @@
+using Matrix4 = ralveto.Matrix4;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,7 +7,6 @@ using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.ComApi;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using LitJson;
-using Loc5Resources;
 using vim;
 
 namespace Evvirel

@@ -4,7 +4,7 @@ namespace Evvirel
 {
     using amazon.lib;
     using Autodesk.Navisworks.Api;
-    using vimexp.Utils;
+    using static vimexp.Utils;
 
     internal class SceneDesc : SceneDescriptor
     {

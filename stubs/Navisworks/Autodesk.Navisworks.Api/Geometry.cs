@@ -11,6 +11,7 @@ namespace Autodesk.Navisworks.Api
         public double Z { get; }
         public Vector3D(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public double LengthSquared => X * X + Y * Y + Z * Z;
         public double Dot(Vector3D v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3D Cross(Vector3D v) => new Vector3D(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public UnitVector3D Normalize() => new UnitVector3D(X, Y, Z);
@@ -161,6 +162,7 @@ namespace Autodesk.Navisworks.Api
         public BoundingBox3D(Point3D min, Point3D max) { Min = min; Max = max; }
         public Point3D Center => new Point3D((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
         public bool IsEmpty => Min.X > Max.X;
+        public Vector3D Size => IsEmpty ? new Vector3D(0, 0, 0) : Max.ToVector3D() - Min.ToVector3D();
         public static BoundingBox3D Empty => new BoundingBox3D(new Point3D(double.MaxValue, double.MaxValue, double.MaxValue), new Point3D(double.MinValue, double.MinValue, double.MinValue));
         public BoundingBox3D Extend(Point3D p) => new BoundingBox3D(new Point3D(Math.Min(Min.X, p.X), Math.Min(Min.Y, p.Y), Math.Min(Min.Z, p.Z)), new Point3D(Math.Max(Max.X, p.X), Math.Max(Max.Y, p.Y), Math.Max(Max.Z, p.Z)));
         public BoundingBox3D Extend(BoundingBox3D b) => b.IsEmpty ? this : Extend(b.Min).Extend(b.Max);

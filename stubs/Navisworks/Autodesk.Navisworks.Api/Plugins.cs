@@ -79,7 +79,3 @@ namespace Autodesk.Navisworks.Api.Plugins
         public virtual bool TryShowCommandHelp(string name) => false;
     }
 }
-
-namespace Autodesk.Navisworks.Api.DocumentParts { }
-namespace Autodesk.Navisworks.Api.Controls { }
-namespace Autodesk.Navisworks.Api.Automation { }

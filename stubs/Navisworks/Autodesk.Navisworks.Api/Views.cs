@@ -342,5 +342,6 @@ namespace Autodesk.Navisworks.Api
     }
 
     public class Title { }
+    public class Selection { }
     public class VisualProperty { }
 }
