@@ -13,7 +13,7 @@ namespace Evvirel
     {
         private System.ComponentModel.IContainer components = null;
         public bool bAbort = false;
-        public ProgressBar progressBarEx;
+        public System.Windows.Forms.ProgressBar progressBarEx;
         public Button buttonAbort;
         public Label Item_lb;
 
@@ -123,7 +123,7 @@ namespace Evvirel
     {
         private System.ComponentModel.IContainer components = null;
         public bool bAbort = false;
-        public ProgressBar progressBarEx;
+        public System.Windows.Forms.ProgressBar progressBarEx;
         public Button buttonAbort;
         public Label Item_lb;
 
