@@ -106,6 +106,14 @@ namespace ralveto {
 		/// </summary>
 		static bool rowMajor;
 
+		/// <summary>
+		/// Replaces v by the point v * m (row vector; the fourth row is the translation).
+		/// </summary>
+		public static void Mul(this Matrix4 m, ref vimexp.Vector3d v)
+		{
+			v = new vimexp.Vector3d(v.x * m._11 + v.y * m._21 + v.z * m._31 + m._41, v.x * m._12 + v.y * m._22 + v.z * m._32 + m._42, v.x * m._13 + v.y * m._23 + v.z * m._33 + m._43);
+		}
+
 		public static Matrix4 Create(this Matrix4 m, vim.Matrix3x3 m3, vimexp.Vector3d position, float scale = 1f)
 		{
 			if(rowMajor)

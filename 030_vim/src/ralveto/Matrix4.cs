@@ -188,6 +188,19 @@ namespace ralveto
             return 0;
         }
 
+        /// <summary>
+        /// The point v * this (row vector; the fourth row is the translation).
+        /// </summary>
+        public vim.Vector3 Mul(vim.Vector3 v)
+        {
+            return new vim.Vector3(v.x * _11 + v.y * _21 + v.z * _31 + _41, v.x * _12 + v.y * _22 + v.z * _32 + _42, v.x * _13 + v.y * _23 + v.z * _33 + _43);
+        }
+
+        public vim.Transform_d ToTransformD()
+        {
+            return new vim.Transform_d(this);
+        }
+
         public static Matrix4 CreateIdentity()
         {
             return new Matrix4();

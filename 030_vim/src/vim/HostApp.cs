@@ -483,7 +483,7 @@ namespace vim
             evvirel_solibri,
             // 031 telemetry: the standalone programs and the issue tracker in each host
             Standalone, IssueTrackerStandalone, IssueTrackerAutocad, IssueTrackerNavisworks, IssueTrackerRevit,
-            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla, REVIT = Revit
+            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla, REVIT = Revit, Navisworks_i = Navisworks, NavisworkClashes_i = NavisworksClashes
         }
 
         public static string AppName => "Daltalia";
@@ -526,6 +526,8 @@ namespace vim
             Standalone = 4194304,
             // a plug-in loaded by a native CAD binary (Vectorworks)
             Binary = 8388608,
+            // a .NET plug-in of a desktop host without Unity (Navisworks)
+            Esko = 33554432,
             Windows = PC,
             WinUWP = Uwp
         }

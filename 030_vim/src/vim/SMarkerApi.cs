@@ -67,6 +67,15 @@ namespace vim
 			// the service asks a CAD plug-in (014) to export its model or a part of it
 			do_export = 50,
 			do_export_part = 51,
+			AP_IPC_MSG_PASS_PARAM_CLASHES_SHORT = ClashesGetPreview,
+			AP_IPC_MSG_PASS_PARAM_CLASHES_FULL = ClashesGet,
+			AP_IPC_MSG_PASS_PARAM_CLASH_PARAM_UPDATE = ClashesUpdate,
+			AP_IPC_CMD_CLASH_FILENAME_CHANGED = OnNewModelPathCallback,
+			// the issue tracker takes the host's selection modally (Navisworks)
+			setModalSelection = 52,
+			// the service tells a plug-in that it is available, or its state (Navisworks)
+			AP_IPC_CMD_AVAILABILITY_NOTIFY = 53,
+			AP_IPC_CMD_PASS_PARAM_SYSTEM_STATE_NOTIFY = 54,
 		}
 
 		public enum ResultStatus {

@@ -150,6 +150,16 @@ namespace vim
                 v.x * BasisX.z + v.y * BasisY.z + v.z * BasisZ.z);
         }
 
+        /// <summary>
+        /// Same bases and origin, each coordinate within epsilon.
+        /// </summary>
+        public bool Equals(Transform_d other, double epsilon)
+        {
+            if (other == null) return false;
+            bool Near(Vector3d a, Vector3d b) => System.Math.Abs(a.x - b.x) <= epsilon && System.Math.Abs(a.y - b.y) <= epsilon && System.Math.Abs(a.z - b.z) <= epsilon;
+            return Near(BasisX, other.BasisX) && Near(BasisY, other.BasisY) && Near(BasisZ, other.BasisZ) && Near(Orig, other.Orig);
+        }
+
         public Vector3d TransformPoint(Vector3d p)
         {
             return TransformVector(p) + Orig;

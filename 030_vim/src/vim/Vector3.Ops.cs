@@ -13,6 +13,17 @@ namespace vim
             z = _z;
         }
 
+        /// <summary>
+        /// From doubles, rounded to single precision.
+        /// </summary>
+        public Vector3(double _x, double _y, double _z) : this((float)_x, (float)_y, (float)_z)
+        {
+        }
+
+        public float X => x;
+        public float Y => y;
+        public float Z => z;
+
         public static bool IsEquals(Vector3 v0, Vector3 v1, float epsilon)
         {
             return Math.Abs(v0.x - v1.x) < epsilon && Math.Abs(v0.y - v1.y) < epsilon && Math.Abs(v0.z - v1.z) < epsilon;

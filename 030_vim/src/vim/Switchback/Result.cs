@@ -10,5 +10,7 @@ namespace vim.Switchback
         Fail = 1,
         NotAllowedPerspectiveView = 2,
         NotFullyCompleted = 3,
+        Cancelled = 4,
+        Error = Fail,
     }
 }

@@ -5,11 +5,12 @@ using SilentOrbit.ProtocolBuffers;
 namespace vim.Switchback
 {
     /// <summary>
-    /// Answer of a switchback request: field 1 (varint) is the result, 0 for success.
+    /// Answer of a switchback request: field 1 (varint) is the result, 0 for success; field 2 an error message.
     /// </summary>
     public class PlainResponse
     {
         public Result Result { get; set; }
+        public string ErrorMessage { get; set; }
 
         public static PlainResponse Deserialize(byte[] buffer)
         {
@@ -26,6 +27,8 @@ namespace vim.Switchback
                     var key = ProtocolParser.ReadKey((byte)keyByte, ms);
                     if (key.Field == 1 && key.WireType == Wire.Varint)
                         instance.Result = (Result)ProtocolParser.ReadUInt64(ms);
+                    else if (key.Field == 2 && key.WireType == Wire.LengthDelimited)
+                        instance.ErrorMessage = ProtocolParser.ReadString(ms);
                     else
                         ProtocolParser.SkipKey(ms, key);
                 }
@@ -41,6 +44,11 @@ namespace vim.Switchback
                 {
                     ms.WriteByte(8);
                     ProtocolParser.WriteUInt64(ms, (ulong)instance.Result);
+                }
+                if (instance?.ErrorMessage != null)
+                {
+                    ms.WriteByte(18);
+                    ProtocolParser.WriteString(ms, instance.ErrorMessage);
                 }
                 return ms.ToArray();
             }
