@@ -58,7 +58,7 @@ namespace Evvirel
             // Levels and every node whose parent is at or below the level kind start a fresh path
             // instead of extending the parent's, so IFC ids stay short and stable regardless of
             // nesting above the level.
-            if (nodeType == ralveto.db.HierarchyNodeType.RVZLEVEL || (parentNodeType <= ralveto.db.HierarchyNodeType.RVZLEVEL))
+            if (nodeType == ralveto.db.HierarchyNodeType.Layer || (parentNodeType <= ralveto.db.HierarchyNodeType.Layer))
                 return CreatePath();
             else
             return AppendPath();
@@ -76,7 +76,7 @@ namespace Evvirel
         /// </summary>
         public static ralveto.db.HierarchyNodeType GetNodeTypeToStopAt(ralveto.db.HierarchyNodeType nodeType)
         {
-            return nodeType < ralveto.db.HierarchyNodeType.COLLECTION ? ralveto.db.HierarchyNodeType.COLLECTION : ralveto.db.HierarchyNodeType.RVZLEVEL;
+            return nodeType < ralveto.db.HierarchyNodeType.Collection ? ralveto.db.HierarchyNodeType.Collection : ralveto.db.HierarchyNodeType.Layer;
         }
     }
 
@@ -105,7 +105,7 @@ namespace Evvirel
         }
         public static ralveto.db.HierarchyNodeType GetNodeTypeToStopAt(ralveto.db.HierarchyNodeType nodeType)
         {
-            return ralveto.db.HierarchyNodeType.FRAGMENT;
+            return ralveto.db.HierarchyNodeType.Partition;
         }
     }
 
@@ -142,7 +142,7 @@ namespace Evvirel
         }
         public static ralveto.db.HierarchyNodeType GetNodeTypeToStopAt(ralveto.db.HierarchyNodeType nodeType)
         {
-            return ralveto.db.HierarchyNodeType.FRAGMENT;
+            return ralveto.db.HierarchyNodeType.Partition;
         }
     }
     public sealed class MDL_DGN_EvvirelIdGenerator : EvvirelIdGenerator
@@ -173,7 +173,7 @@ namespace Evvirel
         }
         public static ralveto.db.HierarchyNodeType GetNodeTypeToStopAt(ralveto.db.HierarchyNodeType nodeType)
         {
-            return ralveto.db.HierarchyNodeType.FRAGMENT;
+            return ralveto.db.HierarchyNodeType.Partition;
         }
     }
 
@@ -209,7 +209,7 @@ namespace Evvirel
         }
         public static ralveto.db.HierarchyNodeType GetNodeTypeToStopAt(ralveto.db.HierarchyNodeType nodeType)
         {
-            return ralveto.db.HierarchyNodeType.FRAGMENT;
+            return ralveto.db.HierarchyNodeType.Partition;
         }
     }
 
@@ -241,7 +241,7 @@ namespace Evvirel
         }
         public static ralveto.db.HierarchyNodeType GetNodeTypeToStopAt(ralveto.db.HierarchyNodeType nodeType)
         {
-            return ralveto.db.HierarchyNodeType.FRAGMENT;
+            return ralveto.db.HierarchyNodeType.Partition;
         }
     }
 
@@ -262,7 +262,7 @@ namespace Evvirel
         /// <summary>
         /// With an empty stack the root is treated as having a FRAGMENT parent.
         /// </summary>
-        protected ralveto.db.HierarchyNodeType ParentNodeType { get { return _nodeTypePath.Count > 0 ? _nodeTypePath.Peek() : ralveto.db.HierarchyNodeType.FRAGMENT; } }
+        protected ralveto.db.HierarchyNodeType ParentNodeType { get { return _nodeTypePath.Count > 0 ? _nodeTypePath.Peek() : ralveto.db.HierarchyNodeType.Partition; } }
 
         protected string RevitElementIdProp { get; private set; }
         protected string DgnElementIdProp { get; private set; }
@@ -302,13 +302,13 @@ namespace Evvirel
         {
             // Order matters: an item can satisfy several flags, and the first match wins, so
             // geometry outranks composite, insert, collection, layer and model.
-            if (modelItem.HasGeometry) return ralveto.db.HierarchyNodeType.GEOMETRY;
-            else if (modelItem.IsComposite) return ralveto.db.HierarchyNodeType.ASSEMBLY;
-            else if (modelItem.IsInsert) return ralveto.db.HierarchyNodeType.INSTANCE;
-            else if (modelItem.IsCollection) return ralveto.db.HierarchyNodeType.COLLECTION;
-            else if (modelItem.IsLayer) return ralveto.db.HierarchyNodeType.RVZLEVEL;
-            else if (modelItem.HasModel) return ralveto.db.HierarchyNodeType.FRAGMENT;
-            else return ralveto.db.HierarchyNodeType.NONE;
+            if (modelItem.HasGeometry) return ralveto.db.HierarchyNodeType.Geometry;
+            else if (modelItem.IsComposite) return ralveto.db.HierarchyNodeType.Composite;
+            else if (modelItem.IsInsert) return ralveto.db.HierarchyNodeType.Insert;
+            else if (modelItem.IsCollection) return ralveto.db.HierarchyNodeType.Collection;
+            else if (modelItem.IsLayer) return ralveto.db.HierarchyNodeType.Layer;
+            else if (modelItem.HasModel) return ralveto.db.HierarchyNodeType.Partition;
+            else return ralveto.db.HierarchyNodeType.Unknown;
         }
 
         public virtual ralveto.db.HierarchyNodeType ResolveNodeType(ModelItem modelItem)

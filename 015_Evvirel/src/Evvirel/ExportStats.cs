@@ -55,14 +55,6 @@ namespace Evvirel
     }
 
     /// <summary>
-    /// Cancels the running switchback operation.
-    /// </summary>
-    public interface ISwitchbackCancellable
-    {
-        void Cancel();
-    }
-
-    /// <summary>
     /// Cancels the service request that is being answered.
     /// </summary>
     public interface IServiceRequestCancellable

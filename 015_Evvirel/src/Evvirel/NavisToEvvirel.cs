@@ -14,7 +14,7 @@ namespace Evvirel
 {
     [Plugin("RalroTec.0.EvvirelPlugin", "DaltaliaLLC",
     DisplayName = "EvvirelPluginApp")]
-    public partial class NavisToEvvirel : EventWatcherPlugin, IProgressBarHolder, ICadExporter, Switchback.ISwitchbackSupporter, ISwitchbackCancellable, ICancellable, IServiceRequestCancellable
+    public partial class NavisToEvvirel : EventWatcherPlugin, IProgressBarHolder, ICadExporter, Switchback.ISwitchbackSupporter, Switchback.ISwitchbackCancellable, ICancellable, IServiceRequestCancellable
     {
         public enum ClashesGetPass { Short = 1, Full, Update };
         internal delegate void ProcessSectionBoxPlaneDelegate(Vector3D basis, double magnitude);

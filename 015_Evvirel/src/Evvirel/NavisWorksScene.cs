@@ -151,7 +151,7 @@ namespace Evvirel
 
             public GeometryInstanceCollection(Transform3D transform)
             {
-                ModelItemTransform = vim.Utils.GetTransform(transform);
+                ModelItemTransform = Utils.GetTransform(transform);
             }
 
             public void AddInstance(GeometryInstance inst, int nodeDataId)
@@ -430,7 +430,7 @@ namespace Evvirel
                 {
                     var nodeData = new NodeData()
                     {
-                        transform = vim.Utils.GetTransform(transform)
+                        transform = Utils.GetTransform(transform)
                     };
 
                     nodeDataid = NodeDataStorage.AddNodeDataAndInstance(entityId, nodeData);

@@ -19,7 +19,7 @@ namespace Evvirel
             var d = data;
             // Axes are remapped as (x, z, -y) for a Y-up frame. Position (10, 20, 30) becomes (10,
             // 30, -20) at scale 1.
-            d.cam_pos = new vimexp.Vector3
+            d.cam_pos = new vim.Vector3
             {
                 x = (float)(vp.Position.X / m_scale),
                 y = (float)(vp.Position.Z / m_scale),
@@ -32,7 +32,7 @@ namespace Evvirel
 
             if (vp.HasWorldUpVector)
             {
-                d.cam_up = new vimexp.Vector3
+                d.cam_up = new vim.Vector3
                 {
                     x = (float)vp.WorldUpVector.X,
                     y = (float)vp.WorldUpVector.Z,
@@ -42,7 +42,7 @@ namespace Evvirel
             else
             {
                 // Without a world up vector, +Y is used, matching the remapped frame.
-                d.cam_up = new vimexp.Vector3
+                d.cam_up = new vim.Vector3
                 {
                     x = 0,
                     y = 1,
@@ -58,7 +58,7 @@ namespace Evvirel
             var tmp = Utils.MultiplyRotation3D(baseRot, invRot);
             var res = Utils.MultiplyRotation3D(rot, tmp);
 
-            d.cam_dir = new vimexp.Vector3
+            d.cam_dir = new vim.Vector3
             {
                 x = (float)res.A,
                 y = (float)res.C,

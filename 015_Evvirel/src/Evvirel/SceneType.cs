@@ -20,5 +20,6 @@ namespace Evvirel
         AVEVA,
         MDL_DGN,
         Unknown,
+        BIMW360,
     }
 }

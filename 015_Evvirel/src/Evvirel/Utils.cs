@@ -35,40 +35,40 @@ namespace Evvirel
                 switch (Application.ActiveDocument.Units)
                 {
                     case Autodesk.Navisworks.Api.Units.Meters:
-                        units = vimexp.Units.meters;
+                        units = vimexp.Units.METERS;
                         break;
                     case Autodesk.Navisworks.Api.Units.Centimeters:
-                        units = vimexp.Units.centimetres;
+                        units = vimexp.Units.CENTIMETERS;
                         break;
                     case Autodesk.Navisworks.Api.Units.Millimeters:
-                        units = vimexp.Units.millimeters;
+                        units = vimexp.Units.MILLIMETERS;
                         break;
                     case Autodesk.Navisworks.Api.Units.Feet:
-                        units = vimexp.Units.feet;
+                        units = vimexp.Units.FEET;
                         break;
                     case Autodesk.Navisworks.Api.Units.Inches:
-                        units = vimexp.Units.inches;
+                        units = vimexp.Units.INCHES;
                         break;
                     case Autodesk.Navisworks.Api.Units.Yards:
-                        units = vimexp.Units.yards;
+                        units = vimexp.Units.YARDS;
                         break;
                     case Autodesk.Navisworks.Api.Units.Kilometers:
-                        units = vimexp.Units.kilometers;
+                        units = vimexp.Units.KILOMETERS;
                         break;
                     case Autodesk.Navisworks.Api.Units.Microinches:
-                        units = vimexp.Units.microinches;
+                        units = vimexp.Units.MICROINCHES;
                         break;
                     case Autodesk.Navisworks.Api.Units.Micrometers:
-                        units = vimexp.Units.micrometers;
+                        units = vimexp.Units.MICROMETERS;
                         break;
                     case Autodesk.Navisworks.Api.Units.Miles:
-                        units = vimexp.Units.miles;
+                        units = vimexp.Units.MILES;
                         break;
                     case Autodesk.Navisworks.Api.Units.Mils:
-                        units = vimexp.Units.mils;
+                        units = vimexp.Units.MILS;
                         break;
                     default:
-                        units = vimexp.Units.feet;
+                        units = vimexp.Units.FEET;
                         break;
                 }
             }
@@ -669,7 +669,7 @@ namespace Evvirel
 
             var cam = new vim.Switchback.CameraSwitchback
             {
-                Type = (ViewPoint.Projection == ViewpointProjection.Orthographic) ? CameraTransform5.CameraType.orthographic : CameraTransform5.CameraType.perspective,
+                Type = (ViewPoint.Projection == ViewpointProjection.Orthographic) ? CameraTransform5.CameraType.Orthogonal : CameraTransform5.CameraType.Perspective,
                 Position = new vim.Vector3d { x = -(ViewPoint.Position.X / scale), y = (ViewPoint.Position.Z / scale), z = -(ViewPoint.Position.Y / scale) },
                 Forward = new vim.Vector3 { x = (float)-vForward.X, y = (float)vForward.Z, z = -(float)vForward.Y },
                 Up = new vim.Vector3 { x = (float)-vUp.X, y = (float)vUp.Z, z = -(float)vUp.Y },

@@ -591,7 +591,7 @@ namespace Evvirel {
             }
             CameraTransform5 camera = new CameraTransform5
             {
-                type = (saved_camera.Camera.Projection == Autodesk.Navisworks.Api.Interop.ComApi.nwEProjection.eProjection_ORTHOGRAPHIC) ? CameraTransform5.CameraType.CameraType_Orthographic : CameraTransform5.CameraType.CameraType_Perspective,
+                type = (saved_camera.Camera.Projection == Autodesk.Navisworks.Api.Interop.ComApi.nwEProjection.eProjection_ORTHOGRAPHIC) ? CameraTransform5.CameraType.Orthogonal : CameraTransform5.CameraType.Perspective,
                 position = vim_orthoCameraPos,
                 forward = new vim.Vector3 { x = (float)-forwardVector.X, y = (float)forwardVector.Z, z = (float)-forwardVector.Y },
                 up = new vim.Vector3 { x = (float)-upVector.X, y = (float)upVector.Z, z = (float)-upVector.Y },

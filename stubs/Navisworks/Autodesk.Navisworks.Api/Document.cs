@@ -47,7 +47,7 @@ namespace Autodesk.Navisworks.Api
         public static Document MainDocument => active;
         public static ApplicationVersion Version { get; } = new ApplicationVersion();
         public static ApplicationPlugins Plugins { get; } = new ApplicationPlugins();
-        public static event EventHandler<EventArgs> DocumentAdded;
+        public static event EventHandler<DocumentEventArgs> DocumentAdded;
         public static bool IsAutomated => false;
 
         /// <summary>The host opens <paramref name="document"/> as its main document (stand-in only).</summary>
@@ -60,17 +60,16 @@ namespace Autodesk.Navisworks.Api
 
     public enum SheetType { Sheet3d, Sheet2d }
 
-    public class SheetInfo
+    public class SheetInfo : SavedItem
     {
         public string Id { get; }
-        public string DisplayName { get; }
         public SheetType SheetType { get; }
         public SheetInfo(string id, string displayName, SheetType type) { Id = id; DisplayName = displayName; SheetType = type; }
     }
 
     public class DocumentInfo
     {
-        public List<SheetInfo> Children { get; } = new List<SheetInfo>();
+        public List<SavedItem> Children { get; } = new List<SavedItem>();
     }
 
     public class Tool { }
@@ -105,7 +104,7 @@ namespace Autodesk.Navisworks.Api
 
         public void SetActiveSheet(string id)
         {
-            ActiveSheet = DocumentInfo.Children.FirstOrDefault(s => s.Id == id) ?? ActiveSheet;
+            ActiveSheet = DocumentInfo.Children.OfType<SheetInfo>().FirstOrDefault(s => s.Id == id) ?? ActiveSheet;
         }
 
         public BoundingBox3D GetBoundingBox(bool ignoreHidden)
@@ -201,6 +200,8 @@ namespace Autodesk.Navisworks.Api
         public ModelItemEnumerableCollection(IEnumerable<ModelItem> items) { this.items = items; }
         public ModelItem First => items.FirstOrDefault();
         public bool Any() => items.Any();
+        /// <summary>The items that meet the condition.</summary>
+        public IEnumerable<ModelItem> Where(SearchCondition condition) => items.Where(condition.Matches);
         public IEnumerator<ModelItem> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -292,6 +293,8 @@ namespace Autodesk.Navisworks.Api
         public double? TemporaryTransparency { get; set; }
         public Color ActiveColor => TemporaryColor ?? PermanentColor ?? OriginalColor;
         public double ActiveTransparency => TemporaryTransparency ?? OriginalTransparency;
+        /// <summary>The transform the user gave the item (the stand-in's items are never moved: identity).</summary>
+        public Transform3D PermanentOverrideTransform => new Transform3D();
         public int FragmentCount => 1;
         public int PrimitiveCount => Triangles.Length / 3;
         public PrimitiveTypes PrimitiveTypes => PrimitiveTypes.Triangles;

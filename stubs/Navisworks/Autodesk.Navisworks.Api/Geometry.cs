@@ -9,6 +9,7 @@ namespace Autodesk.Navisworks.Api
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
+        public Vector3D() { }
         public Vector3D(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double LengthSquared => X * X + Y * Y + Z * Z;
@@ -18,6 +19,8 @@ namespace Autodesk.Navisworks.Api
         public static Vector3D operator +(Vector3D a, Vector3D b) => new Vector3D(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3D operator -(Vector3D a, Vector3D b) => new Vector3D(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3D operator *(Vector3D a, double s) => new Vector3D(a.X * s, a.Y * s, a.Z * s);
+        public static Vector3D operator *(double s, Vector3D a) => a * s;
+        public static Vector3D operator /(Vector3D a, double s) => new Vector3D(a.X / s, a.Y / s, a.Z / s);
         public bool TolerantEquals(Vector3D v) => Math.Abs(X - v.X) < 1e-9 && Math.Abs(Y - v.Y) < 1e-9 && Math.Abs(Z - v.Z) < 1e-9;
         public override string ToString() => $"({X}, {Y}, {Z})";
     }
@@ -59,7 +62,20 @@ namespace Autodesk.Navisworks.Api
             var s = Math.Sin(angle / 2);
             A = axis.X * s; B = axis.Y * s; C = axis.Z * s; D = Math.Cos(angle / 2);
         }
-        public bool IsIdentity => Math.Abs(A) < 1e-12 && Math.Abs(B) < 1e-12 && Math.Abs(C) < 1e-12;
+        /// <summary>The shortest-arc rotation that turns <paramref name="from"/> into <paramref name="to"/>.</summary>
+        public Rotation3D(UnitVector3D from, UnitVector3D to)
+        {
+            var axis = from.Cross(to);
+            var d = Math.Max(-1, Math.Min(1, from.Dot(to)));
+            if (axis.Length < 1e-12)
+            {
+                if (d > 0) { D = 1; return; }
+                axis = Math.Abs(from.X) < 0.9 ? from.Cross(UnitVector3D.UnitX) : from.Cross(UnitVector3D.UnitY);
+            }
+            var r = new Rotation3D(axis.Normalize(), Math.Acos(d));
+            A = r.A; B = r.B; C = r.C; D = r.D;
+        }
+        public bool IsIdentity() => Math.Abs(A) < 1e-12 && Math.Abs(B) < 1e-12 && Math.Abs(C) < 1e-12;
         public Rotation3D Normalize()
         {
             var l = Math.Sqrt(A * A + B * B + C * C + D * D);
@@ -97,6 +113,7 @@ namespace Autodesk.Navisworks.Api
         public double Get(int row, int column) => m[row * 3 + column];
         public Vector3D Apply(Vector3D v) => new Vector3D(
             m[0] * v.X + m[1] * v.Y + m[2] * v.Z, m[3] * v.X + m[4] * v.Y + m[5] * v.Z, m[6] * v.X + m[7] * v.Y + m[8] * v.Z);
+        public Matrix3 Transposed() => new Matrix3(m[0], m[3], m[6], m[1], m[4], m[7], m[2], m[5], m[8]);
         public static Matrix3 operator *(Matrix3 a, Matrix3 b)
         {
             var r = new Matrix3();
@@ -117,10 +134,12 @@ namespace Autodesk.Navisworks.Api
         public override string ToString() => $"scale {Scale} rotation {Rotation} translation {Translation}";
     }
 
-    /// <summary>An affine transform: p' = Linear p + Translation (rotation, then uniform or axis scale).</summary>
+    /// <summary>An affine transform, p' = p Linear + Translation for row vectors p (the host's layout): scale, then
+    /// rotation, then translation.</summary>
     public class Transform3D
     {
-        public Matrix3 Linear { get; }
+        readonly Matrix3 lin; // the same map for column vectors: p' = lin p
+        public Matrix3 Linear => lin.Transposed();
         public Vector3D Translation { get; }
         readonly TransformFactors factors;
         public Transform3D() : this(new Rotation3D(), new Vector3D(0, 0, 0)) { }
@@ -128,24 +147,25 @@ namespace Autodesk.Navisworks.Api
         public Transform3D(Rotation3D rotation, Vector3D scale, Vector3D translation)
         {
             var r = rotation.ToMatrix3();
-            Linear = r * new Matrix3(scale.X, 0, 0, 0, scale.Y, 0, 0, 0, scale.Z);
+            lin = r * new Matrix3(scale.X, 0, 0, 0, scale.Y, 0, 0, 0, scale.Z);
             Translation = translation;
             factors = new TransformFactors(scale, rotation, translation);
         }
-        Transform3D(Matrix3 linear, Vector3D translation, TransformFactors f) { Linear = linear; Translation = translation; factors = f; }
+        public Transform3D(Rotation3D rotation) : this(rotation, new Vector3D(0, 0, 0)) { }
+        Transform3D(Matrix3 linear, Vector3D translation, TransformFactors f) { lin = linear; Translation = translation; factors = f; }
         public static Transform3D Identity => new Transform3D();
         public TransformFactors Factor() => factors;
-        public bool IsIdentity => factors.Rotation.IsIdentity && factors.Scale.TolerantEquals(new Vector3D(1, 1, 1)) && Translation.Length < 1e-12;
+        public bool IsIdentity => factors.Rotation.IsIdentity() && factors.Scale.TolerantEquals(new Vector3D(1, 1, 1)) && Translation.Length < 1e-12;
         public Point3D Apply(Point3D p)
         {
-            var v = Linear.Apply(p.ToVector3D()) + Translation;
+            var v = lin.Apply(p.ToVector3D()) + Translation;
             return new Point3D(v.X, v.Y, v.Z);
         }
         /// <summary>This transform applied after <paramref name="first"/>.</summary>
         public static Transform3D Multiply(Transform3D first, Transform3D second)
-            => new Transform3D(second.Linear * first.Linear, second.Linear.Apply(first.Translation) + second.Translation,
+            => new Transform3D(second.lin * first.lin, second.lin.Apply(first.Translation) + second.Translation,
                 new TransformFactors(new Vector3D(first.factors.Scale.X * second.factors.Scale.X, first.factors.Scale.Y * second.factors.Scale.Y, first.factors.Scale.Z * second.factors.Scale.Z),
-                    second.factors.Rotation * first.factors.Rotation, second.Linear.Apply(first.Translation) + second.Translation));
+                    second.factors.Rotation * first.factors.Rotation, second.lin.Apply(first.Translation) + second.Translation));
         public bool TolerantEquals(Transform3D t)
         {
             for (int i = 0; i < 3; i++)
@@ -162,6 +182,7 @@ namespace Autodesk.Navisworks.Api
         public BoundingBox3D(Point3D min, Point3D max) { Min = min; Max = max; }
         public Point3D Center => new Point3D((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
         public bool IsEmpty => Min.X > Max.X;
+        public double Volume => IsEmpty ? 0 : (Max.X - Min.X) * (Max.Y - Min.Y) * (Max.Z - Min.Z);
         public Vector3D Size => IsEmpty ? new Vector3D(0, 0, 0) : Max.ToVector3D() - Min.ToVector3D();
         public static BoundingBox3D Empty => new BoundingBox3D(new Point3D(double.MaxValue, double.MaxValue, double.MaxValue), new Point3D(double.MinValue, double.MinValue, double.MinValue));
         public BoundingBox3D Extend(Point3D p) => new BoundingBox3D(new Point3D(Math.Min(Min.X, p.X), Math.Min(Min.Y, p.Y), Math.Min(Min.Z, p.Z)), new Point3D(Math.Max(Max.X, p.X), Math.Max(Max.Y, p.Y), Math.Max(Max.Z, p.Z)));

@@ -50,6 +50,9 @@ namespace Autodesk.Navisworks.Api.Interop
 
     public static class LcOpShadFragTransformElement
     {
+        /// <summary>The geometry's override transform; the stand-in's items have none, so it stays as given.</summary>
+        public static void GetOverride(LcOpState state, Autodesk.Navisworks.Api.ModelGeometry geometry, Autodesk.Navisworks.Api.Transform3D transform) { }
+
         public static void CaptureSnapshot(LcOpState state, IEnumerable<Collection<int>> paths, LcOpShadFragTransformSnapshot snapshot)
         {
             int n = paths.Count();

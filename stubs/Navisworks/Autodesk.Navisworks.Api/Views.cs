@@ -88,10 +88,10 @@ namespace Autodesk.Navisworks.Api
 
     public class MaterialOverride
     {
-        public ModelItemCollection Item { get; }
+        public ModelItem Item { get; }
         public Color Color { get; }
         public double? Transparency { get; }
-        public MaterialOverride(ModelItemCollection items, Color color, double? transparency) { Item = items; Color = color; Transparency = transparency; }
+        public MaterialOverride(ModelItem item, Color color, double? transparency) { Item = item; Color = color; Transparency = transparency; }
     }
 
     public class AppearanceOverrides

@@ -42,7 +42,7 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
             var m = new double[16];
             for (int i = 0; i < 3; i++)
                 for (int j = 0; j < 3; j++)
-                    m[i * 4 + j] = t.Linear.Get(j, i);
+                    m[i * 4 + j] = t.Linear.Get(i, j);
             m[12] = t.Translation.X; m[13] = t.Translation.Y; m[14] = t.Translation.Z; m[15] = 1;
             Matrix = m;
         }
