@@ -134,6 +134,30 @@ namespace vim
                 return Update((byte*)&value, sizeof(T));
             }
 
+            /// <summary>
+            /// count elements of data from offset.
+            /// </summary>
+            public State64 Update<T>(T[] data, int offset, int count) where T : unmanaged
+            {
+                fixed (T* p = data)
+                    return Update((byte*)(p + offset), count * sizeof(T));
+            }
+
+            public State64 Update<T>(T* p, int count) where T : unmanaged
+            {
+                return Update((byte*)p, count * sizeof(T));
+            }
+
+            /// <summary>
+            /// Each element in turn, as Update(value).
+            /// </summary>
+            public State64 Update<T>(System.Collections.Generic.IReadOnlyList<T> list) where T : unmanaged
+            {
+                foreach (var v in list)
+                    Update(v);
+                return this;
+            }
+
             public ulong Get()
             {
                 ulong h64;
