@@ -3,6 +3,7 @@ using Matrix4 = ralveto.Matrix4;
 using System;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using vimexp;
+using static ralveto.Extension;
 
 using vMesh = vim.Vimexp2.vMesh;
 
@@ -100,7 +101,7 @@ namespace Evvirel {
 			Vector3d BA = B - A;
 			double len2 = BA.LenghtSquared;
 			double thick = GetThickness(len2);
-			Meshes[0].AddLine(new vim.Vector3d(A.x, A.y, A.z), new vim.Vector3d(B.x, B.y, B.z), thick);
+			Meshes[0].AddLine(new Vector3d(A.x, A.y, A.z), new Vector3d(B.x, B.y, B.z), thick);
 		}
 
 		/// <summary>

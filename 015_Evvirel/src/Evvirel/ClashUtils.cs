@@ -7,6 +7,8 @@ namespace Evvirel
     using System.Diagnostics;
     using System.Windows.Forms;
     using vim;
+    using DorviLin;
+    using ClashTest = Autodesk.Navisworks.Api.Clash.ClashTest;
 
     class ClashUtils
     {

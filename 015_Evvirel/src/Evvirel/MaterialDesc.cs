@@ -1,4 +1,5 @@
 using Vector3 = vim.Vector3;
+using Vector2 = vim.Vector2;
 using System;
 using System.Globalization;
 using System.Collections.Generic;
@@ -124,7 +125,7 @@ namespace Evvirel
             data.bumpamount = 1.0f;
             data.diffuse_map_id = vimexp.Guid.Empty;
             data.bump_map_id = vimexp.Guid.Empty;
-            data.normalmap_type = vimexp.MaterialDesc.NormalMapType.None;
+            data.normalmap_type = vimexp.MaterialDesc.NormalMapType.NMT_UNKNOWN;
 
             //from TextureDesc
             data.angle = 0.0f;
@@ -141,7 +142,7 @@ namespace Evvirel
 
             // add MaterialDesc defaults:
             data.material_type = 0;
-            data.cullMode = vimexp.MaterialDesc.CullMode.None;
+            data.cullMode = vimexp.MaterialDesc.CullMode.MD_CM_NONE;
 
             if (matStorage != null)
             {
@@ -190,12 +191,12 @@ namespace Evvirel
             try
             {
                 //if there is no ending .norm on material - it's by default Direct 
-                data.normalmap_type = vimexp.MaterialDesc.NormalMapType.Direct;
+                data.normalmap_type = vimexp.MaterialDesc.NormalMapType.NMT_NORMALMAP;
 
                 //test for .norm ending
                 string withoutEnding = Path.GetFileNameWithoutExtension(texturePath);
                 if (withoutEnding.EndsWith(".norm"))
-                    data.normalmap_type = vimexp.MaterialDesc.NormalMapType.Indirect;
+                    data.normalmap_type = vimexp.MaterialDesc.NormalMapType.NMT_HEIGHTMAP;
             }
             catch (Exception e)
             {

@@ -1,4 +1,5 @@
 using Matrix4 = ralveto.Matrix4;
+using SurfaceDef = vimexp.SurfaceDef;
 using System;
 using System.Diagnostics;
 using System.Collections.Generic;
@@ -378,13 +379,13 @@ namespace Evvirel
                 // Holds the result of the last non-empty mesh only.
                 meshData = m.NumPoints > 0 && m.Indexes.Count > 0;
 
-                m.CheckFarMesh(centerToBox: true);
+                m.CheckFarMesh(true);
                 m.CalculateGuid(OptionsLimitedMeshPrecision);
 
                 // Counts indices/3 even for point or line meshes.
                 _scenePart.stats.geom.faces += (ulong)m.Indexes.Count / 3;
                 // count points only for huge point clouds
-                if (m.data.topology == MeshDesc.TopologyType.Point)
+                if (m.data.topology == MeshDesc.TopologyType.Points)
                     _scenePart.stats.geom.points += (ulong)m.NumPoints;
             }
 
@@ -442,7 +443,7 @@ namespace Evvirel
                     if (m.NumPoints == 0) return false;
                     // The first surface covers all points in the mesh, which may include points
                     // from earlier fragments.
-                    var numTris = topology == MeshDesc.TopologyType.Triangle ? m.NumPoints / 3 : 1;
+                    var numTris = topology == MeshDesc.TopologyType.Triangles ? m.NumPoints / 3 : 1;
                     SurfaceDef surface = new SurfaceDef
                     {
                         first_face = 0,
@@ -459,7 +460,7 @@ namespace Evvirel
                     // second and further surfaces
                     SurfaceDef sd = desc.surfaces[desc.surfaces.Count - 1];
                     var pointIndex = sd.startPointIndex + sd.numPoints;
-                    var numTris = topology == MeshDesc.TopologyType.Triangle ? numPoints / 3 : 1;
+                    var numTris = topology == MeshDesc.TopologyType.Triangles ? numPoints / 3 : 1;
 
                     // A triangle surface with fewer than 3 points is rejected.
                     if (numTris == 0)

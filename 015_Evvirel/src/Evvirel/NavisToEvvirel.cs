@@ -9,6 +9,7 @@ using DorviLin;
 using Switchback = vim.Switchback;
 using System.Threading;
 using vim;
+using SheetInfo = Autodesk.Navisworks.Api.SheetInfo;
 
 namespace Evvirel
 {
@@ -339,7 +340,7 @@ namespace Evvirel
 
             // Every request gets a fresh guid. The host id depends on whether the master runs as
             // the clash variant.
-            result = new Switchback.ToIssue_Request() { CadHostAppId = appMaster.config.type == AppType.NavisworksClashes ? HostApp.Id.NavisworkClashes_i : HostApp.Id.Navisworks_i, Guid = Guid.NewGuid().ToString(), Version = 1, Snapshot = Utils.GetSnapshot(), SwitchbackLink = switchbackLink, VisualOperations = Utils.CreateVisualOperations(switchbackLink) };
+            result = new Switchback.ToIssue_Request() { CadHostAppId = (int)(appMaster.config.type == AppType.NavisworksClashes ? HostApp.Id.NavisworkClashes_i : HostApp.Id.Navisworks_i), Guid = Guid.NewGuid().ToString(), Version = 1, Snapshot = Utils.GetSnapshot(), SwitchbackLink = switchbackLink, VisualOperations = Utils.CreateVisualOperations(switchbackLink) };
 
             try
             {
@@ -891,7 +892,7 @@ namespace Evvirel
                 sb.AppendLine("DoGetMergeData exception:");
                 sb.AppendLine(msg);
 
-                ralveto.ExceptionSubmit.SendReport(sb.ToString());
+                ralveto.ExceptionSubmit.SendReport(sb.ToString(), false);
             }
             // On failure the caller receives null instead of serialised data, and a report is
             // sent.
@@ -1049,7 +1050,7 @@ namespace Evvirel
 
                         using (new ralveto.Utils.LogStopwatch("On SectionsExecute:"))
                         {
-                            ViewPoints.SectionsExecute(request.CommonArgs.SectionCuts, replacedBySectionCutsInImport: true);
+                            ViewPoints.SectionsExecute(request.CommonArgs.SectionCuts);
                         }
                     }
                 }
@@ -1138,7 +1139,7 @@ namespace Evvirel
 
                         using (new ralveto.Utils.LogStopwatch("On SectionsExecute:"))
                         {
-                            ViewPoints.SectionsExecute(request.CommonArgs.SectionCuts, replacedBySectionCutsInImport: true);
+                            ViewPoints.SectionsExecute(request.CommonArgs.SectionCuts);
                         }
                     }
                 }
@@ -1218,7 +1219,7 @@ namespace Evvirel
 
                         using (new ralveto.Utils.LogStopwatch("On SectionsExecute:"))
                         {
-                            ViewPoints.SectionsExecute(request.CommonArgs.SectionCuts, replacedBySectionCutsInImport: true);
+                            ViewPoints.SectionsExecute(request.CommonArgs.SectionCuts);
                         }
                     }
                 }

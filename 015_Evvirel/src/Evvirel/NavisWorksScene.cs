@@ -73,7 +73,7 @@ namespace Evvirel
             ModelItem mi,
             NavisworksScene parent,
             ExportOptionsProvider optionsProvider
-        ) : base(sceneStorageDesc: sc, addCameraEntity: true)
+        ) : base(sc)
         {
             var mtyp = ClashUtils.GetModelType(mi);
             _options = optionsProvider;
@@ -82,7 +82,7 @@ namespace Evvirel
             _meshExport = new MeshExport(this, _options);
 
             SetSceneUIName(sc.node.DisplayName);
-            m_sceneDesc = SceneDesc.NewSceneDesc();
+            m_sceneDesc = Evvirel.SceneDesc.NewSceneDesc();
 
             // The scene's world transform is this item's own transform composed with the parent
             // scene's world transform, so nested scenes accumulate their offsets.
@@ -446,7 +446,7 @@ namespace Evvirel
 
         private void AddNodeData(vimexp.NodeData nodeData, out int nodeDataId)
         {
-            nodeDataId = NodeDataStorage.AddNodeData(nodeData, parentId: -1);
+            nodeDataId = NodeDataStorage.AddNodeData(nodeData, nodeId: -1);
         }
 
         /// <summary>

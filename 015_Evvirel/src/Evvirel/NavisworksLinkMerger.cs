@@ -22,7 +22,7 @@ namespace Evvirel
         {
             if (modelTag == null)
             {
-                evvirelId = Project.GetEvvirelIdFromSceneId(link.source_id);
+                evvirelId = vimexp.Project.GetEvvirelIdFromSceneId(link.source_id);
                 return;
             }
 

@@ -1,4 +1,6 @@
 using Matrix4 = ralveto.Matrix4;
+using SheetInfo = Autodesk.Navisworks.Api.SheetInfo;
+using Color = Autodesk.Navisworks.Api.Color;
 using System;
 using System.Collections.Generic;
 using System.IO;
