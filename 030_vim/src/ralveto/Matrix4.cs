@@ -208,6 +208,9 @@ namespace ralveto
 
         public static Matrix4 operator *(Matrix4 a, Matrix4 b)
         {
+            // A missing factor counts as the identity.
+            if (ReferenceEquals(b, null)) return new Matrix4(a);
+            if (ReferenceEquals(a, null)) return new Matrix4(b);
             Matrix4 m = new Matrix4();
             m._11 = a._11 * b._11 + a._12 * b._21 + a._13 * b._31 + a._14 * b._41;
             m._21 = a._21 * b._11 + a._22 * b._21 + a._23 * b._31 + a._24 * b._41;

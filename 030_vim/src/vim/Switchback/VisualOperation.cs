@@ -19,5 +19,12 @@ namespace vim.Switchback
 		Unhide,
 		Require,
 		Unrequire,
+		// the Navisworks plug-in's names (015)
+		ShowOnly = HiddenExcept,
+		ShowExceptThis = Hide,
+		IsolateThisOnly = Isolate,
+		IsolateIsolatedOnly = 12,
+		IsolateClashed = 13,
+		IsolateAllModels = 14,
 	}
 }
