@@ -72,7 +72,7 @@ namespace Autodesk.Navisworks.Api
         public List<SavedItem> Children { get; } = new List<SavedItem>();
     }
 
-    public class Tool { }
+    public enum Tool { None, Select, SelectBox, Orbit, Pan, Zoom, Walk }
 
     public class Document
     {
@@ -87,7 +87,7 @@ namespace Autodesk.Navisworks.Api
         public DocumentInfo DocumentInfo { get; } = new DocumentInfo();
         public View ActiveView { get; }
         public SheetInfo ActiveSheet { get; private set; } = new SheetInfo("3d", "3D", SheetType.Sheet3d);
-        public Tool Tool { get; set; }
+        public Tool Tool { get; set; } = Tool.Select;
         public bool IsClear => Models.Count == 0;
         public object Clash => Autodesk.Navisworks.Api.Clash.DocumentExtensions.GetClash(this);
         /// <summary>The document's parts (Clash Detective) by their type.</summary>
@@ -238,16 +238,18 @@ namespace Autodesk.Navisworks.Api
         public int InstanceHashCode => InstanceGuid.GetHashCode();
         public ModelItemEnumerableCollection Instances => new ModelItemEnumerableCollection(new[] { this });
 
-        /// <summary>The item's transform to the world: its own, its ancestors' and its model's.</summary>
-        public Transform3D Transform
+        /// <summary>The item's transform relative to its parent; a model's root item carries its model's transform.</summary>
+        public Transform3D Transform => Parent == null && Model != null ? Transform3D.Multiply(LocalTransform, Model.Transform) : LocalTransform;
+
+        /// <summary>The item's transform to the world: its own and its ancestors'.</summary>
+        public Transform3D WorldTransform
         {
             get
             {
-                var t = LocalTransform;
+                var t = Transform;
                 for (var p = Parent; p != null; p = p.Parent)
-                    t = Transform3D.Multiply(t, p.LocalTransform);
-                var m = Model;
-                return m == null ? t : Transform3D.Multiply(t, m.Transform);
+                    t = Transform3D.Multiply(t, p.Transform);
+                return t;
             }
         }
 
@@ -308,7 +310,7 @@ namespace Autodesk.Navisworks.Api
         {
             get
             {
-                var t = Item.Transform;
+                var t = Item.WorldTransform;
                 var box = BoundingBox3D.Empty;
                 for (int i = 0; i + 2 < Positions.Length; i += 3)
                     box = box.Extend(t.Apply(new Point3D(Positions[i], Positions[i + 1], Positions[i + 2])));

@@ -45,6 +45,7 @@ namespace Autodesk.Navisworks.Api
         public double Z { get; }
         public Point3D(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3D ToVector3D() => new Vector3D(X, Y, Z);
+        public Vector3D Subtract(Point3D p) => new Vector3D(X - p.X, Y - p.Y, Z - p.Z);
         public override string ToString() => $"({X}, {Y}, {Z})";
     }
 

@@ -202,7 +202,7 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         }
         public InwOaPath path { get; }
         public nwEVertexProperty VertexProps => nwEVertexProperty.eNORMAL | nwEVertexProperty.eCOLOR;
-        public InwLTransform3f GetLocalToWorldMatrix() => new InwLTransform3f(item.Transform);
+        public InwLTransform3f GetLocalToWorldMatrix() => new InwLTransform3f(item.WorldTransform);
 
         /// <summary>Diffuse, specular, shininess and transparency as the host's 1-based 14-float array.</summary>
         public object Appearance
