@@ -5,12 +5,14 @@ using System.Collections.Generic;
 namespace vim
 {
 	/// <summary>
-	/// A clash test exchanged with a CAD host together with its clashes: the test's guid and name.
+	/// A clash test exchanged with a CAD host together with its clashes: the test's guid, name and tolerance
+	/// (field 3, a float).
 	/// </summary>
 	public class ClashTest
 	{
 		public string guid { get; set; }
 		public string name { get; set; }
+		public float tolerance { get; set; }
 
 		public static ClashTest DeserializeLengthDelimited(System.IO.Stream stream){ ClashTest instance = new ClashTest(); DeserializeLengthDelimited(stream, instance); return instance; }
 		public static ClashTest DeserializeLengthDelimited(System.IO.Stream stream, ClashTest instance)
@@ -30,6 +32,9 @@ namespace vim
 						continue;
 					case 2:
 						instance.name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
+						continue;
+					case 3:
+						instance.tolerance = new System.IO.BinaryReader(stream).ReadSingle();
 						continue;
 					default:
 						if (key.Field == 0)
@@ -53,6 +58,11 @@ namespace vim
 			{
 				stream.WriteByte(18);
 				SilentOrbit.ProtocolBuffers.ProtocolParser.WriteString(stream, instance.name);
+			}
+			if (instance.tolerance != 0)
+			{
+				stream.WriteByte(29);
+				stream.Write(BitConverter.GetBytes(instance.tolerance), 0, 4);
 			}
 		}
 	}

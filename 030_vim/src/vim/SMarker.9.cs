@@ -171,6 +171,11 @@ return instance;
 	/// go on the wire; the NonSerialized stream and path members are never written or read here.
 	/// </summary>
 	public class Snapshot {
+		/// <summary>
+		/// Bits of sub_markups_type: a JPEG image, given by links, grabbed from the host's view (a grabbed JPEG,
+		/// 5, is what the Navisworks plug-in's own snapshots carry).
+		/// </summary>
+		public static class SnapshotType { public const int st_jpg = 1, st_link = 2, st_grab = 4; }
 		public LinksStruct links = new LinksStruct {  };
 		public string filename { get; set; }
 		public byte[] buffer_original { get; set; }
