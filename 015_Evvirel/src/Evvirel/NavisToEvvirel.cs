@@ -466,7 +466,7 @@ namespace Evvirel
 
                                 m0.camera = new SMarker.CameraTransform
                                 {
-                                    type = mgr.m_cam_projection == 1 ? SMarker.CameraTransform.CameraType.ctParalel : SMarker.CameraTransform.CameraType.ctPerspective,
+                                    type = mgr.m_cam_projection == 1 ? SMarker.CameraTransform.CameraType.Orthogonal : SMarker.CameraTransform.CameraType.Perspective,
                                     position_bind = new Vector3d { x = -(mgr.m_cam_pos.X / unitScale), y = (mgr.m_cam_pos.Z / unitScale), z = -(mgr.m_cam_pos.Y / unitScale) },
                                     forward_bind = new Vector3 { x = -(float)up.X, y = (float)up.Z, z = -(float)up.Y },
                                     up_bind = new Vector3 { x = -(float)forward.X, y = (float)forward.Z, z = -(float)forward.Y },
@@ -482,7 +482,7 @@ namespace Evvirel
                                 // units, so a height field of 10 at unitScale 2 gives 2.5. For a
                                 // perspective view it is the length of the group's bounding-box
                                 // diagonal.
-                                if (m0.camera.type == SMarker.CameraTransform.CameraType.ctParalel)
+                                if (m0.camera.type == SMarker.CameraTransform.CameraType.Orthogonal)
                                     m0.camera.viewToWorldScale = (float)(mgr.m_cam_HeightField / 2 / unitScale);
                                 else
                                     m0.camera.viewToWorldScale = (float)((mgr.bb_max - mgr.bb_min).Length / 1.0 / unitScale);
@@ -490,7 +490,7 @@ namespace Evvirel
                                 // Only parallel views overwrite fov here, converting the height
                                 // field from radians to degrees. Perspective views keep the 45 set
                                 // above.
-                                if (m0.camera.type == SMarker.CameraTransform.CameraType.ctParalel)
+                                if (m0.camera.type == SMarker.CameraTransform.CameraType.Orthogonal)
                                     m0.camera.fov = (float)(mgr.m_cam_HeightField * 180.0 / Math.PI);
 
                                 if (mgr.bb_min != null && mgr.bb_max != null)
@@ -561,7 +561,7 @@ namespace Evvirel
                             {
                                 SMarker.Comment cc = new SMarker.Comment()
                                 {
-                                    type = SMarker.Comment.CommentType.ct_Text_Ver1,
+                                    type = SMarker.Comment.CommentType.Text,
                                     GUID = Guid.NewGuid(),
                                     text = c.m_body,
                                     created = c.m_dateTime,
@@ -598,7 +598,7 @@ namespace Evvirel
 
                                 m1.camera = new SMarker.CameraTransform
                                 {
-                                    type = goo.m_cam_projection == 1 ? SMarker.CameraTransform.CameraType.ctParalel : SMarker.CameraTransform.CameraType.ctPerspective,
+                                    type = goo.m_cam_projection == 1 ? SMarker.CameraTransform.CameraType.Orthogonal : SMarker.CameraTransform.CameraType.Perspective,
                                     position_bind = new Vector3d { x = -(goo.m_cam_pos.X / unitScale), y = (goo.m_cam_pos.Z / unitScale), z = -(goo.m_cam_pos.Y / unitScale) },
                                     forward_bind = new Vector3 { x = -(float)up.X, y = (float)up.Z, z = -(float)up.Y },
                                     up_bind = new Vector3 { x = -(float)forward.X, y = (float)forward.Z, z = -(float)forward.Y },
@@ -614,7 +614,7 @@ namespace Evvirel
                                 // (10 at scale 2 gives 10). A perspective view instead turns the
                                 // height field into fov degrees and keeps the distance/3 scale set
                                 // above.
-                                if (m1.camera.type == SMarker.CameraTransform.CameraType.ctParalel)
+                                if (m1.camera.type == SMarker.CameraTransform.CameraType.Orthogonal)
                                     m1.camera.viewToWorldScale = ((float)(goo.m_cam_HeightField / unitScale)) * 2;
                                 else
                                     m1.camera.fov = (float)(goo.m_cam_HeightField * 180.0 / Math.PI);
@@ -688,7 +688,7 @@ namespace Evvirel
                             {
                                 SMarker.Comment cc = new SMarker.Comment()
                                 {
-                                    type = SMarker.Comment.CommentType.ct_Text_Ver1,
+                                    type = SMarker.Comment.CommentType.Text,
                                     GUID = Guid.NewGuid(),
                                     text = c.m_body,
                                     created = c.m_dateTime,
