@@ -76,6 +76,10 @@ namespace vim
 			// the service tells a plug-in that it is available, or its state (Navisworks)
 			AP_IPC_CMD_AVAILABILITY_NOTIFY = 53,
 			AP_IPC_CMD_PASS_PARAM_SYSTEM_STATE_NOTIFY = 54,
+			// the service GUI's clash requests to a CAD (009 rpcRequestClashes)
+			I2_BUILD_CLASH_TEST_PREVIEW = ClashesGetPreview,
+			I2_BUILD_CLASH_TEST = ClashesGet,
+			UPDATE_CLASH_MARKER = ClashesUpdate,
 		}
 
 		public enum ResultStatus {
