@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using amazon.lib;
 using Autodesk.Navisworks.Api;
 using vim;
@@ -27,7 +28,20 @@ namespace Evvirel
             var dispatcher = NavisToEvvirel.InternalInstance?.dispatcher;
             if (dispatcher == null)
                 return Task.Run(() => DoExport(exportArgs, pb));
-            return dispatcher.InvokeAsync(() => DoExport(exportArgs, pb)).Task;
+            var done = new TaskCompletionSource<bool>();
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
+            {
+                try
+                {
+                    DoExport(exportArgs, pb);
+                    done.SetResult(true);
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e);
+                }
+            }));
+            return done.Task;
         }
 
         static void DoExport(ExportArgs exportArgs, ProgressBar pb)

@@ -7,8 +7,8 @@ using vimexp;
 namespace Evvirel
 {
     /// <summary>
-    /// Writes each model item's name, type and property categories into the entity storage; the properties also
-    /// feed the id generator of the model's source type and the material storage.
+    /// Writes each model item's property categories (its name and type are the host's "Item" category) into the
+    /// entity storage; the properties also feed the id generator of the model's source type and the material storage.
     /// </summary>
     public sealed class NavisworksEntityExport : EntityExport
     {
@@ -27,9 +27,6 @@ namespace Evvirel
         {
             var itemId = StartEntity();
             _materialStorage.StartEntity();
-
-            storage.AddAttribute(itemId, EntityAttributes.NwNameAttrib, modelItem.DisplayName ?? "");
-            storage.AddAttribute(itemId, EntityAttributes.NwTypeAttrib, modelItem.ClassDisplayName ?? "");
 
             foreach (var category in modelItem.PropertyCategories)
             {

@@ -218,7 +218,23 @@ namespace Autodesk.Navisworks.Api
         /// <summary>The item's transform relative to its parent (a model file's own is its model's).</summary>
         public Transform3D LocalTransform { get; set; } = new Transform3D();
         public ModelGeometry Geometry { get; private set; }
-        public PropertyCategoryCollection PropertyCategories { get; } = new PropertyCategoryCollection();
+        readonly PropertyCategoryCollection categories = new PropertyCategoryCollection();
+
+        /// <summary>The item's property categories; the first is the host's "Item" category (name, type, GUID, hidden).</summary>
+        public PropertyCategoryCollection PropertyCategories
+        {
+            get
+            {
+                var item = categories.FindCategoryByName(PropertyCategoryNames.Item);
+                if (item == null) categories.Insert(0, item = new PropertyCategory(PropertyCategoryNames.Item, "Item"));
+                item.Properties.Clear();
+                item.Properties.Add(new DataProperty(DataPropertyNames.ItemName, "Name", VariantData.FromDisplayString(DisplayName ?? "")));
+                item.Properties.Add(new DataProperty("LcOaSceneBaseClassUserName", "Type", VariantData.FromDisplayString(ClassDisplayName ?? "")));
+                item.Properties.Add(new DataProperty(DataPropertyNames.ItemGuid, "GUID", VariantData.FromDisplayString(InstanceGuid.ToString())));
+                item.Properties.Add(new DataProperty("LcOaNodeHidden", "Hidden", VariantData.FromDisplayString(IsHidden ? "Yes" : "No")));
+                return categories;
+            }
+        }
         public bool IsHidden { get; set; }
         public bool IsCollection { get; set; }
         public bool IsComposite { get; set; }
