@@ -51,10 +51,10 @@ namespace Navisworks.Tests
             var level = root.AddChild(new ModelItem("Level 1") { ClassDisplayName = "Layer", IsLayer = true });
             Wall = level.AddChild(Box("Wall", 4, 0.2, 3, new Vector3D(0, 0, 0), new Color(0.8, 0.8, 0.7)));
             Wall.PropertyCategories.Add("LcRevitData_Element", "Element", "LcRevitPropertyElementCategory", "Category", VariantData.FromDisplayString("Walls"));
-            Wall.PropertyCategories.Add("LcRevitData_Element", "Element", "lcldrevit_parameter_-1019000", "Id", VariantData.FromInt32(1001));
+            Wall.PropertyCategories.Add("LcRevitId", "Element ID", "LcOaNat64AttributeValue", "Value", VariantData.FromInt32(1001));
             Column = level.AddChild(Box("Column", 0.4, 0.4, 3, new Vector3D(1, 0, 0), new Color(0.5, 0.5, 0.5)));
             Column.PropertyCategories.Add("LcOaExMaterial", "Material", "LcOaMaterialName", "Name", VariantData.FromDisplayString("Concrete"));
-            Column.PropertyCategories.Add("LcRevitData_Element", "Element", "lcldrevit_parameter_-1019000", "Id", VariantData.FromInt32(1002));
+            Column.PropertyCategories.Add("LcRevitId", "Element ID", "LcOaNat64AttributeValue", "Value", VariantData.FromInt32(1002));
             Doc.Models.Add(new Model(Path.Combine(workingFolder, "Plant.nwc"), root) { Creator = "LcNwcLoaderPlugin:lcldrevit" });
             var grid = new GridSystem("Grid");
             grid.Levels.Add(new GridLevel("Level 1", 0));
@@ -106,7 +106,12 @@ namespace Navisworks.Tests
         }
 
         /// <summary>Runs an action on Navisworks' UI thread.</summary>
-        public void OnUiThread(Action action) => dispatcher.Invoke(action);
+        public void OnUiThread(Action action)
+        {
+            var done = new ManualResetEventSlim();
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => { try { action(); } finally { done.Set(); } }));
+            Assert.True(done.Wait(10000));
+        }
 
         public void Dispose()
         {

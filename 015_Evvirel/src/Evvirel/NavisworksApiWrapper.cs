@@ -93,6 +93,7 @@ namespace Evvirel
         /// </summary>
         public static void ApplyCamera(Viewpoint viewpoint, Switchback.CameraSwitchback camera)
         {
+            vimexp.Utils.UnitInfo.Create<Utils.UnitInfo>();
             double scale = Utils.GetScale();
             var position = new Point3D(-camera.Position.x * scale, -camera.Position.z * scale, camera.Position.y * scale);
             var forward = new Vector3D(-camera.Forward.x, -camera.Forward.z, camera.Forward.y).Normalize();

@@ -12,8 +12,9 @@ namespace Evvirel.Navisworks
         /// </summary>
         public enum IfcIdType { None = 0, IfcGuidParameter = 1, GlobalId = 2, IfcGuid = 3 }
 
-        private const string RevitElementCategory = "LcRevitData_Element";
-        private const string RevitElementIdProperty = "lcldrevit_parameter_-1019000";
+        // the element id Navisworks reads from a Revit file (as ClashUtils finds it)
+        private const string RevitElementCategory = "LcRevitId";
+        private const string RevitElementIdProperty = "LcOaNat64AttributeValue";
         private const string NwItemGuidProperty = "LcOaNodeGuid";
         private const string NameProperty = "LcOaSceneBaseUserName";
         private const string TypeProperty = "LcOaSceneBaseClassUserName";

@@ -91,9 +91,12 @@ namespace Autodesk.Navisworks.Api.Clash
 
         public void TestsEditResultComments(SavedItem result, CommentCollection comments) => result.Comments.CopyFrom(comments.ToList());
 
-        /// <summary>Runs the test: its results are replaced by the overlapping pairs of geometry items.</summary>
+        /// <summary>Runs the test: its results become the overlapping pairs of geometry items; a pair that was already
+        /// reported keeps its result (status, assignee, comments), wherever it was filed.</summary>
         public void TestsRunTest(ClashTest test)
         {
+            var old = test.Children.SelectMany(c => c is ClashResultGroup g ? g.Children.OfType<ClashResult>() : new[] { c as ClashResult })
+                .Where(r => r != null).ToDictionary(r => (r.Item1, r.Item2));
             test.Children.Clear();
             var a = test.SelectionA.Selection.SelectMany(i => i.DescendantsAndSelf).Where(i => i.HasGeometry).Distinct().ToList();
             var b = test.SelectionB.Selection.SelectMany(i => i.DescendantsAndSelf).Where(i => i.HasGeometry).Distinct().ToList();
@@ -110,6 +113,7 @@ namespace Autodesk.Navisworks.Api.Clash
                     var max = new Point3D(Math.Min(b1.Max.X, b2.Max.X), Math.Min(b1.Max.Y, b2.Max.Y), Math.Min(b1.Max.Z, b2.Max.Z));
                     if (min.X > max.X + t || min.Y > max.Y + t || min.Z > max.Z + t) continue;
                     seen.Add((i1, i2));
+                    if (old.TryGetValue((i1, i2), out var kept)) { test.Children.Add(kept); n++; continue; }
                     var box = new BoundingBox3D(min, max);
                     test.Children.Add(new ClashResult { DisplayName = "Clash" + (++n), Item1 = i1, Item2 = i2, BoundingBox = box, Center = box.Center, Distance = -Math.Min(max.X - min.X, Math.Min(max.Y - min.Y, max.Z - min.Z)) });
                 }

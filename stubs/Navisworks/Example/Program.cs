@@ -88,7 +88,7 @@ namespace NavisworksExample
             var level = root.AddChild(new ModelItem("Level 1") { ClassDisplayName = "Layer", IsLayer = true });
             var wall = level.AddChild(Box("Wall", 4, 0.2, 3, 0, 0, 0, new Color(0.8, 0.8, 0.7)));
             wall.PropertyCategories.Add("LcRevitData_Element", "Element", "LcRevitPropertyElementCategory", "Category", VariantData.FromDisplayString("Walls"));
-            wall.PropertyCategories.Add("LcRevitData_Element", "Element", "lcldrevit_parameter_-1019000", "Id", VariantData.FromInt32(1001));
+            wall.PropertyCategories.Add("LcRevitId", "Element ID", "LcOaNat64AttributeValue", "Value", VariantData.FromInt32(1001));
             var column = level.AddChild(Box("Column", 0.4, 0.4, 3, 1, 1, 0, new Color(0.6, 0.6, 0.6)));
             column.PropertyCategories.Add("LcOaExMaterial", "Material", "LcOaMaterialName", "Name", VariantData.FromDisplayString("Concrete"));
             doc.Models.Add(new Model(Path.Combine(Path.GetDirectoryName(doc.FileName), "Plant.nwc"), root));
