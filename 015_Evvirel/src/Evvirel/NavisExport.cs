@@ -63,7 +63,7 @@ namespace Evvirel
 
                     ExportStats.Reset();
                     vimexp.Utils.UnitInfo.Create<Utils.UnitInfo>();
-                    var options = new ExportOptionsProvider { RenderAppearance = exportArgs.export_params.render_appearance };
+                    var options = new ExportOptionsProvider { RenderAppearance = exportArgs.export_params.render_appearance, ExportLines = exportArgs.export_params.lines };
                     ViewPoints.SetEvvirelSchedulerView(exportArgs.export_params.view, out _, out _, out _);
 
                     EntityExport rootEntities = null;
