@@ -1,3 +1,4 @@
+using Matrix4 = ralveto.Matrix4;
 using System;
 using System.Collections.Generic;
 using Autodesk.Navisworks.Api.Interop.ComApi;
@@ -8,7 +9,8 @@ namespace Evvirel
     using Autodesk.Navisworks.Api.ComApi;
     using vim;
     using vimexp;
-    using vimexp.Utils;
+    using static vimexp.Utils;
+    using SceneStorageDesc = vimexp.Project.SceneStorageDesc;
 
     using ModelItem = Autodesk.Navisworks.Api.ModelItem;
     using Transform3D = Autodesk.Navisworks.Api.Transform3D;
@@ -71,7 +73,7 @@ namespace Evvirel
             ModelItem mi,
             NavisworksScene parent,
             ExportOptionsProvider optionsProvider
-        ) : base(sceneStorageDesc: sc, addCameraEntity: true)
+        ) : base(sc)
         {
             var mtyp = ClashUtils.GetModelType(mi);
             _options = optionsProvider;
@@ -80,7 +82,7 @@ namespace Evvirel
             _meshExport = new MeshExport(this, _options);
 
             SetSceneUIName(sc.node.DisplayName);
-            m_sceneDesc = SceneDesc.NewSceneDesc();
+            m_sceneDesc = Evvirel.SceneDesc.NewSceneDesc();
 
             // The scene's world transform is this item's own transform composed with the parent
             // scene's world transform, so nested scenes accumulate their offsets.
@@ -149,7 +151,7 @@ namespace Evvirel
 
             public GeometryInstanceCollection(Transform3D transform)
             {
-                ModelItemTransform = vim.Utils.GetTransform(transform);
+                ModelItemTransform = Utils.GetTransform(transform);
             }
 
             public void AddInstance(GeometryInstance inst, int nodeDataId)
@@ -428,7 +430,7 @@ namespace Evvirel
                 {
                     var nodeData = new NodeData()
                     {
-                        transform = vim.Utils.GetTransform(transform)
+                        transform = Utils.GetTransform(transform)
                     };
 
                     nodeDataid = NodeDataStorage.AddNodeDataAndInstance(entityId, nodeData);
@@ -444,7 +446,7 @@ namespace Evvirel
 
         private void AddNodeData(vimexp.NodeData nodeData, out int nodeDataId)
         {
-            nodeDataId = NodeDataStorage.AddNodeData(nodeData, parentId: -1);
+            nodeDataId = NodeDataStorage.AddNodeData(nodeData, nodeId: -1);
         }
 
         /// <summary>

@@ -200,6 +200,19 @@ namespace ralveto
             return 0;
         }
 
+        /// <summary>
+        /// The point v * this (row vector; the fourth row is the translation).
+        /// </summary>
+        public vim.Vector3 Mul(vim.Vector3 v)
+        {
+            return new vim.Vector3(v.x * _11 + v.y * _21 + v.z * _31 + _41, v.x * _12 + v.y * _22 + v.z * _32 + _42, v.x * _13 + v.y * _23 + v.z * _33 + _43);
+        }
+
+        public vim.Transform_d ToTransformD()
+        {
+            return new vim.Transform_d(this);
+        }
+
         public static Matrix4 CreateIdentity()
         {
             return new Matrix4();
@@ -207,6 +220,9 @@ namespace ralveto
 
         public static Matrix4 operator *(Matrix4 a, Matrix4 b)
         {
+            // A missing factor counts as the identity.
+            if (ReferenceEquals(b, null)) return new Matrix4(a);
+            if (ReferenceEquals(a, null)) return new Matrix4(b);
             Matrix4 m = new Matrix4();
             m._11 = a._11 * b._11 + a._12 * b._21 + a._13 * b._31 + a._14 * b._41;
             m._21 = a._21 * b._11 + a._22 * b._21 + a._23 * b._31 + a._24 * b._41;

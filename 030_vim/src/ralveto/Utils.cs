@@ -880,6 +880,10 @@ namespace ralveto
                 public bool SkipEmptyObjects { get; set; } = true;
                 /// <summary>A failed conversion keeps its branch folders and log (009).</summary>
                 public bool KeepBranchOnFail { get; set; }
+                /// <summary>
+                /// How the Navisworks exporter takes the coordinate system from the models.
+                /// </summary>
+                public ConfigFile.NavisCSModeFlags NavisCSMode { get; set; }
             }
 
             /// <summary>
@@ -897,6 +901,17 @@ namespace ralveto
                     SpCoreFail = 1,
                 }
 
+                /// <summary>
+                /// Navisworks coordinate system modes: none takes the first model's vectors as they are.
+                /// </summary>
+                [Flags]
+                public enum NavisCSModeFlags
+                {
+                    None = 0,
+                    ZeroTransform = 1,
+                    UseFrontAsNorth = 2,
+                    ExtractTransformFromFront = 4,
+                }
                 /// <summary>Revit unit types of parameters (names as "UT_PipeSize") stored as lengths, areas, volumes.</summary>
                 public class DefinitionUnitTypes
                 {

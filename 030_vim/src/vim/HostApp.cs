@@ -483,7 +483,7 @@ namespace vim
             evvirel_solibri,
             // 031 telemetry: the standalone programs and the issue tracker in each host
             Standalone, IssueTrackerStandalone, IssueTrackerAutocad, IssueTrackerNavisworks, IssueTrackerRevit,
-            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla, REVIT = Revit,
+            None = Unknown, none = Unknown, TEKLA_STRUCTURES = Tekla, REVIT = Revit, Navisworks_i = Navisworks, NavisworkClashes_i = NavisworksClashes,
             // hosts of the wider product that the service GUI (009) names and that have none here
             ARCHICAD64 = 100, ARCHICAD_C, REVITLT, CIVIL3D, SOLIDWORKS, BIMPLUS, POINTCLOUD, CUBICO, GLDFT, NWCADSIMPORT,
             OPENROOMS, OPENSPACES, NCM_S3, BIM360, Worksharing, Rhino4, Rhino5, PUBLISHER, EXTERNAL_IMPORT,
@@ -530,6 +530,8 @@ namespace vim
             Standalone = 4194304,
             // a plug-in loaded by a native CAD binary (Vectorworks)
             Binary = 8388608,
+            // a .NET plug-in of a desktop host without Unity (Navisworks)
+            Esko = 33554432,
             Windows = PC,
             WinUWP = Uwp
         }

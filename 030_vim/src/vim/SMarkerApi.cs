@@ -78,6 +78,19 @@ namespace vim
 			OnDocumentSavedAs = OnDocumentRenamed,
 			OnCreateDoc = 56,
 			OnGetProjectLocation = 57,
+			AP_IPC_MSG_PASS_PARAM_CLASHES_SHORT = ClashesGetPreview,
+			AP_IPC_MSG_PASS_PARAM_CLASHES_FULL = ClashesGet,
+			AP_IPC_MSG_PASS_PARAM_CLASH_PARAM_UPDATE = ClashesUpdate,
+			AP_IPC_CMD_CLASH_FILENAME_CHANGED = OnNewModelPathCallback,
+			// the issue tracker takes the host's selection modally (Navisworks)
+			setModalSelection = 58,
+			// the service tells a plug-in that it is available, or its state (Navisworks)
+			AP_IPC_CMD_AVAILABILITY_NOTIFY = 59,
+			AP_IPC_CMD_PASS_PARAM_SYSTEM_STATE_NOTIFY = 60,
+			// the service GUI's clash requests to a CAD (009 rpcRequestClashes)
+			I2_BUILD_CLASH_TEST_PREVIEW = ClashesGetPreview,
+			I2_BUILD_CLASH_TEST = ClashesGet,
+			UPDATE_CLASH_MARKER = ClashesUpdate,
 		}
 
 		public enum ResultStatus {

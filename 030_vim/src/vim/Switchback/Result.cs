@@ -14,5 +14,6 @@ namespace vim.Switchback
         Ok = Success,
         Error = Fail,
         PerspectiveViewNotSupported = NotAllowedPerspectiveView,
+        Cancelled = 4,
     }
 }

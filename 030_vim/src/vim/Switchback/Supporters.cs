@@ -11,7 +11,6 @@ namespace vim.Switchback
     public class PlainResponse
     {
         public Result Result { get; set; }
-
         public string ErrorMessage { get; set; }
 
         public static PlainResponse Deserialize(byte[] buffer)
