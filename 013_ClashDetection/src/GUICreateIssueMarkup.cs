@@ -8,6 +8,7 @@ using System;
 using System.Linq;
 using ui.common;
 using UnityEngine;
+using Measurements2D;
 using Image = markup.create.Image;
 using static Measurements2D;
 using static markup.create.MarkupsHistory;

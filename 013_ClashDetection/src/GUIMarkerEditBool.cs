@@ -3,6 +3,7 @@ using System;
 using UnityEngine;
 using input2;
 using ui.common;
+using info;
 
 
 /// <summary>

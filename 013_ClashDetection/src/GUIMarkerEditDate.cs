@@ -4,6 +4,7 @@ using System;
 using UnityEngine;
 using ui.common;
 using Daltalia.Localization;
+using info;
 
 /// <summary>
 /// Deadline editor built around a date picker that is created at runtime.

@@ -1,3 +1,4 @@
+using Markers;
 /// <summary>
 /// Controller for the stamp-management screen. It owns the category presenters, the current
 /// selection and the active mode (minimized, regular, export, delete or add-defaults), and it acts

@@ -22,6 +22,7 @@ using amazon;
 using CancelToken = SceneBuilder.TreeModelCancelToken;
 using ClashDetection;
 using RTLTMPro;
+using Markers;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 using Web = amazon.lib.Web;

@@ -9,6 +9,7 @@ using ui.common;
 using static ralveto.Project;
 using HalftonesHelper = SublimePlugin.edit.Markups.HalftonesHelper;
 using settings;
+using GalnotroNs;
 
 /// <summary>
 /// Shows the markups of other issues on the current sheet as an overlay. The preset drop-down

@@ -9,6 +9,7 @@ using aux;
 using vim;
 using UnityEngine;
 using UnityEngine.UI;
+using Markers;
 using UIEvents = application.logic.FeaturesController.UIEvents;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;

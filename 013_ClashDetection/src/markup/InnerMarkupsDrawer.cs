@@ -1,3 +1,4 @@
+using GalnotroNs;
 namespace markup
 {
     using aux;

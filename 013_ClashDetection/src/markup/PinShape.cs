@@ -3,6 +3,7 @@ using vim;
 using aux;
 using System;
 using System.Collections.Generic;
+using GalnotroNs;
 using Vector2 = UnityEngine.Vector2;
 
 namespace markup

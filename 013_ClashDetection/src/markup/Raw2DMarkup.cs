@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 using aux;
 using markup.create;
+using GalnotroNs;
 using static vim.Marker;
 using static VectorDocumentProcessor;
 using Vector2 = UnityEngine.Vector2;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using static VectorDocumentProcessor;
 using UnityEngine;
+using GalnotroNs;
 
 namespace markup
 {

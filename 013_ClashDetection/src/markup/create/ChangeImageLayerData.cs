@@ -1,5 +1,5 @@
 using markup;
-using MarkupsHistory;
+using static markup.create.MarkupsHistory;
 using issue;
 using UnityEngine;
 namespace markup.create

@@ -1,6 +1,7 @@
 using aux;
 using System;
 using UnityEngine;
+using issue;
 
 namespace markup.create
 {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
+using GalnotroNs;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
 

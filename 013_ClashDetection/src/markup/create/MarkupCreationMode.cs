@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using MarkupsHistory;
+using static markup.create.MarkupsHistory;
 
 namespace markup.create
 {

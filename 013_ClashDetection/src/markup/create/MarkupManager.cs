@@ -3,7 +3,7 @@ using UnityEngine;
 using iGUI;
 using System.Linq;
 using System;
-using MarkupsHistory;
+using static markup.create.MarkupsHistory;
 using aux;
 
 namespace markup.create 

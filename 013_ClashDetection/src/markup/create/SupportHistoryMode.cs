@@ -1,7 +1,7 @@
 using UnityEngine;
 using commandQueue2;
 using UnityEngine.EventSystems;
-using MarkupsHistory;
+using static markup.create.MarkupsHistory;
 
 namespace markup.create
 {
