@@ -565,7 +565,7 @@ public static class MarkersHelper
 
         marker.Status = status;
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         // DisableScreenshot.Call runs even when applyImmediately is false.
         DisableScreenshot.Call();
     }
@@ -584,7 +584,7 @@ public static class MarkersHelper
 
         marker.Priority = priority;
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
     }
 
     private static void SendPriorityStatistic(vim.Marker.PriorityEnum ePriority)
@@ -610,7 +610,7 @@ public static class MarkersHelper
         if(title==null)title = string.Empty;
         marker.Title = title;
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         Statistics.AddStat(StatActionType.ISSUE_TITLE);
         
     }
@@ -621,7 +621,7 @@ public static class MarkersHelper
         {
             marker.Assigned = email;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.ISSUE_ASSIGNEE);
         }
     }
@@ -632,7 +632,7 @@ public static class MarkersHelper
         {
             marker.Reporter = email;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.ISSUE_REPORTER);
         }
     }
@@ -645,7 +645,7 @@ public static class MarkersHelper
         {
             marker.StampColor = color;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.STAMP_COLOR);
         }
     }
@@ -658,7 +658,7 @@ public static class MarkersHelper
         {
             marker.StampAbbr = abr;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.STAMP_ABRV);
         }
     }
@@ -676,7 +676,7 @@ public static class MarkersHelper
         {
             marker.Deadline = mdate;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.ISSUE_DEADLINE);
         }
     }
@@ -690,7 +690,7 @@ public static class MarkersHelper
             Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
 
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         }
     }
     
@@ -704,7 +704,7 @@ public static class MarkersHelper
         marker.Watchers = newWatchers;
         Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
     }
     
     public static void AddWatchers(vim.Marker marker, List<string> emails, bool applyImmediately = true)
@@ -714,7 +714,7 @@ public static class MarkersHelper
             marker.Watchers = newWatchers;
             Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         }
     }
 
@@ -727,7 +727,7 @@ public static class MarkersHelper
 
         marker.Tags = new List<string>(list);
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         Statistics.AddStat(StatActionType.ISSUE_TAGS);
     }
 
@@ -738,7 +738,7 @@ public static class MarkersHelper
             marker.Tags = newTags;
             Statistics.AddStat(StatActionType.ISSUE_TAGS);
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         }
     }
 
@@ -750,7 +750,7 @@ public static class MarkersHelper
             marker.Tags = newTags;
             Statistics.AddStat(StatActionType.ISSUE_TAGS);
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         }
     }
 
@@ -799,7 +799,7 @@ public static class MarkersHelper
         // The visibility is sent and counted even when it did not change.
         marker.Visibility = isPublic ? vim.Marker.VisibilityEnum.Public : vim.Marker.VisibilityEnum.Private;
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         Statistics.AddStat(StatActionType.ISSUE_ACCESS);
     }
 

@@ -256,7 +256,7 @@ namespace info {
                 }
 
                 // Each issue is saved once, after all its field changes are applied.
-                vim.Marker.api.Change(issue.data, vim.SMarkerOperation.Src.FromLocal, false, false);
+                vim.Marker.api.Change(issue.data, vim.SMarkerOperation.Src.Regular, false, false);
             }
         }
 
