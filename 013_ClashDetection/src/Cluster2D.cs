@@ -20,10 +20,10 @@ public class Cluster2D : Issue2DBase
     /// closed.
     /// </summary>
     static List<Color> statusColors = new List<Color>() {
-        MarkersHelper.statuses[vim.Marker.StatusEnum.open].color,
-        MarkersHelper.statuses[vim.Marker.StatusEnum.inProgress].color,
-        MarkersHelper.statuses[vim.Marker.StatusEnum.solved].color,
-        MarkersHelper.statuses[vim.Marker.StatusEnum.closed].color
+        MarkersHelper.statuses[vim.Marker.StatusEnum.Open].color,
+        MarkersHelper.statuses[vim.Marker.StatusEnum.InProgress].color,
+        MarkersHelper.statuses[vim.Marker.StatusEnum.Solved].color,
+        MarkersHelper.statuses[vim.Marker.StatusEnum.Closed].color
     };
 
     public void RefreshView(bool selected, int open, int inProgress, int solved, int closed)

@@ -161,10 +161,10 @@ public class IssueCluster
 
                 switch (issues[i].marker.data.Status)
                 {
-                    case vim.Marker.StatusEnum.OPEN:
+                    case vim.Marker.StatusEnum.Open:
                         nbOfOPEN++;
                         break;
-                    case vim.Marker.StatusEnum.INPROGRESS:
+                    case vim.Marker.StatusEnum.InProgress:
                         nbOfINPROGRESS++;
                         break;
                     case vim.Marker.StatusEnum.PENDINGAPPROVAL:

@@ -43,7 +43,7 @@ public class IssueStatusView : MonoBehaviour
 
         // The automation icon is shown only for Resolved. isAutoClosed chooses the auto or manual
         // sprite.
-        var automationIconVisible = status == vim.Marker.StatusEnum.Resolved;
+        var automationIconVisible = status == vim.Marker.StatusEnum.Closed;
         RefreshAutomationView(automationIconVisible, isAutoClosed);
 
     }

@@ -95,7 +95,7 @@ public class IssueTemplateData
         Priority = StampsHelper.GetTotalStructSingleValue(vim.Marker.Field.Priority, p => p.Priority, mainData, parentData);
         // A stamp with no deadline offset gives no deadline instead of a date.
         Deadline = StampsHelper.GetTotalClassSingleValue(vim.Marker.Field.Deadline, p => p.DeadlineOffset == null ? null : DateDataHelper.GetDateData(p.DeadlineOffset), mainData, parentData);
-        IsPublic = StampsHelper.GetTotalStructSingleValue(vim.Marker.Field.Visibility, p => p.Visibility == vim.Marker.VisibilityEnum.Public, mainData, parentData);
+        IsPublic = StampsHelper.GetTotalStructSingleValue(vim.Marker.Field.Visibility, p => p.Visibility == vim.Marker.VisibilityEnum.All, mainData, parentData);
         Watchers = StampsHelper.GetTotalListMergeValue(vim.Marker.Field.Watchers, p => p.Watchers, mainData, parentData);
         Tags = StampsHelper.GetTotalListMergeValue(vim.Marker.Field.Tags, p => p.Tags, mainData, parentData);
     }
@@ -109,7 +109,7 @@ public class IssueTemplateData
         Watchers = new List<string>(MarkersHelper.notNullWatchers(stampMarker));
         // A deadline marked as none becomes null, the same as having no deadline.
         Deadline = MarkersHelper.IsDeadlineNone(stampMarker.Deadline) ? null : new AbsoluteDateData(stampMarker.Deadline);
-        IsPublic = new RefNullable<bool>(stampMarker.Visibility == vim.Marker.VisibilityEnum.Public);
+        IsPublic = new RefNullable<bool>(stampMarker.Visibility == vim.Marker.VisibilityEnum.All);
     }
 
     void SetStampPinDataFromSimpleClashAutomation(SClashesTestIssueAutomation automation)

@@ -36,7 +36,7 @@ public class MarkerElementView : MonoBehaviour, IView
     /// <summary>
     /// Read once at type initialization; later changes to the status table do not reach this color.
     /// </summary>
-    public static Color closedColor = MarkersHelper.statuses[vim.Marker.StatusEnum.CLOSED].color;
+    public static Color closedColor = MarkersHelper.statuses[vim.Marker.StatusEnum.Closed].color;
     public static Color backBlue = ColorsDef.FromInt(182, 216, 255);
 
     [SerializeField] iGUIElement highlightBordersContainer;
@@ -233,7 +233,7 @@ public class MarkerElementView : MonoBehaviour, IView
             bool? debugCustom = null;
             // The auto-status flag reaches the status widget only for auto-closed issues;
             // otherwise null is passed.
-            if (mStatus.status == vim.Marker.StatusEnum.CLOSED && data.StatusIsAuto)
+            if (mStatus.status == vim.Marker.StatusEnum.Closed && data.StatusIsAuto)
             {
                 debugCustom = data.StatusIsAuto;
             }
@@ -328,7 +328,7 @@ public class MarkerElementView : MonoBehaviour, IView
     public void UpdateView()
     {
         var isNew = MarkersHelper.IsNew(data);
-        var isClosed = data.Status == vim.Marker.StatusEnum.CLOSED;
+        var isClosed = data.Status == vim.Marker.StatusEnum.Closed;
         this.SetView(isNew, isClosed, elem.highlight, MarkersHelper.IsOffline(data), MarkersHelper.IsDeadline(data));
     }
 

@@ -1778,7 +1778,7 @@ public class Markers2 : MonoBehaviour
             markerData.Deadline = templateData.Deadline.Value;
 
         if(templateData.IsPublic != null)
-            markerData.Visibility = templateData.IsPublic.Value ? VisibilityEnum.Public : VisibilityEnum.Private;
+            markerData.Visibility = templateData.IsPublic.Value ? VisibilityEnum.All : VisibilityEnum.Watchers;
 
         if(templateData.Tags != null)
             markerData.Tags = new List<string>(templateData.Tags);

@@ -258,7 +258,7 @@ public static class MarkersHelper
         statuses = new Dictionary<vim.Marker.StatusEnum, Status>();
         
         var statusOpen = new Status(vim.Marker.StatusEnum.Open, "StatusOpen", ColorsDef.statusColorOpen);
-        var statusInProgress = new Status(vim.Marker.StatusEnum.InProcess, "In Progress", ColorsDef.statusColorInProgress);
+        var statusInProgress = new Status(vim.Marker.StatusEnum.InProgress, "In Progress", ColorsDef.statusColorInProgress);
         var statusClosed = new Status(vim.Marker.StatusEnum.Closed, "Closed", ColorsDef.statusColorClosed);
         var statusSolved = new Status(vim.Marker.StatusEnum.Solved, "Solved", ColorsDef.statusColorSolved);
         AddStatus(statusOpen);
@@ -797,7 +797,7 @@ public static class MarkersHelper
         if (isPublic == false)
             AddUserToTheWatchers(marker, applyImmediately);
         // The visibility is sent and counted even when it did not change.
-        marker.Visibility = isPublic ? vim.Marker.VisibilityEnum.Public : vim.Marker.VisibilityEnum.Private;
+        marker.Visibility = isPublic ? vim.Marker.VisibilityEnum.All : vim.Marker.VisibilityEnum.Watchers;
         if (applyImmediately)
             vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         Statistics.AddStat(StatActionType.ISSUE_ACCESS);
@@ -855,7 +855,7 @@ public static class MarkersHelper
 
     public static bool IsPublic(this vim.Marker m)
     {
-        return m.Visibility == vim.Marker.VisibilityEnum.Public;
+        return m.Visibility == vim.Marker.VisibilityEnum.All;
     }
 
     public static string notNullTitle(this vim.Marker m)

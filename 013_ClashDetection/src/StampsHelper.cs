@@ -481,11 +481,11 @@ public static class StampsHelper
     {
         switch (status)
         {
-            case vim.Marker.StatusEnum.OPEN:
+            case vim.Marker.StatusEnum.Open:
                 return ColorTypeEnum.Red;
             case vim.Marker.StatusEnum.PENDING:
                 return ColorTypeEnum.Orange;
-            case vim.Marker.StatusEnum.CLOSED:
+            case vim.Marker.StatusEnum.Closed:
                 return ColorTypeEnum.Green;
             case vim.Marker.StatusEnum.VOID:
                 return ColorTypeEnum.Black;

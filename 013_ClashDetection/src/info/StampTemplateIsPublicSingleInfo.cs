@@ -27,7 +27,7 @@ namespace info
 			string caption = null;
 			if(visibility != null)
 			{
-				caption = visibility.Value == vim.Marker.VisibilityEnum.public_bl ? UserText.Yes : UserText.No; 
+				caption = visibility.Value == vim.Marker.VisibilityEnum.All ? UserText.Yes : UserText.No; 
 			}
 
 			MarkerInfoCommonField.Mode mode = visibility != null ? MarkerInfoCommonField.Mode.Regular : MarkerInfoCommonField.Mode.Empty;
@@ -64,7 +64,7 @@ namespace info
 			RefNullable<vim.Marker.VisibilityEnum> res = null;
 			if(boolValue != null)
 			{
-				res = new RefNullable<vim.Marker.VisibilityEnum>(boolValue.Value == true ? vim.Marker.VisibilityEnum.public_bl : vim.Marker.VisibilityEnum.private_bl);
+				res = new RefNullable<vim.Marker.VisibilityEnum>(boolValue.Value == true ? vim.Marker.VisibilityEnum.All : vim.Marker.VisibilityEnum.Watchers);
 			}
 			return res;
 		}
@@ -77,7 +77,7 @@ namespace info
 			RefNullable<bool> res = null;
 			if(enumValue != null)
 			{
-				res = new RefNullable<bool>(enumValue.Value == vim.Marker.VisibilityEnum.public_bl);
+				res = new RefNullable<bool>(enumValue.Value == vim.Marker.VisibilityEnum.All);
 			}
 			return res;
 		}

@@ -18,27 +18,27 @@ public class PrivacyCoreFilter : BaseCoreFilter, IListFilterDataAccessor, IListF
     /// </summary>
     private Dictionary<string, Marker.VisibilityEnum> idToEnum = new Dictionary<string, Marker.VisibilityEnum>
     {
-        {ConvertToId(Marker.VisibilityEnum.Everyone), Marker.VisibilityEnum.Everyone},
-        {ConvertToId(Marker.VisibilityEnum.MyEyesOnly), Marker.VisibilityEnum.MyEyesOnly}
+        {ConvertToId(Marker.VisibilityEnum.All), Marker.VisibilityEnum.All},
+        {ConvertToId(Marker.VisibilityEnum.Watchers), Marker.VisibilityEnum.Watchers}
     };
 	
     public IEnumerable<ListFilterData<string>> GetDatas()
     {
         {
-            string id = ConvertToId(Marker.VisibilityEnum.Everyone);
+            string id = ConvertToId(Marker.VisibilityEnum.All);
             yield return new ListFilterData<string> {
                 id = id,
                 orderString = id,
-                isSelected = selected.Contains(Marker.VisibilityEnum.Everyone),
+                isSelected = selected.Contains(Marker.VisibilityEnum.All),
                 specificData = UserText.Public
             };
         }
         {
-            string id = ConvertToId(Marker.VisibilityEnum.MyEyesOnly);
+            string id = ConvertToId(Marker.VisibilityEnum.Watchers);
             yield return new ListFilterData<string> {
                 id = id,
                 orderString = id,
-                isSelected = selected.Contains(Marker.VisibilityEnum.MyEyesOnly),
+                isSelected = selected.Contains(Marker.VisibilityEnum.Watchers),
                 specificData = UserText.Private
             };
         }

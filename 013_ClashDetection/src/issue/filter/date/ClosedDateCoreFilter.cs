@@ -11,7 +11,7 @@ namespace issue.filter.date
         /// </summary>
         protected override DateTime? GetDateTime(Marker marker)
         {
-            if (marker.Status != Marker.StatusEnum.Resolved || MarkersHelper.IsDeadlineNone(marker.t_Status))
+            if (marker.Status != Marker.StatusEnum.Closed || MarkersHelper.IsDeadlineNone(marker.t_Status))
                 return null;
 
             return marker.t_Status;
