@@ -539,18 +539,17 @@ public static class MarkersHelper
 
     public static bool CanChangeSomePriority(vim.Marker marker)
     {
-        // The flags are OR-ed together. How several flags are judged is up to Marker.api.IsEnable.
-        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangePriority);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.EditPriority);
     }
     
     public static bool CanChangeSomeStatus(vim.Marker marker)
     {
-        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangeStatus);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.EditStatus);
     }
 
     public static bool CanCloseIssue(vim.Marker marker)
     {
-        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangeClose);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.CloseIssue);
     }
     #endregion
     

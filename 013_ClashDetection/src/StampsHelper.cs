@@ -645,7 +645,7 @@ public static class StampsHelper
 
     public static void ChangeStampDeadline(MarkerPreset preset, DerivativeDateData dateData)
     {
-        var bit = vim.Marker.Field.DeadlineOffset;
+        var bit = vim.Marker.Field.Deadline;
         bool isexist = preset.IsExist(bit);
         bool isnull = (dateData == null);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && dateData.IsSame(preset.DeadlineOffset.GetDateData()));

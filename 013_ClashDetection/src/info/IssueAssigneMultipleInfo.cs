@@ -8,7 +8,7 @@ namespace info
     using Marker = vim.Marker;
     public class IssueAssigneMultipleInfo : IssueMultipleEditableInfoNullable<MarkerInfoCommonField.RefreshData, GUIMarkerSelectUser.RefreshData, UserSelectableData>
     {
-        public IssueAssigneMultipleInfo(IssuesHolder issues) : base(issues, Marker.Field.Assigned, Marker.OP.ChangeAssignee)
+        public IssueAssigneMultipleInfo(IssuesHolder issues) : base(issues, Marker.Field.Assigned, Marker.OP.EditAssigned)
         {
         }
 

@@ -5,7 +5,7 @@ namespace info
 {
     public class IssueAssigneeSingleInfo : IssueSingleEditableInfo<MarkerInfoCommonField.RefreshData, GUIMarkerSelectUser.RefreshData, UserSelectableData>
     {
-        public IssueAssigneeSingleInfo(MarkerComponent issue) : base(issue, vim.Marker.Field.Assigned, vim.Marker.OP.ChangeAssignee)
+        public IssueAssigneeSingleInfo(MarkerComponent issue) : base(issue, vim.Marker.Field.Assigned, vim.Marker.OP.EditAssigned)
         {
         }
 

@@ -7,7 +7,7 @@ namespace info
     using Marker = vim.Marker;
     public class IssueDeadlineMultipleInfo : IssueMultipleEditableInfoNullable<MarkerInfoCommonField.RefreshData, GUIMarkerEditDate.RefreshData, RefNullable<DateTime>>
     {
-        public IssueDeadlineMultipleInfo(IssuesHolder issues) : base(issues, Marker.Field.Deadline, Marker.OP.ChangeDeadline)
+        public IssueDeadlineMultipleInfo(IssuesHolder issues) : base(issues, Marker.Field.Deadline, Marker.OP.EditDeadline)
         {
         }
 

@@ -7,7 +7,7 @@ namespace info
     using Marker = vim.Marker;
     public class IssueDeadlineSingleInfo : IssueSingleEditableInfo<MarkerInfoCommonField.RefreshData, GUIMarkerEditDate.RefreshData, RefNullable<DateTime>>
     {
-        public IssueDeadlineSingleInfo(MarkerComponent issue) : base(issue, Marker.Field.Deadline, Marker.OP.ChangeDeadline)
+        public IssueDeadlineSingleInfo(MarkerComponent issue) : base(issue, Marker.Field.Deadline, Marker.OP.EditDeadline)
         {
         }
 

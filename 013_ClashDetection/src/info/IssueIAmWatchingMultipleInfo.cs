@@ -21,7 +21,7 @@ namespace info
         /// Edit access comes from a dedicated checker over the issues and the global change switch,
         /// not from a single operation.
         /// </summary>
-        public IssueIAmWatchingMultipleInfo(IssuesHolder issues) : base(issues, vim.Marker.Field.Watchees, new IssueIAmWatcherMultipleInfoAccessChecker(issues, GlobalObservers.isChangeOperationsEnabled))
+        public IssueIAmWatchingMultipleInfo(IssuesHolder issues) : base(issues, vim.Marker.Field.Watchers, new IssueIAmWatcherMultipleInfoAccessChecker(issues, GlobalObservers.isChangeOperationsEnabled))
         {
 
         }

@@ -30,7 +30,7 @@ namespace info
         /// </summary>
         void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
-            if (MarkersHelper.HasChange(changes, this.issue, vim.Marker.Field.Watchees))
+            if (MarkersHelper.HasChange(changes, this.issue, vim.Marker.Field.Watchers))
             {
                 RefreshViewData(true);
             }
@@ -46,7 +46,7 @@ namespace info
             return new ToggleInfoSingleField.RefreshData
             {
                 EditHandler = HandleToggle,
-                isIntercatable = GlobalObservers.isChangeOperationsEnabled.Value && (MarkersHelper.IsEnabled(vim.Marker.OP.IAmUnwatcher, marker) || MarkersHelper.IsEnabled(vim.Marker.OP.IAmWatcher, marker)),
+                isIntercatable = GlobalObservers.isChangeOperationsEnabled.Value && (MarkersHelper.IsEnabled(vim.Marker.OP.EditIAmWathcher, marker) || MarkersHelper.IsEnabled(vim.Marker.OP.EditIAmWathcher, marker)),
                 state = MarkersHelper.UserIsWatcher(marker)
             };
         }

@@ -17,7 +17,7 @@ namespace info
 		}
 
 		public IssueIsPublicMultipleInfo (IssuesHolder issues)
-			: base (issues, Marker.Field.IsPublic, Marker.OP.IsPublic)
+			: base (issues, Marker.Field.Visibility, Marker.OP.EditVisibility)
 		{
 		}
 

@@ -37,7 +37,7 @@ namespace info
 		/// </summary>
 		void IRespondToIssueFieldChange.HandleFieldChanged (List<Markers2.IssueChange> changes)
 		{
-			if (MarkersHelper.HasChange(changes, issue, Marker.Field.IsPublic))
+			if (MarkersHelper.HasChange(changes, issue, Marker.Field.Visibility))
 				RefreshViewData (true);
 		}
 
@@ -53,7 +53,7 @@ namespace info
 		{
 			return new ToggleInfoSingleField.RefreshData {
 					EditHandler = HandleToggle,
-					isIntercatable = GlobalObservers.isChangeOperationsEnabled.Value && MarkersHelper.IsEnabled(vim.Marker.OP.IsPublic, marker),
+					isIntercatable = GlobalObservers.isChangeOperationsEnabled.Value && MarkersHelper.IsEnabled(vim.Marker.OP.EditVisibility, marker),
 					state = MarkersHelper.IsPublic(marker)
 				};
 		}

@@ -93,8 +93,8 @@ namespace info
 		{
 			// Access exists if either watcher operation is enabled, since the state can be toggled
 			// in either direction.
-			return MarkersHelper.IsEnabled (vim.Marker.OP.IAmNotWatcher, issue.data) ||
-			MarkersHelper.IsEnabled (vim.Marker.OP.IAmWatcher, issue.data);
+			return MarkersHelper.IsEnabled (vim.Marker.OP.EditIAmWathcher, issue.data) ||
+			MarkersHelper.IsEnabled (vim.Marker.OP.EditIAmWathcher, issue.data);
 		}
 
 		bool IIssueFieldAccesChecker.HasAccess (MarkerComponent issue)

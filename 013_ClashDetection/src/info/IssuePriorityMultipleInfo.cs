@@ -12,7 +12,7 @@ namespace info
 	{
 		
 		public IssuePriorityMultipleInfo (IssuesHolder issues)
-			: base (issues, Marker.Field.Priority, Marker.OP.Priority)
+			: base (issues, Marker.Field.Priority, Marker.OP.EditPriority)
 		{
 		}
 

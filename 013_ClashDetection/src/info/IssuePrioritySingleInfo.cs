@@ -13,7 +13,7 @@ namespace info
 		#region implemented abstract members of GenericBaseInfo
 
 		public IssuePrioritySingleInfo (MarkerComponent issue)
-			: base (issue, Marker.Field.Priority, Marker.OP.Priority)
+			: base (issue, Marker.Field.Priority, Marker.OP.EditPriority)
 		{
 		}
 

@@ -11,7 +11,7 @@ namespace info
 	public class IssueReporterMultipleInfo : IssueMultipleEditableInfoNullable<MarkerInfoCommonField.RefreshData, GUIMarkerSelectUser.RefreshData, UserSelectableData>
 	{
 		public IssueReporterMultipleInfo (IssuesHolder issues)
-			: base (issues, Marker.Field.Reporter, Marker.OP.Reporter)
+			: base (issues, Marker.Field.Reporter, Marker.OP.EditReporter)
 		{
 		}
 

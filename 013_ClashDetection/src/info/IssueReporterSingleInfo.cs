@@ -12,7 +12,7 @@ namespace info
 		#region CommonSingleInfo<MarkerInfoUser.RefreshData,GUIMarkerSelectUser.RefreshData>
 
 		public IssueReporterSingleInfo (MarkerComponent issue)
-			: base (issue, Marker.Field.Reporter, Marker.OP.Reporter)
+			: base (issue, Marker.Field.Reporter, Marker.OP.EditReporter)
 		{
 		}
 

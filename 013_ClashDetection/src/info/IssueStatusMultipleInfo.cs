@@ -11,7 +11,7 @@ namespace info
 		MarkerInfoStatus.RefreshData, GUIMarkerEditStatus.RefreshData, RefNullable<StatusEnum>>
 	{
 		public IssueStatusMultipleInfo(IssuesHolder issues)
-			: base(issues, Field.STATUS, OP.UPDATE_STATUS)
+			: base(issues, Field.Status, OP.EditStatus)
 		{
 		}
 

@@ -11,7 +11,7 @@ namespace info
 	public class IssueStatusSingleInfo : IssueSingleEditableInfo<
 		MarkerInfoStatus.RefreshData, GUIMarkerEditStatus.RefreshData, RefNullable<StatusEnum>>
 	{
-		public IssueStatusSingleInfo(MarkerComponent issue) : base(issue, Field.STATUS, OP.UPDATE_STATUS) { }
+		public IssueStatusSingleInfo(MarkerComponent issue) : base(issue, Field.Status, OP.EditStatus) { }
 
 		protected override MarkerInfoStatus.RefreshData GetViewData()
 		{

@@ -17,7 +17,7 @@ namespace info
 
 		private List<string> changedValue = new List<string>();
 
-		public IssueTagsDiffMultipleInfo(IssuesHolder issues) : base(issues, Field.TAGS, OP.CREATE_OR_DELETE)
+		public IssueTagsDiffMultipleInfo(IssuesHolder issues) : base(issues, Field.Tags, OP.EditTags)
 		{
 		}
 
@@ -36,7 +36,7 @@ namespace info
 			return new GUIMarkerEditTags.RefreshData
 			{
 				addAccessGranted = GlobalObservers.isChangeOperationsEnabled.Value 
-						&& issues.list.Exists(m => MarkersHelper.IsEnabled(OP.CREATE, m.data)),
+						&& issues.list.Exists(m => MarkersHelper.IsEnabled(OP.CreateTag, m.data)),
 
 				addButtonVisible = IsAddInfo(),
 				allTags = GetAllTagsForGuiEditTags(),

@@ -15,7 +15,7 @@ namespace info
 	{
 		protected override IClearableSetHandler<MarkerEditInfoListField.RefreshData> Controller => ge.infoTagsSingleController;
 
-		public IssueTagsSingleEditableInfo(MarkerComponent issue) : base(issue, Field.TAGS, OP.CREATE_OR_DELETE)
+		public IssueTagsSingleEditableInfo(MarkerComponent issue) : base(issue, Field.Tags, OP.EditTags)
 		{
 		}
 
@@ -38,7 +38,7 @@ namespace info
 		{
 			return new GUIMarkerEditTags.RefreshData
 			{
-				addAccessGranted = GlobalObservers.isChangeOperationsEnabled.Value && MarkersHelper.IsEnabled(OP.CREATE),
+				addAccessGranted = GlobalObservers.isChangeOperationsEnabled.Value && MarkersHelper.IsEnabled(OP.CreateTag),
 				addButtonVisible = true,
 				allTags = LSingleton.Instance.GetTags(),
 				selected = MarkersHelper.notNullTags(marker),

@@ -12,7 +12,7 @@ namespace info
 	{
 		private const int MaxIssueTitleLength = 255;
 
-		public IssueTitleMultipleInfo(IssuesHolder issues) : base(issues, Field.TITLE, OP.UPDATE)
+		public IssueTitleMultipleInfo(IssuesHolder issues) : base(issues, Field.Title, OP.EditTitle)
 		{
 		}
 

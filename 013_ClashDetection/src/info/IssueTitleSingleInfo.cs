@@ -10,7 +10,7 @@ namespace info
 	{
 		private const int MaxIssueTitleLength = 255;
 
-		public IssueTitleSingleInfo(MarkerComponent issue) : base(issue, Field.TITLE, OP.UPDATE) { }
+		public IssueTitleSingleInfo(MarkerComponent issue) : base(issue, Field.Title, OP.EditTitle) { }
 
 		protected override IClearableSetHandler<MarkerInfoCommonField.RefreshData> Controller => ge.titleFieldController;
 

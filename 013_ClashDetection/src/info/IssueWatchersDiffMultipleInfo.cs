@@ -15,7 +15,7 @@ namespace info {
         private List<string> emailToRemove = null;
 
         public IssueWatchersDiffMultipleInfo(IssuesHolder issues)
-            : base(issues, vim.Marker.Field.Watch, vim.Marker.OP.Edit2) {
+            : base(issues, vim.Marker.Field.Watchers, vim.Marker.OP.EditWatchers) {
         }
 
         protected override MarkerEditInfoListField.RefreshData GetViewData() {

@@ -9,7 +9,7 @@ namespace info {
     /// </summary>
     public class IssueWatchersSingleEditableInfo : IssueSingleEditableInfo<MarkerEditInfoListField.RefreshData, GUIMarkerEditWatchers.RefreshData, List<UserSelectableData>> {
         public IssueWatchersSingleEditableInfo(M issue)
-            : base(issue, vim.Marker.Field.Watch, vim.Marker.OP.Edit2) {
+            : base(issue, vim.Marker.Field.Watchers, vim.Marker.OP.EditWatchers) {
         }
 
         protected override MarkerEditInfoListField.RefreshData GetViewData() {

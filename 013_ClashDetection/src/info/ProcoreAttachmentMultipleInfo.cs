@@ -253,7 +253,7 @@ namespace info
         void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
             // Refreshed only when the Procore field of one of the selected issues changed.
-            if (MarkersHelper.HasChange(changes, issues.list, vim.Marker.Field.PROCORE))
+            if (MarkersHelper.HasChange(changes, issues.list, vim.Marker.Field.Procore))
             {
                 RefreshViewData();
             }

@@ -18,7 +18,7 @@ namespace info
         /// </summary>
         private bool isWaitingToOpenUrl;
 
-        public ProcoreAttachmentSingleInfo(MarkerComponent issue) : base(issue, vim.Marker.Field.PROCORE, vim.Marker.OP.SET_PROCORE)
+        public ProcoreAttachmentSingleInfo(MarkerComponent issue) : base(issue, vim.Marker.Field.Procore, vim.Marker.OP.AttachIssueToProcore)
         {
         }
 
@@ -29,7 +29,7 @@ namespace info
 
         public void HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
-            if (MarkersHelper.HasChange(changes, this.issue, vim.Marker.Field.PROCORE))
+            if (MarkersHelper.HasChange(changes, this.issue, vim.Marker.Field.Procore))
             {
                 // If the change brings no url, nothing opens, but the flag is still cleared so a
                 // later change will not open a page.

@@ -28,7 +28,7 @@ namespace info
 
         public void HandleFieldChanged(List<IssueChange> changes)
         {
-            if (MarkersHelper.HasChange(changes, issue, Marker.Field.BIT_VF13_PROCORE_STATUS_ENUM))
+            if (MarkersHelper.HasChange(changes, issue, Marker.Field.Procore))
             {
                 RefreshViewData(true);
             }

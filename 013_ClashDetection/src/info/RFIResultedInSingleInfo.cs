@@ -22,7 +22,7 @@ namespace info
 
         public void HandleFieldChanged(List<IssueChange> changes)
         {
-            if (MarkersHelper.HasChange(changes, issue, vim.Marker.Field.BIT_VF13_PROCORE_STATUS_ENUM))
+            if (MarkersHelper.HasChange(changes, issue, vim.Marker.Field.Procore))
             {
                 RefreshViewData(true);
             }

@@ -12,7 +12,7 @@ namespace info
     /// </summary>
     public class StampInstanceAbrMultipleEditableInfo : IssueMultipleEditableInfoNullable<MarkerInfoCommonField.RefreshData, GUIMarkerSelectABR.RefreshData, string>
     {
-        public StampInstanceAbrMultipleEditableInfo(IssuesHolder issues) : base(issues, Marker.Field.ABBR_TEXT, Marker.OP.ChangeText | Marker.OP.TAKE_ORIGIN | Marker.OP.ChangeStampInstance | Marker.OP.SetInEditMode)
+        public StampInstanceAbrMultipleEditableInfo(IssuesHolder issues) : base(issues, Marker.Field.StampAbbr, Marker.OP.ChangeStampAbbr)
         {
         }
 

@@ -11,7 +11,7 @@ namespace info
     /// </summary>
     public class StampInstanceAbrSingleEditableInfo : IssueSingleEditableInfo<MarkerInfoCommonField.RefreshData, GUIMarkerSelectABR.RefreshData, StampSelectableData>
     {
-        public StampInstanceAbrSingleEditableInfo(MarkerComponent issue) : base(issue, Marker.Field.ABBR_TEXT, Marker.OP.ChangeText | Marker.OP.TAKE_ORIGIN | Marker.OP.ChangeStampInstance | Marker.OP.SetInEditMode)
+        public StampInstanceAbrSingleEditableInfo(MarkerComponent issue) : base(issue, Marker.Field.StampAbbr, Marker.OP.ChangeStampAbbr)
         {
         }
 

@@ -11,7 +11,7 @@ namespace info
     /// </summary>
     public class StampInstanceColorMultipleEditableInfo : IssueMultipleEditableInfoNullable<MarkerInfoStampColor.RefreshData, GUIStampEditColor.RefreshData, RefNullable<ColorTypeEnum>>
     {
-        public StampInstanceColorMultipleEditableInfo(IssuesHolder issues) : base(issues, Marker.Field.STAMP_COLOR_ENUM, Marker.OP.TAKE_ORIGIN | Marker.OP.SetInEditMode | Marker.OP.ChangeStampInstance)
+        public StampInstanceColorMultipleEditableInfo(IssuesHolder issues) : base(issues, Marker.Field.StampColor, Marker.OP.ChangeStampColor)
         {
         }
 

@@ -11,7 +11,7 @@ namespace info
     /// </summary>
     public class StampInstanceColorSingleEditableInfo : IssueSingleEditableInfo<MarkerInfoStampColor.RefreshData, GUIStampEditColor.RefreshData, RefNullable<ColorTypeEnum>>
     {
-        public StampInstanceColorSingleEditableInfo(MarkerComponent issue) : base(issue, Marker.Field.STAMP_COLOR_ENUM, Marker.OP.TAKE_ORIGIN | Marker.OP.SetInEditMode | Marker.OP.ChangeStampInstance)
+        public StampInstanceColorSingleEditableInfo(MarkerComponent issue) : base(issue, Marker.Field.StampColor, Marker.OP.ChangeStampColor)
         {
         }
 

@@ -19,7 +19,7 @@ namespace info
 			Date.DerivativeDateData dateData;
 			// The lambda turns a stored offset into date data; a null offset stays null so
 			// inheritance can fall through to the parent.
-			StampsHelper.GetTotalClassSingleValue<Date.DerivativeDateData>(vim.Marker.Field.DeadlineOffset, 
+			StampsHelper.GetTotalClassSingleValue<Date.DerivativeDateData>(vim.Marker.Field.Deadline, 
 			                                                                                                 (p) => 
 			                                                                                                 {
 			                                                                                                 	vim.SDateOffset offset = p.DeadlineOffset;
@@ -38,7 +38,7 @@ namespace info
 			Date.DerivativeDateData dateData;
 			// Unlike the other fields, the editor starts from the resolved value including the
 			// parent, so an inherited deadline is prefilled.
-			StampsHelper.GetTotalClassSingleValue<Date.DerivativeDateData>(vim.Marker.Field.DeadlineOffset, 
+			StampsHelper.GetTotalClassSingleValue<Date.DerivativeDateData>(vim.Marker.Field.Deadline, 
 			                                                                                                 (p) => 
 			                                                                                                 {
 			                                                                                                 	vim.SDateOffset offset = p.DeadlineOffset;

@@ -10,7 +10,7 @@ namespace info
 	{
 		bool IAccessChecker.HasAccess()
 		{
-			return GlobalObservers.isChangeOperationsEnabled.Value && Marker.api.IsEnable(null, Marker.OP.MetasData);
+			return GlobalObservers.isChangeOperationsEnabled.Value && Marker.api.IsEnable(null, Marker.OP.ManageIssuePreset);
 		}
 	}
 }
