@@ -49,7 +49,7 @@ namespace markup
 
             // An arrow carries only a stroke and the arrow geometry; rect, fill, text and impacts
             // are left null.
-            vim.Marker.Markup node = new vim.Marker.Markup(vim.Marker.MarkupType.ARROW, mr, mf, ms, mt, vm, impacts, false);
+            vim.Marker.Markup node = new vim.Marker.Markup(vim.Marker.MarkupType.Arrow, mr, mf, ms, mt, vm, impacts, false);
 
             return node;
         }

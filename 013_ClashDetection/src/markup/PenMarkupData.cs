@@ -179,7 +179,7 @@ namespace markup
 			{
 				vertices.Add(new vim.Marker.Vector2() { x = this.vertices[i].x, y = this.vertices[i].y });
 			}
-			var markup = new Markup(MarkupType.xm_pen, rect, fill, stroke, text, arrow, vertices);
+			var markup = new Markup(MarkupType.Pen, rect, fill, stroke, text, arrow, vertices);
 
 			return markup;
 		}

@@ -343,7 +343,7 @@ namespace markup
                 {
                     rectType = eRectType.ELLIPSE;
                 } else
-                if (this.vimMarkup.type == MarkupType.RectangularComment)
+                if (this.vimMarkup.type == MarkupType.Text)
                 {
                     rectType = eRectType.TEXT;
                 }

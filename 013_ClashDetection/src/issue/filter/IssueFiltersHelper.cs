@@ -159,15 +159,15 @@ namespace issue.filter
         {
             {Marker.PropEnum.Discipline, IssueFilterRuleType.ByDiscipline},
             {Marker.PropEnum.Category, IssueFilterRuleType.ByCategory},
-            {Marker.PropEnum.Title, IssueFilterRuleType.ByLevel},
+            {Marker.PropEnum.Level, IssueFilterRuleType.ByLevel},
             {Marker.PropEnum.Area, IssueFilterRuleType.ByArea},
             {Marker.PropEnum.Room, IssueFilterRuleType.ByRoom},
             {Marker.PropEnum.Space, IssueFilterRuleType.BySpace},
             {Marker.PropEnum.Zone, IssueFilterRuleType.ByZone},
             {Marker.PropEnum.Test, IssueFilterRuleType.ByTest},
-            {Marker.PropEnum.File, IssueFilterRuleType.BySourceFile},
-            {Marker.PropEnum.GridX, IssueFilterRuleType.ByGridX},
-            {Marker.PropEnum.GridY, IssueFilterRuleType.ByGridY},
+            {Marker.PropEnum.SourceFile, IssueFilterRuleType.BySourceFile},
+            {Marker.PropEnum.GridLine1, IssueFilterRuleType.ByGridX},
+            {Marker.PropEnum.GridLine2, IssueFilterRuleType.ByGridY},
         };
 
         private static readonly List<IssueFilterRuleType> StampsRuleTypes = new List<IssueFilterRuleType>()

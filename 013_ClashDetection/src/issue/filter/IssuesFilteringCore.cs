@@ -149,18 +149,18 @@ namespace issue.filter
 			ruleBasedFilters.Add(IssueFilterRuleType.ByStampColor, stampColorFilter);
 
 			// By Marker String Properties
-			clashDisciplineFilter = CreatePropertyFilter(PropEnum.DISCIPLINE, IssueFilterRuleType.ByDiscipline);
-			clashCategoryFilter = CreatePropertyFilter(PropEnum.CATEGORY, IssueFilterRuleType.ByCategory);
-			levelFilter = CreatePropertyFilter(PropEnum.LEVEL, IssueFilterRuleType.ByLevel);
-			zoneFilter = CreatePropertyFilter(PropEnum.ZONE, IssueFilterRuleType.ByZone);
-			areaFilter = CreatePropertyFilter(PropEnum.AREA, IssueFilterRuleType.ByArea);
-			roomFilter = CreatePropertyFilter(PropEnum.ROOM, IssueFilterRuleType.ByRoom);
-			spaceFilter = CreatePropertyFilter(PropEnum.SPACE, IssueFilterRuleType.BySpace);
-			sourceFileFilter = CreatePropertyFilter(PropEnum.SOURCE_FILE, IssueFilterRuleType.BySourceFile);
-			clashTestFilter = CreatePropertyFilter(PropEnum.TEST, IssueFilterRuleType.ByTest);
+			clashDisciplineFilter = CreatePropertyFilter(PropEnum.Discipline, IssueFilterRuleType.ByDiscipline);
+			clashCategoryFilter = CreatePropertyFilter(PropEnum.Category, IssueFilterRuleType.ByCategory);
+			levelFilter = CreatePropertyFilter(PropEnum.Level, IssueFilterRuleType.ByLevel);
+			zoneFilter = CreatePropertyFilter(PropEnum.Zone, IssueFilterRuleType.ByZone);
+			areaFilter = CreatePropertyFilter(PropEnum.Area, IssueFilterRuleType.ByArea);
+			roomFilter = CreatePropertyFilter(PropEnum.Room, IssueFilterRuleType.ByRoom);
+			spaceFilter = CreatePropertyFilter(PropEnum.Space, IssueFilterRuleType.BySpace);
+			sourceFileFilter = CreatePropertyFilter(PropEnum.SourceFile, IssueFilterRuleType.BySourceFile);
+			clashTestFilter = CreatePropertyFilter(PropEnum.Test, IssueFilterRuleType.ByTest);
 
-			gridXFilter = CreatePropertyFilter(PropEnum.GRIDX, IssueFilterRuleType.ByGridX);
-			gridYFilter = CreatePropertyFilter(PropEnum.GRIDY, IssueFilterRuleType.ByGridY);
+			gridXFilter = CreatePropertyFilter(PropEnum.GridLine1, IssueFilterRuleType.ByGridX);
+			gridYFilter = CreatePropertyFilter(PropEnum.GridLine2, IssueFilterRuleType.ByGridY);
 
 			// By Procore RFI
 			procoreRFIFilter = new ProcoreRFICoreFilter();
