@@ -596,7 +596,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 		Markers2 mrks = Markers2.Instance;
 		// The input shows only for an existing marker the user may comment on while changes are
 		// allowed.
-		bool visible = markerComponent != null && mrks.MarkerExists(markerComponent) && MarkersHelper.IsEnabled(vim.Marker.OP.Comment, markerComponent.data) && !LoadedProject.AllChangeOperationsDisabled();
+		bool visible = markerComponent != null && mrks.MarkerExists(markerComponent) && MarkersHelper.IsEnabled(vim.Marker.OP.CreateComment, markerComponent.data) && !LoadedProject.AllChangeOperationsDisabled();
 		if (messageController.container.enabled != visible)
 		{
 			messageController.container.setEnabled(visible);

@@ -506,7 +506,7 @@ public class IssuePresetListCore
 
     public void RefreshRights()
     {
-        hasRights = vim.Marker.api.IsEnable(null, vim.Marker.OP.FilterPresets_Manage);
+        hasRights = vim.Marker.api.IsEnable(null, vim.Marker.OP.ManageIssueFilterSet);
 
         if (OnRightsChanged != null)
         {

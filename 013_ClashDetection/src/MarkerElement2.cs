@@ -198,12 +198,12 @@ public class MarkerElement2: IViewLogic<MarkerElementView>, IHasToggleState, IFi
         // Selectable for bulk edit when project changes are allowed and at least one editable
         // field is permitted.
         bool canTransferData = (!LoadedProject.AllChangeOperationsDisabled() &&
-                                (MarkersHelper.IsEnabled(vim.Marker.OP.COLOR, m)
+                                (MarkersHelper.IsEnabled(vim.Marker.OP.ChangeStampColor, m)
                                  || MarkersHelper.IsEnabled(vim.Marker.OP.GROUPS, m)
-                                 || MarkersHelper.IsEnabled(vim.Marker.OP.RESPONS, m)
+                                 || MarkersHelper.IsEnabled(vim.Marker.OP.EditAssigned, m)
                                  || MarkersHelper.CanChangeSomeStatus(m)
                                  || MarkersHelper.CanChangeSomePriority(m)
-                                 || MarkersHelper.IsEnabled(vim.Marker.OP.DUEDATE, m)
+                                 || MarkersHelper.IsEnabled(vim.Marker.OP.EditDeadline, m)
                                  || MarkersHelper.IsEnabled(vim.Marker.OP.SHARED_PARTY, m)
                                  || MarkersHelper.IsEnabled(vim.Marker.OP.LOCATION_TAGS, m)
                                  ));
@@ -214,7 +214,7 @@ public class MarkerElement2: IViewLogic<MarkerElementView>, IHasToggleState, IFi
     bool CanDelete()
     {
         var m = markerComponent.data;
-        return MarkersHelper.IsEnabled(vim.Marker.OP.DELETE, m);
+        return MarkersHelper.IsEnabled(vim.Marker.OP.DeleteMarker, m);
     }
 
     private bool CanСhangeMetadata()

@@ -118,14 +118,14 @@ public class Markers2 : MonoBehaviour
         public static bool IsMarkupsChanged(IssueChange change) {
             if(StampsHelper.IsStamp2D(change.issue.data)) {
                 // Stamp 2D issues also redraw when their sheet, compare sheet or corners change.
-                return (change.fields & Field.STAMP_2D_SHEET) != 0
-                   || (change.fields & Field.STAMP_2D_COMPARE_SHEET) != 0
+                return (change.fields & Field.Sheet) != 0
+                   || (change.fields & Field.CompareSheet) != 0
                    || (change.fields & Field.STAMP_2D_CORNERS) != 0
-                   || (change.fields & Field.MARKUP) != 0
-                   || (change.fields & Field.SELECTED_ATIDS_AND_SELECTED_NAMES_AND_VISUAL_OPERATIONS) != 0
+                   || (change.fields & Field.Markups) != 0
+                   || (change.fields & (Field.Selections | Field.SelectionNames | Field.VisualOperations)) != 0
                    || change.positionChanged;
             } else {
-                return (change.fields & Field.MARKUP) != 0 || (change.fields & Field.SELECTED_ATIDS_AND_SELECTED_NAMES_AND_VISUAL_OPERATIONS) != 0 || change.positionChanged;
+                return (change.fields & Field.Markups) != 0 || (change.fields & (Field.Selections | Field.SelectionNames | Field.VisualOperations)) != 0 || change.positionChanged;
             }
         }
 
@@ -133,7 +133,7 @@ public class Markers2 : MonoBehaviour
         public static bool IsSceneViewChanged(IssueChange change) {
             // Any of these fields means the stored camera, section, sheet, binding or selection
             // differs from what is shown.
-            Field mask = Field.BIND | Field.CAMERA | Field.CUT | Field.SHEET | Field.PROP | Field.SELECTED_ATIDS_AND_SELECTED_NAMES_AND_VISUAl_OPERATIONS_AND_CAMERA;
+            Field mask = Field.Bind3d | Field.Camera | Field.Sectioncuts | Field.Sheet | Field.Prop | Field.Selections | Field.SelectionNames | Field.VisualOperations | Field.Camera;
             return (change.fields & mask) != 0;
         }
     }
@@ -2877,10 +2877,10 @@ public class Markers2 : MonoBehaviour
             if(mark != null) {
                 // A changed camera moves the bubble only for clash issues. A changed sheet or
                 // sheet 3D position moves any issue. Only then are the position caches rebuilt.
-                bool positionChanged = (field & Field.CAMERA) != 0;
+                bool positionChanged = (field & Field.Camera) != 0;
                 
                 bool sheet3dPos = (field & Field.SHEET_POS3d) != 0;
-                bool sheetChanged = (field & Field.SHEET) != 0;
+                bool sheetChanged = (field & Field.Sheet) != 0;
                 bool hasClasses = data.HasClashes() && positionChanged;
 
                 bool recalculatePos = sheetChanged || sheet3dPos || hasClasses;

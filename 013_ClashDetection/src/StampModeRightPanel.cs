@@ -189,7 +189,7 @@ public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
 			moveBtn.Interactable = editMarkupBtn.Interactable =
 				MarkersHelper.IsEnabled(vim.Marker.OP.moving, issue.data);
 			deleteBtn.Interactable =
-				MarkersHelper.IsEnabled(vim.Marker.OP.delete, issue.data);
+				MarkersHelper.IsEnabled(vim.Marker.OP.DeleteMarker, issue.data);
 
 			IsVisible.Value = true;
 		} else {
