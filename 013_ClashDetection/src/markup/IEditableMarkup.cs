@@ -27,7 +27,7 @@ namespace markup
 		bool refreshRect { get; set; }
 		
 		/// <summary>
-		/// Tells how the position change should be saved: No, CdeSave, or LocalSave.
+		/// The position at the last SavePositionData and the current one; null without a saved position.
 		/// </summary>
 		MarkupChangePositionData GetChangePositionData();
 		void SetPositionFromData(IPositionData pData);
