@@ -9,6 +9,7 @@ using System.Linq;
 using ui.common;
 using UnityEngine;
 using Measurements2D;
+using GalnotroNs;
 using Image = markup.create.Image;
 using static Measurements2D;
 using static markup.create.MarkupsHistory;

@@ -6,6 +6,7 @@ using iGUI;
 using markup;
 using ui.common;
 using UnityEngine;
+using GalnotroNs;
 using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
 

@@ -385,7 +385,7 @@ public static class MarkersHelper
     }
 
 
-    public static bool IsMarkerCreatedOnSheet(vim.Marker data)
+    public static bool IsMarkerCreatedOnSheet(this vim.Marker data)
     {
         // A sheet flagged Is3d does not count as a sheet issue.
         return data.sheet != null && !data.sheet.Is3d;
