@@ -1,0 +1,62 @@
+// New in the build: written from its callers (the ui5 search fields' requests; SearchRequest<T> in
+// Filter.cs is the same request over the older SimpleFilterViewImpl).
+using System;
+using System.Text.RegularExpressions;
+using aux;
+
+/// <summary>
+/// Search text of a SimpleFilterViewImpl5 as a filter request. With useWildcard, * and ? in the
+/// text are wildcards; without it the text is found as it is. Both ignore case.
+/// </summary>
+public abstract class SearchRequest5<T> : FilterRequest<T>
+{
+    public SimpleFilterViewImpl5 view;
+
+    public int OrderID { get; set; }
+    protected Regex wildcardRegex { get; private set; }
+    public string StringRequest
+    {
+        get => _stringRequest;
+        protected set
+        {
+            if (_stringRequest == value)
+                return;
+
+            _stringRequest = value;
+            StringRequestLower = string.IsNullOrEmpty(_stringRequest) ? _stringRequest : _stringRequest.ToLower();
+            wildcardRegex = useWildcard
+                ? TypeHelper.WildcardToRegex(_stringRequest, RegexOptions.IgnoreCase)
+                : new Regex(Regex.Escape(_stringRequest ?? string.Empty), RegexOptions.IgnoreCase);
+        }
+    }
+    public string StringRequestLower { get; private set; }
+    public virtual bool IsActive { get => !string.IsNullOrEmpty(StringRequest); }
+
+    private readonly bool useWildcard;
+    private string _stringRequest;
+
+    public event Action OnFilterValueChanged = () => { };
+
+    public SearchRequest5(SimpleFilterViewImpl5 view, int orderId = 0, bool useWildcard = false)
+    {
+        this.view = view;
+        this.useWildcard = useWildcard;
+        this.view.OnFilterValueChanged += OnFilterChanged;
+        this.OrderID = orderId;
+        StringRequest = string.Empty;
+    }
+
+    public abstract bool MatchFilter(T item);
+
+    private void OnFilterChanged()
+    {
+        if (view == null)
+            return;
+
+        if (StringRequest == view.Value)
+            return;
+
+        StringRequest = view.Value;
+        OnFilterValueChanged.Invoke();
+    }
+}
