@@ -57,6 +57,20 @@ public abstract class SearchRequest5<T> : FilterRequest<T>
             return;
 
         StringRequest = view.Value;
+        RequestStringUpdated(StringRequest);
+    }
+
+    /// <summary>
+    /// A new search text; a request that must prepare first (a delayed or content search)
+    /// overrides it and calls RequestStringUpdatedImpl when ready.
+    /// </summary>
+    protected virtual void RequestStringUpdated(string requestString)
+    {
+        RequestStringUpdatedImpl();
+    }
+
+    protected void RequestStringUpdatedImpl()
+    {
         OnFilterValueChanged.Invoke();
     }
 }
