@@ -8,6 +8,7 @@ using input2;
 using input2.tools;
 using ui.groups_list;
 using ui6;
+using ui6.generic_search;
 using System.Linq;
 
 /// <summary>

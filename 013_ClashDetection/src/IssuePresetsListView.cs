@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ui6;
+using ui6.generic_search;
 using UnityEngine;
 using vim;
 using AdvInput = iGUI.iGUIAdvInput;

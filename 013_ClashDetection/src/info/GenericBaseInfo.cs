@@ -33,7 +33,7 @@ namespace info
             // must already be assigned before Init runs.
             RefreshViewData(false);
         }
-        protected void RefreshViewData(bool callChange)
+        protected void RefreshViewData(bool callChange = true)
         {
             refreshData = GetViewData();
             if (callChange)
