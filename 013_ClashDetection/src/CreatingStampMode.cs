@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
 using vim;
-using vim5;
-using vim5.java;
 using input2;
 using Vector2 = UnityEngine.Vector2;
 

@@ -4,14 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using iGUI;
-using io.vim.sampleproject.gui.iutils.widget;
 using input2;
 using input2.tools;
 using aux;
 
-using vim = vim5;
-using ua = io.vim.uanalytics.unity;
-using EventName = io.vim.uanalytics.unity.GUIAnalyticsEvent;
 
 /// <summary>
 /// Issue list panel. It keeps one MarkerElement2 per marker component, ordered by MarkerComparer,

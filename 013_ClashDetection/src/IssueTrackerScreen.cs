@@ -12,7 +12,6 @@ using ui.screens;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim5;
 
 
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer

@@ -1,6 +1,5 @@
 using System;
 using input2;
-using vim5;
 
 /// <summary>
 /// Mode shown when there are no stamp templates. The delete and export buttons stay hidden, and

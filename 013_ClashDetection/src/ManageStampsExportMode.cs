@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using input2;
 using SebastianLague;
 using vim;
-using vim5;
 
 /// <summary>
 /// Multi-select mode where Apply saves the selected templates to a .vimtmpl file.

@@ -3,7 +3,6 @@ using iGUI;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim5;
 using info;
 
 /// <summary>

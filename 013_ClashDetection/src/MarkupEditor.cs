@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using ui.common;
 using UnityEngine;
 using vim;
-using vim5;
 using static SceneBuilder;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;

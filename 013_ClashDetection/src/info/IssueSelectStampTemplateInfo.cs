@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using static vim.Marker;
 using aux;
 using vim;
-using io.vim.sessionWrappers;
 
 namespace info
 {

@@ -1,4 +1,3 @@
-using io.vim.sessionWrappers;
 using System;
 using System.Collections.Generic;
 using static vim.Marker;

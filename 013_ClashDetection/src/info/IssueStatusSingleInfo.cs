@@ -1,6 +1,5 @@
 using static vim.Marker;
 using vim;
-using io.vim.sessionWrappers;
 
 namespace info
 {
