@@ -6,7 +6,6 @@ using sorting = issue.sorting;
 
 using fts;
 
-using cde = vim.CDEvent;
 using filter = issue.filter;
 
 using UnityEngine;

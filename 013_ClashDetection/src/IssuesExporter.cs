@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading.Tasks;
 using ui;
 using application.logic;
-using Scene3DHelper = ui.SceneLoader.Scene3DHelper;
 using System;
 using System.Linq;
 using DorviLin;
