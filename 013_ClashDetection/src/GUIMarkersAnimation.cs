@@ -123,14 +123,14 @@ public class GUIMarkersAnimation : MonoBehaviour
         return spaces[2] != null;
     }
 
-    public void Show(ePanel type, Action onFinish = null)
+    public void Show(ePanel type, Action callback = null)
     {
-        Show(type, animationTime, onFinish);
+        Show(type, animationTime, callback);
     }
 
-    public void Hide(ePanel type, Action onFinish = null)
+    public void Hide(ePanel type, Action callback = null)
     {
-        Hide(type, animationTime, onFinish);
+        Hide(type, animationTime, callback);
     }
 
     public void ShowAll(Action onFinish = null)
