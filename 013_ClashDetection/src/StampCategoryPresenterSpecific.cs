@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 using vim;
 
-public class StampCategoryPresenterSpecific : StampCategoryPresenter<StampsCategory, StampTypePresenterSpecific, StampType>
+public class StampCategoryPresenterSpecific : StampCategoryPresenter<StampsCategory, StampTypePresenterSpecific, StampType>, IManageStampListElement
 {
 	public StampCategoryPresenterSpecific(StampCategoryPresenterCreateDataSpecific createData) : base(createData)
 	{

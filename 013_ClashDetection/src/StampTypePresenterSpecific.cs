@@ -4,7 +4,7 @@ using vim;
 /// <summary>
 /// Adapts StampType data to the generic stamp presenter.
 /// </summary>
-public class StampTypePresenterSpecific : StampTypePresenter<StampType>
+public class StampTypePresenterSpecific : StampTypePresenter<StampType>, IManageStampListElement
 {
 	public StampTypeView GEtView()
 	{
