@@ -129,7 +129,7 @@ namespace aux
         /// <summary>
         /// The first index from start (included) in the direction down that satisfies predicate, or -1.
         /// </summary>
-        public static int FindConsecutiveItemIndex<T>(IList<T> list, int start, bool down, Func<T, bool> predicate)
+        public static int FindConsecutiveItemIndex<T>(IList<T> list, int start, bool down, Predicate<T> predicate)
         {
             for (int i = start; i >= 0 && i < list.Count; i += down ? 1 : -1)
             {
@@ -144,7 +144,7 @@ namespace aux
         /// default when there is none; without current the search starts at the list's end in that
         /// direction. With isCycled the search goes on from the other end of the list.
         /// </summary>
-        public static T FindConsecutiveElem<T>(IList<T> list, T current, bool next, Func<T, bool> predicate = null, bool isCycled = false)
+        public static T FindConsecutiveElem<T>(IList<T> list, T current, bool next, Predicate<T> predicate = null, bool isCycled = false)
         {
             if (list == null || list.Count == 0)
                 return default(T);
