@@ -6,7 +6,6 @@ using sorting = issue.sorting;
 
 using fts;
 
-using cde = vim.CDEvent;
 using filter = issue.filter;
 
 using UnityEngine;
@@ -506,7 +505,7 @@ public class IssuePresetListCore
 
     public void RefreshRights()
     {
-        hasRights = vim.Marker.api.IsEnable(null, vim.Marker.OP.FilterPresets_Manage);
+        hasRights = vim.Marker.api.IsEnable(null, vim.Marker.OP.ManageIssueFilterSet);
 
         if (OnRightsChanged != null)
         {

@@ -258,7 +258,7 @@ public static class MarkersHelper
         statuses = new Dictionary<vim.Marker.StatusEnum, Status>();
         
         var statusOpen = new Status(vim.Marker.StatusEnum.Open, "StatusOpen", ColorsDef.statusColorOpen);
-        var statusInProgress = new Status(vim.Marker.StatusEnum.InProcess, "In Progress", ColorsDef.statusColorInProgress);
+        var statusInProgress = new Status(vim.Marker.StatusEnum.InProgress, "In Progress", ColorsDef.statusColorInProgress);
         var statusClosed = new Status(vim.Marker.StatusEnum.Closed, "Closed", ColorsDef.statusColorClosed);
         var statusSolved = new Status(vim.Marker.StatusEnum.Solved, "Solved", ColorsDef.statusColorSolved);
         AddStatus(statusOpen);
@@ -385,7 +385,7 @@ public static class MarkersHelper
     }
 
 
-    public static bool IsMarkerCreatedOnSheet(vim.Marker data)
+    public static bool IsMarkerCreatedOnSheet(this vim.Marker data)
     {
         // A sheet flagged Is3d does not count as a sheet issue.
         return data.sheet != null && !data.sheet.Is3d;
@@ -539,18 +539,17 @@ public static class MarkersHelper
 
     public static bool CanChangeSomePriority(vim.Marker marker)
     {
-        // The flags are OR-ed together. How several flags are judged is up to Marker.api.IsEnable.
-        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangePriority);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.EditPriority);
     }
     
     public static bool CanChangeSomeStatus(vim.Marker marker)
     {
-        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangeStatus);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.EditStatus);
     }
 
     public static bool CanCloseIssue(vim.Marker marker)
     {
-        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.ChangeOwner | vim.Marker.OP.ChangeClose);
+        return vim.Marker.api.IsEnable(marker, vim.Marker.OP.CloseIssue);
     }
     #endregion
     
@@ -565,7 +564,7 @@ public static class MarkersHelper
 
         marker.Status = status;
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         // DisableScreenshot.Call runs even when applyImmediately is false.
         DisableScreenshot.Call();
     }
@@ -584,7 +583,7 @@ public static class MarkersHelper
 
         marker.Priority = priority;
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
     }
 
     private static void SendPriorityStatistic(vim.Marker.PriorityEnum ePriority)
@@ -610,7 +609,7 @@ public static class MarkersHelper
         if(title==null)title = string.Empty;
         marker.Title = title;
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         Statistics.AddStat(StatActionType.ISSUE_TITLE);
         
     }
@@ -621,7 +620,7 @@ public static class MarkersHelper
         {
             marker.Assigned = email;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.ISSUE_ASSIGNEE);
         }
     }
@@ -632,7 +631,7 @@ public static class MarkersHelper
         {
             marker.Reporter = email;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.ISSUE_REPORTER);
         }
     }
@@ -645,7 +644,7 @@ public static class MarkersHelper
         {
             marker.StampColor = color;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.STAMP_COLOR);
         }
     }
@@ -658,7 +657,7 @@ public static class MarkersHelper
         {
             marker.StampAbbr = abr;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.STAMP_ABRV);
         }
     }
@@ -676,7 +675,7 @@ public static class MarkersHelper
         {
             marker.Deadline = mdate;
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
             Statistics.AddStat(StatActionType.ISSUE_DEADLINE);
         }
     }
@@ -690,7 +689,7 @@ public static class MarkersHelper
             Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
 
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         }
     }
     
@@ -704,7 +703,7 @@ public static class MarkersHelper
         marker.Watchers = newWatchers;
         Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
     }
     
     public static void AddWatchers(vim.Marker marker, List<string> emails, bool applyImmediately = true)
@@ -714,7 +713,7 @@ public static class MarkersHelper
             marker.Watchers = newWatchers;
             Statistics.AddStat(StatActionType.ISSUE_WATCHERS);
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         }
     }
 
@@ -727,7 +726,7 @@ public static class MarkersHelper
 
         marker.Tags = new List<string>(list);
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         Statistics.AddStat(StatActionType.ISSUE_TAGS);
     }
 
@@ -738,7 +737,7 @@ public static class MarkersHelper
             marker.Tags = newTags;
             Statistics.AddStat(StatActionType.ISSUE_TAGS);
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         }
     }
 
@@ -750,7 +749,7 @@ public static class MarkersHelper
             marker.Tags = newTags;
             Statistics.AddStat(StatActionType.ISSUE_TAGS);
             if (applyImmediately)
-                vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+                vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         }
     }
 
@@ -797,9 +796,9 @@ public static class MarkersHelper
         if (isPublic == false)
             AddUserToTheWatchers(marker, applyImmediately);
         // The visibility is sent and counted even when it did not change.
-        marker.Visibility = isPublic ? vim.Marker.VisibilityEnum.Public : vim.Marker.VisibilityEnum.Private;
+        marker.Visibility = isPublic ? vim.Marker.VisibilityEnum.All : vim.Marker.VisibilityEnum.Watchers;
         if (applyImmediately)
-            vim.Marker.api.Change(marker, SMarkerOperation.Src.changed_by_me);
+            vim.Marker.api.Change(marker, SMarkerOperation.Src.Regular);
         Statistics.AddStat(StatActionType.ISSUE_ACCESS);
     }
 
@@ -855,7 +854,7 @@ public static class MarkersHelper
 
     public static bool IsPublic(this vim.Marker m)
     {
-        return m.Visibility == vim.Marker.VisibilityEnum.Public;
+        return m.Visibility == vim.Marker.VisibilityEnum.All;
     }
 
     public static string notNullTitle(this vim.Marker m)

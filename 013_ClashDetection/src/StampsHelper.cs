@@ -481,11 +481,11 @@ public static class StampsHelper
     {
         switch (status)
         {
-            case vim.Marker.StatusEnum.OPEN:
+            case vim.Marker.StatusEnum.Open:
                 return ColorTypeEnum.Red;
             case vim.Marker.StatusEnum.PENDING:
                 return ColorTypeEnum.Orange;
-            case vim.Marker.StatusEnum.CLOSED:
+            case vim.Marker.StatusEnum.Closed:
                 return ColorTypeEnum.Green;
             case vim.Marker.StatusEnum.VOID:
                 return ColorTypeEnum.Black;
@@ -645,7 +645,7 @@ public static class StampsHelper
 
     public static void ChangeStampDeadline(MarkerPreset preset, DerivativeDateData dateData)
     {
-        var bit = vim.Marker.Field.DeadlineOffset;
+        var bit = vim.Marker.Field.Deadline;
         bool isexist = preset.IsExist(bit);
         bool isnull = (dateData == null);
         bool equal = !(isexist == false && isnull == true || isexist && !isnull && dateData.IsSame(preset.DeadlineOffset.GetDateData()));
