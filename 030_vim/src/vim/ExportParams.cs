@@ -793,6 +793,13 @@ namespace vim
         /// True only when both model3d and views are set.
         /// </summary>
         public bool views_within_model { get { return model3d && views; } }
+        /// <summary>The scene's matchlist file; 009 replaces it with the 2Points matchlist after an export when copy_2Points_to_Matchlist is set.</summary>
+        public string sc_matchlist { get; set; }
+        public bool copy_2Points_to_Matchlist { get; set; }
+        /// <summary>The printer of the CAD's print actions that sheets are exported with (009 picks it from the file's description).</summary>
+        public string hardcopy_printer_name { get; set; }
+        /// <summary>What is exported, for the export's log lines (009).</summary>
+        public string exportArgsString => $"(model3d={model3d}, sheets={sheets}, views={views}, clashes={clashes}, point_cloud={point_cloud})";
 
         /// <summary>
         /// Returns a stable index into docs_sheets for use in the parallel doc-id lists. A null

@@ -23,6 +23,10 @@ namespace vim
 		public string product_ver { get; set; }
 		public string cad_file_name { get; set; }
 		public string cad_version { get; set; }
+		/// <summary>When the CAD last saved the file (009 reads it from the file's description before a night export).</summary>
+		public DateTime? cad_last_saved_at { get; set; }
+		/// <summary>The file version seen by the first night export (009 offers a relink when it changes).</summary>
+		public NightSceneExport night_scene_export { get; set; } = new NightSceneExport();
 
 		public static ImportLocalLocation Deserialize(byte[] buffer){ ImportLocalLocation instance = new ImportLocalLocation(); using (var ms = new System.IO.MemoryStream(buffer)) Deserialize(ms, instance); return instance; }
 		public static ImportLocalLocation Deserialize(System.IO.Stream stream, ImportLocalLocation instance)
@@ -166,5 +170,12 @@ namespace vim
 				return ms.ToArray();
 			}
 		}
+	}
+
+	/// <summary>The version of the CAD file that the night export was set up with (009 ExportRegularOrNight).</summary>
+	public class NightSceneExport
+	{
+		public string cad_nightworks_version_id { get; set; }
+		public string cad_nightworks_version_name { get; set; }
 	}
 }

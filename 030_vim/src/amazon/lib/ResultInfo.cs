@@ -63,6 +63,10 @@ namespace amazon.lib
   public bool IsSucceeded => (int)res >= 0;
   public bool IsOkOrNoChanges => (int)res == 0 || res == Result.NoChanges;
   public bool IsUserCancel => res == Result.UserCancel;
+  /// <summary>An operation stopped before its end (009 logs it).</summary>
+  public bool IsInterrupt => res == Result.Interrupted;
+  /// <summary>The user's access to the project was taken away (009 stops syncing its issues).</summary>
+  public bool IsRepiningAccess => res == Result.AccessDenied || res == Result.NoAccess || res == Result.Forbidden;
   public static ResultInfo FromException(System.Exception e, string text = null) {
     return ralveto.Utils.parseException(e, text);
   }

@@ -567,6 +567,8 @@ namespace ralveto.db {
         cache_format,
         // 031: non-zero when the local copy must not be committed back to the cloud
         Deprecated,
+        // 009: the project's cloud storage settings (AppShareGUIMaster reads them as a string)
+        aws_conf,
     };
 
     /// <summary>
