@@ -418,7 +418,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             // Transform data already saved on the scene overrides the defaults field by field.
             // Fields that are null or empty keep their earlier values.
             Project.Cad.TransformData transformData = default;
-            if (CadScene.TryGetTransformData(ref transformData))
+            if (CadScene.TryGetTransformData(out transformData))
             {
                 if(transformData.PositioningType != null)
                 {
@@ -438,7 +438,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                 }
                 if(transformData.RotationAngle != null)
                 {
-                    MoveImportToViewerArgs.import_local.export_params.origin_angle = (double)transformData.RotationAngle;
+                    MoveImportToViewerArgs.import_local.export_params.origin_angle = (float)transformData.RotationAngle;
                 }
                 if(transformData.Units != null)
                 {
@@ -503,13 +503,13 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                 }
 
                 Project.Cad.TransformData transformData = default;
-                var cscm2ToCsvRight = CoordinateSystem.BuildTransform(CadScene!.link?.coordinate_system, rhino_bug: false);
+                var cscm2ToCsvRight = CoordinateSystem.BuildTransform(CadScene!.link?.coordinate_system);
                 Vector3d exportedCenter = default;
                 using (Utils.LogStopwatch.New("get current cad data"))
                 {
                     // A scene with no stored transform gets one from the export params, written to
                     // both the cad and user matrices, so CombinedMatrix is defined below.
-                    if (!CadScene.TryGetTransformData(ref transformData))
+                    if (!CadScene.TryGetTransformData(out transformData))
                     {
                         transformData = Project.Cad.TransformData.FromExportParams(exportParams);
                         UnitTransform transform2 = UnitTransform.DefaultValue;
@@ -545,8 +545,8 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
 
                         cad.LoadSceneHierarchyImportOnly();
 
-                        var cadModelMatrixTmp = CoordinateSystem.BuildTransform(cad!.link!.coordinate_system, rhino_bug: false);
-                        cad.TryGetTransformData(ref finalTransformData);
+                        var cadModelMatrixTmp = CoordinateSystem.BuildTransform(cad!.link!.coordinate_system);
+                        cad.TryGetTransformData(out finalTransformData);
 
                         var combinedMatrix = cad.CombinedMatrix;
 

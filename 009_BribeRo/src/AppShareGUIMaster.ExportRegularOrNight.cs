@@ -1008,7 +1008,7 @@ namespace BribeRo
                 if (cad == null)
                 {
                     // A null CAD is reported as a database operation error.
-                    return new ResultInfo((Result)Project.ResultCode.ERROR_Db_operation, "Can't create cad scene");
+                    return new ResultInfo(Result.DB_Error, "Can't create cad scene");
                 }
 
                 return ResultInfo.Ok;

@@ -357,7 +357,7 @@ namespace BribeRo
                         MsgStrings argsList = null;
                         if (data != null && data.Length > 0)
                             argsList = new MsgStrings();
-                        MsgStrings.Deserialize(argsList, data);
+                        MsgStrings.Deserialize(data, argsList);
 
                         string exe_path = argsList.list[0];
                         string exe_args = "";
