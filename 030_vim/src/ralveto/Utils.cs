@@ -669,6 +669,18 @@ namespace ralveto
         /// debugLog ones only with LogFlag.Debug. timedOut runs on Dispose, before the end line (it may set
         /// ExtInfo, which is appended).
         /// </summary>
+        /// <summary>The transform of a scene's root node: rot's bases placed at offset (009's exports).</summary>
+        public static Transform_d BuildNodeTransform(Transform_d rot, Vector3d offset)
+        {
+            return new Transform_d(rot) { Orig = offset };
+        }
+
+        /// <summary>A scene node's world matrix: the node, then the scene's matrix, then the coordinate system.</summary>
+        public static Matrix4 BuildSceneWorldMatrix(Transform_d coordinateSystem, Transform_d scene, Transform_d node)
+        {
+            return Transform_d.RelToAbs(coordinateSystem, Transform_d.RelToAbs(scene, node)).ToMatrix4();
+        }
+
         public class LogStopwatch : IDisposable
         {
             readonly Stopwatch sw = Stopwatch.StartNew();
@@ -1439,6 +1451,30 @@ namespace ralveto
                 Log.writeLogEvent += logHandler;
                 if (listener != null && !Trace.Listeners.Contains(listener))
                     Trace.Listeners.Add(listener);
+            }
+
+            /// <summary>
+            /// Deletes old log files of the logs folder at most once a day (the day kept through
+            /// getLastDate/setLastDate, 009's night import): files older than 30 days, or all but the
+            /// current log when the drive has less than lowDiskSpace bytes free.
+            /// </summary>
+            public static void Cleanup(long lowDiskSpace, Func<string> getLastDate, Action<string> setLastDate)
+            {
+                string today = DateTime.Today.ToString("yyyy-MM-dd");
+                if (getLastDate() == today) return;
+                string folder = LogFilePath != null ? Path.GetDirectoryName(LogFilePath) : Path.Combine(GlobalConfig.WorkingFolder, "logs");
+                if (!Directory.Exists(folder)) return;
+                bool lowSpace = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder))).AvailableFreeSpace < lowDiskSpace;
+                foreach (var file in new DirectoryInfo(folder).GetFiles("*.log"))
+                {
+                    if (file.FullName == LogFilePath) continue;
+                    if (lowSpace || file.LastWriteTime < DateTime.Now.AddDays(-30))
+                    {
+                        try { file.Delete(); }
+                        catch (Exception e) { Log.Write("log cleanup: {0}", e.Message); }
+                    }
+                }
+                setLastDate(today);
             }
 
             public static void CloseLog()
