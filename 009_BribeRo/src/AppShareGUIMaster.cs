@@ -1117,7 +1117,7 @@ namespace BribeRo
                 }
                 else
                 {
-                    appShare.RequestAsyncDirect(reference.GetPath(), viewer_arg, (resInfo, args) =>
+                    appShare.RequestAsyncDirect(reference.FilePath, viewer_arg, (resInfo, args) =>
                     {
                         // A reported success with peer 0 has nothing to wait for, so it is treated
                         // as an error.
@@ -1312,7 +1312,7 @@ namespace BribeRo
             ThreadPool.QueueUserWorkItem(new WaitCallback((state) =>
             {
                 ProgressAsyncInterface progress = null;
-                var result = appShare.lockProjectToWrite(projectReference.GetPath(), (res, prj) =>
+                var result = appShare.lockProjectToWrite(projectReference.FilePath, (res, prj) =>
                 {
                     if (Result.OK != res.res)
                     {
