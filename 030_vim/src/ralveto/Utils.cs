@@ -1146,6 +1146,13 @@ namespace ralveto
             }
         }
 
+        public static void RegSetString(UIntPtr hKey, string subKey, string name, string value)
+        {
+            var root = hKey == HKEY_LOCAL_MACHINE ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+            using (var key = root.CreateSubKey(subKey))
+                key.SetValue(name, value);
+        }
+
         public static string RegGetString(UIntPtr hKey, string subKey, string name, bool silent)
         {
             return RegGetString(hKey, subKey, name);
