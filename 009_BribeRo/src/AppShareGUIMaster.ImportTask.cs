@@ -234,6 +234,36 @@ namespace BribeRo
             }
 
             /// <summary>
+            /// Syncs the project with the cloud (its new local revision is committed) under the lock
+            /// that the task already holds, then clears the cache; a failed sync ends the task.
+            /// </summary>
+            private void commit_dont_do_hidden_commit()
+            {
+                RevisionControl.SyncV4(project, project.GetProjectReference(), -1, true, (Project _project, ResultInfo resInfo, bool updated) =>
+                {
+                    MainThreadActions.Add(() =>
+                    {
+                        if (IsEnded) return;
+                        commit_time = DateTime.Now - timeStartSubTask;
+                        commitProgress = null;
+                        if (!resInfo.IsSucceeded)
+                        {
+                            doEnd(DorviLin.RPC.Result.Ok, resInfo, null);
+                            return;
+                        }
+                        doClearCache();
+                    });
+                }, commitProgress, lockDBProgress != null);
+            }
+
+            /// <summary>The CAD that the service launched: it answers rpcRequestLaunchCad with the CAD's peer id (-1: none came up).</summary>
+            private static AppMirrorClient app(byte[] data)
+            {
+                int peer_id = MsgArgInt.Deserialize(data).val;
+                return peer_id < 0 ? null : ServiceClient.Singleton.GetApp(peer_id);
+            }
+
+            /// <summary>
             /// The sub-task timer restarts here, so commit_time measures the move to the viewer
             /// together with the sync.
             /// </summary>
@@ -690,7 +720,7 @@ namespace BribeRo
 
                         project = prj;
                         project.Prj4_selectViewerRevision();
-                        project.UserProps.Open(project, null, skipLocalContent: true);
+                        project.UserProps.Open(project, null, update: false);
                         var cadImports = project.Prj5_GetCadsImportOnly();
                         // LastOrDefault picks the last import whose UUID matches when there are
                         // duplicates. A scene deleted by the update ends the task rather than
