@@ -424,5 +424,7 @@ namespace amazon.lib
         viewer_busy = -371,
         viewer_sync_error = -372,
         wsanysVersionInvalid = -373,
+        // 009: a switchback command that the CAD failed to run (opening a scene in its program)
+        ExecuteCommandError = -374,
     }
 }
