@@ -89,7 +89,7 @@ namespace BribeRo
                                 {
                                     // Offline is the only login failure that still opens the
                                     // viewer. Other failures return the login result.
-                                    if (result.resExt.resInfo.res == amazon.lib.Response.Offline)
+                                    if (result.resExt.resInfo.res == amazon.lib.Result.Offline)
                                     {
                                         await THIS.launchViewerAsync(cancelSource.Token, new ProjectReference(string.Empty), null);
                                         return new ResultExport(App.ResultExt.UserCancel);
@@ -492,7 +492,7 @@ namespace BribeRo
                                             if (launchResult != String.Empty)
                                             {
                                                 resExp = new ResultExport(new App.ResultExt($"{_st._1("Open in") + appCad.ModelApp}", 
-                                                    new ResultInfo(Response.ExecuteCommandError), launchResult));
+                                                    new ResultInfo(Result.ExecuteCommandError), launchResult));
                                             }
                                             else
                                                 newstate = State.End;

@@ -84,6 +84,16 @@ namespace BribeRo {
             /// and the second tells whether to renew.
             /// </summary>
             private delegate void OnRequestExportOptionsFinished(bool? nextStep, bool renew);
+
+            /// <summary>
+            /// Asks a yes/no question over the markers window; answers 1 for yes, 0 for no.
+            /// </summary>
+            private void showQuestionDialog(string text, System.Action<int> answer)
+            {
+                var result = System.Windows.MessageBox.Show(App.THIS.markersWindow, text, App.THIS.markersWindow.Title,
+                    System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
+                answer(result == System.Windows.MessageBoxResult.Yes ? 1 : 0);
+            }
         }
     }
 }
