@@ -20,6 +20,7 @@ using BribeRo;
 using System.Runtime.InteropServices.ComTypes;
 using ProjectParams = ralveto.ProjectParams;
 using Utils = ralveto.Utils;
+using Rpc = vim.Rpc;
 
 #nullable enable
 namespace BribeRo {
