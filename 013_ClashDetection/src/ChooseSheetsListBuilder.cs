@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using Measurements2D;
 
 /// <summary>
 /// Used for building visible list on sheets popup 

@@ -9,6 +9,7 @@ using BaseConsumer = input2.BaseConsumer;
 using DocumentHelper = aux.DocumentHelper;
 using Input2Hotkeys = input2.HotKeys;
 using Sheet = ralveto.Project.Sheet;
+using Measurements2D;
 
 /// <summary>
 /// ChooseSheetsListBuilder: need for building list from hierarchy

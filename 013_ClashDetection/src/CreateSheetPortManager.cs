@@ -3,6 +3,7 @@ using UnityEngine;
 using markup;
 using System.Collections.Generic;
 using aux;
+using GalnotroNs;
 
 /// <summary>
 /// Editor for placing one overlay region on a sheet; marks overlaps with existing regions and

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using markup;
+using GalnotroNs;
 
 /// <summary>
 /// Shape drawer that can hide all measurement markups and bring them back later.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using aux;
 using UnityEngine;
 using static VectorDocumentProcessor;
+using GalnotroNs;
 
 /// <summary>
 /// Lays all pages out top to bottom in one column; Position is kept relative to the current page's

@@ -9,6 +9,7 @@ using UnityEngine.UI;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using Color = UnityEngine.Color;
+using GalnotroNs;
 
 /// <summary>
 /// Page index, page count and rotation as read from the document view at the time of the call.

@@ -11,6 +11,7 @@ using Sheets;
 using ui.common;
 using UnityEngine;
 using ralveto;
+using GalnotroNs;
 #pragma warning disable
 
 public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using markup;
 using UnityEngine;
 using static ralveto.Project;
+using GalnotroNs;
 
 /// <summary>
 /// Visualise portals to Scene Design AKA 3d model.

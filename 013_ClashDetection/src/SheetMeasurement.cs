@@ -11,6 +11,7 @@ using Measurements2D;
 using aux;
 using Vector2 = UnityEngine.Vector2;
 using DefaultMode = Measurements2D.DefaultMode;
+using GalnotroNs;
 
 public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.IToggleConsumer
 {

@@ -8,6 +8,7 @@ using static ralveto.Project;
 using vim;
 using static SheetModeBase;
 using Vector2 = UnityEngine.Vector2;
+using markup;
 
 /// <summary>
 /// Sheet mode for placing and selecting 2D stamps. It forwards gestures, input and image rect to

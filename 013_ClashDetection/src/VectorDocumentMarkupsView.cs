@@ -2,6 +2,7 @@ using System;
 using markup;
 using UnityEngine;
 using System.Collections.Generic;
+using GalnotroNs;
 
 public class VectorDocumentMarkupsView
 {

@@ -24,6 +24,7 @@ using Debug = UnityEngine.Debug;
 using Object = System.Object;
 using Rect = UnityEngine.Rect;
 using Vector2 = UnityEngine.Vector2;
+using GalnotroNs;
 
 /// <summary>
 /// Owns one background thread that makes all queued native library calls in order. Public Async

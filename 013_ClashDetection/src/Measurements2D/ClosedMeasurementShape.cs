@@ -4,6 +4,7 @@ using markup;
 using settings;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
+using GalnotroNs;
 
 namespace Measurements2D
 {

@@ -1,6 +1,7 @@
 using aux;
 using System;
 using UnityEngine;
+using input2;
 
 namespace Measurements2D
 {

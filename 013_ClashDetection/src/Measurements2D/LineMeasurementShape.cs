@@ -1,6 +1,7 @@
 using aux;
 using markup;
 using UnityEngine;
+using GalnotroNs;
 
 namespace Measurements2D
 {

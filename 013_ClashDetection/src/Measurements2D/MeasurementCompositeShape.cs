@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
+using GalnotroNs;
 
 namespace Measurements2D
 {

@@ -2,6 +2,7 @@ using aux;
 using UnityEngine;
 using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
+using GalnotroNs;
 
 namespace Measurements2D
 {

@@ -13,6 +13,8 @@ using vim;
 using static SceneBuilder.SceneOfViewPoint;
 using static vim.SearchProto;
 using Vector3 = UnityEngine.Vector3;
+using Result = amazon.lib.Result;
+using ResultInfo = amazon.lib.ResultInfo;
 
 namespace documents
 {

@@ -3,13 +3,13 @@ using UnityEngine;
 using aux;
 using loader;
 using ui5;
-using SheetViewer;
+using static embedded_viewer.SheetViewer;
 using application.logic;
 using UnityEngine.UI;
 using vim;
 using static vim.Marker;
 using RevisionStory;
-using ImageViewer;
+using static embedded_viewer.ImageViewer;
 using UnityEngine.Video;
 
 namespace embedded_viewer {
