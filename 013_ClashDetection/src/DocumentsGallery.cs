@@ -2389,7 +2389,7 @@ public class DocumentsGallery : Screen5, input2.IToggleConsumer, input2.IConsume
     {
         // Sheets can be indexed only with the add-files right; without it the user only sees a
         // warning.
-        var canBuildIndexes = LoadedProject.Instance.IsEnable(vim.Marker.OP._2D_ADD_FILES);
+        var canBuildIndexes = LoadedProject.Instance.IsEnable(vim.Marker.OP.Append2d);
 
         var title = string.Format(aux.UserText.NoFtsSheetsCaption, showNoFtsSheetsWarning.SheetsWithoutFts);
 

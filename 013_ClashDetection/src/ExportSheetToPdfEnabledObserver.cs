@@ -3,7 +3,7 @@ using vim;
 public class ExportSheetToPdfEnabledObserver : EventedPropertyGet<bool>
 {
 	private ProjectRightsObserver rightsObserver =
-		new ProjectRightsObserver(vim.Marker.OP.EXPORT_SHEET);
+		new ProjectRightsObserver(vim.Marker.OP.ExportSheetsToPdf);
 
 	/// <summary>
 	/// Starts false until the rights observer reports; Awake must be called to start it.

@@ -681,7 +681,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
     public void RefreshEditMarkupAccessability()
     {
         // Edit stays passive unless an issue is selected and its markup may be modified.
-        view.editMarkup.Passive = !(markersList.selectedIssue != null && MarkersHelper.IsEnabled(vim.Marker.OP.MOD_MARKUP, markersList.selectedIssue.data));
+        view.editMarkup.Passive = !(markersList.selectedIssue != null && MarkersHelper.IsEnabled(vim.Marker.OP.EditMarkup, markersList.selectedIssue.data));
     }
 
     private void RefreshEditMarkupVisibility()

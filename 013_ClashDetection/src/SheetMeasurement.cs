@@ -1169,7 +1169,7 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 			if(SheetMeasurement.customViewportsMarkups.ContainsKey(vp))
 			{
 				// Selection is shown by fill opacity only; viewports with no markup are ignored.
-				SheetMeasurement.customViewportsMarkups[vp].eOpacity = value ? OpacityTypeEnum.Full : OpacityTypeEnum.None;
+				SheetMeasurement.customViewportsMarkups[vp].eOpacity = value ? OpacityTypeEnum.Opacity100 : OpacityTypeEnum.None;
 			}
 		}
 	}

@@ -213,7 +213,7 @@ public static class SheetsHelper
 
     public static DateTime? GetLastBodySynDate_UTC(Project.Sheet sheet)
     {
-        var list = sheet?.Revisions(DocumentContentType.BODY);
+        var list = sheet?.Revisions(DocumentContentType.body);
 
         if (list != null)
         {
@@ -821,7 +821,7 @@ public static class SheetsHelper
         // create new viewport
         port = new SViewPort();
 
-        port.creationType = SViewPort.CreationType.CREATED_BY_USER;
+        port.creationType = SViewPort.CreationType.Manual;
         port.Id = Guid.NewGuid().ToString("N");
 
         port.cropBoxScale = scale;
@@ -1368,7 +1368,7 @@ public static class SheetsHelper
                 return DocumentContentSubType.VECTOR_DELIVERY;
             case VectorDocumentProcessor.DocumentType.IMAGE:
             default:
-                return DocumentContentSubType.UNDEFINED;
+                return DocumentContentSubType._default;
         }
     }
 

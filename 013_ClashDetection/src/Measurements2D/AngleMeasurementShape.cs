@@ -51,11 +51,11 @@ namespace Measurements2D
 
         public override void LoadProps()
         {
-            this.eStrokeColor = (markup.ColorTypeEnum)PlayerPrefs.GetInt(this.strokeColorSaveKey, (int)markup.ColorTypeEnum.RedA);
+            this.eStrokeColor = (markup.ColorTypeEnum)PlayerPrefs.GetInt(this.strokeColorSaveKey, (int)markup.ColorTypeEnum.Red);
             // Text and fill colours read the stroke-colour key, so all three come from one saved
             // value.
-            this.eTextColor = (markup.ColorTypeEnum)PlayerPrefs.GetInt(this.strokeColorSaveKey, (int)markup.ColorTypeEnum.RedA);
-            this.eFillColor = (markup.ColorTypeEnum)PlayerPrefs.GetInt(this.strokeColorSaveKey, (int)markup.ColorTypeEnum.RedA);
+            this.eTextColor = (markup.ColorTypeEnum)PlayerPrefs.GetInt(this.strokeColorSaveKey, (int)markup.ColorTypeEnum.Red);
+            this.eFillColor = (markup.ColorTypeEnum)PlayerPrefs.GetInt(this.strokeColorSaveKey, (int)markup.ColorTypeEnum.Red);
         }
 
         #endregion

@@ -112,7 +112,7 @@ namespace Measurements2D
 
             foreach (VertsHolder vHolder in potentialInnerVertsHolders)
             {
-                if (vHolder.viewPort.creationType == SViewPort.CreationType.UserRegion)
+                if (vHolder.viewPort.creationType == SViewPort.CreationType.Manual)
                 {
                     holdersByAreaCalculation.Add(vHolder);
                 }
@@ -293,7 +293,7 @@ namespace Measurements2D
 
             foreach (var vHolder in potentialInnerVertsHolders)
             {
-                if (vHolder.viewPort.creationType == SViewPort.CreationType.UserRegion)
+                if (vHolder.viewPort.creationType == SViewPort.CreationType.Manual)
                 {
                     holdersByAreaCalculation.Add(vHolder);
                 }

@@ -422,7 +422,7 @@ namespace documents
         /// </summary>
         DocumentNode Add(Project.Folder item)
         {
-            if (item == null || item.SubType != Project.Folder.SubTypeEnum.ViewPoints)
+            if (item == null || item.SubType != Project.Folder.SubTypeEnum.View)
                 return null;
 
             var path = item.path;
@@ -456,7 +456,7 @@ namespace documents
 
         bool Remove(Project.Folder item)
         {
-            if (item == null || item.SubType != Project.Folder.SubTypeEnum.ViewPoints)
+            if (item == null || item.SubType != Project.Folder.SubTypeEnum.View)
                 return false;
 
             return base.Remove(item);
@@ -479,7 +479,7 @@ namespace documents
 
         DocumentNode Change(Project.Folder item, Project.DocumentChange.Field chageType)
         {
-            if (item == null || item.SubType != Project.Folder.SubTypeEnum.ViewPoints)
+            if (item == null || item.SubType != Project.Folder.SubTypeEnum.View)
                 return null;
 
             return base.Change(item, chageType);
@@ -1582,7 +1582,7 @@ namespace documents
             if (loadedProject == null)
                 return null;
 
-            Project.Folder document = loadedProject.AddFolder(fullPath, Project.Folder.SubTypeEnum.ViewPoints);
+            Project.Folder document = loadedProject.AddFolder(fullPath, Project.Folder.SubTypeEnum.View);
             return Build(DocumentNodeTypeEnum.FakeCatalog, document) as FakeCatalogNode;
         }
 
