@@ -1,0 +1,58 @@
+// New in the build: written from its callers (the documents gallery, sheet import, the sheet viewer and its
+// export to PDF, the sheet filters, viewports and presets that need a name not yet taken).
+using System.Collections.Generic;
+using ralveto;
+
+namespace aux
+{
+    public static class DocumentHelper
+    {
+        /// <summary>
+        /// The name a document is shown and exported under: the last part of its path (the name the user
+        /// renames in the gallery); a sheet with no path gives its "number - name".
+        /// </summary>
+        public static string GetFullName(this Project.IDocument doc)
+        {
+            if (doc == null)
+                return string.Empty;
+            if (doc.path != null && doc.path.Count > 0)
+                return doc.path[doc.path.Count - 1];
+            var sheet = (doc as Project.Sheet)?.sheet;
+            return sheet != null ? sheet.GetName() : string.Empty;
+        }
+
+        /// <summary>
+        /// A description of the document: by default its title (the sheet's editable description).
+        /// </summary>
+        public static string GetDescription(this Project.IDocument doc, string key = Project.Sheet.descKey)
+        {
+            return doc?.GetDesc(key);
+        }
+
+        public static void SetDescription(this Project.IDocument doc, string description)
+        {
+            doc.SetDesc(Project.Sheet.descKey, description);
+        }
+
+        /// <summary>
+        /// The name itself when none of the names holds it (case ignored), else the name followed by the
+        /// first " (n)", n from 2, that none holds.
+        /// </summary>
+        public static string GenerateNewName(string name, List<string> existingNames)
+        {
+            var taken = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            if (existingNames != null)
+                foreach (var existing in existingNames)
+                    if (existing != null)
+                        taken.Add(existing);
+            if (!taken.Contains(name))
+                return name;
+            for (int n = 2; ; ++n)
+            {
+                var candidate = string.Format("{0} ({1})", name, n);
+                if (!taken.Contains(candidate))
+                    return candidate;
+            }
+        }
+    }
+}
