@@ -22,11 +22,24 @@ namespace aux
         }
 
         /// <summary>
-        /// A description of the document: by default its title (the sheet's editable description).
+        /// A description of the document: by default its title (the sheet's editable description); a key the
+        /// document doesn't hold is looked up in the descriptions the CAD export gave the sheet ("Revision Number").
         /// </summary>
         public static string GetDescription(this Project.IDocument doc, string key = Project.Sheet.descKey)
         {
-            return doc?.GetDesc(key);
+            var value = doc?.GetDesc(key);
+            if (value != null)
+                return value;
+            var sheetDesc = (doc as Project.Sheet)?.sheet?.GetDesc();
+            return sheetDesc != null && sheetDesc.TryGetValue(key, out value) ? value : null;
+        }
+
+        /// <summary>
+        /// The file the sheet was imported from; null for other documents.
+        /// </summary>
+        public static string GetSourceFileName(Project.IDocument doc)
+        {
+            return (doc as Project.Sheet)?.sheet?.GetSourceFilename();
         }
 
         public static void SetDescription(this Project.IDocument doc, string description)
