@@ -917,7 +917,7 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 			return InputHelper.IsCurrentFingerTouch;
 		}
 
-		public Vector2 GetSnappedPoint(Vector2 targetPoint, Vector2 relativeTo, bool isShift, bool canCallSnapByAngle = true)
+		public Vector2 GetSnappedPoint(Vector2 targetPoint, Vector2 relativeTo, bool isShift = false, bool canCallSnapByAngle = true)
 		{
 			Vector2 pointAfterShift = targetPoint;
 			bool wasSnapByAngle = false;
@@ -968,7 +968,7 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 			return result;
 		}
 
-		public Vector2 SnapToLines(Vector2 targetPoint, Vector2 relativePoint, bool isShift)
+		public Vector2 SnapToLines(Vector2 targetPoint, Vector2 relativePoint = default(Vector2), bool isShift = false)
 		{
 			if (Snapping != null)
 			{

@@ -74,7 +74,7 @@ namespace Measurements2D
         }
         
         
-        public void SetIsExpanded(bool value, bool byUser)
+        public void SetIsExpanded(bool value, bool byUser = true)
         {
             IsExpanded = value;
             // Only user-driven changes are remembered; programmatic ones change what is shown but
