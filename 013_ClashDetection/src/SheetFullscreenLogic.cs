@@ -1922,7 +1922,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
         if (this.IsVisible && this.sheetDocument != null)
         {
             // check nonClosedIssues changed
-            if (changes.Exists(change => ((aux.ChangedProps)change.fields & aux.ChangedProps.StatusId) != 0))
+            if (changes.Exists(change => ((vim.Marker.Field)change.fields & vim.Marker.Field.Status) != 0))
             {
                 RefreshToggleIssuesButton(this.sheetDocument);
             }
@@ -1955,7 +1955,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
             MarkerComponent issue = this.markersList.selectedIssue;
             // If the selected issue's stored compare sheet changed, that comparison is applied
             // again.
-            if (issue != null && changes.Exists(change => change.issue == issue && ((aux.ChangedProps)change.fields & aux.ChangedProps.CompareSheet) != 0))
+            if (issue != null && changes.Exists(change => change.issue == issue && ((vim.Marker.Field)change.fields & vim.Marker.Field.CompareSheet) != 0))
             {
                 this.ApplyIssueCompareSettings(issue);
             }
@@ -2077,7 +2077,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
         ralveto.Project.DocumentChange documentChange = docChanges[num];
         // A content change reloads the sheet unless the mode handles it itself. A name change only
         // updates the title.
-        if ((documentChange.fields & ralveto.Project.DocumentChange.Field.Content) == ralveto.Project.DocumentChange.Field.Content)
+        if ((documentChange.fields & ralveto.Project.DocumentChange.Field.Body) == ralveto.Project.DocumentChange.Field.Body)
         {
             if (!this.currentMode.IsOverridingChangeBehaviour())
             {
@@ -2088,7 +2088,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
                 return;
             }
         }
-        else if ((documentChange.fields & ralveto.Project.DocumentChange.Field.Name) == ralveto.Project.DocumentChange.Field.Name)
+        else if ((documentChange.fields & ralveto.Project.DocumentChange.Field.Path) == ralveto.Project.DocumentChange.Field.Path)
         {
             this.view.title.Title = aux.DocumentHelper.GetFullName(this.sheetDocument);
         }
