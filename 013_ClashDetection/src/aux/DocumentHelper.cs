@@ -22,6 +22,14 @@ namespace aux
         }
 
         /// <summary>
+        /// The document's path joined with '/' (the documents tree uses it as the node id and splits it back).
+        /// </summary>
+        public static string FullPath(this Project.IDocument doc)
+        {
+            return doc.path == null ? string.Empty : string.Join("/", doc.path);
+        }
+
+        /// <summary>
         /// A description of the document: by default its title (the sheet's editable description); a key the
         /// document doesn't hold is looked up in the descriptions the CAD export gave the sheet ("Revision Number").
         /// </summary>
