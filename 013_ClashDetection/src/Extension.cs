@@ -18,6 +18,11 @@ public static class Extension
 		return new Vector3((float)v.x, (float)v.y, (float)v.z);
 	}
 
+	public static Vector2 toUnity2(this vim.Vector2 v)
+	{
+		return new Vector2(v.x, v.y);
+	}
+
 	public static Color toUnity2(this vim.Color c)
 	{
 		return new Color(c.r, c.g, c.b, c.a);
