@@ -318,11 +318,11 @@ public class GalleryDocumentPreview : MonoBehaviour
     {
         MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.SwitchStyle infoStyle = info ?
             MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.SwitchStyle.Selected :
-            MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.SwitchStyle.NotSelected;
+            MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.SwitchStyle.Unselected;
 
         MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.SwitchStyle revisionStyle = !info ?
             MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.SwitchStyle.Selected :
-            MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.SwitchStyle.NotSelected;
+            MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.SwitchStyle.Unselected;
 
         MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.DisplaySelection(infoButton, infoStyle);
         MainGalleryInfoRevisionsPanel.SelectSwitchButtonStyles.DisplaySelection(revisionHistoryButton, revisionStyle);

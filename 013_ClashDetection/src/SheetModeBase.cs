@@ -188,7 +188,7 @@ public abstract class SheetModeBase : ISheetMode, ISheetViewMargins, input2.ICon
         isIssuesVisible = isMarkupsCollapsed;
         // Shields show everything only when the filter is OFF; PINS and MARKUPS show numbers.
         isIssuesShieldsMode
-            = (pyre2dMode == MarkupsToggle3Way.FilterMode.OFF)
+            = (pyre2dMode == MarkupsToggle3Way.FilterMode.NONE)
             ? SheetIssuePins.Mode.SHOW_ALL
             : SheetIssuePins.Mode.NUMBERS;
     }

@@ -9,6 +9,7 @@ namespace documents
         Catalog,
         FakeCatalog,
         Item,
+        Folder,
     }
 
     /// <summary>
