@@ -3,9 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using aux;
-using SimpleJSON;
 using static ralveto.Project;
-using Converter;
 
 /// <summary>
 /// Gesture handler that keeps one button over each cropped viewport of the shown sheet; only clicks

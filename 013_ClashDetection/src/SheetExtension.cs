@@ -1,4 +1,3 @@
-using Converter;
 using static ralveto.Project;
 
 public static class SheetExtension
