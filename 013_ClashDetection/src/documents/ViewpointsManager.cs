@@ -15,6 +15,7 @@ using static vim.SearchProto;
 using Vector3 = UnityEngine.Vector3;
 using Result = amazon.lib.Result;
 using ResultInfo = amazon.lib.ResultInfo;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 
 namespace documents
 {
