@@ -657,10 +657,10 @@ public class PDVFSheetView5 : MonoBehaviour, ISheetView, IBasicSheetView, IGestu
 		}
 		else if (settings.single != null)
 		{
-			EnumSingle single = settings.single.Value;
+			MODE_SINGLE single = settings.single.Value;
 			const int COMPARE_MODE_ONLY_FIRST = 1;
 			const int COMPARE_MODE_ONLY_SECOND = 2;
-			int mode = (single == EnumSingle.First) ? COMPARE_MODE_ONLY_FIRST : COMPARE_MODE_ONLY_SECOND;
+			int mode = (single == MODE_SINGLE.FIRST_SHEET) ? COMPARE_MODE_ONLY_FIRST : COMPARE_MODE_ONLY_SECOND;
 			compareMaterial.SetInt(MATERIAL_MODE, mode);
 		}
 		else
