@@ -27,7 +27,7 @@ public class EditSheetPortMode : IGestureHandler
         // Selection and handles shown here are hidden again in Close, so every instance must be
         // closed.
         selectedMarkup.ShowSelection = true;
-        selectedMarkup.ToggleHandlesVisible(toggle: true);
+        selectedMarkup.ToggleHandlesVisible(select: true);
         hoverBuffer = new HoverBuffer(UpdateHoveringCursor);
         ClickStrategy<IEditableMarkup> clickStrategy = new ClickStrategy<IEditableMarkup>(new SelectedClickStrategy());
         hoverCursorComponent = new HoverCursorComponent<CreateSheetPortManager, IEditableMarkup>(manager, clickStrategy, true);
@@ -43,7 +43,7 @@ public class EditSheetPortMode : IGestureHandler
         // Ends any drag still in progress before the visuals are torn down.
         FinishDrag();
         CursorManager.SetCursor(CursorManager.CURSOR.eNONE);
-        selectedMarkup.ToggleHandlesVisible(toggle: false);
+        selectedMarkup.ToggleHandlesVisible(select: false);
         selectedMarkup.ShowSelection = false;
         hoverCursorComponent.Close();
     }

@@ -101,7 +101,7 @@ public class MPMeasurement : EditableMarkupShapeBase<MeasurementShape>
     {
         innerData.IsCreating = true;
         ShowSelection = true;
-        ForceSetUpdateRenderShape(force: false);
+        ForceSetUpdateRenderShape(value: false);
     }
 
     public void EndCreating()

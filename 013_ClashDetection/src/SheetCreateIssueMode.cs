@@ -52,7 +52,7 @@ public class SheetCreateIssueMode: SheetModeBase
         RefreshHalftoneAvailability();
         // Applies the editor's margins but keeps the current zoom instead of fitting the sheet
         // again.
-        HandleSheetViewportMarginsChanged(toggleSheetZoomFit: false);
+        HandleSheetViewportMarginsChanged(value: false);
         Subscribe();
     }
 

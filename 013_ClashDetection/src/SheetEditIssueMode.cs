@@ -76,7 +76,7 @@ public class SheetEditIssueMode : SheetModeBase
 
         RefreshHalftoneAvailability();
         // Keeps the user's zoom while the editor margins are applied.
-        HandleSheetViewportMarginsChanged(toggleSheetZoomFit: false);
+        HandleSheetViewportMarginsChanged(value: false);
         Subscribe();
     }
 

@@ -633,27 +633,27 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 	{
 		// Each shape starts as a zero-length segment, with both points at the press position; the
 		// creation mode then moves the second point.
-		return new OpenedMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new OpenedMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private AreaMeasurementShape AreaMeasurementGetter(Vector2 pos)
 	{
-		return new AreaMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new AreaMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private ClosedMeasurementShape ClosedMeasurementGetter(Vector2 pos)
 	{
-		return new ClosedMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new ClosedMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private LineMeasurementShape LineMeasurementGetter(Vector2 pos)
 	{
-		return new LineMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new LineMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private AngleMeasurementShape AngleMeasurementGetter(Vector2 pos)
 	{
-		return new AngleMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new AngleMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private MPMeasurement SpawnMarkup(Vector2 pos, Func<Vector2, MeasurementShape> shapeGetter)
