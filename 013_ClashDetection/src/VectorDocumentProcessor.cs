@@ -1892,7 +1892,7 @@ public sealed class VectorDocumentProcessor
                             pageHandle = IntPtr.Zero;
                             DoOpenPage(docDesc.Handle, pageIdx, ref pageHandle);
 
-                            page = new VectorDocumentPageDesc(pageHandle, page: pageIdx, extents: Vector2.zero);
+                            page = new VectorDocumentPageDesc(pageHandle, pageIdx: pageIdx, extents: Vector2.zero);
                         }
 
                         DoGetPageTextsUtf8(page.Handle, out var textUtf8);
@@ -2154,7 +2154,7 @@ public sealed class VectorDocumentProcessor
                                     var warningDesc =
                                         new SheetExportToPDFHandler.SheetResult(sheet: sheet,
                                             result: SheetExportToPDFHandler.eResult.WARNING,
-                                            details: warningOrError);
+                                            text: warningOrError);
 
                                     FailedOrWarningSheets.Add(warningDesc);
                                 }
@@ -2249,7 +2249,7 @@ public sealed class VectorDocumentProcessor
             {
                 FailedOrWarningSheets.Add(new SheetExportToPDFHandler.SheetResult(sheet: sheet,
                     result: SheetExportToPDFHandler.eResult.ERROR,
-                    details: text));
+                    text: text));
             }
 
             if (tasksByDstPath.TryGetValue(dstFilePath, out var docTasks))
@@ -2385,7 +2385,7 @@ public sealed class VectorDocumentProcessor
                             var finalResult =
                                 new SheetExportToPDFHandler.SheetResult(sheet: exportTask.Sheet,
                                     result: SheetExportToPDFHandler.eResult.ERROR,
-                                    details: $"failed page:{dstPageIdx}");
+                                    text: $"failed page:{dstPageIdx}");
                             var queue2 = FailedOrWarningSheets;
                             bool lockTaken2 = false;
                             try
@@ -2426,7 +2426,7 @@ public sealed class VectorDocumentProcessor
                                 var finalResult =
                                     new SheetExportToPDFHandler.SheetResult(sheet: sheet,
                                         result: SheetExportToPDFHandler.eResult.ERROR,
-                                        details: "Failed to save document");
+                                        text: "Failed to save document");
                                 FailedOrWarningSheets.Add(finalResult);
                             }
                         }
@@ -2449,7 +2449,7 @@ public sealed class VectorDocumentProcessor
                         var finalResult =
                             new SheetExportToPDFHandler.SheetResult(sheet: sheet,
                                 result: SheetExportToPDFHandler.eResult.ERROR,
-                                details: "Unexpected Error x04816");
+                                text: "Unexpected Error x04816");
                         FailedOrWarningSheets.Add(finalResult);
                     }
                 }
