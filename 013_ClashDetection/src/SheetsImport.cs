@@ -1291,7 +1291,7 @@ public class SheetsImport : MonoBehaviour
         }, AttachPictureWindow.FilterMode.PDF_AND_DWF, true);
     }
 
-    public void ImportOrLinkCdeSheets(List<FileData> filesData, Project.Sheet targetSheet, List<string> targetPath)
+    public void ImportOrLinkCdeSheets(List<FileData> filesData, Project.Sheet targetSheet, List<string> targetPath = null)
     {
         AddSheets(true, filesData, targetPath, targetSheet);
     }

@@ -439,7 +439,7 @@ namespace Measurements2D
         }
 
         protected void RefreshTextSize(string str, markup.RectMarkupData text, float tsize,
-                                        Vector2 pos, float w, float h, float angle)
+                                        Vector2 pos, float w, float h, float angle = 0)
         {
             if (text != null)
             {
