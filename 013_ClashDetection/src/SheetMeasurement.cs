@@ -11,6 +11,7 @@ using Measurements2D;
 using aux;
 using Vector2 = UnityEngine.Vector2;
 using DefaultMode = Measurements2D.DefaultMode;
+using GalnotroNs;
 
 public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.IToggleConsumer
 {
@@ -632,27 +633,27 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 	{
 		// Each shape starts as a zero-length segment, with both points at the press position; the
 		// creation mode then moves the second point.
-		return new OpenedMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new OpenedMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private AreaMeasurementShape AreaMeasurementGetter(Vector2 pos)
 	{
-		return new AreaMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new AreaMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private ClosedMeasurementShape ClosedMeasurementGetter(Vector2 pos)
 	{
-		return new ClosedMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new ClosedMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private LineMeasurementShape LineMeasurementGetter(Vector2 pos)
 	{
-		return new LineMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new LineMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private AngleMeasurementShape AngleMeasurementGetter(Vector2 pos)
 	{
-		return new AngleMeasurementShape(widthPoints:widthPoints, posLocal: new[] { pos, pos }, viewDecorator: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, data: markupsShapeDrawer.GetAuxData());
+		return new AngleMeasurementShape(widthPoints:widthPoints, vertices: new[] { pos, pos }, mupView: markupsShapeDrawer.MarkupViewDecorator, calculator: distanceCalculator, uidata: markupsShapeDrawer.GetAuxData());
 	}
 
 	private MPMeasurement SpawnMarkup(Vector2 pos, Func<Vector2, MeasurementShape> shapeGetter)
@@ -916,7 +917,7 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 			return InputHelper.IsCurrentFingerTouch;
 		}
 
-		public Vector2 GetSnappedPoint(Vector2 targetPoint, Vector2 relativeTo, bool isShift, bool canCallSnapByAngle = true)
+		public Vector2 GetSnappedPoint(Vector2 targetPoint, Vector2 relativeTo, bool isShift = false, bool canCallSnapByAngle = true)
 		{
 			Vector2 pointAfterShift = targetPoint;
 			bool wasSnapByAngle = false;
@@ -967,7 +968,7 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 			return result;
 		}
 
-		public Vector2 SnapToLines(Vector2 targetPoint, Vector2 relativePoint, bool isShift)
+		public Vector2 SnapToLines(Vector2 targetPoint, Vector2 relativePoint = default(Vector2), bool isShift = false)
 		{
 			if (Snapping != null)
 			{
@@ -1168,7 +1169,7 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 			if(SheetMeasurement.customViewportsMarkups.ContainsKey(vp))
 			{
 				// Selection is shown by fill opacity only; viewports with no markup are ignored.
-				SheetMeasurement.customViewportsMarkups[vp].eOpacity = value ? OpacityTypeEnum.Full : OpacityTypeEnum.None;
+				SheetMeasurement.customViewportsMarkups[vp].eOpacity = value ? OpacityTypeEnum.Opacity100 : OpacityTypeEnum.None;
 			}
 		}
 	}

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
+using GalnotroNs;
 
 namespace Measurements2D
 {
@@ -438,7 +439,7 @@ namespace Measurements2D
         }
 
         protected void RefreshTextSize(string str, markup.RectMarkupData text, float tsize,
-                                        Vector2 pos, float w, float h, float angle)
+                                        Vector2 pos, float w, float h, float angle = 0)
         {
             if (text != null)
             {

@@ -13,6 +13,9 @@ using vim;
 using static SceneBuilder.SceneOfViewPoint;
 using static vim.SearchProto;
 using Vector3 = UnityEngine.Vector3;
+using Result = amazon.lib.Result;
+using ResultInfo = amazon.lib.ResultInfo;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 
 namespace documents
 {
@@ -420,7 +423,7 @@ namespace documents
         /// </summary>
         DocumentNode Add(Project.Folder item)
         {
-            if (item == null || item.SubType != Project.Folder.SubTypeEnum.ViewPoints)
+            if (item == null || item.SubType != Project.Folder.SubTypeEnum.View)
                 return null;
 
             var path = item.path;
@@ -454,7 +457,7 @@ namespace documents
 
         bool Remove(Project.Folder item)
         {
-            if (item == null || item.SubType != Project.Folder.SubTypeEnum.ViewPoints)
+            if (item == null || item.SubType != Project.Folder.SubTypeEnum.View)
                 return false;
 
             return base.Remove(item);
@@ -477,7 +480,7 @@ namespace documents
 
         DocumentNode Change(Project.Folder item, Project.DocumentChange.Field chageType)
         {
-            if (item == null || item.SubType != Project.Folder.SubTypeEnum.ViewPoints)
+            if (item == null || item.SubType != Project.Folder.SubTypeEnum.View)
                 return null;
 
             return base.Change(item, chageType);
@@ -1580,7 +1583,7 @@ namespace documents
             if (loadedProject == null)
                 return null;
 
-            Project.Folder document = loadedProject.AddFolder(fullPath, Project.Folder.SubTypeEnum.ViewPoints);
+            Project.Folder document = loadedProject.AddFolder(fullPath, Project.Folder.SubTypeEnum.View);
             return Build(DocumentNodeTypeEnum.FakeCatalog, document) as FakeCatalogNode;
         }
 
