@@ -8,7 +8,11 @@ using aux;
 /// </summary>
 public sealed class TouchInput : MonoBehaviour
 {
-    public struct Touch
+    /// <summary>
+    /// One finger on the screen. A reference type: the gestures keep it, compare it by reference and
+    /// update its position in place.
+    /// </summary>
+    public class Touch
     {
         public int fingerId;
         public TouchPhase phase;
@@ -16,16 +20,20 @@ public sealed class TouchInput : MonoBehaviour
         public Vector2 deltaPosition;
         public int tapCount;
 
+        /// <summary>
+        /// Setting a new position keeps the old one as PreviousPosition, which the gestures measure
+        /// their movement from.
+        /// </summary>
         public Vector2 Position
         {
             get { return position; }
-            set { position = value; }
+            set { PreviousPosition = position; position = value; }
         }
 
         /// <summary>
-        /// Where the finger was in the previous frame.
+        /// Where the finger was before its last move.
         /// </summary>
-        public Vector2 PreviousPosition => position - deltaPosition;
+        public Vector2 PreviousPosition { get; private set; }
 
         public Touch(UnityEngine.Touch touch)
         {
@@ -33,6 +41,7 @@ public sealed class TouchInput : MonoBehaviour
             phase = touch.phase;
             position = touch.position;
             deltaPosition = touch.deltaPosition;
+            PreviousPosition = touch.position - touch.deltaPosition;
             tapCount = touch.tapCount;
         }
     }

@@ -9,6 +9,7 @@ using UnityEngine;
 using System.IO;
 using System.Collections.Generic;
 using Vector3 = UnityEngine.Vector3;
+using Debug = UnityEngine.Debug;
 
 namespace TransformWindow
 {

@@ -8,6 +8,7 @@ using ui.common;
 using UnityEngine;
 using ralveto;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 namespace async
 {

@@ -19,6 +19,7 @@ using Image = ralveto.Project.Image;
 using static AUXILIARY.NativeDialogs;
 using Web = amazon.lib.Web;
 using ProjectParams = ralveto.ProjectParams;
+using Debug = UnityEngine.Debug;
 
 namespace aux
 {

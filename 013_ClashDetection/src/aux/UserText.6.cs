@@ -19,6 +19,18 @@ namespace aux
 				return key;
 			return localization.Localize(key);
 		}
+
+		/// <summary>
+		/// The same lookup by its simple name, for the files that import UserText with `using static`
+		/// (an extension method is not found that way); a context names the caller in the log of missing phrases.
+		/// </summary>
+		public static string GetLocalizedString(string key, string context = null)
+		{
+			var localization = LocalizationImpl.Instance;
+			if (localization is null)
+				return key;
+			return context is null ? localization.Localize(key) : localization.Localize(key, context);
+		}
 		
 		/// <summary>
 		/// A key rather than display text, so callers localize it themselves. Changing the string
