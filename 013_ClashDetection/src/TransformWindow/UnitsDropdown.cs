@@ -94,27 +94,27 @@ namespace TransformWindow
         {
             switch (units)
             {
-                case Units.Centimeters:
+                case Units.CENTIMETERS:
                     return UserText.Transform_Units_Centimeters;
-                case Units.Feet:
+                case Units.FEET:
                     return UserText.Transform_Units_Feet;
-                case Units.Inches:
+                case Units.INCHES:
                     return UserText.Transform_Units_Inches;
-                case Units.Kilometers:
+                case Units.KILOMETERS:
                     return UserText.Transform_Units_Kilometers;
-                case Units.Meters:
+                case Units.METERS:
                     return UserText.Transform_Units_Meters;
-                case Units.Microinches:
+                case Units.MICROINCHES:
                     return UserText.Transform_Units_Microinches;
-                case Units.Micrometers:
+                case Units.MICROMETERS:
                     return UserText.Transform_Units_Micrometers;
-                case Units.Miles:
+                case Units.MILES:
                     return UserText.Transform_Units_Miles;
-                case Units.Millimeters:
+                case Units.MILLIMETERS:
                     return UserText.Transform_Units_Millimeters;
-                case Units.Mils:
+                case Units.MILS:
                     return UserText.Transform_Units_Mils;
-                case Units.Yards:
+                case Units.YARDS:
                     return UserText.Transform_Units_Yards;
                 // Any value without a case shows an empty caption.
                 default:

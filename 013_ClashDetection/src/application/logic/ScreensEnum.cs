@@ -70,6 +70,22 @@ namespace application.logic
         CLASH_TEST_REVISION_MULTI = 54,
         CLASH_TEST_ARCHIVED = 55,
         POSITION_3D_POINT = 56,
+        /// <summary>
+        /// The export settings' pages (ExportSettingsScreenLogic keeps history off between them), then the
+        /// import settings' popups, which ImportSettingsScreenLogic takes as the range POPUP_CLOSE..POPUP_SIZE_CONFIRMATION.
+        /// </summary>
+        PROJECT_SETTINGS_SCREEN = 57,
+        PROJECT_REPORTS_SCREEN = 58,
+        PROJECT_STAMP_TEMPLATES_SCREEN = 59,
+        VIEWPOINTS_SCREEN = 60,
+        EXPORT_USERS_SCREEN = 61,
+        EXPORT_TAGS_SCREEN = 62,
+        EXPORT_CUSTOM_OBJECT_PROPERTIES_SCREEN = 63,
+        EXPORT_SHARED_PRESETS_SCREEN = 64,
+        EXPORT_DASHBOARDS_SCREEN = 65,
+        EXPORT_CLASHSYNCSETTINGS_SCREEN = 66,
+        POPUP_CLOSE = 67,
+        POPUP_SIZE_CONFIRMATION = 68,
     }
 
 }
