@@ -14,6 +14,7 @@ using UnitTransform = vim.UnitTransform;
 using EntityID = ralveto.Project.Props5.EntityID;
 using VisualOperation = SceneBuilder.VisualOperation;
 using VisualOperationEnum = SceneBuilder.VisualOperationEnum;
+using Result = vim.Switchback.Result;
 
 namespace DorviLin
 {

@@ -2,7 +2,7 @@ using System;
 
 
 namespace ui6 {
-	public abstract class ToggleablePresenter<VIEW,DATA> : Presenter<VIEW>, ITogglable where VIEW : class, IClickable , IViewPrefab{
+	public abstract class ToggleablePresenter<VIEW,DATA> : Presenter<VIEW>, ITogglable, IHasToggleState, IDrawableCustomHeight, IFilterable where VIEW : class, IClickable , IViewPrefab{
 		public DATA          data     { get; protected set; }
 		public bool          IsToggled{ get; private set; }
         public float height { get; private set; }
