@@ -1,16 +1,9 @@
-using Crosstales.FB;
 using iGUI;
-using iGUI.iGUIconfigurationControls;
-using NVorbis.OggVorbisEncoder.Cbooks;
-using NVorbis.OggVorbisEncoder.Setup;
 using System;
 using static vim.Marker;
 using UnityEngine;
 
-using BCFV3 = BCFapi.V3;
-using BCFV2 = BCFapi.V2;
 using RTLTMPro;
-using BCFapi.V2_Extended.DataModel;
 
 
 public enum PathMacroNames
