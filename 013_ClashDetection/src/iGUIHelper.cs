@@ -141,4 +141,34 @@ public static class iGUIHelper
     {
         scrollView.passive = passive;
     }
+    /// <summary>
+    /// A chat element's status line: "Pending" while its comment (or one of its attachments) is not
+    /// posted yet, hidden once it is.
+    /// </summary>
+    public static void RefreshStatusText(iGUILabel statusText, bool isPending)
+    {
+        statusText.label.text = isPending ? aux.UserText.Pending : string.Empty;
+        statusText.setEnabled(isPending);
+    }
+
+    /// <summary>
+    /// A comment not posted yet shows the delivering animation while the cloud is reachable, and the
+    /// offline border while it is not; a posted comment shows neither.
+    /// </summary>
+    public static void RefreshDeliveredAndOfflineBorders(vim.Marker.Comment comment, iGUIElement offlineBorder, StatusAnimator deliveredStatus)
+    {
+        bool pending = comment != null && !comment.isPosted;
+        bool online = amazon.lib.Web.IsConnected == true;
+        offlineBorder.setEnabled(pending && !online);
+        if (pending && online)
+        {
+            if (!deliveredStatus.IsVisible())
+                deliveredStatus.ShowAndStartAnimation();
+        }
+        else
+        {
+            deliveredStatus.StopAnimation();
+            deliveredStatus.Hide();
+        }
+    }
 }
