@@ -83,7 +83,7 @@ namespace ui5
 		{
 			get
 			{
-				return UIHelper.UIHelper.IsVisible(this.rectTransform);
+				return UIHelper.IsVisible(this.rectTransform);
 			}
 		}
 		public virtual void ViewWillAppear()

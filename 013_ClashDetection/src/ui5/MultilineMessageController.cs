@@ -153,7 +153,7 @@ namespace ui5
 					}
 					if (this.IsScrolledToBottom && this.scrollRect != null)
 					{
-						UIHelper.UIHelper.SetBottomOffset(this.scrollRect, 0f);
+						UIHelper.SetBottomOffset(this.scrollRect, 0f);
 					}
 				}
 			}
