@@ -87,7 +87,7 @@ public abstract class OneSelectToggleList5<DATA> : MonoBehaviour where DATA : cl
         listBuilder.SetDirty();    
     }
 
-    protected void SelectByIndex(int index, bool silent)
+    protected void SelectByIndex(int index, bool silent = false)
     {
         if (index>=0 && index < presenters.Count)
             SelectItem(presenters[index], silent);
@@ -130,7 +130,7 @@ public abstract class OneSelectToggleList5<DATA> : MonoBehaviour where DATA : cl
         scrollRectLayout.minHeight = height;
     }
     
-    public void SetDefaultButtonText(string textOrLocalizationKey,bool localizable)
+    public void SetDefaultButtonText(string textOrLocalizationKey,bool localizable = true)
     {
         defaultBtnText = textOrLocalizationKey;
         defaultBtnTextLocalizable = localizable;

@@ -1635,7 +1635,7 @@ namespace aux
 			return FormatByColor(UserText.UsingLevelsFromModel, model.Name, color);
 		}
 
-		public static string GetMsgMissingLevel(EntityIdNamed model, string color)
+		public static string GetMsgMissingLevel(EntityIdNamed model, string color = null)
 		{
 			return FormatByColor(UserText.LevelsModelIsMissing, model.Name, color);
 		}
