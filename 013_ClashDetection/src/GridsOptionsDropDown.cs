@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using aux;
-using vim5;
 
 public class GridsOptionsDropDown : OneSelectToggleList<NamesGridOption>
 {

@@ -4,7 +4,6 @@ using aux;
 using project.settings;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using LoadedProject = Project.LoadedProject;
 using TeamUser = ralveto.Project.TeamUser;
 
 [RequireComponent(typeof(Canvas))]

@@ -5,7 +5,6 @@ using application.logic;
 using aux;
 using cde;
 using embedded_viewer;
-using FTS.Managers;
 using iGUI;
 using input2;
 using DorviLin;

@@ -2,7 +2,6 @@ using aux;
 using iGUI;
 using System;
 using System.Collections.Generic;
-using Ticket.Common;
 using UnityEngine;
 using Daltalia.Localization;
 using System.Text.RegularExpressions;

@@ -1,5 +1,4 @@
 using aux;
-using Ticket.Common;
 using UnityEngine;
 
 namespace messagesqueue

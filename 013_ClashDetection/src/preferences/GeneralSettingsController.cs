@@ -1,4 +1,3 @@
-using Manager;
 using System;
 using UnityEngine;
 using ui.common;

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
-using TMPro;
 using ui;
 using ui.common;
 using ui5;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.UI;
 #if VIM_CLIENT
-    using rect = common.rect;
 #endif
 #if VIM_CLIENT
 namespace ui6

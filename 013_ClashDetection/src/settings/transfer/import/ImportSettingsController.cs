@@ -10,7 +10,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using vim;
-using Vim = vim5;
 using ui5;
 using Daltalia.Localization;
 using Responce = amazon.lib.TransferSettings.Responce;
