@@ -46,7 +46,7 @@ namespace ui6
 		private float x;
 		private float y;
 
-		public V View { get; private set; }
+		public V View { get; protected set; }
 
 		public bool IsViewExist => View != null;
 
