@@ -122,6 +122,24 @@ public static class UIHelper
         get { return EventSystem.current != null && EventSystem.current.IsInputFieldFocused; }
     }
 
+    /// <summary>
+    /// The object's path in the scene, root first ("Canvas/Panel/Button"), for logs; "null" for none.
+    /// </summary>
+    public static string FullName(Transform element)
+    {
+        if (element == null)
+            return "null";
+        var name = element.name;
+        for (var parent = element.parent; parent != null; parent = parent.parent)
+            name = parent.name + "/" + name;
+        return name;
+    }
+
+    public static string FullName(Component element)
+    {
+        return element == null ? "null" : FullName(element.transform);
+    }
+
     public static bool IsVisible(this Transform transform)
     {
         iGUIElement element = transform == null ? null : transform.GetComponent(typeof(iGUIElement)) as iGUIElement;
