@@ -32,6 +32,14 @@ namespace ui6
 		bool IsToggled { get; }
 	}
 
+	/// <summary>
+	/// A view that shows the name its presenter gives it (ToggleNamePresenter, the document picker rows).
+	/// </summary>
+	public interface INameable
+	{
+		void SetName(string name);
+	}
+
 	public interface ISelectable
 	{
 		void Select(bool state);
