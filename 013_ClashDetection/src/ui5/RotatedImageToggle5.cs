@@ -1,7 +1,7 @@
 namespace ui5 {
 	using UnityEngine;
 
-	public class RotatedImageToggle5: ImageToggle5 {
+	public class RotatedImageToggle5: SpriteToggle5 {
 
 		[HeaderAttribute("Rotation")]
 		[SerializeField]
