@@ -11,7 +11,6 @@ using input2;
 using ui;
 using ui.common;
 using UnityEngine;
-using ui.iGUIPopUp;
 
 [RequireComponent(typeof(TransparencyAnimation))]
 [RequireComponent(typeof(Area))]
