@@ -97,7 +97,7 @@ public class LinearUnitInputField : MonoBehaviour
         // metres.
         switch (settings.LinearUnits)
         {
-            case global::settings.UnitsEnum.Feet_and_Inches:
+            case global::settings.UnitsEnum.Feet_And_Inches:
             case global::settings.UnitsEnum.Decimal_Feet:
                 result = true;
                 break;
