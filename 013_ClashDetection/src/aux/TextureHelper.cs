@@ -53,7 +53,7 @@ namespace aux
         /// <summary>
         /// A sprite over the whole texture, pivot in the middle.
         /// </summary>
-        public static Sprite CreateSprite(Texture2D texture)
+        public static Sprite CreateSprite(this Texture2D texture)
         {
             return texture == null ? null : Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
         }
@@ -90,7 +90,7 @@ namespace aux
             DestroyTexture(texture);
         }
 
-        public static void DestroyTexture(Texture texture)
+        public static void DestroyTexture(this Texture texture)
         {
             if (texture == null)
             {
