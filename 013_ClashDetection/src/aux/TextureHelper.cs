@@ -51,6 +51,28 @@ namespace aux
         }
 
         /// <summary>
+        /// A new texture of the given size: the middle of the source, cut to the target's aspect
+        /// ratio, scaled by nearest pixel. The caller destroys it.
+        /// </summary>
+        public static Texture2D CropAndResize(this Texture2D source, int width, int height)
+        {
+            float scale = Mathf.Min((float)source.width / width, (float)source.height / height);
+            float x0 = (source.width - width * scale) / 2f;
+            float y0 = (source.height - height * scale) / 2f;
+            var pixels = new Color[width * height];
+            for (int y = 0; y < height; y++)
+            {
+                int sy = Mathf.Min(source.height - 1, (int)(y0 + (y + 0.5f) * scale));
+                for (int x = 0; x < width; x++)
+                {
+                    int sx = Mathf.Min(source.width - 1, (int)(x0 + (x + 0.5f) * scale));
+                    pixels[y * width + x] = source.GetPixel(sx, sy);
+                }
+            }
+            return CreateFromPixels(pixels, source.name + " preview", width, height);
+        }
+
+        /// <summary>
         /// A sprite over the whole texture, pivot in the middle.
         /// </summary>
         public static Sprite CreateSprite(this Texture2D texture)
