@@ -41,14 +41,17 @@ public abstract class SearchRequest5<T> : FilterRequest<T>
     {
         this.view = view;
         this.useWildcard = useWildcard;
-        this.view.OnFilterValueChanged += OnFilterChanged;
+        this.view.OnFilterValueChanged += RefreshValue;
         this.OrderID = orderId;
         StringRequest = string.Empty;
     }
 
     public abstract bool MatchFilter(T item);
 
-    private void OnFilterChanged()
+    /// <summary>
+    /// Takes the view's text again; a change raises OnFilterValueChanged.
+    /// </summary>
+    public void RefreshValue()
     {
         if (view == null)
             return;
