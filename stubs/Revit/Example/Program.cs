@@ -3,6 +3,9 @@
 // stand-in (ExampleModel), calls OnStartup, lists the ribbon it built, raises Revit's idle (which runs the plug-in's
 // pending external events) and presses the ribbon button named on the command line.
 //   RevitExample <path of Evvirel5.addin> [EvvirelExport|EvvirelNightExport|EvvirelProjectLink|EvvirelNewIssue|EvvirelIssueTracker]
+// As the service launches Revit for a scheduled export (BELDELIN_EXPORT_FILE set): the model file is there to open, the
+// plug-in is loaded and Revit idles until it is closed; with --stuck Revit hangs opening it (no view, no idle).
+//   RevitExample <path of Evvirel5.addin> --night|--stuck <model path>
 using System;
 using System.IO;
 using System.Linq;
@@ -25,7 +28,8 @@ namespace RevitExample
             // Revit's session, with the model open and its 3D view active
             var app = new Autodesk.Revit.ApplicationServices.Application();
             var uiApp = new UIApplication(app);
-            var doc = ExampleModel.Open(app, Path.Combine(Path.GetTempPath(), "Example.rvt"));
+            bool night = args.Length > 2 && (args[1] == "--night" || args[1] == "--stuck");
+            var doc = ExampleModel.Open(app, night ? args[2] : Path.Combine(Path.GetTempPath(), "Example.rvt"));
             uiApp.ActiveUIDocument = new UIDocument(doc);
             var uiControlled = new UIControlledApplication(uiApp);
 
@@ -42,13 +46,17 @@ namespace RevitExample
                 foreach (var item in panel.Items.OfType<PushButton>())
                     Console.WriteLine("Ribbon {0} / {1}: {2} '{3}' -> {4}", panel.Tab, panel.Name, item.Name, item.ItemText, item.ClassName);
 
+            if (night && args[1] == "--stuck")
+            {
+                Dispatcher.Run();
+            }
             // Revit opens the model's view and idles
             uiControlled.ControlledApplication.RaiseDocumentOpened(doc);
             uiControlled.RaiseViewActivated(null, doc.ActiveView);
             uiControlled.RaiseIdling();
 
             int rc = 0;
-            if (args.Length > 1)
+            if (args.Length > 1 && !night)
             {
                 var button = uiControlled.Panels.SelectMany(p => p.Items).OfType<PushButton>().FirstOrDefault(b => b.Name == args[1]);
                 if (button == null)
@@ -68,7 +76,7 @@ namespace RevitExample
             // Revit idles a while; the plug-in's request goes to the local service (without it, see the plug-in's log)
             var frame = new DispatcherFrame();
             var idle = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Normal, (s, e) => uiControlled.RaiseIdling(), Dispatcher.CurrentDispatcher);
-            new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Normal, (s, e) => frame.Continue = false, Dispatcher.CurrentDispatcher).Start();
+            new DispatcherTimer(TimeSpan.FromSeconds(night ? 600 : 2), DispatcherPriority.Normal, (s, e) => frame.Continue = false, Dispatcher.CurrentDispatcher).Start();
             Dispatcher.PushFrame(frame);
             idle.Stop();
             application.OnShutdown(uiControlled);
