@@ -16,11 +16,12 @@ namespace Service.Tests
     /// </summary>
     public class Handler : MarshalByRefObject
     {
-        public static Handler Start(string dir, string cadId = null, string cadLocation = null)
+        /// <param name="dir">null: the default working folder, which a CAD's plug-in launched by the service shares</param>
+        public static Handler Start(string dir, string cadId = null, string cadLocation = null, string timeoutLoadingCad = null)
         {
             var domain = AppDomain.CreateDomain("welrario-" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             var handler = (Handler)domain.CreateInstanceAndUnwrap(typeof(Handler).Assembly.FullName, typeof(Handler).FullName);
-            handler.Connect(dir, cadId, cadLocation);
+            handler.Connect(dir, cadId, cadLocation, timeoutLoadingCad);
             return handler;
         }
 
@@ -32,14 +33,19 @@ namespace Service.Tests
 
         const string cadsKey = @"Software\Daltalia LLC\Beldelin\CADs\";
 
-        void Connect(string dir, string cadId, string cadLocation)
+        void Connect(string dir, string cadId, string cadLocation, string timeoutLoadingCad)
         {
-            GlobalConfig.WorkingFolder = Path.Combine(dir, "welrario");
+            if (dir != null)
+                GlobalConfig.WorkingFolder = Path.Combine(dir, "welrario");
             Directory.CreateDirectory(GlobalConfig.WorkingFolder);
-            // Where a CAD plug-in registers its program.
+            ralveto.Utils.LogHelper.InitializeLog("welrario");
+            // Where a CAD plug-in registers its program; beside the CADs, their loading timeout in minutes.
             if (cadId != null)
                 using (var key = Registry.CurrentUser.CreateSubKey(cadsKey + cadId))
                     key.SetValue("Location", cadLocation);
+            if (timeoutLoadingCad != null)
+                using (var key = Registry.CurrentUser.CreateSubKey(cadsKey.TrimEnd('\\')))
+                    key.SetValue("timeoutLoadingCad", timeoutLoadingCad);
             new Thread(() =>
             {
                 while (true)
@@ -65,11 +71,28 @@ namespace Service.Tests
                 Thread.Sleep(5);
         }
 
+        /// <summary>
+        /// The export into a new project of the working folder (Tests.Shared.ExportedProject), as the GUI
+        /// prepares it for WelraRio: the project, its revision, document and branch folder.
+        /// </summary>
+        public byte[] NewExportArgs(string projectFolder)
+        {
+            global::Tests.Shared.ExportedProject.Create(projectFolder, out int revisionId, out int documentId);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(projectFolder)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                return ExportArgs.SerializeToBytes(new ExportArgs { project_folder_name = projectFolder, project_revision_id = revisionId, document_cad_id = documentId,
+                    branch_folder = prj.CurrentBranchFolderPath(), export_params = new ExportParams { model3d = true } });
+            }
+        }
+
         public void Disconnect(string cadId)
         {
             ServiceClient.Singleton.End();
             if (cadId != null)
                 Registry.CurrentUser.DeleteSubKeyTree(cadsKey + cadId, false);
+            using (var key = Registry.CurrentUser.CreateSubKey(cadsKey.TrimEnd('\\')))
+                key.DeleteValue("timeoutLoadingCad", false);
         }
     }
 }

@@ -30,6 +30,74 @@ namespace Service.Tests
             exportArgs = new ExportArgs { branch_folder = "branch", export_params = new ExportParams { view_uuid = "view-1" } },
         });
 
+        // The Revit host example, as Revit when the service launches it for a scheduled export, with the plug-in (001).
+        static string revit(string dir, string mode, string model)
+        {
+            string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(WelraRioTests).Assembly.Location), "../../../../.."));
+            string cad = Path.Combine(dir, "revit-" + Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(cad, "#!/bin/sh\necho $$ > '" + cad + ".pid'\nexec mono '" + Path.Combine(root, "stubs/Revit/Example/bin/Debug/net48/RevitExample.exe") + "' '"
+                + Path.Combine(root, "001_RevitToBeldelin/bin/Debug/net48/Evvirel5.addin") + "' " + mode + " '" + model + "' > '" + cad + ".log' 2>&1\n");
+            Process.Start("chmod", "+x " + cad).WaitForExit();
+            // the crash reports that an export with logged errors sends go to this machine
+            Environment.SetEnvironmentVariable("BELDELIN_CRASH_URL", "http://127.0.0.1:9");
+            return cad;
+        }
+
+        [Fact]
+        public void TheLaunchedRevitExportsTheModelInBatchesAndItIsAnswered()
+        {
+            string cadId = "Revit-" + Guid.NewGuid().ToString("N"), model = "/models/tower.rvt";
+            var handler = Handler.Start(null, cadId, revit(service.Dir, "--night", model));
+            var gui = Client.Start("night-gui-3", AppType.ShareGUI, service.Dir);
+            ServiceFixture.WaitFor(() => gui.Peers().ContainsKey(handler.PeerID));
+            try
+            {
+                var exportArgs = ExportArgs.Deserialize(handler.NewExportArgs("night_" + Guid.NewGuid().ToString("N")));
+                var args = ExportHandlerArgs.SerializeToBytes(new ExportHandlerArgs
+                {
+                    cad_id = cadId, cad_host_app_id = (int)HostApp.Id.Revit, cad_file_path = model, ModelName = "tower.rvt", exportArgs = exportArgs,
+                });
+                var answer = gui.Export(handler.PeerID, args, 120);
+                Assert.NotNull(answer);
+                Assert.Equal(((int)Result.SUCCESS).ToString(), answer[0]);
+                ServiceFixture.WaitFor(() => handler.ShutDown);
+                // the plug-in wrote the model into the project's branch
+                Assert.NotEmpty(Directory.GetFiles(exportArgs.branch_folder, "*.vimexp", SearchOption.AllDirectories));
+            }
+            finally
+            {
+                gui.Disconnect();
+                handler.Disconnect(cadId);
+            }
+        }
+
+        [Fact]
+        public void ARevitThatNeverLoadsTheModelIsStoppedAfterItsTimeout()
+        {
+            string cadId = "Revit-" + Guid.NewGuid().ToString("N"), model = "/models/stuck.rvt";
+            // a loading timeout of 0 minutes (the code's default is 10)
+            string cad = revit(service.Dir, "--stuck", model);
+            var handler = Handler.Start(service.Dir, cadId, cad, "0");
+            var gui = Client.Start("night-gui-4", AppType.ShareGUI, service.Dir);
+            ServiceFixture.WaitFor(() => gui.Peers().ContainsKey(handler.PeerID));
+            try
+            {
+                var answer = gui.Export(handler.PeerID, request(HostApp.Id.Revit, cadId, model), 60);
+                Assert.NotNull(answer);
+                Assert.Equal(((int)Result.ERROR).ToString(), answer[0]);
+                Assert.Equal("Timeout Cad loading scene", answer[1]);
+                ServiceFixture.WaitFor(() => handler.ShutDown);
+                // the hung Revit was closed
+                string pid = File.ReadAllText(cad + ".pid").Trim();
+                ServiceFixture.WaitFor(() => !File.Exists("/proc/" + pid + "/cmdline") || File.ReadAllText("/proc/" + pid + "/cmdline") == "");
+            }
+            finally
+            {
+                gui.Disconnect();
+                handler.Disconnect(cadId);
+            }
+        }
+
         [Fact]
         public void OnlyRevitIsExported()
         {

@@ -595,6 +595,7 @@ namespace DorviLin
         if(DateTime.Now - startLoading > TimeSpan.FromMinutes(timeoutLoaingCad))
         {
           ScreenshotUtil.MakeScreenshot();
+          closeCad();
           export_request.Exit(Result.ERROR, "Timeout Cad loading scene", Resources.AuthoringToolClosedOnTimeout);
           return;
         }

@@ -76,6 +76,7 @@ namespace RevitExample
             // Revit idles a while; the plug-in's request goes to the local service (without it, see the plug-in's log)
             var frame = new DispatcherFrame();
             var idle = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Normal, (s, e) => uiControlled.RaiseIdling(), Dispatcher.CurrentDispatcher);
+            idle.Start();
             new DispatcherTimer(TimeSpan.FromSeconds(night ? 600 : 2), DispatcherPriority.Normal, (s, e) => frame.Continue = false, Dispatcher.CurrentDispatcher).Start();
             Dispatcher.PushFrame(frame);
             idle.Stop();
