@@ -38,7 +38,6 @@ namespace Service.Tests
             if (dir != null)
                 GlobalConfig.WorkingFolder = Path.Combine(dir, "welrario");
             Directory.CreateDirectory(GlobalConfig.WorkingFolder);
-            ralveto.Utils.LogHelper.InitializeLog("welrario");
             // Where a CAD plug-in registers its program; beside the CADs, their loading timeout in minutes.
             if (cadId != null)
                 using (var key = Registry.CurrentUser.CreateSubKey(cadsKey + cadId))
