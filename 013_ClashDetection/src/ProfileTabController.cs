@@ -8,6 +8,7 @@ using iGUI;
 using ui.common;
 using UnityEngine;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Profile tab: loads and saves name, e-mail, avatar and newsletter choice, and in debug builds

@@ -23,6 +23,7 @@ using static ralveto.Utils;
 using vim;
 using @async;
 using Vector3 = UnityEngine.Vector3;
+using Debug = UnityEngine.Debug;
 using Web = amazon.lib.Web;
 
 public sealed partial class ProjectOpener : MonoBehaviour

@@ -12,7 +12,7 @@ using ralveto.db;
 using static ralveto.Project;
 using static SceneBuilder.Evvirel;
 using static SelInspector.ButtonStateController;
-using static ui6.MessageBoxPopup;
+using static MessageBoxPopup;
 using static ralveto.Project.Props5;
 using PropsHelper;
 
@@ -412,7 +412,7 @@ namespace ui.screens.SceneAndScheduler
 
             RefreshSelection();
         }
-        void LoadedProject_OnProjectPropertiesWereChanged(Project proj)
+        void LoadedProject_OnProjectPropertiesWereChanged(ralveto.Project proj)
         {
             // Project events from other project instances are ignored.
             if (proj == LoadedProject.Instance)
