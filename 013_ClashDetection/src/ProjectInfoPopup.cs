@@ -94,15 +94,15 @@ public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 		previewElement.backgroundColor = Adapter.preview != null ? Color.white : defaultPreviewColor;
 
 		cloudVersionGroup.enabled = Adapter.IsCloudProject && !isOffline;
-		cloudVersionElement.Title = Adapter.item.IsValidCloud ? Adapter.item.CloudModified.GetDateStringNoLocalConvert(true, false) : string.Empty;
+		cloudVersionElement.Title = Adapter.item.IsValidCloud ? Markers2.GetDateStringNoLocalConvert(Adapter.item.CloudModified, true, false) : string.Empty;
 
 		lastSyncedGroup.enabled = Adapter.IsCloudProject && !isOffline;
 		// DateTime.MinValue marks a project that was never synced, so the label stays empty
 		// instead of showing that date.
-		lastSyncedElement.Title = Adapter.item.CacheLastUpdateDB != DateTime.MinValue ? Adapter.item.CacheLastUpdateDB.GetDateStringNoLocalConvert(true, false) : string.Empty;
+		lastSyncedElement.Title = Adapter.item.CacheLastUpdateDB != DateTime.MinValue ? Markers2.GetDateStringNoLocalConvert(Adapter.item.CacheLastUpdateDB, true, false) : string.Empty;
 
 		lastModifiredGroup.enabled = !Adapter.IsCloudProject && !isOffline;
-		lastModifiredElement.Title = Adapter.item.HasCache ? Adapter.item.CacheModified.GetDateStringNoLocalConvert(true, false) : string.Empty;
+		lastModifiredElement.Title = Adapter.item.HasCache ? Markers2.GetDateStringNoLocalConvert(Adapter.item.CacheModified, true, false) : string.Empty;
 
 
 		ownerGroup.enabled = Adapter.IsCloudProject && !isOffline;
@@ -129,7 +129,7 @@ public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 		lastUpdateForFieldElement.Title =
 			!isContainingDateLastUpdate ?
 				string.Empty : ((lastUpdateForFieldDateTime < DateTime.Today) ?
-				string.Format("<color=#CC2929>{0}</color>", string.Format(CultureInfo.InvariantCulture, aux.UserText.LastUpdateForFieldFormat, lastUpdateForFieldDateTime.GetDateStringNoLocalConvert(true, false)))
+				string.Format("<color=#CC2929>{0}</color>", string.Format(CultureInfo.InvariantCulture, aux.UserText.LastUpdateForFieldFormat, Markers2.GetDateStringNoLocalConvert(lastUpdateForFieldDateTime, true, false)))
 				: string.Format("<color=#2CB92C>{0}</color>", string.Format(CultureInfo.InvariantCulture, aux.UserText.TodayUpdateForFieldFormat, lastUpdateForFieldDateTime.GetTimeStringNoLocalConvert())));
 
 		presetProgressElement.enabled = IsGettingPresetsProcessActive;

@@ -3,7 +3,6 @@ using iGUI;
 using UnityEngine;
 using amazon.lib;
 using ui.common;
-using ObjectPoolExtensions = iGUI.Utils.ObjectPoolExtensions;
 
 namespace ui.screens.revisions
 {

@@ -238,20 +238,20 @@ namespace ui.screens.gallery.mvc
 		{
 			var message = string.Empty;
 			if (!results.Delete.IsOk)
-				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("All"), results.Delete.GetReason());
+				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("All"), SkipContextBase.GetReason(results.Delete, string.Empty));
 			if (!results.ClearDB.IsOk)
-				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Cached metadata"), results.ClearDB.GetReason());
+				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Cached metadata"), SkipContextBase.GetReason(results.ClearDB, string.Empty));
 			if (!results.ClearContent.IsOk)
-				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Model, issues, documents"), results.ClearContent.GetReason());
+				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Model, issues, documents"), SkipContextBase.GetReason(results.ClearContent, string.Empty));
 			if (!results.ClearCDEsDB.IsOk)
-				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Offline availability settings"), results.ClearCDEsDB.GetReason());
+				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Offline availability settings"), SkipContextBase.GetReason(results.ClearCDEsDB, string.Empty));
 			// Every failed part adds its own line; an empty result means everything was cleared.
 			if (!results.ClearCDEsContent.IsOk)
-				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Model, issues, documents"), results.ClearCDEsContent.GetReason());
+				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Model, issues, documents"), SkipContextBase.GetReason(results.ClearCDEsContent, string.Empty));
 			if (!results.ClearMarkerssDB.IsOk)
-				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Model, issues, documents"), results.ClearMarkerssDB.GetReason());
+				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Model, issues, documents"), SkipContextBase.GetReason(results.ClearMarkerssDB, string.Empty));
 			if (!results.ClearMarkesContent.IsOk)
-				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Model, issues, documents"), results.ClearMarkesContent.GetReason());
+				message += string.Format(UserText.GetLocalizedString("Failed to delete \"{0}\": {1}\n"), UserText.GetLocalizedString("Model, issues, documents"), SkipContextBase.GetReason(results.ClearMarkesContent, string.Empty));
 			return message;
 		}
 
