@@ -1,6 +1,5 @@
 using iGUI;
 using UnityEngine;
-using system = aux.system;
 using ui.common;
 
 namespace ui

@@ -2,7 +2,6 @@ using UnityEngine;
 
 using iGUI;
 using ui.common;
-using system = aux.system;
 using aux;
 using System;
 
