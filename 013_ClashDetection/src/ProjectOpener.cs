@@ -1570,12 +1570,12 @@ public sealed partial class ProjectOpener : MonoBehaviour
 				}
 			};
 			vim.Marker.api.SyncList();
-			vim.Marker.api.Presets.SyncList();
-			vim.Marker.api.FilterPresets.SyncList();
-			vim.Marker.api.SearchSets.SyncList();
-			vim.Marker.api.FavoriteAttribs.SyncList();
-			vim.Marker.api.LinkPresets.SyncList();
-			vim.Marker.api.AppearSets.SyncList();
+			vim.Marker.api.Presets.SyncList(null);
+			vim.Marker.api.FilterPresets.SyncList(null);
+			vim.Marker.api.SearchSets.SyncList(null);
+			vim.Marker.api.FavoriteAttribs.SyncList(null);
+			vim.Marker.api.LinkPresets.SyncList(null);
+			vim.Marker.api.AppearSets.SyncList(null);
 			while (vim.Marker.api.IsSyncingList() || vim.Marker.api.Presets.IsSyncingList() || vim.Marker.api.FilterPresets.IsSyncingList() || vim.Marker.api.SearchSets.IsSyncingList() || vim.Marker.api.FavoriteAttribs.IsSyncingList() || vim.Marker.api.LinkPresets.IsSyncingList() || vim.Marker.api.AppearSets.IsSyncingList())
 			{
 				if (breakIssuesExport)

@@ -129,7 +129,7 @@ namespace RevisionStory
             {
                 foreach (var r in revisionsHolder.GetRevisions())
                 {
-                    var revPresenter = new RowPresenter(itemPrefab, r);
+                    var revPresenter = new RowPresenter(itemPrefab, r, false, false);
                     revPresenter.OnClick += () => ItemOnClick(revPresenter);
                     var local = r;
                     revPresenter.OnDoubleClick += () => ItemOnDoubleClick(revPresenter, local);
