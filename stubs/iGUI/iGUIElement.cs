@@ -159,12 +159,12 @@ namespace iGUI
 		#endregion
 
 		#region look and state
-		public void setEnabled(bool value)
+		public void setEnabled(bool enabled)
 		{
-			if (enabled == value)
+			if (this.enabled == enabled)
 				return;
-			enabled = value;
-			if (value)
+			this.enabled = enabled;
+			if (enabled)
 			{
 				if (enableCallback != null) enableCallback(this);
 			}
