@@ -230,7 +230,7 @@ public class GUICreateIssueMarkup : MonoBehaviour, IContext, IManagerEditMode<IE
         Refresh3DBubble(stampData);
     }
 
-    public void Refresh3DBubble(StampsHelper.StampBubbleData? stampData)
+    public void Refresh3DBubble(StampsHelper.StampBubbleData? stampData = null)
     {
         bubbleHolder.RefreshBubble(stampData);
         bubbleHolder.ToggleBehaviour_HideOnCloseToCamera(true);
@@ -785,35 +785,35 @@ public class GUICreateIssueMarkup : MonoBehaviour, IContext, IManagerEditMode<IE
 
     void IHasInspectors.HandleShowArrow(MPArrow shape, bool dummyInspector, InspectorOpenData openData)
     {
-        arrowInspector.Show(new MPArrowInspectorModel(shape, this, false), if_dontShow: dummyInspector);
+        arrowInspector.Show(new MPArrowInspectorModel(shape, this, false), dummyInspector: dummyInspector);
 
         ChangeInspector(arrowInspector, openData);
     }
 
     void IHasInspectors.HandleShowLine(MPArrow shape, bool dummyInspector, InspectorOpenData openData)
     {
-        arrowInspector.Show(new MPArrowInspectorModel(shape, this, true), if_dontShow: dummyInspector);
+        arrowInspector.Show(new MPArrowInspectorModel(shape, this, true), dummyInspector: dummyInspector);
 
         ChangeInspector(arrowInspector, openData);
     }
 
     void IHasInspectors.HandleShowRect(MPRect shape, bool dummyInspector, InspectorOpenData openData)
     {
-        rectInspector.Show(new MPRectInspectorModel(shape, this), if_dontShow: dummyInspector);
+        rectInspector.Show(new MPRectInspectorModel(shape, this), dummyInspector: dummyInspector);
 
         ChangeInspector(rectInspector, openData);
     }
 
     void IHasInspectors.HandleShowText(MPRect shape, bool dummyInspector, InspectorOpenData openData)
     {
-        textInspector.Show(new MPRTextInspectorModel(shape, this), if_dontShow: dummyInspector);
+        textInspector.Show(new MPRTextInspectorModel(shape, this), dummyInspector: dummyInspector);
 
         ChangeInspector(textInspector, openData);
     }
 
     void IHasInspectors.HandleShowEllipse(MPRect shape, bool dummyInspector, InspectorOpenData openData)
     {
-        ellipseInspector.Show(new MPRectInspectorModel(shape, this), if_dontShow: dummyInspector);
+        ellipseInspector.Show(new MPRectInspectorModel(shape, this), dummyInspector: dummyInspector);
 
         ChangeInspector(ellipseInspector, openData);
     }
@@ -821,14 +821,14 @@ public class GUICreateIssueMarkup : MonoBehaviour, IContext, IManagerEditMode<IE
     void IHasInspectors.HandleShowPen(MPPen shape, bool dummyInspector, InspectorOpenData openData)
     {
         string text = UserText.GetLocalizedString("Pen Inspector");
-        penInspector.Show(new MPPenInspectorModel(shape, this, text), if_dontShow: dummyInspector);
+        penInspector.Show(new MPPenInspectorModel(shape, this, text), dummyInspector: dummyInspector);
 
         ChangeInspector(penInspector, openData);
     }
 
     void IHasInspectors.HandleShowPolygon(MPPolygon shape, bool dummyInspector, InspectorOpenData openData)
     {
-        polygonInspector.Show(new MPRectInspectorModel(shape, this), if_dontShow: dummyInspector);
+        polygonInspector.Show(new MPRectInspectorModel(shape, this), dummyInspector: dummyInspector);
 
         ChangeInspector(polygonInspector, openData);
     }
@@ -836,25 +836,25 @@ public class GUICreateIssueMarkup : MonoBehaviour, IContext, IManagerEditMode<IE
     void IHasInspectors.HandleShowPolyline(MPPolyline shape, bool dummyInspector, InspectorOpenData openData)
     {
         string text = UserText.GetLocalizedString("Polyline Inspector");
-        penInspector.Show(new MPPenInspectorModel(shape, this, text), if_dontShow: dummyInspector);
+        penInspector.Show(new MPPenInspectorModel(shape, this, text), dummyInspector: dummyInspector);
 
         ChangeInspector(penInspector, openData);
     }
 
     void IHasInspectors.HandleShowCallout(MPCallout shape, bool dummyInspector, InspectorOpenData openData)
     {
-        calloutInspector.Show(new MPCalloutInspectorModel(shape, this), if_dontShow: dummyInspector);
+        calloutInspector.Show(new MPCalloutInspectorModel(shape, this), dummyInspector: dummyInspector);
 
         ChangeInspector(calloutInspector, openData);
     }
     void IHasInspectors.HandleShowStampPin(StampEditableShape shape, InspectorOpenData openData)
     {
-        stampPinInspector.Show(new StampInspectorModel(shape, this));
+        stampPinInspector.Show(new StampInspectorModel(shape, this), false);
         ChangeInspector(stampPinInspector, openData);
     }
     void IHasInspectors.HandleShowRegularPin(PinEditableShape shape, InspectorOpenData openData)
     {
-        regularPinInspector.Show(new RegularPinInspectorModel(shape, this));
+        regularPinInspector.Show(new RegularPinInspectorModel(shape, this), false);
         ChangeInspector(regularPinInspector, openData);
     }
 

@@ -42,5 +42,5 @@ public interface IHasIssueTemplate
     /// <summary>
     /// lastSize may be null when no earlier size exists.
     /// </summary>
-    NN<IssueTemplateData> CreateIssueTemplate(float? lastSize);
+    NN<IssueTemplateData> CreateIssueTemplate(float? lastSize = null);
 }

@@ -2999,7 +2999,7 @@ public class Markers2 : MonoBehaviour
         }
     }
 
-    public void SyncComments(vim.Marker marker, Action onFinish) {
+    public void SyncComments(vim.Marker marker, Action onFinish = null) {
         IncreaseTasks();
         Action<ResultInfo, int, vim.Marker> cb = delegate (ResultInfo result, int progress, vim.Marker mrk) {
             if(progress == 100 || result.res != Result.OK) {

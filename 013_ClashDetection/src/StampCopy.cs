@@ -55,7 +55,7 @@ public class StampCopy : IStampDataForList, IStampDataForCreation, IHasIssueTemp
     /// <summary>
     /// The template is built once in the constructor and returned every time. lastSize is ignored.
     /// </summary>
-    public NN<IssueTemplateData> CreateIssueTemplate(float? lastSize)
+    public NN<IssueTemplateData> CreateIssueTemplate(float? lastSize = null)
     {
         return template;
     }

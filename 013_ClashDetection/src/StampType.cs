@@ -103,7 +103,7 @@ public class StampType : IStampDataForList, IStampDataForCreation, IHasIssueTemp
         return this;
     }
 
-    public NN<IssueTemplateData> CreateIssueTemplate(float? lastSize)
+    public NN<IssueTemplateData> CreateIssueTemplate(float? lastSize = null)
     {
         IssueTemplateData issueData = new IssueTemplateData(vimStampData.Title);
 

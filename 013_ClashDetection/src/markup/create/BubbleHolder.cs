@@ -43,7 +43,7 @@ namespace markup.create
 		/// <summary>
 		/// recreate bubble and restore it's position
 		/// </summary>
-		public void RefreshBubble(StampsHelper.StampBubbleData? stampData)
+		public void RefreshBubble(StampsHelper.StampBubbleData? stampData = null)
 		{
 			this.stampData = stampData;
 			// The old position is kept so the new bubble replaces the old one in the same place.
