@@ -207,7 +207,7 @@ public class IssuePresetListCore
 
                 if ((rights & vim.MarkerFilterPreset.Field.Share) != 0)
                 {
-                    corePreset.ChangeShare(apiPreset.Share == vim.MarkerFilterPreset.ShareEnum.Public);
+                    corePreset.ChangeShare(apiPreset.Share == vim.MarkerFilterPreset.ShareEnum.Everyone);
                 }
             }
             else

@@ -500,7 +500,7 @@ public class IssuePresetsListView : MonoBehaviour {
 
 				var apiPreset = vim.Marker.api.FilterPresets.GetLoaded(model.GUID);
 				if (apiPreset != null) {
-					apiPreset.Share = nextShared ? MarkerFilterPreset.ShareEnum.SHARED : MarkerFilterPreset.ShareEnum.PERSONAL;
+					apiPreset.Share = nextShared ? MarkerFilterPreset.ShareEnum.Everyone : MarkerFilterPreset.ShareEnum.Personal;
 					changedPresets.Add(apiPreset);
 				}
 			}

@@ -51,11 +51,11 @@ public class ManageStampsDeleteMode : ManageStampsSelectMode<IManageStampDeleteU
         var categoryCount = 0;
         foreach (var preset in presets)
         {
-            if (preset.node_role == vim.MarkerPreset.NodeRole.CATEGORY)
+            if (preset.node_role == vim.MarkerPreset.NodeRole.Folder)
             {
                 categoryCount++;
             }
-            else if (preset.node_role == vim.MarkerPreset.NodeRole.NODE)
+            else if (preset.node_role == vim.MarkerPreset.NodeRole.Node)
             {
                 templateCount++;
             }

@@ -21,7 +21,7 @@ public sealed class StampPresetsConflictFinder : PresetConflictFinder
 
         var conflicts = new List<StampPresetConflict>();
 
-        foreach (var stampPreset in presets.Where(x => x.Role == MarkerPreset.NodeRole.Stamp))
+        foreach (var stampPreset in presets.Where(x => x.Role == MarkerPreset.NodeRole.Node))
         {
             // Matches on exact, case-sensitive equality of abbreviations. Only the first matching
             // stamp is used.

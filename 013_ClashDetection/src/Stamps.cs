@@ -223,7 +223,7 @@ public class Stamps : IStampExistsChecker
 			MarkerPreset markerPreset = markerPresets[i];
 			// Presets that are neither stamps nor categories are ignored. A changed preset with no
 			// known stamp or category is skipped, not added.
-			if (markerPreset.Role == MarkerPreset.NodeRole.Stamp)
+			if (markerPreset.Role == MarkerPreset.NodeRole.Node)
 			{
 				var stamp = GetStampByGuid(markerPreset.GUID);
 				if (stamp != null)
@@ -237,7 +237,7 @@ public class Stamps : IStampExistsChecker
 				    stamp.HandleStampDataChange();
 				}
 			}
-			else if (markerPreset.Role == MarkerPreset.NodeRole.Category)
+			else if (markerPreset.Role == MarkerPreset.NodeRole.Folder)
 			{
 				var category = GetCategoryByGuid(markerPreset.GUID);
 				if (category != null)
@@ -256,13 +256,13 @@ public class Stamps : IStampExistsChecker
 		for (int i = 0; i < markerPresets.Count; i++) 
 		{
 			MarkerPreset markerPreset = markerPresets[i];
-			if (markerPreset.Role == MarkerPreset.NodeRole.Stamp)
+			if (markerPreset.Role == MarkerPreset.NodeRole.Node)
 			{				
 				var stamp = GetStampByGuid(markerPreset.GUID);
 				if (stamp != null)
 					stampsToRemove.Add(stamp);
 			}
-			else if (markerPreset.Role == MarkerPreset.NodeRole.Category)
+			else if (markerPreset.Role == MarkerPreset.NodeRole.Folder)
 			{				
 				var category = GetCategoryByGuid(markerPreset.GUID);
 				if (category != null)
@@ -388,7 +388,7 @@ public class Stamps : IStampExistsChecker
 		for (int i = 0; i < markerPresets.Count; i++) 
 		{
 			var preset = markerPresets[i];
-			if (preset.Role == MarkerPreset.NodeRole.Category)
+			if (preset.Role == MarkerPreset.NodeRole.Folder)
 			{
 				// A duplicate GUID is logged and the first category is kept.
 				if (GetCategoryByGuid(preset.GUID) == null)
@@ -432,7 +432,7 @@ public class Stamps : IStampExistsChecker
 			MarkerPreset preset = markerPresets[i];
 			// Stamp presets with no abbreviation never become stamps, so later changes or deletes
 			// for them find nothing.
-			if (preset.Role == MarkerPreset.NodeRole.Stamp && !string.IsNullOrEmpty(preset.StampAbbr))
+			if (preset.Role == MarkerPreset.NodeRole.Node && !string.IsNullOrEmpty(preset.StampAbbr))
 			{
 				if (GetStampByGuid(preset.GUID) == null)
 				{

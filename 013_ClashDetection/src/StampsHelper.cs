@@ -740,7 +740,7 @@ public static class StampsHelper
     public static void ChangeABR(MarkerPreset preset, string abr, IStampExistsChecker stampExistsChecker)
     {
         abr = CheckABR(abr);
-        if (preset.node_role == MarkerPreset.NodeRole.stamp && !string.IsNullOrEmpty(abr))
+        if (preset.node_role == MarkerPreset.NodeRole.Node && !string.IsNullOrEmpty(abr))
         {
             if (stampExistsChecker == null || !stampExistsChecker.IsExistsAbreviation(abr))
             {
@@ -1096,7 +1096,7 @@ public static class StampsHelper
     public static void AssignNewGuids(List<MarkerPreset> presets, out List<MarkerPreset> categoriesList, out List<MarkerPreset> stampsList)
     {
         stampsList =
-            presets.Where(x => x.Role == MarkerPreset.NodeRole.stamp).ToList();
+            presets.Where(x => x.Role == MarkerPreset.NodeRole.Node).ToList();
         categoriesList =
             presets.Where(x => x.Role == MarkerPreset.NodeRole.category).ToList();
 

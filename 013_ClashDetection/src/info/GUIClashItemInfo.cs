@@ -65,22 +65,22 @@ namespace info
         {
             string disipline = "";
 
-            if (eDisipline == (int)SViewPoint.ViewDiscipline.eDiscipline_None)
+            if (eDisipline == (int)SViewPoint.ViewDiscipline.None)
             {
                 disipline = "None";
             }
-            else if (eDisipline == (int)SViewPoint.ViewDiscipline.eDiscipline_All)
+            else if (eDisipline == (int)SViewPoint.ViewDiscipline.Mask)
             {
                 disipline = "All";
             }
-            else if ((eDisipline & (int)SViewPoint.ViewDiscipline.eDiscipline_All) != 0)
+            else if ((eDisipline & (int)SViewPoint.ViewDiscipline.Mask) != 0)
             {
                 bool first = true;
-                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.eDiscipline_Architecture, ref first);
-                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.eDiscipline_Electric, ref first);
-                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.eDiscipline_Mechanical, ref first);
-                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.eDiscipline_Plumbing, ref first);
-                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.eDiscipline_Structural, ref first);
+                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Architectural, ref first);
+                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Electrical, ref first);
+                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Mechanical, ref first);
+                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Plumbing, ref first);
+                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Structural, ref first);
             }
             return disipline;
         }

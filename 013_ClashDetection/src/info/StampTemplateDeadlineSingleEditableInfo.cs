@@ -26,7 +26,7 @@ namespace info
 																												return offset != null ? Date.DateDataHelper.GetDateData(offset) : null;
 																												}, mainData, parentData, out dateData, out isInherited);
 			string caption = dateData != null ? Date.DateDataHelper.GetCaption(dateData) : null;
-			MarkerInfoCommonField.Mode mode = dateData != null ? MarkerInfoCommonField.Mode.Regular : MarkerInfoCommonField.Mode.Empty;
+			MarkerInfoCommonField.Mode mode = dateData != null ? MarkerInfoCommonField.Mode.NORMAL : MarkerInfoCommonField.Mode.EMPTY;
 			return new MarkerInfoCommonField.RefreshData(GetBaseEditData(), caption, mode, isInherited);
 		}
 

@@ -30,7 +30,7 @@ namespace info
 				caption = visibility.Value == vim.Marker.VisibilityEnum.All ? UserText.Yes : UserText.No; 
 			}
 
-			MarkerInfoCommonField.Mode mode = visibility != null ? MarkerInfoCommonField.Mode.Regular : MarkerInfoCommonField.Mode.Empty;
+			MarkerInfoCommonField.Mode mode = visibility != null ? MarkerInfoCommonField.Mode.NORMAL : MarkerInfoCommonField.Mode.EMPTY;
 			return new MarkerInfoCommonField.RefreshData(GetBaseEditData(), caption, mode, isInherited);
 		}
 
