@@ -718,7 +718,7 @@ public class Markers2 : MonoBehaviour
     public static vim.Marker.CameraTransform RaycastAndGetVimCameraTransform(Vector3 camPosition, Vector3 camForward, Vector3 up, float fov) {
         if(SceneBuilder.Instance != null) {
             var distance = GetViewDistance(camPosition, camForward);
-            return new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.PERSPECTIVE, camPosition.ToMrkrV3(),
+            return new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective, camPosition.ToMrkrV3(),
                 camForward.ToMrkrV3(), up.ToMrkrV3(), fov, distance);
         }
         return null;
@@ -1036,7 +1036,7 @@ public class Markers2 : MonoBehaviour
 
         var markerData = issue.data;
         var camera = issue.selectedData.Camera;
-        vim.Marker.CameraTransform cameraTransform = new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.PERSPECTIVE,
+        vim.Marker.CameraTransform cameraTransform = new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective,
             camera.Position, camera.Forward, camera.Up, camera.Fov, camera.ViewToWorldScale);
 
         cameraTransform.SetTarget(newIssuePos.ToMrkrV3());

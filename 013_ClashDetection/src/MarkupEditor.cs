@@ -394,7 +394,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUnd
 		// button and makes EnterAllowedPositioningMode return false.
 		if (context.enabledPositioning != null)
 		{
-			if (context.enabledPositioning.Value == OpenData.PositionMode._2D)
+			if (context.enabledPositioning.Value == OpenData.PositionMode.Mode2D)
 			{
 				if (openData.sheetView == null)
 				{
@@ -1324,7 +1324,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUnd
 	{
 		if (context.enabledPositioning != null)
 		{
-			if (context.enabledPositioning.Value == OpenData.PositionMode._2D)
+			if (context.enabledPositioning.Value == OpenData.PositionMode.Mode2D)
 			{
 				EnterPositionMode2DOrCancel();
 				return true;

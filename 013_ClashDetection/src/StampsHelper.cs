@@ -1098,7 +1098,7 @@ public static class StampsHelper
         stampsList =
             presets.Where(x => x.Role == MarkerPreset.NodeRole.Node).ToList();
         categoriesList =
-            presets.Where(x => x.Role == MarkerPreset.NodeRole.category).ToList();
+            presets.Where(x => x.Role == MarkerPreset.NodeRole.Folder).ToList();
 
         //надо собрать массив стампов у которых в поле ACTUAL_PARENT указано на какой-либо список из categoriesList
         Dictionary<Guid, List<MarkerPreset>> stampsForCategories = new Dictionary<Guid, List<MarkerPreset>>();

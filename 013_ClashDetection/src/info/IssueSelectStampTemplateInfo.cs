@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using static vim.Marker;
 using aux;
 using vim;
+using static Markers2;
 
 namespace info
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using static vim.Marker;
+using static Markers2;
 
 namespace info
 {

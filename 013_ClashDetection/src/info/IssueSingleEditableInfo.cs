@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using static vim.Marker;
+using static Markers2;
 
 namespace info
 {

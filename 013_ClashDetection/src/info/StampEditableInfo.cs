@@ -30,7 +30,7 @@ namespace info
 		public void Refresh(RefreshData refreshData)
         {
             Refresh(refreshData.baseData, refreshData.mode, refreshData.isInherited);
-            if (refreshData.mode == Mode.single)
+            if (refreshData.mode == Mode.NORMAL)
             {
                 Color color = ColorsDef.wb_def;
                 string text;

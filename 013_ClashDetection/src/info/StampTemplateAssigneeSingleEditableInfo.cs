@@ -25,7 +25,7 @@ namespace info
 			StampsHelper.GetTotalClassSingleValue<string>(Marker.Field.Assigned, (p) => p.Assigned, mainData, parentData, out value, out isInherited);
 			// A null value means no assignee anywhere, shown in Empty mode with no caption.
 			string caption = value != null ? MarkersHelper.GetUserName(value) : null;
-			MarkerInfoCommonField.Mode mode = value != null ? MarkerInfoCommonField.Mode.Regular : MarkerInfoCommonField.Mode.Empty;
+			MarkerInfoCommonField.Mode mode = value != null ? MarkerInfoCommonField.Mode.NORMAL : MarkerInfoCommonField.Mode.EMPTY;
 			return new MarkerInfoCommonField.RefreshData(GetBaseEditData(), caption, mode, isInherited);
 		}
 
