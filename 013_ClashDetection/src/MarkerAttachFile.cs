@@ -2,6 +2,7 @@ using UnityEngine;
 using iGUI;
 using ui.common;
 using System;
+using aux;
 
 public class MarkerAttachFile : iGUIStyleController, IMarkerAttachmentElement, IGotBackground
 {

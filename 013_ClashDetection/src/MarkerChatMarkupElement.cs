@@ -5,6 +5,7 @@ using iGUI;
 using ui.common;
 using ui.text;
 using vim;
+using aux;
 using Color = UnityEngine.Color;
 
 /// <summary>

@@ -5,6 +5,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using static ralveto.Project;
 using ui5;
+using aux;
 
 /// <summary>
 /// Drop-down for picking a new project owner; it closes on a pick or a click outside its area.

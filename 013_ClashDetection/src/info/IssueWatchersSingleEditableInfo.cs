@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using M = markup.MarkerComponent;
+using M = MarkerComponent;
 
 namespace info {
     /// <summary>

@@ -1,4 +1,4 @@
-using M = markup.MarkerComponent;
+using M = MarkerComponent;
 using D;
 
 namespace info {

@@ -164,7 +164,7 @@ namespace markup.create
 
 			// Stored integers pass through converters, so values that no longer match the enum are
 			// mapped back into its range, with Red as the colour fallback.
-			eTextColor = Convert2ColorEnum(PlayerPrefs.GetInt(keyTextColor, (int)this.eTextColor), ColorTypeEnum.Red);
+			eTextColor = MarkupHelper.Convert2ColorEnum(PlayerPrefs.GetInt(keyTextColor, (int)this.eTextColor), ColorTypeEnum.Red);
 			textAlignment = Convert2AlignmentEnum(PlayerPrefs.GetInt(keyTextAlignment, (int)this.textAlignment));
 
 			var keystrokeThickness = PlayerPrefs.GetFloat(keyStrokeThickness, -1);
@@ -173,10 +173,10 @@ namespace markup.create
 				strokeThickness = keystrokeThickness / widthPoints;
 			}
 
-			eStrokeColor = Convert2ColorEnum(PlayerPrefs.GetInt(keyStrokeColor, (int)this.eStrokeColor), ColorTypeEnum.Red);
+			eStrokeColor = MarkupHelper.Convert2ColorEnum(PlayerPrefs.GetInt(keyStrokeColor, (int)this.eStrokeColor), ColorTypeEnum.Red);
 			eStrokeType = Convert2StrokeEnum(PlayerPrefs.GetInt(keyStrokeType, (int)this.eStrokeType));
 
-			eFillColor = Convert2ColorEnum(PlayerPrefs.GetInt(keyFillColor, (int)this.eFillColor), ColorTypeEnum.Red);
+			eFillColor = MarkupHelper.Convert2ColorEnum(PlayerPrefs.GetInt(keyFillColor, (int)this.eFillColor), ColorTypeEnum.Red);
 
 			eOpacity = Convert2OpacityEnumFromInt(PlayerPrefs.GetInt(keyOpacity, (int)this.eOpacity));
 			arrowSize = PlayerPrefs.GetFloat(keyArrowSize, this.arrowSize);
