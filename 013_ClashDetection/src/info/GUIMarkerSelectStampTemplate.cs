@@ -4,6 +4,7 @@ using ui;
 using ui.common;
 using ui.text;
 using ui6;
+using ui6.generic_search;
 using UnityEngine;
 
 namespace info

@@ -6,6 +6,7 @@ using ui.common;
 using ui.groups_list;
 using ui.text;
 using ui6;
+using ui6.generic_search;
 using UnityEngine;
 
 namespace info

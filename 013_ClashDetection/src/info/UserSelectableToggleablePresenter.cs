@@ -12,7 +12,7 @@ namespace info
 	/// Shows a caption, initially <see cref="UserSelectableData.FullName"/>. 
 	/// Data and caption can be replaced via <see cref="RefreshDataAndCaption"/>
 	/// </summary>
-	public class UserSelectableToggleablePresenter : SelectableToggleablePresenter<ToggleStrokeButtonSelectable, UserSelectableData>, IToggleablePresenterInGroup
+	public class UserSelectableToggleablePresenter : SelectableToggleablePresenter<ToggleStrokeButtonSelectable, UserSelectableData>, IToggleablePresenterInGroup, IFilterableByString
     {
 		public string caption { get; private set; }
 		public string groupId {get; set;}

@@ -12,7 +12,7 @@ namespace issue.filter.date
     /// <summary>
     /// Date filter holding at most one rule, stored as a single JSON string in the rule's id set.
     /// </summary>
-    public abstract class BaseDateCoreFilter : IRuleBasedCoreFilter, IDateFilterDataAccessor
+    public abstract class BaseDateCoreFilter : IRuleBasedCoreFilter, IDateFilterDataAccessor, IDateFilterDataProvider
     {
         public IDateFilterRule SelectedRule { get; private set; }
 
