@@ -1522,7 +1522,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 			{
 				List<vim.Marker.CDELink> removedLinks = null;
 				List<vim.Marker.CDELink> addedLinks = null;
-                vim.Marker.CDELinks.Diff(diffCmnt.Prev.cde_links, diffCmnt.New.cde_links, ref removedLinks, ref addedLinks);
+                vim.Marker.CDELinks.Diff(diffCmnt.Prev.cde_links, diffCmnt.New.cde_links, out removedLinks, out addedLinks);
 				if (addedLinks != null && addedLinks.Any())
                 {
 					for (int i = 0; i < addedLinks.Count; i++)

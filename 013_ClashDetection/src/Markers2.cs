@@ -337,7 +337,7 @@ public class Markers2 : MonoBehaviour
 
     private void LoadStamps() {
         var presets = new List<MarkerPreset>();
-        vim.Marker.api.Presets.GetAllLoaded(ref presets);
+        vim.Marker.api.Presets.GetAllLoaded(out presets);
         Stamps.Instance.Reload(presets);
         Stamps.Instance.LoadRecent();
     }
@@ -381,7 +381,7 @@ public class Markers2 : MonoBehaviour
     private void RefreshTags() {
         // The hash set mirrors allTags for fast TagExists checks and is rebuilt on every refresh.
         tagsHashset.Clear();
-        vim.Marker.api.GetTags(ref allTags);
+        vim.Marker.api.GetTags(out allTags);
         foreach(var tag in allTags) {
             tagsHashset.Add(tag);
         }

@@ -1029,7 +1029,7 @@ public static class StampsHelper
                     {
                         using (Stream istream = bundle.GetInputStream(ze)) //get file
                         {
-                            presetsInfo = vim.Marker.api.Presets.Import(istream, ref importedPresets);
+                            presetsInfo = vim.Marker.api.Presets.Import(istream, out importedPresets);
                         }
                     }
                     else
