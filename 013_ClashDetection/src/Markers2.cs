@@ -337,7 +337,7 @@ public class Markers2 : MonoBehaviour
 
     private void LoadStamps() {
         var presets = new List<MarkerPreset>();
-        vim.Marker.api.Presets.GetAllLoaded(ref presets);
+        vim.Marker.api.Presets.GetAllLoaded(out presets);
         Stamps.Instance.Reload(presets);
         Stamps.Instance.LoadRecent();
     }
@@ -381,7 +381,7 @@ public class Markers2 : MonoBehaviour
     private void RefreshTags() {
         // The hash set mirrors allTags for fast TagExists checks and is rebuilt on every refresh.
         tagsHashset.Clear();
-        vim.Marker.api.GetTags(ref allTags);
+        vim.Marker.api.GetTags(out allTags);
         foreach(var tag in allTags) {
             tagsHashset.Add(tag);
         }
@@ -718,7 +718,7 @@ public class Markers2 : MonoBehaviour
     public static vim.Marker.CameraTransform RaycastAndGetVimCameraTransform(Vector3 camPosition, Vector3 camForward, Vector3 up, float fov) {
         if(SceneBuilder.Instance != null) {
             var distance = GetViewDistance(camPosition, camForward);
-            return new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.PERSPECTIVE, camPosition.ToMrkrV3(),
+            return new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective, camPosition.ToMrkrV3(),
                 camForward.ToMrkrV3(), up.ToMrkrV3(), fov, distance);
         }
         return null;
@@ -1036,7 +1036,7 @@ public class Markers2 : MonoBehaviour
 
         var markerData = issue.data;
         var camera = issue.selectedData.Camera;
-        vim.Marker.CameraTransform cameraTransform = new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.PERSPECTIVE,
+        vim.Marker.CameraTransform cameraTransform = new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective,
             camera.Position, camera.Forward, camera.Up, camera.Fov, camera.ViewToWorldScale);
 
         cameraTransform.SetTarget(newIssuePos.ToMrkrV3());
@@ -2999,7 +2999,7 @@ public class Markers2 : MonoBehaviour
         }
     }
 
-    public void SyncComments(vim.Marker marker, Action onFinish) {
+    public void SyncComments(vim.Marker marker, Action onFinish = null) {
         IncreaseTasks();
         Action<ResultInfo, int, vim.Marker> cb = delegate (ResultInfo result, int progress, vim.Marker mrk) {
             if(progress == 100 || result.res != Result.OK) {

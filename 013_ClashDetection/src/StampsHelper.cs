@@ -740,7 +740,7 @@ public static class StampsHelper
     public static void ChangeABR(MarkerPreset preset, string abr, IStampExistsChecker stampExistsChecker)
     {
         abr = CheckABR(abr);
-        if (preset.node_role == MarkerPreset.NodeRole.stamp && !string.IsNullOrEmpty(abr))
+        if (preset.node_role == MarkerPreset.NodeRole.Node && !string.IsNullOrEmpty(abr))
         {
             if (stampExistsChecker == null || !stampExistsChecker.IsExistsAbreviation(abr))
             {
@@ -1029,7 +1029,7 @@ public static class StampsHelper
                     {
                         using (Stream istream = bundle.GetInputStream(ze)) //get file
                         {
-                            presetsInfo = vim.Marker.api.Presets.Import(istream, ref importedPresets);
+                            presetsInfo = vim.Marker.api.Presets.Import(istream, out importedPresets);
                         }
                     }
                     else
@@ -1096,9 +1096,9 @@ public static class StampsHelper
     public static void AssignNewGuids(List<MarkerPreset> presets, out List<MarkerPreset> categoriesList, out List<MarkerPreset> stampsList)
     {
         stampsList =
-            presets.Where(x => x.Role == MarkerPreset.NodeRole.stamp).ToList();
+            presets.Where(x => x.Role == MarkerPreset.NodeRole.Node).ToList();
         categoriesList =
-            presets.Where(x => x.Role == MarkerPreset.NodeRole.category).ToList();
+            presets.Where(x => x.Role == MarkerPreset.NodeRole.Folder).ToList();
 
         //надо собрать массив стампов у которых в поле ACTUAL_PARENT указано на какой-либо список из categoriesList
         Dictionary<Guid, List<MarkerPreset>> stampsForCategories = new Dictionary<Guid, List<MarkerPreset>>();
