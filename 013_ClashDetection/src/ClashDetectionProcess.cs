@@ -9,6 +9,7 @@ using amazon.lib;
 using System.Text;
 using ClashDetection;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Handles all steps of Clash Detection operation

@@ -19,6 +19,7 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 namespace ClashDetection
 {

@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 namespace Evvirel.Clashes
 {

@@ -1,6 +1,6 @@
 namespace ui.groups_list
 {
-  public interface ICommonPresenterInGroup : ui6.IDrawableCustomHeight
+  public interface ICommonPresenterInGroup : ui6.IDrawableCustomHeight, ui6.IFilterable
   {
     /// <summary>
     /// Ordering within the group is by a string key, so "10" sorts before "9".
@@ -8,7 +8,7 @@ namespace ui.groups_list
     string orderInGroup { get; }
   }
 
-  public interface IToggleablePresenterInGroup : ICommonPresenterInGroup, ui6.ITogglable
+  public interface IToggleablePresenterInGroup : ICommonPresenterInGroup, ui6.ITogglable, ui6.ISelectable, ui6.IHasSelectedState, ui6.IHasToggleState
   {
     string groupId { get; set; }
   }
