@@ -10,6 +10,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
 {
     private const float  lockTestsPrc = 0.03f;
     private const float  checkManualIssuesPrc = 0.03f;
+    private float lastProgressValue;
     /// <summary>
     /// These weights sum with the other stage weights to 1: 0.03 for reserving, 0.03 for the manual
     /// issue check and 0.94 for running and syncing, so the bar ends at 1 after all stages.

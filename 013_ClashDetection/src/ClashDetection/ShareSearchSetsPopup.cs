@@ -111,7 +111,7 @@ namespace ClashDetection
 				}
 
 				var highestParent = GetHighestParentFolder(set);
-				if (highestParent.share != MarkerSearchSet.ShareEnum.Shared)
+				if (highestParent.share != MarkerSearchSet.ShareEnum.Everyone)
 				{
 					// HashSet keeps each top-level folder once when several selected sets share
 					// it.
@@ -150,7 +150,7 @@ namespace ClashDetection
 			SSet.DataBridge.LoadSearchSets(folders);
 			// Enables moving into an existing folder when any shared folder exists, though the
 			// dropdown lists only shared root folders.
-			var isSharedCDFolderExist = folders.Find(s => s.Role == MarkerSearchSet.NodeRole.Folder && s.share == MarkerSearchSet.ShareEnum.Shared) != null;
+			var isSharedCDFolderExist = folders.Find(s => s.Role == MarkerSearchSet.NodeRole.Folder && s.share == MarkerSearchSet.ShareEnum.Everyone) != null;
 
 			view.ShareParentFolderRadioButton.SetInteractable(isParentShareableFolderExist);
 			view.MoveToExistShareFolderRadioButton.SetInteractable(isSharedCDFolderExist);
@@ -180,7 +180,7 @@ namespace ClashDetection
 
 			foreach (var folder in folders)
 			{
-				if (folder.Role == MarkerSearchSet.NodeRole.Folder && folder.ParentGUID == Guid.Empty && folder.share == MarkerSearchSet.ShareEnum.Shared)
+				if (folder.Role == MarkerSearchSet.NodeRole.Folder && folder.ParentGUID == Guid.Empty && folder.share == MarkerSearchSet.ShareEnum.Everyone)
 				{					
 					// Local copy gives each option's lambda its own folder.
 					MarkerSearchSet currentFolder = folder;
@@ -297,12 +297,12 @@ namespace ClashDetection
 
 			var affectedSets = new List<MarkerSearchSet>();
 
-			if (cdFolder.share != MarkerSearchSet.ShareEnum.Shared)
+			if (cdFolder.share != MarkerSearchSet.ShareEnum.Everyone)
 			{
 				// Sharing the folder also shares everything already inside it.
 				foreach (var set in GetSelfAndChildren(cdFolder))
 				{					
-					set.share = MarkerSearchSet.ShareEnum.Shared;
+					set.share = MarkerSearchSet.ShareEnum.Everyone;
 					affectedSets.Add(set);
 				}
 			}
@@ -310,7 +310,7 @@ namespace ClashDetection
 			foreach (var set in selectedSets)
 			{
 				set.ParentGUID = cdFolder.GUID;
-				set.share = MarkerSearchSet.ShareEnum.Shared;
+				set.share = MarkerSearchSet.ShareEnum.Everyone;
 
 				affectedSets.Add(set);
 			}
@@ -349,7 +349,7 @@ namespace ClashDetection
 			{
 				foreach(var parent in GetSelfAndChildren(set))
 				{
-					parent.share = MarkerSearchSet.ShareEnum.Shared;
+					parent.share = MarkerSearchSet.ShareEnum.Everyone;
 					forSharing.Add(parent);
 				}
 			}
@@ -412,7 +412,7 @@ namespace ClashDetection
 		bool MoveToExistFolder()
 		{
 			// Re-checked here because the OK button only guarantees a non-null choice.
-			if (selectedFolder == null || selectedFolder.share != MarkerSearchSet.ShareEnum.Shared)
+			if (selectedFolder == null || selectedFolder.share != MarkerSearchSet.ShareEnum.Everyone)
 			{
 				Debug.LogError("Trying to move selected search sets to a null or personal folder");
 				return false;
@@ -421,7 +421,7 @@ namespace ClashDetection
 			foreach (var set in selectedSets)
 			{
 				set.ParentGUID = selectedFolder.GUID;
-				set.share = MarkerSearchSet.ShareEnum.Shared;
+				set.share = MarkerSearchSet.ShareEnum.Everyone;
 			}
 
 			var updateResult = SSet.DataBridge.UpdateSearchSets(selectedSets);
@@ -457,7 +457,7 @@ namespace ClashDetection
 
 			// Shared only after Add succeeds, so the folder has a GUID before children point to
 			// it.
-			folder.share = MarkerSearchSet.ShareEnum.Shared;
+			folder.share = MarkerSearchSet.ShareEnum.Everyone;
 
 			result = SSet.DataBridge.UpdateSearchSets(new List<MarkerSearchSet>() { folder });
 			if (!result.IsOk)
@@ -470,7 +470,7 @@ namespace ClashDetection
 			foreach(var set in selectedSets)
 			{
 				set.ParentGUID = folder.GUID;
-				set.share = MarkerSearchSet.ShareEnum.Shared;
+				set.share = MarkerSearchSet.ShareEnum.Everyone;
 			}
 
 			result = SSet.DataBridge.UpdateSearchSets(selectedSets);

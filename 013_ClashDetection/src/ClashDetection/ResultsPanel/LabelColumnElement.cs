@@ -26,7 +26,7 @@ namespace ClashDetection.ResultsPanel
 			doubleClickButton.onDoubleClick.AddListener(FireDoubleClickEvent);
 		}
 
-		public void Refresh(string caption, eCaptionStyle style)
+		public void Refresh(string caption, eCaptionStyle style = eCaptionStyle.Normal)
 		{
 			SetCaptionAndStyle(caption, style);
 		}
