@@ -1416,7 +1416,7 @@ namespace ClashDetection
 				{
 					stat.ClashesNew += clash.IsNewCount;
 					stat.GroupsNew += clash.IsNewCount > 0 ? 1 : 0;
-					if (clash.ClashingState == ResultsPanel.eClashingState.Clashing)
+					if (clash.ClashingState == ResultsPanel.eClashState.Clashing)
 					{
 						stat.GroupsClashing++;
 					}
@@ -1437,7 +1437,7 @@ namespace ClashDetection
 
 					if (!clash.IsGroup)
 					{
-						if (clash.ClashingState == ResultsPanel.eClashingState.Clashing)
+						if (clash.ClashingState == ResultsPanel.eClashState.Clashing)
 						{
 							stat.ClashesClashing++;
 						}
@@ -1451,7 +1451,7 @@ namespace ClashDetection
 					{
 						foreach (var inclash in clash.Children)
 						{
-							if (inclash.ClashingState == ResultsPanel.eClashingState.Clashing)
+							if (inclash.ClashingState == ResultsPanel.eClashState.Clashing)
 							{
 								stat.ClashesClashing++;
 							}

@@ -5,7 +5,6 @@ namespace ClashDetection
   using System;
   using System.Collections.Generic;
   using UnityEngine.UI;
-  using ClashingInternalProperties = ClashDetection.FamilyClashSpanPresenter.ClashingInternalProperties;
 
   /// <summary>
   /// Filter for clash status values; only "any of" and "none of" modes are offered, since a clash

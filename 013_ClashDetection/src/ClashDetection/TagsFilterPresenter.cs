@@ -5,7 +5,6 @@ namespace ClashDetection
   using System;
   using System.Collections.Generic;
   using UnityEngine.UI;
-  using ClashingInternalProperties = ClashDetection.FamilyClashSpanPresenter.ClashingInternalProperties;
 
   /// <summary>
   /// Filter for tag strings with all, any and none modes.

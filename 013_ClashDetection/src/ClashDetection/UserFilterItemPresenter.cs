@@ -3,7 +3,6 @@ namespace ClashDetection
   using ui6;
   using aux;
   using UnityEngine.UI;
-  using ClashingInternalProperties = ClashDetection.FamilyClashSpanPresenter.ClashingInternalProperties;
 
   /// <summary>
   /// Item for a user-defined filter; it sorts by the order stored in its data.

@@ -2,10 +2,7 @@ using static Evvirel.Clashes.ClashesAPI;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using static ClashDetection.IssueAutomation.StampAutomationHelper;
 using static Date.DateDataHelper;
-using static input2.tools.ToggleConsumerInputTransmitter;
-using static TestPanelLayout.TestPanelDropdowns;
 using Object = UnityEngine.Object;
 
 namespace ClashDetection.TestPanel.Info

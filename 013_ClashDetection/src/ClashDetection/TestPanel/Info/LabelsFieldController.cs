@@ -1,6 +1,5 @@
 using static Evvirel.Clashes.ClashesAPI;
 using System.Collections.Generic;
-using static TestPanelLayout.TestPanelDropdowns;
 using Object = UnityEngine.Object;
 
 namespace ClashDetection.TestPanel.Info

@@ -1,9 +1,7 @@
 using static Evvirel.Clashes.ClashesAPI;
 using System.Collections.Generic;
 using System.Linq;
-using TestPanelLayout;
 using UnityEngine;
-using static input2.tools.ToggleConsumerInputTransmitter;
 using Object = UnityEngine.Object;
 
 namespace ClashDetection.TestPanel.Info
