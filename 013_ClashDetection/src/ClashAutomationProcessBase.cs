@@ -177,7 +177,7 @@ public abstract class ClashAutomationProcessBase : async.EnumerableProcess
     public static bool IsError(ResultInfo resInfo)
     {
         // r_NotAll is a partial success, not an error. LogTheOutcome logs it as a warning.
-        if (resInfo.res != Result.r_Ok && resInfo.res != Result.r_NotAll)
+        if (resInfo.res != amazon.lib.Result.r_Ok && resInfo.res != amazon.lib.Result.r_NotAll)
         {
             return true;
         }
@@ -191,7 +191,7 @@ public abstract class ClashAutomationProcessBase : async.EnumerableProcess
             UnityEngine.Debug.LogError($"Test result: {testResult}. Relinquish result: {commitResult}");
             return;
         }
-        if (testResult.res == Result.r_NotAll || commitResult.res == Result.r_NotAll)
+        if (testResult.res == amazon.lib.Result.r_NotAll || commitResult.res == amazon.lib.Result.r_NotAll)
         {
             UnityEngine.Debug.LogWarning($"Test result: {testResult}. Relinquish result: {commitResult}");
             return;
@@ -235,7 +235,7 @@ public abstract class ClashAutomationProcessBase : async.EnumerableProcess
             }
             // A failed load marks the run as failed but does not stop it. The reloaded-links
             // dispatch still runs.
-            if (task.Result.res != Result.r_Ok)
+            if (task.Result.res != amazon.lib.Result.r_Ok)
             {
                 finishedWithError = true;
                 UnityEngine.Debug.LogError($"Error: could not load the models: {task.Result.res}");
@@ -280,7 +280,7 @@ public abstract class ClashAutomationProcessBase : async.EnumerableProcess
             {
                 yield return progress.Get();
             }
-            if (task.Result.res != Result.r_Ok)
+            if (task.Result.res != amazon.lib.Result.r_Ok)
             {
                 finishedWithError = true;
                 UnityEngine.Debug.LogError($"Error: could not unload the models: {task.Result.res}");

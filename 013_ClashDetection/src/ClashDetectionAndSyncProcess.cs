@@ -66,7 +66,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
 
             // A user cancel is not treated as an error, so it shows no warning. The later stages
             // still stop through the cancellation check.
-            if (requestLockClashTests.Result.Item1 != Result.ok && requestLockClashTests.Result.Item1 != Result.user_cancel)
+            if (requestLockClashTests.Result.Item1 != amazon.lib.Result.ok && requestLockClashTests.Result.Item1 != amazon.lib.Result.user_cancel)
             {
                 bool handledError = false;
                 finishedWithError = true;
@@ -179,7 +179,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
 
                 // An OK result becomes user_cancel once the token fires, so every later stage that
                 // checks IsOk is skipped.
-                if (testResult.IsOk && token.IsCancellationRequested) testResult = new ResultInfo(Result.user_cancel);
+                if (testResult.IsOk && token.IsCancellationRequested) testResult = new ResultInfo(amazon.lib.Result.user_cancel);
 
                 #region Run
                 if (testResult.IsOk)
@@ -202,7 +202,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
                     totalStat.Add(runTestOperation.Result.Item2);
                 }
 
-                if (testResult.IsOk && token.IsCancellationRequested) testResult = new ResultInfo(Result.user_cancel);
+                if (testResult.IsOk && token.IsCancellationRequested) testResult = new ResultInfo(amazon.lib.Result.user_cancel);
                 #endregion
 
                 #region Sync
@@ -230,7 +230,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
                     totalStat.Add(syncOperation_.Result.Item2);
                 }
 
-                if (testResult.IsOk && token.IsCancellationRequested) testResult = new ResultInfo(Result.user_cancel);
+                if (testResult.IsOk && token.IsCancellationRequested) testResult = new ResultInfo(amazon.lib.Result.user_cancel);
                 #endregion
 
                 Progress = beforeCycleProgress + mainOperationPrc *
@@ -259,7 +259,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
                 // released. It is skipped only on cancellation.
                 if (!token.IsCancellationRequested)
                 {
-                    commitResult = new ResultInfo(Result.ok);
+                    commitResult = new ResultInfo(amazon.lib.Result.ok);
                     Details =  "\"" + test.Name + "\", " + aux.UserText.ClashDetection_Relinquish;
 
                     UnityEngine.Debug.Log("CD and SYNC: CommitTestAsync");
@@ -272,7 +272,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
                 }
                 else
                 {
-                    commitResult = new ResultInfo(Result.user_cancel);
+                    commitResult = new ResultInfo(amazon.lib.Result.user_cancel);
                 }
 
                 // The last-synced state is saved only after a successful run and sync. If saving
@@ -286,7 +286,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
                     if (testResult.IsOk)
                         fieldForCurrentTest |= ClashDetection.ClashTestsManager.eClashTestChangedField.LastITSyncResultState;
 
-                    if (testResult.IsOk && token.IsCancellationRequested) testResult = new ResultInfo(Result.user_cancel);
+                    if (testResult.IsOk && token.IsCancellationRequested) testResult = new ResultInfo(amazon.lib.Result.user_cancel);
                 }
 
                 Progress = beforeCycleProgress + mainOperationPrc *

@@ -73,8 +73,8 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
             {
                 // A user cancel is not treated as an error here; the following steps stop on the
                 // cancellation token instead.
-                case Result.OK:
-                case Result.USER_CANCEL:
+                case amazon.lib.Result.OK:
+                case amazon.lib.Result.USER_CANCEL:
                     //OK;
                     break;
                 default:
@@ -187,7 +187,7 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
                 
                 // A cancel that arrives after a successful load is turned into USER_CANCEL, so the
                 // test is not run.
-                if(res.IsOk && token.IsCancellationRequested) res = new ResultInfo(Result.USER_CANCEL);
+                if(res.IsOk && token.IsCancellationRequested) res = new ResultInfo(amazon.lib.Result.USER_CANCEL);
 
                 //Running test
 
@@ -213,7 +213,7 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 
                 // This checks again after the run, so a cancel during the run is reported as
                 // USER_CANCEL.
-                if (res.IsOk && token.IsCancellationRequested) res = new ResultInfo(Result.USER_CANCEL);
+                if (res.IsOk && token.IsCancellationRequested) res = new ResultInfo(amazon.lib.Result.USER_CANCEL);
                 SetTestProgress(true, 1f, false);
 				
                 // The test is closed only when this load actually opened it.
@@ -228,7 +228,7 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
                 if(!token.IsCancellationRequested) 
                 {
                     // This default stays OK when no commit result replaces it.
-                    res_commit = new ResultInfo(Result.OK); //test result code is unaffected	
+                    res_commit = new ResultInfo(amazon.lib.Result.OK); //test result code is unaffected	
                     Details = "\""+test.Name+"\", " + aux.UserText.ClashDetection_Relinquish;
                     using (var _ = LogStopwatch.New("CD: CommitTestAsync"))
                     {
@@ -239,7 +239,7 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
                 } 
                 else
                 {
-                    res_commit = new ResultInfo(Result.USER_CANCEL);
+                    res_commit = new ResultInfo(amazon.lib.Result.USER_CANCEL);
                 }
                 
                 //Raises event to notify about changes

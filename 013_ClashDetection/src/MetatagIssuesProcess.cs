@@ -85,7 +85,7 @@ public class MetatagIssuesProcess : @async.EnumerableProcess
 						var (result, propData) = issueLocationTask.Result;
 						// An up-to-date result ends the whole loop, leaving the remaining issues
 						// untagged.
-						if (result.res == Result.UP_TO_DATE)
+						if (result.res == amazon.lib.Result.UP_TO_DATE)
 						{
 							break;
 						}
