@@ -27,7 +27,7 @@ namespace ui.groups_list
 
         public GroupsListGeneric(
             IListBuilder listBuilder,
-            Func<IDelimeterInGroup> delimeterBuilder,
+            Func<IDelimeterInGroup> delimeterBuilder = null,
             IComparer<string> groupsComparer = null,
             IComparer<string> orderInGroupComparer = null,
             bool moveSelectorOnEnter = false
@@ -47,7 +47,7 @@ namespace ui.groups_list
             this.RefreshOrderOrGroups(true, true);
         }
 
-        public void FocusOnFirstVisibleElem(float time, bool forceFocusOnTop, bool tryExecuteThisFrame, bool centerOnElement)
+        public void FocusOnFirstVisibleElem(float time = 0, bool forceFocusOnTop = true, bool tryExecuteThisFrame = true, bool centerOnElement = false)
         {
             int? i;
             PresenterWrapper<PRESENTER> presenter = this.FindConsecutiveVisibleElement(0, true, out i);
@@ -57,7 +57,7 @@ namespace ui.groups_list
             }
         }
 
-        public void FocusOnElem(PRESENTER elem, float time, bool forceFocusOnTop, bool tryExecuteThisFrame, bool centerOnElement)
+        public void FocusOnElem(PRESENTER elem, float time, bool forceFocusOnTop = false, bool tryExecuteThisFrame = true, bool centerOnElement = false)
         {
             PresenterWrapper<PRESENTER> wrapper = this.FindWrapper(elem);
             if (wrapper != null)
@@ -77,7 +77,7 @@ namespace ui.groups_list
             }
         }
 
-        public void SetGroup(string groupid, Group group, bool refreshOrder, bool refreshDelimeters)
+        public void SetGroup(string groupid, Group group, bool refreshOrder = false, bool refreshDelimeters = false)
         {
             this.id2group[groupid] = group;
             this.RefreshOrderOrGroups(refreshOrder, refreshDelimeters);
