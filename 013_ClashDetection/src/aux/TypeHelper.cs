@@ -148,6 +148,12 @@ namespace aux
             return new Color32((byte)(rgba >> 24), (byte)(rgba >> 16), (byte)(rgba >> 8), (byte)rgba);
         }
 
+        /// <summary>The same RGBA int as a Color32.</summary>
+        public static Color32 ToColor32(this int rgba)
+        {
+            return new Color32((byte)(rgba >> 24), (byte)(rgba >> 16), (byte)(rgba >> 8), (byte)rgba);
+        }
+
         #endregion
 
         #region Text
