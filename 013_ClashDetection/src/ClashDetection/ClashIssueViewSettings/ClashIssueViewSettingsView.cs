@@ -21,8 +21,8 @@ namespace ClashDetection.ClashIssueViewSettings
 
         [Header("Issue settings")]
         public Button AppearanceWarningIcon;
-        public Dropdown AppearanceDropdown;
-        public Dropdown ContextMenu;
+        public AppProfiler.Dropdown AppearanceDropdown;
+        public AppProfiler.Dropdown ContextMenu;
         public DropdownButton AppearanceDropdownButton;
         public DropdownButton ClashColorsDropdownButton;
         public Text SelectedAppearanceCaption;

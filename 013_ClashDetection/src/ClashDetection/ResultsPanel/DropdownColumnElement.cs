@@ -102,7 +102,7 @@ namespace ClashDetection.ResultsPanel
 			viewModeClickArea.onClick.AddListener(FireClickEvent);
 		}
 
-		public void SetDropdown(Dropdown dropdown)
+		public void SetDropdown(AppProfiler.Dropdown dropdown)
 		{
 			DropdownButton.SetDropdown(dropdown);
 		}
