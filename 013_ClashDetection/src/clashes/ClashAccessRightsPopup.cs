@@ -222,12 +222,12 @@ namespace clashes
                 _doesNeedRepaint = false;
             }
         }
-        public void Show(IClashesTest clashTest, bool readonlyMode, Action closeHandler)
+        public void Show(IClashesTest clashTest, bool readonlyMode, Action closeHandler = null)
         {
             var model = new PopupModel(clashTest, membersCollectionView, readonlyMode);
             Show(model, closeHandler);
         }
-        public void Show(IReadOnlyList<IClashesTest> clashTests, bool readonlyMode, Action closeHandler)
+        public void Show(IReadOnlyList<IClashesTest> clashTests, bool readonlyMode, Action closeHandler = null)
         {
             var model = new PopupModel(clashTests, membersCollectionView, readonlyMode);
             Show(model, closeHandler);

@@ -90,7 +90,7 @@ namespace ClashDetection.TestPanel.Info
         protected override void TryOpenEditView(bool hasAccess)
         {
             // Always opens the popup. Without access it opens read-only rather than being blocked.
-            ClashAccessRightsPopup.Instance.Show(clashTest.Data, isReadOnlyMode: !hasAccess);
+            ClashAccessRightsPopup.Instance.Show(clashTest.Data, readonlyMode: !hasAccess);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace ClashDetection.TestPanel.Info
                 {
                     return wrapper.Data;
                 });
-            ClashAccessRightsPopup.Instance.Show(convertedTests, isReadOnlyMode: !hasAccess);
+            ClashAccessRightsPopup.Instance.Show(convertedTests, readonlyMode: !hasAccess);
         }
     }
 }
