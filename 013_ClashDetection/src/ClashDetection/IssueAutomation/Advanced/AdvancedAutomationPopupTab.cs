@@ -127,7 +127,7 @@ namespace ClashDetection.IssueAutomation.Advanced {
                 ? IssueAutomationHelper.GetCreateIssueActionBySimpleAutomation(automation.Value) 
                 : new SAdvancedAutomationActionCreateIssue();
 
-            defaultIssueValuesController.Refresh(createIssueData, customDefaultIssueData: null, isViewOnly);
+            defaultIssueValuesController.Refresh(createIssueData, defaultData: null, isViewOnly);
             ruleListController.Refresh(advancedAutomation?.AdvancedAutomationRules, createIssueData, isViewOnly);
 
             SAdvancedAutomationAction defaultActionData;
@@ -299,7 +299,7 @@ namespace ClashDetection.IssueAutomation.Advanced {
             // keeping all three in step.
             if(defaultActionController.Value.CreateIssue != null) {
                 SAdvancedAutomationActionCreateIssue defaultIssueData = defaultActionController.Value.CreateIssue;
-                defaultIssueValuesController.Refresh(defaultIssueData, customDefaultIssueData: null, isViewOnlyMode);
+                defaultIssueValuesController.Refresh(defaultIssueData, defaultData: null, isViewOnlyMode);
                 ruleListController.RefreshDefaultIssueData(defaultIssueData);
             }
         }
