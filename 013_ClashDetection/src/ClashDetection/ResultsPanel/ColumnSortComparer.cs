@@ -22,7 +22,7 @@ namespace ClashDetection.ResultsPanel
         /// </summary>
         public ColumnSortComparer()
         {
-            for (int i = 0; i < (int)eHeaderType.Length; i++)
+            for (int i = 0; i < (int)eHeaderType.EnumLength; i++)
             {
                 GetComparerByType((eHeaderType)i);
             }

@@ -78,7 +78,7 @@ namespace ClashDetection.ResultsPanel
 
         void BuildButtonList()
         {
-            int len = (int)eHeaderType.Length;
+            int len = (int)eHeaderType.EnumLength;
             buttonPrefab.CreatePool(len);
             buttons = new ToggleableSmartHoverButton[len];
 
@@ -98,7 +98,7 @@ namespace ClashDetection.ResultsPanel
         }
         void RefreshTogglesState()
         {
-            int len = (int)eHeaderType.Length;
+            int len = (int)eHeaderType.EnumLength;
             for (int i = 0; i < len; i++)
             {
                 var type = (eHeaderType)i;
