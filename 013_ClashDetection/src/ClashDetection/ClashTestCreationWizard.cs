@@ -168,14 +168,14 @@ namespace ClashDetection
 				{
 					// Grouping is saved without applying; the naming call that follows applies
 					// both in one go.
-					ClashTestsManager.Instance.SetClashTestGrouping(clashTest.Data, result.Grouping, applyChanges: false);
-					ClashTestsManager.Instance.SetClashTestClashNaming(clashTest.Data, result.ClashNaming, applyChanges: true);
+					ClashTestsManager.Instance.SetClashTestGrouping(clashTest.Data, result.Grouping, isFlushChanges: false);
+					ClashTestsManager.Instance.SetClashTestClashNaming(clashTest.Data, result.ClashNaming, isFlushChanges: true);
 					nextAction?.Invoke();
 				}
 				else if (result.Type == GroupingPopup.eResultType.Back)
 				{
 					// Naming is not saved when going back, only grouping.
-					ClashTestsManager.Instance.SetClashTestGrouping(clashTest.Data, result.Grouping, applyChanges: true);
+					ClashTestsManager.Instance.SetClashTestGrouping(clashTest.Data, result.Grouping, isFlushChanges: true);
 					backAction?.Invoke();
 				}
 			}, backAction != null);
