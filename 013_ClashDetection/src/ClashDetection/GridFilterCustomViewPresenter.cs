@@ -304,8 +304,8 @@ namespace ClashDetection
         {
             string searchText = view.filterView.Value;
 
-            leftListPresenter.ProcessSearch(searchText, isCurrentConsumer: leftListPresenter == currentListConsumer);
-            rightListPresenter.ProcessSearch(searchText, isCurrentConsumer: rightListPresenter == currentListConsumer);
+            leftListPresenter.ProcessSearch(searchText, focus: leftListPresenter == currentListConsumer);
+            rightListPresenter.ProcessSearch(searchText, focus: rightListPresenter == currentListConsumer);
 
             //if selected consumer has no items after filtering
             if (!currentListConsumer.AnyItemsVisible)
