@@ -19,6 +19,7 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 namespace ClashDetection
 {
@@ -1415,7 +1416,7 @@ namespace ClashDetection
 				{
 					stat.ClashesNew += clash.IsNewCount;
 					stat.GroupsNew += clash.IsNewCount > 0 ? 1 : 0;
-					if (clash.ClashingState == ResultsPanel.eClashingState.Clashing)
+					if (clash.ClashingState == ResultsPanel.eClashState.Clashing)
 					{
 						stat.GroupsClashing++;
 					}
@@ -1436,7 +1437,7 @@ namespace ClashDetection
 
 					if (!clash.IsGroup)
 					{
-						if (clash.ClashingState == ResultsPanel.eClashingState.Clashing)
+						if (clash.ClashingState == ResultsPanel.eClashState.Clashing)
 						{
 							stat.ClashesClashing++;
 						}
@@ -1450,7 +1451,7 @@ namespace ClashDetection
 					{
 						foreach (var inclash in clash.Children)
 						{
-							if (inclash.ClashingState == ResultsPanel.eClashingState.Clashing)
+							if (inclash.ClashingState == ResultsPanel.eClashState.Clashing)
 							{
 								stat.ClashesClashing++;
 							}
