@@ -21,6 +21,8 @@ namespace Evvirel.Clashes
 		/// <summary>Tolerance of the test type in feet: x (and z) horizontal, y vertical.</summary>
 		public vim.Vector3 Tolerance;
 		public SurfaceType SurfaceType { get; set; }
+		/// <summary>Option flags of the test that the viewer adds to the test type (no message field holds them).</summary>
+		public TestRuleFlags testRuleOptions;
 
 		public static SClashesTestRule DeserializeLengthDelimited(System.IO.Stream stream, ref SClashesTestRule instance)
 		{
