@@ -17,6 +17,7 @@ using ralveto.Project.Props5.Scene;
 using Q = System.Action;
 using UserText = aux.UserText;
 using scene;
+using Markers;
 
 /// <summary>
 /// Entry points for loading or reloading the 3D scene, each followed by the screen the caller

@@ -8,7 +8,10 @@ using aux;
 /// </summary>
 public sealed class TouchInput : MonoBehaviour
 {
-    public struct Touch
+    /// <summary>
+    /// A reference type: a gesture that keeps a touch sees its position updated in place.
+    /// </summary>
+    public sealed class Touch
     {
         public int fingerId;
         public TouchPhase phase;
@@ -19,13 +22,14 @@ public sealed class TouchInput : MonoBehaviour
         public Vector2 Position
         {
             get { return position; }
-            set { position = value; }
+            set { PreviousPosition = position; position = value; }
         }
 
         /// <summary>
-        /// Where the finger was in the previous frame.
+        /// Where the finger was before the last position: the previous frame, or the position
+        /// a setter of Position replaced.
         /// </summary>
-        public Vector2 PreviousPosition => position - deltaPosition;
+        public Vector2 PreviousPosition { get; private set; }
 
         public Touch(UnityEngine.Touch touch)
         {
@@ -34,6 +38,7 @@ public sealed class TouchInput : MonoBehaviour
             position = touch.position;
             deltaPosition = touch.deltaPosition;
             tapCount = touch.tapCount;
+            PreviousPosition = position - deltaPosition;
         }
     }
 
