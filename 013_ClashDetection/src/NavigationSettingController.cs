@@ -87,9 +87,9 @@ public sealed class NavigationSettingController : MonoBehaviour, PreferencePanel
     {
         // The same controls are relabelled for touch, since there the values drive rotation and
         // movement instead of the mouse and keyboard.
-        mouseInertia.Title = TouchablePlatform ? GetLocalizedString("Rotation inertia")  : GetLocalizedString("Mouse inertia");
-        mouseSensitivity.Title = TouchablePlatform ? GetLocalizedString("Rotation sensitivity") : GetLocalizedString("Mouse sensitivity");
-        keyboardSensitivity.Title = TouchablePlatform ? GetLocalizedString("Movement sensitivity") : GetLocalizedString("Keyboard sensitivity");
+        mouseInertia.Title = TouchablePlatform ? aux.UserText.GetLocalizedString("Rotation inertia")  : aux.UserText.GetLocalizedString("Mouse inertia");
+        mouseSensitivity.Title = TouchablePlatform ? aux.UserText.GetLocalizedString("Rotation sensitivity") : aux.UserText.GetLocalizedString("Mouse sensitivity");
+        keyboardSensitivity.Title = TouchablePlatform ? aux.UserText.GetLocalizedString("Movement sensitivity") : aux.UserText.GetLocalizedString("Keyboard sensitivity");
     }
 
     public void FireRepaintRequest()

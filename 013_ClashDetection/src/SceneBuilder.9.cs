@@ -62,19 +62,19 @@ public sealed partial class SceneBuilder
 				{
 					if (entityID.IsEmpty)
 					{
-						errorCodes[(int)RoomDataErrorCode.EntityEmpty]++;
+						errorCodes[(int)RoomDataErrorCode.EmptyEntityID]++;
 						return null;
 					}
 					DBConnection dbc = (TryGetFactory(entityID) as DBConnection);
 					if (dbc == null)
 					{
-						errorCodes[(int)RoomDataErrorCode.NotFoundDBLoader]++;
+						errorCodes[(int)RoomDataErrorCode.DBConnectionIsNull]++;
 						return null;
 					}
 					InstanceCadPartRegular ins = (dbc.ownerObject as InstanceCadPartRegular);
 					if (ins == null || !ins.AccessibleDraw)
 					{ // we want use OnDraw for Rects
-						errorCodes[(int)RoomDataErrorCode.NotAccessibleIns]++;
+						errorCodes[(int)RoomDataErrorCode.InstanceCadPartRegularIsNotReachable]++;
 						return null;
 					}
 
@@ -86,7 +86,7 @@ public sealed partial class SceneBuilder
 					var levelToCadMap = THIS.levelById(factoryId, lvl);
 					if (levelToCadMap == null)
 					{
-						errorCodes[(int)RoomDataErrorCode.NotFoundLevel]++;
+						errorCodes[(int)RoomDataErrorCode.LevelNotFound]++;
 						return null;
 					}
 
@@ -100,14 +100,14 @@ public sealed partial class SceneBuilder
 						if (arrName != null)
 							n = arrName.Last();	
 					} catch (Exception) {
-						errorCodes[(int)RoomDataErrorCode.NotFoundNumber]++;
+						errorCodes[(int)RoomDataErrorCode.RoomNumberError]++;
 						return null;
 					}
 	
 					var selectionObjs = dbc.GetAllObjectsEntityId(entityID);
 					if ((selectionObjs == null) || selectionObjs.Count == 0)
 					{
-						errorCodes[(int)RoomDataErrorCode.EmptyAllObj]++;
+						errorCodes[(int)RoomDataErrorCode.ObjectsNotFound]++;
 						return null;
 					}
 
