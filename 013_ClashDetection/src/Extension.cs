@@ -1,4 +1,4 @@
-// New in the build: written from its callers (the scene's grids, clashes, cad-part transforms, materials, camera helpers, the bounding-volume trees).
+// New in the build: written from its callers (the scene's grids, clashes, sheet outlines, cad-part transforms, materials, camera helpers, the bounding-volume trees).
 using UnityEngine;
 
 /// <summary>
@@ -16,6 +16,16 @@ public static class Extension
 	public static Vector3 toUnity2(this vim.Vector3d v)
 	{
 		return new Vector3((float)v.x, (float)v.y, (float)v.z);
+	}
+
+	public static Vector2 ToVector2(this vim.Vector2d v)
+	{
+		return new Vector2((float)v.x, (float)v.y);
+	}
+
+	public static vim.Vector2d ToVimVector2d(this Vector2 v)
+	{
+		return new vim.Vector2d { x = v.x, y = v.y };
 	}
 
 	public static Color toUnity2(this vim.Color c)

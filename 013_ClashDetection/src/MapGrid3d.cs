@@ -193,8 +193,8 @@ public class MapGrid3d : MonoBehaviour
                     levelBelow = camera ? levelModel.FirstOrDefault(l => l.elevation < pivotPointElevation) : null;
                     break;
                 default:
-                    levelAbove = (currentMode == GridsIn3DMode.Above || currentMode == GridsIn3DMode.None) ? levelModel.LastOrDefault(l => l.elevation > currentElevation) : null;
-                    levelBelow = (currentMode == GridsIn3DMode.Below || currentMode == GridsIn3DMode.None) ? levelModel.FirstOrDefault(l => l.elevation < currentElevation) : null;
+                    levelAbove = (currentMode == GridsIn3DMode.Above || currentMode == GridsIn3DMode.AboveBelow) ? levelModel.LastOrDefault(l => l.elevation > currentElevation) : null;
+                    levelBelow = (currentMode == GridsIn3DMode.Below || currentMode == GridsIn3DMode.AboveBelow) ? levelModel.FirstOrDefault(l => l.elevation < currentElevation) : null;
                     break;
             } 
         }
@@ -209,7 +209,7 @@ public class MapGrid3d : MonoBehaviour
             return;
         }
             
-        if (currentMode == GridsIn3DMode.None || currentMode == GridsIn3DMode.Fixed)
+        if (currentMode == GridsIn3DMode.AboveBelow || currentMode == GridsIn3DMode.Fixed)
         {
             if (levelAbove == null && levelBelow == null)
             {

@@ -53,7 +53,7 @@ public sealed partial class SceneBuilder
         // A failed frustum query, or one that leaves the box null, ends the call before any marker
         // is built.
         result = scene.get_buildProgressByFrustum(cancellationToken, cameraPosition, cameraDirection, ref box);
-        if (result.Failed || box == null)
+        if (result.IsError || box == null)
         {
             return new ValueTuple<ResultInfo, vim.Marker.Prop>(result, null);
         }
@@ -76,7 +76,7 @@ public sealed partial class SceneBuilder
         props.SetSelectionAddition(pointList, 0);
 
         result = scene.CheckMarkerConditions(cancellationToken, props);
-        if (result.Failed)
+        if (result.IsError)
         {
             return new ValueTuple<ResultInfo, vim.Marker.Prop>(result, null);
         }
@@ -94,7 +94,7 @@ public sealed partial class SceneBuilder
             var axisProps = new vim.Marker.Prop(new[] { axisRay }, "Marker");
 
             axisResult = scene.CheckMarkerConditions(cancellationToken, axisProps);
-            if (axisResult.Failed)
+            if (axisResult.IsError)
             {
                 return new ValueTuple<ResultInfo, vim.Marker.Prop>(axisResult, null);
             }

@@ -100,7 +100,7 @@ namespace RulerSystem
 			var badObject = _objectPicker.GetObject(data.ray, SettingsService.ignoreTransparentOnClick);
 			_mode = GetSelectPointType(_data, badObject);
 			
-			if (_mode == HandleType.none)
+			if (_mode == HandleType.NONE)
 				_dragMotion.CancelMotion();
 		}
 

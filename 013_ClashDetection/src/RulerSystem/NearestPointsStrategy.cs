@@ -258,7 +258,7 @@ namespace RulerSystem
             // Grabbing no handle cancels the drag, so the drag and stop handlers only see motions
             // that started on a handle.
             _mode = GetSelectPointType(_data, selectedObject);
-            if (_mode == HandleType.None)
+            if (_mode == HandleType.NONE)
             {
                 _dragMotion.CancelMotion();
                 _isDragging = false;

@@ -174,7 +174,7 @@ namespace RulerSystem
         {
             var obj = _objectPicker.GetObject(data.ray, SettingsService.ignoreTransparentOnClick);
             _mode = GetSelectPointType(_data, obj);
-            if (_mode == HandleType.None)
+            if (_mode == HandleType.NONE)
             {
                 _dragMotion.CancelMotion();
             }
