@@ -1,4 +1,4 @@
-using Manager;
+using static section.Manager;
 using vim;
 
 namespace section
