@@ -107,7 +107,7 @@ public static class Clicks3DHelper
                 // half-diagonal 2 and center 10 away gives 8 > 6, so the camera refits.
                 if ((center - UnityHelpers.CameraTransform.position).magnitude - size > 3 * size)
                 {
-                    aux.Singleton<AdvancedCamera>.Instance.FitCameraByAABB(UnityHelpers.CameraTransform.forward, bbMin, bbMax, instant: false);
+                    aux.Singleton<AdvancedCamera>.Instance.FitCameraByAABB(UnityHelpers.CameraTransform.forward, bbMin, bbMax, immediately: false);
                 }
             }
         }
