@@ -37,7 +37,7 @@ sealed public partial class SceneBuilder
     /// </summary>
     List<GridIntersection> projectGridsIntersectionCache = new List<GridIntersection>();
 
-    public Dictionary<ulong, MaterialMem> materialsMerged = new Dictionary<ulong, MaterialMem>();
+    Dictionary<ulong, MaterialMem> materialsMerged = new Dictionary<ulong, MaterialMem>();
 
     RayCast rayCast = new RayCast();
 

@@ -7,6 +7,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 public static class CameraHelper
 {

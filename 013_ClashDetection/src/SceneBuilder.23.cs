@@ -13,6 +13,7 @@ using ralveto;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 using vim;
 using static amazon.CWD.JSmsgs;
 using static AmazonDownloader;

@@ -7,6 +7,7 @@ using SublimePlugin;
 using UnityEngine;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 using vim;
 using aux;
 using Vector3 = UnityEngine.Vector3;
