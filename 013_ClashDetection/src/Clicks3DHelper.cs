@@ -8,7 +8,6 @@ using static ralveto.Project.Props5;
 using V50;
 using static SceneBuilder.Operations3D;
 using static ui5.ColorPickerScreen;
-using TransparencyV5 = SceneBuilder.Operations3D.TransparencyV5;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 using Color = UnityEngine.Color;

@@ -131,7 +131,7 @@ public static class SwitchbackHelper
     /// <summary>
     /// async void: the result is not observed, and an exception here does not reach the caller.
     /// </summary>
-    static async void SwitchbackCurrent3D(List<PROJ::EntityID> entitiesToSelect, List<VIM::Marker.Plane> cutPlanes)
+    static async void SwitchbackCurrent3D(List<PROJ.EntityID> entitiesToSelect, List<VIM::Marker.Plane> cutPlanes)
     {
         var switchbackRes = await WindowWaitingForOperationsEnd.EnqueueThreadingOperation("SwitchbackCurrentView",
                                             cancel => SwitchbackCads.From3dRaw(entitiesToSelect, SceneBuilder.Instance?.TreeModel?.GetVisualOperations(), Markers2.RaycastAndGetVimCameraTransform(), cutPlanes, Settings, HandleSwitchbackFinish, cancel));
