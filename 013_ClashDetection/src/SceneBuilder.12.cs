@@ -14,7 +14,6 @@ using static ralveto.Project.Props5;
 using System.Runtime.CompilerServices;
 using FTS;
 using static RTL.RTL;
-using aux = amazon.lib.aux;
 using db = ralveto.db;
 using Evvirel.Clashes;
 using bcf;
