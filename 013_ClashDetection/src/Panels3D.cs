@@ -20,6 +20,7 @@ using static ralveto.Project.Props5;
 using ralveto.Project.Props5.Attribs;
 using static ralveto.Project.Props5.Search;
 using vim;
+using ui6.windows;
 using static vim.Marker;
 using Object = UnityEngine.Object;
 using Project = ralveto.Project;
