@@ -10,6 +10,11 @@ namespace vim
 	/// </summary>
 	public class LevelDef
 	{
+		/// <summary>
+		/// The id of the viewer's pseudo-level "Current" (the level the camera is at), which no model level has.
+		/// </summary>
+		public const string CurrentLevelId = "current";
+
 		public string id { get; set; }
 		public string name { get; set; }
 		public float elevation { get; set; }
