@@ -8,7 +8,6 @@ using static ralveto.Project.Props5;
 using V50;
 using static SceneBuilder.Operations3D;
 using static ui5.ColorPickerScreen;
-using TransparencyV5 = SceneBuilder.Operations3D.TransparencyV5;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 using Color = UnityEngine.Color;
@@ -107,7 +106,7 @@ public static class Clicks3DHelper
                 // half-diagonal 2 and center 10 away gives 8 > 6, so the camera refits.
                 if ((center - UnityHelpers.CameraTransform.position).magnitude - size > 3 * size)
                 {
-                    aux.Singleton<AdvancedCamera>.Instance.FitCameraByAABB(UnityHelpers.CameraTransform.forward, bbMin, bbMax, instant: false);
+                    aux.Singleton<AdvancedCamera>.Instance.FitCameraByAABB(UnityHelpers.CameraTransform.forward, bbMin, bbMax, immediately: false);
                 }
             }
         }

@@ -43,6 +43,7 @@ public sealed class TouchInput : MonoBehaviour
             deltaPosition = touch.deltaPosition;
             PreviousPosition = touch.position - touch.deltaPosition;
             tapCount = touch.tapCount;
+            PreviousPosition = position - deltaPosition;
         }
     }
 
