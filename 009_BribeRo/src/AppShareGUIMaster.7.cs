@@ -710,6 +710,7 @@ namespace BribeRo
                 }
             }
 
+#if EDITOR_LAUNCH_V3 // uncalled: the editor protocol of another generation (see the notes)
             private void doLaunchSceneProcessor(vim.ExportArgs exportArgs, RPC.ProgressAsync progress, Action<RPC.Result, ResultInfo, string> doAnswer, bool low_mem)
             {
                 ExportParams exportParams = exportArgs.export_params;
@@ -777,6 +778,7 @@ namespace BribeRo
                     });
             }
 
+#endif
             private void logExportArgs(ExportArgs exportArgs)
             {
                 // Detaches the parameters and merge data before serializing, so the log shows only

@@ -142,6 +142,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             return ResultInfo.Ok;
         }
 
+#if EDITOR_LAUNCH_V3 // uncalled: the editor protocol of another generation (see the notes)
         /// <summary>
         /// Asks the share app to launch the editor. "/cad" shows it, "/hide" keeps it hidden, and
         /// low_mem overrides both with "/hide_low_mem". doAnswer is always given RPC.Result.OK, so
@@ -186,6 +187,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                     });
         }
 
+#endif
         /// <summary>
         /// The export and merge params are detached only while the log line is built, so the JSON
         /// stays small. Both are restored before the caller sends exportArgs, so they must be put
@@ -261,32 +263,25 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             ImportApp.rpc.task("rpcExport", ExportArgs.SerializeToBytes(exportArgs),
                 (RPC.Result result, byte[] content) =>
                 {
-                    // The bucket path and usage statistics are stored whenever an answer arrives,
-                    // including failed ones. The answer callback fires before scene data reload
-                    // and matchlist handling, so the awaiting task resumes early.
-                    if (result.isReceived)
-                    { // update bucket info
-                        Log.Write("doExport.Stage: rpcExport result {0}, [{1}]", result, RPC.ResultToString(result, content));
-                        ExportResult exportRes = null;
+                    // The answer callback fires before the matchlist handling, so the awaiting task
+                    // resumes early.
+                    if (result == RPC.Result.OK)
+                    { // the plug-in answers rpcExport with ExportArgs: res 0 is success
+                        ExportArgs exportRes = content != null && content.Length > 0 ? ExportArgs.Deserialize(content) : null;
+                        bool ansOk = exportRes != null && exportRes.res == 0;
+                        Log.Write("doExport.Stage: rpcExport result {0}, [{1}]", result, exportRes?.error_message);
                         string exportResMsg = "";
-                        if (result.isAnsOk)
+                        if (ansOk)
                         {
-                            exportRes = ExportResult.Unserialize(content, 0, content.Length);
-                            exportResMsg = $"rev {exportRes.revision_branch}/{exportRes.revision_number}";
-                        }                        
-                        Project.Params.data_bucket_path = result.encoding_info;
-                        Project.logUsageStatistics(exportResMsg, exportStatistics, Utils.ClassVersionOf(1), Project.Params.data_bucket_path.ToLower() == ViewerForProject.Params.ViewerSyncLocalPath.ToLower(), exportRes);
+                            exportResMsg = $"rev {exportRes.branch_folder}/{exportRes.project_revision_id}";
+                        }
+                        Log.Write("doExport.Stage: {0} {1}", exportResMsg, exportStatistics.exportParams?.exportArgsString);
                         // we have to save information if error or not
-                        answer(result.isAnsOk ? App.ResultExt.Ok : App.ResultExt.UserCancel, null);
-                        if (result.answer.Length <= 1)
-                            Log.Write("no header");
-
-                        Log.Write("doExport.Stage: loadData scenes");
-                        Project.loadDataAsync((A_load_scene_textures)0, (A_use_threads)0);
+                        answer(ansOk ? App.ResultExt.Ok : exportRes != null ? App.ResultExt.Create(content) : App.ResultExt.UserCancel, exportParams);
 
                         Log.Write("Stage exit");
                         // The matchlist copy runs only on a successful answer tagged as a file.
-                        if (result.isAnsOk && result.answer.Length > 0 && result.answer[0] == (DorviLin.RPC.ANS_TAG_FILE))
+                        if (ansOk)
                         {
                             if (exportParams.copy_2Points_to_Matchlist)
                             {	//	copy 2Points to Matchlist
@@ -295,7 +290,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                                 // then does the staged copy take its place, so a failed copy
                                 // leaves the current matchlist untouched.
                                 Log.Write("copy 2Points to Matchlist (doExport)");
-                                string path_2Mat = THIS.appShare.config.appFolder + "Files/2Points_to_Matchlist.txt";
+                                string path_2Mat = AppDomain.CurrentDomain.BaseDirectory + "Files/2Points_to_Matchlist.txt";
                                 var path_2Mat_new = path_2Mat + ".new";
                                 var path_2Mat_old = path_2Mat + ".old";
                                 File.Copy(path_2Mat, path_2Mat_new, true);
@@ -312,8 +307,8 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                     }
                     else
                     {	
-                        //	timeout
-                        answer(App.ResultExt.Timeout, null);
+                        //	no answer (timeout, disconnect)
+                        answer(new App.ResultExt(result), null);
                     }
                 }, progress);
         }
@@ -756,7 +751,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                         return;
                     }
 
-                    var unsavedChangesText = string.Format(LocResources.Resources.Confirmation_UnsavedChanges, ImportApp!.config.name);
+                    var unsavedChangesText = string.Format(LocResources.Resources.Confirmation_UnsavedChanges, ImportApp!.config.type);
                     this.showQuestionDialog(unsavedChangesText, (int answerYesNo) =>
                     {
                         if (answerYesNo == 1)

@@ -31,6 +31,7 @@ namespace BribeRo
             private TimeSpan update_time;
             private TimeSpan export_time;
             private TimeSpan convert_time;
+            private TimeSpan cad_start;
             private TimeSpan commit_time;
 
             private ProgressAsyncInterface lockDBProgress;
@@ -361,8 +362,8 @@ namespace BribeRo
             }
 
             /// <summary>
-            /// Asks the share app for the editor location. A non-zero reply, a missing executable
-            /// or an unconnected editor client each end the task with a location message.
+            /// Asks the share app to launch the editor. A non-zero reply, no editor or an
+            /// unconnected editor client each end the task with a location message.
             /// </summary>
             private void doLaunchEditor(ExportArgs exportArgs, bool low_mem)
             {
@@ -384,28 +385,13 @@ namespace BribeRo
                     }
                     else
                     {
-                        MsgStrings argsList = null;
-                        if (data != null && data.Length > 0)
-                            argsList = new MsgStrings();
-                        MsgStrings.Deserialize(data, argsList);
+                        // 024 launches the editor and answers its peer id (-1: none came up).
+                        var appEditor = app(data);
 
-                        string exe_path = argsList.list[0];
-                        string exe_args = "";
-
-                        DorviLin.SLog.Write("RequestExport.Stage: doLaunchEditor: {0} {1}", exe_path, exe_args);
-
-                        if (String.IsNullOrEmpty(exe_path) || !System.IO.File.Exists(exe_path))
+                        if (appEditor == null || !appEditor.IsConnected)
                         {
-                            string locationError = $"Location {exe_path} not found";
-                            doEnd(res, new ResultInfo(Result.Failed, locationError), locationError);
-                            return;
-                        }
-                        var appEditor = exportArgs.client;
-
-                        if (!appEditor.IsConnected)
-                        {
-                            string locationError = $"Location {exe_path} not connected";
-                            doEnd(res, new ResultInfo(Result.Failed, locationError), locationError);
+                            string locationError = LocResources.Resources.PathToTheEditorNotFound;
+                            doEnd(res, new ResultInfo(Result.Failed, "Run editor failed: \r\n" + locationError), locationError);
                             return;
                         }
                         convert_time = DateTime.Now - timeStartSubTask;
@@ -660,17 +646,18 @@ namespace BribeRo
                         doEnd(res, ResultInfo.Ok, null);
                         return;
                     }
-                    appCad = data != null ? (AppCadMirrorClient)app(data) : null;
+                    appCad = data != null ? app(data) as AppCadMirrorClient : null;
+                    int pipe = data != null ? MsgArgInt.Deserialize(data).val : -1;
                     // A pipe equal to CadAlreadyRunning means another CAD instance holds the
                     // application, so the task ends with a user-facing message. A missing client
-                    // or a non-positive pipe ends it with no error info.
-                    if (LocalPipes.CadAlreadyRunning == appCad?.config.pipe)
+                    // or a negative pipe ends it with no error info.
+                    if (LocalPipes.CadAlreadyRunning == pipe)
                     {
                         string aleadyRunningError = LocResources.Resources.CADAlreadyRunning;
                         doEnd(DorviLin.RPC.Result.Ok, new ResultInfo(Result.Failed, "Already running"), aleadyRunningError);
                         return;
                     }
-                    if (appCad == null || appCad.config.pipe <= 0)
+                    if (appCad == null || pipe < 0)
                     {
                         doEnd(DorviLin.RPC.Result.Ok, ResultInfo.Ok, null);
                         return;
