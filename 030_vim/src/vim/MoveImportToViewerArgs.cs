@@ -14,6 +14,8 @@ namespace vim
 		public int imported_cad_id { get; set; }
 		public ImportLocalLocation import_local { get; set; }
 		public bool DoNotReloadScene { get; set; }
+		/// <summary>What the export options step found (not sent with the args).</summary>
+		public AnswerExportOptions answer_export_options { get; set; } = new AnswerExportOptions();
 
 		public static void Serialize(System.IO.Stream stream, MoveImportToViewerArgs instance)
 		{
