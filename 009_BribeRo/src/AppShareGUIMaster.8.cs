@@ -31,7 +31,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
         /// Outcome of a pre-export check: Back returns to the previous step, Continue proceeds,
         /// Cancel aborts the export.
         /// </summary>
-        private enum CheckRes { Back, Continue, Cancel}
+        private enum CheckRes { Back, Continue, Cancel, DoSaveChanges }
         private struct ResultMergeScenes { public App.ResultExt resExt; }
         private struct ResultCheckExportOnlySelected { public App.ResultExt resExt; public bool next, only_selected; }
         private struct ResultSelectScene { public App.ResultExt resExt; public Project.Cad cad;  public bool relink; public bool newCad; }

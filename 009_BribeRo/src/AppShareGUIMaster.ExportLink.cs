@@ -491,7 +491,7 @@ namespace BribeRo
                                             // other text is the error carried in the result.
                                             if (launchResult != String.Empty)
                                             {
-                                                resExp = new ResultExport(new App.ResultExt($"{_st._1("Open in") + appCad.ModelApp}", 
+                                                resExp = new ResultExport(new App.ResultExt($"{_st._1("Open in") + appCad.config.type}", 
                                                     new ResultInfo(Result.ExecuteCommandError), launchResult));
                                             }
                                             else

@@ -73,8 +73,7 @@ namespace BribeRo
                             // handled as a missing description below.
                             if (data?.Length > 0)
                             {
-                                var msg_arg = MsgArg.Deserialize(data);
-                                file_descrip = msg_arg.asFileDesc.val;
+                                file_descrip = vim.FileDesc.FromDescrip(ObjectDescripDataSerializer.Deserialize(data));
                             }
                         }
                         catch (Exception ex)
@@ -106,7 +105,7 @@ namespace BribeRo
                             // The import row is persisted only when the CAD name is reported.
                             // Version and last-saved values set above are written to the database
                             // only on that path.
-                            project.dbcontext.persist(moveImportToViewerArgs.import_local);
+                            cadScene.ImportLocalUpdate(moveImportToViewerArgs.import_local);
                         }
 
                         // A view name or uuid that differs from the plugin's current view is
@@ -139,10 +138,11 @@ namespace BribeRo
 
                         // Viewpoints are rebuilt from the file description on every request,
                         // replacing any earlier list.
-                        exp_prms.views = buildViewpoints(cadScene, file_descrip).ToArray();
+                        exp_prms.views = buildViewpoints(cadScene, file_descrip).Count > 0;
 
                         // show 'ExportDialogOpts' ICO_OPTS [Additional options...]
-                        App.THIS.markersWindow.show_export_at(moveImportToViewerArgs.answer_export_options, moveImportToViewerArgs.import_local, anyAccess, val => {
+                        App.THIS.markersWindow.show_options(new OptionsTabs.ShowArgs { AppCad = appCad, ExportTo = project.Title, ExportParams = exp_prms,
+                            Enable3d = anyAccess.enable3d, Enable2d = anyAccess.enable2d, EnableView = anyAccess.enableView, PointCloudType = -1 }, (val, _, relink) => {
                             // The dialog result goes through as next_step. renew is always false
                             // on this path.
                             answer(val, false);
@@ -204,8 +204,7 @@ namespace BribeRo
                         {
                             if (data?.Length > 0)
                             {
-                                var msg_arg = MsgArg.Deserialize(data);
-                                file_descrip = msg_arg.asFileDesc.val;
+                                file_descrip = vim.FileDesc.FromDescrip(ObjectDescripDataSerializer.Deserialize(data));
                             }
                         }
                         catch (Exception ex)
@@ -231,7 +230,7 @@ namespace BribeRo
                             {
                                 // The relink dialog gets the caller's answer delegate, so the
                                 // dialog decides close/relink. The options dialog is not shown.
-                                App.THIS.markersWindow.show_relink(GUI.MarkersWindowForm.getLocString(LocStr.Info_NightExportVersionChanged), answer);
+                                App.THIS.markersWindow.show_relink(MarkersWindow.getLocString("Info_NightExportVersionChanged"), answer.Invoke);
                                 return;
                             }
                         }
@@ -246,7 +245,7 @@ namespace BribeRo
                         {
                             if (!string.IsNullOrEmpty(file_descrip.version) && export_night.cad_nightworks_version_name != file_descrip.version)
                             {
-                                App.THIS.markersWindow.show_relink(GUI.MarkersWindowForm.getLocString(LocStr.Info_NightExportVersionChanged), answer);
+                                App.THIS.markersWindow.show_relink(MarkersWindow.getLocString("Info_NightExportVersionChanged"), answer.Invoke);
                                 return;
                             }
                         }
@@ -259,7 +258,8 @@ namespace BribeRo
                         moveImportToViewerArgs.answer_export_options.view_changed = true;
 
                         // show 'ExportDialogOpts' ICO_OPTS [Additional options...]
-                        App.THIS.markersWindow.show_export_night(moveImportToViewerArgs.answer_export_options, moveImportToViewerArgs.import_local, anyAccess, answer);
+                        App.THIS.markersWindow.show_night(new NightTab.ShowNightArgs { appCad = appCad, exportTo = project.Title, night_params = moveImportToViewerArgs.import_local,
+                            isLocal = project.IsLocal, enable3d = anyAccess.enable3d, enable2d = anyAccess.enable2d, enableView = anyAccess.enableView }, (ok, _, relink) => answer(ok, relink));
                     });
                 });
             }
@@ -695,7 +695,7 @@ namespace BribeRo
                             // replies.
                             MsgArg msgArg = MsgArg.Deserialize(data);
 
-                            App.THIS.markersWindow.show_mk_cad_not_saved(appCad.shareConfirm, saveChanges => answer(saveChanges ? CheckRes.DoSaveChanges : CheckRes.Continue, saveParams), msgArg.asBool);
+                            App.THIS.markersWindow.show_mk_cad_not_saved(appCad, saveChanges => answer(saveChanges ? CheckRes.DoSaveChanges : CheckRes.Continue, saveParams), msgArg.asBool);
 
                         });
                     });

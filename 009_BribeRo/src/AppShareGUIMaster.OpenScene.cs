@@ -1,0 +1,65 @@
+// New in the build: what the link wizard's "open the switchback scene" (AppShareGUIMaster.ExportLink.cs)
+// and the Navisworks case of AppShareGUIMaster.2.cs call.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using DorviLin;
+
+namespace BribeRo
+{
+    public partial class AppShareGUIMaster
+    {
+        /// <summary>The folder of the program's resources (beside BribeRo.exe).</summary>
+        internal static string resourcePath()
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
+        }
+
+        /// <summary>
+        /// Writes the switchback link into the project folder and has the service start the editor
+        /// on that project. Answers an empty string when the scene was handed to the editor, else
+        /// the error.
+        /// </summary>
+        internal string launchOpenSceneProject(string projectFolder, AppType appType, vim.SwitchbackLink link, string resources, out string sceneFileName)
+        {
+            sceneFileName = Path.Combine(projectFolder, "switchback_" + appType + ".bin");
+            try
+            {
+                Directory.CreateDirectory(projectFolder);
+                File.WriteAllBytes(sceneFileName, vim.SwitchbackLink.SerializeToBytes(link));
+            }
+            catch (Exception e)
+            {
+                SLog.Write("launchOpenSceneProject: {0}", e.Message);
+                return e.Message;
+            }
+            if (appShare == null)
+                return "no service";
+            SLog.Write("launchOpenSceneProject: {0} ({1})", sceneFileName, resources);
+            rpc.request(appShare, "rpcRequestLaunchEditor", MsgArg.SerializeToBytes(new MsgArg { asString = projectFolder }), (res, data) =>
+            {
+                SLog.Write("launchOpenSceneProject: editor {0}", res == RPC.Result.OK ? MsgArgInt.Deserialize(data).val : -1);
+            });
+            return string.Empty;
+        }
+    }
+}
+
+namespace DorviLin
+{
+    /// <summary>
+    /// Stand-in: Navisworks' list of recently exported files (the host's own data, not rebuilt).
+    /// Here there is no Navisworks, so no history is read and the caller keeps the path empty.
+    /// </summary>
+    public class XLatestHistory
+    {
+        public string id;
+        public string full_filename;
+
+        public static List<XLatestHistory> readAndLoad(out string error)
+        {
+            error = "no Navisworks history on this machine";
+            return null;
+        }
+    }
+}
