@@ -396,10 +396,10 @@ namespace BribeRo
 
         Task<ResultTryUpdate> tryUpdateAsync(System.Threading.CancellationToken cancellationToken, ProjectReference projectReference, bool isClashesOrMarkers)
         {
-            // This wraps the callback-based tryUpdate in a Task. TrySetResult ignores any second
-            // callback, so the task completes only once.
+            // This wraps the callback-based update (requestUpdateProject: lock, open, sync) in a
+            // Task. TrySetResult ignores any second callback, so the task completes only once.
             var tcs = new TaskCompletionSource<ResultTryUpdate>();
-            tryUpdate(projectReference, isClashesOrMarkers, 
+            requestUpdateProject(projectReference, isClashesOrMarkers, 
                 (DorviLin.RPC.Result rpcRes, amazon.lib.ResultInfo resInfo, ralveto.ProgressAsyncInterface progress, Project project) =>
             {
                 tcs.TrySetResult(new ResultTryUpdate { resExt = new App.ResultExt(rpcRes, resInfo), 

@@ -1117,6 +1117,7 @@ namespace BribeRo
                 }
                 else
                 {
+#if LAUNCH_VIEWER_V3 // the direct launch of another generation; 024 serves rpcRequestLaunchViewer (requestLaunchViewer)
                     appShare.RequestAsyncDirect(reference.FilePath, viewer_arg, (resInfo, args) =>
                     {
                         // A reported success with peer 0 has nothing to wait for, so it is treated
@@ -1150,6 +1151,9 @@ namespace BribeRo
                         // later matching connection event.
                         ServiceClient.Singleton.Subscribe(service_conn_callback);
                     });
+#else
+                    requestLaunchViewer(reference, viewer_arg, onViewerLaunched);
+#endif
                 }
             });
         }
@@ -1292,6 +1296,7 @@ namespace BribeRo
             }
         }
 
+#if UPDATE_V3 // uncalled: the older twin of requestUpdateProject (AppShareGUIMaster.10.cs), on a lock protocol of another generation (see the notes)
         /// <summary>
         /// Locks the project for writing on a worker thread and applies pending updates. RPC.Result
         /// File_BadName marks a failed sync. FuncNotSupported marks the path where the sync check
@@ -1422,5 +1427,6 @@ namespace BribeRo
             }));
 
         }
+#endif
     }
 }
