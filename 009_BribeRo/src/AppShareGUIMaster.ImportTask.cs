@@ -690,7 +690,7 @@ namespace BribeRo
                 SLog.Write("TaskImport: tryUpdate: {0}", DateTime.Now);
                 var prjRef = new ProjectReference(TaskDefinition.bucketName, ProjectReference.MakeFilePath(TaskDefinition.folderName));
 
-                THIS.tryUpdate(prjRef, false, (rpcRes, resInfo, lockProgress, prj) =>
+                THIS.requestUpdateProject(prjRef, false, (rpcRes, resInfo, lockProgress, prj) =>
                 {
                     MainThreadActions.Add(() =>
                     {

@@ -45,6 +45,7 @@ namespace BribeRo
 
         AppCommon uploader_viewer_app = null;
 
+#if MARKERS_PROTOCOL4 // the issue/clash sync through a core peer of another generation; the callers go through AppShareGUIMaster_markers.cs (see AppShareGUIMaster.Markers.cs and the notes)
         /// <summary>
         /// Reloads markers from the server into project. Retries are re-entrant: req reschedules
         /// itself with a 1 s pause after each failed request. After more than 20 tries the answer
@@ -394,6 +395,7 @@ namespace BribeRo
             req();
         }
 
+#endif
         /// <summary>
         /// Hides the markers window while the clashes dialog is open. The dialog closes itself
         /// before passing its result on.
@@ -412,6 +414,7 @@ namespace BribeRo
             dlg.Show();
         }
 
+#if MARKERS_PROTOCOL4 // the issue/clash sync through a core peer of another generation; the callers go through AppShareGUIMaster_markers.cs (see AppShareGUIMaster.Markers.cs and the notes)
         /// <summary>
         /// Exports clashes on a worker thread and sends them to the viewer. answer gets (0, user id
         /// from the block info or 0) on completion or failure, and (1, 0) when the user cancels the
@@ -565,6 +568,7 @@ namespace BribeRo
             }));
         }
 
+#endif
         /// <summary>
         /// Task wrapper. Cancelling the token completes the task with UserCancel, but the dialog
         /// flow keeps running. A nonzero app_result also maps to UserCancel.
@@ -1296,7 +1300,7 @@ namespace BribeRo
             }
         }
 
-#if UPDATE_V3 // uncalled: the older twin of requestUpdateProject (AppShareGUIMaster.10.cs), on a lock protocol of another generation (see the notes)
+#if UPDATE_V3 // the older twin of requestUpdateProject (AppShareGUIMaster.10.cs), on a lock protocol of another generation; its callers go there (see the notes)
         /// <summary>
         /// Locks the project for writing on a worker thread and applies pending updates. RPC.Result
         /// File_BadName marks a failed sync. FuncNotSupported marks the path where the sync check

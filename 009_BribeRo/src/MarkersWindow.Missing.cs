@@ -39,15 +39,18 @@ namespace BribeRo
 
     public partial class AppShareGUIMaster
     {
-        /// <summary>The clash sync options and presets of the open clash window.</summary>
+        /// <summary>
+        /// The clash sync options and presets to save: those of the open clash window, else those
+        /// handed to the save.
+        /// </summary>
         public vim.SyncClashesOptions getSyncClashesOptions()
         {
-            return App.THIS.clashesWindow?.SyncClashesOptions;
+            return App.THIS.clashesWindow?.SyncClashesOptions ?? syncClashesOptionsToSave;
         }
 
         public vim.SyncClashesPresets getSyncClashesPresets()
         {
-            return App.THIS.clashesWindow?.SyncClashesPresets;
+            return App.THIS.clashesWindow?.SyncClashesPresets ?? syncClashesPresetsToSave;
         }
     }
 }
