@@ -136,9 +136,10 @@ namespace BribeRo
                             }
                         }
 
-                        // Viewpoints are rebuilt from the file description on every request,
-                        // replacing any earlier list.
-                        exp_prms.views = buildViewpoints(cadScene, file_descrip).Count > 0;
+                        // When the user named no view, views are exported only when the file
+                        // description gives viewpoints.
+                        if (get_views)
+                            exp_prms.views = buildViewpoints(cadScene, file_descrip).Count > 0;
 
                         // show 'ExportDialogOpts' ICO_OPTS [Additional options...]
                         App.THIS.markersWindow.show_options(new OptionsTabs.ShowArgs { AppCad = appCad, ExportTo = project.Title, ExportParams = exp_prms,

@@ -124,9 +124,11 @@ namespace BribeRo
                                 }
 
                                 AppType appType = ImportApp.config.type;
+                                // the importer's registry id, as ImportTask launches it again for a night import
+                                string cadId = item.AppId.ToString();
                                 if (item.MappedCad?.Cad == null)
                                 {
-                                    ri = TryCreateCadScene(appType, appType.ToString(), item.FilePath, item.FileName, out var cad);
+                                    ri = TryCreateCadScene(appType, cadId, item.FilePath, item.FileName, out var cad);
                                     if (!ri.IsOk)
                                     {
                                         return new Response { Status = ResultStatus.Error, Message = ri.info };
@@ -139,9 +141,9 @@ namespace BribeRo
                                     // A file mapped to an existing scene re-imports into it, from this file.
                                     CadScene = item.MappedCad.Cad;
                                     MoveImportToViewerArgs.imported_cad_id = CadScene.id;
-                                    MoveImportToViewerArgs.import_local = CadScene.import_local ?? CadScene.importLocalCreate((int)HostAppId(appType), appType.ToString(), item.FilePath, item.FileName);
+                                    MoveImportToViewerArgs.import_local = CadScene.import_local ?? CadScene.importLocalCreate((int)HostAppId(appType), cadId, item.FilePath, item.FileName);
                                     MoveImportToViewerArgs.import_local.cad_host_app_id = (int)HostAppId(appType);
-                                    MoveImportToViewerArgs.import_local.cad_id = appType.ToString();
+                                    MoveImportToViewerArgs.import_local.cad_id = cadId;
                                     MoveImportToViewerArgs.import_local.cad_file_path = item.FilePath;
                                     MoveImportToViewerArgs.import_local.model_name = item.FileName;
                                     CurrentState = State.MergeScenes;
