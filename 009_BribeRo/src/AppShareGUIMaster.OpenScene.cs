@@ -16,13 +16,17 @@ namespace BribeRo
         }
 
         /// <summary>
-        /// Writes the switchback link into the project folder and has the service start the editor
-        /// on that project. Answers an empty string when the scene was handed to the editor, else
-        /// the error.
+        /// Opens the switchback scene in the CAD: the link is written as a scene file into the
+        /// project folder and the service launches the CAD (its registry Location) on that file.
+        /// Answers an empty string when the launch was asked for, else the error.
         /// </summary>
         internal string launchOpenSceneProject(string projectFolder, AppType appType, vim.SwitchbackLink link, string resources, out string sceneFileName)
         {
             sceneFileName = Path.Combine(projectFolder, "switchback_" + appType + ".bin");
+            string cadId = HostAppId(appType).ToString();
+            string location = ralveto.Utils.RegGetCadLocation(cadId);
+            if (string.IsNullOrEmpty(location))
+                return "Location " + cadId + " not found";
             try
             {
                 Directory.CreateDirectory(projectFolder);
@@ -35,10 +39,11 @@ namespace BribeRo
             }
             if (appShare == null)
                 return "no service";
-            SLog.Write("launchOpenSceneProject: {0} ({1})", sceneFileName, resources);
-            rpc.request(appShare, "rpcRequestLaunchEditor", MsgArg.SerializeToBytes(new MsgArg { asString = projectFolder }), (res, data) =>
+            SLog.Write("launchOpenSceneProject: {0} {1} ({2})", location, sceneFileName, resources);
+            var args = new MsgArg { asStrings = new MsgStrings { list = new List<string> { location, "\"" + sceneFileName + "\"" } } };
+            rpc.request(appShare, "rpcRequestLaunchCad", MsgArg.SerializeToBytes(args), (res, data) =>
             {
-                SLog.Write("launchOpenSceneProject: editor {0}", res == RPC.Result.OK ? MsgArgInt.Deserialize(data).val : -1);
+                SLog.Write("launchOpenSceneProject: cad {0}", res == RPC.Result.OK ? MsgArgInt.Deserialize(data).val : -1);
             });
             return string.Empty;
         }
