@@ -400,7 +400,9 @@ namespace Evvirel
 			return new vim.Positioning
 			{
 				Name = basePoint.Name,
-				Transform = new vim.Transform_d(transform * basisTransform, true, false)
+				// The product keeps its translation in the fourth column; Transform_d reads the
+				// bases from the rows and the origin from the fourth row, so it takes the transpose.
+				Transform = new vim.Transform_d((transform * basisTransform).transpose(), true, false)
 			};
 		}
 

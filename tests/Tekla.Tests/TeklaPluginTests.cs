@@ -289,6 +289,23 @@ namespace Tekla.Tests
             Assert.Equal("Section", handler.GetActiveDrawing()?.Name);
         }
 
+        [Fact]
+        public void CustomPositioningsPlaceTheModelInEachBasePointsCoordinates()
+        {
+            var survey = new BasePoint { Name = "Survey", EastWest = 100000, NorthSouth = 200000, Elevation = 500, LocationInModelX = 3000, LocationInModelY = 1000, LocationInModelZ = 0, AngleToNorth = Math.PI / 6 };
+            survey.Insert();
+
+            var list = vim.Positionings.Deserialize(Request(host.Master.RpcRequest_Positionings_RpcGetCustomPositionings)).list;
+            var transform = list.Single(p => p.Name == "Survey").Transform;
+            // a point given in the base point's coordinates (millimetres), where Tekla puts it in the model: the positioning
+            // takes it back there (feet)
+            var model = survey.ConvertFromBasePoint(new Point(101000, 202000, 800));
+            var placed = transform.TransformPoint(new vim.Vector3d(model.X / 304.8, model.Y / 304.8, model.Z / 304.8));
+            Assert.Equal(101000 / 304.8, placed.x, 6);
+            Assert.Equal(202000 / 304.8, placed.y, 6);
+            Assert.Equal(800 / 304.8, placed.z, 6);
+        }
+
         class EntityValue
         {
             public int Key { get; set; }

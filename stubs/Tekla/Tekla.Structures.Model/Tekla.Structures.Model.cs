@@ -61,7 +61,8 @@ namespace Tekla.Structures.Model
     }
 
     // A named coordinate system of the project: the point LocationInModel of the model is
-    // (EastWest, NorthSouth, Elevation) there, its north AngleToNorth (radians) from the model's Y.
+    // (EastWest, NorthSouth, Elevation) there, its east AngleToNorth (radians) from the model's X
+    // (counter-clockwise): (cos, sin) in the model.
     public class BasePoint
     {
         public string Name { get; set; } = "";
@@ -80,7 +81,7 @@ namespace Tekla.Structures.Model
         public Point ConvertFromBasePoint(Point p)
         {
             double dx = p.X - EastWest, dy = p.Y - NorthSouth, c = Math.Cos(AngleToNorth), s = Math.Sin(AngleToNorth);
-            return new Point(c * dx + s * dy + LocationInModelX, -s * dx + c * dy + LocationInModelY, p.Z - Elevation + LocationInModelZ);
+            return new Point(c * dx - s * dy + LocationInModelX, s * dx + c * dy + LocationInModelY, p.Z - Elevation + LocationInModelZ);
         }
     }
 
