@@ -306,6 +306,67 @@ namespace Tekla.Tests
             Assert.Equal(800 / 304.8, placed.z, 6);
         }
 
+        [Fact]
+        public void SelectedDrawingsArePrintedAndTheirSheetsSizedFromThePdf()
+        {
+            // the product's location, whose Bin\ holds the print options; Tekla's printer is in the host's bin folder
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Daltalia LLC\Beldelin"))
+                key.SetValue("Location", AppDomain.CurrentDomain.BaseDirectory);
+            var drawings = Tekla.Structures.Drawing.DrawingHandler.Drawings;
+            drawings.Clear();
+            var plan = new Tekla.Structures.Drawing.Drawing { Mark = "[A.1]", Name = "Plan", Title1 = "Level 1", UpToDateStatus = Tekla.Structures.Drawing.DrawingUpToDateStatus.PartsWereModified };
+            plan.Sheet = new Tekla.Structures.Drawing.ContainerView { Width = 420, Height = 297 };
+            plan.Sheet.Views.Add(new Tekla.Structures.Drawing.View { Origin = new Point(20, 30, 0), Width = 200, Height = 150, ExtremaCenter = new Point(3000, 2000, 0) });
+            drawings.Add(plan);
+            drawings.Add(new Tekla.Structures.Drawing.Drawing { Mark = "[A.2]", Name = "Section" });
+
+            var args = Args("tekla_sheets");
+            args.export_params = new vim.ExportParams { sheets = true, string_sheets = new List<string> { "[A.1]" } };
+            string sheetFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                sheetFolder = prj.GetSheetFolderPath();
+            }
+            // The service's preview generator makes each printed sheet's thumbnail; it isn't running here.
+            var printed = new List<string>();
+            bool exporting = true;
+            var previews = new Thread(() =>
+            {
+                while (Volatile.Read(ref exporting))
+                {
+                    foreach (var pdf in Directory.Exists(sheetFolder) ? Directory.GetFiles(sheetFolder, "*.pdf") : new string[0])
+                        if (!printed.Contains(pdf) && Directory.Exists(Path.Combine(sheetFolder, ".thumbnails")))
+                        {
+                            printed.Add(pdf);
+                            File.WriteAllBytes(Path.Combine(sheetFolder, ".thumbnails", Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
+                        }
+                    Thread.Sleep(20);
+                }
+            });
+            previews.Start();
+            var answer = Export(args);
+            Volatile.Write(ref exporting, false);
+            previews.Join();
+            Assert.True(answer.res == 0, answer.error_message);
+
+            // only the selected drawing was printed, brought up to date first and closed after
+            Assert.StartsWith("%PDF-", File.ReadAllText(Assert.Single(printed)));
+            Assert.Equal(Tekla.Structures.Drawing.DrawingUpToDateStatus.DrawingIsUpToDate, plan.UpToDateStatus);
+            Assert.Null(new Tekla.Structures.Drawing.DrawingHandler().GetActiveDrawing());
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                Assert.Null(prj.GetSheet("[A.2]"));
+                // the page size of the printed PDF (A3 landscape, in mm), the drawing's view as its viewport
+                var sheet = prj.GetSheet("[A.1]").body.sheet;
+                Assert.Equal("Plan - Level 1", sheet.name);
+                Assert.Equal(420, sheet.outline.maxPt.x, 1);
+                Assert.Equal(297, sheet.outline.maxPt.y, 1);
+                Assert.Equal(new Point(3000, 2000, 0).ToString(), Assert.Single(sheet.viewPorts).Id);
+            }
+        }
+
         class EntityValue
         {
             public int Key { get; set; }

@@ -1,8 +1,9 @@
 // Stand-in for the Tekla Structures API assembly Tekla.Structures.Drawing (no Tekla here): the
 // model's drawings as the host lists them, each with its sheet and the views placed on it; opening,
-// updating and closing a drawing only marks it.
+// updating and closing a drawing only marks it (the active one is handed on to the printer stand-in).
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Tekla.Structures.Geometry3d;
 
@@ -98,8 +99,23 @@ namespace Tekla.Structures.Drawing
 
         public DrawingEnumerator GetDrawings() => new DrawingEnumerator(Drawings);
         public Drawing GetActiveDrawing() => active;
-        public bool SetActiveDrawing(Drawing drawing, bool visible) { active = drawing; return true; }
-        public bool CloseActiveDrawing() { bool was = active != null; active = null; return was; }
+        public bool SetActiveDrawing(Drawing drawing, bool visible) { active = drawing; Publish(); return true; }
+        public bool CloseActiveDrawing() { bool was = active != null; active = null; Publish(); return was; }
+
+        // The printer that Tekla starts (stubs/Tekla/DPMPrinter) prints the active drawing: it is handed on in the
+        // environment the printer inherits, as its title, its sheet's size and its views' frames (mm, one line each).
+        static void Publish()
+        {
+            string text = null;
+            if (active != null)
+            {
+                var lines = new List<string> { string.Format(CultureInfo.InvariantCulture, "{0} - {1}\t{2}\t{3}", active.Name, active.Title1, active.Sheet.Width, active.Sheet.Height) };
+                foreach (var view in active.Sheet.Views.OfType<View>())
+                    lines.Add(string.Format(CultureInfo.InvariantCulture, "{0}\t{1}\t{2}\t{3}", view.Origin.X + view.FrameOrigin.X, view.Origin.Y + view.FrameOrigin.Y, view.Width, view.Height));
+                text = string.Join("\n", lines);
+            }
+            System.Environment.SetEnvironmentVariable("TEKLA_ACTIVE_DRAWING", text);
+        }
         public bool UpdateDrawing(Drawing drawing) { drawing.UpToDateStatus = DrawingUpToDateStatus.DrawingIsUpToDate; return true; }
     }
 }
