@@ -367,6 +367,21 @@ namespace Tekla.Tests
             }
         }
 
+        // OnSheets shows the WPF SheetsWindow (no WPF here); what it fills the window with, and hands back to the export
+        // as the chosen sheets' guids, is the list of the drawings that can be printed.
+        [Fact]
+        public void TheSheetPickerOffersTheDrawingsWithASheetByTheirMark()
+        {
+            var drawings = Tekla.Structures.Drawing.DrawingHandler.Drawings;
+            drawings.Clear();
+            drawings.Add(new Tekla.Structures.Drawing.Drawing { Mark = "[A.1]", Name = "Plan", Title1 = "Level 1" });
+            drawings.Add(new Tekla.Structures.Drawing.Drawing { Mark = "[A.2]", Name = "Empty", Sheet = new Tekla.Structures.Drawing.ContainerView() });
+
+            var sheet = Assert.Single(Evvirel.Sheets.GetListSheets().m_sheets);
+            Assert.Equal("[A.1]-Plan-Level 1", sheet.name);
+            Assert.Equal("[A.1]", sheet.guid);
+        }
+
         class EntityValue
         {
             public int Key { get; set; }
