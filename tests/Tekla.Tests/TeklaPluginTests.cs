@@ -259,7 +259,7 @@ namespace Tekla.Tests
         }
 
         [Fact]
-        public void SwitchbackFromAnIssueSelectsItsObjects()
+        public void SwitchbackFromAnIssueOrAClashSelectsItsObjects()
         {
             var request = new vim.Switchback.From3d_Request
             {
@@ -272,6 +272,17 @@ namespace Tekla.Tests
             Assert.Equal(1, selected.GetSize());
             Assert.True(selected.MoveNext());
             Assert.Same(beam, selected.Current);
+
+            // a clash's objects, through the same selection
+            var clash = new vim.Switchback.FromClash_Request
+            {
+                Selected = new List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = Evvirel.IfcGuidConversion.ConvertToIfcGuid(column.Identifier.GUID).value } }
+            };
+            answer = vim.Switchback.PlainResponse.Deserialize(Request(host.Master.RpcRequest_Switchback_FromClash, vim.Switchback.FromClash_Request.SerializeToBytes(clash)));
+            Assert.Equal(vim.Switchback.Result.Success, answer.Result);
+            selected = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
+            Assert.True(selected.MoveNext());
+            Assert.Same(column, selected.Current);
         }
 
         [Fact]
