@@ -61,7 +61,8 @@ namespace Autodesk.Revit.DB
         private bool _closed;
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
         public SiteLocation SiteLocation { get; set; } = new SiteLocation();
-        public PrintManager PrintManager { get; } = new PrintManager();
+        private PrintManager _printManager;
+        public PrintManager PrintManager => _printManager ?? (_printManager = new PrintManager { Document = this });
         public Settings Settings => new Settings { Doc = this };
         public PhaseArray Phases { get; } = new PhaseArray();
         private readonly Units _units = new Units();

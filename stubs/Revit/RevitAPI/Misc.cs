@@ -1,5 +1,5 @@
-// Stand-in for Revit's API (RevitAPI.dll): printing and export options (printing itself is the host's: nothing
-// is printed), worksharing, model paths, failures, labels and units, the application, document events,
+// Stand-in for Revit's API (RevitAPI.dll): printing (to a minimal PDF, as a PDF printer driver writes) and export
+// options, worksharing, model paths, failures, labels and units, the application, document events,
 // rendering assets, point clouds, attributes and exceptions.
 using System;
 using System.Collections;
@@ -90,8 +90,30 @@ namespace Autodesk.Revit.DB
         public PaperSizeSet PaperSizes { get; } = new PaperSizeSet { new PaperSize { Name = "A4" }, new PaperSize { Name = "A3" } };
         public void Apply() { }
         public void SelectNewPrintDriver(string name) => PrinterName = name;
-        public bool SubmitPrint() => false;
-        public bool SubmitPrint(View v) => false;
+        /// <summary>Prints the selected view set (or the active view) to PrintToFileName, as a PDF printer driver does:
+        /// the stand-in has no renderer, so it writes a minimal PDF of one blank page a view, of the view's outline size
+        /// (feet, 864 points a foot).</summary>
+        public bool SubmitPrint() => Print(PrintRange == PrintRange.Select ? ViewSheetSetting.CurrentViewSheetSet.Views.ToList() : new List<View> { Document?.ActiveView });
+        public bool SubmitPrint(View v) => Print(new List<View> { v });
+
+        private bool Print(List<View> views)
+        {
+            views.RemoveAll(v => v == null);
+            if (string.IsNullOrEmpty(PrintToFileName) || views.Count == 0) return false;
+            var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            void Obj(string body) { offsets.Add(pdf.Length); pdf.Append(offsets.Count).Append(" 0 obj\n").Append(body).Append("\nendobj\n"); }
+            Obj("<< /Type /Catalog /Pages 2 0 R >>");
+            Obj("<< /Type /Pages /Kids [" + string.Join(" ", views.Select((v, i) => (3 + i) + " 0 R")) + "] /Count " + views.Count + " >>");
+            foreach (var v in views)
+                Obj(FormattableString.Invariant($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {(v.Outline.Max.U - v.Outline.Min.U) * 864:0.##} {(v.Outline.Max.V - v.Outline.Min.V) * 864:0.##}] >>"));
+            var xref = pdf.Length;
+            pdf.Append("xref\n0 ").Append(offsets.Count + 1).Append("\n0000000000 65535 f \n");
+            foreach (var o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
+            pdf.Append("trailer\n<< /Size ").Append(offsets.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            System.IO.File.WriteAllText(PrintToFileName, pdf.ToString(), System.Text.Encoding.ASCII);
+            return true;
+        }
     }
 
     public class ModelPath : APIObject
