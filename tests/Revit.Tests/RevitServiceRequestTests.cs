@@ -103,6 +103,83 @@ namespace Revit.Tests
             }
         }
     
+        static CommonArgs TopCamera() => new CommonArgs
+        {
+            Camera = new CameraSwitchback
+            {
+                Type = vim.CameraTransform5.CameraType.Orthogonal,
+                Position = new vim.Vector3d(5, 20, -5),
+                Forward = new vim.Vector3 { x = 0, y = -1, z = 0 },
+                Up = new vim.Vector3 { x = 0, y = 0, z = -1 },
+                ViewToWorldScale = 1,
+            }
+        };
+
+        /// <summary>Sends a 3D switchback request, waits for its visual operations (the selection set) and runs check on Revit's thread.</summary>
+        void Switchback3d(string method, byte[] request, System.Action<View3D, ICollection<ElementId>> check)
+        {
+            View view3d = null;
+            host.OnRevitThread(() => view3d = host.Doc.ActiveView);
+            try
+            {
+                Assert.Equal(Result.Success, PlainResponse.Deserialize(host.Request(method, request)).Result);
+                ICollection<ElementId> selected = null;
+                for (int i = 0; i < 100; i++)
+                {
+                    host.OnRevitThread(() => selected = host.UiApp.ActiveUIDocument.Selection.GetElementIds());
+                    if (selected.Count > 0) break;
+                    System.Threading.Thread.Sleep(20);
+                }
+                host.OnRevitThread(() => check(Assert.IsType<View3D>(host.Doc.ActiveView), selected));
+            }
+            finally
+            {
+                host.OnRevitThread(() =>
+                {
+                    host.Doc.ActiveView = view3d;
+                    host.UiApp.ActiveUIDocument.Selection.SetElementIds(new List<ElementId>());
+                });
+            }
+        }
+
+        [Fact]
+        public void SwitchbackFromIssueSelectsAndIsolatesTheIssuesElementsInTransparency()
+        {
+            var wall = host.Doc.Elements.Single(e => e.Name == "Wall A");
+            var floor = host.Doc.Elements.Single(e => e.Name == "Floor B");
+            var wallEntity = new Entity { AuthoringToolId = wall.Id.IntegerValue.ToString() };
+            var request = new From3d_Request { CommonArgs = TopCamera(), Selected = new List<Entity> { wallEntity }, Isolated = new List<Entity> { wallEntity },
+                VisualOperation = VisualOperation.IsolateInTransparencyHalf };
+            Switchback3d("RpcRequest_Switchback_FromIssue", From3d_Request.SerializeToBytes(request), (view, selected) =>
+            {
+                Assert.Equal("Evvirel isometric", view.Name);
+                Assert.Equal(new[] { wall.Id }, selected);
+                // the rest of the view goes into the plug-in's filter, half transparent and halftone
+                var filterId = Assert.Single(view.GetFilters());
+                var filter = (SelectionFilterElement)host.Doc.GetElement(filterId);
+                Assert.StartsWith("Evvirel", filter.Name);
+                Assert.Contains(floor.Id, filter.GetElementIds());
+                Assert.DoesNotContain(wall.Id, filter.GetElementIds());
+                Assert.Equal(50, view.GetFilterOverrides(filterId).Transparency);
+                Assert.True(view.GetFilterOverrides(filterId).Halftone);
+            });
+        }
+
+        [Fact]
+        public void SwitchbackFromClashSelectsTheClashingElementsAndAppliesTheOperationToThem()
+        {
+            var floor = host.Doc.Elements.Single(e => e.Name == "Floor B");
+            var request = new FromClash_Request { CommonArgs = TopCamera(), Selected = new List<Entity> { new Entity { AuthoringToolId = floor.Id.IntegerValue.ToString() } },
+                VisualOperation = VisualOperation.Hide };
+            Switchback3d("RpcRequest_Switchback_FromClash", FromClash_Request.SerializeToBytes(request), (view, selected) =>
+            {
+                Assert.Equal(new[] { floor.Id }, selected);
+                // the clash's own elements get the operation
+                Assert.Equal(new[] { floor.Id }, view.TemporaryHidden);
+                view.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
+            });
+        }
+
         [Fact]
         public void SwitchbackFrom2dOpensTheSheetZoomedOnTheMarker()
         {
