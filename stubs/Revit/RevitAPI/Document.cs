@@ -99,20 +99,37 @@ namespace Autodesk.Revit.DB
         /// reproduced, and the file is not written.</summary>
         public bool Export(string folder, string name, ViewSet views, DWFExportOptions options) => false;
         public bool Export(string folder, string name, ViewSet views, DWFXExportOptions options) => false;
-        /// <summary>Exports views as images. The stand-in has no renderer: each image is written blank, of the asked size.</summary>
+        /// <summary>Exports views as images. The stand-in has no renderer: each image is written blank, of the asked size and resolution.</summary>
         public void ExportImage(ImageExportOptions options)
         {
-            var views = options.ExportRange == ExportRange.SetOfViews ? options.Views : new List<ElementId> { ActiveView?.Id };
+            // a set of no views exports the current view, as the plug-in's snapshot asks
+            var ofSet = options.ExportRange == ExportRange.SetOfViews && options.Views.Count > 0;
+            var views = ofSet ? options.Views : new List<ElementId> { ActiveView?.Id };
             foreach (var vid in views)
             {
                 // the current view goes to FilePath itself (with the type's extension when it has none)
-                var file = options.ExportRange == ExportRange.SetOfViews ? options.GetFileName(this, vid)
+                var file = ofSet ? options.GetFileName(this, vid)
                     : System.IO.Path.HasExtension(options.FilePath) ? options.FilePath
                     : options.FilePath + (options.HLRandWFViewsFileType == ImageFileType.PNG ? ".png" : ".jpg");
                 if (string.IsNullOrEmpty(file)) continue;
                 int w = Math.Max(1, options.PixelSize), h = Math.Max(1, options.PixelSize * 3 / 4);
                 using (var bmp = new System.Drawing.Bitmap(w, h))
-                    bmp.Save(file, options.HLRandWFViewsFileType == ImageFileType.PNG ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg);
+                using (var image = new System.IO.MemoryStream())
+                {
+                    // at the asked resolution (DPI_300: 300 dots an inch); Mono's JPEG encoder writes none, so the
+                    // JFIF header gets it (units: dots an inch, then the two densities)
+                    var dpi = int.Parse(options.ImageResolution.ToString().Substring(4));
+                    bmp.SetResolution(dpi, dpi);
+                    bmp.Save(image, options.HLRandWFViewsFileType == ImageFileType.PNG ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg);
+                    var bytes = image.ToArray();
+                    if (bytes.Length > 18 && bytes[3] == 0xE0 && System.Text.Encoding.ASCII.GetString(bytes, 6, 4) == "JFIF")
+                    {
+                        bytes[13] = 1;
+                        bytes[14] = bytes[16] = (byte)(dpi >> 8);
+                        bytes[15] = bytes[17] = (byte)dpi;
+                    }
+                    System.IO.File.WriteAllBytes(file, bytes);
+                }
             }
         }
     }
