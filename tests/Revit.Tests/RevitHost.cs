@@ -89,12 +89,15 @@ namespace Revit.Tests
             return new vim.ExportArgs { project_folder_name = projectFolder, project_revision_id = revisionId, document_cad_id = documentId };
         }
 
-        /// <summary>Runs an action on Revit's UI thread (as the user's changes in Revit happen).</summary>
+        /// <summary>Runs an action on Revit's UI thread (as the user's changes in Revit happen); its failure is the caller's.</summary>
         public void OnRevitThread(Action action)
         {
             var done = new ManualResetEventSlim();
-            dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { try { action(); } finally { done.Set(); } }));
+            Exception failure = null;
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { try { action(); } catch (Exception e) { failure = e; } finally { done.Set(); } }));
             Assert.True(done.Wait(10000));
+            if (failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
         public void Dispose()

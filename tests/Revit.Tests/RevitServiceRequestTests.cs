@@ -103,6 +103,42 @@ namespace Revit.Tests
             }
         }
     
+        [Fact]
+        public void TheActiveDocumentFollowsRevitsDocumentEvents()
+        {
+            // what the plug-in broadcasts to the service also sets its master client's active document
+            var active = new List<string>();
+            host.OnRevitThread(() =>
+            {
+                var app = host.UiApp.Application;
+                var events = host.UiControlled.ControlledApplication;
+                var dir = System.IO.Path.GetDirectoryName(host.Doc.PathName);
+                var other = RevitExample.ExampleModel.Open(app, System.IO.Path.Combine(dir, "Other.rvt"));
+                try
+                {
+                    events.RaiseDocumentOpened(other);
+                    host.UiControlled.RaiseViewActivated(host.Doc.ActiveView, other.ActiveView);
+                    active.Add(host.Master.documentActive);
+                    // saved under another name: the active document is renamed
+                    var original = other.PathName;
+                    other.PathName = System.IO.Path.Combine(dir, "Renamed.rvt");
+                    events.RaiseDocumentSavedAs(other, original);
+                    active.Add(host.Master.documentActive);
+                    // closed: no active document
+                    events.RaiseDocumentClosing(other);
+                    events.RaiseDocumentClosed();
+                    active.Add(host.Master.documentActive);
+                }
+                finally
+                {
+                    app.Documents.Remove(other);
+                    host.UiControlled.RaiseViewActivated(null, host.Doc.ActiveView);
+                }
+            });
+            Assert.Equal(new[] { "Other.rvt", "Renamed.rvt", null }, active.Select(d => d == null ? null : System.IO.Path.GetFileName(d)));
+            Assert.EndsWith("Model.rvt", host.Master.documentActive);
+        }
+
         static CommonArgs TopCamera() => new CommonArgs
         {
             Camera = new CameraSwitchback
