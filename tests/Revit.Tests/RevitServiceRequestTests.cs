@@ -104,6 +104,25 @@ namespace Revit.Tests
         }
     
         [Fact]
+        public void TheServicesMarkerRequestForTheProjectLocationIsAnsweredWithTheModelsPosition()
+        {
+            var location = host.Doc.ActiveProjectLocation;
+            var before = location.Position;
+            location.Position = new ProjectPosition { EastWest = 100, NorthSouth = -50, Angle = 0.25, Elevation = 3 };
+            try
+            {
+                var answer = vim.SMarkerApi.Deserialize(host.Request("rpcRequestMarker", vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.SetProjectLocation })));
+                Assert.Equal(vim.SMarkerApi.Code.OnGetProjectLocation, answer.code);
+                var p = answer.project_location;
+                Assert.Equal(new[] { 100, -50, 0.25, 3 }, new[] { p.EastWest, p.NorthSouth, p.Angle, p.Elevation });
+            }
+            finally
+            {
+                location.Position = before;
+            }
+        }
+
+        [Fact]
         public void TheActiveDocumentFollowsRevitsDocumentEvents()
         {
             // what the plug-in broadcasts to the service also sets its master client's active document
