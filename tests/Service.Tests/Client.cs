@@ -88,6 +88,19 @@ namespace Service.Tests
             return peers;
         }
 
+        /// <summary>The documents open in the CADs joined to the service, as their broadcasts tell.</summary>
+        public List<string> CadDocuments()
+        {
+            var documents = new List<string>();
+            ServiceClient.Singleton.EnumerateApps(app =>
+            {
+                if (app is AppCadMirrorClient cad && cad.IsConnected)
+                    documents.Add(cad.documentActive);
+                return true;
+            });
+            return documents;
+        }
+
         public ulong ViewerHwnd(int peer) => (ServiceClient.Singleton.GetApp(peer) as AppViewerMirrorClient)?.hwnd ?? 0;
 
         /// <summary>

@@ -31,6 +31,9 @@ namespace Service.Tests
 
         public int PeerID => AppWelraRioMaster.Instance.PeerID;
 
+        /// <summary>The handler's working folder (by default the one that a CAD's plug-in launched by the service shares).</summary>
+        public string WorkingFolder => GlobalConfig.WorkingFolder;
+
         const string cadsKey = @"Software\Daltalia LLC\Beldelin\CADs\";
 
         void Connect(string dir, string cadId, string cadLocation, string timeoutLoadingCad)

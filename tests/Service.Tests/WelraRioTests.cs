@@ -35,7 +35,7 @@ namespace Service.Tests
         {
             string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(WelraRioTests).Assembly.Location), "../../../../.."));
             string cad = Path.Combine(dir, "revit-" + Guid.NewGuid().ToString("N") + ".sh");
-            File.WriteAllText(cad, "#!/bin/sh\necho $$ > '" + cad + ".pid'\nexec mono '" + Path.Combine(root, "stubs/Revit/Example/bin/Debug/net48/RevitExample.exe") + "' '"
+            File.WriteAllText(cad, "#!/bin/sh\necho $$ > '" + cad + ".pid'\nexec mono --debug '" + Path.Combine(root, "stubs/Revit/Example/bin/Debug/net48/RevitExample.exe") + "' '"
                 + Path.Combine(root, "001_RevitToBeldelin/bin/Debug/net48/Evvirel5.addin") + "' " + mode + " '" + model + "' > '" + cad + ".log' 2>&1\n");
             Process.Start("chmod", "+x " + cad).WaitForExit();
             // the crash reports that an export with logged errors sends go to this machine
@@ -66,6 +66,50 @@ namespace Service.Tests
             }
             finally
             {
+                gui.Disconnect();
+                handler.Disconnect(cadId);
+            }
+        }
+
+        [Fact]
+        public void AfterItsExportTheLaunchedRevitHasEachReferenceModelOfItsBatchOpenedAndExportedAndClosed()
+        {
+            string cadId = "Revit-" + Guid.NewGuid().ToString("N"), model = "/models/tower.rvt", reference = "/models/site.ifc";
+            // the Revit that the service launches opens the file named on its command line (a reference model), else the model
+            string cad = revit(service.Dir, "--night", model);
+            File.WriteAllText(cad, File.ReadAllText(cad).Replace("'" + model + "'", "\"${1:-" + model + "}\""));
+            var handler = Handler.Start(null, cadId, cad);
+            // the plug-in's reference models: the batch file in its working folder, opened by the program registered under its own name
+            string batch = Path.Combine(handler.WorkingFolder, "revit_batch.txt"), own = @"Software\Daltalia LLC\Beldelin\CADs\Revit 2019";
+            File.WriteAllLines(batch, new[] { reference });
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(own))
+                key.SetValue("Location", cad);
+            var gui = Client.Start("night-gui-5", AppType.ShareGUI, service.Dir);
+            ServiceFixture.WaitFor(() => gui.Peers().ContainsKey(handler.PeerID));
+            try
+            {
+                var exportArgs = ExportArgs.Deserialize(handler.NewExportArgs("night_" + Guid.NewGuid().ToString("N")));
+                var args = ExportHandlerArgs.SerializeToBytes(new ExportHandlerArgs
+                {
+                    cad_id = cadId, cad_host_app_id = (int)HostApp.Id.Revit, cad_file_path = model, ModelName = "tower.rvt", exportArgs = exportArgs,
+                });
+                var export = System.Threading.Tasks.Task.Run(() => gui.Export(handler.PeerID, args, 180));
+                var seen = new System.Collections.Generic.HashSet<string>();
+                while (!export.IsCompleted)
+                {
+                    seen.UnionWith(gui.CadDocuments());
+                    System.Threading.Thread.Sleep(10);
+                }
+                Assert.Equal(((int)Result.SUCCESS).ToString(), export.Result[0]);
+                // after the model, a second Revit opened the reference model (and took the part export), then it was closed
+                Assert.Contains(model, seen);
+                Assert.Contains(reference, seen);
+                ServiceFixture.WaitFor(() => !gui.CadDocuments().Contains(reference));
+            }
+            finally
+            {
+                File.Delete(batch);
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(own, false);
                 gui.Disconnect();
                 handler.Disconnect(cadId);
             }
