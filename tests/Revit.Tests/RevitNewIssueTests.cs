@@ -46,5 +46,24 @@ namespace Revit.Tests
             var items = vim.SearchProto.SelectionStorageItemsLIILS.Deserialize(new MemoryStream(slot.storage)).items;
             Assert.Single(items);
         }
+
+        [Fact]
+        public void NoIssueIsMadeFromAViewThatCannotBePrinted()
+        {
+            var plugin = Evvirel.MarkersApp.Instance;
+            var create = typeof(Evvirel.RevitToEvvirel).GetMethod("TryCreateNewIssueRequest", BindingFlags.Instance | BindingFlags.NonPublic);
+            object[] args = { new vim.SwitchbackLink(), null };
+            bool created = true;
+            host.OnRevitThread(() =>
+            {
+                var view3d = host.Doc.ActiveView;
+                // a schedule, say
+                host.Doc.ActiveView = host.Doc.AddElement(new ViewPlan { Name = "Door Schedule", CanBePrinted = false });
+                try { created = (bool)create.Invoke(plugin, args); }
+                finally { host.Doc.Delete(host.Doc.ActiveView.Id); host.Doc.ActiveView = view3d; }
+            });
+            Assert.False(created);
+            Assert.Null(args[1]);
+        }
     }
 }

@@ -198,6 +198,23 @@ namespace Revit.Tests
         }
 
         [Fact]
+        public void SwitchbackToAPerspectiveViewIsRefused()
+        {
+            var view3d = (View3D)host.Doc.ActiveView;
+            host.OnRevitThread(() => view3d.IsPerspective = true);
+            try
+            {
+                var response = PlainResponse.Deserialize(host.Request("RpcRequest_Switchback_From3d", From3d_Request.SerializeToBytes(new From3d_Request { CommonArgs = TopCamera() })));
+                Assert.Equal(Result.PerspectiveViewNotSupported, response.Result);
+                Assert.Same(view3d, host.Doc.ActiveView);
+            }
+            finally
+            {
+                host.OnRevitThread(() => view3d.IsPerspective = false);
+            }
+        }
+
+        [Fact]
         public void SwitchbackFromIssueSelectsAndIsolatesTheIssuesElementsInTransparency()
         {
             var wall = host.Doc.Elements.Single(e => e.Name == "Wall A");
