@@ -16,6 +16,7 @@ namespace Revit.Tests
         public void SheetsExportPrintsEachSheetToPdfInTheProjectsSheetsFolder()
         {
             // the Adobe PDF driver is installed (its per-user settings key is there)
+            bool hadAdobe = Registry.CurrentUser.OpenSubKey(@"Software\Adobe") != null;
             Registry.CurrentUser.CreateSubKey(@"Software\Adobe\Acrobat Distiller\PrinterJobControl").Dispose();
             ViewSheet sheet = null;
             host.OnRevitThread(() => sheet = host.Doc.AddElement(new ViewSheet { Name = "Ground Floor", SheetNumber = "A101", Outline = new BoundingBoxUV(0, 0, 2, 1) }));
@@ -42,7 +43,8 @@ namespace Revit.Tests
             finally
             {
                 host.OnRevitThread(() => host.Doc.Delete(sheet.Id));
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Adobe", false);
+                if (!hadAdobe)
+                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Adobe", false);
             }
         }
     }
