@@ -2981,7 +2981,7 @@ namespace Evvirel
                 var startTime = DateTime.Now;
                 // Busy-waits until the launched app reports the file as open, for up to 60 minutes
                 // or until it disconnects.
-                while (!appCad.documentActive.Equals(ifcFile, StringComparison.InvariantCultureIgnoreCase))
+                while (!string.Equals(appCad.documentActive, ifcFile, StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (DateTime.Now - startTime > TimeSpan.FromMinutes(60))
                     {
