@@ -47,5 +47,16 @@ namespace Revit.Tests
                     Registry.CurrentUser.DeleteSubKeyTree(@"Software\Adobe", false);
             }
         }
+
+        [Fact]
+        public void ThePickersSheetsAreOrderedByPrefixThenNumber()
+        {
+            // the sheet picker's order (SheetsComparer, the rule of the WPF sheet tree)
+            var compare = typeof(Evvirel.RevitToEvvirel).Assembly.GetType("RevitToBeldelin.SheetWindow.Info.SheetsComparer")
+                .GetMethod("CompareSheetsNumbers", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            var numbers = new System.Collections.Generic.List<string> { "B1", "A10", "A9", "A" };
+            numbers.Sort((a, b) => (int)compare.Invoke(null, new object[] { a, b }));
+            Assert.Equal(new[] { "A", "A9", "A10", "B1" }, numbers);
+        }
     }
 }
