@@ -104,6 +104,155 @@ namespace Revit.Tests
         }
     
         [Fact]
+        public void TheServicesMarkerRequestForTheProjectLocationIsAnsweredWithTheModelsPosition()
+        {
+            var location = host.Doc.ActiveProjectLocation;
+            var before = location.Position;
+            location.Position = new ProjectPosition { EastWest = 100, NorthSouth = -50, Angle = 0.25, Elevation = 3 };
+            try
+            {
+                var answer = vim.SMarkerApi.Deserialize(host.Request("rpcRequestMarker", vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.SetProjectLocation })));
+                Assert.Equal(vim.SMarkerApi.Code.OnGetProjectLocation, answer.code);
+                var p = answer.project_location;
+                Assert.Equal(new[] { 100, -50, 0.25, 3 }, new[] { p.EastWest, p.NorthSouth, p.Angle, p.Elevation });
+            }
+            finally
+            {
+                location.Position = before;
+            }
+        }
+
+        [Fact]
+        public void TheActiveDocumentFollowsRevitsDocumentEvents()
+        {
+            // what the plug-in broadcasts to the service also sets its master client's active document
+            var active = new List<string>();
+            host.OnRevitThread(() =>
+            {
+                var app = host.UiApp.Application;
+                var events = host.UiControlled.ControlledApplication;
+                var dir = System.IO.Path.GetDirectoryName(host.Doc.PathName);
+                var other = RevitExample.ExampleModel.Open(app, System.IO.Path.Combine(dir, "Other.rvt"));
+                try
+                {
+                    events.RaiseDocumentOpened(other);
+                    host.UiControlled.RaiseViewActivated(host.Doc.ActiveView, other.ActiveView);
+                    active.Add(host.Master.documentActive);
+                    // saved under another name: the active document is renamed
+                    var original = other.PathName;
+                    other.PathName = System.IO.Path.Combine(dir, "Renamed.rvt");
+                    events.RaiseDocumentSavedAs(other, original);
+                    active.Add(host.Master.documentActive);
+                    // closed: no active document
+                    events.RaiseDocumentClosing(other);
+                    events.RaiseDocumentClosed();
+                    active.Add(host.Master.documentActive);
+                }
+                finally
+                {
+                    app.Documents.Remove(other);
+                    host.UiControlled.RaiseViewActivated(null, host.Doc.ActiveView);
+                }
+            });
+            Assert.Equal(new[] { "Other.rvt", "Renamed.rvt", null }, active.Select(d => d == null ? null : System.IO.Path.GetFileName(d)));
+            Assert.EndsWith("Model.rvt", host.Master.documentActive);
+        }
+
+        static CommonArgs TopCamera() => new CommonArgs
+        {
+            Camera = new CameraSwitchback
+            {
+                Type = vim.CameraTransform5.CameraType.Orthogonal,
+                Position = new vim.Vector3d(5, 20, -5),
+                Forward = new vim.Vector3 { x = 0, y = -1, z = 0 },
+                Up = new vim.Vector3 { x = 0, y = 0, z = -1 },
+                ViewToWorldScale = 1,
+            }
+        };
+
+        /// <summary>Sends a 3D switchback request, waits for its visual operations (the selection set) and runs check on Revit's thread.</summary>
+        void Switchback3d(string method, byte[] request, System.Action<View3D, ICollection<ElementId>> check)
+        {
+            View view3d = null;
+            host.OnRevitThread(() => view3d = host.Doc.ActiveView);
+            try
+            {
+                Assert.Equal(Result.Success, PlainResponse.Deserialize(host.Request(method, request)).Result);
+                ICollection<ElementId> selected = null;
+                for (int i = 0; i < 100; i++)
+                {
+                    host.OnRevitThread(() => selected = host.UiApp.ActiveUIDocument.Selection.GetElementIds());
+                    if (selected.Count > 0) break;
+                    System.Threading.Thread.Sleep(20);
+                }
+                host.OnRevitThread(() => check(Assert.IsType<View3D>(host.Doc.ActiveView), selected));
+            }
+            finally
+            {
+                host.OnRevitThread(() =>
+                {
+                    host.Doc.ActiveView = view3d;
+                    host.UiApp.ActiveUIDocument.Selection.SetElementIds(new List<ElementId>());
+                });
+            }
+        }
+
+        [Fact]
+        public void SwitchbackToAPerspectiveViewIsRefused()
+        {
+            var view3d = (View3D)host.Doc.ActiveView;
+            host.OnRevitThread(() => view3d.IsPerspective = true);
+            try
+            {
+                var response = PlainResponse.Deserialize(host.Request("RpcRequest_Switchback_From3d", From3d_Request.SerializeToBytes(new From3d_Request { CommonArgs = TopCamera() })));
+                Assert.Equal(Result.PerspectiveViewNotSupported, response.Result);
+                Assert.Same(view3d, host.Doc.ActiveView);
+            }
+            finally
+            {
+                host.OnRevitThread(() => view3d.IsPerspective = false);
+            }
+        }
+
+        [Fact]
+        public void SwitchbackFromIssueSelectsAndIsolatesTheIssuesElementsInTransparency()
+        {
+            var wall = host.Doc.Elements.Single(e => e.Name == "Wall A");
+            var floor = host.Doc.Elements.Single(e => e.Name == "Floor B");
+            var wallEntity = new Entity { AuthoringToolId = wall.Id.IntegerValue.ToString() };
+            var request = new From3d_Request { CommonArgs = TopCamera(), Selected = new List<Entity> { wallEntity }, Isolated = new List<Entity> { wallEntity },
+                VisualOperation = VisualOperation.IsolateInTransparencyHalf };
+            Switchback3d("RpcRequest_Switchback_FromIssue", From3d_Request.SerializeToBytes(request), (view, selected) =>
+            {
+                Assert.Equal("Evvirel isometric", view.Name);
+                Assert.Equal(new[] { wall.Id }, selected);
+                // the rest of the view goes into the plug-in's filter, half transparent and halftone
+                var filterId = Assert.Single(view.GetFilters());
+                var filter = (SelectionFilterElement)host.Doc.GetElement(filterId);
+                Assert.StartsWith("Evvirel", filter.Name);
+                Assert.Contains(floor.Id, filter.GetElementIds());
+                Assert.DoesNotContain(wall.Id, filter.GetElementIds());
+                Assert.Equal(50, view.GetFilterOverrides(filterId).Transparency);
+                Assert.True(view.GetFilterOverrides(filterId).Halftone);
+            });
+        }
+
+        [Fact]
+        public void SwitchbackFromClashSelectsTheClashingElementsAndAppliesTheOperationToThem()
+        {
+            var floor = host.Doc.Elements.Single(e => e.Name == "Floor B");
+            var request = new FromClash_Request { CommonArgs = TopCamera(), Selected = new List<Entity> { new Entity { AuthoringToolId = floor.Id.IntegerValue.ToString() } },
+                VisualOperation = VisualOperation.Hide };
+            Switchback3d("RpcRequest_Switchback_FromClash", FromClash_Request.SerializeToBytes(request), (view, selected) =>
+            {
+                Assert.Equal(new[] { floor.Id }, selected);
+                // the clash's own elements get the operation
+                Assert.Equal(new[] { floor.Id }, view.TemporaryHidden);
+                view.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
+            });
+        }
+
+        [Fact]
         public void SwitchbackFrom2dOpensTheSheetZoomedOnTheMarker()
         {
             View previous = null;
