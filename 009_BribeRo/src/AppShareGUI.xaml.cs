@@ -219,12 +219,6 @@ namespace BribeRo
                 App.OpAppExit(-1);
             }
         }
-        /// <summary>
-        /// The service's relay of a CAD's request for its switchback link (024's AppCadMirrorServer: the CAD's
-        /// window handle and peer id), answered by the link tab (OpOnImportAsLink).
-        /// </summary>
-        public void rpcRequestGetSwitchbackLink(DorviLin.AppCommon from, byte[] data, Action<byte[]> answer) => OpOnImportAsLink(data, answer);
-
         private async void OpOnImportAsLink(byte[] data, Action<byte[]> answer)
         {
             try
