@@ -30,7 +30,7 @@ namespace amazon.lib
         SUCCEEDED = 14,
         Status_Ok = 15,
         AResultOk = 16,
-        r_Ok = 17,
+        r_Ok = Ok, // the clash processes' success (tested as a run's OK result)
         r_NotAll = 18,
         OK_ = 19,
         UP_TO_DATE = 20,
@@ -47,8 +47,10 @@ namespace amazon.lib
         Wait = 31,
         Wait2Fa = 32,
         S_NO_DATA = 33,
+        ResultOk = Ok, // declared here: Ok's ToString stays "ok" under Mono
         UnexpectedError = -1,
         WrongParameters = -2,
+        ParamsError = WrongParameters,
         IOError = -3,
         AccessDenied = -4,
         UserCancel = -5,
@@ -381,7 +383,7 @@ namespace amazon.lib
         UNEXPECTED_ERROR = -328,
         UNKNOWN_ERROR_0 = -329,
         UNSUCCESSFUL = -330,
-        USER_CANCEL = -331,
+        USER_CANCEL = UserCancel, // the clash processes' cancel (read as IsUserCancel)
         USER_NOT_LOGIN = -332,
         USER_RIGHTS = -333,
         UnExpectedError = -334,
@@ -420,7 +422,7 @@ namespace amazon.lib
         unknown = -367,
         unknownError = -368,
         userCancel = -369,
-        user_cancel = -370,
+        user_cancel = UserCancel,
         viewer_busy = -371,
         viewer_sync_error = -372,
         wsanysVersionInvalid = -373,

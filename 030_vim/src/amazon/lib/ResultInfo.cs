@@ -63,6 +63,11 @@ namespace amazon.lib
   public bool IsSucceeded => (int)res >= 0;
   public bool IsOkOrNoChanges => (int)res == 0 || res == Result.NoChanges;
   public bool IsUserCancel => res == Result.UserCancel;
+  /// <summary>A user's cancel (the clash sync process records it for a stopped test).</summary>
+  public static ResultInfo CreateCanceled() => new ResultInfo(Result.UserCancel);
+  public static ResultInfo CreateOk() => new ResultInfo(Result.Ok);
+  /// <summary>An error whose text is format filled with args.</summary>
+  public static ResultInfo Err(string format, params object[] args) => new ResultInfo(Result.Error, string.Format(format, args));
   /// <summary>An operation stopped before its end (009 logs it).</summary>
   public bool IsInterrupt => res == Result.Interrupted;
   /// <summary>The user's access to the project was taken away (009 stops syncing its issues).</summary>
