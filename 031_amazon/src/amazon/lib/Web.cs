@@ -56,6 +56,9 @@ namespace amazon.lib
             procoreCompanies, procoreProjects, rfiListProcore, rfiManagersProcore, getRfiPrmissionsProcore,
             externalServiceConnections, externalServiceConnectionDelete,
             screenShotUploadPreview, errorReport, statisticsCrashFeedbackBatch, statisticsSyncProject, statisticsSend,
+            // the clash-test service's requests (the viewer's ClashesAPI: tests, revisions, customizations, results, locks, history)
+            CLASHES_TEST_GET, CLASHES_TEST_LOCK, CLASHES_TEST_UNLOCK, CLASHES_REVISION_GET, CLASHES_RESULT_GET, CLASHES_CUSTOMIZATION_GET,
+            GET, GET_HISTORY, POST, PUT, HEADENTITY,
         }
 
         public const string PROJECT_ID_TAG = "project_id";
