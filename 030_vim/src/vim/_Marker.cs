@@ -98,6 +98,13 @@ namespace vim {
 
 	    EditIssuePositionProperties,
 	    SIZE,
+
+	    // the viewer's clash-test and setup names of the operations above (aliases, no values of their own)
+	    ClashTests = ClashTestAdmin, ClashAdmin = ClashTestAdmin, CLASHADMIN = ClashTestAdmin, CLASH_ADMIN_RIGHTS = ClashTestAdmin, ClashTestsEditror = ClashTestAdmin,
+	    CreateAndEditClashTests = CreateClashTest, ClashCreateTest = CreateClashTest,
+	    ViewPublicClashTests = ViewPublicClashTest,
+	    searchSetGetPut = ManageSearchSets,
+	    AdHocCreateTags = CreateTag,
 	}
 
 	/// <summary>

@@ -20,6 +20,8 @@ namespace Evvirel.Clashes
 		NOT_REVIEWED = 0,
 		REVIEWED,
 		APPROVED,
+		AutoApproved, // approved by the clash automation (the viewer counts it as reviewed)
+		APPROVED_NEW, // approved while new (the viewer's older issue sync makes no issue of it)
 	}
 
 	/// <summary>
