@@ -63,11 +63,11 @@ namespace ClashDetection
         {
             switch (status)
             {
-                case Evvirel.Clashes.ClashReviewStatus.Approved:
+                case Evvirel.Clashes.ClashReviewStatus.APPROVED:
                     return ResultsPanel.eReviewStatus.Approved;
-                case Evvirel.Clashes.ClashReviewStatus.NotReviewed:
+                case Evvirel.Clashes.ClashReviewStatus.NOT_REVIEWED:
                     return ResultsPanel.eReviewStatus.NotReviewed;
-                case Evvirel.Clashes.ClashReviewStatus.Reviewed:
+                case Evvirel.Clashes.ClashReviewStatus.REVIEWED:
                     return ResultsPanel.eReviewStatus.Reviewed;
                 default:
                     return ResultsPanel.eReviewStatus.NotReviewed;
@@ -216,7 +216,7 @@ namespace ClashDetection
             {
                 resultPanelStatus = ResultsPanel.eAggregateStatus.InProgress;
             }
-            else if (issueStatus == vim.Marker.StatusEnum.Resolved)
+            else if (issueStatus == vim.Marker.StatusEnum.Solved)
             {
                 resultPanelStatus = ResultsPanel.eAggregateStatus.Solved;
             }
@@ -250,7 +250,7 @@ namespace ClashDetection
                 case eAggregateStatus.InProgress:
                     return vim.Marker.StatusEnum.InProgress;
                 case eAggregateStatus.Solved:
-                    return vim.Marker.StatusEnum.Resolved;
+                    return vim.Marker.StatusEnum.Solved;
                 case eAggregateStatus.AutoClosed:
                 case eAggregateStatus.ManualClosed:
                     return vim.Marker.StatusEnum.Closed;
@@ -427,13 +427,13 @@ namespace ClashDetection
             switch (revStatus)
             {
                 case eReviewStatus.Approved:
-                    return Evvirel.Clashes.ClashReviewStatus.Approved;
+                    return Evvirel.Clashes.ClashReviewStatus.APPROVED;
                 case eReviewStatus.NotReviewed:
-                    return Evvirel.Clashes.ClashReviewStatus.NotReviewed;
+                    return Evvirel.Clashes.ClashReviewStatus.NOT_REVIEWED;
                 case eReviewStatus.Reviewed:
-                    return Evvirel.Clashes.ClashReviewStatus.Reviewed;
+                    return Evvirel.Clashes.ClashReviewStatus.REVIEWED;
                 default:
-                    return Evvirel.Clashes.ClashReviewStatus.Reviewed;
+                    return Evvirel.Clashes.ClashReviewStatus.REVIEWED;
             }
         }
 

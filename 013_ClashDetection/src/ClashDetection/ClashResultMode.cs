@@ -1268,8 +1268,8 @@ namespace ClashDetection
                    field.HasFlag(vim.Marker.Field.MARKER_LOC_OTHER) ||
                    field.HasFlag(vim.Marker.Field.MARKER_LOC_MIXED) ||
                    field.HasFlag(vim.Marker.Field.MARKER_LOCATION_ID) ||
-                   field.HasFlag(vim.Marker.Field.STATUS) ||
-                   field == vim.Marker.Field.NONE;
+                   field.HasFlag(vim.Marker.Field.Status) ||
+                   field == vim.Marker.Field.None;
         }
 
         /// <summary>

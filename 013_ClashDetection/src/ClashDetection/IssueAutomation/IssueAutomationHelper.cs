@@ -1151,12 +1151,12 @@ namespace ClashDetection.IssueAutomation
 		{
 			switch (automationField)
 			{
-				case SClashesTestIssueAutomation.Field.ISSUE_STAMP: return Marker.Field.STAMP;		// 1
-				case SClashesTestIssueAutomation.Field.ISSUE_ASSIGNEE: return Marker.Field.ASSIGNED_TO;	// 2
-				case SClashesTestIssueAutomation.Field.ISSUE_PRIORITY: return Marker.Field.PRIORITY;	// 4
-				case SClashesTestIssueAutomation.Field.ISSUE_DEADLINE: return Marker.Field.DUE_DATE;	// 8
-				case SClashesTestIssueAutomation.Field.ISSUE_WATHERS: return Marker.Field.WATCHERS;	// 16
-				case SClashesTestIssueAutomation.Field.ISSUE_TAGS: return Marker.Field.TAGS;			// 32
+				case SClashesTestIssueAutomation.Field.ISSUE_STAMP: return Marker.Field.StampAbbr;		// 1
+				case SClashesTestIssueAutomation.Field.ISSUE_ASSIGNEE: return Marker.Field.Assigned;	// 2
+				case SClashesTestIssueAutomation.Field.ISSUE_PRIORITY: return Marker.Field.Priority;	// 4
+				case SClashesTestIssueAutomation.Field.ISSUE_DEADLINE: return Marker.Field.Deadline;	// 8
+				case SClashesTestIssueAutomation.Field.ISSUE_WATHERS: return Marker.Field.Watchers;	// 16
+				case SClashesTestIssueAutomation.Field.ISSUE_TAGS: return Marker.Field.Tags;			// 32
 				default: return null;
 			}
 		}

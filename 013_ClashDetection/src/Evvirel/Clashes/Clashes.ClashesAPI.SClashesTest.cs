@@ -206,7 +206,7 @@ namespace Evvirel.Clashes
         {
 
         }
-        else if( clash.ReviewStatus == ClashReviewStatus.Reviewed || clash.ReviewStatus == ClashReviewStatus.AutoApproved)
+        else if( clash.ReviewStatus == ClashReviewStatus.REVIEWED || clash.ReviewStatus == ClashReviewStatus.AutoApproved)
           testStat.GroupsReviewed++;
       }
     }
@@ -228,7 +228,7 @@ namespace Evvirel.Clashes
         testStat.GroupsResolved++;
 
       if(group.IssueGUID != Guid.Empty){}
-      else if (group.ReviewStatus == ClashReviewStatus.Reviewed || group.ReviewStatus == ClashReviewStatus.AutoApproved)
+      else if (group.ReviewStatus == ClashReviewStatus.REVIEWED || group.ReviewStatus == ClashReviewStatus.AutoApproved)
         testStat.GroupsReviewed++;
     }
   }

@@ -299,7 +299,7 @@ namespace Evvirel.Clashes
                 List<Group> groupsForDestroy = null;
                 foreach (var group in groups.Values)
                 {
-                    if (group.IssueGUID == Guid.Empty && group.ReviewStatus == ClashReviewStatus.none && group.IsManual == false)
+                    if (group.IssueGUID == Guid.Empty && group.ReviewStatus == ClashReviewStatus.NOT_REVIEWED && group.IsManual == false)
                     {
                         groupsForDestroy ??= new List<Group>();
                         groupsForDestroy.Add(group);
@@ -314,7 +314,7 @@ namespace Evvirel.Clashes
                 List<Clash> allClashes = new List<Clash>();
                 foreach(var clash in this.clashes.Values)
                 {
-                    if (clash.GroupGUID == Guid.Empty && clash.IssueGUID == Guid.Empty && clash.ReviewStatus == ClashReviewStatus.none)
+                    if (clash.GroupGUID == Guid.Empty && clash.IssueGUID == Guid.Empty && clash.ReviewStatus == ClashReviewStatus.NOT_REVIEWED)
                     {
                         allClashes.Add(clash);
                     }

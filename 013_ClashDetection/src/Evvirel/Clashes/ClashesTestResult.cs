@@ -641,7 +641,7 @@ namespace Evvirel.Clashes
 
                     if (newMarker == null)
                     {
-                        group.markStateManual = Marker.StatusEnum.CLOSED;
+                        group.markStateManual = Marker.StatusEnum.Closed;
                     }
                     else
                     {

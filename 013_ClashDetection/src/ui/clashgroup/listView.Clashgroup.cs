@@ -263,20 +263,20 @@ namespace ui.clashgroup
 				if (_navisStatus2Data == null)
 				{
 					_navisStatus2Data = new Dictionary<vim.Marker.Clash.NavisworksClashStatus, Status>();
-					Status statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.New, name = "New", color = ColorsDef.FromInt(0xCC, 0x29, 0x29) };
-					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.New] = statusData;
+					Status statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.NEW, name = "New", color = ColorsDef.FromInt(0xCC, 0x29, 0x29) };
+					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.NEW] = statusData;
 					
-					statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.Active, name = "Active", color = ColorsDef.FromInt(0xFF, 0x8C, 0x19) };
-					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.Active] = statusData;
+					statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.ACTIVE, name = "Active", color = ColorsDef.FromInt(0xFF, 0x8C, 0x19) };
+					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.ACTIVE] = statusData;
 					
-					statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.Reviewed, name = "Reviewed", color = ColorsDef.FromInt(0x1D, 0x85, 0xED) };
-					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.Reviewed] = statusData;
+					statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.REVIEWED, name = "Reviewed", color = ColorsDef.FromInt(0x1D, 0x85, 0xED) };
+					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.REVIEWED] = statusData;
 					
-					statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.Approved, name = "Approved", color = ColorsDef.FromInt(0x2C, 0xB9, 0x2C) };
-					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.Approved] = statusData;
+					statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.APPROVED, name = "Approved", color = ColorsDef.FromInt(0x2C, 0xB9, 0x2C) };
+					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.APPROVED] = statusData;
 
-					statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.Resolved, name = "Resolved", color = ColorsDef.FromInt(0xFF, 0xFF, 0x19) };
-					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.Resolved] = statusData;
+					statusData = new Status() { navisStatus = vim.Marker.Clash.NavisworksClashStatus.RESOLVED, name = "Resolved", color = ColorsDef.FromInt(0xFF, 0xFF, 0x19) };
+					_navisStatus2Data[vim.Marker.Clash.NavisworksClashStatus.RESOLVED] = statusData;
 				}
 				return _navisStatus2Data;
 			}
