@@ -9,7 +9,7 @@ using EventSystem = UnityEngine.EventSystems.EventSystem;
 using aux;
 using input2;
 using input2.tools;
-using ResultsFiltersCore = ClashDetection.ResultsPanel.Core.FiltersCore;
+using ResultsFiltersCore = ClashDetection.ResultsPanel.FiltersCore;
 using ralveto;
 
 namespace ClashDetection

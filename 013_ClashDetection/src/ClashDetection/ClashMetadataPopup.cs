@@ -4,7 +4,6 @@ using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UTagsHelper = UTags.UTagsHelper;
 using project;
 using project.settings;
 using aux;

@@ -13,7 +13,6 @@ using ClashDetection.ClashTestRevision;
 using fts;
 using ui.screens;
 using UnityEngine;
-using SceneBuilder.Views.Filters;
 using vim;
 using ralveto.db;
 using static ralveto.Project.Props5;

@@ -10,7 +10,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using input2;
-using StateSwitcher = input.StateSwitcher;
 using TriggerData = input2.TriggerData;
 using vim;
 using Vector3 = vim.Vector3;

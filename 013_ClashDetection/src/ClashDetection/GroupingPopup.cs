@@ -6,13 +6,11 @@ using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 using System.Text;
 using ClashDetection.GroupingPopupComponents;
-using SimpleJSON;
 using UnityEngine;
 using UnityEngine.Events;
 using static vim.Marker;
 using static ralveto.Project.Props5;
 using input2;
-using Evvirel.Cache;
 using project.settings;
 using Vector2 = UnityEngine.Vector2;
 

@@ -9,7 +9,6 @@ using UnityEngine.UI;
 using amazon.lib;
 using aux;
 using services;
-using unity.Extensions;
 using static Evvirel.Clashes.ClashesAPI;
 using Daltalia.Localization;
 using vim;

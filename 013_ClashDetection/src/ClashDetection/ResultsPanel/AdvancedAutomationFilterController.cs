@@ -6,6 +6,7 @@ using input2;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
+using ClashTestDataWrapper = ClashDetection.TestPanel.ClashTestDataWrapper;
 
 namespace ClashDetection.ResultsPanel
 {

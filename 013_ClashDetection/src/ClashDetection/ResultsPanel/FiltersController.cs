@@ -13,7 +13,6 @@ using static SceneBuilder;
 using services;
 using Date.Filter;
 using static Evvirel.Clashes.ClashesAPI;
-using Zone.NanoC.BL;
 using ClashDetection.TestPanel;
 
 namespace ClashDetection.ResultsPanel

@@ -20,7 +20,7 @@ namespace ClashDetection.TestPanel
         private SimpleFilterViewImpl6 view;
 
         public event Action OnSelectionChanged;
-        public IInteractableConsumer HotkeysConsumer => null;
+        public input2.IInteractableConsumer HotkeysConsumer => null;
 
         public bool IsActive => true;
         public string Title => string.Empty;

@@ -6,7 +6,6 @@ using System.Numerics;
 using System.Threading.Tasks;
 using amazon.lib;
 using Newtonsoft.Json;
-using SimpleJSON;
 using SQLite;
 using UnityEngine;
 using UnityEngine.UI;
@@ -17,12 +16,8 @@ using static SceneBuilder.ClashesPair;
 using static Evvirel.Clashes.ClashesAPI;
 using static Evvirel.Clashes.ClashesAPI.ClashesTestResult;
 using ICSharpCode.SharpZipLib.Zip;
-using static amazon.lib.LogJson;
 using Object = UnityEngine.Object;
-using static Evvirel.Phrases;
-using static Evvirel.Clashes.ClashesAPI.Requests;
 using Unity.Mathematics;
-using Ionic.Zip;
 
 namespace Evvirel.Clashes {
     public partial class ClashesAPI {

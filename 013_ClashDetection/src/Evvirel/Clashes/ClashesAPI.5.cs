@@ -1,4 +1,3 @@
-using MiniJSON;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;

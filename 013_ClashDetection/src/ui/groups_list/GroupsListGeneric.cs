@@ -637,7 +637,7 @@ namespace ui.groups_list
 
         #endregion
 
-        [aux.Conditional("UNITY_EDITOR")]
+        [System.Diagnostics.Conditional("UNITY_EDITOR")]
         void LogErrorInUnityEditor(string str)
         {
 #if UNITY_EDITOR

@@ -2,7 +2,7 @@ using Evvirel.Clashes;
 using System.Collections.Generic;
 using vim;
 using static Date.DateDataHelper;
-using static ClashDetection.IssueAutomation.StampAutomationHelper;
+using static Date.DateDataHelper;
 
 namespace ClashDetection.TestPanel.Info
 {
