@@ -24,7 +24,8 @@ namespace ClashDetection
 		{
 			VisibleActivated,
 			VisibleDeactivated,
-			Closed
+			Closed,
+			Open = VisibleActivated, Shown = VisibleActivated, // the result and test modes' names
 		}
 
 		/// <summary>

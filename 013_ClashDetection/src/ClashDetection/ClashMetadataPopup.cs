@@ -178,7 +178,7 @@ namespace ClashDetection
 
 			WayOfLevelTaggingEnum sharedTagging = isCustom
 				? (testLevelModel.Value.IsUseLevelAboveClash ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact :
-															 WayOfLevelTaggingEnum.AssociateArtifactWithMetadataLevel)
+															 WayOfLevelTaggingEnum.UseTheLevelOfTheArtifact)
 				: WayOfLevelTaggingEnum.Default;
 
 			Project.Props5.EntityIdNamed nullArtDescriptor = isCustom ? testLevelModel.Value.LinkIdNamed.Value : Project.Props5.EntityIdNamed.Empty;
@@ -224,7 +224,7 @@ namespace ClashDetection
 			bool isCustom = gridModel.HasValue && gridModel.Value.LinkIdNameds != null && gridModel.Value.LinkIdNameds.Count > 0;
 
 			WayOfGridTaggingEnum sharedTagging = isCustom ? (gridModel.Value.IsStoreGridIntersectionsInProximity? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity :
-																												 WayOfGridTaggingEnum.DoNotStoreGridIntersections) 
+																												 WayOfGridTaggingEnum.StoreTheClosestGridIntersection) 
 														  : WayOfGridTaggingEnum.Default;
 			
 			List<Project.Props5.EntityIdNamed> grids = isCustom? gridModel.Value.LinkIdNameds : null;

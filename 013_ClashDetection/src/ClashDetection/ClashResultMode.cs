@@ -1056,7 +1056,7 @@ namespace ClashDetection
             ImportClashTestSettings.Instance.Open(testList,
                 (ImportClashTestSettings.Result result) =>
                 {
-                    if (result.Type == ImportClashTestSettings.eImportType.Import)
+                    if (result.Type == ImportClashTestSettings.eResulType.Done)
                     {
                         ClashTestsManager.Instance.ImportSettingsFromClashTestToClashTests(testList, result);
                     }

@@ -91,7 +91,7 @@ namespace ClashDetection
 			ImportClashTestSettings.Instance.OpenWithWizard(new List<ClashTestDataWrapper> { clashTest }, result =>
 			{
 				// Apply without a selected test still moves on, just without copying settings.
-				if (result.Type == ImportClashTestSettings.eResultType.Apply)
+				if (result.Type == ImportClashTestSettings.eResulType.Done)
 				{
 					if (result.SelectedTest != null)
 					{
@@ -164,7 +164,7 @@ namespace ClashDetection
 				true,
 				result =>
 			{
-				if (result.Type == GroupingPopup.eResultType.Next)
+				if (result.Type == GroupingPopup.eResultType.Done)
 				{
 					// Grouping is saved without applying; the naming call that follows applies
 					// both in one go.
@@ -191,7 +191,7 @@ namespace ClashDetection
 			true,
 			result =>
 			{
-				if (result.Type == ClashMetadataPopup.eResultType.Next)
+				if (result.Type == ClashMetadataPopup.eResultType.Done)
 				{
 					ClashTestsManager.Instance.SetClashTestMetadata(clashTest.Data, result.Metadata, true);
 					nextAction?.Invoke();

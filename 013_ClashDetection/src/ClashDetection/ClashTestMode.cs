@@ -889,7 +889,7 @@ namespace ClashDetection
             List<ClashTestDataWrapper> selectedTests = context.PanelController.GetSelectedClashTests();
             ImportClashTestSettings.Instance.Open(selectedTests, (result) =>
             {
-                if (result.Type == ImportClashTestSettings.Result.eType.Ok)
+                if (result.Type == ImportClashTestSettings.eResulType.Done)
                 {
                     ClashTestsManager.Instance.ImportSettingsFromClashTestToClashTests(selectedTests, result);
                 }

@@ -76,7 +76,7 @@ namespace ClashDetection
 			// With no clash API instance, editing is allowed; only an explicit Invisible right
 			// blocks it.
 			if (api == null) return true;
-			return api.GetRights(clashTest.GUID) != ClashesAPI.RightsEnum.Invisible;
+			return api.GetRights(clashTest.GUID) != ClashesAPI.RightsEnum.None;
 		}
 		
 		public static bool HasRightsToSyncWithITForClashTest(ClashTestDataWrapper clashTest)

@@ -223,8 +223,8 @@ namespace ClashDetection
         {
             currentMode = mode;
             
-            view.SearchSetPickerA.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.View : SearchSetPickerComponentController.eMode.Edit);
-            view.SearchSetPickerB.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.View : SearchSetPickerComponentController.eMode.Edit);
+            view.SearchSetPickerA.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.ViewOnly : SearchSetPickerComponentController.eMode.Default);
+            view.SearchSetPickerB.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.ViewOnly : SearchSetPickerComponentController.eMode.Default);
             view.NameInputField.interactable = mode != eMode.ViewOnly;
             // Only Edit counts as editing. Create and ViewOnly both clear this flag.
             openedToEdit = mode == eMode.Edit;

@@ -17,7 +17,7 @@ namespace ClashDetection
 			ClashResultFilterScope scope = ClashResultFilterScope.Groups)
 		{
 			// None means there is nothing to report, so no stat is sent.
-			if (statType == FilterClashResultStatType.None)
+			if (statType == FilterClashResultStatType.NONE)
 			{
 				return;
 			}
@@ -32,7 +32,7 @@ namespace ClashDetection
 
 		public static void LogClashTestUsageStat(FilterClashTestStatType statType)
 		{
-			if (statType == FilterClashTestStatType.None)
+			if (statType == FilterClashTestStatType.NONE)
 			{
 				return;
 			}

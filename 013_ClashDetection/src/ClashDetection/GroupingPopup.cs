@@ -515,7 +515,7 @@ namespace ClashDetection
             // the popup starts from the default tagging and an empty descriptor.
             var useClashLevel = clashLevels != null && clashLevels.Value.LinkIdNamed != null;
             WayOfLevelTaggingEnum wayOfTagging = useClashLevel
-                ? (clashLevels.Value.IsUseLevelAboveClash ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact : WayOfLevelTaggingEnum.TheSameLevelAsTheArtifact)
+                ? (clashLevels.Value.IsUseLevelAboveClash ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact : WayOfLevelTaggingEnum.UseTheLevelOfTheArtifact)
                 : WayOfLevelTaggingEnum.Default;
             var descriptor = useClashLevel
                 ? clashLevels.Value.LinkIdNamed.Value
@@ -658,7 +658,7 @@ namespace ClashDetection
             // Otherwise the tagging is the default, there are no descriptors and the gap is 0.
             var useClashGrids = clashGrids?.LinkIdNameds != null && clashGrids?.LinkIdNameds.Count > 0;
             WayOfGridTaggingEnum wayOfTagging = useClashGrids
-                ? (clashGrids.Value.IsStoreGridIntersectionsInProximity ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity : WayOfGridTaggingEnum.LinkWithTheGridPerimeters)
+                ? (clashGrids.Value.IsStoreGridIntersectionsInProximity ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity : WayOfGridTaggingEnum.StoreTheClosestGridIntersection)
                 : WayOfGridTaggingEnum.Default;
             var descriptors = useClashGrids
                 ? clashGrids.Value.LinkIdNameds

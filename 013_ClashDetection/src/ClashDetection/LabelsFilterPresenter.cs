@@ -67,7 +67,7 @@ namespace ClashDetection
             if (modeRadioGroup.Value == ListFilterMode.NoneOf)
                 return aux.UserText.Filters_LabelsNot;
                 
-            if (modeRadioGroup.Value == ListFilterMode.AllOf)
+            if (modeRadioGroup.Value == ListFilterMode.All)
                 return aux.UserText.Filters_AllOf;
             
             return String.Empty;

@@ -83,7 +83,7 @@ namespace ClashDetection
 
       if (modeRadioGroup.Value == ListFilterMode.NoneOf) return UserText.Filters_TagsNot;
 
-      if (modeRadioGroup.Value == ListFilterMode.AllOf) return UserText.Filters_AllOf;
+      if (modeRadioGroup.Value == ListFilterMode.All) return UserText.Filters_AllOf;
 
       return String.Empty;
     }

@@ -9,5 +9,7 @@ namespace ClashDetection.ResultsPanel
 		Loading,
 		Loaded,
 		Deleted,
+		NoMarker = None, NotExist = None, // the clash views' names: no issue
+		Created = Loaded, // the sort comparer's name: the issue is there
 	}
 }

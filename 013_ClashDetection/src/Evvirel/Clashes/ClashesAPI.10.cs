@@ -244,7 +244,7 @@ namespace Evvirel.Clashes {
                         return findClashesRes;
                     }
 
-                    progress.state = ProgressState.COMPUTING;
+                    progress.state = ProgressState.GROUPING;
 
                     ResultInfo res3 = await Task.Run(async () => {
 

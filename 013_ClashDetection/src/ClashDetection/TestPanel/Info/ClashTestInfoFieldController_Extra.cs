@@ -362,7 +362,7 @@ namespace ClashDetection.TestPanel.Info
 
         private void MetadataPopup_OnUserSelectionDone(ClashMetadataPopup.Result result)
         {
-            if (result.Type == ClashMetadataPopup.Result.EventType.SelectionDone)
+            if (result.Type == ClashMetadataPopup.eResultType.Done)
             {
                 ClashTestsManager.Instance.SetClashTestMetadata(clashTest.Data, result.Metadata, true);
             }

@@ -131,7 +131,7 @@ namespace ClashDetection.TestPanel.Info
 
         private void GroupingPopup_OnUserSelectionDone(GroupingPopup.GroupingResult result)
         {
-            if (result.Type == GroupingPopup.GroupingResultType.Apply)
+            if (result.Type == GroupingPopup.eResultType.Done)
             {
                 // Grouping is saved first, then naming, with the final flag passed true only on
                 // the naming call.

@@ -78,7 +78,7 @@ namespace ClashDetection.TestPanel.Info
             aux.Singleton<IgnoreClashesPopup>.Instance.Open(clashTest, delegate (IgnoreClashesPopup.ResultData result)
             {
                 // Only Apply saves the popup's ignore data to the test.
-                if (result.Type == IgnoreClashesPopup.ResultType.Apply)
+                if (result.Type == IgnoreClashesPopup.eResultType.Ok)
                 {
                     ClashTestsManager.Instance.SetClashTestIgnoreClashesData(clashTest.Data, result.Data);
                 }

@@ -65,7 +65,7 @@ namespace ClashDetection.TestPanel.Info
 		private void ImportSettingsPopup_OnDone(ImportClashTestSettings.Result result)
 		{
 			// Any result type other than Import leaves the tests unchanged.
-			if (result.Type == ImportClashTestSettings.Result.Types.Import)
+			if (result.Type == ImportClashTestSettings.eResulType.Done)
 			{
 				ClashTestsManager.Instance.ImportSettingsFromClashTestToClashTests(clashTests, result);
 			}

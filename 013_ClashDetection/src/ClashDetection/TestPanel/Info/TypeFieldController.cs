@@ -123,7 +123,7 @@ namespace ClashDetection.TestPanel.Info
         void ClashTestPopup_OnDone(ClashingTypePopup.Result result)
         {
             // Cancel or any other return type leaves the rule untouched.
-            if (result.Type == ClashingTypePopup.Result.eReturnType.ApplyChanges)
+            if (result.Type == ClashingTypePopup.eResultType.Done)
                 ClashTestsManager.Instance.SetClashTestClashingType(clashTest.Data, result.Rule, true);
         }
     }
