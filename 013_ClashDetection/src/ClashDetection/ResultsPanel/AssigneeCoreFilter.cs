@@ -7,7 +7,7 @@ using static ralveto.Project;
 
 namespace ClashDetection.ResultsPanel
 {
-	public class AssigneeCoreFilter : IListCoreFilter<UserCoreFilterData>
+	public class AssigneeCoreFilter : IListCoreFilter<UserCoreFilterData>, ISimpleCoreFilter
 	{
 		/// <summary>
 		/// These ids live in the same set as user emails, so they must not equal any real email.

@@ -9,7 +9,7 @@ namespace ClashDetection.ResultsPanel
     /// per-clash match test, while this class owns selection, scope, mode and the group/sub-clash
     /// logic.
     /// </summary>
-    public abstract class ClashPropCoreFilter<T> : IListModedCoreFilter<T>, IScopedCoreFilter
+    public abstract class ClashPropCoreFilter<T> : IListModedCoreFilter<T>, IScopedCoreFilter, ISimpleCoreFilter
     {
         //--- Protected Methods and Variables -----------------------------------------------------
 

@@ -8,7 +8,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters by clashing state. With an empty selection, Contains is always false, so every clash
     /// is filtered out; callers presumably skip filters in the default state.
     /// </summary>
-    public class ClashingStateCoreFilter : IListCoreFilter<eClashState>, IScopedCoreFilter
+    public class ClashingStateCoreFilter : IListCoreFilter<eClashState>, IScopedCoreFilter, ISimpleCoreFilter
     {
         //--- Protected Methods and Variables -----------------------------------------------------
 

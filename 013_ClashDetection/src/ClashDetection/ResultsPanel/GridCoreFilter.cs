@@ -13,7 +13,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters clashes by the grid lines near them. Selection is keyed by grid name, so lines that
     /// share a name across grid models act as one.
     /// </summary>
-    public class GridCoreFilter : IListCoreFilter<SceneBuilder.GridMem>, IScopedCoreFilter
+    public class GridCoreFilter : IListCoreFilter<SceneBuilder.GridMem>, IScopedCoreFilter, ISimpleCoreFilter
     {
         //--- Protected Methods and Variables -----------------------------------------------------
 

@@ -8,7 +8,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters on whether an item is a group. Selecting only true keeps groups, and selecting only
     /// false keeps single clashes.
     /// </summary>
-    public class GroupingCoreFilter : IListCoreFilter<bool>
+    public class GroupingCoreFilter : IListCoreFilter<bool>, ISimpleCoreFilter
     {
         //--- Protected Methods and Variables -----------------------------------------------------
 

@@ -9,7 +9,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters by who ignored a clash, matching the ApprovedByEmail field against selected email
     /// ids or the special Current User and Not Set keys.
     /// </summary>
-    public class IgnoredByCoreFilter : IListCoreFilter<UserCoreFilterData>, IScopedCoreFilter
+    public class IgnoredByCoreFilter : IListCoreFilter<UserCoreFilterData>, IScopedCoreFilter, ISimpleCoreFilter
     {
         //--- Protected Methods and Variables -----------------------------------------------------
 

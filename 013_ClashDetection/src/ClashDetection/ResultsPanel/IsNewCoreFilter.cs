@@ -7,7 +7,7 @@ namespace ClashDetection.ResultsPanel
     /// <summary>
     /// Filters on the IsNew flag of single clashes; groups are judged through their children.
     /// </summary>
-    public class IsNewCoreFilter : IListCoreFilter<bool>, IScopedCoreFilter
+    public class IsNewCoreFilter : IListCoreFilter<bool>, IScopedCoreFilter, ISimpleCoreFilter
     {
         //--- Protected Methods and Variables -----------------------------------------------------
 

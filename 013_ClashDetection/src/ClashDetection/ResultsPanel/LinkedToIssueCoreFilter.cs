@@ -8,7 +8,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters on whether a clash has a pushpin or issue: any MarkerState other than NotAvailable
     /// counts as linked.
     /// </summary>
-    public class LinkedToIssueCoreFilter : IListCoreFilter<bool>
+    public class LinkedToIssueCoreFilter : IListCoreFilter<bool>, ISimpleCoreFilter
     {
         //--- Protected Methods and Variables -----------------------------------------------------
 

@@ -13,7 +13,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters clashes by the priority of their target marker; the selection holds priority values
     /// directly, so duplicates collapse in the set.
     /// </summary>
-    public class PriorityCoreFilter : IListCoreFilter<Marker.PriorityEnum>
+    public class PriorityCoreFilter : IListCoreFilter<Marker.PriorityEnum>, ISimpleCoreFilter
     {
         private const ListFilterMode defaultMode = ListFilterMode.Any;
         

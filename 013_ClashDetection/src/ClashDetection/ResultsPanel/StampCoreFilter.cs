@@ -8,7 +8,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters clashes by the stamp abbreviation of their target marker. The selection is kept as
     /// abbreviations, so it survives RefreshAllStamps rebuilding the option objects.
     /// </summary>
-    public class StampCoreFilter : IListCoreFilter<StampCoreFilterData>
+    public class StampCoreFilter : IListCoreFilter<StampCoreFilterData>, ISimpleCoreFilter
     {
         private const ListFilterMode defaultMode = ListFilterMode.Any;
         public ListFilterMode Mode { get; private set; } = ListFilterMode.Any;

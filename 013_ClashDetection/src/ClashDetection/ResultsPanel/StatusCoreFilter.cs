@@ -8,7 +8,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters clashes by the aggregate status computed for each clash or group, not by a stored
     /// field.
     /// </summary>
-    public class StatusCoreFilter : IListCoreFilter<eAggregateStatus>
+    public class StatusCoreFilter : IListCoreFilter<eAggregateStatus>, ISimpleCoreFilter
     {
         private const ListFilterMode defaultMode = ListFilterMode.Any;
         

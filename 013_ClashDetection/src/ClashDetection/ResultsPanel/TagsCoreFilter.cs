@@ -11,7 +11,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters clashes by marker tags. noTagKey is a sentinel option that stands for clashes with
     /// no tag list.
     /// </summary>
-    public class TagsCoreFilter : IListCoreFilter<string>
+    public class TagsCoreFilter : IListCoreFilter<string>, ISimpleCoreFilter
     {
         private const ListFilterMode defaultMode = ListFilterMode.Any;
         private const string noTagKey = "_No_Tag_Key_";

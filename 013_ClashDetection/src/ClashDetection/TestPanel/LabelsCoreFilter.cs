@@ -9,7 +9,7 @@ namespace ClashDetection.TestPanel
     /// <summary>
     /// Hides tests by their labels; an empty selection means the filter is inactive.
     /// </summary>
-    public class LabelsCoreFilter : IListCoreFilter<string>
+    public class LabelsCoreFilter : IListCoreFilter<string>, ISimpleCoreFilter
     {
         private const ListFilterMode defaultMode = ListFilterMode.Any;
 

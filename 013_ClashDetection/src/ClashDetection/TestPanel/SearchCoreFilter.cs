@@ -6,7 +6,7 @@ using System.Linq;
 namespace ClashDetection.TestPanel
 {
     using Marker = vim.Marker;
-    public class SearchCoreFilter : BaseSearchCoreFilter
+    public class SearchCoreFilter : BaseSearchCoreFilter, ISimpleCoreFilter
     {
         public void ProcessFilter(ClashTestDataWrapper clashTest)
         {
