@@ -134,7 +134,7 @@ namespace Evvirel.Clashes
             /// </summary>
             private EntityID getClashEntityId(MetadataContext context, ref SClashesTestGrouping.Item groupingItem, Clash clash)
             {
-                switch(groupingItem.Type)
+                switch((SClashesTestGrouping.TypeEnum)groupingItem.Type)
                 {
                     case SClashesTestGrouping.TypeEnum.Brand_ManufacturerCode:
                         List<EntityID> allObjects = new List<EntityID>();
@@ -162,7 +162,7 @@ namespace Evvirel.Clashes
             
             private string getClashMetadata(MetadataContext context, ref SClashesTestGrouping.Item groupingItem, Clash clash)
             {
-                switch(groupingItem.Type)
+                switch((SClashesTestGrouping.TypeEnum)groupingItem.Type)
                 {
                     case SClashesTestGrouping.TypeEnum.Grid: return clash.ClosestGrid?.ToString();
                     case SClashesTestGrouping.TypeEnum.Level: return clash.Level;
@@ -252,7 +252,7 @@ namespace Evvirel.Clashes
                         {
                             if (!Guid.TryParse(valEntity.Str, out metadataValue))
                             {
-                                Log.Error("groupindByPropertyKeyAsync: can't parse guid - {0}", valEntity.Str);
+                                Log.Write("groupindByPropertyKeyAsync: can't parse guid - {0}", valEntity.Str);
                             }
                         }
                         // group by Guid.Empty is ok
@@ -365,7 +365,7 @@ namespace Evvirel.Clashes
                         if(context.validMetadata.Contains(groupingItem.Type))
                         {
                             var watchType = Stopwatch.StartNew();
-                            switch(groupingItem.Type)
+                            switch((SClashesTestGrouping.TypeEnum)groupingItem.Type)
                             {
                                 case SClashesTestGrouping.TypeEnum.Brand_ManufacturerCode:
                                     foreach(var lstItem in resultGroups)
@@ -426,7 +426,7 @@ namespace Evvirel.Clashes
 
                     foreach(var group in resultGroups)
                     {
-                        var resAndStr = await computeGroupName(context, grouping, group);
+                        var resAndStr = await makeGroupName(group, grouping);
                         var res = resAndStr.Item1;
                         if(!res.IsOk)
                         {
@@ -756,7 +756,7 @@ namespace Evvirel.Clashes
                     }
                     else
                     {
-                        Log.Warn("Invalid clashes limit input (must be bigger then 0). Use default 1000 clashes");
+                        Log.Warning("Invalid clashes limit input (must be bigger then 0). Use default 1000 clashes");
                         progress.testing_ClashesLimit = 1000;
                     }
 
@@ -921,7 +921,7 @@ namespace Evvirel.Clashes
                 }
                 else
                 {
-                    Log.Info("Run cluster inelapsed {0} ms", watch.ElapsedMilliseconds);
+                    Log.Write("Run cluster inelapsed {0} ms", watch.ElapsedMilliseconds);
                 }
 
                 return res;
