@@ -439,7 +439,7 @@ namespace Evvirel.Clashes
             {
                 List<vim.Marker> ms;
                 vim.Marker.api.GetAllLoaded(out ms);
-                RunwLog runLogger = new RunwLog
+                IssueStatusLog runLogger = new IssueStatusLog
                 {
                     progress = progress,
                     changed = false

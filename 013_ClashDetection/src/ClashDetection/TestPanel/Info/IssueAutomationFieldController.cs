@@ -146,7 +146,7 @@ namespace ClashDetection.TestPanel.Info
 
 		private string GetDeadlineCaption(Date.DerivativeDateData deadline)
 		{
-			return deadline == null ? null : GetCaption(deadline);
+			return deadline == null ? null : deadline.GetCaption();
 		}
 
 		private string GetUserCaption(string email)
