@@ -574,6 +574,14 @@ namespace UnityEngine
 			m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
 	}
 
+	/// <summary>Double-precision counterpart of Mathf, in the engine's namespace where the viewer's clash and grid code names it.</summary>
+	public struct Mathd
+	{
+		public static double Abs(double d) => Math.Abs(d);
+		public static double Min(double a, double b) => a < b ? a : b;
+		public static double Max(double a, double b) => a > b ? a : b;
+	}
+
 	public struct Mathf
 	{
 		public const float PI = (float)Math.PI;
