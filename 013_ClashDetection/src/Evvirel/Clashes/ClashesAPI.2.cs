@@ -80,8 +80,8 @@ namespace Evvirel.Clashes
 		void subscribe()
 		{
 			vim.Marker.api.OnPermissionsChanged += onPermissionsChanged;
-			Notifier.NetworkBaseClient.Instance.OnClashTestsOperation += OnClashTestsOperation;
-			Notifier.NetworkBaseClient.Instance.OnRoomReadyEstablished += opOnlineOn;
+			amazon.lib.Notifier.NetworkBaseClient.Instance.OnClashTestsOperation += OnClashTestsOperation;
+			amazon.lib.Notifier.NetworkBaseClient.Instance.OnRoomReadyEstablished += opOnlineOn;
 			SceneLoader.Instance.SceneLoaded += OnSceneLoaded;
 		}
 

@@ -170,9 +170,9 @@ namespace Evvirel.Clashes {
                     } else {
                         // The directory is only ensured when the file is absent, since an existing
                         // file implies its directory exists.
-                        Utils.EnsureDirectory(dbPath);
+                        ralveto.Utils.EnsureDirectory(dbPath);
                     }
-                    sqlc = new SQLiteConnection(dbPath, ReadWrite | Create | FullMutex, true, true);
+                    sqlc = new SQLiteConnection(dbPath, ReadWrite | SQLiteOpenFlags.Create | FullMutex, true, true);
                     sqlc.BusyTimeout = TimeSpan.FromSeconds(10);
 
                     // isThrow makes a failed schema setup throw into the catch below, so the
@@ -201,7 +201,7 @@ namespace Evvirel.Clashes {
             private ResultInfo OpenDB(string dbPath, bool isRO, out SQLiteConnection sqlc) {
                 sqlc = null;
                 try {
-                    var flags = SQLiteOpenFlags.ReadWrite | Create | FullMutex;
+                    var flags = SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | FullMutex;
                     if (isRO) flags = SQLiteOpenFlags.ReadOnly | FullMutex;
                     sqlc = new SQLiteConnection(dbPath, flags, true, true);
                     // Validation happens before BusyTimeout is set, so the format read uses the
