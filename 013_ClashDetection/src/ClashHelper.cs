@@ -154,7 +154,7 @@ public static class ClashHelper
     /// belongs to the same clash and the box or camera has moved beyond the compare tolerances. A
     /// different clash GUID means nothing is saved. With null, it always saves.
     /// </summary>
-    public static void TrySaveCameraAndBoxForCurrentClash(bool flushChanges, ClashCameraAndBox? saveOnlyIfCameraOrBoxAreChanged)
+    public static void TrySaveCameraAndBoxForCurrentClash(bool flushChanges, ClashCameraAndBox? saveOnlyIfCameraOrBoxAreChanged = null)
     {
         var box = SectionBoxHelper.GetCurrentSectionBox();
         var cameraTransform = aux.UnityHelpers.CameraTransform;

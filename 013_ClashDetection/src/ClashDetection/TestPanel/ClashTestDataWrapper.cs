@@ -704,7 +704,7 @@ namespace ClashDetection.TestPanel
             Color prevValue = StampColor;
 
             // color by stamp
-            Color finalColor = ColorsDef.ConvertToColor(MarkupHelper.Convert2ColorEnum(colorIndex: -1));
+            Color finalColor = ColorsDef.ConvertToColor(MarkupHelper.Convert2ColorEnum(color: -1));
             var automation = Data?.Revision?.Customization?.IssueAutomation;
             if (automation != null)
             {

@@ -857,7 +857,7 @@ namespace Evvirel.Clashes
                     Area = Area,
                     Zone = Zone,
                     Space = Space,
-                    ApprovedBy = IsApproved ? ClashDetectionDataHelper.GetUserNameForExport(ApprovedByEmail) : string.Empty,
+                    ApprovedBy = IsApproved ? ClashDetection.ClashDetectionDataHelper.GetUserNameForExport(ApprovedByEmail) : string.Empty,
                     ApprovedAt = IsApproved ? ApprovedAt : default,
                     FoundAt = this.FoundAt,
                     EvvirelId1 = IsCollideAsFirstObject ? s.firstObjectA_evvirel_id : s.geometryA_evvirel_id,
