@@ -454,7 +454,7 @@ namespace ClashDetection
                 int count = 0;
                 foreach (var set in view.SearchSetPickerA.GetSelectedSets())
                 {
-                    if (set.Status != MarkerSearchSet.SearchSetStatus.OK)
+                    if (set.Status != MarkerSearchSet.SearchSetStatus.Ok)
                     {
                         count++;
                     }
@@ -462,7 +462,7 @@ namespace ClashDetection
 
                 foreach (var set in view.SearchSetPickerB.GetSelectedSets())
                 {
-                    if (set.Status != MarkerSearchSet.SearchSetStatus.OK)
+                    if (set.Status != MarkerSearchSet.SearchSetStatus.Ok)
                     {
                         count++;
                     }

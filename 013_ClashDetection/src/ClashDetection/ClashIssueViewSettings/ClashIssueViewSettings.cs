@@ -281,14 +281,14 @@ namespace ClashDetection.ClashIssueViewSettings
 
         private bool IsAtBroken(AppearSet set)
         {
-            return set.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.SUCCESS || IsPersonalATOnCloudProject(set);
+            return set.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok || IsPersonalATOnCloudProject(set);
         }
 
         private bool IsPersonalATOnCloudProject(AppearSet set)
         {
             // When no project is loaded this returns false, so templates are not flagged for
             // sharing in that case.
-            return LoadedProject.Instance != null && !LoadedProject.Instance.IsLocal && set?.share == AppearSet.ShareEnum.PERSONAL;
+            return LoadedProject.Instance != null && !LoadedProject.Instance.IsLocal && set?.share == AppearSet.ShareEnum.Personal;
         }
 
         private void RefreshSelectedATCaption()
@@ -430,7 +430,7 @@ namespace ClashDetection.ClashIssueViewSettings
             var units = settings.LinearUnits;
             // Only the two feet-based unit types count as feet. Every other linear unit shows the
             // box size in meters.
-            if (units == UnitsEnum.Architectural_Feet_and_Fractional_Inches || units == UnitsEnum.Decimal_Feet)
+            if (units == UnitsEnum.Feet_And_Inches || units == UnitsEnum.Decimal_Feet)
             {
                 isFeets = true;
             }

@@ -85,7 +85,7 @@ namespace ClashDetection.GroupingPopupComponents
             var conditionName = Attrib.CategoryAsNameType;
             var valueName = Attrib.PropertyAsNameType;
             var dataType = new DataType(Attrib.ValueTypeAsDataTypeEnum, new List<ralveto.Project.Props5.Value>());
-            var condition = TestEnum.Contains;
+            var condition = TestEnum.contains;
             // The value list is empty and the test is Contains, so the condition identifies only
             // the property and matches no values.
             var propCondition = new PropertyCondition(flags, conditionName, valueName, dataType, condition);

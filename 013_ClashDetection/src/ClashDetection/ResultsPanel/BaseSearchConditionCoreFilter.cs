@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace ClashDetection.ResultsPanel
 {
-	public abstract class BaseSearchConditionCoreFilter<T> : IAsyncCoreFilter, IScopedCoreFilter where T : Condition
+	public abstract class BaseSearchConditionCoreFilter<T> : IAsyncCoreFilter, IScopedCoreFilter where T : class, Condition
 	{
 		private const ClashResultFilterScope defaultScope = ClashResultFilterScope.Subclashes;
 		private const ClashResultEntitiesMatch defaultMatch = ClashResultEntitiesMatch.AnyObject;

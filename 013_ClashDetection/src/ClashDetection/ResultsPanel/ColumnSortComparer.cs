@@ -338,7 +338,7 @@ namespace ClashDetection.ResultsPanel
             result = a.FoundAtValueState.CompareTo(b.FoundAtValueState);
             // FoundAt times are compared only when both states are Ok, because other states carry
             // no usable time.
-            if (result == 0 && a.FoundAtValueState == FoundAtValueStates.Ok)
+            if (result == 0 && a.FoundAtValueState == eHasValue.HasValue)
             {
                 result = a.FoundAt.CompareTo(b.FoundAt);
             }

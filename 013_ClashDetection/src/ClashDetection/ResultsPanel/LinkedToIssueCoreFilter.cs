@@ -46,7 +46,7 @@ namespace ClashDetection.ResultsPanel
 
         public void ProcessFilter(IClashData clashData)
         {
-            bool byIsPushpinAvailable = clashData.MarkerState != ePushpinState.NotAvailable;
+            bool byIsPushpinAvailable = clashData.MarkerState != eMarkerState.NotExist;
 
             if (!selectedStates.Contains(byIsPushpinAvailable))
             {

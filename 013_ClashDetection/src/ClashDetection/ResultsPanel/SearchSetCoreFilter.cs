@@ -33,7 +33,7 @@ namespace ClashDetection.ResultsPanel
 
             // All sets are joined by Union, so a clash matches if it falls in any one of the
             // chosen sets.
-            var tokens = HelperV5.JoinConditionsByOperation(setRefs.ConvertAll(x => new SetCondition(x, null)), Set.TokenEnum.Union);
+            var tokens = HelperV5.JoinConditionsByOperation(setRefs.ConvertAll(x => new SetCondition(x, null)), Set.TokenEnum.OR);
             Selection = HelperV5.GetSetConditionFromTokens(tokens, false, Set.ResolutionEnum.Minimalistic);
         }
 
@@ -44,7 +44,7 @@ namespace ClashDetection.ResultsPanel
                 // Only Set tokens are checked; operator tokens are skipped.
                 foreach (var token in Selection.set.Expression)
                 {
-                    if (token.Type == Set.TokenEnum.Set && token.condition is SetCondition setCondition)
+                    if (token.Type == Set.TokenEnum.Condition && token.condition is SetCondition setCondition)
                     {
                         var status = Marker.api.SearchSets.GetLinkFoundStatus(setCondition.Ref);
                         if (status == LinkFoundStatusEnum.NotFound ||
