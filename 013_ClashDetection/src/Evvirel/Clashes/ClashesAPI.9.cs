@@ -192,7 +192,7 @@ namespace Evvirel.Clashes
 				return (ResultInfo.Ok, groupName);
 			}
 
-			private static async Task<ResultInfo> groupByProperty(List<Clash> lst, SClashesTestGrouping.Item groupingItem, Attrib attrib, List<List<Clash>> result)
+			private static async Task<ResultInfo> groupByProperty(MetadataContext context, List<Clash> lst, SClashesTestGrouping.Item groupingItem, Attrib attrib, List<List<Clash>> result)
 			{
 				Dictionary<EntityID, Value> values = new Dictionary<EntityID, Value>();
 				List<EntityID> ids = new List<EntityID>();

@@ -126,7 +126,7 @@ namespace Evvirel.Clashes
                 public byte[] body { get; set; }
             }
             
-            private class MetadataContext
+            internal class MetadataContext
             {
                 public bool IsRunTest;
 
@@ -136,6 +136,7 @@ namespace Evvirel.Clashes
                 public Dictionary<string, List<ClashesAPI.Clash>> groupsByString;
                 public Dictionary<long, List<ClashesAPI.Clash>> groupsByLong;
                 public List<ClashesAPI.Clash> groupNoProp;
+                public Dictionary<Guid, List<ClashesAPI.Clash>> groupsByPropertyGuid = new Dictionary<Guid, List<ClashesAPI.Clash>>();
 
                 public List<global::SceneBuilder.GridIntersection> GridsIntersectionCache;
                 public List<bool> isInCluster;
@@ -152,6 +153,18 @@ namespace Evvirel.Clashes
                 {
                     return validMetadata.Contains((int)type);
                 }
+
+                /// <summary>Drops the grouping and grid caches once the run that built them has ended.</summary>
+                public void Dispose()
+                {
+                    groupsByEntityID?.Clear();
+                    groupsByString?.Clear();
+                    groupsByLong?.Clear();
+                    groupsByPropertyGuid?.Clear();
+                    groupNoProp = null;
+                    GridsIntersectionCache = null;
+                    isInCluster = null;
+                }
             }
             private struct Edge
             {
@@ -165,7 +178,7 @@ namespace Evvirel.Clashes
                     this.sqrDistance = sqrDistance;
                 }
             }
-            private struct ClashSorted : IEquatable<ClashSorted>
+            internal struct ClashSorted : IEquatable<ClashSorted>
             {
                 public ulong ItemAFactoryId;
                 public ulong ItemAInFactoryId;

@@ -408,7 +408,7 @@ namespace Evvirel.Clashes
                                         var attrib = groupingItem.Property.Condition.GetAttrib();
                                         foreach(var lstItem in resultGroups)
                                         {
-                                            var res = await groupindByPropertyKeyAsync(context, groupingItem, attrib, lstItem, new_all);
+                                            var res = await groupByProperty(context, lstItem, groupingItem, attrib, new_all);
                                             if(!res.IsOk)
                                             {
                                                 return res;
@@ -764,7 +764,7 @@ namespace Evvirel.Clashes
                         var watch = Stopwatch.StartNew();
                         res = await testingClashesAsync(cancellationToken, progress, context, dbc);
                         watch.Stop();
-                        runStat.debugTestingElapsed = watch.ElapsedMilliseconds;
+                        runStat.debugClashingElapsed = watch.ElapsedMilliseconds;
                     }
                     if(res.IsOk)
                     {
