@@ -246,7 +246,7 @@ namespace Evvirel.Clashes
                 }
             }
 
-            public async Task<amazon.lib.ResultInfo> changeExistingIssuesInIT(ProgressData progress, bool isRunAndSyncOperation, bool isClashDetectionRun, CancellationToken cancellationToken)
+            public async Task<amazon.lib.ResultInfo> changeExistingIssuesInIT(CancellationToken cancellationToken, ProgressData progress, bool isRunAndSyncOperation, bool isClashDetectionRun)
             {
                 // The disposer sets progress to 1 on every exit, including the early return when
                 // flushing fails and exceptions.

@@ -77,7 +77,7 @@ namespace Evvirel.Clashes
             {
                 switch (clashStatus)
                 {
-                    case ClashStatus.NEW:
+                    case ClashStatus.New:
                         if (m.Status == Marker.StatusEnum.DELETED)
                         {
                             return IssueActionEnum.Reopen;
