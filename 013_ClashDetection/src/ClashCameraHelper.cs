@@ -648,8 +648,8 @@ public static class ClashCameraHelper
     bool clashCenterIsBestClash = false;
 
     var resolutionType =
-      clash.IsCollideAsFirstObject ? SelectionResolutionType.Subobject1
-      : SelectionResolutionType.Subobject2;
+      clash.IsCollideAsFirstObject ? SelectionResolutionType.FirstObject
+      : SelectionResolutionType.Geometry;
 
     ClashHelper.GetFirstEnities(auxList, clash, out var entA, out var entB);
 

@@ -956,6 +956,12 @@ public static class ClashHelper
         return clash.ClashData?.Area;
     }
 
+    /// <summary>The items' names joined by commas, in list order (the run summary's completed tests).</summary>
+    private static string AllNames<T>(this IEnumerable<T> items, Func<T, string> name)
+    {
+        return string.Join(", ", items.Select(name));
+    }
+
     private static SGrid GetGrid(ClashBase clash)
     {
         return clash.ClashData?.ClosestGrid;
@@ -2066,7 +2072,7 @@ public static class ClashHelper
             }
             else
             {
-                cameraToSet = ClashCameraHelper.GetBestCameraPositionForGroup(onlyOneHighClashOrHisChildren, sectionBox, zoomFactor01);
+                cameraToSet = ClashCameraHelper.GetBestCameraPositionForGroup<ClashBase, ClashBase>(onlyOneHighClashOrHisChildren, sectionBox, zoomFactor01);
             }
         }
         else

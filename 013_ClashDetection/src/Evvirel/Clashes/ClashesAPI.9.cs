@@ -148,7 +148,7 @@ namespace Evvirel.Clashes
 									break;
 
 								Attrib attrib = item.Condition.GetAttrib();
-								SceneBuilder.TreeModelResultQuickAttribValues values = await SceneProps.Instance.GetQuickAttribValuesAsync(new List<EntityID> { ids[0] }, new List<AttribBase> { attrib }, false, item.Condition.Flags, null, 0d, true);
+								SceneBuilder.TreeModelResultQuickAttribValues values = await SceneProps.Instance.GetQuickAttribValuesAsync(new List<EntityID> { ids[0] }, new List<AttribBase> { attrib }, false, (AttribBase.FlagsEnum)item.Condition.Flags, null, 0d, true);
 								switch (values.Result)
 								{
 									case SceneBuilder.TreeModelResult.UserCancel:
@@ -233,7 +233,7 @@ namespace Evvirel.Clashes
 				}
 
 				// Each distinct entity is queried once even when several clashes share it.
-				SceneBuilder.TreeModelResultQuickAttribValues attribValues = await SceneProps.Instance.GetQuickAttribValuesAsync(new List<EntityID>(values.Keys), new List<AttribBase> { attrib }, false, groupingItem.Property.Condition.Flags, null, 0d, true);
+				SceneBuilder.TreeModelResultQuickAttribValues attribValues = await SceneProps.Instance.GetQuickAttribValuesAsync(new List<EntityID>(values.Keys), new List<AttribBase> { attrib }, false, (AttribBase.FlagsEnum)groupingItem.Property.Condition.Flags, null, 0d, true);
 				if (attribValues.Result != SceneBuilder.TreeModelResult.OK)
 					return SceneBuilder.TreeModelResult2ResultInfo(attribValues.Result);
 
