@@ -18,7 +18,7 @@ namespace ClashDetection
     /// filtering and select-all over the visible items.
     /// </summary>
     public class CustomListPresenter<VIEW, DATA, PRESENTER> : ICustomListPresenter, IInteractableConsumer, IToggleConsumer
-        where VIEW : class, ui6.IClickable, ui6.IViewPrefab, ui6.IHasHeight
+        where VIEW : class, ui6.IClickable, IViewPrefab, ui6.IHasHeight
         where PRESENTER : class, ui6.IListItemPresenter6<DATA>
     {
         public event Action OnInteracted;

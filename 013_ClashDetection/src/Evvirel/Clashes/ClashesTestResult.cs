@@ -301,7 +301,7 @@ namespace Evvirel.Clashes
                 }
 
                 var action = automation.AdvancedAutomationData?.Action;
-                return (action == (int)ClashDetectionCreateIssueAutomationActionEnum.ADVANCED_RULE_CREATE_ISSUE, null);
+                return (action == (int)SAdvancedAutomationDefaultActionType.CREATE_ISSUE, null);
             }
 
             private static bool GetReviewedOnlyForTest(bool reviewedOnlyForManualTest, SClashesTestIssueAutomation automation)
@@ -401,7 +401,7 @@ namespace Evvirel.Clashes
                 return HelperV5.TreeModelResult2amazonLibResult(await HelperV5.SetVisualOperationsAsync(cancellationToken, clashAppearance, true));
             }
 
-            private Texture2D TakeScreenShot(Camera camera)
+            private Texture2D TakeScreenShot(UnityEngine.Camera camera)
             {
                 var cameraRect = CameraArea.Instance.GetCurrentRectInScreen_TopY0();
                 // The render texture is created lazily at native screen size and reused across
