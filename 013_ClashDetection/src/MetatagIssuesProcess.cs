@@ -90,7 +90,7 @@ public class MetatagIssuesProcess : @async.EnumerableProcess
 							break;
 						}
 						markerData.Set(markerData.bind3d, markerData.Camera, markerData.Sectioncuts, markerData.sheet, forceCreate: true, propData);
-						vim.Marker.api.Change(markerData, SMarkerOperation.Src.MANUAL);
+						vim.Marker.api.Change(markerData, SMarkerOperation.Src.Regular);
 					}
 				}
 				// With 4 issues, progress after the second issue is 2/4 = 0.5.

@@ -171,8 +171,8 @@ namespace Evvirel.Clashes
                     await AsyncUtil.SynchronizationContextUI;
 
                     if (tmp.markupsComment != null)
-                        vim.Marker.api.Add(marker, tmp.markupsComment, SMarkerOperation.Src.AllFieldsLoaded);
-                    else vim.Marker.api.Add(marker, SMarkerOperation.Src.AllFieldsLoaded);
+                        vim.Marker.api.Add(marker, tmp.markupsComment, SMarkerOperation.Src.Regular);
+                    else vim.Marker.api.Add(marker, SMarkerOperation.Src.Regular);
 
                     Singleton<Markers2>.Instance.CreateInnerIssue(marker);
 

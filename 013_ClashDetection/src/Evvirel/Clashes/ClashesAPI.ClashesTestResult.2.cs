@@ -35,7 +35,7 @@ namespace Evvirel.Clashes
                                 // The comment must be a diff whose Fields mask includes the Status
                                 // bit; diffs touching only other fields are skipped even if New
                                 // carries that status.
-                                if (comment is vim.Marker.DiffComment diff && ((long)diff.Fields & (long)vim.Marker.DiffComment.Values.Status) != 0 && diff.New?.StatusExtend == vim.Marker.StatusExt.ManualyClosed)
+                                if (comment is vim.Marker.DiffComment diff && ((long)diff.Fields & (long)vim.Marker.Field.Status) != 0 && diff.New?.StatusExtend == vim.Marker.StatusExt.ManualyClosed)
                                 {
                                     lastRelatedComment = comment;
                                     break;
@@ -422,7 +422,7 @@ namespace Evvirel.Clashes
                                 {
                                     // markup
                                     await AsyncUtil.SynchronizationContextUI; // ChangeSnapshot synchronizes
-                                    vim.Marker.api.ChangeSnapshot(m, p3d.snapshot.Data_original, p3d.snapshot.Data_small, p3d.snapshot.sub_markups_type, vim.SMarkerOperation.Src.AutoIssueUpdater, false, true);
+                                    vim.Marker.api.ChangeSnapshot(m, p3d.snapshot.Data_original, p3d.snapshot.Data_small, p3d.snapshot.sub_markups_type, vim.SMarkerOperation.Src.Regular, false, true);
 
                                     p3d.markupsComment.sub_markups = m.snapshot.Filename;
                                     p3d.markupsComment.SetIsRClashSync();
@@ -430,7 +430,7 @@ namespace Evvirel.Clashes
                                     var lst = new List<vim.Marker.Comment>() { p3d.markupsComment };
 
                                     vim.Marker.api.UpdateCreatedTime(lst);
-                                    vim.Marker.api.AddComments(m, lst, vim.SMarkerOperation.Src.AutoIssueUpdater);
+                                    vim.Marker.api.AddComments(m, lst, vim.SMarkerOperation.Src.Regular);
                                     // clear every thing if UI synchronization required
                                     changedMarker = false;
                                 }
@@ -442,7 +442,7 @@ namespace Evvirel.Clashes
                         if (changedMarker)
                         {
                             await AsyncUtil.SynchronizationContextUI;
-                            vim.Marker.api.Change(m, vim.SMarkerOperation.Src.AutoIssueUpdater);
+                            vim.Marker.api.Change(m, vim.SMarkerOperation.Src.Regular);
                         }
                     }
                     return removeIssue;
