@@ -277,6 +277,8 @@ namespace vim {
 			/// </summary>
 			public enum NavisworksClashStatus { NEW, ACTIVE, APPROVED, RESOLVED, REVIEWED, NUM, UNMERGED = 1 << 8 };
 			public enum Version { Init, Ver45, Ver48, /* 009: clashes synced from BIM Track */ BimTrack };
+			/// <summary>The newest clash format the viewer writes; the viewer reads Navisworks statuses only from clash data at least this new.</summary>
+			public const Version LATEST_CLASH_VERSION = Version.Ver48;
 
 
 			public Clash(SMarker.Clash s) {
