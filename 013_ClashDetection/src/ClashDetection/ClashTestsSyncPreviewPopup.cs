@@ -67,7 +67,7 @@ namespace ClashDetection
         /// Builds a summary from per-test sync statistics: totals are added up and each test is
         /// counted once per category it contributes to.
         /// </summary>
-        public void Open(List<ClashesAPI.SyncPreviewData> stats, Action<(bool, bool)> syncCB)
+        public void Open(List<ClashesAPI.SyncPreviewData> stats, Action<(bool userResponse, bool onlyApproved)> syncCB)
         {
             this.callback = syncCB;
             view.RadioGroup.Select(0);
