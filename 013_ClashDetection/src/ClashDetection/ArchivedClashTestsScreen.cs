@@ -15,7 +15,7 @@ namespace ClashDetection
     /// it drives a main name column and a horizontally scrolling area of additional columns that
     /// must stay in step.
     /// </summary>
-    public class ArchivedClashTestsScreen : MonoBehaviour, IAdvancedGestureHandler
+    public class ArchivedClashTestsScreen : MonoBehaviour, IAdvancedGestureHandler, IToggleConsumer
     {
         [SerializeField] private ArchivedClashTestsScreenView view;
 
