@@ -9,7 +9,7 @@ namespace ui.clashgroup
 	/// One row of the clash list. It holds either a legacy item or a new-format item, never both;
 	/// which one is chosen by the pair's flag.
 	/// </summary>
-	public class ClashModel : IViewLogic<ClashView>, ui6.ITogglable, UIHelper.IExist
+	public class ClashModel : IViewLogic<ClashView>, ui6.ITogglable, UIHelper.IExist, ui6.IHasHeight
 	{
 		public vim.Marker data;
 		public ClashPair id;
