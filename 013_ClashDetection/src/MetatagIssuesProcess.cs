@@ -163,7 +163,7 @@ public class MetatagIssuesProcess : @async.EnumerableProcess
 		// If the scene props don't expose head state, every model counts as loaded.
 		if (SceneProps.Instance is SceneBuilder.ISceneProps sceneProps)
 		{
-			ralveto.Project.Props5.EntityID[] allLowestHeads = HelperV5.GetAllLowestHeads();
+			ralveto.Project.Props5.EntityID[] allLowestHeads = System.Linq.Enumerable.ToArray(HelperV5.GetAllLowestHeads());
 			foreach (ralveto.Project.Props5.EntityID head in allLowestHeads)
 			{
 				if (!sceneProps.IsHeadLoaded(head))
