@@ -225,7 +225,7 @@ public class AdvancedClashAutomator
                 setConditions.Add(setCondition);
             }
             // Several search sets are joined as a union, and the result becomes the new selection.
-            Search.Set.ResolutionEnum resolutionEnum = Search.Set.ResolutionEnum.Union;
+            Search.Set.ResolutionEnum resolutionEnum = Search.Set.ResolutionEnum.Any;
             var searchSetsCondition = SSet.DataBridge.GetSetConditionFromSetConditions(setConditions, resolutionEnum);
             await treeModel.SetIsSelectedAsync(searchSetsCondition);
         }
