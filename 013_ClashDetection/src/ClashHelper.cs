@@ -154,7 +154,7 @@ public static class ClashHelper
     /// belongs to the same clash and the box or camera has moved beyond the compare tolerances. A
     /// different clash GUID means nothing is saved. With null, it always saves.
     /// </summary>
-    public static void TrySaveCameraAndBoxForCurrentClash(bool flushChanges, ClashCameraAndBox? saveOnlyIfCameraOrBoxAreChanged)
+    public static void TrySaveCameraAndBoxForCurrentClash(bool flushChanges, ClashCameraAndBox? saveOnlyIfCameraOrBoxAreChanged = null)
     {
         var box = SectionBoxHelper.GetCurrentSectionBox();
         var cameraTransform = aux.UnityHelpers.CameraTransform;
@@ -954,6 +954,12 @@ public static class ClashHelper
     private static string GetArea(ClashBase clash)
     {
         return clash.ClashData?.Area;
+    }
+
+    /// <summary>The items' names joined by commas, in list order (the run summary's completed tests).</summary>
+    private static string AllNames<T>(this IEnumerable<T> items, Func<T, string> name)
+    {
+        return string.Join(", ", items.Select(name));
     }
 
     private static SGrid GetGrid(ClashBase clash)
@@ -2066,7 +2072,7 @@ public static class ClashHelper
             }
             else
             {
-                cameraToSet = ClashCameraHelper.GetBestCameraPositionForGroup(onlyOneHighClashOrHisChildren, sectionBox, zoomFactor01);
+                cameraToSet = ClashCameraHelper.GetBestCameraPositionForGroup<ClashBase, ClashBase>(onlyOneHighClashOrHisChildren, sectionBox, zoomFactor01);
             }
         }
         else

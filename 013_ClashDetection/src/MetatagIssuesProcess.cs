@@ -90,7 +90,7 @@ public class MetatagIssuesProcess : @async.EnumerableProcess
 							break;
 						}
 						markerData.Set(markerData.bind3d, markerData.Camera, markerData.Sectioncuts, markerData.sheet, forceCreate: true, propData);
-						vim.Marker.api.Change(markerData, SMarkerOperation.Src.MANUAL);
+						vim.Marker.api.Change(markerData, SMarkerOperation.Src.Regular);
 					}
 				}
 				// With 4 issues, progress after the second issue is 2/4 = 0.5.
@@ -163,7 +163,7 @@ public class MetatagIssuesProcess : @async.EnumerableProcess
 		// If the scene props don't expose head state, every model counts as loaded.
 		if (SceneProps.Instance is SceneBuilder.ISceneProps sceneProps)
 		{
-			ralveto.Project.Props5.EntityID[] allLowestHeads = HelperV5.GetAllLowestHeads();
+			ralveto.Project.Props5.EntityID[] allLowestHeads = System.Linq.Enumerable.ToArray(HelperV5.GetAllLowestHeads());
 			foreach (ralveto.Project.Props5.EntityID head in allLowestHeads)
 			{
 				if (!sceneProps.IsHeadLoaded(head))

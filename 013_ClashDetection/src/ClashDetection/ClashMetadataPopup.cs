@@ -4,7 +4,6 @@ using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UTagsHelper = UTags.UTagsHelper;
 using project;
 using project.settings;
 using aux;
@@ -179,7 +178,7 @@ namespace ClashDetection
 
 			WayOfLevelTaggingEnum sharedTagging = isCustom
 				? (testLevelModel.Value.IsUseLevelAboveClash ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact :
-															 WayOfLevelTaggingEnum.AssociateArtifactWithMetadataLevel)
+															 WayOfLevelTaggingEnum.UseTheLevelOfTheArtifact)
 				: WayOfLevelTaggingEnum.Default;
 
 			Project.Props5.EntityIdNamed nullArtDescriptor = isCustom ? testLevelModel.Value.LinkIdNamed.Value : Project.Props5.EntityIdNamed.Empty;
@@ -225,7 +224,7 @@ namespace ClashDetection
 			bool isCustom = gridModel.HasValue && gridModel.Value.LinkIdNameds != null && gridModel.Value.LinkIdNameds.Count > 0;
 
 			WayOfGridTaggingEnum sharedTagging = isCustom ? (gridModel.Value.IsStoreGridIntersectionsInProximity? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity :
-																												 WayOfGridTaggingEnum.DoNotStoreGridIntersections) 
+																												 WayOfGridTaggingEnum.StoreTheClosestGridIntersection) 
 														  : WayOfGridTaggingEnum.Default;
 			
 			List<Project.Props5.EntityIdNamed> grids = isCustom? gridModel.Value.LinkIdNameds : null;

@@ -223,8 +223,8 @@ namespace ClashDetection
         {
             currentMode = mode;
             
-            view.SearchSetPickerA.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.View : SearchSetPickerComponentController.eMode.Edit);
-            view.SearchSetPickerB.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.View : SearchSetPickerComponentController.eMode.Edit);
+            view.SearchSetPickerA.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.ViewOnly : SearchSetPickerComponentController.eMode.Default);
+            view.SearchSetPickerB.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.ViewOnly : SearchSetPickerComponentController.eMode.Default);
             view.NameInputField.interactable = mode != eMode.ViewOnly;
             // Only Edit counts as editing. Create and ViewOnly both clear this flag.
             openedToEdit = mode == eMode.Edit;
@@ -454,7 +454,7 @@ namespace ClashDetection
                 int count = 0;
                 foreach (var set in view.SearchSetPickerA.GetSelectedSets())
                 {
-                    if (set.Status != MarkerSearchSet.SearchSetStatus.OK)
+                    if (set.Status != MarkerSearchSet.SearchSetStatus.Ok)
                     {
                         count++;
                     }
@@ -462,7 +462,7 @@ namespace ClashDetection
 
                 foreach (var set in view.SearchSetPickerB.GetSelectedSets())
                 {
-                    if (set.Status != MarkerSearchSet.SearchSetStatus.OK)
+                    if (set.Status != MarkerSearchSet.SearchSetStatus.Ok)
                     {
                         count++;
                     }

@@ -35,7 +35,7 @@ namespace Evvirel.Clashes
                                 // The comment must be a diff whose Fields mask includes the Status
                                 // bit; diffs touching only other fields are skipped even if New
                                 // carries that status.
-                                if (comment is vim.Marker.DiffComment diff && ((long)diff.Fields & (long)vim.Marker.DiffComment.Values.Status) != 0 && diff.New?.StatusExtend == vim.Marker.StatusExt.ManualyClosed)
+                                if (comment is vim.Marker.DiffComment diff && ((long)diff.Fields & (long)vim.Marker.Field.Status) != 0 && diff.New?.StatusExtend == vim.Marker.StatusExt.ManualyClosed)
                                 {
                                     lastRelatedComment = comment;
                                     break;
@@ -126,7 +126,7 @@ namespace Evvirel.Clashes
                 public byte[] body { get; set; }
             }
             
-            private class MetadataContext
+            internal class MetadataContext
             {
                 public bool IsRunTest;
 
@@ -136,6 +136,7 @@ namespace Evvirel.Clashes
                 public Dictionary<string, List<ClashesAPI.Clash>> groupsByString;
                 public Dictionary<long, List<ClashesAPI.Clash>> groupsByLong;
                 public List<ClashesAPI.Clash> groupNoProp;
+                public Dictionary<Guid, List<ClashesAPI.Clash>> groupsByPropertyGuid = new Dictionary<Guid, List<ClashesAPI.Clash>>();
 
                 public List<global::SceneBuilder.GridIntersection> GridsIntersectionCache;
                 public List<bool> isInCluster;
@@ -152,6 +153,18 @@ namespace Evvirel.Clashes
                 {
                     return validMetadata.Contains((int)type);
                 }
+
+                /// <summary>Drops the grouping and grid caches once the run that built them has ended.</summary>
+                public void Dispose()
+                {
+                    groupsByEntityID?.Clear();
+                    groupsByString?.Clear();
+                    groupsByLong?.Clear();
+                    groupsByPropertyGuid?.Clear();
+                    groupNoProp = null;
+                    GridsIntersectionCache = null;
+                    isInCluster = null;
+                }
             }
             private struct Edge
             {
@@ -165,7 +178,7 @@ namespace Evvirel.Clashes
                     this.sqrDistance = sqrDistance;
                 }
             }
-            private struct ClashSorted : IEquatable<ClashSorted>
+            internal struct ClashSorted : IEquatable<ClashSorted>
             {
                 public ulong ItemAFactoryId;
                 public ulong ItemAInFactoryId;
@@ -233,7 +246,7 @@ namespace Evvirel.Clashes
                 }
             }
 
-            public async Task<amazon.lib.ResultInfo> changeExistingIssuesInIT(ProgressData progress, bool isRunAndSyncOperation, bool isClashDetectionRun, CancellationToken cancellationToken)
+            public async Task<amazon.lib.ResultInfo> changeExistingIssuesInIT(CancellationToken cancellationToken, ProgressData progress, bool isRunAndSyncOperation, bool isClashDetectionRun)
             {
                 // The disposer sets progress to 1 on every exit, including the early return when
                 // flushing fails and exceptions.
@@ -409,7 +422,7 @@ namespace Evvirel.Clashes
                                 {
                                     // markup
                                     await AsyncUtil.SynchronizationContextUI; // ChangeSnapshot synchronizes
-                                    vim.Marker.api.ChangeSnapshot(m, p3d.snapshot.Data_original, p3d.snapshot.Data_small, p3d.snapshot.sub_markups_type, vim.SMarkerOperation.Src.AutoIssueUpdater, false, true);
+                                    vim.Marker.api.ChangeSnapshot(m, p3d.snapshot.Data_original, p3d.snapshot.Data_small, p3d.snapshot.sub_markups_type, vim.SMarkerOperation.Src.Regular, false, true);
 
                                     p3d.markupsComment.sub_markups = m.snapshot.Filename;
                                     p3d.markupsComment.SetIsRClashSync();
@@ -417,7 +430,7 @@ namespace Evvirel.Clashes
                                     var lst = new List<vim.Marker.Comment>() { p3d.markupsComment };
 
                                     vim.Marker.api.UpdateCreatedTime(lst);
-                                    vim.Marker.api.AddComments(m, lst, vim.SMarkerOperation.Src.AutoIssueUpdater);
+                                    vim.Marker.api.AddComments(m, lst, vim.SMarkerOperation.Src.Regular);
                                     // clear every thing if UI synchronization required
                                     changedMarker = false;
                                 }
@@ -429,7 +442,7 @@ namespace Evvirel.Clashes
                         if (changedMarker)
                         {
                             await AsyncUtil.SynchronizationContextUI;
-                            vim.Marker.api.Change(m, vim.SMarkerOperation.Src.AutoIssueUpdater);
+                            vim.Marker.api.Change(m, vim.SMarkerOperation.Src.Regular);
                         }
                     }
                     return removeIssue;
@@ -439,7 +452,7 @@ namespace Evvirel.Clashes
             {
                 List<vim.Marker> ms;
                 vim.Marker.api.GetAllLoaded(out ms);
-                RunwLog runLogger = new RunwLog
+                IssueStatusLog runLogger = new IssueStatusLog
                 {
                     progress = progress,
                     changed = false

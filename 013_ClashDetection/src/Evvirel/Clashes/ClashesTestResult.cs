@@ -77,7 +77,7 @@ namespace Evvirel.Clashes
             {
                 switch (clashStatus)
                 {
-                    case ClashStatus.NEW:
+                    case ClashStatus.New:
                         if (m.Status == Marker.StatusEnum.DELETED)
                         {
                             return IssueActionEnum.Reopen;
@@ -301,7 +301,7 @@ namespace Evvirel.Clashes
                 }
 
                 var action = automation.AdvancedAutomationData?.Action;
-                return (action == (int)ClashDetectionCreateIssueAutomationActionEnum.ADVANCED_RULE_CREATE_ISSUE, null);
+                return (action == (int)SAdvancedAutomationDefaultActionType.CREATE_ISSUE, null);
             }
 
             private static bool GetReviewedOnlyForTest(bool reviewedOnlyForManualTest, SClashesTestIssueAutomation automation)
@@ -401,7 +401,7 @@ namespace Evvirel.Clashes
                 return HelperV5.TreeModelResult2amazonLibResult(await HelperV5.SetVisualOperationsAsync(cancellationToken, clashAppearance, true));
             }
 
-            private Texture2D TakeScreenShot(Camera camera)
+            private Texture2D TakeScreenShot(UnityEngine.Camera camera)
             {
                 var cameraRect = CameraArea.Instance.GetCurrentRectInScreen_TopY0();
                 // The render texture is created lazily at native screen size and reused across
@@ -641,7 +641,7 @@ namespace Evvirel.Clashes
 
                     if (newMarker == null)
                     {
-                        group.markStateManual = Marker.StatusEnum.CLOSED;
+                        group.markStateManual = Marker.StatusEnum.Closed;
                     }
                     else
                     {

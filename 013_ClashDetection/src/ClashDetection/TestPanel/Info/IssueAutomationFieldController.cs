@@ -2,7 +2,7 @@ using Evvirel.Clashes;
 using System.Collections.Generic;
 using vim;
 using static Date.DateDataHelper;
-using static ClashDetection.IssueAutomation.StampAutomationHelper;
+using static Date.DateDataHelper;
 
 namespace ClashDetection.TestPanel.Info
 {
@@ -146,7 +146,7 @@ namespace ClashDetection.TestPanel.Info
 
 		private string GetDeadlineCaption(Date.DerivativeDateData deadline)
 		{
-			return deadline == null ? null : GetCaption(deadline);
+			return deadline == null ? null : deadline.GetCaption();
 		}
 
 		private string GetUserCaption(string email)
