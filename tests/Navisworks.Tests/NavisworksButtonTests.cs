@@ -1,0 +1,74 @@
+extern alias navis;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using navis::Evvirel;
+using Xunit;
+
+namespace Navisworks.Tests
+{
+    /// <summary>
+    /// What the ribbon's New Issue button makes once the service GUI has answered the switchback link (the callback of
+    /// OnButtonNewIssue), and the model-node dump that OnDumpModelNodes writes into the file its dialog picks.
+    /// </summary>
+    [Collection("Navisworks")]
+    public class NavisworksButtonTests
+    {
+        readonly NavisworksHost host;
+        public NavisworksButtonTests(NavisworksHost host) { this.host = host; }
+
+        static object Plugin => typeof(NavisToEvvirel).GetField("InternalInstance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+
+        [Fact]
+        public void NewIssueCarriesTheViewTheSnapshotAndTheSelectionInTheLinkedCad()
+        {
+            var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, LIIL = new vim.SearchProto.SelectionStorageItemLIIL { cad_id = 7 } };
+            var create = typeof(NavisToEvvirel).GetMethod("TryCreateNewIssueRequest", BindingFlags.Instance | BindingFlags.NonPublic);
+            object[] args = { link, null };
+            bool created = false;
+            host.OnUiThread(() =>
+            {
+                host.Doc.CurrentSelection.CopyFrom(new[] { host.Column });
+                try { created = (bool)create.Invoke(Plugin, args); }
+                finally { host.Doc.CurrentSelection.Clear(); }
+            });
+            Assert.True(created);
+            var request = (vim.Switchback.ToIssue_Request)args[1];
+            Assert.Equal((int)vim.HostApp.Id.Navisworks_i, request.CadHostAppId);
+            Assert.Same(link, request.SwitchbackLink);
+            Assert.NotNull(request.Camera);
+            Assert.NotEmpty(request.Snapshot.buffer_original);
+            Assert.NotEmpty(request.Snapshot.buffer_small);
+            // the selected column, stored as LIILS under the link's CAD
+            var slot = Assert.Single(request.VisualOperations).selection.items.Single().selection_cond.storage_slot;
+            Assert.Equal(1, slot.count);
+            Assert.Single(vim.SearchProto.SelectionStorageItemsLIILS.Deserialize(new MemoryStream(slot.storage)).items);
+
+            // no issue from a document that was never saved under a name
+            string name = host.Doc.FileName;
+            args = new object[] { link, null };
+            host.OnUiThread(() =>
+            {
+                host.Doc.FileName = "";
+                try { created = (bool)create.Invoke(Plugin, args); }
+                finally { host.Doc.FileName = name; }
+            });
+            Assert.False(created);
+            Assert.Null(args[1]);
+        }
+
+        [Fact]
+        public void NodeDumpListsEveryItemIndentedByDepthWithItsModel()
+        {
+            var dump = typeof(NavisToEvvirel).GetMethod("DumpModelNodes", BindingFlags.Instance | BindingFlags.NonPublic);
+            var stream = new MemoryStream();
+            host.OnUiThread(() => dump.Invoke(Plugin, new object[] { stream }));
+            var lines = Encoding.UTF8.GetString(stream.ToArray()).Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries);
+            var model = host.Doc.Models.Single();
+            Assert.Equal("ModelItem.DisplayName\tModelItem.InstanceHashCode\tModelItem.InstanceGuid\tModel.Guid\tModel.SourceGuid", lines[0]);
+            Assert.Equal(new[] { "Plant.nwc", " Level 1", "  Wall", "  Column" }, lines.Skip(1).Select(l => l.Split('\t')[0]));
+            Assert.Equal(string.Join("\t", "  Wall", host.Wall.InstanceHashCode, host.Wall.InstanceGuid, model.Guid, model.SourceGuid), lines[3]);
+        }
+    }
+}
