@@ -58,6 +58,33 @@ namespace Navisworks.Tests
             Assert.Null(args[1]);
         }
 
+        /// <summary>Presses a ribbon button as Navisworks does, on its UI thread, and answers what the service GUI got.</summary>
+        System.Collections.Generic.List<System.Tuple<string, byte[]>> Press(string button, int requests = 1)
+        {
+            host.ClearGuiRequests();
+            host.OnUiThread(() => new EvvirelRibbonHandler().ExecuteCommand(button));
+            var got = host.GuiRequests(requests);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !host.Master.isCmdBusy, 10000), "the command was not answered");
+            return got;
+        }
+
+        [Fact]
+        public void SchedulerAndLinkButtonsAskTheServiceGui()
+        {
+            int peer = host.Master.PeerID;
+            // Export Scheduler: the export request marked as night export
+            var request = Assert.Single(Press("ID_Tab_1_Panel_1_Button_6"));
+            Assert.Equal("rpcRequestExport", request.Item1);
+            var arg = DorviLin.MsgArg.Deserialize(request.Item2);
+            Assert.True(arg.asBool.val);
+            Assert.Equal(peer, arg.asInt.val);
+
+            // Link to Beldelin: the project link request of this CAD
+            request = Assert.Single(Press("ID_Tab_1_Panel_1_Button_7"));
+            Assert.Equal("rpcRequestProjectLink", request.Item1);
+            Assert.Equal(peer, DorviLin.MsgArg.Deserialize(request.Item2).asInt.val);
+        }
+
         [Fact]
         public void NodeDumpListsEveryItemIndentedByDepthWithItsModel()
         {

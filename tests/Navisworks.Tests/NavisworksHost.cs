@@ -25,6 +25,7 @@ namespace Navisworks.Tests
         public readonly ClashTest Test;
         public readonly vim.ExportArgs Args;
         public readonly AppCadMasterClient Master;
+        public readonly string GuiLog;
         Dispatcher dispatcher;
         readonly string workingFolder;
         readonly string oldWorkingFolder;
@@ -67,6 +68,17 @@ namespace Navisworks.Tests
             Doc.GetClash().TestsData.Tests.Add(Test);
             Application.Open(Doc);
 
+            // the local service (024) runs beside Navisworks, in its own application domain as in a process of its
+            // own; the GUI it launches for a CAD's request is the test helper NavisworksGui
+            string registry = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", ".mono", "registry");
+            if (registry.StartsWith("/tmp/beldelin-navis-tests/") && Directory.Exists(registry))
+                Directory.Delete(registry, true);
+            GuiLog = Path.Combine(workingFolder, "gui.log");
+            Environment.SetEnvironmentVariable("NAVISWORKS_GUI_LOG", GuiLog);
+            var service = (Service)AppDomain.CreateDomain("service", null, AppDomain.CurrentDomain.SetupInformation)
+                .CreateInstanceAndUnwrap(typeof(Service).Assembly.FullName, typeof(Service).FullName);
+            Assert.True(service.Begin(Path.Combine(workingFolder, "service"), Path.Combine(Path.GetDirectoryName(typeof(NavisworksHost).Assembly.Location), "NavisworksGui.exe")));
+
             ExportedProject.Create("plant", out int revisionId, out int documentId);
             Args = new vim.ExportArgs { project_folder_name = "plant", project_revision_id = revisionId, document_cad_id = documentId };
 
@@ -85,7 +97,40 @@ namespace Navisworks.Tests
             thread.Start();
             Assert.True(started.Wait(10000));
             Master = (AppCadMasterClient)ServiceClient.Singleton.appMaster;
+            Assert.True(SpinWait.SpinUntil(() => ServiceClient.Singleton.IsConnected, 20000), "the plug-in did not join the service");
         }
+
+        /// <summary>The service in an application domain of its own, its GUI program registered where it looks for it.</summary>
+        public class Service : MarshalByRefObject
+        {
+            public bool Begin(string dir, string gui)
+            {
+                ralveto.Utils.GlobalConfig.WorkingFolder = dir;
+                Directory.CreateDirectory(dir);
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Daltalia LLC\Beldelin\Service"))
+                    key.SetValue("LocationGUI", gui);
+                return ServiceServer.Singleton.Begin();
+            }
+        }
+
+        /// <summary>
+        /// The requests the service GUI got, as its helper program wrote them: (method, data); waits for at least
+        /// <paramref name="count"/> of them.
+        /// </summary>
+        public System.Collections.Generic.List<Tuple<string, byte[]>> GuiRequests(int count)
+        {
+            Func<string[]> lines = () => File.Exists(GuiLog) ? File.ReadAllLines(GuiLog) : new string[0];
+            Assert.True(SpinWait.SpinUntil(() => lines().Length >= count, 30000), "the service GUI got no request");
+            var list = new System.Collections.Generic.List<Tuple<string, byte[]>>();
+            foreach (var line in lines())
+            {
+                var parts = line.Split(' ');
+                list.Add(Tuple.Create(parts[0], Convert.FromBase64String(parts[1])));
+            }
+            return list;
+        }
+
+        public void ClearGuiRequests() => File.Delete(GuiLog);
 
         /// <summary>
         /// Hands a request to the plug-in's master client as the RPC layer does for the service GUI's request
