@@ -81,7 +81,8 @@ namespace vim
 			AP_IPC_MSG_PASS_PARAM_CLASHES_SHORT = ClashesGetPreview,
 			AP_IPC_MSG_PASS_PARAM_CLASHES_FULL = ClashesGet,
 			AP_IPC_MSG_PASS_PARAM_CLASH_PARAM_UPDATE = ClashesUpdate,
-			AP_IPC_CMD_CLASH_FILENAME_CHANGED = OnNewModelPathCallback,
+			// Navisworks names its active document (opened, saved or renamed) as the CAD master client and the service read it
+			AP_IPC_CMD_CLASH_FILENAME_CHANGED = NCODE_DOCUMENT_ACTIVE,
 			// the issue tracker takes the host's selection modally (Navisworks)
 			setModalSelection = 58,
 			// the service tells a plug-in that it is available, or its state (Navisworks)
