@@ -20,34 +20,43 @@ namespace Navisworks.Tests
 
         static object Plugin => typeof(NavisToEvvirel).GetField("InternalInstance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
-        [Fact]
-        public void NewIssueCarriesTheViewTheSnapshotAndTheSelectionInTheLinkedCad()
+        /// <summary>Navisworks saves the document, so that the plug-in names it to the service as its active one.</summary>
+        void Saved()
         {
-            var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, LIIL = new vim.SearchProto.SelectionStorageItemLIIL { cad_id = 7 } };
-            var create = typeof(NavisToEvvirel).GetMethod("TryCreateNewIssueRequest", BindingFlags.Instance | BindingFlags.NonPublic);
-            object[] args = { link, null };
-            bool created = false;
-            host.OnUiThread(() =>
-            {
-                host.Doc.CurrentSelection.CopyFrom(new[] { host.Column });
-                try { created = (bool)create.Invoke(Plugin, args); }
-                finally { host.Doc.CurrentSelection.Clear(); }
-            });
-            Assert.True(created);
-            var request = (vim.Switchback.ToIssue_Request)args[1];
+            host.OnUiThread(() => host.Doc.Save(host.Doc.FileName));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => host.Master.documentActive == host.Doc.FileName, 10000));
+        }
+
+        [Fact]
+        public void NewIssueAsksTheSwitchbackLinkAndAViewerForTheIssueOfTheViewAndSelection()
+        {
+            Saved();
+            host.OnUiThread(() => host.Doc.CurrentSelection.CopyFrom(new[] { host.Column }));
+            System.Collections.Generic.List<System.Tuple<string, byte[]>> got;
+            try { got = Press("ID_Tab_1_Panel_1_Button_3", 2); }
+            finally { host.OnUiThread(() => host.Doc.CurrentSelection.Clear()); }
+            Assert.Equal(new[] { "rpcRequestGetSwitchbackLink", "rpcRequestLinkViewer" }, got.Select(r => r.Item1));
+            // a viewer that opens the waiting issue rather than the current one
+            Assert.False(DorviLin.MsgArg.Deserialize(got[1].Item2).asBool.val);
+
+            // the issue waits for the viewer: made in the link the GUI answered, from the view and the selected column
+            var cached = typeof(DorviLin.AppCadMasterClient).GetField("cachedRequest", BindingFlags.Instance | BindingFlags.NonPublic);
+            var request = (vim.Switchback.ToIssue_Request)cached.GetValue(host.Master);
+            cached.SetValue(host.Master, null);
             Assert.Equal((int)vim.HostApp.Id.Navisworks_i, request.CadHostAppId);
-            Assert.Same(link, request.SwitchbackLink);
+            Assert.Equal(7, request.SwitchbackLink.LIIL.cad_id);
             Assert.NotNull(request.Camera);
             Assert.NotEmpty(request.Snapshot.buffer_original);
             Assert.NotEmpty(request.Snapshot.buffer_small);
-            // the selected column, stored as LIILS under the link's CAD
             var slot = Assert.Single(request.VisualOperations).selection.items.Single().selection_cond.storage_slot;
             Assert.Equal(1, slot.count);
             Assert.Single(vim.SearchProto.SelectionStorageItemsLIILS.Deserialize(new MemoryStream(slot.storage)).items);
 
             // no issue from a document that was never saved under a name
+            var create = typeof(NavisToEvvirel).GetMethod("TryCreateNewIssueRequest", BindingFlags.Instance | BindingFlags.NonPublic);
+            object[] args = { request.SwitchbackLink, null };
+            bool created = true;
             string name = host.Doc.FileName;
-            args = new object[] { link, null };
             host.OnUiThread(() =>
             {
                 host.Doc.FileName = "";
@@ -56,6 +65,17 @@ namespace Navisworks.Tests
             });
             Assert.False(created);
             Assert.Null(args[1]);
+        }
+
+        [Fact]
+        public void IssueTrackerAsksAViewerShowingTheCurrentIssue()
+        {
+            Saved();
+            var request = Assert.Single(Press("ID_Tab_1_Panel_1_Button_2"));
+            Assert.Equal("rpcRequestLinkViewer", request.Item1);
+            var arg = DorviLin.MsgArg.Deserialize(request.Item2);
+            Assert.True(arg.asBool.val);
+            Assert.Equal(host.Master.PeerID, arg.asInt.val);
         }
 
         /// <summary>Presses a ribbon button as Navisworks does, on its UI thread, and answers what the service GUI got.</summary>

@@ -66,7 +66,6 @@ namespace Navisworks.Tests
             Test.SelectionA.Selection.Add(Wall);
             Test.SelectionB.Selection.Add(Column);
             Doc.GetClash().TestsData.Tests.Add(Test);
-            Application.Open(Doc);
 
             // the local service (024) runs beside Navisworks, in its own application domain as in a process of its
             // own; the GUI it launches for a CAD's request is the test helper NavisworksGui
@@ -98,6 +97,8 @@ namespace Navisworks.Tests
             Assert.True(started.Wait(10000));
             Master = (AppCadMasterClient)ServiceClient.Singleton.appMaster;
             Assert.True(SpinWait.SpinUntil(() => ServiceClient.Singleton.IsConnected, 20000), "the plug-in did not join the service");
+            // then the model is opened in Navisworks
+            OnUiThread(() => Application.Open(Doc));
         }
 
         /// <summary>The service in an application domain of its own, its GUI program registered where it looks for it.</summary>
