@@ -89,11 +89,21 @@ namespace Navisworks.Tests
         }
 
         [Fact]
-        public void SchedulerAndLinkButtonsAskTheServiceGui()
+        public void ExportClashSchedulerAndLinkButtonsAskTheServiceGui()
         {
             int peer = host.Master.PeerID;
+            // Export 3D: the export request, with the wizard's buttons
+            var request = Assert.Single(Press("ID_Tab_1_Panel_1_Button_1"));
+            Assert.Equal("rpcRequestExport", request.Item1);
+            Assert.False(DorviLin.MsgArg.Deserialize(request.Item2).asBool.val);
+
+            // Clash Sync: the clash export request of this CAD
+            request = Assert.Single(Press("ID_Tab_1_Panel_1_Button_4"));
+            Assert.Equal("rpcRequestExportClashes", request.Item1);
+            Assert.Equal(peer, DorviLin.MsgArg.Deserialize(request.Item2).asInt.val);
+
             // Export Scheduler: the export request marked as night export
-            var request = Assert.Single(Press("ID_Tab_1_Panel_1_Button_6"));
+            request = Assert.Single(Press("ID_Tab_1_Panel_1_Button_6"));
             Assert.Equal("rpcRequestExport", request.Item1);
             var arg = DorviLin.MsgArg.Deserialize(request.Item2);
             Assert.True(arg.asBool.val);

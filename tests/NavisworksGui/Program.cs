@@ -34,6 +34,8 @@ namespace NavisworksGui
 
         public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer) => Answer("rpcRequestExport", data, answer, NoViewer);
 
+        public void rpcRequestExportClashes(AppCommon from, byte[] data, Action<byte[]> answer) => Answer("rpcRequestExportClashes", data, answer, NoViewer);
+
         public void rpcRequestLinkViewer(AppCommon from, byte[] data, Action<byte[]> answer) => Answer("rpcRequestLinkViewer", data, answer, NoViewer);
 
         public void rpcRequestProjectLink(AppCommon from, byte[] data, Action<byte[]> answer) =>
