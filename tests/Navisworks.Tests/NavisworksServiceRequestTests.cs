@@ -52,9 +52,14 @@ namespace Navisworks.Tests
             Assert.Equal(new[] { "1001", "1002" }, new[] { item.authoring_tool_id0, item.authoring_tool_id1 });
             Assert.Null(marker.camera);
 
-            // the full pass gives each clash a camera on it and a section box around it, in the exported axes
-            var full = Clashes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.I2_BUILD_CLASH_TEST, clash_box_scale = 1 });
+            // the full pass gives each clash a camera on it and a section box around it, in the exported axes, and the
+            // clashes the GUI names without a snapshot their pictures (blank: the stand-in has no renderer)
+            var full = Clashes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.I2_BUILD_CLASH_TEST, clash_box_scale = 1, markers = preview.markers });
             marker = Assert.Single(full.markers);
+            using (var picture = new System.Drawing.Bitmap(marker.snapshot.links.original))
+                Assert.Equal(host.Doc.ActiveView.Width, picture.Width);
+            using (var thumb = new System.Drawing.Bitmap(marker.snapshot.links.small))
+                Assert.Equal(300, thumb.Width);
             Assert.NotNull(marker.camera);
             Assert.Equal(6, marker.sectioncuts.Count);
             Assert.Contains(marker.sectioncuts, p => p.normal.y == 1 && System.Math.Abs(p.dist + 3 / 0.3048) < 1e-3); // the clash's top at 3 m, in the exported feet

@@ -140,7 +140,7 @@ namespace Evvirel
                             var box = BoundingBox3D.Empty;
                             foreach (var result in group.Children.OfType<ClashResult>().Take(maxClashesInGroup))
                             {
-                                mgr.m_claches.Add(Clash(result, mtest.m_guid, box_height_as_level, clash_box_scale, view));
+                                mgr.m_claches.Add(Clash(result, mtest.m_guid, box_height_as_level, clash_box_scale, view, pass, setGuidClashes));
                                 box = box.Extend(result.BoundingBox);
                             }
                             if (!box.IsEmpty)
@@ -148,12 +148,14 @@ namespace Evvirel
                                 mgr.bb_min = box.Min.ToVector3D();
                                 mgr.bb_max = box.Max.ToVector3D();
                                 SetView(mgr, box.Center, box.Size.Length, view);
+                                if (pass == NavisToEvvirel.ClashesGetPass.Full && IsSnapshotRequired(setGuidClashes, mgr.m_guid))
+                                    Snapshot(mgr, mgr.m_guid, out mgr.m_picture, out mgr.m_thumb_picture);
                             }
                             mtest.m_groups.Add(mgr);
                         }
                         else if (child is ClashResult result)
                         {
-                            mtest.m_clashes.Add(Clash(result, mtest.m_guid, box_height_as_level, clash_box_scale, view));
+                            mtest.m_clashes.Add(Clash(result, mtest.m_guid, box_height_as_level, clash_box_scale, view, pass, setGuidClashes));
                         }
                     }
                     tests.Add(mtest);
@@ -173,7 +175,8 @@ namespace Evvirel
             return comments.Select(c => new ClashCommentIT { m_body = c.Body, m_dateTime = c.CreationDate, m_user = c.Author }).ToList();
         }
 
-        static ClashIT Clash(ClashResult result, string testGuid, bool box_height_as_level, float clash_box_scale, Viewpoint view)
+        static ClashIT Clash(ClashResult result, string testGuid, bool box_height_as_level, float clash_box_scale, Viewpoint view,
+            NavisToEvvirel.ClashesGetPass pass, Dictionary<string, SMarker> setGuidClashes)
         {
             var box = ClashUtils.MakeBoundingBigger(result, box_height_as_level, clash_box_scale);
             var clash = new ClashIT
@@ -193,7 +196,42 @@ namespace Evvirel
             Item(result.Item1, out clash.m_source_file1, out clash.m_category1, out clash.m_discipline1, out clash.m_revitElementID1);
             Item(result.Item2, out clash.m_source_file2, out clash.m_category2, out clash.m_discipline2, out clash.m_revitElementID2);
             SetView(clash, result.Center, result.BoundingBox.Size.Length, view);
+            if (pass == NavisToEvvirel.ClashesGetPass.Full && IsSnapshotRequired(setGuidClashes, clash.m_guid))
+                Snapshot(clash, clash.m_guid, out clash.m_clash_pic_path, out clash.m_thumb_pic_path);
             return clash;
+        }
+
+        /// <summary>
+        /// The pictures of a clash or group: the current view moved to its view and written by Navisworks' image
+        /// plug-in (Utils.GetSnapshot) into the working folder as &lt;guid&gt;.jpg and &lt;guid&gt;_thumb.jpg; the view is put
+        /// back after. Null paths when no picture was made.
+        /// </summary>
+        static void Snapshot(ClashViewIT it, string guid, out string picture, out string thumb)
+        {
+            picture = thumb = null;
+            var current = Application.MainDocument.CurrentViewpoint;
+            var old = current.Value.CreateCopy();
+            var view = old.CreateCopy();
+            view.Position = it.m_cam_pos;
+            view.Rotation = new Rotation3D(new UnitVector3D(it.m_cam_axis.X, it.m_cam_axis.Y, it.m_cam_axis.Z), it.m_cam_angle);
+            view.Projection = it.m_cam_projection == 1 ? ViewpointProjection.Orthographic : ViewpointProjection.Perspective;
+            current.CopyFrom(view);
+            try
+            {
+                var snapshot = Utils.GetSnapshot();
+                if (snapshot == null)
+                    return;
+                string folder = System.IO.Path.Combine(ralveto.Utils.GlobalConfig.GetWorkingFolder(), "ClashSnapshots");
+                System.IO.Directory.CreateDirectory(folder);
+                picture = System.IO.Path.Combine(folder, guid + ".jpg");
+                thumb = System.IO.Path.Combine(folder, guid + "_thumb.jpg");
+                System.IO.File.WriteAllBytes(picture, snapshot.buffer_original);
+                System.IO.File.WriteAllBytes(thumb, snapshot.buffer_small);
+            }
+            finally
+            {
+                current.CopyFrom(old);
+            }
         }
 
         static void Item(ModelItem item, out string sourceFile, out string category, out int discipline, out string authoringToolId)
