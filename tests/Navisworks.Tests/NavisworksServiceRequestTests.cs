@@ -1,3 +1,4 @@
+extern alias navis;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Navisworks.Api;
@@ -76,6 +77,18 @@ namespace Navisworks.Tests
         }
 
         [Fact]
+        public void IssueTrackerStateIsReadyOnlyWithItsDataAndEditorReady()
+        {
+            bool Ready(int bits)
+            {
+                host.Request("rpcRequestMarker", vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.AP_IPC_CMD_PASS_PARAM_SYSTEM_STATE_NOTIFY, result = bits }));
+                return ((navis::Evvirel.NavisToEvvirel)navis::Evvirel.NavisToEvvirel.Instance).IsIssueTrackerReady;
+            }
+            Assert.True(Ready(3));
+            Assert.False(Ready(1));
+        }
+
+        [Fact]
         public void SwitchbackShowsTheViewersItemsAndSheet()
         {
             var camera = new CameraSwitchback { Type = vim.CameraTransform5.CameraType.Perspective, FieldOfView = 60 };
@@ -110,6 +123,16 @@ namespace Navisworks.Tests
                 Assert.False(host.Wall.IsHidden);
                 Assert.Equal(2, host.Doc.CurrentSelection.SelectedItems.Count);
 
+                // an issue puts its camera and its section cuts into the view; an issue made now carries the same cuts
+                var cut = new vim.SPlane5(new vim.Vector3 { x = 0, y = 1, z = 0 }, -5);
+                var issue = new From3d_Request { CommonArgs = new CommonArgs { Camera = camera, SectionCuts = new List<vim.SPlane5> { cut } }, Selected = new List<Entity>() };
+                response = PlainResponse.Deserialize(host.Request("RpcRequest_Switchback_FromIssue", From3d_Request.SerializeToBytes(issue)));
+                Assert.Equal(Result.Success, response.Result);
+                List<vim.SPlane5> cuts = null;
+                host.OnUiThread(() => cuts = navis::Evvirel.Utils.GetSectionsForIssue());
+                var back = Assert.Single(cuts);
+                Assert.Equal(new[] { 0.0, 1.0, 0.0, -5.0 }, new[] { back.normal.x, back.normal.y, back.normal.z, back.dist }.Select(v => System.Math.Round(v, 6)));
+
                 // a sheet named by the viewer becomes the active sheet
                 var sheet = new SheetInfo("sheet-a101", "Sheet: A101 - Plan", SheetType.Sheet2d);
                 host.Doc.DocumentInfo.Children.Add(sheet);
@@ -125,6 +148,7 @@ namespace Navisworks.Tests
                     host.Doc.Models.ResetAllHidden();
                     host.Doc.CurrentSelection.Clear();
                     host.Doc.SetActiveSheet("3d");
+                    navis::Evvirel.ViewPoints.SectionsExecute(new List<vim.SPlane5>(), false);
                 });
             }
         }
