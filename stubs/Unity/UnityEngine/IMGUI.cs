@@ -199,6 +199,7 @@ namespace UnityEngine
 
 		public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
 		public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
+		public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
 		public void Draw(Rect position, GUIContent content, int controlID) { }
 		public void Draw(Rect position, GUIContent content, int controlID, bool on) { }
 		public void DrawCursor(Rect position, GUIContent content, int controlID, int character) { }

@@ -115,5 +115,6 @@ namespace UnityEngine
 		public static Gyroscope gyro => m_Gyro;
 		public static IMECompositionMode imeCompositionMode { get; set; }
 		public static string compositionString => "";
+		public static Vector2 compositionCursorPos { get; set; }
 	}
 }
