@@ -1,6 +1,4 @@
 using iGUI;
-using iGUI.Style;
-using iGUI.Events;
 using ui.common;
 
 using System;
@@ -11,7 +9,6 @@ using Event = UnityEngine.Event;
 using EventType = UnityEngine.EventType;
 using Tuple = System.Tuple;
 using Action = System.Action;
-using Tooltip = ui.common.Tooltip;
 
 namespace ui.text
 {
