@@ -6,6 +6,15 @@ namespace ui.common
     /// </summary>
     public class ToggleButton : MultistateButton
     {
+        /// <summary>
+        /// The states under the names the settings controllers use: 1 is on.
+        /// </summary>
+        public static class CheckedState
+        {
+            public const int Unchecked = 0;
+            public const int Checked = 1;
+        }
+
         public void On()
         {
             CurrentState = 1;
