@@ -4,9 +4,10 @@ namespace ui6
 {
 	/// <summary>
 	/// Something a list lays out: it keeps its position whether or not it has a view, and creates
-	/// or releases its view as it scrolls in or out.
+	/// or releases its view as it scrolls in or out. A filtered item takes no room in a list
+	/// (ReusableItemController6 skips it).
 	/// </summary>
-	public interface IDrawable
+	public interface IDrawable : IFilterable
 	{
 		bool IsViewExist { get; }
 		void Create(Transform parent);

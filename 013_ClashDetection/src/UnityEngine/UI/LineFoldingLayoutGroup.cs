@@ -323,7 +323,7 @@ namespace UnityEngine.UI
         private float GetPos(int axis)
         {
             var size  = rectTransform.rect.size[axis];
-            var min   = axis == (int) Axis.Horizontal ? padding.left : padding.top;
+            float min = axis == (int) Axis.Horizontal ? padding.left : padding.top;
             
             // With nothing flexible and spare room, the block is placed by childAlignment. Rect
             // 300, preferred 200 and padding 20 give a 180 content offset.

@@ -120,7 +120,7 @@ namespace ui.common
         // Only active children not marked ignore by ui3ElementLayout are counted, for both the sum
         // and the spacing.
         var count = 0;
-        var preferredWidth = holder.margin.left + holder.margin.right
+        float preferredWidth = holder.margin.left + holder.margin.right
                              + holder.padding.left + holder.padding.right;
         
         for (var i = 0; i < holder.itemCount; i++)
@@ -167,7 +167,7 @@ namespace ui.common
         }
 
         var count = 0;
-        var preferredHeight = holder.margin.top + holder.margin.bottom
+        float preferredHeight = holder.margin.top + holder.margin.bottom
                               + holder.padding.top + holder.padding.bottom;
 
         for (var i = 0; i < holder.itemCount; i++)
