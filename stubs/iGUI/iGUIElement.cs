@@ -191,6 +191,11 @@ namespace iGUI
 				container.sortItems();
 		}
 
+		/// <summary>The stand-in draws with style itself, so there is no derived style to rebuild.</summary>
+		public virtual void refreshStyle()
+		{
+		}
+
 		public GUIStyle getCopyStyle(string styleName)
 		{
 			var skin = GUI.skin;
