@@ -1,5 +1,6 @@
 using ui;
 using ui6;
+using ui6.generic_search;
 using UnityEngine;
 using System.Collections.Generic;
 using System;

@@ -85,7 +85,7 @@ public class SelectableStatus : BaseViewIGUI, IClickable
     /// </summary>
     public void Refresh(MarkersHelper.Status data, bool state)
     {
-        status.Refresh(data);
+        status.Refresh(data, null);
         highlight.setEnabled(state);
     }
 }

@@ -18,7 +18,7 @@ public abstract class ViewModelBase<W> : IViewModel5<W> where W : Component, IVi
   /// Spawns and fills the view only on the first call after a release; later calls just move it to
   /// y.
   /// </summary>
-  public virtual void Repaint(W prefab, Transform parent, float y) {
+  public virtual void Repaint(W prefab, Transform parent, float y = 0f) {
     if (View == null) {
       var go = prefab.gameObject.Spawn();
 

@@ -95,7 +95,7 @@ namespace settings.transfer.export
 
         private void HandleExtraAuthWarningClick(UnityEngine.EventSystems.PointerEventData eventData)
         {
-            LicensesHelper.ShowAuthWarning(UserText.ProjectsAuthWarning);
+            LicensesHelper.ShowAuthWarning(UserText.ProjectsAuthWarning, null);
         }
 
         public void SetContext(TransferSettingsScreenContext context)

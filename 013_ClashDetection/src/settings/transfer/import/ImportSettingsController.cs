@@ -471,7 +471,7 @@ namespace settings.transfer.import
 
             doesImportProjectSettingsElement.Area.onPointerClickWasOccurred += (PointerEventData data) => DoesImportProjectSettings = !DoesImportProjectSettings;
             needAuthenticationWarningElement.onPointerClickWasOccurred += (PointerEventData data) =>
-                 LicensesHelper.ShowAuthWarning(UserText.ProjectsAuthWarning);
+                 LicensesHelper.ShowAuthWarning(UserText.ProjectsAuthWarning, null);
             projectsPicker.OnLoaded += () => VisualState = VisualStateEnum.ProjectListHasLoaded;
             projectsPicker.OnLoadStarted += () => VisualState = VisualStateEnum.LoadingProjectList;
             projectsPicker.OnLoadError += () => VisualState = VisualStateEnum.ProjectListErrorHasOccured;

@@ -64,7 +64,7 @@ namespace settings.transfer.import
 
 			needAuthenticationWarningElement.onPointerClickWasOccurred += data =>
 			{
-				LicensesHelper.ShowAuthWarning(UserText.ProjectsAuthWarning);
+				LicensesHelper.ShowAuthWarning(UserText.ProjectsAuthWarning, null);
 			};
 		}
 
