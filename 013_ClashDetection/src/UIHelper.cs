@@ -307,7 +307,7 @@ public static class UIHelper
         return rebuild;
     }
 
-    public static void ShiftToggle<T>(List<T> elements, T lastClickedElement, T toElem) where T : class, ITogglable, IFilterable
+    public static void ShiftToggle<T>(List<T> elements, T lastClickedElement, T toElem) where T : class, ITogglable, IHasToggleState, IFilterable
     {
         bool stateToToggle;
         List<T> elementsToToggle;

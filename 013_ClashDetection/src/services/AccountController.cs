@@ -56,7 +56,7 @@ namespace services
 				}
 			};
 
-			var revision = Singleton<RevisionControl>.Instance;
+			var revision = Singleton<global::RevisionControl>.Instance;
 			revision.TicketChanged += ticket => UpdateAvatar();
 			UpdateAvatar();
 
@@ -74,7 +74,7 @@ namespace services
 				}
 
 				var resInfo = doesErrorHappen ? new ResultInfo(Result.Status_WebQuery_WrongValue) : ResultInfo.Ok;
-				Singleton<RevisionControl>.Instance.ReadTicket(resInfo);
+				Singleton<global::RevisionControl>.Instance.ReadTicket(resInfo);
 
 				LoadedProject.Instance = null;
 			};

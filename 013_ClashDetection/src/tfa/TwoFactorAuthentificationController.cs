@@ -236,7 +236,7 @@ namespace tfa
 					// still runs.
 					if (result.IsOk || result.res == Result.Status_WebQuery_Expired)
 					{
-						Singleton<RevisionControl>.Instance.ReadTicket(result, serverNode);
+						Singleton<global::RevisionControl>.Instance.ReadTicket(result, serverNode);
 						if (successAction != null)
 						{
 							successAction(result);

@@ -1,5 +1,6 @@
 using application.logic;
 using static iTweeniGUI;
+using static iTween;
 using ui.screens;
 using UnityEngine;
 
