@@ -362,6 +362,14 @@ namespace amazon.lib
             nodes = ServersList;
         }
 
+        /// <summary>The region list as the viewer awaits it, with NotExists while it is not known.</summary>
+        public static Task<(ResultInfo, ServerNodes)> GetServersListAsync(CancellationToken cancel)
+        {
+            var nodes = ServersList;
+            var res = nodes != null ? ResultInfo.Ok : new ResultInfo(Result.NotExists, "no regions");
+            return Task.FromResult((res, nodes));
+        }
+
         /// <summary>The region to use when the user picks none: the auto-detect entry's.</summary>
         public static void RequestNearestRegionId(Action<ResultInfo, string> answer)
         {
