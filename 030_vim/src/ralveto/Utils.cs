@@ -661,6 +661,14 @@ namespace ralveto
                 foreach (var e in las) all.Add("*" + e);
                 return string.Join(";", all.ToArray());
             }
+
+            /// <summary>
+            /// The file-dialog filter of the supported point clouds (the same patterns as GetTypes).
+            /// </summary>
+            public static string GetFilterString()
+            {
+                return GetTypes();
+            }
         }
 
         /// <summary>
