@@ -7,7 +7,6 @@ using ui6;
 using RightLevel = project.settings.RightLevel;
 using @async;
 
-using DataModel = vim.VisualIssueManagerData;
 
 namespace settings
 {

@@ -23,7 +23,7 @@ namespace project.settings
 
 	using _GridModels = vim.SGridModels;
 	using _SLevelModel = vim.SLevelModel;
-	using _sPermanentLinkIdNamed = vim.sPermanentLinkIdNamed;
+	using _sPermanentLinkIdNamed = Evvirel.Clashes.SPermanentLinkIdNamed;
 
 
 	/// <summary>

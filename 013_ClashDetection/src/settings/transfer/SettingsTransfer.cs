@@ -3,8 +3,6 @@ using UnityEngine;
 using ralveto;
 using @async;
 using settings.transfer;
-using IssueMeta = vim.IssueMetaData;
-using ViewPointMeta = vim.ViewPointMetaData;
 using fts;
 
 namespace settings.transfer
