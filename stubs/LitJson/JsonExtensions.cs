@@ -117,4 +117,19 @@ namespace LitJson
 			}
 		}
 	}
+
+	/// <summary>
+	/// The fork's ref form of TryGetValue: value keeps what the caller put in it (its default) unless
+	/// the key is read. In its own class, as C# allows no ref and out overloads side by side in one.
+	/// </summary>
+	public static class JsonRefExtensions
+	{
+		public static bool TryGetValue<T>(this JsonData json, string key, ref T value)
+		{
+			if (!json.TryGetValue(key, out T read))
+				return false;
+			value = read;
+			return true;
+		}
+	}
 }
