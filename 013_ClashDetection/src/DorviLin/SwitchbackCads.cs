@@ -156,7 +156,7 @@ namespace DorviLin
             {
                 Camera = cameraSwitchback,
                 SectionCuts = sectionBox?.Value,
-                IsBcf = marker.InternalPropertyTryGet("BcfGuid", ref bcfGuid),
+                IsBcf = marker.InternalPropertyTryGet("BcfGuid", out bcfGuid),
                 Version = marker.Version > 0 ? MarkerVersion.AuthoringToolId : MarkerVersion.LumiraId,
             };
 
@@ -238,7 +238,7 @@ namespace DorviLin
             {
                 Camera = cameraSwitchback,
                 SectionCuts = sectionBox?.Value,
-                IsBcf = clashData.InternalPropertyTryGet("BcfGuid", ref bcfGuid),
+                IsBcf = clashData.InternalPropertyTryGet("BcfGuid", out bcfGuid),
                 Version = clashData.Version > 0 ? MarkerVersion.AuthoringToolId : MarkerVersion.LumiraId,
             };
 
@@ -281,7 +281,7 @@ namespace DorviLin
             var transform = default(vim.MarkerAPI.BindTransform);
             // When no bind transform is found, hasTransform is false and the sheet is created
             // without it.
-            bool hasTransform = Marker.api.GetBindTransform(marker?.bind3d, ref transform);
+            bool hasTransform = Marker.api.GetBindTransform(marker?.bind3d, out transform);
             var request = new From2d_Request
             {
                 Sheet = marker?.sheet?.create(hasTransform, transform),

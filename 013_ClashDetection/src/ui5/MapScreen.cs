@@ -71,7 +71,7 @@ namespace ui5
 					{
 						// The grid warning is only computed while grids are on; with them off the
 						// tooltip is cleared and the warning hidden.
-						var		data = settings.VisualTabModelImpl.Instance.Grids.LinkIdNameds;
+						var		data = project.settings.VisualTabModelImpl.Instance.Grids.LinkIdNameds;
 						(hasWarning, tooltipMessage) = CDStateHelper.GetMapGridMissingOrNoModelWarning(data, true);
 					}
 

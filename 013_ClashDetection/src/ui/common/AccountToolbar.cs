@@ -50,7 +50,7 @@ namespace ui.common
         if (id == 0)
         {
           // edit profile
-          ProfileScreen.Instance.Minimized = false;
+          Singleton<ProfileScreen>.Instance.Minimized = false;
         }
         else
         {
