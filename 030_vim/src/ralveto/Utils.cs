@@ -875,6 +875,12 @@ namespace ralveto
                 /// </summary>
                 public bool MultithreadSP { get; set; } = true;
 
+                /// <summary>
+                /// The viewer offers the units setting for every model, not only for the point
+                /// clouds of plug-ins that support it.
+                /// </summary>
+                public bool ForceShowUnits { get; set; }
+
                 public ConfigFile.IgnoreErrors IgnoreErrors { get; set; }
 
                 // The Revit plug-in's settings.
