@@ -1175,12 +1175,12 @@ public class MainBottomToolbar : MonoBehaviour
 
     void FitWithDirection(Vector3 forward)
     {
-        CameraHelper.ZoomToFit(Singleton<AdvancedCamera>.Instance, direction: forward, animate: true);
+        CameraHelper.ZoomToFit(Singleton<AdvancedCamera>.Instance, forward, immediately: false);
     }
 
     void Fit2Screen()
     {
-        CameraHelper.ZoomToFit(Singleton<AdvancedCamera>.Instance, animate: true);
+        CameraHelper.ZoomToFit(Singleton<AdvancedCamera>.Instance, immediately: false);
     }
 
     void GoToCenter_clickCallback() => CameraHelper.MoveToCenter(Singleton<AdvancedCamera>.Instance);
@@ -1204,7 +1204,7 @@ public class MainBottomToolbar : MonoBehaviour
         else
         {
             // Without a home viewpoint, the fallback is fit-to-screen plus clearing the section.
-            CameraHelper.ZoomToFit(Singleton<AdvancedCamera>.Instance, animate: true);
+            CameraHelper.ZoomToFit(Singleton<AdvancedCamera>.Instance, immediately: false);
 
             SectionPlaneModel.Instance.Clear();
         }

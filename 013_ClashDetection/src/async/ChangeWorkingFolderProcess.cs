@@ -225,7 +225,7 @@ namespace async
 				yield break;
 			}
 
-			GlobalConfig.SetWindowsWorkingFolder(toFolder);
+			ralveto.Utils.SetWindowsWorkingFolder(toFolder);
 			// The old location is kept so it can still be found after the restart.
 			PlayerPrefs.SetString("PrevWorkingFolder", curFolder);
 			PlayerPrefs.Save();
@@ -252,7 +252,7 @@ namespace async
 
 		private ProgressAsync DirectoryCopy(string sourceDirName, string destDirName)
 		{
-			var progress = new ProgressAsync( progressAction: null, isThreadSafe: false );
+			var progress = new ProgressAsync(null);
 
 			System.Threading.ThreadPool.QueueUserWorkItem((object _state) =>
 			{

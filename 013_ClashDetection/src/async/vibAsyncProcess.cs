@@ -34,8 +34,8 @@ namespace async
 			Result = new ResultInfo(amazon.lib.Result.Started);
 			IsCompleted = false;
 
-			// Thread safe because the tracker is written by a worker and read from the UI thread.
-			Process = new ProgressAsync(progressAction: null, isThreadSafe: true); 
+			// No update callback: a worker writes the tracker and the UI thread reads it.
+			Process = new ProgressAsync(null); 
 		}
 
 		/// <summary>

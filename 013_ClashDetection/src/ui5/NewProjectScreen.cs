@@ -409,17 +409,17 @@ namespace ui5
             /// </summary>
             private void ImportSettingsResponceHandler(ResultInfo result, List<TransferSettings.Responce> responces)
             {
-                if (result.res == Result.ERROR_CONNECT || result.res == Result.ERROR_CONNECTION_NO_INTERNET)
+                if (result.res == amazon.lib.Result.ERROR_CONNECT || result.res == amazon.lib.Result.ERROR_CONNECTION_NO_INTERNET)
                 {
                     Trace.Error(UserText.SettingsTransferFailedNetworkError);
                     this.Progress = 0.75f;
                 }
-                else if (result.res == Result.kError_DataBase || result.res == Result.ERROR_WRONG_DATA_TYPE)
+                else if (result.res == amazon.lib.Result.kError_DataBase || result.res == amazon.lib.Result.ERROR_WRONG_DATA_TYPE)
                 {
                     Trace.Error(UserText.SettingsTransferFailedServerError);
                     this.Progress = 0.75f;
                 }
-                else if (result.res == Result.ERROR_WRONG_EXTERNAL_STATE && responces != null && responces.Count > 0 && attemptCounter < maxAttemptNumber)
+                else if (result.res == amazon.lib.Result.ERROR_WRONG_EXTERNAL_STATE && responces != null && responces.Count > 0 && attemptCounter < maxAttemptNumber)
                 {
                     attemptCounter++;
                     FireImportSettingsRequest(responces[0]);
@@ -1056,7 +1056,7 @@ namespace ui5
         void input2.IConsumer.Fill(input2.Input2Log log)
         {
             log.Add(UnityHelpers.FullName(this));
-            input2.TriggerData.Fill(log, this.hotkeys, manualyConsume: true);
+            input2.TriggerData.Fill(log, this.hotkeys, true);
         }
         private void InitializeHotkeys()
         {
