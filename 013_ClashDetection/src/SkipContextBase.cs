@@ -361,7 +361,7 @@ public sealed class CommonSkipContext : SkipContextBase
         if (itemInfo != null)
         {
             item = UserText.Document;
-            name = itemInfo.name;
+            name = itemInfo.displayName;
         }
         else if (folder_id != null)
         {

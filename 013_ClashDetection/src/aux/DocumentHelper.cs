@@ -1,5 +1,6 @@
 // New in the build: written from its callers (the documents gallery, sheet import, the sheet viewer and its
-// export to PDF, the sheet filters, viewports and presets that need a name not yet taken).
+// export to PDF, the sheet filters, viewports and presets that need a name not yet taken, hyperlinks to files and
+// the toolbars that add a viewpoint).
 using System.Collections.Generic;
 using ralveto;
 
@@ -48,6 +49,53 @@ namespace aux
         public static string GetSourceFileName(Project.IDocument doc)
         {
             return (doc as Project.Sheet)?.sheet?.GetSourceFilename();
+        }
+
+        /// <summary>
+        /// The full name followed by the sheet's revision from the CAD export, "Name (Rev 3)"; the name
+        /// alone when there is none.
+        /// </summary>
+        public static string GetFullNameWithRevision(Project.IDocument doc)
+        {
+            var name = doc.GetFullName();
+            var revision = doc.GetDescription("Revision Number");
+            return string.IsNullOrEmpty(revision) ? name : string.Format("{0} (Rev {1})", name, revision);
+        }
+
+        /// <summary>
+        /// Opens a linked file with the program the system assigns to it.
+        /// </summary>
+        public static void Preview(string path)
+        {
+            UnityHelpers.OpenURL("file://" + path);
+        }
+
+        /// <summary>
+        /// Copies a downloaded file into the CDE temp folder under its own name and opens it there with
+        /// the program the system assigns to that name's extension (the download cache names files by
+        /// hash). mimeType is the caller's note of the file's type; the extension decides. False when
+        /// the file can't be copied or opened.
+        /// </summary>
+        public static bool TryOpenFileViaCDETmp(string path, string fileName, string mimeType = null)
+        {
+            if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path))
+                return false;
+            var copy = vim.CDETmp.Insert(path, string.IsNullOrEmpty(fileName) ? System.IO.Path.GetFileName(path) : fileName);
+            return copy != null && UnityHelpers.OpenURL("file://" + copy);
+        }
+
+        /// <summary>
+        /// Adds a viewpoint of the current view to the viewpoints tree, after its selection; a failure
+        /// is logged.
+        /// </summary>
+        public static async void CreateNewViewpoint()
+        {
+            var tree = Singleton<global::ViewpointsTreeController>.Instance;
+            if (tree == null)
+                return;
+            var res = await tree.CreateNewViewpointAsync(System.Threading.CancellationToken.None);
+            if (!res.resInfo.IsOk)
+                UnityEngine.Debug.LogWarning("Can't create a viewpoint: " + res.resInfo);
         }
 
         public static void SetDescription(this Project.IDocument doc, string description)

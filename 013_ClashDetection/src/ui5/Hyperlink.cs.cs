@@ -79,7 +79,7 @@ namespace ui5
 	        // A failing open is logged but still counts as handled, so ExternalLinks is not tried.
 	        try
 	        {
-		        if (link.linkType == UIHelper.LinkTypeEnum.WEB_URL)
+		        if (link.linkType == UIHelper.LinkTypeEnum.Web)
 			        UnityHelpers.OpenURL(link.url);
 		        else if (link.linkType == UIHelper.LinkTypeEnum.File)
 			        DocumentHelper.Preview(link.url);
