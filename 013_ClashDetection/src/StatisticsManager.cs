@@ -33,8 +33,8 @@ internal sealed class StatisticsManager : MonoBehaviour
     {
         // The device id is kept in PlayerPrefs under deviceIdKey. These handlers are registered
         // before the consolidated-binary early return, so they are set in both modes.
-        RevisionControl.ReadDeviceIdFunc += () => PlayerPrefs.GetString(deviceIdKey, string.Empty);
-        RevisionControl.WriteDeviceIdFunc += (key) => PlayerPrefs.SetString(deviceIdKey, key);
+        amazon.lib.v2.RevisionControl.ReadDeviceIdFunc += () => PlayerPrefs.GetString(deviceIdKey, string.Empty);
+        amazon.lib.v2.RevisionControl.WriteDeviceIdFunc += (key) => PlayerPrefs.SetString(deviceIdKey, key);
 
         if (config.StartupSettings.IsBinaryConsolidated)
         {
@@ -51,7 +51,7 @@ internal sealed class StatisticsManager : MonoBehaviour
         };
 
         Utils.SystemInfo systemInfoTemp;
-        RevisionControl.TryReadDeviceId(out systemInfoTemp);
+        amazon.lib.v2.RevisionControl.TryReadDeviceId(out systemInfoTemp);
 
         // The first timed send comes one full autoSendInterval after start, for example 120
         // seconds by default.
@@ -85,7 +85,7 @@ internal sealed class StatisticsManager : MonoBehaviour
                 yield return new WaitForSeconds(1);
             }
 
-            sessionStartResult = RevisionControl.StatsSessionStart(null);
+            sessionStartResult = amazon.lib.v2.RevisionControl.StatsSessionStart(null);
             Debug.LogFormat("session was stated: {0}", sessionStartResult);
         }
     }

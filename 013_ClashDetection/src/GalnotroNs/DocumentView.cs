@@ -142,7 +142,7 @@ namespace GalnotroNs
             var renderTask = CreateRenderTask(sheetRenderArea, true);
             // The dependent view of a linked pair renders at its own priority, separate from
             // ordinary views.
-            var flags = IsDependentLink ? Task.Priority.RenderLinkedDoc : Task.Priority.Normal;
+            var flags = IsDependentLink ? Task.Priority.LinkedSheetView : Task.Priority.Default;
             return VectorDocumentProcessor.Instance.AsyncRenderWithContinuation(renderTask, Texture, flags);
         }
 

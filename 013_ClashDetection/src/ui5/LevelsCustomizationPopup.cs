@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using aux;
+using Assets.Scripts.Menu.Properties.PropertiesManager.PropertiesPanels.MultiObjectPropertiesPanels;
 using clashes;
 using ClashDetection;
 using input2;

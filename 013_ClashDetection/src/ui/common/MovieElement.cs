@@ -284,7 +284,7 @@ namespace ui.common
                 ResetMovie();
 
                 // INTERRUPTED results are neither logged nor shown to the user.
-                if (result != Result.INTERRUPTED)
+                if (result != Result.Interrupted)
                 {
                     Debug.LogError("Error while downloading: " + MovieUrl + ", result: " + result);
                     Trace.Error(string.Format(UserText.CantDownloadVideo, MovieUrl));
