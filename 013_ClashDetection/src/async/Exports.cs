@@ -39,7 +39,14 @@ namespace async
         Skip = 1,
 
         Terminate = 2,
-        SkippAll = 3
+        SkippAll = 3,
+
+        /// <summary>
+        /// Abort is Terminate under the process's name for it; Stop ends the whole operation, and a
+        /// process terminates on it as on Abort.
+        /// </summary>
+        Abort = Terminate,
+        Stop = 4
     }
 
 

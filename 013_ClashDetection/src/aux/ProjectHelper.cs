@@ -470,7 +470,7 @@ namespace aux
             var linkedGridsModelState = CDStateHelper.GetModelState(linkedModel);
             // Configured means the model reference is neither null nor empty, whether or not the
             // model is loaded.
-            return linkedGridsModelState != CDStateHelper.ModelIdState.ID_NULL && linkedGridsModelState != CDStateHelper.ModelIdState.ID_EMPTY;
+            return linkedGridsModelState != CDStateHelper.ModelIdState.NOT_SET && linkedGridsModelState != CDStateHelper.ModelIdState.ID_EMPTY;
         }
         
         public static bool IsLinkedModelLoaded(Project.Props5.EntityIdNamed linkedModel)
@@ -482,7 +482,7 @@ namespace aux
 
         public static void ShowProjectLevelsCustomizationPopup()
         {
-            var tagging = VisualTabModelImpl.Instance.Level.IsUseLevelAbovePoint ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact : WayOfLevelTaggingEnum.UseThePointHeight;
+            var tagging = VisualTabModelImpl.Instance.Level.IsUseLevelAbovePoint ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact : WayOfLevelTaggingEnum.UseTheLevelOfTheArtifact;
             var levelModels = ProjectManager.Instance.OrderedLinkedModels;
             var levelModel = VisualTabModelImpl.Instance.Level.LinkIdNamed;
 
@@ -508,7 +508,7 @@ namespace aux
             var gridModels = ProjectManager.Instance.OrderedLinkedModels;
             // When there are no linked models the popup always opens with closest-links tagging,
             // whatever the stored setting.
-            var tagging = gridModels != null && VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity : WayOfGridTaggingEnum.UseClosestLinks;
+            var tagging = gridModels != null && VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity : WayOfGridTaggingEnum.StoreTheClosestGridIntersection;
             var within = VisualTabModelImpl.Instance.Grids.ProximityOfGridIntersections;
             var linkIds = VisualTabModelImpl.Instance.Grids.LinkIdNameds;
 
