@@ -34,8 +34,8 @@ namespace AppSetPicker
 			this.isToggleEnabled = isToggleEnabled;
 			this.Name = data.Name;
 			// Any link status other than ON counts as broken.
-			this.IsBroken = data.LinkFoundStatus != vim.AppearSet.LinkFoundStatusEnum.ON;
-			this.IsShared = data.share == AppearSet.ShareEnum.ON;
+			this.IsBroken = data.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok;
+			this.IsShared = data.share == AppearSet.ShareEnum.Everyone;
 			this.AppSet = data;
 		}
 

@@ -24,8 +24,8 @@ namespace AppSetPicker
 		public SetPresenterIGUI(AppearSet data, SetElementIGUI prefab) : base(prefab)
 		{
 			this.Name = data.Name;
-			this.IsBroken = data.LinkFoundStatus != vim.AppearSet.LinkFoundStatusEnum.ON;
-			this.IsShared = data.share == AppearSet.ShareEnum.ON;
+			this.IsBroken = data.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok;
+			this.IsShared = data.share == AppearSet.ShareEnum.Everyone;
 			this.AppSet = data;
 		}
 

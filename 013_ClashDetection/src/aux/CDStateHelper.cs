@@ -572,11 +572,11 @@ namespace aux
 			var searchSetStatus = loadedSearchset.Status;
 			switch (searchSetStatus)
 			{
-				case vim.MarkerSearchSet.SearchSetStatus.Recursive:
+				case vim.MarkerSearchSet.SearchSetStatus.RecursiveLink:
 					return (SearchsetSettingStatus.RECURSIVE, loadedSearchset);
-				case vim.MarkerSearchSet.SearchSetStatus.LinkToDeleted:
+				case vim.MarkerSearchSet.SearchSetStatus.BrokenLink:
 					return (SearchsetSettingStatus.LINK_TO_DELETED, loadedSearchset);
-				case vim.MarkerSearchSet.SearchSetStatus.LinkToLocal:
+				case vim.MarkerSearchSet.SearchSetStatus.LinkFromSharedToPersonal:
 					return (SearchsetSettingStatus.LINK_TO_LOCAL, loadedSearchset);
 				// Any status not listed, including future ones, is treated as OK.
 				default:
@@ -634,7 +634,7 @@ namespace aux
 			// Personal sets only count as a problem on a cloud project. When no project is loaded,
 			// IsLocal is null and the comparison with false fails, so no warning is given.
 			return LoadedProject.Instance?.IsLocal == false
-				&& searchset?.share == vim.MarkerSearchSet.ShareEnum.personal;
+				&& searchset?.share == vim.MarkerSearchSet.ShareEnum.Personal;
 		}
 
 		public static (bool usingZones, bool hasWarning, string message, bool attentionBorder) GetZoneInfoMetadataWarning(SClashesTestClashMetadata metadata,
@@ -909,11 +909,11 @@ namespace aux
             var searchSetStatus = loadedSearchset.Status;
             switch (searchSetStatus)
             {
-                case vim.MarkerSearchSet.SearchSetStatus.Recursive:
+                case vim.MarkerSearchSet.SearchSetStatus.RecursiveLink:
                     return (SearchsetSettingStatus.RECURSIVE, loadedSearchset);
-                case vim.MarkerSearchSet.SearchSetStatus.LinkToDeleted:
+                case vim.MarkerSearchSet.SearchSetStatus.BrokenLink:
                     return (SearchsetSettingStatus.LINK_TO_DELETED, loadedSearchset);
-                case vim.MarkerSearchSet.SearchSetStatus.LinkToLocal:
+                case vim.MarkerSearchSet.SearchSetStatus.LinkFromSharedToPersonal:
                     return (SearchsetSettingStatus.LINK_TO_LOCAL, loadedSearchset);
                 default:
                     return (SearchsetSettingStatus.OK, loadedSearchset);
@@ -1497,12 +1497,12 @@ namespace aux
 				{
 					switch (at.LinkFoundStatus)
 					{
-						case ralveto.Project.Props5.Search.LinkFoundStatusEnum.LinkCantBeCorrected:
-						case ralveto.Project.Props5.Search.LinkFoundStatusEnum.LinkedSetWasScanned:
+						case ralveto.Project.Props5.Search.LinkFoundStatusEnum.Broken:
+						case ralveto.Project.Props5.Search.LinkFoundStatusEnum.NotFound:
 							return CDAppearanceTemplateStatus.LINK_TO_MISSING_SEARCHSET;
-						case ralveto.Project.Props5.Search.LinkFoundStatusEnum.LinkedSetIsRecursive:
+						case ralveto.Project.Props5.Search.LinkFoundStatusEnum.Recursive:
 							return CDAppearanceTemplateStatus.LINK_TO_RECURSIVE_SEARCHSET;
-						case ralveto.Project.Props5.Search.LinkFoundStatusEnum.LinkedSetIsLocal:
+						case ralveto.Project.Props5.Search.LinkFoundStatusEnum.SharedToPersonal:
 							return CDAppearanceTemplateStatus.LINK_TO_LOCAL_SEARCHSET;
 					}
 				}
@@ -1517,7 +1517,7 @@ namespace aux
 		private static bool IsPersonalATOnCloudProject(vim.AppearSet at)
 		{
 			return LoadedProject.Instance?.IsLocal == false
-				&& at?.share == vim.AppearSet.ShareEnum.personal;
+				&& at?.share == vim.AppearSet.ShareEnum.Personal;
 		}
 
 		#endregion
