@@ -432,7 +432,7 @@ namespace aux
             return (hasWarning, message, attentionBorder);
         }
 
-        public static (bool hasWarning, string message, bool attentionBorder) GetCantUseGridsWarning(IEnumerable<EntityIdNamed> clashTestModels, IEnumerable<EntityIdNamed> projectModels, bool shortWaring)
+        public static (bool hasWarning, string message, bool attentionBorder) GetCantUseGridsWarning(IEnumerable<EntityIdNamed> clashTestModels, IEnumerable<EntityIdNamed> projectModels, bool shortWaring = false)
         {
             bool collectMissings = !shortWaring;
             var (clashTestState, missingClashTestModels) = GetGridModelsState(clashTestModels, collectMissings);
@@ -720,7 +720,7 @@ namespace aux
             return (hasWarning, message, attentionBorder);
         }
 
-        public static (bool hasWarning, string message, bool attentionBorder) GetCantUseZonesWarning(ralveto.Project.Props5.Search.SetRef searchsetRef, bool shortWaring)
+        public static (bool hasWarning, string message, bool attentionBorder) GetCantUseZonesWarning(ralveto.Project.Props5.Search.SetRef searchsetRef, bool shortWaring = false)
         {
             bool hasWarning = false;
             string message = string.Empty;
