@@ -519,7 +519,7 @@ where T : class, IViewLogic<W>, IHasHeight
         }
     }
 
-    public void FocusOnElem(T elem, float time, bool forceFocusOnTop, bool tryExecuteThisFrame)
+    public void FocusOnElem(T elem, float time = 0f, bool forceFocusOnTop = false, bool tryExecuteThisFrame = false)
     {
         elemToFocus = elem;
         listIsDirty = true;

@@ -36,7 +36,7 @@ public sealed class SimpleWaitingWindowLogic : IToggleConsumer
 
     private void ChangeVisibility(bool visible) => ui.Toggle(visible);
 
-    public void Load<DATA>(ILoader<DATA> process, Action<DATA> handler, Action onCanceled)
+    public void Load<DATA>(ILoader<DATA> process, Action<DATA> handler, Action onCanceled = null)
     {
         IsVisible.Value = true;
 

@@ -679,7 +679,7 @@ namespace aux
             public int index { get; private set; }
             public bool IsPin2dVisible { get; private set; }
 
-            public StampIssueApplyData(float scale, ColorTypeEnum color, string abr, bool IsPin2dVisible, int index)
+            public StampIssueApplyData(float scale, ColorTypeEnum color, string abr, bool IsPin2dVisible, int index = 0)
             {
                 this.scale = scale;
                 this.color = color;

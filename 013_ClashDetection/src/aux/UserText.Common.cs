@@ -31,6 +31,7 @@ namespace aux
 		public const string SecondaryLocaleKey = "Secondary";
 		public const string StatusInProgressLocaleKey = "In Progress";
 		public const string StatusSolvedLocaleKey = "Solved";
+		public const string userPasswordTipKey = "The password needs at least 8 characters, with a digit, an uppercase and a lowercase letter";
 
 		[NotNull] public static string AND => GetLocalizedString("AND");
 		[NotNull] public static string Add => GetLocalizedString("Add");

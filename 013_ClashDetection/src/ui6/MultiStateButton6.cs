@@ -6,6 +6,15 @@ namespace ui6
 {
 	[RequireComponent(typeof(Button))]
 	public class MultiStateButton6 : MonoBehaviour {
+		/// <summary>
+		/// The state numbers under their callers' names: 0 normal, 1 selected (as SetState(selected ? 1 : 0)), 2 disabled.
+		/// </summary>
+		public static class eStates {
+			public const int Normal = 0;
+			public const int Selected = 1;
+			public const int Disabled = 2;
+		}
+
 		[SerializeField] Button button;
 
 
