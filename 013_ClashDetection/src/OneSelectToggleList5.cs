@@ -64,7 +64,7 @@ public abstract class OneSelectToggleList5<DATA> : MonoBehaviour where DATA : cl
         listBuilder.SetDirty();
     }
     
-    public void Refresh(List<DATA> elements, int maxVisibleElements, int defaultSelectIndex)
+    public void Refresh(List<DATA> elements, int maxVisibleElements, int defaultSelectIndex = -1)
     {
         Clear();
         

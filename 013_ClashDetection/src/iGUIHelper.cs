@@ -29,7 +29,7 @@ public static class iGUIHelper
         Register(visibleProp);
     }
 
-    public static void RegisterUI5Msg(IGetEventedProperty<bool> visibleProp)
+    public static void RegisterUI5Msg(this IGetEventedProperty<bool> visibleProp)
     {
         Register(visibleProp);
     }

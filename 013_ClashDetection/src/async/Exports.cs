@@ -15,7 +15,12 @@ namespace async
         InProgress = 1,
         Suspended = 2,
         Completed = 3,
-        Terminated = 4
+        Terminated = 4,
+
+        /// <summary>
+        /// Stopped by an error: it waits like a suspended process until the user decides.
+        /// </summary>
+        Failed = Suspended
     }
 
     /// <summary>

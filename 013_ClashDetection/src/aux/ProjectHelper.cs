@@ -528,7 +528,7 @@ namespace aux
             GridsCustomizationPopup.Instance.Show(tagging, within, gridModels, linkIds, onOk);
         }
 
-        public static void ShowProjectEvvirelZonePopup(Action<EvvirelZonePickerPopup.Result> callback)
+        public static void ShowProjectEvvirelZonePopup(Action<EvvirelZonePickerPopup.Result> callback = null)
         {
             if (!ClashTestsRightsHelper.IsEvvirelPlusEnabledOrLocalProject())
             {

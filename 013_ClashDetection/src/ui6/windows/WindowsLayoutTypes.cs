@@ -200,6 +200,11 @@ namespace ui6.windows
 		public Vector2 minimumSize;
 		public Vector2 preferredSize;
 		public GameObject collapsedContent;
+		/// <summary>
+		/// The canvas of the window's content: off while the node is too small and the collapsed
+		/// content shows instead.
+		/// </summary>
+		public Canvas mainContentCanvas;
 		[SerializeField] private GameObject affectedByDragMark;
 		[SerializeField] private UnityEngine.UI.Button expandButton;
 		[SerializeField] private UnityEngine.UI.Button closeButton;
@@ -219,6 +224,10 @@ namespace ui6.windows
 			if (collapsedContent != null)
 			{
 				collapsedContent.SetActive(collapsed);
+			}
+			if (mainContentCanvas != null)
+			{
+				mainContentCanvas.enabled = !collapsed;
 			}
 		}
 
