@@ -3,6 +3,9 @@
 using System;
 using System.Collections.Generic;
 using aux;
+using cde.messageBox;
+using cde.multioperations;
+using cde.treetrace;
 using input2;
 using input2.tools;
 using JetBrains.Annotations;
