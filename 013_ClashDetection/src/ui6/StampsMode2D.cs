@@ -10,6 +10,7 @@ using Button = UnityEngine.UI.Button;
 using Image = UnityEngine.UI.Image;
 using Selectable = UnityEngine.UI.Selectable;
 using Text = UnityEngine.UI.Text;
+using MarkupsViewDecorator = GalnotroNs.MarkupsViewDecorator;
 
 namespace ui6
 {
