@@ -20,7 +20,13 @@ namespace ui.common
 			Up,
 			Down,
 			Left,
-			Right
+			Right,
+
+			/// <summary>
+			/// The callers' names for sliding in from above and from the left.
+			/// </summary>
+			FromUp = Up,
+			FromLeft = Left
 		}
 
 		virtual public bool Minimized
