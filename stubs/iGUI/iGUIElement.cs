@@ -28,6 +28,8 @@ namespace iGUI
 		public GUIStyle style = new GUIStyle();
 		public Color backgroundColor = Color.white;
 		public float opacity = 1f;
+		/// <summary>Degrees the element turns about its top-left corner; the stand-in keeps it and draws unturned.</summary>
+		public float rotation;
 		public int order;
 		public int layer;
 		public bool passive;
