@@ -114,6 +114,22 @@ public static class iGUIHelper
         position.y = SnapSmall(position.y, delta.y);
     }
 
+    /// <summary>
+    /// Lays a thin element along the segment p1-p2: as long as the segment, its thickness kept, turned
+    /// about its top-left corner so that its middle line runs from p1 to p2.
+    /// </summary>
+    public static void SetLinePosition(iGUIElement line, Vector2 p1, Vector2 p2)
+    {
+        var d = p2 - p1;
+        var length = d.magnitude;
+        var thickness = line.positionAndSize.height;
+        var topLeft = length > 0f ? p1 + new Vector2(d.y, -d.x) / length * (thickness / 2f) : p1;
+        CheckPositionForSmallVaules(ref topLeft);
+        line.rotation = Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg;
+        // A length up to 1 would read as a fraction of the container.
+        line.setPositionAndSize(new Rect(topLeft, new Vector2(Mathf.Max(length, 1.01f), thickness)));
+    }
+
     static float SnapSmall(float value, float delta)
     {
         if (value == 0f || Mathf.Abs(value) > 1f)
