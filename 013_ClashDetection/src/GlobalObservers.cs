@@ -125,7 +125,7 @@ public class GlobalObservers : MonoBehaviour
 
 	public static IGetEventedProperty<bool> isManageStampsOperationEnabled => instance._isManageStampsOperationEnabled;
 
-	ProjectRightsObserver _isCreateIssueOperationEnabled = new ProjectRightsObserver(vim.Marker.OP.CreateIssue);
+	ProjectRightsObserver _isCreateIssueOperationEnabled = new ProjectRightsObserver(vim.Marker.OP.CreateMarker);
 
 	public static IGetEventedProperty<bool> isCreateIssueOperationEnabled => instance._isCreateIssueOperationEnabled;
 
@@ -141,7 +141,7 @@ public class GlobalObservers : MonoBehaviour
 
 	public static IGetEventedProperty<bool> isManageObjectPropertiesEnabled => instance._isManageObjectPropertiesEnabled;
 
-	ProjectRightsObserver _isAssignObjectPropertiesEnabled = new ProjectRightsObserver(vim.Marker.OP.AssignObjectProperty);
+	ProjectRightsObserver _isAssignObjectPropertiesEnabled = new ProjectRightsObserver(vim.Marker.OP.AssignObjectProperties);
 
 	public static IGetEventedProperty<bool> isAssignObjectPropertiesEnabled => instance._isAssignObjectPropertiesEnabled;
 
@@ -150,12 +150,12 @@ public class GlobalObservers : MonoBehaviour
 	/// </summary>
 	public static IGetEventedProperty<bool> isAssignOrManageObjectPropertiesEnabled => instance._isAssignOrManageObjectPropertiesEnabled ?? (instance._isAssignOrManageObjectPropertiesEnabled = new AnyTrueProps(isAssignObjectPropertiesEnabled, isManageObjectPropertiesEnabled));
 
-	ProjectRightsObserver _isManageFavoriteAttribOperationEnabled = new ProjectRightsObserver(vim.Marker.OP.ManageFavoriteAttribution);
+	ProjectRightsObserver _isManageFavoriteAttribOperationEnabled = new ProjectRightsObserver(vim.Marker.OP.ManageFavoriteAttribs);
 
 	public static IGetEventedProperty<bool> isManageFavoriteAttribOperationEnabled => instance._isManageFavoriteAttribOperationEnabled;
 
 
-	ProjectRightsObserver _isManageAppearanceTemplatesEnabled = new ProjectRightsObserver(vim.Marker.OP.ManageMaterialTemplates);
+	ProjectRightsObserver _isManageAppearanceTemplatesEnabled = new ProjectRightsObserver(vim.Marker.OP.ManageAppearanceTemplates);
 
 	public static IGetEventedProperty<bool> isManageAppearanceTemplatesEnabled => instance._isManageAppearanceTemplatesEnabled;
 

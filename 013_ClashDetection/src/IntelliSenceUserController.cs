@@ -17,7 +17,7 @@ public sealed class IntelliSenceUserController : ReusableItemController5<License
 
     public bool CanInviteNewLicenseUsers
     {
-        get { return LoadedProject.Instance != null && LoadedProject.Instance.IsEnable(vim.Marker.OP.CreateNewLicenseUser, true); }
+        get { return LoadedProject.Instance != null && LoadedProject.Instance.IsEnable(vim.Marker.OP.InviteNewLicenseMember, true); }
     }
 
     ILicenseManager _licenseManager;

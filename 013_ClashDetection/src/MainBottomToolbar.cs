@@ -830,7 +830,7 @@ public class MainBottomToolbar : MonoBehaviour
 
     void RefreshViewpointInteractable()
     {
-        newViewpoint.Interactable = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.CreateViewpoint);
+        newViewpoint.Interactable = LoadedProject.IsProjectOperationEnabled(vim.Marker.OP.EditViewpoints);
     }
 
     void CreateNewViewpoint()
