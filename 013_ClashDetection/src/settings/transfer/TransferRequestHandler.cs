@@ -87,18 +87,18 @@ namespace settings.transfer
                 // One general conflict choice covers dashboards, filters, reports, stamps,
                 // viewpoints, search sets and favorite properties.
                 var generalConflict = options.replaceExistingValuesInGeneralConflicts ? 
-                    amazon.lib.TransferSettings.Request.ConflictEnum.Replace : 
+                    amazon.lib.TransferSettings.Request.ConflictEnum.REPLACE : 
                     amazon.lib.TransferSettings.Request.ConflictEnum.Skip;
                 request.DashboardsConflict = generalConflict;
                 request.FilterPresetsConflict = generalConflict;
                 request.ReportsConflict = generalConflict;
                 request.StampsTemplatesConflict = generalConflict;
                 request.MembersConflict = options.setNewUserRoleOnConflict ? 
-                    amazon.lib.TransferSettings.Request.MembersConflictEnum.Her : 
-                    amazon.lib.TransferSettings.Request.MembersConflictEnum.Yours;
+                    amazon.lib.TransferSettings.Request.MembersConflictEnum.DONOR_ROLES : 
+                    amazon.lib.TransferSettings.Request.MembersConflictEnum.RECEIVER_ROLES;
                 request.MembersExist = options.removeNonExistingUser ? 
-                    amazon.lib.TransferSettings.Request.MembersExistEnum.Filter : 
-                    amazon.lib.TransferSettings.Request.MembersExistEnum.Keep;
+                    amazon.lib.TransferSettings.Request.MembersExistEnum.REMOVE : 
+                    amazon.lib.TransferSettings.Request.MembersExistEnum.KEEP;
                 
                 request.ClashSync = GetTransferAct(options, target, OptionType.ClashSyncSettings);
                 request.Dashboards = GetTransferAct(options, target, OptionType.Dashboards);
@@ -129,11 +129,11 @@ namespace settings.transfer
             // Unchecked options and targets without loaded rights both map to Unchanged.
             if (!options.IsChecked(type) || proj.Rights == null)
             {
-                return amazon.lib.TransferSettings.Request.Act.Unchanged;
+                return amazon.lib.TransferSettings.Request.Act.NONE;
             }
             var accessor = type.GetRightAccessor();
             if (accessor == null)
-                return amazon.lib.TransferSettings.Request.Act.Unchanged;
+                return amazon.lib.TransferSettings.Request.Act.NONE;
             return accessor(proj.Rights).GetCorrespondingAct();
         }
         
