@@ -34,7 +34,7 @@ namespace messagesqueue
             
             // Creation failures get their own wording; every other operation code is described by
             // its failed actions.
-            if (op.code == SMarkerOperation.Code.Create) {
+            if (op.code == SMarkerOperation.Code.Add) {
                 return GetFailOnIssueCreationText(op, marker);
             } else {
                 return GetFailedActionOnIssueText(op, marker);
@@ -96,10 +96,10 @@ namespace messagesqueue
 
             switch (op.code)
             {
-                case SMarkerOperation.Code.SendComment:
+                case SMarkerOperation.Code.AddComments:
                     result = this.GetFailedCommentString(op);
                     break;
-                case SMarkerOperation.Code.Modify:
+                case SMarkerOperation.Code.Change:
                     result = this.GetFailedChangesString(op);
                     break;
                 case SMarkerOperation.Code.Delete:
@@ -134,7 +134,7 @@ namespace messagesqueue
                 var comment = op.in_comments[i];
                 if (!op.results[i].ResInfo.IsOk)
                 {
-                    if (comment.type == SMarker.Comment.CommentType.Comment)
+                    if (comment.type == SMarker.Comment.CommentType.Text)
                     {
                         commentsAddFails++;
                     }
@@ -142,7 +142,7 @@ namespace messagesqueue
                     {
                         attachCandFileFails++;
                     }
-                    else if (comment.type == SMarker.Comment.CommentType.Markup)
+                    else if (comment.type == SMarker.Comment.CommentType.Markups)
                     {
                         markupFails++;
                     }
@@ -198,7 +198,7 @@ namespace messagesqueue
         private string GetFailedSingleChangeString(SMarkerOperation op)
         {
             var changed = (Marker.Field)op.uploading_fields;
-            if (changed == Marker.Field.cde_links)
+            if (changed == Marker.Field.CDELinks)
             {
                 int inCount = op.in_marker.cde_links == null ? 0 : op.in_marker.cde_links.items.Count;
                 int outCount = op.out_marker == null || op.out_marker.cde_links == null ? 0 : op.out_marker.cde_links.items.Count;
