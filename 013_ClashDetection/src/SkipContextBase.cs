@@ -114,7 +114,7 @@ public abstract class SkipContextBase
 
     public static string GetServiceNameUI(ralveto.Project.Sheet sheet)
     {
-        var cdeLink = sheet?.body?.GetCDELink(ralveto.Project.ContentSubtype.SHEET_CONTENT);
+        var cdeLink = sheet?.body?.GetCDELink(ralveto.Project.ContentSubtype.Sheet);
         return GetServiceNameUI(cdeLink?.Provider);
     }
 
@@ -136,15 +136,15 @@ public abstract class SkipContextBase
     {
         switch (code)
         {
-            case MarkerAPI.TaskExportFile.Operation.Code.EXPORT_MARKUP_COMMENTS:
+            case MarkerAPI.TaskExportFile.Operation.Code.SyncComments:
                 return $"{UserText.GetLocalizedString("comments")}";
-            case MarkerAPI.TaskExportFile.Operation.Code.EXPORT_MARKUP_IMAGES:
-            case MarkerAPI.TaskExportFile.Operation.Code.EXPORT_MARKUP_ANNOTATIONS:
+            case MarkerAPI.TaskExportFile.Operation.Code.Snapshot:
+            case MarkerAPI.TaskExportFile.Operation.Code.SnapshotSmall:
                 return $"{UserText.GetLocalizedString("snapshot")}";
-            case MarkerAPI.TaskExportFile.Operation.Code.EXPORT_MARKUP_DOCUMENT:
+            case MarkerAPI.TaskExportFile.Operation.Code.AttachmentSmall:
                 return $"{UserText.GetLocalizedString("document attachment")}";
-            case MarkerAPI.TaskExportFile.Operation.Code.EXPORT_MARKUP_LINK:
-            case MarkerAPI.TaskExportFile.Operation.Code.COPY_ATTACHMENT:
+            case MarkerAPI.TaskExportFile.Operation.Code.CDELink:
+            case MarkerAPI.TaskExportFile.Operation.Code.Attachment:
                 return $"{UserText.GetLocalizedString("attachment")}";
             default:
                 return string.Empty;
@@ -415,10 +415,10 @@ public sealed class CommonSkipContext : SkipContextBase
         {
             // For these attachment-type operations, a missing or forbidden cloud entity is skipped
             // without asking, because retrying would hit the same result.
-            case MarkerAPI.TaskExportFile.Operation.Code.EXPORT_MARKUP_IMAGES:
-            case MarkerAPI.TaskExportFile.Operation.Code.EXPORT_MARKUP_ANNOTATIONS:
-            case MarkerAPI.TaskExportFile.Operation.Code.EXPORT_MARKUP_LINK:
-            case MarkerAPI.TaskExportFile.Operation.Code.COPY_ATTACHMENT:
+            case MarkerAPI.TaskExportFile.Operation.Code.Snapshot:
+            case MarkerAPI.TaskExportFile.Operation.Code.SnapshotSmall:
+            case MarkerAPI.TaskExportFile.Operation.Code.CDELink:
+            case MarkerAPI.TaskExportFile.Operation.Code.Attachment:
                 if (resInfo.res == Result.OCED_ENTITY_IS_MISSING
                     || resInfo.res == Result.OCED_ACCESS_FORBIDDEN)
                 {

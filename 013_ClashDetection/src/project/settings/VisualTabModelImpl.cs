@@ -101,7 +101,7 @@ namespace project.settings
 			// Recorded before the async request so the callback can drop a reply that arrives
 			// after another project was loaded.
 			last_project = LoadedProject.Instance;
-			var content = project.GetContent(ContentType.EDITOR_SCENE_SETTINGS);
+			var content = project.GetContent(ContentType.EditorSettings);
 			if (content == null)
 			{
 				clean();
@@ -262,7 +262,7 @@ namespace project.settings
 		void RequestWatermarkContent()
 		{
 			if (!tryGetProject(out Project project)) return;
-			var content = project.GetContent(ContentType.WATER_MARK);
+			var content = project.GetContent(ContentType.e_watermark);
 			if (content == null) return;
 			// On success the path is overwritten without touching _waterMarkPath0, so a downloaded
 			// file that hashes the same as the baseline does not mark the model changed.
