@@ -447,7 +447,7 @@ namespace ui5
             List<string> users;
 
             //---- success invites
-            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.New, Result.OK, res.members);
+            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Invited, Result.OK, res.members);
 
             if (users.Count > 0)
             {
@@ -471,7 +471,7 @@ namespace ui5
 
 
             //---- guests
-            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Guest, Result.OK, res.members);
+            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Guests, Result.OK, res.members);
             if (users.Count > 0)
             {
                 string guestsText = OkPrefix + " ";
@@ -481,7 +481,7 @@ namespace ui5
                 msg.Add(new MessageController.MessageData() { text = guestsText });
             }
             //---- success rigth change
-            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Other, Result.OK, res.members);
+            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Changed, Result.OK, res.members);
             if (users.Count > 0)
             {
                 string changedUsers = FormUsersColoredString(users);
@@ -490,7 +490,7 @@ namespace ui5
                 msg.Add(new MessageController.MessageData() { text = rigthsChanged });
             }
             //---- Change owner access to super admin. Server error.
-            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Other, Result.Error_AlreadyExists, res.members);
+            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Changed, Result.Error_AlreadyExists, res.members);
             if (users.Count > 0)
             {
                 TeamUser teamOwner = null;
@@ -528,7 +528,7 @@ namespace ui5
             }
 
             // ---- Invalid rights
-            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Added, Result.Error_AccessDenied, res.members);
+            users = GetUsersListByCategory(ProjectTeamRoleInviteResult.Member.Category.Added, Result.AccessDenied, res.members);
             if (users.Count > 0)
             {
                 string failedToInvite = FormUsersColoredString(users);
