@@ -15,7 +15,7 @@ namespace DorviLin
         {
             switch (command.type)
             {
-                case ScriptCommands.Command.CommandType.AddOverlaySheet:
+                case ScriptCommands.Command.CommandType.OverlaySheet:
                     return $"{command.type} {command.overlaySheet.sheetName} {command.overlaySheet.viewportIndex}";
                 default:
                     return command.type.ToString();
