@@ -101,6 +101,14 @@ namespace vim
         }
 
         /// <summary>
+        /// A double factor (a plane's distance) is taken in single precision.
+        /// </summary>
+        public static Vector3 operator *(Vector3 v, double k)
+        {
+            return v * (float)k;
+        }
+
+        /// <summary>
         /// Each coordinate within eps of the other's.
         /// </summary>
         public bool AlmostEqual(Vector3 other, float eps)
