@@ -92,5 +92,8 @@ namespace DorviLin
         PointCloudPlugin = 124,
         RhinoPlugin = 125,
         FreeCAD = 126,
+        // The viewer's switchback names them (no auto section for their models).
+        Solibri = 127,
+        Synchro = 128,
     }
 }
