@@ -471,7 +471,7 @@ namespace DorviLin
                 }
 
                 Log.Write($"SB1/7: Camera position in Viewer: {camera.Position}, binded position: {camera.PositionBind}");
-                vim.Switchback.CameraSwitchback res = new vim.Switchback.CameraSwitchback(camera, forBIM360: false);
+                vim.Switchback.CameraSwitchback res = new vim.Switchback.CameraSwitchback(camera);
                 Log.Write($"SB2/7: CameraSwitchback position {res.Position}");
 
                 var sw_to_unit_transform = ViewerMaster.Instance.SwitchbackLinkTransform;
