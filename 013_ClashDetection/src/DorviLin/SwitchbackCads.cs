@@ -270,7 +270,7 @@ namespace DorviLin
         /// <summary>
         /// Selects in CAD app everything that is contained in sheet.
         /// </summary>
-        public static Task<SwitchbackResult> From2d(Marker marker, ralveto.Vector2 position, Action<Result> onResult, CancellationToken cancellationToken)
+        public static Task<SwitchbackResult> From2d(Marker marker, vim.Vector2? position, Action<Result> onResult, CancellationToken cancellationToken)
         {
             // This callback invokes onResult without a null check, unlike the 3D variants.
             void ResultCallback(PlainResponse response)
