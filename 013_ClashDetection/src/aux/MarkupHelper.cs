@@ -365,19 +365,19 @@ namespace aux
                 case MarkupType.Arrow:
                     return new RawArrowMarkupData(vimMarkup);
 
-                case MarkupType.TextBox:
+                case MarkupType.Callout:
                     return new RawCalloutMarkupData(vimMarkup);
 
                 case MarkupType.Ellipse:
-                case MarkupType.Highlighter:
-                case MarkupType.FilledRectangle:
-                    // Ellipse, highlighter and filled rectangle all share the rect raw type.
+                case MarkupType.Rect:
+                case MarkupType.Text:
+                    // Ellipse, rectangle and text all share the rect raw type (RectMarkupData writes them).
                     return new RawRectMarkupData(vimMarkup, TextStyleEnum.Regular, 0.5f);
 
-                case MarkupType.Polygon:
+                case MarkupType.Polyline:
                     return new RawPolygonMarkupData(vimMarkup);
 
-                case MarkupType.Sketch:
+                case MarkupType.OpenPolyline:
                     return new RawPolylineMarkupData(vimMarkup);
 
                 case MarkupType.Pen:
