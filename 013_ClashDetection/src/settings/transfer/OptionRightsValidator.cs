@@ -83,12 +83,12 @@ namespace settings.transfer
 
                 var right = rightAccessor(target.Rights);
 
-                if(right == TransferSettings.Responce.Right.No_Access)
+                if(right == TransferSettings.Responce.Right.DENY)
                 {
                     result.restrictedTargetProjects.Add(target);
                     continue;
                 }
-                else if(right == TransferSettings.Responce.Right.No_Rights || right == TransferSettings.Responce.Right.Limited)
+                else if(right == TransferSettings.Responce.Right.ALLOW_ONLY_YOURS || right == TransferSettings.Responce.Right.ALLOW_ONLY_PUBLIC)
                 {
                     result.limitedTargetProjects.Add(target);
                 }

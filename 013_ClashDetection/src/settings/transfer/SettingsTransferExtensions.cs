@@ -6,14 +6,14 @@ namespace settings.transfer
     public static class SettingsTransferExtensions
     {
         /// <summary>
-        /// A null response or an unmapped option reads as Unchanged, so missing rights data never
+        /// A null response or an unmapped option reads as DENY (Act NONE), so missing rights data never
         /// requests a change.
         /// </summary>
         public static amazon.lib.TransferSettings.Responce.Right GetRights(this amazon.lib.TransferSettings.Responce x, OptionType type)
         {
             if (x == null)
             {
-                return amazon.lib.TransferSettings.Responce.Right.Unchanged;
+                return amazon.lib.TransferSettings.Responce.Right.DENY;
             }
             // This mapping must stay aligned with GetRightAccessor below; adding an OptionType
             // means updating both.
@@ -42,7 +42,7 @@ namespace settings.transfer
                 case OptionType.Viewpoints:
                     return x.Viewpoints;
                 default:
-                    return amazon.lib.TransferSettings.Responce.Right.Unchanged;
+                    return amazon.lib.TransferSettings.Responce.Right.DENY;
             }
         }
 

@@ -88,7 +88,7 @@ namespace settings.transfer
                 // viewpoints, search sets and favorite properties.
                 var generalConflict = options.replaceExistingValuesInGeneralConflicts ? 
                     amazon.lib.TransferSettings.Request.ConflictEnum.REPLACE : 
-                    amazon.lib.TransferSettings.Request.ConflictEnum.Skip;
+                    amazon.lib.TransferSettings.Request.ConflictEnum.KEEP_BOTH;
                 request.DashboardsConflict = generalConflict;
                 request.FilterPresetsConflict = generalConflict;
                 request.ReportsConflict = generalConflict;
@@ -112,8 +112,8 @@ namespace settings.transfer
                 request.SearchSets = GetTransferAct(options, target, OptionType.SharedSearchSets);
                 request.SearchSetsConflict = generalConflict;
                 request.CustomPropertySet = GetTransferAct(options, target, OptionType.CustomObjectProperties);
-                // Custom property sets always skip on conflict, whatever the user chose.
-                request.CustomPropertySetConflict = amazon.lib.TransferSettings.Request.ConflictEnum.Skip;
+                // Custom property sets never replace on conflict (both are kept), whatever the user chose.
+                request.CustomPropertySetConflict = amazon.lib.TransferSettings.Request.ConflictEnum.KEEP_BOTH;
                 request.FavoritePropertySet = GetTransferAct(options, target, OptionType.SharedFavoriteProperties);
                 request.FavoritePropertySetConflict = generalConflict;
                 
@@ -126,7 +126,7 @@ namespace settings.transfer
 
         private static amazon.lib.TransferSettings.Request.Act GetTransferAct(Options options, ProjectWrapper proj, OptionType type)
         {
-            // Unchecked options and targets without loaded rights both map to Unchanged.
+            // Unchecked options and targets without loaded rights both map to NONE.
             if (!options.IsChecked(type) || proj.Rights == null)
             {
                 return amazon.lib.TransferSettings.Request.Act.NONE;

@@ -405,16 +405,16 @@ namespace settings.transfer.import
             // With no rights loaded the icon stays hidden.
             bool doesWarningIconRelevant = OptionsRights != null ?
                                                  !(
-                                                    OptionsRights.GetRights(OptionType.ClashSyncSettings) == Responce.Right.CanDoAll &&
-                                                    OptionsRights.GetRights(OptionType.Dashboards) == Responce.Right.CanDoAll &&
-                                                    OptionsRights.GetRights(OptionType.Reports) == Responce.Right.CanDoAll &&
-                                                      OptionsRights.GetRights(OptionType.SharedIssueFilters) == Responce.Right.CanDoAll &&
-                                                    OptionsRights.GetRights(OptionType.StampTemplates) == Responce.Right.CanDoAll && OptionsRights.GetRights(OptionType.Tags) == Responce.Right.CanDoAll &&
-                                                    OptionsRights.GetRights(OptionType.UsersAndPermissions) == Responce.Right.CanDoAll &&
-                                                    (IsPublishToSharedLocation || OptionsRights.GetRights(OptionType.CustomObjectProperties) == Responce.Right.CanDoAll) &&
-                                                    OptionsRights.GetRights(OptionType.SharedSearchSets) == Responce.Right.CanDoAll &&
-                                                    OptionsRights.GetRights(OptionType.SharedFavoriteProperties) == Responce.Right.CanDoAll &&
-                                                    OptionsRights.GetRights(OptionType.Viewpoints) == Responce.Right.CanDoAll
+                                                    OptionsRights.GetRights(OptionType.ClashSyncSettings) == Responce.Right.ALLOW &&
+                                                    OptionsRights.GetRights(OptionType.Dashboards) == Responce.Right.ALLOW &&
+                                                    OptionsRights.GetRights(OptionType.Reports) == Responce.Right.ALLOW &&
+                                                      OptionsRights.GetRights(OptionType.SharedIssueFilters) == Responce.Right.ALLOW &&
+                                                    OptionsRights.GetRights(OptionType.StampTemplates) == Responce.Right.ALLOW && OptionsRights.GetRights(OptionType.Tags) == Responce.Right.ALLOW &&
+                                                    OptionsRights.GetRights(OptionType.UsersAndPermissions) == Responce.Right.ALLOW &&
+                                                    (IsPublishToSharedLocation || OptionsRights.GetRights(OptionType.CustomObjectProperties) == Responce.Right.ALLOW) &&
+                                                    OptionsRights.GetRights(OptionType.SharedSearchSets) == Responce.Right.ALLOW &&
+                                                    OptionsRights.GetRights(OptionType.SharedFavoriteProperties) == Responce.Right.ALLOW &&
+                                                    OptionsRights.GetRights(OptionType.Viewpoints) == Responce.Right.ALLOW
                                                 )
                                                 : false;
             warningIconElement.gameObject.SetActive(doesWarningIconRelevant);
@@ -450,10 +450,10 @@ namespace settings.transfer.import
             Responce.Right right = OptionsRights.GetRights(type);
             // Checkbox state 2 means the option is unavailable, 1 means checked and 0 means
             // unchecked. With no Options, an available box shows as unchecked.
-            checkboxElement.State = right == Responce.Right.CanDoNothing ? (int)2 : (Options != null && Options.IsChecked(type) ? (int)1 : (int)0);
-            // The warning shows only for partial rights (NeedAllRight or NeedSomeRight);
-            // CanDoNothing shows the disabled checkbox instead.
-            warningElement.gameObject.SetActive(right == Responce.Right.NeedAllRight || right == Responce.Right.NeedSomeRight);
+            checkboxElement.State = right == Responce.Right.DENY ? (int)2 : (Options != null && Options.IsChecked(type) ? (int)1 : (int)0);
+            // The warning shows only for partial rights (ALLOW_ONLY_YOURS or ALLOW_ONLY_PUBLIC);
+            // DENY shows the disabled checkbox instead.
+            warningElement.gameObject.SetActive(right == Responce.Right.ALLOW_ONLY_YOURS || right == Responce.Right.ALLOW_ONLY_PUBLIC);
         }
 
         void RepaintWarningBox()
@@ -635,7 +635,7 @@ namespace settings.transfer.import
 
             // When rights allow nothing, clicking shows why instead of toggling. Types with no
             // message give an empty text, so nothing is shown.
-            if (OptionsRights.GetRights(type) == Responce.Right.CanDoNothing)
+            if (OptionsRights.GetRights(type) == Responce.Right.DENY)
             {
                 Func<OptionType, string> type2warning = (_type) =>
                 {
