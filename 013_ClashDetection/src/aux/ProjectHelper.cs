@@ -322,7 +322,7 @@ namespace aux
         /// Asynchronous: setPreview gets null when no source is available or the request throws, so
         /// callers can always clear a placeholder.
         /// </summary>
-        public static void CreateImage(Project.IContent content, bool small, Action<Texture> setPreview)
+        public static void CreateImage(this Project.IContent content, bool small, Action<Texture> setPreview)
         {
             if (content == null || setPreview == null)
                 return;
