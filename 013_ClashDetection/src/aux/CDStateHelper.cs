@@ -900,7 +900,7 @@ namespace aux
                 return (SearchsetSettingStatus.NOT_SET, null);
             }
 
-            var loadedSearchset = Marker.api.SearchSets.GetLoaded(searchset.Value, true);
+            var loadedSearchset = Marker.api.SearchSets.GetLoaded(searchset, true);
             if (loadedSearchset == null)
             {
                 return (SearchsetSettingStatus.NOT_FOUND, null);
