@@ -28,6 +28,8 @@ namespace iGUI
 		public GUIStyle style = new GUIStyle();
 		public Color backgroundColor = Color.white;
 		public float opacity = 1f;
+		/// <summary>Degrees the element turns about its top-left corner; the stand-in keeps it and draws unturned.</summary>
+		public float rotation;
 		public int order;
 		public int layer;
 		public bool passive;
@@ -189,6 +191,11 @@ namespace iGUI
 			layer = value;
 			if (container != null)
 				container.sortItems();
+		}
+
+		/// <summary>The stand-in draws with style itself, so there is no derived style to rebuild.</summary>
+		public virtual void refreshStyle()
+		{
 		}
 
 		public GUIStyle getCopyStyle(string styleName)

@@ -156,7 +156,7 @@ namespace DorviLin
             {
                 Camera = cameraSwitchback,
                 SectionCuts = sectionBox?.Value,
-                IsBcf = marker.InternalPropertyTryGet("BcfGuid", ref bcfGuid),
+                IsBcf = marker.InternalPropertyTryGet("BcfGuid", out bcfGuid),
                 Version = marker.Version > 0 ? MarkerVersion.AuthoringToolId : MarkerVersion.LumiraId,
             };
 
@@ -238,7 +238,7 @@ namespace DorviLin
             {
                 Camera = cameraSwitchback,
                 SectionCuts = sectionBox?.Value,
-                IsBcf = clashData.InternalPropertyTryGet("BcfGuid", ref bcfGuid),
+                IsBcf = clashData.InternalPropertyTryGet("BcfGuid", out bcfGuid),
                 Version = clashData.Version > 0 ? MarkerVersion.AuthoringToolId : MarkerVersion.LumiraId,
             };
 
@@ -270,7 +270,7 @@ namespace DorviLin
         /// <summary>
         /// Selects in CAD app everything that is contained in sheet.
         /// </summary>
-        public static Task<SwitchbackResult> From2d(Marker marker, ralveto.Vector2 position, Action<Result> onResult, CancellationToken cancellationToken)
+        public static Task<SwitchbackResult> From2d(Marker marker, vim.Vector2? position, Action<Result> onResult, CancellationToken cancellationToken)
         {
             // This callback invokes onResult without a null check, unlike the 3D variants.
             void ResultCallback(PlainResponse response)
@@ -281,7 +281,7 @@ namespace DorviLin
             var transform = default(vim.MarkerAPI.BindTransform);
             // When no bind transform is found, hasTransform is false and the sheet is created
             // without it.
-            bool hasTransform = Marker.api.GetBindTransform(marker?.bind3d, ref transform);
+            bool hasTransform = Marker.api.GetBindTransform(marker?.bind3d, out transform);
             var request = new From2d_Request
             {
                 Sheet = marker?.sheet?.create(hasTransform, transform),
@@ -471,7 +471,7 @@ namespace DorviLin
                 }
 
                 Log.Write($"SB1/7: Camera position in Viewer: {camera.Position}, binded position: {camera.PositionBind}");
-                vim.Switchback.CameraSwitchback res = new vim.Switchback.CameraSwitchback(camera, forBIM360: false);
+                vim.Switchback.CameraSwitchback res = new vim.Switchback.CameraSwitchback(camera);
                 Log.Write($"SB2/7: CameraSwitchback position {res.Position}");
 
                 var sw_to_unit_transform = ViewerMaster.Instance.SwitchbackLinkTransform;

@@ -15,7 +15,12 @@ namespace async
         InProgress = 1,
         Suspended = 2,
         Completed = 3,
-        Terminated = 4
+        Terminated = 4,
+
+        /// <summary>
+        /// Stopped by an error: it waits like a suspended process until the user decides.
+        /// </summary>
+        Failed = Suspended
     }
 
     /// <summary>
@@ -39,7 +44,14 @@ namespace async
         Skip = 1,
 
         Terminate = 2,
-        SkippAll = 3
+        SkippAll = 3,
+
+        /// <summary>
+        /// Abort is Terminate under the process's name for it; Stop ends the whole operation, and a
+        /// process terminates on it as on Abort.
+        /// </summary>
+        Abort = Terminate,
+        Stop = 4
     }
 
 

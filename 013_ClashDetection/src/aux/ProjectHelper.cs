@@ -9,14 +9,13 @@ using amazon.lib;
 using DorviLin;
 using ralveto;
 using static ralveto.Utils;
-using AUXILIARY;
 using vim;
 using project;
 using project.settings;
 using clashes;
 using ClashDetection;
-using Image = ralveto.Project.Image;
-using static AUXILIARY.NativeDialogs;
+using static NativeDialogs;
+using LevelsCustomizationPopup = ui5.LevelsCustomizationPopup;
 using Web = amazon.lib.Web;
 using ProjectParams = ralveto.ProjectParams;
 using Debug = UnityEngine.Debug;
@@ -323,7 +322,7 @@ namespace aux
         /// Asynchronous: setPreview gets null when no source is available or the request throws, so
         /// callers can always clear a placeholder.
         /// </summary>
-        public static void CreateImage(Project.IContent content, bool small, Action<Texture> setPreview)
+        public static void CreateImage(this Project.IContent content, bool small, Action<Texture> setPreview)
         {
             if (content == null || setPreview == null)
                 return;
@@ -471,7 +470,7 @@ namespace aux
             var linkedGridsModelState = CDStateHelper.GetModelState(linkedModel);
             // Configured means the model reference is neither null nor empty, whether or not the
             // model is loaded.
-            return linkedGridsModelState != CDStateHelper.ModelIdState.ID_NULL && linkedGridsModelState != CDStateHelper.ModelIdState.ID_EMPTY;
+            return linkedGridsModelState != CDStateHelper.ModelIdState.NOT_SET && linkedGridsModelState != CDStateHelper.ModelIdState.ID_EMPTY;
         }
         
         public static bool IsLinkedModelLoaded(Project.Props5.EntityIdNamed linkedModel)
@@ -483,7 +482,7 @@ namespace aux
 
         public static void ShowProjectLevelsCustomizationPopup()
         {
-            var tagging = VisualTabModelImpl.Instance.Level.IsUseLevelAbovePoint ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact : WayOfLevelTaggingEnum.UseThePointHeight;
+            var tagging = VisualTabModelImpl.Instance.Level.IsUseLevelAbovePoint ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact : WayOfLevelTaggingEnum.UseTheLevelOfTheArtifact;
             var levelModels = ProjectManager.Instance.OrderedLinkedModels;
             var levelModel = VisualTabModelImpl.Instance.Level.LinkIdNamed;
 
@@ -509,7 +508,7 @@ namespace aux
             var gridModels = ProjectManager.Instance.OrderedLinkedModels;
             // When there are no linked models the popup always opens with closest-links tagging,
             // whatever the stored setting.
-            var tagging = gridModels != null && VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity : WayOfGridTaggingEnum.UseClosestLinks;
+            var tagging = gridModels != null && VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity : WayOfGridTaggingEnum.StoreTheClosestGridIntersection;
             var within = VisualTabModelImpl.Instance.Grids.ProximityOfGridIntersections;
             var linkIds = VisualTabModelImpl.Instance.Grids.LinkIdNameds;
 
@@ -529,7 +528,7 @@ namespace aux
             GridsCustomizationPopup.Instance.Show(tagging, within, gridModels, linkIds, onOk);
         }
 
-        public static void ShowProjectEvvirelZonePopup(Action<EvvirelZonePickerPopup.Result> callback)
+        public static void ShowProjectEvvirelZonePopup(Action<EvvirelZonePickerPopup.Result> callback = null)
         {
             if (!ClashTestsRightsHelper.IsEvvirelPlusEnabledOrLocalProject())
             {

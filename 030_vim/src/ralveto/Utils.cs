@@ -661,6 +661,14 @@ namespace ralveto
                 foreach (var e in las) all.Add("*" + e);
                 return string.Join(";", all.ToArray());
             }
+
+            /// <summary>
+            /// The file-dialog filter of the supported point clouds (the same patterns as GetTypes).
+            /// </summary>
+            public static string GetFilterString()
+            {
+                return GetTypes();
+            }
         }
 
         /// <summary>
@@ -866,6 +874,12 @@ namespace ralveto
                 /// The scene processor converts a document's parts in parallel.
                 /// </summary>
                 public bool MultithreadSP { get; set; } = true;
+
+                /// <summary>
+                /// The viewer offers the units setting for every model, not only for the point
+                /// clouds of plug-ins that support it.
+                /// </summary>
+                public bool ForceShowUnits { get; set; }
 
                 public ConfigFile.IgnoreErrors IgnoreErrors { get; set; }
 
