@@ -745,7 +745,7 @@ public class AdvancedCamera : MonoBehaviour
                 var viewerIglooController = aux.Singleton<ViewerIglooControllerBridge>.Instance;
                 // In igloo mode with a controller other than Head, only position is animated.
                 // Rotation stays at the starting value until the final assignment after the loop.
-                if (viewerIglooController.iglooModeIsActive && viewerIglooController.IglooController != ViewerIglooControllerBridge.IglooControllerEnum.Head)
+                if (viewerIglooController.iglooModeIsActive && viewerIglooController.IglooController != ViewerIglooControllerBridge.state.Head)
                 {
                     moveRotate = startingRotation;
                 }

@@ -147,7 +147,7 @@ public class MouseLookAdvanced : MonoBehaviour {
 
     var viewerIglooBridge = Singleton<ViewerIglooControllerBridge>.Instance;
     // While an Igloo controller is active, look rotation here is skipped entirely.
-    if (viewerIglooBridge.iglooModeIsActive && viewerIglooBridge.IglooController != ViewerIglooControllerBridge.ViewerIglooController.None)
+    if (viewerIglooBridge.iglooModeIsActive && viewerIglooBridge.IglooController != ViewerIglooControllerBridge.state.None)
       return;
 
     if (axes == RotationAxes.MouseX)
