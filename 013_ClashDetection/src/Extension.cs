@@ -79,4 +79,32 @@ public static class Extension
 	{
 		v = new Vector3(Mathf.Abs(v.x), Mathf.Abs(v.y), Mathf.Abs(v.z));
 	}
+
+	public static ralveto.Matrix4x4d ToMatrix4x4d(this Matrix4x4 m)
+	{
+		return new ralveto.Matrix4x4d(m);
+	}
+
+	public static ralveto.Matrix4x4d ToMatrix4x4d(this vim.Transform_d t)
+	{
+		return ralveto.Matrix4x4d.FromTransform(ref t);
+	}
+
+	/// <summary>
+	/// Splits a matrix into the lengths of its axis columns (the scale) and the matrix with those
+	/// columns made unit length (rotation and position).
+	/// </summary>
+	public static void SplitRotScale(in ralveto.Matrix4x4d m, out ralveto.Matrix4x4d rot, out vim.Vector3d scale)
+	{
+		scale = m.Scale;
+		var inv = new vim.Vector3d(1.0 / scale.x, 1.0 / scale.y, 1.0 / scale.z);
+		rot = m.MakeRotationScaled(ref inv);
+	}
+
+	public static void SplitRotScale(Matrix4x4 m, out Matrix4x4 rot, out vim.Vector3d scale)
+	{
+		var s = new Vector3(m.GetColumn(0).magnitude, m.GetColumn(1).magnitude, m.GetColumn(2).magnitude);
+		scale = new vim.Vector3d(s.x, s.y, s.z);
+		rot = SteamVR_Utils.MakeRotationScaled(m, new Vector3(1f / s.x, 1f / s.y, 1f / s.z));
+	}
 }
