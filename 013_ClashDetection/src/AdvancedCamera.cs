@@ -3,13 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using Evvirel.Login;
 using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using UnityEngine.XR;
 using settings;
-using iGUIColor = iGUI.iGUIColor;
 using Camera = UnityEngine.Camera;
 
 [RequireComponent(typeof(CharacterMotorAdvanced))]

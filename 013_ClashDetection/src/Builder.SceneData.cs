@@ -7,7 +7,6 @@ using vim;
 using Object = UnityEngine.Object;
 using static aux.UnityHelpers;
 using NFile = System.IO.File;
-using AEnv = aux.LSingleton<aux.Env>;
 using Vector3 = UnityEngine.Vector3;
 
 sealed public partial class SceneBuilder

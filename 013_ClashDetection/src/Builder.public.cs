@@ -6,7 +6,6 @@ using UnityEngine;
 using vim;
 using Object = UnityEngine.Object;
 using static aux.UnityHelpers;
-using AEnv = aux.LSingleton<aux.Env>;
 using ResultInfo = amazon.lib.ResultInfo;
 using Result = amazon.lib.Result;
 using Severity = messagesqueue.Severity;

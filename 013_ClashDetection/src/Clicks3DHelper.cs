@@ -6,7 +6,6 @@ using UnityEngine;
 using vim;
 using static ralveto.Project.Props5;
 using V50;
-using static SceneBuilder.Operations3D;
 using static ui5.ColorPickerScreen;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;

@@ -1,5 +1,4 @@
 using System;
-using Features;
 using UnityEngine;
 
 public class FeaturesHlp : MonoBehaviour

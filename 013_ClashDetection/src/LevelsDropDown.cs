@@ -1,5 +1,4 @@
 using aux;
-using vim5;
 
 public class LevelsDropDown : OneSelectToggleList<LevelMemWrapper> 
 {

@@ -2,7 +2,6 @@ using application.logic;
 using aux;
 using input2;
 using JetBrains.Annotations;
-using SubjectNerd.Utilities;
 using System;
 using System.Collections;
 using System.Collections.Generic;

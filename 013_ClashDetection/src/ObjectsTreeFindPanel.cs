@@ -8,8 +8,6 @@ using vim;
 using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
-using vim5;
-using vim5.impl;
 using ui6;
 using UnityEngine.Events;
 

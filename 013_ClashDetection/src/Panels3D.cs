@@ -17,7 +17,6 @@ using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
 using static ralveto.Project.Props5;
-using ralveto.Project.Props5.Attribs;
 using static ralveto.Project.Props5.Search;
 using vim;
 using ui6.windows;

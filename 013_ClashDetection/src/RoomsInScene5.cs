@@ -3,7 +3,6 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project.Props5;
-using SceneBuilder.ExtraInfo;
 using aux;
 using static SceneBuilder;
 using static aux.UnityHelpers;

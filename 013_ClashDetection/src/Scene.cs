@@ -1,12 +1,10 @@
 using System.Collections;
 using aux;
 using documents;
-using uht;
 using ui;
 using UnityEngine;
 using vim;
 using static ralveto.Project.Props5;
-using AnimationState = uht.AnimationControllerHandler.State;
 using Vector3 = UnityEngine.Vector3;
 
 /// <summary>

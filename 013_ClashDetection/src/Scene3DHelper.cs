@@ -8,15 +8,10 @@ using ui.screens;
 using ui.screens.SceneAndScheduler;
 using aux;
 using vim;
-using vim5;
 using static ralveto.Project.Props5;
-using search;
 using V50;
-using vim.Model.Enums;
-using ralveto.Project.Props5.Scene;
 using Q = System.Action;
 using UserText = aux.UserText;
-using scene;
 using Markers;
 
 /// <summary>

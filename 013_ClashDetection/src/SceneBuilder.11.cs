@@ -14,7 +14,6 @@ using unvim = vim;
 using static SceneBuilder;
 using Debug = UnityEngine.Debug;
 using Vector3 = UnityEngine.Vector3;
-using BLOB = ralveto.Project.BLOB;
 
 
 public sealed partial class SceneBuilder {

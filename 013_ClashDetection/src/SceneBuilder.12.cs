@@ -13,7 +13,6 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using System.Runtime.CompilerServices;
 using FTS;
-using static RTL.RTL;
 using db = ralveto.db;
 using Evvirel.Clashes;
 using bcf;

@@ -6,7 +6,6 @@ using UnityEngine;
 using ralveto.db;
 using static ralveto.Project.Props5;
 using vim;
-using vim5;
 using Object = System.Object;
 using ArrayStates = ralveto.Project.Props5.ArrayStates;
 

@@ -18,8 +18,6 @@ using vim;
 using ralveto;
 using static ralveto.Utils;
 
-using AABox = vim.AABoxd;
-using RangeDouble = vim.RangeDoubled;
 using Props5 = ralveto.Project.Props5;
 
 

@@ -12,12 +12,10 @@ using amazon.lib;
 using vim;
 using static vim.PointCloudJS;
 
-using static VimSharp.SerializeJII;
 
 using static ralveto.Utils;
 using RTL;
 
-using static dbg;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 

@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 using ralveto;
 using static ralveto.Utils;
 using vim;
-using Tran = vim.Tran;
-using static ralveto.FormatsIO.MutliLineParcer;
 using UnityEngine;
 using UnityEngine.UI;
 using Vector3 = UnityEngine.Vector3;

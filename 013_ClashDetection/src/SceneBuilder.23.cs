@@ -2,7 +2,6 @@ using amazon;
 using amazon.lib;
 using aux;
 using FTS;
-using iGUILayout;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,20 +14,11 @@ using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
 using vim;
-using static amazon.CWD.JSmsgs;
-using static AmazonDownloader;
 using static aux.UnityHelpers;
-using static FTS.PartialReader;
-using static ProjectStructure;
-using static SettingsService.Settings;
 using static UnityEngine.Mathf;
-using FTV = vim.FragmentTransformVram;
-using M5 = vim.Matrix4x4ut;
 using V3 = vim.Vector3d;
-using V4 = vim.Vector4d;
 using VF3 = UnityEngine.Vector3;
 using VF4 = UnityEngine.Vector4;
-using Matrix4x4 = vim.Matrix4x4ut;
 using ClippingPlanes = SceneBuilder.ClippingBox;
 
 public sealed partial class SceneBuilder {

@@ -11,22 +11,16 @@ using UnityEngine.SceneManagement;
 using ralveto.db;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
-using vibro.Materials;
 using static SceneBuilder;
 using static SceneBuilder.EntitiesFactoryCad;
-using AABB = vibro.Triangulation.Rtli.PrimitiveAABB;
 using Bounds = UnityEngine.Bounds;
 using matrix = UnityEngine.Matrix4x4;
-using MatrixKey = System.ValueTuple<vim.Matrix4x4f, vim.Matrix4x4f>;
-using MatrixKeyEqualityComparer = vim.Matrix4x4fTupleEqualityComparer;
 using Quaternion = UnityEngine.Quaternion;
-using SceneParams = VIZUALISATION.SceneParams;
 using StringBuilder = System.Text.StringBuilder;
 using Time = UnityEngine.Time;
 using Vector3 = UnityEngine.Vector3;
 using Vector4 = UnityEngine.Vector4;
 using vim;
-using VisualizationMode = VIZUALISATION.VisualizationMode;
 
 public sealed partial class SceneBuilder
 {

@@ -6,7 +6,6 @@ using amazon.lib;
 using vim;
 using UnityEngine;
 using static Evvirel.Clashes.ClashesAPI;
-using Evvirel.Clashes.ClashesAPI.ClashTest;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using Debug = UnityEngine.Debug;

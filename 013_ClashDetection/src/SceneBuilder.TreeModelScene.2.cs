@@ -14,7 +14,6 @@ using vim;
 using System.Linq;
 using Unity.Mathematics;
 using ralveto;
-using FTS.obj_sources;
 using ralveto.db;
 
 public sealed partial class SceneBuilder

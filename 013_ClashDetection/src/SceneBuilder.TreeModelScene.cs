@@ -12,10 +12,7 @@ using amazon.lib;
 using vim;
 using static ralveto.Project.Props5.DBConnection;
 using static ralveto.Utils;
-using static amazon.lib.Range;
 using System.Runtime.InteropServices;
-using vim.Utils;
-using static vim.VimDefines;
 using Vector3 = UnityEngine.Vector3;
 
 

@@ -1,5 +1,3 @@
-using api;
-using Model;
 using Evvirel.Clashes;
 using System;
 using System.Collections.Generic;
@@ -7,11 +5,8 @@ using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.XR;
 using Valve.VR;
-using ralveto.Project.IntersectionChecker;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
-using ralveto.Project.Props5.Group;
-using ralveto.Project.Text;
 using static ralveto.Utils;
 using static vim.Marker;
 using vim;

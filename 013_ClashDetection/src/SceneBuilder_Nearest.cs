@@ -1,5 +1,4 @@
 using amazon.lib;
-using Properties.v5;
 using System;
 using iGUI;
 using UnityEngine;

@@ -12,7 +12,6 @@ using System.Web;
 using static ralveto.Project;
 using Newtonsoft.Json.Linq;
 
-using ShopVim = vim.common.Material.Shopping.ShoppingVimJson;
 
 public sealed partial class SceneBuilder
 {

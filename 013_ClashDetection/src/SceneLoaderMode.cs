@@ -5,7 +5,6 @@ using iGUI;
 using issue;
 using markup;
 using markup.create;
-using SublimePlugin.edit.Markups;
 
 /// <summary>
 /// A mode that waits for the 3D scene to load. It takes every mode-button click and gesture and

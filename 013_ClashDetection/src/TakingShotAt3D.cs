@@ -4,7 +4,6 @@ using aux;
 using issue;
 using markup;
 using markup.create;
-using vim5;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using static ralveto.Project.Props5;
 using static ralveto.Project;
-using FTS.res_sources;
 using amazon.lib;
 using ralveto.db;
 using System.Linq;

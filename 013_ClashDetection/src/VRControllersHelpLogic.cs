@@ -1,7 +1,5 @@
 using UnityEngine;
 using amazon.lib;
-using RTLib.DataAccess.Injection;
-using RTLib.DataAccess;
 using aux;
 
 public class VRControllersHelpLogic

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using aux;
 using Valve.VR;
-using CnControls;
 using MotionInput.RayCast;
 
 /// <summary>

@@ -10,7 +10,6 @@ using aux;
 using Evvirel;
 using UnityEngine;
 using ralveto;
-using static aux.VectorDocumentProcessor;
 
 namespace Overlay
 {

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using UnityEngine;
 using static ralveto.Project;
-using ralveto.Project.Engine3D;
 using static ralveto.Project.Props5;
 
 namespace RulerSystem

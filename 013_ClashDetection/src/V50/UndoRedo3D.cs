@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using FTS.Scripts.v5.TreeStructure;
-using SublimePlugin;
 using UnityEngine;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;

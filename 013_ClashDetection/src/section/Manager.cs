@@ -7,7 +7,6 @@ using vim;
 using ralveto;
 using ui.screens;
 using aux;
-using scene.markers;
 using input2;
 using input2.tools;
 using Vector2 = UnityEngine.Vector2;
