@@ -40,6 +40,7 @@ namespace amazon.lib
         PutViewpoints = 6,
         UpdateDB = 7,
         UploadingIssues = 8,
+        cont_download = 9,
     }
 
     public enum UpdateMode : int
