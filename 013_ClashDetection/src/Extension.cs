@@ -107,4 +107,37 @@ public static class Extension
 		scale = new vim.Vector3d(s.x, s.y, s.z);
 		rot = SteamVR_Utils.MakeRotationScaled(m, new Vector3(1f / s.x, 1f / s.y, 1f / s.z));
 	}
+
+	/// <summary>
+	/// Component-wise quotient and product (the bounding-volume tree's quantization and variance).
+	/// </summary>
+	public static Vector3 div(this Vector3 a, ref Vector3 b)
+	{
+		return new Vector3(a.x / b.x, a.y / b.y, a.z / b.z);
+	}
+
+	public static Vector3 mul(this Vector3 a, ref Vector3 b)
+	{
+		return Vector3.Scale(a, b);
+	}
+
+	/// <summary>
+	/// The index (0 x, 1 y, 2 z) of the largest component; the first one wins a tie.
+	/// </summary>
+	public static int maxAxis(this Vector3 v)
+	{
+		return v.x < v.y ? (v.y < v.z ? 2 : 1) : (v.x < v.z ? 2 : 0);
+	}
+
+	/// <summary>
+	/// The point of the segment a-b nearest to this point.
+	/// </summary>
+	public static Vector3 nearestPointInLineSegment(this Vector3 p, Vector3 a, Vector3 b)
+	{
+		Vector3 ab = b - a;
+		float len2 = Vector3.Dot(ab, ab);
+		if (len2 == 0f)
+			return a;
+		return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / len2);
+	}
 }

@@ -461,7 +461,7 @@ public sealed partial class SceneBuilder {
 
         private static Matrix4 makeRotateAroundPointMatrix(in UnitTransform ut, float ut_rotationAngle) {
             if (!ut.useRotationPoint) {
-                return Matrix4.CreateIdentity(true);
+                return Matrix4.CreateIdentity();
             }
 
             // The angle is stored in degrees and converted to radians here: 90 gives PI/2.
@@ -492,7 +492,7 @@ public sealed partial class SceneBuilder {
             var ut_rotationAngle = ut.rotationAngle - prev_ut.rotationAngle;
             var pivot = makeRotateAroundPointMatrix(in ut, ut_rotationAngle);
 
-            var transfromPrev = Matrix4.CreateIdentity(false);
+            var transfromPrev = Matrix4.CreateIdentity();
             transfromPrev.SetPosition(prev_origin);
 
             var transfrom = pivot * transfromPrev;

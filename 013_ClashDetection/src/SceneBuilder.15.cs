@@ -182,7 +182,7 @@ public sealed partial class SceneBuilder
         /// parent's world transform, and records placement info for every node that has a part. A
         /// node whose scene data is missing keeps the parent transform for its children.
         /// </summary>
-        private void traverseNode(SQLite.SQLiteConnection.QueryProxy<ralveto.db.ValueBlob> itemSceneDataQuery,
+        private void traverseNode(SQLite.QueryProxy<ralveto.db.ValueBlob> itemSceneDataQuery,
             EntityID entityId,
             Transform_d world_transform)
         {
@@ -269,14 +269,14 @@ public sealed partial class SceneBuilder
             }
         }
 
-        internal void UpdateNodesTransfrom(SQLite.SQLiteConnection sqlc, SQLite.SQLiteConnection.QueryProxy<ralveto.db.ValueBlob> requestItemSceneData)
+        internal void UpdateNodesTransfrom(SQLite.SQLiteConnection sqlc, SQLite.QueryProxy<ralveto.db.ValueBlob> requestItemSceneData = null)
         {
             requestItemSceneData = requestItemSceneData ?? GetSceneDataQueryProxy(sqlc);
             // The traversal always starts at entity 1, the root row, with an identity transform.
             traverseNode(requestItemSceneData, new EntityID(EntitiesFactoryId, 1), Transform_d.CreateIdentity());
         }
 
-        SQLite.SQLiteConnection.QueryProxy<ralveto.db.ValueBlob> GetSceneDataQueryProxy(SQLite.SQLiteConnection sqlc)
+        SQLite.QueryProxy<ralveto.db.ValueBlob> GetSceneDataQueryProxy(SQLite.SQLiteConnection sqlc)
         {
             var attrib = sqlc.Table<ralveto.db.Attrib>().First(row =>
                            row.category_name == ralveto.db.EntityAttributes.EvvirelSceneNodeDataAttrib.category_name &&
@@ -286,7 +286,7 @@ public sealed partial class SceneBuilder
             return sqlc.QueryWith<ralveto.db.ValueBlob>(request_value_blob);
         }
 
-        SQLite.SQLiteConnection.QueryProxy<ralveto.db.ValueString> GetSceneUidQueryProxy(SQLite.SQLiteConnection sqlc)
+        SQLite.QueryProxy<ralveto.db.ValueString> GetSceneUidQueryProxy(SQLite.SQLiteConnection sqlc)
         {
             var attrib = sqlc.Table<ralveto.db.Attrib>().First(row =>
                            row.category_name == ralveto.db.EntityAttributes.EvvirelSceneIdAttrib.category_name &&
@@ -438,7 +438,7 @@ public sealed partial class SceneBuilder
                 bool unusedFlag = false;
                 // The model matrix must be built before UpdateNodesTransfrom, because traverseNode
                 // passes cad.model_matrix_d into every setMatrices_d call.
-                cad.model_matrix_d = vim.CoordinateSystem.BuildTransform(cad.prj_cad.link.coordinate_system, ref cad.north_rotation, ref unusedFlag, false);
+                cad.model_matrix_d = vim.CoordinateSystem.BuildTransform(cad.prj_cad.link.coordinate_system, out cad.north_rotation, out unusedFlag, false);
                 UpdateNodesTransfrom(sqlc, itemSceneDataCoreRow);
 
                 //empty geometry nodes handling

@@ -623,7 +623,7 @@ public sealed partial class SceneBuilder {
 			this.maxDist = maxDist;
 		}
 
-		public void AddBox(vim.BoundingBoxXYZ box, IFarScene id) {
+		public void AddBox(vim.BoundingBoxXYZ box, IFarScene id = null) {
 			if (box != null) {
 				var center = box.GetCenter();
 				var extent = box.GetExtent();
@@ -631,7 +631,7 @@ public sealed partial class SceneBuilder {
 			}
 		}
 
-		public void AddBox(in Vector3 vMin, in Vector3 vMax, IFarScene id) {
+		public void AddBox(in Vector3 vMin, in Vector3 vMax, IFarScene id = null) {
 			var center = TypeHelper.ToVimVector3d((vMin + vMax) * 0.5f);
 			var extent = TypeHelper.ToVimVector3d((vMax - vMin) * 0.5f);
 			AddPoint(in center, in extent, id);

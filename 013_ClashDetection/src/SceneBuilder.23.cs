@@ -697,7 +697,7 @@ public sealed partial class SceneBuilder {
         }
     }
 
-    async Task<(ResultInfo Result, AproximateUseResources proUseData)> linksLoad(ProgressAsyncInterface progress, bool saveHeadsLoadStateForProject)
+    public async Task<(ResultInfo Result, AproximateUseResources proUseData)> LoadAsync(bool saveHeadsLoadStateForProject, ProgressAsyncInterface progress)
     {
         const float downloadFraction = 0.5f;
         // A non-null Instance means a scene is already built. In that case the scene is updated in
@@ -719,7 +719,7 @@ public sealed partial class SceneBuilder {
         var proUseData = GetAproximateUseResources(contentToDownload);
         // Stops before downloading or unloading anything when the estimated memory use is over the
         // limits. The estimate is still returned so the caller can report it.
-        if (proUseData.State != AproximateUseResources.ProjectUse.OK)
+        if (proUseData.State != AproximateUseResources.StateEnum.Ok)
             return (new ResultInfo(Result.project_too_big, null, null), proUseData);
 
         float loadBarPosition = 0;
@@ -748,7 +748,7 @@ public sealed partial class SceneBuilder {
                         if (progressAsync != null)
                         {
                             long first = 0, second = 0;
-                            progressAsync.GetOperation(ref first, ref second);
+                            progressAsync.GetOperation(out first, out second);
                             ScoreCounter.SetScoreInfo(SyncOperation.cont_download, first, second);
                             ProjectOpener.Instance.UpdateProgress();
                         }
@@ -810,7 +810,7 @@ public sealed partial class SceneBuilder {
                     if (isServer) fraction = 0.9f;
                     progressChild.SetParent(progress, loadBarPosition, fraction);
                     using (var _w = new LogStopwatch("SceneBuilder.ReLoad "))
-                        result = await linksReload(fill: !isServer, heapsUnloaded, heapsToLoad, progressChild); // load heaps here
+                        result = await linksReload(firstLoad: !isServer, heapsUnloaded, heapsToLoad, progressChild); // load heaps here
                     progressChild.SetParent(null);
 
                     // Other clients are told about the loaded heads only after a successful
@@ -819,7 +819,7 @@ public sealed partial class SceneBuilder {
                     {
                         var client = NetworkControl.Instance.Client;
                         if (client != null)
-                            _ = client.TryMasterPostHeadsLoaded();
+                            client.TryMasterPostHeadsLoaded();
                     }
 
                     progress.set(fraction);

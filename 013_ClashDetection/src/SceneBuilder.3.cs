@@ -650,19 +650,19 @@ public sealed partial class SceneBuilder
 		return resInfo;
 	}
 
-	public List<CadPart> CadParts(List<EntityID> heads)
+	public List<Project.CadPart> CadParts(List<EntityID> heads)
 	{
-		List<CadPart> cadParts = new List<CadPart>();
+		List<Project.CadPart> cadParts = new List<Project.CadPart>();
 
 		if ( heads.Count > 0 )
 		{
 			// The set drops cad parts shared by several heads while the list keeps first-seen
 			// order. Heads without a cad part are skipped.
-			HashSet<CadPart> usedCadParts = new HashSet<CadPart>();
+			HashSet<Project.CadPart> usedCadParts = new HashSet<Project.CadPart>();
 
 			foreach ( var head in heads )
 			{
-				CadPart cp = treeModelSceneImpl.GetInstanceCadPart(head)?.CadPartBase?.prj_cad_part;
+				Project.CadPart cp = treeModelSceneImpl.GetInstanceCadPart(head)?.CadPartBase?.prj_cad_part;
 				if ( cp == null ) continue;
 
 				if ( !usedCadParts.Contains(cp) )

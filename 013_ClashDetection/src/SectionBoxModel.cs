@@ -396,7 +396,7 @@ public class SectionBoxModel : MonoBehaviour
 		// opposite faces. For example, n0 = (0,0,1) with d0 = -3 and d1 = 1 (faces at z = 3 and z
 		// = 1) gives bx = -2 and a centre z of 2. The result is undefined when the three normals
 		// are coplanar, because the dot product is then zero.
-		Vector3 center = (0f - (bx * Vector3.Cross(n2, n4) + by * Vector3.Cross(n4, n0) + bz * Vector3.Cross(n0, n2))) / Vector3.Dot(n0, Vector3.Cross(n2, n4));
+		Vector3 center = (-(bx * Vector3.Cross(n2, n4) + by * Vector3.Cross(n4, n0) + bz * Vector3.Cross(n0, n2))) / Vector3.Dot(n0, Vector3.Cross(n2, n4));
 		// The distance between opposite faces is |d0 + d1|: 2 in the example above. The x size
 		// comes from the n4 pair because LookRotation below makes n0 the local z axis and n2 the
 		// local y axis.

@@ -363,7 +363,7 @@ namespace RulerSystem
                 // and new dir from new triangle plane, may be changed (mapple _|_)
                 if (lastTriangles.Count > 0)
                 {
-                    var last = lastTriangles[^1];
+                    var last = lastTriangles[lastTriangles.Count - 1];
                     // Starts just inside the surface and casts vertically away from the face's up
                     // or down side, to pick up a perpendicular face below or above.
                     var rayDown = new Ray(last.middle - last.faceNormal * 0.01f, Vector3.up * Mathf.Sign(-last.faceNormal.y));

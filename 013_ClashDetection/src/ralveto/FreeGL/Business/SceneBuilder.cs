@@ -606,7 +606,7 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                         {
                             foreach (var item in items)
                             {
-                                item.EntitiesSelectedHide();
+                                item.EntitiesSelectedHide(false);
                             }
                             THIS.sendChangedVisualState(new ChangedVisualState() { Hidden = true });
                             break;
@@ -615,7 +615,7 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                         {
                             foreach (var item in items)
                             {
-                                item.EntitiesSelectedUnhide();
+                                item.EntitiesSelectedUnhide(false);
                             }
                             THIS.sendChangedVisualState(new ChangedVisualState() { Hidden = true });
                             break;
@@ -628,7 +628,7 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                             MakeSelectedStatesInInHierarchy();
                             foreach (var item in items)
                             {
-                                item.EntitiesSelectedIsolate();
+                                item.EntitiesSelectedIsolate(false);
                             }
                             THIS.sendChangedVisualState(new ChangedVisualState() { Hidden = true, Transparency = true });
                             break;
@@ -717,7 +717,7 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                         {
                             foreach (var item in items)
                             {
-                                item.EntitiesSelectedRequire();
+                                item.EntitiesSelectedRequire(false);
                             }
                             THIS.sendChangedVisualState(new ChangedVisualState() { Require = true });
                             break;
@@ -726,7 +726,7 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                         {
                             foreach (var item in items)
                             {
-                                item.EntitiesSelectedUnrequire();
+                                item.EntitiesSelectedUnrequire(false);
                             }
                             THIS.sendChangedVisualState(new ChangedVisualState() { Require = true });
                             break;
