@@ -572,6 +572,14 @@ namespace UnityEngine
 		public override string ToString() => string.Format(CultureInfo.InvariantCulture,
 			"{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n{4:F5}\t{5:F5}\t{6:F5}\t{7:F5}\n{8:F5}\t{9:F5}\t{10:F5}\t{11:F5}\n{12:F5}\t{13:F5}\t{14:F5}\t{15:F5}\n",
 			m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
+		public string ToString(string format)
+		{
+			var sb = new System.Text.StringBuilder();
+			for (int r = 0; r < 4; r++)
+				sb.Append(this[r, 0].ToString(format, CultureInfo.InvariantCulture)).Append('\t').Append(this[r, 1].ToString(format, CultureInfo.InvariantCulture)).Append('\t')
+				  .Append(this[r, 2].ToString(format, CultureInfo.InvariantCulture)).Append('\t').Append(this[r, 3].ToString(format, CultureInfo.InvariantCulture)).Append('\n');
+			return sb.ToString();
+		}
 	}
 
 	public struct Mathf
