@@ -6,6 +6,7 @@ using UnityEngine;
 using ralveto.db;
 using vim;
 using VIM = vim;
+using Switchback = vim.Switchback;
 using PROJ = ralveto.Project.Props5;
 
 public static class SwitchbackHelper
@@ -53,9 +54,9 @@ public static class SwitchbackHelper
                 return "Navisworks";
             case AppType.Revit:
                 return "Revit";
-            case AppType.ArchiCAD:
+            case AppType.Archicad:
                 return "ArchiCAD";
-            case AppType.AutoCAD:
+            case AppType.Autocad:
                 return "AutoCAD";
             case AppType.Bentley:
                 return "Bentley";
@@ -63,7 +64,7 @@ public static class SwitchbackHelper
                 return "Inventor";
             case AppType.Tekla:
                 return "Tekla";
-            case AppType.Vectorworks:
+            case AppType.VectorWorks:
                 return "VectorWorks";
         }
         return null;
