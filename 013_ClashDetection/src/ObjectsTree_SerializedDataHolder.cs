@@ -23,14 +23,14 @@ public class ObjectsTree_SerializedDataHolder : MonoBehaviour
     {
         switch (nodeType)
         {
-            case HierarchyNodeType.DEFAULT: return defaultSprite;
-            case HierarchyNodeType.SCENE: return GetHeadsLevelsSprite(entityId, allowUnloadedLinkIcon);
-            case HierarchyNodeType.LAYER: return layerSprite;
-            case HierarchyNodeType.COLLECTION: return collectionSprite;
-            case HierarchyNodeType.INSERT_GROUP: return insertGroupSprite;
-            case HierarchyNodeType.GROUP_OBJECT: return groupObjectSprite;
-            case HierarchyNodeType.COMPOSITE_OBJECT: return compositeObjectSprite;
-            case HierarchyNodeType.GEOMETRY: return geometrySprite;
+            case HierarchyNodeType.Unknown: return defaultSprite;
+            case HierarchyNodeType.Model: return GetHeadsLevelsSprite(entityId, allowUnloadedLinkIcon);
+            case HierarchyNodeType.Layer: return layerSprite;
+            case HierarchyNodeType.Collection: return collectionSprite;
+            case HierarchyNodeType.Insert: return insertGroupSprite;
+            case HierarchyNodeType.Group: return groupObjectSprite;
+            case HierarchyNodeType.Composite: return compositeObjectSprite;
+            case HierarchyNodeType.Geometry: return geometrySprite;
             default:
                 Debug.LogError($"Exception: nknown node type: {nodeType}");
                 return defaultSprite;

@@ -939,7 +939,7 @@ public sealed partial class SceneBuilder
                 UnitsConverter.FormatLengthToString(vec.x, unit, meterPrecision, feetPrecision, false),
                 UnitsConverter.FormatLengthToString(vec.y, unit, meterPrecision, feetPrecision, false),
                 UnitsConverter.FormatLengthToString(vec.z, unit, meterPrecision, feetPrecision, false),
-                UnitsConverter.GetCurrentUnitsSuffix(AttribBase.ValueType.Real, unit));
+                UnitsConverter.GetCurrentUnitsSuffix(AttribBase.ValueType.DoubleLength, unit));
     }
 
     public static ResultInfo TreeModelResult2ResultInfo(SceneBuilder.TreeModelResult t)

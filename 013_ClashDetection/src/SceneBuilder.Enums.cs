@@ -74,4 +74,13 @@ public sealed partial class SceneBuilder
         PVRTC,
         DXT,
     }
+
+    /// <summary>
+    /// The horizon skybox of the day or of the night background (ApplyBackground, setSkyboxColor).
+    /// </summary>
+    public enum skyBoxColorType
+    {
+        DAY,
+        NIGHT,
+    }
 }

@@ -144,7 +144,7 @@ public class TransformController : IToggleConsumer
 
     private void CurrentSettings_LinearUnitsChanged(UnitsEnum units)
     {
-        viewer.TextOrigin.text = string.Format(UserText.Transform_Origin, UnitsConverter.GetCurrentUnitsSuffix(ralveto.db.AttribBase.ValueType.REAL));
+        viewer.TextOrigin.text = string.Format(UserText.Transform_Origin, UnitsConverter.GetCurrentUnitsSuffix(ralveto.db.AttribBase.ValueType.DoubleLength));
     }
     
     /// <summary>
@@ -286,7 +286,7 @@ public class TransformController : IToggleConsumer
             return 0.0;
         }
 
-        if(!ValueDataParser.TryParseValue( text, ralveto.db.AttribBase.ValueType.REAL, out data )) {
+        if(!ValueDataParser.TryParseValue( text, ralveto.db.AttribBase.ValueType.DoubleLength, out data )) {
             return 0.0;
         }
 
@@ -298,9 +298,9 @@ public class TransformController : IToggleConsumer
         var precision_m = CurrentSettings.DecimalPrecision;
         var precision_f = CurrentSettings.FractionPrecision2;
 
-        viewer.OriginInputX.text = UnitsConverter.FormatLengthToString( vec.x, Units, precision_m, precision_f);
-        viewer.OriginInputY.text = UnitsConverter.FormatLengthToString( vec.y, Units, precision_m, precision_f);
-        viewer.OriginInputZ.text = UnitsConverter.FormatLengthToString( vec.z, Units, precision_m, precision_f);
+        viewer.OriginInputX.text = UnitsConverter.FormatLengthToString( vec.x, Units, precision_m, precision_f).Item1;
+        viewer.OriginInputY.text = UnitsConverter.FormatLengthToString( vec.y, Units, precision_m, precision_f).Item1;
+        viewer.OriginInputZ.text = UnitsConverter.FormatLengthToString( vec.z, Units, precision_m, precision_f).Item1;
     }
 
     vim.Vector3 GetRotationVectorFromView()
@@ -391,8 +391,8 @@ public class TransformController : IToggleConsumer
         
         InputField field;
 
-        public bool IsSelected => field.isFocused;
-        public bool IsActive => field.gameObject.activeSelf;
+        public bool IsSelected => this.field.isFocused;
+        public bool IsActive => this.field.gameObject.activeSelf;
 
         public InputFieldElement( InputField field ) {
             this.field = field;
