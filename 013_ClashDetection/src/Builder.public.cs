@@ -736,7 +736,7 @@ sealed public partial class SceneBuilder
         {
             if (VisibleColor.Selected(visible_color))
             {
-                tmpPropertyBlock.SetColor("_ColorCoding", Color_Select + VisibleColor.Color32(visible_color));
+                tmpPropertyBlock.SetColor("_ColorCoding", (Color)Color_Select + (Color)VisibleColor.Color32(visible_color));
             }
             else
             {

@@ -949,7 +949,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
             soolInfo = "\r\n\r\n" + UserText.NoItemsFoundInFindItemsWithElementOnlyEnabled;
         }
 
-        HelperV5.ApplySearchToScene(condition, true, true, text: soolInfo);
+        HelperV5.ApplySearchToScene(condition, true, true, additionalNothingFoundedCaption: soolInfo);
     }
 
     SearchSetPresenter searchSetPresenter => LSingleton<SearchSetPresenter>.Instance;

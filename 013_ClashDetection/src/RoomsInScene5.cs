@@ -261,7 +261,7 @@ public sealed class RoomsInScene5 : MonoBehaviour {
                     // A z of zero or less means the room is behind the camera, so its label is
                     // recycled instead of mirrored onto the screen.
                     if (roomCameraScreenPos.z > 0) {
-                        roomCameraScreenPos = AdoptCameraToUI(roomCameraScreenPos);
+                        roomCameraScreenPos = UnityHelpers.AdoptCameraToUI(roomCameraScreenPos);
                         Repaint(i, roomCameraScreenPos, dist2room, roomRadius);
                     } else {
                         roomMatchHeight = false;

@@ -70,7 +70,7 @@ public class SceneBinding
         {
             var placement = new PermanentInstanceCadPartId
             {
-                sceneBindUniqueId = doc.sheet.sceneBindUniqueId,
+                sceneBindUniqueId = (long)doc.sheet.sceneBindUniqueId,
 
                 cad_id = doc.sheet.cad_id,
                                    

@@ -246,7 +246,7 @@ public sealed partial class SceneBuilder
 					// whole cloud.
 					if( VisibleColor.Clash(visible_color) ) visible_colorCLoud = visible_color;
 
-					var materialPropertyBlockCloud = GetMaterialPropertyBlock( visible_colorCLoud, fog_factor: 1.0f );
+					var materialPropertyBlockCloud = GetMaterialPropertyBlock( visible_colorCLoud, transpFactor: 1.0f );
 
                     UnityEngine.Mesh _mesh = fragment.mesh;
 

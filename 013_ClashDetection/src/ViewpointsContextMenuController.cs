@@ -156,7 +156,7 @@ public sealed class ViewpointsContextMenuController : IToggleConsumer
   public void Fill(Input2Log log)
   {
     log.Add(nameof(ViewpointsContextMenuController));
-    TriggerData.Fill(log, hotkeys, includeDetails: true);
+    TriggerData.Fill(log, hotkeys, logTabs: true);
   }
 
   #endregion INPUT

@@ -40,6 +40,15 @@ namespace Valve.VR
 		public float v1;
 	}
 
+	/// <summary>Row-major 3x4 pose matrix (rotation and translation), as openvr.h lays it out.</summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct HmdMatrix34_t
+	{
+		public float m0, m1, m2, m3;
+		public float m4, m5, m6, m7;
+		public float m8, m9, m10, m11;
+	}
+
 	[StructLayout(LayoutKind.Sequential)]
 	public struct HmdVector3_t
 	{

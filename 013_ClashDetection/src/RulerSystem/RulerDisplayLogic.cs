@@ -66,7 +66,7 @@ namespace RulerSystem
 		{
 			// With a mode point set, the distance is measured from it to the first or second
 			// endpoint instead of between the endpoints.
-			if (_ruler.modePoint.mode != RulerSystem.PointsCount.NONE)
+			if (_ruler.modePoint.mode != RulerSystem.MODE.REGULAR)
 			{
 				Endpoint p;
 				if (!_ruler.modePoint.showDistanceFromFirst)

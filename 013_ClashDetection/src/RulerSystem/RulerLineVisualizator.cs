@@ -286,7 +286,7 @@ namespace RulerSystem {
 			var dottedLine3Active = false;
 
 			if (_ruler.pointsCount == PointsCount.TWO) {
-				if (data.modePoint.mode == MODE.STANDARD) {
+				if (data.modePoint.mode == MODE.REGULAR) {
 					lineActive = true;
 					SetLine(_lineData, pFirstData.pos, pSecondData.pos);
 				} else {

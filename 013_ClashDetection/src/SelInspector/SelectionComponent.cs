@@ -170,7 +170,7 @@ namespace SelInspector
 
         void UnselectAll_ClickHandler()
         {
-            if (unselectAllState == EUnselectAllState.AddSelected)
+            if (unselectAllState == EUnselectAllState.None)
             {
                 SetIsPostSelectedToAll(true);
             }

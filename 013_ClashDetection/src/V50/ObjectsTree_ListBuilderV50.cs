@@ -95,7 +95,7 @@ namespace V50 {
 		public void Init() {
 			AdjustForCurrentPlatform();
 			heightChangeObserver = new HeightChangeObserver(selections.container);
-			heightEventsDelayer = new EventStackDelayer(minIntervalSec: 1, delayable: heightChangeObserver);
+			heightEventsDelayer = new EventStackDelayer(stackEventsForXSeconds: 1, eventHolder: heightChangeObserver);
 			heightEventsDelayer.OnChanged += HeightEventsDelayer_OnChanged;
 
 			allScrolls = new List<MyScroll> { scrollLeft, scrollMiddle };

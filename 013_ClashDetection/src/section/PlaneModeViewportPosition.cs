@@ -160,7 +160,7 @@ namespace section
             // space.
             Vector3 UnityOffset = plane.GetSheetOriginOffset();
             Vector3d realViewCenterPoint = sheetDoc.transform.TransformPoint(viewport.cropBox.transform.Orig);
-            realViewCenterPoint = (realViewCenterPoint.ToVector3() + UnityOffset).ToVimVector3d();
+            realViewCenterPoint = (realViewCenterPoint.toUnity2() + UnityOffset).ToVimVector3d();
             viewport.cropBox.transform.Orig = sheetDoc.transform.TransformPointInv(realViewCenterPoint);
 
             ralveto.Project.Props5.EntityID savedSectionBox = new SceneBinding(sheetDoc, viewport).SceneEntityID;
