@@ -736,7 +736,7 @@ sealed public partial class SceneBuilder
         {
             if (VisibleColor.Selected(visible_color))
             {
-                tmpPropertyBlock.SetColor("_ColorCoding", (Color)Color_Select + (Color)VisibleColor.Color32(visible_color));
+                tmpPropertyBlock.SetColor("_ColorCoding", (UnityEngine.Color)Color_Select + (UnityEngine.Color)VisibleColor.Color32(visible_color));
             }
             else
             {

@@ -285,7 +285,7 @@ public sealed partial class SceneBuilder
 			// The link transform is applied after the object matrix. The result is then expressed
 			// in the native coordinate system through transpose * M * C, which acts as an inverse
 			// only while C is a pure rotation or axis permutation.
-			trans2_ = linkTransform.ToMatrix4(true, false, null).toUnity2() * objMatrix;
+			trans2_ = linkTransform.ToMatrix4().toUnity2() * objMatrix;
 			Matrix4x4 matToBulletCS = GetMatToBulletCS();
 			trans2_ = matToBulletCS.transpose * trans2_ * matToBulletCS;
 			Vector3 v = trans2_.lossyScale;

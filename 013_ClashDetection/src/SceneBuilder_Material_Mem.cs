@@ -50,7 +50,7 @@ public sealed partial class SceneBuilder
             Material m = instance[(int)category];
             if (m == null)
             {
-                m = instance[(int)ralveto.MaterialBuilder.ShaderCategory.Default];
+                m = instance[(int)ralveto.MaterialBuilder.ShaderCategory.Normal];
             }
             return m;
         }
