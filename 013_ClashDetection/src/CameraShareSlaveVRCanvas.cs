@@ -25,9 +25,9 @@ public class CameraShareSlaveVRCanvas : MonoBehaviour
         trns = gameObject.transform;
     }
 
-    void HandleCameraShareStateChange(Notifier.NetworkUser.CameraShareState state)
+    void HandleCameraShareStateChange(amazon.lib.Notifier.NetworkUser.CameraShareState state)
     {
-        ToggleActiveForCameraShare(state == Notifier.NetworkUser.CameraShareState.active);
+        ToggleActiveForCameraShare(state == amazon.lib.Notifier.NetworkUser.CameraShareState.active);
     }
 
     void ToggleActiveForCameraShare(bool active)

@@ -540,8 +540,8 @@ public sealed partial class SceneBuilder
 			}
 		}
 
-		// Loading spans progress 0.3 to 0.8. A true result from dxg ends this step early.
-		if ( !dxg(0.3f, progress, ref resInfo) && loadHeads.Count > 0 )
+		// Loading spans progress 0.3 to 0.8. A true result from progressSetAndCheckCancel ends this step early.
+		if ( !progressSetAndCheckCancel(0.3f, progress, ref resInfo) && loadHeads.Count > 0 )
 		{
 			// Progress advances once per loadStep heads, giving about ten updates. For 25 heads,
 			// loadStep = 2 and progressStep = 0.5 / 12.5 = 0.04.
@@ -590,7 +590,7 @@ public sealed partial class SceneBuilder
 				{
 					processed = 0;
 					progressCur += progressStep;
-					if ( dxg(progressCur, progress, ref resInfo) )
+					if ( progressSetAndCheckCancel(progressCur, progress, ref resInfo) )
 						break;
 					await Task.Yield();
 				}
@@ -620,12 +620,12 @@ public sealed partial class SceneBuilder
 			strategyUpdateAfterReload();
 		}
 
-		if ( dxg(0.8f, progress, ref resInfo) )
+		if ( progressSetAndCheckCancel(0.8f, progress, ref resInfo) )
 			return resInfo;
 
 		treeModelSceneImpl.UpdateLevelsAndGrids();
 
-		if ( dxg(0.9f, progress, ref resInfo) )
+		if ( progressSetAndCheckCancel(0.9f, progress, ref resInfo) )
 			return resInfo;
 
 		{

@@ -37,17 +37,17 @@ public sealed partial class SceneBuilder
     /// Returns true only when the user asked to cancel, and records that in the result; with no
     /// progress object it never cancels.
     /// </summary>
-    private static bool progressSetAndCheckCancel(float pr, ref bc args)
+    private static bool progressSetAndCheckCancel(float pr, ProgressAsyncInterface progress, ref ResultInfo resInfo)
     {
-        if(args.progress==null){
+        if(progress==null){
             return false;
         }
 
-        args.progress.set(pr);
+        progress.set(pr);
 
-        if(args.progress.isCancelRequest())
+        if(progress.isCancelRequest())
         {
-            args.resInfo=new ResultInfo(Result.CanceledByUser);
+            resInfo=new ResultInfo(Result.CanceledByUser);
             return true;
         }
 
