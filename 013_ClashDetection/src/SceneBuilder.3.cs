@@ -210,9 +210,9 @@ public sealed partial class SceneBuilder
 	{
 		// The cache is rebuilt only when the grid settings differ from the copy used last time.
 		// The comparison relies on Equals of the settings type.
-		if ( !projectGridModelsCache.Equals(project.settings.VisualTabModelImpl.Instance.Grids) )
+		if ( !projectGridModelsCache.Equals(global::project.settings.VisualTabModelImpl.Instance.Grids) )
 		{
-			projectGridModelsCache = project.settings.VisualTabModelImpl.Instance.Grids;
+			projectGridModelsCache = global::project.settings.VisualTabModelImpl.Instance.Grids;
 
 			ClashesTestGridModels gridModels = new ClashesTestGridModels()
 			{
@@ -374,7 +374,7 @@ public sealed partial class SceneBuilder
 	public List<GridIntersection> GenerateGridsIntersectionCache(ClashesTestGridModels gridModelCustomization)
 	{
 		List<EntityIdNamed> gridList = gridModelCustomization.LinkIdNameds ??
-		                               project.settings.VisualTabModelImpl.Instance.Grids.LinkIdNameds;
+		                               global::project.settings.VisualTabModelImpl.Instance.Grids.LinkIdNameds;
 
 		List<GridIntersection> intersections = new List<GridIntersection>();
 
@@ -404,11 +404,11 @@ public sealed partial class SceneBuilder
 							Vector3 intersection;
 							if ( intersects(grid1, grid2, out intersection, ref aabbMin1, ref aabbMax1) )
 							{
-								// The pair is stored in GridOrderComparer order, so the same two
+								// The pair is stored in NaturalOrderComparer order, so the same two
 								// grids always give the same SGridPair whichever one came first in
 								// the list.
 								var xy =
-									GridOrderComparer.Instance.Compare(grid1.name, grid2.name) <= 0
+									NaturalOrderComparer.Instance.Compare(grid1.name, grid2.name) <= 0
 									? new SGridPair { ItemA = grid1.name, ItemB = grid2.name }
 									: new SGridPair { ItemA = grid2.name, ItemB = grid1.name };
 
@@ -492,7 +492,7 @@ public sealed partial class SceneBuilder
 					}
 				}
 
-				if (worksList != null) execWorks(1000);
+				if (worksList != null) execWorks(1000, false);
 				// without execWorks we will have yield loop and will never exit
 			}
 
@@ -702,7 +702,7 @@ public sealed partial class SceneBuilder
 
 			foreach ( VisualOperation vo in visualOperations )
 			{
-				if ( vo.Op != VisualOperation.Operation.None )
+				if ( vo.Op != VisualOperationEnum.None )
 				{
 					SmartSelection ss = vo.Selection;
 					if ( ss.IsLink )
