@@ -28,9 +28,12 @@ public sealed partial class SceneBuilder {
 	{
 
 		//  Высчитывание коллизий для ClashesTest
-		async Task<TreeModelResult> RunTestAsync(
-			bool sCustom
+		async Task<TreeModelResult> RunClashesTestInBackgroundAsync(
+			TreeModelCancelToken token, Evvirel.Clashes.SClashesTestCustomization sCustom, ClashesPairRules rule, Evvirel.Clashes.ClashesAPI.ProgressData progress,
+			Evvirel.Clashes.ClashesAPI.RunTestStat runStat, Func<ClashesPair, bool> accum, Action onProgressPushed
 		) {
+			// Max-distance (unique object) mode is the rule's BestMatchOnly flag.
+			bool allowedMaxDist = (rule.optTestTypeFlags & Evvirel.Clashes.TestRuleFlags.BestMatchOnly) != 0;
 			try {
 
 				// Any preparation result other than Ok or UnexpectedError, including cancel, ends
@@ -66,8 +69,8 @@ public sealed partial class SceneBuilder {
 						return TreeModelResult.UserCancel;
 				}
 			
-				var numSelectedA = vf.countSelected4ClashesTest(0);
-				var numSelectedB = vf.countSelected4ClashesTest(1);
+				var numSelectedA = countSelected4ClashesTest(0);
+				var numSelectedB = countSelected4ClashesTest(1);
 				// The counts add up across runs and are never reset here.
 				runStat.selectedACount += numSelectedA;
 				runStat.selectedBCount += numSelectedB;
@@ -75,10 +78,10 @@ public sealed partial class SceneBuilder {
 				using(new ralveto.Utils.LogStopwatch("RunTestAsync.ClashesPrepareTreeStatesForBroadPhase")) {
 					// Tree states must be ready for the broad phase before any pair jobs are
 					// built, since the jobs read the selection state.
-					vf.ClashesPrepareTreeStatesForBroadPhase(rule.RequireNumObjects);
+					ClashesPrepareTreeStatesForBroadPhase(rule.RequireNumObjects);
 				}
 
-				if( vf.userCancelState.request==false ) {
+				if( userCancelState.request==false ) {
 
 					var jobs = new List<Action>();
 					var jobs_task = new List<Task>();
@@ -86,7 +89,7 @@ public sealed partial class SceneBuilder {
 					//  .полное перечисление элементов с формированием списка заданий поиска пар
 					using( new ralveto.Utils.LogStopwatch($"RunTestAsync.FindPairs {numSelectedA} <-> {numSelectedB}")) {
 						
-						foreach((var instanceCadPartRegularA, var id) in vf.GetInstancesCadPartRegular(0)) {
+						foreach((var instanceCadPartRegularA, var id) in GetInstancesCadPartRegular(0)) {
 
 							//  -два объекта одной модели (essentially the same) не должны находиться в списке одновременно
 
@@ -101,7 +104,7 @@ public sealed partial class SceneBuilder {
 									id_B++;
 								}
 
-								foreach ((var instanceCadPartRegularB, var _) in vf.GetInstancesCadPartRegular(id_B)) {
+								foreach ((var instanceCadPartRegularB, var _) in GetInstancesCadPartRegular(id_B)) {
 
 									//  .A не может быть B, проверяем что выделение присутствует
 									if(
@@ -112,7 +115,7 @@ public sealed partial class SceneBuilder {
 											instanceCadPartRegularA.clashesData.FindPairs(
 												instanceCadPartRegularB, 
 												rule, 
-												vf.userCancelState,
+												userCancelState,
 												(pair)=> {
 													// In unique-object mode a pair only raises the hit
 													// count for A's object and returns false. Pairs are
@@ -148,7 +151,7 @@ public sealed partial class SceneBuilder {
 													var objInstance = new ObjRegularAccess(instanceCadPartRegularA, objindex);
 
 													Vector3 srcMin, srcMax;
-													if (vf.THIS.Obj_GetAABB(objInstance, out srcMin, out srcMax)) {
+													if (THIS.Obj_GetAABB(objInstance, out srcMin, out srcMax)) {
 														var boxMin = srcMin;
 														var boxMax = srcMax;
 
@@ -158,7 +161,7 @@ public sealed partial class SceneBuilder {
 														// then converted, so the pair center is in world
 														// coordinates. For a box from (0,0,0) to (2,4,6) the
 														// viewer center is (1,2,3).
-														var boxCenterWorld = vf.THIS.project.bind3D.ConvertViewerToWorld(boxCenterVim);
+														var boxCenterWorld = THIS.project.bind3D.ConvertViewerToWorld(boxCenterVim);
 														pair.center = boxCenterWorld;
 													}
 													else {
@@ -179,12 +182,12 @@ public sealed partial class SceneBuilder {
 
 
 						//  .потенциально могут быть коллизии с instanceCadPartPointCloud
-						foreach(var instanceCadPartPointCloud in vf.GetInstancesCadPartPC()) {
+						foreach(var instanceCadPartPointCloud in GetInstancesCadPartPC()) {
 							// Point cloud instances may have no clash data, and those are skipped.
 							if( instanceCadPartPointCloud.clashesData?.IsExistSelected()??false ) {
 								// Point clouds are checked against every regular instance, with no
 								// same-model rule.
-								foreach(var instanceCadPartRegularB in vf.GetInstancesCadPartRegular()) {
+								foreach(var instanceCadPartRegularB in GetInstancesCadPartRegular()) {
 									if(
 										instanceCadPartPointCloud.clashesData.IsExistSelected(false) && instanceCadPartRegularB.clashesData.IsExistSelected(true) ||
 										instanceCadPartPointCloud.clashesData.IsExistSelected(true) && instanceCadPartRegularB.clashesData.IsExistSelected(false)
@@ -193,7 +196,7 @@ public sealed partial class SceneBuilder {
 										 	instanceCadPartPointCloud.clashesData.FindPairs(
 												instanceCadPartRegularB, 
 												rule, 
-												vf.userCancelState,
+												userCancelState,
 												accum,
 												progress
 											);
@@ -209,7 +212,7 @@ public sealed partial class SceneBuilder {
 						// Each job moves progress by 1/Count of the stage. With 4 jobs each step
 						// covers 0.25.
 						progress.clashing.PushStepScale(1d/jobs.Count);
-						progressPushed = true;
+						onProgressPushed();
 
 						foreach (var item in jobs) {
 							jobs_task.Add(
@@ -223,7 +226,7 @@ public sealed partial class SceneBuilder {
 
 						if (allowedMaxDist == true) {
 							var clashesCount = 0;
-							foreach (var region in vf.GetInstancesCadPartRegular()) {
+							foreach (var region in GetInstancesCadPartRegular()) {
 								var cd = region.clashesData;
 								var uniqueObjs = cd?.NumObjClashes() ?? 0;
 								clashesCount += uniqueObjs;
@@ -238,18 +241,18 @@ public sealed partial class SceneBuilder {
 				}
 
 				// A cancel requested during the jobs turns an otherwise finished run into Cancel.
-				return vf.userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.OK;
+				return userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.OK;
 			}
 			catch(Exception e) {
 				// On failure the selection is cleared, and the result is still Cancel if a cancel
 				// was requested.
-				vf.unSelectedAll();
+				unSelectedAll();
 				Log.Write(e.ToString());
-				return vf.userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.UnexpectedError;
+				return userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.UnexpectedError;
 			}
 			finally {
 				// The request is always closed, whether the run succeeds, is cancelled or fails.
-				vf.request_end();
+				request_end();
 			}
 		}
 	}

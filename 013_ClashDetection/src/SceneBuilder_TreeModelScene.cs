@@ -18,7 +18,7 @@ public sealed partial class SceneBuilder
 	{
 		public async Task<SceneBuilder.TreeModelResult> RunClashesTestAsync(SceneBuilder.TreeModelCancelToken token, SClashesTestCustomization sCustom, ClashesAPI.ProgressData progress, Func<SceneBuilder.ClashesPair, bool> accum)
 		{
-			ClashesAPI.ProgressSubData runStat = progress.stats;
+			ClashesAPI.RunTestStat runStat = progress.stats;
 			// Max-distance mode is fixed off, so RequireNumObjects is 0 and BestMatchOnly is never
 			// added to the flags.
 			bool ClashesTestAllowMaxDist = false; int num = ClashesTestAllowMaxDist ? 1 : 0;
@@ -48,7 +48,7 @@ public sealed partial class SceneBuilder
 			// The clash test runs on a thread-pool thread. The callback records whether the
 			// background side pushed a progress step scale, so the matching pop happens only after
 			// the task has finished.
-			SceneBuilder.TreeModelResult result = await Task.Run<SceneBuilder.TreeModelResult>(() => RunClashesTestInBackgroundAsync(token, rule, progress, runStat, accum, () => progressPushed = true));
+			SceneBuilder.TreeModelResult result = await Task.Run<SceneBuilder.TreeModelResult>(() => RunClashesTestInBackgroundAsync(token, sCustom, rule, progress, runStat, accum, () => progressPushed = true));
 			if (progressPushed)
 			{
 				progress.clashing.PopStepScale();
