@@ -17,6 +17,7 @@ namespace ralveto.db {
         /// </summary>
         [Flags]
         public enum FlagsEnum : int {
+            None = 0,
             IgnoreCategoryUserName = 1,
             IgnoreCategoryInternalName = 2,
             IgnorePropertyUserName = 4,
