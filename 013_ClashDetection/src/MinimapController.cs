@@ -234,7 +234,7 @@ public class MinimapController : MonoBehaviour, IToggleConsumer
         MarkerComponent selectedIssue = IssueTrackerScreen.markersList.selectedIssue;
         if (selectedIssue != null)
         {
-            Markers2.OpenMarkerSheet(selectedIssue, IssueTrackerScreen.markersList.selectedClashId);
+            Markers2.OpenMarkerSheet(selectedIssue, IssueTrackerScreen.markersList.selectedClashId, false);
         }
         else
         {
@@ -728,7 +728,7 @@ public class MinimapController : MonoBehaviour, IToggleConsumer
 
     void RepositionByMouse()
     {
-        vim.Statistics.AddStat(vim.StatActionType.MapDoubleClick);
+        Statistics.AddStat(vim.StatActionType.MapDoubleClick);
 
         Vector3 mousePosOn3dCamera = UnityHelpers.camera3dMousePosition;
 

@@ -7,6 +7,7 @@ using vim;
 using UnityEngine;
 using static Evvirel.Clashes.ClashesAPI;
 using static ralveto.Project.Props5;
+using Props5 = ralveto.Project.Props5;
 using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
 using Vector3 = UnityEngine.Vector3;

@@ -27,7 +27,7 @@ using Debug = UnityEngine.Debug;
 using static UnityEngine.Object;
 using static bcf.Topic;
 using Notifier.protocol;
-using Notifier.protocol.ShareClashes;
+using static Notifier.protocol.ShareClashes;
 using Vector3 = UnityEngine.Vector3;
 
 

@@ -204,7 +204,7 @@ public sealed class ViewpointsPerLevelPopup : UIBehaviour, IToggleConsumer, Clas
 
     private void ValidateValue(string inputStr, IEventedProperty<double> property)
     {
-        var parserParameters = AttribBase.ValueType.LENGTH;
+        var parserParameters = AttribBase.ValueType.DoubleLength;
         if (ValueDataParser.TryParseInputFieldValue(inputStr, parserParameters, out ValueData value))
         {
             // On success the property setter raises OnChanged, which schedules a repaint.

@@ -127,9 +127,9 @@ namespace RulerSystem
             }
             else
             {
-                // Selection changes while picking are gathered in this scope with editVisual off,
+                // Selection changes while picking are held in this scope, which only blocks updates and events,
                 // so picking objects to measure does not act as a visual edit.
-                using (var suppressHistoryAndChanged = new SceneBuilder.CollectChangedVisualState(editVisual: false))
+                using (var suppressHistoryAndChanged = new SceneBuilder.CollectChangedVisualState(onlyBlockUpdateAndEvents: true))
                 {
                     var nextObject = GetGeometryEntityByRay(data.ray);
 
@@ -230,7 +230,7 @@ namespace RulerSystem
                 {
                     // On cancel the selection is cleared, the progress display hidden and the
                     // helper disposed, and the ruler keeps its previous state.
-                    using var suppressHistoryAndChanged = new SceneBuilder.CollectChangedVisualState(editVisual: false);
+                    using var suppressHistoryAndChanged = new SceneBuilder.CollectChangedVisualState(onlyBlockUpdateAndEvents: true);
                     SceneBuilder.Instance?.TreeModel.UnSelectedAll();
                     ExitFromProgressGui();
                     TrianglesHelper.Dispose();
