@@ -869,6 +869,25 @@ public sealed partial class SceneBuilder
 			count = 0;
 		}
 
+		/// <summary>
+		/// Removes the first element equal to item, keeping the order of the others; false when
+		/// none is equal.
+		/// </summary>
+		public bool Remove(T item)
+		{
+			var comparer = System.Collections.Generic.EqualityComparer<T>.Default;
+			for (int i = 0; i < count; i++)
+			{
+				if (!comparer.Equals(array[(first + i) % array.Length], item))
+					continue;
+				for (int j = i; j < count - 1; j++)
+					array[(first + j) % array.Length] = array[(first + j + 1) % array.Length];
+				count--;
+				return true;
+			}
+			return false;
+		}
+
 		private void expand()
 		{
 			T[] array = new T[this.array.Length * 2];

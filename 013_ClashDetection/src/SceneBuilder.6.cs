@@ -506,7 +506,7 @@ public unsafe sealed partial class SceneBuilder
 					Fragment fragment = objAccess.instanceCadPart.ofragments[objAccess.Const.ofragment_index + item.fragment_offset];
 					if (fragment == null)
 					{
-						if (screenShot.state < ScreenShot.State.Geted)
+						if (screenShot.state < ScreenShot.State.ExistInterval)
 							hasNotLoaded = true;
 					}
 					else
