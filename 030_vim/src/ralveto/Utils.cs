@@ -911,6 +911,10 @@ namespace ralveto
                 {
                     None = 0,
                     SpCoreFail = 1,
+                    // the viewer's scene loading: bad object indices, a scene db that fails to open, a too large bounding-volume tree
+                    SceneObjectIndices = 2,
+                    SceneDB = 4,
+                    BVHTreeTooLarge = 8,
                 }
 
                 /// <summary>
