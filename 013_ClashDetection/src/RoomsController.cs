@@ -62,6 +62,14 @@ public sealed class RoomsController : ListController
         private readonly RoomsController controller;
 
         /// <summary>
+        /// Clears the search text; the field's change then refreshes the request and the list.
+        /// </summary>
+        public void ResetRequest()
+        {
+            view?.Clear();
+        }
+
+        /// <summary>
         /// Any id that is not a room is looked up as a level, so a failed lookup reaches the null
         /// check and is filtered out.
         /// </summary>

@@ -200,7 +200,7 @@ public sealed partial class SceneBuilder
         }
     }
 
-    public bool Raycast(Ray ray, out RaycastHitObj hit, bool ignoreTransparency)
+    public bool Raycast(Ray ray, out RaycastHitObj hit, bool ignoreTransparency = false)
     {
         var args = RaycastDefaultArgs;
         args.ignoreTransparency = ignoreTransparency;
