@@ -12,7 +12,6 @@ using ralveto.db;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static SceneBuilder;
-using static SceneBuilder.EntitiesFactoryCad;
 using Bounds = UnityEngine.Bounds;
 using matrix = UnityEngine.Matrix4x4;
 using Quaternion = UnityEngine.Quaternion;
