@@ -140,4 +140,12 @@ public static class Extension
 			return a;
 		return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / len2);
 	}
+
+	/// <summary>
+	/// A mirroring matrix (negative determinant) turns the triangles' winding around.
+	/// </summary>
+	public static bool HasWrongWinding(this Matrix4x4 m)
+	{
+		return m.determinant < 0;
+	}
 }

@@ -184,7 +184,7 @@ public sealed partial class SceneBuilder {
                         // A smart selection condition replaces the stored smart selection. Any
                         // other condition is appended to it.
                         if (condition is ralveto.Project.Props5.Search.SmartSelectionCondition) {
-                            smartSelection.internalSet(condition as ralveto.Project.Props5.Search.SmartSelectionCondition);
+                            smartSelection.internalSet(condition as ralveto.Project.Props5.Search.SmartSelectionCondition, false);
                         }
                         else {
                             smartSelection.Items.Add(condition);
@@ -891,7 +891,7 @@ public sealed partial class SceneBuilder {
                     execTasks(workStep, true, true);
                     var stepResult = mainDBC.SearchContext.resultStep;
 
-                    if (stepResult == ralveto.Project.Props5.Search.ResultExecStep.Fail) {
+                    if (stepResult == ralveto.Project.Props5.Search.ResultExecStep.End) {
                         break;
                     }
 
@@ -900,7 +900,7 @@ public sealed partial class SceneBuilder {
                     // its any-parent-selected flag, and only then do links read that flag. A
                     // PruneBelow step prunes cads and links together, and any other result simply
                     // loops again.
-                    if (stepResult == ralveto.Project.Props5.Search.ResultExecStep.Continue) {
+                    if (stepResult == ralveto.Project.Props5.Search.ResultExecStep.Below) {
                         execTasks(workBelowStep, true, false);
                         if (!userCancelState.request) {
                             execCadTasks(workSetIsAnyParentSelectedStep);

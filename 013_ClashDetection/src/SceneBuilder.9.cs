@@ -548,16 +548,16 @@ public sealed partial class SceneBuilder
 		public HierarchyNodeType GetNodeType(EntityID entityID)
 		{
 			if (entityID.IsEmpty)
-				return HierarchyNodeType.InstanceHeader;
+				return HierarchyNodeType.Unknown;
 			var factory = entitiesFactories[entityID.FactoryId];
 			if (factory != null)
 				return factory.EntityNodeType(entityID);
-			return HierarchyNodeType.InstanceHeader;
+			return HierarchyNodeType.Unknown;
 		}
 
 		public bool ChildrenNodeTypeTheSame(EntityID entityID, out HierarchyNodeType nodeType)
 		{
-			nodeType = HierarchyNodeType.InstanceHeader;
+			nodeType = HierarchyNodeType.Unknown;
 			if (entityID.IsEmpty)
 				return false;
 			var factory = entitiesFactories[entityID.FactoryId];
