@@ -15,6 +15,7 @@ using UnityEngine.UI;
 using static ralveto.Project.Props5;
 using ralveto.db;
 using ClashDetection;
+using Assets.Scripts.Menu.Properties.PropertiesManager.PropertiesPanels.MultiObjectPropertiesPanels;
 
 [RequireComponent(typeof(Canvas))]
 public sealed class ViewpointsPerLevelPopup : UIBehaviour, IToggleConsumer, ClashDetection.IPopupVisible
