@@ -18,6 +18,7 @@ using RTL;
 
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Storage = vim.FolderStorage3;
 
 public sealed partial class SceneBuilder {
   #region file map

@@ -29,7 +29,7 @@ public unsafe sealed partial class SceneBuilder
 	/// Changes accumulate in the cache and go out only while the lock counter is zero, so nested
 	/// locked sections send one merged state.
 	/// </summary>
-	void sendChangedVisualState(ChangedVisualState state)
+	void sendChangedVisualState(ChangedVisualState state = default)
 	{
 		changedVisualStateCache.Merge(state);
 		if (changedVisualStateCacheLockCounter == 0 && !changedVisualStateCache.IsEmpty)

@@ -83,4 +83,15 @@ public sealed partial class SceneBuilder
         DAY,
         NIGHT,
     }
+
+    /// <summary>
+    /// How a fragment's vertices are stored (Storage3Def.format of a fragment): IndexedVertices is
+    /// verticesCount times three floats then the 16-bit indices, the format 0 that the exporters
+    /// write; PackedVertices is the packed form.
+    /// </summary>
+    public enum EStorageFormat
+    {
+        IndexedVertices = 0,
+        PackedVertices = 1,
+    }
 }
