@@ -644,9 +644,10 @@ public sealed partial class SceneBuilder {
             ignore_list = null;
             mergeVO.prev.Init(this, getVisualOperations());
             mergeVO.cur.Init(this, vops);
+            var source = new MergeSourceState { vops = vops };
 
-            var resetHide = !mergeGroup(VOsHide, false, vops);
-            var resetTransparent = !mergeGroup(VOsTransparent, true, vops);
+            var resetHide = !isVisualOperationsEqual(VOsHide, false, ref source);
+            var resetTransparent = !isVisualOperationsEqual(VOsTransparent, true, ref source);
             // If hide and transparency disagree while an operation touching both exists on either
             // side, both are reset so they stay in step.
             if (resetHide != resetTransparent) {
@@ -656,7 +657,7 @@ public sealed partial class SceneBuilder {
             }
 
             var skipColor = false;
-            var resetColor = !mergeGroup(VOsColor, true, vops);
+            var resetColor = !isVisualOperationsEqual(VOsColor, true, ref source);
             // When nothing earlier set colour and the new list does, operations before that colour
             // step are ignored instead of doing a full colour reset.
             if (resetColor && mergeVO.prev.Cur == null && mergeVO.cur.Cur != null) {
@@ -665,8 +666,8 @@ public sealed partial class SceneBuilder {
                 skipColor = true;
             }
 
-            var resetRequire = !mergeGroup(VOsRequire, false, vops);
-            var skipSelect = !mergeGroup(VOsSelect, false, vops);
+            var resetRequire = !isVisualOperationsEqual(VOsRequire, false, ref source);
+            var skipSelect = !isVisualOperationsEqual(VOsSelect, false, ref source);
             // Returning false means no group could be merged and the caller must replay the whole
             // list.
             if (resetHide && resetTransparent && resetColor && resetRequire && skipSelect) {
@@ -678,38 +679,38 @@ public sealed partial class SceneBuilder {
                 skipSelect = true;
             }
 
-            // The stored list is cleared before the groups are applied; each doVisualOperation or
-            // applyGroup here adds to it again.
+            // The stored list is cleared before the groups are applied; each doVisualOperation here adds
+            // to it again, and a merged group's operations are marked ignored, to be recorded unapplied.
             visualOperationsClear();
 
             if (resetHide) {
                 doVisualOperation(VisualOperationEnum.UnhideAll, default(Color32));
             } else {
-                applyGroup(VOsHide, vops);
+                markIgnoredOperations(VOsHide, ref source);
             }
 
             if (resetTransparent) {
                 doVisualOperation(VisualOperationEnum.ResetAllTransparency, default(Color32));
             } else {
-                applyGroup(VOsTransparent, vops);
+                markIgnoredOperations(VOsTransparent, ref source);
             }
 
             if (!skipColor) {
                 if (resetColor) {
                     doVisualOperation(VisualOperationEnum.ResetAllColor, default(Color32));
                 } else {
-                    applyGroup(VOsColor, vops);
+                    markIgnoredOperations(VOsColor, ref source);
                 }
             }
 
             if (resetRequire) {
                 doVisualOperation(VisualOperationEnum.UnrequireAll, default(Color32));
             } else {
-                applyGroup(VOsRequire, vops);
+                markIgnoredOperations(VOsRequire, ref source);
             }
 
             if (!skipSelect) {
-                applyGroup(VOsSelect, vops);
+                markIgnoredOperations(VOsSelect, ref source);
             }
 
             ignore_list = mergeVO.cur.ignore_list;

@@ -543,6 +543,23 @@ public sealed partial class SceneBuilder
         #endregion project
         #region merge
         /// <summary>
+        /// The new operation list a merge reads (cur's list, whose ignore_list entries it marks).
+        /// </summary>
+        struct MergeSourceState
+        {
+            public List<VisualOperation> vops;
+        }
+
+        /// <summary>
+        /// The operations a merge reads and, once one differs, the result list copied from them.
+        /// </summary>
+        struct MergeResultState
+        {
+            public List<VisualOperation> vops;
+            public List<VisualOperation> res;
+        }
+
+        /// <summary>
         /// Walks both operation sequences in step, filtered by VOs, and returns true only when they
         /// have the same length, the same ops, equal colours if requested, and equal selections.
         /// Stored revisions and counters must also match the current ones, or the cached results
