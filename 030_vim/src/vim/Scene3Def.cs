@@ -1,7 +1,7 @@
 // New in the build: the scene definition that the scene processor's core writes beside a converted
 // part (the file "scene"), as a protocol-buffers message. This class reads its blob list (field 1), the runs of
 // objects, fragments and materials (fields 2 to 4, see Storage3Def), the scene box (field 5: centre x, y, z, then
-// size) and the point cloud (field 6), and keeps every other field as it was read, so a definition rewritten by 028
+// size) and the point cloud (field 6, a PointCloudJS), and keeps every other field as it was read, so a definition rewritten by 028
 // loses nothing.
 using System.Collections.Generic;
 using System.IO;
@@ -16,16 +16,11 @@ namespace vim
         public List<Storage3Def> fragments { get; set; } = new List<Storage3Def>();
         public List<Storage3Def> materials { get; set; } = new List<Storage3Def>();
         public List<double> scene_box { get; set; } = new List<double>();
-        public PointCloud3Def point_cloud_js { get; set; }
-
         /// <summary>
-        /// A point cloud part: its content hash (field 1); the other fields are kept as read.
+        /// A point cloud part's description (the PointCloudJS message: version, bounding box, point attributes,
+        /// content hash, scale, hierarchy step size, ...).
         /// </summary>
-        public class PointCloud3Def
-        {
-            public ulong content_hash { get; set; }
-            internal byte[] raw;
-        }
+        public PointCloudJS point_cloud_js { get; set; }
 
         byte[] otherFields;
 
@@ -57,16 +52,7 @@ namespace vim
                 }
                 if (keyByte == 50)
                 {
-                    var raw = ProtocolParser.ReadBytes(stream);
-                    var pc = new PointCloud3Def { raw = raw };
-                    using (var ms = new MemoryStream(raw))
-                        while (ms.Position < ms.Length)
-                        {
-                            var k = ProtocolParser.ReadKey((byte)ms.ReadByte(), ms);
-                            if (k.Field == 1) pc.content_hash = ProtocolParser.ReadUInt64(ms);
-                            else ProtocolParser.SkipKey(ms, k);
-                        }
-                    instance.point_cloud_js = pc;
+                    instance.point_cloud_js = PointCloudJS.Deserialize(ProtocolParser.ReadBytes(stream));
                     continue;
                 }
                 var key = ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -103,16 +89,8 @@ namespace vim
             }
             if (instance.point_cloud_js != null)
             {
-                var raw = instance.point_cloud_js.raw;
-                if (raw == null)
-                {
-                    var ms = new MemoryStream();
-                    ms.WriteByte(8);
-                    ProtocolParser.WriteUInt64(ms, instance.point_cloud_js.content_hash);
-                    raw = ms.ToArray();
-                }
                 stream.WriteByte(50);
-                ProtocolParser.WriteBytes(stream, raw);
+                ProtocolParser.WriteBytes(stream, PointCloudJS.SerializeToBytes(instance.point_cloud_js));
             }
             if (instance.otherFields != null)
                 stream.Write(instance.otherFields, 0, instance.otherFields.Length);
