@@ -209,17 +209,17 @@ public sealed partial class SceneBuilder
 				EntitiesFactoryCad.LogAABB(1, objBounds.min, objBounds.max, true, $"obj #{objectMem.tree_index}");
 			}
 			List<vim.PointCloudJS.PointAttribute> pointAttributes = result.instanceCadPart.cadPart.sceneDef.point_cloud_js.pointAttributes;
-			// Computes the byte size of one point from its attributes: POSITION is 12 bytes, RGBA
-			// is 4 and INTENSITY is 2. For example, POSITION plus RGBA gives 16 bytes per point.
+			// Computes the byte size of one point from its attributes: POSITION_CARTESIAN is 12 bytes,
+			// COLOR_PACKED (RGBA) is 4 and INTENSITY is 2. For example, position plus colour gives 16 bytes per point.
 			// Any other attribute throws before native data is assigned.
 			int num = 0;
 			foreach (vim.PointCloudJS.PointAttribute item in pointAttributes)
 			{
-				if (item == vim.PointCloudJS.PointAttribute.POSITION)
+				if (item == vim.PointCloudJS.PointAttribute.POSITION_CARTESIAN)
 				{
 					num += 12;
 				}
-				else if (item == vim.PointCloudJS.PointAttribute.RGBA)
+				else if (item == vim.PointCloudJS.PointAttribute.COLOR_PACKED)
 				{
 					num += 4;
 				}

@@ -531,7 +531,7 @@ public sealed partial class SceneBuilder {
                 // pointAttributes must match the stored layout.
                 for (int i = 0; i < vertices_count; i++) {
                   foreach (PointAttribute attr in pointAttributes) {
-                    if (attr == PointAttribute.POSITION) {
+                    if (attr == PointAttribute.POSITION_CARTESIAN) {
                       // Integer positions are scaled and offset from the node's box minimum; x is
                       // negated when convertX is set.
                       vertices[i] = (float)scale * new Vector3(
@@ -539,14 +539,14 @@ public sealed partial class SceneBuilder {
                         binaryReader.ReadInt32(),
                         binaryReader.ReadInt32()
                       ) + min;
-                    } else if (attr == PointAttribute.COLOR) {
+                    } else if (attr == PointAttribute.COLOR_PACKED) {
                       colors[i] = new Color32(
                         binaryReader.ReadByte(),
                         binaryReader.ReadByte(),
                         binaryReader.ReadByte(),
                         binaryReader.ReadByte()
                       );
-                    } else if (attr == PointAttribute.INTEGENSITY) {
+                    } else if (attr == PointAttribute.INTENSITY) {
                       int clr = binaryReader.ReadUInt16();
                       byte clr8 = (byte)(256 * clr / MEMORY_FOR_PHOTO_MB);
                       colors[i] = new Color32(clr8, clr8, clr8, 255);

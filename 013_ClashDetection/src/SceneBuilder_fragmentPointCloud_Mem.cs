@@ -195,20 +195,20 @@ public sealed partial class SceneBuilder
 
                     List<PointCloudJS.PointAttribute> attrs = (cadPart as CadPartPointCloud).sceneDef.point_cloud_js.pointAttributes;
                     // Here indicesCount carries the per-point byte stride, not an index count. For
-                    // example Position + Color + Type gives 12 + 4 + 2 = 18 bytes. An unknown
+                    // example POSITION_CARTESIAN + COLOR_PACKED + INTENSITY gives 12 + 4 + 2 = 18 bytes. An unknown
                     // attribute throws, because the stride would be wrong.
                     int indicesCount = 0;
                     foreach (var attr in attrs)
                     {
                         switch (attr)
                         {
-                            case PointCloudJS.PointAttribute.Position:
+                            case PointCloudJS.PointAttribute.POSITION_CARTESIAN:
                                 indicesCount += 12;
                                 break;
-                            case PointCloudJS.PointAttribute.Color:
+                            case PointCloudJS.PointAttribute.COLOR_PACKED:
                                 indicesCount += UnsafeUtility.SizeOf<uint>();
                                 break;
-                            case PointCloudJS.PointAttribute.Type:
+                            case PointCloudJS.PointAttribute.INTENSITY:
                                 indicesCount += UnsafeUtility.SizeOf<ushort>();
                                 break;
                             default:
