@@ -134,6 +134,11 @@ namespace vim
     [StructLayout(LayoutKind.Sequential)]
     public struct Fragment3Def
     {
+        /// <summary>
+        /// The primitive kind of a fragment (topology), numbered as the exporters' mesh topologies.
+        /// </summary>
+        public enum Topology { Triangles = 0, Points = 1, Quads = 2, Lines = 3, LineStrip = 4 }
+
         public Storage3Def storage;
         public int tree_len;
         public int verticesCount;
@@ -150,5 +155,19 @@ namespace vim
         public bool exist_uv2 => (exist & 4) != 0;
         public bool exist_normals => (exist & 8) != 0;
         public bool exist_tangents => (exist & 16) != 0;
+    }
+
+    /// <summary>
+    /// One point cloud node: where its points are (storage, after tree_len bytes of header), how many, and the
+    /// node's address in the point cloud octree (3 bits a level, its level above them). Laid out as Fragment3Def
+    /// up to the counts.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct FragmentPointCloud3Def
+    {
+        public Storage3Def storage;
+        public int tree_len;
+        public int verticesCount;
+        public uint node_address;
     }
 }
