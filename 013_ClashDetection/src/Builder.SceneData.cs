@@ -105,7 +105,7 @@ sealed public partial class SceneBuilder
             {
                 FragmentMem fragmentMem = cadPart.fragments[objConst.fragment_index + iF] as FragmentMem;
 
-                if (fragmentMem.def.topology == (int)Fragment.Topology.TRIANGLE_LIST)
+                if (fragmentMem.def.topology == (int)vim.Fragment3Def.Topology.Triangles)
                 {
                     vertexCount += fragmentMem.def.verticesCount;
                     indexCount += fragmentMem.def.indicesCount;
@@ -125,7 +125,7 @@ sealed public partial class SceneBuilder
             {
                 FragmentMem fragmentMem = cadPart.fragments[objConst.fragment_index + iF] as FragmentMem;
 
-                if (fragmentMem.def.topology == (int)Fragment.Topology.TRIANGLE_LIST)
+                if (fragmentMem.def.topology == (int)vim.Fragment3Def.Topology.Triangles)
                 {
                     Fragment.Buf fragment_buf = new Fragment.Buf();
                     vim.Fragment3Def fragment_def = fragmentMem.def;

@@ -19,6 +19,7 @@ using RTL;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 using Storage = vim.FolderStorage3;
+using Scene3Fragment3Def = vim.Fragment3Def;
 
 public sealed partial class SceneBuilder {
   #region file map
