@@ -1,6 +1,6 @@
 // New in the build: the scene definition that the scene processor's core writes beside a converted
 // part (the file "scene"), as a protocol-buffers message. This class reads its blob list (field 1), the runs of
-// objects, fragments and materials (fields 2 to 4, see Storage3Def), the scene box (field 5: centre x, y, z, then
+// objects, fragments and materials (fields 2 to 4, see Storage3Def), of textures and trees (fields 7 to 12), the scene box (field 5: centre x, y, z, then
 // size) and the point cloud (field 6, a PointCloudJS), and keeps every other field as it was read, so a definition rewritten by 028
 // loses nothing.
 using System.Collections.Generic;
@@ -16,6 +16,38 @@ namespace vim
         public List<Storage3Def> fragments { get; set; } = new List<Storage3Def>();
         public List<Storage3Def> materials { get; set; } = new List<Storage3Def>();
         public List<double> scene_box { get; set; } = new List<double>();
+        /// <summary>
+        /// Runs of Texture3Def records: plain, DXT, PVRTC, and the 8192-pixel plain and DXT sets (fields 7 to 11).
+        /// </summary>
+        public List<Storage3Def> textures { get; set; } = new List<Storage3Def>();
+        public List<Storage3Def> textures_dxt { get; set; } = new List<Storage3Def>();
+        public List<Storage3Def> textures_pvrtc { get; set; } = new List<Storage3Def>();
+        public List<Storage3Def> textures_hires { get; set; } = new List<Storage3Def>();
+        public List<Storage3Def> textures_dxt_hires { get; set; } = new List<Storage3Def>();
+        /// <summary>
+        /// Where the bounding-volume tree (a point cloud's octree nodes) is stored (field 12).
+        /// </summary>
+        public List<Storage3Def> trees { get; set; } = new List<Storage3Def>();
+
+        /// <summary>
+        /// The runs of records by the key byte of their field (length-delimited fields 2-4 and 7-12); null for other keys.
+        /// </summary>
+        List<Storage3Def> Runs(int keyByte)
+        {
+            switch (keyByte)
+            {
+                case 18: return objs;
+                case 26: return fragments;
+                case 34: return materials;
+                case 58: return textures;
+                case 66: return textures_dxt;
+                case 74: return textures_pvrtc;
+                case 82: return textures_hires;
+                case 90: return textures_dxt_hires;
+                case 98: return trees;
+                default: return null;
+            }
+        }
         /// <summary>
         /// A point cloud part's description (the PointCloudJS message: version, bounding box, point attributes,
         /// content hash, scale, hierarchy step size, ...).
@@ -39,9 +71,9 @@ namespace vim
                     instance.blobs.Add(BlobDef.Deserialize(ProtocolParser.ReadBytes(stream)));
                     continue;
                 }
-                if (keyByte == 18 || keyByte == 26 || keyByte == 34)
+                var list = instance.Runs(keyByte);
+                if (list != null)
                 {
-                    var list = keyByte == 18 ? instance.objs : keyByte == 26 ? instance.fragments : instance.materials;
                     list.Add(Storage3Def.Deserialize(ProtocolParser.ReadBytes(stream)));
                     continue;
                 }
@@ -76,8 +108,8 @@ namespace vim
                 stream.WriteByte(10);
                 ProtocolParser.WriteBytes(stream, BlobDef.SerializeToBytes(blob));
             }
-            foreach (var (key, list) in new[] { (18, instance.objs), (26, instance.fragments), (34, instance.materials) })
-                foreach (var st in list)
+            foreach (var key in new[] { 18, 26, 34, 58, 66, 74, 82, 90, 98 })
+                foreach (var st in instance.Runs(key))
                 {
                     stream.WriteByte((byte)key);
                     ProtocolParser.WriteBytes(stream, Storage3Def.SerializeToBytes(st));
