@@ -214,6 +214,7 @@ namespace ralveto
                     [Flags]
                     public enum FlagsEnum
                     {
+                        None = 0,
                         /// <summary>
                         /// Bits from 0x20 upward differ from NwFlagsEnum, so converting between the
                         /// two needs a bit-by-bit mapping, not a cast.
