@@ -125,11 +125,11 @@ public class ObjectsTreeFindPanel : MonoBehaviour
 	{
 		if (searchForFirstObjectsOnly)
 		{
-			Set set = new Set(inverted: false, Set.ResolutionEnum.IfrcProductOrClass, new List<Set.Token>
+			Set set = new Set(IsPruneBelow: false, Set.ResolutionEnum.Any, new List<Set.Token>
 			{
 				GetFindStringToken(findString)
 			});
-			return new Set(inverted: false, Set.ResolutionEnum.IfePerItem, new List<Set.Token>
+			return new Set(IsPruneBelow: false, Set.ResolutionEnum.FirstObject, new List<Set.Token>
 			{
 				new Set.Token(Set.TokenEnum.Condition, new SmartSelectionCondition(SmartSelectionCondition.ModeEnum.First, new List<Condition>
 				{
@@ -137,7 +137,7 @@ public class ObjectsTreeFindPanel : MonoBehaviour
 				}))
 			});
 		}
-		return new Set(inverted: false, Set.ResolutionEnum.IfrcProductOrClass, new List<Set.Token>
+		return new Set(IsPruneBelow: false, Set.ResolutionEnum.Any, new List<Set.Token>
 		{
 			GetFindStringToken(findString)
 		});
@@ -153,7 +153,7 @@ public class ObjectsTreeFindPanel : MonoBehaviour
 			new Value(AttribBase.ValueType.String, findString)
 		});
 		// The text is matched as a substring of property values.
-		PropertyCondition.TestEnum test = PropertyCondition.TestEnum.Contains;
+		PropertyCondition.TestEnum test = PropertyCondition.TestEnum.contains;
 		return new Set.Token(Set.TokenEnum.Condition, new PropertyCondition(flags, categoryNameType, propertyNameType, dataType, test));
 	}
 }

@@ -370,7 +370,7 @@ public sealed partial class SceneBuilder
             else
             {
                 var tokens = new List<ralveto.Project.Props5.Search.Set.Token>();
-                tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.OpenBracketL));  // (
+                tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.LeftBracket));  // (
                 // This flag puts OR between conditions but never before the first one.
                 bool sss = true;
                 foreach (var ssetr in SearchSets)
@@ -384,7 +384,7 @@ public sealed partial class SceneBuilder
                     var setCondition = new ralveto.Project.Props5.Search.SetCondition(sSetRef);
                     tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.Condition, setCondition));
                 }
-                tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.CloseBracketR)); // )
+                tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.RightBracket)); // )
 
                 var set = new ralveto.Project.Props5.Search.Set(false, ralveto.Project.Props5.Search.Set.ResolutionEnum.Hierarchy, tokens);
                 condition = new ralveto.Project.Props5.Search.SetCondition(null, set);
@@ -708,14 +708,14 @@ public sealed partial class SceneBuilder
                         rules ??= new List<ClashesBothPropertyIgnoreRule>();
                         ClashesBothPropertyIgnoreRule rule = new ClashesBothPropertyIgnoreRule();
 
-                        uint flags0 = srule.Condition.Flags;
+                        uint flags0 = (uint)srule.Condition.Flags;
                         ralveto.db.AttribBase base_attrib = srule.Condition.GetAttrib();
 
                         ralveto.db.AttribBase[] attribsIn = { base_attrib };
                         List<ralveto.db.AttribBase> attribsInList = new List<ralveto.db.AttribBase>(attribsIn);
                         List<ralveto.db.UserAttrib> attribsOut;
                         // Only the first returned user attribute is used.
-                        THIS.project.UserProps.GetQuickAttribs(attribsInList, flags0, out attribsOut);
+                        THIS.project.UserProps.GetQuickAttribs(attribsInList, (ralveto.db.AttribBase.FlagsEnum)flags0, out attribsOut);
                         if (attribsOut != null && attribsOut.Count > 0)
                             rule.userAttrib = attribsOut[0];
                         else

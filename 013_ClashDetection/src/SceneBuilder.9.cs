@@ -222,8 +222,8 @@ public sealed partial class SceneBuilder
 				Search.PropertyCondition.TestEnum.IsValueValid
 				);	
 
-			var roomFilter = new List<Search.Set.Token>() { new Search.Set.Token(Search.Set.TokenEnum.Include, propCondition) };
-			var roomSet = new Search.Set(false, Search.Set.ResolutionEnum.Undefined, roomFilter);
+			var roomFilter = new List<Search.Set.Token>() { new Search.Set.Token(Search.Set.TokenEnum.Condition, propCondition) };
+			var roomSet = new Search.Set(false, Search.Set.ResolutionEnum.Any, roomFilter);
 
 			return new Search.SetCondition(null, roomSet);
 		}

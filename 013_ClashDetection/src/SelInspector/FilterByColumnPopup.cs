@@ -120,7 +120,7 @@ namespace SelInspector
             // applying the filter can only narrow the selection.
             return HelperV5.GetSetConditionFromTokens(new List<Set.Token>() {
                 new Set.Token(Set.TokenEnum.Condition, currentSelection),
-                new Set.Token(Set.TokenEnum.Intersection),
+                new Set.Token(Set.TokenEnum.AND),
                 new Set.Token(Set.TokenEnum.Condition, propCondition)
             });
         }
