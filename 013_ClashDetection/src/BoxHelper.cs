@@ -641,7 +641,7 @@ public static class BoxHelper
         public override void InnerShowInCdeGallery()
         {
             ILoader<amazon.lib.Box.File> loader = new BoxHelper.FileInfoLoader(fileId);
-            LSingleton<SimpleWaitingWindowLogic>.Instance.Load(loader, HandleFileFolderLoaded);
+            LSingleton<SimpleWaitingWindowLogic>.Instance.Load(loader, HandleFileFolderLoaded, null);
         }
 
         /// <summary>

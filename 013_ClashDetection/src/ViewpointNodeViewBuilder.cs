@@ -21,8 +21,8 @@ public sealed class ViewpointNodeViewBuilder : NodeViewBuilder
     // handle a missing view.
     switch (viewId.FromInt(DocumentNodeTypeEnum.Unknown))
     {
-      case DocumentNodeTypeEnum.Viewpoint:
-      case DocumentNodeTypeEnum.ViewpointAnonymous:
+      case DocumentNodeTypeEnum.Catalog:
+      case DocumentNodeTypeEnum.FakeCatalog:
         return (CatalogViewpointNodeView)catalogPrefab.Spawn();
 
       case DocumentNodeTypeEnum.Item:

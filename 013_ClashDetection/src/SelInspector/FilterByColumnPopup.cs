@@ -122,7 +122,7 @@ namespace SelInspector
                 new Set.Token(Set.TokenEnum.Condition, currentSelection),
                 new Set.Token(Set.TokenEnum.AND),
                 new Set.Token(Set.TokenEnum.Condition, propCondition)
-            });
+            }, false, Set.ResolutionEnum.Any);
         }
 
         private void RefreshButtonOkInteractable()

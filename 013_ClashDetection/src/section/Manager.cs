@@ -541,7 +541,7 @@ namespace section
         void HandleOnCreateNewIssue()
         {
             Action handlerDone = () => { SetThisState(); };
-            LSingleton<SceneScreenLogic>.Instance.CreateNewIssue(false, null, null, handlerDone);
+            LSingleton<SceneScreenLogic>.Instance.CreateNewIssue(false, null, null, handlerDone, null);
         }
 
         public void AddViewpoint()
