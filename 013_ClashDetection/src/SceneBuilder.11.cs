@@ -397,7 +397,7 @@ public sealed partial class SceneBuilder {
         private static IEnumerable<Positioning> GetPositioningsFromDB(DBConnection dbc, EntityID entity, Attrib attrib) {
             var representBlob = dbc.GetValue(entity, attrib);
             if (representBlob is not null) {
-                if (representBlob.Type == EntityAttributes.EvvirelPositioningAttrib.type) {
+                if (representBlob.Type == EntityAttributes.EvvirelPositioningAttrib.value_type_enum) {
                     var bytes = representBlob.Blob;
                     var positionings = Positionings.Deserialize(bytes);
                     return positionings.list;
@@ -439,7 +439,7 @@ public sealed partial class SceneBuilder {
                 var unitTransform = UnitTransform.DefaultValue;
                 var value = dbc.GetValue(entity, EntityAttributes.EvvirelUnitsAndTrasformAttrib);
                 if (value != null) {
-                    if (value.Type == EntityAttributes.EvvirelUnitsAndTrasformAttrib.type) {
+                    if (value.Type == EntityAttributes.EvvirelUnitsAndTrasformAttrib.value_type_enum) {
                         // Deserialize gets the default as its starting value, so fields missing in
                         // the blob keep their default values.
                         unitTransform = UnitTransform.Deserialize(value.Blob, ref unitTransform);
