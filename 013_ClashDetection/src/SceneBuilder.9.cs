@@ -32,7 +32,7 @@ public sealed partial class SceneBuilder
 
 			// Each entity maps to the first property string of its name attribute, or to "name not
 			// found" when it has no properties.
-			var (res, nameMap) = await GetAttribMapAsync("Rooms", entityIds, EntityAttributes.EvvirelNameAttrib, true, 0,
+			var (res, nameMap) = await AttribValuesAsync(entityIds, EntityAttributes.EvvirelNameAttrib, true, 0, false, "Rooms",
 				item =>
 					(item.Props != null && item.Props.Count > 0) ? item.Props[0]?.Value.String : "name not found"
 				);
@@ -41,7 +41,7 @@ public sealed partial class SceneBuilder
 
 			// Each entity maps to its layer string, used below as the level id. It falls back to
 			// "layer not found" when the property or its string is missing.
-			var (res2, levelIdMap) = await GetAttribMapAsync("Rooms", entityIds, EntityAttributes.NwLayerAttrib, false, AttribBase.FlagsEnum.Flag | AttribBase.FlagsEnum.Int,
+			var (res2, levelIdMap) = await AttribValuesAsync(entityIds, EntityAttributes.NwLayerAttrib, false, AttribBase.FlagsEnum.Flag | AttribBase.FlagsEnum.Int, false, "Rooms",
 				item =>
 					(item.Props != null && item.Props.Count > 0 && item.Props[0] != null && item.Props[0].Value.String != null)
 					? item.Props[0]?.Value.String

@@ -467,9 +467,8 @@ public sealed partial class SceneBuilder
                     return TreeModelResult2ResultInfo(res);
                 }
 
-                var (raw_res, nameMap) = await GetAttribMapAsync("Zones", entityes, EntityAttributes.EvvirelNameAttrib, true, AttribBase.FlagsEnum.None,
-                        (TreeModelResultQuickAttribValues.Item item) => item.Props != null && item.Props.Count > 0 ? item.Props[0]?.Value.String : "name not found",
-                        Internal);
+                var (raw_res, nameMap) = await AttribValuesAsync(entityes, EntityAttributes.EvvirelNameAttrib, true, AttribBase.FlagsEnum.None, Internal, "Zones",
+                        (TreeModelResultQuickAttribValues.Item item) => item.Props != null && item.Props.Count > 0 ? item.Props[0]?.Value.String : "name not found");
                 if (!raw_res.IsOk)
                     return raw_res;
 
