@@ -365,7 +365,7 @@ public sealed partial class SceneBuilder
             {
                 Evvirel.Clashes.SSearchSetRef ssetr = SearchSets[0];
                 var sSetRef = new ralveto.Project.Props5.Search.SetRef(ssetr.GUID, ssetr.path);
-                condition = new ralveto.Project.Props5.Search.SetCondition(sSetRef);
+                condition = new ralveto.Project.Props5.Search.SetCondition(sSetRef, null);
             }
             else
             {
@@ -381,7 +381,7 @@ public sealed partial class SceneBuilder
                         tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.OR));      // OR
 
                     var sSetRef = new ralveto.Project.Props5.Search.SetRef(ssetr.GUID, ssetr.path);
-                    var setCondition = new ralveto.Project.Props5.Search.SetCondition(sSetRef);
+                    var setCondition = new ralveto.Project.Props5.Search.SetCondition(sSetRef, null);
                     tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.Condition, setCondition));
                 }
                 tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.RightBracket)); // )
@@ -540,7 +540,7 @@ public sealed partial class SceneBuilder
                 var searchSetRef = m.Instance.Zones.SearchSetRef;
                 if (searchSetRef != null)
                 {
-                    var conditionZ = new ralveto.Project.Props5.Search.SetCondition(searchSetRef);
+                    var conditionZ = new ralveto.Project.Props5.Search.SetCondition(searchSetRef, null);
                     result = await excludeSelected4ClashesTest(conditionZ);
                     if (result == TreeModelResult.UserCancel) return result;
                     result = TreeModelResult.OK;

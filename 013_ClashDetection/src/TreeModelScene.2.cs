@@ -456,7 +456,7 @@ public sealed partial class SceneBuilder
 
             if (setRef != null)
             {
-                var cond = new global::ralveto.Project.Props5.Search.SetCondition(setRef);
+                var cond = new global::ralveto.Project.Props5.Search.SetCondition(setRef, null);
 
 
                 var (res, entityes) = await SafeSearchAsync(cond, Internal, true);
