@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
+using ui.profile;
 using ralveto;
 using vim;
 using static vim.Marker;

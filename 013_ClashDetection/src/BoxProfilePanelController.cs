@@ -1,6 +1,7 @@
 using amazon.lib;
 using aux;
 using iGUI;
+using ui.profile;
 using System;
 
 public sealed class BoxProfilePanelController : CommonIntegrationPanelController

@@ -1,4 +1,5 @@
 using aux;
+using Menu.Scripts.Gyroscope;
 using UnityEngine;
 
 namespace view360
