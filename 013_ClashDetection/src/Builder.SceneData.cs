@@ -184,14 +184,6 @@ sealed public partial class SceneBuilder
 
     #region Compony for particular objects
 
-    /// <summary>
-    /// BVH overlap callback; it records each hit as an ObjID made from the node's subPart and
-    /// triangleIndex into collect.Items.
-    /// </summary>
-    void collectBvhItem(ref QuantizedBvhNode node, object clientObject)
-    {
-        collect.Items.Add(new ObjID(node.subPart, node.triangleIndex));
-    }
 
     #endregion
 
