@@ -175,7 +175,7 @@ public class CameraOptimizer : MonoBehaviour
 
     void OnWindowStateWasChangedHandler(WindowStateEnum state)
     {
-        if (state == WindowStateEnum.HIDED)
+        if (state == WindowStateEnum.Opaque)
         {
             disableEnumerator = DisableCamera();
             StartCoroutine(disableEnumerator);

@@ -84,7 +84,7 @@ namespace V50
 			// Required shows as 4 even when selected.
 			nameStyleButton.SetState( (shouldBeHidden || shouldBeRed) ? (isNodeSelected ? 3 : 2) : (shouldBeReqiured ? 4 : (isNodeSelected ? 1 : 0)) );
 
-			nameLabel.text = node.RevitoName ?? "";
+			nameLabel.text = node.NormeraName ?? "";
 
 			bool isOpen = node.IsExpanded;
 			leftOffset.minWidth = node.offset;
