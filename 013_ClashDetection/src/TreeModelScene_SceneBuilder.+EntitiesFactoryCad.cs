@@ -204,7 +204,7 @@ partial class SceneBuilder
             }
 
             var res = cad.dbc.InsertOrReplace(
-                  entityIds: new List<int> { entity.IdInFactory }
+                  entities: new List<int> { entity.IdInFactory }
                 , attr
                 , new Value(AttribBase.ValueType.String, alias) );
 
