@@ -58,7 +58,7 @@ public sealed partial class SceneBuilder
                                 sa.Reset();
                                 sa.Revision = cashes_rev;
                             }
-                            sa.Set(e.IdInFactory);
+                            sa.Set(e.IdInFactory, true);
                         }
                     }
 
