@@ -25,7 +25,7 @@ public class OVRCameraHeightService : MonoBehaviour
 	void CameraHeightChangedHandler(float value)
 	{
 		// Height changes are ignored unless OVR is active, including the initial call from Start.
-		if (!aux.Singleton<OVRWrapper>.Instance.OVRActive)
+		if (!VRManager.OculusVRActive)
 		{
 			return;
 		}
