@@ -189,7 +189,7 @@ public sealed partial class SceneBuilder
                 model.request_start(treeModelCancelToken, 0);
             }
 
-            public async Task<vim.MarkerAPI.EnvBCFExportResult> ExportVisual(vim.Marker marker)
+            public async Task<vim.MarkerAPI.EnvBCFExportResult> ExportVisualAsync(vim.Marker marker)
             {
                 var result = new vim.MarkerAPI.EnvBCFExportResult();
                 result.Result = ResultInfo.Ok; // success
