@@ -911,7 +911,7 @@ public sealed partial class SceneBuilder
             {
                 for (int i = nodeModel.id + 1; i <= nodeModel.right_id; i++)
                 {
-                    if (nodes[i].parent_id == nodeModel.id && (nodes[i].IsSelected || nodes[i].IsAnyChildsSelected))
+                    if (nodes[i].parent_id == nodeModel.id && (EntityGetIsSelected(new EntityID(EntitiesFactoryId, i)) || EntityIsAnyChildsSelected(new EntityID(EntitiesFactoryId, i))))
                         yield return new EntityID(EntitiesFactoryId, i);
                 }
             }

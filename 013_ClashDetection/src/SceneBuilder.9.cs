@@ -789,8 +789,8 @@ public sealed partial class SceneBuilder
 				for (int i = 0; i < items.Count; i++)
 				{
 					factory = items[i];
-					if (factory.IsSelected || factory.IsAnyChildsSelected)
-						yield return new EntityID(items[i].FactoryId);
+					if (items[i].IsSelected || items[i].IsAnyChildsSelected)
+						yield return new EntityID(items[i].EntitiesFactoryId, 1, 0);
 				}
 			}
 			else
