@@ -770,8 +770,7 @@ public sealed partial class SceneBuilder
             
             if (nodeModel.instanceCadPart != null)
                 if (nodeModel.instanceCadPart.AccessibleProps)
-                    foreach (EntityID id in nodeModel.instanceCadPart.dbc.EntityChildren(
-                        nodeModel.roots, -1))
+                    foreach (EntityID id in nodeModel.roots)
                         yield return id;
         }
 
