@@ -3,13 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using Evvirel.Login;
 using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using UnityEngine.XR;
 using settings;
-using iGUIColor = iGUI.iGUIColor;
 using Camera = UnityEngine.Camera;
 
 [RequireComponent(typeof(CharacterMotorAdvanced))]
@@ -745,7 +743,7 @@ public class AdvancedCamera : MonoBehaviour
                 var viewerIglooController = aux.Singleton<ViewerIglooControllerBridge>.Instance;
                 // In igloo mode with a controller other than Head, only position is animated.
                 // Rotation stays at the starting value until the final assignment after the loop.
-                if (viewerIglooController.iglooModeIsActive && viewerIglooController.IglooController != ViewerIglooControllerBridge.IglooControllerEnum.Head)
+                if (viewerIglooController.iglooModeIsActive && viewerIglooController.IglooController != ViewerIglooControllerBridge.state.Head)
                 {
                     moveRotate = startingRotation;
                 }

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
+using ui.profile;
 using ralveto;
 using vim;
 using static vim.Marker;
@@ -641,7 +642,7 @@ public static class BoxHelper
         public override void InnerShowInCdeGallery()
         {
             ILoader<amazon.lib.Box.File> loader = new BoxHelper.FileInfoLoader(fileId);
-            LSingleton<SimpleWaitingWindowLogic>.Instance.Load(loader, HandleFileFolderLoaded);
+            LSingleton<SimpleWaitingWindowLogic>.Instance.Load(loader, HandleFileFolderLoaded, null);
         }
 
         /// <summary>

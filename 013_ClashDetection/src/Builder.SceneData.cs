@@ -7,7 +7,6 @@ using vim;
 using Object = UnityEngine.Object;
 using static aux.UnityHelpers;
 using NFile = System.IO.File;
-using AEnv = aux.LSingleton<aux.Env>;
 using Vector3 = UnityEngine.Vector3;
 
 sealed public partial class SceneBuilder
@@ -106,7 +105,7 @@ sealed public partial class SceneBuilder
             {
                 FragmentMem fragmentMem = cadPart.fragments[objConst.fragment_index + iF] as FragmentMem;
 
-                if (fragmentMem.def.topology == (int)Fragment.Topology.TRIANGLE_LIST)
+                if (fragmentMem.def.topology == (int)vim.Fragment3Def.Topology.Triangles)
                 {
                     vertexCount += fragmentMem.def.verticesCount;
                     indexCount += fragmentMem.def.indicesCount;
@@ -126,7 +125,7 @@ sealed public partial class SceneBuilder
             {
                 FragmentMem fragmentMem = cadPart.fragments[objConst.fragment_index + iF] as FragmentMem;
 
-                if (fragmentMem.def.topology == (int)Fragment.Topology.TRIANGLE_LIST)
+                if (fragmentMem.def.topology == (int)vim.Fragment3Def.Topology.Triangles)
                 {
                     Fragment.Buf fragment_buf = new Fragment.Buf();
                     vim.Fragment3Def fragment_def = fragmentMem.def;
@@ -185,14 +184,6 @@ sealed public partial class SceneBuilder
 
     #region Compony for particular objects
 
-    /// <summary>
-    /// BVH overlap callback; it records each hit as an ObjID made from the node's subPart and
-    /// triangleIndex into collect.Items.
-    /// </summary>
-    void collectBvhItem(ref QuantizedBvhNode node, object clientObject)
-    {
-        collect.Items.Add(new ObjID(node.subPart, node.triangleIndex));
-    }
 
     #endregion
 

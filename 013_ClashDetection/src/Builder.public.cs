@@ -6,7 +6,6 @@ using UnityEngine;
 using vim;
 using Object = UnityEngine.Object;
 using static aux.UnityHelpers;
-using AEnv = aux.LSingleton<aux.Env>;
 using ResultInfo = amazon.lib.ResultInfo;
 using Result = amazon.lib.Result;
 using Severity = messagesqueue.Severity;
@@ -737,7 +736,7 @@ sealed public partial class SceneBuilder
         {
             if (VisibleColor.Selected(visible_color))
             {
-                tmpPropertyBlock.SetColor("_ColorCoding", Color_Select + VisibleColor.Color32(visible_color));
+                tmpPropertyBlock.SetColor("_ColorCoding", (UnityEngine.Color)Color_Select + (UnityEngine.Color)VisibleColor.Color32(visible_color));
             }
             else
             {

@@ -79,4 +79,73 @@ public static class Extension
 	{
 		v = new Vector3(Mathf.Abs(v.x), Mathf.Abs(v.y), Mathf.Abs(v.z));
 	}
+
+	public static ralveto.Matrix4x4d ToMatrix4x4d(this Matrix4x4 m)
+	{
+		return new ralveto.Matrix4x4d(m);
+	}
+
+	public static ralveto.Matrix4x4d ToMatrix4x4d(this vim.Transform_d t)
+	{
+		return ralveto.Matrix4x4d.FromTransform(ref t);
+	}
+
+	/// <summary>
+	/// Splits a matrix into the lengths of its axis columns (the scale) and the matrix with those
+	/// columns made unit length (rotation and position).
+	/// </summary>
+	public static void SplitRotScale(in ralveto.Matrix4x4d m, out ralveto.Matrix4x4d rot, out vim.Vector3d scale)
+	{
+		scale = m.Scale;
+		var inv = new vim.Vector3d(1.0 / scale.x, 1.0 / scale.y, 1.0 / scale.z);
+		rot = m.MakeRotationScaled(ref inv);
+	}
+
+	public static void SplitRotScale(Matrix4x4 m, out Matrix4x4 rot, out vim.Vector3d scale)
+	{
+		var s = new Vector3(m.GetColumn(0).magnitude, m.GetColumn(1).magnitude, m.GetColumn(2).magnitude);
+		scale = new vim.Vector3d(s.x, s.y, s.z);
+		rot = SteamVR_Utils.MakeRotationScaled(m, new Vector3(1f / s.x, 1f / s.y, 1f / s.z));
+	}
+
+	/// <summary>
+	/// Component-wise quotient and product (the bounding-volume tree's quantization and variance).
+	/// </summary>
+	public static Vector3 div(this Vector3 a, ref Vector3 b)
+	{
+		return new Vector3(a.x / b.x, a.y / b.y, a.z / b.z);
+	}
+
+	public static Vector3 mul(this Vector3 a, ref Vector3 b)
+	{
+		return Vector3.Scale(a, b);
+	}
+
+	/// <summary>
+	/// The index (0 x, 1 y, 2 z) of the largest component; the first one wins a tie.
+	/// </summary>
+	public static int maxAxis(this Vector3 v)
+	{
+		return v.x < v.y ? (v.y < v.z ? 2 : 1) : (v.x < v.z ? 2 : 0);
+	}
+
+	/// <summary>
+	/// The point of the segment a-b nearest to this point.
+	/// </summary>
+	public static Vector3 nearestPointInLineSegment(this Vector3 p, Vector3 a, Vector3 b)
+	{
+		Vector3 ab = b - a;
+		float len2 = Vector3.Dot(ab, ab);
+		if (len2 == 0f)
+			return a;
+		return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / len2);
+	}
+
+	/// <summary>
+	/// A mirroring matrix (negative determinant) turns the triangles' winding around.
+	/// </summary>
+	public static bool HasWrongWinding(this Matrix4x4 m)
+	{
+		return m.determinant < 0;
+	}
 }

@@ -2,7 +2,6 @@ using application.logic;
 using aux;
 using input2;
 using JetBrains.Annotations;
-using SubjectNerd.Utilities;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -235,7 +234,7 @@ public class MinimapController : MonoBehaviour, IToggleConsumer
         MarkerComponent selectedIssue = IssueTrackerScreen.markersList.selectedIssue;
         if (selectedIssue != null)
         {
-            Markers2.OpenMarkerSheet(selectedIssue, IssueTrackerScreen.markersList.selectedClashId);
+            Markers2.OpenMarkerSheet(selectedIssue, IssueTrackerScreen.markersList.selectedClashId, false);
         }
         else
         {
@@ -729,7 +728,7 @@ public class MinimapController : MonoBehaviour, IToggleConsumer
 
     void RepositionByMouse()
     {
-        vim.Statistics.AddStat(vim.StatActionType.MapDoubleClick);
+        Statistics.AddStat(vim.StatActionType.MapDoubleClick);
 
         Vector3 mousePosOn3dCamera = UnityHelpers.camera3dMousePosition;
 

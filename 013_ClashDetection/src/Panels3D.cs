@@ -17,7 +17,6 @@ using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
 using static ralveto.Project.Props5;
-using ralveto.Project.Props5.Attribs;
 using static ralveto.Project.Props5.Search;
 using vim;
 using ui6.windows;
@@ -950,7 +949,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
             soolInfo = "\r\n\r\n" + UserText.NoItemsFoundInFindItemsWithElementOnlyEnabled;
         }
 
-        HelperV5.ApplySearchToScene(condition, true, true, text: soolInfo);
+        HelperV5.ApplySearchToScene(condition, true, true, additionalNothingFoundedCaption: soolInfo);
     }
 
     SearchSetPresenter searchSetPresenter => LSingleton<SearchSetPresenter>.Instance;

@@ -14,7 +14,6 @@ using unvim = vim;
 using static SceneBuilder;
 using Debug = UnityEngine.Debug;
 using Vector3 = UnityEngine.Vector3;
-using BLOB = ralveto.Project.BLOB;
 
 
 public sealed partial class SceneBuilder {
@@ -398,7 +397,7 @@ public sealed partial class SceneBuilder {
         private static IEnumerable<Positioning> GetPositioningsFromDB(DBConnection dbc, EntityID entity, Attrib attrib) {
             var representBlob = dbc.GetValue(entity, attrib);
             if (representBlob is not null) {
-                if (representBlob.Type == EntityAttributes.EvvirelPositioningAttrib.type) {
+                if (representBlob.Type == EntityAttributes.EvvirelPositioningAttrib.value_type_enum) {
                     var bytes = representBlob.Blob;
                     var positionings = Positionings.Deserialize(bytes);
                     return positionings.list;
@@ -440,7 +439,7 @@ public sealed partial class SceneBuilder {
                 var unitTransform = UnitTransform.DefaultValue;
                 var value = dbc.GetValue(entity, EntityAttributes.EvvirelUnitsAndTrasformAttrib);
                 if (value != null) {
-                    if (value.Type == EntityAttributes.EvvirelUnitsAndTrasformAttrib.type) {
+                    if (value.Type == EntityAttributes.EvvirelUnitsAndTrasformAttrib.value_type_enum) {
                         // Deserialize gets the default as its starting value, so fields missing in
                         // the blob keep their default values.
                         unitTransform = UnitTransform.Deserialize(value.Blob, ref unitTransform);
@@ -462,7 +461,7 @@ public sealed partial class SceneBuilder {
 
         private static Matrix4 makeRotateAroundPointMatrix(in UnitTransform ut, float ut_rotationAngle) {
             if (!ut.useRotationPoint) {
-                return Matrix4.CreateIdentity(true);
+                return Matrix4.CreateIdentity();
             }
 
             // The angle is stored in degrees and converted to radians here: 90 gives PI/2.
@@ -493,7 +492,7 @@ public sealed partial class SceneBuilder {
             var ut_rotationAngle = ut.rotationAngle - prev_ut.rotationAngle;
             var pivot = makeRotateAroundPointMatrix(in ut, ut_rotationAngle);
 
-            var transfromPrev = Matrix4.CreateIdentity(false);
+            var transfromPrev = Matrix4.CreateIdentity();
             transfromPrev.SetPosition(prev_origin);
 
             var transfrom = pivot * transfromPrev;
@@ -645,9 +644,10 @@ public sealed partial class SceneBuilder {
             ignore_list = null;
             mergeVO.prev.Init(this, getVisualOperations());
             mergeVO.cur.Init(this, vops);
+            var source = new MergeSourceState { vops = vops };
 
-            var resetHide = !mergeGroup(VOsHide, false, vops);
-            var resetTransparent = !mergeGroup(VOsTransparent, true, vops);
+            var resetHide = !isVisualOperationsEqual(VOsHide, false, ref source);
+            var resetTransparent = !isVisualOperationsEqual(VOsTransparent, true, ref source);
             // If hide and transparency disagree while an operation touching both exists on either
             // side, both are reset so they stay in step.
             if (resetHide != resetTransparent) {
@@ -657,7 +657,7 @@ public sealed partial class SceneBuilder {
             }
 
             var skipColor = false;
-            var resetColor = !mergeGroup(VOsColor, true, vops);
+            var resetColor = !isVisualOperationsEqual(VOsColor, true, ref source);
             // When nothing earlier set colour and the new list does, operations before that colour
             // step are ignored instead of doing a full colour reset.
             if (resetColor && mergeVO.prev.Cur == null && mergeVO.cur.Cur != null) {
@@ -666,8 +666,8 @@ public sealed partial class SceneBuilder {
                 skipColor = true;
             }
 
-            var resetRequire = !mergeGroup(VOsRequire, false, vops);
-            var skipSelect = !mergeGroup(VOsSelect, false, vops);
+            var resetRequire = !isVisualOperationsEqual(VOsRequire, false, ref source);
+            var skipSelect = !isVisualOperationsEqual(VOsSelect, false, ref source);
             // Returning false means no group could be merged and the caller must replay the whole
             // list.
             if (resetHide && resetTransparent && resetColor && resetRequire && skipSelect) {
@@ -679,38 +679,38 @@ public sealed partial class SceneBuilder {
                 skipSelect = true;
             }
 
-            // The stored list is cleared before the groups are applied; each doVisualOperation or
-            // applyGroup here adds to it again.
+            // The stored list is cleared before the groups are applied; each doVisualOperation here adds
+            // to it again, and a merged group's operations are marked ignored, to be recorded unapplied.
             visualOperationsClear();
 
             if (resetHide) {
                 doVisualOperation(VisualOperationEnum.UnhideAll, default(Color32));
             } else {
-                applyGroup(VOsHide, vops);
+                markIgnoredOperations(VOsHide, ref source);
             }
 
             if (resetTransparent) {
                 doVisualOperation(VisualOperationEnum.ResetAllTransparency, default(Color32));
             } else {
-                applyGroup(VOsTransparent, vops);
+                markIgnoredOperations(VOsTransparent, ref source);
             }
 
             if (!skipColor) {
                 if (resetColor) {
                     doVisualOperation(VisualOperationEnum.ResetAllColor, default(Color32));
                 } else {
-                    applyGroup(VOsColor, vops);
+                    markIgnoredOperations(VOsColor, ref source);
                 }
             }
 
             if (resetRequire) {
                 doVisualOperation(VisualOperationEnum.UnrequireAll, default(Color32));
             } else {
-                applyGroup(VOsRequire, vops);
+                markIgnoredOperations(VOsRequire, ref source);
             }
 
             if (!skipSelect) {
-                applyGroup(VOsSelect, vops);
+                markIgnoredOperations(VOsSelect, ref source);
             }
 
             ignore_list = mergeVO.cur.ignore_list;

@@ -13,7 +13,6 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using System.Runtime.CompilerServices;
 using FTS;
-using static RTL.RTL;
 using db = ralveto.db;
 using Evvirel.Clashes;
 using bcf;
@@ -190,7 +189,7 @@ public sealed partial class SceneBuilder
                 model.request_start(treeModelCancelToken, 0);
             }
 
-            public async Task<vim.MarkerAPI.EnvBCFExportResult> ExportVisual(vim.Marker marker)
+            public async Task<vim.MarkerAPI.EnvBCFExportResult> ExportVisualAsync(vim.Marker marker)
             {
                 var result = new vim.MarkerAPI.EnvBCFExportResult();
                 result.Result = ResultInfo.Ok; // success

@@ -6,7 +6,6 @@ using UnityEngine;
 using ralveto.db;
 using static ralveto.Project.Props5;
 using vim;
-using vim5;
 using Object = System.Object;
 using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
@@ -771,8 +770,7 @@ public sealed partial class SceneBuilder
             
             if (nodeModel.instanceCadPart != null)
                 if (nodeModel.instanceCadPart.AccessibleProps)
-                    foreach (EntityID id in nodeModel.instanceCadPart.dbc.EntityChildren(
-                        nodeModel.roots, -1))
+                    foreach (EntityID id in nodeModel.roots)
                         yield return id;
         }
 
@@ -912,7 +910,7 @@ public sealed partial class SceneBuilder
             {
                 for (int i = nodeModel.id + 1; i <= nodeModel.right_id; i++)
                 {
-                    if (nodes[i].parent_id == nodeModel.id && (nodes[i].IsSelected || nodes[i].IsAnyChildsSelected))
+                    if (nodes[i].parent_id == nodeModel.id && (EntityGetIsSelected(new EntityID(EntitiesFactoryId, i)) || EntityIsAnyChildsSelected(new EntityID(EntitiesFactoryId, i))))
                         yield return new EntityID(EntitiesFactoryId, i);
                 }
             }

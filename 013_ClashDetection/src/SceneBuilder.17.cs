@@ -209,17 +209,17 @@ public sealed partial class SceneBuilder
 				EntitiesFactoryCad.LogAABB(1, objBounds.min, objBounds.max, true, $"obj #{objectMem.tree_index}");
 			}
 			List<vim.PointCloudJS.PointAttribute> pointAttributes = result.instanceCadPart.cadPart.sceneDef.point_cloud_js.pointAttributes;
-			// Computes the byte size of one point from its attributes: POSITION is 12 bytes, RGBA
-			// is 4 and INTENSITY is 2. For example, POSITION plus RGBA gives 16 bytes per point.
+			// Computes the byte size of one point from its attributes: POSITION_CARTESIAN is 12 bytes,
+			// COLOR_PACKED (RGBA) is 4 and INTENSITY is 2. For example, position plus colour gives 16 bytes per point.
 			// Any other attribute throws before native data is assigned.
 			int num = 0;
 			foreach (vim.PointCloudJS.PointAttribute item in pointAttributes)
 			{
-				if (item == vim.PointCloudJS.PointAttribute.POSITION)
+				if (item == vim.PointCloudJS.PointAttribute.POSITION_CARTESIAN)
 				{
 					num += 12;
 				}
-				else if (item == vim.PointCloudJS.PointAttribute.RGBA)
+				else if (item == vim.PointCloudJS.PointAttribute.COLOR_PACKED)
 				{
 					num += 4;
 				}
@@ -285,7 +285,7 @@ public sealed partial class SceneBuilder
 			// The link transform is applied after the object matrix. The result is then expressed
 			// in the native coordinate system through transpose * M * C, which acts as an inverse
 			// only while C is a pure rotation or axis permutation.
-			trans2_ = linkTransform.ToMatrix4(true, false, null).toUnity2() * objMatrix;
+			trans2_ = linkTransform.ToMatrix4().toUnity2() * objMatrix;
 			Matrix4x4 matToBulletCS = GetMatToBulletCS();
 			trans2_ = matToBulletCS.transpose * trans2_ * matToBulletCS;
 			Vector3 v = trans2_.lossyScale;
@@ -867,6 +867,25 @@ public sealed partial class SceneBuilder
 		{
 			first = 0;
 			count = 0;
+		}
+
+		/// <summary>
+		/// Removes the first element equal to item, keeping the order of the others; false when
+		/// none is equal.
+		/// </summary>
+		public bool Remove(T item)
+		{
+			var comparer = System.Collections.Generic.EqualityComparer<T>.Default;
+			for (int i = 0; i < count; i++)
+			{
+				if (!comparer.Equals(array[(first + i) % array.Length], item))
+					continue;
+				for (int j = i; j < count - 1; j++)
+					array[(first + j) % array.Length] = array[(first + j + 1) % array.Length];
+				count--;
+				return true;
+			}
+			return false;
 		}
 
 		private void expand()

@@ -2,7 +2,6 @@ using amazon;
 using amazon.lib;
 using aux;
 using FTS;
-using iGUILayout;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,20 +14,11 @@ using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
 using vim;
-using static amazon.CWD.JSmsgs;
-using static AmazonDownloader;
 using static aux.UnityHelpers;
-using static FTS.PartialReader;
-using static ProjectStructure;
-using static SettingsService.Settings;
 using static UnityEngine.Mathf;
-using FTV = vim.FragmentTransformVram;
-using M5 = vim.Matrix4x4ut;
 using V3 = vim.Vector3d;
-using V4 = vim.Vector4d;
 using VF3 = UnityEngine.Vector3;
 using VF4 = UnityEngine.Vector4;
-using Matrix4x4 = vim.Matrix4x4ut;
 using ClippingPlanes = SceneBuilder.ClippingBox;
 
 public sealed partial class SceneBuilder {
@@ -707,7 +697,7 @@ public sealed partial class SceneBuilder {
         }
     }
 
-    async Task<(ResultInfo Result, AproximateUseResources proUseData)> linksLoad(ProgressAsyncInterface progress, bool saveHeadsLoadStateForProject)
+    public async Task<(ResultInfo Result, AproximateUseResources proUseData)> LoadAsync(bool saveHeadsLoadStateForProject, ProgressAsyncInterface progress)
     {
         const float downloadFraction = 0.5f;
         // A non-null Instance means a scene is already built. In that case the scene is updated in
@@ -729,7 +719,7 @@ public sealed partial class SceneBuilder {
         var proUseData = GetAproximateUseResources(contentToDownload);
         // Stops before downloading or unloading anything when the estimated memory use is over the
         // limits. The estimate is still returned so the caller can report it.
-        if (proUseData.State != AproximateUseResources.ProjectUse.OK)
+        if (proUseData.State != AproximateUseResources.StateEnum.Ok)
             return (new ResultInfo(Result.project_too_big, null, null), proUseData);
 
         float loadBarPosition = 0;
@@ -758,7 +748,7 @@ public sealed partial class SceneBuilder {
                         if (progressAsync != null)
                         {
                             long first = 0, second = 0;
-                            progressAsync.GetOperation(ref first, ref second);
+                            progressAsync.GetOperation(out first, out second);
                             ScoreCounter.SetScoreInfo(SyncOperation.cont_download, first, second);
                             ProjectOpener.Instance.UpdateProgress();
                         }
@@ -820,7 +810,7 @@ public sealed partial class SceneBuilder {
                     if (isServer) fraction = 0.9f;
                     progressChild.SetParent(progress, loadBarPosition, fraction);
                     using (var _w = new LogStopwatch("SceneBuilder.ReLoad "))
-                        result = await linksReload(fill: !isServer, heapsUnloaded, heapsToLoad, progressChild); // load heaps here
+                        result = await linksReload(firstLoad: !isServer, heapsUnloaded, heapsToLoad, progressChild); // load heaps here
                     progressChild.SetParent(null);
 
                     // Other clients are told about the loaded heads only after a successful
@@ -829,7 +819,7 @@ public sealed partial class SceneBuilder {
                     {
                         var client = NetworkControl.Instance.Client;
                         if (client != null)
-                            _ = client.TryMasterPostHeadsLoaded();
+                            client.TryMasterPostHeadsLoaded();
                     }
 
                     progress.set(fraction);

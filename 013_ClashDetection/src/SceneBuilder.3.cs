@@ -210,9 +210,9 @@ public sealed partial class SceneBuilder
 	{
 		// The cache is rebuilt only when the grid settings differ from the copy used last time.
 		// The comparison relies on Equals of the settings type.
-		if ( !projectGridModelsCache.Equals(project.settings.VisualTabModelImpl.Instance.Grids) )
+		if ( !projectGridModelsCache.Equals(global::project.settings.VisualTabModelImpl.Instance.Grids) )
 		{
-			projectGridModelsCache = project.settings.VisualTabModelImpl.Instance.Grids;
+			projectGridModelsCache = global::project.settings.VisualTabModelImpl.Instance.Grids;
 
 			ClashesTestGridModels gridModels = new ClashesTestGridModels()
 			{
@@ -374,7 +374,7 @@ public sealed partial class SceneBuilder
 	public List<GridIntersection> GenerateGridsIntersectionCache(ClashesTestGridModels gridModelCustomization)
 	{
 		List<EntityIdNamed> gridList = gridModelCustomization.LinkIdNameds ??
-		                               project.settings.VisualTabModelImpl.Instance.Grids.LinkIdNameds;
+		                               global::project.settings.VisualTabModelImpl.Instance.Grids.LinkIdNameds;
 
 		List<GridIntersection> intersections = new List<GridIntersection>();
 
@@ -404,11 +404,11 @@ public sealed partial class SceneBuilder
 							Vector3 intersection;
 							if ( intersects(grid1, grid2, out intersection, ref aabbMin1, ref aabbMax1) )
 							{
-								// The pair is stored in GridOrderComparer order, so the same two
+								// The pair is stored in NaturalOrderComparer order, so the same two
 								// grids always give the same SGridPair whichever one came first in
 								// the list.
 								var xy =
-									GridOrderComparer.Instance.Compare(grid1.name, grid2.name) <= 0
+									NaturalOrderComparer.Instance.Compare(grid1.name, grid2.name) <= 0
 									? new SGridPair { ItemA = grid1.name, ItemB = grid2.name }
 									: new SGridPair { ItemA = grid2.name, ItemB = grid1.name };
 
@@ -492,7 +492,7 @@ public sealed partial class SceneBuilder
 					}
 				}
 
-				if (worksList != null) execWorks(1000);
+				if (worksList != null) execWorks(1000, false);
 				// without execWorks we will have yield loop and will never exit
 			}
 
@@ -540,8 +540,8 @@ public sealed partial class SceneBuilder
 			}
 		}
 
-		// Loading spans progress 0.3 to 0.8. A true result from dxg ends this step early.
-		if ( !dxg(0.3f, progress, ref resInfo) && loadHeads.Count > 0 )
+		// Loading spans progress 0.3 to 0.8. A true result from progressSetAndCheckCancel ends this step early.
+		if ( !progressSetAndCheckCancel(0.3f, progress, ref resInfo) && loadHeads.Count > 0 )
 		{
 			// Progress advances once per loadStep heads, giving about ten updates. For 25 heads,
 			// loadStep = 2 and progressStep = 0.5 / 12.5 = 0.04.
@@ -590,7 +590,7 @@ public sealed partial class SceneBuilder
 				{
 					processed = 0;
 					progressCur += progressStep;
-					if ( dxg(progressCur, progress, ref resInfo) )
+					if ( progressSetAndCheckCancel(progressCur, progress, ref resInfo) )
 						break;
 					await Task.Yield();
 				}
@@ -620,12 +620,12 @@ public sealed partial class SceneBuilder
 			strategyUpdateAfterReload();
 		}
 
-		if ( dxg(0.8f, progress, ref resInfo) )
+		if ( progressSetAndCheckCancel(0.8f, progress, ref resInfo) )
 			return resInfo;
 
 		treeModelSceneImpl.UpdateLevelsAndGrids();
 
-		if ( dxg(0.9f, progress, ref resInfo) )
+		if ( progressSetAndCheckCancel(0.9f, progress, ref resInfo) )
 			return resInfo;
 
 		{
@@ -650,19 +650,19 @@ public sealed partial class SceneBuilder
 		return resInfo;
 	}
 
-	public List<CadPart> CadParts(List<EntityID> heads)
+	public List<Project.CadPart> CadParts(List<EntityID> heads)
 	{
-		List<CadPart> cadParts = new List<CadPart>();
+		List<Project.CadPart> cadParts = new List<Project.CadPart>();
 
 		if ( heads.Count > 0 )
 		{
 			// The set drops cad parts shared by several heads while the list keeps first-seen
 			// order. Heads without a cad part are skipped.
-			HashSet<CadPart> usedCadParts = new HashSet<CadPart>();
+			HashSet<Project.CadPart> usedCadParts = new HashSet<Project.CadPart>();
 
 			foreach ( var head in heads )
 			{
-				CadPart cp = treeModelSceneImpl.GetInstanceCadPart(head)?.CadPartBase?.prj_cad_part;
+				Project.CadPart cp = treeModelSceneImpl.GetInstanceCadPart(head)?.CadPartBase?.prj_cad_part;
 				if ( cp == null ) continue;
 
 				if ( !usedCadParts.Contains(cp) )
@@ -702,7 +702,7 @@ public sealed partial class SceneBuilder
 
 			foreach ( VisualOperation vo in visualOperations )
 			{
-				if ( vo.Op != VisualOperation.Operation.None )
+				if ( vo.Op != VisualOperationEnum.None )
 				{
 					SmartSelection ss = vo.Selection;
 					if ( ss.IsLink )

@@ -11,22 +11,15 @@ using UnityEngine.SceneManagement;
 using ralveto.db;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
-using vibro.Materials;
 using static SceneBuilder;
-using static SceneBuilder.EntitiesFactoryCad;
-using AABB = vibro.Triangulation.Rtli.PrimitiveAABB;
 using Bounds = UnityEngine.Bounds;
 using matrix = UnityEngine.Matrix4x4;
-using MatrixKey = System.ValueTuple<vim.Matrix4x4f, vim.Matrix4x4f>;
-using MatrixKeyEqualityComparer = vim.Matrix4x4fTupleEqualityComparer;
 using Quaternion = UnityEngine.Quaternion;
-using SceneParams = VIZUALISATION.SceneParams;
 using StringBuilder = System.Text.StringBuilder;
 using Time = UnityEngine.Time;
 using Vector3 = UnityEngine.Vector3;
 using Vector4 = UnityEngine.Vector4;
 using vim;
-using VisualizationMode = VIZUALISATION.VisualizationMode;
 
 public sealed partial class SceneBuilder
 {
@@ -206,7 +199,7 @@ public sealed partial class SceneBuilder
         }
     }
 
-    public bool Raycast(Ray ray, out RaycastHitObj hit, bool ignoreTransparency)
+    public bool Raycast(Ray ray, out RaycastHitObj hit, bool ignoreTransparency = false)
     {
         var args = RaycastDefaultArgs;
         args.ignoreTransparency = ignoreTransparency;
@@ -945,7 +938,7 @@ public sealed partial class SceneBuilder
                 UnitsConverter.FormatLengthToString(vec.x, unit, meterPrecision, feetPrecision, false),
                 UnitsConverter.FormatLengthToString(vec.y, unit, meterPrecision, feetPrecision, false),
                 UnitsConverter.FormatLengthToString(vec.z, unit, meterPrecision, feetPrecision, false),
-                UnitsConverter.GetCurrentUnitsSuffix(AttribBase.ValueType.Real, unit));
+                UnitsConverter.GetCurrentUnitsSuffix(AttribBase.ValueType.DoubleLength, unit));
     }
 
     public static ResultInfo TreeModelResult2ResultInfo(SceneBuilder.TreeModelResult t)

@@ -365,12 +365,12 @@ public sealed partial class SceneBuilder
             {
                 Evvirel.Clashes.SSearchSetRef ssetr = SearchSets[0];
                 var sSetRef = new ralveto.Project.Props5.Search.SetRef(ssetr.GUID, ssetr.path);
-                condition = new ralveto.Project.Props5.Search.SetCondition(sSetRef);
+                condition = new ralveto.Project.Props5.Search.SetCondition(sSetRef, null);
             }
             else
             {
                 var tokens = new List<ralveto.Project.Props5.Search.Set.Token>();
-                tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.OpenBracketL));  // (
+                tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.LeftBracket));  // (
                 // This flag puts OR between conditions but never before the first one.
                 bool sss = true;
                 foreach (var ssetr in SearchSets)
@@ -381,10 +381,10 @@ public sealed partial class SceneBuilder
                         tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.OR));      // OR
 
                     var sSetRef = new ralveto.Project.Props5.Search.SetRef(ssetr.GUID, ssetr.path);
-                    var setCondition = new ralveto.Project.Props5.Search.SetCondition(sSetRef);
+                    var setCondition = new ralveto.Project.Props5.Search.SetCondition(sSetRef, null);
                     tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.Condition, setCondition));
                 }
-                tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.CloseBracketR)); // )
+                tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.RightBracket)); // )
 
                 var set = new ralveto.Project.Props5.Search.Set(false, ralveto.Project.Props5.Search.Set.ResolutionEnum.Hierarchy, tokens);
                 condition = new ralveto.Project.Props5.Search.SetCondition(null, set);
@@ -540,7 +540,7 @@ public sealed partial class SceneBuilder
                 var searchSetRef = m.Instance.Zones.SearchSetRef;
                 if (searchSetRef != null)
                 {
-                    var conditionZ = new ralveto.Project.Props5.Search.SetCondition(searchSetRef);
+                    var conditionZ = new ralveto.Project.Props5.Search.SetCondition(searchSetRef, null);
                     result = await excludeSelected4ClashesTest(conditionZ);
                     if (result == TreeModelResult.UserCancel) return result;
                     result = TreeModelResult.OK;
@@ -708,14 +708,14 @@ public sealed partial class SceneBuilder
                         rules ??= new List<ClashesBothPropertyIgnoreRule>();
                         ClashesBothPropertyIgnoreRule rule = new ClashesBothPropertyIgnoreRule();
 
-                        uint flags0 = srule.Condition.Flags;
+                        uint flags0 = (uint)srule.Condition.Flags;
                         ralveto.db.AttribBase base_attrib = srule.Condition.GetAttrib();
 
                         ralveto.db.AttribBase[] attribsIn = { base_attrib };
                         List<ralveto.db.AttribBase> attribsInList = new List<ralveto.db.AttribBase>(attribsIn);
                         List<ralveto.db.UserAttrib> attribsOut;
                         // Only the first returned user attribute is used.
-                        THIS.project.UserProps.GetQuickAttribs(attribsInList, flags0, out attribsOut);
+                        THIS.project.UserProps.GetQuickAttribs(attribsInList, (ralveto.db.AttribBase.FlagsEnum)flags0, out attribsOut);
                         if (attribsOut != null && attribsOut.Count > 0)
                             rule.userAttrib = attribsOut[0];
                         else

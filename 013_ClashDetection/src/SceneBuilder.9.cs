@@ -32,7 +32,7 @@ public sealed partial class SceneBuilder
 
 			// Each entity maps to the first property string of its name attribute, or to "name not
 			// found" when it has no properties.
-			var (res, nameMap) = await GetAttribMapAsync("Rooms", entityIds, EntityAttributes.EvvirelNameAttrib, true, 0,
+			var (res, nameMap) = await AttribValuesAsync(entityIds, EntityAttributes.EvvirelNameAttrib, true, 0, false, "Rooms",
 				item =>
 					(item.Props != null && item.Props.Count > 0) ? item.Props[0]?.Value.String : "name not found"
 				);
@@ -41,7 +41,7 @@ public sealed partial class SceneBuilder
 
 			// Each entity maps to its layer string, used below as the level id. It falls back to
 			// "layer not found" when the property or its string is missing.
-			var (res2, levelIdMap) = await GetAttribMapAsync("Rooms", entityIds, EntityAttributes.NwLayerAttrib, false, AttribBase.FlagsEnum.Flag | AttribBase.FlagsEnum.Int,
+			var (res2, levelIdMap) = await AttribValuesAsync(entityIds, EntityAttributes.NwLayerAttrib, false, AttribBase.FlagsEnum.Flag | AttribBase.FlagsEnum.Int, false, "Rooms",
 				item =>
 					(item.Props != null && item.Props.Count > 0 && item.Props[0] != null && item.Props[0].Value.String != null)
 					? item.Props[0]?.Value.String
@@ -222,8 +222,8 @@ public sealed partial class SceneBuilder
 				Search.PropertyCondition.TestEnum.IsValueValid
 				);	
 
-			var roomFilter = new List<Search.Set.Token>() { new Search.Set.Token(Search.Set.TokenEnum.Include, propCondition) };
-			var roomSet = new Search.Set(false, Search.Set.ResolutionEnum.Undefined, roomFilter);
+			var roomFilter = new List<Search.Set.Token>() { new Search.Set.Token(Search.Set.TokenEnum.Condition, propCondition) };
+			var roomSet = new Search.Set(false, Search.Set.ResolutionEnum.Any, roomFilter);
 
 			return new Search.SetCondition(null, roomSet);
 		}
@@ -548,16 +548,16 @@ public sealed partial class SceneBuilder
 		public HierarchyNodeType GetNodeType(EntityID entityID)
 		{
 			if (entityID.IsEmpty)
-				return HierarchyNodeType.InstanceHeader;
+				return HierarchyNodeType.Unknown;
 			var factory = entitiesFactories[entityID.FactoryId];
 			if (factory != null)
 				return factory.EntityNodeType(entityID);
-			return HierarchyNodeType.InstanceHeader;
+			return HierarchyNodeType.Unknown;
 		}
 
 		public bool ChildrenNodeTypeTheSame(EntityID entityID, out HierarchyNodeType nodeType)
 		{
-			nodeType = HierarchyNodeType.InstanceHeader;
+			nodeType = HierarchyNodeType.Unknown;
 			if (entityID.IsEmpty)
 				return false;
 			var factory = entitiesFactories[entityID.FactoryId];
@@ -789,8 +789,8 @@ public sealed partial class SceneBuilder
 				for (int i = 0; i < items.Count; i++)
 				{
 					factory = items[i];
-					if (factory.IsSelected || factory.IsAnyChildsSelected)
-						yield return new EntityID(items[i].FactoryId);
+					if (items[i].IsSelected || items[i].IsAnyChildsSelected)
+						yield return new EntityID(items[i].EntitiesFactoryId, 1, 0);
 				}
 			}
 			else

@@ -14,7 +14,6 @@ using vim;
 using System.Linq;
 using Unity.Mathematics;
 using ralveto;
-using FTS.obj_sources;
 using ralveto.db;
 
 public sealed partial class SceneBuilder
@@ -59,7 +58,7 @@ public sealed partial class SceneBuilder
                                 sa.Reset();
                                 sa.Revision = cashes_rev;
                             }
-                            sa.Set(e.IdInFactory);
+                            sa.Set(e.IdInFactory, true);
                         }
                     }
 

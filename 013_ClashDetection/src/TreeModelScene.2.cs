@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using bcf;
-using Cysharp.Text;
 using fts;
 using JsonFx.Json;
 using ICSharpCode.SharpZipLib.Zip;
@@ -23,18 +22,12 @@ using ralveto.db;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using vim;
-using PatchKit.Network;
 using project.settings;
 using Debug = UnityEngine.Debug;
-using Environment = ralveto.Project.Environment;
-using static vim.Scene;
 using static UnityEngine.Object;
-using NativeShare;
 using static bcf.Topic;
-using static Tess.ToDo;
-using static Tess.ExportToCDE;
 using Notifier.protocol;
-using Notifier.protocol.ShareClashes;
+using static Notifier.protocol.ShareClashes;
 using Vector3 = UnityEngine.Vector3;
 
 
@@ -463,7 +456,7 @@ public sealed partial class SceneBuilder
 
             if (setRef != null)
             {
-                var cond = new global::ralveto.Project.Props5.Search.SetCondition(setRef);
+                var cond = new global::ralveto.Project.Props5.Search.SetCondition(setRef, null);
 
 
                 var (res, entityes) = await SafeSearchAsync(cond, Internal, true);
@@ -474,9 +467,8 @@ public sealed partial class SceneBuilder
                     return TreeModelResult2ResultInfo(res);
                 }
 
-                var (raw_res, nameMap) = await GetAttribMapAsync("Zones", entityes, EntityAttributes.EvvirelNameAttrib, true, AttribBase.FlagsEnum.None,
-                        (TreeModelResultQuickAttribValues.Item item) => item.Props != null && item.Props.Count > 0 ? item.Props[0]?.Value.String : "name not found",
-                        Internal);
+                var (raw_res, nameMap) = await AttribValuesAsync(entityes, EntityAttributes.EvvirelNameAttrib, true, AttribBase.FlagsEnum.None, Internal, "Zones",
+                        (TreeModelResultQuickAttribValues.Item item) => item.Props != null && item.Props.Count > 0 ? item.Props[0]?.Value.String : "name not found");
                 if (!raw_res.IsOk)
                     return raw_res;
 
@@ -549,6 +541,23 @@ public sealed partial class SceneBuilder
 
         #endregion project
         #region merge
+        /// <summary>
+        /// The new operation list a merge reads (cur's list, whose ignore_list entries it marks).
+        /// </summary>
+        struct MergeSourceState
+        {
+            public List<VisualOperation> vops;
+        }
+
+        /// <summary>
+        /// The operations a merge reads and, once one differs, the result list copied from them.
+        /// </summary>
+        struct MergeResultState
+        {
+            public List<VisualOperation> vops;
+            public List<VisualOperation> res;
+        }
+
         /// <summary>
         /// Walks both operation sequences in step, filtered by VOs, and returns true only when they
         /// have the same length, the same ops, equal colours if requested, and equal selections.

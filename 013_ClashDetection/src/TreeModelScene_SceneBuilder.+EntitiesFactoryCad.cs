@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using static ralveto.Project.Props5;
 using static ralveto.Project;
-using FTS.res_sources;
 using amazon.lib;
 using ralveto.db;
 using System.Linq;
@@ -205,7 +204,7 @@ partial class SceneBuilder
             }
 
             var res = cad.dbc.InsertOrReplace(
-                  entityIds: new List<int> { entity.IdInFactory }
+                  entities: new List<int> { entity.IdInFactory }
                 , attr
                 , new Value(AttribBase.ValueType.String, alias) );
 

@@ -15,6 +15,7 @@ using UnityEngine.UI;
 using static ralveto.Project.Props5;
 using ralveto.db;
 using ClashDetection;
+using Assets.Scripts.Menu.Properties.PropertiesManager.PropertiesPanels.MultiObjectPropertiesPanels;
 
 [RequireComponent(typeof(Canvas))]
 public sealed class ViewpointsPerLevelPopup : UIBehaviour, IToggleConsumer, ClashDetection.IPopupVisible
@@ -204,7 +205,7 @@ public sealed class ViewpointsPerLevelPopup : UIBehaviour, IToggleConsumer, Clas
 
     private void ValidateValue(string inputStr, IEventedProperty<double> property)
     {
-        var parserParameters = AttribBase.ValueType.LENGTH;
+        var parserParameters = AttribBase.ValueType.DoubleLength;
         if (ValueDataParser.TryParseInputFieldValue(inputStr, parserParameters, out ValueData value))
         {
             // On success the property setter raises OnChanged, which schedules a repaint.

@@ -7,7 +7,6 @@ using vim;
 using ralveto;
 using ui.screens;
 using aux;
-using scene.markers;
 using input2;
 using input2.tools;
 using Vector2 = UnityEngine.Vector2;
@@ -542,7 +541,7 @@ namespace section
         void HandleOnCreateNewIssue()
         {
             Action handlerDone = () => { SetThisState(); };
-            LSingleton<SceneScreenLogic>.Instance.CreateNewIssue(false, null, null, handlerDone);
+            LSingleton<SceneScreenLogic>.Instance.CreateNewIssue(false, null, null, handlerDone, null);
         }
 
         public void AddViewpoint()
