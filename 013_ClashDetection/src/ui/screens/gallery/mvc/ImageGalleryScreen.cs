@@ -171,7 +171,7 @@ namespace ui.screens.gallery.mvc
 			{
 				if (!ok)
 					return;
-				ProgressScreen.Run(ExportGroupImpl(path), errorHandler: ErrornHandler, finishCallback: ExportFinishedHandler);
+				ProgressScreen.Run(ExportGroupImpl(path), errorHandler: ErrornHandler, finishAction: ExportFinishedHandler);
 			};
 			NativeDialogs.ShowSelectFolderDialog(string.Empty, callbackStat);
 		}

@@ -11,7 +11,7 @@ using UnityEngine;
 using ui.common;
 using ralveto;
 using vim;
-using vim5;
+using Assets.Scripts.Menu.SidePanel;
 using ProjectItem = amazon.lib.RevisionControl.ProjectItem;
 using ClearCacheResults = amazon.lib.RevisionControl.ClearCacheResults;
 using ClearCacheOptions = amazon.lib.RevisionControl.ClearCacheOptions;

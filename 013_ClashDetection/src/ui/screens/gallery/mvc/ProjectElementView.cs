@@ -1,3 +1,4 @@
+using aux;
 using iGUI;
 using UnityEngine;
 using ui.common;

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using ralveto;
 using aux;
+using application.logic;
 using @async;
 
 namespace ui.screens.gallery.mvc
