@@ -6,7 +6,6 @@ using services;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.Project;
 using ui6;
 
 namespace RevisionStory

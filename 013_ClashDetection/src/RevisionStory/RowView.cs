@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using aux;
-using cde.@abstract;
 using cde.util;
 using paramData;
 using ui6;
@@ -60,7 +59,7 @@ namespace RevisionStory
             public bool isEvvirelRevizion;
             public string revitVersionNumber;
 
-            public cde.@abstract.ICde cdeLink;
+            public ICde cdeLink;
         }
 
         public event Action OnClick;

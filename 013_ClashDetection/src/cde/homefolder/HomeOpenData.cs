@@ -1,4 +1,3 @@
-using context;
 
 namespace cde.homefolder
 {
