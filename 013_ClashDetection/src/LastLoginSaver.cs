@@ -122,7 +122,7 @@ public sealed class LastLoginSaver
 
             // Only an expired ticket erases the saved ticket and region; other failures keep them
             // for the next start.
-            if (resultInfo.res == amazon.lib.ResultInfo.Result.Expired)
+            if (resultInfo.res == amazon.lib.Result.AuthTicketExpired)
             {
                 Debug.Log("failed ticket restoration. erase saved auth...");
                 SaveLastAuthentication(null, region);

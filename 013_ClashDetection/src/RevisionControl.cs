@@ -187,7 +187,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
             {
                 Debug.LogException(exc);
                 IsCompleted = true;
-                Result = new ResultInfo(res: amazon.lib.Result.ERROR, ex: exc);
+                Result = new ResultInfo(amazon.lib.Result.ERROR, ex: exc);
             }
 
             return this;
@@ -259,7 +259,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
             }
             catch (Exception exc)
             {
-                Result = new ResultInfo(res: amazon.lib.Result.ERROR, ex: exc);
+                Result = new ResultInfo(amazon.lib.Result.ERROR, ex: exc);
                 Debug.LogException(exc);
             }
 

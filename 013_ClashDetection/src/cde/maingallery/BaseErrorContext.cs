@@ -35,7 +35,7 @@ namespace cde.maingallery
             {
                 return new MissingObjectErrorContext(headerPresenter, pathSource);
             }
-            else if (resultInfo.res == 0xFFFFFFF2 || resultInfo.res == 0xFFFFFFFB)
+            else if ((uint)resultInfo.res == 0xFFFFFFF2 || (uint)resultInfo.res == 0xFFFFFFFB)
             {
                 // A null UserInfo becomes an empty string, so the message format never receives
                 // null.
