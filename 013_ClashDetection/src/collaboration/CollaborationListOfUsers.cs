@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using aux;
 using ralveto;
 using application.logic;
-using bc;
 using ui.screens;
 using ui.common;
 using input2;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using amazon.lib.Notifier;
 using ralveto;
 using System;
-using System.Collections;using App;
+using System.Collections;
 using input2;
 using UnityEngine;
 using aux;

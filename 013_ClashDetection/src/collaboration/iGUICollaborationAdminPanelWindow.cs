@@ -4,7 +4,6 @@ using UnityEngine;
 using System;
 using amazon.lib.Notifier;
 using aux;
-using bc;
 using ui.screens;
 using ui.common;
 using vim;

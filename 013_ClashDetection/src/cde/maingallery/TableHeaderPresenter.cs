@@ -113,7 +113,7 @@ namespace cde.maingallery
             var multiSelectedItemsCount = multiSelectItemCount.selected;
 
             // NONE hides the button but still refreshes its state.
-            var show = multiOperationType != MultiOperationType.NONE;
+            var show = multiOperationType != MultiOperationType.None;
 
             var isMAO = multiOperationType == MultiOperationType.MAO;
 

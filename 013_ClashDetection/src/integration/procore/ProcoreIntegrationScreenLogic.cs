@@ -6,8 +6,6 @@ using aux;
 using application.logic;
 using amazon.lib;
 using services;
-using iGUI.menu;
-using iGUI.label;
 
 namespace integration.procore
 {

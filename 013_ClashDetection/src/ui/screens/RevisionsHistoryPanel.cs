@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using iGUI;
 using input2;
-using input;
 using UnityEngine;
 using aux;
 using ralveto;

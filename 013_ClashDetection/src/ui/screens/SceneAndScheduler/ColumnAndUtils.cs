@@ -5,9 +5,7 @@ using System.Linq;
 using UnityEngine;
 using System;
 using ui;
-using Data;
 using UnityEngine.UI;
-using static ui.screens.NewScheduleV2.ScheduleSortHelper;
 
 namespace ui.screens.SceneAndScheduler
 {

@@ -1,7 +1,5 @@
 using UnityEngine;
 
-using commandQueue2;
-using CommandsQuery = commandQueue2.Query;
 using ui.groups_list;
 
 

@@ -2,13 +2,6 @@ using System;
 using ui6;
 using UnityEngine;
 using vim;
-using vim.Project;
-using vim.Project.Props5;
-using vim.Project.SceneAndScheduler;
-using vim.Project.SceneAndScheduler.ColumnRootLogic;
-using vim.Project.TagsLogic;
-using vim.Project.TimeLogic;
-using vim.Project.TimeLogic.NodeSourceLogic;
 
 namespace ui.screens.modes.SelectedByIssue
 {
