@@ -393,9 +393,9 @@ public class SceneIssueTrackerMode : IMode, IConsumer, ITHandler {
     private void RefreshView() {
         vim.Marker issue = markersList.GetSelectedNotHistoryIssueData();
         view.editMarkup.setEnabled(IsCurrentMode && issue != null && 
-            ui.MarkersHelper.IsOverTexture(issue) && markers2.IsMarkersEnabled());
+            MarkersHelper.IsOverTexture(issue) && markers2.IsMarkersEnabled());
         view.markupIssueTrackerToolbar.setEnabled(IsCurrentMode && issueModes.current == ToggleIssueModes.Mode.ModeMarkup);
-        view.sceneIssueTrackerToolbar.setEnabled(IsCurrentMode && issueModes.current == ToggleIssueModes.Mode.Mode3D && ui.SceneLoader.IsLoaded);
+        view.sceneIssueTrackerToolbar.setEnabled(IsCurrentMode && issueModes.current == ToggleIssueModes.Mode.Mode3D && SceneLoader.IsLoaded);
         // set not interactable for 3d/sheet issues cloned to main while sheet mode active
         bool edit3D_interactable = issue != null && 
             !MarkersHelper.IsMarkerCreatedOnSheet(issue) && MarkersHelper.IsOverTexture(issue);
@@ -439,7 +439,7 @@ public class SceneIssueTrackerMode : IMode, IConsumer, ITHandler {
         bool isEnabledText = selectedIssue != null && MarkersHelper.IsEnabled(vim.Marker.OP.text, selectedIssue);
         view.editMarkup.Interactable = isEnabledText;
         // edit
-        bool isEnabledEdit = isEnabledText && ui.SceneLoader.IsLoaded 
+        bool isEnabledEdit = isEnabledText && SceneLoader.IsLoaded 
             && selectedIssue != null && !MarkersHelper.IsMarkerCreatedOnSheet(selectedIssue);
         view.edit3D.Interactable = isEnabledEdit;
         view.editSectionCube.Interactable = isEnabledEdit;

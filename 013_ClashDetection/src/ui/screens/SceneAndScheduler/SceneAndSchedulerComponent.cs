@@ -600,7 +600,7 @@ namespace ui.screens.SceneAndScheduler
         {
 
             presenter.SetIsSelected(value);
-            presenter.SetSelectionState(value ? CheckboxState.Selected : CheckboxState.UnSelected);
+            presenter.SetSelectionState(value ? CheckboxState.Everything : CheckboxState.Nothing);
 
             if (changeSelection)
                 this.RefreshSelection();

@@ -62,9 +62,9 @@ namespace ui.screens.SceneAndScheduler
 
 		public void SetIsSelected(bool value)
 		{
-			// Selection reuses the checkbox states on the click area: CHECK when selected, NONE
+			// Selection reuses the checkbox states on the click area: Everything when selected, Nothing
 			// otherwise.
-			clickArea.SetState(value ? (int)CheckboxState.CHECK : (int)CheckboxState.NONE);
+			clickArea.SetState(value ? (int)CheckboxState.Everything : (int)CheckboxState.Nothing);
 		}
 
 		public void SetCheckboxState(CheckboxState state)

@@ -82,7 +82,7 @@ namespace ui.screens.SceneAndScheduler
 			View.SetIsSelected(isSelected);
 			// This checkbox state is overwritten a few lines below by checkboxState, so the stored
 			// tri-state value is what ends up shown.
-			View.SetCheckboxState(isSelected ? CheckboxState.CHECK : CheckboxState.NONE);
+			View.SetCheckboxState(isSelected ? CheckboxState.Everything : CheckboxState.Nothing);
 			View.SetIsExpanded(isExpanded);
 			View.SetText(name);
 			View.SetHierarchyLevel(hierarchyLevel);

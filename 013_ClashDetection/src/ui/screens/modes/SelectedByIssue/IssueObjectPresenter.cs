@@ -75,7 +75,7 @@ namespace ui.screens.modes.SelectedByIssue
 				}
 				else
 				{ 
-					displayName = $"{currentName} ({ui.aux.UserText.Old}: {selectionName.Name})";
+					displayName = $"{currentName} ({aux.UserText.Old}: {selectionName.Name})";
 				}
 
 			}
