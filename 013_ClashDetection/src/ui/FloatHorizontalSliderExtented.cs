@@ -33,8 +33,8 @@ namespace ui
             FeaturesController.Instance.CurrentStateChanged += StateChangedHandler;
         }
 
-        private EventedProperty<bool> IsOverlayedByMessageBox = new EventedProperty<bool>(initialValue: false);
-        public EventedProperty<bool> IsInteractableSetter = new EventedProperty<bool>(initialValue: true);
+        private EventedProperty<bool> IsOverlayedByMessageBox = new EventedProperty<bool>(false);
+        public EventedProperty<bool> IsInteractableSetter = new EventedProperty<bool>(true);
 
         private bool IsInteractable
         {

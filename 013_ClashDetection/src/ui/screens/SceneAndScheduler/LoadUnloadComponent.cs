@@ -335,7 +335,7 @@ namespace ui.screens.SceneAndScheduler
 
             presetList.Clear();
             List<LinkPreset> source = new();
-            api.GetAllLoaded(ref source);
+            api.GetAllLoaded(out source);
 
             source.ForEach(p => { presetList.Add(VimLinkPresetToPreset(p)); });
 
