@@ -4,7 +4,7 @@ namespace cde.multioperations
 {
     public interface IMultiOperationsAPI
     {
-        void StartAttachOperation(Markers2.Ui.MarkerComponent markerComponent, Markers2.eGoBackToChatModes lastView);
+        void StartAttachOperation(MarkerComponent markerComponent, Markers2.eGoBackToChatModes lastView);
         void StartMAOOperation();
         void StartExportOperation();
         /// <summary>
