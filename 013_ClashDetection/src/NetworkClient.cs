@@ -18,6 +18,8 @@ using @async;
 using Vector3 = UnityEngine.Vector3;
 using Web = amazon.lib.Web;
 using Utils = ralveto.Utils;
+using Op = SceneBuilder.VisualOperationEnum;
+using ShareFormat = Notifier.protocol.ShareSelection.Format;
 
 
 public partial class NetworkClient : NetworkBaseClient
