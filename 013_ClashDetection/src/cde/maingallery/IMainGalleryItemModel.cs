@@ -24,7 +24,7 @@ namespace cde.maingallery
 
         void SetItemFlagsDirty();
         void OpenIn(MainGalleryParentOpener opener);
-        void OpenIn(MainGalleryItemOpener opener, RevisionItemStruct revision, bool openAsDoc);
+        void OpenIn(MainGalleryItemOpener opener, RevisionItemStruct revision, bool openAsDoc = false);
         ElementWithTitle Convert(TreeTraceItemConverter converter);
         BaseMultiOperationItem Convert(MultiOperationItemConverter converter);
         void OpenInInfoPanel(ICdeInfoFassad cdeInfoFassad);

@@ -10,6 +10,6 @@ namespace cde.multioperations
         /// <summary>
         /// targetSheet and targetPath say where the 2D result goes; stat is passed along with them.
         /// </summary>
-        void StartToSheet2DOperation(vim.StatActionType stat, ralveto.Project.Sheet targetSheet, List<string> targetPath);
+        void StartToSheet2DOperation(vim.StatActionType stat, ralveto.Project.Sheet targetSheet = null, List<string> targetPath = null);
     }
 }

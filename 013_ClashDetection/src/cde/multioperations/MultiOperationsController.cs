@@ -79,7 +79,7 @@ namespace cde.multioperations
         /// <summary>
         /// The stat is recorded before the operation is created, even if it is later aborted.
         /// </summary>
-        public void StartToSheet2DOperation(vim.StatActionType stat, ralveto.Project.Sheet targetSheet, System.Collections.Generic.List<string> targetPath)
+        public void StartToSheet2DOperation(vim.StatActionType stat, ralveto.Project.Sheet targetSheet = null, System.Collections.Generic.List<string> targetPath = null)
         {
             Statistics.AddStat(stat, null);
             SetCurrentOperation(new ToSheet2DMultiOperationContext(targetSheet, targetPath));
