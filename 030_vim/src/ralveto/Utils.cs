@@ -1419,7 +1419,7 @@ namespace ralveto
         /// </summary>
         public static ReadUserCapsDelegate ReadUserCapsFunc = (ref vim.UserInfo.Capabilities caps) => false;
 
-        public class ProxySetting
+        public struct ProxySetting
         {
             public bool IsOn { get; set; }
             public string host { get; set; }
@@ -1427,6 +1427,8 @@ namespace ralveto
             public string UserName { get; set; }
             public string Password { get; set; }
             public bool BypassOnLocal { get; set; }
+            /// <summary>When the settings were saved (kept with them by the program that saves them).</summary>
+            public DateTime updated;
             /// <summary>A proxy is named: a host and a port.</summary>
             public bool IsValid => !string.IsNullOrEmpty(host) && port > 0;
         }
