@@ -317,7 +317,7 @@ namespace amazon.lib
         public static void ApplyChangesAndCheck(Action<Result> answer)
         {
             var p = ProxySettings;
-            if (p != null && p.IsOn)
+            if (p.IsOn)
             {
                 var proxy = new WebProxy(p.host, p.port) { BypassProxyOnLocal = p.BypassOnLocal };
                 if (!string.IsNullOrEmpty(p.UserName))
@@ -336,8 +336,9 @@ namespace amazon.lib
         /// </summary>
         public static void TurnProxyOff(Action<Result> answer)
         {
-            if (ProxySettings != null)
-                ProxySettings.IsOn = false;
+            var p = ProxySettings;
+            p.IsOn = false;
+            ProxySettings = p;
             ApplyChangesAndCheck(answer);
         }
 
@@ -492,7 +493,32 @@ namespace amazon.lib
             });
         }
 
-        public static ralveto.Utils.ProxySetting ProxySettings { get => ralveto.Utils.GlobalConfig.GetProxySettings(); set => ralveto.Utils.GlobalConfig.SetProxySettings(value); }
+        /// <summary>
+        /// Set by the program that keeps the proxy settings between runs: they are read once when
+        /// first asked for, and written whenever they are set.
+        /// </summary>
+        public static Action<ralveto.Utils.ProxySetting> WriteProxySettingFunc;
+        public static Func<ralveto.Utils.ProxySetting> ReadProxySettingFunc;
+        static bool proxySettingsRead;
+
+        public static ralveto.Utils.ProxySetting ProxySettings
+        {
+            get
+            {
+                if (!proxySettingsRead && ReadProxySettingFunc != null)
+                {
+                    proxySettingsRead = true;
+                    ralveto.Utils.GlobalConfig.SetProxySettings(ReadProxySettingFunc());
+                }
+                return ralveto.Utils.GlobalConfig.GetProxySettings();
+            }
+            set
+            {
+                proxySettingsRead = true;
+                ralveto.Utils.GlobalConfig.SetProxySettings(value);
+                WriteProxySettingFunc?.Invoke(value);
+            }
+        }
         #endregion
 
         #region shared online (the Share app holds the session)
@@ -518,8 +544,7 @@ namespace amazon.lib
             msg.doesErrorHappenLogout = doesErrorHappenLogout;
             msg.connected = isConnected.HasValue ? (isConnected.Value ? 1 : 0) : -1;
             var p = ProxySettings;
-            if (p != null)
-                msg.proxy_setting = new MsgProxySetting { IsOn = p.IsOn, host = p.host, port = p.port, UserName = p.UserName, Password = p.Password, BypassOnLocal = p.BypassOnLocal };
+            msg.proxy_setting = new MsgProxySetting { IsOn = p.IsOn, host = p.host, port = p.port, UserName = p.UserName, Password = p.Password, BypassOnLocal = p.BypassOnLocal };
             if (UserInfo.CurrentTicket != null)
             {
                 msg.ticket = UserInfo.CurrentTicket.Value;
