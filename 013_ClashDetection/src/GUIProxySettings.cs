@@ -4,7 +4,6 @@ using amazon.lib;
 using iGUI;
 using ui.common;
 using ui.text;
-using UI = ui.Internationalization.UI;
 
 using UnityEngine;
 using static ralveto.Utils;
