@@ -7,7 +7,6 @@ using aux;
 using settings;
 using static settings.Paramerters;
 using ui.screens;
-using ui.screens.AboutScreen;
 using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;

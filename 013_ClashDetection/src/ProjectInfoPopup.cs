@@ -9,8 +9,6 @@ using amazon.lib;
 using System.Globalization;
 using ralveto;
 using vim;
-using static loader.ICacheProxy;
-using static application.logic.VisibilityLogic;
 using application.logic;
 using iGUI;
 using application;
