@@ -117,7 +117,7 @@ namespace collaboration
             // OnDestroy.
             Web.OnConnectionChanged += OnWebConnectionChanged;
             // Losing the room has the same effect as losing the web connection: the session ends.
-            Notifier.NetworkBaseClient.Instance.OnRoomReadyLost += () => OnWebConnectionChanged(false);
+            amazon.lib.Notifier.NetworkBaseClient.Instance.OnRoomReadyLost += () => OnWebConnectionChanged(false);
             Holder.enableCallback += (e => OnVisibilityChanged(true));
             Holder.disableCallback += (e => OnVisibilityChanged(false));
 

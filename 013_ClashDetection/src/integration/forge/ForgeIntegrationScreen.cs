@@ -1,4 +1,5 @@
 using static amazon.lib.Forge;
+using ResultInfo = amazon.lib.ResultInfo;
 using ui.profile;
 using application.logic;
 using aux;
