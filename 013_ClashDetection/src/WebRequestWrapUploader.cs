@@ -99,13 +99,11 @@ public void RequestAsync(System.Action<IWebRequestWrap> answer)
 						content_type=s0.content_type,
 						content_file_path=s0.content_file_path,
 					};
-					// Stream content is read into memory from its current position, once; the
-					// stream's Length must be available, and a short Read leaves trailing zero
-					// bytes.
+					// The content bytes are copied into the message.
 					if (s0.content!=null)
 					{
 						d0.content=new byte[s0.content.Length];
-						s0.content.Read(d0.content,0,d0.content.Length);
+						System.Array.Copy(s0.content,d0.content,d0.content.Length);
 					}
 					req.ContentData.Add(d0);
 				}
