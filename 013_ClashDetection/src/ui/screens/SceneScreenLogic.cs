@@ -13,6 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using vim;
+using SelectStampMode3D = Markers.SelectStampMode3D;
 
 namespace ui.screens {
     using Marker = vim.Marker;
