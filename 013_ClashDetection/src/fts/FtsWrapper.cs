@@ -112,8 +112,8 @@ namespace fts
                 sheet.IsVector() &&
                 sheet.CdeProvider == null &&
                 body.location.fts &&
-                !body.IsEmpty(body.GetIndexBySubtype(ContentSubtype.VECTOR)) &&
-                !body.IsEmpty(body.GetIndexBySubtype(ContentSubtype.META));
+                !body.IsEmpty(body.GetIndexBySubtype(ContentSubtype.Sheet)) &&
+                !body.IsEmpty(body.GetIndexBySubtype(ContentSubtype.Meta));
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace fts
                 sheet.IsVector() &&
                 sheet.CdeProvider == null &&
                 !body.location.fts &&
-                !body.IsEmpty(body.GetIndexBySubtype(ContentSubtype.VECTOR));
+                !body.IsEmpty(body.GetIndexBySubtype(ContentSubtype.Sheet));
         }
 
         private async void OnDocumentsRemoved(IReadOnlyCollection<IDocument> docDeletions)
@@ -283,7 +283,7 @@ namespace fts
         private static byte[] ReadMetaContent(IDocument sheet)
         {
             var uuid = sheet.UUID;
-            var metaPath = sheet.Body.FullLocalPath(ContentSubtype.META);
+            var metaPath = sheet.Body.FullLocalPath(ContentSubtype.Meta);
             if (metaPath == null)
             {
                 Log.Write("No Meta for sheet " + uuid);
@@ -491,7 +491,7 @@ namespace fts
             if (sheetsToCreateMetaFor.Count == 0)
                 return;
 
-            var downloadedSheets = sheetsToCreateMetaFor.Where(sheet => sheet.Body.IsLocalExist(ContentSubtype.VECTOR)).ToList();
+            var downloadedSheets = sheetsToCreateMetaFor.Where(sheet => sheet.Body.IsLocalExist(ContentSubtype.Sheet)).ToList();
             var sheetsToDownload = sheetsToCreateMetaFor.Except(downloadedSheets).ToList();
 
             // Each sheet that needs downloading adds 0.5 to the weight for the download and
@@ -577,9 +577,9 @@ namespace fts
             /// When a sheet has no meta path at all, it counts as valid and is indexed with empty
             /// content. Only a path that points to a missing file counts as invalid.
             /// </summary>
-            public bool HasValidMeta => Document.Body.FullLocalPath(ContentSubtype.META) is string localPath ? File.Exists(localPath) : true;
+            public bool HasValidMeta => Document.Body.FullLocalPath(ContentSubtype.Meta) is string localPath ? File.Exists(localPath) : true;
 
-            public string MetaFileName => Path.GetFileName(Document.Body.FullLocalPath(ContentSubtype.META));
+            public string MetaFileName => Path.GetFileName(Document.Body.FullLocalPath(ContentSubtype.Meta));
 
             public SheetFtsDocument(IDocument sheet)
 			{
@@ -587,7 +587,7 @@ namespace fts
                 Uuid = Document.UUID;
                 // The meta content hash is used as the fingerprint, so any change to the meta
                 // changes the fingerprint and causes a re-index.
-                Fingerprint = (long)Document.GetLocation(ContentSubtype.META).hash;
+                Fingerprint = (long)Document.GetLocation(ContentSubtype.Meta).hash;
             }
 
             public void LoadContent()

@@ -108,7 +108,7 @@ namespace loader
                 {
                     amazon.lib.RevisionControl.Prj4_RequestContent(
                         sheetDocument.Body, 
-                        ContentSubtype.SheetBody, 
+                        ContentSubtype.Sheet, 
                         (info, path ) => 
                             {
                                 // The sync date is read when the content arrives, so it reflects
