@@ -124,7 +124,7 @@ public class LoadingAndErrorsUI : MonoBehaviour
         ToggleContainers(message: true);
         ShowUpdateMessage(
             MessageComponent.MessageType.Error,
-            Helper.DownloadFileError_Unexpected(extraReason: extraReason));
+            Helper.DownloadFileError_Unexpected(optionalExtraReason: extraReason));
     }
 
     public void ShowLogin(NN<ICde> cde, System.Action login, System.Action openCache = null)

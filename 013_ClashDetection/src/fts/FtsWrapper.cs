@@ -156,7 +156,7 @@ namespace fts
         {
             // Only changes that touch the body can change the sheet text, so other field changes
             // are ignored.
-            var updatedDocs = docChanges.Where(change => (change.fields & Fields.body) != 0).Select(change => change.doc).ToList();
+            var updatedDocs = docChanges.Where(change => (change.fields & DocumentChange.Field.Body) != 0).Select(change => change.doc).ToList();
             await OnDocumentsAddedOrUpdated(updatedDocs);
         }
 
@@ -468,9 +468,9 @@ namespace fts
             fileLoader.OnOffline += (_, __) => fail(loader.Helper.DownloadFileError_Offline());
             fileLoader.OnBodyNull += () => fail(loader.Helper.SheetError_BodyNull());
             fileLoader.OnNoAccess += (_, __) => fail(loader.Helper.DownloadFileError_NoAccess());
-            fileLoader.OnNoLogin += (_, __) => fail(loader.Helper.DownloadFileError_Unexpected(reason: "Unknown CDE"));
+            fileLoader.OnNoLogin += (_, __) => fail(loader.Helper.DownloadFileError_Unexpected(optionalExtraReason: "Unknown CDE"));
             fileLoader.OnServerError += (_, __) => fail(loader.Helper.DownloadFileError_Server());
-            fileLoader.OnUnknownError += (reason) => fail(loader.Helper.DownloadFileError_Unexpected(reason: reason));
+            fileLoader.OnUnknownError += (reason) => fail(loader.Helper.DownloadFileError_Unexpected(optionalExtraReason: reason));
 
             fileLoader.Load();
 

@@ -69,9 +69,9 @@ namespace loader
             view.Refresh(path, multipage, pageIndexToLoad, 1f, UnityEngine.Vector2.zero, page.rotation,
                 result =>
                 {
-                    // The page index is reported only when the open result is Ok, otherwise it is
+                    // The page index is reported only when the open result is Success, otherwise it is
                     // null.
-                    var i = result == VectorDocumentProcessor.OpenResultCode.Ok ? pageIndexToLoad : (int?) null;
+                    var i = result == VectorDocumentProcessor.OpenResultCode.Success ? pageIndexToLoad : (int?) null;
                     loadHandler?.Invoke(new PageResult(i, result));
                 });
         }
