@@ -101,7 +101,7 @@ namespace ui.screens
             {
                 if( Model != null )
                 {
-                    Model.CDEIssueFilter.Value = EnumUtil.FromInt((int) id, vim.LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.AllIsuses);
+                    Model.CDEIssueFilter.Value = EnumUtil.FromInt((int) id, vim.LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.All);
                 }
             };
 
@@ -211,7 +211,7 @@ namespace ui.screens
             {
                 if( Model != null )
                 {
-                    Model.RemoveByDate.Value = EnumUtil.FromInt((int) id, vim.LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum.LastSyncOffloadDate);
+                    Model.RemoveByDate.Value = EnumUtil.FromInt((int) id, vim.LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum.Synced);
                 }
             };
 

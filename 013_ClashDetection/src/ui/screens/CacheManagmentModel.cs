@@ -31,7 +31,7 @@ namespace ui.screens
         /// <summary>
         /// Editor for IssueFilterEnum
         /// </summary>
-        public EventedProperty<LoadFullCahceAndGCSettings.CDE.IssueFilterEnum> CDEIssueFilter = new EventedProperty<LoadFullCahceAndGCSettings.CDE.IssueFilterEnum>(LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.AllIsuses);
+        public EventedProperty<LoadFullCahceAndGCSettings.CDE.IssueFilterEnum> CDEIssueFilter = new EventedProperty<LoadFullCahceAndGCSettings.CDE.IssueFilterEnum>(LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.All);
 
         /// <summary>
         /// Editor for AttachedDocumentsSize
@@ -66,7 +66,7 @@ namespace ui.screens
 		/// <summary>
 		/// Editor for RemoveByDate
 		/// </summary>
-		public EventedProperty<LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum> RemoveByDate = new EventedProperty<LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum>(LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum.LastSyncOffloadDate);
+		public EventedProperty<LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum> RemoveByDate = new EventedProperty<LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum>(LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum.Synced);
 
 		/// <summary>
 		/// Editor for Date
@@ -152,9 +152,9 @@ namespace ui.screens
 			DoesNeedOffloadContentsOfClosedIissuesFromLocalCache.Value = dbSettings.UnloadClosedIssuesContent;
 			DoesNeedDownloadContentsOfClosedIssuesForField.Value = dbSettings.LoadClosedIssuesContent;
 
-			// Stored enums are plain ints; EnumUtil.FromInt with AllIsuses as fallback keeps a
+			// Stored enums are plain ints; EnumUtil.FromInt with All as fallback keeps a
 			// stored number the enum does not have from reaching the combo box.
-			CDEIssueFilter.Value = EnumUtil.FromInt( dbSettings.cde.IssueFilter, LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.AllIsuses);
+			CDEIssueFilter.Value = EnumUtil.FromInt( dbSettings.cde.IssueFilter, LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.All);
 			AttachedDocumentsSize.Value = dbSettings.cde.IssueMaxFileSizeMB;
 
 			DoesNeedOffloadDocumentsThatAreGreaterThan.Value = dbSettings.cde.EnableMaxFileSize;
@@ -164,7 +164,7 @@ namespace ui.screens
 			CacheSize.Value = dbSettings.cde.MaxTempSizeMB;
 
 			DoesNeedOffloadDocumentsByDate.Value = dbSettings.cde.EnableRemoveBySyncOpenDate;
-			RemoveByDate.Value = EnumUtil.FromInt(dbSettings.cde.RemoveBySyncOpenDate, LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum.LastSyncOffloadDate);
+			RemoveByDate.Value = EnumUtil.FromInt(dbSettings.cde.RemoveBySyncOpenDate, LoadFullCahceAndGCSettings.CDE.RemoveBySyncOpenDateEnum.Synced);
 			Date.Value = dbSettings.cde.RemoveBySyncOpenDateDays;
 		}
 
