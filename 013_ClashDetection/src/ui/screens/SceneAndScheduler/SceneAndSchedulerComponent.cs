@@ -10,7 +10,6 @@ using UnityEngine.Events;
 using vim;
 using ralveto.db;
 using static ralveto.Project;
-using static SceneBuilder.Evvirel;
 using static SelInspector.ButtonStateController;
 using static MessageBoxPopup;
 using static ralveto.Project.Props5;

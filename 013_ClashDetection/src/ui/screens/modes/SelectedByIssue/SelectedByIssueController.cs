@@ -13,7 +13,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using static ralveto.Project;
-using ralveto.Project.Properties;
 using static ralveto.Project.Props5;
 using vim;
 using static vim.Marker;
