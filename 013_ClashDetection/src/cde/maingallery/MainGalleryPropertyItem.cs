@@ -8,17 +8,14 @@ namespace cde.maingallery
     /// A property cell of a main gallery row (modification date, size): its text and the row's
     /// selection background.
     /// </summary>
-    public class MainGalleryPropertyItem : BaseView5, IClickable, IDoubleClickable, IHasWidth
+    public class MainGalleryPropertyItem : BaseView5, IClickable, IDoubleClickable
     {
-        [SerializeField] float cellWidth;
         [SerializeField] DoubleClickButton thisDCButton;
         [SerializeField] GameObject selectedBG;
         [SerializeField] ZText valueLabel;
 
         public event Action OnClick;
         public event Action OnDoubleClick;
-
-        public float width => cellWidth;
 
         public void Start()
         {

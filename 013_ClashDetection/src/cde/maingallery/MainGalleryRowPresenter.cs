@@ -108,10 +108,10 @@ namespace cde.maingallery
                 return;
             nameView.SetPosition(x, y);
             float offset = x + nameView.width;
-            foreach (var view in propViews)
+            for (int i = 0; i < propViews.Count; i++)
             {
-                view.SetPosition(offset, y);
-                offset += view.width;
+                propViews[i].SetPosition(offset, y);
+                offset += PropColumnsConfig.TryGetWidthByPropType(columns[i]);
             }
         }
 
