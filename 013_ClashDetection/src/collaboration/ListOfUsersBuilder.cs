@@ -107,7 +107,7 @@ namespace collaboration
             EvvirelRoom room = (Singleton<NetworkControl>.Instance.Client != null && Singleton<NetworkControl>.Instance.Client.IsReady) ? Singleton<NetworkControl>.Instance.Client.CurrentEvvirelRoom : null;
             if (room == null) yield break;
 
-            DebugConsole.Log("There are {0} users connected to project: {1}", room.UserCount, room.Name);
+            DebugConsole.Log("There are {0} users connected to project: {1}", room.Users.Count, room.Name);
 
             ActivateProgressIndicator();
             foreach ( KeyValuePair< string, NetworkUser > user in room.Users )
