@@ -19,8 +19,8 @@ public static class SQLiteIcu
 
 	public static void Init(SQLiteConnection connection)
 	{
-		sqlite3IcuInit(connection.Handle);
-		sqlite3CarrayInit(connection.Handle);
+		sqlite3IcuInit(connection.Handle.DangerousGetHandle());
+		sqlite3CarrayInit(connection.Handle.DangerousGetHandle());
 		
 		// Extensions are registered on every connection, but the transliterator is given to Search
 		// only once per process.

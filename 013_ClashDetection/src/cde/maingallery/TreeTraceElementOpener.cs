@@ -160,7 +160,7 @@ namespace cde.maingallery
             if (psSource.GetNextLoadedElement(targetElement, out var selectPSElement))
                 return selectPSElement.TryGetId<IMainGalleryItemId>(mainGalleryIdProvider);
             else
-                return selectedItem?.GetId();
+                return selectedItem?.GetId().nn;
         }
 
         private IHomeFolderItemId GetHomeItemToSelect()
