@@ -280,7 +280,7 @@ public partial class NetworkClient : NetworkBaseClient
         /// </summary>
         public void OnHeadsLoadedChanged()
         {
-            LinkPreset linkPreset = SceneBuilder.Instance.TreeModel.LinkPreset_CreateFromCurrent();
+            LinkPreset linkPreset = SceneBuilder.Instance.TreeModel.LinkPreset_CreateFromCurrent(string.Empty);
             Dictionary<int, Obj> current = THIS.LocalEvvirelPlayer.MasterProperties;
             if (current.ContainsKey((int)SceneKeys.LinkPreset) && 
                 Utils.IsEquals(current[(int)SceneKeys.LinkPreset].asBytes, linkPreset.storage))
