@@ -11,6 +11,25 @@ namespace amazon.lib
 	public partial class Forge
 	{
 		///////////////////////////////////////////////////////////////////////
+		public static void RequestFileDownload(ralveto.Project project, string file_id, string version_id, Action<ralveto.Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> answer) {
+			RequestFileDownload(project, null, file_id, version_id, answer);
+		}
+
+		/// <summary>
+		/// Downloads the given version of a file of the project's attached Forge project.
+		/// </summary>
+		public static void RequestFileDownload(ralveto.Project project, VersionInfo version, Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer) {
+			string project_id = null;
+			var check = checkProject(project);
+			if (check.IsOk)
+				check = checkProjectId(project, ref project_id);
+			if (!check.IsOk) {
+				answer?.Invoke(project, check, null, null);
+				return;
+			}
+			RequestFileDownloadInt(project, project_id, version, answer);
+		}
+
 		public static void RequestFileDownload(ralveto.Project project, string project_id, string file_id, string version_id, Action<ralveto.Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> answer,
 			ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Regular, bool answerToMainThread = true,
 			int timeout = 0, ralveto.ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1L)

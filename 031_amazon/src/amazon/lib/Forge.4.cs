@@ -12,6 +12,10 @@ namespace amazon.lib {
 		/// An item with its tip version; the body is cached in forgeItemInfo and read back when
 		/// the service can't be reached.
 		/// </summary>
+		public static void RequestItemInfo(ralveto.Project project, string file_id, Action<ralveto.Project, ResultInfo, AnswerItemInfo> answer, bool from_cache = false, bool answerToMainThread = true) {
+			RequestItemInfo(project, null, file_id, answer, from_cache, answerToMainThread);
+		}
+
 		public static void RequestItemInfo(ralveto.Project project, string project_id, string file_id, Action<ralveto.Project, ResultInfo, AnswerItemInfo> answer, bool from_cache = false, bool answerToMainThread = true) {
 			Action<ResultInfo, AnswerItemInfo> doAnswer = (resInfo, item) => {
 				if (isProjectOk(project) && !from_cache) {

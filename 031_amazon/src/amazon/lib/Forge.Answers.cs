@@ -58,61 +58,78 @@ namespace amazon.lib {
 			}
 		}
 
-		public class VersionInfo {
+		/// <summary>
+		/// What folders, items and versions have in common: the id and the attributes naming them
+		/// and telling who made and last changed them, and when.
+		/// </summary>
+		public class BaseInfo {
 			public string id;
-			public string item_id;
 			public string name;
 			public string displayName;
-			public int versionNumber;
-			public long storageSize;
-			public string fileType;
-			public string storage_id;
 			public DateTime createTime;
+			public string createUserId;
+			public string createUserName;
 			public DateTime lastModifiedTime;
+			public string lastModifiedUserName;
 
-			public VersionInfo() { }
-			internal VersionInfo(JsonData d) {
+			protected void readAttributes(JsonData d) {
 				id = str(d, "id");
 				var a = node(d, "attributes");
 				name = str(a, "name");
 				displayName = str(a, "displayName");
+				DateTime.TryParse(str(a, "createTime"), out createTime);
+				createUserId = str(a, "createUserId");
+				createUserName = str(a, "createUserName");
+				DateTime.TryParse(str(a, "lastModifiedTime"), out lastModifiedTime);
+				lastModifiedUserName = str(a, "lastModifiedUserName");
+			}
+		}
+
+		public class VersionInfo : BaseInfo {
+			public string item_id;
+			public int versionNumber;
+			public long storageSize;
+			public string fileType;
+			public string storage_id;
+
+			public VersionInfo() { }
+			internal VersionInfo(JsonData d) {
+				readAttributes(d);
+				var a = node(d, "attributes");
 				int.TryParse(str(a, "versionNumber"), out versionNumber);
 				long.TryParse(str(a, "storageSize"), out storageSize);
 				fileType = str(a, "fileType");
-				DateTime.TryParse(str(a, "createTime"), out createTime);
-				DateTime.TryParse(str(a, "lastModifiedTime"), out lastModifiedTime);
 				item_id = str(node(d, "relationships", "item", "data"), "id");
 				storage_id = str(node(d, "relationships", "storage", "data"), "id");
 			}
 		}
 
-		public class FolderInfo {
-			public string id;
+		public class FolderInfo : BaseInfo {
 			public string project_id;
-			public string name;
-			public string displayName;
 			public string parent_folder_id;
 			public bool hidden;
-			public DateTime createTime;
-			public DateTime lastModifiedTime;
+			/// <summary>The item types the folder shows (its extension data), null when it names none.</summary>
+			public List<string> visibleTypes;
 
 			public FolderInfo() { }
 			internal FolderInfo(JsonData d) {
-				id = str(d, "id");
+				readAttributes(d);
 				var a = node(d, "attributes");
-				name = str(a, "name");
-				displayName = str(a, "displayName") ?? name;
+				displayName = displayName ?? name;
 				bool.TryParse(str(a, "hidden"), out hidden);
-				DateTime.TryParse(str(a, "createTime"), out createTime);
-				DateTime.TryParse(str(a, "lastModifiedTime"), out lastModifiedTime);
+				var types = node(a, "extension", "data", "visibleTypes");
+				if (types != null) {
+					visibleTypes = new List<string>();
+					foreach (var t in list(types))
+						visibleTypes.Add(t.ToString());
+				}
 				parent_folder_id = str(node(d, "relationships", "parent", "data"), "id");
 			}
 		}
 
-		public class ItemInfo {
-			public string id;
+		public class ItemInfo : BaseInfo {
 			public string project_id;
-			public string displayName;
+			public string parent_folder_id;
 			public bool hidden;
 			public string version_id;
 			public VersionInfo version;
@@ -125,10 +142,10 @@ namespace amazon.lib {
 
 			public ItemInfo() { }
 			internal ItemInfo(JsonData d, Dictionary<string, VersionInfo> versions) {
-				id = str(d, "id");
+				readAttributes(d);
 				var a = node(d, "attributes");
-				displayName = str(a, "displayName");
 				bool.TryParse(str(a, "hidden"), out hidden);
+				parent_folder_id = str(node(d, "relationships", "parent", "data"), "id");
 				version_id = str(node(d, "relationships", "tip", "data"), "id");
 				if (version_id != null && versions != null)
 					versions.TryGetValue(version_id, out version);

@@ -476,8 +476,18 @@ public partial class Forge
 		}
 
 		//======================== 
-		public static void RequestTopFolders(ralveto.Project project, Action<ralveto.Project, ResultInfo, AnswerTopFolders> answer, bool answerToMainThread = true, bool from_cache=false) {		
-			RequestTopFolders(project, null, null, answer, answerToMainThread, from_cache);
+		public static void RequestTopFolders(ralveto.Project project, Action<ralveto.Project, ResultInfo, AnswerTopFolders> answer, bool answerToMainThread = true, bool from_cache=false, bool printRequestOutputToConsole = false) {		
+			RequestTopFolders(project, null, null, printRequestOutputToConsole ? printed("RequestTopFolders", answer) : answer, answerToMainThread, from_cache);
+		}
+
+		/// <summary>
+		/// The answer, after it has been written to the log (for the requests a caller asks to print).
+		/// </summary>
+		static Action<ralveto.Project, ResultInfo, A> printed<A>(string request, Action<ralveto.Project, ResultInfo, A> answer) where A : Answer {
+			return (project, resInfo, a) => {
+				Log.Write("Forge.{0}: {1} {2}", request, resInfo, a?.ToJson());
+				answer?.Invoke(project, resInfo, a);
+			};
 		}
 
 		public static void RequestTopFolders(ralveto.Project project, string hub_id, string project_id, Action<ralveto.Project, ResultInfo, AnswerTopFolders> answer, bool answerToMainThread = true, bool from_cache=false) { 
@@ -581,8 +591,8 @@ public partial class Forge
 		}
 
 		//=======================
-		public static void RequestFolderInfo(ralveto.Project project, string folder_id, Action<ralveto.Project, ResultInfo, AnswerFolderInfo> answer, bool answerToMainThread = true, bool from_cache=false) {
-			RequestFolderInfo(project, null, folder_id, answer, answerToMainThread, from_cache);
+		public static void RequestFolderInfo(ralveto.Project project, string folder_id, Action<ralveto.Project, ResultInfo, AnswerFolderInfo> answer, bool answerToMainThread = true, bool from_cache=false, bool printRequestOutputToConsole = false) {
+			RequestFolderInfo(project, null, folder_id, printRequestOutputToConsole ? printed("RequestFolderInfo", answer) : answer, answerToMainThread, from_cache);
 		}
 
 		public static void RequestFolderInfo(ralveto.Project project, string project_id, string folder_id, Action<ralveto.Project, ResultInfo, AnswerFolderInfo> answer, bool answerToMainThread = true, bool from_cache=false) {
@@ -792,8 +802,53 @@ public partial class Forge
 		}
 
 		//=======================
-		public static void RequestFolderInfoAndContents(ralveto.Project project, string folder_id, Action<ralveto.Project, ResultInfo, AnswerFolderInfo, AnswerFolderContents> answer, bool answerToMainThread = true, bool from_cache=false) {
+		public static void RequestFolderInfoAndContents(ralveto.Project project, string folder_id, Action<ralveto.Project, ResultInfo, AnswerFolderInfo, AnswerFolderContents> answer, bool answerToMainThread = true, bool from_cache=false, bool printRequestOutputToConsole = false) {
+			if (printRequestOutputToConsole) {
+				var answer0 = answer;
+				answer = (p, resInfo, info, contents) => {
+					Log.Write("Forge.RequestFolderInfoAndContents: {0} {1} {2}", resInfo, info?.ToJson(), contents?.ToJson());
+					answer0?.Invoke(p, resInfo, info, contents);
+				};
+			}
 			RequestFolderInfoAndContents(project, null, folder_id, answer, answerToMainThread, from_cache);
+		}
+
+		/// <summary>
+		/// The items whose display name contains the text (case aside) in a folder and all the
+		/// folders below it; the folders' contents are read one after another.
+		/// </summary>
+		public static void RequestFolderSearchNameContains(ralveto.Project project, string folder_id, string value, Action<ralveto.Project, ResultInfo, AnswerFolderContents> answer, bool answerToMainThread = true) {
+			var found = new AnswerFolderContents("{\"data\":[]}", false);
+			var pending = new System.Collections.Generic.Queue<string>();
+			pending.Enqueue(folder_id);
+			Action<ResultInfo, AnswerFolderContents> doAnswer = (resInfo, result) => {
+				if (answer == null)
+					return;
+				if (answerToMainThread)
+					vim.MainThreadActions.Add(() => { answer(project, resInfo, result); });
+				else
+					answer(project, resInfo, result);
+			};
+			Action next = null;
+			next = () => {
+				if (pending.Count == 0) {
+					doAnswer(ResultInfo.Ok, found);
+					return;
+				}
+				RequestFolderContents(project, null, pending.Dequeue(), (p, resInfo, contents) => {
+					if (!resInfo.IsOk || contents == null) {
+						doAnswer(resInfo, null);
+						return;
+					}
+					foreach (var folder in contents.folders)
+						pending.Enqueue(folder.id);
+					foreach (var item in contents.items)
+						if (item.displayName != null && item.displayName.IndexOf(value ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0)
+							found.items.Add(item);
+					next();
+				}, false);
+			};
+			next();
 		}
 	}
 }
