@@ -16,7 +16,6 @@ using ralveto;
 using vim;
 using static amazon.lib.Forge;
 using static ralveto.Project.CDEsCache;
-using static ralveto.Project.Function;
 using Object = UnityEngine.Object;
 using Project = ralveto.Project;
 using Helper = loader.Helper;
@@ -49,7 +48,7 @@ public static class ForgeHelper
         var cdeFileLink = CreateCdeLink(item);
         if (cdeFileLink != null)
         {
-            return new VimCdeLinkData(item.GetName(), cdeFileLink.Value);
+            return new VimCdeLinkData(item.GetName(), cdeFileLink.Value, null);
         }
 
         Debug.LogError("Exception: could not create marker forge cde link: ");
@@ -847,7 +846,7 @@ public static class ForgeHelper
         public override void InnerShowInCdeGallery()
         {
             ILoader<FolderInfo> loader = new FolderByFileIdLoader(fileId);
-            LSingleton<SimpleWaitingWindowLogic>.Instance.Load(loader, HandleFileFolderLoaded);
+            LSingleton<SimpleWaitingWindowLogic>.Instance.Load(loader, HandleFileFolderLoaded, null);
         }
 
         private void HandleFileFolderLoaded(FolderInfo folder)
