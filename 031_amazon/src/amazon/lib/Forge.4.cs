@@ -285,6 +285,67 @@ namespace amazon.lib {
 			});
 		}
 
+		/// <summary>
+		/// Downloads a version's thumbnail (the Model Derivative service's PNG for the version's urn)
+		/// into the CDE cache; a thumbnail already there is a cache hit.
+		/// </summary>
+		public static void RequestThumbnailDownload(ralveto.Project project, VersionInfo version, Action<ralveto.Project, ResultInfo, string> answer, bool answerToMainThread = true) {
+			Action<ResultInfo, string> doAnswer = (_resInfo, _path) => {
+				if (answer == null)
+					return;
+				if (answerToMainThread)
+					vim.MainThreadActions.Add(() => { answer(project, _resInfo, _path); });
+				else
+					answer(project, _resInfo, _path);
+			};
+
+			string project_id = null;
+			ResultInfo checkInfo = checkProject(project);
+			if (checkInfo.IsOk)
+				checkInfo = checkProjectId(project, ref project_id);
+			if (!checkInfo.IsOk) {
+				doAnswer(checkInfo, null);
+				return;
+			}
+			if (version == null || string.IsNullOrEmpty(version.id)) {
+				doAnswer(new ResultInfo(Result.ErrorParameter_2, "Forge.RequestThumbnailDownload: no version"), null);
+				return;
+			}
+
+			var cache = project.cdesCache;
+			string download_path = System.IO.Path.Combine(cache.Folder, ExternalServiceName, cache.ForgeFileName(project_id, version.item_id, version.id, true));
+			try {
+				System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(download_path));
+				if (System.IO.File.Exists(download_path) && new System.IO.FileInfo(download_path).Length > 0) {
+					doAnswer(ResultInfo.Ok, download_path);
+					return;
+				}
+			} catch (Exception ex) {
+				doAnswer(RevisionControl.ProcessAsyncExceptionInfo(ex), null);
+				return;
+			}
+			if (!Web.LastConnected) {
+				doAnswer(new ResultInfo(Result.NoConnected), null);
+				return;
+			}
+
+			// The urn is the version id in URL-safe base64 without padding.
+			string urn = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(version.id)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+			Web.SendRequestAsyncArgs args = Web.DownloadFileTryArgs();
+			args.requestString = URL + string.Format("modelderivative/v2/designdata/{0}/thumbnail", urn);
+			args.metadata = new System.Collections.Specialized.NameValueCollection();
+			requestToken(null, (resInfo, token) => {
+				if (!resInfo.IsOk) {
+					doAnswer(resInfo, null);
+					return;
+				}
+				args.metadata.Add("Authorization", string.Format("Bearer {0}", token));
+				Web.DownloadFileTry(args, download_path, (dresInfo, metadata, sync) => {
+					doAnswer(dresInfo, dresInfo.IsOk ? download_path : null);
+				});
+			});
+		}
+
 		///////////////////////////////////////////////////////////////////////
 		public partial class TaskDownloadFilesMAO
 		{
