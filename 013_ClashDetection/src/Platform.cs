@@ -85,7 +85,7 @@ public sealed class Platform : MonoBehaviour
             }
             else
             {
-                cachePath = ralveto.Utils.GlobalConfig.WindowsWorkingFolder();
+                cachePath = ralveto.Utils.WindowsWorkingFolder();
             }
             platformCaches.Add(RuntimePlatform.WindowsPlayer, cachePath);
             platformCaches.Add(RuntimePlatform.WindowsEditor, cachePath);

@@ -370,7 +370,7 @@ public sealed class ProfileTabController
             var oldMode = this._serverMode;
             this._serverMode = value;
 
-            GlobalConfig.SetWindowsWorkingFolder(pair.Value);
+            SetWindowsWorkingFolder(pair.Value);
             GlobalConfig.SetSettingsMode(pair.Key);
             this.Refresh();
 
