@@ -693,15 +693,15 @@ public static class ProcoreHelper
     {
         if (issueIntegration && cdeIntegration)
         {
-            return EnableConnectionsEnum.Both;
+            return EnableConnectionsEnum.CoordinationIssuesAndDocuments;
         }
         else if (issueIntegration)
         {
-            return EnableConnectionsEnum.Issues;
+            return EnableConnectionsEnum.CoordinationIssues;
         }
         else if (cdeIntegration)
         {
-            return EnableConnectionsEnum.CDE;
+            return EnableConnectionsEnum.Documents;
         }
         return null;
     }

@@ -73,5 +73,5 @@ public sealed class ProcoreProfilePanelController : CommonIntegrationPanelContro
     }
 
     public override void Fetch()
-        => VisualState = Procore.IsLoggedIn ? VisualStateEnum.LoggedInSuccessfully : VisualStateEnum.NotLoggedIn;
+        => VisualState = Procore.IsLoggedIn ? VisualStateEnum.LoggedIn : VisualStateEnum.LoggedOut;
 }
