@@ -80,7 +80,7 @@ namespace cde.maingallery
             {
                 return SearchError.OFFLINE;
             }
-            else if (result == Result.NET_FAIL ||
+            else if (result == Result.NetFail ||
                 result == Result.SERVER_GENERAL_FAILURE)
             {
                 return SearchError.SERVER_ERROR;
