@@ -997,7 +997,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 										updateProject = false;
 										ralveto.Project project = Singleton<RevisionControl>.Instance.Project;
 										int num = project.ParamAsInt(ProjectParamType.LocalRevNumber);
-										int num2 = project.Prj4_QueryLastRevisionNumber(ProjectBranchType.Viewer);
+										int num2 = project.Prj4_QueryLastRevisionNumber(ProjectBranchType.viewer);
 										// The lower of the local revision number and the last
 										// viewer revision is compared with the cloud revision. A
 										// lower local value means the copy on the device is out of
