@@ -14,7 +14,18 @@ namespace amazon.lib
     /// </summary>
     public static partial class RevisionControl
     {
-        public static string BuildNumber => ralveto.Utils.ProductVer;
+        static string buildNumber;
+
+        /// <summary>
+        /// The build of the program using the client: what the program sets, else the product
+        /// version.
+        /// </summary>
+        public static string BuildNumber { get => buildNumber ?? ralveto.Utils.ProductVer; set => buildNumber = value; }
+
+        /// <summary>
+        /// The source revision hash of that build, as the program sets it.
+        /// </summary>
+        public static string BuildHash { get; set; }
 
         /// <summary>
         /// Unix time in seconds.
