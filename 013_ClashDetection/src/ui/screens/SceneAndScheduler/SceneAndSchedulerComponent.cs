@@ -10,7 +10,6 @@ using UnityEngine.Events;
 using vim;
 using ralveto.db;
 using static ralveto.Project;
-using static SceneBuilder.Evvirel;
 using static SelInspector.ButtonStateController;
 using static MessageBoxPopup;
 using static ralveto.Project.Props5;
@@ -600,7 +599,7 @@ namespace ui.screens.SceneAndScheduler
         {
 
             presenter.SetIsSelected(value);
-            presenter.SetSelectionState(value ? CheckboxState.Selected : CheckboxState.UnSelected);
+            presenter.SetSelectionState(value ? CheckboxState.Everything : CheckboxState.Nothing);
 
             if (changeSelection)
                 this.RefreshSelection();
