@@ -33,6 +33,11 @@ namespace ralveto
         public static void ConvertToPng(Stream src, Stream dst) => ConvertToPngWorker(src, dst);
 
         /// <summary>
+        /// Writes a raw image as a PNG of the given width and height; the host that can decode images sets it.
+        /// </summary>
+        public static Action<Stream, Stream, int, int> CropAndResizePngWorker;
+
+        /// <summary>
         /// Separates the group from the name in "group" + GROUP_DELIMETER + "name" property keys.
         /// </summary>
         public const string GROUP_DELIMETER = "::";
