@@ -6,7 +6,6 @@ using iGUI;
 using markup.create;
 using amazon.lib;
 using services;
-using SimpleJSON;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;

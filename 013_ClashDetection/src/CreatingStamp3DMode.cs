@@ -1,5 +1,4 @@
 using aux;
-using input;
 using input2;
 using UnityEngine;
 using UnityEngine.Events;

@@ -10,8 +10,7 @@ using ui.common;
 using UnityEngine;
 using Measurements2D;
 using GalnotroNs;
-using Image = markup.create.Image;
-using static Measurements2D;
+using Measurements2D;
 using static markup.create.MarkupsHistory;
 
 public class GUICreateIssueMarkup : MonoBehaviour, IContext, IManagerEditMode<IEditableMarkup>, IGetFrontMarkup<IEditableMarkup>, IHoverable, IMarkupMouseTransformer, IHasInspectors, IRefreshInspector, IHistorySaver

@@ -17,8 +17,6 @@ using services;
 
 using info;
 using ClashDetection;
-using static IssueTrackerHTMLReport;
-using static PermissionRight;
 
 
 //! GUI for marker issues

@@ -1,6 +1,5 @@
 using UnityEngine;
 using static vim.Marker;
-using BCFapi.V2;
 using vim;
 
 public interface IState

@@ -10,9 +10,6 @@ using ui6;
 using ui6.generic_search;
 using UnityEngine;
 using vim;
-using AdvInput = iGUI.iGUIAdvInput;
-using CheckBox = iGUI.iGUICheckBox;
-using LabelEx = ui.common.Label;
 using Daltalia.Localization;
 
 /// <summary>

@@ -7,10 +7,7 @@ using vim;
 using ralveto;
 using static ralveto.Project;
 using System.Linq;
-using ralveto.Project.View.Markup;
 using System.Diagnostics;
-using static SheetMarkerPosHelper;
-using static IssueHelper;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 

@@ -1,9 +1,6 @@
 using iGUI;
 using System;
 using UnityEngine;
-using AdvInput = iGUI.iGUIAdvInput;
-using CheckBox = iGUI.iGUICheckBox;
-using LabelEx = ui.common.Label;
 using Daltalia.Localization;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using input2;
-using SebastianLague;
 using vim;
 
 /// <summary>

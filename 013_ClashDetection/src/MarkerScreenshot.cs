@@ -2,9 +2,7 @@ using aux;
 using iGUI;
 using System.Collections;
 using UnityEngine;
-using static iGUI.iGUIScreenshot;
 using static SceneBuilder;
-using static SceneBuilder.ExtraInfo.ImmersiveMarker;
 
 public class MarkerScreenshot : MonoBehaviour {
     public static MarkerScreenshot Instance => Singleton<MarkerScreenshot>.Instance;

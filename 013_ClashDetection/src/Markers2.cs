@@ -16,7 +16,6 @@ using application.logic;
 using Daltalia.Localization;
 using static vim.Marker;
 using Prop = vim.Marker.Prop;
-using ToolTipStyle = tooltips.ToolTip.Style;
 using static ralveto.Project.Props5;
 using amazon;
 using CancelToken = SceneBuilder.TreeModelCancelToken;

@@ -7,7 +7,6 @@ using markup;
 using UnityEngine;
 using ui.common;
 using static ralveto.Project;
-using HalftonesHelper = SublimePlugin.edit.Markups.HalftonesHelper;
 using settings;
 using GalnotroNs;
 

@@ -10,7 +10,6 @@ using vim;
 using UnityEngine;
 using UnityEngine.UI;
 using Markers;
-using UIEvents = application.logic.FeaturesController.UIEvents;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 

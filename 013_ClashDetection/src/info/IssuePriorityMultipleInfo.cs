@@ -1,4 +1,4 @@
-using RefNullable = RTL.RefNullable<vim.Marker.PriorityEnum>;
+using RefNullable = RefNullable<vim.Marker.PriorityEnum>;
 using aux;
 using vim;
 

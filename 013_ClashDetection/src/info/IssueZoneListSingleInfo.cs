@@ -1,5 +1,4 @@
 using M = MarkerComponent;
-using D;
 
 namespace info {
     /// <summary>

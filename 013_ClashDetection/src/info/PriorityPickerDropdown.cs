@@ -1,8 +1,6 @@
-using Evvirel.Command;
 using System;
 using System.Collections.Generic;
 using static ralveto.Project.Props5.Search;
-using PropsID = ralveto.Project.PropsID;
 using aux;
 using ui.groups_list;
 using ui;
@@ -13,12 +11,6 @@ using ralveto;
 using input2;
 using UnityEngine;
 using UnityEngine.UI;
-using static vimap.Pallette;
-using static ralveto.Project.Props5.Perspectives.DescribedData4;
-using Hjson;
-using Evvirel.App;
-using print;
-using SketchupData = ralveto.Project.Props5.Reviz.SketchupData;
 
 namespace info
 {

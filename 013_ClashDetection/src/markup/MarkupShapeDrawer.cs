@@ -2,7 +2,6 @@ using System;
 using iGUI;
 using static ObjectPool;
 using UnityEngine;
-using iGUI.Coords;
 using System.Collections.Generic;
 using ui.common;
 using aux;

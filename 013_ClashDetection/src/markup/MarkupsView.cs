@@ -4,7 +4,6 @@ using UnityEngine;
 using vim;
 using static vim.Marker;
 using Rect = UnityEngine.Rect;
-using iGUI.Coords;
 using aux;
 
 namespace markup

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
-using static markup.MarkupPublicHelper;
 using System.Linq;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using commandQueue2;
 using UnityEngine.EventSystems;
 using static markup.create.MarkupsHistory;
 
