@@ -133,6 +133,12 @@ namespace UnityEngine
 	public sealed class WebCamTexture : Texture
 	{
 		public static WebCamDevice[] devices => new WebCamDevice[0];
+		Color32[] m_Pixels = new Color32[0];
+		public bool isPlaying { get; private set; }
+		// No camera device here: Play starts nothing, and the frame stays empty (0 x 0).
+		public void Play() => isPlaying = devices.Length > 0;
+		public void Stop() => isPlaying = false;
+		public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
 	}
 }
 
