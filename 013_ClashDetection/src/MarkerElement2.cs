@@ -1,6 +1,7 @@
 using System;
 using ui;
 using ui.common;
+using ui6;
 using Random = UnityEngine.Random;
 using UnityEngine;
 

@@ -16,6 +16,7 @@ using application.logic;
 using Daltalia.Localization;
 using static vim.Marker;
 using Prop = vim.Marker.Prop;
+using CameraTransform = vim.Marker.CameraTransform;
 using static ralveto.Project.Props5;
 using amazon;
 using CancelToken = SceneBuilder.TreeModelCancelToken;

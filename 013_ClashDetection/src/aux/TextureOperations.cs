@@ -83,7 +83,7 @@ namespace aux
         /// <summary>
         /// An issue's image at most MaxIssueTextureSize on each side; a larger source is replaced (destroyed).
         /// </summary>
-        public static Texture2D Scale2FitIfLargerForIssue(Texture2D source)
+        public static Texture2D Scale2FitIfLargerForIssue(this Texture2D source)
         {
             int max = vim.HostApp.textureMax2048 ? 2048 : MaxIssueTextureSize;
             return Scale2FitIfLarger(source, max, max, true);

@@ -316,7 +316,7 @@ namespace info {
         private void SelectStampTemplate_StampSelectHandler(
             string abr,
             markup.ColorTypeEnum? colorType,
-            info.IssueTemplateData template,
+            IssueTemplateData template,
             info.StampInstanceColorMultipleEditableInfo colorField,
             info.StampInstanceAbrMultipleEditableInfo abrField,
             info.IssueTitleMultipleInfo titleField,

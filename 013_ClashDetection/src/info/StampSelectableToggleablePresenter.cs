@@ -36,7 +36,7 @@ namespace info
 
 			// Lower-cased once here so filtering by text can compare against a lower-cased query;
 			// the caption combines abbreviation and description.
-			this.filterString = info.StampsHelper.GetUICaption(data.Abr, data.Desc).ToLower();
+			this.filterString = StampsHelper.GetUICaption(data.Abr, data.Desc).ToLower();
 		}
 
         public struct InitData
