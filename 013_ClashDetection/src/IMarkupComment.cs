@@ -39,6 +39,6 @@ public interface iMarkerPanel
     /// <summary>
     /// clash is null for issues that are not clashes.
     /// </summary>
-    void Refresh(MarkerComponent comp, ClashPair? clash);
+    void Refresh(MarkerComponent comp, ClashPair? clash = null);
     void Clear();
 }

@@ -324,7 +324,7 @@ public class StampsMode3D : IGestureHandler, IToggleConsumer
 
         var editMarkupOpenData = new markup.create.OpenData(markup.create.OpenData.Mode.eEDIT, onFinish, onCancel);
         // The pasted texture is edited as a full-screen image, not as a 3D background.
-        editMarkupOpenData.SetTexturePart(new issue.TextureInfo(pasteData.texture), initialTextureIsFullscreen: true);
+        editMarkupOpenData.SetTexturePart(new issue.TextureInfo(pasteData.texture), cropMode: true);
 
         LSingleton<MarkupEditor>.Instance.Open(editMarkupOpenData);
     }

@@ -21,8 +21,8 @@ namespace info
 
         protected override MarkerInfoCommonField.RefreshData GetViewData()
         {
-            // Bold when MarkersHelper.IsDeadline reports the marker as at its deadline.
-            MarkerInfoCommonField.eStyle style = (MarkersHelper.IsDeadline(marker) ? MarkerInfoCommonField.eStyle.Bold : MarkerInfoCommonField.eStyle.Normal);
+            // Red (the deadline style) when MarkersHelper.IsDeadline reports the marker as at its deadline.
+            MarkerInfoCommonField.eStyle style = (MarkersHelper.IsDeadline(marker) ? MarkerInfoCommonField.eStyle.Red : MarkerInfoCommonField.eStyle.Normal);
             string text = MarkersHelper.GetDeadlineString(marker.Deadline);
             return new MarkerInfoCommonField.RefreshData()
             {

@@ -13,7 +13,7 @@ namespace issue
         public BackgroundType etype;
         public Texture2D texture => textureObj.texture;
         
-        public TextureInfo(ITextureObject textureObj, BackgroundType etype)
+        public TextureInfo(ITextureObject textureObj, BackgroundType etype = BackgroundType.UNKNOWN)
         {
             // A null object is logged but still stored, and reading texture then throws.
             if (textureObj == null)

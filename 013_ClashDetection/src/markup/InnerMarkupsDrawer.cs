@@ -329,6 +329,18 @@ namespace markup
         }
 
         /// <summary>
+        /// A markup whose text changed gets the text measured by the view and fits itself to it.
+        /// </summary>
+        void UpdateMarkupTextExtents(MP shape)
+        {
+            var part = shape.TextExtentsPart_ToUpdate();
+            if (part != null)
+            {
+                mupView.GetTextExtents(part, shape.RefreshWithTextExtents);
+            }
+        }
+
+        /// <summary>
         /// renderIndex adds up partsCount in list order, so each markup's layer start is the total
         /// parts of the markups behind it.
         /// </summary>

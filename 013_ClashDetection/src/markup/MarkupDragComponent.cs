@@ -97,6 +97,35 @@ namespace markup
             markup.ShowIfRotationHandler(handle.index.val, handle.pos);
         }
 
+        /// <summary>
+        /// The handle of the markup at localPos, and in offset the mouse's distance from it in screen space.
+        /// </summary>
+        private HandleData? HasHandleUnderMouse(MP markup, Vector2 localPos, out Vector2 offset)
+        {
+            HandleData? handle = selectedClickStrategy.GetHandleData(markup, localPos);
+            offset = handle != null ? manager.TransformLocalDeltaToScreen(localPos - handle.Value.pos) : Vector2.zero;
+            return handle;
+        }
+
+        /// <summary>
+        /// Moves the dragged handle (or the whole markup, for the move handle) from mouse to mouse + delta.
+        /// hideHandles: a real mouse move hides the handles until the drag ends; the first step at the start
+        /// leaves them.
+        /// </summary>
+        private void Drag(MP markup, Vector2 mouse, Vector2 delta, bool hideHandles)
+        {
+            if (!isDragging || markup != currentDraggingMarkup || currentHandle == null)
+                return;
+            Vector2 from = manager.TransformPointToLocal(mouse);
+            Vector2 to = manager.TransformPointToLocal(mouse + delta);
+            if (currentHandle.Value.index.isMove)
+                markup.Move(to - from);
+            else
+                markup.DragHandle(from, to, currentHandle.Value.index.val);
+            if (hideHandles)
+                ToggleHandlesVisible(markup, false);
+        }
+
         protected virtual void StartingDrag(MP markup) { }
 
         public HandleIndex? DraggingHandleIndex()

@@ -197,7 +197,7 @@ namespace markup
     {
         MarkupHelper.RegularIssuePinData pinData;
         int pinIndex;
-        public Regular2DMarkupsPack(MarkupHelper.RegularIssuePinData pinData, int pinIndex, List<IRawData> rawMarkups) : base(rawMarkups) {
+        public Regular2DMarkupsPack(MarkupHelper.RegularIssuePinData pinData, int pinIndex, List<IRawData> rawMarkups = null) : base(rawMarkups) {
             this.pinData = pinData;
             this.pinIndex = pinIndex;
         }
@@ -374,7 +374,7 @@ namespace markup
     {
         MarkupHelper.StampPinData pinData;
         int pinIndex;
-        public Stamp2DMarkupsPack(MarkupHelper.StampPinData pinData, int pinIndex, List<IRawData> rawMarkups) : base(rawMarkups) {
+        public Stamp2DMarkupsPack(MarkupHelper.StampPinData pinData, int pinIndex, List<IRawData> rawMarkups = null) : base(rawMarkups) {
             this.pinData = pinData;
             this.pinIndex = pinIndex;
         }

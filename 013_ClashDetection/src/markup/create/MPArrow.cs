@@ -61,7 +61,7 @@ namespace markup.create
                 {
                     return "line";
                 }
-                else if (this.eArrowEnd == ArrowheadTypeEnum.none && this.eArrowStart == ArrowheadTypeEnum.none)
+                else if (this.eArrowEnd == ArrowheadTypeEnum.None && this.eArrowStart == ArrowheadTypeEnum.None)
                 {
                     return "line";
                 }

@@ -34,7 +34,7 @@ namespace markup.create
             this.context = context;
             this.ConstuctorDummy = ConstuctorDummy;
             dragComponent = new DragComponentWithHistory<IContext>(context, context.clickStrategy.selectedClickStrategy);
-            hoverCursorComponent = new HoverCursorComponent<IManagerEditMode<IEditableMarkup>, IEditableMarkup>(context, context.clickStrategy, showCursorAtHandlesBehindShapes: false);
+            hoverCursorComponent = new HoverCursorComponent<IManagerEditMode<IEditableMarkup>, IEditableMarkup>(context, context.clickStrategy, changeOnlyOverSelected: false);
             hoverBuffer = new HoverBuffer(UpdateHoveringCursor);
             ChangeSelectedMarkup(toSelect, true);
         }
@@ -131,7 +131,7 @@ namespace markup.create
                     HandleCloseClick = HandeInspectorCloseClick,
                     HandleDeleteClick = HandleInspectorDeleteClick,
                 };
-                selectedMarkup.CallInspector(context, readOnly: false, openData: data);
+                selectedMarkup.CallInspector(context, dummyInspector: false, openData: data);
             }
             else
             {
@@ -147,7 +147,7 @@ namespace markup.create
                 HandleCloseClick = HandeDummyIspectorCloseClick,
                 HandleDeleteClick = null,
             };
-            shapeDummy.CallInspector(context, readOnly: true, openData: data);
+            shapeDummy.CallInspector(context, dummyInspector: true, openData: data);
         }
 
         private void HandeDummyIspectorCloseClick()
