@@ -66,7 +66,7 @@ public class Marker : SceneIssueGO
             // In VR or cave mode, the marker is hidden when the camera is within 1 unit of it
             // (squared distance under 1).
             bool shouldBeInvisible = (cameraTransform.position - cachedTransform.position).sqrMagnitude < 1.0f;
-            isVisibleFlags.Set((int)IssueVisibilityInVrModeFlag.Distance, !shouldBeInvisible);
+            isVisibleFlags.Set(VISIBLITY_DYNAMIC, !shouldBeInvisible);
         }
     }
 }

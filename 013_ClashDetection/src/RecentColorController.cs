@@ -210,7 +210,7 @@ public class RecentColorController : MonoBehaviour
     {
         // A missing or invalid save gives null and an empty list. Colours are reloaded in saved
         // order, oldest first.
-        var saveObj = JsonMapper.TryToObject<RecentColorSaveData>(
+        var saveObj = JsonMapper.TryToObject<RecentColorSaveData?>(
                     PlayerPrefs.GetString(SaveRecentColorKey, ""));
         if (saveObj != null)
         {

@@ -46,6 +46,14 @@ namespace markup
 			return handlePrefab.Spawn(markupsContainer);
 		}
 
+		/// <summary>
+		/// The iGUI markup views have no ruler snapping handle (the sheet measurements draw on MarkupUIData5).
+		/// </summary>
+		public SnappingSheetHandle5 SpawnRulerSnap()
+		{
+			return null;
+		}
+
 		public Vector2 initialImgSize { get { return imgSize; } }
 		public float initialWidthPoints { get { return widthPoints; } }
 	}
