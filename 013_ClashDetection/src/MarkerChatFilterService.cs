@@ -4,8 +4,8 @@ using System.Text.RegularExpressions;
 using aux;
 
 /// <summary>
-/// Holds the issue chat's filter (its type flags loaded from MarkerChatFilterStorage) and tells
-/// the connected chats when it changes. A message is shown when its type is among the flags and,
+/// Holds the issue chat's filter (its type flags loaded from and saved to MarkerChatFilterStorage),
+/// takes the changes the connected chats' filter bars report, and tells the chats when it changes. A message is shown when its type is among the flags and,
 /// with a search text, when the text (* and ? as wildcards, case ignored) matches it.
 /// Written from its callers (GUIMarkerChat).
 /// </summary>
@@ -13,6 +13,7 @@ public class MarkerChatFilterService
 {
     public interface IConnection
     {
+        GUIMarkerChatFilters filterView { get; }
     }
 
     public static MarkerChatFilterService Instance => LSingleton<MarkerChatFilterService>.Instance;
@@ -21,10 +22,11 @@ public class MarkerChatFilterService
 
     private readonly MarkerChatFilterContext context = new MarkerChatFilterContext();
     private readonly List<IConnection> connections = new List<IConnection>();
+    private readonly MarkerChatFilterStorage storage = new MarkerChatFilterStorage();
 
     public MarkerChatFilterService()
     {
-        new MarkerChatFilterStorage().Load(context);
+        storage.Load(context);
     }
 
     public void Connect(IConnection connection)
@@ -32,12 +34,44 @@ public class MarkerChatFilterService
         if (!connections.Contains(connection))
         {
             connections.Add(connection);
+            connection.filterView.OnSearchStringChanged += SetSearchString;
+            connection.filterView.OnTypeFlagsChanged += SetTypeFlags;
         }
+        connection.filterView.Refresh(context);
     }
 
     public void Disconnect(IConnection connection)
     {
-        connections.Remove(connection);
+        if (connections.Remove(connection))
+        {
+            connection.filterView.OnSearchStringChanged -= SetSearchString;
+            connection.filterView.OnTypeFlagsChanged -= SetTypeFlags;
+        }
+    }
+
+    private void SetSearchString(string text)
+    {
+        context.SearchString = text ?? string.Empty;
+        Changed();
+    }
+
+    private void SetTypeFlags(MarkerChatFilterContext.TypeFilterFlags flags)
+    {
+        context.TypeFlags = flags;
+        storage.Save(context);
+        Changed();
+    }
+
+    /// <summary>
+    /// Every connected filter bar shows the new filter, then the chats refilter.
+    /// </summary>
+    private void Changed()
+    {
+        foreach (var connection in connections)
+        {
+            connection.filterView.Refresh(context);
+        }
+        OnChanged?.Invoke();
     }
 
     public static bool HasAnyFilter()
