@@ -382,7 +382,7 @@ public class GUIMarkers : MonoBehaviour, input2.IToggleConsumer, input2.IConsume
 
 	private void HandleMarkersSynced() {
 		if (Singleton<IssueTrackerScreen>.Instance.Visible && this.markersList.isVisible()) {
-			this.markersList.SortMarkers(forceUpdateLastActivity: true);
+			this.markersList.SortMarkers();
 		}
 
 		// After a sync, comments are re-synced only for the selected issue.

@@ -881,7 +881,7 @@ public class GUIMarkersList : MonoBehaviour
     private void HandleClashGroupClicked(MarkerElement2 marker)
     {
         bool toClashGroup = !isClashGroupMode;
-        Singleton<Markers2>.Instance.MarkerClashGroupIconClickedInGUI(marker.markerComponent, toClashMode: toClashGroup);
+        Singleton<Markers2>.Instance.MarkerClashGroupIconClickedInGUI(marker.markerComponent, openClashMode: toClashGroup);
     }
 
     public bool Contains(MarkerComponent comp)
@@ -1055,7 +1055,7 @@ public class GUIMarkersList : MonoBehaviour
                     var currentClashSelectedIssuechange = changes.Find((ch) => ch.issue.data.GUID == selectedIssueGuid);
                     if (currentClashSelectedIssuechange != null)
                     {
-                        if (currentClashSelectedIssuechange.fields.HasFlag(Markers2.IssueChange.Fields.linkedIssuesChanged))
+                        if ((currentClashSelectedIssuechange.fields & (vim.Marker.Field.Clash | vim.Marker.Field.RClash)) != 0)
                         {
                             SelectMarkerInternal(selectedIssueElem, isClashGroupMode, selectedClashId, forceRefreshClashList: true, markersListChanged: somethingMoved);
                             forcedSortingClashes = true;
@@ -1679,7 +1679,7 @@ public class GUIMarkersList : MonoBehaviour
             ClashPair? clashId = null;
             if (openClashMode)
             {
-                clashId = MarkersHelper.CreateClashIDs(comp.selectedData, clashIdx: 0);
+                clashId = MarkersHelper.CreateClashIDs(comp.selectedData, indx: 0);
             }
 
             SelectMarkerInternal(marker, openClashMode, clashId, forceRefreshClashList: false, markersListChanged: false);

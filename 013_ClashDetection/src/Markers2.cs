@@ -91,11 +91,11 @@ public class Markers2 : MonoBehaviour
 
         public IssueClick(MarkerComponent issue, bool inScene, ClashPair? clashId) : this(issue, inScene, clashId.HasValue, clashId) {}
 
-        public IssueClick(MarkerComponent issue, bool inScene, bool clashMode, ClashPair? clashId) {
+        public IssueClick(MarkerComponent issue, bool inScene = false, bool clickedClashGroup = false, ClashPair? clashId = null) {
             this.issue = issue;
             this.clashId = clashId;
             // Clash mode is on when it is requested or when a specific clash is given.
-            this.InClashMode = clashMode || clashId.HasValue;
+            this.InClashMode = clickedClashGroup || clashId.HasValue;
             this.inScene = inScene;
         }
     }

@@ -87,13 +87,13 @@ public class StampBrokenHelper
           // changed, nothing happens.
           if (!missingsSet.Contains(preset.Assigned))
             continue;
-          StampsHelper.ChangeNullableAssignee(preset, null, silence: false);
+          StampsHelper.ChangeNullableAssignee(preset, null, applyImmediately: true);
           break;
         case MissingType.Watchers:
-          StampsHelper.ChangeWatchers(preset, preset.Watchers.FindAll(watcher => !missingsSet.Contains(watcher)), silence: false);
+          StampsHelper.ChangeWatchers(preset, preset.Watchers.FindAll(watcher => !missingsSet.Contains(watcher)), applyImmediately: true);
           break;
         case MissingType.Tags:
-          StampsHelper.ChangeTags(preset, preset.Tags.FindAll(tag => !missingsSet.Contains(tag)), silence: false);
+          StampsHelper.ChangeTags(preset, preset.Tags.FindAll(tag => !missingsSet.Contains(tag)), applyImmediately: true);
           break;
       }
     }
