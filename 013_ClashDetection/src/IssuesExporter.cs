@@ -145,7 +145,7 @@ public class IssuesExporter
                 progressAsync.CancelRequest();
             }
         }
-        ProgressScreen.Run(method, Cancel, Completed, canHide: true);
+        ProgressScreen.Run(method, Cancel, Completed, isCloseButtonEnabled: true);
     }
 
     float progress = 0;
@@ -235,7 +235,7 @@ public class IssuesExporter
                     try
                     {
                         res = await vim.Marker.api.NewTaskExportFile().DoAsync(markers,
-                                         envBCF ?? new MarkerAPI.EnvBCFEmpty(), IsUpdateBCF, false, path, skipRequest, progressAsync);
+                                         (MarkerAPI.IEnvBCF)envBCF ?? new MarkerAPI.EnvBCFEmpty(), IsUpdateBCF, false, path, skipRequest, progressAsync);
                     }
                     finally
                     {

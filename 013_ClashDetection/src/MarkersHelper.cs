@@ -821,12 +821,12 @@ public static class MarkersHelper
     
     public static vim.Marker.Plane toMarkerPlane(this UnityEngine.Plane plane)
     {
-        return new vim.Marker.Plane(plane.normal.toMrkrV3(), plane.distance);
+        return new vim.Marker.Plane(plane.normal.ToMrkrV3(), plane.distance);
     }
     
     public static vim.Marker.Plane toMinusMarkerPlane(this UnityEngine.Plane plane)
     {
-        return new vim.Marker.Plane((-plane.normal).toMrkrV3(), -plane.distance);
+        return new vim.Marker.Plane((-plane.normal).ToMrkrV3(), -plane.distance);
     }
     
     public static UnityEngine.Plane toUnityPlane(this vim.Marker.Plane plane)

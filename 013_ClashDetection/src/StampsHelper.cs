@@ -374,6 +374,15 @@ public static class StampsHelper
     }
 
     /// <summary>
+    /// The size scaled, aspect kept, so that its larger side is squareSize; scale is the factor used.
+    /// </summary>
+    static Vector2 FitToSquare(this Vector2 size, float squareSize, out float scale)
+    {
+        scale = squareSize / Mathf.Max(size.x, size.y);
+        return size * scale;
+    }
+
+    /// <summary>
     /// Builds a printed non-stamp issue: a status-coloured background shape with a white icon on
     /// top. A clash uses a centred clash shape. Otherwise a pin is used whose top edge sits on the
     /// input point, with a 2D or 3D icon. The caption and link are added only when a URL is

@@ -177,7 +177,7 @@ namespace info
             
             GUIClashItemInfo first;
             GUIClashItemInfo second;
-            HashSet<int> redIds = comp.DetermineClashRedIds();
+            HashSet<ClashId5> redIds = comp.DetermineClashRedIds();
             bool firstRed = redIds.Contains(clashId.id1);
             if (firstRed)
             {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using static Markers2;
 using UnityEngine;
+using aux;
 
 
 namespace info

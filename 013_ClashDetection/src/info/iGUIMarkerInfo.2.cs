@@ -159,7 +159,7 @@ namespace info
 			// same issue keeps the edit in progress open.
 			if (currentItem == null || infoItem == null ||     //  is first time looking
 				currentItem.Id != infoItem.Id ||                       //  another issue or another clash
-				!ClashIdCompare.ClashesSame(currentItem.clashId, infoItem.clashId))
+				!System.Nullable.Equals(currentItem.clashId, infoItem.clashId))
 			{
 				ForceCloseAnyEditPanel();
 			}
