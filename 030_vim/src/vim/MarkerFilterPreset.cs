@@ -21,6 +21,11 @@ namespace vim
 
 		public List<Rule> Rules { get; set; }
 
+		/// <summary>
+		/// The rules, an empty list when there are none.
+		/// </summary>
+		public List<Rule> notNullRules() => Rules ?? new List<Rule>();
+
 		public SortingPreset Sorting { get; set; }
 
 		[global::System.Flags()]
