@@ -27,8 +27,8 @@ namespace info
 
             infoFields = new List<ISingleInfoField>();
 
-            // Only branch presets get the abbreviation field, so leaves show one field fewer.
-            if (mainData.node_role == MarkerPreset.NodeRole.Branch)
+            // Only stamp presets (Node) get the abbreviation field, so categories show one field fewer.
+            if (mainData.node_role == MarkerPreset.NodeRole.Node)
             {
                 AddInfo(new StampTemplateAbrSingleEditableInfo(mainData, parentData, stampsProvider));
             }      
@@ -39,8 +39,8 @@ namespace info
             {
                 AddInfo(new DuplicateTemplateInfo(duplicateHandler));
             }          
-            // The second argument is true only for leaf presets.
-            AddInfo(new StampTemplateTitleSingleEditableInfo(mainData, mainData.node_role == MarkerPreset.NodeRole.Leaf));
+            // The second argument is true only for category presets (Folder).
+            AddInfo(new StampTemplateTitleSingleEditableInfo(mainData, mainData.node_role == MarkerPreset.NodeRole.Folder));
             AddInfo(new StampTemplateIsPublicSingleInfo(mainData, parentData));
             AddInfo(new StampTemplatePrioritySingleEditableInfo(mainData, parentData));
             AddInfo(new StampTemplateDeadlineSingleEditableInfo(mainData, parentData));

@@ -260,9 +260,9 @@ namespace issue.filter
         public static IssuePresetsListView.PresetCreateData CreatePresetDataFromApi(MarkerFilterPreset apiPreset)
         {
             var rules = CreateLocalRulesFromApi(apiPreset.notNullRules());
-            // Presets shared with all members become User presets; every other share setting
-            // becomes Private.
-            var type = apiPreset.Share == MarkerFilterPreset.ShareEnum.AllMembers ? PresetCore.pType.User : PresetCore.pType.Private;
+            // Presets shared with everyone become SHARED presets; every other share setting
+            // becomes PERSONAL.
+            var type = apiPreset.Share == MarkerFilterPreset.ShareEnum.Everyone ? PresetCore.pType.SHARED : PresetCore.pType.PERSONAL;
 
             SortingPreset sorting = null;
             if (apiPreset.Sorting != null)
