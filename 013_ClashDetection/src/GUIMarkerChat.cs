@@ -461,7 +461,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 	{
 		for (int i = fromIndx; i < visibleChatElements.Count; i++)
 		{
-			visibleChatElements[i].gObject.RenameByOrder(i + 1);
+			iGUIHelper.RenameByOrder(visibleChatElements[i].gObject, i + 1);
 		}
 	}
 

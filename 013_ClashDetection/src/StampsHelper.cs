@@ -837,7 +837,7 @@ public static class StampsHelper
         return ((int) -1).Convert2ColorEnum();
     }
 
-    public static RefNullable<ColorTypeEnum> GetColor(MarkerPreset mainPreset, MarkerPreset parentPreset)
+    public static RefNullable<ColorTypeEnum> GetColor(MarkerPreset mainPreset, MarkerPreset parentPreset = null)
     {
         bool isInherited = false;
         return GetColor(mainPreset, parentPreset, out isInherited);
@@ -855,7 +855,7 @@ public static class StampsHelper
     }
 
     public static RefNullable<T> GetTotalStructSingleValue<T>(vim.Marker.Field bit, Func<MarkerPreset, T> getter,
-        MarkerPreset mainPreset, MarkerPreset parentPreset) where T : struct
+        MarkerPreset mainPreset, MarkerPreset parentPreset = null) where T : struct
     {
         RefNullable<T> totalValue;
         bool isInherited;
@@ -864,7 +864,7 @@ public static class StampsHelper
     }
 
     public static T GetTotalClassSingleValue<T>(vim.Marker.Field bit, Func<MarkerPreset, T> getter,
-        MarkerPreset mainPreset, MarkerPreset parentPreset) where T : class
+        MarkerPreset mainPreset, MarkerPreset parentPreset = null) where T : class
     {
         T totalValue;
         bool isInherited;

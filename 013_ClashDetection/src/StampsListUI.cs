@@ -363,7 +363,7 @@ public class StampsListUI : MonoBehaviour
 
         _singleton_categories.Add(data.recentStamps);
 
-        StampsCategory[] catgs = data.GetCategories();
+        List<StampsCategory> catgs = data.GetCategories();
         foreach (StampsCategory cat in catgs)
         {
             _singleton_categories.Add(cat);

@@ -100,7 +100,7 @@ namespace info
             doneButton.clickCallback += HandleDoneClicked;
             clearButton.clickCallback += HandleClearClicked;
             selectAllButton.clickCallback += HandleSelectAllClicked;
-            filter.ConnectRequest(new ui6.StringFilterRequest<UserSelectableToggleablePresenter>(objectsFilterView, 0));
+            filter.ConnectRequest(new ui6.generic_search.StringFilterRequest<UserSelectableToggleablePresenter>(objectsFilterView, 0));
             filter.OnFilterChanged += HandleFilterChanged;
 
             objectsFilterView.TextField.clickCallback += itemsList.ClearAllPassiveSelected;

@@ -6,7 +6,7 @@ namespace info
 	/// Panel field showing the issue ID when one or more issues are selected; the ID is read-only,
 	/// so every edit hook reports no change and no access.
 	/// </summary>
-	public class IssueIdMultipleInfo : GenericBaseInfo<MarkerInfoId.RefreshData, MarkerInfoGuiElements.IdFieldController>, IIssueMultipleInfoField
+	public class IssueIdMultipleInfo : GenericBaseInfo<MarkerInfoId.RefreshData, MarkerInfoGuiElements.IdFieldController>, IIssueMultipleInfoField, IRespondToIssueFieldChange
 	{
 		private IssuesHolder issues;
 

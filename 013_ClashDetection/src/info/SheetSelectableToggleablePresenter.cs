@@ -14,7 +14,8 @@ namespace info
     public class SheetSelectableToggleablePresenter
     :
        SelectableToggleablePresenter<ToggleDocumentElementView5, Project.Sheet>,
-       IToggleablePresenterInGroup
+       IToggleablePresenterInGroup,
+       IFilterableByString
     {
         public struct InitData
         {

@@ -6,7 +6,7 @@ using ui.groups_list;
 
 namespace info
 {
-	public class StampSelectableToggleablePresenter :  SelectableToggleablePresenter<SelectAbrInfoElementView, StampSelectableData>, IToggleablePresenterInGroup
+	public class StampSelectableToggleablePresenter :  SelectableToggleablePresenter<SelectAbrInfoElementView, StampSelectableData>, IToggleablePresenterInGroup, IFilterableByString
     {
 		public string groupId {get; set;}
 		public string orderInGroup {get; set;}
