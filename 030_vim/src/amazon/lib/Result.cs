@@ -122,6 +122,7 @@ namespace amazon.lib
         DataNotAvailable = -72,
         DbInternalError = -73,
         DirectImportFailed = -74,
+        Disconnected = -376,
         DorviLinError = -75,
         DorviLinNotInstalled = -76,
         ERROR = -77,
