@@ -255,7 +255,7 @@ public class Markers2 : MonoBehaviour
     }
 
     private void HandleChangedDocuments(List<ralveto.Project.DocumentChange> docChanges) {
-        var sheets = docChanges.FindAll(c => (c.fields & ralveto.Project.DocumentChange.Fields.BODY) != 0).
+        var sheets = docChanges.FindAll(c => (c.fields & ralveto.Project.DocumentChange.Field.Body) != 0).
             ConvertAll((ralveto.Project.DocumentChange c) => { return c.doc as ralveto.Project.Sheet; })
             .FindAll((ralveto.Project.Sheet d2) => { return d2 != null; });
         if(sheets.Any()) {
@@ -1415,7 +1415,7 @@ public class Markers2 : MonoBehaviour
 
     /// <param name="cancelToken"> The same cancel token of the selection operation that this async method also uses </param>
     /// <param name="isOverrideSelection"> Allows to override the selection from the viewer with some other selection. Used when selection is incomplete.</param>
-    public static async Task<(vim.SMarker.VisualOperations visual_operations, vim.Marker.SelectionNames selectionNames)?> GetCurrentVisualOpsAndSelectionData(CancellationToken cancelToken, bool isOverrideSelection, ralveto.Project.Props5.EntityID selectionOverrideId, bool addIsolateSelectionInTransparencyOperation) {
+    public static async Task<(vim.SMarker.VisualOperations visual_operations, vim.Marker.SelectionNames selectionNames)?> GetCurrentVisualOpsAndSelectionData(CancellationToken cancelToken, bool isOverrideSelection = false, ralveto.Project.Props5.EntityID selectionOverrideId = default, bool addIsolateSelectionInTransparencyOperation = false) {
         // Visual operations are prepared first. A failure there skips the names step and returns
         // null.
         var opsPair = await GetCurrentVisualOperationsForIssueSave(cancelToken, isOverrideSelection, selectionOverrideId, addIsolateSelectionInTransparencyOperation);
@@ -2205,7 +2205,7 @@ public class Markers2 : MonoBehaviour
         var ms = new System.IO.MemoryStream(snapshot.Snapshot);
         var msp = new System.IO.MemoryStream(snapshot.Preview);
 
-        string mime = vim.Marker.AttachmentComment.Mime[(int)vim.Marker.AttachmentComment.AttachType.JPG];
+        string mime = vim.Marker.AttachmentComment.Mime[(int)vim.Marker.AttachmentComment.MimeEnum.Jpeg];
 
         return new vim.Marker.AttachmentComment(
                 services.AccountController.Instance.UserEmail,
