@@ -37,7 +37,7 @@ public sealed class EditProjectMenuController
 		bool existsCads = projLoaded && GlobalObservers.isExistsCads;
 		bool login = vim.UserInfo.IsLogin;
 		bool visibleScreen = amazon.lib.RevisionControl.IsSPCoreAvalable();
-		bool changeProjPropEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.CHANGE_PROJ_PROP);
+		bool changeProjPropEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.ChangeMetadata);
 		bool changeSchedulerEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.CHANGE_SCHEDULER_SETTINGS);
 
 		// Every entry requires a loaded project, unlocked change operations and a logged-in user;
@@ -46,7 +46,7 @@ public sealed class EditProjectMenuController
 
 		bool projPropertiesInteractible =
 			resetWorkSessionEnabled
-			&& activeProject.IsEnable(vim.Marker.OP.CHANGE_PROJ_PROP_INTERNAL);
+			&& activeProject.IsEnable(vim.Marker.OP.ChangeInternalProperties);
 
 		projectPropertiesElement.Interactable = projPropertiesInteractible;
 

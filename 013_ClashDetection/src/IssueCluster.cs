@@ -167,10 +167,10 @@ public class IssueCluster
                     case vim.Marker.StatusEnum.InProgress:
                         nbOfINPROGRESS++;
                         break;
-                    case vim.Marker.StatusEnum.PENDINGAPPROVAL:
+                    case vim.Marker.StatusEnum.Solved:
                         nbOfPENDINGAPPROVAL++;
                         break;
-                    case vim.Marker.StatusEnum.DONE:
+                    case vim.Marker.StatusEnum.Closed:
                         nbOfDONE++;
                         break;
                     default:

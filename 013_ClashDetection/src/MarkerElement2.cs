@@ -200,13 +200,13 @@ public class MarkerElement2: IViewLogic<MarkerElementView>, IHasToggleState, IFi
         // field is permitted.
         bool canTransferData = (!LoadedProject.AllChangeOperationsDisabled() &&
                                 (MarkersHelper.IsEnabled(vim.Marker.OP.ChangeStampColor, m)
-                                 || MarkersHelper.IsEnabled(vim.Marker.OP.GROUPS, m)
+                                 || MarkersHelper.IsEnabled(vim.Marker.OP.EditTags, m)
                                  || MarkersHelper.IsEnabled(vim.Marker.OP.EditAssigned, m)
                                  || MarkersHelper.CanChangeSomeStatus(m)
                                  || MarkersHelper.CanChangeSomePriority(m)
                                  || MarkersHelper.IsEnabled(vim.Marker.OP.EditDeadline, m)
-                                 || MarkersHelper.IsEnabled(vim.Marker.OP.SHARED_PARTY, m)
-                                 || MarkersHelper.IsEnabled(vim.Marker.OP.LOCATION_TAGS, m)
+                                 || MarkersHelper.IsEnabled(vim.Marker.OP.EditWatchers, m)
+                                 || MarkersHelper.IsEnabled(vim.Marker.OP.EditIssuePositionProperties, m)
                                  ));
 
         return canTransferData;
@@ -222,7 +222,7 @@ public class MarkerElement2: IViewLogic<MarkerElementView>, IHasToggleState, IFi
     {
         var m = markerComponent.data;
         return (MarkersHelper.CanChangeLocationTagOnIssue(m) &&
-               MarkersHelper.IsEnabled(vim.Marker.OP.PROPERTIES, m)
+               MarkersHelper.IsEnabled(vim.Marker.OP.EditIssuePositionProperties, m)
                );
     }
 

@@ -187,7 +187,7 @@ public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
 			currentPanel?.Refresh(issue);
 			// Edit markup shares the moving permission.
 			moveBtn.Interactable = editMarkupBtn.Interactable =
-				MarkersHelper.IsEnabled(vim.Marker.OP.moving, issue.data);
+				MarkersHelper.IsEnabled(vim.Marker.OP.ChangePin, issue.data);
 			deleteBtn.Interactable =
 				MarkersHelper.IsEnabled(vim.Marker.OP.DeleteMarker, issue.data);
 

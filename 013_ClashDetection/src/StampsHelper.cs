@@ -492,11 +492,11 @@ public static class StampsHelper
         {
             case vim.Marker.StatusEnum.Open:
                 return ColorTypeEnum.Red;
-            case vim.Marker.StatusEnum.PENDING:
+            case vim.Marker.StatusEnum.InProgress:
                 return ColorTypeEnum.Orange;
             case vim.Marker.StatusEnum.Closed:
                 return ColorTypeEnum.Green;
-            case vim.Marker.StatusEnum.VOID:
+            case vim.Marker.StatusEnum.Solved:
                 return ColorTypeEnum.Black;
             default:
                 return ColorTypeEnum.Red;

@@ -171,7 +171,7 @@ namespace info
             issuesPriorityes.Add(vim.Marker.PriorityEnum.Major);
             issuesPriorityes.Add(vim.Marker.PriorityEnum.Normal);
             issuesPriorityes.Add(vim.Marker.PriorityEnum.Minor);
-            issuesPriorityes.Add(vim.Marker.PriorityEnum.Info);
+            issuesPriorityes.Add(vim.Marker.PriorityEnum.Trivial);
             // The order added here is the order shown in the list, with None at the bottom.
             issuesPriorityes.Add(vim.Marker.PriorityEnum.None);
 
