@@ -1515,7 +1515,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 		var diffCmnt = cmnt as vim.Marker.DiffComment;
 		if (diffCmnt != null)
 		{
-			const vim.Marker.Field Attach_CdeFlag = vim.Marker.Field.ATTACH_CDE;
+			const vim.Marker.Field Attach_CdeFlag = vim.Marker.Field.CDELinks;
 			// Only links added in this diff become attachment messages; removed links are diffed
 			// out but produce no entry.
 			if ((diffCmnt.Fields & Attach_CdeFlag) != 0)

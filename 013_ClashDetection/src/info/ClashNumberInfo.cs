@@ -59,7 +59,7 @@ namespace info
 
         void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
-            if (MarkersHelper.HasChange(changes, issue, Marker.Field.ClashInfo))
+            if (MarkersHelper.HasChange(changes, issue, Marker.Field.Clash))
             {
                 RefreshViewData(true);
             }

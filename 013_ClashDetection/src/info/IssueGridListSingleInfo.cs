@@ -147,8 +147,8 @@ namespace info
 
         void IRespondToIssueFieldChange.HandleFieldChanged(List<Markers2.IssueChange> changes)
         {
-            // Also refreshes on a status change, besides the two grid fields.
-            if (MarkersHelper.HasChange(changes, issue, Marker.Field.Status | Marker.Field.GridIntersectionsInProximity | Marker.Field.ClosestGrid))
+            // Also refreshes on a status change, besides the clash items and location properties that hold the grids.
+            if (MarkersHelper.HasChange(changes, issue, Marker.Field.Status | Marker.Field.Clash | Marker.Field.RClash | Marker.Field.Prop))
             {
                 RefreshViewData(true);
             }

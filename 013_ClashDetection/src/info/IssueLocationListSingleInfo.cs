@@ -101,7 +101,7 @@ namespace info
 		/// </summary>
 		void IRespondToIssueFieldChange.HandleFieldChanged (List<Markers2.IssueChange> changes)
 		{
-			if (MarkersHelper.HasChange(changes, issue, vim.Marker.Field.ClashItems))
+			if (MarkersHelper.HasChange(changes, issue, vim.Marker.Field.Clash))
 				RefreshViewData (true);
 		}
 
