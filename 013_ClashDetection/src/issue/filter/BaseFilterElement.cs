@@ -7,7 +7,7 @@ namespace issue.filter
     /// One entry in a list filter: it holds the entry's data and toggle state and creates or
     /// recycles its view on demand, so entries outside the visible area need no view.
     /// </summary>
-    public abstract class BaseFilterElement<SPECIFIC_DATA, VIEW> : IFilterElement where VIEW : BaseElementView<SPECIFIC_DATA>
+    public abstract class BaseFilterElement<SPECIFIC_DATA, VIEW> : IFilterElement, ui6.IHasToggleState, UIHelper.IExist where VIEW : BaseElementView<SPECIFIC_DATA>
     {
         public event Action Clicked;
         public event Action ShiftClicked;
