@@ -12,6 +12,7 @@ using vim;
 using static SceneBuilder;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Menu.Scripts.Gyroscope;
 
 /// <summary>
 /// Drives the markup editor: owns the current mode, wires toolbar buttons, hotkeys and gestures to

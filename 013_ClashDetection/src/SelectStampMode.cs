@@ -1,4 +1,5 @@
 using markup;
+using aux;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

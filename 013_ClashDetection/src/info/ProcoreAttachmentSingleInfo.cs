@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using amazon.lib;
 using aux;
+using ui.profile;
 
 namespace info
 {
