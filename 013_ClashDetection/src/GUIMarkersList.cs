@@ -1930,9 +1930,8 @@ public class GUIMarkersList : MonoBehaviour
         var click = new Markers2.IssueClick(selectedIssueElem.markerComponent, clickedClashGroup: true, clashId: clash.id);
         var view = new Markers2.ApplyIssueView
                 (
-                    opMoveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
-                    opApplyView: Markers2.IssueViewOptions.DONT_APPLY,
-                    refreshList: true
+                    moveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
+                    refresh_view: Markers2.IssueViewOptions.DONT_APPLY
                 );
         Singleton<Markers2>.Instance.MarkerClicked(click, view);
     }
@@ -1959,9 +1958,8 @@ public class GUIMarkersList : MonoBehaviour
                 var click = new Markers2.IssueClick(selectedIssueElem.markerComponent, clickedClashGroup: true, clashId: elem.Value);
                 var view = new Markers2.ApplyIssueView
                             (
-                            opMoveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
-                            opApplyView: Markers2.IssueViewOptions.DONT_APPLY,
-                            refreshList: true
+                            moveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
+                            refresh_view: Markers2.IssueViewOptions.DONT_APPLY
                             );
                 Singleton<Markers2>.Instance.MarkerClicked(click, view);
             }
@@ -1974,9 +1972,8 @@ public class GUIMarkersList : MonoBehaviour
                 var click = new Markers2.IssueClick(selectedIssueElem.markerComponent, clickedClashGroup: true, clashId: null);
                 var view = new Markers2.ApplyIssueView
                             (
-                            opMoveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
-                            opApplyView: Markers2.IssueViewOptions.DONT_APPLY,
-                            refreshList: true
+                            moveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
+                            refresh_view: Markers2.IssueViewOptions.DONT_APPLY
                             );
                 Singleton<Markers2>.Instance.MarkerClicked(click, view);
             }

@@ -117,10 +117,10 @@ public class Markers2 : MonoBehaviour
 
         public static bool IsMarkupsChanged(IssueChange change) {
             if(StampsHelper.IsStamp2D(change.issue.data)) {
-                // Stamp 2D issues also redraw when their sheet, compare sheet or corners change.
+                // Stamp 2D issues also redraw when their sheet, compare sheet or pin (which sets their corners) change.
                 return (change.fields & Field.Sheet) != 0
                    || (change.fields & Field.CompareSheet) != 0
-                   || (change.fields & Field.STAMP_2D_CORNERS) != 0
+                   || (change.fields & Field.Pin) != 0
                    || (change.fields & Field.Markups) != 0
                    || (change.fields & (Field.Selections | Field.SelectionNames | Field.VisualOperations)) != 0
                    || change.positionChanged;
@@ -2875,11 +2875,11 @@ public class Markers2 : MonoBehaviour
             var data = changes[i].marker; var field = changes[i].filds;
             var mark = markers.Find(m => m.data.GUID == data.GUID);
             if(mark != null) {
-                // A changed camera moves the bubble only for clash issues. A changed sheet or
-                // sheet 3D position moves any issue. Only then are the position caches rebuilt.
+                // A changed camera moves the bubble only for clash issues. A changed sheet (its 3D
+                // position included) moves any issue. Only then are the position caches rebuilt.
                 bool positionChanged = (field & Field.Camera) != 0;
                 
-                bool sheet3dPos = (field & Field.SHEET_POS3d) != 0;
+                bool sheet3dPos = (field & Field.Sheet) != 0;
                 bool sheetChanged = (field & Field.Sheet) != 0;
                 bool hasClasses = data.HasClashes() && positionChanged;
 
