@@ -534,7 +534,7 @@ public class Markers2 : MonoBehaviour
             SceneScreenLogic.Instance.OpenWithIssueTracker();
     }
 
-    public static void OpenMarkerSheet(MarkerComponent markerComp, ClashPair? clashId, bool forceOpenFirst) {
+    public static void OpenMarkerSheet(MarkerComponent markerComp, ClashPair? clashId, bool forceOpenFirst = false) {
         var sheetFullViewScreen = LSingleton<SheetFullscreenLogic>.Instance;
 
         var data = markerComp.selectedData;
@@ -616,7 +616,7 @@ public class Markers2 : MonoBehaviour
         return GetDateStringNoLocalConvert(date, shorterMonth, showTodayOrYesterday);
     }
 
-    public static string GetDateStringNoLocalConvert(DateTime date, bool shorterMonth, bool showTodayOrYesterday) {
+    public static string GetDateStringNoLocalConvert(DateTime date, bool shorterMonth = false, bool showTodayOrYesterday = true) {
         var localization = LocalizationImpl.Instance;
         if(showTodayOrYesterday) {
             DateTime compDate = date.Date;
@@ -813,7 +813,7 @@ public class Markers2 : MonoBehaviour
         public readonly string name;
         public readonly CdeFileLink linkData;
         public readonly string url;
-        public VimCdeLinkData(string name, CdeFileLink linkData, string url) {
+        public VimCdeLinkData(string name, CdeFileLink linkData, string url = null) {
             this.name = name;
             this.linkData = linkData;
             this.url = url;
@@ -1967,7 +1967,7 @@ public class Markers2 : MonoBehaviour
         }
     }
 
-    public void MarkerClicked(IssueClick clickData, ApplyIssueView? defaultOption) {
+    public void MarkerClicked(IssueClick clickData, ApplyIssueView? defaultOption = null) {
         OnMarkerClicked?.Invoke(clickData);
 
         var viewOptions = GetViewOptionsFromIssueClick(clickData, defaultOption);
@@ -2316,7 +2316,7 @@ public class Markers2 : MonoBehaviour
         return component == lastRepositionedOnIssue;
     }
 
-    public async void RequestSetViewFromMarker_WithBlockerUI(SetViewFromMarkerData viewParams, MarkerComponent component, ClashPair? clashId, Action callback) {
+    public async void RequestSetViewFromMarker_WithBlockerUI(SetViewFromMarkerData viewParams, MarkerComponent component, ClashPair? clashId = null, Action callback = null) {
         await WindowWaitingForOperationsEnd.EnqueueThreadingOperation("RequestSetViewFromMarker", (cancelToken) => {
             return SetViewFromMarkerAsync(cancelToken, viewParams, component, clashId);
         });

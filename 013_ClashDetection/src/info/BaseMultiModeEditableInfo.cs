@@ -57,7 +57,7 @@ namespace info
 		/// Multiple takes priority over existence: isMultiple true gives MULTIPLE even when
 		/// isValueExist is false.
 		/// </summary>
-		public static Mode GetModeFor(bool isValueExist, bool isMultiple)
+		public static Mode GetModeFor(bool isValueExist, bool isMultiple = false)
 		{
 			if (isMultiple)     return Mode.MULTIPLE;
 			if (isValueExist)   return Mode.NORMAL;

@@ -76,7 +76,7 @@ namespace markup.create
         bool forceLoadLineProps;
         private bool isLineCreation;
 
-        public MPArrow(ArrowMarkupData innerData, IUIData data, bool isLineCreation) : base(innerData, data)
+        public MPArrow(ArrowMarkupData innerData, IUIData data, bool isLineCreation = false) : base(innerData, data)
         {
             this.isLineCreation = isLineCreation;
         }
