@@ -323,7 +323,7 @@ public class GUIMarkersList : MonoBehaviour
         consumer.HandleArrow += HandleArrow;
 
 
-        queue = new ConsumersQueueAll("Issues List", useLogs: true);
+        queue = new ConsumersQueueAll("Issues List");
         queue.Register(new ConsumerWrapper(consumer, CanUseHotkeys));
 
         triggers = new List<TriggerData>();
@@ -1794,7 +1794,7 @@ public class GUIMarkersList : MonoBehaviour
                 lastScrollposWhenOpenClashGroup = 0f;
             }
 
-            viewBuilder.FocusOnElem(selectedIssueElem, delay: justChangeIssue ? 0.2f : 0f, group: false, immediate: selectedIssueByArrow);
+            viewBuilder.FocusOnElem(selectedIssueElem, justChangeIssue ? 0.2f : 0f, false, selectedIssueByArrow);
             selectedIssueByArrow = false;
         }
         else

@@ -221,7 +221,7 @@ public class SelectStampMode : EmptyGestureHandler, IStampMode2D, input2.IConsum
 
   private void InitHotkeys()
   {
-    queue = new input2.tools.ConsumersQueueAll("Select Stamp Mode", enabled: true);
+    queue = new input2.tools.ConsumersQueueAll("Select Stamp Mode");
     queue.Register(rightPanel);
   }
 

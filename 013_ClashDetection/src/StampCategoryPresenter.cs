@@ -15,7 +15,7 @@ using RectTransform = UnityEngine.RectTransform;
 /// in sync with the category data and re-raises their events with the stamp attached.
 /// </summary>
 public abstract class StampCategoryPresenter<CATEGORY_DATA, STAMP_PRESENTER, STAMP_DATA>
-    : Presenter<StampCategoryView>, IStampListElement, IElementsHolderGeneric<IStampListElement>
+    : Presenter<StampCategoryView>, IStampListElement, UIHelper.IElementsHolder<IStampListElement>
     where CATEGORY_DATA : ICategoryDataForList<STAMP_DATA>
     where STAMP_PRESENTER : StampTypePresenter<STAMP_DATA>
     where STAMP_DATA : IStampDataForList

@@ -147,7 +147,7 @@ namespace info
 
 		private void InitHotkeys()
 		{
-			this.queue = new input2.tools.ConsumersQueueAll("Edit Tags", clearLogAfter:true);
+			this.queue = new input2.tools.ConsumersQueueAll("Edit Tags");
             queue.Register(itemsList);
 		}
 
