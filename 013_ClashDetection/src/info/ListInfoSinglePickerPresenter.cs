@@ -22,7 +22,7 @@ namespace info
         {
             var comparer = NaturalOrderComparer.Instance;
             // Natural order compares embedded numbers by value, for example "2" before "10".
-            var result = new GroupsListGeneric<PRESENTER>(dropdown.ListBuilder, comparerForType: comparer, comparerForOrder: comparer);
+            var result = new GroupsListGeneric<PRESENTER>(dropdown.ListBuilder, groupsComparer: comparer, orderInGroupComparer: comparer);
             result.ToggleMultiOpertaions(false);
 
             return result;
