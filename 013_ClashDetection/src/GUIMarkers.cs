@@ -415,14 +415,14 @@ public class GUIMarkers : MonoBehaviour, input2.IToggleConsumer, input2.IConsume
 	private void HandleMarkersChanged(List<Markers2.IssueChange> changes, bool allIssuesPositionChanged) {
 		this.markersList.HandleMarkersChanged(changes, allIssuesPositionChanged);
 
-		// The info panel is rebuilt only when the selected issue's type changed. Other field
-		// changes are only forwarded to listeners.
+		// The info panel is rebuilt only when the selected issue's type (stamp or not: its stamp
+		// abbreviation) changed. Other field changes are only forwarded to listeners.
 		if (selectedIssue != null) {
 			var curIssueGuid = selectedIssue.data.GUID;
 			var curChange = changes.Find(ch => ch.issue.data.GUID == curIssueGuid);
 
 			if (curChange != null) {
-				if ((curChange.fields & vim.Marker.Field.TYPEID) != 0) {
+				if ((curChange.fields & vim.Marker.Field.StampAbbr) != 0) {
 					this.RefreshInfoPanel();
 				}
 				this.OnSelectedMarkerPropsChanged?.Invoke(curChange.issue, curChange.fields);

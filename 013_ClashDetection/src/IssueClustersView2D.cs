@@ -105,7 +105,7 @@ public class IssueClustersView2D : MonoBehaviour
                 vim.Marker markerData = cluster.issueClusterInfo.issuesInfo[0].marker.data;
                 Markers2.IssueChange markerChangeList = changes.Find(ch => ch.issue.data.GUID == markerData.GUID);
 
-                if (markerChangeList != null && markerChangeList.fields == vim.Marker.Field.IdNumbering)
+                if (markerChangeList != null && markerChangeList.fields == vim.Marker.Field.Header)
                 {
                     cluster.FullRefreshIdOnCurrentBubble();
                 }
