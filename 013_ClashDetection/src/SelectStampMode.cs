@@ -353,9 +353,9 @@ public class SelectStampMode : EmptyGestureHandler, IStampMode2D, input2.IConsum
       Rect viewRect = view.GetDocumentRect();
       var issuesPacks = SheetsHelper.GetMarkupsOnCurrentSheet(
         sheetDocument,
-        visibleMarkersList: null,
-        isStampPredicate: StampsHelper.GetIsStampPredicate(),
-        forceIncludePredicate: GetForceIncludePredicate());
+        exception: null,
+        predicate: StampsHelper.GetIsStampPredicate(),
+        predicateForceInclude: GetForceIncludePredicate());
       Vector2 extents = view.SheetExtents;
       var issues = issuesPacks.ConvertAll(pack => pack.Unpack(extents));
       markupsManager.Show(issues, view.GetVectorTexureView(), viewRect, extents.x);
@@ -450,7 +450,7 @@ public class SelectStampMode : EmptyGestureHandler, IStampMode2D, input2.IConsum
     {
       return false;
     }
-    else if (sheetDocument != null && !SheetsHelper.IsIssueMarkupVisibleOnSheet(issue, sheetDocument, visibleMarkersList: null, isStampPredicate: StampsHelper.GetIsStampPredicate(), forceIncludePredicate: elem => false))
+    else if (sheetDocument != null && !SheetsHelper.IsIssueMarkupVisibleOnSheet(issue, sheetDocument, exception: null, predicate: StampsHelper.GetIsStampPredicate(), predicateForceInclude: elem => false))
     {
       return markupsManager.RemoveIssueMarkup(issue);
     }
