@@ -382,7 +382,7 @@ public abstract class BaseInputDropdownPicker<DATA> : MonoBehaviour, IInteractab
         arrowsConsumer.HandleArrow += HandleVerticalArrow;
         triggers.Add(new TriggerData(
             "Enter",
-            handler: HandleEnter,
+            callback: HandleEnter,
             new HotKeyConfig(UnityEngine.KeyCode.Return, HotkeyOptions.FullMatch_Blocker_NotLetter)
         ));
     }

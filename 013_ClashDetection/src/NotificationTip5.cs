@@ -103,7 +103,7 @@ public class NotificationTip5 : MonoBehaviour, IToggleConsumer
     public void Fill(Input2Log log)
     {
         log.Add("Notification Tooltip");
-        TriggerData.Fill(log, triggers, alwaysEnabled: true);
+        TriggerData.Fill(log, triggers, true);
     }
     
     private void InitHotkeys()
