@@ -2426,7 +2426,7 @@ public class Markers2 : MonoBehaviour
                         }
                     }
                     var extraVOPs = new HelperV5.ExtraVOPs(before, null);
-                    var resApplyAppearance = await HelperV5.ApplyLastUsedAppearanceAsync(cancelTokenParam, extraVOPs: extraVOPs);
+                    var resApplyAppearance = await HelperV5.ApplyLastUsedAppearanceAsync(cancelTokenParam, preserveCurrentSelection: true, extras: extraVOPs);
                     if(resApplyAppearance != SceneBuilder.TreeModelResult.OK) {
                         return HelperV5.TreeModelResult2amazonLibResult(resApplyAppearance);
                     }
