@@ -396,7 +396,7 @@ public class CreateStampsProcess<T> : EnumerableProcess where T : IStampDataForC
 	public static StoredContext PrepareForScreenshot()
 	{
 		List<EntityID> selected = new List<EntityID>();
-		SceneBuilder.Instance?.TreeModel?.GetSelected(selected);
+		SceneBuilder.Instance?.TreeModel?.GetSelected(selected, 0, SceneBuilder.Instance.TreeModel.CountSelected);
 
 		var currerentParams = SettingsService.Instance.CurrentSettings;
 		StoredContext storedValues = new StoredContext
@@ -619,7 +619,7 @@ public class CreateStampsProcess<T> : EnumerableProcess where T : IStampDataForC
 			SceneBuilder.RaycastHitObj distToSceneObstacle;
 			// Only scene geometry beyond the pin offset counts; the ray starts just outside the
 			// box so the target's own surface is not hit first.
-			bool hitIsFound = SceneBuilder.Instance.Raycast(aabbToObstacle, out distToSceneObstacle, maxDistance: 1e6f, -5, false, true);
+			bool hitIsFound = SceneBuilder.Instance.Raycast(aabbToObstacle, out distToSceneObstacle, distance: 1e6f, -5, false, true);
 			cameraPlaneProposal3 = null;
 			if (!hitIsFound)
 			{ // to far for a scene hit causing claustrafobic feeling...
@@ -816,7 +816,7 @@ public class CreateStampsProcess<T> : EnumerableProcess where T : IStampDataForC
 		var proposed = pinPositionUpFrontTheBox + direction * distanceToMove;
 		Ray testRay = new Ray(cameraPos, proposed - cameraPos);
 		SceneBuilder.RaycastHitObj hit;
-		bool test = SceneBuilder.Instance.Raycast(testRay, out hit, maxDistance: 1e6f, -5, false, true);
+		bool test = SceneBuilder.Instance.Raycast(testRay, out hit, distance: 1e6f, -5, false, true);
 		// The side is blocked when scene geometry lies between the camera and the proposed pin; in
 		// that case the pin is mirrored to the opposite side by the same distance.
 		if (test && hit.distance <= (hit.point - proposed).magnitude)
@@ -840,7 +840,7 @@ public class CreateStampsProcess<T> : EnumerableProcess where T : IStampDataForC
 		foreach (var ray in clausrtafobicRays)
 		{
 			SceneBuilder.RaycastHitObj hit;
-			bool result = SceneBuilder.Instance.Raycast(ray, out hit, maxDistance: 1e6f, -5, false, true);
+			bool result = SceneBuilder.Instance.Raycast(ray, out hit, distance: 1e6f, -5, false, true);
 			if (result)
 			{
 				if (debug)
@@ -912,7 +912,7 @@ public class CreateStampsProcess<T> : EnumerableProcess where T : IStampDataForC
 
 		SelectionResolver.SelectionResolutionType resolutionType = SettingsService.Instance.CurrentSettings.SelectionResolution.Value;
 
-		bool result = bb.Raycast(ray, out hit, maxDistance: 1e6f, -5, false, true);
+		bool result = bb.Raycast(ray, out hit, distance: 1e6f, -5, false, true);
 		if (result)
 		{
 			var obj = hit.obj as SceneBuilder.Obj;
