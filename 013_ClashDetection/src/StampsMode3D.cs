@@ -423,7 +423,7 @@ public class StampsMode3D : IGestureHandler, IToggleConsumer
                 LSingleton<StampsMode3D>.Instance.Enter(openData);
             };
 
-            LSingleton<ui.screens.SceneScreenLogic>.Instance.OpenSceneAndEditIssueMarkup(stampIssue, onChatClose, onMarkupClose);
+            LSingleton<ui.screens.SceneScreenLogic>.Instance.OpenSceneAndEditIssueMarkup(stampIssue, onChatClose, onMarkupClose, null, false);
         }
     }
 

@@ -302,7 +302,7 @@ namespace info
 
         private void RefreshNewTagText(string text)
         {
-            newTag.Refresh(text);
+            newTag.Refresh(text, true);
         }
 
         /// <summary>
