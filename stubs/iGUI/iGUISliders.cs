@@ -1,6 +1,6 @@
 // Stand-in for the iGUI asset (immediate-mode GUI framework for Unity): float and int sliders.
-// Pressing and dragging inside the slider sets newValue and fires valueChangeCallback; releasing the mouse commits
-// value and fires dragEndCallback.
+// Pressing inside the slider fires dragStartCallback; pressing and dragging sets newValue and fires
+// valueChangeCallback; releasing the mouse commits value and fires dragEndCallback.
 using UnityEngine;
 
 namespace iGUI
@@ -8,6 +8,7 @@ namespace iGUI
 	public abstract class iGUISlider : iGUIElement
 	{
 		[System.NonSerialized] public iGUIEventCallback valueChangeCallback;
+		[System.NonSerialized] public iGUIEventCallback dragStartCallback;
 		[System.NonSerialized] public iGUIEventCallback dragEndCallback;
 
 		bool dragging;
@@ -36,7 +37,10 @@ namespace iGUI
 			if (passive || e == null)
 				return;
 			if (e.type == EventType.MouseDown && rect.Contains(e.mousePosition))
+			{
 				dragging = true;
+				if (dragStartCallback != null) dragStartCallback(this);
+			}
 			if (!dragging)
 				return;
 			if (e.type == EventType.MouseDown || e.type == EventType.MouseDrag)
