@@ -38,7 +38,7 @@ public sealed class EditProjectMenuController
 		bool login = vim.UserInfo.IsLogin;
 		bool visibleScreen = amazon.lib.RevisionControl.IsSPCoreAvalable();
 		bool changeProjPropEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.ChangeMetadata);
-		bool changeSchedulerEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.CHANGE_SCHEDULER_SETTINGS);
+		bool changeSchedulerEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.ChangeMetadata);
 
 		// Every entry requires a loaded project, unlocked change operations and a logged-in user;
 		// this also guards the activeProject calls below.
