@@ -171,7 +171,7 @@ public class GUISelectStampForIssueCreation : MonoBehaviour, IToggleConsumer
 		if (selectedPresenter != null)
 		{
 			itemsList.Presenter_OnClick(selectedPresenter);
-			itemsList.FocusOnElem(selectedPresenter, immediate: true, hideGroup: false);
+			itemsList.FocusOnElem(selectedPresenter, 0);
 		}
 		else
 		{
@@ -486,7 +486,7 @@ public class GUISelectStampPopup : MonoBehaviour, IToggleConsumer
 		if (selectedPresenter != null)
 		{
 			itemsList.Presenter_OnClick(selectedPresenter);
-			itemsList.FocusOnElem(selectedPresenter, immediate: true, hideGroup: false);
+			itemsList.FocusOnElem(selectedPresenter, 0);
 		}
 		else
 		{
