@@ -22,7 +22,7 @@ namespace info
 		protected override GroupsListGeneric<PRESENTER> CreateItemsList()
 		{
 			var comparer = NaturalOrderComparer.Instance;
-			var list = new GroupsListGeneric<PRESENTER>(dropdown.ListBuilder, null, comparer, comparer, clearPassiveSelectedWhenFiltering:false);
+			var list = new GroupsListGeneric<PRESENTER>(dropdown.ListBuilder, null, comparer, comparer);
 			list.ToggleMultiOpertaions(true);
 			return list;
 		}
