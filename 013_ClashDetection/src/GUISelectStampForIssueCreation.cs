@@ -167,7 +167,7 @@ public class GUISelectStampForIssueCreation : MonoBehaviour, IToggleConsumer
 			selectedPresenter = SelectStamp(currentStampId);
 		}
 
-		itemsList.FullRefresh(presenters, multiToggle: true);
+		itemsList.FullRefresh(presenters, true);
 		if (selectedPresenter != null)
 		{
 			itemsList.Presenter_OnClick(selectedPresenter);
@@ -215,7 +215,7 @@ public class GUISelectStampForIssueCreation : MonoBehaviour, IToggleConsumer
 	private void ClearList()
 	{
 		presenters.Clear();
-		itemsList.FullRefresh(presenters, multiToggle: true);
+		itemsList.FullRefresh(presenters, true);
 	}
 
 	private void HandleItemsSelectedByEnter(List<ToggleDataStruct<StampSelectableToggleablePresenter>> toggledItems)
@@ -482,7 +482,7 @@ public class GUISelectStampPopup : MonoBehaviour, IToggleConsumer
 		// Nothing is preselected here, so the list always scrolls to the top.
 		var selectedPresenter = (StampSelectableToggleablePresenter)null;
 
-		itemsList.FullRefresh(presenters, multiToggle: true);
+		itemsList.FullRefresh(presenters, true);
 		if (selectedPresenter != null)
 		{
 			itemsList.Presenter_OnClick(selectedPresenter);
@@ -518,7 +518,7 @@ public class GUISelectStampPopup : MonoBehaviour, IToggleConsumer
 	private void ClearList()
 	{
 		presenters.Clear();
-		itemsList.FullRefresh(presenters, multiToggle: true);
+		itemsList.FullRefresh(presenters, true);
 	}
 
 	private void HandleItemsSelectedByEnter(List<ToggleDataStruct<StampSelectableToggleablePresenter>> toggledItems)
