@@ -37,8 +37,8 @@ public sealed class EditProjectMenuController
 		bool existsCads = projLoaded && GlobalObservers.isExistsCads;
 		bool login = vim.UserInfo.IsLogin;
 		bool visibleScreen = amazon.lib.RevisionControl.IsSPCoreAvalable();
-		bool changeProjPropEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.CHANGE_PROJ_PROP);
-		bool changeSchedulerEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.CHANGE_SCHEDULER_SETTINGS);
+		bool changeProjPropEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.ChangeMetadata);
+		bool changeSchedulerEnabled = projLoaded && activeProject.IsEnable(vim.Marker.OP.ChangeMetadata);
 
 		// Every entry requires a loaded project, unlocked change operations and a logged-in user;
 		// this also guards the activeProject calls below.
@@ -46,7 +46,7 @@ public sealed class EditProjectMenuController
 
 		bool projPropertiesInteractible =
 			resetWorkSessionEnabled
-			&& activeProject.IsEnable(vim.Marker.OP.CHANGE_PROJ_PROP_INTERNAL);
+			&& activeProject.IsEnable(vim.Marker.OP.ChangeInternalProperties);
 
 		projectPropertiesElement.Interactable = projPropertiesInteractible;
 

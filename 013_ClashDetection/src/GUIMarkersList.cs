@@ -323,7 +323,7 @@ public class GUIMarkersList : MonoBehaviour
         consumer.HandleArrow += HandleArrow;
 
 
-        queue = new ConsumersQueueAll("Issues List", useLogs: true);
+        queue = new ConsumersQueueAll("Issues List");
         queue.Register(new ConsumerWrapper(consumer, CanUseHotkeys));
 
         triggers = new List<TriggerData>();
@@ -881,7 +881,7 @@ public class GUIMarkersList : MonoBehaviour
     private void HandleClashGroupClicked(MarkerElement2 marker)
     {
         bool toClashGroup = !isClashGroupMode;
-        Singleton<Markers2>.Instance.MarkerClashGroupIconClickedInGUI(marker.markerComponent, toClashMode: toClashGroup);
+        Singleton<Markers2>.Instance.MarkerClashGroupIconClickedInGUI(marker.markerComponent, openClashMode: toClashGroup);
     }
 
     public bool Contains(MarkerComponent comp)
@@ -1055,7 +1055,7 @@ public class GUIMarkersList : MonoBehaviour
                     var currentClashSelectedIssuechange = changes.Find((ch) => ch.issue.data.GUID == selectedIssueGuid);
                     if (currentClashSelectedIssuechange != null)
                     {
-                        if (currentClashSelectedIssuechange.fields.HasFlag(Markers2.IssueChange.Fields.linkedIssuesChanged))
+                        if ((currentClashSelectedIssuechange.fields & (vim.Marker.Field.Clash | vim.Marker.Field.RClash)) != 0)
                         {
                             SelectMarkerInternal(selectedIssueElem, isClashGroupMode, selectedClashId, forceRefreshClashList: true, markersListChanged: somethingMoved);
                             forcedSortingClashes = true;
@@ -1679,7 +1679,7 @@ public class GUIMarkersList : MonoBehaviour
             ClashPair? clashId = null;
             if (openClashMode)
             {
-                clashId = MarkersHelper.CreateClashIDs(comp.selectedData, clashIdx: 0);
+                clashId = MarkersHelper.CreateClashIDs(comp.selectedData, indx: 0);
             }
 
             SelectMarkerInternal(marker, openClashMode, clashId, forceRefreshClashList: false, markersListChanged: false);
@@ -1794,7 +1794,7 @@ public class GUIMarkersList : MonoBehaviour
                 lastScrollposWhenOpenClashGroup = 0f;
             }
 
-            viewBuilder.FocusOnElem(selectedIssueElem, delay: justChangeIssue ? 0.2f : 0f, group: false, immediate: selectedIssueByArrow);
+            viewBuilder.FocusOnElem(selectedIssueElem, justChangeIssue ? 0.2f : 0f, false, selectedIssueByArrow);
             selectedIssueByArrow = false;
         }
         else
@@ -1930,9 +1930,8 @@ public class GUIMarkersList : MonoBehaviour
         var click = new Markers2.IssueClick(selectedIssueElem.markerComponent, clickedClashGroup: true, clashId: clash.id);
         var view = new Markers2.ApplyIssueView
                 (
-                    opMoveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
-                    opApplyView: Markers2.IssueViewOptions.DONT_APPLY,
-                    refreshList: true
+                    moveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
+                    refresh_view: Markers2.IssueViewOptions.DONT_APPLY
                 );
         Singleton<Markers2>.Instance.MarkerClicked(click, view);
     }
@@ -1959,9 +1958,8 @@ public class GUIMarkersList : MonoBehaviour
                 var click = new Markers2.IssueClick(selectedIssueElem.markerComponent, clickedClashGroup: true, clashId: elem.Value);
                 var view = new Markers2.ApplyIssueView
                             (
-                            opMoveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
-                            opApplyView: Markers2.IssueViewOptions.DONT_APPLY,
-                            refreshList: true
+                            moveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
+                            refresh_view: Markers2.IssueViewOptions.DONT_APPLY
                             );
                 Singleton<Markers2>.Instance.MarkerClicked(click, view);
             }
@@ -1974,9 +1972,8 @@ public class GUIMarkersList : MonoBehaviour
                 var click = new Markers2.IssueClick(selectedIssueElem.markerComponent, clickedClashGroup: true, clashId: null);
                 var view = new Markers2.ApplyIssueView
                             (
-                            opMoveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
-                            opApplyView: Markers2.IssueViewOptions.DONT_APPLY,
-                            refreshList: true
+                            moveCamera: Markers2.IssueCameraOptions.DONT_MOVE,
+                            refresh_view: Markers2.IssueViewOptions.DONT_APPLY
                             );
                 Singleton<Markers2>.Instance.MarkerClicked(click, view);
             }

@@ -167,11 +167,11 @@ public class GUISelectStampForIssueCreation : MonoBehaviour, IToggleConsumer
 			selectedPresenter = SelectStamp(currentStampId);
 		}
 
-		itemsList.FullRefresh(presenters, multiToggle: true);
+		itemsList.FullRefresh(presenters, true);
 		if (selectedPresenter != null)
 		{
 			itemsList.Presenter_OnClick(selectedPresenter);
-			itemsList.FocusOnElem(selectedPresenter, immediate: true, hideGroup: false);
+			itemsList.FocusOnElem(selectedPresenter, 0);
 		}
 		else
 		{
@@ -215,7 +215,7 @@ public class GUISelectStampForIssueCreation : MonoBehaviour, IToggleConsumer
 	private void ClearList()
 	{
 		presenters.Clear();
-		itemsList.FullRefresh(presenters, multiToggle: true);
+		itemsList.FullRefresh(presenters, true);
 	}
 
 	private void HandleItemsSelectedByEnter(List<ToggleDataStruct<StampSelectableToggleablePresenter>> toggledItems)
@@ -482,11 +482,11 @@ public class GUISelectStampPopup : MonoBehaviour, IToggleConsumer
 		// Nothing is preselected here, so the list always scrolls to the top.
 		var selectedPresenter = (StampSelectableToggleablePresenter)null;
 
-		itemsList.FullRefresh(presenters, multiToggle: true);
+		itemsList.FullRefresh(presenters, true);
 		if (selectedPresenter != null)
 		{
 			itemsList.Presenter_OnClick(selectedPresenter);
-			itemsList.FocusOnElem(selectedPresenter, immediate: true, hideGroup: false);
+			itemsList.FocusOnElem(selectedPresenter, 0);
 		}
 		else
 		{
@@ -518,7 +518,7 @@ public class GUISelectStampPopup : MonoBehaviour, IToggleConsumer
 	private void ClearList()
 	{
 		presenters.Clear();
-		itemsList.FullRefresh(presenters, multiToggle: true);
+		itemsList.FullRefresh(presenters, true);
 	}
 
 	private void HandleItemsSelectedByEnter(List<ToggleDataStruct<StampSelectableToggleablePresenter>> toggledItems)

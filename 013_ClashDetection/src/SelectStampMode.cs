@@ -1,4 +1,5 @@
 using markup;
+using aux;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -220,7 +221,7 @@ public class SelectStampMode : EmptyGestureHandler, IStampMode2D, input2.IConsum
 
   private void InitHotkeys()
   {
-    queue = new input2.tools.ConsumersQueueAll("Select Stamp Mode", enabled: true);
+    queue = new input2.tools.ConsumersQueueAll("Select Stamp Mode");
     queue.Register(rightPanel);
   }
 
@@ -352,9 +353,9 @@ public class SelectStampMode : EmptyGestureHandler, IStampMode2D, input2.IConsum
       Rect viewRect = view.GetDocumentRect();
       var issuesPacks = SheetsHelper.GetMarkupsOnCurrentSheet(
         sheetDocument,
-        visibleMarkersList: null,
-        isStampPredicate: StampsHelper.GetIsStampPredicate(),
-        forceIncludePredicate: GetForceIncludePredicate());
+        exception: null,
+        predicate: StampsHelper.GetIsStampPredicate(),
+        predicateForceInclude: GetForceIncludePredicate());
       Vector2 extents = view.SheetExtents;
       var issues = issuesPacks.ConvertAll(pack => pack.Unpack(extents));
       markupsManager.Show(issues, view.GetVectorTexureView(), viewRect, extents.x);
@@ -449,7 +450,7 @@ public class SelectStampMode : EmptyGestureHandler, IStampMode2D, input2.IConsum
     {
       return false;
     }
-    else if (sheetDocument != null && !SheetsHelper.IsIssueMarkupVisibleOnSheet(issue, sheetDocument, visibleMarkersList: null, isStampPredicate: StampsHelper.GetIsStampPredicate(), forceIncludePredicate: elem => false))
+    else if (sheetDocument != null && !SheetsHelper.IsIssueMarkupVisibleOnSheet(issue, sheetDocument, exception: null, predicate: StampsHelper.GetIsStampPredicate(), predicateForceInclude: elem => false))
     {
       return markupsManager.RemoveIssueMarkup(issue);
     }

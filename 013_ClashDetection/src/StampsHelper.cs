@@ -374,6 +374,15 @@ public static class StampsHelper
     }
 
     /// <summary>
+    /// The size scaled, aspect kept, so that its larger side is squareSize; scale is the factor used.
+    /// </summary>
+    static Vector2 FitToSquare(this Vector2 size, float squareSize, out float scale)
+    {
+        scale = squareSize / Mathf.Max(size.x, size.y);
+        return size * scale;
+    }
+
+    /// <summary>
     /// Builds a printed non-stamp issue: a status-coloured background shape with a white icon on
     /// top. A clash uses a centred clash shape. Otherwise a pin is used whose top edge sits on the
     /// input point, with a 2D or 3D icon. The caption and link are added only when a URL is
@@ -483,11 +492,11 @@ public static class StampsHelper
         {
             case vim.Marker.StatusEnum.Open:
                 return ColorTypeEnum.Red;
-            case vim.Marker.StatusEnum.PENDING:
+            case vim.Marker.StatusEnum.InProgress:
                 return ColorTypeEnum.Orange;
             case vim.Marker.StatusEnum.Closed:
                 return ColorTypeEnum.Green;
-            case vim.Marker.StatusEnum.VOID:
+            case vim.Marker.StatusEnum.Solved:
                 return ColorTypeEnum.Black;
             default:
                 return ColorTypeEnum.Red;
@@ -828,7 +837,7 @@ public static class StampsHelper
         return ((int) -1).Convert2ColorEnum();
     }
 
-    public static RefNullable<ColorTypeEnum> GetColor(MarkerPreset mainPreset, MarkerPreset parentPreset)
+    public static RefNullable<ColorTypeEnum> GetColor(MarkerPreset mainPreset, MarkerPreset parentPreset = null)
     {
         bool isInherited = false;
         return GetColor(mainPreset, parentPreset, out isInherited);
@@ -846,7 +855,7 @@ public static class StampsHelper
     }
 
     public static RefNullable<T> GetTotalStructSingleValue<T>(vim.Marker.Field bit, Func<MarkerPreset, T> getter,
-        MarkerPreset mainPreset, MarkerPreset parentPreset) where T : struct
+        MarkerPreset mainPreset, MarkerPreset parentPreset = null) where T : struct
     {
         RefNullable<T> totalValue;
         bool isInherited;
@@ -855,7 +864,7 @@ public static class StampsHelper
     }
 
     public static T GetTotalClassSingleValue<T>(vim.Marker.Field bit, Func<MarkerPreset, T> getter,
-        MarkerPreset mainPreset, MarkerPreset parentPreset) where T : class
+        MarkerPreset mainPreset, MarkerPreset parentPreset = null) where T : class
     {
         T totalValue;
         bool isInherited;

@@ -10,7 +10,6 @@ using vim;
 using UnityEngine;
 using UnityEngine.UI;
 using Markers;
-using UIEvents = application.logic.FeaturesController.UIEvents;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 
@@ -325,7 +324,7 @@ public class StampsMode3D : IGestureHandler, IToggleConsumer
 
         var editMarkupOpenData = new markup.create.OpenData(markup.create.OpenData.Mode.eEDIT, onFinish, onCancel);
         // The pasted texture is edited as a full-screen image, not as a 3D background.
-        editMarkupOpenData.SetTexturePart(new issue.TextureInfo(pasteData.texture), initialTextureIsFullscreen: true);
+        editMarkupOpenData.SetTexturePart(new issue.TextureInfo(pasteData.texture), cropMode: true);
 
         LSingleton<MarkupEditor>.Instance.Open(editMarkupOpenData);
     }
@@ -424,7 +423,7 @@ public class StampsMode3D : IGestureHandler, IToggleConsumer
                 LSingleton<StampsMode3D>.Instance.Enter(openData);
             };
 
-            LSingleton<ui.screens.SceneScreenLogic>.Instance.OpenSceneAndEditIssueMarkup(stampIssue, onChatClose, onMarkupClose);
+            LSingleton<ui.screens.SceneScreenLogic>.Instance.OpenSceneAndEditIssueMarkup(stampIssue, onChatClose, onMarkupClose, null, false);
         }
     }
 

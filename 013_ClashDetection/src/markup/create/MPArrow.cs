@@ -61,7 +61,7 @@ namespace markup.create
                 {
                     return "line";
                 }
-                else if (this.eArrowEnd == ArrowheadTypeEnum.none && this.eArrowStart == ArrowheadTypeEnum.none)
+                else if (this.eArrowEnd == ArrowheadTypeEnum.None && this.eArrowStart == ArrowheadTypeEnum.None)
                 {
                     return "line";
                 }
@@ -76,7 +76,7 @@ namespace markup.create
         bool forceLoadLineProps;
         private bool isLineCreation;
 
-        public MPArrow(ArrowMarkupData innerData, IUIData data, bool isLineCreation) : base(innerData, data)
+        public MPArrow(ArrowMarkupData innerData, IUIData data, bool isLineCreation = false) : base(innerData, data)
         {
             this.isLineCreation = isLineCreation;
         }
