@@ -366,7 +366,7 @@ public class AnySheetPresenter : ILoadingUI
         }
         else
         {
-            var extraReason = (ErrorCode)pageResult.res == ErrorCode.GENERIC_ERROR ? "x50982" : pageResult.res.ToString();
+            var extraReason = pageResult.res == VectorDocumentProcessor.OpenResultCode.Unexpected ? "x50982" : pageResult.res.ToString();
             loadingHandler.ShowUnexpectedError(extraReason);
         }
     }

@@ -263,7 +263,7 @@ public static class CdeHelper
                 login = () =>
                 {
                     loadingHandler.ShowLoadingState();
-                    cdeTypeP.Value.nn.Login(onLoginDone);
+                    cdeTypeP.Value.nn.Login(onLoginDone, false);
                 };
                 showLoginView = () => loadingHandler.HandleNoLogin(cdeTypeP.Value, login, loadResP, (loadRes) => resultHandler(loadRes));
                 showLoginView();

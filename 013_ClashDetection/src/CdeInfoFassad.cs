@@ -212,7 +212,7 @@ public class CdeInfoFassad : ICdeInfoFassad
 			{
 				// Counts issues that are not ReadOnly. A document with no tracked issues shows 0
 				// and is not clickable, while an item with no CDE id shows no count at all.
-				left = doc.issues.Count(issue => issue.data.Status != vim.Marker.StatusEnum.ReadOnly);
+				left = doc.issues.Count(issue => issue.data.Status != vim.Marker.StatusEnum.Closed);
 				ClickHandler = () => OpenIssuesTrackerWithFilter(id);
 			}
 			count = left;

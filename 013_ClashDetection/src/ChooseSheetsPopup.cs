@@ -5,9 +5,7 @@ using input2;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
-using BaseConsumer = input2.BaseConsumer;
 using DocumentHelper = aux.DocumentHelper;
-using Input2Hotkeys = input2.HotKeys;
 using Sheet = ralveto.Project.Sheet;
 using Measurements2D;
 

@@ -15,9 +15,9 @@ public class DocumentPreview : MonoBehaviour
     /// </summary>
     public void ShowPreview(Document document)
     {
-        document.Body.CreateImage(true, OnTextureLoaded);
+        ProjectHelper.CreateImage(document.Body, true, OnTextureLoaded);
         authorField.text = document.author;
-        createdField.text = document.created.GetDateString_ToLocal(false, true);
+        createdField.text = Markers2.GetDateString_ToLocal(document.created, false, true);
     }
 
     public void ClearPreview()

@@ -1001,7 +1001,7 @@ public class DocumentsGallery : Screen5, input2.IToggleConsumer, input2.IConsume
     {
         if (doc == null) return;
 
-        var data = new SheetOpenData(doc.UUID, SheetFullscreenLogic.lastModeType, directJump: true);
+        var data = new SheetOpenData(doc.UUID, SheetFullscreenLogic.lastModeType);
         aux.LSingleton<SheetFullscreenLogic>.Instance.Open(data);
     }
 
@@ -1209,7 +1209,7 @@ public class DocumentsGallery : Screen5, input2.IToggleConsumer, input2.IConsume
 
         Refresh();
         RefreshCdeRefreshButtonVisibility();
-        ReloadhDocsDate(docChanges.Where(docChange => ((docChange.fields & Project.Document.Fields.DATE) != 0)).Select(docChange2 => docChange2.doc));
+        ReloadhDocsDate(docChanges.Where(docChange => ((docChange.fields & Project.DocumentChange.Field.Body) != 0)).Select(docChange2 => docChange2.doc));
     }
 
     private void HandleAddedDocuments(List<Project.IDocument> obj)
@@ -1526,7 +1526,7 @@ public class DocumentsGallery : Screen5, input2.IToggleConsumer, input2.IConsume
 
         if (doc.document != null)
         {
-            var data = new SheetOpenData(doc.document.UUID, SheetFullscreenLogic.lastModeType, directJump: true);
+            var data = new SheetOpenData(doc.document.UUID, SheetFullscreenLogic.lastModeType);
             aux.LSingleton<SheetFullscreenLogic>.Instance.Open(data);
         }
     }
@@ -2309,7 +2309,7 @@ public class DocumentsGallery : Screen5, input2.IToggleConsumer, input2.IConsume
         aux.Singleton<ExportToPdfMessage>.Instance.Open(overrides, overrideIndex, selectedFiles.Count > 1, (options) =>
         {
            HandleExport(selectedFiles, options);
-        });
+        }, null);
     }
 
     /// <summary>

@@ -53,6 +53,9 @@ public class DocumentsRightPanel : MonoBehaviour
     /// </summary>
     FlagsAnyTrue anyBlockerExists = new FlagsAnyTrue(2);
 
+    // The flag indices of anyBlockerExists, one per blocker dialog.
+    enum BlockersType { DOCS_EXPANDED_VIEW, DOCS_GROUP_TAG }
+
     void Awake()
     {
         documentPanel.OnPreviewDoubleClick += (d) => { OnPreviewDoubleClick(d); };

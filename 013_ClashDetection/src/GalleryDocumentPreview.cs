@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;
 using static ralveto.Project;
+using Document = ralveto.Project.Document;
 
 public class GalleryDocumentPreview : MonoBehaviour
 {
@@ -357,7 +358,7 @@ public class GalleryDocumentPreview : MonoBehaviour
             var sheetAsViewerCaller = CdeHelper.GetSheetViewerCaller(docNN.Value, new RevisionItemStruct(projectRev, cdeFile));
             var container = new SingleItemContainer(sheetAsViewerCaller.nn, false);
 
-            LSingleton<Controller>.Instance.Show(container);
+            LSingleton<Controller>.Instance.Show(container, null);
         }
         else
         {

@@ -1,6 +1,4 @@
 using UnityEngine;
-using SimpleJSON;
-using DigitalRubyShared;
 public interface ISheetBubble 
 {
     void SetPosition2D(Vector2 pos);

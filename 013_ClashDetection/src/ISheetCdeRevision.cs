@@ -1,11 +1,8 @@
 using markup;
-using BCFapi.V2;
 using System;
 using UnityEngine;
 
-using CdeRevision = BCFapi.V2_Extended.DataModel.CdeRevision;
 using loader;
-using iGUI.iGUIconfigurationControls;
 using RTLTMPro;
 
 public interface ISheetCdeRevision

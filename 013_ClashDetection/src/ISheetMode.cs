@@ -5,7 +5,6 @@ using markup;
 using vim;
 using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
-using TimerAction = global::events.TimerAction;
 
 /// <summary>
 /// A sheet view mode; Persistent modes stay active when others open.

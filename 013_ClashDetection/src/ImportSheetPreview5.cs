@@ -45,7 +45,7 @@ public class ImportSheetPreview5 : MonoBehaviour
 
     void Awake() {
         var presenterUi = Instantiate(sheetPresenterPrefab, sheetPresenterParent);
-        presenter = new AnySheetPresenter(presenterUi, VectorDocumentProcessor.DocumentTextureType.Default, false);
+        presenter = new AnySheetPresenter(presenterUi, VectorDocumentProcessor.DocumentTextureType.Default, false, false);
 
         // Hooked with an immediate refresh so the gesture system matches the presenter's current
         // content state from the start.
@@ -59,13 +59,13 @@ public class ImportSheetPreview5 : MonoBehaviour
 
     public void SetSheet (NN<string> path, int pageIndex, int rotation)
     {
-        var input = new SheetLoadInputG<NN<string>>(path, false, new Page(pageIndex, rotation), false, new SheetSuccessHandler(successPreRefresh: GetMargins));
+        var input = new SheetLoadInputG<NN<string>>(path, false, new Page(pageIndex, rotation), false, new SheetSuccessHandler(null, GetMargins));
         presenter.LoadVector(input);
     }
 
     public void SetSheet(string uuid)
     {
-        var success = new SheetSuccessHandler(successPreRefresh: GetMargins);
+        var success = new SheetSuccessHandler(null, GetMargins);
         presenter.Load(new loader.SheetUUID(uuid), false, false, success);
     }
 

@@ -58,7 +58,7 @@ public class IntervalsHighlight : MonoBehaviour
 	{
 		currentIntervals.ForEach(delegate(RectTransform p)
 		{
-			p.Recycle(freeParent: false);
+			p.Recycle(false);
 		});
 		currentIntervals.Clear();
 	}

@@ -162,7 +162,7 @@ public sealed class MultipageDocumentView : DocumentViewBase
 		VectorDocumentProcessor.Instance.AsyncGetPage(DocumentPath, pageIdx, (pd) =>
 		{
 			var result = OnPageOpened(pd);
-			if (result == VectorDocumentProcessor.OpenResultCode.Ok)
+			if (result == VectorDocumentProcessor.OpenResultCode.Success)
 			{
 				Page = pageIdx;
 

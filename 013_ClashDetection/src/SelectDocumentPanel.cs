@@ -5,6 +5,7 @@ using aux;
 using ui;
 using ui.common;
 using ui6;
+using ui6.generic_search;
 using UnityEngine;
 using static ralveto.Project;
 using Texture = UnityEngine.Texture;

@@ -178,7 +178,7 @@ public class Sheet2SheetLinks : MarkupShapeDrawer5Base<SingleShapeData>
 
 							switch (link.symbol)
 							{
-							case SheetLink.SymbolType.Elevation_Section:
+							case SheetLink.SymbolType.SectionElevation:
 								{
 									// Convert all lines to separate edges
 									var edges = new Edge[link.lines.Count];
@@ -206,8 +206,8 @@ public class Sheet2SheetLinks : MarkupShapeDrawer5Base<SingleShapeData>
 									break;
 								}
 
-							case SheetLink.SymbolType.Column:
-							case SheetLink.SymbolType.AreaLabel:
+							case SheetLink.SymbolType.Level:
+							case SheetLink.SymbolType.RectangleArea:
 								{
 									// Each line end0 becomes its own clickable point; end1 is
 									// ignored for these symbol types.
@@ -228,7 +228,7 @@ public class Sheet2SheetLinks : MarkupShapeDrawer5Base<SingleShapeData>
 									break;
 								}
 
-							case SheetLink.SymbolType.Detail:
+							case SheetLink.SymbolType.ElevationMarker:
 								{
 									// Only a warning is logged; lines[0] is still used and any
 									// extra lines are ignored. The earlier null and empty check

@@ -79,7 +79,7 @@ public class SheetClusterClickHandler
         // from where the user clicked.
         DontMoveSheetOnMarkerSelect();
 
-        markers2.MarkerClicked(new Markers2.IssueClick(selectedIssueModel.marker, false, selectedIssueModel.clashId));
+        markers2.MarkerClicked(new Markers2.IssueClick(selectedIssueModel.marker, false, selectedIssueModel.clashId), null);
 
         SetIssueTrackerModeAction();
     }
@@ -100,7 +100,7 @@ public class SheetClusterClickHandler
         IssueSheetCache.MarkerCreateData selectedIssueModel = cachedIssues[0];
         DontMoveSheetOnMarkerSelect();
 
-        markers2.MarkerClicked(new Markers2.IssueClick(selectedIssueModel.marker, false, selectedIssueModel.clashId));
+        markers2.MarkerClicked(new Markers2.IssueClick(selectedIssueModel.marker, false, selectedIssueModel.clashId), null);
         MarkerComponent selectedIssue = markersList.selectedIssue;
 
         if (selectedIssue != null && selectedIssue.selectedData.Camera != null)

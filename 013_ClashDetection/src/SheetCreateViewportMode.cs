@@ -59,7 +59,7 @@ public class SheetCreateViewportMode : SheetModeBase
             {
                 LSingleton<Manager>.Instance.PlaceThisSheetIn3D(new SheetEditInput(sheetDocument, sheetSize, portsUV));
             }
-        }, hideLoadingScreen: true);
+        });
     }
 
     private void CreateSheetPortManager_OnCancel()

@@ -68,7 +68,7 @@ public class SheetEditIssueMode : SheetModeBase
         // are edited.
         if (input.texInfo != null)
         {
-            openData.SetTexturePart(input.texInfo.Value, input.selectedMarkups.markupsOverTexture, input.screenshotProps, useOldTexture: false);
+            openData.SetTexturePart(input.texInfo.Value, input.selectedMarkups.markupsOverTexture, input.screenshotProps, false);
         }
         openData.enabledPositioning = OpenData.PositionMode.Mode2D;
         openData.SetSheetPart(sheetView, sheetDocument, sheetView, input.zoomHandler, input.selectedMarkups.markupsOverSheet);

@@ -38,7 +38,7 @@ public class SheetEditPastedTextureMode : SheetModeBase
         OpenData openData = new OpenData(OpenData.Mode.eEDIT, OnDoneAdapter, OnCancelAdapter);
         // The background type is UNKNOWN and there are no markups or image props; useOldTexture is
         // true, so the pasted texture itself is used.
-        openData.SetTexturePart(new issue.TextureInfo(input.pasteData.texture, issue.BackgroundType.UNKNOWN), null, null, useOldTexture: true);
+        openData.SetTexturePart(new issue.TextureInfo(input.pasteData.texture, issue.BackgroundType.UNKNOWN), null, null, true);
         MarkupEditor.Instance.Open(openData);
 
         RefreshHalftoneAvailability();

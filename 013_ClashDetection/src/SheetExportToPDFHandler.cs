@@ -150,15 +150,15 @@ public class SheetExportToPDFHandler
 			{
 				// Both accepted and declined answers stop the export; other decisions let it go
 				// on.
-				case UserDecisionEnum.ACCEPTED:
-				case UserDecisionEnum.DECLINED:
+				case UserDecisionEnum.Ok:
+				case UserDecisionEnum.No:
 					Debug.LogWarning("breakProcess");
 					breakProcess = true;
 					break;
 			}
 		};
 
-		ProgressScreen.Run(asyncProcess, onDecision, onProgressFinish, closeAutomatically: true);
+		ProgressScreen.Run(asyncProcess, onDecision, onProgressFinish);
 	}
 
 	void HandleExportFinished(List<SheetResult> resultList)
@@ -302,7 +302,7 @@ public class SheetExportToPDFHandler
 				if (filteringCore.MatchFilter(marker.marker))
 					item.markups.Add(new PrintMarkupsPack(marker.marker.data, marker.pos, issuePinSize));
 			}
-		} else if (issuesFormat == ExportToPdfOptions.IssuesFormat.COMMENTS) {
+		} else if (issuesFormat == ExportToPdfOptions.IssuesFormat.MARKUPS) {
 			//add all marker information.
 			foreach (var marker in Singleton<Markers2>.Instance.markers) {
 				if (MarkersHelper.IsMarkerCreatedOnSheet(marker.data, sheetDoc.UUID) && filteringCore.MatchFilter(marker)) {

@@ -6,5 +6,5 @@ public static class SheetExtension
     /// Null sheets are not vector; CDE-connected sheets always count as vector.
     /// </summary>
     public static bool IsVector(this Sheet sheet)
-        => sheet != null && (sheet.BodyType == Sheet.BodyTypeEnum.Vector || sheet.BodyType == Sheet.BodyTypeEnum.Semi || SheetsHelper.IsConnectedToCDE(sheet));
+        => sheet != null && (sheet.BodyType == Sheet.BodyTypeEnum.PDF || sheet.BodyType == Sheet.BodyTypeEnum.DWF || SheetsHelper.IsConnectedToCDE(sheet));
 }

@@ -7,7 +7,6 @@ using embedded_viewer;
 using static embedded_viewer.DependentUI;
 using iGUI;
 using markup;
-using Sheets;
 using ui.common;
 using UnityEngine;
 using ralveto;
@@ -252,7 +251,7 @@ public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest
 	protected override void Awake()
 	{
 		base.Awake();
-		secondToolbarEnabled = new EventedProperty<bool>(initVal: true);
+		secondToolbarEnabled = new EventedProperty<bool>(true);
 		cde_goToGalleryPS = new IGUIConnection.IconBtnPresenter(cde_goToGallery);
 		cde_refreshPS = new IGUIConnection.IconBtnPresenter(cde_refresh);
 		cde_disconnectFromDocsPS = new IGUIConnection.IconBtnPresenter(cde_disconnectFromDocs);
@@ -267,9 +266,9 @@ public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest
 		// is sibling 0 and starts behind the main sheet.
 		comparePresenterView = Instantiate(sheetView5.sheetPresenterPrefab, sheetView5.sheetPresenterParent);
 		comparePresenterView.name += " Sheet Compare";
-		comparePresenter = new AnySheetPresenter(comparePresenterView, VectorDocumentProcessor.DocumentTextureType.Compare, showMarkupShift: false, allowChangeSheets: false);
+		comparePresenter = new AnySheetPresenter(comparePresenterView, VectorDocumentProcessor.DocumentTextureType.Compare, canUseCompare: false, canUseHalftone: false);
 		AnySheetPresenterUI anySheetPresenterUI = Instantiate(sheetView5.sheetPresenterPrefab, sheetView5.sheetPresenterParent);
-		presenter = new AnySheetPresenter(anySheetPresenterUI, VectorDocumentProcessor.DocumentTextureType.Default, showMarkupShift: true, allowChangeSheets: true);
+		presenter = new AnySheetPresenter(anySheetPresenterUI, VectorDocumentProcessor.DocumentTextureType.Default, canUseCompare: true, canUseHalftone: true);
 		// Sheet comparison depends on sibling order under the shared parent. The compare view must
 		// share a parent with the main view, and those two must be its only children.
 		// HandleCompareOrderChange then works by setting the sibling index to 0 or 1, so a third
@@ -347,7 +346,7 @@ public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest
 		// re-enable it here.
 		if (editMarkupLayoutElement.IgnoreLayout)
 		{
-			editMarkupLayoutElement.element.setEnabled(enable: false);
+			editMarkupLayoutElement.element.setEnabled(enabled: false);
 		}
 	}
 
@@ -689,7 +688,7 @@ public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest
 
 	public void ToggleViewports(bool visibleInCurrentMode)
 	{
-		LoadedProject instance = LoadedProject.Instance;
+		var instance = LoadedProject.Instance;
 		bool flag = LoadedProject.HasScene();
 		// Viewport overlays need a loaded scene, so the flag is forced off without one whatever
 		// the mode asks for.

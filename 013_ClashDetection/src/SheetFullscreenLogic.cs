@@ -696,7 +696,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
                 // set so this push does nothing.
                 history.Push(text, openData.Rect);
                 RefreshHistoryBackForward();
-                var successHandler = new SheetSuccessHandler(openData.Rect, () => currentMode.GetMargins());
+                ISheetSuccessHandler successHandler = new SheetSuccessHandler(openData.Rect, () => currentMode.GetMargins());
                 successHandler.AddSuccessHandler(delegate(SheetFileLoadResult fileRes) {
                     handleSheetReady(fileRes);
                 });

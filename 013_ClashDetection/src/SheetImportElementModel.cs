@@ -91,7 +91,7 @@ public class SheetImportElementModel: ViewModelBase<SheetImportElementView>
         subtype = SheetsHelper.ContentSubType(docDesc.documentType);
         // Stub rows leave fileName, the parsed names and previewDesc null, so callers must check
         // isFailedDocumentStub before using them.
-        if (docDesc.pagesCount <= 0 || (subtype != DocumentContentSubType.e2D && subtype != DocumentContentSubType.ePdf))
+        if (docDesc.pagesCount <= 0 || (subtype != DocumentContentSubType.sheet_dwf && subtype != DocumentContentSubType.sheet_pdf))
         {
             isFailedDocumentStub = true;
             return;

@@ -263,9 +263,9 @@ public class SheetIssuePins : MonoBehaviour, IGestureHandler
             // so those issues are refreshed as a set; other changes go through the per-marker
             // handler.
             var changedIssueProps = changes.FindAll(change =>
-                                                        (change.fields & ObservableFieldFlag.ImageLinks) != 0
-                                                     || (change.fields & ObservableFieldFlag.BcfImageRemoved) != 0
-                                                     || (change.fields & ObservableFieldFlag.BcfImageAdded) != 0)
+                                                        (change.fields & vim.Marker.Field.Sheet) != 0
+                                                     || (change.fields & vim.Marker.Field.Snapshot) != 0
+                                                     || (change.fields & vim.Marker.Field.Snapshot) != 0)
                                            .ConvertAll(change => change.issue);
             
             if (changedIssueProps.Any())

@@ -6,7 +6,7 @@ using markup;
 using UnityEngine;
 using ralveto;
 using vim;
-using vim.Stat;
+using Sheet = ralveto.Project.Sheet;
 using cde.messageBox;
 using ui.screens;
 
@@ -253,7 +253,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
             issuesVisible = isMode2D;
             // SHIELDS shows every bubble; SHIELDS_NEARBY limits it to those near the selected
             // issue.
-            issuesShieldsMode = showAllBubblesInIT ? SheetIssuePins.Mode.SHIELDS : SheetIssuePins.Mode.SHIELDS_NEARBY;
+            issuesShieldsMode = showAllBubblesInIT ? SheetIssuePins.Mode.SHOW_ALL : SheetIssuePins.Mode.SHOW_ONLY_SELECTED;
         }
         else
         {

@@ -190,7 +190,7 @@ public abstract class SheetModeBase : ISheetMode, ISheetViewMargins, input2.ICon
         isIssuesShieldsMode
             = (pyre2dMode == MarkupsToggle3Way.FilterMode.NONE)
             ? SheetIssuePins.Mode.SHOW_ALL
-            : SheetIssuePins.Mode.NUMBERS;
+            : SheetIssuePins.Mode.SHOW_ONLY_SELECTED;
     }
 
     //-------------

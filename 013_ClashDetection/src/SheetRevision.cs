@@ -34,9 +34,9 @@ public class SheetRevision
         this.cde = null;
         // Each link starts with a null source and is later bound to the CDE's properties by
         // ChangeCde.
-        offlineSyncDateLink = new LinkedProps<DateTime?>(null, OfflineSyncDateProp = new EventedProperty<DateTime?>(null));
+        offlineSyncDateLink = new LinkedProps<DateTime?>(null, OfflineSyncDateProp = new EventedProperty<DateTime?>(null), null);
         offlineLink = new LinkedProps<bool>(null, IsOfflineProp, false);
-        versionNumberLink = new LinkedProps<long?>(null, cdeVersionNumberProp);
+        versionNumberLink = new LinkedProps<long?>(null, cdeVersionNumberProp, null);
         this.exportConnectionProp = new EventedProperty<IIconButtonConnection>(null);
         this.cdeIdProp = new EventedProperty<string>();
         this.openInCdeConnection = new IconButtonConnection(this.IsRevisionWithCdeLinkProp, TypeHelper.CreateTrueProp(), ShowInCdeGallery);

@@ -58,7 +58,7 @@ public class SheetSortingPopup : PopupBase, IGestureHandler
         view.ListBuilder.Top = SheetSortingPopupView.addSortButtonHeight + (isEditMode ? SheetSortingPopupView.addFallbackSortingHeight : 0);
         // Scrolls the list when a dragged row nears the viewport edge, using 0.1 as the border
         // size.
-        scrollOnBorderComponent = new ScrollOnBorder(view.ScrollRect, view.ScrollRect.viewport, 0.1f);
+        scrollOnBorderComponent = new ScrollOnBorder(view.ScrollRect, view.ScrollRect.viewport, 0.1f, false, true);
         view.addNewSortButton.OnClick.AddListener(DropdownButtonClickHandler);
 
         dropdownController.SetView(view.dropdown, view.dropdownItemPrefab);
@@ -170,7 +170,7 @@ public class SheetSortingPopup : PopupBase, IGestureHandler
 
     private void Dropdown_OnExpandedChanged()
     {
-        view.addNewSortButton.SetState(view.dropdown.Expanded ? ThreeStateButton.STATE.active : ThreeStateButton.STATE.normal);
+        view.addNewSortButton.SetState(view.dropdown.Expanded ? 1 : 0);
     }
 
     private void EditPresenter_OnItemClicked(string parameter)

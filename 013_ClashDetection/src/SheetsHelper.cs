@@ -268,7 +268,7 @@ public static class SheetsHelper
         // A null revision counts as cloud, not local.
         if (rev == null)
             return true;
-        return rev.branch_type != ProjectBranchType.LOCAL;
+        return rev.branch_type != ProjectBranchType.viewer;
     }
 
     public static string GetRevisionNumberForView(NN<ProjectRev> revData)
@@ -280,7 +280,7 @@ public static class SheetsHelper
         return (revData.nn.number + 1).ToString();
     }
 
-    const ProjectBranchType PENDING_REVISON = ProjectBranchType.LOCAL;
+    const ProjectBranchType PENDING_REVISON = ProjectBranchType.viewer;
     const string PENDING_REVISON_UI = "-";
 
     /// <summary>
@@ -1279,7 +1279,7 @@ public static class SheetsHelper
     {
         var content = sheet.Body;
 
-        var index = content.GetIndexBySubtype(Project.ContentSubtype.BODY);
+        var index = content.GetIndexBySubtype(Project.ContentSubtype.Sheet);
 
         // Be careful: IsEmpty can becomes true, because content has error 500 (the body content was not load yet);
         //   but sheet.body contains non empty ItemLocation
@@ -1306,7 +1306,7 @@ public static class SheetsHelper
     {
         if (doc == null)
             return null;
-        return doc.Body?.GetCDELink(Project.ContentSubtype.BODY);
+        return doc.Body?.GetCDELink(Project.ContentSubtype.Sheet);
     }
 
     public static bool IsConnectedToSheet(CdeFileLink link)
@@ -1362,11 +1362,11 @@ public static class SheetsHelper
         switch (docType)
         {
             case VectorDocumentProcessor.DocumentType.PDF:
-                return DocumentContentSubType.ASPOSE_PDF;
-            case VectorDocumentProcessor.DocumentType.DWG:
-            case VectorDocumentProcessor.DocumentType.DGN:
-                return DocumentContentSubType.VECTOR_DELIVERY;
-            case VectorDocumentProcessor.DocumentType.IMAGE:
+                return DocumentContentSubType.sheet_pdf;
+            case VectorDocumentProcessor.DocumentType.DWF:
+            case VectorDocumentProcessor.DocumentType.DWFx:
+                return DocumentContentSubType.sheet_dwf;
+            case VectorDocumentProcessor.DocumentType.Unknown:
             default:
                 return DocumentContentSubType._default;
         }
@@ -1561,7 +1561,7 @@ public static class SheetsHelper
 
             foreach (var sheet in sheets)
             {
-                if (sheet.Body.IsCDELink(Project.ContentSubtype.BODY))
+                if (sheet.Body.IsCDELink(Project.ContentSubtype.Sheet))
                     sheetsWithBody.Add(sheet);
             }
 
@@ -1640,7 +1640,7 @@ public static class SheetsHelper
 
                 var task = new TaskRequestContents();
 
-                var loadData = await task.DoAsync(datalinks, Project.ContentSubtype.BODY, progressLoad, skipLoad: SkipLoad);
+                var loadData = await task.DoAsync(datalinks, Project.ContentSubtype.Sheet, progressLoad, skipRequest: SkipLoad);
 
                 if (!loadData.resInfo.IsOk)
                 {
@@ -1668,7 +1668,7 @@ public static class SheetsHelper
                 }
 
                 var body = sheet.Body;
-                Project.CDELink cdeLink = body.GetCDELink(Project.ContentSubtype.BODY);
+                Project.CDELink cdeLink = body.GetCDELink(Project.ContentSubtype.Sheet);
                 Project activeProject = body.project;
                 
                 // parentProject, when given, overrides the body's own project for the cache
@@ -1720,7 +1720,7 @@ public static class SheetsHelper
                 {
                     // Runs even when no cache file or preview exists, so null paths reach
                     // UpdateRegular in that case.
-                    var resInfo = sheet.UpdateRegular(pathImageNew, filePath, pathImageMeta, sheet.BodyType, sheet.PageNumber, sheet.Rotation, sheet.sheet, sheet.sheet == null ? string.Empty : sheet.sheet.GetRevision(), skipFileOperationWithoutBody: false);
+                    var resInfo = sheet.UpdateRegular(pathImageNew, filePath, pathImageMeta, Project.Sheet.SubType(filePath), sheet.PageNumber, sheet.Rotation, sheet.sheet, sheet.sheet == null ? string.Empty : sheet.sheet.GetRevision());
                     
                     // Temporary preview files are removed whether or not the update succeeded.
                     // Delete failures are ignored.

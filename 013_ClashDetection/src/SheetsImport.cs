@@ -1109,8 +1109,8 @@ public class SheetsImport : MonoBehaviour
                                 item.thumbPath,
                                 providerStr,
                                 link.fileId,
-                                subtype: item.subtype,
-                                pageIndx: item.pageIndx,
+                                subType: item.subtype,
+                                pageNumber: item.pageIndx,
                                 rotation: item.rotation,
                                 revision: item.revision
                             );
@@ -1133,11 +1133,11 @@ public class SheetsImport : MonoBehaviour
                                 item.thumbPath,
                                 item.filePath,
                                 item.metaPath,
-                                subtype: item.subtype,
-                                pageIndx: item.pageIndx,
+                                subType: item.subtype,
+                                pageNumber: item.pageIndx,
                                 rotation: item.rotation,
                                 revision: item.revision,
-                                replaceView: succeedingSheet
+                                useHashCache: succeedingSheet
                             );
                             if (added != null)
                             {
@@ -1359,7 +1359,7 @@ public class SheetsImport : MonoBehaviour
                 }
             };
 
-        ProgressScreen.Run(progress, errorHandler, onStart, retry: true);
+        ProgressScreen.Run(progress, errorHandler, onStart);
     }
 
     private static bool HasEditRightsOnDocument(Project.Sheet sheet)

@@ -42,7 +42,7 @@ public class SheetsNavigationHistory
         return count;
     }
 
-    public void Push(string sheetUUID, UnityEngine.Rect? position, float zoom)
+    public void Push(string sheetUUID, UnityEngine.Rect? position, float zoom = 0f)
     {
         if (IgnorePush)
         {

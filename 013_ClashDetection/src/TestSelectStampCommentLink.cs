@@ -103,7 +103,7 @@ public class TestEditNotCurrentMarkup : TestBase
 
         Markers2.SendMarkup(issue.data, markupsListForTest, default(global::issue.TextureInfo?), new SnapshotAndPreview(testSnapshot, false, false));
 
-        api.Change(issue.data, SMarkerOperation.Src.LOCAL_HISTORY_UI, false);
+        api.Change(issue.data, SMarkerOperation.Src.Regular, false);
 
         // Waits one frame so the change is drawn before the count is compared.
         yield return null;
@@ -126,7 +126,7 @@ public class TestEditNotCurrentMarkup : TestBase
         MarkupRect outerRect = null;
         MarkupText text = null;
         List<vim.Marker.Vector2> polyline = null;
-        return new Markup(MarkupType.ARROW, outerRect, fill, stroke, text, arrow, polyline, false);
+        return new Markup(MarkupType.Arrow, outerRect, fill, stroke, text, arrow, polyline, false);
     }
 }
 

@@ -37,6 +37,7 @@ public abstract class TestBase : ITest
     protected Markers2 markers2 => Singleton<Markers2>.Instance;
     protected GUIMarkersList markersList => IssueTrackerScreen.markersList;
     protected IssueTrackerScreen issueTracker => IssueTrackerScreen.Instance;
+    protected settings.Paramerters settings => SettingsService.Instance.CurrentSettings;
 
     /// <summary>
     /// Seconds a sheet may take to open before the test fails.

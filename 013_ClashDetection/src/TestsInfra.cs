@@ -1,4 +1,3 @@
-using DigitalRubyShared;
 using iGUI;
 using UnityEngine;
 using UnityEngine.UI;

@@ -16,7 +16,7 @@ using JetBrains.Annotations;
 using loader;
 using markup;
 using DorviLin;
-using RTL_2;
+using RTL;
 using UnityEngine;
 using static ralveto.Project;
 using vim;
@@ -2129,7 +2129,7 @@ public sealed class VectorDocumentProcessor
 
                     // A progress object exists only when markups must be downloaded. It counts as
                     // one extra step, and Stop can cancel it.
-                    var progress = !sheet.Body.IsLocalExist(ContentSubtype.MARKUPS) ? new ralveto.ProgressAsync(null) : null;
+                    var progress = !sheet.Body.IsLocalExist(ContentSubtype.Sheet) ? new ralveto.ProgressAsync(null) : null;
                     if (progress != null)
                     {
                         contentRequestProgress.Add(progress);

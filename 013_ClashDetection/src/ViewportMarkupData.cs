@@ -1,7 +1,6 @@
 using aux;
 using markup;
 using UnityEngine;
-using vim5;
 
 /// <summary>
 /// Plain rectangle used for the viewport frame; it never holds text, so text extents are ignored.

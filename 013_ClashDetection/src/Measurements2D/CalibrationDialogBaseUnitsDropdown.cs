@@ -132,7 +132,7 @@ namespace Measurements2D
             if (itemsList != null)
             {
                 RefreshHeight();
-                itemsList.FullRefresh(presenters, deselectAll: true);
+                itemsList.FullRefresh(presenters);
             }
         }
         #endregion
@@ -154,7 +154,7 @@ namespace Measurements2D
         }
 
         private void HandleItemBeginHover(IItemPresenter presenter) =>
-            itemsList.SelectSpecificPresenterPassive(presenter, needDropdownScroll: false);
+            itemsList.SelectSpecificPresenterPassive(presenter);
 
         private void HandleItemEndHover(IItemPresenter presenter) =>
             itemsList.DeselectSpecificPresenterPassive(presenter);

@@ -28,7 +28,7 @@ namespace Measurements2D
 		private RecentPresetScaleTracker recentPresetsTracker;
 
 		private EventedProperty<CalibrationData?> currentSelectionProp = new EventedProperty<CalibrationData?>();
-		private ConsumersQueueAll hotkeysQueue = new ConsumersQueueAll( "Calibration Dialog Preset Tab", allowsNullValues:true );
+		private ConsumersQueueAll hotkeysQueue = new ConsumersQueueAll( "Calibration Dialog Preset Tab" );
 
 		public IGetEventedProperty<CalibrationData?> CurrentSelectionProp => currentSelectionProp;
 

@@ -6,6 +6,8 @@ namespace Measurements2D
 {
     public class ChooseSheetsPopupView : MonoBehaviour
     {
+        public static ChooseSheetsPopupView Instance => aux.Singleton<ChooseSheetsPopupView>.Instance;
+
         public Canvas Canvas;
         
         public InputField SearchField;

@@ -293,7 +293,7 @@ namespace Measurements2D
             }
             // Only the stroke and points go into the saved markup; rect, fill, text and arrow are
             // left null.
-            var vimMarkup = new Markup((MarkupType)eMarkupType.MEASURE, rect, fill, vimStroke, text, arrow, points, false);
+            var vimMarkup = new Markup(MarkupType.OpenPolyline, rect, fill, vimStroke, text, arrow, points, false);
 
             return vimMarkup;
         }

@@ -80,7 +80,7 @@ namespace Measurements2D {
         private void CreateLineMarkup() {
             // The arrow starts collapsed at the origin and is positioned by SetStartPoint and
             // SetEndPoint as input arrives.
-            creatingMP = new MPArrow(new ArrowMarkupData(Vector2.zero, Vector2.zero), context.ShapeDrawer.GetAuxData());
+            creatingMP = new MPArrow(new ArrowMarkupData(Vector2.zero, Vector2.zero), context.ShapeDrawer.GetAuxData(), true);
             creatingMP.eArrowStart = ArrowheadTypeEnum.Type4;
             creatingMP.eArrowEnd = ArrowheadTypeEnum.Type4;
             context.ShapeDrawer.AddMarkup(creatingMP, -1);

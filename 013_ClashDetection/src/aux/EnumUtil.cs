@@ -48,5 +48,16 @@ namespace aux
         {
             return (T)Enum.ToObject(typeof(T), -1L);
         }
+
+        /// <summary>
+        /// True and the member when the stored number is one; else false and fallback.
+        /// </summary>
+        public static bool TryFromInt<T>(this int value, T fallback, out T result) where T : struct, Enum
+        {
+            object boxed = Enum.ToObject(typeof(T), value);
+            bool isMember = Enum.IsDefined(typeof(T), boxed);
+            result = isMember ? (T)boxed : fallback;
+            return isMember;
+        }
     }
 }

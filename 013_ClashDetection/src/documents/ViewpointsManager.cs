@@ -1,5 +1,5 @@
 using aux;
-using Extension;
+using static Extension;
 using static RevisionControl;
 using static SceneBuilder;
 using System;
@@ -131,7 +131,7 @@ namespace documents
             var res = await ApplySettingsStoredInViewpointAsync(cancelToken, value, doesChangePositionImmediately, false);
             if (res.IsOk)
             {
-                var res2 = await HelperV5.ApplyHomeAppearanceAsync(cancelToken);
+                var res2 = await HelperV5.ApplyHomeAppearanceAsync(cancelToken, false);
                 res = new ResultInfo(HelperV5.TreeModelResult2amazonLibResult(res2));
                 if (!res.IsOk)
                     value = null;
@@ -894,7 +894,7 @@ namespace documents
                     }
 
                     var res = await SceneBuilder.Instance.TreeModel.PrepareForSaveAsync(operations, false, prepareCancelToken);
-                    if (res != SceneBuilder.TreeModelResult.Ok)
+                    if (res != SceneBuilder.TreeModelResult.OK)
                     {
                         result.resInfo = res == SceneBuilder.TreeModelResult.UserCancel ? new ResultInfo(Result.userCancel) : new ResultInfo(Result.unknownError);
                         return result;

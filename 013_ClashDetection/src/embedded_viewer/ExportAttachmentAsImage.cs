@@ -92,7 +92,7 @@ namespace embedded_viewer
                 ProjectHelper.RequestToDownloadImage(path, true, FilterMode.Point, onSpriteLoaded);
             };
 
-            vim.Marker.api.RequestAttachment(marker, attachment, false, callback, forceFloodgate: false);
+            vim.Marker.api.RequestAttachment(marker, attachment, false, callback);
             // Loops while the request is pending; if the callbacks never fire, this iteration
             // never ends.
             while (ExportingProgress < 1f)

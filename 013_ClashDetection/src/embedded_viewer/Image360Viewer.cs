@@ -3,6 +3,7 @@ using aux;
 using System.Collections.Generic;
 using ui;
 using iGUI;
+using Menu.Scripts.Gyroscope;
 
 namespace embedded_viewer
 {

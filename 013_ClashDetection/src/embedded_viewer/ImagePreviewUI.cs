@@ -6,7 +6,6 @@ using vim;
 using ui5;
 using aux;
 using UnityEngine.SceneManagement;
-using SimpleJSON;
 
 namespace embedded_viewer
 {

@@ -155,7 +155,7 @@ namespace embedded_viewer
             }
             // The transform is reset whenever the loaded state changes, so an old zoom never
             // carries over to new content.
-            gestureSystem.SetActive(loaded, resetTransform: true);
+            gestureSystem.SetActive(loaded, true);
             Fit();
         }
 

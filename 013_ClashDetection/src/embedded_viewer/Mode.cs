@@ -9,7 +9,7 @@ namespace embedded_viewer
         /// <summary>
         /// The toolbar connection is exposed together with the visibility and revision-panel state.
         /// </summary>
-        ui6.start_page.DependentUI.Connection ToolbarConnection { get; }
+        DependentUI.Connection ToolbarConnection { get; }
 
         void Activate();
         void Close();
@@ -17,7 +17,7 @@ namespace embedded_viewer
     
     public interface IExportModule
     {
-        DependentUI.IconButtonConnection conection { get; }
+        IconButtonConnection conection { get; }
         /// <summary>
         /// Sets the stat type ahead of an export.
         /// </summary>

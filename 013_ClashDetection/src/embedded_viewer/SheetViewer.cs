@@ -667,7 +667,7 @@ namespace embedded_viewer
 
             switch (op)
             {
-                case Operation.OpenCommon:
+                case Operation.Activate:
                     haveToLoadFirstPage = false;
                     break;
                 case Operation.RevisionDoubleClick:

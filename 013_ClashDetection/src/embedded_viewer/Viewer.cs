@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using ui;
 using vim;
 using UnityEngine.EventSystems;
-using RSG;
+using RevisionStory;
 using UnityEngine;
 using view360;
 
@@ -72,7 +72,7 @@ namespace embedded_viewer
 
             {
                 var sheetPresenterUI = MonoBehaviour.Instantiate(ui.sheetPresenterPrefab, ui.sheetPresenterParent);
-                sheetPresenter = new AnySheetPresenter(sheetPresenterUI, VectorDocumentProcessor.DocumentTextureType.Default, alwaysKeepFullyZoomedOut: false);
+                sheetPresenter = new AnySheetPresenter(sheetPresenterUI, VectorDocumentProcessor.DocumentTextureType.Default, canUseCompare: false, canUseHalftone: false);
                 sheetPresenter.SetWheelIsZoom(false);
             }
             imgPresenter = new ImagePresenter(ui.img, ui.imgGestureHandler, ui.imageBaseUI);
