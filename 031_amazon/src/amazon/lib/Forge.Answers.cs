@@ -95,6 +95,7 @@ namespace amazon.lib {
 			public bool hidden;
 			public DateTime createTime;
 			public DateTime lastModifiedTime;
+			public string createUserName;
 
 			public FolderInfo() { }
 			internal FolderInfo(JsonData d) {
@@ -105,6 +106,7 @@ namespace amazon.lib {
 				bool.TryParse(str(a, "hidden"), out hidden);
 				DateTime.TryParse(str(a, "createTime"), out createTime);
 				DateTime.TryParse(str(a, "lastModifiedTime"), out lastModifiedTime);
+				createUserName = str(a, "createUserName");
 				parent_folder_id = str(node(d, "relationships", "parent", "data"), "id");
 			}
 		}
@@ -122,6 +124,10 @@ namespace amazon.lib {
 			/// </summary>
 			public System.IO.FileInfo file;
 			public string file_id { get { return id; } }
+			public DateTime createTime;
+			public DateTime lastModifiedTime;
+			public string createUserName;
+			public string lastModifiedUserName;
 
 			public ItemInfo() { }
 			internal ItemInfo(JsonData d, Dictionary<string, VersionInfo> versions) {
@@ -129,6 +135,10 @@ namespace amazon.lib {
 				var a = node(d, "attributes");
 				displayName = str(a, "displayName");
 				bool.TryParse(str(a, "hidden"), out hidden);
+				DateTime.TryParse(str(a, "createTime"), out createTime);
+				DateTime.TryParse(str(a, "lastModifiedTime"), out lastModifiedTime);
+				createUserName = str(a, "createUserName");
+				lastModifiedUserName = str(a, "lastModifiedUserName");
 				version_id = str(node(d, "relationships", "tip", "data"), "id");
 				if (version_id != null && versions != null)
 					versions.TryGetValue(version_id, out version);
