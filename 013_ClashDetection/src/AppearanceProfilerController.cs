@@ -747,7 +747,7 @@ public class AppearanceProfilerController : MonoBehaviour
                 var setRef = vim.Marker.api.SearchSets.GetSetRef(set);
                 VisualOperation vop;
                 var items = new List<Condition>(){new SetCondition(setRef, null)};
-                var selection = new SmartSelection(SmartSelectionCondition.ModeEnum.Union, items);
+                var selection = new SmartSelection(SmartSelectionCondition.ModeEnum.Selected, items);
 
 
                 if (vopData.HasValue)
@@ -779,13 +779,13 @@ public class AppearanceProfilerController : MonoBehaviour
     {
         PropertyConditionData data = default;
         PropertyCondition propCondition = new PropertyCondition(
-            PropertyCondition.FlagsEnum.Invalid,
+            default(PropertyCondition.FlagsEnum),
             null,
             null,
             null,
             PropertyCondition.TestEnum.not_equals);
         var items = new List<Condition>() { propCondition };
-        var mode = SmartSelectionCondition.ModeEnum.Intersect;
+        var mode = SmartSelectionCondition.ModeEnum.Selected;
         var selection = new SmartSelection(mode, items);
         VisualOperation vop = VisualOperation.SafeCreate(selection, VisualOpData.NONE);
         var flags = HelperV5.GetDefaultPropertyConditionFlags();
@@ -869,7 +869,7 @@ public class AppearanceProfilerController : MonoBehaviour
             // A selection whose only item is null is tested as an empty union.
             if (selection.Items.Count == 1 && selection.Items[0] == null)
             {
-                CallTestSelection(new SmartSelection(SmartSelectionCondition.ModeEnum.Union, new List<Condition>()));
+                CallTestSelection(new SmartSelection(SmartSelectionCondition.ModeEnum.Selected, new List<Condition>()));
             }
             else
             {
@@ -1205,7 +1205,7 @@ public class AppearanceProfilerController : MonoBehaviour
             sb.AppendLine(HelperV5.searchSetStatusUtil.GetNodeStatusString(mss));
             sb.AppendLine();
 
-            if (mss.Status == MarkerSearchSet.SearchSetStatus.SharedOnly)
+            if (mss.Status == MarkerSearchSet.SearchSetStatus.LinkFromSharedToPersonal)
             {
                 sb.AppendLine(string.Format(UserText.AP_WarningWindow_AdditionalText_LinkToSharedSet, mss.Name));
             }

@@ -105,7 +105,7 @@ public class AppearanceProfilerFilterData
 			options.Add(new DropdownOptions(name, null, null, delegate
 			{
 				action?.Invoke(operation.Operation);
-			}, num, isBig: true, toolTip));
+			}, num, true, "", toolTip));
 			if (DrawLineAfterOperation(operation.Operation))
 			{
 				num++;

@@ -51,8 +51,8 @@ public class FindItemsSettingsDropdownBase : DropdownWithCanvas, IInteractableCo
     protected void RefreshDropdownSizeAndPosition() {
         float preferredContentHeight = GetPreferredContentHeight();
 
-        DropdownOpener.EvalFreeVerticalSpaceAtButton(rt, null, out int above, out int below);
-        int freeSpace = Mathf.Max(above, below);
+        DropdownOpener.EvalFreeVerticalSpaceAtButton(rt, null, out float above, out float below);
+        float freeSpace = Mathf.Max(above, below);
 
         // Height is capped by the larger free space above or below the button, e.g. 5 items at 30
         // plus base 20 gives 170, cut to 120 if only 120 is free.

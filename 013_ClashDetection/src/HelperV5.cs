@@ -122,7 +122,7 @@ public static class HelperV5
 	public	static Sprite	GetIconForEntity(EntityID entityId, bool allowUnloadedLinkIcon)
 	{
 		// Without SceneProps the root node type is used for the icon.
-		var entityNodeType =	SceneProps.Instance?.GetNodeType(entityId) ?? HierarchyNodeType.HNT_Root;
+		var entityNodeType =	SceneProps.Instance?.GetNodeType(entityId) ?? HierarchyNodeType.Project;
 		return aux.Singleton<SerializedDataHolder>.Instance.objectsTreeData.GetSprite(entityNodeType, entityId, allowUnloadedLinkIcon);
 	}
 
@@ -578,7 +578,7 @@ public static class HelperV5
 	    entitiesBuffer = new List<EntityID>();
 	    if (treeModel != null) 
 		{   treeModel.GetAllSelectedAndNotPostSelected(entitiesBuffer);
-			return treeModel.GetCurrentSelection().Copy(mode:null, selection:entitiesBuffer); }
+			return new SmartSelection(treeModel.GetCurrentSelection().Mode, new List<Condition>() { new SelectionCondition(SelectionCondition.OperationEnum.Add, entitiesBuffer) }); }
 	    return null;
     }
     /// <summary>
@@ -588,7 +588,7 @@ public static class HelperV5
     {
 	    entitiesBuffer			= new List<EntityID>();
 	    if (treeModel != null) 
-		{   var mode						= SmartSelectionCondition.ModeEnum.cTree;
+		{   var mode						= SmartSelectionCondition.ModeEnum.Below;
 			treeModel.GetAllPostSelected(entitiesBuffer);						
 			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.Add, entitiesBuffer);		
 			return new SmartSelection(mode, new List<Condition>() { selectionCondition }); 	}
@@ -598,7 +598,7 @@ public static class HelperV5
 	public static	SmartSelection		GetSelection(EntityID entity)
 	{
 	    if (treeModel != null) 
-		{   var mode						= SmartSelectionCondition.ModeEnum.cTree;
+		{   var mode						= SmartSelectionCondition.ModeEnum.Below;
 			var selectionCondition			= new SelectionCondition(SelectionCondition.OperationEnum.Add, new List<EntityID>() { entity });		
 			return new SmartSelection(mode, new List<Condition>() { selectionCondition }); 	}
 	    return null;
@@ -652,11 +652,11 @@ public static class HelperV5
 	{
 		PropertyCondition.FlagsEnum flags		= default(PropertyCondition.FlagsEnum);
 		PropertyCondition.NameType category		= EntityAttributes.EvvirelNodeTypeAttrib.CategoryAsNameType;
-		PropertyCondition.TestEnum test			= PropertyCondition.TestEnum.matchCaseInsensitively;
+		PropertyCondition.TestEnum test			= PropertyCondition.TestEnum.attrib;
 		var propertyCondition					= new PropertyCondition(flags, category, null, null, test);
 		var tokens	                     		= new List<Set.Token>() { new (Set.TokenEnum.Condition, propertyCondition) };
 		var ress						        = Set.ResolutionEnum.Any;
-		var selection                           = new SmartSelection(SmartSelectionCondition.ModeEnum.cTree,  			
+		var selection                           = new SmartSelection(SmartSelectionCondition.ModeEnum.Below,  			
 										          new List<Condition>() 		{ GetSetConditionFromTokens(tokens, prune: false, filter: ress)});    				
 		var data                                = VisualOpData.CreateColor(new UnityEngine.Color32(255,255,255,255));			                                         
 		return VisualOperation.SafeCreate(selection, data);
@@ -901,7 +901,7 @@ public static class HelperV5
 		CollectUnloadedChilds(EntityID.Empty, toBeHiden);
 		if(toBeHiden.Count > 0)
 		{
-			var mode 					= SmartSelectionCondition.ModeEnum.cTree;
+			var mode 					= SmartSelectionCondition.ModeEnum.Below;
 			var selectionCondition		= new SelectionCondition(SelectionCondition.OperationEnum.Add, toBeHiden);		
 			var selection				= new SmartSelection(mode, new List<Condition>() { selectionCondition });				
 			var data					= VisualOpData.CreateParametless(VisualOperationEnum.Hide);			

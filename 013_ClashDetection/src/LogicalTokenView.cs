@@ -26,7 +26,7 @@ public class LogicalTokenView : BaseView5
         andOrLabel.text = logical == FindItems.LogicalOP.AND ? aux.UserText.AND : aux.UserText.OR;
         // The NOT marker is driven only by isNot, so a token can show both the AND/OR toggle and
         // NOT at once.
-        andOrButton.gameObject.SetActive(logical != FindItems.LogicalOP.NOT);
+        andOrButton.gameObject.SetActive(logical != FindItems.LogicalOP.EMPTY);
         notElement.gameObject.SetActive(isNot);
     }
 

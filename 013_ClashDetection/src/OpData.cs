@@ -101,7 +101,6 @@ public class OpData
             case ralveto.db.AttribBase.ValueType.DoubleVolume:
                 return OpSet.Numeric;
 
-            case ralveto.db.AttribBase.ValueType.Null:
             case ralveto.db.AttribBase.ValueType.None:
             default:
                 Debug.LogErrorFormat("Cannot determine operation set - unsupported value type {0}", vt);

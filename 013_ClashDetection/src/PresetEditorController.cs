@@ -705,24 +705,24 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
 
 
         if (!GlobalObservers.Is_Tablet.Value)
-            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Export, null, null, CMExport, enabled: true));
+            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Export, null, null, CMExport, isInteractable: true));
 
         PropertiesPresetData currentSelection = Selection.Count > 0 ? Selection.selectedPresets[0] : null;
         if (shareCommand == eShareCommand.UNSHARE)
-            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Unshare, null, null, CMUnshare, enabled: true));
+            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Unshare, null, null, CMUnshare, isInteractable: true));
         else if (shareCommand == eShareCommand.SHARE)
-            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Share, null, null, CMShare, enabled: true));
+            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Share, null, null, CMShare, isInteractable: true));
 
         if (Selection.Count == 1)
         {
-            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Duplicate, null, null, CMDuplicate, enabled: canEdit));
+            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Duplicate, null, null, CMDuplicate, isInteractable: canEdit));
 
-            options.Add(new AppProfiler.DropdownOptions(aux.UserText.PresetEditor_SetActive, null, null, CMSetActive, enabled: canEdit));
+            options.Add(new AppProfiler.DropdownOptions(aux.UserText.PresetEditor_SetActive, null, null, CMSetActive, isInteractable: canEdit));
 
-            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Rename, null, null, CMRename, enabled: canEdit && CanEditPreset(currentSelection)));
+            options.Add(new AppProfiler.DropdownOptions(aux.UserText.Rename, null, null, CMRename, isInteractable: canEdit && CanEditPreset(currentSelection)));
         }
 
-        options.Add(new AppProfiler.DropdownOptions(aux.UserText.Delete, null, null, CMDelete, enabled: hasPermissionToDelete));
+        options.Add(new AppProfiler.DropdownOptions(aux.UserText.Delete, null, null, CMDelete, isInteractable: hasPermissionToDelete));
 
 
         viewer.ContextDropdown.SetOptions(options);
@@ -852,9 +852,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
                     selectedPreset.Name = newName;
                     presetController.TryUpdatePresets(new List<PropertiesPresetData>() { selectedPreset });
                 }
-            }, 
-            onChildWindowShow: null, 
-            errorText: ""
+            }
         );
 
         // Fills the input after Show so the field starts with the current name.
@@ -1214,7 +1212,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
 		triggers.Add(new TriggerData
 			(
 				name: "Select all",
-				action: KeyCtrlAHandler,
+				callback: KeyCtrlAHandler,
 				new HotKeyConfig(KeyCode.A, KeyCode.LeftControl)
 			));
 	}

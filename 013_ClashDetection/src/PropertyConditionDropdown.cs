@@ -408,7 +408,7 @@ public class PropertyConditionDropdown : DropdownWithCanvas
     {
         float preferredHeight = GetPreferredContentHeight();
 
-        int availableTopHeight, availableBottomHeight;
+        float availableTopHeight, availableBottomHeight;
         DropdownOpener.EvalFreeVerticalSpaceAtButton(rt, null, out availableTopHeight, out availableBottomHeight);
         // Opens on the side with more room, with the height capped to that room. Ties go to the
         // bottom.

@@ -558,7 +558,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
         // set it contains.
         var selectedSetsToVisualOP = SelectionData.GetSelectedSearchSetsOrSetsFromSelectedFolders();
         SSet.DataBridge.BuildConditionList(
-            Set.ResolutionEnum.Level1,
+            Set.ResolutionEnum.Any,
             selectedSetsToVisualOP,
             (result, condition, errors) =>
             {
@@ -1683,7 +1683,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
     {
         var selected = SelectionData.GetSelectedSearchSetsOrSetsFromSelectedFolders();
         SSet.DataBridge.BuildConditionListWitoutLoadSets(
-            Set.ResolutionEnum.Level1,
+            Set.ResolutionEnum.Any,
             selected,
             (result, condition) =>
             {
@@ -1729,7 +1729,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
             set,
             result =>
             {
-                if (result == SceneBuilder.TreeModelResult.REQUESTED_OPERATION_SUCCESSED)
+                if (result == SceneBuilder.TreeModelResult.OK)
                 {
                     SSet.DataBridge.AddSearchSets(new List<MarkerSearchSet>() { mss });
 

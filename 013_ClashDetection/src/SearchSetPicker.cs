@@ -95,7 +95,7 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
         vim.Marker.api.SearchSets.OnAdded += SearchSets_OnAddSets;
         vim.Marker.api.SearchSets.OnDeleted += SearchSets_OnRemoveSets;
         vim.Marker.api.SearchSets.OnChanged += SearchSets_OnChangeSets;
-        VisibleProp.RegisterUI5Msg();
+        iGUIHelper.RegisterUI5Msg(VisibleProp);
         LoadedProject.OnProjectWasChanged += (was, now) => OnLoadedProjectChange_Handler();
 
         presenterNameSettings = view.RowPrefab.Name.GetGenerationSettings(new Vector2(0, HelperV5.UIElementHeight));

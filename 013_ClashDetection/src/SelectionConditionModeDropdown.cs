@@ -90,7 +90,7 @@ public class SelectionConditionModeDropdown : DropdownWithCanvas, IInteractableC
             bool shouldHidePreferredLine = false;
             if (value)
             {
-                DropdownHelper.Placement placement = DropdownOpener.UpdatePositionByRectButtonPreferBottom(dropdownRT, rt, null);
+                DropdownHelper.PositioningSide placement = DropdownOpener.UpdatePositionByRectButtonPreferBottom(dropdownRT, rt, null);
                 // When the list opens above the control, the underline moves to first sibling so
                 // it draws beneath the other children; otherwise it draws last, on top.
                 shouldHidePreferredLine = !DropdownHelper.IsBottom(placement);

@@ -48,9 +48,8 @@ public static class SelectionResolver
             {
                 return _entity;
             }
-            else if (nodeType == DB::HierarchyNodeType.IFC_site ||
-                     nodeType == DB::HierarchyNodeType.Layer ||
-                     nodeType == DB::HierarchyNodeType.file)
+            else if (nodeType == DB::HierarchyNodeType.Model ||
+                     nodeType == DB::HierarchyNodeType.Layer)
             {
                 break;
             }
@@ -68,7 +67,7 @@ public static class SelectionResolver
         {
             var _entity = nodes[i];
             var nodeType = SceneProps.Instance.GetNodeType(_entity);
-            if (nodeType == DB::HierarchyNodeType.IFC_site || nodeType == DB::HierarchyNodeType.Layer || nodeType == DB::HierarchyNodeType.file)
+            if (nodeType == DB::HierarchyNodeType.Model || nodeType == DB::HierarchyNodeType.Layer)
             {
                 return lastRevOb;
             }
@@ -93,7 +92,7 @@ public static class SelectionResolver
             {
                 return _entity;
             }
-            else if (nodeType == DB::HierarchyNodeType.file)
+            else if (nodeType == DB::HierarchyNodeType.Model)
             {
                 return lastRevOb;
             }
@@ -114,7 +113,7 @@ public static class SelectionResolver
         {
             var _entity = nodes[i];
             var nodeType = SceneProps.Instance.GetNodeType(_entity);
-            if (nodeType == DB::HierarchyNodeType.file)
+            if (nodeType == DB::HierarchyNodeType.Model)
             {
                 return _entity;
             }

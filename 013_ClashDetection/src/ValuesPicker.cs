@@ -302,8 +302,7 @@ public class ValuesPicker : MonoBehaviour, IInteractableConsumer
 
         // The same natural-order comparer is passed for both string comparisons, so captions such
         // as "2" sort before "10".
-        itemsList = new GroupsListGeneric<Presenter>(listBuilder, GetDelimeter, stringComparer, stringComparer,
-            overrideSortOrderIndiceforMultioperations: false);
+        itemsList = new GroupsListGeneric<Presenter>(listBuilder, GetDelimeter, stringComparer, stringComparer);
 
         itemsList.OnItemsSelectedByEnterWithFirstItem += HandleItemsSelectedByEnter;
 

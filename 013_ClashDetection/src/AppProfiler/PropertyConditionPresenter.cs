@@ -248,7 +248,7 @@ namespace AppProfiler
         {
             return SceneBuilder.VisualOperation.SafeCreate(
                 new SceneBuilder.SmartSelection(
-                    SmartSelectionCondition.ModeEnum.SearchSet,
+                    SmartSelectionCondition.ModeEnum.Selected,
                     new List<Condition>() {GetCondition()}), opData);
         }
 

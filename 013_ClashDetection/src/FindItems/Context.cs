@@ -95,7 +95,7 @@ namespace FindItems
 		/// </summary>
 		public void AddUnpackedSearchset(GroupPresenter group, Set sSet)
 		{
-			if (sSet.Expression.Any(x => x.Type == Set.TokenEnum.SECTIONBOX))
+			if (sSet.Expression.Any(x => x.Type == Set.TokenEnum.SEARCH_IN))
 				aux.Trace.Warning(aux.UserText.GetLocalizedString("Search within part could not be included"));
 
 			if (sSet.Expression.Count > 1)
@@ -152,9 +152,9 @@ namespace FindItems
 		/// </summary>
 		private void RefreshFlagsStateFromList()
 		{
-			FlagState caption = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.CAPTION);
-			FlagState comment = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.COMMENT);
-			FlagState caseSensitive = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueCase);
+			FlagState caption = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueCase);
+			FlagState comment = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueCharacterWidths);
+			FlagState caseSensitive = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueDiacritics);
 
 			view.flagsDropdown.SetState(caption.GetOppositeOrSome(), comment.GetOppositeOrSome(), caseSensitive.GetOppositeOrSome());
 		}

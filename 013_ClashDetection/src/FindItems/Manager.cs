@@ -542,9 +542,9 @@ namespace FindItems
         private PropertyCondition.FlagsEnum ModifyFlagsByCurrentButtonsState(PropertyCondition.FlagsEnum originalFlags)
         {
             var flags = originalFlags;
-            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.FIL_DISPLAYED);
-            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.FIL_FRAGMENT);
-            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.FIL_CULLED);
+            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.IgnoreStringValueCase);
+            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.IgnoreStringValueCharacterWidths);
+            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.IgnoreStringValueDiacritics);
             return flags;
         }
 

@@ -23,9 +23,9 @@ namespace FindItems
         private string titleCaption;
         private string statusCaption;
         /// <summary>
-        /// A set that was not loaded reads as NormalEmpty, which counts as a blocking error.
+        /// A set that was not loaded reads as BrokenLink, which counts as a blocking error.
         /// </summary>
-        private MarkerSearchSet.SearchSetStatus statusEnum => cachedMss != null ? cachedMss.Status : MarkerSearchSet.SearchSetStatus.NormalEmpty;
+        private MarkerSearchSet.SearchSetStatus statusEnum => cachedMss != null ? cachedMss.Status : MarkerSearchSet.SearchSetStatus.BrokenLink;
 
         public SearchSetConditionPresenter(SearchSetConditionView prefab, bool isInGroup): base(prefab, isInGroup)
         {
@@ -34,9 +34,9 @@ namespace FindItems
 
         public override void GetBlockerErrors(List<string> errorOutputList)
         {
-            // Empty sets, normal or special, block the search, and their status text is the error
+            // Broken or recursive links block the search, and their status text is the error
             // shown.
-            if (statusEnum == MarkerSearchSet.SearchSetStatus.NormalEmpty || statusEnum == MarkerSearchSet.SearchSetStatus.SpecialEmpty)
+            if (statusEnum == MarkerSearchSet.SearchSetStatus.BrokenLink || statusEnum == MarkerSearchSet.SearchSetStatus.RecursiveLink)
             {
                 errorOutputList.Add(statusCaption);
             }

@@ -378,9 +378,9 @@ namespace FindItems
 				{
 					SetRef setNodeReference = setCondition.Ref;
 					var loadedSearchSet = setNodeReference == null ? null : vim.Marker.api.SearchSets.GetLoaded(setNodeReference.GUID);
-					var loadedStatus = loadedSearchSet?.Status ?? vim.MarkerSearchSet.SearchSetStatus.MISSING_NODE;
+					var loadedStatus = loadedSearchSet?.Status ?? vim.MarkerSearchSet.SearchSetStatus.BrokenLink;
 
-					if (loadedStatus == vim.MarkerSearchSet.SearchSetStatus.MISSING_NODE || loadedStatus == vim.MarkerSearchSet.SearchSetStatus.DIFFERENT_SCENE)
+					if (loadedStatus == vim.MarkerSearchSet.SearchSetStatus.BrokenLink)
 					{
 						string msg;
 						if (loadedSearchSet == null)

@@ -128,7 +128,7 @@ namespace PropsHelper
 			// The GUID is captured so a rename confirmed after switching to another preset does
 			// not rename the wrong one.
 			var presetID = CurrentPreset.GUID;
-			InputWindow.Instance.Show(inputWindowConnector, caption, prompt, "", onCancel: delegate (string str) { }, onOK: delegate (string str)
+			InputWindow.Instance.Show(inputWindowConnector, caption, prompt, "", onEdit: delegate (string str) { }, onSuccess: delegate (string str)
 			{
 				if (CurrentPreset.GUID == presetID)
 				{

@@ -263,7 +263,7 @@ namespace SSet
 
         private static SceneBuilder.SmartSelection ConditionOnSmartSelection(Condition condition)
         {
-            return new SceneBuilder.SmartSelection(SmartSelectionCondition.ModeEnum.M3D, new List<Condition>() { condition });
+            return new SceneBuilder.SmartSelection(SmartSelectionCondition.ModeEnum.Selected, new List<Condition>() { condition });
         }
     }
 }
