@@ -2,6 +2,7 @@
 // Visualizer, the style controllers and the screens that read and edit their fields).
 using System;
 using System.Linq;
+using aux;
 using Daltalia.Localization;
 using iGUI;
 using ui.common;
@@ -126,7 +127,8 @@ namespace ui.text
 		#region [Focus]
 		public bool Focused
 		{
-			get { return FocusManager.Instance != null && FocusManager.Instance.FocusedControl == this; }
+			// No control can hold the focus before focus() made the FocusManager, so none is looked up.
+			get { return Singleton<FocusManager>.IsInstantiated() && FocusManager.Instance.FocusedControl == this; }
 		}
 
 		public void focus()
