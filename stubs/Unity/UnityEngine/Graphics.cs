@@ -161,6 +161,15 @@ namespace UnityEngine
 			System.Runtime.InteropServices.Marshal.Copy(data, bytes, 0, size);
 			LoadRawTextureData(bytes);
 		}
+		// Raw data of one mip level, as LoadRawTextureData reads it; only level 0 is kept here.
+		public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+		{
+			if (mipLevel != 0) return;
+			int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
+			var bytes = new byte[(data.Length - sourceDataStartIndex) * size];
+			Buffer.BlockCopy(data, sourceDataStartIndex * size, bytes, 0, bytes.Length);
+			LoadRawTextureData(bytes);
+		}
 		int BytesPerPixel => format == TextureFormat.RGB24 ? 3 : 4;
 
 		public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
