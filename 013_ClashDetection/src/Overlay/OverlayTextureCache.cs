@@ -129,7 +129,7 @@ namespace Overlay
         /// </summary>
         private Texture2D CreateTexture(byte[] data)
         {
-            var texture = NewTextureCompatibleWithPDFRender(256, 256, false);
+            var texture = VectorDocumentProcessor.NewTextureCompatibleWithPDFRender(256, 256, false);
             texture.filterMode = FilterMode.Bilinear;
             texture.wrapMode = TextureWrapMode.Clamp;
             texture.SetPixelData(data, 0);
@@ -314,8 +314,8 @@ namespace Overlay
             
             // Needed for cases when sheets are being synchronized
             var bins = docChanges[index].fields;
-            // Only changes to Bin_Items invalidate the cached tiles.
-            if ((bins & Project.DocumentChange.Fields.Bin_Items) != 0)
+            // Only changes to the body (the sheet's items) invalidate the cached tiles.
+            if ((bins & Project.DocumentChange.Field.Body) != 0)
             {
                 await DropCache(_sheetGuid);
             }
