@@ -172,5 +172,27 @@ namespace amazon.lib
         }
       }
     }
+
+    /// <summary>
+    /// The bytes a project's local cache takes (its project folder with everything in it),
+    /// counted off the calling thread and answered on the main thread; 0 when it has none.
+    /// </summary>
+    public static void RequestProjectCacheSize(ralveto.ProjectReference reference, Action<ralveto.ProjectReference, long> answer)
+    {
+      System.Threading.Tasks.Task.Run(() =>
+      {
+        long size = 0;
+        try
+        {
+          if (reference != null && !string.IsNullOrEmpty(reference.FolderName))
+            size = ralveto.Utils.DirectorySize(ralveto.ProjectReference.MakeProjectDir(reference.FolderName));
+        }
+        catch (Exception e)
+        {
+          Log.Write("RequestProjectCacheSize: {0}", e.Message);
+        }
+        vim.MainThreadActions.Add(() => answer?.Invoke(reference, size));
+      });
+    }
   }
 }
