@@ -301,7 +301,7 @@ public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 				DataSize = size;
 			};
 			IsGettingSizeProcessActive = true;
-			Utils.RequestProjectCacheSize(_adapter.item.Reference, sizeCallback);
+			amazon.lib.Utils.RequestProjectCacheSize(_adapter.item.Reference, sizeCallback);
 			string uuid = Adapter.item?.CloudUUID;
 			Action<ResultInfo, List<LinkPreset>> linkPresetsCallback = (result, list) =>
 			{
