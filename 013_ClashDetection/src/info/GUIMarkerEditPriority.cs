@@ -167,9 +167,9 @@ namespace info
         private void CreatePriorityes()
         {
             var issuesPriorityes = new List<vim.Marker.PriorityEnum>();
+            issuesPriorityes.Add(vim.Marker.PriorityEnum.Blocker);
             issuesPriorityes.Add(vim.Marker.PriorityEnum.Critical);
             issuesPriorityes.Add(vim.Marker.PriorityEnum.Major);
-            issuesPriorityes.Add(vim.Marker.PriorityEnum.Normal);
             issuesPriorityes.Add(vim.Marker.PriorityEnum.Minor);
             issuesPriorityes.Add(vim.Marker.PriorityEnum.Trivial);
             // The order added here is the order shown in the list, with None at the bottom.
