@@ -53,7 +53,7 @@ public sealed partial class SceneBuilder
         public bool IsLink(EntityID id);
         public bool IsLinkLoaded(EntityID id);
         /// <param name="loaded">null - все, true - только загруженные, false - только НЕ загруженные</param>
-        public List<EntityID> GetAllLinks(bool? loaded);
+        public List<EntityID> GetAllLinks(bool? loaded = null);
         /// <summary>Означает загружается ли сейчас сцена, или выполняется поиск по свойствам?</summary>
         public bool IsBusy { get; }
         public void RequestCancel(TreeModelCancelToken token = null);

@@ -60,7 +60,7 @@ public sealed partial class SceneBuilder
 		int GetPostSelected(List<EntityID> buffer, int indx, int count);
 		Task<TreeModelResultQuickAttribValues> GetQuickAttribValuesAsync(List<EntityID> entities, List<ralveto.db.AttribBase> attribs, bool cached, ralveto.db.AttribBase.FlagsEnum flags, TreeModelCancelToken token = null, double timeout_sec = 0, bool Internal = false);
 		Task<TreeModelResultQuickAttribValues> GetQuickAttribValuesAsync(List<EntityID> entities, List<ralveto.db.AttribBase> attribs, TreeModelCancelToken token = null, double timeout_sec = 0);
-		int GetSelected(List<EntityID> buffer, int indx, int count);
+		int GetSelected(List<EntityID> buffer, int indx = 0, int count = int.MaxValue);
 		bool GetSelectionStorageItemLIIL(EntityID entityId, out vim.SearchProto.SelectionStorageItemLIIL item);
 		void GetUnloadLoadHeads(out List<EntityID> unload, out List<EntityID> load, out List<EntityID> all);
 		List<VisualOperation> GetVisualOperations();
@@ -72,7 +72,7 @@ public sealed partial class SceneBuilder
 		bool IsHeadLoaded(EntityID entityID);
 		bool IsLowestHead(EntityID entityID);
 		EntityID? LastInteracted { get; }
-		vim.LinkPreset LinkPreset_CreateFromCurrent(string name);
+		vim.LinkPreset LinkPreset_CreateFromCurrent(string name = null);
 		List<EntityID> LinkPreset_GetHeadLoaded(vim.LinkPreset linkPreset);
 		bool LinkPreset_IsAllHeadsLoaded(vim.LinkPreset linkPreset);
 		Task<TreeModelResult> PrepareForSaveAsync(vim.MarkerSearchSet mss, Search.Set set, TreeModelCancelToken token = null, double timeout_sec = 0);
