@@ -265,7 +265,7 @@ public class VRManager : MonoBehaviour
     {
         settings.QualityLevel qualityLevel = SettingsService.Instance.CurrentSettings.OverallQuality;
 
-        // Minimum/Low render eyes at 0.8, VeryHigh/Ultra at 1.5, others at 1.0.
+        // Fastest/Fast render eyes at 0.8, Beautiful/Fantastic at 1.5, others at 1.0.
         if (qualityLevel == settings.QualityLevel.Fastest || qualityLevel == settings.QualityLevel.Fast)
             XRSettings.eyeTextureResolutionScale = 0.8f;
         else if (qualityLevel == settings.QualityLevel.Beautiful || qualityLevel == settings.QualityLevel.Fantastic)
