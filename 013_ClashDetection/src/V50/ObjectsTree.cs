@@ -1660,12 +1660,12 @@ namespace V50
         }
 
         /// <summary>
-        /// PREDICAMENT becomes user or auto. AUTO is only promoted to user; it is never demoted. A
+        /// A node not expanded (NOT) becomes user or auto. AUTO is only promoted to user; it is never demoted. A
         /// user expansion is never overridden here.
         /// </summary>
         private static void ApplyExpandByUser(ObjectsTreeNodeRegular node, bool expandByUser)
         {
-            if (node.expandPriority == ObjectsTreeNodeRegular.ExpandPriority.PREDICAMENT)
+            if (node.expandPriority == ObjectsTreeNodeRegular.ExpandPriority.NOT)
             {
                 if (expandByUser)
                 {
