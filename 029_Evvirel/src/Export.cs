@@ -62,9 +62,12 @@ namespace Evvirel
                             export.ExportModelSpace(doc.Database);
                         if (export_args.export_params.sheets && !m_pb.isCanceled)
                         {
-                            var sheets = new List<SSheet>();
+                            // the sheets asked for: every sheet the picker lists, or those the user checked (their ids)
+                            var sheets = export_args.export_params.all_sheets
+                                ? SheetsExport.GetAllSheetsRecurse(SheetsExport.GetSheetsLit(null, true, null, m_pb), new List<SSheet>())
+                                : (export_args.export_params.int_sheets ?? new List<int>()).Select(id => new SSheet { id = id }).ToList();
                             SheetsExport.GetSheetsLit(vsheets, export_args.export_params.all_sheets, sheets, m_pb);
-                            previews = sheets.Count > 0;
+                            previews = vsheets.Sheets.Items?.Count > 0;
                         }
                         project.planesExp = vsheets;
                     }

@@ -50,9 +50,7 @@ namespace Evvirel
 
             try
             {
-                Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
-                ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr =
-                    (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);
+                ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = new ACSMCOMPONENTS23Lib.AcSmSheetSetMgr();
 
                 ACSMCOMPONENTS23Lib.IAcSmEnumDatabase iter = sheetSetMgr.GetDatabaseEnumerator();
                 for (ACSMCOMPONENTS23Lib.AcSmDatabase database = iter.Next(); database != null; database = iter.Next())
@@ -99,8 +97,7 @@ namespace Evvirel
                             {
                                 if( !Utils.IsSheetSetLoaded( item.value ) )
                                 {
-                                    Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
-                                    ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);;
+                                    ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = new ACSMCOMPONENTS23Lib.AcSmSheetSetMgr();
                                     sheetSetMgr.OpenDatabase(item.value, true);
                                     // This path is remembered so that GetSheetsLit can reopen the
                                     // sheet set if the manager later reports no open databases.
@@ -157,8 +154,7 @@ namespace Evvirel
 					}
                 }
 
-				Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
-				ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);
+				ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = new ACSMCOMPONENTS23Lib.AcSmSheetSetMgr();
 
 				ACSMCOMPONENTS23Lib.IAcSmEnumDatabase iter = sheetSetMgr.GetDatabaseEnumerator();
 				iter.Reset();
@@ -981,8 +977,7 @@ namespace Evvirel
 			// A sheet is identified by drawing file name without extension plus the current layout
 			// name. Drawings with the same name in different folders cannot be told apart.
 			string layout_name = Autodesk.AutoCAD.DatabaseServices.LayoutManager.Current.CurrentLayout;
-			Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
-			ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);
+			ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = new ACSMCOMPONENTS23Lib.AcSmSheetSetMgr();
 
 			ACSMCOMPONENTS23Lib.IAcSmEnumDatabase iter = sheetSetMgr.GetDatabaseEnumerator();
 			for (ACSMCOMPONENTS23Lib.AcSmDatabase database = iter.Next(); database != null; database = iter.Next())
@@ -1142,8 +1137,7 @@ namespace Evvirel
 
 		public static bool OpenSheet_AcSmSheet(vim.SMarker.Sheet mar)
 		{
-			Type type = Type.GetTypeFromCLSID(new System.Guid(CLSID_AcSmSheetSetMgr));
-			ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = (ACSMCOMPONENTS23Lib.AcSmSheetSetMgr)Activator.CreateInstance(type);
+			ACSMCOMPONENTS23Lib.AcSmSheetSetMgr sheetSetMgr = new ACSMCOMPONENTS23Lib.AcSmSheetSetMgr();
 			string my_acLayoutMgr = Autodesk.AutoCAD.DatabaseServices.LayoutManager.Current.CurrentLayout;
 			ACSMCOMPONENTS23Lib.IAcSmEnumDatabase iter = sheetSetMgr.GetDatabaseEnumerator();
 			for (ACSMCOMPONENTS23Lib.AcSmDatabase database = iter.Next(); database != null; database = iter.Next())

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using SQLite;
 using Tests.Shared;
 using Xunit;
@@ -81,6 +82,66 @@ namespace AutoCAD.Tests
 
                 var hierarchy = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy");
                 Assert.Equal(new[] { zeroLayer, wallsLayer }.OrderBy(x => x), solids.Select(s => hierarchy.Single(h => h.id == s).parent).OrderBy(x => x));
+            }
+        }
+        [Fact]
+        public void AllSheetsArePlottedToPdfTheSheetSetsAndTheActiveDrawings()
+        {
+            // a sheet set open in the Sheet Set Manager: sheet "A101" on the layout "Layout1" of the drawing A101.dwg
+            var sheetDwg = Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, "A101.dwg");
+            File.WriteAllText(sheetDwg, "");
+            var sheetSet = new ACSMCOMPONENTS23Lib.AcSmDatabase { FileName = "Plans.dst" };
+            sheetSet.SheetSet.Name = "Plans";
+            sheetSet.SheetSet.Components.Add(new ACSMCOMPONENTS23Lib.AcSmSheet { Name = "A101", Number = "1", Handle = "1F", Layout = { FileName = sheetDwg, Name = "Layout1" } });
+            ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Add(sheetSet);
+            ExportedProject.Create("plan_sheets", out int revisionId, out int documentId);
+            var args = new vim.ExportArgs { project_folder_name = "plan_sheets", project_revision_id = revisionId, document_cad_id = documentId,
+                export_params = new vim.ExportParams { sheets = true, all_sheets = true } };
+            string sheetFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                sheetFolder = prj.GetSheetFolderPath();
+            }
+            // The service's preview generator makes each printed sheet's thumbnail; it isn't running here.
+            var printed = new List<string>();
+            bool exporting = true;
+            var previews = new Thread(() =>
+            {
+                while (Volatile.Read(ref exporting))
+                {
+                    foreach (var pdf in Directory.Exists(sheetFolder) ? Directory.GetFiles(sheetFolder, "*.pdf") : new string[0])
+                        if (!printed.Contains(pdf) && Directory.Exists(Path.Combine(sheetFolder, ".thumbnails")))
+                        {
+                            printed.Add(pdf);
+                            File.WriteAllBytes(Path.Combine(sheetFolder, ".thumbnails", Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
+                        }
+                    Thread.Sleep(20);
+                }
+            });
+            previews.Start();
+            try
+            {
+                var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+                Assert.Equal(0, answer.res);
+            }
+            finally
+            {
+                Volatile.Write(ref exporting, false);
+                previews.Join();
+                ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Remove(sheetSet);
+            }
+
+            // each plotted on its layout's paper (A3 landscape, in points); the sheet's drawing closed again
+            Assert.Equal(2, printed.Count);
+            Assert.All(printed.Select(File.ReadAllText), pdf => { Assert.StartsWith("%PDF-", pdf); Assert.Contains("/MediaBox [0 0 1190.55 841.89]", pdf); });
+            Assert.DoesNotContain(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager, d => d.Name == sheetDwg);
+            Assert.Same(host.Doc, Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                Assert.Equal("A101", prj.GetSheet("1F").body.sheet.number);
+                Assert.Equal("Plan", prj.GetSheet("Plan").body.sheet.number);
             }
         }
     }

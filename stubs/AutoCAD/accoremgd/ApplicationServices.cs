@@ -1,6 +1,7 @@
 // Stand-in for AutoCAD's core assembly accoremgd: the application with its open documents, each a drawing
-// database with an editor (current view, pick-first selection), the system variables, the plotting and
-// publishing services (which write no files: printing is the host's), and the property inspector.
+// database with an editor (current view, pick-first selection), the system variables, the plotting services
+// (the plot engine writes a minimal PDF of the plotted layout's paper size; the publisher writes nothing), and the
+// property inspector.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,6 +10,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
@@ -130,7 +132,9 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static object GetSystemVariable(string name) =>
             sysvars.TryGetValue(name, out var v) ? v : throw new ArgumentException("eInvalidInput: " + name);
         public static object TryGetSystemVariable(string name) => sysvars.TryGetValue(name, out var v) ? v : null;
-        public static void SetSystemVariable(string name, object value) => sysvars[name] = value;
+        /// <summary>Sets a variable, kept in its own type (an int set into a short variable stays a short).</summary>
+        public static void SetSystemVariable(string name, object value) =>
+            sysvars[name] = sysvars.TryGetValue(name, out var old) && old != null ? Convert.ChangeType(value, old.GetType()) : value;
         public static void UpdateScreen() { }
         /// <summary>The host's idle loop: AutoCAD raises Idle when it waits for input.</summary>
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
@@ -253,16 +257,43 @@ namespace Autodesk.AutoCAD.PlottingServices
         public void Dispose() { }
     }
 
-    /// <summary>The plot engine: the stand-in renders nothing (printing is the host's).</summary>
+    /// <summary>The plot engine, plotting to a file as the "DWG To PDF" device does: the stand-in has no renderer,
+    /// so it writes a minimal PDF of one blank page a plotted layout, of the layout's paper size (mm, turned by its
+    /// plot rotation).</summary>
     public class PlotEngine : IDisposable
     {
+        string file;
+        readonly List<Point2d> pages = new List<Point2d>();
         public void BeginPlot(PlotProgressDialog dlg, object parameters) { }
-        public void BeginDocument(PlotInfo info, string documentName, object parameters, int copies, bool plotToFile, string fileName) { }
-        public void BeginPage(PlotPageInfo pageInfo, PlotInfo info, bool lastPage, object parameters) { }
+        public void BeginDocument(PlotInfo info, string documentName, object parameters, int copies, bool plotToFile, string fileName) { file = plotToFile ? fileName : null; }
+        public void BeginPage(PlotPageInfo pageInfo, PlotInfo info, bool lastPage, object parameters)
+        {
+            using (var t = info.Layout.Database.TransactionManager.StartTransaction())
+            {
+                var layout = (Layout)t.GetObject(info.Layout, OpenMode.ForRead);
+                var turned = layout.PlotRotation == PlotRotation.Degrees090 || layout.PlotRotation == PlotRotation.Degrees270;
+                pages.Add(turned ? new Point2d(layout.PlotPaperSize.Y, layout.PlotPaperSize.X) : layout.PlotPaperSize);
+            }
+        }
         public void BeginGenerateGraphics(object parameters) { }
         public void EndGenerateGraphics(object parameters) { }
         public void EndPage(object parameters) { }
-        public void EndDocument(object parameters) { }
+        public void EndDocument(object parameters)
+        {
+            if (file == null || pages.Count == 0) return;
+            var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            void Obj(string body) { offsets.Add(pdf.Length); pdf.Append(offsets.Count).Append(" 0 obj\n").Append(body).Append("\nendobj\n"); }
+            Obj("<< /Type /Catalog /Pages 2 0 R >>");
+            Obj("<< /Type /Pages /Kids [" + string.Join(" ", pages.Select((p, i) => (3 + i) + " 0 R")) + "] /Count " + pages.Count + " >>");
+            foreach (var p in pages)
+                Obj(FormattableString.Invariant($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {p.X * 72 / 25.4:0.##} {p.Y * 72 / 25.4:0.##}] >>"));
+            var xref = pdf.Length;
+            pdf.Append("xref\n0 ").Append(offsets.Count + 1).Append("\n0000000000 65535 f \n");
+            foreach (var o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
+            pdf.Append("trailer\n<< /Size ").Append(offsets.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            File.WriteAllText(file, pdf.ToString(), System.Text.Encoding.ASCII);
+        }
         public void EndPlot(object parameters) { }
         public void Dispose() { }
     }
