@@ -144,5 +144,65 @@ namespace AutoCAD.Tests
                 Assert.Equal("Plan", prj.GetSheet("Plan").body.sheet.number);
             }
         }
+        [Fact]
+        public void VerticalsPropertiesAreExportedArchitecturePropertySetsPlant3dPartSizesCivil3dPartData()
+        {
+            // AutoCAD Architecture (its roaming folder names it) with a drawing of a wall holding a property set, a Plant 3D pipe and a Civil 3D pipe
+            var db = new Autodesk.AutoCAD.DatabaseServices.Database(true, false);
+            using (var t = db.TransactionManager.StartTransaction())
+            {
+                var blocks = (Autodesk.AutoCAD.DatabaseServices.BlockTable)t.GetObject(db.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                var modelSpace = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)t.GetObject(blocks[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
+                var wall = new Autodesk.AutoCAD.DatabaseServices.Solid3d();
+                wall.CreateBox(4000, 200, 3000);
+                modelSpace.AppendEntity(wall);
+                var wallData = new Autodesk.Aec.PropertyData.DatabaseServices.PropertySetDefinition { Name = "Wall Data" };
+                wallData.Definitions.Add(new Autodesk.Aec.PropertyData.DatabaseServices.PropertyDefinition { Name = "FireRating" });
+                db.AddDBObject(wallData);
+                var values = new Autodesk.Aec.PropertyData.DatabaseServices.PropertySet { PropertySetDefinition = wallData.Id };
+                values.Values["FireRating"] = "2h";
+                db.AddDBObject(values);
+                Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.AddPropertySet(wall, values);
+                var pipe = new Autodesk.ProcessPower.PnP3dObjects.Part();
+                pipe.PartSizeProperties.Values["Size"] = "4\"";
+                pipe.PartSizeProperties.Values["Spec"] = "CS300";
+                modelSpace.AppendEntity(pipe);
+                var sewer = new Autodesk.Civil.DatabaseServices.Part { PartDescription = "300 mm Concrete Pipe" };
+                sewer.PartData.Fields.Add(new Autodesk.Civil.DatabaseServices.PartDataField { Name = "PipeMaterial", Description = "Pipe Material", DataType = Autodesk.Civil.DatabaseServices.PartCatalogDataType.String, Value = "Concrete" });
+                modelSpace.AppendEntity(sewer);
+                t.Commit();
+            }
+            var docs = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+            var doc = docs.Add(new Autodesk.AutoCAD.ApplicationServices.Document(Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, "Site.dwg"), db));
+            var services = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current;
+            services.RoamableRootFolder = @"Autodesk\ACA 2025\enu";
+            ExportedProject.Create("site", out int revisionId, out int documentId);
+            var args = new vim.ExportArgs { project_folder_name = "site", project_revision_id = revisionId, document_cad_id = documentId, export_params = new vim.ExportParams { model3d = true } };
+            try { Assert.Equal(0, vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args))).res); }
+            finally
+            {
+                services.RoamableRootFolder = "AutoCAD";
+                doc.CloseAndDiscard();
+                docs.MdiActiveDocument = host.Doc;
+            }
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                branchFolder = prj.CurrentBranchFolderPath();
+            }
+            var propsFile = Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories)
+                .Single(f => f.Contains(Path.DirectorySeparatorChar + ".scene" + Path.DirectorySeparatorChar));
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var props = Props(dbc).Select(p => (p.category, p.name, p.value)).ToList();
+                Assert.Contains(("Wall Data", "FireRating", "2h"), props);
+                Assert.Contains(("Plant 3D", "Size", "4\""), props);
+                Assert.Contains(("Plant 3D", "Spec", "CS300"), props);
+                Assert.Contains(("Part Data", "Part Description", "300 mm Concrete Pipe"), props);
+                Assert.Contains(("Part Data", "Pipe Material", "Concrete"), props);
+            }
+        }
     }
 }
