@@ -66,5 +66,17 @@ namespace AutoCAD.Tests
                 Application.DocumentManager.MdiActiveDocument = host.Doc;
             }
         }
+        [Fact]
+        public void FileDescriptionNamesTheOpenSheetSets()
+        {
+            var sheetSet = new ACSMCOMPONENTS23Lib.AcSmDatabase { FileName = "Plans.dst" };
+            ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Add(sheetSet);
+            try
+            {
+                var desc = vim.ObjectDescripData.Deserialize(host.Request("rpcRequestGetFileDesc", null));
+                Assert.Equal("Plans.dst", Assert.Single(desc.descriptions, d => d.key.StartsWith("SHEETSET")).value);
+            }
+            finally { ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Remove(sheetSet); }
+        }
     }
 }

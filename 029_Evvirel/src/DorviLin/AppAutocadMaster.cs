@@ -1,3 +1,6 @@
+using System;
+using System.Windows.Threading;
+
 namespace DorviLin
 {
     /// <summary>
@@ -19,6 +22,20 @@ namespace DorviLin
                 Evvirel.MarkersApp.Instance
             )
         {
+        }
+
+        /// <summary>
+        /// The service GUI's request for the open drawing's description (its open sheet sets, the Plant 3D
+        /// project), answered by the plug-in's OnGetFileDesc on the plug-in's thread.
+        /// </summary>
+        public void rpcRequestGetFileDesc(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            if (!setRpcActive()) answer(null);
+            else
+            {
+                Action<byte[]> doAnswer = b => { clearRpcActive(); answer(b); };
+                Evvirel.MarkersApp.Instance.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => Evvirel.MarkersApp.Instance.OnGetFileDesc(from, data, doAnswer)));
+            }
         }
     }
 }
