@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Autodesk.AutoCAD.Geometry;
 using SQLite;
 using Tests.Shared;
 using Xunit;
@@ -145,9 +146,9 @@ namespace AutoCAD.Tests
             }
         }
         [Fact]
-        public void VerticalsPropertiesAreExportedArchitecturePropertySetsPlant3dPartSizesCivil3dPartData()
+        public void VerticalsAreExportedArchitecturePropertySetsPlant3dPartSizesCivil3dPartDataAndSurfaceElevations()
         {
-            // AutoCAD Architecture (its roaming folder names it) with a drawing of a wall holding a property set, a Plant 3D pipe and a Civil 3D pipe
+            // AutoCAD Architecture (its roaming folder names it) with a drawing of a wall holding a property set, a Plant 3D pipe, a Civil 3D pipe and surface
             var db = new Autodesk.AutoCAD.DatabaseServices.Database(true, false);
             using (var t = db.TransactionManager.StartTransaction())
             {
@@ -170,6 +171,11 @@ namespace AutoCAD.Tests
                 var sewer = new Autodesk.Civil.DatabaseServices.Part { PartDescription = "300 mm Concrete Pipe" };
                 sewer.PartData.Fields.Add(new Autodesk.Civil.DatabaseServices.PartDataField { Name = "PipeMaterial", Description = "Pipe Material", DataType = Autodesk.Civil.DatabaseServices.PartCatalogDataType.String, Value = "Concrete" });
                 modelSpace.AppendEntity(sewer);
+                // a Civil 3D TIN surface of a low and a high triangle
+                var ground = new Autodesk.Civil.DatabaseServices.TinSurface();
+                ground.AddFace(new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(0, 1000, 0));
+                ground.AddFace(new Point3d(1000, 0, 900), new Point3d(1000, 1000, 1000), new Point3d(0, 1000, 1000));
+                modelSpace.AppendEntity(ground);
                 t.Commit();
             }
             var docs = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
@@ -192,6 +198,10 @@ namespace AutoCAD.Tests
                 prj.Prj4_SelectRevisonById(revisionId);
                 branchFolder = prj.CurrentBranchFolderPath();
             }
+            // the surface coloured by elevation: its low triangle blue, its high one red
+            var materials = ExportedProject.ReadScene(Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single(), out _).materials;
+            Assert.Contains(materials, m => m.diffuse_color.x == 0 && m.diffuse_color.z == 1);
+            Assert.Contains(materials, m => m.diffuse_color.x == 1 && m.diffuse_color.z == 0);
             var propsFile = Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories)
                 .Single(f => f.Contains(Path.DirectorySeparatorChar + ".scene" + Path.DirectorySeparatorChar));
             using (var dbc = new SQLiteConnection(propsFile))

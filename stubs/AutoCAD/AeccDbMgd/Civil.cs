@@ -33,6 +33,9 @@ namespace Autodesk.Civil.DatabaseServices
     /// <summary>A triangulated surface; its elevations span MinimumElevation..MaximumElevation.</summary>
     public class TinSurface : Surface
     {
+        /// <summary>Civil 3D objects are view dependent: nothing in the world draw, the surface in each viewport's draw.</summary>
+        protected override bool SubWorldDraw(Autodesk.AutoCAD.GraphicsInterface.WorldDraw wd) => false;
+        protected override void SubViewportDraw(Autodesk.AutoCAD.GraphicsInterface.ViewportDraw vd) => DrawShell(vd.Geometry);
         public double MinimumElevation => Bounds?.MinPoint.Z ?? 0;
         public double MaximumElevation => Bounds?.MaxPoint.Z ?? 0;
     }

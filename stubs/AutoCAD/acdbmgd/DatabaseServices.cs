@@ -493,9 +493,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public override Extents3d? Bounds => Extents3d.Of(points);
         public override void TransformBy(Matrix3d m) { for (int i = 0; i < points.Count; i++) points[i] = m * points[i]; }
-        protected override bool SubWorldDraw(WorldDraw wd)
+        protected override bool SubWorldDraw(WorldDraw wd) => DrawShell(wd.Geometry);
+        protected bool DrawShell(Autodesk.AutoCAD.GraphicsInterface.Geometry g)
         {
-            wd.Geometry.Shell(points, faces, null, null, null, false);
+            g.Shell(points, faces, null, null, null, false);
             return true;
         }
     }
