@@ -40,7 +40,7 @@ namespace AutoCAD.Tests
         public void ExportWritesTheDrawingIntoTheProject()
         {
             var args = host.Args;
-            args.export_params = new vim.ExportParams { model3d = true, lines = true };
+            args.export_params = new vim.ExportParams { model3d = true, lines = true, point_cloud = true };
             var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
             Assert.Equal(0, answer.res);
 
@@ -55,8 +55,12 @@ namespace AutoCAD.Tests
             var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
             var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
             Assert.Equal(vimexp.Units.MILLIMETERS, sceneDef.scene_desc.units);
-            Assert.Equal(4, meshes.Count);
+            Assert.Equal(5, meshes.Count);
             Assert.Equal(3, meshes.Count(m => m.surfaces.Sum(s => s.face_count) == 12));
+            // the point cloud as its source file, which the scene processor reads
+            var cloud = Assert.Single(meshes, m => m.sourceFile != null);
+            Assert.Equal("scan.rcs", Path.GetFileName(cloud.sourceFile));
+            Assert.Equal(vimexp.MeshDesc.PointCloudSource.UseSourceAndVoxels, cloud.pointCloudSource);
             // the drawing's coordinates: the wall and brick where they were moved, the column under its insert's transform
             var bounds = meshes.Select(m => Bounds(sceneFile, m)).ToList();
             Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 0, 0, 0, 4000, 200, 3000 }));
