@@ -90,7 +90,7 @@ namespace AutoCAD.Tests
             }
         }
         [Fact]
-        public void AllSheetsArePlottedToPdfTheSheetSetsAndTheActiveDrawings()
+        public void AllSheetsArePlottedToPdfTheSheetSetsThePlantProjectsAndTheActiveDrawings()
         {
             // a sheet set open in the Sheet Set Manager: sheet "A101" on the layout "Layout1" of the drawing A101.dwg
             var sheetDwg = Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, "A101.dwg");
@@ -99,6 +99,13 @@ namespace AutoCAD.Tests
             sheetSet.SheetSet.Name = "Plans";
             sheetSet.SheetSet.Components.Add(new ACSMCOMPONENTS23Lib.AcSmSheet { Name = "A101", Number = "1", Handle = "1F", Layout = { FileName = sheetDwg, Name = "Layout1" } });
             ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Add(sheetSet);
+            // AutoCAD Plant 3D with its current project: one drawing, P-101.dwg
+            File.WriteAllText(Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, "P-101.dwg"), "");
+            var plant = new Autodesk.ProcessPower.ProjectManager.PlantProject { Name = "Refinery", ProjectFolderPath = ralveto.Utils.GlobalConfig.WorkingFolder };
+            plant.ProjectParts.Add(new Autodesk.ProcessPower.ProjectManager.Project());
+            plant.ProjectParts[0].Drawings.Add(new Autodesk.ProcessPower.ProjectManager.PnPProjectDrawing { Id = 42, Guid = "9b1c", Name = "P-101", RelativeFileName = "P-101.dwg" });
+            Autodesk.ProcessPower.PlantInstance.PlantApplication.SetCurrentProject(plant);
+            Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current.RoamableRootFolder = @"Autodesk\AutoCAD Plant 3D 2025\enu";
             ExportedProject.Create("plan_sheets", out int revisionId, out int documentId);
             var args = new vim.ExportArgs { project_folder_name = "plan_sheets", project_revision_id = revisionId, document_cad_id = documentId,
                 export_params = new vim.ExportParams { sheets = true, all_sheets = true } };
@@ -135,17 +142,20 @@ namespace AutoCAD.Tests
                 Volatile.Write(ref exporting, false);
                 previews.Join();
                 ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Remove(sheetSet);
+                Autodesk.ProcessPower.PlantInstance.PlantApplication.SetCurrentProject(null);
+                Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current.RoamableRootFolder = "AutoCAD";
             }
 
-            // each plotted on its layout's paper (A3 landscape, in points); the sheet's drawing closed again
-            Assert.Equal(2, printed.Count);
+            // each plotted on its layout's paper (A3 landscape, in points); the sheets' drawings closed again
+            Assert.Equal(3, printed.Count);
             Assert.All(printed.Select(File.ReadAllText), pdf => { Assert.StartsWith("%PDF-", pdf); Assert.Contains("/MediaBox [0 0 1190.55 841.89]", pdf); });
-            Assert.DoesNotContain(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager, d => d.Name == sheetDwg);
+            Assert.DoesNotContain(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager, d => d.Name == sheetDwg || d.Name.EndsWith("P-101.dwg"));
             Assert.Same(host.Doc, Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
             using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
             {
                 prj.Prj4_SelectRevisonById(revisionId);
                 Assert.Equal("A101", prj.GetSheet("1F").body.sheet.number);
+                Assert.Equal("P-101", prj.GetSheet("9b1c").body.sheet.number);
                 Assert.Equal("Plan", prj.GetSheet("Plan").body.sheet.number);
             }
         }

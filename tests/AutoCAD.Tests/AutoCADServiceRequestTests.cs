@@ -50,18 +50,30 @@ namespace AutoCAD.Tests
         }
 
         [Fact]
-        public void SwitchbackFrom2dActivatesTheSheetsDrawing()
+        public void SwitchbackFrom2dActivatesOrOpensTheSheetsDrawing()
         {
+            PlainResponse From2d(string guid) => PlainResponse.Deserialize(host.Request("RpcRequest_Switchback_From2d",
+                From2d_Request.SerializeToBytes(new From2d_Request { Sheet = new vim.SMarker.Sheet { guid = guid, name = guid } })));
             var other = Application.DocumentManager.Add(new Autodesk.AutoCAD.ApplicationServices.Document("Detail.dwg", new Database(true, false)));
+            // in Plant 3D, a drawing of the current project, not open yet
+            var plant = new Autodesk.ProcessPower.ProjectManager.PlantProject { ProjectFolderPath = ralveto.Utils.GlobalConfig.WorkingFolder };
+            plant.ProjectParts.Add(new Autodesk.ProcessPower.ProjectManager.Project());
+            plant.ProjectParts[0].Drawings.Add(new Autodesk.ProcessPower.ProjectManager.PnPProjectDrawing { Guid = "5e7a", Name = "P-102", RelativeFileName = "P-102.dwg" });
+            System.IO.File.WriteAllText(System.IO.Path.Combine(plant.ProjectFolderPath, "P-102.dwg"), "");
+            Autodesk.ProcessPower.PlantInstance.PlantApplication.SetCurrentProject(plant);
+            HostApplicationServices.Current.RoamableRootFolder = @"Autodesk\AutoCAD Plant 3D 2025\enu";
             try
             {
-                var request = new From2d_Request { Sheet = new vim.SMarker.Sheet { guid = "Plan", name = "Plan" } };
-                var response = PlainResponse.Deserialize(host.Request("RpcRequest_Switchback_From2d", From2d_Request.SerializeToBytes(request)));
-                Assert.Equal(Result.Success, response.Result);
+                Assert.Equal(Result.Success, From2d("Plan").Result);
                 Assert.Same(host.Doc, Application.DocumentManager.MdiActiveDocument);
+                Assert.Equal(Result.Success, From2d("5e7a").Result);
+                Assert.EndsWith("P-102.dwg", Application.DocumentManager.MdiActiveDocument.Name);
+                Application.DocumentManager.MdiActiveDocument.CloseAndDiscard();
             }
             finally
             {
+                Autodesk.ProcessPower.PlantInstance.PlantApplication.SetCurrentProject(null);
+                HostApplicationServices.Current.RoamableRootFolder = "AutoCAD";
                 other.CloseAndDiscard();
                 Application.DocumentManager.MdiActiveDocument = host.Doc;
             }
