@@ -50,7 +50,7 @@ public sealed class ProjectManager : MonoBehaviour
     {
         if (SceneProps.Instance == null) return;
         
-        var links = SceneProps.Instance.GetAllLinks();
+        var links = SceneProps.Instance.GetAllLinks(null);
         IList <Project.Props5.EntityIdNamed> container = null;
         // With no links, container stays null, so LinkedModels and OrderedLinkedModels become null
         // rather than empty.
