@@ -132,7 +132,7 @@ Project.OnDocumentListClosed += delegate(List<Project.IDocument> list) {
         // Only non-disposed projects stored as folders request editor settings.
         if (targetProject == null || targetProject.IsDisposed || !targetProject.IsFolderStorage) return;
         
-        var contentReference = LoadedProject.Instance.GetContent(ContentType.EditorSettingsAdded, null);
+        var contentReference = LoadedProject.Instance.GetContent(ContentType.EditorSettings, null);
         if (contentReference == null) return;
         
         Action<ResultInfo, string> op7_asyncOpen_callback = delegate(ResultInfo resinfo, string path) {
