@@ -48,7 +48,7 @@ namespace ui.screens {
         public SceneScreenLogic() {
             toolbarConnection = new MainBottomToolbar.Connection();
             cameraConnection = new EventedProperty<RectOffsetStruct>();
-            cameraConnectionLink = new LinkedProps<RectOffsetStruct>(null, cameraConnection);
+            cameraConnectionLink = new LinkedProps<RectOffsetStruct>(null, cameraConnection, new RectOffsetStruct(0, 0, 0, 0));
 
 
             context = new Context();

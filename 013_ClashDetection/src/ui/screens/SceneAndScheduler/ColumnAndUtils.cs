@@ -739,7 +739,7 @@ namespace ui.screens.SceneAndScheduler
             {
                 if (!presenter.IsViewExist)
                 {
-                    presenter.Create();
+                    presenter.Create(null);
                 }
                 presenter.SetPosition(0, y);
 
