@@ -247,7 +247,7 @@ public partial class WindowWaitingForOperationsEnd : MonoBehaviour, IGestureHand
         return await ExecuteInQueue(name, () => RunTreeModelOperation(name, RunTask));
     }
 
-    public static async void EnqueueThreadingOperation(string name, Func<CancellationToken, Task> RunTask) {
+    public static async Task EnqueueThreadingOperation(string name, Func<CancellationToken, Task> RunTask) {
         var cancelSource = new CancellationTokenSource();
 
         // Wraps the untyped task so it can share the generic queue path. The FakeResult value is
