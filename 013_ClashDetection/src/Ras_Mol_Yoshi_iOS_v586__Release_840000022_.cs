@@ -430,10 +430,10 @@ public class AppearanceSetPresenter : Presenter<AppearanceSetElement>, IDrawable
 
     public void RefreshData(AppearSet data) {
         SetName(data.Name);
-        // Only the Global share mode shows the share icon.
-        SetIsShared(data.share == AppearSet.ShareEnum.Global);
-        // Any status other than Exists, including unknown states, marks the set as broken.
-        SetIsBroken(data.LinkFoundStatus != AppearSet.FoundStatus.Exists);
+        // Only the Everyone share mode shows the share icon.
+        SetIsShared(data.share == AppearSet.ShareEnum.Everyone);
+        // Any status other than Ok, including unknown states, marks the set as broken.
+        SetIsBroken(data.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok);
         Data = data;
     }
 
