@@ -232,7 +232,7 @@ public sealed class GraphicsSettingController : MonoBehaviour, PreferencePanelCo
 
         if (!SettingsService.Instance.CurrentSettings.AreRealtimeShadowsChangable)
         {
-            if (Scene.vimRoot != null && Scene.vimRoot.LightingType == vim.EnvironmentDef.LightingType.EnvMap)
+            if (Scene.vimRoot != null && Scene.vimRoot.LightingType == vim.EnvironmentDef.LightingType.LIGHT_MAP)
                 return UserText.GetLocalizedString(@"Shadows are currently disabled because of the light maps");
             else if (SettingsService.Instance.CurrentSettings.AreTotalDobleSidedMaterialsEnabled)
                 return UserText.GetLocalizedString(@"Shadows are currently disabled because of the Double Sided Materials");
