@@ -447,7 +447,7 @@ public static class LoadedProject
         
         // A suspended project still counts as reachable; any other error or no access closes a
         // non-local project.
-        if ((ri.res != Result.OK_ && ri.res != Result.NETWORK_ERROR_BAD_PROJECT_IS_SUSPENDED) || (ProjectAccess == ProjectAccess.None))
+        if ((ri.res != Result.OK_ && ri.res != Result.NETWORK_ERROR_BAD_PROJECT_IS_SUSPENDED) || (ProjectAccess == amazon.lib.ProjectAccess.NONE))
         {
             if (Instance != null && !Instance.IsLocal)
             {
@@ -473,7 +473,7 @@ public static class LoadedProject
 
             if (Instance.IsLocal)
             {
-                access = ProjectAccess.WRITE;
+                access = amazon.lib.ProjectAccess.EDIT;
                 return ResultInfo.Ok;
             }
         
