@@ -72,7 +72,7 @@ namespace ui.screens.modes.SelectedByIssue
 			    overrideWithThis = issue.selectedData,
 			    viewOptions = Markers2.ApplyIssueView.ViewByLockAndCameraFly()
 			};
-			aux.Singleton<Markers2>.Instance.RequestSetViewFromMarker_WithBlockerUI(setViewData, issue);
+			aux.Singleton<Markers2>.Instance.RequestSetViewFromMarker_WithBlockerUI(setViewData, issue, null, null);
 		}
 
 		/// <summary>
