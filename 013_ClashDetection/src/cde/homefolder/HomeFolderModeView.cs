@@ -45,7 +45,7 @@ namespace cde.homefolder
 		private List<HomeFolderItemPresenter> presenters = new List<HomeFolderItemPresenter>();
 
 	
-		private ConsumersQueueAll consumersQueue = new ConsumersQueueAll("Home Folder Mode View", inputLog: true);
+		private ConsumersQueueAll consumersQueue = new ConsumersQueueAll("Home Folder Mode View", true);
 		private BrowserKeysConsumer browserConsumer = new BrowserKeysConsumer();
 	
 		public event Action OnApplyCurrentMultiOpRequested;
