@@ -23,14 +23,14 @@ namespace integration.forge
       }
       else
       {
-        Refresh(elements, maxVisibleElements);
+        Refresh(elements, maxVisibleElements, -1);
       }
     }
 
     public void DeselectItem()
     {
       // Index -1 clears the selection, and observers are notified of that change.
-      SelectByIndex(-1, notifyObservers: true);
+      SelectByIndex(-1, silent: false);
     }
   }
 }
