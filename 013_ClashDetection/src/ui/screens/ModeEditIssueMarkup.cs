@@ -137,8 +137,8 @@ public class ModeEditIssueMarkup : IMode, input2.IConsumer {
             };
 								
             OpenData data = new OpenData( OpenData.Mode.eEDIT,
-                onDone: OnDoneCreateIssue,
-                onCancel: onCancelMarkupEditor );
+                OnDoneCreateIssue,
+                onCancelMarkupEditor );
 
             data.SetTexturePart( tex, input.selectedMarkups.markupsOverTexture, input.screenshotProps, false );
             
