@@ -283,7 +283,7 @@ public sealed class ProjectPropertiesTab : global::ui5.TabScreen
 
         this.changeZonesElement.onPointerClickWasOccurred += (UnityEngine.EventSystems.PointerEventData data) =>
         {
-            ProjectHelper.ShowProjectEvvirelZonePopup();
+            ProjectHelper.ShowProjectEvvirelZonePopup(null);
         };
 
         // Both losing and regaining the notifier connection repaint the tab, because the owner
