@@ -171,7 +171,7 @@ public class LoadingAndErrorsUI : MonoBehaviour
         this.extraActionButtonFassad.Refresh(extraActionConfig);
         // Placed after Refresh so the position uses the message rect as it is now.
         this.extraActionButtonFassad.SetPositionBellow(
-            rect: messageComponent.GetRectTransform());
+            msgRect: messageComponent.GetRectTransform());
     }
 
     private void UpdateExtraActionButtonStyle()

@@ -25,7 +25,7 @@ public static class ProcoreHelper
     }
 
     private static ICde cdeObj = null;
-    private static NN<ICde> cdeObjNN = null;
+    private static NN<ICde> cdeObjNN = default;
     public static NN<ICde> GetCde()
     {
         if (cdeObj == null)
