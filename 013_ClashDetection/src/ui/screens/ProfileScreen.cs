@@ -212,9 +212,9 @@ namespace ui.screens
 		}
 		private void UpdateUserInfo()
 		{
-			System.Action<Result, amazon.lib.RevisionControl.UserDataInfo> completion = delegate(Result result, amazon.lib.RevisionControl.UserDataInfo userInfo)
+			System.Action<ResultInfo, amazon.lib.RevisionControl.UserDataInfo> completion = delegate(ResultInfo result, amazon.lib.RevisionControl.UserDataInfo userInfo)
 			{
-				this.passwordTabController.UserInfo = ((result == Result.OK) ? userInfo : null);
+				this.passwordTabController.UserInfo = ((result.res == Result.OK) ? userInfo : null);
 			};
 			// Cleared first so that stale user data is not shown while the request is pending; a
 			// failed request leaves it null.
