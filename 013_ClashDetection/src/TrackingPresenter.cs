@@ -170,7 +170,13 @@ public class TrackingPresenter : MonoBehaviour
         {
             recordTime += Time.deltaTime;
             while (model.Timer + framerate <= recordTime)
+            {
+                int count = model.FramesCount;
                 model.AddFrame(framerate);
+                // No camera to take a frame from: nothing more is recorded this update.
+                if (model.FramesCount == count)
+                    break;
+            }
             if (recorder != null)
                 recorder.RecordTime = recordTime;
         }

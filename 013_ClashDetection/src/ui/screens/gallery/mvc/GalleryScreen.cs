@@ -44,8 +44,13 @@ namespace ui.screens.gallery.mvc
 			OriginalStateChanged += minimized =>
 			{
 				controller.IsVisible = !minimized;
-				if (!minimized && controller.Count == 0)
+				if (minimized)
+					return;
+				// Elements added while hidden are laid out now.
+				if (controller.Count == 0)
 					controller.Rebuild();
+				else
+					controller.Refresh();
 			};
 		}
 
