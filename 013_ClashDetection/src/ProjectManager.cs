@@ -50,7 +50,7 @@ public sealed class ProjectManager : MonoBehaviour
     {
         if (SceneProps.Instance == null) return;
         
-        var links = SceneProps.Instance.GetAllLinks();
+        var links = SceneProps.Instance.GetAllLinks(null);
         IList <Project.Props5.EntityIdNamed> container = null;
         // With no links, container stays null, so LinkedModels and OrderedLinkedModels become null
         // rather than empty.
@@ -132,7 +132,7 @@ Project.OnDocumentListClosed += delegate(List<Project.IDocument> list) {
         // Only non-disposed projects stored as folders request editor settings.
         if (targetProject == null || targetProject.IsDisposed || !targetProject.IsFolderStorage) return;
         
-        var contentReference = LoadedProject.Instance.GetContent(ContentType.EditorSettingsAdded, null);
+        var contentReference = LoadedProject.Instance.GetContent(ContentType.EditorSettings, null);
         if (contentReference == null) return;
         
         Action<ResultInfo, string> op7_asyncOpen_callback = delegate(ResultInfo resinfo, string path) {

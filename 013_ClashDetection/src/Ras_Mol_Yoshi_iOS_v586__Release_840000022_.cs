@@ -247,7 +247,7 @@ public partial class WindowWaitingForOperationsEnd : MonoBehaviour, IGestureHand
         return await ExecuteInQueue(name, () => RunTreeModelOperation(name, RunTask));
     }
 
-    public static async void EnqueueThreadingOperation(string name, Func<CancellationToken, Task> RunTask) {
+    public static async Task EnqueueThreadingOperation(string name, Func<CancellationToken, Task> RunTask) {
         var cancelSource = new CancellationTokenSource();
 
         // Wraps the untyped task so it can share the generic queue path. The FakeResult value is
@@ -430,10 +430,10 @@ public class AppearanceSetPresenter : Presenter<AppearanceSetElement>, IDrawable
 
     public void RefreshData(AppearSet data) {
         SetName(data.Name);
-        // Only the Global share mode shows the share icon.
-        SetIsShared(data.share == AppearSet.ShareEnum.Global);
-        // Any status other than Exists, including unknown states, marks the set as broken.
-        SetIsBroken(data.LinkFoundStatus != AppearSet.FoundStatus.Exists);
+        // Only the Everyone share mode shows the share icon.
+        SetIsShared(data.share == AppearSet.ShareEnum.Everyone);
+        // Any status other than Ok, including unknown states, marks the set as broken.
+        SetIsBroken(data.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok);
         Data = data;
     }
 
