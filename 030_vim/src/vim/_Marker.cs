@@ -105,6 +105,24 @@ namespace vim {
 	    ViewPublicClashTests = ViewPublicClashTest,
 	    searchSetGetPut = ManageSearchSets,
 	    AdHocCreateTags = CreateTag,
+	    // the viewer's names of another API generation for the operations above (aliases, no values of their own)
+	    EDIT3D = Edit3d, RP_Edit3DScene = Edit3d,
+	    EDIT_STATUS = EditStatus,
+	    text = EditMarkup,
+	    PROCORE_ATTACH = AttachIssueToProcore, PROCORE_DETACH = DetachIssueFromProcore,
+	    AttachProjectToProcoreRFI = AttachProjectToProcore, DetachProjectFromProcoreRFI = DetachProjectFromProcore,
+	    ManageBoxIntegration = AttachProjectToBox,
+	    UpdateViewpoint = EditViewpoints, VIEWPOINT_EDIT_TOOLBAR = EditViewpoints, VIEWPOINT_SETHOME = EditViewpoints,
+	    RECORD_VIDEO_TRACK = EditVideotracks, delete_video_track = EditVideotracks,
+	    SET_ROLE = ManageProjectRights, PERMISSIONS_VIEW = ManageProjectRights, PERMISSIONS_ASSIGNMENT_EDIT = ManageProjectRights, modify = ManageProjectRights,
+	    OP_PROJECT_CHANGE = ChangeProjectOwner,
+	    FILE_USER_CONTROLS_SAVE = RevertProjectToOlderRevision,
+	    ManageStamps = ManageIssuePreset,
+	    MARKER_TOGGLE_VISIBILITY_MODELS = ChangeVisibilitySelection,
+	    // project settings and metadata with no operation of their own
+	    GRIDS_AND_LEVELS = ChangeMetadata, _16_ENTITY_ELEMENT_VIEW = ChangeMetadata, ZONE_LIST = ChangeMetadata, LEVELS_CUSTOM = ChangeMetadata,
+	    OpenCustomGridsDialog = ChangeMetadata, VISUAL_TAB = ChangeMetadata, SORTING_2D = ChangeMetadata, manageProjectDBSettings = ChangeMetadata,
+	    EDIT_SETTINGS = ChangeMetadata, EDIT_TRANSFORM = ChangeMetadata,
 	}
 
 	/// <summary>
