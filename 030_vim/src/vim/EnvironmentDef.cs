@@ -14,6 +14,8 @@ namespace vim {
       NONE = 0,
       AMBIENT_MAP = 1,
       LIGHT_MAP = 2,
+      // the viewer's names of another generation: baked light maps, no realtime shadows (aliases)
+      EnvMap = LIGHT_MAP, NoShadows = LIGHT_MAP,
     }
 
     public int month { get; set; }

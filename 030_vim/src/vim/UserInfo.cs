@@ -27,7 +27,9 @@ namespace vim
             COLLABORATOR=2,
             CREATOR=3,
             ADMIN=4,
-            SUPER_ADMIN=5
+            SUPER_ADMIN=5,
+            // the viewer's licence-role names of another API generation (aliases)
+            Admin = ADMIN, Manager = SUPER_ADMIN,
         }
 
         public struct License 

@@ -429,5 +429,7 @@ namespace amazon.lib
         wsanysVersionInvalid = -373,
         // 009: a switchback command that the CAD failed to run (opening a scene in its program)
         ExecuteCommandError = -374,
+        // the viewer's team-invite results of another API generation (aliases, no values of their own)
+        Error_AlreadyExists = Http409, Error_TeamLimit = FailedLicenseSuspendedExceedUsersLimit,
     }
 }

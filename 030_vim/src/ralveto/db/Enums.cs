@@ -109,7 +109,7 @@ namespace ralveto.db
         images,
         glb_model,
         mws,
-        EditorSettings = e_settings,
+        EditorSettings = e_settings, LMSettingsJSON = e_settings,
     }
 
     /// <summary>
