@@ -142,7 +142,8 @@ public class RegionsDropdown : MonoBehaviour
     private void UpdateDataSync()
     {
         // Blocks the calling thread until the server list request finishes.
-        LastRequestResult = Web.GetServersList(out var rawRegions);
+        (var result, var rawRegions) = Web.GetServersListAsync(default).Result;
+        LastRequestResult = result;
         RawRegions = rawRegions;
     }
 

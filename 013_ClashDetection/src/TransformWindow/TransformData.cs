@@ -84,7 +84,7 @@ namespace TransformWindow
         {
             Action<SceneBuilder.TreeModelResultQuickAttribValues> callback = (SceneBuilder.TreeModelResultQuickAttribValues result) =>
             {
-                if (result.Result != SceneBuilder.TreeModelResult.Ok)
+                if (result.Result != SceneBuilder.TreeModelResult.OK)
                 {
                     Debug.LogError(string.Format("Can't get HostApp ID. {0}", result));
                     return;

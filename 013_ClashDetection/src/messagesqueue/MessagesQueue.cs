@@ -180,7 +180,7 @@ namespace messagesqueue
         {
             var operation = rawData.operation;
             if (operation == null ||
-                operation.code != SMarkerOperation.Code.error ||
+                operation.code != SMarkerOperation.Code.Change ||
                 operation.in_marker == null)
             {
                 return false;

@@ -79,7 +79,7 @@ namespace settings
 
 		public readonly EventedProperty<MarkupsToggle3Way.FilterMode> Pyre2dMode = new EventedProperty<MarkupsToggle3Way.FilterMode>(MarkupsToggle3Way.FilterMode.PINS);
 	  
-		ExportToPdfOptions.IssuesIncluded _exportToPdfMarkupsState = ExportToPdfOptions.IssuesIncluded.AllIssues;
+		ExportToPdfOptions.IssuesIncluded _exportToPdfMarkupsState = ExportToPdfOptions.IssuesIncluded.CURRENT;
 		/// <summary>
 		/// Fires no event; listeners must read these PDF options when needed.
 		/// </summary>
@@ -89,8 +89,8 @@ namespace settings
 		public int exportToPdfIssuePinSize { get { return _exportToPdfPinSize; } set { if(_exportToPdfPinSize != value) _exportToPdfPinSize = value; } }
 		public ExportToPdfOptions.IssuesFormat exportToPdfIssuesFormat { get { return _exportToPdfIssuesFormat; } set { if(_exportToPdfIssuesFormat != value) _exportToPdfIssuesFormat = value; } }
 		public ExportToPdfOptions.PDFFormat exportToPdfFormat { get { return _exportToPdfFormat; } set { if(_exportToPdfFormat != value) _exportToPdfFormat = value; } }
-		ExportToPdfOptions.IssuesFormat _exportToPdfIssuesFormat = ExportToPdfOptions.IssuesFormat.TABULAR;
-		ExportToPdfOptions.PDFFormat _exportToPdfFormat = ExportToPdfOptions.PDFFormat.Default;
+		ExportToPdfOptions.IssuesFormat _exportToPdfIssuesFormat = ExportToPdfOptions.IssuesFormat.PINS;
+		ExportToPdfOptions.PDFFormat _exportToPdfFormat = ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE;
 
 
 		UIScaleEnum _uiScale = UIScaleEnum.None;
@@ -692,7 +692,7 @@ namespace settings
 		return value;
 	}
 	
-	IglooFOV _iglooWide = IglooFOV.IGLOO_360;
+	IglooFOV _iglooWide = IglooFOV.SuperWide;
 	
 	public IglooFOV IglooWide
 	{

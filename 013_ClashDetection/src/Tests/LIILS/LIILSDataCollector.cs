@@ -39,7 +39,7 @@ namespace Tests.LIILS
 
                         // A failed request is logged and pauses the editor, but the code below
                         // still runs on the returned Items.
-                        if (authoringToolIds.Result != TreeModelResult.Success)
+                        if (authoringToolIds.Result != TreeModelResult.OK)
                         {
                             UnityEngine.Debug.Log("SB log:\n" + sb);
                             Debug.LogError(authoringToolIds.Result);

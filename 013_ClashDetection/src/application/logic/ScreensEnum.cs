@@ -17,6 +17,8 @@ namespace application.logic
         MODAL_SCREEN = 5,
         MODAL_BOX = 6,
         MEASSAGE_BOX = 7,
+        /// <summary>The send-project question of another generation is a message box.</summary>
+        SEND_PROJECT_QUESTION_WINDOW = MEASSAGE_BOX,
         PROJECTS_GALLERY_SCREEN = 8,
         PROJECT_REVISINS_SCREEN = 9,
         SELECT_NAVIGATION_MODE_SCREEN = 10,
