@@ -42,6 +42,7 @@ namespace async
         No = 1,
         Cancel = 1,
         Skip = 1,
+        Next = Skip,
 
         Terminate = 2,
         SkippAll = 3,

@@ -39,6 +39,8 @@ namespace aux
 			MISSING = 1,
 			EXISTS_NOT_LOADED = 2,
 			EXISTS_LOADED = 3,
+			// the popups' error state: levels not configured
+			ERROR = NO_CONFIG,
 		}
 
 		public enum SearchsetSettingStatus

@@ -23,10 +23,19 @@ namespace ui.common
 			Right,
 
 			/// <summary>
-			/// The callers' names for sliding in from above and from the left.
+			/// The callers' names for sliding in from above, from the left and from the right.
 			/// </summary>
 			FromUp = Up,
-			FromLeft = Left
+			FromLeft = Left,
+			SLIDEFROMRIGHT = Right,
+
+			/// <summary>
+			/// The callers' fade, unboxing and back-to-full effects: this screen only slides, so they
+			/// show it in place.
+			/// </summary>
+			ALPHA = None,
+			Unboxing = None,
+			BackToFull = None
 		}
 
 		virtual public bool Minimized
