@@ -29,7 +29,7 @@ partial class SceneBuilder {
 			// Component keys are matched without regard to case, so keys that differ only in case
 			// merge into one entry.
 			var componetsMap = new ConcurrentDictionary<string, bcf.Component>(
-				StringComparerIgnoreCase.comparer
+				StringComparer.OrdinalIgnoreCase
 			);
 			// Connections may fill the map at the same time, which is why a concurrent dictionary
 			// is used.
@@ -39,9 +39,8 @@ partial class SceneBuilder {
 			var dc = new Dictionary<EntityID, Bcf_Components>();
 
 			foreach (var item in componetsMap) {
-				// Components with a null or empty IFC type name are logged and left out of the
-				// result.
-				if (item.Value?.Ifc_TypeName is not null and not "") {
+				// Components with a null or empty IFC id are logged and left out of the result.
+				if (item.Value?.IfcGuid is not null and not "") {
 					var list_entities = new List<EntityID>();
 					var componets = new bcf.Component[]{item.Value};
 					ForEachConnectionWait(
