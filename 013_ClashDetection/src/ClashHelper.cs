@@ -1339,7 +1339,7 @@ public static class ClashHelper
                         }
                     }
                     UnityEngine.Color32 defaultColor = UnityEngine.Color.black;
-                    var (ar, resColorsDict) = await SceneBuilder.Instance.TreeModel.GetColorsAsync(entities, 
+                    var (ar, resColorsDict) = await SceneBuilder.Instance.TreeModel.ColorsSetAsync(entities, 
                         HelperV5.CreateAndLinkTreeModelCancelToken(cancelTokenParam));
 
                     if (ar == SceneBuilder.TreeModelResult.OK)

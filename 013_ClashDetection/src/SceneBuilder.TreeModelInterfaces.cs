@@ -19,6 +19,7 @@ public sealed partial class SceneBuilder
 		Task<TreeModelResult> ApplyShareClashesAsync(List<Notifier.protocol.ShareClashes.ClashV70> sclashesV70, TreeModelCancelToken token = null, double timeout_sec = 0);
 		void Cancel(TreeModelCancelToken token = null);
 		void ClearSelectedHeads();
+		Task<(TreeModelResult result, Dictionary<EntityID, UnityEngine.Color32> data)> ColorsSetAsync(List<EntityID> entityes, TreeModelCancelToken token, double timeout_sec = 0);
 		int CountPostSelected { get; }
 		int CountSelected { get; }
 		IEnvBCFImpl CreateEnvBCFImpl(ralveto.ProgressAsyncInterface progress);
