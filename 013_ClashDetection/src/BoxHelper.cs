@@ -837,7 +837,7 @@ public static class BoxHelper
                                     (proj, resultInfo, path) =>
                                     {
                                         loadHandler?.Invoke(path);
-                                    });
+                                    }, pngTrue_jpgFalse: true);
             else
                 loadHandler?.Invoke(null);
         }

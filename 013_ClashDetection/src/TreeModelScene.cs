@@ -735,49 +735,10 @@ public sealed partial class SceneBuilder {
         public Task<TreeModelResultCommonAttribValues> 
                                     GetCommonAttribValuesForSelectedAsync(TreeModelCancelToken token = null,
                                                                           double               timeout_sec = 0){
-            // common is never filled before the workers run, so each worker receives null here.
-            AttribValue[]    common = null;
-
-            void work(object state)
-            {
-                DBConnection conn = null;
-                switch(state){
-                    case EntitiesFactoryCad cad    : conn = cad.cad.dbc; break;
-                    case DBConnection       dbcon  : conn = dbcon;       break; 
-                }
-                if(conn != null){
-                    conn.AndCommonAttribValues(common);
-                }
-            }
-            request_start(token, timeout_sec);
-            return Task.Run(() => {
-                var res = new TreeModelResultCommonAttribValues{
-                    Result     = TreeModelResult.OK
-                };
-
-                try{
-                    var tasks = new List<Task>();
-                    foreach(var item in items) {
-                        // The cancel check runs only while tasks are being started; tasks already
-                        // started run to the end.
-                        if(!userCancelState.request ){
-                            tasks.Add(Task.Factory.StartNew(work, item));
-                        }
-                    }
-                    Task.WaitAll(tasks.ToArray());
-
-
-                    // Props is never set here, so this path returns only a status.
-                    res.Result     = userCancelState.request? TreeModelResult.UserCancel : TreeModelResult.OK;
-                }
-                catch(Exception e){
-                    Log.Write(e.ToString());
-                }
-                finally{
-                    request_end();
-                }
-                return  res;
-            });           
+            // The common values of the selected entities, as GetCommonAttribValuesAsync gives them.
+            var selected = new List<EntityID>();
+            GetAllSelected(selected);
+            return GetCommonAttribValuesAsync(selected, token, timeout_sec);
         }
 
         public async void       RequestCommonAttribValues(
