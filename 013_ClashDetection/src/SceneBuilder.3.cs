@@ -908,7 +908,7 @@ public sealed partial class SceneBuilder
 					{
 						count = LIILS_ls.items.Count,
 						storage = selection_storage,
-						storage_format = vim.SearchProto.Const.selection_storage_formats.slauthoringtids,
+						storage_format = (int)vim.SearchProto.SelectionStorageSlot.FormatEnum.LIILS,
 						storage_hash = (long)vim.Hash.Long(selection_storage)
 					};
 

@@ -386,7 +386,7 @@ public sealed partial class SceneBuilder
                 }
                 tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.RightBracket)); // )
 
-                var set = new ralveto.Project.Props5.Search.Set(false, ralveto.Project.Props5.Search.Set.ResolutionEnum.Hierarchy, tokens);
+                var set = new ralveto.Project.Props5.Search.Set(false, ralveto.Project.Props5.Search.Set.ResolutionEnum.Any, tokens);
                 condition = new ralveto.Project.Props5.Search.SetCondition(null, set);
             }
 
