@@ -125,7 +125,7 @@ partial class SceneBuilder {
 		) {
 			return AttribValuesAsync(
 				entityIds,
-				vim.BimAttributes.Revit.IfcGuid.Common.THIS,
+				EntityAttributes.EvvirelIfcGuidAttrib,
 				cached:			true,
 				flags:			!project.FastLoad
 					? AttribBase.FlagsEnum.LoadPrepareForView
@@ -134,7 +134,7 @@ partial class SceneBuilder {
 				component:		nameof(IfcGuidAsync),
 				elementSelector: (item) => {
 					// Only the first value of the attribute is taken for each entity.
-					return item.Items(0).Value.ToString();
+					return item.Props[0].Value.ToString();
 				}
 			);
 		}
@@ -153,7 +153,7 @@ partial class SceneBuilder {
 				Internal:		true,
 				component:		nameof(StructClassIfcAsync),
 				elementSelector: (item) => {
-					return item.Items(0).Value.ToString();
+					return item.Props[0].Value.ToString();
 				}
 			);
 		}
