@@ -92,10 +92,10 @@ namespace RulerSystem
                 var ray3dLengthLimit = UnityHelpers.Camera3d?.farClipPlane ?? 10000;
 
                 if (SceneBuilder.Instance.Raycast(ray,
-                first: out var hit,
-                ray3dLength: ray3dLengthLimit,
-                mask: Clicks3DHelper.maskOnlyScene,
-                onlyVisible: true,
+                hit: out var hit,
+                distance: ray3dLengthLimit,
+                layerMask: Clicks3DHelper.maskOnlyScene,
+                usePhysics: false,
                 ignoreTransparent: SettingsService.ignoreTransparentOnClick))
                 {
                     var obj = GeneralHelper.CreateNN(hit.obj as SceneBuilder.Obj);
