@@ -213,13 +213,13 @@ public sealed partial class SceneBuilder
 
 			propName = new Search.PropertyCondition.NameType(attrib.name, attrib.display_name);
 			propCategoryName = new Search.PropertyCondition.NameType(attrib.category_name, attrib.category_display_name);	
-			var type2 = new Search.PropertyCondition.DataType(Search.PropertyCondition.DataType.TypeEnum.Exist, null);
+			var type2 = new Search.PropertyCondition.DataType(Search.PropertyCondition.DataType.TypeEnum.None, null);
 			var propCondition = new Search.PropertyCondition(
 				Search.PropertyCondition.FlagsEnum.None,
 				propCategoryName,
 				propName,	
 				type2,
-				Search.PropertyCondition.TestEnum.IsValueValid
+				Search.PropertyCondition.TestEnum.prop
 				);	
 
 			var roomFilter = new List<Search.Set.Token>() { new Search.Set.Token(Search.Set.TokenEnum.Condition, propCondition) };
