@@ -172,7 +172,7 @@ namespace Evvirel.Clashes {
                         // file implies its directory exists.
                         ralveto.Utils.EnsureDirectory(dbPath);
                     }
-                    sqlc = new SQLiteConnection(dbPath, ReadWrite | SQLiteOpenFlags.Create | FullMutex, true, true);
+                    sqlc = new SQLiteConnection(dbPath, ReadWrite | SQLiteOpenFlags.Create | FullMutex, true);
                     sqlc.BusyTimeout = TimeSpan.FromSeconds(10);
 
                     // isThrow makes a failed schema setup throw into the catch below, so the
@@ -203,7 +203,7 @@ namespace Evvirel.Clashes {
                 try {
                     var flags = SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | FullMutex;
                     if (isRO) flags = SQLiteOpenFlags.ReadOnly | FullMutex;
-                    sqlc = new SQLiteConnection(dbPath, flags, true, true);
+                    sqlc = new SQLiteConnection(dbPath, flags, true);
                     // Validation happens before BusyTimeout is set, so the format read uses the
                     // default busy handling.
                     if (!validateDB(sqlc)) {

@@ -78,7 +78,7 @@ namespace Evvirel.Clashes
                 switch (clashStatus)
                 {
                     case ClashStatus.New:
-                        if (m.Status == Marker.StatusEnum.DELETED)
+                        if (m.Status == Marker.StatusEnum.Closed)
                         {
                             return IssueActionEnum.Reopen;
                         }
@@ -86,9 +86,9 @@ namespace Evvirel.Clashes
                     default:
                         switch (m.Status)
                         {
-                            case Marker.StatusEnum.DELETED:
+                            case Marker.StatusEnum.Closed:
                                 if (m.StatusIsAuto) return IssueActionEnum.Remove;
-                                if (clashStatus == ClashStatus.NEW_CLOSED)
+                                if (clashStatus == ClashStatus.Approved)
                                 {
                                     //do nothing if closed
                                 }
@@ -98,7 +98,7 @@ namespace Evvirel.Clashes
                                 }
                                 break;
                             default:
-                                if (m.Status < Marker.StatusEnum.DELETED) return IssueActionEnum.AutoCloseRemove;
+                                if (m.Status < Marker.StatusEnum.Closed) return IssueActionEnum.AutoCloseRemove;
                                 break;
                         }
                         break;
@@ -345,9 +345,9 @@ namespace Evvirel.Clashes
             {
                 var IsolationTypeClash = viewSettings.IssueScreenshotSettings.Isolation switch
                 {
-                    0 => ClashSettings.Visual.BB,
-                    1 => ClashSettings.Visual._2D,
-                    _ => ClashSettings.Visual.NONE
+                    0 => ClashSettings.Visual.ISOLATE,
+                    1 => ClashSettings.Visual.ISOLATE_IN_TRASPARENCY,
+                    _ => ClashSettings.Visual.AS_IS
                 };
                 // Overrides outside the isolation are kept, so the chosen appearance still applies
                 // to the rest of the model.
@@ -403,7 +403,7 @@ namespace Evvirel.Clashes
 
             private Texture2D TakeScreenShot(UnityEngine.Camera camera)
             {
-                var cameraRect = CameraArea.Instance.GetCurrentRectInScreen_TopY0();
+                var cameraRect = LSingleton<CameraArea>.Instance.GetCurrentRectInScreen_TopY0();
                 // The render texture is created lazily at native screen size and reused across
                 // screenshots until DestroyTextures runs.
                 if (syncRenderTexture == null)
@@ -454,11 +454,11 @@ namespace Evvirel.Clashes
                         if (!ri.IsOk)
                             return ri;
 
-                        ri = await closeLostNotClosedIssues(cancellationToken, progress);
+                        ri = await changeLostIssuesIfApplicable(progress);
                         if (!ri.IsOk)
                             return ri;
 
-                        ri = await createNewIssues(cancellationToken, reviewedOnlyForManualTest, progress);
+                        ri = await createIssuesForClashes(cancellationToken, progress, reviewedOnlyForManualTest);
                         if (!ri.IsOk)
                             return ri;
 
@@ -607,26 +607,26 @@ namespace Evvirel.Clashes
                 bool changed = false;
                 bool pry(Clash rclash)
                 {
-                    var old = rclash.markStateManual;
+                    var old = rclash.PrevIssueStatusExtend;
 
-                    // A missing issue for a single clash counts as DELETED, while a missing issue
-                    // for a group counts as CLOSED below; changing either mapping changes which
+                    // A missing issue for a single clash counts as manually closed, while a missing
+                    // issue for a group counts as auto-closed below; changing either mapping changes which
                     // clashes lose their approval.
                     Marker.api.GetLoaded(rclash.GUID, out Marker newMarker);
 
                     if (newMarker == null)
                     {
-                        rclash.markStateManual = Marker.StatusEnum.DELETED;
+                        rclash.PrevIssueStatusExtend = Marker.StatusExt.ManualyClosed;
                     }
                     else
                     {
-                        rclash.markStateManual = newMarker.Status;
+                        rclash.PrevIssueStatusExtend = newMarker.StatusExtend;
                     }
 
                     // Any change of the recorded issue status clears the approval of the clash, or
                     // of every clash in the group, so approval is re-derived from the issue
                     // comments that follow.
-                    if (old != rclash.markStateManual)
+                    if (old != rclash.PrevIssueStatusExtend)
                     {
                         changed = true;
                         return true;
@@ -635,20 +635,20 @@ namespace Evvirel.Clashes
                 }
                 bool pry_gr(Group group)
                 {
-                    var old = group.markStateManual;
+                    var old = group.PrevIssueStatusExtend;
 
                     Marker.api.GetLoaded(group.GUID, out Marker newMarker);
 
                     if (newMarker == null)
                     {
-                        group.markStateManual = Marker.StatusEnum.Closed;
+                        group.PrevIssueStatusExtend = Marker.StatusExt.AutoClosed;
                     }
                     else
                     {
-                        group.markStateManual = newMarker.Status;
+                        group.PrevIssueStatusExtend = newMarker.StatusExtend;
                     }
 
-                    if (old != group.markStateManual)
+                    if (old != group.PrevIssueStatusExtend)
                     {
                         changed = true;
                         return true;
