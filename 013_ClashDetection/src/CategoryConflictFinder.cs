@@ -17,7 +17,7 @@ public sealed class CategoryConflictFinder : PresetConflictFinder
         var categories = LSingleton<Stamps>.Instance.GetCategories();
         nonConflictedPreset = new List<MarkerPreset>();
         var conflicts = new List<StampPresetConflict>();
-        foreach (var preset in presetsList.Where(x => x.Role == MarkerPreset.NodeRole.Category))
+        foreach (var preset in presetsList.Where(x => x.Role == MarkerPreset.NodeRole.Folder))
         {
             // Names are compared exactly, with ordinal, case-sensitive equality.
             var category = categories.Find(x => string.Equals(x.nameStr, preset.title));

@@ -697,7 +697,7 @@ public static class ClashHelper
     {
         List<EntityID> entities = new List<EntityID>();
         highClashes.AddIdsFromClashes(includeAllClashes, entities);
-        return new SelectionCondition(SelectionCondition.OperationEnum.Or, entities);
+        return new SelectionCondition(SelectionCondition.OperationEnum.Add, entities);
     }
 
     /// <summary>
@@ -769,7 +769,7 @@ public static class ClashHelper
         where LC : ILowClash
     {
         var selectionCond = GetSelectionConditionFromClashes(highClashes, includeAllClashes);
-        return new SceneBuilder.SmartSelection(SmartSelectionCondition.ModeEnum.Or, new List<Condition>() { selectionCond });
+        return new SceneBuilder.SmartSelection(SmartSelectionCondition.ModeEnum.Selected, new List<Condition>() { selectionCond });
     }
 
     public static async Task<(Result, SceneBuilder.VisualOperation VisualOperation)> GetClashIsolationOperationButChangeSelection(vim.Marker data, ClashPair? clashId, ClashSettings.Visual clashOP)

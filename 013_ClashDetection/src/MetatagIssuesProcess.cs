@@ -89,7 +89,7 @@ public class MetatagIssuesProcess : @async.EnumerableProcess
 						{
 							break;
 						}
-						markerData.Set(markerData.bind3d, markerData.Camera, markerData.Sectioncuts, markerData.sheet, forceCreate: true, propData);
+						markerData.Set(markerData.bind3d, markerData.Camera, markerData.Sectioncuts, markerData.sheet, forceFloatCoordinates: true, propData);
 						vim.Marker.api.Change(markerData, SMarkerOperation.Src.Regular);
 					}
 				}

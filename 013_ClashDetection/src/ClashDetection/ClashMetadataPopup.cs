@@ -59,7 +59,7 @@ namespace ClashDetection
 			public ClashesTestGridModels GridModels;
 		}
 
-		private ProjectRightsObserver changeMetadataRightsObs = new ProjectRightsObserver(MiscActions.ChangeClashTestProperties);
+		private ProjectRightsObserver changeMetadataRightsObs = new ProjectRightsObserver(vim.Marker.OP.CreateAndEditClashTests);
 
 		[SerializeField] private ClashMetadataPopupView view;
 		

@@ -179,7 +179,7 @@ namespace ClashDetection
 
                 if (foundSet == null)
                 {
-                    Debug.LogWarning($"Broken set {set._s}");
+                    Debug.LogWarning($"Broken set {set}");
                     yield return set;
                 }
             }

@@ -34,7 +34,7 @@ namespace ClashDetection.ResultsPanel
             // All sets are joined by Union, so a clash matches if it falls in any one of the
             // chosen sets.
             var tokens = HelperV5.JoinConditionsByOperation(setRefs.ConvertAll(x => new SetCondition(x, null)), Set.TokenEnum.OR);
-            Selection = HelperV5.GetSetConditionFromTokens(tokens, false, Set.ResolutionEnum.Minimalistic);
+            Selection = HelperV5.GetSetConditionFromTokens(tokens, false, Set.ResolutionEnum.Any);
         }
 
         private bool CheckCurrentSelectionIsValid()
@@ -48,8 +48,8 @@ namespace ClashDetection.ResultsPanel
                     {
                         var status = Marker.api.SearchSets.GetLinkFoundStatus(setCondition.Ref);
                         if (status == LinkFoundStatusEnum.NotFound ||
-                            status == LinkFoundStatusEnum.Stale ||
-                            status == LinkFoundStatusEnum.Error)
+                            status == LinkFoundStatusEnum.Recursive ||
+                            status == LinkFoundStatusEnum.Broken)
                         {
                             return false;
                         }

@@ -190,8 +190,8 @@ namespace ClashDetection.ResultsPanel
 						if (token.condition is SetCondition condition)
 						{
 							var linkFoundStatus = Marker.api.SearchSets.GetLinkFoundStatus(condition.Ref);
-							isDeletedSelection |= linkFoundStatus == LinkFoundStatusEnum.NotFoundShared;
-							isDeletedSelection |= linkFoundStatus == LinkFoundStatusEnum.OwnerNotFound;
+							isDeletedSelection |= linkFoundStatus == LinkFoundStatusEnum.NotFound;
+							isDeletedSelection |= linkFoundStatus == LinkFoundStatusEnum.SharedToPersonal;
 						}
 					}
 

@@ -424,7 +424,7 @@ namespace Evvirel.Clashes
                                     await AsyncUtil.SynchronizationContextUI; // ChangeSnapshot synchronizes
                                     vim.Marker.api.ChangeSnapshot(m, p3d.snapshot.Data_original, p3d.snapshot.Data_small, p3d.snapshot.sub_markups_type, vim.SMarkerOperation.Src.Regular, false, true);
 
-                                    p3d.markupsComment.sub_markups = m.snapshot.Filename;
+                                    p3d.markupsComment.set_sub_markups(m.snapshot.Filename);
                                     p3d.markupsComment.SetIsRClashSync();
 
                                     var lst = new List<vim.Marker.Comment>() { p3d.markupsComment };

@@ -1,5 +1,6 @@
 // New in the build: written from its callers (ClashesAPI.ClashesTestResult.2: the issue-status checks set
-// changed; the lost-issues pass carries its progress in it and flushes when changed).
+// changed; the lost-issues pass carries its progress in it and flushes when changed), and that pass's step for one
+// lost issue (the sync preview counts such issues among those to close).
 namespace Evvirel.Clashes
 {
     public partial class ClashesAPI
@@ -14,6 +15,18 @@ namespace Evvirel.Clashes
             {
                 public ProgressData progress;
                 public bool changed;
+            }
+
+            /// <summary>
+            /// An issue of this test whose clash or group is no longer in the result, and that is
+            /// not closed, is closed automatically and counted among the closed issues.
+            /// </summary>
+            internal static void _logStatusLostInTracker(vim.Marker m, ref IssueStatusLog runLogger)
+            {
+                m.StatusExtend = vim.Marker.StatusExt.AutoClosed;
+                vim.Marker.api.Change(m, vim.SMarkerOperation.Src.Regular);
+                runLogger.progress.stats.closedIssuesCount++;
+                runLogger.progress.stats.anyIssueStatusChanged = true;
             }
         }
     }
