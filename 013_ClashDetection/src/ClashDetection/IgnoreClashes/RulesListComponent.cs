@@ -291,7 +291,7 @@ namespace ClashDetection.IgnoreClashes
             var dataType = new PropertyCondition.DataType(Attrib.ValueTypeAsDataTypeEnum, null);
 
             var condition = new PropertyCondition(flags, Attrib.CategoryAsNameType, Attrib.PropertyAsNameType,
-                dataType, PropertyCondition.TestEnum.Has);
+                dataType, PropertyCondition.TestEnum.prop);
             return condition;
         }
 

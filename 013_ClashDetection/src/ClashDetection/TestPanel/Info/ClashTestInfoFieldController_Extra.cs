@@ -161,11 +161,11 @@ namespace ClashDetection.TestPanel.Info
             }
 
             LevelsForClashPopup.Instance.Show(
-                clashName: clashTest.Name,
-                isCustom: isCustom,
-                wayOfLevelTaggingEnum: wayOfTagging,
-                linkIdNamed: entityIdNamed,
-                callback: EditPopup_OnUserClickApply);
+                clashTitle: clashTest.Name,
+                isCustomConfiguration: isCustom,
+                customWayOfTagging: wayOfTagging,
+                customApplyedDescriptor: entityIdNamed,
+                applyHandler: EditPopup_OnUserClickApply);
         }
 
         private void EditPopup_OnUserClickApply(bool isCustom, clashes.WayOfLevelTaggingEnum wayOfTagging, EntityIdNamed linkIdNamed)
