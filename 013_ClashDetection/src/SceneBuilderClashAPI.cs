@@ -165,7 +165,7 @@ public partial class SceneBuilder
                         byteSize += 4 * 3;
                         break;
 
-                    case vim.PointCloudJS.PointAttribute.RGBA:
+                    case vim.PointCloudJS.PointAttribute.COLOR_PACKED:
                         byteSize += 4;
                         break;
 

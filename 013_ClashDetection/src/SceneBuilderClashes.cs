@@ -119,7 +119,7 @@ public partial class SceneBuilder
             }
             // Both the result status and the connection are checked, because Open can report
             // success while leaving dbc null.
-            if (!DBConnection.Open(document, SQLiteIcu.ActionInit, false, ref dbc).IsOk || dbc is null)
+            if (!DBConnection.Open(document, SQLiteIcu.ActionInit, false, out dbc).IsOk || dbc is null)
             {
                 Log.Write("Open cad '{0}': ignored without properties", Name);
                 return false;

@@ -130,7 +130,7 @@ namespace ClashDetection
 				{
 					nextAction?.Invoke();
 				}
-			}, hideManualMergeToggle: true, wizardMode: wizardData);
+			}, editMode: true, wizardData: wizardData);
 		}
 
 		private static void OpenClashTypePopup(ClashTestDataWrapper clashTest, Action nextAction, Action backAction)

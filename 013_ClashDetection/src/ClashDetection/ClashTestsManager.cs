@@ -1857,7 +1857,7 @@ namespace ClashDetection
 
 					if (test.Revision.Customization.IgnoreRules?.Count > 0)
 					{
-						var ignoreSearchSetWarning = aux.CDStateHelper.GetIgnoreClashesSearchSetWarningCaption(test.Revision.Customization.IgnoreRules);
+						var ignoreSearchSetWarning = aux.CDStateHelper.GetIgnoreClashesSearchSetWarningCaption(test.Revision.Customization.IgnoreRules, false);
 						if(!string.IsNullOrEmpty(ignoreSearchSetWarning))
 						{
 							SetError($"{aux.UserText.IgnoreClashes_CantRunClashDetectionCaption}\n{ignoreSearchSetWarning}\n{UserText.CD_ReferToIgnoreClashes}", ref errorsCount);
@@ -1905,10 +1905,10 @@ namespace ClashDetection
 					var (hasError1, useless1, errorText1, _) = aux.CDStateHelper.GetLevelInfoMetadataWarning(customization.ClashMetadata, levelsDescriptors, levels);
 					if(hasError1 && useless1)
 						SetWarning(UserText.LevelsMetaWontBeCalculated + " " + errorText1 + " " + UserText.CD_PleaseReferToMetadata, ref waringsCount);
-					var (hasError2, useless2, errorText2, _) = aux.CDStateHelper.GetGridInfoMetadataWarning(customization.ClashMetadata, gridsDescriptors, gridsToCheckSearchset);
+					var (hasError2, useless2, errorText2, _) = aux.CDStateHelper.GetGridInfoMetadataWarning(customization.ClashMetadata, gridsDescriptors, gridsToCheckSearchset, false);
 					if(hasError2 && useless2)
 						SetWarning(UserText.GridsMetaWontBeCalculated + " " + errorText2 + " " + UserText.CD_PleaseReferToMetadata, ref waringsCount);
-					var (hasError3, useless3, errorText3, _) = aux.CDStateHelper.GetZoneInfoMetadataWarning(customization.ClashMetadata, zones);
+					var (hasError3, useless3, errorText3, _) = aux.CDStateHelper.GetZoneInfoMetadataWarning(customization.ClashMetadata, zones, false);
 					if(hasError3 && useless3)
 						SetWarning(UserText.ZonesMetaWontBeCalculated + " " + errorText3 + " " + UserText.CD_PleaseReferToMetadata, ref waringsCount);
 				}
