@@ -1142,7 +1142,7 @@ namespace ClashDetection
 					{
 						ProgressScreen.OperationName = UserText.ExportingClashesToExcel;
 						ProgressScreen.Information = null;
-						ProgressScreen.Run(ExportClashesToExcelCoroutine());
+						ProgressScreen.Run(ExportClashesToExcelCoroutine(), null, null);
 						
 						// This local iterator drives the progress screen. It yields the current
 						// progress and message every frame until the export task completes.

@@ -364,13 +364,13 @@ namespace ClashDetection {
 
         private void BuildClashingTypeDropdown() {
             var options = new List<DropdownOptions>();
-            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Hard_Clash), onSelected: () => SetClashingType(TestTypeEnum.Hard_Clash)));
-            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Clearance_Apart), onSelected: () => SetClashingType(TestTypeEnum.Clearance_Apart)));
-            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Clearance_Horizontal_and_Vertical), onSelected: () => SetClashingType(TestTypeEnum.Clearance_Horizontal_and_Vertical)));
-            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Tolerance_Apart), onSelected: () => SetClashingType(TestTypeEnum.Tolerance_Apart)));
-            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Tolerance_Horizontal_and_Vertical), onSelected: () => SetClashingType(TestTypeEnum.Tolerance_Horizontal_and_Vertical)));
-            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Clearance_in_plan), onSelected: () => SetClashingType(TestTypeEnum.Clearance_in_plan)));
-            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Tolerance_in_plan), onSelected: () => SetClashingType(TestTypeEnum.Tolerance_in_plan)));
+            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Hard_Clash), action: () => SetClashingType(TestTypeEnum.Hard_Clash)));
+            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Clearance_Apart), action: () => SetClashingType(TestTypeEnum.Clearance_Apart)));
+            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Clearance_Horizontal_and_Vertical), action: () => SetClashingType(TestTypeEnum.Clearance_Horizontal_and_Vertical)));
+            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Tolerance_Apart), action: () => SetClashingType(TestTypeEnum.Tolerance_Apart)));
+            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Tolerance_Horizontal_and_Vertical), action: () => SetClashingType(TestTypeEnum.Tolerance_Horizontal_and_Vertical)));
+            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Clearance_in_plan), action: () => SetClashingType(TestTypeEnum.Clearance_in_plan)));
+            options.Add(new DropdownOptions(ClashDetectionDataHelper.GetCaption(TestTypeEnum.Tolerance_in_plan), action: () => SetClashingType(TestTypeEnum.Tolerance_in_plan)));
             view.ClashingTypeDropdown.SetOptions(options);
         }
 
@@ -390,10 +390,10 @@ namespace ClashDetection {
 
         private void BuildSurfaceDropdownMenu() {
             List<DropdownOptions> options = new List<DropdownOptions>() {
-                new DropdownOptions(GetSurfaceCaption(SurfaceType.TopB_To_TopA), onSelected: () => SetSurfaceOption(SurfaceType.TopB_To_TopA)),
-                new DropdownOptions(GetSurfaceCaption(SurfaceType.TopB_To_BottomA), onSelected: () => SetSurfaceOption(SurfaceType.TopB_To_BottomA)),
-                new DropdownOptions(GetSurfaceCaption(SurfaceType.BottomB_To_BottomA), onSelected: () => SetSurfaceOption(SurfaceType.BottomB_To_BottomA)),
-                new DropdownOptions(GetSurfaceCaption(SurfaceType.BottomB_To_TopA), onSelected: () => SetSurfaceOption(SurfaceType.BottomB_To_TopA)),
+                new DropdownOptions(GetSurfaceCaption(SurfaceType.TopB_To_TopA), action: () => SetSurfaceOption(SurfaceType.TopB_To_TopA)),
+                new DropdownOptions(GetSurfaceCaption(SurfaceType.TopB_To_BottomA), action: () => SetSurfaceOption(SurfaceType.TopB_To_BottomA)),
+                new DropdownOptions(GetSurfaceCaption(SurfaceType.BottomB_To_BottomA), action: () => SetSurfaceOption(SurfaceType.BottomB_To_BottomA)),
+                new DropdownOptions(GetSurfaceCaption(SurfaceType.BottomB_To_TopA), action: () => SetSurfaceOption(SurfaceType.BottomB_To_TopA)),
             };
             // Surface options go into the same dropdown instance as the clashing types; each
             // BeforeOpening rebuilds its list.

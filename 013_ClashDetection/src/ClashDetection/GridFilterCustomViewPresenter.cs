@@ -445,7 +445,7 @@ namespace ClashDetection
             if (View != null)
             {
                 // Grid items never show passive selection or a locked state.
-                View.Refresh(Caption, IsSelected, IsToggled, isPassiveSelected: false, isLocked: false);
+                View.Refresh(Caption, IsSelected, IsToggled, isPassive: false);
             }
         }
     }

@@ -59,7 +59,7 @@ namespace ClashDetection.GroupingPopupComponents
         {
            // Awake must run before any presenter is spawned, because the list builder reads
            // Presenters only through this holder.
-           scrollOnBorderComponent = new SelInspector.ScrollOnBorder(view.ScrollRect, view.ScrollRect.viewport); 
+           scrollOnBorderComponent = new SelInspector.ScrollOnBorder(view.ScrollRect, view.ScrollRect.viewport, 0.1f, false, true); 
            var elementsHolder = new ElementsHolderCustom<GroupsGroupingRulePresenter>(Presenters);
            view.ListBuilder.LinkList(elementsHolder);
         }

@@ -275,13 +275,13 @@ namespace ClashDetection.TestPanel.Info
                 var levelInfo = clashTest?.Data?.Revision?.Customization?.LevelModel.LinkIdNamed;
                 var levelInfoProject = VisualTabModelImpl.Instance?.Level.LinkIdNamed;
                 var levelWarningInfo = CDStateHelper.GetLevelInfoMetadataWarning(metadata, levelInfo, levelInfoProject);
-                if (levelWarningInfo.HasWarning)
+                if (levelWarningInfo.usingLevels)
                 {
-                    if (levelWarningInfo.IsBroken)
+                    if (levelWarningInfo.hasWarning)
                     {
-                        textsWarnings.Add(levelWarningInfo.Message);
+                        textsWarnings.Add(levelWarningInfo.message);
                     }
-                    else if(levelWarningInfo.IsAvailable)
+                    else if(levelWarningInfo.attentionBorder)
                     {
                         textsBase.Add(UserText.ClashTestInfo_MetaData_Level);
                     }
@@ -290,13 +290,13 @@ namespace ClashDetection.TestPanel.Info
                 var gridInfo = clashTest?.Data?.Revision?.Customization?.GridModels.LinkIdNameds;
                 var gridInfoProject = VisualTabModelImpl.Instance?.Grids.LinkIdNameds;
                 var gridWarningInfo = CDStateHelper.GetGridInfoMetadataWarning(metadata, gridInfo, gridInfoProject, false);
-                if (gridWarningInfo.HasWarning)
+                if (gridWarningInfo.usingGrids)
                 {
-                    if (gridWarningInfo.IsBroken)
+                    if (gridWarningInfo.hasWarning)
                     {
-                        textsWarnings.Add(gridWarningInfo.Message);
+                        textsWarnings.Add(gridWarningInfo.message);
                     }
-                    else if (gridWarningInfo.IsAvailable)
+                    else if (gridWarningInfo.attentionBorder)
                     {
                         textsBase.Add(UserText.ClashTestInfo_MetaData_Grid);
                     }
@@ -306,13 +306,13 @@ namespace ClashDetection.TestPanel.Info
                 // consulted.
                 var zoneInfo = VisualTabModelImpl.Instance?.Zones.SearchSetRef;
                 var zoneWarningInfo = CDStateHelper.GetZoneInfoMetadataWarning(metadata, zoneInfo, false);
-                if (zoneWarningInfo.HasWarning)
+                if (zoneWarningInfo.usingZones)
                 {
-                    if (zoneWarningInfo.IsBroken)
+                    if (zoneWarningInfo.hasWarning)
                     {
-                        textsWarnings.Add(zoneWarningInfo.Message);
+                        textsWarnings.Add(zoneWarningInfo.message);
                     }
-                    else if (zoneWarningInfo.IsAvailable)
+                    else if (zoneWarningInfo.attentionBorder)
                     {
                         textsBase.Add(UserText.ClashTestInfo_MetaData_Zone);
                     }
