@@ -65,15 +65,14 @@ namespace Evvirel.Clashes {
 
                     DateTime foundAt = DateTime.UtcNow;
 
-                    var r = scene.GetRenderersByIndices();
-                    var tm = scene.GetTransforms_T_V(progress);
-
-                    WriteIndexedData(r, tm, targetDataDir, custom.IntersectionQueryCustomization, progress);
+                    // The scene's clash test reads the scene itself; cancelling the task cancels it.
+                    var token = new SceneBuilder.TreeModelCancelToken();
+                    cancellationToken.Register(() => SceneBuilder.Instance?.TreeModel?.Cancel(token));
 
                     // Keyed by scene bind ids plus either first-object or geometry ids, depending
                     // on the rule, so a pair found again maps to the same stored clash.
                     var mapByEvvirelId = new Dictionary<ClashesAPI.ClashesTestResult.ClashSorted,
-                        ClashesAPI.Clash>(new Clash.GetIdsComparer());
+                        ClashesAPI.Clash>();
 
                     // Only clashes that are not clashing and have no issue or group are indexed.
                     // Add throws if two such clashes share a key.
@@ -95,15 +94,17 @@ namespace Evvirel.Clashes {
                     // found again is re-added as an existing clash, not counted as new.
                     this.removeClashes(mapByEvvirelId.Values.ToList());
 
-                    var findClashesRes = CollisionDetectorWithCallback(targetDataDir, targetDataDir, tm,
+                    var findClashesRes = SceneBuilder.TreeModelResult2ResultInfo(await SceneBuilder.Instance.TreeModel.RunClashesTestAsync(token, custom, progress,
                         (pair) => {
 
-                            if (!pair.GetEvvirelIDs(false, out ulong sceneBindUniqueIdA, out ulong geometryA_rzr_id, out ulong firstObjectA_rzr_id)) {
+                            if (!pair.GetEvvirelIDs(false, out long sceneBindA, out long geometryA, out long firstObjectA)) {
                                 return false;
                             }
-                            if (!pair.GetEvvirelIDs(true, out ulong sceneBindUniqueIdB, out ulong geometryB_rzr_id, out ulong firstObjectB_rzr_id)) {
+                            if (!pair.GetEvvirelIDs(true, out long sceneBindB, out long geometryB, out long firstObjectB)) {
                                 return false;
                             }
+                            ulong sceneBindUniqueIdA = (ulong)sceneBindA, geometryA_rzr_id = (ulong)geometryA, firstObjectA_rzr_id = (ulong)firstObjectA;
+                            ulong sceneBindUniqueIdB = (ulong)sceneBindB, geometryB_rzr_id = (ulong)geometryB, firstObjectB_rzr_id = (ulong)firstObjectB;
 
                             var clashSorted = new ClashesAPI.ClashesTestResult.ClashSorted(
                                 sceneBindUniqueIdA,
@@ -238,7 +239,7 @@ namespace Evvirel.Clashes {
                             clash.SrcB = global::SceneProps.Instance.GetEvvirelName(pair.Head(true));
 
                             return true;
-                        }, progress);
+                        }));
 
                     if (!findClashesRes.IsOk) {
                         return findClashesRes;
