@@ -545,7 +545,7 @@ namespace Evvirel.Clashes
                             mclash.CM.AddCommentByIndex(mclash.CM.CommentsCount, $"!rcp={(int)group.ProcessState}");
                             markers.Add(mclash);
                             group.ProcessState = 0;
-                            ClashesAPI.Instance.currentTest.putGroup(group);
+                            group.internal_body.changed = true;
                         }
                     }
                 }
@@ -558,7 +558,7 @@ namespace Evvirel.Clashes
                             mclash.CM.AddCommentByIndex(mclash.CM.CommentsCount, $"!rcp={(int)clash.ProcessState}");
                             markers.Add(mclash);
                             clash.ProcessState = 0;
-                            ClashesAPI.Instance.currentTest.putClash(clash);
+                            clash.internal_body.changed = true;
                         }
                     }
                 }
@@ -736,7 +736,7 @@ namespace Evvirel.Clashes
                         if (m == null || !m.CM.TryGetComment(out string data) || !data.StartsWith(MarkupWithoutIssue.TYPE))
                         {
                             rclash.ProcessState = 0;
-                            ClashesAPI.Instance.currentTest.putClash(rclash);
+                            rclash.internal_body.changed = true;
                             changed = true;
                             return true;
                         }
@@ -752,7 +752,7 @@ namespace Evvirel.Clashes
                         if (m == null || !m.CM.TryGetComment(out string data) || !data.StartsWith(MarkupWithoutIssue.TYPE))
                         {
                             mgroup.ProcessState = 0;
-                            ClashesAPI.Instance.currentTest.putGroup(mgroup);
+                            mgroup.internal_body.changed = true;
                             changed = true;
                             return true;
                         }
