@@ -210,7 +210,7 @@ namespace ClashDetection.IssueAutomation.Advanced {
             if(result.IsOk) {
                 TryNotifyAboutFilter();
             } else {
-                MessageBoxPopup.Instance.ShowError("Failed to set advanced automation data: {0}", result.ToString());
+                MessageBoxPopup.Instance.ShowError(string.Format("Failed to set advanced automation data: {0}", result.ToString()));
             }
         }
 
@@ -262,7 +262,7 @@ namespace ClashDetection.IssueAutomation.Advanced {
                 this.clashTest, defaultIssueValuesController.Value);
 
             if(!result.IsOk) {
-                MessageBoxPopup.Instance.ShowError("Failed to set simple automation values from default advanced automation values: {0}", result.ToString());
+                MessageBoxPopup.Instance.ShowError(string.Format("Failed to set simple automation values from default advanced automation values: {0}", result.ToString()));
             }
 
             callback?.Invoke(result.IsOk);

@@ -39,7 +39,7 @@ namespace ClashDetection.TestPanel.Info
             // the field explicitly.
             var isAssigneeInherited = !isInconsistent && !string.IsNullOrEmpty(assigneeEmail) && clashTests.TrueForAll(CheckAssigneeIsInherited);
             var assigneeName = Singleton<AccountController>.Instance.GetUserName(assigneeEmail);
-            var mode = BaseMultiModeEditableInfo.GetModeFor(isTextSet: !string.IsNullOrEmpty(assigneeName), isInconsistent: isInconsistent);
+            var mode = BaseMultiModeEditableInfo.GetModeFor(isValueExist: !string.IsNullOrEmpty(assigneeName), isMultiple: isInconsistent);
             string warningCaption = null;
             // Warn when the agreed email does not match any user known to the account service.
             if (!isInconsistent && !string.IsNullOrEmpty(assigneeEmail) && Singleton<AccountController>.Instance.FindUser(assigneeEmail) == null)
