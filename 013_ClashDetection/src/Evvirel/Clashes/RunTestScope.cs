@@ -130,7 +130,8 @@ namespace Evvirel.Clashes
                 /// <summary>
                 /// After the test: clashes no longer clashing and tied to no issue or group are
                 /// removed, unlinked groups lose their members that no longer clash (an emptied group
-                /// goes), and the new clashes are numbered.
+                /// goes), the new clashes are numbered, and the result and the revision's clash
+                /// detection state are written.
                 /// </summary>
                 internal ResultInfo xqt()
                 {
@@ -176,7 +177,21 @@ namespace Evvirel.Clashes
                                 runStat.addedClashesCount++;
                             }
                         }
-                        return ResultInfo.Ok;
+
+                        // Written in the run's transaction; the revision records when and from which
+                        // scene, selection and rule states this result was computed.
+                        owner.flushChanges(dbc);
+                        var rev = ClashesAPI.Instance.currentRevision;
+                        rev.internal_body.ResultState_GUID = Guid.NewGuid();
+                        rev.internal_body.Result3dState_GUID = SceneBuilder.Instance.project.Scene3dState;
+                        rev.internal_body.ResultSelectionState_GUID = rev.internal_body.CustomizationSelectionState_GUID;
+                        rev.internal_body.ResultRuleState_GUID = rev.internal_body.CustomizationRuleState_GUID;
+                        rev.internal_body.FillClashDetect(foundAt);
+                        return ClashesAPI.Instance.cache.try_transaction_commit(cdbc =>
+                        {
+                            ClashesAPI.Instance.cache.Update(ref rev.internal_body);
+                            return ResultInfo.Ok;
+                        }, false);
                     }
                     finally
                     {
