@@ -347,8 +347,23 @@ namespace UnityEngine
 	{
 		public static Object Load(string path) => Load(path, typeof(Object));
 		public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+		static readonly Dictionary<string, Component> placeholderPrefabs = new Dictionary<string, Component>();
+
 		public static Object Load(string path, Type systemTypeInstance)
 		{
+			// The DynamicUI/<type> window prefabs are missing art: a blank prefab (an asset, not in the scene) carrying
+			// that component, nothing more.
+			if (path.StartsWith("DynamicUI/", StringComparison.Ordinal) && typeof(Component).IsAssignableFrom(systemTypeInstance) && !systemTypeInstance.IsAbstract)
+			{
+				if (!placeholderPrefabs.TryGetValue(path, out var prefab) || !prefab)
+				{
+					var go = new GameObject(path.Substring("DynamicUI/".Length), true);
+					GameObject.s_All.Remove(go);
+					prefab = go.AddComponentInternal(systemTypeInstance, false);
+					placeholderPrefabs[path] = prefab;
+				}
+				return prefab;
+			}
 			Debug.LogWarning("Resources.Load: no asset at '" + path + "' (" + systemTypeInstance.Name + ")");
 			return null;
 		}
