@@ -1,0 +1,200 @@
+// Host example for the viewer (013): plays the Unity player's part and no more. The viewer's scene is not in the
+// repository and is not written; this program loads Viewer.dll by path (reflection), makes the root objects the
+// viewer's code looks up in its scene (aux.Singleton<T> / FindObjectOfType), activates them as a loaded scene in the
+// order the viewer's start needs (StartupSettingsManager.Awake first, then Platform.Awake, iGUICode_viewer.Awake,
+// then in the first frame Initializer.Start before Platform.Start), runs frames and coroutines through the Unity
+// stand-in's player loop (UnityEngine.StandIn.Player), plays the host actions it is given, and quits through
+// Application.Quit so that the viewer's ApplicationQuitter runs.
+//
+//   mono Player.exe [--viewer=<Viewer.dll>] [--frames=N] [--actions=<file>] [--do="wait 30; quit"] [viewer arguments]
+//
+// The viewer reads its own arguments from the command line (fileToOpenUrl=<project folder>, navigationMode=..., ...).
+// Host actions, one a line (or separated by ';'): wait N (frames), click NAME (the UI element's pointer click),
+// type NAME TEXT (the input field's text, then its end of edit), quit. Without --frames or actions the player runs
+// until the viewer quits.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using StandInPlayer = UnityEngine.StandIn.Player;
+
+namespace Player
+{
+	static class Program
+	{
+		static Assembly viewer;
+		static string viewerFolder;
+
+		static int Main(string[] args)
+		{
+			StandInPlayer.Initialize();
+			var viewerPath = Option(args, "--viewer") ?? FindViewer();
+			if (viewerPath == null || !File.Exists(viewerPath))
+			{
+				Console.Error.WriteLine("Viewer.dll not found (build 013_ClashDetection/Viewer.csproj, or give --viewer=<path>)");
+				return 2;
+			}
+			viewerFolder = Path.GetDirectoryName(Path.GetFullPath(viewerPath));
+			AppDomain.CurrentDomain.AssemblyResolve += ResolveFromViewerFolder;
+			viewer = Assembly.LoadFrom(viewerPath);
+			Debug.Log("Player: loaded " + viewer.Location);
+
+			LoadScene();
+
+			var actions = new List<string>();
+			var file = Option(args, "--actions");
+			if (file != null) actions.AddRange(File.ReadAllLines(file));
+			var inline = Option(args, "--do");
+			if (inline != null) actions.AddRange(inline.Split(';'));
+			var frames = Option(args, "--frames");
+			if (frames != null) actions.Add("wait " + frames);
+			if (actions.Count > 0 && !actions.Any(a => a.Trim() == "quit")) actions.Add("quit");
+
+			StandInPlayer.Frame();
+			foreach (var line in actions)
+			{
+				if (StandInPlayer.IsQuitting) break;
+				Act(line.Trim());
+			}
+			// until the viewer quits (the quit may wait for the viewer's own confirmation or sync)
+			while (!StandInPlayer.IsQuitting) StandInPlayer.Run(1);
+			Debug.Log("Player: quit");
+			return 0;
+		}
+
+		// The scene: each root object is made inactive, given its behaviours, then activated in turn, which runs
+		// Awake and OnEnable as a scene load does; Start runs in the first frame in the order of activation.
+		static void LoadScene()
+		{
+			var ui = Root("UI", typeof(Canvas), typeof(EventSystem));
+			var dynamicUI = Root("DynamicUI", Type("DynamicUI"));
+			FillDynamicWindows(dynamicUI, ui.transform);
+			var roots = new List<GameObject>
+			{
+				Root("StartupSettingsManager", Type("config.StartupSettingsManager")),
+				ui,
+				dynamicUI,
+				Root("FeaturesController", Type("application.logic.FeaturesController")),
+				Root("NetworkControl", Type("NetworkControl")),
+				Root("ProjectOpener", Type("ProjectOpener")),
+				Root("ProjectManager", Type("ProjectManager")),
+				Root("ApplicationQuitter", Type("ApplicationQuitter")),
+				Root("Scene", Type("Scene")),
+				// no Awake: activated before Platform so that its Start runs first
+				Root("Initializer", Type("Initializer")),
+				Root("Platform", Type("Platform")),
+				Root("iGUI", Type("iGUICode_viewer"), Type("iGUI.iGUIRoot")),
+			};
+			foreach (var go in roots)
+			{
+				Debug.Log("Player: scene object " + go.name);
+				go.SetActive(true);
+			}
+		}
+
+		static GameObject Root(string name, params Type[] behaviours)
+		{
+			var go = new GameObject(name);
+			go.SetActive(false);
+			foreach (var type in behaviours)
+				if (type != null) go.AddComponent(type);
+			return go;
+		}
+
+		// The scene's DynamicUI list names a placeholder for each window it loads on demand (Resources/DynamicUI/<type>,
+		// blank prefabs here): one placeholder under the UI root for each behaviour type of the viewer not in the scene.
+		static void FillDynamicWindows(GameObject dynamicUI, Transform parent)
+		{
+			var dataType = Type("DynamicUIData");
+			var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(dataType));
+			Type[] types;
+			try { types = viewer.GetTypes(); }
+			catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+			foreach (var type in types)
+			{
+				if (!typeof(MonoBehaviour).IsAssignableFrom(type) || type.IsAbstract || type.IsGenericTypeDefinition) continue;
+				var placeholder = new GameObject(type.Name);
+				placeholder.transform.SetParent(parent, false);
+				var data = Activator.CreateInstance(dataType);
+				dataType.GetField("placeholder").SetValue(data, placeholder);
+				dataType.GetField("typeString").SetValue(data, type.ToString());
+				list.Add(data);
+			}
+			Type("DynamicUI").GetField("dynamicWindows", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dynamicUI.GetComponent(Type("DynamicUI")), list);
+		}
+
+		static void Act(string line)
+		{
+			if (line.Length == 0 || line.StartsWith("#")) return;
+			var parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+			Debug.Log("Player: " + line);
+			switch (parts[0])
+			{
+				case "wait":
+					StandInPlayer.Run(parts.Length > 1 ? int.Parse(parts[1]) : 1);
+					break;
+				case "click":
+					foreach (var handler in Find(parts[1]).GetComponents<IPointerClickHandler>())
+						handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+					StandInPlayer.Frame();
+					break;
+				case "type":
+					var field = Find(parts[1]).GetComponent<InputField>();
+					field.text = parts.Length > 2 ? parts[2] : string.Empty;
+					field.onEndEdit.Invoke(field.text);
+					StandInPlayer.Frame();
+					break;
+				case "quit":
+					Application.Quit();
+					StandInPlayer.Frame();
+					break;
+				default:
+					throw new ArgumentException("unknown host action: " + line);
+			}
+		}
+
+		// The active UI element of that name (the first found, depth first from the roots).
+		static GameObject Find(string name)
+		{
+			foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
+				if (t.name == name) return t.gameObject;
+			throw new ArgumentException("no UI element named " + name);
+		}
+
+		static Type Type(string name)
+		{
+			var type = viewer.GetType(name) ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+			if (type == null) Debug.LogError("Player: the viewer has no type " + name);
+			return type;
+		}
+
+		static Assembly ResolveFromViewerFolder(object sender, ResolveEventArgs e)
+		{
+			var path = Path.Combine(viewerFolder, new AssemblyName(e.Name).Name + ".dll");
+			return File.Exists(path) ? Assembly.LoadFrom(path) : null;
+		}
+
+		static string Option(string[] args, string name)
+		{
+			var arg = args.FirstOrDefault(a => a.StartsWith(name + "=", StringComparison.Ordinal));
+			return arg?.Substring(name.Length + 1);
+		}
+
+		// 013_ClashDetection/bin/Debug/net48/<runtime>/Viewer.dll of the repository this program was built in
+		static string FindViewer()
+		{
+			for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+			{
+				var bin = Path.Combine(dir.FullName, "013_ClashDetection", "bin", "Debug", "net48");
+				if (Directory.Exists(bin))
+					return Directory.GetFiles(bin, "Viewer.dll", SearchOption.AllDirectories).FirstOrDefault();
+			}
+			return null;
+		}
+	}
+}
