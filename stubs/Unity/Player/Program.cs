@@ -63,7 +63,7 @@ namespace Player
 			}
 			// until the viewer quits (the quit may wait for the viewer's own confirmation or sync)
 			while (!StandInPlayer.IsQuitting) StandInPlayer.Run(1);
-			Debug.Log("Player: quit");
+			Debug.Log("Player: the viewer quit");
 			return 0;
 		}
 
@@ -88,7 +88,7 @@ namespace Player
 				// no Awake: activated before Platform so that its Start runs first
 				Root("Initializer", Type("Initializer")),
 				Root("Platform", Type("Platform")),
-				Root("iGUI", Type("iGUICode_viewer"), Type("iGUI.iGUIRoot")),
+				Root("iGUI", Type("iGUICode_viewer"), Type("iGUI.iGUIRoot, iGUI")),
 			};
 			foreach (var go in roots)
 			{
@@ -168,7 +168,7 @@ namespace Player
 
 		static Type Type(string name)
 		{
-			var type = viewer.GetType(name) ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+			var type = name.Contains(",") ? System.Type.GetType(name) : viewer.GetType(name);
 			if (type == null) Debug.LogError("Player: the viewer has no type " + name);
 			return type;
 		}
