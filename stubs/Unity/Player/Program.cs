@@ -44,7 +44,7 @@ namespace Player
 			viewer = Assembly.LoadFrom(viewerPath);
 			Debug.Log("Player: loaded " + viewer.Location);
 
-			LoadScene();
+			ViewerScene.Load(viewer);
 
 			var actions = new List<string>();
 			var file = Option(args, "--actions");
@@ -67,8 +67,82 @@ namespace Player
 			return 0;
 		}
 
+		static void Act(string line)
+		{
+			if (line.Length == 0 || line.StartsWith("#")) return;
+			var parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+			Debug.Log("Player: " + line);
+			switch (parts[0])
+			{
+				case "wait":
+					StandInPlayer.Run(parts.Length > 1 ? int.Parse(parts[1]) : 1);
+					break;
+				case "click":
+					foreach (var handler in Find(parts[1]).GetComponents<IPointerClickHandler>())
+						handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+					StandInPlayer.Frame();
+					break;
+				case "type":
+					var field = Find(parts[1]).GetComponent<InputField>();
+					field.text = parts.Length > 2 ? parts[2] : string.Empty;
+					field.onEndEdit.Invoke(field.text);
+					StandInPlayer.Frame();
+					break;
+				case "quit":
+					Application.Quit();
+					StandInPlayer.Frame();
+					break;
+				default:
+					throw new ArgumentException("unknown host action: " + line);
+			}
+		}
+
+		// The active UI element of that name (the first found, depth first from the roots).
+		static GameObject Find(string name)
+		{
+			foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
+				if (t.name == name) return t.gameObject;
+			throw new ArgumentException("no UI element named " + name);
+		}
+
+		static Assembly ResolveFromViewerFolder(object sender, ResolveEventArgs e)
+		{
+			var path = Path.Combine(viewerFolder, new AssemblyName(e.Name).Name + ".dll");
+			return File.Exists(path) ? Assembly.LoadFrom(path) : null;
+		}
+
+		static string Option(string[] args, string name)
+		{
+			var arg = args.FirstOrDefault(a => a.StartsWith(name + "=", StringComparison.Ordinal));
+			return arg?.Substring(name.Length + 1);
+		}
+
+		// 013_ClashDetection/bin/Debug/net48/<runtime>/Viewer.dll of the repository this program was built in
+		static string FindViewer()
+		{
+			for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+			{
+				var bin = Path.Combine(dir.FullName, "013_ClashDetection", "bin", "Debug", "net48");
+				if (Directory.Exists(bin))
+					return Directory.GetFiles(bin, "Viewer.dll", SearchOption.AllDirectories).FirstOrDefault();
+			}
+			return null;
+		}
+	}
+
+	/// <summary>The viewer's scene as the host makes it (also used by tests/Viewer.Tests).</summary>
+	public static class ViewerScene
+	{
+		static Assembly viewer;
+
 		// The scene: each root object is made inactive, given its behaviours, then activated in turn, which runs
 		// Awake and OnEnable as a scene load does; Start runs in the first frame in the order of activation.
+		public static void Load(Assembly viewerAssembly)
+		{
+			viewer = viewerAssembly;
+			LoadScene();
+		}
+
 		static void LoadScene()
 		{
 			var ui = Root("UI", typeof(Canvas), typeof(EventSystem));
@@ -128,73 +202,11 @@ namespace Player
 			Type("DynamicUI").GetField("dynamicWindows", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dynamicUI.GetComponent(Type("DynamicUI")), list);
 		}
 
-		static void Act(string line)
-		{
-			if (line.Length == 0 || line.StartsWith("#")) return;
-			var parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
-			Debug.Log("Player: " + line);
-			switch (parts[0])
-			{
-				case "wait":
-					StandInPlayer.Run(parts.Length > 1 ? int.Parse(parts[1]) : 1);
-					break;
-				case "click":
-					foreach (var handler in Find(parts[1]).GetComponents<IPointerClickHandler>())
-						handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-					StandInPlayer.Frame();
-					break;
-				case "type":
-					var field = Find(parts[1]).GetComponent<InputField>();
-					field.text = parts.Length > 2 ? parts[2] : string.Empty;
-					field.onEndEdit.Invoke(field.text);
-					StandInPlayer.Frame();
-					break;
-				case "quit":
-					Application.Quit();
-					StandInPlayer.Frame();
-					break;
-				default:
-					throw new ArgumentException("unknown host action: " + line);
-			}
-		}
-
-		// The active UI element of that name (the first found, depth first from the roots).
-		static GameObject Find(string name)
-		{
-			foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
-				if (t.name == name) return t.gameObject;
-			throw new ArgumentException("no UI element named " + name);
-		}
-
 		static Type Type(string name)
 		{
 			var type = name.Contains(",") ? System.Type.GetType(name) : viewer.GetType(name);
 			if (type == null) Debug.LogError("Player: the viewer has no type " + name);
 			return type;
-		}
-
-		static Assembly ResolveFromViewerFolder(object sender, ResolveEventArgs e)
-		{
-			var path = Path.Combine(viewerFolder, new AssemblyName(e.Name).Name + ".dll");
-			return File.Exists(path) ? Assembly.LoadFrom(path) : null;
-		}
-
-		static string Option(string[] args, string name)
-		{
-			var arg = args.FirstOrDefault(a => a.StartsWith(name + "=", StringComparison.Ordinal));
-			return arg?.Substring(name.Length + 1);
-		}
-
-		// 013_ClashDetection/bin/Debug/net48/<runtime>/Viewer.dll of the repository this program was built in
-		static string FindViewer()
-		{
-			for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-			{
-				var bin = Path.Combine(dir.FullName, "013_ClashDetection", "bin", "Debug", "net48");
-				if (Directory.Exists(bin))
-					return Directory.GetFiles(bin, "Viewer.dll", SearchOption.AllDirectories).FirstOrDefault();
-			}
-			return null;
 		}
 	}
 }
