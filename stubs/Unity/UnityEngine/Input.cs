@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): the legacy Input class, KeyCode, Touch and related enums.
-// Input answers at rest: nothing is pressed, the pointer stays at the origin, there are no touches.
+// Input answers what the host delivers through StandIn.HostInput (keys, mouse buttons, pointer, wheel); there are no touches.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -86,10 +87,17 @@ namespace UnityEngine
 	public static class Input
 	{
 		static readonly Gyroscope m_Gyro = new Gyroscope();
+		// What the host delivers (StandIn.HostInput): keys and mouse buttons held, pressed or released this frame.
+		static readonly HashSet<KeyCode> m_Held = new HashSet<KeyCode>();
+		static readonly HashSet<KeyCode> m_Down = new HashSet<KeyCode>();
+		static readonly HashSet<KeyCode> m_Up = new HashSet<KeyCode>();
+		static Vector3 m_MousePosition;
+		static Vector2 m_MouseDelta;
+		static Vector2 m_ScrollDelta;
 
-		public static bool GetKey(KeyCode key) => false;
-		public static bool GetKeyDown(KeyCode key) => false;
-		public static bool GetKeyUp(KeyCode key) => false;
+		public static bool GetKey(KeyCode key) => m_Held.Contains(key);
+		public static bool GetKeyDown(KeyCode key) => m_Down.Contains(key);
+		public static bool GetKeyUp(KeyCode key) => m_Up.Contains(key);
 		public static bool GetKey(string name) => TryKey(name, out var k) && GetKey(k);
 		public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
 		public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
@@ -99,16 +107,28 @@ namespace UnityEngine
 		public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 		public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-		public static float GetAxis(string axisName) => 0f;
+		// The default input manager's axes: the mouse's motion this frame, the wheel, and the arrow/WASD keys.
+		public static float GetAxis(string axisName)
+		{
+			switch (axisName)
+			{
+				case "Mouse X": return m_MouseDelta.x * 0.1f;
+				case "Mouse Y": return m_MouseDelta.y * 0.1f;
+				case "Mouse ScrollWheel": return m_ScrollDelta.y * 0.1f;
+				case "Horizontal": return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f);
+				case "Vertical": return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f);
+				default: return 0f;
+			}
+		}
 		public static float GetAxisRaw(string axisName) => Math.Sign(GetAxis(axisName));
 		public static bool GetButton(string buttonName) => false;
 		public static bool GetButtonDown(string buttonName) => false;
 		public static bool GetButtonUp(string buttonName) => false;
 
-		public static bool anyKey => false;
-		public static bool anyKeyDown => false;
-		public static Vector3 mousePosition => Vector3.zero;
-		public static Vector2 mouseScrollDelta => Vector2.zero;
+		public static bool anyKey => m_Held.Count > 0;
+		public static bool anyKeyDown => m_Down.Count > 0;
+		public static Vector3 mousePosition => m_MousePosition;
+		public static Vector2 mouseScrollDelta => m_ScrollDelta;
 		public static bool mousePresent => true;
 		public static int touchCount => 0;
 		public static Touch[] touches => new Touch[0];
@@ -116,5 +136,38 @@ namespace UnityEngine
 		public static IMECompositionMode imeCompositionMode { get; set; }
 		public static string compositionString => "";
 		public static Vector2 compositionCursorPos { get; set; }
+
+		internal static void SetKey(KeyCode key, bool pressed)
+		{
+			if (pressed ? m_Held.Add(key) : m_Held.Remove(key)) (pressed ? m_Down : m_Up).Add(key);
+		}
+		internal static void MoveMouse(Vector2 position)
+		{
+			m_MouseDelta += position - (Vector2)m_MousePosition;
+			m_MousePosition = position;
+		}
+		internal static void Scroll(Vector2 delta) => m_ScrollDelta += delta;
+
+		// at the end of each frame: what happened in it is over
+		internal static void EndFrame()
+		{
+			m_Down.Clear();
+			m_Up.Clear();
+			m_MouseDelta = Vector2.zero;
+			m_ScrollDelta = Vector2.zero;
+		}
+	}
+
+	namespace StandIn
+	{
+		/// <summary>The host's input: keys and mouse buttons pressed and released, the mouse moved and its wheel turned,
+		/// seen by Input from the next frame on.</summary>
+		public static class HostInput
+		{
+			public static void Press(KeyCode key) => Input.SetKey(key, true);
+			public static void Release(KeyCode key) => Input.SetKey(key, false);
+			public static void MoveMouse(Vector2 position) => Input.MoveMouse(position);
+			public static void Scroll(Vector2 delta) => Input.Scroll(delta);
+		}
 	}
 }

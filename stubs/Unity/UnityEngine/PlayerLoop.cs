@@ -103,7 +103,7 @@ namespace UnityEngine
 		/// OnEnable run as in the engine when a behaviour becomes active), then calls <see cref="Frame"/> or
 		/// <see cref="Run"/>: each frame runs pending Start calls, Update, Invoke timers, posted main-thread work,
 		/// coroutines waiting on null/WaitForSeconds/WaitUntil/..., LateUpdate, canvas (layout) updates, OnGUI
-		/// (Layout, Repaint), WaitForEndOfFrame coroutines, then deferred Destroy calls.
+		/// (Layout, Repaint), WaitForEndOfFrame coroutines, then deferred Destroy calls; the frame's key presses end with it.
 		/// </summary>
 		public static class Player
 		{
@@ -203,6 +203,7 @@ namespace UnityEngine
 
 				StepCoroutines(true);
 				RunDestroys();
+				Input.EndFrame();
 			}
 
 			// OnGUI of active behaviours, once per event as the engine sends Layout then Repaint each frame
