@@ -10,17 +10,21 @@
 //
 // The viewer reads its own arguments from the command line (fileToOpenUrl=<project folder>, navigationMode=..., ...).
 // Host actions, one a line (or separated by ';'): wait N (frames), click NAME (the UI element's pointer click),
-// type NAME TEXT (the input field's text, then its end of edit), quit. Without --frames or actions the player runs
+// type NAME TEXT (the input field's text, then its end of edit), key K (a KeyCode pressed and released: the
+// viewer's hotkeys), move X Y (the mouse, in screen pixels), drag X0 Y0 X1 Y1 [button] (in the 3D view),
+// scroll D (the wheel), quit. Without --frames or actions the player runs
 // until the viewer quits.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UnityEngine.StandIn;
 using StandInPlayer = UnityEngine.StandIn.Player;
 
 namespace Player
@@ -88,6 +92,37 @@ namespace Player
 					field.onEndEdit.Invoke(field.text);
 					StandInPlayer.Frame();
 					break;
+				case "key":
+					// pressed in one frame, released in the next
+					var key = (KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true);
+					HostInput.Press(key);
+					StandInPlayer.Frame();
+					HostInput.Release(key);
+					StandInPlayer.Frame();
+					break;
+				case "move":
+					HostInput.MoveMouse(Point(parts[1] + " " + parts[2]));
+					StandInPlayer.Frame();
+					break;
+				case "drag":
+					// drag X0 Y0 X1 Y1 [button]: the button (0 left, 1 right, 2 middle) held from one point to the other over ten frames
+					var v = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+					var button = KeyCode.Mouse0 + (v.Length > 4 ? (int)v[4] : 0);
+					HostInput.MoveMouse(new Vector2(v[0], v[1]));
+					HostInput.Press(button);
+					StandInPlayer.Frame();
+					for (int i = 1; i <= 10; i++)
+					{
+						HostInput.MoveMouse(Vector2.Lerp(new Vector2(v[0], v[1]), new Vector2(v[2], v[3]), i / 10f));
+						StandInPlayer.Frame();
+					}
+					HostInput.Release(button);
+					StandInPlayer.Frame();
+					break;
+				case "scroll":
+					HostInput.Scroll(new Vector2(0f, float.Parse(parts[1], CultureInfo.InvariantCulture)));
+					StandInPlayer.Frame();
+					break;
 				case "quit":
 					Application.Quit();
 					StandInPlayer.Frame();
@@ -95,6 +130,12 @@ namespace Player
 				default:
 					throw new ArgumentException("unknown host action: " + line);
 			}
+		}
+
+		static Vector2 Point(string xy)
+		{
+			var v = xy.Split(' ').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			return new Vector2(v[0], v[1]);
 		}
 
 		// The active UI element of that name (the first found, depth first from the roots).
