@@ -337,6 +337,7 @@ namespace UnityEngine
 			if (typeof(MonoBehaviour).IsAssignableFrom(componentType) && componentType.GetCustomAttributes(typeof(DisallowMultipleComponent), true).Length > 0 && GetComponent(componentType) != null)
 				return null;
 			var comp = (Component)Activator.CreateInstance(componentType, true);
+			if (comp is MonoBehaviour) SerializedDefaults.Fill(comp, 0);
 			comp.m_GameObject = this;
 			m_Components.Add(comp);
 			if (activate && comp is Behaviour b && activeInHierarchy) b.OnBecameActive();
@@ -757,6 +758,43 @@ namespace UnityEngine
 		{
 			base.OnCloned();
 			s_All.Add(this);
+		}
+	}
+
+	// A script's serialized fields as the engine's serializer leaves them on a new component: never null where the
+	// serializer can hold no null (strings empty, arrays and lists empty, [Serializable] classes made, their own fields
+	// likewise); object references stay unset.
+	static class SerializedDefaults
+	{
+		internal static void Fill(object target, int depth)
+		{
+			if (depth > 7) return;
+			for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(object); type = type.BaseType)
+			{
+				foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (field.IsInitOnly || field.IsNotSerialized || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true))) continue;
+					if (field.GetValue(target) != null) continue;
+					var value = Default(field.FieldType, depth);
+					if (value != null) field.SetValue(target, value);
+				}
+			}
+		}
+
+		static object Default(Type type, int depth)
+		{
+			if (type == typeof(string)) return string.Empty;
+			if (type.IsArray && type.GetArrayRank() == 1) return Array.CreateInstance(type.GetElementType(), 0);
+			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
+			if (type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && type.IsSerializable && type.Assembly != typeof(object).Assembly
+				&& !(type.Namespace ?? "").StartsWith("System", StringComparison.Ordinal) && !typeof(Object).IsAssignableFrom(type)
+				&& !typeof(Delegate).IsAssignableFrom(type) && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+			{
+				var value = Activator.CreateInstance(type, true);
+				Fill(value, depth + 1);
+				return value;
+			}
+			return null;
 		}
 	}
 }
