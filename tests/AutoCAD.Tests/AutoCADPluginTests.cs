@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Autodesk.AutoCAD.Geometry;
 using SQLite;
 using Tests.Shared;
 using Xunit;
@@ -38,7 +40,7 @@ namespace AutoCAD.Tests
         public void ExportWritesTheDrawingIntoTheProject()
         {
             var args = host.Args;
-            args.export_params = new vim.ExportParams { model3d = true, lines = true };
+            args.export_params = new vim.ExportParams { model3d = true, lines = true, point_cloud = true };
             var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
             Assert.Equal(0, answer.res);
 
@@ -53,8 +55,12 @@ namespace AutoCAD.Tests
             var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
             var sceneDef = ExportedProject.ReadScene(sceneFile, out var meshes);
             Assert.Equal(vimexp.Units.MILLIMETERS, sceneDef.scene_desc.units);
-            Assert.Equal(4, meshes.Count);
+            Assert.Equal(5, meshes.Count);
             Assert.Equal(3, meshes.Count(m => m.surfaces.Sum(s => s.face_count) == 12));
+            // the point cloud as its source file, which the scene processor reads
+            var cloud = Assert.Single(meshes, m => m.sourceFile != null);
+            Assert.Equal("scan.rcs", Path.GetFileName(cloud.sourceFile));
+            Assert.Equal(vimexp.MeshDesc.PointCloudSource.UseSourceAndVoxels, cloud.pointCloudSource);
             // the drawing's coordinates: the wall and brick where they were moved, the column under its insert's transform
             var bounds = meshes.Select(m => Bounds(sceneFile, m)).ToList();
             Assert.Contains(bounds, b => b.SequenceEqual(new float[] { 0, 0, 0, 4000, 200, 3000 }));
@@ -81,6 +87,145 @@ namespace AutoCAD.Tests
 
                 var hierarchy = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy");
                 Assert.Equal(new[] { zeroLayer, wallsLayer }.OrderBy(x => x), solids.Select(s => hierarchy.Single(h => h.id == s).parent).OrderBy(x => x));
+            }
+        }
+        [Fact]
+        public void AllSheetsArePlottedToPdfTheSheetSetsThePlantProjectsAndTheActiveDrawings()
+        {
+            // a sheet set open in the Sheet Set Manager: sheet "A101" on the layout "Layout1" of the drawing A101.dwg
+            var sheetDwg = Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, "A101.dwg");
+            File.WriteAllText(sheetDwg, "");
+            var sheetSet = new ACSMCOMPONENTS23Lib.AcSmDatabase { FileName = "Plans.dst" };
+            sheetSet.SheetSet.Name = "Plans";
+            sheetSet.SheetSet.Components.Add(new ACSMCOMPONENTS23Lib.AcSmSheet { Name = "A101", Number = "1", Handle = "1F", Layout = { FileName = sheetDwg, Name = "Layout1" } });
+            ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Add(sheetSet);
+            // AutoCAD Plant 3D with its current project: one drawing, P-101.dwg
+            File.WriteAllText(Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, "P-101.dwg"), "");
+            var plant = new Autodesk.ProcessPower.ProjectManager.PlantProject { Name = "Refinery", ProjectFolderPath = ralveto.Utils.GlobalConfig.WorkingFolder };
+            plant.ProjectParts.Add(new Autodesk.ProcessPower.ProjectManager.Project());
+            plant.ProjectParts[0].Drawings.Add(new Autodesk.ProcessPower.ProjectManager.PnPProjectDrawing { Id = 42, Guid = "9b1c", Name = "P-101", RelativeFileName = "P-101.dwg" });
+            Autodesk.ProcessPower.PlantInstance.PlantApplication.SetCurrentProject(plant);
+            Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current.RoamableRootFolder = @"Autodesk\AutoCAD Plant 3D 2025\enu";
+            ExportedProject.Create("plan_sheets", out int revisionId, out int documentId);
+            var args = new vim.ExportArgs { project_folder_name = "plan_sheets", project_revision_id = revisionId, document_cad_id = documentId,
+                export_params = new vim.ExportParams { sheets = true, all_sheets = true } };
+            string sheetFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                sheetFolder = prj.GetSheetFolderPath();
+            }
+            // The service's preview generator makes each printed sheet's thumbnail; it isn't running here.
+            var printed = new List<string>();
+            bool exporting = true;
+            var previews = new Thread(() =>
+            {
+                while (Volatile.Read(ref exporting))
+                {
+                    foreach (var pdf in Directory.Exists(sheetFolder) ? Directory.GetFiles(sheetFolder, "*.pdf") : new string[0])
+                        if (!printed.Contains(pdf) && Directory.Exists(Path.Combine(sheetFolder, ".thumbnails")))
+                        {
+                            printed.Add(pdf);
+                            File.WriteAllBytes(Path.Combine(sheetFolder, ".thumbnails", Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
+                        }
+                    Thread.Sleep(20);
+                }
+            });
+            previews.Start();
+            try
+            {
+                var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+                Assert.Equal(0, answer.res);
+            }
+            finally
+            {
+                Volatile.Write(ref exporting, false);
+                previews.Join();
+                ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Remove(sheetSet);
+                Autodesk.ProcessPower.PlantInstance.PlantApplication.SetCurrentProject(null);
+                Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current.RoamableRootFolder = "AutoCAD";
+            }
+
+            // each plotted on its layout's paper (A3 landscape, in points); the sheets' drawings closed again
+            Assert.Equal(3, printed.Count);
+            Assert.All(printed.Select(File.ReadAllText), pdf => { Assert.StartsWith("%PDF-", pdf); Assert.Contains("/MediaBox [0 0 1190.55 841.89]", pdf); });
+            Assert.DoesNotContain(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager, d => d.Name == sheetDwg || d.Name.EndsWith("P-101.dwg"));
+            Assert.Same(host.Doc, Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                Assert.Equal("A101", prj.GetSheet("1F").body.sheet.number);
+                Assert.Equal("P-101", prj.GetSheet("9b1c").body.sheet.number);
+                Assert.Equal("Plan", prj.GetSheet("Plan").body.sheet.number);
+            }
+        }
+        [Fact]
+        public void VerticalsAreExportedArchitecturePropertySetsPlant3dPartSizesCivil3dPartDataAndSurfaceElevations()
+        {
+            // AutoCAD Architecture (its roaming folder names it) with a drawing of a wall holding a property set, a Plant 3D pipe, a Civil 3D pipe and surface
+            var db = new Autodesk.AutoCAD.DatabaseServices.Database(true, false);
+            using (var t = db.TransactionManager.StartTransaction())
+            {
+                var blocks = (Autodesk.AutoCAD.DatabaseServices.BlockTable)t.GetObject(db.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                var modelSpace = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)t.GetObject(blocks[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
+                var wall = new Autodesk.AutoCAD.DatabaseServices.Solid3d();
+                wall.CreateBox(4000, 200, 3000);
+                modelSpace.AppendEntity(wall);
+                var wallData = new Autodesk.Aec.PropertyData.DatabaseServices.PropertySetDefinition { Name = "Wall Data" };
+                wallData.Definitions.Add(new Autodesk.Aec.PropertyData.DatabaseServices.PropertyDefinition { Name = "FireRating" });
+                db.AddDBObject(wallData);
+                var values = new Autodesk.Aec.PropertyData.DatabaseServices.PropertySet { PropertySetDefinition = wallData.Id };
+                values.Values["FireRating"] = "2h";
+                db.AddDBObject(values);
+                Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.AddPropertySet(wall, values);
+                var pipe = new Autodesk.ProcessPower.PnP3dObjects.Part();
+                pipe.PartSizeProperties.Values["Size"] = "4\"";
+                pipe.PartSizeProperties.Values["Spec"] = "CS300";
+                modelSpace.AppendEntity(pipe);
+                var sewer = new Autodesk.Civil.DatabaseServices.Part { PartDescription = "300 mm Concrete Pipe" };
+                sewer.PartData.Fields.Add(new Autodesk.Civil.DatabaseServices.PartDataField { Name = "PipeMaterial", Description = "Pipe Material", DataType = Autodesk.Civil.DatabaseServices.PartCatalogDataType.String, Value = "Concrete" });
+                modelSpace.AppendEntity(sewer);
+                // a Civil 3D TIN surface of a low and a high triangle
+                var ground = new Autodesk.Civil.DatabaseServices.TinSurface();
+                ground.AddFace(new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(0, 1000, 0));
+                ground.AddFace(new Point3d(1000, 0, 900), new Point3d(1000, 1000, 1000), new Point3d(0, 1000, 1000));
+                modelSpace.AppendEntity(ground);
+                t.Commit();
+            }
+            var docs = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+            var doc = docs.Add(new Autodesk.AutoCAD.ApplicationServices.Document(Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, "Site.dwg"), db));
+            var services = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current;
+            services.RoamableRootFolder = @"Autodesk\ACA 2025\enu";
+            ExportedProject.Create("site", out int revisionId, out int documentId);
+            var args = new vim.ExportArgs { project_folder_name = "site", project_revision_id = revisionId, document_cad_id = documentId, export_params = new vim.ExportParams { model3d = true } };
+            try { Assert.Equal(0, vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args))).res); }
+            finally
+            {
+                services.RoamableRootFolder = "AutoCAD";
+                doc.CloseAndDiscard();
+                docs.MdiActiveDocument = host.Doc;
+            }
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                branchFolder = prj.CurrentBranchFolderPath();
+            }
+            // the surface coloured by elevation: its low triangle blue, its high one red
+            var materials = ExportedProject.ReadScene(Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single(), out _).materials;
+            Assert.Contains(materials, m => m.diffuse_color.x == 0 && m.diffuse_color.z == 1);
+            Assert.Contains(materials, m => m.diffuse_color.x == 1 && m.diffuse_color.z == 0);
+            var propsFile = Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories)
+                .Single(f => f.Contains(Path.DirectorySeparatorChar + ".scene" + Path.DirectorySeparatorChar));
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var props = Props(dbc).Select(p => (p.category, p.name, p.value)).ToList();
+                Assert.Contains(("Wall Data", "FireRating", "2h"), props);
+                Assert.Contains(("Plant 3D", "Size", "4\""), props);
+                Assert.Contains(("Plant 3D", "Spec", "CS300"), props);
+                Assert.Contains(("Part Data", "Part Description", "300 mm Concrete Pipe"), props);
+                Assert.Contains(("Part Data", "Pipe Material", "Concrete"), props);
             }
         }
     }
