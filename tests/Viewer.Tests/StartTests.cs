@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Threading;
 using Tests.Shared;
 using Xunit;
 using StandInPlayer = UnityEngine.StandIn.Player;
@@ -19,7 +19,13 @@ namespace Viewer.Tests
             var domain = AppDomain.CreateDomain("viewer", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                domain.DoCallBack(job);
+                // on its own thread: the player makes the thread it starts on its main thread
+                Exception error = null;
+                var main = new Thread(() => { try { domain.DoCallBack(job); } catch (Exception e) { error = e; } });
+                main.Start();
+                main.Join();
+                if (error != null)
+                    throw new Exception("the viewer's run failed", error);
                 return (string)domain.GetData("result");
             }
             finally
