@@ -148,6 +148,17 @@ namespace UnityEngine
 		}
 		internal static void Scroll(Vector2 delta) => m_ScrollDelta += delta;
 
+		// the frame's presses and releases as IMGUI events (MouseDown/MouseUp, KeyDown/KeyUp)
+		internal static List<KeyValuePair<EventType, KeyCode>> FrameEvents()
+		{
+			var events = new List<KeyValuePair<EventType, KeyCode>>();
+			foreach (var key in m_Down)
+				events.Add(new KeyValuePair<EventType, KeyCode>(key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6 ? EventType.MouseDown : EventType.KeyDown, key));
+			foreach (var key in m_Up)
+				events.Add(new KeyValuePair<EventType, KeyCode>(key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6 ? EventType.MouseUp : EventType.KeyUp, key));
+			return events;
+		}
+
 		// at the end of each frame: what happened in it is over
 		internal static void EndFrame()
 		{

@@ -198,6 +198,12 @@ namespace UnityEngine
 					if (mb.isActiveAndEnabled && mb.m_Started) Call(mb, "LateUpdate");
 
 				Canvas.ForceUpdateCanvases();
+				// the frame's mouse and key input, each event after a Layout event as the engine sends them to OnGUI
+				foreach (var input in Input.FrameEvents())
+				{
+					RunOnGUI(EventType.Layout);
+					RunOnGUI(input.Key, input.Value);
+				}
 				RunOnGUI(EventType.Layout);
 				RunOnGUI(EventType.Repaint);
 
@@ -207,12 +213,17 @@ namespace UnityEngine
 			}
 
 			// OnGUI of active behaviours, once per event as the engine sends Layout then Repaint each frame
-			static void RunOnGUI(EventType type)
+			static void RunOnGUI(EventType type, KeyCode key = KeyCode.None)
 			{
+				bool mouse = key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6;
 				foreach (var mb in behaviours.ToArray())
 				{
 					if (!mb.isActiveAndEnabled || FindMethod(mb.GetType(), "OnGUI", 0) == null) continue;
-					Event.current = new Event { type = type, rawType = type, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
+					Event.current = new Event
+					{
+						type = type, rawType = type, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y),
+						button = mouse ? key - KeyCode.Mouse0 : 0, clickCount = mouse ? 1 : 0, keyCode = mouse ? KeyCode.None : key,
+					};
 					Call(mb, "OnGUI");
 				}
 				Event.current = null;
