@@ -11,7 +11,8 @@
 // The viewer reads its own arguments from the command line (fileToOpenUrl=<project folder>, navigationMode=..., ...).
 // Host actions, one a line (or separated by ';'): wait N (frames), click NAME (the UI element's pointer click),
 // type NAME TEXT (the input field's text, then its end of edit), key K (a KeyCode pressed and released: the
-// viewer's hotkeys), move X Y (the mouse, in screen pixels), drag X0 Y0 X1 Y1 [button] (in the 3D view),
+// viewer's hotkeys), move X Y (the mouse, in screen pixels from the bottom left), press X Y [button] (a click
+// there), drag X0 Y0 X1 Y1 [button] (in the 3D view),
 // scroll D (the wheel), quit. Without --frames or actions the player runs
 // until the viewer quits.
 using System;
@@ -102,6 +103,16 @@ namespace Player
 					break;
 				case "move":
 					HostInput.MoveMouse(Point(parts[1] + " " + parts[2]));
+					StandInPlayer.Frame();
+					break;
+				case "press":
+					// press X Y [button]: a click at that point of the screen (IMGUI/iGUI buttons, picking in the 3D view)
+					var at = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+					var pressed = KeyCode.Mouse0 + (at.Length > 2 ? (int)at[2] : 0);
+					HostInput.MoveMouse(new Vector2(at[0], at[1]));
+					HostInput.Press(pressed);
+					StandInPlayer.Frame();
+					HostInput.Release(pressed);
 					StandInPlayer.Frame();
 					break;
 				case "drag":
