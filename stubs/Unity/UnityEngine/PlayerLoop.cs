@@ -103,7 +103,7 @@ namespace UnityEngine
 		/// OnEnable run as in the engine when a behaviour becomes active), then calls <see cref="Frame"/> or
 		/// <see cref="Run"/>: each frame runs pending Start calls, Update, Invoke timers, posted main-thread work,
 		/// coroutines waiting on null/WaitForSeconds/WaitUntil/..., LateUpdate, canvas (layout) updates, OnGUI
-		/// (Layout, Repaint), WaitForEndOfFrame coroutines, then deferred Destroy calls.
+		/// (Layout, Repaint), WaitForEndOfFrame coroutines, then deferred Destroy calls; the frame's key presses end with it.
 		/// </summary>
 		public static class Player
 		{
@@ -198,20 +198,32 @@ namespace UnityEngine
 					if (mb.isActiveAndEnabled && mb.m_Started) Call(mb, "LateUpdate");
 
 				Canvas.ForceUpdateCanvases();
+				// the frame's mouse and key input, each event after a Layout event as the engine sends them to OnGUI
+				foreach (var input in Input.FrameEvents())
+				{
+					RunOnGUI(EventType.Layout);
+					RunOnGUI(input.Key, input.Value);
+				}
 				RunOnGUI(EventType.Layout);
 				RunOnGUI(EventType.Repaint);
 
 				StepCoroutines(true);
 				RunDestroys();
+				Input.EndFrame();
 			}
 
 			// OnGUI of active behaviours, once per event as the engine sends Layout then Repaint each frame
-			static void RunOnGUI(EventType type)
+			static void RunOnGUI(EventType type, KeyCode key = KeyCode.None)
 			{
+				bool mouse = key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6;
 				foreach (var mb in behaviours.ToArray())
 				{
 					if (!mb.isActiveAndEnabled || FindMethod(mb.GetType(), "OnGUI", 0) == null) continue;
-					Event.current = new Event { type = type, rawType = type, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
+					Event.current = new Event
+					{
+						type = type, rawType = type, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y),
+						button = mouse ? key - KeyCode.Mouse0 : 0, clickCount = mouse ? 1 : 0, keyCode = mouse ? KeyCode.None : key,
+					};
 					Call(mb, "OnGUI");
 				}
 				Event.current = null;
