@@ -44,6 +44,8 @@ namespace vim
         public List<ExportWorkset> night_worksets { get; set; }
 
         public SheetFormat sheet_format { get; set; }
+        // 009: the scene type that the editor is asked to answer for (not in the protobuf form)
+        public string request_scene_type { get; set; }
 
         public bool night_sync_with_central { get; set; }
 

@@ -24,6 +24,8 @@ namespace amazon.lib
 	{
 
 		public static readonly ResultInfo Ok = new ResultInfo { res = Result.Ok };
+		// 009: a project update that could not be applied
+		public static ResultInfo ErrorApplyProjectUpdates => new ResultInfo(Result.Error, "Error applying project updates");
   public ResultInfo(Result _res, string info = null, Exception ex = null)
     : this()
   {
