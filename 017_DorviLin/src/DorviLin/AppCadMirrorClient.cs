@@ -5,7 +5,7 @@ namespace DorviLin
     /// <summary>
     /// Mirror of a design-tool peer; it tracks the active document and model from marker messages.
     /// </summary>
-    public class AppCadMirrorClient : AppMirrorClient
+    public partial class AppCadMirrorClient : AppMirrorClient
     {
         virtual protected void OnDocumentActive(string prevDoc, string newDoc, string newModel, bool renamed)
         {

@@ -212,6 +212,10 @@ namespace DorviLin
             NotFound = -2,
             Dublicate = -3,
             Exception = -4,
+            // 009: no answer in time; a project update that failed; a step handed elsewhere
+            TimeOut = -5,
+            File_BadName = -6,
+            FuncNotSupported = -7,
         }
         private interface IRequest
         {

@@ -7,7 +7,7 @@ using vim;
 
 namespace DorviLin
 {
-    public class ServiceClient
+    public partial class ServiceClient
     {
         public readonly RouterClient router = new RouterClient();
 

@@ -23,7 +23,7 @@ namespace DorviLin {
 	/// Mirror of the share host process; it receives online state, clock offset and folder lock
 	/// changes from the host.
 	/// </summary>
-	public class AppShareMirrorClient : AppMirrorClient {
+	public partial class AppShareMirrorClient : AppMirrorClient {
 		public static class RpcMethods
 		{
 			public const string	rpcRequestLaunchCad = "rpcRequestLaunchCad";
