@@ -3801,6 +3801,24 @@ namespace LocResources
             }
         }
 
+        public static string ApplyProjectUpdatesMessageError {
+            get {
+                return ResourceManager.GetString("ApplyProjectUpdatesMessageError", resourceCulture);
+            }
+        }
+        
+        public static string PendingSyncMarkersWarningMsg {
+            get {
+                return ResourceManager.GetString("PendingSyncMarkersWarningMsg", resourceCulture);
+            }
+        }
+        
+        public static string RepiningAccessWarningMsg {
+            get {
+                return ResourceManager.GetString("RepiningAccessWarningMsg", resourceCulture);
+            }
+        }
+        
         public static string SyncUnsuccessful {
             get {
                 return ResourceManager.GetString("SyncUnsuccessful", resourceCulture);
