@@ -48,7 +48,7 @@ namespace BribeRo
                     () => new vim.SyncClashesOptions() { option_enable = false, first_time_use = true });
                 vim.SyncClashesPresets syncClashesPresets = App.THIS.config.SyncClashesPresets;
 
-                saveMarkers(appCad, project, saved_log, syncClashesOptions, syncClashesPresets,
+                saveMarkersServed(appCad, project, saved_log, syncClashesOptions, syncClashesPresets,
                     (srpcRes, sresInfo, viewer_peerid) => vim.MainThreadActions.Add(delegate
                     {
                         // A null answer here means the caller was already answered, usually by the
@@ -71,7 +71,7 @@ namespace BribeRo
             ThreadPool.QueueUserWorkItem(delegate
             {
                 project.Prj4_selectViewerRevision();
-                loadMarkers(appCad, project, (rpcRes, resInfo) => vim.MainThreadActions.Add(delegate
+                loadMarkers(project, (rpcRes, resInfo) => vim.MainThreadActions.Add(delegate
                 {
                     // The cancel may have happened while markers were loading, so the answer is
                     // checked again before any dialog is shown.
@@ -128,7 +128,7 @@ namespace BribeRo
                             vim.Marker.api.CloseProject();
                             ThreadPool.QueueUserWorkItem(delegate
                             {
-                                saveMarkers(appCad, project, saved_log, syncClashesOptions, syncClashesPresets,
+                                saveMarkersServed(appCad, project, saved_log, syncClashesOptions, syncClashesPresets,
                                     (srpcRes, sresInfo, viewer_peerid) => vim.MainThreadActions.Add(delegate
                                     {
                                         if (answer == null)

@@ -710,7 +710,6 @@ namespace BribeRo
                 }
             }
 
-#if EDITOR_LAUNCH_V3 // uncalled: the editor protocol of another generation (see the notes)
             private void doLaunchSceneProcessor(vim.ExportArgs exportArgs, RPC.ProgressAsync progress, Action<RPC.Result, ResultInfo, string> doAnswer, bool low_mem)
             {
                 ExportParams exportParams = exportArgs.export_params;
@@ -750,12 +749,12 @@ namespace BribeRo
                         };
 
                         process_tasks[THIS.appShare.ProcessId].process_returned = this;
-                        THIS.appShare.task(vim.ViewerRpc.Tasks.exitCloseEditor, vim.ViewerRpc.ExportArgs.SerializeToBytes(exportArgs), (RPC.Result r_res, byte[] r) =>
+                        THIS.appShare.task(vim.ViewerRpc.Tasks.exitCloseEditor, vim.ExportArgs.SerializeToBytes(exportArgs), (RPC.Result r_res, byte[] r) =>
                         {
                             Debug.WriteLine($"doLaunchSceneProcessor.task.exitCloseEditor.rr: {r}");
                             if (r_res == RPC.Result.OK)
                             {
-                                ResultInfo res = ResultInfo.FromArray(r);
+                                ResultInfo res = ResultInfo.Deserialize(r);
                                 Log.Write("Exec{0}.Stage: exit close editor: {1}", exportParams?.exportArgsString, res);
                                 // Only a failure is reported from here; a successful exit leaves
                                 // the answer to whatever handles the process result.
@@ -778,7 +777,6 @@ namespace BribeRo
                     });
             }
 
-#endif
             private void logExportArgs(ExportArgs exportArgs)
             {
                 // Detaches the parameters and merge data before serializing, so the log shows only

@@ -142,7 +142,6 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             return ResultInfo.Ok;
         }
 
-#if EDITOR_LAUNCH_V3 // uncalled: the editor protocol of another generation (see the notes)
         /// <summary>
         /// Asks the share app to launch the editor. "/cad" shows it, "/hide" keeps it hidden, and
         /// low_mem overrides both with "/hide_low_mem". doAnswer is always given RPC.Result.OK, so
@@ -161,14 +160,14 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             }
 
             THIS.rpc.request(THIS.appShare, "rpcRequestLaunchEditor", MsgArg.SerializeToBytes(new MsgArg { asString = arg }),
-                    (RPC.Result result, byte[] _) => {
-                        if (result.isAnsOk)
+                    (RPC.Result result, byte[] answer) => {
+                        if (result == RPC.Result.OK)
                         {
                             // The progress is closed here because the editor now owns the UI.
                             progress.CancelRequest(); // hide progress
                             var data = new ResponseParamsProject(exportParams.request_scene_type);
                             Log.Write("finish");
-                            doAnswer(RPC.Result.OK, ResultInfo.Ok, result.isReceived? data.SerializeToString() : null);
+                            doAnswer(RPC.Result.OK, ResultInfo.Ok, answer != null ? data.SerializeToString() : null);
                         }
                         else
                         {
@@ -176,18 +175,17 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                             // A detailed error message is only present when the answer starts with
                             // the results tag. Otherwise the generic "error when run editor" text
                             // is kept.
-                            if (result.answer[0] == RPC.ANS_TAG_RESULTS)
+                            if (answer != null && answer.Length > 0 && answer[0] == RPC.ANS_TAG_RESULTS)
                             {
-                                var resAskLaunch = Package.Unserialize<vim.Rpc.ResultMessage>(result.answer, 1, -1);
-                                if (resAskLaunch.result.additionalInfo != null)
-                                    execResult = new ResultInfo(OkLib.Fail, resAskLaunch.result.additionalInfo);
+                                var resAskLaunch = vim.Rpc.Response.Deserialize(new MemoryStream(answer, 1, answer.Length - 1));
+                                if (resAskLaunch.Message != null)
+                                    execResult = new ResultInfo(OkLib.Fail, resAskLaunch.Message);
                             }                          
                             doAnswer(RPC.Result.OK, execResult, null);
                         }
                     });
         }
 
-#endif
         /// <summary>
         /// The export and merge params are detached only while the log line is built, so the JSON
         /// stays small. Both are restored before the caller sends exportArgs, so they must be put

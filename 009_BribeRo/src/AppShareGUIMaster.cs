@@ -45,7 +45,6 @@ namespace BribeRo
 
         AppCommon uploader_viewer_app = null;
 
-#if MARKERS_PROTOCOL4 // the issue/clash sync through a core peer of another generation; the callers go through AppShareGUIMaster_markers.cs (see AppShareGUIMaster.Markers.cs and the notes)
         /// <summary>
         /// Reloads markers from the server into project. Retries are re-entrant: req reschedules
         /// itself with a 1 s pause after each failed request. After more than 20 tries the answer
@@ -301,7 +300,7 @@ namespace BribeRo
                             // On these failures the server may have partly applied the save. The
                             // changes id it returned is remembered, so the retry waits until the
                             // local cache has caught up to it.
-                            if (res == RPC.Result.PeerNotExists ||
+                            if (res == RPC.Result.Disconnected ||
                                 res == RPC.Result.TimeOut ||
                                 resInfo.IsError)
                             {
@@ -395,7 +394,6 @@ namespace BribeRo
             req();
         }
 
-#endif
         /// <summary>
         /// Hides the markers window while the clashes dialog is open. The dialog closes itself
         /// before passing its result on.
@@ -414,7 +412,6 @@ namespace BribeRo
             dlg.Show();
         }
 
-#if MARKERS_PROTOCOL4 // the issue/clash sync through a core peer of another generation; the callers go through AppShareGUIMaster_markers.cs (see AppShareGUIMaster.Markers.cs and the notes)
         /// <summary>
         /// Exports clashes on a worker thread and sends them to the viewer. answer gets (0, user id
         /// from the block info or 0) on completion or failure, and (1, 0) when the user cancels the
@@ -568,7 +565,6 @@ namespace BribeRo
             }));
         }
 
-#endif
         /// <summary>
         /// Task wrapper. Cancelling the token completes the task with UserCancel, but the dialog
         /// flow keeps running. A nonzero app_result also maps to UserCancel.
@@ -577,7 +573,7 @@ namespace BribeRo
         {
             TaskCompletionSource<ResultExportClashes> tcs = new TaskCompletionSource<ResultExportClashes>();
             cancellationToken.Register(() => tcs.TrySetResult(new ResultExportClashes() { resExt = App.ResultExt.UserCancel }));
-            doExportClashes(appCad, project, (app_result, viewer_peerid) =>
+            saveMarkers(appCad, project, true, (app_result, viewer_peerid) =>
                 tcs.TrySetResult(
                     new ResultExportClashes()
                     {
@@ -1121,44 +1117,49 @@ namespace BribeRo
                 }
                 else
                 {
-#if LAUNCH_VIEWER_V3 // the direct launch of another generation; 024 serves rpcRequestLaunchViewer (requestLaunchViewer)
-                    appShare.RequestAsyncDirect(reference.FilePath, viewer_arg, (resInfo, args) =>
-                    {
-                        // A reported success with peer 0 has nothing to wait for, so it is treated
-                        // as an error.
-                        if (resInfo.IsOk && args.peerId == 0) resInfo = new ResultInfo(Result.Error);
-                        if (!resInfo.IsOk)
-                        {
-                            onViewerLaunched(resInfo, null);
-                            return;
-                        }
-
-                        ServiceClient.ServiceEventCallback service_conn_callback = (app_id) =>
-                        {
-                            // Only the low 16 bits of the service id are compared with the
-                            // launched peer id. For example, 0x00030005 matches peer 5.
-                            if ((app_id & 0xFFFF) != args.peerId)
-                            {
-                                return;
-                            }
-                            AppViewerMirrorClient app = ServiceClient.Singleton.GetApp(args.peerId) as AppViewerMirrorClient;
-                            if (app != null)
-                            {
-                                app = (ServiceClient.Singleton.GetApp(app_id) as AppViewerMirrorClient);
-                                onViewerLaunched(ResultInfo.Ok, app);
-                                return;
-                            }
-
-                            onViewerLaunched(new ResultInfo(Result.Error), null);
-                        };
-                        // The subscription is never removed here, so the callback runs on every
-                        // later matching connection event.
-                        ServiceClient.Singleton.Subscribe(service_conn_callback);
-                    });
-#else
                     requestLaunchViewer(reference, viewer_arg, onViewerLaunched);
-#endif
                 }
+            });
+        }
+
+        /// <summary>
+        /// The direct launch of another generation: the share app starts the viewer on the
+        /// project file and the viewer is taken when the service reports its connection.
+        /// </summary>
+        void launchViewerDirect(ProjectReference reference, string viewer_arg, Action<ResultInfo, AppViewerMirrorClient> onViewerLaunched)
+        {
+            appShare.RequestAsyncDirect(reference.FilePath, viewer_arg, (resInfo, args) =>
+            {
+                // A reported success with peer 0 has nothing to wait for, so it is treated
+                // as an error.
+                if (resInfo.IsOk && args.peerId == 0) resInfo = new ResultInfo(Result.Error);
+                if (!resInfo.IsOk)
+                {
+                    onViewerLaunched(resInfo, null);
+                    return;
+                }
+
+                ServiceClient.ServiceEventCallback service_conn_callback = (app_id) =>
+                {
+                    // Only the low 16 bits of the service id are compared with the
+                    // launched peer id. For example, 0x00030005 matches peer 5.
+                    if ((app_id & 0xFFFF) != args.peerId)
+                    {
+                        return;
+                    }
+                    AppViewerMirrorClient app = ServiceClient.Singleton.GetApp(args.peerId) as AppViewerMirrorClient;
+                    if (app != null)
+                    {
+                        app = (ServiceClient.Singleton.GetApp(app_id) as AppViewerMirrorClient);
+                        onViewerLaunched(ResultInfo.Ok, app);
+                        return;
+                    }
+
+                    onViewerLaunched(new ResultInfo(Result.Error), null);
+                };
+                // The subscription is never removed here, so the callback runs on every
+                // later matching connection event.
+                ServiceClient.Singleton.Subscribe(service_conn_callback);
             });
         }
 
@@ -1300,7 +1301,6 @@ namespace BribeRo
             }
         }
 
-#if UPDATE_V3 // the older twin of requestUpdateProject (AppShareGUIMaster.10.cs), on a lock protocol of another generation; its callers go there (see the notes)
         /// <summary>
         /// Locks the project for writing on a worker thread and applies pending updates. RPC.Result
         /// File_BadName marks a failed sync. FuncNotSupported marks the path where the sync check
@@ -1345,7 +1345,7 @@ namespace BribeRo
 
                         // progress is set by the progress callback. This code expects it to be
                         // assigned before the success callback runs.
-                        progress.NotifyBegin("Apply updates");
+                        progress.set(0, "Apply updates");
                         prj.Sync(false, (res_sync, prj_failed) =>
                         {
                             SLog.Write($"{this} :lockProjectToWrite/Sync res : {res_sync}");
@@ -1378,11 +1378,11 @@ namespace BribeRo
 
                                 SLog.Write("lockProjectToWrite/Sync error(1), rpcRes=[{0}] res=[{1}]", RPC.Result.File_BadName, r);
                                 answer(RPC.Result.File_BadName, r, progress, prj);
-                                progress.NotifyEnd("");
+                                progress.set(1, "");
                                 return;
                             }
 
-                            progress.NotifyEnd("");
+                            progress.set(1, "");
                             SLog.Write("lockProjectToWrite/Sync Ok");
                             answer(RPC.Result.OK, res_sync, progress, prj);
                         });
@@ -1411,7 +1411,7 @@ namespace BribeRo
                         {
                             // Expects answer to be a delegate bound to a MarkersWindow instance.
                             // Any other target makes the cast null and the access fails.
-                            floating_add_button.project_sync_check(prj, preview_cad_app, true, (answer.Target as MarkersWindow).isComplexSync, MarkersWindow.DialogMode.Clashes);
+                            floating_add_button.project_sync_check(prj, preview_cad_app, true, (answer.Target as MarkersWindow).isComplexSync, ExportType.Clashes);
                         }
                         else floating_add_button.project_sync_check(prj, null, false, (answer.Target as MarkersWindow).isComplexSync);
                         answer(RPC.Result.FuncNotSupported, ResultInfo.Ok, null, prj);
@@ -1431,6 +1431,5 @@ namespace BribeRo
             }));
 
         }
-#endif
     }
 }
