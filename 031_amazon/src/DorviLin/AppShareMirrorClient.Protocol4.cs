@@ -67,10 +67,29 @@ namespace DorviLin
             return ResultInfo.Ok;
         }
 
-        /// <summary>Runs a task in the share app (RPC.task); check is the caller's poll of the task's state.</summary>
+        /// <summary>
+        /// Runs a task in the share app (RPC.task). While it runs, check is asked for its state after each wait
+        /// (5 s unless check sets another); when check answers false the task is canceled.
+        /// </summary>
         public void task(string method, byte[] data, Action<RPC.Result, byte[]> answer, ProgressAsyncInterface progress, CheckStatus check)
         {
-            rpc.task(method, data, answer, progress);
+            bool done = false;
+            rpc.task(method, data, (res, ans) => { done = true; answer(res, ans); }, progress);
+            if (check == null)
+                return;
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            {
+                int wait_sec = 5;
+                while (!done)
+                {
+                    System.Threading.Thread.Sleep(Math.Max(wait_sec, 1) * 1000);
+                    if (!done && !check(ref wait_sec))
+                    {
+                        progress?.CancelRequest();
+                        return;
+                    }
+                }
+            });
         }
     }
 
