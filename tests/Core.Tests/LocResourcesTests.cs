@@ -15,7 +15,7 @@ namespace Core.Tests
                 .Where(p => p.PropertyType == typeof(string))
                 .ToList();
 
-            Assert.Equal(700, props.Count);
+            Assert.Equal(703, props.Count);
             foreach (var p in props)
             {
                 var text = (string)p.GetValue(null);
