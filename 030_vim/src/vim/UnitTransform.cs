@@ -386,9 +386,9 @@ namespace vim
                 var sm = t.ToMatrix4();
                 var rm = r.ToMatrix4();
 
-                // Translation on the left means the rotation is applied first and the origin
-                // offset second.
-                rm = sm * rm;
+                // The rotation is applied first and the origin offset second: in Matrix4's
+                // row-vector order the translation is on the right.
+                rm = rm * sm;
 
                 r = new Transform_d(rm);
 
