@@ -137,6 +137,11 @@ namespace ArchiCAD.Tests
         LitJson.JsonData elements;
 
         /// <summary>
+        /// The project location the host reports (its survey point and site offset).
+        /// </summary>
+        public void SetLocation(string json) => OnHost(() => addOn.Model["LOCATION"] = LitJson.JsonMapper.ToObject(json));
+
+        /// <summary>
         /// The new-issue button's request (OnButtonNewIssue) as the bridge builds it from the host's
         /// marker JSON once the service has answered the switchback link; serialized.
         /// </summary>

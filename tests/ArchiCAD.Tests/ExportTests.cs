@@ -87,6 +87,55 @@ namespace ArchiCAD.Tests
         }
 
         [Fact]
+        public void SurveyPointPositioningMovesTheSurveyPointToTheOriginAndTurnsAboutZ()
+        {
+            string folder = Project("ac_survey", out int revisionId, out int documentId);
+            bridge.ArchiCAD.SetLocation("{ \"OFFSET_X\": 0.0, \"OFFSET_Y\": 0.0, \"USE_MATRIX\": false, \"X\": 10.0, \"Y\": 20.0, \"Z\": 3.0, \"ANGLE\": 0.5235987755982988 }");
+            try
+            {
+                bridge.ArchiCAD.PressExport();
+                var res = Export(new vim.ExportArgs
+                {
+                    project_folder_name = folder,
+                    project_revision_id = revisionId,
+                    document_cad_id = documentId,
+                    export_params = new vim.ExportParams { model3d = true }
+                });
+                Assert.Equal(0, res.res);
+            }
+            finally
+            {
+                bridge.ArchiCAD.SetLocation("{ \"OFFSET_X\": 1000.0, \"OFFSET_Y\": 2000.0, \"USE_MATRIX\": false, \"X\": 0.0, \"Y\": 0.0, \"Z\": 0.0, \"ANGLE\": 0.0 }");
+            }
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(folder)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                branchFolder = prj.CurrentBranchFolderPath();
+            }
+            byte[] blob = null;
+            foreach (var dbFile in Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories))
+                using (var dbc = new SQLiteConnection(dbFile))
+                {
+                    var attrib = dbc.Query<ralveto.db.Attrib>("SELECT * FROM Attrib WHERE name = ?", "evvirel_positioning").SingleOrDefault();
+                    if (attrib != null)
+                        blob = dbc.ExecuteScalar<byte[]>($"SELECT v.value FROM EntityAttribValue{attrib.table_num} e JOIN Value{attrib.table_num} v ON v.id = e.value_id WHERE e.entity_id = 1 AND e.attrib_id = ?", attrib.id);
+                }
+            var survey = vim.Positionings.Deserialize(blob).list.Single(p => p.Name == "SurveyPoint").Transform;
+
+            // "Translates first and then rotates about Z": the survey point lands on the origin, a point
+            // 1 above it 1 above the origin, and one 1 beside it 1 from the origin in the XY plane.
+            var atOrigin = survey.TransformPoint(new vim.Vector3d(10, 20, 3));
+            Assert.Equal(0, atOrigin.x, 6);
+            Assert.Equal(0, atOrigin.y, 6);
+            Assert.Equal(0, atOrigin.z, 6);
+            Assert.Equal(1, survey.TransformPoint(new vim.Vector3d(10, 20, 4)).z, 6);
+            var beside = survey.TransformPoint(new vim.Vector3d(11, 20, 3));
+            Assert.Equal(1, beside.x * beside.x + beside.y * beside.y, 6);
+        }
+
+        [Fact]
         public void ExportIntoAProjectThatCantBeOpenedAnswersTheErrorAndFreesTheNextExport()
         {
             bridge.ArchiCAD.PressExport();

@@ -381,8 +381,9 @@ namespace Evvirel
                     RotateAboutZ.SetBasisZ(0.0, 0.0, 1.0);
 
                     // Translates first and then rotates about Z. Angle is in radians, as Math.Cos
-                    // and Math.Sin expect.
-                    transform = new Transform_d(RotateAboutZ * MoveToPivotPoint, true, false);
+                    // and Math.Sin expect. The product is in column-vector order with the translation
+                    // in the fourth column; Transform_d reads the row-vector layout, so it takes the transpose.
+                    transform = new Transform_d((RotateAboutZ * MoveToPivotPoint).transpose(), true, false);
                     Positioning point = new Positioning { Name = "SurveyPoint", Transform = transform };
                     pos.Add(point);
                 }
