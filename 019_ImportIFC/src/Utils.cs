@@ -552,8 +552,8 @@ namespace ImportIFC
             mat1._24 = y / scale;
             mat1._34 = z / scale;
             var mat2 = new ralveto.Matrix4(false);
-            // Rows follow the Matrix4 layout. Direction (0,1) gives BasisX (0,-1,0) and BasisY
-            // (1,0,0).
+            // The rotation's rows in column-vector order: direction (0,1) gives BasisX (0,1,0) and
+            // BasisY (-1,0,0).
             if (x_direction != 0 || y_direction != 0)
             {
                 mat2.SetBasisX(x_direction, -y_direction, 0);
@@ -563,7 +563,8 @@ namespace ImportIFC
             // Translation comes before rotation in the product; swapping the operands gives a
             // different result.
             var final_mat = mat1 * mat2;
-            return new Transform_d(final_mat, true, false);
+            // Transform_d reads the row-vector layout (translation in the fourth row): the transpose.
+            return new Transform_d(final_mat.transpose(), true, false);
         }
     }
 }

@@ -320,7 +320,9 @@ I64 sdaiGetAttrBN(I64 instance, const char *attributeName, I64 valueType, void *
   for (int i = 0; i < 5; i++)
     if (!strcasecmp(attributeName, INVERSE[i][0])) {
       V *v = inverse(in, i);
-      return valueType == sdaiAGGR ? answer(in->m, v, valueType, value) : 0;
+      /* asked for an instance (the site location's IsDecomposedBy), the first relation */
+      return valueType == sdaiAGGR ? answer(in->m, v, valueType, value)
+        : valueType == sdaiINSTANCE && v->n ? answer(in->m, v->l[0], valueType, value) : 0;
     }
   return answer(in->m, attr(in, attributeName), valueType, value);
 }

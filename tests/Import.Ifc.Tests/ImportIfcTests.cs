@@ -130,6 +130,27 @@ END-ISO-10303-21;
         }
 
         [Fact]
+        public void SiteLocationPositioningPlacesTheSiteAtItsPlacement()
+        {
+            // The site 100, 200 and 10 ft from the project's origin, its X axis along the project's Y.
+            var path = File("site.ifc", Model
+                .Replace("#22=IFCAXIS2PLACEMENT3D(#23,$,$);", "#22=IFCAXIS2PLACEMENT3D(#23,$,#26);\n#26=IFCDIRECTION((0.,1.,0.));")
+                .Replace("#23=IFCCARTESIANPOINT((0.,0.,0.));", "#23=IFCCARTESIANPOINT((30480.,60960.,3048.));"));
+            var result = vizIFC_Loader.LoadIfc(Args("ifc_site"), path, Progress());
+            Assert.True(result.IsOk, result.ToString());
+
+            var cad = Properties("ifc_site", ".cad");
+            var site = vim.Positionings.Deserialize((byte[])cad[1]["Evvirel/Evvirel Positioning"]).list.Single(p => p.Name == "SiteLocation").Transform;
+            var origin = site.TransformPoint(new vim.Vector3d(0, 0, 0));
+            Assert.Equal(100, origin.x, 6);
+            Assert.Equal(200, origin.y, 6);
+            Assert.Equal(10, origin.z, 6);
+            var alongX = site.TransformPoint(new vim.Vector3d(1, 0, 0));
+            Assert.Equal(100, alongX.x, 6);
+            Assert.Equal(201, alongX.y, 6);
+        }
+
+        [Fact]
         public void MissingFileFails()
         {
             var result = vizIFC_Loader.LoadIfc(Args("ifc_missing"), Path.Combine(workingFolder, "none.ifc"), Progress());
