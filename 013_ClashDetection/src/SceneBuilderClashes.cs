@@ -475,7 +475,7 @@ public partial class SceneBuilder
                 {
                     ralveto.Matrix4 mB2O = instB.transform_collision.ToMatrix4();
                     // Maps B's local space into A's local space: B to world, then world to A.
-                    ralveto.Matrix4 mB2A = mA2O * mB2O;
+                    ralveto.Matrix4 mB2A = mB2O * mA2O;   // Matrix4 composes row vectors: the first on the left
 
                     this.mB2A = mB2A.toUnity2();
                     this.mB2A_ABS = this.mB2A;
