@@ -298,6 +298,9 @@ namespace ExportToIFC.Tests
                 Assert.Contains("IFCCOLOURRGB($,1.,0.,0.);", text);
                 Assert.Matches(@"IFCCARTESIANTRANSFORMATIONOPERATOR3DNONUNIFORM\(#\d+,#\d+,#(\d+),0\.3048", text);
                 Assert.Matches(@"IFCCARTESIANPOINT\(\(-?0\.6096,0\.,0\.\)\);", text);
+                // the scene's up (Y) is the file's up (Z), as the coordinate system maps it
+                var axis2 = Id(text, @"IFCCARTESIANTRANSFORMATIONOPERATOR3DNONUNIFORM\(#\d+,#(\d+),");
+                Assert.Matches($@"#{axis2}=IFCDIRECTION\(\(-?0\.,-?0\.,0\.3048\d*\)\);", text);   // in metres
             }
         }
 

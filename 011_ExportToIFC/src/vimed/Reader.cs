@@ -532,7 +532,8 @@ namespace vimed
                             // The scene centre is added while the matrix is still in feet, then
                             // everything is scaled to metres, then the coordinate system is
                             // applied. For example, an offset of 10 ft becomes 3.048 m.
-                            objReadFromHierarchy.loc = scene.CS.ToMatrix4() * absoluteMatrix.ScaleAll(feetToM);
+                            // loc is in column-vector layout (bases in columns, see ObjectTransform): ToMatrix4's transpose.
+                            objReadFromHierarchy.loc = scene.CS.ToMatrix4().transpose() * absoluteMatrix.ScaleAll(feetToM);
                             objReadFromHierarchy.ModelScaleX = scene.ScaleX;
                             objReadFromHierarchy.ModelScaleY = scene.ScaleY;
                             objReadFromHierarchy.ModelScaleZ = scene.ScaleZ;
