@@ -1,3 +1,5 @@
+using System;
+using System.Windows.Threading;
 using amazon.lib;
 using Autodesk.Revit.DB;
 using ralveto.db;
@@ -19,6 +21,19 @@ namespace RevitToBeldelin
         {
         }
         public string UserEMail { get; private set; }
+
+        /// <summary>
+        /// The service GUI's request for the open model's description, answered by the plug-in's OnGetFileDesc on Revit's thread.
+        /// </summary>
+        public void rpcRequestGetFileDesc(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            if (!setRpcActive()) answer(null);
+            else
+            {
+                Action<byte[]> doAnswer = b => { clearRpcActive(); answer(b); };
+                CadExporter.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => ((Evvirel.RevitToEvvirel)CadExporter).OnGetFileDesc(from, data, doAnswer)));
+            }
+        }
         #endregion
 
         #region AppMaster overridable member implementation

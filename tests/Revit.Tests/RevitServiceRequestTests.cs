@@ -65,6 +65,15 @@ namespace Revit.Tests
         }
 
         [Fact]
+        public void FileDescriptionOfALocalModelIsAnsweredWithNoA360ProjectIdentities()
+        {
+            // a busy master answers null; the plug-in answers the description it builds (a local model: no entries)
+            var answer = host.Request("rpcRequestGetFileDesc", null);
+            Assert.NotNull(answer);
+            Assert.Empty(vim.ObjectDescripData.Deserialize(answer).descriptions);
+        }
+
+        [Fact]
         public void SwitchbackFrom3dShowsTheCameraInTheIsometricView()
         {
             View3D view3d = null;
