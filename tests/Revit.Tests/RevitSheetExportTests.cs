@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Autodesk.Revit.DB;
 using Microsoft.Win32;
 using Xunit;
@@ -13,38 +15,66 @@ namespace Revit.Tests
         public RevitSheetExportTests(RevitHost host) { this.host = host; }
 
         [Fact]
-        public void SheetsExportPrintsEachSheetToPdfInTheProjectsSheetsFolder()
+        public void SheetsExportPrintsEachSheetToPdfAndTheProjectHoldsIt()
         {
             // the Adobe PDF driver is installed (its per-user settings key is there)
             bool hadAdobe = Registry.CurrentUser.OpenSubKey(@"Software\Adobe") != null;
             Registry.CurrentUser.CreateSubKey(@"Software\Adobe\Acrobat Distiller\PrinterJobControl").Dispose();
             ViewSheet sheet = null;
             host.OnRevitThread(() => sheet = host.Doc.AddElement(new ViewSheet { Name = "Ground Floor", SheetNumber = "A101", Outline = new BoundingBoxUV(0, 0, 2, 1) }));
+            var args = host.NewExportArgs("revit_sheets");
+            args.export_params = new vim.ExportParams { sheets = true, all_sheets = true, exportFlags = vim.ExportParams.ExportFlags.AdobePdfPrinter };
+            string branch, sheetFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                branch = prj.CurrentBranchFolderPath();
+                sheetFolder = prj.GetSheetFolderPath();
+            }
+            // The service's preview generator makes each printed sheet's thumbnail; it isn't running here.
+            var printed = new List<string>();
+            bool exporting = true;
+            var previews = new Thread(() =>
+            {
+                while (Volatile.Read(ref exporting))
+                {
+                    foreach (var pdf in Directory.Exists(sheetFolder) ? Directory.GetFiles(sheetFolder, "*.pdf") : new string[0])
+                        if (!printed.Contains(pdf))
+                        {
+                            printed.Add(pdf);
+                            Directory.CreateDirectory(Path.Combine(sheetFolder, ".thumbnails"));
+                            File.WriteAllBytes(Path.Combine(sheetFolder, ".thumbnails", Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
+                        }
+                    Thread.Sleep(20);
+                }
+            });
+            previews.Start();
             try
             {
-                var args = host.NewExportArgs("revit_sheets");
-                args.export_params = new vim.ExportParams { sheets = true, all_sheets = true, exportFlags = vim.ExportParams.ExportFlags.AdobePdfPrinter };
                 var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
                 Assert.Equal(0, answer.res);
-                string branch;
-                using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
-                {
-                    prj.Prj4_SelectRevisonById(args.project_revision_id);
-                    branch = prj.CurrentBranchFolderPath();
-                }
-                // the sheet printed alone, one page of its title block's size (2 x 1 ft, in points)
-                var pdf = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(branch, ".sheets"), "*.pdf")));
-                Assert.StartsWith("%PDF-", pdf);
-                Assert.Contains("/Count 1 ", pdf);
-                Assert.Contains("/MediaBox [0 0 1728 864]", pdf);
-                // the export's state: one sheet done
-                Assert.Equal(1, new vimexp.ExportStateFile(branch).sheet_index);
             }
             finally
             {
+                Volatile.Write(ref exporting, false);
+                previews.Join();
                 host.OnRevitThread(() => host.Doc.Delete(sheet.Id));
                 if (!hadAdobe)
                     Registry.CurrentUser.DeleteSubKeyTree(@"Software\Adobe", false);
+            }
+            // the sheet printed alone, one page of its title block's size (2 x 1 ft, in points)
+            var pdfText = File.ReadAllText(Assert.Single(printed));
+            Assert.StartsWith("%PDF-", pdfText);
+            Assert.Contains("/Count 1 ", pdfText);
+            Assert.Contains("/MediaBox [0 0 1728 864]", pdfText);
+            // the export's state: one sheet done; the project holds the sheet, its number, name and outline (feet)
+            Assert.Equal(1, new vimexp.ExportStateFile(branch).sheet_index);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                var saved = Assert.Single(prj.GetListSheets()).body.sheet;
+                Assert.Equal(new[] { "A101", "Ground Floor" }, new[] { saved.number, saved.name });
+                Assert.Equal(new[] { 0.0, 0.0, 2.0, 1.0 }, new[] { saved.outline.minPt.x, saved.outline.minPt.y, saved.outline.maxPt.x, saved.outline.maxPt.y });
             }
         }
 
