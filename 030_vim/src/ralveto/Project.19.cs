@@ -233,6 +233,8 @@ namespace ralveto
                         SubtreesNbr = 0x00000800,
                         PropertyTvr = 0x00001000,
                         SortableByRange = 0x00002000,
+                        // Set by the tree's find panel with its name search; matching does not read it.
+                        CheckNameIfItemSubtype = 0x00004000,
                     }
 
 

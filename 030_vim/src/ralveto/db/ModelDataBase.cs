@@ -22,6 +22,14 @@ namespace ralveto.db {
             IgnoreCategoryInternalName = 2,
             IgnorePropertyUserName = 4,
             IgnorePropertyInternalName = 8,
+            // Request hints the viewer passes with a lookup (the value's kind, origin, skip and
+            // view-preparation hints); attribute matching reads only the four name bits above.
+            Long = 16,
+            Origin = 32,
+            Flag = 64,
+            Int = 128,
+            Skip = 256,
+            LoadPrepareForView = 512,
         };
 
         public enum ValueType : int {
