@@ -131,7 +131,7 @@ public class ObjectsTreeFindPanel : MonoBehaviour
 			});
 			return new Set(IsPruneBelow: false, Set.ResolutionEnum.FirstObject, new List<Set.Token>
 			{
-				new Set.Token(Set.TokenEnum.Condition, new SmartSelectionCondition(SmartSelectionCondition.ModeEnum.First, new List<Condition>
+				new Set.Token(Set.TokenEnum.Condition, new SmartSelectionCondition(SmartSelectionCondition.ModeEnum.Selected, new List<Condition>
 				{
 					new SetCondition(null, set)
 				}))
@@ -148,7 +148,7 @@ public class ObjectsTreeFindPanel : MonoBehaviour
 		PropertyCondition.FlagsEnum flags = PropertyCondition.FlagsEnum.CheckNameIfItemSubtype;
 		PropertyCondition.NameType categoryNameType = EntityAttributes.EvvirelNameAttrib.CategoryAsNameType;
 		PropertyCondition.NameType propertyNameType = EntityAttributes.EvvirelNameAttrib.PropertyAsNameType;
-		PropertyCondition.DataType dataType = new PropertyCondition.DataType(PropertyCondition.DataType.TypeEnum.Values, new List<Value>
+		PropertyCondition.DataType dataType = new PropertyCondition.DataType(PropertyCondition.DataType.TypeEnum.DisplayString, new List<Value>
 		{
 			new Value(AttribBase.ValueType.String, findString)
 		});

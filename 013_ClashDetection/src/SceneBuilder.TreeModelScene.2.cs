@@ -93,9 +93,9 @@ public sealed partial class SceneBuilder
                 // queries fail.
                 cancellationToken.Register(() =>
                 {
-                    Log.Verbose($"cancellationToken Register {THIS.project.name} {Thread.CurrentThread.ManagedThreadId}");
+                    Log.DebugWrite($"cancellationToken Register {THIS.THIS.project.Name} {Thread.CurrentThread.ManagedThreadId}");
 
-                    SQLiteConnection.ClearAllPools();
+                    SQLite.SQLiteAsyncConnection.ResetPool();
                 });
             }
 
@@ -105,18 +105,18 @@ public sealed partial class SceneBuilder
             // keeps the previous ref. Failure records the failing ref with the current counter.
             if (rez.IsOk)
             {
-                THIS.project.zonesSearchSetRefEror = null;
-                THIS.project.zonesSearchSetRef = setRef;
-                THIS.project.zonesCacheSearchSetsApiChangesCounter = vim.Marker.api.SearchSets.ChangesCounter;
+                THIS.THIS.zonesSearchSetRefEror = null;
+                THIS.THIS.zonesSearchSetRef = setRef;
+                THIS.THIS.zonesCacheSearchSetsApiChangesCounter = vim.Marker.api.SearchSets.ChangesCounter;
             }
             else if (rez.res == amazon.lib.Result.Cancel)
             {
-                THIS.project.zonesSearchSetRefEror = null;
+                THIS.THIS.zonesSearchSetRefEror = null;
             }
             else
             {
-                THIS.project.zonesSearchSetRefEror = setRef;
-                THIS.project.zonesCacheSearchSetsApiChangesCounter = vim.Marker.api.SearchSets.ChangesCounter;
+                THIS.THIS.zonesSearchSetRefEror = setRef;
+                THIS.THIS.zonesCacheSearchSetsApiChangesCounter = vim.Marker.api.SearchSets.ChangesCounter;
             }
 
             return rez;

@@ -50,7 +50,7 @@ public static class SwitchbackHelper
         switch (ViewerMaster.Instance?.LinkedCadType)
         {
             case AppType.Navisworks:
-            case AppType.NavisworksSubprocess:
+            case AppType.NavisworksCompat:
                 return "Navisworks";
             case AppType.Revit:
                 return "Revit";

@@ -78,6 +78,8 @@ namespace settings
     SketchUp = 2,
     Hybrid = 3,
     Naviswork = 4,
+    // VR keeps this mode instead of switching to Game (VRManager); nothing else sets it.
+    Basic = 5,
   }
 
   public enum UnitsEnum              
