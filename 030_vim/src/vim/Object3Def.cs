@@ -113,6 +113,11 @@ namespace vim
         public float bumpAmount;
         public int diffuseMap_index;
         public int normalMap_index;
+        // Appended after the fields above (the viewer's MaterialMem reads them): the texture's offset and
+        // scale, and the face culling the shader's _DoubleSided takes (0 both sides).
+        public Vector2 offset;
+        public Vector2 scale;
+        public int CullMode;
     }
 
     /// <summary>
