@@ -48,6 +48,14 @@ public static class Extension
 		return u;
 	}
 
+	/// <summary>
+	/// The scene material's kind (vim.Material3Def.MaterialType) handed to the shader.
+	/// </summary>
+	public static void setMaterialType(this Material m, int materialType)
+	{
+		m.SetInt("_MaterialType", materialType);
+	}
+
 	public static Matrix4x4 toUnity2(this vim.Transform_d t)
 	{
 		return t.ToMatrix4().toUnity2();

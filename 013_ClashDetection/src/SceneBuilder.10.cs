@@ -135,12 +135,12 @@ public sealed partial class SceneBuilder {
             // yielded. The key is -1 when that pool's ArrayCount is negative and 0 otherwise.
             foreach (var e in items) {
                 var dbc = e.cad.dbc;
-                if (dbc.poolArrayStates.ArrayCount < 0) {
-                    yield return new KeyValuePair<int, ralveto.Project.Props5.ArrayStates>(-1, dbc.poolArrayStates.shared_states);
+                if (dbc.poolArrayStates.Size < 0) {
+                    yield return new KeyValuePair<int, ralveto.Project.Props5.ArrayStates>(-1, dbc.IsHiddenStatesInHierarchy);
                     break;
                 }
                 else {
-                    yield return new KeyValuePair<int, ralveto.Project.Props5.ArrayStates>(0, dbc.poolArrayStates.shared_states);
+                    yield return new KeyValuePair<int, ralveto.Project.Props5.ArrayStates>(0, dbc.IsHiddenStatesInHierarchy);
                     break;
                 }
             }

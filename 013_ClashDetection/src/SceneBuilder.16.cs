@@ -486,10 +486,10 @@ public sealed partial class SceneBuilder {
 					this.matrix = Extension.toUnity2(m);
 					break;
 				case 1:
-					this.matrix = unity.Extension.toUnity2Tr(m);
+					this.matrix = Extension.toUnity2(m);
 					break;
 				case 2:
-					this.matrix = unity.Extension.toUnity2Pos2(m);
+					this.matrix = Extension.toUnity2(m);
 					break;
 			}
 

@@ -725,7 +725,10 @@ public sealed partial class SceneBuilder
                             {
                                 if (irat.TryInitClashesData())
                                 {
-                                    irat.clashesData.rule.attrib = irat.cadPart.GetAttribFromLayerOrEntityMutableObjectForCompare(base_attrib, irat.dbc);
+                                    // The instance's attribute for the rule sits at the rule's index (the pair test reads bothAttribIgnore[rule.indx]).
+                                    var bothAttribIgnore = irat.clashesData.bothAttribIgnore ??= new List<ralveto.Project.Props5.DBConnection.CachedAttrib>();
+                                    while (bothAttribIgnore.Count <= indx) bothAttribIgnore.Add(null);
+                                    bothAttribIgnore[indx] = irat.dbc.GetCachedAttrib((ralveto.db.Attrib)base_attrib, (ralveto.db.AttribBase.FlagsEnum)flags0);
                                 }
                             });
 
@@ -752,9 +755,8 @@ public sealed partial class SceneBuilder
             {
                 if (inst.TryInitClashesData())
                 {
-                    inst.clashesData.treeStatesBroadPhase = inst.GetRootDataAccess().GetTreeHierarchy().CloneStates();
-                    inst.clashesData.candidates.EnsuredCapacity(requiredNumObj);
-                    inst.clashesData.satisfying.EnsuredCapacity(requiredNumObj);
+                    // The broad phase reads treeStates, filled from the instance's selected items for the test.
+                    inst.clashesData.FillTreeStates();
                 }
             });
         }
