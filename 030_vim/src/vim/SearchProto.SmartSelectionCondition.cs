@@ -16,6 +16,8 @@ namespace vim
 			{
 				Selected = 0,
 				Below = 1,
+				// Appended (next free number) for SearchProto.Const.selection_modes.exclude.
+				Exclude = 2,
 			}
 
 			/// <summary>
