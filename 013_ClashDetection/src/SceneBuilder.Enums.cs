@@ -39,6 +39,10 @@ public sealed partial class SceneBuilder
         /// The AR/VR mark; documents hold none, and a viewpoint drops it when it is saved.
         /// </summary>
         Ghost,
+        /// <summary>
+        /// The operation a marker that holds only plain selections gets (SearchProto.Const.visual_operations).
+        /// </summary>
+        MakeUpSupport,
     }
 
     /// <summary>

@@ -127,7 +127,7 @@ partial class SceneBuilder {
 				entityIds,
 				EntityAttributes.EvvirelIfcGuidAttrib,
 				cached:			true,
-				flags:			!project.FastLoad
+				flags:			!THIS.project.FastLoad
 					? AttribBase.FlagsEnum.LoadPrepareForView
 					: AttribBase.FlagsEnum.Skip,
 				Internal:		true,
