@@ -255,7 +255,7 @@ namespace ralveto
 					public override long AmountParrots => base.AmountParrots + 12 + 16 + (Count * 8);
 
 					/// <summary>Operation type.</summary>
-					public OperationEnum Operation { get; private set; }
+					public OperationEnum Operation { get; protected set; }
 					/// <summary>Count of objects in items.</summary>
 					public int Count => (Items != null) ? Items.Count : 0;
 

@@ -157,6 +157,15 @@ namespace vim {
 
 		public class ClashItem {
 			public const float epsilon = 0.001f;
+			/// <summary>
+			/// The item's two objects as selection storage items (by authoring tool id), read by the viewer's clash
+			/// selection; bind_uid is the scene binding of a linked model, 0 for these clashes (they name none).
+			/// </summary>
+			public SearchProto.SelectionStorageItemsLIILS VIMSLIS => new SearchProto.SelectionStorageItemsLIILS {
+				items = new List<SearchProto.SelectionStorageItemLIILS> {
+					new SearchProto.SelectionStorageItemLIILS { authoring_tool_id = AuthoringToolId0 },
+					new SearchProto.SelectionStorageItemLIILS { authoring_tool_id = AuthoringToolId1 } } };
+			public long bind_uid => 0;
 			internal Vector3 Center { get; set; }
 			public float Distance { get; private set; }
 			public string Src0 { get; private set; }
@@ -260,6 +269,12 @@ namespace vim {
 
 		public class Clash {
 			public string Name { get; private set; }
+			/// <summary>
+			/// Selection of the clash's objects: IsNot takes them out of the selection; Tolerance is the clash test's
+			/// (not stored with the clash).
+			/// </summary>
+			public bool IsNot { get; set; }
+			public float Tolerance { get; set; }
 			public string Test { get; private set; }
 			public string Group { get; private set; }
 			public List<ClashItem> Items { get; private set; }
@@ -406,6 +421,16 @@ namespace vim {
 			public const float epsilon = 0.001f;
 
 			SMarker.RClashItem s;
+
+			/// <summary>
+			/// The A (or B) object: its model's scene binding and its geometry's Evvirel id.
+			/// </summary>
+			public ClashObject GetObject(bool a) {
+				long bind = (long)(a ? s.sceneBindUniqueIdA : s.sceneBindUniqueIdB);
+				long id = (long)(a ? s.geometryA_evvirel_id : s.geometryB_evvirel_id);
+				return new ClashObject { bind_uid = bind, VIMSLIS = new SearchProto.SelectionStorageItemsLIILS {
+					items = new List<SearchProto.SelectionStorageItemLIILS> { new SearchProto.SelectionStorageItemLIILS { sceneBindUniqueId = bind, entity_id = id } } } };
+			}
 
 			public Guid GUID { get { return s.GUID; } }
 			public string Name { get { return s.Name; } }
@@ -585,8 +610,33 @@ namespace vim {
 				return s;
 			}
 		}
+		/// <summary>
+		/// One object of a clash side: the scene binding of its model and the object as a selection storage item.
+		/// </summary>
+		public class ClashObject {
+			public long bind_uid { get; set; }
+			public SearchProto.SelectionStorageItemsLIILS VIMSLIS { get; set; }
+		}
+
+		/// <summary>
+		/// The objects of one side of a clash list.
+		/// </summary>
+		public class ClashObjects {
+			public List<ClashObject> Items { get; set; }
+		}
+
 		public class RClash {
 			SMarker.RClash s;
+			/// <summary>
+			/// Selection of the clashes' objects: IsNot takes them out of the selection; the distances are the
+			/// test's (not stored with the clashes).
+			/// </summary>
+			public bool IsNot { get; set; }
+			public float MinDistance { get; set; }
+			public float MaxDistance { get; set; }
+			/// <summary>The A objects of the items (Group1) and the B objects (Group2); null without items.</summary>
+			public ClashObjects Group1 => Items == null ? null : new ClashObjects { Items = Items.ConvertAll(i => i.GetObject(true)) };
+			public ClashObjects Group2 => Items == null ? null : new ClashObjects { Items = Items.ConvertAll(i => i.GetObject(false)) };
 
 			public bool IsManul { get { return (s.state & 1) != 0; } }
 			public bool IsSingleClash { get { return (s.state & 2) != 0; } }

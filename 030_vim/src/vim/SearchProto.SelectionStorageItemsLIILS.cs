@@ -14,6 +14,7 @@ namespace vim
 			/// Public field, created by the deserializers when null. Items keep their stream order.
 			/// </summary>
 			public System.Collections.Generic.List<vim.SearchProto.SelectionStorageItemLIILS> items;
+			public System.Collections.Generic.List<vim.SearchProto.SelectionStorageItemLIILS> Items => items;
 
 			public static SelectionStorageItemsLIILS Deserialize(Stream stream)
 			{
