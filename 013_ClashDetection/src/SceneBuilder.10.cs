@@ -259,7 +259,7 @@ public sealed partial class SceneBuilder {
                         clash_cond.LinksItems.AddRange(
                             from s in clash_group.Items
                             where s.bind_uid != 0
-                            let eids = mapSceneBindUniqueId2Head.TryGetValue(s.bind_uid, out ralveto.Project.Props5.EntityID eid) ? TryGetFactory(eid)?.EntityGetHierarchyPath(eid) : null
+                            let eids = mapSceneBindUniqueId2Head.TryGetValue(s.bind_uid, out ralveto.Project.Props5.EntityID eid) ? TryGetFactory(eid)?.EntityPath(eid) : null
                             where eids != null
                             select eids[1]
                             );
@@ -301,7 +301,7 @@ public sealed partial class SceneBuilder {
                             rclash_cond.LinksItems1.AddRange(
                                 from s in rclash_group.Group1.Items
                                 where s.bind_uid != 0
-                                let eids = mapSceneBindUniqueId2Head.TryGetValue(s.bind_uid, out ralveto.Project.Props5.EntityID eid) ? TryGetFactory(eid)?.EntityGetHierarchyPath(eid) : null
+                                let eids = mapSceneBindUniqueId2Head.TryGetValue(s.bind_uid, out ralveto.Project.Props5.EntityID eid) ? TryGetFactory(eid)?.EntityPath(eid) : null
                                 where eids != null
                                 select eids[1]
                                 );
@@ -314,7 +314,7 @@ public sealed partial class SceneBuilder {
                             rclash_cond.LinksItems2.AddRange(
                                 from s in rclash_group.Group2.Items
                                 where s.bind_uid != 0
-                                let eids = mapSceneBindUniqueId2Head.TryGetValue(s.bind_uid, out ralveto.Project.Props5.EntityID eid) ? TryGetFactory(eid)?.EntityGetHierarchyPath(eid) : null
+                                let eids = mapSceneBindUniqueId2Head.TryGetValue(s.bind_uid, out ralveto.Project.Props5.EntityID eid) ? TryGetFactory(eid)?.EntityPath(eid) : null
                                 where eids != null
                                 select eids[1]
                                 );

@@ -810,6 +810,17 @@ public sealed unsafe partial class SceneBuilder
     public SmartSelectionRW() {
       Items = new List<Condition>();
     }
+
+    /// <summary>
+    /// Puts the condition into the history slot index (a clash's selection replaces the one made for it);
+    /// an index past the end appends it.
+    /// </summary>
+    public void setHistory(int index, Condition condition) {
+      if (index >= 0 && index < Items.Count)
+        Items[index] = condition;
+      else
+        Items.Add(condition);
+    }
   }
   public class VisualOperation {
     public VisualOperationEnum Op { get; private set; }
