@@ -19,6 +19,8 @@ namespace Evvirel.Clashes
 		public long sceneBindUniqueId { get; set; }
 		public SBox Box { get; set; }
 		public SCamera Camera { get; set; }
+		/// <summary>Field 9 (the next free number), UTC ticks: when the group's issue was approved; read by the viewer's issue sync.</summary>
+		public DateTime ApprovedAt { get; set; }
 		/// <summary>Local cache row id and unsaved-change mark; not serialized.</summary>
 		public long db_id;
 		public bool changed;
@@ -57,6 +59,9 @@ namespace Evvirel.Clashes
 						continue;
 					case 8:
 						instance.Camera = SCamera.DeserializeLengthDelimited(stream);
+						continue;
+					case 9:
+						instance.ApprovedAt = new DateTime((long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream));
 						continue;
 					default:
 						if (key.Field == 0)
@@ -104,6 +109,8 @@ namespace Evvirel.Clashes
 					stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
 				}
 			}
+			stream.WriteByte(72);
+			SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.ApprovedAt.Ticks);
 		}
 		public static byte[] SerializeToBytes(SGroup instance)
 		{
