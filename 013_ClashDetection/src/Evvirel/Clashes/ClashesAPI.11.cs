@@ -17,8 +17,8 @@ namespace Evvirel.Clashes
             /// <summary>
             /// s.state packs every flag of this clash into one long: bits 0-1 review status, bit 2
             /// IsNew, bit 3 IsClashing, bit 4 IsApproved, bit 5 IsUserDefinedView, bit 6
-            /// first-object mode, bit 7 previous-issue auto flag, bits 8-9 previous-issue status. A
-            /// new flag must use a free bit.
+            /// first-object mode, bit 7 previous-issue auto flag, bits 8-9 previous-issue status,
+            /// bits 10-11 process state. A new flag must use a free bit.
             /// </summary>
             SClash s;
             EntityID linkEntityIdA;
@@ -369,6 +369,19 @@ namespace Evvirel.Clashes
                     }
                 }
 
+            }
+
+            const long ProcessStateMask = 3L << 10;
+            const int ProcessStateShift = 10;
+
+            /// <summary>
+            /// The issue process state that the sync still has to post as a "!rcp=N" comment
+            /// (0 = none), bits 10-11 of s.state. The caller marks the row changed.
+            /// </summary>
+            public int ProcessState
+            {
+                get { return (int)((s.state & ProcessStateMask) >> ProcessStateShift); }
+                set { s.state = (s.state & ~ProcessStateMask) | (((long)value << ProcessStateShift) & ProcessStateMask); }
             }
 
             /// <summary>
@@ -876,8 +889,8 @@ namespace Evvirel.Clashes
             /// <summary>
             /// The group packs its flags into s.state with a different layout from Clash: bits 0-1
             /// review status, bit 2 IsManual, bit 3 IsUserDefinedView, bit 4 previous-issue auto
-            /// flag, bits 5-6 previous-issue status. Masks from one class must not be used on the
-            /// other.
+            /// flag, bits 5-6 previous-issue status, bits 7-8 process state. Masks from one class
+            /// must not be used on the other.
             /// </summary>
             [Flags]
             enum StateBits
@@ -1054,6 +1067,27 @@ namespace Evvirel.Clashes
                     }
                 }
 
+            }
+
+            const long ProcessStateMask = 3L << 7;
+            const int ProcessStateShift = 7;
+
+            /// <summary>
+            /// As Clash.ProcessState, in bits 7-8 of the group's s.state.
+            /// </summary>
+            public int ProcessState
+            {
+                get { return (int)((s.state & ProcessStateMask) >> ProcessStateShift); }
+                set { s.state = (s.state & ~ProcessStateMask) | (((long)value << ProcessStateShift) & ProcessStateMask); }
+            }
+
+            /// <summary>
+            /// When the group's issue was approved (the time of the approving comment);
+            /// DateTime.MinValue when not approved.
+            /// </summary>
+            public DateTime ApprovedAt
+            {
+                get { return new DateTime(s.ApprovedAt.Ticks, DateTimeKind.Utc); }
             }
 
 

@@ -687,7 +687,7 @@ namespace Evvirel.Clashes
                         return null;
                     if (!newMarker.CM.Comments.TryGetValue(rclash.ApprovedAt, out var comment))
                         return null;
-                    if (MarkupAuthorManager.TryGetMarkupEmail(comment.AuthorID, out var email))
+                    if (MarkupAuthorManager.TryGetMarkupEmail(comment.Author, out var email))
                         return null;
 
                     return comment;
@@ -701,7 +701,7 @@ namespace Evvirel.Clashes
                         return null;
                     if (!mgroup.CM.Comments.TryGetValue(group.ApprovedAt, out var comment))
                         return null;
-                    if (MarkupAuthorManager.TryGetMarkupEmail(comment.AuthorID, out var email))
+                    if (MarkupAuthorManager.TryGetMarkupEmail(comment.Author, out var email))
                         return null;
 
                     return comment;
