@@ -347,6 +347,8 @@ namespace Evvirel.Clashes
         public Evvirel.Clashes.SClashesTestIssueAutomation IssueAutomation;
         public Evvirel.Clashes.SClashesTestIssueViewSettings IssueViewSettings;
         public List<Evvirel.Clashes.SClashTestIgnoreRule> IgnoreRules;
+        /// <summary>Field 13 (the next free number), written only when set.</summary>
+        public Evvirel.Clashes.SClashesTestClashesLimit ClashesLimit;
         public long db_id;
         public bool IsRO;
         public static Evvirel.Clashes.SClashesTestCustomization Deserialize(System.IO.Stream stream)
@@ -435,6 +437,9 @@ namespace Evvirel.Clashes
                     case 90:
                         Evvirel.Clashes.SClashesTestIssueViewSettings.DeserializeLengthDelimited(stream, ref instance.IssueViewSettings);
                         continue;
+                    case 106:
+                        Evvirel.Clashes.SClashesTestClashesLimit.DeserializeLengthDelimited(stream, ref instance.ClashesLimit);
+                        continue;
                     case 98:
                         // Ignore rules are repeated entries, each with its own length prefix, and
                         // they are appended in stream order.
@@ -504,6 +509,9 @@ namespace Evvirel.Clashes
                             continue;
                         case 90:
                             Evvirel.Clashes.SClashesTestIssueViewSettings.DeserializeLengthDelimited(stream, ref instance.IssueViewSettings);
+                            continue;
+                        case 106:
+                            Evvirel.Clashes.SClashesTestClashesLimit.DeserializeLengthDelimited(stream, ref instance.ClashesLimit);
                             continue;
                         case 98:
                             instance.IgnoreRules.Add(Evvirel.Clashes.SClashTestIgnoreRule.DeserializeLengthDelimited(stream));
@@ -578,6 +586,9 @@ namespace Evvirel.Clashes
                             continue;
                         case 90:
                             Evvirel.Clashes.SClashesTestIssueViewSettings.DeserializeLengthDelimited(stream, ref instance.IssueViewSettings);
+                            continue;
+                        case 106:
+                            Evvirel.Clashes.SClashesTestClashesLimit.DeserializeLengthDelimited(stream, ref instance.ClashesLimit);
                             continue;
                         case 98:
                             instance.IgnoreRules.Add(Evvirel.Clashes.SClashTestIgnoreRule.DeserializeLengthDelimited(stream));
@@ -720,6 +731,17 @@ namespace Evvirel.Clashes
                         ProtocolParser.WriteUInt32(stream, length);
                         stream.Write(ms.GetBuffer(), 0, (int)length);
                     }
+                }
+            }
+            if (instance.ClashesLimit.Limit != 0)
+            {
+                stream.WriteByte(106);
+                using (MemoryStream ms = new System.IO.MemoryStream())
+                {
+                    Evvirel.Clashes.SClashesTestClashesLimit.Serialize(ms, instance.ClashesLimit);
+                    uint length = (uint)ms.Length;
+                    ProtocolParser.WriteUInt32(stream, length);
+                    stream.Write(ms.GetBuffer(), 0, (int)length);
                 }
             }
         }

@@ -338,6 +338,8 @@ namespace Evvirel.Clashes {
         public long db_id;
         public bool IsRO;
         public Guid GUID;
+        /// <summary>Field 3 (the next free number), written only when set: the error of the result's last run; a regroup clears it.</summary>
+        public string LastError;
 
         #region SilentOrbit Code
 
@@ -413,6 +415,9 @@ namespace Evvirel.Clashes {
                     case 18:
                         SFileLocation.DeserializeLengthDelimited(stream, ref instance.FileLocation);
                         continue;
+                    case 26:
+                        instance.LastError = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
+                        continue;
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
                         uint field = key.Field;
@@ -441,6 +446,9 @@ namespace Evvirel.Clashes {
                         continue;
                     case 18:
                         SFileLocation.DeserializeLengthDelimited(stream, ref instance.FileLocation);
+                        continue;
+                    case 26:
+                        instance.LastError = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                         continue;
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
@@ -471,6 +479,9 @@ namespace Evvirel.Clashes {
                         continue;
                     case 18:
                         SFileLocation.DeserializeLengthDelimited(stream, ref instance.FileLocation);
+                        continue;
+                    case 26:
+                        instance.LastError = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                         continue;
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
@@ -508,6 +519,11 @@ namespace Evvirel.Clashes {
                 // GetBuffer returns the backing array without a copy, and that array can be longer
                 // than the data, so only the first num bytes are written.
                 stream.Write(ms.GetBuffer(), 0, (int)num);
+            }
+            if (instance.LastError != null)
+            {
+                stream.WriteByte((byte)26);
+                SilentOrbit.ProtocolBuffers.ProtocolParser.WriteString(stream, instance.LastError);
             }
         }
         
