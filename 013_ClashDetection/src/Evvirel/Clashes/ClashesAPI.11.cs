@@ -1473,6 +1473,22 @@ namespace Evvirel.Clashes
 
             public int debugClashesFound, debugGroupsComposed;
 
+            /// <summary>The most clashes the run takes (ProgressData.testing_ClashesLimit) and how many tests it covers.</summary>
+            public int clashesLimit, testsCount;
+
+            /// <summary>
+            /// Starts the stat of a run from the result it works on: its clashes and groups, the clashes it added,
+            /// its clash limit and the number of tests.
+            /// </summary>
+            public void Setup(int clashesFound, int groupsComposed, long addedClashes, int clashesLimit, int testsCount)
+            {
+                debugClashesFound = clashesFound;
+                debugGroupsComposed = groupsComposed;
+                addedClashesCount = addedClashes;
+                this.clashesLimit = clashesLimit;
+                this.testsCount = testsCount;
+            }
+
             public long debugTotalRunElapsed;
             public long debugCheckManualRemovedClosedReopenedIssuesElaspsed;
 

@@ -33,7 +33,8 @@ namespace Evvirel.Clashes
                 /// <summary>
                 /// One pair found by the test: a stored clash found again is marked found (its ids,
                 /// name and contacts refreshed), any other pair becomes a new clash. False for a pair
-                /// without ids or one whose clash was already found in this run.
+                /// without ids, one whose clash was already found in this run, or one past the run's
+                /// clash limit.
                 /// </summary>
                 internal bool xqs(SceneBuilder.ClashesPair pair)
                 {
@@ -51,6 +52,8 @@ namespace Evvirel.Clashes
                     // clashes are touched under the connection's lock.
                     lock (dbc)
                     {
+                        if (operation.progress.testing_ClashesLimit > 0 && operation.progress.progressClashesFound >= operation.progress.testing_ClashesLimit)
+                            return false;
                         isExists = mapByEvvirelId.TryGetValue(key, out clash);
                         if (isExists)
                         {
@@ -87,11 +90,10 @@ namespace Evvirel.Clashes
                             mapByEvvirelId.Add(key, clash);
                             owner.clashes.Add(clash.GUID, clash);
                         }
+                        operation.progress.progressClashesFound++;
+                        if (!isExists)
+                            operation.progress.progressNewClashesFound++;
                     }
-
-                    operation.progress.progressClashesFound++;
-                    if (!isExists)
-                        operation.progress.progressNewClashesFound++;
 
                     clash.IsClashing = true;
                     clash.IsCollideAsFirstObject = custom.Rule.IsCollideAsFirstObject;
