@@ -238,21 +238,24 @@ namespace Evvirel.Clashes
             /// </summary>
             private async Task<ResultInfo> groupindByPropertyKeyAsync(MetadataContext context, SClashesTestGrouping.Item groupingItem, Attrib attrib, List<Clash> lst, List<List<Clash>> result)
             {
-                // Yields once so the caller gets control back before the loop, which does not
-                // yield.
+                // Yields once so the caller gets control back before the loop.
                 await Task.Yield();
 
                 foreach(var clash in lst)
                 {
-                    Guid head = clash.Pair.Head(true).useplanguid;
-                    if(SceneBuilder.Instance.project.sheet2.GetValueInspectStructured(head, attrib.useplanguid, false, out var valEntity, out var valTypeVal, out var res) && res == null)
+                    // The property of the clash's B object, read as groupByProperty reads it.
+                    List<EntityID> head = new List<EntityID>(1);
+                    clash.FirstObject(true, head);
+                    var values = head.Count > 0 ? await SceneProps.Instance.GetQuickAttribValuesAsync(head, new List<AttribBase> { attrib }, false, (AttribBase.FlagsEnum)groupingItem.Property.Condition.Flags, null, 0d, true) : null;
+                    if (values != null && values.Result == SceneBuilder.TreeModelResult.OK)
                     {
+                        string valEntity = values.Items.Count > 0 && values.Items[0].Props.Count > 0 ? values.Items[0].Props[0].Value?.String : null;
                         Guid metadataValue = Guid.Empty;
-                        if (!string.IsNullOrEmpty(valEntity.Str))
+                        if (!string.IsNullOrEmpty(valEntity))
                         {
-                            if (!Guid.TryParse(valEntity.Str, out metadataValue))
+                            if (!Guid.TryParse(valEntity, out metadataValue))
                             {
-                                Log.Write("groupindByPropertyKeyAsync: can't parse guid - {0}", valEntity.Str);
+                                Log.Write("groupindByPropertyKeyAsync: can't parse guid - {0}", valEntity);
                             }
                         }
                         // group by Guid.Empty is ok
