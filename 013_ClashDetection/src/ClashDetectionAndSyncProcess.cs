@@ -121,7 +121,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
             var runJob = RunAndSyncClashTests(clashTests, ClashDetection.ClashTestsManager.eClashTestChangedField.ResultState, cancelTokenSrc.Token, () => { });
             while (!runJob.IsCompleted)
             {
-                Progress = currProgressValue != null ? currProgressValue.GetTotal() : 0;
+                // RunAndSyncClashTests moves Progress itself as each test runs and syncs.
                 lastProgressValue = Progress;
                 yield return Progress;
             }

@@ -1258,17 +1258,12 @@ namespace ClashDetection
         }
 
         /// <summary>
-        /// ALL_FIELDS, location, status, or an empty field mask all count as changes that affect
-        /// the results list.
+        /// A status change (a change of all fields includes it) or an empty field mask counts as a
+        /// change that affects the results list.
         /// </summary>
         private bool NeedToAccumChanges(vim.Marker.Field field)
         {
-            return field.HasFlag(vim.Marker.Field.ALL_FIELDS) ||
-                   field.HasFlag(vim.Marker.Field.MARKER_LOC_MINE) ||
-                   field.HasFlag(vim.Marker.Field.MARKER_LOC_OTHER) ||
-                   field.HasFlag(vim.Marker.Field.MARKER_LOC_MIXED) ||
-                   field.HasFlag(vim.Marker.Field.MARKER_LOCATION_ID) ||
-                   field.HasFlag(vim.Marker.Field.Status) ||
+            return field.HasFlag(vim.Marker.Field.Status) ||
                    field == vim.Marker.Field.None;
         }
 

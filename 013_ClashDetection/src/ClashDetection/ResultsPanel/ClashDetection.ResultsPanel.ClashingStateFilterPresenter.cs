@@ -46,8 +46,8 @@ namespace ClashDetection.ResultsPanel {
     }
 
     protected override ClashingStateItemPresenter CreatePresenterFor(eClashState item, ClashingStateDropdownItem itemPrefab) {
-      // Approved takes the same order slot as Delayed, so the two sort together.
-      return new ClashingStateItemPresenter((int)(item == eClashState.Approved ? eClashState.Delayed : item), itemPrefab, item);
+      // Each state takes the order slot of its value (Clashing, Approved, Resolved).
+      return new ClashingStateItemPresenter((int)item, itemPrefab, item);
     }
 
     /// <summary>

@@ -531,7 +531,7 @@ namespace ui.clashgroup
 		{
 			selectedClash.Set(model);
 			if (model != null)
-				viewBuilder.FocusOnElem(model, 0f, doHighlight: true);
+				viewBuilder.FocusOnElem(model, 0f);
 		}
 		#endregion
 	}

@@ -21,7 +21,7 @@ namespace ClashDetection.IssueAutomation.Advanced {
         /// <summary>
         /// Queue of hotkey consumers; the picker takes part only while expanded.
         /// </summary>
-        readonly ConsumersQueueAll hotkeysQueue = new ConsumersQueueAll("Advanced Automation Action Component", captureModels: true);
+        readonly ConsumersQueueAll hotkeysQueue = new ConsumersQueueAll("Advanced Automation Action Component");
 
         Role role;
         bool isViewOnly;

@@ -40,7 +40,7 @@ namespace ClashDetection.IssueAutomation.Advanced
         /// Collects this row's hotkey consumers; the picker wrapper is registered once here and
         /// only re-pointed by SetView and ReleaseView.
         /// </summary>
-        private input2.tools.ConsumersQueueAll hotkeysQueue = new input2.tools.ConsumersQueueAll("Advanced Automation Condition Component", canIgnoreOthers: true);
+        private input2.tools.ConsumersQueueAll hotkeysQueue = new input2.tools.ConsumersQueueAll("Advanced Automation Condition Component");
 
         private bool isViewExpanded;
         private bool isViewOnlyMode;
