@@ -27,16 +27,16 @@ namespace ClashDetection
             SceneScreen5Delimiter delimiter = prefabs.listFilterCommon.delimiter;
             // Left list receives the grid lines that ClashDetectionDataHelper.IsGridXLine accepts;
             // the right list receives all the others.
-            leftListPresenter = new CustomListPresenter<DropdownItemMulti, GridMem, GridFilterItemPresenter>(isSortingMode: true,
-                                    dataToPresenterCreator: CreatePresenter,
-                                    dataToPresenterMatcher: CheckPresenterMatchSearch,
+            leftListPresenter = new CustomListPresenter<DropdownItemMulti, GridMem, GridFilterItemPresenter>(allowToggleSelectAll: true,
+                                    createPresenterFunc: CreatePresenter,
+                                    checkPresenterMatchSearchFunc: CheckPresenterMatchSearch,
                                     itemPrefab: itemPrefab,
-                                    delimiter: delimiter);
-            rightListPresenter = new CustomListPresenter<DropdownItemMulti, GridMem, GridFilterItemPresenter>(isSortingMode: true,
-                                    dataToPresenterCreator: CreatePresenter,
-                                    dataToPresenterMatcher: CheckPresenterMatchSearch,
+                                    itemDelimiterPrefab: delimiter);
+            rightListPresenter = new CustomListPresenter<DropdownItemMulti, GridMem, GridFilterItemPresenter>(allowToggleSelectAll: true,
+                                    createPresenterFunc: CreatePresenter,
+                                    checkPresenterMatchSearchFunc: CheckPresenterMatchSearch,
                                     itemPrefab: itemPrefab,
-                                    delimiter: delimiter);
+                                    itemDelimiterPrefab: delimiter);
 
             leftListPresenter.OnChangeSelectItemsRequested += ListPresenter_OnChangeSelectItemsRequested;
             // Clicking or otherwise interacting with a list makes it the target for hotkeys, but
@@ -417,7 +417,7 @@ namespace ClashDetection
                 currentListConsumer.Fill(log);
             }
 
-            input2.TriggerData.Fill(log, triggers, all: true);
+            input2.TriggerData.Fill(log, triggers);
         }
 
         #endregion

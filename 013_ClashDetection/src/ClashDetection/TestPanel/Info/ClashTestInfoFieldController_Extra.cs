@@ -19,7 +19,7 @@ namespace ClashDetection.TestPanel.Info
         private PopupVisibilityObserver<EditClashTestPopup> isEditViewVisibleProp = new PopupVisibilityObserver<EditClashTestPopup>();
 
         public SelectionFieldController(ClashTestDataWrapper data, Func<bool> accessChecker) 
-            : base(data, accessChecker, isCompanionEligible: false)
+            : base(data, accessChecker, isBlockEditWhenNoAccess: false)
         {
         }
 
@@ -101,7 +101,7 @@ namespace ClashDetection.TestPanel.Info
         private AnyTrueProps isAnyEditorVisibleProp;
 
         public LevelModelsFieldController(ClashTestDataWrapper data, Func<bool> accessChecker) 
-            : base(data, accessChecker, isCompanionEligible: true)
+            : base(data, accessChecker, isBlockEditWhenNoAccess: true)
         {
             // The edit view counts as visible while either the main levels popup or the
             // customization popup is shown.
@@ -228,7 +228,7 @@ namespace ClashDetection.TestPanel.Info
         private PopupVisibilityObserver<ClashMetadataPopup> isEditViewVisibleProp = new PopupVisibilityObserver<ClashMetadataPopup>();
 
         public MetaDataFieldController(ClashTestDataWrapper data, Func<bool> accessChecker) 
-            : base(data, accessChecker, isCompanionEligible: false)
+            : base(data, accessChecker, isBlockEditWhenNoAccess: false)
         {
         }
 
@@ -730,7 +730,7 @@ namespace ClashDetection.TestPanel.Info
         private PopupVisibilityObserver<PropsHelper.InputWindow> isEditViewVisibleProp = new PopupVisibilityObserver<PropsHelper.InputWindow>();
 
         public TitleFieldController(ClashTestDataWrapper data, Func<bool> accessChecker)
-            : base(data, accessChecker, isCompanionEligible: false)
+            : base(data, accessChecker, isBlockEditWhenNoAccess: false)
         {
         }
 
