@@ -29,7 +29,8 @@ public class ClashDetectionClashOperation
             this.sectionBox = sectionBox;
             // State is stored before the tree call, so Exists stays true even if colouring is
             // cancelled or fails.
-            return await treeModel.ApplyClashesAsync(clashColors, cancelToken, 0d);
+            // The tree colours ClashV60 entries: each clash's colour, opacity and its items' entities.
+            return await treeModel.ApplyClashesAsync(clashColors.ConvertAll(c => new ClashV60 { color = c.color, IsOpaque = c.IsOpaque, Entities = c.Items?.ConvertAll(i => i.Entity) }), cancelToken, 0d);
         }
         // With no scene tree nothing is stored and the previous clash state is kept.
         return TreeModelResult.OK;

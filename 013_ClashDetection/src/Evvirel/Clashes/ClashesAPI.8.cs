@@ -156,7 +156,7 @@ namespace Evvirel.Clashes
                         issueTemplateData = defaultTemplateData;
                     }
 
-                    Markers2.ApplyTemplateDataToVimMarker(issueTemplateData, isIssueFromTemplateRule: false, vim.UserInfo.CurrentUserEMail, marker);
+                    Markers2.ApplyTemplateDataToVimMarker(issueTemplateData, createdOnTheSheet: false, vim.UserInfo.CurrentUserEMail, marker);
 
                     var vimMarkerExt = new vim.Marker.StatusExt(vim.Marker.StatusEnum.Open, true);
                     marker.StatusExtend = vimMarkerExt;
