@@ -7,6 +7,7 @@ namespace cde.maingallery
     using cde.util;
     using embedded_viewer;
     using loader;
+    using paramData;
     using RevisionStory;
     using static ralveto.Project;
 
