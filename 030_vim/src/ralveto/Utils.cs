@@ -814,6 +814,12 @@ namespace ralveto
 
             public static bool IsDoNotDisturbMode { get; set; }
 
+            /// <summary>
+            /// The viewer's consolidated build (one folder with its projects): copied from its
+            /// start-up settings before the caches are set up.
+            /// </summary>
+            public static bool IsBinaryConsolidated { get; set; }
+
             public static bool ShowWarningInBrowser { get; set; }
 
             /// <summary>
@@ -1100,9 +1106,22 @@ namespace ralveto
                 Devel,
                 Stage,
                 STAGIN_PROCORE,
+                // the viewer's profile tab's names (aliases): its stage and production servers
+                settings_local = Stage,
+                settings_testing = Default,
             }
 
             static Mode settingsMode;
+
+            /// <summary>
+            /// The working folder that the registry names for a server mode (StageWorkingFolder for
+            /// the stage servers, ProductionWorkingFolder otherwise, beside the viewer's Location);
+            /// null when it names none.
+            /// </summary>
+            public static string GetWindowsWorkingFolder(Mode mode)
+            {
+                return RegGetString(HKEY_CURRENT_USER, @"Software\Daltalia LLC\Beldelin\Viewer", mode == Mode.Stage ? "StageWorkingFolder" : "ProductionWorkingFolder");
+            }
 
             public static Mode GetSettingsMode()
             {

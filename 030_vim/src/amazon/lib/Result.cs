@@ -431,5 +431,8 @@ namespace amazon.lib
         ExecuteCommandError = -374,
         // the viewer's team-invite results of another API generation (aliases, no values of their own)
         Error_AlreadyExists = Http409, Error_TeamLimit = FailedLicenseSuspendedExceedUsersLimit,
+        // the viewer's login, licence and search results of another API generation (aliases): success from NO_ERR on,
+        // the server's 500, a missing licence list
+        NO_ERR = Ok, ERR_WRONG_PARAMS = WrongParameters, SERVER_GENERAL_FAILURE = InternalError, ERR_DATA = ErrorData,
     }
 }

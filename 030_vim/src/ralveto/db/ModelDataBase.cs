@@ -579,6 +579,10 @@ namespace ralveto.db {
         Deprecated,
         // 009: the project's cloud storage settings (AppShareGUIMaster reads them as a string)
         aws_conf,
+        // the viewer's names (aliases): the cloud revision number that the local copy was last updated to, which
+        // the viewer compares with the server's to see whether an update is pending
+        LocalRevNumber = last_update_revision_number,
+        ViewerBranchCurrentRevisionNum = last_update_revision_number,
     };
 
     /// <summary>
