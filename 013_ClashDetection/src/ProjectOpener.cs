@@ -732,7 +732,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			{
 				// The same file is already loaded, so the routine stops without reloading or
 				// changing the loaded project.
-				if (LoadedProject.Instance != null && ProjectHelper.Match(LoadedProject.Instance, url, honorOpenedWhenShared: false))
+				if (LoadedProject.Instance != null && ProjectHelper.Match(LoadedProject.Instance, url))
 				{
 					yield break;
 				}
@@ -1640,7 +1640,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 				OperationMarkersErr = markers_err;
 				workerEnded = true;
 			};
-			vim.Marker.api.RequestExportFile(finish, null, null, is_all_markers: false, loadFullCache, null, skipRequest, progress);
+			vim.Marker.api.RequestExportFile(finish, null, null, asUpdateBCF: false, loadFullCache, null, skipRequest, progress);
 			while (!workerEnded)
 			{
 				DetailInformation = Information(LoadingStepEnum.UpdateMarkers, 0L, 0L);
@@ -3013,7 +3013,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	{
 		if (!base.gameObject.activeSelf)
 		{
-			LoadedProject.Close(forced: true);
+			LoadedProject.Close(onApplicatioQuit: true);
 		}
 	}
 
@@ -3276,7 +3276,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		{
 			base.Details = UserText.GetLocalizedString("Checking for updates");
 			// Opened read-only just to read the revision. It is disposed before any network call.
-			ralveto.Project project = ralveto.Project.TryOpen(reference.FilePath, reference.BucketName, isReadOnly: true);
+			ralveto.Project project = ralveto.Project.TryOpen(reference.FilePath, reference.BucketName, readOnly: true);
 			if (project == null)
 			{
 				DoesNeedSynchronization = true;

@@ -124,7 +124,7 @@ public class ModeEditIssueMarkup : IMode, input2.IConsumer {
                     }
                 }
 
-                SnapshotAndPreview stapshotAndPreview = new SnapshotAndPreview( returnData.screenShotTexture, forceChangeBackgroundIfEqual: true );
+                SnapshotAndPreview stapshotAndPreview = new SnapshotAndPreview( returnData.screenShotTexture, toJpg: true );
                 var markupsList = MarkupHelper.ConvertMarkupsForIssueSave( returnData.markupsOverImage );
                 
                 Markers2.SendMarkup( marker, markupsList, markupTexture, stapshotAndPreview );
