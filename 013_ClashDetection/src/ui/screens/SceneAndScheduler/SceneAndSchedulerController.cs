@@ -98,7 +98,7 @@ namespace ui.screens.SceneAndScheduler
 
             // Scrolls the list when a dragged pointer comes near the viewport edge; used while
             // resizing or moving columns.
-            scrollOnBorder = new SelInspector.ScrollOnBorder(viewer.addScroll, viewer.columnBuilder.viewport, 0.1f, isVertical: true, horizontal: false, 40);
+            scrollOnBorder = new SelInspector.ScrollOnBorder(viewer.addScroll, viewer.columnBuilder.viewport, 0.1f, hor: true, ver: false, 40);
             viewer.listBuilder.LinkList(ScenePresenters);
 
             var inputWindowGestureBlocker = new DynamicWindowGestureBlocker(
@@ -603,7 +603,7 @@ namespace ui.screens.SceneAndScheduler
             // The top two levels (0 and 1) start expanded; deeper rows start collapsed.
             if (level < 2)
             {
-                presenter.SetIsExpanded(isExpanded: true, rebuildLayout: true);
+                presenter.SetIsExpanded(value: true, byUser: true);
             }
             // Reads the current column order, so the header layout must be loaded before rows are
             // spawned.

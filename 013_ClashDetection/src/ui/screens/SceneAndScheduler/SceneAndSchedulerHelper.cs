@@ -42,7 +42,7 @@ namespace ui.screens.SceneAndScheduler
             }
 
             // User-defined positionings show their own name instead of a localized type label.
-            string positioning = unitTransform.positioning_type == PositioningType.UserDefined? unitTransform.positioning_name : PositioningLocalization.GetPositioningLocalizedString(pasType);
+            string positioning = unitTransform.positioning_type == PositioningType.Custom? unitTransform.positioning_name : PositioningLocalization.GetPositioningLocalizedString(pasType);
 
             string position_rotation = UnitTransformToString(unitTransform);
 
@@ -69,7 +69,7 @@ namespace ui.screens.SceneAndScheduler
             // data has been returned and shown.
             SceneProps.Instance.RequestQuickAttribValues(new List<EntityID>() { entity }, new List<AttribBase>() { EntityAttributes.EvvirelExportVersionAttrib, EntityAttributes.EvvirelIdAttrib }, (result) =>
             {
-                if (result.Result == BasePropsHelper.PropsHelperOperationResult.Ok && 
+                if (result.Result == TreeModelResult.OK && 
                     result.Items != null && result.Items.Count!=0 &&
                     result.Items[0].Props != null && result.Items[0].Props.Count>0)
                 {
@@ -93,7 +93,7 @@ namespace ui.screens.SceneAndScheduler
             var x = UnitsConverter.FormatLengthToString(unitTransform.Origin.x);
             var y = UnitsConverter.FormatLengthToString(unitTransform.Origin.y);
             var z = UnitsConverter.FormatLengthToString(unitTransform.Origin.z);
-            var u = UnitsConverter.GetCurrentUnitsSuffix(AttribBase.ValueType.Length);
+            var u = UnitsConverter.GetCurrentUnitsSuffix(AttribBase.ValueType.DoubleLength);
             var r = UnitsConverter.FormatAngleToString(unitTransform.rotationAngle);
             var rvx = unitTransform.rotationVector.x.ToString();
             var rvy = unitTransform.rotationVector.y.ToString();

@@ -34,7 +34,7 @@ namespace ui.screens.modes.SelectedByIssue
 				// The icon lookup runs once per presenter; later reads use the cached sprite.
 				if (cachedIcon == null)
 				{
-					cachedIcon = HelperV5.GetIconForEntity(entity, forZoom:true);
+					cachedIcon = HelperV5.GetIconForEntity(entity, allowUnloadedLinkIcon:true);
 				}
 				return cachedIcon;
 			}
