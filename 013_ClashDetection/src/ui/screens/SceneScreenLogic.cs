@@ -437,9 +437,9 @@ namespace ui.screens {
         async Task CreateIssue_Done(CancellationToken cancelToken, markup.create.ReturnData returnData, Marker.CameraTransform camPos, bool applyIssueView, Action openModeOnDone, Action finishHandler) {
             var svsAndSeldata = await Markers2.GetCurrentVisualOpsAndSelectionData(
                 cancelToken,
-                checkForClash: false,
-                entityAdHoc: ralveto.Project.Props5.EntityID.Empty,
-                onlyRedline: false
+                isOverrideSelection: false,
+                selectionOverrideId: ralveto.Project.Props5.EntityID.Empty,
+                addIsolateSelectionInTransparencyOperation: false
             );
 
             // With no override, the tracker opens in markup mode once creation is done.
