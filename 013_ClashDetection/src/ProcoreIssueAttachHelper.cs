@@ -35,7 +35,7 @@ public class ProcoreIssueAttachHelper {
     public bool IsWaitingForAttachStateChange(MarkerComponent issue) {
         // An upload that still carries the PROCORE field counts as pending even when no detach was
         // requested here.
-        return markersWaitingForChanges.ContainsKey(issue.data.GUID) || (issue.data.UploadingFields & vim.Marker.Field.PROCORE) != 0;
+        return markersWaitingForChanges.ContainsKey(issue.data.GUID) || (issue.data.UploadingFields & vim.Marker.Field.Procore) != 0;
     }
 
     void HandleProcoreError(MarkerError error) {

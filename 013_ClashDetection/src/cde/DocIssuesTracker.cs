@@ -232,7 +232,7 @@ namespace cde {
             foreach(var change in changes) {
                 // Only changes that touch the CDE_LINKS field can affect the map; every other
                 // field change is ignored.
-                if(!change.fields.Has(Marker.Field.CDE_LINKS)) {
+                if(!change.fields.Has(Marker.Field.CDELinks)) {
                     continue;
                 }
                 var issue = change.issue;

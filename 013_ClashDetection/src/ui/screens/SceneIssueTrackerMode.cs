@@ -140,7 +140,7 @@ public class SceneIssueTrackerMode : IMode, IConsumer, ITHandler {
             return;
         RefreshFullscreenIssueTitle();
         RefreshEditIssueAccessability();
-        MarkerComponent selectedIssue = change.issue;
+        MarkerElement2 selectedIssue = change.issue;
         if(selectedIssue != null) {
             // issue could be markup or 3d
             MarkerComponent markerComponent = selectedIssue.markerComponent;
@@ -162,7 +162,7 @@ public class SceneIssueTrackerMode : IMode, IConsumer, ITHandler {
             MarkerComponent m = markerElement.markerComponent;
             if(mode == ToggleIssueModes.Mode.Mode3D)
                 Markers2.OpenIn3D(m, markersList.selectedClashId);
-            else if(mode == ToggleIssueModes.Mode.ModeSheet)
+            else if(mode == ToggleIssueModes.Mode.Mode2D)
                 Markers2.OpenMarkerSheet(m, markersList.selectedClashId, true);
             else if(mode == ToggleIssueModes.Mode.ModeMarkup)
                 Markers2.OpenSelectedIssueMarkup();
@@ -527,7 +527,7 @@ public class SceneIssueTrackerMode : IMode, IConsumer, ITHandler {
 
     private void OnSelectedMarkerPropsChanged(MarkerComponent arg1, vim.Marker.Field arg2) {
         // Field is a flag set, so several fields may change at once.
-        if((arg2 & vim.Marker.Field.title) != 0) // title field is in DescriptionComponent
+        if((arg2 & vim.Marker.Field.Title) != 0) // title field is in DescriptionComponent
             RefreshFullscreenIssueTitle();
         RefreshEditIssueAccessability();
     }
