@@ -236,7 +236,7 @@ public partial class ExportFromCdeDownloader : IMultiOperationFileLoader
             string notLoggedInText = CdeHelper.GetNotLoggedInText(cdeType.Value);
             SetReloginInterruption(notLoggedInText, fileData.Name, delegate
             {
-                cdeType.Value.nn.Login(onLoginAttemptDone, hasExplicitUserIntent: true);
+                cdeType.Value.nn.Login(onLoginAttemptDone, forceReLogin: true);
             });
             TryAutoSkipCurrentInterruption();
         }

@@ -321,7 +321,7 @@ namespace integration.procore
 
             // A forbidden answer means missing admin rights on the target project and gets its own
             // text.
-            if (info.res == ResultInfo.rvs.PROCORE_FORBIDDEN)
+            if (info.res == Result.PermissionDenied)
             {
                 return string.Format(errorTextFormat, UserText.YouMustHaveAdminRightsOnTargetProcoreProject);
             }

@@ -58,7 +58,7 @@ namespace integration.procore
 
     public bool IsIntegrationActive { get { return GlobalObservers.isProcoreIntegrationActive.Value; } }
 
-    public string IntegrationSortingLabel => ProcoreHelper.GetCde().Provider.ProviderReadable();
+    public string IntegrationSortingLabel => ProcoreHelper.GetCde().nn.ProviderReadable();
 
     // service methods
     public void Init()
