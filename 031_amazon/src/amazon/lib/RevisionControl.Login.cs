@@ -225,6 +225,47 @@ namespace amazon.lib
             ssoCheck(Web.Methods.userSsoLicenseCheck, answer);
         }
 
+        /// <summary>
+        /// The viewer's awaited forms of the four calls above; a cancel answers UserCancel at once
+        /// (the request itself runs to its end).
+        /// </summary>
+        public static Task<(ResultInfo info, string weburl)> SsoInitAsync(ServerNode region, CancellationToken cancel)
+        {
+            var tcs = new TaskCompletionSource<(ResultInfo, string)>();
+            cancel.Register(() => tcs.TrySetResult((ResultInfo.CreateCanceled(), null)));
+            RequestSsoInit(region, (resInfo, url) => tcs.TrySetResult((resInfo, url)));
+            return tcs.Task;
+        }
+
+        /// <summary>
+        /// Single sign-on of a licence's identity provider, in the licence's region (the user's
+        /// when the licence names none).
+        /// </summary>
+        public static Task<(ResultInfo info, string weburl)> SsoLicenseInitAsync(UserInfo.License? license, CancellationToken cancel)
+        {
+            var tcs = new TaskCompletionSource<(ResultInfo, string)>();
+            cancel.Register(() => tcs.TrySetResult((ResultInfo.CreateCanceled(), null)));
+            var region = license.HasValue ? Web.ServersList?.GetServerInfoById(license.Value.region) : null;
+            RequestSsoLicenseInit(region, (resInfo, url) => tcs.TrySetResult((resInfo, url)));
+            return tcs.Task;
+        }
+
+        public static Task<ResultInfo> SsoCheckAsync(CancellationToken cancel)
+        {
+            var tcs = new TaskCompletionSource<ResultInfo>();
+            cancel.Register(() => tcs.TrySetResult(ResultInfo.CreateCanceled()));
+            RequestSsoCheck(resInfo => tcs.TrySetResult(resInfo));
+            return tcs.Task;
+        }
+
+        public static Task<ResultInfo> SsoLicenseCheckAsync(CancellationToken cancel)
+        {
+            var tcs = new TaskCompletionSource<ResultInfo>();
+            cancel.Register(() => tcs.TrySetResult(ResultInfo.CreateCanceled()));
+            RequestSsoLicenseCheck(resInfo => tcs.TrySetResult(resInfo));
+            return tcs.Task;
+        }
+
         static void ssoInit(Web.Methods method, ServerNode region, Action<ResultInfo, string> answer)
         {
             ThreadPool.QueueUserWorkItem(_ => {
@@ -307,6 +348,75 @@ namespace amazon.lib
                 Web.Request(Web.Methods.userEdit, out resInfo2, kv.Get());
                 return resInfo2;
             }, "UserEdit");
+        }
+
+        /// <summary>
+        /// The viewer's profile form: the e-mail too, and on a refusal the server's message for each
+        /// field it names (userEditFields) in serverMessages; fields left null are not sent.
+        /// </summary>
+        public static ResultInfo UserEdit(string password, string newPassword, string firstname, string lastname, string email, bool? receiveEmails, out System.Collections.Generic.Dictionary<string, string> serverMessages)
+        {
+            var kv = new Web.RequestParams();
+            if (firstname != null) kv.Add("firstname", firstname);
+            if (lastname != null) kv.Add("lastname", lastname);
+            if (email != null) kv.Add("email", email);
+            if (password != null) kv.Add("password", password);
+            if (newPassword != null) kv.Add("new_password", newPassword);
+            if (receiveEmails != null) kv.Add("receiveemails", receiveEmails.Value ? "1" : "0");
+            JsonData data = null;
+            var resInfo = Try(() => {
+                ResultInfo resInfo2;
+                data = Web.Request(Web.Methods.userEdit, out resInfo2, kv.Get());
+                return resInfo2;
+            }, "UserEdit");
+            serverMessages = new System.Collections.Generic.Dictionary<string, string>();
+            if (!resInfo.IsOk && data != null && data.IsObject) {
+                foreach (var field in userEditFields) {
+                    string message;
+                    if (data.TryGetValue(field, out message) && !string.IsNullOrEmpty(message))
+                        serverMessages[field] = message;
+                }
+            }
+            return resInfo;
+        }
+
+        /// <summary>
+        /// The viewer's form of the user's data: the values the server gives replace those passed
+        /// in, the others are left as they are.
+        /// </summary>
+        public static Result UserData(ref string email, ref string firstname, ref string lastname, ref string avatar, ref bool receiveEmails, ref bool isFTT, ref bool isSlave, ref string websiteUrl)
+        {
+            JsonData data;
+            var res = UserData(out data);
+            if (res == Result.Ok && data != null) {
+                data.TryGetValue("email", ref email);
+                data.TryGetValue("firstname", ref firstname);
+                data.TryGetValue("lastname", ref lastname);
+                data.TryGetValue("avatar", ref avatar);
+                data.TryGetValue("receiveemails", ref receiveEmails);
+                data.TryGetValue("isFTT", ref isFTT);
+                data.TryGetValue("isSlave", ref isSlave);
+                data.TryGetValue("websiteUrl", ref websiteUrl);
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// Uploads the image file at path as the user's avatar; GetAvatar then gives its address.
+        /// </summary>
+        public static Result UserAvatarUpload(string path)
+        {
+            var item = new Web.MultipartFormDataItem {
+                content_file_path = path,
+                content_type = ralveto.Utils.MimeTypeFromExtension(System.IO.Path.GetExtension(path)),
+                name = "avatar",
+                filename = System.IO.Path.GetFileName(path)
+            };
+            return Try(() => {
+                Result res;
+                Web.Upload(Web.Methods.userAvatarUpload, new System.Collections.Generic.List<Web.MultipartFormDataItem> { item }, out res);
+                return new ResultInfo(res);
+            }, "UserAvatarUpload").res;
         }
 
         public static Result UserData(out JsonData data)

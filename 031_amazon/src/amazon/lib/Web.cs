@@ -31,7 +31,7 @@ namespace amazon.lib
 
         public enum Methods
         {
-            userAuthCheck, userLogin, userLogin2fa, userLogin2faOneTime, userLogin2faResend, userLogout, userGet, userEdit, userLicenses, userSessions, userSessionDelete,
+            userAuthCheck, userLogin, userLogin2fa, userLogin2faOneTime, userLogin2faResend, userLogout, userGet, userEdit, userLicenses, userSessions, userSessionDelete, userAvatarUpload,
             userSsoInit, userSsoCheck, userSsoLicenseInit, userSsoLicenseCheck, userRegionSetDefault, regionServices,
             projectGetList, projectGet, projectGetAccess, projectPermissions, projectCreate, projectEdit, projectRemove, projectArchive,
             projectGetDocuments, projectGetDocumentParts, projectGetDocumentContents, projectGetDocumentPartContents, projectGetContents,
@@ -379,6 +379,15 @@ namespace amazon.lib
         {
             var auto = ServersList?.auto;
             answer(auto != null ? ResultInfo.Ok : new ResultInfo(Result.NotExists, "no regions"), auto?.id);
+        }
+
+        /// <summary>The viewer's awaited form; a cancel answers UserCancel.</summary>
+        public static Task<(ResultInfo info, string regionId)> GetNearestRegionIdAsync(CancellationToken cancel)
+        {
+            var tcs = new TaskCompletionSource<(ResultInfo, string)>();
+            cancel.Register(() => tcs.TrySetResult((ResultInfo.CreateCanceled(), null)));
+            RequestNearestRegionId((resInfo, id) => tcs.TrySetResult((resInfo, id)));
+            return tcs.Task;
         }
 
         /// <summary>
