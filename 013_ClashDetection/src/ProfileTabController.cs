@@ -237,7 +237,7 @@ public sealed class ProfileTabController
                 {
                     // On success the out parameter holds the new avatar location from the server,
                     // not an error.
-                    if (Web.GetAvatar(ref error, vim.UserInfo.CurrentUser.UserId).IsOk)
+                    if (Web.GetAvatar(out error, out _, vim.UserInfo.CurrentUser.UserId).IsOk)
                     {
                         vim.UserInfo.CurrentUser.UpdateAvatar(error);
                         this.sAvatar = this.sNewAvatar = error;

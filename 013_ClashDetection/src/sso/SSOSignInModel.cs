@@ -217,9 +217,9 @@ namespace sso
         {
             if (!PrimaryAuthentication)
             {
-                return RevisionControl.SsoLicenseInitAsync(secondaryAuthenticationLisence, cancelationToken);
+                return amazon.lib.RevisionControl.SsoLicenseInitAsync(secondaryAuthenticationLisence, cancelationToken);
             }
-            return RevisionControl.SsoInitAsync(LicenseRegion.Value, cancelationToken);
+            return amazon.lib.RevisionControl.SsoInitAsync(LicenseRegion.Value, cancelationToken);
         }
 
         /// <summary>
@@ -283,9 +283,9 @@ namespace sso
         {
             if (!PrimaryAuthentication)
             {
-                return RevisionControl.SsoLicenseCheckAsync(cancelationToken);
+                return amazon.lib.RevisionControl.SsoLicenseCheckAsync(cancelationToken);
             }
-            return RevisionControl.SsoCheckAsync(cancelationToken);
+            return amazon.lib.RevisionControl.SsoCheckAsync(cancelationToken);
         }
 
         /// <summary>
