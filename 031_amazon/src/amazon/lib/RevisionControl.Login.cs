@@ -144,6 +144,14 @@ namespace amazon.lib
             });
         }
 
+        public static Task<ResultInfo> RequestLoginFinishAsync(CancellationToken cancel)
+        {
+            var tcs = new TaskCompletionSource<ResultInfo>();
+            cancel.Register(() => tcs.TrySetResult(ResultInfo.CreateCanceled()));
+            RequestLoginFinish(resInfo => tcs.TrySetResult(resInfo));
+            return tcs.Task;
+        }
+
         public static Task<ResultInfo> RequestLoginFinishAsync()
         {
             var tcs = new TaskCompletionSource<ResultInfo>();
@@ -321,6 +329,44 @@ namespace amazon.lib
                 }, "Sessions");
                 return (resInfo, data);
             });
+        }
+
+        /// <summary>
+        /// The viewer's device list: the sessions read into Sessions (the answer is the list, or an
+        /// object with the list under "sessions" and the limit of app sessions under "appLimit"). A
+        /// cancel answers UserCancel at once.
+        /// </summary>
+        public static async Task<(ResultInfo info, Sessions result)> RequestSessionsAsync(CancellationToken cancel)
+        {
+            var canceled = new TaskCompletionSource<bool>();
+            using (cancel.Register(() => canceled.TrySetResult(true))) {
+                var request = RequestSessionsAsync();
+                if (await Task.WhenAny(request, canceled.Task) != request)
+                    return (ResultInfo.CreateCanceled(), new Sessions());
+                var (resInfo, data) = request.Result;
+                var result = new Sessions();
+                if (resInfo.IsOk && data != null) {
+                    JsonData list = data;
+                    if (data.IsObject) {
+                        data.TryGetValue("appLimit", out result.AppLimit);
+                        if (!data.TryGetValue("sessions", out list))
+                            list = null;
+                    }
+                    if (list != null && list.IsArray)
+                        foreach (JsonData session in list)
+                            result.Lst.Add(new Session(session));
+                }
+                return (resInfo, result);
+            }
+        }
+
+        public static async Task<ResultInfo> RequestSessionDeleteAsync(CancellationToken cancel, string sessionId)
+        {
+            var canceled = new TaskCompletionSource<bool>();
+            using (cancel.Register(() => canceled.TrySetResult(true))) {
+                var request = RequestSessionDeleteAsync(sessionId);
+                return await Task.WhenAny(request, canceled.Task) == request ? request.Result : ResultInfo.CreateCanceled();
+            }
         }
 
         public static Task<ResultInfo> RequestSessionDeleteAsync(string sessionId)
