@@ -392,8 +392,8 @@ public sealed partial class DeviceLimitScreen : Screen5, IToggleConsumer, IConsu
 
             switch (info.res)
             {
-                case amazon.lib.Reply.AUTHORIZE_REQUIRED:
-                case amazon.lib.Reply.BAD_TICKET:
+                case amazon.lib.Result.NotLoggedIn:
+                case amazon.lib.Result.TokenInvalid:
                     return ShowLoginScreen;
 
                 default:
