@@ -83,7 +83,7 @@ public sealed class ConvertionDisclimerPopup : ui.common.Screen, IToggleConsumer
         {
             // This compares the enum's underlying integers, so it depends on the roles being
             // declared in ascending order of rights.
-            if ((int)Adapter.item.CloudLicenseRole < (int)ClouderLicenseRoles.ContentCreator)
+            if ((int)Adapter.item.CloudLicenseRole < (int)vim.UserInfo.UserRole.CREATOR)
             {
                 Debug.Log($"Convert425 disabled. LicRole: {Adapter.item.CloudLicenseRole}");
                 isConvertionComplete = false;
@@ -98,7 +98,7 @@ public sealed class ConvertionDisclimerPopup : ui.common.Screen, IToggleConsumer
                 {
                     // A null Permisions object yields null, which is not true, so it disables
                     // migration just like an explicit denial.
-                    if (projectInfo.Permisions?.IsEnable(vim.Marker.PermissionRole.Owner, vim.Marker.OP.ManageProjectRights) != true)
+                    if (projectInfo.Permisions?.IsEnable(vim.Marker.PermissionRole.User, vim.Marker.OP.ManageProjectRights) != true)
                     {
                         Debug.Log($"Convert425 disabled. No ManageProjectRights");
                         isConvertionComplete = false;

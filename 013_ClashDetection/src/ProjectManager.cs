@@ -56,7 +56,7 @@ public sealed class ProjectManager : MonoBehaviour
         // rather than empty.
         links?.ForEach(x => CreateAndAdd(ref container, x));
         LinkedModels = container;
-        EvvirelSettingsViewer.Instance.ReloadProjectData();
+        project.settings.VisualTabModelImpl.Instance.ReloadProjectData();
         FireOnChanged();
     }
     

@@ -121,7 +121,7 @@ public sealed class ProjectPropertiesTab : global::ui5.TabScreen
         // project-change permission.
         changeOwnerElement.interactable = Web.IsConnected == true
                                           && LoadedProject.Instance != null && !LoadedProject.Instance.IsLocal
-                                          && LoadedProject.Instance.Params.Permissions.IsEnable(vim.Marker.PermissionRole.OWNER, vim.Marker.OP.OP_PROJECT_CHANGE);
+                                          && LoadedProject.Instance.Params.Permissions.IsEnable(vim.Marker.PermissionRole.User, vim.Marker.OP.OP_PROJECT_CHANGE);
 
         string thumbnailFilePath = Model != null ? Model.ThumbnailFilePath : string.Empty;
 

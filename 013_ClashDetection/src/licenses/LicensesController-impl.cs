@@ -112,7 +112,7 @@ namespace licenses {
                     // refreshed with the server copy when its id is still present.
                     for (int i = licensesList.Count - 1; i >= 0; i--) {
                         var item = licensesList[i];
-                        if (item.role <= UserInfo.License.Role.member || item.frozen) {
+                        if (item.role <= UserInfo.UserRole.COLLABORATOR || item.frozen) {
                             licensesList.RemoveAt(i);
                             continue;
                         }
@@ -426,7 +426,7 @@ namespace licenses {
                 }
 
                 foreach (var license in licenses) {
-                    if (!license.frozen && license.role >= UserInfo.License.Role.member) {
+                    if (!license.frozen && license.role >= UserInfo.UserRole.COLLABORATOR) {
                         return Result.OK;
                     }
                 }

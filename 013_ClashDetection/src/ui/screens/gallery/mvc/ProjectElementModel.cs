@@ -318,7 +318,7 @@ namespace ui.screens.gallery.mvc
 				IsProjectLoaded = ProjectHelper.Match(LoadedProject.Instance, Id, true),
 				IsUpdateAvailable = IsUpdateAvailable,
 				IsCloudProject = Project.IsCloud,
-				IsProjectUnsubscribable = Project.IsCloud && Project.IsValidCloud && Project.CloudAccess != ProjectAccess.archived && Project.CloudUpdated,
+				IsProjectUnsubscribable = Project.IsCloud && Project.IsValidCloud && !Project.CloudArchived && Project.CloudUpdated,
 				IsCacheClearable = Project.IsCloud && Project.HasCache,
 				IsCacheLoadable = Project.IsCloud && Project.IsValidCloud,
 				IsProjectDeletable = !Project.IsCloud || Project.IsValidCloud && !Project.CloudSuspended && !Project.CloudArchived && Project.CloudEnableArchive,

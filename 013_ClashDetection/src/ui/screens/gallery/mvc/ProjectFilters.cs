@@ -123,7 +123,7 @@ namespace ui.screens.gallery.mvc
 								case StorageFilerEnum.Inactive:
 										// Inactive lists archived or suspended projects only to
 										// users with Moderator access or higher.
-										return ((int)project.CloudAccess >= (int)CloudAcessEnum.Moderator && (project.CloudArchived || project.CloudSuspended)) && ok;
+										return ((int)project.CloudAccess >= (int)amazon.lib.ProjectAccess.ADMIN && (project.CloudArchived || project.CloudSuspended)) && ok;
 								case StorageFilerEnum.Active:
 										if (ok) {
 												if (project.IsCloud)
