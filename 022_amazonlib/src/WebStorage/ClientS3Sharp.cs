@@ -11,7 +11,7 @@ namespace amazon.lib.WebStorage {
 	using Amazon.S3.Transfer;
 	using Amazon.Util;
 
-	internal class ClientS3Sharp : Client {
+	public class ClientS3Sharp : Client {
 		/// <summary>
 		/// This is in milliseconds; the upload timeout below uses 25 of these, which is 125
 		/// minutes.
