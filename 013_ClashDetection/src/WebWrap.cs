@@ -4,6 +4,7 @@ using iGUI;
 using amazon.lib;
 using amazon.lib.WebStorage;
 using ralveto;
+using ClientS3Mobile = amazon.lib.WebStorage.ClientS3Sharp;
 
 /// <summary>
 /// Routes the library factories to the uploader-based wrappers; Configure must run before any
