@@ -234,6 +234,17 @@ namespace DorviLin
             });
         }
 
+        /// <summary>
+        /// Scheduling the imports of the chosen scenes: the service serves this as the import
+        /// scheduler's window (rpcActionActivateImportShedulerGUI), which takes no data, so the files
+        /// and times are set there; the viewer's choice is written to the log.
+        /// </summary>
+        public void ActivateExportSchedulerSettings(System.Collections.Generic.List<string> imports, string cadId)
+        {
+            amazon.lib.Log.Write("DorviLin: import scheduler for " + cadId + ": " + string.Join("; ", imports));
+            appShare.rpc.action("rpcActionActivateImportShedulerGUI", null);
+        }
+
         //--- linked CAD (Switchback) ---
 
         AppCadMirrorClient linkedCad = null;
