@@ -41,6 +41,8 @@ namespace amazon.lib
         UpdateDB = 7,
         UploadingIssues = 8,
         cont_download = 9,
+        // the viewer: the markers of a converted project are synchronised (its 4.25 conversion)
+        MARKERS_DOWNLOADED = 10,
     }
 
     public enum UpdateMode : int
