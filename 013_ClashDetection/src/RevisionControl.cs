@@ -839,7 +839,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
             return DorviLin.ViewerMaster.Instance.DoMarkersApi_OpenProject(projectReference, project, enable_events, read_only);
         }
         
-        var r = vim.Marker.api.OpenProject(projectReference: projectReference, project: project, enable_events: enable_events, read_only: read_only, applyPermissions: false, applyProjectPropertiesFilters: false);
+        var r = vim.Marker.api.OpenProject(projectReference: projectReference, project: project, enable_events: enable_events, is_read_only: read_only);
         return r;
     }
 
@@ -873,7 +873,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
         // reported only through Result, Done and TaskEnded.
         Action<Project> uploadProjectMarkers = async (Project project) =>
         {
-            ResultInfo res = vim.Marker.api.OpenProject(projectReference: project.GetProjectReference(), project: project, applyPermissions: false, read_only: false, applyProjectPropertiesFilters: false, enable_events: false);
+            ResultInfo res = vim.Marker.api.OpenProject(projectReference: project.GetProjectReference(), project: project, is_read_only: false, enable_events: false);
             if (!res.IsOk)
             {
                 project.Dispose();
