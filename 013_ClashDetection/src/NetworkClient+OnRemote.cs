@@ -280,7 +280,7 @@ public partial class NetworkClient
                         }
 
                         var prj = LoadedProject.Instance;
-                        amazon.lib.RevisionControl.RequestLicenseUpdate((int)op.license_id, (resInfo) =>
+                        amazon.lib.RevisionControl.RequestUpdateUserLicenses((resInfo) =>
                         {
                             // The licence refresh is asynchronous, so the callback applies only if
                             // the same project is still loaded.

@@ -128,7 +128,7 @@ public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 			!isContainingDateLastUpdate ?
 				string.Empty : ((lastUpdateForFieldDateTime < DateTime.Today) ?
 				string.Format("<color=#CC2929>{0}</color>", string.Format(CultureInfo.InvariantCulture, aux.UserText.LastUpdateForFieldFormat, Markers2.GetDateStringNoLocalConvert(lastUpdateForFieldDateTime, true, false)))
-				: string.Format("<color=#2CB92C>{0}</color>", string.Format(CultureInfo.InvariantCulture, aux.UserText.TodayUpdateForFieldFormat, lastUpdateForFieldDateTime.GetTimeStringNoLocalConvert())));
+				: string.Format("<color=#2CB92C>{0}</color>", string.Format(CultureInfo.InvariantCulture, aux.UserText.TodayUpdateForFieldFormat, Markers2.GetTimeStringNoLocalConvert(lastUpdateForFieldDateTime))));
 
 		presetProgressElement.enabled = IsGettingPresetsProcessActive;
 		linkPresetCombobox.Models.Value = LinkPresets;
