@@ -1458,6 +1458,32 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	/// scale of 0.15 each one moves progress by 0.05. A failure stops the later providers and is
 	/// left in OperationResult.
 	/// </summary>
+	/// <summary>
+	/// The content step of a full cache: every content of the project (documents and scene parts,
+	/// so those of any link preset too) through RevisionControl.RequestAllContent, as the project's
+	/// export does. The outcome is in OperationResult.
+	/// </summary>
+	private IEnumerable<float> DownloadProjectContent(ralveto.Project project, float progressOffset, float progressScale, LinkPreset loadLinks = null, SkipContextBase skipContext = null)
+	{
+		Action<ralveto.Project, ralveto.Project.IContent, ItemLocation, ResultInfo, Action<bool?>> contentSkipRequest = null;
+		if (skipContext != null)
+		{
+			contentSkipRequest = skipContext.SkipRequest;
+		}
+		using (Singleton<RevisionControl>.Instance.RequestAllContent(project, contentSkipRequest, false))
+		{
+			while (!Singleton<RevisionControl>.Instance.Done)
+			{
+				UpdateProgress();
+				yield return progressOffset + progressScale * Singleton<RevisionControl>.Instance.Progress;
+			}
+			if (!(OperationResult = Singleton<RevisionControl>.Instance.Result).IsOk)
+			{
+				Debug.LogErrorFormat("Download project content. Error: {0}", OperationResult.ToString());
+			}
+		}
+	}
+
 	private IEnumerable<float> DownloadCDEs(ralveto.Project project, float progressOffset, float progressScale, SkipContextBase skipContext = null)
 	{
 		float localOffset = 0f;
