@@ -79,14 +79,14 @@ namespace cde.homefolder
 			delimeterPrefab.CreatePool(1);
 
 
-			itemsList = new GroupsListGeneric<HomeFolderItemPresenter>(listBuilder, CreateDelimiter, null, null, hasMultiSelect: false);
+			itemsList = new GroupsListGeneric<HomeFolderItemPresenter>(listBuilder, CreateDelimiter, null, null, false);
 			itemsList.ToggleMultiOpertaions(false);
 			// The list follows the canvas state, so a view that is hidden at start ignores input.
 			itemsList.IsActive = canvas.enabled;
 			// The presenters are normally empty here. Start may run after Refresh, and in that
 			// case it picks up presenters and any selection that were made before the list
 			// existed.
-			itemsList.FullRefresh(presenters, hasMultiSelect: true);
+			itemsList.FullRefresh(presenters, true);
 
 			itemsList.OnItemsSelectedByEnter += HandleItemsSelectedByEnter;
 
@@ -141,7 +141,7 @@ namespace cde.homefolder
 				}
 
 				// When Start has not run yet, the list is filled later by InitList.
-				itemsList?.FullRefresh(presenters, hasMultiSelect: true);
+				itemsList?.FullRefresh(presenters, true);
 			}
 		}
 
@@ -204,7 +204,7 @@ namespace cde.homefolder
 			presenters.Clear();
 			if (itemsList != null)
 			{
-				itemsList.FullRefresh(presenters, hasMultiSelect: true);
+				itemsList.FullRefresh(presenters, true);
 			}
 		}
 
