@@ -80,10 +80,10 @@ namespace integration.box {
 				errorText = aux.UserText.AccessDeniedReason;
 			} else if (loader.Helper.IsOfflineResult(result.res)) {
 				errorText = aux.UserText.NoInternetConnection;
-			} else if (result.res == amazon.bridge.Result.ErrorWrongShortcut) {
+			} else if (result.res == amazon.lib.Result.NotFound) {
 				errorText = aux.UserText.CDEShortcutDoesNotExist;
-			} else if (result.res == amazon.bridge.Result.ErrorConnectionTimeout ||
-				result.res == amazon.bridge.Result.ErrorConnectionFailed) {
+			} else if (result.res == amazon.lib.Result.Timeout ||
+				result.res == amazon.lib.Result.ConnectionError) {
 				errorText = string.IsNullOrEmpty(result.UserInfo) ? aux.UserText.NetworkErrorSimple : string.Format(aux.UserText.NetworkErrorFormat, result.UserInfo);
 			} else if (!string.IsNullOrEmpty(result.UserInfo)) {
 				errorText = result.UserInfo;
