@@ -558,6 +558,25 @@ namespace amazon.lib
             return -1;
         }
 
+        /// <summary>
+        /// Leaves a shared cloud project: the user's own role is removed from its team
+        /// (projectTeamRoleDelete with the user's id), then the project drops out of the list.
+        /// </summary>
+        public static Result UnsubscribeProject(string backedName)
+        {
+            string uid = UserInfo.CurrentUser?.UserId;
+            if (string.IsNullOrEmpty(backedName) || string.IsNullOrEmpty(uid))
+                return Result.WrongParameters;
+            ResultInfo res = Try(() => {
+                ResultInfo resInfo;
+                Web.Request(Web.Methods.projectTeamRoleDelete, out resInfo, Web.PROJECT_ID_TAG, backedName, "member_id", uid);
+                return resInfo;
+            }, "UnsubscribeProject");
+            if (res.IsOk)
+                projectsListDoUnsubscribeProject(backedName);
+            return res.res;
+        }
+
         private static void projectsListDoUnsubscribeProject(string backedName)
         {
             int index = projectsListIndexOf(backedName);
