@@ -3017,7 +3017,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		}
 		else
 		{
-			int num = project.Prj4_QueryLastRevision(ProjectBranchType.Shared);
+			int num = project.Prj4_QueryLastRevision(ProjectBranchType.viewer);
 			if (num != 0)
 			{
 				project.Prj4_SelectRevisonById(num, true);
