@@ -732,7 +732,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			{
 				// The same file is already loaded, so the routine stops without reloading or
 				// changing the loaded project.
-				if (LoadedProject.Instance != null && ProjectHelper.Match(LoadedProject.Instance, url, honorOpenedWhenShared: false))
+				if (LoadedProject.Instance != null && ProjectHelper.Match(LoadedProject.Instance, url))
 				{
 					yield break;
 				}
@@ -1458,6 +1458,32 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	/// scale of 0.15 each one moves progress by 0.05. A failure stops the later providers and is
 	/// left in OperationResult.
 	/// </summary>
+	/// <summary>
+	/// The content step of a full cache: every content of the project (documents and scene parts,
+	/// so those of any link preset too) through RevisionControl.RequestAllContent, as the project's
+	/// export does. The outcome is in OperationResult.
+	/// </summary>
+	private IEnumerable<float> DownloadProjectContent(ralveto.Project project, float progressOffset, float progressScale, LinkPreset loadLinks = null, SkipContextBase skipContext = null)
+	{
+		Action<ralveto.Project, ralveto.Project.IContent, ItemLocation, ResultInfo, Action<bool?>> contentSkipRequest = null;
+		if (skipContext != null)
+		{
+			contentSkipRequest = skipContext.SkipRequest;
+		}
+		using (Singleton<RevisionControl>.Instance.RequestAllContent(project, contentSkipRequest, false))
+		{
+			while (!Singleton<RevisionControl>.Instance.Done)
+			{
+				UpdateProgress();
+				yield return progressOffset + progressScale * Singleton<RevisionControl>.Instance.Progress;
+			}
+			if (!(OperationResult = Singleton<RevisionControl>.Instance.Result).IsOk)
+			{
+				Debug.LogErrorFormat("Download project content. Error: {0}", OperationResult.ToString());
+			}
+		}
+	}
+
 	private IEnumerable<float> DownloadCDEs(ralveto.Project project, float progressOffset, float progressScale, SkipContextBase skipContext = null)
 	{
 		float localOffset = 0f;
@@ -1640,7 +1666,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 				OperationMarkersErr = markers_err;
 				workerEnded = true;
 			};
-			vim.Marker.api.RequestExportFile(finish, null, null, is_all_markers: false, loadFullCache, null, skipRequest, progress);
+			vim.Marker.api.RequestExportFile(finish, null, null, asUpdateBCF: false, loadFullCache, null, skipRequest, progress);
 			while (!workerEnded)
 			{
 				DetailInformation = Information(LoadingStepEnum.UpdateMarkers, 0L, 0L);
@@ -2991,7 +3017,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		}
 		else
 		{
-			int num = project.Prj4_QueryLastRevision(ProjectBranchType.Shared);
+			int num = project.Prj4_QueryLastRevision(ProjectBranchType.viewer);
 			if (num != 0)
 			{
 				project.Prj4_SelectRevisonById(num, true);
@@ -3013,7 +3039,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	{
 		if (!base.gameObject.activeSelf)
 		{
-			LoadedProject.Close(forced: true);
+			LoadedProject.Close(onApplicatioQuit: true);
 		}
 	}
 
@@ -3276,7 +3302,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		{
 			base.Details = UserText.GetLocalizedString("Checking for updates");
 			// Opened read-only just to read the revision. It is disposed before any network call.
-			ralveto.Project project = ralveto.Project.TryOpen(reference.FilePath, reference.BucketName, isReadOnly: true);
+			ralveto.Project project = ralveto.Project.TryOpen(reference.FilePath, reference.BucketName, readOnly: true);
 			if (project == null)
 			{
 				DoesNeedSynchronization = true;
