@@ -235,14 +235,30 @@ namespace DorviLin
         }
 
         /// <summary>
-        /// Scheduling the imports of the chosen scenes: the service serves this as the import
-        /// scheduler's window (rpcActionActivateImportShedulerGUI), which takes no data, so the files
-        /// and times are set there; the viewer's choice is written to the log.
+        /// Scheduling the imports of the chosen scenes into the loaded project: the service GUI's
+        /// multi scheduling (RpcRequest_Import_MultiScheduling), which sets their times in its scheduler.
         /// </summary>
         public void ActivateExportSchedulerSettings(System.Collections.Generic.List<string> imports, string cadId)
         {
             amazon.lib.Log.Write("DorviLin: import scheduler for " + cadId + ": " + string.Join("; ", imports));
-            appShare.rpc.action("rpcActionActivateImportShedulerGUI", null);
+            requestImport("RpcRequest_Import_MultiScheduling", imports);
+        }
+
+        /// <summary>
+        /// Imports the chosen files into the loaded project: the service GUI's multi import
+        /// (RpcRequest_Import_MultiImport), which launches each file's importer; its answer is logged.
+        /// </summary>
+        public void ActivateImport(string[] paths)
+        {
+            requestImport("RpcRequest_Import_MultiImport", new System.Collections.Generic.List<string>(paths));
+        }
+
+        void requestImport(string method, System.Collections.Generic.List<string> paths)
+        {
+            var reference = LoadedProject.Instance?.GetProjectReference();
+            var request = new vim.ViewerRpc.MultiImportRequest { Paths = paths, Project = new SProjectReference { bucketName = reference?.BucketName, filePath = reference?.FilePath } };
+            rpc.request(appShare, method, vim.ViewerRpc.MultiImportRequest.SerializeToBytes(request), (res, data) =>
+                amazon.lib.Log.Write("DorviLin: " + method + " " + res + (res == RPC.Result.OK && data != null ? " " + vim.Rpc.Response.Deserialize(data).Status : "")));
         }
 
         //--- linked CAD (Switchback) ---

@@ -11,7 +11,8 @@ namespace PropsHelper
         Single,
         LastInteracted,
         Common,
-        MultiSelection
+        MultiSelection,
+        NothingSelected = None // the collaboration panel's name for None
     }
 
     /// <summary>

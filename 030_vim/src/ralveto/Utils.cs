@@ -1564,14 +1564,27 @@ namespace ralveto
             /// <summary>
             /// Deletes old log files of the logs folder at most once a day (the day kept through
             /// getLastDate/setLastDate, 009's night import): files older than 30 days, or all but the
-            /// current log when the drive has less than lowDiskSpace bytes free.
+            /// current log when the drive has less than lowDiskSpace bytes free. inBackground (the viewer, at its
+            /// start): the day is read and kept on the calling thread, the files are deleted on a pool thread.
             /// </summary>
-            public static void Cleanup(long lowDiskSpace, Func<string> getLastDate, Action<string> setLastDate)
+            public static void Cleanup(long lowDiskSpace, Func<string> getLastDate, Action<string> setLastDate, bool inBackground = false)
             {
                 string today = DateTime.Today.ToString("yyyy-MM-dd");
                 if (getLastDate() == today) return;
                 string folder = LogFilePath != null ? Path.GetDirectoryName(LogFilePath) : Path.Combine(GlobalConfig.WorkingFolder, "logs");
                 if (!Directory.Exists(folder)) return;
+                if (inBackground)
+                {
+                    setLastDate(today);
+                    System.Threading.Tasks.Task.Run(() => deleteOldLogs(folder, lowDiskSpace));
+                    return;
+                }
+                deleteOldLogs(folder, lowDiskSpace);
+                setLastDate(today);
+            }
+
+            static void deleteOldLogs(string folder, long lowDiskSpace)
+            {
                 bool lowSpace = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder))).AvailableFreeSpace < lowDiskSpace;
                 foreach (var file in new DirectoryInfo(folder).GetFiles("*.log"))
                 {
@@ -1582,7 +1595,6 @@ namespace ralveto
                         catch (Exception e) { Log.Write("log cleanup: {0}", e.Message); }
                     }
                 }
-                setLastDate(today);
             }
 
             public static void CloseLog()
