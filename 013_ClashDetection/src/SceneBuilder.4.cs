@@ -571,7 +571,9 @@ public sealed partial class SceneBuilder
         InstanceCadPartRegular curInstanceCadPartRegular = null;
         Vector3 curSource = new Vector3();
         Vector3 curTarget = new Vector3();
-        InstanceCad curInstanceSource = null;
+        InstanceCadPart curInstanceSource = null;
+        // A cast of its own, so the per-object test leaves the scene's last hit (rayCast) as it is.
+        var objCast = new RayCast();
 
         Action<ObjID> perObj = id =>
         {
@@ -580,12 +582,8 @@ public sealed partial class SceneBuilder
                 return;
             }
 
-            var ins = instanceCads[id.indxInstanceCad];
-            // The id holds a scene-wide part index, and the cad's base index turns it into an
-            // index into that cad's own list.
-            var indxInsPart = (int)(id.IndxInstanceCadPart - ins.cad.base_indxInsPart);
-
-            var insPart = ins.cad.instanceCadParts[indxInsPart];
+            // The id holds the scene-wide part index, the index into instanceCadParts.
+            var insPart = instanceCadParts[id.IndxInstanceCadPart];
 
             // The ray is moved into part space only when the part changes, since the tree reports
             // the objects of one part in a row.
@@ -599,7 +597,7 @@ public sealed partial class SceneBuilder
                             var m = insPart.matrix_inverse;
                             curSource = m.MultiplyPoint3x4(raySource);
                             curTarget = m.MultiplyPoint3x4(rayTarget);
-                            curInstanceSource = ins;
+                            curInstanceSource = insPart;
                             break;
                         }
                 }
@@ -609,59 +607,12 @@ public sealed partial class SceneBuilder
             {
                 case InstanceCadPartRegular _insPart:
                     {
-                        float closest = RaycastHitInfo.InfinityMask;
-                        // Block ids pack the part index above ESolidPart_Bits with the solid kind
-                        // below. All four kinds are tried in this order and a later hit overwrites
-                        // closest.
-                        var id_0 = new ObjID(id.indxInstanceCad, (uint)((id.IndxInstanceCadPart << IndexPart.ESolidPart_Bits) | (uint)CadPart.ESolidPart.Unspecified), 0);
-                        var id_1 = new ObjID(id.indxInstanceCad, (uint)((id.IndxInstanceCadPart << IndexPart.ESolidPart_Bits) | (uint)CadPart.ESolidPart.Opaque), 0);
-                        var id_2 = new ObjID(id.indxInstanceCad, (uint)((id.IndxInstanceCadPart << IndexPart.ESolidPart_Bits) | (uint)CadPart.ESolidPart.Surface), 0);
-                        var id_3 = new ObjID(id.indxInstanceCad, (uint)((id.IndxInstanceCadPart << IndexPart.ESolidPart_Bits) | (uint)CadPart.ESolidPart.Transparent), 0);
-                        if (access(id_0))
-                        {
-                            var V = _insPart.cadPart;
-                            var indxBlock = (int)(id_0.IndxBlock - V.vimBlockBase);
-                            var raycastInfo = new RaycastHitInfo(curSource, curTarget);
-                            V.instanceTriCloud.RaycastWithNodex(indxBlock, ref raycastInfo);
-                            if (raycastInfo.hasCollision)
-                            {
-                                closest = (V.instanceTriCloud.meshToWould.MultiplyPoint3x4(raycastInfo.normalizedObjectPosition) - curSource).magnitude;
-                            }
-                        }
-                        if (access(id_1))
-                        {
-                            var V = _insPart.cadPart;
-                            var indxBlock = (int)(id_1.IndxBlock - V.vimBlockBase);
-                            var raycastInfo = new RaycastHitInfo(curSource, curTarget);
-                            V.instanceTriCloud.RaycastMeshnl(indxBlock, ref raycastInfo);
-                            if (raycastInfo.hasCollision)
-                            {
-                                closest = (V.instanceTriCloud.meshToWould.MultiplyPoint3x4(raycastInfo.normalizedObjectPosition) - curSource).magnitude;
-                            }
-                        }
-                        if (access(id_2))
-                        {
-                            var V = _insPart.cadPart;
-                            var indxBlock = (int)(id_2.IndxBlock - V.vimBlockBase);
-                            var raycastInfo = new RaycastHitInfo(curSource, curTarget);
-                            V.instanceTriCloud.RaycastMeshInstance(indxBlock, ref raycastInfo);
-                            if (raycastInfo.hasCollision)
-                            {
-                                closest = (V.instanceTriCloud.meshToWould.MultiplyPoint3x4(raycastInfo.normalizedObjectPosition) - curSource).magnitude;
-                            }
-                        }
-                        if (access(id_3))
-                        {
-                            var V = _insPart.cadPart;
-                            var indxBlock = (int)(id_3.IndxBlock - V.vimBlockBase);
-                            var raycastInfo = new RaycastHitInfo(curSource, curTarget);
-                            V.instanceTriCloud.RaycastTransparentCube(indxBlock, ref raycastInfo);
-                            if (raycastInfo.hasCollision)
-                            {
-                                closest = (V.instanceTriCloud.meshToWould.MultiplyPoint3x4(raycastInfo.normalizedObjectPosition) - curSource).magnitude;
-                            }
-                        }
-                        if (closest != RaycastHitInfo.Infinity)
+                        // The object's fragments are tested in part space; the hit comes back as a
+                        // fraction of the segment, or below 0 for none.
+                        objCast.data.raySource = curSource;
+                        objCast.data.rayTarget = curTarget;
+                        var closest = objCast.intersect(new ObjRegularAccess(_insPart, id.IndxObj));
+                        if (closest >= 0f)
                         {
                             var closeTarget = Vector3.Lerp(raySource, rayTarget, closest);
                             accum(id, (closeTarget - raySource).sqrMagnitude);
@@ -687,7 +638,15 @@ public sealed partial class SceneBuilder
                             // The world ray box is moved into part space because the part tree is
                             // queried in local coordinates.
                             var rayMinMax_ = EntitiesFactoryCad.TransformMinMax(rayMinMax.min, rayMinMax.max, ins.matrix_inverse);
-                            insPart.cadPart.tree.reportAabbOverlappingNodex(new QuantizedBvh.NodeOverlapCallback(perObj), rayMinMax_.min, rayMinMax_.max);
+                            // The tree reports an object as (subPart, triangleIndex), its index split at bit 16.
+                            insPart.cadPart.tree.reportAabbOverlappingNodex((subPart, triangleIndex) =>
+                            {
+                                int indxObj = (subPart << 16) | triangleIndex;
+                                if (indxObj >= 0 && indxObj < insPart.objConsts.Length)
+                                {
+                                    perObj(new ObjID(insPart.index, indxObj));
+                                }
+                            }, rayMinMax_.min, rayMinMax_.max);
                             break;
                         }
                 }
