@@ -24,76 +24,75 @@ using vim;
 public sealed partial class SceneBuilder
 {
     /// <summary>
-    /// Casts a camera ray toward target against the lower-LOD scene and returns the marker props
-    /// only when the frustum query and both marker checks succeed; on any failure the props half of
-    /// the tuple is null.
+    /// Fills the marker props (level, room, zone, area, space, grids) at target from the loaded
+    /// scene, as a clash's location is taken. With nothing loaded the props half of the tuple is
+    /// null; a cancel or a failed check also returns null props.
     /// </summary>
     public async System.Threading.Tasks.Task<ValueTuple<ResultInfo, vim.Marker.Prop>> FillMarkerProp(System.Threading.CancellationToken cancellationToken, Vector3 target)
     {
-        ResultInfo result, axisResult;
+        ResultInfo result;
 
-        var trans = getMainCamera().transform;
-        var position = trans.position;
-
-        var cameraPosition = vim.Vector3d.ConvertToNavis(position);
-        var cameraDirection = vim.Vector3d.ConvertToNavis(target - position);
-
-        var scene = projectProps5.LowerLodFirstScene;
-
-        scene.navis_br_vim_props_to_mes_archilab_build_scene();
-
-        BoundingBoxXYZ box = new();
-        // A failed frustum query, or one that leaves the box null, ends the call before any marker
-        // is built.
-        result = scene.get_buildProgressByFrustum(cancellationToken, cameraPosition, cameraDirection, ref box);
-        if (result.IsError || box == null)
+        // The box of the loaded models; with no model there is no location to tag.
+        var (box, _) = ComputeProjectCenter();
+        if (box == null)
         {
-            return new ValueTuple<ResultInfo, vim.Marker.Prop>(result, null);
+            return new ValueTuple<ResultInfo, vim.Marker.Prop>(new ResultInfo(Result.OK), null);
         }
 
-        // The 250 by 250 image makes the horizontal field imageFov * 1, so both angles equal
-        // imageFov; changing one size changes only the horizontal angle.
-        const float imageFov = 1.0f;
-        const int imageWidth = 250;
-        const int imageHeight = 250;
-        var ray = new vim.Prop.Ray(
-            cameraPosition, cameraDirection,
-            imageFov * imageWidth / imageHeight, imageFov);
+        // The list is made as a read prop has it, empty when no grid is near.
+        var props = new vim.SMarker.Prop { GridIntersectionsInProximity = new List<SGridPair>() };
 
-        var props = new vim.Marker.Prop(new[] { ray });
-        var pointList = new List<IEnumerable<StraightLine3d>>();
-        // The selection is the single straight segment from the camera position to target,
-        // converted to the same coordinate convention as the ray.
-        var intersections = new StraightLine3d[] { new StraightLine3d(vim.Vector3d.ConvertToNavis(position), vim.Vector3d.ConvertToNavis(target)) };
-        pointList.Add(intersections);
-        props.SetSelectionAddition(pointList, 0);
-
-        result = scene.CheckMarkerConditions(cancellationToken, props);
+        result = CheckMarkerConditions(cancellationToken, props, target);
         if (result.IsError)
         {
             return new ValueTuple<ResultInfo, vim.Marker.Prop>(result, null);
         }
 
-        // The axis scene is checked only when it is a SceneCad, and its ray is moved into that
-        // model's local coordinates first. Its failure aborts the call, but on success the main
-        // result and props are returned, not the axis ones.
-        if (scene.AxisOneScene is Astral.SceneCad axisCad)
+        return new ValueTuple<ResultInfo, vim.Marker.Prop>(result, vim.Marker.Prop.New(props));
+    }
+
+    /// <summary>
+    /// Sets each location field of props that the scene holds at point: the level from the
+    /// project's level settings (the level above the point or the one holding it, whichever the
+    /// setting prefers, the other as fallback), the room, zone, area and space found there, and
+    /// the grids by the project's grid settings.
+    /// </summary>
+    private ResultInfo CheckMarkerConditions(System.Threading.CancellationToken cancellationToken, vim.SMarker.Prop props, Vector3 point)
+    {
+        if (cancellationToken.IsCancellationRequested)
         {
-            var axisRay = new vim.Prop.Ray(
-                axisCad.navis_adapt.Cad.GlobalToLocalCoordinates(cameraPosition),
-                axisCad.navis_adapt.Cad.GlobalVectorToLocalCoordinates(cameraDirection),
-                imageFov * imageWidth / imageHeight, imageFov);
+            return new ResultInfo(Result.Cancel);
+        }
 
-            var axisProps = new vim.Marker.Prop(new[] { axisRay }, "Marker");
+        var level = global::project.settings.VisualTabModelImpl.Instance.Level;
+        if (level.LinkIdNamed.EntityId.IsValid && !level.LinkIdNamed.EntityId.IsEmpty
+            && GetLevels(level.LinkIdNamed.EntityId, point.y, out var levelInside, out var levelAbove))
+        {
+            props.Level = (level.IsUseLevelAbovePoint ? levelAbove ?? levelInside : levelInside ?? levelAbove)?.name;
+        }
 
-            axisResult = scene.CheckMarkerConditions(cancellationToken, axisProps);
-            if (axisResult.IsError)
+        props.Room = FindRoomByPoint(point)?.Name;
+        props.Zone = FindZoneByPoint(point)?.Name;
+        props.Area = FindAreaByPoint(point)?.Name;
+        props.Space = FindSpaceByPoint(point)?.Name;
+
+        if (cancellationToken.IsCancellationRequested)
+        {
+            return new ResultInfo(Result.Cancel);
+        }
+
+        if (IsExistGrids)
+        {
+            var grids = global::project.settings.VisualTabModelImpl.Instance.Grids;
+            var inProximity = FindGridsByPoint(point, getProjectGridsIntersectionCache(), grids.IsStoreGridIntersectionsInProximity, grids.ProximityOfGridIntersections, out var closestGrid);
+            props.ClosestGrid = closestGrid;
+            if (inProximity != null)
             {
-                return new ValueTuple<ResultInfo, vim.Marker.Prop>(axisResult, null);
+                props.GridIntersectionsInProximity.AddRange(inProximity);
             }
         }
 
-        return new ValueTuple<ResultInfo, vim.Marker.Prop>(result, props);
+        return new ResultInfo(Result.OK);
     }
 
     // unity material events
