@@ -633,7 +633,8 @@ public sealed partial class SceneBuilder
                 {
                     case InstanceCadPartRegular insPart:
                         {
-                            curInstanceCadPartRegular = insPart;
+                            // Cleared, so the first object reported moves the ray into this part's space.
+                            curInstanceCadPartRegular = null;
                             // The world ray box is moved into part space because the part tree is
                             // queried in local coordinates.
                             var rayMinMax_ = EntitiesFactoryCad.TransformMinMax(rayMinMax.min, rayMinMax.max, ins.matrix_inverse);
