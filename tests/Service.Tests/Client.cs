@@ -115,6 +115,12 @@ namespace Service.Tests
         }
 
         /// <summary>
+        /// A request to another client's master; its RPC result and answer.
+        /// </summary>
+        public Tuple<RPC.Result, byte[]> Request(int peer, string method, byte[] data) =>
+            answer<Tuple<RPC.Result, byte[]>>(a => ServiceClient.Singleton.GetApp(peer).rpc.request(method, data, (r, d) => a(Tuple.Create(r, d))));
+
+        /// <summary>
         /// The share app's online state, as the client mirrors it (Web.IsConnected).
         /// </summary>
         public bool? Online()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Threading;
 using DorviLin;
@@ -86,6 +87,35 @@ namespace Service.Tests
                 return ExportArgs.SerializeToBytes(new ExportArgs { project_folder_name = projectFolder, project_revision_id = revisionId, document_cad_id = documentId,
                     branch_folder = prj.CurrentBranchFolderPath(), export_params = new ExportParams { model3d = true } });
             }
+        }
+
+        static readonly Type master = typeof(AppWelraRioMaster);
+        static object read(string name) => master.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AppWelraRioMaster.Instance);
+
+        /// <summary>The export runs in the launched CAD (its batch was asked and the state file is watched).</summary>
+        public bool Exporting => read("timer_export_params_state") != null;
+
+        /// <summary>
+        /// The watchdog's tick (Timer_Tick, which the timer runs on the dispatcher every TICK_PERIOD) twice as the timer does,
+        /// then once more with the export's last progress and the CAD's last change of memory as long ago as the watchdog
+        /// reads them (lastChangesDateTime, lastMemoryChangesDateTime): what a stall that long looks like to it.
+        /// </summary>
+        public void TickAfterStall(TimeSpan stall)
+        {
+            Action<Action> onDispatcher = action =>
+            {
+                var done = new ManualResetEventSlim();
+                AppWelraRioMaster.Instance.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => { action(); done.Set(); }));
+                done.Wait(20000);
+            };
+            onDispatcher(() => AppWelraRioMaster.Instance.Timer_Tick(null, EventArgs.Empty));
+            onDispatcher(() => AppWelraRioMaster.Instance.Timer_Tick(null, EventArgs.Empty));
+            onDispatcher(() =>
+            {
+                foreach (var name in new[] { "lastChangesDateTime", "lastMemoryChangesDateTime" })
+                    master.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(AppWelraRioMaster.Instance, DateTime.Now - stall);
+                AppWelraRioMaster.Instance.Timer_Tick(null, EventArgs.Empty);
+            });
         }
 
         public void Disconnect(string cadId)

@@ -43,6 +43,13 @@ namespace Service.Tests
             return cad;
         }
 
+        // the process is gone (or a zombie, not yet reaped)
+        static bool ended(string pid)
+        {
+            try { return File.ReadAllText("/proc/" + pid + "/cmdline") == ""; }
+            catch (IOException) { return true; }
+        }
+
         [Fact]
         public void TheLaunchedRevitExportsTheModelInBatchesAndItIsAnswered()
         {
@@ -133,7 +140,44 @@ namespace Service.Tests
                 ServiceFixture.WaitFor(() => handler.ShutDown);
                 // the hung Revit was closed
                 string pid = File.ReadAllText(cad + ".pid").Trim();
-                ServiceFixture.WaitFor(() => !File.Exists("/proc/" + pid + "/cmdline") || File.ReadAllText("/proc/" + pid + "/cmdline") == "");
+                ServiceFixture.WaitFor(() => ended(pid));
+            }
+            finally
+            {
+                gui.Disconnect();
+                handler.Disconnect(cadId);
+            }
+        }
+
+        [Fact]
+        public void ARevitThatStallsInTheModelsExportIsClosedAfterItsTimeAndTheExportEndsWithAnError()
+        {
+            string cadId = "Revit-" + Guid.NewGuid().ToString("N"), model = "/models/hung.rvt";
+            string cad = revit(service.Dir, "--hung", model);
+            var handler = Handler.Start(null, cadId, cad);
+            var gui = Client.Start("night-gui-6", AppType.ShareGUI, service.Dir);
+            ServiceFixture.WaitFor(() => gui.Peers().ContainsKey(handler.PeerID));
+            try
+            {
+                var exportArgs = ExportArgs.Deserialize(handler.NewExportArgs("night_" + Guid.NewGuid().ToString("N")));
+                var args = ExportHandlerArgs.SerializeToBytes(new ExportHandlerArgs
+                {
+                    cad_id = cadId, cad_host_app_id = (int)HostApp.Id.Revit, cad_file_path = model, ModelName = "hung.rvt", exportArgs = exportArgs,
+                });
+                var export = System.Threading.Tasks.Task.Run(() => gui.Export(handler.PeerID, args, 120));
+                ServiceFixture.WaitFor(() => handler.Exporting);
+                // Revit hangs in the export: it answers nothing more, its memory does not change
+                string pid = File.ReadAllText(cad + ".pid").Trim();
+                Process.Start("kill", "-STOP " + pid).WaitForExit();
+                // no progress for more than the 3D model's 120 hours, nor a change of memory
+                handler.TickAfterStall(TimeSpan.FromHours(121));
+                var answer = export.Result;
+                Assert.NotNull(answer);
+                Assert.Equal(((int)Result.ERROR).ToString(), answer[0]);
+                Assert.StartsWith("tryRestartCad : Cad is not responding still", answer[1]);
+                ServiceFixture.WaitFor(() => handler.ShutDown);
+                // the hung Revit was closed
+                ServiceFixture.WaitFor(() => ended(pid));
             }
             finally
             {
@@ -155,6 +199,36 @@ namespace Service.Tests
             ServiceFixture.WaitFor(() => handler.ShutDown);
             gui.Disconnect();
             handler.Disconnect(null);
+        }
+
+        [Fact]
+        public void ACadsDirectImportRequestIsHandedToTheGuiThatAskedForTheExport()
+        {
+            var handler = Handler.Start(service.Dir);
+            var gui = Client.Start("night-gui-8", AppType.ShareGUI, service.Dir);
+            var cad = Client.Start("night-cad", AppType.Tekla, service.Dir);
+            ServiceFixture.WaitFor(() => gui.Peers().ContainsKey(handler.PeerID) && cad.Peers().ContainsKey(handler.PeerID));
+            try
+            {
+                var import = vim.Rpc.ImportModelsRequest.SerializeToBytes(new vim.Rpc.ImportModelsRequest { Models = { new vim.Rpc.Model { Path = "/models/site.ifc" } } });
+                // no GUI has asked WelraRio for an export yet: the request is refused
+                var refused = cad.Request(handler.PeerID, "RpcRequest_DirectImport_ImportModels", import);
+                Assert.Equal(RPC.Result.Ok, refused.Item1);
+                Assert.Equal(Result.ERROR, SimpleResponse.Deserialize(refused.Item2).Result);
+                // once the GUI has (here for a CAD that WelraRio does not handle), the request goes to that GUI and its
+                // reply comes back unchanged: this GUI client has no direct-import handler (009's is in its WPF program),
+                // so its RPC layer answers "not found", with no data
+                gui.Export(handler.PeerID, request(HostApp.Id.Autocad, "AutoCAD2024", "plan.dwg"), 20);
+                var relayed = cad.Request(handler.PeerID, "RpcRequest_DirectImport_ImportModels", import);
+                Assert.Equal(RPC.Result.Ok, relayed.Item1);
+                Assert.Null(relayed.Item2);
+            }
+            finally
+            {
+                cad.Disconnect();
+                gui.Disconnect();
+                handler.Disconnect(null);
+            }
         }
 
         [Fact]

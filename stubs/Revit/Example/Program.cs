@@ -4,8 +4,9 @@
 // pending external events) and presses the ribbon button named on the command line.
 //   RevitExample <path of Evvirel5.addin> [EvvirelExport|EvvirelNightExport|EvvirelProjectLink|EvvirelNewIssue|EvvirelIssueTracker]
 // As the service launches Revit for a scheduled export (BELDELIN_EXPORT_FILE set): the model file is there to open, the
-// plug-in is loaded and Revit idles until it is closed; with --stuck Revit hangs opening it (no view, no idle).
-//   RevitExample <path of Evvirel5.addin> --night|--stuck <model path>
+// plug-in is loaded and Revit idles until it is closed; with --stuck Revit hangs opening it (no view, no idle); with
+// --hung it opens the model and its view, idles once and then hangs (no idle: no external event of the plug-in runs).
+//   RevitExample <path of Evvirel5.addin> --night|--stuck|--hung <model path>
 using System;
 using System.IO;
 using System.Linq;
@@ -28,7 +29,7 @@ namespace RevitExample
             // Revit's session, with the model open and its 3D view active
             var app = new Autodesk.Revit.ApplicationServices.Application();
             var uiApp = new UIApplication(app);
-            bool night = args.Length > 2 && (args[1] == "--night" || args[1] == "--stuck");
+            bool night = args.Length > 2 && (args[1] == "--night" || args[1] == "--stuck" || args[1] == "--hung");
             var doc = ExampleModel.Open(app, night ? args[2] : Path.Combine(Path.GetTempPath(), "Example.rvt"));
             uiApp.ActiveUIDocument = new UIDocument(doc);
             var uiControlled = new UIControlledApplication(uiApp);
@@ -54,6 +55,10 @@ namespace RevitExample
             uiControlled.ControlledApplication.RaiseDocumentOpened(doc);
             uiControlled.RaiseViewActivated(null, doc.ActiveView);
             uiControlled.RaiseIdling();
+            if (night && args[1] == "--hung")
+            {
+                Dispatcher.Run();
+            }
 
             int rc = 0;
             if (args.Length > 1 && !night)
