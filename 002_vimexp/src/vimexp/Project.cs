@@ -716,7 +716,7 @@ namespace vimexp //-V3064
                     result.CurrentDocId = ea.document_cad_id;
 
                     // Не работаем с чертежами
-                    if (!result.data.CurrentCadHasHierarchy)
+                    if (!result.data.CurrentCadHasHierarchy || ea.export_params.model3d)
                     {
                         result._is3dProcessed = ea.export_params.model3d;
 
