@@ -112,6 +112,8 @@ namespace Service.Tests
                 Assert.Contains(model, seen);
                 Assert.Contains(reference, seen);
                 ServiceFixture.WaitFor(() => !gui.CadDocuments().Contains(reference));
+                // the branch holds the two scenes: the model's and the reference model's
+                Assert.Equal(2, Directory.GetFiles(exportArgs.branch_folder, "*.vimexp", SearchOption.AllDirectories).Length);
             }
             finally
             {
