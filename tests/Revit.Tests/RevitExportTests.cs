@@ -44,6 +44,18 @@ namespace Revit.Tests
         }
 
         [Fact]
+        public void ASecondExportIntoTheSameRevisionIsWrittenLikeTheFirst()
+        {
+            // the document already has its hierarchy from the first export
+            var args = host.NewExportArgs("revit_export_twice");
+            args.export_params = new vim.ExportParams { model3d = true };
+            Assert.Equal(0, vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args))).res);
+            args.export_params = new vim.ExportParams { model3d = true };
+            var second = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+            Assert.True(second.res == 0, second.error_message);
+        }
+
+        [Fact]
         public void ExportWritesTheModelIntoTheProject()
         {
             var args = host.NewExportArgs("revit_export");
