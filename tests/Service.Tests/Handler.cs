@@ -89,6 +89,9 @@ namespace Service.Tests
             }
         }
 
+        /// <summary>The sheets that the handler asks the CAD to export in one batch (its setting, 10 unless set).</summary>
+        public int SheetsPerExport { set => GlobalConfig.NumSheetsPerExport = value; }
+
         static readonly Type master = typeof(AppWelraRioMaster);
         static object read(string name) => master.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AppWelraRioMaster.Instance);
 

@@ -171,6 +171,8 @@ namespace Service.Tests
                 // Revit hangs in the export: it answers nothing more, its memory does not change
                 string pid = File.ReadAllText(cad + ".pid").Trim();
                 Process.Start("kill", "-STOP " + pid).WaitForExit();
+                // (its answers already on their way arrive)
+                System.Threading.Thread.Sleep(2000);
                 // no progress for more than the 3D model's 120 hours, nor a change of memory
                 handler.TickAfterStall(TimeSpan.FromHours(121));
                 var answer = export.Result;
@@ -185,6 +187,62 @@ namespace Service.Tests
             {
                 gui.Disconnect();
                 handler.Disconnect(cadId);
+            }
+        }
+
+        [Fact]
+        public void ARevitThatStallsAfterPrintingASheetIsClosedAndAnotherIsLaunchedForTheNextBatch()
+        {
+            string cadId = "Revit-" + Guid.NewGuid().ToString("N"), model = "/models/tower.rvt";
+            string cad = revit(service.Dir, "--night", model);
+            var handler = Handler.Start(null, cadId, cad);
+            handler.SheetsPerExport = 1;
+            // the Adobe PDF driver is installed (its per-user settings key is there)
+            bool hadAdobe = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Adobe") != null;
+            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Adobe\Acrobat Distiller\PrinterJobControl").Dispose();
+            var gui = Client.Start("night-gui-7", AppType.ShareGUI, service.Dir);
+            ServiceFixture.WaitFor(() => gui.Peers().ContainsKey(handler.PeerID));
+            string second = null;
+            try
+            {
+                var exportArgs = ExportArgs.Deserialize(handler.NewExportArgs("night_" + Guid.NewGuid().ToString("N")));
+                exportArgs.export_params.sheets = exportArgs.export_params.all_sheets = true;
+                exportArgs.export_params.exportFlags = ExportParams.ExportFlags.AdobePdfPrinter;
+                var args = ExportHandlerArgs.SerializeToBytes(new ExportHandlerArgs
+                {
+                    cad_id = cadId, cad_host_app_id = (int)HostApp.Id.Revit, cad_file_path = model, ModelName = "tower.rvt", exportArgs = exportArgs,
+                });
+                var export = System.Threading.Tasks.Task.Run(() => gui.Export(handler.PeerID, args, 60));
+                // the first batch: the model and the first sheet done; then Revit waits for the sheet's thumbnail, which
+                // the service GUI's preview generator makes (a WPF program, not here): it makes no more progress
+                string sheets = Path.Combine(exportArgs.branch_folder, ".sheets");
+                ServiceFixture.WaitFor(() => Directory.Exists(sheets) && Directory.GetFiles(sheets, "*.pdf").Length == 1
+                    && new vimexp.ExportStateFile(exportArgs.branch_folder).sheet_index == 1, 60);
+                string first = File.ReadAllText(cad + ".pid").Trim();
+                Process.Start("kill", "-STOP " + first).WaitForExit();
+                // (its answers already on their way arrive)
+                System.Threading.Thread.Sleep(2000);
+                // no progress for more than the sheets' 60 minutes, nor a change of memory; the state changed since the batch began
+                handler.TickAfterStall(TimeSpan.FromMinutes(61));
+                // the stalled Revit is closed, and another is launched, opens the model and is asked for the next batch
+                ServiceFixture.WaitFor(() => ended(first));
+                ServiceFixture.WaitFor(() => File.ReadAllText(cad + ".pid").Trim() != first);
+                second = File.ReadAllText(cad + ".pid").Trim();
+                ServiceFixture.WaitFor(() => export.IsCompleted, 60);
+                Assert.NotNull(export.Result);
+                Assert.DoesNotContain("not responding", export.Result[1] ?? "");
+                var log = File.ReadAllText(cad + ".log");
+                Assert.Contains("OnDocumentOpened: " + model, log);
+                Assert.Contains("OnExport", log);
+            }
+            finally
+            {
+                if (!hadAdobe)
+                    Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Adobe", false);
+                gui.Disconnect();
+                handler.Disconnect(cadId);
+                if (second != null)
+                    Process.Start("kill", "-9 " + second).WaitForExit();
             }
         }
 

@@ -4,7 +4,7 @@
 // pending external events) and presses the ribbon button named on the command line.
 //   RevitExample <path of Evvirel5.addin> [EvvirelExport|EvvirelNightExport|EvvirelProjectLink|EvvirelNewIssue|EvvirelIssueTracker]
 // As the service launches Revit for a scheduled export (BELDELIN_EXPORT_FILE set): the model file is there to open, the
-// plug-in is loaded and Revit idles until it is closed; with --stuck Revit hangs opening it (no view, no idle); with
+// plug-in is loaded (the model with two sheets) and Revit idles until it is closed; with --stuck Revit hangs opening it (no view, no idle); with
 // --hung it opens the model and its view, idles once and then hangs (no idle: no external event of the plug-in runs).
 //   RevitExample <path of Evvirel5.addin> --night|--stuck|--hung <model path>
 using System;
@@ -31,6 +31,12 @@ namespace RevitExample
             var uiApp = new UIApplication(app);
             bool night = args.Length > 2 && (args[1] == "--night" || args[1] == "--stuck" || args[1] == "--hung");
             var doc = ExampleModel.Open(app, night ? args[2] : Path.Combine(Path.GetTempPath(), "Example.rvt"));
+            if (night)
+            {
+                // the model of a scheduled export also has two sheets
+                doc.AddElement(new Autodesk.Revit.DB.ViewSheet { Name = "Ground Floor", SheetNumber = "A101", Outline = new Autodesk.Revit.DB.BoundingBoxUV(0, 0, 2, 1) });
+                doc.AddElement(new Autodesk.Revit.DB.ViewSheet { Name = "First Floor", SheetNumber = "A102", Outline = new Autodesk.Revit.DB.BoundingBoxUV(0, 0, 2, 1) });
+            }
             uiApp.ActiveUIDocument = new UIDocument(doc);
             var uiControlled = new UIControlledApplication(uiApp);
 
