@@ -167,7 +167,7 @@ namespace Service.Tests
                     cad_id = cadId, cad_host_app_id = (int)HostApp.Id.Revit, cad_file_path = model, ModelName = "hung.rvt", exportArgs = exportArgs,
                 });
                 var export = System.Threading.Tasks.Task.Run(() => gui.Export(handler.PeerID, args, 120));
-                ServiceFixture.WaitFor(() => handler.Exporting);
+                ServiceFixture.WaitFor(() => handler.Exporting, 60);
                 // Revit hangs in the export: it answers nothing more, its memory does not change
                 string pid = File.ReadAllText(cad + ".pid").Trim();
                 Process.Start("kill", "-STOP " + pid).WaitForExit();
