@@ -4,8 +4,9 @@
 // pending external events) and presses the ribbon button named on the command line.
 //   RevitExample <path of Evvirel5.addin> [EvvirelExport|EvvirelNightExport|EvvirelProjectLink|EvvirelNewIssue|EvvirelIssueTracker]
 // As the service launches Revit for a scheduled export (BELDELIN_EXPORT_FILE set): the model file is there to open, the
-// plug-in is loaded (the model with two sheets) and Revit idles until it is closed; with --stuck Revit hangs opening it (no view, no idle); with
-// --hung it opens the model and its view, idles once and then hangs (no idle: no external event of the plug-in runs).
+// plug-in is loaded (the model with two sheets) and Revit idles until it is closed; with --stuck Revit hangs opening it
+// (no view, no idle); with --hung it opens the model and its view, idles once and then hangs (no idle: no external event
+// of the plug-in runs).
 //   RevitExample <path of Evvirel5.addin> --night|--stuck|--hung <model path>
 using System;
 using System.IO;
