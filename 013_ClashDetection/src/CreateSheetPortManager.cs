@@ -194,8 +194,8 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
             sheetRect,
             out var checkIntersect);
 
-        // A port entirely outside the sheet is reset to cover the whole sheet.
-        if (scheetBoundsCheck == eRectIntersection.EMPTY)
+        // A port entirely outside the sheet, or holding all of it, is reset to cover the whole sheet.
+        if (scheetBoundsCheck == eRectIntersection.EMPTY || scheetBoundsCheck == eRectIntersection.INSIDE)
         {
             currentPortBounds.SetPosition(sheetRect.center, sheetRect.size);
         }
@@ -334,13 +334,15 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 
 
     /// <summary>
-    /// How rect A lies against rect B: fully outside, partly inside, or fully inside.
+    /// How rect A lies against rect B: fully outside, partly inside, fully inside, or holding
+    /// all of B (INSIDE: B lies inside A).
     /// </summary>
     public enum eRectIntersection
     {
         EMPTY = 0,
         PARTIAL,
-        FULL_OVERLAY
+        FULL_OVERLAY,
+        INSIDE
     }
 
     /// <summary>
@@ -362,6 +364,10 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
         if (B.xMax >= A.xMax && B.yMax >= A.yMax &&
             B.xMin <= A.xMin && B.yMin <= A.yMin)
             return eRectIntersection.FULL_OVERLAY;
+
+        if (A.xMax >= B.xMax && A.yMax >= B.yMax &&
+            A.xMin <= B.xMin && A.yMin <= B.yMin)
+            return eRectIntersection.INSIDE;
 
         // Example: A from 0.8 to 1.2 on x against B from 0 to 1 gives Inter from 0.8 to 1.0.
         Inter.xMax = Mathf.Min(A.xMax, B.xMax);

@@ -45,7 +45,7 @@ public class MarkerChatTopField : MonoBehaviour, IGotBackground
 		// comment.
 		if (teamUser != null)
 		{
-			ProjectHelper.RequestToDownloadImage(teamUser.AvatarUrl, convertToPOT: true, FilterMode.Point, SetPreview);
+			ProjectHelper.RequestToDownloadImage(teamUser.AvatarUrl, true, FilterMode.Point, SetPreview);
 		}
 		labelWho.label.text = MarkersHelper.GetUserName(comment.Reporter);
 		labelWho.labelColor = ColorsDef.FromInt(74, 74, 74);

@@ -529,7 +529,7 @@ public class StampsMode3D : IGestureHandler, IToggleConsumer
             var createData = new Markers2.IssueCreateData()
             {
                 templateDataNN = templateData,
-                issueScreenshot = new SnapshotAndPreview(textureObj, preview_DisposesSnapshot: true),
+                issueScreenshot = new SnapshotAndPreview(textureObj),
                 applyIssueView = false,
                 issuePos = pos,
                 textureBackground = new issue.TextureInfo(textureObj, issue.BackgroundType.EVVIREL_SCENE_3D_WITH_ISSUE_PIN),

@@ -2814,6 +2814,16 @@ public sealed class VectorDocumentProcessor
     }
 
     /// <summary>
+    /// MarkupData.textAlignment values as the native library reads them (CalloutMarkupData writes the same numbers).
+    /// </summary>
+    public static class TextAlignment
+    {
+        public const int Left = 0;
+        public const int Right = 1;
+        public const int Center = 2;
+    }
+
+    /// <summary>
     /// Milliseconds since startup. It wraps around after about 24.9 days.
     /// </summary>
     private static int GetClockTick()

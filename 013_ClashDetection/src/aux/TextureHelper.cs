@@ -80,6 +80,14 @@ namespace aux
             return texture == null ? null : Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
         }
 
+        /// <summary>
+        /// Every pixel to zero (transparent black); the caller applies.
+        /// </summary>
+        public static void FillZero(this Texture2D texture)
+        {
+            texture.SetPixels32(new Color32[texture.width * texture.height]);
+        }
+
         public static RenderTexture GetRenderTexture(string name, bool create, int width, int height, int depth = 0,
             RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default,
             int antiAliasing = 1, RenderTextureMemoryless memoryless = RenderTextureMemoryless.None, VRTextureUsage vrUsage = VRTextureUsage.None)

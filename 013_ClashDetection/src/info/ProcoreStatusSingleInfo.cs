@@ -55,7 +55,7 @@ namespace info
 
             return new ProcoreInfoStatus.RefreshData()
             {
-                numberCaption = isNumberAlwaysShowed ? ProcoreHelper.GetRFINumber(issue.data, withPrefix: true) : null,
+                numberCaption = isNumberAlwaysShowed ? ProcoreHelper.GetRFINumber(issue.data) : null,
                 url = isNumberAlwaysShowed ? ProcoreHelper.GetRFIUrl(issue.data) : null,
                 isNumberBeforeCaption = isNumberBeforeCaption,
                 statusCaption = caption,
