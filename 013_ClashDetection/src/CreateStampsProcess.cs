@@ -834,7 +834,7 @@ public class CreateStampsProcess<T> : EnumerableProcess where T : IStampDataForC
 	private static bool NotClaustrafobicPosition(Vector3 cameraPoint, Vector3 forward)
 	{
 		clausrtafobicRays.Clear();
-		SceneBinding.AddRaysInCone(clausrtafobicRays, cameraPoint, forward.normalized, 4);
+		SceneBinding.AddRaysInCone(clausrtafobicRays, cameraPoint, forward.normalized, 4, 60f);
 		float distance = 0;
 		int raysCount = clausrtafobicRays.Count;
 		foreach (var ray in clausrtafobicRays)
@@ -967,8 +967,8 @@ public class CreateStampsProcess<T> : EnumerableProcess where T : IStampDataForC
 		const float yAxeDirection = 1f;
 		Vector3 axisVector = new Vector3(0, yAxeDirection, 0);
 
-		SceneBinding.AddRaysInCone(rays, aabbCenter, axisVector, 3);
-		SceneBinding.AddRaysInCone(rays, aabbCenter, -axisVector, 3);
+		SceneBinding.AddRaysInCone(rays, aabbCenter, axisVector, 3, 60f);
+		SceneBinding.AddRaysInCone(rays, aabbCenter, -axisVector, 3, 60f);
 		return rays;
 	}
 

@@ -556,7 +556,7 @@ public class IssueTrackerClashOperation {
 
         var tm = SceneBuilder.Instance?.TreeModel;
         if (tm != null)
-            return await tm.ApplyClashesAsync(clashColors, cancelToken);
+            return await tm.ApplyClashesAsync(clashColors.ConvertAll(c => new SceneBuilder.ClashV60 { color = c.color, IsOpaque = c.IsOpaque, Entities = c.Items?.ConvertAll(i => i.Entity) }), cancelToken);
         return SceneBuilder.TreeModelResult.OK;
     }
 
@@ -589,7 +589,7 @@ public class IssueTrackerClashOperation {
                 "HandleClashVisualClick: ChangeClashIsolateionButKeepEverythingElse",
                 () => ClashHelper.ChangeClashIsolationButKeepEverythingElse(currentClash, clashId));
 
-            SwitchbackHelper.SwitchbackIssue(currentClash, clashId);
+            SwitchbackHelper.SwitchbackIssue(currentClash, clashId, false);
             return ret;
         }
 
@@ -627,7 +627,7 @@ public class IssueTrackerClashOperation {
             var clashId = GetClashID();
             ClashHelper.ApplyClashSectionSettings(currentClash);
 
-            SwitchbackHelper.SwitchbackIssue(currentClash, clashId);
+            SwitchbackHelper.SwitchbackIssue(currentClash, clashId, false);
         }
     }
 

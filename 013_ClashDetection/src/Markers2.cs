@@ -1874,7 +1874,7 @@ public class Markers2 : MonoBehaviour
     }
 
     public void MarkerDoubleClickedInGUI(MarkerComponent component) {
-        SwitchbackHelper.SwitchbackIssue(component.selectedData, null);
+        SwitchbackHelper.SwitchbackIssue(component.selectedData, null, true);
         if(OnMarkerDoubleClickedInGUI != null)
             OnMarkerDoubleClickedInGUI(component);
     }

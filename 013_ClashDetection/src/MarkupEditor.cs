@@ -1582,7 +1582,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUnd
         if (PhotoInteractableFlags.Value)
         {
             currentMode.HandlePhotoMode(true);
-            Singleton<PhotoTaker>.Instance.TakePhoto((result, screenshot) => AddPhoto(result, screenshot), tmpDisableHdForPhoto: true);
+            Singleton<PhotoTaker>.Instance.TakePhoto((result, screenshot) => AddPhoto(result, screenshot), true);
         }
     }
 
