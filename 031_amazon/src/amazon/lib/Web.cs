@@ -105,6 +105,22 @@ namespace amazon.lib
             return EvvirelDomain + MakeMethodString(method, withTicket);
         }
 
+        /// <summary>
+        /// Pages of a project in the web app.
+        /// </summary>
+        public enum ProjectPage
+        {
+            Reports,
+        }
+
+        /// <summary>
+        /// A project's page in the web app, on the configured server: {EvvirelDomain}projects/{id}/{page}.
+        /// </summary>
+        public static string GetProjectPageUrl(string projectId, ProjectPage page)
+        {
+            return EvvirelDomain + "projects/" + Uri.EscapeDataString(projectId ?? "") + "/" + page.ToString().ToLowerInvariant();
+        }
+
         static string GetToken()
         {
             var ticket = UserInfo.CurrentTicket;
