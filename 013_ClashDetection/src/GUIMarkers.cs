@@ -722,7 +722,7 @@ public class GUIMarkers : MonoBehaviour, input2.IToggleConsumer, input2.IConsume
 			return;
 		}
 		if (!ClashTestsRightsHelper.IsEvvirelPlusEnabledOrLocalProject()) {
-			var caption = string.Format(UserText.IssueLocationTagging_NoEvvirelPlusCaption, "", ClashTestsRightsHelper.RevitoPlusRed);
+			var caption = string.Format(UserText.IssueLocationTagging_NoEvvirelPlusCaption, "", ClashTestsRightsHelper.NormeraPlusRed);
 			MessageBoxPopup.Instance.ShowInformation(caption);
 			return;
 		}
