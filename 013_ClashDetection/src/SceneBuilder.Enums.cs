@@ -35,6 +35,10 @@ public sealed partial class SceneBuilder
         ShowAll,
         UnhideAll,
         UnrequireAll,
+        /// <summary>
+        /// The AR/VR mark; documents hold none, and a viewpoint drops it when it is saved.
+        /// </summary>
+        Ghost,
     }
 
     /// <summary>

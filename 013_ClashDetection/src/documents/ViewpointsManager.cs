@@ -10,7 +10,6 @@ using UnityEngine;
 using ralveto;
 using static ralveto.Project;
 using vim;
-using static SceneBuilder.SceneOfViewPoint;
 using static vim.SearchProto;
 using Vector3 = UnityEngine.Vector3;
 using Result = amazon.lib.Result;
@@ -886,7 +885,7 @@ namespace documents
                     // Like all other documents, it should have no AR/VR. However, old incorrect Viewpoints can contain this VOP.
                     for (int i = operations.Count - 1; i >= 0; i--)
                     {
-                        if (operations[i].Op == VisualOpType.Ghost)
+                        if (operations[i].Op == VisualOperationEnum.Ghost)
                         {
                             operations.RemoveAt(i);
                             break;
