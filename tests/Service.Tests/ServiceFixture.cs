@@ -75,9 +75,10 @@ namespace Service.Tests
         public static void WaitFor(Func<bool> done, int seconds = 20)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done() && DateTime.UtcNow < until)
+            bool ok;
+            while (!(ok = done()) && DateTime.UtcNow < until)
                 Thread.Sleep(10);
-            Assert.True(done(), "not in time");
+            Assert.True(ok, "not in time");
         }
     }
 

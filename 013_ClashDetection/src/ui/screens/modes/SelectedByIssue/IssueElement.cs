@@ -62,7 +62,7 @@ namespace ui.screens.modes.SelectedByIssue
 
 		private void HandleDoubleClick() 
 		{
-			SwitchbackHelper.SwitchbackIssue(issue.selectedData);
+			SwitchbackHelper.SwitchbackIssue(issue.selectedData, null, true);
 		}
 
 		private void HandleClick()
