@@ -1,7 +1,6 @@
 using Date.Filter.Serialization;
 using Evvirel.Clashes;
 using aux;
-using SDateOffset = vim.SDateOffset;
 
 namespace Date
 {
@@ -27,6 +26,31 @@ namespace Date
                 case SDateOffset.Units.Days: dateUnits = DateDataUnits.Days; break;
                 case SDateOffset.Units.Weeks: dateUnits = DateDataUnits.Weeks; break;
                 case SDateOffset.Units.Months: dateUnits = DateDataUnits.Months; break;
+                default: dateUnits = DateDataUnits.Days; break;
+            }
+
+            return new DerivativeDateData(days, dateUnits);
+        }
+
+        /// <summary>
+        /// Same mapping as above, for the vim offset type.
+        /// </summary>
+        public static DerivativeDateData GetDateData(this vim.SDateOffset dateOffset)
+        {
+            var days = (int)dateOffset.value;
+            if (dateOffset.value > int.MaxValue || dateOffset.value < int.MinValue)
+            {
+                UnityEngine.Debug.LogErrorFormat($"Date Offset {dateOffset.value} too large, will be truncated to {days}");
+            }
+
+
+            var unit = EnumUtil.FromInt(dateOffset.units, vim.SDateOffset.Units.Days);
+            DateDataUnits dateUnits;
+            switch (unit)
+            {
+                case vim.SDateOffset.Units.Days: dateUnits = DateDataUnits.Days; break;
+                case vim.SDateOffset.Units.Weeks: dateUnits = DateDataUnits.Weeks; break;
+                case vim.SDateOffset.Units.Months: dateUnits = DateDataUnits.Months; break;
                 default: dateUnits = DateDataUnits.Days; break;
             }
 
