@@ -722,6 +722,7 @@ public sealed class Platform : MonoBehaviour
             Debug.Log("Log created in path: " + ralveto.Utils.LogHelper.LogFilePath);
             ralveto.Utils.LogHelper.Cleanup(10485760, () => PlayerPrefs.GetString(lastLogCleanupDateKey, string.Empty), (s) => PlayerPrefs.SetString(lastLogCleanupDateKey, s), true);
         }
+        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
         Log.Write("SQLite3 Version: {0}", SQLite.SQLite3.LibVersionNumber());
     }
 
