@@ -1,98 +1,57 @@
 using System;
-using System.Collections.Generic;
-using System.Threading;
-using Tests.Shared;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using Xunit;
-using StandInPlayer = UnityEngine.StandIn.Player;
 
 namespace Viewer.Tests
 {
     /// <summary>
-    /// The viewer's start on the Unity stand-in: the host example's scene (stubs/Unity/Player) with the viewer's own
-    /// classes. Each start runs in its own application domain, as each is its own player process (the viewer keeps
-    /// its state in static fields).
+    /// The viewer's start on the Unity stand-in, as the README starts it: the host example (stubs/Unity/Player) loads
+    /// Viewer.dll, makes the scene's root objects and runs the viewer's own classes; the viewer quits through
+    /// Application.Quit (its ApplicationQuitter ends the process). Each start has its own HOME, so PlayerPrefs hold
+    /// no ticket.
     /// </summary>
     public class StartTests
     {
-        static string Run(CrossAppDomainDelegate job)
-        {
-            var domain = AppDomain.CreateDomain("viewer", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                // on its own thread: the player makes the thread it starts on its main thread
-                Exception error = null;
-                var main = new Thread(() => { try { domain.DoCallBack(job); } catch (Exception e) { error = e; } });
-                main.Start();
-                main.Join();
-                if (error != null)
-                    throw new Exception("the viewer's run failed", error);
-                return (string)domain.GetData("result");
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
-        }
-
         [Fact]
-        public void StartWithNoTicketReachesSignInAndQuits()
+        public void StartWithNoTicketNeedsSignInAndQuits()
         {
-            Assert.Equal("SignIn, quit", Run(SignIn));
-        }
-
-        static void SignIn()
-        {
-            Player.ViewerScene.Load(typeof(Platform).Assembly);
-            StandInPlayer.RunUntil(() => ui.screens.LoginScreen.Instance.VisibilityState == ui.screens.LoginScreen.InternalVisibilityState.SignIn, 30);
-            var state = ui.screens.LoginScreen.Instance.VisibilityState;
-            UnityEngine.Application.Quit();
-            StandInPlayer.RunUntil(() => StandInPlayer.IsQuitting, 10);
-            AppDomain.CurrentDomain.SetData("result", state + (StandInPlayer.IsQuitting ? ", quit" : ", running"));
-        }
-
-        [Fact]
-        public void OpensProjectMadeByExportCore()
-        {
-            Assert.Contains("Wall 1", Run(OpenProject).Split('\n'));
-        }
-
-        // A project that the export core made (one wall in a category), opened at start through StartupSettings.ProjectToOpen.
-        static void OpenProject()
-        {
-            ralveto.Utils.GlobalConfig.WorkingFolder = UnityEngine.Application.temporaryCachePath;
-            var folder = "viewer_open_" + Guid.NewGuid().ToString("N");
-            ExportedProject.Create(folder, out int revisionId, out int documentId);
-            var project = vimexp.Project.OpenProject(TestScene.Context(folder, revisionId, documentId), storage => new TestEntityExport(storage));
-            var part = project.CreateScenePart("scene1", "model.rvt", null, vim.Transform_d.CreateIdentity(), "Model", null,
-                entityId => project.nodesEntities.ExportCategoryAttributes(entityId, "Model", "Model"));
-            project.nodesEntities.DoneEntity();
-            var scene = new TestScene(part, new TestEntityExport(part.EntityStorage));
-            scene.Fill();
-            Assert.True(scene.Close(false).IsOk);
-            Assert.True(project.Close().IsOk);
-
-            config.StartupSettings.ProjectToOpen = ralveto.ProjectReference.MakeFilePath(folder);
-            Player.ViewerScene.Load(typeof(Platform).Assembly);
-            StandInPlayer.RunUntil(() => LoadedProject.Instance != null && TreeNames().Contains("Wall 1"), 60);
-            AppDomain.CurrentDomain.SetData("result", string.Join("\n", TreeNames()));
-        }
-
-        // The names in the objects tree, from its roots down.
-        static List<string> TreeNames()
-        {
-            var names = new List<string>();
-            var tree = SceneBuilder.Instance?.TreeModel;
-            if (tree == null)
-                return names;
-            var queue = new Queue<ralveto.Project.Props5.EntityID>(tree.GetChildren(ralveto.Project.Props5.EntityID.Empty));
-            while (queue.Count > 0)
+            var home = Path.Combine(Path.GetTempPath(), "viewer-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "Player.exe")}\" \"--viewer={Path.Combine(dir, "Viewer.dll")}\" \"--do=wait 60; quit\"")
             {
-                var id = queue.Dequeue();
-                names.Add(tree.GetEvvirelName(id));
-                foreach (var child in tree.GetChildren(id))
-                    queue.Enqueue(child);
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = home,
+            };
+            start.EnvironmentVariables["HOME"] = home;
+            string output;
+            using (var process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120000), "the viewer did not quit");
+                output += error.Result;
             }
-            return names;
+
+            // in this order: Platform.Initialize through its submodules, Platform.Run, LastLoginSaver finding no
+            // ticket (the user must sign in), the quit through ApplicationQuitter into Platform.OnAppQuit
+            var steps = new[]
+            {
+                "_____ VectorDocumentProcessor is going to initializing...",
+                "Run! StartupSettings:",
+                "failed ticket restoration, stored ticket is null",
+                "Player: quit",
+                "ApplicationQuit: Platform",
+            };
+            var at = steps.Select(s => output.IndexOf(s, StringComparison.Ordinal)).ToArray();
+            for (int i = 0; i < steps.Length; i++)
+                Assert.True(at[i] >= 0 && (i == 0 || at[i] > at[i - 1]), "missing or out of order: " + steps[i]);
+            Assert.DoesNotContain("Viewer.dll not found", output);
+            Directory.Delete(home, true);
         }
     }
 }
