@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 
 namespace UnityEngine
@@ -352,7 +354,7 @@ namespace UnityEngine
 		public static Object Load(string path, Type systemTypeInstance)
 		{
 			// The DynamicUI/<type> window prefabs are missing art: a blank prefab (an asset, not in the scene) carrying
-			// that component, nothing more.
+			// that component, its serialized controls blank objects (BlankControls), nothing more.
 			if (path.StartsWith("DynamicUI/", StringComparison.Ordinal) && typeof(Component).IsAssignableFrom(systemTypeInstance) && !systemTypeInstance.IsAbstract)
 			{
 				if (!placeholderPrefabs.TryGetValue(path, out var prefab) || !prefab)
@@ -360,6 +362,7 @@ namespace UnityEngine
 					var go = new GameObject(path.Substring("DynamicUI/".Length), true);
 					GameObject.s_All.Remove(go);
 					prefab = go.AddComponentInternal(systemTypeInstance, false);
+					BlankControls(prefab, prefab, 0);
 					placeholderPrefabs[path] = prefab;
 				}
 				return prefab;
@@ -367,6 +370,44 @@ namespace UnityEngine
 			Debug.LogWarning("Resources.Load: no asset at '" + path + "' (" + systemTypeInstance.Name + ")");
 			return null;
 		}
+		// What the missing prefab's deserialisation would give: each null serialized field of a component or GameObject
+		// type refers to a blank child object carrying that component (the project's own components, and the serializable
+		// classes that they hold, get theirs in turn).
+		static void BlankControls(object target, Component component, int depth)
+		{
+			if (depth > 3) return;
+			for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(object); type = type.BaseType)
+				foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					var fieldType = field.FieldType;
+					if (field.IsInitOnly || field.IsNotSerialized || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true)))
+						continue;
+					var value = field.GetValue(target);
+					if (value != null && !(value is Object) && fieldType.IsClass && fieldType.IsSerializable && fieldType.Assembly != typeof(object).Assembly)
+						BlankControls(value, component, depth + 1);
+					if (value != null || !(fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType)))
+						continue;
+					// an abstract field type holds a subclass in the prefab: the one named as the field, else the first
+					if (fieldType.IsAbstract && (fieldType = ConcreteTypes(component.GetType().Assembly).Concat(ConcreteTypes(fieldType.Assembly)).Where(fieldType.IsAssignableFrom)
+						.OrderBy(t => !string.Equals(t.Name, field.Name.TrimStart('_'), StringComparison.OrdinalIgnoreCase)).FirstOrDefault()) == null)
+						continue;
+					var go = new GameObject(field.Name, true);
+					GameObject.s_All.Remove(go);
+					go.transform.SetParentInternal(component.transform, false);
+					var blank = typeof(Transform).IsAssignableFrom(fieldType) ? go.transform : fieldType == typeof(GameObject) ? null : go.AddComponentInternal(fieldType, false);
+					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
+					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
+				}
+		}
+
+		static IEnumerable<Type> ConcreteTypes(Assembly assembly)
+		{
+			Type[] types;
+			try { types = assembly.GetTypes(); }
+			catch (ReflectionTypeLoadException e) { types = e.Types; }
+			return types.Where(t => t != null && !t.IsAbstract && !t.ContainsGenericParameters);
+		}
+
 		public static T[] LoadAll<T>(string path) where T : Object => new T[0];
 		public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { asset = Load(path, typeof(T)) };
 		public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
