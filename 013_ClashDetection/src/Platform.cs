@@ -463,6 +463,9 @@ public sealed class Platform : MonoBehaviour
         {
             OpenPassedProject();
         }
+        // With no project to open, the start action shows the projects gallery; with no ticket it asks for sign-in.
+        else if (Initialized && config.StartupSettings.StartUpAction == config.StartupSettings.StartUpActionEnum.ShowProjectsWindow && ui.screens.gallery.mvc.ProjectsScreen.Instance != null)
+            Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN;
     }
 
     IEnumerator CheckDorviLin()

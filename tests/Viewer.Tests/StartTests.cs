@@ -38,12 +38,15 @@ namespace Viewer.Tests
             }
 
             // in this order: Platform.Initialize through its submodules, Platform.Run, LastLoginSaver finding no
-            // ticket (the user must sign in), the quit through ApplicationQuitter into Platform.OnAppQuit
+            // ticket, the start action showing the projects gallery, whose lack of a ticket brings up the sign-in
+            // screen (LoginScreen, on blank controls), the quit through ApplicationQuitter into Platform.OnAppQuit
             var steps = new[]
             {
                 "_____ VectorDocumentProcessor is going to initializing...",
                 "Run! StartupSettings:",
                 "failed ticket restoration, stored ticket is null",
+                "Logic changes state: INITIALIZATiON => PROJECTS_GALLERY_SCREEN",
+                "instantiate ui.screens.LoginScreen",
                 "Player: quit",
                 "ApplicationQuit: Platform",
             };
@@ -51,6 +54,8 @@ namespace Viewer.Tests
             for (int i = 0; i < steps.Length; i++)
                 Assert.True(at[i] >= 0 && (i == 0 || at[i] > at[i - 1]), "missing or out of order: " + steps[i]);
             Assert.DoesNotContain("Viewer.dll not found", output);
+            Assert.DoesNotContain("at ui.screens.LoginScreen.Awake ()", output);
+            Assert.DoesNotContain("at ui.screens.LoginScreen.Start ()", output);
             Directory.Delete(home, true);
         }
     }
