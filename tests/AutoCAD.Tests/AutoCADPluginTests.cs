@@ -116,22 +116,7 @@ namespace AutoCAD.Tests
                 sheetFolder = prj.GetSheetFolderPath();
             }
             // The service's preview generator makes each printed sheet's thumbnail; it isn't running here.
-            var printed = new List<string>();
-            bool exporting = true;
-            var previews = new Thread(() =>
-            {
-                while (Volatile.Read(ref exporting))
-                {
-                    foreach (var pdf in Directory.Exists(sheetFolder) ? Directory.GetFiles(sheetFolder, "*.pdf") : new string[0])
-                        if (!printed.Contains(pdf) && Directory.Exists(Path.Combine(sheetFolder, ".thumbnails")))
-                        {
-                            printed.Add(pdf);
-                            File.WriteAllBytes(Path.Combine(sheetFolder, ".thumbnails", Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
-                        }
-                    Thread.Sleep(20);
-                }
-            });
-            previews.Start();
+            var previews = new global::Tests.Shared.SheetPreviews(sheetFolder, makeFolder: false);
             try
             {
                 var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
@@ -139,16 +124,15 @@ namespace AutoCAD.Tests
             }
             finally
             {
-                Volatile.Write(ref exporting, false);
-                previews.Join();
+                previews.Dispose();
                 ACSMCOMPONENTS23Lib.AcSmSheetSetMgr.Open.Remove(sheetSet);
                 Autodesk.ProcessPower.PlantInstance.PlantApplication.SetCurrentProject(null);
                 Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current.RoamableRootFolder = "AutoCAD";
             }
 
             // each plotted on its layout's paper (A3 landscape, in points); the sheets' drawings closed again
-            Assert.Equal(3, printed.Count);
-            Assert.All(printed.Select(File.ReadAllText), pdf => { Assert.StartsWith("%PDF-", pdf); Assert.Contains("/MediaBox [0 0 1190.55 841.89]", pdf); });
+            Assert.Equal(3, previews.Printed.Count);
+            Assert.All(previews.Printed.Select(File.ReadAllText), pdf => { Assert.StartsWith("%PDF-", pdf); Assert.Contains("/MediaBox [0 0 1190.55 841.89]", pdf); });
             Assert.DoesNotContain(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager, d => d.Name == sheetDwg || d.Name.EndsWith("P-101.dwg"));
             Assert.Same(host.Doc, Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
             using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using Autodesk.Revit.DB;
 using Microsoft.Win32;
 using Xunit;
@@ -32,23 +30,7 @@ namespace Revit.Tests
                 sheetFolder = prj.GetSheetFolderPath();
             }
             // The service's preview generator makes each printed sheet's thumbnail; it isn't running here.
-            var printed = new List<string>();
-            bool exporting = true;
-            var previews = new Thread(() =>
-            {
-                while (Volatile.Read(ref exporting))
-                {
-                    foreach (var pdf in Directory.Exists(sheetFolder) ? Directory.GetFiles(sheetFolder, "*.pdf") : new string[0])
-                        if (!printed.Contains(pdf))
-                        {
-                            printed.Add(pdf);
-                            Directory.CreateDirectory(Path.Combine(sheetFolder, ".thumbnails"));
-                            File.WriteAllBytes(Path.Combine(sheetFolder, ".thumbnails", Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
-                        }
-                    Thread.Sleep(20);
-                }
-            });
-            previews.Start();
+            var previews = new global::Tests.Shared.SheetPreviews(sheetFolder, makeFolder: true);
             try
             {
                 var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
@@ -56,14 +38,13 @@ namespace Revit.Tests
             }
             finally
             {
-                Volatile.Write(ref exporting, false);
-                previews.Join();
+                previews.Dispose();
                 host.OnRevitThread(() => host.Doc.Delete(sheet.Id));
                 if (!hadAdobe)
                     Registry.CurrentUser.DeleteSubKeyTree(@"Software\Adobe", false);
             }
             // the sheet printed alone, one page of its title block's size (2 x 1 ft, in points)
-            var pdfText = File.ReadAllText(Assert.Single(printed));
+            var pdfText = File.ReadAllText(Assert.Single(previews.Printed));
             Assert.StartsWith("%PDF-", pdfText);
             Assert.Contains("/Count 1 ", pdfText);
             Assert.Contains("/MediaBox [0 0 1728 864]", pdfText);

@@ -340,29 +340,13 @@ namespace Tekla.Tests
                 sheetFolder = prj.GetSheetFolderPath();
             }
             // The service's preview generator makes each printed sheet's thumbnail; it isn't running here.
-            var printed = new List<string>();
-            bool exporting = true;
-            var previews = new Thread(() =>
-            {
-                while (Volatile.Read(ref exporting))
-                {
-                    foreach (var pdf in Directory.Exists(sheetFolder) ? Directory.GetFiles(sheetFolder, "*.pdf") : new string[0])
-                        if (!printed.Contains(pdf) && Directory.Exists(Path.Combine(sheetFolder, ".thumbnails")))
-                        {
-                            printed.Add(pdf);
-                            File.WriteAllBytes(Path.Combine(sheetFolder, ".thumbnails", Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
-                        }
-                    Thread.Sleep(20);
-                }
-            });
-            previews.Start();
+            var previews = new global::Tests.Shared.SheetPreviews(sheetFolder, makeFolder: false);
             var answer = Export(args);
-            Volatile.Write(ref exporting, false);
-            previews.Join();
+            previews.Dispose();
             Assert.True(answer.res == 0, answer.error_message);
 
             // only the selected drawing was printed, brought up to date first and closed after
-            Assert.StartsWith("%PDF-", File.ReadAllText(Assert.Single(printed)));
+            Assert.StartsWith("%PDF-", File.ReadAllText(Assert.Single(previews.Printed)));
             Assert.Equal(Tekla.Structures.Drawing.DrawingUpToDateStatus.DrawingIsUpToDate, plan.UpToDateStatus);
             Assert.Null(new Tekla.Structures.Drawing.DrawingHandler().GetActiveDrawing());
             using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
