@@ -197,7 +197,8 @@ namespace UnityEngine
 			return go;
 		}
 
-		static void RemapFields(Component comp, Dictionary<Object, Object> map)
+		// comp: a component, or a serializable class it holds (the clone gets its own copy, as the serializer gives it)
+		static void RemapFields(object comp, Dictionary<Object, Object> map, int depth = 0)
 		{
 			for (var type = comp.GetType(); type != null && type != typeof(Component); type = type.BaseType)
 			{
@@ -205,7 +206,14 @@ namespace UnityEngine
 				foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
 					var value = f.GetValue(comp);
-					if (value is Object o)
+					if (value != null && !(value is Object) && f.FieldType.IsClass && f.FieldType.IsSerializable && f.FieldType.Assembly != typeof(object).Assembly
+						&& !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && depth < 10)
+					{
+						var copy = s_MemberwiseClone.Invoke(value, null);
+						RemapFields(copy, map, depth + 1);
+						f.SetValue(comp, copy);
+					}
+					else if (value is Object o)
 					{
 						if (map.TryGetValue(o, out var mapped)) f.SetValue(comp, mapped);
 					}
@@ -226,6 +234,8 @@ namespace UnityEngine
 				}
 			}
 		}
+
+		static readonly MethodInfo s_MemberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
 		internal virtual void OnCloned() { m_Destroyed = false; }
 	}

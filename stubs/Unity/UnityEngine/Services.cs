@@ -375,7 +375,7 @@ namespace UnityEngine
 		// classes that they hold, get theirs in turn).
 		static void BlankControls(object target, Component component, int depth)
 		{
-			if (depth > 3) return;
+			if (depth > 4) return;
 			for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(object); type = type.BaseType)
 				foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
