@@ -363,6 +363,8 @@ namespace UnityEngine
 					GameObject.s_All.Remove(go);
 					prefab = go.AddComponentInternal(systemTypeInstance, false);
 					BlankControls(prefab, prefab, 0);
+					// a window is saved hidden (its iGUI holder disabled): the viewer shows it when it is needed
+					foreach (var holder in go.GetComponents<Behaviour>()) if (holder != prefab && holder.GetType().Namespace == "iGUI") holder.enabled = false;
 					placeholderPrefabs[path] = prefab;
 				}
 				return prefab;
