@@ -83,14 +83,20 @@ namespace Player
 					StandInPlayer.Run(parts.Length > 1 ? int.Parse(parts[1]) : 1);
 					break;
 				case "click":
-					foreach (var handler in Find(parts[1]).GetComponents<IPointerClickHandler>())
+					var clicked = Find(parts[1]);
+					foreach (var handler in clicked.GetComponents<IPointerClickHandler>())
 						handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+					// an iGUI element (no uGUI handler; blank controls are not laid out to be hit) gets its click callbacks
+					if (clicked.GetComponents<IPointerClickHandler>().Length == 0) clicked.SendMessage("FireOnClick", SendMessageOptions.DontRequireReceiver);
 					StandInPlayer.Frame();
 					break;
 				case "type":
-					var field = Find(parts[1]).GetComponent<InputField>();
-					field.text = parts.Length > 2 ? parts[2] : string.Empty;
-					field.onEndEdit.Invoke(field.text);
+					var typed = Find(parts[1]);
+					var field = typed.GetComponent<InputField>();
+					var text = parts.Length > 2 ? parts[2] : string.Empty;
+					if (field != null) { field.text = text; field.onEndEdit.Invoke(field.text); }
+					// an iGUI text control (no uGUI field) takes the text as typing leaves it: its Value
+					else typed.SendMessage("set_Value", text, SendMessageOptions.DontRequireReceiver);
 					StandInPlayer.Frame();
 					break;
 				case "key":
