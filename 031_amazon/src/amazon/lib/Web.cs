@@ -372,10 +372,22 @@ namespace amazon.lib
         }
 
         /// <summary>
-        /// The cloud's regions (entry 0 auto-detect); set from the server's region list, null
-        /// while it is not known.
+        /// The cloud's regions (entry 0 auto-detect); unless a region list is set, the one region
+        /// is the configured server (EvvirelDomain).
         /// </summary>
-        public static ServerNodes ServersList { get; set; }
+        public static ServerNodes ServersList
+        {
+            get { return serversList ?? (serversList = ConfiguredRegions()); }
+            set { serversList = value; }
+        }
+        static ServerNodes serversList;
+
+        static ServerNodes ConfiguredRegions()
+        {
+            var uri = new Uri(EvvirelDomain);
+            var api = new UserInfo.ServerInfo { id = "api", host = uri.Host, port = uri.Port, protocol = uri.Scheme };
+            return new ServerNodes { all_nodes = new List<ServerNode> { new ServerNode { id = "auto", name = uri.Host, services = new Urls { api = api } } } };
+        }
 
         public static void GetServersList(ref ServerNodes nodes)
         {
@@ -929,6 +941,9 @@ namespace amazon.lib
             method = null;
             ChangeRegion(region);
             var data = Request(Methods.userLogin, out resInfo, "email", userName, "password", new string(password));
+            // The server refuses a wrong e-mail and password pair; the sign-in screen tells it as ERR_WRONG_PASSW.
+            if (resInfo.res == Result.PermissionDenied)
+                resInfo = new ResultInfo(Result.ERR_WRONG_PASSW, resInfo.info);
             if (!resInfo.IsOk || data == null)
                 return null;
             if (data.TryGetValue("key", out key) && data.TryGetValue("method", out method))
