@@ -8,7 +8,8 @@ using ClientS3Mobile = amazon.lib.WebStorage.ClientS3Sharp;
 
 /// <summary>
 /// Routes the library factories to the uploader-based wrappers; Configure must run before any
-/// request or socket is created.
+/// request or socket is created. Without the service (RunDorviLin off) the libraries' own
+/// requests are used.
 /// </summary>
 public class WebWrap
 {
@@ -16,14 +17,14 @@ static public void Configure()
 {
 	ralveto.WebRequestSimpleFactory.External=()=>
 	{
-		return new WebRequestSimpleWrapUploader(DorviLin.ViewerMaster.Instance);
+		return DorviLin.ViewerMaster.Instance == null ? null : new WebRequestSimpleWrapUploader(DorviLin.ViewerMaster.Instance);
 	};
 	amazon.lib.WebRequestWrapFactory.External=(url)=>
 	{
 		if (url.StartsWith("file://",StringComparison.InvariantCultureIgnoreCase)) {
 			return new WebRequestWrapFile();
 		}
-		return new WebRequestWrapUploader(DorviLin.ViewerMaster.Instance);
+		return DorviLin.ViewerMaster.Instance == null ? null : new WebRequestWrapUploader(DorviLin.ViewerMaster.Instance);
 	};
 	amazon.lib.WebSocketWrap.WebSocketWrapFactory.External=(url)=>
 	{
