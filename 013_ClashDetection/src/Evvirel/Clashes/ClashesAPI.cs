@@ -10,7 +10,7 @@ namespace Evvirel.Clashes
 {
     public partial class ClashesAPI {
 
-        static private ClashesAPI instance;
+        static private ClashesAPI instance = new ClashesAPI();
 
 		private const float WAIT_FOR_SCREENSHOT_IN_SEC = 2.0f;
 		private static EventedProperty<RectOffsetStruct> cameraConnection;
