@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ClashDetection;
+using ClashDetection.IgnoreClashes;
+using ClashDetection.ResultsPanel;
+using Evvirel.Clashes;
+using Xunit;
+using static Evvirel.Clashes.ClashesAPI;
+using SetRef = ralveto.Project.Props5.Search.SetRef;
+
+namespace Viewer.Tests
+{
+    /// <summary>
+    /// Clash detection (issue 21) through the viewer's own classes, in-process: the clashes API the clash tests
+    /// window works on, the results panel's rows when one clash of a group is ignored, a clash made into an
+    /// issue's clash item, and the ignore rules as a test keeps them for the scene's run.
+    /// </summary>
+    public class ClashTests
+    {
+        [Fact]
+        public void ClashTestsOpenOnlyForACloudProject()
+        {
+            // A project made on this machine: the clashes API refuses it (clash tests live in the cloud), and a
+            // test can't be made while no project is open.
+            var folder = Path.Combine(Path.GetTempPath(), "clashes-" + Guid.NewGuid().ToString("N"));
+            var project = ralveto.Project.OpenRawFolderStorage(folder);
+            var api = ClashesAPI.Instance;
+
+            Assert.Equal(amazon.lib.Result.ROModeForbidden, api.OpenProject(project).res);
+            Assert.False(api.IsOpen());
+            var created = api.CreateTest("Walls x Columns", out var test);
+            Assert.Equal(amazon.lib.Result.Canceled, created.res);
+            Assert.Null(test);
+            Assert.False(api.IsEnableCreateTest());
+        }
+
+        [Fact]
+        public void IgnoringClashesOfAGroup()
+        {
+            // Two clashes found together in one group: ignoring one approves it alone and the group still clashes
+            // (one clash left); ignoring the other approves the group; taking one back reopens it.
+            // the account service the rows name the approving user by (a window the scene loads on demand)
+            if (UnityEngine.Object.FindObjectOfType<services.AccountController>(true) == null)
+                new UnityEngine.GameObject("AccountController").AddComponent<services.AccountController>();
+            var clashA = new Clash(new SClash { GUID = Guid.NewGuid(), Name = "Wall x Column", Number = 2 }) { IsClashing = true };
+            var clashB = new Clash(new SClash { GUID = Guid.NewGuid(), Name = "Wall x Beam", Number = 3 }) { IsClashing = true };
+            var groupData = new Group(new SGroup { GUID = Guid.NewGuid() });
+            var group = ClashDetectionGroupDataWrapper.Spawn();
+            group.SetClashGroup(groupData, default);
+            var rowA = ClashDetectionDataWrapper.Spawn();
+            rowA.SetClash(clashA, default);
+            var rowB = ClashDetectionDataWrapper.Spawn();
+            rowB.SetClash(clashB, default);
+            group.AddChild(rowA);
+            group.AddChild(rowB);
+            group.RecalculateReviewState();
+            Assert.Equal(eClashState.Clashing, group.ClashingState);
+            Assert.Equal(2, group.ClashesCount);
+            Assert.Equal(groupData.GUID, clashA.GroupGUID);
+
+            rowA.SetIsIgnored(true);
+            group.RecalculateReviewState();
+            Assert.True(clashA.IsApproved);
+            Assert.False(clashB.IsApproved);
+            Assert.Equal(eClashState.Approved, rowA.ClashingState);
+            Assert.Equal(eClashState.Clashing, group.ClashingState);
+            Assert.Equal(1, group.ClashesCount);
+            Assert.Equal(ClashReviewStatus.NOT_REVIEWED, groupData.ReviewStatus);
+
+            rowB.SetIsIgnored(true);
+            group.RecalculateReviewState();
+            Assert.Equal(eClashState.Approved, group.ClashingState);
+            Assert.Equal(ClashReviewStatus.APPROVED, groupData.ReviewStatus);
+
+            rowA.SetIsIgnored(false);
+            group.RecalculateReviewState();
+            Assert.False(clashA.IsApproved);
+            Assert.Equal(eClashState.Clashing, group.ClashingState);
+            Assert.Equal(ClashReviewStatus.NOT_REVIEWED, groupData.ReviewStatus);
+        }
+
+        [Fact]
+        public void AClashBecomesAnIssuesClashItem()
+        {
+            // The issue made from a clash carries its number in its name, its objects, centre and where it is;
+            // of its state only first-object, clashing and approved go with it (not its review status or "new").
+            var clash = new Clash(new SClash
+            {
+                GUID = Guid.NewGuid(), Name = "Duct x Beam", Number = 42, Level = "Level 2",
+                sceneBindUniqueIdA = 7, geometryA_evvirel_id = 11, sceneBindUniqueIdB = 8, geometryB_evvirel_id = 12,
+                Center = new SCenter { Abs = new vim.Vector3d(1, 2, 3) }
+            });
+            clash.IsClashing = true;
+            clash.IsNew = true;
+            clash.ReviewStatus = ClashReviewStatus.REVIEWED;
+
+            var item = clash.NewRClashItem(true);
+            Assert.Equal("Duct x Beam [42]", item.Name);
+            Assert.Equal("Duct x Beam", clash.NewRClashItem(false).Name);
+            Assert.Equal(42, item.Number);
+            Assert.Equal(1L << 3, item.state);
+            Assert.Equal(7UL, item.sceneBindUniqueIdA);
+            Assert.Equal(12UL, item.geometryB_evvirel_id);
+            Assert.Equal(3, item.center.Abs.z);
+            Assert.Equal("Level 2", item.Level);
+        }
+
+        [Fact]
+        public void IgnoreRulesAsTheSceneReadsThem()
+        {
+            // The ignore clashes popup's data: sets ignored on both sides, as A only, as B only (rule types 0, 1,
+            // 2 that the scene's run excludes), no rule for an empty side, then a same-set rule (type 4).
+            var walls = new SetRef(Guid.NewGuid(), new List<string> { "Walls" });
+            var doors = new SetRef(Guid.NewGuid(), new List<string> { "Doors" });
+            var rule = new SClashesTestRule { NotCollideInSameModel = true, IgnoreDublicates = true };
+            var data = new IgnoreClashesData(rule);
+            Assert.True(data.IgnoreBothObjectsInSameModel);
+            Assert.True(data.IgnoreDuplicates);
+            Assert.False(data.IgnoreRooms);
+            data.BothObjectsSets.Add(walls);
+            data.ObjectsBSets.Add(doors);
+            data.Rules.Add(new IgnoreClashesRuleData { Type = eRuleType.SameSet, SearchSets = new[] { doors } });
+
+            var rules = data.BuildIgnoreRules();
+            Assert.Equal(3, rules.Count);
+            Assert.Equal(0, rules[0].RuleType);
+            Assert.Same(walls, rules[0].SearchSets[0]);
+            Assert.Equal(2, rules[1].RuleType);
+            Assert.Same(doors, rules[1].SearchSets[0]);
+            Assert.Equal(ClashTestIgnoreRule.eType.SameSet, rules[2].RuleType);
+            Assert.Same(doors, rules[2].SearchSets[0]);
+        }
+    }
+}
