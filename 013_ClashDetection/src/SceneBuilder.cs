@@ -745,8 +745,8 @@ public sealed partial class SceneBuilder {
   private bool lastSSAO = false;
 
   private Plane _clippingPlane;
-  private ClippingBox _clippingBox;
-  private List<Plane> _clippingBoxPlanes;
+  private ClippingBox _clippingBox = new ClippingBox();
+  private List<Plane> _clippingBoxPlanes = new List<Plane>(new Plane[6]);
   public Plane[] test_clash_planes;
   private float clippingHighlightThickness;
 
