@@ -1,0 +1,67 @@
+using RulerSystem;
+using settings;
+using UnityEngine;
+using Xunit;
+
+namespace Viewer.Tests
+{
+    /// <summary>
+    /// Views and measuring (issue 21): the 3D ruler's label, the section cuts handed to the renderer, viewpoints.
+    /// In-process through the viewer's own classes where they need no scene.
+    /// </summary>
+    public class ViewsTests
+    {
+        static Paramerters Settings()
+        {
+            if (Object.FindObjectOfType<SettingsService>() == null)
+                new GameObject("SettingsService").AddComponent<SettingsService>();
+            return SettingsService.Instance.CurrentSettings;
+        }
+
+        [Fact]
+        public void RulerLabelShowsTheDistanceOfTwoPointsInTheLinearUnits()
+        {
+            var settings = Settings();
+            var ruler = new GameObject("ruler").AddComponent<Ruler>();
+
+            // one point: nothing to show yet
+            ruler.SetOnePoint(new Vector3(1f, 2f, 3f), Vector3.up);
+            Assert.False(ruler.TextIsEnabled);
+
+            // the viewer's lengths are feet: 3-4-5 feet apart
+            ruler.SetTwoPoints(new Endpoint(new Vector3(1f, 2f, 3f)), new Endpoint(new Vector3(4f, 6f, 3f)));
+            Assert.True(ruler.TextIsEnabled);
+            settings.LinearUnits = UnitsEnum.Meters;
+            settings.DecimalPrecision = MeterAccuracyEnum.METER_0001;
+            Assert.Equal("1.524 m", ruler.DisplayValue);
+            settings.LinearUnits = UnitsEnum.Feet_And_Inches;
+            settings.FractionPrecision2 = FeetAccuracyEnum.FEET_INCH_16;
+            Assert.Equal("5'", ruler.DisplayValue);
+        }
+
+        [Fact]
+        public void SectionBoxAndPlaneGoToTheRendererAsTheirPlanes()
+        {
+            Settings();
+            var builder = new SceneBuilder();
+
+            // a box 2 x 4 x 6 around (1, 2, 3), as SectionBoxModel hands it over: each axis a normal and the two
+            // offsets of its faces
+            builder.SetClippingCube(Vector3.right, -2f, 0f, Vector3.up, -4f, 0f, Vector3.forward, -6f, 0f, true);
+            Assert.True(builder.Clipping && builder.IsSectionClipping && builder.IsClippingCube);
+            var planes = builder.clippingBoxPlanes;
+            Assert.Equal(6, planes.Count);
+            Assert.Equal(new Plane(Vector3.right, -2f), planes[0]);
+            Assert.Equal(new Plane(-Vector3.right, 0f), planes[1]);
+            Assert.Equal(new Plane(Vector3.up, -4f), planes[2]);
+            Assert.Equal(new Plane(Vector3.down, 0f), planes[3]);
+            Assert.Equal(new Plane(Vector3.forward, -6f), planes[4]);
+            Assert.Equal(new Plane(Vector3.back, 0f), planes[5]);
+
+            // a section plane replaces the box
+            builder.SetClippingPlane(Vector3.up, -1.5f, true);
+            Assert.False(builder.IsClippingCube);
+            Assert.Equal(new Plane(Vector3.up, -1.5f), builder.ClippingPlane);
+        }
+    }
+}
