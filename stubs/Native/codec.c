@@ -1,8 +1,8 @@
 /* Stand-in for codec.dll, the ffmpeg-based video encoder that the viewer's AVIMaker P/Invokes
  * (av_vim_init_encoder, av_vim_encode, av_vim_close_file). It writes the frames it is given as an
  * uncompressed AVI (24-bit DIB frames, 30 frames a second) to the named file; the bit rate asks for
- * nothing here and the sound file is not muxed. A frame is width x height RGB bytes, rows from the
- * bottom up as the viewer reads them from the screen. Answers 0 for success, < 0 for an error. */
+ * nothing here and the sound file is not muxed. A frame is width x height BGR bytes, the top row first, as
+ * VideoTrackExporter's EncodeColor gives it. Answers 0 for success, < 0 for an error. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -55,13 +55,8 @@ int av_vim_encode(const uint8_t *in_buffer)
     }
     index_offsets[frames++] = (uint32_t)(ftell(file) - (moviStart + 4));
     tag("00db"); u32(stride() * height);
-    for (int y = 0; y < height; y++) {
-        const uint8_t *src = in_buffer + (size_t)y * width * 3;
-        for (int x = 0; x < width; x++) { /* RGB to the DIB's BGR */
-            row[x * 3] = src[x * 3 + 2];
-            row[x * 3 + 1] = src[x * 3 + 1];
-            row[x * 3 + 2] = src[x * 3];
-        }
+    for (int y = height - 1; y >= 0; y--) { /* a DIB holds its rows from the bottom up */
+        memcpy(row, in_buffer + (size_t)y * width * 3, (size_t)width * 3);
         fwrite(row, 1, stride(), file);
     }
     return ferror(file) ? -3 : 0;
