@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Text;
+using UnityEngine;
+using Xunit;
+using Host = UnityEngine.StandIn.Player;
+
+namespace Viewer.Tests
+{
+    /// <summary>
+    /// The viewer's output (issue 21): a video track exported to a movie file and a screenshot, through the viewer's
+    /// own classes in-process on the Unity stand-in's player loop. The stand-in's camera renders nothing, so the
+    /// pixels are blank; the files are the viewer's.
+    /// </summary>
+    [Collection("in-process viewer")]
+    public class OutputTests
+    {
+        static GameObject mainCamera;
+
+        // The scene objects the exporter and the tracking model look up: the 3D camera ("MainCamera") in its head under
+        // the cursor controller (the rig UnityHelpers moves), the camera controller holding it, the tracking presenter
+        // (whose framerate the exporter takes in its Awake), the settings. Behaviours whose frame work needs the whole
+        // scene are kept inactive or disabled: only found, as Singleton finds them.
+        static Camera SceneCamera(double framerate)
+        {
+            if (mainCamera == null)
+            {
+                var rig = new GameObject("CameraCursorController");
+                rig.AddComponent<CameraCursorController>().enabled = false;
+                var head = new GameObject("CameraHead");
+                head.transform.SetParent(rig.transform, false);
+                mainCamera = new GameObject("MainCamera");
+                mainCamera.transform.SetParent(head.transform, false);
+                mainCamera.AddComponent<Camera>();
+                var controller = new GameObject("AdvancedCamera");
+                controller.SetActive(false);
+                controller.AddComponent<AdvancedCamera>().controlledCamera = mainCamera.GetComponent<Camera>();
+                new GameObject("TrackingPresenter").AddComponent<TrackingPresenter>();
+                new GameObject("SettingsService").AddComponent<SettingsService>();
+            }
+            aux.Singleton<TrackingPresenter>.Instance.framerate = framerate;
+            return mainCamera.GetComponent<Camera>();
+        }
+
+        static int ReadInt(byte[] data, int at) => BitConverter.ToInt32(data, at);
+
+        static int CountChunks(byte[] data, string tag)
+        {
+            int count = 0;
+            var bytes = Encoding.ASCII.GetBytes(tag);
+            for (int i = 0; i + 4 <= data.Length; i++)
+                if (data[i] == bytes[0] && data[i + 1] == bytes[1] && data[i + 2] == bytes[2] && data[i + 3] == bytes[3])
+                    count++;
+            return count;
+        }
+
+        [Fact]
+        public void VideoTrackExportsAMovieWithAFramePerTrackStep()
+        {
+            // a track recorded as TrackingPresenter records it: a camera frame each 0.25 s, the camera moving
+            var camera = SceneCamera(0.25);
+            var model = new TrackingModelImplementation("walk");
+            for (int i = 0; i < 5; i++)
+            {
+                camera.transform.root.position = new Vector3(i, 1, 0);
+                model.AddFrame(0.25);
+            }
+            camera.transform.root.position = Vector3.zero;
+            Assert.Equal(1.0, model.Timer);
+
+            var exporter = new GameObject("VideoTrackExporter").AddComponent<VideoTrackExporter>();
+            // the user's video resolution (the settings' choice the exporter listens to)
+            aux.Singleton<SettingsService>.Instance.CurrentSettings.VideoResolution = settings.Paramerters.VideoResolutionEnum.P480;
+            var dir = ViewerProcess.NewHome();
+            var path = Path.Combine(dir, "walk.avi");
+            bool? hadErrors = null;
+            exporter.OnEndExportMovie += (errors, exported, failed) => hadErrors = errors;
+
+            exporter.AddMovie2Export(path, model);
+            Assert.True(Host.RunUntil(() => hadErrors.HasValue, 30), "the export did not end");
+            Assert.False(hadErrors.Value);
+            Assert.Equal(VideoTrackExporter.State.IDLE, exporter.state);
+            // the camera went along the track to its last frame
+            Assert.Equal(new Vector3(4, 1, 0), camera.transform.position);
+
+            // an AVI of 854x480 with one frame per 0.25 s of the track, 0 to 1 s: 5 frames (and 5 index entries)
+            var avi = File.ReadAllBytes(path);
+            Assert.Equal("RIFF", Encoding.ASCII.GetString(avi, 0, 4));
+            Assert.Equal("AVI ", Encoding.ASCII.GetString(avi, 8, 4));
+            Assert.Equal(avi.Length - 8, ReadInt(avi, 4));
+            Assert.Equal(5, ReadInt(avi, 48));
+            Assert.Equal(854, ReadInt(avi, 64));
+            Assert.Equal(480, ReadInt(avi, 68));
+            Assert.Equal(10, CountChunks(avi, "00db"));
+            Directory.Delete(dir, true);
+        }
+    }
+}
