@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 using Xunit;
@@ -20,11 +22,18 @@ namespace Viewer.Tests
         // The scene objects the exporter and the tracking model look up: the 3D camera ("MainCamera") in its head under
         // the cursor controller (the rig UnityHelpers moves), the camera controller holding it, the tracking presenter
         // (whose framerate the exporter takes in its Awake), the settings. Behaviours whose frame work needs the whole
-        // scene are kept inactive or disabled: only found, as Singleton finds them.
+        // scene are kept inactive or disabled: only found, as Singleton finds them. The scene's window list (DynamicUI)
+        // holds no windows here: a window the code asks for and the scene lacks is null.
         static Camera SceneCamera(double framerate)
         {
             if (mainCamera == null)
             {
+                var windows = new GameObject("DynamicUI");
+                windows.SetActive(false);
+                typeof(DynamicUI).GetField("dynamicWindows", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(windows.AddComponent<DynamicUI>(), new List<DynamicUIData>());
+                var inactive = new GameObject("Found");
+                inactive.SetActive(false);
+                inactive.AddComponent<DisableScreenshot>();
                 var rig = new GameObject("CameraCursorController");
                 rig.AddComponent<CameraCursorController>().enabled = false;
                 var head = new GameObject("CameraHead");
@@ -93,6 +102,49 @@ namespace Viewer.Tests
             Assert.Equal(480, ReadInt(avi, 68));
             Assert.Equal(10, CountChunks(avi, "00db"));
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void VideoExportToAPathThatCannotBeWrittenEndsWithAnError()
+        {
+            var camera = SceneCamera(0.25);
+            var model = new TrackingModelImplementation("short");
+            model.AddFrame(0.25);
+            model.AddFrame(0.25);
+            var exporter = new GameObject("VideoTrackExporter").AddComponent<VideoTrackExporter>();
+            var path = Path.Combine(ViewerProcess.NewHome(), "no-such-folder", "short.avi");
+            int? exported = null, failed = null;
+            bool hadErrors = false;
+            exporter.OnEndExportMovie += (errors, count, errorCount) => { hadErrors = errors; exported = count; failed = errorCount; };
+
+            exporter.AddMovie2Export(path, model);
+            Assert.True(Host.RunUntil(() => exported.HasValue, 30), "the export did not end");
+            // the codec can't open the file: the export ends, counted as failed, and writes nothing
+            Assert.True(hadErrors);
+            Assert.Equal(1, exported);
+            Assert.Equal(1, failed);
+            Assert.False(File.Exists(path));
+            Assert.Equal(VideoTrackExporter.State.IDLE, exporter.state);
+        }
+
+        [Fact]
+        public void ScreenshotIsTheCameraAreaOfTheScreen()
+        {
+            var camera = SceneCamera(0.04);
+            var maker = camera.GetComponent<ScreenshotMaker>() ?? camera.gameObject.AddComponent<ScreenshotMaker>();
+            Texture2D shot = null;
+            bool done = false;
+            maker.ReadPixelsAsync(false, texture => { shot = texture; done = true; });
+            Assert.True(Host.RunUntil(() => done, 10), "no screenshot");
+
+            // no panel takes screen room here: the camera area is the whole screen
+            Assert.NotNull(shot);
+            Assert.Equal(Screen.width, shot.width);
+            Assert.Equal(Screen.height, shot.height);
+            // what the issue and thumbnail code stores: the picture encoded, of that size
+            var png = new Texture2D(2, 2);
+            Assert.True(png.LoadImage(shot.EncodeToPNG()));
+            Assert.Equal(shot.height, png.height);
         }
     }
 }
