@@ -1,7 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
+using amazon.lib;
+using amazon.lib.Notifier;
+using amazon.lib.WebSocketWrap;
+using UserInfo = vim.UserInfo;
 using System.Text;
 using UnityEngine;
 using Xunit;
@@ -34,6 +42,8 @@ namespace Viewer.Tests
                 var inactive = new GameObject("Found");
                 inactive.SetActive(false);
                 inactive.AddComponent<DisableScreenshot>();
+                inactive.AddComponent<SceneSheet>();
+                inactive.AddComponent<ProjectOpener>();
                 var rig = new GameObject("CameraCursorController");
                 rig.AddComponent<CameraCursorController>().enabled = false;
                 var head = new GameObject("CameraHead");
@@ -145,6 +155,107 @@ namespace Viewer.Tests
             var png = new Texture2D(2, 2);
             Assert.True(png.LoadImage(shot.EncodeToPNG()));
             Assert.Equal(shot.height, png.height);
+        }
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        // A signed-in user as the sign-in leaves it: the ticket (name&token&avatar&id&expires&expiration&uuid) and the
+        // servers of the user's info, the notifier among them.
+        static UserInfo User(string id, string name, int notifierPort)
+        {
+            var user = new UserInfo(amazon.lib.Utils.CreateTicket(name + "&token-" + id + "&&" + id + "&0&0&" + id, false), id + "@example.com", null);
+            user.UpdateCaps_v4(LitJson.JsonMapper.ToObject("{\"notifier\":{\"host\":\"ws://127.0.0.1\",\"port\":" + notifierPort + "}}"));
+            return user;
+        }
+
+        static bool Pump(Func<bool> until, params NetworkClient[] clients)
+        {
+            var end = DateTime.UtcNow.AddSeconds(20);
+            while (!until())
+            {
+                if (DateTime.UtcNow > end)
+                    return false;
+                foreach (var client in clients)
+                {
+                    client.Update();
+                    client.LateUpdate();
+                }
+                Host.Frame();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        [Fact]
+        public void TwoClientsShareACameraInTheProjectsLiveSession()
+        {
+            var camera = SceneCamera(0.04);
+            var dir = ViewerProcess.NewHome();
+            using (var notifier = new NotifierStandIn.Server(FreePort()))
+            using (var cloud = new CloudServer.Server(FreePort(), dir))
+            {
+                notifier.Start();
+                cloud.Start();
+                Web.EvvirelDomain = cloud.Url;
+                // the live session's socket, as the local service's uploader opens it for the viewer (WebSocketWrapUploader
+                // relays it there; the service, a WPF program, does not run here)
+                WebSocketWrapFactory.External = url => new WebSocketWrapSharp(url);
+                Assert.True(Web.CheckConnectSync());
+
+                // two viewers, each signed in as its user: the client takes the user when it connects
+                UserInfo.CurrentUser = User("ann", "Ann Lee", int.Parse(notifier.Url.Split(':')[2]));
+                var ann = new NetworkClient(null);
+                Assert.True(Pump(() => ann.State == ClientState.JoinedLobby, ann), "Ann did not reach the lobby");
+                UserInfo.CurrentUser = User("bob", "Bob Ray", int.Parse(notifier.Url.Split(':')[2]));
+                var bob = new NetworkClient(null);
+                Assert.True(Pump(() => bob.State == ClientState.JoinedLobby, ann, bob), "Bob did not reach the lobby");
+
+                // the cloud project opened: its bucket is the session's room
+                UserInfo.ProjectOpen(ralveto.Project.OpenOrCreate(Path.Combine(dir, "shared.vimproj"), "bucket-shared"));
+                Assert.True(Pump(() => ann.IsReady && bob.IsReady && ann.CurrentEvvirelRoom.GetUser("bob") != null && bob.CurrentEvvirelRoom.GetUser("ann") != null, ann, bob), "no shared room");
+                Assert.Equal(new[] { "bucket-shared" }, notifier.Rooms.Keys.ToArray());
+
+                // Ann invites Bob to follow her camera; Bob accepts (what CollaborationManager does on his confirmation)
+                NetworkUser invitedBy = null;
+                bob.CameraShare_RequestJoin += master => invitedBy = master;
+                ann.OpCameraShare_Request_Join(ann.CurrentEvvirelRoom.GetUser("bob"));
+                Assert.True(Pump(() => invitedBy != null, ann, bob), "Bob got no invitation");
+                Assert.Equal("Ann", invitedBy.FirstName);
+                bob.OpCameraShare_JoinToMaster(invitedBy);
+                Assert.True(Pump(() => ann.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Master && bob.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Slave, ann, bob), "no camera sharing");
+                Assert.Equal(ann.CurrentEvvirelRoom.GetUser("ann"), ann.LocalUser);
+                Assert.Equal("ann", bob.LocalUser.CameraShare_Master.UserId);
+                // an invitation to a user who already follows someone is refused at once, nothing is sent
+                NetworkUser refused = null;
+                ann.CameraShare_AnswerJoin_Cancel += user => refused = user;
+                ann.OpCameraShare_Request_Join(ann.CurrentEvvirelRoom.GetUser("bob"));
+                Assert.Equal("bob", refused?.UserId);
+
+                // Ann's view goes to Bob's camera: Ann posts her camera (the shared scene camera, here), then Bob's own
+                // view moves elsewhere and is brought back to Ann's pose
+                var annView = new Vector3(5, 2, -3);
+                camera.transform.root.position = annView;
+                Thread.Sleep(150);
+                ann.Update();
+                camera.transform.root.position = Vector3.zero;
+                Assert.True(Pump(() => camera.transform.position == annView, bob), "Bob's camera did not follow Ann's");
+
+                // Ann ends the sharing: both are free again (their own views come back from the scene, which is not
+                // loaded here)
+                ann.OpCameraShare_BreakMaster();
+                Assert.True(Pump(() => ann.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Free && bob.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Free, ann, bob), "the sharing did not end");
+                UserInfo.ProjectClose();
+                ann.OnApplicationQuit();
+                bob.OnApplicationQuit();
+                Pump(() => ann.State == ClientState.Disconnected && bob.State == ClientState.Disconnected, ann, bob);
+            }
         }
     }
 }
