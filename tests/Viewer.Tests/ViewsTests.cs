@@ -34,6 +34,9 @@ namespace Viewer.Tests
             settings.LinearUnits = UnitsEnum.Meters;
             settings.DecimalPrecision = MeterAccuracyEnum.METER_0001;
             Assert.Equal("1.524 m", ruler.DisplayValue);
+            // the per-axis deltas (UIRulerXYZ) in the model's axes, z up: the 4 feet along the viewer's y are z
+            ruler.GetDisplayDelta(out var x, out var y, out var z);
+            Assert.Equal(new[] { "0.914 m", "0 m", "1.219 m" }, new[] { x, y, z });
             settings.LinearUnits = UnitsEnum.Feet_And_Inches;
             settings.FractionPrecision2 = FeetAccuracyEnum.FEET_INCH_16;
             Assert.Equal("5'", ruler.DisplayValue);
