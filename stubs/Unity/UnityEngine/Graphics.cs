@@ -360,8 +360,9 @@ namespace UnityEngine
 		public Matrix4x4 GetMatrix(string name) => Get(Shader.PropertyToID(name), Matrix4x4.identity);
 		public void SetTexture(string name, Texture value) => props[Shader.PropertyToID(name)] = value;
 		public void SetTexture(int nameID, Texture value) => props[nameID] = value;
-		public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name), null);
-		public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
+		public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+		public Texture GetTexture(int nameID) => Get<Texture>(nameID, null) ?? (m_Placeholder ? (Texture)(props[nameID] = new Texture2D(1, 1)) : null);
+		internal bool m_Placeholder; // a missing material asset (Resources.Load): its textures are blank ones
 		public void SetTextureOffset(string name, Vector2 value) => props[Shader.PropertyToID(name + "_ST.offset")] = value;
 		public Vector2 GetTextureOffset(string name) => Get(Shader.PropertyToID(name + "_ST.offset"), Vector2.zero);
 		public void SetTextureScale(string name, Vector2 value) => props[Shader.PropertyToID(name + "_ST.scale")] = value;

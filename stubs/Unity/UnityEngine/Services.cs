@@ -367,6 +367,9 @@ namespace UnityEngine
 				}
 				return prefab;
 			}
+			// a missing material is missing art too: a blank material
+			if (systemTypeInstance == typeof(Material))
+				return new Material((Shader)null) { name = path, m_Placeholder = true };
 			Debug.LogWarning("Resources.Load: no asset at '" + path + "' (" + systemTypeInstance.Name + ")");
 			return null;
 		}
