@@ -211,6 +211,7 @@ namespace Player
 				Root("ProjectManager", Type("ProjectManager")),
 				Root("ApplicationQuitter", Type("ApplicationQuitter")),
 				Root("Scene", Type("Scene")),
+				CameraRig(),
 				// no Awake: activated before Platform so that its Start runs first
 				Root("Initializer", Type("Initializer")),
 				Root("Platform", Type("Platform")),
@@ -221,6 +222,17 @@ namespace Player
 				Debug.Log("Player: scene object " + go.name);
 				go.SetActive(true);
 			}
+		}
+
+		// The 3D view's camera: AdvancedCamera moving its rig (CharacterMotorAdvanced), the eye a child camera named
+		// MainCamera (UnityHelpers.Camera3d) with its MouseLookAdvanced.
+		static GameObject CameraRig()
+		{
+			var rig = Root("AdvancedCamera", Type("AdvancedCamera"), Type("CharacterMotorAdvanced"));
+			var eye = Root("MainCamera", typeof(Camera), Type("MouseLookAdvanced"));
+			eye.transform.SetParent(rig.transform, false);
+			eye.SetActive(true);
+			return rig;
 		}
 
 		static GameObject Root(string name, params Type[] behaviours)
