@@ -631,19 +631,19 @@ public sealed partial class SceneBuilder {
 
   private Collect collect;
 
-  private FileMapManager fileMapManager;
+  private FileMapManager fileMapManager = new FileMapManager();
 
 
   // Fragment.cs
 
   private Fragment.Buf fragmentBufFree;
 
-  private object fragmentBufLock;
+  private object fragmentBufLock = new object();
 
   // FragmentCombine.cs
 
   private FragmentCombine fragmentCombineFree;
-  private object fragmentCombineLock;
+  private object fragmentCombineLock = new object();
 
   //Frustrum.cs
 
@@ -706,9 +706,9 @@ public sealed partial class SceneBuilder {
   private SetRef zonesSearchSetRefEror, zonesSearchSetRef;
   private int zonesCacheSearchSetsApiChangesCounter;
 
-  private List<ZoneData> zones;
-  private Dictionary<EntityID, ZoneData> entityToZoneMap;
-  private Dictionary<ObjID, EntityID> objToEntityZoneMap;
+  private List<ZoneData> zones = new List<ZoneData>();
+  private Dictionary<EntityID, ZoneData> entityToZoneMap = new Dictionary<EntityID, ZoneData>();
+  private Dictionary<ObjID, EntityID> objToEntityZoneMap = new Dictionary<ObjID, EntityID>();
 
   public readonly string vimRootName;
   public const string StreamVIM = "StreamVIM";
@@ -728,7 +728,7 @@ public sealed partial class SceneBuilder {
   private List<Cad> cads;
   private List<InstanceCadPart> instanceCadParts;
 
-  private List<TextureMem> nativeTextures;
+  private List<TextureMem> nativeTextures = new List<TextureMem>();
   /// <summary>
   /// The scene radius limit, in scene units.
   /// </summary>
@@ -745,8 +745,8 @@ public sealed partial class SceneBuilder {
   private bool lastSSAO = false;
 
   private Plane _clippingPlane;
-  private ClippingBox _clippingBox;
-  private List<Plane> _clippingBoxPlanes;
+  private ClippingBox _clippingBox = new ClippingBox();
+  private List<Plane> _clippingBoxPlanes = new List<Plane>(new Plane[6]);
   public Plane[] test_clash_planes;
   private float clippingHighlightThickness;
 
@@ -757,13 +757,14 @@ public sealed partial class SceneBuilder {
 
   private bool _aviMode = false;
   private int isRenderAll = 0;
-  private RenderList renderList;
+  private RenderList renderList = new RenderList { BufLock = new object(), Items = new List<RenderList.Item>(), Buf = new List<RenderList.Item>(),
+    ThreadItems = new List<RenderList.Item>(), ThreadWorkItems = new List<RenderList.Item>() };
 
   private ScreenShot screenShot;
   private UpdateData update;
 
-  private  EnvData env;
+  private  EnvData env = new EnvData { Lock = new object(), FrustumPlanesClip1 = new Plane[1], FrustumPlanesClip6 = new Plane[6] };
 
-  private CycleListStruct<FragmentLoad> worksList;
+  private CycleListStruct<FragmentLoad> worksList = new CycleListStruct<FragmentLoad>();
   private int workExecCounter = 0;
 }
