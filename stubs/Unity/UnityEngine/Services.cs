@@ -389,10 +389,18 @@ namespace UnityEngine
 						BlankControls(value, component, depth + 1);
 					if (value != null || !(fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType)))
 						continue;
-					// an abstract field type holds a subclass in the prefab: the one named as the field, else the first
+					// an abstract field type holds a subclass in the prefab: the one named as the field, else the one whose name
+					// begins as its holder's (ProjectsBuilder: ProjectElementView), else the first
 					if (fieldType.IsAbstract && (fieldType = ConcreteTypes(component.GetType().Assembly).Concat(ConcreteTypes(fieldType.Assembly)).Where(fieldType.IsAssignableFrom)
-						.OrderBy(t => !string.Equals(t.Name, field.Name.TrimStart('_'), StringComparison.OrdinalIgnoreCase)).FirstOrDefault()) == null)
+						.OrderBy(t => !string.Equals(t.Name, field.Name.TrimStart('_'), StringComparison.OrdinalIgnoreCase))
+						.ThenByDescending(t => t == target.GetType() ? 0 : SharedWords(t.Name, target.GetType().Name)).FirstOrDefault()) == null)
 						continue;
+					// so does a field of the project's own type, where a subclass's name begins as its holder's and its own does not
+					var holder = target.GetType();
+					var named = fieldType.IsSealed || fieldType.Assembly != component.GetType().Assembly ? null : ConcreteTypes(fieldType.Assembly)
+						.Where(t => t != holder && t.IsSubclassOf(fieldType)).OrderByDescending(t => SharedWords(t.Name, holder.Name)).FirstOrDefault();
+					if (named != null && SharedWords(named.Name, holder.Name) > SharedWords(fieldType.Name, holder.Name))
+						fieldType = named;
 					var go = new GameObject(field.Name, true);
 					GameObject.s_All.Remove(go);
 					go.transform.SetParentInternal(component.transform, false);
@@ -400,6 +408,15 @@ namespace UnityEngine
 					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
 					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
 				}
+		}
+
+		// the length of the leading words that both names share ("ProjectElementView", "ProjectsBuilder": "Project")
+		static int SharedWords(string name, string other)
+		{
+			int shared = 0;
+			for (int i = 1; i <= name.Length && i <= other.Length && name[i - 1] == other[i - 1]; i++)
+				if (i == name.Length || char.IsUpper(name[i])) shared = i;
+			return shared;
 		}
 
 		static IEnumerable<Type> ConcreteTypes(Assembly assembly)
