@@ -61,6 +61,8 @@ namespace Viewer.Tests
             Utils.GlobalConfig.WorkingFolder = Path.Combine(viewer.Home, "projects");
             Directory.CreateDirectory(Utils.GlobalConfig.WorkingFolder);
             var project = Project.OpenOrCreate(ProjectReference.MakeFilePath(name));
+            // as RevisionControl.MarkesrApi_OpenProject opens the issues of a project when the viewer's binaries are
+            // consolidated (otherwise it asks the local service's ViewerMaster, not started here)
             Marker.api.CloseProject();
             Assert.True(Marker.api.OpenProject(project.GetProjectReference(), project).IsOk);
             return project;
@@ -77,6 +79,7 @@ namespace Viewer.Tests
             var markups = aux.MarkupHelper.ConvertMarkupsForIssueSave(new List<markup.IRawData> { arrow });
             var comment = Markers2.CreateMarkupComment(new aux.SnapshotAndPreview(screenshot, false, true), markups, null, 0);
             Marker.api.Add(marker, comment, vim.SMarkerOperation.Src.Regular);
+            Markers2.Instance.CreateInnerIssue(marker);
             return marker;
         }
 
@@ -103,7 +106,9 @@ namespace Viewer.Tests
             var issue = CreateIssue("Beam too low", new vim.Vector3 { x = 10, y = 5, z = -3 });
             MarkersHelper.ChangeStatus(issue, Marker.StatusEnum.Solved);
             MarkersHelper.ChangeAssignee(issue, "b@example.com");
-            Markers2.Send(issue, new List<Marker.Comment> { new Marker.TextComment("b@example.com", "raise by 200 mm") });
+            // as the chat panel sends what was typed (GUIMarkerChat.HandleSend); an empty message makes no comment
+            Assert.Empty(MarkersHelper.GetComments(new ChatMessageController.Data(new List<MarkerMessageContent.Attach>(), ""), out _, out _, out _));
+            Markers2.Send(issue, MarkersHelper.GetComments(new ChatMessageController.Data(new List<MarkerMessageContent.Attach>(), "raise by 200 mm"), out _, out _, out _));
             // the harmless mistake: an issue whose title was cleared
             var untitled = CreateIssue("Duct", new vim.Vector3 { x = 1, y = 2, z = 3 });
             MarkersHelper.ChangeTitle(untitled, null);
@@ -125,6 +130,53 @@ namespace Viewer.Tests
             Assert.Equal("raise by 200 mm", Assert.Single(copy.Comments.OfType<Marker.TextComment>()).Text);
             Assert.True(vim.Vector3.IsEquals(issue.Camera.Position, copy.Camera.Position, 0.001f));
             Assert.NotNull(copy.GetSnapshot());
+            // the viewer's store holds them as the tracker's list shows them
+            Assert.Contains(Markers2.Instance.markers, c => c.data.GUID == copy.GUID);
+            Assert.Single(all, m => string.IsNullOrEmpty(m.Title));
+        }
+
+        [Fact]
+        public void TrackerFilterRulesCombineStatusAssigneeAndSearchText()
+        {
+            OpenProject("filters");
+            var solved = CreateIssue("Beam too low", new vim.Vector3 { x = 10, y = 5, z = -3 });
+            MarkersHelper.ChangeStatus(solved, Marker.StatusEnum.Solved);
+            MarkersHelper.ChangeAssignee(solved, "b@example.com");
+            var open = CreateIssue("Beam clash", new vim.Vector3 { x = 1, y = 0, z = 0 });
+            var untitled = CreateIssue("Duct", new vim.Vector3 { x = 2, y = 0, z = 0 });
+            MarkersHelper.ChangeTitle(untitled, string.Empty);
+            // the viewer's store (Markers2): the components of this project's issues
+            var issues = Markers2.Instance.markers.Where(c => Marker.api.GetLoaded(c.data.GUID) != null).ToList();
+            Assert.Equal(3, issues.Count);
+            var core = new issue.filter.IssuesFilteringCore();
+            List<string> Shown() => issues.Where(core.MatchFilter).Select(c => c.data.Title).OrderBy(t => t).ToList();
+
+            Assert.Equal(new[] { "", "Beam clash", "Beam too low" }, Shown());
+            var preset = new issue.filter.FilteringPreset();
+            preset.Add(issue.filter.IssueFilterRuleType.ByStatus, new issue.filter.FilteringRule(new HashSet<string> { issue.filter.StatusCoreFilter.ConvertToId(Marker.StatusEnum.Open) }));
+            core.ApplyPreset(preset);
+            Assert.Equal(new[] { "", "Beam clash" }, Shown());
+            // NOT turns the status rule around
+            preset.Add(issue.filter.IssueFilterRuleType.ByStatus, new issue.filter.FilteringRule(new HashSet<string> { issue.filter.StatusCoreFilter.ConvertToId(Marker.StatusEnum.Open) }, issue.filter.IssueFilterMode.NOT));
+            core.ApplyPreset(preset);
+            Assert.Equal(new[] { "Beam too low" }, Shown());
+
+            // the assignee rule: a@ is not in a team here, the tracker knows the address from the issues
+            preset.ClearRules();
+            preset.Add(issue.filter.IssueFilterRuleType.ByAssigne, new issue.filter.FilteringRule(new HashSet<string> { "a@example.com" }));
+            core.ApplyPreset(preset);
+            Assert.Equal(new[] { "", "Beam clash" }, Shown());
+            Assert.True(core.IsCurrentPreset(preset));
+
+            // the search text (wildcards) is ANDed with the rules; an issue with an empty title is matched by its
+            // assignee, never by its title
+            Assert.True(core.SetCustomSearchString("BEAM*"));
+            Assert.Equal(new[] { "Beam clash" }, Shown());
+            core.SetCustomSearchString("a@example*");
+            Assert.Equal(new[] { "", "Beam clash" }, Shown());
+            core.SetCustomSearchString(null);
+            core.ApplyPreset(new issue.filter.FilteringPreset());
+            Assert.Equal(3, issues.Count(core.MatchFilter));
         }
     }
 }
