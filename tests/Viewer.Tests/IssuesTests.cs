@@ -83,18 +83,13 @@ namespace Viewer.Tests
             return marker;
         }
 
-        // The progress screen runs the process it was given (ProgressScreen.Run). On the stand-in's blank windows the
-        // change to PROGRESS_SCREEN faults in another window's handler before the screen starts its runner, and the
-        // screen's own view can't refresh (its animation holder is blank): its view is hidden and the runner it makes
-        // is started here.
+        // The progress screen runs the process it was given (ProgressScreen.Run) in frames.
         static void RunProgress()
         {
             var controller = aux.Singleton<ui.screens.ProgressScreenController>.Instance;
             StartedViewer.Frames(5);
             var process = controller.CurrentProcess;
             Assert.NotNull(process);
-            controller.Holder.setEnabled(false);
-            new async.UnityProcessRuner(controller, process).Run();
             StartedViewer.Frames(500, () => process.IsCompleted);
             Assert.True(process.IsCompleted);
         }
