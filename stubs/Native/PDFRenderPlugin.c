@@ -1,21 +1,28 @@
 /* Stand-in for PDFRenderPlugin.dll, the native PDF renderer. It renders nothing. The Vectorworks bridge (007,
- * VSHEETS) calls its page-size functions: it reads the PDF file and takes a page's size from the first
- * "/MediaBox [x0 y0 x1 y1]" in the file (in points). The viewer (013, VectorDocumentProcessor) calls the rest:
+ * VSHEETS) calls its page-size functions: it reads the PDF file and takes a page's size from its
+ * "/MediaBox [x0 y0 x1 y1]" (in points), else from the first one in the file. The viewer (013, VectorDocumentProcessor) calls the rest:
  * documents open the same way (Lib_Parse), render buffers hold real pixel memory that a render leaves blank
  * (white paper, the render done at once), markups and markup pages are kept as handles that draw nothing, text
  * is measured at half an em a character (no fonts: a font loads when its file can be read), pages have no
- * text, viewports or labels, and previews, OCR and PNG renders answer failure. A document made for export keeps
+ * text, viewports or labels, a page's preview is a blank (white) PNG of its shape written through Debian's
+ * libstb (stbi_write_png), and OCR and PNG renders to memory answer failure. A document made for export keeps
  * the pages created or imported into it and is saved as a PDF of blank pages of those sizes. Every function
- * answers 0 for success, as the callers test. */
+ * answers 0 for success, as the callers test. The viewer hands each string and buffer as its pinned
+ * GenericArrayArg (VectorDocumentProcessor.PinnedArray): a slot holding the managed byte[] (ArrayArg below). */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <dlfcn.h>
 
 typedef struct { char *text; long length; } Document;
 typedef struct { float width, height; } Page;
 
+static int previewSize[2] = { 224, 175 };
+
 int Lib_Init(int previewWidth, int previewHeight, void *getClockTick, void *convertRTL, void *logFunc)
 {
+    previewSize[0] = previewWidth;
+    previewSize[1] = previewHeight;
     return 0;
 }
 
@@ -53,10 +60,25 @@ int Lib_Parse_CStr(const char *path, Document **handle, int *pagesCount, int *te
     return 0;
 }
 
+/* The page's own "/MediaBox" (inside its "/Type /Page" object), else the first one in the file (inherited). */
+static char *PageMediaBox(Document *doc, int pageNumber)
+{
+    char *p = doc->text, *end, *box;
+    while ((p = strstr(p, "/Type /Page")) != NULL && (p[11] == 's' || pageNumber-- > 0))
+        p += 11;
+    if (!p)
+        return NULL;
+    end = strstr(p, "endobj");
+    while (p > doc->text && memcmp(p, "obj", 3) != 0)
+        p--;
+    box = strstr(p, "/MediaBox");
+    return box && (!end || box < end) ? box : strstr(doc->text, "/MediaBox");
+}
+
 int Lib_OpenPage(Document *doc, int pageNumber, Page **pageHandle)
 {
     static Page page;
-    char *box = doc ? strstr(doc->text, "/MediaBox") : NULL;
+    char *box = doc ? PageMediaBox(doc, pageNumber) : NULL;
     float x0, y0, x1, y1;
     if (!box || sscanf(box + 9, " [ %f %f %f %f", &x0, &y0, &x1, &y1) != 4)
         return 1;
@@ -87,6 +109,23 @@ int Lib_CloseDocument(Document *doc)
 
 /* ---- the viewer (013): VectorDocumentProcessor ---- */
 
+/* A pinned GenericArrayArg holds a reference to a Mono array: its length lies 24 bytes into the array object, its
+ * elements from 32 (64-bit runtime). A null reference is no string. */
+typedef struct { char *array; } ArrayArg;
+static size_t ArgLength(const ArrayArg *arg) { return arg && arg->array ? *(const size_t *)(arg->array + 24) : 0; }
+static char *ArgBytes(const ArrayArg *arg) { return arg && arg->array ? arg->array + 32 : NULL; }
+/* a NUL-terminated copy (free it), or NULL */
+static char *ArgString(const ArrayArg *arg)
+{
+    size_t length = ArgLength(arg);
+    char *text = arg && arg->array ? malloc(length + 1) : NULL;
+    if (text) {
+        memcpy(text, ArgBytes(arg), length);
+        text[length] = 0;
+    }
+    return text;
+}
+
 static void RenderEvent(int eventID) { }
 void *GetRenderEventFunc(void) { return (void *)RenderEvent; }
 
@@ -95,10 +134,12 @@ enum { OPEN_SUCCESS = 0, OPEN_ERROR_WHILE_OPEN_FILE = 2, OPEN_UNKNOWN_FILE_TYPE 
 enum { DOCUMENT_UNKNOWN, DOCUMENT_PDF };
 
 /* the path is UTF-8 */
-int Lib_Parse(const char *path, Document **handle, int *pagesCount, int *docType)
+int Lib_Parse(const ArrayArg *pathArg, Document **handle, int *pagesCount, int *docType)
 {
     int test = 0;
-    int result = Lib_Parse_CStr(path, handle, pagesCount, &test);
+    char *path = ArgString(pathArg);
+    int result = path ? Lib_Parse_CStr(path, handle, pagesCount, &test) : 1;
+    free(path);
     *docType = result == 0 ? DOCUMENT_PDF : DOCUMENT_UNKNOWN;
     return result == 0 ? OPEN_SUCCESS : result == 1 ? OPEN_ERROR_WHILE_OPEN_FILE : OPEN_UNKNOWN_FILE_TYPE;
 }
@@ -201,17 +242,21 @@ static float LineWidth(const char *utf8, float fontSize)
             chars++;
     return chars * fontSize * 0.5f;
 }
-int Lib_GetTextLineExtents(const char *utf8, float fontSize, int style, float *width, float *height)
+int Lib_GetTextLineExtents(const ArrayArg *utf8Arg, float fontSize, int style, float *width, float *height)
 {
+    char *utf8 = ArgString(utf8Arg);
     *width = LineWidth(utf8, fontSize);
+    free(utf8);
     *height = fontSize;
     return 0;
 }
 int Lib_GetTextExtents(MarkupPage *page, void *markupData, float *width, float *height) { *width = *height = 0; return 1; }
-int Lib_LoadFont(int style, const void *data) { return data ? 0 : 1; }
-int Lib_LoadFontFromFile(int style, const char *fileName)
+int Lib_LoadFont(int style, const ArrayArg *data) { return ArgLength(data) ? 0 : 1; }
+int Lib_LoadFontFromFile(int style, const ArrayArg *fileNameArg)
 {
+    char *fileName = ArgString(fileNameArg);
     FILE *f = fileName ? fopen(fileName, "rb") : NULL;
+    free(fileName);
     if (!f)
         return 1;
     fclose(f);
@@ -219,20 +264,68 @@ int Lib_LoadFontFromFile(int style, const char *fileName)
 }
 
 /* pages have no text, viewports or labels */
-int Lib_GetPageTextUtf8(Page *page, char *text, int *bufSize)
+int Lib_GetPageTextUtf8(Page *page, const ArrayArg *text, int *bufSize)
 {
-    if (text && *bufSize > 0)
-        text[0] = 0;
+    if (ArgLength(text) > 0)
+        ArgBytes(text)[0] = 0;
     *bufSize = 1;
     return 0;
 }
 int Lib_GetBboxesOfTextSelections(Page *page, void *selections, void *dstBboxes) { return 1; }
 int Lib_GetViewportsCount(Page *page, int *count) { *count = 0; return 0; }
 int Lib_GetViewportData(Page *page, int idx, void *viewport) { return 1; }
-int Lib_GetPageLabel(Document *doc, char *sheetName) { return 1; }
+/* the viewer hands the page: no label is an empty one */
+int Lib_GetPageLabel(Page *page, const ArrayArg *sheetName)
+{
+    if (ArgLength(sheetName) > 0)
+        ArgBytes(sheetName)[0] = 0;
+    return page ? 0 : 1;
+}
 
-/* previews and PNG renders need the renderer */
-int Lib_RenderPreviewAndOCR(Document *doc, int rotation, const char *thumbPath, const char *previewOCRpath, const char *sheetName) { return 1; }
+/* A page's preview (the viewer hands the page): a blank white PNG of the page's shape (turned by an odd
+ * rotation) fitted into the preview size, at each path given; 2 when a PNG can't be written. */
+static int WritePreview(const ArrayArg *pathArg, int width, int height)
+{
+    char *path;
+    static void *lib;
+    int (*write)(const char *, int, int, int, const void *, int);
+    unsigned char *pixels;
+    int ok;
+    if (!ArgLength(pathArg))
+        return 0;
+    if (!lib)
+        lib = dlopen("libstb.so.0", RTLD_NOW | RTLD_LOCAL);
+    write = lib ? (int (*)(const char *, int, int, int, const void *, int))dlsym(lib, "stbi_write_png") : NULL;
+    pixels = malloc((size_t)width * height * 3);
+    if (!write || !pixels) {
+        free(pixels);
+        return 2;
+    }
+    memset(pixels, 0xFF, (size_t)width * height * 3);
+    path = ArgString(pathArg);
+    ok = write(path, width, height, 3, pixels, width * 3);
+    free(path);
+    free(pixels);
+    return ok ? 0 : 2;
+}
+int Lib_RenderPreviewAndOCR(Page *page, int rotation, const ArrayArg *thumbPath, const ArrayArg *previewOCRpath, const char *sheetName)
+{
+    float w, h, scale;
+    int width, height, res;
+    if (!page || page->width <= 0 || page->height <= 0)
+        return 1;
+    w = rotation & 1 ? page->height : page->width;
+    h = rotation & 1 ? page->width : page->height;
+    scale = previewSize[0] / w < previewSize[1] / h ? previewSize[0] / w : previewSize[1] / h;
+    width = (int)(w * scale + 0.5f);
+    height = (int)(h * scale + 0.5f);
+    width = width < 1 ? 1 : width;
+    height = height < 1 ? 1 : height;
+    res = WritePreview(thumbPath, width, height);
+    return res ? res : WritePreview(previewOCRpath, width, height);
+}
+
+/* PNG renders to memory need the renderer */
 int Lib_RenderToPngWithPreview(void *parameters, int *resultLength, int *resultPreviewLength) { *resultLength = *resultPreviewLength = 0; return 1; }
 int Lib_MakePreviewAndEncodeToPNG(void *parameters, int *resultLength, int *resultPreviewLength) { *resultLength = *resultPreviewLength = 0; return 1; }
 int Lib_CreatePDFPathFromSVG(const char *content, void *pdfPathObject) { return 1; }
@@ -265,7 +358,7 @@ int Lib_CreatePage(ExportDocument *doc, int idx, float width, float height, void
 }
 int Lib_InsertImageIntoPage(void *page, float left, float top, float width, float height, void *data) { return 0; }
 
-int Lib_ImportPage(ExportDocument *doc, int dstPageIdx, Document *srcDoc, void *srcDwfPage, const char *srcPath, int srcPageIdx, int rotation, int *pageIdx)
+int Lib_ImportPage(ExportDocument *doc, int dstPageIdx, Document *srcDoc, void *srcDwfPage, const ArrayArg *srcPath, int srcPageIdx, int rotation, int *pageIdx)
 {
     float width = 612, height = 792;
     Page *page = NULL;
@@ -279,11 +372,13 @@ int Lib_ImportPage(ExportDocument *doc, int dstPageIdx, Document *srcDoc, void *
 }
 int Lib_ImportMarkups(ExportDocument *doc, int dstPageIdx, float aspect, void *markups) { return doc && dstPageIdx < doc->count ? 0 : 1; }
 
-int Lib_SaveDocument(ExportDocument *doc, const char *fileName)
+int Lib_SaveDocument(ExportDocument *doc, const ArrayArg *fileNameArg)
 {
+    char *fileName = ArgString(fileNameArg);
     FILE *f = doc && fileName ? fopen(fileName, "wb") : NULL;
     long *offsets;
     int objects, i;
+    free(fileName);
     if (!f)
         return 1;
     objects = 2 + doc->count;
