@@ -363,6 +363,8 @@ namespace UnityEngine
 					GameObject.s_All.Remove(go);
 					prefab = go.AddComponentInternal(systemTypeInstance, false);
 					BlankControls(prefab, prefab, 0);
+					// a window is saved hidden (its iGUI holder disabled): the viewer shows it when it is needed
+					foreach (var holder in go.GetComponents<Behaviour>()) if (holder != prefab && holder.GetType().Namespace == "iGUI") holder.enabled = false;
 					placeholderPrefabs[path] = prefab;
 				}
 				return prefab;
@@ -375,7 +377,7 @@ namespace UnityEngine
 		// classes that they hold, get theirs in turn).
 		static void BlankControls(object target, Component component, int depth)
 		{
-			if (depth > 3) return;
+			if (depth > 4) return;
 			for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(object); type = type.BaseType)
 				foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
