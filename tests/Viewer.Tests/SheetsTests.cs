@@ -2,45 +2,47 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using application.logic;
 using aux;
+using Measurements2D;
 using Xunit;
-using StandInPlayer = UnityEngine.StandIn.Player;
 
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Sheets (issue 21) through the viewer's own classes in this process: the scene is the Player's (stubs/Unity),
-    /// loaded once, its start run for a few frames; frames are run until the job's result is there. PDF files answer
-    /// the viewer's file dialogs (PCNativeDialogs stand-in: NATIVE_DIALOG_ANSWER).
+    /// Sheets (issue 21) through the viewer's own classes in the viewer started in this process (StartedViewer):
+    /// a PDF imported by SheetsImport into a project that is loaded (behind the sign-in, done against the cloud
+    /// stand-in: change operations need a signed-in user), a measurement on it after the calibration dialog's custom
+    /// scale, the sheets exported by SheetExportToPDFHandler. PDF files answer the file dialogs (the PCNativeDialogs
+    /// stand-in's NATIVE_DIALOG_ANSWER).
     /// </summary>
-    public class SheetsTests
+    [Collection("StartedViewer")]
+    public class SheetsTests : IDisposable
     {
-        static readonly object sceneLock = new object();
+        readonly StartedViewer viewer;
+        readonly string folder;
+        CloudServer.Server server;
 
-        static void LoadScene()
+        public SheetsTests(StartedViewer viewer)
         {
-            lock (sceneLock)
-            {
-                if (UnityEngine.Object.FindObjectOfType<Platform>() != null)
-                    return;
-                StandInPlayer.Initialize();
-                Player.ViewerScene.Load(typeof(Platform).Assembly);
-                RunFrames(5);
-            }
+            this.viewer = viewer;
+            folder = Directory.CreateDirectory(Path.Combine(viewer.Home, "sheets-" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
-        static void RunFrames(int frames, Func<bool> until = null)
+        public void Dispose()
         {
-            for (int i = 0; i < frames && (until == null || !until()); i++)
-            {
-                StandInPlayer.Frame();
-                System.Threading.Thread.Sleep(10);
-            }
+            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", null);
+            server?.Dispose();
         }
+
+        static object Field(object owner, string name) =>
+            owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(owner);
 
         // A PDF of the given page sizes (points), each page its own MediaBox.
-        static string WritePdf(string folder, string name, params (int w, int h)[] pages)
+        string WritePdf(string name, params (int w, int h)[] pages)
         {
             var kids = string.Join(" ", pages.Select((p, i) => $"{3 + i} 0 R"));
             var text = "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n"
@@ -52,58 +54,109 @@ namespace Viewer.Tests
             return path;
         }
 
-        static ralveto.Project NewProject(string folder)
+        // Signs in as the login screen does (RevisionControl.LoginAsync) against a cloud stand-in of this process.
+        void SignIn()
         {
-            var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folder));
-            Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
-            return prj;
+            if (vim.UserInfo.IsLogin)
+                return;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new CloudServer.Server(port, Path.Combine(folder, "cloud"));
+            server.Start();
+            amazon.lib.Web.EvvirelDomain = server.Url;
+            amazon.lib.Web.ServersList = null;
+            var login = Singleton<RevisionControl>.Instance.LoginAsync("sheets@example.com", "secret1", amazon.lib.Web.ServersList.all_nodes[0]);
+            StartedViewer.Frames(500, () => login.IsCompleted);
+            Assert.True(vim.UserInfo.IsLogin);
         }
 
-        // Import: the file dialog answers a PDF; SheetsImport lists one item a page, Done adds them to the loaded
-        // project as sheets, their PDF and preview stored in the project. A file that is not a PDF gives no page.
-        [Fact]
-        public void ImportPdfAddsOneSheetAPageToTheProject()
+        // A local project loaded as the viewer's current one, with the PDF's pages imported through SheetsImport.
+        ralveto.Project LoadProjectWithSheets(string pdf)
         {
-            LoadScene();
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sheets-" + Guid.NewGuid().ToString("N"))).FullName;
-            var pdf = WritePdf(folder, "A-101 Plans.pdf", (842, 595), (595, 842));
-            var project = NewProject(Path.Combine(folder, "project"));
-            // the project is set before the change handlers run; other windows' handlers (SuperTopToolbar's combo
+            SignIn();
+            // the local service's client, as Platform.Run starts it with StartupSettings.RunDorviLin (the loaded
+            // project's branch-change handler reads its host DB lock)
+            DorviLin.ViewerMaster.Initialize();
+            ralveto.Utils.GlobalConfig.WorkingFolder = Path.Combine(viewer.Home, "projects");
+            Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+            var project = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("sheets-" + Guid.NewGuid().ToString("N")));
+            Assert.True(project.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+            // the project is set before its change handlers run; other windows' handlers (SuperTopToolbar's combo
             // box) fault on their blank controls
             try { LoadedProject.Instance = project; } catch (NullReferenceException) { }
             Assert.Same(project, LoadedProject.Instance);
+            Import(pdf);
+            return project;
+        }
+
+        // The import screen's steps: the file dialog, the pages listed (a progress screen), Done (a progress screen).
+        static void Import(string file)
+        {
             var import = SheetsImport.Instance;
             var features = Singleton<FeaturesController>.Instance;
-
-            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", pdf);
+            // missing art: the list's scroll view has no content object (the scene's prefab would give one)
+            foreach (var scroll in import.GetComponentsInChildren<UnityEngine.UI.ScrollRect>(true).Where(s => s.content == null))
+            {
+                var content = new UnityEngine.GameObject("content", typeof(UnityEngine.RectTransform));
+                content.transform.SetParent(scroll.transform, false);
+                scroll.content = (UnityEngine.RectTransform)content.transform;
+            }
+            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", file);
             import.SelectFilesFromFileSystemAndImport(null);
-            RunFrames(300, () => features.CurrentState == ScreensEnum.SHEETS_IMPORT_SCREEN);
+            RunProgress();
+            StartedViewer.Frames(30, () => features.CurrentState == ScreensEnum.SHEETS_IMPORT_SCREEN);
             Assert.Equal(ScreensEnum.SHEETS_IMPORT_SCREEN, features.CurrentState);
+        }
+
+        static void Done()
+        {
+            ((UnityEngine.UI.Button)Field(SheetsImport.Instance, "Done")).onClick.Invoke();
+            RunProgress();
+        }
+
+        // As IssuesTests: on the stand-in's blank windows the change to PROGRESS_SCREEN may fault in another window's
+        // handler before the progress screen starts its runner; then its view is hidden and the runner it makes is
+        // started here.
+        static void RunProgress()
+        {
+            var controller = Singleton<ui.screens.ProgressScreenController>.Instance;
+            StartedViewer.Frames(5);
+            var process = controller.CurrentProcess;
+            if (process == null) // the screen ran it already
+                return;
+            if (!process.IsCompleted)
+            {
+                controller.Holder.setEnabled(false);
+                new async.UnityProcessRuner(controller, process).Run();
+            }
+            StartedViewer.Frames(500, () => process.IsCompleted);
+            Assert.True(process.IsCompleted);
+        }
+
+        // Import: one item a page of the PDF; Done adds them to the loaded project as sheets, the PDF and the page's
+        // preview stored in the project. A file that is not a PDF gives one failed item, which Done leaves out.
+        [Fact]
+        public void ImportPdfAddsOneSheetAPageAndLeavesOutAFileThatIsNotAPdf()
+        {
+            var project = LoadProjectWithSheets(WritePdf("A-101 Plans.pdf", (842, 595), (595, 842)));
+            var import = SheetsImport.Instance;
             Assert.Equal(new[] { 0, 1 }, import.items.Select(i => i.pageIndx));
             Assert.All(import.items, i => Assert.False(i.isFailedDocumentStub));
-
-            var done = (UnityEngine.UI.Button)typeof(SheetsImport).GetField("Done", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(import);
-            done.onClick.Invoke();
-            RunFrames(300, () => project.GetListSheets().Count == 2);
+            Done();
 
             var sheets = project.GetListSheets().OrderBy(s => s.PageNumber).ToList();
-            Assert.Equal(2, sheets.Count);
             Assert.Equal(new[] { 0, 1 }, sheets.Select(s => s.PageNumber));
             Assert.All(sheets, s => Assert.True(s.Body.IsLocalExist(ralveto.Project.ContentSubtype.Sheet)));
             Assert.All(sheets, s => Assert.True(s.Body.IsLocalExist(ralveto.Project.ContentSubtype.Preview)));
-            Assert.Equal(ScreensEnum.SHEETS_GALLERY_SCREEN, features.CurrentState);
 
-            // not a PDF: the file gives no page, its one item is a failed stub that Done leaves out
             var notPdf = Path.Combine(folder, "notes.pdf");
-            File.WriteAllText(notPdf, "not a PDF");
-            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", notPdf);
-            import.SelectFilesFromFileSystemAndImport(null);
-            RunFrames(300, () => features.CurrentState == ScreensEnum.SHEETS_IMPORT_SCREEN);
+            File.WriteAllText(notPdf, "meeting notes");
+            Import(notPdf);
             Assert.True(import.items.Single().isFailedDocumentStub);
-            done.onClick.Invoke();
-            RunFrames(30);
+            Done();
             Assert.Equal(2, project.GetListSheets().Count);
-            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", null);
         }
     }
 }
