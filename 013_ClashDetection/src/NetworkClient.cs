@@ -1774,7 +1774,7 @@ public partial class NetworkClient : NetworkBaseClient
     {
         if (Utils.GlobalConfig.IsDoNotDisturbMode)
         {
-            LocalEvvirelPlayer.CustomProperties[(int)Props.PropIds.DoNotDisturbMode].asInt.val = (int)Props.DoNotDisturbMode.Skip;
+            LocalEvvirelPlayer.CustomProperties[(int)Props.PropIds.DoNotDisturbMode] = new Obj((int)Props.DoNotDisturbMode.Skip);
         }
         OnRoomReadyEstablished += onRoomReadyEstablished;
         cameraShareSubscribeEvents();
