@@ -387,6 +387,9 @@ namespace UnityEngine
 					var value = field.GetValue(target);
 					if (value != null && !(value is Object) && fieldType.IsClass && fieldType.IsSerializable && fieldType.Assembly != typeof(object).Assembly)
 						BlankControls(value, component, depth + 1);
+					// a material is missing art too: a blank one
+					if (value == null && fieldType == typeof(Material))
+						field.SetValue(target, new Material((Shader)null));
 					if (value != null || !(fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType)))
 						continue;
 					// an abstract field type holds a subclass in the prefab: the one named as the field, else the one whose name
