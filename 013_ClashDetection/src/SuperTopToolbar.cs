@@ -55,6 +55,8 @@ using Marker = vim.Marker;
 
         [SerializeField] Area helpElement;
 
+        [SerializeField] Area newProjectElement;
+
         [UnityEngine.SerializeField] public List<iGUIElement> gestureBlockers;
 
         /// <summary>
@@ -357,6 +359,7 @@ using Marker = vim.Marker;
             modeDocs.clickCallback += HandleDocs;
             preferences.clickCallback += HandlePreferencesClick;
             helpElement.clickCallback += UnityHelpers.ViewHelp;
+            newProjectElement.clickCallback += HandleNewProject;
 
             featuresController = Singleton<FeaturesController>.Instance;
             featuresController.CurrentStateChanged += ProcessStateChanging;
