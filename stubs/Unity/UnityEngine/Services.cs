@@ -386,7 +386,13 @@ namespace UnityEngine
 						continue;
 					var value = field.GetValue(target);
 					if (value != null && !(value is Object) && fieldType.IsClass && fieldType.IsSerializable && fieldType.Assembly != typeof(object).Assembly)
-						BlankControls(value, component, depth + 1);
+					{
+						// its controls lie in a group of their own (named as the field), not loose in the window
+						var group = new GameObject(field.Name, true);
+						GameObject.s_All.Remove(group);
+						group.transform.SetParentInternal(component.transform, false);
+						BlankControls(value, group.transform, depth + 1);
+					}
 					// a material is missing art too: a blank one
 					if (value == null && fieldType == typeof(Material))
 						field.SetValue(target, new Material((Shader)null));
