@@ -10,22 +10,56 @@ namespace Viewer.Tests
     using Marker = vim.Marker;
 
     /// <summary>
-    /// The viewer started in this process as the host example starts it (Player.ViewerScene.Load, then frames of the
-    /// Unity stand-in's player loop), once for the issue tests, with its own HOME; never quit here (the viewer's quit
-    /// ends its process).
+    /// The viewer started as the host example starts it (Player.ViewerScene.Load, then frames of the Unity stand-in's
+    /// player loop), once for the issue tests, with its own HOME, in its own application domain of this process: the
+    /// stand-in's scene and the viewer's singletons are its own, apart from the other in-process tests. Never quit here
+    /// (the viewer's quit ends its process).
     /// </summary>
-    public sealed class StartedViewer
+    public sealed class StartedViewer : MarshalByRefObject
     {
-        public readonly string Home = ViewerProcess.NewHome();
+        static StartedViewer instance;
+        public string Home;
+
+        // Runs the issue test's body (a static method of IssuesTests taking the HOME) in the viewer's domain.
+        public static void Run(string test)
+        {
+            if (instance == null)
+            {
+                var setup = new AppDomainSetup
+                {
+                    ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                    ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile,
+                };
+                var domain = AppDomain.CreateDomain("viewer-issues", null, setup);
+                instance = (StartedViewer)domain.CreateInstanceAndUnwrap(typeof(StartedViewer).Assembly.FullName, typeof(StartedViewer).FullName);
+            }
+            var error = instance.Invoke(test);
+            Assert.True(error == null, error);
+        }
 
         public StartedViewer()
         {
+            Home = ViewerProcess.NewHome();
             Environment.SetEnvironmentVariable("HOME", Home);
-            Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Home, "tmp"));
             UnityEngine.StandIn.Player.Initialize();
             Player.ViewerScene.Load(typeof(Markers2).Assembly);
             Frames(30);
         }
+
+        string Invoke(string test)
+        {
+            try
+            {
+                typeof(IssuesTests).GetMethod(test).Invoke(null, new object[] { Home });
+                return null;
+            }
+            catch (System.Reflection.TargetInvocationException e)
+            {
+                return e.InnerException.ToString();
+            }
+        }
+
+        public override object InitializeLifetimeService() => null;
 
         public static void Frames(int count, Func<bool> until = null)
         {
@@ -37,28 +71,22 @@ namespace Viewer.Tests
         }
     }
 
-    [CollectionDefinition("StartedViewer")]
-    public class StartedViewerCollection : ICollectionFixture<StartedViewer> { }
-
     /// <summary>
     /// Issues (markers) through the viewer's own classes on local projects: an issue made as Markers2 makes it at a
     /// viewpoint (camera) with a markup comment on its screenshot, commented, its status and assignee changed through
     /// MarkersHelper, the list filtered by the tracker's filter core, the issues exported by IssuesExporter to a
-    /// .bcfzip and imported by IssuesImporterBCF into another project.
+    /// .bcf (the BCF zip the tracker's save dialog offers as BCF) and imported by IssuesImporterBCF into another project.
     /// </summary>
-    [Collection("StartedViewer")]
+    [CollectionDefinition("viewer issues", DisableParallelization = true)]
+    public class ViewerIssuesCollection { }
+
+    // run apart from the other tests (after them), as the started viewer's frames and threads take the machine
+    [Collection("viewer issues")]
     public class IssuesTests
     {
-        readonly StartedViewer viewer;
-
-        public IssuesTests(StartedViewer viewer)
+        static Project OpenProject(string home, string name)
         {
-            this.viewer = viewer;
-        }
-
-        Project OpenProject(string name)
-        {
-            Utils.GlobalConfig.WorkingFolder = Path.Combine(viewer.Home, "projects");
+            Utils.GlobalConfig.WorkingFolder = Path.Combine(home, "projects");
             Directory.CreateDirectory(Utils.GlobalConfig.WorkingFolder);
             var project = Project.OpenOrCreate(ProjectReference.MakeFilePath(name));
             // as RevisionControl.MarkesrApi_OpenProject opens the issues of a project when the viewer's binaries are
@@ -83,21 +111,20 @@ namespace Viewer.Tests
             return marker;
         }
 
-        // The progress screen runs the process it was given (ProgressScreen.Run) in frames.
-        static void RunProgress()
+        // The progress screen runs the process it was given (ProgressScreen.Run) in frames, and lets it go when done.
+        static void RunProgress(Func<bool> done)
         {
             var controller = aux.Singleton<ui.screens.ProgressScreenController>.Instance;
-            StartedViewer.Frames(5);
-            var process = controller.CurrentProcess;
-            Assert.NotNull(process);
-            StartedViewer.Frames(500, () => process.IsCompleted);
-            Assert.True(process.IsCompleted);
+            StartedViewer.Frames(1000, () => controller.CurrentProcess == null && done());
+            Assert.True(done());
         }
 
         [Fact]
-        public void IssueWithMarkupIsCommentedChangedExportedToBcfzipAndImportedIntoAnotherProject()
+        public void IssueWithMarkupIsCommentedChangedExportedToBcfAndImportedIntoAnotherProject() => StartedViewer.Run(nameof(ExportImport));
+
+        public static void ExportImport(string home)
         {
-            OpenProject("source");
+            OpenProject(home, "source");
             var issue = CreateIssue("Beam too low", new vim.Vector3 { x = 10, y = 5, z = -3 });
             MarkersHelper.ChangeStatus(issue, Marker.StatusEnum.Solved);
             MarkersHelper.ChangeAssignee(issue, "b@example.com");
@@ -109,15 +136,14 @@ namespace Viewer.Tests
             MarkersHelper.ChangeTitle(untitled, null);
             Assert.Equal(string.Empty, untitled.Title);
 
-            var path = Path.Combine(viewer.Home, "issues.bcf");
+            var path = Path.Combine(home, "issues.bcf");
             new IssuesExporter().Export(path, new List<Marker> { issue, untitled }, false);
-            RunProgress();
-            Assert.True(File.Exists(path));
+            RunProgress(() => File.Exists(path));
 
-            OpenProject("target");
+            OpenProject(home, "target");
             new IssuesImporterBCF().Import(path);
-            RunProgress();
-            Marker.api.GetAllLoaded(out var all);
+            var all = new List<Marker>();
+            RunProgress(() => { Marker.api.GetAllLoaded(out all); return all.Count == 2; });
             Assert.Equal(2, all.Count);
             var copy = Assert.Single(all, m => m.Title == "Beam too low");
             Assert.Equal(Marker.StatusEnum.Solved, copy.Status);
@@ -131,9 +157,11 @@ namespace Viewer.Tests
         }
 
         [Fact]
-        public void TrackerFilterRulesCombineStatusAssigneeAndSearchText()
+        public void TrackerFilterRulesCombineStatusAssigneeAndSearchText() => StartedViewer.Run(nameof(FilterRules));
+
+        public static void FilterRules(string home)
         {
-            OpenProject("filters");
+            OpenProject(home, "filters");
             var solved = CreateIssue("Beam too low", new vim.Vector3 { x = 10, y = 5, z = -3 });
             MarkersHelper.ChangeStatus(solved, Marker.StatusEnum.Solved);
             MarkersHelper.ChangeAssignee(solved, "b@example.com");
