@@ -88,6 +88,7 @@ public class OpData
                 return OpSet.Boolean;
 
             case ralveto.db.AttribBase.ValueType.String:
+            case ralveto.db.AttribBase.ValueType.DisplayString:
             case ralveto.db.AttribBase.ValueType.IdentifierString:
                 return OpSet.String;
 
