@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Xunit;
+using Condition = ralveto.Project.Props5.Search.Condition;
+using PropertyCondition = ralveto.Project.Props5.Search.PropertyCondition;
+
+namespace Viewer.Tests
+{
+    /// <summary>
+    /// Search and properties (issue 21) through the viewer's own classes, on a project the export core made
+    /// (ViewerProject). The project is opened as ProjectOpener opens it for the scene: the revision, the marker store
+    /// (RevisionControl.DoMarkersApi_OpenProject's call), the user properties, then SceneBuilder.Open (the tree model
+    /// over the model's properties). The walls' own properties lie in the scene part, whose properties the tree model
+    /// gets only when LoadScene loads the part (not here): the search runs over the model's items.
+    /// </summary>
+    public class SearchTests : IClassFixture<SearchTests.OpenedProject>
+    {
+        // One opened project for the tests of this class (SceneBuilder and the marker store are the viewer's one each).
+        public class OpenedProject : IDisposable
+        {
+            readonly string home = ViewerProcess.NewHome();
+            readonly ralveto.Project project;
+            readonly SceneBuilder sceneBuilder = new SceneBuilder();
+
+            public OpenedProject()
+            {
+                // the scene objects the tree model's notifications reach (the Player's scene has them; no window is loaded here)
+                if (UnityEngine.Object.FindObjectOfType<NetworkControl>(true) == null)
+                {
+                    var go = new UnityEngine.GameObject("NetworkControl");
+                    go.SetActive(false); // not started: no session here
+                    go.AddComponent<NetworkControl>();
+                }
+                ViewerProject.Create(home);
+                ralveto.Utils.GlobalConfig.WorkingFolder = ViewerProject.WorkingFolder(home);
+                project = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("walls"));
+                // the share app moves an export's import revision into the viewer's (AppShareGUIMaster)
+                int import = project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.import);
+                Assert.True(project.MoveImportToViewer(new vim.MoveImportToViewerArgs { import_revision_id = import }).IsOk);
+                // ProjectOpener.selectRevison(project, -1): the last viewer revision, else a new one
+                typeof(ProjectOpener).GetMethod("selectRevison", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { project, -1 });
+                Assert.True(vim.Marker.api.OpenProject(project.GetProjectReference(), project, true, false).IsOk);
+                project.UserProps.Open(project, SQLiteIcu.ActionInit, false);
+                Assert.True(sceneBuilder.Open(project).IsOk);
+                // LoadScene makes the opened builder the viewer's SceneBuilder.Instance once its 3D root exists
+                typeof(SceneBuilder).GetProperty(nameof(SceneBuilder.Instance)).SetValue(null, sceneBuilder);
+            }
+
+            public void Dispose()
+            {
+                vim.Marker.api.CloseProject();
+                project.Dispose();
+            }
+        }
+
+        // Find items: the category and property as the condition pickers load them from the tree model, the
+        // condition as the condition editor makes it; the found items are the tree model's selection.
+        [Fact]
+        public async Task FindItemsByPropertyCondition()
+        {
+            var source = new PropertyConditionDataSource();
+            var item = (await Answer<List<CategoryData>>(done => source.GetAllCategories((list, _) => done(list), new TreeModelCancelation()))).Single(c => c.Caption == "Item");
+            var name = (await Answer<List<PropertyData>>(done => source.GetAllProperties(item, (list, _) => done(list), new TreeModelCancelation()))).Single(p => p.Caption == "Name");
+
+            Assert.Equal(new[] { "Model" }, await Found(Condition(item, name, PropertyCondition.TestEnum.prop, null)));
+            Assert.Empty(await Found(Condition(item, name, PropertyCondition.TestEnum.no_prop, null)));
+            // a set with no condition finds nothing (the search core gives its empty expression an empty operand)
+            Assert.Empty(await Found(Set()));
+        }
+
+        static Condition Condition(CategoryData category, PropertyData property, PropertyCondition.TestEnum test, string value)
+        {
+            var data = new PropertyConditionData
+            {
+                Category = category,
+                Property = property,
+                Operation = OpData.SupportedOperations[property == null ? OpSet.CategoryDefinedOnly : OpData.GetOpSetByValueType(property.ValueType)].Single(o => o.Test == test),
+                Values = value == null ? new List<ValueData>() : new List<ValueData> { new ValueData(value, property.ValueType) },
+            };
+            return Set(HelperV5.CreateConditionToken(HelperV5.CreatePropertyCondition(data, default(PropertyCondition.FlagsEnum))));
+        }
+
+        static Condition Set(params ralveto.Project.Props5.Search.Set.Token[] tokens)
+        {
+            return HelperV5.GetSetConditionFromTokens(tokens.ToList(), false, ralveto.Project.Props5.Search.Set.ResolutionEnum.Any);
+        }
+
+        async Task<string[]> Found(Condition condition)
+        {
+            var treeModel = SceneBuilder.Instance.TreeModel;
+            Assert.Equal(SceneBuilder.TreeModelResult.OK, await treeModel.SetIsSelectedAsync(condition));
+            var selected = new List<ralveto.Project.Props5.EntityID>();
+            treeModel.GetAllSelected(selected);
+            return selected.Select(e => treeModel.GetEvvirelName(e)).OrderBy(n => n).ToArray();
+        }
+
+        static Task<T> Answer<T>(Action<Action<T>> request)
+        {
+            var answer = new TaskCompletionSource<T>();
+            request(answer.SetResult);
+            return answer.Task;
+        }
+    }
+}
