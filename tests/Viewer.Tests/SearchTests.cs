@@ -67,6 +67,9 @@ namespace Viewer.Tests
 
             Assert.Equal(new[] { "Model" }, await Found(Condition(item, name, PropertyCondition.TestEnum.prop, null)));
             Assert.Empty(await Found(Condition(item, name, PropertyCondition.TestEnum.no_prop, null)));
+            Assert.Equal(new[] { "Model" }, await Found(Condition(item, name, PropertyCondition.TestEnum.equals, "Model")));
+            Assert.Empty(await Found(Condition(item, name, PropertyCondition.TestEnum.equals, "Wall 1")));
+            Assert.Equal(new[] { "Model" }, await Found(Condition(item, name, PropertyCondition.TestEnum.wildcard, "M*l")));
             // a set with no condition finds nothing (the search core gives its empty expression an empty operand)
             Assert.Empty(await Found(Set()));
         }
