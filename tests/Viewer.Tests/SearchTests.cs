@@ -34,6 +34,15 @@ namespace Viewer.Tests
                     go.SetActive(false); // not started: no session here
                     go.AddComponent<NetworkControl>();
                 }
+                // the scene's DynamicUI root and its window list, as the Player makes them: the windows the viewer's
+                // classes load on demand are blank placeholders
+                if (UnityEngine.Object.FindObjectOfType<DynamicUI>(true) == null)
+                {
+                    var scene = typeof(Player.ViewerScene);
+                    scene.GetField("viewer", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, typeof(DynamicUI).Assembly);
+                    var dynamicUI = new UnityEngine.GameObject("DynamicUI", typeof(DynamicUI));
+                    scene.GetMethod("FillDynamicWindows", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { dynamicUI, new UnityEngine.GameObject("UI").transform });
+                }
                 ViewerProject.Create(home);
                 ralveto.Utils.GlobalConfig.WorkingFolder = ViewerProject.WorkingFolder(home);
                 project = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("walls"));
@@ -72,6 +81,25 @@ namespace Viewer.Tests
             Assert.Equal(new[] { "Model" }, await Found(Condition(item, name, PropertyCondition.TestEnum.wildcard, "M*l")));
             // a set with no condition finds nothing (the search core gives its empty expression an empty operand)
             Assert.Empty(await Found(Set()));
+        }
+
+        // A custom property: made in a new category (the custom properties screen's create mode), its value set on the
+        // found item, read back by the property loaders and found by a condition on it.
+        [Fact]
+        public async Task CustomPropertyWrittenAndFound()
+        {
+            var item = new CategoryData(new PropertyCondition.NameType("LcOaNode", "Item"));
+            var custom = new CategoryData(new PropertyCondition.NameType(CategoryData.NewCategoryInternalName, "Custom"));
+            Assert.True(UserProps.DataUtil.TryCreateNewProperty(new BasePropertyData("Fire rating", custom), ralveto.db.AttribBase.ValueType.DisplayString, out string error), error);
+            var category = UserProps.DataUtil.LoadCategories(out error).Single(c => c.Caption == "Custom");
+            var rating = (PropertyData)UserProps.DataUtil.LoadProperties(category, out error).Single(p => p.Caption == "Fire rating");
+            var treeModel = SceneBuilder.Instance.TreeModel;
+            await treeModel.SetIsSelectedAsync(Condition(item, null, PropertyCondition.TestEnum.attrib, null));
+            var model = new List<ralveto.Project.Props5.EntityID>();
+            treeModel.GetAllSelected(model);
+            Assert.True(UserProps.DataUtil.TrySetPropertyValueForItems(model, rating, new ValueData("EI 60", ralveto.db.AttribBase.ValueType.DisplayString), out error), error);
+            Assert.Equal(new[] { "Model" }, await Found(Condition(category, rating, PropertyCondition.TestEnum.equals, "EI 60")));
+            Assert.Empty(await Found(Condition(category, rating, PropertyCondition.TestEnum.equals, "EI 90")));
         }
 
         static Condition Condition(CategoryData category, PropertyData property, PropertyCondition.TestEnum test, string value)
