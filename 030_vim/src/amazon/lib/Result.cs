@@ -23,7 +23,7 @@ namespace amazon.lib
         Pass = 7,
         Partial = 8,
         NotModified = 9,
-        Success = 10,
+        Success = Ok, // the content requests' success (the viewer's file loaders test it: Prj4_RequestContent answers Ok)
         success = Ok, // the Revit sheet exporter's success (read as IsOk)
         Succeeded = Ok,
         SUCCESS = 13,
