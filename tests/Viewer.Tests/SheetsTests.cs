@@ -158,5 +158,22 @@ namespace Viewer.Tests
             Done();
             Assert.Equal(2, project.GetListSheets().Count);
         }
+        // Measuring after calibration, as the measurement's calculator gets it: the calibration's custom scale (10 mm on the
+        // page is 1 m) on the whole page's viewport, as CalibrationMode saves it; a line over 0.8 of the A4 page's width
+        // (842 points: 237.6 mm) measures 23.76 m.
+        [Fact]
+        public void CalibratedMeasurementTakesTheCustomScale()
+        {
+            var calibration = new CalibrationData
+            {
+                Done = true,
+                CustomScale = new CustomScale { PageValue = 10, PageUnits = ePageUnits.Millimeters, SceneValue = 1, SceneUnits = eSceneUnits.Meters },
+            };
+            var viewport = new CustomViewport { IsWholePage = true };
+            viewport.ApplyCalibrationData(calibration);
+            var calculator = new CustomViewportDistanceCalculator(new UnityEngine.Vector2(842, 595), new List<CustomViewport> { viewport });
+            Assert.True(calculator.TryCalculate(new[] { new Edge(new UnityEngine.Vector2(0.1f, 0.5f), new UnityEngine.Vector2(0.9f, 0.5f)) }, out var distances));
+            Assert.Equal(23.763, Measurement2DUnitsConverter.FromDecimalFeet(distances[0], eSceneUnits.Meters), 2);
+        }
     }
 }
