@@ -72,24 +72,34 @@ namespace Viewer.Tests
             Assert.True(vim.UserInfo.IsLogin);
         }
 
-        // A local project loaded as the viewer's current one, with the PDF's pages imported through SheetsImport.
-        ralveto.Project LoadProjectWithSheets(string pdf)
+        static ralveto.Project project;
+
+        // A local project loaded as the viewer's current one (one for the sheets tests: the viewer's project change
+        // goes through other windows' handlers on blank controls), the PDF's pages listed for import by SheetsImport.
+        ralveto.Project LoadProjectAndImport(string pdf)
         {
             SignIn();
-            // the local service's client, as Platform.Run starts it with StartupSettings.RunDorviLin (the loaded
-            // project's branch-change handler reads its host DB lock)
-            DorviLin.ViewerMaster.Initialize();
-            ralveto.Utils.GlobalConfig.WorkingFolder = Path.Combine(viewer.Home, "projects");
-            Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
-            var project = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("sheets-" + Guid.NewGuid().ToString("N")));
-            Assert.True(project.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
-            // the project is set before its change handlers run; other windows' handlers (SuperTopToolbar's combo
-            // box) fault on their blank controls
-            try { LoadedProject.Instance = project; } catch (NullReferenceException) { }
+            if (project == null)
+            {
+                // the local service's client, as Platform.Run starts it with StartupSettings.RunDorviLin (the loaded
+                // project's branch-change handler reads its host DB lock)
+                DorviLin.ViewerMaster.Initialize();
+                ralveto.Utils.GlobalConfig.WorkingFolder = Path.Combine(viewer.Home, "projects");
+                Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+                project = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("sheets"));
+                Assert.True(project.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+                // the project is set before its change handlers run; other windows' handlers (SuperTopToolbar's combo
+                // box) fault on their blank controls
+                try { LoadedProject.Instance = project; } catch (NullReferenceException) { }
+            }
             Assert.Same(project, LoadedProject.Instance);
             Import(pdf);
             return project;
         }
+
+        // The sheets Done added from the file.
+        static List<ralveto.Project.Sheet> SheetsOf(ralveto.Project project, string name) =>
+            project.GetListSheets().Where(s => s.path.Last().StartsWith(name)).OrderBy(s => s.PageNumber).ToList();
 
         // The import screen's steps: the file dialog, the pages listed (a progress screen), Done (a progress screen).
         static void Import(string file)
@@ -105,34 +115,38 @@ namespace Viewer.Tests
             }
             Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", file);
             import.SelectFilesFromFileSystemAndImport(null);
-            RunProgress();
-            StartedViewer.Frames(30, () => features.CurrentState == ScreensEnum.SHEETS_IMPORT_SCREEN);
-            Assert.Equal(ScreensEnum.SHEETS_IMPORT_SCREEN, features.CurrentState);
+            RunProgress(() => features.CurrentState == ScreensEnum.SHEETS_IMPORT_SCREEN);
         }
 
         static void Done()
         {
             ((UnityEngine.UI.Button)Field(SheetsImport.Instance, "Done")).onClick.Invoke();
-            RunProgress();
+            RunProgress(() => Singleton<FeaturesController>.Instance.CurrentState == ScreensEnum.SHEETS_GALLERY_SCREEN);
         }
 
         // As IssuesTests: on the stand-in's blank windows the change to PROGRESS_SCREEN may fault in another window's
-        // handler before the progress screen starts its runner; then its view is hidden and the runner it makes is
-        // started here.
-        static void RunProgress()
+        // handler before the progress screen starts its runner; then (the process not started) its view is hidden and
+        // the runner it makes is started here.
+        static void RunProgress(Func<bool> done)
         {
             var controller = Singleton<ui.screens.ProgressScreenController>.Instance;
             StartedViewer.Frames(5);
             var process = controller.CurrentProcess;
-            if (process == null) // the screen ran it already
-                return;
-            if (!process.IsCompleted)
+            if (process != null && process.ExecutionState == async.ExecutionStateEnum.ReadyToStart)
             {
                 controller.Holder.setEnabled(false);
                 new async.UnityProcessRuner(controller, process).Run();
             }
-            StartedViewer.Frames(500, () => process.IsCompleted);
-            Assert.True(process.IsCompleted);
+            StartedViewer.Frames(1000, done);
+            Assert.True(done());
+            // a screen change inside the process (the export's end turns back from the progress screen) faults in
+            // another window's handler (SuperTopToolbar's menus on blank controls), which ends its coroutine before the
+            // process completes: it is marked completed so the progress screen's queue goes on
+            process = controller.CurrentProcess;
+            StartedViewer.Frames(20, () => process == null || process.IsCompleted);
+            if (process != null && !process.IsCompleted)
+                process.ExecutionState = async.ExecutionStateEnum.Completed;
+            StartedViewer.Frames(5);
         }
 
         // Import: one item a page of the PDF; Done adds them to the loaded project as sheets, the PDF and the page's
@@ -140,14 +154,16 @@ namespace Viewer.Tests
         [Fact]
         public void ImportPdfAddsOneSheetAPageAndLeavesOutAFileThatIsNotAPdf()
         {
-            var project = LoadProjectWithSheets(WritePdf("A-101 Plans.pdf", (842, 595), (595, 842)));
+            var project = LoadProjectAndImport(WritePdf("A-101 Plans.pdf", (842, 595), (595, 842)));
+            var count = project.GetListSheets().Count;
             var import = SheetsImport.Instance;
             Assert.Equal(new[] { 0, 1 }, import.items.Select(i => i.pageIndx));
             Assert.All(import.items, i => Assert.False(i.isFailedDocumentStub));
             Done();
 
-            var sheets = project.GetListSheets().OrderBy(s => s.PageNumber).ToList();
+            var sheets = SheetsOf(project, "A-101");
             Assert.Equal(new[] { 0, 1 }, sheets.Select(s => s.PageNumber));
+            Assert.Equal(count + 2, project.GetListSheets().Count);
             Assert.All(sheets, s => Assert.True(s.Body.IsLocalExist(ralveto.Project.ContentSubtype.Sheet)));
             Assert.All(sheets, s => Assert.True(s.Body.IsLocalExist(ralveto.Project.ContentSubtype.Preview)));
 
@@ -156,8 +172,28 @@ namespace Viewer.Tests
             Import(notPdf);
             Assert.True(import.items.Single().isFailedDocumentStub);
             Done();
-            Assert.Equal(2, project.GetListSheets().Count);
+            Assert.Equal(count + 2, project.GetListSheets().Count);
         }
+
+        // Export: the sheets to one PDF (the save dialog's answer), a page each, of the imported pages' sizes, in order.
+        [Fact]
+        public void ExportWritesAPdfOfTheSheetsPages()
+        {
+            var project = LoadProjectAndImport(WritePdf("A-102 Sections.pdf", (842, 595), (595, 842)));
+            Done();
+            var sheets = SheetsOf(project, "A-102");
+            var output = Path.Combine(folder, "export", "sections.pdf");
+            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", output);
+            new SheetExportToPDFHandler().Export(sheets, new ExportToPdfOptions { pdfFormat = ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE });
+            // the handler's end of export turns back from the progress screen
+            RunProgress(() => Singleton<FeaturesController>.Instance.CurrentState == ScreensEnum.SHEETS_GALLERY_SCREEN);
+
+            var pdf = File.ReadAllText(output);
+            Assert.StartsWith("%PDF-", pdf);
+            Assert.Contains("/Type /Pages /Count 2 ", pdf);
+            Assert.InRange(pdf.IndexOf("/MediaBox [0 0 842.00 595.00]"), 0, pdf.IndexOf("/MediaBox [0 0 595.00 842.00]"));
+        }
+
         // Measuring after calibration, as the measurement's calculator gets it: the calibration's custom scale (10 mm on the
         // page is 1 m) on the whole page's viewport, as CalibrationMode saves it; a line over 0.8 of the A4 page's width
         // (842 points: 237.6 mm) measures 23.76 m.
