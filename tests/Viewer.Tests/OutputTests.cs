@@ -19,47 +19,58 @@ namespace Viewer.Tests
 {
     /// <summary>
     /// The viewer's output (issue 21): a video track exported to a movie file and a screenshot, through the viewer's
-    /// own classes in-process on the Unity stand-in's player loop. The stand-in's camera renders nothing, so the
-    /// pixels are blank; the files are the viewer's.
+    /// own classes in-process on the Unity stand-in's player loop; and camera sharing in the live session. The
+    /// stand-in's camera renders nothing, so the pixels are blank; the files are the viewer's. In the collection of the
+    /// viewer started in this process (one Unity stand-in per process), so these tests don't run beside its tests.
     /// </summary>
-    [Collection("in-process viewer")]
+    [Collection("StartedViewer")]
     public class OutputTests
     {
         static GameObject mainCamera;
+        static Transform rig;
 
         // The scene objects the exporter and the tracking model look up: the 3D camera ("MainCamera") in its head under
         // the cursor controller (the rig UnityHelpers moves), the camera controller holding it, the tracking presenter
         // (whose framerate the exporter takes in its Awake), the settings. Behaviours whose frame work needs the whole
         // scene are kept inactive or disabled: only found, as Singleton finds them. The scene's window list (DynamicUI)
-        // holds no windows here: a window the code asks for and the scene lacks is null.
+        // holds no windows here: a window the code asks for and the scene lacks is null. Where a viewer started in
+        // this process (IssuesTests' StartedViewer) already has one of these objects, that one is used.
         static Camera SceneCamera(double framerate)
         {
             if (mainCamera == null)
             {
-                var windows = new GameObject("DynamicUI");
-                windows.SetActive(false);
-                typeof(DynamicUI).GetField("dynamicWindows", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(windows.AddComponent<DynamicUI>(), new List<DynamicUIData>());
-                var inactive = new GameObject("Found");
-                inactive.SetActive(false);
-                inactive.AddComponent<DisableScreenshot>();
-                inactive.AddComponent<SceneSheet>();
-                inactive.AddComponent<ProjectOpener>();
-                var rig = new GameObject("CameraCursorController");
-                rig.AddComponent<CameraCursorController>().enabled = false;
+                if (UnityEngine.Object.FindObjectOfType<DynamicUI>(true) == null)
+                    typeof(DynamicUI).GetField("dynamicWindows", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Found<DynamicUI>(false), new List<DynamicUIData>());
+                Found<DisableScreenshot>(false);
+                Found<SceneSheet>(false);
+                Found<ProjectOpener>(false);
+                var cursorController = Found<CameraCursorController>(true);
+                cursorController.enabled = false;
+                rig = cursorController.transform;
                 var head = new GameObject("CameraHead");
-                head.transform.SetParent(rig.transform, false);
+                head.transform.SetParent(rig, false);
                 mainCamera = new GameObject("MainCamera");
                 mainCamera.transform.SetParent(head.transform, false);
                 mainCamera.AddComponent<Camera>();
-                var controller = new GameObject("AdvancedCamera");
-                controller.SetActive(false);
-                controller.AddComponent<AdvancedCamera>().controlledCamera = mainCamera.GetComponent<Camera>();
-                new GameObject("TrackingPresenter").AddComponent<TrackingPresenter>();
-                new GameObject("SettingsService").AddComponent<SettingsService>();
+                Found<AdvancedCamera>(false).controlledCamera = mainCamera.GetComponent<Camera>();
+                Found<TrackingPresenter>(true);
+                Found<SettingsService>(true);
             }
             aux.Singleton<TrackingPresenter>.Instance.framerate = framerate;
             return mainCamera.GetComponent<Camera>();
         }
+
+        static T Found<T>(bool active) where T : Component
+        {
+            var found = UnityEngine.Object.FindObjectOfType<T>(true);
+            if (found != null)
+                return found;
+            var holder = new GameObject(typeof(T).Name);
+            holder.SetActive(active);
+            return holder.AddComponent<T>();
+        }
+
+        static void AssertNear(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"expected {expected}, was {actual}");
 
         static int ReadInt(byte[] data, int at) => BitConverter.ToInt32(data, at);
 
@@ -81,10 +92,10 @@ namespace Viewer.Tests
             var model = new TrackingModelImplementation("walk");
             for (int i = 0; i < 5; i++)
             {
-                camera.transform.root.position = new Vector3(i, 1, 0);
+                rig.position = new Vector3(i, 1, 0);
                 model.AddFrame(0.25);
             }
-            camera.transform.root.position = Vector3.zero;
+            rig.position = Vector3.zero;
             Assert.Equal(1.0, model.Timer);
 
             var exporter = new GameObject("VideoTrackExporter").AddComponent<VideoTrackExporter>();
@@ -100,7 +111,7 @@ namespace Viewer.Tests
             Assert.False(hadErrors.Value);
             Assert.Equal(VideoTrackExporter.State.IDLE, exporter.state);
             // the camera went along the track to its last frame
-            Assert.Equal(new Vector3(4, 1, 0), camera.transform.position);
+            AssertNear(new Vector3(4, 1, 0), camera.transform.position);
 
             // an AVI of 854x480 with one frame per 0.25 s of the track, 0 to 1 s: 5 frames (and 5 index entries)
             var avi = File.ReadAllBytes(path);
@@ -209,6 +220,8 @@ namespace Viewer.Tests
                 WebSocketWrapFactory.External = url => new WebSocketWrapSharp(url);
                 Assert.True(Web.CheckConnectSync());
 
+                // the live session's client of a viewer started in this process stays out (it would join as the user last signed in)
+                NetworkBaseClient.Instance?.OnApplicationQuit();
                 // two viewers, each signed in as its user: the client takes the user when it connects
                 UserInfo.CurrentUser = User("ann", "Ann Lee", int.Parse(notifier.Url.Split(':')[2]));
                 var ann = new NetworkClient(null);
@@ -241,11 +254,11 @@ namespace Viewer.Tests
                 // Ann's view goes to Bob's camera: Ann posts her camera (the shared scene camera, here), then Bob's own
                 // view moves elsewhere and is brought back to Ann's pose
                 var annView = new Vector3(5, 2, -3);
-                camera.transform.root.position = annView;
+                rig.position = annView;
                 Thread.Sleep(150);
                 ann.Update();
-                camera.transform.root.position = Vector3.zero;
-                Assert.True(Pump(() => camera.transform.position == annView, bob), "Bob's camera did not follow Ann's");
+                rig.position = Vector3.zero;
+                Assert.True(Pump(() => Vector3.Distance(camera.transform.position, annView) < 1e-4f, bob), "Bob's camera did not follow Ann's");
 
                 // Ann ends the sharing: both are free again (their own views come back from the scene, which is not
                 // loaded here)
