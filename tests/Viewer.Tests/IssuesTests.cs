@@ -10,83 +10,24 @@ namespace Viewer.Tests
     using Marker = vim.Marker;
 
     /// <summary>
-    /// The viewer started as the host example starts it (Player.ViewerScene.Load, then frames of the Unity stand-in's
-    /// player loop), once for the issue tests, with its own HOME, in its own application domain of this process: the
-    /// stand-in's scene and the viewer's singletons are its own, apart from the other in-process tests. Never quit here
-    /// (the viewer's quit ends its process).
-    /// </summary>
-    public sealed class StartedViewer : MarshalByRefObject
-    {
-        static StartedViewer instance;
-        public string Home;
-
-        // Runs the issue test's body (a static method of IssuesTests taking the HOME) in the viewer's domain.
-        public static void Run(string test)
-        {
-            if (instance == null)
-            {
-                var setup = new AppDomainSetup
-                {
-                    ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
-                    ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile,
-                };
-                var domain = AppDomain.CreateDomain("viewer-issues", null, setup);
-                instance = (StartedViewer)domain.CreateInstanceAndUnwrap(typeof(StartedViewer).Assembly.FullName, typeof(StartedViewer).FullName);
-            }
-            var error = instance.Invoke(test);
-            Assert.True(error == null, error);
-        }
-
-        public StartedViewer()
-        {
-            Home = ViewerProcess.NewHome();
-            Environment.SetEnvironmentVariable("HOME", Home);
-            UnityEngine.StandIn.Player.Initialize();
-            Player.ViewerScene.Load(typeof(Markers2).Assembly);
-            Frames(30);
-        }
-
-        string Invoke(string test)
-        {
-            try
-            {
-                typeof(IssuesTests).GetMethod(test).Invoke(null, new object[] { Home });
-                return null;
-            }
-            catch (System.Reflection.TargetInvocationException e)
-            {
-                return e.InnerException.ToString();
-            }
-        }
-
-        public override object InitializeLifetimeService() => null;
-
-        public static void Frames(int count, Func<bool> until = null)
-        {
-            for (int i = 0; i < count && (until == null || !until()); i++)
-            {
-                UnityEngine.StandIn.Player.Frame();
-                System.Threading.Thread.Sleep(5);
-            }
-        }
-    }
-
-    /// <summary>
     /// Issues (markers) through the viewer's own classes on local projects: an issue made as Markers2 makes it at a
     /// viewpoint (camera) with a markup comment on its screenshot, commented, its status and assignee changed through
     /// MarkersHelper, the list filtered by the tracker's filter core, the issues exported by IssuesExporter to a
     /// .bcf (the BCF zip the tracker's save dialog offers as BCF) and imported by IssuesImporterBCF into another project.
     /// </summary>
-    [CollectionDefinition("viewer issues", DisableParallelization = true)]
-    public class ViewerIssuesCollection { }
-
-    // run apart from the other tests (after them), as the started viewer's frames and threads take the machine
-    [Collection("viewer issues")]
+    [Collection("StartedViewer")]
     public class IssuesTests
     {
-        static Project OpenProject(string home, string name)
+        readonly StartedViewer viewer;
+
+        public IssuesTests(StartedViewer viewer)
         {
-            Utils.GlobalConfig.WorkingFolder = Path.Combine(home, "projects");
+            this.viewer = viewer;
+        }
+
+        Project OpenProject(string name)
+        {
+            Utils.GlobalConfig.WorkingFolder = Path.Combine(viewer.Home, "projects");
             Directory.CreateDirectory(Utils.GlobalConfig.WorkingFolder);
             var project = Project.OpenOrCreate(ProjectReference.MakeFilePath(name));
             // as RevisionControl.MarkesrApi_OpenProject opens the issues of a project when the viewer's binaries are
@@ -120,11 +61,9 @@ namespace Viewer.Tests
         }
 
         [Fact]
-        public void IssueWithMarkupIsCommentedChangedExportedToBcfAndImportedIntoAnotherProject() => StartedViewer.Run(nameof(ExportImport));
-
-        public static void ExportImport(string home)
+        public void IssueWithMarkupIsCommentedChangedExportedToBcfAndImportedIntoAnotherProject()
         {
-            OpenProject(home, "source");
+            OpenProject("source");
             var issue = CreateIssue("Beam too low", new vim.Vector3 { x = 10, y = 5, z = -3 });
             MarkersHelper.ChangeStatus(issue, Marker.StatusEnum.Solved);
             MarkersHelper.ChangeAssignee(issue, "b@example.com");
@@ -136,11 +75,11 @@ namespace Viewer.Tests
             MarkersHelper.ChangeTitle(untitled, null);
             Assert.Equal(string.Empty, untitled.Title);
 
-            var path = Path.Combine(home, "issues.bcf");
+            var path = Path.Combine(viewer.Home, "issues.bcf");
             new IssuesExporter().Export(path, new List<Marker> { issue, untitled }, false);
             RunProgress(() => File.Exists(path));
 
-            OpenProject(home, "target");
+            OpenProject("target");
             new IssuesImporterBCF().Import(path);
             var all = new List<Marker>();
             RunProgress(() => { Marker.api.GetAllLoaded(out all); return all.Count == 2; });
@@ -157,11 +96,9 @@ namespace Viewer.Tests
         }
 
         [Fact]
-        public void TrackerFilterRulesCombineStatusAssigneeAndSearchText() => StartedViewer.Run(nameof(FilterRules));
-
-        public static void FilterRules(string home)
+        public void TrackerFilterRulesCombineStatusAssigneeAndSearchText()
         {
-            OpenProject(home, "filters");
+            OpenProject("filters");
             var solved = CreateIssue("Beam too low", new vim.Vector3 { x = 10, y = 5, z = -3 });
             MarkersHelper.ChangeStatus(solved, Marker.StatusEnum.Solved);
             MarkersHelper.ChangeAssignee(solved, "b@example.com");
