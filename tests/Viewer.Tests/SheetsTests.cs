@@ -38,8 +38,16 @@ namespace Viewer.Tests
             server?.Dispose();
         }
 
-        static object Field(object owner, string name) =>
-            owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(owner);
+        // a serialized field of the object (also a private one of its base classes)
+        static object Field(object owner, string name)
+        {
+            for (var type = owner.GetType(); ; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (field != null)
+                    return field.GetValue(owner);
+            }
+        }
 
         // A PDF of the given page sizes (points), each page its own MediaBox.
         string WritePdf(string name, params (int w, int h)[] pages)
@@ -101,18 +109,23 @@ namespace Viewer.Tests
         static List<ralveto.Project.Sheet> SheetsOf(ralveto.Project project, string name) =>
             project.GetListSheets().Where(s => s.path.Last().StartsWith(name)).OrderBy(s => s.PageNumber).ToList();
 
-        // The import screen's steps: the file dialog, the pages listed (a progress screen), Done (a progress screen).
-        static void Import(string file)
+        // Missing art: a window's list scroll views have no content object (the scene's prefab would give one).
+        static void GiveScrollViewsContent(UnityEngine.Component window)
         {
-            var import = SheetsImport.Instance;
-            var features = Singleton<FeaturesController>.Instance;
-            // missing art: the list's scroll view has no content object (the scene's prefab would give one)
-            foreach (var scroll in import.GetComponentsInChildren<UnityEngine.UI.ScrollRect>(true).Where(s => s.content == null))
+            foreach (var scroll in window.GetComponentsInChildren<UnityEngine.UI.ScrollRect>(true).Where(s => s.content == null))
             {
                 var content = new UnityEngine.GameObject("content", typeof(UnityEngine.RectTransform));
                 content.transform.SetParent(scroll.transform, false);
                 scroll.content = (UnityEngine.RectTransform)content.transform;
             }
+        }
+
+        // The import screen's steps: the file dialog, the pages listed (a progress screen), Done (a progress screen).
+        static void Import(string file)
+        {
+            var import = SheetsImport.Instance;
+            var features = Singleton<FeaturesController>.Instance;
+            GiveScrollViewsContent(import);
             Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", file);
             import.SelectFilesFromFileSystemAndImport(null);
             RunProgress(() => features.CurrentState == ScreensEnum.SHEETS_IMPORT_SCREEN);
@@ -194,19 +207,39 @@ namespace Viewer.Tests
             Assert.InRange(pdf.IndexOf("/MediaBox [0 0 842.00 595.00]"), 0, pdf.IndexOf("/MediaBox [0 0 595.00 842.00]"));
         }
 
-        // Measuring after calibration, as the measurement's calculator gets it: the calibration's custom scale (10 mm on the
-        // page is 1 m) on the whole page's viewport, as CalibrationMode saves it; a line over 0.8 of the A4 page's width
-        // (842 points: 237.6 mm) measures 23.76 m.
+        // Measuring after calibration: the calibration dialog's custom scale, its page length picked on the sheet (10 mm,
+        // as PickFromSheetSubmode hands it in feet) and its scene length typed (1 m, in the scene units the dialog
+        // shows), on the whole page's viewport as CalibrationMode saves it; the measurement's calculator (as
+        // SheetMeasurement makes it) measures a line over 0.8 of an A4 page's width (842 points: 237.6 mm) as 23.76 m.
+        // A calibration picked with zero length gives no scale: OK stays disabled and chooses nothing.
         [Fact]
-        public void CalibratedMeasurementTakesTheCustomScale()
+        public void CalibratedMeasurementAndAZeroLengthCalibration()
         {
-            var calibration = new CalibrationData
-            {
-                Done = true,
-                CustomScale = new CustomScale { PageValue = 10, PageUnits = ePageUnits.Millimeters, SceneValue = 1, SceneUnits = eSceneUnits.Meters },
-            };
+            var dialog = Singleton<CalibrationDialog>.Instance;
+            GiveScrollViewsContent(dialog);
+            var customTab = Field(dialog, "customTab");
+            var sceneInput = (UnityEngine.UI.InputField)Field(Field(customTab, "sceneValueInput"), "input");
+            var sceneUnits = (CalibrationDialogSceneUnitsDropdown)Field(customTab, "sceneUnitsDropdown");
+            var ok = (UnityEngine.UI.Button)Field(dialog, "okButton");
+            CalibrationData? chosen = null;
+
+            dialog.Open(data => chosen = data, () => { }, Enumerable.Empty<ePresetScale>);
+            dialog.OpenAndSetSheetData(0);
+            sceneInput.text = "1";
+            Assert.False(ok.interactable);
+            ok.onClick.Invoke();
+            Assert.Null(chosen);
+
+            dialog.Open(data => chosen = data, () => { }, Enumerable.Empty<ePresetScale>);
+            dialog.OpenAndSetSheetData(10 / 304.8);
+            sceneInput.text = Measurement2DUnitsConverter.FormatSceneSegmentToInputString(
+                Measurement2DUnitsConverter.FromDecimalFeet(1 / 0.3048, sceneUnits.current), sceneUnits.current);
+            Assert.True(ok.interactable);
+            ok.onClick.Invoke();
+            Assert.NotNull(chosen);
+
             var viewport = new CustomViewport { IsWholePage = true };
-            viewport.ApplyCalibrationData(calibration);
+            viewport.ApplyCalibrationData(chosen.Value);
             var calculator = new CustomViewportDistanceCalculator(new UnityEngine.Vector2(842, 595), new List<CustomViewport> { viewport });
             Assert.True(calculator.TryCalculate(new[] { new Edge(new UnityEngine.Vector2(0.1f, 0.5f), new UnityEngine.Vector2(0.9f, 0.5f)) }, out var distances));
             Assert.Equal(23.763, Measurement2DUnitsConverter.FromDecimalFeet(distances[0], eSceneUnits.Meters), 2);
