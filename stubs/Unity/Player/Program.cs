@@ -231,14 +231,18 @@ namespace Player
 		}
 
 		// The 3D view's camera: AdvancedCamera moving its rig (CharacterMotorAdvanced), the eye a child camera named
-		// MainCamera (UnityHelpers.Camera3d) with its MouseLookAdvanced.
+		// MainCamera (UnityHelpers.Camera3d) with its MouseLookAdvanced; the rig held by the CameraCursorController that
+		// UnityHelpers.SetCameraTransformation places (the camera's head is its child).
 		static GameObject CameraRig()
 		{
 			var rig = Root("AdvancedCamera", Type("AdvancedCamera"), Type("CharacterMotorAdvanced"));
 			var eye = Root("MainCamera", typeof(Camera), Type("MouseLookAdvanced"));
 			eye.transform.SetParent(rig.transform, false);
 			eye.SetActive(true);
-			return rig;
+			var cursor = Root("CameraCursorController", Type("CameraCursorController"));
+			rig.transform.SetParent(cursor.transform, false);
+			rig.SetActive(true);
+			return cursor;
 		}
 
 		static GameObject Root(string name, params Type[] behaviours)
