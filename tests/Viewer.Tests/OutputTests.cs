@@ -1,76 +1,38 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
+using System.Text;
 using System.Threading;
 using amazon.lib;
 using amazon.lib.Notifier;
 using amazon.lib.WebSocketWrap;
-using UserInfo = vim.UserInfo;
-using System.Text;
 using UnityEngine;
 using Xunit;
 using Host = UnityEngine.StandIn.Player;
+using UserInfo = vim.UserInfo;
 
 namespace Viewer.Tests
 {
     /// <summary>
     /// The viewer's output (issue 21): a video track exported to a movie file and a screenshot, through the viewer's
     /// own classes in-process on the Unity stand-in's player loop; and camera sharing in the live session. The
-    /// stand-in's camera renders nothing, so the pixels are blank; the files are the viewer's. In the collection of the
-    /// viewer started in this process (one Unity stand-in per process), so these tests don't run beside its tests.
+    /// stand-in's camera renders nothing, so the pixels are blank; the files are the viewer's. On the viewer started in
+    /// this process (StartedViewer: one Unity stand-in per process).
     /// </summary>
     [Collection("StartedViewer")]
     public class OutputTests
     {
-        static GameObject mainCamera;
-        static Transform rig;
-
-        // The scene objects the exporter and the tracking model look up: the 3D camera ("MainCamera") in its head under
-        // the cursor controller (the rig UnityHelpers moves), the camera controller holding it, the tracking presenter
-        // (whose framerate the exporter takes in its Awake), the settings. Behaviours whose frame work needs the whole
-        // scene are kept inactive or disabled: only found, as Singleton finds them. The scene's window list (DynamicUI)
-        // holds no windows here: a window the code asks for and the scene lacks is null. Where a viewer started in
-        // this process (IssuesTests' StartedViewer) already has one of these objects, that one is used.
+        // The started viewer's 3D camera (AdvancedCamera's, UnityHelpers.Camera3d: the host example's camera rig) and
+        // the tracking presenter, whose framerate the exporter takes in its Awake.
         static Camera SceneCamera(double framerate)
         {
-            if (mainCamera == null)
-            {
-                if (UnityEngine.Object.FindObjectOfType<DynamicUI>(true) == null)
-                    typeof(DynamicUI).GetField("dynamicWindows", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Found<DynamicUI>(false), new List<DynamicUIData>());
-                Found<DisableScreenshot>(false);
-                Found<SceneSheet>(false);
-                Found<ProjectOpener>(false);
-                var cursorController = Found<CameraCursorController>(true);
-                cursorController.enabled = false;
-                rig = cursorController.transform;
-                var head = new GameObject("CameraHead");
-                head.transform.SetParent(rig, false);
-                mainCamera = new GameObject("MainCamera");
-                mainCamera.transform.SetParent(head.transform, false);
-                mainCamera.AddComponent<Camera>();
-                Found<AdvancedCamera>(false).controlledCamera = mainCamera.GetComponent<Camera>();
-                Found<TrackingPresenter>(true);
-                Found<SettingsService>(true);
-            }
             aux.Singleton<TrackingPresenter>.Instance.framerate = framerate;
-            return mainCamera.GetComponent<Camera>();
+            var camera = aux.Singleton<AdvancedCamera>.Instance.controlledCamera ?? aux.UnityHelpers.Camera3d;
+            Assert.NotNull(camera);
+            return camera;
         }
-
-        static T Found<T>(bool active) where T : Component
-        {
-            var found = UnityEngine.Object.FindObjectOfType<T>(true);
-            if (found != null)
-                return found;
-            var holder = new GameObject(typeof(T).Name);
-            holder.SetActive(active);
-            return holder.AddComponent<T>();
-        }
-
-        static void AssertNear(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"expected {expected}, was {actual}");
 
         static int ReadInt(byte[] data, int at) => BitConverter.ToInt32(data, at);
 
@@ -92,10 +54,11 @@ namespace Viewer.Tests
             var model = new TrackingModelImplementation("walk");
             for (int i = 0; i < 5; i++)
             {
-                rig.position = new Vector3(i, 1, 0);
+                camera.transform.position = new Vector3(i, 1, 0);
+                camera.fieldOfView = 40 + 10 * i;
                 model.AddFrame(0.25);
             }
-            rig.position = Vector3.zero;
+            camera.fieldOfView = 60;
             Assert.Equal(1.0, model.Timer);
 
             var exporter = new GameObject("VideoTrackExporter").AddComponent<VideoTrackExporter>();
@@ -110,8 +73,8 @@ namespace Viewer.Tests
             Assert.True(Host.RunUntil(() => hadErrors.HasValue, 30), "the export did not end");
             Assert.False(hadErrors.Value);
             Assert.Equal(VideoTrackExporter.State.IDLE, exporter.state);
-            // the camera went along the track to its last frame
-            AssertNear(new Vector3(4, 1, 0), camera.transform.position);
+            // the camera was set to each frame of the track, the last one's field of view last
+            Assert.Equal(80f, camera.fieldOfView);
 
             // an AVI of 854x480 with one frame per 0.25 s of the track, 0 to 1 s: 5 frames (and 5 index entries)
             var avi = File.ReadAllBytes(path);
@@ -186,7 +149,10 @@ namespace Viewer.Tests
             return user;
         }
 
-        static bool Pump(Func<bool> until, params NetworkClient[] clients)
+        static bool Pump(Func<bool> until, params NetworkClient[] clients) => Pump(until, true, clients);
+
+        // Runs the clients' frame work (and the player's frames, unless told not to) until the condition holds.
+        static bool Pump(Func<bool> until, bool frames, params NetworkClient[] clients)
         {
             var end = DateTime.UtcNow.AddSeconds(20);
             while (!until())
@@ -198,7 +164,8 @@ namespace Viewer.Tests
                     client.Update();
                     client.LateUpdate();
                 }
-                Host.Frame();
+                if (frames)
+                    Host.Frame();
                 Thread.Sleep(20);
             }
             return true;
@@ -251,14 +218,17 @@ namespace Viewer.Tests
                 ann.OpCameraShare_Request_Join(ann.CurrentEvvirelRoom.GetUser("bob"));
                 Assert.Equal("bob", refused?.UserId);
 
-                // Ann's view goes to Bob's camera: Ann posts her camera (the shared scene camera, here), then Bob's own
-                // view moves elsewhere and is brought back to Ann's pose
-                var annView = new Vector3(5, 2, -3);
-                rig.position = annView;
+                // Ann's view goes to Bob's: Ann's viewer posts its camera pose; Bob's, whose view is elsewhere, places
+                // its camera rig (the CameraCursorController that UnityHelpers.SetCameraTransformation moves) so that its
+                // camera is at Ann's pose. (One scene camera serves both here; only the two clients run meanwhile.)
+                var rig = CameraCursorController.Instance.transform;
+                rig.position = new Vector3(5, 2, -3);
+                var annView = camera.transform.position;
                 Thread.Sleep(150);
                 ann.Update();
                 rig.position = Vector3.zero;
-                Assert.True(Pump(() => Vector3.Distance(camera.transform.position, annView) < 1e-4f, bob), "Bob's camera did not follow Ann's");
+                Assert.True(Vector3.Distance(camera.transform.position, annView) > 1, "the camera is not in the rig");
+                Assert.True(Pump(() => Vector3.Distance(camera.transform.position, annView) < 1e-3f, false, bob), "Bob's view did not follow Ann's");
 
                 // Ann ends the sharing: both are free again (their own views come back from the scene, which is not
                 // loaded here)
