@@ -84,8 +84,8 @@ namespace Player
 					break;
 				case "click":
 					var clicked = Find(parts[1]);
-					foreach (var handler in clicked.GetComponents<IPointerClickHandler>())
-						handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+					foreach (var handler in clicked.GetComponents<IPointerClickHandler>()) // a handler's fault is logged, as the event system's dispatch does
+						try { handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }); } catch (Exception e) { Debug.LogException(e); }
 					// an iGUI element (no uGUI handler; blank controls are not laid out to be hit) gets its click callbacks
 					if (clicked.GetComponents<IPointerClickHandler>().Length == 0) clicked.SendMessage("FireOnClick", SendMessageOptions.DontRequireReceiver);
 					StandInPlayer.Frame();
