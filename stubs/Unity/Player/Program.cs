@@ -84,8 +84,8 @@ namespace Player
 					break;
 				case "click":
 					var clicked = Find(parts[1]);
-					foreach (var handler in clicked.GetComponents<IPointerClickHandler>())
-						handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+					foreach (var handler in clicked.GetComponents<IPointerClickHandler>()) // a handler's fault is logged, as the event system's dispatch does
+						try { handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }); } catch (Exception e) { Debug.LogException(e); }
 					// an iGUI element (no uGUI handler; blank controls are not laid out to be hit) gets its click callbacks
 					if (clicked.GetComponents<IPointerClickHandler>().Length == 0) clicked.SendMessage("FireOnClick", SendMessageOptions.DontRequireReceiver);
 					StandInPlayer.Frame();
@@ -231,14 +231,18 @@ namespace Player
 		}
 
 		// The 3D view's camera: AdvancedCamera moving its rig (CharacterMotorAdvanced), the eye a child camera named
-		// MainCamera (UnityHelpers.Camera3d) with its MouseLookAdvanced.
+		// MainCamera (UnityHelpers.Camera3d) with its MouseLookAdvanced; the rig held by the CameraCursorController that
+		// UnityHelpers.SetCameraTransformation places (the camera's head is its child).
 		static GameObject CameraRig()
 		{
 			var rig = Root("AdvancedCamera", Type("AdvancedCamera"), Type("CharacterMotorAdvanced"));
 			var eye = Root("MainCamera", typeof(Camera), Type("MouseLookAdvanced"));
 			eye.transform.SetParent(rig.transform, false);
 			eye.SetActive(true);
-			return rig;
+			var cursor = Root("CameraCursorController", Type("CameraCursorController"));
+			rig.transform.SetParent(cursor.transform, false);
+			rig.SetActive(true);
+			return cursor;
 		}
 
 		static GameObject Root(string name, params Type[] behaviours)
