@@ -391,7 +391,7 @@ public static class LoadedProject
         if (!StartupSettings.IsBinaryConsolidated)
         {
             // While the host database is locked, sync stays inactive whatever the branch reports.
-            if (ViewerMaster.Instance.IsLockHostDB)
+            if (ViewerMaster.Instance != null && ViewerMaster.Instance.IsLockHostDB)
             {
                 IsProjectSyncActive = false;
                 return;
