@@ -1,3 +1,4 @@
+using System.Reflection;
 using RulerSystem;
 using settings;
 using UnityEngine;
@@ -7,22 +8,27 @@ namespace Viewer.Tests
 {
     /// <summary>
     /// Views and measuring (issue 21): the 3D ruler's label, the section cuts handed to the renderer, viewpoints.
-    /// In-process through the viewer's own classes where they need no scene.
+    /// In-process through the viewer's own classes in the viewer started in this process (StartedViewer).
     /// </summary>
+    [Collection("StartedViewer")]
     public class ViewsTests
     {
-        static Paramerters Settings()
+        readonly StartedViewer viewer;
+
+        public ViewsTests(StartedViewer viewer)
         {
-            if (Object.FindObjectOfType<SettingsService>() == null)
-                new GameObject("SettingsService").AddComponent<SettingsService>();
-            return SettingsService.Instance.CurrentSettings;
+            this.viewer = viewer;
         }
 
         [Fact]
         public void RulerLabelShowsTheDistanceOfTwoPointsInTheLinearUnits()
         {
-            var settings = Settings();
-            var ruler = new GameObject("ruler").AddComponent<Ruler>();
+            var settings = SettingsService.Instance.CurrentSettings;
+            var units = settings.LinearUnits;
+            // the ruler of the ruler screen (its standard data)
+            var data = (RulerWindowData)typeof(RulerWindow).GetField("_standardData", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(aux.Singleton<RulerWindow>.Instance);
+            var ruler = data.ruler;
 
             // one point: nothing to show yet
             ruler.SetOnePoint(new Vector3(1f, 2f, 3f), Vector3.up);
@@ -40,12 +46,12 @@ namespace Viewer.Tests
             settings.LinearUnits = UnitsEnum.Feet_And_Inches;
             settings.FractionPrecision2 = FeetAccuracyEnum.FEET_INCH_16;
             Assert.Equal("5'", ruler.DisplayValue);
+            settings.LinearUnits = units;
         }
 
         [Fact]
         public void SectionBoxAndPlaneGoToTheRendererAsTheirPlanes()
         {
-            Settings();
             var builder = new SceneBuilder();
 
             // a box 2 x 4 x 6 around (1, 2, 3), as SectionBoxModel hands it over: each axis a normal and the two
