@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using RulerSystem;
 using settings;
@@ -71,6 +72,30 @@ namespace Viewer.Tests
             builder.SetClippingPlane(Vector3.up, -1.5f, true);
             Assert.False(builder.IsClippingCube);
             Assert.Equal(new Plane(Vector3.up, -1.5f), builder.ClippingPlane);
+        }
+
+        // Views on an opened project, from the start: the 3D scene of the export core's project loaded, the navigation
+        // mode chosen, two viewpoints saved from the bottom toolbar (DocumentHelper.CreateNewViewpoint through the
+        // viewpoints tree's controller): a new viewpoint has no name and gets the default one, the second the default one numbered;
+        // the project's database holds both.
+        [Fact]
+        public void ViewpointsSavedOnOpenedProjectAreInItsDatabase()
+        {
+            var home = ViewerProcess.NewHome();
+            var file = ViewerProject.Create(home);
+            var output = ViewerProject.Run(ViewerProject.Install(home),
+                "wait 200; click nextButton; wait 10; click newViewpoint; wait 20; click newViewpoint; wait 20; quit", home, "afterLoadingSceneMode=Mode3d");
+
+            ViewerProcess.AssertInOrder(output,
+                "scene state will changed: Loading => Loaded",
+                "Player: click newViewpoint",
+                "Applied viewpoint will be changed: '' => 'Viewpoint'",
+                "Player: click newViewpoint",
+                "Applied viewpoint will be changed: 'Viewpoint' => 'Viewpoint.1'",
+                "ApplicationQuit: Platform");
+            using (var project = ralveto.Project.Open(file))
+                Assert.Equal(new[] { "Viewpoint", "Viewpoint.1" }, project.GetViewPoints().Select(v => string.Join("/", v.path)).OrderBy(p => p));
+            System.IO.Directory.Delete(home, true);
         }
     }
 }
