@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Reflection;
 using RulerSystem;
 using settings;
 using UnityEngine;
@@ -7,22 +9,27 @@ namespace Viewer.Tests
 {
     /// <summary>
     /// Views and measuring (issue 21): the 3D ruler's label, the section cuts handed to the renderer, viewpoints.
-    /// In-process through the viewer's own classes where they need no scene.
+    /// In-process through the viewer's own classes in the viewer started in this process (StartedViewer).
     /// </summary>
+    [Collection("StartedViewer")]
     public class ViewsTests
     {
-        static Paramerters Settings()
+        readonly StartedViewer viewer;
+
+        public ViewsTests(StartedViewer viewer)
         {
-            if (Object.FindObjectOfType<SettingsService>() == null)
-                new GameObject("SettingsService").AddComponent<SettingsService>();
-            return SettingsService.Instance.CurrentSettings;
+            this.viewer = viewer;
         }
 
         [Fact]
         public void RulerLabelShowsTheDistanceOfTwoPointsInTheLinearUnits()
         {
-            var settings = Settings();
-            var ruler = new GameObject("ruler").AddComponent<Ruler>();
+            var settings = SettingsService.Instance.CurrentSettings;
+            var units = settings.LinearUnits;
+            // the ruler of the ruler screen (its standard data)
+            var data = (RulerWindowData)typeof(RulerWindow).GetField("_standardData", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(aux.Singleton<RulerWindow>.Instance);
+            var ruler = data.ruler;
 
             // one point: nothing to show yet
             ruler.SetOnePoint(new Vector3(1f, 2f, 3f), Vector3.up);
@@ -40,12 +47,12 @@ namespace Viewer.Tests
             settings.LinearUnits = UnitsEnum.Feet_And_Inches;
             settings.FractionPrecision2 = FeetAccuracyEnum.FEET_INCH_16;
             Assert.Equal("5'", ruler.DisplayValue);
+            settings.LinearUnits = units;
         }
 
         [Fact]
         public void SectionBoxAndPlaneGoToTheRendererAsTheirPlanes()
         {
-            Settings();
             var builder = new SceneBuilder();
 
             // a box 2 x 4 x 6 around (1, 2, 3), as SectionBoxModel hands it over: each axis a normal and the two
@@ -65,6 +72,30 @@ namespace Viewer.Tests
             builder.SetClippingPlane(Vector3.up, -1.5f, true);
             Assert.False(builder.IsClippingCube);
             Assert.Equal(new Plane(Vector3.up, -1.5f), builder.ClippingPlane);
+        }
+
+        // Views on an opened project, from the start: the 3D scene of the export core's project loaded, the navigation
+        // mode chosen, two viewpoints saved from the bottom toolbar (DocumentHelper.CreateNewViewpoint through the
+        // viewpoints tree's controller): a new viewpoint has no name and gets the default one, the second the default one numbered;
+        // the project's database holds both.
+        [Fact]
+        public void ViewpointsSavedOnOpenedProjectAreInItsDatabase()
+        {
+            var home = ViewerProcess.NewHome();
+            var file = ViewerProject.Create(home);
+            var output = ViewerProject.Run(ViewerProject.Install(home),
+                "wait 200; click nextButton; wait 10; click newViewpoint; wait 20; click newViewpoint; wait 20; quit", home, "afterLoadingSceneMode=Mode3d");
+
+            ViewerProcess.AssertInOrder(output,
+                "scene state will changed: Loading => Loaded",
+                "Player: click newViewpoint",
+                "Applied viewpoint will be changed: '' => 'Viewpoint'",
+                "Player: click newViewpoint",
+                "Applied viewpoint will be changed: 'Viewpoint' => 'Viewpoint.1'",
+                "ApplicationQuit: Platform");
+            using (var project = ralveto.Project.Open(file))
+                Assert.Equal(new[] { "Viewpoint", "Viewpoint.1" }, project.GetViewPoints().Select(v => string.Join("/", v.path)).OrderBy(p => p));
+            System.IO.Directory.Delete(home, true);
         }
     }
 }
