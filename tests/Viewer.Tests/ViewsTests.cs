@@ -76,8 +76,8 @@ namespace Viewer.Tests
 
         // Views on an opened project, from the start: the 3D scene of the export core's project loaded, the navigation
         // mode chosen, two viewpoints saved from the bottom toolbar (DocumentHelper.CreateNewViewpoint through the
-        // viewpoints tree's controller): a new viewpoint has no name and gets the default one, the second the default one numbered;
-        // the project's database holds both.
+        // viewpoints tree's controller): a new viewpoint has no name and gets the default one, the second the default
+        // one numbered; the project's database holds both.
         [Fact]
         public void ViewpointsSavedOnOpenedProjectAreInItsDatabase()
         {
@@ -94,7 +94,12 @@ namespace Viewer.Tests
                 "Applied viewpoint will be changed: 'Viewpoint' => 'Viewpoint.1'",
                 "ApplicationQuit: Platform");
             using (var project = ralveto.Project.Open(file))
-                Assert.Equal(new[] { "Viewpoint", "Viewpoint.1" }, project.GetViewPoints().Select(v => string.Join("/", v.path)).OrderBy(p => p));
+            {
+                var viewpoints = project.GetViewPoints();
+                Assert.Equal(new[] { "Viewpoint", "Viewpoint.1" }, viewpoints.Select(v => string.Join("/", v.path)).OrderBy(p => p));
+                // each holds the 3D camera it was saved at (what restoring it flies the camera back to)
+                Assert.All(viewpoints, v => Assert.NotNull(v.LoadRawData5().camera));
+            }
             System.IO.Directory.Delete(home, true);
         }
     }
