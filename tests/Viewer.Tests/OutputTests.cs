@@ -181,63 +181,72 @@ namespace Viewer.Tests
             {
                 notifier.Start();
                 cloud.Start();
-                Web.EvvirelDomain = cloud.Url;
-                // the live session's socket, as the local service's uploader opens it for the viewer (WebSocketWrapUploader
-                // relays it there; the service, a WPF program, does not run here)
-                WebSocketWrapFactory.External = url => new WebSocketWrapSharp(url);
-                Assert.True(Web.CheckConnectSync());
+                var (domain, user, sockets) = (Web.EvvirelDomain, UserInfo.CurrentUser, WebSocketWrapFactory.External);
+                try
+                {
+                    Web.EvvirelDomain = cloud.Url;
+                    // the live session's socket, as the local service's uploader opens it for the viewer (WebSocketWrapUploader
+                    // relays it there; the service, a WPF program, does not run here)
+                    WebSocketWrapFactory.External = url => new WebSocketWrapSharp(url);
+                    Assert.True(Web.CheckConnectSync());
 
-                // the live session's client of a viewer started in this process stays out (it would join as the user last signed in)
-                NetworkBaseClient.Instance?.OnApplicationQuit();
-                // two viewers, each signed in as its user: the client takes the user when it connects
-                UserInfo.CurrentUser = User("ann", "Ann Lee", int.Parse(notifier.Url.Split(':')[2]));
-                var ann = new NetworkClient(null);
-                Assert.True(Pump(() => ann.State == ClientState.JoinedLobby, ann), "Ann did not reach the lobby");
-                UserInfo.CurrentUser = User("bob", "Bob Ray", int.Parse(notifier.Url.Split(':')[2]));
-                var bob = new NetworkClient(null);
-                Assert.True(Pump(() => bob.State == ClientState.JoinedLobby, ann, bob), "Bob did not reach the lobby");
+                    // the live session's client of a viewer started in this process stays out (it would join as the user last signed in)
+                    NetworkBaseClient.Instance?.OnApplicationQuit();
+                    // two viewers, each signed in as its user: the client takes the user when it connects
+                    UserInfo.CurrentUser = User("ann", "Ann Lee", int.Parse(notifier.Url.Split(':')[2]));
+                    var ann = new NetworkClient(null);
+                    Assert.True(Pump(() => ann.State == ClientState.JoinedLobby, ann), "Ann did not reach the lobby");
+                    UserInfo.CurrentUser = User("bob", "Bob Ray", int.Parse(notifier.Url.Split(':')[2]));
+                    var bob = new NetworkClient(null);
+                    Assert.True(Pump(() => bob.State == ClientState.JoinedLobby, ann, bob), "Bob did not reach the lobby");
 
-                // the cloud project opened: its bucket is the session's room
-                UserInfo.ProjectOpen(ralveto.Project.OpenOrCreate(Path.Combine(dir, "shared.vimproj"), "bucket-shared"));
-                Assert.True(Pump(() => ann.IsReady && bob.IsReady && ann.CurrentEvvirelRoom.GetUser("bob") != null && bob.CurrentEvvirelRoom.GetUser("ann") != null, ann, bob), "no shared room");
-                Assert.Equal(new[] { "bucket-shared" }, notifier.Rooms.Keys.ToArray());
+                    // the cloud project opened: its bucket is the session's room
+                    UserInfo.ProjectOpen(ralveto.Project.OpenOrCreate(Path.Combine(dir, "shared.vimproj"), "bucket-shared"));
+                    Assert.True(Pump(() => ann.IsReady && bob.IsReady && ann.CurrentEvvirelRoom.GetUser("bob") != null && bob.CurrentEvvirelRoom.GetUser("ann") != null, ann, bob), "no shared room");
+                    Assert.Equal(new[] { "bucket-shared" }, notifier.Rooms.Keys.ToArray());
 
-                // Ann invites Bob to follow her camera; Bob accepts (what CollaborationManager does on his confirmation)
-                NetworkUser invitedBy = null;
-                bob.CameraShare_RequestJoin += master => invitedBy = master;
-                ann.OpCameraShare_Request_Join(ann.CurrentEvvirelRoom.GetUser("bob"));
-                Assert.True(Pump(() => invitedBy != null, ann, bob), "Bob got no invitation");
-                Assert.Equal("Ann", invitedBy.FirstName);
-                bob.OpCameraShare_JoinToMaster(invitedBy);
-                Assert.True(Pump(() => ann.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Master && bob.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Slave, ann, bob), "no camera sharing");
-                Assert.Equal(ann.CurrentEvvirelRoom.GetUser("ann"), ann.LocalUser);
-                Assert.Equal("ann", bob.LocalUser.CameraShare_Master.UserId);
-                // an invitation to a user who already follows someone is refused at once, nothing is sent
-                NetworkUser refused = null;
-                ann.CameraShare_AnswerJoin_Cancel += user => refused = user;
-                ann.OpCameraShare_Request_Join(ann.CurrentEvvirelRoom.GetUser("bob"));
-                Assert.Equal("bob", refused?.UserId);
+                    // Ann invites Bob to follow her camera; Bob accepts (what CollaborationManager does on his confirmation)
+                    NetworkUser invitedBy = null;
+                    bob.CameraShare_RequestJoin += master => invitedBy = master;
+                    ann.OpCameraShare_Request_Join(ann.CurrentEvvirelRoom.GetUser("bob"));
+                    Assert.True(Pump(() => invitedBy != null, ann, bob), "Bob got no invitation");
+                    Assert.Equal("Ann", invitedBy.FirstName);
+                    bob.OpCameraShare_JoinToMaster(invitedBy);
+                    Assert.True(Pump(() => ann.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Master && bob.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Slave, ann, bob), "no camera sharing");
+                    Assert.Equal(ann.CurrentEvvirelRoom.GetUser("ann"), ann.LocalUser);
+                    Assert.Equal("ann", bob.LocalUser.CameraShare_Master.UserId);
+                    // an invitation to a user who already follows someone is refused at once, nothing is sent
+                    NetworkUser refused = null;
+                    ann.CameraShare_AnswerJoin_Cancel += user => refused = user;
+                    ann.OpCameraShare_Request_Join(ann.CurrentEvvirelRoom.GetUser("bob"));
+                    Assert.Equal("bob", refused?.UserId);
 
-                // Ann's view goes to Bob's: Ann's viewer posts its camera pose; Bob's, whose view is elsewhere, places
-                // its camera rig (the CameraCursorController that UnityHelpers.SetCameraTransformation moves) so that its
-                // camera is at Ann's pose. (One scene camera serves both here; only the two clients run meanwhile.)
-                var rig = CameraCursorController.Instance.transform;
-                rig.position = new Vector3(5, 2, -3);
-                var annView = camera.transform.position;
-                Thread.Sleep(150);
-                ann.Update();
-                rig.position = Vector3.zero;
-                Assert.True(Vector3.Distance(camera.transform.position, annView) > 1, "the camera is not in the rig");
-                Assert.True(Pump(() => Vector3.Distance(camera.transform.position, annView) < 1e-3f, false, bob), "Bob's view did not follow Ann's");
+                    // Ann's view goes to Bob's: Ann's viewer posts its camera pose; Bob's, whose view is elsewhere, places
+                    // its camera rig (the CameraCursorController that UnityHelpers.SetCameraTransformation moves) so that its
+                    // camera is at Ann's pose. (One scene camera serves both here; only the two clients run meanwhile.)
+                    var rig = CameraCursorController.Instance.transform;
+                    rig.position = new Vector3(5, 2, -3);
+                    var annView = camera.transform.position;
+                    Thread.Sleep(150);
+                    ann.Update();
+                    rig.position = Vector3.zero;
+                    Assert.True(Vector3.Distance(camera.transform.position, annView) > 1, "the camera is not in the rig");
+                    Assert.True(Pump(() => Vector3.Distance(camera.transform.position, annView) < 1e-3f, false, bob), "Bob's view did not follow Ann's");
 
-                // Ann ends the sharing: both are free again (their own views come back from the scene, which is not
-                // loaded here)
-                ann.OpCameraShare_BreakMaster();
-                Assert.True(Pump(() => ann.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Free && bob.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Free, ann, bob), "the sharing did not end");
-                UserInfo.ProjectClose();
-                ann.OnApplicationQuit();
-                bob.OnApplicationQuit();
-                Pump(() => ann.State == ClientState.Disconnected && bob.State == ClientState.Disconnected, ann, bob);
+                    // Ann ends the sharing: both are free again (their own views come back from the scene, which is not
+                    // loaded here)
+                    ann.OpCameraShare_BreakMaster();
+                    Assert.True(Pump(() => ann.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Free && bob.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Free, ann, bob), "the sharing did not end");
+                    UserInfo.ProjectClose();
+                    ann.OnApplicationQuit();
+                    bob.OnApplicationQuit();
+                    Pump(() => ann.State == ClientState.Disconnected && bob.State == ClientState.Disconnected, ann, bob);
+                }
+                finally
+                {
+                    // the started viewer's settings, as the other tests on it find them
+                    (Web.EvvirelDomain, UserInfo.CurrentUser, WebSocketWrapFactory.External) = (domain, user, sockets);
+                }
             }
         }
     }
