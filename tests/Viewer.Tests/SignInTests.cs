@@ -20,13 +20,20 @@ namespace Viewer.Tests
 
         public SignInTests()
         {
+            server = StartCloud(dir);
+            environment = new Dictionary<string, string> { ["BELDELIN_API_URL"] = server.Url };
+        }
+
+        // The cloud stand-in on a free port of this machine, its data in dir.
+        internal static CloudServer.Server StartCloud(string dir)
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            server = new CloudServer.Server(port, dir);
+            var server = new CloudServer.Server(port, dir);
             server.Start();
-            environment = new Dictionary<string, string> { ["BELDELIN_API_URL"] = server.Url };
+            return server;
         }
 
         public void Dispose()
