@@ -20,6 +20,9 @@ namespace Viewer.Tests
         static IssuesViewer instance;
         public string Home;
 
+        // The HOME of the started viewer (made by the first Run).
+        public static string HomeFolder => instance.Home;
+
         // Runs the issue test's body (a static method of IssuesTests taking the HOME) in the viewer's domain.
         public static void Run(string test)
         {
@@ -200,6 +203,55 @@ namespace Viewer.Tests
             core.SetCustomSearchString(null);
             core.ApplyPreset(new issue.filter.FilteringPreset());
             Assert.Equal(3, issues.Count(core.MatchFilter));
+        }
+
+        // The file a user brings to import: two issues exported by the viewer (one of them untitled).
+        public static void ExportForImport(string home)
+        {
+            OpenProject(home, "other");
+            var issue = CreateIssue("Pipe through beam", new vim.Vector3 { x = 4, y = 1, z = 2 });
+            MarkersHelper.ChangeStatus(issue, Marker.StatusEnum.Closed);
+            var untitled = CreateIssue("", new vim.Vector3 { x = 1, y = 1, z = 1 });
+            var path = Path.Combine(home, "import.bcf");
+            new IssuesExporter().Export(path, new List<Marker> { issue, untitled }, false);
+            RunProgress(() => File.Exists(path));
+        }
+
+        [Fact]
+        public void StartedViewerImportsBcfFromTheTrackersImportButton()
+        {
+            IssuesViewer.Run(nameof(ExportForImport));
+            var bcf = Path.Combine(IssuesViewer.HomeFolder, "import.bcf");
+            var home = ViewerProcess.NewHome();
+            ViewerProject.Create(home);
+            // the host's answer to the viewer's open-file dialog (the PCNativeDialogs stand-in)
+            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", bcf);
+            string output;
+            try
+            {
+                // the project opened at start with its 3D scene (a BCF import needs it), then the tracker's import
+                output = ViewerProject.Run(ViewerProject.Install(home), "wait 200; click ddImportButton; wait 150; quit", home, "afterLoadingSceneMode=Mode3d");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", null);
+            }
+
+            // GUIMarkers.OnImportClicked routes the .bcf to IssuesImporterBCF, which runs on the progress screen; the
+            // install is consolidated (the viewer alone), so the project's issues are not written (the cache is
+            // read-only: LoadedProject.AllChangeOperationsDisabled) but the issues are made
+            ViewerProcess.AssertInOrder(output,
+                "scene state will changed: Loading => Loaded",
+                "Player: click ddImportButton",
+                "native filedialog result: True",
+                "=> PROGRESS_SCREEN",
+                "ImportFromBCF " + bcf,
+                "ImportFromBCF " + bcf + ": created 2, updated 0, rejected 0",
+                "ImportFromBCFAsync result: res=r_Ok",
+                "PROGRESS_SCREEN => SCENE_SCREEN",
+                "ApplicationQuit: Platform");
+            Assert.DoesNotContain("import result NOT OK", output);
+            Directory.Delete(home, true);
         }
     }
 }
