@@ -251,6 +251,27 @@ namespace Viewer.Tests
                 "PROGRESS_SCREEN => SCENE_SCREEN",
                 "ApplicationQuit: Platform");
             Assert.DoesNotContain("import result NOT OK", output);
+
+            // a file that is not a BCF zip: the importer reports the failure and makes nothing
+            var wrong = Path.Combine(home, "notes.bcf");
+            File.WriteAllText(wrong, "not a BCF file");
+            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", wrong);
+            try
+            {
+                output = ViewerProject.Run(Path.Combine(home, "install"), "wait 200; click ddImportButton; wait 150; quit", home, "afterLoadingSceneMode=Mode3d");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", null);
+            }
+            ViewerProcess.AssertInOrder(output,
+                "Player: click ddImportButton",
+                "ImportFromBCF " + wrong,
+                "ImportFromBCFAsync result: res=IOError",
+                "InProgress => Failed",
+                "ApplicationQuit: Platform");
+            Assert.Contains("import result NOT OK: IOError", output); // standard error
+            Assert.DoesNotContain("created 2", output);
             Directory.Delete(home, true);
         }
     }
