@@ -533,12 +533,13 @@ namespace UnityEngine
 			set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
 		}
 		public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
-		// reading .material gives this renderer its own instance of the shared material
+		// reading .material gives this renderer its own instance of the shared material (a renderer with none: a blank one)
 		public Material material
 		{
 			get
 			{
 				var m = sharedMaterial;
+				if (m == null) { m = new Material((Shader)null); instanced.Add(m); sharedMaterial = m; }
 				if (m != null && !instanced.Contains(m)) { m = new Material(m) { name = m.name + " (Instance)" }; instanced.Add(m); sharedMaterial = m; }
 				return m;
 			}
