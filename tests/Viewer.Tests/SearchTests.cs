@@ -11,8 +11,8 @@ namespace Viewer.Tests
 {
     /// <summary>
     /// Search and properties (issue 21) through the viewer's own classes, on a project the export core made
-    /// (ViewerProject). The project is opened as ProjectOpener opens it for the scene: the revision, the marker store
-    /// (RevisionControl.DoMarkersApi_OpenProject's call), the user properties, then SceneBuilder.Open (the tree model
+    /// (ViewerProject). The project is opened as ProjectOpener opens it for the scene: the revision, the user
+    /// properties, then SceneBuilder.Open (the tree model
     /// over the model's properties). The walls' own properties lie in the scene part, whose properties the tree model
     /// gets only when LoadScene loads the part (not here): the search runs over the model's items.
     /// </summary>
@@ -43,15 +43,9 @@ namespace Viewer.Tests
                     var dynamicUI = new UnityEngine.GameObject("DynamicUI", typeof(DynamicUI));
                     scene.GetMethod("FillDynamicWindows", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { dynamicUI, new UnityEngine.GameObject("UI").transform });
                 }
-                ViewerProject.Create(home);
-                ralveto.Utils.GlobalConfig.WorkingFolder = ViewerProject.WorkingFolder(home);
-                project = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("walls"));
-                // the share app moves an export's import revision into the viewer's (AppShareGUIMaster)
-                int import = project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.import);
-                Assert.True(project.MoveImportToViewer(new vim.MoveImportToViewerArgs { import_revision_id = import }).IsOk);
+                project = ralveto.Project.Open(ViewerProject.Create(home));
                 // ProjectOpener.selectRevison(project, -1): the last viewer revision, else a new one
                 typeof(ProjectOpener).GetMethod("selectRevison", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { project, -1 });
-                Assert.True(vim.Marker.api.OpenProject(project.GetProjectReference(), project, true, false).IsOk);
                 project.UserProps.Open(project, SQLiteIcu.ActionInit, false);
                 Assert.True(sceneBuilder.Open(project).IsOk);
                 // LoadScene makes the opened builder the viewer's SceneBuilder.Instance once its 3D root exists
@@ -60,7 +54,6 @@ namespace Viewer.Tests
 
             public void Dispose()
             {
-                vim.Marker.api.CloseProject();
                 project.Dispose();
             }
         }
