@@ -55,6 +55,7 @@ namespace fts
 
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(ftsDbPath));
                 fts = FtsConnectionFactory.Create(ftsDbPath);
             }
             catch (Exception err)
