@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -93,6 +94,21 @@ namespace Viewer.Tests
             Assert.True(UserProps.DataUtil.TrySetPropertyValueForItems(model, rating, new ValueData("EI 60", ralveto.db.AttribBase.ValueType.DisplayString), out error), error);
             Assert.Equal(new[] { "Model" }, await Found(Condition(category, rating, PropertyCondition.TestEnum.equals, "EI 60")));
             Assert.Empty(await Found(Condition(category, rating, PropertyCondition.TestEnum.equals, "EI 90")));
+        }
+
+        // Full-text search: opening a project from the start (the README's start, the project in installer.config)
+        // makes the project's full-text index (fts.FtsWrapper) in the viewer's cache folder.
+        [Fact]
+        public void OpeningAProjectMakesItsFullTextIndex()
+        {
+            var home = ViewerProcess.NewHome();
+            ViewerProject.Create(home);
+            var output = ViewerProject.Run(ViewerProject.Install(home), "wait 90; quit", home);
+
+            ViewerProcess.AssertInOrder(output, "project.OpenLocal:", "Logic changes state: PROGRESS_SCREEN => SCENE_SCREEN");
+            Assert.DoesNotContain("Unable create cache database file", output);
+            Assert.Single(Directory.GetFiles(Path.Combine(ViewerProject.WorkingFolder(home), ".cache"), "*.db"));
+            Directory.Delete(home, true);
         }
 
         static Condition Condition(CategoryData category, PropertyData property, PropertyCondition.TestEnum test, string value)
