@@ -17,6 +17,7 @@ namespace Viewer.Tests
     /// over the model's properties). The walls' own properties lie in the scene part, whose properties the tree model
     /// gets only when LoadScene loads the part (not here): the search runs over the model's items.
     /// </summary>
+    [Collection("StartedViewer")]
     public class SearchTests : IClassFixture<SearchTests.OpenedProject>
     {
         // One opened project for the tests of this class (SceneBuilder and the marker store are the viewer's one each).
@@ -24,7 +25,7 @@ namespace Viewer.Tests
         {
             readonly string home = ViewerProcess.NewHome();
             readonly ralveto.Project project;
-            readonly SceneBuilder sceneBuilder = new SceneBuilder();
+            readonly SceneBuilder sceneBuilder = new SceneBuilder(), viewers = SceneBuilder.Instance;
 
             public OpenedProject()
             {
@@ -56,6 +57,7 @@ namespace Viewer.Tests
             public void Dispose()
             {
                 project.Dispose();
+                typeof(SceneBuilder).GetProperty(nameof(SceneBuilder.Instance)).SetValue(null, viewers); // the started viewer's own again
             }
         }
 
