@@ -417,7 +417,8 @@ namespace UnityEngine
 					GameObject.s_All.Remove(go);
 					go.transform.SetParentInternal(component.transform, false);
 					var blank = typeof(Transform).IsAssignableFrom(fieldType) ? go.transform : fieldType == typeof(GameObject) ? null : go.AddComponentInternal(fieldType, false);
-					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
+					// an engine control's own parts too (a scroll view's content and viewport)
+					if (blank is MonoBehaviour) BlankControls(blank, blank, depth + 1);
 					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
 				}
 		}
