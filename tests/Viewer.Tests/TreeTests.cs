@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using AppProfiler;
+using PropsHelper;
+using V50;
+using Xunit;
+using EntityID = ralveto.Project.Props5.EntityID;
+using PropsData = PropsHelper.PropertyData;
+
+namespace Viewer.Tests
+{
+    /// <summary>
+    /// The 3D scene's jobs that need no picked geometry (issue 21), in-process on the viewer started in this process
+    /// (StartedViewer), on the export core's project opened as Platform.OpenPassedProject opens it (OpenTests): the
+    /// objects tree (V50.ObjectsTree) driven as its rows' buttons drive it (the expand arrow, a click, a Ctrl-click, a
+    /// right-click and its context menu, the empty area, the show-all button), the properties of the selected wall
+    /// (PropertiesManager → PropertiesController → the scene screen's PropertiesFacade), undo/redo (V50.UndoRedo3D, as
+    /// the bottom toolbar's buttons call it). The 3D panels (Panels3D) that host the tree are not made on the stand-in
+    /// (the clash panel's blank filters fault in its constructor), so the tree's window is not shown and its rows are
+    /// not laid out: the tests call the presenter where the rows' buttons call it.
+    /// </summary>
+    [Collection("StartedViewer")]
+    public class TreeTests : IDisposable
+    {
+        readonly bool consolidated = config.StartupSettings.IsBinaryConsolidated, readOnly = LoadedProject.LoadedProjectIsReadOnly;
+        readonly ObjectsTree tree = aux.LSingleton<ObjectsTree>.Instance;
+        ObjectsTreeNodeRegular.IListener Rows => tree;
+        static SceneBuilder.ITreeModel Model => SceneBuilder.Instance.TreeModel;
+
+        public TreeTests(StartedViewer viewer)
+        {
+            var file = ViewerProject.Create(viewer.Home, processed: true);
+            config.StartupSettings.IsBinaryConsolidated = true;
+            config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.Mode3d;
+            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open("walls", new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))));
+            StartedViewer.Frames(3000, () => LoadedProject.Instance != null && SceneLoader.Instance.SceneState == SceneLoader.StateEnum.Loaded);
+            Assert.Equal(SceneLoader.StateEnum.Loaded, SceneLoader.Instance.SceneState);
+            StartedViewer.Frames(10);
+        }
+
+        public void Dispose()
+        {
+            PropertiesController.GetFacade(PropertiesFacadeLocationEnum.SceneScreenMode)?.SetIsVisible(false);
+            LoadedProject.Close(true);
+            LoadedProject.LoadedProjectIsReadOnly = readOnly; // the close leaves change operations disabled
+            config.StartupSettings.IsBinaryConsolidated = consolidated;
+            config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.None;
+        }
+
+        // A wall clicked in the objects tree is the scene's selection and its last interacted object; the properties
+        // panel (the scene screen's facade, shown as ModeShowProperties shows it) loads the wall's properties from the
+        // part's props DB. A Ctrl-click adds the next wall (two selected: no single object's properties); a click on the
+        // tree's empty area clears the selection (nothing selected). A double click focuses the camera on the selection:
+        // with no geometry loaded (the StreamVIM stand-in decodes none) the selection has no bounds and the camera stays.
+        [Fact]
+        public void WallSelectedInTheTreeShowsItsProperties()
+        {
+            var facade = PropertiesController.GetFacade(PropertiesFacadeLocationEnum.SceneScreenMode);
+            facade.SetIsVisible(true);
+            var walls = ExpandToWalls();
+
+            Rows.Node_OnAreaClick(walls[1]);
+            Assert.Equal(new[] { "Wall 2" }, Selected());
+            Assert.Equal("Wall 2", Model.GetEvvirelName(Model.LastInteracted.Value));
+            var props = Properties(DrawPropertiesMode.LastInteracted, "Wall 2");
+            Assert.Contains(props, p => p.Category == "Identity" && p.Name == "Mark" && p.Value == "W2");
+            Assert.Contains(props, p => p.Category == "Dimensions" && p.Name == "Length" && p.Value == "2000");
+
+            Rows.Node_OnAreaClick(walls[2]);
+            Assert.Equal(new[] { "Wall 3" }, Selected());
+            Assert.Contains(Properties(DrawPropertiesMode.LastInteracted, "Wall 3"), p => p.Name == "Mark" && p.Value == "W3");
+
+            // Ctrl-click: both walls
+            UnityEngine.StandIn.HostInput.Press(UnityEngine.KeyCode.LeftControl);
+            StartedViewer.Frames(1);
+            try { Rows.Node_OnAreaClick(walls[0]); }
+            finally { UnityEngine.StandIn.HostInput.Release(UnityEngine.KeyCode.LeftControl); StartedViewer.Frames(1); }
+            Assert.Equal(new[] { "Wall 1", "Wall 3" }, Selected());
+
+            // the double click's focus: no bounds, the camera stays where it is
+            var camera = aux.UnityHelpers.CameraTransform.position;
+            Rows.Node_OnAreaDoubleClick(walls[0]);
+            StartedViewer.Frames(10);
+            Assert.False(Model.GetIsSelectedAABB(out _, out _));
+            Assert.Equal(camera, aux.UnityHelpers.CameraTransform.position);
+
+            // the empty area below the rows: nothing selected, no properties
+            View<UnityEngine.UI.Button>("scrollAreaButton").onClick.Invoke();
+            Assert.Empty(Selected());
+            Assert.Empty(Properties(DrawPropertiesMode.None));
+        }
+
+        // Hide and isolate from the tree's context menu, show all from its button, each undone and redone as the bottom
+        // toolbar's undo and redo buttons do (UndoRedo3D); with nothing left to redo, redo changes nothing.
+        [Fact]
+        public void HideIsolateAndShowAllFromTheTreeAreUndone()
+        {
+            var walls = ExpandToWalls();
+            var undo = UndoRedo3D.Instance;
+
+            Rows.Node_OnAreaClick(walls[0]);
+            Menu(walls[0], aux.UserText.VOP_Hide);
+            Assert.Equal(new[] { true, false, false }, Hidden(walls));
+
+            Rows.Node_OnAreaClick(walls[1]);
+            Menu(walls[1], aux.UserText.VOP_Isolate);
+            Assert.Equal(new[] { true, false, true }, Hidden(walls));
+
+            View<UnityEngine.UI.Button>("showAllButton").onClick.Invoke();
+            Settle();
+            Assert.Equal(new[] { false, false, false }, Hidden(walls));
+
+            Assert.True(undo.CanUndo.Value);
+            Done(undo.Undo_WithBlockUI());
+            Settle();
+            Assert.Equal(new[] { true, false, true }, Hidden(walls));
+            Done(undo.Undo_WithBlockUI());
+            Settle();
+            Assert.Equal(new[] { true, false, false }, Hidden(walls));
+            Assert.True(undo.CanRedo.Value);
+            Done(undo.Redo_WithBlockUI());
+            Settle();
+            Assert.Equal(new[] { true, false, true }, Hidden(walls));
+            Done(undo.Redo_WithBlockUI());
+            Settle();
+            Assert.Equal(new[] { false, false, false }, Hidden(walls));
+
+            // nothing left to redo: the redo does nothing
+            Assert.False(undo.CanRedo.Value);
+            Done(undo.Redo_WithBlockUI());
+            Settle();
+            Assert.Equal(new[] { false, false, false }, Hidden(walls));
+        }
+
+        // The tree's rows from the model down to the walls, each folder opened by its expand arrow (the model's one
+        // child, its scene part, opens with it).
+        List<ObjectsTreeNodeRegular> ExpandToWalls()
+        {
+            var root = (ObjectsTreeNodeRegular)typeof(ObjectsTree).GetField("root", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tree);
+            // the model opened last (after an earlier open in this process the tree model still holds the model opened before)
+            var model = root.children.Last();
+            Assert.Equal("Model", model.NormeraName);
+            Rows.Node_OnToggleExpandClick(model);
+            var category = model.children.Single().children.Single();
+            Assert.Equal("Walls", category.NormeraName);
+            Rows.Node_OnToggleExpandClick(category);
+            Assert.Equal(ViewerProject.Walls, category.children.Select(c => c.NormeraName));
+            return category.children;
+        }
+
+        static string[] Selected()
+        {
+            var selected = new List<EntityID>();
+            Model.GetAllSelected(selected);
+            return selected.Select(e => Model.GetEvvirelName(e)).OrderBy(n => n).ToArray();
+        }
+
+        static bool[] Hidden(List<ObjectsTreeNodeRegular> walls)
+        {
+            return walls.Select(w => Model.GetIsHiden(w.entityId)).ToArray();
+        }
+
+        // The properties the controller hands its facades, once they are in the given mode (loaded on the frames' ticks).
+        static List<PropsData> Properties(DrawPropertiesMode mode, string name = null)
+        {
+            var controller = PropertiesController.Instance;
+            var list = (List<PropsData>)typeof(PropertiesController).GetField("properties", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            StartedViewer.Frames(300, () => controller.propDrawMode == mode && (name == null || list.Any(p => p.Name == "Name" && p.Value == name)));
+            Assert.Equal(mode, controller.propDrawMode);
+            return list.ToList();
+        }
+
+        // The context menu of a row (its right click), then the menu's option of that name.
+        void Menu(ObjectsTreeNodeRegular row, string option)
+        {
+            Rows.Node_OnAreaRightClick(row);
+            var options = (List<DropdownOptions>)typeof(ObjectsTree).GetField("contextMenuOptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tree);
+            options.Single(o => o.Name == option).Invoke();
+            Settle();
+        }
+
+        // The tree model's queued operations done (their continuations run in the frames), and a frame for the undo
+        // history to take them in.
+        static void Settle()
+        {
+            StartedViewer.Frames(3000, () => !Model.IsBusy && !WindowWaitingForOperationsEnd.Instance.IsOperationInProgressOrTreeModelBuzy());
+            StartedViewer.Frames(3);
+        }
+
+        // The viewer's operation run to its end on the frames, as the button's handler awaits it.
+        static void Done(Task operation)
+        {
+            StartedViewer.Frames(3000, () => operation.IsCompleted);
+            operation.GetAwaiter().GetResult();
+            Settle();
+        }
+
+        T View<T>(string name) where T : UnityEngine.Component
+        {
+            var view = typeof(BaseWindowPresenter<ObjectsTreeV50_UI>).GetField("view", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).GetValue(tree);
+            return (T)view.GetType().GetField(name).GetValue(view);
+        }
+    }
+}
