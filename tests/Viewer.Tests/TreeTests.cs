@@ -29,13 +29,17 @@ namespace Viewer.Tests
         readonly ObjectsTree tree = aux.LSingleton<ObjectsTree>.Instance;
         ObjectsTreeNodeRegular.IListener Rows => tree;
         static SceneBuilder.ITreeModel Model => SceneBuilder.Instance.TreeModel;
+        static int opened;
 
         public TreeTests(StartedViewer viewer)
         {
-            var file = ViewerProject.Create(viewer.Home, processed: true);
+            // a project of its own for each test (made again in the same folder the project would hold the model twice)
+            var folder = "tree" + ++opened;
+            var file = ViewerProject.Create(viewer.Home, folder, processed: true);
             config.StartupSettings.IsBinaryConsolidated = true;
             config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.Mode3d;
-            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open("walls", new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))));
+            var opener = aux.Singleton<ProjectOpener>.Instance;
+            Assert.True(opener.Open(folder, new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))), $"busy {opener.Buzy}, loaded {LoadedProject.Instance != null}");
             StartedViewer.Frames(3000, () => LoadedProject.Instance != null && SceneLoader.Instance.SceneState == SceneLoader.StateEnum.Loaded);
             Assert.Equal(SceneLoader.StateEnum.Loaded, SceneLoader.Instance.SceneState);
             StartedViewer.Frames(10);
@@ -52,9 +56,9 @@ namespace Viewer.Tests
 
         // A wall clicked in the objects tree is the scene's selection and its last interacted object; the properties
         // panel (the scene screen's facade, shown as ModeShowProperties shows it) loads the wall's properties from the
-        // part's props DB. A Ctrl-click adds the next wall (two selected: no single object's properties); a click on the
-        // tree's empty area clears the selection (nothing selected). A double click focuses the camera on the selection:
-        // with no geometry loaded (the StreamVIM stand-in decodes none) the selection has no bounds and the camera stays.
+        // part's props DB. A Ctrl-click adds another wall; a click on the tree's empty area clears the selection (nothing
+        // selected, no properties). The context menu's focus on the selection (as the row's double click focuses): with no
+        // geometry loaded (the StreamVIM stand-in decodes none) the selection has no bounds and the camera is not moved.
         [Fact]
         public void WallSelectedInTheTreeShowsItsProperties()
         {
@@ -80,12 +84,10 @@ namespace Viewer.Tests
             finally { UnityEngine.StandIn.HostInput.Release(UnityEngine.KeyCode.LeftControl); StartedViewer.Frames(1); }
             Assert.Equal(new[] { "Wall 1", "Wall 3" }, Selected());
 
-            // the double click's focus: no bounds, the camera stays where it is
-            var camera = aux.UnityHelpers.CameraTransform.position;
-            Rows.Node_OnAreaDoubleClick(walls[0]);
-            StartedViewer.Frames(10);
+            // the context menu's focus on the selection: no bounds, the camera flies nowhere
+            Menu(walls[0], aux.UserText.FocusOnObjects);
             Assert.False(Model.GetIsSelectedAABB(out _, out _));
-            Assert.Equal(camera, aux.UnityHelpers.CameraTransform.position);
+            Assert.False(aux.Singleton<AdvancedCamera>.Instance.IsFlyCoroutineRunning);
 
             // the empty area below the rows: nothing selected, no properties
             View<UnityEngine.UI.Button>("scrollAreaButton").onClick.Invoke();
@@ -140,8 +142,7 @@ namespace Viewer.Tests
         List<ObjectsTreeNodeRegular> ExpandToWalls()
         {
             var root = (ObjectsTreeNodeRegular)typeof(ObjectsTree).GetField("root", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tree);
-            // the model opened last (after an earlier open in this process the tree model still holds the model opened before)
-            var model = root.children.Last();
+            var model = root.children.Single();
             Assert.Equal("Model", model.NormeraName);
             Rows.Node_OnToggleExpandClick(model);
             var category = model.children.Single().children.Single();
