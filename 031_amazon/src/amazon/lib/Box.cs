@@ -34,6 +34,11 @@ namespace amazon.lib
     public const string ExternalServiceName = "box";
     public const string UsrRootFolderId = "0";
 
+    /// <summary>
+    /// The Box API's address: the setting BELDELIN_BOX_URL (environment), else Box's own.
+    /// </summary>
+    public static string URL => Environment.GetEnvironmentVariable("BELDELIN_BOX_URL") ?? "https://api.box.com/";
+
     public static string GetCachedFileName(string file_id, string file_version_id)
     {
       // The cache file name is "<file_id>_<version_id>", for example "123_456". GC splits a name
@@ -714,7 +719,7 @@ namespace amazon.lib
       {
         // The folder request asks for up to 1000 embedded items. If there are more,
         // RequestFolderInfo pages through the items endpoint separately.
-        args.requestString = string.Format("https://api.box.com/2.0/folders/{0}?limit=1000", folder_id);
+        args.requestString = string.Format(URL + "2.0/folders/{0}?limit=1000", folder_id);
         args.requestString += "&fields=description,size,created_at,modified_at,content_created_at,content_modified_at,created_by,modified_by,owned_by,path_collection,parent,item_collection,type,id,name,sha1,file_version";
         return args;
       }, (resInfo, response) =>
@@ -893,11 +898,11 @@ namespace amazon.lib
         {
           if (string.IsNullOrEmpty(marker))
           {
-            args.requestString = string.Format("https://api.box.com/2.0/folders/{0}/items?usemarker=true&limit=1000", folder_id);
+            args.requestString = string.Format(URL + "2.0/folders/{0}/items?usemarker=true&limit=1000", folder_id);
           }
           else
           {
-            args.requestString = string.Format("https://api.box.com/2.0/folders/{0}/items?usemarker=true&marker={1}&limit=1000", folder_id, marker);
+            args.requestString = string.Format(URL + "2.0/folders/{0}/items?usemarker=true&marker={1}&limit=1000", folder_id, marker);
           }
           args.requestString += "&fields=type,id,name,sha1,file_version,content_modified_at,size";
           return args;
@@ -1039,7 +1044,7 @@ namespace amazon.lib
 
       requestApi(project, (args) =>
       {
-        args.requestString = string.Format("https://api.box.com/2.0/files/{0}", file_id);
+        args.requestString = string.Format(URL + "2.0/files/{0}", file_id);
         return args;
       }, (resInfo, response) =>
       {
@@ -1128,7 +1133,7 @@ namespace amazon.lib
       {
         requestApi(project, (args) =>
         {
-          args.requestString = string.Format("https://api.box.com/2.0/files/{0}/versions?offset={1}&limit=1000", file_id, offset);
+          args.requestString = string.Format(URL + "2.0/files/{0}/versions?offset={1}&limit=1000", file_id, offset);
           return args;
         }, (resInfo, response) =>
         {
@@ -1185,7 +1190,7 @@ namespace amazon.lib
     {
       requestApi(project, (args) =>
       {
-        args.requestString = string.Format("https://api.box.com/2.0/search?query={0}", Uri.EscapeDataString(query ?? string.Empty));
+        args.requestString = string.Format(URL + "2.0/search?query={0}", Uri.EscapeDataString(query ?? string.Empty));
         return args;
       }, (resInfo, response) =>
       {
@@ -1207,7 +1212,7 @@ namespace amazon.lib
       {
         requestApi(project, (args) =>
         {
-          args.requestString = $"https://api.box.com/2.0/search?content_types=file_content&fields=id,file_version&file_extensions=pdf&limit=1000&offset={offset}&query={Uri.EscapeDataString(query)}";
+          args.requestString = URL + $"2.0/search?content_types=file_content&fields=id,file_version&file_extensions=pdf&limit=1000&offset={offset}&query={Uri.EscapeDataString(query)}";
           return args;
         }, (resInfo, response) =>
         {
@@ -1412,7 +1417,7 @@ namespace amazon.lib
       }
 
       Web.SendRequestAsyncArgs args = Web.DownloadFileTryArgs();
-      args.requestString = string.Format("https://api.box.com/2.0/files/{0}/content?version={1}", file_short_id, version_short.id);
+      args.requestString = string.Format(URL + "2.0/files/{0}/content?version={1}", file_short_id, version_short.id);
       args.metadata = new NameValueCollection();
       // Unlike requestApi, a 401 here is not retried with a new token, and the login state is not
       // checked.
@@ -1544,7 +1549,7 @@ namespace amazon.lib
 
       Web.SendRequestAsyncArgs args = Web.DownloadFileTryArgs();
       StringBuilder sb = new StringBuilder();
-      sb.Append(string.Format("https://api.box.com/2.0/files/{0}/thumbnail.", file_short.id));
+      sb.Append(string.Format(URL + "2.0/files/{0}/thumbnail.", file_short.id));
       if (pngTrue_jpgFalse)
       {
         sb.Append("png");

@@ -14,7 +14,8 @@ public partial class Forge
 
 		//=========
 
-		public static string URL { get { return "https://developer.api.autodesk.com/"; } }
+		// the setting BELDELIN_FORGE_URL (environment), else Autodesk's own address
+		public static string URL { get { return Environment.GetEnvironmentVariable("BELDELIN_FORGE_URL") ?? "https://developer.api.autodesk.com/"; } }
 
 		//=========
 		public static bool IsLoggedIn { get; private set; }

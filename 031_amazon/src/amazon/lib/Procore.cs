@@ -91,6 +91,9 @@ namespace amazon.lib
         {
             get 
             {
+                // the setting BELDELIN_PROCORE_URL (environment) first
+                if (_URL == null)
+                    _URL = System.Environment.GetEnvironmentVariable("BELDELIN_PROCORE_URL");
                 if (_URL == null)
                 {
                     switch (ralveto.Utils.GlobalConfig.GetSettingsMode())
