@@ -70,6 +70,7 @@ namespace CloudServer
             Account.Register(this);
             Projects.Register(this);
             Markers.Register(this);
+            Integrations.Register(this);
         }
 
         public void On(string method, Func<Request, JToken> handler)
@@ -105,6 +106,8 @@ namespace CloudServer
             var reply = new JObject();
             try
             {
+                if (Integrations.Serve(Store, context))
+                    return;
                 var request = read(context.Request);
                 Func<Request, JToken> handler;
                 if (!methods.TryGetValue(request.Method, out handler))
@@ -113,7 +116,7 @@ namespace CloudServer
                 lock (Store)
                 {
                     request.User = Store.UserOfTicket(request["ticket"]);
-                    if (request.User == null && request.Method != "userLogin")
+                    if (request.User == null && request.Method != "userLogin" && request.Method != "forgeLoggedIn")
                         throw new ApiException(401, "ticket is missing or invalid");
                     data = handler(request);
                 }

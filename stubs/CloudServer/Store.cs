@@ -86,6 +86,10 @@ namespace CloudServer
         /// </summary>
         public readonly Dictionary<string, List<JObject>> Entities = new Dictionary<string, List<JObject>>();
         public readonly Dictionary<string, string> Orders = new Dictionary<string, string>();
+        /// <summary>
+        /// Connections to outside services: "{user id}/{service}" -> the service's bearer token.
+        /// </summary>
+        public readonly Dictionary<string, string> Connections = new Dictionary<string, string>();
 
         public Store(string dataDir, string url)
         {

@@ -1,0 +1,190 @@
+// Stand-in of the product's cloud API: the user's connections to Box, Autodesk Forge and Procore, and
+// a plain stand-in of those services' APIs where the viewer calls them itself (settings BELDELIN_BOX_URL,
+// BELDELIN_FORGE_URL, BELDELIN_PROCORE_URL = {server}box/, {server}forge/, {server}procore/).
+// {service}LoggedIn is the page a browser opens to sign in to the service: the sign-in service is not
+// rebuilt, the page connects the ticket's user (forgeLoggedIn, opened with no ticket: the user who
+// last asked for it by userRegionSetDefault) and hands out a bearer token for that service.
+// What each service holds is read from <data folder>/<service>.json: box {"items": [{"type", "id",
+// "name", "parent"}]} (folder "0" is the root), forge {"hubs": [{"id", "name", "projects": [{"id",
+// "name"}]}]}, procore {"companies": [{"id", "name", "projects": [{"id", "name", "rfis": [...],
+// "managers": [...]}]}]}.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace CloudServer
+{
+    static class Integrations
+    {
+        const int Ok = 1; // ExternalServiceOperationStatus.ok
+
+        static readonly string[] services = { "box", "forge", "procore" };
+
+        public static void Register(Server server)
+        {
+            var store = server.Store;
+            User forgeAsker = null;
+            foreach (var service in services)
+            {
+                var name = service;
+                server.On(name + "LoggedIn", r =>
+                {
+                    var user = r.User ?? forgeAsker;
+                    if (user == null)
+                        throw new ApiException(401, "ticket is missing or invalid");
+                    store.Connections[user.Id + "/" + name] = Store.NewId();
+                    return new JObject { ["service"] = name, ["status"] = Ok };
+                });
+                server.On(name + "TokenInformation", r => new JObject { ["token"] = tokenOf(store, r.User, name) });
+            }
+            server.On("userRegionSetDefault", r =>
+            {
+                forgeAsker = r.User;
+                return new JObject();
+            });
+            server.On("externalServiceConnections", r =>
+            {
+                var list = new JArray();
+                foreach (var service in services)
+                    if (store.Connections.ContainsKey(r.User.Id + "/" + service))
+                        list.Add(new JObject { ["service"] = service, ["status"] = Ok, ["userInfo"] = new JObject { ["name"] = r.User.FullName, ["login"] = r.User.Email } });
+                return list;
+            });
+            // the service's name comes as project_id
+            server.On("externalServiceConnectionDelete", r =>
+            {
+                if (!store.Connections.Remove(r.User.Id + "/" + r.Need("project_id")))
+                    throw new ApiException(404, "not connected");
+                return new JObject();
+            });
+            server.On("procoreCompanies", r =>
+            {
+                tokenOf(store, r.User, "procore");
+                var list = new JArray();
+                foreach (JObject company in data(store, "procore", "companies"))
+                    list.Add(new JObject { ["id"] = company["id"], ["name"] = company["name"] });
+                return new JObject { ["entities"] = list };
+            });
+            server.On("procoreProjects", r =>
+            {
+                tokenOf(store, r.User, "procore");
+                var list = new JArray();
+                foreach (JObject company in data(store, "procore", "companies"))
+                    if ((string)company["id"] == r.Need("project_id"))
+                        foreach (JObject project in (JArray)company["projects"] ?? new JArray())
+                            list.Add(new JObject { ["id"] = project["id"], ["name"] = project["name"] });
+                return new JObject { ["entities"] = list };
+            });
+        }
+
+        static string tokenOf(Store store, User user, string service)
+        {
+            string token;
+            if (!store.Connections.TryGetValue(user.Id + "/" + service, out token))
+                throw new ApiException(403, "not connected to " + service);
+            return token;
+        }
+
+        static JArray data(Store store, string service, string list)
+        {
+            var path = Path.Combine(store.DataDir, service + ".json");
+            return File.Exists(path) ? (JArray)JObject.Parse(File.ReadAllText(path))[list] ?? new JArray() : new JArray();
+        }
+
+        /// <summary>
+        /// A request to a service's own API ({server}{service}/...): answered here with its status; false for the cloud's.
+        /// </summary>
+        public static bool Serve(Store store, HttpListenerContext context)
+        {
+            var path = context.Request.Url.AbsolutePath.Trim('/').Split('/');
+            if (Array.IndexOf(services, path[0]) < 0)
+                return false;
+            int status = 200;
+            JToken answer;
+            lock (store)
+            {
+                var bearer = (context.Request.Headers["Authorization"] ?? "").Replace("Bearer ", "");
+                if (!store.Connections.ContainsValue(bearer) || bearer.Length == 0)
+                    answer = error(ref status, 401, "invalid token");
+                else if (path[0] == "box")
+                    answer = box(store, path, ref status);
+                else if (path[0] == "forge")
+                    answer = forge(store, path, ref status);
+                else
+                    answer = error(ref status, 404, "not found");
+            }
+            var bytes = Encoding.UTF8.GetBytes(answer.ToString(Newtonsoft.Json.Formatting.None));
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json";
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+            return true;
+        }
+
+        static JToken error(ref int status, int code, string message)
+        {
+            status = code;
+            return new JObject { ["status"] = code, ["message"] = message };
+        }
+
+        // box/2.0/folders/{id}: the folder with its path and items
+        static JToken box(Store store, string[] path, ref int status)
+        {
+            if (path.Length != 4 || path[2] != "folders")
+                return error(ref status, 404, "not found");
+            var items = data(store, "box", "items");
+            Func<string, JObject> find = id => (JObject)items.FirstOrDefaultOf(i => (string)i["id"] == id && (string)i["type"] == "folder");
+            var folder = path[3] == "0" ? new JObject { ["type"] = "folder", ["id"] = "0", ["name"] = "All Files" } : find(path[3]);
+            if (folder == null)
+                return error(ref status, 404, "folder not found");
+            var parents = new JArray();
+            for (var parent = (string)folder["parent"]; parent != null; parent = parent == "0" ? null : (string)find(parent)?["parent"])
+                parents.Insert(0, parent == "0" ? new JObject { ["type"] = "folder", ["id"] = "0", ["name"] = "All Files" } : new JObject { ["type"] = "folder", ["id"] = parent, ["name"] = find(parent)?["name"] });
+            var entries = new JArray();
+            foreach (JObject item in items)
+                if ((string)item["parent"] == path[3])
+                    entries.Add(new JObject { ["type"] = item["type"], ["id"] = item["id"], ["name"] = item["name"] });
+            return new JObject
+            {
+                ["type"] = "folder", ["id"] = folder["id"], ["name"] = folder["name"],
+                ["path_collection"] = new JObject { ["total_count"] = parents.Count, ["entries"] = parents },
+                ["item_collection"] = new JObject { ["total_count"] = entries.Count, ["entries"] = entries, ["offset"] = 0, ["limit"] = 1000 },
+            };
+        }
+
+        // forge/project/v1/hubs[/{hub}/projects] as JSON:API documents
+        static JToken forge(Store store, string[] path, ref int status)
+        {
+            var hubs = data(store, "forge", "hubs");
+            var list = new JArray();
+            if (path.Length == 4 && path[3] == "hubs")
+            {
+                foreach (JObject hub in hubs)
+                    list.Add(new JObject { ["type"] = "hubs", ["id"] = hub["id"], ["attributes"] = new JObject { ["name"] = hub["name"], ["region"] = "US" } });
+            }
+            else if (path.Length == 6 && path[3] == "hubs" && path[5] == "projects")
+            {
+                foreach (JObject hub in hubs)
+                    if ((string)hub["id"] == path[4])
+                        foreach (JObject project in (JArray)hub["projects"] ?? new JArray())
+                            list.Add(new JObject { ["type"] = "projects", ["id"] = project["id"], ["attributes"] = new JObject { ["name"] = project["name"] },
+                                ["relationships"] = new JObject { ["hub"] = new JObject { ["data"] = new JObject { ["type"] = "hubs", ["id"] = hub["id"] } } } });
+            }
+            else
+                return error(ref status, 404, "not found");
+            return new JObject { ["jsonapi"] = new JObject { ["version"] = "1.0" }, ["data"] = list };
+        }
+
+        static JToken FirstOrDefaultOf(this JArray array, Func<JToken, bool> match)
+        {
+            foreach (var item in array)
+                if (match(item))
+                    return item;
+            return null;
+        }
+    }
+}
