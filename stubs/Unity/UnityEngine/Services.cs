@@ -418,6 +418,15 @@ namespace UnityEngine
 					go.transform.SetParentInternal(component.transform, false);
 					var blank = typeof(Transform).IsAssignableFrom(fieldType) ? go.transform : fieldType == typeof(GameObject) ? null : go.AddComponentInternal(fieldType, false);
 					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
+					// an engine control's own parts (a scroll view's content and viewport) are blank children of it
+					else if (blank is MonoBehaviour)
+						foreach (var part in fieldType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(RectTransform) && f.IsDefined(typeof(SerializeField), true) && f.GetValue(blank) == null))
+						{
+							var child = new GameObject(part.Name, true);
+							GameObject.s_All.Remove(child);
+							child.transform.SetParentInternal(go.transform, false);
+							part.SetValue(blank, child.transform);
+						}
 					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
 				}
 		}
