@@ -24,6 +24,9 @@ namespace aux
         {
             get
             {
+                // while its window loads, the window's own Awake finds it in the scene
+                if (_instance == null && _loading)
+                    return UnityEngine.Object.FindObjectOfType<T>(true);
                 if (_instance == null && !_loading)
                 {
                     _instance = UnityEngine.Object.FindObjectOfType<T>(true);
