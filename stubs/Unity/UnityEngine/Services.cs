@@ -402,10 +402,10 @@ namespace UnityEngine
 					if (value != null || !(fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType)))
 						continue;
 					// an abstract field type holds a subclass in the prefab: the one named as the field, else the one whose name
-					// begins as its holder's (ProjectsBuilder: ProjectElementView), else the first
+					// begins as its holder's (ProjectsBuilder: ProjectElementView), else the nearest subclass
 					if (fieldType.IsAbstract && (fieldType = ConcreteTypes(component.GetType().Assembly).Concat(ConcreteTypes(fieldType.Assembly)).Where(fieldType.IsAssignableFrom)
 						.OrderBy(t => !string.Equals(t.Name, field.Name.TrimStart('_'), StringComparison.OrdinalIgnoreCase))
-						.ThenByDescending(t => t == target.GetType() ? 0 : SharedWords(t.Name, target.GetType().Name)).FirstOrDefault()) == null)
+						.ThenByDescending(t => t == target.GetType() ? 0 : SharedWords(t.Name, target.GetType().Name)).ThenBy(t => Steps(t, field.FieldType)).FirstOrDefault()) == null)
 						continue;
 					// so does a field of the project's own type, where a subclass's name begins as its holder's and its own does not
 					var holder = target.GetType();
@@ -420,6 +420,14 @@ namespace UnityEngine
 					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
 					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
 				}
+		}
+
+		// how far a type derives from the field's type (the nearest subclass is the likeliest: a plain control, not a window)
+		static int Steps(Type type, Type fieldType)
+		{
+			int steps = 0;
+			for (; type != null && type != fieldType; type = type.BaseType) steps++;
+			return steps;
 		}
 
 		// the length of the leading words that both names share ("ProjectElementView", "ProjectsBuilder": "Project")
