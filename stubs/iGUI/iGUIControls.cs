@@ -27,6 +27,16 @@ namespace iGUI
 					clickCallback(this);
 			}
 		}
+
+		// the host's click on it (the example player's `click`, a message: blank controls are not laid out to be hit),
+		// as a press and release inside its rect
+		void FireOnClick()
+		{
+			if (passive) return;
+			executeEvent("Click");
+			if (clickCallback != null)
+				clickCallback(this);
+		}
 	}
 
 	public class iGUIImage : iGUIElement
