@@ -155,11 +155,12 @@ namespace Player
 			return new Vector2(v[0], v[1]);
 		}
 
-		// The active UI element of that name (the first found, depth first from the roots).
+		// The active UI element of that name (the first found, depth first from the roots); a name PARENT/NAME is the one
+		// under that parent (several windows have a control of the same name).
 		static GameObject Find(string name)
 		{
 			foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
-				if (t.name == name) return t.gameObject;
+				if (t.name == name || name.Contains("/") && t.parent != null && t.parent.name + "/" + t.name == name) return t.gameObject;
 			throw new ArgumentException("no UI element named " + name);
 		}
 
