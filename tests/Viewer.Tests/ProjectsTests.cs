@@ -11,7 +11,8 @@ namespace Viewer.Tests
     /// <summary>
     /// The projects job from the started viewer, signed in against the cloud stand-in (which refuses the licence): the
     /// gallery lists the user's cloud projects (made beforehand through the stand-in's API) and a click on one opens it;
-    /// a new project (NewProjectScreen) is made where the licence lets it: locally.
+    /// a new project (NewProjectScreen) is made where the licence lets it: locally; a local project of the export core
+    /// is listed beside them.
     /// </summary>
     public class ProjectsTests : IDisposable
     {
@@ -49,6 +50,52 @@ namespace Viewer.Tests
             Call("projectAddRevision", "ticket", ticket, "project_id", id, "uuid", "r-1", "notes", "first", "project_version", version);
             Call("projectCommitRevision", "ticket", ticket, "project_id", id, "uuid", "r-1");
             return id;
+        }
+
+        // A local project as the share app makes one for an export (amazon's Prj4_RequestCreateProject, which flags it
+        // created), then filled by the export core (ViewerProject.Create on that folder); gives its folder name.
+        static string SharedAppProject(string home, string name)
+        {
+            var old = ralveto.Utils.GlobalConfig.WorkingFolder;
+            ralveto.Utils.GlobalConfig.WorkingFolder = ViewerProject.WorkingFolder(home);
+            string folder = null;
+            try
+            {
+                Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+                amazon.lib.ResultInfo? created = null;
+                amazon.lib.RevisionControl.Prj4_RequestCreateProject(new amazon.lib.RevisionControl.CreateProjectParams { name = name },
+                    (res, prj) => { folder = prj == null ? null : Path.GetFileNameWithoutExtension(prj.ProjectPath); prj?.Dispose(); created = res; }, false);
+                System.Threading.SpinWait.SpinUntil(() => created != null, 30000);
+                Assert.True(created?.IsOk, created.ToString());
+            }
+            finally
+            {
+                ralveto.Utils.GlobalConfig.WorkingFolder = old;
+            }
+            ViewerProject.Create(home, folder);
+            return folder;
+        }
+
+        // The export core's project is listed once the share app has made it (the flag project_created, which the
+        // export core itself never sets; a bare folder is left out: Amazon.Tests' ProjectListTests); the gallery's
+        // element opens it, as far as a local open without the local service goes (DorviLin, not started here).
+        [Fact]
+        public void GalleryListsTheLocalProjectsOfTheExportCore()
+        {
+            var home = ViewerProcess.NewHome();
+            var folder = SharedAppProject(home, "Walls");
+            var environment = ViewerProject.Environment(home);
+            environment["BELDELIN_API_URL"] = server.Url;
+
+            var output = ViewerProcess.Run(SignInTests.SignIn("ann@example.com", "secret1") + "; click elementViewPrefab(Clone); wait 30; quit", home, environment);
+            ViewerProcess.AssertInOrder(output,
+                "last ticket was saved...",
+                "RequestListProjects: Page 0, found projects: 0",
+                "Player: click elementViewPrefab(Clone)",
+                "open reference: Id='' [" + Path.Combine(ViewerProject.WorkingFolder(home), folder + ".vimproj") + "]",
+                "ProjectOpener.save operation: Walls Opening",
+                "Logic changes state: PROJECTS_GALLERY_SCREEN => PROGRESS_SCREEN",
+                "DorviLin is unavailable");
         }
 
         [Fact]
