@@ -319,6 +319,7 @@ public sealed class Platform : MonoBehaviour
         
         // init Hotkeys
         HotkeysController.Initialize();
+        NavigationManager.Initialize();
 
         RetinaSupport.Initialize();
         RenderTo1024x768.Activate();
