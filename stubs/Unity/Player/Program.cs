@@ -230,13 +230,18 @@ namespace Player
 			}
 		}
 
-		// The 3D view's camera: AdvancedCamera moving its rig (CharacterMotorAdvanced), the eye a child camera named
-		// MainCamera (UnityHelpers.Camera3d) with its MouseLookAdvanced; the rig held by the CameraCursorController that
-		// UnityHelpers.SetCameraTransformation places (the camera's head is its child).
+		// The 3D view's camera: AdvancedCamera moving its rig (CharacterMotorAdvanced; its CharacterController while no
+		// scene is loaded), fed by the desktop's input (DesktopCameraInput), the rig turning about y (a MouseLookAdvanced
+		// of axis MouseX), the eye a child camera named MainCamera (UnityHelpers.Camera3d) pitching (its MouseLookAdvanced
+		// of axis MouseY); the rig held by the CameraCursorController that UnityHelpers.SetCameraTransformation places (the
+		// camera's head is its child).
 		static GameObject CameraRig()
 		{
-			var rig = Root("AdvancedCamera", Type("AdvancedCamera"), Type("CharacterMotorAdvanced"));
+			var rig = Root("AdvancedCamera", typeof(CharacterController), Type("AdvancedCamera"), Type("CharacterMotorAdvanced"), Type("MouseLookAdvanced"), Type("DesktopCameraInput"));
 			var eye = Root("MainCamera", typeof(Camera), Type("MouseLookAdvanced"));
+			var look = eye.GetComponent(Type("MouseLookAdvanced"));
+			var axes = look.GetType().GetField("axes");
+			axes.SetValue(look, Enum.Parse(axes.FieldType, "MouseY"));
 			eye.transform.SetParent(rig.transform, false);
 			eye.SetActive(true);
 			var cursor = Root("CameraCursorController", Type("CameraCursorController"));
