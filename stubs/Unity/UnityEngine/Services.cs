@@ -402,10 +402,10 @@ namespace UnityEngine
 					if (value != null || !(fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType)))
 						continue;
 					// an abstract field type holds a subclass in the prefab: the one named as the field, else the one whose name
-					// begins as its holder's (ProjectsBuilder: ProjectElementView), else the first
+					// begins as its holder's (ProjectsBuilder: ProjectElementView), else the nearest subclass
 					if (fieldType.IsAbstract && (fieldType = ConcreteTypes(component.GetType().Assembly).Concat(ConcreteTypes(fieldType.Assembly)).Where(fieldType.IsAssignableFrom)
 						.OrderBy(t => !string.Equals(t.Name, field.Name.TrimStart('_'), StringComparison.OrdinalIgnoreCase))
-						.ThenByDescending(t => t == target.GetType() ? 0 : SharedWords(t.Name, target.GetType().Name)).FirstOrDefault()) == null)
+						.ThenByDescending(t => t == target.GetType() ? 0 : SharedWords(t.Name, target.GetType().Name)).ThenBy(t => Steps(t, field.FieldType)).FirstOrDefault()) == null)
 						continue;
 					// so does a field of the project's own type, where a subclass's name begins as its holder's and its own does not
 					var holder = target.GetType();
@@ -418,8 +418,25 @@ namespace UnityEngine
 					go.transform.SetParentInternal(component.transform, false);
 					var blank = typeof(Transform).IsAssignableFrom(fieldType) ? go.transform : fieldType == typeof(GameObject) ? null : go.AddComponentInternal(fieldType, false);
 					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
+					// an engine control's own parts (a scroll view's content and viewport) are blank children of it
+					else if (blank is MonoBehaviour)
+						foreach (var part in fieldType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(RectTransform) && f.IsDefined(typeof(SerializeField), true) && f.GetValue(blank) == null))
+						{
+							var child = new GameObject(part.Name, true);
+							GameObject.s_All.Remove(child);
+							child.transform.SetParentInternal(go.transform, false);
+							part.SetValue(blank, child.transform);
+						}
 					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
 				}
+		}
+
+		// how far a type derives from the field's type (the nearest subclass is the likeliest: a plain control, not a window)
+		static int Steps(Type type, Type fieldType)
+		{
+			int steps = 0;
+			for (; type != null && type != fieldType; type = type.BaseType) steps++;
+			return steps;
 		}
 
 		// the length of the leading words that both names share ("ProjectElementView", "ProjectsBuilder": "Project")
