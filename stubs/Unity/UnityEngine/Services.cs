@@ -413,9 +413,10 @@ namespace UnityEngine
 						.Where(t => t != holder && t.IsSubclassOf(fieldType)).OrderByDescending(t => SharedWords(t.Name, holder.Name)).FirstOrDefault();
 					if (named != null && SharedWords(named.Name, holder.Name) > SharedWords(fieldType.Name, holder.Name))
 						fieldType = named;
-					var go = new GameObject(field.Name, true);
-					GameObject.s_All.Remove(go);
-					go.transform.SetParentInternal(component.transform, false);
+					// a component that requires its holder's type lies on the holder's own object (RequireComponent)
+					var withHolder = target == component && fieldType.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.m_Type0 != null && r.m_Type0.IsInstanceOfType(component));
+					var go = withHolder ? component.gameObject : new GameObject(field.Name, true);
+					if (!withHolder) { GameObject.s_All.Remove(go); go.transform.SetParentInternal(component.transform, false); }
 					var blank = typeof(Transform).IsAssignableFrom(fieldType) ? go.transform : fieldType == typeof(GameObject) ? null : go.AddComponentInternal(fieldType, false);
 					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
 					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
