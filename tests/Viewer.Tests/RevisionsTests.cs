@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using application.logic;
+using aux;
+using ui.screens;
+using ui.screens.revisions;
+using Xunit;
+
+namespace Viewer.Tests
+{
+    /// <summary>
+    /// The project's revisions screen on the viewer started in this process (StartedViewer): no code of the viewer opens
+    /// it (no handler sets PROJECT_REVISINS_SCREEN or calls ProjectRevisionsScreen.Show), so its opener is a button of the
+    /// scene (engine content); here Show is called on the opened project as that button calls it.
+    /// </summary>
+    [Collection("StartedViewer")]
+    public class RevisionsTests : IDisposable
+    {
+        readonly StartedViewer viewer;
+        readonly bool consolidated = config.StartupSettings.IsBinaryConsolidated, readOnly = LoadedProject.LoadedProjectIsReadOnly;
+
+        public RevisionsTests(StartedViewer viewer)
+        {
+            this.viewer = viewer;
+            config.StartupSettings.IsBinaryConsolidated = true; // a local open without the local service (DorviLin)
+            // the local service's client, as Platform.Run starts it with StartupSettings.RunDorviLin (the panel asks it for
+            // the host DB lock of the project)
+            DorviLin.ViewerMaster.Initialize();
+        }
+
+        public void Dispose()
+        {
+            LoadedProject.Close(true);
+            LoadedProject.LoadedProjectIsReadOnly = readOnly; // the close leaves change operations disabled
+            config.StartupSettings.IsBinaryConsolidated = consolidated;
+        }
+
+        static object Field(object target, string name) =>
+            target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+
+        // The project made by the export core, opened as the gallery opens it (ProjectOpener.Open).
+        void Open(string folder)
+        {
+            var file = ViewerProject.Create(viewer.Home, folder);
+            Assert.True(Singleton<ProjectOpener>.Instance.Open(folder, new ralveto.ProjectReference(ProjectHelper.ToACanonicalForm(file))));
+            StartedViewer.Frames(3000, () => LoadedProject.Instance != null && !Singleton<ProjectOpener>.Instance.Buzy);
+            Assert.NotNull(LoadedProject.Instance);
+        }
+
+        static RevisionsHistoryPanel Panel() => (RevisionsHistoryPanel)Field(Singleton<ProjectRevisionsScreen>.Instance, "panel");
+
+        // The screen's button calls Show on the opened project: the screen's state, its panel on the project; the history
+        // the panel asks the cloud for is the cloud project's (the viewer opens a local project as a cloud cache with no
+        // cloud id): none for a local project; the screen's back element returns to the scene.
+        [Fact]
+        public void RevisionsScreenShowsTheOpenedProject()
+        {
+            Open("revisions");
+            var features = Singleton<FeaturesController>.Instance;
+            Assert.Equal(ScreensEnum.SCENE_SCREEN, features.CurrentState);
+
+            Singleton<ProjectRevisionsScreen>.Instance.Show();
+            StartedViewer.Frames(30);
+            Assert.Equal(ScreensEnum.PROJECT_REVISINS_SCREEN, features.CurrentState);
+            var panel = Panel();
+            Assert.True(panel.IsVisible);
+            Assert.Equal("revisions", panel.Context.Title);
+            Assert.Equal("", panel.Context.Id);
+            Assert.Empty((IDictionary<long, RevisionModel>)Field(panel, "revisions"));
+            Assert.Equal("Failed to load project versions. You are probably offline.", ((ui.iGUIScrollViewExtented)Field(panel, "scrollView")).NoElementsMessage);
+
+            ((UnityEngine.Component)Field(Singleton<ProjectRevisionsScreen>.Instance, "backElement")).SendMessage("FireOnClick");
+            StartedViewer.Frames(30);
+            Assert.Equal(ScreensEnum.SCENE_SCREEN, features.CurrentState);
+        }
+    }
+}
