@@ -160,7 +160,7 @@ namespace ui.screens
 			// Making a revision current needs a loaded project that allows saving and whose host
 			// DB project is not locked.
 			bool canBeSaved = project != null && project.IsEnable(Marker.OP.FILE_USER_CONTROLS_SAVE);
-			if (ViewerMaster.Instance.IsLockHostDBProject(project.GetProjectReference()))
+			if (ViewerMaster.Instance?.IsLockHostDBProject(project.GetProjectReference()) == true)
 			{
 				canBeSaved = false;
 			}
@@ -577,7 +577,7 @@ namespace ui.screens
 			bool canBeSaved = project != null && project.IsEnable(Marker.OP.FILE_USER_CONTROLS_SAVE);
 			// The Make current button stays enabled only when saving is allowed; it is blocked for
 			// the latest or an unselected revision, since that is already current.
-			if (project == null || ViewerMaster.Instance.IsLockHostDBProject(project.GetProjectReference()))
+			if (project == null || ViewerMaster.Instance?.IsLockHostDBProject(project.GetProjectReference()) == true)
 			{
 				canBeSaved = false;
 			}
