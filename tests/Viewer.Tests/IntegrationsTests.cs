@@ -1,0 +1,176 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using application.logic;
+using aux;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Viewer.Tests
+{
+    /// <summary>
+    /// Collaboration and integrations (issue 21): the Forge, Procore and Box screens in the viewer started in this process
+    /// (StartedViewer), signed in against the cloud stand-in of this process, which also stands in for the services' APIs
+    /// (the settings BELDELIN_BOX_URL, BELDELIN_FORGE_URL, BELDELIN_PROCORE_URL point the viewer at it). A service's
+    /// sign-in opens a browser at the cloud's sign-in page: the test opens that page as the user's browser would, and
+    /// the viewer learns of the connection from the cloud (externalServiceConnections) at its next sign-in.
+    /// </summary>
+    [Collection("StartedViewer")]
+    public class IntegrationsTests : IDisposable
+    {
+        readonly string folder;
+        readonly CloudServer.Server server;
+        readonly List<string> opened = new List<string>();
+        readonly FeaturesController features = Singleton<FeaturesController>.Instance;
+        readonly ScreensEnum before;
+        readonly string home;
+        bool loaded;
+        // The local service's client (another test's: SheetsTests starts it): with one, the viewer's web requests go
+        // through the local service's uploader (009, WPF, not running here); this test's viewer runs without it.
+        static readonly PropertyInfo master = typeof(DorviLin.ViewerMaster).GetProperty("Instance");
+        readonly object masterBefore = master.GetValue(null);
+
+        public IntegrationsTests(StartedViewer viewer)
+        {
+            folder = Directory.CreateDirectory(Path.Combine(viewer.Home, "integrations-" + Guid.NewGuid().ToString("N"))).FullName;
+            var data = Directory.CreateDirectory(Path.Combine(folder, "cloud")).FullName;
+            File.WriteAllText(Path.Combine(data, "forge.json"), @"{""hubs"": [{""id"": ""b.hub1"", ""name"": ""Studio"",
+                ""projects"": [{""id"": ""b.p1"", ""name"": ""Tower""}, {""id"": ""b.p2"", ""name"": ""Annex""}]}]}");
+            File.WriteAllText(Path.Combine(data, "procore.json"), @"{""companies"": [
+                {""id"": 11, ""name"": ""Builders"", ""projects"": [{""id"": 101, ""name"": ""Bridge""}]},
+                {""id"": 12, ""name"": ""Makers"", ""projects"": [{""id"": 201, ""name"": ""Depot""}, {""id"": 202, ""name"": ""Yard""}]}]}");
+            File.WriteAllText(Path.Combine(data, "box.json"), @"{""items"": [
+                {""type"": ""folder"", ""id"": ""5"", ""name"": ""Drawings"", ""parent"": ""0""},
+                {""type"": ""folder"", ""id"": ""6"", ""name"": ""Models"", ""parent"": ""0""},
+                {""type"": ""file"", ""id"": ""7"", ""name"": ""notes.pdf"", ""parent"": ""0""},
+                {""type"": ""folder"", ""id"": ""8"", ""name"": ""Level 1"", ""parent"": ""5""}]}");
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new CloudServer.Server(port, data);
+            server.Start();
+            foreach (var service in new[] { "BOX", "FORGE", "PROCORE" })
+                Environment.SetEnvironmentVariable("BELDELIN_" + service + "_URL", server.Url + service.ToLowerInvariant() + "/");
+            UnityEngine.Application.logMessageReceived += Logged;
+            before = features.CurrentState;
+            home = viewer.Home;
+            master.SetValue(null, null);
+        }
+
+        public void Dispose()
+        {
+            UnityEngine.Application.logMessageReceived -= Logged;
+            if (features.CurrentState != before)
+                try { features.RevertState(); } catch (NullReferenceException) { }
+            StartedViewer.Frames(10);
+            if (loaded)
+                try { LoadedProject.Instance = null; } catch (NullReferenceException) { }
+            server.Dispose();
+            master.SetValue(null, masterBefore);
+        }
+
+        void Logged(string message, string stackTrace, UnityEngine.LogType type)
+        {
+            if (message.StartsWith("Application.OpenURL: "))
+                opened.Add(message.Substring("Application.OpenURL: ".Length));
+        }
+
+        // Signs in as the login screen does (RevisionControl.LoginAsync) against this test's cloud stand-in.
+        void SignIn()
+        {
+            amazon.lib.Web.EvvirelDomain = server.Url;
+            amazon.lib.Web.ServersList = null;
+            var login = Singleton<RevisionControl>.Instance.LoginAsync("ivy@example.com", "secret1", amazon.lib.Web.ServersList.all_nodes[0]);
+            StartedViewer.Frames(500, () => login.IsCompleted);
+            Assert.True(vim.UserInfo.IsLogin);
+            features.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN; // the sign-in screen closes
+            StartedViewer.Frames(10);
+        }
+
+        // The state the screen's logic follows; on the started viewer the top toolbar's handler then faults on its blank
+        // project menu (EditProjectMenuController.Refresh: missing art), after the screen's own.
+        void Switch(ScreensEnum state)
+        {
+            try { features.CurrentState = state; } catch (NullReferenceException) { }
+            Assert.Equal(state, features.CurrentState);
+        }
+
+        // A project loaded (a local one: the cloud stand-in refuses the licence a cloud project's changes need), as the
+        // integration screens connect the loaded project; with none the viewer goes back to the gallery.
+        void LoadProject()
+        {
+            if (LoadedProject.Instance != null)
+                return;
+            ralveto.Utils.GlobalConfig.WorkingFolder = Path.Combine(home, "projects");
+            Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+            var project = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("linked"));
+            Assert.True(project.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+            // other windows' project-change handlers fault on their blank controls
+            try { LoadedProject.Instance = project; } catch (NullReferenceException) { }
+            loaded = true;
+        }
+
+        // The cloud tells the viewer of the new connection (through the notification server, which the started viewer
+        // reaches only through the local service): here the viewer asks for it as after a sign-in (the session ready).
+        static void Connected()
+        {
+            amazon.lib.RevisionControl.RequestLoginFinish(_ => { });
+        }
+
+        // The page the viewer opened in the browser, opened as the browser would: the cloud connects the user.
+        void Browse(string service)
+        {
+            StartedViewer.Frames(200, () => opened.Count > 0);
+            var url = Assert.Single(opened);
+            opened.Clear();
+            Assert.StartsWith(server.Url + "api/v2/" + service + "LoggedIn", url);
+            using (var web = new WebClient())
+                Assert.Equal(0, (int)JObject.Parse(web.DownloadString(url))["code"]);
+        }
+
+        // a serialized field of the object (also a private one of its base classes)
+        static object Field(object owner, string name)
+        {
+            for (var type = owner.GetType(); ; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (field != null)
+                    return field.GetValue(owner);
+            }
+        }
+
+        // The names a screen's drop-down lists.
+        static List<string> Names(object comboBox) =>
+            ((IEnumerable)Field(comboBox, "presenters")).Cast<object>().Select(p => ((IGotName)p.GetType().GetProperty("data").GetValue(p)).nameStr).ToList();
+
+        static bool Active(object block) => ((UnityEngine.GameObject)Field(block, "container")).activeSelf;
+
+        [Fact]
+        public void ForgeScreenSignsInAndListsHubsAndProjects()
+        {
+            SignIn();
+            LoadProject();
+            Assert.False(amazon.lib.Forge.IsLoggedIn);
+            Switch(ScreensEnum.FORGE_INTEGRATION_SCREEN);
+            var screen = integration.forge.ForgeIntegrationScreen.Instance;
+            Assert.False(screen.IsMinimized);
+            Browse("forge");
+            Assert.True(ui.profile.IntegrationLoginWindow.Instance.IsVisible);
+
+            Connected();
+            StartedViewer.Frames(300, () => Names(Field(Field(screen, "project"), "comboBox")).Count > 0);
+            Assert.True(amazon.lib.Forge.IsLoggedIn);
+            Assert.False(ui.profile.IntegrationLoginWindow.Instance.IsVisible);
+            var hubs = Field(Field(screen, "hub"), "comboBox");
+            Assert.Equal(new[] { "Studio" }, Names(hubs)); // one hub: chosen, its projects loaded
+            Assert.Equal(new[] { "Tower", "Annex" }, Names(Field(Field(screen, "project"), "comboBox")));
+            Assert.True(Active(Field(screen, "project")));
+        }
+    }
+}
