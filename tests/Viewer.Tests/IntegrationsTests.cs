@@ -93,6 +93,24 @@ namespace Viewer.Tests
             StartedViewer.Frames(10);
         }
 
+        // A cloud project of the signed-in user's (made through the cloud stand-in's API) loaded as the viewer's current one.
+        ralveto.Project LoadCloudProject()
+        {
+            var ticket = server.Store.Tickets.Last(t => t.Value.Email == "ivy@example.com").Key;
+            string id;
+            using (var web = new WebClient())
+                id = (string)JObject.Parse(web.UploadString(server.Url + "api/v2/projectCreate", "ticket=" + ticket + "&title=Tower"))["data"]["id"];
+            ralveto.Utils.GlobalConfig.WorkingFolder = Path.Combine(home, "projects");
+            Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+            // its local database (as the viewer's sync makes it), opened as the cloud's
+            ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(id)).Dispose();
+            var project = amazon.lib.RevisionControl.OpenProject(new ralveto.ProjectReference(id, ralveto.ProjectReference.MakeFilePath(id)));
+            Assert.True(project.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+            try { LoadedProject.Instance = project; } catch (NullReferenceException) { }
+            loaded = true;
+            return project;
+        }
+
         // The state the screen's logic follows; on the started viewer the top toolbar's handler then faults on its blank
         // project menu (EditProjectMenuController.Refresh: missing art), after the screen's own.
         void Switch(ScreensEnum state)
@@ -105,7 +123,7 @@ namespace Viewer.Tests
         // integration screens connect the loaded project; with none the viewer goes back to the gallery.
         void LoadProject()
         {
-            if (LoadedProject.Instance != null)
+            if (LoadedProject.Instance != null && LoadedProject.Instance.IsLocal)
                 return;
             ralveto.Utils.GlobalConfig.WorkingFolder = Path.Combine(home, "projects");
             Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
@@ -149,6 +167,13 @@ namespace Viewer.Tests
         static List<string> Names(object comboBox) =>
             ((IEnumerable)Field(comboBox, "presenters")).Cast<object>().Select(p => ((IGotName)p.GetType().GetProperty("data").GetValue(p)).nameStr).ToList();
 
+        // The user picks the named item of a screen's drop-down.
+        static void Choose(object comboBox, string name)
+        {
+            var presenter = ((IEnumerable)Field(comboBox, "presenters")).Cast<object>().Single(p => ((IGotName)p.GetType().GetProperty("data").GetValue(p)).nameStr == name);
+            comboBox.GetType().GetMethod("Item_OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(comboBox, new[] { presenter });
+        }
+
         static bool Active(object block) => ((UnityEngine.GameObject)Field(block, "container")).activeSelf;
 
         [Fact]
@@ -171,6 +196,48 @@ namespace Viewer.Tests
             Assert.Equal(new[] { "Studio" }, Names(hubs)); // one hub: chosen, its projects loaded
             Assert.Equal(new[] { "Tower", "Annex" }, Names(Field(Field(screen, "project"), "comboBox")));
             Assert.True(Active(Field(screen, "project")));
+        }
+
+        [Fact]
+        public void ProcoreScreenSignsInAndListsCompaniesAndTheirProjects()
+        {
+            SignIn();
+            LoadProject();
+            Switch(ScreensEnum.PROCORE_INTEGRATION_SCREEN);
+            var screen = integration.procore.ProcoreIntegrationScreen.Instance;
+            Browse("procore");
+            Connected();
+            var companies = Field(Field(screen, "organization"), "comboBox");
+            var projects = Field(Field(screen, "project"), "comboBox");
+            StartedViewer.Frames(300, () => Names(companies).Count > 0);
+            Assert.True(amazon.lib.Procore.IsLoggedIn);
+            Assert.Equal(new[] { "Builders", "Makers" }, Names(companies));
+            Assert.Empty(Names(projects)); // two companies: none chosen yet
+
+            Choose(companies, "Makers");
+            StartedViewer.Frames(300, () => Names(projects).Count > 0);
+            Assert.Equal(new[] { "Depot", "Yard" }, Names(projects));
+        }
+
+        [Fact]
+        public void BoxScreenListsFoldersAndOpensOne()
+        {
+            SignIn();
+            var project = LoadCloudProject();
+            Assert.False(project.IsLocal);
+            Switch(ScreensEnum.CONNECT_BOX_FOLDER_SCREEN);
+            Browse("box");
+            Connected();
+            var view = Singleton<integration.box.ConnectBoxFolderModeView>.Instance;
+            var presenters = (List<integration.box.ConnectBoxFolderItemPresenter>)Field(view, "presenters");
+            StartedViewer.Frames(300, () => presenters.Count > 0);
+            Assert.True(amazon.lib.Box.IsLoggedIn);
+            Assert.Equal(new[] { "Drawings", "Models" }, presenters.Select(p => p.data.Title).OrderBy(t => t)); // the root's folders, not its file
+
+            // a double click opens a folder
+            view.GetType().GetMethod("HandleItemDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { presenters.Single(p => p.data.Title == "Drawings") });
+            StartedViewer.Frames(300, () => presenters.Count == 1 && presenters[0].data.Title == "Level 1");
+            Assert.Equal("Level 1", Assert.Single(presenters).data.Title);
         }
     }
 }
