@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -60,6 +61,7 @@ namespace CloudServer
                     throw new ApiException(404, "not connected");
                 return new JObject();
             });
+            registerLinks(server);
             server.On("procoreCompanies", r =>
             {
                 tokenOf(store, r.User, "procore");
@@ -78,6 +80,96 @@ namespace CloudServer
                             list.Add(new JObject { ["id"] = project["id"], ["name"] = project["name"] });
                 return new JObject { ["entities"] = list };
             });
+        }
+
+        // A project's links to the services (projectAttach/Detach{Box,Forge,Procore}, projectChangeShortcutsBox,
+        // projectChangeProcore): kept on the project under the service's name, the answer is the service's link.
+        static void registerLinks(Server server)
+        {
+            var store = server.Store;
+            foreach (var service in new[] { "Box", "Forge", "Procore" })
+            {
+                var name = service.ToLowerInvariant();
+                server.On("projectAttach" + service, r =>
+                {
+                    var project = store.ProjectOf(r);
+                    tokenOf(store, r.User, name);
+                    var link = new JObject();
+                    foreach (var pair in r.Form)
+                        if (pair.Key != "ticket" && pair.Key != "project_id")
+                            set(link, pair.Key, pair.Value[0]);
+                    project.Links[name] = link;
+                    return link;
+                });
+                server.On("projectDetach" + service, r =>
+                {
+                    if (!store.ProjectOf(r).Links.Remove(name))
+                        throw new ApiException(404, "not linked to " + name);
+                    return new JObject();
+                });
+            }
+            server.On("projectChangeProcore", r =>
+            {
+                var link = linkOf(store.ProjectOf(r), "procore");
+                link.Merge(form(r));
+                return link;
+            });
+            // a folder's shortcut added or removed ("action")
+            server.On("projectChangeShortcutsBox", r =>
+            {
+                var link = linkOf(store.ProjectOf(r), "box");
+                var shortcuts = (JArray)link["shortcuts"];
+                var shortcut = (JObject)form(r)["shortcuts"][0];
+                foreach (var old in shortcuts.Where(x => (string)x["path_id"] == (string)shortcut["path_id"]).ToList())
+                    old.Remove();
+                if (r.Need("action") == "add")
+                    shortcuts.Add(shortcut);
+                return link;
+            });
+        }
+
+        static JObject linkOf(Project project, string service)
+        {
+            JObject link;
+            if (!project.Links.TryGetValue(service, out link))
+                throw new ApiException(404, "not linked to " + service);
+            return link;
+        }
+
+        static JObject form(Request r)
+        {
+            var json = new JObject();
+            foreach (var pair in r.Form)
+                if (pair.Key != "ticket" && pair.Key != "project_id" && pair.Key != "action")
+                    set(json, pair.Key, pair.Value[0]);
+            return json;
+        }
+
+        // a form key such as shortcuts[0][name] as the path it names
+        static void set(JObject json, string key, string value)
+        {
+            var names = key.Replace("]", "").Split('[');
+            JToken node = json;
+            for (int i = 0; i < names.Length; i++)
+            {
+                bool last = i == names.Length - 1;
+                int index;
+                JToken next = last ? (JToken)value : int.TryParse(names[i + 1], out index) ? (JToken)new JArray() : new JObject();
+                if (node is JArray array)
+                {
+                    int at = int.Parse(names[i]);
+                    while (array.Count <= at)
+                        array.Add(next.DeepClone());
+                    node = last ? (array[at] = next) : array[at];
+                }
+                else
+                {
+                    var obj = (JObject)node;
+                    if (last || obj[names[i]] == null)
+                        obj[names[i]] = next;
+                    node = obj[names[i]];
+                }
+            }
         }
 
         static string tokenOf(Store store, User user, string service)

@@ -24,7 +24,9 @@ namespace CloudServer
             "changeMetadata controlSyncVimed archiveProject manageIssueTagsAcrossProject changeCamera changeSelections changeSectioncuts changeClash " +
             "changeVisibilitySelection changePhaseSelection changeColorSelection changeSheet manageIssueFilterSet manageExportSheetsToPdf manageExportProjectToExe " +
             "exportToIfc changeInternalProperties editIssueStampColor editIssueStampAbbr editIssueStampScale manageIssuePreset editIssuePin attachCDELink " +
-            "detachCDELink manageSearchSet manageFavoritePropertySet manageObjectProperties assignObjectProperties manageAppearanceTemplates").Split(' ');
+            "detachCDELink manageSearchSet manageFavoritePropertySet manageObjectProperties assignObjectProperties manageAppearanceTemplates " +
+            "attachProjectToProcore detachProjectFromProcore changeProjectConnectionToProcore attachIssueToProcore detachIssueFromProcore " +
+            "attachProjectToBox detachProjectFromBox changeConnectedShortcutsToExternalService attachProjectToForge detachProjectFromForge").Split(' ');
 
         public static void Register(Server server)
         {

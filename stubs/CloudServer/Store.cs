@@ -61,6 +61,10 @@ namespace CloudServer
         /// </summary>
         public DateTime MarkerChanged = new DateTime(2000, 1, 1);
         public readonly List<string> Tags = new List<string>();
+        /// <summary>
+        /// Links to outside services by the service's name.
+        /// </summary>
+        public readonly Dictionary<string, JObject> Links = new Dictionary<string, JObject>();
 
         public Revision Last
         {
