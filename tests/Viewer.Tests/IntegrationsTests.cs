@@ -105,9 +105,14 @@ namespace Viewer.Tests
             // its local database (as the viewer's sync makes it), opened as the cloud's
             ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(id)).Dispose();
             var project = amazon.lib.RevisionControl.OpenProject(new ralveto.ProjectReference(id, ralveto.ProjectReference.MakeFilePath(id)));
-            Assert.True(project.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+            Assert.True(project.Prj4_CreateViewerRevision()); // the user's open project
             try { LoadedProject.Instance = project; } catch (NullReferenceException) { }
             loaded = true;
+            // its issues' API opened as the viewer opens it in a consolidated install (else through the local service),
+            // and its rights asked for
+            vim.Marker.api.OpenProject(projectReference: project.GetProjectReference(), project: project, enable_events: false, is_read_only: false);
+            vim.Marker.api.PermissionUpdate();
+            StartedViewer.Frames(200, () => project.Params.Permissions != null);
             return project;
         }
 
@@ -237,7 +242,16 @@ namespace Viewer.Tests
             // a double click opens a folder
             view.GetType().GetMethod("HandleItemDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { presenters.Single(p => p.data.Title == "Drawings") });
             StartedViewer.Frames(300, () => presenters.Count == 1 && presenters[0].data.Title == "Level 1");
-            Assert.Equal("Level 1", Assert.Single(presenters).data.Title);
+            var level1 = Assert.Single(presenters);
+            Assert.Equal("Level 1", level1.data.Title);
+
+            // the chosen folder linked to the project: the cloud keeps it as the project's Box shortcut
+            level1.Select(true);
+            ((UnityEngine.UI.Button)Field(view, "connectFolderBtn")).onClick.Invoke();
+            var cloudProject = server.Store.Projects.Single(p => p.Id == project.GetProjectReference().BucketName);
+            StartedViewer.Frames(300, () => project.Params.ExternalLinks?.box != null);
+            Assert.Equal("8", (string)cloudProject.Links["box"]["shortcuts"][0]["path_id"]);
+            Assert.Equal("Level 1", Assert.Single(project.Params.ExternalLinks.box.shortcuts).name);
         }
     }
 }
