@@ -244,5 +244,53 @@ namespace Viewer.Tests
             Assert.True(calculator.TryCalculate(new[] { new Edge(new UnityEngine.Vector2(0.1f, 0.5f), new UnityEngine.Vector2(0.9f, 0.5f)) }, out var distances));
             Assert.Equal(23.763, Measurement2DUnitsConverter.FromDecimalFeet(distances[0], eSceneUnits.Meters), 2);
         }
+            // View and compare: a sheet opened in the full view (SheetFullscreenLogic.Open) loads its page into the presenter's
+        // vector view (842 points wide); another sheet chosen to compare (as the compare picker hands its choice to
+        // CompareWith) loads into the compare presenter (1190 points) and the first page's image draws through the compare
+        // material: the second page's texture over it, in overlay mode, blue and red at the A_100_100_B colours' alphas.
+        // Clicking the first sheet fades the second out; single mode shows the first only; leaving the compare draws the
+        // page as before. A compare with no sheet is refused and changes nothing.
+        [Fact]
+        public void ViewASheetAndCompareItWithAnother()
+        {
+            var project = LoadProjectAndImport(WritePdf("A-201 Plans.pdf", (842, 595), (1190, 842)));
+            Done();
+            var sheets = SheetsOf(project, "A-201");
+            var logic = LSingleton<SheetFullscreenLogic>.Instance;
+            var screen = Singleton<SheetFullViewScreen>.Instance;
+            logic.Open(new SheetOpenData(sheets[0].UUID, SheetOpenData.Mode.NORMAL));
+            StartedViewer.Frames(300, () => screen.presenter.HasContent.Value);
+            Assert.Equal(ScreensEnum.SHEET_FULLVIEW_SCREEN, Singleton<FeaturesController>.Instance.CurrentState);
+            Assert.True(screen.presenter.HasContent.Value);
+            var view = (PDVFSheetView5)Field(Field(screen.presenter, "ui"), "pdvfView");
+            Assert.Equal(842f, view.WidthInPoints);
+            var image = (UnityEngine.UI.Image)Field(view, "img");
+            var compareMaterial = (UnityEngine.Material)Field(view, "compareMaterial");
+            Assert.NotSame(compareMaterial, image.material);
+
+            var compareWith = typeof(SheetFullscreenLogic).GetMethod("CompareWith", BindingFlags.NonPublic | BindingFlags.Instance);
+            compareWith.Invoke(logic, new object[] { null });
+            StartedViewer.Frames(5);
+            Assert.NotSame(compareMaterial, image.material);
+            compareWith.Invoke(logic, new object[] { SheetRevision.GenerateLastVersion(GeneralHelper.CreateNN(sheets[1]).Value).nn });
+            StartedViewer.Frames(300, () => image.material == compareMaterial);
+            var compareView = (PDVFSheetView5)Field(Field(screen.comparePresenter, "ui"), "pdvfView");
+            Assert.Equal(1190f, compareView.WidthInPoints);
+            var material = image.material;
+            Assert.Same(compareMaterial, material);
+            Assert.Same(((UnityEngine.UI.Image)Field(compareView, "img")).sprite.texture, material.GetTexture("_SecondTex"));
+            Assert.Equal(0, material.GetInt("_Mode"));
+            Assert.Equal(new UnityEngine.Color(0, 0, 1, 1), material.GetColor("_Color"));
+            Assert.Equal(new UnityEngine.Color(1, 0, 0, 1), material.GetColor("_SecondColor"));
+
+            var shared = (SheetFullscreenLogic.SharedData)Field(logic, "shared");
+            shared.Compare_FirstSheetClicked();
+            Assert.Equal(new UnityEngine.Color(1, 0, 0, 0), material.GetColor("_SecondColor"));
+            shared.Compare_SetSingleMode();
+            Assert.Equal(1, material.GetInt("_Mode"));
+
+            typeof(SheetFullscreenLogic).GetMethod("ExitCompare", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(logic, null);
+            Assert.NotSame(compareMaterial, image.material);
+        }
     }
 }
