@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using RulerSystem;
@@ -99,6 +101,54 @@ namespace Viewer.Tests
                 Assert.Equal(new[] { "Viewpoint", "Viewpoint.1" }, viewpoints.Select(v => string.Join("/", v.path)).OrderBy(p => p));
                 // each holds the 3D camera it was saved at (what restoring it flies the camera back to)
                 Assert.All(viewpoints, v => Assert.NotNull(v.LoadRawData5().camera));
+            }
+            System.IO.Directory.Delete(home, true);
+        }
+            // Restoring a viewpoint, from the start: two viewpoints saved from the bottom toolbar as above (both at the camera
+        // the scene opens with); a third, "East", stored at another camera (made here as the input: the host cannot move
+        // the 3D camera on the stand-in) and made the project's home (as ViewpointsManager.SetHome sets it: the tree's
+        // context menu that does it is not wired on the stand-in, see the notes). The next start restores the home
+        // viewpoint as it opens the project (ProjectOpener: ViewpointsManager.ApplyHomeViewPointAsync), the bottom
+        // toolbar's home button restores it again, and a viewpoint saved then holds the home viewpoint's camera, not the
+        // one the scene opened with. With no home viewpoint the home button fits the scene instead.
+        [Fact]
+        public void HomeViewpointRestoredAtOpenAndFromTheToolbar()
+        {
+            var home = ViewerProcess.NewHome();
+            var file = ViewerProject.Create(home);
+            var install = ViewerProject.Install(home);
+            var output = ViewerProject.Run(install,
+                "wait 200; click nextButton; wait 10; click newViewpoint; wait 20; click newViewpoint; wait 20; click homeToolbar; wait 20; quit", home, "afterLoadingSceneMode=Mode3d");
+            ViewerProcess.AssertInOrder(output, "Applied viewpoint will be changed: 'Viewpoint' => 'Viewpoint.1'", "Player: click homeToolbar", "ZoomToFit");
+            vim.Vector3d opened, east;
+            using (var project = ralveto.Project.Open(file))
+            {
+                var raw = project.GetViewPoints().Single(v => v.path.Last() == "Viewpoint.1").LoadRawData5();
+                opened = raw.camera.position;
+                raw.camera.position = east = new vim.Vector3d { x = opened.x - 10, y = opened.y + 12, z = opened.z + 3 };
+                Assert.True(project.AddUserViewPoint(Guid.NewGuid().ToString("N"), new List<string> { "East" }, 2, raw, out var viewpoint).IsOk);
+                project.HomeViewPoint = viewpoint;
+                Assert.Equal(viewpoint.UUID, project.HomeViewPointUUID);
+            }
+
+            output = ViewerProject.Run(install,
+                "wait 200; click nextButton; wait 10; click homeToolbar; wait 20; click newViewpoint; wait 20; quit", home, "afterLoadingSceneMode=Mode3d");
+            ViewerProcess.AssertInOrder(output,
+                "apply setting stored in view point",
+                "Applied viewpoint will be changed: '' => 'East'",
+                "scene state will changed: Loading => Loaded",
+                "Player: click homeToolbar",
+                "apply setting stored in view point",
+                "Player: click newViewpoint",
+                "ApplicationQuit: Platform");
+            using (var project = ralveto.Project.Open(file))
+            {
+                var viewpoints = project.GetViewPoints();
+                Assert.Equal(new[] { "East", "Viewpoint", "Viewpoint.1", "Viewpoint.2" }, viewpoints.Select(v => v.path.Last()).OrderBy(p => p));
+                var restored = viewpoints.Single(v => v.path.Last() == "Viewpoint.2").LoadRawData5().camera.position;
+                Assert.Equal(east.x, restored.x, 2);
+                Assert.Equal(east.y, restored.y, 2);
+                Assert.Equal(east.z, restored.z, 2);
             }
             System.IO.Directory.Delete(home, true);
         }
