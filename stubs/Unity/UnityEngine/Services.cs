@@ -380,7 +380,7 @@ namespace UnityEngine
 		// classes that they hold, get theirs in turn).
 		static void BlankControls(object target, Component component, int depth)
 		{
-			if (depth > 4) return;
+			if (depth > 5) return;
 			for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(object); type = type.BaseType)
 				foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
@@ -388,7 +388,7 @@ namespace UnityEngine
 					if (field.IsInitOnly || field.IsNotSerialized || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true)))
 						continue;
 					var value = field.GetValue(target);
-					if (value != null && !(value is Object) && fieldType.IsClass && fieldType.IsSerializable && fieldType.Assembly != typeof(object).Assembly)
+					if (depth <= 4 && value != null && !(value is Object) && fieldType.IsClass && fieldType.IsSerializable && fieldType.Assembly != typeof(object).Assembly)
 					{
 						// its controls lie in a group of their own (named as the field), not loose in the window
 						var group = new GameObject(field.Name, true);
@@ -397,9 +397,19 @@ namespace UnityEngine
 						BlankControls(value, group.transform, depth + 1);
 					}
 					// a material is missing art too: a blank one
-					if (value == null && fieldType == typeof(Material))
+					if (depth <= 4 && value == null && fieldType == typeof(Material))
 						field.SetValue(target, new Material((Shader)null));
 					if (value != null || !(fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType)))
+						continue;
+					// an engine component its holder requires (RequireComponent: a toggle's Button) is the one on its own object, one
+					// level below the blank controls' depth too
+					if (target == component && (fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal) && target.GetType().GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>()
+						.Any(r => new[] { r.m_Type0, r.m_Type1, r.m_Type2 }.Any(t => t != null && fieldType.IsAssignableFrom(t))) && component.GetComponent(fieldType) is Component required)
+					{
+						field.SetValue(target, required);
+						continue;
+					}
+					if (depth > 4)
 						continue;
 					// an abstract field type holds a subclass in the prefab: the one named as the field, else the one whose name
 					// begins as its holder's (ProjectsBuilder: ProjectElementView), else the nearest subclass
