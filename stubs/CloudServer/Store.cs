@@ -61,6 +61,10 @@ namespace CloudServer
         /// </summary>
         public DateTime MarkerChanged = new DateTime(2000, 1, 1);
         public readonly List<string> Tags = new List<string>();
+        /// <summary>
+        /// Links to outside services by the service's name.
+        /// </summary>
+        public readonly Dictionary<string, JObject> Links = new Dictionary<string, JObject>();
 
         public Revision Last
         {
@@ -86,6 +90,10 @@ namespace CloudServer
         /// </summary>
         public readonly Dictionary<string, List<JObject>> Entities = new Dictionary<string, List<JObject>>();
         public readonly Dictionary<string, string> Orders = new Dictionary<string, string>();
+        /// <summary>
+        /// Connections to outside services: "{user id}/{service}" -> the service's bearer token.
+        /// </summary>
+        public readonly Dictionary<string, string> Connections = new Dictionary<string, string>();
 
         public Store(string dataDir, string url)
         {
