@@ -11,8 +11,8 @@
 // The viewer reads its own arguments from the command line (fileToOpenUrl=<project folder>, navigationMode=..., ...).
 // Host actions, one a line (or separated by ';'): wait N (frames), click NAME (the UI element's pointer click),
 // type NAME TEXT (the input field's text, then its end of edit), key K (a KeyCode pressed and released: the
-// viewer's hotkeys), move X Y (the mouse, in screen pixels from the bottom left), press X Y [button] (a click
-// there), drag X0 Y0 X1 Y1 [button] (in the 3D view),
+// viewer's hotkeys), hold K N (the key held for N frames: walking), move X Y (the mouse, in screen pixels from the
+// bottom left), press X Y [button] (a click there), drag X0 Y0 X1 Y1 [button] (in the 3D view),
 // scroll D (the wheel), quit. Without --frames or actions the player runs
 // until the viewer quits.
 using System;
@@ -105,6 +105,14 @@ namespace Player
 					HostInput.Press(key);
 					StandInPlayer.Frame();
 					HostInput.Release(key);
+					StandInPlayer.Frame();
+					break;
+				case "hold":
+					// hold K N: the key held down for N frames (walking), then released
+					var held = (KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true);
+					HostInput.Press(held);
+					StandInPlayer.Run(parts.Length > 2 ? int.Parse(parts[2]) : 1);
+					HostInput.Release(held);
 					StandInPlayer.Frame();
 					break;
 				case "move":
@@ -231,14 +239,14 @@ namespace Player
 			}
 		}
 
-		// The 3D view's camera: AdvancedCamera moving its rig (CharacterMotorAdvanced; its CharacterController while no
-		// scene is loaded), fed by the desktop's input (DesktopCameraInput), the rig turning about y (a MouseLookAdvanced
+		// The 3D view's camera: AdvancedCamera moving its rig (the CharacterMotorAdvanced it requires, one; its
+		// CharacterController while no scene is loaded), fed by the desktop's input (DesktopCameraInput), the rig turning about y (a MouseLookAdvanced
 		// of axis MouseX), the eye a child camera named MainCamera (UnityHelpers.Camera3d) pitching (its MouseLookAdvanced
 		// of axis MouseY); the rig held by the CameraCursorController that UnityHelpers.SetCameraTransformation places (the
 		// camera's head is its child).
 		static GameObject CameraRig()
 		{
-			var rig = Root("AdvancedCamera", typeof(CharacterController), Type("AdvancedCamera"), Type("CharacterMotorAdvanced"), Type("MouseLookAdvanced"), Type("DesktopCameraInput"));
+			var rig = Root("AdvancedCamera", typeof(CharacterController), Type("AdvancedCamera"), Type("MouseLookAdvanced"), Type("DesktopCameraInput"));
 			var eye = Root("MainCamera", typeof(Camera), Type("MouseLookAdvanced"));
 			var look = eye.GetComponent(Type("MouseLookAdvanced"));
 			var axes = look.GetType().GetField("axes");
