@@ -5,46 +5,60 @@ using Xunit;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// 3D navigation from the start: the host's mouse reaches the camera through the viewer's own input chain
+    /// 3D navigation from the start: the host's mouse and keys reach the camera through the viewer's own input chain
     /// (InputSystem's events, DesktopCameraInput, NavigationManager's sub-mode, AdvancedCamera and its MouseLookAdvanced),
     /// and a viewpoint saved after a move holds the moved camera.
     /// </summary>
     public class NavigationTests
     {
-        // The opened project of the export core (the StreamVIM stand-in decodes no geometry, so every ray misses): in the
-        // track recorder's screen (a screen that allows navigation; the scene screen's side panels stop at missing art), a
-        // middle-button drag pans by the default pan speed (no surface under the cursor to scale it), a right-button drag
-        // turns the camera in the default (hybrid) navigation; a viewpoint saved before and after each move shows it.
+        // The opened project of the export core (the StreamVIM stand-in decodes no geometry, so every ray misses), in the
+        // section screen (a 3D screen that allows navigation and flies, collisions off; the scene screen's side panels stop
+        // at missing art), the default (hybrid) navigation: a middle-button drag pans by the default pan speed (no surface
+        // under the cursor to scale it), a right-button drag turns the camera, the wheel zooms by its default step along
+        // the mouse's ray (no surface within reach), W held flies forward; a viewpoint saved after each shows the move.
         [Fact]
-        public void DragsPanAndTurnTheCameraAsSavedViewpointsShow()
+        public void PanTurnZoomAndFlyMoveTheCameraAsSavedViewpointsShow()
         {
             var home = ViewerProcess.NewHome();
             var file = ViewerProject.Create(home, processed: true);
             var output = ViewerProject.Run(ViewerProject.Install(home),
-                "wait 200; click nextButton; wait 10; click video; wait 20; click newViewpoint; wait 20; " +
-                "drag 400 300 400 400 2; wait 5; click newViewpoint; wait 20; drag 400 300 500 300 1; wait 5; click newViewpoint; wait 20; quit",
+                "wait 200; click nextButton; wait 10; click sectionCut; wait 20; click newViewpoint; wait 20; " +
+                "drag 400 300 400 400 2; wait 5; click newViewpoint; wait 20; drag 400 300 500 300 1; wait 5; click newViewpoint; wait 20; " +
+                "scroll 5; wait 5; click newViewpoint; wait 20; hold W 20; wait 5; click newViewpoint; wait 20; quit",
                 home, "afterLoadingSceneMode=Mode3d");
 
             ViewerProcess.AssertInOrder(output,
                 "scene state will changed: Loading => Loaded",
-                "Logic changes state: SELECT_NAVIGATION_MODE_SCREEN => TRACK_RECORDER_SCREEN",
+                "Logic changes state: SELECT_NAVIGATION_MODE_SCREEN => SECTION_CUT",
                 "Applied viewpoint will be changed: '' => 'Viewpoint'",
                 "Player: drag 400 300 400 400 2",
                 "Applied viewpoint will be changed: 'Viewpoint' => 'Viewpoint.1'",
                 "Player: drag 400 300 500 300 1",
                 "Applied viewpoint will be changed: 'Viewpoint.1' => 'Viewpoint.2'",
+                "Player: scroll 5",
+                "Applied viewpoint will be changed: 'Viewpoint.2' => 'Viewpoint.3'",
+                "Player: hold W 20",
+                "Applied viewpoint will be changed: 'Viewpoint.3' => 'Viewpoint.4'",
                 "ApplicationQuit: Platform");
             using (var project = ralveto.Project.Open(file))
             {
-                var cameras = project.GetViewPoints().OrderBy(v => string.Join("/", v.path)).Select(v => v.LoadRawData5().camera).ToArray();
-                Assert.Equal(3, cameras.Length);
+                var c = project.GetViewPoints().OrderBy(v => string.Join("/", v.path)).Select(v => v.LoadRawData5().camera).ToArray();
+                Assert.Equal(5, c.Length);
                 // the pan: ten frames of a one-unit look axis, 20 times the default pan speed 0.05 each; the view's direction kept
-                Assert.Equal(10.0, Distance(cameras[0], cameras[1]), 2);
-                Assert.True(Dot(cameras[0], cameras[1]) > 0.9999, "the pan turned the camera");
+                Assert.Equal(10.0, Distance(c[0], c[1]), 2);
+                Assert.True(Dot(c[0], c[1]) > 0.9999, "the pan turned the camera");
                 // the turn: the camera stays, its direction turns about the vertical (a level drag does not pitch it)
-                Assert.Equal(0.0, Distance(cameras[1], cameras[2]), 2);
-                Assert.True(Dot(cameras[1], cameras[2]) < 0.5, "the right drag did not turn the camera");
-                Assert.Equal(cameras[1].forward.y, cameras[2].forward.y, 3);
+                Assert.Equal(0.0, Distance(c[1], c[2]), 2);
+                Assert.True(Dot(c[1], c[2]) < 0.5, "the right drag did not turn the camera");
+                Assert.Equal(c[1].forward.y, c[2].forward.y, 3);
+                // the zoom: half a wheel unit (scroll 5) of the default step 90, the direction kept
+                Assert.Equal(45.0, Distance(c[2], c[3]), 1);
+                Assert.True(Dot(c[2], c[3]) > 0.9999, "the zoom turned the camera");
+                // the flight: straight ahead, as far as the held frames took it
+                var ahead = Distance(c[3], c[4]);
+                Assert.True(ahead > 1, "W held did not move the camera");
+                Assert.Equal(ahead, (c[4].position.x - c[3].position.x) * c[3].forward.x + (c[4].position.y - c[3].position.y) * c[3].forward.y
+                    + (c[4].position.z - c[3].position.z) * c[3].forward.z, 2);
             }
             System.IO.Directory.Delete(home, true);
         }
