@@ -63,6 +63,40 @@ namespace Viewer.Tests
             System.IO.Directory.Delete(home, true);
         }
 
+
+        // The orbit (SketchUp navigation: the middle drag orbits): the pivot is where the opening put it, the centre of the
+        // visible objects, the origin when there are none (no ray hit moves it); after a zoom 45 away from it, a level
+        // drag circles the camera about it and a vertical one tilts it, at the same distance.
+        [Fact]
+        public void OrbitCirclesThePivotAtItsDistance()
+        {
+            var home = ViewerProcess.NewHome();
+            var file = ViewerProject.Create(home, processed: true);
+            var output = ViewerProject.Run(ViewerProject.Install(home),
+                "wait 200; click nextButton; wait 10; click sectionCut; wait 20; scroll 5; wait 5; click newViewpoint; wait 20; " +
+                "drag 400 300 500 300 2; wait 5; click newViewpoint; wait 20; drag 400 300 400 350 2; wait 5; click newViewpoint; wait 20; quit",
+                home, "afterLoadingSceneMode=Mode3d", "navigationMode=SketchUp");
+
+            ViewerProcess.AssertInOrder(output,
+                "scene state will changed: Loading => Loaded",
+                "Logic changes state: SELECT_NAVIGATION_MODE_SCREEN => SECTION_CUT",
+                "Applied viewpoint will be changed: 'Viewpoint.1' => 'Viewpoint.2'",
+                "ApplicationQuit: Platform");
+            using (var project = ralveto.Project.Open(file))
+            {
+                var c = project.GetViewPoints().OrderBy(v => string.Join("/", v.path)).Select(v => v.LoadRawData5().camera).ToArray();
+                Assert.Equal(3, c.Length);
+                var pivot = new vim.CameraTransform5 { position = new vim.Vector3d() };
+                Assert.All(c, camera => Assert.Equal(45.0, Distance(camera, pivot), 1));
+                Assert.True(Distance(c[0], c[1]) > 10, "the level drag did not circle the camera");
+                Assert.True(Dot(c[0], c[1]) < 0.95, "the level drag did not turn the camera");
+                Assert.Equal(c[0].forward.y, c[1].forward.y, 3);
+                Assert.True(Distance(c[1], c[2]) > 5, "the vertical drag did not move the camera");
+                Assert.True(c[2].forward.y - c[1].forward.y > 0.1, "the vertical drag did not tilt the camera");
+            }
+            System.IO.Directory.Delete(home, true);
+        }
+
         static double Distance(vim.CameraTransform5 a, vim.CameraTransform5 b)
         {
             double x = a.position.x - b.position.x, y = a.position.y - b.position.y, z = a.position.z - b.position.z;
