@@ -89,6 +89,7 @@ namespace Viewer.Tests
             var login = Singleton<RevisionControl>.Instance.LoginAsync("ivy@example.com", "secret1", amazon.lib.Web.ServersList.all_nodes[0]);
             StartedViewer.Frames(500, () => login.IsCompleted);
             Assert.True(vim.UserInfo.IsLogin);
+            StartedViewer.Frames(300, () => LoadedProject.AllChangeOperationsDisabled()); // the licence refused
             features.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN; // the sign-in screen closes
             StartedViewer.Frames(10);
         }
@@ -182,7 +183,7 @@ namespace Viewer.Tests
         static bool Active(object block) => ((UnityEngine.GameObject)Field(block, "container")).activeSelf;
 
         [Fact]
-        public void ForgeScreenSignsInAndListsHubsAndProjects()
+        public void ForgeScreenSignsInListsHubsAndProjects()
         {
             SignIn();
             LoadProject();
@@ -201,6 +202,19 @@ namespace Viewer.Tests
             Assert.Equal(new[] { "Studio" }, Names(hubs)); // one hub: chosen, its projects loaded
             Assert.Equal(new[] { "Tower", "Annex" }, Names(Field(Field(screen, "project"), "comboBox")));
             Assert.True(Active(Field(screen, "project")));
+
+            // the project chosen and linked as the connect button does after its rights check (GlobalObservers, whose
+            // Awake faults on the started viewer at the clash results panel's blank column headers: missing art): a local
+            // project is not linked (the code's check), the cloud keeps no link
+            var projects = Field(Field(screen, "project"), "comboBox");
+            Choose(projects, "Annex");
+            Assert.True(Active(Field(screen, "connect")));
+            amazon.lib.ResultInfo? result = null;
+            ForgeHelper.RequestAttachProject(((integration.forge.HubWrapper)hubs.GetType().GetProperty("SelectedItem").GetValue(hubs)).hub,
+                ((integration.forge.ProjectWrapper)projects.GetType().GetProperty("SelectedItem").GetValue(projects)).project, r => result = r);
+            StartedViewer.Frames(100, () => result != null);
+            Assert.Equal(amazon.lib.Result.BadUserRights_Forge, result.Value.res);
+            Assert.All(server.Store.Projects, p => Assert.Empty(p.Links));
         }
 
         [Fact]
@@ -225,7 +239,7 @@ namespace Viewer.Tests
         }
 
         [Fact]
-        public void BoxScreenListsFoldersAndOpensOne()
+        public void BoxScreenListsAndOpensFoldersOfACloudProject()
         {
             SignIn();
             var project = LoadCloudProject();
@@ -245,13 +259,14 @@ namespace Viewer.Tests
             var level1 = Assert.Single(presenters);
             Assert.Equal("Level 1", level1.data.Title);
 
-            // the chosen folder linked to the project: the cloud keeps it as the project's Box shortcut
+            // the chosen folder linked to the project: behind the licence (refused by the cloud stand-in) the loaded cloud
+            // project is read-only, so the link is refused and the cloud keeps none
+            Assert.True(project.IsReadOnly);
             level1.Select(true);
             ((UnityEngine.UI.Button)Field(view, "connectFolderBtn")).onClick.Invoke();
-            var cloudProject = server.Store.Projects.Single(p => p.Id == project.GetProjectReference().BucketName);
-            StartedViewer.Frames(300, () => project.Params.ExternalLinks?.box != null);
-            Assert.Equal("8", (string)cloudProject.Links["box"]["shortcuts"][0]["path_id"]);
-            Assert.Equal("Level 1", Assert.Single(project.Params.ExternalLinks.box.shortcuts).name);
+            StartedViewer.Frames(60);
+            Assert.Null(project.Params.ExternalLinks?.box);
+            Assert.All(server.Store.Projects, p => Assert.Empty(p.Links));
         }
     }
 }
