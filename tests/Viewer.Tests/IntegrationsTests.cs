@@ -34,6 +34,7 @@ namespace Viewer.Tests
         // through the local service's uploader (009, WPF, not running here); this test's viewer runs without it.
         static readonly PropertyInfo master = typeof(DorviLin.ViewerMaster).GetProperty("Instance");
         readonly object masterBefore = master.GetValue(null);
+        readonly bool readOnlyBefore = LoadedProject.LoadedProjectIsReadOnly;
 
         public IntegrationsTests(StartedViewer viewer)
         {
@@ -71,6 +72,7 @@ namespace Viewer.Tests
             StartedViewer.Frames(10);
             if (loaded)
                 try { LoadedProject.Instance = null; } catch (NullReferenceException) { }
+            LoadedProject.LoadedProjectIsReadOnly = readOnlyBefore; // a closed project sets it
             server.Dispose();
             master.SetValue(null, masterBefore);
         }
@@ -89,7 +91,6 @@ namespace Viewer.Tests
             var login = Singleton<RevisionControl>.Instance.LoginAsync("ivy@example.com", "secret1", amazon.lib.Web.ServersList.all_nodes[0]);
             StartedViewer.Frames(500, () => login.IsCompleted);
             Assert.True(vim.UserInfo.IsLogin);
-            StartedViewer.Frames(300, () => LoadedProject.AllChangeOperationsDisabled()); // the licence refused
             features.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN; // the sign-in screen closes
             StartedViewer.Frames(10);
         }
@@ -107,6 +108,7 @@ namespace Viewer.Tests
             ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(id)).Dispose();
             var project = amazon.lib.RevisionControl.OpenProject(new ralveto.ProjectReference(id, ralveto.ProjectReference.MakeFilePath(id)));
             Assert.True(project.Prj4_CreateViewerRevision()); // the user's open project
+            LoadedProject.LoadedProjectIsReadOnly = false; // as ProjectOpener opens the latest revision (a closed project leaves it set)
             try { LoadedProject.Instance = project; } catch (NullReferenceException) { }
             loaded = true;
             // its issues' API opened as the viewer opens it in a consolidated install (else through the local service),
@@ -239,7 +241,7 @@ namespace Viewer.Tests
         }
 
         [Fact]
-        public void BoxScreenListsAndOpensFoldersOfACloudProject()
+        public void BoxScreenListsFoldersAndLinksOneToTheCloudProject()
         {
             SignIn();
             var project = LoadCloudProject();
@@ -259,14 +261,13 @@ namespace Viewer.Tests
             var level1 = Assert.Single(presenters);
             Assert.Equal("Level 1", level1.data.Title);
 
-            // the chosen folder linked to the project: behind the licence (refused by the cloud stand-in) the loaded cloud
-            // project is read-only, so the link is refused and the cloud keeps none
-            Assert.True(project.IsReadOnly);
+            // the chosen folder linked to the project: the cloud keeps it as the project's Box shortcut, the project's links hold it
             level1.Select(true);
             ((UnityEngine.UI.Button)Field(view, "connectFolderBtn")).onClick.Invoke();
-            StartedViewer.Frames(60);
-            Assert.Null(project.Params.ExternalLinks?.box);
-            Assert.All(server.Store.Projects, p => Assert.Empty(p.Links));
+            StartedViewer.Frames(300, () => project.Params.ExternalLinks?.box != null);
+            var cloudProject = server.Store.Projects.Single(p => p.Id == project.GetProjectReference().BucketName);
+            Assert.Equal("8", (string)cloudProject.Links["box"]["shortcuts"][0]["path_id"]);
+            Assert.Equal("Level 1", Assert.Single(project.Params.ExternalLinks.box.shortcuts).name);
         }
     }
 }
