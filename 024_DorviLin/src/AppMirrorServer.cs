@@ -1,3 +1,4 @@
+using System;
 using static DorviLin.RouterServer;
 
 namespace DorviLin
@@ -30,6 +31,19 @@ namespace DorviLin
     /// </summary>
     public class AppViewerMirrorServer : AppMirrorServer
     {
+        /// <summary>
+        /// The viewer's uploader (its syncs, uploads, web requests and sockets) is the service GUI: it is launched as for
+        /// a CAD's request and its peer id answered, -1 when it did not join; the viewer then asks it to start as the
+        /// uploader.
+        /// </summary>
+        public void rpcRequestUploaderStart(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            ServiceServer.Singleton.appShare.LaunchServiceGUI((appGUI) =>
+            {
+                answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = appGUI?.PeerID ?? -1 } }));
+            });
+        }
+
         public AppViewerMirrorServer(Peer peer, AppConfig config) : base(peer, config)
         {
         }
