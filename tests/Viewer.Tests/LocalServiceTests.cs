@@ -88,8 +88,22 @@ namespace Viewer.Tests
                     return joined.ToArray();
             }
 
+            // The service's log (SLog).
+            public string[] Log()
+            {
+                return SLog.GetLog().ToArray();
+            }
+
+            // Ends the service; a log-in made through it is ended first (the share app remembers it in the user's
+            // registry, where the next run's service would restore it).
             public void End()
             {
+                if (vim.UserInfo.IsLogin)
+                {
+                    var done = new ManualResetEventSlim();
+                    ServiceServer.Singleton.appShare.rpcRequestOnlineLogout(null, null, answer => done.Set());
+                    done.Wait(20000);
+                }
                 running = false;
                 tick?.Join(1000);
                 ServiceServer.Singleton.End();
@@ -124,7 +138,7 @@ namespace Viewer.Tests
         }
 
         [Fact]
-        public void ViewerOpensLocalProjectThroughTheServiceAndSavesAViewpointIntoIt()
+        public void ViewerOpensLocalProjectThroughTheServiceSavesAViewpointAndSignsInThroughIt()
         {
             var home = ViewerProcess.NewHome();
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -145,7 +159,8 @@ namespace Viewer.Tests
                 Environment.SetEnvironmentVariable("USER", user);
                 try
                 {
-                    output = ViewerProject.Run(Install(home), "wait 200; click nextButton; wait 10; click newViewpoint; wait 20; quit", home,
+                    output = ViewerProject.Run(Install(home), "wait 200; click nextButton; wait 10; click newViewpoint; wait 20; " +
+                        "type login ann@example.com; type password secret1; click signUp; wait 60; quit", home,
                         "afterLoadingSceneMode=Mode3d");
                 }
                 finally
@@ -162,11 +177,24 @@ namespace Viewer.Tests
                     "scene state will changed: Loading => Loaded",
                     "Player: click newViewpoint",
                     "Applied viewpoint will be changed: '' => 'Viewpoint'",
+                    // then the sign-in screen's log-in goes through the service (rpcRequestOnlineLogin2fa); the viewer's
+                    // sign-in closes the open project for the gallery
+                    "Player: click signUp",
+                    "RevisionControl operation result: res=r_Ok",
+                    "closing project",
+                    // its cloud requests go through its uploader, the service GUI (009, WPF: none starts here), so the
+                    // licence request finds no server (the licence check stays in force)
+                    "RequestLicenses FAILED, result: res=NoAccessToServer, msg=Service Down",
                     "ApplicationQuit: Platform");
                 Assert.DoesNotContain("DorviLin is unavailable", output);
                 // the service's share app and the viewer (AppType.Viewer, named AppBackground on the service's side)
                 Assert.Equal(2, service.Joined().Length);
                 Assert.StartsWith(AppType.Viewer.ToString(), service.Joined()[1]);
+                // the service signed the user in at the cloud, and launched the service GUI for the viewer's uploader
+                // (rpcRequestUploaderStart; no GUI is registered here, so nothing starts)
+                var log = service.Log();
+                Assert.Contains(log, line => line.Contains("Login: ") && line.EndsWith("res=r_Ok"));
+                Assert.Contains(log, line => line.Contains(": Launch , counter: 1"));
                 using (var project = ralveto.Project.Open(file))
                 {
                     var viewpoint = Assert.Single(project.GetViewPoints());
