@@ -121,8 +121,13 @@ namespace Viewer.Tests
                 "wait 200; click nextButton; wait 10; click newViewpoint; wait 20; click newViewpoint; wait 20; click homeToolbar; wait 20; quit", home, "afterLoadingSceneMode=Mode3d");
             ViewerProcess.AssertInOrder(output, "Applied viewpoint will be changed: 'Viewpoint' => 'Viewpoint.1'", "Player: click homeToolbar", "ZoomToFit");
             vim.Vector3d opened, east;
+            // the edit is this project's own: the viewer started in this process (StartedViewer) hears no branch change
+            // and gets no documents of it
+            var branchChanged = ralveto.Project.OnViewerBranchChanged;
+            ralveto.Project.OnViewerBranchChanged = null;
             using (var project = ralveto.Project.Open(file))
             {
+                project.DisableDocumentCache();
                 var raw = project.GetViewPoints().Single(v => v.path.Last() == "Viewpoint.1").LoadRawData5();
                 opened = raw.camera.position;
                 raw.camera.position = east = new vim.Vector3d { x = opened.x - 10, y = opened.y + 12, z = opened.z + 3 };
@@ -130,6 +135,7 @@ namespace Viewer.Tests
                 project.HomeViewPoint = viewpoint;
                 Assert.Equal(viewpoint.UUID, project.HomeViewPointUUID);
             }
+            ralveto.Project.OnViewerBranchChanged = branchChanged;
 
             output = ViewerProject.Run(install,
                 "wait 200; click nextButton; wait 10; click homeToolbar; wait 20; click newViewpoint; wait 20; quit", home, "afterLoadingSceneMode=Mode3d");
