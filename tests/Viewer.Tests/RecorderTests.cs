@@ -8,7 +8,8 @@ namespace Viewer.Tests
     /// Output from the start: the video recorder panel on the opened project (the bottom toolbar's video button,
     /// TrackingViewRecorderScreenLogic showing TrackingViewRecorderImpl2), its record button pressed twice: TrackingPresenter
     /// takes a camera frame each framerate step while recording, and at the stop a preview of the screen, and adds the
-    /// track to the project (its frames' file and its PNG preview in the project's .tracks folder).
+    /// track to the project (its frames' file and its PNG preview in the project's .tracks folder); the panel's preview
+    /// button then opens the track in the full view.
     /// </summary>
     public class RecorderTests
     {
@@ -18,7 +19,7 @@ namespace Viewer.Tests
             var home = ViewerProcess.NewHome();
             var file = ViewerProject.Create(home, processed: true);
             var output = ViewerProject.Run(ViewerProject.Install(home),
-                "wait 200; click nextButton; wait 30; click video; wait 30; click recordElement; wait 60; click recordElement; wait 30; quit",
+                "wait 200; click nextButton; wait 30; click video; wait 30; click recordElement; wait 60; click recordElement; wait 30; click preview; wait 30; quit",
                 home, "afterLoadingSceneMode=Mode3d");
 
             ViewerProcess.AssertInOrder(output,
@@ -26,6 +27,9 @@ namespace Viewer.Tests
                 "Logic changes state: SELECT_NAVIGATION_MODE_SCREEN => TRACK_RECORDER_SCREEN",
                 "Player: click recordElement",
                 "Player: click recordElement",
+                // the panel's preview of the last track opens it in the full view
+                "Player: click preview",
+                "Logic changes state: TRACK_RECORDER_SCREEN => TRACK_FULLVIEW_SCREEN",
                 "ApplicationQuit: Platform");
             Assert.DoesNotContain("Can't add video track", output);
             using (var project = ralveto.Project.Open(file))
