@@ -93,10 +93,10 @@ namespace AppProfiler
             // null entry.
             if (!PropConditionData.IsValid) return null;
 
-            // The condition is wrapped as a single And token so it can be resolved like a saved
+            // The condition is wrapped as a single condition token so it can be resolved like a saved
             // search set.
             return HelperV5.GetSetConditionFromTokens(
-                new List<Set.Token>() {new Set.Token(Set.TokenEnum.AND, GetPropCondition())},
+                new List<Set.Token>() {HelperV5.CreateConditionToken(GetPropCondition())},
                 IsPrune, GetElementsOnlyAsResolution());
         }
 
