@@ -29,12 +29,14 @@ namespace Viewer.Tests
         readonly FeaturesController features = Singleton<FeaturesController>.Instance;
         readonly ScreensEnum before;
         readonly string home;
-        bool loaded;
+        bool loaded, issuesOpened;
         // The local service's client (another test's: SheetsTests starts it): with one, the viewer's web requests go
         // through the local service's uploader (009, WPF, not running here); this test's viewer runs without it.
         static readonly PropertyInfo master = typeof(DorviLin.ViewerMaster).GetProperty("Instance");
         readonly object masterBefore = master.GetValue(null);
         readonly bool readOnlyBefore = LoadedProject.LoadedProjectIsReadOnly;
+        // the viewer's cloud and user before this test (as RevisionsTests gives them back)
+        readonly (string, vim.ServerNodes, vim.UserInfo) cloudBefore = (amazon.lib.Web.EvvirelDomain, amazon.lib.Web.ServersList, vim.UserInfo.CurrentUser);
 
         public IntegrationsTests(StartedViewer viewer)
         {
@@ -69,10 +71,13 @@ namespace Viewer.Tests
             UnityEngine.Application.logMessageReceived -= Logged;
             if (features.CurrentState != before)
                 try { features.RevertState(); } catch (NullReferenceException) { }
-            StartedViewer.Frames(10);
+            StartedViewer.Frames(100); // the gallery's projects request answered before this test's cloud goes
+            if (issuesOpened)
+                vim.Marker.api.CloseProject(); // its issues' requests would go on to this test's cloud
             if (loaded)
                 try { LoadedProject.Instance = null; } catch (NullReferenceException) { }
             LoadedProject.LoadedProjectIsReadOnly = readOnlyBefore; // a closed project sets it
+            (amazon.lib.Web.EvvirelDomain, amazon.lib.Web.ServersList, vim.UserInfo.CurrentUser) = cloudBefore;
             server.Dispose();
             master.SetValue(null, masterBefore);
         }
@@ -114,6 +119,7 @@ namespace Viewer.Tests
             // its issues' API opened as the viewer opens it in a consolidated install (else through the local service),
             // and its rights asked for
             vim.Marker.api.OpenProject(projectReference: project.GetProjectReference(), project: project, enable_events: false, is_read_only: false);
+            issuesOpened = true;
             vim.Marker.api.PermissionUpdate();
             StartedViewer.Frames(200, () => project.Params.Permissions != null);
             return project;
