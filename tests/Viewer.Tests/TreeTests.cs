@@ -38,8 +38,7 @@ namespace Viewer.Tests
             var file = ViewerProject.Create(viewer.Home, folder, processed: true);
             config.StartupSettings.IsBinaryConsolidated = true;
             config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.Mode3d;
-            var opener = aux.Singleton<ProjectOpener>.Instance;
-            Assert.True(opener.Open(folder, new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))), $"busy {opener.Buzy}, loaded {LoadedProject.Instance != null}");
+            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open(folder, new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))));
             StartedViewer.Frames(3000, () => LoadedProject.Instance != null && SceneLoader.Instance.SceneState == SceneLoader.StateEnum.Loaded);
             Assert.Equal(SceneLoader.StateEnum.Loaded, SceneLoader.Instance.SceneState);
             StartedViewer.Frames(10);
@@ -56,9 +55,10 @@ namespace Viewer.Tests
 
         // A wall clicked in the objects tree is the scene's selection and its last interacted object; the properties
         // panel (the scene screen's facade, shown as ModeShowProperties shows it) loads the wall's properties from the
-        // part's props DB. A Ctrl-click adds another wall; a click on the tree's empty area clears the selection (nothing
-        // selected, no properties). The context menu's focus on the selection (as the row's double click focuses): with no
-        // geometry loaded (the StreamVIM stand-in decodes none) the selection has no bounds and the camera is not moved.
+        // part's props DB. A Ctrl-click adds another wall, a Shift-click the rows between; a click on the tree's empty
+        // area clears the selection (nothing selected, no properties). The context menu's focus on the selection (as the
+        // row's double click focuses): with no geometry loaded (the StreamVIM stand-in decodes none) the selection has no
+        // bounds and the camera is not moved.
         [Fact]
         public void WallSelectedInTheTreeShowsItsProperties()
         {
@@ -77,12 +77,11 @@ namespace Viewer.Tests
             Assert.Equal(new[] { "Wall 3" }, Selected());
             Assert.Contains(Properties(DrawPropertiesMode.LastInteracted, "Wall 3"), p => p.Name == "Mark" && p.Value == "W3");
 
-            // Ctrl-click: both walls
-            UnityEngine.StandIn.HostInput.Press(UnityEngine.KeyCode.LeftControl);
-            StartedViewer.Frames(1);
-            try { Rows.Node_OnAreaClick(walls[0]); }
-            finally { UnityEngine.StandIn.HostInput.Release(UnityEngine.KeyCode.LeftControl); StartedViewer.Frames(1); }
+            // Ctrl-click: both walls; then Shift-click: the rows from the last clicked one (Wall 1) to Wall 3
+            WithKey(UnityEngine.KeyCode.LeftControl, () => Rows.Node_OnAreaClick(walls[0]));
             Assert.Equal(new[] { "Wall 1", "Wall 3" }, Selected());
+            WithKey(UnityEngine.KeyCode.LeftShift, () => Rows.Node_OnAreaClick(walls[2]));
+            Assert.Equal(ViewerProject.Walls, Selected());
 
             // the context menu's focus on the selection: no bounds, the camera flies nowhere
             Menu(walls[0], aux.UserText.FocusOnObjects);
@@ -150,6 +149,15 @@ namespace Viewer.Tests
             Rows.Node_OnToggleExpandClick(category);
             Assert.Equal(ViewerProject.Walls, category.children.Select(c => c.NormeraName));
             return category.children;
+        }
+
+        // a click with the key held (the host's key state, as InputHelper reads it)
+        static void WithKey(UnityEngine.KeyCode key, Action click)
+        {
+            UnityEngine.StandIn.HostInput.Press(key);
+            StartedViewer.Frames(1);
+            try { click(); }
+            finally { UnityEngine.StandIn.HostInput.Release(key); StartedViewer.Frames(1); }
         }
 
         static string[] Selected()
