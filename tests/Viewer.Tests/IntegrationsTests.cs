@@ -34,6 +34,7 @@ namespace Viewer.Tests
         // through the local service's uploader (009, WPF, not running here); this test's viewer runs without it.
         static readonly PropertyInfo master = typeof(DorviLin.ViewerMaster).GetProperty("Instance");
         readonly object masterBefore = master.GetValue(null);
+        readonly bool readOnlyBefore = LoadedProject.LoadedProjectIsReadOnly;
 
         public IntegrationsTests(StartedViewer viewer)
         {
@@ -71,6 +72,7 @@ namespace Viewer.Tests
             StartedViewer.Frames(10);
             if (loaded)
                 try { LoadedProject.Instance = null; } catch (NullReferenceException) { }
+            LoadedProject.LoadedProjectIsReadOnly = readOnlyBefore; // a closed project sets it
             server.Dispose();
             master.SetValue(null, masterBefore);
         }
@@ -106,6 +108,7 @@ namespace Viewer.Tests
             ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(id)).Dispose();
             var project = amazon.lib.RevisionControl.OpenProject(new ralveto.ProjectReference(id, ralveto.ProjectReference.MakeFilePath(id)));
             Assert.True(project.Prj4_CreateViewerRevision()); // the user's open project
+            LoadedProject.LoadedProjectIsReadOnly = false; // as ProjectOpener opens the latest revision (a closed project leaves it set)
             try { LoadedProject.Instance = project; } catch (NullReferenceException) { }
             loaded = true;
             // its issues' API opened as the viewer opens it in a consolidated install (else through the local service),
@@ -182,7 +185,7 @@ namespace Viewer.Tests
         static bool Active(object block) => ((UnityEngine.GameObject)Field(block, "container")).activeSelf;
 
         [Fact]
-        public void ForgeScreenSignsInAndListsHubsAndProjects()
+        public void ForgeScreenSignsInListsHubsAndProjects()
         {
             SignIn();
             LoadProject();
@@ -201,6 +204,19 @@ namespace Viewer.Tests
             Assert.Equal(new[] { "Studio" }, Names(hubs)); // one hub: chosen, its projects loaded
             Assert.Equal(new[] { "Tower", "Annex" }, Names(Field(Field(screen, "project"), "comboBox")));
             Assert.True(Active(Field(screen, "project")));
+
+            // the project chosen and linked as the connect button does after its rights check (GlobalObservers, whose
+            // Awake faults on the started viewer at the clash results panel's blank column headers: missing art): a local
+            // project is not linked (the code's check), the cloud keeps no link
+            var projects = Field(Field(screen, "project"), "comboBox");
+            Choose(projects, "Annex");
+            Assert.True(Active(Field(screen, "connect")));
+            amazon.lib.ResultInfo? result = null;
+            ForgeHelper.RequestAttachProject(((integration.forge.HubWrapper)hubs.GetType().GetProperty("SelectedItem").GetValue(hubs)).hub,
+                ((integration.forge.ProjectWrapper)projects.GetType().GetProperty("SelectedItem").GetValue(projects)).project, r => result = r);
+            StartedViewer.Frames(100, () => result != null);
+            Assert.Equal(amazon.lib.Result.BadUserRights_Forge, result.Value.res);
+            Assert.All(server.Store.Projects, p => Assert.Empty(p.Links));
         }
 
         [Fact]
@@ -225,7 +241,7 @@ namespace Viewer.Tests
         }
 
         [Fact]
-        public void BoxScreenListsFoldersAndOpensOne()
+        public void BoxScreenListsFoldersAndLinksOneToTheCloudProject()
         {
             SignIn();
             var project = LoadCloudProject();
@@ -245,11 +261,11 @@ namespace Viewer.Tests
             var level1 = Assert.Single(presenters);
             Assert.Equal("Level 1", level1.data.Title);
 
-            // the chosen folder linked to the project: the cloud keeps it as the project's Box shortcut
+            // the chosen folder linked to the project: the cloud keeps it as the project's Box shortcut, the project's links hold it
             level1.Select(true);
             ((UnityEngine.UI.Button)Field(view, "connectFolderBtn")).onClick.Invoke();
-            var cloudProject = server.Store.Projects.Single(p => p.Id == project.GetProjectReference().BucketName);
             StartedViewer.Frames(300, () => project.Params.ExternalLinks?.box != null);
+            var cloudProject = server.Store.Projects.Single(p => p.Id == project.GetProjectReference().BucketName);
             Assert.Equal("8", (string)cloudProject.Links["box"]["shortcuts"][0]["path_id"]);
             Assert.Equal("Level 1", Assert.Single(project.Params.ExternalLinks.box.shortcuts).name);
         }
