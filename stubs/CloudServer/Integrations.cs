@@ -94,10 +94,7 @@ namespace CloudServer
                 {
                     var project = store.ProjectOf(r);
                     tokenOf(store, r.User, name);
-                    var link = new JObject();
-                    foreach (var pair in r.Form)
-                        if (pair.Key != "ticket" && pair.Key != "project_id")
-                            set(link, pair.Key, pair.Value[0]);
+                    var link = form(r);
                     project.Links[name] = link;
                     return link;
                 });
@@ -229,13 +226,18 @@ namespace CloudServer
             if (path.Length != 4 || path[2] != "folders")
                 return error(ref status, 404, "not found");
             var items = data(store, "box", "items");
-            Func<string, JObject> find = id => (JObject)items.FirstOrDefaultOf(i => (string)i["id"] == id && (string)i["type"] == "folder");
-            var folder = path[3] == "0" ? new JObject { ["type"] = "folder", ["id"] = "0", ["name"] = "All Files" } : find(path[3]);
+            Func<string, JObject> find = id => id == "0" ? new JObject { ["type"] = "folder", ["id"] = "0", ["name"] = "All Files" }
+                : (JObject)items.FirstOrDefault(i => (string)i["id"] == id && (string)i["type"] == "folder");
+            var folder = find(path[3]);
             if (folder == null)
                 return error(ref status, 404, "folder not found");
             var parents = new JArray();
-            for (var parent = (string)folder["parent"]; parent != null; parent = parent == "0" ? null : (string)find(parent)?["parent"])
-                parents.Insert(0, parent == "0" ? new JObject { ["type"] = "folder", ["id"] = "0", ["name"] = "All Files" } : new JObject { ["type"] = "folder", ["id"] = parent, ["name"] = find(parent)?["name"] });
+            for (var parent = (string)folder["parent"]; parent != null; )
+            {
+                var above = find(parent);
+                parents.Insert(0, new JObject { ["type"] = "folder", ["id"] = parent, ["name"] = above?["name"] });
+                parent = parent == "0" ? null : (string)above?["parent"];
+            }
             var entries = new JArray();
             foreach (JObject item in items)
                 if ((string)item["parent"] == path[3])
@@ -269,14 +271,6 @@ namespace CloudServer
             else
                 return error(ref status, 404, "not found");
             return new JObject { ["jsonapi"] = new JObject { ["version"] = "1.0" }, ["data"] = list };
-        }
-
-        static JToken FirstOrDefaultOf(this JArray array, Func<JToken, bool> match)
-        {
-            foreach (var item in array)
-                if (match(item))
-                    return item;
-            return null;
         }
     }
 }
