@@ -20,16 +20,12 @@ namespace iGUI
 
 		protected override void customDraw()
 		{
-			if (GUI.Button(rect, label, style) && !passive)
-			{
-				executeEvent("Click");
-				if (clickCallback != null)
-					clickCallback(this);
-			}
+			if (GUI.Button(rect, label, style))
+				FireOnClick();
 		}
 
-		// the host's click on it (the example player's `click`, a message: blank controls are not laid out to be hit),
-		// as a press and release inside its rect
+		// a press and release inside its rect, or the host's click on it (the example player's `click`, a message: blank
+		// controls are not laid out to be hit)
 		void FireOnClick()
 		{
 			if (passive) return;
