@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using static Viewer.Tests.StartedViewer;
 using application.logic;
 using aux;
 using Newtonsoft.Json.Linq;
@@ -164,17 +165,6 @@ namespace Viewer.Tests
             Assert.StartsWith(server.Url + "api/v2/" + service + "LoggedIn", url);
             using (var web = new WebClient())
                 Assert.Equal(0, (int)JObject.Parse(web.DownloadString(url))["code"]);
-        }
-
-        // a serialized field of the object (also a private one of its base classes)
-        static object Field(object owner, string name)
-        {
-            for (var type = owner.GetType(); ; type = type.BaseType)
-            {
-                var field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-                if (field != null)
-                    return field.GetValue(owner);
-            }
         }
 
         // The names a screen's drop-down lists.

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
+using static Viewer.Tests.StartedViewer;
 using application.logic;
 using aux;
 using ui.screens;
@@ -32,9 +32,6 @@ namespace Viewer.Tests
             LoadedProject.LoadedProjectIsReadOnly = readOnly; // the close leaves change operations disabled
             config.StartupSettings.IsBinaryConsolidated = consolidated;
         }
-
-        static object Field(object target, string name) =>
-            target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
         // The project made by the export core, opened as the gallery opens it (ProjectOpener.Open).
         void Open(string folder)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace Viewer.Tests
@@ -20,6 +21,17 @@ namespace Viewer.Tests
             UnityEngine.StandIn.Player.Initialize();
             Player.ViewerScene.Load(typeof(Markers2).Assembly);
             Frames(30);
+        }
+
+        // a serialized field of the object (also a private one of its base classes)
+        public static object Field(object owner, string name)
+        {
+            for (var type = owner.GetType(); ; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (field != null)
+                    return field.GetValue(owner);
+            }
         }
 
         public static void Frames(int count, Func<bool> until = null)
