@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using static Viewer.Tests.StartedViewer;
 using application.logic;
 using aux;
 using Measurements2D;
@@ -36,17 +37,6 @@ namespace Viewer.Tests
         {
             Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", null);
             server?.Dispose();
-        }
-
-        // a serialized field of the object (also a private one of its base classes)
-        static object Field(object owner, string name)
-        {
-            for (var type = owner.GetType(); ; type = type.BaseType)
-            {
-                var field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-                if (field != null)
-                    return field.GetValue(owner);
-            }
         }
 
         // A PDF of the given page sizes (points), each page its own MediaBox.
@@ -109,23 +99,11 @@ namespace Viewer.Tests
         static List<ralveto.Project.Sheet> SheetsOf(ralveto.Project project, string name) =>
             project.GetListSheets().Where(s => s.path.Last().StartsWith(name)).OrderBy(s => s.PageNumber).ToList();
 
-        // Missing art: a window's list scroll views have no content object (the scene's prefab would give one).
-        static void GiveScrollViewsContent(UnityEngine.Component window)
-        {
-            foreach (var scroll in window.GetComponentsInChildren<UnityEngine.UI.ScrollRect>(true).Where(s => s.content == null))
-            {
-                var content = new UnityEngine.GameObject("content", typeof(UnityEngine.RectTransform));
-                content.transform.SetParent(scroll.transform, false);
-                scroll.content = (UnityEngine.RectTransform)content.transform;
-            }
-        }
-
         // The import screen's steps: the file dialog, the pages listed (a progress screen), Done (a progress screen).
         static void Import(string file)
         {
             var import = SheetsImport.Instance;
             var features = Singleton<FeaturesController>.Instance;
-            GiveScrollViewsContent(import);
             Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", file);
             import.SelectFilesFromFileSystemAndImport(null);
             RunProgress(() => features.CurrentState == ScreensEnum.SHEETS_IMPORT_SCREEN);
@@ -216,7 +194,6 @@ namespace Viewer.Tests
         public void CalibratedMeasurementAndAZeroLengthCalibration()
         {
             var dialog = Singleton<CalibrationDialog>.Instance;
-            GiveScrollViewsContent(dialog);
             var customTab = Field(dialog, "customTab");
             var sceneInput = (UnityEngine.UI.InputField)Field(Field(customTab, "sceneValueInput"), "input");
             var sceneUnits = (CalibrationDialogSceneUnitsDropdown)Field(customTab, "sceneUnitsDropdown");
