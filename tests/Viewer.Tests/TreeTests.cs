@@ -160,7 +160,7 @@ namespace Viewer.Tests
             finally { UnityEngine.StandIn.HostInput.Release(key); StartedViewer.Frames(1); }
         }
 
-        static string[] Selected()
+        internal static string[] Selected()
         {
             var selected = new List<EntityID>();
             Model.GetAllSelected(selected);
@@ -173,7 +173,7 @@ namespace Viewer.Tests
         }
 
         // The properties the controller hands its facades, once they are in the given mode (loaded on the frames' ticks).
-        static List<PropsData> Properties(DrawPropertiesMode mode, string name = null)
+        internal static List<PropsData> Properties(DrawPropertiesMode mode, string name = null)
         {
             var controller = PropertiesController.Instance;
             var list = (List<PropsData>)typeof(PropertiesController).GetField("properties", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
