@@ -69,13 +69,43 @@ namespace Viewer.Tests
             Assert.Empty(TreeTests.Selected());
         }
 
-        // Screen point of a world point, as the UI hands a click to the 3D view (Clicks3DHelper.Click takes UI points).
+        // Fit to selection: a right-click on a wall in the 3D view selects it (nothing selected before) and opens the 3D
+        // context menu, whose "Focus on objects" flies the camera to frame the selection's bounds (the wall's leaf box in
+        // the part's tree) along its view direction: the wall's middle then is the view's middle, its corners in view.
+        [Fact]
+        public void FocusOnTheClickedWallFramesItsBounds()
+        {
+            var menu = new System.Collections.Generic.List<ContextMenu_3D.DropdownActon>();
+            Clicks3DHelper.ClickAndShowContextMenu(UI(Front(2)), () => menu = Clicks3DHelper.Get3DMenuActions());
+            Assert.Equal(new[] { "Wall 3" }, TreeTests.Selected());
+            Assert.True(Model.GetIsSelectedAABB(out var min, out var max));
+            Assert.True(Vector3.Distance(new Vector3(4, 0, 0) * Feet, min) < 0.01f, min.ToString());
+            Assert.True(Vector3.Distance(new Vector3(5, 3, 0.2f) * Feet, max) < 0.01f, max.ToString());
+
+            var camera = aux.UnityHelpers.Camera3d;
+            var before = Vector3.Distance(camera.transform.position, (min + max) / 2);
+            menu.Single(a => a.Title == aux.UserText.FocusOnObjects).Invoke();
+            StartedViewer.Frames(5);
+            StartedViewer.Frames(1000, () => !aux.Singleton<AdvancedCamera>.Instance.IsFlyCoroutineRunning);
+            Assert.True(Vector3.Distance(camera.transform.position, (min + max) / 2) < before);
+            var middle = camera.WorldToScreenPoint((min + max) / 2);
+            Assert.True(Mathf.Abs(middle.x - camera.pixelWidth / 2f) < 1 && Mathf.Abs(middle.y - camera.pixelHeight / 2f) < 1, middle.ToString());
+            foreach (var corner in new[] { min, max, new Vector3(min.x, max.y, min.z), new Vector3(max.x, min.y, min.z) })
+            {
+                var point = camera.WorldToScreenPoint(corner);
+                Assert.True(point.x >= 0 && point.x <= camera.pixelWidth && point.y >= 0 && point.y <= camera.pixelHeight && point.z > 0, point.ToString());
+            }
+        }
+
+        // A click in the 3D view at the world point's place on the screen.
         static void Click(Vector3 world)
         {
-            var screen = aux.UnityHelpers.Camera3d.WorldToScreenPoint(world);
-            Clicks3DHelper.Click(aux.UnityHelpers.AdoptCameraToUI(screen));
+            Clicks3DHelper.Click(UI(world));
             StartedViewer.Frames(5);
         }
+
+        // the UI point of a world point (the 3D view's clicks come in UI points)
+        static Vector2 UI(Vector3 world) => aux.UnityHelpers.AdoptCameraToUI(aux.UnityHelpers.Camera3d.WorldToScreenPoint(world));
 
         // the middle of wall i's front face (z = 0)
         static Vector3 Front(int i) => new Vector3(2 * i + 0.5f, 1.5f, 0) * Feet;
