@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using PropsHelper;
 using RulerSystem;
+using settings;
 using UnityEngine;
 using Xunit;
 
@@ -95,6 +96,57 @@ namespace Viewer.Tests
                 var point = camera.WorldToScreenPoint(corner);
                 Assert.True(point.x >= 0 && point.x <= camera.pixelWidth && point.y >= 0 && point.y <= camera.pixelHeight && point.z > 0, point.ToString());
             }
+        }
+
+        // Measuring: the ruler screen's distance ruler (NearestPointsStrategy) takes a point from each double click in the
+        // 3D view (its polygon raycast's hit on the scene's triangles, as its double-click motion hands it the camera's
+        // ray): a point on the first wall's front and one on the third's, 4 m apart, and the ruler's label shows that
+        // distance in the user's units (metres, then feet and inches). A double click on empty space moves no point.
+        [Fact]
+        public void RulerBetweenTwoPickedPointsShowsTheirDistance()
+        {
+            var settings = SettingsService.Instance.CurrentSettings;
+            var units = settings.LinearUnits;
+            // the ruler screen's modes and its ruler's visuals are prefab content, deeper than the ruler window's blank
+            // placeholder holds them: the distance mode and its ruler data made as the stand-in makes missing art
+            var strategy = UnityEngine.Object.Instantiate(Resources.Load<NearestPointsStrategy>("DynamicUI/" + nameof(NearestPointsStrategy)));
+            var data = UnityEngine.Object.Instantiate(Resources.Load<EditorRulerData>("DynamicUI/" + nameof(EditorRulerData)));
+            try
+            {
+                strategy.Activate(data);
+                var ruler = data._ruler;
+
+                DoubleClick(strategy, Front(0));
+                DoubleClick(strategy, Front(2));
+                Near(Front(0), ruler.first.pos);
+                Near(Front(2), ruler.second.pos);
+                settings.LinearUnits = UnitsEnum.Meters;
+                Assert.Equal("4 m", ruler.DisplayValue);
+                settings.LinearUnits = UnitsEnum.Feet_And_Inches;
+                Assert.Equal("13' - 1 15/32\"", ruler.DisplayValue); // 157.48 inches
+
+                // empty space above the walls: no point moves
+                DoubleClick(strategy, new Vector3(2.5f, 4, 0) * Feet);
+                Near(Front(0), ruler.first.pos);
+                Near(Front(2), ruler.second.pos);
+            }
+            finally
+            {
+                settings.LinearUnits = units;
+                UnityEngine.Object.Destroy(strategy.gameObject);
+                UnityEngine.Object.Destroy(data.gameObject);
+            }
+        }
+
+        static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 0.001f, $"{expected} != {actual}");
+
+        // The strategy's double-click motion raised with the camera's ray through the world point's place on the screen.
+        static void DoubleClick(NearestPointsStrategy strategy, Vector3 world)
+        {
+            var camera = aux.UnityHelpers.Camera3d;
+            var ray = new MotionInput.RayRef(camera.ScreenPointToRay(camera.WorldToScreenPoint(world)));
+            typeof(NearestPointsStrategy).GetMethod("DoubleClickMotionHandler", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(strategy, new object[] { null, ray });
+            StartedViewer.Frames(2);
         }
 
         // A click in the 3D view at the world point's place on the screen.
