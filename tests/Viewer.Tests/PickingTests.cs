@@ -13,9 +13,9 @@ namespace Viewer.Tests
     /// Picking in the 3D view (issue 21), in-process on the viewer started in this process (StartedViewer), on the export
     /// core's project whose scene holds the walls' geometry as the scene processor converts it (ViewerProject.Create with
     /// geometry: each wall an object with its box's triangles, the objects' bounding-volume tree), opened as
-    /// Platform.OpenPassedProject opens it. A click in the 3D view (Clicks3DHelper.Click, as the scene screen's click
-    /// handler calls it) casts the camera's ray through SceneBuilder.Raycast: the part's tree, then the wall's triangles in
-    /// the StreamVIM stand-in. The walls in the scene (feet, y up): wall i from (2i, 0, 0) m to (2i + 1, 3, 0.2) m.
+    /// Platform.OpenPassedProject opens it, the camera in front of the walls. A click in the 3D view casts the camera's ray
+    /// through SceneBuilder.Raycast: the part's tree, then the wall's triangles in the StreamVIM stand-in. The walls in the
+    /// scene (feet, y up): wall i from (2i, 0, 0) m to (2i + 1, 3, 0.2) m.
     /// </summary>
     [Collection("StartedViewer")]
     public class PickingTests : IDisposable
@@ -50,24 +50,45 @@ namespace Viewer.Tests
         }
 
         // A wall clicked in the 3D view is selected and the properties panel shows its properties; another wall clicked
-        // shows its own; a click on the empty space above the walls clears the selection.
+        // shows its own; a click on the empty space between two walls clears the selection. The clicks are the host's (the
+        // mouse pressed and released there) in the scene screen, opened by the top toolbar's issue tracker button
+        // (modeIssueTracker) as from the navigation-mode screen at start: its mode's 3D click handler selects
+        // (MouseClicks3D → Clicks3D → Clicks3DConnectionDefault → Clicks3DHelper.Click).
         [Fact]
         public void ClickedWallIsSelectedAndShowsItsProperties()
         {
+            var features = aux.Singleton<application.logic.FeaturesController>.Instance;
+            UnityEngine.Object.FindObjectsOfType<Transform>().First(t => t.name == "modeIssueTracker").SendMessage("FireOnClick", SendMessageOptions.DontRequireReceiver);
+            StartedViewer.Frames(30, () => features.CurrentState == application.logic.ScreensEnum.SCENE_SCREEN);
+            Assert.Equal(application.logic.ScreensEnum.SCENE_SCREEN, features.CurrentState);
+            StartedViewer.Frames(10);
             PropertiesController.GetFacade(PropertiesFacadeLocationEnum.SceneScreenMode).SetIsVisible(true);
 
-            Click(Front(1));
+            HostClick(Front(1));
             Assert.Equal(new[] { "Wall 2" }, TreeTests.Selected());
             var props = TreeTests.Properties(DrawPropertiesMode.LastInteracted, "Wall 2");
             Assert.Contains(props, p => p.Category == "Identity" && p.Name == "Mark" && p.Value == "W2");
             Assert.Contains(props, p => p.Category == "Dimensions" && p.Name == "Length" && p.Value == "2000");
 
-            Click(Front(2));
+            HostClick(Front(2));
             Assert.Equal(new[] { "Wall 3" }, TreeTests.Selected());
             Assert.Contains(TreeTests.Properties(DrawPropertiesMode.LastInteracted, "Wall 3"), p => p.Name == "Mark" && p.Value == "W3");
 
-            Click(new Vector3(2.5f, 4, 0) * Feet); // above the walls
+            HostClick(new Vector3(1.5f, 1.5f, 0) * Feet); // between the first two walls
             Assert.Empty(TreeTests.Selected());
+        }
+
+        // The host's left click at the world point's place on the screen (pressed, then released in the next frame), longer
+        // after the last than the double-click interval (a click within it is the second of a double click).
+        static void HostClick(Vector3 world)
+        {
+            System.Threading.Thread.Sleep((int)(MouseClicks3D.doubleClickInterval * 1000) + 100);
+            UnityEngine.StandIn.HostInput.MoveMouse(aux.UnityHelpers.Camera3d.WorldToScreenPoint(world));
+            StartedViewer.Frames(2);
+            UnityEngine.StandIn.HostInput.Press(KeyCode.Mouse0);
+            StartedViewer.Frames(1);
+            UnityEngine.StandIn.HostInput.Release(KeyCode.Mouse0);
+            StartedViewer.Frames(5);
         }
 
         // Fit to selection: a right-click on a wall in the 3D view selects it (nothing selected before) and opens the 3D
@@ -125,8 +146,8 @@ namespace Viewer.Tests
                 settings.LinearUnits = UnitsEnum.Feet_And_Inches;
                 Assert.Equal("13' - 1 15/32\"", ruler.DisplayValue); // 157.48 inches
 
-                // empty space above the walls: no point moves
-                DoubleClick(strategy, new Vector3(2.5f, 4, 0) * Feet);
+                // empty space between the first two walls: no point moves
+                DoubleClick(strategy, new Vector3(1.5f, 1.5f, 0) * Feet);
                 Near(Front(0), ruler.first.pos);
                 Near(Front(2), ruler.second.pos);
             }
@@ -147,13 +168,6 @@ namespace Viewer.Tests
             var ray = new MotionInput.RayRef(camera.ScreenPointToRay(camera.WorldToScreenPoint(world)));
             typeof(NearestPointsStrategy).GetMethod("DoubleClickMotionHandler", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(strategy, new object[] { null, ray });
             StartedViewer.Frames(2);
-        }
-
-        // A click in the 3D view at the world point's place on the screen.
-        static void Click(Vector3 world)
-        {
-            Clicks3DHelper.Click(UI(world));
-            StartedViewer.Frames(5);
         }
 
         // the UI point of a world point (the 3D view's clicks come in UI points)
