@@ -6,8 +6,11 @@
 // last asked for it by userRegionSetDefault) and hands out a bearer token for that service.
 // What each service holds is read from <data folder>/<service>.json: box {"items": [{"type", "id",
 // "name", "parent"}]} (folder "0" is the root), forge {"hubs": [{"id", "name", "projects": [{"id",
-// "name"}]}]}, procore {"companies": [{"id", "name", "projects": [{"id", "name", "rfis": [...],
-// "managers": [...]}]}]}.
+// "name"}]}]}, procore {"companies": [{"id", "name", "projects": [{"id", "name", "users": [{"id", "login",
+// "name", "permission"}], "default_manager", "rfis": [{"id", "number", "subject", "question", "manager"}]}]}]}.
+// A Procore project's RFIs are those of the file and those made here by markerCreateProcore; a user's RFI rights
+// follow the permission of the user with the signed-in user's e-mail as login ("admin": create open RFIs and
+// respond; "standard": drafts and respond; other or none: nothing); the RFI managers are its admin users.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -62,6 +65,7 @@ namespace CloudServer
                 return new JObject();
             });
             registerLinks(server);
+            registerRfis(server);
             server.On("procoreCompanies", r =>
             {
                 tokenOf(store, r.User, "procore");
@@ -123,6 +127,120 @@ namespace CloudServer
                     shortcuts.Add(shortcut);
                 return link;
             });
+        }
+
+        // RFIs of the Procore project linked to the cloud project (project_id), and issues elevated to them
+        static void registerRfis(Server server)
+        {
+            var store = server.Store;
+            server.On("getRfiPrmissionsProcore", r =>
+            {
+                var level = permission(procoreProject(store, r), r.User);
+                return new JObject { ["add_response"] = level == "admin" || level == "standard", ["create_draft"] = level == "admin" || level == "standard", ["create_open"] = level == "admin" };
+            });
+            server.On("rfiManagersProcore", r =>
+            {
+                var list = new JArray();
+                foreach (JObject user in users(procoreProject(store, r)).Where(u => (string)u["permission"] == "admin"))
+                    list.Add(new JObject { ["id"] = user["id"], ["login"] = user["login"], ["name"] = user["name"] });
+                return list;
+            });
+            server.On("rfiListProcore", r =>
+            {
+                var filter = r["filter"] ?? "";
+                var list = new JArray();
+                foreach (var rfi in rfis(store, procoreProject(store, r)))
+                    if (((string)rfi["number"] ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0 || ((string)rfi["subject"] ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
+                        list.Add(rfi);
+                return list;
+            });
+            server.On("markerCreateProcore", r =>
+            {
+                var project = store.ProjectOf(r);
+                var procore = procoreProject(store, r);
+                var level = permission(procore, r.User);
+                if (level != "admin" && level != "standard")
+                    throw new ApiException(403, "no rights to create an RFI in Procore");
+                var manager = r["manager"] ?? (string)procore["default_manager"];
+                if (manager == null)
+                    throw new ApiException(400, "the Procore project has no default RFI manager");
+                if (!users(procore).Any(u => (string)u["id"] == manager && (string)u["permission"] == "admin"))
+                    throw new ApiException(400, "not an RFI manager: " + manager);
+                var list = rfis(store, procore);
+                var rfi = new JObject
+                {
+                    ["id"] = list.Select(x => (long)x["id"]).DefaultIfEmpty(0).Max() + 1,
+                    ["subject"] = r.Need("subject"), ["question"] = r.Need("question"), ["manager"] = long.Parse(manager),
+                    // only who may open an RFI gives it a number; the others make a draft
+                    ["number"] = level == "admin" ? (list.Select(x => int.TryParse((string)x["number"], out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1).ToString() : null,
+                    ["issueUuids"] = new JArray(), ["attachmentUploadUuids"] = new JArray(),
+                };
+                list.Add(rfi);
+                return new JObject { ["procoreLink"] = elevate(store, project, procore, rfi, r) };
+            });
+            server.On("markerAttachProcore", r =>
+            {
+                var project = store.ProjectOf(r);
+                var procore = procoreProject(store, r);
+                var level = permission(procore, r.User);
+                if (level != "admin" && level != "standard")
+                    throw new ApiException(403, "no rights to respond to the RFI in Procore");
+                var rfi = rfis(store, procore).FirstOrDefault(x => (string)x["id"] == r.Need("rfi"));
+                if (rfi == null)
+                    throw new ApiException(404, "RFI not found");
+                return new JObject { ["procoreLink"] = elevate(store, project, procore, rfi, r) };
+            });
+        }
+
+        // the request's issues given to the RFI: each issue's procore field names it
+        static string elevate(Store store, Project project, JObject procore, JObject rfi, Request r)
+        {
+            var link = store.Url + "procore/projects/" + procore["id"] + "/rfis/" + rfi["id"];
+            var issues = JArray.Parse(r.Need("issues")).Values<string>().ToList();
+            var markers = issues.Select(uuid => project.Markers.Find(m => m.Uuid == uuid) ?? throw new ApiException(404, "issue not found: " + uuid)).ToList();
+            foreach (var marker in markers)
+            {
+                if (!((JArray)rfi["issueUuids"]).Values<string>().Contains(marker.Uuid))
+                    ((JArray)rfi["issueUuids"]).Add(marker.Uuid);
+                var number = (string)rfi["number"];
+                marker.Fields["procore"] = new JObject
+                {
+                    ["value"] = new JObject
+                    {
+                        ["id"] = rfi["id"].ToString(), ["type"] = "rfi", ["link"] = link, ["RFILink"] = link, ["status"] = number == null ? "draft" : "open",
+                        ["RFINumber"] = number, ["RFIDraft"] = number == null, ["RFISubject"] = rfi["subject"],
+                    },
+                    ["timestamp"] = Store.Date(DateTime.UtcNow),
+                };
+                Markers.changed(project, marker);
+            }
+            return link;
+        }
+
+        // the Procore project linked to the request's cloud project
+        static JObject procoreProject(Store store, Request r)
+        {
+            var related = (string)linkOf(store.ProjectOf(r), "procore")["relatedId"];
+            tokenOf(store, r.User, "procore");
+            foreach (JObject company in data(store, "procore", "companies"))
+                foreach (JObject project in (JArray)company["projects"] ?? new JArray())
+                    if ((string)project["id"] == related)
+                        return project;
+            throw new ApiException(404, "Procore project not found: " + related);
+        }
+
+        static IEnumerable<JObject> users(JObject procore) => ((JArray)procore["users"] ?? new JArray()).Cast<JObject>();
+
+        static string permission(JObject procore, User user) =>
+            (string)users(procore).FirstOrDefault(u => string.Equals((string)u["login"], user.Email, StringComparison.OrdinalIgnoreCase))?["permission"];
+
+        // the Procore project's RFIs: those of the file, then those made here
+        static List<JObject> rfis(Store store, JObject procore)
+        {
+            List<JObject> list;
+            if (!store.Rfis.TryGetValue((string)procore["id"], out list))
+                store.Rfis[(string)procore["id"]] = list = ((JArray)procore["rfis"] ?? new JArray()).Cast<JObject>().ToList();
+            return list;
         }
 
         static JObject linkOf(Project project, string service)

@@ -155,7 +155,7 @@ namespace CloudServer
             return marker;
         }
 
-        static JObject changed(Project project, Marker marker)
+        internal static JObject changed(Project project, Marker marker)
         {
             var now = DateTime.UtcNow;
             now = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerSecond);

@@ -94,6 +94,10 @@ namespace CloudServer
         /// Connections to outside services: "{user id}/{service}" -> the service's bearer token.
         /// </summary>
         public readonly Dictionary<string, string> Connections = new Dictionary<string, string>();
+        /// <summary>
+        /// RFIs by Procore project id.
+        /// </summary>
+        public readonly Dictionary<string, List<JObject>> Rfis = new Dictionary<string, List<JObject>>();
 
         public Store(string dataDir, string url)
         {
