@@ -9,6 +9,8 @@ using System.Reflection;
 using static Viewer.Tests.StartedViewer;
 using application.logic;
 using aux;
+using amazon.lib.Notifier;
+using amazon.lib.WebSocketWrap;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -39,6 +41,13 @@ namespace Viewer.Tests
         // the viewer's cloud and user before this test (as RevisionsTests gives them back)
         readonly (string, vim.ServerNodes, vim.UserInfo) cloudBefore = (amazon.lib.Web.EvvirelDomain, amazon.lib.Web.ServersList, vim.UserInfo.CurrentUser);
 
+        // The live session (stubs/Notifier): issues go to the cloud, and RFIs are asked for, only while the viewer's
+        // live-session client is in the project's room.
+        NotifierStandIn.Server notifier;
+        static readonly PropertyInfo instance = typeof(NetworkBaseClient).GetProperty("Instance");
+        readonly object clientBefore = NetworkBaseClient.Instance;
+        readonly Func<string, IWebSocketWrap> socketsBefore = WebSocketWrapFactory.External;
+
         public IntegrationsTests(StartedViewer viewer)
         {
             folder = Directory.CreateDirectory(Path.Combine(viewer.Home, "integrations-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -47,7 +56,12 @@ namespace Viewer.Tests
                 ""projects"": [{""id"": ""b.p1"", ""name"": ""Tower""}, {""id"": ""b.p2"", ""name"": ""Annex""}]}]}");
             File.WriteAllText(Path.Combine(data, "procore.json"), @"{""companies"": [
                 {""id"": 11, ""name"": ""Builders"", ""projects"": [{""id"": 101, ""name"": ""Bridge""}]},
-                {""id"": 12, ""name"": ""Makers"", ""projects"": [{""id"": 201, ""name"": ""Depot""}, {""id"": 202, ""name"": ""Yard""}]}]}");
+                {""id"": 12, ""name"": ""Makers"", ""projects"": [{""id"": 201, ""name"": ""Depot"", ""default_manager"": 7,
+                    ""users"": [{""id"": 7, ""login"": ""ivy@example.com"", ""name"": ""Ivy"", ""permission"": ""admin""},
+                        {""id"": 8, ""login"": ""max@example.com"", ""name"": ""Max"", ""permission"": ""standard""}],
+                    ""rfis"": [{""id"": 1, ""number"": ""1"", ""subject"": ""Door swing at stair 2"", ""question"": ""Which way?"", ""manager"": 7,
+                        ""issueUuids"": [], ""attachmentUploadUuids"": []}]},
+                    {""id"": 202, ""name"": ""Yard""}]}]}");
             File.WriteAllText(Path.Combine(data, "box.json"), @"{""items"": [
                 {""type"": ""folder"", ""id"": ""5"", ""name"": ""Drawings"", ""parent"": ""0""},
                 {""type"": ""folder"", ""id"": ""6"", ""name"": ""Models"", ""parent"": ""0""},
@@ -69,6 +83,13 @@ namespace Viewer.Tests
 
         public void Dispose()
         {
+            if (notifier != null)
+            {
+                (NetworkBaseClient.Instance as NetworkClient)?.OnApplicationQuit();
+                instance.SetValue(null, clientBefore);
+                WebSocketWrapFactory.External = socketsBefore;
+                notifier.Dispose();
+            }
             UnityEngine.Application.logMessageReceived -= Logged;
             if (features.CurrentState != before)
                 try { features.RevertState(); } catch (NullReferenceException) { }
@@ -264,6 +285,107 @@ namespace Viewer.Tests
             var cloudProject = server.Store.Projects.Single(p => p.Id == project.GetProjectReference().BucketName);
             Assert.Equal("8", (string)cloudProject.Links["box"]["shortcuts"][0]["path_id"]);
             Assert.Equal("Level 1", Assert.Single(project.Params.ExternalLinks.box.shortcuts).name);
+        }
+    
+
+        // The viewer's live-session client joins the notification server stand-in as the signed-in user: its socket
+        // opened here as the local service's uploader opens it (WebSocketWrapUploader; the service, WPF, does not run
+        // here), the server named in the user's services. A client of the started viewer that another test ended
+        // (OutputTests) can't join again: a new one takes its place, as Platform makes it.
+        void JoinLiveSession()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            notifier = new NotifierStandIn.Server(port);
+            notifier.Start();
+            WebSocketWrapFactory.External = url => new WebSocketWrapSharp(url);
+            instance.SetValue(null, null);
+            new NetworkClient(null);
+        }
+
+        [Fact]
+        public void IssueElevatedToANewProcoreRfiAndAnotherAttachedToAnExistingOne()
+        {
+            JoinLiveSession();
+            SignIn();
+            vim.UserInfo.CurrentUser.UpdateCaps_v4(LitJson.JsonMapper.ToObject("{\"notifier\":{\"host\":\"ws://127.0.0.1\",\"port\":" + notifier.Url.Split(':')[2].TrimEnd('/') + "}}"));
+            var project = LoadCloudProject();
+            StartedViewer.Frames(500, () => NetworkBaseClient.Instance.IsReady);
+            Assert.True(NetworkBaseClient.Instance.IsReady, "not in the project's live session");
+
+            // signed in to Procore as the issue's elevate button does (IntegrationLoginWindow)
+            bool? signedIn = null;
+            ui.profile.IntegrationLoginWindow.Instance.LoginToProcore(ok => signedIn = ok, true);
+            Browse("procore");
+            Connected();
+            StartedViewer.Frames(300, () => signedIn != null);
+            Assert.True(signedIn);
+
+            // the cloud project linked to Procore's Depot (as the Procore screen's connect does)
+            List<amazon.lib.Procore.Company> companies = null;
+            ProcoreHelper.RequestOrganizations((r, list) => companies = list);
+            StartedViewer.Frames(300, () => companies != null);
+            List<amazon.lib.Procore.Project> projects = null;
+            ProcoreHelper.RequestProjects(companies.Single(c => c.Name == "Makers"), (r, list) => projects = list);
+            StartedViewer.Frames(300, () => projects != null);
+            amazon.lib.ResultInfo? linked = null;
+            ProcoreHelper.RequestAttachProject(companies.Single(c => c.Name == "Makers"), projects.Single(p => p.Name == "Depot"), true, false, r => linked = r);
+            StartedViewer.Frames(300, () => linked != null);
+            Assert.True(linked.Value.IsOk, linked.Value.ToString());
+            var cloudProject = server.Store.Projects.Single(p => p.Id == project.GetProjectReference().BucketName);
+            Assert.Equal("201", (string)cloudProject.Links["procore"]["relatedId"]);
+
+            // two issues of the project, uploaded to the cloud
+            var pipe = new vim.Marker(new vim.Marker.NewArgs { title = "Pipe through beam B4", reporter = "ivy@example.com" });
+            var door = new vim.Marker(new vim.Marker.NewArgs { title = "Door clear width", reporter = "ivy@example.com" });
+            foreach (var issue in new[] { pipe, door })
+            {
+                Assert.True(vim.Marker.api.Add(issue, vim.SMarkerOperation.Src.Regular));
+                Markers2.Instance.CreateInnerIssue(issue);
+            }
+            StartedViewer.Frames(500, () => cloudProject.Markers.Count == 2);
+            Assert.Equal(2, cloudProject.Markers.Count);
+
+            // a new RFI of the first issue (the issue's elevate choice "new RFI", ProcoreAttachmentSingleInfo.ApplyChanges):
+            // the popup stops at its own holder (its Area is prefab content: missing art); its model does the job as the
+            // popup's show, typing and create button drive it
+            Assert.Throws<NullReferenceException>(() => CreateNewRFIPopup.Instance.Show(pipe, _ => { }));
+            var create = new CreateNewRFIModel(new List<vim.Marker> { pipe });
+            create.SendRightRequest();
+            StartedViewer.Frames(300, () => create.Managers.Value != null);
+            Assert.True(create.IsAccessAllowed.Value);
+            Assert.Equal(new[] { "Ivy" }, create.Managers.Value.Select(m => m.name)); // the Procore project's RFI managers
+            var done = 0;
+            create.SendCreationRequest(pipe.Title, "", () => done++); // no question: refused before any request
+            Assert.True(create.IsAnErrorOccured.Value);
+            Assert.Contains("question", create.Message.Value);
+            create.SendCreationRequest(pipe.Title, "Can the pipe run below the beam?", () => done++);
+            StartedViewer.Frames(300, () => done > 0 || create.IsAnErrorOccured.Value);
+            Assert.True(done == 1, create.Message.Value);
+            var rfis = server.Store.Rfis["201"];
+            var rfi = rfis.Last();
+            Assert.Equal(new object[] { 2L, "2", "Pipe through beam B4", 7L }, new object[] { (long)rfi["id"], (string)rfi["number"], (string)rfi["subject"], (long)rfi["manager"] });
+            Assert.Equal(new[] { pipe.GUID.ToString() }, rfi["issueUuids"].Values<string>());
+            Assert.Equal("2", (string)cloudProject.Markers.Single(m => m.Uuid == pipe.GUID.ToString()).Fields["procore"]["value"]["RFINumber"]);
+            Assert.EndsWith("procore/projects/201/rfis/2", opened.Last()); // the RFI opened in the browser
+
+            // the second issue attached to the existing RFI found by its subject (ElevateToRFIPopup, likewise its model)
+            var attach = new ElevateToRFIModel(new List<vim.Marker> { door }, (rfi.elevating.RFIView)Field(ElevateToRFIPopup.Instance, "itemListPrefab"));
+            attach.SendRightRequest();
+            StartedViewer.Frames(300, () => attach.IsAccessAllowed.Value || attach.IsAnErrorOccured.Value);
+            Assert.True(attach.IsAccessAllowed.Value, attach.Message.Value);
+            attach.SendSearchRequest("door");
+            StartedViewer.Frames(300, () => !attach.IsSearchRequestActive.Value);
+            var found = Assert.Single(attach.RFIs);
+            Assert.Equal("Door swing at stair 2", found.RawData.subject);
+            attach.SelectedRFI = found;
+            attach.SendElevateRFIRequest(() => done++);
+            StartedViewer.Frames(300, () => done > 1 || attach.IsAnErrorOccured.Value);
+            Assert.True(done == 2, attach.Message.Value);
+            Assert.Equal(new[] { door.GUID.ToString() }, rfis.First()["issueUuids"].Values<string>());
+            Assert.Equal("1", (string)cloudProject.Markers.Single(m => m.Uuid == door.GUID.ToString()).Fields["procore"]["value"]["RFINumber"]);
         }
     }
 }
