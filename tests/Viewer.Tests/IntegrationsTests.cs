@@ -348,17 +348,17 @@ namespace Viewer.Tests
             StartedViewer.Frames(500, () => cloudProject.Markers.Count == 2);
             Assert.Equal(2, cloudProject.Markers.Count);
 
-            // a new RFI of the first issue (the issue's elevate choice "new RFI", ProcoreAttachmentSingleInfo.ApplyChanges):
-            // the popup stops at its own holder (its Area is prefab content: missing art); its model does the job as the
-            // popup's show, typing and create button drive it
-            Assert.Throws<NullReferenceException>(() => CreateNewRFIPopup.Instance.Show(pipe, _ => { }));
+            // a new RFI of the first issue (the issue's elevate choice "new RFI", ProcoreAttachmentSingleInfo.ApplyChanges
+            // calls CreateNewRFIPopup.Show): the popup faults at once on its holder, the Area on its own object, which is
+            // prefab content (missing art); its model does the job as the popup's show, typing and create button drive it
             var create = new CreateNewRFIModel(new List<vim.Marker> { pipe });
             create.SendRightRequest();
             StartedViewer.Frames(300, () => create.Managers.Value != null);
             Assert.True(create.IsAccessAllowed.Value);
             Assert.Equal(new[] { "Ivy" }, create.Managers.Value.Select(m => m.name)); // the Procore project's RFI managers
             var done = 0;
-            create.SendCreationRequest(pipe.Title, "", () => done++); // no question: refused before any request
+            // the subject as the popup fills it in (the issue's title); no question: refused before any request
+            create.SendCreationRequest(pipe.Title, "", () => done++);
             Assert.True(create.IsAnErrorOccured.Value);
             Assert.Contains("question", create.Message.Value);
             create.SendCreationRequest(pipe.Title, "Can the pipe run below the beam?", () => done++);
@@ -386,6 +386,25 @@ namespace Viewer.Tests
             Assert.True(done == 2, attach.Message.Value);
             Assert.Equal(new[] { door.GUID.ToString() }, rfis.First()["issueUuids"].Values<string>());
             Assert.Equal("1", (string)cloudProject.Markers.Single(m => m.Uuid == door.GUID.ToString()).Fields["procore"]["value"]["RFINumber"]);
+
+            // the viewer's issues name their RFIs after its next sync (the cloud's push through the live session is not rebuilt)
+            amazon.lib.ResultInfo? synced = null;
+            vim.Marker.api.SyncList((r, progress) => { if (progress == 100) synced = r; });
+            StartedViewer.Frames(300, () => synced != null);
+            Assert.Equal("RFI #2: Pipe through beam B4", vim.Marker.api.GetLoaded(pipe.GUID).GetRFITitle());
+            Assert.Equal("RFI #1: Door swing at stair 2", vim.Marker.api.GetLoaded(door.GUID).GetRFITitle());
+
+            // a user with standard RFI rights in Procore may make a new RFI, but not attach issues to an existing one
+            var data = Path.Combine(folder, "cloud", "procore.json");
+            File.WriteAllText(data, File.ReadAllText(data).Replace(@"""Ivy"", ""permission"": ""admin""", @"""Ivy"", ""permission"": ""standard"""));
+            create = new CreateNewRFIModel(new List<vim.Marker> { door });
+            create.SendRightRequest();
+            attach = new ElevateToRFIModel(new List<vim.Marker> { pipe }, (rfi.elevating.RFIView)Field(ElevateToRFIPopup.Instance, "itemListPrefab"));
+            attach.SendRightRequest();
+            StartedViewer.Frames(300, () => create.Managers.Value != null && attach.IsAnErrorOccured.Value);
+            Assert.True(create.IsAccessAllowed.Value, create.Message.Value);
+            Assert.False(attach.IsAccessAllowed.Value);
+            Assert.Contains("admin rights", attach.Message.Value);
         }
     }
 }
