@@ -136,7 +136,7 @@ namespace CloudServer
             server.On("getRfiPrmissionsProcore", r =>
             {
                 var level = permission(procoreProject(store, r), r.User);
-                return new JObject { ["add_response"] = level == "admin" || level == "standard", ["create_draft"] = level == "admin" || level == "standard", ["create_open"] = level == "admin" };
+                return new JObject { ["add_response"] = mayDraft(level), ["create_draft"] = mayDraft(level), ["create_open"] = level == "admin" };
             });
             server.On("rfiManagersProcore", r =>
             {
@@ -159,7 +159,7 @@ namespace CloudServer
                 var project = store.ProjectOf(r);
                 var procore = procoreProject(store, r);
                 var level = permission(procore, r.User);
-                if (level != "admin" && level != "standard")
+                if (!mayDraft(level))
                     throw new ApiException(403, "no rights to create an RFI in Procore");
                 var manager = r["manager"] ?? (string)procore["default_manager"];
                 if (manager == null)
@@ -183,7 +183,7 @@ namespace CloudServer
                 var project = store.ProjectOf(r);
                 var procore = procoreProject(store, r);
                 var level = permission(procore, r.User);
-                if (level != "admin" && level != "standard")
+                if (!mayDraft(level))
                     throw new ApiException(403, "no rights to respond to the RFI in Procore");
                 var rfi = rfis(store, procore).FirstOrDefault(x => (string)x["id"] == r.Need("rfi"));
                 if (rfi == null)
@@ -233,6 +233,9 @@ namespace CloudServer
 
         static string permission(JObject procore, User user) =>
             (string)users(procore).FirstOrDefault(u => string.Equals((string)u["login"], user.Email, StringComparison.OrdinalIgnoreCase))?["permission"];
+
+        // an RFI permission that makes drafts and responses
+        static bool mayDraft(string level) => level == "admin" || level == "standard";
 
         // the Procore project's RFIs: those of the file, then those made here
         static List<JObject> rfis(Store store, JObject procore)
