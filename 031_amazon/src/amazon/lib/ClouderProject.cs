@@ -2717,7 +2717,8 @@ namespace amazon.lib {
 
         private static Dictionary<string, List<System.Action<ResultInfo, string>>> requestsContent = new Dictionary<string, List<System.Action<ResultInfo, string>>>();
 
-        public override bool IsLocal => false;
+        // a project with no cloud bucket (made and opened on this machine) is local, as the viewer's callers read it
+        public override bool IsLocal => string.IsNullOrEmpty(Params?.bucketName);
 
         static ClouderProjectInfo _currentHeader;
         static JsonData _data;
