@@ -71,14 +71,38 @@ namespace Viewer.Tests
                 SpinWait.SpinUntil(() => amazon.lib.Web.IsConnected == true, 20000);
                 if (!vim.UserInfo.IsLogin)
                     return;
+                LogIn(cloudUrl, "service@example.com");
                 var done = new ManualResetEventSlim();
-                var region = new vim.ServerNode { id = "local", name = "local", services = new vim.Urls { api = new vim.UserInfo.ServerInfo { host = "127.0.0.1", port = new Uri(cloudUrl).Port, protocol = "http" } } };
-                var request = new MsgOnline { email = "service@example.com", pwd = "secret1", region = LitJson.JsonMapper.ToJson(region) };
-                ServiceServer.Singleton.appShare.rpcRequestOnlineLogin2fa(null, MsgOnline.SerializeToBytes(request), answer => done.Set());
-                done.Wait(20000);
-                done.Reset();
                 ServiceServer.Singleton.appShare.rpcRequestOnlineLogout(null, null, answer => done.Set());
                 done.Wait(20000);
+            }
+
+            // Signs the user in at the service, as a client's rpcRequestOnlineLogin2fa does; true when signed in.
+            public bool LogIn(string cloudUrl, string email)
+            {
+                var done = new ManualResetEventSlim();
+                var region = new vim.ServerNode { id = "local", name = "local", services = new vim.Urls { api = new vim.UserInfo.ServerInfo { host = "127.0.0.1", port = new Uri(cloudUrl).Port, protocol = "http" } } };
+                var request = new MsgOnline { email = email, pwd = "secret1", region = LitJson.JsonMapper.ToJson(region) };
+                ServiceServer.Singleton.appShare.rpcRequestOnlineLogin2fa(null, MsgOnline.SerializeToBytes(request), answer => done.Set());
+                done.Wait(20000);
+                return vim.UserInfo.IsLogin;
+            }
+
+            // The issues in the project's issues store (title|status, sorted), as vim's marker api reads them (the store
+            // lies in the project's folder of the working folder).
+            public string[] Issues(string file)
+            {
+                ralveto.Utils.GlobalConfig.WorkingFolder = Path.GetDirectoryName(file);
+                using (var project = ralveto.Project.Open(file))
+                {
+                    vim.Marker.api.CloseProject();
+                    var opened = vim.Marker.api.OpenProject(project.GetProjectReference(), project);
+                    if (!opened.IsOk)
+                        return new[] { opened.ToString() };
+                    vim.Marker.api.GetAllLoaded(out var markers);
+                    vim.Marker.api.CloseProject();
+                    return markers.Select(m => m.Title + "|" + m.Status).OrderBy(m => m, StringComparer.Ordinal).ToArray();
+                }
             }
 
             // The apps that joined the service (type and custom id), in the order they joined.
@@ -112,7 +136,7 @@ namespace Viewer.Tests
 
         // The install of ViewerProject.Install, its installer.config that of a desktop install: not consolidated, the
         // local service on.
-        static string Install(string home, string folderName = "walls")
+        internal static string Install(string home, string folderName = "walls")
         {
             var install = ViewerProject.Install(home, folderName);
             File.WriteAllText(Path.Combine(install, "Viewer_Data", "StreamingAssets", "installer.config"),
@@ -124,7 +148,7 @@ namespace Viewer.Tests
         // The service's pipes are Unix sockets in the temporary folder of its process (CoreFxPipe_<name>); the viewer
         // looks for them in its own (TMPDIR, which also holds its working folder): links there to the service's
         // handshake pipe and to its clients' pipes (in<n>/out<n>, numbered as clients join).
-        static void LinkPipes(string home, string user)
+        internal static void LinkPipes(string home, string user)
         {
             var tmp = Path.Combine(home, "tmp");
             Directory.CreateDirectory(tmp);
@@ -137,36 +161,66 @@ namespace Viewer.Tests
                     ln.WaitForExit();
         }
 
-        [Fact]
-        public void ViewerOpensLocalProjectThroughTheServiceSavesAViewpointAndSignsInThroughIt()
+        /// <summary>
+        /// A run's cloud stand-in (on a free port), the service hosted in its own domain with its pipes named after a user
+        /// of its own, linked where the viewer looks for them, and the export core's project in the viewer's working folder.
+        /// </summary>
+        sealed class Session : IDisposable
         {
-            var home = ViewerProcess.NewHome();
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var cloud = new CloudServer.Server(port, Path.Combine(home, "cloud"));
-            cloud.Start();
-            var domain = AppDomain.CreateDomain("service", null, AppDomain.CurrentDomain.SetupInformation);
-            var service = (Service)domain.CreateInstanceAndUnwrap(typeof(Service).Assembly.FullName, typeof(Service).FullName);
-            try
+            public readonly string Home = ViewerProcess.NewHome(), File;
+            public readonly CloudServer.Server Cloud;
+            public readonly Service Service;
+            readonly AppDomain domain;
+            readonly string user, install;
+
+            public Session()
             {
-                var user = "viewer-" + Path.GetFileName(home).Substring(13, 8);
-                Assert.True(service.Begin(Path.Combine(home, "service"), cloud.Url, user));
-                LinkPipes(home, user);
-                var file = ViewerProject.Create(home);
-                string output;
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                Cloud = new CloudServer.Server(port, Path.Combine(Home, "cloud"));
+                Cloud.Start();
+                domain = AppDomain.CreateDomain("service", null, AppDomain.CurrentDomain.SetupInformation);
+                Service = (Service)domain.CreateInstanceAndUnwrap(typeof(Service).Assembly.FullName, typeof(Service).FullName);
+                user = "viewer-" + Path.GetFileName(Home).Substring(13, 8);
+                Assert.True(Service.Begin(Path.Combine(Home, "service"), Cloud.Url, user));
+                LinkPipes(Home, user);
+                File = ViewerProject.Create(Home);
+                install = Install(Home);
+            }
+
+            // The viewer's output after a start of the install with these host actions (USER: the service's user).
+            public string Run(string actions)
+            {
                 Environment.SetEnvironmentVariable("USER", user);
                 try
                 {
-                    output = ViewerProject.Run(Install(home), "wait 200; click nextButton; wait 10; click newViewpoint; wait 20; " +
-                        "type login ann@example.com; type password secret1; click signUp; wait 60; quit", home,
-                        "afterLoadingSceneMode=Mode3d");
+                    return ViewerProject.Run(install, actions, Home, "afterLoadingSceneMode=Mode3d");
                 }
                 finally
                 {
                     Environment.SetEnvironmentVariable("USER", Environment.UserName);
                 }
+            }
+
+            public void Dispose()
+            {
+                Service.End();
+                AppDomain.Unload(domain);
+                Cloud.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ViewerOpensLocalProjectThroughTheServiceSavesAViewpointAndSignsInThroughIt()
+        {
+            var session = new Session();
+            var service = session.Service;
+            try
+            {
+                var output = session.Run("wait 200; click nextButton; wait 10; click newViewpoint; wait 20; " +
+                    "type login ann@example.com; type password secret1; click signUp; wait 60; quit");
 
                 // the viewer joins the service (ViewerMaster), opens the project once connected (no "DorviLin is
                 // unavailable"), loads its scene and saves a viewpoint from the bottom toolbar
@@ -177,15 +231,15 @@ namespace Viewer.Tests
                     "scene state will changed: Loading => Loaded",
                     "Player: click newViewpoint",
                     "Applied viewpoint will be changed: '' => 'Viewpoint'",
-                    // then the sign-in screen's log-in goes through the service (rpcRequestOnlineLogin2fa); the viewer's
-                    // sign-in closes the open project for the gallery
+                    // then the sign-in screen's log-in goes through the service (rpcRequestOnlineLogin2fa); the opened
+                    // project is local and stays open (it closes at the quit)
                     "Player: click signUp",
                     "RevisionControl operation result: res=r_Ok",
-                    "closing project",
                     // its cloud requests go through its uploader, the service GUI (009, WPF: none starts here), so the
                     // licence request finds no server (the licence check stays in force)
                     "RequestLicenses FAILED, result: res=NoAccessToServer, msg=Service Down",
-                    "ApplicationQuit: Platform");
+                    "ApplicationQuit: Platform",
+                    "closing project");
                 Assert.DoesNotContain("DorviLin is unavailable", output);
                 // the service's share app and the viewer (AppType.Viewer, named AppBackground on the service's side)
                 Assert.Equal(2, service.Joined().Length);
@@ -195,7 +249,7 @@ namespace Viewer.Tests
                 var log = service.Log();
                 Assert.Contains(log, line => line.Contains("Login: ") && line.EndsWith("res=r_Ok"));
                 Assert.Contains(log, line => line.Contains(": Launch , counter: 1"));
-                using (var project = ralveto.Project.Open(file))
+                using (var project = ralveto.Project.Open(session.File))
                 {
                     var viewpoint = Assert.Single(project.GetViewPoints());
                     Assert.Equal("Viewpoint", string.Join("/", viewpoint.path));
@@ -204,9 +258,67 @@ namespace Viewer.Tests
             }
             finally
             {
-                service.End();
-                AppDomain.Unload(domain);
-                cloud.Dispose();
+                session.Dispose();
+            }
+            Directory.Delete(session.Home, true);
+        }
+
+        // Signed in at the service before the viewer starts: the viewer opens the project writable, so the tracker's BCF
+        // import writes the issues into the project's issues store; the tracker's new issue opens the markup editor.
+        [Fact]
+        public void SignedInAtStartTheTrackersBcfImportWritesTheProjectsIssues()
+        {
+            // the file a user brings: two issues exported by the viewer's IssuesExporter (one closed, one untitled)
+            IssuesViewer.Run(nameof(IssuesTests.ExportForImport));
+            var bcf = Path.Combine(IssuesViewer.HomeFolder, "import.bcf");
+            var session = new Session();
+            Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", bcf);
+            try
+            {
+                Assert.True(session.Service.LogIn(session.Cloud.Url, "ann@example.com"));
+                var output = session.Run("wait 200; click ddImportButton; wait 100; click modeIssueTracker; wait 30; " +
+                    "click createIssueButton; wait 30; type titleInput Door clash; click doneEditMode; wait 30; quit");
+
+                ViewerProcess.AssertInOrder(output,
+                    "ServiceClient: Connected",
+                    "scene state will changed: Loading => Loaded",
+                    "Player: click ddImportButton",
+                    "ImportFromBCF " + bcf + ": created 2, updated 0, rejected 0",
+                    "ImportFromBCFAsync result: res=r_Ok",
+                    "PROGRESS_SCREEN => SCENE_SCREEN",
+                    // the tracker's new issue: the markup editor over a screenshot of the view; its finish stops in the
+                    // editor's image gesture handler, whose image (the editor's own, in its prefab) is a blank here
+                    "Player: click createIssueButton",
+                    "instantiate GUICreateIssueMarkup",
+                    "Player: click doneEditMode",
+                    "Read pixels result texture: 1024x768",
+                    "ApplicationQuit: Platform");
+                Assert.DoesNotContain("try_transaction_commit: ReadOnly", output);
+                Assert.Equal(new[] { "Pipe through beam|Closed", "|Open" }, session.Service.Issues(session.File));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NATIVE_DIALOG_ANSWER", null);
+                session.Dispose();
+            }
+            Directory.Delete(session.Home, true);
+        }
+
+        // A project made on this machine (no cloud bucket), opened as the viewer opens projects, is local: its own
+        // changes (a new issue, custom properties) are allowed; a cloud project's need the rights the cloud grants.
+        [Fact]
+        public void ProjectMadeOnThisMachineIsLocalAndAllowsItsChanges()
+        {
+            var home = ViewerProcess.NewHome();
+            var file = ViewerProject.Create(home);
+            ralveto.ProjectReference reference;
+            using (var made = ralveto.Project.Open(file))
+                reference = made.GetProjectReference();
+            using (var project = amazon.lib.RevisionControl.OpenProject(reference))
+            {
+                Assert.True(project.IsLocal);
+                Assert.True(project.IsEnable(vim.Marker.OP.CreateMarker));
+                Assert.True(project.IsEnable(vim.Marker.OP.ManageObjectProperties));
             }
             Directory.Delete(home, true);
         }
