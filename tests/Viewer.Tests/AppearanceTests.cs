@@ -108,7 +108,7 @@ namespace Viewer.Tests
         }
 
         // The category and property as the condition pickers list them from the tree model.
-        static PropertyConditionData Property(string category, string property)
+        internal static PropertyConditionData Property(string category, string property)
         {
             var source = new PropertyConditionDataSource();
             var categories = new TaskCompletionSource<List<CategoryData>>();
@@ -172,7 +172,7 @@ namespace Viewer.Tests
         }
 
         // The task's result, the viewer's frames running meanwhile (its answers come on the main thread's frames).
-        static T Pump<T>(Task<T> task)
+        internal static T Pump<T>(Task<T> task)
         {
             StartedViewer.Frames(2000, () => task.IsCompleted);
             return task.Result;
