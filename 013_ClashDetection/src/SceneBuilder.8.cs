@@ -755,6 +755,8 @@ public sealed partial class SceneBuilder
             {
                 if (inst.TryInitClashesData())
                 {
+                    // The pairs read each entity's first object (dbc.firstObjectStates), built once per connection.
+                    Search.MakeFirstObjectStates(inst.dbc);
                     // The broad phase reads treeStates, filled from the instance's selected items for the test.
                     inst.clashesData.FillTreeStates();
                 }
