@@ -39,7 +39,8 @@ void ClashDetectNarrowPhaseItemAssignTransform(Item *item, int indx, const Trans
 static float rd_f(const uint8_t **p) { float f; memcpy(&f, *p, 4); *p += 4; return f; }
 static uint16_t rd_u16(const uint8_t **p) { uint16_t u; memcpy(&u, *p, 2); *p += 2; return u; }
 
-/* The mesh's vertices are scaled, then rotated and moved into the common frame. */
+/* The mesh's vertices are taken into the native frame (x and z swapped, as the viewer's transforms and results
+   are), scaled, then rotated and moved into the common frame. */
 int ClashDetectNarrowPhaseItemAssignData(Item *item, int indx, const MeshArgs *a)
 {
     Slot *s = &item->slot[indx];
@@ -56,7 +57,7 @@ int ClashDetectNarrowPhaseItemAssignData(Item *item, int indx, const MeshArgs *a
     s->idx = malloc(sizeof(uint16_t) * (a->indicesCount > 0 ? a->indicesCount : 1));
     for (int i = 0; i < s->nv; i++) {
         double l[3];
-        for (int k = 0; k < 3; k++) l[k] = a->format == 0 ? rd_f(&p) : min[k] + quant[k] * rd_u16(&p);
+        for (int k = 0; k < 3; k++) l[2 - k] = a->format == 0 ? rd_f(&p) : min[k] + quant[k] * rd_u16(&p);
         l[0] *= a->scaleX; l[1] *= a->scaleY; l[2] *= a->scaleZ;
         const float *r = s->t.r;
         s->v[i * 3 + 0] = r[0] * l[0] + r[1] * l[1] + r[2] * l[2] + s->t.x;
