@@ -62,6 +62,11 @@ namespace Viewer.Tests
             File.Delete(file);
         }
 
+        // The run between search set A (Height = 2000: wall 4) and B (Height = 3000: walls 1, 2, 3): wall 4 clashes with
+        // walls 1 and 2, which it crosses, and not with wall 3 (beside it, apart); each pair's centre is where the two
+        // meet (the plane x = 1 m of wall 1's end, x = 2 m of wall 2's start, within wall 4's height and thickness).
+        // Named as the test's grouping names a group (makeGroupName: first object A's name, text, B's), each becomes an
+        // issue's clash item.
         [Fact]
         public void CrossingWallsClashBetweenTwoSearchSets()
         {
@@ -70,11 +75,75 @@ namespace Viewer.Tests
             {
                 SearchSetsA = new List<SSearchSetRef> { SaveSearchSet("Low walls", height, "2000") },
                 SearchSetsB = new List<SSearchSetRef> { SaveSearchSet("High walls", height, "3000") },
+                // the export core types the category node as its elements, so the walls' first object is their category:
+                // the rule's "collide within the first object" lets them clash with each other
+                Rule = new SClashesTestRule { IsCollideInFirstObject = true },
             };
-            var pairs = Run(custom, out var result);
+            var pairs = Run(custom, out var result).OrderBy(p => Model.GetEvvirelName(p.Geometry(true))).ToList();
             Assert.Equal(SceneBuilder.TreeModelResult.OK, result);
-            foreach (var pair in pairs)
-                Console.WriteLine($"PAIR {pair.Name} {Model.GetEvvirelName(pair.FirstObject(false))} {Model.GetEvvirelName(pair.FirstObject(true))} center {pair.center} contacts {pair.NumContacts} {string.Join(" ", pair.contacts ?? new List<vim.Vector3d>())}");
+            Assert.Equal(new[] { "Wall 4" }, pairs.Select(p => Model.GetEvvirelName(p.Geometry(false))).Distinct());
+            Assert.Equal(new[] { "Wall 1", "Wall 2" }, pairs.Select(p => Model.GetEvvirelName(p.Geometry(true))));
+            for (int i = 0; i < 2; i++)
+            {
+                var center = LoadedProject.Instance.bind3D.ConvertWorldToViewer(pairs[i].center) * (1 / Feet);
+                Assert.True(Math.Abs(center.x - (i + 1)) < 0.01, center.ToString());
+                Assert.True(center.y >= 0.49 && center.y <= 2.51 && center.z >= 0.049 && center.z <= 0.151, center.ToString());
+            }
+
+            var grouping = new SClashesTestGrouping
+            {
+                NameFormat = new List<SClashesNameFormatItem>
+                {
+                    new SClashesNameFormatItem { Key = 3 }, new SClashesNameFormatItem { Key = 0, Text = " x " }, new SClashesNameFormatItem { Key = 4 },
+                },
+            };
+            var clashes = pairs.Select((p, n) => Clash(p, n + 1)).ToList();
+            Assert.Equal(new[] { "Wall 4 x Wall 1", "Wall 4 x Wall 2" }, clashes.Select(c => GroupName(c, grouping)));
+            // the issue made from the second clash holds its objects: the geometry ids of walls 4 and 2 in the part
+            var item = clashes[1].NewRClashItem(true);
+            Assert.Equal(2, item.Number);
+            Assert.True(pairs[1].GetEvvirelIDs(true, out long bindB, out long wall2, out _));
+            Assert.Equal((ulong)bindB, item.sceneBindUniqueIdB);
+            Assert.Equal((ulong)wall2, item.geometryB_evvirel_id);
+            Assert.NotEqual(item.geometryA_evvirel_id, item.geometryB_evvirel_id);
+        }
+
+        // A clash test with no search set on side B (a harmless mistake the test's editor lets through when a set is
+        // removed): the scene's run reports an error and finds no pair.
+        [Fact]
+        public void ASideWithNoSearchSetFindsNoPair()
+        {
+            var height = AppearanceTests.Property("Dimensions", "Height");
+            var custom = new SClashesTestCustomization
+            {
+                SearchSetsA = new List<SSearchSetRef> { SaveSearchSet("Low walls", height, "2000") },
+                SearchSetsB = new List<SSearchSetRef>(),
+                Rule = new SClashesTestRule { IsCollideInFirstObject = true },
+            };
+            Assert.Empty(Run(custom, out var result));
+            Assert.Equal(SceneBuilder.TreeModelResult.UnexpectedError, result);
+        }
+
+        // The clash a found pair becomes (as the run's accumulator makes it from the pair's ids), its number n.
+        static ClashesAPI.Clash Clash(SceneBuilder.ClashesPair pair, int n)
+        {
+            Assert.True(pair.GetEvvirelIDs(false, out long bindA, out long geometryA, out long firstA));
+            Assert.True(pair.GetEvvirelIDs(true, out long bindB, out long geometryB, out long firstB));
+            return new ClashesAPI.Clash(new SClash
+            {
+                GUID = Guid.NewGuid(), Name = pair.Name, Number = n,
+                sceneBindUniqueIdA = (ulong)bindA, geometryA_evvirel_id = (ulong)geometryA, firstObjectA_evvirel_id = (ulong)firstA,
+                sceneBindUniqueIdB = (ulong)bindB, geometryB_evvirel_id = (ulong)geometryB, firstObjectB_evvirel_id = (ulong)firstB,
+            }) { IsClashing = true };
+        }
+
+        // The name the test's grouping gives a group led by the clash (ClashesAPI's makeGroupName).
+        static string GroupName(ClashesAPI.Clash clash, SClashesTestGrouping grouping)
+        {
+            var make = typeof(ClashesAPI.ClashesTestResult).GetMethod("makeGroupName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var (info, name) = AppearanceTests.Pump((System.Threading.Tasks.Task<(amazon.lib.ResultInfo, string)>)make.Invoke(null, new object[] { new List<ClashesAPI.Clash> { clash }, grouping }));
+            Assert.True(info.IsOk);
+            return name;
         }
 
         // The scene's run of the clash test (as RunTestOperation.run calls it), the found pairs.
@@ -104,9 +173,7 @@ namespace Viewer.Tests
             Model.RequestPrepareForSave(mss, set, r => prepared = r);
             StartedViewer.Frames(2000, () => prepared != null);
             Assert.Equal(SceneBuilder.TreeModelResult.OK, prepared);
-            Console.WriteLine("PREF " + StartedViewer.Field(vim.Marker.api, "projectReference"));
-            var rr = vim.Marker.api.SearchSets.Add(new List<vim.MarkerSearchSet> { mss });
-            Console.WriteLine("PROTO " + mss.GUID + " " + mss.ParentGUID + " ADD " + rr.res + " " + rr.info + " " + rr.ex);
+            Assert.True(vim.Marker.api.SearchSets.Add(new List<vim.MarkerSearchSet> { mss }).IsOk); // as SSet.DataBridge.AddSearchSets
             return new SSearchSetRef { GUID = mss.GUID, path = new List<string> { name } };
         }
     }
