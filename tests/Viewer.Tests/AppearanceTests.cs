@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using AppProfiler;
 using UnityEngine;
@@ -153,11 +152,11 @@ namespace Viewer.Tests
             Assert.Single(definition.trees);
             var blob = new MemoryStream();
             for (int i = 0; i < 3; i++)
-                Write(blob, new vim.Object3Def { tree_index = -1, fragment_index = 0, fragment_count = 1 });
+                ViewerProject.Write(blob, new vim.Object3Def { tree_index = -1, fragment_index = 0, fragment_count = 1 });
             long materials = blob.Length;
-            Write(blob, new vim.Material3Def { diffuse = new vim.Color { r = 0.7f, g = 0.7f, b = 0.7f, a = 1 } });
+            ViewerProject.Write(blob, new vim.Material3Def { diffuse = new vim.Color { r = 0.7f, g = 0.7f, b = 0.7f, a = 1 } });
             long fragments = blob.Length;
-            Write(blob, new vim.Fragment3Def { material_index = 0 });
+            ViewerProject.Write(blob, new vim.Fragment3Def { material_index = 0 });
             File.WriteAllBytes(Path.Combine(folder, "objects"), blob.ToArray());
             definition.blobs.Add(new vim.BlobDef { path = "objects" });
             int index = definition.blobs.Count - 1;
@@ -176,15 +175,6 @@ namespace Viewer.Tests
         {
             StartedViewer.Frames(2000, () => task.IsCompleted);
             return task.Result;
-        }
-
-        static void Write<T>(Stream stream, T record) where T : struct
-        {
-            var bytes = new byte[Marshal.SizeOf(typeof(T))];
-            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            Marshal.StructureToPtr(record, handle.AddrOfPinnedObject(), false);
-            handle.Free();
-            stream.Write(bytes, 0, bytes.Length);
         }
     }
 }
