@@ -68,7 +68,7 @@ namespace Viewer.Tests
             var panel = Panel();
             Assert.True(panel.IsVisible);
             Assert.Equal("revisions", panel.Context.Title);
-            Assert.Equal("", panel.Context.Id);
+            Assert.Equal(LoadedProject.Instance.ProjectPath, panel.Context.Id); // a local project is known by its path
             Assert.Empty((IDictionary<long, RevisionModel>)Field(panel, "revisions"));
             Assert.Equal("Failed to load project versions. You are probably offline.", ((ui.iGUIScrollViewExtented)Field(panel, "scrollView")).NoElementsMessage);
 
