@@ -14,6 +14,8 @@ namespace Viewer.Tests
     /// a non-consolidated install (RunDorviLin on) and joins the service through its pipes, so it opens a local project
     /// as a desktop install does (ProjectOpener.OpenLocal waits for the service's connection).
     /// </summary>
+    // beside the issue tests: the BCF import's file comes from their in-process viewer (IssuesViewer), made once
+    [Collection("viewer issues")]
     public class LocalServiceTests
     {
         /// <summary>
