@@ -359,8 +359,7 @@ namespace UnityEngine
 			{
 				if (!placeholderPrefabs.TryGetValue(path, out var prefab) || !prefab)
 				{
-					var go = new GameObject(path.Substring("DynamicUI/".Length), true);
-					GameObject.s_All.Remove(go);
+					var go = Unlisted(path.Substring("DynamicUI/".Length));
 					prefab = go.AddComponentInternal(systemTypeInstance, false);
 					BlankControls(prefab, prefab, 0);
 					// a window is saved hidden (its iGUI holder disabled): the viewer shows it when it is needed
@@ -391,8 +390,7 @@ namespace UnityEngine
 					if (depth <= 4 && value != null && !(value is Object) && fieldType.IsClass && fieldType.IsSerializable && fieldType.Assembly != typeof(object).Assembly)
 					{
 						// its controls lie in a group of their own (named as the field), not loose in the window
-						var group = new GameObject(field.Name, true);
-						GameObject.s_All.Remove(group);
+						var group = Unlisted(field.Name);
 						group.transform.SetParentInternal(component.transform, false);
 						BlankControls(value, group.transform, depth + 1);
 					}
@@ -425,21 +423,30 @@ namespace UnityEngine
 						fieldType = named;
 					// a component that requires its holder's type lies on the holder's own object (RequireComponent)
 					var withHolder = target == component && fieldType.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.m_Type0 != null && r.m_Type0.IsInstanceOfType(component));
-					var go = withHolder ? component.gameObject : new GameObject(field.Name, true);
-					if (!withHolder) { GameObject.s_All.Remove(go); go.transform.SetParentInternal(component.transform, false); }
+					var go = withHolder ? component.gameObject : Unlisted(field.Name);
+					if (!withHolder) go.transform.SetParentInternal(component.transform, false);
 					var blank = typeof(Transform).IsAssignableFrom(fieldType) ? go.transform : fieldType == typeof(GameObject) ? null : go.AddComponentInternal(fieldType, false);
 					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
 					// an engine control's own parts (a scroll view's content and viewport) are blank children of it
 					else if (blank is MonoBehaviour)
 						foreach (var part in fieldType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(RectTransform) && f.IsDefined(typeof(SerializeField), true) && f.GetValue(blank) == null))
 						{
-							var child = new GameObject(part.Name, true);
-							GameObject.s_All.Remove(child);
+							var child = Unlisted(part.Name);
 							child.transform.SetParentInternal(go.transform, false);
 							part.SetValue(blank, child.transform);
 						}
 					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
 				}
+		}
+
+		// a blank object of a prefab (an asset, not in the scene), unlisted from the end, where the constructor has just put it
+		// (a list's Remove searches it from its start)
+		static GameObject Unlisted(string name)
+		{
+			var go = new GameObject(name, true);
+			if (ReferenceEquals(GameObject.s_All[GameObject.s_All.Count - 1], go)) GameObject.s_All.RemoveAt(GameObject.s_All.Count - 1);
+			else GameObject.s_All.Remove(go);
+			return go;
 		}
 
 		// how far a type derives from the field's type (the nearest subclass is the likeliest: a plain control, not a window)
