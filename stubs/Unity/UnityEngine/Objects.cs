@@ -155,6 +155,7 @@ namespace UnityEngine
 			foreach (var pair in map)
 				if (pair.Value is Component comp && !(comp is Transform))
 					RemapFields(comp, map);
+			Resources.CompleteBlanks(sourceGo, map);
 			var t = cloneGo.transform;
 			if (placement != null)
 			{
@@ -183,6 +184,7 @@ namespace UnityEngine
 			{
 				if (c is Transform || !IsAlive(c)) continue;
 				var copy = (Component)c.MemberwiseClone();
+				ResetUnserialized(copy);
 				copy.instanceId = System.Threading.Interlocked.Decrement(ref nextInstanceId);
 				copy.m_GameObject = go;
 				copy.OnCloned();
@@ -217,6 +219,9 @@ namespace UnityEngine
 					{
 						if (map.TryGetValue(o, out var mapped)) f.SetValue(comp, mapped);
 					}
+					// the serializer keeps no delegate: the copy's events have none of the original's handlers
+					else if (value is Delegate)
+						f.SetValue(comp, null);
 					else if (value is Array arr && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
 					{
 						var copy = (Array)arr.Clone();
@@ -233,6 +238,19 @@ namespace UnityEngine
 					}
 				}
 			}
+		}
+
+		// The engine deserialises a copy into a new object: a field that it does not serialize (private and not marked, an event,
+		// a readonly one) keeps what the script's constructor gives it, not the original's value.
+		static void ResetUnserialized(Component copy)
+		{
+			var type = copy.GetType();
+			if (type.Assembly == typeof(Object).Assembly) return;
+			var fresh = Activator.CreateInstance(type, true);
+			for (; type != null && type.Assembly != typeof(Object).Assembly; type = type.BaseType)
+				foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					if (f.IsNotSerialized || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || typeof(Delegate).IsAssignableFrom(f.FieldType))
+						f.SetValue(copy, f.GetValue(fresh));
 		}
 
 		static readonly MethodInfo s_MemberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);

@@ -377,7 +377,7 @@ namespace UnityEngine
 		// What the missing prefab's deserialisation would give: each null serialized field of a component or GameObject
 		// type refers to a blank child object carrying that component (the project's own components, and the serializable
 		// classes that they hold, get theirs in turn).
-		static void BlankControls(object target, Component component, int depth)
+		static void BlankControls(object target, Component component, int depth, bool complete = false)
 		{
 			if (depth > 5) return;
 			for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(object); type = type.BaseType)
@@ -390,13 +390,20 @@ namespace UnityEngine
 					if (depth <= 4 && value != null && !(value is Object) && fieldType.IsClass && fieldType.IsSerializable && fieldType.Assembly != typeof(object).Assembly)
 					{
 						// its controls lie in a group of their own (named as the field), not loose in the window
-						var group = Unlisted(field.Name);
-						group.transform.SetParentInternal(component.transform, false);
-						BlankControls(value, group.transform, depth + 1);
+						var group = complete ? component.transform.Find(field.Name)?.gameObject : null;
+						if (group == null)
+						{
+							group = complete ? new GameObject(field.Name, true) : Unlisted(field.Name);
+							group.transform.SetParentInternal(component.transform, false);
+						}
+						BlankControls(value, group.transform, depth + 1, complete);
 					}
 					// a material is missing art too: a blank one
 					if (depth <= 4 && value == null && fieldType == typeof(Material))
 						field.SetValue(target, new Material((Shader)null));
+					// completing a spawned blank: the blanks it holds get their parts to the depth counted from it
+					if (complete && depth <= 4 && value is MonoBehaviour held && held != target && blanks.TryGetValue(held, out _))
+						BlankControls(held, held, depth + 1, true);
 					if (value != null || !(fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType)))
 						continue;
 					// an engine component its holder requires (RequireComponent: a toggle's Button) is the one on its own object, one
@@ -423,20 +430,38 @@ namespace UnityEngine
 						fieldType = named;
 					// a component that requires its holder's type lies on the holder's own object (RequireComponent)
 					var withHolder = target == component && fieldType.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.m_Type0 != null && r.m_Type0.IsInstanceOfType(component));
-					var go = withHolder ? component.gameObject : Unlisted(field.Name);
+					var go = withHolder ? component.gameObject : complete ? new GameObject(field.Name, true) : Unlisted(field.Name);
 					if (!withHolder) go.transform.SetParentInternal(component.transform, false);
 					var blank = typeof(Transform).IsAssignableFrom(fieldType) ? go.transform : fieldType == typeof(GameObject) ? null : go.AddComponentInternal(fieldType, false);
-					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal)) BlankControls(blank, blank, depth + 1);
+					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal))
+					{
+						blanks.Add(blank, null);
+						BlankControls(blank, blank, depth + 1, complete);
+					}
 					// an engine control's own parts (a scroll view's content and viewport) are blank children of it
 					else if (blank is MonoBehaviour)
 						foreach (var part in fieldType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(RectTransform) && f.IsDefined(typeof(SerializeField), true) && f.GetValue(blank) == null))
 						{
-							var child = Unlisted(part.Name);
+							var child = complete ? new GameObject(part.Name, true) : Unlisted(part.Name);
 							child.transform.SetParentInternal(go.transform, false);
 							part.SetValue(blank, child.transform);
 						}
 					field.SetValue(target, fieldType == typeof(GameObject) ? (object)go : blank);
 				}
+		}
+
+		// The project's blank controls below a window: one that the code instantiates is a prefab of its own, an asset whose
+		// deserialisation is whole, so its copy gets the parts that the depth left out of the window's blank, three levels
+		// below it (a list's row prefab is copied many times: fewer than a window's five), filled before the copy wakes.
+		// map: each original of the copy and its clone.
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Object, object> blanks = new System.Runtime.CompilerServices.ConditionalWeakTable<Object, object>();
+
+		internal static void CompleteBlanks(GameObject original, Dictionary<Object, Object> map)
+		{
+			foreach (var pair in map)
+				if (pair.Value is MonoBehaviour && blanks.TryGetValue(pair.Key, out _)) blanks.Add(pair.Value, null);
+			foreach (var c in original.m_Components)
+				if (c is MonoBehaviour && blanks.TryGetValue(c, out _) && map[c] is MonoBehaviour copy) BlankControls(copy, copy, 2, true);
 		}
 
 		// a blank object of a prefab (an asset, not in the scene), unlisted from the end, where the constructor has just put it
