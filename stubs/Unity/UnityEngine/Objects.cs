@@ -219,9 +219,6 @@ namespace UnityEngine
 					{
 						if (map.TryGetValue(o, out var mapped)) f.SetValue(comp, mapped);
 					}
-					// the serializer keeps no delegate: the copy's events have none of the original's handlers
-					else if (value is Delegate)
-						f.SetValue(comp, null);
 					else if (value is Array arr && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
 					{
 						var copy = (Array)arr.Clone();
