@@ -422,9 +422,10 @@ namespace UnityEngine
 						.OrderBy(t => !string.Equals(t.Name, field.Name.TrimStart('_'), StringComparison.OrdinalIgnoreCase))
 						.ThenByDescending(t => t == target.GetType() ? 0 : SharedWords(t.Name, target.GetType().Name)).ThenBy(t => Steps(t, field.FieldType)).FirstOrDefault()) == null)
 						continue;
-					// so does a field of the project's own type, where a subclass's name begins as its holder's and its own does not
+					// so does a field of the project's own type or of an engine type (a scroll view's scroll bar), where a project's
+					// subclass's name begins as its holder's and its own does not (MyScroll: MyScrollbar)
 					var holder = target.GetType();
-					var named = fieldType.IsSealed || fieldType.Assembly != component.GetType().Assembly ? null : ConcreteTypes(fieldType.Assembly)
+					var named = fieldType.IsSealed || fieldType.Assembly != component.GetType().Assembly && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal) ? null : ConcreteTypes(component.GetType().Assembly)
 						.Where(t => t != holder && t.IsSubclassOf(fieldType)).OrderByDescending(t => SharedWords(t.Name, holder.Name)).FirstOrDefault();
 					if (named != null && SharedWords(named.Name, holder.Name) > SharedWords(fieldType.Name, holder.Name))
 						fieldType = named;
