@@ -12,8 +12,7 @@ namespace Viewer.Tests
     public class NavigationTests
     {
         // The opened project of the export core (the StreamVIM stand-in decodes no geometry, so every ray misses), in the
-        // section screen (a 3D screen that allows navigation and flies, collisions off; the scene screen's side panels stop
-        // at missing art), the default (hybrid) navigation: a middle-button drag pans by the default pan speed (no surface
+        // section screen (a 3D screen, opened from the scene screen, that allows navigation and flies, collisions off), the default (hybrid) navigation: a middle-button drag pans by the default pan speed (no surface
         // under the cursor to scale it), a right-button drag turns the camera, the wheel zooms by its default step along
         // the mouse's ray (no surface within reach), W held flies forward; a viewpoint saved after each shows the move.
         [Fact]
@@ -29,7 +28,7 @@ namespace Viewer.Tests
 
             ViewerProcess.AssertInOrder(output,
                 "scene state will changed: Loading => Loaded",
-                "Logic changes state: SELECT_NAVIGATION_MODE_SCREEN => SECTION_CUT",
+                "Logic changes state: SCENE_SCREEN => SECTION_CUT",
                 "Applied viewpoint will be changed: '' => 'Viewpoint'",
                 "Player: drag 400 300 400 400 2",
                 "Applied viewpoint will be changed: 'Viewpoint' => 'Viewpoint.1'",
@@ -79,7 +78,7 @@ namespace Viewer.Tests
 
             ViewerProcess.AssertInOrder(output,
                 "scene state will changed: Loading => Loaded",
-                "Logic changes state: SELECT_NAVIGATION_MODE_SCREEN => SECTION_CUT",
+                "Logic changes state: SCENE_SCREEN => SECTION_CUT",
                 "Applied viewpoint will be changed: 'Viewpoint.1' => 'Viewpoint.2'",
                 "ApplicationQuit: Platform");
             using (var project = ralveto.Project.Open(file))

@@ -24,7 +24,7 @@ namespace Viewer.Tests
 
             ViewerProcess.AssertInOrder(output,
                 "scene state will changed: Loading => Loaded",
-                "Logic changes state: SELECT_NAVIGATION_MODE_SCREEN => TRACK_RECORDER_SCREEN",
+                "Logic changes state: SCENE_SCREEN => TRACK_RECORDER_SCREEN",
                 "Player: click recordElement",
                 "Player: click recordElement",
                 // the panel's preview of the last track opens it in the full view
