@@ -54,6 +54,7 @@ namespace Viewer.Tests
         public void Dispose()
         {
             LoadedProject.Close(true);
+            vim.Marker.api.CloseProject();
             writable.Dispose();
             LoadedProject.LoadedProjectIsReadOnly = readOnly;
             config.StartupSettings.IsBinaryConsolidated = consolidated;
@@ -65,7 +66,7 @@ namespace Viewer.Tests
         // The run between search set A (Height = 2000: wall 4) and B (Height = 3000: walls 1, 2, 3): wall 4 clashes with
         // walls 1 and 2, which it crosses, and not with wall 3 (beside it, apart); each pair's centre is where the two
         // meet (the plane x = 1 m of wall 1's end, x = 2 m of wall 2's start, within wall 4's height and thickness).
-        // Named as the test's grouping names a group (makeGroupName: first object A's name, text, B's), each becomes an
+        // Named as the test's grouping names a group (makeGroupName: geometry A's name, a text, geometry B's name), each becomes an
         // issue's clash item.
         [Fact]
         public void CrossingWallsClashBetweenTwoSearchSets()
