@@ -79,10 +79,13 @@ namespace Viewer.Tests
         }
 
         // The host's left click at the world point's place on the screen (pressed, then released in the next frame), longer
-        // after the last than the double-click interval (a click within it is the second of a double click).
+        // after the last than the double-click interval (a click within it is the second of a double click). The camera
+        // first faces the point, so that it lies in the middle of the 3D view (a press over a panel's window is the window's).
         static void HostClick(Vector3 world)
         {
+            aux.Singleton<AdvancedCamera>.Instance.FitCameraByAABB(Vector3.forward, world - Vector3.one, world + Vector3.one, true);
             System.Threading.Thread.Sleep((int)(MouseClicks3D.doubleClickInterval * 1000) + 100);
+            StartedViewer.Frames(2);
             UnityEngine.StandIn.HostInput.MoveMouse(aux.UnityHelpers.Camera3d.WorldToScreenPoint(world));
             StartedViewer.Frames(2);
             UnityEngine.StandIn.HostInput.Press(KeyCode.Mouse0);
