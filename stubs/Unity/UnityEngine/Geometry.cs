@@ -288,6 +288,8 @@ namespace UnityEngine
 			hit.point = toWorld.MultiplyPoint3x4(localPoint);
 			hit.distance = Vector3.Distance(ray.origin, hit.point);
 			var rel = localPoint - center;
+			// a box scaled to nothing (a singular transform) is hit nowhere
+			if (float.IsNaN(rel.x) || float.IsNaN(rel.y) || float.IsNaN(rel.z)) return false;
 			var e = size * 0.5f;
 			int axis = 0; float best = -1f;
 			for (int i = 0; i < 3; i++)
