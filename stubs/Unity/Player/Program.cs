@@ -164,13 +164,15 @@ namespace Player
 		}
 
 		// The active UI element of that name (the first found, depth first from the roots); a name PARENT/NAME is the one
-		// under that parent (several windows have a control of the same name).
+		// under that parent, A/B/NAME the one under that path (several windows have a control of the same name).
 		static GameObject Find(string name)
 		{
 			foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
-				if (t.name == name || name.Contains("/") && t.parent != null && t.parent.name + "/" + t.name == name) return t.gameObject;
+				if (t.name == name || name.Contains("/") && ("/" + PathOf(t)).EndsWith("/" + name, StringComparison.Ordinal)) return t.gameObject;
 			throw new ArgumentException("no UI element named " + name);
 		}
+
+		static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
 		static Assembly ResolveFromViewerFolder(object sender, ResolveEventArgs e)
 		{
