@@ -266,7 +266,7 @@ namespace Viewer.Tests
         }
 
         // Signed in at the service before the viewer starts: the viewer opens the project writable, so the tracker's BCF
-        // import writes the issues into the project's issues store; the tracker's new issue opens the markup editor.
+        // import writes the issues into the project's issues store; the 3D toolbar's new issue opens the markup editor.
         [Fact]
         public void SignedInAtStartTheTrackersBcfImportWritesTheProjectsIssues()
         {
@@ -278,8 +278,8 @@ namespace Viewer.Tests
             try
             {
                 Assert.True(session.Service.LogIn(session.Cloud.Url, "ann@example.com"));
-                var output = session.Run("wait 200; click ddImportButton; wait 100; click modeIssueTracker; wait 30; " +
-                    "click createIssueButton; wait 30; type titleInput Door clash; click doneEditMode; wait 30; quit");
+                var output = session.Run("wait 200; click nextButton; wait 30; click ddImportButton; wait 100; " +
+                    "click Panels3D_UI/addMarker/addMarker; wait 30; type titleInput Door clash; click doneEditMode; wait 30; quit");
 
                 ViewerProcess.AssertInOrder(output,
                     "ServiceClient: Connected",
@@ -288,9 +288,10 @@ namespace Viewer.Tests
                     "ImportFromBCF " + bcf + ": created 2, updated 0, rejected 0",
                     "ImportFromBCFAsync result: res=r_Ok",
                     "PROGRESS_SCREEN => SCENE_SCREEN",
-                    // the tracker's new issue: the markup editor over a screenshot of the view; its finish stops in the
-                    // editor's image gesture handler, whose image (the editor's own, in its prefab) is a blank here
-                    "Player: click createIssueButton",
+                    // the 3D toolbar's new issue (interactable: the local project's rights): the markup editor over a
+                    // screenshot of the view; its finish stops in the editor's image gesture handler, whose image (the
+                    // editor's own, in its prefab) is a blank here
+                    "Player: click Panels3D_UI/addMarker/addMarker",
                     "instantiate GUICreateIssueMarkup",
                     "Player: click doneEditMode",
                     "Read pixels result texture: 1024x768",
