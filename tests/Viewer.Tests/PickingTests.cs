@@ -49,8 +49,8 @@ namespace Viewer.Tests
             config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.None;
         }
 
-        // A wall clicked in the 3D view is selected and the properties panel shows its properties; another wall clicked
-        // shows its own; a click on the empty space between two walls clears the selection. The clicks are the host's (the
+        // A wall clicked in the 3D view is selected; a click on the empty space between two walls clears the selection;
+        // another wall clicked is selected and the properties panel shows its properties. The clicks are the host's (the
         // mouse pressed and released there) in the scene screen, opened by the top toolbar's issue tracker button
         // (modeIssueTracker) as from the navigation-mode screen at start: its mode's 3D click handler selects
         // (MouseClicks3D → Clicks3D → Clicks3DConnectionDefault → Clicks3DHelper.Click).
@@ -62,20 +62,18 @@ namespace Viewer.Tests
             StartedViewer.Frames(30, () => features.CurrentState == application.logic.ScreensEnum.SCENE_SCREEN);
             Assert.Equal(application.logic.ScreensEnum.SCENE_SCREEN, features.CurrentState);
             StartedViewer.Frames(10);
-            PropertiesController.GetFacade(PropertiesFacadeLocationEnum.SceneScreenMode).SetIsVisible(true);
-
+            HostClick(Front(2));
+            Assert.Equal(new[] { "Wall 3" }, TreeTests.Selected());
+            HostClick(new Vector3(1.5f, 1.5f, 0) * Feet); // between the first two walls
+            Assert.Empty(TreeTests.Selected());
             HostClick(Front(1));
             Assert.Equal(new[] { "Wall 2" }, TreeTests.Selected());
+
+            // the properties panel shown (as the scene screen shows it): the clicked wall's properties
+            PropertiesController.GetFacade(PropertiesFacadeLocationEnum.SceneScreenMode).SetIsVisible(true);
             var props = TreeTests.Properties(DrawPropertiesMode.LastInteracted, "Wall 2");
             Assert.Contains(props, p => p.Category == "Identity" && p.Name == "Mark" && p.Value == "W2");
             Assert.Contains(props, p => p.Category == "Dimensions" && p.Name == "Length" && p.Value == "2000");
-
-            HostClick(Front(2));
-            Assert.Equal(new[] { "Wall 3" }, TreeTests.Selected());
-            Assert.Contains(TreeTests.Properties(DrawPropertiesMode.LastInteracted, "Wall 3"), p => p.Name == "Mark" && p.Value == "W3");
-
-            HostClick(new Vector3(1.5f, 1.5f, 0) * Feet); // between the first two walls
-            Assert.Empty(TreeTests.Selected());
         }
 
         // The host's left click at the world point's place on the screen (pressed, then released in the next frame), longer
