@@ -77,11 +77,7 @@ namespace Viewer.Tests
         {
             var file = ViewerProject.Create(viewer.Home, name, processed: true);
             AddObjects(Path.Combine(Path.GetDirectoryName(file), name, ".scene", "scene1"));
-            config.StartupSettings.IsBinaryConsolidated = true;
-            config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.Mode3d;
-            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open(name, new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))));
-            StartedViewer.Frames(1000, () => LoadedProject.Instance != null && SceneLoader.Instance.SceneState == SceneLoader.StateEnum.Loaded);
-            Assert.Equal(SceneLoader.StateEnum.Loaded, SceneLoader.Instance.SceneState);
+            StartedViewer.Open(name, file, 1000);
             var treeModel = SceneBuilder.Instance.TreeModel;
             var walls = new Dictionary<string, EntityID>();
             var queue = new Queue<EntityID>(treeModel.GetChildren(EntityID.Empty));

@@ -38,11 +38,7 @@ namespace Viewer.Tests
             Assert.Equal(Path.GetFullPath(ralveto.Utils.GlobalConfig.WorkingFolder), Path.GetFullPath(ViewerProject.WorkingFolder(home)));
             folder = "clashes-" + Guid.NewGuid().ToString("N");
             file = ViewerProject.Create(home, folder, geometry: true, crossing: true);
-            config.StartupSettings.IsBinaryConsolidated = true;
-            config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.Mode3d;
-            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open(folder, new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))));
-            StartedViewer.Frames(3000, () => LoadedProject.Instance != null && SceneLoader.Instance.SceneState == SceneLoader.StateEnum.Loaded);
-            Assert.Equal(SceneLoader.StateEnum.Loaded, SceneLoader.Instance.SceneState);
+            StartedViewer.Open(folder, file);
             StartedViewer.Frames(10);
             // the project's issues and search sets API on the project opened writable, as Markers2.OpenProject opens it for a
             // signed-in user of a non-consolidated install (through the local service); a consolidated install opens the

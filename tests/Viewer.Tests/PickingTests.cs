@@ -29,11 +29,7 @@ namespace Viewer.Tests
         {
             var folder = "picking" + ++opened;
             var file = ViewerProject.Create(viewer.Home, folder, geometry: true);
-            config.StartupSettings.IsBinaryConsolidated = true;
-            config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.Mode3d;
-            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open(folder, new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))));
-            StartedViewer.Frames(3000, () => LoadedProject.Instance != null && SceneLoader.Instance.SceneState == SceneLoader.StateEnum.Loaded);
-            Assert.Equal(SceneLoader.StateEnum.Loaded, SceneLoader.Instance.SceneState);
+            StartedViewer.Open(folder, file);
             StartedViewer.Frames(10);
             // the camera in front of the walls, looking along z at all three
             aux.Singleton<AdvancedCamera>.Instance.FitCameraByAABB(Vector3.forward, Vector3.zero, new Vector3(5, 3, 0.2f) * Feet, true);

@@ -42,6 +42,17 @@ namespace Viewer.Tests
                 System.Threading.Thread.Sleep(5);
             }
         }
+
+        // a project opened as at start (ProjectOpener, consolidated: no local service; the 3D scene after loading), up to
+        // its loaded scene
+        public static void Open(string folder, string file, int frames = 3000)
+        {
+            config.StartupSettings.IsBinaryConsolidated = true;
+            config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.Mode3d;
+            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open(folder, new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))));
+            Frames(frames, () => LoadedProject.Instance != null && SceneLoader.Instance.SceneState == SceneLoader.StateEnum.Loaded);
+            Assert.Equal(SceneLoader.StateEnum.Loaded, SceneLoader.Instance.SceneState);
+        }
     }
 
     [CollectionDefinition("StartedViewer")]

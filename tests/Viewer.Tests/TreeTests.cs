@@ -36,11 +36,7 @@ namespace Viewer.Tests
             // a project of its own for each test (made again in the same folder the project would hold the model twice)
             var folder = "tree" + ++opened;
             var file = ViewerProject.Create(viewer.Home, folder, processed: true);
-            config.StartupSettings.IsBinaryConsolidated = true;
-            config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.Mode3d;
-            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open(folder, new ralveto.ProjectReference(aux.ProjectHelper.ToACanonicalForm(file))));
-            StartedViewer.Frames(3000, () => LoadedProject.Instance != null && SceneLoader.Instance.SceneState == SceneLoader.StateEnum.Loaded);
-            Assert.Equal(SceneLoader.StateEnum.Loaded, SceneLoader.Instance.SceneState);
+            StartedViewer.Open(folder, file);
             StartedViewer.Frames(10);
         }
 
