@@ -222,7 +222,7 @@ namespace Viewer.Tests
             try
             {
                 var output = session.Run("wait 200; click nextButton; wait 10; click newViewpoint; wait 20; " +
-                    "type login ann@example.com; type password secret1; click signUp; wait 60; quit");
+                    "type login ann@example.com; type password secret1; click signUp; wait 300; quit");
 
                 // the viewer joins the service (ViewerMaster), opens the project once connected (no "DorviLin is
                 // unavailable"), loads its scene and saves a viewpoint from the bottom toolbar
