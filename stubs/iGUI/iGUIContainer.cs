@@ -204,14 +204,19 @@ namespace iGUI
 		public float tooltipAppearTime = 0.5f;
 		public bool ignoreInput;
 
+		// A root tops its element tree in the scene; one under another element (the part of a placeholder that the blank
+		// controls give an element's root field) is not the scene's root: it neither takes instance nor draws itself.
+		bool nested => transform.parent != null && transform.parent.GetComponent<iGUIElement>() != null;
+
 		protected virtual void Awake()
 		{
-			instance = this;
+			if (!nested) instance = this;
 			root = this;
 		}
 
 		protected virtual void OnGUI()
 		{
+			if (nested) return;
 			e = Event.current;
 			if (e != null && !ignoreInput)
 				mousePositionGUI2D = e.mousePosition / dpiScale;
