@@ -46,7 +46,7 @@ namespace Viewer.Tests
         }
 
         // A wall clicked in the 3D view is selected; a click on the empty space between two walls clears the selection;
-        // another wall clicked is selected and the properties panel shows its properties. The first click is the host's (the
+        // another wall clicked is selected and the properties panel shows its properties. The clicks are the host's (the
         // mouse pressed and released there) in the scene screen, opened by the top toolbar's issue tracker button
         // (modeIssueTracker) as from the navigation-mode screen at start: its mode's 3D click handler selects
         // (MouseClicks3D → Clicks3D → Clicks3DConnectionDefault → Clicks3DHelper.Click).
@@ -60,13 +60,9 @@ namespace Viewer.Tests
             StartedViewer.Frames(10);
             HostClick(Front(2));
             Assert.Equal(new[] { "Wall 3" }, TreeTests.Selected());
-            // the next clicks as the mode's click handler hands them on (in the whole suite the host's later presses fall on
-            // UI that earlier classes leave over the 3D view: a press over UI is the UI's)
-            aux.Singleton<AdvancedCamera>.Instance.FitCameraByAABB(Vector3.forward, Vector3.zero, new Vector3(5, 3, 0.2f) * Feet, true);
-            StartedViewer.Frames(5);
-            Clicks3DHelper.Click(UI(new Vector3(1.5f, 1.5f, 0) * Feet)); // between the first two walls
+            HostClick(new Vector3(1.5f, 1.5f, 0) * Feet); // between the first two walls
             Assert.Empty(TreeTests.Selected());
-            Clicks3DHelper.Click(UI(Front(1)));
+            HostClick(Front(1));
             Assert.Equal(new[] { "Wall 2" }, TreeTests.Selected());
 
             // the properties panel shown (as the scene screen shows it): the clicked wall's properties
