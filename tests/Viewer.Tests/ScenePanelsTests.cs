@@ -52,14 +52,14 @@ namespace Viewer.Tests
             var home = ViewerProcess.NewHome();
             var file = ViewerProject.Create(home, geometry: true);
             var output = ViewerProject.Run(ViewerProject.Install(home),
-                "wait 200; click nextButton; wait 30; click homeToolbar; wait 30; press 512 384; wait 20; click newViewpoint; wait 20; " +
+                "wait 200; click nextButton; wait 30; click modeIssueTracker; wait 30; click mode3d; wait 30; click homeToolbar; wait 30; press 50 637; wait 20; click newViewpoint; wait 20; " +
                 "click hide; wait 20; click newViewpoint; wait 20; click undoBtn; wait 20; click newViewpoint; wait 20; " +
                 "click redoBtn; wait 20; click newViewpoint; wait 20; quit",
                 home, "afterLoadingSceneMode=Mode3d");
 
             ViewerProcess.AssertInOrder(output,
                 "Logic changes state: SELECT_NAVIGATION_MODE_SCREEN => SCENE_SCREEN",
-                "Player: press 512 384",
+                "Player: press 50 637",
                 "Applied viewpoint will be changed: '' => 'Viewpoint'",
                 "Player: click hide",
                 "Applied viewpoint will be changed: 'Viewpoint' => 'Viewpoint.1'",
@@ -73,6 +73,9 @@ namespace Viewer.Tests
                 var ops = project.GetViewPoints().OrderBy(v => string.Join("/", v.path))
                     .Select(v => (v.LoadRawData5().visualOperations ?? new System.Collections.Generic.List<vim.SearchProto.VisualOperation>()).Select(o => o.op).ToArray()).ToArray();
                 Assert.Equal(4, ops.Length);
+                // the hide is over the picked wall (the toolbar's hide with nothing selected saves a Hide over an empty selection)
+                var hide = project.GetViewPoints().OrderBy(v => string.Join("/", v.path)).ElementAt(1).LoadRawData5().visualOperations.Single(o => o.op == 1);
+                Assert.Equal(1, Assert.Single(hide.selection.items).selection_cond?.storage_slot?.count);
                 Assert.DoesNotContain(1, ops[0]);
                 Assert.Contains(1, ops[1]);
                 Assert.DoesNotContain(1, ops[2]);
