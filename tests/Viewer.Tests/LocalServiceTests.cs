@@ -289,14 +289,16 @@ namespace Viewer.Tests
                     "ImportFromBCFAsync result: res=r_Ok",
                     "PROGRESS_SCREEN => SCENE_SCREEN",
                     // the 3D toolbar's new issue (interactable: the local project's rights): the markup editor over a
-                    // screenshot of the view; its finish stops in the editor's image gesture handler, whose image (the
-                    // editor's own, in its prefab) is a blank here
+                    // screenshot of the view; its finish (TakingShotAtMarkups → ImageLayer.FitMarkupsOnFinish) stops in
+                    // ImageGestureHandler.FitToUVRect2: the handler's own serialized image, which the editor's prefab links
+                    // to the editor's guiImg (the image holding the screenshot), is a separate blank with no texture here
                     "Player: click Panels3D_UI/addMarker/addMarker",
                     "instantiate GUICreateIssueMarkup",
                     "Player: click doneEditMode",
                     "Read pixels result texture: 1024x768",
                     "ApplicationQuit: Platform");
                 Assert.DoesNotContain("try_transaction_commit: ReadOnly", output);
+                // the imported two only: the new issue is not made (no "Create issue: screenshot", nothing titled "Door clash")
                 Assert.Equal(new[] { "Pipe through beam|Closed", "|Open" }, session.Service.Issues(session.File));
             }
             finally
