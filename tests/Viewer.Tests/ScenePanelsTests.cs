@@ -42,10 +42,15 @@ namespace Viewer.Tests
             System.IO.Directory.Delete(home, true);
         }
 
-        // On the project with the walls' geometry (ViewerProject.Create geometry: true): the home button fits the scene (the
-        // camera looks along the walls' row at mid height), a click at the view's centre picks the first wall in the scene
-        // screen; the bottom toolbar's hide hides it, its undo shows it again, its redo hides it again. The viewpoint saved
-        // after each step holds the scene's visual operations (SceneBuilder's VisualOperationEnum: 1 Hide).
+        // On the project with the walls' geometry (ViewerProject.Create geometry: true): the 3D view's area is the 3D node of
+        // the Panels3D windows tree, sized from the tree's root holder when the panels open; at the first open (the next
+        // button) the tree has not started (its 3D node not yet under its root), so the view has no area until the panels
+        // open again: the top toolbar's issue tracker mode and back to the 3D mode. The tree's root holder is a blank
+        // (100x100), so the 3D view is the 100x100 square under the top toolbar (81 high) at the left: its centre is 50 637.
+        // The home button fits the scene (the camera looks along the walls' row at mid height), a click at the view's
+        // centre picks the first wall; the bottom toolbar's hide hides it, its undo shows it again, its redo hides it
+        // again. The viewpoint saved after each step holds the scene's visual operations (SceneBuilder's
+        // VisualOperationEnum: 1 Hide).
         [Fact]
         public void PickedWallHiddenUndoneAndRedoneFromTheToolbar()
         {
@@ -73,9 +78,12 @@ namespace Viewer.Tests
                 var ops = project.GetViewPoints().OrderBy(v => string.Join("/", v.path))
                     .Select(v => (v.LoadRawData5().visualOperations ?? new System.Collections.Generic.List<vim.SearchProto.VisualOperation>()).Select(o => o.op).ToArray()).ToArray();
                 Assert.Equal(4, ops.Length);
-                // the hide is over the picked wall (the toolbar's hide with nothing selected saves a Hide over an empty selection)
-                var hide = project.GetViewPoints().OrderBy(v => string.Join("/", v.path)).ElementAt(1).LoadRawData5().visualOperations.Single(o => o.op == 1);
-                Assert.Equal(1, Assert.Single(hide.selection.items).selection_cond?.storage_slot?.count);
+                // the hide is over the picked wall, one entity (the toolbar's hide with nothing selected saves a Hide over an
+                // empty selection), and the redo hides that same entity again
+                var hides = project.GetViewPoints().OrderBy(v => string.Join("/", v.path)).Select(v => v.LoadRawData5().visualOperations?.SingleOrDefault(o => o.op == 1)).ToArray();
+                var picked = Assert.Single(hides[1].selection.items).selection_cond?.storage_slot;
+                Assert.Equal(1, picked?.count);
+                Assert.Equal(picked.storage, Assert.Single(hides[3].selection.items).selection_cond?.storage_slot?.storage);
                 Assert.DoesNotContain(1, ops[0]);
                 Assert.Contains(1, ops[1]);
                 Assert.DoesNotContain(1, ops[2]);
