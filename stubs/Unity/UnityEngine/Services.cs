@@ -437,7 +437,14 @@ namespace UnityEngine
 					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal))
 					{
 						blanks.Add(blank, null);
-						BlankControls(blank, blank, depth + 1, complete);
+						// a prefab that a control holds (a field named so: a list's row) is an asset of its own, whose
+						// deserialisation is whole: its parts reach as deep as a window's (a condition row's picker, its layout,
+						// dropdowns and their labels: a row's height is measured on its prefab), not once more below the
+						// prefabs that it holds
+						var asset = !complete && !inPrefab && field.Name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase);
+						inPrefab |= asset;
+						try { BlankControls(blank, blank, asset ? 0 : depth + 1, complete); }
+						finally { if (asset) inPrefab = false; }
 					}
 					// an engine control's own parts (a scroll view's content and viewport) are blank children of it
 					else if (blank is MonoBehaviour)
@@ -455,6 +462,7 @@ namespace UnityEngine
 		// deserialisation is whole, so its copy gets the parts that the depth left out of the window's blank, three levels
 		// below it (a list's row prefab is copied many times: fewer than a window's five), filled before the copy wakes.
 		// map: each original of the copy and its clone.
+		[ThreadStatic] static bool inPrefab;
 		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Object, object> blanks = new System.Runtime.CompilerServices.ConditionalWeakTable<Object, object>();
 
 		internal static void CompleteBlanks(GameObject original, Dictionary<Object, Object> map)
