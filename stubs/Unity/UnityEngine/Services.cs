@@ -437,11 +437,11 @@ namespace UnityEngine
 					if (blank is MonoBehaviour && !(fieldType.Namespace ?? "").StartsWith("UnityEngine", StringComparison.Ordinal))
 					{
 						blanks.Add(blank, null);
-						// a prefab that a control holds (a field named so: a list's row) is an asset of its own, whose
+						// a list's row prefab that its item factory holds (a field named ...Prefab) is an asset of its own, whose
 						// deserialisation is whole: its parts reach as deep as a window's (a condition row's picker, its layout,
 						// dropdowns and their labels: a row's height is measured on its prefab), not once more below the
-						// prefabs that it holds
-						var asset = !complete && !inPrefab && field.Name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase);
+						// prefabs that it holds (every prefab so: a start three times as long)
+						var asset = !complete && !inPrefab && target.GetType().Name.EndsWith("Factory", StringComparison.Ordinal) && field.Name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase);
 						inPrefab |= asset;
 						try { BlankControls(blank, blank, asset ? 0 : depth + 1, complete); }
 						finally { if (asset) inPrefab = false; }
