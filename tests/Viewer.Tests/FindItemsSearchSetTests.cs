@@ -10,14 +10,14 @@ namespace Viewer.Tests
     /// <summary>
     /// A search set made in the find-items window (issue 21), in-process on the viewer started in this process, from the
     /// point where the start stops: `click nextButton; click findItemsToggleBtn` opens the window (FindItemsTests), but
-    /// its condition list spawns a row only where the row's height reaches into the list's view
-    /// (CustomHeightListBuilder.Refresh), and every row's height is a number of its prefab (AddTokenView.height,
-    /// PropertyConditionView's staticHeight, PropertyConditionDropdown's minHeight): 0 in a blank, so no row is there to
-    /// make a condition with. The condition a property-condition row fills into the window's builder (Dimensions /
-    /// Length = 2000, as ConditionBuilder.AddCondition makes its token) goes the window's ways from there: Find All and
-    /// "save as a new search set" raise the presenter's events (FindItems.Manager.TryFindAll, SaveAsNewSetButton_OnClick),
-    /// which Panels3D joined at start to the scene's search and to the search sets window, whose name popup's OK saves
-    /// the set into the project's store.
+    /// its condition list (CustomHeightListBuilder.Refresh) makes a row's view only where the row's height reaches into
+    /// the list's view, and the add-condition row's height is a number of its prefab (AddTokenView.height, read before any
+    /// view exists): 0 in a blank, so the row with the add-condition menu is never made. Here the property condition
+    /// (Dimensions / Length = 2000) is added as Manager.AddCondition adds one, and its row is laid out on its prefab;
+    /// from there on the window's own buttons: elements only, Find All, the save menu's new set. The presenter's
+    /// requests go where Panels3D sends them at start (the scene's search, the search sets window's new set); no Panels3D
+    /// is made in-process, so this test's handlers make the same calls. The new set's name is given in the search sets'
+    /// popup, whose OK saves the set into the project's search sets, signed in and writable.
     /// </summary>
     [Collection("StartedViewer")]
     public class FindItemsSearchSetTests : IDisposable
