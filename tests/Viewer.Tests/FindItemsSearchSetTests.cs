@@ -46,12 +46,8 @@ namespace Viewer.Tests
             writable = ralveto.Project.Open(file);
             // signed in as the login screen signs in (RevisionControl.LoginAsync), against a cloud stand-in of this test's,
             // with no local service client (its uploader, the service GUI, runs nowhere here)
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             cloudData = Directory.CreateDirectory(Path.Combine(home, folder + "-cloud")).FullName;
-            cloud = new CloudServer.Server(port, cloudData);
+            cloud = new CloudServer.Server(OutputTests.FreePort(), cloudData);
             cloud.Start();
             master.SetValue(null, null);
             amazon.lib.Web.EvvirelDomain = cloud.Url;

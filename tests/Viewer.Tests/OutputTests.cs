@@ -131,7 +131,7 @@ namespace Viewer.Tests
             Assert.Equal(shot.height, png.height);
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
