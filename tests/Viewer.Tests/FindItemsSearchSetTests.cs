@@ -47,8 +47,7 @@ namespace Viewer.Tests
             // signed in as the login screen signs in (RevisionControl.LoginAsync), against a cloud stand-in of this test's,
             // with no local service client (its uploader, the service GUI, runs nowhere here)
             cloudData = Directory.CreateDirectory(Path.Combine(home, folder + "-cloud")).FullName;
-            cloud = new CloudServer.Server(OutputTests.FreePort(), cloudData);
-            cloud.Start();
+            cloud = SignInTests.StartCloud(cloudData);
             master.SetValue(null, null);
             amazon.lib.Web.EvvirelDomain = cloud.Url;
             amazon.lib.Web.ServersList = null;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using static Viewer.Tests.StartedViewer;
 using application.logic;
@@ -67,12 +66,7 @@ namespace Viewer.Tests
                 {""type"": ""folder"", ""id"": ""6"", ""name"": ""Models"", ""parent"": ""0""},
                 {""type"": ""file"", ""id"": ""7"", ""name"": ""notes.pdf"", ""parent"": ""0""},
                 {""type"": ""folder"", ""id"": ""8"", ""name"": ""Level 1"", ""parent"": ""5""}]}");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new CloudServer.Server(port, data);
-            server.Start();
+            server = SignInTests.StartCloud(data);
             foreach (var service in new[] { "BOX", "FORGE", "PROCORE" })
                 Environment.SetEnvironmentVariable("BELDELIN_" + service + "_URL", server.Url + service.ToLowerInvariant() + "/");
             UnityEngine.Application.logMessageReceived += Logged;
@@ -294,11 +288,7 @@ namespace Viewer.Tests
         // (OutputTests) can't join again: a new one takes its place, as Platform makes it.
         void JoinLiveSession()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            notifier = new NotifierStandIn.Server(port);
+            notifier = new NotifierStandIn.Server(OutputTests.FreePort());
             notifier.Start();
             WebSocketWrapFactory.External = url => new WebSocketWrapSharp(url);
             instance.SetValue(null, null);

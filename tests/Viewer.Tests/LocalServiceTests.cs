@@ -177,12 +177,7 @@ namespace Viewer.Tests
 
             public Session()
             {
-                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Cloud = new CloudServer.Server(port, Path.Combine(Home, "cloud"));
-                Cloud.Start();
+                Cloud = SignInTests.StartCloud(Path.Combine(Home, "cloud"));
                 domain = AppDomain.CreateDomain("service", null, AppDomain.CurrentDomain.SetupInformation);
                 Service = (Service)domain.CreateInstanceAndUnwrap(typeof(Service).Assembly.FullName, typeof(Service).FullName);
                 user = "viewer-" + Path.GetFileName(Home).Substring(13, 8);

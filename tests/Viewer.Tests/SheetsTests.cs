@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using static Viewer.Tests.StartedViewer;
 using application.logic;
@@ -57,12 +55,7 @@ namespace Viewer.Tests
         {
             if (vim.UserInfo.IsLogin)
                 return;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new CloudServer.Server(port, Path.Combine(folder, "cloud"));
-            server.Start();
+            server = SignInTests.StartCloud(Path.Combine(folder, "cloud"));
             amazon.lib.Web.EvvirelDomain = server.Url;
             amazon.lib.Web.ServersList = null;
             var login = Singleton<RevisionControl>.Instance.LoginAsync("sheets@example.com", "secret1", amazon.lib.Web.ServersList.all_nodes[0]);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace Viewer.Tests
@@ -27,11 +25,7 @@ namespace Viewer.Tests
         // The cloud stand-in on a free port of this machine, its data in dir.
         internal static CloudServer.Server StartCloud(string dir)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var server = new CloudServer.Server(port, dir);
+            var server = new CloudServer.Server(OutputTests.FreePort(), dir);
             server.Start();
             return server;
         }
