@@ -75,12 +75,13 @@ namespace Viewer.Tests
                 "ApplicationQuit: Platform");
             using (var project = ralveto.Project.Open(file))
             {
-                var ops = project.GetViewPoints().OrderBy(v => string.Join("/", v.path))
-                    .Select(v => (v.LoadRawData5().visualOperations ?? new System.Collections.Generic.List<vim.SearchProto.VisualOperation>()).Select(o => o.op).ToArray()).ToArray();
+                var saved = project.GetViewPoints().OrderBy(v => string.Join("/", v.path))
+                    .Select(v => v.LoadRawData5().visualOperations ?? new System.Collections.Generic.List<vim.SearchProto.VisualOperation>()).ToArray();
+                var ops = saved.Select(l => l.Select(o => o.op).ToArray()).ToArray();
                 Assert.Equal(4, ops.Length);
                 // the hide is over the picked wall, one entity (the toolbar's hide with nothing selected saves a Hide over an
                 // empty selection), and the redo hides that same entity again
-                var hides = project.GetViewPoints().OrderBy(v => string.Join("/", v.path)).Select(v => v.LoadRawData5().visualOperations?.SingleOrDefault(o => o.op == 1)).ToArray();
+                var hides = saved.Select(l => l.SingleOrDefault(o => o.op == 1)).ToArray();
                 var picked = Assert.Single(hides[1].selection.items).selection_cond?.storage_slot;
                 Assert.Equal(1, picked?.count);
                 Assert.Equal(picked.storage, Assert.Single(hides[3].selection.items).selection_cond?.storage_slot?.storage);
