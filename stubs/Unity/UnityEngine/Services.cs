@@ -377,7 +377,7 @@ namespace UnityEngine
 		// What the missing prefab's deserialisation would give: each null serialized field of a component or GameObject
 		// type refers to a blank child object carrying that component (the project's own components, and the serializable
 		// classes that they hold, get theirs in turn).
-		static void BlankControls(object target, Component component, int depth, bool complete = false)
+		static void BlankControls(object target, Component component, int depth, bool complete = false, bool inPrefab = false)
 		{
 			if (depth > 5) return;
 			for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(object); type = type.BaseType)
@@ -396,7 +396,7 @@ namespace UnityEngine
 							group = complete ? new GameObject(field.Name, true) : Unlisted(field.Name);
 							group.transform.SetParentInternal(component.transform, false);
 						}
-						BlankControls(value, group.transform, depth + 1, complete);
+						BlankControls(value, group.transform, depth + 1, complete, inPrefab);
 					}
 					// a material is missing art too: a blank one
 					if (depth <= 4 && value == null && fieldType == typeof(Material))
@@ -442,9 +442,7 @@ namespace UnityEngine
 						// dropdowns and their labels: a row's height is measured on its prefab), not once more below the
 						// prefabs that it holds (every prefab so: a start three times as long)
 						var asset = !complete && !inPrefab && target.GetType().Name.EndsWith("Factory", StringComparison.Ordinal) && field.Name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase);
-						inPrefab |= asset;
-						try { BlankControls(blank, blank, asset ? 0 : depth + 1, complete); }
-						finally { if (asset) inPrefab = false; }
+						BlankControls(blank, blank, asset ? 0 : depth + 1, complete, inPrefab || asset);
 					}
 					// an engine control's own parts (a scroll view's content and viewport) are blank children of it
 					else if (blank is MonoBehaviour)
@@ -462,7 +460,6 @@ namespace UnityEngine
 		// deserialisation is whole, so its copy gets the parts that the depth left out of the window's blank, three levels
 		// below it (a list's row prefab is copied many times: fewer than a window's five), filled before the copy wakes.
 		// map: each original of the copy and its clone.
-		[ThreadStatic] static bool inPrefab;
 		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Object, object> blanks = new System.Runtime.CompilerServices.ConditionalWeakTable<Object, object>();
 
 		internal static void CompleteBlanks(GameObject original, Dictionary<Object, Object> map)
