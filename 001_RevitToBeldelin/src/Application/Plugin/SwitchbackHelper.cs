@@ -247,9 +247,9 @@ namespace RevitToBeldelin.Application.Plugin
                         continue;
                     }
 
-                    // The original id is returned even when FindElementById only found it inside a
-                    // linked document.
-                    yield return elementId;
+                    // The found element's id is returned, which is the link instance's id when
+                    // FindElementById only found it inside a linked document.
+                    yield return existingElem.Id;
                 }
             }
         }
