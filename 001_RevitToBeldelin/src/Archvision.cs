@@ -284,6 +284,7 @@ namespace RevitToBeldelin
             catch (Exception ex)
             {
                 Log.WriteError("CreateSingleImageFrom16", ex);
+                finalTexturePath = null;
             }
 
             return finalTexturePath;
