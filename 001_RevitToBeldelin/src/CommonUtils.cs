@@ -474,7 +474,7 @@ namespace RevitToBeldelin
                     {
                         Log.Write(ex.ToString());
 
-                        errorMessage = null;
+                        errorMessage = ex.Message;
                         if (attempt < attempts - 1)
                             Thread.Sleep(20000);
                     }
