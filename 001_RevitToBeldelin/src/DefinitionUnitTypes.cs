@@ -15,8 +15,13 @@ namespace RevitToBeldelin
 		/// <summary> returns false, when key not found. </summary>
 		internal bool TryGet(UnitType unitType, out ralveto.db.AttribBase.ValueType valueType)
 		{
-			// Indexed by the enum's integer value, so it assumes UnitType values are contiguous
-			// from zero.
+			// Indexed by the enum's integer value; the negative values (undefined, custom) have no
+			// entry.
+			if ((int)unitType < 0)
+			{
+				valueType = ralveto.db.AttribBase.ValueType.None;
+				return false;
+			}
 			valueType = _unitTypes[(int)unitType];
 			return valueType != ralveto.db.AttribBase.ValueType.None;
 		}
