@@ -2182,13 +2182,13 @@ namespace Evvirel
             return sceneId;
         }
 
-        private static void StartThread(ThreadStart process)
+        private static void StartThread(ThreadStart process, Action<amazon.lib.Result, string> answer)
         {
-            var thread = new Thread(() => WrapThread(process));
+            var thread = new Thread(() => WrapThread(process, answer));
             thread.Start();
         }
 
-        private static void WrapThread(ThreadStart process)
+        private static void WrapThread(ThreadStart process, Action<amazon.lib.Result, string> answer)
         {
             try
             {
@@ -2197,6 +2197,7 @@ namespace Evvirel
             catch (Exception e)
             {
                 amazon.lib.Log.Write("{0}", e.ToString());
+                answer(amazon.lib.Result.Failed, "PartialExport: " + e.Message);
             }
         }
 
@@ -2235,6 +2236,7 @@ namespace Evvirel
                     return false;
                 if (sheet.ParametersMap.Contains(categoryName))
                     return RevitToBeldelin.SheetWindow.Extension.GetSheetCategoryValue(sheet.ParametersMap[categoryName]).Value != sheetGroup.name;
+                return true;
             }
 
             if (sheetGroup.type == vim.VisGroup.GroupType.Category)
@@ -2975,7 +2977,10 @@ namespace Evvirel
                 }
 
                 if (!(DorviLin.ServiceClient.Singleton.GetApp(peerId) is DorviLin.AppCadMirrorClient appCad))
-                    throw new InvalidOperationException("Unable get AppCadMirrorClient");
+                {
+                    answer(amazon.lib.Result.Failed, "PartialExport: Unable get AppCadMirrorClient");
+                    return;
+                }
 
                 amazon.lib.Log.Write("PartialExport: LoadingCad: {0}", DateTime.Now);
                 var startTime = DateTime.Now;
@@ -3001,7 +3006,7 @@ namespace Evvirel
                 {
                     PartialExportTaskThread(exportRpcResult, exportData, appCad, importerLocation, ifcFile, progressAsync, answer);
                 }, progressAsync, null);
-            });
+            }, answer);
         }
 
         private static void PartialExportTaskThread(DorviLin.RPC.Result exportRpcResult, byte[] exportData, DorviLin.AppCadMirrorClient appCad, string importerLocation, string ifcFile, DorviLin.RPC.ProgressAsync progressAsync, Action<amazon.lib.Result, string> answer)
@@ -3045,7 +3050,7 @@ namespace Evvirel
                 var result = (amazon.lib.Result)exportResult.res;
                 amazon.lib.Log.Write("PartialExport: export error {0} '{1}' '{2}'", result, exportResult.error_message, exportResult.user_message);
                 answer(result, exportResult.error_message);
-            });
+            }, answer);
         }
 
         private void ExportReferenceModels(vim.ExportArgs exportArgs)
@@ -3080,7 +3085,7 @@ namespace Evvirel
                     System.Threading.Tasks.Task.Factory.StartNew(() =>
                     {
                         PartialExport(reference, exportPartArgs, progressAsync, (_, __) => answer = true);
-                    });
+                    }).ContinueWith(t => { amazon.lib.Log.Write("{0}", t.Exception); answer = true; }, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                     // Waits for each partial export to answer before starting the next.
                     while (!answer)
                         Thread.Sleep(1000);
