@@ -994,7 +994,7 @@ namespace RevitToBeldelin
                 {
                     var element = document.GetElement(id);
                     if (element == null) continue;
-                    if (element is RevitLinkInstance inst)
+                    if (element is RevitLinkInstance inst && inst.GetLinkDocument() != null)
                     {
                         var collector = new FilteredElementCollector(inst.GetLinkDocument())
                             .WhereElementIsNotElementType();
