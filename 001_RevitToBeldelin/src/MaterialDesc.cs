@@ -231,7 +231,7 @@ namespace RevitToBeldelin
                     }
 
                     data.name = material.Name;
-                    SetMaterialType(material.MaterialClass.ToUpper(), asset.Name.ToUpper());
+                    SetMaterialType(material.MaterialClass.ToUpper(), asset?.Name.ToUpper() ?? string.Empty);
                 }
 
 
