@@ -21,9 +21,10 @@ namespace RevitToBeldelin
 		public bool AddLineSurface(IList<XYZ> points, Transform transform)
 		{
 			var surf = new SurfaceDef { first_face = Indexes.Count / 3 };
-			Indexes.Add(0);
-			Indexes.Add(1);
-			Indexes.Add(2);
+			var basePointIndex = NumPoints;
+			Indexes.Add((uint)(basePointIndex + 0));
+			Indexes.Add((uint)(basePointIndex + 1));
+			Indexes.Add((uint)(basePointIndex + 2));
 			surf.face_count = 1;
 			surf.numPoints = points.Count;
 			surf.topology = MeshDesc.TopologyType.OpenSpace;
@@ -744,7 +745,7 @@ namespace RevitToBeldelin
 							return PhaseFilterEnum.PreviousAndDemolished;
 						if (name.Contains("previous + new"))
 							return PhaseFilterEnum.PreviousAndNew;
-						if (name.Contains("previous + phase"))
+						if (name.Contains("previous phase"))
 							return PhaseFilterEnum.Previous;
 						if (name.Contains("show new"))
 							return PhaseFilterEnum.New;

@@ -69,5 +69,30 @@ namespace Revit.Tests
             numbers.Sort((a, b) => (int)compare.Invoke(null, new object[] { a, b }));
             Assert.Equal(new[] { "A", "A9", "A10", "B1" }, numbers);
         }
+
+        [Fact]
+        public void ThePickersBlankCategorySortsLastFromEitherSide()
+        {
+            // a sheet lacking the category parameter has the blank value, which sorts after any text
+            var text = new RevitToBeldelin.SheetWindow.Info.SheetCategoryValue("Architecture");
+            Assert.True(RevitToBeldelin.SheetWindow.Info.SheetCategoryValue.None.CompareTo(text) > 0);
+            Assert.True(text.CompareTo(RevitToBeldelin.SheetWindow.Info.SheetCategoryValue.None) < 0);
+        }
+
+        [Fact]
+        public void AViewsStandardPreviousPhaseFilterIsRecognised()
+        {
+            // Revit's standard phase filter "Show Previous Phase" set on a view (as its viewport on a sheet shows it)
+            var filter = RevitToBeldelin.PhaseFilterEnum.None;
+            host.OnRevitThread(() =>
+            {
+                var previous = host.Doc.AddElement(new Element { Name = "Show Previous Phase" });
+                var view = host.Doc.AddElement(new View3D { Name = "Previous" });
+                view.AddParameter(new Parameter("Phase Filter", previous.Id, BuiltInParameter.VIEW_PHASE_FILTER));
+                filter = RevitToBeldelin.Phases.GetPhaseFilterView(view);
+                host.Doc.Delete(new[] { view.Id, previous.Id });
+            });
+            Assert.Equal(RevitToBeldelin.PhaseFilterEnum.Previous, filter);
+        }
     }
 }
