@@ -88,11 +88,11 @@ namespace RevitToBeldelin
               {
                 if (parameter is FilterStringRule)
                 {
-                  filteredElements = ApplyStringRuleToCollection(filteredElements, parameter as FilterStringRule, parameters);
+                  filteredElements = ApplyStringRuleToCollection(filteredElements, parameter as FilterStringRule, new List<ElementId> { parameter.GetRuleParameter() });
                 }
                 else if (parameter is FilterValueRule)
                 {
-                  filteredElements = ApplyValueRuleToCollection(filteredElements, parameter as FilterValueRule, parameters);
+                  filteredElements = ApplyValueRuleToCollection(filteredElements, parameter as FilterValueRule, new List<ElementId> { parameter.GetRuleParameter() });
                 }
               }
 
@@ -124,7 +124,7 @@ namespace RevitToBeldelin
             {
               if (parameter is FilterStringRule)
               {
-                filteredElements = ApplyStringRuleToCollection(filteredElements, parameter as FilterStringRule, parameters);
+                filteredElements = ApplyStringRuleToCollection(filteredElements, parameter as FilterStringRule, new List<ElementId> { parameter.GetRuleParameter() });
               }
             }
 
@@ -187,7 +187,8 @@ namespace RevitToBeldelin
           string value = string.Empty;
           if (catElement == null)
           {
-            parameters.Add(linkedElement.get_Parameter((BuiltInParameter)id.IntegerValue));
+            var builtInParameter = linkedElement.get_Parameter((BuiltInParameter)id.IntegerValue);
+            if (builtInParameter != null) parameters.Add(builtInParameter);
           }
           else
           {
@@ -265,7 +266,8 @@ namespace RevitToBeldelin
             var catElement = DocumentStack.GetCurrentDocument().GetElement(id);
             if (catElement == null)
             {
-              parameters.Add(linkedElement.get_Parameter((BuiltInParameter)id.IntegerValue));
+              var builtInParameter = linkedElement.get_Parameter((BuiltInParameter)id.IntegerValue);
+              if (builtInParameter != null) parameters.Add(builtInParameter);
             }
             else
             {
@@ -305,7 +307,8 @@ namespace RevitToBeldelin
             var catElement = DocumentStack.GetCurrentDocument().GetElement(id);
             if (catElement == null)
             {
-              parameters.Add(linkedElement.get_Parameter((BuiltInParameter)id.IntegerValue));
+              var builtInParameter = linkedElement.get_Parameter((BuiltInParameter)id.IntegerValue);
+              if (builtInParameter != null) parameters.Add(builtInParameter);
             }
             else
             {
