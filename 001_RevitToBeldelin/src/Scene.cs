@@ -36,7 +36,7 @@ namespace RevitToBeldelin
 		/// it reuse its node id.
 		/// </summary>
 		private readonly Dictionary<int, LevelInfo> _levelInfos = new Dictionary<int, LevelInfo>();
-		private readonly LevelInfo _defaultLevelInfo;
+		private readonly LevelInfo _defaultLevelInfo = new LevelInfo { Name = "NoLevel" };
 		public ElementId CurrentElementId { get; set; }
 
 		public ElementId CurrentCategoryId { get; private set; }
@@ -524,9 +524,9 @@ namespace RevitToBeldelin
 			surf.first_face = mesh.Indexes.Count / 3;
 			mesh.data.surfaces.Add(surf);
 
-			// j restarts at 0 on every call, so indexes are right only while the mesh had no
-			// points before this solid.
-			uint j = 0;
+			// j starts at the current index count, which equals the point count because every
+			// triangle adds three points and three indexes.
+			uint j = (uint)mesh.Indexes.Count;
 			foreach (Face face in solid.Faces)
 			{
 				if (face is PlanarFace pFace)
@@ -559,7 +559,7 @@ namespace RevitToBeldelin
 				}
 			}
 
-			surf.face_count = (mesh.Indexes.Count - surf.first_face) / 3;
+			surf.face_count = mesh.Indexes.Count / 3 - surf.first_face;
 			if (!meshData.HasMaterials)
 			{
 				var material = new vMaterialLinker();
@@ -571,7 +571,39 @@ namespace RevitToBeldelin
 		}
 
 		/// <summary>
-		/// Only solids add geometry to meshData. Curves, polylines and nested instances are read,
+		/// Appends the triangles of a Revit mesh as one new surface of unindexed triangles, with
+		/// three new points per triangle.
+		/// </summary>
+		private void AddMesh(vim.Vimexp2.MeshData meshData, Autodesk.Revit.DB.Mesh revitMesh)
+		{
+			if (meshData.mesh == null)
+			{
+				meshData.mesh = new MeshComponent();
+				meshData.mesh.data.topology = MeshDesc.TopologyType.Trilist;
+			}
+			var mesh = meshData.mesh;
+			var surf = new SurfaceDef();
+			surf.first_face = mesh.Indexes.Count / 3;
+			mesh.data.surfaces.Add(surf);
+			uint j = (uint)mesh.Indexes.Count;
+			var v = new Vector3d();
+			for (var i = 0; i < revitMesh.NumTriangles; i++)
+			{
+				var triangle = revitMesh.get_Triangle(i);
+				if (triangle == null)
+					continue;
+				for (var k = 0; k < 3; k++)
+				{
+					CommonUtils.ToSVector3d(triangle.get_Vertex(k), ref v);
+					mesh.AddPoint(ref v);
+					mesh.Indexes.Add(j++);
+				}
+			}
+			surf.face_count = mesh.Indexes.Count / 3 - surf.first_face;
+		}
+
+		/// <summary>
+		/// Only solids and meshes add geometry to meshData. Curves, polylines and nested instances are read,
 		/// then dropped. Exceptions are logged once, and the elapsed time is still added to
 		/// TmProcessGeom.
 		/// </summary>
@@ -590,6 +622,9 @@ namespace RevitToBeldelin
 					{
 						case Solid solid:
 							AddSolid(meshData, solid);
+							break;
+						case Autodesk.Revit.DB.Mesh revitMesh:
+							AddMesh(meshData, revitMesh);
 							break;
 						case Curve curve:
 						{

@@ -103,6 +103,43 @@ namespace Revit.Tests
         }
     
         [Fact]
+        public void WithoutLevelGroupingTheElementsAreFiledUnderTheirCategories()
+        {
+            // the setting RevitTreeFlags groups by category and family only (no level nodes)
+            var treeFlags = ralveto.Utils.GlobalConfig.SettingsInstance.RevitTreeFlags;
+            ralveto.Utils.GlobalConfig.SettingsInstance.RevitTreeFlags = 6;
+            try
+            {
+                var args = host.NewExportArgs("revit_export_no_levels");
+                args.export_params = new vim.ExportParams { model3d = true };
+                var answer = vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args)));
+                Assert.Equal(0, answer.res);
+                string branchFolder;
+                using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+                {
+                    prj.Prj4_SelectRevisonById(args.project_revision_id);
+                    branchFolder = prj.CurrentBranchFolderPath();
+                }
+                ExportedProject.ReadScene(Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).First(), out var meshes);
+                Assert.Equal(2, meshes.Count);
+                var propsFile = Directory.GetFiles(branchFolder, "*." + vimexp.EntityStorage.FileExtension, SearchOption.AllDirectories)
+                    .Single(f => f.Contains(Path.DirectorySeparatorChar + ".scene" + Path.DirectorySeparatorChar));
+                using (var dbc = new SQLiteConnection(propsFile))
+                {
+                    var props = Props(dbc);
+                    int Entity(string name) => props.Single(p => p.category == "Item" && p.name == "Name" && p.value == name).entity;
+                    var hierarchy = dbc.Query<ralveto.db.Hierarhy>("SELECT id, parent, right FROM Hierarhy");
+                    Assert.Equal(Entity("Walls"), hierarchy.Single(h => h.id == Entity("Wall A")).parent);
+                    Assert.DoesNotContain(props, p => p.category == "Item" && p.name == "Name" && p.value == "Level 1");
+                }
+            }
+            finally
+            {
+                ralveto.Utils.GlobalConfig.SettingsInstance.RevitTreeFlags = treeFlags;
+            }
+        }
+    
+        [Fact]
         public void ViewsExportAddsTheModels3dViewsAsViewpoints()
         {
             // a second 3D view, cut by a section box 10 ft across round the origin
