@@ -51,6 +51,11 @@ namespace RevitToBeldelin.SheetWindow.Info
 				return other._type == EType.None ? 0 : 1;
 			}
 
+			if (other._type == EType.None)
+			{
+				return -1;
+			}
+
 			// Integers compare numerically only with other integers. Mixed kinds compare Value
 			// ordinally, so integer 10 sorts before text "9".
 			if (_type == other._type && _type == EType.Integer)
