@@ -449,8 +449,9 @@ namespace RevitToBeldelin.SheetWindow
             this.SheetsList.Clear();
             using (new LogStopwatch("sheetsDlg.makeResult"))
             {
-                this.UpdateSelectedNodesAndImageIds(this.TreeSelection);
-                foreach (SheetInfo sheet in this.TreeSelection)
+                List<SheetInfo> treeSelection = this.TreeSelection ?? this.TreeSelectionSet;
+                this.UpdateSelectedNodesAndImageIds(treeSelection);
+                foreach (SheetInfo sheet in treeSelection)
                 {
                     UiSheet sheetById = this.GetSheetById(sheet.id, sheet.DocName);
                     if (sheetById != null && sheetById.Sheet != null)
