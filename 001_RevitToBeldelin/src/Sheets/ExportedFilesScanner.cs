@@ -76,7 +76,14 @@ namespace RevitToBeldelin.Sheets
                             // throws, the file is never retried.
                             _processedFiles.Add(fileName);
 
-                            ProcessFile(fileName);
+                            try
+                            {
+                                ProcessFile(fileName);
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Write("ExportedFilesScanner: Failed to process {0}: {1}", fileName, ex);
+                            }
 
                             // The counts are copied into locals so the progress task reports the
                             // value from this moment and not a later one. The count includes files
