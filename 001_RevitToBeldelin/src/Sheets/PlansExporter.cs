@@ -1160,6 +1160,7 @@ namespace RevitToBeldelin.Sheets
             catch (Exception ex)
             {
               Log.WriteError("GetListOfPlans2D_0", ex);
+              result = progress.isCanceled ? errorResults : ResultInfo.FromException(ex, nameof(GetListOfPlans2D));
             }
           }
           finally
@@ -1927,6 +1928,9 @@ namespace RevitToBeldelin.Sheets
         {
           Log.Write(@"WARNING sheet '{0}' not exported [{1}]", view.ElementId, ex.Message);
         }
+
+        if (view.SheetImport == null)
+          continue;
 
         var realName = ralveto.Utils.ChangeExtension(Path.Combine(ImageOptionsFilePath,
           ImageExportOptions.GetFileName(docForExport, view.ElementId)), SSheet.IMAGE_EXT);
