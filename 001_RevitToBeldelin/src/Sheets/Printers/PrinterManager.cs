@@ -89,6 +89,10 @@ namespace RevitToBeldelin.Sheets.Printers
                     pm.Apply();
 
                     pm.PrintRange = PrintRange.Select;
+                    if (tmpViewSheetSetting != null)
+                    {
+                        tmpViewSheetSetting.Delete();
+                    }
                     tmpViewSheetSetting = pm.ViewSheetSetting;
                     ViewSet vs2 = new ViewSet();
                     vs2.Insert(viewSheet);
@@ -137,6 +141,11 @@ namespace RevitToBeldelin.Sheets.Printers
                     catch (Exception ex)
                     {
                         Log.Write("Exception : can't save PrinterManager Setup {0}", ex);
+                    }
+
+                    if (File.Exists(pm.PrintToFileName))
+                    {
+                        File.Delete(pm.PrintToFileName);
                     }
 
                     //start print attempt
