@@ -52,8 +52,8 @@ namespace vim.Vimexp2
                 case Units.KILOMETERS:      return 0.0003048;
                 case Units.MILES:           return 0.00018939393939393939;
                 case Units.MICROMETERS:     return 304800.0;
-                case Units.MILS:            return 0.00016457883369330455;
-                case Units.MICROINCHES:     return 12000.0;
+                case Units.MILS:            return 12000.0;
+                case Units.MICROINCHES:     return 12000000.0;
                 default:                    return 1.0;
             }
         }
