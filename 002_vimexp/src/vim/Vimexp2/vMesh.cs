@@ -213,13 +213,13 @@ namespace vim.Vimexp2
 		{
 			float zero_offset = 0.002f;
 
-			double z_min = double.MinValue;
-			double z_max = double.MaxValue;
+			double z_min = double.MaxValue;
+			double z_max = double.MinValue;
 
 			for (int i = 0; i < Positions.Count; i++)
 			{
-				z_min = (z_min > Positions[i].z) ? z_min : Positions[i].z;
-				z_max = (z_max < Positions[i].z) ? z_max : Positions[i].z;
+				z_min = (z_min < Positions[i].z) ? z_min : Positions[i].z;
+				z_max = (z_max > Positions[i].z) ? z_max : Positions[i].z;
 			}
 
 			double new_z_min = z_min - zero_offset;
@@ -511,9 +511,9 @@ namespace vim.Vimexp2
 
 
 			int i1 = 0, i2 = 0;
-		        // When this mesh has 400 points or fewer the loop still steps by tinnedStep, so
-		        // only every 20th point index drives the loop count.
-		        for (int i = 0; i < this.NumPoints; i += tinnedStep)
+		        // When this mesh has 400 points or fewer the loop steps by 1, so every point is
+		        // compared; otherwise every 20th point index drives the loop count.
+		        for (int i = 0; i < this.NumPoints; i += this.UseTinned ? tinnedStep : 1)
 		        {
 			        if (!thisP[i1].AlmostEqual(otherP[i2], epsilon))
 			        {
