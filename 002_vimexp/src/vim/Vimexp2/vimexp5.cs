@@ -638,8 +638,8 @@ namespace vim.Vimexp2
                     try
                     {
                         // A scene without meshes gets only Cancel, and the finally block then
-                        // deletes the file. On cancel, the writer closes without the trailing
-                        // sections.
+                        // deletes the file. On cancel, the result becomes Cancel and the writer
+                        // closes without the trailing sections.
                         if (!IsSceneEmpty)
                         {
                             if (!cancel)
@@ -649,6 +649,10 @@ namespace vim.Vimexp2
                                 file.WriteStatistic(m_writer.BaseStream.Position);
 
                                 m_writer.Flush();
+                            }
+                            else
+                            {
+                                m_result_operation = new ResultInfo(Result.Cancel);
                             }
                         }
                         else
