@@ -277,7 +277,7 @@ namespace vim.Vimexp2
             where T : vMesh, new()
         {
             var start_face_number = 0;
-            var num_faces = maxFacesPerMesh;
+            var num_faces = System.Math.Min(maxFacesPerMesh, total_polys);
 
             // When total_polys is an exact multiple this overestimates by one, and it is used only
             // for messages. For example, 250 faces with a maximum of 100 gives 3 and parts of 100,
@@ -303,8 +303,8 @@ namespace vim.Vimexp2
 
                 start_face_number += num_faces;
 
-                // Relies on total_polys being positive. With zero faces, start_face_number never
-                // equals it again and the loop does not end.
+                // Relies on total_polys not being negative. With zero faces, a single empty part
+                // is created and the loop ends.
                 if (total_polys == start_face_number)
                     break;
 
