@@ -208,42 +208,42 @@ namespace vimexp
 					case 0:
 						throw new IOException("Invalid field id: 0, something went wrong in the stream");
 					case 16:
-						// A known field with an unexpected wire type returns to the loop without
-						// consuming its value, so the next read starts inside that value.
+						// A known field with an unexpected wire type leaves the switch and its
+						// value is skipped below.
 						if(key.WireType != Wire.Fixed32)
-							continue;
+							break;
 						instance.spot_angle = br.ReadSingle();
 						continue;
 					case 17:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						Vector3.DeserializeLengthDelimited(stream, ref instance.light_source_pos);
 						continue;
 					case 18:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						Guid.DeserializeLengthDelimited(stream, ref instance.props_id);
 						continue;
 					case 19:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						instance.authoring_tool_id = ProtocolParser.ReadString(stream);
 						continue;
 					case 20:
 						if(key.WireType != Wire.Varint)
-							continue;
+							break;
 						// The varint is cut to int; values written from a negative int come back
 						// as the same negative value.
 						instance.color_temperature = (int)ProtocolParser.ReadUInt64(stream);
 						continue;
 					case 21:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						instance.model_id.Add(Guid.DeserializeLengthDelimited(stream));
 						continue;
 					case 22:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						if(instance.rotationD == null)
 							instance.rotationD = Matrix3x3d.DeserializeLengthDelimited(stream);
 						else
@@ -350,37 +350,37 @@ namespace vimexp
 						throw new IOException("Invalid field id: 0, something went wrong in the stream");
 					case 16:
 						if(key.WireType != Wire.Fixed32)
-							continue;
+							break;
 						instance.spot_angle = br.ReadSingle();
 						continue;
 					case 17:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						Vector3.DeserializeLengthDelimited(stream, ref instance.light_source_pos);
 						continue;
 					case 18:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						Guid.DeserializeLengthDelimited(stream, ref instance.props_id);
 						continue;
 					case 19:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						instance.authoring_tool_id = ProtocolParser.ReadString(stream);
 						continue;
 					case 20:
 						if(key.WireType != Wire.Varint)
-							continue;
+							break;
 						instance.color_temperature = (int)ProtocolParser.ReadUInt64(stream);
 						continue;
 					case 21:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						instance.model_id.Add(Guid.DeserializeLengthDelimited(stream));
 						continue;
 					case 22:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						if(instance.rotationD == null)
 							instance.rotationD = Matrix3x3d.DeserializeLengthDelimited(stream);
 						else
@@ -482,37 +482,37 @@ namespace vimexp
 						throw new IOException("Invalid field id: 0, something went wrong in the stream");
 					case 16:
 						if(key.WireType != Wire.Fixed32)
-							continue;
+							break;
 						instance.spot_angle = br.ReadSingle();
 						continue;
 					case 17:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						Vector3.DeserializeLengthDelimited(stream, ref instance.light_source_pos);
 						continue;
 					case 18:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						Guid.DeserializeLengthDelimited(stream, ref instance.props_id);
 						continue;
 					case 19:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						instance.authoring_tool_id = ProtocolParser.ReadString(stream);
 						continue;
 					case 20:
 						if(key.WireType != Wire.Varint)
-							continue;
+							break;
 						instance.color_temperature = (int)ProtocolParser.ReadUInt64(stream);
 						continue;
 					case 21:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						instance.model_id.Add(Guid.DeserializeLengthDelimited(stream));
 						continue;
 					case 22:
 						if(key.WireType != Wire.LengthDelimited)
-							continue;
+							break;
 						if(instance.rotationD == null)
 							instance.rotationD = Matrix3x3d.DeserializeLengthDelimited(stream);
 						else
