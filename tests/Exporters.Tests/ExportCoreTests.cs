@@ -132,5 +132,41 @@ namespace Exporters.Tests
                 Assert.NotNull(prj.GetSheet("sheet-1"));
             }
         }
+
+        [Fact]
+        public void SceneUnitScaleOfMilsAndMicroinches()
+        {
+            var desc = new vim.Vimexp2.SceneDescriptor();
+            desc.data.units = vimexp.Units.MILS;
+            Assert.Equal(12000.0, desc.GetUnitScale());
+            desc.data.units = vimexp.Units.MICROINCHES;
+            Assert.Equal(12000000.0, desc.GetUnitScale());
+        }
+
+        [Fact]
+        public void MeshesWithTheSameBoxButOtherPointsAreNotTheSame()
+        {
+            // 40 points on a line; the second mesh swaps points 10 and 11, so the box stays the same.
+            vim.Vimexp2.vMesh Line(bool swap)
+            {
+                var mesh = new vim.Vimexp2.vMesh();
+                for (int i = 0; i < 40; i++)
+                    mesh.AddPoint(swap && i == 10 ? 11 : swap && i == 11 ? 10 : i, 0, 0);
+                mesh.CalculateGuid();
+                return mesh;
+            }
+            Assert.True(Line(false).CompareTinned(Line(false)));
+            Assert.False(Line(false).CompareTinned(Line(true)));
+        }
+
+        [Fact]
+        public void SheetFileNameTakesATitleBlockNameWithBraces()
+        {
+            var sheet = new vim.SSheetImport { number = "A101", name = "Plan", desc = new vim.ObjectDescripData
+            {
+                descriptions = new List<vim.EntryStringString> { new vim.EntryStringString { key = "IDENTITY DATA\u00A0\u00A0\u00A0Assembly: Name", value = "TB {A1}" } }
+            } };
+            Assert.Equal(" - TB {A1} - Sheets - A101 - Plan.png", vimexp.SViewPoints.getSheetImageFileName(sheet, "Sheets", ".png"));
+        }
     }
 }

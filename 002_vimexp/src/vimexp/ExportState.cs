@@ -483,7 +483,7 @@ public class SViewPoints
     string format = " - {0} - {1} - {2}{3}";
     if(!string.IsNullOrEmpty(titleblock_name))
     {
-      format = " - " + titleblock_name + format; 
+      format = " - " + titleblock_name.Replace("{", "{{").Replace("}", "}}") + format; 
     }
     // Number and name are passed through GetValidFileName; the title block name and category are
     // used unchanged.
