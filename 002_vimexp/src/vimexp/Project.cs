@@ -666,7 +666,8 @@ namespace vimexp //-V3064
 
                     // Null entries are hidden scenes, scenes without meshes or cancelled ones;
                     // they are left out of the saved CAD parts.
-                    SaveDocumentAndPartContents(cadPartDescs.Where(item => item != null));
+                    var saveRes = SaveDocumentAndPartContents(cadPartDescs.Where(item => item != null));
+                    if (!saveRes.IsOk) return saveRes;
 
                     OnProgress?.Invoke(progressSettings.tm_commit, null);
                 }
