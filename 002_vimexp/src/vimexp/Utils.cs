@@ -177,12 +177,13 @@ namespace vimexp
 
 				if (stream == null)
 					stream = new MemoryStream();
-                // The stream is not truncated, so if the new JSON is shorter than the old content,
-                // old trailing bytes remain after it.
+                // The stream is truncated after writing, so if the new JSON is shorter than the old
+                // content, no old trailing bytes remain after it.
                 stream.Position = 0;
                 JsonWriter writer = new LitJson.JsonWriter(new StreamWriter(stream, ralveto.Utils.EncodingUTF8));
 				JsonMapper.ToJson(json, writer);
 				writer.TextWriter.Flush();
+				stream.SetLength(stream.Position);
 			}
 			catch (Exception e) {
 				Trace.TraceError("ERROR at writeSiteLocation : {0}", e);
@@ -324,7 +325,7 @@ namespace vimexp
                         suffix = " km";
                     }break;
                     case Units.MICROINCHES: {
-                        scale = 12000;
+                        scale = 12000000;
                         suffix = " ui";
                     }break;
                     case Units.MICROMETERS: {
@@ -336,7 +337,7 @@ namespace vimexp
                         suffix = " mi";
                     }break;
                     case Units.MILS: {
-                        scale = 0.00016457883369330455;
+                        scale = 12000;
                         suffix = " Mils";
                     }break;
                     default: scale = 1;break;
