@@ -93,9 +93,12 @@ namespace DorviLin
         public AppMirrorClient GetApp(Int32 peer_id)
         {
             AppMirrorClient app;
-            // Reads appMap without taking the lock, so it can run at the same moment as router
+            // Reads appMap under the lock, so it cannot run at the same moment as router
             // callbacks that change the map. Returns null for an unknown peer.
-            appMap.TryGetValue(peer_id, out app);
+            lock (this)
+            {
+                appMap.TryGetValue(peer_id, out app);
+            }
             return app;
         }
 
@@ -263,6 +266,7 @@ namespace DorviLin
                 wait_connect = false;
                 appsTmp = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
 
