@@ -50,7 +50,7 @@ namespace ImportFBX
                         Int64 RealPos = 0;
                         while (cont)
                         {
-                            int count = RealPos < length ? accessor.ReadArray(RealPos, bytes, 0, BUFFERSIZE) : 0;
+                            int count = RealPos < length ? accessor.ReadArray(RealPos, bytes, 0, (int)Math.Min(BUFFERSIZE, length - RealPos)) : 0;
 
                             if (count > 0)
                             {
