@@ -104,5 +104,16 @@ namespace Import.FbxRvm.Tests
             Assert.Equal(amazon.lib.Result.E_FAIL, result.res);
             Assert.Contains("doesn't exist", result.info);
         }
+
+        [Fact]
+        public void UnreadableFileAfterAnImportFails()
+        {
+            var first = Load(Args("fbx_first"), WriteModel("tri.fbx", "node Tri", "  v 0 0 0", "  v 1 0 0", "  v 0 1 0", "  f 0 1 2", "end"));
+            Assert.True(first.IsOk, first.ToString());
+
+            var result = Load(Args("fbx_unreadable"), WriteModel("bad.fbx", "no such statement"));
+            Assert.Equal(amazon.lib.Result.E_FAIL, result.res);
+            Assert.Equal("Error parsing FBX file", result.info);
+        }
     }
 }

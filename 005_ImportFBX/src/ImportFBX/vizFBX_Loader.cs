@@ -43,6 +43,8 @@ namespace ImportFBX
                 return new amazon.lib.ResultInfo(Result.E_FAIL, "Scene file doesn't exist : " + fbx_file_path);
 
             m_fbx_path = fbx_file_path;
+            m_scene = null;
+            m_vib_project = null;
             string cur_model_name = System.IO.Path.GetFileName(fbx_file_path);
 
             ImportEntityExport nodesEntities = null;
