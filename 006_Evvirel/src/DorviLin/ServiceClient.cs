@@ -6,7 +6,7 @@ namespace DorviLin
 {
     /// <summary>
     /// Holds the router connection, the master app and the mirrored peer apps. Every field below is
-    /// read and written under lock(this), except in GetApp and the two error properties.
+    /// read and written under lock(this), except in the two error properties.
     /// </summary>
     public class ServiceClient
     {
@@ -75,8 +75,11 @@ namespace DorviLin
         /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
-            appMap.TryGetValue(peer_id, out var app);
-            return app;
+            lock (this)
+            {
+                appMap.TryGetValue(peer_id, out var app);
+                return app;
+            }
         }
 
         /// <summary>
@@ -230,8 +233,8 @@ namespace DorviLin
 
         /// <summary>
         /// Apps are copied and cleared under the lock, then notified outside it. Every app hears
-        /// about every app, itself included: 3 apps give 9 calls. Afterwards the master is no
-        /// longer in apps.
+        /// about every app, itself included: 3 apps give 9 calls. Afterwards apps holds only the
+        /// master.
         /// </summary>
         void router_OnDisconnect()
         {
@@ -243,6 +246,7 @@ namespace DorviLin
 
                 apps2 = new List<AppClient/*!*/>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
 
