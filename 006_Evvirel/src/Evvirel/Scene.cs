@@ -97,9 +97,10 @@ namespace Evvirel
         void ExportSurfaceBody(SurfaceBody sbody, MaterialDesc mat, vim.Transform_d parent_transform)
         {
             // The body's own appearance replaces the passed material when it can be read. If
-            // reading it throws, the passed material is kept, so a null argument then relies on
-            // the appearance being readable.
+            // reading it throws, the passed material is kept; with a null argument the body is
+            // then skipped.
             try { mat = new MaterialDesc(sbody.Appearance); Add(mat); } catch (Exception e) { }
+            if (mat == null) return;
             Mesh m = new Mesh(sbody, mat.Id);
             // Bodies whose mesh is not valid add no entity, mesh or node.
             if (m.isValid)
