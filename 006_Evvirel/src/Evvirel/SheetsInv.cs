@@ -97,10 +97,18 @@ namespace Evvirel
             // The file name is resolved against the active document's folder.
             string file_path = System.IO.Path.GetDirectoryName(m_appSite.Application.ActiveDocument.FullDocumentName);
             Inventor.DrawingDocument drawDoc = null;
+            bool wasOpen = false;
             try
             {
                 file_name = System.IO.Path.Combine(file_path, file_name);
-                // Opened without showing it, and closed without saving in the finally block.
+                foreach (Inventor.Document openDoc in m_appSite.Application.Documents)
+                {
+                    if (string.Equals(openDoc.FullFileName, file_name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        wasOpen = true;
+                    }
+                }
+                // Opened without showing it, and closed without saving in the finally block unless it was already open.
                 drawDoc = m_appSite.Application.Documents.Open(file_name, false) as Inventor.DrawingDocument;
                 // Create the translator AddIn  
                 Inventor.TranslatorAddIn oPDFAddIn;
@@ -178,7 +186,7 @@ namespace Evvirel
             }
             finally
             {
-                if (drawDoc != null)
+                if (drawDoc != null && !wasOpen)
                 {
                     drawDoc.Close(false);
                 }
