@@ -154,6 +154,7 @@ namespace Evvirel
         {
             if (_makeResult)
                 return;
+            _makeResult = true;
             DialogResult = res;
         }
 
@@ -353,8 +354,8 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// Children are visited before their parent. A node is checked when its name resolves to a
-        /// sheet whose id is in the saved selection.
+        /// Children are visited before their parent. A node is checked when it holds a sheet whose
+        /// id is in the saved selection.
         /// </summary>
         private void CheckRecursive(ObservableCollection<Node> items, List<string> prevSelected)
         {
@@ -366,7 +367,7 @@ namespace Evvirel
                     CheckRecursive(item.Children, prevSelected);
                 if (item != null)
                 {
-                    vim.SSheet sheet = GetSheetByName(Sheets, item.Text);
+                    vim.SSheet sheet = item.Sheet;
                     if (sheet != null)
                     {
                         if (prevSelected.Exists(x => x == sheet.guid))
