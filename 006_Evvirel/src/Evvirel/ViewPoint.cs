@@ -45,7 +45,7 @@ namespace Evvirel
                     {
                         camera_transform.position = new vim.Vector3d() { x = -camera.Eye.X / scale, y = camera.Eye.Y / scale, z = camera.Eye.Z / scale};
                         camera_transform.forward = new vim.Vector3() { x = -(float)forw.X, y = (float)forw.Y, z = (float)forw.Z };
-                        camera_transform.up = new vim.Vector3() { x = (float)camera.UpVector.X, y = (float)camera.UpVector.Y, z = -(float)camera.UpVector.Z };
+                        camera_transform.up = new vim.Vector3() { x = -(float)camera.UpVector.X, y = (float)camera.UpVector.Y, z = (float)camera.UpVector.Z };
                     }
                     else
                     {
