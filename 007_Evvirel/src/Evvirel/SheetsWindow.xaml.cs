@@ -145,13 +145,14 @@ namespace Evvirel
                     if (lastCheckedNode == node || node.Children.Count > 0) 
                         return;
 
-                    // Shift range: both leaves must have exactly one parent, and that parent is
-                    // taken from the last node. Every sibling between the two indices, inclusive,
+                    // Shift range: both leaves must have exactly one parent, and the same one.
+                    // Every sibling between the two indices, inclusive,
                     // gets the state of the node just clicked. The range anchor is not moved.
                     if (ShiftPressed)
                     if (lastCheckedNode != null)
                     if (lastCheckedNode.Parent.Count == node.Parent.Count)
                     if (node.Parent.Count == 1)
+                    if (lastCheckedNode.Parent[0] == node.Parent[0])
                     {
                         Node parent = lastCheckedNode.Parent[0];
                         int lastIndex = parent.Children.IndexOf(lastCheckedNode);
@@ -293,9 +294,7 @@ namespace Evvirel
 
                 if (it != null)
                 {
-                    // The match is by display name, so two sheets with the same name resolve to
-                    // the first one found, and that sheet's guid decides for both.
-                    var sheet = GetSheetByName(Sheets, it.Text);
+                    var sheet = it.Sheet;
                     if (sheet != null)
                         if (prevSelected.Exists(x => x == sheet.guid))
                             it.IsChecked = true;
