@@ -47,6 +47,10 @@ namespace Evvirel
 
         private const string PDFRenderPlugin = "PDFRenderPlugin.dll";
 
+        // Kept for the life of the process because native code holds these callbacks.
+        private static readonly GetClockTickDelegate clockTickCallback = new GetClockTickDelegate(Dummy);
+        private static readonly LogFuncDelegate logCallback = new LogFuncDelegate(Log);
+
         /// <summary>
         /// Candidate page sizes, each stored with x &gt;= y; GuessPageSize tries both orientations.
         /// The last entry is returned when nothing fits.
@@ -307,7 +311,7 @@ namespace Evvirel
                     var rendererPathEnv = Path.Combine(Utils.GetEvvirelLocation(), @"Viewer\Evvirel_Data\Plugins\");
                     int num1 = 0;
                     int num2 = 0;
-                    Lib_Init(224, 175, new GetClockTickDelegate(Dummy), null, new LogFuncDelegate(Log));
+                    Lib_Init(224, 175, clockTickCallback, null, logCallback);
                     if (Lib_Parse_CStr(MarshalStringToNative(sheetPath, handleStringBuffer), ref handle, ref num1, ref num2) == 0)
                     {
                         IntPtr pageHandle = IntPtr.Zero;
