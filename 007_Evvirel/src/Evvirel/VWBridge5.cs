@@ -509,6 +509,8 @@ namespace Evvirel
       // The bar registers a cancel listener and clears itself through this owner when End is
       // called.
       exportProgress = new ProgressBar(this, answer, progress);
+      try
+      {
       m_export = new Export(export_args, exportProgress);
       m_export.Init();
 
@@ -582,6 +584,20 @@ namespace Evvirel
       // Hands the export settings to the host, which then drives the OnMesh, OnSheets and OnFinish
       // callbacks.
       m_exportCallback(jo.ToJson());
+      }
+      catch(System.Exception ex)
+      {
+        string s = ex.ToString();
+        DorviLin.SLog.Write(s);
+        // A bar that has not been ended means no answer was sent yet.
+        if(exportProgress != null)
+        {
+          exportProgress = null;
+          answer(
+            vim.ExportArgs.SerializeToBytes(
+              new vim.ExportArgs() { res = -3, error_message = s }));
+        }
+      }
     }
     public void OnGetViews(
         DorviLin.AppCommon from, byte[] data, System.Action<byte[]> answer)
