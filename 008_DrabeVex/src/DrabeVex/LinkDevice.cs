@@ -208,7 +208,6 @@ namespace DrabeVex
           Log.Write("LinkDevice: Closed.");
           handle.Dispose();
           handle = null;
-          udid = null;
         }
       }
     }
