@@ -85,7 +85,7 @@ namespace DrabeVex
                     else
                     {
                         path = res;
-                        if (res.StartsWith("\\\\"))
+                        if (res != null && res.StartsWith("\\\\"))
                         {
                             update_info();
                         }
