@@ -28,10 +28,21 @@ namespace BribeRo
                 answer(Evvirel.Clashes.ExportProtocolResponse.SerializeToBytes(resErr));
                 return;
             }
-            // The exporter is stored before StartToExcel runs. If StartToExcel throws, the field
-            // stays set and later start requests are refused until a finish step clears it.
+            // The exporter is stored before StartToExcel runs. If StartToExcel throws or reports an
+            // error, the field is cleared so a later start request can be accepted.
             Exporter = new ExcelExporter();
-            var res = Exporter.StartToExcel(reqArg);
+            Evvirel.Clashes.ExportProtocolResponse res;
+            try
+            {
+                res = Exporter.StartToExcel(reqArg);
+            }
+            catch (Exception ex)
+            {
+                amazon.lib.Log.WriteError("ClashesToExcel", ex);
+                res = new Evvirel.Clashes.ExportProtocolResponse { Status = Evvirel.Clashes.ExportProtocolStatus.Error, ErrorMessage = ex.Message };
+            }
+            if (res.Status == Evvirel.Clashes.ExportProtocolStatus.Error)
+                Exporter = null;
             var resb = Evvirel.Clashes.ExportProtocolResponse.SerializeToBytes(res);
             answer(resb);
         }
