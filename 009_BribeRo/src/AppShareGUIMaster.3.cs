@@ -188,8 +188,13 @@ namespace BribeRo
             {
                 await MultiImport(request).ContinueWith((t) =>
                 {
-                    // t.Result throws again if MultiImport faulted, and in that case no answer is
-                    // sent.
+                    // If MultiImport faulted, the error is logged and answered as an error.
+                    if (t.IsFaulted)
+                    {
+                        SLog.Error(t.Exception.ToString());
+                        answer.Invoke(new Response() { Status = ResultStatus.Error, Message = t.Exception.ToString() }.Serialize());
+                        return;
+                    }
                     answer.Invoke(t.Result.Serialize());
                 });
             });
@@ -202,6 +207,12 @@ namespace BribeRo
             {
                 await MultiScheduling(request).ContinueWith((t) =>
                 {
+                    if (t.IsFaulted)
+                    {
+                        SLog.Error(t.Exception.ToString());
+                        answer.Invoke(new Response() { Status = ResultStatus.Error, Message = t.Exception.ToString() }.Serialize());
+                        return;
+                    }
                     answer.Invoke(t.Result.Serialize());
                 });
             });
@@ -687,6 +698,17 @@ namespace BribeRo
 
 
         #region Clipboard
+        private static int DibColorTableSize(BITMAPINFOHEADER h)
+        {
+            int colors = (int)h.biClrUsed;
+            if (colors == 0 && h.biBitCount <= 8)
+                colors = 1 << h.biBitCount;
+            int size = colors * 4;
+            // BI_BITFIELDS with a plain info header stores three colour masks after it.
+            if (h.biCompression == 3 && h.biSize == 40)
+                size += 12;
+            return size;
+        }
         /// <summary>
         /// Returns null when the clipboard holds no DIB stream. The reader then answers with null
         /// instead of PNG bytes.
@@ -714,7 +736,7 @@ namespace BribeRo
                     bfSize = fileSize,
                     bfReserved1 = 0,
                     bfReserved2 = 0,
-                    bfOffBits = fileHeaderSize + infoHeaderSize + infoHeader.biClrUsed * 4
+                    bfOffBits = fileHeaderSize + infoHeaderSize + DibColorTableSize(infoHeader)
                 });
                 var bitmapStream = new System.IO.MemoryStream();
                 // Only the first fileHeaderSize bytes of the converted header are written, so the
