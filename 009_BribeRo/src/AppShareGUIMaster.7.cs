@@ -87,6 +87,7 @@ namespace BribeRo
                     if (!keepBranch)
                         THIS.doDeleteBranch(project);
                     project.Dispose();
+                    project = null;
                 }
                 if (lockDBProgress != null)
                 {
@@ -276,7 +277,7 @@ namespace BribeRo
                                         // Renew discards the chosen project and goes back to
                                         // selection; otherwise a region mismatch ends the export
                                         // as a user cancel.
-                                        if (resShowRegion.renew) { state = State.SelectProjectNewOrExist; }
+                                        if (resShowRegion.renew) { state = State.SelectProjectNewOrExist; break; }
                                         else { return new ResultExport(App.ResultExt.UserCancel); }
                                     }
                                 }
