@@ -577,13 +577,17 @@ namespace BribeRo
                                 else
                                 {
                                     // The record is rewritten only when the positioning chosen in
-                                    // the link tab differs from the stored one.
+                                    // the link tab differs from the stored one. The tab lists the
+                                    // plugin's positionings, then the CAD's custom ones.
+                                    var pluginPositionings = HostApp.PluginPositioningEnum(cadHostId);
+                                    int selectedPositioning = (int) (resShowLink.selectedPositioningTypeIndex < pluginPositionings.Count()
+                                        ? pluginPositionings.ElementAt(resShowLink.selectedPositioningTypeIndex) : PositioningType.Custom);
                                     if (Mode == LinkTab.Mode.UseThisModelsCoordinates
                                         && switchbackLinkLocalRecord != null
-                                        && switchbackLinkLocalRecord.Positioning != resShowLink.selectedPositioningTypeIndex)
+                                        && switchbackLinkLocalRecord.Positioning != selectedPositioning)
                                     {
-                                        Log.Write($"Update positioning in SwitchbackLink: {switchbackLinkLocalRecord.Positioning} -> {resShowLink.selectedPositioningTypeIndex}");
-                                        switchbackLinkLocalRecord.SetPositioning(resShowLink.selectedPositioningTypeIndex);
+                                        Log.Write($"Update positioning in SwitchbackLink: {switchbackLinkLocalRecord.Positioning} -> {selectedPositioning}");
+                                        switchbackLinkLocalRecord.SetPositioning(selectedPositioning);
 
                                         switchbackLinkLocal.SwitchbackLinkLocalRecord = SwitchbackLinkLocalRecord.SerializeToBytes(switchbackLinkLocalRecord);
                                         project.InsertOrReplaceSwitchbackLinkLocal(switchbackLinkLocal);
