@@ -202,7 +202,7 @@ namespace BribeRo {
                                     if (commit && !newSettings.commit) {
                                         commit = false;
                                     }
-                                    if (exportParams != null && !newSettings.export_params.SameAs(exportParams)) {
+                                    if (exportParams != null && (newSettings.export_params == null || !newSettings.export_params.SameAs(exportParams))) {
                                         exportParams = null;
                                     }
                                 }
@@ -248,6 +248,7 @@ namespace BribeRo {
                                     move.import_local.days_of_week = UpdatedSettings.days_of_week;
                                     move.import_local.time_of_day = UpdatedSettings.time_of_day;
                                     move.import_local.commit = UpdatedSettings.commit;
+                                    move.import_local.export_params ??= new vim.ExportParams();
                                     move.import_local.export_params.SetScheduledParams(UpdatedSettings.export_params);
 
                                     // Need to enforce import scheduler
