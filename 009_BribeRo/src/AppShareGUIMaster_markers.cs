@@ -385,6 +385,7 @@ namespace BribeRo
           Statistic.Add(vim.StatActionType.STAT_SYNC_MARKERS_HOST, 0, options);
           var res = Marker.api.OpenProject(project.GetProjectReference(), project, false);
           if(!res.IsOk) {
+            if(lockProgress != null) lockProgress.CancelRequest();
             ResultInfo addResInfo = new ResultInfo(res.res, "Can't open markers project");
             DorviLin.SLog.Write(addResInfo.ToString());
             answer(RPC.Result.Ok, addResInfo, -1);
