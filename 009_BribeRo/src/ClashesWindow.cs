@@ -682,6 +682,7 @@ namespace BribeRo
         bool tclashes_update_preview_ignore;
         bool tclashes_box_height_as_level_ignore;
         bool Tclashes_box_slider_ignore;
+        int tclashes_update_preview_index;
 
         public void tclashes_ButtonEnableAll(bool enable)
         {
@@ -2051,6 +2052,7 @@ namespace BribeRo
                         sheet = _SH,
                         clash = _C,
                     });
+                    m.Selections = _S;
                     m.Title = marker.title;
                     m.StatusExtend = new Marker.StatusExt((Marker.StatusEnum)marker.status, true);
                     m.Priority = (Marker.PriorityEnum)marker.priority;
@@ -2553,6 +2555,7 @@ namespace BribeRo
                     // markers of its own test. clash_link writes pair.data and fields on the row,
                     // and disjoint tests keep those sets apart, assuming an old test GUID is not
                     // shared between two entries.
+                    tclashes_update_preview_index = tclashes_update_preview.SelectedIndex;
                     var actions = new Task[lstTests2Match.Count];
                     for (int i = 0; i < lstTests2Match.Count; i++)
                     {
@@ -3408,7 +3411,7 @@ namespace BribeRo
         /// </summary>
         private bool isUpdateSnapshot(Marker loaded, bool sync)
         {
-            switch (tclashes_update_preview.SelectedIndex)
+            switch (CheckAccess() ? tclashes_update_preview.SelectedIndex : tclashes_update_preview_index)
             {
                 case 0: // If clash changed
                     break;
