@@ -659,8 +659,10 @@ using ProjectParams = ralveto.ProjectParams;
 		/// </summary>
 		class OptionsTask {
 			Project.Cad cad;
+			ProjectReference prjRef;
 			public OptionsTask(Project.Cad cad) {
 				this.cad = cad;
+				this.prjRef = cad.project.GetProjectReference();
 			}
 
 			DorviLin.AppCadMirrorClient appCad = null;
@@ -671,7 +673,7 @@ using ProjectParams = ralveto.ProjectParams;
 			/// </summary>
 			void tryLoadingCad(DateTime startLoading) {
 				if (string.Equals(appCad.documentActive, cad.import_local.cad_file_path, StringComparison.InvariantCultureIgnoreCase)) {
-					var prjRef = cad.project.GetProjectReference();
+					var prjRef = this.prjRef;
 					DorviLin.MsgArg arg = new DorviLin.MsgArg() {
 						asStrings = new DorviLin.MsgStrings {
 							list = new System.Collections.Generic.List<string> {
@@ -786,12 +788,12 @@ using ProjectParams = ralveto.ProjectParams;
 
 		/// <summary>
 		/// Toggles the row's day in days_exclude. An empty list is stored as null, and the change
-		/// is saved. The skip state is read from the selected row, so callers for other rows rely
-		/// on that row being selected.
+		/// is saved. The skip state is read from the given row and its CAD.
 		/// </summary>
 		void SkipTask(UITask task, Project.Cad cadOfTask) {
 			DateTime last_marker = task.date_day;
-			if (SelectedTaskIsSkipped()) {
+			bool isSkipped = cadOfTask.import_local.days_exclude != null && cadOfTask.import_local.days_exclude.Any(dt => new DateTime(dt) == last_marker);
+			if (isSkipped) {
 				for (int i = 0, C = cadOfTask.import_local.days_exclude.Count; i < C; ++i) {
 					if (new DateTime(cadOfTask.import_local.days_exclude[i]) == last_marker) {
 						cadOfTask.import_local.days_exclude.RemoveAt(i);
@@ -857,6 +859,9 @@ using ProjectParams = ralveto.ProjectParams;
 
 		void onUpdateProgress(ralveto.ProgressAsyncInterface _progressa) {
 			Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => {
+				if (this.progressa == null) {
+					return;
+				}
 				var info = this.progressa.Get(out string label);
 				if (info < 0) {
 					info = 0;
@@ -1201,7 +1206,7 @@ using ProjectParams = ralveto.ProjectParams;
 				if (task.isDelayed) {
 					var cadOfTask = GetCadForTask(task);
 					if (cadOfTask != null) {
-						// SkipTask reads the skip state of the selected row, not of this task.
+						// SkipTask reads the skip state of this task.
 						SkipTask(task, cadOfTask);
 						cadOfTask.project.Dispose();
 					}
