@@ -311,7 +311,7 @@ namespace BribeRo
         private void Export_Click(object sender, RoutedEventArgs e)
         {
             Microsoft.Win32.SaveFileDialog saveFileDialog = new Microsoft.Win32.SaveFileDialog();
-            saveFileDialog.DefaultExt = ".synco";
+            saveFileDialog.DefaultExt = ".vimclashopt";
             saveFileDialog.Filter = "Options File (*.vimclashopt)|*.vimclashopt;";
             // Cancelling returns before any file is created. File.Create overwrites an existing
             // file with the same name.
