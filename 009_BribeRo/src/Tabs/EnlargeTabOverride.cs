@@ -24,6 +24,7 @@ namespace BribeRo.Tabs
         private void EnlargeTab_OnLoaded(object sender, RoutedEventArgs e)
         {
             parentWindow = Window.GetWindow(tab);
+            tab.IsVisibleChanged -= ActualizeTabResizability;
             tab.IsVisibleChanged += ActualizeTabResizability;
         }
 
@@ -41,6 +42,7 @@ namespace BribeRo.Tabs
             if (bIsHidden == mode)
             {
                 var size = new Size(parentWindow.Width, parentWindow.Height);
+                defaultSize = size;
                 parentWindow.Width = targetSize.Width;
                 parentWindow.Height = targetSize.Height;
                 parentWindow.Left -= (parentWindow.Width - size.Width) / 2;
@@ -48,9 +50,11 @@ namespace BribeRo.Tabs
             }
             else
             {
-                // defaultSize is never assigned in this class, so it stays (0,0).
+                // defaultSize holds the window size saved when the tab was last shown.
                 parentWindow.Left += (parentWindow.Width - defaultSize.Width) / 2;
                 parentWindow.Top += (parentWindow.Height - defaultSize.Height) / 2;
+                parentWindow.Width = defaultSize.Width;
+                parentWindow.Height = defaultSize.Height;
             }
         }
 
