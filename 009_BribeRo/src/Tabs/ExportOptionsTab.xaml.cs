@@ -111,6 +111,10 @@ namespace BribeRo.Tabs
             {
                 ExportViewpointsCheckBox.IsEnabled = false;
             }
+            else
+            {
+                ExportViewpointsCheckBox.IsEnabled = true;
+            }
             ExportRoomsCheckBox.IsChecked = ExportParams.rooms;
             ExportAreasCheckBox.IsChecked = ExportParams.areas;
             ExportGridsCheckBox.IsChecked = ExportParams.grids;
@@ -364,7 +368,7 @@ namespace BribeRo.Tabs
                 return;
 
             double val;
-            double.TryParse(input.Text, out val);
+            double.TryParse(input.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentUICulture, out val);
             // An entry that fails to parse becomes "0". Valid entries are rewritten in the UI
             // culture's format.
             input.Text = val.ToString(CultureInfo.CurrentUICulture);
