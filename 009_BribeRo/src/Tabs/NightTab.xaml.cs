@@ -462,10 +462,9 @@ namespace BribeRo.Tabs
                 {
                     ExportTexturesCheckBox.Visibility = Visibility.Collapsed;
                 }
-
-                night_suppress_popup.IsChecked = ExportParams.night_suppress_all_popups;
             }
 
+            night_suppress_popup.IsChecked = ExportParams.night_suppress_all_popups;
             night_suppress_popup.Visibility = HostApp.IsPluginSupportSuppressionOfModelErrors(hostAppId) ? Visibility.Visible : Visibility.Collapsed;
 
             if (hostAppId == HostApp.Id.DYNAMO_SANDBOX)
