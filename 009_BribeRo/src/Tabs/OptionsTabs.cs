@@ -79,7 +79,7 @@ namespace BribeRo.Tabs
 			    else
 			    {
 				    // no match, select the first view
-				    if (exportViewsAndWorksets.views.Count > 0)
+				    if (newExportViews.views.Count > 0)
 				    {
 					    comboBox.SelectedIndex = 0;
 				    }
