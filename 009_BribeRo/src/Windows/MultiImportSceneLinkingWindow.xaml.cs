@@ -49,7 +49,7 @@ namespace BribeRo.Windows
         public Task<List<ImportFileMappingItem>> ShowWindow(List<MappedCad> cadList, List<ImportFileMappingItem> filesToCadsMapping, CancellationToken cancellationToken)
         {
             _tcs = new TaskCompletionSource<List<ImportFileMappingItem>>();
-            cancellationToken.Register(Close);
+            cancellationToken.Register(() => Dispatcher.BeginInvoke(new Action(Close)));
 
             SignButton.updateProperties();
 
