@@ -284,6 +284,7 @@ namespace BribeRo
 
         private void TextFilter_TextChanged(object sender, TextChangedEventArgs e)
         {
+            m_lastSelectedIndex = -1;
             VisibilityFilterUpdate();
             HandleCheck(null, null);
         }
