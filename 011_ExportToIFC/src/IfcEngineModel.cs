@@ -550,6 +550,7 @@ namespace ExportToIFC {
             for (int j = 0; j < polyGrid.Count; j++) {
                 var curGrid = polyGrid[j];
                 var nextGrid = j + 1 < polyGrid.Count ? polyGrid[j + 1] : null;
+                var prevGrid = j > 0 ? polyGrid[j - 1] : null;
 
                 // The start is a tip when the next segment touches it at neither end. The last
                 // segment always counts as a tip at both ends.
@@ -560,6 +561,11 @@ namespace ExportToIFC {
                 // Printing as [potential point (else skip)] [new point], ensuring no duplicate edges are made
                 if (isTip && !isStartTip) {
                     first = false;
+                }
+                // The last segment starts from the end it shares with the previous segment.
+                if (nextGrid is null) {
+                    first = prevGrid is null ||
+                            prevGrid.start.AlmostEqual(curGrid.start, 0.001f) || prevGrid.end.AlmostEqual(curGrid.start, 0.001f);
                 }
 
                 // Chained segments a→b and b→c give the points a, b and c.

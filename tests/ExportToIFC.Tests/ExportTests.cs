@@ -35,6 +35,7 @@ namespace ExportToIFC.Tests
         {
             readonly TestEntityExport props;
             public readonly List<int> Elements = new List<int>();
+            public List<vim.GridDef> Grids = new List<vim.GridDef>();
 
             public TwoLevelScene(vimexp.Project.SceneStorageDesc sc, TestEntityExport props) : base(sc)
             {
@@ -59,7 +60,7 @@ namespace ExportToIFC.Tests
                 var levels = new vim.LevelDefCollection { levels = new List<vim.LevelDef> {
                     new vim.LevelDef { id = "1", name = "Level 1", elevation = 0 },
                     new vim.LevelDef { id = "2", name = "Level 2", elevation = 10 } } };
-                Add("grids", levels, new vim.GridDefCollection { grids = new List<vim.GridDef>() });
+                Add("grids", levels, new vim.GridDefCollection { grids = Grids });
 
                 StartCategory("Walls", 1, out int category);
                 foreach (var (name, level) in new[] { ("Wall A", "Level 1"), ("Wall B", "Level 2"), ("Wall C", "Level 1") })
@@ -175,7 +176,7 @@ namespace ExportToIFC.Tests
 
         // The project the exporter reads: exported by vimexp, its part converted (what the core leaves) and
         // registered by the scene processor in a draft revision. Returns the draft revision.
-        static int MakeProject(string folderName)
+        static int MakeProject(string folderName, List<vim.GridDef> grids = null)
         {
             int revisionId, documentId;
             using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folderName)))
@@ -190,6 +191,8 @@ namespace ExportToIFC.Tests
                 entityId => project.nodesEntities.ExportCategoryAttributes(entityId, "Model", "Model"));
             project.nodesEntities.DoneEntity();
             var scene = new TwoLevelScene(part, new TestEntityExport(part.EntityStorage));
+            if (grids != null)
+                scene.Grids = grids;
             scene.Fill();
             Assert.True(scene.Close(false).IsOk);
             Assert.True(project.Close().IsOk);
@@ -319,6 +322,45 @@ namespace ExportToIFC.Tests
             }
             Assert.False(Directory.Exists(outDir));
             Assert.Empty(Directory.GetFiles(workingFolder, "*.ifc", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void AGridAxisWhoseFirstSegmentRunsBackwardsIsOnePolyline()
+        {
+            // axis A: 10 ft back to 0, then 10 ft on to 20 ft; the polyline goes 0, 10, 20 ft (in metres)
+            var grids = new List<vim.GridDef>
+            {
+                new vim.GridDef { name = "A", start = new vim.Vector3 { x = 10 }, end = new vim.Vector3 { x = 0 } },
+                new vim.GridDef { name = "A", start = new vim.Vector3 { x = 10 }, end = new vim.Vector3 { x = 20 } },
+            };
+            int draft = MakeProject("ifc", grids);
+            var outDir = Path.Combine(workingFolder, "grid");
+            Directory.CreateDirectory(outDir);
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("ifc"), readOnly: true))
+            {
+                prj.Prj4_SelectRevisonById(draft);
+                Assert.Equal(1, Program.Export(prj, new vim.ArgsExportIFC { ifc_path = outDir, ifc_type = (int)vim.ArgsExportIFC.IFCType.IFC_4 }, null));
+            }
+
+            var text = File.ReadAllText(Assert.Single(Directory.GetFiles(outDir)));
+            var lengths = Id(text, @"=IFCPOLYLINE\(\(([^)]*)\)\);").Split(',')
+                .Select(p => Id(text, $@"{p}=IFCCARTESIANPOINT\(\(([^)]*)\)\);").Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)))
+                .Select(v => Math.Round(Math.Sqrt(v.Sum(c => c * c)), 4));
+            Assert.Equal(new[] { 0, 3.048, 6.096 }, lengths);
+        }
+
+        [Fact]
+        public void AMappingFileWithoutRulesOrConditionsIsRead()
+        {
+            var obj = new vimed.HierarchyObject(new ralveto.db.Hierarhy()) { props = new List<ralveto.Project.Props5.AttribValue>() };
+            var path = Path.Combine(workingFolder, "mapping.txt");
+            // a file that only sets SkipTyping maps nothing
+            File.WriteAllText(path, "{ \"SkipTyping\": false }");
+            Assert.False(IfcTypeMappingFile.FromFile(path).TryGetTypeFor(obj, out _));
+            // a rule without conditions maps every object that reaches it
+            File.WriteAllText(path, "{ \"TypeMappings\": [ { \"IfcType\": \"IfcWall\" } ] }");
+            Assert.True(IfcTypeMappingFile.FromFile(path).TryGetTypeFor(obj, out var type));
+            Assert.Equal("IfcWall", type);
         }
     }
 }
