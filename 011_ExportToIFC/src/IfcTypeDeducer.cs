@@ -492,7 +492,7 @@ namespace ExportToIFC
         /// </summary>
         public bool Satisfied(IObject o)
         {
-            foreach (var c in Conditions)
+            foreach (var c in Conditions ?? Enumerable.Empty<PropertyCondition>())
             {
                 if(!c.Satisfied(o)) return false;
             }
@@ -528,7 +528,7 @@ namespace ExportToIFC
         /// </summary>
         public bool TryGetTypeFor(IObject obj, out string mappedType)
         {
-            foreach (var mapping in TypeMappings)
+            foreach (var mapping in TypeMappings ?? Enumerable.Empty<TypeMapping>())
             {
                 if (mapping.Satisfied(obj))
                 {
