@@ -68,7 +68,7 @@ namespace vimed
                     if (storage.scene3Def.point_cloud_js != null && storage.scene3Def.point_cloud_js.content_hash != 0)
                     {
                         Log.Warning($"{node.DisplayName} is a Point Cloud. Currenlty it is not supported by ExportToIFC");
-                        return;
+                        continue;
                     }
 
                     reader.ProcessCadPart(cadPart, scene);
