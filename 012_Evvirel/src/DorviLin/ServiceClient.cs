@@ -82,12 +82,15 @@ namespace DorviLin
 		}
 
 		/// <summary>
-		/// Reads appMap without taking the lock, unlike the other accessors.
+		/// Reads appMap under the lock, like the other accessors.
 		/// </summary>
 		public AppMirrorClient GetApp(int peer_id)
 		{
-			appMap.TryGetValue(peer_id, out var v);
-			return v;
+			lock (this)
+			{
+				appMap.TryGetValue(peer_id, out var v);
+				return v;
+			}
 		}
 
 		/// <summary>
@@ -235,6 +238,7 @@ namespace DorviLin
 				wait_connect = false;
 				sil = new List<AppClient>(apps);
 				apps.Clear();
+				apps.Add(appMaster);
 				appMap.Clear();
 			}
 			foreach (var o in sil)
