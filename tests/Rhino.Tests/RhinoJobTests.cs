@@ -110,6 +110,22 @@ namespace RhinoPlugin.Tests
         }
 
         [Fact]
+        public void BumpTextureIsExportedWithItsMaterial()
+        {
+            var doc = RhinoHost.House(workingFolder);
+            var wall = doc.Objects.Single(o => o.Name == "Wall");
+            var stone = new Material { Name = "Stone" };
+            stone.SetBumpTexture(File("stone_bump.jpg", "jpeg bytes"));
+            wall.Attributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
+            wall.Attributes.MaterialIndex = doc.Materials.Add(stone);
+
+            Assert.Equal(0, Export("bump").res);
+
+            var scene = Scene("bump", out _);
+            Assert.Equal(Assert.Single(scene.textures).id, scene.materials.Single(m => m.name == "Stone").bump_map_id);
+        }
+
+        [Fact]
         public void OnlySelectedExportsTheSelectionAndEverythingWhenNothingIsSelected()
         {
             var doc = RhinoHost.House(workingFolder);
@@ -202,6 +218,7 @@ namespace RhinoPlugin.Tests
         [InlineData(UnitSystem.Inches, vimexp.Units.INCHES, 12.0)]
         [InlineData(UnitSystem.Meters, vimexp.Units.METERS, 0.3047999902464003)]
         [InlineData(UnitSystem.Feet, vimexp.Units.FEET, 1.0)]
+        [InlineData(UnitSystem.Microinches, vimexp.Units.MICROINCHES, 12000000.0)]
         public void SceneUnitsFollowTheModelUnits(UnitSystem units, vimexp.Units expected, double unitsPerFoot)
         {
             RhinoHost.House(workingFolder).ModelUnitSystem = units;

@@ -163,6 +163,7 @@ namespace Evvirel
                         }
 
                         data.bumpamount = 0.9f;
+                        Export.GetScene().Add(textDesc);
                     }
                 }
             }
