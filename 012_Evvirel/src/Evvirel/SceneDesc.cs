@@ -50,7 +50,7 @@ namespace Evvirel
                     break;
                 case UnitSystem.Microinches:
                     data.units = vimexp.Units.MICROINCHES;
-                    m_scale = 12000.0;
+                    m_scale = 12000000.0;
                     break;
                 case UnitSystem.Microns:
                     data.units = vimexp.Units.MICROMETERS;
