@@ -24,11 +24,15 @@ public class ActivityHost : MonoBehaviour
         {
             currentRoutingSlip = routingSlips.Dequeue();
             Debug.Log($"Processing currentRoutingSlip ");
-            // A slip that is already completed is dropped, but currentRoutingSlip stays set.
-            // Nothing then clears it, so the queue stops.
+            // A slip that is already completed is dropped, and currentRoutingSlip is cleared
+            // so the queue moves on.
             if (!currentRoutingSlip.IsCompleted)
             {
                 StartCoroutine(currentRoutingSlip.Process(this, OnRoutingSlipFinishExecution));
+            }
+            else
+            {
+                currentRoutingSlip = null;
             }
         }
     }
