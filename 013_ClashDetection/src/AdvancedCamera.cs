@@ -207,7 +207,7 @@ public class AdvancedCamera : MonoBehaviour
         set
         {
             if (!ignoreCollisions && superSphere.isCollidesWithAny && _constantSpeedFactor > superSphere.maxSpeedFactorWithCollisions)
-                superSphere.maxSpeedFactorWithCollisions = value;
+                _constantSpeedFactor = value;
             else
                 _constantSpeedFactor = value;
         }
@@ -1255,7 +1255,7 @@ public class AdvancedCamera : MonoBehaviour
         {
             Vector3 p;
             if (_collisionSide)
-                p = _collisionPlane.normal;
+                p = -_collisionPlane.normal;
             else
                 p = -_collisionPlane.normal;
 
