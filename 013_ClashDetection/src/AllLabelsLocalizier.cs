@@ -53,4 +53,10 @@ public class AllLabelsLocalizier:MonoBehaviour
             }
         }
     }
+
+    void OnDestroy()
+    {
+        if (keys != null)
+            LocalizationImpl.Instance.OnLanguageWasChanged -= InstanceOnLanguageChanged;
+    }
 }
