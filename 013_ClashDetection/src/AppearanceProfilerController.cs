@@ -795,8 +795,8 @@ public class AppearanceProfilerController : MonoBehaviour
 
 
     /// <summary>
-    /// Flag, prune and elements-only handlers are added on each call and never removed here, so
-    /// they build up on the shared component.
+    /// Flag, prune and elements-only handlers of an earlier call are dropped before this call adds
+    /// its own, so only the presenter opened last is changed.
     /// </summary>
     void BuildSettingsDropdown(IVisualOperation presenter)
     {
@@ -813,6 +813,7 @@ public class AppearanceProfilerController : MonoBehaviour
         if (presenter is PropertyConditionPresenter propCondition)
         {
             viewer.DropdownOptionsPropCondFlagComponent.SetIsActive(true);
+            viewer.DropdownOptionsPropCondFlagComponent.OnClose();
             viewer.DropdownOptionsPropCondFlagComponent.OnToggleFlag += (flag) => Settings_OnToggleFlag_Handler(presenter, flag);
             viewer.DropdownOptionsPropCondFlagComponent.OnToggleIsPrune += () => Settings_OnToggleIsPrune_Handler(propCondition);
             viewer.DropdownOptionsPropCondFlagComponent.OnToggleElementsOnly += () => Settings_OnToggleElementsOnly_Handler(propCondition);
