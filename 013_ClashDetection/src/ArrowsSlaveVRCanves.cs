@@ -13,6 +13,7 @@ public class ArrowsSlaveVRCanves : MonoBehaviour
 
     Camera cam;
     Transform camTransform;
+    bool subscribedToCameraShare;
 
     void Awake()
     {
@@ -23,6 +24,15 @@ public class ArrowsSlaveVRCanves : MonoBehaviour
         this.cam = aux.UnityHelpers.Camera3d;
         this.camTransform = aux.UnityHelpers.CameraTransform;
         aux.Singleton<NetworkControl>.Instance.Client.CameraShare_LocalUser_State += HandleCameraShareStateChange;
+        subscribedToCameraShare = true;
+    }
+
+    void OnDestroy()
+    {
+        if (subscribedToCameraShare) {
+            aux.Singleton<NetworkControl>.Instance.Client.CameraShare_LocalUser_State -= HandleCameraShareStateChange;
+            subscribedToCameraShare = false;
+        }
     }
 
     void HandleCameraShareStateChange(amazon.lib.Notifier.NetworkUser.CameraShareState state)
