@@ -422,7 +422,7 @@ public abstract class BaseInputDropdownPicker<DATA> : MonoBehaviour, IInteractab
                 isCycled: false
             );
             if (nextItem == null) {
-                if (isDown) {
+                if (isDown && newItemHolder.gameObject.activeSelf) {
                     nextFocusedPresenter = newItemPresenter;
                 }
             } else {
