@@ -140,7 +140,7 @@ public class BestLookAt2DIssue
             }
             else
             {
-                paths.Add(new ViewPosData(ray.origin + optimalDist * ray.direction, (ray.origin - o).magnitude));
+                paths.Add(new ViewPosData(ray.origin + optimalDist * ray.direction, optimalDist));
             }
         };
 
