@@ -57,10 +57,10 @@ public class BoundingBoxLayoutElement : MonoBehaviour, ILayoutElement, ILayoutGr
         {
             // The cast throws if a child has only a plain Transform.
             var childRectTransform = (RectTransform)rectTransform.GetChild(i);
-            // Uses rect positions in each child's local space, so child positions and scale are
-            // not included.
-            bounds.Encapsulate(childRectTransform.rect.position);
-            bounds.Encapsulate(childRectTransform.rect.position+childRectTransform.rect.size);
+            // Uses rect positions offset by each child's local position; scale is not included.
+            var childOffset = (Vector2)childRectTransform.localPosition;
+            bounds.Encapsulate(childOffset + childRectTransform.rect.position);
+            bounds.Encapsulate(childOffset + childRectTransform.rect.position + childRectTransform.rect.size);
         }
 
         return bounds.size;
