@@ -402,7 +402,7 @@ public static class BoxHelper
             this.data = new RevisionStory.RowView.RowData()
             {
                 guid = GetRevisionID(fileInfo),
-                author = fileInfo?.created_by.name,
+                author = fileInfo?.modified_by.name,
                 cdeLink = GetCde().nn,
                 dateTimeUtc = TypeHelper.ConvertUnspecifiedUtc_To_Utc(fileInfo.ModifiedAt.Value),
                 revisionNumber = versionNumber != null ? ((int)versionNumber).ToString() : "-",
