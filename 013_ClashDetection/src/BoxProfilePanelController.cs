@@ -50,6 +50,7 @@ public sealed class BoxProfilePanelController : CommonIntegrationPanelController
 			if (!info.IsSucceeded)
 			{
 				Trace.Error(NetworkHelper.ToMessage(info.res, new object[0]));
+				this.Fetch();
 				return;
 			}
 			this.Fetch();
