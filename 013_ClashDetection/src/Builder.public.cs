@@ -734,6 +734,8 @@ sealed public partial class SceneBuilder
         // colour on top of the clash colour.
         if (VisibleColor.Clash(visible_color))
         {
+            tmpPropertyBlock.SetFloat("_alphaBlendGlobal", 0.0f);
+
             if (VisibleColor.Selected(visible_color))
             {
                 tmpPropertyBlock.SetColor("_ColorCoding", (UnityEngine.Color)Color_Select + (UnityEngine.Color)VisibleColor.Color32(visible_color));
