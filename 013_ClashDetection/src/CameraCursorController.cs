@@ -76,6 +76,7 @@ public sealed class CameraCursorController : MonoBehaviour
 
 	private void OnDestroy()
 	{
+		aux.Singleton<FeaturesController>.Instance.CurrentStateChanged -= UpdateCursorController;
 		NavigationManager.OnSceneNavigationModeWasChanged -= UpdateCursor;
 		NavigationManager.OnIsThisNavigationModeWasChanged -= UpdateCursor;
 	}
@@ -94,10 +95,12 @@ public sealed class CameraCursorController : MonoBehaviour
 		if (!mouseDragStarted && flag && ((Vector2)Input.mousePosition - mouseDownPos).sqrMagnitude > mouseDragOffsetSqr)
 		{
 			mouseDragStarted = true;
+			UpdateCursor();
 		}
-		if (!flag)
+		if (!flag && mouseDragStarted)
 		{
 			mouseDragStarted = false;
+			UpdateCursor();
 		}
 	}
 
