@@ -101,7 +101,7 @@ public class ChooseSheetsListBuilder {
         float result = y;
         // Filtered rows take no height, and their whole subtree's views are released.
         if (presenter.isFiltered) {
-            if (presenter.IsViewExist) {
+            if (presenter.IsViewExist || presenter.IsExpanded) {
                 presenter.RunActionRecursive(r => r.Release());
             }
             return y;
