@@ -185,9 +185,10 @@ namespace ClashDetection
 
 		private void ClashTestsManager_ClashTestAddedHandler(ClashTestDataWrapper clashTest)
 		{
-			// An empty GUID means nothing is waiting. The arriving test is not compared with the
-			// awaited GUID, so any added test completes the wait.
-			if (waitingForClashTestData.TestGUID.Equals(Guid.Empty) == false)
+			// An empty GUID means nothing is waiting. Only a test with the awaited GUID completes
+			// the wait.
+			if (waitingForClashTestData.TestGUID.Equals(Guid.Empty) == false
+				&& clashTest.GUID == waitingForClashTestData.TestGUID)
 			{
 				EnterClashResultModeAndSelectClash(clashTest, waitingForClashTestData.ClashNumber);
 
