@@ -40,6 +40,7 @@ namespace ClashDetection.ClashIssueViewSettings
         {
             // Listeners are added to the new buttons, but those on the old buttons stay attached.
             items = buttons;
+            selectedItem = -1;
             InitButtons();
             SelectSilently(0);
         }
