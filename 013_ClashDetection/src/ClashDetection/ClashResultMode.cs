@@ -765,7 +765,9 @@ namespace ClashDetection
         private void SelectClashTestHandler(ClashTestDataWrapper clashTest)
         {
             CloseCurrentClashTest();
+            ClashTestsManager.Instance.RemoveListener(ClashTestsManager_ClashTestChanged);
             SelectClashTest(clashTest);
+            ClashTestsManager.Instance.AddListenerToSpecificClashTest(currentTest.GUID, ClashTestsManager_ClashTestChanged);
         }
 
         /// <summary>
