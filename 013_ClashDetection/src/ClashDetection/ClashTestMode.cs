@@ -105,11 +105,14 @@ namespace ClashDetection
             public void RefreshValue()
             {
                 // Reset first, so an early return when change operations are disabled leaves
-                // false. Refresh is then skipped, but Refresh would give false anyway.
+                // false. Refresh still runs before that return and gives false.
                 canRunAndSync = false;
 
                 if (LoadedProject.AllChangeOperationsDisabled())
+                {
+                    Refresh();
                     return;
+                }
 
                 foreach (ClashTestDataWrapper presenter in visibleClashTestsGetter())
                 {
@@ -152,7 +155,10 @@ namespace ClashDetection
                 canRunSync = false;
 
                 if (LoadedProject.AllChangeOperationsDisabled())
+                {
+                    Refresh();
                     return;
+                }
 
                 foreach (ClashTestDataWrapper presenter in visibleClashTestsGetter())
                 {
@@ -193,7 +199,10 @@ namespace ClashDetection
                 canRunTests = false;
 
                 if (LoadedProject.AllChangeOperationsDisabled())
+                {
+                    Refresh();
                     return;
+                }
 
                 foreach (ClashTestDataWrapper presenter in visibleClashTestsGetter())
                 {
@@ -307,7 +316,10 @@ namespace ClashDetection
                 canLockSelectedTests = false;
 
                 if (LoadedProject.AllChangeOperationsDisabled())
-                    return canLockSelectedTests;
+                {
+                    Refresh();
+                    return Value;
+                }
 
                 bool hasSelected = false;
                 bool selectedHasNonLocal = false;
