@@ -40,6 +40,7 @@ namespace ClashDetection
 		private SearchComponent searchComponent;
 		private ClashTestDataWrapper currentTest;
 		private string lastStampSync;
+		private int loadGeneration;
 
 		private WidthChangeObserver addScrollViewportWidthObs;
 		private CanRevertObserver canRevertRevisionObs;
@@ -164,17 +165,21 @@ namespace ClashDetection
 			selectedPresenter.Value = null;
 			
 			lastStampSync = null; 
+			loadGeneration++;
 		}
 		
 		private void StartLoadingRevisions(string stampSync)
 		{
 			view.LoadMoreComponent.SetLoadingState();
 
-			// A page that arrives after Close or after another test was opened is still appended,
-			// because the callback does not check the current test.
+			// A page that arrives after Close or after another test was opened is ignored,
+			// because the callback checks the load generation.
+			var generation = loadGeneration;
 			ClashTestsManager.Instance.RequestGetHistoryTests(new List<ClashTestDataWrapper>{currentTest}, stampSync, 
 				historyData =>
 				{
+					if (generation != loadGeneration || !IsActive)
+						return;
 					if (historyData.ResultInfo.IsOk)
 					{
 						// This stamp is passed on the next "load more" request to continue after
