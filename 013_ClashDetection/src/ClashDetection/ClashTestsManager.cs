@@ -1090,9 +1090,9 @@ namespace ClashDetection
 				Debug.LogError("Canceled by user");
 				resultInfo = new ResultInfo(Result.Cancel);
 			}
-			else
+			else if (resultInfo.IsOk)
 			{
-				// When the rights check has failed this loop still runs, and each
+				// This loop runs only when the rights check passed, and each
 				// UnRemoveTestAsync overwrites resultInfo.
 				foreach (var test in tests)
 				{
@@ -1186,7 +1186,7 @@ namespace ClashDetection
 			CancellationToken ct = default;
 			// A single test that is already open is exported from the current result as is.
 			// Otherwise each test is loaded, read, and closed in turn.
-			bool loadTests = api.CurrentResult == null || clashTests.Count != 1;
+			bool loadTests = api.CurrentResult == null || clashTests.Count != 1 || api.CurrentTest?.GUID != clashTests[0].GUID;
 			float currentProgress = 0;
 			// Loading and reading together take 80% of the bar, and each test gets two equal
 			// steps. For example, 4 tests give 0.8 / 4 / 2 = 0.1 per step. Without loading only
