@@ -40,6 +40,7 @@ namespace ClashDetection
 		private Action onCloseRequested;
 		private SearchComponent searchComponent;
 		private string lastStampSync;
+		private int loadGeneration;
 		private WidthChangeObserver addScrollViewportWidthObs;
 		private CanRevertTests canRevertClashTest;
 
@@ -139,24 +140,31 @@ namespace ClashDetection
 			presenters.Clear();
 			selectedPresenter.Value = null;
 			lastStampSync = null;
+			loadGeneration++;
 		}
 
 		private void StartLoadingRevisions(string stampSync = null)
 		{
 			view.LoadMoreComponent.SetLoadingState();
-			ClashTestsManager.Instance.RequestGetHistoryTests(currentTests, stampSync, ApplyHistoryData);
+			// A page that arrives after Close or after other tests were opened is ignored.
+			var generation = loadGeneration;
+			ClashTestsManager.Instance.RequestGetHistoryTests(currentTests, stampSync, historyData =>
+			{
+				if (generation == loadGeneration && IsActive)
+					ApplyHistoryData(historyData);
+			});
 		}
 
 		private void ApplyHistoryData(ClashTestsManager.HistoryDataContainer historyData)
 		{
-			// Local-change rows are added ahead of the server revisions of each loaded page.
+			// Local-change rows are added once per test, ahead of the server revisions.
 			if (historyData.ResultInfo.IsOk)
 			{
 				lastStampSync = historyData.LastTimeStamp;
 				var userName = UserInfo.CurrentUser.FullName;
 				foreach (var test in currentTests)
 				{
-					if (ClashTestsManager.HasTestLocalChanges(test.Data))
+					if (ClashTestsManager.HasTestLocalChanges(test.Data) && !presenters.Any(p => p.IsLocalChanges && p.Data.TestGUID.Equals(test.GUID)))
 					{
 						RevisionData revision = RevisionData.CreateLocalChanges(test.Name, test.Data, userName);
 						SpawnPresenter(revision);
@@ -289,7 +297,7 @@ namespace ClashDetection
 		{
 			// The revert button is normally disabled for archived and local-change rows. This
 			// check still covers the Return hotkey and stale state.
-			if (selectedPresenter.Value == null || selectedPresenter.Value.IsArchived)
+			if (selectedPresenter.Value == null || selectedPresenter.Value.IsLocalChanges || selectedPresenter.Value.IsArchived)
 			{
 				return;
 			}
