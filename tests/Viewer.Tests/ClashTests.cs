@@ -131,5 +131,30 @@ namespace Viewer.Tests
             Assert.Equal(ClashTestIgnoreRule.eType.SameSet, rules[2].RuleType);
             Assert.Same(doors, rules[2].SearchSets[0]);
         }
+
+        [Fact]
+        public void AFreshRuleTypePickerTakesEqual()
+        {
+            // The date filter's custom rule type picker, as a rule is shown in it: a fresh one has no type picked, so
+            // Equal (the first type) is a change and its label shows the Equal button's caption.
+            void Set(object owner, string name, object value) =>
+                owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(owner, value);
+            var caption = new UnityEngine.GameObject("Caption").AddComponent<ZText>();
+            caption.text = "Equal";
+            var button = new UnityEngine.GameObject("Equal").AddComponent<SmartHoverTextButton>();
+            Set(button, "label", caption);
+            var go = new UnityEngine.GameObject("CustomRuleTypeDropdown");
+            go.SetActive(false);
+            var picker = go.AddComponent<CustomRuleTypeDropdown>();
+            var label = new UnityEngine.GameObject("Label").AddComponent<ZText>();
+            Set(picker, "expandBtnLabel", label);
+            Set(picker, "elements", new List<CustomRuleTypeDropdown.Data> { new CustomRuleTypeDropdown.Data { ruleType = CustomRuleType.Equal, button = button } });
+            go.SetActive(true);
+
+            Assert.Equal(CustomRuleType.NONE, picker.Value);
+            Assert.True(picker.SetValue(CustomRuleType.Equal));
+            Assert.Equal(CustomRuleType.Equal, picker.Value);
+            Assert.Equal("Equal", label.text);
+        }
     }
 }

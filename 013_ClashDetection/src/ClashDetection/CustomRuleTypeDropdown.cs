@@ -34,7 +34,7 @@ namespace ClashDetection
         private SmartHoverActionList actionList;
 
         public bool IsActive => Expanded;
-        public CustomRuleType Value { get; private set; }
+        public CustomRuleType Value { get; private set; } = CustomRuleType.NONE;
 
         public event Action OnInteracted;
         public event Action OnValueChanged;
