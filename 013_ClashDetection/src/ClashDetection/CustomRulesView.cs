@@ -92,32 +92,38 @@ namespace ClashDetection
             // reads ToDate. The property for each rule type has to match its constructor.
             mainDateDataPicker.RefreshFromData(rule.FromDate);
             // The rule type is set after the date, and SetValue does not raise OnValueChanged, so
-            // the picker visibility is not refreshed here.
+            // the rule, picker visibility and height are refreshed directly, without raising
+            // events: a restore must not report a user selection back to the tab.
             ruleTypeDropdown.SetValue(CustomRuleType.Equal);
+            RefreshFromRule(rule);
         }
 
         public void Refresh(MoreCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.TargetDate);
             ruleTypeDropdown.SetValue(CustomRuleType.More);
+            RefreshFromRule(rule);
         }
 
         public void Refresh(MoreOrEqualCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.FromDate);
             ruleTypeDropdown.SetValue(CustomRuleType.MoreOrEqual);
+            RefreshFromRule(rule);
         }
 
         public void Refresh(LessCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.ToDate);
             ruleTypeDropdown.SetValue(CustomRuleType.Less);
+            RefreshFromRule(rule);
         }
 
         public void Refresh(LessOrEqualCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.TargetDate);
             ruleTypeDropdown.SetValue(CustomRuleType.LessOrEqual);
+            RefreshFromRule(rule);
         }
 
         public void Refresh(BetweenCustomRule rule)
@@ -125,6 +131,15 @@ namespace ClashDetection
             mainDateDataPicker.RefreshFromData(rule.Date1);
             secondaryDateDataPicker.RefreshFromData(rule.Date2);
             ruleTypeDropdown.SetValue(CustomRuleType.Between);
+            RefreshFromRule(rule);
+        }
+
+        private void RefreshFromRule(IDateFilterRule rule)
+        {
+            currentRule = rule;
+            RefreshDateDataPickersVisibility();
+            ruleTypeDDHolder.gameObject.SetActive(true);
+            UpdateHeightByVisibileElements();
         }
 
         public void Clear()
