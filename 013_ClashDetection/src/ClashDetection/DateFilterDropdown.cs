@@ -99,6 +99,9 @@ namespace ClashDetection
                 return;
             }
 
+            // Only the from/to views are cleared, so a bound the new rule lacks does not stay on
+            // screen. The tabs are left as they are.
+            mainView.Clear(false);
             mainView.RefreshSelection(selectedRule, updateSelectionUI);
         }
 
