@@ -266,7 +266,8 @@ namespace ClashDetection
         /// </summary>
         private void HandleEscapeHotkey()
         {
-            dropdown.Expanded = false;
+            if (dropdown != null)
+                dropdown.Expanded = false;
         }
 
         private List<input2.TriggerData> triggers = new List<input2.TriggerData>();
