@@ -302,8 +302,7 @@ namespace ClashDetection
 
         /// <summary>
         /// Only one warning is shown, checked in priority order: missing, broken, personal, then
-        /// duplicate tests. Only missing and broken sets block OK; personal sets and duplicates are
-        /// advisory.
+        /// duplicate tests. Missing, broken and personal sets block OK; duplicates are advisory.
         /// </summary>
         void RefreshWarningCaption()
         {
