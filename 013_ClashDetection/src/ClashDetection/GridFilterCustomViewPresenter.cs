@@ -232,6 +232,8 @@ namespace ClashDetection
         {
             if (view != null)
             {
+                view.filterView.OnFilterValueChanged -= FilterView_OnFilterValueChanged;
+
                 leftListPresenter.ReleaseView();
                 rightListPresenter.ReleaseView();
 
