@@ -136,7 +136,8 @@ namespace ClashDetection.GroupingPopupComponents
         /// </summary>
         public bool IsDragStartHandled(Vector2 mouse)
         {
-            return RectTransformUtility.RectangleContainsScreenPoint(dragAndDropArea, mouse.AdoptUIToScreen());
+            return dragAndDropArea.gameObject.activeSelf
+                && RectTransformUtility.RectangleContainsScreenPoint(dragAndDropArea, mouse.AdoptUIToScreen());
         }
 
         
