@@ -147,6 +147,7 @@ namespace ClashDetection.IssueAutomation
             if (refreshCurrentTab)
             {
                 currentTab.RefreshFields(clashTest, isViewOnly);
+                RefreshOptionsState();
             }
 
             SetIsActive(true);
@@ -170,6 +171,7 @@ namespace ClashDetection.IssueAutomation
             if (refreshCurrentTab)
             {
                 currentTab.RefreshFields(clashTest, isViewOnly);
+                RefreshOptionsState();
             }
 
             SetIsActive(true);
