@@ -109,7 +109,7 @@ namespace ClashDetection.ResultsPanel
         private void TryRefreshAvailableRules()
         {
             // Reset returns whether there was a selection to clear. Only then does filtering need
-            // to rerun, which happens on every exit path below except the search-set warning.
+            // to rerun, which happens on every exit path below.
             bool hasAnyProps = coreFilter.Reset();
             IClashesTest currentTest = ClashTestsManager.Instance.GetCurrentTest();
             if (currentTest == null)
@@ -123,15 +123,21 @@ namespace ClashDetection.ResultsPanel
                 return;
             }
 
-            // Unlike the null-conditional checks elsewhere, this assumes Revision, Customization
-            // and IssueAutomation are all present.
-            var automationData = currentTest.Revision.Customization.IssueAutomation.AdvancedAutomationData;
+            // Like the null-conditional checks elsewhere, a missing Revision or Customization
+            // means there is no automation data.
+            var automationData = currentTest.Revision?.Customization?.IssueAutomation.AdvancedAutomationData;
 
             // If the search sets have problems, a warning is shown and the rule list is left
             // untouched.
-            if (!string.IsNullOrEmpty(CDStateHelper.GetAdvancedAutomationSearchsetsWarning(currentTest.Revision.Customization.IssueAutomation, true)))
+            if (currentTest.Revision?.Customization != null && !string.IsNullOrEmpty(CDStateHelper.GetAdvancedAutomationSearchsetsWarning(currentTest.Revision.Customization.IssueAutomation, true)))
             {
                 MessageBoxPopup.Instance.ShowWarning($"{UserText.ClashDetection_AdvancedAutomationFilter_ProblemInSearchSets} {UserText.CD_ReferToAutomation}");
+                RefreshPresenterSelectionByCoreSelection();
+                if (hasAnyProps)
+                {
+                    FireSelectionChangedEvent();
+                }
+
                 return;
             }            
 
@@ -145,7 +151,10 @@ namespace ClashDetection.ResultsPanel
 
             // The cache is recalculated from the same automation settings the rule list was just
             // built from, so selection and matching stay in line.
-            coreFilter.RecalculateCache(currentTest.Revision.Customization.IssueAutomation);
+            if (currentTest.Revision?.Customization != null)
+            {
+                coreFilter.RecalculateCache(currentTest.Revision.Customization.IssueAutomation);
+            }
 
             if (hasAnyProps)
             {
