@@ -431,6 +431,7 @@ namespace ClashDetection.ResultsPanel
         /// </summary>
         public virtual void Recycle()
         {
+            OnDropdownMenuClicked = null;
             OnClicked = null;
             OnToggleClicked = null;
             OnExpandClicked = null;
