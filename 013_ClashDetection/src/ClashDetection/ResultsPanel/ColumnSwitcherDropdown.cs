@@ -62,8 +62,13 @@ namespace ClashDetection.ResultsPanel
             actionList = new SmartHoverActionList();
             BuildButtonList();
             isWidthDirty = true;
-            // Subscribed in Awake with no matching unsubscribe in this class.
+            // Subscribed in Awake and unsubscribed in OnDestroy.
             LocalizationImpl.Instance.OnLanguageWasChanged += LanguageChangedHandler;
+        }
+
+        void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= LanguageChangedHandler;
         }
 
         public void SetIsColumnEnabled(eHeaderType type, bool value)
