@@ -165,6 +165,7 @@ namespace ClashDetection.ResultsPanel
 		private void Presenter_OnUpdateSelectionClicked()
 		{
 			isFilterActive = true;
+			lastAutoUpdateSelectionCountInModel = SelectionCountInModel;
 			
 			coreFilter.UpdateSelectionToCurrentInScene();
 
