@@ -75,9 +75,9 @@ namespace ClashDetection.ResultsPanel
 
         public void CancelProjectDataRefresh()
         {
-            // The token source is never recreated here, so after one cancel every later refresh
-            // receives an already-cancelled token.
+            // The token source is recreated after each cancel, so later refreshes receive a fresh token.
             loaderCancelTokenSource.Cancel();
+            loaderCancelTokenSource = new CancellationTokenSource();
         }
 
         protected override bool CheckIsMatchSelection(ClashDetectionDataWrapper singleClash)
