@@ -386,8 +386,16 @@ namespace ClashDetection {
                                                                 // with OK; Cancel leaves the earlier colouring as it
                                                                 // was.
                                                                 SelectPropertyPopup.Instance.Show(prop => {
+                                                                    bool propertyChanged = !Equals(selectedProperty, prop);
                                                                     selectedProperty = prop;
-                                                                    SetSelectedClashColor(ClashHelper.SelectedClashColor.BY_PROPERTY, null);
+                                                                    if (propertyChanged && SelectedClashColor == ClashHelper.SelectedClashColor.BY_PROPERTY && ClashAppearanceSet == null) {
+                                                                        SetIsAppearanceColorCacheValid(false);
+                                                                        SetIsProprtyColorsCacheValid(false);
+                                                                        OnSelectedClashColorChanged?.Invoke();
+                                                                        RefreshSelectedClashColorView();
+                                                                    } else {
+                                                                        SetSelectedClashColor(ClashHelper.SelectedClashColor.BY_PROPERTY, null);
+                                                                    }
                                                                 });
                                                             }));
 
