@@ -292,7 +292,7 @@ namespace ClashDetection
 			if (cdFolder == null)
 			{
 				Debug.LogError("Can't get or create CD folder.");
-				return true;
+				return false;
 			}
 
 			var affectedSets = new List<MarkerSearchSet>();
@@ -319,7 +319,7 @@ namespace ClashDetection
 			if (!updateResult.IsOk)
 			{
 				Debug.LogError("Can't update affected sets. Error: " + updateResult);
-				return true;
+				return false;
 			}
 
 			return true;
@@ -463,7 +463,7 @@ namespace ClashDetection
 			if (!result.IsOk)
 			{
 				UnityEngine.Debug.LogError("Can't share folder. Error: " + result);
-				return true;
+				return false;
 			}
 
 			// Runs after sharing the folder so moved sets go into a shared parent.
@@ -477,7 +477,7 @@ namespace ClashDetection
 			if (!result.IsOk)
 			{
 				UnityEngine.Debug.LogError("Can't move selected sets to folder. Error: " + result);
-				return true;
+				return false;
 			}
 			
 			return true;
