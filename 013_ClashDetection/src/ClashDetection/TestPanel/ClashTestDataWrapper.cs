@@ -649,7 +649,10 @@ namespace ClashDetection.TestPanel
 
         public void RefreshStampFields()
         {
+            var stampAutomation = Data?.Revision?.Customization?.IssueAutomation;
+            StampAbbr = stampAutomation != null ? stampAutomation.Value.Stamp : String.Empty;
             RefreshStampColor();
+            RefreshColumnVisual(eHeaderType.Stamp);
             RefreshPriorityField();
             RefreshAssigneeField();
             RefreshDeadlineField();
