@@ -60,6 +60,11 @@ namespace ClashDetection.TestPanel
             // Captions and width follow language changes after construction.
             LocalizationImpl.Instance.OnLanguageWasChanged += LanguageChangedHandler;
         }
+
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= LanguageChangedHandler;
+        }
         
         public void SetIsColumnEnabled(eHeaderType type, bool value)
         {
