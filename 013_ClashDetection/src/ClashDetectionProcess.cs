@@ -131,6 +131,12 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
             
             while(!runTests.IsCompleted) 
                 yield return Progress;
+
+            if (runTests.IsFaulted)
+            {
+                finishedWithError = true;
+                Debug.LogException(runTests.Exception);
+            }
         }
 
         // if we pre-loaded links that had a higher load state, we need to put them back
