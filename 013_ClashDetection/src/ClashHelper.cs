@@ -1119,7 +1119,7 @@ public static class ClashHelper
                     {
                         // Only the first returned property value counts. Entities without a value
                         // keep the default black further down.
-                        if (item.Props?.Count > 0)
+                        if (item.Props?.Count > 0 && item.Props[0].Value != null)
                         {
                             var firstvalue = item.Props[0].Value;
                             entityid2props[item.EntityID] = firstvalue;
@@ -1345,7 +1345,7 @@ public static class ClashHelper
                     if (ar == SceneBuilder.TreeModelResult.OK)
                     {
                         //set back old vops
-                        var resetVopsRes = await HelperV5.SetVisualOperationsAsync(cancelTokenParam, savedVops, false);
+                        var resetVopsRes = await HelperV5.SetVisualOperationsAsync(CancellationToken.None, savedVops, false);
                         if (resetVopsRes == SceneBuilder.TreeModelResult.OK)
                         {
                             foreach (var highClash in highClashes.Enumeration())
@@ -1396,6 +1396,7 @@ public static class ClashHelper
                     }
                     else
                     {
+                        await HelperV5.SetVisualOperationsAsync(CancellationToken.None, savedVops, false);
                         return (colorsDict, clashcount);
                     }
                 }
