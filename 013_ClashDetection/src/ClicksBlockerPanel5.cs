@@ -41,6 +41,11 @@ public class ClicksBlockerPanel5 : MonoBehaviour
 		IGUIMsg_VisibilityObserver_OnChangedS(msgVisiblityOb.Value);
 	}
 
+	void OnDestroy()
+	{
+		LSingleton<IGUIMsg_VisibilityObserver>.Instance.OnChanged -= IGUIMsg_VisibilityObserver_OnChangedS;
+	}
+
 	void IGUIMsg_VisibilityObserver_OnChangedS(bool anyMsgVisible)
 	{
 		BlockRaycasts = anyMsgVisible;
