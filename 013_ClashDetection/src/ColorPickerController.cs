@@ -41,7 +41,7 @@ public sealed class ColorPickerController : MonoBehaviour
                 // 0.5).
                 if (_brightness > 0.001f)
                 {
-                    _baseColor = value / _brightness;
+                    _baseColor = new Color(value.r / _brightness, value.g / _brightness, value.b / _brightness, value.a);
                 }
                 else
                 {
