@@ -56,6 +56,7 @@ public class ConnectionStatusMonitor : MonoBehaviour
 			net.Client.OnConnectEstablished += Refresh;
 			net.Client.OnConnectLost += Refresh;
 		}
+		RefreshValues();
 	}
 
 	private void Refresh()
