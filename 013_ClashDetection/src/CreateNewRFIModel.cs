@@ -88,7 +88,7 @@ public class CreateNewRFIModel
             if (res == Result.OK)
             {
                 // Creating a new RFI only needs draft rights, unlike attaching to an existing one.
-                if (!permissions.create_draft)
+                if (permissions != null && !permissions.create_draft)
                 {
                     return UserText.GetLocalizedString("You don’t have enough rights in Procore to create a new RFI");
                 }
