@@ -17,7 +17,7 @@ namespace Date
             {
                 // Every case anchors at local noon on the base date, which keeps the date stable
                 // across time zone conversion.
-                var baseTime = baseDateData == null ? DateTime.UtcNow : baseDateData.Value;
+                var baseTime = baseDateData == null ? DateTime.Now : baseDateData.Value.ToLocalTime();
                 var hour = 12;
                 var minute = 0;
                 var second = 0;
