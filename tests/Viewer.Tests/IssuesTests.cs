@@ -201,6 +201,16 @@ namespace Viewer.Tests
             core.SetCustomSearchString("a@example*");
             Assert.Equal(new[] { "", "Beam clash" }, Shown());
             core.SetCustomSearchString(null);
+
+            // the created-date rule "between" with the same day for both dates keeps the issues made that day, at any
+            // time of it
+            var created = new issue.filter.date.CreatedDateCoreFilter();
+            var day = new Date.AbsoluteDateData(solved.Created.ToLocalTime());
+            created.ApplyRule(new Date.Filter.BetweenCustomRule(day, day));
+            preset.ClearRules();
+            preset.Add(issue.filter.IssueFilterRuleType.ByCreatedDate, created.GetCurrentRule());
+            core.ApplyPreset(preset);
+            Assert.Equal(new[] { "", "Beam clash", "Beam too low" }, Shown());
             core.ApplyPreset(new issue.filter.FilteringPreset());
             Assert.Equal(3, issues.Count(core.MatchFilter));
         }

@@ -41,7 +41,7 @@ namespace Date.Filter
             }
             else
             {
-                return checkDate == lowerDate;
+                return checkDate.Date == lowerDate;
             }
         }
 
