@@ -41,7 +41,7 @@ public class DatePicker : MonoBehaviour, IDatePickerColorSchemeConsumer
 	void HandleYearAndMonthSelected(int year, int month)
 	{
 		// Picking a month shows its first day. It does not select that day.
-		var dt = new DateTime(year,month,1);
+		var dt = new DateTime(year,month,1,0,0,0,DateTimeKind.Local);
 		this.ShowDayPicker(dt);
 	}
 
