@@ -138,6 +138,11 @@ public class DayPicker : MonoBehaviour, IDatePickerColorSchemeConsumer
 		}
 	}
 
+	private void OnDestroy()
+	{
+		Daltalia.Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= new Action(this.HandleOnLanguageWasChanged);
+	}
+
 	private void RefreshWeekLabels()
 	{
 		System.Globalization.CultureInfo currentCulture = Daltalia.Localization.LocalizationImpl.Instance.currentCulture;
