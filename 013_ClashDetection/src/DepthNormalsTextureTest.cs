@@ -14,7 +14,7 @@ public sealed class DepthNormalsTextureTest : MonoBehaviour
     void Start()
     {
         _camera = GetComponent<Camera>();
-        _camera.depthTextureMode = DepthTextureMode.None;
+        _camera.depthTextureMode = DepthTextureMode.DepthNormals;
     }
 
     private void OnRenderImage(RenderTexture source, RenderTexture destination)
