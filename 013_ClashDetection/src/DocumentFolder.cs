@@ -135,7 +135,6 @@ public class DocumentFolder : DocumentNode
 			child.UnselectFoldersIfNotAllChildrenSelected ();
 			if (isSelectedInMultiSelectMode && !child.isSelectedInMultiSelectMode) {
 				isSelectedInMultiSelectMode = false;
-				break;
 			}
 		}
 	}
@@ -209,7 +208,7 @@ public class DocumentFolder : DocumentNode
 	
 	public DocumentNode FindPreviousElem (DocumentNode doc)
 	{
-		return doc == null ? this : FindNextInOrder (doc, false, false, true) as DocumentFile;
+		return doc == null ? this : FindNextInOrder (doc, false, false, true);
 	}
 	
 	/// <summary>
