@@ -89,6 +89,9 @@ namespace DorviLin
             request2.VisualOperation = Convert.VisualOperationType(lastIsolate?.Op);
             request2.CommonArgs = commonArgs;
 
+            if (cancellationToken.IsCancellationRequested)
+                return SwitchbackResult.Cancelled;
+
             // The response arrives through ResultCallback. A null response reports Result.Fail,
             // and the Ok returned here only means the request was queued.
             ViewerMaster.Instance.RequestCad<From3d_Request, PlainResponse>("RpcRequest_Switchback_From3d",
@@ -212,7 +215,7 @@ namespace DorviLin
                 await ViewerMaster.Instance.UpdateSwitchbackLinkAsync(cancellationToken);
 
             // restore clash group entities
-            if (SceneBuilder.Instance != null)
+            if (SceneBuilder.Instance?.TreeModelSwitchback != null)
             {
                 // Clash group entities are restored before GetEntitiesFromClash reads them through
                 // SceneBuilder.Handle.
