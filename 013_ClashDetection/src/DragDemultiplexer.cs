@@ -208,5 +208,9 @@ UnityEngine.Debug.LogFormat("------ OnEndDrag: {0}", Output);
     public void OnPointerUp(PointerEventData eventData)
     {
 		IsPointerHolded			=	false;
+
+		// Without a drag, OnEndDrag never comes, so the target is cleared here instead.
+		if(!eventData.dragging)
+			Output				=	OutputEnum.None;
     }
 }
