@@ -238,18 +238,28 @@ namespace DropDownList
                 return;
             }
 
+            string id = Title;
             Action<bool> callBack = result =>
                 {
                     if (result)
                     {
 
-                        string id = Title;
                         Select(id);
                     }
                     coroutine = null;
                 };
             var builder = BuildList(callBack);
             coroutine = StartCoroutine(builder);
+        }
+
+        private void OnDisable()
+        {
+            // A build stopped here stays pending and runs again on the next Refresh.
+            if (coroutine != null)
+            {
+                StopCoroutine(coroutine);
+                coroutine = null;
+            }
         }
 
         private void AddItem2Gallery(iGUIListItem item)
