@@ -133,7 +133,8 @@ public sealed class DynamicComboBox : MonoBehaviour
 	{
 		this._isExpanded = false;
 		this.expandElement.CurrentState = 0;
-		this.itemsGroupElement.enabled = false;
+		this.itemsGroupElement.Holder.setEnabled(false);
+		this.FireRepaintRequest();
 	}
 
 	private void Start()
