@@ -55,6 +55,7 @@ public class EffectsService : MonoBehaviour
 		}
 
 		SSAOChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.SSAO);
+		RealTimeShadowsFlagWasChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.AreTotalRealtimeShadowsEnabled);
 		FOVChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.FOV);
 		VisibilityDistanceChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistance);
 		CameraHeightChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight);
