@@ -27,6 +27,7 @@ public class ElevateToRFIModel
     private readonly EventedProperty<bool> IsRightsRequestActive = new EventedProperty<bool>(false);
     public readonly EventedProperty<bool> IsSearchRequestActive = new EventedProperty<bool>(false);
     public readonly EventedProperty<bool> IsElevationRequestActive = new EventedProperty<bool>(false);
+    private int searchRequestId;
 
     private RFIPresenter _selectedRFI;
     /// <summary>
@@ -109,11 +110,12 @@ public class ElevateToRFIModel
         IsAnErrorOccured.Value = false;
         Message.Value = string.Format(UserText.GetLocalizedString("Searching for \"{0}\""), pattern);
         IsSearchRequestActive.Value = true;
+        int requestId = ++searchRequestId;
 
         var projectReference = LoadedProject.Instance?.GetProjectReference();
         Action<ProjectReference, ResultInfo, List<Rfi> > callback = (reference, info, rfis) =>
         {
-            if (projectReference != reference) { return; }
+            if (projectReference != reference || requestId != searchRequestId) { return; }
             
             if (info.res == Result.OK)
             {
@@ -177,7 +179,7 @@ public class ElevateToRFIModel
         {
             if (res == Result.OK)
             {
-                if (!permissions.create_open)
+                if (permissions != null && !permissions.create_open)
                 {
                     return UserText.GetLocalizedString("You must have admin rights for RFI in Procore in order to elevate Evvirel issues to existing RFIs");
                 }
