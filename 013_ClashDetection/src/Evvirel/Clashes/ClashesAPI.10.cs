@@ -148,6 +148,8 @@ namespace Evvirel.Clashes {
                                     }
 
                                     clash = clash_;
+                                    this.clashes[clash_.internal_body.GUID] = clash_;
+                                    this.clashesRemoved.Remove(clash_.internal_body.db_id);
 
                                     isExists = true;
                                 }
