@@ -117,14 +117,20 @@ namespace Evvirel.Clashes
 
 			using (new LogStopwatch($"{nameof(ClashesAPI)}.{nameof(SyncITAsync)}", debugLog: true))
 			{
-				// Screenshot settings are changed for the sync and restored afterwards. An
-				// exception from the sync skips the restore, and the camera margins set here are
-				// never reset in RestoreFromScreenshots.
+				// Screenshot settings are changed for the sync and restored afterwards, even when
+				// the sync throws; the camera margins set here are never reset in
+				// RestoreFromScreenshots.
 				var context = PrepareForScreenshot(currentTest);
-				var result = await currentResult.SyncITAsync(cancellationToken, reviewedOnlyForManualTest, progress, isRunAndSyncOperation);
-				RestoreFromScreenshots(context);
-				UnityEngine.Debug.LogWarning($"{currentTest?.Name ?? "null test"} \nSync: {result.res}" + (progress.stats.GetLogString() ?? "null stats"));
-				return (result, progress.stats);
+				try
+				{
+					var result = await currentResult.SyncITAsync(cancellationToken, reviewedOnlyForManualTest, progress, isRunAndSyncOperation);
+					UnityEngine.Debug.LogWarning($"{currentTest?.Name ?? "null test"} \nSync: {result.res}" + (progress.stats.GetLogString() ?? "null stats"));
+					return (result, progress.stats);
+				}
+				finally
+				{
+					RestoreFromScreenshots(context);
+				}
 			}
 		}
 
