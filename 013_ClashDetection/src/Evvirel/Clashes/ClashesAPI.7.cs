@@ -328,8 +328,8 @@ namespace Evvirel.Clashes {
                         clashesRemoved.Add(clash.internal_body.db_id);
                     }
                     // Group bookkeeping is skipped when groupExts has not been built, for example
-                    // right after LoadAll.
-                    if (clash.GroupGUID != Guid.Empty && groupExts != null) {
+                    // right after LoadAll, or does not hold the clash's group.
+                    if (clash.GroupGUID != Guid.Empty && groupExts != null && groupExts.ContainsKey(clash.GroupGUID)) {
                         GroupExt grp = getGroupExt(clash.GroupGUID);
                         grp.clashes.Remove(clash.GUID);
                         grp.group.internal_body.changed = true;
@@ -364,14 +364,14 @@ namespace Evvirel.Clashes {
 
                     if (groupExts != null) {
                         GroupExt grp = getGroupExt(group.GUID);
-                        foreach (var kv in grp.clashes) {
+                        if (grp.clashes != null) foreach (var kv in grp.clashes) {
                             // Member clashes are detached, not deleted; they stay in clashes with
                             // an empty group guid.
                             kv.Value.GroupGUID = Guid.Empty;
                         }
                         // Optionally clears approval, with ApprovedAt reset to DateTime.MinValue
                         // as the no-approval value.
-                        if (resetClashesApproved) {
+                        if (resetClashesApproved && grp.clashes != null) {
                             foreach (var kv in grp.clashes) {
                                 kv.Value.IsApproved = false;
                                 kv.Value.ApprovedByEmail = null;
