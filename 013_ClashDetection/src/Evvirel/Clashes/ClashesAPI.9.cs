@@ -242,7 +242,7 @@ namespace Evvirel.Clashes
 				{
 					// Entities returned without props are left out of values, so their clashes
 					// fall into the no-property group below.
-					if (item.Props.Count > 0)
+					if (item.Props.Count > 0 && item.Props[0].Value != null)
 						values.Add(item.EntityID, item.Props[0].Value);
 				}
 
@@ -326,7 +326,7 @@ namespace Evvirel.Clashes
 								List<Clash> group = new List<Clash> { lst[index] };
 								pending.Set(index, false);
 
-								int next = index + 1;
+								int next = pending.NextSetBit(index + 1);
 								// Only clashes still pending are compared, so each clash joins at
 								// most one group; a clash with no value compares as 0 here and can
 								// join a group whose value is within epsilon of 0.
