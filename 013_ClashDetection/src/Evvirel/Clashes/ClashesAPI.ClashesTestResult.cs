@@ -910,10 +910,10 @@ namespace Evvirel.Clashes
                     res = ClashesAPI.Instance.SetCurrentTestStats(lastStat, false);
                     if(res.IsOk)
                     {
-                        await try_transaction_commit_async((dbc) =>
+                        res = await try_transaction_commit_async((dbc) =>
                         {
                             flushChanges(dbc);
-                            return null;
+                            return Task.FromResult(ResultInfo.Ok);
                         });
                     }
                 }
