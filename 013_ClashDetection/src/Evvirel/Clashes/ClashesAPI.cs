@@ -363,6 +363,10 @@ namespace Evvirel.Clashes
                         eTest.local_revision.result.setRevisionStartState(eTest.local_revision);
                     }
                 }
+
+                foreach (var it in changed) {
+                    postChangedTest(it.Key, it.Value);
+                }
             }
 
             return res;
