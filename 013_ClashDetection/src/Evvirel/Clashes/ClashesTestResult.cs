@@ -806,6 +806,7 @@ namespace Evvirel.Clashes
 
                 // The comparison runs off the main thread after the remote sync; groupExts is then
                 // cleared, so the next caller must rebuild it with makeGroupExts.
+                makeGroupExts();
                 var r = await Task.Run(() => checkManualRemovedClosedReopenedIssues(cancellationToken));
                 groupExts = null;
 
