@@ -90,7 +90,7 @@ public class FeaturesHlp : MonoBehaviour
 	private void OnSceneLoaded()
 	{
 		ralveto.Project loadedProject = LoadedProject.Instance;
-		this.AreCollisionsPresent = (SceneBuilder.Instance == null);
+		this.AreCollisionsPresent = false;
 		if (loadedProject == null || SceneBuilder.Instance == null)
 		{
 			return;
