@@ -123,9 +123,8 @@ public sealed class FilteredScrollUserPicker : FilteredScroll<PickUserListBuilde
             
             items.Add(newitem);
 
-            // Reference comparison, so the selection survives only if the same user object is
-            // passed again.
-            if(preselectedUser == userlist[i])
+            // Matched by e-mail, so the selection survives on the rebuilt item for the same user.
+            if(preselectedUser != null && userlist[i] != null && preselectedUser.EMail == userlist[i].EMail)
                 SelectedUser = newitem;
         }
         
