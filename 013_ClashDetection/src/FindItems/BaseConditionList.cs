@@ -275,6 +275,13 @@ namespace FindItems
         /// </summary>
         public void ResetToDefaultState()
         {
+            foreach (var presenter in allPresenters)
+            {
+                if (presenter is IInteractableConsumer consumer)
+                {
+                    this.consumersQueue.Unregister(consumer);
+                }
+            }
             ReleaseChildren();
 
             searchWithinPresenter.Clear();
@@ -1436,6 +1443,7 @@ namespace FindItems
             if (InRange(i))
             {
                 var presenter = allPresenters[i];
+                this.consumersQueue.Unregister(presenter as IInteractableConsumer);
                 ReleaseAndRemoveAt(i, presenter);
                 RemovePresenterIfLogical(i - 1);
                 CheckRemoveFirstPresenterIfLogical();
