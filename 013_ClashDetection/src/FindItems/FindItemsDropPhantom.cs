@@ -16,7 +16,7 @@ namespace FindItems
 			{
 				gameObject.SetActive(true);
 
-				rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, dropAreaScreenRect.width);
+				rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, dropAreaScreenRect.width / UnityHelpers.ui3Scale);
 				if(isBelowArea)
 				{
 					rt.localPosition = localPoint;
