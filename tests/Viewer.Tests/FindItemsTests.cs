@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Xunit;
 using Condition = ralveto.Project.Props5.Search.Condition;
+using Search = ralveto.Project.Props5.Search;
 
 namespace Viewer.Tests
 {
@@ -44,6 +46,20 @@ namespace Viewer.Tests
                 manager.OnFindAllRequested -= onFind;
                 manager.SetState(ui6.windows.WindowState.CLOSED);
             }
+        }
+
+        // Search within a set condition with no set reference (as HelperV5.GetSetConditionFromTokens makes one): the scope
+        // is search sets, and the set is reported missing rather than failing the refresh.
+        [Fact]
+        public void SearchWithinASetWithNoReferenceReportsItMissing()
+        {
+            var set = HelperV5.GetSetConditionFromTokens(new List<Search.Set.Token>(), false, Search.Set.ResolutionEnum.Any);
+            var presenter = new FindItems.SearchWithinPresenter();
+            presenter.Refresh(new List<Search.Set.Token> { HelperV5.CreateConditionToken(set) });
+            Assert.False(presenter.IsDefaultStateProp.Value);
+            var errors = new List<string>();
+            presenter.GetBlockerErrors(errors);
+            Assert.Contains("is missing", Assert.Single(errors));
         }
     }
 }

@@ -292,7 +292,7 @@ namespace FindItems
 					if (condition is SetCondition setCondition)
 					{
 						SetRef setNodeReference = setCondition.Ref;
-						var loadedSearchSet = vim.Marker.api.SearchSets.GetLoaded(setNodeReference.GUID);
+						var loadedSearchSet = setNodeReference == null ? null : vim.Marker.api.SearchSets.GetLoaded(setNodeReference.GUID);
 
 						string msg;
 						if (loadedSearchSet == null)
