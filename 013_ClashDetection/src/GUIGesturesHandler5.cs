@@ -185,7 +185,7 @@ public class GUIGesturesHandler5 : MonoBehaviour, IGestureHandler
 		for (int i = 0; i < runtimeblockContainers.Count; i++)
 		{
 			RectTransform rect = runtimeblockContainers[i];
-			if (rect.gameObject.activeInHierarchy && RectTransformUtility.RectangleContainsScreenPoint(rect, mouse))
+			if (rect != null && rect.gameObject.activeInHierarchy && RectTransformUtility.RectangleContainsScreenPoint(rect, mouse))
 			{
 				return true;
 			}
@@ -196,7 +196,7 @@ public class GUIGesturesHandler5 : MonoBehaviour, IGestureHandler
 			var rect = runtimeblockCanvases[i];
 			// A canvas blocks only while the Canvas component is enabled, regardless of whether
 			// its object is active.
-			if (rect.canvas.enabled && RectTransformUtility.RectangleContainsScreenPoint(rect.rectTransform, mouse))
+			if (rect.canvas != null && rect.rectTransform != null && rect.canvas.enabled && RectTransformUtility.RectangleContainsScreenPoint(rect.rectTransform, mouse))
 			{
 				return true;
 			}
@@ -207,7 +207,7 @@ public class GUIGesturesHandler5 : MonoBehaviour, IGestureHandler
 			Graphic graphic = runtimeblockGraphics[i];
 			// Graphics with raycastTarget off are treated as see-through, matching how Unity UI
 			// ignores them for clicks.
-			if (graphic.raycastTarget && graphic.gameObject.activeInHierarchy && RectTransformUtility.RectangleContainsScreenPoint(graphic.rectTransform, mouse))
+			if (graphic != null && graphic.raycastTarget && graphic.gameObject.activeInHierarchy && RectTransformUtility.RectangleContainsScreenPoint(graphic.rectTransform, mouse))
 			{
 				return true;
 			}
