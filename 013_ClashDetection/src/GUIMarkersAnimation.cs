@@ -118,9 +118,9 @@ public class GUIMarkersAnimation : MonoBehaviour
 
     public bool IsVisibleMoreThanOne()
     {
-        // With at most five slots filled from the right, slot 2 is only occupied when three panels
-        // are visible.
-        return spaces[2] != null;
+        // With at most five slots filled from the right, slot 3 is only occupied when two or more
+        // panels are visible.
+        return spaces[3] != null;
     }
 
     public void Show(ePanel type, Action callback = null)
