@@ -78,7 +78,7 @@ public class GUIPicker<T, G>
 			go.SetState(false);
 			// The index is copied into a local so that each lambda keeps its own value rather than
 			// the loop variable.
-			int indx = i;
+			int indx = toggles.Count;
 			go.clickCallback += (ComplexToggle t) => OnElemClick(t, indx);
 			go.container.setPosition(itemPosition);
 			toggles.Add(go);
@@ -86,7 +86,7 @@ public class GUIPicker<T, G>
 
         if (numToSelect < datas.Count && numToSelect >= 0)
         {
-            SelectItem(numToSelect);
+            SelectItem(toggles.Count - datas.Count + numToSelect);
         }
         elementsContainer.refreshRect();
     }
