@@ -69,7 +69,7 @@ public class GUIPicker5<T, G>
             item.SetData(datas[i]);
 
 			item.SetState(false);               // Устанавливаем в невыделенное состояние
-			int indx = i;
+			int indx = toggles.Count;
             // The handler captures the toggle itself, so no sender argument is needed.
             item.clickCallback += () => OnElemClick(item, indx);
 			toggles.Add(item);
@@ -78,7 +78,7 @@ public class GUIPicker5<T, G>
         // Indices outside 0..datas.Count-1, including the default -1, skip the initial selection.
         if (numToSelect < datas.Count && numToSelect >= 0)
         {
-            SelectItem(numToSelect);
+            SelectItem(toggles.Count - datas.Count + numToSelect);
         }
     }
 
