@@ -146,14 +146,15 @@ public class GestureSystem : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Only advanced handlers get PressUp; handlerPress is not cleared, so a later FinishPress can
-	/// call PressUp again.
+	/// Only advanced handlers get PressUp; handlerPress is then cleared, so PressUp is sent once
+	/// per press.
 	/// </summary>
 	private void FinishPress()
 	{
 		if (handlerPress != null)
 		{
 			(handlerPress as IAdvancedGestureHandler)?.PressUp();
+			handlerPress = null;
 		}
 		drag = false;
 	}
