@@ -333,6 +333,7 @@ public sealed class GridsCustomizationPopup : UIBehaviour, IToggleConsumer, ICon
         {
             // Negative input is stored as its absolute value, so -0.5 becomes 0.5.
             var v = UnityEngine.Mathf.Abs((float)valueData.Value.Double);
+            if (this.ExplicitModel == null) return;
             this.ExplicitModel.IntersectionWithin.Value = v;
         }
         else
