@@ -139,7 +139,7 @@ public static class HelperV5
 		return null;
 	}
 	
-	public static string TryGetSearchSetDisplayName(vim.MarkerSearchSet mss, SetRef setRef) => TryGetSearchSetDisplayName(mss, setRef.Path);
+	public static string TryGetSearchSetDisplayName(vim.MarkerSearchSet mss, SetRef setRef) => TryGetSearchSetDisplayName(mss, setRef?.Path);
 	/// <summary>
 	/// Precedence is the set's own name first, even when that name is empty, then the last path
 	/// segment, then a localized "Untitled".
@@ -205,7 +205,7 @@ public static class HelperV5
 		{ if(data.Operation.SupportsValue == false  ||
 			 (data.Values != null  &&  data.Values.Count > 0))
 			{
-				var values  = data.Values.Select(x => x.Value).ToList();
+				var values  = data.Values?.Select(x => x.Value).ToList();
 				var dataType= new PropertyCondition.DataType(GetDataType(data.Property.ValueType), values);
 				
 				return new PropertyCondition(flags, category, property, dataType, test);

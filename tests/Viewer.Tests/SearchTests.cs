@@ -71,6 +71,9 @@ namespace Viewer.Tests
             var name = (await Answer<List<PropertyData>>(done => source.GetAllProperties(item, (list, _) => done(list), new TreeModelCancelation()))).Single(p => p.Caption == "Name");
 
             Assert.Equal(new[] { "Model" }, await Found(Condition(item, name, PropertyCondition.TestEnum.prop, null)));
+            // a value-free operation with no value list at all (the condition data's default) makes the same condition
+            var noValues = new PropertyConditionData { Category = item, Property = name, Operation = OpData.SupportedOperations[OpData.GetOpSetByValueType(name.ValueType)].Single(o => o.Test == PropertyCondition.TestEnum.prop) };
+            Assert.Equal(new[] { "Model" }, await Found(Set(HelperV5.CreateConditionToken(HelperV5.CreatePropertyCondition(noValues, default(PropertyCondition.FlagsEnum))))));
             Assert.Empty(await Found(Condition(item, name, PropertyCondition.TestEnum.no_prop, null)));
             Assert.Equal(new[] { "Model" }, await Found(Condition(item, name, PropertyCondition.TestEnum.equals, "Model")));
             Assert.Empty(await Found(Condition(item, name, PropertyCondition.TestEnum.equals, "Wall 1")));
