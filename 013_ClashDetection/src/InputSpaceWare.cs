@@ -88,12 +88,15 @@ public static class InputSpaceWare
 		Debug.LogErrorFormat("________ InputSpaceWare: {0}", message);
 	}
 
+	private static readonly LogCallbackDelegate logCallbackDelegate = LogCallback;
+	private static readonly LogCallbackDelegate errorCallbackDelegate = ErrorCallback;
+
 	public static void Init(float sensitivity)
 	{
 		// Callbacks are registered before SpaceWare_Init so that messages logged during
 		// initialisation are not lost.
-		SpaceWare_SetLogCallback(LogCallback);
-		SpaceWare_SetErrorCallback(ErrorCallback);
+		SpaceWare_SetLogCallback(logCallbackDelegate);
+		SpaceWare_SetErrorCallback(errorCallbackDelegate);
 		SpaceWare_Init(aux.PlatformHelper.MainWindowHandler, "Beldelin");
 		SpaceWare_SetSensitivity(sensitivity);
 		Debug.LogFormat("________ spaceWare was initialized / exist: {0}, sensitivity: {1}", Exist, sensitivity);
