@@ -76,8 +76,9 @@ public sealed class InputSystem : MonoBehaviour
 		// frame.
 		StartCoroutine(FireEventsRoutine());
 
-		// This sets sensitivity to 400; OnValidate later applies the serialized value instead.
+		// Init uses a sensitivity of 400; the serialized value is then applied straight after.
 		InputSpaceWare.Init(400);
+		InputSpaceWare.SetSensitivity(spacewareSensitivity);
 		
 		KeyboardMappings = new Dictionary<KeyboardLayoutEnum, KeyboardMapping>
 		{
