@@ -323,6 +323,7 @@ public sealed class IntelliSenceUserController : ReusableItemController5<License
         // dropped.
         _highlightedModel = null;
         elements.Clear();
+        filterMatchedElements.Clear();
     }
 
     public RectTransform Anchor { get; set;  }
