@@ -16,12 +16,8 @@ public class IssueAppearanceLockedToggle
       this.btnIssue = btnIssue;
       btnLock.clickCallback += ClickCallback;
       btnIssue.clickCallback += ClickCallback;
-      // This lambda is never removed in Disconnect, so each Connect call adds one more listener on
-      // the shared state.
-      prop.OnChanged += v =>
-      {
-         RefreshState();
-      };
+      // This handler is removed in Disconnect, so the shared state keeps at most one listener per toggle.
+      prop.OnChanged += OnStateChanged;
 
       RefreshState();
    }
@@ -32,6 +28,12 @@ public class IssueAppearanceLockedToggle
          btnLock.clickCallback -= ClickCallback;
       if( btnIssue != null )
          btnIssue.clickCallback -= ClickCallback;
+      prop.OnChanged -= OnStateChanged;
+   }
+
+   void OnStateChanged<T>( T v )
+   {
+      RefreshState();
    }
 
    void ClickCallback()
