@@ -312,11 +312,15 @@ public class IssueCluster
     {
         if (currentBubble != null)
         {
-            // The typed instance fields are not cleared here, so a later refresh of the same kind
-            // gets the old recycled object from its getter.
+            // The typed instance fields are cleared too, so a later refresh of the same kind
+            // creates a fresh object instead of reusing the recycled one.
             currentBubble.CallRecycle(false);
             currentBubble = null;
         }
+        stampIntance = null;
+        clashNewIntance = null;
+        markerIntance = null;
+        clusterIntance = null;
     }
 
     public void RefreshBubblePositionIfSingle(bool strongUpdate)
