@@ -453,7 +453,7 @@ public class IssuePresetsListView : MonoBehaviour {
 		if (CurrentState != State.NORMAL) {
 			// Selection is captured before ResumeNormalMode runs, which may reset the per-model
 			// selection flags.
-			var selectedForDeleteOrExport = presets.FindAll(p => p.selectedForCurrentMode && p.type != PresetCore.pType.PERSONAL);
+			var selectedForDeleteOrExport = presets.FindAll(p => p.selectedForCurrentMode);
 			var tempSelectedMode = CurrentState;
 			ChangeCurrentState(State.NORMAL);
 
