@@ -157,6 +157,8 @@ public class IssueSheetCache
         // stopwatches and logs only report counts and timings.
         var markers = Markers2.Instance.markers;
         var sheets = SheetsHelper.GetSheets();
+        if (sheets == null)
+            return;
         var rewinder = System.Diagnostics.Stopwatch.StartNew();
         var rew1 = System.Diagnostics.Stopwatch.StartNew();
         for (int i = 0; i<markers.Count; i++)
@@ -534,7 +536,8 @@ public class IssueTrackerClashOperation {
     
     public async Task<SceneBuilder.TreeModelResult> ApplyClashAllAsync(vim.Marker marker, List<SceneBuilder.ClashV50> clashes, bool redClashOpaque,
         SceneBuilder.TreeModelCancelToken cancelToken) {
-        var r = await model?.ApplyClashAllAsync(marker, clashes, redClashOpaque, cancelToken);
+        var tm = model;
+        var r = tm != null ? await tm.ApplyClashAllAsync(marker, clashes, redClashOpaque, cancelToken) : SceneBuilder.TreeModelResult.OK;
         // The current clash is recorded after the tree model call finishes. A null index means all
         // clashes of the marker are applied.
         SetCurrentData(marker, null);
@@ -543,7 +546,8 @@ public class IssueTrackerClashOperation {
     
     public async Task<SceneBuilder.TreeModelResult> ApplyClashOneAsync(vim.Marker marker, SceneBuilder.ClashSingleV50 clashData, bool redClashOpaque,
         SceneBuilder.TreeModelCancelToken cancelToken) {
-        var r = await model?.ApplyClashOneAsync(marker, clashData, redClashOpaque, cancelToken);
+        var tm = model;
+        var r = tm != null ? await tm.ApplyClashOneAsync(marker, clashData, redClashOpaque, cancelToken) : SceneBuilder.TreeModelResult.OK;
         SetCurrentData(marker, clashData.index);
         return r;
     }
