@@ -67,12 +67,12 @@ public class IssueTemplateData
 
     public void FillClashIssueFromAdvancedAutomationRule(SClashesTestIssueAutomation automation, SAdvancedAutomationActionCreateIssue rule)
     {
-        string stampAbbr = IssueAutomationHelper.GetStampAbbr(rule, null);
-        TryApplyStampByAbr(stampAbbr);
-
         // Values from the simple automation are passed along with the rule to
         // IssueAutomationHelper.
         SAdvancedAutomationActionCreateIssue simpleAction = IssueAutomationHelper.GetCreateIssueActionBySimpleAutomation(automation);
+        string stampAbbr = IssueAutomationHelper.GetStampAbbr(rule, simpleAction);
+        TryApplyStampByAbr(stampAbbr);
+
         Assignee = IssueAutomationHelper.GetAssigneeEmail(rule, simpleAction);
         Priority = IssueAutomationHelper.GetPriority(rule, simpleAction);
         Deadline = IssueAutomationHelper.GetDeadline(rule, simpleAction);
