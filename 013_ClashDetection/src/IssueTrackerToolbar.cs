@@ -131,6 +131,7 @@ public class IssueTrackerToolbar : MonoBehaviour, IToggleConsumer
         ddManageStampsButton.clickCallback += ShowManageStamps;
 
         GUIMarkersList.Instance.OnStateChanged += HandleListStateChanged;
+        notClashGroupMode.Value = !GUIMarkersList.Instance.isClashGroupMode;
 
         // The dropdown expects exactly ten toggle buttons. A different count only logs an error,
         // and every button found is still wired to collapse the combobox.
