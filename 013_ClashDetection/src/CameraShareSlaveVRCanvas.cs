@@ -9,6 +9,7 @@ public class CameraShareSlaveVRCanvas : MonoBehaviour
     Canvas canvas;
     float reticleDist = 10;
     Transform trns;
+    bool subscribedToCameraShare;
 
     void Awake()
     {
@@ -21,8 +22,15 @@ public class CameraShareSlaveVRCanvas : MonoBehaviour
         }
 
         Singleton<NetworkControl>.Instance.Client.CameraShare_LocalUser_State += HandleCameraShareStateChange;
+        subscribedToCameraShare = true;
 
         trns = gameObject.transform;
+    }
+
+    void OnDestroy()
+    {
+        if (subscribedToCameraShare)
+            Singleton<NetworkControl>.Instance.Client.CameraShare_LocalUser_State -= HandleCameraShareStateChange;
     }
 
     void HandleCameraShareStateChange(amazon.lib.Notifier.NetworkUser.CameraShareState state)
