@@ -44,12 +44,13 @@ public sealed class ProcoreProfilePanelController : CommonIntegrationPanelContro
             return;
         }
 
-        // Fetch runs only when the logout request succeeded; a failure is only traced.
+        // A failure is traced, and Fetch resyncs the state either way.
         Action<ResultInfo> answer = info =>
         {
             if (!info.IsSucceeded)
             {
                 Trace.Error(NetworkHelper.ToMessage(info.res));
+                Fetch();
                 return;
             }
 

@@ -48,10 +48,9 @@ namespace ui.profile
 
 			Action<ResultInfo> answer = info =>
 			{
-				if (info.IsSucceeded)
-					Fetch();
-				else
+				if (!info.IsSucceeded)
 					Trace.Error(NetworkHelper.ToMessage(info.res));
+				Fetch();
 			};
 
 			Action<bool> okCallback = approved =>
@@ -59,8 +58,8 @@ namespace ui.profile
 				if (!approved)
 					return;
 
-				// Shows progress until the logout answer arrives; a failed answer is only traced
-				// and leaves this state as is.
+				// Shows progress until the logout answer arrives; a failed answer is traced and the
+				// state resynced.
 				VisualState = VisualStateEnum.LoggedOutInProgress;
 				Forge.RequestLoggedOut(answer);
 			};
