@@ -21,6 +21,7 @@ namespace BribeRo.Tabs.Overrides
         private void EnlargeTab_OnLoaded(object sender, RoutedEventArgs e)
         {
             parentWindow = Window.GetWindow(tab);
+            tab.IsVisibleChanged -= ActualizeTabResizability;
             tab.IsVisibleChanged += ActualizeTabResizability;
         }
 
