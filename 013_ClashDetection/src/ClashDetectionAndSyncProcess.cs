@@ -125,6 +125,12 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
                 lastProgressValue = Progress;
                 yield return Progress;
             }
+
+            if (runJob.IsFaulted)
+            {
+                finishedWithError = true;
+                UnityEngine.Debug.LogException(runJob.Exception);
+            }
         }
 
         if (!finishedWithError && !cancelTokenSrc.IsCancellationRequested)

@@ -72,6 +72,12 @@ public class SyncClashTestsProcess : ClashAutomationProcessBase
 			{
 				yield return Progress;
 			}
+
+			if(avoidableTask.IsFaulted)
+			{
+				finishedWithError = true;
+				Debug.LogException(avoidableTask.Exception);
+			}
 		}
 
 		if(!finishedWithError && !cancelTokenSrc.IsCancellationRequested)
