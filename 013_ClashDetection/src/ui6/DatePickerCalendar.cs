@@ -43,7 +43,7 @@ namespace ui6
         void HandleYearAndMonthSelected(int year, int month)
         {
             // Day 1 is only a focus date for the month; it does not change the selected value.
-            var dt = new DateTime(year, month, 1);
+            var dt = new DateTime(year, month, 1, 0, 0, 0, DateTimeKind.Local);
             ShowDayPicker(dt);
         }
 
