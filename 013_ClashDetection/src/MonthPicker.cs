@@ -126,6 +126,11 @@ public class MonthPicker : MonoBehaviour, IDatePickerColorSchemeConsumer
 		}
 	}
 
+	private void OnDestroy()
+	{
+		Daltalia.Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= new Action(this.HandleOnLanguageWasChanged);
+	}
+
 	private void HandleOnLanguageWasChanged()
 	{
 		// Skips renaming if the language changes before Awake has built all twelve cells.

@@ -83,6 +83,11 @@ namespace ui6
             }
         }
 
+        void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+        }
+
         void InitDayItems()
         {
             ObjectPoolExtensions.CreatePool(itemPrefab, 7 * 6);

@@ -83,6 +83,10 @@ namespace ui6 {
 			}
 		}
 
+		void OnDestroy() {
+			LocalizationImpl.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+		}
+
 
 
 		//-------------------------------------------
