@@ -162,10 +162,9 @@ namespace RevitToBeldelin
             var elementsForFilter = filteredElementCollector.ToElements();
             foreach (var param in elementParameterFilter.GetRules())
             {
-                // parameterIdList grows with each rule, so every rule after the first is also
-                // checked against the earlier rules' parameters. Only the last rule's result is
-                // returned.
-                parameterIdList.Add(param.GetRuleParameter());
+                // Each rule is checked against its own parameter only. Only the last rule's result
+                // is returned.
+                parameterIdList = new List<ElementId> { param.GetRuleParameter() };
                 if (param is FilterStringRule)
                     filteredElements = ApplyStringRuleToCollection(elementsForFilter, param as FilterStringRule, parameterIdList);
                 else if (param is FilterValueRule)
@@ -192,7 +191,8 @@ namespace RevitToBeldelin
                     var elementForPFId = DocumentStack.GetCurrentDocument().GetElement(elementId);
                     if (elementForPFId == null)
                     {
-                        parameters.Add(element.get_Parameter((BuiltInParameter)elementId.IntegerValue));
+                        var builtInParameter = element.get_Parameter((BuiltInParameter)elementId.IntegerValue);
+                        if (builtInParameter != null) parameters.Add(builtInParameter);
                     }
                     else
                     {
@@ -268,7 +268,8 @@ namespace RevitToBeldelin
                         var elementForPFId = DocumentStack.GetCurrentDocument().GetElement(elementId);
                         if (elementForPFId == null)
                         {
-                            parameters.Add(element.get_Parameter((BuiltInParameter)elementId.IntegerValue));
+                            var builtInParameter = element.get_Parameter((BuiltInParameter)elementId.IntegerValue);
+                            if (builtInParameter != null) parameters.Add(builtInParameter);
                         }
                         else
                         {
@@ -306,7 +307,8 @@ namespace RevitToBeldelin
                         var elementForPFId = DocumentStack.GetCurrentDocument().GetElement(elementId);
                         if (elementForPFId == null)
                         {
-                            parameters.Add(element.get_Parameter((BuiltInParameter)elementId.IntegerValue));
+                            var builtInParameter = element.get_Parameter((BuiltInParameter)elementId.IntegerValue);
+                            if (builtInParameter != null) parameters.Add(builtInParameter);
                         }
                         else
                         {
