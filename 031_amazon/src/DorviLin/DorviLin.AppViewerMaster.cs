@@ -797,10 +797,10 @@ namespace DorviLin
                         return;
                     }
 
-                    // Both the RPC status and the status inside the payload must be Ok before any
+                    // The RPC status must be OK and the exporter must answer Initialized before any
                     // data is sent.
                     var obj = Evvirel.Clashes.ExportProtocolResponse.Deserialize(response.data);
-                    if (obj.Status != Evvirel.Clashes.ExportProtocolStatus.Ok)
+                    if (obj.Status != Evvirel.Clashes.ExportProtocolStatus.Initialized)
                     {
                         var msg = $"RpcRequest_Export_StartToExcel: {obj.ErrorMessage}";
                         answer(new amazon.lib.ResultInfo(amazon.lib.Result.ErrorException, msg));
