@@ -19,7 +19,7 @@ namespace ClashDetection.IssueAutomation.Advanced.DragNDrop
 			if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, min, aux.UnityHelpers.UICamera, out localPoint)) { return; }
 
 			gameObject.SetActive(true);
-			rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, dropAreaScreenRect.width);
+			rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, dropAreaScreenRect.width / aux.UnityHelpers.ui3Scale);
 			if (isBelowArea)
 			{
 				rt.localPosition = localPoint;
