@@ -75,7 +75,10 @@ namespace DorviLin
 		public AppMirrorClient GetApp(int peer_id)
 		{
 			AppMirrorClient mirror;
-			appMap.TryGetValue(peer_id, out mirror);
+			lock (this)
+			{
+				appMap.TryGetValue(peer_id, out mirror);
+			}
 			return mirror;
 		}
 
@@ -237,6 +240,7 @@ namespace DorviLin
 				disconnectedApps = new List<AppClient>(apps);
 
 				apps.Clear();
+				apps.Add(appMaster);
 				appMap.Clear();
 			}
 

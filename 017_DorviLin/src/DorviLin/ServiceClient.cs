@@ -68,7 +68,8 @@ namespace DorviLin
         public AppMirrorClient GetApp(int peer_id)
         {
             AppMirrorClient a;
-            appMap.TryGetValue(peer_id, out a);
+            lock (this)
+                appMap.TryGetValue(peer_id, out a);
             return a;
         }
 
@@ -229,6 +230,7 @@ namespace DorviLin
                 // handlers may reenter without deadlocking.
                 tmpApps = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
 

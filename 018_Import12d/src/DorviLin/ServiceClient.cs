@@ -75,8 +75,11 @@ namespace DorviLin
 
 		public AppMirrorClient GetApp(int peer_id)
 		{
-			appMap.TryGetValue(peer_id, out var v);
-			return v;
+			lock (this)
+			{
+				appMap.TryGetValue(peer_id, out var v);
+				return v;
+			}
 		}
 
 		public static AppMirrorClient NewAppMirror(MsgConnect msgConnect)
@@ -242,6 +245,7 @@ namespace DorviLin
 				wait_connect = false;
 				apps_on_end = new List<AppClient>(this.apps);
 				this.apps.Clear();
+				this.apps.Add(appMaster);
 				appMap.Clear();
 			}
 			foreach (var parent in apps_on_end)

@@ -105,7 +105,10 @@ namespace DorviLin
         public AppMirrorClient GetApp(Int32 peer_id)
         {
             AppMirrorClient app;
-            appMap.TryGetValue(peer_id, out app);
+            lock (this)
+            {
+                appMap.TryGetValue(peer_id, out app);
+            }
             return app;
         }
 
@@ -270,6 +273,7 @@ namespace DorviLin
                 wait_connect = false;
                 copy_apps = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
             foreach (AppClient app in copy_apps)

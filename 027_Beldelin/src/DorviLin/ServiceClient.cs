@@ -122,9 +122,12 @@ namespace DorviLin
 	    public AppMirrorClient GetApp(int peer_id)
 	    {
 		    AppMirrorClient res;
-		    // Read without the lock, unlike the other accessors of appMap. A missing peer yields
+		    // Read under the lock, like the other accessors of appMap. A missing peer yields
 		    // null.
-		    appMap.TryGetValue(peer_id, out res);
+		    lock (this)
+		    {
+			    appMap.TryGetValue(peer_id, out res);
+		    }
 		    return res;
 	    }
 
@@ -302,6 +305,7 @@ namespace DorviLin
 				wait_connect = false;
 				rmapps = new List<AppClient>(apps);
 				apps.Clear();
+				apps.Add(appMaster);
 				appMap.Clear();
 			}
 
