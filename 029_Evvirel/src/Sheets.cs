@@ -188,9 +188,7 @@ namespace Evvirel
 
         if (v != null)
         {
-          // Nodes are matched to sheets by display text, not by their Sheet reference. A folder
-          // whose name matches a sheet name is treated as that sheet.
-          SSheet sheet = GetSheetByName(Sheets, v.Text);
+          SSheet sheet = v.Sheet;
           if (sheet != null && prevSelected.Exists(x => x == sheet.id) == true)
             v.IsChecked = true;
         }
@@ -287,13 +285,14 @@ namespace Evvirel
     }
 
     /// <summary>
-    /// _makeResult is never set in the code shown, so DialogResult is assigned on every call.
-    /// OnClosing then sets it again to false after an OK or Cancel click.
+    /// Only the first call sets DialogResult, so OnClosing does not turn an OK or Cancel click's
+    /// result into false.
     /// </summary>
     private void makeResult(Boolean res)
     {
       if (_makeResult)
         return;
+      _makeResult = true;
       DialogResult = res;
     }
 

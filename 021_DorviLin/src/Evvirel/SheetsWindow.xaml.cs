@@ -282,6 +282,7 @@ namespace Evvirel
             if (_makeResult)
                 return;
 
+            _makeResult = true;
             this.DialogResult =  res;
         }
 
