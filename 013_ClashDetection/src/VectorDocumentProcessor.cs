@@ -1138,7 +1138,7 @@ public sealed class VectorDocumentProcessor
     /// </summary>
     private void Init()
     {
-        Lib_Init(SheetThumbWidth, SheetThumbHeight, GetClockTick, ConvertRTL, Log);
+        Lib_Init(SheetThumbWidth, SheetThumbHeight, clockTickCallback, convertRTLCallback, logCallback);
     }
 
     private void Cleanup()
@@ -2806,6 +2806,11 @@ public sealed class VectorDocumentProcessor
     public delegate void TextFoundCallbackDelegate(BBox bbox);
 
     private delegate void LogFuncDelegate(bool error, IntPtr pStr);
+
+    // Kept for the life of the process because native code holds these callbacks.
+    private static readonly GetClockTickDelegate clockTickCallback = GetClockTick;
+    private static readonly ConvertRTLDelegate convertRTLCallback = ConvertRTL;
+    private static readonly LogFuncDelegate logCallback = Log;
 
     public enum TextStyle
     {

@@ -61,6 +61,10 @@ namespace Evvirel
         private delegate int ConvertRTLDelegate(IntPtr pSrcBytes, [In, Out] ref int dataBytesLen);
         private delegate void LogFuncDelegate(bool error, IntPtr pStr);
 
+        // Kept for the life of the process because native code holds these callbacks.
+        private static readonly GetClockTickDelegate getClockTick = Dummy;
+        private static readonly LogFuncDelegate log = Log;
+
         private VSHEETS m_vsheets;
         public Sheets(VSHEETS vsheets, vimexp.BindingData bindData)
         {
@@ -906,11 +910,7 @@ namespace Evvirel
                     int previewWidth = 224;
                     int previewHeight = 175;
                    
-                    // The delegates are held in locals only for the Lib_Init call; the native side
-                    // gets no reference that keeps them alive afterwards.
-                    GetClockTickDelegate getClockTick = Dummy;
                     ConvertRTLDelegate convertRTL_UTF8_ANSI = null;
-                    LogFuncDelegate log = Log;
                     Lib_Init(previewWidth, previewHeight, getClockTick, convertRTL_UTF8_ANSI, log);
 
                     int pageCount = 0;
