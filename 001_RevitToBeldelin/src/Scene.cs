@@ -513,20 +513,7 @@ namespace RevitToBeldelin
 		/// </summary>
 		private void AddSolid(vim.Vimexp2.MeshData meshData, Solid solid)
 		{
-			if (meshData.mesh == null)
-			{
-				meshData.mesh = new MeshComponent();
-				meshData.mesh.data.topology = MeshDesc.TopologyType.Trilist;
-			}
-			var mesh = meshData.mesh;
-			var surf = new SurfaceDef();
-			// first_face counts triangles, so it is index count / 3.
-			surf.first_face = mesh.Indexes.Count / 3;
-			mesh.data.surfaces.Add(surf);
-
-			// j starts at the current index count, which equals the point count because every
-			// triangle adds three points and three indexes.
-			uint j = (uint)mesh.Indexes.Count;
+			var surf = BeginSurface(meshData);
 			foreach (Face face in solid.Faces)
 			{
 				if (face is PlanarFace pFace)
@@ -535,31 +522,11 @@ namespace RevitToBeldelin
 					if (planarMesh == null)
 						Log.WarningOnce(1, "addSolid: planarMesh is null");
 					else
-					{
-						var v = new Vector3d();
-						for (var i = 0; i < planarMesh.NumTriangles; i++)
-						{
-							var triangle = planarMesh.get_Triangle(i);
-							if (triangle == null)
-								Log.WarningOnce(1, "addSolid: triangle is null");
-							else
-							{
-								CommonUtils.ToSVector3d(triangle.get_Vertex(0), ref v);
-								mesh.AddPoint(ref v);
-								CommonUtils.ToSVector3d(triangle.get_Vertex(1), ref v);
-								mesh.AddPoint(ref v);
-								CommonUtils.ToSVector3d(triangle.get_Vertex(2), ref v);
-								mesh.AddPoint(ref v);
-								mesh.Indexes.Add(j++);
-								mesh.Indexes.Add(j++);
-								mesh.Indexes.Add(j++);
-							}
-						}
-					}
+						AddTriangles(meshData.mesh, planarMesh);
 				}
 			}
 
-			surf.face_count = mesh.Indexes.Count / 3 - surf.first_face;
+			surf.face_count = meshData.mesh.Indexes.Count / 3 - surf.first_face;
 			if (!meshData.HasMaterials)
 			{
 				var material = new vMaterialLinker();
@@ -576,30 +543,56 @@ namespace RevitToBeldelin
 		/// </summary>
 		private void AddMesh(vim.Vimexp2.MeshData meshData, Autodesk.Revit.DB.Mesh revitMesh)
 		{
+			var surf = BeginSurface(meshData);
+			AddTriangles(meshData.mesh, revitMesh);
+			surf.face_count = meshData.mesh.Indexes.Count / 3 - surf.first_face;
+		}
+
+		/// <summary>
+		/// Creates the element's trilist mesh on first use and adds a new surface that starts
+		/// after the triangles already in it.
+		/// </summary>
+		private static SurfaceDef BeginSurface(vim.Vimexp2.MeshData meshData)
+		{
 			if (meshData.mesh == null)
 			{
 				meshData.mesh = new MeshComponent();
 				meshData.mesh.data.topology = MeshDesc.TopologyType.Trilist;
 			}
-			var mesh = meshData.mesh;
 			var surf = new SurfaceDef();
-			surf.first_face = mesh.Indexes.Count / 3;
-			mesh.data.surfaces.Add(surf);
+			// first_face counts triangles, so it is index count / 3.
+			surf.first_face = meshData.mesh.Indexes.Count / 3;
+			meshData.mesh.data.surfaces.Add(surf);
+			return surf;
+		}
+
+		/// <summary>
+		/// Adds three new points and three indexes per triangle; null triangles are skipped.
+		/// </summary>
+		private static void AddTriangles(vim.Vimexp2.vMesh mesh, Autodesk.Revit.DB.Mesh triangles)
+		{
+			// j starts at the current index count, which equals the point count because every
+			// triangle adds three points and three indexes.
 			uint j = (uint)mesh.Indexes.Count;
 			var v = new Vector3d();
-			for (var i = 0; i < revitMesh.NumTriangles; i++)
+			for (var i = 0; i < triangles.NumTriangles; i++)
 			{
-				var triangle = revitMesh.get_Triangle(i);
+				var triangle = triangles.get_Triangle(i);
 				if (triangle == null)
-					continue;
-				for (var k = 0; k < 3; k++)
+					Log.WarningOnce(1, "addSolid: triangle is null");
+				else
 				{
-					CommonUtils.ToSVector3d(triangle.get_Vertex(k), ref v);
+					CommonUtils.ToSVector3d(triangle.get_Vertex(0), ref v);
 					mesh.AddPoint(ref v);
+					CommonUtils.ToSVector3d(triangle.get_Vertex(1), ref v);
+					mesh.AddPoint(ref v);
+					CommonUtils.ToSVector3d(triangle.get_Vertex(2), ref v);
+					mesh.AddPoint(ref v);
+					mesh.Indexes.Add(j++);
+					mesh.Indexes.Add(j++);
 					mesh.Indexes.Add(j++);
 				}
 			}
-			surf.face_count = mesh.Indexes.Count / 3 - surf.first_face;
 		}
 
 		/// <summary>
