@@ -186,17 +186,7 @@ namespace BribeRo
             // sent from the continuation once the import has finished.
             var justLockedMainThread = System.Threading.Tasks.Task.Run(async () =>
             {
-                await MultiImport(request).ContinueWith((t) =>
-                {
-                    // If MultiImport faulted, the error is logged and answered as an error.
-                    if (t.IsFaulted)
-                    {
-                        SLog.Error(t.Exception.ToString());
-                        answer.Invoke(new Response() { Status = ResultStatus.Error, Message = t.Exception.ToString() }.Serialize());
-                        return;
-                    }
-                    answer.Invoke(t.Result.Serialize());
-                });
+                await MultiImport(request).ContinueWith((t) => AnswerMultiImport(t, answer));
             });
         }
         public void RpcRequest_Import_MultiScheduling(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -205,17 +195,22 @@ namespace BribeRo
 
             var justLockedMainThread = System.Threading.Tasks.Task.Run(async () =>
             {
-                await MultiScheduling(request).ContinueWith((t) =>
-                {
-                    if (t.IsFaulted)
-                    {
-                        SLog.Error(t.Exception.ToString());
-                        answer.Invoke(new Response() { Status = ResultStatus.Error, Message = t.Exception.ToString() }.Serialize());
-                        return;
-                    }
-                    answer.Invoke(t.Result.Serialize());
-                });
+                await MultiScheduling(request).ContinueWith((t) => AnswerMultiImport(t, answer));
             });
+        }
+
+        /// <summary>
+        /// If the import or scheduling faulted, the error is logged and answered as an error.
+        /// </summary>
+        static void AnswerMultiImport(System.Threading.Tasks.Task<Response> t, Action<byte[]> answer)
+        {
+            if (t.IsFaulted)
+            {
+                SLog.Error(t.Exception.ToString());
+                answer.Invoke(new Response() { Status = ResultStatus.Error, Message = t.Exception.ToString() }.Serialize());
+                return;
+            }
+            answer.Invoke(t.Result.Serialize());
         }
 
         #endregion
