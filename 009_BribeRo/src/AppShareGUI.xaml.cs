@@ -28,19 +28,11 @@ namespace BribeRo
                 answer(Evvirel.Clashes.ExportProtocolResponse.SerializeToBytes(resErr));
                 return;
             }
-            // The exporter is stored before StartToExcel runs. If StartToExcel throws or reports an
-            // error, the field is cleared so a later start request can be accepted.
+            // The exporter is stored before StartToExcel runs. StartToExcel reports its own failures
+            // as an error response, and then the field is cleared so a later start request can be
+            // accepted.
             Exporter = new ExcelExporter();
-            Evvirel.Clashes.ExportProtocolResponse res;
-            try
-            {
-                res = Exporter.StartToExcel(reqArg);
-            }
-            catch (Exception ex)
-            {
-                amazon.lib.Log.WriteError("ClashesToExcel", ex);
-                res = new Evvirel.Clashes.ExportProtocolResponse { Status = Evvirel.Clashes.ExportProtocolStatus.Error, ErrorMessage = ex.Message };
-            }
+            var res = Exporter.StartToExcel(reqArg);
             if (res.Status == Evvirel.Clashes.ExportProtocolStatus.Error)
                 Exporter = null;
             var resb = Evvirel.Clashes.ExportProtocolResponse.SerializeToBytes(res);
