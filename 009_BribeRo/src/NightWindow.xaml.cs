@@ -162,11 +162,14 @@ using ProjectParams = ralveto.ProjectParams;
 		/// date_day exactly, so a stored time other than midnight never matches.
 		/// </summary>
 		bool SelectedTaskIsSkipped() {
-			if (CadOfSelectedTask.import_local.days_exclude == null) {
+			return IsTaskSkipped(CadOfSelectedTask, SelectedTask.date_day);
+		}
+
+		static bool IsTaskSkipped(Project.Cad cad, DateTime task_day) {
+			if (cad.import_local.days_exclude == null) {
 				return false;
 			}
-			DateTime task_day = SelectedTask.date_day;
-			foreach (var dt in CadOfSelectedTask.import_local.days_exclude) {
+			foreach (var dt in cad.import_local.days_exclude) {
 				if (new DateTime(dt) == task_day) {
 					return true;
 				}
@@ -673,7 +676,6 @@ using ProjectParams = ralveto.ProjectParams;
 			/// </summary>
 			void tryLoadingCad(DateTime startLoading) {
 				if (string.Equals(appCad.documentActive, cad.import_local.cad_file_path, StringComparison.InvariantCultureIgnoreCase)) {
-					var prjRef = this.prjRef;
 					DorviLin.MsgArg arg = new DorviLin.MsgArg() {
 						asStrings = new DorviLin.MsgStrings {
 							list = new System.Collections.Generic.List<string> {
@@ -792,8 +794,7 @@ using ProjectParams = ralveto.ProjectParams;
 		/// </summary>
 		void SkipTask(UITask task, Project.Cad cadOfTask) {
 			DateTime last_marker = task.date_day;
-			bool isSkipped = cadOfTask.import_local.days_exclude != null && cadOfTask.import_local.days_exclude.Any(dt => new DateTime(dt) == last_marker);
-			if (isSkipped) {
+			if (IsTaskSkipped(cadOfTask, last_marker)) {
 				for (int i = 0, C = cadOfTask.import_local.days_exclude.Count; i < C; ++i) {
 					if (new DateTime(cadOfTask.import_local.days_exclude[i]) == last_marker) {
 						cadOfTask.import_local.days_exclude.RemoveAt(i);
