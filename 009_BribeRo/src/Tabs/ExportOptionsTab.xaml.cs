@@ -107,14 +107,7 @@ namespace BribeRo.Tabs
             ExportSheetsCheckBox.IsChecked = args.Enable2d && ExportParams.sheets;
             ExportSheetsCheckBox.IsEnabled = args.Enable2d;
             ExportViewpointsCheckBox.IsChecked = args.EnableView && ExportParams.views;
-            if (!args.EnableView)
-            {
-                ExportViewpointsCheckBox.IsEnabled = false;
-            }
-            else
-            {
-                ExportViewpointsCheckBox.IsEnabled = true;
-            }
+            ExportViewpointsCheckBox.IsEnabled = args.EnableView;
             ExportRoomsCheckBox.IsChecked = ExportParams.rooms;
             ExportAreasCheckBox.IsChecked = ExportParams.areas;
             ExportGridsCheckBox.IsChecked = ExportParams.grids;
