@@ -206,10 +206,7 @@ public class AdvancedCamera : MonoBehaviour
         }
         set
         {
-            if (!ignoreCollisions && superSphere.isCollidesWithAny && _constantSpeedFactor > superSphere.maxSpeedFactorWithCollisions)
-                _constantSpeedFactor = value;
-            else
-                _constantSpeedFactor = value;
+            _constantSpeedFactor = value;
         }
     }
 
@@ -1253,11 +1250,7 @@ public class AdvancedCamera : MonoBehaviour
         // plane.
         if (collisionPlane.collisionPlaneEabled && _collisionPlane.GetSide(_transform.position) != _collisionSide)
         {
-            Vector3 p;
-            if (_collisionSide)
-                p = -_collisionPlane.normal;
-            else
-                p = -_collisionPlane.normal;
+            Vector3 p = -_collisionPlane.normal;
 
             float distance = _collisionPlane.GetDistanceToPoint(_transform.position);
 

@@ -50,8 +50,6 @@ public sealed class BoxProfilePanelController : CommonIntegrationPanelController
 			if (!info.IsSucceeded)
 			{
 				Trace.Error(NetworkHelper.ToMessage(info.res, new object[0]));
-				this.Fetch();
-				return;
 			}
 			this.Fetch();
 		};

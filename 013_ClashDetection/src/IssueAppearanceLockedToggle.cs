@@ -31,7 +31,7 @@ public class IssueAppearanceLockedToggle
       prop.OnChanged -= OnStateChanged;
    }
 
-   void OnStateChanged<T>( T v )
+   void OnStateChanged( bool v )
    {
       RefreshState();
    }

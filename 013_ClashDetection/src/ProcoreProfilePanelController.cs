@@ -50,8 +50,6 @@ public sealed class ProcoreProfilePanelController : CommonIntegrationPanelContro
             if (!info.IsSucceeded)
             {
                 Trace.Error(NetworkHelper.ToMessage(info.res));
-                Fetch();
-                return;
             }
 
             Fetch();

@@ -125,11 +125,12 @@ namespace ClashDetection.ResultsPanel
 
             // Like the null-conditional checks elsewhere, a missing Revision or Customization
             // means there is no automation data.
-            var automationData = currentTest.Revision?.Customization?.IssueAutomation.AdvancedAutomationData;
+            var customization = currentTest.Revision?.Customization;
+            var automationData = customization?.IssueAutomation.AdvancedAutomationData;
 
             // If the search sets have problems, a warning is shown and the rule list is left
             // untouched.
-            if (currentTest.Revision?.Customization != null && !string.IsNullOrEmpty(CDStateHelper.GetAdvancedAutomationSearchsetsWarning(currentTest.Revision.Customization.IssueAutomation, true)))
+            if (customization != null && !string.IsNullOrEmpty(CDStateHelper.GetAdvancedAutomationSearchsetsWarning(customization.IssueAutomation, true)))
             {
                 MessageBoxPopup.Instance.ShowWarning($"{UserText.ClashDetection_AdvancedAutomationFilter_ProblemInSearchSets} {UserText.CD_ReferToAutomation}");
                 RefreshPresenterSelectionByCoreSelection();
@@ -151,9 +152,9 @@ namespace ClashDetection.ResultsPanel
 
             // The cache is recalculated from the same automation settings the rule list was just
             // built from, so selection and matching stay in line.
-            if (currentTest.Revision?.Customization != null)
+            if (customization != null)
             {
-                coreFilter.RecalculateCache(currentTest.Revision.Customization.IssueAutomation);
+                coreFilter.RecalculateCache(customization.IssueAutomation);
             }
 
             if (hasAnyProps)
