@@ -41,9 +41,12 @@ public class LateInitializationProps : IGetEventedProperty<bool>, IHasValue<bool
 
                 flags = new AllTrueProps(new List<IGetEventedProperty<bool>>() { prop1, prop2 });
 
-                // Creation itself raises no event here, so listeners are told only about changes
-                // after both props are set.
+                // Creation raises an event only when the combined value is already true, since Value
+                // was false before both props were set.
                 flags.OnChanged += Flags_OnChanged;
+                if (flags.Value) {
+                    Flags_OnChanged(true);
+                }
             }
         }
 
