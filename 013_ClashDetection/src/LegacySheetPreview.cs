@@ -137,6 +137,7 @@ public class LegacySheetPreview5 : MonoBehaviour, IBasicSheetView, IGestureHandl
 
         // The previous descriptor is closed before opening the next, so only one is held at a
         // time.
+        ClearTiles();
         if (desc != null)
         {
             desc.Close(false);
