@@ -51,8 +51,8 @@ public class LegacySheetView5 : LegacySheetPreview5, ISheetView
         var srcSize = SheetExtents;
         var pos = GetSheetParams();
         var step = 1.0f / pos.z;
-        var height = step * UnityHelpers.NativeScreenWidth / (float)UnityHelpers.NativeScreenHeight * srcSize.y /
-                     (float)srcSize.x;
+        var height = step * UnityHelpers.NativeScreenHeight / (float)UnityHelpers.NativeScreenWidth * srcSize.x /
+                     (float)srcSize.y;
         var posX = pos.x - step * 0.5f;
         var posY = pos.y - height * 0.5f;
         return new Rect(posX, posY, step, height);
