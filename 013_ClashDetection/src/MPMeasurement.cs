@@ -231,8 +231,11 @@ public class MPMeasurement : EditableMarkupShapeBase<MeasurementShape>
         {
             Vector2[] helpersN = innerData.GetHelpersPosition();
 
-            // Snaps are sized once from the helper count; a later change in that count is not
-            // handled here.
+            // Snaps are sized from the helper count and respawned when that count changes.
+            if (spawnedSnap != null && spawnedSnap.Length != helpersN.Length)
+            {
+                RecycleSnap();
+            }
             if (spawnedSnap == null)
             {
                 spawnedSnap = new ISnap[helpersN.Length];
