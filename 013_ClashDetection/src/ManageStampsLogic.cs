@@ -198,9 +198,10 @@ public class ManageStampsLogic : IDragableController, input2.IToggleConsumer, in
     }
     private void Unsubscribe() {
         // Removing a new delegate works because delegates bound to the same method on the same
-        // instance compare equal. The late-update handler is not removed here.
+        // instance compare equal. The late-update handler is removed here as well.
         stampsProvider.OnChanged -= new System.Action(OnModelChanged);
         this.ui.SetFrameUpdateHandler(null);
+        this.ui.OnLateUpdate -= new System.Action(LateUpdate);
         GlobalObservers.manageStampsInteractableFlags.OnChanged -= new System.Action<bool>(RefreshButtonsInteractable);
     }
     private void RefreshButtonsInteractable(bool interactable) {
