@@ -22,6 +22,11 @@ public class MarkerDateElement:MonoBehaviour
         LocalizationImpl.Instance.OnLanguageWasChanged += RefreshDateLabel;
     }
 
+    private void OnDestroy()
+    {
+        LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshDateLabel;
+    }
+
     public void Init(DateTime date)
     {
         initDate = date;
