@@ -50,6 +50,7 @@ public class MarkerSnapshotPreview : MonoBehaviour
 
     private MarkerComponent lastIssue;
     private vim.Marker.Comment lastComment;
+    private int imageRequestId;
 
     private IMarkupsPack vimMarkups2Show;
     private IEnumerable<IGestureHandler> guiBlockers;
@@ -226,6 +227,7 @@ public class MarkerSnapshotPreview : MonoBehaviour
     {
         // Clears the loaded flag first so gestures stop before the image is removed.
         gestureEnableFlags.Set((int)eGestureEnableFlags.ImgLoaded, false, false);
+        imageRequestId++;
         SetPreview(null);
         markups.Visible = false;
         markups.Clear();
@@ -245,7 +247,15 @@ public class MarkerSnapshotPreview : MonoBehaviour
         {
             // The indicator is shown again while the image downloads.
             ToggleIndicator(true);
-            aux.ProjectHelper.RequestToDownloadImage(path, true, FilterMode.Point, OnRequestComplete);
+            var requestId = imageRequestId;
+            aux.ProjectHelper.RequestToDownloadImage(path, true, FilterMode.Point, texture =>
+            {
+                if (requestId != imageRequestId)
+                {
+                    return;
+                }
+                OnRequestComplete(texture);
+            });
         }
     }
 
