@@ -1057,7 +1057,7 @@ public static class MarkersHelper
         {
             // When both clash kinds have items, the newer rclash is counted and the older clash is
             // ignored.
-            if (marker.rclash != null)
+            if (marker.rclash?.Items?.Count > 0)
                 return marker.rclash.Items.Count;
             return marker.clash.Items.Count;
         }
