@@ -386,9 +386,9 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUnd
 			}
 		}
 		context.Set3DPosition(issuePos);
-		// An issue whose marker has no camera is treated as a clash. This blocks 3D positioning
+		// An issue whose marker has clashes is treated as a clash. This blocks 3D positioning
 		// and the scene screenshot button.
-		bool hasClash = markerData != null && markerData.Camera == null;
+		bool hasClash = markerData != null && MarkersHelper.HasClashes(markerData);
 		context.enabledPositioning = openData.enabledPositioning;
 		// The requested positioning is dropped when it cannot be honoured. 2D needs a sheet view,
 		// and 3D needs a loaded project scene and no clash. A null value later disables the pin
@@ -1065,7 +1065,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler, IHistoryUnd
 		}
 		else
 		{
-			if (this.openData.enabledPositioning == OpenData.PositionMode.Mode3D)
+			if (context.enabledPositioning == OpenData.PositionMode.Mode3D)
 			{
 				if (!currentMode.IsPosition3DIssueMode)
 				{
