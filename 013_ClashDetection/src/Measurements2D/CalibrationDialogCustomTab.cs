@@ -176,8 +176,9 @@ namespace Measurements2D
             pageValueInput.SetValueInCurrentUnits(customScale.PageValue);
             sceneValueInput.SetValueInCurrentUnits(customScale.SceneValue);
 
-            // The calibration data is not refreshed here, so currentSelectionProp keeps its
-            // previous value until the next edit.
+            // The calibration data is refreshed here, so currentSelectionProp follows the applied
+            // scale.
+            RefreshCalibrationData();
             RefreshPageWarningVisibility();
             RefreshSceneWarningVisibility();
         }
