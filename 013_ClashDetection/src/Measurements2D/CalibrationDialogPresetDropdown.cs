@@ -213,9 +213,11 @@ namespace Measurements2D
 		private void HandleItemsSelectedByEnter( List<ui.groups_list.ToggleDataStruct<PresetPresenter>> toggledItems )
 		{
 			// Takes the first toggled entry. If none is toggled, toggledItem is a default struct
-			// and its data is read as is.
+			// with no presenter, and nothing is selected.
 			var toggledItem = toggledItems.FirstOrDefault( x => x.IsToggled );
 			var toggledPreset = toggledItem.data;
+			if( toggledPreset == null )
+				return;
 			SetSelectionByUserAction( toggledPreset.data );
 		}
 
