@@ -34,6 +34,11 @@ namespace Measurements2D
             this.CurrentSettings_OnLinearUnitsChanged(curSettings.LinearUnits);
         }
 
+        private void OnDestroy()
+        {
+            curSettings.LinearUnitsChanged -= CurrentSettings_OnLinearUnitsChanged;
+        }
+
         /// <summary>
         /// Only the first button with the given type gets the tooltip.
         /// </summary>
