@@ -116,12 +116,14 @@ namespace Measurements2D {
         private void OnButtonDoneClickHandler() {
             var size = context.ShapeDrawer.currentImageRect.size;
             //сoordinates are converted to standard ones in order to get it easier
-            firstPoint.y *= size.x / size.y;
-            // These writes change the stored fields, so a second Done press without redrawing
-            // scales y again.
-            secondPoint.y *= size.x / size.y;
+            var first = firstPoint;
+            var second = secondPoint;
+            first.y *= size.x / size.y;
+            // These writes change local copies, so the stored fields keep their original
+            // values.
+            second.y *= size.x / size.y;
 
-            var vec = secondPoint - firstPoint; //convert points to feet (1 point = 1/72 inch = 1/864 foot)
+            var vec = second - first; //convert points to feet (1 point = 1/72 inch = 1/864 foot)
             // Example: with sheetSize.x = 2592 points, a full-width line gives 1 * 2592 / 864 = 3
             // feet.
             vec.x = vec.x * sheetSize.x * (float) PointsToFeet;
