@@ -42,11 +42,20 @@ namespace Measurements2D
             InitMeterAccuracyDropdown();
             InitFeetAccuracyDropdown();
 
-            // Subscribed with a lambda, so it cannot be removed later.
-            curSettings.OnCurrentLanguageWasChanged += (SupportedLanguageEnum lang) =>
-            {
-                OnCurrentLanguageChanged_Handler();
-            };
+            // Subscribed with a named method, so it can be removed on destroy.
+            curSettings.OnCurrentLanguageWasChanged += OnCurrentLanguageWasChanged_Handler;
+        }
+        private void OnCurrentLanguageWasChanged_Handler(SupportedLanguageEnum lang)
+        {
+            OnCurrentLanguageChanged_Handler();
+        }
+        private void OnDestroy()
+        {
+            curSettings.OnCurrentLanguageWasChanged -= OnCurrentLanguageWasChanged_Handler;
+            curSettings.AngularUnitsChanged -= OnAngleUnitsChanged_Handler;
+            curSettings.LinearUnitsChanged -= OnUnitsChanged_Handler;
+            curSettings.DecimalPrecisionChanged -= OnDecimalPrecisionChanged_Handler;
+            curSettings.FractionPrecisionChanged -= OnFeetPrecisionChanged_Handler;
         }
         private void OnCurrentLanguageChanged_Handler()
         {
