@@ -402,6 +402,14 @@ public class MinimapController : MonoBehaviour, IToggleConsumer
             return;
         }
 
+        // Closing a box that lay over the map leaves the map already in 2D; switching again would
+        // store the overhead pose as the 3D pose.
+        if (to == ScreensEnum.MAP_SCREEN && (from == ScreensEnum.MODAL_BOX || from == ScreensEnum.MEASSAGE_BOX)
+            && MapScreen.IsViewInstantiated && !MapScreen.Instance.IsMinimized)
+        {
+            return;
+        }
+
         if (to == ScreensEnum.MAP_SCREEN)
         {
             float? customCutHeight = null;
