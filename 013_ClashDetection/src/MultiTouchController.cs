@@ -161,7 +161,7 @@ public class MultiTouchController : TouchController
 					{
 						if (idToTouch.ContainsKey(touch.fingerId))
 						{
-							touchesEnded.Add(touch);
+							touchesEnded.Add(idToTouch[touch.fingerId]);
 							updateEnded();
 						}
 					}
