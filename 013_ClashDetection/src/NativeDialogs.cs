@@ -109,6 +109,8 @@ public static class NativeDialogs
 
     static Action<bool,int> onFinishColorSelectingCallback;
 
+    static readonly LogDelegate logHandlerDelegate = LogHandler;
+
     private static void OpenSelectFileDialogMAC(Action<bool, string[]> callback, Dictionary<string, string> filter, bool allowMultiSelect)
     {
     }
@@ -196,7 +198,7 @@ public static class NativeDialogs
         onFinishFolderSelectingCallback = callback;
         // The log hook is registered before the folder dialog opens; LogHandler discards every
         // message.
-        SetLogCallback(LogHandler);
+        SetLogCallback(logHandlerDelegate);
         _openSelectFolderDialog(OnFolderSelected, PlatformHelper.MainWindowTitle, defaultFolder);
     }
     
@@ -398,7 +400,7 @@ public static class NativeDialogs
         var exportIssues = PlayerPrefs.GetInt(keyExportIssues, 0) == 1;
         
         onFinishExportToExeCallback = callback;
-        SetLogCallback(LogHandler);
+        SetLogCallback(logHandlerDelegate);
         _openSelectMacAppFolderDialog(OnSaveToExeFileSelected, PlatformHelper.MainWindowTitle, defaultFolder, exportIssues);
     }
 
