@@ -1347,10 +1347,11 @@ public partial class NetworkClient : NetworkBaseClient
                                 }
                         }
                         // No task means nothing to apply, and the continuation is skipped. In that
-                        // case updateVisualOps is never cleared, which halts the queue.
+                        // case updateVisualOps is cleared directly so the queue keeps going.
                         if (task == null)
                         {
                             task = Task.FromResult(SceneBuilder.TreeModelResult.OK);
+                            doPostApplayVisualOps();
                         }
                         else
                         {
@@ -1373,9 +1374,9 @@ public partial class NetworkClient : NetworkBaseClient
             {
                 SMarker.Clash st = SMarker.ClashStorage.Deserialize(shareClashes.storage).GetClash();
                 var m = new vim.Marker(new vim.SMarker() { clash = st, t_clash = DateTime.UtcNow }, false);
-                // Index 0 also takes the "all clashes" path, because only a positive index counts
-                // as a single clash.
-                if (shareClashes.clashIndex > 0)
+                // Any non-negative index counts as a single clash, and -1 takes the "all clashes"
+                // path.
+                if (shareClashes.clashIndex >= 0)
                 {
                     var cl = shareClashes.clashesV50[0];
                     var clash = new SceneBuilder.ClashSingleV50()
