@@ -124,8 +124,21 @@ public class OneSelectToggleList<DATA> : MonoBehaviour where DATA : class, IGotN
         {
             IGUIMsg_VisibilityObserver.RegisterS(expandedProp);
             // Closes the drop-down when a project background update starts.
-            aux.Singleton<RevisionControl>.Instance.OnProjectBackgroundUpdateStarted += () => { Expanded = false; };
+            aux.Singleton<RevisionControl>.Instance.OnProjectBackgroundUpdateStarted += HandleProjectBackgroundUpdateStarted;
         }
+    }
+
+    protected virtual void OnDestroy()
+    {
+        if (disableUi5ClicksOnExpand)
+        {
+            aux.Singleton<RevisionControl>.Instance.OnProjectBackgroundUpdateStarted -= HandleProjectBackgroundUpdateStarted;
+        }
+    }
+
+    private void HandleProjectBackgroundUpdateStarted()
+    {
+        Expanded = false;
     }
 
     public void Clear()
