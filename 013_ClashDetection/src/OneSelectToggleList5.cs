@@ -47,9 +47,13 @@ public abstract class OneSelectToggleList5<DATA> : MonoBehaviour where DATA : cl
 
     void Start()
     {
-        // Subscribed in Start and never removed, so the handler can still be called after this
-        // object is destroyed.
+        // Subscribed in Start and removed in OnDestroy.
         Daltalia.Localization.LocalizationImpl.Instance.OnLanguageWasChanged += RefreshButtonText;
+    }
+
+    protected virtual void OnDestroy()
+    {
+        Daltalia.Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshButtonText;
     }
     
     public void Clear()
