@@ -194,8 +194,12 @@ public class OperationPicker : MonoBehaviour, IInteractableConsumer, IToggleCons
 
     private void HandleItemsSelectedByEnter(List<ToggleDataStruct<OpPresenter>> toggledItems)
     {
-        // With nothing toggled, data is null and DispatchUserSelection fails on presenter.data.
+        // With nothing toggled, data is null and there is nothing to dispatch.
         var presenter = toggledItems.FirstOrDefault(x => x.IsToggled).data;
+        if (presenter == null)
+        {
+            return;
+        }
         SetSelection(presenter);
         DispatchUserSelection(presenter);
     }
