@@ -777,6 +777,7 @@ public class PDVFSheetView5 : MonoBehaviour, ISheetView, IBasicSheetView, IGestu
 
 	protected void Close()
 	{
+		requestedSheetInfo = default(RequestedSheetInfo);
 		SetDocView(null);
 	}
 
