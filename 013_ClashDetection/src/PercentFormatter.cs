@@ -9,7 +9,7 @@ public class PercentFormatter : IFormatProvider, ICustomFormatter
     public string Format(string format, object arg, IFormatProvider formatProvider)
     {
         // Check whether this is an appropriate callback
-        if (arg is string)
+        if (arg == null || arg is string)
         {
             var sArg = arg as string;
             // Appends a percent sign to string arguments only; null or empty strings are returned
@@ -23,7 +23,7 @@ public class PercentFormatter : IFormatProvider, ICustomFormatter
         }
         else
         {
-            // A null argument reaches this line and throws.
+            // Any other non-null value uses its default string form.
             return arg.ToString();
         }
     }
