@@ -926,6 +926,7 @@ public sealed class Platform : MonoBehaviour
             if (CheckParameter(argument, "campos", argumentProcessor)) continue;
             if (CheckParameter(argument, "afterLoadingSceneMode", argumentProcessor)) continue;
             if (CheckParameter(argument, "displayMode", argumentProcessor)) continue;
+            if (CheckParameter(argument, "uiScale", argumentProcessor)) continue;
         }
     }
 
