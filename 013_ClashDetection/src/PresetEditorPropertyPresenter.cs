@@ -134,9 +134,8 @@ public class PresetEditorPropertyPresenter : Presenter<PresetEditorElementProper
         {
             bool isTop = false;
 
-            // The pointer is compared against GetPositionY, the bottom edge of the drop area in
-            // screen space. So above that edge counts as top, which means the whole drop area
-            // marks an insert above this row.
+            // The pointer is compared against GetPositionY, the middle of the drop area in screen
+            // space: the upper half marks an insert above this row and the lower half an insert below it.
             if (aux.UnityHelpers.AdoptUIToScreen(mouse).y > GetPositionY())
             {
                 isTop = true;
@@ -206,9 +205,9 @@ public class PresetEditorPropertyPresenter : Presenter<PresetEditorElementProper
         if (!IsViewExist)
             return 0;
 
-        // Uses the world position of the pivot minus half the height, which gives the bottom edge
-        // only when the pivot is centred vertically.
-        return View.dropArea.position.y - View.dropArea.rect.height / 2f;
+        // Uses the world position of the pivot, which gives the middle of the drop area when the
+        // pivot is centred vertically; above it means insert before this row.
+        return View.dropArea.position.y;
     }
 
     public bool ConsumeHover(Vector2 mouse)
