@@ -638,9 +638,9 @@ public static class ProcoreHelper
         {
             flags |= CDEItemFlags.AvailableOffline;
         }
-        // Uses the file id of the last version; Value is read directly, so the file must have a
-        // last version with a file id.
-        if (SheetsHelper.IsConnectedToSheet(ProcoreHelper.CreateCdeLink(file.LastVersion).Value))
+        // Uses the file id of the last version; a file without one gets no sheet flag.
+        var lastVersionLink = ProcoreHelper.CreateCdeLink(file.LastVersion);
+        if (lastVersionLink != null && SheetsHelper.IsConnectedToSheet(lastVersionLink.Value))
         {
             flags |= CDEItemFlags.Has2DSheet;
         }
