@@ -186,6 +186,8 @@ public class ProjectVisualsTab : TabScreen
 
 		pointSizeSlider.onValueChanged.AddListener(value =>
 		{
+			if (Model == null)
+				return;
 			// The slider is quadratic: position 0.5 gives 0.25 normalized, which maps to 0.25 *
 			// 1.99 + 0.01 = about 0.51 point size. This gives finer control over small sizes.
 			Model.CloudPointSize = normilized2range(fromQuadraticSlider(value), 0.01f, 2f);
