@@ -101,6 +101,18 @@ public class PropertiesFinder
 									);
 			}
 		}
+		else
+		{
+			foreach (var category in categories)
+			{
+				category.ForEachProp(p =>
+										{
+											p.NameFindState = PropertiesPropertyPresenter.FindSelectState.NONE;
+											p.ValueFindState = PropertiesPropertyPresenter.FindSelectState.NONE;
+										}
+									);
+			}
+		}
 
 		// The first match becomes the current one; with no filter text or no matches, the index
 		// stays -1.
@@ -123,9 +135,8 @@ public class PropertiesFinder
 
 	public void SelectPrev()
 	{
-		// Clamped to 0, so Prev at the start stays put; with no matches it tries index 0 of an
-		// empty list.
-		int nextIndex = Mathf.Max(0, selectedIndex - 1);
+		// Clamped to 0, so Prev at the start stays put; with no matches this yields -1.
+		int nextIndex = Mathf.Max(Mathf.Min(0, findedElements.Count - 1), selectedIndex - 1);
 		SelectFinded(nextIndex);
 	}
 
