@@ -832,7 +832,7 @@ public class PropertiesPresetData
                         {
                             SceneProps.Instance.RequestAttribs(category, (attribResult) =>
                             {
-                                defaultPreset.attribs.Clear();
+                                DefaultPreset.attribs.Clear();
                                 foreach (var att in attribResult.Attribs)
                                 {
                                     if (att.name == ralveto.db.EntityAttributes.NwNameAttrib.name || att.name == ralveto.db.EntityAttributes.NwTypeAttrib.name)
