@@ -243,7 +243,7 @@ public class PropertiesPropertyPresenter : Presenter<PropertiesElementProps>, ID
 	private void SubscribeToEvents()
 	{
 		View.OnToggleClick += OnToggleClickHandler;
-		View.OnClick += OnClick;
+		View.OnClick += OnClick_Handler;
 		View.OnRightClick += RightClick_Handler;
 		View.OnValueRightClicked += RightClick_Handler;
 		View.OnValueClicked += OnValueClick_Handler;
@@ -252,7 +252,7 @@ public class PropertiesPropertyPresenter : Presenter<PropertiesElementProps>, ID
 	private void UnsubscribeFromEvents()
 	{
 		View.OnToggleClick -= OnToggleClickHandler;
-		View.OnClick -= OnClick;
+		View.OnClick -= OnClick_Handler;
 		View.OnRightClick -= RightClick_Handler;
 		View.OnValueRightClicked -= RightClick_Handler;
 		View.OnValueClicked -= OnValueClick_Handler;
