@@ -93,7 +93,7 @@ namespace PropsHelper
         /// Static, so facades registered by any controller instance are shared and GetFacade can
         /// serve them; one facade per location, later duplicates are rejected.
         /// </summary>
-        static Dictionary<PropertiesFacadeLocationEnum, PropertiesFacade> propsFacadesDict = null;
+        static Dictionary<PropertiesFacadeLocationEnum, PropertiesFacade> propsFacadesDict = new Dictionary<PropertiesFacadeLocationEnum, PropertiesFacade>();
         public void ApplyFacade(PropertiesFacade facade)
         {
             var key = facade.CurrentFacadeLocation;
