@@ -143,15 +143,15 @@ namespace PropsHelper
             factory.OnCreateNewCategory += this.OnCreateNewCategory;
             factory.OnCreateNewProperty += this.OnCreateNewProperties;
 
+            selection = new PropertiesSelection(categories);
+            selection.OnSelectionChanged += this.Selection_OnSelectionChangeHandler;
+
             this.presetDropdown = new PresetDropdown
             (
                 this.presetEditorConnector,
                 this.inputWindowConnector,
                 Viewer, selection
             );
-
-            selection = new PropertiesSelection(categories);
-            selection.OnSelectionChanged += this.Selection_OnSelectionChangeHandler;
 
             this.intervalHightlight = new PropertiesAdapterIntervalsHighlight(categories, Viewer.intervalHighlight, Viewer.listBuilder.scrollView.content);
             var findContext = PropertiesFinder.Context.Create
@@ -1000,6 +1000,7 @@ namespace PropsHelper
 
             if (lastInteractedEntity != null)
             {
+                this.entityListBuffer.Clear();
                 this.entityListBuffer.Add(lastInteractedEntity.Value);
 
                 Action<bool> onWindowClose = (bool hasChanges) =>
