@@ -271,9 +271,13 @@ public partial class WindowWaitingForOperationsEnd : MonoBehaviour, IGestureHand
             Instance.Show(operation);
 
 
-            var result = await task;
-            operation.nn.SetFinished();
-            return result;
+            try {
+                var result = await task;
+                return result;
+            }
+            finally {
+                operation.nn.SetFinished();
+            }
         }
         return task.Result;
     }
