@@ -594,7 +594,7 @@ public sealed class ResolutionFixer : MonoBehaviour
 
         currentMonitorPointer = PlatformHelper.MonitorPointer;
 
-        if (saveMonitorRoutine == null)
+        if (saveMonitorRoutine == null && PlatformHelper.WindowStateMode == FullScreenMode.Windowed)
         {
             saveMonitorRoutine = StartCoroutine(SaveCurrentMonitor());
         }
@@ -648,9 +648,8 @@ public sealed class ResolutionFixer : MonoBehaviour
 
         // user data
         SaveWindowState(state.screenMode);
-        // Saves the real-pixel size here, unlike SetSizeInWindowedMode, which saves the normalized
-        // size.
-        SaveWindowedSize(state.width, state.height);
+        // Saves the normalized size, as SetSizeInWindowedMode does; Start scales it back up.
+        SaveWindowedSize(state.normalizedWidth, state.normalizedHeight);
 
         Debug.Log( string.Format("window registry data was updated...\n{0}\n {1}: {2}\n{3}: {4}", state,
             "Screenmanager Fullscreen mode", (int)FullScreenMode.Windowed, "Screenmanager Resolution Use Native", 0) );
