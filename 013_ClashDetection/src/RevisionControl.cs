@@ -503,6 +503,8 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
 
 	volatile ProgressAsync backgroudUpdateProjectProgress = null;
 	volatile Project backgroudUpdateProject = null;
+	// True while the follow-up action of a background update waits in the main-thread queue.
+	volatile bool backgroudUpdateProjectQueued = false;
 
     public void Request_BackgroudUpdateProject()
 	{
@@ -521,7 +523,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
             return;
         }
 
-        bool autoUpdate = SettingsService.Instance.CurrentSettings.IsAutoUpdateEnabled.Value;
+        bool autoUpdate = SettingsService.Instance != null && SettingsService.Instance.CurrentSettings.IsAutoUpdateEnabled.Value;
         if (Singleton<application.logic.FeaturesController>.Instance.CurrentState == application.logic.ScreensEnum.SELECT_LINKS_BEFORE_LOAD_3D)
         {
             autoUpdate = false;
@@ -565,9 +567,11 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
 					amazon.lib.Log.Write("BackgroungUpdateProject canceled");
 					return;
 				}
+				backgroudUpdateProjectQueued = true;
 			}
 			vim.MainThreadActions.Add(()=>
 			{
+				backgroudUpdateProjectQueued = false;
 				// The head scene is applied only if this same project is still pending, the
 				// request succeeded, an opener exists and the project is still the loaded one.
 				// Otherwise both fields are reset so that a new update can start.
@@ -633,7 +637,8 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
 		// the progress. It also stops waiting if the user is no longer logged in.
 		while(true)
 		{
-			if (backgroudUpdateProjectProgress == null)
+			// A queued main-thread follow-up clears the fields itself once it runs, so it is not waited for.
+			if (backgroudUpdateProjectProgress == null || backgroudUpdateProjectQueued)
 				return;
 			Thread.Sleep(10);
 
