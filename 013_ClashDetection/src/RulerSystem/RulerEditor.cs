@@ -112,7 +112,9 @@ namespace RulerSystem {
 
                 // DeactivateStrategy uses _rulerData without a check, so it expects ruler data to
                 // be set whenever a strategy is active.
-                DeactivateStrategy();
+                if (RulerData) {
+                    DeactivateStrategy();
+                }
                 _rulerEditStrategy = value;
                 // Without ruler data the new strategy stays inactive until RulerData is set.
                 if (RulerData) {
