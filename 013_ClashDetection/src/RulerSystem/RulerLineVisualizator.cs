@@ -86,9 +86,10 @@ namespace RulerSystem {
 				0,1,2, 0,2,3, 
 				3,2,0, 2,1,0
 			};
-			// Submesh 0 becomes a closed line strip 0-1-2-3-0 over the four corners, which draws
+			// Submesh 1 becomes a closed line strip 0-1-2-3-0 over the four corners, which draws
 			// the border.
-			filter.mesh.SetIndices(new[] { 0, 1, 2, 3, 0 }, MeshTopology.LineStrip, 0);
+			filter.mesh.subMeshCount = 2;
+			filter.mesh.SetIndices(new[] { 0, 1, 2, 3, 0 }, MeshTopology.LineStrip, 1);
 
 			var render = planeCapsule.AddComponent<MeshRenderer>();
 			render.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -99,6 +100,7 @@ namespace RulerSystem {
 			var pColor = color;
 			pColor.a = 1;
 			render.material.color = pColor;
+			render.materials = new[] { render.material, render.material };
 
 			var scaler = planeCapsule.AddComponent<CameraScaler>();
 			scaler._gizmoSize = 2.5f;
