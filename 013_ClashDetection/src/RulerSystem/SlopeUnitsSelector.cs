@@ -32,6 +32,10 @@ namespace RulerSystem {
 			UnitsChangedEvent += UnitsChangedHandler;
 		}
 
+		private void OnDestroy() {
+			CurrentSettings.SlopeUnitsChanged -= UnitsChanged;
+		}
+
 		private void UnitsChanged(SlopeUnitsEnum newUnits) => CurrentValue = newUnits;
 		private void UnitsChangedHandler(SlopeUnitsEnum unitsType) => CurrentSettings.SlopeUnits = unitsType;
 
