@@ -37,9 +37,9 @@ namespace RulerSystem
 
         private void UnitsChange(TUnitsEnum units)
         {
-            // Assigning the current value again does nothing, so buttons are not toggled twice and
-            // listeners are not notified.
-            if (!Equals(units, _currentUnitsValue))
+            // Assigning the current value again does nothing once its button is toggled, so buttons
+            // are not toggled twice and listeners are not notified.
+            if (!Equals(units, _currentUnitsValue) || (_currentDataBase == null && fkt.Exists(x => Equals(x.UnitsType, units))))
             {
                 // A value with no matching entry still becomes current; the previous button is
                 // untoggled and no button stays toggled.
