@@ -245,6 +245,7 @@ public sealed partial class SceneBuilder {
             BatchModeGuard batch = new BatchModeGuard(this);
 
             var res = await Task.Run(() => {
+                try {
 
                 // When both groups are valid only the clash group is used. The rclash group is
                 // considered only when there is no usable clash group.
@@ -343,6 +344,14 @@ public sealed partial class SceneBuilder {
                 // Reached only if neither group was valid, which the early return above already
                 // excludes.
                 return TreeModelResult.OK;
+                }
+                catch (Exception e) {
+                    Log.Write(e.ToString());
+                    return TreeModelResult.UnexpectedError;
+                }
+                finally {
+                    request_end();
+                }
             });
 
             THIS.sendChangedVisualState(new ChangedVisualState {
