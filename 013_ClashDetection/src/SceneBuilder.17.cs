@@ -1084,6 +1084,8 @@ public sealed partial class SceneBuilder
 					list.RemoveFirst();
 				}
 				map.Clear();
+				lenght = 0L;
+				openFiles = 0;
 			}
 		}
 
