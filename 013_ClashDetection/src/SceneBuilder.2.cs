@@ -442,7 +442,7 @@ public sealed partial class SceneBuilder
 		vec3 d10 = triangle1 - triangle0;
 		vec3 d20 = triangle2 - triangle0;
 		// A vertex equal to triangle0 leaves the segment triangle1-triangle2; d10 == d20 means
-		// triangle1 equals triangle2. Collinear but distinct vertices still take the general path.
+		// triangle1 equals triangle2. Collinear but distinct vertices use the longest of the three segments.
 		if ((d10.x == 0 && d10.y == 0 && d10.z == 0) || (d20.x == 0 && d20.y == 0 && d20.z == 0))
 		{
 			res = nearestPointInLineSegment(in point, in triangle1, in triangle2);
@@ -450,6 +450,16 @@ public sealed partial class SceneBuilder
 		else if (d10 == d20)
 		{
 			res = nearestPointInLineSegment(in point, in triangle0, in triangle1);
+		}
+		else if (vec3.Cross(d10, d20).sqrMagnitude == 0)
+		{
+			vec3 d21 = triangle2 - triangle1;
+			if (d21.sqrMagnitude >= d10.sqrMagnitude && d21.sqrMagnitude >= d20.sqrMagnitude)
+				res = nearestPointInLineSegment(in point, in triangle1, in triangle2);
+			else if (d20.sqrMagnitude >= d10.sqrMagnitude)
+				res = nearestPointInLineSegment(in point, in triangle0, in triangle2);
+			else
+				res = nearestPointInLineSegment(in point, in triangle0, in triangle1);
 		}
 		else
 		{
