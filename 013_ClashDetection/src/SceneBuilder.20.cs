@@ -603,7 +603,7 @@ public sealed partial class SceneBuilder
         if (!_MOC_AABB_HandleInited)
         {
           _MOC_AABB_Args.floats = _MOC_AABB_ArgsP;
-          _MOC_AABB_Handle = GCHandle.Alloc(_MOC_AABB_Args, GCHandleType.Pinned);
+          _MOC_AABB_Handle = GCHandle.Alloc(_MOC_AABB_ArgsP, GCHandleType.Pinned);
           _MOC_AABB_HandleInited = true;
         }
       }
@@ -709,13 +709,27 @@ public sealed partial class SceneBuilder
         if (node.isLeafNode())
         {
           // A false return from nodeFunc stops the whole walk.
-          if ((item.priority < 0 || testAABB(item)) && !nodeFunc.Invoke(null, node.getPartId(), node.getTriangleIndex()))
-            return false;
+          if (item.priority < 0 || testAABB(item))
+          {
+            int part, tri, ex;
+            node.getInfo(out part, out tri, out ex);
+            if (!nodeFunc.Invoke(null, part, tri))
+              return false;
+            if (ex > 0)
+            {
+              Node exNode = bvh.m_quantizedContiguousNodes[nodeIndex + 1];
+              for (int i = 0; i < ex; i++)
+              {
+                if (!nodeFunc.Invoke(null, part, exNode.getExTriangleIndex(i)))
+                  return false;
+              }
+            }
+          }
           return true;
         }
         else
         {
-          // The left child is at nodeIndex+1. The right child is one slot further if the left
+          // The left child is at nodeIndex+1. The right child is one slot further (two for an ex leaf) if the left
           // child is a leaf, otherwise one escape index further.
           nodeIndex++;
           node = bvh.m_quantizedContiguousNodes[nodeIndex];
@@ -729,7 +743,7 @@ public sealed partial class SceneBuilder
           }
 
           if (node.isLeafNode())
-            nodeIndex++;
+            nodeIndex += node.isExNode() ? 2 : 1;
           else
             nodeIndex += node.getEscapeIndex();
           node = bvh.m_quantizedContiguousNodes[nodeIndex];
@@ -848,8 +862,15 @@ public sealed partial class SceneBuilder
                 stack.Enqueue(item);
               return true;
             }
-            if (!nodeFunc.Invoke(context, node.getPartId(), node.getTriangleIndex()))
+            int part, tri, ex;
+            node.getInfo(out part, out tri, out ex);
+            if (!nodeFunc.Invoke(context, part, tri))
               return false;
+            for (int i = 0; i < ex; i++)
+            {
+              if (!nodeFunc.Invoke(context, part, bvh.m_quantizedContiguousNodes[nodeIndex + 1].getExTriangleIndex(i)))
+                return false;
+            }
             if (!stackLocal.IsEmpty)
             {
               if (stackLocal.peeked)
@@ -881,7 +902,7 @@ public sealed partial class SceneBuilder
             }
 
             if (node.isLeafNode())
-              nodeIndex++;
+              nodeIndex += node.isExNode() ? 2 : 1;
             else
               nodeIndex += node.getEscapeIndex();
             node = bvh.m_quantizedContiguousNodes[nodeIndex];
