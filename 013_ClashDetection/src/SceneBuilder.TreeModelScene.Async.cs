@@ -58,8 +58,11 @@ partial class SceneBuilder {
 
 					if (list_entities.Count > 0) {
 						// Only the first matching entity becomes the key. A second component
-						// resolving to the same first entity makes Add throw.
-						dc.Add(list_entities[0], Bcf_Components.New(item.Value));
+						// resolving to the same first entity is added to that entity's components.
+						if (dc.TryGetValue(list_entities[0], out var components))
+							components.Items.Add(item.Value);
+						else
+							dc.Add(list_entities[0], Bcf_Components.New(item.Value));
 					}
 				}
 				else {
