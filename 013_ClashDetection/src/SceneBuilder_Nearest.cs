@@ -87,6 +87,7 @@ public sealed partial class SceneBuilder
         {
             this.LinkEntityId = LinkEntityId;
             this.name = LevelDef.name;
+            this.elevation = LevelDef.elevation;
             this.offsetToBase = LevelDef.offsetToBase;
             this.offsetToSurvey = LevelDef.offsetToSurvey;
             this.id = LevelDef.id;
