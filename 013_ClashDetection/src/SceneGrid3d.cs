@@ -161,11 +161,21 @@ public class SceneGrid3d
         };
     }
 
+    private const string GridLineMeshName = "SceneGrid3dLine";
+
     private static void UpdateGeometry(vim.Vector3 pos1, vim.Vector3 pos2, GameObject lineObject)
     {
         var meshFilter = lineObject.GetComponent<MeshFilter>();
-        var mesh = new Mesh();
-        meshFilter.mesh = mesh;
+        var mesh = meshFilter.sharedMesh;
+        if (mesh == null || mesh.name != GridLineMeshName)
+        {
+            mesh = new Mesh { name = GridLineMeshName };
+            meshFilter.mesh = mesh;
+        }
+        else
+        {
+            mesh.Clear();
+        }
         // Y is flattened to 0 because the height comes from the container position.
         mesh.vertices = new[]
         {
