@@ -169,6 +169,16 @@ public abstract class SceneIssueBase : MonoBehaviour
 
                     lastVisibleOnMap = nowMapVisible;
                 }
+                else
+                {
+                    if (coroutine != null)
+                    {
+                        StopCoroutine(coroutine);
+                        coroutine = null;
+                    }
+                    isVisibleFlags.Set(VISIBLITY_MAP, true);
+                    lastVisibleOnMap = true;
+                }
             }
         }
         else
