@@ -720,6 +720,15 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
                 AddOrUpdateSet(set);
             }
 
+            foreach (MarkerSearchSet set in sets)
+            {
+                var addedRow = SelectionData.FindRowByGUID(set.GUID);
+                if (addedRow != null)
+                {
+                    RefreshParent(addedRow);
+                }
+            }
+
             SortAllRows();
             // Newly spawned rows must pick up the current share-mode layout.
             listBuilder.SetSharedMode(CurrentState == SSet.StateEnum.Share);
@@ -824,10 +833,10 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
                 if (presenter != null)
                 {
-                    // The tree position is fixed before the set data is swapped in.
+                    // The tree position is fixed after the set data is swapped in.
+                    presenter.UpdateSet(set);
                     RefreshParent(presenter);
 
-                    presenter.UpdateSet(set);
                     presenter.RunActionRecursive(r => r.Release());
                 }
             }
@@ -871,15 +880,20 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
             }
             else
             {
-                // If the new parent row does not exist yet, the row has already been detached and
-                // is not reattached anywhere. It then appears in neither topLevelRows nor any
-                // children list.
+                // If the new parent row does not exist yet, the row is kept at the top level
+                // until a later pass finds its parent.
                 SearchSetRowPresenter newParent = SelectionData.FindRowByGUID(presenter.markerSearchSet.ParentGUID);
                 if (newParent != null)
                 {
                     newParent.AddChild(presenter);
                     newParent.children.Sort(SearchSetComparer);
                     presenter.Parent = newParent;
+                }
+                else
+                {
+                    topLevelRows.Add(presenter);
+                    presenter.SetHierarchyLevel(0);
+                    presenter.Parent = null;
                 }
             }
         }
