@@ -185,9 +185,9 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
                 if (selectedSets.Contains(item.MarkerSearchSet.GUID))
                 {
                     OpenPath(item);
-                    // Selection marks respect share rights, so a shared set the user cannot edit
+                    // Selection marks respect share rights and the open-time flag, so a shared set the user cannot edit
                     // may stay unselected even though its path is expanded.
-                    selectionData.ToggleIsPresenterSelected(item, false, CanSelect(item.MarkerSearchSet));
+                    selectionData.ToggleIsPresenterSelected(item, false, canSelectSharedWithouRight || CanSelect(item.MarkerSearchSet));
                     indexOfLastPresenterToScrollTo = index;
                 }
                 index++;
@@ -519,6 +519,10 @@ public class SearchSetPicker : MonoBehaviour, IInteractableConsumer
                 if (item.IsSelected)
                 {
                     selection.Add(item.MarkerSearchSet);
+                    if (item.MarkerSearchSet.share == MarkerSearchSet.ShareEnum.Everyone)
+                    {
+                        hasSharedElement = true;
+                    }
                 }
             }
         }
