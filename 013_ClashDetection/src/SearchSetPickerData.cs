@@ -123,6 +123,7 @@ public class SearchSetPickerData : ISearchSetSortingData {
             type = SearchSetPicker.DataTypeEnum.SearchSet;
         }
         this.txtGenSettings = txtGenSettings;
+        RecalcWidth(txtGenSettings);
     }
 
     /// <summary>
@@ -347,13 +348,11 @@ public class SearchSetPickerData : ISearchSetSortingData {
     }
 
     /// <summary>
-    /// Direct children get the action twice, once here and once as the root of their own recursive
-    /// call.
+    /// Each node gets the action once, as the root of its own recursive call.
     /// </summary>
     public void RunActionRecursive(Action<SearchSetPickerData> action) {
         action?.Invoke(this);
         foreach (var child in children) {
-            action?.Invoke(child);
             child.RunActionRecursive(action);
         }
     }
@@ -366,8 +365,8 @@ public class SearchSetPickerData : ISearchSetSortingData {
     }
 
     /// <summary>
-    /// Width is recalculated only when the level changes, and the new level spreads down the
-    /// subtree.
+    /// Width is computed at construction and recalculated when the level changes, and the new level
+    /// spreads down the subtree.
     /// </summary>
     public void SetLevel(int lvl) {
         if (lvl != this.HierarchyLevel) {
