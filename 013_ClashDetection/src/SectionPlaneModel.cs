@@ -815,10 +815,14 @@ public class SectionPlaneModel : MonoBehaviour
 
   /// <summary>
   /// Of the two points where a line A*u + B*v = 0 meets the box extents, returns the one closer to
-  /// the origin. A or B equal to zero divides by zero.
+  /// the origin. A single zero coefficient makes the other point infinite, so it is never chosen;
+  /// when both are zero the line is undefined and (boxA, 0) is returned.
   /// </summary>
   Vector2 minIntersection( float A, float B, float boxA, float boxB )
   {
+    if ( A == 0 && B == 0 )
+      return new Vector2( boxA, 0 );
+
     Vector2 a = new Vector2( boxA, -A * boxA / B );
     Vector2 b = new Vector2( -B * boxB / A, boxB );
 
