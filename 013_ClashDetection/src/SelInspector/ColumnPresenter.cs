@@ -43,7 +43,7 @@ namespace SelInspector
             OnWidthChanged?.Invoke();
             if (View != null)
             {
-                View.Width = width;
+                View.Width = Width;
             }
         }
 
