@@ -164,7 +164,10 @@ namespace SelInspector
             }
 
             // Pivot follows the clicked row except in shift selection, which keeps the old anchor.
-            pivot = row.ID;
+            if (shift == false)
+            {
+                pivot = row.ID;
+            }
         }
 
 
