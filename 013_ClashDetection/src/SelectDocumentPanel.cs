@@ -46,6 +46,7 @@ public class SelectDocumentPanel : MonoBehaviour
     private int itemHeight = 48;
     private int selectBtnHeight = 48;
     private int bottomToolbarHeight = 34;
+    private int previewRequest;
 
     public SheetSelectablePresenter Selected => selectionHolder.current;
 
@@ -176,7 +177,8 @@ public class SelectDocumentPanel : MonoBehaviour
             progressIndicator.setEnabled(true);
         }
 
-	    ProjectHelper.CreateImage(document.Body, true, OnTextureLoaded);
+        var request = previewRequest;
+	    ProjectHelper.CreateImage(document.Body, true, t => { if (request == previewRequest) OnTextureLoaded(t); else t?.UnUse(); });
     }
 
     private void OnTextureLoaded(Texture t)
@@ -186,13 +188,14 @@ public class SelectDocumentPanel : MonoBehaviour
             progressIndicator.setEnabled(false);
         }
 
-        // A load that finishes late can still replace the image, even after another sheet has been
-        // selected.
+        // Only the latest load reaches here; loads for an earlier selection or a released preview
+        // are dropped and their texture released.
         TextureCache.RefreshGameObjectTexture(img, t);
     }
 
     private void Unload()
     {
+        previewRequest++;
         TextureCache.UnuseTexture(img);
     }
 }
