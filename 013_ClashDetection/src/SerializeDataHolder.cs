@@ -162,9 +162,9 @@ public class SerializedDataHolder : MonoBehaviour
     public static FullFileColorData GetFullFileColorData(string fileExtensionNoDot, IconResolutions iconSize)
     {
         var fullData = Singleton<SerializedDataHolder>.Instance.filesColors.GetFullData(fileExtensionNoDot, iconSize);
-        // Only the icon and its colour are kept, so the short extension label and its colour are
-        // reset to their defaults.
-        return new FullFileColorData(fullData.icon, fullData.iconColor);
+        // The icon, its colour, the short extension label and its colour are all kept as
+        // computed.
+        return fullData;
     }
 
     public Texture2D GetClashStatusTexture(ClashStatus Status)
