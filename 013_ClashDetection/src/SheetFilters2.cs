@@ -183,6 +183,7 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
         // exists.
         sheetInfo[hasLocalChangesKey] = new List<string>() { "Yes", "No" };
         sheetInfo[overlayFilterKey] = new List<string>() { hasOverlayName, noOverlayName };
+        sheetInfo[hasIssuesKey] = new List<string>() { zeroIssuesName, oneAndMoreIssuesName };
 
         // Walks backwards because categories are removed while iterating. A category missing from
         // the map is dropped, and if it had checked items the filter result changes, so it is
@@ -206,11 +207,6 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
             categories.RemoveAt(c);
             name2category.Remove(category.name);
         }
-
-        // The issues category is added after the cleanup pass, so on the first rebuild it is
-        // created fresh and on later rebuilds it is kept unrefreshed since its values never
-        // change.
-        sheetInfo[hasIssuesKey] = new List<string>() { zeroIssuesName, oneAndMoreIssuesName };
 
         foreach (var kvp in sheetInfo)
         {
