@@ -2744,12 +2744,12 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
         
         /// <summary>
         /// Coming from single mode, colors show the chosen sheet. If the first sheet was chosen,
-        /// only the second is drawn faded out. That mapping uses A_0_100_B for the first and
-        /// A_100_100_B for the second, exactly as coded.
+        /// the second is faded out. That mapping uses A_100_0_B for the first and
+        /// A_0_100_B for the second, the same presets as the sheet clicks.
         /// </summary>
         public void Compare_SetColorsMode()
         {
-            SheetCompare.Colors colors = (this.lastCompare_first != SheetCompare.MODE_SINGLE.FIRST_SHEET) ? SheetCompare.Colors.A_100_100_B : SheetCompare.Colors.A_0_100_B;
+            SheetCompare.Colors colors = (this.lastCompare_first != SheetCompare.MODE_SINGLE.FIRST_SHEET) ? SheetCompare.Colors.A_0_100_B : SheetCompare.Colors.A_100_0_B;
             this.SetCompareSettings(new SheetCompare.ModeSettings(colors));
         }
         
