@@ -230,8 +230,8 @@ public class SheetImportElementView : MonoBehaviour, IView5
         startEditBtn.gameObject.SetActive(!model.isExcluded);
         rotateBtn.gameObject.SetActive(!model.isExcluded);
         disconnectBtn.gameObject.SetActive(!model.isExcluded);
-        // Shown only for excluded rows, while the connect button is shown only for included ones.
-        changeConnectionBtn.gameObject.SetActive(model.isExcluded);
+        // Shown only for included rows, like the disconnect button.
+        changeConnectionBtn.gameObject.SetActive(!model.isExcluded);
         var sheets = SheetsHelper.GetSheets();
         // Connect is offered only when the project has at least one sheet to replace.
         bool anySheetExists = sheets.Count > 0;
