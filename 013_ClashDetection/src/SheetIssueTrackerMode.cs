@@ -330,17 +330,17 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
     private void CurrentVersionRequest_OnDone(CompareVersionRequest token, Sheet doc, MarkerComponent issue, SheetRevision sheetRevision)
     {
         //если не отменили
-        if (token == currentVersionRequest && issue == markersList.selectedIssue)
+        if (token == currentVersionRequest)
         {
+            // Progress is cleared for the current request even when its result no longer applies;
+            // a stale one leaves the newer request's spinner running.
+            currentVersionRequest = null;
+
+            ToggleCompareProgress(false);
+
             //не переключили документ
-            if (doc.UUID == shared.sheetData?.sheetDoc.nn.UUID)
+            if (issue == markersList.selectedIssue && doc.UUID == shared.sheetData?.sheetDoc.nn.UUID)
             {
-                // Progress is cleared only on a matching result; a stale one leaves the newer
-                // request's spinner running.
-                currentVersionRequest = null;
-
-                ToggleCompareProgress(false);
-
                 // A null revision ends the progress without raising a compare.
                 if (sheetRevision != null)
                     OnCompareIssue?.Invoke(sheetRevision);
