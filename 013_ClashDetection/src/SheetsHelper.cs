@@ -203,9 +203,8 @@ public static class SheetsHelper
 
         var rev = sheet.Revision();
 
-        // Returns the creation time only when the current revision is not local. A null revision
-        // counts as a cloud one but would throw on rev.created.
-        if (IsCloudRevision(rev))
+        // Returns the creation time only when the current revision exists and is not local.
+        if (rev != null && IsCloudRevision(rev))
             return TypeHelper.ConvertUnspecifiedUtc_To_Utc(rev.created);
 
         return null;
@@ -1436,13 +1435,15 @@ public static class SheetsHelper
 
                     resInfo = taskRes.resInfo;
 
-                    // If t.Result throws, TaskEnded is never set and the loop below keeps
-                    // yielding; the exception is only logged.
+                    // If t.Result throws, the exception is logged and an error result is
+                    // delivered instead.
                     progress.TaskEnded = true;
                 }
                 catch (Exception e)
                 {
                     Log.Write("{0}", e.ToString());
+                    resInfo = new ResultInfo(Result.eError, e.Message);
+                    progress.TaskEnded = true;
                 }
             });
         });
@@ -1458,7 +1459,7 @@ public static class SheetsHelper
 
     /// <summary>
     /// Fire-and-forget form: the answer is queued onto the main thread. If the task faults, it is
-    /// only logged and answer is never called.
+    /// logged and answer is called with an error result.
     /// </summary>
     public static void RequestUnlinkFromCDE(List<Project.Sheet> sheets, bool tryLoad, Action<ResultInfo> answer, ProgressAsyncInterface progress = null, Action<Project.Sheet, ResultInfo, Action<bool?>> skipLoad = null, Action<Project.Sheet, ResultInfo, Action<bool>> skipConvert = null)
     {
@@ -1481,6 +1482,11 @@ public static class SheetsHelper
                 catch (Exception e)
                 {
                     Log.Write("{0}", e.ToString());
+                    var errInfo = new ResultInfo(Result.eError, e.Message);
+                    vim.MainThreadActions.Add(() =>
+                    {
+                        answer(errInfo);
+                    });
                 }
             });
         });
