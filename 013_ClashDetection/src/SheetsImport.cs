@@ -1199,7 +1199,10 @@ public class SheetsImport : MonoBehaviour
             Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.SHEETS_GALLERY_SCREEN;
             Singleton<DocumentsGallery>.Instance.OpenPathsAndSelect(changedSheets, targetFolderPath);
 
-            proj.DocumentActionsWakeup(false);
+            if (proj != null)
+            {
+                proj.DocumentActionsWakeup(false);
+            }
         };
 
         if (proj != null)
