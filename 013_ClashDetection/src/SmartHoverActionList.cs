@@ -26,7 +26,7 @@ public class SmartHoverActionList : IConsumer
 
     public void Add(SmartHoverTextButton button, Action callback)
     {
-        // Each wrapper subscribes to its button's events for good, and nothing unsubscribes, so
+        // Each wrapper subscribes to its button's events until Clear unsubscribes it, so
         // adding the same button twice makes one click run both callbacks.
         ButtonWrapper wrapper = new ButtonWrapper(button, callback, SetSelectionTo, TryResetSelectionFrom);
         if (firstItem == null)
@@ -103,9 +103,10 @@ public class SmartHoverActionList : IConsumer
         while (curr != null)
         {
             ButtonWrapper next = curr.Next;
-            // Links are broken so old wrappers do not keep each other alive; their button
-            // subscriptions remain.
+            // Links are broken so old wrappers do not keep each other alive, and their button
+            // subscriptions are removed.
             curr.Next = curr.Prev = null;
+            curr.Detach();
             curr = next;
         }
         firstItem = lastItem = null;
@@ -243,6 +244,13 @@ public class SmartHoverActionList : IConsumer
         {
             IsSelected = state;
             button.SetSelected(state);
+        }
+
+        public void Detach()
+        {
+            button.OnClick -= Button_OnClick;
+            button.OnBeginHover -= Button_OnBeginHover;
+            button.OnEndHover -= Button_OnEndHover;
         }
 
         public void HandleEnter()
