@@ -273,12 +273,12 @@ public sealed class SpellChecker : IDisposable
 		return result;
 	}
 	/// <summary>
-	/// An empty set writes nothing, so the file from the last save stays on disk.
+	/// An empty set writes a zero count, replacing the file from the last save.
 	/// </summary>
 	void SaveWords(ICollection<string> collection, string path)
 	{
 		var count = collection.Count;
-		if (count <= 0)
+		if (count < 0)
 		{
 			return;
 		}
