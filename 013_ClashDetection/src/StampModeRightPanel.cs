@@ -294,11 +294,11 @@ public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
 	private void DeleteCurrentIssue()
 	{
 		if (issue != null) {
-			// The closure reads the field when the dialog resolves, so deletion hits whichever
-			// marker is current then, or null if the panel was closed meanwhile.
+			// The closure keeps the marker that was current when deletion was requested.
+			var target = issue;
 			Action<bool> onOk = ok => {
 				if (ok) {
-					Singleton<Markers2>.Instance.DeleteMarkers(new List<MarkerComponent> { issue });
+					Singleton<Markers2>.Instance.DeleteMarkers(new List<MarkerComponent> { target });
 				}
 			};
 			var capt = string.Format(UserText.DeleteIssues, 1);
