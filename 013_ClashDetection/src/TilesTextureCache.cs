@@ -152,6 +152,7 @@ public class TilesTextureCache : ITilesTextureCache
         // An unload during loading was deferred; it is applied here, once the texture exists.
         if (request.IsRemoved)
         {
+            TextureHelper.DestroyTexture(texture);
             RemoveTileTextureFromCache(key);
             return;
         }
@@ -175,6 +176,10 @@ public class TilesTextureCache : ITilesTextureCache
 
     public void UnloadAllTextures(string sheetGuid)
     {
+        foreach (TileTextureKey key in requestsById.Keys.Where(k => k.Value1 == sheetGuid).ToArray())
+        {
+            RemoveTileTextureFromCache(key);
+        }
         CleanupWeakLocalTextures();
     }
 
