@@ -124,7 +124,7 @@ public class ToneMapping : MonoBehaviour
 			enabled = Supported;
 		}
 	}
-	void OnDestoy()
+	void OnDestroy()
 	{
 		for (int i = 0; i < 2; i++)
 		{
