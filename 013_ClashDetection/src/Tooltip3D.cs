@@ -58,9 +58,14 @@ public class Tooltip3D
     async void LoadPropsOrHide(Vector2 positionUI, PROJ.EntityID id)
     {
         var preset = PropertiesPresetController.Instance?.CurrentPreset;
+        if (preset == null)
+        {
+            Hide();
+            return;
+        }
         var attribs = new List<AttribBase>();
 
-        // Entries whose Get returns null are skipped. A null preset would throw here.
+        // Entries whose Get returns null are skipped. A null preset hides the tooltip above.
         preset.attribs.ForEach(x =>
         {
             x?.Get()?.Do(y => attribs.Add(y)); //#11529 for third party attrublessTypes returns NULL
