@@ -177,6 +177,7 @@ public sealed class Tooltip3D_UI : MonoBehaviour
     {
         initialPosition = position;
         IsVisible = true;
+        FireRepaintRequest();
     }
 
     /// <summary>
@@ -249,9 +250,9 @@ public sealed class Tooltip3D_UI : MonoBehaviour
             float k = maxNameWidth / maxValueWidth;
             k = Mathf.Clamp(k, 1.0f / 3.0f, 3.0f);
 
-            // The ratio can reach 3, so width times k may exceed the width; Min keeps the measured
-            // name width as the upper bound.
-            nameWidth = Mathf.Min(width * k, nameWidth);
+            // The name column takes its share of the inner width by the clamped ratio; Min keeps
+            // the measured name width as the upper bound.
+            nameWidth = Mathf.Min((width - innerSpace) * k / (1.0f + k), nameWidth);
         }
         else if (widthSum > minWidth)
         {
