@@ -125,7 +125,7 @@ public class TooltipManager : MonoBehaviour {
       if (!quotedTextMatch.Success || !textMatch.Success) {
         return match.Value; // keep input string
       }
-      return match.Result(textMatch.Value); // return text without tags
+      return textMatch.Value; // return text without tags
     });
 
     return AdoptTextForVisualization(output);
