@@ -88,14 +88,11 @@ public class TrackingViewRecorderImpl2 : MonoBehaviour, ITrackingViewRecorder
         };
 
         microphoneButton.CurrentState = Singleton<SettingsService>.Instance.CurrentSettings.SoundEnable ? 1 : 0;
-        Singleton<SettingsService>.Instance.CurrentSettings.SoundEnableChanged += value =>
-        {
-            microphoneButton.CurrentState = value ? 1 : 0;
-        };
+        Singleton<SettingsService>.Instance.CurrentSettings.SoundEnableChanged += OnSoundEnableChanged;
 
         microphoneButton.clickCallback += MicrophoneClick;
 
-        // These handlers are never removed in OnDestroy, unlike the click callbacks.
+        // These handlers are removed in OnDestroy, like the click callbacks.
         ProjectHelper.OnLastPreviewWasChanged += RefreshPanel;
         Singleton<Markers2>.Instance.OnPermissionsChanged += RefreshUI;
 
@@ -118,6 +115,11 @@ public class TrackingViewRecorderImpl2 : MonoBehaviour, ITrackingViewRecorder
         }
     }
 
+    private void OnSoundEnableChanged(bool value)
+    {
+        microphoneButton.CurrentState = value ? 1 : 0;
+    }
+
     private void MicrophoneClick()
     {
         Singleton<SettingsService>.Instance.CurrentSettings.SoundEnable = !Singleton<SettingsService>.Instance.CurrentSettings.SoundEnable;
@@ -128,6 +130,11 @@ public class TrackingViewRecorderImpl2 : MonoBehaviour, ITrackingViewRecorder
         recordElement.clickCallback -= ToggleStartStopCallback;
         stopRecordHotkey.clickCallback -= StopRecord;
         exitButton.clickCallback -= CloseCallback;
+        Singleton<SettingsService>.Instance.CurrentSettings.SoundEnableChanged -= OnSoundEnableChanged;
+        ProjectHelper.OnLastPreviewWasChanged -= RefreshPanel;
+        Singleton<Markers2>.Instance.OnPermissionsChanged -= RefreshUI;
+        Singleton<ProjectManager>.Instance.Prj4_AddedDocuments -= onDocumentsWereChanged;
+        Singleton<ProjectManager>.Instance.Prj4_RemovedDocuments -= onDocumentsWereChanged;
     }
 
     private void CloseCallback()
@@ -308,6 +315,7 @@ public class TrackingViewRecorderImpl2 : MonoBehaviour, ITrackingViewRecorder
     private void Close()
     {
         DisposeResources();
+        preview.styleData.normalBackground = null;
         // Resources are released first; a running recording is then stopped, so OnStop fires
         // before OnClose.
         if (isRecording)
