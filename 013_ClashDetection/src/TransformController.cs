@@ -261,10 +261,10 @@ public class TransformController : IToggleConsumer
         switch (angularUnits)
         {
             default:
-            case AngularUnitsEnum.Radians:
-                return inputValue;
             case AngularUnitsEnum.Degrees:
-                // Divides by Deg2Rad, so a degrees entry of 90 stores 90 / 0.01745, about 5157.
+                return inputValue;
+            case AngularUnitsEnum.Radians:
+                // rotationAngle is kept in degrees, so a radians entry of 1.5708 stores about 90.
                 return inputValue / Mathf.Deg2Rad;
         }
     }
