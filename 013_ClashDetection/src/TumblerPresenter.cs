@@ -29,29 +29,29 @@ public class TumblerPresenter<T> : CustomHeightPresenter<TumblerPrefab>
 		CurrentSelectedValue = value;
 		if (IsViewExist)
 		{
-			valueAccessor.SetSelectedValue(value);
+			var index = options?.FindIndex(x => equalityComparer.Equals(x.value, value)) ?? -1;
+			valueAccessor?.SetSelectedValue(index >= 0 ? options[index].value : value);
 		}
 	}
 
 	protected override void RefreshView()
 	{
-		if (IsViewExist)
-		{
-			valueAccessor.SetSelectedValue(CurrentSelectedValue);
-		}
+		SetSelectedValue(CurrentSelectedValue);
 	}
 
 	protected override void SubscribeForView()
 	{
 		// FindIndex gives -1 when the current value is not an option, leaving nothing selected.
-		var index = options.FindIndex(x => equalityComparer.Equals(x.value, CurrentSelectedValue));
+		var index = options?.FindIndex(x => equalityComparer.Equals(x.value, CurrentSelectedValue)) ?? -1;
 		valueAccessor = View.tumbler.Load(options, index);
-		valueAccessor.SelectedValueChanged += OnValueChanged;
+		if (valueAccessor != null)
+			valueAccessor.SelectedValueChanged += OnValueChanged;
 	}
 
 	protected override void UnsubscribeFromView()
 	{
-		valueAccessor.SelectedValueChanged -= OnValueChanged;
+		if (valueAccessor != null)
+			valueAccessor.SelectedValueChanged -= OnValueChanged;
 		valueAccessor = null;
 
 		View.tumbler.Clear();
