@@ -6,6 +6,7 @@ public class UIDocumentPreview : MonoBehaviour
 {
 	[SerializeField] private Image img;
 	[SerializeField] private ui5.RawImageAnimation indicator;
+	private int loadId;
 
     /// <summary>
     /// Clears the current image, then loads a new one in the background; the indicator plays until
@@ -19,12 +20,16 @@ public class UIDocumentPreview : MonoBehaviour
         if (indicator != null)
             indicator.Play();
 
-        //load the image -> call back
-        ProjectHelper.CreateImage(document.Body, true, OnTextureLoaded);
+        //load the image -> call back; a late answer of an older load only gives its texture back
+        int id = loadId;
+        ProjectHelper.CreateImage(document.Body, true, t => { if (id == loadId) OnTextureLoaded(t); else t?.UnUse(); });
     }
 
 	public void Clear()
 	{
+		loadId++;
+		if (indicator != null)
+			indicator.Stop();
 		Unload();
 	}
 
