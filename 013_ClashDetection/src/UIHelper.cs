@@ -822,6 +822,6 @@ public static class UIHelper
         {
             return aux.UserText.CurrentLevel;
         }
-        return data.name;
+        return data?.name;
     }
 }
