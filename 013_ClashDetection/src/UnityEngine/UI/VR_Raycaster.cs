@@ -179,7 +179,7 @@ namespace UnityEngine.UI
         
         private void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList, Ray ray, bool checkForBlocking)
         {
-            if (canvas == null)
+            if (canvas == null || eventCamera == null)
                 return;
             
             float hitDistance = float.MaxValue;
@@ -191,10 +191,10 @@ namespace UnityEngine.UI
                 {
                     var hits = Physics.RaycastAll(ray, dist, m_BlockingMask);
 
-                    // Only the first hit in the array is used, and RaycastAll does not promise any
-                    // order.
-                    if (hits.Length > 0 && hits[0].distance < hitDistance)
-                        hitDistance = hits[0].distance;
+                    // RaycastAll does not promise any order, so the nearest hit is searched for.
+                    for (var h = 0; h < hits.Length; h++)
+                        if (hits[h].distance < hitDistance)
+                            hitDistance = hits[h].distance;
                 }
 
                 if (blockingObjects == BlockingObjects.TwoD || blockingObjects == BlockingObjects.All)
