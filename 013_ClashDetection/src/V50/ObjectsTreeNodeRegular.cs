@@ -365,7 +365,7 @@ namespace V50
         public IEnumerable<ObjectsTreeNode> GetRecursiveEnumerationAll()
         {
             yield return this;
-            if (children != null)
+            if (children != null || infoElement != null || loaderChildrenElement != null)
             {
                 foreach (var child in GetRecursiveEnumerationAllWithoutSelf())
                 {
