@@ -16,9 +16,9 @@ public sealed class VRPointer : MonoBehaviour
 
     public void Awake()
     {
-        // Sorted ascending by weight, so FirstOrDefault on stop picks the lowest-weight online
-        // proxy, not the strongest.
-        _proxyList.Sort((x, y) => x.Weight.CompareTo(y.Weight));
+        // Sorted descending by weight, so FirstOrDefault on stop picks the highest-weight online
+        // proxy.
+        _proxyList.Sort((x, y) => y.Weight.CompareTo(x.Weight));
         _proxyList.ForEach(x =>
         {
             x.ProxyStartEvent += ProxyStartHandler;
@@ -26,6 +26,8 @@ public sealed class VRPointer : MonoBehaviour
             // Enabling fires ProxyStartEvent for proxies that were disabled; already enabled ones
             // do not re-fire.
             x.enabled = true;
+            if (x.Online)
+                ProxyStartHandler(x);
         });
     }
 
