@@ -100,7 +100,10 @@ public class ValuePicker : MonoBehaviour
 			if (currentValueType == AttribBase.ValueType.Bool)
 			{
 				// Radio item 0 means true and item 1 means false. A Long of 0 selects item 1.
-				radioGroup.SelectedItem = Value.Value.Long == 0 ? 1ul : 0ul;
+				if (Value != null)
+				{
+					radioGroup.SelectedItem = Value.Value.Long == 0 ? 1ul : 0ul;
+				}
 			}
 			else
 			{
