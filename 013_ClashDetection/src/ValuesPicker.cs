@@ -111,7 +111,7 @@ public class ValuesPicker : MonoBehaviour, IInteractableConsumer
             oneOrLessPresentersWithExactMatch |= hasExactMatch;
         }
 
-        newItemPresenter.isFiltered = oneOrLessPresentersWithExactMatch;
+        newItemPresenter.isFiltered = oneOrLessPresentersWithExactMatch || filterValue == null;
         newItemPresenter.ModifyData(filterValue, newItemCaption);
 
         dropdown.SetError(null);
