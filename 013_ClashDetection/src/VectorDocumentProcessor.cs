@@ -1929,7 +1929,14 @@ public sealed class VectorDocumentProcessor
             {
                 if (activeDocs)
                 {
-                    taskCompletionSrc.SetResult(ms.ToArray());
+                    try
+                    {
+                        docDesc.Release();
+                    }
+                    finally
+                    {
+                        taskCompletionSrc.SetResult(ms.ToArray());
+                    }
                 }
                 else
                 {
