@@ -209,7 +209,10 @@ public class VideoTrackExporter : MonoBehaviour
         {
             yield return StartCoroutine(ExportTask(trackToExport.Model));
 
-            state = State.Waiting;
+            if (state == State.Exporting)
+            {
+                state = State.Waiting;
+            }
             currentExportingTrack = null;
         }
 
