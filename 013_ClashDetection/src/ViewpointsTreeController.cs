@@ -764,7 +764,13 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
         if (isFilteredElement != null)
         {
-            isFilteredElement.clickCallback += delegate { filterController.IsVisible = !filterController.IsVisible; };
+            isFilteredElement.clickCallback += delegate
+            {
+                if (filterController != null)
+                {
+                    filterController.IsVisible = !filterController.IsVisible;
+                }
+            };
         }
 
         searchInputElement.OnFilterValueChanged += FireRefreshSearch;
@@ -1072,6 +1078,10 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             return null;
         }
         var index = SearchResult.IndexOf(node);
+        if (index < 0 && !isFoward)
+        {
+            return null;
+        }
         do
         {
             index = isFoward ? ++index : --index;
@@ -2368,7 +2378,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
                 return;
             }
 
-            if (SelectedNodes.Count == 1)
+            if (SelectedNodes.Count == 1 && value != null)
             {
                 SelectedNodes[0] = value;
             }
