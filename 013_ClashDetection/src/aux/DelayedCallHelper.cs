@@ -100,7 +100,11 @@ namespace aux
             // stays ReadyToStart. Start should be called only once, since the waits are drained on
             // the first run.
             coroutine = host.StartCoroutine(GetRoutine());
-            if (coroutine != null)
+            if (state == State.Completed)
+            {
+                coroutine = null;
+            }
+            else if (coroutine != null)
             {
                 state = State.Running;
             }
