@@ -29,7 +29,7 @@ namespace aux
             // The index order 0,1,2 followed by 2,1,0 adds a reversed copy of the triangle, so it
             // shows from both sides.
             meshFilter.mesh.triangles = new int[6] { 0, 1, 2, 2, 1, 0 };
-            meshFilter.mesh.SetIndices(new int[] { 0, 1, 2, 0 }, MeshTopology.Triangles, 0);
+            meshFilter.mesh.SetIndices(new int[] { 0, 1, 2, 2, 1, 0 }, MeshTopology.Triangles, 0);
             meshFilter.mesh.vertices = vertices;            
 
             MeshRenderer meshRenderer = go.AddComponent<MeshRenderer>();
