@@ -1071,6 +1071,11 @@ namespace aux
                 texture = GetTextureFromEncodedBytes(encodedBytes, mipmap);
             }
 
+            if (texture == null)
+            {
+                return null;
+            }
+
             texture.filterMode = mode;
             texture.wrapMode = wrapMode;
 
@@ -1209,7 +1214,7 @@ namespace aux
                 width = Convert.ToInt32(ratio * height);
             }
 
-            using (stbImage = ImageLoader.FromCompressedBytes(encodedBytes, stbInfo.Channels))
+            using (stbImage = ImageLoader.FromCompressedBytes(encodedBytes, stbInfo.Channels == 3 ? 3 : 4))
             {
                 imageBytes = ImageResizer.ResizeFromSource(stbImage, width, height);    
             }
