@@ -926,7 +926,7 @@ namespace aux
 
                 case RuntimePlatform.OSXEditor:
                 case RuntimePlatform.OSXPlayer:
-                    return (@"~/Library/Logs/Daltalia/Beldelin/", "open");
+                    return (Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"Library/Logs/Daltalia/Beldelin/"), "open");
 
                 // Unlisted platforms get empty values, so no folder is opened.
                 default:
