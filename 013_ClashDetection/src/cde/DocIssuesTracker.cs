@@ -114,6 +114,7 @@ namespace cde {
                 // A null new project means the project was unloaded, so the map is emptied instead
                 // of refilled.
                 if(to!=null) {
+                    Reset();
                     Fill();
                 } else {
                     Reset();
