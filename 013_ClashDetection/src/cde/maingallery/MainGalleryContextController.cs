@@ -70,6 +70,11 @@ namespace cde.maingallery
         {
             if (view == null)
             {
+                if (currentLoader != null)
+                {
+                    currentLoader.OnSuccess -= HandleLoadSuccess;
+                    currentLoader.OnError -= HandleLoadError;
+                }
                 currentLoader = null;
                 SetContext(new HiddenContext());
             }
