@@ -123,10 +123,10 @@ namespace cde.maingallery
         /// </summary>
         public void RefreshInfoIfVisible()
         {
-            if (displayingInfo && selectedItem != null)
+            if (selectedItem != null && (displayingInfo || selectedItem.IsFolder))
             {
                 hasActualInfoData = false;
-                RefreshState(true, !selectedItem.IsFolder);
+                RefreshState(displayingInfo, !selectedItem.IsFolder);
             }
         }
 
