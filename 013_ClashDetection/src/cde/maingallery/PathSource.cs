@@ -636,7 +636,7 @@ namespace cde.maingallery
 
 			private void PathLoader_OnRefreshWithData(FolderInfo loadedFolder)
 			{
-				this.OnReceivedElement?.Invoke(new ForgeElement(loadedFolder, CheckIsShortcut(folder)));
+				this.OnReceivedElement?.Invoke(new ForgeElement(loadedFolder, CheckIsShortcut(loadedFolder)));
 			}
 
 			private void RemovePathLoader()
