@@ -79,6 +79,11 @@ namespace cde.maingallery
          {
             result = GetOwnPathSource();
          }
+         else if (item.ParentId == null)
+         {
+            // Dictionary does not accept null keys, so a null parent id is not cached.
+            result = PathSource.CreateForProcore(item.ParentId);
+         }
          else if (!childPathSourceCache.TryGetValue(item.ParentId, out result))
          {
             // A cached folder gives a fuller path; otherwise only the parent id is used. Either
@@ -92,7 +97,7 @@ namespace cde.maingallery
                result = PathSource.CreateForProcore(item.ParentId);
             }
 
-            // A null ParentId key would throw here, as Dictionary does not accept null keys.
+            // ParentId is not null here, as Dictionary does not accept null keys.
             childPathSourceCache.Add(item.ParentId, result);
          }
 
