@@ -150,14 +150,14 @@ namespace cde.maingallery
 
         /// <summary>
         /// The element following the target on the loaded path is the child the user came from, and
-        /// it gets selected. Otherwise the selected item's id is used. This throws if no path
-        /// source is available.
+        /// it gets selected. Otherwise, including when no path source is available, the selected
+        /// item's id is used.
         /// </summary>
         private IMainGalleryItemId GetGalleryItemToSelect(PathSource.Element targetElement)
         {
             PathSource psSource = GetPathSource();
 
-            if (psSource.GetNextLoadedElement(targetElement, out var selectPSElement))
+            if (psSource != null && psSource.GetNextLoadedElement(targetElement, out var selectPSElement))
                 return selectPSElement.TryGetId<IMainGalleryItemId>(mainGalleryIdProvider);
             else
                 return selectedItem?.GetId().nn;
@@ -165,8 +165,8 @@ namespace cde.maingallery
 
         private IHomeFolderItemId GetHomeItemToSelect()
         {
-            // It dereferences GetPathSource without a null check.
-            PathSource.Element shortcutElement = GetPathSource().TryGetShortcutElement();
+            // Without a path source there is no shortcut element to select.
+            PathSource.Element shortcutElement = GetPathSource()?.TryGetShortcutElement();
             if (shortcutElement == null)
                 return null;
 
