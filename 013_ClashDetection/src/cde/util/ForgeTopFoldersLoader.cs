@@ -26,7 +26,7 @@ namespace cde.util {
             ) {
                 List<Forge.FolderInfo> filteredFolders = answer.folders.FindAll(x => x != null && ForgeHelper.IsSupportedFolder(x));
                 // The list is already filtered of nulls and unsupported folders.
-                loadHandler.Invoke(filteredFolders);
+                loadHandler?.Invoke(filteredFolders);
             } else {
                 // Without a valid reply or matching project, the handler receives null; after
                 // Dispose this does nothing.
