@@ -46,7 +46,7 @@ namespace clashes
                 // Returns null while team rights are not loaded or the member's access role is
                 // unknown; with a null permissions value the role depends only on ownership and
                 // per-test permissions.
-                if (teamRightsMap == null || !teamRightsMap.TryGetValue(teamMember.AccessRoleId, out var role))
+                if (teamRightsMap == null || teamMember == null || !teamRightsMap.TryGetValue(teamMember.AccessRoleId, out var role))
                     return null;
                 return role.permissions;
             }
