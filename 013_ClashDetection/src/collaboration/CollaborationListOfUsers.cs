@@ -288,11 +288,10 @@ namespace collaboration
         private void ClearList()
         {
             UpdateEmptyMessage();
-            // If the scroll view holds no items the method returns early, so rows that are only in
-            // the filtered holder stay in userElements.
-            if (scrollView == null || scrollView.itemCount == 0) return;
+            // If the scroll view holds no items only the rows in the filtered holder are cleared.
+            if (scrollView == null) return;
 
-            scrollView.removeAll();
+            if (scrollView.itemCount > 0) scrollView.removeAll();
             // removeAll handles rows inside the scroll view; rows that were filtered out are
             // destroyed separately.
             foreach (CollaborationUserElement2 element in filter.ExcludeFilter(userElements))
