@@ -11,6 +11,7 @@ namespace collaboration
 
         public Color hightlightColor = Color.red;
         Color backup;
+        Color backup2;
 
         void Awake()
         {
@@ -25,7 +26,10 @@ namespace collaboration
             backup = target.backgroundColor;
             target.backgroundColor = hightlightColor;
             if(target2 != null)
+            {
+                backup2 = target2.backgroundColor;
                 target2.backgroundColor = hightlightColor;
+            }
             Hightlighted = true;
         }
 
@@ -34,7 +38,7 @@ namespace collaboration
             // Restore has no check, so calling it before any HighLight applies a default color.
             target.backgroundColor = backup;
             if (target2 != null)
-                target2.backgroundColor = backup;
+                target2.backgroundColor = backup2;
             Hightlighted = false;
         }
     }
