@@ -96,7 +96,7 @@ namespace documents
                 // one. Index -1 or out of range appends.
                 if (children.Contains(child)) return;
                 if (child.NodeType == DocumentNodeTypeEnum.FakeCatalog) FakeNode = child;
-                else if (index != -1 && children.Count > index) children.Insert(index, child);
+                else if (index != -1 && children.Count > index) children.Insert(index == 0 && FakeNode != null ? 1 : index, child);
                 else children.Add(child);
             }
             child.Parent = this;
