@@ -271,6 +271,8 @@ namespace documents
                     // handles the first path element.
                     return Find(fullPath, catalog, index + 1);
                 }
+
+                return null;
             }
 
             return null;
