@@ -50,9 +50,9 @@ namespace embedded_viewer
                 // The processed copy may be a new texture capped at 4096x4096; the source is then
                 // released, since only the processed one is kept.
                 var processTexture = View360TextureProcessor.Instance.ProcessTexture(texture, 4096, 4096);
-                if (processTexture != texture)
+                if (processTexture != texture && !texture.UnUse())
                 {
-                    texture.UnUse(); 
+                    aux.TextureHelper.DestroyTexture(texture);
                 }
                 SetSourceTexture(processTexture);
                 // Unsubscribing first keeps repeated loads from adding the resize handler twice.
