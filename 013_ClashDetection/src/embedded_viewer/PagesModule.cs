@@ -167,8 +167,10 @@ namespace embedded_viewer
                         // gives (5 - 1 - 1) × 0.25 = 0.75.
                         var newDesiredValue = (count - 1 - currentPageIndex) * DeltaStep;
                         scrollbar.value = Mathf.Clamp01(newDesiredValue);
-                        scrollbar.onValueChanged.AddListener(HandleScrollbarValueChanged);
                     }
+                    // Attached once here, whether or not the values above were written.
+                    scrollbar.onValueChanged.RemoveListener(HandleScrollbarValueChanged);
+                    scrollbar.onValueChanged.AddListener(HandleScrollbarValueChanged);
                 }
             }
         }
