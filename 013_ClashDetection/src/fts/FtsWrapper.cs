@@ -150,7 +150,14 @@ namespace fts
 
         private async void OnDocumentsAdded(IReadOnlyCollection<IDocument> docsAdded)
         {
-            await OnDocumentsAddedOrUpdated(docsAdded);
+            try
+            {
+                await OnDocumentsAddedOrUpdated(docsAdded);
+            }
+            catch (Exception err)
+            {
+                Log.Write(err.ToString());
+            }
         }
 
         private async void OnDocumentsUpdated(IReadOnlyCollection<DocumentChange> docChanges)
@@ -158,7 +165,14 @@ namespace fts
             // Only changes that touch the body can change the sheet text, so other field changes
             // are ignored.
             var updatedDocs = docChanges.Where(change => (change.fields & DocumentChange.Field.Body) != 0).Select(change => change.doc).ToList();
-            await OnDocumentsAddedOrUpdated(updatedDocs);
+            try
+            {
+                await OnDocumentsAddedOrUpdated(updatedDocs);
+            }
+            catch (Exception err)
+            {
+                Log.Write(err.ToString());
+            }
         }
 
         private async Task OnDocumentsAddedOrUpdated(IReadOnlyCollection<IDocument> documents)
@@ -336,10 +350,11 @@ namespace fts
 
         public async Task ProcessSheetsOnProjectLoadAsync(IReadOnlyCollection<Sheet> sheetsInProject)
         {
-            // The flag is reset at the end of this method, but only when no exception escapes
-            // before that point. A failure in fetching fingerprints or loading content would leave
-            // add and update events ignored from then on.
+            // The flag is reset at the end of this method, even when an exception escapes
+            // before that point, so add and update events are handled again afterwards.
             _ignoreAddedDocumentsEventHandler = true;
+            try
+            {
 
             var ftsDocInProject = sheetsInProject.Where(IsSuitableSheet).Select(sheet => new SheetFtsDocument(sheet)).ToList();
 
@@ -384,7 +399,11 @@ namespace fts
                 }
             }
 
-            _ignoreAddedDocumentsEventHandler = false;
+            }
+            finally
+            {
+                _ignoreAddedDocumentsEventHandler = false;
+            }
         }
 
         public async Task ProcessCdeBoxFilesAsync(Project project, IReadOnlyCollection<amazon.lib.Box.File> cdeFiles, IProgress<float> progress)
