@@ -261,7 +261,7 @@ namespace info
 
         private void HandleInputChanged(TextControl obj)
         {
-            lastSearchValue = obj.Value;
+            lastSearchValue = CheckInput(obj.Value);
             RefreshOtherList();
         }
 
