@@ -81,6 +81,7 @@ namespace info
 		TagInfoSelectablePresenter newTag;
 
 		bool autoUpdateHeight;
+		bool closedByButton;
 		bool resortOnNextRefresh;
 		ContentType contentType;
 
@@ -522,6 +523,7 @@ namespace info
 				OnDone(toggledTags);
 			}
 
+			closedByButton = true;
 			ToggleVisible(false);
 		}
 
@@ -530,16 +532,18 @@ namespace info
 			if (OnCancel != null)
 				OnCancel();
 
+			closedByButton = true;
 			ToggleVisible(false);
 		}
 
 		void HandleExpandedChanged()
 		{
 			bool isOpen = dropdown.Expanded;
-			// Closing the dropdown any other way counts as a cancel, and Apply or Cancel closing
-			// it also ends up here, so OnCancel may run after OnDone or twice.
-			if (!isOpen && OnCancel != null)
+			// Closing the dropdown any other way counts as a cancel; Apply or Cancel closing
+			// it already ran their own callback, so they are skipped here.
+			if (!isOpen && !closedByButton && OnCancel != null)
 				OnCancel ();
+			closedByButton = false;
 
 			itemsList.IsActive = isOpen;
 		}
