@@ -200,8 +200,8 @@ namespace info
 
 			RefreshNoMatchesLabel();
 			// The second toggle matches by email, so the current user is still found when it is a
-			// different object with the same email. If no email matches, Find gives null and
-			// SetItemToggled fails on it.
+			// different object with the same email. If no email matches, no user is toggled.
+			selectionHolder.Set(null);
 			if (current != null)
 			{
 				SelectUserWithEmail(current.Email);
@@ -244,7 +244,11 @@ namespace info
 		private void SelectUserWithEmail(string email)
 		{
 			UserSelectableToggleablePresenter presenter = presenters.Find(p => p.data.Email == email);
-			SetItemToggled(presenter, true);
+			if (presenter != null)
+			{
+				SetItemToggled(presenter, true);
+			}
+			selectionHolder.Set(presenter);
 		}
 
 		public void ForceClose()
