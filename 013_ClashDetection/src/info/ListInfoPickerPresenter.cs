@@ -107,8 +107,11 @@ namespace info
                 AddPresenterFor(item);
             }
 
-            RefreshEmptyView();
-            RefreshContentHeight();
+            if (dropdown != null)
+            {
+                RefreshEmptyView();
+                RefreshContentHeight();
+            }
             // Null-conditional because items may be refreshed while no view is attached; the
             // height and empty-view refresh above still use the dropdown, so they need a view.
             itemsList?.FullRefresh(allPresenters, true);
