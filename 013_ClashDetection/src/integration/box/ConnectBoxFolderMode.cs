@@ -32,6 +32,11 @@ namespace integration.box
 
             Action<bool> loginDone = (isLoggedIn) =>
             {
+                if (this.view == null)
+                {
+                    return;
+                }
+
                 if (isLoggedIn)
                 {
                     StartLoadingRootFolder();
@@ -182,6 +187,11 @@ namespace integration.box
         {
             Action<bool> loginDone = (isLoggedIn) =>
             {
+                if (view == null)
+                {
+                    return;
+                }
+
                 if (isLoggedIn)
                 {
                     view.ShowLoadingFolders();
@@ -200,6 +210,11 @@ namespace integration.box
         {
             Action<bool> loginDone = (isLoggedIn) =>
             {
+                if (view == null)
+                {
+                    return;
+                }
+
                 if (isLoggedIn)
                 {
                     view.ShowLoadingFolders();
@@ -218,6 +233,11 @@ namespace integration.box
         {
             Action<bool> loginDone = (isLoggedIn) =>
             {
+                if (view == null)
+                {
+                    return;
+                }
+
                 if (isLoggedIn)
                 {
                     connectRequest = new ConnectBoxFolderRequest(folder, HandleShortcutCreated, HandleShortcutCreationError);
