@@ -274,9 +274,9 @@ namespace integration.forge
         var projects = loadResult.Data;
         List<ProjectWrapper> projectsWrapped;
 
-        // Data is not null-checked here, unlike the hub list; an empty list shows an error and
+        // A null or empty list, as with the hub list, shows an error and
         // clears the hub.
-        if (projects.Count == 0)
+        if (projects == null || projects.Count == 0)
         {
           project.errorLabel.text = UserText.NoForgeProjectWarning;
           project.SetError();
