@@ -46,7 +46,7 @@ public abstract class BaseCoreFilter : IRuleBasedCoreFilter, ICoreFilter
         IFilteringRule rule = null;
         if (selectedIdsSet.Any())
         {
-            rule = new FilteringRule(selectedIdsSet, filterMode);
+            rule = new FilteringRule(new HashSet<string>(originalIdsSet), filterMode);
         }
         
         return rule;
