@@ -160,8 +160,8 @@ namespace issue.filter
 				newStamps.Add("78f63fa3-0bfa-44ec-928f-5c92bab647f2");
 			}
 			
-			// Add throws if ByStamp2 already exists in the rules.
-			if (newStamps.Count > 0)
+			// An existing ByStamp2 rule takes priority, so nothing is added then.
+			if (newStamps.Count > 0 && !rules.ContainsKey(IssueFilterRuleType.ByStamp2))
 			{
 				var rule = new FilteringRule(newStamps, type2ApplyMode);
 				rules.Add(IssueFilterRuleType.ByStamp2, rule);
