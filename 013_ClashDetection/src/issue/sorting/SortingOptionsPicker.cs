@@ -44,7 +44,7 @@ namespace issue.sorting
                 {
                     // Clicking the type that is already selected raises no event, so listeners
                     // only hear about real changes.
-                    if(presenter.data.sortingType == selectionHolder.current.data.sortingType) {
+                    if(selectionHolder.current != null && presenter.data.sortingType == selectionHolder.current.data.sortingType) {
                         return;
                     }
                     
