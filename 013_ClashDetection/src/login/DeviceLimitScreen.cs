@@ -545,10 +545,18 @@ public sealed partial class DeviceLimitScreen : Screen5, IToggleConsumer, IConsu
             }
             else
             {
-                // On failure the retry is invoked at once rather than offered through the retry
-                // button.
+                // On an auth failure the user is sent back to sign-in at once; any other failure
+                // offers its retry through the retry button.
                 var retryAction = DetermineRetryAction(info);
-                retryAction?.Invoke();
+                if (retryAction == (System.Action)ShowLoginScreen)
+                {
+                    retryAction.Invoke();
+                }
+                else
+                {
+                    this.retryAction = retryAction;
+                    OnChanged?.Invoke();
+                }
             }
         }
 
