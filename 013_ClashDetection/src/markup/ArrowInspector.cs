@@ -225,9 +225,9 @@ namespace markup
 			{
 				return;
 			}
-			// This dereferences the model without a null check, so Refresh must only run while a
-			// model is set. Line annotations disable the arrowhead section.
-			this.arrowSection.setEnabled(!ModelInternal.isLine);
+			// Without a model the controls show defaults. Line annotations disable the arrowhead
+			// section.
+			this.arrowSection.setEnabled(ModelInternal == null || !ModelInternal.isLine);
 			this.lineColorComboBox.Items.SelectedItem = ((this.ModelInternal != null) ? ((long)((int)this.ModelInternal.LineColor)) : 0L);
 			// ValueSilent sets the input without raising its change event, so redrawing does not
 			// write the value back to the model.
@@ -235,7 +235,7 @@ namespace markup
 			this.lineTypeComboBox.Items.SelectedItem = ((this.ModelInternal != null) ? ((long)((int)this.ModelInternal.LineType)) : 0L);
 			// Arrowhead controls are only updated for arrows; for lines they keep their previous
 			// values.
-			if (!ModelInternal.isLine)
+			if (ModelInternal == null || !ModelInternal.isLine)
 			{
 				this.startArrowheadTypeComboBox.Items.SelectedItem = ((this.ModelInternal != null) ? ((long)((int)this.ModelInternal.StartArrowheadType)) : 0L);
 				this.endArrowheadTypeComboBox.Items.SelectedItem = ((this.ModelInternal != null) ? ((long)((int)this.ModelInternal.EndArrowheadType)) : 0L);
