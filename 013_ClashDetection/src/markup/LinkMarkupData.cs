@@ -136,6 +136,10 @@ namespace markup
 
         public override Rect GetBounds()
         {
+            if (isElevationMarker)
+            {
+                return new Rect(this.bubblePosition.x - this.bubbleSize * 0.5f, this.bubblePosition.y - this.bubbleSize * 0.5f, this.bubbleSize, this.bubbleSize);
+            }
             return this.polyline.AABB;
         }
     }
