@@ -71,7 +71,8 @@ namespace markup
                 FinishCurrentDrag();
                 Debug.LogWarning("unexpected DragStart call");
             }
-            StartDragInternal(markup, handle, delta);
+            if (markup != null)
+                StartDragInternal(markup, handle, delta);
             return isDragging;
         }
 
