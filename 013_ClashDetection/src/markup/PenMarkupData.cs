@@ -154,10 +154,9 @@ namespace markup
 				AddVertexToAABB(v);
 			}
 
-			// The polygon and grid are built only the first time. Later calls update the bounds
-			// but keep the old grid.
-			if (polygonAABB == null)
-				CallRebuildPolygon();
+			// The polygon and grid are rebuilt from the new vertices on every call.
+			cellIndexInEdgesArray = null;
+			CallRebuildPolygon();
 
 			renderShapeChanged = true;
 		}
