@@ -122,9 +122,9 @@ namespace markup
 		public Vector2 GetMassCenter()
 		{
 			Rect bounds = polyline.GetBounds();
-			// Returns half the bounds' extent, not the bounds centre: bounds from (10,10) to
-			// (30,20) give (10,5).
-			return (bounds.max - bounds.min) / 2;
+			// Returns the bounds centre: bounds from (10,10) to
+			// (30,20) give (20,15).
+			return bounds.center;
 		}
 
 		public List<VectorDocumentProcessor.MarkupData> GetRenderData()
