@@ -49,10 +49,11 @@ namespace markup.create
                 string old = shape.text;
                 shape.text = str;
                 var changes = shape.GetChangePositionData();
-                // Null means the bounds did not change; then no text history entry is stored.
-                if (changes != null)
+                // Null means the shape gives no position data; a text history entry is still stored when
+                // the text changed, with empty positions, which undo and redo leave alone.
+                if (changes != null || old != str)
                 {
-                    MarkupHelper.SaveMarkupTextHistory(context, shape, changes, old, str);
+                    MarkupHelper.SaveMarkupTextHistory(context, shape, changes ?? new MarkupChangePositionData(null, null), old, str);
                 }
                 // The mode finishes whether or not history was written; cancelling reaches
                 // CallFinish directly with nothing saved.
