@@ -134,9 +134,9 @@ public class MPPolyline : SingleEditableMarkupShape<PolylineMarkupData> {
         } else if (!drawSnap && spawnedSnap != null) {
             RecycleSnap();
         }
-        // Marks the second-to-last vertex, so at least two vertices are needed. With exactly one,
-        // Length - 2 is -1 and the index throws.
-        if (drawSnap && vertices.Length != 0) {
+        // Marks the second-to-last vertex, so at least two vertices are needed. With fewer, the
+        // snap is not positioned.
+        if (drawSnap && vertices.Length > 1) {
             var sp = relative2gui(vertices[vertices.Length - 2]);
             spawnedSnap.SetPosition(sp);
         }
