@@ -38,7 +38,8 @@ namespace markup.create
                     // Both elements must allow continuous changes and have the exact same runtime
                     // type. A TextSizePropChanged therefore never merges into a
                     // StrokeThicknessPropChanged, even though both derive from MarkupMoved.
-                    if(prev.changesCanBeContinious && prev.GetType() == historyElem.GetType())
+                    if(prev.changesCanBeContinious && prev.GetType() == historyElem.GetType()
+                        && (!(prev is MarkupHistoryElem) || ((MarkupHistoryElem)prev).markupIndex == ((MarkupHistoryElem)historyElem).markupIndex))
                     {
 						// Merge only when the new element arrives less than 0.7 seconds after the
 						// previous one's time. Merged elements refresh their time in UpdateFrom,
