@@ -171,9 +171,10 @@ namespace markup.create
 
         public bool Click(Vector2 mouse)
         {
-            // The click fixes a vertex first, so the start check below sees the updated count.
+            // The start check uses the count before this click fixes its vertex.
+            var closeToFirst = IsPointCloseToFirstAndCanComplete(mouse);
             SetLastPointToThisAndCreateAnother(mouse);
-            if (IsPointCloseToFirstAndCanComplete(mouse))
+            if (closeToFirst)
             {
                 Complete(true);
             }
@@ -245,8 +246,9 @@ namespace markup.create
         {
             // Uses the last dragged position, which already includes the finger offset.
             var mp = lastMouse;
+            var closeToFirst = IsPointCloseToFirstAndCanComplete(mp);
             SetLastPointToThisAndCreateAnother(mp);
-            if (IsPointCloseToFirstAndCanComplete(mp))
+            if (closeToFirst)
             {
                 Complete(true);
             }
