@@ -156,6 +156,8 @@ namespace markup.create
             }
             DataWithChange<Vector3> val = pos.Value;
             SetBubblePosition(val.data, val.changed);
+            result.posTo = val.data;
+            result.IsChangedPos = val.changed;
         }
 
         private void RefreshVisibleOnScreenShotToggle()
