@@ -95,8 +95,8 @@ namespace markup.create
 		protected override void ReleaseSelection()
 		{
 			base.ReleaseSelection();
-			// Recycles the spawned lines but does not clear the list, so the next DrawSelection
-			// repositions the recycled lines rather than spawning new ones.
+			// RecycleItems recycles the spawned lines and clears the list, so the next
+			// DrawSelection spawns new ones.
 			this.RecycleItems(spawnedLines);
 		}
 
