@@ -65,8 +65,8 @@ namespace markup.create
 		}
 
 		/// <summary>
-		/// Hides the bubble regardless of the toggle state, so a pin hidden for the screenshot does
-		/// not stay hidden after the mode ends.
+		/// Hides the bubble regardless of the toggle state; the next mode shows it again where it
+		/// needs it (TakingShotAt3D, for a shot with the pin).
 		/// </summary>
 		public void Close()
 		{
