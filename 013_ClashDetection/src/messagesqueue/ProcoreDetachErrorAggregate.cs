@@ -81,7 +81,7 @@ namespace messagesqueue
 
         public List<int> GetAffectedIssueIds()
         {
-            var ids = GetAffectedIssues().ConvertAll(x => x.data.Id);
+            var ids = GetAffectedIssues().FindAll(x => x != null).ConvertAll(x => x.data.Id);
             ids.Sort();
             return ids;
         }
