@@ -458,6 +458,8 @@ namespace project.settings
 					return;
 
 				process.setResult(res);
+				if (res.IsOk)
+					requestUpdateUsers();
 			});
 			return process;
 		}
@@ -763,6 +765,8 @@ namespace project.settings
 						_TeamRightsMap.Add(role.header.Id, role);
 				}
 				UnityEngine.Debug.Log(resultString);
+				if (!TeamRightsRequestResult.HasValue)
+					TeamRightsRequestResult = Result.OK;
 
 				// The map is replaced whole, so readers never see a partly filled dictionary.
 				TeamRightsMap = _TeamRightsMap;
