@@ -77,6 +77,7 @@ namespace project.settings
 		/// </summary>
 		void clean()
 		{
+			_waterMarkPath = _waterMarkPath0 = null;
 			_areShadowsForciblyDisabled = _areShadowsForciblyDisabled0 = false;
 			_areDoubleSidedMaterialsForsiblyEnabled = _areDoubleSidedMaterialsForsiblyEnabled0 = false;
 			_cloudPointSize0 = _cloudPointSize = minCloudPointSize;
