@@ -441,16 +441,29 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                     {
                         request_start(token, timeout_sec);
                         BatchModeGuard batch = new BatchModeGuard(this);
-                        await Task.Run(async () =>
+                        try
                         {
-                            await tryUpdateZonesAsync();
-                            await Task.Run(() =>
+                            await Task.Run(async () =>
                             {
-                                addVisualOperation(op, color);
-                                doVisualOperation(op, color);
+                                try
+                                {
+                                    await tryUpdateZonesAsync();
+                                    await Task.Run(() =>
+                                    {
+                                        addVisualOperation(op, color);
+                                        doVisualOperation(op, color);
+                                    });
+                                }
+                                finally
+                                {
+                                    request_end();
+                                }
                             });
-                        });
-                        batch.Dispose();
+                        }
+                        finally
+                        {
+                            batch.Dispose();
+                        }
                         goto __return;
                     }
                 }
