@@ -74,9 +74,8 @@ namespace services
 
 		void RefreshDataFromTeam(List<Project.TeamUser> users)
 		{
-			// Emails that were team members before this refresh go back into the missing set
-			// first, so someone who left the team and is still assigned shows as missing again.
-			Emails.UnionWith(teamEmails);
+			// After the team is rebuilt the markers are scanned again, so someone who left the
+			// team and is still assigned shows as missing again.
 			teamEmails.Clear();
 
 			foreach (var user in users)
@@ -87,6 +86,8 @@ namespace services
 				Emails.Remove(mail);
 				teamEmails.Add(mail);
 			}
+
+			AddDataFromMarkers(Singleton<Markers2>.Instance.markers);
 		}
 
 		void HandleProjectFullyLoaded(Project project, bool willLoad3d)
