@@ -66,9 +66,8 @@ namespace services
 		void RefreshDataFromStamps()
 		{
 			var existingStamps = LSingleton<Stamps>.Instance.GetStamps();
-			// A stamp removed from the catalogue goes back into the missing set, whether or not a
+			// A stamp removed from the catalogue goes back into the missing set only while a
 			// marker still uses it.
-			Abbrs.UnionWith(existingAbbrs);
 			existingAbbrs.Clear();
 
 			foreach (var stamp in existingStamps)
@@ -77,6 +76,8 @@ namespace services
 				Abbrs.Remove(abbr);
 				existingAbbrs.Add(abbr);
 			}
+
+			AddDataFromMarkers(Singleton<Markers2>.Instance.markers);
 		}
 
 		void HandleProjectFullyLoaded(Project project, bool willLoad3d)
