@@ -78,6 +78,9 @@ namespace settings.transfer {
 		/// used again.
 		/// </summary>
 		private void Clear() {
+			if (worker == null) {
+				return;
+			}
 			worker.OnEnded -= HandleWorkerEnded;
 			ProjectManager.Instance.AddedProjects -= HandleProjectsChanged;
 			ProjectManager.Instance.ChangedProjects -= HandleProjectsChanged;
