@@ -177,6 +177,7 @@ namespace settings.transfer.export
             
             RefreshCollapsedViewLabels();
             loaderView.ShowSuccess();
+            DispatchSelectedProjectsStateEvent();
         }
 
         private void OnSelectBtnClick()
