@@ -11,7 +11,11 @@ namespace uCP
 		[SerializeField]
 		public GetColorEvent OnGetColor;
 		[System.NonSerialized]
-		public Texture2D texture = new Texture2D(1,1,TextureFormat.RGB24, false);
+		public Texture2D texture;
+		private void Awake()
+		{
+			texture = new Texture2D(1,1,TextureFormat.RGB24, false);
+		}
 		[System.NonSerialized]
 		public bool isClicked;
 		[System.NonSerialized]
