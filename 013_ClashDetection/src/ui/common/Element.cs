@@ -120,7 +120,7 @@ namespace ui.common
                     Tooltip = IsClipped ? _title : string.Empty;
                 }
 
-                // A language-change subscription is kept only while there is a title to
+                // A language-change subscription is kept only while there is a title or tooltip to
                 // relocalize.
                 if (shouldBeLocalized)
                 {
@@ -128,7 +128,7 @@ namespace ui.common
                     {
                         LocalizationSubscribe();
                     }
-                    else
+                    else if (string.IsNullOrEmpty(_tooltip))
                     {
                         LocalizationUnSubscribe();
                     }
@@ -241,7 +241,7 @@ namespace ui.common
                     {
                         LocalizationSubscribe();
                     }
-                    else
+                    else if (string.IsNullOrEmpty(_title))
                     {
                         LocalizationUnSubscribe();
                     }
