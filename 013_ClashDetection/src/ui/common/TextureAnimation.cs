@@ -80,15 +80,15 @@ namespace ui.common
         }
 
         /// <summary>
-        /// Maps time onto 0..Length-1, so the last frame is shown only when rounding reaches it;
-        /// e.g. 4 textures at 24 fps, time 0.1 gives Repeat(2.4, 3) = 2.4, index 2. An empty array
-        /// makes the length -1.
+        /// Maps time onto 0..Length and takes the floor, so every frame is shown for equal time;
+        /// e.g. 4 textures at 24 fps, time 0.1 gives Repeat(2.4, 4) = 2.4, index 2. An empty array
+        /// makes the length 0.
         /// </summary>
         protected virtual int Index
         {
             get
             {
-                return Convert.ToInt32(Mathf.Repeat(Time.time * framesPerSecond, textures.Length - 1));
+                return Mathf.FloorToInt(Mathf.Repeat(Time.time * framesPerSecond, textures.Length));
             }
         }
     }
