@@ -114,27 +114,28 @@ namespace ui.common
     }
     void ApplyUserDecision (UserDecisionEnum decision)
     {
+      Action reaction = null;
       switch (decision)
       {
         case UserDecisionEnum.Ok:
-          if (viewParameters.DecisionReaction1 != null)
-            viewParameters.DecisionReaction1 ();
+          reaction = viewParameters.DecisionReaction1;
           break;
         case UserDecisionEnum.No:
-          if (viewParameters.DecisionReaction2 != null)
-            viewParameters.DecisionReaction2 ();
+          reaction = viewParameters.DecisionReaction2;
           break;
         case UserDecisionEnum.SkippAll:
-          if (viewParameters.DecisionReaction3 != null)
-            viewParameters.DecisionReaction3 ();
+          reaction = viewParameters.DecisionReaction3;
           break;
       }
 
-      // The prompt is closed after running the reaction; a reaction that opens a new prompt is
-      // therefore hidden right away.
+      // The prompt is closed before running the reaction, so a reaction that opens a new prompt
+      // stays shown.
       message = string.Empty;
       DoesSomethingHappen = false;
       viewParameters.Reset ();
+
+      if (reaction != null)
+        reaction ();
     }
     public void Subscribe ()
     {
