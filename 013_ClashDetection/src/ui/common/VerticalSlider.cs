@@ -38,8 +38,12 @@ namespace ui.common
 
                 var old = ValueSilent;
                 // Any handler can veto a change, in which case the value stays as it was.
-                if(ShouldChangeValue != null && !ShouldChangeValue(old, value))
-                    return;
+                if(ShouldChangeValue != null)
+                {
+                    foreach (Func<float,float,bool> handler in ShouldChangeValue.GetInvocationList())
+                        if (!handler(old, value))
+                            return;
+                }
                 
                 ValueSilent = value;
 
