@@ -208,6 +208,7 @@ namespace ui
 				{
 					_originalState = true;
 				}
+				Corrected = true;
 			}
 		}
 
