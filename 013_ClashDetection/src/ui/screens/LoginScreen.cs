@@ -762,6 +762,7 @@ namespace ui.screens
 
         void ReceiveError(string message, string title)
         {
+            confirmationAction = null;
             ErrorMessage = message;
         }
 
