@@ -154,10 +154,11 @@ public class ModeEditIssue3D : IMode, input2.IConsumer {
             data.enterSetPositionMode = true;
         }
 
-        // In forced VR there is no 3D positioning; if no texture is set yet, a scene screenshot is
-        // taken and the editor opens from its callback, so the code below is skipped.
+        // In forced VR there is no 3D positioning; if neither a texture nor the original snapshot
+        // is set, a scene screenshot is taken and the editor opens from its callback, so the code
+        // below is skipped.
         if( VRManager.VRForced ) {
-            if( !data.texture.HasValue ) {
+            if( !data.texture.HasValue && originalTexture == null ) {
                 Action< UnityEngine.Texture2D > snapshotCallback = ( texture ) => {
                     texture = TextureOperations.Scale2FitIfLargerForIssue( texture );
                     data.SetTexturePart( new TextureInfo( new LocalTexture( texture ), BackgroundType.EVVIREL_SCENE_3D_NO_ISSUE_PIN ), null, null, false );
