@@ -33,6 +33,8 @@ namespace ui.screens.SceneAndScheduler
             if (IsViewExist)
             {
                 View.SetElements(datas);
+                View.SetIsSelected(isSelected);
+                View.SetIsHover(isHover);
             }
         }
         /// <summary>
@@ -43,7 +45,11 @@ namespace ui.screens.SceneAndScheduler
         {
             this.datas = datas;
             if(IsViewExist)
+            {
                 View.SetElements(datas);
+                View.SetIsSelected(isSelected);
+                View.SetIsHover(isHover);
+            }
             return;
         }
         /// <summary>
@@ -57,7 +63,14 @@ namespace ui.screens.SceneAndScheduler
                 datas[i].Width = arr[i];
             }
             if (IsViewExist)
-                View.SetElementsWidth(arr);
+            {
+                float[] widths = new float[datas.Length];
+                for (int i = 0; i < datas.Length; i++)
+                {
+                    widths[i] = datas[i].Width;
+                }
+                View.SetElementsWidth(widths);
+            }
         }
         public void SetIsHover(bool hover)
         {
