@@ -73,8 +73,8 @@ namespace ui.screens.SceneAndScheduler
             SubscribeToEvents();
 
             isActive = true;
-            // Adds to the handler each time the window is shown and never removes it, so repeated
-            // shows make Hide invoke earlier callbacks again.
+            // Adds to the handler each time the window is shown. Hide invokes the collected
+            // callbacks once and then clears them.
             OnClose += onClose;
         }
         public void Hide()
@@ -86,7 +86,9 @@ namespace ui.screens.SceneAndScheduler
             controller.Hide(SceneAndSchedulerController.WindowState.SceneAndScheduler);
             isActive = false;
 
-            OnClose?.Invoke();
+            var onCloseCallbacks = OnClose;
+            OnClose = null;
+            onCloseCallbacks?.Invoke();
         }
         List<HeadData> LoadData()
         {
@@ -160,7 +162,7 @@ namespace ui.screens.SceneAndScheduler
         void ContextMenu_OnScheduleClicked()
         {
             var sched = GetHeadsToSchedule();
-            if (sched == null)
+            if (sched == null || sched.Count == 0)
                 return;
 
             string unifiedCadId = sched[0].data.CadID;
