@@ -154,10 +154,11 @@ namespace ui.screens.gallery.mvc
 
 		private void ErrornHandler(UserDecisionEnum result)
 		{
-			// Next and Stop both end the whole group, not just the failing element.
+			// Next ends only the failing element; Stop ends the whole group.
 			if (result == UserDecisionEnum.Next || result == UserDecisionEnum.Stop)
 			{
-				breakExport = true;
+				if (result == UserDecisionEnum.Stop)
+					breakExport = true;
 				VideoTrackExporter.Instance.StopExport();
 			}
 		}
@@ -204,12 +205,17 @@ namespace ui.screens.gallery.mvc
 						items.Add(element);
 					} // if
 				} // foreach
+				itemsNumber = items.Count;
+				if (itemsNumber == 0)
+				{
+					AreElementsInSelectMode = false;
+					return;
+				}
 				// RemoveElement reports back once per element; the gallery refreshes and select
 				// mode ends only when the countdown reaches zero.
 				Action<bool> callbackState = (state) => {
-					// The countdown starts from the selection size, not from the number of
-					// elements deleted, so it reaches zero only if every selected element was
-					// deleted and its removal was reported.
+					// The countdown starts from the number of elements deleted, so it reaches
+					// zero once every deleted element's removal was reported.
 					--itemsNumber;
 					isContentModified |= state;
 					if (itemsNumber != 0)
