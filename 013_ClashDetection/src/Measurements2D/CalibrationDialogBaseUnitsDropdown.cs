@@ -161,10 +161,12 @@ namespace Measurements2D
 
         private void HandleItemsSelectedByEnter(List<ToggleDataStruct<IItemPresenter>> toggledItems)
         {
-            // If nothing is toggled, first is the default struct, its data is null, and
-            // DispatchUserSelection would then dereference null.
+            // If nothing is toggled, first is the default struct, its data is null, and nothing
+            // is selected.
             ToggleDataStruct<IItemPresenter> first = toggledItems.FirstOrDefault(x => x.IsToggled);
             IItemPresenter presenter = first.data;
+            if (presenter == null)
+                return;
             SetSelection(presenter);
             DispatchUserSelection(presenter);
         }
