@@ -32,6 +32,11 @@ namespace RulerSystem {
 			CurrentValue = CurrentSettings.LinearUnits;
 			UnitsChangedEvent += UnitsChangedHandler;
 		}
+
+		private void OnDestroy() {
+			CurrentSettings.LinearUnitsChanged -= UnitsChanged;
+		}
+
 		private void UnitsChanged(UnitsEnum newUnits) => CurrentValue = newUnits;
 		private void UnitsChangedHandler(UnitsEnum unitsType) => CurrentSettings.LinearUnits = unitsType;
 
