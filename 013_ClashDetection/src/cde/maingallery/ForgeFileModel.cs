@@ -28,9 +28,9 @@ namespace cde.maingallery
         public Sheet sheetDoc { get; }
 
         /// <summary>
-        /// A file item carries no parent folder id.
+        /// The folder the file lies in, as the item's parent relationship names it.
         /// </summary>
-        public string ParentId => null;
+        public string ParentId => File.parent_folder_id;
 
         public System.DateTime? ContentModifiedAt => File.version?.lastModifiedTime;
 
