@@ -56,9 +56,14 @@ namespace fts
 
             FtsWrapper = FtsWrapper.Create(openedProject, true);
             var sheets = openedProject.GetListSheets();
-            // Async void event handler: an exception thrown while processing sheets is not
-            // observed by the caller.
-            await FtsWrapper.ProcessSheetsOnProjectLoadAsync(sheets);
+            try
+            {
+                await FtsWrapper.ProcessSheetsOnProjectLoadAsync(sheets);
+            }
+            catch (Exception err)
+            {
+                Log.Write(err.ToString());
+            }
         }
 
         private void OnProjectClose(Project _1, bool _2)
