@@ -251,8 +251,8 @@ namespace integration.procore
             {
                 List<Project> projects = loadResult.Data;
                 List<ProjectWrapper> wrappedData;
-                // Unlike organizations, a null project list is not checked here.
-                if (projects.Count == 0)
+                // As with organizations, a null project list is handled like an empty one.
+                if (projects == null || projects.Count == 0)
                 {
                     project.errorLabel.text = UserText.NoProcoreProjectWarning;
                     project.SetError();
