@@ -51,10 +51,10 @@ namespace ui
                 return;
             }
 
-            // Uses global time, so Play does not restart the cycle. Repeating over Length - 1
-            // makes the last texture show only briefly as the value rounds up: with 4 textures the
-            // index runs 0..3 over 3 units of time.
-            int nextIndex = System.Convert.ToInt32(Mathf.Repeat(Time.time * framesPerSecond, textures.Length - 1));
+            // Uses global time, so Play does not restart the cycle. Repeating over Length and
+            // taking the floor shows every texture for equal time: with 4 textures the index runs
+            // 0..3 over 4 units of time.
+            int nextIndex = Mathf.FloorToInt(Mathf.Repeat(Time.time * framesPerSecond, textures.Length));
             if (currentIndex != nextIndex)
             {
                 currentIndex = nextIndex;
