@@ -31,6 +31,7 @@ namespace ui6 {
 		ToggleHolder<Model> selected = new ToggleHolder<Model>();
 		//##
 		Action<SheetFilterWarapper> OnFinalChoise;
+		int previewRequest;
 		public Action<bool> OnVisibilityChanged;
 		public bool Visible {
 			get {
@@ -148,7 +149,8 @@ namespace ui6 {
 			if (progressIndicator != null) {
 				progressIndicator.SetActive(true);
 			}
-			document.Body.CreateImage(true, OnTextureLoaded);
+			var request = previewRequest;
+			document.Body.CreateImage(true, t => { if (request == previewRequest) OnTextureLoaded(t); else t?.UnUse(); });
 		}
 
 		void OnTextureLoaded(Texture t) {
@@ -159,6 +161,7 @@ namespace ui6 {
 		}
 
 		void Unload() {
+			previewRequest++;
 			TextureCache.UnuseOverrideSpriteTexture(img);
 		}
 		#endregion
