@@ -215,6 +215,24 @@ namespace Viewer.Tests
             Assert.Equal(3, issues.Count(core.MatchFilter));
         }
 
+        // The tracker's current rules (what "Save as preset" stores and what a copy of the filter starts from) keep every
+        // assignee the user picked, also one that no issue has (yet); the preset saved is then the current one.
+        [Fact]
+        public void TrackerFilterRulesKeepAPickedAssigneeThatNoIssueHas() => IssuesViewer.Run(nameof(PickedIdsKept));
+
+        public static void PickedIdsKept(string home)
+        {
+            OpenProject(home, "picked");
+            CreateIssue("Beam", new vim.Vector3 { x = 1, y = 0, z = 0 });
+            var core = new issue.filter.IssuesFilteringCore();
+            var preset = new issue.filter.FilteringPreset();
+            preset.Add(issue.filter.IssueFilterRuleType.ByAssigne, new issue.filter.FilteringRule(new HashSet<string> { "a@example.com", "c@example.com" }));
+            core.ApplyPreset(preset);
+            var saved = core.GetCurrentRules();
+            Assert.Equal(new[] { "a@example.com", "c@example.com" }, saved.GetRules()[issue.filter.IssueFilterRuleType.ByAssigne].ids.OrderBy(id => id));
+            Assert.True(core.IsCurrentPreset(saved));
+        }
+
         // The file a user brings to import: two issues exported by the viewer (one of them untitled).
         public static void ExportForImport(string home)
         {
