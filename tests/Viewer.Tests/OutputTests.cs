@@ -112,6 +112,38 @@ namespace Viewer.Tests
         }
 
         [Fact]
+        public void StoppingAVideoExportEndsItOnceAndExportsNoQueuedTrack()
+        {
+            var camera = SceneCamera(0.25);
+            var first = new TrackingModelImplementation("first");
+            var second = new TrackingModelImplementation("second");
+            for (int i = 0; i < 8; i++)
+            {
+                first.AddFrame(0.25);
+                second.AddFrame(0.25);
+            }
+            var exporter = new GameObject("VideoTrackExporter").AddComponent<VideoTrackExporter>();
+            var dir = ViewerProcess.NewHome();
+            var firstPath = Path.Combine(dir, "first.avi");
+            var secondPath = Path.Combine(dir, "second.avi");
+            int ended = 0;
+            exporter.OnEndExportMovie += (errors, count, errorCount) => ended++;
+            // the user stops the export as soon as the track being exported reports progress
+            exporter.OnExportProgressChange += (model, progress) => { if (exporter.state == VideoTrackExporter.State.Exporting) exporter.StopExport(); };
+
+            exporter.AddMovie2Export(firstPath, first);
+            exporter.AddMovie2Export(secondPath, second);
+            Assert.True(Host.RunUntil(() => ended > 0, 30), "the export did not end");
+            // the export stays stopped: the end is reported once and the queued track is not exported
+            Assert.False(Host.RunUntil(() => ended > 1, 3));
+            Assert.Equal(1, ended);
+            Assert.Equal(VideoTrackExporter.State.IDLE, exporter.state);
+            Assert.False(File.Exists(firstPath));
+            Assert.False(File.Exists(secondPath));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void ScreenshotIsTheCameraAreaOfTheScreen()
         {
             var camera = SceneCamera(0.04);
