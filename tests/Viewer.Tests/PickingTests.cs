@@ -72,6 +72,44 @@ namespace Viewer.Tests
             Assert.Contains(props, p => p.Category == "Dimensions" && p.Name == "Length" && p.Value == "2000");
         }
 
+        // Find in the properties panel (its find field over the clicked wall's properties): text typed there marks the
+        // matching value; the text cleared leaves no property marked; text that matches nothing and the find bar's
+        // "previous" button select no match.
+        [Fact]
+        public void FindInThePropertiesPanelMarksMatchesUntilCleared()
+        {
+            var features = aux.Singleton<application.logic.FeaturesController>.Instance;
+            UnityEngine.Object.FindObjectsOfType<Transform>().First(t => t.name == "modeIssueTracker").SendMessage("FireOnClick", SendMessageOptions.DontRequireReceiver);
+            StartedViewer.Frames(30, () => features.CurrentState == application.logic.ScreensEnum.SCENE_SCREEN);
+            StartedViewer.Frames(10);
+            HostClick(Front(1));
+            var facade = PropertiesController.GetFacade(PropertiesFacadeLocationEnum.SceneScreenMode);
+            facade.SetIsVisible(true);
+            TreeTests.Properties(DrawPropertiesMode.LastInteracted, "Wall 2");
+            StartedViewer.Frames(10);
+
+            var finder = (PropertiesFinder)typeof(PropertiesFacade).GetField("searchComponent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(facade);
+            var context = (PropertiesFinder.Context)typeof(PropertiesFinder).GetField("context", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(finder);
+            var categories = (System.Collections.Generic.List<PropertiesCategoryPresenter>)typeof(PropertiesFinder).GetField("categories", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(finder);
+            var props = categories.SelectMany(c => { var list = new System.Collections.Generic.List<PropertiesPropertyPresenter>(); c.ForEachProp(list.Add); return list; }).ToList();
+            var mark = props.Single(p => p.Name == "Mark");
+
+            context.FilterView.TextField.text = "W2";
+            StartedViewer.Frames(5);
+            Assert.NotEqual(PropertiesPropertyPresenter.FindSelectState.NONE, mark.ValueFindState);
+
+            context.FilterView.TextField.text = "";
+            StartedViewer.Frames(5);
+            Assert.All(props, p => Assert.Equal(PropertiesPropertyPresenter.FindSelectState.NONE, p.ValueFindState));
+            Assert.All(props, p => Assert.Equal(PropertiesPropertyPresenter.FindSelectState.NONE, p.NameFindState));
+
+            context.FilterView.TextField.text = "no such text";
+            StartedViewer.Frames(5);
+            context.SelectPrevFinded.onClick.Invoke();
+            Assert.All(props, p => Assert.Equal(PropertiesPropertyPresenter.FindSelectState.NONE, p.ValueFindState));
+            context.FilterView.TextField.text = "";
+        }
+
         // The host's left click at the world point's place on the screen (pressed, then released in the next frame), longer
         // after the last than the double-click interval (a click within it is the second of a double click). The camera
         // first faces the point, so that it lies in the middle of the 3D view (a press over a panel's window is the window's).
