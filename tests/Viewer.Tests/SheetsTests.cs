@@ -214,6 +214,24 @@ namespace Viewer.Tests
             Assert.True(calculator.TryCalculate(new[] { new Edge(new UnityEngine.Vector2(0.1f, 0.5f), new UnityEngine.Vector2(0.9f, 0.5f)) }, out var distances));
             Assert.Equal(23.763, Measurement2DUnitsConverter.FromDecimalFeet(distances[0], eSceneUnits.Meters), 2);
         }
+
+        // Recalibrating a viewport that has a custom scale: the dialog opens with that scale (as CalibrationMode opens it
+        // for the selected viewport), OK is enabled and hands the same scale back.
+        [Fact]
+        public void RecalibrationOpensWithTheViewportsCustomScaleAndKeepsIt()
+        {
+            var dialog = Singleton<CalibrationDialog>.Instance;
+            var ok = (UnityEngine.UI.Button)Field(dialog, "okButton");
+            var scale = new CustomScale { PageValue = 10, PageUnits = ePageUnits.Millimeters, SceneValue = 1, SceneUnits = eSceneUnits.Meters };
+            CalibrationData? chosen = null;
+
+            dialog.OpenWithData(new CalibrationData { UsePreset = false, CustomScale = scale }, data => chosen = data, () => { }, Enumerable.Empty<ePresetScale>);
+            Assert.True(ok.interactable);
+            ok.onClick.Invoke();
+            Assert.NotNull(chosen);
+            Assert.False(chosen.Value.UsePreset);
+            Assert.Equal(scale, chosen.Value.CustomScale);
+        }
             // View and compare: a sheet opened in the full view (SheetFullscreenLogic.Open) loads its page into the presenter's
         // vector view (842 points wide); another sheet chosen to compare (as the compare picker hands its choice to
         // CompareWith) loads into the compare presenter (1190 points) and the first page's image draws through the compare
