@@ -157,4 +157,50 @@ namespace Viewer.Tests
             Assert.Equal("Equal", label.text);
         }
     }
+
+    /// <summary>
+    /// A clash issue's clash selected in the scene as the issues panel selects it (ClashHelper, then the tree model's
+    /// SetIsSelectedClashAsync), in-process on the viewer started in this process (StartedViewer), on the export core's
+    /// walls project opened as at start (as TreeTests opens it).
+    /// </summary>
+    [Collection("StartedViewer")]
+    public class ClashIssueSelectionTests
+    {
+        readonly StartedViewer viewer;
+
+        public ClashIssueSelectionTests(StartedViewer viewer) => this.viewer = viewer;
+
+        // The issue made from a clash (its clash item as AClashBecomesAnIssuesClashItem makes it) selected twice: each
+        // selection ends and leaves the tree model free, so the next one runs (a tree operation waits for the one before;
+        // on the viewer's main thread one left busy would hang the viewer, so here each runs on a worker, waited for).
+        [Fact]
+        public void SelectingAClashIssueTwiceEndsBothSelections()
+        {
+            bool consolidated = config.StartupSettings.IsBinaryConsolidated, readOnly = LoadedProject.LoadedProjectIsReadOnly;
+            var folder = "clash-issue-" + Guid.NewGuid().ToString("N");
+            StartedViewer.Open(folder, ViewerProject.Create(viewer.Home, folder, processed: true));
+            try
+            {
+                var clash = new Clash(new SClash { GUID = Guid.NewGuid(), Name = "Duct x Beam", Number = 42, sceneBindUniqueIdA = 7, geometryA_evvirel_id = 11, sceneBindUniqueIdB = 8, geometryB_evvirel_id = 12 }) { IsClashing = true };
+                var marker = new vim.Marker(new vim.Marker.NewArgs { title = "Duct x Beam [42]" });
+                marker.rclash = new vim.Marker.RClash(new vim.SMarker.RClash { Name = "Duct x Beam [42]", Number = 42, GUID = Guid.NewGuid(), items = new List<vim.SMarker.RClashItem> { clash.NewRClashItem(true) } });
+                for (int i = 1; i <= 2; i++)
+                {
+                    var select = System.Threading.Tasks.Task.Run(() => ClashHelper.GetClashIsolationOperationButChangeSelection(marker, null, ClashSettings.Visual.AS_IS));
+                    Assert.True(select.Wait(TimeSpan.FromSeconds(60)), $"selection {i} of the clash issue never ended: the tree model stayed busy");
+                    Assert.Equal(amazon.lib.Result.Ok, select.Result.Item1);
+                }
+                Assert.False(SceneBuilder.Instance.TreeModel.IsBusy, "the tree model is still busy after the clash selection");
+            }
+            finally
+            {
+                // the close cancels the tree model's request and waits for it: a request never ended would hang it
+                if (!SceneBuilder.Instance.TreeModel.IsBusy)
+                    LoadedProject.Close(true);
+                LoadedProject.LoadedProjectIsReadOnly = readOnly;
+                config.StartupSettings.IsBinaryConsolidated = consolidated;
+                config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.None;
+            }
+        }
+    }
 }
