@@ -132,6 +132,36 @@ namespace Viewer.Tests
             Assert.Equal(new[] { false, false, false }, Hidden(walls));
         }
 
+        // A zones set picked (as the zone picker's OK applies it: ProjectHelper.ShowProjectEvvirelZonePopup) leaves the
+        // scene's zones out of date; show all from the tree's button brings them up to date first, then shows the walls,
+        // and leaves the tree model free: the next hide from the context menu runs.
+        [Fact]
+        public void ShowAllAfterAZonesSetIsPickedLeavesTheTreeFreeForTheNextOperation()
+        {
+            var walls = ExpandToWalls();
+            Rows.Node_OnAreaClick(walls[0]);
+            Menu(walls[0], aux.UserText.VOP_Hide);
+            Assert.Equal(new[] { true, false, false }, Hidden(walls));
+
+            var settings = global::project.settings.VisualTabModelImpl.Instance;
+            settings.Zones = new global::project.settings.ZonesModel { SearchSetRef = new ralveto.Project.Props5.Search.SetRef(Guid.NewGuid(), new List<string> { "Zones" }) };
+            settings.ApplyChanges();
+            Assert.True(SceneBuilder.Instance.IsRequiresUpdateZones);
+
+            View<UnityEngine.UI.Button>("showAllButton").onClick.Invoke();
+            // waited for off the frames: a frame's tree operation waits while the model is busy
+            var free = System.Threading.SpinWait.SpinUntil(() => !Model.IsBusy, TimeSpan.FromSeconds(30));
+            if (!free) // the stuck request ended here only so that the failure is reported (the close would wait for ever)
+                Model.GetType().GetMethod("request_end", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Model, null);
+            Assert.True(free, "the tree model is still busy after show all: its next operation would wait for ever");
+            Settle();
+            Assert.Equal(new[] { false, false, false }, Hidden(walls));
+
+            Rows.Node_OnAreaClick(walls[1]);
+            Menu(walls[1], aux.UserText.VOP_Hide);
+            Assert.Equal(new[] { false, true, false }, Hidden(walls));
+        }
+
         // The tree's rows from the model down to the walls, each folder opened by its expand arrow (the model's one
         // child, its scene part, opens with it).
         List<ObjectsTreeNodeRegular> ExpandToWalls()
