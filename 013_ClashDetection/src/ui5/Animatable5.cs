@@ -21,7 +21,7 @@ namespace ui5
 
 		/// <summary>
 		/// Setting the state to ReadyToStart aborts any running animation and starts a new one.
-		/// Listeners are told about the change before that happens.
+		/// Listeners are told about the change after the abort and before the new one starts.
 		/// </summary>
 		public AnimationStateEnum AnimationState
 		{
@@ -36,6 +36,11 @@ namespace ui5
 					return;
 				}
 
+				if (value == AnimationStateEnum.ReadyToStart)
+				{
+					this.AbortAnimation();
+				}
+
 				var oldValue = AnimationStateSilent;
 
 				AnimationStateSilent = value;
@@ -47,7 +52,6 @@ namespace ui5
 
 				if (AnimationStateSilent == AnimationStateEnum.ReadyToStart)
 				{
-					this.AbortAnimation();
 					this.Animate();
 				}
 			}
