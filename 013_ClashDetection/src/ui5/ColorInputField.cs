@@ -100,7 +100,8 @@ namespace ui5
 
 			if(property == uCP.ColorAxis.None)
 			{
-				s = s.Trim();
+				s = s.Trim().TrimStart('#');
+				if(s.Length == 0) return;
 				// Hex input is normalised to six digits: short input is zero-padded on the left
 				// and long input keeps its last six, e.g. "FFF" becomes "000FFF".
 				if(s.Length < 6)
@@ -121,9 +122,10 @@ namespace ui5
 			}
 			else
 			{
-				// Convert.ToSingle throws on non-numeric text, and every keystroke also arrives
+				// Non-numeric text is ignored, and every keystroke also arrives
 				// here via valueChangedHandler.
-				float	bright = Convert.ToSingle(s);
+				float	bright;
+				if(!float.TryParse(s, out bright)) return;
 				uCP.HSV	hsvCurrentColor = c;
 
 				if(property == uCP.ColorAxis.Hue)
