@@ -277,15 +277,37 @@ namespace ui5
         {
             base.Start();
 
-            // The handler is an anonymous lambda and cannot be unsubscribed. The static event
-            // keeps this screen referenced for as long as the event exists.
-            LoadedProject.OnProjectWasChanged +=
-                (Project from, Project to) =>
-                {
-                    UpdateData(to);
-                };
+            // The handlers are named methods, so they unsubscribe themselves once this screen has
+            // been destroyed.
+            LoadedProject.OnProjectWasChanged += ProjectWasChangedHandler;
 
-            LoadedProject.OnProjectPropertiesWereChanged += UpdateData;
+            LoadedProject.OnProjectPropertiesWereChanged += ProjectPropertiesWereChangedHandler;
+        }
+
+        private void ProjectWasChangedHandler(Project from, Project to)
+        {
+            if (this == null)
+            {
+                UnsubscribeProjectEvents();
+                return;
+            }
+            UpdateData(to);
+        }
+
+        private void ProjectPropertiesWereChangedHandler(Project project)
+        {
+            if (this == null)
+            {
+                UnsubscribeProjectEvents();
+                return;
+            }
+            UpdateData(project);
+        }
+
+        private void UnsubscribeProjectEvents()
+        {
+            LoadedProject.OnProjectWasChanged -= ProjectWasChangedHandler;
+            LoadedProject.OnProjectPropertiesWereChanged -= ProjectPropertiesWereChangedHandler;
         }
 
         #endregion
