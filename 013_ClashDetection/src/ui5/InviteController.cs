@@ -263,13 +263,18 @@ namespace ui5
                 }
             }
 
-            // Repaints only if something was removed. Unlike the single-item overload, this one
-            // does not raise OnAnyInviteePresentWasChanged.
+            // Repaints and notifies listeners only if something was removed, like the single-item
+            // overload.
             if (initialCount != elements.Count)
             {
                 RefreshView();
 
                 RefreshScroll();
+
+                if (OnAnyInviteePresentWasChanged != null)
+                {
+                    OnAnyInviteePresentWasChanged();
+                }
             }
         }
 
