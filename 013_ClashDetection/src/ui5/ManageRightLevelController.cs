@@ -629,6 +629,7 @@ namespace ui5 {
             // The copy is built from the edited state, so unsaved toggle changes go into the new
             // level while the original on the server stays as it was.
             var clonedLevel = new RightLevel(RightLevel as RightLevel);
+            var sourceLevel = RightLevel;
 
             clonedLevel.HeaderModifieredName = name;
 
@@ -663,7 +664,7 @@ namespace ui5 {
                     {
                         // The source level is reverted so that its edits, which now live in the
                         // copy, do not stay pending on the original.
-                        RightLevel.Revert();
+                        sourceLevel.Revert();
 
                         var resultRightLevel = process.ResultObject as IRightLevel;
 
