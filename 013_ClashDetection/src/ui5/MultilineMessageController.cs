@@ -117,30 +117,33 @@ namespace ui5
 				{
 					// Existing views are refilled by index first; views beyond the message count
 					// are recycled and removed, then missing ones are spawned.
-					int i;
-					for (i = 0; i < this.messagesViews.Count; i++)
+					int i = 0;
+					int v;
+					for (v = 0; v < this.messagesViews.Count; v++)
 					{
+						// Entries with empty text get no view, so the view index is kept apart
+						// from the message index.
+						while (i < this._messages.Count && string.IsNullOrEmpty(this._messages[i].text))
+						{
+							i++;
+						}
 						if (this._messages.Count == i)
 						{
 							break;
 						}
 						MessageController.MessageData messageData = this._messages[i];
-						// Entries with empty text get no view, so view index and message index may
-						// drift apart after one.
-						if (!string.IsNullOrEmpty(messageData.text))
-						{
-							this.messagesViews[i].Refresh(messageData.text, i, messageData.links);
-						}
+						this.messagesViews[v].Refresh(messageData.text, i, messageData.links);
+						i++;
 					}
 					int j;
-					for (j = i; j < this.messagesViews.Count; j++)
+					for (j = v; j < this.messagesViews.Count; j++)
 					{
 						this.Recycle(this.messagesViews[j]);
 					}
-					int num = this.messagesViews.Count - i;
+					int num = this.messagesViews.Count - v;
 					if (num > 0)
 					{
-						this.messagesViews.RemoveRange(i, num);
+						this.messagesViews.RemoveRange(v, num);
 					}
 					while (i < this._messages.Count)
 					{
