@@ -423,6 +423,7 @@ namespace ui5
                 {
                     attemptCounter++;
                     FireImportSettingsRequest(responces[0]);
+                    return;
                 }
                 
                 // Any result that is not OK is logged with its info, and the stage is still ended
