@@ -36,7 +36,7 @@ namespace ui5 {
 			if (elements == null || elements.Count == 0) return null;
 
 			foreach (RadioGroupItem5 view in elements) {
-				if (view.Id == id) return view;
+				if (view != null && view.Id == id) return view;
 			}
 
 			return null;
@@ -55,6 +55,8 @@ namespace ui5 {
 
 		private void Rearrage() {
 			for (int i = 0; i < elements.Count; i++) {
+				if (elements[i] == null) continue;
+
 				elements[i].SiblingIndex.Value = i;
 			}
 		}
