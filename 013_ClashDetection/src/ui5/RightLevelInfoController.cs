@@ -107,6 +107,7 @@ namespace ui5
 		{			
 			this.Subscribe();
 			messsageController.ViewWillAppear();
+			RightLevelDescriptor = User != null ? this.FindRightLevelDescriptor(User.AccessRoleId) : null;
 			this.RefreshRightLevelSelectorModel();
 		}
 
