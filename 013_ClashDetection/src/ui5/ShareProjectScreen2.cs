@@ -402,6 +402,10 @@ namespace ui5
             }
             if (proc.ResultObject == null)
             {
+                if (proc.Result.res != Result.OK)
+                {
+                    SetOneErrorMessage(NetworkHelper.ToMessage(proc.Result.res));
+                }
                 return;
             }
             ProjectTeamRoleInviteResult res = proc.ResultObject as ProjectTeamRoleInviteResult;
