@@ -22,6 +22,7 @@ namespace ui5
         private const int start = 0;
         private int end;
         private Graphic holder;
+        private float startAlpha;
 
         private void AnalizeData()
         {
@@ -45,8 +46,8 @@ namespace ui5
             time = Mathf.Clamp(time, 0, end);
 
             int current_time = 0;
-            // The first segment starts from the graphic's alpha at the time of the call.
-            float current_alpha = Alpha;
+            // The first segment starts from the graphic's alpha captured in Awake.
+            float current_alpha = startAlpha;
 
             foreach (var sequence in sequences)
             {
@@ -90,6 +91,7 @@ namespace ui5
             base.Awake();
 
             holder = GetComponent<Graphic>();
+            startAlpha = Alpha;
             onUpdateName = "UpadateAlpha";
             easeType = iTween.EaseType.linear;
 
