@@ -33,8 +33,8 @@ namespace ui6 {
 		// Presenter
 		protected override void RefreshView() {
 			if (IsViewExist) {
-				// Unlike the name property, this reads data.nameStr without a null check.
-				View.SetName(data.nameStr);
+				// Reads through the name property, so null data shows an empty name.
+				View.SetName(name);
 				View.Toggle(highlighted);
 			}
 		}
