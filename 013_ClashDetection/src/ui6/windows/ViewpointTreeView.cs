@@ -45,6 +45,9 @@ namespace ui6.windows {
 				return;
 			}
 			// The canvas follows IsVisible. Elements are refreshed only while visible and active.
+			if (canvas == null) {
+				canvas = GetComponent<Canvas>();
+			}
 			canvas.enabled = IsVisible;
 			if(!IsVisible) {
 				return;
