@@ -220,8 +220,7 @@ namespace ui6.windows.tree
 
         /// <summary>
         /// Offset from the top-left of the outermost ancestor, summing sizes of visible siblings
-        /// before each ancestor. The walk stops at the first ancestor with only one child, so
-        /// ancestors above it add nothing.
+        /// before each ancestor. The walk continues up to the outermost ancestor.
         /// </summary>
         public Vector2 GetEstimatePosition()
         {
@@ -230,7 +229,7 @@ namespace ui6.windows.tree
 
             WindowsNode node = this;
             WindowsNode node2 = this.Parent;
-            while (node2 != null && node2.Children.Count > 1)
+            while (node2 != null)
             {
                 foreach (var child in node2.Children)
                 {
