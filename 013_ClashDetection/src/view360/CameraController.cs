@@ -28,6 +28,7 @@ namespace view360
 			// Takes the starting angles from the scene, so the first delta adds to the authored
 			// orientation.
 			rotation = transform.localEulerAngles;
+			rotation.x = Mathf.DeltaAngle(0.0f, rotation.x);
 		}
 
 		public void ModifyRotation(Vector2 rotationDelta)
