@@ -242,6 +242,7 @@ namespace weather {
       ToSun = calculateDirection (cos_alpha, sin_alpha, Month, Day, omega, Rotation);
 
       var fUnitFrac = Mathf.Floor ((Month * 30 + Day) / 29.53f) / 29.53f;
+      moonPhase = fUnitFrac;
       // The moon's hour angle lags the sun's by fUnitFrac of a day, so the moon is placed relative
       // to the sun in time.
       omega = Mathf.PI * 2 * (-fUnitFrac + (TimeOfDay / 24f));
