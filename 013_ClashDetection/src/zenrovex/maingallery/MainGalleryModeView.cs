@@ -132,7 +132,6 @@ namespace cde.maingallery {
             InitMultiOperationConnections();
             InitSearchConnection();
 
-            exportTglBtn!.clickCallback += ExportTglBtn_clickCallback;
             maoTglBtn!.clickCallback += MaoTglBtn_clickCallback;
             cancelMultiOpBtn!.onClick.AddListener(CancelMultiOpBtn_OnClick);
             applyMultiOpBtn!.onClick.AddListener(ApplyMultiOpBtn_OnClick);
