@@ -164,8 +164,14 @@ namespace Evvirel
 
                 try
                 {
-                    if (scene.Close(isCancel).IsOk)
+                    var scene_closed = scene.Close(isCancel);
+                    if (scene_closed.IsOk)
                         collected_result = ResultInfo.Ok;
+                    else
+                    {
+                        collected_result = scene_closed;
+                        isCancel = true;
+                    }
                 }
                 catch (Exception ex)
                 {
