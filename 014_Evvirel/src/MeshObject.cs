@@ -142,16 +142,16 @@ namespace Evvirel
             if (beam.StartPoint != beam.EndPoint)
             {
                 List<vimexp.Vector3d> points3d = base.MutablePositions();
-                // upVector is computed but not used by the code that follows.
-                Vector upVector = (1 - Math.Abs(new Vector(beam.StartPoint - beam.EndPoint).Dot(new Vector(0, 0, 1))) < 0.2) ? new Vector(0, 1, 0) : new Vector(0, 0, 1);
-                // The first ribbon is horizontal, perpendicular to the beam and to world Z; this
-                // cross product is zero for a vertical beam.
-                Vector normal = new Vector(beam.StartPoint - beam.EndPoint).Cross(new Vector(0, 0, 1));
+                // upVector replaces world Z for beams that are close to vertical.
+                Vector upVector = (1 - Math.Abs(new Vector(beam.StartPoint - beam.EndPoint).GetNormal().Dot(new Vector(0, 0, 1))) < 0.2) ? new Vector(0, 1, 0) : new Vector(0, 0, 1);
+                // The first ribbon is perpendicular to the beam and to upVector, so it is
+                // horizontal unless the beam is close to vertical.
+                Vector normal = new Vector(beam.StartPoint - beam.EndPoint).Cross(upVector);
                 normal.Normalize();
                 var p1 = beam.StartPoint;
                 var p2 = p1 + normal * thickness;
-                var p2s = beam.EndPoint;
-                var p1s = p2s + normal * thickness;
+                var p1s = beam.EndPoint;
+                var p2s = p1s + normal * thickness;
                 points3d.Add(new vimexp.Vector3d(p1.X, p1.Y, p1.Z)); //0
                 points3d.Add(new vimexp.Vector3d(p2.X, p2.Y, p2.Z)); //1
                 points3d.Add(new vimexp.Vector3d(p2s.X, p2s.Y, p2s.Z)); //2
@@ -172,8 +172,8 @@ namespace Evvirel
                 normal.Normalize();
                 p1 = beam.StartPoint;
                 p2 = p1 + normal * thickness;
-                p2s = beam.EndPoint;
-                p1s = p2s + normal * thickness;
+                p1s = beam.EndPoint;
+                p2s = p1s + normal * thickness;
                 points3d.Add(new vimexp.Vector3d(p1.X, p1.Y, p1.Z)); //0
                 points3d.Add(new vimexp.Vector3d(p2.X, p2.Y, p2.Z)); //1
                 points3d.Add(new vimexp.Vector3d(p2s.X, p2s.Y, p2s.Z)); //2
@@ -243,9 +243,9 @@ namespace Evvirel
                                 Vector segVector = new Vector(point - nextPoint).GetNormal();
 
                                 // For segments close to vertical, world Y is the reference;
-                                // otherwise X and Y of the segment are swapped to get a sideways
-                                // vector.
-                                Vector axisY = Math.Abs(new Vector(point - nextPoint).GetNormal().Dot(new Vector(0, 0, 1))) > 0.9 ? new Vector(0, 1, 0) : new Vector(point.Y - nextPoint.Y, point.X - nextPoint.X, point.Z - nextPoint.Z);
+                                // otherwise the segment is turned a quarter turn in plan to get a
+                                // sideways vector.
+                                Vector axisY = Math.Abs(new Vector(point - nextPoint).GetNormal().Dot(new Vector(0, 0, 1))) > 0.9 ? new Vector(0, 1, 0) : new Vector(point.Y - nextPoint.Y, -(point.X - nextPoint.X), 0);
                                 axisY.Normalize();
 
                                 // Each segment becomes a square prism of side 2 * radius around
