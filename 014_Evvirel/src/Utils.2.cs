@@ -238,9 +238,9 @@ namespace Evvirel
 				result.m31 = model.Position.Y / scale;
 				result.m32 = model.Position.Z / scale;
 
-				// Only positive rotations are applied, and the rotation is about Y, with degrees
+				// Only nonzero rotations are applied, and the rotation is about Y, with degrees
 				// turned into radians. For example, 90° gives an X basis of (0, 0, -1).
-				if (model.Rotation > 0)
+				if (model.Rotation != 0)
 				{
 					double angle = model.Rotation * Math.PI / 180;
 					var xBasis = new vim.Vector3d
