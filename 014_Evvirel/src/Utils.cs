@@ -56,10 +56,12 @@ namespace Evvirel
                         }
                     }
                 }
-                // The stream is non-null here because every branch that reaches this point has
-                // confirmed resName in the manifest list or built it from an empty culture name.
+                // The stream is null only when the neutral-culture resource is not embedded, and
+                // the handler then returns null.
                 using (var stream = asm.GetManifestResourceStream(resName))
                 {
+                    if (stream == null)
+                        return null;
                     var buff = new byte[stream.Length];
                     stream.Read(buff, 0, buff.Length);
                     // The assembly is loaded from a byte array, so no file on disk is involved and
