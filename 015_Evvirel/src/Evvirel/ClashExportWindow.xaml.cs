@@ -396,9 +396,8 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// An empty selection removes only curNode's own entry and then stops, so descendants keep
-        /// theirs. A non-empty selection replaces the entries of curNode and of every descendant
-        /// with one shared list.
+        /// An empty selection removes the entries of curNode and of every descendant. A non-empty
+        /// selection replaces the entries of curNode and of every descendant with one shared list.
         /// </summary>
         private void SaveChildrenRecursively(Node curNode, List<Node> nodes)
         {
@@ -416,11 +415,11 @@ namespace Evvirel
                         break;
                     }
 
-            if (nodes.Count == 0)
-                return;
-
-            KeyValuePair<Node, List<Node>> root = new KeyValuePair<Node, List<Node>>(curNode, nodes);
-            SelectedTrees.Add(root);
+            if (nodes.Count != 0)
+            {
+                KeyValuePair<Node, List<Node>> root = new KeyValuePair<Node, List<Node>>(curNode, nodes);
+                SelectedTrees.Add(root);
+            }
 
             // Save the same selection on children nodes
             foreach (var child in curNode.Children)
