@@ -146,7 +146,7 @@ namespace Evvirel
             "Structural Columns",
             "Structural Connections",
             "Structural Fabric Areas",
-            " Structural Fabric Reinforcement",
+            "Structural Fabric Reinforcement",
             "Structural Foundations",
             "Structural Framing",
             "Structural Path Reinforcement",
@@ -181,7 +181,7 @@ namespace Evvirel
 
         static string[] electrical = {
             "Areas",
-            "Cable Tray Fitings",
+            "Cable Tray Fittings",
             "Communication Devices",
             "Conduit Fittings",
             "Conduits",
@@ -215,7 +215,7 @@ namespace Evvirel
             "Pipe Accessories",
             "Pipe Fittings",
             "Pipe Insulations",
-            "pipe PlaceHolders",
+            "Pipe PlaceHolders",
             "RasterImages",
             "Sprinklers",
             "Pipes"
