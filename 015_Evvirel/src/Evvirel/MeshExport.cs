@@ -144,11 +144,12 @@ namespace Evvirel
         private void ProcessFragment(InwOaFragment3 frag, MaterialStorage matStorage)
         {
             CreateFragmentTransform(frag);
-            if (NeedGeneratePrimitives && GeneratePrimitives(frag, out var numPoints, out var numColors, out var curTopology))
+            if (NeedGeneratePrimitives)
             {
-                // A failed surface skips the material too, so materials stay aligned with
-                // surfaces.
-                if (!AddSurface(numPoints, numColors, curTopology))
+                // A fragment without points or a failed surface skips the material too, so
+                // materials stay aligned with surfaces.
+                if (!GeneratePrimitives(frag, out var numPoints, out var numColors, out var curTopology)
+                    || !AddSurface(numPoints, numColors, curTopology))
                 {
                     return;
                 }
@@ -376,8 +377,8 @@ namespace Evvirel
                 if (m.NumPoints == 0)
                     continue;
                 _scenePart.stats.geom.degenerated_faces += (ulong)m.OptimizePositions();
-                // Holds the result of the last non-empty mesh only.
-                meshData = m.NumPoints > 0 && m.Indexes.Count > 0;
+                // True when any non-empty mesh has indices.
+                meshData |= m.NumPoints > 0 && m.Indexes.Count > 0;
 
                 m.CheckFarMesh(true);
                 m.CalculateGuid(OptionsLimitedMeshPrecision);
@@ -468,6 +469,7 @@ namespace Evvirel
 
                     SurfaceDef surface = new SurfaceDef
                     {
+                        first_face = sd.first_face + sd.face_count,
                         face_count = numTris,
                         startPointIndex = pointIndex,
                         topology = topology,
