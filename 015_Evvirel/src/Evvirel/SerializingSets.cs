@@ -988,15 +988,17 @@ namespace Evvirel
             }
 
             // The existing sets are removed before the new ones are added, so loading replaces
-            // rather than merges. A file with no field 1 leaves m_recurse_Sets null when it
-            // reaches recCreateSelectionSets.
-            Autodesk.Navisworks.Api.Application.ActiveDocument.SelectionSets.Clear();
+            // rather than merges. A file with no field 1 is read as an empty tree.
+            if (serializedCollections.m_recurse_Sets == null)
+                serializedCollections.m_recurse_Sets = new SerSelectionSets();
             // The tree is built in a detached folder first. Only its top-level children are copied
             // into the document, and the folder itself is not.
             Autodesk.Navisworks.Api.FolderItem folderItem = new Autodesk.Navisworks.Api.FolderItem();
             folderItem.DisplayName = "Selection Sets";
 
             recCreateSelectionSets(serializedCollections.m_recurse_Sets, serializedCollections.m_SelectionSets, folderItem);
+
+            Autodesk.Navisworks.Api.Application.ActiveDocument.SelectionSets.Clear();
 
             foreach (var sets in folderItem.Children)
             {
