@@ -1035,8 +1035,8 @@ namespace Evvirel
 
             public void UpdateHash(ref vim.Hash.State64 hash)
             {
-                // Hashes a single int, the last element of the packed array.
-                hash.Update(_combinedData, _combinedData.Length - 1, 1);
+                // Hashes the whole packed array: header, colour, transparency and path.
+                hash.Update(_combinedData, 0, _combinedData.Length);
             }
         }
 
@@ -1370,6 +1370,7 @@ namespace Evvirel
 
             var children = ((Autodesk.Navisworks.Api.Interop.ComApi.InwOaGroup)node).Children();
             int childIdx = 0;
+            path[depth] = idx;
             depth++;
             foreach (Autodesk.Navisworks.Api.Interop.ComApi.InwOaNode cn in children)
             {
