@@ -296,8 +296,8 @@ namespace Evvirel {
 				// дополняем горизонтальные сверху и снизу по границам модели
 				if (horizontals.Count == 0)
 				{
-					SPlane5 gorPlane = new SPlane5 { dist = -maxZ, normal = new Vector3 { x = 0, y = 1, z = 0 } };
-					SPlane5 gorPlane2 = new SPlane5 { dist = minZ, normal = new Vector3 { x = 0, y = -1, z = 0 } };
+					SPlane5 gorPlane = new SPlane5 { dist = maxZ, normal = new Vector3 { x = 0, y = -1, z = 0 } };
+					SPlane5 gorPlane2 = new SPlane5 { dist = -minZ, normal = new Vector3 { x = 0, y = 1, z = 0 } };
 					horizontals.Add(gorPlane);
 					horizontals.Add(gorPlane2);
 				}
