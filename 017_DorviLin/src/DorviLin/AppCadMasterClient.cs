@@ -283,6 +283,7 @@ namespace DorviLin
                 }
 
                 linkedViewer = null;
+                linkedViewerWaitLoading = true;
 
                 Process current = Process.GetCurrentProcess();
 
@@ -657,8 +658,8 @@ namespace DorviLin
 
         /// <summary>
         /// Must be called under previewLock. A wait callback saved while the generator was loading
-        /// is registered again, so it fires after the flushed jobs. callbackAfterWait is never
-        /// cleared, so each later flush registers it again.
+        /// is registered again, so it fires after the flushed jobs. callbackAfterWait is cleared
+        /// once it is registered, so a later flush does not register it again.
         /// </summary>
         private void ContinueRequestPreview()
         {
@@ -666,7 +667,11 @@ namespace DorviLin
                 previewQueue.Dequeue().Do(linkedPreviewGen);
 
             if(callbackAfterWait != null)
-                CmdWaitPreview(callbackAfterWait);
+            {
+                Action callback = callbackAfterWait;
+                callbackAfterWait = null;
+                CmdWaitPreview(callback);
+            }
         }
 
         public void CmdClosePreview()
@@ -722,7 +727,7 @@ namespace DorviLin
                     {
                         answer();
                     });
-                    callbackAfterWait = answer;
+                    callbackAfterWait = null;
                 }
                 else if (previewGenIsLoading)
                 {
@@ -742,8 +747,8 @@ namespace DorviLin
         private Action callbackAfterWait = null;
 
         /// <summary>
-        /// If the service returns no data or a negative id, previewGenIsLoading stays true. Later
-        /// CmdRequestPreview calls only queue their jobs and do not ask again.
+        /// If the service returns no data or a negative id, previewGenIsLoading is cleared and a
+        /// stored wait callback is answered; the queued jobs wait for the next request.
         /// </summary>
         private void ActivatePreviewGenerator()
         {
@@ -768,8 +773,17 @@ namespace DorviLin
                                     ContinueRequestPreview();
                                 }
                             }
+                            return;
                         }
                     }
+                    Action waiter;
+                    lock (previewLock)
+                    {
+                        previewGenIsLoading = false;
+                        waiter = callbackAfterWait;
+                        callbackAfterWait = null;
+                    }
+                    waiter?.Invoke();
                 });
         }
 
@@ -892,6 +906,7 @@ namespace DorviLin
                 }
                 catch (Exception e)
                 {
+                    isCmdBusy = false;
                     SLog.Write(e.ToString());
                 }
             }
@@ -1419,7 +1434,7 @@ namespace DorviLin
         /// A cancellable exporter first cancels any switchback in progress and is not held to the
         /// busy flag. Exporters that cannot cancel share the busy flag with exports, so one of them
         /// at a time. The response is sent after the dispatcher runs From3d, and the busy flag is
-        /// cleared either way.
+        /// cleared only where it was set.
         /// </summary>
         public void RpcRequest_Switchback_From3d(AppCommon from, byte[] data, Action<byte[]> answer)
         {
@@ -1435,9 +1450,18 @@ namespace DorviLin
             Switchback.From3d_Request request = Switchback.From3d_Request.Deserialize(data);
             AppInstance?.dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                Switchback.PlainResponse resp = sb.From3d(request);
-                clearRpcActive();
-                answer(Switchback.PlainResponse.SerializeToBytes(resp));
+                byte[] bytes = null;
+                try
+                {
+                    bytes = Switchback.PlainResponse.SerializeToBytes(sb.From3d(request));
+                }
+                catch (Exception e)
+                {
+                    SLog.Write(e.ToString());
+                }
+                if (swCancel == null)
+                    clearRpcActive();
+                answer(bytes);
             }));
         }
 
@@ -1456,9 +1480,18 @@ namespace DorviLin
             Switchback.From3d_Request request = Switchback.From3d_Request.Deserialize(data);
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                Switchback.PlainResponse resp = sb.FromIssue(request);
-                clearRpcActive();
-                answer(Switchback.PlainResponse.SerializeToBytes(resp));
+                byte[] bytes = null;
+                try
+                {
+                    bytes = Switchback.PlainResponse.SerializeToBytes(sb.FromIssue(request));
+                }
+                catch (Exception e)
+                {
+                    SLog.Write(e.ToString());
+                }
+                if (swCancel == null)
+                    clearRpcActive();
+                answer(bytes);
             }));
         }
 
@@ -1476,9 +1509,18 @@ namespace DorviLin
             Switchback.FromClash_Request request = Switchback.FromClash_Request.Deserialize(data);
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                Switchback.PlainResponse resp = sb.FromClash(request);
-                clearRpcActive();
-                answer(Switchback.PlainResponse.SerializeToBytes(resp));
+                byte[] bytes = null;
+                try
+                {
+                    bytes = Switchback.PlainResponse.SerializeToBytes(sb.FromClash(request));
+                }
+                catch (Exception e)
+                {
+                    SLog.Write(e.ToString());
+                }
+                if (swCancel == null)
+                    clearRpcActive();
+                answer(bytes);
             }));
         }
 
@@ -1496,9 +1538,18 @@ namespace DorviLin
             Switchback.From2d_Request request = Switchback.From2d_Request.Deserialize(data);
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                Switchback.PlainResponse resp = sb.From2d(request);
-                clearRpcActive();
-                answer(Switchback.PlainResponse.SerializeToBytes(resp));
+                byte[] bytes = null;
+                try
+                {
+                    bytes = Switchback.PlainResponse.SerializeToBytes(sb.From2d(request));
+                }
+                catch (Exception e)
+                {
+                    SLog.Write(e.ToString());
+                }
+                if (swCancel == null)
+                    clearRpcActive();
+                answer(bytes);
             }));
         }
 
