@@ -64,8 +64,7 @@ namespace DorviLin
                     return -1;
                 }
 
-                // Folders are stored in the case they were sent, so a folder sent with upper-case
-                // letters never matches here.
+                // Folders are stored in the case they were sent and compared ignoring case.
                 folder = folder.ToLowerInvariant();
                 int peer_id;
                 if (!mapProject.TryGetValue(folder, out peer_id))
@@ -99,7 +98,7 @@ namespace DorviLin
                 Dictionary<string, int> mapProject;
                 if (!mapLockHost.TryGetValue(hostId, out mapProject))
                 {
-                    mapProject = new Dictionary<string, int>();
+                    mapProject = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                     mapLockHost.Add(hostId, mapProject);
                 }
 
