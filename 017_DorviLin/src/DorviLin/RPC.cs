@@ -180,7 +180,9 @@ namespace DorviLin
             // ожидает окончания выполнения запроса
             public void OnCompleted(Action continuation)
             {
-                Volatile.Write(ref Continuation, continuation);
+                Interlocked.Exchange(ref Continuation, continuation);
+                if (IsCompleted)
+                    Continue();
             }
             // результат запроса
             public RpcResponse GetResult()
@@ -516,7 +518,7 @@ namespace DorviLin
         }
         string taskKey(Router.Msg msg, MsgRPC msgRPC)
         {
-            return msgRPC.method + msg.src_peer_id.ToString() + msgRPC.marker.ToString();
+            return msgRPC.method + ":" + msg.src_peer_id.ToString() + ":" + msgRPC.marker.ToString();
         }
 
         void taskRemoveFromMap(Router.Msg msg, MsgRPC msgRPC)
@@ -1069,7 +1071,7 @@ namespace DorviLin
                 if (rpc == null)
                     return false;
                 ITaskRequest req = null;
-                lock (this)
+                lock (rpc)
                 {
                     if (!rpc.taskRequestMap.TryGetValue(marker, out req))
                     {
@@ -1109,7 +1111,7 @@ namespace DorviLin
                 if (rpc == null)
                     return false;
                 Task task = null;
-                lock (this)
+                lock (rpc)
                 {
                     if (!rpc.taskMap.TryGetValue(task_key, out task))
                     {
