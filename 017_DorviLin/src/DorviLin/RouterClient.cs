@@ -142,10 +142,10 @@ public class RouterClient : Router
       msg_len |= (msg.buf[5] << 8) & 0xFF00;
       msg_len |= (msg.buf[6] << 16) & 0xFF0000;
       msg_len |= (msg.buf[7] << 24) & 0x7F000000;
-      // When the length is zero, buf keeps the 8 header bytes rather than an empty body.
+      // When the length is zero, buf is an empty body.
+      msg.buf = new byte[msg_len];
       if (msg_len != 0)
       {
-        msg.buf = new byte[msg_len];
         if (!_readFile(msg.buf))
           return false;
       }
@@ -193,9 +193,12 @@ public class RouterClient : Router
       // being closed.
       lock (this)
       {
-        connected = false;
-        close();
-        thread = null;
+        if (thread == Thread.CurrentThread)
+        {
+          connected = false;
+          close();
+          thread = null;
+        }
       }
       onDisconnect();
     }
@@ -267,6 +270,7 @@ public class RouterClient : Router
       else
         return false;
       pipe_in = IntPtr.Zero;
+      Utils.CloseHandle(pipe);
       name = $@"\\.\pipe\{PIPE_NAME}in{id}";
       // The client writes to "in{id}" and reads from "out{id}", so the names are seen from the
       // service's side.
