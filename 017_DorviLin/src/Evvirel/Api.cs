@@ -191,7 +191,21 @@ namespace Evvirel
             // marshalled back through the dispatcher.
             Task.Factory.StartNew(() =>
             {
-                OnExport2(from, data, answer, progress);
+                try
+                {
+                    OnExport2(from, data, answer, progress);
+                }
+                catch (Exception e)
+                {
+                    Log.WriteError("OnExport", e);
+                    exportProgress = null;
+                    answer(ExportArgs.SerializeToBytes(new ExportArgs
+                    {
+                        res = -3,
+                        error_message = e.ToString(),
+                    }));
+                    onExportReceive = true;
+                }
             });
         }
         public void OnExport2(AppCommon from, byte[] data, Action<byte[]> answer, vib.ProgressAsyncInterface progress)
