@@ -143,9 +143,8 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// Builds an issue request from the host's marker JSON. It always returns true, even when
-        /// parsing or file reads throw; result then stays null or half filled, and the caller still
-        /// sends it.
+        /// Builds an issue request from the host's marker JSON. It returns false when parsing or
+        /// file reads throw, or when no marker is parsed, so the caller does not send it.
         /// </summary>
         bool OpMarkerNew(SwitchbackLink switchbackLink, string jstr, out ToIssue_Request result)
         {
@@ -160,7 +159,7 @@ namespace Evvirel
                 {
                     SMarker.Snapshot snap = null;
                     // A snapshot is attached only when both the thumbnail path and the screen path
-                    // are given. A missing file throws, and the catch below swallows it.
+                    // are given. A missing file throws, and the catch below rejects the request.
                     if (!string.IsNullOrEmpty(m_arch_marker.thumb) && !string.IsNullOrEmpty(m_arch_marker.screen))
                     {
                         snap = new SMarker.Snapshot
@@ -217,9 +216,11 @@ namespace Evvirel
                     };
                     // Up is rebuilt from world Y: right = dir × Y, then up = right × dir. With dir
                     // (0,0,-1) this gives right (1,0,0) and up (0,1,0). When dir is parallel to Y,
-                    // both cross products are zero and the normalised up is undefined.
+                    // world Z is used in place of Y so the up vector stays defined.
                     var upAxis = new Vector3d(0, 1, 0);
                     var right = camDir.Cross(upAxis);
+                    if (right.x == 0 && right.y == 0 && right.z == 0)
+                        right = camDir.Cross(new Vector3d(0, 0, 1));
                     var camUp = right.Cross(camDir);
                     camUp.Normalise();
 
@@ -264,13 +265,14 @@ namespace Evvirel
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                Log.WriteError("OpMarkerNew ", e);
+                return false;
             }
 
 
-            return true;
+            return result != null;
         }
 
         /// <summary>
