@@ -115,6 +115,8 @@ namespace Evvirel
                         {
                             if (CurrentScenePart.Close(cancel).IsOk)
                                 res = ResultInfo.Ok;
+                            else
+                                res = new ResultInfo(Result.ERROR);
                         }
                         catch (Exception ex)
                         {
@@ -139,6 +141,7 @@ namespace Evvirel
 
                 } catch (Exception e) {
                     DorviLin.SLog.Write("Exception occured during export closing: {0}", e.ToString());
+                    res = new ResultInfo(Result.ERROR, e.Message);
                 }
 
                 // The progress bar is ended with whatever result was reached, including CANCELLED
