@@ -162,7 +162,7 @@ namespace Evvirel
                         var selectone = new ExportSheetsDialog
                         {
                             export_params = export_params,
-                            is_cancel = false,
+                            is_cancel = response != true && !sheetsWindow.prev,
                             is_prev = sheetsWindow.prev,
                         };
 
