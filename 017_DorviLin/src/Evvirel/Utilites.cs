@@ -90,7 +90,7 @@ namespace Evvirel
                 // loosest match accepted.
                 if (norm1.Dot(norm2) > 0 && 1 - norm1.Dot(norm2) < 0.01)
                 {
-                    dist2 = plane.dist;
+                    dist2 = -plane.dist; // negated like the box offsets below, as every caller negates dist2
                     return;
                 }
             }
@@ -253,7 +253,7 @@ namespace Evvirel
                             // that faces back, or else the box face on the far side.
                             norm2 *= -1;
                             GetSuitablePlane(verticals, norm2, max.x, min.x, max.z, min.z, out distPlane);
-                            plane = new SPlane5(new Vector3 { x = (float)norm2.x, y = (float)norm2.y, z = (float)norm2.z }, distPlane);
+                            plane = new SPlane5(new Vector3 { x = (float)norm2.x, y = (float)norm2.y, z = (float)norm2.z }, -distPlane);
                             pair1.Add(plane);
 
                             //второе направление
@@ -261,9 +261,9 @@ namespace Evvirel
                                 new System.Windows.Media.Media3D.Vector3D { X = norm2.x, Y = norm2.y, Z = norm2.z }, new System.Windows.Media.Media3D.Vector3D { X = 0, Y = 1, Z = 0 });
                             norm2 = new Vector3d { x = dir.X, y = dir.Y, z = dir.Z };
                             GetSuitablePlane(verticals, norm2, max.x, min.x, max.z, min.z, out distPlane);
-                            // Offsets for the second pair are negated, unlike the first pair's
+                            // Offsets for the second pair are negated, like the first pair's
                             // second plane. The sign rule from GetSuitablePlane is therefore
-                            // applied differently here.
+                            // applied the same way here.
                             plane = new SPlane5(new Vector3 { x = (float)norm2.x, y = (float)norm2.y, z = (float)norm2.z }, -distPlane);
                             pair2.Add(plane);
 
