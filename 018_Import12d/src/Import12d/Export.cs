@@ -75,6 +75,8 @@ namespace Import12d
 
 		void Init(string file_path)
 		{
+			var previousNode = CurrentScenePart?.Node;
+			CurrentScenePart = null;
 			SceneDesc sceneDesc = new SceneDesc(m_xDoc);
 			Project.ExportContext exportContext =
 						new Project.ExportContext()
@@ -99,7 +101,7 @@ namespace Import12d
 			CurrentScenePart = new Scene(project.CreateScenePart(
 					   unitName,
 					   exportContext.CadModelName,
-					   CurrentScenePart?.Node,
+					   previousNode,
 					   Transform_d.CreateIdentity(),
 					   displayName: exportContext.CadModelName,
 					   modelTag: null,
@@ -139,7 +141,7 @@ namespace Import12d
 			{
 				var result = new ResultInfo(Result.NullObject, null);
 
-				if (CurrentScenePart == null) return result;
+				if (CurrentScenePart == null || project == null) return result;
 
 				result = new ResultInfo(Result.OK, null);
 				CurrentScenePart.Done();
@@ -147,6 +149,7 @@ namespace Import12d
 				{
 					var res = CurrentScenePart.Close(cancel);
 					if (res.IsOk) result = ResultInfo.Ok;
+					else { result = new ResultInfo(Result.Error, null); cancel = true; }
 				}
 				catch (Exception e)
 				{
