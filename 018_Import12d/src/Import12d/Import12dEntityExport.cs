@@ -80,7 +80,7 @@ namespace Import12d
                     {
                         ptr = child.InnerText.IndexOf('"', ptr);
                         next_ptr = child.InnerText.IndexOf('"', ptr + 1);
-                        if (ptr <= 0 || ptr + (next_ptr - ptr) > child.InnerText.Length) break;
+                        if (ptr < 0 || next_ptr < 0 || ptr + (next_ptr - ptr) > child.InnerText.Length) break;
                         pnt_data = pnt_data.Length != 0 ? pnt_data + ", " + child.InnerText.Substring(ptr, next_ptr - ptr + 1) : child.InnerText.Substring(ptr, next_ptr - ptr + 1);
                         ptr = next_ptr + 1;
                     }
@@ -137,7 +137,7 @@ namespace Import12d
                     storage.AddAttribute(item_id, ralveto.db.EntityAttributes.NwNameAttrib, child.InnerText);
                     name = child.InnerText;
                 }
-                else if (child.FirstChild.NodeType == XmlNodeType.Text)
+                else if (child.FirstChild?.NodeType == XmlNodeType.Text)
                 {
                     AddGroupProperty(child.Name, child.InnerText, null, item_id);
                 }
@@ -236,10 +236,10 @@ namespace Import12d
                         if (info.Name == "name")
                         {
                             storage.AddAttribute(item_id, ralveto.db.EntityAttributes.NwNameAttrib, info.InnerText);
-                            name = info.Name;
+                            name = info.InnerText;
                             named = true;
                         }
-                        else if (info.FirstChild.NodeType == XmlNodeType.Text)
+                        else if (info.FirstChild?.NodeType == XmlNodeType.Text)
                         {
                             AddGroupProperty(info.Name, info.InnerText, info_name, item_id);
                         }
