@@ -40,6 +40,8 @@ namespace ImportIFC
         }
         void Init()
         {
+            var previousNode = CurrentScenePart?.Node;
+            CurrentScenePart = null;
             IFCSceneDesc _sceneDesc = new IFCSceneDesc(m_model);
             Project.ExportContext export_context = new Project.ExportContext
             {
@@ -69,7 +71,7 @@ namespace ImportIFC
 
             // The node of any scene left by a previous export in this process is passed in,
             // because CurrentScenePart is static.
-            CurrentScenePart = new Scene(m_project.CreateScenePart(instance_id, export_context.CadModelName, CurrentScenePart?.Node,
+            CurrentScenePart = new Scene(m_project.CreateScenePart(instance_id, export_context.CadModelName, previousNode,
                 Transform_d.CreateIdentity(), export_context.CadModelName, null, nodeId =>
             {
                 nodes_entities.ExportEntityAttributes(nodeId, m_model);
@@ -144,6 +146,7 @@ namespace ImportIFC
         public static ResultInfo DoExport(ExportArgs export_args, ProgressBar _exportProgress, IFCModel model)
         {
             ResultInfo result = new ResultInfo(Result.Interrupted);
+            bool failed = false;
             exportProgress = _exportProgress;
             using (new LogStopwatch("DoExport", null, false, false))
             {
@@ -162,12 +165,14 @@ namespace ImportIFC
                 catch (Exception e)
                 {
                     result = new ResultInfo(Result.FatalError, e.Message, e);
+                    failed = true;
                     Log.Write("Exception occured during the export: {0}", e.ToString());
                 }
                 finally
                 {
                     // Close runs on every path, including cancel and exceptions.
-                    result =  runner.Close();
+                    ResultInfo closeResult = runner.Close();
+                    if (!failed) result = closeResult;
                 }
             }
             return result;
