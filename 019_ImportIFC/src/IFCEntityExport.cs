@@ -229,6 +229,10 @@ namespace ImportIFC
                 // Elevation
                 IntPtr elevation;
                 sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Elevation"), 11 /* TYPE_STRING */, out elevation);
+                // The location state keeps the raw Name while current_storey keeps the
+                // fallback name, so they differ for an unnamed storey.
+                _acive_level = Name;
+                current_storey = string.IsNullOrEmpty(Name) ? "Building Storey" : Name;
                 if (elevation != IntPtr.Zero)
                 {
                     var stringlevel = Marshal.PtrToStringUni(elevation);
@@ -243,10 +247,6 @@ namespace ImportIFC
 
                         elevation = (float)(double.Parse(stringlevel, CultureInfo.InvariantCulture) / scale)
                     };
-                    // The location state keeps the raw Name while current_storey keeps the
-                    // fallback name, so they differ for an unnamed storey.
-                    _acive_level = Name;
-                    current_storey = new_level.name;
                     Export.GetScene().AddLevel(new_level);
                 }
             }
