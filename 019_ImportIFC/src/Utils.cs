@@ -474,8 +474,11 @@ namespace ImportIFC
             {
                 Int64 ifcProjectInst = 0;
                 IfcEngine.x86_64.engiGetAggrElement(_IfcProjects, 0, sdaiINSTANCE, out ifcProjectInst);
-                Int64 aggrRelAggregates;
-                IfcEngine.x86_64.sdaiGetAttrBN(ifcProjectInst, Encoding.Unicode.GetBytes("IsDecomposedBy"), sdaiINSTANCE, out aggrRelAggregates);
+                Int64 aggrIsDecomposedBy;
+                IfcEngine.x86_64.sdaiGetAttrBN(ifcProjectInst, Encoding.Unicode.GetBytes("IsDecomposedBy"), sdaiAGGR, out aggrIsDecomposedBy);
+                Int64 aggrRelAggregates = 0;
+                if (aggrIsDecomposedBy != 0 && IfcEngine.x86_64.sdaiGetMemberCount(aggrIsDecomposedBy) != 0)
+                    IfcEngine.x86_64.engiGetAggrElement(aggrIsDecomposedBy, 0, sdaiINSTANCE, out aggrRelAggregates);
                 if (aggrRelAggregates != 0)
                 {
                     Int64 aggrArrRelatedObjects;
