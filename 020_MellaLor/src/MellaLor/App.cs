@@ -28,6 +28,7 @@ namespace MellaLor
         protected override void OnStartup(System.Windows.StartupEventArgs e)
         {
             this.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
+            this.DispatcherUnhandledException += Dispatcher_UnhandledException;
             System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 
