@@ -178,6 +178,7 @@ namespace MellaLor
         }
         public void AddIndexes_t(string [] words, bool hasDelimiter)
         {
+            int posStart = Positions.Count, uvStart = UV0.Count, indStart = Indexes.Count;
             try
             {
                 string[] splits;
@@ -185,14 +186,18 @@ namespace MellaLor
                 if (word_count > 3)
                 {
                     Dictionary<int, vim.Vector3d> eles = new Dictionary<int, vim.Vector3d>();
+                    Dictionary<int, int> eles_uv = new Dictionary<int, int>();
                     for (int i = 0; i < words.Length; i++)
                     {
                         splits = words[i].Split('/');
                         if (int.TryParse(splits[0], out index))
                         {
-                            --index;
+                            index = index < 0 ? cache_Positions.Count + index : index - 1;
                             var pos = cache_Positions[index];
                             eles.Add(index, new vim.Vector3d() { x = (double)pos.x, y = (double)pos.y, z = (double)pos.z });
+                            int uvIndex;
+                            if (splits.Length > 1 && int.TryParse(splits[1], out uvIndex))
+                                eles_uv[index] = uvIndex < 0 ? cache_UVS.Count + uvIndex : uvIndex - 1;
                         }
                     }
                     if (eles.Count > 0)
@@ -207,8 +212,9 @@ namespace MellaLor
 
                                 if (cache_UVS.Count > 0)
                                 {
-                                    UV0.Add(cache_UVS[i].x);
-                                    UV0.Add(cache_UVS[i].y);
+                                    int uv = eles_uv.ContainsKey(i) ? eles_uv[i] : i;
+                                    UV0.Add(cache_UVS[uv].x);
+                                    UV0.Add(cache_UVS[uv].y);
                                 }
                                 Indexes.Add((uint)Indexes.Count);
                             }
@@ -224,7 +230,7 @@ namespace MellaLor
                         {
                             if (int.TryParse(splits[0], out index))
                             {
-                                --index;
+                                index = index < 0 ? cache_Positions.Count + index : index - 1;
                                 base.AddPoint(cache_Positions[index], true);
                                 Indexes.Add((uint)Indexes.Count);
                             }
@@ -232,10 +238,10 @@ namespace MellaLor
                         else if (splits.Length == 2)
                         {
                             int.TryParse(splits[0], out index);
-                            --index;
+                            index = index < 0 ? cache_Positions.Count + index : index - 1;
                             base.AddPoint(cache_Positions[index], true);
                             int.TryParse(splits[1], out index);
-                            --index;
+                            index = index < 0 ? cache_UVS.Count + index : index - 1;
                             if (cache_Normals.Count <= 0)
                             {
                                 UV0.Add(cache_UVS[index].x);
@@ -248,13 +254,13 @@ namespace MellaLor
                             if (!string.IsNullOrEmpty(splits[0]))
                             {
                                 int.TryParse(splits[0], out index);
-                                --index;
+                                index = index < 0 ? cache_Positions.Count + index : index - 1;
                                 base.AddPoint(cache_Positions[index], true);
                             }
                             if (!string.IsNullOrEmpty(splits[1]))
                             {
                                 int.TryParse(splits[1], out index);
-                                --index;
+                                index = index < 0 ? cache_UVS.Count + index : index - 1;
                                 UV0.Add(cache_UVS[index].x);
                                 UV0.Add(cache_UVS[index].y);
                             }
@@ -272,11 +278,15 @@ namespace MellaLor
             }
             catch (Exception e)
             {
+                while (Positions.Count > posStart) Positions.RemoveAt(Positions.Count - 1);
+                while (UV0.Count > uvStart) UV0.RemoveAt(UV0.Count - 1);
+                while (Indexes.Count > indStart) Indexes.RemoveAt(Indexes.Count - 1);
                 Log.WriteOnce("parse index in mesh is faild, exception {0}", e.ToString());
             }
         }
         public void AddIndexes(string[] words, bool hasDelimiter)
         {
+            int posStart = Positions.Count, uvStart = UV0.Count, indStart = Indexes.Count;
             try
             {
                 string[] splits;
@@ -288,7 +298,7 @@ namespace MellaLor
                     {
                         if (int.TryParse(splits[0], out index))
                         {
-                            --index;
+                            index = index < 0 ? cache_Positions.Count + index : index - 1;
                             base.AddPoint(cache_Positions[index], true);
                             indCout++;
                             Indexes.Add((uint)Indexes.Count);
@@ -352,6 +362,9 @@ namespace MellaLor
             }
             catch (Exception e)
             {
+                while (Positions.Count > posStart) Positions.RemoveAt(Positions.Count - 1);
+                while (UV0.Count > uvStart) UV0.RemoveAt(UV0.Count - 1);
+                while (Indexes.Count > indStart) Indexes.RemoveAt(Indexes.Count - 1);
                 Log.WriteOnce("parse index in mesh is faild, exception {0}", e.ToString());
             }
         }
