@@ -42,7 +42,7 @@ namespace MellaLor
             ResultInfo resInfo = new ResultInfo(Result.Failed);
 
             string ext = Path.GetExtension(ifc_file_path);
-            if (ext == ".obj" || ralveto.Utils.PointCloud.IsPointCloudExt(ifc_file_path))
+            if (string.Equals(ext, ".obj", StringComparison.OrdinalIgnoreCase) || ralveto.Utils.PointCloud.IsPointCloudExt(ifc_file_path))
             {
                 resInfo = ImportOBJ.LoadOBJ(exportArgs, ifc_file_path, pb);
             }
