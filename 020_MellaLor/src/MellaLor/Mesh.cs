@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using vimexp;
 
 namespace MellaLor
@@ -36,20 +37,18 @@ namespace MellaLor
             Vertex vert = new Vertex();
 
             float x, y, z, w;
-            if (float.TryParse(words[1], out x)) vert.position.x = x;
-            if (float.TryParse(words[2], out y)) vert.position.y = y;
-            if (float.TryParse(words[3], out z)) vert.position.z = z;
+            if (float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out x)) vert.position.x = x;
+            if (float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out y)) vert.position.y = y;
+            if (float.TryParse(words[3], NumberStyles.Float, CultureInfo.InvariantCulture, out z)) vert.position.z = z;
             // A fourth value w is a homogeneous coordinate. For example (2,4,6,2) becomes (1,2,3).
-            if (words.Length > 4 && float.TryParse(words[4], out w))
+            if (words.Length > 4 && float.TryParse(words[4], NumberStyles.Float, CultureInfo.InvariantCulture, out w))
             {
                 vert.position.x /= w;
                 vert.position.y /= w;
                 vert.position.z /= w;
             }
 
-            // Every position also pushes its own index. vIndexes thus mixes vertex numbers with
-            // face indices in the surface array.
-            vIndexes.Add(Positions.Count);
+            // Face indices are added to vIndexes separately, by AddIndexes_t.
             Positions.Add(vert.position);
         }
 
@@ -58,11 +57,10 @@ namespace MellaLor
             Vertex vert = new Vertex();
 
             float x, y, z;
-            if (float.TryParse(words[1], out x)) vert.normal.x = x;
-            if (float.TryParse(words[2], out y)) vert.normal.y = y;
-            if (float.TryParse(words[3], out z)) vert.normal.z = z;
+            if (float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out x)) vert.normal.x = x;
+            if (float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out y)) vert.normal.y = y;
+            if (float.TryParse(words[3], NumberStyles.Float, CultureInfo.InvariantCulture, out z)) vert.normal.z = z;
 
-            nIndexes.Add(Normals.Count);
             Normals.Add(vert.normal);
         }
 
@@ -71,11 +69,10 @@ namespace MellaLor
             Vertex vert = new Vertex();
 
             float x, y, z;
-            if (float.TryParse(words[1], out x)) vert.uv.x = x;
-            if (float.TryParse(words[2], out y)) vert.uv.y = y;
-            if (words.Length > 3 && float.TryParse(words[3], out z)) vert.uv.z = z;
+            if (float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out x)) vert.uv.x = x;
+            if (float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out y)) vert.uv.y = y;
+            if (words.Length > 3 && float.TryParse(words[3], NumberStyles.Float, CultureInfo.InvariantCulture, out z)) vert.uv.z = z;
 
-            tIndexes.Add(TexCoords.Count);
             TexCoords.Add(vert.uv);
         }
 
