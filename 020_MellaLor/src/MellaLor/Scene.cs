@@ -418,8 +418,15 @@ namespace MellaLor
             catch (Exception e)
             {
                 // Parse errors are only logged. Materials read up to the exception are not
-                // registered, and m_mats may then be empty.
+                // registered, and an empty m_mats gets a single registered "default" entry.
                 Log.Write("Export material library is faild, exception {0}", e.ToString());
+                if (m_mats.Count == 0)
+                {
+                    Materilal def = new Materilal();
+                    def.CalculateId();
+                    base.Add(def);
+                    m_mats.Add("default", def);
+                }
             }
         }
     }
