@@ -276,15 +276,33 @@ namespace DorviLin
             cancellSupporter?.Cancel();
             if (supporter == null || cancellSupporter == null && !setRpcActive()) { answer(null); return; }
 
-            var req = From3d_Request.Deserialize(data);
+            From3d_Request req;
+            try
+            {
+                req = From3d_Request.Deserialize(data);
+            }
+            catch (Exception ex)
+            {
+                Log.WriteError("From3d", ex);
+                if (cancellSupporter == null) clearRpcActive();
+                answer(null);
+                return;
+            }
 
             AppInstance?.dispatcher?.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
             {
-                var res = supporter.From3d(req);
-                // The busy flag is cleared even when the cancellable path never set it, which can
-                // free another RPC's slot.
-                clearRpcActive();
-                answer(PlainResponse.SerializeToBytes(res));
+                byte[] bytes = null;
+                try
+                {
+                    bytes = PlainResponse.SerializeToBytes(supporter.From3d(req));
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteError("From3d", ex);
+                }
+                // The busy flag is cleared only on the path that set it.
+                if (cancellSupporter == null) clearRpcActive();
+                answer(bytes);
             }));
         }
 
@@ -300,9 +318,17 @@ namespace DorviLin
 
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
             {
-                var res = supporter.FromIssue(req);
-                clearRpcActive();
-                answer(PlainResponse.SerializeToBytes(res));
+                byte[] bytes = null;
+                try
+                {
+                    bytes = PlainResponse.SerializeToBytes(supporter.FromIssue(req));
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteError("FromIssue", ex);
+                }
+                if (cancellSupporter == null) clearRpcActive();
+                answer(bytes);
             }));
         }
 
@@ -317,9 +343,17 @@ namespace DorviLin
 
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
             {
-                var res = supporter.FromClash(req);
-                clearRpcActive();
-                answer(PlainResponse.SerializeToBytes(res));
+                byte[] bytes = null;
+                try
+                {
+                    bytes = PlainResponse.SerializeToBytes(supporter.FromClash(req));
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteError("FromClash", ex);
+                }
+                if (cancellSupporter == null) clearRpcActive();
+                answer(bytes);
             }));
         }
 
@@ -334,9 +368,17 @@ namespace DorviLin
 
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
             {
-                var res = supporter.From2d(req);
-                clearRpcActive();
-                answer(PlainResponse.SerializeToBytes(res));
+                byte[] bytes = null;
+                try
+                {
+                    bytes = PlainResponse.SerializeToBytes(supporter.From2d(req));
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteError("From2d", ex);
+                }
+                if (cancellSupporter == null) clearRpcActive();
+                answer(bytes);
             }));
         }
 
