@@ -39,8 +39,8 @@ namespace DorviLin
                 }
                 catch (Exception ex)
                 {
-                    // An exception in cmd is only logged; isCmdBusy stays set if cmd threw before
-                    // clearing it.
+                    // An exception in cmd is logged and isCmdBusy is cleared so later commands run.
+                    isCmdBusy = false;
                     SLog.Write(ex.ToString());
                 }
             }
