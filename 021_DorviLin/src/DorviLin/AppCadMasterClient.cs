@@ -274,6 +274,7 @@ namespace DorviLin
                 // The request below runs inside lock(this); its callback also takes lock(this), so
                 // it has to run on another thread or after this method returns.
                 linkedViewer = null;
+                linkedViewerWaitLoading = true;
                 var current_process = Process.GetCurrentProcess();
                 ServiceClient.Singleton.appMaster.rpc.request(ServiceClient.Singleton.appMaster.appShare,
                     "rpcRequestLinkViewer", MsgArg.SerializeToBytes(new MsgArg
@@ -553,7 +554,12 @@ namespace DorviLin
 
             // A wait registered while the generator was loading is sent again once the queued
             // tasks have been sent.
-            if (callbackAfterWait != null) CmdWaitPreview(callbackAfterWait);
+            if (callbackAfterWait != null)
+            {
+                Action callback = callbackAfterWait;
+                callbackAfterWait = null;
+                CmdWaitPreview(callback);
+            }
         }
 
         public void CmdClosePreview()
@@ -597,10 +603,8 @@ namespace DorviLin
             {
                 if (linkedPreviewGen != null && linkedPreviewGen.IsConnected)
                 {
-                    // The callback is kept so that later preview batches send rpcWaitPreview
-                    // again; it is never cleared, so answer can run more than once.
                     linkedPreviewGen.rpc.request("rpcWaitPreview", null, (res, data) => answer());
-                    callbackAfterWait = answer;
+                    callbackAfterWait = null;
                 }
                 else if (previewGenIsLoading)
                 {
@@ -623,9 +627,13 @@ namespace DorviLin
                     if (_data != null)
                     {
                         int pid = MsgArgInt.Deserialize(_data).val;
-                        // A negative peer id leaves previewGenIsLoading set, so queued tasks wait,
-                        // and no new generator is requested until something resets the flag.
-                        if (pid < 0) return;
+                        // A negative peer id clears previewGenIsLoading, so queued tasks wait for
+                        // the next request, and a pending wait callback is answered.
+                        if (pid < 0)
+                        {
+                            OnPreviewGeneratorUnavailable();
+                            return;
+                        }
                         var preview_gen_app = ServiceClient.Singleton.GetApp(pid);
                         if (preview_gen_app != null)
                         {
@@ -639,7 +647,23 @@ namespace DorviLin
                             }
                         }
                     }
+                    else
+                    {
+                        OnPreviewGeneratorUnavailable();
+                    }
                 });
+        }
+
+        private void OnPreviewGeneratorUnavailable()
+        {
+            Action waiter;
+            lock (previewLock)
+            {
+                previewGenIsLoading = false;
+                waiter = callbackAfterWait;
+                callbackAfterWait = null;
+            }
+            waiter?.Invoke();
         }
 
         // Этот callback вызывается из AppClient.App_break
