@@ -380,7 +380,7 @@ namespace DorviLin
         }
         /// <summary>
         /// Returns -1 when the lock host id or folder is unknown. The folder is lower-cased for
-        /// lookup, but rpcActionLockHost stores folders as received.
+        /// lookup, and rpcActionLockHost stores folders with case-insensitive keys.
         /// </summary>
         public int GetLockHost(string lockHostId, string folder)
         {
@@ -415,7 +415,7 @@ namespace DorviLin
                 // remain.
                 if (!mapLockHost.TryGetValue(lockHostId, out Dictionary<string, int> folders))
                 {
-                    folders = new Dictionary<string, int>();
+                    folders = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                     mapLockHost.Add(lockHostId, folders);
                 }
                 if (hostId >= 0)
