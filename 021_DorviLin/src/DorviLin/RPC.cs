@@ -95,7 +95,9 @@ namespace DorviLin
 
             public void OnCompleted(Action continuation)
             {
-                Volatile.Write(ref Continuation, continuation);
+                Interlocked.Exchange(ref Continuation, continuation);
+                if (IsCompleted)
+                    Continue();
             }
 
             public RpcResponse GetResult()
@@ -602,7 +604,7 @@ namespace DorviLin
                 req.pipeClient.OnGet?.Invoke(msgRPC.data);
         }
 
-        private string taskKey(Router.Msg msg, MsgRPC msgRPC) => msgRPC.method + msg.src_peer_id.ToString() + msgRPC.marker.ToString();
+        private string taskKey(Router.Msg msg, MsgRPC msgRPC) => msgRPC.method + ":" + msg.src_peer_id.ToString() + ":" + msgRPC.marker.ToString();
 
         private void taskRemoveFromMap(Router.Msg msg, MsgRPC msgRPC)
         {
@@ -722,6 +724,7 @@ namespace DorviLin
                         dest_peer_id = msg.src_peer_id
                     }
                 );
+                return;
             }
 
             try
@@ -841,7 +844,7 @@ namespace DorviLin
                 if (rpc == null)
                     return false;
                 ITaskRequest req = null;
-                lock (this)
+                lock (rpc)
                 {
                     if (!rpc.taskRequestMap.TryGetValue(marker, out req))
                         return false;
@@ -931,7 +934,7 @@ namespace DorviLin
                 if (rpc == null)
                     return false;
                 Task task = null;
-                lock (this)
+                lock (rpc)
                 {
                     if (!rpc.taskMap.TryGetValue(task_key, out task))
                         return false;
