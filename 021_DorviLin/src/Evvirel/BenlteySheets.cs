@@ -110,7 +110,7 @@ namespace Evvirel
             foreach (var fn in files)
             {
                 if (m_progressBar.isCanceled)
-                    return;
+                    break;
                 if (ShouldFileBeOpen(export_params, fn))
                 {
                     // The active file is already printed by ExportSheets, so it is skipped here to
@@ -124,7 +124,7 @@ namespace Evvirel
                     foreach (var mi in file.GetModelIndexCollection())
                     {
                         if (m_progressBar.isCanceled)
-                            return;
+                            break;
                         if (mi.ModelType == Bentley.DgnPlatformNET.DgnModelType.Sheet)
                         {
                             if (mustBePrinted(export_params, mi, fn))
