@@ -91,7 +91,7 @@ namespace Evvirel
 			DPoint3d global_origin = m_model.GetModelInfo().GlobalOrigin;
 			double milimetrs = _SceneDesc.m_scale;
 			double uor_perent = m_model.GetDgnModel().GetModelInfo().UorPerSub * milimetrs;
-			t.Orig = new Vector3d(-global_origin.X / uor_perent, -global_origin.Y / uor_perent, global_origin.Z / uor_perent);
+			t.Orig = new Vector3d(-global_origin.X / uor_perent, -global_origin.Y / uor_perent, -global_origin.Z / uor_perent);
 
 			var merge_data = MicroStationLinkMerger.GetLeafModelMergeData(new DGNPair(m_model, null, null), _currentItemPath, false);
 			// The root scene part is registered under doc_id, so later attachments with the same
@@ -423,6 +423,7 @@ namespace Evvirel
 
                         _currentItemPath.Push(MicroStationLinkMerger.GetNameForPath(dgn_pair));
                         merge_data = MicroStationLinkMerger.GetLeafModelMergeData(dgn_pair, _currentItemPath, false);
+                        _currentItemPath.Pop();
                         var sceneDesc = project.CreateScenePart(doc_id, attach_name, CurrentScenePart?.Node, t, attach_name, merge_data, (nodeId) => nodesEntities.ExportEntityAttributesPQ(nodeId, pq.DgnModel, pq));
                         project.nodesEntities.DoneEntity();
                         break;
@@ -501,7 +502,7 @@ namespace Evvirel
         {
             // Closes the root scene still left on the stack before the remaining scenes are
             // closed.
-            PopScene();
+            CurrentScenePart = PopScene();
 
             using (new ralveto.Utils.LogStopwatch(cancel ? "Project.Cleanup" : "Project.Close", null, true, true))
             {
