@@ -184,7 +184,7 @@ namespace Evvirel
             }
 
             // Cached statically so it outlives this window. That lets a later window reuse it.
-            m_prev_Nodes = Nodes;    
+            m_prev_Nodes = isCancel ? null : Nodes;    
 
             progress_grid.Visibility = System.Windows.Visibility.Hidden;
             main_grid.Visibility = System.Windows.Visibility.Visible;
@@ -367,7 +367,7 @@ namespace Evvirel
                     // not find the node.
                     Node childNode = new Node { Text = subSheet.name, Sheet = subSheet, Hash = (int)Hash.Int(subSheet.TempFilePath + "|" + subSheet.name) };
                     childNode.IsExpanded = true;
-                    existPath.Parent.Add(existPath);
+                    childNode.Parent.Add(existPath);
                     existPath.Children.Add(childNode);
                 }
                 else
