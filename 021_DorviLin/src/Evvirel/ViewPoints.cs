@@ -407,7 +407,7 @@ namespace Evvirel
             DVector3d temp = eyePostVector + llowv;
              
             SetCameraPosition(eyePos.X, eyePos.Y, eyePos.Z, temp.X, temp.Y, temp.Z,
-                vcam.Up.x, vcam.Up.z, vcam.Up.y, vcam.FieldOfView * Math.PI / 180);
+                -vcam.Up.x, -vcam.Up.z, vcam.Up.y, vcam.FieldOfView * Math.PI / 180);
 
             // Redraws the view so the new camera is shown.
             Session.Instance.Keyin("update view extended");
@@ -559,13 +559,13 @@ namespace Evvirel
 
             var plane5 = new SPlane5
             {
-                dist = -(low.y + range.YSize / scale),
+                dist = -low.y,
                 normal = new Vector3 { x = 0, y = 0, z = -1 }
             };
 
             var plane6 = new SPlane5
             {
-                dist = low.y,
+                dist = low.y + range.YSize / scale,
                 normal = new Vector3 { x = 0, y = 0, z = 1 }
             };
 
@@ -629,13 +629,13 @@ namespace Evvirel
 
             var plane5 = new SPlane5
             {
-                dist = -(low.y + range.YSize / scale),
+                dist = -low.y,
                 normal = new Vector3 { x = 0, y = 0, z = -1 }
             };
 
             var plane6 = new SPlane5
             {
-                dist = low.y,
+                dist = low.y + range.YSize / scale,
                 normal = new Vector3 { x = 0, y = 0, z = 1 }
             };
 
