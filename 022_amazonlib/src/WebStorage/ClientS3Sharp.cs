@@ -65,10 +65,11 @@ namespace amazon.lib.WebStorage {
 
 			/// <summary>
 			/// Splits keyOrPath into a folder (with '/' separators) and a key name, then builds the key.
-			/// Does nothing if keyOrPath is empty.
+			/// If keyOrPath is empty, only builds the key.
 			/// </summary>
 			public void Set(string keyOrPath) {
 				if (String.IsNullOrEmpty(keyOrPath)) {
+					BuildKey();
 					return;
 				}
 
@@ -396,12 +397,22 @@ namespace amazon.lib.WebStorage {
 			if (alocal.Count > 0) {
 				Log.Write("FinishAsyncWriteTasks : '{0}' tasks", alocal.Count);
 			}
+			Exception firstError = null;
 			foreach (var w in alocal) {
-				EndWritingAnObject(w);
+				try {
+					EndWritingAnObject(w);
+				} catch (Exception e) {
+					if (firstError == null) {
+						firstError = e;
+					}
+				}
 			}
 			// Called after EndWritingAnObject, which already removes each task; this also drops
 			// tasks added meanwhile, without waiting for them.
 			listWriteTasks.Clear();
+			if (firstError != null) {
+				throw firstError;
+			}
 		}
 
 		internal void EndWritingAnObject(IAsyncResult asyncResult) {
