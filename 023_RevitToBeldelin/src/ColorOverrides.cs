@@ -234,7 +234,8 @@ namespace RevitToBeldelin
               // linked document goes through RvFilter.
               if (DocumentStack.GetCurrentDocument().PathName == document.PathName)
               {
-                filteredElementCollector.WherePasses(filterElement.GetElementFilter());
+                if (filter1 != null)
+                  filteredElementCollector.WherePasses(filter1);
                 foreach (var element in filteredElementCollector)
                   elementIdSet.Add(element.Id);
               }
