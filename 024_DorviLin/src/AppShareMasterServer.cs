@@ -135,7 +135,7 @@ namespace DorviLin
 
         byte[] onlineGetMsg(bool doesErrorHappen = false)
         {
-            var msg = Web.ShareOnlineGetMsg(false);
+            var msg = Web.ShareOnlineGetMsg(doesErrorHappen);
 
             return msg.SerializeToBytes();
         }
