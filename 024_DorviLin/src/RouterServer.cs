@@ -71,9 +71,9 @@ namespace DorviLin {
                 if (len > DeviceInfo.GetAvailMem())
                     return false;
 
+                msg.buf = new byte[len];
                 if (len != 0)
                 {
-                    msg.buf = new byte[len];
                     int count = 0;
                     // A pipe read may return fewer bytes than asked, so the body is read in a
                     // loop; a zero or negative count means the other end closed.
@@ -246,6 +246,7 @@ namespace DorviLin {
 					var pc = userPipeSecurity();
 					pipe_next_client = new NamedPipeServerStream(Router.PIPE_NAME, PipeDirection.InOut, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0x00019000, 0x00019000, pc);
 					while(true) {
+						try {
 						pipe_next_client.WaitForConnection();
 						// The client must write before RunAsClient can impersonate it.
 						pipe_next_client.ReadByte();
@@ -275,6 +276,11 @@ namespace DorviLin {
 							counter++;
 						} else {
 							pipe_next_client.Disconnect();
+						}
+						}
+						catch (IOException ex) {
+							SLog.Error("{0}", ex.ToString());
+							try { pipe_next_client.Disconnect(); } catch { }
 						}
 					}
 				}
@@ -404,6 +410,9 @@ namespace DorviLin {
 							break;
 						THIS.inputMsg(this, msg);
 					}
+				}
+				catch (Exception e) {
+					SLog.Error("{0}", e.ToString());
 				}
 				finally {
 					lock(this) {
