@@ -388,6 +388,7 @@ namespace DorviLin
           {
             int total_size = 0;
             int prev = 0;
+            bool found = false;
             // With sizes [5,8] and index 9, the running totals are 5 and 13, so the batch is the
             // second one, starting at 5, with size 8.
             foreach(var sz in batchSizes)
@@ -396,6 +397,7 @@ namespace DorviLin
               total_size += sz;
               if(export_params_state.sheet_index < total_size)
               {
+                found = true;
                 if(export_params_state.sheet_index != prev)
                   start_sheet_index = prev;
                 else start_sheet_index = export_params_state.sheet_index;
@@ -405,9 +407,8 @@ namespace DorviLin
                 break;
               }
             }
-            // A start of 0 also covers the normal case of the first batch, where the index is
-            // simply kept.
-            if(start_sheet_index == 0)
+            // When no recorded batch contains the index, the index is simply kept.
+            if(!found)
             {
               Log.Write("can't find batch. possible number of sheets in some doc increased during export");
               start_sheet_index = export_params_state.sheet_index;
@@ -450,13 +451,14 @@ namespace DorviLin
             return;
           }
 
-          // With no data the tool is closed and nothing further is scheduled in this handler.
+          // With no data the tool is closed and the request ends with an error.
           if(data == null)
           {
             closeCad();
             
             Log.PopIndent();
             Log.Write("}");
+            export_request.Exit(Result.ERROR, "rpcExport answer : no data", Resources.AuthoringToolReturnedIncorrectResponse);
             return;
           }
 
