@@ -423,7 +423,11 @@ public class SKP_Project	/* hierarchy node */
 				try
 				{
 					if (CurrentScenePart == null)
+					{
+						if (exportProgress != null)
+							exportProgress.End(res);
                         return res;
+					}
 
 					res = ResultInfo.Ok;
 
@@ -431,9 +435,14 @@ public class SKP_Project	/* hierarchy node */
 
 					try
 					{
-						if (CurrentScenePart.Close(cancel).IsOk)
+						var partResult = CurrentScenePart.Close(cancel);
+						if (partResult.IsOk)
 						{
 							res = ResultInfo.Ok;
+						}
+						else
+						{
+							res = partResult;
 						}
 					}
 					catch (Exception ex)
@@ -464,6 +473,8 @@ public class SKP_Project	/* hierarchy node */
 				catch (Exception ex) 
                 {
                     SLog.Write("Exception occured during export closing: {0}", ex.ToString());
+                    if (res.IsOk)
+                        res = new ResultInfo(Result.FailException, ex.Message);
                 }
 
                 if (exportProgress != null)
