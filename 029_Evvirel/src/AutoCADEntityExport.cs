@@ -180,7 +180,7 @@ namespace Evvirel
             dSec = dSec % 60;
             // The degree figure is folded back into the 0 to 90 range after the minutes and
             // seconds have been taken from the unfolded value.
-            dDecDeg = (Math.Abs(dDecDeg) > 90.0) ? (Math.Abs(dDecDeg) - 90.0) : (Math.Abs(dDecDeg));
+            dDecDeg = (Math.Abs(dDecDeg) > 90.0) ? (Math.Abs(iDeg) - 90.0) : (Math.Abs(iDeg));
 
             return string.Format("{0}{1}° {2}' {3}\" {4}", strDir, (int)dDecDeg, (int)iMin, (int)dSec, strDirEW);
         }
