@@ -342,6 +342,7 @@ namespace Evvirel
                         if (selected_sheets.Count == 0)//none is checked
                         {
                             export_params.string_sheets = null;
+                            export_params.int_sheets = null;
                         }
                         else
                         {
