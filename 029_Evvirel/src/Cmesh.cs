@@ -24,14 +24,14 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// The stack enumerates from the most recent push down, so the top transform is applied
-        /// first here. The other methods multiply in Reverse() order, starting from the bottom.
+        /// The stack is multiplied in Reverse() order, starting from the bottom, the same as the
+        /// other methods.
         /// </summary>
         public Matrix3d GetTransform()
         {
             var m = Matrix3d.Identity;
 
-            foreach (var t in this.m_surfase_transform)
+            foreach (var t in this.m_surfase_transform.Reverse())
                 m *= t;
 
             return m;
@@ -161,7 +161,7 @@ namespace Evvirel
 
             // The arc is split into 8 equal chords. For example, a start angle of 0 and an end
             // angle of PI/2 give a delta of PI/16 per chord.
-            var deltaAngle = (arc.EndAngle - arc.StartAngle) / 8;
+            var deltaAngle = (arc.EndAngle - arc.StartAngle + (arc.EndAngle < arc.StartAngle ? 2 * Math.PI : 0)) / 8;
 
             Vector3d p1 = new Vector3d();
             Vector3d p2 = p1;
@@ -169,6 +169,7 @@ namespace Evvirel
             // The unit-circle offsets are in the arc's plane and must be rotated onto its normal
             // before they are added to the center.
             var mtx = Utils.GetMatrixByNormal(arc.Normal);
+            var transform = GetTransform();
 
             for (int i = 0; i < 8; i++)
             {
@@ -180,8 +181,8 @@ namespace Evvirel
                     (Math.Sin(arc.StartAngle + (i + 1) * deltaAngle)), 0) * arc.Radius;
                 p2 = p2.TransformBy(mtx);
 
-                var v = arc.Center.Add(p1);
-                var normal = arc.Center.Add(p2);
+                var v = transform * arc.Center.Add(p1);
+                var normal = transform * arc.Center.Add(p2);
 
                 fromList.Add(new vimexp.Vector3d(v.X, v.Y, v.Z));
                 toList.Add(new vimexp.Vector3d(normal.X, normal.Y, normal.Z));
@@ -330,6 +331,18 @@ namespace Evvirel
                         lineFrom.Add(new vimexp.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
                         lineTo.Add(new vimexp.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
                     }
+                    if (line3d.Closed)
+                    {
+                        var last = Export.m_transaction.GetObject(arrayOfVertex[arrayOfVertex.Length - 1], OpenMode.ForRead) as PolylineVertex3d;
+                        var first = Export.m_transaction.GetObject(arrayOfVertex[0], OpenMode.ForRead) as PolylineVertex3d;
+                        if (last != null && first != null)
+                        {
+                            var pLast = transform * last.Position;
+                            var pFirst = transform * first.Position;
+                            lineFrom.Add(new vimexp.Vector3d(pLast.X, pLast.Y, pLast.Z));
+                            lineTo.Add(new vimexp.Vector3d(pFirst.X, pFirst.Y, pFirst.Z));
+                        }
+                    }
                     this.AddPlolyline(lineFrom, lineTo, linethickness);
                 }
             }
@@ -373,15 +386,15 @@ namespace Evvirel
                     (Math.Sin(i * Math.PI / (numSubPlanes / 2))), 0) * circle.Radius;
                 circlePoint1 = circlePoint1.TransformBy(mtx);
                 Point3d linePoint1 = circle.Center.Add(circlePoint1);
-                // The circle is extruded along its normal by its own Thickness, not by the
-                // fallback thickness computed above.
-                Point3d linePoint2 = linePoint1 + (circle.Normal * circle.Thickness);
+                // The circle is extruded along its normal by thickness, which falls back to a
+                // tenth of the radius when Thickness is zero.
+                Point3d linePoint2 = linePoint1 + (circle.Normal * thickness);
                 Vector3d circlePoint2 = new Vector3d((Math.Cos((i + 1) * Math.PI / (numSubPlanes / 2))),
                     (Math.Sin((i + 1) * Math.PI / (numSubPlanes / 2))), 0) * circle.Radius;
                 circlePoint2 = circlePoint2.TransformBy(mtx);
 
                 Point3d linePoint3 = circle.Center.Add(circlePoint2);
-                Point3d linePoint4 = linePoint3 + (circle.Normal * circle.Thickness);
+                Point3d linePoint4 = linePoint3 + (circle.Normal * thickness);
 
                 // The circle is built in its own plane first, then moved by the stacked transform.
                 linePoint1 = linePoint1.TransformBy(mtx3d);
@@ -519,6 +532,11 @@ namespace Evvirel
             while (i < faces.Count)
             {
                 var vertexCount = faces[i];
+                if (vertexCount < 0)
+                {
+                    i += -vertexCount + 1;
+                    continue;
+                }
                 var p1 = mtx * points[faces[i + 1]];
                 var p2 = mtx * points[faces[i + 2]];
                 var p3 = mtx * points[faces[i + 3]];
