@@ -53,7 +53,8 @@ namespace Evvirel
             // Close must be called after this surface's vertices are added, and it replaces the
             // last surface so a continued run overwrites the one it extended.
             face_count = mesh.Positions.Count / 3 - startPointIndex;
-            mesh.data.surfaces[mesh.data.surfaces.Count - 1] = this;
+            if (mesh.data.surfaces.Last() is ColorSurface)
+                mesh.data.surfaces[mesh.data.surfaces.Count - 1] = this;
         }
     }
 }
