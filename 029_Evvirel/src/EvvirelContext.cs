@@ -206,8 +206,8 @@ namespace Evvirel
         public override bool Polyline(Point3dCollection points, Vector3d normal, IntPtr subEntityMarker)
         {
             // Polylines are kept only when line export is switched on, and each is stored as a
-            // surface. Unlike Mesh and Shell, m_mesh is used here without a null check.
-            if (Export.exportArgs.export_params.lines)
+            // surface. As in Mesh and Shell, nothing is stored when m_mesh is null.
+            if (Export.exportArgs.export_params.lines && m_mesh != null)
             {
                 MaterialDesc matdesc = new MaterialDesc(m_entity, blockRef_color, m_acad_current_matId);
                 m_mesh.AddMaterial(matdesc);
@@ -255,12 +255,12 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// A push by normal stores nothing, so any pop it triggers will take a matrix from the
-        /// stack that this push never added.
+        /// A push by normal stores the plane-to-world matrix for that normal, so the matching pop
+        /// removes the matrix added here.
         /// </summary>
         public override bool PushModelTransform(Vector3d normal)
         {
-            return true;
+            return PushModelTransform(Matrix3d.PlaneToWorld(normal));
         }
 
         public override bool PushModelTransform(Matrix3d matrix)
