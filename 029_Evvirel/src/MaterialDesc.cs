@@ -94,7 +94,7 @@ namespace Evvirel
                     z = (float)br_color.ColorValue.B / (float)255.0
                 };
             }
-            else
+            else if (ent != null)
             {
                 if (ent.Color.IsByAci)
                 {
@@ -179,7 +179,7 @@ namespace Evvirel
                     z = (float)br_color.ColorValue.B / (float)255.0
                 };
             }
-            else
+            else if (ent != null)
             {
                 if (ent.Color.IsByAci)
                 {
@@ -309,14 +309,14 @@ namespace Evvirel
         {
             if (bodies == null || bodies.Count == 0)
                 return;
-            int num1 = (int)short.MaxValue;
+            int num1 = -1;
             ObjectId matId = ObjectId.Null;
             foreach (KeyValuePair<Body, ObjectId> body in bodies)
             {
                 if (!(body.Value == ObjectId.Null))
                 {
                     int num2 = this.PointBelongsToBody(points, body.Key);
-                    if (num2 <= num1)
+                    if (num2 >= num1)
                     {
                         num1 = num2;
                         matId = body.Value;
