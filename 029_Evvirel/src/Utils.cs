@@ -189,7 +189,7 @@ namespace Evvirel
                             tmpPoint.X < acView.CenterPoint.X - acView.Width ||
                             tmpPoint.Y > acView.CenterPoint.Y + acView.Height ||
                             tmpPoint.Y < acView.CenterPoint.Y - acView.Height)
-                            return target;
+                            return target.MultiplyBy(scale);
 
 
                         angle += increment;
