@@ -64,7 +64,6 @@ namespace Evvirel
                     dir = mountingPoint - center;
                     double distance = dir.Length;
                     eye = center - (forward * distance);
-                    forward *= -1;
                     up = new Vector3d(0, 1, 0);
 
                 }
