@@ -55,9 +55,11 @@ namespace Evvirel
 			// example, radius 2 gives thickness 1.
 			circle.Thickness = radius * 0.5;
 			var mat_desc = isUse_TrueColor ? new MaterialDesc(m_entity, blockRef_color, m_acad_current_matId, true_color) : new MaterialDesc(m_entity, blockRef_color, m_acad_current_matId);
-			m_mesh.AddMaterial(mat_desc);
 			if (m_mesh != null)
+			{
+				m_mesh.AddMaterial(mat_desc);
 				m_mesh.AddCircle(circle);
+			}
 			return true;
 		}
 
@@ -87,8 +89,11 @@ namespace Evvirel
 				// Unlike the other primitives, this always passes the true colour, whether or not
 				// one was set through the traits.
 				var mat_desc = new MaterialDesc(m_entity, blockRef_color, m_acad_current_matId, true_color);
-				m_mesh.AddMaterial(mat_desc);
-				m_mesh.AddLine(value as Autodesk.AutoCAD.DatabaseServices.Line);
+				if (m_mesh != null)
+				{
+					m_mesh.AddMaterial(mat_desc);
+					m_mesh.AddLine(value as Autodesk.AutoCAD.DatabaseServices.Line);
+				}
 				return true;
 			}
 			var btr = value as Autodesk.AutoCAD.DatabaseServices.BlockTableRecord;
@@ -213,8 +218,11 @@ namespace Evvirel
 		public override bool Polygon(Point3dCollection points)
 		{
 			var mat_desc = isUse_TrueColor ? new MaterialDesc(m_entity, blockRef_color, m_acad_current_matId, true_color) : new MaterialDesc(m_entity, blockRef_color, m_acad_current_matId);
-			m_mesh.AddMaterial(mat_desc);
-			m_mesh.AddSurface(points, m_entity, null);
+			if (m_mesh != null)
+			{
+				m_mesh.AddMaterial(mat_desc);
+				m_mesh.AddSurface(points, m_entity, null);
+			}
 			return true;
 		}
 
@@ -222,7 +230,7 @@ namespace Evvirel
 		{
 			// Polylines are exported only when the export parameters ask for lines. They are then
 			// added as surface geometry rather than as curves.
-			if (Export.exportArgs.export_params.lines)
+			if (Export.exportArgs.export_params.lines && m_mesh != null)
 			{
 				var mat_desc = isUse_TrueColor ? new MaterialDesc(m_entity, blockRef_color, m_acad_current_matId, true_color) : new MaterialDesc(m_entity, blockRef_color, m_acad_current_matId);
 				m_mesh.AddMaterial(mat_desc);
@@ -270,7 +278,7 @@ namespace Evvirel
 
 		public override bool PushModelTransform(Vector3d normal)
 		{
-			return true;
+			return PushModelTransform(Matrix3d.PlaneToWorld(normal));
 		}
 
 		/// <summary>
