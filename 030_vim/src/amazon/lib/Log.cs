@@ -583,8 +583,9 @@ namespace amazon.lib
             // every call.
             if (warnings.Count < maxWarnings)
             {
-                if (!warnings.TryGetValue(text, out _))
-                    warnings.Add(text, 0);
+                lock (warnings)
+                    if (!warnings.TryGetValue(text, out _))
+                        warnings.Add(text, 0);
             }
         }
         public static bool WarningOnce(int n_repeats, string text)
@@ -594,8 +595,9 @@ namespace amazon.lib
             // neither logged nor shown.
             if (warnings.Count < maxWarnings)
             {
-                if (!warnings.TryGetValue(text, out _))
-                    warnings.Add(text, 0);
+                lock (warnings)
+                    if (!warnings.TryGetValue(text, out _))
+                        warnings.Add(text, 0);
                 return WriteWarningOnce(true, n_repeats, text);
             }
             return false;
@@ -775,13 +777,16 @@ namespace amazon.lib
                     // after an exception. Only the first occurrence's captured lines are kept;
                     // repeats only raise the count.
                     writeLogEvent -= info.Add;
-                    ErrorInfo errInfo;
-                    if (!errorList.TryGetValue(err, out errInfo))
-                        errInfo = new ErrorInfo { info = info, startLine = startLine };
-                    errInfo.count++;
+                    lock (errorList)
+                    {
+                        ErrorInfo errInfo;
+                        if (!errorList.TryGetValue(err, out errInfo))
+                            errInfo = new ErrorInfo { info = info, startLine = startLine };
+                        errInfo.count++;
 
 
-                    errorList[err] = errInfo;
+                        errorList[err] = errInfo;
+                    }
                 }
             }
 
