@@ -428,7 +428,7 @@ namespace ralveto
                     catch (Exception ex)
                     {
                         Log.Write($"{ex}");
-                        return;
+                        Close();
                     }
                 }
                 // This is reached when there is no file at all, or when the file could not be
