@@ -781,7 +781,7 @@ namespace ralveto
                     {
                         one_attrib_in_table = false;
                         valueTableName = "Value";
-                        EAViEntityIdName = "EAViEntityIdName";
+                        EAViEntityIdName = "EAViEntityId";
                         return "EntityAttribValue";
                     }
                     one_attrib_in_table = att.one_attrib_in_table == 1;
