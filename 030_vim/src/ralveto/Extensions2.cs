@@ -71,9 +71,8 @@ namespace ralveto
                     sb2.Append(n / (1024 * 1024));
                     sb2.Append(" MB");
                 }
+                return sb2.ToString();
             }
-
-            return sb2.ToString();
         }
 
         public static string Humanize(this double number)
@@ -156,9 +155,8 @@ namespace ralveto
                     sb2.Append(n / (1024 * 1024));
                     sb2.Append(" MB");
                 }
+                return sb2.ToString();
             }
-
-            return sb2.ToString();
         }
 
         public static string ToSizeString(this uint n)
@@ -188,9 +186,8 @@ namespace ralveto
                     sb2.Append(n / (1024 * 1024));
                     sb2.Append(" MB");
                 }
+                return sb2.ToString();
             }
-
-            return sb2.ToString();
         }
 
         /// <summary>
@@ -213,6 +210,7 @@ namespace ralveto
                 int sep = fullPath.LastIndexOfAny(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, end - 1);
                 if (sep == -1)
                 {
+                    end = -1;
                     break;
                 }
                 end = sep;
