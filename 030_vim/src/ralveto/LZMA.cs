@@ -414,9 +414,9 @@ namespace ralveto
 
 			void cancelRequestListener()
             {
-				// This runs after CancelRequest has set the flag, so the guard holds whenever the
+				// This runs after CancelRequest has set the flag, so the check passes whenever the
 				// listener is triggered through CancelRequest.
-				if (progress.isCancelRequest())
+				if (!progress.isCancelRequest())
 					return;
 				lock (complessTasks)
 				{
