@@ -109,7 +109,7 @@ namespace ralveto
 
 					public override bool Equals(Condition other, ConditionEqualsContext context)
 					{
-						return other is EmptyContition;
+						return other is CurrentCondition;
 					}
 				}
 
