@@ -150,13 +150,13 @@ namespace ralveto
                     }
                 }
 
-                // The old branch folder is deleted recursively even when the move failed. Files
-                // that were not moved are removed along with it. Errors from the delete are only
+                // The old branch folder is deleted recursively only when the move succeeded, so
+                // files that were not moved are kept. Errors from the delete are only
                 // logged, so the move result is not changed.
                 try
                 {
                     var folderPath = Path.Combine(project.Prj4_FolderPath(), branchFolderFrom);
-                    if (Directory.Exists(folderPath))
+                    if (result.IsOk && Directory.Exists(folderPath))
                         Directory.Delete(folderPath, true);
                 }
                 catch (Exception ex)
@@ -219,7 +219,7 @@ namespace ralveto
             public override bool UpdateLocation(int indx, vim.ItemLocation location)
             {
                 var indxCount = Pathes();
-                if (indx < 0 || indx > indxCount)
+                if (indx < 0 || indx >= indxCount)
                     return false;
                 var before_name = this.location.list[indx].file_name;
                 this.location.list[indx] = location;
