@@ -968,9 +968,8 @@ namespace ralveto
 							document_id = id,
 							project_revision_id = project.currentProjectRev.id
 						};
-						// This assignment also overwrites the document's own uuid with the new
-						// one.
-						Insert(dbc, content, uuid = Guid.NewGuid().ToString("N"), res.location);
+						// The new content row gets its own new uuid.
+						Insert(dbc, content, Guid.NewGuid().ToString("N"), res.location);
 						result = content;
 						res.project_revision_id = content.project_revision_id;
 						res.content_id = content.id;
