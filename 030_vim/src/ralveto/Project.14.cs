@@ -201,8 +201,11 @@ namespace ralveto
 
                     if (null != quickAttribItemNodeType)
                     {
-                        var res = (ralveto.db.HierarchyNodeType)quickAttribItemNodeType.GetLong(entity.IdInFactory);
-                        return res;
+                        lock (sqlc)
+                        {
+                            var res = (ralveto.db.HierarchyNodeType)quickAttribItemNodeType.GetLong(entity.IdInFactory);
+                            return res;
+                        }
                     }
 
 
