@@ -224,6 +224,7 @@ namespace ralveto
 								break;
 							}
 						case db.AttribBase.ValueType.Binary:
+						case db.AttribBase.ValueType.Image:
 							{
 								var q = sqlc.Query<db.ValueBlob>("SELECT v.id AS id FROM " + edit_value_table + " AS v WHERE v.value == ?", value.Blob);
 								var vs = q.FirstOrDefault();
@@ -755,6 +756,7 @@ namespace ralveto
 							}
 							break;
 						case (int)db.AttribBase.ValueType.Binary:
+						case (int)db.AttribBase.ValueType.Image:
 							{
 								var q = sqlc.QueryWith<db.ValueBlob>(makeRequestValueBlob(attrib));
 								var obj = q.With(evvirel_id).FirstOrDefault();
