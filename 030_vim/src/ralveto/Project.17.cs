@@ -491,11 +491,12 @@ namespace ralveto
                     
                     List<object> args = new List<object>();
                     
+                    query.Append(" 1 ");
                     if ((flags & db.AttribBase.FlagsEnum.IgnoreCategoryInternalName) == 0) {
-                        if (String.IsNullOrEmpty(att.category_name)) query.Append(" at.category_name IS NULL ");
+                        if (String.IsNullOrEmpty(att.category_name)) query.Append(" AND at.category_name IS NULL ");
                         else
                         {
-                            query.Append(" at.category_name == ? ");
+                            query.Append(" AND at.category_name == ? ");
                             args.Add(att.category_name);
                         }
                     }
