@@ -227,7 +227,7 @@ namespace ralveto
 				// Cloud bookkeeping rows are removed only after every kept item has had its cloud
 				// flag cleared.
 				foreach (ralveto.db.CloudContent cloudContent in dbc.Table<ralveto.db.CloudContent>())
-					dbc.Delete<ralveto.db.CloudContent>(cloudContent);
+					dbc.Delete(cloudContent);
 
 				// Revisions go last, after all content has been moved off them, leaving the
 				// current revision as the only one.
@@ -351,7 +351,7 @@ namespace ralveto
 				}
 
 				foreach (ralveto.db.CloudContent cloudContent in dbc.Table<ralveto.db.CloudContent>())
-					dbc.Delete<ralveto.db.CloudContent>(cloudContent);
+					dbc.Delete(cloudContent);
 
 				return new ResultInfo(Result.Ok, null, null);
 			}
