@@ -190,20 +190,19 @@ namespace ralveto
         }
 
         /// <summary>
-        /// The hash is case-sensitive while Equals ignores case, so references that differ only in
-        /// letter case can compare equal yet hash differently.
+        /// The hash ignores case like Equals, so references that differ only in letter case hash
+        /// the same.
         /// </summary>
         public override int GetHashCode()
         {
-            // An empty bucket is not null and still contributes its hash here, whereas Equals
-            // treats empty and null as the same.
-            if (BucketName != null && FilePath != null)
-                return BucketName.GetHashCode() + FilePath.GetHashCode();
+            // An empty field contributes nothing, just like a null one, matching Equals.
+            if (!string.IsNullOrEmpty(BucketName) && !string.IsNullOrEmpty(FilePath))
+                return StringComparer.InvariantCultureIgnoreCase.GetHashCode(BucketName) + StringComparer.InvariantCultureIgnoreCase.GetHashCode(FilePath);
 
-            if (BucketName != null || FilePath != null)
-                return BucketName != null ? BucketName.GetHashCode() : FilePath.GetHashCode();
+            if (!string.IsNullOrEmpty(BucketName) || !string.IsNullOrEmpty(FilePath))
+                return StringComparer.InvariantCultureIgnoreCase.GetHashCode(!string.IsNullOrEmpty(BucketName) ? BucketName : FilePath);
 
-            return base.GetHashCode();
+            return 0;
         }
 
         public ProjectReference( string bucket_name, string file_path, string localStoragePath = null )
