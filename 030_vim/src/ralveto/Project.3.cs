@@ -742,14 +742,15 @@ namespace ralveto
 		{
 			if (content.loc_id == 0)
 			{
-				if (locationIsEmpty(location))
-					return content;
-				Location loc = new Location()
+				if (!locationIsEmpty(location))
 				{
-					location = location
-				};
-				dbc.Insert(loc);
-				content.loc_id = loc.id;
+					Location loc = new Location()
+					{
+						location = location
+					};
+					dbc.Insert(loc);
+					content.loc_id = loc.id;
+				}
 			}
 			else
 			{
