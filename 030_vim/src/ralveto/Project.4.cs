@@ -848,12 +848,12 @@ namespace ralveto
 		}
 		
 		/// <summary>
-		/// Main stays main. Any other branch maps to the branch type one below the current
-		/// revision's, whichever revision is passed in.
+		/// Main stays main. Any other branch maps to the branch type one below the passed-in
+		/// revision's.
 		/// </summary>
 		private db.ProjectBranchType query_branch_type(db.ProjectRev projectRev) {
 			if (projectRev.branch_type == db.ProjectBranchType.main) return db.ProjectBranchType.main;
-			return (db.ProjectBranchType)((int)currentProjectRev.branch_type - 1);
+			return (db.ProjectBranchType)((int)projectRev.branch_type - 1);
 		}
 	}
 }
