@@ -422,8 +422,8 @@ public partial class Project
 
     /// <summary>
     /// Returns false on the main branch without writing anything. Every call writes the JSON to a
-    /// new GUID-named file under .project in the branch folder. A write error is only logged, and
-    /// the row is still stored pointing at that file.
+    /// new GUID-named file under .project in the branch folder. A write error is logged and
+    /// returns false without storing a row.
     /// </summary>
     public bool Prj4_UpdateEditorSceneSettingsJson(LitJson.JsonData jData)
     {
@@ -452,6 +452,7 @@ public partial class Project
         catch (Exception ex)
         {
             Log.Write("ERROR at Prj4_UpdateEditorSceneSettingsJson : [{0}]", ex.Message);
+            return false;
         }
 
         // The location is built before the transaction so it can be compared byte for byte with
@@ -1050,7 +1051,7 @@ public partial class Project
     {
         var rev = currentProjectRev;
         // The cache is used only for the current revision; a given revision always goes to the
-        // database and then overwrites the cache entry.
+        // database and leaves the cache entry as it is.
         if (revision == null)
         {
             var doc = documentsCacheGet(external_uuid);
@@ -1069,7 +1070,8 @@ public partial class Project
             {
                 Folder v = new Folder(this, d);
                 result = v;
-                documentsCacheAdd(d.external_uuid, v);
+                if (revision == null)
+                    documentsCacheAdd(d.external_uuid, v);
                 return ResultInfo.Ok;
             }
             return ResultInfo.Ok;
