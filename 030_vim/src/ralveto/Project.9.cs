@@ -610,7 +610,7 @@ namespace ralveto {
                      Dictionary<int, Responce> pathDict = new Dictionary<int, Responce>();
                      foreach (var record in records) {
                         if (record.location == null) continue;
-                        var cacheDocument = documentsCacheGet(record.external_uuid);
+                        var cacheDocument = documentsCacheGet(record.part_external_uuid);
                         if (cacheDocument != null) {
                            var viewPoint = cacheDocument as ViewPoint;
                            if (viewPoint != null) {
@@ -697,8 +697,8 @@ namespace ralveto {
 
       /// <summary>
       /// Looks in whole documents first and falls back to document parts. A ViewPoint constructor
-      /// that throws is logged and treated as not found, so the part lookup still runs. Unlike
-      /// GetSheet, this caches the result even when an explicit revision is given.
+      /// that throws is logged and treated as not found, so the part lookup still runs. Like
+      /// GetSheet, this caches the result only when no explicit revision is given.
       /// </summary>
       public ViewPoint GetViewPoint(string external_uuid, ProjectRev revision = null) {
          ProjectRev rev = currentProjectRev; // by defualt read from current branch (allow see other people changes)
@@ -717,7 +717,7 @@ namespace ralveto {
                   try {
                      ViewPoint vp = new ViewPoint(this, res1, res2);
                      result = vp;
-                     documentsCacheAdd(res1.external_uuid, vp, false);
+                     if (revision == null) documentsCacheAdd(res1.external_uuid, vp, false);
                      // Returning here skips the part lookup. It is reached only after a
                      // document-level viewpoint has been built successfully.
                      return ResultInfo.Ok;
@@ -735,7 +735,7 @@ namespace ralveto {
                   try {
                      ViewPoint vp = new ViewPoint(this, res1, res3);
                      result = vp;
-                     documentsCacheAdd(res1.part_external_uuid, vp, false);
+                     if (revision == null) documentsCacheAdd(res1.part_external_uuid, vp, false);
                   } catch (Exception exp) {
                      Log.Write(exp.ToString());
                   }
