@@ -374,6 +374,7 @@ namespace ralveto
                                 ret = new Value((AttribBase.ValueType)userAttrib.value_type, str.value);
                             }
                             break;
+                        case amazon.lib.Type.t_guid:
                         case amazon.lib.Type.t_blob:
                             {
                                 var str = sqlc.Find<ValueBlob>(user_value.value_id, value_table);
