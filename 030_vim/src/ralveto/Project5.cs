@@ -784,7 +784,7 @@ namespace ralveto
 				project.documents_cache_enabled = _documents_cache_enabled;
 				// Transform data is updated only for positioning type and name here. Units, origin
 				// and rotation are not included.
-				if (needUpdatePositioning)
+				if (res.IsOk && needUpdatePositioning)
 				{
 					Cad importedCad = project.Prj5_GetCad(moveImportToViewerArgs.imported_cad_id);
 					Cad.TransformData exprtTransformSettings = new Cad.TransformData
@@ -794,7 +794,7 @@ namespace ralveto
 					};
 					importedCad?.TryUpdateTransformData(exprtTransformSettings);
 				}
-				return ResultInfo.Ok;
+				return res.IsOk ? ResultInfo.Ok : res;
 			}
 
 			private int DescendingSortCompareResponceNumber(Responce left, Responce right)
