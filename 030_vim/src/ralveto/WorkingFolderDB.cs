@@ -187,7 +187,7 @@ namespace ralveto
 
       import.Normalise();
 
-      try_transaction_commit_retry(dbc => {
+      ResultInfo commitInfo = try_transaction_commit_retry(dbc => {
         List<ralveto.db.ProjectLink> list = findCadLink(dbc, import.cad_id, import.cad_file_path);
         if(list != null) {
           if(list.Count == 1) {
@@ -217,6 +217,8 @@ namespace ralveto
 
         return ResultInfo.Ok;
       });
+      if(commitInfo.res != Result.Ok)
+        return null;
 
       updated = update;
       inserted = insert;
