@@ -463,6 +463,8 @@ namespace ralveto
             }
 
             zFile.TryBeginUpdate();
+            if (stream == null && writeFunc == null)
+                stream = new MemoryStream();
             zFile.Add(new MyStream(stream, disposeStream, writeFunc, getLength), entryName, compressionMethod);
             return true;
         }
