@@ -565,9 +565,9 @@ namespace vim
             /// </summary>
             public Marker.Field differences
             {
-                // Casting differences0 to int sign-extends it when bit 31 is set, which fills the
-                // upper 32 bits of the combined value with ones.
-                get { return (Marker.Field)((int)this.differences0 | (Int64)this.differences1 << 32); }
+                // Casting differences0 to UInt32 zero-extends it, so the upper 32 bits of the
+                // combined value come only from differences1.
+                get { return (Marker.Field)((UInt32)this.differences0 | (Int64)this.differences1 << 32); }
                 set { this.differences0 = (Field0)((UInt64)value & 0xffffffff); this.differences1 = (Field1)(((UInt64)value >> 32) & 0xffffffff); }
             }
 
