@@ -615,7 +615,8 @@ using System.Text;
                                 sb.Append(item.group);
                                 sb.Append('.');
                                 sb.Append(item.key0);
-                                descMap.Add(sb.ToString(), item.value);
+                                if (!descMap.ContainsKey(sb.ToString()))
+                                    descMap.Add(sb.ToString(), item.value);
                             }
                         }
                     }
