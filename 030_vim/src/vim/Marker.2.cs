@@ -55,6 +55,7 @@ namespace vim {
         // Tags are only merged while tagsSet exists. With a null set nothing is added and false is
         // returned. The check is case-sensitive, unlike IsEquals.
         if (tagsSet != null && !tagsSet.Contains(it)) {
+          if (tags == null) tags = new List<string>();
           tags.Add(it);
           modified = true;
         }
