@@ -730,13 +730,13 @@ namespace vim
             private bool IsStatusChanged(MarkerSearchSet set, MarkerSearchSet.SearchSetStatus status, List<Guid> statusPath)
             {
                 if (set.Status != status) return true;
-                // Compares the old status and path with the recomputed ones. An empty Refs and a
+                // Compares the old status and path with the recomputed ones. An empty new path and a
                 // null path count as unchanged.
-                if ((set.Refs == null || set.Refs.Count == 0) && statusPath == null) return false;
-                if ((set.Refs == null || statusPath == null || set.Refs.Count != statusPath.Count)) return true;
+                if ((set.StatusPath == null || set.StatusPath.Count == 0) && statusPath == null) return false;
+                if ((set.StatusPath == null || statusPath == null || set.StatusPath.Count != statusPath.Count)) return true;
                 for (int i = 0; i < statusPath.Count; i++)
                 {
-                    if (set.Refs[i] != statusPath[i]) return true;
+                    if (set.StatusPath[i] != statusPath[i]) return true;
                 }
                 return false;
             }
