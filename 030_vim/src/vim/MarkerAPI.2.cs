@@ -488,12 +488,17 @@ namespace vim
         public Task<ResultInfo> SyncListAsync(CancellationToken cancellationToken, bool detach = false)
         {
             TaskCompletionSource<ResultInfo> tcs = new TaskCompletionSource<ResultInfo>();
+            if (projectReference == null)
+            {
+                tcs.SetResult(new ResultInfo(Result.UnexpectedError, "Project closed"));
+                return tcs.Task;
+            }
             SyncList(cancellationToken, (ResultInfo res, int progress) =>
             {
                 if (progress == 100)
                 {
-                    // Only the progress-100 call completes the task; every path of SyncList ends
-                    // with one.
+                    // Only the progress-100 call completes the task; every path of SyncList with
+                    // an open project ends with one.
                     tcs.SetResult(res);
                 }
             }, detach);
@@ -686,7 +691,7 @@ namespace vim
             }
 
             var prjRef = projectReference;
-            var ans = answer;
+            Action<ResultInfo, int> ans = answer ?? ((ResultInfo r, int p) => { });
             if (lst == null) lst = new List<Marker>(markersList);
             // Half the connection limit bounds parallel requests, but it is computed here and not
             // read again, so requests run one after another.
