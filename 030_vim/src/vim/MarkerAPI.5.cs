@@ -612,7 +612,8 @@ namespace vim {
                                                 ssnp.data_small = null;
                                             }
                                             Log.Write("MarkerImport: skip Change snapshot {0}", sm.title);
-                                            sc.prev_marker.snapshot = null;
+                                            if(sc.prev_marker != null)
+                                                sc.prev_marker.snapshot = null;
                                             sc.new_marker.snapshot = null;
                                             sc.differences &= ~Marker.Field.Snapshot;
                                             c = Marker.Comment.create(sc);
@@ -705,7 +706,9 @@ namespace vim {
                     // Turned on before re-importing, so the imported markers are logged for upload
                     // to the cloud.
                     cache.UseLog = true;
-                    import(tmp_file_name, true, convert425 ? SMarkerOperation.Src.Convert425 : SMarkerOperation.Src.ConvertLocal);
+                    result = import(tmp_file_name, true, convert425 ? SMarkerOperation.Src.Convert425 : SMarkerOperation.Src.ConvertLocal);
+                    if (!result.IsOk)
+                        return result;
 
                     cache.saveAddedTagsFromTags(dbc);
 
