@@ -814,8 +814,8 @@ namespace vim
 								}
 							case SMarkerOperation.Code.Readed:
 								{
-									var dbm = new dbMarker { id = op.in_marker.db_id, guid = op.in_marker.guid, marker = SMarker.SerializeToBytes(op.in_marker) };
-									dbc.Delete(dbm);
+									// The body was saved with unread cleared when the operation began;
+									// in_marker holds only the GUID and db_id, so the body is left as it is.
 									break;
 								}
 						}
