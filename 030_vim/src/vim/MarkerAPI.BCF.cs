@@ -597,9 +597,9 @@ namespace vim
 									
 									trying=trying.AddTicks(1);
 									
-									// A snapshot change also adds a separate markup comment one
-									// tick later, which carries a copy of the image streams.
-									if((mc.differences&Marker.Field.Snapshot)!=0)
+									// A snapshot change to a present snapshot also adds a separate
+									// markup comment one tick later, which carries a copy of the image streams.
+									if((mc.differences&Marker.Field.Snapshot)!=0 && m.snapshot!=null)
 									{
 										// Вставляю дополнительный комментарий с markups Snapshot'a
 										SMarker.Comment mc2=new SMarker.Comment();
