@@ -337,7 +337,7 @@ namespace vim {
             if (IsOpen() && projectReference.IsCloudProject() && object.Equals(projectReference, pReference)) {
                 if (project != null && !project.IsDisposed && project.Params != null)
                     project.Params.markerTags = tags;
-                tagsList = tags;
+                tagsList = new List<string>(tags);
                 cache.setTags(tags);
                 postOnTagsChanged();
             }
