@@ -652,9 +652,9 @@ namespace vim
                 }
 
                 ResultInfo result = ResultInfo.Ok;
-                // Iterates the live list, so sets added or removed during the awaits may break the
-                // enumeration.
-                foreach (AppearSet mss in list)
+                // Iterates a copy of the list, so sets added or removed during the awaits do not
+                // break the enumeration.
+                foreach (AppearSet mss in new List<AppearSet>(list))
                 {
                     // Retries the same set until it succeeds or the answer is skip (true) or stop
                     // (false); a null answer retries.
