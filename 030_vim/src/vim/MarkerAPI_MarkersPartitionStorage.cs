@@ -325,8 +325,8 @@ namespace vim
                 {
                     // The entry is written through a callback that serializes straight into the
                     // archive stream. toStorage and fromStorage bracket the write so the marker
-                    // returns to its in-memory form even if serialization fails, since failures
-                    // are only logged.
+                    // returns to its in-memory form even if serialization fails; failures are
+                    // logged and passed on to the caller.
                     replaceEntry(marker.guid + "/marker", null, true, (System.IO.Stream stream) =>
                     {
                         try
@@ -334,12 +334,15 @@ namespace vim
                             marker.toStorage();
 
                             SMarker.Serialize(stream, marker);
-
-                            marker.fromStorage();
                         }
                         catch (Exception e)
                         {
                             Log.Write("{0}", e.ToString());
+                            throw;
+                        }
+                        finally
+                        {
+                            marker.fromStorage();
                         }
                     });
                 }
