@@ -417,9 +417,9 @@ namespace vim
                 public NwExchangeStream(string filename)
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(NwExchange.exchange));
-                    using (FileStream fileIO = new FileStream(filename, FileMode.Open, FileAccess.Read))
+                    try
                     {
-                        try
+                        using (FileStream fileIO = new FileStream(filename, FileMode.Open, FileAccess.Read))
                         {
                             // DTDs are ignored and external resolution is off, so the file cannot
                             // pull in outside entities.
@@ -429,17 +429,17 @@ namespace vim
                                 exchange = serializer.Deserialize(reader) as NwExchange.exchange;
                             }
                         }
-                        catch (InvalidOperationException ex)
-                        {
-                            if (ex.InnerException is XmlException ie)
-                                amazon.lib.Log.Write(filename + ": import aborted. There are syntax errors in imported file.\nReason: " + ie.Message);
-                            else
-                                amazon.lib.Log.Write(filename + ": import aborted. Invalid operation.\nReason: " + ex.Message);
-                        }
-                        catch (Exception e)
-                        {
-                            amazon.lib.Log.Write(filename + " import aborted. Unexpected exception occured.\n" + e.Message);
-                        }
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        if (ex.InnerException is XmlException ie)
+                            amazon.lib.Log.Write(filename + ": import aborted. There are syntax errors in imported file.\nReason: " + ie.Message);
+                        else
+                            amazon.lib.Log.Write(filename + ": import aborted. Invalid operation.\nReason: " + ex.Message);
+                    }
+                    catch (Exception e)
+                    {
+                        amazon.lib.Log.Write(filename + " import aborted. Unexpected exception occured.\n" + e.Message);
                     }
                     depth = 0;
                 }
@@ -453,8 +453,7 @@ namespace vim
                     result = new List<List<MarkerSearchSet>>();
 
                     // The lists returned by the Process* methods are enumerated only to drive the
-                    // lazy iterators. AddToResult fills result by depth as a side effect, and then
-                    // the enumerated list is appended too.
+                    // lazy iterators. AddToResult fills result by depth as a side effect.
                     foreach (var item in exchange.Items)
                     {
                         IEnumerable<MarkerSearchSet> sets = null;
@@ -468,7 +467,7 @@ namespace vim
                         }
                         // Neither branch matching leaves sets null and throws here. That exception
                         // ends the import of every file.
-                        result.Add(sets.ToList());
+                        sets.ToList();
                     }
 
                     return (result.Count > 0) ? result : null;
@@ -544,13 +543,11 @@ namespace vim
 
                     folder.update_GUID();
                     AddToResult(folder);
-                    // Children are added one level deeper. The matching decrement is skipped if
-                    // Items is null, because the early return exits before it.
+                    // Children are added one level deeper.
                     depth++;
 
-                    // An empty folder ends here without undoing the increment, so later siblings
-                    // are recorded one level too deep.
-                    if (viewfolder.Items == null) yield break;
+                    // An empty folder ends here after undoing the increment.
+                    if (viewfolder.Items == null) { depth--; yield break; }
 
                     foreach (var viewfolderItem in viewfolder.Items)
                     {
@@ -705,7 +702,7 @@ namespace vim
 
                 var result = amazon.lib.ResultInfo.Ok;
 
-                foreach (var _mss in list)
+                foreach (var _mss in list.ToList())
                 {
                     if (_mss.Role == MarkerSearchSet.NodeRole.Node)
                     {
