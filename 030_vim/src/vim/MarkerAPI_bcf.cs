@@ -578,7 +578,7 @@ namespace vim
                                 // are dropped from the new folder; this lets the update keep the
                                 // existing file. If the old entry held the fixed "viewpoint.bcfv"
                                 // data, that data is copied under the new name instead.
-                                for(int i=0;i<prev_folder.markup.Viewpoints.Length;i++)
+                                for(int i=0;prev_folder.markup.Viewpoints!=null && i<prev_folder.markup.Viewpoints.Length;i++)
                                 {
                                     var prev_viewpoint = prev_folder.markup.Viewpoints[i];
                                     if(viewpoint.Guid==prev_viewpoint.Guid)
