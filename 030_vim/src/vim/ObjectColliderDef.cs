@@ -124,13 +124,18 @@ namespace vim
             instance.descriptor_index = -1;
             instance.semanticType = -1;
             instance.parent_group_index = -1;
+            instance.name = null;
+            instance.family_name = null;
+            instance.authoring_tool_id = null;
             instance.obj_descriptor_index = -1;
             instance.obj_descriptor_index64 = -1L;
             instance.parent_group_index64 = -1L;
-            // An existing list is kept, not replaced, so the caller's list object survives
+            // An existing list is emptied, not replaced, so the caller's list object survives
             // deserialization into that instance.
             if (instance.baked_mesh_info == null)
                 instance.baked_mesh_info = new List<BakedMeshInfo>();
+            else
+                instance.baked_mesh_info.Clear();
             instance.level_index = -1;
             instance.phase_created_index = -1;
             instance.phase_demolished_index = -1;
