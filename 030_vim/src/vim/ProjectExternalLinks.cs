@@ -52,6 +52,7 @@ namespace vim {
 				return null;
 			} else {
 				var that = new ProjectExternalLinks();
+				that.email = _this.email;
 				that.procore = ProjectExternalLinks.Procore.Clone(_this.procore);
 				that.box = ProjectExternalLinks.Box.Clone(_this.box);
 				that.forge = ProjectExternalLinks.Forge.Clone(_this.forge);
