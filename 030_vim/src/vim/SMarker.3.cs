@@ -789,6 +789,9 @@ namespace vim
 								SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, fieldKey);
 								continue;
 						}
+						// A known field with an unexpected wire type breaks out of the inner
+						// switch and is skipped the same way, so the position stays aligned.
+						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, fieldKey);
 						continue;
 				}
 			}
