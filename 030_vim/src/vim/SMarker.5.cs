@@ -179,11 +179,11 @@ namespace vim
             {
                 // The links are detached so the snapshot is written without them, then emitted as
                 // a separate top-level "links" property only when an original link exists; the
-                // snapshot keeps the empty LinksStruct after this call, so callers that need the
-                // links must not rely on m.snapshot afterwards.
+                // original links are put back on the snapshot once it has been written.
                 Snapshot.LinksStruct saved_links = m.snapshot.links;
                 m.snapshot.links = new Snapshot.LinksStruct ();
                 toJson("snapshot", m.snapshot, m.t_snapshot, w, online, debug);
+                m.snapshot.links = saved_links;
                 if (!string.IsNullOrEmpty (saved_links.original))
                 {
                     toJson("links", saved_links, w);
