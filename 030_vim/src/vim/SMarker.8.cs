@@ -595,7 +595,7 @@ namespace vim
 
                 amazon.lib.Log.Write("  campos after transform:[{0}]", LitJson.JsonMapper.ToJson(camera.position_bind));
 
-                if (fromWorld && camera.exist_target)
+                if (camera.exist_target)
                     camera.target_bind = pl.PointConvert(camera.target_bind, fromWorld);
             }
 
