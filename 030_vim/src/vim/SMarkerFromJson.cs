@@ -135,7 +135,7 @@ namespace vim
                         if (diffJson.TryGetValue("new", out s)) comment.new_marker.status  = toStatusEnum(s);
                         // This is nested under the status branch, so status_auto is only read when
                         // a status change is present.
-                        if (json.TryGetValue("statusAuto", out diffJson) && diffJson != null) {
+                        if (subJson.TryGetValue("statusAuto", out diffJson) && diffJson != null) {
                             if (diffJson.TryGetValue("old", out intVal)) comment.prev_marker.status_auto = intVal != 0;
                             if (diffJson.TryGetValue("new", out intVal)) comment.new_marker.status_auto  = intVal != 0;
                         }
