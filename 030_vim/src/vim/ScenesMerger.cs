@@ -394,10 +394,10 @@ namespace vim
 		private static bool PartiallyEquals(CadModelMergeData md, EvvirelLinkItem rl) {
 			// Cuts a ".ifc.rvt" name back to end at ".ifc". Example: "Site.ifc.rvt" has idx 4, so
 			// the first 4 + 4 characters give "Site.ifc".
-			var idx  = rl.Name.IndexOf(IfcRvtExt, StringComparison.InvariantCultureIgnoreCase);
+			var idx  = rl.Name?.IndexOf(IfcRvtExt, StringComparison.InvariantCultureIgnoreCase) ?? -1;
 			var name = idx >= 0 ? rl.Name.Substring(0, idx + IfcExt.Length) : rl.Name;
 
-			return name.Equals(md.name, StringComparison.InvariantCultureIgnoreCase)
+			return name?.Equals(md.name, StringComparison.InvariantCultureIgnoreCase) == true
 				   || rl.UserName?.Equals(md.name, StringComparison.InvariantCultureIgnoreCase) == true;
 		}
 
@@ -527,7 +527,7 @@ namespace vim
 		protected override bool MergeBranchLinks => false;
 
 		public static bool Equals(CadModelMergeData md, EvvirelLinkItem rl) {
-			return rl.Name.Equals(md.name, StringComparison.InvariantCultureIgnoreCase)
+			return rl.Name?.Equals(md.name, StringComparison.InvariantCultureIgnoreCase) == true
 				   || rl.UserName?.Equals(md.name, StringComparison.InvariantCultureIgnoreCase) == true;
 		}
 
