@@ -71,6 +71,7 @@ namespace vim
         /// </summary>
         public ServerNode GetServerInfoById(string id)
         {
+            if (String.IsNullOrEmpty(id) && auto == null) return null;
             if (String.IsNullOrEmpty(id))
                 return new ServerNode()
                 {
@@ -98,6 +99,7 @@ namespace vim
         /// </summary>
         public ServerNode GetServerInfoByName(string name)
         {
+            if (name == autoDetect && auto == null) return null;
             if (name == autoDetect)
                 return new ServerNode()
                 {
