@@ -129,10 +129,11 @@ namespace vim {
 		{
 			instance.tree_type = TreeType.CATEGORY_FAMILY_OBJECT;
 			// The length prefix counts only the bytes after itself, so limit is taken from
-			// Position after the prefix has been read. Position is evaluated first, then
-			// ReadUInt32 advances the stream, and the sum marks the first byte past this record.
+			// Position after the prefix has been read. ReadUInt32 advances the stream first, then
+			// Position is added, and the sum marks the first byte past this record.
 			// This requires a seekable stream that reports Position.
-			long limit = stream.Position + SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			limit += stream.Position;
 			while (true)
 			{
 				// The check runs before each key, so a field that straddles the limit is only
@@ -400,7 +401,8 @@ namespace vim {
 			{
 				// The limit is the position after the length prefix plus the prefix value.
 				// Exceeding it throws instead of silently consuming the next record.
-				long limit = stream.Position + SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				limit += stream.Position;
 				while (true)
 				{
 					if (stream.Position >= limit)
@@ -618,7 +620,8 @@ namespace vim {
 			/// </summary>
 			public static SortedTreeObjectsDef.Node DeserializeLengthDelimited(System.IO.Stream stream, ref SortedTreeObjectsDef.Node instance)
 			{
-				long limit = stream.Position + SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				limit += stream.Position;
 				while (true)
 				{
 					if (stream.Position >= limit)
@@ -844,7 +847,8 @@ namespace vim {
 		
 			public static SortedTreeObjectsDef.SortedItem DeserializeLengthDelimited(System.IO.Stream stream, ref SortedTreeObjectsDef.SortedItem instance)
 			{
-				long limit = stream.Position + SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				limit += stream.Position;
 				while (true)
 				{
 					if (stream.Position >= limit)
