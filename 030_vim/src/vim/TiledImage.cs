@@ -615,8 +615,8 @@ namespace vim
 
     /// <summary>
     /// This cache is shared by all instances and keyed by archive name. Weak references let an
-    /// unused picture be collected even while its entry is still here. Nothing in this class locks
-    /// it.
+    /// unused picture be collected even while its entry is still here. Every access locks the
+    /// dictionary itself.
     /// </summary>
     static readonly Dictionary<string, WeakReference<TiledImage>> openedEntities = new Dictionary<string, WeakReference<TiledImage>>();
 
@@ -678,7 +678,13 @@ namespace vim
       // If Close has already run, the name is removed a second time, which does nothing to the
       // dictionary.
       if(!string.IsNullOrEmpty(Name))
-        openedEntities.Remove(Name);
+        lock(openedEntities)
+        {
+          WeakReference<TiledImage> wr;
+          TiledImage current;
+          if(openedEntities.TryGetValue(Name, out wr) && (!wr.TryGetTarget(out current) || current == this))
+            openedEntities.Remove(Name);
+        }
     }
 
     readonly ReaderWriterLockSlim locker = new ReaderWriterLockSlim();
@@ -756,9 +762,9 @@ namespace vim
       WeakReference<TiledImage> wr;
       TiledImage ti;
 
-      // A cache entry whose target has been collected falls through and reopens the archive. Add
-      // would then throw because the key still exists, and the catch turns that into a null
-      // result.
+      // A cache entry whose target has been collected falls through and reopens the archive, and
+      // the new instance then replaces that entry.
+      lock(openedEntities)
       if(openedEntities.TryGetValue(name, out wr) && wr.TryGetTarget(out ti))
       {
         ++ti.RefValue;
@@ -779,7 +785,8 @@ namespace vim
         ++ti.RefValue;
         ti.Storage = zip;
         ti.Name = name;
-        openedEntities.Add(name, new WeakReference<TiledImage>(ti));
+        lock(openedEntities)
+          openedEntities[name] = new WeakReference<TiledImage>(ti);
         return ti;
       }
       catch(Exception e)
