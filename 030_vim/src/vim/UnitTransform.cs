@@ -330,7 +330,7 @@ namespace vim
         /// <summary>
         /// Uses the same name rule as FindCurrentPositioning. The result is a new Transform_d built
         /// from the found transform, so callers can modify it freely. Returns null when
-        /// positionings is null.
+        /// positionings is null or empty.
         /// </summary>
         public Transform_d GetCadMatrix()
         {
@@ -338,7 +338,7 @@ namespace vim
             Log.Write("cad.UpdateCadMatrix: positioning=" + ps);
             using (new Log.ScopedIndent())
             {
-                if (positionings != null)
+                if (positionings != null && positionings.Count > 0)
                 {
                     Transform_d PositioningT = FindPositioningTransform(ps);
                     Transform_d m = new Transform_d(PositioningT);
