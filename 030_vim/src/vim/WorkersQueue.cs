@@ -183,7 +183,7 @@ namespace vim
             {
                 // update returning false, or throwing, means the work is finished. It becomes
                 // Ready and end runs once.
-                if (!current.update())
+                if (!current.update() && current != null)
                 {
                     current.state = Worker.State.Ready;
                     var w = current;
