@@ -155,8 +155,7 @@ namespace vim {
                         {
                             case 0: throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                             // If the wire type does not match, the break leaves the inner switch
-                            // and the outer continue moves on to the next key without consuming
-                            // this field's payload.
+                            // and this field's payload is skipped before moving on to the next key.
                             case 16: if (key.WireType != SilentOrbit.ProtocolBuffers.Wire.LengthDelimited) break;
                                 instance.stamp_abbr = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                                 continue;
@@ -181,6 +180,7 @@ namespace vim {
                                 SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                                 continue;
                         }
+                        SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
                 }
             }
@@ -296,6 +296,7 @@ namespace vim {
                                 SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                                 continue;
                         }
+                        SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
                 }
             }
@@ -406,6 +407,7 @@ namespace vim {
                                 SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                                 continue;
                         }
+                        SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
                 }
             }
