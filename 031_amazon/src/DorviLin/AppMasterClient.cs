@@ -99,7 +99,7 @@ namespace DorviLin
 		/// </summary>
 		public void webShareOnlineRequestState(System.Action answer)
 		{
-			appShare.rpc.request("rpcRequestOnlineState", null, (RPC.Result res, byte[] data) =>
+			appShare?.rpc.request("rpcRequestOnlineState", null, (RPC.Result res, byte[] data) =>
 			{
 				vim.MainThreadActions.Add(() =>
 				{
