@@ -353,8 +353,8 @@ namespace DorviLin
         /// </summary>
         public void RequestSync(ralveto.Project project, ralveto.ProjectReference projectReference, int revision, Action<ralveto.Project, amazon.lib.ResultInfo, bool> answer, ralveto.ProgressAsyncInterface progress, bool alreadyLocked = false, bool checkPermissions = true)
         {
-            // This stays null when alreadyLocked is true. on_lock then does nothing and no answer
-            // is ever sent.
+            // This stays null when alreadyLocked is true. on_lock then runs under the caller's
+            // lock and releases nothing itself.
             ralveto.ProgressAsyncInterface lockProgress = null;
             ralveto.ProgressAsyncInterface wrapProgress = new ralveto.ProgressAsync((prs) =>
             {
@@ -395,7 +395,7 @@ namespace DorviLin
 
                 try
                 {
-                    if (lockProgress != null)
+                    if (lockProgress != null || alreadyLocked)
                     {
                         amazon.lib.Log.Write("BEGIN LOCK SyncV4");
 
@@ -859,8 +859,22 @@ namespace DorviLin
                 }
 
                 amazon.lib.Log.Write("Finalize export to Excel");
-                // The finalize reply's RPC status is not checked before it is deserialized.
+                // The finalize reply's RPC status and data are checked before it is deserialized.
                 var _response = await uploader.rpc.requestAsync("RpcRequest_Export_FinalizeExport");
+                if (_response.status != RPC.Result.OK)
+                {
+                    var msg = $"DorviLin finalize rpc.error {_response.status}";
+                    answer(new amazon.lib.ResultInfo(amazon.lib.Result.ErrorMysql, msg));
+                    return;
+                }
+
+                if (_response.data == null)
+                {
+                    var msg = $"FinalizeExport returned no data";
+                    answer(new amazon.lib.ResultInfo(amazon.lib.Result.ErrorException, msg));
+                    return;
+                }
+
                 amazon.lib.SimpleResponse args_result = amazon.lib.SimpleResponse.Deserialize(_response.data);
                 amazon.lib.ResultInfo resultInfo = new amazon.lib.ResultInfo(args_result.Result, args_result.ErrorMessage);
                 answer(resultInfo);
