@@ -63,8 +63,7 @@ namespace DorviLin {
 				if (!mapLockHost.TryGetValue(lockHostId, out lockPaths))
 					return -1;
 
-				// Lookups lower-case the folder but rpcActionLockHost stores it as received, so
-				// only folders sent in lower case are found.
+				// Folders are stored and looked up lower-cased, so matching ignores case.
 				folder = folder.ToLowerInvariant();
 				int peer_id;
 				if (!lockPaths.TryGetValue(folder, out peer_id))
@@ -106,6 +105,7 @@ namespace DorviLin {
 			int peer_id = msg.asInt.val;
 			string lockHostId = msg.asStrings.list[0];
 			string folder = msg.asStrings.list[1];
+			string folderKey = folder.ToLowerInvariant();
 
 			lock (mapLockHost)
 			{
@@ -121,18 +121,18 @@ namespace DorviLin {
 
 				if (peer_id >= 0)
 				{
-					if (!lockPaths.ContainsKey(folder))
+					if (!lockPaths.ContainsKey(folderKey))
 					{
-						lockPaths.Add(folder, peer_id);
+						lockPaths.Add(folderKey, peer_id);
 					}
 					else
-						lockPaths[folder] = peer_id;
+						lockPaths[folderKey] = peer_id;
 				}
 				else
 				{
-					if (lockPaths.ContainsKey(folder))
+					if (lockPaths.ContainsKey(folderKey))
 					{
-						lockPaths.Remove(folder);
+						lockPaths.Remove(folderKey);
 					}
 				}
 			}
