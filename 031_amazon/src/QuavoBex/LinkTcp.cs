@@ -164,7 +164,14 @@ namespace QuavoBex
             {
                 byte[] headerBytes = new byte[8];
 
-                int read = _socket.Receive(headerBytes, headerBytes.Length, SocketFlags.None);
+                int read = 0;
+                while (read < headerBytes.Length)
+                {
+                    int n = _socket.Receive(headerBytes, read, headerBytes.Length - read, SocketFlags.None);
+                    if (n == 0)
+                        break;
+                    read += n;
+                }
                 if (read != headerBytes.Length)
                 {
                     opDisconnected();
@@ -288,6 +295,11 @@ namespace QuavoBex
                     isServer = false;
                     opDisconnected();
                 }
+                else if (socket != null)
+                {
+                    isServer = false;
+                    close();
+                }
             }
         }
 
@@ -322,8 +334,14 @@ namespace QuavoBex
                     catch (Exception ex)
                     {
                         Log.Write("{0}", ex.ToString());
-                        isServer = false;
-                        close();
+                        lock (this)
+                        {
+                            // After Stop a new server may already listen; leave it open.
+                            if (socket != ar.AsyncState)
+                                return;
+                            isServer = false;
+                            close();
+                        }
                     }
                 }, socket);
             }
@@ -355,6 +373,11 @@ namespace QuavoBex
                 catch (Exception ex)
                 {
                     Log.Write("{0}", ex.ToString());
+                    lock (this)
+                    {
+                        if (socket == ar.AsyncState)
+                            close();
+                    }
                 }
             }, socket);
         }
