@@ -3118,7 +3118,7 @@ namespace amazon.lib {
                 list => {
                     ResultInfo _res = ResultInfo.Ok;
                     if(list != null) {
-                        res = try_transaction_commit(dbc => {
+                        _res = try_transaction_commit(dbc => {
                             ProjectRev likebranch = dbc.Table<ProjectRev>().Where(row => row.branch_type == ProjectBranchType.VIEWER).FirstOrDefault();
                             foreach(var item in list) {
                                 var rev = item.get();
@@ -3162,7 +3162,7 @@ namespace amazon.lib {
                 list => {
                     ResultInfo _res = ResultInfo.Ok;
                     if(list != null) {
-                        res = try_transaction_commit(dbc => {
+                        _res = try_transaction_commit(dbc => {
                             foreach(var item in list) {
                                 var cnt = item.get(out var location_name, out byte[] location_data);
                                 var ext_rev = dbc.Table<ProjectRev>().Where(row => row.uuid == item.revision_uuid).First();
@@ -3207,7 +3207,7 @@ namespace amazon.lib {
                     if(list != null) {
                         // Documents are linked to local revision ids through the revision uuid, so
                         // revisions must be inserted before this step.
-                        res = try_transaction_commit(dbc => {
+                        _res = try_transaction_commit(dbc => {
                             foreach(var item in list) {
                                 var doc = item.get();
                                 var ext_rev = dbc.Table<ProjectRev>().Where(row => row.uuid == item.revision_uuid).First();
@@ -3247,7 +3247,7 @@ namespace amazon.lib {
                 list => {
                     ResultInfo _res = ResultInfo.Ok;
                     if(list != null) {
-                        res = try_transaction_commit(dbc => {
+                        _res = try_transaction_commit(dbc => {
                             foreach(var item in list) {
                                 var cnt = item.get(out var location_name, out byte[] location_data);
                                 var doc = dbc.Table<ralveto.db.Document>().Where(row => row.uuid == item.document_uuid).First();
@@ -3291,7 +3291,7 @@ namespace amazon.lib {
                 list => {
                     ResultInfo _res = ResultInfo.Ok;
                     if(list != null) {
-                        res = try_transaction_commit(dbc => {
+                        _res = try_transaction_commit(dbc => {
                             foreach(var item in list) {
                                 var doc = item.get();
                                 var ext_doc = dbc.Table<ralveto.db.Document>().Where(row => row.uuid == item.document_uuid).First();
@@ -3333,7 +3333,7 @@ namespace amazon.lib {
                 list => {
                     ResultInfo _res = ResultInfo.Ok;
                     if(list != null) {
-                        res = try_transaction_commit(dbc => {
+                        _res = try_transaction_commit(dbc => {
                             foreach(var item in list) {
                                 var cnt = item.get(out var location_name, out byte[] location_data);
                                 var doc = dbc.Table<ralveto.db.DocumentPart>().Where(row => row.uuid == item.document_part_uuid).First();
@@ -3714,7 +3714,7 @@ namespace amazon.lib {
 
                 // remove oldest files
                 lastGCOpenItems.Sort((f0, f1) => {
-                    var cmp = (f0.last_open - f1.last_open).Ticks; 
+                    var cmp = (f1.last_open - f0.last_open).Ticks; 
                     if(cmp < 0)
                         return -1;
                     else if(cmp == 0)
