@@ -195,9 +195,9 @@ public partial class Forge
 							requestStream.Close();
 						}
 
-						var responseWeb = webRequest.GetResponse();
-						var responseStream = responseWeb.GetResponseStream();
-						var responseStreamReader = new StreamReader(responseStream);
+						using (var responseWeb = webRequest.GetResponse())
+						using (var responseStream = responseWeb.GetResponseStream())
+						using (var responseStreamReader = new StreamReader(responseStream)) {
 						var responseText = responseStreamReader.ReadToEnd();
 
 						var response = (HttpWebResponse)responseWeb;
@@ -209,10 +209,11 @@ public partial class Forge
 						} else {
 							answer(new ResultInfo(Result.UnknowError_Web, response.StatusDescription + ", " + responseText), null);
 						}
+						}
 					} catch (Exception ex) {
 						if (ex is WebException) {
 							var webex = (WebException)ex;
-							// Only UnknownError counts toward RetryLimit. After the 5th retry the
+							// UnknownError and 401 count toward RetryLimit. After the 5th retry the
 							// error falls through to the log and the UnknowError_Web answer below.
 							if (webex.Status == WebExceptionStatus.UnknownError) {
 								retryCounter++;
@@ -228,12 +229,16 @@ public partial class Forge
 							if (webex.Status == WebExceptionStatus.ProtocolError) {
 								var httpResponse = (HttpWebResponse)webex.Response;
 								var httpStatus = httpResponse.StatusCode;
-								// A 401 retries with a freshly fetched token and does not touch
+								httpResponse.Close();
+								// A 401 retries with a freshly fetched token and counts toward
 								// retryCounter. The loop ends once requestToken returns the same
-								// token again and answers InvalidToken.
+								// token again and answers InvalidToken, or after RetryLimit retries.
 								if (httpStatus == HttpStatusCode.Unauthorized) {
-									request(token);
-									return;
+									retryCounter++;
+									if (retryCounter <= RetryLimit) {
+										request(token);
+										return;
+									}
 								}
 							}
 						}
@@ -391,11 +396,9 @@ public partial class Forge
 							vim.MainThreadActions.Add(() => {
 						if (resInfo2.IsOk) {
 							vim.ProjectExternalLinks links = vim.ProjectExternalLinks.Clone (prj.Params.ExternalLinks);
-							// When links existed, they are replaced by a new object holding only
-							// the email, so every other external link is dropped too. When there
-							// were none, null is passed on.
+							// When links existed, only the forge entry is removed, so other
+							// external links are kept. When there were none, null is passed on.
 							if (links!=null) {
-								links = new vim.ProjectExternalLinks() { email=vim.UserInfo.CurrentUserEMail };
 								links.forge = null;
 							}
 							prj.onExternalLinksChanged( links );
