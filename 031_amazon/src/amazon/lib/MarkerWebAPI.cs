@@ -357,6 +357,16 @@ namespace amazon.lib {
                     },
                     Web.PROJECT_ID_TAG, op.projectReference.BucketName, 
                     Web.MARKER_ID_TAG, op.in_marker.guid); 
+            else {
+                procoreOpExecEned();
+                if (answer != null)
+                    vim.MainThreadActions.Add(
+                        () =>
+                        {
+                            answer(op);
+                        }
+                    );
+            }
         }
 
         /// <summary>
@@ -436,13 +446,14 @@ namespace amazon.lib {
                                             string str;
                                             element.TryGetValue("message", out str);
                                             var rinfo = new ResultInfo(r, str);
-                                            // An element that fails without echoing a comment back
-                                            // is taken as a failure of the whole batch, and its
-                                            // result is copied to every slot. An element that does
-                                            // echo data overrides only the matching slot below.
+                                            // A failing element is taken as a failure of the whole
+                                            // batch, and its result is copied to every slot not yet
+                                            // confirmed saved. An element that does echo data
+                                            // overrides only the matching slot below.
                                             if (r != Result.Ok)
                                                 for (int j = 0; j < size; j++)
-                                                    op.results[j] = new SMarkerOperation.Result(rinfo);
+                                                    if (!op.results[j].ResInfo.IsOk)
+                                                        op.results[j] = new SMarkerOperation.Result(rinfo);
 
                                             JsonData jmarker;
                                             if (element.TryGetValue("data", out jmarker))
@@ -1903,9 +1914,11 @@ namespace amazon.lib {
 
         public override void Request_ProjectTeam(ProjectReference projectReference, Action<ResultInfo, ProjectReference, List<Project.TeamUser>> answer)
         {
-            if (!MarkerWebOperationEnabled())
+            if (!MarkerWebOperationEnabled()) {
                 if (answer != null)
                     answer(new ResultInfo(Result.BadNetwork), projectReference, new List<Project.TeamUser>());
+                return;
+            }
             Web.RequestTry(
                 Web.Methods.projectTeam,
                 (ResultInfo resInfo, JsonData data, bool CompletedSynchronously) =>
@@ -1939,9 +1952,11 @@ namespace amazon.lib {
         }
 
         public override void Request_ProjectPermissions(ProjectReference projectReference, Action<ResultInfo, ProjectReference, SPermissions> answer) {
-            if (!MarkerWebOperationEnabled())
+            if (!MarkerWebOperationEnabled()) {
                 if (answer != null)
                     answer(new ResultInfo(Result.BadNetwork), projectReference, null);
+                return;
+            }
             var permissions = new SPermissions();
             // Every one of the 78 operation slots starts as author and assigned allowed and user
             // denied. PermissionsFromJson then overrides whatever the server returns.
@@ -1976,9 +1991,11 @@ namespace amazon.lib {
         }
 
         public override void Request_ProjectTags(ProjectReference projectReference, Action<ResultInfo, ProjectReference, List<string>> answer) {
-            if (!MarkerWebOperationEnabled())
+            if (!MarkerWebOperationEnabled()) {
                 if (answer != null)
                     answer(new ResultInfo(Result.BadNetwork), projectReference, null);
+                return;
+            }
             Web.RequestTry(
                 Web.Methods.projectListMarkerTags,
                 (ResultInfo resInfo, JsonData data, bool CompletedSynchronously) =>
