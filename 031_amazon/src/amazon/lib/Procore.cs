@@ -412,7 +412,6 @@ namespace amazon.lib
                                     vim.ProjectExternalLinks externalLinks = vim.ProjectExternalLinks.Clone(prj.Params.ExternalLinks);
                                     if (null != externalLinks)
                                     {
-                                        externalLinks = new ProjectExternalLinks() { email = vim.UserInfo.CurrentUserEMail };
                                         externalLinks.procore = null;
                                     }
 
@@ -578,6 +577,7 @@ namespace amazon.lib
             // into a local first.
             long? _company_id = company_id; // capture
 
+            int retryCounter = 0;
             Action<string> request = null;
             request = (string prev_token) =>
             {
@@ -618,11 +618,12 @@ namespace amazon.lib
                         if (null != ex)
                         {
                             // Only a 401 triggers a retry, and it reuses this same closure with
-                            // the rejected token. There is no retry counter. The loop stops
-                            // because requestToken fails with ExtServiceTokenFail when the server
+                            // the rejected token. The loop stops after 5 retries, or earlier when
+                            // requestToken fails with ExtServiceTokenFail because the server
                             // hands back the same token again.
                             if (wrap.Error == WebRequestWrapErrorEnum.WebException
-                                    && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized)
+                                    && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized
+                                    && ++retryCounter <= 5)
                             {
                                 Log.Write($"Procore.ReTry : {url} {ms}ms");
                                 request(token1);
@@ -1508,6 +1509,7 @@ namespace amazon.lib
                     catch (System.Exception ex)
                     {
                         Log.Write(ex.ToString());
+                        if (t.IsFaulted) answer(project, new ResultInfo(Result.Fail, ex.Message, ex));
                     }
                 });
             });
@@ -1957,7 +1959,7 @@ namespace amazon.lib
                 var ext_links = project.Params.ExternalLinks;
                 // Nothing to do when the Documents connection is off. That counts as success, not
                 // as an error.
-                if(null == ext_links.procore || !ext_links.procore.EnableDocuments)
+                if(null == ext_links || null == ext_links.procore || !ext_links.procore.EnableDocuments)
                 {
                     doAnswer(new ResultInfo(Result.OK));
                     return task_res;
