@@ -173,11 +173,16 @@ namespace amazon.lib
                         {
                             reference.LocalStoragePath = header.localStorage;
                         }
-                        // When the local storage path check fails, the method returns the project
-                        // without disposing it, even if this call created it.
+                        // When the local storage path check fails, a project this call created is
+                        // disposed and null is returned.
                         ResultInfo resLocal = CheckLocalStoragePath(project);
                         if (!resLocal.IsOk)
                         {
+                            if (projectCreated)
+                            {
+                                project.Dispose();
+                                project = null;
+                            }
                             result = resLocal;
                             return project;
                         }
