@@ -76,6 +76,17 @@ namespace amazon.lib
                     catch (Exception e)
                     {
                         Log.Write("{0}", e.ToString());
+                        if (answer != null && (t.IsFaulted || t.IsCanceled))
+                        {
+                            var errRes = new ResultInfo(Result.Error, null, e);
+                            if (answerInMainThread)
+                                vim.MainThreadActions.Add(() =>
+                                {
+                                    answer(errRes, null);
+                                });
+                            else
+                                answer(errRes, null);
+                        }
                     }
                 });
             });
