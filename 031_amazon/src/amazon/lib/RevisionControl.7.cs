@@ -94,6 +94,7 @@ namespace amazon.lib
                     }
 
                     JsonData mustKeepIDs = new JsonData(); // если был отправлен ответ или запись по данному отчету устарела, то её можно удалять из списка необработанных
+                    mustKeepIDs.SetJsonType(JsonType.Array);
                     StringBuilder sb = new StringBuilder();
                     foreach (JsonData data in jData)
                     {
@@ -718,6 +719,7 @@ namespace amazon.lib
                 // fields keep their old values.
                 if (!other.IsValidCache)
                 {
+                    changed |= CacheRevizion != null;
                     CacheRevizion = null;
                     return changed;
                 }
