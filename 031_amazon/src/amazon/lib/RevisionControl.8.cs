@@ -252,7 +252,9 @@ namespace amazon.lib {
 
                     using(new ralveto.Utils.LogStopwatch("TaskDublicate: convert db")) {
                         // revision -1 is passed through unchanged when no revision is given.
-                        res.resInfo = prjAutocad.CloudToLocal(revision);
+                        if(res.resInfo.IsOk) {
+                            res.resInfo = prjAutocad.CloudToLocal(revision);
+                        }
                     }
 
                     if(res.resInfo.IsOk) {
