@@ -48,6 +48,7 @@ namespace amazon.lib
         private long totalTransfered;
         private int numElements;
         private ScoreCounter.objType category;
+        private float compressRatio = 1.0f;
 
         /// <summary>
         /// Scales transferred bytes to their expanded size, e.g. 1000 bytes at ratio 2.5 count as
@@ -80,6 +81,7 @@ namespace amazon.lib
             this.beginTransfered = this.startTransfered;
             this.startTransfered2 = ToUncompressedSize(startTransfered, compressRatio);
             this.beginTransfered2 = this.startTransfered2;
+            this.compressRatio = compressRatio;
 
             this.totalTransfered = totalTransfered;
             this.numElements = numElements;
@@ -141,8 +143,8 @@ namespace amazon.lib
                 // Once Completed, the full total is used; with nothing transferred the preset size
                 // stands in, so a counter that only knew its size still adds it.
                 var otherTransfered = Completed == true ? totalTransfered : transferred;
-                // When completed the compressed total is used for size2 too, not a scaled value.
-                var otherTransfered2 = Completed == true ? totalTransfered : transferred2;
+                // When completed the total is scaled by the compression ratio for size2.
+                var otherTransfered2 = Completed == true ? ToUncompressedSize(totalTransfered, compressRatio) : transferred2;
                 scoreCounter.Add(otherTransfered > 0 ? otherTransfered - startTransfered : size, otherTransfered2 > 0 ? otherTransfered2 - startTransfered2 : size2, numElements, startTimeMs, category);
             }
         }
@@ -156,7 +158,7 @@ namespace amazon.lib
             if (scoreCounter != null)
             {
                 var otherTransfered = Completed == true ? totalTransfered : transferred;
-                var otherTransfered2 = Completed == true ? totalTransfered : transferred2;
+                var otherTransfered2 = Completed == true ? ToUncompressedSize(totalTransfered, compressRatio) : transferred2;
                 scoreCounter.Add(otherTransfered > 0 ? otherTransfered - startTransfered : size, otherTransfered2 > 0 ? otherTransfered2 - startTransfered2 : size2, numElements, startTimeMs, category);
             }
 
