@@ -154,12 +154,17 @@ namespace amazon.lib
 
     public static byte[] GetStreamBytes(Stream s1)
     {
-      // Seekable streams are read in one call from the current position. Streams without a Length
+      // Seekable streams are read from the current position to the end. Streams without a Length
       // throw NotSupportedException and are copied in 16 KB chunks instead.
       try
       {
-        byte[] buffer = new byte[s1.Length];
-        int num = s1.Read(buffer, 0, (int)s1.Length);
+        byte[] buffer = new byte[s1.Length - s1.Position];
+        int num = 0;
+        int read;
+        while (num < buffer.Length && (read = s1.Read(buffer, num, buffer.Length - num)) > 0)
+          num += read;
+        if (num < buffer.Length)
+          Array.Resize(ref buffer, num);
         return buffer;
       }
       catch (NotSupportedException)
