@@ -33,15 +33,12 @@ namespace amazon.lib
         public WebExceptionStatus webExceptionStatus { get; private set; }
 
         /// <summary>
-        /// Blocks on the event until the completion action is queued. The event is set on the
-        /// worker side before the main thread answer runs, so this call can also be used from the
-        /// main thread without deadlock.
+        /// RequestAsync copies on the calling thread, so this returns once the request has
+        /// completed, and it can also be used from the main thread without deadlock.
         /// </summary>
         public IWebRequestWrap RequestSync()
         {
-            var evt = new System.Threading.AutoResetEvent(false);
-            RequestAsync(_this => evt.Set());
-            evt.WaitOne();
+            RequestAsync(null);
             return this;
         }
 
