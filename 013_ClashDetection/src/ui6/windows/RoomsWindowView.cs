@@ -21,8 +21,8 @@ namespace ui6.windows {
 		public void HandleClick(EntityID entityId) { controller.HandleClick(entityId); }
 		private void Awake() { }
 		private void Start() {
-			// The canvas is fetched in Start. Repaint touches it only while the component is
-			// active and enabled.
+			// The canvas is fetched in Start, or by Repaint if that runs first. Repaint touches
+			// it only while the component is active and enabled.
 			canvas = GetComponent<Canvas>();
 		}
 		public RoomsController Controller => controller;
@@ -51,6 +51,9 @@ namespace ui6.windows {
 				return;
 			}
 			// The canvas tracks IsVisible. Refresh is requested only while visible.
+			if (canvas == null) {
+				canvas = GetComponent<Canvas>();
+			}
 			canvas.enabled = IsVisible;
 			if(!IsVisible) {
 				return;
