@@ -107,4 +107,38 @@ namespace Viewer.Tests
             return a.forward.x * b.forward.x + a.forward.y * b.forward.y + a.forward.z * b.forward.z;
         }
     }
+
+    /// <summary>
+    /// The 360 image view's camera (view360.CameraController, as View360Controller turns it) on the Unity stand-in's player
+    /// loop of the viewer started in this process (StartedViewer).
+    /// </summary>
+    [Collection("StartedViewer")]
+    public class View360NavigationTests
+    {
+        // A camera authored looking 10 degrees down (the engine reads that pitch back as 350): a small sideways turn keeps
+        // the pitch and turns the yaw by the drag.
+        [Fact]
+        public void ASidewaysTurnKeepsTheAuthoredDownwardPitch()
+        {
+            var go = new UnityEngine.GameObject("View360Camera");
+            go.SetActive(false);
+            var camera = go.AddComponent<UnityEngine.Camera>();
+            var controller = go.AddComponent<view360.CameraController>();
+            typeof(view360.CameraController).GetField("camera", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(controller, camera);
+            go.transform.localEulerAngles = new UnityEngine.Vector3(-10, 30, 0);
+            go.SetActive(true);
+            try
+            {
+                StartedViewer.Frames(1);
+                controller.ModifyRotation(new UnityEngine.Vector2(0, 5));
+                var angles = go.transform.localEulerAngles;
+                Assert.Equal(350.0, angles.x, 2);
+                Assert.Equal(35.0, angles.y, 2);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+    }
 }
