@@ -611,8 +611,8 @@ namespace amazon.lib
         return;
       }
 
-      // The 429 counter is shared by all attempts of this call, including attempts made after a
-      // 401 token refresh, so the total number of 429 waits is bounded by RetryLimit.
+      // The retry counter is shared by all attempts of this call, 401 token refreshes and 429
+      // waits alike, so their total is bounded by RetryLimit.
       int retryCounter = 0;
       System.Action<string> request = null;
       request = (prev_token) =>
@@ -655,10 +655,9 @@ namespace amazon.lib
             if (ex != null)
             {
               // A 401 retries with the token that just failed, which forces requestToken to fetch
-              // a new one. This branch has no counter: if the server keeps issuing a new token
-              // that then fails, the retries go on. requestToken stops the loop only when the same
-              // token comes back twice.
-              if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == System.Net.HttpStatusCode.Unauthorized)
+              // a new one. The retries stop at RetryLimit, or earlier when requestToken gets the
+              // same token back twice.
+              if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == System.Net.HttpStatusCode.Unauthorized && retryCounter++ < RetryLimit)
               {
                 Log.Write("Box.ReTry : {0} {1}ms", args.requestString, time_ms);
                 request(token);
@@ -1952,7 +1951,7 @@ namespace amazon.lib
 
     /// <summary>
     /// Runs the offline sync on the thread pool and reports only the final result. answer may run
-    /// on any thread, and exceptions from the task or from answer are only logged.
+    /// on any thread. A failed task is answered with Fail; an exception from answer is only logged.
     /// </summary>
     public static void RequestDownloadFilesMAO(Project project, System.Action<Project, ResultInfo> answer, System.Action<Project, ItemShort, FileVersionShort, ResultInfo, System.Action<bool?>> requestSkip = null, ProgressAsyncInterface progress = null)
     {
@@ -1972,6 +1971,7 @@ namespace amazon.lib
           catch (Exception ex)
           {
             Log.Write("{0}", ex.ToString());
+            if (t.IsFaulted) answer(project, new ResultInfo(Result.Fail, ex.Message, ex));
           }
         });
       });
@@ -2501,10 +2501,9 @@ namespace amazon.lib
           return task_res;
         }
 
-        // ExternalLinks is assumed to be non-null here. A project without links throws before the
-        // check below.
+        // A project without links has no box entry either, so it takes the check below.
         var external_links = project.Params.ExternalLinks;
-        var box = external_links.box;
+        var box = external_links?.box;
         // With no linked folders there is nothing to sync. ResultInfo() is used as the neutral
         // result.
         if (box == null || box.shortcuts == null || box.shortcuts.Count == 0)

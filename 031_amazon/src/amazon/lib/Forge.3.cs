@@ -100,9 +100,9 @@ namespace amazon.lib
 					if (ex != null)
 					{
 						// A 401 means the token was rejected; passing it as prev_token lets
-						// requestToken refresh it, and this retry is not counted against the 429
-						// limit, so only a token source that keeps failing stops the loop.
-						if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized)
+						// requestToken refresh it. This retry counts against the same limit of 5
+						// as the 429 retries, so a token that keeps failing ends the loop too.
+						if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized && this.retryCounter++ < 5)
 						{
 							Log.Write("Forge.ReTry : {0} {1}ms", new object[]
 							{
