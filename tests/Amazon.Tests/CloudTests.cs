@@ -178,6 +178,42 @@ namespace Amazon.Tests
         }
 
         [Fact]
+        public void OfflineDownloadOfAProjectWithoutLinksAnswers()
+        {
+            login();
+            GlobalConfig.WorkingFolder = Path.Combine(dir, "first");
+            Directory.CreateDirectory(GlobalConfig.WorkingFolder);
+            ResultInfo? created = null;
+            ralveto.Project project = null;
+            RevisionControl.Prj4_RequestCreateProject(new RevisionControl.CreateProjectParams { name = "Depot", is_cloud = true }, (res, prj) => { project = prj; created = res; }, false);
+            pump(() => created != null);
+            Assert.Null(project.Params.ExternalLinks);
+
+            ResultInfo? procore = null, box = null;
+            amazon.lib.Procore.RequestDownloadFilesMAO(project, (prj, res) => procore = res);
+            amazon.lib.Box.RequestDownloadFilesMAO(project, (prj, res) => box = res);
+            pump(() => procore != null && box != null);
+            project.Dispose();
+            Assert.True(procore.Value.IsOk, procore.Value.ToString());
+        }
+
+        [Fact]
+        public void FileUrlIsCopiedBySyncRequestWhileNoMainThreadRuns()
+        {
+            Directory.CreateDirectory(dir);
+            var from = Path.Combine(dir, "plan.txt");
+            File.WriteAllText(from, "level 2");
+            var wrap = WebRequestWrapFactory.New("file://" + from);
+            wrap.ResponseFilePath = Path.Combine(dir, "copy.txt");
+
+            // nothing runs the main-thread queue meanwhile, as while the main thread waits here
+            var request = System.Threading.Tasks.Task.Run(() => wrap.RequestSync());
+            Assert.True(request.Wait(10000), "RequestSync never returned");
+            Assert.Equal(WebRequestWrapErrorEnum.None, wrap.Error);
+            Assert.Equal("level 2", File.ReadAllText(wrap.ResponseFilePath));
+        }
+
+        [Fact]
         public void LicenceCheckIsRefused()
         {
             login();
