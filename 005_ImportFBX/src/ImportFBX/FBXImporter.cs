@@ -53,6 +53,7 @@ namespace ImportFBX
         protected override void OnStartup(StartupEventArgs e)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            DispatcherUnhandledException += Dispatcher_UnhandledException;
 
             System.Globalization.CultureInfo customCulture = new System.Globalization.CultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentUICulture = customCulture;

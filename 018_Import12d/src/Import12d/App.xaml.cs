@@ -39,6 +39,7 @@ namespace Import12d
         {
             // The process ends only through Shutdown via DoExit, never by closing windows.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            DispatcherUnhandledException += Dispatcher_UnhandledException;
 
             // en-US makes the number parsing in Mesh read '.' as the decimal separator whatever
             // the system locale.
