@@ -94,10 +94,10 @@ namespace RevitToBeldelin
                             foreach (var element in parameterFilteredElements)
                                 filteredElementIds.Add(element.Id);
 
+                        i++;
                     }
-                    // i counts every child, including skipped ones. So if the first child is not a
-                    // parameter filter, the next child is intersected with an empty set.
-                    i++;
+                    // i counts only parameter filter children, so a skipped child is never taken
+                    // as the first child.
                 }
             }
 
@@ -158,17 +158,17 @@ namespace RevitToBeldelin
             IList<Element> filteredElements = new List<Element>();
             IList<ElementId> parameterIdList = new List<ElementId>();
 
-            // The collector is materialised once and reused for every rule.
+            // The collector is materialised once; each rule then narrows the elements.
             var elementsForFilter = filteredElementCollector.ToElements();
             foreach (var param in elementParameterFilter.GetRules())
             {
-                // Each rule is checked against its own parameter only. Only the last rule's result
-                // is returned.
+                // Each rule is checked against its own parameter only, and its result is passed
+                // on to the next rule. The last rule's result is returned.
                 parameterIdList = new List<ElementId> { param.GetRuleParameter() };
                 if (param is FilterStringRule)
-                    filteredElements = ApplyStringRuleToCollection(elementsForFilter, param as FilterStringRule, parameterIdList);
+                    elementsForFilter = filteredElements = ApplyStringRuleToCollection(elementsForFilter, param as FilterStringRule, parameterIdList);
                 else if (param is FilterValueRule)
-                    filteredElements = ApplyValueRuleToCollection(elementsForFilter, param as FilterValueRule, parameterIdList);
+                    elementsForFilter = filteredElements = ApplyValueRuleToCollection(elementsForFilter, param as FilterValueRule, parameterIdList);
             }
             return filteredElements;
         }
