@@ -151,6 +151,19 @@ END-ISO-10303-21;
         }
 
         [Fact]
+        public void StoreyWithoutElevationStillLocatesItsElements()
+        {
+            // The storey's optional Elevation left unset.
+            var path = File("noelevation.ifc", Model.Replace(".ELEMENT.,3000.);", ".ELEMENT.,$);"));
+            var result = vizIFC_Loader.LoadIfc(Args("ifc_noelevation"), path, Progress());
+            Assert.True(result.IsOk, result.ToString());
+
+            var props = Properties("ifc_noelevation", ".scene");
+            var wall = props.Values.Single(p => (string)p["Item/Name"] == "Wall A");
+            Assert.Equal("Level 1", wall["Location/Building storey"]);
+        }
+
+        [Fact]
         public void MissingFileFails()
         {
             var result = vizIFC_Loader.LoadIfc(Args("ifc_missing"), Path.Combine(workingFolder, "none.ifc"), Progress());

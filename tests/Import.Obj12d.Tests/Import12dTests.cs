@@ -83,5 +83,17 @@ namespace Import.Obj12d.Tests
             var positioning = Assert.Single(vim.Positionings.Deserialize((byte[])cad[1]["Evvirel/Evvirel Positioning"]).list);
             Assert.Equal("Origin", positioning.Name);
         }
+
+        [Fact]
+        public void EmptyElementOfAModelIsSkipped()
+        {
+            // The model carries an empty description beside its name and its primitive.
+            var path = File("empty.12dxml", Model12d.Replace("<name>Site</name>", "<name>Site</name>\n    <description></description>"));
+            var result = Loader12d.Load12d(Args("tin_empty"), path, Progress());
+
+            Assert.True(result.IsOk, result.ToString());
+            var props = Properties("tin_empty", ".scene");
+            Assert.Equal(new[] { "Site", "Pad", "trimesh_3d", "Kerb", "string_super" }, props.Values.Select(p => p["Item/Name"]));
+        }
     }
 }

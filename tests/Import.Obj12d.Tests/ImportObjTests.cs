@@ -58,6 +58,38 @@ namespace Import.Obj12d.Tests
         }
 
         [Fact]
+        public void QuadsWithTheirOwnTextureIndicesKeepAllFaces()
+        {
+            // Two quads sharing an edge, each mapping the whole texture: six positions, four
+            // texture coordinates, a corner's texture index other than its position index.
+            var obj = File("tiles.obj",
+                "v 0 0 0\nv 1 0 0\nv 2 0 0\nv 0 1 0\nv 1 1 0\nv 2 1 0\n" +
+                "vt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\n" +
+                "f 1/1 2/2 5/3 4/4\nf 2/1 3/2 6/3 5/4\n");
+
+            var result = ImportOBJ.LoadOBJ(Args("obj_tiles"), obj, Progress());
+
+            Assert.True(result.IsOk, result.ToString());
+            Scene("obj_tiles", out var meshes);
+            Assert.Equal(4, Assert.Single(meshes).surfaces.Sum(s => s.face_count));
+        }
+
+        [Fact]
+        public void RelativeIndicesCountBackFromTheLastPosition()
+        {
+            // A quad and a triangle, each naming the positions read just before it, -1 the last.
+            var obj = File("relative.obj",
+                "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf -4 -3 -2 -1\n" +
+                "v 2 0 0\nv 3 0 0\nv 2 1 0\nf -3 -2 -1\n");
+
+            var result = ImportOBJ.LoadOBJ(Args("obj_relative"), obj, Progress());
+
+            Assert.True(result.IsOk, result.ToString());
+            Scene("obj_relative", out var meshes);
+            Assert.Equal(3, Assert.Single(meshes).surfaces.Sum(s => s.face_count));
+        }
+
+        [Fact]
         public void LasPointCloudBecomesAScanNode()
         {
             // A LAS 1.2 header: 1,000 points from (10, 20, 0) to (30, 60, 4).
