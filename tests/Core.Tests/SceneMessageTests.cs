@@ -114,5 +114,29 @@ namespace Core.Tests
             var ms = new MemoryStream(new byte[] { 4, 82, 4, 16, 7, 16, 8 });
             Assert.Throws<InvalidOperationException>(() => SceneDef.DeserializeLengthDelimited(ms));
         }
+
+        [Fact]
+        public void SceneKeepsItsSortedTrees()
+        {
+            var scene = new SceneDef
+            {
+                sorted_tree_obects = new List<SortedTreeObjectsDef>
+                {
+                    new SortedTreeObjectsDef { tree_type = SortedTreeObjectsDef.TreeType.LEVEL_CATEGORY_FAMILY_OBJECT, colliders_count = 12, all_nodes_count = 20, root_node_index = 3 },
+                    new SortedTreeObjectsDef { colliders_count = 5, storage = new StorageDef { blob_index = 1, offset = 64, lenght = 32 } }
+                },
+                semanticTypes = new List<string> { "Walls" }
+            };
+
+            var back = SceneDef.Deserialize(SceneDef.SerializeToBytes(scene));
+
+            Assert.Equal(2, back.sorted_tree_obects.Count);
+            Assert.Equal(SortedTreeObjectsDef.TreeType.LEVEL_CATEGORY_FAMILY_OBJECT, back.sorted_tree_obects[0].tree_type);
+            Assert.Equal(12, back.sorted_tree_obects[0].colliders_count);
+            Assert.Equal(3, back.sorted_tree_obects[0].root_node_index);
+            Assert.Equal(5, back.sorted_tree_obects[1].colliders_count);
+            Assert.Equal(32, back.sorted_tree_obects[1].storage.lenght);
+            Assert.Equal(new[] { "Walls" }, back.semanticTypes);
+        }
     }
 }

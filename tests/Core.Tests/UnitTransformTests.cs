@@ -23,5 +23,14 @@ namespace Core.Tests
             Assert.Equal(100, p.x, 6);
             Assert.Equal(1, System.Math.Abs(p.y), 6);
         }
+
+        [Fact]
+        public void ModelWithAnEmptyPositioningListHasNoCadMatrix()
+        {
+            var ut = UnitTransform.DefaultValue;
+            ut.positionings = new System.Collections.Generic.List<Positioning>();
+
+            Assert.Null(ut.GetCadMatrix());
+        }
     }
 }
