@@ -187,6 +187,7 @@ namespace vim {
 			public void SyncList(Action<ResultInfo> answer, bool detach=false)
 			{
 				if (THIS.projectReference == null) {
+					doSyncListEvent(new ResultInfo(Result.WrongParameters), answer) ;
 
 				} else
 				if (syncList_execute) {

@@ -643,6 +643,8 @@ namespace vim
 								SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
 								continue;
 						}
+						// A known field with an unexpected wire type is skipped the same way.
+						SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
 					continue;
 				}
 			}
