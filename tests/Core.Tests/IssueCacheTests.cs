@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using amazon.lib;
 using ralveto;
 using vim;
@@ -95,6 +96,34 @@ namespace Core.Tests
             api.CloseProject();
             Assert.True(api.OpenProject(project.GetProjectReference(), project).IsOk);
             Assert.Equal("after rebuild", api.GetLoaded(marker.GUID).Title);
+        }
+
+        [Fact]
+        public void SyncListAsyncWithNoProjectOpenAnswers()
+        {
+            var sync = Marker.api.SyncListAsync(CancellationToken.None);
+            Assert.True(sync.Wait(5000), "no answer");
+            Assert.False(sync.Result.IsOk);
+        }
+
+        [Fact]
+        public void ImportNwExchangeAddsEachSetOnceAtItsLevel()
+        {
+            var project = NewProject("exchange");
+            var api = Marker.api;
+            Assert.True(api.OpenProject(project.GetProjectReference(), project).IsOk);
+            const string findspec = "<findspec disjoint=\"0\"><conditions><condition test=\"contains\" flags=\"10\">"
+                + "<category><name internal=\"Item\">Item</name></category><property><name internal=\"Name\">Name</name></property>"
+                + "<value><data type=\"wstring\">Wall</data></value></condition></conditions></findspec>";
+            // A folder with a set, an empty folder, then a set at the top level.
+            string file = Path.Combine(workingFolder, "sets.xml");
+            File.WriteAllText(file, "<exchange><selectionsets><viewfolder name=\"Walls\"><selectionset name=\"Tall\">" + findspec
+                + "</selectionset></viewfolder><viewfolder name=\"Empty\"/><selectionset name=\"Doors\">" + findspec + "</selectionset></selectionsets></exchange>");
+
+            var imported = api.SearchSets.ImportNwExchange(new[] { file }).Result;
+            Assert.Equal(new[] { "Walls", "Empty", "Doors", "Tall" }, imported.Select(s => s.name));
+            api.SearchSets.GetAllLoaded(out var all);
+            Assert.Equal(4, all.Count);
         }
     }
 }
