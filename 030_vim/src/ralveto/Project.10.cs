@@ -455,7 +455,7 @@ namespace ralveto {
               if (doc.type == DocumentType.cad && i.type == DocumentContentType.path) {
                 var item = dbc.Table<ImportLocal>().FirstOrDefault(row => row.document_id == i.document_id);
                 if (item != null) {
-                  dbc.Delete<ImportLocal>(item);
+                  dbc.Delete(item);
                 }
               }
             }

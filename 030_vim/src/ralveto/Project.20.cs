@@ -477,9 +477,9 @@ namespace ralveto
 
 			override public bool UpdateLocation(int indx, ItemLocation location)
 			{
-				// Accepts index 2 even when the track has only two items; the list indexer then
-				// throws.
-				if (indx < 0 || indx > 2)
+				// Indices past the track's items give false too, so a track with only two items
+				// refuses index 2.
+				if (indx < 0 || indx > 2 || indx >= this.location.items.Count)
 					return false;
 				this.location.items[indx] = location;
 				return project.try_transaction_commit((dbc) =>

@@ -194,6 +194,7 @@ namespace ralveto.db {
                 || (type == ValueType.Point2D)
                 || (type == ValueType.Point3D)
                 || (type == ValueType.Binary)
+                || (type == ValueType.Image)
                 || (type == ValueType.SceneNode)
             ) {
                     return true;
