@@ -63,6 +63,45 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void AnImportRevisionSeesTheViewerBranchWhicheverRevisionIsCurrent()
+        {
+            using (var prj = Project.OpenOrCreate(Path.Combine(dir, "branches" + Project.Extension)))
+            {
+                Assert.True(prj.Prj4_CreateViewerRevision());
+                int viewerRevId = prj.currentProjectRev.id;
+                string folderUuid = prj.AddFolder(new List<string> { "Views" }).external_uuid;
+                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, true));
+                var importRev = prj.currentProjectRev;
+                Assert.NotNull(prj.GetFolder(folderUuid, importRev));
+
+                prj.Prj4_SelectRevisonById(viewerRevId);
+                Assert.NotNull(prj.GetFolder(folderUuid, importRev));
+            }
+        }
+
+        [Fact]
+        public void AFailedMoveOfAnImportKeepsTheImportFilesNotYetMoved()
+        {
+            using (var prj = Project.OpenOrCreate(Path.Combine(dir, "move" + Project.Extension)))
+            {
+                Assert.True(prj.Prj4_CreateViewerRevision());
+                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, true));
+                int importRevId = prj.currentProjectRev.id;
+                // The import's settings name a watermark, which is stored before the settings.
+                string mark = Path.Combine(dir, "mark.png");
+                File.WriteAllText(mark, "mark");
+                Assert.True(prj.Prj4_UpdateEditorSceneSettingsJson(LitJson.JsonMapper.ToObject("{\"settings\":{\"watermarkEnabled\":true,\"watermarkPath\":\"" + mark + "\"}}")));
+                string watermarkFile = prj.GetContent(ContentType.e_watermark).FullLocalPathByIndex(0);
+                string settingsFile = prj.GetContent(ContentType.e_settings).FullLocalPathByIndex(0);
+                Assert.True(File.Exists(settingsFile));
+                File.Delete(watermarkFile);
+
+                Assert.False(prj.MoveImportToViewer(new vim.MoveImportToViewerArgs { import_revision_id = importRevId }).IsOk);
+                Assert.True(File.Exists(settingsFile));
+            }
+        }
+
+        [Fact]
         public void UnknownFormatIsRefusedByOpenAndStartedAfreshByOpenOrCreate()
         {
             string path = Path.Combine(dir, "old" + Project.Extension);

@@ -129,6 +129,13 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void AttributeIsFoundWithoutItsCategoryInternalName()
+        {
+            var found = Search.getAttribs(dbc, new Attrib { category_display_name = "Item", name = "Name", display_name = "Name" }, (int)AttribBase.FlagsEnum.IgnoreCategoryInternalName);
+            Assert.Equal("Item", Assert.Single(found).category_name);
+        }
+
+        [Fact]
         public void HierarchyStepsFollowTheNestedSetTree()
         {
             // "Prune below" keeps only the topmost matches: the category, not its walls.
