@@ -54,6 +54,8 @@ namespace Evvirel
 
                 using (var stream = executingAssembly.GetManifestResourceStream(assemblyResourceName))
                 {
+                    if (stream == null)
+                        return null;
                     var assemblyData = new byte[stream.Length];
                     // A single Read is relied on to fill the whole buffer from the manifest
                     // stream.

@@ -65,6 +65,8 @@ namespace Evvirel
 
 				using(Stream stream = assembly.GetManifestResourceStream(resourceName))
 				{
+					if(stream == null)
+						return null;
 					byte[] assemblyData = new byte[stream.Length];
 					// A single Read is assumed to fill the whole buffer.
 					stream.Read(assemblyData, 0, assemblyData.Length);

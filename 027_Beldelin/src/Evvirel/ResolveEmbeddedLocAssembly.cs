@@ -59,6 +59,8 @@ namespace Evvirel
 
                 using (var inputStream = thisAssembly.GetManifestResourceStream(resourceName))
                 {
+                    if (inputStream == null)
+                        return null;
                     var buf = new byte[inputStream.Length];
                     // A single Read is assumed to fill the whole buffer.
                     inputStream.Read(buf, 0, buf.Length);
