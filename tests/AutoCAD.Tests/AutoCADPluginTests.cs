@@ -144,6 +144,48 @@ namespace AutoCAD.Tests
             }
         }
         [Fact]
+        public void ArcsAndCirclesAreDrawnWhereTheyAre()
+        {
+            // an arc from 315 degrees round through 0 to 135 (the half above the line x = -y through its centre) and a circle of no thickness
+            var db = new Autodesk.AutoCAD.DatabaseServices.Database(true, false);
+            using (var t = db.TransactionManager.StartTransaction())
+            {
+                var blocks = (Autodesk.AutoCAD.DatabaseServices.BlockTable)t.GetObject(db.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                var modelSpace = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)t.GetObject(blocks[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
+                modelSpace.AppendEntity(new Autodesk.AutoCAD.DatabaseServices.Arc(Point3d.Origin, Vector3d.ZAxis, 1000, 1.75 * System.Math.PI, 0.75 * System.Math.PI));
+                modelSpace.AppendEntity(new Autodesk.AutoCAD.DatabaseServices.Circle(new Point3d(3000, 0, 0), Vector3d.ZAxis, 500));
+                t.Commit();
+            }
+            var docs = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+            var doc = docs.Add(new Autodesk.AutoCAD.ApplicationServices.Document(Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, "Curves.dwg"), db));
+            ExportedProject.Create("curves", out int revisionId, out int documentId);
+            var args = new vim.ExportArgs { project_folder_name = "curves", project_revision_id = revisionId, document_cad_id = documentId, export_params = new vim.ExportParams { model3d = true, lines = true } };
+            try { Assert.Equal(0, vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args))).res); }
+            finally
+            {
+                doc.CloseAndDiscard();
+                docs.MdiActiveDocument = host.Doc;
+            }
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                branchFolder = prj.CurrentBranchFolderPath();
+            }
+            var sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
+            ExportedProject.ReadScene(sceneFile, out var meshes);
+            var bounds = meshes.Select(m => Bounds(sceneFile, m)).ToList();
+            Assert.Equal(2, bounds.Count);
+            // the arc as a thin tube, reaching its radius in x and y
+            var arc = Assert.Single(bounds, b => b[3] < 2000);
+            Assert.True(arc[3] > 900 && arc[4] > 900, string.Join(", ", arc));
+            // the circle as a band, a tenth of its radius high
+            var circle = Assert.Single(bounds, b => b[0] >= 2000);
+            Assert.True(System.Math.Abs(circle[5] - circle[2] - 50) < 1e-3, string.Join(", ", circle));
+        }
+
+        [Fact]
         public void VerticalsAreExportedArchitecturePropertySetsPlant3dPartSizesCivil3dPartDataAndSurfaceElevations()
         {
             // AutoCAD Architecture (its roaming folder names it) with a drawing of a wall holding a property set, a Plant 3D pipe, a Civil 3D pipe and surface

@@ -377,6 +377,65 @@ namespace Tekla.Tests
             Assert.Equal("[A.1]", sheet.guid);
         }
 
+        // A column whose profile gives no solid is drawn as two crossed ribbons along its axis, 20 mm wide.
+        [Fact]
+        public void AColumnWithoutASolidIsDrawnAsCrossedRibbons()
+        {
+            var post = new Beam(new Point(9000, 0, 0), new Point(9000, 0, 3000)) { Name = "POST", Class = "3", AssemblyNumber = new NumberingSeries("P", 1) };
+            post.Profile.ProfileString = "HEA300";
+            post.Insert();
+
+            var meshes = ExportSelected(post, "tekla_ribbons", out var sceneFile);
+            // the ribbons span the column's height and reach out in X and Y
+            var extent = Extent(sceneFile, Assert.Single(meshes, m => m.surfaces.Sum(s => s.face_count) == 8));
+            Assert.True(extent[0] > 0 && extent[1] > 0 && extent[2] > 0, string.Join(", ", extent));
+        }
+
+        // A bar without a solid is drawn as a square prism of its diameter around each leg, here one running diagonally in plan.
+        [Fact]
+        public void ADiagonalBarIsDrawnAsAPrismOfItsDiameter()
+        {
+            var bar = new Reinforcement { Diameter = 16 };
+            bar.Polygon.Add(new Point(0, 0, 500));
+            bar.Polygon.Add(new Point(1000, 1000, 500));
+            bar.Insert();
+
+            var meshes = ExportSelected(bar, "tekla_bar", out var sceneFile);
+            var extent = Extent(sceneFile, Assert.Single(meshes));
+            Assert.True(extent[2] > 0, string.Join(", ", extent));
+        }
+
+        // The meshes of an export of the selection, here one object (the stand-in's view box finds no object without a solid).
+        List<vimexp.MeshDesc> ExportSelected(ModelObject obj, string folderName, out string sceneFile)
+        {
+            new Tekla.Structures.Model.UI.ModelObjectSelector().Select(new ArrayList { obj });
+            var args = Args(folderName);
+            args.only_selected = true;
+            var answer = Export(args);
+            Assert.True(answer.res == 0, answer.error_message);
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
+            {
+                prj.Prj4_SelectRevisonById(args.project_revision_id);
+                branchFolder = prj.CurrentBranchFolderPath();
+            }
+            sceneFile = Directory.GetFiles(branchFolder, "*.vimexp", SearchOption.AllDirectories).Single();
+            ExportedProject.ReadScene(sceneFile, out var meshes);
+            return meshes;
+        }
+
+        // A mesh's size along x, y and z, from its positions, stored after its indexes at its storage offset.
+        static float[] Extent(string sceneFile, vimexp.MeshDesc mesh)
+        {
+            using (var reader = new BinaryReader(File.OpenRead(sceneFile)))
+            {
+                reader.BaseStream.Seek(mesh.storage.offset, SeekOrigin.Begin);
+                reader.ReadBytes(reader.ReadInt32() * 4);
+                var p = Enumerable.Range(0, reader.ReadInt32()).Select(i => reader.ReadSingle()).ToArray();
+                return Enumerable.Range(0, 3).Select(a => p.Where((v, i) => i % 3 == a).Max() - p.Where((v, i) => i % 3 == a).Min()).ToArray();
+            }
+        }
+
         class EntityValue
         {
             public int Key { get; set; }
