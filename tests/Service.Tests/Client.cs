@@ -50,7 +50,9 @@ namespace Service.Tests
                 }
             }) { IsBackground = true }.Start();
             Web.CheckConnectStart(true);
-            master = type == AppType.Viewer ? new AppViewerMaster(name, hwnd) : new AppMasterClient(new AppConfig { type = type, custom_id = name });
+            master = type == AppType.Viewer ? new AppViewerMaster(name, hwnd)
+                : type == AppType.Bentley ? new AppCadMasterClient(new AppConfig { type = type, custom_id = name })
+                : new AppMasterClient(new AppConfig { type = type, custom_id = name });
             ServiceClient.Singleton.Init(master, AppViewerMaster.newAppMirror);
             ServiceClient.Singleton.Begin(10, false);
             wait(() => ServiceClient.Singleton.IsConnected);
@@ -72,6 +74,19 @@ namespace Service.Tests
         }
 
         public void Disconnect() => ServiceClient.Singleton.End();
+
+        /// <summary>
+        /// A CAD client (started as Bentley) asks for a preview of a document and then waits for
+        /// the previews (CmdRequestPreview, CmdWaitPreview); true when the wait was answered.
+        /// </summary>
+        public bool WaitPreview(string document, int seconds)
+        {
+            var cad = (AppCadMasterClient)master;
+            cad.CmdRequestPreview(document);
+            var answered = new ManualResetEvent(false);
+            cad.CmdWaitPreview(() => answered.Set());
+            return answered.WaitOne(TimeSpan.FromSeconds(seconds));
+        }
 
         /// <summary>
         /// The peers this client knows, with their app types (peer id → type).

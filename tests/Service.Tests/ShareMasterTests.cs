@@ -98,5 +98,15 @@ namespace Service.Tests
             Assert.Equal(-1, gui.LaunchCad(Path.Combine(service.Dir, "missing.exe"), "x", 30));
             gui.Disconnect();
         }
+
+        [Fact]
+        public void APreviewWaitIsAnsweredWhenNoPreviewGeneratorCanBeStarted()
+        {
+            // No service GUI is registered here, so the service answers the request for a preview
+            // generator with no peer; the CAD's wait for its previews still ends.
+            var cad = Client.Start("preview-cad", AppType.Bentley, service.Dir);
+            Assert.True(cad.WaitPreview(Path.Combine(service.Dir, "plan.dgn"), 20));
+            cad.Disconnect();
+        }
     }
 }
