@@ -508,6 +508,24 @@ public sealed partial class SceneBuilder
     public delegate bool NodeOverlapFunc(int subPart, int triangleIndex);
     public delegate void NodeOverlapCallback(int subPart, int triangleIndex);
 
+    /// <summary>
+    /// Calls nodeFunc for the leaf's triangle and, for an ex leaf, for each extra triangle held in
+    /// the slot after it. A false return from nodeFunc stops at once and is returned.
+    /// </summary>
+    public bool visitLeafTriangles(int nodeIndex, object context, NodeOverlapContextFunc nodeFunc)
+    {
+      int part, tri, ex;
+      m_quantizedContiguousNodes[nodeIndex].getInfo(out part, out tri, out ex);
+      if (!nodeFunc.Invoke(context, part, tri))
+        return false;
+      for (int i = 0; i < ex; i++)
+      {
+        if (!nodeFunc.Invoke(context, part, m_quantizedContiguousNodes[nodeIndex + 1].getExTriangleIndex(i)))
+          return false;
+      }
+      return true;
+    }
+
     public struct RayAabb
     {
       /// <summary>
@@ -709,22 +727,8 @@ public sealed partial class SceneBuilder
         if (node.isLeafNode())
         {
           // A false return from nodeFunc stops the whole walk.
-          if (item.priority < 0 || testAABB(item))
-          {
-            int part, tri, ex;
-            node.getInfo(out part, out tri, out ex);
-            if (!nodeFunc.Invoke(null, part, tri))
-              return false;
-            if (ex > 0)
-            {
-              Node exNode = bvh.m_quantizedContiguousNodes[nodeIndex + 1];
-              for (int i = 0; i < ex; i++)
-              {
-                if (!nodeFunc.Invoke(null, part, exNode.getExTriangleIndex(i)))
-                  return false;
-              }
-            }
-          }
+          if ((item.priority < 0 || testAABB(item)) && !bvh.visitLeafTriangles(nodeIndex, null, nodeFunc))
+            return false;
           return true;
         }
         else
@@ -862,15 +866,8 @@ public sealed partial class SceneBuilder
                 stack.Enqueue(item);
               return true;
             }
-            int part, tri, ex;
-            node.getInfo(out part, out tri, out ex);
-            if (!nodeFunc.Invoke(context, part, tri))
+            if (!bvh.visitLeafTriangles(nodeIndex, context, nodeFunc))
               return false;
-            for (int i = 0; i < ex; i++)
-            {
-              if (!nodeFunc.Invoke(context, part, bvh.m_quantizedContiguousNodes[nodeIndex + 1].getExTriangleIndex(i)))
-                return false;
-            }
             if (!stackLocal.IsEmpty)
             {
               if (stackLocal.peeked)
