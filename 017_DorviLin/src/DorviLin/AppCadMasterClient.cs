@@ -1431,6 +1431,26 @@ namespace DorviLin
         }
 
         /// <summary>
+        /// Runs a switchback on the dispatcher and answers with its response, or with null when it
+        /// throws. The busy flag is cleared only where it was set.
+        /// </summary>
+        private void AnswerSwitchback(Func<Switchback.PlainResponse> run, bool setBusy, Action<byte[]> answer)
+        {
+            byte[] bytes = null;
+            try
+            {
+                bytes = Switchback.PlainResponse.SerializeToBytes(run());
+            }
+            catch (Exception e)
+            {
+                SLog.Write(e.ToString());
+            }
+            if (setBusy)
+                clearRpcActive();
+            answer(bytes);
+        }
+
+        /// <summary>
         /// A cancellable exporter first cancels any switchback in progress and is not held to the
         /// busy flag. Exporters that cannot cancel share the busy flag with exports, so one of them
         /// at a time. The response is sent after the dispatcher runs From3d, and the busy flag is
@@ -1449,20 +1469,7 @@ namespace DorviLin
 
             Switchback.From3d_Request request = Switchback.From3d_Request.Deserialize(data);
             AppInstance?.dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                byte[] bytes = null;
-                try
-                {
-                    bytes = Switchback.PlainResponse.SerializeToBytes(sb.From3d(request));
-                }
-                catch (Exception e)
-                {
-                    SLog.Write(e.ToString());
-                }
-                if (swCancel == null)
-                    clearRpcActive();
-                answer(bytes);
-            }));
+                AnswerSwitchback(() => sb.From3d(request), swCancel == null, answer)));
         }
 
         public void RpcRequest_Switchback_FromIssue(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -1479,20 +1486,7 @@ namespace DorviLin
             // The FromIssue request uses the From3d request format.
             Switchback.From3d_Request request = Switchback.From3d_Request.Deserialize(data);
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                byte[] bytes = null;
-                try
-                {
-                    bytes = Switchback.PlainResponse.SerializeToBytes(sb.FromIssue(request));
-                }
-                catch (Exception e)
-                {
-                    SLog.Write(e.ToString());
-                }
-                if (swCancel == null)
-                    clearRpcActive();
-                answer(bytes);
-            }));
+                AnswerSwitchback(() => sb.FromIssue(request), swCancel == null, answer)));
         }
 
         public void RpcRequest_Switchback_FromClash(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -1508,20 +1502,7 @@ namespace DorviLin
 
             Switchback.FromClash_Request request = Switchback.FromClash_Request.Deserialize(data);
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                byte[] bytes = null;
-                try
-                {
-                    bytes = Switchback.PlainResponse.SerializeToBytes(sb.FromClash(request));
-                }
-                catch (Exception e)
-                {
-                    SLog.Write(e.ToString());
-                }
-                if (swCancel == null)
-                    clearRpcActive();
-                answer(bytes);
-            }));
+                AnswerSwitchback(() => sb.FromClash(request), swCancel == null, answer)));
         }
 
         public void RpcRequest_Switchback_From2d(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -1537,20 +1518,7 @@ namespace DorviLin
 
             Switchback.From2d_Request request = Switchback.From2d_Request.Deserialize(data);
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                byte[] bytes = null;
-                try
-                {
-                    bytes = Switchback.PlainResponse.SerializeToBytes(sb.From2d(request));
-                }
-                catch (Exception e)
-                {
-                    SLog.Write(e.ToString());
-                }
-                if (swCancel == null)
-                    clearRpcActive();
-                answer(bytes);
-            }));
+                AnswerSwitchback(() => sb.From2d(request), swCancel == null, answer)));
         }
 
         /// <summary>

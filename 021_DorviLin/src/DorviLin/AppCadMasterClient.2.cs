@@ -267,6 +267,25 @@ namespace DorviLin
                 answer(null);
         }
 
+        /// <summary>
+        /// Runs a switchback on the dispatcher and answers with its response, or with null when it
+        /// throws. The busy flag is cleared only on the path that set it.
+        /// </summary>
+        private void AnswerSwitchback(string name, Func<PlainResponse> run, bool setBusy, Action<byte[]> answer)
+        {
+            byte[] bytes = null;
+            try
+            {
+                bytes = PlainResponse.SerializeToBytes(run());
+            }
+            catch (Exception ex)
+            {
+                Log.WriteError(name, ex);
+            }
+            if (setBusy) clearRpcActive();
+            answer(bytes);
+        }
+
         public void RpcRequest_Switchback_From3d(AppCommon from, byte[] data, Action<byte[]> answer)
         {
             // A new switchback cancels the one in progress. Cancellable hosts skip the busy check;
@@ -290,20 +309,7 @@ namespace DorviLin
             }
 
             AppInstance?.dispatcher?.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
-            {
-                byte[] bytes = null;
-                try
-                {
-                    bytes = PlainResponse.SerializeToBytes(supporter.From3d(req));
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteError("From3d", ex);
-                }
-                // The busy flag is cleared only on the path that set it.
-                if (cancellSupporter == null) clearRpcActive();
-                answer(bytes);
-            }));
+                AnswerSwitchback("From3d", () => supporter.From3d(req), cancellSupporter == null, answer)));
         }
 
         public void RpcRequest_Switchback_FromIssue(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -317,19 +323,7 @@ namespace DorviLin
             var req = From3d_Request.Deserialize(data);
 
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
-            {
-                byte[] bytes = null;
-                try
-                {
-                    bytes = PlainResponse.SerializeToBytes(supporter.FromIssue(req));
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteError("FromIssue", ex);
-                }
-                if (cancellSupporter == null) clearRpcActive();
-                answer(bytes);
-            }));
+                AnswerSwitchback("FromIssue", () => supporter.FromIssue(req), cancellSupporter == null, answer)));
         }
 
         public void RpcRequest_Switchback_FromClash(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -342,19 +336,7 @@ namespace DorviLin
             var req = FromClash_Request.Deserialize(data);
 
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
-            {
-                byte[] bytes = null;
-                try
-                {
-                    bytes = PlainResponse.SerializeToBytes(supporter.FromClash(req));
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteError("FromClash", ex);
-                }
-                if (cancellSupporter == null) clearRpcActive();
-                answer(bytes);
-            }));
+                AnswerSwitchback("FromClash", () => supporter.FromClash(req), cancellSupporter == null, answer)));
         }
 
         public void RpcRequest_Switchback_From2d(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -367,19 +349,7 @@ namespace DorviLin
             var req = From2d_Request.Deserialize(data);
 
             AppInstance.dispatcher?.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
-            {
-                byte[] bytes = null;
-                try
-                {
-                    bytes = PlainResponse.SerializeToBytes(supporter.From2d(req));
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteError("From2d", ex);
-                }
-                if (cancellSupporter == null) clearRpcActive();
-                answer(bytes);
-            }));
+                AnswerSwitchback("From2d", () => supporter.From2d(req), cancellSupporter == null, answer)));
         }
 
         /// <summary>
