@@ -176,6 +176,15 @@ namespace MellaLor
                 Log.WriteOnce("During AddTextureCoordinate exception occurred: {0}", e.ToString());
             }
         }
+        // OBJ indices count from 1, and a negative one counts back from the end of what has been read.
+        static int ToListIndex(int index, int count) { return index < 0 ? count + index : index - 1; }
+        // Takes back what a face line that failed part way had already added.
+        void TrimTo(int posCount, int uvCount, int indCount)
+        {
+            Positions.RemoveRange(posCount, Positions.Count - posCount);
+            UV0.RemoveRange(uvCount, UV0.Count - uvCount);
+            Indexes.RemoveRange(indCount, Indexes.Count - indCount);
+        }
         public void AddIndexes_t(string [] words, bool hasDelimiter)
         {
             int posStart = Positions.Count, uvStart = UV0.Count, indStart = Indexes.Count;
@@ -192,12 +201,12 @@ namespace MellaLor
                         splits = words[i].Split('/');
                         if (int.TryParse(splits[0], out index))
                         {
-                            index = index < 0 ? cache_Positions.Count + index : index - 1;
+                            index = ToListIndex(index, cache_Positions.Count);
                             var pos = cache_Positions[index];
                             eles.Add(index, new vim.Vector3d() { x = (double)pos.x, y = (double)pos.y, z = (double)pos.z });
                             int uvIndex;
                             if (splits.Length > 1 && int.TryParse(splits[1], out uvIndex))
-                                eles_uv[index] = uvIndex < 0 ? cache_UVS.Count + uvIndex : uvIndex - 1;
+                                eles_uv[index] = ToListIndex(uvIndex, cache_UVS.Count);
                         }
                     }
                     if (eles.Count > 0)
@@ -230,7 +239,7 @@ namespace MellaLor
                         {
                             if (int.TryParse(splits[0], out index))
                             {
-                                index = index < 0 ? cache_Positions.Count + index : index - 1;
+                                index = ToListIndex(index, cache_Positions.Count);
                                 base.AddPoint(cache_Positions[index], true);
                                 Indexes.Add((uint)Indexes.Count);
                             }
@@ -238,10 +247,10 @@ namespace MellaLor
                         else if (splits.Length == 2)
                         {
                             int.TryParse(splits[0], out index);
-                            index = index < 0 ? cache_Positions.Count + index : index - 1;
+                            index = ToListIndex(index, cache_Positions.Count);
                             base.AddPoint(cache_Positions[index], true);
                             int.TryParse(splits[1], out index);
-                            index = index < 0 ? cache_UVS.Count + index : index - 1;
+                            index = ToListIndex(index, cache_UVS.Count);
                             if (cache_Normals.Count <= 0)
                             {
                                 UV0.Add(cache_UVS[index].x);
@@ -254,13 +263,13 @@ namespace MellaLor
                             if (!string.IsNullOrEmpty(splits[0]))
                             {
                                 int.TryParse(splits[0], out index);
-                                index = index < 0 ? cache_Positions.Count + index : index - 1;
+                                index = ToListIndex(index, cache_Positions.Count);
                                 base.AddPoint(cache_Positions[index], true);
                             }
                             if (!string.IsNullOrEmpty(splits[1]))
                             {
                                 int.TryParse(splits[1], out index);
-                                index = index < 0 ? cache_UVS.Count + index : index - 1;
+                                index = ToListIndex(index, cache_UVS.Count);
                                 UV0.Add(cache_UVS[index].x);
                                 UV0.Add(cache_UVS[index].y);
                             }
@@ -278,9 +287,7 @@ namespace MellaLor
             }
             catch (Exception e)
             {
-                while (Positions.Count > posStart) Positions.RemoveAt(Positions.Count - 1);
-                while (UV0.Count > uvStart) UV0.RemoveAt(UV0.Count - 1);
-                while (Indexes.Count > indStart) Indexes.RemoveAt(Indexes.Count - 1);
+                TrimTo(posStart, uvStart, indStart);
                 Log.WriteOnce("parse index in mesh is faild, exception {0}", e.ToString());
             }
         }
@@ -298,7 +305,7 @@ namespace MellaLor
                     {
                         if (int.TryParse(splits[0], out index))
                         {
-                            index = index < 0 ? cache_Positions.Count + index : index - 1;
+                            index = ToListIndex(index, cache_Positions.Count);
                             base.AddPoint(cache_Positions[index], true);
                             indCout++;
                             Indexes.Add((uint)Indexes.Count);
@@ -362,9 +369,7 @@ namespace MellaLor
             }
             catch (Exception e)
             {
-                while (Positions.Count > posStart) Positions.RemoveAt(Positions.Count - 1);
-                while (UV0.Count > uvStart) UV0.RemoveAt(UV0.Count - 1);
-                while (Indexes.Count > indStart) Indexes.RemoveAt(Indexes.Count - 1);
+                TrimTo(posStart, uvStart, indStart);
                 Log.WriteOnce("parse index in mesh is faild, exception {0}", e.ToString());
             }
         }
