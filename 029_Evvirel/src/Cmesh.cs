@@ -317,10 +317,12 @@ namespace Evvirel
                 var lineTo = new List<vimexp.Vector3d>();
                 if (arrayOfVertex.Length > 1)
                 {
-                    for (int i = 0; i < arrayOfVertex.Length - 1; i++)
+                    // A closed polyline also gets the segment from its last vertex back to the first.
+                    int segments = line3d.Closed ? arrayOfVertex.Length : arrayOfVertex.Length - 1;
+                    for (int i = 0; i < segments; i++)
                     {
                         var from = Export.m_transaction.GetObject(arrayOfVertex[i], OpenMode.ForRead) as PolylineVertex3d;
-                        var to = Export.m_transaction.GetObject(arrayOfVertex[i + 1], OpenMode.ForRead) as PolylineVertex3d;
+                        var to = Export.m_transaction.GetObject(arrayOfVertex[(i + 1) % arrayOfVertex.Length], OpenMode.ForRead) as PolylineVertex3d;
                         // A vertex that does not open as PolylineVertex3d drops both segments that
                         // touch it.
                         if (from == null || to == null)
@@ -330,18 +332,6 @@ namespace Evvirel
                         var p3d2 = transform * to.Position;
                         lineFrom.Add(new vimexp.Vector3d(p3d1.X, p3d1.Y, p3d1.Z));
                         lineTo.Add(new vimexp.Vector3d(p3d2.X, p3d2.Y, p3d2.Z));
-                    }
-                    if (line3d.Closed)
-                    {
-                        var last = Export.m_transaction.GetObject(arrayOfVertex[arrayOfVertex.Length - 1], OpenMode.ForRead) as PolylineVertex3d;
-                        var first = Export.m_transaction.GetObject(arrayOfVertex[0], OpenMode.ForRead) as PolylineVertex3d;
-                        if (last != null && first != null)
-                        {
-                            var pLast = transform * last.Position;
-                            var pFirst = transform * first.Position;
-                            lineFrom.Add(new vimexp.Vector3d(pLast.X, pLast.Y, pLast.Z));
-                            lineTo.Add(new vimexp.Vector3d(pFirst.X, pFirst.Y, pFirst.Z));
-                        }
                     }
                     this.AddPlolyline(lineFrom, lineTo, linethickness);
                 }
