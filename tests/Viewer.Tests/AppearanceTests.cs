@@ -14,7 +14,7 @@ using Search = ralveto.Project.Props5.Search;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Views (issue 21): an appearance profile colours the walls of a project the export core made by their property
+    /// Views: an appearance profile colours the walls of a project the export core made by their property
     /// values. In-process in the viewer started in this process (StartedViewer): the project opened as at start
     /// (ProjectOpener.Open, its 3D scene loaded), the rules made in the appearance profiler (AppearanceProfilerController)
     /// and applied by its Apply, the colours read back from the scene parts' objects (the tree model's ColorsSetAsync).

@@ -11,7 +11,7 @@ using Search = ralveto.Project.Props5.Search;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Clash detection's run (issue 21), in-process on the viewer started in this process (StartedViewer). A clash test is
+    /// Clash detection's run, in-process on the viewer started in this process (StartedViewer). A clash test is
     /// made, run and synced only for a cloud project with the licence's clash add-on (ClashTests: the clashes API refuses
     /// a project made here, and the cloud stand-in grants no licence), so the test starts behind it, at the scene's run
     /// as ClashesTestResult.Run calls it (SceneBuilder.Instance.TreeModel.RunClashesTestAsync with the test's

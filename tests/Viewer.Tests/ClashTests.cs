@@ -12,7 +12,7 @@ using SetRef = ralveto.Project.Props5.Search.SetRef;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Clash detection (issue 21) through the viewer's own classes, in-process: the clashes API the clash tests
+    /// Clash detection through the viewer's own classes, in-process: the clashes API the clash tests
     /// window works on, the results panel's rows when one clash of a group is ignored, a clash made into an
     /// issue's clash item, and the ignore rules as a test keeps them for the scene's run.
     /// </summary>

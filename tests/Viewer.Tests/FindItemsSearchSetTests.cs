@@ -8,7 +8,7 @@ using Search = ralveto.Project.Props5.Search;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// A search set made in the find-items window (issue 21), in-process on the viewer started in this process, from the
+    /// A search set made in the find-items window, in-process on the viewer started in this process, from the
     /// point where the start stops: `click nextButton; click findItemsToggleBtn` opens the window (FindItemsTests), but
     /// its condition list (CustomHeightListBuilder.Refresh) makes a row's view only where the row's height reaches into
     /// the list's view, and the add-condition row's height is a number of its prefab (AddTokenView.height, read before any

@@ -8,7 +8,7 @@ using Search = ralveto.Project.Props5.Search;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Find items (issue 21) through its own presenter on the started viewer: FindItems.Manager over the find-items
+    /// Find items through its own presenter on the started viewer: FindItems.Manager over the find-items
     /// window, opened as the 3D panels' toggle opens it (Panels3D.SetVisbileActive: the presenter's state VISIBLE_ACTIVE).
     /// From the start (`click findItemsToggleBtn` after the navigation mode) the window opens the same way, but its
     /// condition rows are missing art: see the notes (jart2.md).

@@ -16,7 +16,7 @@ using Xunit;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Collaboration and integrations (issue 21): the Forge, Procore and Box screens in the viewer started in this process
+    /// Collaboration and integrations: the Forge, Procore and Box screens in the viewer started in this process
     /// (StartedViewer), signed in against the cloud stand-in of this process, which also stands in for the services' APIs
     /// (the settings BELDELIN_BOX_URL, BELDELIN_FORGE_URL, BELDELIN_PROCORE_URL point the viewer at it). A service's
     /// sign-in opens a browser at the cloud's sign-in page: the test opens that page as the user's browser would, and

@@ -16,7 +16,7 @@ using UserInfo = vim.UserInfo;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// The viewer's output (issue 21): a video track exported to a movie file and a screenshot, through the viewer's
+    /// The viewer's output: a video track exported to a movie file and a screenshot, through the viewer's
     /// own classes in-process on the Unity stand-in's player loop; and camera sharing in the live session. The
     /// stand-in's camera renders nothing, so the pixels are blank; the files are the viewer's. On the viewer started in
     /// this process (StartedViewer: one Unity stand-in per process).

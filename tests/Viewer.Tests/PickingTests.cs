@@ -10,7 +10,7 @@ using Xunit;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Picking in the 3D view (issue 21), in-process on the viewer started in this process (StartedViewer), on the export
+    /// Picking in the 3D view, in-process on the viewer started in this process (StartedViewer), on the export
     /// core's project whose scene holds the walls' geometry as the scene processor converts it (ViewerProject.Create with
     /// geometry: each wall an object with its box's triangles, the objects' bounding-volume tree), opened as
     /// Platform.OpenPassedProject opens it, the camera in front of the walls. A click in the 3D view casts the camera's ray

@@ -11,7 +11,7 @@ using PropertyCondition = ralveto.Project.Props5.Search.PropertyCondition;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Search and properties (issue 21) through the viewer's own classes, on a project the export core made
+    /// Search and properties through the viewer's own classes, on a project the export core made
     /// (ViewerProject). The project is opened as ProjectOpener opens it for the scene: the revision, the user
     /// properties, then SceneBuilder.Open (the tree model
     /// over the model's properties). The walls' own properties lie in the scene part, whose properties the tree model

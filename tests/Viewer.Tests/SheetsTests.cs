@@ -12,7 +12,7 @@ using Xunit;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Sheets (issue 21) through the viewer's own classes in the viewer started in this process (StartedViewer):
+    /// Sheets through the viewer's own classes in the viewer started in this process (StartedViewer):
     /// a PDF imported by SheetsImport into a project that is loaded (behind the sign-in, done against the cloud
     /// stand-in: change operations need a signed-in user), a measurement on it after the calibration dialog's custom
     /// scale, the sheets exported by SheetExportToPDFHandler. PDF files answer the file dialogs (the PCNativeDialogs

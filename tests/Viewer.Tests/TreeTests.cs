@@ -13,7 +13,7 @@ using PropsData = PropsHelper.PropertyData;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// The 3D scene's jobs that need no picked geometry (issue 21), in-process on the viewer started in this process
+    /// The 3D scene's jobs that need no picked geometry, in-process on the viewer started in this process
     /// (StartedViewer), on the export core's project opened as Platform.OpenPassedProject opens it (OpenTests): the
     /// objects tree (V50.ObjectsTree) driven as its rows' buttons drive it (the expand arrow, a click, a Ctrl-click, a
     /// right-click and its context menu, the empty area, the show-all button), the properties of the selected wall

@@ -10,7 +10,7 @@ using Xunit;
 namespace Viewer.Tests
 {
     /// <summary>
-    /// Views and measuring (issue 21): the 3D ruler's label, the section cuts handed to the renderer, viewpoints.
+    /// Views and measuring: the 3D ruler's label, the section cuts handed to the renderer, viewpoints.
     /// In-process through the viewer's own classes in the viewer started in this process (StartedViewer).
     /// </summary>
     [Collection("StartedViewer")]
