@@ -1,5 +1,5 @@
 // New in the build: the members of vim.Vector3 that its callers use beyond the shared file
-// 002_vimexp/src/vimexp/Vector3.cs (compiled into vim).
+// 002_vimexp/src/vim/Vector3.cs (compiled into vim).
 using System;
 
 namespace vim
