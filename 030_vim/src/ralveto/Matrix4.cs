@@ -1,4 +1,4 @@
-// New in the build: written from its callers (UnitTransform, Vim.2.cs BuildTransform, Transform_d.ToMatrix4 and the exporters; laid out as Matrix4f).
+// New in the build: written from its callers (UnitTransform, VimedTreeNode.cs CoordinateSystem.BuildTransform, Transform_d.ToMatrix4 and the exporters; laid out as Matrix4f).
 using System;
 
 namespace ralveto

@@ -1,4 +1,4 @@
-// New in the build: the hash of v4 projects, written from its callers (Vim.2.cs, 031 ClouderProject).
+// New in the build: the hash of v4 projects, written from its callers (VimedTreeNode.cs, 031 ClouderProject).
 // The code does not hold its own algorithm, so it uses the xxHash64 of Hash.
 namespace vim
 {

@@ -1037,7 +1037,7 @@ namespace vim
             // identifiers, the local Version, and only the accepted fields with their timestamps.
             return changed ? delta_smarker : null;
 
-            // The comparisons and the conflict record are aie, aif, aig and aih (Marker.4.cs); je
+            // The comparisons and the conflict record are aie, aif, aig and aih (Marker.PlaneAndCamera.cs); je
             // carries gt, lt and eq between them and these locals.
             void checkTimestamp(DateTime _new, DateTime _prev, out bool _gt, out bool _lt, out bool _eq)
             {

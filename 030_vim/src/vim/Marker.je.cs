@@ -3,7 +3,7 @@ using System;
 namespace vim {
 public partial class Marker {
 	/// <summary>
-	/// State shared by aie, aif, aig and aih (Marker.4.cs): the current time the new timestamps
+	/// State shared by aie, aif, aig and aih (Marker.PlaneAndCamera.cs): the current time the new timestamps
 	/// are clamped to, the comparison result, and where a save conflict is recorded.
 	/// </summary>
 	private struct je {

@@ -1,5 +1,5 @@
 // New in the build: written from its caller (the viewer's VisualTabModelImpl keeps the project's level in the
-// mixed settings as this message, base64), beside SGridModels and SZonesModel in vim.3.cs.
+// mixed settings as this message, base64), beside SGridModels and SZonesModel in SGridModels.cs.
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 using sPermanentLinkIdNamed = Evvirel.Clashes.SPermanentLinkIdNamed;
