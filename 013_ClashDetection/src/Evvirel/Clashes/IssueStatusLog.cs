@@ -1,4 +1,4 @@
-// New in the build: written from its callers (ClashesAPI.ClashesTestResult.2: the issue-status checks set
+// New in the build: written from its callers (ClashesAPI.ClashesTestResult.ChangeIssues: the issue-status checks set
 // changed; the lost-issues pass carries its progress in it and flushes when changed), and that pass's step for one
 // lost issue (the sync preview counts such issues among those to close).
 namespace Evvirel.Clashes

@@ -1,4 +1,4 @@
-// New in the build: written from its callers (ClashesAPI.10's `foreach (var (id, x) in dict)` loops).
+// New in the build: written from its callers (ClashesAPI.ClashesTestResult.DoTest's `foreach (var (id, x) in dict)` loops).
 using System.Collections.Generic;
 
 namespace Evvirel.Clashes

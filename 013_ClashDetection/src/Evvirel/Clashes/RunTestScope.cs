@@ -1,7 +1,7 @@
-// New in the build: written from its callers (ClashesAPI.9's RunTestOperation fills the scope of one test run:
+// New in the build: written from its callers (ClashesAPI.ClashesTestResult.RunAndGroup's RunTestOperation fills the scope of one test run:
 // the metadata context it prepared, and the stored clashes keyed as the run identifies a found pair).
 // xqs takes each pair the scene's clash test finds, xqt tidies the result after the test; both follow the
-// detection step of ClashesAPI.10's DoTestAsync (its pair accumulator and the cleanup after detection).
+// detection step of ClashesAPI.ClashesTestResult.DoTest's DoTestAsync (its pair accumulator and the cleanup after detection).
 using System;
 using System.Collections.Generic;
 using System.Threading;
