@@ -1,5 +1,5 @@
 // New in the build: the scheduler's members that AppShareGUIMaster_markers.cs (its start and end),
-// NightWindow and AppShareGUIMaster.3.cs call and no file declares: the pass over the local projects
+// NightWindow and AppShareGUIMaster.BrowserProtocol.cs call and no file declares: the pass over the local projects
 // that runs the due night exports one after another and answers the service the next wake-up.
 using System;
 using System.Collections.Generic;

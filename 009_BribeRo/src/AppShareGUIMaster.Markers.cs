@@ -1,4 +1,4 @@
-// New in the build: the issue save that AppShareGUIMaster.10.cs calls, handed on to the
+// New in the build: the issue save that AppShareGUIMaster.UpdateProject.cs calls, handed on to the
 // generation that the service serves: the issue save of AppShareGUIMaster_markers.cs (the
 // project's issues through the local issue cache, handed to the viewer that holds the project
 // lock). The core-peer save of AppShareGUIMaster.cs (saveMarkers with the CAD) stays beside it.

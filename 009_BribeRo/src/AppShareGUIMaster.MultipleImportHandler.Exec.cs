@@ -1,6 +1,6 @@
 // New in the build: the multi-import state machine, written from its callers (MultiImport in
-// AppShareGUIMaster.11.cs, the DirectImport stages of ImportTask and ExportRegularOrNight) and from
-// the steps of MultipleImportHandler (.8, .9), on the pattern of MultipleScheduleHandler.Exec.
+// AppShareGUIMaster.MultiImport.cs, the DirectImport stages of ImportTask and ExportRegularOrNight) and from
+// the steps of MultipleImportHandler (its .Export and .SelectScene pieces), on the pattern of MultipleScheduleHandler.Exec.
 using amazon.lib;
 using DorviLin;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // New in the build: what the link wizard's "open the switchback scene" (AppShareGUIMaster.ExportLink.cs)
-// and the Navisworks case of AppShareGUIMaster.2.cs call.
+// and the Navisworks case of AppShareGUIMaster.CadLinksAndClashes.cs call.
 using System;
 using System.Collections.Generic;
 using System.IO;

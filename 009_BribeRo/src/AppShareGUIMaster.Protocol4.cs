@@ -1,8 +1,8 @@
 // New in the build: written from their callers in AppShareGUIMaster.cs (loadMarkers/saveMarkers with the CAD,
-// doExportClashes, tryUpdate), .7.cs and .8.cs (doLaunchSceneProcessor): the issue and clash sync through a core
+// doExportClashes, tryUpdate), .ExportMarkersOrClashes.cs and .MultipleImportHandler.Export.cs (doLaunchSceneProcessor): the issue and clash sync through a core
 // peer and the editor task of an older generation. The requests go to the peer through the RPC layer as the
 // callers write them; no part of the product answers them (the service serves the twins in
-// AppShareGUIMaster_markers.cs, .10.cs and ImportTask, which the callers use).
+// AppShareGUIMaster_markers.cs, .UpdateProject.cs and ImportTask, which the callers use).
 using System;
 using System.Collections.Generic;
 using System.Threading;

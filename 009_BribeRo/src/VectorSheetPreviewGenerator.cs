@@ -1,5 +1,5 @@
 // Stand-in (a renderer is not rebuilt; see the README's "Stand-ins"): the sheet preview generator that
-// AppShareGUIMaster.3.cs drives for a CAD's sheet previews (rpcMakePreview, rpcConvertToPdfAndMakePreview,
+// AppShareGUIMaster.BrowserProtocol.cs drives for a CAD's sheet previews (rpcMakePreview, rpcConvertToPdfAndMakePreview,
 // rpcCancelPreview, rpcWaitPreview, rpcClosePreview). Its queue, cancel and wait are real; a job does no
 // drawing: a preview request logs that no renderer is present, a PDF conversion copies the given PDF into the
 // output folder as <sheet>.pdf.

@@ -1,4 +1,4 @@
-// New in the build: written from its caller (009 AppShareGUIMaster.10.cs, project.Data?.sync_clashes_options).
+// New in the build: written from its caller (009 AppShareGUIMaster.UpdateProject.cs, project.Data?.sync_clashes_options).
 namespace ralveto
 {
     public partial class Project

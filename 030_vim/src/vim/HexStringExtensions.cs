@@ -1,4 +1,4 @@
-// New in the build: written from its caller (009 AppShareGUIMaster.2.cs, a project folder name read as its hex id).
+// New in the build: written from its caller (009 AppShareGUIMaster.CadLinksAndClashes.cs, a project folder name read as its hex id).
 using System.Globalization;
 
 namespace vim

@@ -1,4 +1,4 @@
-// New in the build: written from its caller (009 AppShareGUIMaster.10.cs, Opt.value(x, () => default)).
+// New in the build: written from its caller (009 AppShareGUIMaster.UpdateProject.cs, Opt.value(x, () => default)).
 using System;
 
 namespace vim

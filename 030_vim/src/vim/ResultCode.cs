@@ -1,4 +1,4 @@
-// New in the build: written from its caller (009 AppShareGUIMaster.2.cs, SMarkerApi.result == ResultCode.OK).
+// New in the build: written from its caller (009 AppShareGUIMaster.CadLinksAndClashes.cs, SMarkerApi.result == ResultCode.OK).
 namespace vim
 {
     /// <summary>Values of SMarkerApi.result.</summary>

@@ -1,4 +1,4 @@
-// New in the build: written from its caller (009 AppShareGUIMaster.7.cs, the editor task of an older generation):
+// New in the build: written from its caller (009 AppShareGUIMaster.ExportMarkersOrClashes.cs, the editor task of an older generation):
 // the names of the tasks the share app is asked to run for the viewer's editor.
 namespace vim.ViewerRpc
 {
