@@ -1,4 +1,4 @@
-// New in the build: written from its callers (the narrow phase of SceneBuilder.17, SceneBuilderClashAPI and SceneBuilderClashes):
+// New in the build: written from its callers (the narrow phase of SceneBuilder.ClashNarrowPhase, SceneBuilderClashAPI and SceneBuilderClashes):
 // the ClashNarrowPhaseItem members that hand the test's parameters, transforms and mesh or point data to the native
 // ClashDetect library and read its contacts back, through the ClashDetectNarrowPhaseItem* functions of SceneBuilder.cs.
 // The argument records below are the layouts that library reads (sequential, 4-byte packed).

@@ -1,4 +1,4 @@
-// New in the build: written from its callers (the clash narrow phase's double-precision transforms in SceneBuilder.17 and SceneBuilderClashAPI).
+// New in the build: written from its callers (the clash narrow phase's double-precision transforms in SceneBuilder.ClashNarrowPhase and SceneBuilderClashAPI).
 using UnityEngine;
 
 namespace ralveto
