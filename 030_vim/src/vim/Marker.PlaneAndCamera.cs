@@ -216,27 +216,27 @@ public partial class Marker {
 	/// time ahead of the current time counts as the current time. Exactly one of eq, gt and lt ends
 	/// up true.
 	/// </summary>
-	private void aie(DateTime _new, DateTime _prev, ref je a) {
-		var nowTy = _new;
-		if (nowTy > a.t_cur)
-			nowTy = a.t_cur;
+	private void compareTimestamp(DateTime _new, DateTime _prev, ref TimestampComparison a) {
+		var clampedNew = _new;
+		if (clampedNew > a.t_cur)
+			clampedNew = a.t_cur;
 
-		a.eq = nowTy == _prev;
-		a.gt = nowTy > _prev;
-		a.lt = nowTy < _prev;
+		a.eq = clampedNew == _prev;
+		a.gt = clampedNew > _prev;
+		a.lt = clampedNew < _prev;
 	}
 
 	/// <summary>
-	/// Same as aie, except that a clamped time equal to both _prev and a.t_cur also sets gt. For
-	/// example, with _new and _prev both at t_cur, eq and gt are both true.
+	/// Same as compareTimestamp, except that a clamped time equal to both _prev and a.t_cur also sets
+	/// gt. For example, with _new and _prev both at t_cur, eq and gt are both true.
 	/// </summary>
-	private void aif(DateTime _new, DateTime _prev, ref je a) {
-		var nowTy = _new;
-		if (nowTy > a.t_cur) nowTy = a.t_cur;
+	private void compareTimestampOnly(DateTime _new, DateTime _prev, ref TimestampComparison a) {
+		var clampedNew = _new;
+		if (clampedNew > a.t_cur) clampedNew = a.t_cur;
 
-		a.eq = nowTy == _prev;
-		a.gt = nowTy > _prev || a.eq && nowTy == a.t_cur;
-		a.lt = nowTy < _prev;
+		a.eq = clampedNew == _prev;
+		a.gt = clampedNew > _prev || a.eq && clampedNew == a.t_cur;
+		a.lt = clampedNew < _prev;
 	}
 
 	/// <summary>
@@ -244,7 +244,7 @@ public partial class Marker {
 	/// the timestamps were equal, gt is forced to true and true is returned, so an unchanged time
 	/// with a changed value still counts as newer.
 	/// </summary>
-	private bool aig(bool equals, ref je a) {
+	private bool compareChange(bool equals, ref TimestampComparison a) {
 		if (equals) {
 			a.lt = a.gt = false;
 			return false;
@@ -265,7 +265,7 @@ public partial class Marker {
 	/// time was older than the stored one, and BehindMe otherwise. The whole marker is snapshotted
 	/// through create().
 	/// </summary>
-	private void aih(Field field, ref je a) {
+	private void recordSaveConflict(Field field, ref TimestampComparison a) {
 		var info = new ResultInfo(a.lt ? Result.Save_LCV_Behind : Result.Save_LCV_BehindMe, null, null);
 
 		a.cache.ErrorsAdd(new SMarkerOperation() {

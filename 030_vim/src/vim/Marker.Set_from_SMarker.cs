@@ -1037,34 +1037,35 @@ namespace vim
             // identifiers, the local Version, and only the accepted fields with their timestamps.
             return changed ? delta_smarker : null;
 
-            // The comparisons and the conflict record are aie, aif, aig and aih (Marker.PlaneAndCamera.cs); je
+            // The comparisons and the conflict record are compareTimestamp, compareTimestampOnly,
+            // compareChange and recordSaveConflict (Marker.PlaneAndCamera.cs); TimestampComparison
             // carries gt, lt and eq between them and these locals.
             void checkTimestamp(DateTime _new, DateTime _prev, out bool _gt, out bool _lt, out bool _eq)
             {
-                var a = new je { t_cur = t_cur };
-                aie(_new, _prev, ref a);
+                var a = new TimestampComparison { t_cur = t_cur };
+                compareTimestamp(_new, _prev, ref a);
                 _gt = a.gt; _lt = a.lt; _eq = a.eq;
             }
 
             void checkTimestampOnly(DateTime _new, DateTime _prev, out bool _gt, out bool _lt, out bool _eq)
             {
-                var a = new je { t_cur = t_cur };
-                aif(_new, _prev, ref a);
+                var a = new TimestampComparison { t_cur = t_cur };
+                compareTimestampOnly(_new, _prev, ref a);
                 _gt = a.gt; _lt = a.lt; _eq = a.eq;
             }
 
             bool checkChange(bool equals, bool _eq)
             {
-                var a = new je { gt = gt, lt = lt, eq = _eq };
-                bool res = aig(equals, ref a);
+                var a = new TimestampComparison { gt = gt, lt = lt, eq = _eq };
+                bool res = compareChange(equals, ref a);
                 gt = a.gt; lt = a.lt;
                 return res;
             }
 
             void showDebugInfo(Field field, bool _eq)
             {
-                var a = new je { lt = lt, eq = _eq, cache = cache, projectReference = projectReference, src = src };
-                aih(field, ref a);
+                var a = new TimestampComparison { lt = lt, eq = _eq, cache = cache, projectReference = projectReference, src = src };
+                recordSaveConflict(field, ref a);
             }
         }
     }
