@@ -1,4 +1,4 @@
-// New in the build: written from its callers (ralveto/Project.14.cs BCF component ids; 002 vPos_component).
+// New in the build: written from its callers (ralveto/Project.DBConnection.Entities.cs BCF component ids; 002 vPos_component).
 using System;
 
 namespace Ifc

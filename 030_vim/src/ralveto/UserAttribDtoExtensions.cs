@@ -1,4 +1,4 @@
-// New in the build: written from its callers (Project.ExportUserPropertiesToLocalFiles / ImportUserPropertiesFromLocalFiles in project.7.cs).
+// New in the build: written from its callers (Project.ExportUserPropertiesToLocalFiles / ImportUserPropertiesFromLocalFiles in Project.RevisionSlicesAndTracks.cs).
 using System.Collections.Generic;
 using System.Linq;
 using ralveto.db;

@@ -1,4 +1,4 @@
-// New in the build: written from its callers (vim.scenedef levels, ralveto.db.LevelGridData, Project.8.cs; 013, 017).
+// New in the build: written from its callers (vim.scenedef levels, ralveto.db.LevelGridData, Project.TransactionsAndScene.cs; 013, 017).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// New in the build: written from its callers (the obsolete Props5 members in Project.21.cs).
+// New in the build: written from its callers (the obsolete Props5 members in Project.Sheet4AndViewerScene.cs).
 namespace vim
 {
     /// <summary>

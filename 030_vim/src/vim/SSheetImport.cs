@@ -1,4 +1,4 @@
-// New in the build: written from its callers (ralveto Project.24.cs sheet import from CAD; vim.SSheetsImport).
+// New in the build: written from its callers (ralveto Project.EnumsAndHelpers.cs sheet import from CAD; vim.SSheetsImport).
 namespace vim
 {
 	/// <summary>

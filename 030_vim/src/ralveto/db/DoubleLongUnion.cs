@@ -1,4 +1,4 @@
-// New in the build: written from its callers (Project.13/16/DB5 and DBConnection value readers).
+// New in the build: written from its callers (Project.DBConnection.AttribValues.cs, Project.DBConnection.UserValues.cs, Project.DB5.cs and DBConnection value readers).
 using System.Runtime.InteropServices;
 
 namespace ralveto.db
