@@ -23,10 +23,10 @@ namespace vim
   {
     public partial class Cache
     {
-      internal sealed partial class rx {
+      internal sealed partial class ConfirmedOperation {
         internal SMarkerOperation op;
-        internal Cache ccc;
-        internal ResultInfo ccd(SQLiteConnection dbc) {
+        internal Cache cache;
+        internal ResultInfo ApplyToCache(SQLiteConnection dbc) {
           // Подтвержденноая операция, надо внести изменения в КЭШ
           if (op.ResInfo.IsOk)
           {
@@ -35,14 +35,14 @@ namespace vim
               case SMarkerOperation.Code.GetChanges:
                 if (op.tags != null)
                 {
-                  if (ccc.addTags(op.tags))
-                    ccc.saveTags(dbc);
+                  if (cache.addTags(op.tags))
+                    cache.saveTags(dbc);
                 }
                 List<SMarker> toDelMarkers = new List<SMarker>();
                 if (op.out_markers != null)
                   foreach (var om in op.out_markers)
                   {
-                    var m = ccc.GetBody(om.GUID, om.db_id);
+                    var m = cache.GetBody(om.GUID, om.db_id);
                     if (om.status == SMarker.StatusEnum.Deleted)
                     {
                       if (m != null)
@@ -64,17 +64,17 @@ namespace vim
                       }
                       else
                       {
-                        if (ccc.existLogDeleteMarker(dbc, om.GUID))
+                        if (cache.existLogDeleteMarker(dbc, om.GUID))
                           continue;
                         if (om.created == DateTime.MinValue)
                           continue; // недостаточно данных чтобы создать
 
                         m = new SMarker();
                         m.from(om, true, true, false);
-                        if (ccc.OnlyMem)
+                        if (cache.OnlyMem)
                         {
-                          ccc.markersMap.Add(m.GUID, m);
-                          ccc.markersList.Add(m);
+                          cache.markersMap.Add(m.GUID, m);
+                          cache.markersList.Add(m);
                         }
                         else
                         {
@@ -90,16 +90,16 @@ namespace vim
                         }
                       }
 
-                      if (ccc.addTags(m.tags))
-                        ccc.saveTags(dbc);
+                      if (cache.addTags(m.tags))
+                        cache.saveTags(dbc);
                     }
                   }
                 if (toDelMarkers.Count > 0)
-                  ccc.delete(dbc, toDelMarkers);
+                  cache.delete(dbc, toDelMarkers);
                 // вернуть результат
-                return ccc.OnlyMem ? new ResultInfo(Result.NoChanges) : ResultInfo.Ok;
+                return cache.OnlyMem ? new ResultInfo(Result.NoChanges) : ResultInfo.Ok;
               default:
-                var marker = op.in_marker!=null ? ccc.GetBody(op.in_marker.GUID, op.in_marker.db_id) : null;
+                var marker = op.in_marker!=null ? cache.GetBody(op.in_marker.GUID, op.in_marker.db_id) : null;
                 if(marker==null && (op.code==SMarkerOperation.Code.Add || op.code==SMarkerOperation.Code.Get))
                 {
                   // добавляем, этого маркера нет в КЭШе
@@ -108,13 +108,13 @@ namespace vim
                   marker.from(op.in_marker, true, false, false);
                   if (op.out_marker != null)
                     marker.from(op.out_marker, true, false, false);
-                  if (!marker.isAvailable(ccc.IsEnable(marker, Marker.OP.ViewPublicIssue, false, false)))
+                  if (!marker.isAvailable(cache.IsEnable(marker, Marker.OP.ViewPublicIssue, false, false)))
                     return new ResultInfo(Result.NoChanges);// в любом другом случае залить в кэш
                   marker.unread = !UserInfo.IsUserEmailSameAsCurrent(marker.author);
-                  if (ccc.OnlyMem)
+                  if (cache.OnlyMem)
                   {
-                    ccc.markersMap.Add(marker.GUID, marker);
-                    ccc.markersList.Add(marker);
+                    cache.markersMap.Add(marker.GUID, marker);
+                    cache.markersList.Add(marker);
                   }
                   else
                   {
@@ -129,8 +129,8 @@ namespace vim
                     if (op.out_marker != null)
                       op.out_marker.db_id = mdb.id;
                   }
-                  if (ccc.addTags(marker.tags))
-                    ccc.saveTags(dbc);
+                  if (cache.addTags(marker.tags))
+                    cache.saveTags(dbc);
                 }
                 else if (marker != null)
                   switch (op.code)
@@ -141,20 +141,20 @@ namespace vim
                       {
                         marker.from(op.out_marker, true, false, false);
                         marker.fromWebDefaults(op.out_marker);
-                        if(!ccc.OnlyMem)
+                        if(!cache.OnlyMem)
                           dbc.Update(new dbMarker()
                           {
                             id = marker.db_id,
                             guid = marker.guid,
                             marker = SMarker.SerializeToBytes(marker)
                           });
-                        if (!ccc.OnlyMem && op.out_marker.snapshot != null && !String.IsNullOrEmpty(op.out_marker.snapshot.links.original))
+                        if (!cache.OnlyMem && op.out_marker.snapshot != null && !String.IsNullOrEmpty(op.out_marker.snapshot.links.original))
                         {
                           // нужно пересчитать маркер у которого есть snapshot
-                          ccc.FixDiffAndOps(dbc, marker, op);
+                          cache.FixDiffAndOps(dbc, marker, op);
                         }
-                        if (ccc.addTags(marker.tags))
-                          ccc.saveTags(dbc);
+                        if (cache.addTags(marker.tags))
+                          cache.saveTags(dbc);
                       }
                       break;
                     case SMarkerOperation.Code.Get:
@@ -165,42 +165,42 @@ namespace vim
                       if (op.out_marker != null)
                       {
                         marker.from(op.out_marker, true, false, false);
-                        if (!ccc.OnlyMem && op.out_marker.snapshot != null && !String.IsNullOrEmpty(op.out_marker.snapshot.links.original))
+                        if (!cache.OnlyMem && op.out_marker.snapshot != null && !String.IsNullOrEmpty(op.out_marker.snapshot.links.original))
                         {
                           // нужно пересчитать маркер у которого есть snapshot
-                          ccc.FixDiffAndOps(dbc, marker, op);
+                          cache.FixDiffAndOps(dbc, marker, op);
                         }
                       }
                       // сохранить маркер в КЭШе
-                      if (!ccc.OnlyMem)
+                      if (!cache.OnlyMem)
                         dbc.Update(new dbMarker()
                         {
                           id = marker.db_id,
                           guid = marker.guid,
                           marker = SMarker.SerializeToBytes(marker)
                         });
-                      if (ccc.addTags(marker.tags))
-                        ccc.saveTags(dbc);
-                      ccc.checkModificationIgnored(op);
+                      if (cache.addTags(marker.tags))
+                        cache.saveTags(dbc);
+                      cache.checkModificationIgnored(op);
                       break;
                     case SMarkerOperation.Code.Delete:
-                      if (ccc.OnlyMem)
+                      if (cache.OnlyMem)
                       {
-                        ccc.markersMap.Remove(marker.GUID);
-                        ccc.markersList.Remove(marker);
+                        cache.markersMap.Remove(marker.GUID);
+                        cache.markersList.Remove(marker);
                       }
                       else
                       {
                         dbc.Delete<dbMarker>(marker.db_id);
                         dbc.ExecuteScalar<long>("DELETE FROM MarkerComment WHERE marker_guid == ?", marker.guid);
-                        ccc.storage.DeleteDir(marker.guid);
+                        cache.storage.DeleteDir(marker.guid);
                       }
                       if (!op.delete_not_available)
                       {
-                        if (ccc.clearLogDeletedMarkerAndCheckAdded(dbc, marker))
+                        if (cache.clearLogDeletedMarkerAndCheckAdded(dbc, marker))
                         {
-                          ccc.postLogChanged();
-                          return ccc.OnlyMem ? new ResultInfo(Result.NoChanges) : ResultInfo.Ok;
+                          cache.postLogChanged();
+                          return cache.OnlyMem ? new ResultInfo(Result.NoChanges) : ResultInfo.Ok;
                         }
                       }
                       break;
@@ -210,10 +210,10 @@ namespace vim
                       // на сервер отправлено добавление коментариев, надо добавить коментарий в кэш
                       if (op.out_comments != null)
                       {
-                        if (ccc.OnlyMem)
+                        if (cache.OnlyMem)
                           marker.insertComments(op.out_comments);
                         else
-                          ccc.insertComments(dbc, marker, op.out_comments, true);
+                          cache.insertComments(dbc, marker, op.out_comments, true);
                         if (op.src == SMarkerOperation.Src.Remote)
                         {
                           int add_unread = 0;
@@ -224,14 +224,14 @@ namespace vim
                         }
                         foreach(var comment in op.out_comments)
                         {
-                          ccc.CheckDiffErrors(op, comment);
+                          cache.CheckDiffErrors(op, comment);
                         }
                       }
                       if(op.out_empty_diffs != null)
                       {
                         foreach(var empty_diff in op.out_empty_diffs)
                         {
-                          ccc.CheckDiffErrors(op, empty_diff);
+                          cache.CheckDiffErrors(op, empty_diff);
                         }
                       }
                       // сохранить маркер в КЭШе
@@ -242,17 +242,17 @@ namespace vim
                         for (int i = 0; i < iCount; i++)
                           if (!op.results[i].ResInfo.IsOk)
                           {
-                            if(ccc.OnlyMem)
+                            if(cache.OnlyMem)
                               marker.removeComment(op.in_comments[i]);
                             else
-                              ccc.removeComment(dbc, marker, op.in_comments[i]);
+                              cache.removeComment(dbc, marker, op.in_comments[i]);
                             if (op.results[i].ResInfo.res != Result.DiffCommentIsEmpty)
                               skfn = true;
                           }
                         if (skfn)
-                          ccc.ErrorsAdd(op);
+                          cache.ErrorsAdd(op);
                       }
-                      if (!ccc.OnlyMem && op.src == SMarkerOperation.Src.Remote)
+                      if (!cache.OnlyMem && op.src == SMarkerOperation.Src.Remote)
                         dbc.Update(new dbMarker() // сохранить маркер в КЭШе
                         {
                           id = marker.db_id,
@@ -271,10 +271,10 @@ namespace vim
                       }
                       if(op.out_comments!=null)
                       {
-                        if (ccc.OnlyMem)
+                        if (cache.OnlyMem)
                           marker.insertComments(op.out_comments);
                         else
-                          ccc.insertComments(dbc, marker, op.out_comments, true);
+                          cache.insertComments(dbc, marker, op.out_comments, true);
                       }
                       if (marker.last_request_order_comments != marker.last_order_comments)
                       {
@@ -283,7 +283,7 @@ namespace vim
                       }
                       if(changed)
                       {
-                        if (!ccc.OnlyMem)
+                        if (!cache.OnlyMem)
                           dbc.Update(new dbMarker() // сохранить маркер в КЭШе
                           {
                             id = marker.db_id,
@@ -309,13 +309,13 @@ namespace vim
                 //остутствует комментарий или маркер
                 if (op.in_marker != null && op.in_comments!=null)
                 {
-                  var marker = ccc.GetBody(op.in_marker.GUID, op.in_marker.db_id);
+                  var marker = cache.GetBody(op.in_marker.GUID, op.in_marker.db_id);
                   if (marker != null) // остутствует комментарий или маркер
                   {
-                    if(ccc.OnlyMem)
+                    if(cache.OnlyMem)
                       marker.removeComments(op.in_comments);
                     else
-                      ccc.removeComments(dbc, marker, op.in_comments);
+                      cache.removeComments(dbc, marker, op.in_comments);
                   }
                 }
                 break;
@@ -327,15 +327,15 @@ namespace vim
               {
                 SMarker marker = null;
                 if (op.in_marker != null)
-                  marker = ccc.GetBody(op.in_marker.GUID, op.in_marker.db_id);
+                  marker = cache.GetBody(op.in_marker.GUID, op.in_marker.db_id);
                 err = marker != null;
               }
               if (err)
-                ccc.ErrorsAdd(op);
+                cache.ErrorsAdd(op);
             }
           }
 
-          if(op.db_id!=0 && !ccc.OnlyMem)
+          if(op.db_id!=0 && !cache.OnlyMem)
           {
             var lom = dbc.Find<dbMarkerLog>(op.db_id);
             if (lom != null)
@@ -344,8 +344,8 @@ namespace vim
               dbc.Delete<dbMarkerLogBody>(op.db_id);
             }
           }
-          ccc.postLogChanged();
-          return ccc.OnlyMem ? new ResultInfo(Result.NoChanges) : ResultInfo.Ok;
+          cache.postLogChanged();
+          return cache.OnlyMem ? new ResultInfo(Result.NoChanges) : ResultInfo.Ok;
         }
       }
 
