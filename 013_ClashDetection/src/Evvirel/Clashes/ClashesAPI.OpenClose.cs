@@ -690,7 +690,7 @@ namespace Evvirel.Clashes
 		{
 			if (IsRO)
 				return new ResultInfo(Result.ROModeForbidden, $"{nameof(ClashesAPI)} open in R/O mode");
-			return cache.try_transaction_commit(flk);
+			return cache.try_transaction_commit(saveCustomizationsChanges);
 		}
 
 		#region Linking

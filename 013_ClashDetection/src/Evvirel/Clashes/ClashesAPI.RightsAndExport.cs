@@ -479,7 +479,7 @@ namespace Evvirel.Clashes
         /// Saves pending customization changes of each local revision. SkipOperation means nothing
         /// was written.
         /// </summary>
-        private ResultInfo flk(SQLiteConnection dbc)
+        private ResultInfo saveCustomizationsChanges(SQLiteConnection dbc)
         {
             bool isFlush = false;
             foreach (var item in mapClashesTests)
