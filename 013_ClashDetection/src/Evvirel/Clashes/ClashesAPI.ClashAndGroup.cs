@@ -1015,7 +1015,7 @@ namespace Evvirel.Clashes
             {
                 get
                 {
-                    return (ClashReviewStatus)(int)(s.state & 3);
+                    return (ClashReviewStatus)(int)(s.state & (int)StateBits.ReviewStatus);
                 }
 
                 set
@@ -1023,7 +1023,7 @@ namespace Evvirel.Clashes
 
                     if (ReviewStatus != value)
                     {
-                        s.state &= ~3;
+                        s.state &= ~(int)StateBits.ReviewStatus;
                         s.state |= (int)value;
                         change();
                     }
@@ -1033,16 +1033,16 @@ namespace Evvirel.Clashes
             public bool IsManual
             {
 
-                get { return (s.state & 4) != 0; }
+                get { return (s.state & (int)StateBits.IsManual) != 0; }
 
                 set
                 {
 
                     if (IsManual != value)
                     {
-                        s.state &= ~4;
+                        s.state &= ~(int)StateBits.IsManual;
                         if (value)
-                            s.state |= 4;
+                            s.state |= (int)StateBits.IsManual;
                         change();
                     }
 
@@ -1052,7 +1052,7 @@ namespace Evvirel.Clashes
             public bool IsUserDefinedView
             {
 
-                get { return (s.state & 8) != 0; }
+                get { return (s.state & (int)StateBits.IsUserDefinedView) != 0; }
 
                 set
                 {
@@ -1060,9 +1060,9 @@ namespace Evvirel.Clashes
 
                     if (IsUserDefinedView != value)
                     {
-                        s.state &= ~8;
+                        s.state &= ~(int)StateBits.IsUserDefinedView;
                         if (value)
-                            s.state |= 8;
+                            s.state |= (int)StateBits.IsUserDefinedView;
                         change();
                     }
                 }
