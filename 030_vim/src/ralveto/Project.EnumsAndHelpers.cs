@@ -64,18 +64,18 @@ namespace ralveto
 			Task<ResultInfo> ConvertAsync(Project prjV4, Project prjV5, CancellationToken token);
         }
 
-		private sealed partial class aq
+		private sealed partial class CloudDetacher
 		{
-			public Project ant;
+			public Project project;
 			public ralveto.db.ProjectRev cur;
 			public Action<IContent> clearCloudFlag;
 
 			internal ResultInfo DetachFromCloud(SQLiteConnection dbc)
 			{
 				// Records a revision slice for the current revision before the cleanup below runs.
-				ant.revisionSliceCreate(dbc, cur);
+				project.revisionSliceCreate(dbc, cur);
 
-				ralveto.db.Responce scene = ant.queryContent(ralveto.db.ContentType.v_scene_definition, (ralveto.db.ProjectRev)null);
+				ralveto.db.Responce scene = project.queryContent(ralveto.db.ContentType.v_scene_definition, (ralveto.db.ProjectRev)null);
 				// With no stored scene definition, the first seven content types lose any row made
 				// in the current revision. With a scene, each of them is kept and re-pointed at
 				// the current revision.
@@ -83,7 +83,7 @@ namespace ralveto
 				{
 					for (int i = 0; i < 7; i++)
 					{
-						ralveto.db.Responce r = ant.queryContent((ralveto.db.ContentType)i, (ralveto.db.ProjectRev)null);
+						ralveto.db.Responce r = project.queryContent((ralveto.db.ContentType)i, (ralveto.db.ProjectRev)null);
 						if (r != null && r.project_revision_id == cur.id)
 							Project.Delete(dbc, dbc.Find<ralveto.db.Content>(r.content_id));
 					}
@@ -107,14 +107,14 @@ namespace ralveto
 
 				foreach (ralveto.db.DocumentPart part in dbc.Table<ralveto.db.DocumentPart>())
 				{
-					ralveto.db.Responce partPath = ant.queryDocumentPartContent(part.id, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+					ralveto.db.Responce partPath = project.queryDocumentPartContent(part.id, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
 					// A part whose path has no location is dropped along with its current-revision
 					// content. Older-revision rows are left to the sweep after the loop.
 					if (partPath == null || partPath.location == null)
 					{
 						for (int i = 0; i < 13; i++)
 						{
-							ralveto.db.Responce r = ant.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+							ralveto.db.Responce r = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
 							if (r != null && r.project_revision_id == cur.id)
 								Project.Delete(dbc, dbc.Find<ralveto.db.DocumentPartContent>(r.content_id));
 						}
@@ -124,7 +124,7 @@ namespace ralveto
 					{
 						for (int i = 0; i < 13; i++)
 						{
-							ralveto.db.Responce r = ant.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+							ralveto.db.Responce r = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
 							if (r == null)
 								continue;
 							// A row from an older revision is moved to the current one even when
@@ -139,7 +139,7 @@ namespace ralveto
 								ralveto.db.DocumentPartContent partContent = dbc.Find<ralveto.db.DocumentPartContent>(r.content_id);
 								partContent.project_revision_id = cur.id;
 								dbc.Update<ralveto.db.DocumentPartContent>(partContent);
-								clearCloudFlag(ant.createDocumentPartContent(partContent, part.type, r.location));
+								clearCloudFlag(project.createDocumentPartContent(partContent, part.type, r.location));
 							}
 						}
 						// The kept part is re-stamped so it no longer points at a revision that is
@@ -153,7 +153,7 @@ namespace ralveto
 
 				foreach (ralveto.db.Document doc in dbc.Table<ralveto.db.Document>())
 				{
-					ralveto.db.Responce docPath = ant.queryDocumentContent(doc.id, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+					ralveto.db.Responce docPath = project.queryDocumentContent(doc.id, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
 					if (docPath == null || docPath.location == null)
 					{
 						// Only cad documents may survive without a path location, and only while
@@ -168,7 +168,7 @@ namespace ralveto
 						}
 						for (int i = 0; i < 13; i++)
 						{
-							ralveto.db.Responce r = ant.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+							ralveto.db.Responce r = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
 							if (r == null)
 								continue;
 							// A surviving cad document keeps only content type 0, moved to the
@@ -202,7 +202,7 @@ namespace ralveto
 					{
 						for (int i = 0; i < 13; i++)
 						{
-							ralveto.db.Responce r = ant.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+							ralveto.db.Responce r = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
 							if (r == null)
 								continue;
 							if (r.location == null && r.project_revision_id == cur.id)
@@ -214,7 +214,7 @@ namespace ralveto
 								ralveto.db.DocumentContent docContent = dbc.Find<ralveto.db.DocumentContent>(r.content_id);
 								docContent.project_revision_id = cur.id;
 								dbc.Update<ralveto.db.DocumentContent>(docContent);
-								clearCloudFlag(ant.createDocumentContent(docContent, doc.type, r.location));
+								clearCloudFlag(project.createDocumentContent(docContent, doc.type, r.location));
 							}
 						}
 						doc.created_project_revision_id = cur.id;
@@ -265,7 +265,7 @@ namespace ralveto
 			/// </summary>
 			private void KeepContent(SQLiteConnection dbc, ralveto.db.ContentType type)
 			{
-				ralveto.db.Responce r = ant.queryContent(type, (ralveto.db.ProjectRev)null);
+				ralveto.db.Responce r = project.queryContent(type, (ralveto.db.ProjectRev)null);
 				if (r == null)
 					return;
 				if (r.location == null && r.project_revision_id == cur.id)
@@ -277,7 +277,7 @@ namespace ralveto
 					ralveto.db.Content content = dbc.Find<ralveto.db.Content>(r.content_id);
 					content.project_revision_id = cur.id;
 					dbc.Update<ralveto.db.Content>(content);
-					clearCloudFlag(ant.createContent(content, Project.ReadLocation(dbc, content)));
+					clearCloudFlag(project.createContent(content, Project.ReadLocation(dbc, content)));
 				}
 			}
 

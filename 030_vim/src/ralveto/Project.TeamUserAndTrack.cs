@@ -1037,10 +1037,10 @@ namespace ralveto
 			}
 			public partial class Search
 			{
-				internal sealed partial class yh
+				internal sealed partial class ConditionTraceWriter
 				{
 					internal int level;
-					internal Action<string> cxe;
+					internal Action<string> writeLine;
 					internal bool asSmart;
 					internal bool exit;
 					internal HashSet<Guid> map = new HashSet<Guid>();
@@ -1063,7 +1063,7 @@ namespace ralveto
 							case Project.Props5.Search.ConditionEnum.SmartSelection:
 								// Indent is level*2+1 spaces. At level 2 that is 5 spaces, one
 								// more than a token line at the same level.
-								cxe(new string(' ', level * 2 + 1) + (cond as Project.Props5.Search.SmartSelectionCondition).Mode.ToString() + " " + ct.ToString());
+								writeLine(new string(' ', level * 2 + 1) + (cond as Project.Props5.Search.SmartSelectionCondition).Mode.ToString() + " " + ct.ToString());
 								r = asSmart;
 								// Set references found inside a smart selection are not tracked
 								// for loops.
@@ -1071,17 +1071,17 @@ namespace ralveto
 								break;
 							case Project.Props5.Search.ConditionEnum.Set:
 								var csc = cond as Project.Props5.Search.SetCondition;
-								cxe(new string(' ', level * 2 + 1) + (csc.set != null ? (csc.set.IsPruneBelow ? "PruneBelow  " : "") : "") + ct.ToString());
+								writeLine(new string(' ', level * 2 + 1) + (csc.set != null ? (csc.set.IsPruneBelow ? "PruneBelow  " : "") : "") + ct.ToString());
 								if (csc.Ref != null)
 								{
-									cxe(new string(' ', level * 2 + 2) + csc.Ref.ToString());
+									writeLine(new string(' ', level * 2 + 2) + csc.Ref.ToString());
 									if (!asSmart)
 									{
 										// The GUID is already on the current path from the root,
 										// so this set refers back to itself through its own chain.
 										if (map.Contains(csc.Ref.GUID))
 										{
-											cxe(new string(' ', level * 2 + 1) + "recurses loop");
+											writeLine(new string(' ', level * 2 + 1) + "recurses loop");
 											// Once exit is set, every later EnterCondition returns
 											// null at once and prints nothing more.
 											exit = true;
@@ -1104,10 +1104,10 @@ namespace ralveto
 								// the condition's own Count.
 								if (csc2.storage_slot != null)
 									cnt = csc2.storage_slot.count;
-								cxe(new string(' ', level * 2 + 1) + csc2.Operation.ToString() + " " + ct.ToString() + " " + cnt);
+								writeLine(new string(' ', level * 2 + 1) + csc2.Operation.ToString() + " " + ct.ToString() + " " + cnt);
 								break;
 							default:
-								cxe(new string(' ', level * 2 + 1) + ct.ToString());
+								writeLine(new string(' ', level * 2 + 1) + ct.ToString());
 								break;
 						}
 						level++;
@@ -1139,7 +1139,7 @@ namespace ralveto
 					{
 						// Tokens sit at level*2 spaces, one less than condition lines, so they
 						// line up just left of the conditions at that depth.
-						cxe(new string(' ', level * 2) + token.ToString());
+						writeLine(new string(' ', level * 2) + token.ToString());
 					}
 				}
 			}
