@@ -796,7 +796,7 @@ namespace vim
 				return try_transaction_commit(
 					(dbc) =>
 					{
-						switch ((SMarkerOperation.Code)op.code)
+						switch (op.code)
 						{
 							case SMarkerOperation.Code.Add:
 							case SMarkerOperation.Code.Change:

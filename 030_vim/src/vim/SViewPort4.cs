@@ -165,7 +165,7 @@ namespace vim
 								// If field 16 or 17 arrives with a different wire type, it breaks
 								// out without skipping its payload, and the next loop reads that
 								// payload as a key.
-								if((int) key.WireType == (int) SilentOrbit.ProtocolBuffers.Wire.Varint)
+								if(key.WireType == SilentOrbit.ProtocolBuffers.Wire.Varint)
 								{
 									instance.creationType = (SViewPort4.CreationType) SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 									continue;
@@ -270,7 +270,7 @@ namespace vim
 								}
 								break;
 							case 17:
-								if((int) key.WireType == (int) SilentOrbit.ProtocolBuffers.Wire.Varint)
+								if(key.WireType == SilentOrbit.ProtocolBuffers.Wire.Varint)
 								{
 									instance.creationType = (SViewPort4.CreationType) SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 									continue;
@@ -374,7 +374,7 @@ namespace vim
 								}
 								break;
 							case 17:
-								if((int) key.WireType == (int) SilentOrbit.ProtocolBuffers.Wire.Varint)
+								if(key.WireType == SilentOrbit.ProtocolBuffers.Wire.Varint)
 								{
 									instance.creationType = (SViewPort4.CreationType) SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 									continue;
