@@ -29,8 +29,7 @@ namespace vim
 				Components.Visibility = new ComponentVisibility() { DefaultVisibility = true, DefaultVisibilitySpecified = true, Exceptions = new bcf.Component[0] };
 				Components.Coloring = new bcf.ComponentColoringColor[0];
 
-				EnvBCFExportResult res = new EnvBCFExportResult() { Result = ResultInfo.Ok, Components = Components };
-				return res;
+				return new EnvBCFExportResult() { Result = ResultInfo.Ok, Components = Components };
 			}
 
 			public EnvBCFImportResult ImportVisual(bcf.Components components)
