@@ -52,7 +52,7 @@ namespace vim
                 {
                     // Row 7 must already exist. Find returns null for a missing row, and p.value
                     // would then throw.
-                    var p = dbc.Find<ParamAsBlob>(7);
+                    var p = dbc.Find<ParamAsBlob>((int)ParamType.Sync);
                     byte[] blob = p.value;
                     if (blob != null)
                     {
@@ -80,8 +80,8 @@ namespace vim
                 {
                     // Update only rewrites an existing row, so parameter row 7 has to be created
                     // elsewhere before this is called.
-                    if (cloud_sync != null) dbc.Update(new ParamAsBlob { id = 7, value = SMarkerCloudSync.SerializeToBytes(cloud_sync) });
-                    else dbc.Update(new ParamAsBlob { id = 7 });
+                    if (cloud_sync != null) dbc.Update(new ParamAsBlob { id = (int)ParamType.Sync, value = SMarkerCloudSync.SerializeToBytes(cloud_sync) });
+                    else dbc.Update(new ParamAsBlob { id = (int)ParamType.Sync });
                     return ResultInfo.Ok;
 
                 }, exclusive: false, mixAccess: true);
@@ -104,7 +104,7 @@ namespace vim
                 {
                     // The team blob lives in parameter row 8, which, like the sync row, must
                     // already exist.
-                    var p = dbc.Find<ParamAsBlob>(8);
+                    var p = dbc.Find<ParamAsBlob>((int)ParamType.Team);
                     byte[] blob = p.value;
                     if (blob != null)
                     {
@@ -137,7 +137,7 @@ namespace vim
                         var s_user = new SProjectTeamUser();
                         sTeam.users.Add(user.to(s_user));
                     }
-                    dbc.Update(new ParamAsBlob { id = 8, value = SProjectTeam.SerializeToBytes(sTeam) });
+                    dbc.Update(new ParamAsBlob { id = (int)ParamType.Team, value = SProjectTeam.SerializeToBytes(sTeam) });
                     return ResultInfo.Ok;
 
                 }, exclusive: false, mixAccess: true);
@@ -200,7 +200,7 @@ namespace vim
                 st.tags = tagsList;
                 st.added_tags = added_tagsList;
 
-                dbc.Update(new ParamAsBlob { id = 6/*tags*/, value = SProjectTag.SerializeToBytes(st) });
+                dbc.Update(new ParamAsBlob { id = (int)ParamType.Tags, value = SProjectTag.SerializeToBytes(st) });
             }
             /// <summary>
             /// Makes added tags a copy of all current tags, then stores both lists. It is public
@@ -214,7 +214,7 @@ namespace vim
                 st.tags = tagsList;
                 st.added_tags = added_tagsList;
 
-                dbc.Update(new ParamAsBlob { id = 6/*tags*/, value = SProjectTag.SerializeToBytes(st) });
+                dbc.Update(new ParamAsBlob { id = (int)ParamType.Tags, value = SProjectTag.SerializeToBytes(st) });
             }
 
             /// <summary>
