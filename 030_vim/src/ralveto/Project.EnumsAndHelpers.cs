@@ -75,7 +75,7 @@ namespace ralveto
 				// Records a revision slice for the current revision before the cleanup below runs.
 				project.revisionSliceCreate(dbc, cur);
 
-				ralveto.db.Responce scene = project.queryContent(ralveto.db.ContentType.v_scene_definition, (ralveto.db.ProjectRev)null);
+				ralveto.db.Responce scene = project.queryContent(ralveto.db.ContentType.v_scene_definition, null);
 				// With no stored scene definition, the first seven content types lose any row made
 				// in the current revision. With a scene, each of them is kept and re-pointed at
 				// the current revision.
@@ -83,7 +83,7 @@ namespace ralveto
 				{
 					for (int i = 0; i < 7; i++)
 					{
-						ralveto.db.Responce r = project.queryContent((ralveto.db.ContentType)i, (ralveto.db.ProjectRev)null);
+						ralveto.db.Responce r = project.queryContent((ralveto.db.ContentType)i, null);
 						if (r != null && r.project_revision_id == cur.id)
 							Project.Delete(dbc, dbc.Find<ralveto.db.Content>(r.content_id));
 					}
@@ -107,14 +107,14 @@ namespace ralveto
 
 				foreach (ralveto.db.DocumentPart part in dbc.Table<ralveto.db.DocumentPart>())
 				{
-					ralveto.db.Responce partPath = project.queryDocumentPartContent(part.id, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+					ralveto.db.Responce partPath = project.queryDocumentPartContent(part.id, ralveto.db.DocumentContentType.path, null);
 					// A part whose path has no location is dropped along with its current-revision
 					// content. Older-revision rows are left to the sweep after the loop.
 					if (partPath == null || partPath.location == null)
 					{
 						for (int i = 0; i < 13; i++)
 						{
-							ralveto.db.Responce r = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+							ralveto.db.Responce r = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, null);
 							if (r != null && r.project_revision_id == cur.id)
 								Project.Delete(dbc, dbc.Find<ralveto.db.DocumentPartContent>(r.content_id));
 						}
@@ -124,7 +124,7 @@ namespace ralveto
 					{
 						for (int i = 0; i < 13; i++)
 						{
-							ralveto.db.Responce r = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+							ralveto.db.Responce r = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, null);
 							if (r == null)
 								continue;
 							// A row from an older revision is moved to the current one even when
@@ -153,7 +153,7 @@ namespace ralveto
 
 				foreach (ralveto.db.Document doc in dbc.Table<ralveto.db.Document>())
 				{
-					ralveto.db.Responce docPath = project.queryDocumentContent(doc.id, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+					ralveto.db.Responce docPath = project.queryDocumentContent(doc.id, ralveto.db.DocumentContentType.path, null);
 					if (docPath == null || docPath.location == null)
 					{
 						// Only cad documents may survive without a path location, and only while
@@ -168,7 +168,7 @@ namespace ralveto
 						}
 						for (int i = 0; i < 13; i++)
 						{
-							ralveto.db.Responce r = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+							ralveto.db.Responce r = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, null);
 							if (r == null)
 								continue;
 							// A surviving cad document keeps only content type 0, moved to the
@@ -202,7 +202,7 @@ namespace ralveto
 					{
 						for (int i = 0; i < 13; i++)
 						{
-							ralveto.db.Responce r = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+							ralveto.db.Responce r = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, null);
 							if (r == null)
 								continue;
 							if (r.location == null && r.project_revision_id == cur.id)
@@ -265,7 +265,7 @@ namespace ralveto
 			/// </summary>
 			private void KeepContent(SQLiteConnection dbc, ralveto.db.ContentType type)
 			{
-				ralveto.db.Responce r = project.queryContent(type, (ralveto.db.ProjectRev)null);
+				ralveto.db.Responce r = project.queryContent(type, null);
 				if (r == null)
 					return;
 				if (r.location == null && r.project_revision_id == cur.id)
@@ -308,7 +308,7 @@ namespace ralveto
 			{
 				for (int i = 0; i < 14; i++)
 				{
-					ralveto.db.Responce r = project.queryContent((ralveto.db.ContentType)i, (ralveto.db.ProjectRev)null);
+					ralveto.db.Responce r = project.queryContent((ralveto.db.ContentType)i, null);
 					if (r != null && r.location != null)
 					{
 						ralveto.db.Content content = dbc.Find<ralveto.db.Content>(r.content_id);
@@ -320,12 +320,12 @@ namespace ralveto
 				{
 					// A document whose path has no location is skipped, so none of its content is
 					// touched.
-					ralveto.db.Responce docPath = project.queryDocumentContent(doc.id, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+					ralveto.db.Responce docPath = project.queryDocumentContent(doc.id, ralveto.db.DocumentContentType.path, null);
 					if (docPath == null || docPath.location == null)
 						continue;
 					for (int i = 0; i < 13; i++)
 					{
-						ralveto.db.Responce r = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+						ralveto.db.Responce r = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, null);
 						if (r != null && r.location != null)
 						{
 							ralveto.db.DocumentContent docContent = dbc.Find<ralveto.db.DocumentContent>(r.content_id);
@@ -336,12 +336,12 @@ namespace ralveto
 
 				foreach (ralveto.db.DocumentPart part in dbc.Table<ralveto.db.DocumentPart>())
 				{
-					ralveto.db.Responce partPath = project.queryDocumentPartContent(part.id, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+					ralveto.db.Responce partPath = project.queryDocumentPartContent(part.id, ralveto.db.DocumentContentType.path, null);
 					if (partPath == null || partPath.location == null)
 						continue;
 					for (int i = 0; i < 13; i++)
 					{
-						ralveto.db.Responce r = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, (ralveto.db.ProjectRev)null);
+						ralveto.db.Responce r = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, null);
 						if (r != null && r.location != null)
 						{
 							ralveto.db.DocumentPartContent partContent = dbc.Find<ralveto.db.DocumentPartContent>(r.content_id);
@@ -486,7 +486,7 @@ namespace ralveto
 				else
 					mainRev = null;
 
-				ralveto.db.Responce scene = project.queryContent(ralveto.db.ContentType.v_scene_definition, (ralveto.db.ProjectRev)null);
+				ralveto.db.Responce scene = project.queryContent(ralveto.db.ContentType.v_scene_definition, null);
 				if (scene != null && scene.location != null)
 				{
 					for (int i = 0; i < 7; i++)
@@ -540,7 +540,7 @@ namespace ralveto
 					if (excludeScene && (p == 2 || p == 3))
 						continue;
 					ralveto.db.DocumentPartType partType = (ralveto.db.DocumentPartType)p;
-					List<ralveto.db.Responce> paths = project.queryDocumentParts(partType, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+					List<ralveto.db.Responce> paths = project.queryDocumentParts(partType, ralveto.db.DocumentContentType.path, null);
 					if (paths == null)
 						continue;
 					HashSet<int> partIds = new HashSet<int>();
@@ -596,7 +596,7 @@ namespace ralveto
 			/// </summary>
 			internal ResultInfo Write(SQLiteConnection dbc)
 			{
-				ralveto.db.Responce thumb = project.queryContent(ralveto.db.ContentType.thumb, (ralveto.db.ProjectRev)null);
+				ralveto.db.Responce thumb = project.queryContent(ralveto.db.ContentType.thumb, null);
 				if (thumb != null && thumb.location != null)
 				{
 					ralveto.db.Content existing = dbc.Find<ralveto.db.Content>(thumb.content_id);
