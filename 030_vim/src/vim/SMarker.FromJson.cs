@@ -316,7 +316,7 @@ namespace vim
                 {
                     if (jvalue.TryGetValue("value", out jinner))
                         if (jinner != null)
-                            marker.camera = (CameraTransform)JsonMapper.TryToObject<CameraTransform>(JsonMapper.ToJson(jinner));
+                            marker.camera = JsonMapper.TryToObject<CameraTransform>(JsonMapper.ToJson(jinner));
                     marker.t_camera = timestampFromJson(jvalue);
                     marker.fromJsonFields |= Marker.Field.Camera;
                 }
@@ -336,13 +336,13 @@ namespace vim
                             if (jinner.IsArray)
                             {
                                 // Old format: a plain JSON array of selections.
-                                marker.selections = (List<Selection>)JsonMapper.TryToObject<List<Selection>>(JsonMapper.ToJson(jinner));
+                                marker.selections = JsonMapper.TryToObject<List<Selection>>(JsonMapper.ToJson(jinner));
                             }
                             else
                             {
                                 // New format: an object whose protoBase64 holds the encoded bytes.
                                 // An empty or missing string leaves selections as they were.
-                                var ptc = (Base64Wrap)JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
+                                var ptc = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
                                 if(!String.IsNullOrEmpty(ptc.protoBase64))
                                     marker.selections = SelectionStorage.Deserialize(Convert.FromBase64String(ptc.protoBase64)).GetSelection();
                             }
@@ -371,11 +371,11 @@ namespace vim
                             {
                                 // Same two formats as selections: an array for the old one, a
                                 // protoBase64 wrapper otherwise.
-                                marker.selection_names = (List<SelectionName>)JsonMapper.TryToObject<List<SelectionName>>(JsonMapper.ToJson(jinner));
+                                marker.selection_names = JsonMapper.TryToObject<List<SelectionName>>(JsonMapper.ToJson(jinner));
                             }
                             else
                             {
-                                var ptc = (Base64Wrap)JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
+                                var ptc = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
                                 if(!String.IsNullOrEmpty(ptc.protoBase64))
                                     marker.selection_names = SelectionNameStorage.Deserialize(Convert.FromBase64String(ptc.protoBase64)).GetSelection();
                             }
@@ -415,7 +415,7 @@ namespace vim
                 {
                     if(jvalue.TryGetValue("value", out jinner))
                         if(jinner != null)
-                            marker.sectioncuts = (List<Plane>)JsonMapper.TryToObject<List<Plane>>(JsonMapper.ToJson(jinner));
+                            marker.sectioncuts = JsonMapper.TryToObject<List<Plane>>(JsonMapper.ToJson(jinner));
 
                     marker.t_sectioncuts = timestampFromJson(jvalue);
                     marker.fromJsonFields |= Marker.Field.Sectioncuts;
@@ -432,7 +432,7 @@ namespace vim
                 {
                     if(jvalue.TryGetValue("value", out jinner))
                         if(jinner != null && !jinner.IsArray)
-                            marker.sheet = (Sheet)JsonMapper.TryToObject<Sheet>(JsonMapper.ToJson(jinner));
+                            marker.sheet = JsonMapper.TryToObject<Sheet>(JsonMapper.ToJson(jinner));
 
                     marker.t_sheet = timestampFromJson(jvalue);
                     marker.fromJsonFields |= Marker.Field.Sheet;
@@ -449,7 +449,7 @@ namespace vim
                 {
                     if(jvalue.TryGetValue("value", out jinner))
                         if(jinner != null && !jinner.IsArray)
-                            marker.compare_sheet = (CompareSheet)JsonMapper.TryToObject<CompareSheet>(JsonMapper.ToJson(jinner));
+                            marker.compare_sheet = JsonMapper.TryToObject<CompareSheet>(JsonMapper.ToJson(jinner));
 
                     marker.t_compare_sheet = timestampFromJson(jvalue);
                     marker.fromJsonFields |= Marker.Field.CompareSheet;
@@ -474,7 +474,7 @@ namespace vim
                             if (jinner.TryGetValue("protoBase64", out protoBase64))
                                 marker.clash = SMarker.ClashStorage.Deserialize(Convert.FromBase64String(protoBase64)).GetClash();
                             else
-                                marker.clash = (Clash)JsonMapper.TryToObject<Clash>(JsonMapper.ToJson(jinner));
+                                marker.clash = JsonMapper.TryToObject<Clash>(JsonMapper.ToJson(jinner));
                         }
 
                     marker.t_clash = timestampFromJson(jvalue);
@@ -500,7 +500,7 @@ namespace vim
                             if (jinner.TryGetValue("protoBase64", out protoBase64))
                                 marker.rclash = SMarker.RClashStorage.Deserialize(Convert.FromBase64String(protoBase64)).GetClash();
                             else 
-                                marker.rclash = (RClash)JsonMapper.TryToObject<RClash>(JsonMapper.ToJson(jinner));
+                                marker.rclash = JsonMapper.TryToObject<RClash>(JsonMapper.ToJson(jinner));
                         }    
  
 
@@ -525,7 +525,7 @@ namespace vim
             {
                 if (jvalue.TryGetValue("value", out jinner))
                     if (jinner != null)
-                        marker.lines = (List<Line>)JsonMapper.TryToObject<List<Line>>(JsonMapper.ToJson(jinner));
+                        marker.lines = JsonMapper.TryToObject<List<Line>>(JsonMapper.ToJson(jinner));
                 marker.fromJsonFields |= Marker.Field.Lines;
             }
             if (json.TryGetValue("title", out jvalue))
@@ -573,7 +573,7 @@ namespace vim
             {
                 if (jvalue.TryGetValue("value", out jinner))
                     if (jinner != null)
-                        marker.watchers = (List<string>)JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(jinner));
+                        marker.watchers = JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(jinner));
                 marker.t_watchers = timestampFromJson(jvalue);
                 marker.fromJsonFields |= Marker.Field.Watchers;
             }
@@ -595,7 +595,7 @@ namespace vim
             {
                 if (jvalue.TryGetValue("value", out jinner))
                     if (jinner != null)
-                        marker.tags = (List<string>)JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(jinner));
+                        marker.tags = JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(jinner));
                 marker.t_tags = timestampFromJson(jvalue);
                 marker.fromJsonFields |= Marker.Field.Tags;
             }
@@ -668,7 +668,7 @@ namespace vim
                     if (jvalue.TryGetValue("value", out jinner))
                         if (jinner != null)
                         {
-                            MarkupsAndGUID mm = (MarkupsAndGUID)JsonMapper.TryToObject<MarkupsAndGUID>(JsonMapper.ToJson(jinner));
+                            MarkupsAndGUID mm = JsonMapper.TryToObject<MarkupsAndGUID>(JsonMapper.ToJson(jinner));
                             // A null mapping result leaves markups and their guid unchanged.
                             if (mm != null)
                             {
@@ -693,7 +693,7 @@ namespace vim
                     if (jvalue.TryGetValue("value", out jinner))
                         if (jinner != null && !jinner.IsArray)
                         {
-                            Base64Wrap ptc = (Base64Wrap)JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
+                            Base64Wrap ptc = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
                             // Only the protoBase64 wrapper form is read. A missing or empty string
                             // leaves vis_select unchanged.
                             if(!String.IsNullOrEmpty(ptc.protoBase64))
@@ -716,7 +716,7 @@ namespace vim
                     if (jvalue.TryGetValue("value", out jinner))
                         if (jinner != null && !jinner.IsArray)
                         {
-                            Base64Wrap ptc = (Base64Wrap)JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
+                            Base64Wrap ptc = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
                             // Same wrapper rule as visibilitySelection.
                             if (!String.IsNullOrEmpty(ptc.protoBase64))
                                 marker.color_select = ColorSelect.Deserialize(Convert.FromBase64String(ptc.protoBase64));
@@ -758,7 +758,7 @@ namespace vim
                             {
                                 // Without protoBase64 the object is mapped as plain JSON, matching
                                 // the clash fields.
-                                marker.phase_select = (PhaseSelect)JsonMapper.TryToObject<PhaseSelect>(JsonMapper.ToJson(jinner));
+                                marker.phase_select = JsonMapper.TryToObject<PhaseSelect>(JsonMapper.ToJson(jinner));
                             }
                         }
                     }
@@ -819,7 +819,7 @@ namespace vim
                 {
                     if(jvalue.TryGetValue("value", out jinner))
                         if(jinner != null && !jinner.IsArray)
-                            marker.pin = (Pin)JsonMapper.TryToObject<Pin>(JsonMapper.ToJson(jinner));
+                            marker.pin = JsonMapper.TryToObject<Pin>(JsonMapper.ToJson(jinner));
 
                     marker.t_pin = timestampFromJson(jvalue);
                     marker.fromJsonFields |= Marker.Field.Pin;
@@ -837,7 +837,7 @@ namespace vim
                 {
                     if(jvalue.TryGetValue("value", out jinner))
                         if(jinner != null && !jinner.IsArray)
-                            marker.procore = (Procore)JsonMapper.TryToObject<Procore>(JsonMapper.ToJson(jinner));
+                            marker.procore = JsonMapper.TryToObject<Procore>(JsonMapper.ToJson(jinner));
 
                     marker.t_procore = timestampFromJson(jvalue);
                     marker.fromJsonFields |= Marker.Field.Procore;
@@ -858,7 +858,7 @@ namespace vim
                             // Unlike the other object fields, CDE links require an array. A
                             // non-array value leaves cde_links unchanged.
                             marker.cde_links = new CDELinks();
-                            marker.cde_links.items = CDELinkWrap.fromWrap((List<CDELinkWrap>)JsonMapper.TryToObject<List<CDELinkWrap>>(JsonMapper.ToJson(jinner)));
+                            marker.cde_links.items = CDELinkWrap.fromWrap(JsonMapper.TryToObject<List<CDELinkWrap>>(JsonMapper.ToJson(jinner)));
                         }
 
                     marker.t_cde_links = timestampFromJson(jvalue);
@@ -929,7 +929,7 @@ namespace vim
         {
             if (jvalue != null)
             {
-                Bind3dWrap bm = (Bind3dWrap)JsonMapper.TryToObject<Bind3dWrap>(JsonMapper.ToJson(jvalue));
+                Bind3dWrap bm = JsonMapper.TryToObject<Bind3dWrap>(JsonMapper.ToJson(jvalue));
                 Bind3d mb = new Bind3d();
 
                 ulong tvalue = 0UL;
