@@ -27,29 +27,28 @@ public sealed partial class SceneBuilder
         /// </summary>
         public async Task<(TreeModelResult result, Dictionary<EntityID, Color32> data)> ColorsSetAsync(List<EntityID> entityes, TreeModelCancelToken token, double timeout_sec)
         {
-            var THIS = this;
             if (null == entityes)
                 return (TreeModelResult.UnexpectedError, null);
             if (0 == entityes.Count)
                 return (TreeModelResult.UnexpectedError, new Dictionary<EntityID, Color32>(1));
 
-            THIS.request_start(token, timeout_sec);
+            request_start(token, timeout_sec);
             return await Task.Run(() =>
             {
                 var chl = new Dictionary<EntityID, Color32>(entityes.Count);
                 try
                 {
-                    if (false == THIS.smartSelection.Empty)
-                        THIS.unSelectedAll(); // чтоб не делалось для всех объектов. 
+                    if (false == smartSelection.Empty)
+                        unSelectedAll(); // чтоб не делалось для всех объектов. 
 
                     // Bumping the revision marks every factory's IsSelectedStates as stale. The
                     // first entity seen for each factory resets its bits before setting its own,
                     // so selections from earlier calls are dropped.
-                    THIS.incClashesRevision();
-                    var cashes_rev = THIS.clashesRevision;
+                    incClashesRevision();
+                    var cashes_rev = clashesRevision;
                     foreach (var e in entityes)
                     {
-                        var ef = THIS.TryGetFactory(e);
+                        var ef = TryGetFactory(e);
                         if (ef is DBConnection dbc)
                         {
                             var sa = dbc.IsSelectedStates;
@@ -62,12 +61,12 @@ public sealed partial class SceneBuilder
                         }
                     }
 
-                    foreach (var item in THIS.items)
+                    foreach (var item in items)
                     {
                         item.getColors(chl, cashes_rev);
                     }
                     // A cancelled run still returns the colours gathered so far.
-                    return (THIS.userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.OK, chl);
+                    return (userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.OK, chl);
                 }
                 catch (Exception ex)
                 {
@@ -78,45 +77,44 @@ public sealed partial class SceneBuilder
                 {
                     // Runs on success, cancel and exception alike, so selection is always cleared
                     // and the request is always closed.
-                    THIS.unSelectedAll();
-                    THIS.request_end();
+                    unSelectedAll();
+                    request_end();
                 }
             });
         }
 
         async Task<ResultInfo> zonesUpdateInternalAsync(bool Internal, CancellationToken cancellationToken)
         {
-            var THIS = this;
             if (false == Internal)
             {
                 // Only external calls cancel by clearing every SQLite pool, which makes open
                 // queries fail.
                 cancellationToken.Register(() =>
                 {
-                    Log.DebugWrite($"cancellationToken Register {THIS.THIS.project.Name} {Thread.CurrentThread.ManagedThreadId}");
+                    Log.DebugWrite($"cancellationToken Register {THIS.project.Name} {Thread.CurrentThread.ManagedThreadId}");
 
                     SQLite.SQLiteAsyncConnection.ResetPool();
                 });
             }
 
             var setRef = VisualTabModelImpl.Instance.Zones.SearchSetRef;
-            var rez = await THIS.updateZonesAsync(setRef, Internal);
+            var rez = await updateZonesAsync(setRef, Internal);
             // Success stores the set ref and the API counter. Cancel only clears the error and
             // keeps the previous ref. Failure records the failing ref with the current counter.
             if (rez.IsOk)
             {
-                THIS.THIS.zonesSearchSetRefEror = null;
-                THIS.THIS.zonesSearchSetRef = setRef;
-                THIS.THIS.zonesCacheSearchSetsApiChangesCounter = vim.Marker.api.SearchSets.ChangesCounter;
+                THIS.zonesSearchSetRefEror = null;
+                THIS.zonesSearchSetRef = setRef;
+                THIS.zonesCacheSearchSetsApiChangesCounter = vim.Marker.api.SearchSets.ChangesCounter;
             }
             else if (rez.res == amazon.lib.Result.Cancel)
             {
-                THIS.THIS.zonesSearchSetRefEror = null;
+                THIS.zonesSearchSetRefEror = null;
             }
             else
             {
-                THIS.THIS.zonesSearchSetRefEror = setRef;
-                THIS.THIS.zonesCacheSearchSetsApiChangesCounter = vim.Marker.api.SearchSets.ChangesCounter;
+                THIS.zonesSearchSetRefEror = setRef;
+                THIS.zonesCacheSearchSetsApiChangesCounter = vim.Marker.api.SearchSets.ChangesCounter;
             }
 
             return rez;
