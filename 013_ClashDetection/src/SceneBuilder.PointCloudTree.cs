@@ -53,20 +53,20 @@ public sealed partial class SceneBuilder {
 					return number != 0 ? number : 8;
 				}
 			}
-			internal uint FragmentIndex => fragment_index_and_count & 0x03ffffff;
+			internal uint FragmentIndex => fragment_index_and_count & FRAGMENTS_INDEX_MASK;
 			/// <summary>
 			/// Only two bits hold the fragment count, so a node references at most three fragments
 			/// through this field.
 			/// </summary>
-			internal uint FragmentCount => 0x3 & (fragment_index_and_count >> FRAGMENTS_BITS);
+			internal uint FragmentCount => FRAGMENT_PER_NODE_MASK & (fragment_index_and_count >> FRAGMENTS_BITS);
 			/// <summary>
 			/// Tree depth sits in the three bits just above the 3*MAX_NODE_LEVEL per-level octant
 			/// bits; with MAX_NODE_LEVEL 7 that is bits 21..23 of node_address.
 			/// </summary>
-			internal int Level => 7 & (int)(node_address >> (3 * MAX_NODE_LEVEL));
+			internal int Level => NODE_LEVEL_MASK & (int)(node_address >> (NODE_ADDRES_BITS * MAX_NODE_LEVEL));
 			internal int AbsLevel => IsRoot ? 0 : Level + 1;
 			// Индекс по каждому измерению (x, y, z) узла от 0 до 7.
-			internal int Index => 7 & (int)(node_address >> (3 * Level));
+			internal int Index => NODE_ADDRES_MASK & (int)(node_address >> (NODE_ADDRES_BITS * Level));
 			internal bool HasChild => FirstChildIndex != 0;
 			/// <summary>
 			/// The root flag is a separate bit, so a root and a level-0 child share Level 0 and
@@ -76,7 +76,7 @@ public sealed partial class SceneBuilder {
 			
 			
 			// Индекс по каждому измерению (x, y, z) узла от 0 до 7.
-			internal int indexAtLevel(int level) => 7 & (int)(node_address >> (3 * level));
+			internal int indexAtLevel(int level) => NODE_ADDRES_MASK & (int)(node_address >> (NODE_ADDRES_BITS * level));
 			/// <summary>
 			/// Halves the parent box along each axis picked by the octant: bit 0 selects the upper
 			/// z half, bit 1 upper y, bit 2 upper x. With parent min 0, max 8 and index 5, the

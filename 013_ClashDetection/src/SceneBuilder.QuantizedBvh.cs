@@ -992,7 +992,7 @@ public sealed partial class SceneBuilder
       {
         // Three address bits per level for MAX_NODE_LEVEL levels, followed by the NODE_LEVELS_BITS
         // level field.
-        return (3 * MAX_NODE_LEVEL + NODE_LEVELS_BITS);
+        return (NODE_ADDRES_BITS * MAX_NODE_LEVEL + NODE_LEVELS_BITS);
       }
     }
   }

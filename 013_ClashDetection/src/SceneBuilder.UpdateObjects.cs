@@ -798,8 +798,7 @@ public sealed partial class SceneBuilder
                     instanceRegularCadPart.saveG_colors[i] = (byte)((icolor >> 16) & 0xFF);
                     instanceRegularCadPart.saveB_colors[i] = (byte)((icolor >> 8) & 0xFF);
                 }
-                // 0x80: clash bit
-                instanceRegularCadPart.visible_colors[i] = (((color.r & 0xFE) | mask) << 24) | (color.g << 16) | (color.b << 8) | ((icolor | 0x80) & 0xFF);
+                instanceRegularCadPart.visible_colors[i] = (((color.r & 0xFE) | mask) << 24) | (color.g << 16) | (color.b << 8) | ((icolor | (int)VisibleColor.Bit.Clash) & 0xFF);
             }
         }
     }
