@@ -532,7 +532,7 @@ namespace Evvirel.Clashes
                 if (!re.IsOk)
                     return re;
 
-                void prw(Group group, ref List<Marker> markers)
+                void postProcessState_gr(Group group, ref List<Marker> markers)
                 {
                     if (group.ProcessState != 0)
                     {
@@ -549,7 +549,7 @@ namespace Evvirel.Clashes
                         }
                     }
                 }
-                void prc(Clash clash, ref List<Marker> markers)
+                void postProcessState(Clash clash, ref List<Marker> markers)
                 {
                     if (clash.ProcessState != 0)
                     {
@@ -565,11 +565,11 @@ namespace Evvirel.Clashes
 
                 foreach (var kvp in this.clashes)
                 {
-                    prc(kvp.Value, ref markers);
+                    postProcessState(kvp.Value, ref markers);
                 }
                 foreach (var kvp in groups)
                 {
-                    prw(kvp.Value, ref markers);
+                    postProcessState_gr(kvp.Value, ref markers);
                 }
 
                 // Comments are pushed in one batch only when at least one issue received a
@@ -605,7 +605,7 @@ namespace Evvirel.Clashes
                 }
 
                 bool changed = false;
-                bool pry(Clash rclash)
+                bool updatePrevIssueStatus(Clash rclash)
                 {
                     var old = rclash.PrevIssueStatusExtend;
 
@@ -633,7 +633,7 @@ namespace Evvirel.Clashes
                     }
                     return false;
                 }
-                bool pry_gr(Group group)
+                bool updatePrevIssueStatus_gr(Group group)
                 {
                     var old = group.PrevIssueStatusExtend;
 
@@ -659,14 +659,14 @@ namespace Evvirel.Clashes
 
                 foreach (var rclash in this.clashes)
                 {
-                    if (pry(rclash.Value))
+                    if (updatePrevIssueStatus(rclash.Value))
                     {
                         clearApproved(rclash.Value);
                     }
                 }
                 foreach (var groupExt in groupExts)
                 {
-                    if (pry_gr(groupExt.Value.group))
+                    if (updatePrevIssueStatus_gr(groupExt.Value.group))
                     {
                         foreach (var kvp in groupExt.Value.clashes)
                         {
@@ -726,7 +726,7 @@ namespace Evvirel.Clashes
                     }
                 }
 
-                bool psb(Clash rclash)
+                bool dropStaleMarkupState(Clash rclash)
                 {
                     // Process state 2 is dropped, with approval cleared, once the issue is gone or
                     // its first comment no longer starts with the MarkupWithoutIssue type tag.
@@ -744,7 +744,7 @@ namespace Evvirel.Clashes
                     return false;
                 }
 
-                bool psb_gr(Group mgroup)
+                bool dropStaleMarkupState_gr(Group mgroup)
                 {
                     if (mgroup.ProcessState == 2)
                     {
@@ -762,7 +762,7 @@ namespace Evvirel.Clashes
 
                 foreach (var rclash in this.clashes)
                 {
-                    if (psb(rclash.Value))
+                    if (dropStaleMarkupState(rclash.Value))
                     {
                         clearApproved(rclash.Value);
                     }
@@ -770,7 +770,7 @@ namespace Evvirel.Clashes
 
                 foreach (var groupExt in groupExts)
                 {
-                    if (psb_gr(groupExt.Value.group))
+                    if (dropStaleMarkupState_gr(groupExt.Value.group))
                     {
                         foreach (var kvp in groupExt.Value.clashes)
                         {
