@@ -438,7 +438,7 @@ namespace Evvirel.Clashes
 					progress.state = ProgressState.CLASH_DETECTION;
 					scope.foundAt = DateTime.UtcNow;
 
-					SceneBuilder.TreeModelResult testResult = await SceneBuilder.Instance.TreeModel.RunClashesTestAsync(scope.token, scope.custom, progress, scope.xqs);
+					SceneBuilder.TreeModelResult testResult = await SceneBuilder.Instance.TreeModel.RunClashesTestAsync(scope.token, scope.custom, progress, scope.AddFoundPair);
 					if (testResult != SceneBuilder.TreeModelResult.OK)
 						return SceneBuilder.TreeModelResult2ResultInfo(testResult);
 
@@ -458,7 +458,7 @@ namespace Evvirel.Clashes
 					duplicates = null;
 
 					// The remaining scope work runs off the calling thread.
-					return await Task.Run(() => scope.xqt());
+					return await Task.Run(() => scope.FinishRun());
 				}
 			}
 

@@ -665,7 +665,7 @@ namespace Evvirel.Clashes
 			public readonly Progress clashing;
 			public long progressClashesFound;
 			public long progressNewClashesFound;
-			/// <summary>The most clashes the run takes (the test's ClashesLimit, 1000 when unset); RunTestScope.xqs takes no pair past it.</summary>
+			/// <summary>The most clashes the run takes (the test's ClashesLimit, 1000 when unset); RunTestScope.AddFoundPair takes no pair past it.</summary>
 			public int testing_ClashesLimit;
 			public float grouping_Progress;
 			public float changeExistingIssuesInIT_Progress;

@@ -1,6 +1,6 @@
 // New in the build: written from its callers (ClashesAPI.ClashesTestResult.RunAndGroup's RunTestOperation fills the scope of one test run:
 // the metadata context it prepared, and the stored clashes keyed as the run identifies a found pair).
-// xqs takes each pair the scene's clash test finds, xqt tidies the result after the test; both follow the
+// AddFoundPair takes each pair the scene's clash test finds, FinishRun tidies the result after the test; both follow the
 // detection step of ClashesAPI.ClashesTestResult.DoTest's DoTestAsync (its pair accumulator and the cleanup after detection).
 using System;
 using System.Collections.Generic;
@@ -36,7 +36,7 @@ namespace Evvirel.Clashes
                 /// without ids, one whose clash was already found in this run, or one past the run's
                 /// clash limit.
                 /// </summary>
-                internal bool xqs(SceneBuilder.ClashesPair pair)
+                internal bool AddFoundPair(SceneBuilder.ClashesPair pair)
                 {
                     ClashesTestResult owner = operation.owner;
                     if (!pair.GetEvvirelIDs(false, out long sceneBindA, out long geometryA, out long firstObjectA))
@@ -135,7 +135,7 @@ namespace Evvirel.Clashes
                 /// goes), the new clashes are numbered, and the result and the revision's clash
                 /// detection state are written.
                 /// </summary>
-                internal ResultInfo xqt()
+                internal ResultInfo FinishRun()
                 {
                     ClashesTestResult owner = operation.owner;
                     RunTestStat runStat = operation.runStat;
