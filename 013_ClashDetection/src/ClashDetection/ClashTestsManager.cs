@@ -1739,17 +1739,17 @@ namespace ClashDetection
 				}
 
 				addParams.Clear();
-				addParams["ClashingType"] = fph(result.ClashingType);
-				addParams["Grouping"] = fph(result.GroupingAndGroupNamings);
-				addParams["ClashNaming"] = fph(result.ClashNaming);
-				addParams["Metadata"] = fph(result.Metadata);
-				addParams["ViewScreenshot"] = fph(result.ClashViewIssueScreenshot);
-				addParams["Automation"] = fph(result.IssueAutomation);
-				addParams["Editors"] = fph(result.ClashTestEditors);
-				addParams["Levels"] = fph(result.LevelsModel);
+				addParams["ClashingType"] = ToBoolString(result.ClashingType);
+				addParams["Grouping"] = ToBoolString(result.GroupingAndGroupNamings);
+				addParams["ClashNaming"] = ToBoolString(result.ClashNaming);
+				addParams["Metadata"] = ToBoolString(result.Metadata);
+				addParams["ViewScreenshot"] = ToBoolString(result.ClashViewIssueScreenshot);
+				addParams["Automation"] = ToBoolString(result.IssueAutomation);
+				addParams["Editors"] = ToBoolString(result.ClashTestEditors);
+				addParams["Levels"] = ToBoolString(result.LevelsModel);
 				// The statistics key includes a trailing space, so anything reading this key must
 				// match it exactly.
-				addParams["Grids "] = fph(result.GridsModels);
+				addParams["Grids "] = ToBoolString(result.GridsModels);
 
 				Statistics.AddStat(StatActionType.ClashTestsSettingsImported, addParams);
 				
@@ -1762,7 +1762,7 @@ namespace ClashDetection
 			}
 		}
 
-		internal static string fph(bool value)
+		internal static string ToBoolString(bool value)
 		{
 			if (value)
 				return "true";
