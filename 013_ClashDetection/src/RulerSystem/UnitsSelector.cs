@@ -19,7 +19,7 @@ namespace RulerSystem {
 
 		protected override void Awake() {
 			// The base list has to be filled before base.Awake runs.
-			fkt = _unitsDataList.ConvertAll(item => (UnitsDataBase) item);
+			_unitsData = _unitsDataList.ConvertAll(item => (UnitsDataBase) item);
 			base.Awake();
 		}
 

@@ -8,7 +8,7 @@ namespace RulerSystem
 {
     /// <summary>
     /// Generic unit picker: shows the selected unit's label, wires one toggle button per entry in
-    /// fkt and keeps the toggled button in step with the current value.
+    /// _unitsData and keeps the toggled button in step with the current value.
     /// </summary>
     public abstract class UnitsSelectorBase<TUnitsEnum> : UnitsSelectorBase
     {
@@ -17,8 +17,8 @@ namespace RulerSystem
         protected virtual void Awake()
         {
             _selectedUnitsButton.text = GetLocalizationKey(_currentUnitsValue);
-            // fkt must be filled before Awake runs, otherwise the loop throws or wires no buttons.
-            foreach (var localUnitData in fkt)
+            // _unitsData must be filled before Awake runs, otherwise the loop throws or wires no buttons.
+            foreach (var localUnitData in _unitsData)
             {
                 localUnitData.Button.clickCallback += () => ClickCallbackHandler(localUnitData);
                 localUnitData.Button.Title = GetLocalizationKey(localUnitData.UnitsType);
@@ -39,11 +39,11 @@ namespace RulerSystem
         {
             // Assigning the current value again does nothing once its button is toggled, so buttons
             // are not toggled twice and listeners are not notified.
-            if (!Equals(units, _currentUnitsValue) || (_currentDataBase == null && fkt.Exists(x => Equals(x.UnitsType, units))))
+            if (!Equals(units, _currentUnitsValue) || (_currentDataBase == null && _unitsData.Exists(x => Equals(x.UnitsType, units))))
             {
                 // A value with no matching entry still becomes current; the previous button is
                 // untoggled and no button stays toggled.
-                var dataBase = fkt.Find(x => Equals( x.UnitsType, units));
+                var dataBase = _unitsData.Find(x => Equals( x.UnitsType, units));
                 if (dataBase!=null)
                 {
                     dataBase.Button.Toggle();
@@ -77,6 +77,6 @@ namespace RulerSystem
         private TUnitsEnum _currentUnitsValue;
         private UnitsDataBase _currentDataBase;
 
-        protected List<UnitsDataBase> fkt;
+        protected List<UnitsDataBase> _unitsData;
     }
 }
