@@ -751,12 +751,12 @@ public sealed partial class SceneBuilder
                 if(partPoint.HighlightLevel < 0)
                     partPoint.GetHighlightLevel();
                 int visible_color = 0;
-                byte adcord = 0;
-                if (IsOpaque) adcord = VisibleColor.C8_SolidFlagBit;
+                byte mask = 0;
+                if (IsOpaque) mask = VisibleColor.C8_SolidFlagBit;
                 // The packing places the colour with red's low bit replaced by the opacity flag,
                 // then green and blue, and 128 in the lowest byte. Example: r=255, g=0, b=0 opaque
                 // gives 0xFF000080.
-                visible_color = (((color.r & 0xFE) | adcord) << 24) | (color.g << 16) | (color.b << 8) | (int)VisibleColor.Bit.Clash;
+                visible_color = (((color.r & 0xFE) | mask) << 24) | (color.g << 16) | (color.b << 8) | (int)VisibleColor.Bit.Clash;
                 setColorPCloud(partPoint, clashItem.Center, visible_color);
                 if (clashItem.Contacts?.Count > 0)
                 {

@@ -45,17 +45,17 @@ public sealed partial class SceneBuilder
                     // first entity seen for each factory resets its bits before setting its own,
                     // so selections from earlier calls are dropped.
                     incClashesRevision();
-                    var cashes_rev = clashesRevision;
+                    var clashes_rev = clashesRevision;
                     foreach (var e in entityes)
                     {
                         var ef = TryGetFactory(e);
                         if (ef is DBConnection dbc)
                         {
                             var sa = dbc.IsSelectedStates;
-                            if (sa.Revision != cashes_rev)
+                            if (sa.Revision != clashes_rev)
                             {
                                 sa.Reset();
-                                sa.Revision = cashes_rev;
+                                sa.Revision = clashes_rev;
                             }
                             sa.Set(e.IdInFactory, true);
                         }
@@ -63,7 +63,7 @@ public sealed partial class SceneBuilder
 
                     foreach (var item in items)
                     {
-                        item.getColors(chl, cashes_rev);
+                        item.getColors(chl, clashes_rev);
                     }
                     // A cancelled run still returns the colours gathered so far.
                     return (userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.OK, chl);

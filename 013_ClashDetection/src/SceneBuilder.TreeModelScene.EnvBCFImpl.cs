@@ -424,9 +424,9 @@ public sealed partial class SceneBuilder
                 }
                 else
                 {
-                    foreach (var facity in treeModel.items)
+                    foreach (var factory in treeModel.items)
                     {
-                        facity.UpdateHeadsIsSelected(headsLoaded);
+                        factory.UpdateHeadsIsSelected(headsLoaded);
                     }
                     // тут конвертим локальные headIds
                     var res = new List<PermanentInstanceCadPartId>(headsLoaded.Count);
