@@ -30,11 +30,11 @@ namespace vim
                 var c = dbc.Table<dbPreset>().Where( row => row.guid == view_set.guid ).FirstOrDefault();
                 if (c != null)
                 {
-                  var corior = MarkerPreset.Deserialize( c.preset );
+                  var stored = MarkerPreset.Deserialize( c.preset );
                   // An unchanged preset writes no row and no log entry. If every preset is
                   // unchanged, the result is NoChanges and the method returns null instead of an
                   // empty list.
-                  if (MarkerPreset.IsEquals( corior, view_set )) continue;
+                  if (MarkerPreset.IsEquals( stored, view_set )) continue;
 
                   if (changedList == null) changedList = new List<MarkerPreset>( view_sets.Count );
                   changedList.Add( view_set );
@@ -699,23 +699,23 @@ namespace vim
                   dbBody.storages_downloaded = true;
                   var local_storages = makeStorages( view_set );
 
-                  var corior_body  = SearchProto.Set.SerializeToBytes( view_set.proto_set );
+                  var body  = SearchProto.Set.SerializeToBytes( view_set.proto_set );
 
-                  dbs.hash_body = (long)Hash.Long( corior_body, 0 );
-                  dbBody.body = corior_body;
+                  dbs.hash_body = (long)Hash.Long( body, 0 );
+                  dbBody.body = body;
 
                   if (local_storages != null)
                   {
 
-                    var corior_storages = SearchProto.SelectionStorages.SerializeToBytes( local_storages );
+                    var storages = SearchProto.SelectionStorages.SerializeToBytes( local_storages );
                     Hash.State64 hash = Hash.Reset();
                     // The storage name is made from the guid and the content, so sets with the
                     // same bytes still get distinct cloud names.
                     hash.Update( view_set.guid );
-                    hash.Update( corior_storages );
+                    hash.Update( storages );
 
                     dbs.name_storages = CLOUD_STORAGE_PATH + hash.Get().ToString();
-                    dbBody.storages   = corior_storages;
+                    dbBody.storages   = storages;
                   }
 
                   dbc.Insert( dbs );
@@ -800,9 +800,9 @@ namespace vim
                 // later; without a name there is nothing to fetch.
                 dbBody.storages_downloaded = String.IsNullOrEmpty( out_set.name_storages );
 
-                var corior_body = SearchProto.Set.SerializeToBytes( out_set.proto_set );
-                dbs.hash_body   = (long)Hash.Long( corior_body, 0 );
-                dbBody.body     = corior_body;
+                var body = SearchProto.Set.SerializeToBytes( out_set.proto_set );
+                dbs.hash_body   = (long)Hash.Long( body, 0 );
+                dbBody.body     = body;
 
                 dbc.Insert( dbs );
                 dbBody.id = dbs.id;
