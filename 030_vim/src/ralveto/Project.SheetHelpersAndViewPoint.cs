@@ -73,12 +73,12 @@ namespace ralveto
                 for (int i = 0; i < body4.location.items.Count; i++)
                 {
                     ItemLocation itemLocation = body4.location.items[i];
-                    string text = body4.FullLocalPathByIndex(i, null);
+                    string fullPath = body4.FullLocalPathByIndex(i, null);
                     ItemLocation item = new ItemLocation
                     {
                         cde_file_id = itemLocation.cde_file_id,
                         cde_provider = itemLocation.cde_provider,
-                        file_name = ((text != null) ? Path.GetFileName(text) : null),
+                        file_name = ((fullPath != null) ? Path.GetFileName(fullPath) : null),
                         cloud_flags = (itemLocation.cloud_flags = (itemLocation.cloud_flags & -3))
                     };
                     sheetLocation.items.Add(item);
@@ -104,7 +104,7 @@ namespace ralveto
             /// An existing target file is never overwritten; the directory is created only when a
             /// copy is needed.
             /// </summary>
-            internal static void CopyIfMissing(SheetContent sheetContent, ContentSubtype contentSubtype, string sourceFileName, ref AddSheetHelper.CopyContext context) { string text = sheetContent.FullLocalPath(contentSubtype, context.projectRev.branch_folder); if (!File.Exists(text)) { Utils.EnsureDirectory(text); File.Copy(sourceFileName, text); } }
+            internal static void CopyIfMissing(SheetContent sheetContent, ContentSubtype contentSubtype, string sourceFileName, ref AddSheetHelper.CopyContext context) { string targetPath = sheetContent.FullLocalPath(contentSubtype, context.projectRev.branch_folder); if (!File.Exists(targetPath)) { Utils.EnsureDirectory(targetPath); File.Copy(sourceFileName, targetPath); } }
 
             internal struct CopyContext
             {
@@ -210,7 +210,7 @@ namespace ralveto
                 context.projectRev = projectRev;
                 // Metadata is copied only when the path is given and the file exists; a missing
                 // thumbnail or sheet path is simply skipped.
-                bool flag = metaPath != null && File.Exists(metaPath);
+                bool copyMeta = metaPath != null && File.Exists(metaPath);
                 // The subtype value is cast directly to the body type enum, so the numeric values
                 // of the two enums must line up.
                 SheetContent sheetContent = new SheetContent(project, (Sheet.BodyTypeEnum) subType);
@@ -225,7 +225,7 @@ namespace ralveto
                     {
                         AddSheetHelper.CopyIfMissing(sheetContent, ContentSubtype.Sheet, sheetPath, ref context);
                     }
-                    if (flag)
+                    if (copyMeta)
                     {
                         AddSheetHelper.CopyIfMissing(sheetContent, ContentSubtype.Meta, metaPath, ref context);
                     }
@@ -273,16 +273,16 @@ namespace ralveto
 
             private ItemLocation getPart(int indx)
             {
-                int num = this.Pathes();
+                int pathCount = this.Pathes();
                 ItemLocation result;
                 // An out-of-range index is logged and gives null, which callers such as IsEmpty
                 // treat as an empty part.
-                if (indx < 0 || indx >= num)
+                if (indx < 0 || indx >= pathCount)
                 {
                     Log.Write("ViewPointContent.getPart : indx {0} not in range [0,{1}]", new object[]
                     {
                         indx,
-                        num
+                        pathCount
                     });
                     result = null;
                 }
@@ -353,9 +353,9 @@ namespace ralveto
 
             public override bool UpdateLocation(int indx, ItemLocation location)
             {
-                int num = this.Pathes();
+                int pathCount = this.Pathes();
                 bool result;
-                if (indx < 0 || indx >= num)
+                if (indx < 0 || indx >= pathCount)
                 {
                     result = false;
                 }
@@ -395,9 +395,9 @@ namespace ralveto
                     {
                         viewPointLocation = ViewPointLocation.Deserialize(otherLocation);
                     }
-                    catch (Exception message)
+                    catch (Exception ex)
                     {
-                        Log.Write(message.ToString());
+                        Log.Write(ex.ToString());
                         result = false;
                         return result;
                     }
@@ -455,15 +455,15 @@ namespace ralveto
                         // The data is written to a file unless the host is a known runtime other
                         // than Unity and the project is not local with a local storage path set;
                         // in that case the location is returned unchanged.
-                        bool flag = true;
+                        bool saveToFile = true;
                         if (HostApp.runtime != HostApp.Runtime.Unknown && HostApp.runtime != HostApp.Runtime.Unity)
                         {
                             if (!project.IsLocal && project.Params.GetLocalStoragePath() != null)
                             {
-                                flag = false;
+                                saveToFile = false;
                             }
                         }
-                        if (flag)
+                        if (saveToFile)
                         {
                             ViewPointLocation viewPointLocation = ViewPointLocation.Deserialize(location);
                             // The file name is the decimal text of the 64-bit hash of the storage
@@ -482,9 +482,9 @@ namespace ralveto
                             // A temporary content object is used only to resolve the ".view" file
                             // path for item 0 inside the current branch folder.
                             viewPointContent.location = viewPointLocation;
-                            string text = viewPointContent.FullLocalPathByIndex(0, project.currentProjectRev.branch_folder);
-                            Utils.EnsureDirectory(text);
-                            File.WriteAllBytes(text, viewPointLocation.storage);
+                            string filePath = viewPointContent.FullLocalPathByIndex(0, project.currentProjectRev.branch_folder);
+                            Utils.EnsureDirectory(filePath);
+                            File.WriteAllBytes(filePath, viewPointLocation.storage);
                             // The storage is cleared only after the file is written, so the
                             // returned location points to the file instead of carrying the bytes.
                             // If any step throws, the original location is returned unchanged.
@@ -493,9 +493,9 @@ namespace ralveto
                         }
                     }
                 }
-                catch (Exception message)
+                catch (Exception ex)
                 {
-                    Log.Write(message.ToString());
+                    Log.Write(ex.ToString());
                 }
                 return result;
             }
