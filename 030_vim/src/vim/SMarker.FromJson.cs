@@ -929,22 +929,22 @@ namespace vim
         {
             if (jvalue != null)
             {
-                Bind3dWrap bm = JsonMapper.TryToObject<Bind3dWrap>(JsonMapper.ToJson(jvalue));
-                Bind3d mb = new Bind3d();
+                Bind3dWrap wrap = JsonMapper.TryToObject<Bind3dWrap>(JsonMapper.ToJson(jvalue));
+                Bind3d bind = new Bind3d();
 
-                ulong tvalue = 0UL;
+                ulong sceneId = 0UL;
                 // TryParse never throws on bad text, so one bad id does not stop the others.
-                if (ulong.TryParse(bm.scene_id, out tvalue))
-                    mb.scene_id = tvalue;
+                if (ulong.TryParse(wrap.scene_id, out sceneId))
+                    bind.scene_id = sceneId;
 
-                int otvalue = 0;
-                if (int.TryParse(bm.cad_id, out otvalue))
-                    mb.cad_id = otvalue;
+                int parsedId = 0;
+                if (int.TryParse(wrap.cad_id, out parsedId))
+                    bind.cad_id = parsedId;
 
-                if (int.TryParse(bm.instance_cad_part_id, out otvalue))
-                    mb.instance_cad_part_id = otvalue;
+                if (int.TryParse(wrap.instance_cad_part_id, out parsedId))
+                    bind.instance_cad_part_id = parsedId;
 
-                return mb;
+                return bind;
             }
 
             return null;
