@@ -788,7 +788,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
                         App.THIS.markersWindow.IsEnabled = true;
                     }
 
-                    // #2154 If there are no main group (models-can happen by error export) no merging is required and nothing to worry 
+                    // If there are no main group (models-can happen by error export) no merging is required and nothing to worry 
                     if (CadScene!.link?.root == null)
                     {
                         SLog.Write("Merge scenes: No root VimedTreeNode");
