@@ -6,18 +6,18 @@ using UnityEngine;
 /// </summary>
 public struct IssueAndMarkupsPack 
 {
-    MarkerComponent eqm;
+    MarkerComponent markerComponent;
     IMarkupsPack pack;
 
     public MarkerComponent marker
     {
         get
         {
-            return eqm;
+            return markerComponent;
         }
         private set
         {
-            eqm = value;
+            markerComponent = value;
         }
     }
 
