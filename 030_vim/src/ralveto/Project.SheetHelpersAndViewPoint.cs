@@ -386,7 +386,6 @@ namespace ralveto
             public override bool IsLocalEquals(byte[] otherLocation)
             {
                 ViewPointLocation viewPointLocation = null;
-                bool result;
                 // A null other location is passed through and compared as absent rather than
                 // rejected.
                 if (otherLocation != null)
@@ -398,12 +397,10 @@ namespace ralveto
                     catch (Exception ex)
                     {
                         Log.Write(ex.ToString());
-                        result = false;
-                        return result;
+                        return false;
                     }
                 }
-                result = ViewPointLocation.IsLocalEquals(this.location, viewPointLocation);
-                return result;
+                return ViewPointLocation.IsLocalEquals(this.location, viewPointLocation);
             }
 
             public override long FilesSize
