@@ -490,9 +490,9 @@ namespace vim
         {
             public override SMarker.Comment create()
             {
-                var CCComm = base.create();
-                CCComm.type = SMarker.Comment.CommentType.Markups;
-                return CCComm;
+                var ss = base.create();
+                ss.type = SMarker.Comment.CommentType.Markups;
+                return ss;
             }
             public void set_sub_markups(string sub_markups)
             {

@@ -638,7 +638,7 @@ public partial class Marker {
 		/// into its space with the inverse of toWorld.
 		/// </summary>
 		public void makeBind(MarkerAPI.BindTransform bind) {
-			var useApply = default(Plane3d?);
+			var offsetPlane = default(Plane3d?);
 
 			if (!IsExistBind) {
 				if (MarkerAPI.IsLocalCoordSystem) {
@@ -651,7 +651,7 @@ public partial class Marker {
 					normalBind = plane.normal.ToVector3();
 					distBind = plane.dist;
 
-					useApply = plane;
+					offsetPlane = plane;
 				}
 				else {
 					normalBind = normal;
@@ -662,7 +662,7 @@ public partial class Marker {
 			if (bind.toLocal != null) {
 				// Reuses the freshly offset plane when one was just built. Otherwise the stored
 				// bind is rebuilt in double precision.
-				var plane = useApply ?? new Plane3d() {
+				var plane = offsetPlane ?? new Plane3d() {
 					normal = normalBind.ToVector3d(),
 					dist = distBind
 				};

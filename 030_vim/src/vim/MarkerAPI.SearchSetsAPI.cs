@@ -576,18 +576,18 @@ namespace vim
                         if (existMap == null)
                         {
                             existMap = new Dictionary<Guid, MarkerSearchSet>(list.Count);
-                            foreach (var ues in list)
+                            foreach (var loaded in list)
                             {
-                                if (cache.existLog(ues.guid, MarkerSearchSetOperation.Code.Add, true) == false) existMap.Add(ues.GUID, ues);
+                                if (cache.existLog(loaded.guid, MarkerSearchSetOperation.Code.Add, true) == false) existMap.Add(loaded.GUID, loaded);
                             }
                         }
 
                         if (op.out_sets != null)
                         {
                             // edit operations
-                            foreach (var ucd in op.out_sets)
+                            foreach (var synced in op.out_sets)
                             {
-                                if (existMap.ContainsKey(ucd.GUID)) existMap.Remove(ucd.GUID);
+                                if (existMap.ContainsKey(synced.GUID)) existMap.Remove(synced.GUID);
                             }
                             endAdd(op.out_sets);
                         }

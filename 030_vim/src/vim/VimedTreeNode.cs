@@ -396,17 +396,17 @@ namespace vim
 				}
 			}
 			if(instance.childs != null)
-				foreach(var vdr in instance.childs)
+				foreach(var child in instance.childs)
 				{
 					stream.WriteByte(26);
 					using (var ms = new MemoryStream())
 					{
 						// Recursive: the whole subtree of each child is buffered in memory before
 						// its length is known, so deep trees nest one buffer per level.
-						Serialize(ms, vdr);
-						uint evdrSize = (uint)ms.Length;
-						ProtocolParser.WriteUInt32(stream, evdrSize);
-						stream.Write(ms.GetBuffer(), 0, (int)evdrSize);
+						Serialize(ms, child);
+						uint childSize = (uint)ms.Length;
+						ProtocolParser.WriteUInt32(stream, childSize);
+						stream.Write(ms.GetBuffer(), 0, (int)childSize);
 					}
 				}
 			if(instance.vimed_id != null)
