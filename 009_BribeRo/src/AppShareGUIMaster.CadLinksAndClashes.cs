@@ -264,7 +264,7 @@ namespace BribeRo
                 // The warning fires only when the shortfall is above 10 MB. A shortfall of 10 MB
                 // or less, or free space larger than the estimate, returns null and the export
                 // goes on.
-                if (need_more_size > 10 * 1024 * 1024)
+                if (need_more_size > POSSIBLY_LOW_DISK_SPACE)
                 {
                     DorviLin.SLog.Write("Possible low disk space.");
 
