@@ -846,7 +846,7 @@ namespace BribeRo
                     }
                     else
                     {
-                        answer(new ResultExt((DorviLin.RPC.Result)r_res), exportParams);
+                        answer(new ResultExt(r_res), exportParams);
                     }
                 }, progress);
             }

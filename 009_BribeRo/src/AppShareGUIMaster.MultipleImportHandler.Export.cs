@@ -242,7 +242,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             {
                 project_folder_name = Project.GetProjectReference().FolderName,
                 project_revision_id = Project.currentProjectRev.id,
-                document_cad_id = ((Project.Document)CadScene).id,
+                document_cad_id = CadScene.id,
                 export_params = exportParams,
                 bucket_name = Project.GetProjectReference().BucketName,
                 only_selected = false,
