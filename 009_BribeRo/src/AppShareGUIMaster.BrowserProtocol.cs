@@ -184,7 +184,7 @@ namespace BribeRo
 
             // The import runs on the thread pool so the RPC thread is not blocked. The answer is
             // sent from the continuation once the import has finished.
-            var justLockedMainThread = System.Threading.Tasks.Task.Run(async () =>
+            System.Threading.Tasks.Task.Run(async () =>
             {
                 await MultiImport(request).ContinueWith((t) => AnswerMultiImport(t, answer));
             });
@@ -193,7 +193,7 @@ namespace BribeRo
         {
             var request = MultiImportRequest.Deserialize(data);
 
-            var justLockedMainThread = System.Threading.Tasks.Task.Run(async () =>
+            System.Threading.Tasks.Task.Run(async () =>
             {
                 await MultiScheduling(request).ContinueWith((t) => AnswerMultiImport(t, answer));
             });
