@@ -204,13 +204,12 @@ namespace vim
 
         public static void Serialize(Stream stream, GridDef instance)
         {
-            string __s_name = instance.name;
             // A null name is omitted entirely, so a reader leaves name unset; an empty string is
             // still written with length 0.
-            if (__s_name != null)
+            if (instance.name != null)
             {
                 stream.WriteByte((byte) 10);
-                ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(__s_name));
+                ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.name));
             }
 
             stream.WriteByte((byte) 18);
