@@ -156,7 +156,7 @@ public sealed partial class SceneBuilder
 			// The top three bytes hold red, green and blue, and the low byte holds the flags. Bit
 			// 24 is masked out of red because it is a separate flag (see ClashOpaque). Alpha is
 			// always 1.
-			return new Color32((byte)((visible_colors >> 24) & 0xFE), (byte)((visible_colors >> 16) & 0xFF), (byte)((visible_colors >> 8) & 0xFF), (byte)1);
+			return new Color32((byte)((visible_colors >> 24) & 0xFE), (byte)((visible_colors >> 16) & 0xFF), (byte)((visible_colors >> 8) & 0xFF), 1);
 		}
 
 		public static bool Hide(int visible_colors) { return (visible_colors & (int)Bit.Hide) != 0; }

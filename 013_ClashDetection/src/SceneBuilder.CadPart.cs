@@ -131,7 +131,7 @@ public sealed partial class SceneBuilder {
 					long sofObj3d = Marshal.SizeOf(typeof(Object3Def));
 					Object3Def obj;
 					unsafe {
-						file_map.Read((long)(co.offset + index * sofObj3d), new IntPtr(&obj), (int)sofObj3d);
+						file_map.Read(co.offset + index * sofObj3d, new IntPtr(&obj), (int)sofObj3d);
 					}
 					file_map.UnUse(false);
 					return new ObjectMem(obj);

@@ -976,7 +976,7 @@ public sealed partial class SceneBuilder
 		private void downLenghtLimit(long fileMapLenght)
 		{
 			long num = lenght / 2;
-			Log.Write("SceneBuilder3_FileMap_Map: down lenght limits {0:0.00} -> {1:0.00}", (float)maxLenght / 1048576f, (float)num / 1048576f);
+			Log.Write("SceneBuilder3_FileMap_Map: down lenght limits {0:0.00} -> {1:0.00}", maxLenght / 1048576f, num / 1048576f);
 			maxLenght = num;
 			tryApplyLimits(fileMapLenght);
 		}

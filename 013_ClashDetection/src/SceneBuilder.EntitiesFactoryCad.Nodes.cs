@@ -111,7 +111,7 @@ public sealed partial class SceneBuilder
                 // slot. The comparison makes repeated calls do nothing until the slot changes.
                 if (node.instanceCadPart.AccessibleProps)
                 {
-                    if (treeModel.entitiesFactories[node.EntitiesFactoryId] != (IEntitiesFactory)node.instanceCadPart.dbc)
+                    if (treeModel.entitiesFactories[node.EntitiesFactoryId] != node.instanceCadPart.dbc)
                     {
                         node.instanceCadPart.dbc.InitEntitiesFactory(
                             node.EntitiesFactoryId,

@@ -18,7 +18,6 @@ using RTL;
 
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
-using Storage = vim.FolderStorage3;
 using Scene3Fragment3Def = vim.Fragment3Def;
 
 public sealed partial class SceneBuilder {
@@ -384,7 +383,7 @@ public sealed partial class SceneBuilder {
               THIS.fileMapManager.UnUse(fileMap);
             }
           } else {
-            using (var st = ((Storage)cadPart.storage).OpenEntry(cadPart.getBlobPath(def.storage.blob_index))) {
+            using (var st = cadPart.storage.OpenEntry(cadPart.getBlobPath(def.storage.blob_index))) {
               BinaryReader br = new BinaryReader(st);
               st.Position = def.storage.offset + def.tree_len;
               int vertices_count = def.verticesCount;
@@ -524,7 +523,7 @@ public sealed partial class SceneBuilder {
                 THIS.fileMapManager.UnUse(fileMap);
               }
             } else {
-              using (var stream = ((Storage)((CadPartPointCloud)cadPartPointCloud).storage).OpenEntry(((CadPartPointCloud)cadPartPointCloud).getBlobPath(def.storage.blob_index))) {
+              using (var stream = cadPartPointCloud.storage.OpenEntry(cadPartPointCloud.getBlobPath(def.storage.blob_index))) {
                 var binaryReader = new BinaryReader(stream);
                 stream.Position = def.storage.offset + def.tree_len;
                 int vertices_count = def.verticesCount;
@@ -866,7 +865,7 @@ public sealed partial class SceneBuilder {
           for (int i = 0; i < items.Count; i++) {
             Item item_i = items[i];
             THIS.GetObjRegularAccess(item_i.objId, out ObjRegularAccess objRegularAccess);
-            CadPartRegular cadPartRegular = (CadPartRegular)objRegularAccess.instanceCadPart.cadPart;
+            CadPartRegular cadPartRegular = objRegularAccess.instanceCadPart.cadPart;
             FragmentMem fragmentMem = cadPartRegular.fragments[
             objRegularAccess.Const.fragment_index + item_i.fragment_offset
             ] as FragmentMem;

@@ -67,11 +67,11 @@ public sealed partial class SceneBuilder
       public void getInfo(out int part, out int triangleIndex, out int exTriangles)
       {
         const uint w = 0;
-        uint x = ((uint)(~(w)) << 16);
+        uint x = ((~(w)) << 16);
         triangleIndex = (int)(m_escapeIndexOrTriangleIndex & ~(x));
         int u = m_escapeIndexOrTriangleIndex >> 16;
         part = u >> (MAX_NUM_CLUSTER_IN_BITS);
-        x = ((uint)(~(w)) << (MAX_NUM_CLUSTER_IN_BITS));
+        x = ((~(w)) << (MAX_NUM_CLUSTER_IN_BITS));
         exTriangles = (int)(u & ~(x));
       }
       public void setInfo(int part, int triangleIndex, int exTriangles)
@@ -299,7 +299,7 @@ public sealed partial class SceneBuilder
         Vector3 center = 0.5f * (getAabbMax(i) + getAabbMin(i));
         means += center;
       }
-      means *= (1.0f / (float)numIndices);
+      means *= (1.0f / numIndices);
 
       // variance of the coordinates
       Vector3 variance = Vector3.zero;

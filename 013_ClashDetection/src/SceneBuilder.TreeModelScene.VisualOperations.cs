@@ -880,10 +880,10 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                     // -16776961 as an int.
                     Notifier.protocol.ShareClashes.ClashV70 prepared_item = new Notifier.protocol.ShareClashes.ClashV70()
                     {
-                        color = (((int)SceneBuilder_ClashV70.color.r) << 24) |
-                        (((int)SceneBuilder_ClashV70.color.g) << 16) |
-                        (((int)SceneBuilder_ClashV70.color.b) << 8) |
-                        ((int)SceneBuilder_ClashV70.color.a),
+                        color = ((SceneBuilder_ClashV70.color.r) << 24) |
+                        ((SceneBuilder_ClashV70.color.g) << 16) |
+                        ((SceneBuilder_ClashV70.color.b) << 8) |
+                        (SceneBuilder_ClashV70.color.a),
                         isOpaque = SceneBuilder_ClashV70.IsOpaque,
                         items = new List<Notifier.protocol.ShareClashes.ClashV70Item>(SceneBuilder_ClashV70.Items.Count)
                     };

@@ -402,7 +402,7 @@ public sealed partial class SceneBuilder
                 {
                     // Only the low flag byte is kept. The colour bytes are replaced and the
                     // Colored bit is set through newcolor.
-                    instanceRegularCadPart.visible_colors[i] = (instanceRegularCadPart.visible_colors[i] & 0xFF) | (int)newcolor;
+                    instanceRegularCadPart.visible_colors[i] = (instanceRegularCadPart.visible_colors[i] & 0xFF) | newcolor;
                 }
             }
         }
@@ -1057,7 +1057,7 @@ public sealed partial class SceneBuilder
         #region Camera setup
 
         // do not focus
-        var pos0 = new Vector3((float) 0, (float) 0, (float) 0);
+        var pos0 = new Vector3(0, 0, 0);
 
         var dir = new Vector3(1, 0, 0);
         var top = new Vector3(0, 1, 0);
