@@ -675,7 +675,7 @@ namespace Evvirel.Clashes
                     }
                 }
 
-                Marker.Comment psa(Clash rclash)
+                Marker.Comment findApprovalComment(Clash rclash)
                 {
                     // DateTime.MinValue marks "not approved"; the approval is restored only when a
                     // comment with exactly the stored ApprovedAt timestamp still exists on the
@@ -692,7 +692,7 @@ namespace Evvirel.Clashes
 
                     return comment;
                 }
-                Marker.Comment psa_gr(Group group)
+                Marker.Comment findApprovalComment_gr(Group group)
                 {
                     if (group.ApprovedAt == DateTime.MinValue)
                         return null;
@@ -708,7 +708,7 @@ namespace Evvirel.Clashes
                 }
                 foreach (var rclash in this.clashes)
                 {
-                    var comment = psa(rclash.Value);
+                    var comment = findApprovalComment(rclash.Value);
                     if (comment != null)
                     {
                         setApproved(rclash.Value, comment);
@@ -716,7 +716,7 @@ namespace Evvirel.Clashes
                 }
                 foreach (var groupExt in groupExts)
                 {
-                    var comment = psa_gr(groupExt.Value.group);
+                    var comment = findApprovalComment_gr(groupExt.Value.group);
                     if (comment != null)
                     {
                         foreach (var kvp in groupExt.Value.clashes)
