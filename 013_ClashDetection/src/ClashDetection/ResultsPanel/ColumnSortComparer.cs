@@ -139,7 +139,7 @@ namespace ClashDetection.ResultsPanel
             {
                 var orderIdA = int.MinValue;
                 var orderIdB = int.MinValue;
-                if (!fwd(nA, i))
+                if (!IsEmptyAt(nA, i))
                 {
                     int n;
                     if (levelOrderDict.TryGetValue(nA[i], out n))
@@ -148,7 +148,7 @@ namespace ClashDetection.ResultsPanel
                         orderIdA = int.MaxValue;
                 }
 
-                if (!fwd(nB, i))
+                if (!IsEmptyAt(nB, i))
                 {
                     int n;
                     if (levelOrderDict.TryGetValue(nB[i], out n))
@@ -399,7 +399,7 @@ namespace ClashDetection.ResultsPanel
         /// <summary>
         /// True when the index is past the end of the list or the entry there is null or empty.
         /// </summary>
-        internal static bool fwd(List<string> list, int index)
+        internal static bool IsEmptyAt(List<string> list, int index)
         {
             if(list.Count <= index)
             {
