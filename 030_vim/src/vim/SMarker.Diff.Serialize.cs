@@ -35,11 +35,11 @@ namespace vim {
 						// its length has to be written as a varint before its body.
 						using (var ms = new MemoryStream()) {
 							Line.Serialize(ms, elem);
-							var start = (uint)(ms.Length);
-							SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
+							var length = (uint)(ms.Length);
+							SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
 							// GetBuffer can return more bytes than were written, so only the first
 							// Length bytes are copied.
-							stream.Write(ms.GetBuffer(), 0, (int)(start));
+							stream.Write(ms.GetBuffer(), 0, (int)(length));
 						}
 					}
 				}
@@ -86,9 +86,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.CameraTransform.Serialize(ms, camera);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -98,9 +98,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.Snapshot.Serialize(ms, snapshot);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 
@@ -109,12 +109,12 @@ namespace vim {
 					foreach (Selection elem in instance.selections)
 					{
 						stream.WriteByte(106);
-						using (MemoryStream stream2 = new MemoryStream())
+						using (MemoryStream ms = new MemoryStream())
 						{
-							Selection.Serialize(stream2, elem);
-							uint num = (uint)stream2.Length;
-							SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, num);
-							stream.Write(stream2.GetBuffer(), 0, (int)num);
+							Selection.Serialize(ms, elem);
+							uint length = (uint)ms.Length;
+							SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+							stream.Write(ms.GetBuffer(), 0, (int)length);
 							
 						}
 					}
@@ -126,9 +126,9 @@ namespace vim {
 						stream.WriteByte(114);
 						using (var ms = new MemoryStream()) {
 							Plane.Serialize(ms, elem);
-							var start = (uint)(ms.Length);
-							SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-							stream.Write(ms.GetBuffer(), 0, (int)(start));
+							var length = (uint)(ms.Length);
+							SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+							stream.Write(ms.GetBuffer(), 0, (int)(length));
 						}
 					}
 				}
@@ -139,9 +139,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.Sheet.Serialize(ms, sheet);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -153,9 +153,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.Clash.Serialize(ms, clash);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -165,9 +165,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.VisSelect.Serialize(ms, vis_select);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -177,9 +177,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.ColorSelect.Serialize(ms, color_select);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -189,9 +189,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.PhaseSelect.Serialize(ms, phase_select);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -207,9 +207,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.Bind3d.Serialize(ms, bind3d);
-						uint start = (uint)ms.Length;
-						ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -219,9 +219,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.SelectionStorage.Serialize(ms, selections_storage);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -231,9 +231,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.ClashStorage.Serialize(ms, clash_storage);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -245,9 +245,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						InternalProperties.Serialize(ms, internal_properties);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				stream.Write(new byte[] { 208, 1 }, 0, 2);
@@ -269,9 +269,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.Procore.Serialize(ms, procore);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -281,9 +281,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.Pin.Serialize(ms, pin);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -293,9 +293,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.CDELinks.Serialize(ms, cde_links);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -306,9 +306,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.CompareSheet.Serialize(ms, compare_sheet);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -318,9 +318,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.VisualOperations.Serialize(ms, visual_operations);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 
@@ -329,12 +329,12 @@ namespace vim {
 					foreach (SelectionName elem in instance.selection_names)
 					{
 						stream.Write(new byte[] { 146, 2 }, 0, 2);
-						using (MemoryStream stream2 = new MemoryStream())
+						using (MemoryStream ms = new MemoryStream())
 						{
-							SelectionName.Serialize(stream2, elem);
-							uint num = (uint)stream2.Length;
-							SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, num);
-							stream.Write(stream2.GetBuffer(), 0, (int)num);
+							SelectionName.Serialize(ms, elem);
+							uint length = (uint)ms.Length;
+							SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+							stream.Write(ms.GetBuffer(), 0, (int)length);
 						}
 					}
 				}
@@ -345,9 +345,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.SelectionNameStorage.Serialize(ms, selection_names_storage);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -357,9 +357,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.RClash.Serialize(ms, rclash);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 				
@@ -369,9 +369,9 @@ namespace vim {
 					
 					using (var ms = new MemoryStream()) {
 						SMarker.RClashStorage.Serialize(ms, rclash_storage);
-						uint start = (uint)ms.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, start);
-						stream.Write(ms.GetBuffer(), 0, (int)(start));
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)(length));
 					}
 				}
 
@@ -383,12 +383,12 @@ namespace vim {
 				SMarker.Prop prop = instance.prop;
 				if (prop != null) {
 					stream.Write(new byte[] { 186, 2 }, 0, 2);
-					using (MemoryStream stream2 = new MemoryStream())
+					using (MemoryStream ms = new MemoryStream())
 					{
-						SMarker.Prop.Serialize(stream2, prop);
-						uint num = (uint)stream2.Length;
-						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, num);
-						stream.Write(stream2.GetBuffer(), 0, (int)num);
+						SMarker.Prop.Serialize(ms, prop);
+						uint length = (uint)ms.Length;
+						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+						stream.Write(ms.GetBuffer(), 0, (int)length);
 					}
 				}
 			}

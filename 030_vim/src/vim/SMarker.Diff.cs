@@ -211,10 +211,10 @@ namespace vim
                 BinaryReader binaryReader = new BinaryReader(stream);
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         break;
-                    switch (num)
+                    switch (keyByte)
                     {
                         // 9 is field 1 with wire type 1, a fixed 64-bit value. BinaryReader reads
                         // it little-endian, which matches how fixed64 is laid out on the wire.
@@ -229,7 +229,7 @@ namespace vim
                             instance.instance_cad_part_id = (int)ProtocolParser.ReadUInt64(stream);
                             continue;
                         default:
-                            Key key = ProtocolParser.ReadKey((byte)num, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             switch (key.Field)
                             {
                                 case 0:
@@ -252,15 +252,15 @@ namespace vim
                 BinaryReader binaryReader = new BinaryReader(stream);
                 // The position is read only after ReadUInt32 has consumed the length bytes.
                 // Reversing these two steps would shorten the limit by the size of the prefix.
-                long num1 = (long)ProtocolParser.ReadUInt32(stream) + stream.Position;
-                while (stream.Position < num1)
+                long limit = (long)ProtocolParser.ReadUInt32(stream) + stream.Position;
+                while (stream.Position < limit)
                 {
-                    int num2 = stream.ReadByte();
+                    int keyByte = stream.ReadByte();
                     // Inside a length-delimited body, hitting end of stream before the limit means
                     // the data is truncated, so it is treated as an error instead of a normal end.
-                    if (num2 == -1)
+                    if (keyByte == -1)
                         throw new EndOfStreamException();
-                    switch (num2)
+                    switch (keyByte)
                     {
                         case 9:
                             instance.scene_id = binaryReader.ReadUInt64();
@@ -272,7 +272,7 @@ namespace vim
                             instance.instance_cad_part_id = (int)ProtocolParser.ReadUInt64(stream);
                             continue;
                         default:
-                            Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             switch (key.Field)
                             {
                                 case 0:
@@ -285,7 +285,7 @@ namespace vim
                 }
                 // The read must finish exactly on the limit. Stopping short is impossible here
                 // because the loop runs until the limit is reached, and overrunning throws.
-                if (stream.Position == num1)
+                if (stream.Position == limit)
                     return instance;
                 throw new InvalidOperationException("Read past max limit");
             }
@@ -296,13 +296,13 @@ namespace vim
             public static SMarker.Bind3d DeserializeLength(Stream stream, int length, SMarker.Bind3d instance)
             {
                 BinaryReader binaryReader = new BinaryReader(stream);
-                long num = stream.Position + (long)length;
-                while (stream.Position < num)
+                long limit = stream.Position + (long)length;
+                while (stream.Position < limit)
                 {
-                    int num1 = stream.ReadByte();
-                    if (num1 == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new EndOfStreamException();
-                    switch (num1)
+                    switch (keyByte)
                     {
                         case 9:
                             instance.scene_id = binaryReader.ReadUInt64();
@@ -314,7 +314,7 @@ namespace vim
                             instance.instance_cad_part_id = (int)ProtocolParser.ReadUInt64(stream);
                             continue;
                         default:
-                            Key key = ProtocolParser.ReadKey((byte)num1, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             switch (key.Field)
                             {
                                 case 0:
@@ -325,7 +325,7 @@ namespace vim
                             }
                     }
                 }
-                if (stream.Position == num)
+                if (stream.Position == limit)
                     return instance;
                 throw new InvalidOperationException("Read past max limit");
             }
@@ -523,10 +523,10 @@ namespace vim
                 {
                     // End of stream ends the record normally, because this form has no length
                     // prefix.
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         break;
-                    switch (num)
+                    switch (keyByte)
                     {
                         // The one-byte keys below cover fields 1 to 15. For example, 10 is field 1
                         // with wire type 2, and 32 is field 4 as a varint.
@@ -593,7 +593,7 @@ namespace vim
                         // type 2 is (16<<3)|2 = 130, which is over 127, so those fields are
                         // dispatched after the full key has been decoded.
                         default:
-                            Key key = ProtocolParser.ReadKey((byte)num, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             switch (key.Field)
                             {
                                 case 0:

@@ -395,8 +395,8 @@ namespace vim
 						instance.Contacts = new List<SCenter>();
                     while (true)
 					{
-						int num = stream.ReadByte();
-						switch (num)
+						int keyByte = stream.ReadByte();
+						switch (keyByte)
 						{
 						default:
 						{
@@ -404,7 +404,7 @@ namespace vim
 							// byte of a protobuf key; ReadKey reads any further varint bytes, so
 							// fields 16 and above, whose keys need two bytes, are dispatched on
 							// key.Field here instead of on the raw byte.
-							SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+							SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
 							// Fields 16 to 24 are handled only when their wire type matches; a
 							// matching field number with a different wire type breaks out to
 							// SkipKey, so the value is discarded rather than misread.
@@ -576,33 +576,33 @@ namespace vim
 					// absolute stream position after that prefix. For example, a prefix of 40 read
 					// when Position becomes 101 gives an end of 141. The stream must support
 					// Position.
-					long num = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
-					num += stream.Position;
+					long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+					limit += stream.Position;
 					while (true)
 					{
-						if (stream.Position >= num)
+						if (stream.Position >= limit)
 						{
 							// A field that runs past the declared end means the length prefix and
 							// the contents disagree, so reading stops with an error instead of
 							// going on into the next record.
-							if (stream.Position != num)
+							if (stream.Position != limit)
 							{
 								throw new InvalidOperationException("Read past max limit");
 							}
 							break;
 						}
-						int num2 = stream.ReadByte();
+						int keyByte = stream.ReadByte();
 						// Unlike the unbounded overload, end of stream before the declared length
 						// is an error, because the record is cut short.
-						if (num2 == -1)
+						if (keyByte == -1)
 						{
 							throw new EndOfStreamException();
 						}
-						switch (num2)
+						switch (keyByte)
 						{
 						default:
 						{
-							SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num2, stream);
+							SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
 							switch (key.Field)
 							{
 							case 0u:
@@ -743,27 +743,27 @@ namespace vim
 						instance.Contacts = new List<SCenter>();
 					// The caller supplies the length here instead of a prefix; the same overrun
 					// and end-of-stream rules apply as in DeserializeLengthDelimited.
-					long num = stream.Position + length;
+					long limit = stream.Position + length;
 					while (true)
 					{
-						if (stream.Position >= num)
+						if (stream.Position >= limit)
 						{
-							if (stream.Position != num)
+							if (stream.Position != limit)
 							{
 								throw new InvalidOperationException("Read past max limit");
 							}
 							break;
 						}
-						int num2 = stream.ReadByte();
-						if (num2 == -1)
+						int keyByte = stream.ReadByte();
+						if (keyByte == -1)
 						{
 							throw new EndOfStreamException();
 						}
-						switch (num2)
+						switch (keyByte)
 						{
 						default:
 						{
-							SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num2, stream);
+							SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
 							switch (key.Field)
 							{
 							case 0u:
