@@ -956,14 +956,13 @@ namespace vim
         /// </summary>
         public static List<SMarker> ListFromJson(JsonData json)
         {
-            JsonData jv = json;
-            if (jv != null && jv.IsArray)
+            if (json != null && json.IsArray)
             {
-                int length = jv.Count;
+                int length = json.Count;
                 List<SMarker> markers = new List<SMarker>();
                 for (int i = 0; i < length; i++)
                 {
-                    SMarker marker = FromJson(jv[i]);
+                    SMarker marker = FromJson(json[i]);
                     markers.Add(marker);
                 }
                 return markers;

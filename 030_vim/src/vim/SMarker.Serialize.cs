@@ -601,9 +601,8 @@ namespace vim
         /// </summary>
         internal static void toJson(DateTime value, JsonWriter w)
         {
-            DateTime date = value;
-            if(date == DateTime.MinValue) date = dateZero;
-            JsonMapper.ToJson(date.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo), w);
+            if(value == DateTime.MinValue) value = dateZero;
+            JsonMapper.ToJson(value.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo), w);
         }
 
         /// <summary>
