@@ -529,9 +529,8 @@ public sealed partial class SceneBuilder {
             }
 
             unitTransform.Validate();
-            var eid = entity;
 
-            var b = InsertOrReplace(new List<EntityID> { eid }, EntityAttributes.EvvirelUnitsAndTrasformAttrib
+            var b = InsertOrReplace(new List<EntityID> { entity }, EntityAttributes.EvvirelUnitsAndTrasformAttrib
                 , new Value(AttribBase.ValueType.Binary, UnitTransform.SerializeToBytes(unitTransform)));
             if (b.IsOk) {
                 // Only a CAD factory has matrices and nodes to rebuild; for a bare database the

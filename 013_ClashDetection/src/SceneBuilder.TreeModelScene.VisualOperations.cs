@@ -874,26 +874,24 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                 List<Notifier.protocol.ShareClashes.ClashV70> ret = new List<Notifier.protocol.ShareClashes.ClashV70>(itemsV70.Count);
                 foreach (SceneBuilder.ClashV70 item in itemsV70)
                 {
-                    SceneBuilder.ClashV70 SceneBuilder_ClashV70 = item;
                     // Converts clash groups for sharing. The colour is packed as RGBA with r in
                     // the high byte. Example: r=255, g=0, b=0, a=255 gives 0xFF0000FF, which is
                     // -16776961 as an int.
                     Notifier.protocol.ShareClashes.ClashV70 prepared_item = new Notifier.protocol.ShareClashes.ClashV70()
                     {
-                        color = ((SceneBuilder_ClashV70.color.r) << 24) |
-                        ((SceneBuilder_ClashV70.color.g) << 16) |
-                        ((SceneBuilder_ClashV70.color.b) << 8) |
-                        (SceneBuilder_ClashV70.color.a),
-                        isOpaque = SceneBuilder_ClashV70.IsOpaque,
-                        items = new List<Notifier.protocol.ShareClashes.ClashV70Item>(SceneBuilder_ClashV70.Items.Count)
+                        color = ((item.color.r) << 24) |
+                        ((item.color.g) << 16) |
+                        ((item.color.b) << 8) |
+                        (item.color.a),
+                        isOpaque = item.IsOpaque,
+                        items = new List<Notifier.protocol.ShareClashes.ClashV70Item>(item.Items.Count)
                     };
 
                     // Both start at 0, so a leading item whose two ids are both 0 is skipped.
                     ulong prevUniqueId = 0; ulong prevRevitId = 0;
 
-                    foreach (ClashV70Item SceneBuilder_ClashV70Item in SceneBuilder_ClashV70.Items)
+                    foreach (ClashV70Item item2 in item.Items)
                     {
-                        ClashV70Item item2 = SceneBuilder_ClashV70Item;
                         // Only consecutive repeats of the same id pair are skipped. The same pair
                         // appearing again later is sent again.
                         if (prevUniqueId != item2.sceneBindUniqueId || prevRevitId != item2.evvirelId)
