@@ -494,7 +494,7 @@ namespace Evvirel
 						amazon.lib.Log.Write("Invalid LimitedMeshPrecision ({0}). Setting to default. ", new object[] { exportSettings.LimitedMeshPrecision });
 						exportSettings.LimitedMeshPrecision = 1000;
 					}
-				}), (IEnumerable<vim.HostApp.Id>)null, (StringBuilder)null);
+				}), null, null);
 				return settings;
 			}
 		}
