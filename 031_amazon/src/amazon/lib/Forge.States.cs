@@ -256,12 +256,12 @@ namespace amazon.lib
 				{
 					return true;
 				}
-				ralveto.Project.CDEsCache.forgeFolderInfo forgeFolderInfo2 = (from row in dbc.Table<ralveto.Project.CDEsCache.forgeFolderInfo>()
+				ralveto.Project.CDEsCache.forgeFolderInfo folderRow = (from row in dbc.Table<ralveto.Project.CDEsCache.forgeFolderInfo>()
 				where row.project_id == project_id && row.folder_id == folder_id
 				select row).FirstOrDefault<ralveto.Project.CDEsCache.forgeFolderInfo>();
-				if (forgeFolderInfo2 != null && !string.IsNullOrEmpty(forgeFolderInfo2.body))
+				if (folderRow != null && !string.IsNullOrEmpty(folderRow.body))
 				{
-					Forge.AnswerFolderInfo answerFolderInfo = new Forge.AnswerFolderInfo(forgeFolderInfo2.body);
+					Forge.AnswerFolderInfo answerFolderInfo = new Forge.AnswerFolderInfo(folderRow.body);
 					// A folder is valid when its parent chain reaches a top folder. Valid results
 					// are memoised in valid_folder_ids, so shared ancestors are resolved once.
 					// Invalid results are not memoised, but the row is deleted, so later lookups
@@ -272,7 +272,7 @@ namespace amazon.lib
 						return true;
 					}
 					removed = true;
-					dbc.Delete(forgeFolderInfo2, null);
+					dbc.Delete(folderRow, null);
 					ralveto.Project.CDEsCache.forgeFolderContents forgeFolderContents = (from row in dbc.Table<ralveto.Project.CDEsCache.forgeFolderContents>()
 					where row.project_id == project_id && row.folder_id == folder_id
 					select row).FirstOrDefault<ralveto.Project.CDEsCache.forgeFolderContents>();
@@ -286,9 +286,9 @@ namespace amazon.lib
 				// counts as orphaned; nothing is deleted for it here.
 				return false;
 				};
-				foreach (ralveto.Project.CDEsCache.forgeFolderInfo forgeFolderInfo2 in forge_folders_info)
+				foreach (ralveto.Project.CDEsCache.forgeFolderInfo folderRow in forge_folders_info)
 				{
-					checkFolder(forgeFolderInfo2.project_id, forgeFolderInfo2.folder_id);
+					checkFolder(folderRow.project_id, folderRow.folder_id);
 				}
 				if (!removed)
 				{
@@ -307,8 +307,8 @@ namespace amazon.lib
 			{
 				foreach (ralveto.Project.IContent content in this.gc.all_content)
 				{
-					int num = content.Pathes();
-					for (int i = 0; i < num; i++)
+					int pathCount = content.Pathes();
+					for (int i = 0; i < pathCount; i++)
 					{
 						if (!content.IsEmpty(i))
 						{
@@ -347,12 +347,12 @@ namespace amazon.lib
 			/// </summary>
 			internal ResultInfo KeepMaoFolderFiles(SQLiteConnection dbc)
 			{
-				List<ralveto.Project.CDEsCache.forgeFolderInfo> list3 = dbc.Query<ralveto.Project.CDEsCache.forgeFolderInfo>("SELECT folder_info.folder_id AS folder_id FROM forgeFolderInfo folder_info WHERE folder_info.mao == ? AND folder_info.project_id == ?", new object[]
+				List<ralveto.Project.CDEsCache.forgeFolderInfo> maoFolders = dbc.Query<ralveto.Project.CDEsCache.forgeFolderInfo>("SELECT folder_info.folder_id AS folder_id FROM forgeFolderInfo folder_info WHERE folder_info.mao == ? AND folder_info.project_id == ?", new object[]
 				{
 					true,
 					this._project_id
 				});
-				if (list3 != null && list3.Count > 0)
+				if (maoFolders != null && maoFolders.Count > 0)
 				{
 					HashSet<string> checked_folder_ids = new HashSet<string>();
 					Action<string> checkFolder = null;
@@ -394,7 +394,7 @@ namespace amazon.lib
 						}
 					}
 					};
-					foreach (ralveto.Project.CDEsCache.forgeFolderInfo forgeFolderInfo in list3)
+					foreach (ralveto.Project.CDEsCache.forgeFolderInfo forgeFolderInfo in maoFolders)
 					{
 						checkFolder(forgeFolderInfo.folder_id);
 					}
@@ -410,22 +410,22 @@ namespace amazon.lib
 			/// </summary>
 			internal ResultInfo KeepMaoFiles(SQLiteConnection dbc)
 			{
-				List<ralveto.Project.CDEsCache.forgeItemInfo> list4 = dbc.Query<ralveto.Project.CDEsCache.forgeItemInfo>("SELECT file_info.item_id AS item_id FROM forgeItemInfo file_info WHERE file_info.mao == ? AND file_info.project_id == ?", new object[]
+				List<ralveto.Project.CDEsCache.forgeItemInfo> maoFileRows = dbc.Query<ralveto.Project.CDEsCache.forgeItemInfo>("SELECT file_info.item_id AS item_id FROM forgeItemInfo file_info WHERE file_info.mao == ? AND file_info.project_id == ?", new object[]
 				{
 					true,
 					this._project_id
 				});
-				if (list4 != null && list4.Count > 0)
+				if (maoFileRows != null && maoFileRows.Count > 0)
 				{
-					List<ralveto.Project.CDEsCache.forgeFolderInfo> list5 = dbc.Query<ralveto.Project.CDEsCache.forgeFolderInfo>("SELECT folder_info.folder_id AS folder_id FROM forgeFolderInfo folder_info WHERE folder_info.mao == ? AND folder_info.project_id == ?", new object[]
+					List<ralveto.Project.CDEsCache.forgeFolderInfo> nonMaoFolders = dbc.Query<ralveto.Project.CDEsCache.forgeFolderInfo>("SELECT folder_info.folder_id AS folder_id FROM forgeFolderInfo folder_info WHERE folder_info.mao == ? AND folder_info.project_id == ?", new object[]
 					{
 						false,
 						this._project_id
 					});
-					if (list5 != null && list5.Count > 0)
+					if (nonMaoFolders != null && nonMaoFolders.Count > 0)
 					{
 						HashSet<string> mao_files = new HashSet<string>();
-						foreach (ralveto.Project.CDEsCache.forgeItemInfo forgeItemInfo in list4)
+						foreach (ralveto.Project.CDEsCache.forgeItemInfo forgeItemInfo in maoFileRows)
 						{
 							mao_files.Add(forgeItemInfo.item_id);
 						}
@@ -458,7 +458,7 @@ namespace amazon.lib
 							}
 						}
 						};
-						foreach (ralveto.Project.CDEsCache.forgeFolderInfo forgeFolderInfo in list5)
+						foreach (ralveto.Project.CDEsCache.forgeFolderInfo forgeFolderInfo in nonMaoFolders)
 						{
 							checkFolder(forgeFolderInfo.folder_id);
 						}
@@ -478,24 +478,24 @@ namespace amazon.lib
 				foreach (KeyValuePair<string, Forge.GCItem> keyValuePair in this.fileMap)
 				{
 					Forge.GCItem value = keyValuePair.Value;
-					bool flag = false;
+					bool shouldDelete = false;
 					ralveto.Project.CDEsCache.forgeItemInfo forgeItemInfo = (from row in dbc.Table<ralveto.Project.CDEsCache.forgeItemInfo>()
 					where row.project_id == value.project_id && row.item_id == value.file_id
 					select row).FirstOrDefault<ralveto.Project.CDEsCache.forgeItemInfo>();
 					if (forgeItemInfo == null || forgeItemInfo.body == null)
 					{
-						flag = true;
+						shouldDelete = true;
 					}
 					else
 					{
 						Forge.AnswerItemInfo answerItemInfo = new Forge.AnswerItemInfo(forgeItemInfo.body);
 						if (answerItemInfo.item.version.id != value.version_id)
 						{
-							flag = true;
+							shouldDelete = true;
 						}
 						else if (this.gc.settings.cde.EnableMaxFileSize && value.file.Length > (long)this.gc.settings.cde.MaxFileSizeMB * 1024L * 1024L)
 						{
-							flag = true;
+							shouldDelete = true;
 						}
 						else if (this.gc.settings.cde.EnableRemoveBySyncOpenDate)
 						{
@@ -515,11 +515,11 @@ namespace amazon.lib
 							TimeSpan timeSpan = DateTime.UtcNow - dateTime;
 							if (timeSpan.TotalDays > (double)this.gc.settings.cde.RemoveBySyncOpenDateDays)
 							{
-								flag = true;
+								shouldDelete = true;
 							}
 						}
 					}
-					if (flag)
+					if (shouldDelete)
 					{
 						// A delete failure is only logged, so one locked file does not stop the
 						// rest of the pass.
