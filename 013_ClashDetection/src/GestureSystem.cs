@@ -191,7 +191,7 @@ public class GestureSystem : MonoBehaviour
 		}
 		// A pending first click turns into a plain Click once the double-click window passes or
 		// the pointer moves too far from the first press.
-		if (waitingForDoubleClick && (!(Time.time - firstClickTime < 0.35f) || !((vector - lastMouseDownPos).sqrMagnitude < doubleClickThresholdSqr)))
+		if (waitingForDoubleClick && (!(Time.time - firstClickTime < doubleClickInterval) || !((vector - lastMouseDownPos).sqrMagnitude < doubleClickThresholdSqr)))
 		{
 			waitingForDoubleClick = false;
 			ConsumeGesture(delegate(IGestureHandler h)
@@ -237,7 +237,7 @@ public class GestureSystem : MonoBehaviour
 		if (mouseIsDown && Input.GetMouseButton(0) && flag)
 		{
 			bool a = drag;
-			if (!drag && (vector - lastMouseDownPos).sqrMagnitude > 25f)
+			if (!drag && (vector - lastMouseDownPos).sqrMagnitude > sqrDragThreshold)
 			{
 				drag = true;
 				// For the mouse the first offset is measured from the press point; for touch it
@@ -266,7 +266,7 @@ public class GestureSystem : MonoBehaviour
 			if (waitingForDoubleClickUp)
 			{
 				waitingForDoubleClickUp = false;
-				if (!drag && Time.time - firstClickTime < 0.35f)
+				if (!drag && Time.time - firstClickTime < doubleClickInterval)
 				{
 					ConsumeGesture((IGestureHandler h) => h.DoubleClick(vector));
 				}
@@ -275,7 +275,7 @@ public class GestureSystem : MonoBehaviour
 			{
 				// Only a quick press-release (under 0.15 s) waits for a second click; slower ones
 				// click at once.
-				if (Time.time - firstClickTime < 0.15f)
+				if (Time.time - firstClickTime < fistClickOfDoubleClickInterval)
 				{
 					waitingForDoubleClick = true;
 				}

@@ -242,7 +242,7 @@ public class MouseClicks3D
 			waitingForDoubleClick = false;
 			ChangeCurrentMode(ignoreLeftMouseClickMode);
 		}
-		else if (waitingForDoubleClick && Time.time - lastLeftMouseDownTime < 0.3f)
+		else if (waitingForDoubleClick && Time.time - lastLeftMouseDownTime < doubleClickInterval)
 		{
 			waitingForDoubleClick = false;
 			ChangeCurrentMode(ignoreLeftMouseClickMode);

@@ -154,7 +154,7 @@ public class TouchClicks3D
 				mode.Activate();
 			});
 		}
-		else if (waitingForDoubleClick && Time.time - lastTouchDownTime < 0.4f)
+		else if (waitingForDoubleClick && Time.time - lastTouchDownTime < doubleClickInterval)
 		{
 			waitingForDoubleClick = false;
 			ChangeCurrentMode(ignoreTouchMode, delegate(TouchDownSimpleMode mode)

@@ -29,7 +29,7 @@ public class XBoxClicks3D
 	{
 		// A second press within 0.35 s raises OnSecondClick and ends the wait, so a third press
 		// counts as a new first click.
-		if (waitingForDoubleClick && Time.time - lastClickTime < 0.35f)
+		if (waitingForDoubleClick && Time.time - lastClickTime < doubleClickInterval)
 		{
 			waitingForDoubleClick = false;
 			if (this.OnSecondClick != null)
