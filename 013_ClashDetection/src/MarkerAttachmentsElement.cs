@@ -46,7 +46,7 @@ public class MarkerAttachmentsElement : MonoBehaviour, iChatElement, IGotBackgro
 	private Area dateClickArea;
 
 	/// <summary>
-	/// Header height; RefreshHeight and ClearAll use the literal 46, so change both together.
+	/// Header height; RefreshHeight starts from it and ClearAll resets to it.
 	/// </summary>
 	private const float topheight = 46f;
 
@@ -223,7 +223,7 @@ public class MarkerAttachmentsElement : MonoBehaviour, iChatElement, IGotBackgro
 		guiAttaches.Clear();
 		// Resets to header height only; status text and date space are added back by the next
 		// RefreshHeight.
-		container.setHeight(46f);
+		container.setHeight(topheight);
 	}
 
 	private void RefreshStatus()
@@ -268,7 +268,7 @@ public class MarkerAttachmentsElement : MonoBehaviour, iChatElement, IGotBackgro
 	private void RefreshHeight(bool silent = false)
 	{
 		float height = container.rect.height;
-		float num = 46f;
+		float num = topheight;
 		foreach (IMarkerAttachmentElement guiAttach in guiAttaches)
 		{
 			num += guiAttach.mContainer.rect.height + 8f;

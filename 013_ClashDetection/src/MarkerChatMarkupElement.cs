@@ -174,7 +174,7 @@ public class MarkerChatMarkupElement : MonoBehaviour, iChatElement, IGotBackgrou
 	private void RefreshHeight(bool silent = false)
 	{
 		float height = container.rect.height;
-		float val = 45f;
+		float val = topHeight;
 		val += 183f;
 		GUIContent content = new GUIContent(multilineText.Value);
 		// Text wraps in a 256 width minus margins; with left 51 and right 0 it wraps at 205.
@@ -195,7 +195,7 @@ public class MarkerChatMarkupElement : MonoBehaviour, iChatElement, IGotBackgrou
 		{
 			mainContent.margin = new RectOffset();
 		}
-		val += 9f;
+		val += padding;
 		if (height != val)
 		{
 			container.setHeight(val);

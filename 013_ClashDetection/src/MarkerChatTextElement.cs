@@ -168,7 +168,7 @@ public class MarkerChatTextElement : MonoBehaviour, iChatElement, IGotBackground
 	private void RefreshHeight(bool silent = false)
 	{
 		float height = container.rect.height;
-		float val = 45f;
+		float val = topHeight;
 		GUIContent content = new GUIContent(multilineText.Value);
 		// Wrap width 256 minus margins, e.g. 256 − 12 = 244 for plain text.
 		float height2 = multilineText.Style.CalcHeight(content, 256 - multilineText.margin.left - multilineText.margin.right);
@@ -189,7 +189,7 @@ public class MarkerChatTextElement : MonoBehaviour, iChatElement, IGotBackground
 		{
 			mainContent.margin = new RectOffset();
 		}
-		val += 9f;
+		val += padding;
 		if (height != val)
 		{
 			container.setHeight(val);
