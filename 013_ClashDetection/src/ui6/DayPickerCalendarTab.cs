@@ -90,7 +90,7 @@ namespace ui6
 
         void InitDayItems()
         {
-            ObjectPoolExtensions.CreatePool(itemPrefab, 7 * 6);
+            ObjectPoolExtensions.CreatePool(itemPrefab, DaysInWeekCount * WeekRowsCount);
             for (var row = 0; row < WeekRowsCount; row++)
             {
                 for (var col = 0; col < DaysInWeekCount; col++)
@@ -232,7 +232,7 @@ namespace ui6
             // Reverses the grid mapping: if the month starts on Wednesday (offset 2), row 0 column
             // 2 gives day 1. Noon local time keeps the date from shifting when converted to other
             // zones.
-            selectedDay = new DateTime(curViewDate.Year, curViewDate.Month, 1 + row * 7 + column - _fromWeekDay,12,0,0);
+            selectedDay = new DateTime(curViewDate.Year, curViewDate.Month, 1 + row * DaysInWeekCount + column - _fromWeekDay,12,0,0);
             selectedDay = DateTime.SpecifyKind(selectedDay, DateTimeKind.Local);
             // Redraws the grid with the new selection before notifying listeners.
             SetView(curViewDate, selectedDay);
@@ -335,7 +335,7 @@ namespace ui6
             {
                 for (int col = 0; col < DaysInWeekCount; col++)
                 {
-                    int idx = row * 7 + col;
+                    int idx = row * DaysInWeekCount + col;
                     var view = dayItems[idx];
                     // Cells before day 1 or after the month's last day get numbers outside the
                     // range and are hidden, though still numbered.
