@@ -64,7 +64,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	private const int dotsTotal = 3;
 
 	[NonSerialized]
-	private float animationTime = 0.5f;
+	private float animationTime = animationInterval;
 
 	private const float animationInterval = 0.5f;
 
@@ -3148,8 +3148,8 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		animationTime -= Time.deltaTime;
 		if (animationTime < 0f)
 		{
-			dotsCounter = (dotsCounter + 1) % 3;
-			animationTime = 0.5f;
+			dotsCounter = (dotsCounter + 1) % dotsTotal;
+			animationTime = animationInterval;
 		}
 	}
 
