@@ -304,7 +304,7 @@ public class SectionBoxModel : MonoBehaviour
 	public void Activate2IndividualPlanesMode(Vector3 pivotPoint)
 	{
 		// Only the lower (2) and upper (3) faces are shown and hit-testable in this mode.
-		HashSet<int> enabledPlaneIndexes = new HashSet<int> { 2, 3 };
+		HashSet<int> enabledPlaneIndexes = new HashSet<int> { LOWER_BOUND_PLANE_INDEX, UPPER_BOUND_PLANE_INDEX };
 		ActivateMove(MOVE_MODE.TWO_PLANES, pivotPoint, false, (int i) => (enabledPlaneIndexes.Contains(i), enabledPlaneIndexes.Contains(i)));
 	}
 
@@ -360,12 +360,12 @@ public class SectionBoxModel : MonoBehaviour
 
 	public float GetUpperBound(Vector3 point)
 	{
-		return -1f * GetSignedDistanceToPlane(3, point);
+		return -1f * GetSignedDistanceToPlane(UPPER_BOUND_PLANE_INDEX, point);
 	}
 
 	public float GetLowerBound(Vector3 point)
 	{
-		return GetSignedDistanceToPlane(2, point);
+		return GetSignedDistanceToPlane(LOWER_BOUND_PLANE_INDEX, point);
 	}
 
 	private float GetSignedDistanceToPlane(int planeIndex, Vector3 point)
@@ -572,15 +572,15 @@ public class SectionBoxModel : MonoBehaviour
 						// With normal outward faces, a positive distance means the pivot point
 						// lies beyond that face. The face is pushed out until the point sits on
 						// it, so the pivot is never cut away.
-						float upperBound = GetSignedDistanceToPlane(3, boundsEdgePointForIndividualMode);
+						float upperBound = GetSignedDistanceToPlane(UPPER_BOUND_PLANE_INDEX, boundsEdgePointForIndividualMode);
 						if (upperBound > 0f)
 						{
-							MovePlaneByDelta(boxPlanes[3], upperBound);
+							MovePlaneByDelta(boxPlanes[UPPER_BOUND_PLANE_INDEX], upperBound);
 						}
-						float lowerBound = GetSignedDistanceToPlane(2, boundsEdgePointForIndividualMode);
+						float lowerBound = GetSignedDistanceToPlane(LOWER_BOUND_PLANE_INDEX, boundsEdgePointForIndividualMode);
 						if (lowerBound > 0f)
 						{
-							MovePlaneByDelta(boxPlanes[2], lowerBound);
+							MovePlaneByDelta(boxPlanes[LOWER_BOUND_PLANE_INDEX], lowerBound);
 						}
 						CutByBox();
 					}
@@ -603,9 +603,9 @@ public class SectionBoxModel : MonoBehaviour
 		float projectionOnScale = Vector3.Dot(selectedPlane.scaleValue, boxTransform.localScale);
 		// Keeps each side at least 1 unit. For example, a size of 4 with a delta of -5 is clamped
 		// to a delta of -3, which leaves a size of 1.
-		if (projectionOnScale + validDelta < 1f)
+		if (projectionOnScale + validDelta < minSize)
 		{
-			validDelta = 1f - projectionOnScale;
+			validDelta = minSize - projectionOnScale;
 		}
 		// Without clamping, the centre moves by half the delta while the size grows by the delta,
 		// so the opposite face stays in place. For example, a size of 4 with a delta of 2 gives a
@@ -652,7 +652,7 @@ public class SectionBoxModel : MonoBehaviour
 					// If any side would drop below 1, the previous proportions are kept and scaled
 					// so the smallest side is exactly 1. A degenerate zero scale falls back to a
 					// unit cube.
-					if (Mathf.Min(boxTransform.localScale.x, boxTransform.localScale.y, boxTransform.localScale.z) < 1f)
+					if (Mathf.Min(boxTransform.localScale.x, boxTransform.localScale.y, boxTransform.localScale.z) < minSize)
 					{
 						float min = Mathf.Min(scaleBackup.x, scaleBackup.y, scaleBackup.z);
 						boxTransform.localScale = ((min != 0f) ? (scaleBackup / min) : minSizeVec);
@@ -1171,14 +1171,14 @@ public class SectionBoxModel : MonoBehaviour
 		mr.receiveShadows = false;
 		mr.material.shader = Shader.Find("Daltalia/SectionPlane");
 		Color planeColor = Color.green;
-		planeColor.a = 0.1f;
+		planeColor.a = planeAlpha;
 		mr.material.color = planeColor;
 		GameObject borders = UnityEngine.Object.Instantiate(plane);
 		borders.transform.parent = plane.transform;
 		// The copy draws the quad outline as a closed line strip, which returns to vertex 0.
 		borders.GetComponent<MeshFilter>().mesh.SetIndices(new int[5] { 0, 1, 2, 3, 0 }, MeshTopology.LineStrip, 0);
 		Color borderColor = Color.green;
-		borderColor.a = 0.3f;
+		borderColor.a = NotSelectedBorderAlpha;
 		MeshRenderer mrBorders = borders.GetComponent<MeshRenderer>();
 		mrBorders.material.color = borderColor;
 		return new SectionPlane(plane, mr, mrBorders);
@@ -1262,7 +1262,7 @@ public class SectionBoxModel : MonoBehaviour
 		{
 			((Renderer)meshRenderer).enabled = !transparent;
 			Color borderColor = ((!transparent) ? Color.green : ColorsDef.FromInt(100, 192, 42));
-			borderColor.a = 0.3f;
+			borderColor.a = NotSelectedBorderAlpha;
 			((Renderer)meshRendererBorders).material.color = borderColor;
 		}
 
@@ -1274,10 +1274,10 @@ public class SectionBoxModel : MonoBehaviour
 		public void ToggleSelect(bool select)
 		{
 			Color borderColor = ((!select) ? Color.green : Color.blue);
-			borderColor.a = (select ? 1f : 0.3f);
+			borderColor.a = (select ? SelectedBorderAlpha : NotSelectedBorderAlpha);
 			((Renderer)meshRendererBorders).material.color = borderColor;
 			Color planeColor = ((!select) ? Color.green : Color.blue);
-			planeColor.a = 0.1f;
+			planeColor.a = planeAlpha;
 			((Renderer)meshRenderer).material.color = planeColor;
 		}
 
