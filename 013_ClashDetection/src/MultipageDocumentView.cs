@@ -16,7 +16,7 @@ public sealed class MultipageDocumentView : DocumentViewBase
 	/// The same quarter-inch margin converted to UI units; it is the vertical gap placed after
 	/// every page.
 	/// </summary>
-	public static float PageMarginWidth { get; } = 0.25f * Screen.dpi / UnityHelpers.ui3Scale;
+	public static float PageMarginWidth { get; } = PageMarginWidthInch * Screen.dpi / UnityHelpers.ui3Scale;
 
 	/// <summary>
 	/// Orders rects by vertical range only; any two rects whose y ranges touch or overlap count as
