@@ -32,7 +32,7 @@ public class OculusControllersInput : BaseVRControllersInput
     /// Counts down in Update; while it is above zero, connected controllers count as active even if
     /// they have not been used.
     /// </summary>
-    private float showControllersTimeLeft = 8f; // in seconds
+    private float showControllersTimeLeft = showControllersFirstXSeconds; // in seconds
     private const float showControllersFirstXSeconds = 8f;
     private bool controllersWereActiveThisSession;
 
