@@ -116,8 +116,7 @@ namespace V50
         public UndoRedo3D()
         {
             ALLOWED_MEMORY_TAKEN = GlobalObservers.Is_Standalone.Value ? ALLOWED_MEMORY_TAKEN_STANDALONE : ALLOWED_MEMORY_TAKEN_TABLET;
-            // Same values as the MIN_HISTORY_LENGTH_* constants.
-            MIN_HISTORY_LENGTH = GlobalObservers.Is_Standalone.Value ? 4 : 2;
+            MIN_HISTORY_LENGTH = GlobalObservers.Is_Standalone.Value ? MIN_HISTORY_LENGTH_STANDALONE : MIN_HISTORY_LENGTH_TABLET;
 
             allChangeTypes = EnumUtil.GetValues<ChangeType>();
             LoadedProject.OnProjectWillUnloaded += HandleProjectUnloading;
