@@ -320,12 +320,11 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
 
         private static float GetClashTestMainProgress(bool isCheckedOut = false, float CD_progress = 0, float sync_Progress = 0, bool isCommited = false, bool isLastSyncSet = false)
     {
-        // The literal 0.04 values equal testCheckoutPrc and testCommitPrc. All flags set with both
-        // progress values at 1 gives exactly 1.
+        // All flags set with both progress values at 1 gives exactly 1.
         float testProgress = 0;
         if (isCheckedOut)
         {
-            testProgress += 0.04f;
+            testProgress += testCheckoutPrc;
         }
 
         testProgress += CD_progress * clashDetectionPrc;
@@ -333,7 +332,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
 
         if (isCommited)
         {
-            testProgress += 0.04f;
+            testProgress += testCommitPrc;
         }
 
         if (isLastSyncSet)
