@@ -214,14 +214,13 @@ namespace vim
                 ProtocolParser.WriteUInt64(stream, (ulong) instance.format);
             }
 
-            StorageDef __s_storage = instance.storage;
             // A null storage is omitted and reads back as null on a fresh instance.
-            if (__s_storage != null)
+            if (instance.storage != null)
             {
                 stream.WriteByte((byte) 18);
                 using (var ms = new MemoryStream())
                 {
-                    StorageDef.Serialize(ms, __s_storage);
+                    StorageDef.Serialize(ms, instance.storage);
                     uint msLen = (uint) ms.Length;
                     ProtocolParser.WriteUInt32(stream, msLen);
                     // Only msLen bytes are valid in the scratch buffer, so the write is bounded by
