@@ -56,11 +56,11 @@ namespace vim
 						// Fields 1 to 15 have single-byte keys (field<<3 | wire type), so one byte
 						// identifies them directly. For example, 10 is field 1 length-delimited
 						// and 32 is field 4 varint.
-						var key = stream.ReadByte();
+						var keyByte = stream.ReadByte();
 						// End of stream before the declared length is reached means the data is
 						// truncated.
-						if (key == -1) throw new EndOfStreamException();
-						switch (key)
+						if (keyByte == -1) throw new EndOfStreamException();
+						switch (keyByte)
 						{
 							case 10:
 								instance.reporter = ProtocolParser.ReadString(stream);
@@ -127,14 +127,14 @@ namespace vim
 								// match the single-byte cases above. This rebuilds the full key
 								// from the first byte plus what follows. For example, field 16
 								// length-delimited is 16<<3|2 = 130, sent as 0x82 0x01.
-								Key key2 = ProtocolParser.ReadKey((byte)key, stream);
-								switch (key2.Field)
+								Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
+								switch (key.Field)
 								{
 									default:
 										// Unknown field numbers are skipped according to their
 										// wire type, so newer writers can add fields without
 										// breaking this reader.
-										ProtocolParser.SkipKey(stream, key2);
+										ProtocolParser.SkipKey(stream, key);
 									break;
 									case 0:
 										// Field number 0 is never valid in protobuf, so it means
@@ -144,7 +144,7 @@ namespace vim
 										// The wire type is checked before reading, so a field sent
 										// with an unexpected encoding is never parsed as this
 										// type.
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.clash == null)
 												instance.clash = Clash.DeserializeLengthDelimited(stream);
@@ -154,7 +154,7 @@ namespace vim
 										}
 									break;
 									case 17:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.vis_select == null)
 												instance.vis_select = VisSelect.DeserializeLengthDelimited(stream);
@@ -164,7 +164,7 @@ namespace vim
 										}
 									break;
 									case 18:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.color_select == null)
 												instance.color_select = ColorSelect.DeserializeLengthDelimited(stream);
@@ -174,7 +174,7 @@ namespace vim
 										}
 									break;
 									case 19:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.phase_select == null)
 												instance.phase_select = PhaseSelect.DeserializeLengthDelimited(stream);
@@ -184,7 +184,7 @@ namespace vim
 										}
 									break;
 									case 20:
-										if(key2.WireType == Wire.Varint)
+										if(key.WireType == Wire.Varint)
 										{
 											// The varint is 64-bit and the cast to int keeps only
 											// the low 32 bits.
@@ -193,14 +193,14 @@ namespace vim
 										}
 									break;
 									case 21:
-										if(key2.WireType == Wire.Varint)
+										if(key.WireType == Wire.Varint)
 										{
 											instance.priority = (PriorityEnum)ProtocolParser.ReadUInt64(stream);
 											continue;
 										}
 									break;
 									case 22:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.bind3d == null)
 												instance.bind3d = Bind3d.DeserializeLengthDelimited(stream);
@@ -210,7 +210,7 @@ namespace vim
 										}
 									break;
 									case 23:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.selections_storage == null)
 												instance.selections_storage = SelectionStorage.DeserializeLengthDelimited(stream);
@@ -220,7 +220,7 @@ namespace vim
 										}
 									break;
 									case 24:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.clash_storage == null)
 												instance.clash_storage = ClashStorage.DeserializeLengthDelimited(stream);
@@ -230,7 +230,7 @@ namespace vim
 										}
 									break;
 									case 25:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.internal_properties == null)
 												instance.internal_properties = InternalProperties.DeserializeLengthDelimited(stream);
@@ -240,7 +240,7 @@ namespace vim
 										}
 									break;
 									case 26:
-										if(key2.WireType == Wire.Varint)
+										if(key.WireType == Wire.Varint)
 										{
 											// The stamp colour is truncated to int in the same
 											// way.
@@ -249,14 +249,14 @@ namespace vim
 										}
 									break;
 									case 27:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											instance.stamp_abbr = ProtocolParser.ReadString(stream);
 											continue;
 										}
 									break;
 									case 28:
-										if(key2.WireType == Wire.Fixed32)
+										if(key.WireType == Wire.Fixed32)
 										{
 											// Fixed32 is four little-endian bytes, and
 											// BinaryReader.ReadSingle reads exactly four
@@ -266,7 +266,7 @@ namespace vim
 										}
 									break;
 									case 29:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.procore == null)
 												instance.procore = Procore.DeserializeLengthDelimited(stream);
@@ -276,7 +276,7 @@ namespace vim
 										}
 									break;
 									case 30:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.pin == null)
 												instance.pin = Pin.DeserializeLengthDelimited(stream);
@@ -286,7 +286,7 @@ namespace vim
 										}
 									break;
 									case 31:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.cde_links == null)
 												instance.cde_links = CDELinks.DeserializeLengthDelimited(stream);
@@ -296,7 +296,7 @@ namespace vim
 										}
 									break;
 									case 32:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.compare_sheet == null)
 												instance.compare_sheet = CompareSheet.DeserializeLengthDelimited(stream);
@@ -306,7 +306,7 @@ namespace vim
 										}
 									break;
 									case 33:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.visual_operations == null)
 												instance.visual_operations = VisualOperations.DeserializeLengthDelimited(stream);
@@ -316,14 +316,14 @@ namespace vim
 										}
 									break;
 									case 34:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											instance.selection_names.Add(SelectionName.DeserializeLengthDelimited(stream));
 											continue;
 										}
 									break;
 									case 35:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.selection_names_storage == null)
 												instance.selection_names_storage = SelectionNameStorage.DeserializeLengthDelimited(stream);
@@ -333,7 +333,7 @@ namespace vim
 										}
 									break;
 									case 36:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.rclash == null)
 												instance.rclash = RClash.DeserializeLengthDelimited(stream);
@@ -343,7 +343,7 @@ namespace vim
 										}
 									break;
 									case 37:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.rclash_storage == null)
 												instance.rclash_storage = RClashStorage.DeserializeLengthDelimited(stream);
@@ -353,7 +353,7 @@ namespace vim
 										}
 									break;
 									case 38:
-										if(key2.WireType == Wire.Varint)
+										if(key.WireType == Wire.Varint)
 										{
 											// Any nonzero varint counts as true.
 											instance.status_auto = ProtocolParser.ReadBool(stream);
@@ -361,7 +361,7 @@ namespace vim
 										}
 									break;
 									case 39:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.prop == null)
 												instance.prop = Prop.DeserializeLengthDelimited(stream);
@@ -427,9 +427,9 @@ namespace vim
 					{
 						// Single-byte keys cover fields 1 to 15; anything else goes through the
 						// two-byte key path below.
-						var key = stream.ReadByte();
-						if (key == -1) throw new EndOfStreamException();
-						switch (key)
+						var keyByte = stream.ReadByte();
+						if (keyByte == -1) throw new EndOfStreamException();
+						switch (keyByte)
 						{
 							case 10:
 								instance.reporter = ProtocolParser.ReadString(stream);
@@ -485,20 +485,20 @@ namespace vim
 							default:
 								// Rebuilds the multi-byte key for fields 16 and up, for example
 								// 0x82 0x01 for field 16 length-delimited.
-								Key key2 = ProtocolParser.ReadKey((byte)key, stream);
-								switch (key2.Field)
+								Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
+								switch (key.Field)
 								{
 									default:
 										// Unknown fields are skipped by wire type so that their
 										// payload is not read as keys.
-										ProtocolParser.SkipKey(stream, key2);
+										ProtocolParser.SkipKey(stream, key);
 									break;
 									case 0:
 										// Field number 0 is never valid and means the stream is
 										// misaligned.
 										throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 									case 16:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.clash == null)
 												instance.clash = Clash.DeserializeLengthDelimited(stream);
@@ -508,7 +508,7 @@ namespace vim
 										}
 									break;
 									case 17:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.vis_select == null)
 												instance.vis_select = VisSelect.DeserializeLengthDelimited(stream);
@@ -518,7 +518,7 @@ namespace vim
 										}
 									break;
 									case 18:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.color_select == null)
 												instance.color_select = ColorSelect.DeserializeLengthDelimited(stream);
@@ -528,7 +528,7 @@ namespace vim
 										}
 									break;
 									case 19:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.phase_select == null)
 												instance.phase_select = PhaseSelect.DeserializeLengthDelimited(stream);
@@ -538,21 +538,21 @@ namespace vim
 										}
 									break;
 									case 20:
-										if(key2.WireType == Wire.Varint)
+										if(key.WireType == Wire.Varint)
 										{
 											instance.version = (int)ProtocolParser.ReadUInt64(stream);
 											continue;
 										}
 									break;
 									case 21:
-										if(key2.WireType == Wire.Varint)
+										if(key.WireType == Wire.Varint)
 										{
 											instance.priority = (PriorityEnum)ProtocolParser.ReadUInt64(stream);
 											continue;
 										}
 									break;
 									case 22:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.bind3d == null)
 												instance.bind3d = Bind3d.DeserializeLengthDelimited(stream);
@@ -562,7 +562,7 @@ namespace vim
 										}
 									break;
 									case 23:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.selections_storage == null)
 												instance.selections_storage = SelectionStorage.DeserializeLengthDelimited(stream);
@@ -572,7 +572,7 @@ namespace vim
 										}
 									break;
 									case 24:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.clash_storage == null)
 												instance.clash_storage = ClashStorage.DeserializeLengthDelimited(stream);
@@ -582,7 +582,7 @@ namespace vim
 										}
 									break;
 									case 25:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.internal_properties == null)
 												instance.internal_properties = InternalProperties.DeserializeLengthDelimited(stream);
@@ -592,21 +592,21 @@ namespace vim
 										}
 									break;
 									case 26:
-										if(key2.WireType == Wire.Varint)
+										if(key.WireType == Wire.Varint)
 										{
 											instance.stamp_color = (int)ProtocolParser.ReadUInt64(stream);
 											continue;
 										}
 									break;
 									case 27:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											instance.stamp_abbr = ProtocolParser.ReadString(stream);
 											continue;
 										}
 									break;
 									case 28:
-										if(key2.WireType == Wire.Fixed32)
+										if(key.WireType == Wire.Fixed32)
 										{
 											// Reads four little-endian bytes through the shared
 											// reader.
@@ -615,7 +615,7 @@ namespace vim
 										}
 									break;
 									case 29:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.procore == null)
 												instance.procore = Procore.DeserializeLengthDelimited(stream);
@@ -625,7 +625,7 @@ namespace vim
 										}
 									break;
 									case 30:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.pin == null)
 												instance.pin = Pin.DeserializeLengthDelimited(stream);
@@ -635,7 +635,7 @@ namespace vim
 										}
 									break;
 									case 31:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.cde_links == null)
 												instance.cde_links = CDELinks.DeserializeLengthDelimited(stream);
@@ -645,7 +645,7 @@ namespace vim
 										}
 									break;
 									case 32:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.compare_sheet == null)
 												instance.compare_sheet = CompareSheet.DeserializeLengthDelimited(stream);
@@ -655,7 +655,7 @@ namespace vim
 										}
 									break;
 									case 33:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.visual_operations == null)
 												instance.visual_operations = VisualOperations.DeserializeLengthDelimited(stream);
@@ -665,14 +665,14 @@ namespace vim
 										}
 									break;
 									case 34:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											instance.selection_names.Add(SelectionName.DeserializeLengthDelimited(stream));
 											continue;
 										}
 									break;
 									case 35:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.selection_names_storage == null)
 												instance.selection_names_storage = SelectionNameStorage.DeserializeLengthDelimited(stream);
@@ -682,7 +682,7 @@ namespace vim
 										}
 									break;
 									case 36:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.rclash == null)
 												instance.rclash = RClash.DeserializeLengthDelimited(stream);
@@ -692,7 +692,7 @@ namespace vim
 										}
 									break;
 									case 37:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.rclash_storage == null)
 												instance.rclash_storage = RClashStorage.DeserializeLengthDelimited(stream);
@@ -702,14 +702,14 @@ namespace vim
 										}
 									break;
 									case 38:
-										if(key2.WireType == Wire.Varint)
+										if(key.WireType == Wire.Varint)
 										{
 											instance.status_auto = ProtocolParser.ReadBool(stream);
 											continue;
 										}
 									break;
 									case 39:
-										if(key2.WireType == Wire.LengthDelimited)
+										if(key.WireType == Wire.LengthDelimited)
 										{
 											if (instance.prop == null)
 												instance.prop = Prop.DeserializeLengthDelimited(stream);

@@ -23,10 +23,10 @@ namespace vim
                     // Keys up to 127 fit in one varint byte, so the common fields are matched on
                     // that raw byte. The byte is the field number shifted left by 3, combined with
                     // the wire type.
-                    int key = stream.ReadByte();
-                    if (key == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new EndOfStreamException();
-                    switch (key)
+                    switch (keyByte)
                     {
                         // 10 is field 1 with wire type 2, a length-delimited SheetRevision. When a
                         // revision already exists, the new data is merged into it instead of
@@ -53,8 +53,8 @@ namespace vim
                         default:
                             // Any other first byte may begin a multi-byte key or an unknown field,
                             // so the full key is decoded here.
-                            Key key1 = ProtocolParser.ReadKey((byte)key, stream);
-                            switch (key1.Field)
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
+                            switch (key.Field)
                             {
                                 // Field number 0 is never valid. Seeing it here usually means the
                                 // reader has lost its alignment with the field boundaries.
@@ -63,7 +63,7 @@ namespace vim
                                 default:
                                     // Unknown fields are skipped, so data written with newer field
                                     // numbers can still be read.
-                                    ProtocolParser.SkipKey(stream, key1);
+                                    ProtocolParser.SkipKey(stream, key);
                                     continue;
                             }
                     }

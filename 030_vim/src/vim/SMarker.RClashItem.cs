@@ -24,10 +24,10 @@ namespace vim
 						instance.strings = new List<string>();
 					while (true)
 					{
-						var key = stream.ReadByte();
-						if (key == -1)
+						var keyByte = stream.ReadByte();
+						if (keyByte == -1)
 							break;
-						switch (key)
+						switch (keyByte)
 						{
 							// Key byte 10 is field 1 with wire type 2 (1 << 3 | 2): one
 							// length-prefixed ClashStorageItem.
@@ -42,11 +42,11 @@ namespace vim
 							default:
 								// Any other field is decoded as a full key and skipped, so fields
 								// this reader does not know are tolerated.
-								var keyy = ProtocolParser.ReadKey((byte)key, stream);
-								uint field = keyy.Field;
+								var key = ProtocolParser.ReadKey((byte)keyByte, stream);
+								uint field = key.Field;
 								if (field == 0)
 									throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-								ProtocolParser.SkipKey(stream, keyy);
+								ProtocolParser.SkipKey(stream, key);
 								continue;
 						}
 					}
@@ -67,12 +67,12 @@ namespace vim
 					{
 						if (stream.Position < limit)
 						{
-							int key = stream.ReadByte();
+							int keyByte = stream.ReadByte();
 							// Running out of stream before the limit means the data is truncated,
 							// not finished.
-							if (key == -1)
+							if (keyByte == -1)
 								throw new global::System.IO.EndOfStreamException();
-							switch (key)
+							switch (keyByte)
 							{
 								case 10:
 									instance.items.Add(ClashStorageItem.DeserializeLengthDelimited(stream));
@@ -81,11 +81,11 @@ namespace vim
 									instance.strings.Add(ProtocolParser.ReadString(stream));
 									continue;
 								default:
-									var keyy = ProtocolParser.ReadKey((byte)key, stream);
-									uint field = keyy.Field;
+									var key = ProtocolParser.ReadKey((byte)keyByte, stream);
+									uint field = key.Field;
 									if (field == 0)
 										throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-									ProtocolParser.SkipKey(stream, keyy);
+									ProtocolParser.SkipKey(stream, key);
 									continue;
 							}
 						}
@@ -114,10 +114,10 @@ namespace vim
 					{
 						if (stream.Position < limit)
 						{
-							int key = stream.ReadByte();
-							if (key == -1)
+							int keyByte = stream.ReadByte();
+							if (keyByte == -1)
 								throw new global::System.IO.EndOfStreamException();
-							switch (key)
+							switch (keyByte)
 							{
 								case 10:
 									instance.items.Add(ClashStorageItem.DeserializeLengthDelimited(stream));
@@ -126,11 +126,11 @@ namespace vim
 									instance.strings.Add(ProtocolParser.ReadString(stream));
 									continue;
 								default:
-									var keyy = ProtocolParser.ReadKey((byte)key, stream);
-									uint field = keyy.Field;
+									var key = ProtocolParser.ReadKey((byte)keyByte, stream);
+									uint field = key.Field;
 									if (field == 0)
 										throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
-									ProtocolParser.SkipKey(stream, keyy);
+									ProtocolParser.SkipKey(stream, key);
 									continue;
 							}
 						}
@@ -375,33 +375,33 @@ namespace vim
 								// Fields 16 and above need a two-byte key. The first byte is at
 								// least 128, so these fields always arrive here and are matched by
 								// field number, not by key byte.
-								var keyy = ProtocolParser.ReadKey((byte)keyByte, stream);
-								switch (keyy.Field)
+								var key = ProtocolParser.ReadKey((byte)keyByte, stream);
+								switch (key.Field)
 								{
 									case 0:
 										throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 									case 16:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										instance.Room = ProtocolParser.ReadString(stream);
 										continue;
 									case 17:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										instance.Zone = ProtocolParser.ReadString(stream);
 										continue;
 									case 18:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										instance.Area = ProtocolParser.ReadString(stream);
 										continue;
 									case 19:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										instance.Space = ProtocolParser.ReadString(stream);
 										continue;
 									case 20:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										// A ClosestGrid that already exists is merged into rather
 										// than replaced.
@@ -411,31 +411,31 @@ namespace vim
 											SGrid.DeserializeLengthDelimited(stream, instance.ClosestGrid);
 										continue;
 									case 21:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										// Field 21 repeats, and each occurrence adds one grid
 										// pair. Field 24 (Contacts) works the same way.
 										instance.GridIntersectionsInProximity.Add(SGridPair.DeserializeLengthDelimited(stream));
 										continue;
 									case 22:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										instance.SrcA = ProtocolParser.ReadString(stream);
 										continue;
 									case 23:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										instance.SrcB = ProtocolParser.ReadString(stream);
 										continue;
 									case 24:
-										if (keyy.WireType != Wire.LengthDelimited)
+										if (key.WireType != Wire.LengthDelimited)
 											break;
 										instance.Contacts.Add(Evvirel.Clashes.SCenter.DeserializeLengthDelimited(stream));
 										continue;
 									default:
 										// Unknown fields are skipped according to their wire type,
 										// so newer writers can add fields.
-										ProtocolParser.SkipKey(stream, keyy);
+										ProtocolParser.SkipKey(stream, key);
 										continue;
 								}
 								break;
@@ -518,33 +518,33 @@ namespace vim
 									instance.Level = ProtocolParser.ReadString(stream);
 									continue;
 								default:
-									var keyy = ProtocolParser.ReadKey((byte)keyByte, stream);
-									switch (keyy.Field)
+									var key = ProtocolParser.ReadKey((byte)keyByte, stream);
+									switch (key.Field)
 									{
 										case 0:
 											throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 										case 16:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											instance.Room = ProtocolParser.ReadString(stream);
 											continue;
 										case 17:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											instance.Zone = ProtocolParser.ReadString(stream);
 											continue;
 										case 18:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											instance.Area = ProtocolParser.ReadString(stream);
 											continue;
 										case 19:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											instance.Space = ProtocolParser.ReadString(stream);
 											continue;
 										case 20:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											if (instance.ClosestGrid == null)
 												instance.ClosestGrid = SGrid.DeserializeLengthDelimited(stream);
@@ -552,27 +552,27 @@ namespace vim
 												SGrid.DeserializeLengthDelimited(stream, instance.ClosestGrid);
 											continue;
 										case 21:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											instance.GridIntersectionsInProximity.Add(SGridPair.DeserializeLengthDelimited(stream));
 											continue;
 										case 22:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											instance.SrcA = ProtocolParser.ReadString(stream);
 											continue;
 										case 23:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											instance.SrcB = ProtocolParser.ReadString(stream);
 											continue;
 										case 24:
-											if (keyy.WireType != Wire.LengthDelimited)
+											if (key.WireType != Wire.LengthDelimited)
 												break;
 											instance.Contacts.Add(Evvirel.Clashes.SCenter.DeserializeLengthDelimited(stream));
 											continue;
 										default:
-											ProtocolParser.SkipKey(stream, keyy);
+											ProtocolParser.SkipKey(stream, key);
 											continue;
 									}
 									break;
