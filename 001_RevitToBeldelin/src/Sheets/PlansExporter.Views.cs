@@ -28,14 +28,14 @@ namespace RevitToBeldelin.Sheets
       if (view.IsSectionBoxActive)
       {
         var box = view.GetSectionBox();
-        var a = new dx { orig = box.Transform.Origin, svp_sections = svp.sections };
+        var planes = new SectionBoxPlanes { orig = box.Transform.Origin, svp_sections = svp.sections };
         var t = box.Transform;
-        hf(t.BasisX, box.Max.X, ref a);
-        hf(-t.BasisX, -box.Min.X, ref a);
-        hf(t.BasisY, box.Max.Y, ref a);
-        hf(-t.BasisY, -box.Min.Y, ref a);
-        hf(t.BasisZ, box.Max.Z, ref a);
-        hf(-t.BasisZ, -box.Min.Z, ref a);
+        AddSectionPlane(t.BasisX, box.Max.X, ref planes);
+        AddSectionPlane(-t.BasisX, -box.Min.X, ref planes);
+        AddSectionPlane(t.BasisY, box.Max.Y, ref planes);
+        AddSectionPlane(-t.BasisY, -box.Min.Y, ref planes);
+        AddSectionPlane(t.BasisZ, box.Max.Z, ref planes);
+        AddSectionPlane(-t.BasisZ, -box.Min.Z, ref planes);
       }
 
       if (_doc2Bind != null && _doc2Bind.TryGetValue(svp.owningSourceId, out var bind))

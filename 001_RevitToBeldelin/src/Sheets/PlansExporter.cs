@@ -600,7 +600,7 @@ namespace RevitToBeldelin.Sheets
               {
                 batchSize -= maxSheetBatchSz;
                 sheetsInCurBatch = maxSheetBatchSz;
-                hd(ref msgBuff);
+                FlushLogMessage(ref msgBuff);
                 msgBuff = $@"  '{docPath}'";
               }
             }
@@ -610,7 +610,7 @@ namespace RevitToBeldelin.Sheets
               // batch that is slightly larger than the target.
               sheetsInCurBatch = batchSize;
               batchSize = 0;
-              hd(ref msgBuff);
+              FlushLogMessage(ref msgBuff);
             }
 
             CloseCurrentBatch();
@@ -618,7 +618,7 @@ namespace RevitToBeldelin.Sheets
               Log.Write($@"{batches.Count}: ");
           }
 
-          hd(ref msgBuff);
+          FlushLogMessage(ref msgBuff);
         }
 
         // Any remainder after the last document becomes the final, smaller batch.
@@ -1716,7 +1716,7 @@ namespace RevitToBeldelin.Sheets
       return cond;
     }
 
-    private struct dx
+    private struct SectionBoxPlanes
     {
       public XYZ orig;
       public List<vim.SPlane5> svp_sections;
@@ -1995,7 +1995,7 @@ namespace RevitToBeldelin.Sheets
     /// <summary>
     /// Writes a pending log message once and clears it, so the same message is never logged twice.
     /// </summary>
-    internal static void hd(ref string str)
+    internal static void FlushLogMessage(ref string str)
     {
       if (str != null)
         Log.Write(str);
@@ -2007,14 +2007,14 @@ namespace RevitToBeldelin.Sheets
     /// Adds a section plane that faces against the basis vector, offset by magnitude from the
     /// origin along the basis.
     /// </summary>
-    private static void hf(XYZ _basis, double magnitude, ref dx a)
+    private static void AddSectionPlane(XYZ _basis, double magnitude, ref SectionBoxPlanes planes)
     {
       var plane = new vim.SPlane5
       {
         normal = CommonUtils.ToSVector3(-_basis, true),
-        dist = _basis.DotProduct(a.orig) + magnitude
+        dist = _basis.DotProduct(planes.orig) + magnitude
       };
-      a.svp_sections.Add(plane);
+      planes.svp_sections.Add(plane);
     }
   }
 }
