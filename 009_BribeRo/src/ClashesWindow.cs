@@ -3171,7 +3171,7 @@ namespace BribeRo
             }
         }
 
-        internal static string lt(vim.SyncClashesOptions.StatusREnum r)
+        internal static string StatusRLogName(vim.SyncClashesOptions.StatusREnum r)
         {
             if (r == vim.SyncClashesOptions.StatusREnum.Ignore)
             {
@@ -3183,14 +3183,14 @@ namespace BribeRo
         /// <summary>
         /// The struct wrapper is passed by ref only to hand the options to these log helpers.
         /// </summary>
-        private static string lu(vim.SyncClashesOptions.StatusREnum r, vim.SyncClashesOptions.StatusNEnum n, ref er a)
+        private static string N2RLogName(vim.SyncClashesOptions.StatusREnum r, vim.SyncClashesOptions.StatusNEnum n, ref SyncOptionsWrapper wrapper)
         {
-            return lt(a.o.GetN2R(r, n));
+            return StatusRLogName(wrapper.o.GetN2R(r, n));
         }
 
-        private static string lv(vim.SyncClashesOptions.StatusREnum r, vim.SyncClashesOptions.StatusNEnum n, ref er a)
+        private static string R2NLogName(vim.SyncClashesOptions.StatusREnum r, vim.SyncClashesOptions.StatusNEnum n, ref SyncOptionsWrapper wrapper)
         {
-            vim.SyncClashesOptions.StatusNEnum nr = a.o.GetR2N(r, n);
+            vim.SyncClashesOptions.StatusNEnum nr = wrapper.o.GetR2N(r, n);
             if (nr == vim.SyncClashesOptions.StatusNEnum.NUM)
             {
                 return "------";
@@ -3198,35 +3198,35 @@ namespace BribeRo
             return nr.ToString().ToUpper();
         }
 
-        private static void lw(vim.SyncClashesOptions.StatusREnum R, ref er a)
+        private static void LogStatusMaps(vim.SyncClashesOptions.StatusREnum R, ref SyncOptionsWrapper wrapper)
         {
-            Log.Write(string.Format("  {0} N2R {1}({2}) {3}({4}) {5}({6}) {7}({8}) {9}({10})", lt(R),
-                vim.SyncClashesOptions.StatusNEnum.New, lu(R, vim.SyncClashesOptions.StatusNEnum.New, ref a),
-                vim.SyncClashesOptions.StatusNEnum.Active, lu(R, vim.SyncClashesOptions.StatusNEnum.Active, ref a),
-                vim.SyncClashesOptions.StatusNEnum.Reviewed, lu(R, vim.SyncClashesOptions.StatusNEnum.Reviewed, ref a),
-                vim.SyncClashesOptions.StatusNEnum.Approved, lu(R, vim.SyncClashesOptions.StatusNEnum.Approved, ref a),
-                vim.SyncClashesOptions.StatusNEnum.Resolved, lu(R, vim.SyncClashesOptions.StatusNEnum.Resolved, ref a)
+            Log.Write(string.Format("  {0} N2R {1}({2}) {3}({4}) {5}({6}) {7}({8}) {9}({10})", StatusRLogName(R),
+                vim.SyncClashesOptions.StatusNEnum.New, N2RLogName(R, vim.SyncClashesOptions.StatusNEnum.New, ref wrapper),
+                vim.SyncClashesOptions.StatusNEnum.Active, N2RLogName(R, vim.SyncClashesOptions.StatusNEnum.Active, ref wrapper),
+                vim.SyncClashesOptions.StatusNEnum.Reviewed, N2RLogName(R, vim.SyncClashesOptions.StatusNEnum.Reviewed, ref wrapper),
+                vim.SyncClashesOptions.StatusNEnum.Approved, N2RLogName(R, vim.SyncClashesOptions.StatusNEnum.Approved, ref wrapper),
+                vim.SyncClashesOptions.StatusNEnum.Resolved, N2RLogName(R, vim.SyncClashesOptions.StatusNEnum.Resolved, ref wrapper)
                 ));
-            Log.Write(string.Format("  {0} R2N {1}({2}) {3}({4}) {5}({6}) {7}({8}) {9}({10})", lt(R),
-                vim.SyncClashesOptions.StatusNEnum.New, lv(R, vim.SyncClashesOptions.StatusNEnum.New, ref a),
-                vim.SyncClashesOptions.StatusNEnum.Active, lv(R, vim.SyncClashesOptions.StatusNEnum.Active, ref a),
-                vim.SyncClashesOptions.StatusNEnum.Reviewed, lv(R, vim.SyncClashesOptions.StatusNEnum.Reviewed, ref a),
-                vim.SyncClashesOptions.StatusNEnum.Approved, lv(R, vim.SyncClashesOptions.StatusNEnum.Approved, ref a),
-                vim.SyncClashesOptions.StatusNEnum.Resolved, lv(R, vim.SyncClashesOptions.StatusNEnum.Resolved, ref a)
+            Log.Write(string.Format("  {0} R2N {1}({2}) {3}({4}) {5}({6}) {7}({8}) {9}({10})", StatusRLogName(R),
+                vim.SyncClashesOptions.StatusNEnum.New, R2NLogName(R, vim.SyncClashesOptions.StatusNEnum.New, ref wrapper),
+                vim.SyncClashesOptions.StatusNEnum.Active, R2NLogName(R, vim.SyncClashesOptions.StatusNEnum.Active, ref wrapper),
+                vim.SyncClashesOptions.StatusNEnum.Reviewed, R2NLogName(R, vim.SyncClashesOptions.StatusNEnum.Reviewed, ref wrapper),
+                vim.SyncClashesOptions.StatusNEnum.Approved, R2NLogName(R, vim.SyncClashesOptions.StatusNEnum.Approved, ref wrapper),
+                vim.SyncClashesOptions.StatusNEnum.Resolved, R2NLogName(R, vim.SyncClashesOptions.StatusNEnum.Resolved, ref wrapper)
                 ));
         }
         private void ToLog(vim.SyncClashesOptions o)
         {
-            er a;
-            a.o = o;
+            SyncOptionsWrapper wrapper;
+            wrapper.o = o;
             Log.Write("Sync Options");
-            lw(vim.SyncClashesOptions.StatusREnum.Ignore, ref a);
-            lw(vim.SyncClashesOptions.StatusREnum.Open, ref a);
-            lw(vim.SyncClashesOptions.StatusREnum.VeryHigh, ref a);
-            lw(vim.SyncClashesOptions.StatusREnum.High, ref a);
-            lw(vim.SyncClashesOptions.StatusREnum.Closed, ref a);
+            LogStatusMaps(vim.SyncClashesOptions.StatusREnum.Ignore, ref wrapper);
+            LogStatusMaps(vim.SyncClashesOptions.StatusREnum.Open, ref wrapper);
+            LogStatusMaps(vim.SyncClashesOptions.StatusREnum.VeryHigh, ref wrapper);
+            LogStatusMaps(vim.SyncClashesOptions.StatusREnum.High, ref wrapper);
+            LogStatusMaps(vim.SyncClashesOptions.StatusREnum.Closed, ref wrapper);
         }
-        private struct er
+        private struct SyncOptionsWrapper
         {
             public vim.SyncClashesOptions o;
         }
