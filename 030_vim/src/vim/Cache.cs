@@ -412,7 +412,7 @@ namespace vim {
                 }
             }
 
-            private ResultInfo bee(SQLiteConnection dbc) {
+            private ResultInfo initDBInTransaction(SQLiteConnection dbc) {
                 initDB(dbc);
                 return ResultInfo.Ok;
             }
