@@ -129,9 +129,9 @@ namespace ralveto
 				dbc.InsertOrReplace(EntityAttributes.EvvirelUnitsAndTrasformAttrib);
 				return ResultInfo.Ok;
 			}
-			internal sealed partial class pc
+			internal sealed partial class PropsUpdater
 			{
-				public UserProperties bve;
+				public UserProperties userProperties;
 				public string contentUUID;
 
 				/// <summary>
@@ -145,11 +145,11 @@ namespace ralveto
 					if (!string.IsNullOrEmpty(commitUUID))
 					{
 						// A committed id that differs from the current content may still exist in
-						// the project; bve decides, and its failure aborts the update.
+						// the project; userProperties decides, and its failure aborts the update.
 						fromContent = string.Equals(commitUUID, contentUUID);
 						if (!fromContent)
 						{
-							ResultInfo res = bve.isExistContent(commitUUID, out fromContent);
+							ResultInfo res = userProperties.isExistContent(commitUUID, out fromContent);
 							if (!res.IsOk)
 								return res;
 						}
@@ -180,7 +180,7 @@ namespace ralveto
 					// the published table.
 					sqlc.Execute("DELETE FROM UserAttrib");
 					sqlc.Execute("INSERT INTO UserAttrib SELECT * FROM content.UserAttrib");
-					bve.applayLog(sqlc, "UserAttrib");
+					userProperties.applayLog(sqlc, "UserAttrib");
 					sqlc.InsertOrReplace(EntityAttributes.EvvirelUnitsAndTrasformAttrib, null);
 					sqlc.InsertOrReplace(new DbStorageProp() { id=(int)StoragePropId.UpdateUUID, prop = contentUUID }, null);
 
