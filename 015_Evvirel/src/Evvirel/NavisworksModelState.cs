@@ -15,13 +15,13 @@ namespace Evvirel
         /// Size = 40 stretches the single byte field over the full span of the five ulongs.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, Size = 40)]
-        public unsafe struct cg
+        public unsafe struct BlobBuffer
         {
             public byte FixedElementField;
         }
 
         [FieldOffset(0)]
-        public cg Blob;
+        public BlobBuffer Blob;
 
         [FieldOffset(0)]
         public ulong VisibilityHash;
