@@ -891,14 +891,14 @@ namespace DorviLin
 
             if (ServiceClient.Singleton.IsConnected)
             {
-                ct(true);
+                runCmd(true);
             }
             else
             {
-                ServiceClient.Singleton.Begin(60, true, ct);
+                ServiceClient.Singleton.Begin(60, true, runCmd);
             }
 
-            void ct(bool connected)
+            void runCmd(bool connected)
             {
                 try
                 {
