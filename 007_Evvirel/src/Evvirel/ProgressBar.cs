@@ -148,12 +148,12 @@ namespace Evvirel
               // report this error
               string log_text = Log.FullLog();
 
-              string snfbr = ralveto.Utils.GlobalConfig.DeviceId;
+              string deviceId = ralveto.Utils.GlobalConfig.DeviceId;
 
               ralveto.ExceptionSubmit.Send(
               $"{cadNameForBugReport}: Export failed",
               log_text,
-              "", "", snfbr, false);
+              "", "", deviceId, false);
             }
             catch { } // supress any exceptions they are already logged
           }
