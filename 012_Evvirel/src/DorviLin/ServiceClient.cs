@@ -231,18 +231,18 @@ namespace DorviLin
 		{
 			// The lists are copied and cleared under the lock, but the notifications run outside
 			// it. Every app, including itself, is told about every app.
-			List<AppClient> sil;
+			List<AppClient> disconnectedApps;
 			lock (this)
 			{
 				connected = false;
 				wait_connect = false;
-				sil = new List<AppClient>(apps);
+				disconnectedApps = new List<AppClient>(apps);
 				apps.Clear();
 				apps.Add(appMaster);
 				appMap.Clear();
 			}
-			foreach (var o in sil)
-				foreach (var to in sil)
+			foreach (var o in disconnectedApps)
+				foreach (var to in disconnectedApps)
 					o.OnDisconnected(to);
 		}
 
