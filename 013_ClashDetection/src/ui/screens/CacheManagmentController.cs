@@ -294,22 +294,22 @@ namespace ui.screens
 
         private void Repaint()
         {
-            offloadContentFromCacheElement.CurrentState = Model != null && Model.DoesNeedOffloadContentsOfClosedIissuesFromLocalCache.Value ? (int)1 : (int)0;
+            offloadContentFromCacheElement.CurrentState = Model != null && Model.DoesNeedOffloadContentsOfClosedIissuesFromLocalCache.Value ? 1 : 0;
 
-            downloadContentsOfClosedIssuesForFieldElement.CurrentState = Model != null && Model.DoesNeedDownloadContentsOfClosedIssuesForField.Value ? (int)1 : (int)0;
+            downloadContentsOfClosedIssuesForFieldElement.CurrentState = Model != null && Model.DoesNeedDownloadContentsOfClosedIssuesForField.Value ? 1 : 0;
             // The combo box item id is the enum's int value, the same mapping the click handler
             // reverses with EnumUtil.FromInt.
             cdeIssueFilterElement.Items.SelectedItem = Model != null ? (int)Model.CDEIssueFilter.Value : 0;
             cdeIssueFilterElement.Repaint();
             attachedDocumentsSizeElement.Title = Model != null ? Model.AttachedDocumentsSize.Value.ToString() : string.Empty;
 
-            offloadDocumentsThatAreGreaterThanElement.CurrentState = Model != null && Model.DoesNeedOffloadDocumentsThatAreGreaterThan.Value ? (int)1 : (int)0;
+            offloadDocumentsThatAreGreaterThanElement.CurrentState = Model != null && Model.DoesNeedOffloadDocumentsThatAreGreaterThan.Value ? 1 : 0;
             fileSizeElement.Title = Model != null ? Model.FileSize.Value.ToString() : string.Empty;
 
-            keepProjectTemporaryCacheSizeUnderElement.CurrentState = Model != null && Model.DoesNeedKeepProjectTemporaryCacheSizeUnder.Value ? (int)1 : (int)0;
+            keepProjectTemporaryCacheSizeUnderElement.CurrentState = Model != null && Model.DoesNeedKeepProjectTemporaryCacheSizeUnder.Value ? 1 : 0;
             cacheSizeElement.Title = Model != null ? Model.CacheSize.Value.ToString() : string.Empty;
 
-            offloadDocumentsByDateElement.CurrentState = Model != null && Model.DoesNeedOffloadDocumentsByDate.Value ? (int)1 : (int)0;
+            offloadDocumentsByDateElement.CurrentState = Model != null && Model.DoesNeedOffloadDocumentsByDate.Value ? 1 : 0;
             removeByElement.Items.SelectedItem = Model != null ? (int)Model.RemoveByDate.Value : 0;
             removeByElement.Repaint();
             dateElement.Title = Model != null ? Model.Date.Value.ToString() : string.Empty;

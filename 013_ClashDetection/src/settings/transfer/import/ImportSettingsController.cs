@@ -378,7 +378,7 @@ namespace settings.transfer.import
         void Repaint()
         {
             // Common
-            doesImportProjectSettingsElement.State = DoesImportProjectSettings ? (int)1 : (int)0;
+            doesImportProjectSettingsElement.State = DoesImportProjectSettings ? 1 : 0;
             // The authentication warning is shown only while import is switched on.
             bool doesNeedToShowAuthWarning = LicensesHelper.DoesAuthenticationNeed && DoesImportProjectSettings;
             needAuthenticationWarningElement.gameObject.SetActive(doesNeedToShowAuthWarning);
@@ -450,7 +450,7 @@ namespace settings.transfer.import
             Responce.Right right = OptionsRights.GetRights(type);
             // Checkbox state 2 means the option is unavailable, 1 means checked and 0 means
             // unchecked. With no Options, an available box shows as unchecked.
-            checkboxElement.State = right == Responce.Right.DENY ? (int)2 : (Options != null && Options.IsChecked(type) ? (int)1 : (int)0);
+            checkboxElement.State = right == Responce.Right.DENY ? 2 : (Options != null && Options.IsChecked(type) ? 1 : 0);
             // The warning shows only for partial rights (ALLOW_ONLY_YOURS or ALLOW_ONLY_PUBLIC);
             // DENY shows the disabled checkbox instead.
             warningElement.gameObject.SetActive(right == Responce.Right.ALLOW_ONLY_YOURS || right == Responce.Right.ALLOW_ONLY_PUBLIC);
