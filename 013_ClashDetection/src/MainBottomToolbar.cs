@@ -1268,7 +1268,7 @@ public class MainBottomToolbar : MonoBehaviour
                 {
                     // Flooring can leave a few pixels unused at the end, but the sum never exceeds
                     // the container width.
-                    item.container.setWidth((int)Mathf.FloorToInt(item.flexibleWidth * widthMultiplier));
+                    item.container.setWidth(Mathf.FloorToInt(item.flexibleWidth * widthMultiplier));
                 }
             }
         }
