@@ -47,7 +47,7 @@ namespace ClashDetection.TestPanel.Info
             {
                 return UserText.None;
             }
-            return ListUtil.FormStringGeneric(sets, (string)null, GetSetCaption);
+            return ListUtil.FormStringGeneric(sets, null, GetSetCaption);
         }
 
         private string GetSetCaption(SetRef setRef)
