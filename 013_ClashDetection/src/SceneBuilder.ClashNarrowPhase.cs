@@ -53,52 +53,52 @@ public sealed partial class SceneBuilder
 				Log.Write("ClashNarrowPhaseItem.Exec: invalid objects - skip");
 				return false;
 			}
-			if (!THIS.GetObjRegularAccess(objId0, out var result))
+			if (!THIS.GetObjRegularAccess(objId0, out var access0))
 			{
 				Log.Write("ClashNarrowPhaseItem.Exec: obj0 not regular - skip");
 				return false;
 			}
-			if (!THIS.GetObjRegularAccess(objId1, out var result2))
+			if (!THIS.GetObjRegularAccess(objId1, out var access1))
 			{
 				Log.Write("ClashNarrowPhaseItem.Exec: obj1 not regular - skip");
 				return false;
 			}
 			// Every exit after nativeCreate passes through nativeClose, so no early return may be
 			// added below this point.
-			bool result3 = false;
+			bool executed = false;
 			THIS.clashDetectInit();
 			nativeCreate(-1);
 			nativeAssignParams(in tolerance, testType);
-			ObjectMem objectMem = result.instanceCadPart.cadPart.getObject(objId0.IndxObj);
+			ObjectMem objectMem = access0.instanceCadPart.cadPart.getObject(objId0.IndxObj);
 			vim.Vector3d leftPos;
 			// Slot 0 always holds objId0 and slot 1 holds objId1. Contact triIndex0 and triIndex1
 			// follow the same order.
-			assignTransform(0, result.instanceCadPart.transform_collision, objectMem.matrix, out leftPos);
+			assignTransform(0, access0.instanceCadPart.transform_collision, objectMem.matrix, out leftPos);
 			Log.Write(objectMem.matrix.ToString("f6"));
-			ObjectMem objectMem2 = result2.instanceCadPart.cadPart.getObject(objId1.IndxObj);
+			ObjectMem objectMem2 = access1.instanceCadPart.cadPart.getObject(objId1.IndxObj);
 			vim.Vector3d rightPos;
-			assignTransform(1, result2.instanceCadPart.transform_collision, objectMem2.matrix, out rightPos);
+			assignTransform(1, access1.instanceCadPart.transform_collision, objectMem2.matrix, out rightPos);
 			Log.Write(objectMem2.matrix.ToString("f6"));
-			FragmentMem fragmentMem = result.instanceCadPart.cadPart.fragments[objectMem.fragment_index] as FragmentMem;
-			FileMapManager.FileMap fileMap = THIS.fileMapManager.Use(result.instanceCadPart.cadPart.getEntryFullFileName(fragmentMem.def.storage.blob_index));
+			FragmentMem fragmentMem = access0.instanceCadPart.cadPart.fragments[objectMem.fragment_index] as FragmentMem;
+			FileMapManager.FileMap fileMap = THIS.fileMapManager.Use(access0.instanceCadPart.cadPart.getEntryFullFileName(fragmentMem.def.storage.blob_index));
 			// Each successful Use is matched by UnUse(false) further down, which keeps the
 			// manager's use count balanced so the mapping can be evicted later.
 			if (fileMap != null)
 			{
 				if (nativeAssignData(0, fileMap, fragmentMem.def, in leftPos))
 				{
-					FragmentMem fragmentMem2 = result2.instanceCadPart.cadPart.fragments[objectMem2.fragment_index] as FragmentMem;
-					FileMapManager.FileMap fileMap2 = THIS.fileMapManager.Use(result2.instanceCadPart.cadPart.getEntryFullFileName(fragmentMem2.def.storage.blob_index));
+					FragmentMem fragmentMem2 = access1.instanceCadPart.cadPart.fragments[objectMem2.fragment_index] as FragmentMem;
+					FileMapManager.FileMap fileMap2 = THIS.fileMapManager.Use(access1.instanceCadPart.cadPart.getEntryFullFileName(fragmentMem2.def.storage.blob_index));
 					if (fileMap2 != null)
 					{
 						if (nativeAssignData(1, fileMap2, fragmentMem2.def, in rightPos))
 						{
-							int num = nativeExec();
-							Matrix4x4 matrix4x = objectMem.matrix;
-							Matrix4x4 matrix = result.instanceCadPart.transform_collision.toUnity2();
-							Matrix4x4 matrix4x2 = objectMem2.matrix;
-							Matrix4x4 matrix2 = result2.instanceCadPart.transform_collision.toUnity2();
-							for (int i = 0; i < num; i++)
+							int contactsCount = nativeExec();
+							Matrix4x4 objMatrix0 = objectMem.matrix;
+							Matrix4x4 collisionMatrix0 = access0.instanceCadPart.transform_collision.toUnity2();
+							Matrix4x4 objMatrix1 = objectMem2.matrix;
+							Matrix4x4 collisionMatrix1 = access1.instanceCadPart.transform_collision.toUnity2();
+							for (int i = 0; i < contactsCount; i++)
 							{
 								if (nativeGetResult(i, out var item))
 								{
@@ -113,32 +113,32 @@ public sealed partial class SceneBuilder
 										// used to build the native transform.
 										item.tri0 = new Vector3[3]
 										{
-											matrix4x.MultiplyPoint(intd.vert0),
-											matrix4x.MultiplyPoint(intd.vert1),
-											matrix4x.MultiplyPoint(intd.vert2)
+											objMatrix0.MultiplyPoint(intd.vert0),
+											objMatrix0.MultiplyPoint(intd.vert1),
+											objMatrix0.MultiplyPoint(intd.vert2)
 										};
-										item.tri0[0] = matrix.MultiplyPoint(item.tri0[0]);
-										item.tri0[1] = matrix.MultiplyPoint(item.tri0[1]);
-										item.tri0[2] = matrix.MultiplyPoint(item.tri0[2]);
+										item.tri0[0] = collisionMatrix0.MultiplyPoint(item.tri0[0]);
+										item.tri0[1] = collisionMatrix0.MultiplyPoint(item.tri0[1]);
+										item.tri0[2] = collisionMatrix0.MultiplyPoint(item.tri0[2]);
 									}
 									if (fragmentMem2.GetTriangle(item.triIndex1, fileMap2, ref intd))
 									{
 										item.tri1 = new Vector3[3]
 										{
-											matrix4x2.MultiplyPoint(intd.vert0),
-											matrix4x2.MultiplyPoint(intd.vert1),
-											matrix4x2.MultiplyPoint(intd.vert2)
+											objMatrix1.MultiplyPoint(intd.vert0),
+											objMatrix1.MultiplyPoint(intd.vert1),
+											objMatrix1.MultiplyPoint(intd.vert2)
 										};
-										item.tri1[0] = matrix2.MultiplyPoint(item.tri1[0]);
-										item.tri1[1] = matrix2.MultiplyPoint(item.tri1[1]);
-										item.tri1[2] = matrix2.MultiplyPoint(item.tri1[2]);
+										item.tri1[0] = collisionMatrix1.MultiplyPoint(item.tri1[0]);
+										item.tri1[1] = collisionMatrix1.MultiplyPoint(item.tri1[1]);
+										item.tri1[2] = collisionMatrix1.MultiplyPoint(item.tri1[2]);
 									}
 									// The contact is added even when a triangle lookup fails. In
 									// that case tri0 or tri1 stays null.
 									contactPoints.Add(item);
 								}
 							}
-							result3 = true;
+							executed = true;
 						}
 						fileMap2.UnUse(false);
 					}
@@ -146,7 +146,7 @@ public sealed partial class SceneBuilder
 				fileMap.UnUse(false);
 			}
 			nativeClose();
-			return result3;
+			return executed;
 		}
 
 		/// <summary>
@@ -161,67 +161,67 @@ public sealed partial class SceneBuilder
 				Log.Write("ClashNarrowPhaseItem.Exec: invalid objects - skip");
 				return false;
 			}
-			if (!THIS.GetObjPointCloudAccess(objIdPC, out var result))
+			if (!THIS.GetObjPointCloudAccess(objIdPC, out var pcAccess))
 			{
 				Log.Write("ClashNarrowPhaseItem.Exec: objIdPC not point cloud - skip");
 				return false;
 			}
-			if (!THIS.GetObjRegularAccess(objIdRegular, out var result2))
+			if (!THIS.GetObjRegularAccess(objIdRegular, out var regularAccess))
 			{
 				Log.Write("ClashNarrowPhaseItem.Exec: objIdRegular not regular - skip");
 				return false;
 			}
-			bool result3 = false;
+			bool executed = false;
 			THIS.clashDetectInit();
 			nativeCreate(-1);
 			nativeAssignParams(in tolerance, testType);
-			FragmentPointCloud obj = result.instanceCadPart.cadPart.fragments[result.indxFragment] as FragmentPointCloud;
+			FragmentPointCloud obj = pcAccess.instanceCadPart.cadPart.fragments[pcAccess.indxFragment] as FragmentPointCloud;
 			PointCloudTree.Node pn = new PointCloudTree.Node(obj.def.node_address);
-			result.instanceCadPart.cadPart.tree.getNodeAABB(pn, out Vector3 min, out Vector3 max);
+			pcAccess.instanceCadPart.cadPart.tree.getNodeAABB(pn, out Vector3 min, out Vector3 max);
 			Matrix4x4 mat = Matrix4x4.identity;
 			vim.Vector3d rightPos;
-			assignTransform(0, result.instanceCadPart.transform_collision, mat, out rightPos);
+			assignTransform(0, pcAccess.instanceCadPart.transform_collision, mat, out rightPos);
 			if (printMatrices)
 			{
-				Vector3 aabbMin = result.instanceCadPart.cadPart.tree.m_AabbMin;
-				Vector3 aabbMax = result.instanceCadPart.cadPart.tree.m_AabbMax;
-				Bounds treeBounds = EntitiesFactoryCad.TransformMinMax(aabbMin, aabbMax, result.instanceCadPart.transform_collision.toUnity2());
+				Vector3 aabbMin = pcAccess.instanceCadPart.cadPart.tree.m_AabbMin;
+				Vector3 aabbMax = pcAccess.instanceCadPart.cadPart.tree.m_AabbMax;
+				Bounds treeBounds = EntitiesFactoryCad.TransformMinMax(aabbMin, aabbMax, pcAccess.instanceCadPart.transform_collision.toUnity2());
 				Log.Write(mat.ToString("f6"));
 				EntitiesFactoryCad.LogAABB(1, treeBounds.min, treeBounds.max, true, "pc tree");
 			}
-			ObjectMem objectMem = result2.instanceCadPart.cadPart.getObject(objIdRegular.IndxObj);
-			assignTransform(1, result2.instanceCadPart.transform_collision, objectMem.matrix, out var pos);
+			ObjectMem objectMem = regularAccess.instanceCadPart.cadPart.getObject(objIdRegular.IndxObj);
+			assignTransform(1, regularAccess.instanceCadPart.transform_collision, objectMem.matrix, out var pos);
 			if (printMatrices)
 			{
 				Log.Write(objectMem.matrix.ToString("f6"));
 			}
 			// The node and object bounds are always logged. Only the matrices depend on
 			// printMatrices.
-			Bounds nodeBounds = EntitiesFactoryCad.TransformMinMax(min, max, result.instanceCadPart.transform_collision.toUnity2());
+			Bounds nodeBounds = EntitiesFactoryCad.TransformMinMax(min, max, pcAccess.instanceCadPart.transform_collision.toUnity2());
 			EntitiesFactoryCad.LogAABB(1, nodeBounds.min, nodeBounds.max, true, $"pc_node #{pn.Index}");
 			if (objectMem.tree_index >= 0)
 			{
-				QuantizedBvh tree = result2.instanceCadPart.cadPart.tree;
+				QuantizedBvh tree = regularAccess.instanceCadPart.cadPart.tree;
 				QuantizedBvh.Node node = tree.m_quantizedContiguousNodes[objectMem.tree_index];
 				Vector3 min2 = tree.unQuantize(ref node.aabbMin);
 				Vector3 max2 = tree.unQuantize(ref node.aabbMax);
-				Bounds objBounds = EntitiesFactoryCad.TransformMinMax(min2, max2, result2.instanceCadPart.transform_collision.toUnity2());
+				Bounds objBounds = EntitiesFactoryCad.TransformMinMax(min2, max2, regularAccess.instanceCadPart.transform_collision.toUnity2());
 				EntitiesFactoryCad.LogAABB(1, objBounds.min, objBounds.max, true, $"obj #{objectMem.tree_index}");
 			}
-			List<vim.PointCloudJS.PointAttribute> pointAttributes = result.instanceCadPart.cadPart.sceneDef.point_cloud_js.pointAttributes;
+			List<vim.PointCloudJS.PointAttribute> pointAttributes = pcAccess.instanceCadPart.cadPart.sceneDef.point_cloud_js.pointAttributes;
 			// Computes the byte size of one point from its attributes: POSITION_CARTESIAN is 12 bytes,
 			// COLOR_PACKED (RGBA) is 4 and INTENSITY is 2. For example, position plus colour gives 16 bytes per point.
 			// Any other attribute throws before native data is assigned.
-			int num = 0;
+			int pointSize = 0;
 			foreach (vim.PointCloudJS.PointAttribute item in pointAttributes)
 			{
 				if (item == vim.PointCloudJS.PointAttribute.POSITION_CARTESIAN)
 				{
-					num += 12;
+					pointSize += 12;
 				}
 				else if (item == vim.PointCloudJS.PointAttribute.COLOR_PACKED)
 				{
-					num += 4;
+					pointSize += 4;
 				}
 				else
 				{
@@ -229,55 +229,55 @@ public sealed partial class SceneBuilder
 					{
 						throw new Exception($"Unknown fragment PointAttribute {item}");
 					}
-					num += 2;
+					pointSize += 2;
 				}
 			}
 			// The point size is expressed in the instance's local units. A size of 2 with a
 			// largest absolute scale of 4 becomes 0.5. A zero scale leaves the size unchanged.
-			float num2 = SettingsService.Instance.CurrentSettings.PointCloudSizeAdoptedForGraphicAPI;
-			float num3 = result.instanceCadPart.matrix.lossyScale.MaxAbs();
-			if (num3 > 0f)
+			float screenPointSize = SettingsService.Instance.CurrentSettings.PointCloudSizeAdoptedForGraphicAPI;
+			float maxScale = pcAccess.instanceCadPart.matrix.lossyScale.MaxAbs();
+			if (maxScale > 0f)
 			{
-				num2 /= num3;
+				screenPointSize /= maxScale;
 			}
 			// The root counts as level 0 and any other node as Level + 1, relative to the
 			// highlight level and clamped at 0. Level 2 with highlight level 1 gives 2.
-			int num4 = (pn.IsRoot ? 0 : (pn.Level + 1)) - result.instanceCadPart.GetHighlightLevel();
-			if (num4 < 0)
+			int relativeLevel = (pn.IsRoot ? 0 : (pn.Level + 1)) - pcAccess.instanceCadPart.GetHighlightLevel();
+			if (relativeLevel < 0)
 			{
-				num4 = 0;
+				relativeLevel = 0;
 			}
-			using (FileMapManager.FileMap fileMap = THIS.fileMapManager.Use(result.instanceCadPart.cadPart.getEntryFullFileName(obj.def.storage.blob_index)))
+			using (FileMapManager.FileMap fileMap = THIS.fileMapManager.Use(pcAccess.instanceCadPart.cadPart.getEntryFullFileName(obj.def.storage.blob_index)))
 			{
-				if (fileMap != null && nativeAssignPCData(0, fileMap, obj, in min, in max, num, num2, result.instanceCadPart.cadPart.tree.scale, in rightPos, num4))
+				if (fileMap != null && nativeAssignPCData(0, fileMap, obj, in min, in max, pointSize, screenPointSize, pcAccess.instanceCadPart.cadPart.tree.scale, in rightPos, relativeLevel))
 				{
 					// Fragments are tried in order until one is assigned and executed. Contacts
 					// therefore come from the first usable fragment only.
 					for (int i = 0; i < objectMem.fragment_count; i++)
 					{
-						if (result3)
+						if (executed)
 						{
 							break;
 						}
-						FragmentMem fragmentMem = result2.instanceCadPart.cadPart.fragments[objectMem.fragment_index + i] as FragmentMem;
-						using FileMapManager.FileMap fileMap2 = THIS.fileMapManager.Use(result2.instanceCadPart.cadPart.getEntryFullFileName(fragmentMem.def.storage.blob_index));
+						FragmentMem fragmentMem = regularAccess.instanceCadPart.cadPart.fragments[objectMem.fragment_index + i] as FragmentMem;
+						using FileMapManager.FileMap fileMap2 = THIS.fileMapManager.Use(regularAccess.instanceCadPart.cadPart.getEntryFullFileName(fragmentMem.def.storage.blob_index));
 						if (fileMap2 != null && nativeAssignData(1, fileMap2, fragmentMem.def, in pos))
 						{
-							int num5 = nativeExec();
-							for (int j = 0; j < num5; j++)
+							int contactsCount = nativeExec();
+							for (int j = 0; j < contactsCount; j++)
 							{
 								if (nativeGetResult(j, out var item2))
 								{
 									contactPoints.Add(item2);
 								}
 							}
-							result3 = true;
+							executed = true;
 						}
 					}
 				}
 			}
 			nativeClose();
-			return result3;
+			return executed;
 		}
 
 		private void ComputeBulletTransform(out vim.Vector3d matrixScale_, out Matrix4x4 trans2_, ref vim.Transform_d linkTransform, Matrix4x4 objMatrix)
@@ -975,9 +975,9 @@ public sealed partial class SceneBuilder
 		/// </summary>
 		private void downLenghtLimit(long fileMapLenght)
 		{
-			long num = lenght / 2;
-			Log.Write("SceneBuilder3_FileMap_Map: down lenght limits {0:0.00} -> {1:0.00}", maxLenght / 1048576f, num / 1048576f);
-			maxLenght = num;
+			long newMaxLenght = lenght / 2;
+			Log.Write("SceneBuilder3_FileMap_Map: down lenght limits {0:0.00} -> {1:0.00}", maxLenght / 1048576f, newMaxLenght / 1048576f);
+			maxLenght = newMaxLenght;
 			tryApplyLimits(fileMapLenght);
 		}
 
@@ -993,11 +993,11 @@ public sealed partial class SceneBuilder
 			}
 			for (LinkedListNode<FileMap> linkedListNode = list.Last; linkedListNode != null; linkedListNode = linkedListNode.Previous)
 			{
-				FileMap value = linkedListNode.Value;
-				if (value.UseCounter == 0 && value.IsMap)
+				FileMap fileMap = linkedListNode.Value;
+				if (fileMap.UseCounter == 0 && fileMap.IsMap)
 				{
-					value.UnUse(true);
-					lenght -= value.Lenght;
+					fileMap.UnUse(true);
+					lenght -= fileMap.Lenght;
 					openFiles--;
 					if (!isOverLimits(fileMapLenght))
 					{
@@ -1012,7 +1012,7 @@ public sealed partial class SceneBuilder
 			FileMap fileMap = null;
 			lock (lockObject)
 			{
-				if (!map.TryGetValue(fullFileName, out var value))
+				if (!map.TryGetValue(fullFileName, out var node))
 				{
 					try
 					{
@@ -1023,18 +1023,18 @@ public sealed partial class SceneBuilder
 						Log.Write(ex.ToString());
 						return null;
 					}
-					value = new LinkedListNode<FileMap>(fileMap);
-					list.AddFirst(value);
-					map.Add(fullFileName, value);
+					node = new LinkedListNode<FileMap>(fileMap);
+					list.AddFirst(node);
+					map.Add(fullFileName, node);
 				}
 				else
 				{
-					if (list.First != value)
+					if (list.First != node)
 					{
-						list.Remove(value);
-						list.AddFirst(value);
+						list.Remove(node);
+						list.AddFirst(node);
 					}
-					fileMap = value.Value;
+					fileMap = node.Value;
 				}
 				// The mapped state is captured before Use, so length and open count grow only when
 				// this call actually mapped the file. Limits are enforced only for files that are
