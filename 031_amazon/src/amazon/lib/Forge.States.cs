@@ -132,7 +132,7 @@ namespace amazon.lib
 								// instead of blocking the callback. The delegate is cached so
 								// repeated retries reuse one instance, and it passes null so a new
 								// token is not forced.
-								vim.MainThreadActions.Add((double)retryTimeout, this.retryRequest ?? (this.retryRequest = delegate()
+								vim.MainThreadActions.Add(retryTimeout, this.retryRequest ?? (this.retryRequest = delegate()
 								{
 									this.request(null);
 								}));
@@ -230,7 +230,7 @@ namespace amazon.lib
 						{
 							DateTime updated_at = forgeFolderInfo.updated_at;
 							TimeSpan timeSpan = DateTime.UtcNow - updated_at;
-							if (timeSpan.TotalDays > (double)this.gc.settings.cde.RemoveBySyncOpenDateDays)
+							if (timeSpan.TotalDays > this.gc.settings.cde.RemoveBySyncOpenDateDays)
 							{
 								removed = true;
 								dbc.Delete(forgeFolderInfo, null);
@@ -243,7 +243,7 @@ namespace amazon.lib
 						{
 							DateTime updated_at = forgeFolderContents.updated_at;
 							TimeSpan timeSpan = DateTime.UtcNow - updated_at;
-							if (timeSpan.TotalDays > (double)this.gc.settings.cde.RemoveBySyncOpenDateDays)
+							if (timeSpan.TotalDays > this.gc.settings.cde.RemoveBySyncOpenDateDays)
 							{
 								removed = true;
 								dbc.Delete(forgeFolderContents, null);
@@ -493,7 +493,7 @@ namespace amazon.lib
 						{
 							shouldDelete = true;
 						}
-						else if (this.gc.settings.cde.EnableMaxFileSize && value.file.Length > (long)this.gc.settings.cde.MaxFileSizeMB * 1024L * 1024L)
+						else if (this.gc.settings.cde.EnableMaxFileSize && value.file.Length > this.gc.settings.cde.MaxFileSizeMB * 1024L * 1024L)
 						{
 							shouldDelete = true;
 						}
@@ -513,7 +513,7 @@ namespace amazon.lib
 								dateTime = ((forgeItemInfo.opened_at > forgeItemInfo.synced_at) ? forgeItemInfo.opened_at : forgeItemInfo.synced_at);
 							}
 							TimeSpan timeSpan = DateTime.UtcNow - dateTime;
-							if (timeSpan.TotalDays > (double)this.gc.settings.cde.RemoveBySyncOpenDateDays)
+							if (timeSpan.TotalDays > this.gc.settings.cde.RemoveBySyncOpenDateDays)
 							{
 								shouldDelete = true;
 							}
