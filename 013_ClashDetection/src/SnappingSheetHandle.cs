@@ -22,7 +22,7 @@ public class SnappingSheetHandle : MonoBehaviour
     }
 
     
-    // ハンドルの起点を図面画像の左下から左上に変更する#8634
+    // ハンドルの起点を図面画像の左下から左上に変更する
     protected Vector2 relative2gui(Vector2 relative, Vector2 imgSize)
     {
         // Both axes are scaled by the image width, then y is flipped to count from the top. For

@@ -17,7 +17,7 @@ public class SnappingSheetHandle5 : MonoBehaviour
 
     public void SetPosition(Vector2 relative, Vector2 imgSize)
     {
-        // ハンドルの起点を図面画像の左下から左上に変更する#8634
+        // ハンドルの起点を図面画像の左下から左上に変更する
         var vector                = relative * imgSize.x; 
             vector.y              = (imgSize.y - vector.y); 
         // Same width-scaled, flipped conversion as SnappingSheetHandle, but with no rounding and

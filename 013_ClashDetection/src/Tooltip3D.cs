@@ -68,7 +68,7 @@ public class Tooltip3D
         // Entries whose Get returns null are skipped. A null preset hides the tooltip above.
         preset.attribs.ForEach(x =>
         {
-            x?.Get()?.Do(y => attribs.Add(y)); //#11529 for third party attrublessTypes returns NULL
+            x?.Get()?.Do(y => attribs.Add(y)); // for third party attrublessTypes returns NULL
         });
 
         if (attribs.Count == 0)

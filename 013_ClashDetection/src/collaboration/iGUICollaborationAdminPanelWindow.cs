@@ -108,7 +108,7 @@ namespace collaboration
         /// Updates the number of followers.
         /// </summary>
         /// <remarks>
-        /// #12579 "It should be * when the number is higher than 99"
+        /// "It should be * when the number is higher than 99"
         /// </remarks>
         public void UpdateFollowersCount( int followers )
         {

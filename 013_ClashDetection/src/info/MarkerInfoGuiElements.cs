@@ -841,7 +841,7 @@ namespace info
 			//Correct position (because new area size may cause scroll area to change and we need to make some adjustment)
 			//Here we try to keep content on the screen at the same place as it was before resize
 			//Of course this keeping position works only in certain conditions
-			//This is very dirty (especially considering we never know when this problem is actually a problem). But it is needed because Unity has no such feature (internal expand to fit functionality), and tis fixes bug 32053 and maybe more
+			//This is very dirty (especially considering we never know when this problem is actually a problem). But it is needed because Unity has no such feature (internal expand to fit functionality).
 			if(scrollView.scrollPosition.y > 0) //we need this correciton only when scroll position is positive (content is apparently cut off on top).
 			{
 				// The area grew or shrank by this amount; shifting the scroll position by the same
