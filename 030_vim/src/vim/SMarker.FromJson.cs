@@ -342,9 +342,9 @@ namespace vim
                             {
                                 // New format: an object whose protoBase64 holds the encoded bytes.
                                 // An empty or missing string leaves selections as they were.
-                                var ptc = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
-                                if(!String.IsNullOrEmpty(ptc.protoBase64))
-                                    marker.selections = SelectionStorage.Deserialize(Convert.FromBase64String(ptc.protoBase64)).GetSelection();
+                                var wrap = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
+                                if(!String.IsNullOrEmpty(wrap.protoBase64))
+                                    marker.selections = SelectionStorage.Deserialize(Convert.FromBase64String(wrap.protoBase64)).GetSelection();
                             }
 
           
@@ -375,9 +375,9 @@ namespace vim
                             }
                             else
                             {
-                                var ptc = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
-                                if(!String.IsNullOrEmpty(ptc.protoBase64))
-                                    marker.selection_names = SelectionNameStorage.Deserialize(Convert.FromBase64String(ptc.protoBase64)).GetSelection();
+                                var wrap = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
+                                if(!String.IsNullOrEmpty(wrap.protoBase64))
+                                    marker.selection_names = SelectionNameStorage.Deserialize(Convert.FromBase64String(wrap.protoBase64)).GetSelection();
                             }
 
           
@@ -693,11 +693,11 @@ namespace vim
                     if (jvalue.TryGetValue("value", out jinner))
                         if (jinner != null && !jinner.IsArray)
                         {
-                            Base64Wrap ptc = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
+                            Base64Wrap wrap = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
                             // Only the protoBase64 wrapper form is read. A missing or empty string
                             // leaves vis_select unchanged.
-                            if(!String.IsNullOrEmpty(ptc.protoBase64))
-                                marker.vis_select = VisSelect.Deserialize(Convert.FromBase64String(ptc.protoBase64));
+                            if(!String.IsNullOrEmpty(wrap.protoBase64))
+                                marker.vis_select = VisSelect.Deserialize(Convert.FromBase64String(wrap.protoBase64));
                         }
 
                     marker.t_vis_select = timestampFromJson(jvalue);
@@ -716,10 +716,10 @@ namespace vim
                     if (jvalue.TryGetValue("value", out jinner))
                         if (jinner != null && !jinner.IsArray)
                         {
-                            Base64Wrap ptc = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
+                            Base64Wrap wrap = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jinner));
                             // Same wrapper rule as visibilitySelection.
-                            if (!String.IsNullOrEmpty(ptc.protoBase64))
-                                marker.color_select = ColorSelect.Deserialize(Convert.FromBase64String(ptc.protoBase64));
+                            if (!String.IsNullOrEmpty(wrap.protoBase64))
+                                marker.color_select = ColorSelect.Deserialize(Convert.FromBase64String(wrap.protoBase64));
                         }
                     marker.t_color_select = timestampFromJson(jvalue);
                     marker.fromJsonFields |= Marker.Field.ColorSelect;

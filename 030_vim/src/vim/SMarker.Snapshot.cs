@@ -559,11 +559,11 @@ SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, global::System.Tex
 using (var ms = new MemoryStream())
 {
 LinksStruct.Serialize(ms, instance.links);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
 // GetBuffer returns the whole internal array, which may be longer than the data, so only the first
-// pbs bytes are copied.
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+// length bytes are copied.
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 if(instance.filename!=null)
 {
@@ -654,25 +654,25 @@ stream.WriteByte(0x0A);
 using (var ms = new MemoryStream())
 {
 Vector3Serializer.Serialize(ms, instance.position);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 stream.WriteByte(0x12);
 using (var ms = new MemoryStream())
 {
 Vector3Serializer.Serialize(ms, instance.forward);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 stream.WriteByte(0x1A);
 using (var ms = new MemoryStream())
 {
 Vector3Serializer.Serialize(ms, instance.up);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 // 0x25 is field 4 with the 32-bit wire type; BinaryWriter writes the float as 4 little-endian
 // bytes, which is what that wire type holds. 0x2D is field 5 the same way.
@@ -689,9 +689,9 @@ stream.WriteByte(0x42);
 using (var ms = new MemoryStream())
 {
 Vector3Serializer.Serialize(ms, instance.target);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 stream.WriteByte(0x48);
 SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.exist_bind);
@@ -701,33 +701,33 @@ stream.WriteByte(0x52);
 using (var ms = new MemoryStream())
 {
 Vector3d.Serialize(ms, instance.position_bind);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 stream.WriteByte(0x5A);
 using (var ms = new MemoryStream())
 {
 Vector3Serializer.Serialize(ms, instance.forward_bind);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 stream.WriteByte(0x62);
 using (var ms = new MemoryStream())
 {
 Vector3Serializer.Serialize(ms, instance.up_bind);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 stream.WriteByte(0x6A);
 using (var ms = new MemoryStream())
 {
 Vector3d.Serialize(ms, instance.target_bind);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 
 		}
@@ -917,17 +917,17 @@ stream.WriteByte(0x12);
 using (var ms = new MemoryStream())
 {
 Vector3Serializer.Serialize(ms, instance.start);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 stream.WriteByte(0x1A);
 using (var ms = new MemoryStream())
 {
 Vector3Serializer.Serialize(ms, instance.end);
-uint pbs = (uint)ms.Length;
-SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, pbs);
-stream.Write(ms.GetBuffer(), 0, (int)pbs);
+uint length = (uint)ms.Length;
+SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
+stream.Write(ms.GetBuffer(), 0, (int)length);
 }
 		}
 
