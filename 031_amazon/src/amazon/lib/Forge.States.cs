@@ -112,15 +112,12 @@ namespace amazon.lib
 							this.request(token);
 							return;
 						}
-						int c;
 						// Rate limiting: at most five delayed retries per state object, because
 						// retryCounter is never reset. The counter is read before the increment,
 						// so GetRetryTimeout receives 1 through 5.
 						if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == (HttpStatusCode)429)
 						{
-							c = this.retryCounter;
-							this.retryCounter = c + 1;
-							if (c < 5)
+							if (this.retryCounter++ < 5)
 							{
 								float retryTimeout = Forge.GetRetryTimeout(this.retryCounter);
 								Log.Write("Forge.ReTry (429) : {0} after {1}s", new object[]
