@@ -101,7 +101,7 @@ namespace BribeRo
 			/// Cancels any pending database lock request and drops it so it is not cancelled twice;
 			/// the project is disposed but the field is kept.
 			/// </summary>
-			public override void freeResources(bool a = false)
+			public override void freeResources(bool keepBranch = false)
 			{
 				if (project != null)
 				{
