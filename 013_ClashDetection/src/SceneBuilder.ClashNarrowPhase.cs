@@ -340,7 +340,7 @@ public sealed partial class SceneBuilder
 		/// </summary>
 		public int AddContact(in ClashesPair other, ContactFilterFunc contactFilterFunc)
 		{
-			int num = 0;
+			int rejected = 0;
 			if (contacts == null)
 			{
 				contacts = new List<vim.Vector3d>();
@@ -351,7 +351,7 @@ public sealed partial class SceneBuilder
 			}
 			else
 			{
-				num++;
+				rejected++;
 			}
 			if (other.contacts != null)
 			{
@@ -363,11 +363,11 @@ public sealed partial class SceneBuilder
 					}
 					else
 					{
-						num++;
+						rejected++;
 					}
 				}
 			}
-			return num;
+			return rejected;
 		}
 
 		/// <summary>
@@ -409,8 +409,8 @@ public sealed partial class SceneBuilder
 			}
 			// The first object is the nearest set bit at or before this object's entity index in
 			// firstObjectStates.
-			int num = instanceCadPart.dbc.firstObjectStates.PreviousSetBit(instanceCadPart.dbc.objectToEntityMap[obj.IndxObj]);
-			return new EntityID(instanceCadPart.dbc.EntitiesFactoryId, num, 0);
+			int firstObjectIndex = instanceCadPart.dbc.firstObjectStates.PreviousSetBit(instanceCadPart.dbc.objectToEntityMap[obj.IndxObj]);
+			return new EntityID(instanceCadPart.dbc.EntitiesFactoryId, firstObjectIndex, 0);
 		}
 
 		/// <summary>
@@ -424,18 +424,18 @@ public sealed partial class SceneBuilder
 			geometryEvvirelId = 0L;
 			firstObjectEvvirelId = 0L;
 			var entityID = Geometry(B);
-			if (!THIS.treeModelSceneImpl.getSelectionStorageItemLIIL(entityID, out var item))
+			if (!THIS.treeModelSceneImpl.getSelectionStorageItemLIIL(entityID, out var geometryItem))
 			{
 				return false;
 			}
-			sceneBindUniqueId = item.sceneBindUniqueId;
-			geometryEvvirelId = item.entity_id;
+			sceneBindUniqueId = geometryItem.sceneBindUniqueId;
+			geometryEvvirelId = geometryItem.entity_id;
 			entityID = FirstObject(B);
-			if (!THIS.treeModelSceneImpl.getSelectionStorageItemLIIL(entityID, out var item2))
+			if (!THIS.treeModelSceneImpl.getSelectionStorageItemLIIL(entityID, out var firstObjectItem))
 			{
 				return false;
 			}
-			firstObjectEvvirelId = item2.entity_id;
+			firstObjectEvvirelId = firstObjectItem.entity_id;
 			return true;
 		}
 
@@ -727,16 +727,16 @@ public sealed partial class SceneBuilder
 				expand();
 			}
 			count++;
-			int num = (first + count - 1) % array.Length;
-			array[num] = item;
+			int indx = (first + count - 1) % array.Length;
+			array[indx] = item;
 		}
 
 		public bool Contains(T item)
 		{
 			for (int i = 0; i < count; i++)
 			{
-				int num = (first + i) % array.Length;
-				if (object.Equals(item, array[num]))
+				int indx = (first + i) % array.Length;
+				if (object.Equals(item, array[indx]))
 				{
 					return true;
 				}
@@ -752,10 +752,10 @@ public sealed partial class SceneBuilder
 		{
 			for (int i = 0; i < count; i++)
 			{
-				int num = (first + i) % array.Length;
-				if (object.Equals(item, array[num]))
+				int indx = (first + i) % array.Length;
+				if (object.Equals(item, array[indx]))
 				{
-					array[num] = default(T);
+					array[indx] = default(T);
 				}
 			}
 		}
@@ -779,13 +779,13 @@ public sealed partial class SceneBuilder
 		/// </summary>
 		private void expand()
 		{
-			T[] array = new T[this.array.Length * 2];
+			T[] newArray = new T[this.array.Length * 2];
 			for (int i = 0; i < count; i++)
 			{
-				int num = (first + i) % this.array.Length;
-				array[i] = this.array[num];
+				int indx = (first + i) % this.array.Length;
+				newArray[i] = this.array[indx];
 			}
-			this.array = array;
+			this.array = newArray;
 			first = 0;
 		}
 
@@ -855,8 +855,8 @@ public sealed partial class SceneBuilder
 				expand();
 			}
 			count++;
-			int num = (first + count - 1) % array.Length;
-			array[num] = item;
+			int indx = (first + count - 1) % array.Length;
+			array[indx] = item;
 		}
 
 		public int Count => count;
@@ -890,13 +890,13 @@ public sealed partial class SceneBuilder
 
 		private void expand()
 		{
-			T[] array = new T[this.array.Length * 2];
+			T[] newArray = new T[this.array.Length * 2];
 			for (int i = 0; i < count; i++)
 			{
-				int num = (first + i) % this.array.Length;
-				array[i] = this.array[num];
+				int indx = (first + i) % this.array.Length;
+				newArray[i] = this.array[indx];
 			}
-			this.array = array;
+			this.array = newArray;
 			first = 0;
 		}
 
