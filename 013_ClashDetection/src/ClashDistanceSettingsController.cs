@@ -64,8 +64,7 @@ public sealed class ClashDistanceSettingsController : MonoBehaviour {
 
     private float GetRealValueFromSlider()
     {
-        float res = convertFromSliderFunc(sliderElement.value);
-        return res;
+        return convertFromSliderFunc(sliderElement.value);
     }
     
     private void SetSliderValue(float realValue)

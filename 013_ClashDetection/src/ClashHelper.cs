@@ -1773,8 +1773,7 @@ public static class ClashHelper
 
         (var colorsDict, var clashcount) = InnerGetColors(colorA, colorB, solvedColor, isOpaqueA, isOpaqueB, clashes, true, clashes.GetEnumerationOfClashesToHightlightIn3D_FUNC());
         var clashColors = GetColorsListFromDict(colorsDict);
-        var res = await ApplyNewClashes_IssueTracker(marker, clashIndex, clashColors, cancelTokenParam);
-        return res;
+        return await ApplyNewClashes_IssueTracker(marker, clashIndex, clashColors, cancelTokenParam);
     }
 
     private static async Task<Result> ApplyClashesOld(CancellationToken cancelTokenParam, vim.Marker marker, ClashPair? clashId)

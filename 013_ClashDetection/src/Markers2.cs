@@ -638,8 +638,7 @@ public class Markers2 : MonoBehaviour
         string strMonth = date.ToString(datePattern, currCulture);
         // The date is formatted as the localized month name, day and year, in that order, whatever
         // the culture.
-        string res = string.Format("{0} {1}, {2}", strMonth, date.Day, date.Year);
-        return res;
+        return string.Format("{0} {1}, {2}", strMonth, date.Day, date.Year);
     }
 
     public static string GetDateTimeStringNoLocalConvert(DateTime date, bool shorterMonth, bool showTodayOrYesterday, string delimeter = " ") {
@@ -1661,8 +1660,7 @@ public class Markers2 : MonoBehaviour
 
         var path = model.GetPath(list[0]);
         // The binding uses the last element of the first restored entity's path.
-        var bind = SceneBinding.CreateBind(path.Last());
-        return bind;
+        return SceneBinding.CreateBind(path.Last());
     }
 
     private Bind3d GetBindFromVimIssueCamera(bool hasClash, vim.Marker.CameraTransform cameraTransform) {

@@ -945,8 +945,7 @@ public static class MarkersHelper
             return false;
         // Delivering means connected but not yet posted. Offline means not connected and not
         // posted.
-        var d = amazon.lib.Web.LastConnected && !m.isPosted;
-        return d;
+        return amazon.lib.Web.LastConnected && !m.isPosted;
     }
 
     public static bool IsOffline(this vim.Marker.Comment m)

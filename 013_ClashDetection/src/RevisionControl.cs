@@ -844,8 +844,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
             return DorviLin.ViewerMaster.Instance.DoMarkersApi_OpenProject(projectReference, project, enable_events, read_only);
         }
         
-        var r = vim.Marker.api.OpenProject(projectReference: projectReference, project: project, enable_events: enable_events, is_read_only: read_only);
-        return r;
+        return vim.Marker.api.OpenProject(projectReference: projectReference, project: project, enable_events: enable_events, is_read_only: read_only);
     }
 
 	public RevisionControl RequestConvert425(amazon.lib.RevisionControl.ProjectItem projectItem, bool NotArchive425, Action<MarkerAPI, MarkerAPI.TaskExportFile.Operation, ResultInfo, Action<bool?>> skipMarkerRequest = null, Action<Project, Project.IContent, ItemLocation, ResultInfo, Action<bool?>> skipContentRequest = null)

@@ -235,8 +235,7 @@ public class SelectSheetAndRevisionUI : MonoBehaviour
 
     IDelimeterInGroup DelimeterBuilder()
     {
-        var d = new DelimeterPresenter(delimeterPrefab);
-        return d;
+        return new DelimeterPresenter(delimeterPrefab);
     }
 
     private void Compare() 

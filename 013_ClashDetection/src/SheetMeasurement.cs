@@ -963,9 +963,7 @@ public class SheetMeasurement : MonoBehaviour, IAdvancedGestureHandler, input2.I
 			const int direction = 15;
 			var v = targetPoint - relativePoint;
 			v = aux.MarkupHelper.Math2d.GetSnap(v, direction, direction + 1);
-			var result = relativePoint + v;
-			
-			return result;
+			return relativePoint + v;
 		}
 
 		public Vector2 SnapToLines(Vector2 targetPoint, Vector2 relativePoint = default(Vector2), bool isShift = false)

@@ -36,8 +36,7 @@ public sealed class SpellChecker : IDisposable
 			// The current language code selects the engine entry, so switching language switches
 			// dictionaries without reloading.
 			var languageCode = TypeHelper.SpellCheckerLanguageCode;
-			var result = engine[languageCode];
-			return result;
+			return engine[languageCode];
 		}
 	}
 
@@ -456,8 +455,7 @@ public sealed class SpellChecker : IDisposable
 	public static int HighlightedText2PlaneText(string text, int highlightedTextPos)
 	{
 		var lastCorrection = CountHighlightCorrection(text, highlightedTextPos);
-		var result = highlightedTextPos - lastCorrection;
-		return result;
+		return highlightedTextPos - lastCorrection;
 	}
 	static int CountHighlightCorrection(string text, int pos)
 	{

@@ -103,8 +103,7 @@ namespace AppProfiler
 		{
 			float textWidth = GetTextPreferredWidth(prefab.label, Option.Name);
 			float tooltipWidth = GetTooltipWidth();
-			float result = textWidth + tooltipWidth + viewLeftOffset;
-			return result;
+			return textWidth + tooltipWidth + viewLeftOffset;
 		}
 
 		private float GetTooltipWidth()

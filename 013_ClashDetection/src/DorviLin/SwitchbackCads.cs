@@ -614,15 +614,13 @@ namespace DorviLin
             internal static VisualOperation GetLastIsolateOperation(List<VisualOperation> visualOperations)
             {
                 if (visualOperations == null) return null;
-                var res = visualOperations.LastOrDefault(x => x.Op == SceneBuilder.VisualOperationEnum.Isolate || x.Op == SceneBuilder.VisualOperationEnum.IsolateInTransparency);
-                return res;
+                return visualOperations.LastOrDefault(x => x.Op == SceneBuilder.VisualOperationEnum.Isolate || x.Op == SceneBuilder.VisualOperationEnum.IsolateInTransparency);
             }
 
             internal static async Task<List<EntityID>> GetEntitiesFromVisualOperation(VisualOperation visualOperation, CancellationToken cancelToken)
             {
                 if (visualOperation == null) return null;
-                var res = await GetEntitiesAsync(visualOperation.Selection);
-                return res;
+                return await GetEntitiesAsync(visualOperation.Selection);
             }
 
             /// <summary>

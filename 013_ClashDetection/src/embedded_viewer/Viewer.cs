@@ -232,8 +232,7 @@ namespace embedded_viewer
 
         private Image360Viewer.InitData CreateImage360InitData()
         {
-            var data = new Image360Viewer.InitData(img360Presenter, storyTable, ui.img360ModeData, ui.gestureSystem);
-            return data;
+            return new Image360Viewer.InitData(img360Presenter, storyTable, ui.img360ModeData, ui.gestureSystem);
         }
 
         private IMode ImageModeGetter(MarkerAttach attach, AuxData auxData, bool wasRevisionsOpened)
@@ -269,8 +268,7 @@ namespace embedded_viewer
 
         private ImageViewer.InitData CreateImageInitData()
         {
-            var data = new ImageViewer.InitData(imgPresenter, storyTable, ui.imgModeData, ui.gestureSystem);
-            return data;
+            return new ImageViewer.InitData(imgPresenter, storyTable, ui.imgModeData, ui.gestureSystem);
         }
 
         private MinimizedMode MinimizedMode_Getter(bool wasRevisionsOpened)

@@ -356,8 +356,7 @@ namespace ui.screens.SceneAndScheduler
             var rowLeft = viewportScreenPos.x;
             var rowRight = viewportScreenPos.x + viewportSize.x;
 
-            var result = (mouse.x >= rowLeft && mouse.x <= rowRight);
-            return result;
+            return (mouse.x >= rowLeft && mouse.x <= rowRight);
         }
 
         /// <summary>
@@ -371,9 +370,7 @@ namespace ui.screens.SceneAndScheduler
         }
         public bool ConsumeDrop(Vector2 mouse)
         {
-            var result = ConsumeByVerticalBorders(mouse);
-
-            return result;
+            return ConsumeByVerticalBorders(mouse);
         }
 
         public void SetIsDragged(bool value)

@@ -50,9 +50,7 @@ namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
 					warningMessage = string.Format(UserText.ClashDetection_AssigneeMissing, $"\"{email}\"");
 				}
 			}
-			var data = new CommonEditableInfo.RefreshData(GetBaseData(warningMessage), userName, baseMode, isInherited);
-
-			return data;
+			return new CommonEditableInfo.RefreshData(GetBaseData(warningMessage), userName, baseMode, isInherited);
 		}
 
 		protected override bool TryOpenEditView()

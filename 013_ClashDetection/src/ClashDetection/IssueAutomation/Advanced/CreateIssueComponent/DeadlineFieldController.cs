@@ -41,8 +41,7 @@ namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
 			var isInherited = CheckIsInherited();
 
 			var baseMode = BaseMultiModeEditableInfo.GetModeFor(deadlineData != null, false);
-			var data = new CommonEditableInfo.RefreshData(GetBaseData(), content, baseMode, isInherited);
-			return data;
+			return new CommonEditableInfo.RefreshData(GetBaseData(), content, baseMode, isInherited);
 		}
 
 		protected override bool TryOpenEditView()

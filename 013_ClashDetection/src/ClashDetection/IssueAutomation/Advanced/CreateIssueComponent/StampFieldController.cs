@@ -44,8 +44,7 @@ namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
 			var baseMode = BaseMultiModeEditableInfo.GetModeFor(!string.IsNullOrEmpty(abr), false);
 			var isInherited = CheckIsInherited();
 
-			var data = new StampEditableInfo.RefreshData(baseData, abr, baseMode, isInherited);
-			return data;
+			return new StampEditableInfo.RefreshData(baseData, abr, baseMode, isInherited);
 		}
 
 		protected override bool TryOpenEditView()
