@@ -117,7 +117,7 @@ public partial class SMarker {
 			// A length prefix is read first. The end offset is absolute, so the stream must
 			// support Position. Example: prefix 40 at Position 100 gives an end of 142 if the
 			// prefix took 2 bytes.
-			long pos = (long)ProtocolParser.ReadUInt32(stream);
+			long pos = ProtocolParser.ReadUInt32(stream);
 			pos += stream.Position;
 			while (true)
 			{
@@ -528,7 +528,7 @@ public partial class SMarker {
 		{
 			if(instance.items == null)
 				instance.items = new List<ClashItem>();
-			long pos = (long)ProtocolParser.ReadUInt32(stream);
+			long pos = ProtocolParser.ReadUInt32(stream);
 			pos += stream.Position;
 			while (true)
 			{

@@ -600,7 +600,7 @@ namespace vim
                     return strings[indx - 1];
                 };
 
-                switch ((CompressMethod)compress_method)
+                switch (compress_method)
                 {
                     case CompressMethod.None:
                         break;

@@ -252,7 +252,7 @@ namespace vim
                 BinaryReader binaryReader = new BinaryReader(stream);
                 // The position is read only after ReadUInt32 has consumed the length bytes.
                 // Reversing these two steps would shorten the limit by the size of the prefix.
-                long limit = (long)ProtocolParser.ReadUInt32(stream) + stream.Position;
+                long limit = ProtocolParser.ReadUInt32(stream) + stream.Position;
                 while (stream.Position < limit)
                 {
                     int keyByte = stream.ReadByte();
@@ -296,7 +296,7 @@ namespace vim
             public static SMarker.Bind3d DeserializeLength(Stream stream, int length, SMarker.Bind3d instance)
             {
                 BinaryReader binaryReader = new BinaryReader(stream);
-                long limit = stream.Position + (long)length;
+                long limit = stream.Position + length;
                 while (stream.Position < limit)
                 {
                     int keyByte = stream.ReadByte();

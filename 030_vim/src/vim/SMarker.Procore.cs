@@ -161,7 +161,7 @@ namespace vim {
         // The length prefix is read as UInt32 and cast to int. A prefix above int.MaxValue turns
         // negative, which makes the limit fall behind Position, and the first check then throws
         // "Read past max limit".
-        long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+        long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
         return DeserializeLength(stream, (int)length, instance);
       }
       public static SMarker.Procore DeserializeLength(System.IO.Stream stream, int length, SMarker.Procore instance) {
@@ -333,7 +333,7 @@ namespace vim {
         return instance;
       }
       public static SMarker.Pin DeserializeLengthDelimited(System.IO.Stream stream, SMarker.Pin instance) {
-        long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+        long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
         return DeserializeLength(stream, (int)length, instance);
       }
       public static SMarker.Pin DeserializeLength(System.IO.Stream stream, int length, SMarker.Pin instance) {
@@ -480,7 +480,7 @@ namespace vim {
         // leaves items as an empty list rather than null.
         if (instance.items == null)
           instance.items = new System.Collections.Generic.List<SMarker.CDELink>();
-        long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+        long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
         return DeserializeLength(stream, (int)length, instance);
       }
       public static SMarker.CDELinks DeserializeLength(System.IO.Stream stream, int length, SMarker.CDELinks instance) {
@@ -597,7 +597,7 @@ namespace vim {
       public static SMarker.VisualOperationsStorage DeserializeLengthDelimited(System.IO.Stream stream, SMarker.VisualOperationsStorage instance) {
         if (instance.items == null)
           instance.items = new System.Collections.Generic.List<SearchProto.VisualOperation>();
-        long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+        long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
         return DeserializeLength(stream, (int)length, instance);
       }
       public static SMarker.VisualOperationsStorage DeserializeLength(System.IO.Stream stream, int length, SMarker.VisualOperationsStorage instance) {

@@ -61,7 +61,7 @@ namespace vim
 						instance.strings = new List<string>();
 					// Reads the varint length prefix and turns it into an absolute end position.
 					// For example, prefix 40 read when Position is 100 gives a limit of 140.
-					long limit = (long)ProtocolParser.ReadUInt32(stream);
+					long limit = ProtocolParser.ReadUInt32(stream);
 					limit += stream.Position;
 					while (true)
 					{
@@ -109,7 +109,7 @@ namespace vim
 						instance.items = new List<ClashStorageItem>();
 					if (instance.strings == null)
 						instance.strings = new List<string>();
-					long limit = stream.Position + (long)length;
+					long limit = stream.Position + length;
 					while (true)
 					{
 						if (stream.Position < limit)

@@ -576,7 +576,7 @@ namespace vim
 					// absolute stream position after that prefix. For example, a prefix of 40 read
 					// when Position becomes 101 gives an end of 141. The stream must support
 					// Position.
-					long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+					long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 					limit += stream.Position;
 					while (true)
 					{

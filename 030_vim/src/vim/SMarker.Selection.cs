@@ -98,7 +98,7 @@ namespace vim
 			/// </summary>
 			public static Selection DeserializeLengthDelimited(System.IO.Stream stream, Selection instance)
 			{
-				long length = (long)ProtocolParser.ReadUInt32(stream);
+				long length = ProtocolParser.ReadUInt32(stream);
 				length += stream.Position;
 				while (stream.Position < length)
 				{
