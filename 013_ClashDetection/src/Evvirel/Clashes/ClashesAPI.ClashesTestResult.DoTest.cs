@@ -56,7 +56,7 @@ namespace Evvirel.Clashes {
                 var runStat = progress.stats;
 
                 Stopwatch sw = Stopwatch.StartNew();
-                var o4 = await this.try_transaction_commit_async(async dbc => {
+                var testResult = await this.try_transaction_commit_async(async dbc => {
 
                     var (resA, context, custom) = await this.prepareContextAndCustomForRunOrRegroup(cancellationToken, false);
                     if (!resA.IsOk) {
@@ -385,16 +385,16 @@ namespace Evvirel.Clashes {
                 }, false);
 
                 // Statistics are recomputed only after a successful commit.
-                if (o4.IsOk) {
+                if (testResult.IsOk) {
                     var stat = this.computeStat(true);
-                    o4 = ClashesAPI.Instance.SetCurrentTestStats(stat, true);
+                    testResult = ClashesAPI.Instance.SetCurrentTestStats(stat, true);
                 }
 
                 this.DestroyTextures();
                 // groupExts is a per-run working structure and is cleared on both success and
                 // failure.
                 this.groupExts = null;
-                if (!o4.IsOk) {
+                if (!testResult.IsOk) {
                     // After a failure the in-memory clashes may be half-updated, so everything is
                     // reloaded.
                     this.LoadAll();
@@ -403,7 +403,7 @@ namespace Evvirel.Clashes {
                 sw.Stop();
                 runStat.debugTotalRunElapsed = sw.ElapsedMilliseconds;
 
-                return o4;
+                return testResult;
             }
 
             /// <summary>
