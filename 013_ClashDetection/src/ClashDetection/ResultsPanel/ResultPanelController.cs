@@ -154,16 +154,16 @@ namespace ClashDetection.ResultsPanel
             this.SubscribeForClashEvents(child);
         }
       }
-      float num1 = 1f;
+      float scrollPosition = 1f;
       // A saved cast restores the selection and scroll position once and is then removed. When the
       // caller forces default sorting, the scroll is reset to the top (1).
       if (ResultsSelectionCastManager.HasCast(currentTest.GUID))
       {
-        ResultsSelectionCastManager.LoadCastAndRemove(currentTest.GUID, this.clashes, out num1);
+        ResultsSelectionCastManager.LoadCastAndRemove(currentTest.GUID, this.clashes, out scrollPosition);
         if (runDefaultSortingAndScrollAfterCast)
         {
           this.RunDefaultSorting();
-          num1 = 1f;
+          scrollPosition = 1f;
         }
       }
       else
@@ -171,7 +171,7 @@ namespace ClashDetection.ResultsPanel
       Action selectionChanged = this.OnSelectionChanged;
       if (selectionChanged != null)
         selectionChanged();
-      this.view.MainScrollRect.verticalNormalizedPosition = num1;
+      this.view.MainScrollRect.verticalNormalizedPosition = scrollPosition;
       this.isMainCheckboxOrSelectionDirty = true;
       this.view.ListBuilder.SetIsDirty();
       // The panel is read-only unless the test is local or locked by this user on this device, and
@@ -285,16 +285,16 @@ namespace ClashDetection.ResultsPanel
 
     public int GetIndexOfFirstSelectedOrFirstVisibleClashOrGroup()
     {
-      int num1 = -1;
-      float num2 = UIHelper.TopOffset(this.view.MainScrollRect);
+      int firstVisibleIndex = -1;
+      float topOffset = UIHelper.TopOffset(this.view.MainScrollRect);
       for (int index = 0; index < this.clashes.Count; ++index)
       {
-        if (this.clashes[index].IsViewExist && this.clashes[index].LastPositionY >= num2 && num1 == -1)
-          num1 = index;
+        if (this.clashes[index].IsViewExist && this.clashes[index].LastPositionY >= topOffset && firstVisibleIndex == -1)
+          firstVisibleIndex = index;
         if (this.clashes[index].IsSelected || this.IsAnyChildSelected(this.clashes[index]))
           return index;
       }
-      return num1;
+      return firstVisibleIndex;
     }
 
     private bool IsAnyChildSelected(ClashBase clash)
@@ -508,8 +508,8 @@ namespace ClashDetection.ResultsPanel
       out bool isAscOrder)
     {
       isAscOrder = true;
-      bool flag1 = true;
-      bool flag2 = true;
+      bool isFirstDifference = true;
+      bool isOrdered = true;
       for (int index = 0; index < this.clashes.Count - 1; ++index)
       {
         T x = GetValue(this.clashes[index]);
@@ -519,20 +519,20 @@ namespace ClashDetection.ResultsPanel
         {
           // For example, with names "a2", "a10", "a3", the comparisons give -1 and then +1, so the
           // list is not ordered and a full sort runs.
-          bool flag3 = num <= -1;
-          if (flag1)
+          bool isPairAsc = num <= -1;
+          if (isFirstDifference)
           {
-            flag1 = false;
-            isAscOrder = flag3;
+            isFirstDifference = false;
+            isAscOrder = isPairAsc;
           }
-          else if (flag3 != isAscOrder)
+          else if (isPairAsc != isAscOrder)
           {
-            flag2 = false;
+            isOrdered = false;
             break;
           }
         }
       }
-      return flag2;
+      return isOrdered;
     }
 
     private void StartSortByHeader(ResultsPanelHeaderPresenter header)
@@ -934,17 +934,17 @@ namespace ClashDetection.ResultsPanel
       this.FoundPivotAndTargetIndex(presenter, out targetIndex, out pivotIndex);
       // When there is no pivot, one index is -1, so the range starts at 0 and runs from the top of
       // the list down to the target.
-      int num1 = Mathf.Min(pivotIndex, targetIndex);
-      int num2 = Mathf.Max(pivotIndex, targetIndex);
+      int fromIndex = Mathf.Min(pivotIndex, targetIndex);
+      int toIndex = Mathf.Max(pivotIndex, targetIndex);
       IEnumerable<ClashBase> enumerationOfAllVisibleClashes = this.GetEnumerationOfAllVisibleClashes();
-      int num3 = 0;
+      int index = 0;
       bool toggleValue = !presenter.IsSelected;
       foreach (ClashBase clash in enumerationOfAllVisibleClashes)
       {
-        if (num1 <= num3)
+        if (fromIndex <= index)
           this.ToggleIsSelected(clash, false, toggleValue);
-        ++num3;
-        if (num3 > num2)
+        ++index;
+        if (index > toIndex)
           break;
       }
       this.FireSelectionChangeHandler();
@@ -1098,23 +1098,23 @@ namespace ClashDetection.ResultsPanel
     /// </summary>
     private void RefreshMainSelectionToggleState()
     {
-      int num1 = 0;
-      int num2 = 0;
+      int visibleCount = 0;
+      int selectedCount = 0;
       foreach (ClashBase visibleClash in this.GetEnumerationOfAllVisibleClashes())
       {
-        ++num1;
+        ++visibleCount;
         if (visibleClash.IsSelected)
         {
-          ++num2;
+          ++selectedCount;
           // The counts differ only when some unselected row came before this selected one, so the
           // result can only be SomeSelected.
-          if (num1 != num2)
+          if (visibleCount != selectedCount)
             break;
         }
       }
       MainHeader.eToggleState newState = MainHeader.eToggleState.NoneSelected;
-      if (num1 > 0 && num2 > 0)
-        newState = num2 != num1 ? MainHeader.eToggleState.SomeSelecte : MainHeader.eToggleState.AllSelected;
+      if (visibleCount > 0 && selectedCount > 0)
+        newState = selectedCount != visibleCount ? MainHeader.eToggleState.SomeSelecte : MainHeader.eToggleState.AllSelected;
       this.view.HeadersBuilder.SetMainSelectionToggleState(newState);
     }
 
