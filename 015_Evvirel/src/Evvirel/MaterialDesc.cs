@@ -407,14 +407,14 @@ namespace Evvirel
                     // texture scale 1 becomes 0.5.
                     if (scaleX > 10 && scaleY > 10)
                     {
-                        scaleX /= 12;//#8950 test if real scale is already metric
+                        scaleX /= 12;// test if real scale is already metric
                         scaleY /= 12;
                     }
                     data.scale.x /= scaleX;
                     data.scale.y /= scaleY;
                 }
                 
-                //#8950 If no diffuse color for material, but there is RGB supplirmental color for it - use secondly color
+                // If no diffuse color for material, but there is RGB supplirmental color for it - use secondly color
                 if (!hasColor && oaMaterialColorCorrect)
                 {
                     data.diffuse_color = oaMaterialColor;
