@@ -117,13 +117,13 @@ public partial class SMarker {
 			// A length prefix is read first. The end offset is absolute, so the stream must
 			// support Position. Example: prefix 40 at Position 100 gives an end of 142 if the
 			// prefix took 2 bytes.
-			long pos = ProtocolParser.ReadUInt32(stream);
-			pos += stream.Position;
+			long limit = ProtocolParser.ReadUInt32(stream);
+			limit += stream.Position;
 			while (true)
 			{
 				// Each field is read only while the stream is before the end offset. A field that
 				// runs across the end offset is found only after it has been read.
-				if (stream.Position < pos)
+				if (stream.Position < limit)
 				{
 					
 					int tag = stream.ReadByte();
@@ -204,7 +204,7 @@ public partial class SMarker {
 				}
 				// Landing exactly on the end offset is the only normal exit. Overshooting it means
 				// a field ran past the message boundary.
-				if (stream.Position == pos)
+				if (stream.Position == limit)
 				break;
 				
 				throw new System.InvalidOperationException("Read past max limit");
@@ -220,10 +220,10 @@ public partial class SMarker {
 		public static ClashItem DeserializeLength(Stream stream, int length, ref ClashItem instance)
 		{
 			BinaryReader reader = new BinaryReader(stream);
-			long pos = stream.Position + length;
+			long limit = stream.Position + length;
 			while (true)
 			{
-				if (stream.Position < pos)
+				if (stream.Position < limit)
 				{
 					
 					int tag = stream.ReadByte();
@@ -300,7 +300,7 @@ public partial class SMarker {
 						continue;
 					}
 				}
-				if (stream.Position == pos)
+				if (stream.Position == limit)
 				break;
 				
 				throw new System.InvalidOperationException("Read past max limit");
@@ -528,11 +528,11 @@ public partial class SMarker {
 		{
 			if(instance.items == null)
 				instance.items = new List<ClashItem>();
-			long pos = ProtocolParser.ReadUInt32(stream);
-			pos += stream.Position;
+			long limit = ProtocolParser.ReadUInt32(stream);
+			limit += stream.Position;
 			while (true)
 			{
-				if (stream.Position < pos)
+				if (stream.Position < limit)
 				{
 					
 					int tag = stream.ReadByte();
@@ -582,7 +582,7 @@ public partial class SMarker {
 						continue;
 					}
 				}
-				if (stream.Position == pos)
+				if (stream.Position == limit)
 				break;
 				
 				throw new System.InvalidOperationException("Read past max limit");
@@ -595,10 +595,10 @@ public partial class SMarker {
 		{
 			if(instance.items == null)
 				instance.items = new List<ClashItem>();
-			long pos = stream.Position + length;
+			long limit = stream.Position + length;
 			while (true)
 			{
-				if (stream.Position < pos)
+				if (stream.Position < limit)
 				{
 					
 					int tag = stream.ReadByte();
@@ -648,7 +648,7 @@ public partial class SMarker {
 						continue;
 					}
 				}
-				if (stream.Position == pos)
+				if (stream.Position == limit)
 				break;
 				
 				throw new System.InvalidOperationException("Read past max limit");

@@ -45,13 +45,13 @@ namespace vim
 				// The prefix is an unsigned 32-bit varint. It is widened to long so that adding
 				// the current position cannot overflow. For example, a prefix of 40 read at
 				// position 100 ends the message at 140.
-				var len = (long)ProtocolParser.ReadUInt32(stream);
-				len += stream.Position;
+				var limit = (long)ProtocolParser.ReadUInt32(stream);
+				limit += stream.Position;
 				while (true)
 				{
 					// Fields are read only while the position is inside the message. Nested reads
 					// are each bounded by their own length prefix.
-					if (stream.Position < len)
+					if (stream.Position < limit)
 					{
 						// Fields 1 to 15 have single-byte keys (field<<3 | wire type), so one byte
 						// identifies them directly. For example, 10 is field 1 length-delimited
@@ -377,7 +377,7 @@ namespace vim
 								continue;
 						}
 					}
-					else if (stream.Position == len)
+					else if (stream.Position == limit)
 					{
 						// Landing exactly on the end means every field was consumed and the
 						// message is complete.

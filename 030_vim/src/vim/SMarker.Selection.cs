@@ -60,11 +60,11 @@ namespace vim
 			{
 				while (true)
 				{
-					int data = stream.ReadByte();
-					if (data == -1)
+					int keyByte = stream.ReadByte();
+					if (keyByte == -1)
 						break;
 
-					switch (data)
+					switch (keyByte)
 					{
 						case 10: {
 							instance.authoring_tool_id = ProtocolParser.ReadString(stream);
@@ -79,7 +79,7 @@ namespace vim
 
 					// Any other field is skipped, so data with fields added later can still be
 					// read.
-					SilentOrbit.ProtocolBuffers.Key key = ProtocolParser.ReadKey((byte)data, stream);
+					SilentOrbit.ProtocolBuffers.Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
 					switch (key.Field)
 					{
 						default:
@@ -98,14 +98,14 @@ namespace vim
 			/// </summary>
 			public static Selection DeserializeLengthDelimited(System.IO.Stream stream, Selection instance)
 			{
-				long length = ProtocolParser.ReadUInt32(stream);
-				length += stream.Position;
-				while (stream.Position < length)
+				long limit = ProtocolParser.ReadUInt32(stream);
+				limit += stream.Position;
+				while (stream.Position < limit)
 				{
-					int data = stream.ReadByte();
-					if (data == -1) throw new EndOfStreamException();
+					int keyByte = stream.ReadByte();
+					if (keyByte == -1) throw new EndOfStreamException();
 
-					switch (data)
+					switch (keyByte)
 					{
 						case 10: {
 							instance.authoring_tool_id = ProtocolParser.ReadString(stream);
@@ -117,7 +117,7 @@ namespace vim
                         }
 					}
 
-					SilentOrbit.ProtocolBuffers.Key key = ProtocolParser.ReadKey((byte)data, stream);
+					SilentOrbit.ProtocolBuffers.Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
 					switch (key.Field)
 					{
 						default:
@@ -127,7 +127,7 @@ namespace vim
 							throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 					}
 				}
-				if (stream.Position != length)
+				if (stream.Position != limit)
 					throw new InvalidOperationException("Read past max limit");
 				return instance;
 			}
