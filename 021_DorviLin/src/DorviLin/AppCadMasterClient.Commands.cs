@@ -25,13 +25,13 @@ namespace DorviLin
 
             if (ServiceClient.Singleton.IsConnected)
             {
-                cl(true);
+                runCmd(true);
             }
             else
-                ServiceClient.Singleton.Begin(60, true, cl);
+                ServiceClient.Singleton.Begin(60, true, runCmd);
 
             // локальная функция
-            void cl(bool connected)
+            void runCmd(bool connected)
             {
                 try
                 {

@@ -361,25 +361,25 @@ namespace DorviLin
         {
             if (rKey != null)
             {
-                var tails = rKey.GetSubKeyNames();
-                foreach (var tt in tails)
+                var subkeyNames = rKey.GetSubKeyNames();
+                foreach (var subkeyName in subkeyNames)
                 {
-                    RegistryKey reg_tt = rKey.OpenSubKey(tt);
-                    if (reg_tt != null)
+                    RegistryKey subkey = rKey.OpenSubKey(subkeyName);
+                    if (subkey != null)
                     {
-                        var val = reg_tt.GetValue(regValueLocation) as string;
+                        var val = subkey.GetValue(regValueLocation) as string;
                         if (string.IsNullOrEmpty(val))
                             continue;
 
                         if (string.Equals(val, app_path, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            return tt;
+                            return subkeyName;
                         }
 
                         if (string.Equals(val.Replace('/', '\\'),
                                 app_path, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            return tt;
+                            return subkeyName;
                         }
                     }
 
