@@ -315,9 +315,9 @@ namespace Evvirel
             {
                 if (rasterFrameElement.Description != null && File.Exists(rasterFrameElement.Description))
                 {
-                    var tt = new TextureDesc(rasterFrameElement.Description);
-                    data.diffuse_map_id = tt.Id;
-                    m_textureDesc = tt;
+                    var texture = new TextureDesc(rasterFrameElement.Description);
+                    data.diffuse_map_id = texture.Id;
+                    m_textureDesc = texture;
                 }
             }
             else
