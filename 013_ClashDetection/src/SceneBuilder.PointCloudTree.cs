@@ -619,7 +619,7 @@ public sealed partial class SceneBuilder {
 		private readonly double maxDist;
 		private List<(vim.BoundingBoxXYZ, List<IFarScene>)> boxes = new List<(vim.BoundingBoxXYZ, List<IFarScene>)>();
 
-		public CenterFinder(double maxDist = 100000d) {
+		public CenterFinder(double maxDist = MAX_SCENE_RAD) {
 			this.maxDist = maxDist;
 		}
 
