@@ -637,34 +637,34 @@ namespace amazon.lib
         /// with no current user throws.
         /// </summary>
         internal static void ApplyEndpoint_v4(string region, JsonData data = null) {
-            var rq = UserInfo.CurrentUser;
-            var si = rq.ServerStorage;
-            if(rq.ServerRegion != null && rq.ServerRegion.id != region) {
-                Log.Write("ApplyEndpoint_v4: User region [{0}] differs form project region [{1}]", rq.ServerRegion.id, region);
-                Exception ex2 = null;
+            var user = UserInfo.CurrentUser;
+            var storage = user.ServerStorage;
+            if(user.ServerRegion != null && user.ServerRegion.id != region) {
+                Log.Write("ApplyEndpoint_v4: User region [{0}] differs form project region [{1}]", user.ServerRegion.id, region);
+                Exception error = null;
                 if(data != null) {
                     if(data.TryGetValue("storage", out var val)) {
-                        si = JsonMapper.ToObject<vim.UserInfo.ServerInfo>(val.ToJson());
+                        storage = JsonMapper.ToObject<vim.UserInfo.ServerInfo>(val.ToJson());
                     } else {
-                        ex2 = new ApplicationException("No storage data in credential data");
+                        error = new ApplicationException("No storage data in credential data");
                     }
                 } else {
-                    ex2 = new ApplicationException("No credential data");
+                    error = new ApplicationException("No credential data");
                 }
-                if(ex2 != null)
-                    throw ex2;
+                if(error != null)
+                    throw error;
             }
 
-            var endpoint = si.host;
+            var endpoint = storage.host;
             // Ports 80 and 443 are left out of the endpoint. For example, host "h" with port 8080
             // gives "h:8080".
-            if(si.port != 80 && si.port != 443) {
-                endpoint = si.host + ":" + si.port;
+            if(storage.port != 80 && storage.port != 443) {
+                endpoint = storage.host + ":" + storage.port;
             }
             // Adds the scheme only when the host string does not already start with it. UriBuilder
             // also appends a trailing "/".
-            if(!endpoint.StartsWith(si.protocol)) {
-                var ub = new UriBuilder(si.protocol, endpoint);
+            if(!endpoint.StartsWith(storage.protocol)) {
+                var ub = new UriBuilder(storage.protocol, endpoint);
                 endpoint = ub.ToString();
             }
             WebStorage.Client.settings.set(endpoint, si.GetBucketName("projects"));
