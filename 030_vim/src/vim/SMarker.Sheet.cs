@@ -979,22 +979,22 @@ namespace vim
 				if (s0 == null) return s1 == null;
 				if (s1 == null) return s0 == null;
 
-				var bVector3Zero = 0.001f;
+				var epsilon = 0.001f;
 
 				if (!string.Equals(s0.name, s1.name)) return false;
 				if (!string.Equals(s0.number, s1.number)) return false;
 				if (s0.id != s1.id) return false;
 				if (!string.Equals(s0.guid, s1.guid)) return false;
-				if (!Vector2.IsEquals(s0.viewCenter, s1.viewCenter, bVector3Zero)) return false;
+				if (!Vector2.IsEquals(s0.viewCenter, s1.viewCenter, epsilon)) return false;
 				if (s0.viewScale != s1.viewScale) return false;
-				if (!Vector2.IsEquals(s0.viewMarker, s1.viewMarker, bVector3Zero)) return false;
+				if (!Vector2.IsEquals(s0.viewMarker, s1.viewMarker, epsilon)) return false;
 				if (!string.Equals(s0.portId, s1.portId)) return false;
 				if (s0.is3d != s1.is3d) return false;
 				// When is3d is false, position3d is ignored, so two 2D sheets with different stale
 				// 3D positions still compare equal.
 				if (s0.is3d)
 				{ 
-					if (!Vector3.IsEquals(s0.position3d, s1.position3d, bVector3Zero)) return false;
+					if (!Vector3.IsEquals(s0.position3d, s1.position3d, epsilon)) return false;
 				}
 				if (s0.aspect != s1.aspect) return false;
 				if (!string.Equals(s0.uuid, s1.uuid)) return false;
@@ -1005,7 +1005,7 @@ namespace vim
 					// set ignores position3d_bind.
 					if (s0.is3d)
 					{
-						if (!Vector3d.IsEquals(s0.position3d_bind, s1.position3d_bind, bVector3Zero)) return false;
+						if (!Vector3d.IsEquals(s0.position3d_bind, s1.position3d_bind, epsilon)) return false;
 					}
 				}
 				return true;
