@@ -667,7 +667,7 @@ namespace amazon.lib
                 var ub = new UriBuilder(storage.protocol, endpoint);
                 endpoint = ub.ToString();
             }
-            WebStorage.Client.settings.set(endpoint, si.GetBucketName("projects"));
+            WebStorage.Client.settings.set(endpoint, storage.GetBucketName("projects"));
         }
 
         /// <summary>
