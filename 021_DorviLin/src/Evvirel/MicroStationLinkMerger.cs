@@ -357,7 +357,6 @@ namespace Evvirel
         public VSurface(MaterialDesc mat)
         {
             m_mat = mat;
-            var bb = new SurfaceDef();
         }
     }
 }
