@@ -307,14 +307,12 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// when the focused entity has no loaded row.
     /// </summary>
     private void FocusOnEntity(ralveto.Project.Props5.EntityID entity, SelectionInspectorRowPresenter row) {
-        bool flag3 = this.focusedElement != null;
-        if (flag3) {
+        if (this.focusedElement != null) {
             this.focusedElement.Value.Presenter?.SetIsFocused(false);
         }
         HelperV5.FocusOnElement(entity);
         this.focusedElement = new SelectionInspector.PresenterAndEntityWrapper(row, entity);
-        bool flag4 = row != null;
-        if (flag4) {
+        if (row != null) {
             row.SetIsFocused(true);
         }
         this.OnShowEntityInObjectsTreeRequested?.Invoke(entity);
@@ -553,8 +551,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// SetVisible(true). Pass runInInactive to force it, as a project switch does.
     /// </summary>
     private void RefreshCurrentPreset(bool runInInactive  =false) {
-        bool flag4 = ! runInInactive && ! this.IsActive;
-        if (flag4) {
+        if (! runInInactive && ! this.IsActive) {
             this.needReloadPreset = true;
             return;
         }
@@ -564,8 +561,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         this.needReloadPreset = false;
         // A current preset with no attributes shows the default preset's columns, but
         // currentPreset still refers to the empty one, so its name is the one shown.
-        bool flag5 = this.currentPreset.attribs.Count == 0;
-        if (flag5) {
+        if (this.currentPreset.attribs.Count == 0) {
             this.ApplyPreset(this.presetController.DefaultPreset);
         } else {
             this.ApplyPreset(this.currentPreset);
@@ -618,17 +614,14 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum data = column.attrib.ValueTypeAsDataTypeEnum;
         ralveto.Project.Props5.Search.PropertyCondition.TestEnum operation = ralveto.Project.Props5.Search.PropertyCondition.TestEnum.equals;
         List<ralveto.Project.Props5.Value> values = new List<ralveto.Project.Props5.Value>();
-        bool flag2 = treeModel.CountPostSelected > 0;
-        if (flag2) {
+        if (treeModel.CountPostSelected > 0) {
             List<ralveto.Project.Props5.EntityID> cach = new List<ralveto.Project.Props5.EntityID>();
             treeModel.GetPostSelected(cach, 0, 20);
             SceneBuilder.TreeModelResultQuickAttribValues valuesByPostSelected=await treeModel.GetQuickAttribValuesAsync(cach, new List<ralveto.db.AttribBase>{column.attrib});
             valuesByPostSelected.Items.ForEach((SceneBuilder.TreeModelResultQuickAttribValues.Item item) => {
-                bool flag3 = item.Props.Count > 0;
-                if (flag3) {
+                if (item.Props.Count > 0) {
                     ralveto.Project.Props5.Value value = item.Props[0].Value;
-                    bool flag4 = values.Find((ralveto.Project.Props5.Value v) => v.Hash == value.Hash) == null;
-                    if (flag4) {
+                    if (values.Find((ralveto.Project.Props5.Value v) => v.Hash == value.Hash) == null) {
                         values.Add(value);
                     }
                 }
@@ -645,8 +638,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     private void Column_ChangeWidthHandler(SelInspector.ColumnPresenter presenter) {
         this.columnWidthDict.SetWidth(presenter.attrib, presenter.Width);
         int draggedColumnIndex = this.viewer.ColumnBuilder.DraggedColumnIndex;
-        bool flag = draggedColumnIndex > 0;
-        if (flag) {
+        if (draggedColumnIndex > 0) {
             using (List<SelInspector.DataChunk<SelectionInspectorRowPresenter>>.Enumerator enumerator = this.chunks.GetEnumerator()) {
                 while (enumerator.MoveNext()) {
                     using (List<SelectionInspectorRowPresenter>.Enumerator enumerator2 = enumerator.Current.Datas.GetEnumerator()) {
@@ -665,8 +657,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     private bool HasEvvirelNameAsColumn() {
         long hash = ralveto.db.EntityAttributes.EvvirelNameAttrib.Hash;
         foreach (SelInspector.ColumnPresenter presenter in this.columns) {
-            bool flag = presenter.attrib.Hash.Equals(hash);
-            if (flag) {
+            if (presenter.attrib.Hash.Equals(hash)) {
                 return true;
             }
         }
@@ -676,14 +667,12 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         this.viewer.ColumnBuilder.RedrawColumns();
     }
     private void RefreshPresetName() {
-        bool flag = this.currentPreset != null;
-        if (flag) {
+        if (this.currentPreset != null) {
             this.viewer.selectedPresetLabel.text = this.currentPreset.Name;
         }
     }
     private void SceneBuilder_OnChangedAliasNameHandler() {
-        bool flag = this.hasEvvirelNameAsColumn;
-        if (flag) {
+        if (this.hasEvvirelNameAsColumn) {
             this.RebuildColumns();
         }
     }
@@ -750,20 +739,17 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// scroll position.
     /// </summary>
     private void SetVisible(bool value) {
-        bool flag2 = IsActive && value == false;
-        if (flag2) {
+        if (IsActive && value == false) {
             PresetEditorPresenter.Instance.CloseWithoutSaving(presetEditorConnector);
         }
         viewer.SetVisible(value);
         viewer.ToolbarPresetDropdownArea.Refresh();
         loadedEntities.SetIsActive(value);
         if (value) {
-            bool flag3 = needReloadPreset == true;
-            if (flag3) {
+            if (needReloadPreset == true) {
                 RefreshCurrentPreset();
             }
-            bool flag4 = needRefreshDisplayUnits == true;
-            if (flag4) {
+            if (needRefreshDisplayUnits == true) {
                 RefreshRowsBySettings();
             }
             loadedEntities.TryUpdate(viewer.mainScrollView.GetScrollPos());
@@ -831,8 +817,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// </summary>
     private void LoadedData_OnRemoveChunkRequestHandler(SelInspector.DataChunk<ralveto.Project.Props5.EntityID> chunk) {
         foreach (SelInspector.DataChunk<SelectionInspectorRowPresenter> item in this.chunks) {
-            bool flag = item.Index == chunk.Index;
-            if (flag) {
+            if (item.Index == chunk.Index) {
                 item.Datas.ForEach(delegate (SelectionInspectorRowPresenter presenter) {
                     presenter.Release();
                 });
@@ -915,16 +900,14 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// row isn't loaded and its presenter is null.
     /// </summary>
     private void KeyEnterHandler() {
-        bool flag = (treeModel?.CountSelected ?? 0) > 0;
-        if (flag) {
+        if ((treeModel?.CountSelected ?? 0) > 0) {
             this.Interact();
             int pivot = this.selectionComponent.Pivot;
             pivot = Mathf.Clamp(pivot, 0, treeModel.CountSelected - 1);
             SelectionInspectorRowPresenter presenter=GetPresenterByIndex(pivot);
             List<ralveto.Project.Props5.EntityID> cach = new List<ralveto.Project.Props5.EntityID>();
             treeModel?.GetSelected(cach, pivot, 1);
-            bool flag2 = cach.Count > 0;
-            if (flag2) {
+            if (cach.Count > 0) {
                 ralveto.Project.Props5.EntityID entity = cach[0];
                 FocusOnEntity(entity,presenter);
                 Selection_OnScrollToElementRequested(pivot);
@@ -983,13 +966,11 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         if (consume) {
             SelInspector.DragResult result = this.viewer.ColumnBuilder.ConsumeDragStart(mouse, Vector2.zero);
             SelInspector.HoverTarget targetElement = result.TargetElement;
-            bool flag4 = targetElement == SelInspector.HoverTarget.BODY;
-            if (flag4) {
+            if (targetElement == SelInspector.HoverTarget.BODY) {
                 this.viewer.DraggedGhost.SetWidth(result.Width);
                 this.dragAndDropHelper.OnPress(mouse, false);
             } else {
-                bool flag5 = targetElement == SelInspector.HoverTarget.BORDER;
-                if (flag5) {
+                if (targetElement == SelInspector.HoverTarget.BORDER) {
                     this.dragAndDropHelper.OnPress(mouse, true);
                 }
             }
@@ -1008,12 +989,10 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
             SelInspector.HoverTarget hoverTarget = this.viewer.ColumnBuilder.ConsumeHover(mouse);
             CursorManager.CURSOR cursor = CursorManager.CURSOR.eNONE;
             SelInspector.HoverTarget targetEl = hoverTarget;
-            bool flag5 = targetEl == SelInspector.HoverTarget.BORDER;
-            if (flag5) {
+            if (targetEl == SelInspector.HoverTarget.BORDER) {
                 cursor = CursorManager.CURSOR.eDRAG_HORIZONTAL;
             } else {
-                bool flag6 = targetEl == SelInspector.HoverTarget.BODY;
-                if (flag6) {
+                if (targetEl == SelInspector.HoverTarget.BODY) {
                     cursor = CursorManager.CURSOR.eDRAG;
                 }
             }
@@ -1030,8 +1009,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// </summary>
     private bool DragStartHandled(Vector2 mouse) {
         bool consume = this.IsConsume(mouse);
-        bool flag = consume && this.viewer.ColumnBuilder.ConsumeDragStart(mouse, Vector2.zero).TargetElement == SelInspector.HoverTarget.BODY;
-        if (flag) {
+        if (consume && this.viewer.ColumnBuilder.ConsumeDragStart(mouse, Vector2.zero).TargetElement == SelInspector.HoverTarget.BODY) {
             this.viewer.DraggedGhost.UpdatePositionByMousePosition();
             this.viewer.DraggedGhost.gameObject.SetActive(true);
             this.viewer.DraggedGhost.SetHeight(this.viewer.ScrollsAreaRT.rect.height);
@@ -1048,12 +1026,10 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     public void Drag(Vector2 mouseFrom, Vector2 delta) {
         bool flag = this.IsConsume(mouseFrom) && this.IsConsumedByScrollsArea(mouseFrom);
         SelInspector.DragResult result = new SelInspector.DragResult(SelInspector.HoverTarget.NONE, 0f);
-        bool flag2 = flag;
-        if (flag2) {
+        if (flag) {
             result = this.viewer.ColumnBuilder.ConsumeDrag(mouseFrom, delta);
         }
-        bool flag3 = result.TargetElement == SelInspector.HoverTarget.BODY;
-        if (flag3) {
+        if (result.TargetElement == SelInspector.HoverTarget.BODY) {
             this.viewer.DropColumnLine.gameObject.SetActive(true);
             this.viewer.DropColumnLine.position = new Vector2(result.ColumnXPos, this.viewer.DropColumnLine.position.y);
         } else {
@@ -1076,8 +1052,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// A collapsed window consumes no input.
     /// </summary>
     private bool IsConsume(Vector2 mouse) {
-        bool flag2 = !isWindowCollapsed;
-        if (flag2) {
+        if (!isWindowCollapsed) {
             Vector2 screenPoint = aux.UnityHelpers.AdoptUIToScreen(mouse);
             return RectTransformUtility.RectangleContainsScreenPoint(viewer.RectTransform, screenPoint);
         }
@@ -1134,8 +1109,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         if (val==false) {
             return;
         }
-        bool flag = this.HasValueForRefresh();
-        if (flag) {
+        if (this.HasValueForRefresh()) {
             using (List<SelInspector.DataChunk<SelectionInspectorRowPresenter>>.Enumerator enumerator = this.chunks.GetEnumerator()) {
                 while (enumerator.MoveNext()) {
                     using (List<SelectionInspectorRowPresenter>.Enumerator enumerator2 = enumerator.Current.Datas.GetEnumerator()) {
@@ -1150,11 +1124,9 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     }
     private bool HasValueForRefresh() {
         bool out_ = false;
-        bool flag = this.currentPreset != null;
-        if (flag) {
+        if (this.currentPreset != null) {
             foreach (vim.FavoriteAttrib.Attrib attrib in this.currentPreset.attribs) {
-                bool flag2 = UnitsConverter.IsDouble(attrib.Get().ValueTypeAsDataTypeEnum);
-                if (flag2) {
+                if (UnitsConverter.IsDouble(attrib.Get().ValueTypeAsDataTypeEnum)) {
                     out_ = true;
                     break;
                 }
@@ -1209,8 +1181,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         /// and quit events don't rewrite identical data.
         /// </summary>
         public void Save() {
-            bool flag = this.isDataDirty;
-            if (flag) {
+            if (this.isDataDirty) {
                 this.isDataDirty = false;
                 string text = LitJson.JsonMapper.ToJson(new ColumnsWidthDict.SaveData(this));
                 PlayerPrefs.SetString("SelectionInspector_columns_width", text);

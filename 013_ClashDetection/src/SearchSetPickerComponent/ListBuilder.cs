@@ -88,8 +88,7 @@ namespace SearchSetPickerComponent
 			width = data.Width;
 			// Rows are ROW_HEIGHT apart; a row is drawn only if its top lies strictly inside the
 			// padded window, e.g. offset 300, height 400, 150 padding gives 150 to 850.
-			bool flag = minY < num && maxY > num;
-			if (flag)
+			if (minY < num && maxY > num)
 			{
 				if (!data.IsViewerExist)
 				{
