@@ -430,7 +430,7 @@ namespace RevitToBeldelin.SheetWindow
                 }
                 finally
                 {
-                    this._cancellationTokenSource = (CancellationTokenSource)null;
+                    this._cancellationTokenSource = null;
                     this._cancelPerformedEvent?.Set();
                 }
             }
@@ -472,7 +472,7 @@ namespace RevitToBeldelin.SheetWindow
             exportParams.sheetGroup = this.RootVis;
             if (this.SheetsList == null || this.SheetsList.Count == 0)
             {
-                exportParams.int_sheets = (List<int>)null;
+                exportParams.int_sheets = null;
                 exportParams.all_sheets = false;
             }
             else
@@ -836,14 +836,14 @@ namespace RevitToBeldelin.SheetWindow
                     return;
                 root = this.Nodes[0];
             }
-            string ignoredInfo = (string)null;
+            string ignoredInfo = null;
             if (this.OverwriteMatchingName && this.ProceedLinkedDocuments)
             {
                 int duplicatedCount = this.CalcNumDuplicatedSheets();
                 if (duplicatedCount > 0)
                     ignoredInfo = string.Format(", ignored: {0}", (object)duplicatedCount);
             }
-            string selectedInfo = (string)null;
+            string selectedInfo = null;
             root.Text = string.Format("{0} ({1} sheets{2}{3})", (object)LocResources.Resources.Filter_All, (object)this._sheetsCount, (object)selectedInfo, (object)ignoredInfo);
         }
 
@@ -952,7 +952,7 @@ namespace RevitToBeldelin.SheetWindow
         private UiSheet GetSheetById(string id, string docName, IEnumerable<UiSheet> uiSheets = null)
         {
             if (id == null)
-                return (UiSheet)null;
+                return null;
             if (uiSheets == null)
                 uiSheets = this._uiSheets;
             if (this._sheetsMap == null)
@@ -981,7 +981,7 @@ namespace RevitToBeldelin.SheetWindow
                         return uiSheet;
                 }
             }
-            return (UiSheet)null;
+            return null;
         }
 
         private UiSheet GetSheetById(int id, string docName)
@@ -991,7 +991,7 @@ namespace RevitToBeldelin.SheetWindow
                 if (uiSheet?.Sheet != null && uiSheet.Sheet.Id.IntegerValue == id && (docName == null || docName == uiSheet.DocName))
                     return uiSheet;
             }
-            return (UiSheet)null;
+            return null;
         }
 
         private void UpdateSelectedNodesAndImageIds(ICollection<SheetInfo> treeSelection, ICollection<UiSheet> uiSheets = null)
@@ -1126,7 +1126,7 @@ namespace RevitToBeldelin.SheetWindow
             // is dropped and the parent carries the flags alone, which keeps the stored group tree
             // compact.
             if (sameFlags && !hasNestedGroups)
-                parentVis.childs = (List<VisGroup>)null;
+                parentVis.childs = null;
             // No child was seen, so the parent's flags are left unchanged.
             if ((int)childFlags == -1)
                 return;
@@ -1165,7 +1165,7 @@ namespace RevitToBeldelin.SheetWindow
             using (new LogStopwatch("Async_CollectUISheets"))
             {
                 this._sheetsCollected = false;
-                HashSet<SheetInfo> prevSelectedSet = (HashSet<SheetInfo>)null;
+                HashSet<SheetInfo> prevSelectedSet = null;
                 if (prevSelectedList != null)
                     prevSelectedSet = new HashSet<SheetInfo>(prevSelectedList);
                 int progressTotal = this.SheetsList.Count;
@@ -1174,7 +1174,7 @@ namespace RevitToBeldelin.SheetWindow
                 // _uiSheets is refilled; otherwise it would still point at the previous sheet
                 // objects.
                 this._sheetsMap = (Dictionary<string, List<UiSheet>>)null;
-                this._allSheetSets = (IList<Element>)null;
+                this._allSheetSets = null;
                 List<string> selectableCategories = new List<string>();
                 selectableCategories.Clear();
                 this._sheetsByCategories.Clear();
@@ -1439,7 +1439,7 @@ namespace RevitToBeldelin.SheetWindow
                         return viewItemRecursive;
                 }
             }
-            return (TreeViewItem)null;
+            return null;
         }
 
         private static T FindVisualChild<T>(Visual visual) where T : Visual
@@ -1483,7 +1483,7 @@ namespace RevitToBeldelin.SheetWindow
                     Components.VirtualizingStackPanel panel = SheetsWindow.FindVisualChild<Components.VirtualizingStackPanel>(itemsControl);
                     if (panel != null && index >= 0 && index < itemsControl.Items.Count)
                     {
-                        System.Windows.Controls.ItemsControl nextItemsControl = (System.Windows.Controls.ItemsControl)null;
+                        System.Windows.Controls.ItemsControl nextItemsControl = null;
                         // With virtualization, a container exists only after its item is scrolled
                         // into view. The loop scrolls, lets Background work run, and retries until
                         // the container is generated.

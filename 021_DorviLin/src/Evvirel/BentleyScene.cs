@@ -236,7 +236,7 @@ namespace Evvirel
             if (entityExport != null)
                 entityExport.Done();
             // Clearing the field makes a second Done call do nothing.
-            this._entityExport = (BentleyEntityExport)null;
+            this._entityExport = null;
         }
     }
 }
