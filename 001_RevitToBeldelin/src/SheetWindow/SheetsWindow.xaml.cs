@@ -147,7 +147,7 @@ namespace RevitToBeldelin.SheetWindow
 
         public bool Prev { get; private set; }
 
-        private static string SheetSetPrefix { get; } = LocResources.Resources.SheetSet + " : ";
+        private static string SheetSetPrefix { get; } = LocResources.Resources.SheetSet + SheetSetDelimiter;
 
         private static bool IsShiftKeyDown
         {
