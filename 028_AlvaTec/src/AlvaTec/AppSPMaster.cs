@@ -1080,7 +1080,7 @@ namespace AlvaTec
                 sceneSettings = new JsonData();
             }
 
-            float cloudPointSize = 0.1f;
+            float cloudPointSize = defaultCloudPointSize;
             float distance = -1;
 
             const string PointCloudDistanceTag = "PointCloudDistance";
@@ -1094,7 +1094,7 @@ namespace AlvaTec
             {
                 if (!lmSettings.TryGetValue(CloudPointSizeTag, out cloudPointSize))
                 {
-                    cloudPointSize = 0.1f;
+                    cloudPointSize = defaultCloudPointSize;
                 }
                 if (!lmSettings.TryGetValue(PointCloudDistanceTag, out distance))
                 {
