@@ -789,9 +789,9 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	private (string warning, string decisionMsg) FormReadOnlyMessage(ProjectDesctriptor descriptor)
 	{
 		bool isReadOnyForOtherViewer = DorviLin.ViewerMaster.Instance.IsOtherViewerActive(descriptor.reference);
-		string item = (descriptor.IsArchived ? string.Format(UserText.ArchivedProjectWillBeOpenedInViewonlyMode, descriptor.title) : (descriptor.IsSuspended ? string.Format(UserText.SuspendedProjectWillBeOpenedInViewonlyMode, descriptor.title) : (isReadOnyForOtherViewer ? string.Format(UserText.ProjectIsAlreadyOpenInEvvirelAtTheMoment, descriptor.title) : string.Empty)));
-		string item2 = ((descriptor.IsSuspended || descriptor.IsArchived || isReadOnyForOtherViewer) ? UserText.OpenInViewonlyMode : string.Empty);
-		return (warning: item, decisionMsg: item2);
+		string warning = (descriptor.IsArchived ? string.Format(UserText.ArchivedProjectWillBeOpenedInViewonlyMode, descriptor.title) : (descriptor.IsSuspended ? string.Format(UserText.SuspendedProjectWillBeOpenedInViewonlyMode, descriptor.title) : (isReadOnyForOtherViewer ? string.Format(UserText.ProjectIsAlreadyOpenInEvvirelAtTheMoment, descriptor.title) : string.Empty)));
+		string decisionMsg = ((descriptor.IsSuspended || descriptor.IsArchived || isReadOnyForOtherViewer) ? UserText.OpenInViewonlyMode : string.Empty);
+		return (warning: warning, decisionMsg: decisionMsg);
 	}
 
 	/// <summary>
@@ -996,15 +996,15 @@ public sealed partial class ProjectOpener : MonoBehaviour
 										// longer done.
 										updateProject = false;
 										ralveto.Project project = Singleton<RevisionControl>.Instance.Project;
-										int num = project.ParamAsInt(ProjectParamType.LocalRevNumber);
-										int num2 = project.Prj4_QueryLastRevisionNumber(ProjectBranchType.viewer);
+										int localRevNumber = project.ParamAsInt(ProjectParamType.LocalRevNumber);
+										int lastViewerRevNumber = project.Prj4_QueryLastRevisionNumber(ProjectBranchType.viewer);
 										// The lower of the local revision number and the last
 										// viewer revision is compared with the cloud revision. A
 										// lower local value means the copy on the device is out of
 										// date.
-										int num3 = ((num >= num2) ? num2 : num);
+										int deviceRevNumber = ((localRevNumber >= lastViewerRevNumber) ? lastViewerRevNumber : localRevNumber);
 										amazon.lib.RevisionControl.GetProjectInfo(reference, out ClouderProjectInfo info);
-										if ((info != null) && (num3 < info.revision.number))
+										if ((info != null) && (deviceRevNumber < info.revision.number))
 										{
 											aux.Trace.Warning(UserText.GetLocalizedString("The project on this iPad is outdated. It is recommended that you download the latest version of the project from the shared location through the PC app."));
 										}
@@ -1050,12 +1050,12 @@ public sealed partial class ProjectOpener : MonoBehaviour
 				else if ((OperationResult.res != Result.OK && OperationResult.res != Result.Conflict && OperationResult.res != Result.CanceledByUser) || (OperationResult.res == Result.CanceledByUser && revision == -1))
 				{
 					string warning6 = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
-					string text2 = NetworkHelper.ToMessage(OperationResult.res, warning6);
+					string errorMessage = NetworkHelper.ToMessage(OperationResult.res, warning6);
 					if (!string.IsNullOrEmpty(amazon.lib.RevisionControl.StackTrace))
 					{
-						Debug.LogErrorFormat("Error: {0}, stack trace:\n{1}", text2, amazon.lib.RevisionControl.StackTrace);
+						Debug.LogErrorFormat("Error: {0}, stack trace:\n{1}", errorMessage, amazon.lib.RevisionControl.StackTrace);
 					}
-					aux.Trace.Error(text2);
+					aux.Trace.Error(errorMessage);
 					isSyncError = true;
 				}
 				if (isSyncError)
@@ -1400,12 +1400,12 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			else if (OperationResult.res != Result.OK && OperationResult.res != Result.Conflict)
 			{
 				string warning3 = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
-				string text2 = NetworkHelper.ToMessage(OperationResult.res, warning3);
+				string errorMessage = NetworkHelper.ToMessage(OperationResult.res, warning3);
 				if (!string.IsNullOrEmpty(amazon.lib.RevisionControl.StackTrace))
 				{
-					Debug.LogErrorFormat("Error: {0}, stack trace:\n{1}", text2, amazon.lib.RevisionControl.StackTrace);
+					Debug.LogErrorFormat("Error: {0}, stack trace:\n{1}", errorMessage, amazon.lib.RevisionControl.StackTrace);
 				}
-				aux.Trace.Error(text2);
+				aux.Trace.Error(errorMessage);
 				isSyncError = true;
 			}
 			if (isSyncError)
@@ -1926,13 +1926,13 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		}
 		if (OperationResult.res != Result.OK && OperationResult.res != Result.Conflict && OperationResult.res != Result.CanceledByUser && OperationResult.res != Result.Cancel)
 		{
-			string text2 = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
-			string text3 = NetworkHelper.ToMessage(OperationResult.res, text2);
+			string escapedInfo = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
+			string errorMessage = NetworkHelper.ToMessage(OperationResult.res, escapedInfo);
 			if (!string.IsNullOrEmpty(amazon.lib.RevisionControl.StackTrace))
 			{
-				Debug.LogErrorFormat("Error: {0}, stack trace:\n{1}", text3, amazon.lib.RevisionControl.StackTrace);
+				Debug.LogErrorFormat("Error: {0}, stack trace:\n{1}", errorMessage, amazon.lib.RevisionControl.StackTrace);
 			}
-			aux.Trace.Error(text3);
+			aux.Trace.Error(errorMessage);
 		}
 	}
 
@@ -2007,14 +2007,14 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			bool hasProjectChanges = !LoadedProject.Instance.IsLocal && Web.IsConnected == true && LoadedProject.Instance.IsViewerBranchChanged();
 			List<ClashTestDataWrapper> allTestsToRelinquish = ClashTestsManager.Instance.GetAllTestsToRelinquish();
 			bool hasClashTestsChanges = (allTestsToRelinquish?.Count ?? 0) > 0;
-			bool flag2 = hasProjectChanges || hasClashTestsChanges;
+			bool offerSave = hasProjectChanges || hasClashTestsChanges;
 			// While the host database is locked, nothing is offered. The pending changes stay
 			// unsaved and the caller simply carries on.
 			if (DorviLin.ViewerMaster.Instance.IsLockHostDB)
 			{
-				flag2 = false;
+				offerSave = false;
 			}
-			if (flag2)
+			if (offerSave)
 			{
 				Action<bool> action = delegate(bool saveChanges)
 				{
