@@ -633,15 +633,15 @@ public sealed partial class SceneBuilder
                 int indx = 0;
                 foreach (var srule in sCustom.IgnoreRules)
                 {
-                    if (srule.RuleType == 4 /*Both Search Set*/
-                        || srule.RuleType == 5 /*Dual Search Set*/  )
+                    if (srule.RuleType == Evvirel.Clashes.ClashesAPI.ClashTestIgnoreRule.eType.SameSet /*Both Search Set*/
+                        || srule.RuleType == Evvirel.Clashes.ClashesAPI.ClashTestIgnoreRule.eType.SpecifiedSets /*Dual Search Set*/  )
                     {
                         rules ??= new List<ClashesBothSearchSetIgnoreRule>();
                         ClashesBothSearchSetIgnoreRule rule = new ClashesBothSearchSetIgnoreRule();
 
                         switch (srule.RuleType)
                         {
-                            case 4: // Both Search Set Ignore indx
+                            case Evvirel.Clashes.ClashesAPI.ClashTestIgnoreRule.eType.SameSet: // Both Search Set Ignore indx
                                 // A failure abandons every rule built so far and returns a null
                                 // list.
                                 TreeModelResult result = await setIgnoreBothSearchSet4ClashesTest(srule.SearchSets);
@@ -653,7 +653,7 @@ public sealed partial class SceneBuilder
                                 indx++;
 
                                 break;
-                            case 5: // Pair Search Set Ignore indx
+                            case Evvirel.Clashes.ClashesAPI.ClashTestIgnoreRule.eType.SpecifiedSets: // Pair Search Set Ignore indx
                                 // Use search from A
                                 TreeModelResult resultA = await setIgnoreBothSearchSet4ClashesTest(srule.SearchSets);
                                 if (resultA != TreeModelResult.OK)
@@ -697,7 +697,7 @@ public sealed partial class SceneBuilder
                 int indx = 0;
                 foreach (var srule in sCustom.IgnoreRules)
                 {
-                    if (srule.RuleType == 3 /*Both Property*/)
+                    if (srule.RuleType == Evvirel.Clashes.ClashesAPI.ClashTestIgnoreRule.eType.SameProperties /*Both Property*/)
                     {
                         if (srule.Condition == null)
                         {
