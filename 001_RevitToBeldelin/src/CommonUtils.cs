@@ -1278,8 +1278,7 @@ namespace RevitToBeldelin
                     : -Math.PI / 2;
 
             var tr = Transform.CreateRotationAtPoint(XYZ.BasisZ, angle, cp);
-            Transform res = tt * tr;
-            return res;
+            return tt * tr;
         }
 
         #region Helper Functions

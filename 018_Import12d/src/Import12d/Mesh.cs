@@ -271,8 +271,7 @@ namespace Import12d
             {
                 if (child_node.Name == "closed")
                 {
-                    bool result = child_node.InnerText == "true" ? true : false;
-                    return result;
+                    return child_node.InnerText == "true" ? true : false;
                 }
             }
 

@@ -156,8 +156,7 @@ namespace vim
         {
             lock (tickers)
             {
-                var res =  tickers.Remove(ticker);
-                return res;
+                return tickers.Remove(ticker);
             }
         }
 

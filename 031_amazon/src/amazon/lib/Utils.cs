@@ -20,8 +20,7 @@ namespace amazon.lib
     }
     public static ITicket CreateTicket(string value, bool temporary)
     {
-      Ticket ticket1 = new Ticket(value, temporary);
-      return ticket1;
+      return new Ticket(value, temporary);
     }
     static internal ResultInfo CreateTicket(JsonData data, bool temporary, out ITicket ticket, out string email)
     {
