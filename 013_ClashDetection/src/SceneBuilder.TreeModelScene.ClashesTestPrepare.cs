@@ -556,14 +556,14 @@ public sealed partial class SceneBuilder
                     // both flags false and are skipped.
                     switch (srule.RuleType)
                     {
-                        case 0: // A and B
+                        case (int)ClashDetection.IgnoreRuleType.BETWEEN_SELECTIONS: // A and B
                             A = true;
                             B = true;
                             break;
-                        case 1: // A only
+                        case (int)ClashDetection.IgnoreRuleType.INTERNAL_SELECTION: // A only
                             A = true;
                             break;
-                        case 2: // B only
+                        case (int)ClashDetection.IgnoreRuleType.EXTERNAL_SELECTION: // B only
                             B = true;
                             break;
                         default:

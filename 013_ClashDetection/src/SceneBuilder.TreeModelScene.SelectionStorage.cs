@@ -503,7 +503,7 @@ public sealed partial class SceneBuilder {
                 // slot keeps format 0 with an empty buffer, and restoreSelectionFromStorages then
                 // restores no entities from it.
                 retval.storage_hash = (long)vim.Hash.Long(retval.storage);
-                retval.storage_format = 1;
+                retval.storage_format = (int)vim.SearchProto.SelectionStorageSlot.FormatEnum.LIIL;
             }
             else {
                 retval.storage = new byte[0];
@@ -756,7 +756,7 @@ public sealed partial class SceneBuilder {
                         // Format 1 is the raw struct array written by makeSelectionStorageSlot.
                         // Format 2 is a serialized list of LIILS records. Any other format
                         // restores nothing, and the condition receives an empty list.
-                        if (slot.storage_format == 1) {
+                        if (slot.storage_format == (int)vim.SearchProto.SelectionStorageSlot.FormatEnum.LIIL) {
                             for (int i = 0; i < slot.count; i++) {
                                 if (userCancelState.request) {
                                     return;
@@ -766,7 +766,7 @@ public sealed partial class SceneBuilder {
                                 }
                             }
                         }
-                        else if (slot.storage_format == 2) {
+                        else if (slot.storage_format == (int)vim.SearchProto.SelectionStorageSlot.FormatEnum.LIILS) {
                             // A format 2 slot that cannot be deserialized is logged and skipped.
                             // The condition still gets whatever entities were collected, which
                             // here is an empty list.
