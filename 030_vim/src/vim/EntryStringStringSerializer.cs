@@ -54,10 +54,10 @@ namespace vim
     {
       while (true)
       {
-        int num = stream.ReadByte();
-        if (num != -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte != -1)
         {
-          switch (num)
+          switch (keyByte)
           {
             case 10:
               // If a key appears more than once, the last one read wins.
@@ -69,7 +69,7 @@ namespace vim
             default:
               // Unknown fields are skipped, so extra fields in the record do not stop it from
               // loading.
-              Key key = ProtocolParser.ReadKey((byte) num, stream);
+              Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               uint field = key.Field;
               if ((int) field == 0)
                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -88,15 +88,15 @@ namespace vim
       EntryStringString instance)
     {
       // The end position is the varint length plus the position just after the prefix.
-      long num = (long) ProtocolParser.ReadUInt32(stream);
+      long length = (long) ProtocolParser.ReadUInt32(stream);
       long position = stream.Position;
-      long num1 = num + position;
-      while (stream.Position < num1)
+      long limit = length + position;
+      while (stream.Position < limit)
       {
-        int num2 = stream.ReadByte();
-        if (num2 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num2)
+        switch (keyByte)
         {
           case 10:
             instance.key = ProtocolParser.ReadString(stream);
@@ -105,7 +105,7 @@ namespace vim
             instance.value = ProtocolParser.ReadString(stream);
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num2, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
             if ((int) field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -114,7 +114,7 @@ namespace vim
         }
       }
       // An overrun means a string's length ran past the declared record size.
-      return stream.Position == num1 ? instance : throw new InvalidOperationException("Read past max limit");
+      return stream.Position == limit ? instance : throw new InvalidOperationException("Read past max limit");
     }
 
     public static EntryStringString DeserializeLength(
@@ -123,13 +123,13 @@ namespace vim
       EntryStringString instance)
     {
       // The caller-supplied length bounds the read in place of a stream prefix.
-      long num = stream.Position + (long) length;
-      while (stream.Position < num)
+      long limit = stream.Position + (long) length;
+      while (stream.Position < limit)
       {
-        int num1 = stream.ReadByte();
-        if (num1 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num1)
+        switch (keyByte)
         {
           case 10:
             instance.key = ProtocolParser.ReadString(stream);
@@ -138,7 +138,7 @@ namespace vim
             instance.value = ProtocolParser.ReadString(stream);
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num1, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
             if ((int) field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -146,7 +146,7 @@ namespace vim
             continue;
         }
       }
-      return stream.Position == num ? instance : throw new InvalidOperationException("Read past max limit");
+      return stream.Position == limit ? instance : throw new InvalidOperationException("Read past max limit");
     }
 
     /// <summary>

@@ -72,10 +72,10 @@ namespace vim
         instance.ModelProperties = new List<ModelProperty>();
       while (true)
       {
-        int num = stream.ReadByte();
-        if (num != -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte != -1)
         {
-          switch (num)
+          switch (keyByte)
           {
             case 9:
               // BinaryReader reads little-endian, which matches the protobuf fixed64 byte order.
@@ -90,7 +90,7 @@ namespace vim
               instance.ModelProperties.Add(ModelProperty.DeserializeLengthDelimited(stream));
               continue;
             default:
-              Key key = ProtocolParser.ReadKey((byte) num, stream);
+              Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               uint field = key.Field;
               if ((int) field == 0)
                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -113,15 +113,15 @@ namespace vim
         instance.ModelProperties = new List<ModelProperty>();
       // The length prefix is read after the list is ensured. An empty record still yields an empty
       // list rather than null.
-      long num = (long) ProtocolParser.ReadUInt32(stream);
+      long length = (long) ProtocolParser.ReadUInt32(stream);
       long position = stream.Position;
-      long num1 = num + position;
-      while (stream.Position < num1)
+      long limit = length + position;
+      while (stream.Position < limit)
       {
-        int num2 = stream.ReadByte();
-        if (num2 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num2)
+        switch (keyByte)
         {
           case 9:
             instance.EvvirelId = binaryReader.ReadUInt64();
@@ -133,7 +133,7 @@ namespace vim
             instance.ModelProperties.Add(ModelProperty.DeserializeLengthDelimited(stream));
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num2, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
             if ((int) field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -142,7 +142,7 @@ namespace vim
         }
       }
       // This fails when a nested element or fixed field overran the declared length.
-      return stream.Position == num1 ? instance : throw new InvalidOperationException("Read past max limit");
+      return stream.Position == limit ? instance : throw new InvalidOperationException("Read past max limit");
     }
 
     public static ModelPersistentData DeserializeLength(
@@ -153,13 +153,13 @@ namespace vim
       BinaryReader binaryReader = new BinaryReader(stream);
       if (instance.ModelProperties == null)
         instance.ModelProperties = new List<ModelProperty>();
-      long num = stream.Position + (long) length;
-      while (stream.Position < num)
+      long limit = stream.Position + (long) length;
+      while (stream.Position < limit)
       {
-        int num1 = stream.ReadByte();
-        if (num1 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num1)
+        switch (keyByte)
         {
           case 9:
             instance.EvvirelId = binaryReader.ReadUInt64();
@@ -171,7 +171,7 @@ namespace vim
             instance.ModelProperties.Add(ModelProperty.DeserializeLengthDelimited(stream));
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num1, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
             if ((int) field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -179,7 +179,7 @@ namespace vim
             continue;
         }
       }
-      return stream.Position == num ? instance : throw new InvalidOperationException("Read past max limit");
+      return stream.Position == limit ? instance : throw new InvalidOperationException("Read past max limit");
     }
 
     public static void Serialize(Stream stream, ModelPersistentData instance)

@@ -67,10 +67,10 @@ namespace vim
       {
         // A single-byte tag is enough for the known fields 1 to 4. Any other byte is handed to
         // ReadKey so that multi-byte keys are decoded there.
-        int num = stream.ReadByte();
-        if (num != -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte != -1)
         {
-          switch (num)
+          switch (keyByte)
           {
             case 8:
               instance.EntityAttributeDefinitionId = ProtocolParser.ReadUInt64(stream);
@@ -89,7 +89,7 @@ namespace vim
               instance.BlobValue = ProtocolParser.ReadBytes(stream);
               continue;
             default:
-              Key key = ProtocolParser.ReadKey((byte) num, stream);
+              Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               uint field = key.Field;
               // A field number of 0 is never valid. Seeing one means the reader has lost alignment
               // with the record boundaries.
@@ -112,15 +112,15 @@ namespace vim
     {
       // The length prefix is a varint byte count that does not include the prefix itself. The end
       // position is measured from just after the prefix.
-      long num = (long) ProtocolParser.ReadUInt32(stream);
+      long length = (long) ProtocolParser.ReadUInt32(stream);
       long position = stream.Position;
-      long num1 = num + position;
-      while (stream.Position < num1)
+      long limit = length + position;
+      while (stream.Position < limit)
       {
-        int num2 = stream.ReadByte();
-        if (num2 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num2)
+        switch (keyByte)
         {
           case 8:
             instance.EntityAttributeDefinitionId = ProtocolParser.ReadUInt64(stream);
@@ -135,7 +135,7 @@ namespace vim
             instance.BlobValue = ProtocolParser.ReadBytes(stream);
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num2, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
             if ((int) field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -145,7 +145,7 @@ namespace vim
       }
       // If a field ran past the end, its value was longer than the declared length, so the record
       // is rejected instead of being returned partly read.
-      return stream.Position == num1 ? instance : throw new InvalidOperationException("Read past max limit");
+      return stream.Position == limit ? instance : throw new InvalidOperationException("Read past max limit");
     }
 
     public static ModelProperty DeserializeLength(
@@ -154,13 +154,13 @@ namespace vim
       ModelProperty instance)
     {
       // The caller supplies the byte count, so no length prefix is read from the stream.
-      long num = stream.Position + (long) length;
-      while (stream.Position < num)
+      long limit = stream.Position + (long) length;
+      while (stream.Position < limit)
       {
-        int num1 = stream.ReadByte();
-        if (num1 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num1)
+        switch (keyByte)
         {
           case 8:
             instance.EntityAttributeDefinitionId = ProtocolParser.ReadUInt64(stream);
@@ -175,7 +175,7 @@ namespace vim
             instance.BlobValue = ProtocolParser.ReadBytes(stream);
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num1, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
             if ((int) field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -183,7 +183,7 @@ namespace vim
             continue;
         }
       }
-      return stream.Position == num ? instance : throw new InvalidOperationException("Read past max limit");
+      return stream.Position == limit ? instance : throw new InvalidOperationException("Read past max limit");
     }
 
     /// <summary>

@@ -58,10 +58,10 @@ namespace vim
       BinaryReader binaryReader = new BinaryReader(stream);
       while (true)
       {
-        int num = stream.ReadByte();
-        if (num != -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte != -1)
         {
-          switch (num)
+          switch (keyByte)
           {
             case 13:
               instance.x = binaryReader.ReadSingle();
@@ -75,7 +75,7 @@ namespace vim
               continue;
             default:
               // Unknown fields are skipped rather than rejected.
-              Key key = ProtocolParser.ReadKey((byte) num, stream);
+              Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               uint field = key.Field;
               if ((int) field == 0)
                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -93,15 +93,15 @@ namespace vim
     {
       BinaryReader binaryReader = new BinaryReader(stream);
       // The end position is the varint length plus the position just after the prefix.
-      long num = (long) ProtocolParser.ReadUInt32(stream);
+      long length = (long) ProtocolParser.ReadUInt32(stream);
       long position = stream.Position;
-      long num1 = num + position;
-      while (stream.Position < num1)
+      long limit = length + position;
+      while (stream.Position < limit)
       {
-        int num2 = stream.ReadByte();
-        if (num2 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num2)
+        switch (keyByte)
         {
           case 13:
             instance.x = binaryReader.ReadSingle();
@@ -113,7 +113,7 @@ namespace vim
             instance.z = binaryReader.ReadSingle();
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num2, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
             if ((int) field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -122,20 +122,20 @@ namespace vim
         }
       }
       // An overrun means a field crossed the declared length, so the record is rejected.
-      return stream.Position == num1 ? instance : throw new InvalidOperationException("Read past max limit");
+      return stream.Position == limit ? instance : throw new InvalidOperationException("Read past max limit");
     }
 
     public static Vector3 DeserializeLength(Stream stream, int length, ref Vector3 instance)
     {
       BinaryReader binaryReader = new BinaryReader(stream);
       // The caller-supplied length bounds the read in place of a stream prefix.
-      long num = stream.Position + (long) length;
-      while (stream.Position < num)
+      long limit = stream.Position + (long) length;
+      while (stream.Position < limit)
       {
-        int num1 = stream.ReadByte();
-        if (num1 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num1)
+        switch (keyByte)
         {
           case 13:
             instance.x = binaryReader.ReadSingle();
@@ -147,7 +147,7 @@ namespace vim
             instance.z = binaryReader.ReadSingle();
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num1, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
             if ((int) field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -155,7 +155,7 @@ namespace vim
             continue;
         }
       }
-      return stream.Position == num ? instance : throw new InvalidOperationException("Read past max limit");
+      return stream.Position == limit ? instance : throw new InvalidOperationException("Read past max limit");
     }
 
     /// <summary>
