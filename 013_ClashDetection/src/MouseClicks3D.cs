@@ -134,11 +134,11 @@ public class MouseClicks3D
 	/// </summary>
 	public void Tick()
 	{
-		bool flag = currentMode != disabledMode;
-		bool flag2 = activeFunc();
-		if (flag2 != flag)
+		bool wasActive = currentMode != disabledMode;
+		bool isActive = activeFunc();
+		if (isActive != wasActive)
 		{
-			if (flag2)
+			if (isActive)
 			{
 				ChangeCurrentMode(mouseHoverMode);
 			}
@@ -147,7 +147,7 @@ public class MouseClicks3D
 				ChangeCurrentMode(disabledMode);
 			}
 		}
-		if (flag2)
+		if (isActive)
 		{
 			currentMode.Tick();
 		}

@@ -120,11 +120,11 @@ public class TouchClicks3D
 	{
 		// Switching happens only when activeFunc changes, so an active mode is not reset on every
 		// frame.
-		bool flag = currentMode != disabledMode;
-		bool flag2 = activeFunc();
-		if (flag2 != flag)
+		bool wasActive = currentMode != disabledMode;
+		bool isActive = activeFunc();
+		if (isActive != wasActive)
 		{
-			if (flag2)
+			if (isActive)
 			{
 				ChangeCurrentMode(noTouchMode, delegate(NoTouchMode mode)
 				{
@@ -136,7 +136,7 @@ public class TouchClicks3D
 				ChangeCurrentMode(disabledMode, null);
 			}
 		}
-		if (flag2)
+		if (isActive)
 		{
 			currentMode.Tick();
 		}
