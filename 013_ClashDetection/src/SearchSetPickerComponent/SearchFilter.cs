@@ -81,20 +81,20 @@ namespace SearchSetPickerComponent
 		/// </summary>
 		private bool IsFinded(SearchSetPresenter row)
 		{
-			bool flag = false;
+			bool anyChildFound = false;
 			if (row.children != null)
 			{
 				foreach (SearchSetPresenter child in row.children)
 				{
 					// Bitwise OR keeps visiting every child so each one gets its filtered flag
 					// set.
-					flag |= IsFinded(child);
+					anyChildFound |= IsFinded(child);
 				}
 			}
-			bool flag2 = flag || filter.PassFilter(row.Name);
-			row.isFiltered = !flag2;
-			row.SetIsExpanded(flag, false);
-			return flag2;
+			bool isFound = anyChildFound || filter.PassFilter(row.Name);
+			row.isFiltered = !isFound;
+			row.SetIsExpanded(anyChildFound, false);
+			return isFound;
 		}
 	}
 }
