@@ -324,10 +324,10 @@ public class DayPicker : MonoBehaviour, IDatePickerColorSchemeConsumer
 	private CalendarDigit GetDigitByDate(DateTime date)
 	{
 		// Inverse of the cell formula: day 9 with offset 2 gives index 10, row 1, column 3.
-		int num = this._fromWeekDay + date.Day - 1;
-		int num2 = num / 7;
-		int index = num % 7;
-		return this.lines[num2].nums[index];
+		int cellIndex = this._fromWeekDay + date.Day - 1;
+		int row = cellIndex / 7;
+		int index = cellIndex % 7;
+		return this.lines[row].nums[index];
 	}
 
 	private bool isSameMonth(DateTime a, DateTime b)

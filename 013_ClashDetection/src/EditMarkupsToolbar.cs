@@ -75,20 +75,20 @@ public class EditMarkupsToolbar : MonoBehaviour
     public void RefreshToolbarHeight()
     {
         // Twelve buttons at most; the position and crop buttons drop out when disabled.
-        int num = 12;
+        int buttonsCount = 12;
         if (!setPositionMode.IsEnabled())
         {
-            num--;
+            buttonsCount--;
         }
         if (!crop.IsEnabled())
         {
-            num--;
+            buttonsCount--;
         }
-        float num2 = 9f;
-        float num3 = 9f;
+        float padding = 9f;
+        float gap = 9f;
         // Two 9px paddings plus 48px per button plus 9px gaps: with 12 buttons, 18 + 576 + 99 =
         // 693.
-        float value = 2f * num2 + (float)(num * 48) + num3 * (float)(num - 1);
+        float value = 2f * padding + (float)(buttonsCount * 48) + gap * (float)(buttonsCount - 1);
         panel.setHeight(value);
     }
 }
