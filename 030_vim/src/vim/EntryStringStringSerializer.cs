@@ -71,7 +71,7 @@ namespace vim
               // loading.
               Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               uint field = key.Field;
-              if ((int) field == 0)
+              if (field == 0)
                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
               ProtocolParser.SkipKey(stream, key);
               continue;
@@ -88,7 +88,7 @@ namespace vim
       EntryStringString instance)
     {
       // The end position is the varint length plus the position just after the prefix.
-      long length = (long) ProtocolParser.ReadUInt32(stream);
+      long length = ProtocolParser.ReadUInt32(stream);
       long position = stream.Position;
       long limit = length + position;
       while (stream.Position < limit)
@@ -107,7 +107,7 @@ namespace vim
           default:
             Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
-            if ((int) field == 0)
+            if (field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
             ProtocolParser.SkipKey(stream, key);
             continue;
@@ -123,7 +123,7 @@ namespace vim
       EntryStringString instance)
     {
       // The caller-supplied length bounds the read in place of a stream prefix.
-      long limit = stream.Position + (long) length;
+      long limit = stream.Position + length;
       while (stream.Position < limit)
       {
         int keyByte = stream.ReadByte();
@@ -140,7 +140,7 @@ namespace vim
           default:
             Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
-            if ((int) field == 0)
+            if (field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
             ProtocolParser.SkipKey(stream, key);
             continue;

@@ -92,7 +92,7 @@ namespace vim
             default:
               Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               uint field = key.Field;
-              if ((int) field == 0)
+              if (field == 0)
                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
               ProtocolParser.SkipKey(stream, key);
               continue;
@@ -113,7 +113,7 @@ namespace vim
         instance.ModelProperties = new List<ModelProperty>();
       // The length prefix is read after the list is ensured. An empty record still yields an empty
       // list rather than null.
-      long length = (long) ProtocolParser.ReadUInt32(stream);
+      long length = ProtocolParser.ReadUInt32(stream);
       long position = stream.Position;
       long limit = length + position;
       while (stream.Position < limit)
@@ -135,7 +135,7 @@ namespace vim
           default:
             Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
-            if ((int) field == 0)
+            if (field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
             ProtocolParser.SkipKey(stream, key);
             continue;
@@ -153,7 +153,7 @@ namespace vim
       BinaryReader binaryReader = new BinaryReader(stream);
       if (instance.ModelProperties == null)
         instance.ModelProperties = new List<ModelProperty>();
-      long limit = stream.Position + (long) length;
+      long limit = stream.Position + length;
       while (stream.Position < limit)
       {
         int keyByte = stream.ReadByte();
@@ -173,7 +173,7 @@ namespace vim
           default:
             Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
-            if ((int) field == 0)
+            if (field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
             ProtocolParser.SkipKey(stream, key);
             continue;

@@ -93,7 +93,7 @@ namespace vim
               uint field = key.Field;
               // A field number of 0 is never valid. Seeing one means the reader has lost alignment
               // with the record boundaries.
-              if ((int) field == 0)
+              if (field == 0)
                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
               // Unknown fields are skipped so that records written with extra fields still load.
               ProtocolParser.SkipKey(stream, key);
@@ -112,7 +112,7 @@ namespace vim
     {
       // The length prefix is a varint byte count that does not include the prefix itself. The end
       // position is measured from just after the prefix.
-      long length = (long) ProtocolParser.ReadUInt32(stream);
+      long length = ProtocolParser.ReadUInt32(stream);
       long position = stream.Position;
       long limit = length + position;
       while (stream.Position < limit)
@@ -137,7 +137,7 @@ namespace vim
           default:
             Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
-            if ((int) field == 0)
+            if (field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
             ProtocolParser.SkipKey(stream, key);
             continue;
@@ -154,7 +154,7 @@ namespace vim
       ModelProperty instance)
     {
       // The caller supplies the byte count, so no length prefix is read from the stream.
-      long limit = stream.Position + (long) length;
+      long limit = stream.Position + length;
       while (stream.Position < limit)
       {
         int keyByte = stream.ReadByte();
@@ -177,7 +177,7 @@ namespace vim
           default:
             Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
-            if ((int) field == 0)
+            if (field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
             ProtocolParser.SkipKey(stream, key);
             continue;

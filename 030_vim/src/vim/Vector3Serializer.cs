@@ -77,7 +77,7 @@ namespace vim
               // Unknown fields are skipped rather than rejected.
               Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               uint field = key.Field;
-              if ((int) field == 0)
+              if (field == 0)
                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
               ProtocolParser.SkipKey(stream, key);
               continue;
@@ -93,7 +93,7 @@ namespace vim
     {
       BinaryReader binaryReader = new BinaryReader(stream);
       // The end position is the varint length plus the position just after the prefix.
-      long length = (long) ProtocolParser.ReadUInt32(stream);
+      long length = ProtocolParser.ReadUInt32(stream);
       long position = stream.Position;
       long limit = length + position;
       while (stream.Position < limit)
@@ -115,7 +115,7 @@ namespace vim
           default:
             Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
-            if ((int) field == 0)
+            if (field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
             ProtocolParser.SkipKey(stream, key);
             continue;
@@ -129,7 +129,7 @@ namespace vim
     {
       BinaryReader binaryReader = new BinaryReader(stream);
       // The caller-supplied length bounds the read in place of a stream prefix.
-      long limit = stream.Position + (long) length;
+      long limit = stream.Position + length;
       while (stream.Position < limit)
       {
         int keyByte = stream.ReadByte();
@@ -149,7 +149,7 @@ namespace vim
           default:
             Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             uint field = key.Field;
-            if ((int) field == 0)
+            if (field == 0)
               throw new IOException("Invalid field id: 0, something went wrong in the stream");
             ProtocolParser.SkipKey(stream, key);
             continue;
