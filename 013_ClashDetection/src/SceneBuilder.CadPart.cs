@@ -571,7 +571,7 @@ public sealed partial class SceneBuilder {
 				} ;
 				objConsts[i] = obj;
 				// Bit 0 of the object flags sets the starting visible color to 32.
-				visible_colors[i] = (om.bits & 1) != 0 ? 32 : 0;
+				visible_colors[i] = (om.bits & 1) != 0 ? (int)VisibleColor.Bit.Solid : 0;
 
 				// Each object's fragments take a contiguous range in ofragments, starting at the
 				// sum of the earlier objects' counts.

@@ -874,13 +874,13 @@ public sealed partial class SceneBuilder
         if (instanceRegularCadPart != null)
         {
             var count = instanceRegularCadPart.visible_colors.Length;
-            const int mask_clash = ~0x80; // clash bit
+            const int mask_clash = ~(int)VisibleColor.Bit.Clash;
 
             for (var i = 0; i < count; i++)
             {
                 // Bit 0x80 in the low byte marks a clashed object. Restoring rebuilds RGB from the
                 // save arrays and clears only that bit, so the other low-byte flags survive.
-                if ((instanceRegularCadPart.visible_colors[i] & 0x80) != 0)
+                if ((instanceRegularCadPart.visible_colors[i] & (int)VisibleColor.Bit.Clash) != 0)
                 {
                     instanceRegularCadPart.visible_colors[i] =
                         (instanceRegularCadPart.saveR_colors[i] << 24) |
