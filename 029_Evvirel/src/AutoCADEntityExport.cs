@@ -383,9 +383,9 @@ namespace Evvirel
                                 }
 
                                 Autodesk.AutoCAD.Internal.PropertyInspector.CollectionVector collectable = coll.Properties;
-                                for (int num4 = collectable.Count(), num5 = 0; num5 < num4; num5++)
+                                for (int propCount = collectable.Count(), propIndex = 0; propIndex < propCount; propIndex++)
                                 {
-                                    using (Autodesk.AutoCAD.Internal.PropertyInspector.PropertyCollectable pc = collectable.Item(num5) as Autodesk.AutoCAD.Internal.PropertyInspector.PropertyCollectable)
+                                    using (Autodesk.AutoCAD.Internal.PropertyInspector.PropertyCollectable pc = collectable.Item(propIndex) as Autodesk.AutoCAD.Internal.PropertyInspector.PropertyCollectable)
                                     {
                                         object retval = null;
                                         if (pc == null)

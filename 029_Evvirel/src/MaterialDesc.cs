@@ -309,16 +309,16 @@ namespace Evvirel
         {
             if (bodies == null || bodies.Count == 0)
                 return;
-            int num1 = -1;
+            int bestInsideCount = -1;
             ObjectId matId = ObjectId.Null;
             foreach (KeyValuePair<Body, ObjectId> body in bodies)
             {
                 if (!(body.Value == ObjectId.Null))
                 {
-                    int num2 = this.PointBelongsToBody(points, body.Key);
-                    if (num2 >= num1)
+                    int insideCount = this.PointBelongsToBody(points, body.Key);
+                    if (insideCount >= bestInsideCount)
                     {
-                        num1 = num2;
+                        bestInsideCount = insideCount;
                         matId = body.Value;
                     }
                 }
@@ -332,13 +332,13 @@ namespace Evvirel
         /// </summary>
         private int PointBelongsToBody(Point3dCollection points, Body body)
         {
-            int num = 0;
+            int insideCount = 0;
             foreach (Point3d point in points)
             {
                 if (body.Contains(point) == PointInBodyLocation.PointInBody)
-                    ++num;
+                    ++insideCount;
             }
-            return num;
+            return insideCount;
         }
     }
 }
