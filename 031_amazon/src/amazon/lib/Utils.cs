@@ -134,8 +134,8 @@ namespace amazon.lib
       // Rejects buffers shorter than 128 bytes.
       if (buffer.Length < 128)
         throw new ArgumentException("Buffer is too small", "buffer");
-      bool flag = true;
-      while (flag)
+      bool reading = true;
+      while (reading)
       {
         // A read of zero marks the end of the source, and the destination is flushed only once, at
         // that point.
@@ -145,7 +145,7 @@ namespace amazon.lib
         else
         {
           destination.Flush();
-          flag = false;
+          reading = false;
         }
       }
     }
