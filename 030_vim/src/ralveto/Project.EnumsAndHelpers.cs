@@ -702,7 +702,7 @@ namespace ralveto
 
 			internal void CreateBodyContent(int documentId, Sheet sheet, out ralveto.db.DocumentContent bodyContent, out byte[] bodyContentLocation)
 			{
-				vim.SSheet newSheet = Project.ahs(sSheetImport);
+				vim.SSheet newSheet = Project.CopySheet(sSheetImport);
 				string sourceName = sheet?.sheet?.GetSourceName();
 				if (sourceName != null)
 					newSheet.SetSourceName(sourceName);

@@ -417,7 +417,7 @@ namespace ralveto
 		/// This makes a deep copy through a serialize and deserialize round trip, so the copy
 		/// shares no objects with toCopy.
 		/// </summary>
-		internal static SSheet ahs(SSheet toCopy)
+		internal static SSheet CopySheet(SSheet toCopy)
 		{
 			var bytes = vim.SSheet.SerializeToBytes(toCopy);
 			SSheet cp = vim.SSheet.Deserialize(bytes);
