@@ -208,10 +208,10 @@ namespace vim
             {
                 // Reaching end of stream before a key is the normal end of a top-level message,
                 // not an error.
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
-                switch (num)
+                switch (keyByte)
                 {
                     case 8:
                         // A varint wider than 32 bits is truncated by the int cast, not rejected.
@@ -264,7 +264,7 @@ namespace vim
                     default:
                         // The key byte has already been consumed, so it is passed in for ReadKey
                         // to finish decoding a multi-byte key.
-                        var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         // Field number 0 is invalid in protobuf. Seeing it usually means the
                         // reader is out of step with the data.
@@ -290,19 +290,19 @@ namespace vim
 
             // The length prefix is relative to the position just after the prefix, so the end
             // offset is computed only after reading it.
-            long a = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
-            a += stream.Position;
+            long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while (true)
             {
                 // Fields are read only while inside the declared span. A field that straddles the
                 // end is detected once the loop exits.
-                if (stream.Position < a)
+                if (stream.Position < limit)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new System.IO.EndOfStreamException();
 
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 8:
                             instance.materialType = (MaterialDef.MaterialType)(int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
@@ -347,7 +347,7 @@ namespace vim
                             instance.emission = binaryReader.ReadSingle();
                             continue;
                         default:
-                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             uint field = key.Field;
                             if (field == 0U)
                                 throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -360,7 +360,7 @@ namespace vim
                 {
                     // Landing exactly on the end means the span was consumed in full. Overshooting
                     // means a field's size disagreed with the prefix.
-                    if (stream.Position == a)
+                    if (stream.Position == limit)
                         break;
 
                     throw new System.InvalidOperationException("Read past max limit");
@@ -385,11 +385,11 @@ namespace vim
             {
                 if (stream.Position < position)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new System.IO.EndOfStreamException();
 
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 8:
                             instance.materialType = (MaterialDef.MaterialType)(int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
@@ -434,7 +434,7 @@ namespace vim
                             instance.emission = binaryReader.ReadSingle();
                             continue;
                         default:
-                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             uint field = key.Field;
                             if (field == 0U)
                                 throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");

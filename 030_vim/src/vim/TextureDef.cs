@@ -84,10 +84,10 @@ namespace vim
             instance.format = TextureDef.ImageFormat.UNKNOWN;
             while (true)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         // A repeated storage field is merged into the existing object instead of
@@ -113,7 +113,7 @@ namespace vim
                         vim.Color.DeserializeLengthDelimited(stream, ref instance.color);
                         continue;
                     default:
-                        var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -130,17 +130,17 @@ namespace vim
         {
             instance.format = TextureDef.ImageFormat.UNKNOWN;
             // The end offset is the prefix value plus the position just after the prefix.
-            long a = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
-            a += stream.Position;
+            long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while (true)
             {
-                if (stream.Position < a)
+                if (stream.Position < limit)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new System.IO.EndOfStreamException();
 
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 10:
                             if (instance.storage == null)
@@ -161,7 +161,7 @@ namespace vim
                             vim.Color.DeserializeLengthDelimited(stream, ref instance.color);
                             continue;
                         default:
-                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             uint field = key.Field;
                             if (field == 0U)
                                 throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -172,7 +172,7 @@ namespace vim
                 }
                 else
                 {
-                    if (stream.Position == a)
+                    if (stream.Position == limit)
                         break;
 
                     throw new System.InvalidOperationException("Read past max limit");
@@ -192,11 +192,11 @@ namespace vim
             {
                 if (stream.Position < position)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new System.IO.EndOfStreamException();
 
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 10:
                             if (instance.storage == null)
@@ -217,7 +217,7 @@ namespace vim
                             vim.Color.DeserializeLengthDelimited(stream, ref instance.color);
                             continue;
                         default:
-                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             uint field = key.Field;
                             if (field == 0U)
                                 throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");

@@ -63,10 +63,10 @@ namespace vim
             instance.format = TreeDef.Format.QUANTIZED_BVH;
             while (true)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
-                switch (num)
+                switch (keyByte)
                 {
                     case 8:
                         // A value other than 0 is kept as an unnamed enum value and is not
@@ -82,7 +82,7 @@ namespace vim
                             vim.StorageDef.DeserializeLengthDelimited(stream, instance.storage);
                         continue;
                     default:
-                        var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -100,17 +100,17 @@ namespace vim
             instance.format = TreeDef.Format.QUANTIZED_BVH;
             // The prefix counts bytes after itself. For example, a prefix of 5 read with Position
             // then at 20 gives an end of 25.
-            long a = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
-            a += stream.Position;
+            long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while (true)
             {
-                if (stream.Position < a)
+                if (stream.Position < limit)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new System.IO.EndOfStreamException();
 
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 8:
                             instance.format = (TreeDef.Format)(int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
@@ -122,7 +122,7 @@ namespace vim
                                 vim.StorageDef.DeserializeLengthDelimited(stream, instance.storage);
                             continue;
                         default:
-                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             uint field = key.Field;
                             if (field == 0U)
                                 throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -133,7 +133,7 @@ namespace vim
                 }
                 else
                 {
-                    if (stream.Position == a)
+                    if (stream.Position == limit)
                         break;
 
                     throw new System.InvalidOperationException("Read past max limit");
@@ -153,11 +153,11 @@ namespace vim
             {
                 if (stream.Position < position)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new System.IO.EndOfStreamException();
 
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 8:
                             instance.format = (TreeDef.Format)(int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
@@ -169,7 +169,7 @@ namespace vim
                                 vim.StorageDef.DeserializeLengthDelimited(stream, instance.storage);
                             continue;
                         default:
-                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            var key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             uint field = key.Field;
                             if (field == 0U)
                                 throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");

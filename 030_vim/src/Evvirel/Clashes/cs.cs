@@ -133,10 +133,10 @@ namespace Evvirel.Clashes {
             var binaryReader = new System.IO.BinaryReader(stream);
             while (true)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
-                switch (num)
+                switch (keyByte)
                 {
                     // Each tag byte is (field number << 3) | wire type: 10 is field 1
                     // length-delimited, 17 is field 2 fixed64, 24 is field 3 varint, 32 is field 4
@@ -170,7 +170,7 @@ namespace Evvirel.Clashes {
                     // loads. Field number 0 is never valid in protobuf and usually means the
                     // reader is out of step with the data or is reading zero bytes.
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -193,12 +193,12 @@ namespace Evvirel.Clashes {
             // check below throws.
             while (stream.Position < position)
             {
-                int num = stream.ReadByte();
+                int keyByte = stream.ReadByte();
                 // Inside a declared length, running out of data is truncation rather than a normal
                 // end, so it throws instead of breaking out of the loop.
-                if (num == -1)
+                if (keyByte == -1)
                     throw new System.IO.EndOfStreamException();
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         instance.file_name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -219,7 +219,7 @@ namespace Evvirel.Clashes {
                         instance.cloud_size = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -241,10 +241,10 @@ namespace Evvirel.Clashes {
             long position = stream.Position + (long)length;
             while (stream.Position < position)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new System.IO.EndOfStreamException();
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         instance.file_name = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -265,7 +265,7 @@ namespace Evvirel.Clashes {
                         instance.cloud_size = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -404,10 +404,10 @@ namespace Evvirel.Clashes {
         {
             while (true)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         instance.guid = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream);
@@ -419,7 +419,7 @@ namespace Evvirel.Clashes {
                         instance.LastError = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -436,10 +436,10 @@ namespace Evvirel.Clashes {
             long position = stream.Position + length;
             while (stream.Position < position)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new System.IO.EndOfStreamException();
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         instance.guid = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream);
@@ -451,7 +451,7 @@ namespace Evvirel.Clashes {
                         instance.LastError = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -469,10 +469,10 @@ namespace Evvirel.Clashes {
             long position = stream.Position + (long)length;
             while (stream.Position < position)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new System.IO.EndOfStreamException();
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         instance.guid = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream);
@@ -484,7 +484,7 @@ namespace Evvirel.Clashes {
                         instance.LastError = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -610,10 +610,10 @@ namespace Evvirel.Clashes {
         {
             while (true)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         Vector3d.DeserializeLengthDelimited(stream, ref instance.Center);
@@ -628,7 +628,7 @@ namespace Evvirel.Clashes {
                         Vector3Serializer.DeserializeLengthDelimited(stream, ref instance.Right);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -645,10 +645,10 @@ namespace Evvirel.Clashes {
             long position = stream.Position + length;
             while (stream.Position < position)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new System.IO.EndOfStreamException();
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         Vector3d.DeserializeLengthDelimited(stream, ref instance.Center);
@@ -663,7 +663,7 @@ namespace Evvirel.Clashes {
                         Vector3Serializer.DeserializeLengthDelimited(stream, ref instance.Right);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -681,10 +681,10 @@ namespace Evvirel.Clashes {
             long position = stream.Position + (long)length;
             while (stream.Position < position)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new System.IO.EndOfStreamException();
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         Vector3d.DeserializeLengthDelimited(stream, ref instance.Center);
@@ -699,7 +699,7 @@ namespace Evvirel.Clashes {
                         Vector3Serializer.DeserializeLengthDelimited(stream, ref instance.Right);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -826,10 +826,10 @@ namespace Evvirel.Clashes {
         {
             while (true)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         SBoxD.DeserializeLengthDelimited(stream, ref instance.Abs);
@@ -838,7 +838,7 @@ namespace Evvirel.Clashes {
                         SBoxD.DeserializeLengthDelimited(stream, ref instance.Bind);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -855,10 +855,10 @@ namespace Evvirel.Clashes {
             long position = stream.Position + length;
             while (stream.Position < position)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new System.IO.EndOfStreamException();
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         SBoxD.DeserializeLengthDelimited(stream, ref instance.Abs);
@@ -867,7 +867,7 @@ namespace Evvirel.Clashes {
                         SBoxD.DeserializeLengthDelimited(stream, ref instance.Bind);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
@@ -885,10 +885,10 @@ namespace Evvirel.Clashes {
             long position = stream.Position + (long)length;
             while (stream.Position < position)
             {
-                int num = stream.ReadByte();
-                if (num == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new System.IO.EndOfStreamException();
-                switch (num)
+                switch (keyByte)
                 {
                     case 10:
                         SBoxD.DeserializeLengthDelimited(stream, ref instance.Abs);
@@ -897,7 +897,7 @@ namespace Evvirel.Clashes {
                         SBoxD.DeserializeLengthDelimited(stream, ref instance.Bind);
                         continue;
                     default:
-                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                        SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if ((int)field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
