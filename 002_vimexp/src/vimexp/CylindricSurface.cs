@@ -134,15 +134,15 @@ namespace vimexp
             var reader = new BinaryReader(stream);
             // The length prefix becomes an absolute end offset, the current Position plus the
             // prefix. This needs a stream that reports Position.
-            long num = (long)ProtocolParser.ReadUInt32(stream);
-            num += stream.Position;
+            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while (true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
                     // Stopping exactly at the end is correct. Going past it means a nested field
                     // claimed more bytes than the message holds.
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new System.InvalidOperationException("Read past max limit");
                 }
@@ -207,12 +207,12 @@ namespace vimexp
         public static CylindricSurface DeserializeLength(Stream stream, int length, CylindricSurface instance)
         {
             var reader = new BinaryReader(stream);
-            long num = stream.Position + length;
+            long limit = stream.Position + length;
             while (true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new System.InvalidOperationException("Read past max limit");
                 }

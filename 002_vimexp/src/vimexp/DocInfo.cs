@@ -76,8 +76,8 @@ public class DocInfo {
  /// </summary>
  public static DocInfo DeserializeLengthDelimited(Stream stream, DocInfo instance) {
 	long length = (long)ProtocolParser.ReadUInt32(stream);
-	long num = length + stream.Position;
-	while (stream.Position < num) {
+	long limit = length + stream.Position;
+	while (stream.Position < limit) {
 	 int keyByte = stream.ReadByte();
 	 if (keyByte == -1)
 		throw new EndOfStreamException();
@@ -99,14 +99,14 @@ public class DocInfo {
 	}
 
 	// Overshooting the declared end means a field ran past its length.
-	if (stream.Position == num)
+	if (stream.Position == limit)
 	 return instance;
 	throw new InvalidOperationException("Read past max limit");
  }
 
  public static DocInfo DeserializeLength(Stream stream, int length, DocInfo instance) {
-	long num = stream.Position + (long)length;
-	while (stream.Position < num) {
+	long limit = stream.Position + (long)length;
+	while (stream.Position < limit) {
 	 int keyByte = stream.ReadByte();
 	 if (keyByte == -1)
 		throw new EndOfStreamException();
@@ -127,7 +127,7 @@ public class DocInfo {
 	 }
 	}
 
-	if (stream.Position == num)
+	if (stream.Position == limit)
 	 return instance;
 	throw new InvalidOperationException("Read past max limit");
  }

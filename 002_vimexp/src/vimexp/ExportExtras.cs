@@ -100,8 +100,8 @@ namespace vimexp
 	 var reader = new BinaryReader(stream);
 	 long length = (long)ProtocolParser.ReadUInt32(stream);
 	 // Absolute stream position where this message ends.
-	 long num = length + stream.Position;
-	 while (stream.Position < num) {
+	 long limit = length + stream.Position;
+	 while (stream.Position < limit) {
 		int keyByte = stream.ReadByte();
 		if (keyByte == -1)
 		 throw new EndOfStreamException();
@@ -109,22 +109,22 @@ namespace vimexp
 	 }
 
 	 // A field that ran past the declared length means the data is corrupt.
-	 if (stream.Position == num)
+	 if (stream.Position == limit)
 		return instance;
 	 throw new InvalidOperationException("Read past max limit");
 	}
 
 	public static SheetStats DeserializeLength(Stream stream, int length, SheetStats instance) {
 	 var reader = new BinaryReader(stream);
-	 long num = stream.Position + (long)length;
-	 while (stream.Position < num) {
+	 long limit = stream.Position + (long)length;
+	 while (stream.Position < limit) {
 		int keyByte = stream.ReadByte();
 		if (keyByte == -1)
 		 throw new EndOfStreamException();
 		ReadField(stream, reader, keyByte, instance);
 	 }
 
-	 if (stream.Position == num)
+	 if (stream.Position == limit)
 		return instance;
 	 throw new InvalidOperationException("Read past max limit");
 	}

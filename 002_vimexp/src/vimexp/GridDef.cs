@@ -110,15 +110,15 @@ namespace vimexp
             // The varint length prefix is added to the current position to give the absolute end
             // offset. For example, a prefix of 20 read when Position is 5 gives an end at 25. The
             // stream must be seekable because Position is read.
-            long num = (long)ProtocolParser.ReadUInt32(stream);
-            num += stream.Position;
+            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while (true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
                     // Landing exactly on the end is success. Overshooting means a field ran across
                     // the message boundary.
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new System.InvalidOperationException("Read past max limit");
                 }
@@ -157,12 +157,12 @@ namespace vimexp
         public static GridDef DeserializeLength(Stream stream, int length, GridDef instance)
         {
             var reader = new BinaryReader(stream);
-            long num = stream.Position + length;
+            long limit = stream.Position + length;
             while (true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new System.InvalidOperationException("Read past max limit");
                 }

@@ -179,15 +179,15 @@ namespace vimexp
             instance.m22 = 1f;
             // The identity is reset before the length prefix is read. The end offset is the prefix
             // plus the position right after it.
-            long num = (long)ProtocolParser.ReadUInt32(stream);
-            num += stream.Position;
+            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while (true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
                     // Reaching the end offset exactly is success. Going past it means a field
                     // crossed the message boundary.
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new System.InvalidOperationException("Read past max limit");
                 }
@@ -246,12 +246,12 @@ namespace vimexp
             instance.m22 = 1f;
             // The end offset comes from the length the caller passes in. Nothing in the stream
             // gives it.
-            long num = stream.Position + length;
+            long limit = stream.Position + length;
             while (true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new System.InvalidOperationException("Read past max limit");
                 }
