@@ -55,8 +55,7 @@ namespace vim
                 if (keyByte == -1)
                     break;
                 
-                int num = keyByte;
-                if (num != 10)
+                if (keyByte != 10)
                 {
                     SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                     uint field = key.Field;
@@ -95,8 +94,7 @@ namespace vim
                     if (keyByte == -1)
                         throw new global::System.IO.EndOfStreamException();
                     
-                    int num = keyByte;
-                    if (num != 10)
+                    if (keyByte != 10)
                     {
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
@@ -137,8 +135,7 @@ namespace vim
                     if (keyByte == -1)
                         throw new global::System.IO.EndOfStreamException();
                     
-                    int num = keyByte;
-                    if (num != 10)
+                    if (keyByte != 10)
                     {
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
