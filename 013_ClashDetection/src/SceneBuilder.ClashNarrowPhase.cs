@@ -497,7 +497,7 @@ public sealed partial class SceneBuilder
 		public static void Init(int bufSize)
 		{
 			buffer = new byte[bufSize];
-			CycleBuf_InitArgs @object = new CycleBuf_InitArgs
+			CycleBuf_InitArgs initArgs = new CycleBuf_InitArgs
 			{
 				buffer = buffer,
 				byteArray = byteArray,
@@ -509,9 +509,9 @@ public sealed partial class SceneBuilder
 				int2Array = int2Array
 			};
 			// The handle lives only for the native call and is freed right after it.
-			GCHandle gCHandle = GCHandleAlloc(@object);
-			SceneBuilder_CycleBuf_Init(GCHandleAddr(gCHandle));
-			gCHandle.Free();
+			GCHandle initArgsHandle = GCHandleAlloc(initArgs);
+			SceneBuilder_CycleBuf_Init(GCHandleAddr(initArgsHandle));
+			initArgsHandle.Free();
 		}
 
 		public static void Clear()
@@ -544,31 +544,31 @@ public sealed partial class SceneBuilder
 			}
 			lock (loc)
 			{
-				CycleBuf_AllocFragmentArgs @object = default(CycleBuf_AllocFragmentArgs);
-				@object.verticesCount = def.verticesCount;
-				@object.indexesCount = def.indicesCount;
-				@object.exist = def.exist;
-				LoadFragmentArgs object2 = default(LoadFragmentArgs);
-				GCHandle gCHandle = GCHandleAlloc(@object);
-				GCHandle gCHandle2 = GCHandleAlloc(object2);
-				bool result = SceneBuilder_CycleBuf_AllocFragmentBuf(GCHandleAddr(gCHandle), GCHandleAddr(gCHandle2));
+				CycleBuf_AllocFragmentArgs allocArgs = default(CycleBuf_AllocFragmentArgs);
+				allocArgs.verticesCount = def.verticesCount;
+				allocArgs.indexesCount = def.indicesCount;
+				allocArgs.exist = def.exist;
+				LoadFragmentArgs loadArgs = default(LoadFragmentArgs);
+				GCHandle allocArgsHandle = GCHandleAlloc(allocArgs);
+				GCHandle loadArgsHandle = GCHandleAlloc(loadArgs);
+				bool result = SceneBuilder_CycleBuf_AllocFragmentBuf(GCHandleAddr(allocArgsHandle), GCHandleAddr(loadArgsHandle));
 				if (result)
 				{
 					// The native side fills the boxed args behind the handle. Reading them back
 					// through Target is what picks up the returned arrays.
-					object2 = (LoadFragmentArgs)gCHandle2.Target;
-					buf.vertices = object2.vertices;
-					buf.surface = object2.indexes;
-					buf.colors = object2.colors;
-					buf.uvs1 = object2.uvs1;
-					buf.uvs2 = object2.uvs2;
-					buf.normals = object2.normals;
-					buf.tangents = object2.tangents;
-					buf.pVertices = object2.pVertices;
-					buf.pNormals = object2.pNormals;
+					loadArgs = (LoadFragmentArgs)loadArgsHandle.Target;
+					buf.vertices = loadArgs.vertices;
+					buf.surface = loadArgs.indexes;
+					buf.colors = loadArgs.colors;
+					buf.uvs1 = loadArgs.uvs1;
+					buf.uvs2 = loadArgs.uvs2;
+					buf.normals = loadArgs.normals;
+					buf.tangents = loadArgs.tangents;
+					buf.pVertices = loadArgs.pVertices;
+					buf.pNormals = loadArgs.pNormals;
 				}
-				gCHandle2.Free();
-				gCHandle.Free();
+				loadArgsHandle.Free();
+				allocArgsHandle.Free();
 				return result;
 			}
 		}
@@ -581,14 +581,14 @@ public sealed partial class SceneBuilder
 			}
 			lock (loc)
 			{
-				LoadFragmentArgs object2 = default(LoadFragmentArgs);
-				object2.vertices = buf.vertices;
-				object2.indexes = buf.surface;
-				object2.colors = buf.colors;
-				object2.uvs1 = buf.uvs1;
-				object2.uvs2 = buf.uvs2;
-				object2.normals = buf.normals;
-				object2.tangents = buf.tangents;
+				LoadFragmentArgs loadArgs = default(LoadFragmentArgs);
+				loadArgs.vertices = buf.vertices;
+				loadArgs.indexes = buf.surface;
+				loadArgs.colors = buf.colors;
+				loadArgs.uvs1 = buf.uvs1;
+				loadArgs.uvs2 = buf.uvs2;
+				loadArgs.normals = buf.normals;
+				loadArgs.tangents = buf.tangents;
 				// The buffer fields are cleared before the native free, so the fragment never
 				// keeps arrays that have been handed back.
 				buf.vertices = null;
@@ -598,9 +598,9 @@ public sealed partial class SceneBuilder
 				buf.uvs2 = null;
 				buf.normals = null;
 				buf.tangents = null;
-				GCHandle gCHandle = GCHandleAlloc(object2);
-				SceneBuilder_CycleBuf_FreeFragmentBuf(GCHandleAddr(gCHandle));
-				gCHandle.Free();
+				GCHandle loadArgsHandle = GCHandleAlloc(loadArgs);
+				SceneBuilder_CycleBuf_FreeFragmentBuf(GCHandleAddr(loadArgsHandle));
+				loadArgsHandle.Free();
 			}
 		}
 
@@ -612,14 +612,14 @@ public sealed partial class SceneBuilder
 			}
 			lock (loc)
 			{
-				LoadTextureArgs target = default(LoadTextureArgs);
-				GCHandle gCHandle = GCHandleAlloc(target);
-				bool result = SceneBuilder_CycleBuf_AllocTextureBuf(size, GCHandleAddr(gCHandle));
+				LoadTextureArgs textureArgs = default(LoadTextureArgs);
+				GCHandle textureArgsHandle = GCHandleAlloc(textureArgs);
+				bool result = SceneBuilder_CycleBuf_AllocTextureBuf(size, GCHandleAddr(textureArgsHandle));
 				if (result)
 				{
-					textureMem.buffer = ((LoadTextureArgs)gCHandle.Target).buf;
+					textureMem.buffer = ((LoadTextureArgs)textureArgsHandle.Target).buf;
 				}
-				gCHandle.Free();
+				textureArgsHandle.Free();
 				return result;
 			}
 		}
@@ -632,12 +632,12 @@ public sealed partial class SceneBuilder
 			}
 			lock (loc)
 			{
-				LoadTextureArgs object2 = default(LoadTextureArgs);
-				object2.buf = textureMem.buffer;
+				LoadTextureArgs textureArgs = default(LoadTextureArgs);
+				textureArgs.buf = textureMem.buffer;
 				textureMem.buffer = null;
-				GCHandle gCHandle = GCHandleAlloc(object2);
-				SceneBuilder_CycleBuf_FreeTextureBuf(GCHandleAddr(gCHandle));
-				gCHandle.Free();
+				GCHandle textureArgsHandle = GCHandleAlloc(textureArgs);
+				SceneBuilder_CycleBuf_FreeTextureBuf(GCHandleAddr(textureArgsHandle));
+				textureArgsHandle.Free();
 			}
 		}
 	}
