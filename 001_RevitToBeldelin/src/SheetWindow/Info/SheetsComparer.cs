@@ -54,16 +54,16 @@ namespace RevitToBeldelin.SheetWindow.Info
 			var s1 = maxLeft.Groups[RgNumber].Value;
 			var s2 = maxRight.Groups[RgNumber].Value;
 
-			int num1;
-			int num2;
+			int leftNumber;
+			int rightNumber;
 
 			// The number group fails to parse when it is empty, has a dot, or exceeds int range,
 			// and then compares ordinally. That puts "2.10" before "2.9", and "A" before "A1".
-			if (int.TryParse(s1, out num1) && int.TryParse(s2, out num2))
+			if (int.TryParse(s1, out leftNumber) && int.TryParse(s2, out rightNumber))
 			{
 				// Both values are digit-only and so non-negative, which means the difference
 				// cannot overflow.
-				return num1 - num2;
+				return leftNumber - rightNumber;
 			}
 
 			return string.CompareOrdinal(s1, s2);
