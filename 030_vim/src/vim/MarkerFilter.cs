@@ -43,9 +43,9 @@ namespace vim
 			clash_or[6] = true;
 
 			clash_lists = new List<string>[7];
-			for (int num = 0; num < 7; num++)
+			for (int propIndex = 0; propIndex < 7; propIndex++)
 			{
-				clash_lists[num] = new List<string>();
+				clash_lists[propIndex] = new List<string>();
 			}
 		}
 
@@ -59,19 +59,19 @@ namespace vim
 			{
 				// The index is cast to Marker.PropEnum, so the arrays must keep seven entries in
 				// that enum's order.
-				for (int num = 0; num < 7; num++)
+				for (int propIndex = 0; propIndex < 7; propIndex++)
 				{
-					List<string> list = clash_lists[num];
+					List<string> list = clash_lists[propIndex];
 					if (list.Count > 0)
 					{
-						if (clash_or[num])
+						if (clash_or[propIndex])
 						{
-							if (!m.IsExistOneOfProps((Marker.PropEnum)num, list))
+							if (!m.IsExistOneOfProps((Marker.PropEnum)propIndex, list))
 								return false;
 						}
 						else
 						{
-							if (!m.IsExistAllProps((Marker.PropEnum)num, list))
+							if (!m.IsExistAllProps((Marker.PropEnum)propIndex, list))
 								return false;
 						}
 					}
