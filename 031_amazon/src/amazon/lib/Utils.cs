@@ -158,12 +158,12 @@ namespace amazon.lib
       try
       {
         byte[] buffer = new byte[s1.Length - s1.Position];
-        int num = 0;
+        int total = 0;
         int read;
-        while (num < buffer.Length && (read = s1.Read(buffer, num, buffer.Length - num)) > 0)
-          num += read;
-        if (num < buffer.Length)
-          Array.Resize(ref buffer, num);
+        while (total < buffer.Length && (read = s1.Read(buffer, total, buffer.Length - total)) > 0)
+          total += read;
+        if (total < buffer.Length)
+          Array.Resize(ref buffer, total);
         return buffer;
       }
       catch (NotSupportedException)
