@@ -264,10 +264,10 @@ namespace ClashDetection.ResultsPanel
 
     public int GetIndexOfFirstVisibleClashOrGroup()
     {
-      float num = UIHelper.TopOffset(this.view.MainScrollRect);
+      float topOffset = UIHelper.TopOffset(this.view.MainScrollRect);
       for (int index = 0; index < this.clashes.Count; ++index)
       {
-        if (this.clashes[index].IsViewExist && this.clashes[index].LastPositionY >= num)
+        if (this.clashes[index].IsViewExist && this.clashes[index].LastPositionY >= topOffset)
           return index;
       }
       return -1;
@@ -701,10 +701,10 @@ namespace ClashDetection.ResultsPanel
 
       void method(bool onlyVisible)
       {
-        bool flag = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == ClashHelper.SelectedClashColor.A_B_SOLVED;
+        bool refreshView = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == ClashHelper.SelectedClashColor.A_B_SOLVED;
         // Holding a locker folds every selection and status change into one view refresh. The
         // refresh happens only when the solved-colour mode is active.
-        using (new ResultPanelController.ClashSetterLocker(this, false, flag))
+        using (new ResultPanelController.ClashSetterLocker(this, false, refreshView))
         {
           // A row that is not selected becomes the only selection, so the action applies to the
           // row that was clicked.
@@ -783,8 +783,8 @@ namespace ClashDetection.ResultsPanel
 
       void method(bool onlyVisible)
       {
-        bool flag = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == ClashHelper.SelectedClashColor.A_B_SOLVED;
-        using (new ResultPanelController.ClashSetterLocker(this, false, flag))
+        bool refreshView = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == ClashHelper.SelectedClashColor.A_B_SOLVED;
+        using (new ResultPanelController.ClashSetterLocker(this, false, refreshView))
         {
           HashSet<ClashDetectionGroupDataWrapper> wrapperSet = new HashSet<ClashDetectionGroupDataWrapper>();
           if (!presenter.IsSelected)
@@ -962,14 +962,14 @@ namespace ClashDetection.ResultsPanel
     {
       pivotIndex = -1;
       targetIndex = -1;
-      int num = 0;
+      int visiblePosition = 0;
       foreach (ClashBase visibleClash in this.GetEnumerationOfAllVisibleClashes())
       {
         if ((object) visibleClash == (object) target)
-          targetIndex = num;
+          targetIndex = visiblePosition;
         if ((object) visibleClash == (object) this.pivot)
-          pivotIndex = num;
-        ++num;
+          pivotIndex = visiblePosition;
+        ++visiblePosition;
         if (targetIndex >= 0)
         {
           if (pivotIndex >= 0)
@@ -1186,8 +1186,8 @@ namespace ClashDetection.ResultsPanel
       List<eHeaderType> headers = new List<eHeaderType>();
       // Assumes the header enum values are 0 to 19 with no gaps, and then sorts them by their
       // saved position.
-      int num = 20;
-      for (int index = 0; index < num; ++index)
+      int headersCount = 20;
+      for (int index = 0; index < headersCount; ++index)
         headers.Add((eHeaderType) index);
       headers.Sort((a, b) => HeadersBuilderHelper.GetPosition(a).CompareTo(HeadersBuilderHelper.GetPosition(b)));
       this.RefreshHeaderPresenters(headers);
@@ -1493,7 +1493,7 @@ namespace ClashDetection.ResultsPanel
           dragged.RemoveAll(c => !c.IsVisible);
         if (dragged.Count == 0)
           return;
-        bool flag = false;
+        bool movedIntoGroup = false;
         int index = 0;
         ClashDetectionGroupDataWrapper testGroupData = null;
         if (target != null)
@@ -1532,7 +1532,7 @@ namespace ClashDetection.ResultsPanel
               {
                 this.RemoveFromPreviousHolder(clashBase);
                 this.MoveClashTestIntoTheGroup(clashBase, testGroupData, index);
-                flag = true;
+                movedIntoGroup = true;
               }
             }
             else
@@ -1541,7 +1541,7 @@ namespace ClashDetection.ResultsPanel
         }
         // Only a drop that actually changed some row's parent turns the target group into a manual
         // group.
-        if (flag && testGroupData != null)
+        if (movedIntoGroup && testGroupData != null)
           testGroupData.SetGroupAsManual();
         foreach (ClashDetectionGroupDataWrapper changedGroup in detectionGroupDataWrapperSet)
           changedGroup.ChildrenChangedHandler();
@@ -1600,13 +1600,13 @@ namespace ClashDetection.ResultsPanel
 
     private int GetDropIndex(List<ClashBase> list, ClashBase target)
     {
-      int num = 0;
+      int dropIndex = 0;
       for (int index = 0; index < list.Count; ++index)
       {
         if ((object) list[index] == (object) target)
-          return num;
+          return dropIndex;
         if (!list[index].IsSelected)
-          ++num;
+          ++dropIndex;
       }
       return -1;
     }
