@@ -413,23 +413,23 @@ public sealed partial class SceneBuilder
     // Expands the min/max aabb boundaries of the node at nodeIndex by the newly provided min and max values
     void mergeInternalNodeAabb(int nodeIndex, Vector3 newAabbMin, Vector3 newAabbMax)
     {
-      AabbV result = new AabbV(), result2 = new AabbV();
-      quantize(ref result, ref newAabbMin, false);
-      quantize(ref result2, ref newAabbMax, true);
+      AabbV quantizedAabbMin = new AabbV(), quantizedAabbMax = new AabbV();
+      quantize(ref quantizedAabbMin, ref newAabbMin, false);
+      quantize(ref quantizedAabbMax, ref newAabbMax, true);
       // Node is a struct, so this is a copy and must be written back below.
       var node = m_quantizedContiguousNodes[nodeIndex];
-      if (node.aabbMin.x > result.x)
-        node.aabbMin.x = result.x;
-      if (node.aabbMax.x < result2.x)
-        node.aabbMax.x = result2.x;
-      if (node.aabbMin.y > result.y)
-        node.aabbMin.y = result.y;
-      if (node.aabbMax.y < result2.y)
-        node.aabbMax.y = result2.y;
-      if (node.aabbMin.z > result.z)
-        node.aabbMin.z = result.z;
-      if (node.aabbMax.z < result2.z)
-        node.aabbMax.z = result2.z;
+      if (node.aabbMin.x > quantizedAabbMin.x)
+        node.aabbMin.x = quantizedAabbMin.x;
+      if (node.aabbMax.x < quantizedAabbMax.x)
+        node.aabbMax.x = quantizedAabbMax.x;
+      if (node.aabbMin.y > quantizedAabbMin.y)
+        node.aabbMin.y = quantizedAabbMin.y;
+      if (node.aabbMax.y < quantizedAabbMax.y)
+        node.aabbMax.y = quantizedAabbMax.y;
+      if (node.aabbMin.z > quantizedAabbMin.z)
+        node.aabbMin.z = quantizedAabbMin.z;
+      if (node.aabbMax.z < quantizedAabbMax.z)
+        node.aabbMax.z = quantizedAabbMax.z;
       m_quantizedContiguousNodes[nodeIndex] = node;
     }
 
