@@ -788,7 +788,6 @@ public sealed partial class SceneBuilder
 			{
 				for (int i = 0; i < items.Count; i++)
 				{
-					factory = items[i];
 					if (items[i].IsSelected || items[i].IsAnyChildsSelected)
 						yield return new EntityID(items[i].EntitiesFactoryId, 1, 0);
 				}
