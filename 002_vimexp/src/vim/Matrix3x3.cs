@@ -171,7 +171,7 @@ namespace vim
 
             // The length prefix is read after the reset, and the end is measured from the position
             // just past the prefix.
-            long length = (long)ProtocolParser.ReadUInt32(stream);
+            long length = ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (stream.Position < length)
 			{

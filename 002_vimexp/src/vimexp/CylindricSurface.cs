@@ -134,7 +134,7 @@ namespace vimexp
             var reader = new BinaryReader(stream);
             // The length prefix becomes an absolute end offset, the current Position plus the
             // prefix. This needs a stream that reports Position.
-            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while (true)
             {

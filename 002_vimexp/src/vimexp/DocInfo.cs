@@ -75,7 +75,7 @@ public class DocInfo {
  /// Expects a length prefix, then reads exactly that many bytes.
  /// </summary>
  public static DocInfo DeserializeLengthDelimited(Stream stream, DocInfo instance) {
-	long length = (long)ProtocolParser.ReadUInt32(stream);
+	long length = ProtocolParser.ReadUInt32(stream);
 	long limit = length + stream.Position;
 	while (stream.Position < limit) {
 	 int keyByte = stream.ReadByte();
@@ -105,7 +105,7 @@ public class DocInfo {
  }
 
  public static DocInfo DeserializeLength(Stream stream, int length, DocInfo instance) {
-	long limit = stream.Position + (long)length;
+	long limit = stream.Position + length;
 	while (stream.Position < limit) {
 	 int keyByte = stream.ReadByte();
 	 if (keyByte == -1)

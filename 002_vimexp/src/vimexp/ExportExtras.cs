@@ -98,7 +98,7 @@ namespace vimexp
 
 	public static SheetStats DeserializeLengthDelimited(Stream stream, SheetStats instance) {
 	 var reader = new BinaryReader(stream);
-	 long length = (long)ProtocolParser.ReadUInt32(stream);
+	 long length = ProtocolParser.ReadUInt32(stream);
 	 // Absolute stream position where this message ends.
 	 long limit = length + stream.Position;
 	 while (stream.Position < limit) {
@@ -116,7 +116,7 @@ namespace vimexp
 
 	public static SheetStats DeserializeLength(Stream stream, int length, SheetStats instance) {
 	 var reader = new BinaryReader(stream);
-	 long limit = stream.Position + (long)length;
+	 long limit = stream.Position + length;
 	 while (stream.Position < limit) {
 		int keyByte = stream.ReadByte();
 		if (keyByte == -1)

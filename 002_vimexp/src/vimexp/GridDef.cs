@@ -110,7 +110,7 @@ namespace vimexp
             // The varint length prefix is added to the current position to give the absolute end
             // offset. For example, a prefix of 20 read when Position is 5 gives an end at 25. The
             // stream must be seekable because Position is read.
-            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while (true)
             {

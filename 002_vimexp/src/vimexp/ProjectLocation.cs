@@ -122,7 +122,7 @@ namespace vimexp
 			System.IO.BinaryReader br = new System.IO.BinaryReader(stream);
 			// The varint length prefix counts bytes after itself, so the end is measured from the
 			// position just after the prefix.
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (stream.Position < length)
 			{

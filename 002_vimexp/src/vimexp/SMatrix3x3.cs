@@ -179,7 +179,7 @@ namespace vimexp
             instance.m22 = 1f;
             // The identity is reset before the length prefix is read. The end offset is the prefix
             // plus the position right after it.
-            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while (true)
             {

@@ -137,7 +137,7 @@ namespace Evvirel
             // The limit is absolute, taken from the position after the prefix. The stream must
             // therefore report Position, and a nested call advances the same stream toward this
             // bound.
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             long limit = stream.Position + length;
             while (true)
             {
@@ -186,7 +186,7 @@ namespace Evvirel
                 instance.m_hash_items = new List<int>();
             // Same bounds rule as the length-delimited reader, but the caller supplies the length
             // instead of a prefix.
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while (true)
             {
                 if (stream.Position >= limit)
@@ -433,7 +433,7 @@ namespace Evvirel
             if (instance.m_selected_window_nodes_proto == null)
                 instance.m_selected_window_nodes_proto = new List<Key_Value_m_swn>();
 
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             long limit = stream.Position + length;
             while (true)
             {
@@ -481,7 +481,7 @@ namespace Evvirel
             if (instance.m_selected_window_nodes_proto == null)
                 instance.m_selected_window_nodes_proto = new List<Key_Value_m_swn>();
 
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while (true)
             {
                 if (stream.Position >= limit)
@@ -719,7 +719,7 @@ namespace Evvirel
         {
             if (instance.m_conditions == null)
                 instance.m_conditions = new List<Evvirel.SerSearchCondition>();
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             long limit = stream.Position + length;
             while (true)
             {
@@ -757,7 +757,7 @@ namespace Evvirel
         {
             if (instance.m_conditions == null)
                 instance.m_conditions = new List<Evvirel.SerSearchCondition>();
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while (true)
             {
                 if (stream.Position >= limit)

@@ -108,7 +108,7 @@ namespace DorviLin
 		/// </summary>
 		public static MsgMultipartFormDataItem DeserializeLengthDelimited(Stream stream, MsgMultipartFormDataItem instance)
 		{
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			return DeserializeLength(stream, (int)length, instance);
 		}
 

@@ -90,7 +90,7 @@ namespace DorviLin
 		
 		public static MsgNameValue DeserializeLengthDelimited(Stream stream, MsgNameValue instance)
 		{
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			return DeserializeLength(stream, (int)length, instance);
 		}
 

@@ -124,7 +124,7 @@ namespace DorviLin
 		/// </summary>
 		public static MsgWebRequestSimple DeserializeLengthDelimited(Stream stream, MsgWebRequestSimple instance)
 		{
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			return DeserializeLength(stream, (int)length, instance);
 		}
 

@@ -115,7 +115,7 @@ namespace DorviLin
 			instance.code = MsgEditor.Code.Unknown;
 			// The prefix is relative to the position just after it. For example, if the prefix
 			// byte sits at 0 and holds 2, the body is bytes 1 and 2, and the limit is 3.
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (true)
 			{
@@ -288,7 +288,7 @@ namespace DorviLin
 		{
 			if (instance.list == null)
 				instance.list = new System.Collections.Generic.List<string>();
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (true)
 			{
@@ -458,7 +458,7 @@ namespace DorviLin
 
 		public static MsgArgInt DeserializeLengthDelimited(System.IO.Stream stream, MsgArgInt instance)
 		{
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (true)
 			{
@@ -612,7 +612,7 @@ namespace DorviLin
 
 		public static MsgArgBool DeserializeLengthDelimited(System.IO.Stream stream, MsgArgBool instance)
 		{
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (true)
 			{
@@ -772,7 +772,7 @@ namespace DorviLin
 		public static MsgArgFloat DeserializeLengthDelimited(System.IO.Stream stream, MsgArgFloat instance)
 		{
 			System.IO.BinaryReader br = new System.IO.BinaryReader(stream);
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (true)
 			{
@@ -930,7 +930,7 @@ namespace DorviLin
 
 		public static MsgArgUInt64 DeserializeLengthDelimited(System.IO.Stream stream, MsgArgUInt64 instance)
 		{
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (true)
 			{

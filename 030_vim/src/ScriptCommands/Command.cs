@@ -100,7 +100,7 @@ namespace ScriptCommands
 			instance.type = CommandType.OverlaySheet;
 			// The varint length prefix is counted from the position just after it, so the stream
 			// must report Position (be seekable or track it).
-			long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
 			while (stream.Position < limit)
 			{
 				int keyByte = stream.ReadByte();

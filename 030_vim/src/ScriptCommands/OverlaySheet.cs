@@ -94,7 +94,7 @@ namespace ScriptCommands
 		{
 			// Limit is the prefix length plus the position after the prefix; a nested call from
 			// Command consumes exactly these bytes.
-			long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
 			while (stream.Position < limit)
 			{
 				int keyByte = stream.ReadByte();

@@ -106,7 +106,7 @@ namespace vim {
       instance.format = Format.UNCOMPRESSED;
       instance.hash = 0UL;
       instance.content_type = 0;
-      long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
+      long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
       while(true)
       {
         if (stream.Position >= limit)

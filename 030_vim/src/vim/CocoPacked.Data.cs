@@ -787,7 +787,7 @@ namespace vim
                 /// </summary>
                 public static LinksStruct DeserializeLengthDelimited(System.IO.Stream stream, ref LinksStruct instance)
 				{
-					long length = (long)ProtocolParser.ReadUInt32(stream);
+					long length = ProtocolParser.ReadUInt32(stream);
 					length += stream.Position;
 					while (stream.Position < length)
 					{

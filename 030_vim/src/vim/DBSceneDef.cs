@@ -79,7 +79,7 @@ namespace vim {
 			var reader = new System.IO.BinaryReader(stream);
 			// The length prefix counts only the message body, so it becomes an absolute end
 			// position; the stream must support Position.
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (stream.Position < length)
 			{

@@ -101,7 +101,7 @@ namespace vim
     {
       if(instance.path == null)
         instance.path = new List<string>();
-      long length = (long)ProtocolParser.ReadUInt32(stream);
+      long length = ProtocolParser.ReadUInt32(stream);
       length += stream.Position;
       while(stream.Position < length)
       {

@@ -164,7 +164,7 @@ namespace vim {
       instance.watermarkTexture_index = -1;
       // Same as Deserialize, but stops at the length prefix; the defaults above are applied before
       // the prefix is read.
-      long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
+      long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
       while(true)
       {
         if (stream.Position >= limit)

@@ -77,7 +77,7 @@ namespace vim
 		{
 			// The length prefix counts bytes after the prefix itself. Adding it to Position gives
 			// the absolute end of this message.
-			long limit = (long)ProtocolParser.ReadUInt32(stream) + stream.Position;
+			long limit = ProtocolParser.ReadUInt32(stream) + stream.Position;
 			while (stream.Position < limit)
 			{
 				int keyByte = stream.ReadByte();
@@ -112,7 +112,7 @@ namespace vim
 		/// </summary>
 		public static vim.Line2 DeserializeLength(Stream stream, int length, vim.Line2 instance)
 		{
-			long limit = stream.Position + (long)length;
+			long limit = stream.Position + length;
 			while (stream.Position < limit)
 			{
 				int keyByte = stream.ReadByte();

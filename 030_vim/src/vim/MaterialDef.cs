@@ -290,7 +290,7 @@ namespace vim
 
             // The length prefix is relative to the position just after the prefix, so the end
             // offset is computed only after reading it.
-            long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while (true)
             {

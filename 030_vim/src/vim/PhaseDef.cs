@@ -73,7 +73,7 @@ namespace vim {
 		{
 			// The prefix gives the body size; adding the current position gives the absolute end
 			// of this message.
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (stream.Position < length)
 			{

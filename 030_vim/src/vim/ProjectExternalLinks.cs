@@ -171,7 +171,7 @@ namespace vim {
 		/// nested message uses inside its parent.
 		/// </summary>
 		public static ProjectExternalLinks DeserializeLengthDelimited(System.IO.Stream stream, ProjectExternalLinks instance) {
-			long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			return ProjectExternalLinks.DeserializeLength(stream, (int)length, instance);
 		}
 
@@ -369,7 +369,7 @@ namespace vim {
 			}
 
 			public static ProjectExternalLinks.Shortcut DeserializeLengthDelimited(System.IO.Stream stream, ProjectExternalLinks.Shortcut instance) {
-				long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 				return ProjectExternalLinks.Shortcut.DeserializeLength(stream, (int)length, instance);
 			}
 
@@ -635,7 +635,7 @@ namespace vim {
 			/// Reads the byte count, then delegates the bounded read to DeserializeLength.
 			/// </summary>
 			public static ProjectExternalLinks.Procore DeserializeLengthDelimited(System.IO.Stream stream, ProjectExternalLinks.Procore instance) {
-				long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 				return ProjectExternalLinks.Procore.DeserializeLength(stream, (int)length, instance);
 			}
 
@@ -806,7 +806,7 @@ namespace vim {
 				}
 
 				public static ProjectExternalLinks.Procore.ConnectionSettings DeserializeLengthDelimited(System.IO.Stream stream, ProjectExternalLinks.Procore.ConnectionSettings instance) {
-					long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+					long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 					return ProjectExternalLinks.Procore.ConnectionSettings.DeserializeLength(stream, (int)length, instance);
 				}
 
@@ -1018,7 +1018,7 @@ namespace vim {
 			public static ProjectExternalLinks.Box DeserializeLengthDelimited(System.IO.Stream stream, ProjectExternalLinks.Box instance) {
 				if(instance.shortcuts == null)
 					instance.shortcuts = new System.Collections.Generic.List<ProjectExternalLinks.Shortcut>();
-				long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 				return ProjectExternalLinks.Box.DeserializeLength(stream, (int)length, instance);
 			}
 
@@ -1223,7 +1223,7 @@ namespace vim {
 			}
 
 			public static ProjectExternalLinks.Forge DeserializeLengthDelimited(System.IO.Stream stream, ProjectExternalLinks.Forge instance) {
-				long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+				long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 				return ProjectExternalLinks.Forge.DeserializeLength(stream, (int)length, instance);
 			}
 

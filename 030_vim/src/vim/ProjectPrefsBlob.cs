@@ -152,7 +152,7 @@ namespace vim
                 instance.slots = new global::System.Collections.Generic.List<global::vim.ProjectPrefsBlob.Slot>();
             // Same bounded loop as the length-prefixed form, with the end offset taken from the
             // argument.
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while (true)
             {
                 if (stream.Position < limit)
@@ -446,7 +446,7 @@ namespace vim
                 if (instance.as_list_ints == null)
                     instance.as_list_ints = new global::System.Collections.Generic.List<int>();
                 // Caller-supplied length, otherwise identical to the length-prefixed form.
-                long limit = stream.Position + (long)length;
+                long limit = stream.Position + length;
                 while (true)
                 {
                     if (stream.Position < limit)
@@ -712,7 +712,7 @@ namespace vim
               global::vim.ProjectPrefsBlob.Slot instance)
             {
                 // Caller-supplied length, otherwise identical to the length-prefixed form.
-                long limit = stream.Position + (long)length;
+                long limit = stream.Position + length;
                 while (true)
                 {
                     if (stream.Position < limit)

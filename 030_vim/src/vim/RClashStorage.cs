@@ -27,7 +27,7 @@ namespace vim
                 instance.compress_method = CompressMethod.None;
                 // The varint length prefix counts only the body bytes, so the end position is
                 // measured from where the body starts.
-                long length = (long)ProtocolParser.ReadUInt32(stream);
+                long length = ProtocolParser.ReadUInt32(stream);
                 length += stream.Position;
                 while (stream.Position < length)
                 {
@@ -634,7 +634,7 @@ namespace vim
                 {
                     // Uses the same length-prefix rule as the outer message: the end is measured
                     // from where the body starts.
-                    long length = (long)ProtocolParser.ReadUInt32(stream);
+                    long length = ProtocolParser.ReadUInt32(stream);
                     length += stream.Position;
                     while (stream.Position < length)
                     {
@@ -806,7 +806,7 @@ namespace vim
 
                 public static IGrid DeserializeLengthDelimited(Stream stream, IGrid instance)
                 {
-                    long length = (long)ProtocolParser.ReadUInt32(stream);
+                    long length = ProtocolParser.ReadUInt32(stream);
                     length += stream.Position;
                     while (stream.Position < length)
                     {

@@ -112,7 +112,7 @@ SPermission instance = new SPermission();
 		/// </summary>
 		public static SPermission DeserializeLengthDelimited(Stream stream, ref SPermission instance)
 		{
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (stream.Position < length)
 			{

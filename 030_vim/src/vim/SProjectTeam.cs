@@ -224,7 +224,7 @@ SProjectTeamUser instance = new SProjectTeamUser();
 		{
 			// Example: a prefix of 12 read at position 100 leaves position 101, so the limit
 			// becomes 113.
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (stream.Position < length)
 			{
@@ -688,7 +688,7 @@ SProjectTeam instance = new SProjectTeam();
 		{
 			if(instance.users == null)
 				instance.users = new List<SProjectTeamUser>();
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (stream.Position < length)
 			{
@@ -893,7 +893,7 @@ SProjectTag instance = new SProjectTag();
 				instance.tags = new List<string>();
 			if(instance.added_tags == null)
 				instance.added_tags = new List<string>();
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while (stream.Position < length)
 			{

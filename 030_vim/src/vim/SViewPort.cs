@@ -315,7 +315,7 @@ namespace vim
                 instance.links = new List<SheetLink>();
             // Same loop as the length-prefixed form, but the caller supplies the length, and
             // Position must be valid on this stream.
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while (true)
             {
                 if (stream.Position < limit)

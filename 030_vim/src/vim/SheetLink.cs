@@ -188,7 +188,7 @@ namespace vim {
       instance.discipline = SSheet.SheetDiscipline.None;
       // The limit is absolute, so the stream must support Position and must not be advanced by
       // anyone else during the loop.
-      long limit = stream.Position + (long)length;
+      long limit = stream.Position + length;
       while (true) {
         if (stream.Position < limit) {
           int b = stream.ReadByte();

@@ -105,7 +105,7 @@ namespace vim
 			instance.symbol = vim.SheetLink4.SymbolType.Callout;
 			// Symbol is reset before the prefix is read. A message of length zero therefore still
 			// produces Callout, no lines, and null strings.
-			long limit = (long)ProtocolParser.ReadUInt32(stream) + stream.Position;
+			long limit = ProtocolParser.ReadUInt32(stream) + stream.Position;
 			while (stream.Position < limit)
 			{
 				int keyByte = stream.ReadByte();
@@ -143,7 +143,7 @@ namespace vim
 			if (instance.lines == null)
 				instance.lines = new List<vim.Line2>();
 			instance.symbol = vim.SheetLink4.SymbolType.Callout;
-			long limit = (long)stream.Position + (long)length;
+			long limit = stream.Position + length;
 			while (stream.Position < limit)
 			{
 				int keyByte = stream.ReadByte();

@@ -96,7 +96,7 @@ namespace vim {
       var reader = new BinaryReader(stream);
       // The length prefix counts the bytes after the prefix itself, so the limit is taken once the
       // varint has been read.
-      long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
+      long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
       while(true)
       {
         if (stream.Position >= limit)

@@ -171,7 +171,7 @@ namespace vim
             // The prefix is a byte count, not a field count; adding the current position turns it
             // into an absolute end position. Example: prefix 6 read so Position is 10 gives an end
             // of 16.
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             // This relies on stream.Position, so the stream must support seeking or at least
             // report its position.
             length += stream.Position;

@@ -130,7 +130,7 @@ namespace vim
         {
             instance.format = TextureDef.ImageFormat.UNKNOWN;
             // The end offset is the prefix value plus the position just after the prefix.
-            long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while (true)
             {

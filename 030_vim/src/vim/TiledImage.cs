@@ -145,7 +145,7 @@ namespace vim
 				instance.mip = new List<Mip>();
 			// The length prefix counts bytes after itself, so the end is taken from the position
 			// after reading it. The stream must be seekable, or at least report its Position.
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			length += stream.Position;
 			while(stream.Position < length)
 			{
@@ -363,7 +363,7 @@ namespace vim
 			{
 				if(instance.tileId == null)
 					instance.tileId = new List<string>();
-				long length = (long)ProtocolParser.ReadUInt32(stream);
+				long length = ProtocolParser.ReadUInt32(stream);
 				length += stream.Position;
 				while(stream.Position < length)
 				{
@@ -528,7 +528,7 @@ namespace vim
 			{
 				if(instance.row == null)
 					instance.row = new List<Row>();
-				long length = (long)ProtocolParser.ReadUInt32(stream);
+				long length = ProtocolParser.ReadUInt32(stream);
 				length += stream.Position;
 				while(stream.Position < length)
 				{

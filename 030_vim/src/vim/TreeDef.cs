@@ -100,7 +100,7 @@ namespace vim
             instance.format = TreeDef.Format.QUANTIZED_BVH;
             // The prefix counts bytes after itself. For example, a prefix of 5 read with Position
             // then at 20 gives an end of 25.
-            long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while (true)
             {

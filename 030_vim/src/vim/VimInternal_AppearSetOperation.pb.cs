@@ -139,7 +139,7 @@ namespace vim
 				instance.out_sets = new List<AppearSet>();
 			if(instance.out_orders == null)
 				instance.out_orders = new List<AppearSetOrder.Item>();
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			// Example: with Position 10 and length 5, fields are read until Position reaches 15.
 			long limit = stream.Position + length;
 			while (true)

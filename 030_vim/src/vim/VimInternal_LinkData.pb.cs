@@ -96,7 +96,7 @@ namespace vim
 		/// </summary>
 		public static LinkData DeserializeLengthDelimited(System.IO.Stream stream, LinkData instance)
 		{
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			long limit = stream.Position + length;
 			while (true)
 			{

@@ -110,7 +110,7 @@ namespace vim
 		/// </summary>
 		public static LinkState DeserializeLengthDelimited(System.IO.Stream stream, LinkState instance)
 		{
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			long limit = stream.Position + length;
 			while (true)
 			{

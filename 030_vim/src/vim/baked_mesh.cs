@@ -118,7 +118,7 @@ namespace vim
         {
             // Converted to an absolute end offset in the stream; reading stops exactly there so
             // the parent message can continue after this element.
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             length += stream.Position;
             while (true)
             {
@@ -355,7 +355,7 @@ namespace vim
 
             // Prefix read as a 32-bit varint, so one level record cannot declare more than
             // uint.MaxValue bytes.
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             length += stream.Position;
             while (true)
             {
@@ -600,7 +600,7 @@ namespace vim
 
             // Absolute end offset, as in the other prefixed readers; nested levels must finish at
             // or before it, or the check below throws.
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             length += stream.Position;
             while (true)
             {

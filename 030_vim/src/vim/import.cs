@@ -198,7 +198,7 @@ namespace vim {
           instance.node_role = NodeRole.Unknown;
           // The limit is absolute. For example, a length of 40 at position 100 gives a limit of
           // 140. The stream must support Position.
-          long limit = (long) SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
+          long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
           while (stream.Position < limit)
           {
             int keyByte = stream.ReadByte();
@@ -260,7 +260,7 @@ namespace vim {
         {
           instance.share = ShareEnum.Personal;
           instance.node_role = NodeRole.Unknown;
-          long limit = stream.Position + (long) length;
+          long limit = stream.Position + length;
           while (stream.Position < limit)
           {
             int keyByte = stream.ReadByte();
@@ -887,7 +887,7 @@ namespace vim {
                 instance.Sets = new List<MarkerSearchSet>();
             // The limit is absolute, from the varint length plus the current position. The stream
             // must support Position.
-            long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
+            long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream) + stream.Position;
             while (stream.Position < limit) {
                 int keyByte = stream.ReadByte();
                 if (keyByte == -1)
@@ -928,7 +928,7 @@ namespace vim {
         public static MarkerSearchSetFile DeserializeLength(System.IO.Stream stream, int length, MarkerSearchSetFile instance) {
             if (instance.Sets == null)
                 instance.Sets = new List<MarkerSearchSet>();
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while (stream.Position < limit) {
                 int keyByte = stream.ReadByte();
                 if (keyByte == -1)

@@ -143,7 +143,7 @@ namespace vim
 				instance.Items = new List<LinkPresetOrder.Item>();
 			// Same bound as the length-delimited reader, but the caller supplies the length
 			// instead of reading it from the stream.
-			long limit = stream.Position + (long)length;
+			long limit = stream.Position + length;
 			while (true)
 			{
 				long remain = limit - stream.Position;
@@ -341,7 +341,7 @@ namespace vim
 
 			public static LinkPresetOrder.Item DeserializeLength(Stream stream, int length, LinkPresetOrder.Item instance)
 			{
-				long limit = stream.Position + (long)length;
+				long limit = stream.Position + length;
 				while (true)
 				{
 					long remain = limit - stream.Position;

@@ -194,7 +194,7 @@ namespace vim
 			if (instance.out_orders == null)
 				instance.out_orders = new List<LinkPresetOrder.Item>();
 			// The caller's length counts from the current stream position.
-			long limit = stream.Position + (long)length;
+			long limit = stream.Position + length;
 			while (true)
 			{
 				long remain = limit - stream.Position;

@@ -169,7 +169,7 @@ namespace vim
 				instance.Presets = new List<LinkPreset>();
 			// The length counts from the current position. Reading past it throws, and hitting the
 			// end of the stream before it throws.
-			long limit = stream.Position + (long)length;
+			long limit = stream.Position + length;
 			while (true)
 			{
 				long remain = limit - stream.Position;

@@ -85,7 +85,7 @@ namespace Evvirel.Clashes
 		{
 			// The absolute end offset is the prefix value plus the position after the prefix.
 			// Reading stops there, and an overrun throws below.
-			long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			limit += stream.Position;
 			while (stream.Position < limit)
 			{
@@ -260,7 +260,7 @@ public static byte[] SerializeToBytes(SCenter instance)
 
 		public static SCenter DeserializeLengthDelimited(Stream stream, ref SCenter instance)
 		{
-			long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			limit += stream.Position;
 			while (stream.Position < limit)
 			{

@@ -334,7 +334,7 @@ namespace Evvirel.Clashes
 			// The varint prefix gives the byte count of this message, and it is turned into an
 			// absolute end position. Field 16 with the message = 0x0A would produce a prefix of
 			// 10, so reading starts at Position p and ends at p + 10.
-			long length = (long)ProtocolParser.ReadUInt32(stream);
+			long length = ProtocolParser.ReadUInt32(stream);
 			// This relies on stream.Position, so the stream must be seekable or at least report
 			// its position.
 			length += stream.Position;

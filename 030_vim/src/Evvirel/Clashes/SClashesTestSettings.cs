@@ -165,7 +165,7 @@ namespace Evvirel.Clashes
             // The length prefix counts the bytes that follow it. Position after the prefix plus
             // that length is the absolute end of this message. For example, a prefix of 12 read so
             // that Position becomes 40 gives pos = 52.
-            long pos = (long)ProtocolParser.ReadUInt32(stream);
+            long pos = ProtocolParser.ReadUInt32(stream);
             pos += stream.Position;
             while (true)
             {
@@ -466,7 +466,7 @@ namespace Evvirel.Clashes
                 instance.IgnoreRules = new List<Evvirel.Clashes.SClashTestIgnoreRule>();
             // Same bounded read as in SClashTestIgnoreRule: the prefix plus Position after it
             // gives the absolute end, and reading stops exactly there or fails.
-            long pos = (long)ProtocolParser.ReadUInt32(stream);
+            long pos = ProtocolParser.ReadUInt32(stream);
             pos += stream.Position;
             while (true)
             {

@@ -172,7 +172,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -186,7 +186,7 @@ namespace Evvirel.Clashes {
             var binaryReader = new System.IO.BinaryReader(stream);
             // The length prefix is a varint that counts the message bytes which follow it.
             // Stream.Position is used here and in the loop, so the stream must be seekable.
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             long position = stream.Position + length;
             // A field that runs past the declared end is only found after it has been read. By
             // then it has already consumed bytes that belong to the enclosing message, and the
@@ -221,7 +221,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -238,7 +238,7 @@ namespace Evvirel.Clashes {
             // Same as the length-delimited read, but the caller supplies the length instead of a
             // prefix read from the stream. A length of 0 or less reads nothing and returns the
             // instance unchanged.
-            long position = stream.Position + (long)length;
+            long position = stream.Position + length;
             while (stream.Position < position)
             {
                 int keyByte = stream.ReadByte();
@@ -267,7 +267,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -421,7 +421,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -432,7 +432,7 @@ namespace Evvirel.Clashes {
         
         public static SClashesTestResult DeserializeLengthDelimited(System.IO.Stream stream, ref SClashesTestResult instance)
         {
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             long position = stream.Position + length;
             while (stream.Position < position)
             {
@@ -453,7 +453,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -466,7 +466,7 @@ namespace Evvirel.Clashes {
         
         public static SClashesTestResult DeserializeLength(System.IO.Stream stream, int length, ref SClashesTestResult instance)
         {
-            long position = stream.Position + (long)length;
+            long position = stream.Position + length;
             while (stream.Position < position)
             {
                 int keyByte = stream.ReadByte();
@@ -486,7 +486,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -630,7 +630,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -641,7 +641,7 @@ namespace Evvirel.Clashes {
         
         public static SBoxD DeserializeLengthDelimited(System.IO.Stream stream, ref SBoxD instance)
         {
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             long position = stream.Position + length;
             while (stream.Position < position)
             {
@@ -665,7 +665,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -678,7 +678,7 @@ namespace Evvirel.Clashes {
         
         public static SBoxD DeserializeLength(System.IO.Stream stream, int length, ref SBoxD instance)
         {
-            long position = stream.Position + (long)length;
+            long position = stream.Position + length;
             while (stream.Position < position)
             {
                 int keyByte = stream.ReadByte();
@@ -701,7 +701,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -840,7 +840,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -851,7 +851,7 @@ namespace Evvirel.Clashes {
         
         public static SBox DeserializeLengthDelimited(System.IO.Stream stream, SBox instance)
         {
-            long length = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+            long length = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
             long position = stream.Position + length;
             while (stream.Position < position)
             {
@@ -869,7 +869,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -882,7 +882,7 @@ namespace Evvirel.Clashes {
         
         public static SBox DeserializeLength(System.IO.Stream stream, int length, SBox instance)
         {
-            long position = stream.Position + (long)length;
+            long position = stream.Position + length;
             while (stream.Position < position)
             {
                 int keyByte = stream.ReadByte();
@@ -899,7 +899,7 @@ namespace Evvirel.Clashes {
                     default:
                         SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
-                        if ((int)field == 0)
+                        if (field == 0)
                             throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
                         continue;

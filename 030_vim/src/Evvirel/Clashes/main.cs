@@ -110,7 +110,7 @@ namespace Evvirel.Clashes
 			// The limit is absolute: the length prefix plus the position after the prefix. A
 			// prefix of 5 read at position 1 stops reading at position 7. This needs a seekable
 			// stream that reports Position.
-			long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			limit += stream.Position;
 			while (stream.Position < limit)
 			{
@@ -310,7 +310,7 @@ public static byte[] SerializeToBytes(StartArgs instance)
 				instance.Groups = new List<SGroupWrapper>();
 			if (instance.Clashes == null)
 				instance.Clashes = new List<SClashWrapper>();
-			long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			limit += stream.Position;
 			while (stream.Position < limit)
 			{
@@ -548,7 +548,7 @@ public static byte[] SerializeToBytes(AppendDataToExportArgs instance)
 		public static ExportProtocolResponse DeserializeLengthDelimited(System.IO.Stream stream, ExportProtocolResponse instance)
 		{
 			instance.Status = ExportProtocolStatus.Error;
-			long limit = (long)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			limit += stream.Position;
 			while (stream.Position < limit)
 			{

@@ -123,7 +123,7 @@ namespace vim.Switchback
 		instance.Type = CameraTransform5.CameraType.Perspective;
 		// The varint length prefix is relative to the position after it, so adding Position gives
 		// the absolute end of this message.
-		long limit = (long)ProtocolParser.ReadUInt32(stream);
+		long limit = ProtocolParser.ReadUInt32(stream);
 		limit += stream.Position;
 		while(stream.Position < limit)
 		{

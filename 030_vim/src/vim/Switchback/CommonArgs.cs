@@ -87,7 +87,7 @@ namespace vim.Switchback
 		instance.Version = MarkerVersion.Old;
 		// The varint length counts from after the prefix; adding Position turns it into an
 		// absolute end offset.
-		long limit = (long)ProtocolParser.ReadUInt32(stream);
+		long limit = ProtocolParser.ReadUInt32(stream);
 		limit += stream.Position;
 		while(stream.Position < limit)
 		{

@@ -100,7 +100,7 @@ namespace vim.Switchback
 		instance.VisualOperation = VisualOperation.Pass;
 		// The prefix covers only the bytes after itself, so Position is added to get the absolute
 		// limit.
-		long limit = (long)ProtocolParser.ReadUInt32(stream);
+		long limit = ProtocolParser.ReadUInt32(stream);
 		limit += stream.Position;
 		while(stream.Position < limit)
 		{
