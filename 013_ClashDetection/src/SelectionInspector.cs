@@ -319,9 +319,8 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         Statistics.AddStat(vim.StatActionType.SelectionInspector_FocusOnElement, null);
     }
     private bool IsEntityFocused(ralveto.Project.Props5.EntityID entity) {
-        bool flag = ! this.focusedElement.HasValue;
         bool result;
-        if (flag) {
+        if (! this.focusedElement.HasValue) {
             result = false;
         } else {
             ralveto.Project.Props5.EntityID value = this.focusedElement.Value.Entity;
@@ -331,8 +330,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     }
     private void SwitchbackForPostSelected() {
         List<ralveto.Project.Props5.EntityID> list = new List<ralveto.Project.Props5.EntityID>();
-        bool flag = SelectionInspector.treeModel != null;
-        if (flag) {
+        if (SelectionInspector.treeModel != null) {
             SelectionInspector.treeModel.GetAllPostSelected(list);
             SwitchbackHelper.SwitchbackCurrentViewOrMessage(list, vim.StatActionType.SelectionInspector_Switchback);
         }
@@ -1024,9 +1022,8 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// hides otherwise.
     /// </summary>
     public void Drag(Vector2 mouseFrom, Vector2 delta) {
-        bool flag = this.IsConsume(mouseFrom) && this.IsConsumedByScrollsArea(mouseFrom);
         SelInspector.DragResult result = new SelInspector.DragResult(SelInspector.HoverTarget.NONE, 0f);
-        if (flag) {
+        if (this.IsConsume(mouseFrom) && this.IsConsumedByScrollsArea(mouseFrom)) {
             result = this.viewer.ColumnBuilder.ConsumeDrag(mouseFrom, delta);
         }
         if (result.TargetElement == SelInspector.HoverTarget.BODY) {
@@ -1068,8 +1065,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     private void EndDragHandler() {
         Vector3 mousePosition = Input.mousePosition;
         mousePosition = aux.UnityHelpers.AdoptScreenToUI(mousePosition);
-        bool flag = this.IsConsume(mousePosition) && this.IsConsumedByScrollsArea(mousePosition);
-        if (flag) {
+        if (this.IsConsume(mousePosition) && this.IsConsumedByScrollsArea(mousePosition)) {
             this.viewer.ColumnBuilder.ConsumeDrop(mousePosition);
         }
         this.viewer.DraggedGhost.gameObject.SetActive(false);
@@ -1163,9 +1159,8 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
         }
         public float GetWidth(ralveto.db.AttribBase attrib) {
             long hash = attrib.Hash;
-            bool flag = this.dict.ContainsKey(hash);
             float result;
-            if (flag) {
+            if (this.dict.ContainsKey(hash)) {
                 result = this.dict[hash];
             } else {
                 result = this.defaultWidth;
