@@ -127,18 +127,18 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
     /// top offset becomes 300 - (200 - 20) = 120.
     /// </summary>
     private void Selection_OnScrollToElementRequested(int index) {
-        float num = (float)index * HelperV5.UIElementHeight;
+        float topOffset = (float)index * HelperV5.UIElementHeight;
         float contentTopOffset = viewer.LinkedScrolls.GetContentTopOffset();
         // The 1 pixel taken off the bottom edge means a row starting exactly on the last visible
         // pixel still counts as out of view.
-        float num2 = viewer.LinkedScrolls.GetContentTopOffset() + viewer.LinkedScrolls.mainScroll.viewport.rect.height - 1f;
-        if (contentTopOffset >= num) {
-            RestoreScrollPos(num);
+        float viewBottom = viewer.LinkedScrolls.GetContentTopOffset() + viewer.LinkedScrolls.mainScroll.viewport.rect.height - 1f;
+        if (contentTopOffset >= topOffset) {
+            RestoreScrollPos(topOffset);
             return;
         }
-        if (num2 <= num) {
-            num -= viewer.LinkedScrolls.mainScroll.viewport.rect.height - HelperV5.UIElementHeight;
-            RestoreScrollPos(num);
+        if (viewBottom <= topOffset) {
+            topOffset -= viewer.LinkedScrolls.mainScroll.viewport.rect.height - HelperV5.UIElementHeight;
+            RestoreScrollPos(topOffset);
         }
     }
     public void RestoreScrollPos(float scrollPos) {
@@ -584,12 +584,12 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
             c.Release();
         });
         this.columns.Clear();
-        int num = 0;
+        int columnIndex = 0;
         foreach (vim.FavoriteAttrib.Attrib attrib in preset.attribs) {
             // The first preset attribute always uses the fixed main column; each later one spawns
             // a new header under additionalHeadersParent.
-            this.columns.Add(SpawnColumn(attrib.Get(), (num == 0) ? this.viewer.ColumnBuilder.mainColumn : this.viewer.ColumnBuilder.pfColumn.Spawn(this.viewer.ColumnBuilder.additionalHeadersParent)));
-            num++;
+            this.columns.Add(SpawnColumn(attrib.Get(), (columnIndex == 0) ? this.viewer.ColumnBuilder.mainColumn : this.viewer.ColumnBuilder.pfColumn.Spawn(this.viewer.ColumnBuilder.additionalHeadersParent)));
+            columnIndex++;
         }
         hasEvvirelNameAsColumn = HasEvvirelNameAsColumn();
         orderBuilder.RebuildOrder(preset, columns);
@@ -1206,13 +1206,13 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
             public SaveData(ColumnsWidthDict widthDict) {
                 this.keys = new long[widthDict.dict.Count];
                 this.values = new int[widthDict.dict.Count];
-                int num = 0;
+                int entryIndex = 0;
                 foreach (KeyValuePair<long, float> keyValuePair in widthDict.dict) {
-                    this.keys[num] = keyValuePair.Key;
+                    this.keys[entryIndex] = keyValuePair.Key;
                     // Widths are rounded to whole pixels on save, so a width of 123.6 is stored as
                     // 124 and comes back as 124f after Load.
-                    this.values[num] = Mathf.RoundToInt(keyValuePair.Value);
-                    num++;
+                    this.values[entryIndex] = Mathf.RoundToInt(keyValuePair.Value);
+                    entryIndex++;
                 }
             }
             public long[] keys;
