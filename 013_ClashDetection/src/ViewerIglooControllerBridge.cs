@@ -1,4 +1,4 @@
-// New in the build: written from its callers (IglooSettingController, SettingsService.ResetIgloo, parameters2, Panels3D, InputSystem, MouseLookAdvanced, AdvancedCamera, CameraOptimizer, ScreenBaker, Scene, ProjectOpener, Markers2, SceneStamps, SceneBuilder_Render).
+// New in the build: written from its callers (IglooSettingController, SettingsService.ResetIgloo, parameters.cs, Panels3D, InputSystem, MouseLookAdvanced, AdvancedCamera, CameraOptimizer, ScreenBaker, Scene, ProjectOpener, Markers2, SceneStamps, SceneBuilder_Render).
 using System;
 using UnityEngine;
 
