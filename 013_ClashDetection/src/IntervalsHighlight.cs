@@ -77,7 +77,7 @@ public class IntervalsHighlight : MonoBehaviour
 	public void AddElement(float elemY, float elemHeight)
 	{
 		CalculatePixelInterval(elemY, elemHeight, out var start, out var end);
-		bool flag = false;
+		bool extended = false;
 		// An element starting inside the open interval extends it instead of opening a new one.
 		if (currentInterval != null && currentInterval.start <= start && currentInterval.end >= start)
 		{
@@ -86,9 +86,9 @@ public class IntervalsHighlight : MonoBehaviour
 				currentInterval.end = end;
 			}
 			currentInterval.elementsCount++;
-			flag = true;
+			extended = true;
 		}
-		if (!flag)
+		if (!extended)
 		{
 			if (currentInterval != null)
 			{
@@ -115,12 +115,12 @@ public class IntervalsHighlight : MonoBehaviour
 	{
 		if (interval != null)
 		{
-			int num = interval.end - interval.start;
+			int height = interval.end - interval.start;
 			// Caps the marker at 3 px per merged element; two rows spanning 20 px give 6 px.
-			num = Mathf.Min(num, interval.elementsCount * minIntervalSize);
+			height = Mathf.Min(height, interval.elementsCount * minIntervalSize);
 			RectTransform rectTransform = intervalPrefab.Spawn(container);
 			rectTransform.anchoredPosition = new Vector2(0f, -interval.start);
-			rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num);
+			rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
 			currentIntervals.Add(rectTransform);
 		}
 	}
@@ -133,9 +133,9 @@ public class IntervalsHighlight : MonoBehaviour
 		// Shifts the interval up so it ends at the container bottom instead of overflowing it.
 		if (end > scrollSize)
 		{
-			int num = end - scrollSize;
-			end -= num;
-			start -= num;
+			int overflow = end - scrollSize;
+			end -= overflow;
+			start -= overflow;
 		}
 	}
 }
