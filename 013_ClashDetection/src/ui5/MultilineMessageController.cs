@@ -83,8 +83,8 @@ namespace ui5
 				return;
 			}
 			// Two or more entries keep the panel shown even if the first text is empty.
-			bool flag = this._messages.Count > 1 || !string.IsNullOrEmpty(this.Message);
-			base.gameObject.SetActive(flag);
+			bool isShown = this._messages.Count > 1 || !string.IsNullOrEmpty(this.Message);
+			base.gameObject.SetActive(isShown);
 		}
 		public bool IsScrolledToBottom
 		{
@@ -106,10 +106,10 @@ namespace ui5
 		{
 			if (base.IsVisible)
 			{
-				bool flag = this._messages.Count == 1;
-				this.singleMessageGroup.SetActive(flag);
-				this.multiMessagesGroup.SetActive(!flag);
-				if (flag)
+				bool isSingle = this._messages.Count == 1;
+				this.singleMessageGroup.SetActive(isSingle);
+				this.multiMessagesGroup.SetActive(!isSingle);
+				if (isSingle)
 				{
 					base.Refresh();
 				}
@@ -140,10 +140,10 @@ namespace ui5
 					{
 						this.Recycle(this.messagesViews[j]);
 					}
-					int num = this.messagesViews.Count - v;
-					if (num > 0)
+					int extraViews = this.messagesViews.Count - v;
+					if (extraViews > 0)
 					{
-						this.messagesViews.RemoveRange(v, num);
+						this.messagesViews.RemoveRange(v, extraViews);
 					}
 					while (i < this._messages.Count)
 					{
