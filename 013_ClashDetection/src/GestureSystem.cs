@@ -233,8 +233,8 @@ public class GestureSystem : MonoBehaviour
 		}
 		// Dragging pauses on any frame where the touch count changes, so adding or lifting a
 		// finger does not make the centroid jump and read as a drag.
-		bool flag = lastTouchCount == Input.touchCount;
-		if (mouseIsDown && Input.GetMouseButton(0) && flag)
+		bool sameTouchCount = lastTouchCount == Input.touchCount;
+		if (mouseIsDown && Input.GetMouseButton(0) && sameTouchCount)
 		{
 			bool a = drag;
 			if (!drag && (vector - lastMouseDownPos).sqrMagnitude > sqrDragThreshold)
