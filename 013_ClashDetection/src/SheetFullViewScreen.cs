@@ -608,9 +608,9 @@ public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest
         if (currentSheetView != null)
         {
             Vector2 sheetExtents = currentSheetView.SheetExtents;
-            float num = sheetExtents.x / sheetExtents.y;
-            result.yMin *= num;
-            result.yMax *= num;
+            float aspectRatio = sheetExtents.x / sheetExtents.y;
+            result.yMin *= aspectRatio;
+            result.yMax *= aspectRatio;
         }
         return result;
     }
@@ -641,14 +641,14 @@ public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest
 			// A fade started earlier is stopped before the new target is chosen, so two coroutines
 			// never fight over the opacity.
 			StopTransparencyAnimation();
-			float num = AplhaToOpacity(settings.OtherMarkupsTransparency);
+			float opacity = AplhaToOpacity(settings.OtherMarkupsTransparency);
 			if (animateTransparent)
 			{
-				animationCoroutine = StartCoroutine(AnimateMarkupsOpacity(0f, num));
+				animationCoroutine = StartCoroutine(AnimateMarkupsOpacity(0f, opacity));
 			}
 			else
 			{
-				markupsTransparentView5.SetMarkupsOpacity(num);
+				markupsTransparentView5.SetMarkupsOpacity(opacity);
 			}
 			markupsTransparentView5.Show(list2, vectorTexureView, documentRect);
 			markupsTransparentView5.Visible = true;
@@ -689,10 +689,10 @@ public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest
 	public void ToggleViewports(bool visibleInCurrentMode)
 	{
 		var instance = LoadedProject.Instance;
-		bool flag = LoadedProject.HasScene();
+		bool hasScene = LoadedProject.HasScene();
 		// Viewport overlays need a loaded scene, so the flag is forced off without one whatever
 		// the mode asks for.
-		overlayButtons.Visible = visibleInCurrentMode && flag;
+		overlayButtons.Visible = visibleInCurrentMode && hasScene;
 		if (overlayButtons.Visible && currentSheetView != null)
 		{
 			overlayButtons.SetImageRect(currentSheetView.GetDocumentRect());
@@ -808,11 +808,11 @@ public class SheetFullViewScreen : ui.common.Screen, ISheetViewTest
 			}
 		}
 		Rect currentViewUV = sheetView.GetCurrentViewUV();
-		float num = 0.6f;
+		float shrinkFactor = 0.6f;
 		// The default new viewport is the current view shrunk to 60% and centered. For example, a
 		// view at (0,0) of size (1,1) becomes (0.2,0.2) with size (0.6,0.6).
-		currentViewUV.position += 0.5f * (1f - num) * currentViewUV.size;
-		currentViewUV.size *= num;
+		currentViewUV.position += 0.5f * (1f - shrinkFactor) * currentViewUV.size;
+		currentViewUV.size *= shrinkFactor;
 		createSheetPortManager.Show(delegate(Rect rect)
 		{
 			CreateSheetPortManager_OnDone(rect, sheetSize);
