@@ -74,11 +74,11 @@ public sealed class DynamicComboBox : MonoBehaviour
 	{
 		// With zero or one model there is nothing to choose, so the button goes passive and the
 		// list stays closed even if IsExpanded is true.
-		bool flag = (this.Models.Value?.Count ?? 0) > 1;
-		this.expandElement.Passive = !flag;
+		bool hasChoice = (this.Models.Value?.Count ?? 0) > 1;
+		this.expandElement.Passive = !hasChoice;
 		ToggleButton expandButton = this.expandElement;
 		int currentState;
-		if (!flag || !this.IsExpanded)
+		if (!hasChoice || !this.IsExpanded)
 		{
 			currentState = 0;
 		}
@@ -87,7 +87,7 @@ public sealed class DynamicComboBox : MonoBehaviour
 			currentState = 1;
 		}
 		expandButton.CurrentState = currentState;
-		this.itemsGroupElement.Holder.setEnabled(flag && this.IsExpanded);
+		this.itemsGroupElement.Holder.setEnabled(hasChoice && this.IsExpanded);
 		string text = this.itemsGroupElement.SelectedItem?.Title ?? string.Empty;
 		this.expandElement.Title = text;
 		this.UpdateLayout();
@@ -114,10 +114,10 @@ public sealed class DynamicComboBox : MonoBehaviour
 	private Vector2 EstimateDropDownSize(NamedRadioGroup group)
 	{
 		float x = group.Holder.rect.width;
-		float num = group.EstimateHeight();
-		num += (float)this.searchPanelHeight;
-		num += (float)this.bottomGap;
-		return new Vector2(x, num);
+		float height = group.EstimateHeight();
+		height += (float)this.searchPanelHeight;
+		height += (float)this.bottomGap;
+		return new Vector2(x, height);
 	}
 
 	/// <summary>
