@@ -101,17 +101,17 @@ namespace cde.maingallery
 		/// </summary>
 		public bool GetNextLoadedElement(Element targetElement, out Element nextElement)
 		{
-			bool flag = false;
+			bool targetFound = false;
 			foreach (Element loadedElement in loadedElements)
 			{
-				if (flag)
+				if (targetFound)
 				{
 					nextElement = loadedElement;
 					return true;
 				}
 				if (loadedElement.IsSame(targetElement))
 				{
-					flag = true;
+					targetFound = true;
 				}
 			}
 			nextElement = null;

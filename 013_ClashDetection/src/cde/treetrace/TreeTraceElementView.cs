@@ -172,8 +172,8 @@ namespace cde.treetrace
             TextGenerator textGenerator = new TextGenerator();
             TextGenerationSettings generationSettings = this.label.GetGenerationSettings(this.label.rectTransform.rect.size);
             textGenerator.PopulateWithErrors(text, generationSettings, base.gameObject);
-            float num = textGenerator.GetPreferredWidth(text, generationSettings) / this.label.pixelsPerUnit;
-            return Mathf.Min(num, this.maxWidth);
+            float preferredWidth = textGenerator.GetPreferredWidth(text, generationSettings) / this.label.pixelsPerUnit;
+            return Mathf.Min(preferredWidth, this.maxWidth);
         }
 
         /// <summary>
@@ -185,10 +185,10 @@ namespace cde.treetrace
         {
             string text = element.Title ?? string.Empty;
             string value = string.Empty;
-            int num = text.LastIndexOf('.');
-            if (num >= 0 && text.Length > num + 1)
+            int dotIndex = text.LastIndexOf('.');
+            if (dotIndex >= 0 && text.Length > dotIndex + 1)
             {
-                value = text.Substring(num + 1);
+                value = text.Substring(dotIndex + 1);
             }
             FullFileColorData fullFileColorData = SerializedDataHolder.GetFullFileColorData(value, SerializedDataHolder.IconResolutions.icon48_x_48);
             this.ConfigIcon(TextureHelper.CreateSprite(fullFileColorData.icon), fullFileColorData.iconColor);
