@@ -8,7 +8,7 @@ using UnityEngine;
 public class IssueCluster
 {
 
-    public bool flag = false;
+    public bool pendingVisit = false;
 
     public IssueClusterInfo issueClusterInfo;
     Stamp2D stampPrefab;

@@ -152,13 +152,13 @@ public class IssueClustersView2D : MonoBehaviour
 
         // Several removed ids can share one cluster; the flag makes each cluster refresh only once
         // even if it appears in the list more than once.
-        changedClusters.ForEach(cl => cl.flag = true);
+        changedClusters.ForEach(cl => cl.pendingVisit = true);
         for (int i = 0; i < changedClusters.Count; i++)
         {
             IssueCluster cluster = changedClusters[i];
-            if (cluster.flag)
+            if (cluster.pendingVisit)
             {
-                cluster.flag = false;
+                cluster.pendingVisit = false;
                 ++deleted;
                 cluster.RefreshAppearance();
                 cluster.RefreshBubblePositionIfSingle(false);
@@ -360,14 +360,14 @@ public class IssueClustersView2D : MonoBehaviour
         int currentInstancesCount = 0;
         List<IssueCluster> changedClusters = id2cluster.Values.ToList();
         for (int i = 0; i < changedClusters.Count; i++)
-            changedClusters[i].flag = true;
+            changedClusters[i].pendingVisit = true;
 
         for (int i = 0; i < changedClusters.Count; i++)
         {
             IssueCluster cluster = changedClusters[i];
-            if (cluster.flag)
+            if (cluster.pendingVisit)
             {
-                cluster.flag = false;
+                cluster.pendingVisit = false;
                 if (cluster.IsSingle() == isSingleViewPrefab)
                     ++currentInstancesCount;
             }
