@@ -139,9 +139,9 @@ public class NotificationTip : MonoBehaviour, IToggleConsumer, IConsumer
 		GUIContent content = new GUIContent(text);
 		// The height is the wrapped label text height plus the label's top offset, a 9 px gap and
 		// the button row.
-		float num = notifLabel.Style.CalcHeight(content, notifLabel.getAbsoluteRectNonScaled().width);
-		num += notifLabel.positionAndSize.y + 9f + (float)btnsHeight;
-		container.setHeight(num);
+		float height = notifLabel.Style.CalcHeight(content, notifLabel.getAbsoluteRectNonScaled().width);
+		height += notifLabel.positionAndSize.y + 9f + (float)btnsHeight;
+		container.setHeight(height);
 	}
 
 	private void DontNotifyBtn_clickCallback()

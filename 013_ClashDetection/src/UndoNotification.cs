@@ -49,11 +49,11 @@ public class UndoNotification : MonoBehaviour
 	{
 		// The height follows the wrapped label text, so a longer localized message makes the panel
 		// taller.
-		float num = notifLabel.Style.CalcHeight(new GUIContent(notifLabel.LocalazedText), notifLabel.getAbsoluteRectNonScaled().width);
+		float height = notifLabel.Style.CalcHeight(new GUIContent(notifLabel.LocalazedText), notifLabel.getAbsoluteRectNonScaled().width);
 		// Adds the label's top offset, a 9 px gap and the button row; a 40 px label at y 10 gives
 		// 107.
-		num += notifLabel.positionAndSize.y + 9f + (float)btnsHeight;
-		container.setHeight(num);
+		height += notifLabel.positionAndSize.y + 9f + (float)btnsHeight;
+		container.setHeight(height);
 	}
 
 	private void DontNotifyBtn_clickCallback()

@@ -85,9 +85,9 @@ namespace ClashDetection
 			warningMessageCaption.text = message;
 			// Row grows from 32 to 60 so the warning text has room; layout reads both min and
 			// preferred height.
-			int num = (enabled ? WarningHeight : NormalHeight);
-			layoutElement.minHeight = num;
-			layoutElement.preferredHeight = num;
+			int rowHeight = (enabled ? WarningHeight : NormalHeight);
+			layoutElement.minHeight = rowHeight;
+			layoutElement.preferredHeight = rowHeight;
 		}
 
 		private void RefreshUnitCaption()

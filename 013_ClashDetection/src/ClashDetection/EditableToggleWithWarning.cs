@@ -87,9 +87,9 @@ namespace ClashDetection
 			warningMessageContent.SetActive(enabled);
 			warningMessageCaption.text = message;
 			// Same 32/60 sizing as the distance row, so the two row kinds line up.
-			int num = (enabled ? WarningHeight : NormalHeight);
-			layoutElement.minHeight = num;
-			layoutElement.preferredHeight = num;
+			int rowHeight = (enabled ? WarningHeight : NormalHeight);
+			layoutElement.minHeight = rowHeight;
+			layoutElement.preferredHeight = rowHeight;
 		}
 	}
 }

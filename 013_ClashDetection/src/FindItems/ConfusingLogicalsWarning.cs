@@ -15,8 +15,8 @@ namespace FindItems
 			{
 				// A missing key defaults to 1, so the warning is on until the user chooses to stop
 				// showing it.
-				int num = UnityEngine.PlayerPrefs.GetInt(PrefsKey, 1);
-				return num > 0;
+				int storedValue = UnityEngine.PlayerPrefs.GetInt(PrefsKey, 1);
+				return storedValue > 0;
 			}
 			private set
 			{

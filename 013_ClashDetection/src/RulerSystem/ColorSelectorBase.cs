@@ -21,10 +21,10 @@ namespace RulerSystem {
         public int ColorNum {
             get => _colorNum;
             set {
-                int num = Mathf.Clamp(value, 0, _availableColors.Count - 1);
-                if (num == _colorNum)
+                int colorNum = Mathf.Clamp(value, 0, _availableColors.Count - 1);
+                if (colorNum == _colorNum)
                     return;
-                _colorNum = num;
+                _colorNum = colorNum;
                 ColorChangeEvent?.Invoke(CurrentColor);
             }
         }
