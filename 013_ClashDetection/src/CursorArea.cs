@@ -56,14 +56,14 @@ public sealed class CursorArea : MonoBehaviour
 
 	private CursorArea.CursorStateEnum DetermineCursorState()
 	{
-		bool flag = !UIHelper.IsAnyElementFocusedOrHovered;
+		bool notOverUI = !UIHelper.IsAnyElementFocusedOrHovered;
 		// A press that began here stays Pressed even if the pointer moves over UI, until the
 		// button is released.
-		if ((Input.GetMouseButton(0) || Input.GetMouseButton(1)) && (flag || this.CursotState == CursorArea.CursorStateEnum.Pressed))
+		if ((Input.GetMouseButton(0) || Input.GetMouseButton(1)) && (notOverUI || this.CursotState == CursorArea.CursorStateEnum.Pressed))
 		{
 			return CursorArea.CursorStateEnum.Pressed;
 		}
-		if (flag)
+		if (notOverUI)
 		{
 			return CursorArea.CursorStateEnum.Over;
 		}
