@@ -111,15 +111,15 @@ public class GestureTargetHandler5 : MonoBehaviour, IGestureHandler
 			{
 				EventSystem.current.RaycastAll(pointerEventData, list);
 			}
-			bool flag = false;
+			bool hitsTarget = false;
 			if (list.Count > 0)
 			{
 				RaycastResult firstHit = list[0];
 				// Takes the gesture unless the topmost UI hit is one of the target containers, so
 				// input reaches handlers below only through those holes.
-				flag = runtimeTargetContainers.Exists((Graphic tcon) => tcon.gameObject == firstHit.gameObject);
+				hitsTarget = runtimeTargetContainers.Exists((Graphic tcon) => tcon.gameObject == firstHit.gameObject);
 			}
-			consume = !flag;
+			consume = !hitsTarget;
 		}
 		return consume;
 	}

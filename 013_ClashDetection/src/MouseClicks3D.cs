@@ -159,11 +159,11 @@ public class MouseClicks3D
 	private void CheckTeleportChange()
 	{
 		// The teleport cursor shows only while Alt is held in hover mode or during a left press.
-		bool flag = AnyAltPressed() && (currentMode == mouseHoverMode || currentMode == leftMouseDownMode);
-		if (lastIsTeleportation != flag)
+		bool isTeleportation = AnyAltPressed() && (currentMode == mouseHoverMode || currentMode == leftMouseDownMode);
+		if (lastIsTeleportation != isTeleportation)
 		{
-			lastIsTeleportation = flag;
-			if (flag)
+			lastIsTeleportation = isTeleportation;
+			if (isTeleportation)
 			{
 				this.OnTeleportCursorShow?.Invoke();
 			}

@@ -66,12 +66,12 @@ public class MultiGestureHandler : IGestureHandler
 	/// </summary>
 	bool IGestureHandler.DragStart(Vector2 mouseFrom, Vector2 delta)
 	{
-		int num = ConsumeGesture((IGestureHandler h) => h.DragStart(mouseFrom, delta));
-		if (num >= 0)
+		int handlerIndex = ConsumeGesture((IGestureHandler h) => h.DragStart(mouseFrom, delta));
+		if (handlerIndex >= 0)
 		{
 			// lastDragHandler is never cleared, so Drag and FinishDrag still reach it after the
 			// drag finishes.
-			lastDragHandler = handlers[num];
+			lastDragHandler = handlers[handlerIndex];
 			return true;
 		}
 		return false;
