@@ -78,24 +78,24 @@ public class HorisontalLayout : MonoBehaviour
 		}
 		// Example: width 400 with minimum 110 fits 3 elements of 133.3 each; a width under 110
 		// disables every element.
-		int num = Mathf.Min(Mathf.FloorToInt(this.holder.rect.width / this.minElementWidth), count);
-		float num2;
-		if (num > 0)
+		int visibleCount = Mathf.Min(Mathf.FloorToInt(this.holder.rect.width / this.minElementWidth), count);
+		float elementWidth;
+		if (visibleCount > 0)
 		{
-			num2 = this.holder.rect.width / (float)num;
+			elementWidth = this.holder.rect.width / (float)visibleCount;
 		}
 		else
 		{
-			num2 = 0f;
+			elementWidth = 0f;
 		}
 		for (int i = 0; i < list.Count; i++)
 		{
-			bool flag = i < num;
+			bool isVisible = i < visibleCount;
 			iGUIElement element = list[i].element;
-			element.enabled = flag;
-			if (flag)
+			element.enabled = isVisible;
+			if (isVisible)
 			{
-				element.positionAndSize.width = num2;
+				element.positionAndSize.width = elementWidth;
 			}
 		}
 		this.holder.refreshRect();
