@@ -2069,12 +2069,12 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
         {
             return;
         }
-        int num = docChanges.FindIndex((ralveto.Project.DocumentChange d) => d.doc.UUID == this.sheetDocument.UUID);
-        if (num < 0)
+        int changeIndex = docChanges.FindIndex((ralveto.Project.DocumentChange d) => d.doc.UUID == this.sheetDocument.UUID);
+        if (changeIndex < 0)
         {
             return;
         }
-        ralveto.Project.DocumentChange documentChange = docChanges[num];
+        ralveto.Project.DocumentChange documentChange = docChanges[changeIndex];
         // A content change reloads the sheet unless the mode handles it itself. A name change only
         // updates the title.
         if ((documentChange.fields & ralveto.Project.DocumentChange.Field.Body) == ralveto.Project.DocumentChange.Field.Body)
