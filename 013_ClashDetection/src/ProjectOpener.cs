@@ -408,7 +408,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		ralveto.Project instance = LoadedProject.Instance;
 		if (!loadFullCache && instance != null)
 		{
-			bool flag = false;
+			bool willLoad3d = false;
 			StartupMode startupMode = DetermineOpenScreen(instance, Singleton<SettingsService>.Instance.CurrentSettings.StartupMode, StartupSettings.AfterLoadingSceneMode);
 			// The after-loading override is used only once. It is reset before switching screens
 			// so the next open falls back to the user setting.
@@ -419,7 +419,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 				Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.SHEETS_GALLERY_SCREEN;
 				break;
 			case StartupMode.Mode3d:
-				flag = true;
+				willLoad3d = true;
 				Scene3DHelper.Load3d();
 				break;
 			default:
@@ -429,7 +429,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			if (AfterLoad != null)
 			{
 				// The second argument tells listeners whether the 3D scene was requested.
-				AfterLoad(instance, flag);
+				AfterLoad(instance, willLoad3d);
 			}
 		}
 		else if (process_convertPathToSharedLocationPath != null)
@@ -490,12 +490,12 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	private void OpenDefaultScreen()
 	{
 		MarkerComponent selectedIssue = Singleton<GUIMarkersList>.Instance.selectedIssue;
-		bool flag = Singleton<Markers2>.Instance.IsMarkersEnabledForView();
-		if ((selectedIssue != null) && flag)
+		bool markersEnabled = Singleton<Markers2>.Instance.IsMarkersEnabledForView();
+		if ((selectedIssue != null) && markersEnabled)
 		{
 			Markers2.OpenSelectedIssueMarkup();
 		}
-		else if (flag)
+		else if (markersEnabled)
 		{
 			Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.SCENE_SCREEN;
 		}
@@ -3017,10 +3017,10 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		}
 		else
 		{
-			int num = project.Prj4_QueryLastRevision(ProjectBranchType.viewer);
-			if (num != 0)
+			int lastRevision = project.Prj4_QueryLastRevision(ProjectBranchType.viewer);
+			if (lastRevision != 0)
 			{
-				project.Prj4_SelectRevisonById(num, true);
+				project.Prj4_SelectRevisonById(lastRevision, true);
 			}
 			else
 			{
