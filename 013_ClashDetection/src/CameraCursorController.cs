@@ -90,14 +90,14 @@ public sealed class CameraCursorController : MonoBehaviour
 		bool mouseButton = Input.GetMouseButton(0);
 		bool mouseButton2 = Input.GetMouseButton(1);
 		bool mouseButton3 = Input.GetMouseButton(2);
-		bool flag = mouseButton || mouseButton2 || mouseButton3;
+		bool anyButtonDown = mouseButton || mouseButton2 || mouseButton3;
 		// The drag flag stays set until all buttons are released.
-		if (!mouseDragStarted && flag && ((Vector2)Input.mousePosition - mouseDownPos).sqrMagnitude > mouseDragOffsetSqr)
+		if (!mouseDragStarted && anyButtonDown && ((Vector2)Input.mousePosition - mouseDownPos).sqrMagnitude > mouseDragOffsetSqr)
 		{
 			mouseDragStarted = true;
 			UpdateCursor();
 		}
-		if (!flag && mouseDragStarted)
+		if (!anyButtonDown && mouseDragStarted)
 		{
 			mouseDragStarted = false;
 			UpdateCursor();
@@ -245,16 +245,16 @@ public sealed class CameraCursorController : MonoBehaviour
 		if (!(realtimeSinceStartup < Scene.vimRoot.navigatePivot_timeStartAnimate) && !(realtimeSinceStartup > Scene.vimRoot.navigatePivot_timeStopAnimate))
 		{
 			// Scale runs from 1 to 0 over the animation window, so the marker shrinks away.
-			float num = 1f - (realtimeSinceStartup - Scene.vimRoot.navigatePivot_timeStartAnimate) / (Scene.vimRoot.navigatePivot_timeStopAnimate - Scene.vimRoot.navigatePivot_timeStartAnimate);
+			float scale = 1f - (realtimeSinceStartup - Scene.vimRoot.navigatePivot_timeStartAnimate) / (Scene.vimRoot.navigatePivot_timeStopAnimate - Scene.vimRoot.navigatePivot_timeStartAnimate);
 			Vector3 vector = aux.UnityHelpers.Camera3d.WorldToScreenPoint(Scene.vimRoot.navigatePivot);
 			// Points behind the camera are skipped.
 			if (!(vector.z <= 0f))
 			{
 				Vector2 vector2 = aux.UnityHelpers.AdoptCameraToScreen(vector);
-				float num2 = 16f * RetinaSupport.uiDPIScale;
+				float halfSize = 16f * RetinaSupport.uiDPIScale;
 				// GUI Y is top-down, so the screen Y is flipped; the marker is centered, 32 UI
 				// units wide at full size.
-				Graphics.DrawTexture(new Rect(vector2.x - num2 * num, (float)aux.UnityHelpers.NativeScreenHeight - vector2.y - num2 * num, num2 * 2f * num, num2 * 2f * num), texturePivot);
+				Graphics.DrawTexture(new Rect(vector2.x - halfSize * scale, (float)aux.UnityHelpers.NativeScreenHeight - vector2.y - halfSize * scale, halfSize * 2f * scale, halfSize * 2f * scale), texturePivot);
 			}
 		}
 	}
