@@ -1409,55 +1409,55 @@ namespace ClashDetection.ResultsPanel
     {
       if (this.clashes == null || this.clashes.Count <= 0)
         return;
-      bool flag1 = false;
+      bool pivotFound = false;
       IEnumerable<ClashBase> enumerationOfAllVisibleClashes = this.GetEnumerationOfAllVisibleClashes();
       // When the pivot is null, this flag is already true, so the first visible row is taken on
       // the first pass.
-      bool flag2 = this.pivot == null;
-      ClashBase clashBase1 = null;
-      ClashBase clashBase2 = null;
-      foreach (ClashBase clashBase3 in enumerationOfAllVisibleClashes)
+      bool takeNext = this.pivot == null;
+      ClashBase previous = null;
+      ClashBase newPivot = null;
+      foreach (ClashBase clash in enumerationOfAllVisibleClashes)
       {
-        if (flag2)
+        if (takeNext)
         {
-          clashBase2 = clashBase3;
+          newPivot = clash;
           break;
         }
-        if ((object) clashBase3 == (object) this.pivot)
+        if ((object) clash == (object) this.pivot)
         {
-          flag1 = true;
+          pivotFound = true;
           if (isDown)
           {
-            flag2 = true;
+            takeNext = true;
           }
           else
           {
-            clashBase2 = clashBase1;
+            newPivot = previous;
             break;
           }
         }
-        clashBase1 = clashBase3;
+        previous = clash;
       }
       // The pivot was found but has no neighbour in the chosen direction, because it is the first
       // or last row, so the selection stays on it.
-      if (flag1 && clashBase2 == null)
-        clashBase2 = this.pivot;
+      if (pivotFound && newPivot == null)
+        newPivot = this.pivot;
       // The pivot is set but is no longer visible, for example filtered or inside a collapsed
       // group, so the selection falls back to the first visible row.
-      if (!flag1 && clashBase2 == null)
+      if (!pivotFound && newPivot == null)
       {
-        foreach (ClashBase clashBase3 in enumerationOfAllVisibleClashes)
+        foreach (ClashBase clash in enumerationOfAllVisibleClashes)
         {
-          clashBase2 = clashBase3;
+          newPivot = clash;
           break;
         }
       }
-      if (clashBase2 == null)
+      if (newPivot == null)
         return;
       this.ClearSelection(false);
-      this.ToggleIsSelected(clashBase2, true, true);
-      this.pivot = clashBase2;
-      this.ScrollToClash(clashBase2, true);
+      this.ToggleIsSelected(newPivot, true, true);
+      this.pivot = newPivot;
+      this.ScrollToClash(newPivot, true);
     }
 
     public void Consume(IReusableData inputData)
