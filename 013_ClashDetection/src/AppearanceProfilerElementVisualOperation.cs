@@ -226,8 +226,8 @@ public class AppearanceProfilerElementVisualOperation : BaseView5
 	/// </summary>
 	private float GetPropertyConditionAvailableWidth(float totalAvailableWidth)
 	{
-		float num = propsConditionElement.FlexibleWidth / (propsConditionElement.FlexibleWidth + operationLayoutElement.flexibleWidth);
-		return Mathf.Round(totalAvailableWidth * num - arrowLayoutElement.preferredWidth);
+		float conditionShare = propsConditionElement.FlexibleWidth / (propsConditionElement.FlexibleWidth + operationLayoutElement.flexibleWidth);
+		return Mathf.Round(totalAvailableWidth * conditionShare - arrowLayoutElement.preferredWidth);
 	}
 
 	public void SetTitle(string str)

@@ -89,7 +89,7 @@ public class AppearanceProfilerFilterData
 	/// </summary>
 	public int BuildVisualOptionsList(List<DropdownOptions> options, Action<VisualOperationEnum> action, int startGroup = 0, bool includeHideUnhideTooltip = false)
 	{
-		int num = startGroup;
+		int groupIndex = startGroup;
 		foreach (OperationFilterData operation in operationsList)
 		{
 			if (!operation.CanAddToOptionsList)
@@ -105,13 +105,13 @@ public class AppearanceProfilerFilterData
 			options.Add(new DropdownOptions(name, null, null, delegate
 			{
 				action?.Invoke(operation.Operation);
-			}, num, true, "", toolTip));
+			}, groupIndex, true, "", toolTip));
 			if (DrawLineAfterOperation(operation.Operation))
 			{
-				num++;
+				groupIndex++;
 			}
 		}
-		return num;
+		return groupIndex;
 	}
 
 	private bool DrawLineAfterOperation(VisualOperationEnum op)

@@ -210,9 +210,9 @@ public class CameraArea
 	private static Rect GetUIRect(RectOffsetStruct margins)
 	{
 		RectInt rectInt = UIRect_BottomY0(margins);
-		float num = aux.UnityHelpers.ui3ScreenWidth;
-		float num2 = aux.UnityHelpers.ui3ScreenHeight;
+		float screenWidth = aux.UnityHelpers.ui3ScreenWidth;
+		float screenHeight = aux.UnityHelpers.ui3ScreenHeight;
 		// Normalized viewport, e.g. a left margin of 200 on a 1000 wide UI screen gives x 0.2.
-		return new Rect((float)rectInt.x / num, (float)rectInt.y / num2, (float)rectInt.width / num, (float)rectInt.height / num2);
+		return new Rect((float)rectInt.x / screenWidth, (float)rectInt.y / screenHeight, (float)rectInt.width / screenWidth, (float)rectInt.height / screenHeight);
 	}
 }

@@ -315,11 +315,11 @@ public class SectionBoxModel : MonoBehaviour
 
 	private (bool, bool) BackfaceFunc(int i)
 	{
-		bool flag = true;
+		bool colliderEnabled = true;
 		// A face is shown only when the camera is behind its plane, which means on the inner side
 		// given outward normals. This leaves the far faces visible for dragging. Colliders stay
 		// enabled on all faces.
-		return (!GetPlane(i).GetSide(mainCameraTransform.position), flag);
+		return (!GetPlane(i).GetSide(mainCameraTransform.position), colliderEnabled);
 	}
 
 	private void ActivateMove(MOVE_MODE mode, Vector3 boundsEdgePoint, bool enableBoxCollider, Func<int, (bool, bool)> planeVisibilityAndColliderFunction)

@@ -83,18 +83,18 @@ namespace SearchSetPickerComponent
 				});
 				return y;
 			}
-			float num = y;
+			float rowTop = y;
 			y += SearchSetPicker.ROW_HEIGHT;
 			width = data.Width;
 			// Rows are ROW_HEIGHT apart; a row is drawn only if its top lies strictly inside the
 			// padded window, e.g. offset 300, height 400, 150 padding gives 150 to 850.
-			if (minY < num && maxY > num)
+			if (minY < rowTop && maxY > rowTop)
 			{
 				if (!data.IsViewerExist)
 				{
 					data.Create();
 				}
-				data.SetPosition(num);
+				data.SetPosition(rowTop);
 			}
 			else if (data.IsViewerExist)
 			{
