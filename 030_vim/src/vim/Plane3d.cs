@@ -1,4 +1,4 @@
-// New in the build: written from its callers (Marker.4, UnitTransform and the exporters).
+// New in the build: written from its callers (Marker.PlaneAndCamera, UnitTransform and the exporters).
 namespace vim
 {
     /// <summary>
