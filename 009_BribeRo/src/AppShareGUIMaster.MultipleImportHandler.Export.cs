@@ -229,7 +229,7 @@ public partial class AppShareGUIMaster: AppMasterClient, IDirectImportSupporter,
             if (!execResult.IsOk)
             {
                 SLog.Write("Export error: {0}", execResult);
-                answer(App.ResultExt.Ok, null);
+                answer(new App.ResultExt(execResult), null);
                 return;
             }
 
