@@ -149,7 +149,7 @@ namespace BribeRo
                     try
                     {
                         var run_Res = await handler.Exec();
-                        if (run_Res.Status == ResultStatus.Ok)
+                        if (run_Res.Status != ResultStatus.Ok && run_Res.Status != ResultStatus.Cancel)
                         {
                             return new App.ResultExt(DorviLin.RPC.Result.Ok, new ResultInfo(Result.Failed, run_Res.Message), run_Res.Message);
                         }
