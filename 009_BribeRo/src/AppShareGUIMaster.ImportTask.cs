@@ -212,7 +212,7 @@ namespace BribeRo
                             {
                                 MainThreadActions.Add(() =>
                                 {
-                                    MsgArg arg = MsgArg.Deserialize(data);
+                                    MsgArg arg = data != null ? MsgArg.Deserialize(data) : null;
                                     // A missing reply or missing value decodes as 0.
                                     Result viewerCloseResult = (Result)(arg?.asInt?.val ?? 0);
                                     if (_viewer != null && viewerCloseResult != Result.Ok)
