@@ -23,6 +23,12 @@ public class ManualClippingPlane : MonoBehaviour
       return;
     }
 
+    // Switching the flag off turns the section clipping this plane set off again.
+    if (lastEnabled && !penabled)
+    {
+      SceneBuilder.Instance.DisableSectionClipping(false);
+    }
+
     lastEnabled = penabled;
 
 

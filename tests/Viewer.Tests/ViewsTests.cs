@@ -76,6 +76,39 @@ namespace Viewer.Tests
             Assert.Equal(new Plane(Vector3.up, -1.5f), builder.ClippingPlane);
         }
 
+        // A manual clipping plane over an opened project's scene, switched off at run time, takes its section cut away
+        // again.
+        [Fact]
+        public void ManualClippingPlaneSwitchedOffStopsClipping()
+        {
+            var file = ViewerProject.Create(viewer.Home, "clipped", processed: true);
+            var consolidated = config.StartupSettings.IsBinaryConsolidated;
+            var readOnly = LoadedProject.LoadedProjectIsReadOnly;
+            var go = new GameObject("ManualClippingPlane");
+            var plane = go.AddComponent<ManualClippingPlane>();
+            var enabled = typeof(ManualClippingPlane).GetField("penabled", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                StartedViewer.Open("clipped", file);
+                enabled.SetValue(plane, true);
+                StartedViewer.Frames(2);
+                Assert.True(SceneBuilder.Instance.Clipping && SceneBuilder.Instance.IsSectionClipping);
+                enabled.SetValue(plane, false);
+                StartedViewer.Frames(2);
+                Assert.False(SceneBuilder.Instance.IsSectionClipping);
+                Assert.False(SceneBuilder.Instance.Clipping);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(go);
+                SceneBuilder.Instance?.DisableClipping(true);
+                LoadedProject.Close(true);
+                LoadedProject.LoadedProjectIsReadOnly = readOnly;
+                config.StartupSettings.IsBinaryConsolidated = consolidated;
+                config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.None;
+            }
+        }
+
         // Views on an opened project, from the start: the 3D scene of the export core's project loaded, the navigation
         // mode chosen, two viewpoints saved from the bottom toolbar (DocumentHelper.CreateNewViewpoint through the
         // viewpoints tree's controller): a new viewpoint has no name and gets the default one, the second the default
