@@ -277,7 +277,7 @@ public sealed class Platform : MonoBehaviour
        || Application.platform == RuntimePlatform.OSXPlayer) ? HostApp.Runtime.Unity
                     : Application.platform == RuntimePlatform.Android ? HostApp.Runtime.Android 
                     : Application.platform == RuntimePlatform.IPhonePlayer ? HostApp.Runtime.IOS
-                    : Application.platform == RuntimePlatform.LinuxPlayer ?  HostApp.Runtime.WindowsARM
+                    : Application.platform == RuntimePlatform.LinuxPlayer ?  HostApp.Runtime.Linux
                     : HostApp.Runtime.Custom;
         HostApp.set(runtime, HostApp.Id.Viewer);
 

@@ -34,5 +34,15 @@ namespace Viewer.Tests
             Assert.DoesNotContain("at ui.screens.LoginScreen.Start ()", output);
             Directory.Delete(home, true);
         }
+
+        // The stand-in runs as a Linux player on this machine: the viewer takes the Linux host runtime.
+        [Fact]
+        public void StartOnLinuxPlayerSetsTheLinuxRuntime()
+        {
+            var home = ViewerProcess.NewHome();
+            var output = ViewerProcess.Run("wait 5; quit", home);
+            Assert.Contains("Runtime:" + vim.HostApp.Runtime.Linux + ", Id:Viewer", output);
+            Directory.Delete(home, true);
+        }
     }
 }
