@@ -125,9 +125,9 @@ public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
         {
             return;
         }
-        UnlinkHandler();
-        RefreshModesToolbar();
         Visible = false;
+        RefreshModesToolbar();
+        UnlinkHandler();
         _VisibleProp.Value = Visible;
     }
 
@@ -478,7 +478,7 @@ public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
 
         // The buttons stay hidden while the tracker itself is hidden, even when there is room, so
         // Visible must be set before this runs. That is why Open sets Visible first and
-        // ActualClose unlinks the handler before hiding.
+        // ActualClose hides the tracker before this runs and unlinks the handler after it.
         issueModes.Visible = Visible && haveSpaceForButtons;
 
         int sheetsCount = GetSheetsCountForCurrentIssue();
