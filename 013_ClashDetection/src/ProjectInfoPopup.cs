@@ -453,13 +453,14 @@ public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer
 
 	EventedProperty<bool> VisibleProp = new EventedProperty<bool>();
 	/// <summary>
-	/// Adapter is set first, which starts the data requests, then the popup is shown and the
-	/// callbacks replaced; omitted callbacks become null, so their buttons do nothing.
+	/// The popup is shown first, then Adapter is set, which starts the data requests and may close
+	/// the popup again; the callbacks are replaced last, and omitted ones become null, so their
+	/// buttons do nothing.
 	/// </summary>
 	public void Show(VisualStateAdapter adapter, Action openCallback = null, Action downloadCacheCallback = null, Action clearDataCallback = null, Action removeCallback = null)
 	{
-		Adapter = adapter;
 		Minimized = false;
+		Adapter = adapter;
 
 		_openCallback = openCallback;
 		_downloadCacheCallback = downloadCacheCallback;
