@@ -97,6 +97,20 @@ namespace Exporters.Tests
         }
 
         [Fact]
+        public void PropsComponentKeepsItsEntriesOnSave()
+        {
+            var component = new vim.Vimexp2.vProp_Component();
+            component.Props.Add(7, new vim.Vimexp2.GroupKeyValue(1, 2, 3));
+            var sceneDef = new vimexp.SceneDef();
+            Assert.True(component.Save(null, sceneDef));
+
+            var back = vimexp.Component.Deserialize(vimexp.Component.SerializeToBytes(Assert.Single(sceneDef.components)));
+            var entry = Assert.Single(back.props);
+            Assert.Equal(7u, entry.key);
+            Assert.Equal(3u, entry.value);
+        }
+
+        [Fact]
         public void PlansExporterCollectsViewsAndSheets()
         {
             ExportedProject.Create("plans_test", out int revisionId, out int documentId);

@@ -119,9 +119,11 @@ namespace vim.Vimexp2
                     sceneDef.components = new List<Component>();
                 }
 
-                // The props list is always written empty; the entries in Props and Props2 are not
-                // copied into it.
+                // Each entry of Props is written under its key with its value; the string pairs in
+                // Props2 only feed the id.
                 data.props = new List<EntryUIntUInt>();
+                foreach (var p in Props)
+                    data.props.Add(new EntryUIntUInt { key = p.Key, value = p.Value.Value });
                 sceneDef.components.Add(data);
             }
             catch (Exception)
