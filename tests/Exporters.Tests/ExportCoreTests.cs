@@ -111,6 +111,35 @@ namespace Exporters.Tests
         }
 
         [Fact]
+        public void PhaseIsStoredInThePropertyDatabase()
+        {
+            ExportedProject.Create("phase_test", out int revisionId, out int documentId);
+            var project = vimexp.Project.OpenProject(TestScene.Context("phase_test", revisionId, documentId), storage => new TestEntityExport(storage));
+            var part = project.CreateScenePart("scene1", "model.rvt", null, vim.Transform_d.CreateIdentity(), "Model", null,
+                entityId => project.nodesEntities.ExportCategoryAttributes(entityId, "Model", "Model"));
+            project.nodesEntities.DoneEntity();
+            part.AddPhase(3, new vim.PhaseDef { name = "New Construction" });
+            var scene = new TestScene(part, new TestEntityExport(part.EntityStorage));
+            scene.Fill();
+            Assert.True(scene.Close(false).IsOk);
+            Assert.True(project.Close().IsOk);
+
+            string branchFolder;
+            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("phase_test")))
+            {
+                prj.Prj4_SelectRevisonById(revisionId);
+                branchFolder = prj.CurrentBranchFolderPath();
+            }
+            var propsFile = Directory.GetFiles(Path.Combine(branchFolder, part.LocalFolder), "*." + vimexp.EntityStorage.FileExtension).Single();
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                var phase = Assert.Single(dbc.Table<ralveto.db.PhaseDesc>().ToList());
+                Assert.Equal(3, phase.id);
+                Assert.Equal("New Construction", vim.PhaseDef.Deserialize(phase.value).name);
+            }
+        }
+
+        [Fact]
         public void PlansExporterCollectsViewsAndSheets()
         {
             ExportedProject.Create("plans_test", out int revisionId, out int documentId);

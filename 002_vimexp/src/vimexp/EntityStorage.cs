@@ -1618,6 +1618,7 @@ namespace vimexp
                 dbc.CreateTable<EntityAttribValue>();
                 dbc.CreateTable<ValueBlob>();
                 dbc.CreateTable<LevelGridData>();
+                dbc.CreateTable<PhaseDesc>();
                 dbc.Commit();
             }
             catch (Exception ex)
@@ -1638,7 +1639,7 @@ namespace vimexp
 
         public void AddPhase(PhaseDesc phase)
         {
-            dbc.Insert(phase);
+            EnqueueTask(DeferredAction.Create(() => dbc.Insert(phase)));
         }
 
         public void AddPhase(int id, PhaseDef phase)
