@@ -98,6 +98,26 @@ namespace Import.FbxRvm.Tests
         }
 
         [Fact]
+        public void NodeIdsComeFromTheNodeNames()
+        {
+            var args = Args("fbx_ids");
+            var result = Load(args, WriteModel("two.fbx",
+                "node Wall", "  v 0 0 0", "  v 1 0 0", "  v 0 1 0", "  f 0 1 2", "end",
+                "node Door", "  v 0 0 1", "  v 1 0 1", "  v 0 1 1", "  f 0 1 2", "end"));
+            Assert.True(result.IsOk, result.ToString());
+
+            // the same names give the same ids in every import, and the two nodes differ
+            ScenePart(args, out _, out _, out _, out var propsFile);
+            using (var dbc = new SQLiteConnection(propsFile))
+            {
+                int table = dbc.ExecuteScalar<int>("SELECT table_num FROM Attrib WHERE name = 'evvirel_id'");
+                var ids = dbc.QueryScalars<long>($"SELECT e.value_id FROM EntityAttribValue{table} e JOIN Attrib a ON a.id = e.attrib_id WHERE a.name = 'evvirel_id'");
+                Assert.Contains((long)vim.EntityPath.CreateFromAuthoringToolId("Wall").Hash, ids);
+                Assert.Contains((long)vim.EntityPath.CreateFromAuthoringToolId("Door").Hash, ids);
+            }
+        }
+
+        [Fact]
         public void MissingFileFails()
         {
             var result = Load(Args("fbx_missing"), Path.Combine(workingFolder, "none.fbx"));

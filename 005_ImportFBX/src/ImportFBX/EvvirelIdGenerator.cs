@@ -27,8 +27,9 @@ namespace ImportFBX
         public void PushPathItemFor(int itemId, FbxWrapper.SceneNode modelItem)
         {
             var itemType = HierarchyNodeType.Mesh;
-            // GetHashCode never yields null, so the name-based fallback path is never taken here.
-            var evvirelId = modelItem.GetHashCode().ToString();
+            // The node name is the id, so it stays the same in every import; a node without a
+            // name gets the path of the name "FBXMesh".
+            var evvirelId = modelItem.Name;
             var evvirelIdPath = evvirelId != null
                 ? EntityPath.CreateFromAuthoringToolId(evvirelId)
                 : EntityPath.CreateFromName("FBXMesh");
