@@ -537,7 +537,9 @@ public sealed class RoomsModel
 			// Gives the floor's position in OrderedLevels. For B, 4 - 2 - 1 = 1.
 			var index = nodeId - nRoomsUntillCurrentLevel - 1;
 			nodeId2levelIndex.Add(nodeId, index);
-			if (SceneBuilder.Instance.LevelToRoomsMap.TryGetValue(level, out var roomsOnLevel))
+			// The floor's rooms as GetRoom reads them (merged and sorted), so a room's index picks it there.
+			var roomsOnLevel = GetRoomsForLevel(level);
+			if (roomsOnLevel != null)
 			{
 				for (var i = 0; i < roomsOnLevel.Count; i++)
 				{

@@ -162,6 +162,32 @@ namespace Viewer.Tests
             Assert.Equal(new[] { false, true, false }, Hidden(walls));
         }
 
+        // The rooms list in its Levels view with search on: a floor's rooms stored as B, A (not in name order); a room
+        // picked in the scene (its entity's row) gives that room back, as the list's row shows and picks it.
+        [Fact]
+        public void RoomPickedInTheSearchedLevelsViewIsItsOwnRow()
+        {
+            var level = new SceneBuilder.LevelMem(EntityID.Empty, new vim.LevelDef { name = "Level 1", id = "7" });
+            var b = new SceneBuilder.RoomData(new EntityID(1, 20, 0), "B", level, "2", null);
+            var a = new SceneBuilder.RoomData(new EntityID(1, 10, 0), "A", level, "1", null);
+            var map = (Dictionary<SceneBuilder.LevelMem, IReadOnlyList<SceneBuilder.RoomData>>)StartedViewer.Field(SceneBuilder.Instance, "levelToRoomsMap");
+            map[level] = new[] { b, a };
+            try
+            {
+                var rooms = new RoomsModel { IsSearchActive = true };
+                // the Levels view over this floor, its node ids laid out as UpdateData lays them out
+                typeof(RoomsModel).GetField("_dataType", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(rooms, RoomsModel.DataTypeEnum.Levels);
+                typeof(RoomsModel).GetField("_orderedLevels", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(rooms, new[] { level });
+                typeof(RoomsModel).GetMethod("FormDataCaches", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(rooms, null);
+                Assert.Same(b, rooms.GetRoom(rooms.GetNodeIdForRoom(b.EntityId)));
+                Assert.Same(a, rooms.GetRoom(rooms.GetNodeIdForRoom(a.EntityId)));
+            }
+            finally
+            {
+                map.Remove(level);
+            }
+        }
+
         // The tree's rows from the model down to the walls, each folder opened by its expand arrow (the model's one
         // child, its scene part, opens with it).
         List<ObjectsTreeNodeRegular> ExpandToWalls()
