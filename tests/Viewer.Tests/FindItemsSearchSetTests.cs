@@ -147,6 +147,35 @@ namespace Viewer.Tests
             }
         }
 
+        // The search set picker of a clash test or zone set (SearchSetPickerComponent) in single select: a set clicked,
+        // then the down arrow moves the selection on to the next set (no text field focused: the started viewer's login
+        // field is let go for the frames before).
+        [Fact]
+        public void DownArrowAfterAClickInTheSingleSelectPickerSelectsTheNextSet()
+        {
+            var rows = new[] { "A", "B", "C" }.Select(n => new SearchSetPickerComponent.SearchSetPresenter(new vim.MarkerSearchSet(vim.MarkerSearchSet.NodeRole.Node, n), default(UnityEngine.TextGenerationSettings), true, false)).ToList();
+            var selection = new SearchSetPickerComponent.SelectionController(rows);
+            selection.EnterToSingleSelectMode();
+            selection.ClickOnPresenter(rows[1]);
+            var login = ui.common.FocusManager.Instance.FocusedControl;
+            ui.common.FocusManager.Instance.FocusedControl = null;
+            StartedViewer.Frames(2);
+            UnityEngine.StandIn.HostInput.Press(UnityEngine.KeyCode.DownArrow);
+            try
+            {
+                var input = new input2.ReusableData();
+                ((input2.IEditableReusableData)input).Refresh();
+                selection.Consume(input);
+            }
+            finally
+            {
+                UnityEngine.StandIn.HostInput.Release(UnityEngine.KeyCode.DownArrow);
+                StartedViewer.Frames(1);
+                ui.common.FocusManager.Instance.FocusedControl = login;
+            }
+            Assert.Equal(new[] { "C" }, rows.Where(r => r.IsSelected).Select(r => r.Name));
+        }
+
         static void Click(UnityEngine.UI.Button button)
         {
             button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });

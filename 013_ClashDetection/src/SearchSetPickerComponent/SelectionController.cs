@@ -423,9 +423,9 @@ namespace SearchSetPickerComponent
             {
                 if (!presenter.IsFolder)
                 {
-                    context.THIS.pivot = presenter;
                     //selection
                     context.THIS.ClearSelection(false);
+                    context.THIS.pivot = presenter;
                     context.THIS.ToggleIsPresenterSelected(presenter, true);
                 }
             }
