@@ -210,15 +210,15 @@ public class SearchSetPickerSelection {
         }
 
         public void RefreshSelection() {
+            foreach (var presenter in selection.elements) {
+                selection.RefreshIsSelectedState(presenter);
+            }
             var any = false;
             foreach (var presenter in selection.GetEnumerationOfAll()) {
                 if (presenter.IsSelected) {
                     any = true;
                     break;
                 }
-            }
-            foreach (var presenter in selection.elements) {
-                selection.RefreshIsSelectedState(presenter);
             }
             selection.AnySelectedPresenters = any;
             selection.OnSelectionChanged?.Invoke();

@@ -176,6 +176,25 @@ namespace Viewer.Tests
             Assert.Equal(new[] { "C" }, rows.Where(r => r.IsSelected).Select(r => r.Name));
         }
 
+        // The find-items window's search set picker (SearchSetPicker) in multi select: the only set of a folder clicked
+        // selects the folder too; Ctrl-clicked again, nothing is selected.
+        [Fact]
+        public void CtrlClickOnTheOnlySelectedSetOfAFolderLeavesNoSelection()
+        {
+            var folder = new SearchSetPickerData(new vim.MarkerSearchSet(vim.MarkerSearchSet.NodeRole.Folder, "Folder"), default(UnityEngine.TextGenerationSettings), default(SearchSetPickerData.Context), true, false);
+            var set = new SearchSetPickerData(new vim.MarkerSearchSet(vim.MarkerSearchSet.NodeRole.Node, "Set"), default(UnityEngine.TextGenerationSettings), default(SearchSetPickerData.Context), true, false) { Parent = folder };
+            folder.children.Add(set);
+            var selection = new SearchSetPickerSelection(new List<SearchSetPickerData> { folder });
+            selection.SetIsMultiselectMode(true);
+            selection.ClickOnPresenter(set);
+            Assert.True(folder.IsSelected && selection.AnySelectedPresenters);
+            UnityEngine.StandIn.HostInput.Press(UnityEngine.KeyCode.LeftControl);
+            try { selection.ClickOnPresenter(set); }
+            finally { UnityEngine.StandIn.HostInput.Release(UnityEngine.KeyCode.LeftControl); StartedViewer.Frames(1); }
+            Assert.False(set.IsSelected);
+            Assert.False(selection.AnySelectedPresenters);
+        }
+
         static void Click(UnityEngine.UI.Button button)
         {
             button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
