@@ -39,6 +39,7 @@ public static class SelectionResolver
     static PROJ.EntityID resolveLastObjectSelection(PROJ.EntityID entity, PROJ.DBConnection dbc)
     {
         var nodes = dbc.EntityPath(entity);
+        PROJ.EntityID? highest = null;
 
         for (int i = nodes.Count - 1; i >= 0; i--)
         {
@@ -46,7 +47,7 @@ public static class SelectionResolver
             var nodeType = dbc.EntityNodeType(_entity);
             if (nodeType == DB::HierarchyNodeType.Object)
             {
-                return _entity;
+                highest = _entity;
             }
             else if (nodeType == DB::HierarchyNodeType.Model ||
                      nodeType == DB::HierarchyNodeType.Layer)
@@ -55,7 +56,7 @@ public static class SelectionResolver
             }
         }
 
-        return nodes.Last();
+        return highest ?? nodes.Last();
     }
 
     // element right below the site, layer or file
