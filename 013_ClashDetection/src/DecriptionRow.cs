@@ -170,9 +170,9 @@ public class DecriptionRow : MonoBehaviour, SearchableItem
         // height plus 20 of padding.
         if (value.IsClipped)
         {
-            expandButton.CurrentState = 1;
             if (expandButton != null)
             {
+                expandButton.CurrentState = 1;
                 expandButton.enabled = true;
             }
 
@@ -180,9 +180,9 @@ public class DecriptionRow : MonoBehaviour, SearchableItem
         }
         else
         {
-            expandButton.CurrentState = 0;
             if (expandButton != null)
             {
+                expandButton.CurrentState = 0;
                 expandButton.enabled = false;
             }
 

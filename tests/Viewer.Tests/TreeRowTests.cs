@@ -10,6 +10,7 @@ namespace Viewer.Tests
     /// same controls (areaButton, expandBtn, ...), so a path names the buttons of the first row (the tree's top node) and of
     /// no other: a wall's own row can't be named.
     /// </summary>
+    [Collection("StartedViewer")]
     public class TreeRowTests
     {
         // On the project with the walls' geometry, in the scene screen: the tree shown (the left toolbar's tree toggle), the
@@ -43,6 +44,34 @@ namespace Viewer.Tests
                 Assert.Contains(ops[1], o => o.op == 1 && o.selection.items.Count == 1 && o.selection.items[0].selection_cond?.storage_slot?.count == 1);
             }
             System.IO.Directory.Delete(home, true);
+        }
+
+        // A description row made without its optional expand button (a row whose text never needs expanding): Set gives
+        // it its key and value, and the unclipped value leaves the row at the height it started with.
+        [Fact]
+        public void ADescriptionRowWithoutAnExpandButtonTakesItsValues()
+        {
+            var go = new UnityEngine.GameObject("DescriptionRow");
+            go.SetActive(false);
+            go.AddComponent<iGUI.iGUIContainer>();
+            var row = go.AddComponent<DecriptionRow>();
+            var key = go.AddComponent<ui.text.TextControl>();
+            var value = go.AddComponent<ui.text.TextControl>();
+            typeof(DecriptionRow).GetField("key", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(row, key);
+            typeof(DecriptionRow).GetField("value", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(row, value);
+            go.SetActive(true);
+            try
+            {
+                row.Set("Material", "Concrete");
+                Assert.Equal("Material", key.Value);
+                Assert.Equal("Concrete", value.Value);
+                Assert.True(row.Contains("concrete"));
+                Assert.Equal(row.height, (float)StartedViewer.Field(row, "fullHeight"));
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(go);
+            }
         }
     }
 }
