@@ -202,5 +202,25 @@ namespace Viewer.Tests
                 config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.None;
             }
         }
+
+        // The sync preview popup's OK whose callback opens the popup again (the preview of a following sync): the popup
+        // stays shown for it, and its OK then answers the new callback.
+        [Fact]
+        public void ASyncPreviewReopenedFromItsOkStaysShown()
+        {
+            var popup = aux.Singleton<ClashTestsSyncPreviewPopup>.Instance;
+            var view = (ClashTestsSyncPreviewPopupView)StartedViewer.Field(popup, "view");
+            var answers = new List<string>();
+            popup.Open(new List<SyncPreviewData>(), first =>
+            {
+                answers.Add("first " + first.userResponse);
+                popup.Open(new List<SyncPreviewData>(), second => answers.Add("second " + second.userResponse));
+            });
+            view.ButtonOk.onClick.Invoke();
+            Assert.True(popup.IsActive, "the preview opened from the OK's callback is hidden");
+            view.ButtonOk.onClick.Invoke();
+            Assert.Equal(new[] { "first True", "second True" }, answers);
+            Assert.False(popup.IsActive);
+        }
     }
 }

@@ -312,12 +312,12 @@ namespace ClashDetection
 
         protected override void OnCloseWithCancelHandler()
         {
-            // The callback is taken and cleared first so that any reopen started from it keeps its
-            // new callback.
+            // The callback is taken and cleared and the popup hidden first, so that any reopen
+            // started from it stays shown and keeps its new callback.
             var cb = callback;
             callback = null;
-            cb?.Invoke((false, false));
             SetIsActive(false);
+            cb?.Invoke((false, false));
         }
 
         protected override void OnCloseWithOkHandler()
@@ -326,8 +326,8 @@ namespace ClashDetection
             callback = null;
             // Option 0 is the reviewed-only choice; any other option means all clashes.
             bool syncReviewedOnly = view.RadioGroup.Value == 0;
-            cb?.Invoke((true, syncReviewedOnly));
             SetIsActive(false);
+            cb?.Invoke((true, syncReviewedOnly));
         }
     }
     
