@@ -108,12 +108,16 @@ public class CameraOptimizer : MonoBehaviour
                 case application.logic.ScreensEnum.SELECT_LINKS_FOR_RELOAD_3D:
                     // The disable is delayed by a coroutine so a quick switch to a viewing screen
                     // can cancel it in EnableCamera.
+                    if (disableEnumerator != null)
+                        StopCoroutine(disableEnumerator);
                     disableEnumerator = DisableCamera();
                     StartCoroutine(disableEnumerator);
                     break;
                 case application.logic.ScreensEnum.PROGRESS_SCREEN:
                     if (keepCameraOnProgressScreen == 0)
                     {
+                        if (disableEnumerator != null)
+                            StopCoroutine(disableEnumerator);
                         disableEnumerator = DisableCamera();
                         StartCoroutine(disableEnumerator);
                     }
@@ -177,6 +181,8 @@ public class CameraOptimizer : MonoBehaviour
     {
         if (state == WindowStateEnum.Opaque)
         {
+            if (disableEnumerator != null)
+                StopCoroutine(disableEnumerator);
             disableEnumerator = DisableCamera();
             StartCoroutine(disableEnumerator);
         }

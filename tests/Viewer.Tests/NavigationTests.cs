@@ -140,5 +140,26 @@ namespace Viewer.Tests
                 UnityEngine.Object.DestroyImmediate(go);
             }
         }
+
+        // The 3D camera's optimizer: two delayed switch-offs asked within its half-second grace (the settings window turned
+        // opaque as the window and then its screen report it), then a switch back on (the window turned transparent): once
+        // the grace has passed, the camera is still on.
+        [Fact]
+        public void ACameraSwitchedOnAfterTwoDelayedSwitchOffsStaysOn()
+        {
+            // the screen changes that earlier steps left pending (each a delayed switch-off of its own) are let pass first
+            var optimizer = CameraOptimizer.Instance;
+            var settled = UnityEngine.Time.time + 1;
+            StartedViewer.Frames(1000, () => UnityEngine.Time.time > settled);
+            var screen = application.logic.FeaturesController.Instance.CurrentState;
+            var handler = typeof(CameraOptimizer).GetMethod("OnWindowStateWasChangedHandler", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            handler.Invoke(optimizer, new object[] { ui.screens.SettingsWindow.WindowStateEnum.Opaque });
+            handler.Invoke(optimizer, new object[] { ui.screens.SettingsWindow.WindowStateEnum.Opaque });
+            handler.Invoke(optimizer, new object[] { ui.screens.SettingsWindow.WindowStateEnum.Transparent });
+            var end = UnityEngine.Time.time + 1;
+            StartedViewer.Frames(1000, () => UnityEngine.Time.time > end);
+            Assert.True(optimizer.IsCameraEnabled, "a delayed switch-off turned the camera off after it was switched on (" + screen + " => " + application.logic.FeaturesController.Instance.CurrentState + ")");
+            Assert.True(optimizer.GetCamera().enabled);
+        }
     }
 }
