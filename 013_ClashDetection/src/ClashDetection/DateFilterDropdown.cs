@@ -47,7 +47,8 @@ namespace ClashDetection
 
         /// <summary>
         /// On every open, the main view is shown for the current rule set and the calendar is
-        /// hidden, so the dropdown never reopens on the calendar.
+        /// hidden, so the dropdown never reopens on the calendar. Closing an open dropdown hides
+        /// the main view, so its tab handlers come off before the next open adds them again.
         /// </summary>
         public override bool Expanded
         {
@@ -58,6 +59,10 @@ namespace ClashDetection
                 {
                     mainView.Show(isUsingDeadlineRuleSet);
                     calendarView.Hide();
+                }
+                else if (base.Expanded)
+                {
+                    mainView.Hide();
                 }
 
                 base.Expanded = value;
