@@ -456,7 +456,7 @@ public static class CameraHelper
         // face.
         var maxSide = GetMaxSide(min, max); // maximum side of scene AABB
         // The target is the centre of the box face at min.x. The camera stands on -x and looks
-        // along +x.
+        // along +x, so the box's z extent fills the screen width.
         var target = new Vector3(min.x, (min.y + max.y) / 2, (min.z + max.z) / 2);
         var backward = Vector3.right;
 
@@ -466,7 +466,7 @@ public static class CameraHelper
         var fovHRad = GetCameraHorisontalFOV_RAD(advancedCamera);
         // The distance at which the face fills the view. For example, a width of 10 with a
         // horizontal FOV of 90° gives 10 / (2·tan 45°) = 5.
-        var viewDistance_x = (max.x - min.x) / (2.0f * Mathf.Tan(fovHRad * 0.5f));
+        var viewDistance_x = (max.z - min.z) / (2.0f * Mathf.Tan(fovHRad * 0.5f));
         var viewDistance_y = (max.y - min.y) / (2.0f * Mathf.Tan(fovVRad * 0.5f));
 
         //Найдем, какое максимальное расстояние до ближней грани бокса подходит под обе оси.
@@ -492,7 +492,7 @@ public static class CameraHelper
         }
         var maxSide = GetMaxSide(min, max); // maximum side of scene AABB
         // The target is the centre of the max.z face. The camera stands beyond it and looks along
-        // -z, so the box's z extent fills the screen width.
+        // -z, so the box's x extent fills the screen width.
         var target = new Vector3((min.x + max.x) / 2, (min.y + max.y) / 2, max.z);
         var backward = Vector3.back;
 
@@ -500,7 +500,7 @@ public static class CameraHelper
         //по оси x: половина ширины бокса делится на тангенс половинного горизонтального FOV.
         var fovVRad = advancedCamera.controlledCamera.fieldOfView * Mathf.Deg2Rad;
         var fovHRad = GetCameraHorisontalFOV_RAD(advancedCamera);
-        var viewDistance_x = (max.z - min.z) / (2.0f * Mathf.Tan(fovHRad * 0.5f));
+        var viewDistance_x = (max.x - min.x) / (2.0f * Mathf.Tan(fovHRad * 0.5f));
         var viewDistance_y = (max.y - min.y) / (2.0f * Mathf.Tan(fovVRad * 0.5f));
 
 

@@ -121,6 +121,27 @@ namespace Viewer.Tests
             Assert.Equal(SceneBuilder.TreeModelResult.UnexpectedError, result);
         }
 
+        // The fixed right and front views (a 3D mouse's buttons) of the walls, a row along x and 0.2 m thick along z: the
+        // camera stands at the distance where the visible box fits the screen across and up, filling one of them; looking
+        // along -z its width is the row's length along x, looking along +x the walls' thickness along z.
+        [Fact]
+        public void TheRightAndFrontViewsFitTheWallsAcrossTheScreen()
+        {
+            var advanced = AdvancedCamera.Instance;
+            var camera = advanced.controlledCamera;
+            Assert.True(CameraHelper.GetVisibleObjectsAABB(out var min, out var max));
+            var tanV = Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad / 2);
+            var tanH = tanV * camera.aspect;
+            float Fit(float width) => Mathf.Max(width / (2 * tanH), (max.y - min.y) / (2 * tanV));
+
+            CameraHelper.Camera2Right(advanced);
+            StartedViewer.Frames(2000, () => !advanced.IsFlyCoroutineRunning);
+            Assert.Equal(Fit(max.x - min.x), camera.transform.position.z - max.z, 1);
+            CameraHelper.Camera2Front(advanced);
+            StartedViewer.Frames(2000, () => !advanced.IsFlyCoroutineRunning);
+            Assert.Equal(Fit(max.z - min.z), min.x - camera.transform.position.x, 1);
+        }
+
         // The clash a found pair becomes (as the run's accumulator makes it from the pair's ids), its number n.
         static ClashesAPI.Clash Clash(SceneBuilder.ClashesPair pair, int n)
         {
