@@ -98,9 +98,9 @@ public static class UIHelper
     private static bool _isSomeInputFieldFocusedLastFrame;
 
     /// <summary>
-    /// Reports focus as seen on the previous frame that queried it. Focus that ends this frame
-    /// still counts for one more query frame. The value shifts only once per frame however often it
-    /// is read.
+    /// Reports focus now or as seen on the previous frame that queried it, so focus that ends this
+    /// frame still counts for one more query frame. The value shifts only once per frame however
+    /// often it is read.
     /// </summary>
     public static bool IsSomeInputFieldFocusedLastTwoFrames
     {
@@ -113,7 +113,7 @@ public static class UIHelper
                 checkedFrameId = Time.frameCount;
             }
 
-            return _isSomeInputFieldFocusedLastTwoFrames;
+            return _isSomeInputFieldFocusedLastTwoFrames || IsSomeInputFieldFocused;
         }
     }
 

@@ -188,6 +188,30 @@ namespace Viewer.Tests
             }
         }
 
+        // A text field (the tree's search field) focused in this frame is already a focused field for the keys typed into
+        // it: the tree's arrow keys and the other hotkeys that ask UIHelper (ReusableData's anyInputFocused) leave them to
+        // the field. (The started viewer's login field, which holds the focus, is let go for the frames before.)
+        [Fact]
+        public void FieldFocusedThisFrameCountsAsFocused()
+        {
+            var focused = false;
+            Func<bool> field = () => focused;
+            var login = ui.common.FocusManager.Instance.FocusedControl;
+            ui.common.FocusManager.Instance.FocusedControl = null;
+            UnityEngine.EventSystems.EventSystem.IsExternalInputFieldFocusedCallback += field;
+            try
+            {
+                StartedViewer.Frames(2);
+                focused = true;
+                Assert.True(UIHelper.IsSomeInputFieldFocusedLastTwoFrames);
+            }
+            finally
+            {
+                UnityEngine.EventSystems.EventSystem.IsExternalInputFieldFocusedCallback -= field;
+                ui.common.FocusManager.Instance.FocusedControl = login;
+            }
+        }
+
         // The tree's rows from the model down to the walls, each folder opened by its expand arrow (the model's one
         // child, its scene part, opens with it).
         List<ObjectsTreeNodeRegular> ExpandToWalls()
