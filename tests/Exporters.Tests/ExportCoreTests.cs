@@ -49,6 +49,7 @@ namespace Exporters.Tests
                 entityId => project.nodesEntities.ExportCategoryAttributes(entityId, "Model", "Model"));
             project.nodesEntities.DoneEntity(); // the exporters close the CAD root entity once the scene part exists
             Assert.False(part.Empty);
+            part.AddPhase(3, new vim.PhaseDef { name = "New Construction" });
 
             var scene = new TestScene(part, new TestEntityExport(part.EntityStorage));
             scene.Fill();
@@ -84,7 +85,7 @@ namespace Exporters.Tests
                 Assert.Single(dbc.Table<ralveto.db.NodeMeshInstance>().ToList());
             }
 
-            // Property database of the scene part: the two-level hierarchy and the properties.
+            // Property database of the scene part: the two-level hierarchy, the properties and the phase.
             var propsFile = Directory.GetFiles(Path.Combine(branchFolder, part.LocalFolder), "*." + vimexp.EntityStorage.FileExtension).Single();
             using (var dbc = new SQLiteConnection(propsFile))
             {
@@ -93,6 +94,9 @@ namespace Exporters.Tests
                 var attribs = dbc.Query<ralveto.db.Attrib>("SELECT * FROM Attrib");
                 Assert.Contains(attribs, a => a.display_name == "Height" && a.category_display_name == "Dimensions");
                 Assert.Contains(attribs, a => a.display_name == "Kind" && a.category_display_name == "Identity");
+                var phase = Assert.Single(dbc.Table<ralveto.db.PhaseDesc>().ToList());
+                Assert.Equal(3, phase.id);
+                Assert.Equal("New Construction", vim.PhaseDef.Deserialize(phase.value).name);
             }
         }
 
@@ -108,35 +112,6 @@ namespace Exporters.Tests
             var entry = Assert.Single(back.props);
             Assert.Equal(7u, entry.key);
             Assert.Equal(3u, entry.value);
-        }
-
-        [Fact]
-        public void PhaseIsStoredInThePropertyDatabase()
-        {
-            ExportedProject.Create("phase_test", out int revisionId, out int documentId);
-            var project = vimexp.Project.OpenProject(TestScene.Context("phase_test", revisionId, documentId), storage => new TestEntityExport(storage));
-            var part = project.CreateScenePart("scene1", "model.rvt", null, vim.Transform_d.CreateIdentity(), "Model", null,
-                entityId => project.nodesEntities.ExportCategoryAttributes(entityId, "Model", "Model"));
-            project.nodesEntities.DoneEntity();
-            part.AddPhase(3, new vim.PhaseDef { name = "New Construction" });
-            var scene = new TestScene(part, new TestEntityExport(part.EntityStorage));
-            scene.Fill();
-            Assert.True(scene.Close(false).IsOk);
-            Assert.True(project.Close().IsOk);
-
-            string branchFolder;
-            using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("phase_test")))
-            {
-                prj.Prj4_SelectRevisonById(revisionId);
-                branchFolder = prj.CurrentBranchFolderPath();
-            }
-            var propsFile = Directory.GetFiles(Path.Combine(branchFolder, part.LocalFolder), "*." + vimexp.EntityStorage.FileExtension).Single();
-            using (var dbc = new SQLiteConnection(propsFile))
-            {
-                var phase = Assert.Single(dbc.Table<ralveto.db.PhaseDesc>().ToList());
-                Assert.Equal(3, phase.id);
-                Assert.Equal("New Construction", vim.PhaseDef.Deserialize(phase.value).name);
-            }
         }
 
         [Fact]
