@@ -96,6 +96,17 @@ namespace Viewer.Tests
             System.IO.Directory.Delete(home, true);
         }
 
+        // A saved viewpoint folder's path: a child of a parentless folder "A" is "A/B", the parent's title kept.
+        [Fact]
+        public void AFolderUnderAParentlessFolderKeepsItsTitleInThePath()
+        {
+            var parent = new documents.ViewpointCatalogNode("A");
+            var child = new documents.ViewpointCatalogNode("B");
+            parent.AddChild(child);
+            Assert.Equal("A", parent.Id);
+            Assert.Equal("A/B", child.Id);
+        }
+
         static double Distance(vim.CameraTransform5 a, vim.CameraTransform5 b)
         {
             double x = a.position.x - b.position.x, y = a.position.y - b.position.y, z = a.position.z - b.position.z;
@@ -134,6 +145,25 @@ namespace Viewer.Tests
                 var angles = go.transform.localEulerAngles;
                 Assert.Equal(350.0, angles.x, 2);
                 Assert.Equal(35.0, angles.y, 2);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        // A 360 image wider than 2:1 (500x200) is cropped to 2:1 in its width, 400x200, never grown in its height.
+        [Fact]
+        public void AWideImageIsCroppedToTwoToOne()
+        {
+            var go = new UnityEngine.GameObject("View360TextureProcessor");
+            var processor = go.AddComponent<view360.View360TextureProcessor>();
+            typeof(view360.View360TextureProcessor).GetField("renderMat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(processor, new UnityEngine.Material(UnityEngine.Shader.Find("View360")));
+            try
+            {
+                var texture = processor.ProcessTexture(new UnityEngine.Texture2D(500, 200), 4096, 4096);
+                Assert.Equal(400, texture.width);
+                Assert.Equal(200, texture.height);
             }
             finally
             {

@@ -51,8 +51,8 @@ namespace documents
 
 		/// <summary>
 		/// Cached path. The document's path wins; otherwise it is the parent Id plus "/" plus the
-		/// title, e.g. "a" and "b" give "a/b". A parentless node yields "" when untitled and null
-		/// otherwise. ResetId clears only this node, so children keep Ids built from an old parent
+		/// title, e.g. "a" and "b" give "a/b". A parentless node yields its title, or "" when
+		/// untitled. ResetId clears only this node, so children keep Ids built from an old parent
 		/// Id.
 		/// </summary>
 		public virtual string Id
@@ -65,7 +65,7 @@ namespace documents
 					else
 					{
 						DocumentNode pNode = Parent as DocumentNode;
-						_id = pNode != null ? string.Format("{0}/{1}", pNode.Id, Title) : (string.IsNullOrEmpty(Title) ? string.Empty : null);
+						_id = pNode != null ? string.Format("{0}/{1}", pNode.Id, Title) : (string.IsNullOrEmpty(Title) ? string.Empty : Title);
 					}
 				}
 				return _id;

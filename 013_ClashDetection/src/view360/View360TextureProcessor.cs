@@ -63,12 +63,12 @@ namespace view360
 				// Currently, aspect > 2:1
 				if (currentAspect > aspect)
 				{
-					height = Convert.ToInt32(width / aspect);
+					width = Convert.ToInt32(height * aspect);
 				}
 				// Currently, aspect < 2:1
 				else
 				{
-					width = Convert.ToInt32(height * aspect);
+					height = Convert.ToInt32(width / aspect);
 				}
 			}
 
