@@ -123,6 +123,7 @@ namespace cde {
             
             aux.Singleton<Markers2>.Instance.OnMarkersAdded += IssuesWereAdded;
             aux.Singleton<Markers2>.Instance.OnMarkersChanged += IssuesWereChanged;
+            aux.Singleton<Markers2>.Instance.OnMarkersDeleted += IssuesWereDeleted;
             Fill();
         }
 
