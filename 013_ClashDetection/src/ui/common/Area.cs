@@ -311,11 +311,11 @@ namespace ui.common
         /// </summary>
         protected override void beforeDrawItems()
         {
+            customDraw();
             if (clipChildren)
             {
                 GUI.BeginGroup(rect);
             }
-            customDraw();
         }
         protected override void afterDrawItems()
         {
