@@ -196,6 +196,21 @@ namespace Viewer.Tests
         static bool Active(object block) => ((UnityEngine.GameObject)Field(block, "container")).activeSelf;
 
         [Fact]
+        public void RemovedAvatarNoLongerFollowsTheSignedInUser()
+        {
+            // a toolbar avatar removed (as on a scene change) before the user signs in
+            var go = new UnityEngine.GameObject("Avatar");
+            var avatar = go.AddComponent<ui.common.Element>();
+            go.AddComponent<ui.common.AvatarUpdater>();
+            StartedViewer.Frames(2);
+            UnityEngine.Object.Destroy(go);
+            StartedViewer.Frames(2);
+            avatar.Tooltip = "removed";
+            SignIn();
+            Assert.Equal("removed", avatar.Tooltip);
+        }
+
+        [Fact]
         public void ForgeScreenSignsInListsHubsAndProjects()
         {
             SignIn();

@@ -28,7 +28,11 @@ namespace ui.common
         HandleOnConnectionChanged (Web.LastConnected);
       }
       
-      RevisionControl.Instance.TicketChanged += ticket => HandleOnUserChanged ();
+      RevisionControl.Instance.TicketChanged += HandleOnTicketChanged;
+      HandleOnUserChanged ();
+    }
+    void HandleOnTicketChanged (ITicket ticket)
+    {
       HandleOnUserChanged ();
     }
     void HandleOnUserChanged ()
@@ -54,6 +58,12 @@ namespace ui.common
     {
       if (AccountController.Instance != null)
         AccountController.Instance.AvatarWasChanged -= UpdateAvatar;
+    }
+    void OnDestroy ()
+    {
+      Web.OnConnectionChanged -= HandleOnConnectionChanged;
+      if (RevisionControl.Instance != null)
+        RevisionControl.Instance.TicketChanged -= HandleOnTicketChanged;
     }
     void UpdateAvatar (Texture image)
     {
