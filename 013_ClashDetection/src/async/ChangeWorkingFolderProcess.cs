@@ -199,9 +199,7 @@ namespace async
 				yield return asyncAction.Get();
 			}
 
-			// The result is read from RevisionControl after the copy loop.
-			Result = Singleton<RevisionControl>.Instance.Result;
-
+			// DirectoryCopy has set Result on the worker thread before it ended the task.
 			if (!Result.IsOk)
 			{
 				if (Result.res != amazon.lib.Result.aborted)
