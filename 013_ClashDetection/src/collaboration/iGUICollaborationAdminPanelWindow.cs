@@ -89,11 +89,11 @@ namespace collaboration
                 if (Singleton<NetworkControl>.Instance != null)
                 {
                     Singleton<NetworkControl>.Instance.Client.OpCameraShare_BreakMaster();
-                }
 
-                TimeSpan sessionDuration = (Singleton<NetworkControl>.Instance.Client.LocalUser.CameraShare_SessionStartup - DateTime.UtcNow).Duration();                  
-                Dictionary<string, string> param = new Dictionary<string, string>() { { "session_duration", sessionDuration.TotalSeconds.ToString()} };                
-                Statistics.AddStat(StatActionType.CS_EndSession, param);
+                    TimeSpan sessionDuration = (Singleton<NetworkControl>.Instance.Client.LocalUser.CameraShare_SessionStartup - DateTime.UtcNow).Duration();                  
+                    Dictionary<string, string> param = new Dictionary<string, string>() { { "session_duration", sessionDuration.TotalSeconds.ToString()} };                
+                    Statistics.AddStat(StatActionType.CS_EndSession, param);
+                }
             }
         }
 
