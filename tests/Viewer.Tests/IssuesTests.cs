@@ -233,6 +233,23 @@ namespace Viewer.Tests
             Assert.True(core.IsCurrentPreset(saved));
         }
 
+        // The issue panel's clash number row follows the issue's clash when another clash is linked to it.
+        [Fact]
+        public void ClashNumberRowShowsTheNewlyLinkedClash() => IssuesViewer.Run(nameof(ClashNumberFollowsClash));
+
+        public static void ClashNumberFollowsClash(string home)
+        {
+            OpenProject(home, "clash-number");
+            var marker = CreateIssue("Duct x Beam", new vim.Vector3 { x = 1, y = 0, z = 0 });
+            marker.rclash = new Marker.RClash(new vim.SMarker.RClash { Name = "Duct x Beam [42]", Number = 42, GUID = Guid.NewGuid() });
+            var issue = Markers2.Instance.markers.Single(c => c.data.GUID == marker.GUID);
+            var row = new info.ClashNumberInfo(issue, null);
+            Assert.Equal("42", row.GetData().number);
+            marker.rclash = new Marker.RClash(new vim.SMarker.RClash { Name = "Duct x Pipe [43]", Number = 43, GUID = Guid.NewGuid() });
+            ((info.IRespondToIssueFieldChange)row).HandleFieldChanged(new List<Markers2.IssueChange> { new Markers2.IssueChange(issue, Marker.Field.Clash, false) });
+            Assert.Equal("43", row.GetData().number);
+        }
+
         // The file a user brings to import: two issues exported by the viewer (one of them untitled).
         public static void ExportForImport(string home)
         {

@@ -61,6 +61,7 @@ namespace info
         {
             if (MarkersHelper.HasChange(changes, issue, Marker.Field.Clash))
             {
+                number = GetNumber(subClashIndex, issue.selectedData.rclash);
                 RefreshViewData(true);
             }
         }
