@@ -205,7 +205,7 @@ namespace Evvirel
         /// </summary>
         public static string GetAuthoringToolId(PropertyCategoryCollection pc)
         {
-            return PropertyUtils.GetNwItemGuid(pc);
+            return PropertyUtils.GetNameOrType(pc);
         }
         public static ralveto.db.HierarchyNodeType GetNodeTypeToStopAt(ralveto.db.HierarchyNodeType nodeType)
         {

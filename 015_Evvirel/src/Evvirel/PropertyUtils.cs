@@ -43,6 +43,8 @@ namespace Evvirel.Navisworks
 
         public static string GetRevitElementId(PropertyCategoryCollection pc) => Value(pc.FindPropertyByName(RevitElementCategory, RevitElementIdProperty));
         public static string GetNwItemGuid(PropertyCategoryCollection pc) => Value(pc.FindPropertyByName(PropertyCategoryNames.Item, NwItemGuidProperty));
+        public static string GetNameOrType(PropertyCategoryCollection pc)
+            => Value(pc.FindPropertyByName(PropertyCategoryNames.Item, NameProperty)) ?? Value(pc.FindPropertyByName(PropertyCategoryNames.Item, TypeProperty));
         public static string Get_MDL_DGN_ItemGuid(PropertyCategoryCollection pc) => Value(pc.FindPropertyByName(DgnElementCategory, DgnElementGuidProperty));
         public static string GetIfcGuid(PropertyCategoryCollection pc)
             => Value(pc.FindPropertyByDisplayName("Element", "IfcGUID") ?? pc.FindPropertyByDisplayName("IFC", "GLOBALID"));
