@@ -266,12 +266,12 @@ namespace Evvirel
 
         public MaterialDesc( ElementDisplayParameters displayParams, Element element)
         {
-            // The color bytes are read in reverse order for red, green and blue, and the lowest
-            // byte becomes transparency.
+            // TBGR holds red in the lowest byte, then green and blue, and transparency in the
+            // highest byte.
             var bytes = displayParams.IsLineColorTBGR ? BitConverter.GetBytes(displayParams.LineColorTBGR) :
                 BitConverter.GetBytes(displayParams.LineColor);
-            data.diffuse_color = new vim.Vector3 { x = bytes[3] / 255f, y = bytes[2] / 255f, z = bytes[1] / 255f }; //r g b
-            data.transparency = bytes[0] / 255f;
+            data.diffuse_color = new vim.Vector3 { x = bytes[0] / 255f, y = bytes[1] / 255f, z = bytes[2] / 255f }; //r g b
+            data.transparency = bytes[3] / 255f;
             // Zero transparency from the element color falls back to the level's transparency when
             // the level is found.
             if (data.transparency == 0)
@@ -308,7 +308,7 @@ namespace Evvirel
 
             var rasterFrameElement = element as Bentley.DgnPlatformNET.Elements.RasterFrameElement;
 
-            // Fill color bytes are read in forward order here, unlike the line color constructor,
+            // Fill color bytes are read in forward order here, as in the line color constructor,
             // and the fourth byte is the transparency.
             var fillColor = BitConverter.GetBytes(matSymb.FillColor);
             if (rasterFrameElement != null)
