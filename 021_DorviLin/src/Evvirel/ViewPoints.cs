@@ -294,7 +294,7 @@ namespace Evvirel
                     position = cam_pos,
                     forward = f_dir,
                     up = up,
-                    type = v_info.Rotation.IsOrthogonal() ? vim.CameraTransform5.CameraType.Orthogonal :
+                    type = !geom_info.ViewFlags.Camera ? vim.CameraTransform5.CameraType.Orthogonal :
                             vim.CameraTransform5.CameraType.Perspective,
                     fov = 45f,
                     viewToWorldScale = 1f

@@ -237,6 +237,7 @@ namespace Bentley.DgnPlatformNET
     public class ViewFlags
     {
         public bool NoClipVolume { get; set; } = true;
+        public bool Camera { get; set; }
     }
 
     public class ViewGeometryInformation
