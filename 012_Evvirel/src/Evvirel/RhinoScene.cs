@@ -121,9 +121,9 @@ namespace Evvirel
             }
             catch (Exception e)
             {
-                // The exception is only logged and res stays Ok, so a failed export reaches the
-                // caller as success.
+                // The exception is logged and passed on, so the caller answers the export as failed.
                 Log.Write("Exception occurred during Rhino export: " + string.Format("{0}", e.ToString()));
+                throw;
             }
 
 
@@ -354,7 +354,7 @@ namespace Evvirel
                     };
 
                     // Dictionary.Add throws on a duplicate id, which the catch in ExportDocument
-                    // turns into a logged error that stops the rest of the export.
+                    // logs and passes on, so the rest of the export stops and it is answered as failed.
                     m_definitions.Add(robj.Id, nodeData);
 
                     AddNodeData(robj.Id.GetHashCode(), (int)_node, nodeData);
