@@ -62,6 +62,21 @@ namespace SketchUp.Tests
             }
         }
 
+        // The image mesh's points (x, y, u, v): its indexes, positions and colours come before its UVs at its storage offset.
+        string[] ImageCorners(vimexp.MeshDesc mesh)
+        {
+            var sceneFile = Directory.GetFiles(BranchFolder("house"), "*.vimexp", SearchOption.AllDirectories).Single();
+            using (var reader = new BinaryReader(System.IO.File.OpenRead(sceneFile)))
+            {
+                reader.BaseStream.Seek(mesh.storage.offset, SeekOrigin.Begin);
+                reader.ReadBytes(reader.ReadInt32() * 4);
+                var p = Enumerable.Range(0, reader.ReadInt32()).Select(i => reader.ReadSingle()).ToArray();
+                reader.ReadBytes(reader.ReadInt32() * 4);
+                var uv = Enumerable.Range(0, reader.ReadInt32()).Select(i => reader.ReadSingle()).ToArray();
+                return Enumerable.Range(0, uv.Length / 2).Select(i => $"{p[3 * i]} {p[3 * i + 1]} {uv[2 * i]} {uv[2 * i + 1]}").ToArray();
+            }
+        }
+
         [Fact]
         public void ModelIsExportedWithItsHierarchyMaterialsViewsAndPreview()
         {
@@ -72,6 +87,10 @@ namespace SketchUp.Tests
             Assert.Equal(vimexp.Units.INCHES, scene.scene_desc.units);
             // Wall: a quad of two triangles; Window: one; the image: both sides of a rectangle.
             Assert.Equal(new[] { 2, 1, 4 }, meshes.Select(m => m.surfaces.Sum(s => s.face_count)));
+            // Each side's two triangles give their shared corners the same texture coordinates.
+            var corners = ImageCorners(meshes[2]);
+            Assert.Equal(corners[0], corners[5]);
+            Assert.Equal(corners[2], corners[3]);
             var brick = scene.materials.Single(m => m.name == "Brick");
             Assert.Equal(178 / 255f, brick.diffuse_color.x, 4);
             Assert.Equal((int)vim.Vimexp2.MaterialType.GENERIC, brick.material_type);

@@ -60,7 +60,7 @@ namespace Beldelin
 			surDef.first_face = 0;
 			surDef.face_count = indices1;
 			data.surfaces.Add(surDef);
-			UV0.Add(0);
+			UV0.Add(1);
 			UV0.Add(0);
 			AddPoint(0, 0, 0);
 			UV0.Add(1);
@@ -69,7 +69,7 @@ namespace Beldelin
 			UV0.Add(0);
 			UV0.Add(1);
 			AddPoint(x, y, 0);
-			UV0.Add(1);
+			UV0.Add(0);
 			UV0.Add(1);
 			AddPoint(x, y, 0);
 			UV0.Add(0);
