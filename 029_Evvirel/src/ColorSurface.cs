@@ -18,6 +18,8 @@ namespace Evvirel
                 startPointIndex = mesh.Positions.Count / 3;
 
                 m_color = color;
+                if (mesh.data.surfaces == null)
+                    mesh.data.surfaces = new System.Collections.Generic.List<vimexp.SurfaceDef>();
                 mesh.data.surfaces.Add(this);
             }
             else

@@ -144,6 +144,15 @@ namespace AutoCAD.Tests
             }
         }
         [Fact]
+        public void ColourSurfaceStartsTheSurfaceListOfAMeshThatHasNone()
+        {
+            var mesh = new Evvirel.Cmesh();
+            mesh.data.surfaces = null;
+            var surface = new Evvirel.ColorSurface(new Vector3d(1, 0, 0), mesh);
+            Assert.Same(surface, Assert.Single(mesh.data.surfaces));
+        }
+
+        [Fact]
         public void ArcsAndCirclesAreDrawnWhereTheyAre()
         {
             // an arc from 315 degrees round through 0 to 135 (the half above the line x = -y through its centre) and a circle of no thickness
