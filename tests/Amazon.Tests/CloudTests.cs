@@ -114,6 +114,22 @@ namespace Amazon.Tests
             Assert.Equal("1", item.CloudRevizion);
         }
 
+        [Fact]
+        public void LogoutAlsoEndsTheForgeSession()
+        {
+            login();
+            // the user signs in to Forge in the browser, then the session's connections are read
+            Web.Request(Web.Methods.forgeLoggedIn, out ResultInfo connected);
+            Assert.True(connected.IsOk, connected.ToString());
+            RevisionControl.RequestLoginFinish(_ => { });
+            pump(() => Forge.IsLoggedIn);
+            ResultInfo? res = null;
+            RevisionControl.RequestLogout(r => res = r);
+            pump(() => res != null);
+            Assert.False(Forge.IsLoggedIn);
+            Assert.Null(Forge.UserLogin);
+        }
+
         // The upload goes through; reading the project back stops at the project's licence, which
         // the server refuses as it refuses every licence request.
         [Fact]

@@ -167,6 +167,7 @@ namespace amazon.lib
         {
             Procore.setLogged(false, null, null);
             Box.setLogged(false, null, null);
+            Forge.setLogged(false, null, null);
         }
 
         internal static void OnExternalService_Operation(global::Notifier.protocol.ExternalServiceOperation op)
