@@ -211,6 +211,25 @@ namespace Viewer.Tests
         }
 
         [Fact]
+        public void DeletedIssueLeavesTheAttachedDocumentsMap()
+        {
+            // an issue linked to the Box file notes.pdf, then deleted as the issues list's delete does
+            var tracker = cde.DocIssuesTracker.Instance;
+            var marker = new vim.Marker(new vim.Marker.NewArgs { title = "Check the notes", reporter = "ivy@example.com" });
+            marker.AddCDELink(null, "box", "7", "notes.pdf", null);
+            var issue = Markers2.Instance.CreateInnerIssue(marker);
+            var doc = new cde.CDEId { provider = "box", fileId = "7" };
+            Assert.True(tracker.Doc2Issues.ContainsKey(doc));
+            var changed = 0;
+            Action count = () => changed++;
+            tracker.OnWasChanged += count;
+            Markers2.Instance.DeleteMarkers(new List<MarkerComponent> { issue });
+            tracker.OnWasChanged -= count;
+            Assert.False(tracker.Doc2Issues.ContainsKey(doc));
+            Assert.Equal(1, changed);
+        }
+
+        [Fact]
         public void ForgeScreenSignsInListsHubsAndProjects()
         {
             SignIn();
