@@ -19,8 +19,10 @@ namespace Tests.Shared
             string thumbs = Path.Combine(sheetFolder, ".thumbnails");
             thread = new Thread(() =>
             {
-                while (Volatile.Read(ref running))
+                // one more pass after Dispose, so a sheet printed just before the export answered is not missed
+                for (bool last = false; !last; )
                 {
+                    last = !Volatile.Read(ref running);
                     foreach (var pdf in Directory.Exists(sheetFolder) ? Directory.GetFiles(sheetFolder, "*.pdf") : new string[0])
                         if (!Printed.Contains(pdf) && (makeFolder || Directory.Exists(thumbs)))
                         {
@@ -28,7 +30,8 @@ namespace Tests.Shared
                             Directory.CreateDirectory(thumbs);
                             File.WriteAllBytes(Path.Combine(thumbs, Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
                         }
-                    Thread.Sleep(1);
+                    if (!last)
+                        Thread.Sleep(1);
                 }
             });
             thread.Start();
