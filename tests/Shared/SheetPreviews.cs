@@ -30,8 +30,7 @@ namespace Tests.Shared
                             Directory.CreateDirectory(thumbs);
                             File.WriteAllBytes(Path.Combine(thumbs, Path.ChangeExtension(Path.GetFileName(pdf), ".png")), new byte[] { 137, 80, 78, 71 });
                         }
-                    if (!last)
-                        Thread.Sleep(1);
+                    Thread.Sleep(1);
                 }
             });
             thread.Start();
