@@ -152,6 +152,16 @@ namespace Exporters.Tests
         }
 
         [Fact]
+        public void PropertyStoreWithEntitiesButNoValuesIsFinished()
+        {
+            var storage = vimexp.EntityStorage.CreateInDirectory(workingFolder);
+            storage.NeedGenerateCommonProperties = false;
+            storage.StartEntity();
+            storage.DoneEntity();
+            storage.DisposeAsync(System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        [Fact]
         public void SceneUnitScaleOfMilsAndMicroinches()
         {
             var desc = new vim.Vimexp2.SceneDescriptor();

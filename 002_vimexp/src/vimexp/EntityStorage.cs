@@ -1062,10 +1062,11 @@ namespace vimexp
 
                     state.dbc.BeginTransaction();
 
-                    // Returns before Commit, leaving the transaction just begun still open.
+                    // Nothing to split: the transaction just begun is closed before returning.
                     if (state.dbc.ExecuteScalar<int>("SELECT count(*) FROM EntityAttribValue") == 0)
                     {
                         Log.Write($"EntityAttribValue table is empty");
+                        state.dbc.Rollback();
                         return;
                     }
 
