@@ -162,6 +162,23 @@ namespace Exporters.Tests
         }
 
         [Fact]
+        public void OlderCadWhoseLinkHasNoBasePointsIsConverted()
+        {
+            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("convert_test")))
+            {
+                Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import));
+                var cad = prj.Prj4_AddCad(new List<string> { "model.dwg" }, "Model");
+                var link = cad.link_responce;
+                link.location = vim.LinkLocation.SerializeToBytes(new vim.LinkLocation { root = new vim.VimedTreeNode { display_name = "Model" } });
+                cad.link_responce = link;
+
+                var converter = new vimexp.Project.CadsConverter4To5();
+                converter.Setup(prj);
+                Assert.True(converter.CreateV5CadDataAsync(cad, System.Threading.CancellationToken.None).GetAwaiter().GetResult().IsOk);
+            }
+        }
+
+        [Fact]
         public void SceneUnitScaleOfMilsAndMicroinches()
         {
             var desc = new vim.Vimexp2.SceneDescriptor();

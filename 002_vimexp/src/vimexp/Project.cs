@@ -1005,7 +1005,8 @@ namespace vimexp //-V3064
                     scenePropsExport.AddCadRootNodeProperties(cadRootNodeId, v4Cad.GetModelName(), v4Cad.path[0], 
                         null, ConversionTimeStamp,
                         ConversionAuthor, evvirelId, cad_creator_id);
-                    scenePropsExport.SavePositioningsToDb(v4Cad.link.base_points.GetAvailablePositionings());
+                    if (v4Cad.link.base_points != null)
+                        scenePropsExport.SavePositioningsToDb(v4Cad.link.base_points.GetAvailablePositionings());
 
                     if (cad_creator == AuthoringTool.Revit)
                     {
