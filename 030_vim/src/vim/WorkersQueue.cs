@@ -62,7 +62,8 @@ namespace vim
             }
 
             // Order is cancel callback, then state Canceled, then end(requestCancel). end sees
-            // requestCancel true only when cancel came through Worker.cancel.
+            // requestCancel true whether cancel came through Worker.cancel or through here.
+            worker.requestCancel = true;
             worker.doCancel();
             worker.state = Worker.State.Canceled;
             worker.end();
