@@ -130,5 +130,17 @@ namespace Core.Tests
                 Assert.False(prj.CreateRevisionBranch(ProjectBranchType.main));
             }
         }
+
+        [Fact]
+        public void ExternalLinksGivenToAnotherUserAreStored()
+        {
+            using (var prj = Project.OpenOrCreate(Path.Combine(dir, "links" + Project.Extension)))
+            {
+                prj.onExternalLinksChanged(new vim.ProjectExternalLinks { email = "ann@example.com" });
+                prj.onExternalLinksChanged(new vim.ProjectExternalLinks { email = "bob@example.com" });
+                Assert.Equal("bob@example.com", prj.Params.ExternalLinks.email);
+                Assert.Equal("bob@example.com", vim.ProjectExternalLinks.Deserialize(prj.ParamAsBlob(ProjectParamType.external_links)).email);
+            }
+        }
     }
 }

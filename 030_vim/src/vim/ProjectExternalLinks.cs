@@ -16,7 +16,7 @@ namespace vim {
 
 		/// <summary>
 		/// Two nulls count as equal, and one null against one non-null does not. Otherwise the
-		/// three nested links are compared through their own IsEquals methods.
+		/// email is compared, and the three nested links through their own IsEquals methods.
 		/// </summary>
 		public static bool IsEquals(ProjectExternalLinks o0, ProjectExternalLinks o1) {
 			if(o0 == null) {
@@ -29,6 +29,10 @@ namespace vim {
 				if(o1 == null) {
 					return false;
 				} else {
+					// email
+					if(!string.Equals(o0.email, o1.email)) {
+						return false;
+					}
 					// procore
 					if(!ProjectExternalLinks.Procore.IsEquals(o0.procore, o1.procore)) {
 						return false;
