@@ -120,6 +120,47 @@ namespace Core.Tests
             Assert.Empty(all);
         }
 
+        [Fact]
+        public void ReimportWithNewTagsLeavesTheIssueAloneWithoutTheRightToEditTags()
+        {
+            var api = Marker.api;
+            var env = new HostEnv();
+            OpenNewProject("tags_source");
+            Assert.True(api.Add(new Marker(new Marker.NewArgs { title = "Duct clash", reporter = "a@example.com" }), SMarkerOperation.Src.Regular));
+            string path = Path.Combine(workingFolder, "round1.bcfzip");
+            Assert.True(api.NewTaskExportFile().DoAsync(null, env, false, false, path).Result.resInfo.IsOk);
+            api.CloseProject();
+
+            // A shared project: the first import may do everything, the second one may not edit tags.
+            var project = NewProject("tags_target", "bucket-tags");
+            var reference = project.GetProjectReference();
+            Assert.True(reference.IsCloudProject());
+            Assert.True(api.OpenProject(reference, project).IsOk);
+            api.SetPermissions(reference, Rights(null));
+            Assert.Equal(1, api.ImportFromBCF(env, path, new ProgressAsync(null, false)).Stats.Created);
+
+            api.SetPermissions(reference, Rights(Marker.OP.EditTags));
+            string again = Path.Combine(workingFolder, "round2.bcfzip");
+            File.Copy(path, again);
+            var imp = api.ImportFromBCF(env, again, new ProgressAsync(null, false));
+            Assert.Equal(1, imp.Stats.Rejected);
+            api.GetAllLoaded(out var all);
+            var issue = Assert.Single(all);
+            Assert.Contains("round1.bcfzip", issue.Tags);
+            Assert.DoesNotContain("round2.bcfzip", issue.Tags);
+        }
+
+        static SPermissions Rights(Marker.OP? denied)
+        {
+            var p = new SPermissions { ops = new List<SPermission>() };
+            for (int i = 0; i < (int)Marker.OP.SIZE; i++)
+            {
+                bool allowed = i != (int?)denied;
+                p.ops.Add(new SPermission { author = allowed, assigned = allowed, user = allowed });
+            }
+            return p;
+        }
+
         class StringSource : IStaticDataSource
         {
             readonly string text;

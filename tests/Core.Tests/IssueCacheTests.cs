@@ -32,9 +32,9 @@ namespace Core.Tests
             foreach (var p in projects) p.Dispose();
         }
 
-        protected Project NewProject(string name)
+        protected Project NewProject(string name, string bucketName = null)
         {
-            var project = Project.OpenOrCreate(ProjectReference.MakeFilePath(name));
+            var project = Project.OpenOrCreate(ProjectReference.MakeFilePath(name), bucketName);
             projects.Add(project);
             return project;
         }

@@ -1110,9 +1110,9 @@ namespace vim
 								m.tags=null; // не обновлять
 								m.t_tags=DateTime.MinValue;
 								var tags=bcf_tags( file_name, marker.markup.Topic);
-								// _addTags merges the imported tags into the issue. The EditTags
-								// check applies only when that call reports a change.
-								if( mark._addTags( tags, modified_utc))
+								// The EditTags check applies only when the imported tags would
+								// change the issue. _addTags merges them once every check has passed.
+								if( mark.tagsSet!=null && tags.Exists( tag=> mark.tagsSet.Contains( tag)==false))
 								{
 									if( IsEnable( mark, Marker.OP.EditTags)==false)
 										break;
@@ -1355,6 +1355,8 @@ namespace vim
                   m.internal_properties=null;
                   m.t_internal_properties=DateTime.MinValue;
 								}
+								
+								mark._addTags( tags, modified_utc);
 								
 								// Метрики проекта из маркера перекрываются диффами комментариев, поэтому их корректировать не нужно.
 								
