@@ -577,6 +577,10 @@ namespace ralveto
                                                     {
                                                         var _value = getValue(sqlc, attrib, value_rv, value);
                                                         var to_value_ = getValue(sqlc, attrib, value_to_rv, to_value);
+                                                        // A value of a type that getValue does not read is
+                                                        // skipped, as in the branches below.
+                                                        if (to_value_ == null)
+                                                            continue;
                                                         var evvirel_ids = new List<long> { value_rv.evvirel_id };
                                                         // A set entry is logged only when the value hashes
                                                         // differ, but the target value is always written
@@ -602,6 +606,8 @@ namespace ralveto
                                                     if (value_rv == null)
                                                     {
                                                         var to_value_ = getValue(sqlc, attrib, to_value_rv, to_value);
+                                                        if (to_value_ == null)
+                                                            continue;
                                                         var evvirel_ids = new List<long> { to_value_rv.evvirel_id };
                                                         addLog(sqlc, attrib, 0, evvirel_ids, to_value_);
                                                         insertOrReplace(sqlc, evvirel_ids, attrib, to_value_);
