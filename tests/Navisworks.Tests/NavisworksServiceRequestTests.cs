@@ -77,6 +77,41 @@ namespace Navisworks.Tests
         }
 
         [Fact]
+        public void ClashGroupSeenInPerspectiveTakesTheViewsFieldOfView()
+        {
+            // a test whose clash sits in a group, exported while the current view is a perspective one of 60 degrees
+            var test = new ClashTest { DisplayName = "Grouped" };
+            var group = new ClashResultGroup { DisplayName = "Walls" };
+            var box = new BoundingBox3D(new Point3D(1, 0, 0), new Point3D(1.4, 0.2, 3));
+            group.Children.Add(new ClashResult { DisplayName = "Clash1", Item1 = host.Wall, Item2 = host.Column, BoundingBox = box, Center = box.Center });
+            test.Children.Add(group);
+            Viewpoint old = null;
+            host.OnUiThread(() =>
+            {
+                host.Doc.GetClash().TestsData.Tests.Add(test);
+                old = host.Doc.CurrentViewpoint.Value.CreateCopy();
+                var view = old.CreateCopy();
+                view.HeightField = System.Math.PI / 3;
+                host.Doc.CurrentViewpoint.CopyFrom(view);
+            });
+            try
+            {
+                var full = Clashes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.I2_BUILD_CLASH_TEST, clash_box_scale = 1, markers = new List<vim.SMarker>() });
+                var marker = Assert.Single(full.markers, m => m.title == "Grouped: Walls");
+                Assert.Equal(vim.SMarker.CameraTransform.CameraType.Perspective, marker.camera.type);
+                Assert.Equal(60f, marker.camera.fov, 3);
+            }
+            finally
+            {
+                host.OnUiThread(() =>
+                {
+                    host.Doc.GetClash().TestsData.TestsRemove(test);
+                    host.Doc.CurrentViewpoint.CopyFrom(old);
+                });
+            }
+        }
+
+        [Fact]
         public void IssueTrackerStateIsReadyOnlyWithItsDataAndEditorReady()
         {
             bool Ready(int bits)

@@ -487,10 +487,10 @@ namespace Evvirel
                                 else
                                     m0.camera.viewToWorldScale = (float)((mgr.bb_max - mgr.bb_min).Length / 1.0 / unitScale);
 
-                                // Only parallel views overwrite fov here, converting the height
-                                // field from radians to degrees. Perspective views keep the 45 set
+                                // Only perspective views overwrite fov here, converting the height
+                                // field from radians to degrees. Parallel views keep the 45 set
                                 // above.
-                                if (m0.camera.type == SMarker.CameraTransform.CameraType.Orthogonal)
+                                if (m0.camera.type != SMarker.CameraTransform.CameraType.Orthogonal)
                                     m0.camera.fov = (float)(mgr.m_cam_HeightField * 180.0 / Math.PI);
 
                                 if (mgr.bb_min != null && mgr.bb_max != null)
