@@ -282,13 +282,10 @@ namespace async
 		{
 			Debug.LogFormat("ChangeWorkingFolder, OnErrorHandler decision: {0}, Result: {1}", decision, Result);
 
-			if (Result.IsOk)
-			{
-				BreakSynchronization();
-				var msgArg = new MsgArg { asBool = new MsgArgBool { val = true } };
-				ViewerMaster.Instance.appShare.rpc.action("rpcOnEnableConnect", MsgArg.SerializeToBytes(msgArg), ViewerMaster.Instance.appShare);
-				ViewerMaster.Instance.EnableUploaderStart();
-			}
+			BreakSynchronization();
+			var msgArg = new MsgArg { asBool = new MsgArgBool { val = true } };
+			ViewerMaster.Instance.appShare.rpc.action("rpcOnEnableConnect", MsgArg.SerializeToBytes(msgArg), ViewerMaster.Instance.appShare);
+			ViewerMaster.Instance.EnableUploaderStart();
 
 			Continue();
 		}
