@@ -121,7 +121,7 @@ namespace ui.screens
 			// number; if it is already the current one, the call just returns to the scene.
 			if (SelectedRevision == LatestRevision || SelectedRevision == null)
 			{
-				if (SelectedRevision != CurrentRevision && Singleton<ProjectOpener>.Instance.Open(this.Context.Title, this.Context.Reference))
+				if ((SelectedRevision ?? LatestRevision) != CurrentRevision && Singleton<ProjectOpener>.Instance.Open(this.Context.Title, this.Context.Reference))
 				{
 					// Input is blocked while the open is in progress, unless a message box already
 					// owns the screen.
@@ -213,8 +213,10 @@ namespace ui.screens
 
 				try
 				{
-					bool validValue = long.TryParse(project.Params.revision, out _loadedProjectRevision);
+					long revision = -1;
+					bool validValue = long.TryParse(project.Params.revision, out revision);
 					if (!validValue) return -1;
+					_loadedProjectRevision = revision;
 					return _loadedProjectRevision;
 				}
 				catch (Exception exception)
