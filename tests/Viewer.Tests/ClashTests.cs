@@ -222,5 +222,23 @@ namespace Viewer.Tests
             Assert.Equal(new[] { "first True", "second True" }, answers);
             Assert.False(popup.IsActive);
         }
+
+        [Fact]
+        public void StampNoneOfKeepsAClashWithoutAStamp()
+        {
+            // The results panel's filters (on the started viewer: they read its stamps and trackers) with one stamp
+            // picked: a clash linked to no stamp matches none of the picked stamps, so NoneOf keeps it shown while Any
+            // hides it.
+            var row = ClashDetectionDataWrapper.Spawn();
+            row.SetClash(new Clash(new SClash { GUID = Guid.NewGuid(), Name = "Wall x Pipe", Number = 5 }) { IsClashing = true }, default);
+            var filters = new FiltersCore();
+            filters.StampFilter.SetSelection(new[] { new StampCoreFilterData { abbr = "RFI" } }, true);
+            filters.StampFilter.SetMode(ListFilterMode.NoneOf);
+            filters.ProcessFilter(System.Threading.CancellationToken.None, new List<ClashBase> { row }).Wait();
+            Assert.False(row.IsFiltered);
+            filters.StampFilter.SetMode(ListFilterMode.Any);
+            filters.ProcessFilter(System.Threading.CancellationToken.None, new List<ClashBase> { row }).Wait();
+            Assert.True(row.IsFiltered);
+        }
     }
 }

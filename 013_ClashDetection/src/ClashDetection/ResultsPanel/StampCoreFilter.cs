@@ -72,12 +72,12 @@ namespace ClashDetection.ResultsPanel
         public void ProcessFilter(IClashData clashData)
         {
             bool shouldFilterOut;
-            // A clash without a stamp target is filtered out in every mode, NoneOf included,
-            // unlike the priority and status filters where an unmatched clash passes NoneOf.
+            // A clash without a stamp target matches none of the stamps, so it is filtered out in
+            // every mode but NoneOf, which it passes as in the priority and status filters.
             if (clashData.TargetMarker == null || !StampsHelper.IsStamp(clashData.TargetMarker))
             {
                 // if target is not a stamp, it can't be matching the filter of any of the stamps
-                shouldFilterOut = true;
+                shouldFilterOut = Mode != ListFilterMode.NoneOf;
             }
             else
             {
