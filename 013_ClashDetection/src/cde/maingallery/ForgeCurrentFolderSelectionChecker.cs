@@ -73,8 +73,8 @@ namespace cde.maingallery
         }
 
         /// <summary>
-        /// The path loader is created from the top folders list. Clear is called on it here instead
-        /// of a start call.
+        /// The path loader is created from the top folders list and started, so each parent it
+        /// loads is checked in PathLoader_OnRefresh.
         /// </summary>
         private void StartLoadingPath(List<Forge.FolderInfo> topFolders)
         {
@@ -82,7 +82,7 @@ namespace cde.maingallery
             pathLoader.OnRefresh += PathLoader_OnRefresh;
             pathLoader.OnError += PathLoader_OnError;
 
-            pathLoader.Clear();
+            pathLoader.StartLoading();
         }
 
         /// <summary>
