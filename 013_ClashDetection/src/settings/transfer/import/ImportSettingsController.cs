@@ -37,9 +37,9 @@ namespace settings.transfer.import
                 _options = value;
 
                 // A new Options object makes earlier rights, any pending request and any error
-                // stale. The backing fields are cleared directly, so no request is cancelled and
-                // no repaint or state change fires.
-                _optionsRightsRequest = null;
+                // stale. The pending request is cancelled; the other backing fields are cleared
+                // directly, so no repaint or state change fires.
+                OptionsRightsRequest = null;
                 _optionsRights = null;
                 _optionsError = string.Empty;
 
@@ -552,11 +552,11 @@ namespace settings.transfer.import
 
         public void ResetModel()
         {
-            // Only the backing fields are reset: no repaint fires and a running request is not
-            // cancelled. Options and shared-location publishing are left as they are.
+            // The backing fields are reset with no repaint, and a running request is cancelled.
+            // Options and shared-location publishing are left as they are.
             _doesImportProjectSettings = false;
             _optionsRights = null;
-            _optionsRightsRequest = null;
+            OptionsRightsRequest = null;
             _optionsError = string.Empty;
             _optionDescription = string.Empty;
         }
