@@ -695,10 +695,10 @@ namespace Evvirel
         {
             if (iProjectPositioning == 0) // to Project
             {
-                double x = 0, y = 0, rot = 0, elevation = 0;
+                JsonData location = JsonMapper.ToObject(GetProjectLocation());  // To retreive the ELEVATION and ANGLE of PLLOBAL COORDINATES
+                double x = location["X"].GetDouble(), y = location["Y"].GetDouble(), rot = location["ANGLE"].GetDouble(), elevation = location["Z"].GetDouble();
                 double[] matrix = new double[12];
-                GetProjectLocation();  // To retreive the ELEVATION and ANGLE of PLLOBAL COORDINATES                
-                ProjectLocation ConvertLocation = new ProjectLocation(x, y, elevation, rot);
+                ProjectLocation ConvertLocation = new ProjectLocation(x, y, rot, elevation);
                 MarkersApp.Instance.dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     marker.ConvertPositioning(ConvertLocation, false);
@@ -709,17 +709,17 @@ namespace Evvirel
         private void markerConvertToLocal(From3d_Request request, bool fromWorld)
         {
             // Convert Clipping planes to Local coordinates
-            double x = 0, y = 0, rot = 0, elevation = 0;
+            JsonData location = JsonMapper.ToObject(GetProjectLocation());  // To retreive the ELEVATION and ANGLE of PLLOBAL COORDINATES
+            double x = location["X"].GetDouble(), y = location["Y"].GetDouble(), rot = location["ANGLE"].GetDouble(), elevation = location["Z"].GetDouble();
             double[] matrix = new double[12];
-            GetProjectLocation();  // To retreive the ELEVATION and ANGLE of PLLOBAL COORDINATES                
-            ProjectLocation ConvertLocation = new ProjectLocation(x, y, elevation, rot);
+            ProjectLocation ConvertLocation = new ProjectLocation(x, y, rot, elevation);
             var camera = request.CommonArgs.Camera;
             if (request.CommonArgs.Version == MarkerVersion.V1 && ConvertLocation != null)  // For version 1 only
             {
                 if (camera != null)
                 {
                     Log.Write("markerConvertPositioning fromWorld = {0} : marker campos:[{1}]", fromWorld, JsonMapper.ToJson(camera.Position));
-                    ConvertLocation.PointConvert(camera.Position, fromWorld);
+                    camera.Position = ConvertLocation.PointConvert(camera.Position, fromWorld);
                     Log.Write("  campos after transform:[{0}]", JsonMapper.ToJson(camera.Position));
                 }
 
