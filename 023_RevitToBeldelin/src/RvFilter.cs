@@ -261,10 +261,9 @@ namespace RevitToBeldelin
                 var evaluator = (integerRule as FilterNumericValueRule).GetEvaluator();
                 foreach (var element in elements)
                 {
-                    IList<Parameter> parameters = new List<Parameter>();
-
                     foreach (var elementId in elementIds)
                     {
+                        IList<Parameter> parameters = new List<Parameter>();
                         var elementForPFId = DocumentStack.GetCurrentDocument().GetElement(elementId);
                         if (elementForPFId == null)
                         {
@@ -301,9 +300,9 @@ namespace RevitToBeldelin
                 var evaluator = (idrule as FilterNumericValueRule).GetEvaluator();
                 foreach (var element in elements)
                 {
-                    IList<Parameter> parameters = new List<Parameter>();
                     foreach (var elementId in elementIds)
                     {
+                        IList<Parameter> parameters = new List<Parameter>();
                         var elementForPFId = DocumentStack.GetCurrentDocument().GetElement(elementId);
                         if (elementForPFId == null)
                         {
