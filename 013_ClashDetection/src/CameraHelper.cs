@@ -380,7 +380,8 @@ public static class CameraHelper
     /// </summary>
     public static bool GetVisibleAndSelectedObjectsAABB(out Vector3 min, out Vector3 max)
     {
-        SceneBuilder.Instance.TreeModel.GetIsSelectedAABB(out var minSelected, out var maxSelected);
+        Vector3 minSelected = Vector3.zero, maxSelected = Vector3.zero;
+        SceneBuilder.Instance?.TreeModel?.GetIsSelectedAABB(out minSelected, out maxSelected);
         var anyVisible = GetVisibleObjectsAABB(out var minVisible, out var maxVisible);
         if (!IsCubeEmpty(minSelected, maxSelected) && IntersectAabb(minSelected, maxSelected, minVisible, maxVisible, out min, out max))
         {

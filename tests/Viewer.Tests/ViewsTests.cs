@@ -76,6 +76,20 @@ namespace Viewer.Tests
             Assert.Equal(new Plane(Vector3.up, -1.5f), builder.ClippingPlane);
         }
 
+        // The 3D mouse's fit button before any project is loaded: nothing to fit, so the camera stays where it is, as
+        // its front, right and top buttons leave it.
+        [Fact]
+        public void FitWithNoProjectLoadedLeavesTheCamera()
+        {
+            Assert.Null(SceneBuilder.Instance);
+            var advanced = AdvancedCamera.Instance;
+            var position = advanced.controlledCamera.transform.position;
+            advanced.InjectSpaceWare(new SpaceWareEvent { buttons = int.MinValue | 32 | 64 | 8 });
+            StartedViewer.Frames(2);
+            Assert.False(advanced.IsFlyCoroutineRunning);
+            Assert.Equal(position, advanced.controlledCamera.transform.position);
+        }
+
         // A manual clipping plane over an opened project's scene, switched off at run time, takes its section cut away
         // again.
         [Fact]
