@@ -71,6 +71,22 @@ namespace Viewer.Tests
             Assert.Equal(Green, colours["Wall 3"]);
         }
 
+        // The colour picker opened on transparent black (kept as given: black at brightness 1) and its brightness moved:
+        // black has no place on the colour wheel but its centre, where the wheel's pointer then stands.
+        [Fact]
+        public void ColourPickerOnBlackPutsTheWheelPointerInItsCentre()
+        {
+            var screen = ui5.ColorPickerScreen.Instance;
+            var picker = (ColorPickerController)StartedViewer.Field(screen, "pickerController");
+            var pointer = (RectTransform)StartedViewer.Field(picker, "pickerElement");
+            screen.Open(new Color32(0, 0, 0, 0), null, null, null);
+            Assert.Equal(new Color(0, 0, 0, 0), picker.BaseColor);
+            Assert.Equal(Vector2.zero, pointer.anchoredPosition);
+            picker.Brightness = 0.5f;
+            Assert.Equal(Vector2.zero, pointer.anchoredPosition);
+            ((UnityEngine.UI.Button)StartedViewer.Field(screen, "cancelBtn")).onClick.Invoke();
+        }
+
         // Opens the project (folder name) made by the export core, with one object a wall in its scene part, as
         // Platform.OpenPassedProject opens it at start; gives its walls' ids by name.
         Dictionary<string, EntityID> Open(string name)
