@@ -752,7 +752,7 @@ public sealed unsafe partial class SceneBuilder
 
       // Reached when the last item is not a Select condition; a new Select condition is then
       // appended. If the last item is already a Select, the entity is added to it.
-      if (last == null) {
+      if (last == null || last.Operation != SelectionCondition.OperationEnum.Add) {
         last = new SelectionCondition(SelectionCondition.OperationEnum.Add, new List<EntityID>());
         Items.Add(last);
       }
@@ -788,7 +788,7 @@ public sealed unsafe partial class SceneBuilder
         }
       }
 
-      if (last == null) {
+      if (last == null || last.Operation != SelectionCondition.OperationEnum.Remove) {
         last = new SelectionCondition(SelectionCondition.OperationEnum.Remove, new List<EntityID>());
         Items.Add(last);
       }

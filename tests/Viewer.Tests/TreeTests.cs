@@ -162,6 +162,22 @@ namespace Viewer.Tests
             Assert.Equal(new[] { false, true, false }, Hidden(walls));
         }
 
+        // The walls found by a search (Mark W1), then Ctrl-clicks in the tree: Wall 1 unselected and Wall 2 added. The
+        // selection as the undo history keeps it (UndoRedo3D's SelectionChange: the search, then the clicked walls) and
+        // applies it again after the tree's empty area cleared the selection: Wall 2 alone.
+        [Fact]
+        public void WallAddedAfterOneUnselectedFromASearchIsInTheKeptSelection()
+        {
+            var walls = ExpandToWalls();
+            SelectMark("W1");
+            WithKey(UnityEngine.KeyCode.LeftControl, () => Rows.Node_OnAreaClick(walls[0]));
+            WithKey(UnityEngine.KeyCode.LeftControl, () => Rows.Node_OnAreaClick(walls[1]));
+            Settle();
+            Assert.Equal(new[] { "Wall 2" }, Selected());
+
+            AssertKeptSelectionAppliedAgain(new[] { "Wall 2" });
+        }
+
         // The rooms list in its Levels view with search on: a floor's rooms stored as B, A (not in name order); a room
         // picked in the scene (its entity's row) gives that room back, as the list's row shows and picks it.
         [Fact]
@@ -225,6 +241,31 @@ namespace Viewer.Tests
             Rows.Node_OnToggleExpandClick(category);
             Assert.Equal(ViewerProject.Walls, category.children.Select(c => c.NormeraName));
             return category.children;
+        }
+
+        // The walls whose Mark is the value, selected as the properties' find-same search selects them (HelperV5.FindSameProps:
+        // a set condition of its tokens, handed to the tree model's SetIsSelectedAsync).
+        static void SelectMark(string mark)
+        {
+            var data = AppearanceTests.Property("Identity", "Mark").Clone();
+            data.Operation = OpData.SupportedOperations[OpData.GetOpSetByValueType(data.Property.ValueType)].Single(o => o.Test == ralveto.Project.Props5.Search.PropertyCondition.TestEnum.equals);
+            data.Values = new List<ValueData> { new ValueData(mark, data.Property.ValueType) };
+            var token = HelperV5.CreateConditionToken(HelperV5.CreatePropertyCondition(data, HelperV5.GetDefaultPropertyConditionFlags()));
+            var condition = HelperV5.GetSetConditionFromTokens(new List<ralveto.Project.Props5.Search.Set.Token> { token }, false, ralveto.Project.Props5.Search.Set.ResolutionEnum.Any);
+            Done(Model.SetIsSelectedAsync(condition));
+            Assert.Equal(new[] { "Wall " + mark.Substring(1) }, Selected());
+        }
+
+        // The current selection kept as the undo history keeps it, the selection cleared (the tree's empty area), then the
+        // kept one applied as the undo history applies it.
+        void AssertKeptSelectionAppliedAgain(string[] expected)
+        {
+            var kept = Model.GetCurrentSelection();
+            View<UnityEngine.UI.Button>("scrollAreaButton").onClick.Invoke();
+            Settle();
+            Assert.Empty(Selected());
+            Done(HelperV5.SetSelection_WithBlockUI("Apply seletion from undo-redo", GeneralHelper.CreateNN(kept).Value));
+            Assert.Equal(expected, Selected());
         }
 
         // a click with the key held (the host's key state, as InputHelper reads it)
