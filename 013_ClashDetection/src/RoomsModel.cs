@@ -415,7 +415,7 @@ public sealed class RoomsModel
 		if (level == CurrentLevel)
 		{
 			var rooms = new List<SceneBuilder.RoomData>();
-			foreach (var room in OrderedRooms)
+			foreach (var room in OrderedRooms ?? new List<SceneBuilder.RoomData>())
 			{
 				var lvl = GetLevelIndexInOrderedCollection(room.LevelMem);
 				if (lvl != -1 && SceneHelper.IsObjectMatchHeight(OrderedLevels[lvl].elevation, CurrentLevel.elevation))

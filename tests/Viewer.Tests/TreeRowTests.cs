@@ -46,6 +46,30 @@ namespace Viewer.Tests
             System.IO.Directory.Delete(home, true);
         }
 
+        // The rooms list before a scene is loaded (no scene root: no rooms yet), its Levels view picked from the data type
+        // combobox; the always-present Current floor node clicked (RoomsController: a node that is not a room selects its
+        // level) shows that floor, with no rooms.
+        [Fact]
+        public void CurrentFloorPickedInTheLevelsViewBeforeASceneIsLoadedHasNoRooms()
+        {
+            var scene = Scene.vimRoot;
+            var dataType = UnityEngine.PlayerPrefs.GetInt("rooms.filter", 0);
+            Scene.vimRoot = null; // (a project opened and closed before leaves its scene root behind)
+            try
+            {
+                var rooms = new RoomsModel { DataType = RoomsModel.DataTypeEnum.Levels };
+                Assert.False(rooms.IsRoom(RoomsModel.CurrentLevelNodeId));
+                rooms.SelectedLevel = rooms.GetLevel(RoomsModel.CurrentLevelNodeId);
+                Assert.Same(rooms.CurrentLevel, rooms.SelectedLevel);
+                Assert.Equal(0, rooms.TotalElementCount);
+            }
+            finally
+            {
+                Scene.vimRoot = scene;
+                UnityEngine.PlayerPrefs.SetInt("rooms.filter", dataType);
+            }
+        }
+
         // A description row made without its optional expand button (a row whose text never needs expanding): Set gives
         // it its key and value, and the unclipped value leaves the row at the height it started with.
         [Fact]
