@@ -116,11 +116,6 @@ public sealed class ColorPickerController : MonoBehaviour
         Vector2 pointerPositionOnSquare = Vector2.zero;
         ColorWheelModel.color2Square(BaseColor, ref pointerPositionOnSquare.x, ref pointerPositionOnSquare.y,
             ref brightness);
-        // Black has no hue and the wheel gives NaN for it, so its pointer stays at the centre.
-        if (brightness <= 0f)
-        {
-            pointerPositionOnSquare = Vector2.zero;
-        }
 
         // Wheel coordinates run from -1 to 1, so they are scaled by half the holder size to get a
         // position from the centre.

@@ -107,8 +107,8 @@ public class ColorWheelModel : MonoBehaviour
 
     /// <summary>
     /// Brightness is the largest channel and the radius is 1 - min/max. Gray gives radius 0, and u
-    /// at 0.001 or below leaves the sector start angle. Black divides 0 by 0, so rad comes out as
-    /// NaN.
+    /// at 0.001 or below leaves the sector start angle. Black has no largest channel to divide by,
+    /// so like gray it gets radius 0.
     /// </summary>
     static void color2Polar(Color col, ref float ang, ref float rad, ref float brightness)
     {
@@ -185,7 +185,7 @@ public class ColorWheelModel : MonoBehaviour
                     ang += b * 120 / u;
             }
         }
-        rad = 1 - mn / brightness;
+        rad = brightness > 0 ? 1 - mn / brightness : 0;
         if (ang > 360)
         {
             ang = ang - 360;
