@@ -175,7 +175,12 @@ namespace Viewer.Tests
             Settle();
             Assert.Equal(new[] { "Wall 2" }, Selected());
 
-            AssertKeptSelectionAppliedAgain(new[] { "Wall 2" });
+            var kept = Model.GetCurrentSelection();
+            View<UnityEngine.UI.Button>("scrollAreaButton").onClick.Invoke();
+            Settle();
+            Assert.Empty(Selected());
+            Done(HelperV5.SetSelection_WithBlockUI("Apply seletion from undo-redo", GeneralHelper.CreateNN(kept).Value));
+            Assert.Equal(new[] { "Wall 2" }, Selected());
         }
 
         // The rooms list in its Levels view with search on: a floor's rooms stored as B, A (not in name order); a room
@@ -254,18 +259,6 @@ namespace Viewer.Tests
             var condition = HelperV5.GetSetConditionFromTokens(new List<ralveto.Project.Props5.Search.Set.Token> { token }, false, ralveto.Project.Props5.Search.Set.ResolutionEnum.Any);
             Done(Model.SetIsSelectedAsync(condition));
             Assert.Equal(new[] { "Wall " + mark.Substring(1) }, Selected());
-        }
-
-        // The current selection kept as the undo history keeps it, the selection cleared (the tree's empty area), then the
-        // kept one applied as the undo history applies it.
-        void AssertKeptSelectionAppliedAgain(string[] expected)
-        {
-            var kept = Model.GetCurrentSelection();
-            View<UnityEngine.UI.Button>("scrollAreaButton").onClick.Invoke();
-            Settle();
-            Assert.Empty(Selected());
-            Done(HelperV5.SetSelection_WithBlockUI("Apply seletion from undo-redo", GeneralHelper.CreateNN(kept).Value));
-            Assert.Equal(expected, Selected());
         }
 
         // a click with the key held (the host's key state, as InputHelper reads it)
