@@ -11,6 +11,7 @@ namespace DorviLin
     {
         Unknown = -1,
         Share = 0,
+        Master = Share,
         ShareGUI = 1,
         Console = 2,
         Editor = 3,
