@@ -162,6 +162,16 @@ namespace Exporters.Tests
         }
 
         [Fact]
+        public void CommonPropertiesAreMadeWhenNoEntityHasAName()
+        {
+            var storage = vimexp.EntityStorage.CreateInDirectory(workingFolder);
+            int id = storage.StartEntity();
+            storage.StoreEvvirelParams(id, ralveto.db.HierarchyNodeType.Object, "1", null, null);
+            storage.DoneEntity();
+            storage.DisposeAsync(System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        [Fact]
         public void OlderCadWhoseLinkHasNoBasePointsIsConverted()
         {
             using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("convert_test")))

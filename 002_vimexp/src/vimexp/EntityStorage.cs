@@ -952,6 +952,9 @@ namespace vimexp
                 int attValue = (int)HierarchyNodeType.Object;
                 var nodeTypeAtt = _storage.FindAttribByInternalValues(EntityAttributes.EvvirelNodeTypeAttrib);
                 var nameAtt = _storage.FindAttribByInternalValues(EntityAttributes.NwNameAttrib);
+                // With no name stored anywhere there is no layer name to hand down.
+                if (nameAtt == null)
+                    return;
                 dbc.ExecuteScalar<int>(
                     "INSERT INTO EntityAttribValue (entity_id, attrib_id, value_id) " +
                     $"SELECT Hierarhy.id as entity_id, {layerAtt.id} as attrib_id, names.value_id as value_id FROM Hierarhy " +
