@@ -63,5 +63,37 @@ namespace Core.Tests
                 Assert.Equal(new[] { "a.rvt", "b.rvt" }, prj.Prj4_GetCads().Select(c => c.path.Single()).OrderBy(n => n));
             }
         }
+
+        [Fact]
+        public void ViewerBranchTakesNumberOfLastMainRevisionWhileAnOlderOneIsCurrent()
+        {
+            string path = Path.Combine(dir, "base" + Project.Extension);
+            CommitCad(path, "a.rvt", 1);
+            CommitCad(path, "b.rvt", 2);
+
+            using (var prj = Project.Open(path))
+            {
+                prj.SelectRevisonByNumber(1);
+                Assert.True(prj.Prj4_CreateViewerRevision());
+                Assert.Equal(2, prj.currentProjectRev.number);
+            }
+        }
+
+        [Fact]
+        public void RestoreOfAnOldVersionRevisionFailsAndKeepsTheLastRevision()
+        {
+            string path = Path.Combine(dir, "oldver" + Project.Extension);
+            CommitCad(path, "a.rvt", 1);
+            CommitCad(path, "b.rvt", 2);
+            using (var dbc = new SQLiteConnection(Path.Combine(Path.ChangeExtension(path, null), FolderStorage.GetDbFileName(false))))
+                dbc.Execute("UPDATE ProjectRev SET project_version = ? WHERE number = 1", "0");
+
+            using (var prj = Project.Open(path))
+            {
+                Assert.True(prj.Prj4_CreateViewerRevision());
+                Assert.False(prj.RestoreRevision(1).IsOk);
+                Assert.Equal(prj.GetRevision(ProjectBranchType.main, 2).id, prj.ParamAsInt(ProjectParamType.last_revision_id));
+            }
+        }
     }
 }

@@ -326,9 +326,9 @@ namespace ralveto
                     branch_folder = folderName,
                     author = vim.UserInfo.CurrentUserEMail,
                     created = DateTime.Now.ToUniversalTime(),
-                    project_version = main_revision == null ? ProjectParams.ClassVersion : currentProjectRev.project_version,
-                    home_viewpoint_uuid = main_revision == null ? null : currentProjectRev.home_viewpoint_uuid,
-                    number = main_revision == null ? 0 : currentProjectRev.number
+                    project_version = main_revision == null ? ProjectParams.ClassVersion : main_revision.project_version,
+                    home_viewpoint_uuid = main_revision == null ? null : main_revision.home_viewpoint_uuid,
+                    number = main_revision == null ? 0 : main_revision.number
                 };
                 dbc.Insert(new_rev);
 
@@ -690,8 +690,9 @@ namespace ralveto
                 // Documents created by main revisions beyond the restored number are removed.
                 dbc.Execute($"DELETE FROM main.{dbc.GetMapping<db.Document>().TableName} WHERE created_project_revision_id > (SELECT max(id) FROM main.{Schema.RevisionTable} WHERE number <= {rev_number} AND branch_type = ?) AND created_project_revision_id IN (SELECT id FROM main.{Schema.RevisionTable} WHERE branch_type = ?)", db.ProjectBranchType.main, db.ProjectBranchType.main);
 
-                // create viewer revision
-                CreateRevisionBranch(db.ProjectBranchType.viewer);
+                // create viewer revision; a failure rolls the whole restore back
+                if (!CreateRevisionBranch(db.ProjectBranchType.viewer))
+                    return new ResultInfo(Result.SQLError, null);
 
                 // Set new home viewpoint from last main revision
                 try_transaction_rollback((dbc_inner) =>
