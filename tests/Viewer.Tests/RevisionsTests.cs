@@ -75,5 +75,28 @@ namespace Viewer.Tests
             Back();
             Assert.Equal(ScreensEnum.SCENE_SCREEN, features.CurrentState);
         }
+
+        // The screen's Show on the shown screen gives the panel a new context: the old context's revisions go, and with
+        // them its selected, current and latest revision, so Open does not open the old context's revision number.
+        [Fact]
+        public void NewContextDropsTheOldContextsSelectedRevision()
+        {
+            Open("revisions2");
+            Singleton<ProjectRevisionsScreen>.Instance.Show();
+            StartedViewer.Frames(30);
+            var panel = Panel();
+            var old = panel.Context;
+            var model = panel.CreateRevisionModel(new RevisionModel.RawData { Revision = 7, Author = "a", Date = DateTime.Now, Version = "1" });
+            panel.CurrentRevision = panel.LatestRevision = panel.SelectedRevision = model;
+
+            Singleton<ProjectRevisionsScreen>.Instance.Show();
+            StartedViewer.Frames(30);
+            Assert.NotSame(old, panel.Context);
+            Assert.Empty((IDictionary<long, RevisionModel>)Field(panel, "revisions"));
+            Assert.Null(panel.SelectedRevision);
+            Assert.Null(panel.CurrentRevision);
+            Assert.Null(panel.LatestRevision);
+            Back();
+        }
     }
 }

@@ -97,6 +97,10 @@ namespace ui.screens
 				_context = value;
 				if (IsVisible)
 				{
+					// The special states of the old context go with its list, as when the panel is shown.
+					SelectedRevision = null;
+					CurrentRevision = null;
+					LatestRevision = null;
 					builder.Build();
 					Refresh();
 				}
