@@ -870,7 +870,7 @@ public sealed partial class SceneBuilder
                         res.AppendLine();
                         was_nl = false;
                     }
-                    res.AppendFormat("  model '" + nMod.nodeModel.cadModel.cad.Name + "' has far links: ");
+                    res.Append("  model '" + nMod.nodeModel.cadModel.cad.Name + "' has far links: ");
                     res.AppendLine();
                     res.Append(nMod.FarScenesMsg);
                 }
