@@ -135,10 +135,9 @@ namespace BribeRo
 
                                 Action repeat = () =>
                                 {
-                                    // The sleep runs inside a MainThreadActions callback, so it
-                                    // blocks that thread for the full second before the retry.
-                                    Thread.Sleep(1000);
-                                    req();
+                                    // The retry is queued to run on the main thread a second
+                                    // later, so the thread is not blocked while it waits.
+                                    MainThreadActions.Add(1, req);
                                 };
 
                                 // The counter is checked before retrying, so at most 21 requests
@@ -293,13 +292,12 @@ namespace BribeRo
 
                             Action repeat = new Action(() =>
                             {
-                                Thread.Sleep(500 * try_counter);
-                                req();
+                                MainThreadActions.Add(0.5 * try_counter, req);
                             });
 
                             // On these failures the server may have partly applied the save. The
-                            // changes id it returned is remembered, so the retry waits until the
-                            // local cache has caught up to it.
+                            // changes id it returned is remembered, so markers are reloaded before
+                            // the retry once the local cache has caught up to it.
                             if (res == RPC.Result.Disconnected ||
                                 res == RPC.Result.TimeOut ||
                                 resInfo.IsError)
@@ -322,15 +320,17 @@ namespace BribeRo
                                         App.THIS.appShare.change_stream = null;
                                     }
 
-                                    // Subscribes before the first direct call. If the changes id
-                                    // does not match yet, a later cache clear triggers the check
-                                    // again.
+                                    // Subscribes before the first direct call. The handler
+                                    // unsubscribes each time it runs, so a retry that fails again
+                                    // leaves no handler behind to answer or retry a second time.
                                     project.MarkersCacheCleared += on_clear_cache;
 
                                     on_clear_cache();
 
                                     void on_clear_cache(string reason = null)
                                     {
+                                        project.MarkersCacheCleared -= on_clear_cache;
+
                                         if (!project.IsOpened)
                                         {
                                             answer(RPC.Result.OK, resInfo, 0);
@@ -339,15 +339,12 @@ namespace BribeRo
 
                                         // While the stored id differs from the one the server
                                         // returned, the save is retried as is. Once they match,
-                                        // the handler unsubscribes and markers are reloaded before
-                                        // the retry.
+                                        // markers are reloaded before the retry.
                                         if (project.ParamAsInt((ProjectParamType)2280) != oldChangesId)
                                         {
                                             repeat();
                                             return;
                                         }
-
-                                        project.MarkersCacheCleared -= on_clear_cache;
 
                                         // Both outcomes of the reload lead to a retry. The error
                                         // branch only adds a log line.
