@@ -158,8 +158,9 @@ namespace Evvirel
                 }
             }
 
-            // The flag set by FileSaving suppresses exactly one rename broadcast and is cleared on
-            // every rename event. The save path sends its own broadcast from FileSaved instead.
+            // The flag set by FileSaving suppresses the rename broadcast of that save and is cleared
+            // on every rename event and when the save ends. The save path sends its own broadcast
+            // from FileSaved instead.
             ignoreFileNameChanged = false;
         }
 
@@ -179,6 +180,7 @@ namespace Evvirel
 
         private void Document_FileSaved(object sender, FileSaveEventArgs e)
         {
+            ignoreFileNameChanged = false;
             if (Autodesk.Navisworks.Api.Application.ActiveDocument != null)
             {
                 var cur = Autodesk.Navisworks.Api.Application.ActiveDocument.FileName;
