@@ -281,6 +281,7 @@ namespace Evvirel
 
             MarkersApp.Instance.dispatcher.BeginInvoke(DispatcherPriority.Normal, new System.Action(() =>
             {
+                amazon.lib.ResultInfo result = amazon.lib.ResultInfo.Ok;
                 try
                 {
                     // Once Document is Locked, any attemps to modify Document or Database of AutoCAD will cause crash.
@@ -299,10 +300,10 @@ namespace Evvirel
                 catch (Exception ex)
                 {
                     Log.Write("Exception occured: {0}", ex.ToString());
+                    result = new amazon.lib.ResultInfo(amazon.lib.Result.ExceptionFail, ex.Message);
                 }
                 finally
                 {
-                    amazon.lib.ResultInfo result = amazon.lib.ResultInfo.Ok;
                     if ((this as IProgressBarHolder).exportProgress != null)
                     {
                         (this as IProgressBarHolder).exportProgress.End(result, "Autocad");

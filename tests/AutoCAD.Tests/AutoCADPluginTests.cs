@@ -90,6 +90,16 @@ namespace AutoCAD.Tests
             }
         }
         [Fact]
+        public void ExportWithNoDrawingOpenIsAnsweredAsFailed()
+        {
+            var docs = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+            var args = host.Args;
+            args.export_params = new vim.ExportParams { model3d = true };
+            docs.MdiActiveDocument = null;
+            try { Assert.NotEqual(0, vim.ExportArgs.Deserialize(host.Request("rpcExport", vim.ExportArgs.SerializeToBytes(args))).res); }
+            finally { docs.MdiActiveDocument = host.Doc; }
+        }
+        [Fact]
         public void AllSheetsArePlottedToPdfTheSheetSetsThePlantProjectsAndTheActiveDrawings()
         {
             // a sheet set open in the Sheet Set Manager: sheet "A101" on the layout "Layout1" of the drawing A101.dwg
