@@ -74,6 +74,7 @@ namespace Evvirel
                     catch (Exception ex)
                     {
                         Log.Write("During DoExport exception ocurred: {0}", ex.ToString());
+                        throw;
                     }
                     finally
                     {
