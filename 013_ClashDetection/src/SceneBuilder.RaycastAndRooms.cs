@@ -32,9 +32,8 @@ public sealed partial class SceneBuilder
     {
         ResultInfo result;
 
-        // The box of the loaded models; with no model there is no location to tag.
-        var (box, _) = ComputeProjectCenter();
-        if (box == null)
+        // With no scene loaded there is no location to tag.
+        if (!SceneLoader.IsLoaded)
         {
             return new ValueTuple<ResultInfo, vim.Marker.Prop>(new ResultInfo(Result.OK), null);
         }

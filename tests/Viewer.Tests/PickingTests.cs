@@ -154,6 +154,17 @@ namespace Viewer.Tests
             }
         }
 
+        // An issue placed at a wall of the opened local project gets a location prop (Markers2.GetIssueLocationIfEnabled
+        // through SceneBuilder.FillMarkerProp), with no room, as the walls' project holds none.
+        [Fact]
+        public void IssueAtAWallOfTheOpenedProjectGetsItsLocation()
+        {
+            var (result, prop) = Markers2.GetIssueLocationIfEnabled(System.Threading.CancellationToken.None, Front(1)).GetAwaiter().GetResult();
+            Assert.True(result.IsOk);
+            Assert.NotNull(prop);
+            Assert.Null(prop.Room);
+        }
+
         // Measuring: the ruler screen's distance ruler (NearestPointsStrategy) takes a point from each double click in the
         // 3D view (its polygon raycast's hit on the scene's triangles, as its double-click motion hands it the camera's
         // ray): a point on the first wall's front and one on the third's, 4 m apart, and the ruler's label shows that
